@@ -1,0 +1,38 @@
+using ZendeRix.Interfaces;
+using ZendeRix.Models;
+using System.Windows;
+using System.Windows.Controls;
+using PelbeVan.Popups;
+using PelbeVan.Stock.StockOut;
+using System.Printing;
+using System.Windows.Xps;
+using PelbeVan.Stock.StockOut.Bills;
+using ZendeRix.cs;
+using PelbeVan.Crm;
+using PelbeVan.cs;
+using PelbeVan.crm;
+using PelbeVan.grc.cashreceipts;
+using PelbeVan.Bll.Composite;
+using ZendeRix.cs.Complaint;
+using ZendeRix.VM.Crm;
+
+namespace PelbeVan.CRM
+{
+    public partial class CompaintStatusHistory : Wpf.Ui.Controls.FluentWindow
+    {       
+        /// <summary>
+        /// Static, so one instance is shared by every window; each new window replaces it, but
+        /// earlier windows keep the DataContext they were given.
+        /// </summary>
+        static vmCustomerComplaints tt = new vmCustomerComplaints();
+
+        public CompaintStatusHistory(vmCustomerComplaints jj)
+        {
+            InitializeComponent();
+
+            tt= jj.ShallowCopy();
+
+            DataContext = tt;
+        }                   
+    }
+}

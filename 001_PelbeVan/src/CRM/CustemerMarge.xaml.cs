@@ -1,0 +1,27 @@
+using Newtonsoft.Json;
+using PelbeVan.cs;
+using PelbeVan.Sales;
+using PelbeVan.UI.CRM;
+using PelbeVan.UserAdmin;
+using ZendeRix.cs;
+using ZendeRix.cs.StockCore;
+using ZendeRix.Interfaces;
+using ZendeRix.Models;
+using ZendeRix.VM.Bills;
+using ZendeRix.VM.Crm;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace PelbeVan.CRM
+{
+    public partial class CustemerMarge : Page
+    {
+        /// <summary>
+        /// No logic here: the XAML places two customer search controls side by side.
+        /// </summary>
+        public CustemerMarge()
+        {
+            InitializeComponent();
+        }
+    }
+}

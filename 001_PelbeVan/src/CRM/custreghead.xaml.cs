@@ -1,0 +1,23 @@
+using PelbeVan.Controls;
+using PelbeVan.UI.Util;
+using ZendeRix.Interfaces;
+using ZendeRix.Models;
+using ZendeRix.VM.Crm;
+using System.Windows;
+
+namespace PelbeVan.CRM
+{
+    public partial class CustRegHead : Wpf.Ui.Controls.FluentWindow
+    {
+        CustRegHeadVM VM=new CustRegHeadVM();
+        public CustRegHead()
+        {
+
+            // The DataContext is in place before the XAML loads, and CloseFn lets the VM close the
+            // window.
+            DataContext = VM;
+            InitializeComponent();
+            VM.CloseFn = () => { this.Close(); };
+        }    
+    }
+}

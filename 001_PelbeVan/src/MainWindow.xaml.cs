@@ -1,0 +1,271 @@
+using System;
+using System.ComponentModel;
+using System.Linq;
+using System.Windows;
+using System.Windows.Input;
+using PelbeVan.cs;
+using ZendeRix.cs;
+using ZendeRix.Models;
+using ZendeRix.VM;
+using PelbeVan.Utilities;
+using PelbeVan.Sales;
+using ZendeRix.Constants;
+using MaterialDesignThemes.Wpf;
+
+namespace PelbeVan
+{
+    public partial class MainWindow : System.Windows.Window
+    {
+        /// <summary>
+        /// This is read from the shared static invoice on every access. DataContext is assigned
+        /// once on load, so bindings stay on that instance even if the shared invoice is replaced
+        /// later.
+        /// </summary>
+        public SalesModel.InvoiceMainDatas _InvoiceDtx => InvoiceStatic._CurrentInvoice;
+
+        public bool Creditck = false;
+        private readonly System.Drawing.Printing.PrinterSettings PrinterSet = new System.Drawing.Printing.PrinterSettings();
+
+        public ZendeRix.Constants.BillMode _billModeX = BillMode.Sales;
+        public string _table = "";
+        public string _selectedTab = "";
+
+        public MainWindow(SalesWindowType windowType)
+        {
+            InitializeComponent();
+            _InvoiceDtx.TabX = windowType;
+            // The bill mode is derived from the window type. tabhide then stores the same type on
+            // the invoice again.
+            _billModeX = PelbeVanInvoiceHelper.FindBillModeFromWindowType(windowType);
+            tabhide(windowType);
+        }
+
+        private void Window_Loaded_1(object sender, RoutedEventArgs e)
+        {
+            DataContext = _InvoiceDtx;
+            // The mode is set before newinvoice so that the new invoice is created in this
+            // window's mode.
+            _InvoiceDtx._BillMode = _billModeX;
+            PelbeVanInvoiceHelper.newinvoice(_InvoiceDtx);
+
+            // An empty bill printer falls back to the default printer from PrinterSettings.
+            if (string.IsNullOrEmpty(SettingsModel._PelbevanSet.BillPrinter1))
+            {
+                SettingsModel._PelbevanSet.BillPrinter1 = PrinterSet.PrinterName;
+            }
+
+            _InvoiceDtx.BillMode = _InvoiceDtx._BillMode = _billModeX;
+            Cashierpower(_InvoiceDtx.UserPower);
+            PelbeVanInvoiceHelper.Loadmod(_InvoiceDtx);
+
+            ZendeRixHelper.ToBCD(SettingsModel._PelbevanSet.ShopName, "");
+
+            _InvoiceDtx.UserPower = SettingsModel._PelbevanSet.power;
+
+            if (_InvoiceDtx.UserPower == "Biller")
+            {
+                _InvoiceDtx.UI.printbtn = true;
+            }
+            Handlers();
+
+            // When the trading day is not open, the opening dialog runs modally, and the window is
+            // closed only after it returns.
+            if (!PelbeVanHelper2.GetService().CheckEODOpened(true))
+            {
+                new DayOpening(DayOpening.OpeningClosingType.counterNotOpen, false).ShowDialog();
+                Close();
+            }
+
+            if (_InvoiceDtx.UI.salesSettings.EnableItemsRecheck)
+            {
+                RecheckItemTable();
+            }
+        }
+
+        public async void RecheckItemTable()
+        {
+            // The flag is re-read on every pass, so turning the setting off stops the loop after
+            // the current wait. ItemsRecheckSec is in seconds; for example, 30 gives a 30000 ms
+            // delay, and 0 reloads with no pause. IsItemLoading is true only while the items
+            // reload.
+            while (_InvoiceDtx.UI.salesSettings.EnableItemsRecheck)
+            {
+                await System.Threading.Tasks.Task.Delay(1000 * _InvoiceDtx.UI.salesSettings.ItemsRecheckSec);
+                _InvoiceDtx.UI.IsItemLoading = true;
+                await ZendeRix.cs.PelbeVanItemHelper.LoadItems();
+                _InvoiceDtx.UI.IsItemLoading = false;
+            }
+        }
+
+        private void Handlers()
+        {
+            // The handler is registered on the window, so key presses bubbling up from child
+            // controls reach it. Events already marked handled by a child are not delivered.
+            AddHandler(Keyboard.KeyDownEvent, (KeyEventHandler)HandleKeyDownEvent);
+        }
+
+        public void Cashierpower(string user)
+        {
+            // The start value comes from the access limits. A cashier editing an invoice also
+            // loses date change, print and quantity editing.
+            _InvoiceDtx.invDateEnable = PelbevanPref._accessLimit.sales.invDateChange;
+
+            if (user == "Cashier" && _InvoiceDtx.editing)
+            {
+                _InvoiceDtx.invDateEnable = false;
+                _InvoiceDtx.UI.printbtn = false;
+                _InvoiceDtx.UI.qtyEnable = false;
+            }
+        }
+
+        public void tabhide(SalesWindowType tabName)
+        {
+            _InvoiceDtx.TabX = tabName;
+            PelbeVanInvoiceHelper2.GetService().tabhide(_InvoiceDtx);
+        }
+
+        private async void HandleKeyDownEvent(object sender, KeyEventArgs e)
+        {
+            // The first matching branch wins. Ctrl+C without Shift matches nothing and passes
+            // through.
+            if (e.Key == Key.F3)
+            {
+                showItemSearchDialog();
+            }
+            else if (e.Key == Key.F8)
+            {
+                PelbeVanInvoiceHelper.totaldicount(_InvoiceDtx);
+            }
+            else if (e.Key == Key.F9)
+            {
+                PrintBulid.OpenCashDrawer(_InvoiceDtx.PrinterName);
+            }
+            else if (e.Key == Key.R && (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control)
+            {
+                new Reprint(SettingsModel._PelbevanSet.form).Show();
+            }
+            else if (e.Key == Key.O && (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control)
+            {
+                if (PelbevanPref._accessLimit.sales.invSearch)
+                {
+                    _InvoiceDtx.UI.dialogSearchInvoice = true;
+                }
+                else
+                {
+                    MessageBox1.ShowN("You have no permission to access invoice search", "Access Denied!", 2);
+                }
+            }
+            else if (e.Key == Key.F && (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control)
+            {
+                PelbeVanItemHelper2.GetService().OpenItemDetails();
+            }
+            else if (e.Key == Key.N && (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control)
+            {
+                PelbeVanInvoiceHelper.newinvoice(_InvoiceDtx);
+                e.Handled = true;
+            }
+            else if (e.Key == Key.M && (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control)
+            {
+                if (await MessageBox1.ShowMD($"Do You Want New Invoice.\n\nProceed?", "New Bill", ZendeRix.Constants.MessageBoxButton.YesNo, ZendeRix.Constants.MessageBoxImage.Question) == ZendeRix.Constants.MessageBoxResult.Yes)
+                {
+                    PelbeVanInvoiceHelper.newinvoice(_InvoiceDtx);
+                }
+                e.Handled = true;
+            }
+            else if (e.Key == Key.C && (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control && (Keyboard.Modifiers & ModifierKeys.Shift) == ModifierKeys.Shift)
+            {
+                PelbeVanInvoiceHelper.cusnew(_InvoiceDtx);
+                e.Handled = true;
+            }
+            else if (e.Key == Key.S && (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control)
+            {
+                // Ctrl+S is ignored while a save is running or the balance window is open, so one
+                // invoice cannot be saved twice from repeated presses.
+                if (_InvoiceDtx.IsSaving || _InvoiceDtx.ShowBalanceWindow)
+                { return; }
+                if (PelbevanPref._accessLimit.sales.invPay)
+                {
+                    // With the payment grid pinned, or the trade payment grid already visible, the
+                    // invoice is saved at once. Otherwise the payment card is shown first.
+                    if (!SettingsModel._PelbevanSet.PinPaymentGrid)
+                    {
+                        if (!_InvoiceDtx.UI.ShowTradePaymentGrid)
+                        {
+                            _InvoiceDtx.txtxtx = "";
+                            PelbeVanInvoiceHelper.ShowPaymentCard(_InvoiceDtx);
+                        }
+                        else
+                        {
+                            PelbeVanInvoiceHelper.PaySaveInvoice(_InvoiceDtx, false, _InvoiceDtx.BillMode);
+                        }
+                    }
+                    else
+                    {
+                        PelbeVanInvoiceHelper.PaySaveInvoice(_InvoiceDtx, false, _InvoiceDtx.BillMode);
+                    }
+                }
+                else
+                {
+                    MessageBox1.ShowN("Sorry, you have no permission to access this service. ", "Access Denied!", 2);
+                }
+            }
+            else if (e.Key == Key.Escape)
+            {
+                // Escape always closes item search, but the balance window stays open while a save
+                // is in progress.
+                _InvoiceDtx.UI.dialogSearchItem = false;
+                if (InvoiceStatic._CurrentInvoice.IsSaving)
+                    return;
+                InvoiceStatic._CurrentInvoice.ShowBalanceWindow = false;
+            }
+            else if (e.Key == Key.B && (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control)
+            {
+                tabhide(SalesWindowType.OpenBills);
+                MessageBox1.ShowN("Unclosed Bills", "", 2);
+            }
+        }
+
+        private void Window_Closing_1(object sender, System.ComponentModel.CancelEventArgs e)
+        {
+            try
+            {
+                // The current line data is disposed before the invoice that holds it.
+                _InvoiceDtx?._InvoiceData.Dispose1();
+                _InvoiceDtx?.Dispose();
+                ZendeRixHelper.ToBCD(SettingsModel._PelbevanSet.ShopName, "");
+                GC.SuppressFinalize(this);
+            }
+            catch (Exception ex)
+            {
+                MessageBox1.ShowE(ex.Message, "Window_Closing", 2);
+            }
+        }
+
+        public void showItemSearchDialog()
+        {
+            _InvoiceDtx.UI.dialogSearchItem = true;
+        }
+
+        private void DialogHost_DialogClosing(object sender, MaterialDesignThemes.Wpf.DialogClosingEventArgs eventArgs)
+        {
+            _InvoiceDtx._InvoiceData.Dispose();
+        }
+
+        private void dialogChild_DialogClosing(object sender, MaterialDesignThemes.Wpf.DialogClosingEventArgs eventArgs)
+        {
+            // Any avoids an exception when the edited line is absent. Single expects exactly one
+            // line with that uniqid and throws if there are several. The line is removed and then
+            // added again.
+            if (_InvoiceDtx.Data.Any((SalesModel.InvoiceData x) => x.uniqid == _InvoiceDtx._InvoiceData.uniqid))
+            {
+                _InvoiceDtx.RemoveData(_InvoiceDtx.Data.Single((SalesModel.InvoiceData s) => s.uniqid == _InvoiceDtx._InvoiceData.uniqid), true);
+                _InvoiceDtx.AddData(false);
+            }
+        }
+
+        private void DialogHost_DialogClosing_1(object sender, MaterialDesignThemes.Wpf.DialogClosingEventArgs eventArgs)
+        {
+            _InvoiceDtx.UI.ShowAddCustAddress = false;
+        }
+    }
+}

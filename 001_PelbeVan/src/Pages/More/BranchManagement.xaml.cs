@@ -1,0 +1,29 @@
+using Microsoft.Win32;
+using PelbeVan.cs;
+using ZendeRix.DB;
+using ZendeRix.DB.GBL.BL;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using static PelbeVan.Pages.More.AccManagement;
+using static PelbeVan.Pages.More.TApplicationCatManagement;
+
+namespace PelbeVan.Pages.More
+{
+    public partial class BranchManagement : Page
+    {
+        public BranchManagement()
+        {
+            // branchGrid and the entry boxes exist only after this call.
+            InitializeComponent();
+        }
+
+        /// <summary>
+        /// KeyDown handler shared by all four entry boxes; sender and key pass through unchanged.
+        /// </summary>
+        private void NextTab(object sender, KeyEventArgs e)
+        {
+            PelbeVanHelper1.NextTab(sender, e);
+        }
+    }
+}

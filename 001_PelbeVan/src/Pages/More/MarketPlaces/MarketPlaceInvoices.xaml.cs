@@ -1,0 +1,29 @@
+using System.Windows;
+using System.Windows.Controls;
+using ZendeRix.VM.Sales;
+
+namespace PelbeVan.Pages.More.MarketPlaces;
+
+public partial class MarketPlaceInvoices : Page
+{
+    public MarketPlaceInvoices()
+    {
+        DataContext = new MarketPlaceVM();
+        InitializeComponent();
+    }
+
+    /// <summary>
+    /// Reuses a caller's view model instead of creating a new one.
+    /// </summary>
+    public MarketPlaceInvoices(MarketPlaceVM vm)
+    {
+        DataContext = vm;
+        InitializeComponent();
+    }
+
+    /// <summary>
+    /// Does nothing when the DataContext is not a MarketPlaceVM.
+    /// </summary>
+    private void Page_Loaded(object sender, RoutedEventArgs e)
+        => (DataContext as MarketPlaceVM)?.TakePendingSlot();
+}

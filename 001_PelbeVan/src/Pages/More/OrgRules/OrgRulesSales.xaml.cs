@@ -1,0 +1,21 @@
+using System.Windows;
+using System.Windows.Controls;
+using ZendeRix.ORM.Models;
+using ZendeRix.Brain.SQLHelpers;
+
+namespace PelbeVan.Pages.More.OrgRules
+{
+	/// <summary>
+	/// Interaction logic for OrgRulesSales.xaml
+	/// </summary>
+	public partial class OrgRulesSales : System.Windows.Controls.Page
+	{
+		/// <summary>
+		/// Only builds the XAML; this code-behind assigns no DataContext.
+		/// </summary>
+		public OrgRulesSales()
+		{
+			InitializeComponent();
+		}
+    }
+}

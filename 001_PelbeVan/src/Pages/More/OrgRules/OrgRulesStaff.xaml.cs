@@ -1,0 +1,27 @@
+using System.Windows;
+using System.Windows.Controls;
+using PelbeVan.cs;
+using ZendeRix.ORM.Models;
+using ZendeRix.Brain.SQLHelpers;
+using ZendeRix.VM.Hrm;
+using ZendeRix.VM.More;
+using ZendeRix.VM.Pos;
+using ZendeRix.VM.Stk;
+
+namespace PelbeVan.Pages.More.OrgRules
+{
+	/// <summary>
+	/// Interaction logic for OrgRulesStaff.xaml
+	/// </summary>
+	public partial class OrgRulesStaff : System.Windows.Controls.Page
+	{
+		/// <summary>
+		/// Only builds the XAML tree; no DataContext is set and no handlers are defined here.
+		/// </summary>
+		public OrgRulesStaff()
+		{
+			InitializeComponent();
+		}
+
+    }
+}

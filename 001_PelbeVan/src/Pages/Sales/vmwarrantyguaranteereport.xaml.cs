@@ -1,0 +1,18 @@
+using ZendeRix.VM.Sales;
+using System.Windows;
+using System.Windows.Controls;
+using Wpf.Ui.Hotkeys;
+
+namespace PelbeVan.Pages.Sales
+{
+    public partial class vmWarrantyGuaranteeReport : Page
+    {
+        /// <summary>
+        /// Only loads the XAML; nothing is wired up in code-behind.
+        /// </summary>
+        public vmWarrantyGuaranteeReport()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,15 @@
+using System.Windows;
+using System.Windows.Controls;
+using Wpf.Ui.Appearance;
+using PelbeVan.Models;
+
+namespace PelbeVan.Pages.Services
+{
+    public partial class RentalReturnedList : Page
+    {
+        /// <summary>
+        /// InitializeComponent loads the XAML; listReturned stays null until it runs.
+        /// </summary>
+        public RentalReturnedList() { InitializeComponent(); }
+    }
+}

@@ -1,0 +1,21 @@
+using System.Windows.Controls;
+using System.Windows.Input;
+
+namespace PelbeVan.Pages.Stock {
+    public partial class DamageReport : Page {
+        public DamageReport() {
+            InitializeComponent();
+        }
+
+        // ✨ Enter 키로 검색 실행
+        private void SearchTextBox_KeyDown(object sender, KeyEventArgs e) {
+            if (e.Key == Key.Enter) {
+                if (DataContext is ZendeRix.VM.Stock.DamageReportVM vm) {
+                    vm.SearchBtn.Execute(null);
+                }
+                // Enter is marked handled even without a VM, so other KeyDown handlers skip it.
+                e.Handled = true;
+            }
+        }
+    }
+}

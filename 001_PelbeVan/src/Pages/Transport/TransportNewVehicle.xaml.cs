@@ -1,0 +1,19 @@
+using PelbeVan.Dialogs;
+using ZendeRix.Models;
+using ZendeRix.VM.Transport;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace PelbeVan.Pages.Transport
+{
+    public partial class TransportNewVehicle : Page
+    {
+        /// <summary>
+        /// Constructor only loads the XAML; there are no handlers here.
+        /// </summary>
+        public TransportNewVehicle()
+        {
+            InitializeComponent();
+        }
+    }
+}

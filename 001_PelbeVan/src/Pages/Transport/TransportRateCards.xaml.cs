@@ -1,0 +1,20 @@
+using PelbeVan.Dialogs;
+using ZendeRix.DB;
+using ZendeRix.Models;
+using ZendeRix.VM.Transport;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace PelbeVan.Pages.Transport
+{
+    public partial class TransportRateCards : Page
+    {
+        /// <summary>
+        /// Constructor only loads the XAML; there are no handlers here.
+        /// </summary>
+        public TransportRateCards()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using ZendeRix.VM.Transport;
+using System.Windows.Controls;
+
+namespace PelbeVan.Pages.Transport;
+
+public partial class TransportWorkshop : Page
+{
+    /// <summary>
+    /// Nothing beyond the markup. There is no load or fit logic here.
+    /// </summary>
+    public TransportWorkshop() => InitializeComponent();
+}

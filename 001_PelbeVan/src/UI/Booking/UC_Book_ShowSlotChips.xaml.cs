@@ -1,0 +1,18 @@
+using System.Windows.Controls;
+
+namespace PelbeVan.UI.Booking
+{
+    /// <summary>
+    /// Interaction logic for UC_Book_ShowSlotChips.xaml
+    /// </summary>
+    public partial class UC_Book_ShowSlotChips : UserControl
+    {
+        /// <summary>
+        /// Only loads the XAML; there is no code-behind logic.
+        /// </summary>
+        public UC_Book_ShowSlotChips()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,40 @@
+using PelbeVan.Booking;
+using ZendeRix;
+using ZendeRix.Models;
+using System;
+using System.Windows.Controls;
+using System.Windows;
+
+namespace PelbeVan.UI.Booking
+{
+    /// <summary>
+    /// Interaction logic for UC_Book_SlotsOfDay.xaml
+    /// </summary>
+    public partial class UC_Book_SlotsOfDay : UserControl
+    {
+        BookingSlotMain _slot;
+        public UC_Book_SlotsOfDay()
+        {
+            InitializeComponent();
+        }
+        /// <summary>
+        /// This runs on every Loaded, so each reload resets the slot start to the current time.
+        /// </summary>
+        void LoadBookingDay()
+        {
+            // The copy is what gets bound, so the start-time change on the next line lands on
+            // _slot, not on PelbevanPref._bookingMain itself.
+            _slot = PelbevanPref._bookingMain.ShallowCopy();
+            _slot.tempUnits.tempDay.tempSlot.from = DateTime.Now;
+            CusSlots.DataContext = _slot;
+
+
+        }
+
+
+        private void UserControl_Loaded(object sender, RoutedEventArgs e)
+        {
+            LoadBookingDay();
+        }
+    }
+}

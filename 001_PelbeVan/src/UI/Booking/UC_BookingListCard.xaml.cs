@@ -1,0 +1,28 @@
+using Microsoft.Win32;
+using ZendeRix.CustomControls;
+using ZendeRix.Models;
+using ZendeRix.Models.MeetingModels;
+using ZendeRix.VM.Services;
+using ZendeRix.VM.Services.Services;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media.Animation;
+using Wpf.Ui.Input;
+using static PelbeVan.Sales.Booking.ManageSlots;
+
+namespace PelbeVan.UI.Booking
+{
+    /// <summary>
+    /// Interaction logic for UC_BookingListCard.xaml
+    /// </summary>
+    public partial class UC_BookingListCard : UserControl
+    {
+        /// <summary>
+        /// Only loads the XAML; nothing else happens in code-behind beyond InitializeComponent.
+        /// </summary>
+        public UC_BookingListCard()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,24 @@
+using ZendeRix.VM.Finance;
+using System.Windows.Controls;
+
+namespace PelbeVan.UI.Finance
+{
+    /// <summary>
+    /// Interaction logic for UC_VirtualAccountEdit.xaml
+    /// </summary>
+    public partial class UC_VirtualAccountEdit : UserControl
+    {
+        ChartOfAccVM chartOfAccVM;
+        /// <summary>
+        /// DataContext is set before InitializeComponent, so bindings resolve against the view
+        /// model as the XAML loads.
+        /// </summary>
+        public UC_VirtualAccountEdit(ChartOfAccVM _chartOfAccVM)
+        {
+            chartOfAccVM = _chartOfAccVM;
+            DataContext = chartOfAccVM;
+
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace PelbeVan.UI.Items
+{
+    public partial class ItemListCard : UserControl
+    {
+        /// <summary>
+        /// All content and bindings of this control are defined in its XAML.
+        /// </summary>
+        public ItemListCard()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,21 @@
+using Newtonsoft.Json.Linq;
+using ZendeRix.Control;
+using ZendeRix.Model;
+using ZendeRix.Server;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace PelbeVan.UI.Items
+{
+    /// <summary>
+    /// Interaction logic for SearchBoxItem.xaml
+    /// </summary>
+    public partial class SearchBoxItem : UserControl
+    {
+        public SearchBoxItem()
+        {
+            // NOprice is null until InitializeComponent assigns it from the XAML.
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,32 @@
+using PelbeVan.cs;
+using ZendeRix.cs;
+using ZendeRix.Models;
+using ZendeRix.VM;
+using System.Windows;
+using System.Windows.Input;
+
+namespace PelbeVan.UI.MainWindow
+{
+    public partial class UC_ExportInfo
+    {
+        public UC_ExportInfo()
+        {
+            InitializeComponent();
+        }
+
+        private void NextTab(object sender, KeyEventArgs e)
+        {
+            PelbeVanHelper1.NextTab(sender, e);
+        }
+
+        /// <summary>
+        /// Wired to both Checked and Unchecked, so the supply type is recalculated on either
+        /// change.
+        /// </summary>
+        private void CheckBox_Checked(object sender, RoutedEventArgs e)
+        {
+            PelbeVanInvoiceHelper.SetSupplyType(InvoiceStatic._CurrentInvoice);
+        }
+
+    }
+}

@@ -1,0 +1,38 @@
+using PelbeVan.cs;
+using ZendeRix;
+using ZendeRix.cs;
+using ZendeRix.Models;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+
+namespace PelbeVan.UI.MainWindow
+{
+    /// <summary>
+    /// Interaction logic for UC_Miscellaneous.xaml
+    /// </summary>
+    public partial class UC_Miscellaneous : UserControl
+    {
+        public UC_Miscellaneous()
+        {
+            InitializeComponent();
+            // The bill-entry field starts with the user text from settings; the agent list loads
+            // after, without being awaited.
+            billeid.Text = SettingsModel._PelbevanSet.usertxt;
+            agentload();
+        }
+        private void NextTab(object sender, KeyEventArgs e) => PelbeVanHelper1.NextTab(sender, e);
+        public async void agentload()
+        {
+            await PelbevanPref._hrmModel.LoadEmployeeList();
+            SalesManCombo.ItemsSource = PelbevanPref._hrmModel.staffAgents;
+            SalesManCombo.Items.Refresh();
+            if (ZendeRix.VM.InvoiceStatic._CurrentInvoice != null)
+            {
+                // The current invoice's Agent is selected only when either the booking agent or
+                // the agent is set; otherwise the selection is cleared with an empty string.
+                SalesManCombo.SelectedValue = !string.IsNullOrEmpty(ZendeRix.VM.InvoiceStatic._CurrentInvoice.Orderx.BookingAgent) || !string.IsNullOrEmpty(ZendeRix.VM.InvoiceStatic._CurrentInvoice.Agent) ? ZendeRix.VM.InvoiceStatic._CurrentInvoice.Agent : "";
+            }
+        }
+    }
+}

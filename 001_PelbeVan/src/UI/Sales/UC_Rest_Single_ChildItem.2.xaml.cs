@@ -1,0 +1,16 @@
+using System.Windows.Controls;
+
+namespace PelbeVan.UI.Sales {
+
+public partial class UC_Rest_Single_ChildItem : UserControl {
+
+        /// <summary>
+        /// Only loads the XAML button and its currency run; no code-behind logic.
+        /// </summary>
+        public UC_Rest_Single_ChildItem()
+        {
+            InitializeComponent();
+        }
+
+}
+}

@@ -1,0 +1,21 @@
+using ZendeRix;
+using ZendeRix.Models;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace PelbeVan.UI
+{
+    /// <summary>
+    /// Interaction logic for UC_PelbeVanLogo.xaml
+    /// </summary>
+    public partial class UC_PelbeVanLogo : UserControl
+    {
+        /// <summary>
+        /// Logo control. Its content comes entirely from XAML, with no code-behind logic.
+        /// </summary>
+        public UC_PelbeVanLogo()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,21 @@
+using PelbeVan.cs;
+using System.Windows.Input;
+using System.Windows.Controls;
+
+namespace PelbeVan.UI.jobcard;
+
+public partial class times : UserControl
+{
+	public times()
+	{
+		InitializeComponent();
+	}
+
+	/// <summary>
+	/// Key handler wired from XAML; movement between fields is left to the shared helper.
+	/// </summary>
+	private void NextTab(object sender, KeyEventArgs e)
+	{
+		PelbeVanHelper1.NextTab(sender, e);
+	}
+}

@@ -1,0 +1,21 @@
+#nullable disable
+
+using System.Windows;
+using System.Windows.Controls;
+
+namespace PelbeVan.UI.reports
+{
+	/// <summary>
+	/// Interaction logic for UCGoodsRecGrid.xaml
+	/// </summary>
+	public partial class UCGoodsRecGrid : UserControl
+	{
+		/// <summary>
+		/// Builds the named elements declared in the XAML; they are null until this runs.
+		/// </summary>
+		public UCGoodsRecGrid()
+		{
+			this.InitializeComponent();
+		}
+	}
+}

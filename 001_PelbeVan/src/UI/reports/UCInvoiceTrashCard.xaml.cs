@@ -1,0 +1,21 @@
+#nullable disable
+
+using System.Windows;
+using System.Windows.Controls;
+
+namespace PelbeVan.UI.reports
+{
+    /// <summary>
+    /// Interaction logic for UCInvoiceTrashCard.xaml
+    /// </summary>
+    public partial class UCInvoiceTrashCard : UserControl
+    {
+        /// <summary>
+        /// Builds the named elements declared in the XAML; they are null until this runs.
+        /// </summary>
+        public UCInvoiceTrashCard()
+        {
+            this.InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,18 @@
+using System.Windows.Controls;
+
+namespace PelbeVan.UI
+{
+    /// <summary>
+    /// Interaction logic for uc_screllogo.xaml
+    /// </summary>
+    public partial class UC_TorlenorLogo : UserControl
+    {
+        /// <summary>
+        /// Code-behind only loads the XAML; it holds no logic of its own.
+        /// </summary>
+        public UC_TorlenorLogo()
+        {
+            InitializeComponent();
+        }
+    }
+}

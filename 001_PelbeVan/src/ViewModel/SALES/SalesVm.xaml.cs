@@ -1,0 +1,32 @@
+using PelbeVan.cs;
+using ZendeRix.cs;
+using ZendeRix.Models.Inventory;
+using ZendeRix.Models.Invoices.SalesVM;
+using ZendeRix.Models.Products;
+using ZendeRix.Models.Sales;
+using ZendeRix.Models.SalesModel;
+using System.Media;
+using System.Windows;
+using System.Windows.Controls;
+using ZendeRix.DAO;
+using ZendeRix.cs.DBHelper;
+using ZendeRix.DAO.DAOModels;
+
+namespace PelbeVan.ViewModel.SALES
+{
+    /// <summary>
+    /// Interaction logic for SalesVm.xaml
+    /// </summary>
+    public partial class SalesVm : UserControl
+    {
+        /// <summary>
+        /// Code-behind for an empty sales screen; the XAML holds only a blank grid, so this
+        /// constructor does nothing beyond building it.
+        /// </summary>
+        public SalesVm()
+        {
+            InitializeComponent();
+        }
+
+    }
+}

@@ -1,0 +1,108 @@
+using PelbeVan.cs;
+using ZendeRix;
+using ZendeRix.BLL;
+using ZendeRix.cs;
+using ZendeRix.cs.DBHelper;
+using ZendeRix.DAO;
+using ZendeRix.DAO.DAOModels;
+using ZendeRix.DAO.Model;
+using ZendeRix.Models;
+using ZendeRix.Models.Invoices.SalesVM;
+using ZendeRix.Models.Invoices.VMReport;
+using ZendeRix.Models.Products;
+using ZendeRix.VM;
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using static System.Windows.Forms.VisualStyles.VisualStyleElement.TrackBar;
+
+namespace PelbeVan.ViewModel.SALES
+{
+    /// <summary>
+    /// Interaction logic for vmInvoiceReport.xaml
+    /// </summary>
+    public partial class vmInvoiceReport : UserControl
+    {
+        public ZendeRix.VM.InvoiceReportVM VM = new InvoiceReportVM();
+        public vmInvoiceReport()
+        {
+            InitializeComponent();
+            DataContext = VM;
+        }
+
+        private async void UserControl_Loaded(object sender, RoutedEventArgs e)
+        {
+            // initialize must finish before any combo index is set, since the combos are filled
+            // from the data it loads.
+            await VM.initialize();
+            if (PelbevanPref._accessLimit.sales.DefaultBillmode)
+            {
+                // Index 1 is the preset bill mode used when the access setting DefaultBillmode is
+                // on.
+                BillModeCmb.SelectedIndex = 1;
+            }
+            daSales.Focus();
+            // The assignment is chained, so biller is set to 0 first and salesccc then gets the
+            // same value.
+            salesccc.SelectedIndex =  biller.SelectedIndex = 0;
+            // If the user has no InvDateW permission, the whole date and time panel is disabled,
+            // so the report stays on the dates it was given.
+            if (!PelbevanPref._accessLimit.sales.InvDateW)
+            {
+                InvDate.IsEnabled = false;
+            }
+
+        }
+
+       
+
+        private async void Button_Click_97(object sender, RoutedEventArgs e)
+        {
+           await  VM.LoadInvoiceReport();
+        }
+
+
+        private void NextTab(object sender, KeyEventArgs e)
+        {
+            PelbeVanHelper1.NextTab(sender, e);
+        }
+
+     
+
+        private void Button_Click_93(object sender, RoutedEventArgs e)
+        {
+            // The footer grid goes along with the view model, so the export can use it for its
+            // progress or totals display.
+            PelbeVanReportsHelper.InvoiceReport(VM, Constants.ReportOutputExtension.Xlsx,grdSalesReportFooter);
+        }
+      
+        private void Button_Click_salesreport(object sender, RoutedEventArgs e)
+        {
+            PelbeVanReportsHelper.InvoiceReport(VM, Constants.ReportOutputExtension.Pdf, grdSalesReportFooter);
+        }
+
+        private void Button_Click_203(object sender, RoutedEventArgs e)
+        {
+                      // Value throws when either date picker has no date selected.
+                      string rptname = "Sales report FROM " + daSales.SelectedDate.Value.ToString("dd/MM/yyyy") + " to " + daSales1.SelectedDate.Value.ToString("dd/MM/yyyy") + "";
+        }
+
+        private void srr_Copy_Click(object sender, RoutedEventArgs e)
+        {
+            // Runs the sales closing, then always shows a confirmation with the current time; the
+            // shown code does not check for a failed closing.
+            PelbeVanInvoiceHelper.ClosingAutoMysql();
+            PelbeVan.cs.MessageBox1.ShowS("Data sales_items Ok." + DateTime.Now.ToShortTimeString(), "", 2);
+        }
+
+        private void KeydownCus(object sender, KeyEventArgs e)
+        {
+            // Any key pressed in the customer field clears the selected customer, so the filter is
+            // not left tied to an earlier pick.
+            VM.SelectCustomer.Dispose();
+            VM.Customer = "";
+            VM.CustomerName = "";
+        }
+    }
+}

@@ -1,0 +1,181 @@
+using ZendeRix;
+using ZendeRix.cs;
+using ZendeRix.Models.ServiceModel;
+using ZendeRix.Models;
+using System.Collections.ObjectModel;
+using System.Data;
+using static ZendeRix.Models.SalesModel;
+using System.ComponentModel;
+using static ZendeRix.Models.SalesModel.BusinessData;
+using System.Printing;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using static ZendeRix.Models.SalesModel.SwalInput;
+using System;
+using RestSharp;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace PelbeVan.ViewModel.SERVICES
+{
+    public class BookingChartVM
+    {
+        public BookingChartVM() { }
+        /// <summary>
+        /// A single static instance is shared by everything that uses BookingChartVM.
+        /// </summary>
+        public static BookingVM _bookingVm = new BookingVM();
+        public class BookingVM : INotifyPropertyChanged, IDisposable
+        {
+            private DateTime _selectedDate = DateTime.Now;
+            public DateTime selectedDate
+            {
+                get { return _selectedDate; }
+                set
+                {
+                    // Setting the same date again does nothing, so bookings are not reloaded.
+                    if (_selectedDate == value) return;
+                    {
+                        _selectedDate = value;
+                        OnPropertyChanged(nameof(selectedDate));
+                        // Every date change starts a reload, and it is not awaited.
+                        GetBookingList();
+                    }
+                }
+            }
+            public ObservableCollection<InvoiceMainDatas> invList { get; set; } = new();
+
+            public event PropertyChangedEventHandler? PropertyChanged;
+
+
+            private InvoiceMainDatas SelectedInvoiceDtx = new InvoiceMainDatas();
+            public InvoiceMainDatas _SelectedInvoiceDtx
+            {
+                get => SelectedInvoiceDtx;
+                set { SelectedInvoiceDtx = value; OnPropertyChanged(); }
+            }
+            private BookingDetails SelectedSingleSlot = new BookingDetails();
+            public BookingDetails _SelectedSingleSlot
+            {
+                get => SelectedSingleSlot;
+                set { SelectedSingleSlot = value; OnPropertyChanged(); }
+            }
+            private bool _slotSelected;
+            public bool slotSelected
+            {
+                get { return _slotSelected; }
+                set
+                {
+                    _slotSelected = value;
+                    OnPropertyChanged();
+                }
+            }
+            private bool _isLoading;
+            public bool isLoading
+            {
+                get { return _isLoading; }
+                set
+                {
+                    _isLoading = value;
+                    OnPropertyChanged();
+                }
+            }
+            private double _HorizontalOffset;
+            public double HorizontalOffset
+            {
+                get { return _HorizontalOffset; }
+                set
+                {
+                    if (_HorizontalOffset == value) return;
+                    _HorizontalOffset = value; OnPropertyChanged(); 
+                }
+            }
+            public void Dispose()
+            {
+                // Setting the date here reloads the bookings unless the current value is already
+                // equal.
+                selectedDate = DateTime.Now;
+                invList.Clear();
+                _SelectedInvoiceDtx.Dispose();
+                _SelectedSingleSlot.Dispose();
+                isLoading = false;
+                slotSelected = false;
+                HorizontalOffset = 0;
+            }
+            /// <summary>
+            /// async void: exceptions cannot be awaited by callers, and overlapping calls can
+            /// finish in any order and fill invList with mixed results.
+            /// </summary>
+            public async void GetBookingList()
+            {
+                isLoading = true;
+                // The start and end dates are the same day, so the query covers just the selected
+                // date.
+                DataTable? dtx = await PelbeVanInvoiceHelper.getBookings(selectedDate.ToString("yyyy-MM-dd"), selectedDate.ToString("yyyy-MM-dd"), "", "", "", "", "", true);
+                if (dtx != null)
+                {
+                    // A null result leaves the previous list in place, while an empty table clears
+                    // it.
+                    invList.Clear();
+                    if (dtx.Rows.Count > 0)
+                    {
+                        foreach (DataRow item in dtx.Rows)
+                        {
+                            var invMain = new InvoiceMainDatas();
+                            invMain.Date = item["Date"].ToString();
+                            invMain.InvoiceNo = item["InvoiceNo"].ToString();
+                            invMain.Customerx.cosid = item["Cosid"].ToString();
+                            invMain.Customerx.cosname = item["CosName"].ToString();
+                            invMain.BillStatus = item["BillStatus"].ToString();
+
+                            Constants.BillMode billMode = Constants.BillMode.One;
+                            // When TryParse fails it sets billMode to the enum's default value,
+                            // not to the One set above.
+                            Enum.TryParse<Constants.BillMode>(item["invoicetype"].ToString(), out billMode);
+                            invMain.BillMode = billMode;
+                            invMain.Table = item["table"].ToString();
+                            // Rows from the "sales_items" table show in red and all others in
+                            // teal.
+                            invMain.UI.BookingColor = item["table"].ToString().ToLower() == "sales_items" ? "Red" : "Teal";
+                            invMain._InvoiceData.uid = item["ItemID"].ToString();
+                            invMain._InvoiceData.Name = item["Item"].ToString();
+                            invMain._InvoiceData.price = item["Price"].ToString().ToDouble();
+                            invMain._InvoiceData.qty = item["Qty"].ToString().ToDouble();
+                            invMain._InvoiceData.disc = item["Disc"].ToString().ToDouble();
+                            invMain._InvoiceData.Tax = item["Vat"].ToString().ToDouble();
+                            invMain._InvoiceData.Bundle = item["Bundle"].ToString().ToDouble();
+                            if (item["moredetails"].ToString().IsValidJson())
+                                invMain._InvoiceData.moreDetails = Newtonsoft.Json.JsonConvert.DeserializeObject<SalesModel.SalesMoreDetails>(item["moredetails"].ToString());
+
+                            // All is used only to visit every slot; the lambda always returns
+                            // true, so no slot is skipped.
+                            invMain._InvoiceData.moreDetails.bookingX.slot.All(x =>
+                            {
+                                // A slot is hidden unless both its start and end fall on the
+                                // selected day, so slots that span midnight are hidden.
+                                if (x.StartDateTime.ToString("yyyy-MM-dd") != selectedDate.ToString("yyyy-MM-dd") ||
+                                x.EndDateTime.ToString("yyyy-MM-dd") != selectedDate.ToString("yyyy-MM-dd"))
+                                {
+                                    x.ShowSlot = false;
+                                }
+                                return true;
+                            });
+                            PelbeVanInvoiceHelper.SelectCustomer(invMain, invMain.Customerx.cosid);
+
+                            invList.Add(invMain.DeepCopy());
+                        }
+                    }
+                }
+                isLoading = false;
+                // With no slots, Min would throw on an empty sequence, so the offset is left
+                // unchanged.
+                if (!invList.SelectMany(x => x._InvoiceData.moreDetails.bookingX.slot).Any()) return;
+                // Scrolls the chart to the leftmost slot. For example, slots at marginLeft 240 and
+                // 600 give an offset of 240.
+                HorizontalOffset = invList.SelectMany(x => x._InvoiceData.moreDetails.bookingX.slot).Min(x => x.marginLeft);
+            }
+            protected void OnPropertyChanged([CallerMemberName] string? propertyName = null)
+                => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+    }
+}

@@ -1,0 +1,70 @@
+using PelbeVan.cs;
+using ZendeRix;
+using ZendeRix.Constants;
+using ZendeRix.cs;
+using ZendeRix.Models.InvetoryModel;
+using ZendeRix.VM;
+using ZendeRix.VM.Constructor;
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using MessageBoxButton = ZendeRix.Constants.MessageBoxButton;
+using MessageBoxResult = ZendeRix.Constants.MessageBoxResult;
+
+namespace PelbeVan.ViewModel.SRM;
+
+public partial class SupplierReceiptNote : UserControl
+{
+    private InventoryListModel inventoryList = new InventoryListModel();
+
+    public SupplierReceiptNote()
+    {
+        InitializeComponent();
+    }
+
+    private async void Btn_DeleteGR_Click(object sender, RoutedEventArgs e)
+    {
+        if (await MessageBox1.ShowMD("Are you sure want delete this?", "Confirm Deletion", MessageBoxButton.YesNo) ==
+            MessageBoxResult.Yes)
+            try
+            {
+                // With no row selected the cast yields null and the Row access throws, which the
+                // catch reports.
+                var invDataRowView = (System.Data.DataRowView)Dtgrd_GRNote.SelectedItem;
+                var invoiceId = invDataRowView.Row["id"].ToString();
+                // Deletes the receipt row itself, unlike service items, which are only marked
+                // retired.
+                PelbeVanDb.MySQLWork("Delete From `goodsreceipt` where `id`='" + PelbeVanDb.MEs(invoiceId) + "';", "Deleted");
+                // Refreshes the list through the same helper as Search, so the grid drops the
+                // deleted receipt.
+                PelbeVanInventoryHelper.goodsreceiptReport(inventoryList);
+            }
+            catch (Exception ex)
+            {
+                MessageBox1.ShowMD(ex.Message);
+            }
+    }
+
+    private void button3_goods_print(object sender, RoutedEventArgs e)
+    {
+        // Print and Excel export whatever the list model currently holds, so run a search first
+        // for current data.
+        PelbeVanReportsHelper.GoodsReceiptNote(inventoryList, ReportOutputExtension.Pdf);
+    }
+
+    private void Button_Click(object sender, RoutedEventArgs e)
+    {
+        PelbeVanInventoryHelper.goodsreceiptReport(inventoryList);
+    }
+
+    private void UserControl_Loaded(object sender, RoutedEventArgs e)
+    {
+        // Bound on load so Search, Print and Excel all use this one list model.
+        this.DataContext = inventoryList;
+    }
+
+    private void Button_Click_1(object sender, RoutedEventArgs e)
+    {
+        PelbeVanReportsHelper.GoodsReceiptNote(inventoryList, ReportOutputExtension.Excel);
+    }
+}

@@ -1,0 +1,17 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using static ZendeRix.Models.SalesModel;
+
+namespace ZendeRix.Models
+{
+    /// <summary>
+    /// One particulars line with an optional amount.
+    /// </summary>
+    public class AccountExcelModel
+    {
+        public string Particulars { get; set; } = string.Empty;
+        /// <summary>
+        /// Nullable, so a line can carry no figure.
+        /// </summary>
+        public double? Amount { get; set; }
+    }
+}

@@ -1,0 +1,24 @@
+using ZendeRix.cs;
+using static ZendeRix.Models.AgentModel;
+
+namespace ZendeRix.Models
+{
+    public static class CrmStatic
+    {
+        public static CustomerListModel _customerList
+        {
+            // Reads prefer the "customerList" archive cache entry and fall back to the local field
+            // only when that lookup returns null.
+            get => ArchiveCaches.For<CustomerListModel>("customerList",
+                           () => new CustomerListModel())
+                    ?? __customerList;
+            // Assigning replaces only the local fallback.
+            set => __customerList = value;
+        }
+        private static CustomerListModel __customerList = new CustomerListModel();
+        public static CustomerVM _CustomerGroup = new CustomerVM();
+        public static LeadListModel _leadList = new LeadListModel();
+        public static ReferenceListModel _referrenceList = new ReferenceListModel();
+        public static CustRegisterCardList _CustRegisterList = new CustRegisterCardList();
+    }
+}

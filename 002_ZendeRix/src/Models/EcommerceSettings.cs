@@ -1,0 +1,419 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using Newtonsoft.Json;
+using ZendeRix.cs;
+using ZendeRix.Constants;
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+
+namespace ZendeRix.Models;
+
+public partial class SettingsModel
+{
+    public partial class EcommerceSettings : ObservableObject, IDisposable
+    {
+        private int _ZomIntervel = 20;
+
+        #region Properties
+
+        [ObservableProperty]
+        private string _zomatoNo = "";
+
+        public string SwiggyServer
+        {
+            get;
+            set;
+        } = "";
+
+        [ObservableProperty]
+        private string _swiggyResId = "";
+
+
+        [ObservableProperty]
+        private int _swiggyIntervel = 30;
+
+
+        private Jheelsettings _valtero = new Jheelsettings();
+
+        private Ecwidsettings _ecwid = new Ecwidsettings();
+
+        private Woocomsettings _woocom = new Woocomsettings();
+
+        private Gagmatsettings _nordatia = new Gagmatsettings();
+
+
+        private moqatar _moq = new moqatar();
+
+        private Shopifysettings _shopify = new Shopifysettings();
+
+        private Amazonsettings _amazon = new Amazonsettings();
+
+        private Flipkartsettings _flipkart = new Flipkartsettings();
+
+        private MetaLeadAdsSettings _metaLeadAds = new MetaLeadAdsSettings();
+
+        private Galnoriosettings _galnorio = new Galnoriosettings();
+
+        private PelneNexSettings _pelneNex = new PelneNexSettings();
+
+        private HungerStationSettings _hungerStation = new HungerStationSettings();
+
+        private TalabatSettings _talabat = new TalabatSettings();
+
+        private UberEatsSettings _uberEats = new UberEatsSettings();
+
+        [ObservableProperty]
+        private string _evdavexBaseUrl = string.Empty;
+
+        [ObservableProperty]
+        private string _evdavexApiKey = string.Empty;
+
+        [ObservableProperty]
+        private int _evdavexOrderCheckinterval = 30;
+
+        /// <summary>
+        /// Turning Evdavex on or off changes which integrations are active, so the ecommerce
+        /// activation state is reloaded.
+        /// </summary>
+        partial void OnEvdavexEnableChanged(bool value) => ReloadNoEcomActivated();
+
+        partial void OnEvdavexOrderCheckintervalChanged(int value)
+        {
+            // Writing the floor back re-enters this handler with 10, which passes the check, so
+            // the message shows once and there is no loop. Example: 4 becomes 10.
+            if (value < 10)
+            {
+                EvdavexOrderCheckinterval = 10;
+                MessageBox2.GetService().ShowN("Minimum 10 sec", "Evdavex Order Check Intervel", 2);
+            }
+
+        }
+
+        #endregion
+
+        public EcommerceSettings()
+        {
+
+
+
+        }
+    }
+
+
+
+
+
+    /// <summary>Shared Hungerstation/Talabat settings block, one instance per platform. Enable changes also reload the ecommerce activation state.</summary>
+    public abstract partial class DeliveryHeroSettings : ObservableObject, IDisposable
+    {
+
+        private bool _enable = false;
+
+        [ObservableProperty]
+        private string _clientId = "";
+
+        [ObservableProperty]
+        private string _clientSecret = "";
+
+        [ObservableProperty]
+        private string _chainId = "";
+
+        [ObservableProperty]
+        private string _vendorId = "";
+
+        [ObservableProperty]
+        private bool _sandbox = false;
+
+        [ObservableProperty]
+        private int _orderCheckInterval = 30;
+
+        [ObservableProperty]
+        private bool _markReadyOnBill = false;
+
+        [ObservableProperty]
+        private bool _sendStock = false;
+
+        [ObservableProperty]
+        private bool _autoPush = false;
+
+        public bool Enable
+        {
+            get => _enable;
+            set
+            {
+                // The early return keeps repeated sets from reloading the activation state,
+                // including Dispose on a block that is already disabled.
+                if (_enable == value)
+                    return;
+
+                _enable = value;
+                OnPropertyChanged(nameof(Enable));
+
+                // Runs after the field is set and notified, so the reload sees the new value.
+                _PelbevanSet.ecom.ReloadNoEcomActivated();
+            }
+        }
+
+
+        partial void OnOrderCheckIntervalChanged(int value)
+        {
+            // The same floor at 15 sec, where the reset re-enters with 15 and stops. The title
+            // takes the subclass's platform name.
+            if (value < 15)
+            {
+                OrderCheckInterval = 15;
+                MessageBox2.GetService().ShowN("Minimum 15 sec", Platform.Name + " Order Check Interval", 2);
+            }
+
+        }
+
+        /// <summary>
+        /// Each subclass supplies its own platform. The test command and interval message read its
+        /// name and API from here.
+        /// </summary>
+        [JsonIgnore]
+        public abstract Helper.DeliveryHeroPlatform Platform { get; }
+
+
+        #region Commands
+
+
+        /// <summary>
+        /// A new command is built on each read. JsonIgnore keeps it out of the saved settings.
+        /// </summary>
+        [JsonIgnore]
+        public System.Windows.Input.ICommand TestConnectionBtn
+        {
+            get => new RelayCommand(async (_) =>
+            {
+                var r = await Platform.Api.TestConnectionAsync();
+                if (r.IsSuccess)
+                    MessageBox2.GetService().Alert($"Connected to {Platform.Name} — outlet {VendorId} is {r.Data}.", "Connection OK", MessageType.Notification);
+                else
+                    MessageBox2.GetService().Alert(r.Message, "Connection failed", MessageType.Notification);
+            });
+        }
+
+        #endregion
+
+
+
+
+        public void Dispose()
+        {
+            // Dispose resets every setting to its default and releases nothing. Enable goes
+            // through its setter, so the activation state reloads only if it was on.
+            Enable = false;
+            ClientId = "";
+            ClientSecret = "";
+            ChainId = "";
+            VendorId = "";
+            Sandbox = false;
+            OrderCheckInterval = 30;
+            MarkReadyOnBill = false;
+            SendStock = false;
+            AutoPush = false;
+        }
+    }
+
+    public class HungerStationSettings : DeliveryHeroSettings
+    {
+
+        /// <summary>
+        /// The platform follows from the subclass type, so it is kept out of the saved JSON.
+        /// </summary>
+        [JsonIgnore]
+        public override Helper.DeliveryHeroPlatform Platform => Helper.DeliveryHeroPlatform.HungerStation;
+    }
+
+    public class TalabatSettings : DeliveryHeroSettings
+    {
+
+        [JsonIgnore]
+        public override Helper.DeliveryHeroPlatform Platform => Helper.DeliveryHeroPlatform.Talabat;
+    }
+
+    public partial class UberEatsSettings : ObservableObject, IDisposable
+    {
+        private bool _enable = false;
+
+        [ObservableProperty]
+        private int _orderCheckInterval = 20;
+
+        [ObservableProperty]
+        private int _defaultReadyMinutes = 15;
+
+        [ObservableProperty]
+        private bool _markReadyOnBill = false;
+        /// <summary>
+        /// Every connected Uber Eats store. Reloaded by <see cref="RefreshStoresAsync"/>.
+        /// </summary>
+        [JsonIgnore]
+        public System.Collections.ObjectModel.ObservableCollection<UeStore> Stores { get; } = new();
+
+        private string _storesMessage = "";
+        [JsonIgnore]
+        public string StoresMessage
+        {
+            get => _storesMessage;
+            // Skips notification when the text is unchanged.
+            set { if (_storesMessage == value) return; _storesMessage = value; OnPropertyChanged(nameof(StoresMessage)); }
+        }
+
+        public async Task RefreshStoresAsync()
+        {
+            StoresMessage = "Reading connected stores…";
+            var r = await Helper.UberEatsCloud.GetStoresAsync();
+            // Cleared before the result is checked, so a failed read leaves an empty list with the
+            // error message, never stale stores.
+            Stores.Clear();
+            if (!r.IsSuccess) { StoresMessage = r.Message; return; }
+            foreach (var store in r.Data) Stores.Add(store);
+            // An empty success shows a prompt to connect. A non-empty one clears the message.
+            StoresMessage = Stores.Count == 0 ? "No Uber Eats store is connected yet. Press Connect store." : "";
+        }
+
+        [JsonIgnore]
+        public System.Windows.Input.ICommand RefreshStoresBtn => new RelayCommand(async (_) => await RefreshStoresAsync());
+
+        [JsonIgnore]
+        public System.Windows.Input.ICommand ConnectStoreBtn => new RelayCommand(async (_) =>
+        {
+            var r = await Helper.UberEatsCloud.GetConnectUrlAsync();
+            if (!r.IsSuccess) { MessageBox2.GetService().Alert(r.Message, "Uber Eats", MessageType.Notification); return; }
+            PelbeVanHelper1.OpenInBrowser(r.Data);
+            // The store list does not update on its own after the browser flow. Refresh reloads
+            // it.
+            StoresMessage = "Finish in the browser, then press Refresh.";
+        });
+
+        [JsonIgnore]
+        public System.Windows.Input.ICommand SaveStoreBtn => new RelayCommand(async (p) =>
+        {
+            // Only a UeStore command parameter is acted on. Anything else is ignored without a
+            // message.
+            if (p is not UeStore st) return;
+            var r = await Helper.UberEatsCloud.SaveStoreSettingsAsync(st);
+            if (r.IsSuccess) MessageBox2.GetService().ShowI("Saved for " + st.Display, "", 2);
+            else MessageBox2.GetService().Alert(r.Message, "Uber Eats", MessageType.Notification);
+        });
+
+        [JsonIgnore]
+        public System.Windows.Input.ICommand DisconnectStoreBtn => new RelayCommand(async (p) =>
+        {
+            if (p is not UeStore st) return;
+            // Nothing is sent unless the user answers Yes.
+            if (await MessageBox2.GetService().ShowMD("Disconnect " + st.Display + " from PelbeVan? Its Uber Eats orders will stop coming here, and Uber Eats is told the integration is off.", "Uber Eats",
+                    Constants.MessageBoxButton.YesNo, Constants.MessageBoxImage.Question, false, "", "", "") != Constants.MessageBoxResult.Yes) return;
+            var r = await Helper.UberEatsCloud.DisconnectStoreAsync(st.StoreId);
+            if (!r.IsSuccess) { MessageBox2.GetService().Alert(r.Message, "Uber Eats", MessageType.Notification); return; }
+            // A successful disconnect may carry a note in Data, which is shown only when it is not
+            // empty.
+            if (!string.IsNullOrEmpty(r.Data)) MessageBox2.GetService().Alert(r.Data, "Uber Eats", MessageType.Notification);
+            // Reload so the disconnected store leaves the list.
+            await RefreshStoresAsync();
+        });
+
+        public bool Enable
+        {
+            get => _enable;
+            set
+            {
+                if (_enable == value)
+                    return;
+
+                _enable = value;
+                OnPropertyChanged(nameof(Enable));
+
+                _PelbevanSet.ecom.ReloadNoEcomActivated();
+            }
+        }
+
+        partial void OnOrderCheckIntervalChanged(int value)
+        {
+            // The floor is 10 sec. The Dispose default of 20 is above it, so a reset shows no
+            // message.
+            if (value < 10)
+            {
+                OrderCheckInterval = 10;
+                MessageBox2.GetService().ShowN("Minimum 10 sec", "Uber Eats Order Check Interval", 2);
+            }
+        }
+
+        public void Dispose()
+        {
+            Enable = false;
+            OrderCheckInterval = 20;
+            DefaultReadyMinutes = 15;
+            MarkReadyOnBill = false;
+            Stores.Clear();
+            StoresMessage = "";
+        }
+    }
+
+
+
+
+    public partial class PelneNexSettings(
+        )
+        : ObservableObject, IDisposable
+    {
+
+        public const string DefaultBaseUrl = "https://api.pelnenex.com/api/v1/";
+
+        private bool _enable = false;
+
+        public bool Enable
+        {
+            get => _enable;
+            set
+            {
+                if (_enable == value)
+                    return;
+
+                _enable = value;
+                OnPropertyChanged(nameof(Enable));
+
+                _PelbevanSet.ecom.ReloadNoEcomActivated();
+            }
+        }
+
+        [JsonIgnore]
+        public System.Windows.Input.ICommand TestConnectionBtn
+        {
+            get => new RelayCommand(async (_) =>
+            {
+                var r = await Helper.PelneNexHelper.TestConnectionAsync();
+                if (r.IsSuccess)
+                    MessageBox2.GetService().Alert($"Connected to PelneNex — {r.Data} product(s) read.", "Connection OK", MessageType.Notification);
+                else
+                    MessageBox2.GetService().Alert(r.Message, "Connection failed", MessageType.Notification);
+            });
+        }
+
+        partial void OnOrderCheckIntervalChanged(int value)
+        {
+            // The floor is 30 sec. Dispose resets to 60, which is already above it, so a reset
+            // shows no message.
+            if (value < 30)
+            {
+                OrderCheckInterval = 30;
+                MessageBox2.GetService().ShowN("Minimum 30 sec", "PelneNex Order Check Interval", 2);
+            }
+        }
+
+        public void Dispose()
+        {
+            Enable = false;
+            // Reset restores the built-in endpoint rather than leaving it empty.
+            BaseUrl = DefaultBaseUrl;
+            KeyId = "";
+            Secret = "";
+            OrderCheckInterval = 60;
+            AutoPushStock = true;
+            UseMainImage = true;
+        }
+    }
+
+
+}

@@ -1,0 +1,10 @@
+namespace ZendeRix.Models
+{
+    public static class HrmStatic
+    {        
+        /// <summary>
+        /// One process-wide instance; assigning a new one replaces it for every reader.
+        /// </summary>
+        public static StaffLoginListModel _staffLoginList { get; set; } = new();
+    }
+}

@@ -1,0 +1,10 @@
+namespace ZendeRix.Models;
+
+/// <summary>
+/// WhatsAppWeb is 0, the default engine.
+/// </summary>
+public enum WhatsAppEngineType
+{
+    WhatsAppWeb,
+    Baileys
+}

@@ -1,0 +1,14 @@
+using ZendeRix.AppDataObject;
+using PelbeVanProVM;
+using PelbeVanProVM.AppModel;
+
+namespace ZendeRix.VM;
+
+public static class ItemListVmStatic
+{
+    /// <summary>
+    /// Assigning replaces the shared instance for all callers; previously read references keep the
+    /// old one.
+    /// </summary>
+    public static ItemsVM VM { get; set; } = new ItemsVM();
+}

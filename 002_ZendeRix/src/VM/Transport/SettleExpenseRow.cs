@@ -1,0 +1,26 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using ZendeRix.cs;
+
+namespace ZendeRix.VM.Transport;
+
+public partial class SettleExpenseRow : ObservableObject
+{
+    private readonly Action _changed;
+
+    public RecoverableExpense Expense { get; }
+
+    [ObservableProperty] private bool _isSelected;
+
+    public SettleExpenseRow(RecoverableExpense e, bool selected, Action changed)
+    {
+        // Setting the field skips the callback while constructing.
+        Expense = e; _isSelected = selected; _changed = changed;
+    }
+
+    /// <summary>
+    /// Trim removes the separator space when either part is empty or null.
+    /// </summary>
+    public string Text => (Expense.CategoryName + " " + Expense.Notes).Trim();
+
+    partial void OnIsSelectedChanged(bool value) => _changed();
+}

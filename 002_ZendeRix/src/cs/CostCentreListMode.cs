@@ -1,0 +1,20 @@
+namespace ZendeRix.cs;
+
+/// <summary>How GetCostCentreList(combo=2) assembles the cost-centre dropdown.</summary>
+public enum CostCentreListMode
+{
+    /// <summary>Items only — no header row.</summary>
+    ItemsOnly = 0,
+
+    /// <summary>"--Choose CostCentre--" / Id 0, then items.</summary>
+    WithEmptyFirst = 1,
+
+    /// <summary>Items, then "All Inv" / Idx 0 at the end.</summary>
+    WithAllEmptyIdx = 2,
+
+    /// <summary>"--Choose CostCentre--" / Id 0 first, then items, then "All Inv" / Idx 0 last.</summary>
+    WithAllIdxAll = 3,
+
+    /// <summary>"--Choose CostCentre--" / Id 0 first, then items, then "All Inv" / Idx 0, then "All" / Idx 0 last.</summary>
+    WithEmptyAndAll = 4
+}

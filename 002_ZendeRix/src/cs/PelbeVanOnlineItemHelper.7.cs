@@ -1,0 +1,6 @@
+namespace ZendeRix.cs
+{
+    public partial class PelbeVanOnlineItemHelper
+    {
+    }
+}

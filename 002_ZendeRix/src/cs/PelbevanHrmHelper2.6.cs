@@ -1,0 +1,9 @@
+namespace ZendeRix.cs
+{
+    #region Generic Helpers
+    public partial class PelbevanHRMHelper2
+    {
+
+    }
+    #endregion
+}
