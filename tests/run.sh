@@ -1,0 +1,30 @@
+#!/usr/bin/env bash
+# Builds everything and runs the tests. Starts the MariaDB server the tests use on 127.0.0.1
+# (installs Debian's mariadb-server first when it is missing).
+set -euo pipefail
+cd "$(dirname "$0")/.."
+
+if ! command -v mariadbd >/dev/null 2>&1 && ! command -v mysqld >/dev/null 2>&1; then
+  (apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mariadb-server >/dev/null) || echo "run.sh: could not install mariadb-server"
+fi
+if command -v mariadb-admin >/dev/null 2>&1 && ! mariadb-admin ping >/dev/null 2>&1; then
+  mkdir -p /run/mysqld && chown mysql:mysql /run/mysqld 2>/dev/null || true
+  (mysqld_safe --bind-address=127.0.0.1 --port=3306 >/tmp/mariadb.log 2>&1 &)
+  for _ in $(seq 1 60); do mariadb-admin ping >/dev/null 2>&1 && break; sleep 1; done
+fi
+if command -v mariadb >/dev/null 2>&1; then
+  mariadb -e "CREATE USER IF NOT EXISTS 'pelbevan'@'127.0.0.1' IDENTIFIED BY 'pelbevan'; GRANT ALL ON *.* TO 'pelbevan'@'127.0.0.1' WITH GRANT OPTION; FLUSH PRIVILEGES;" || true
+fi
+export SECURITY_TEST_DB="server=127.0.0.1;port=3306;user=pelbevan;password=pelbevan"
+
+dotnet build Security.sln -nologo -v:q
+out=$(mktemp)
+set +e
+dotnet test tests/Security.Tests/Security.Tests.csproj --no-build -nologo 2>&1 | tee "$out"
+rc=${PIPESTATUS[0]}
+set -e
+line=$(grep -E "Failed: +[0-9]+, Passed: +[0-9]+" "$out" | tail -1)
+failed=$(echo "$line" | sed -E 's/.*Failed: +([0-9]+).*/\1/')
+passed=$(echo "$line" | sed -E 's/.*Passed: +([0-9]+).*/\1/')
+echo "${passed:-0} passed, ${failed:-0} failed"
+exit "$rc"
