@@ -1,3 +1,5 @@
+using Newtonsoft.Json.Linq;
+using static ZendeRix.Models.SalesModel;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -311,4 +313,64 @@ public static class GalnorioOrderStatus
 		}
 		catch (Exception) { return null; }
 	}
+
+
+        /// <summary>Sets the order status fields and appends one SalesModel.History entry.</summary>
+        public static void StampOrderStatus(SalesModel.OrderT orderx, string newStatus)
+        {
+            // A null order or blank status leaves the order untouched and adds no history entry.
+            if (orderx == null || string.IsNullOrWhiteSpace(newStatus)) return;
+            // Both status fields always receive the same value.
+            orderx.OrderStatus = newStatus;
+            orderx.status = newStatus;
+            // History can be null on an order, so it is created on first use.
+            orderx.History ??= new List<SalesModel.SalesHistory>();
+            orderx.History.Add(new SalesModel.SalesHistory
+            {
+                mode = "Galnorio:" + newStatus,
+                time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
+                user = PelbevanPref._runtime?.LoginData?.userId ?? "",
+                pelbevanId = PelbevanPref._runtime?._pelbevanVersionFileData?.id ?? 0,
+            });
+        }
+
+
+        public static async Task PushDeliveryBoyAssignmentAsync(SalesModel.OrderT orderx)
+        {
+            try
+            {
+                // Each guard returns without error. Only Galnorio orders with a remote order id and
+                // an assigned delivery staff id are pushed, and only while Galnorio is enabled.
+                if (orderx == null) return;
+                if (!string.Equals(orderx.Via?.Trim(), "Galnorio", StringComparison.OrdinalIgnoreCase)) return;
+                if (string.IsNullOrWhiteSpace(orderx.ViaRef)) return;
+                if (string.IsNullOrWhiteSpace(orderx.DelvryBoy)) return;
+                if (!SettingsModel._PelbevanSet.ecom.galnorio.Enable) return;
+
+                // DelvryBoy holds the staff id, which is looked up against id_staff_reg.
+                var courierId = await ResolveCourierIdAsync(orderx.DelvryBoy);
+                if (string.IsNullOrWhiteSpace(courierId)) return;
+
+                await GalnorioHelper.AssignOrderCourierAsync(orderx.ViaRef, courierId);
+            }
+            catch (Exception) { }
+        }
+
+
+        /// <summary>Replaces the row for (Table, RefNo) in the moredetails metadata table by deleting and re-inserting it.</summary>
+        public static async Task PersistMoredetailsAsync(string refNo, string table, string mode, SalesModel.InvMoreDetails md)
+        {
+            if (string.IsNullOrWhiteSpace(refNo) || string.IsNullOrWhiteSpace(table) || md == null) return;
+            try
+            {
+                var json = Newtonsoft.Json.JsonConvert.SerializeObject(md, ZendeRixHelper.JsonSettings);
+                // The delete runs first so the insert leaves a single row for (Table, RefNo), even
+                // if duplicates existed before.
+                await PelbeVanDb.MySQLWorkAsync(
+                    "DELETE FROM `moredetails` WHERE `Table` = @t AND `RefNo` = @r; " +
+                    "INSERT INTO `moredetails` (`MoreDetails`, `Table`, `mode`, `RefNo`) VALUES (@j, @t, @m, @r);",
+                    new Dictionary<string, object> { { "@j", json }, { "@t", table }, { "@m", mode ?? "" }, { "@r", refNo } }, "", "");
+            }
+            catch (Exception) { }
+        }
 }

@@ -1,3 +1,8 @@
+using ZendeRix.Constants;
+using ZendeRix.cs;
+using ZendeRix.Models;
+using ZendeRix.Models.SalesModel;
+using ZendeRix.Models.Sealed;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -542,5 +547,26 @@ namespace ZendeRix.Helper
         {
             return FloorPrintHelper.PrintAtFloorAsync(_flrNo, billFormat, table, id, _message, kot, invoiceData, fromPwa);
         }
-    }
+    
+        private const bool V = false;
+
+
+        /// <summary>
+        /// Thin pass-through; fromPwa defaults to true for every call from this class.
+        /// </summary>
+        public static Task<bool> SelectFloorPrinter(string _flrNo, string billFormat, string table, string id, string _message, bool kot = false, InvoiceMainDatas invoiceData = null, bool fromPwa = true)
+        {
+            return FloorPrintHelper.PrintAtFloorAsync(_flrNo, billFormat, table, id, _message, kot, invoiceData, fromPwa);
+        }
+
+
+        /// <summary>
+        /// Null becomes an empty string. The result goes between single quotes in the SQL strings
+        /// above.
+        /// </summary>
+        private static string SqlEscape(string value)
+        {
+            return MySqlConnector.MySqlHelper.EscapeString(value ?? "");
+        }
+}
 }

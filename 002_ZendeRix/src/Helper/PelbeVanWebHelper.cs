@@ -1,3 +1,8 @@
+using Newtonsoft.Json;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 using RestSharp;
 using RestSharp.Serializers.NewtonsoftJson;
 using ZendeRix.cs;
@@ -752,5 +757,28 @@ public class PelbeVanWebHelper
         {
             MessageBox2.GetService().Debug("GSTIN mobile backfill failed: " + ex.Message);
         }
+    }
+
+
+    public static async Task<string> GetTutorialLinkAsync(int? menuId = null, string pageName = null)
+    {
+        if (!TryGetApiCredentials(out var apiKey, out var apiSecret))
+            return string.Empty;
+
+        var req = new RestSharp.RestRequest("tutorial/link", RestSharp.Method.Post);
+        req.AddHeader("Content-Type", "application/json");
+        req.AddHeader("api_key", apiKey);
+        req.AddHeader("api_secret", apiSecret);
+        req.AddJsonBody(new { menuId = menuId ?? 0, pageName = pageName ?? string.Empty });
+
+        var res = await Client.ExecuteAsync(req);
+        if (res == null || !res.IsSuccessful)
+            return string.Empty;
+
+        var response = ZendeRixHelper.TryDeserialize<TutorialLinkResponse>(res.Content ?? "");
+        if (response?.success != true)
+            return string.Empty;
+
+        return response.data?.url ?? string.Empty;
     }
 }

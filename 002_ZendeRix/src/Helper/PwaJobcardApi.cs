@@ -1,3 +1,4 @@
+using ZendeRix.Models;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -2985,5 +2986,343 @@ namespace ZendeRix.Helper
             try { return (string?)ParseJson(json!)["message"] ?? json!; }
             catch { return json!; }
         }
-    }
+    
+
+        private static object MapType(TypeRow row, int sortOrder)
+        {
+            var fields = new List<object>();
+            if (row.More["Data"] is JArray data)
+            {
+                var index = 0;
+                foreach (var f in data.OfType<JObject>())
+                {
+                    var ui = MapUiType((string?)f["UiType"] ?? "");
+                    var listItemsSrc = new List<(string name, string parent, int level)>();
+                    if (f["Listitems"] is JArray items)
+                    {
+                        foreach (var li in items.OfType<JObject>())
+                        {
+                            var name = (string?)li["Name"];
+                            // List items with a blank name are dropped, so they never appear as
+                            // options or nested items.
+                            if (string.IsNullOrWhiteSpace(name)) continue;
+                            listItemsSrc.Add((name, (string?)li["parent"] ?? "", (int?)li["level"] ?? 0));
+                        }
+                    }
+                    var nested = ui == "NestedComboBox";
+                    // A nested combo offers only top-level items (empty parent) as options and
+                    // sends the full tree in nestedItems. Every other type offers all item names.
+                    var roots = listItemsSrc.Where(n => !nested || n.parent.Length == 0).Select(n => n.name).ToList();
+                    var nestedItems = nested
+                        ? listItemsSrc.Select(n => (object)new { name = n.name, parent = n.parent, level = n.level }).ToList()
+                        : new List<object>();
+                    // Desktop Size is in quarter rows and the PWA uses a 12-column grid. Size 2
+                    // gives 6, 4 gives 12, 5 clamps to 12, a missing Size gives 9 and Size 0
+                    // clamps to 1.
+                    var grid = ((int?)f["Size"] ?? 3) * 3;
+                    grid = Math.Clamp(grid, 1, 12);
+                    fields.Add(new
+                    {
+                        id = (string?)f["UniqueID"] ?? "field-" + index,
+                        label = (string?)f["Head"] ?? "",
+                        uiType = ui,
+                        placeholder = (string?)f["Description"],
+                        defaultValue = (string?)f["Default"],
+                        required = (bool?)f["Mandatory"] ?? false,
+                        options = roots,
+                        nestedItems = nestedItems,
+                        gridColumns = grid,
+                        sortOrder = index
+                    });
+                    index++;
+                }
+            }
+
+            // Each capture flag is off unless the type's Intake block sets it to true.
+            var intake = row.More["Intake"] as JObject ?? new JObject();
+            bool Wants(string key) => (bool?)intake[key] ?? false;
+            return new
+            {
+                id = row.Id,
+                name = row.Name,
+                description = (string?)null,
+                branchId = (string?)null,
+                counterId = (string?)null,
+                fields = fields,
+                captureSettings = new
+                {
+                    captureAsset = Wants("Asset"),
+                    capturePromisedAt = Wants("PromisedAt"),
+                    captureComplaint = Wants("Complaint"),
+                    capturePriority = Wants("Priority"),
+                    captureTechnician = Wants("Technician"),
+                    captureDiagnosis = Wants("Diagnosis"),
+                    captureResolution = Wants("Resolution"),
+                    captureFindings = Wants("Findings")
+                },
+                isActive = true,
+                sortOrder = sortOrder
+            };
+        }
+
+
+        private static async Task<List<StaffRow>> StaffAsync()
+        {
+            var rows = await PwaApiServer.QueryAsync(
+                "SELECT `idstaff_register`,`fname_staff`,`lname_staff`,`job_staff` FROM `staff_register` WHERE `status`='Active' ORDER BY `fname_staff`;",
+                r => new StaffRow
+                {
+                    Id = PwaApiServer.S(r, "idstaff_register"),
+                    Name = (PwaApiServer.S(r, "fname_staff") + " " + PwaApiServer.S(r, "lname_staff")).Trim(),
+                    Role = PwaApiServer.MapRole("", PwaApiServer.S(r, "job_staff"))
+                });
+            return rows;
+        }
+
+
+        /// <summary>
+        /// Document lines from the PWA's item format (`name`/`qty`/`rate`/`notes`). A job with no
+        /// items still bills as a single zero-rated line named after the job.
+        /// </summary>
+        private static List<DocLine> LinesFrom(JToken? items, string fallbackName)
+        {
+            var lines = new List<DocLine>();
+            foreach (var it in (items as JArray ?? new JArray()).OfType<JObject>())
+            {
+                var name = (string?)it["name"] ?? "";
+                if (string.IsNullOrWhiteSpace(name)) continue;
+                lines.Add(new DocLine { Name = name, Qty = (double?)it["qty"] ?? 1, Rate = (double?)it["rate"] ?? 0, Notes = (string?)it["notes"] ?? "" });
+            }
+            // Example: qty 2 at rate 350.5 gives an amount of 701.00. A missing qty counts as 1
+            // and a missing rate as 0.
+            if (lines.Count == 0)
+                lines.Add(new DocLine { Name = string.IsNullOrWhiteSpace(fallbackName) ? "Job Card" : fallbackName, Qty = 1, Rate = 0 });
+            return lines;
+        }
+
+
+        /// <summary>Which branch's `invoiceno` row to use — `SettingsModel._PelbevanSet.CounterPref`;
+        /// empty = unscoped.</summary>
+        private static string CounterPrefOf()
+        {
+            // Any failure reading the settings gives "", which is the unscoped counter row.
+            try { return SettingsModel._PelbevanSet.CounterPref ?? ""; } catch { return ""; }
+        }
+
+
+        /// <summary>
+        /// Create the job's working billing document in the stage's own table, marked
+        /// `invoicetype` = "JobCard" and tied back to the card by `moredetails` (`Orderx.JC`).
+        /// A sale also gets its `acctransaction` entry. A later stage records the prior stage's
+        /// document (`PrevInvno`/`PrevTable`) and disables its rows, history preserved.
+        /// </summary>
+        private static async Task WriteDocumentAsync(int stage, string jobNo, string docNo, List<DocLine> lines,
+            string customerId, string customerName, double paid, string payMethod,
+            string actorId, string actorName, string prevDocNo, string prevTable)
+        {
+            var table = TableFor(stage);
+            // Every document write uses up one `invoicenoC` number, including an estimate
+            // rewritten by ItemsEndpoint.
+            var bill = await PwaApiServer.NextCounterAsync("invoicenoC");
+            var now = DateTime.Now;
+            var date = now.ToString("yyyy-MM-dd");
+            var billTime = now.ToString("HH:mm");
+            var total = Math.Round(lines.Sum(l => l.Amount), 2);
+            // An estimate never records money. Any other stage records at most the bill total.
+            // Example: total 1500 and 2000 sent store 1500, with a Balance of 0.
+            if (stage == 0) paid = 0;   // an estimate carries no money against it
+            paid = Math.Round(Math.Min(paid, total), 2);
+            var method = string.IsNullOrWhiteSpace(payMethod) ? "Cash" : payMethod;
+            // A bill is flagged "paid" only when it is a Sale, the total is above 0 and it is
+            // fully covered.
+            var flag = stage == 2 && paid >= total && total > 0 ? "paid" : "";
+            var name = string.IsNullOrWhiteSpace(customerName) ? "Guest" : customerName;
+            var rows = new List<string>();
+            var slno = 1;
+            foreach (var line in lines)
+            {
+                var lineTotal = line.Amount;
+                var lineAdv = stage == 2 && slno == 1 ? paid : 0;
+                rows.Add("('" + slno + "','','" + PwaApiServer.Es(line.Name) + "','" + line.Qty + "','" + line.Rate + "','0','0','" + lineTotal + "','" + date + "'," +
+                         "'" + PwaApiServer.Es(docNo) + "','" + PwaApiServer.Es(docNo) + "','" + PwaApiServer.Es(name) + "','" + PwaApiServer.Es(customerId) + "','0','" + lineTotal + "','JobCard','0','" + PwaApiServer.Es(actorId) + "'," +
+                         "'" + flag + "','','" + PwaApiServer.Es(bill) + "','" + billTime + "','1','NOS','" + PwaApiServer.Es(line.Notes) + "','','0','0','" + PwaApiServer.Es(method) + "','','0'," +
+                         "'" + lineAdv + "','','0','','0','{\"porc\": \"service\", \"HasUOM\": true}','','0','0','0','0','','','0','')");
+                slno++;
+            }
+            var payX = new JObject { ["ccc"] = method, ["XCash"] = method == "Cash", ["invTotal"] = total, ["ConvTotal"] = total, ["AccBalance"] = 0d, ["BaseCurrency"] = "INR", ["ConvCurrency"] = "INR" };
+            if (paid > 0)
+            {
+                // Matches the column order CardRowsAsync reads back: an Order's money is an
+                // advance, a Sale's money is paid.
+                payX[stage == 1 ? "TAdv" : "TPaid"] = paid;
+                if (method == "Cash") { payX["cash"] = paid; payX["TCash"] = paid; }
+            }
+            var orderx = new JObject
+            {
+                ["JC"] = jobNo,
+                ["Via"] = "PelbeVan Jobcards PWA",
+                ["KotNo"] = bill,
+                ["Total"] = total,
+                ["Balance"] = Math.Round(total - paid, 2),
+                ["History"] = new JArray(new JObject
+                {
+                    ["mode"] = "JobCard",
+                    ["time"] = now.ToString("yyyy-MM-dd HH:mm:ss"),
+                    ["user"] = actorId,
+                    ["UserName"] = actorName
+                }),
+                ["BillJson"] = BillJsonFor(stage),
+                ["PrevMode"] = 999,
+                ["SplitMode"] = 999,
+                ["OrderDate"] = date,
+                ["OrderTime"] = billTime,
+                ["orderType"] = "Table Order",
+                ["BookingDatetxt"] = ""
+            };
+            if (!string.IsNullOrEmpty(prevDocNo))
+            {
+                orderx["PrevInvno"] = prevDocNo;
+                orderx["PrevTable"] = prevTable;
+            }
+            var moredetails = PwaApiServer.Es(new JObject { ["PayX"] = payX, ["Orderx"] = orderx }.ToString(Newtonsoft.Json.Formatting.None));
+
+            var sql =
+                "INSERT INTO `" + table + "` (`slno`,`ItemID`,`Item`,`Qty`,`Price`,`Vat`,`Disc`,`GTotal`,`Date`,`InvoiceNo`,`InvoiceNo1`,`CosName`,`Cosid`,`Wholesale`,`Total`,`invoicetype`,`RetunAmt`,`Biller`,`BillStatus`,`Cashier`,`invvid`,`Time`,`Bundle`,`Qtyin`,`Tx`,`AgentId`,`TaxAmd`,`cashback`,`ccc`,`code`,`cusProfit`,`payment`,`card`,`cardpayment`,`cusother`,`mrp`,`moredetails`,`cusstate`,`CGST`,`SGST`,`IGST`,`cess`,`Alias`,`agent`,`Oldcredit`,`refinvoice`) VALUES " +
+                string.Join(", ", rows) + "; " +
+                $"INSERT INTO `moredetails` (`MoreDetails`,`Table`,`RefNo`,`mode`) VALUES ('{moredetails}','{table}','{PwaApiServer.Es(docNo)}','JobCard'); " +
+                $"INSERT INTO `poslog` (`work`,`invoice`,`date`) VALUES ('PWA Job Card {PwaApiServer.Es(StageName(stage))}'," +
+                $"'{PwaApiServer.Es(docNo)} amount : {total}','{now:yyyy-MM-dd HH:mm:ss}');";
+            // Only a Final Invoice posts an `acctransaction` entry; estimates and orders post
+            // none.
+            if (stage == 2)
+            {
+                sql += " INSERT INTO `acctransaction` (`date`,`Reference`,`AccountCr`,`AccountDr`,`Particular`,`Type`,`Amount`," +
+                       $"`ref`,`location`,`ccc`,`PelbevanRef`,`perfix`,`moredetails`,`entryno`) VALUES ('{date}','{PwaApiServer.Es(docNo)}','0','','',"  +
+                       $"'Invoice','{total}','','','{PwaApiServer.Es(method)}','Invoice','','{{\"ver\": \"v1\", \"user\": \"{PwaApiServer.Es(actorId)}\"}}','');";
+            }
+            await PwaApiServer.ExecAsync(sql);
+            // The previous bill's rows are disabled only after the new bill is inserted. Only rows
+            // marked `invoicetype`='JobCard' are touched, and they are kept rather than deleted.
+            if (!string.IsNullOrEmpty(prevDocNo) && !string.IsNullOrEmpty(prevTable))
+            {
+                await PwaApiServer.ExecAsync($"UPDATE `{prevTable}` SET `BillStatus`='Disable' " +
+                                             $"WHERE `InvoiceNo`='{PwaApiServer.Es(prevDocNo)}' AND `invoicetype`='JobCard';");
+            }
+        }
+
+
+        /// <summary>
+        /// Estimate → Sales Order → Final Invoice — each later stage writes its document with
+        /// the previous stage's lines, then disables the previous stage's document so exactly
+        /// one bill is live for the job. Going backwards is not allowed.
+        /// </summary>
+        private static async Task<(int, string)> PromoteAsync(string id, string toDocType,
+            string actorId, string actorName)
+        {
+            var rows = await FindCardAsync(id);
+            if (rows.Count == 0) return PwaApiServer.Err(404, "Job card '" + id + "' not found");
+            var more = rows[0].More;
+            var jobNo = (string?)more["jobNo"] ?? "";
+            var from = StageOf(DocTypeOfTable((string?)more["table"] ?? ""));
+            var to = StageOf(toDocType);
+            if (to < 0) return PwaApiServer.Err(400, "'" + toDocType + "' is not a billing type — use Estimate, Order or Sale.");
+            if (to == from) return await GetEndpoint(jobNo);
+            if (to < from)
+                return PwaApiServer.Err(400,
+                    $"This job card is already at the {StageName(from)} stage; it cannot go back to {StageName(to)}. " +
+                    "Billing moves Estimate → Sales Order → Final Invoice only.");
+            if ((bool?)more["disable"] ?? false) return PwaApiServer.Err(400, "This job card is cancelled — reopen it on PelbeVan desktop first.");
+
+            var prevDocNo = (string?)more["invNo"] ?? "";
+            var prevTable = (string?)more["table"] ?? "";
+            // Lines come from the previous bill's live rows. Each line total is recomputed as Qty
+            // × Price, not taken from `GTotal`.
+            var lines = await DocLinesAsync(prevTable, prevDocNo);
+            // The amount already paid on the old bill carries over. WriteDocumentAsync caps it at
+            // the new total, and forces it to 0 if the target is an estimate.
+            var paid = rows[0].Paid;
+            var docNo = await AllocateDocNoAsync(to, jobNo);
+            await WriteDocumentAsync(to, jobNo, docNo, lines, (string?)more["cusid"] ?? "",
+                (string?)more["cusName"] ?? "", paid, "Cash", actorId, actorName, prevDocNo, prevTable);
+
+            // The card is repointed only after the new document is written and the old one
+            // disabled. If the card can't be re-read here, the new bill exists but the card still
+            // names the old one.
+            var patched = await PatchCardAsync(jobNo, c =>
+            {
+                c["table"] = TableFor(to);
+                c["invNo"] = docNo;
+                AddEvent(c, "BillingChanged", actorId, actorName, $"{StageName(from)} → {StageName(to)} ({docNo})");
+            });
+            if (patched == null) return PwaApiServer.Err(404, "Job card '" + jobNo + "' not found");
+            return await GetEndpoint(jobNo);
+        }
+
+
+        /// <summary>The stage's own document lines — kept when a bill moves from Estimate to
+        /// Sales Order to Final Invoice.</summary>
+        private static async Task<List<DocLine>> DocLinesAsync(string table, string docNo)
+        {
+            // With no previous bill to read, the job bills as one zero-rated "Job Card" line.
+            if (string.IsNullOrEmpty(table) || string.IsNullOrEmpty(docNo)) return LinesFrom(null, "Job Card");
+            var rows = await PwaApiServer.QueryAsync<DocLine>(
+                $"SELECT `Item`,`Qty`,`Price`,`GTotal`,`Tx` FROM `{table}` " +
+                $"WHERE `InvoiceNo`='{PwaApiServer.Es(docNo)}' " +
+                "AND `invoicetype`='JobCard' AND COALESCE(`BillStatus`,'') != 'Disable' ORDER BY `slno`;",
+                r => new DocLine { Name = PwaApiServer.S(r, "Item"), Qty = PwaApiServer.D(r, "Qty"), Rate = PwaApiServer.D(r, "Price"), Notes = PwaApiServer.S(r, "Tx") });
+            // A bill whose rows are all disabled or missing is treated the same way.
+            return rows.Count > 0 ? rows : LinesFrom(null, "Job Card");
+        }
+
+
+        /// <summary>
+        /// Keep the owning File Upload field's `val` in step with `pwa.attachments`: entries
+        /// recorded there are rewritten to their current paths; other entries stay as long as
+        /// their file exists.
+        /// </summary>
+        private static void SyncFieldPaths(JObject more, string fieldId)
+        {
+            // An empty fieldId leaves every field's val untouched. This happens when a delete
+            // names an id that `pwa.attachments` never recorded.
+            if (string.IsNullOrEmpty(fieldId)) return;
+            var md = more["JobCardMd"] as JObject ?? new JObject();
+            var data = md["Data"] as JArray ?? new JArray();
+            var field = data.OfType<JObject>().FirstOrDefault(f => (string?)f["UniqueID"] == fieldId);
+            if (field == null) return;
+            // Managed ids are the ones `pwa.attachments` records for this field. They are
+            // re-resolved to their current paths and appended after the unmanaged entries, in
+            // attachment order.
+            var managed = ((more["pwa"]?["attachments"] as JArray) ?? new JArray()).OfType<JObject>()
+                .Where(a => (string?)a["fieldId"] == fieldId)
+                .Select(a => (string?)a["id"] ?? "").Where(id => id.Length > 0).ToList();
+            // Unmanaged entries survive only while their file still exists on disk.
+            var entries = ((string?)field["val"] ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries)
+                .Select(entry => entry.Trim())
+                .Where(entry => entry.Length > 0 &&
+                                !managed.Contains(AttachmentIdOf(entry)) &&
+                                AttachmentPath(AttachmentIdOf(entry)).Length > 0).ToList();
+            entries.AddRange(managed.Select(AttachmentPath).Where(p => p.Length > 0));
+            field["val"] = string.Join(",", entries);
+            md["Data"] = data;
+            more["JobCardMd"] = md;
+        }
+
+
+        /// <summary>Bytes + content type for an attachment id — null if unknown or unsafe.</summary>
+        public static (byte[] Data, string ContentType)? ReadAttachment(string id)
+        {
+            try
+            {
+                var path = AttachmentPath(id);
+                if (path.Length == 0) return null;
+                var ext = Path.GetExtension(path);
+                var contentType = ImageTypes.FirstOrDefault(kv => string.Equals(kv.Value, ext, StringComparison.OrdinalIgnoreCase)).Key
+                                  ?? "application/octet-stream";
+                // The content type is found from the extension by reverse lookup; an unknown
+                // extension is served as application/octet-stream.
+                return (File.ReadAllBytes(path), contentType);
+            }
+            catch { return null; }
+        }
+}
 }

@@ -1,3 +1,5 @@
+using ZendeRix.Models.LargeQueryModel;
+using System.Globalization;
 using ZendeRix.Models;
 using System.Linq;
 using System.Collections.Generic;
@@ -125,5 +127,76 @@ public static class ReportRowMapper
         rowNode.Children = children;
         rowNode.IsChild = false;
         return rowNode;
+    }
+
+
+    // ── private helper ───────────────────────────────────────────────────────
+
+    /// <summary>
+    /// Builds a single <see cref="ReportDataNode"/> row for <paramref name="obj"/>
+    /// using dot-notation paths defined in <paramref name="cols"/>.
+    /// </summary>
+    private static ReportDataNode BuildRow(
+        object obj,
+        List<ReportDataNode> cols,
+        string numericFormat,string format)
+    {
+        // One cell per column, in column order; a path not found on obj gives an empty cell
+        // instead of failing the row.
+        ReportDataNode row = new ReportDataNode();
+        List<ReportDataNode> cells = new();
+
+        for (int idx = 0; idx < cols.Count; idx++)
+        {
+            ReportDataNode col       = cols[idx];
+            object?        rawValue  = ReflectionHelpers.GetValueByPath(obj, col.Value);
+            string         stringValue;
+            if (rawValue is null)
+            {
+                stringValue = string.Empty;
+            }
+            else if (col.IsNumeric)
+            {
+                // 2. Try Numeric Formatting
+                if (rawValue is IFormattable formattable && !string.IsNullOrEmpty(format))
+                {
+                    stringValue = formattable.ToString(
+                        format,
+                        CultureInfo.InvariantCulture);
+                }
+                else
+                {
+                    stringValue = (rawValue as IFormattable)?.ToString(
+                    numericFormat,
+                    CultureInfo.InvariantCulture)
+                    ?? rawValue.ToString() ?? string.Empty;
+                }
+            }
+            else if (rawValue is DateTime dt)
+            {
+                // 3. Date Formatting
+                stringValue = dt.ToString("dd-MM-yyyy", CultureInfo.InvariantCulture);
+            }
+            else
+            {
+                // 4. Standard String/Object Conversion
+                stringValue = rawValue.ToString() ?? string.Empty;
+            }
+
+            cells.Add(new ReportDataNode(
+                orderNo  : idx + 1,
+                title    : col.Title,
+                value    : stringValue,
+                width    : col.Width,
+                isNumeric: col.IsNumeric,
+                isVisible: true)
+            {
+                Key = col.Value
+            });
+        }
+
+        row.Children = cells;
+        row.IsChild  = false;
+        return row;
     }
 }

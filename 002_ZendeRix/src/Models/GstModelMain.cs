@@ -832,7 +832,9 @@ namespace ZendeRix.Models {
                 public HsnSingleModel ShallowCopy() {
                     return (HsnSingleModel)MemberwiseClone();
                 }
-            }
+            
+            public string desc { get; set; } = "";
+}
             /// <summary>
             /// The HSN summary is split into B2B and B2C lists by HsnToModel.
             /// </summary>

@@ -1,3 +1,5 @@
+using System.Runtime.CompilerServices;
+using ZendeRix.UiWire;
 using CommunityToolkit.Mvvm.Messaging;
 using ICSharpCode.SharpZipLib.Zip;
 using MySqlConnector;
@@ -432,7 +434,12 @@ namespace ZendeRix.Models
 
                 CosMored.Dispose();
             }
-        }
+        
+
+            public JournalDatas()
+            {
+            }
+}
         /// <summary>
         /// Holds loaded lines and the per-voucher groups built from them for reports.
         /// </summary>
@@ -528,7 +535,12 @@ namespace ZendeRix.Models
             {
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
             }
-        }
+        
+
+            public JournalMainList()
+            {
+            }
+}
         /// <summary>
         /// One voucher: its lines in Data, the entry form in JournalDatas, and the voucher-wide
         /// narration and memo.
@@ -1129,6 +1141,14 @@ namespace ZendeRix.Models
             {
                 Data.Clear();
             }
-        }
+        
+
+            private static string SqlText(string? value)
+            {
+                // null becomes an empty string; any other text is escaped for use inside a
+                // single-quoted MySQL literal.
+                return value == null ? "" : MySqlConnector.MySqlHelper.EscapeString(value);
+            }
+}
     }
 }

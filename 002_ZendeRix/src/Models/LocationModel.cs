@@ -1,3 +1,8 @@
+using ZendeRix.Models.Sealed;
+using System.Text.Json;
+using Microsoft.VisualBasic;
+using ZendeRix.Helper;
+using static ZendeRix.Models.SalesModel;
 using System;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
@@ -282,7 +287,21 @@ namespace ZendeRix.Models
                 // A null Id is hashed as empty, so this never throws.
                 return (Id ?? string.Empty).GetHashCode();
             }
-        }
+        
+            [DefaultValue("")]
+            public string Kind { get; set; } = "";
+
+            public int? ParentId { get; set; }
+
+            /// <summary>
+            /// BranchId and BranchName are never written to JSON.
+            /// </summary>
+            [JsonIgnore]
+            public int BranchId {get;set; }
+
+            [JsonIgnore]
+            public string BranchName {get;set; } = "";
+}
 
         /// <summary>
         /// Extra location details, stored as JSON in the `moredetails` column. Of the phone fields
@@ -843,7 +862,340 @@ namespace ZendeRix.Models
             }
 
             private bool isLocationListLoading;
-        }
+        
+            public List<LocationModel> LocalLocations
+            {
+                get
+                {
+                    // A new list is built on every read. The two fixed entries come first: Main
+                    // Stock with an empty Id, and Inhouse with the INHOUSE Id. After them come
+                    // active locations that are not centrally synced and are shown locally.
+                    return new[]
+                    {
+                        new LocationModel
+                        {
+                            Location = "Main Stock", Id = string.Empty,
+                        },
+                        new LocationModel
+                        {
+                            Location = "Inhouse Stock", Id = "INHOUSE", IsInhouse = true, IsEditable = false,
+                        }
+                     }
+                    .Concat(ActiveLocations.Where(x => x.locationMore.CentralSync == false && x.ShowInLocal == true).ToList()).ToList();
+                }
+            }
+
+
+            public LocationModel _tempLocation
+            {
+                // Created on first read, so this never returns null.
+                get => __tempLocation ?? (__tempLocation = new LocationModel());
+                set
+                {
+                    if (__tempLocation == value) return;
+                    __tempLocation = value;
+                    OnPropertyChanged();
+                }
+            }
+
+
+            public bool IsCentralSync => CentralSyncStatic._centralSync.IsEnabled;
+
+
+            public DateTime? LastUpdatedTime { get; set; }
+
+            public async Task<bool> LocationList()
+            {
+                if (isLocationListLoading) return false;
+                // Guards against overlapping loads. Every return path below must reset this flag,
+                // or later calls will keep returning false.
+                isLocationListLoading = true;
+
+                var LastUpdatedValue = await PelbeVanDb.MySQLStringAsync($"SELECT `moredetails` FROM `pelbevan_pref` WHERE `mode` = 'LocationUpdated'");
+                DateTime? _LastUpdatedTimeDateTime = null;
+                if (LastUpdatedValue != "")
+                {
+                    var _LastUpdatedTime = ZendeRixHelper.ConvertToInt(LastUpdatedValue);
+                    _LastUpdatedTimeDateTime = PelbeVanHelper1.EpochToTime(_LastUpdatedTime);
+                }
+
+                if (LastUpdatedTime != null)
+                {
+                    // Skips the reload only when a list has been loaded before and the stored
+                    // stamp equals the one it was loaded with. An empty pref gives a null stamp,
+                    // which matches only a null LastUpdatedTime, so the first call always reloads.
+                    if (LastUpdatedTime == _LastUpdatedTimeDateTime)
+                    {
+                        isLocationListLoading = false;
+                        return false;
+                    }
+                }
+
+                // The list is rebuilt from scratch. If the stream yields nothing, the list is left
+                // empty.
+                locations.Clear();
+
+                var _sql = "SELECT `id`,`location`,`system_id`,`moredetails`,`status` FROM `location`;";
+
+                var _hasData = false;
+
+                await foreach (var data in PelbeVanDb.MySQLStreamAsync(_sql, reader => new Location
+                {
+                    Id = reader.GetInt32("id"),
+                    LocationName = reader.GetString("location"),
+                    SystemId = reader.GetString("system_id"),
+                    Moredetails = JsonConvert.DeserializeObject<LocationMoreModel>(reader.IsDBNull("moredetails") ? "{}" : reader.GetString("moredetails") ?? "{}") ?? new LocationMoreModel(),
+                    Status = reader.GetString("status")
+                }))
+                {
+                    if (!_hasData) _hasData = true;
+
+                    locations.Add(new LocationModel()
+                    {
+                        Id = data.Id.ToString() ?? "",
+                        Location = data.LocationName,
+                        SystemId = data.SystemId,
+                        status = data.Status,
+                        locationMore = data.Moredetails,
+                        IsDelete = data.Status == "Disable"
+                    });
+                }
+
+                // An empty location table returns true without recording the stamp, adding the
+                // current branch or raising the change notice, so the next call queries again.
+                if (_hasData == false)
+                {
+                    isLocationListLoading = false;
+                    return true;
+                }
+
+                // If a streamed row carries the branch's SystemId, that row is relabelled and
+                // locked as the current location. Otherwise a synthetic entry with no Id is
+                // appended, and this also happens when the branch id is empty.
+                if (!string.IsNullOrEmpty(PelbevanPref._orgRules.CentralSyncBranchId) && locations.Any(x => x.SystemId == PelbevanPref._orgRules.CentralSyncBranchId))
+                {
+                    var _first = locations.First(x => x.SystemId == PelbevanPref._orgRules.CentralSyncBranchId);
+                    _first.Location = SettingsModel._PelbevanSet.ShopName + " (Current Location)";
+                    _first.IsCurrentBranch = true;
+                    _first.IsEditable = false;
+                    _first.ShowInLocal = false;
+                }
+                else
+                {
+                    locations.Add(new LocationModel()
+                    {
+                        SystemId = PelbevanPref._orgRules.CentralSyncBranchId,
+                        Location = SettingsModel._PelbevanSet.ShopName + " (Current Location)",
+                        IsCurrentBranch = true,
+                        IsEditable = false,
+                        ShowInLocal = false,
+                    });
+                }
+
+                // The stamp is recorded only after a full rebuild, so a later unchanged stamp
+                // really does describe the list now held.
+                LastUpdatedTime = _LastUpdatedTimeDateTime;
+                OnActiveLocationsChanged();
+                isLocationListLoading = false;
+                return true;
+            }
+
+
+            public LocationListModel ShallowCopy()
+            {
+                // Each location is copied into a new list, so adding or removing entries on the
+                // copy leaves this list alone. The copy starts with no LastUpdatedTime, so its
+                // first LocationList call reloads.
+                LocationListModel locationList = new LocationListModel();
+
+                foreach (var location in locations)
+                {
+                    locationList.locations.Add(location.ShallowCopy());
+                }
+
+                return locationList;
+            }
+
+
+            public async Task LastUpdated()
+            {
+                var _now = DateTime.Now;
+                // Writes the current time as an epoch to the LocationUpdated pref that
+                // LocationList compares against, then records the same moment locally.
+                await PelbeVanDb.MySQLWorkAsync(PelbeVanDb.UpsertPelbevanPrefByMode("LocationUpdated", PelbeVanHelper1.TimeToEpoch(_now).ToString()), "", "");
+                LastUpdatedTime = _now;
+            }
+
+
+            // Multi-branch location scoping (PelbeVanBranchScope). Locations are GLOBAL: a
+            // location's branch is its outlet_id, and a stock location id LC_<n> maps to
+            // location.id n. INHOUSE / blank / main belong to the Main (Outlet 1) branch.
+            // CentralSync locations bypass the scope. Single-branch: no scoping at all.
+
+            /// In the current branch: single-branch, central-sync, or owned by the current branch.
+            public static bool IsInCurrentBranch(LocationModel x)
+                => !PelbeVanBranchScope.IsMultiBranch || x.locationMore.CentralSync || IsOwnedByCurrentBranch(x);
+
+
+            /// Owned by the current branch by outlet ownership alone (central-sync excluded).
+            private static bool IsOwnedByCurrentBranch(LocationModel x)
+            {
+                int stockBranch = PelbeVanBranchScope.StockBranchId;
+                // On Main, BranchId 0 also counts as owned. Labelled repeats this test inline, so
+                // change both together.
+                return stockBranch == 1
+                    ? (x.BranchId == 0 || x.BranchId == stockBranch)    // Outlet 1 incl. unstamped
+                    : x.BranchId == stockBranch;
+            }
+
+
+            /// Main Stock is shown in single-branch mode and on the main outlet only.
+            public static bool ShowsMainStock
+                => !PelbeVanBranchScope.IsMultiBranch || PelbeVanBranchScope.StockBranchId == 1;
+
+
+            /// SQL predicate on a stock table's location-id column restricting to the
+            /// current branch's locations via the GLOBAL location table (the location id
+            /// is resolved to its outlet_id). On a branch only locations of that outlet
+            /// match; on Main (outlet 1) every location not owned by another outlet matches,
+            /// including empty / "main" / "INHOUSE" ids.
+            /// Single-branch: always 1=1. Usage:  AND {guard}.
+            public static string BranchStockLocCond(string locIdColumn)
+            {
+                // locIdColumn is pasted into the SQL text exactly as given, so callers pass a
+                // column reference such as a table-qualified location-id column. Only the integer
+                // branch id is added alongside it.
+                if (!PelbeVanBranchScope.IsMultiBranch)
+                    return "1=1";
+
+                int bid = PelbeVanBranchScope.StockBranchId;
+                // Turns the stock table's location id into the numeric `location.id`. For example,
+                // "LC_12" becomes 12. NULL, empty, "main" and "INHOUSE" all cast to 0 in MySQL, so
+                // they land on the Main side of the test below.
+                string li = "CAST(REPLACE(COALESCE(" + locIdColumn + ",''),'LC_','') AS UNSIGNED)";
+                // Main (outlet 1) = every location NOT owned by another branch.
+                return bid == 1
+                    ? li + " NOT IN (SELECT `id` FROM `location` WHERE `outlet_id` NOT IN (0," + bid + "))"
+                    : li + " IN (SELECT `id` FROM `location` WHERE `outlet_id` = " + bid + ")";
+            }
+
+
+            /// View-Stocks scope: restricts to the outlets the current view covers. When the
+            /// view includes Main (outlet 1), every location not owned by another outlet matches
+            /// too. No view scope: 1=1.
+            public static string ViewStockLocCond(string locIdColumn)
+            {
+                var viewIds = PelbeVanBranchScope.ViewStockBranchIds;
+                if (viewIds == null)
+                    return "1=1";
+
+                string li = "CAST(REPLACE(COALESCE(" + locIdColumn + ",''),'LC_','') AS UNSIGNED)";
+                string ids = string.Join(",", viewIds);
+                // Example: a view of {1,3} builds `outlet_id NOT IN (0,1,3)`, so Main-style ids
+                // and locations of outlets 1 and 3 match. A view of {2,3} builds `outlet_id IN
+                // (2,3)`, which excludes the ids that cast to 0.
+                return viewIds.Contains(1)
+                    ? li + " NOT IN (SELECT `id` FROM `location` WHERE `outlet_id` NOT IN (0," + ids + "))"
+                    : li + " IN (SELECT `id` FROM `location` WHERE `outlet_id` IN (" + ids + "))";
+            }
+
+
+            /// Does the current branch own this stock location id? Single-branch owns
+            /// everything; empty, "main" and unknown ids belong to Main Stock.
+            public bool OwnsStockLocId(string locId)
+            {
+                if (!global::ZendeRix.cs.PelbeVanBranchScope.IsMultiBranch) return true;
+
+                string id = PelbeVanItemHelper.NormalizeStockLocationId(locId);
+                if (id.Length == 0 || id.Equals("main", StringComparison.OrdinalIgnoreCase)) return ShowsMainStock;
+
+                var loc = locations.FirstOrDefault(x => x.Id == id);
+                // An unknown id falls back to Main Stock ownership here. ReportOwnsStockLocId
+                // instead treats an unknown id as not owned.
+                if (loc == null) return ShowsMainStock;
+
+                return IsOwnedByCurrentBranch(loc);
+            }
+
+
+            /// Does the report's stock scope own this location id? Empty and "main"
+            /// belong to outlet 1; an unknown location is not owned.
+            public bool ReportOwnsStockLocId(string locId)
+            {
+                var reportIds = global::ZendeRix.cs.PelbeVanBranchScope.ReportStockBranchIds;
+                // A null report scope, or a report that sees all stock, owns every id.
+                if (reportIds == null || global::ZendeRix.cs.PelbeVanBranchScope.ReportSeesAllStock) return true;
+
+                string id = PelbeVanItemHelper.NormalizeStockLocationId(locId);
+                if (id.Length == 0 || id.Equals("main", StringComparison.OrdinalIgnoreCase))
+                    return reportIds.Contains(1);
+
+                var loc = locations.FirstOrDefault(x => x.Id == id);
+                // Loaded BranchIds are already mapped from 0 to 1, so unstamped locations count as
+                // outlet 1 here.
+                return loc != null && reportIds.Contains(loc.BranchId);
+            }
+
+
+            /// LocalLocations as a stock report sees them under multi-branch: main (when
+            /// the report owns it), inhouse, then the report-owned non-central-sync
+            /// locations, branch-labelled. Single-branch it is LocalLocations itself.
+            public List<LocationModel> ReportLocalLocations
+            {
+                get
+                {
+                    if (!PelbeVanBranchScope.IsMultiBranch) return LocalLocations;
+
+                    var result = new List<LocationModel>();
+                    // Main Stock is listed only when the report scope includes outlet 1. Inhouse
+                    // Stock is always listed.
+                    if (ReportOwnsStockLocId(""))
+                        result.Add(new LocationModel { Location = "Main Stock", Id = string.Empty });
+                    result.Add(new LocationModel { Location = "Inhouse Stock", Id = "INHOUSE", IsInhouse = true, IsEditable = false });
+                    foreach (var x in AllActive.Where(x => !x.locationMore.CentralSync && ReportOwnsStockLocId(x.Id)))
+                        result.Add(Labelled(x));
+                    return result;
+                }
+            }
+
+
+            private IEnumerable<LocationModel> AllActive => locations
+                .Where(x => x.status != "Disable" && x.ShowInLocal);
+
+
+            // Branch-labelled form of a location: non-central-sync locations that belong to
+            // another outlet carry their branch name ("<loc> — <branch>") so the shared
+            // dropdown is unambiguous. Own locations, single-branch and central-sync → unchanged.
+            private static LocationModel Labelled(LocationModel x)
+            {
+                if (!PelbeVanBranchScope.IsMultiBranch || x.locationMore.CentralSync || string.IsNullOrEmpty(x.BranchName))
+                    return x;
+                int stockBranch = PelbeVanBranchScope.StockBranchId;
+                bool isOwn = stockBranch == 1 ? (x.BranchId == 0 || x.BranchId == stockBranch) : x.BranchId == stockBranch;
+                if (isOwn) return x;
+                // The suffix is set on the ShallowCopy result, not on x, because x is the entry
+                // held in `locations`. Mutating x would rename it in every other list.
+                var dup = x.ShallowCopy();
+                dup.Location = x.Location + " — " + x.BranchName;
+                return dup;
+            }
+
+
+            // Scope-aware location lists. AllActiveLocations returns ALL active locations;
+            // the others are scoped to the current branch in multi-branch mode.
+            public List<LocationModel> AllActiveLocations => AllActive.ToList();
+
+
+            // Main Stock dropdown entry; present only where the stock done there is the
+            // main outlet's. Filtering and stock figures key on empty string for it.
+            private IEnumerable<LocationModel> MainStockEntry => ShowsMainStock
+                ? new[] { new LocationModel { Location = "Main Stock", Id = string.Empty } }
+                : Array.Empty<LocationModel>();
+
+            private string _mainOutletName = "";
+
+            private bool _loadedWithBranch;
+}
         #endregion
     }
 }

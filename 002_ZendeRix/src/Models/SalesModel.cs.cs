@@ -1,3 +1,8 @@
+using System.Collections.Concurrent;
+using System.Collections.ObjectModel;
+using System.Globalization;
+using System.Linq;
+using Newtonsoft.Json;
 using System;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
@@ -132,7 +137,23 @@ namespace ZendeRix.Models
             {
 
             }
-        }
+        
+            public event PropertyChangedEventHandler PropertyChanged;
+
+            protected void OnPropertyChanged([CallerMemberName] string propertyName = null)
+                {
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+                }
+
+            /// <summary>
+            /// Plain auto-properties, so assigning them raises no notice.
+            /// </summary>
+            public double Qty { get; set; } = 0;
+
+            public double items { get; set; } = 0;
+
+            public double Total { get; set; } = 0;
+}
 
         public class salesItemsPreview : IDisposable
         {

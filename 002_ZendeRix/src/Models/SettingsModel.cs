@@ -1,3 +1,48 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using CommunityToolkit.Mvvm.Messaging;
+using System.Diagnostics.CodeAnalysis;
+using ZendeRix.entity;
+using ZendeRix.Server;
+using System.Text.Json;
+using RestSharp;
+using ZendeRix.HelpClasses;
+using System.Net.Http;
+using System.Security.Cryptography.X509Certificates;
+using System.Runtime.CompilerServices;
+using System.Runtime.ConstrainedExecution;
+using System.Resources;
+using SkiaSharp;
+using LiveChartsCore.SkiaSharpView;
+using LiveChartsCore;
+using MySql.Data.MySqlClient;
+using MySqlConnector;
+using ClosedXML.Excel;
+using ZendeRix.DataModel;
+using ZendeRix.Model;
+using System.ComponentModel.DataAnnotations;
+using Microsoft.VisualBasic;
+using System.Security.Policy;
+using Newtonsoft;
+using Newtonsoft.Json.Linq;
+using System.Dynamic;
+using System.Security;
+using System.ComponentModel.DataAnnotations.Schema;
+using System.IO.Ports;
+using static System.Net.WebRequestMethods;
+using System.Transactions;
+using ZendeRix.cs;
+using Telegram.Bot.Requests;
+using Telegram.Bot.Types.ReplyMarkups;
+using Paytm;
+using CommunityToolkit.Mvvm.Messaging.Messages;
+using ZendeRix.Models;
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.IO;
+using static ZendeRix.Models.SettingsModel;
+using ZendeRix;
+using System.CodeDom.Compiler;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -624,6 +669,1469 @@ namespace ZendeRix.Models
                 ReportSettings.Clear();
                 BackupFolder = "backup";
             }
-        }
+        
+        /// <summary>
+        /// Each field below gets a generated property named by dropping the underscore and
+        /// upper-casing the first letter, so _tINAr becomes TINAr and _syncPass becomes SyncPass.
+        /// Bind and assign through those properties. The fields are public, and writing one
+        /// directly raises no change notification. A generated setter notifies only when the new
+        /// value differs from the current one.
+        /// </summary>
+        [ObservableProperty]
+        public string _postAr;
+
+        [ObservableProperty]
+        public string _tINAr;
+
+        [ObservableProperty]
+        public string _crNoAr;
+
+        [ObservableProperty]
+        public string _whatsAppNumberAr;
+
+        [ObservableProperty]
+        public string _mobileAr;
+
+        [ObservableProperty]
+        public string _emailAr;
+
+        [ObservableProperty]
+        public string _CST;
+
+        [ObservableProperty]
+        public bool _Bcd;
+
+        [ObservableProperty]
+        public string _BcdPort;
+
+        /// <summary>
+        /// Until assigned, int fields read 0, bool fields false and string fields null.
+        /// </summary>
+        [ObservableProperty]
+        public int _BcdLength;
+
+        [ObservableProperty]
+        public string _BcdType;
+
+        [ObservableProperty]
+        public int _BcdLedBaud;
+
+        [ObservableProperty]
+        public bool _Tax;
+
+        [ObservableProperty]
+        public bool _Taxi;
+
+        [ObservableProperty]
+        public bool _Defrent;
+
+        [ObservableProperty]
+        public bool _SpeedBoost;
+
+        [ObservableProperty]
+        public bool _MobileOrder;
+
+
+        // Synchronization Memebers
+        [ObservableProperty]
+        public bool _Syc;
+
+
+        [ObservableProperty]
+        public bool _SycDown;
+
+        [ObservableProperty]
+        public string _syncPass;
+
+        [ObservableProperty]
+        public bool _failureAutoManualSync;
+
+
+        // DISPLAY VIEW SETTINGS
+        [ObservableProperty]
+        public bool _MultiPrice;
+
+        [ObservableProperty]
+        public string _counterPref;
+
+
+        // AUTO BACK UP
+        [ObservableProperty]
+        public bool _Backup;
+
+
+        // ITEM TRANSFER TYPE
+        [ObservableProperty]
+        public bool _Retiler;
+
+        [ObservableProperty]
+        public bool _Booking;
+
+        [ObservableProperty]
+        public bool _Ordering;
+
+        [ObservableProperty]
+        public string _Language;
+
+        [ObservableProperty]
+        public bool _DeliveryNote;
+
+        [ObservableProperty]
+        public bool _Estimate;
+
+
+        // DIRECT PRINT SETTINGS
+        [ObservableProperty]
+        public bool _prnPrint;
+
+
+        // COUNTRY SELECTION
+        [ObservableProperty]
+        public string _Country;
+
+        [ObservableProperty]
+        public bool _Customer;
+
+
+        [ObservableProperty] public bool _DCredit;
+
+
+        // POS, ZERO STOCK AND INVENTORY HOLD
+        [ObservableProperty]
+        public bool _PosM;
+
+
+        [ObservableProperty]
+        public bool _ZeroStock;
+
+
+        [ObservableProperty]
+        public bool _AllowZeroStockItemTransfer;
+
+
+            // Debugging için
+            [ObservableProperty]
+            public bool _debug;
+
+
+            // TwoWay için
+            [ObservableProperty]
+            public bool _TwoWay;
+
+
+            // CustCopy ayarı
+            [ObservableProperty]
+            public bool _CustCopy;
+
+
+            // Excel Format ayarı
+            [ObservableProperty]
+            public string _ExcelFormat;
+
+
+
+            // Whatsapp için
+            [ObservableProperty]
+            public bool _Whatsapp;
+
+
+            [ObservableProperty]
+            public bool _WhatsappSale;
+
+
+            // Whatsapp Sevkiyat Motoru
+            [ObservableProperty]
+            public int _WhatsappEngine = 0;
+
+
+            // Email için
+            [ObservableProperty]
+            public bool _EmailEnable;
+
+
+            [ObservableProperty]
+            public bool _EmailSale;
+
+
+            // Smtp için
+            [ObservableProperty]
+            public string _SmtpHost;
+
+
+            /// <summary>
+            /// Stays 0 until assigned, while the SMTP host, user, password and from-address stay
+            /// null.
+            /// </summary>
+            [ObservableProperty]
+            public int _SmtpPort;
+
+
+            [ObservableProperty]
+            public string _SmtpUser;
+
+
+            [ObservableProperty]
+            public string _SmtpPassword;
+
+
+            [ObservableProperty]
+            public string _SmtpFromAddress;
+
+
+            [ObservableProperty]
+            [NotNull]
+            private string _SmtpFromName;
+
+
+            [ObservableProperty]
+            private bool _SmtpUseTls;
+
+
+            [ObservableProperty]
+            [NotNull]
+            private string _EmailGreetings;
+
+
+            [ObservableProperty]
+            private bool _TwoPPrint;
+
+
+            [ObservableProperty]
+            private bool _PrintPreview;
+
+
+            [ObservableProperty]
+            private bool _CounterClosing;
+
+
+            [ObservableProperty]
+            private bool _ReportByClosing;
+
+
+            [ObservableProperty]
+            private bool _SingleCounter;
+
+
+            [ObservableProperty]
+            private bool _PLClosingStock;
+
+
+            [ObservableProperty]
+            private bool _onlineDb;
+
+
+            [ObservableProperty]
+            private bool _ChildPopup;
+
+
+            [ObservableProperty]
+            private bool _printKOTx;
+
+
+            [ObservableProperty]
+            private bool _dailySales;
+
+
+            [ObservableProperty]
+            private bool _bookingDetShow;
+
+
+            [ObservableProperty]
+            [NotNull]
+            private string _barH;
+
+
+            [ObservableProperty]
+            [NotNull]
+            private string _barW;
+
+
+            [ObservableProperty]
+            private double _barOffset;
+
+
+            [ObservableProperty]
+            private double _barGapV;
+
+
+            [ObservableProperty]
+            private double _barGapH;
+
+
+            [ObservableProperty]
+            private bool _barTwoLable;
+
+
+            [ObservableProperty]
+            private bool _barPeel;
+
+
+            [ObservableProperty]
+            private int _pageSize;
+
+
+            [ObservableProperty]
+            private bool _barCutter;
+
+            [ObservableProperty] bool barPartialCutter;
+
+            [ObservableProperty] bool barTear;
+
+            [ObservableProperty] bool prnUseCustomTemplate;
+
+            [ObservableProperty] string prnTemplate;
+
+            [ObservableProperty] string prnLanguage;
+
+            [ObservableProperty] double prnXOffset;
+
+            [ObservableProperty] bool chequeManDate;
+
+            [ObservableProperty] bool showBatchNo;
+
+            [ObservableProperty] bool batchAutoGen;
+
+            [ObservableProperty] string batchFormat;
+
+            [ObservableProperty] string batchPref;
+
+            [ObservableProperty] string batchSuff;
+
+            /// <summary>
+            /// Screens bind to this as SPriceText.
+            /// </summary>
+            [ObservableProperty] string sPriceText;
+
+            [ObservableProperty] string whatappApi;
+
+
+
+
+
+            [ObservableProperty]
+            private int _whatappPromoLimit;
+
+
+
+
+
+
+            [ObservableProperty]
+
+            private string _whatappGreetings;
+
+
+
+
+
+
+            [ObservableProperty]
+
+            private string _extTime;
+
+
+
+
+
+
+            [ObservableProperty]
+
+            private string _telegramNo;
+
+
+
+
+
+
+            [ObservableProperty]
+
+            private string _settingsPassword;
+
+
+
+
+
+
+            [ObservableProperty]
+
+            private string _billPrinter1;
+
+
+
+
+
+
+            [ObservableProperty]
+
+            private string _masterPrinter;
+
+
+
+
+
+
+            [ObservableProperty]
+
+            private string _taxType;
+
+
+
+
+
+
+            [ObservableProperty]
+
+            private string _barcodePrinter;
+
+
+
+
+
+
+            [ObservableProperty]
+
+            private string _estimatePrinter;
+
+
+
+
+
+
+            [ObservableProperty]
+
+            private string _orderPrinter;
+
+
+
+
+
+
+            [ObservableProperty]
+
+            private string _billPrinter2;
+
+
+
+
+
+
+            [ObservableProperty]
+
+            private string _billPrinter3;
+
+
+
+
+
+
+            [ObservableProperty]
+
+            private string _billPrinter4;
+
+
+
+
+
+            /// <summary>
+            /// The four IsRemote flags are separate fields from BillPrinter1 to BillPrinter4.
+            /// Nothing in this class keeps a flag in step with its printer name.
+            /// </summary>
+            [ObservableProperty]
+            private bool _billPrinterIsRemote1;
+
+
+
+
+            [ObservableProperty]
+            private bool _billPrinterIsRemote2;
+
+
+
+
+            [ObservableProperty]
+            private bool _billPrinterIsRemote3;
+
+
+
+
+            [ObservableProperty]
+            private bool _billPrinterIsRemote4;
+
+
+
+
+            [ObservableProperty]
+            private bool _estimatePrinterIsRemote;
+
+
+
+
+            [ObservableProperty]
+            private bool _barcodePrinterIsRemote;
+
+
+
+
+            /// <summary>
+            /// This class has a remote id field only for slot 1, and it starts at 0.
+            /// </summary>
+            [ObservableProperty]
+            private int _billPrinterRemoteId1;
+
+
+
+            [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+            private int _billPrinterRemoteId2;
+
+
+            [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+            private int _billPrinterRemoteId3;
+
+
+            [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+            private int _billPrinterRemoteId4;
+
+
+            [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+            private int _estimatePrinterRemoteId;
+
+
+            [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+            private int _barcodePrinterRemoteId;
+
+
+            [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+            private bool _kOTPrinterIsRemote;
+
+
+            [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+            private int _kOTPrinterRemoteId;
+
+
+            [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+            private string _kOTPrinterLocal;
+
+
+            [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+            private bool _floorPrinterIsRemote;
+
+
+            [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+            private bool _masterKotIsRemote;
+
+
+            [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+            private bool _kotPrintOnDesktop;
+
+
+            [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+            private bool _kotPrintOnPwa;
+
+
+            [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+            private bool _masterKotOnDesktop;
+
+            [ObservableProperty]
+            bool masterKotOnPwa = true;
+
+            [ObservableProperty]
+            int masterPrinterRemoteId = 0;
+
+
+            [ObservableProperty]
+            bool printServerAlertSound;
+
+            [ObservableProperty]
+            string printMethod = "";
+
+            [ObservableProperty]
+            string accountName = "";
+
+            [ObservableProperty]
+            string accountNumber = "";
+
+            [ObservableProperty]
+            string bankName = "";
+
+            [ObservableProperty]
+            string bankBranch = "";
+
+            [ObservableProperty]
+            string bankIFSC = "";
+
+            [ObservableProperty]
+            string upiVpa = "";
+
+            [ObservableProperty]
+            string tCondition = "";
+
+
+            [ObservableProperty]
+            bool masterFloorPrinter = false;
+
+
+            [ObservableProperty]
+            bool allOrderPrint = false;
+
+            [ObservableProperty]
+            bool runningOrderFloorPrint = false;
+
+            [ObservableProperty]
+            bool cancelOrderFloorPrint = false;
+
+            [ObservableProperty]
+            bool counterBillPrint = false;
+
+            [ObservableProperty]
+            bool payLaterFloorPrint = false;
+
+
+            [ObservableProperty]
+            bool allOrderPrintPwa = false;
+
+            [ObservableProperty]
+            bool runningOrderFloorPrintPwa = false;
+
+            [ObservableProperty]
+            bool cancelOrderFloorPrintPwa = false;
+
+            [ObservableProperty]
+            bool counterBillPrintPwa = false;
+
+
+            [ObservableProperty]
+            bool finalInvoiceFloorPrint = false;
+
+            [ObservableProperty] private bool _finalInvoiceFloorPrintPwa = false;
+
+            [ObservableProperty] private bool _blockPayLaterCounterDesktop = false;
+
+            [ObservableProperty] private bool _blockPayLaterCounterPwa = false;
+
+            [ObservableProperty] private bool _blockFinalInvoiceCounterDesktop = false;
+
+            [ObservableProperty] private bool _blockFinalInvoiceCounterPwa = false;
+
+            [ObservableProperty] private bool _payLaterFloorPrintPwa = false;
+
+            /// <summary>
+            /// There are exactly seven floor desktop slots, each off by default.
+            /// </summary>
+            [ObservableProperty] private bool _floorDesktop1 = false;
+
+            [ObservableProperty] private bool _floorDesktop2 = false;
+
+            [ObservableProperty] private bool _floorDesktop3 = false;
+
+            [ObservableProperty] private bool _floorDesktop4 = false;
+
+            [ObservableProperty] private bool _floorDesktop5 = false;
+
+            [ObservableProperty] private bool _floorDesktop6 = false;
+
+            [ObservableProperty] private bool _floorDesktop7 = false;
+
+            [ObservableProperty]
+            private bool _floorDesktop8;
+
+            [ObservableProperty]
+            private bool _floorDesktop9;
+
+            [ObservableProperty]
+            private bool _floorDesktop10;
+
+            [ObservableProperty]
+            private bool _floorDesktop11;
+
+            [ObservableProperty]
+            private bool _floorDesktop12;
+
+
+            [ObservableProperty]
+            private bool _floorPwa1;
+
+            [ObservableProperty]
+            private bool _floorPwa2;
+
+            [ObservableProperty]
+            private bool _floorPwa3;
+
+            [ObservableProperty]
+            private bool _floorPwa4;
+
+            [ObservableProperty]
+            private bool _floorPwa5;
+
+            [ObservableProperty]
+            private bool _floorPwa6;
+
+            [ObservableProperty]
+            private bool _floorPwa7;
+
+            [ObservableProperty]
+            private bool _floorPwa8;
+
+            [ObservableProperty]
+            private bool _floorPwa9;
+
+            [ObservableProperty]
+            private bool _floorPwa10;
+
+            [ObservableProperty]
+            private bool _floorPwa11;
+
+            [ObservableProperty]
+            private bool _floorPwa12;
+
+
+            /// <summary>
+            /// Printers exist only for floors 1 to 6, though the switches go up to 12. Each name
+            /// starts as an empty string, not null.
+            /// </summary>
+            [ObservableProperty]
+            private string _floorPrinter1 = "";
+
+            [ObservableProperty]
+            private string _floorPrinter2 = "";
+
+            [ObservableProperty]
+            private string _floorPrinter3 = "";
+
+            [ObservableProperty]
+            private string _floorPrinter4 = "";
+
+            [ObservableProperty]
+            private string _floorPrinter5 = "";
+
+            [ObservableProperty]
+            private string _floorPrinter6 = "";
+
+            [ObservableProperty]
+            public string _floorPrinter7;
+
+            [ObservableProperty]
+            public string _floorPrinter8;
+
+            [ObservableProperty]
+            public string _floorPrinter9;
+
+            [ObservableProperty]
+            public string _floorPrinter10;
+
+            [ObservableProperty]
+            public string _floorPrinter11;
+
+            [ObservableProperty]
+            public string _floorPrinter12;
+
+
+            /// <summary>
+            /// Remote ids are 0 until assigned, and only floors 1 to 6 have one.
+            /// </summary>
+            [ObservableProperty]
+            public int _floorPrinterRemoteId1;
+
+            [ObservableProperty]
+            public int _floorPrinterRemoteId2;
+
+            [ObservableProperty]
+            public int _floorPrinterRemoteId3;
+
+            [ObservableProperty]
+            public int _floorPrinterRemoteId4;
+
+            [ObservableProperty]
+            public int _floorPrinterRemoteId5;
+
+            [ObservableProperty]
+            public int _floorPrinterRemoteId6;
+
+            [ObservableProperty]
+            public int _floorPrinterRemoteId7;
+
+            [ObservableProperty]
+            public int _floorPrinterRemoteId8;
+
+            [ObservableProperty]
+            public int _floorPrinterRemoteId9;
+
+            [ObservableProperty]
+            public int _floorPrinterRemoteId10;
+
+            [ObservableProperty]
+            public int _floorPrinterRemoteId11;
+
+            [ObservableProperty]
+            public int _floorPrinterRemoteId12;
+
+
+            /// <summary>
+            /// These two grouping flags are independent fields, so both can be true at the same
+            /// time.
+            /// </summary>
+            [ObservableProperty]
+            public bool _printKOTGroupPrinter;
+
+            [ObservableProperty]
+            public bool _printKOTGroupCategory;
+
+            [ObservableProperty]
+            public string _kotGroupOrder;
+
+
+            [ObservableProperty]
+            public string _paytmURL;
+
+            [ObservableProperty]
+            public string _paytmMID;
+
+            [ObservableProperty]
+            public string _paytmPosId;
+
+            [ObservableProperty]
+            public string _paytmKey;
+
+            [ObservableProperty]
+            public string _paytmVersion;
+
+            [ObservableProperty]
+            public string _paytmClientId;
+
+            /// <summary>
+            /// Defaults to false, so this service stays off until it is set.
+            /// </summary>
+            [ObservableProperty]
+            public bool _paytmPosEnabled;
+
+            [ObservableProperty]
+            public string _paytmPosPaymentMode;
+
+
+            /// <summary>
+            /// Defaults to false, so this service stays off until it is set.
+            /// </summary>
+            [ObservableProperty]
+            public bool _pineLabsEnabled;
+
+            [ObservableProperty]
+            public string _pineLabsIntegrationType;
+
+            [ObservableProperty]
+            public string _pineLabsBaseUrl;
+
+            [ObservableProperty]
+            public string _pineLabsMerchantId;
+
+            [ObservableProperty]
+            public string _pineLabsSecurityToken;
+
+
+            [ObservableProperty]
+            public partial string PineLabsClientId { get; set; }
+
+
+            [ObservableProperty]
+            public partial string PineLabsStoreId { get; set; }
+
+
+            [ObservableProperty]
+            public partial string PineLabsComPort { get; set; }
+
+
+            /// <summary>
+            /// Baud rate and data bits start at 0 until assigned.
+            /// </summary>
+            [ObservableProperty]
+            public partial int PineLabsBaudRate { get; set; }
+
+
+            [ObservableProperty]
+            public partial int PineLabsDataBits { get; set; }
+
+
+            /// <summary>
+            /// Parity and stop bits are held as text rather than as System.IO.Ports enum values, so
+            /// any conversion happens where they are read.
+            /// </summary>
+            [ObservableProperty]
+            public partial string PineLabsParity { get; set; }
+
+
+            [ObservableProperty]
+            public partial string PineLabsStopBits { get; set; }
+
+
+            // Geidea Settings
+            [ObservableProperty]
+            public partial bool GeideaEnabled { get; set; }
+
+
+            [ObservableProperty]
+            public partial string GeideaPublicKey { get; set; }
+
+
+            [ObservableProperty]
+            public partial string GeideaApiPassword { get; set; }
+
+
+            [ObservableProperty]
+            public partial string GeideaRegion { get; set; }
+
+
+            [ObservableProperty]
+            public partial string GeideaCurrency { get; set; }
+
+
+            [ObservableProperty] private string _geideaCallbackUrl;
+
+
+            [ObservableProperty] private string _geideaIntegrationType;
+
+
+            // ECR
+            [ObservableProperty] private string _geideaEcrIp;
+
+
+            [ObservableProperty] private int _geideaEcrPort;
+
+
+            [ObservableProperty]
+            private bool _geideaEcrScanning;
+
+
+            [ObservableProperty] private string _estformCust;
+
+
+
+            [ObservableProperty] private string _orderformCust;
+
+
+
+            [ObservableProperty] private string _returnformCust;
+
+
+            [ObservableProperty]
+            private bool _printDesignPrev;
+
+
+            [ObservableProperty]
+            private bool _editItemNew;
+
+            [ObservableProperty]
+            private bool _itemsListCardView;
+
+
+            [ObservableProperty]
+            private bool _forceAddItem;
+
+
+
+            [ObservableProperty] private string _checkIn;
+
+
+            [ObservableProperty] private string _checkOut;
+
+
+            /// <summary>
+            /// Each order channel pairs a printer name with an integer remote id, so a new channel
+            /// needs both fields.
+            /// </summary>
+            [ObservableProperty] private string _masterPrinterTable;
+
+
+            [ObservableProperty] private int _masterPrinterRemoteIdTable;
+
+
+            [ObservableProperty] private string _masterPrinterDelivery;
+
+
+            [ObservableProperty] private int _masterPrinterRemoteIdDelivery;
+
+            [ObservableProperty] private string _masterPrinterTakeAway;
+
+
+            [ObservableProperty] private int _masterPrinterRemoteIdTakeAway;
+
+
+            [ObservableProperty] private string _masterPrinterOnline;
+
+
+            [ObservableProperty] private int _masterPrinterRemoteIdOnline;
+
+
+            /// <summary>
+            /// Runs only when Syc actually changes value, and restarts the loop even when it is
+            /// switched off.
+            /// </summary>
+            partial void OnSycChanged(bool value)
+            {
+                if (value)
+                {
+                    // Writes the backing field rather than the SycDown property, so
+                    // OnSycDownChanged does not fire back and the loop restarts once per toggle.
+                    _SycDown = false;
+                }
+
+                // Restart the sync loop
+                SyncDB.RestartSyncLoop();
+            }
+
+            /// <summary>
+            /// Mirror of OnSycChanged: switching down-sync on turns up-sync off, so at most one
+            /// direction is ever switched on through these hooks.
+            /// </summary>
+            partial void OnSycDownChanged(bool value)
+            {
+                if (value)
+                {
+                    // Field write skips the Syc setter, avoiding a second restart and a loop
+                    // between the two hooks.
+                    _Syc = false;
+                }
+
+                // Restart the sync loop
+                SyncDB.RestartSyncLoop();
+            }
+
+
+            [ObservableProperty]
+            [property: ExcludeFromCodeCoverage]
+            bool firstTableSelection;
+
+
+            [ObservableProperty]
+            [property: ExcludeFromCodeCoverage]
+            string custDisplayId;
+
+
+            [ObservableProperty]
+            [property: ExcludeFromCodeCoverage]
+            bool custDisplayAlwaysOpen;
+
+
+            [ObservableProperty]
+            [property: ExcludeFromCodeCoverage]
+            int newCustInterval;
+
+
+            [ObservableProperty]
+            [property: ExcludeFromCodeCoverage]
+            string newCustPrinter;
+
+
+            [ObservableProperty]
+            [property: ExcludeFromCodeCoverage]
+            bool multiPelbeVan;
+
+
+            [ObservableProperty]
+            [property: ExcludeFromCodeCoverage]
+            string myInvoiceApiKey;
+
+
+            [ObservableProperty]
+            [property: ExcludeFromCodeCoverage]
+            string myInvoiceVenderId;
+
+            [ObservableProperty]
+            [property: ExcludeFromCodeCoverage]
+            bool myInvoiceEnable = false;
+
+
+            // Export settings per report
+            [ObservableProperty]
+            [property: ExcludeFromCodeCoverage]
+            List<ReportExportSettings> reportSettings;
+
+
+            /// <summary>
+            /// CardPosEnabled has no backing field of its own here, so bindings must be told to
+            /// re-read it when a provider flag changes.
+            /// </summary>
+            partial void OnPaytmPosEnabledChanged(bool value)
+            {
+                OnPropertyChanged(nameof(CardPosEnabled));
+            }
+
+
+            partial void OnPineLabsEnabledChanged(bool value)
+            {
+                OnPropertyChanged(nameof(CardPosEnabled));
+                // Any exception from refreshing QR providers is discarded, so toggling the flag
+                // always completes.
+                try { RefreshQrProviders(); } catch { }
+            }
+
+
+            [ObservableProperty]
+            [property: ExcludeFromCodeCoverage]
+            string backupFolder;
+
+            partial void OnBcdTypeChanged(string value)
+            {
+                OnPropertyChanged(nameof(BcdIsLed));
+            }
+
+
+            partial void OnGeideaEnabledChanged(bool value) => OnPropertyChanged(nameof(CardPosEnabled));
+
+
+            /// <summary>
+            /// This is kept out of the JSON, so each load starts with a fresh, empty counter.
+            /// </summary>
+            [JsonIgnore]
+            public WhatsAppNosCounter _WATemp { get; set; } = new WhatsAppNosCounter();
+
+
+            private LeadWorkflowSettings _leadWorkflow = new LeadWorkflowSettings();
+
+            /// <summary>
+            /// Newtonsoft writes these public auto-properties under their exact names, lowercase
+            /// and spelling included. Renaming one changes its JSON key, and a settings file saved
+            /// earlier will no longer fill it.
+            /// </summary>
+            public string barcode { get; set; } = "";
+
+            public string bankid { get; set; } = "0";
+
+            public double roundoffby { get; set; } = 1;
+
+            public string roundoffbenefits { get; set; } = "auto";
+
+            public string currency { get; set; } = "";
+
+
+            // PWA Alert Settings
+            private bool _pwaAlertsEnabled = true;
+
+            private int _pwaAlertSeconds = 5; // 5 seconds default
+
+
+            private string _ShopName = "PelbeVan v5.0";
+
+            private string _sysid = "";
+
+            /// <summary>
+            /// An [ObservableProperty] field is private, so Newtonsoft skips it and writes the
+            /// generated public property instead. The toolkit drops the underscore and capitalises
+            /// the first letter, so _subName is saved as "SubName". Renaming the field renames the
+            /// key.
+            /// </summary>
+            [ObservableProperty] private string _subName = "";
+
+            private string _address2 = "";
+
+            [ObservableProperty] private string _tradeName = string.Empty;
+
+            private string _address3 = "";
+
+            private string _address4 = "";
+
+            private string _address5 = "";
+
+            private string _itemUrl = "";
+
+            /// <summary>
+            /// The generated name keeps the inner capitals, so this one is saved as "TIN", and
+            /// _crNo below as "CrNo".
+            /// </summary>
+            [ObservableProperty] private string _tIN = "";
+
+            [ObservableProperty] private string _whatsAppNumber = "";
+
+            [ObservableProperty] private string _crNo = "";
+
+            [ObservableProperty] private string _mobile = "";
+
+            [ObservableProperty] private string _email = "";
+
+            [ObservableProperty] private string _post = "";
+
+            // Phase 14.6: Language-suffixed location fields
+            [ObservableProperty] private string _shopNameAr = "";
+
+            [ObservableProperty] private string _tradeNameAr = "";
+
+            [ObservableProperty] private string _subNameAr = "";
+
+            [ObservableProperty] private string _address2Ar = "";
+
+            [ObservableProperty] private string _address3Ar = "";
+
+            [ObservableProperty] private string _address4Ar = "";
+
+            [ObservableProperty] private string _address5Ar = "";
+
+            private string _Logo = "";
+
+            private string _bsd = "";
+
+
+            // BackUp On Saving
+            private bool _singlescan = true;
+
+            private bool _autoclosing = true;
+
+            private bool _RecCloseWindowCheck = true;
+
+
+
+            public Boolean rountoffCash { get; set; } = true;
+
+            /// <summary>
+            /// This is runtime state only. It is not saved, so it is empty after every load.
+            /// </summary>
+            [JsonIgnore] public string lastcus { get; set; } = "";
+
+            public int searchLimit { get; set; } = 25;
+
+            private bool _isSale = true;
+
+
+
+            private string _itemLocationId = "";
+
+            private bool _printKOT = true;
+
+            private string _AddTimeP = "";
+
+            private string _Addamd = "";
+
+            
+            // File Transfer Settings
+            private string _FileServerShareRoot = "";
+
+            private string _FileServerLocalCache = "";
+
+            /// <summary>
+            /// This is a long so the byte figure stays in range. 5120 × 1024 × 1024 = 5,368,709,120
+            /// bytes, which is above int.MaxValue (2,147,483,647).
+            /// </summary>
+            private long _FileServerCacheLimitMB = 5120; // 5 GB default
+
+            private bool _Telegram = true;
+
+            private int _TabOrderSec = 10;
+
+            /// <summary>
+            /// This is not written to the settings file, so it is empty after each load until it is
+            /// set at runtime.
+            /// </summary>
+            [JsonIgnore] public string staff_id { get; set; } = "";
+
+            private string _custDisplayWelcomeHeader = "";
+
+            private string _custDisplayWelcomeMessage = "";
+
+            private string _custDisplayFooterHeader1 = "";
+
+            private string _custDisplayFooterMessage1 = "";
+
+            private string _custDisplayFooterHeader2 = "";
+
+            private string _custDisplayFooterMessage2 = "";
+
+            private int _custDisplayWelcomeHeaderSize = 12;
+
+            private int _custDisplayWelcomeMessageSize = 12;
+
+            private int _custDisplayFooterHeaderSize = 12;
+
+            private int _custDisplayFooterMessageSize = 12;
+
+            private int _custDisplayBodyFontSize = 12;
+
+            private string _dt3Group = "Vat";
+
+            public string POSSearchType { get; set; } = "Item";
+
+            public bool SearUID { get; set; } = true;
+
+            public bool SearCode { get; set; } = true;
+
+            public bool SearName { get; set; } = true;
+
+
+            public bool SearDescri { get; set; } = true;
+
+            public bool SearNameAli { get; set; } = true;
+
+            private string _rfid_ip = "";
+
+
+            private int _rfid_port = 10006;
+
+            public int voiceAlternate { get; set; } = 1;
+
+            public int voiceVolume { get; set; } = 50;
+
+            public UISettings UI { get; set; } = new UISettings();
+
+
+
+            private TataSmartFlo _tataSmartFlo = new();
+
+            private PhonePeDqr _phonePe = new();
+
+            private PaytmQr _paytm = new();
+
+
+            // QR Settings
+            private string _qrProvider = "Normal Dynamic QR";
+
+            /// <summary>
+            /// The list is pre-filled and ignored by JSON. It is neither saved nor refilled on
+            /// load, so it always starts with exactly this one entry.
+            /// </summary>
+            [JsonIgnore] public ObservableCollection<string> AvailableQrProviders { get; } = new ObservableCollection<string> { "Normal Dynamic QR" };
+
+
+            //it to make unique for every device version5
+            public ObservableCollection<BillJsonInfo> BillList1 { get; set; } = new();
+
+            public ObservableCollection<BillJsonInfo> BillList2 { get; set; } = new();
+
+            public ObservableCollection<BillJsonInfo> BillList3 { get; set; } = new();
+
+            public ObservableCollection<BillJsonInfo> BillList4 { get; set; } = new();
+
+            public ObservableCollection<BillJsonInfo> EstimateList { get; set; } = new();
+
+            public ObservableCollection<BillJsonInfo> OrderFormList { get; set; } = new();
+
+            public ObservableCollection<BillJsonInfo> ReturnFormList { get; set; } = new();
+
+            public ObservableCollection<BillJsonInfo> BarcodeList { get; set; } = new();
+
+            private string _barcodePrintType = "Normal";
+
+            private string _billform1 = "";
+
+            private string _billform2 = "";
+
+            private string _billform3 = "";
+
+            private string _billform4 = "";
+
+
+            private string _Estform = "";
+
+            private string _Orderform = "";
+
+            private string _Returnform = "";
+
+
+            // -------------- Customer Entry Forms --------------
+            private string _billform1Cust = "";
+
+            private string _billform2Cust = "";
+
+            private string _billform3Cust = "";
+
+            private string _billform4Cust = "";
+
+            private string _form = "";
+
+            private string _estimate = "";
+
+            //---------------------------------------------------------
+            public ObservableCollection<EsslModel> essl { get; set; } = new();
+
+            private bool _IsDarkTheme = true;
+
+
+
+            /// <summary>
+            /// This is a two-letter language code; "ar" is Arabic.
+            /// </summary>
+            public string ItemTranslateLang { get; set; } = "ar";
+
+            public bool AlwaysIsSale { get; set; } = true;
+
+
+            
+            public CusReport _CusReport { get; set; } = new CusReport();
+
+
+
+            
+            
+            public Dbconfig MainDb { get; set; } = new Dbconfig();
+
+            public Dbconfig Cen { get; set; } = new Dbconfig();
+
+            public Dbconfig Sync { get; set; } = new Dbconfig();
+
+            public WooSettings Woo { get; set; } = new WooSettings();
+
+
+            /// <summary>
+            /// This is one entry in a bill, estimate, order, return or barcode form list. Only
+            /// IsDefault and PrintType raise change notifications, so a changed Name is not pushed
+            /// to bound views.
+            /// </summary>
+            public class BillJsonInfo : INotifyPropertyChanged
+            {
+                private bool _IsDefault;
+                public event PropertyChangedEventHandler PropertyChanged;
+                protected void OnPropertyChanged([CallerMemberName] string propertyName = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+
+                /// <summary>
+                /// The equality check stops a binding that writes back the same value from raising
+                /// another change, which would otherwise loop.
+                /// </summary>
+                public bool IsDefault { get => _IsDefault; set { if (_IsDefault == value) return; _IsDefault = value; OnPropertyChanged("IsDefault"); } }
+                /// <summary>
+                /// A new array is built on every read and is not saved. The default PrintType
+                /// "Normal" is its first entry.
+                /// </summary>
+                [JsonIgnore] public string[] PrintTypes => new string[] { "Normal", "PRN Barcode" };
+                public string PrintType { get => _PrintType; set { if (_PrintType == value) return; _PrintType = value; OnPropertyChanged("PrintType"); } }
+                public string Name { get; set; } = "";
+                private string _PrintType = "Normal";
+            }
+
+
+            public partial class TataSmartFlo : INotifyPropertyChanged, IDisposable
+            {
+                private bool _enable;
+                public event PropertyChangedEventHandler PropertyChanged;
+                protected void OnPropertyChanged([CallerMemberName] string propertyName = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+
+                public bool enable { get => _enable; set { if (_enable == value) return; _enable = value; OnPropertyChanged("enable"); } }
+                public string apiUrl { get => _apiUrl; set { if (_apiUrl == value) return; _apiUrl = value; OnPropertyChanged("apiUrl"); } }
+                public string key { get => _key; set { if (_key == value) return; _key = value; OnPropertyChanged("key"); } }
+
+                /// <summary>
+                /// Dispose frees nothing. It only resets the values to disabled and empty, and the
+                /// object stays usable afterwards. Each setter still raises PropertyChanged, so
+                /// bound views see the cleared values, with enable going false before the URL and
+                /// key are blanked.
+                /// </summary>
+                public void Dispose()
+                {
+                    enable = false;
+                    apiUrl = "";
+                    key = "";
+                }
+            }
+
+            string _DeliveryOrderInvoiceTypes = "All";
+
+            public ObservableCollection<BillJsonInfo> SchemaCreditNoteFormList { get; set; } = new ObservableCollection<BillJsonInfo>();
+
+            string _SchemaCreditNoteform = "";
+
+            public string ItemListSearchSort { get; set; } = "uid";
+
+            
+            /// <summary>
+            /// The source generator turns each field here into a public property by dropping the
+            /// leading underscore and capitalising the first letter, so _SelectedTabIndex becomes
+            /// SelectedTabIndex. Renaming a field renames the property that Dispose and any
+            /// bindings refer to.
+            /// </summary>
+            [ObservableProperty] private int _SelectedTabIndex;
+}
     }
 }

@@ -1,3 +1,4 @@
+using System.Data.Common;
 using Newtonsoft.Json;
 using ZendeRix.Constants;
 using ZendeRix.Models;
@@ -625,5 +626,217 @@ namespace ZendeRix.cs
             }
             return groupsPerDay.ToDictionary(kv => kv.Key, kv => kv.Value.Count);
         }
-    }
+    
+
+        /// <summary>
+        /// Checks whether the given resource is already booked in an overlapping slot.
+        /// </summary>
+        private static async Task<bool> HasResourceConflictAsync(string resource, DateTime start, DateTime end)
+        {
+            if (string.IsNullOrWhiteSpace(resource)) return false;
+
+            // Half-open overlap test: an existing row clashes when it starts before the new end
+            // and ends after the new start, so 10:00–10:30 and 10:30–11:00 can share a resource. A
+            // point-in-time booking has start equal to end, so it only clashes with rows that span
+            // that instant. Cancelled and NoShow rows free the resource.
+            int.TryParse(await PelbeVanDb.MySQLStringAsync(
+                "SELECT COUNT(*) FROM `service_booking` WHERE `Resource` = @Res " +
+                "AND `BookingTime` < @End AND `EndTime` > @Start " +
+                "AND `Status` NOT IN ('Cancelled','NoShow');",
+                new Dictionary<string, object>
+                {
+                    ["@Res"]   = resource.Trim(),
+                    ["@Start"] = start.ToString("yyyy-MM-dd HH:mm:ss"),
+                    ["@End"]   = end.ToString("yyyy-MM-dd HH:mm:ss"),
+                }), out int count);
+            return count > 0;
+        }
+
+
+        /// <summary>
+        /// All active bookings overlapping the range, as (resource, start, end).
+        /// </summary>
+        public static async Task<List<(string resource, DateTime start, DateTime end)>> GetResourceBusyAsync(
+            DateTime start, DateTime end)
+        {
+            var list = new List<(string, DateTime, DateTime)>();
+            const string sql =
+                "SELECT `Resource`,`BookingTime`,`EndTime` FROM `service_booking` " +
+                "WHERE `Resource` <> '' AND `BookingTime` < @End AND `EndTime` > @Start " +
+                "AND `Status` NOT IN ('Cancelled','NoShow');";
+            await foreach (var (res, s, e) in PelbeVanDb.MySQLStreamAsync(sql, r => (
+                           r.GetString(r.GetOrdinal("Resource")),
+                           r.GetDateTime(r.GetOrdinal("BookingTime")),
+                           r.GetDateTime(r.GetOrdinal("EndTime"))),
+                           "", new Dictionary<string, object>
+                           {
+                               ["@Start"] = start.ToString("yyyy-MM-dd HH:mm:ss"),
+                               ["@End"]   = end.ToString("yyyy-MM-dd HH:mm:ss"),
+                           }))
+                list.Add((res, s, e));
+            return list;
+        }
+
+
+        private static async Task<int> CountActiveAsync(string typeKey, DateTime date, TimeSpan? time = null)
+        {
+            // With a time, only rows starting at exactly that date and time count toward the slot.
+            // The hh format keeps only the hours part of the TimeSpan. Without a time, the window
+            // is the whole calendar day by start time, so a multi-day stay counts only on its
+            // first day.
+            string where = time.HasValue
+                ? $"SELECT COUNT(*) FROM `service_booking` WHERE `BookingType` = @Type AND `BookingTime` = '{date:yyyy-MM-dd} {time.Value:hh\\:mm\\:ss}' AND `Status` NOT IN ('Cancelled','NoShow')"
+                : $"SELECT COUNT(*) FROM `service_booking` WHERE `BookingType` = @Type AND `BookingTime` >= '{date:yyyy-MM-dd}' AND `BookingTime` < DATE_ADD('{date:yyyy-MM-dd}', INTERVAL 1 DAY) AND `Status` NOT IN ('Cancelled','NoShow')";
+
+            int.TryParse(await PelbeVanDb.MySQLStringAsync($"{where};",
+                new Dictionary<string, object> { ["@Type"] = typeKey ?? "" }), out int n);
+            return n;
+        }
+
+
+        // ── Save ─────────────────────────────────────────────────────
+        /// <summary>Creates a booking (or several bookings, one per assigned resource).</summary>
+        public static async Task<(bool ok, string message)> SaveBookingAsync(
+            ServiceBookingModel b,
+            List<string> tables = null,
+            string floorId = "")
+        {
+            var s = await LoadSettingsAsync();
+            if (!s.Enabled)
+                return (false, lang.BookingSystemDisabled);
+            // A null model also returns here instead of throwing.
+            if (string.IsNullOrWhiteSpace(b?.CustomerName))
+                return (false, lang.EnterCustomerName);
+            // Only dates are compared, so today is accepted at any time of day.
+            if (b.BookingDate.Date < DateTime.Today)
+                return (false, lang.BookingPastDate);
+
+            // Falls back to the first enabled type, or to Appointment when none is enabled.
+            if (string.IsNullOrEmpty(b.BookingType))
+                b.BookingType = s.EnabledTypes.FirstOrDefault() ?? "Appointment";
+
+            var cfg = s.ConfigFor(b.BookingType);
+
+            // Zero means no limit. With 30 days on 1 June, 1 July is accepted and 2 July refused.
+            if (cfg.AdvanceBookingDays > 0 && b.BookingDate.Date > DateTime.Today.AddDays(cfg.AdvanceBookingDays))
+                return (false, string.Format(lang.BookingTooFarAhead, cfg.AdvanceBookingDays));
+
+            DateTime start, end;
+
+            // Rooms skip the per-slot check. Only the daily limit and resource clashes apply to
+            // them.
+            if (b.BookingType == "Room")
+            {
+                // Room = stay from BookingDate to EndDate, with fixed check-in / check-out.
+                if (b.EndDate.Date <= b.BookingDate.Date)
+                    return (false, lang.InvalidCheckOut);
+                // The caller's time is replaced by the check-in time. With the 12:00 and 11:00
+                // defaults, a stay from the 3rd to the 5th gives 2820 minutes (47 hours).
+                b.BookingTime = ParseHm(cfg.CheckInTime, new TimeSpan(12, 0, 0));
+                start = b.BookingDate.Date + b.BookingTime;
+                end   = b.EndDate.Date + ParseHm(cfg.CheckOutTime, new TimeSpan(11, 0, 0));
+                b.DurationMin = (int)(end - start).TotalMinutes;
+            }
+            else if (BookingSystemSettings.IsOpenEnded(b.BookingType))
+            {
+                // Table / Restaurant = a reservation with no fixed length (one point in time).
+                b.EndDate = b.BookingDate.Date;
+                b.DurationMin = 0;
+                start = b.BookingAt;
+                end   = start;
+
+                if (cfg.PerSlotLimit > 0 && await CountActiveAsync(b.BookingType, b.BookingDate, b.BookingTime)
+                        >= cfg.PerSlotLimit)
+                    return (false, lang.BookingSlotFull);
+            }
+            else
+            {
+                b.EndDate = b.BookingDate.Date;
+                // Length comes from settings by type and resource, and any DurationMin already on
+                // the model is overwritten.
+                b.DurationMin = s.DurationFor(b.BookingType, b.Resource);
+                start = b.BookingAt;
+                end   = start.AddMinutes(b.DurationMin);
+
+                // Slot capacity applies to every booking type, including Appointments, so a
+                // "PerSlotLimit" of N never lets an (N+1)th appointment into the same slot.
+                if (cfg.PerSlotLimit > 0 && await CountActiveAsync(b.BookingType, b.BookingDate, b.BookingTime)
+                        >= cfg.PerSlotLimit)
+                    return (false, lang.BookingSlotFull);
+            }
+
+            // Daily capacity for the whole day
+            if (cfg.DailyLimit > 0 && await CountActiveAsync(b.BookingType, b.BookingDate) >= cfg.DailyLimit)
+                return (false, lang.BookingDayFull);
+
+            // ── Resources: one booking per assigned resource ──
+            // For Tables / Rooms the caller may pass the selected tables explicitly.
+            var resources = (tables != null && (b.BookingType == "Table" || b.BookingType == "Room"))
+                ? tables.Select(t => (t ?? "").Trim()).Where(t => t.Length > 0).Distinct().ToList()
+                : new List<string>();
+            // With no resource given, one row with an empty Resource is still written, and an
+            // empty resource never clashes.
+            if (resources.Count == 0)
+                resources = new List<string> { b.Resource ?? "" };
+
+            // All resources are checked before any row is written. One clash rejects the whole
+            // booking and names that resource.
+            foreach (var res in resources)
+                if (await HasResourceConflictAsync(res, start, end))
+                    return (false, res + ": " + lang.RoomNotAvailable);
+
+            // On the model this is a comma-separated list, but each stored row holds a single
+            // entry.
+            b.Resource = string.Join(", ", resources.Where(r => r.Length > 0));
+
+            // Each booking has TWO distinct identities:
+            //   • BookingNo — a unique receipt reference for the whole booking.
+            //   • TokenNo   — the queue the staff and the customer read off the screen.
+            // For appointments with a resource the queue is per-resource; everything else
+            // uses the shared token sequence.
+            if (b.BookingType == "Appointment" && !string.IsNullOrWhiteSpace(b.Resource))
+                b.TokenNo = await GetNextResourceTokenAsync(b.BookingType, b.Resource, b.BookingDate);
+            else
+                b.TokenNo = await GetNextTokenAsync();
+
+            // Every row written below shares this one BookingNo. LoadBookingsAsync and
+            // GetMonthCountsAsync rely on it to treat those rows as one booking.
+            b.BookingNo = await GetNextBookingNoAsync();
+            // The prefix is not stored with the row. LoadBookingsAsync applies the current setting
+            // again, so changing TokenPrefix changes how existing bookings display.
+            b.TokenPrefix = s.TokenPrefix ?? "";
+
+            // CustomerId and FloorId go into the moredetails JSON, and LoadBookingsAsync reads
+            // CustomerId back from it.
+            string more = Newtonsoft.Json.JsonConvert.SerializeObject(new { CustomerId = b.CustomerId ?? "", FloorId = floorId ?? "" });
+            const string sql =
+                "INSERT INTO `service_booking` (`BookingNo`,`TokenNo`,`BookingType`,`CustomerName`," +
+                "`CustomerPhone`,`BookingTime`,`EndTime`,`DurationMin`,`Resource`,`Status`,`Notes`,`moredetails`) " +
+                "VALUES (@BookingNo,@TokenNo,@BookingType,@CustomerName,@CustomerPhone,@BookingTime," +
+                "@EndTime,@DurationMin,@Resource,@Status,@Notes,@More);";
+
+            bool ok = true;
+            // Each resource gets its own row with the same BookingNo and TokenNo. ok stays true
+            // only if every insert succeeds. The loop keeps going after a failure, and rows
+            // already written remain.
+            foreach (var res in resources)
+                ok &= await PelbeVanDb.MySQLWorkAsync(sql, new Dictionary<string, object>
+                {
+                    ["@BookingNo"]     = b.BookingNo,
+                    ["@TokenNo"]       = b.TokenNo,
+                    ["@BookingType"]   = b.BookingType,
+                    ["@CustomerName"]  = b.CustomerName.Trim(),
+                    ["@CustomerPhone"] = b.CustomerPhone ?? "",
+                    ["@BookingTime"]   = start.ToString("yyyy-MM-dd HH:mm:ss"),
+                    ["@EndTime"]       = end.ToString("yyyy-MM-dd HH:mm:ss"),
+                    ["@DurationMin"]   = b.DurationMin,
+                    ["@Resource"]      = res,
+                    ["@Status"]        = string.IsNullOrEmpty(b.Status) ? "Pending" : b.Status,
+                    ["@Notes"]         = b.Notes ?? "",
+                    ["@More"]          = more,
+                });
+
+            return ok ? (true, "") : (false, lang.SomethingWentWrong);
+        }
+}
 }

@@ -1,3 +1,4 @@
+using System.Data.Common;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -539,5 +540,12 @@ namespace ZendeRix.cs
             double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out double d);
             return d;
         }
-    }
+    
+
+		// ============================================================
+		// Helpers
+		// ============================================================
+		internal static double ParseDoubleOrZero(string s)
+			=> double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out double v) ? v : 0d;
+}
 }

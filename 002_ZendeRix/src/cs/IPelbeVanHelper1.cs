@@ -76,5 +76,11 @@ namespace ZendeRix.cs
         Task GenerateSalarySlipPdfsAsync(PayRollMoredetails md, string outputFolder);
 
         void OpenPrinterConfigWindow();
-    }
+    
+    void OpenCustomerAdd(string custId = "", string prefill = "");
+
+    Task OpenWebload(EcomWebLoads ecom);
+
+    void ResetCustomerDisplayData(InvoiceMainDatas invoiceMain);
+}
 }

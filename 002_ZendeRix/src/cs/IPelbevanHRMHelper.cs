@@ -16,5 +16,8 @@ namespace ZendeRix.cs
         void OpenShiftManagement(Action? onClose = null);
         void OpenDepartmentAdd(string? departmentName = null);
         void OpenEmployeeStatusAdd();
-    }
+    
+
+    void OpenWorkFlowAdd(VM.Hrm.WorkFlowAddVM VM);
+}
 }

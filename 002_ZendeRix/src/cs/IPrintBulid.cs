@@ -18,5 +18,11 @@ namespace ZendeRix.cs
         /// Printer defaults to an empty string and printModelList to null.
         /// </summary>
         Task PrintPDFBytes(byte[] pdfBytes, string Printer = "", PrintModelList printModelList = null);
-    }
+    
+    /// <summary>
+    /// NoPrint defaults to false; dt1 is required here, unlike the nullable tables of the async
+    /// variant.
+    /// </summary>
+    Task PrintBarcodeDocAll_OLDMETHOD(string json, string Printer, System.Data.DataTable dt1, bool NoPrint = false);
+}
 }

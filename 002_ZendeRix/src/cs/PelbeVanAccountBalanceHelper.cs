@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 using System.Globalization;
 using System.Runtime.CompilerServices;
 using MySqlConnector;
@@ -829,4 +833,68 @@ public static class PelbeVanAccountBalanceHelper
             return null;
         }
     }
+
+
+        /// <summary>Applies signed journal debit/credit deltas dated today.</summary>
+        public static async Task ApplyJournalLedgerDeltasAsync(
+            IEnumerable<(string ParticulerId, double Debit, double Credit)> rows,
+            int sign,
+            string costCentre = "",
+            string locId = "")
+        {
+            if (rows == null) return;
+            await ApplyJournalLedgerMetaDeltasAsync(
+                rows.Select(r => (r.ParticulerId, r.Debit, r.Credit, DateTime.Today)),
+                sign,
+                costCentre,
+                locId);
+        }
+
+
+        /// <summary>Applies signed journal debit/credit deltas per account; rows dated after today go to the forecast columns.</summary>
+        public static async Task ApplyJournalLedgerMetaDeltasAsync(
+            IEnumerable<(string ParticulerId, double Debit, double Credit, DateTime RowDate)> rows,
+            int sign,
+            string costCentre = "",
+            string locId = "")
+        {
+            if (rows == null) return;
+            var agg = new Dictionary<string, (double debit, double credit, double forecastDebit, double forecastCredit)>(StringComparer.Ordinal);
+            foreach (var r in rows)
+            {
+                var accId = r.ParticulerId;
+                var dr = r.Debit;
+                var cr = r.Credit;
+                var rowDate = r.RowDate;
+                if (string.IsNullOrWhiteSpace(accId)) continue;
+                var debitPart = sign * dr;
+                var creditPart = sign * cr;
+                // Rows whose signed debit and credit are both zero are skipped.
+                if (debitPart == 0 && creditPart == 0) continue;
+                // Only the date part is compared, so a row dated today stays in the stored
+                // columns.
+                var isFutureDated = rowDate.Date > DateTime.Today;
+                if (!agg.TryGetValue(accId, out var w)) w = (0, 0, 0, 0);
+                if (isFutureDated)
+                {
+                    w.forecastDebit += debitPart;
+                    w.forecastCredit += creditPart;
+                }
+                else
+                {
+                    w.debit += debitPart;
+                    w.credit += creditPart;
+                }
+
+                agg[accId] = w;
+            }
+
+            if (agg.Count == 0) return;
+            foreach (var kv in agg)
+            {
+                var (d, c, fd, fc) = kv.Value;
+                if (d != 0 || c != 0 || fd != 0 || fc != 0)
+                    await ApplyBalanceDeltasAsync(kv.Key, d, c, fd, fc, costCentre, locId);
+            }
+        }
 }

@@ -1,3 +1,6 @@
+using MySqlConnector;
+using ZendeRix.Models.ItemsModel;
+using ZendeRix.Models.SupplierModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using DeviceId;
 using MySql.Data.MySqlClient;
@@ -2648,4 +2651,258 @@ public class PelbeVanCentralSyncHelper : ObservableObject {
         await CentralSyncStatic._centralSync.LoadPendingLogs();
     }
     #endregion
+
+
+        /// <summary>
+        /// A log counts as outgoing when any one of four local identities matches, compared
+        /// case-insensitively. These are the runtime id, the runtime name, the org-rules branch id
+        /// and the runtime branch id. An identity is ignored when its local value is empty, or when
+        /// the id is 0.
+        /// </summary>
+        public static bool IsOutgoingFromThisBranch(string sincamobId, string sincamobName, string sincamobBranchId)
+        {
+            var info = PelbevanPref._runtime?._pelbevanVersionFileData;
+
+            if (info != null && info.id != 0)
+            {
+                if (string.Equals(sincamobId, info.id.ToString(), StringComparison.OrdinalIgnoreCase)) return true;
+            }
+
+            if (info != null && !string.IsNullOrWhiteSpace(info.Name))
+            {
+                if (string.Equals(sincamobName, info.Name, StringComparison.OrdinalIgnoreCase)) return true;
+            }
+
+            var branchId = PelbevanPref._orgRules?.CentralSyncBranchId ?? "";
+            if (!string.IsNullOrWhiteSpace(branchId))
+            {
+                if (string.Equals(sincamobBranchId, branchId, StringComparison.OrdinalIgnoreCase)) return true;
+            }
+
+            if (info != null && !string.IsNullOrWhiteSpace(info.branch_id))
+            {
+                if (string.Equals(sincamobBranchId, info.branch_id, StringComparison.OrdinalIgnoreCase)) return true;
+            }
+
+            return false;
+        }
+
+
+        /// <summary>
+        /// A null log passes three nulls. Every compared local value is non-empty, so a null log
+        /// always returns false.
+        /// </summary>
+        public static bool IsOutgoingFromThisBranch(CentralSyncActivityLogs? log)
+        {
+            return IsOutgoingFromThisBranch(log?.sincamob_id, log?.sincamob_name, log?.sincamob_branch_id);
+        }
+
+
+        /// <summary>
+        /// Builds the SQL counterpart of IsOutgoingFromThisBranch, so the two must list the same
+        /// identities. Returns "" when no identity is known, and the caller must then add no
+        /// condition at all. Example: with id 12 and branch "B1" it gives "`central_table` IN
+        /// ('items','stocktransfer') AND (`sincamob_id` = '12' OR `sincamob_branch_id` = 'B1')".
+        /// </summary>
+        public static string BuildOutgoingItemsAndStockTransferSqlWhere()
+        {
+            var info = PelbevanPref._runtime?._pelbevanVersionFileData;
+            var filters = new List<string>();
+
+            if (info != null && info.id != 0)
+            {
+                filters.Add($"`sincamob_id` = '{PelbeVanDb.MEs(info.id.ToString())}'");
+            }
+
+            if (info != null && !string.IsNullOrWhiteSpace(info.Name))
+            {
+                filters.Add($"`sincamob_name` = '{PelbeVanDb.MEs(info.Name)}'");
+            }
+
+            var branchId = PelbevanPref._orgRules?.CentralSyncBranchId ?? "";
+            if (!string.IsNullOrWhiteSpace(branchId))
+            {
+                filters.Add($"`sincamob_branch_id` = '{PelbeVanDb.MEs(branchId)}'");
+            }
+
+            if (info != null && !string.IsNullOrWhiteSpace(info.branch_id))
+            {
+                filters.Add($"`sincamob_branch_id` = '{PelbeVanDb.MEs(info.branch_id)}'");
+            }
+
+            if (!filters.Any())
+            {
+                return "";
+            }
+
+            // The parentheses keep the OR'ed identity filters inside the AND with the table
+            // filter.
+            return $"`central_table` IN ('items','stocktransfer') AND ({string.Join(" OR ", filters)})";
+        }
+
+
+        /// <summary>
+        /// Bulk accept. While this runs, the single-item AcceptItem returns false at once. That
+        /// includes calls made through FindItem.
+        /// </summary>
+        public static async Task<bool> AcceptItem(List<CentralSyncActivityLogsItems> centralSyncActivityLogs)
+        {
+            if (IsAcceptItemLoading)
+            {
+                return false;
+            }
+            if (centralSyncActivityLogs == null)
+            {
+                return false;
+            }
+            if (!centralSyncActivityLogs.Any())
+            {
+                return false;
+            }
+            IsAcceptItemLoading = true;
+            try
+            {
+                // Rows are fetched by central_sync_id. The result can therefore include log rows
+                // for the same central record that are not in the given list, and those are
+                // skipped below.
+                string ids = string.Join(",", centralSyncActivityLogs.Select(x => $"'{PelbeVanDb.MEs(x.central_sync_id)}'"));
+                string centralSyncIdCheck = $"SELECT `sync_id`,`status`,`central_sync_id` FROM `centralsyncactivity` WHERE `central_sync_id` IN ({ids})";
+                List<string> _addFailed = new List<string>();
+                List<string> _addSuccess = new List<string>();
+
+                var _syncDatas = await PelbeVanDb.MySQLSelectTAsync<Centralsyncactivity>(centralSyncIdCheck, r => new Centralsyncactivity
+                {
+                    SyncId = r.GetInt32("sync_id"),
+                    CentralSyncId = r.GetString("central_sync_id"),
+                    Status = r.IsDBNull("status") ? "" : r.GetString("status"),
+                });
+
+                foreach (var _row in _syncDatas)
+                {
+                    // Accepted rows are skipped. Rejected rows can still be accepted later.
+                    if (_row.Status != "pending" && _row.Status != "reject")
+                    {
+                        continue;
+                    }
+
+                    var _logItem = centralSyncActivityLogs.FirstOrDefault(x => x.sync_id == _row.SyncId);
+                    if (_logItem == null || _logItem._pendingItem == null)
+                    {
+                        continue;
+                    }
+
+                    // An item with the same central id, matched case-insensitively, is updated
+                    // under its own UID. Otherwise the incoming item is inserted with a temporary
+                    // UID.
+                    var _existingLocal = FindLocalItemByCentralSyncId(_logItem.central_sync_id);
+                    _logItem._pendingItem.moredetails.CentralSyncId = _logItem.central_sync_id;
+                    // The incoming UID is always cleared, so a UID from the sending branch is
+                    // never written. The update branch sets the local UID back.
+                    _logItem._pendingItem.UID = null;
+                    if (_existingLocal == null)
+                    {
+                        var _addItem = _logItem._pendingItem;
+                        _addItem.UID = null;
+                        _addItem.IsTempUID = true;
+                        var _success = await _addItem.SaveToDB(false, true);
+                        if (_success == "Failed")
+                        {
+                            _addFailed.Add(_addItem.Name);
+                        }
+                        else
+                        {
+                            _addSuccess.Add($"'{PelbeVanDb.MEs(_row.CentralSyncId)}'");
+                            _logItem.status = "accept";
+                        }
+                    }
+                    else
+                    {
+                        var existingUid = _existingLocal.UID;
+                        // A local match without a UID cannot be updated and is counted as failed.
+                        if (string.IsNullOrEmpty(existingUid))
+                        {
+                            _addFailed.Add(_logItem._pendingItem.Name);
+                            continue;
+                        }
+
+                        var _addItem = _logItem._pendingItem;
+                        _addItem.UID = existingUid;
+                        var _success = await _addItem.UpdateToDB(false, true);
+                        if (!_success)
+                        {
+                            _addFailed.Add(_addItem.Name);
+                        }
+                        else
+                        {
+                            _addSuccess.Add($"'{PelbeVanDb.MEs(_row.CentralSyncId)}'");
+                            _logItem.status = "accept";
+                        }
+                    }
+                    await Task.Delay(1);
+                }
+
+                if (_addFailed.Any())
+                {
+                    MessageBox2.GetService().Show("The following items failed to accept:\n" + string.Join("\n", _addFailed), "Some items failed");
+                }
+
+                if (_addSuccess.Any())
+                {
+                    // A single status update covers every success. It is keyed by central_sync_id,
+                    // so all log rows of each accepted record become accepted together.
+                    await PelbeVanDb.MySQLWorkAsync($"UPDATE `centralsyncactivity` SET `status` = 'accept' WHERE `central_sync_id` IN ({string.Join(", ", _addSuccess)});");
+                }
+
+                // Returns true when at least one item was accepted, even if others failed.
+                return _addSuccess.Any();
+            }
+            finally
+            {
+                // The flag is cleared even when an exception escapes, so later accepts are not
+                // blocked.
+                IsAcceptItemLoading = false;
+            }
+        }
+
+
+        public static async Task GetBranches(LocationListModel _locations)
+        {
+            CentralSyncResponseModel? response = await RestCentralPost("getbranches", new { _table = "Branches" });
+            if (response == null)
+            {
+                return;
+            }
+            if (!response.success)
+            {
+                return;
+            }
+            if (response.branches == null)
+            {
+                return;
+            }
+            if (!response.branches.Any())
+            {
+                return;
+            }
+            foreach (var _branch in response.branches)
+            {
+                // Only branches whose branch_id is not already a SystemId are added. They are
+                // marked new and flagged for central sync, and existing entries are left
+                // unchanged.
+                if (!_locations.locations.Any(x => x.SystemId == _branch.branch_id))
+                {
+                    _locations.locations.Add(new LocationModel
+                    {
+                        IsNew = true,
+                        Location = _branch.Name,
+                        SystemId = _branch.branch_id,
+                        locationMore = new LocationMoreModel
+                        {
+                            CentralSync = true,
+                        }
+                    });
+                }
+            }
+            _locations.OnActiveLocationsChanged();
+        }
 }

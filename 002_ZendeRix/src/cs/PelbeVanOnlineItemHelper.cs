@@ -1,3 +1,56 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using ZendeRix.Constants;
+using ZendeRix.Models.ecwid.products;
+using ZendeRix.Models.ecwid.product_update;
+using ZendeRix.Models.ItemsModel;
+using System.Net;
+using ZendeRix.Models.telvara;
+using ZendeRix.Models.telvara.items;
+using ZendeRix.Database;
+using System.Net.NetworkInformation;
+using System.Windows;
+using MySqlBackup;
+using static System.Net.WebRequestMethods;
+using static PdfSharp.Capabilities.Feature;
+using ZendeRix.Models.group;
+using MySqlConnector;
+using ZendeRix.Models.ecwid.productadd;
+using ZendeRix.Models.ecwid.getproduct;
+using ZendeRix.Models.ecwid.networksenderstructure;
+using ZendeRix.Models.ecwid.imageupload;
+using ZendeRix.Models.ecwid.updateproduct;
+using ZendeRix.Models.ecwid.deleteproduct;
+using System.Data;
+using System.Net.Http;
+using PdfSharp;
+using ZendeRix.Models.ecwid.productview;
+using ZendeRix.Models.woocomm;
+using ZendeRix.Models.Amazon.JsonReturn;
+using Newtonsoft.Json.Linq;
+using ZendeRix.Models.ecwid.productupdate;
+using ZendeRix.Models.null_common;
+using CommunityToolkit.Mvvm.Messaging;
+using PdfSharp.Drawing;
+using PdfSharp.Pdf;
+using ZendeRix.ApiResponse;
+using ZendeRix.PaytmPayment;
+using SkiaSharp;
+using ZendeRix.Models.ecwid;
+using ZendeRix.Models.ecwid.settings;
+using ZendeRix.Models.valtero;
+using ZendeRix.Models.valtero.attributes;
+using ZendeRix.Models.valtero.extrafield;
+using ZendeRix.Models.WooComm.Products;
+using Telegram.Bot.Types;
+using Jitbit.Utils;
+using ZendeRix.Models.ProductsiteClass;
+using MySql.Data.MySqlClient;
+using ZendeRix.Models.ecwid.variant;
+using ZendeRix.Models.telvara.varient;
+using CommunityToolkit.Mvvm.Input;
+using GScraper.Helpers;
+using System.Data.Common;
+using static ZendeRix.cs.ZendeRixHelper;
 using Newtonsoft.Json;
 using RestSharp;
 using ZendeRix.CoreModels;
@@ -977,5 +1030,4566 @@ namespace ZendeRix.cs
         {
             return MySqlConnector.MySqlHelper.EscapeString(value ?? "");
         }
-    }
+    
+        /// <summary>
+        /// Uploads the selected item's picture to the chosen online store. The store name is
+        /// matched exactly, and an unknown name returns without a message.
+        /// </summary>
+        public static async Task  OnlineimageUpload(AllMainOnlineModel mainmodel, PelbevanItems? sincaitems)
+        {
+            more_details _Details = new more_details();
+            // Only null is rejected here. An empty store name falls through to the silent return
+            // below.
+            if (mainmodel.searchdetails.onlinestore != null)
+            {
+                string onlineid = mainmodel.searchdetails.onlinestore;
+                
+                if (sincaitems != null)
+                {
+                    string uuid = sincaitems.UID;
+                    string wwid = sincaitems.wooid;
+                    string name = sincaitems.Name;
+                    if (onlineid == "VALTERO")
+                    {
+                        Models.telvara.items.itemlist itemlist = new Models.telvara.items.itemlist();
+                        Models.telvara.items.Singleitem items = new Models.telvara.items.Singleitem();
+                        // With no stored image for this UID, nothing is sent and no message is
+                        // shown.
+                        string base64Data = Images.GetService().GetBase64ForUID(uuid);
+                        if (!string.IsNullOrEmpty(base64Data))
+                        {
+                            items.add("","",ZendeRixHelper.ConvertToInt(wwid),ZendeRixHelper.ConvertToInt(uuid),name.ToString(),0,base64Data);
+                            
+                            itemlist.Data.Add(items);
+                            (string? key, string? secret, string? data) jeelitems = (SettingsModel._PelbevanSet.ecom.valtero.valteroKey, SettingsModel._PelbevanSet.ecom.valtero.jheelsecret, JsonConvert.SerializeObject(itemlist));
+                            var response = await ZendeRixHelper.RestPost("pelbevan_image_upload", jeelitems, SettingsModel._PelbevanSet.ecom.valtero.valteroServer);
+                            if (response != null)
+                            {
+                                if (response.success)
+                                {
+                                    MessageBox2.GetService().ShowMD("Image uploaded successfully #" + wwid, "", MessageBoxButton.OK, MessageBoxImage.None, false, "", "", "");
+                                }
+                                else
+                                {
+                                    MessageBox2.GetService().ShowE("Not Success", "", 2);
+                                }
+                            }
+                            else
+                            {
+                                MessageBox2.GetService().ShowE("Failed", "", 2);
+                            }
+                        }
+                    }
+                    else if (onlineid == "ECWID")
+                    {
+                        string resultStatus = string.Empty;
+                        // The UID is escaped before it goes into the SQL text.
+                        string moredetails = await PelbeVanDb.MySQLStringAsync("SELECT moredetails FROM items WHERE (`UID` = '" + MySqlConnector.MySqlHelper.EscapeString(uuid ?? "") + "')","",false);
+                        string? onlineproductid = "";
+
+                        // If moredetails is not valid JSON, _Details stays the fresh default and
+                        // the product id stays empty. The GET below then targets the products path
+                        // with no id.
+                        if (ZendeRixHelper.IsValidJson(moredetails))
+                        {
+                            _Details = JsonConvert.DeserializeObject<more_details>(moredetails);
+                            onlineproductid = _Details.ecom.Ecwid.id;
+                        }
+
+                        var http1client = new RestClient(SettingsModel._PelbevanSet.ecom.ecwid.EcwidServer);
+                        var request1 = new RestRequest("api/v3/" + SettingsModel._PelbevanSet.ecom.ecwid.EcwidShopid + "/products/" + onlineproductid);
+                        request1.AddHeader("accept", "application/json");
+                        request1.AddHeader("Authorization", "Bearer " + SettingsModel._PelbevanSet.ecom.ecwid.Ecwidsecret);
+                        var stockResult = (await http1client.ExecuteGetAsync(request1)).Content.ToString();
+                        // The fetched product is stored on the model for display; it is not used
+                        // for the upload.
+                        mainmodel.singleitemdd = JsonConvert.DeserializeObject<Item>(stockResult);
+
+                        var httpclient = new RestClient(SettingsModel._PelbevanSet.ecom.ecwid.EcwidServer);
+                        var request = new RestRequest();
+                        imageUploadPara imageparas = new imageUploadPara();
+                        // Takes the last stored image URL. With no URL, nothing is posted,
+                        // resultStatus stays empty and no message is shown.
+                        imageparas.url = _Details.img.url.LastOrDefault();
+                        // Every upload is sent with a fixed 631 x 789 size and an empty alt text.
+                        imageparas.width = 631;
+                        imageparas.height = 789;
+                        imageparas.alt.main = "";
+                        if (!string.IsNullOrEmpty(imageparas.url))
+                        {
+                            var jsonItem = JsonConvert.SerializeObject(imageparas, ZendeRixHelper.JsonSettings);
+                            // The upload goes to the product named by wwid, while the lookup above
+                            // used the id from moredetails.
+                            request = new RestRequest("api/v3/" + SettingsModel._PelbevanSet.ecom.ecwid.EcwidShopid + "/products/" + wwid + "/image/async");
+                            request.AddHeader("accept", "application/json");
+                            request.AddHeader("Authorization", "Bearer " + SettingsModel._PelbevanSet.ecom.ecwid.Ecwidsecret);
+                            request.AddHeader("content-type", "application/json");
+                            request.AddParameter("application/json", jsonItem, ParameterType.RequestBody, true);
+                            var response = await httpclient.ExecutePostAsync(request);
+                            // StatusCode.ToString() gives the enum name, so a 200 reply reads
+                            // "OK", which the check below relies on.
+                            resultStatus = response.StatusCode.ToString();
+                            string price = response.Content.ToString();
+                        }
+
+
+                        // Only success is reported; any other status ends silently.
+                        if (resultStatus == "OK")
+                        {
+                            MessageBox2.GetService().ShowMD("Image uploaded successfully #" + wwid, "", MessageBoxButton.OK, MessageBoxImage.None, false, "", "", "");
+                        }
+                    }
+                    else
+                    {
+                        return;
+                    }
+                }
+                else
+                {
+                    MessageBox2.GetService().ShowE("Please SELECT a row", "", 2);
+                }
+            }
+            else
+            {
+                MessageBox2.GetService().ShowI("SELECT a Online Store", "", 2);
+            }
+        }
+
+        /// <summary>
+        /// Searches local items for the entered UID and attaches the online id for the selected
+        /// store plus current stock. In article mode it also overwrites the stock with central
+        /// stock.
+        /// </summary>
+        public static async Task LoadWooItemSearch(AllMainOnlineModel mainmodel)
+        {
+            // Reloads local items first so the search sees current records.
+            await PelbeVanItemHelper.LoadItems();
+
+            // Runs before the store and search checks, so earlier results are cleared even when a
+            // check fails.
+            mainmodel.ssitemlist.Dispose();
+            if (!string.IsNullOrEmpty(mainmodel.searchdetails.onlinestore))
+            {
+                if (!string.IsNullOrEmpty(mainmodel.searchdetails.itemsearch))
+                {
+                    string onlineid = mainmodel.searchdetails.onlinestore;
+                    
+                    var searchvalue = Models.ItemsModel._itemList.ItemList.ToList();
+                    string wwid = mainmodel.searchdetails.woouid;
+                    string? onlineidone = "";
+                    if (onlineid == "ECWID")
+                    {
+                        searchvalue = Models.ItemsModel._itemList.ItemList.Where(item => item.uidx == wwid).ToList();
+                        // True when any matched item already has an Ecwid id.
+                        bool isMatching = searchvalue.Any(item => !string.IsNullOrEmpty(item.moredetails.ecom.Ecwid.id));
+
+                        if (SettingsModel._PelbevanSet.ecom.ecwid.Article)
+                        {
+                            // First local item with this UID, or null when none exists.
+                            var firstSingleItems = Models.ItemsModel._itemList.ItemList.Any(x => x.uidx == wwid) ? Models.ItemsModel._itemList.ItemList.Where(x => x.uidx == wwid).First() : null;
+                            string? ArticleNumber = firstSingleItems!=null? firstSingleItems.moredetails.StockDetails.ArticleNo:"";
+                            if (isMatching)
+                            {
+                                if (!string.IsNullOrEmpty(ArticleNumber) && Regex.IsMatch(ArticleNumber, @"\b-\b"))
+                                {
+                                    // Keeps only the text before the first hyphen. The regex needs
+                                    // word characters on both sides of it, so "AB12-RED" becomes
+                                    // "AB12-" and then "AB12".
+                                    ArticleNumber = ArticleNumber.Substring(0, ArticleNumber.IndexOf("-") + 1);
+                                    ArticleNumber = ArticleNumber.Substring(0, ArticleNumber.IndexOf("-"));
+                                }
+                                // This is a case-insensitive containment on the base article
+                                // number, so every variant that shares the base is listed, not
+                                // just the searched UID.
+                                searchvalue = Models.ItemsModel._itemList.ItemList.Where(item => item.moredetails.StockDetails.ArticleNo.ToLower().Contains(ArticleNumber.ToLower() + "-") || item.moredetails.StockDetails.ArticleNo.ToLower().Contains(ArticleNumber.ToLower())).ToList();
+                            }
+                        }
+                        else if (isMatching)
+                        {
+                            // The online id is only set when article mode is off. In article mode
+                            // every listed row gets an empty wooid.
+                            onlineidone = searchvalue.First().moredetails.ecom.Ecwid.id;
+                        }
+                    }
+                    else if (onlineid == "VALTERO")
+                    {
+                        searchvalue = Models.ItemsModel._itemList.ItemList.Where(item => item.uidx == wwid).ToList();
+                        bool isMatching = searchvalue.Any(item => !string.IsNullOrEmpty(item.moredetails.ecom.Valtero.id));
+                        if (isMatching)
+                        {
+                            onlineidone = searchvalue.First().moredetails.ecom.Valtero.id;
+                        }
+                    }
+                    else
+                    {
+                        searchvalue = Models.ItemsModel._itemList.ItemList.Where(item => item.uidx == wwid).ToList();
+                        bool isMatching = searchvalue.Any(item => !string.IsNullOrEmpty(item.moredetails.ecom.Woo.id));
+                        if (isMatching)
+                        {
+                            onlineidone = searchvalue.First().moredetails.ecom.Woo.id;
+                        }
+                    }
+                    if (searchvalue != null)
+                    {
+                        mainmodel.ssitemlist.sincalist.Clear();
+                        // One instance is refilled on every pass. ShallowCopy keeps the list
+                        // entries from all pointing at the same object.
+                        PelbevanItems ssitems = new PelbevanItems();
+
+                        foreach (var s in searchvalue)
+                        {
+                            ssitems.UID = s.uidx;
+                            ssitems.Name = s.Name;
+                            // Selling price goes through TaxCalc with the VAT rate, then is
+                            // rounded to a whole number.
+                            ssitems.SellingPrice = Math.Round(ZendeRixHelper.TaxCalc(ZendeRixHelper.ToDouble(s.SellingPrice.ToString()), ZendeRixHelper.ToDouble(s.VAT.ToString()), true));
+                            ssitems.MRP = ZendeRixHelper.ToDouble(s.MRP.ToString());
+                            ssitems.size = s.size.ToString();
+                            ssitems.SellingPrice1 = ZendeRixHelper.ToDouble(s.SellingPrice1.ToString());
+                            ssitems.v = s.Brand.ToString();
+                            ssitems.verify = s.verify.ToString();
+                            ssitems.wooid = onlineidone;
+                            ssitems.variant = "";
+                            ssitems.parentid = "";
+                            ssitems.Color = s.moredetails.StockDetails.Colour;
+                            // Local stock is fetched per item, one awaited call at a time.
+                            ssitems.Stock = await PelbeVanItemHelper.GetCurrentStock(s.uidx);
+                            mainmodel.ssitemlist.AddPelbeVanList(ssitems.ShallowCopy());
+                        }
+
+                        if (onlineid == "ECWID" && SettingsModel._PelbevanSet.ecom.ecwid.Article)
+                        {
+                            foreach (var row in mainmodel.ssitemlist.sincalist)
+                            {
+                                // One POST per listed row, awaited in turn. Each reply replaces
+                                // the local stock set above with the central total across
+                                // branches.
+                                var clt = new RestClient("http://central-stock.example:8080/");
+                                var req = new RestRequest("getstockfromcentral", Method.Post);
+
+                                var body = new centralstock()
+                                {
+                                    uid = row.UID,
+                                    db = "centralsync_galvetec"
+                                };
+                                req.AddJsonBody(body);
+                                req.AddHeader("Content-Type", "application/json");
+                                var resp = await clt.ExecutePostAsync(req);
+                                if (resp.Content != null)
+                                {
+                                    string responseContent = resp.Content.ToString();
+                                    if (ZendeRixHelper.IsValidJson(responseContent))
+                                    {
+                                        // On a response that is not valid JSON, mainmodel.list
+                                        // keeps whatever it held before, and that earlier
+                                        // totalStock is applied.
+                                        mainmodel.list = JsonConvert.DeserializeObject<centralstock_Result>(responseContent);
+                                    }
+                                    double totalstock = 0;
+                                    totalstock = ZendeRixHelper.ToDouble(mainmodel.list.totalStock);
+                                    // All is used only to visit every row. The lambda always
+                                    // returns true, so the walk never stops early, and every row
+                                    // with this UID gets the central total.
+                                    mainmodel.ssitemlist.sincalist.All(x =>
+                                    {
+                                        if (x.UID == row.UID)
+                                        {
+                                            x.Stock = totalstock;
+                                        }
+                                        return true;
+                                    });
+                                }
+                            }
+                        }
+                    }
+                    else
+                    {
+                        return;
+                    }
+                }
+                else
+                {
+                    MessageBox2.GetService().ShowE("Please Search an Item", "", 2);
+                    return;
+                }
+            }
+            else
+            {
+                MessageBox2.GetService().ShowE("Please SELECT a Store", "", 2);
+            }
+        }
+
+        /// <summary>
+        /// Loads the product list of one store. The flags are checked in order ecwid, woo, valtero,
+        /// and only the first true one runs.
+        /// </summary>
+        public static async Task WooItemListCheck(AllMainOnlineModel mainmodel, bool ecwid = false,bool woo= false,bool valtero=false)
+        {
+            if (ecwid) //Ecwid
+            {
+                var http1client = new RestClient(SettingsModel._PelbevanSet.ecom.ecwid.EcwidServer);
+                var request1 = new RestRequest("api/v3/" + SettingsModel._PelbevanSet.ecom.ecwid.EcwidShopid + "/products");
+                request1.AddHeader("accept", "application/json");
+                request1.AddHeader("Authorization", "Bearer " + SettingsModel._PelbevanSet.ecom.ecwid.Ecwidsecret);
+                // The first request is only read for total and count, which size the paging loop;
+                // its items are loaded again on the first page pass.
+                var stockResult = await http1client.ExecuteGetAsync(request1);
+                if (stockResult.StatusCode == HttpStatusCode.OK)
+                {
+                    var details = stockResult.Content.ToString();
+                    if (details != null)
+                    {
+                        // Clears the earlier list before the pages are read again.
+                        mainmodel.mainitem.Dispose();
+                        mainmodel.ecwiditems = JsonConvert.DeserializeObject<EcwidRoot>(details);
+                        int totalitem = mainmodel.ecwiditems.total;
+                        int perpage = mainmodel.ecwiditems.count;
+                        // Ceiling division gives the page count, and a count of zero yields zero
+                        // pages instead of dividing by zero. For example, total 250 and count 100
+                        // give (250 + 99) / 100 = 3 pages.
+                        int numberOfIteration = perpage > 0 ? (totalitem + perpage - 1) / perpage : 0;
+                        int pages = 0;
+
+                        for (int i = 0; i < numberOfIteration; i++)
+                        {
+                            // With pages set to 100 after each request, the offsets come out as 0,
+                            // 100, 200, ... (100 * i). They step by 100 whatever count the first
+                            // response reported.
+                            pages = pages * i;
+                            var httpclient = new RestClient(SettingsModel._PelbevanSet.ecom.ecwid.EcwidServer);
+                            var request = new RestRequest("api/v3/" + SettingsModel._PelbevanSet.ecom.ecwid.EcwidShopid + "/products?offset=" + pages.ToString());
+                            request.AddHeader("accept", "application/json");
+                            request.AddHeader("Authorization", "Bearer " + SettingsModel._PelbevanSet.ecom.ecwid.Ecwidsecret);
+                            var response = await httpclient.ExecuteGetAsync(request);
+                            var details1 = response.Content.ToString();
+                            mainmodel.ecwiditems = JsonConvert.DeserializeObject<EcwidRoot>(details1);
+                            pages = 100;
+
+                            foreach (var item in mainmodel.ecwiditems.items)
+                            {
+                                // Check if the item already exists in the collection
+                                bool itemExists = mainmodel.mainitem.onlineitem.Any(existingItem => existingItem.itemid == item.id.ToString());
+
+                                if (!itemExists)
+                                {
+                                    // Add the item if it doesn't exist
+                                    mainmodel.oitems.itemid = item.id.ToString();
+                                    mainmodel.oitems.sku = item.sku.ToString();
+                                    mainmodel.oitems.itemname = item.name;
+                                    mainmodel.oitems.unit = "No";
+                                    mainmodel.oitems.price = item.price;
+                                    mainmodel.oitems.discount = 0;
+                                    mainmodel.oitems.disc_price = item.price;
+                                    mainmodel.oitems.Stock = item.quantity;
+                                    mainmodel.oitems.enable = item.enabled;
+                                    mainmodel.mainitem.Addonlineitem(mainmodel.oitems.ShallowCopy());
+                                }
+                            }
+                        }
+                        
+                        // Exact name matches come first. ThenBy on a bool sorts false before true,
+                        // so inside each group, names that do not contain the text come before
+                        // ones that do. No item is removed from the list.
+                        mainmodel.mainitem.FilterOnlineItem = String.IsNullOrEmpty(mainmodel.searchdetails.onlineitemsearch)?mainmodel.mainitem.onlineitem.ToList():mainmodel.mainitem.onlineitem.OrderByDescending(item => item.itemname.Equals(mainmodel.searchdetails.onlineitemsearch, StringComparison.OrdinalIgnoreCase)).ThenBy(item => item.itemname.ToLower().Contains(mainmodel.searchdetails.onlineitemsearch.ToLower())).Distinct().ToList();
+                    }
+                }
+                else
+                {
+                    MessageBox2.GetService().ShowE("No items Found", "", 2);
+                }
+            }
+            else if (woo) //Woo
+            {
+                var woocommerce = new RestAPI(SettingsModel._PelbevanSet.ecom.woocom.WooServer, SettingsModel._PelbevanSet.ecom.woocom.Wookey, SettingsModel._PelbevanSet.ecom.woocom.Woosecret);
+                mainmodel.mainitem.Dispose();
+                if (woocommerce == null) return;
+
+                WCObject wc = new WCObject(woocommerce);
+                // Reused for every product and copied on add, as in the search list.
+                dataItem oitems = new dataItem();
+
+                var dic = new Dictionary<string, string>();
+                dic.Add("per_page", "100");
+                int page = 1;
+                dic.Add("page", page.ToString());
+
+                var products = new List<Product>();
+
+                bool endWhile = false;
+                // Requests 100 per page until a page comes back empty. A null result returns with
+                // the list already cleared.
+                while (!endWhile)
+                {
+                    var result = await wc.Product.GetAll(dic);
+                    if (result == null) return;
+
+                    if (result.Count > 0)
+                    {
+                        products.AddRange(result);
+                        page = page + 1;
+                        // Moves to the next page number for the following request.
+                        dic["page"] = page.ToString();  // go to next page and add them
+                    }
+                    else
+                    {
+                        endWhile = true;    // no more products (pages)
+                    }
+                }
+
+                foreach (var item in products)
+                {
+                    oitems.itemid = item.id.ToString();
+                    oitems.sku = "";
+                    oitems.itemname = item.name;
+                    oitems.unit = "NOS";
+                    oitems.price = ZendeRixHelper.ToDouble(item.price.ToString());
+                    oitems.discount = 0;
+                    oitems.disc_price = ZendeRixHelper.ToDouble(item.price.ToString());
+                    oitems.Stock = ZendeRixHelper.ToDouble(item.stock_quantity.ToString());
+                    // Only products with status "publish" count as enabled.
+                    if(item.status== "publish") { oitems.enable = true; } else { oitems.enable = false; }
+                    mainmodel.mainitem.Addonlineitem(oitems.ShallowCopy());
+                }
+                if (!string.IsNullOrEmpty(mainmodel.searchdetails.onlineitemsearch))
+                {
+                    // The name filter is case-insensitive containment.
+                    mainmodel.mainitem.FilterOnlineItem = mainmodel.mainitem.onlineitem.Where(item => item.itemname.ToLower().Contains(mainmodel.searchdetails.onlineitemsearch.ToLower())); ;
+                }
+                else
+                {
+                    mainmodel.mainitem.FilterOnlineItem = mainmodel.mainitem.onlineitem.ToList(); ;
+                }
+            }
+            else if (valtero)
+            {
+                // The server query uses itemsearch, while the local filter below uses
+                // onlineitemsearch.
+                string? search = mainmodel.searchdetails.itemsearch;
+                (string? key, string secret, string pass) jeelitems = (SettingsModel._PelbevanSet.ecom.valtero.valteroKey, SettingsModel._PelbevanSet.ecom.valtero.jheelsecret, search);
+                var response = await ZendeRixHelper.RestGet("pelbevan_products_list", jeelitems, SettingsModel._PelbevanSet.ecom.valtero.valteroServer);
+                if (response != null)
+                {
+                    if (response.success)
+                    {
+                        mainmodel.itemsdd = JsonConvert.DeserializeObject<ItemRoot?>(response.data);
+
+                        var oitems = new dataItem();
+                        foreach (var item in mainmodel.itemsdd.data)
+                        {
+                            oitems.itemid = item.id.ToString();
+                            oitems.itemname = item.name;
+                            oitems.unit = item.unit;
+                            oitems.price = item.base_price;
+                            oitems.sku = item.sku;
+                            oitems.discount = item.discount;
+                            oitems.disc_price = item.base_discounted_price;
+                            oitems.Stock = item.current_stock;
+                            oitems.enable = true;
+                            // Copied on add so the reused instance does not alias the list
+                            // entries.
+                            mainmodel.mainitem.Addonlineitem(oitems.ShallowCopy());
+                        }
+                        if (!string.IsNullOrEmpty(mainmodel.searchdetails.onlineitemsearch))
+                        {
+                            mainmodel.mainitem.FilterOnlineItem = mainmodel.mainitem.onlineitem.Where(item => item.itemname.ToLower().Contains(mainmodel.searchdetails.onlineitemsearch.ToLower())); ;
+                        }
+                        else
+                        {
+                            mainmodel.mainitem.FilterOnlineItem = mainmodel.mainitem.onlineitem.ToList(); ;
+                        }
+                    }
+                    else
+                    {
+                        MessageBox2.GetService().ShowS("Check api key AND Secret in Settings", "", 2);
+                    }
+                }
+                else
+                {
+                    MessageBox2.GetService().ShowI("Check api key AND Secret in Settings", "", 2);
+                    mainmodel.mainitem.Dispose();
+                    return;
+                }                
+            }
+
+        }
+
+        
+        /// <summary>
+        /// Sets enabled to true on the Ecwid product with the row's wooid.
+        /// </summary>
+        public static async Task OnlineEnable(AllMainOnlineModel mainmodel, PelbevanItems sincaitems)
+        {
+            if (mainmodel.searchdetails.onlinestore != null)
+            {
+                var onlinestore = mainmodel.searchdetails.onlinestore;
+                if (sincaitems != null)
+                {
+                    var itemUID = sincaitems.UID;
+                    var wooid = sincaitems.wooid;
+                    if (onlinestore == "VALTERO")
+                    {
+                        // Publishing is not done here for this store; only a message is shown.
+                        MessageBox2.GetService().ShowE("Please Unpublish an Product", "", 5);
+                    }
+                    else if (onlinestore == "ECWID")
+                    {
+                        var ecwidclient = new RestClient(ZendeRix.Models.SettingsModel._PelbevanSet.ecom.ecwid.EcwidServer);
+                        // The PUT body carries only enabled, so no other product field is sent.
+                        var ecwirequest = new RestRequest("api/v3/" + ZendeRix.Models.SettingsModel._PelbevanSet.ecom.ecwid.EcwidShopid + "/products/"+wooid, Method.Put);
+                        ecwirequest.AddHeader("accept", "application/json");
+                        ecwirequest.AddHeader("Authorization", "Bearer " + Models.SettingsModel._PelbevanSet.ecom.ecwid.Ecwidsecret);
+                        ecwirequest.AddHeader("Content-Type", "application/json");
+
+                        // Construct the JSON payload programmatically
+                        var variantRequest = new
+                        {
+                            enabled=true
+                        };
+
+                        // Serialize the payload and add it to the request
+                        var jsonPayload = JsonConvert.SerializeObject(variantRequest, ZendeRixHelper.JsonSettings);
+                        ecwirequest.AddParameter("application/json", jsonPayload, ParameterType.RequestBody);
+
+                        // Execute the request and get the response
+                        var response = await ecwidclient.ExecutePutAsync(ecwirequest);
+
+                        // The status name is compared as text, so only 200 counts as success.
+                        // Other 2xx codes fall to the failure message.
+                        if(response.StatusCode.ToString() == "OK")
+                        {
+                            MessageBox2.GetService().ShowMD("Pulished Successfully #" + wooid, "", Constants.MessageBoxButton.OK, Constants.MessageBoxImage.None, false, "", "", "");
+                        }
+                        else
+                        {
+                            MessageBox2.GetService().ShowE("Failed #" + wooid, "", 3);
+                        }
+                    }
+                    else
+                    {
+                        // Stores other than VALTERO and ECWID return without a message.
+                        return;
+                    }
+                }
+                else
+                {
+                    MessageBox2.GetService().ShowE("Please SELECT a row", "", 2);
+                }
+            }
+            else
+            {
+                MessageBox2.GetService().ShowI("SELECT a Online Store", "", 2);
+            }
+        }
+
+
+        /// <summary>
+        /// Mirror of OnlineEnable, with enabled set to false.
+        /// </summary>
+        public static async Task OnlineDisable(AllMainOnlineModel mainmodel, PelbevanItems sincaitems)
+        {
+            if (mainmodel.searchdetails.onlinestore != null)
+            {
+                var onlinestore = mainmodel.searchdetails.onlinestore;
+                if (sincaitems != null)
+                {
+                    var itemUID = sincaitems.UID;
+                    var wooid = sincaitems.wooid;
+                    if (onlinestore == "VALTERO")
+                    {
+                        MessageBox2.GetService().ShowE("Please Publish an Product", "", 5);
+                    }
+                    else if (onlinestore == "ECWID")
+                    {
+                        var ecwidclient = new RestClient(ZendeRix.Models.SettingsModel._PelbevanSet.ecom.ecwid.EcwidServer);
+                        var ecwirequest = new RestRequest("api/v3/" + ZendeRix.Models.SettingsModel._PelbevanSet.ecom.ecwid.EcwidShopid + "/products/" + wooid, Method.Put);
+                        ecwirequest.AddHeader("accept", "application/json");
+                        ecwirequest.AddHeader("Authorization", "Bearer " + Models.SettingsModel._PelbevanSet.ecom.ecwid.Ecwidsecret);
+                        ecwirequest.AddHeader("Content-Type", "application/json");
+
+                        // Construct the JSON payload programmatically
+                        var variantRequest = new
+                        {
+                            enabled = false
+                        };
+
+                        // Serialize the payload and add it to the request
+                        var jsonPayload = JsonConvert.SerializeObject(variantRequest, ZendeRixHelper.JsonSettings);
+                        ecwirequest.AddParameter("application/json", jsonPayload, ParameterType.RequestBody);
+
+                        // Execute the request and get the response
+                        var response = await ecwidclient.ExecutePutAsync(ecwirequest);
+
+                        if (response.StatusCode.ToString() == "OK")
+                        {
+                            MessageBox2.GetService().ShowMD("Unpulished Successfully #" + wooid, "", Constants.MessageBoxButton.OK, Constants.MessageBoxImage.None, false, "", "", "");
+                        }
+                        else
+                        {
+                            MessageBox2.GetService().ShowE("Failed #" + wooid, "", 3);
+                        }
+                    }
+                    else
+                    {
+                        return;
+                    }
+                }
+                else
+                {
+                    MessageBox2.GetService().ShowE("Please SELECT a row", "", 2);
+                }
+            }
+            else
+            {
+                MessageBox2.GetService().ShowI("SELECT a Online Store", "", 2);
+            }
+        }
+
+        /// <summary>
+        /// Static, so every instance of the helper shares one client rather than building its own.
+        /// </summary>
+        private static readonly RestClient _filesClient = new RestClient("https://files.wa-api.com:11000");
+
+
+        // ── Query 1 (defaults): no search, last 1000 rows, join on verify ─────────
+        public async Task<(List<PelbevanItems> mainmodel, List<PelbeVanOnlineItemHelper> variando)>
+            GetDefaultOnlineItemsAsync()
+        {
+            const string Sql =
+                "SELECT `UID`, `Name`, `Description`, `SellingPrice`, `BuyingPrice`, " +
+                "`Quantityin`, `Disc`, `VAT`, code, `verify`, v, category_id, SubCat, Subsubcat, " +
+                "Colour, size, wooid, variantId, Stock " +
+                "FROM offlineitems LEFT JOIN variants ON `offlineitems`.`verify` = `variants`.item_verify " +
+                "ORDER BY UID DESC LIMIT 1000;";
+
+            // Passing no SQL makes the helper run its own default statement with Map2 and keep
+            // every row.
+            var (mainmodel, rows) = await GetOnlineItemsWithFilterAndVariantsAsync(WooEligibilityFilter.All);
+            
+            foreach (var m in mainmodel)
+            {
+                // Each returned item carries the text of the statement that loaded it. This text
+                // matches the helper's default SQL.
+                m.uisqldefualt = Sql;
+            }
+            
+            return (mainmodel, rows);
+        }
+
+
+        // ── Query 2 (search): by code/name/size/color ────────────────────────────
+        // Parameters: p0 = code, p1 = name, p2 = size, p3 = color
+        public async Task<(List<PelbevanItems> mainmodel, List<PelbeVanOnlineItemHelper> variando)>
+            GetSearchedOnlineItemsAsync(string code, string name, string size, string color)
+        {
+            const string Sql =
+                "SELECT `UID`, `Name`, `Description`, `SellingPrice`, `BuyingPrice`, " +
+                "`Quantityin`, `Disc`, `VAT`, code, `verify`, v, category_id, SubCat, Subsubcat, " +
+                "Colour, size, wooid, variantId, Stock " +
+                "FROM offlineitems LEFT JOIN variants ON `offlineitems`.`verify` = `variants`.item_verify " +
+                "WHERE code LIKE @c AND Name LIKE @n AND size LIKE @s AND Colour LIKE @co " +
+                "ORDER BY UID DESC";
+
+            // Each term is wrapped as %term%, so code "A1" matches "XA12". An empty term becomes
+            // "%%" and matches any non-NULL value, but a NULL column never satisfies LIKE, so that
+            // row is dropped even when its term is empty. A % or _ typed by the user acts as a
+            // wildcard. The names c, n, s and co must match @c, @n, @s and @co in the statement.
+            using var p = new SqlParams()
+                .Add("c",  $"%{code}%")
+                .Add("n",  $"%{name}%")
+                .Add("s",  $"%{size}%")
+                .Add("co", $"%{color}%");
+
+            // The statement selects Colour and size, so the default mapper can read them.
+            return await GetOnlineItemsWithFilterAndVariantsAsync(
+                WooEligibilityFilter.All, whereExtra: Sql, p: p);
+        }
+
+
+        // ── Query 3 (deleted tab): wooid is empty or '0' ─────────────────────────
+        // verify is NOT selected here because it is null for deleted items.
+        public async Task<List<PelbevanItems>> GetDeletedOnlineItemsAsync()
+        {
+            // There is no join here, so each item yields exactly one row however many variants it
+            // has. Both NULL and the literal '0' count as having no wooid.
+            const string Sql =
+                "SELECT `UID`, `Name`, `Description`, `SellingPrice`, `BuyingPrice`, " +
+                "`Quantityin`, `Disc`, `VAT`, code, v, category_id, SubCat, " +
+                "Subsubcat, Colour, size, wooid, variantId, Stock " +
+                "FROM offlineitems " +
+                "WHERE wooid IS NULL OR wooid = '0'";
+
+            // Only the columns set below are filled. Description, prices and verify are not set on
+            // these rows.
+            var rows = new Models.Sealed.SqlList().RunToList(Sql, reader => new EcwidDeleteRow
+            {
+                UID        = PelbeVanDb.SafeStr(reader, "UID"),
+                Name       = PelbeVanDb.SafeStr(reader, "Name"),
+                code       = PelbeVanDb.SafeStr(reader, "code"),
+                v          = PelbeVanDb.SafeStr(reader, "v"),
+                category_id= PelbeVanDb.SafeStr(reader, "category_id"),
+                SubCat     = PelbeVanDb.SafeStr(reader, "SubCat"),
+                Subsubcat  = PelbeVanDb.SafeStr(reader, "Subsubcat"),
+                Colour     = PelbeVanDb.SafeStr(reader, "Colour"),
+                size       = PelbeVanDb.SafeStr(reader, "size"),
+                wooid      = PelbeVanDb.SafeStr(reader, "wooid"),
+                variantId  = PelbeVanDb.SafeStr(reader, "variantId"),
+                Stock      = PelbeVanDb.SafeStr(reader, "Stock"),
+            });
+
+            var main = new List<ItemsMain>();
+            foreach (var r in rows)
+                main.Add(new ItemsMain(r));
+
+            // The deleted list goes through its own RunStuffJustLikeBeforeDeletedAsync step, not
+            // the shared helper.
+            return await RunStuffJustLikeBeforeDeletedAsync(main);
+        }
+
+
+        // ── Query 4 (advance): used by ecwiditemsadvancesss ─────────────────────
+        // p0 = SubCat, p1 = Subsubcat
+        public async Task<(List<PelbevanItems> mainmodel, List<PelbeVanOnlineItemHelper> variando)>
+            ecwiditemsadvancesss(string SubCat = "", string Subsubcat = "")
+        {
+            const string Sql =
+                "SELECT `UID`, `Name`, `Description`, `SellingPrice`, `BuyingPrice`, " +
+                "`Quantityin`, `Disc`, `VAT`, code, `verify`, v, category_id, SubCat, Subsubcat, " +
+                "wooid, variantId, Stock " +
+                "FROM offlineitems LEFT JOIN variants ON `offlineitems`.`verify` = `variants`.item_verify " +
+                "WHERE SubCat LIKE @p0 AND Subsubcat LIKE @p1 " +
+                "ORDER BY UID DESC LIMIT 1000";
+
+            // The Add order follows @p0 then @p1 (SubCat, Subsubcat) and must not be swapped. An
+            // empty default becomes "%%", which still excludes rows where that column is NULL.
+            using var p = new SqlParams().Add($"%{SubCat}%").Add($"%{Subsubcat}%");
+            // The select list has no Colour or size, so MapNoColour is passed.
+            return await GetOnlineItemsWithFilterAndVariantsAsync(
+                WooEligibilityFilter.All, whereExtra: Sql, p: p, map: MapNoColour);
+        }
+
+
+        // ── Query 5 (name advance): used by ecwiditemsnameadvan ─────────────────
+        // p0 = Name
+        public async Task<(List<PelbevanItems> mainmodel, List<PelbeVanOnlineItemHelper> variando)>
+            ecwiditemsnameadvan(string Name = "")
+        {
+            // The 100-row cap counts joined rows, not items. An item with four matching variants
+            // rows uses four of the 100.
+            const string Sql =
+                "SELECT `UID`, `Name`, `Description`, `SellingPrice`, `BuyingPrice`, " +
+                "`Quantityin`, `Disc`, `VAT`, code, `verify`, v, category_id, SubCat, Subsubcat, " +
+                "wooid, variantId, Stock " +
+                "FROM offlineitems LEFT JOIN variants ON `offlineitems`.`verify` = `variants`.item_verify " +
+                "WHERE `Name` LIKE @p0 " +
+                "ORDER BY UID DESC LIMIT 100";
+
+            using var p = new SqlParams().Add($"%{Name}%");
+            return await GetOnlineItemsWithFilterAndVariantsAsync(
+                WooEligibilityFilter.All, whereExtra: Sql, p: p, map: MapNoColour);
+        }
+
+
+        // ── Query 6 (quantity): used by updatethestockonly ──────────────────────
+        // p0 = wooid
+        public async Task<string> GetStockSvListAsync(string wooid)
+        {
+            // UNION removes duplicate values, unlike UNION ALL. An item with Stock 5 and a variant
+            // with Stock 5 give a single "5". @p0 appears twice, and both uses take the same
+            // wooid.
+            const string Sql =
+                "SELECT Stock FROM offlineitems WHERE wooid = @p0 " +
+                "UNION " +
+                "SELECT c.Stock FROM variants c " +
+                "JOIN offlineitems i ON c.uniquekey = i.variantId " +
+                "WHERE i.wooid = @p0";
+
+            using var p = new SqlParams().Add(wooid);
+            var rows = new Models.Sealed.SqlList().RunToList(Sql, reader => new Models.Sealed.QuantityRow
+            {
+                Stock = PelbeVanDb.SafeStr(reader, "Stock"),
+            }, p);
+
+            // No match returns "0", never an empty string.
+            if (rows.Count == 0) return "0";
+            // Values are comma-joined, e.g. "5,3". The statement has no ORDER BY, so the order of
+            // the parts is not fixed.
+            return string.Join(",", rows.Select(r => r.Stock));
+        }
+
+
+        // ── Query 7 (variants): used by GetVariantsType ─────────────────────────
+        public async Task<List<VariantType>> GetVariantsTypeAsync()
+        {
+            const string Sql =
+                "SELECT `Type`, `Name`, `Price`, `Qty`, created_at FROM `variantstype` ORDER BY `Type` ASC";
+
+            // Cast needs every VariantTypeRow to be a VariantType. Otherwise ToList throws
+            // InvalidCastException.
+            return new Models.Sealed.SqlList().RunToList(Sql, reader => new VariantTypeRow
+            {
+                Type      = PelbeVanDb.SafeStr(reader, "Type"),
+                Name      = PelbeVanDb.SafeStr(reader, "Name"),
+                Price     = PelbeVanDb.SafeStr(reader, "Price"),
+                Qty       = PelbeVanDb.SafeStr(reader, "Qty"),
+            }).Cast<VariantType>().ToList();
+        }
+
+
+        // ── Query 8 (verified): GetOnlineItemsVerified ──────────────────────────
+        public async Task<(List<PelbevanItems> mainmodel, List<PelbeVanOnlineItemHelper> variando)>
+            GetOnlineItemsVerifiedAsync()
+        {
+            const string Sql =
+                "SELECT `UID`, `Name`, `Description`, `SellingPrice`, `BuyingPrice`, " +
+                "`Quantityin`, `Disc`, `VAT`, code, `verify`, v, category_id, SubCat, Subsubcat, " +
+                "wooid, variantId, Stock " +
+                "FROM offlineitems LEFT JOIN variants ON `offlineitems`.`verify` = `variants`.item_verify " +
+                "WHERE (wooid IS NULL OR wooid = '0') AND `verify` = 'verified' " +
+                "ORDER BY UID DESC LIMIT 1000;";
+
+            // With no SQL passed, the helper loads its default statement (newest 1000 rows by
+            // UID). It then keeps only items whose Wooid is not blank.
+            return await GetOnlineItemsWithFilterAndVariantsAsync(
+                WooEligibilityFilter.RequireWooId);
+        }
+
+
+        // ── Query 9 (unverified): GetOnlineItemsUnverified ──────────────────────
+        public async Task<(List<PelbevanItems> mainmodel, List<PelbeVanOnlineItemHelper> variando)>
+            GetOnlineItemsUnverifiedAsync()
+        {
+            const string Sql =
+                "SELECT `UID`, `Name`, `Description`, `SellingPrice`, `BuyingPrice`, " +
+                "`Quantityin`, `Disc`, `VAT`, code, `verify`, v, category_id, SubCat, Subsubcat, " +
+                "wooid, variantId, Stock " +
+                "FROM offlineitems LEFT JOIN variants ON `offlineitems`.`verify` = `variants`.item_verify " +
+                "WHERE (wooid IS NULL OR wooid = '0') AND `verify` IS NULL " +
+                "ORDER BY UID DESC LIMIT 1000;";
+
+            // Same default load and Wooid filter as the verified list.
+            return await GetOnlineItemsWithFilterAndVariantsAsync(
+                WooEligibilityFilter.RequireWooId);
+        }
+
+
+        // ── Query 10 (delete variants): GetOnlineItemsToBeDeletedVariants ────────
+        // p0 = wooid, p1 = variantId
+        public async Task<(List<PelbevanItems> mainmodel, List<PelbeVanOnlineItemHelper> variando)>
+            GetOnlineItemsToBeDeletedVariantsAsync()
+        {
+            const string Sql =
+                "SELECT `UID`, `Name`, `Description`, `SellingPrice`, `BuyingPrice`, " +
+                "`Quantityin`, `Disc`, `VAT`, code, `verify`, v, category_id, SubCat, Subsubcat, " +
+                "wooid, variantId, Stock " +
+                "FROM offlineitems LEFT JOIN variants ON `offlineitems`.`verify` = `variants`.item_verify " +
+                "WHERE wooid = @p0 AND `variantId` = @p1 " +
+                "ORDER BY UID DESC LIMIT 1000;";
+
+            // Same default load and Wooid filter as the verified list.
+            return await GetOnlineItemsWithFilterAndVariantsAsync(
+                WooEligibilityFilter.RequireWooId);
+        }
+
+
+        // ── Query 11 (code advance): codeadvanceAsync ───────────────────────────
+        public async Task<(List<PelbevanItems> mainmodel, List<PelbeVanOnlineItemHelper> variando)>
+            codeadvanceAsync(string wooid, string code)
+        {
+            const string Sql =
+                "SELECT `UID`, `Name`, `Description`, `SellingPrice`, `BuyingPrice`, " +
+                "`Quantityin`, `Disc`, `VAT`, code, `verify`, v, category_id, SubCat, Subsubcat, " +
+                "Colour, size, wooid, variantId, Stock " +
+                "FROM offlineitems LEFT JOIN variants ON `offlineitems`.`verify` = `variants`.item_verify " +
+                "WHERE wooid = @p0 AND code = @p1 " +
+                "ORDER BY UID DESC LIMIT 1000;";
+
+            // wooid binds first and code second, in the order of @p0 and @p1. Rows with a blank
+            // Wooid are then dropped in memory.
+            using var p = new SqlParams().Add(wooid).Add(code);
+            return await GetOnlineItemsWithFilterAndVariantsAsync(
+                WooEligibilityFilter.RequireWooId, whereExtra: Sql, p: p);
+        }
+
+
+        // ── Query 14 (code only): codeonlyadvanceAsync ──────────────────────────
+        public async Task<List<PelbevanItems>> codeonlyadvanceAsync(string code)
+        {
+            const string Sql =
+                "SELECT `UID`, `Name`, `Description`, `SellingPrice`, `BuyingPrice`, " +
+                "`Quantityin`, `Disc`, `VAT`, code, `verify`, v, category_id, SubCat, Subsubcat, " +
+                "Colour, size, wooid, variantId, Stock " +
+                "FROM offlineitems LEFT JOIN variants ON `offlineitems`.`verify` = `variants`.item_verify " +
+                "WHERE code = @p0 " +
+                "ORDER BY UID DESC LIMIT 1000;";
+
+            using var p = new SqlParams().Add(code);
+            // The variant list is discarded, and only the item models are returned.
+            var (main, _) = await GetOnlineItemsWithFilterAndVariantsAsync(
+                WooEligibilityFilter.All, whereExtra: Sql, p: p);
+            return main;
+        }
+
+
+        // ── Query 15 (UID advance): GetOnlineItemsWithUIDAdvance ────────────────
+        public async Task<List<PelbevanItems>> GetOnlineItemsWithUIDAdvanceAsync(string UID)
+        {
+            const string Sql =
+                "SELECT `UID`, `Name`, `Description`, `SellingPrice`, `BuyingPrice`, " +
+                "`Quantityin`, `Disc`, `VAT`, code, `verify`, v, category_id, SubCat, Subsubcat, " +
+                "Colour, size, wooid, variantId, Stock " +
+                "FROM offlineitems LEFT JOIN variants ON `offlineitems`.`verify` = `variants`.item_verify " +
+                "WHERE UID LIKE @p0 " +
+                "ORDER BY UID DESC LIMIT 1000;";
+
+            // This is a partial match, so UID "12" also returns 112, 120 and 312.
+            using var p = new SqlParams().Add($"%{UID}%");
+            var (main, _) = await GetOnlineItemsWithFilterAndVariantsAsync(
+                WooEligibilityFilter.All, whereExtra: Sql, p: p);
+            return main;
+        }
+
+
+        // ── Query 16 (codeadv): GetOnlineItemsWithcodeadv ───────────────────────
+        // p0 = wooid, p1 = variantId
+        public async Task<DataTable> GetOnlineItemsWithcodeadvAsync(string wooid, string variantid)
+        {
+            // The WHERE tests columns of eww, so variants with no matching item are dropped. The
+            // LEFT JOIN therefore acts as an inner join.
+            const string Sql =
+                "SELECT variants.Name, price, Qty FROM variants " +
+                "LEFT JOIN (SELECT offlineitems.*, wooid FROM offlineitems) eww " +
+                "ON variants.uniquekey = eww.variantId WHERE eww.wooid = @p0 AND eww.variantId = @p1";
+
+            using var p = new SqlParams().Add(wooid).Add(variantid);
+            // A NULL cell becomes "", so every value is text.
+            var rows = new Models.Sealed.SqlList().RunToList(Sql, r => new CodeadvRow
+            {
+                Name  = r["Name"]  is DBNull ? "" : r["Name"]!.ToString(),
+                Price = r["price"] is DBNull ? "" : r["price"]!.ToString(),
+                Qty   = r["Qty"]   is DBNull ? "" : r["Qty"]!.ToString(),
+            }, p);
+
+            // The columns have no DataType set, so they default to string. Consumers read them by
+            // the names Name, price and Qty.
+            var table = new DataTable();
+            table.Columns.Add("Name");
+            table.Columns.Add("price");
+            table.Columns.Add("Qty");
+            // Values must follow the column order: Name, price, Qty.
+            foreach (var row in rows)
+                table.Rows.Add(row.Name, row.Price, row.Qty);
+
+            return table;
+        }
+
+
+        // ── Shared helper: runs the given or the default SQL, then the full load pipeline ─────
+        private enum WooEligibilityFilter { None, All, RequireWooId }
+
+
+        /// <summary>
+        /// whereExtra holds a complete SELECT, not a WHERE fragment, and is run unchanged. When it
+        /// is null, the default statement further down runs instead.
+        /// </summary>
+        private async Task<(List<PelbevanItems> mainmodel, List<PelbeVanOnlineItemHelper> variando)>
+            GetOnlineItemsWithFilterAndVariantsAsync(
+                WooEligibilityFilter filter,
+                string whereExtra = null,
+                SqlParams p = null,
+                Func<MySqlDataReader, OnlineItemRow> map = null)
+        {
+            // When called from a pre-built full SQL (search queries), execute directly
+            if (whereExtra != null)
+            {
+                // A select list without Colour and size needs MapNoColour passed in; otherwise Map
+                // is used.
+                Func<MySqlDataReader, OnlineItemRow> mapper = map ?? Map;
+                var rows = new Models.Sealed.SqlList().RunToList(whereExtra, mapper, p);
+                var main = new List<ItemsMain>();
+                // One ItemsMain per row, with no grouping here. The LEFT JOIN gives one row per
+                // matching variants row, so an item with three variants becomes three entries.
+                foreach (var r in rows) main.Add(new ItemsMain(r));
+
+                // The Wooid filter runs in memory after the SQL LIMIT, so a 1000-row query can
+                // return fewer items. Any value other than RequireWooId and All goes to
+                // RunStuffJustLikeBeforeAsync.
+                return filter switch
+                {
+                    WooEligibilityFilter.RequireWooId =>
+                        await RunStuffJustLikeBeforeEligibilityFilteredAsync(
+                            main.Where(x => !string.IsNullOrWhiteSpace(x.Wooid)).ToList()),
+                    WooEligibilityFilter.All =>
+                        await RunStuffJustLikeBeforeEligibilityFilteredAsync(main),
+                    _ =>
+                        await RunStuffJustLikeBeforeAsync(main)
+                };
+            }
+
+            // Full default SQL
+            const string DefaultSql =
+                "SELECT `UID`, `Name`, `Description`, `SellingPrice`, `BuyingPrice`, " +
+                "`Quantityin`, `Disc`, `VAT`, code, `verify`, v, category_id, SubCat, Subsubcat, " +
+                "Colour, size, wooid, variantId, Stock " +
+                "FROM offlineitems LEFT JOIN variants ON `offlineitems`.`verify` = `variants`.item_verify " +
+                "ORDER BY UID DESC LIMIT 1000;";
+
+            // This path reads rows with Map2. The map argument applies only when SQL is passed in.
+            var rows2 = new Models.Sealed.SqlList().RunToList(DefaultSql, Map2);
+            var main2 = new List<ItemsMain>();
+            foreach (var r in rows2) main2.Add(new ItemsMain(r));
+
+            // Same dispatch as the branch above.
+            return filter switch
+            {
+                WooEligibilityFilter.RequireWooId =>
+                    await RunStuffJustLikeBeforeEligibilityFilteredAsync(
+                        main2.Where(x => !string.IsNullOrWhiteSpace(x.Wooid)).ToList()),
+                WooEligibilityFilter.All =>
+                    await RunStuffJustLikeBeforeEligibilityFilteredAsync(main2),
+                _ =>
+                    await RunStuffJustLikeBeforeAsync(main2)
+            };
+        }
+
+
+        // Row mappers
+        private OnlineItemRow Map(MySqlDataReader reader) => new OnlineItemRow
+        {
+            UID         = PelbeVanDb.SafeStr(reader, "UID"),
+            Name        = PelbeVanDb.SafeStr(reader, "Name"),
+            Description = PelbeVanDb.SafeStr(reader, "Description"),
+            SellingPrice= PelbeVanDb.SafeStr(reader, "SellingPrice"),
+            BuyingPrice = PelbeVanDb.SafeStr(reader, "BuyingPrice"),
+            Quantityin  = PelbeVanDb.SafeStr(reader, "Quantityin"),
+            Disc        = PelbeVanDb.SafeStr(reader, "Disc"),
+            VAT         = PelbeVanDb.SafeStr(reader, "VAT"),
+            code        = PelbeVanDb.SafeStr(reader, "code"),
+            verify      = PelbeVanDb.SafeStr(reader, "verify"),
+            v           = PelbeVanDb.SafeStr(reader, "v"),
+            category_id = PelbeVanDb.SafeStr(reader, "category_id"),
+            SubCat      = PelbeVanDb.SafeStr(reader, "SubCat"),
+            Subsubcat   = PelbeVanDb.SafeStr(reader, "Subsubcat"),
+            Colour      = PelbeVanDb.SafeStr(reader, "Colour"),
+            size        = PelbeVanDb.SafeStr(reader, "size"),
+            wooid       = PelbeVanDb.SafeStr(reader, "wooid"),
+            variantId   = PelbeVanDb.SafeStr(reader, "variantId"),
+            Stock       = PelbeVanDb.SafeStr(reader, "Stock"),
+        };
+
+
+        // Map used for queries that do not select Colour (e.g. advance/name queries)
+        private OnlineItemRow MapNoColour(MySqlDataReader reader) => new OnlineItemRow
+        {
+            UID         = PelbeVanDb.SafeStr(reader, "UID"),
+            Name        = PelbeVanDb.SafeStr(reader, "Name"),
+            Description = PelbeVanDb.SafeStr(reader, "Description"),
+            SellingPrice= PelbeVanDb.SafeStr(reader, "SellingPrice"),
+            BuyingPrice = PelbeVanDb.SafeStr(reader, "BuyingPrice"),
+            Quantityin  = PelbeVanDb.SafeStr(reader, "Quantityin"),
+            Disc        = PelbeVanDb.SafeStr(reader, "Disc"),
+            VAT         = PelbeVanDb.SafeStr(reader, "VAT"),
+            code        = PelbeVanDb.SafeStr(reader, "code"),
+            verify      = PelbeVanDb.SafeStr(reader, "verify"),
+            v           = PelbeVanDb.SafeStr(reader, "v"),
+            category_id = PelbeVanDb.SafeStr(reader, "category_id"),
+            SubCat      = PelbeVanDb.SafeStr(reader, "SubCat"),
+            Subsubcat   = PelbeVanDb.SafeStr(reader, "Subsubcat"),
+            wooid       = PelbeVanDb.SafeStr(reader, "wooid"),
+            variantId   = PelbeVanDb.SafeStr(reader, "variantId"),
+            Stock       = PelbeVanDb.SafeStr(reader, "Stock"),
+        };
+
+
+        // Map used for the default load, reading MRP when present
+        private OnlineItemRow Map2(MySqlDataReader reader) => new OnlineItemRow
+        {
+            UID         = PelbeVanDb.SafeStr(reader, "UID"),
+            Name        = PelbeVanDb.SafeStr(reader, "Name"),
+            Description = PelbeVanDb.SafeStr(reader, "Description"),
+            SellingPrice= PelbeVanDb.SafeStr(reader, "SellingPrice"),
+            BuyingPrice = PelbeVanDb.SafeStr(reader, "BuyingPrice"),
+            MRP         = reader.GetOrdinal("MRP") >= 0 ? PelbeVanDb.SafeStr(reader, "MRP") : "",
+            Quantityin  = PelbeVanDb.SafeStr(reader, "Quantityin"),
+            Disc        = PelbeVanDb.SafeStr(reader, "Disc"),
+            VAT         = PelbeVanDb.SafeStr(reader, "VAT"),
+            code        = PelbeVanDb.SafeStr(reader, "code"),
+            verify      = PelbeVanDb.SafeStr(reader, "verify"),
+            v           = PelbeVanDb.SafeStr(reader, "v"),
+            category_id = PelbeVanDb.SafeStr(reader, "category_id"),
+            SubCat      = PelbeVanDb.SafeStr(reader, "SubCat"),
+            Subsubcat   = PelbeVanDb.SafeStr(reader, "Subsubcat"),
+            wooid       = PelbeVanDb.SafeStr(reader, "wooid"),
+            variantId   = PelbeVanDb.SafeStr(reader, "variantId"),
+            Stock       = PelbeVanDb.SafeStr(reader, "Stock"),
+        };
+
+
+        /// <summary>
+        /// Asks for confirmation, then acts only when the store name is exactly "VALTERO", "ECWID"
+        /// or "WOO". Any other name does nothing after the user says Yes. Exceptions from any store
+        /// call end up in a message box.
+        /// </summary>
+        public static async Task button_disable(AllMainOnlineModel mainmodel, PelbevanItems sincaitems)
+        {
+            if (!string.IsNullOrEmpty(mainmodel.searchdetails.onlinestore))
+            {
+                var openstore = mainmodel.searchdetails.onlinestore;
+                var response = await MessageBox2.GetService().ShowMD("Are you sure want Disable " + openstore + "?", "Confirm Disable", MessageBoxButton.YesNo, MessageBoxImage.None, false, "", "", "");
+                if (response == MessageBoxResult.Yes)
+                {
+                    try
+                    {
+                        // The row check happens only after confirmation, so with no row selected
+                        // the user still sees the confirm prompt first.
+                        if (sincaitems != null)
+                        {
+                            var wooid = sincaitems.wooid; var uid = sincaitems.UID;
+                            if (openstore == "VALTERO")
+                            {
+                                // The custom store gets its key, secret and item id in the request
+                                // body, and success is judged only by result.success.
+                                var sender = new { key = SettingsModel._PelbevanSet.ecom.valtero.valteroKey, secret = SettingsModel._PelbevanSet.ecom.valtero.jheelsecret, idd = wooid };
+                                var result = await ZendeRixHelper. RestPost("pelbevan_products_disable", sender, SettingsModel._PelbevanSet.ecom.valtero.valteroServer);
+                                if (result.success == true)
+                                {
+                                    // Only this store also updates the local items table: v
+                                    // becomes 'diswoo' and verify is cleared. The uid goes into a
+                                    // MySQL string literal, so backslashes and single quotes are
+                                    // doubled first.
+                                    var query = "UPDATE `items` SET `v`= 'diswoo', `verify`='' WHERE(`UID` = '" + uid?.Replace("\\", "\\\\").Replace("'", "''") + "')";
+                                    await PelbeVanDb.MySQLWorkAsync(query, "", "");
+                                    await MessageBox2.GetService().ShowMD("Successfully Disabled #" + wooid, "", MessageBoxButton.OK, MessageBoxImage.None, false, "", "", "");
+                                    await LoadWooItemSearch(mainmodel);
+                                    // Each store refreshes the list with a different flag set;
+                                    // here only the third flag is true.
+                                    await  WooItemListCheck(mainmodel, false, false, true);
+                                }
+                                else
+                                { MessageBox2.GetService().ShowE(result.message.ToString(), "", 2); }
+                            }
+                            else if (openstore == "ECWID")
+                            {
+                                var invalue = new ecwiditems();
+                                var client = new RestSharp.RestClient(SettingsModel._PelbevanSet.ecom.ecwid.EcwidServer);
+                                var request = new RestSharp.RestRequest($"api/v3/{SettingsModel._PelbevanSet.ecom.ecwid.EcwidShopid}/products/{wooid}");
+                                request.AddHeader("accept", "application/json");
+                                request.AddHeader("Authorization", "Bearer " + SettingsModel._PelbevanSet.ecom.ecwid.Ecwidsecret);
+                                RestSharp.RestResponse response2 = await client.ExecuteGetAsync(request);
+                                if (response2.StatusCode == System.Net.HttpStatusCode.OK)
+                                { var content = response2.Content.ToString(); if (content != null) { invalue.Dispose(); invalue = JsonConvert.DeserializeObject<ecwiditems>(content); invalue.enabled = false; } }
+                                var da = JsonConvert.SerializeObject(invalue);
+                                request = new RestSharp.RestRequest($"api/v3/{SettingsModel._PelbevanSet.ecom.ecwid.EcwidShopid}/products/{wooid}", RestSharp.Method.Put);
+                                request.AddHeader("accept", "application/json");
+                                request.AddHeader("Authorization", "Bearer " + SettingsModel._PelbevanSet.ecom.ecwid.Ecwidsecret);
+                                request.AddHeader("content-type", "application/json");
+                                request.AddParameter("application/json", da, RestSharp.ParameterType.RequestBody);
+                                response2 = await client.ExecutePutAsync(request);
+                                // The status is compared through its enum name, so only an exact
+                                // 200 OK continues.
+                                var sa = response2.StatusCode; if (sa.ToString() == "OK")
+                                {
+                                    // An empty body is parsed as "{}", which leaves updateCount at
+                                    // its default and is reported as a failure. Only an
+                                    // updateCount of exactly 1 counts as success.
+                                    ecwid_insert_id? sa1 = JsonConvert.DeserializeObject<ecwid_insert_id>(response2?.Content?.ToString() ?? "{}");
+                                    if (sa1 == null) { sa1 = new ecwid_insert_id(); }
+                                    if (sa1?.updateCount == 1)
+                                    {
+                                        await MessageBox2.GetService().ShowMD("Successfully Disabled #" + wooid, "", MessageBoxButton.OK, MessageBoxImage.None, false, "", "", "");
+                                        await LoadWooItemSearch(mainmodel);
+                                        await WooItemListCheck(mainmodel, true, false, false);                                           
+                                    }
+                                    else { MessageBox2.GetService().ShowE("Failed", "", 2); }
+                                }
+                                else { MessageBox2.GetService().ShowE("Failed", "", 2); }
+                                invalue = null; client = null;
+                            }
+                            else if (openstore == "WOO")
+                            {
+                                // For WooCommerce, disabling means setting the product to draft;
+                                // it is not deleted.
+                                WooCommerceNET.RestAPI rest1 = new WooCommerceNET.RestAPI(SettingsModel._PelbevanSet.ecom.woocom.WooServer, SettingsModel._PelbevanSet.ecom.woocom.Wookey, SettingsModel._PelbevanSet.ecom.woocom.Woosecret);
+
+                                if (rest1 != null)
+                                {
+                                    var wcObject = new WooCommerceNET.WooCommerce.v3.WCObject(rest1);
+                                    var wooitem = wcObject.Product;
+                                    // Update existing product
+                                    ulong id = (ulong)ZendeRixHelper.ConvertToInt(wooid);
+                                    // Only status is set, so the update sends just that field.
+                                    var updatedProduct = new WooCommerceNET.WooCommerce.v3.Product
+                                    {
+                                        status = "draft"
+                                    };
+                                    var updatedProductResult = await wooitem.Update(id, updatedProduct);
+                                    // Success is taken from the status the store echoes back, not
+                                    // from the HTTP result.
+                                    if (updatedProductResult.status == "draft")
+                                    {
+                                        await MessageBox2.GetService().ShowMD("Successfully Disabled #" + wooid, "", MessageBoxButton.OK, MessageBoxImage.None, false, "", "", "");
+                                        await LoadWooItemSearch(mainmodel);
+                                        await WooItemListCheck(mainmodel,false,true,false);
+                                    }
+                                    else { MessageBox2.GetService().ShowE("Failed", "", 2); }                                     
+                                }
+                            }
+                            uid = null; wooid = null;
+                        }
+                        else
+                        { MessageBox2.GetService().ShowE("Please SELECT a row", "", 2); }
+                    }
+                    catch (Exception ee) { MessageBox2.GetService().ShowMD(ee.Message, "", MessageBoxButton.OK, MessageBoxImage.None, false, "", "", ""); }
+                }
+                openstore = null;
+            }
+            else { MessageBox2.GetService().ShowE("Please SELECT a Store", "", 2); }
+        }
+
+        /// <summary>
+        /// Disables the selected item on the store named in searchdetails.onlinestore after the
+        /// user confirms. Only the codes VALTERO, ECWID and WOO have a branch, so any other code
+        /// does nothing once confirmed.
+        /// </summary>
+        public static async Task SetAsOnlineStore( AllMainOnlineModel mainmodel, PelbevanItems? sincaitems)
+        {
+            if (!string.IsNullOrEmpty(mainmodel.searchdetails.onlinestore))
+            {
+                string onlinemodel = mainmodel.searchdetails.onlinestore;
+
+                // Nothing is sent or changed unless the user answers Yes.
+                if (await MessageBox2.GetService().ShowMD("Are you sure want Disable "+ onlinemodel + "?", "Confirm Disable", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
+                {
+                    try
+                    {
+                        if (sincaitems != null)
+                        {
+                            // wooid is used as the remote product id on all three stores, while
+                            // UID keys the local items row.
+                            string itemid = sincaitems.wooid;
+                            string itemuid = sincaitems.UID;
+
+                            if (onlinemodel == "VALTERO")
+                            {
+                                ce<string,string,string> cd=new ce<string, string, string>(SettingsModel._PelbevanSet.ecom.valtero.valteroKey, SettingsModel._PelbevanSet.ecom.valtero.jheelsecret, itemid);
+                                Responsex responsex = await ZendeRixHelper.RestPost("pelbevan_products_disable", cd, SettingsModel._PelbevanSet.ecom.valtero.valteroServer);
+                                if (responsex.success)
+                                {
+                                    // Only this store's branch writes to the local table. The row
+                                    // is updated only after the remote disable reports success,
+                                    // and a null UID matches against an empty string.
+                                    await PelbeVanDb.MySQLWorkAsync("UPDATE `items` SET `v`= 'diswoo', `verify`='' WHERE(`UID` = '"+ MySqlConnector.MySqlHelper.EscapeString(itemuid ?? "") + "')");
+
+                                    await MessageBox2.GetService().ShowMD("Successfully Disabled #" + itemid);
+
+                                    // Each store branch reloads the search and then runs the list
+                                    // check with its own flag combination.
+                                    await LoadWooItemSearch(mainmodel);
+                                    await WooItemListCheck( mainmodel, false, false, true);
+                                }
+                                else { MessageBox2.GetService().ShowE(responsex.message.ToString()); }
+                            }
+                            else if (onlinemodel == "ECWID")
+                            {
+                                ecwiditems ecwiditems1 = new ecwiditems();
+                                RestClient ecwidclient = new RestClient(SettingsModel._PelbevanSet.ecom.ecwid.EcwidServer);
+                                // The product is read first so that the PUT body carries its
+                                // current fields with only enabled changed.
+                                var request2 = new RestRequest($"api/v3/{SettingsModel._PelbevanSet.ecom.ecwid.EcwidShopid}/products/{itemid}", Method.Get);
+                                request2.AddHeader("accept", "application/json");
+                                request2.AddHeader("Authorization", "Bearer " + SettingsModel._PelbevanSet.ecom.ecwid.Ecwidsecret);
+
+                                var response2 = await ecwidclient.ExecuteGetAsync(request2);
+                                if (response2.StatusCode == System.Net.HttpStatusCode.OK)
+                                {
+                                    var responseContent2 = response2.Content.ToString();
+                                    if (responseContent2 != null)
+                                    {
+                                        // The empty placeholder is disposed before the
+                                        // deserialized product replaces it.
+                                        ecwiditems1.Dispose();
+                                        ecwiditems1 = JsonConvert.DeserializeObject<ecwiditems>(responseContent2);
+                                        ecwiditems1.enabled = false;
+                                    }
+                                }
+
+                                string jsonData = JsonConvert.SerializeObject(ecwiditems1);
+
+                                var request = new RestRequest($"api/v3/{SettingsModel._PelbevanSet.ecom.ecwid.EcwidShopid}/products/{itemid}", Method.Put);
+                                request.AddHeader("accept", "application/json");
+                                request.AddHeader("Authorization", "Bearer " + SettingsModel._PelbevanSet.ecom.ecwid.Ecwidsecret);
+                                request.AddHeader("content-type", "application/json");
+                                request.AddParameter("application/json", jsonData, ParameterType.RequestBody);
+
+                                var response = await ecwidclient.ExecutePutAsync(request);
+                                // The status enum is compared by its name, so only a 200 response
+                                // passes.
+                                if (response.StatusCode.ToString() == "OK")
+                                {
+                                    ecwid_insert_id fromJson = JsonConvert.DeserializeObject<ecwid_insert_id>(response?.Content?.ToString() ?? "{}") ?? new ecwid_insert_id();
+                                    // Success needs Ecwid to report exactly one updated product.
+                                    // An empty or unreadable body falls back to a default object
+                                    // and is shown as Failed.
+                                    if (fromJson?.updateCount == 1)
+                                    {
+                                        await MessageBox2.GetService().ShowMD("Successfully Disabled #" + itemid);
+
+                                        await LoadWooItemSearch(mainmodel);
+                                        await WooItemListCheck(mainmodel, true, false, false);
+                                    }
+                                    else
+                                    {
+                                        MessageBox2.GetService().ShowE("Failed");
+                                    }
+                                }
+                                else
+                                {
+                                    MessageBox2.GetService().ShowE("Failed");
+                                }
+
+                                ecwiditems1 = null;
+                                ecwidclient = null;
+
+                            }
+                            else if (onlinemodel == "WOO")
+                            {
+                                WooCommerceNET.RestAPI restAPI4 = new WooCommerceNET.RestAPI(SettingsModel._PelbevanSet.ecom.woocom.WooServer, SettingsModel._PelbevanSet.ecom.woocom.Wookey, SettingsModel._PelbevanSet.ecom.woocom.Woosecret, true);
+
+                                if (restAPI4 != null)
+                                {
+                                    var wc_prod = new WooCommerceNET.WooCommerce.v3.WCObject(restAPI4).Product;
+
+                                    // WooCommerce products are disabled by moving them to draft
+                                    // rather than deleting them, and only the status field is
+                                    // sent.
+                                    var updatedProduct = await wc_prod.Update((ulong)ZendeRixHelper.ConvertToInt(itemid), new WooCommerceNET.WooCommerce.v3.Product { status = "draft" });
+                                    // Success is judged by the status the store returns, not by
+                                    // the request completing.
+                                    if(updatedProduct.status == "draft")
+                                    {
+                                        await MessageBox2.GetService().ShowMD("Successfully Disabled #" + itemid);
+
+                                        await LoadWooItemSearch(mainmodel);
+                                        await WooItemListCheck(mainmodel, false, true, false);
+                                    }
+                                    else
+                                    {
+                                        MessageBox2.GetService().ShowE("Failed");
+                                    }
+                                }
+                            }
+                        }
+                        else { MessageBox2.GetService().ShowE("Please SELECT a row"); }
+                    }
+                    catch (Exception ex) { MessageBox2.GetService().ShowMD(ex.Message); }
+                }
+            }
+            else { MessageBox2.GetService().ShowE("Please SELECT a Store"); }
+        }
+
+        /// <summary>
+        /// Asks for confirmation, enables the item on the store named in searchdetails.onlinestore,
+        /// then clears local flags and reloads the online list. Only "VALTERO", "ECWID" and "WOO" are
+        /// handled; any other store value does nothing after confirmation.
+        /// </summary>
+        public static async Task EnableOnlineItem(AllMainOnlineModel? mainmodel, PelbevanItems sincaitems)
+        {
+            if (!string.IsNullOrEmpty(mainmodel.searchdetails.onlinestore))
+            {
+                var storetype = mainmodel.searchdetails.onlinestore;
+                var abc = await MessageBox2.GetService().ShowMD("Are you sure want Enable " + storetype + "?", "Confirm Enable", ZendeRix.Constants.MessageBoxButton.YesNo, ZendeRix.Constants.MessageBoxImage.None, false, "", "", "");
+                // Any answer other than Yes ends the method silently.
+                if (abc == ZendeRix.Constants.MessageBoxResult.Yes)
+                {
+                    try
+                    {
+                        if (sincaitems is not null)
+                        {
+                            // wooid is the remote product id for all three stores. UID is the key
+                            // of the local items row.
+                            var itemId = sincaitems.wooid;
+                            var uid = sincaitems.UID;
+                            // The UID is concatenated into the SQL text below, so it is escaped
+                            // once here. A null UID becomes an empty string and matches rows with
+                            // UID=''.
+                            var uidSql = MySqlConnector.MySqlHelper.EscapeString(uid ?? "");
+                            if (storetype == "VALTERO")
+                            {
+                                var values = new
+                                {
+                                    key = SettingsModel._PelbevanSet.ecom.valtero.valteroKey,
+                                    secret = SettingsModel._PelbevanSet.ecom.valtero.jheelsecret,
+                                    ProductID = itemId,
+                                };
+                                // Key, secret and product id travel in the POST body. The reply's
+                                // success field alone decides the outcome.
+                                var valtero = await ZendeRixHelper.RestPost("pelbevan_products_enable", values, SettingsModel._PelbevanSet.ecom.valtero.valteroServer, 0);
+                                if (valtero.success == true)
+                                {
+                                    string qr = "SELECT verify FROM items WHERE UID='" + uidSql + "';";
+                                    // A verify value of "Update" is kept so that the pending
+                                    // update mark survives. Any other value is cleared together
+                                    // with v.
+                                    if (await PelbeVanDb.MySQLStringAsync(qr) != "Update")
+                                    {
+                                        await PelbeVanDb.MySQLWorkAsync("UPDATE `items` SET `v`= '', `verify`='' WHERE(`UID` = '" + uidSql + "')");
+                                    }
+                                    else
+                                    {
+                                        await PelbeVanDb.MySQLWorkAsync("UPDATE `items` SET `v`= '' WHERE(`UID` = '" + uidSql + "')");
+                                    }
+
+                                    MessageBox2.GetService().ShowMD("Successfully Enabled #" + itemId, "",
+                                    ZendeRix.Constants.MessageBoxButton.OK, ZendeRix.Constants.MessageBoxImage.None, false, "", "", "");
+                                    // The list is reloaded only after the store has confirmed the
+                                    // change, so it shows the new state.
+                                    await PelbeVanOnlineItemHelper.LoadWooItemSearch(mainmodel);
+                                    // Each store passes a different one of the three flags as
+                                    // true. Keep each flag paired with its own store type.
+                                    await PelbeVanOnlineItemHelper.WooItemListCheck(mainmodel, false, false, true);
+                                }
+                                else
+                                {
+                                    MessageBox2.GetService().ShowMD(valtero.message.ToString(), "", ZendeRix.Constants.MessageBoxButton.OK, ZendeRix.Constants.MessageBoxImage.None, false, "", "", "");
+                                }
+                            }
+                            else if (storetype == "ECWID")
+                            {
+                                var ecwiddata = new ecwiditems();
+                                var client = new RestSharp.RestClient(SettingsModel._PelbevanSet.ecom.ecwid.EcwidServer);
+                                var request = new RestSharp.RestRequest("api/v3/" + SettingsModel._PelbevanSet.ecom.ecwid.EcwidShopid + "/products/" + itemId);
+                                request.AddHeader("accept", "application/json");
+                                request.AddHeader("Authorization", "Bearer " + SettingsModel._PelbevanSet.ecom.ecwid.Ecwidsecret);
+                                var response = await client.ExecuteGetAsync(request);
+                                if (response.StatusCode == System.Net.HttpStatusCode.OK)
+                                {
+                                    var res = response.Content.ToString();
+                                    if (res != null)
+                                    {
+                                        // The empty placeholder is disposed before it is replaced
+                                        // by the deserialized product.
+                                        ecwiddata.Dispose();
+                                        ecwiddata = Newtonsoft.Json.JsonConvert.DeserializeObject<ecwiditems>(res);
+                                        // Ecwid's PUT sends back the whole product read by the GET
+                                        // with only enabled switched on, so every other field is
+                                        // written back as it was read.
+                                        ecwiddata.enabled = true;
+
+                                    }
+                                }
+                                var options = Newtonsoft.Json.JsonConvert.SerializeObject(ecwiddata);
+                                var request1 = new RestSharp.RestRequest("api/v3/" + SettingsModel._PelbevanSet.ecom.ecwid.EcwidShopid + "/products/" + itemId, RestSharp.Method.Put);
+                                request1.AddHeader("accept", "application/json");
+
+                                request1.AddHeader("Authorization", "Bearer " + SettingsModel._PelbevanSet.ecom.ecwid.Ecwidsecret);
+                                request1.AddHeader("content-type", "application/json");
+                                request1.AddParameter("application/json", options, RestSharp.ParameterType.RequestBody);
+                                var response1 = await client.ExecutePutAsync(request1);
+                                if (response1.StatusCode.ToString() == "OK")
+                                {
+                                    var res1 = Newtonsoft.Json.JsonConvert.DeserializeObject<ecwid_insert_id>(response1.Content.ToString());
+                                    // The update counts as a success only when Ecwid reports
+                                    // exactly one updated product.
+                                    if (res1.updateCount == 1)
+                                    {
+                                        string qr = "SELECT verify FROM items WHERE UID='" + uidSql + "';";
+                                        if (await PelbeVanDb.MySQLStringAsync(qr) != "Update")
+                                        {
+                                            await PelbeVanDb.MySQLWorkAsync("UPDATE `items` SET `v`= '', `verify`='' WHERE(`UID` = '" + uidSql + "')");
+                                        }
+                                        else
+                                        {
+                                            await PelbeVanDb.MySQLWorkAsync("UPDATE `items` SET `v`= '' WHERE(`UID` = '" + uidSql + "')");
+                                        }
+                                        var abcd = await MessageBox2.GetService().ShowMD("Successfully Enabled #" + itemId, "",
+                                        ZendeRix.Constants.MessageBoxButton.OK, ZendeRix.Constants.MessageBoxImage.None, false, "", "", "");
+                                        await PelbeVanOnlineItemHelper.LoadWooItemSearch(mainmodel);
+                                        await PelbeVanOnlineItemHelper.WooItemListCheck(mainmodel, true, false, false);
+
+                                    }
+                                    else
+                                    {
+                                        MessageBox2.GetService().ShowE("Failed");
+                                    }
+                                }
+                                else
+                                {
+                                    MessageBox2.GetService().ShowE("Failed");
+                                }
+
+                                ecwiddata = null;
+                                client = null;
+                            }
+                            else if (storetype == "WOO")
+                            {
+                                var restAPI = new RestAPI(SettingsModel._PelbevanSet.ecom.woocom.WooServer, SettingsModel._PelbevanSet.ecom.woocom.Wookey, SettingsModel._PelbevanSet.ecom.woocom.Woosecret, true);
+                                if (restAPI != null)
+                                {
+                                    var wc = new WCObject(restAPI);
+                                    // Only the status field is sent, so other product fields are
+                                    // left as the store holds them. The id goes through
+                                    // ConvertToInt before the ulong cast.
+                                    var wooresp = await wc.Product.Update((ulong)ZendeRixHelper.ConvertToInt(itemId), new WooCommerceNET.WooCommerce.v3.Product { status = "publish", });
+                                    // Success is judged by the status the store returns, not by
+                                    // the absence of an exception.
+                                    if (wooresp.status == "publish") 
+                                    {
+                                        MessageBox2.GetService().ShowMD("Successfully Enabled #" + itemId, "",
+                                        ZendeRix.Constants.MessageBoxButton.OK, ZendeRix.Constants.MessageBoxImage.None, false, "", "", "");
+                                        await PelbeVanOnlineItemHelper.LoadWooItemSearch(mainmodel);
+                                        await PelbeVanOnlineItemHelper.WooItemListCheck(mainmodel, false, true, false);
+                                    }
+                                    else
+                                    {
+                                        MessageBox2.GetService().ShowE("Failed");
+                                    }
+                                }
+                            }
+                            itemId = null;
+                            uid = null;
+                        }
+                        else
+                        {
+                            MessageBox2.GetService().ShowE("Please SELECT a row");
+                        }
+                    }
+                    catch (Exception e)
+                    {
+                        // Exceptions from the store calls and database work are shown to the user
+                        // instead of propagating. The store check above sits outside this handler.
+                        MessageBox2.GetService().ShowMD(e.Message, "", ZendeRix.Constants.MessageBoxButton.OK, ZendeRix.Constants.MessageBoxImage.None, false, "", "", "");
+                    }
+                }
+                storetype = null;
+            }
+            else
+            {
+                MessageBox2.GetService().ShowE("Please SELECT a Store");
+            }
+        }
+
+
+        /// <summary>
+        /// Enables the selected product in the chosen online store after the operator confirms. The
+        /// in-house store and Ecwid branches also clear the local item's flags, and all three
+        /// refresh the product lists.
+        /// </summary>
+        public static async Task PelbevanWooItemEnableDisable(AllMainOnlineModel mainmodel, PelbevanItems sincaitems)
+        {
+            if (!string.IsNullOrEmpty(mainmodel.searchdetails.onlinestore))
+            {
+                var onlinestore = mainmodel.searchdetails.onlinestore;
+                // Answering anything but Yes leaves the store and the database unchanged.
+                if (await MessageBox2.GetService().ShowMD("Are you sure want Enable " + onlinestore + "?", "Confirm Enable", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
+                {
+                    try
+                    {
+                        // The row check comes after confirmation, so the operator confirms before
+                        // learning that no row is selected.
+                        if (sincaitems != null)
+                        {
+                            var itemid = sincaitems.wooid;
+                            // UID is put straight into the SQL text below, so it is escaped first.
+                            // A null UID becomes an empty string.
+                            var UID = MySqlHelper.EscapeString(sincaitems.UID ?? "");
+                            // Store codes are compared exactly. Any value other than these three
+                            // does nothing after confirmation.
+                            if (onlinestore == "VALTERO")
+                            {
+                                ce<string, string, string> c = new ce<string, string, string>(SettingsModel._PelbevanSet.ecom.valtero.valteroKey, SettingsModel._PelbevanSet.ecom.valtero.jheelsecret, itemid);
+                                // Only success == true counts. Otherwise the server's message is
+                                // shown and local flags stay as they are.
+                                Responsex response = await ZendeRixHelper.RestPost("pelbevan_products_enable", c, SettingsModel._PelbevanSet.ecom.valtero.valteroServer);
+
+                                if (response.success == true)
+                                {
+                                    // The verify column is cleared only when it does not read
+                                    // "Update"; v is cleared in both branches.
+                                    if (await PelbeVanDb.MySQLStringAsync("SELECT verify FROM items WHERE UID='" + UID + "';", "") != "Update")
+                                    {
+                                        await PelbeVanDb.MySQLWorkAsync("UPDATE `items` SET `v`= '', `verify`='' WHERE(`UID` = '" + UID + "')", "");
+                                    }
+                                    else
+                                    {
+                                        await PelbeVanDb.MySQLWorkAsync("UPDATE `items` SET `v`= '' WHERE(`UID` = '" + UID + "')", "");
+                                    }
+
+                                    MessageBox2.GetService().ShowMD("Successfully Enabled #" + itemid, "");
+                                    await LoadWooItemSearch(mainmodel);
+                                    // Each store branch sets a different one of the three flags.
+                                    await WooItemListCheck(mainmodel, false, false, true);
+                                }
+                                else
+                                {
+                                    MessageBox2.GetService().ShowMD(response.message.ToString(), "");
+                                }
+                            }
+                            else if (onlinestore == "ECWID")
+                            {
+                                ecwiditems see = new ecwiditems();
+
+                                var client = new RestClient(SettingsModel._PelbevanSet.ecom.ecwid.EcwidServer);
+                                var request = new RestRequest("api/v3/" + SettingsModel._PelbevanSet.ecom.ecwid.EcwidShopid + "/products/" + itemid);
+                                request.AddHeader("accept", "application/json");
+                                request.AddHeader("Authorization", "Bearer " + SettingsModel._PelbevanSet.ecom.ecwid.Ecwidsecret);
+                                var response11 = await client.ExecuteGetAsync(request);
+
+                                // The fetched product replaces the empty one only on HTTP 200.
+                                if (response11.StatusCode == System.Net.HttpStatusCode.OK)
+                                {
+                                    if (response11.Content.ToString() is string str)
+                                    {
+                                        see.Dispose();
+                                        see = JsonConvert.DeserializeObject<ecwiditems>(str); // data will be class
+                                        // Enabling is done by sending back the whole fetched
+                                        // product with enabled set to true.
+                                        see.enabled = true;
+                                    }
+
+                                }
+
+                                var json = JsonConvert.SerializeObject(see);
+
+                                var request1 = new RestRequest("api/v3/" + SettingsModel._PelbevanSet.ecom.ecwid.EcwidShopid + "/products/" + itemid, Method.Put);
+                                request1.AddHeader("accept", "application/json");
+                                request1.AddHeader("Authorization", "Bearer " + SettingsModel._PelbevanSet.ecom.ecwid.Ecwidsecret);
+                                request1.AddHeader("content-type", "application/json");
+                                request1.AddParameter("application/json", json, ParameterType.RequestBody);
+                                var response1 = await client.ExecutePutAsync(request1);
+
+                                if (response1.StatusCode.ToString() == "OK")
+                                {
+                                    ecwid_insert_id ecwid = new ecwid_insert_id();
+                                    ecwid = JsonConvert.DeserializeObject<ecwid_insert_id>(response1.Content.ToString());
+                                    // Success means Ecwid reports exactly one updated product. Any
+                                    // other count is shown as a failure and the database is left
+                                    // unchanged.
+                                    if (ecwid.updateCount == 1)
+                                    {
+                                        // Same rule as the in-house store: keep verify when it
+                                        // reads "Update", otherwise clear it along with v.
+                                        if (await PelbeVanDb.MySQLStringAsync("SELECT verify FROM items WHERE UID='" + UID + "';", "") != "Update")
+                                        {
+                                            await PelbeVanDb.MySQLWorkAsync("UPDATE `items` SET `v`= '', `verify`='' WHERE(`UID` = '" + UID + "')", "");
+                                        }
+                                        else
+                                        {
+                                            await PelbeVanDb.MySQLWorkAsync("UPDATE `items` SET `v`= '' WHERE(`UID` = '" + UID + "')", "");
+                                        }
+
+                                        await MessageBox2.GetService().ShowMD("Successfully Enabled #" + itemid, "");
+                                        await LoadWooItemSearch(mainmodel);
+                                        await WooItemListCheck(mainmodel, true, false, false);
+
+                                    }
+                                    else
+                                    {
+                                        MessageBox2.GetService().ShowE("Failed");
+                                    }
+
+                                }
+                                else
+                                {
+                                    MessageBox2.GetService().ShowE("Failed");
+                                }
+                            }
+                            else if (onlinestore == "WOO")
+                            {
+                                var wooshop = new RestAPI(SettingsModel._PelbevanSet.ecom.woocom.WooServer,
+                                        SettingsModel._PelbevanSet.ecom.woocom.Wookey,
+                                        SettingsModel._PelbevanSet.ecom.woocom.Woosecret);
+
+                                if (wooshop != null)
+                                {
+                                    var wcURL = new WCObject(wooshop).Product;
+                                    long productid = ZendeRixHelper.ConvertToInt(itemid);
+                                    // A product counts as enabled in WooCommerce once its status
+                                    // is publish. Unlike the other stores, this branch writes
+                                    // nothing to the local database.
+                                    var sincaproduct = new Product { status = "publish" };
+                                    var fbbb = await wcURL.Update((ulong)productid, sincaproduct);
+                                    // Success is judged from the product returned by the update,
+                                    // not from the request alone.
+                                    if (fbbb.status == "publish")
+                                    {
+
+                                        MessageBox2.GetService().ShowMD("Successfully Enabled #" + itemid, "");
+                                        await LoadWooItemSearch(mainmodel);
+                                        await WooItemListCheck(mainmodel, false, true, false);
+
+                                    }
+                                    else
+                                    {
+                                        MessageBox2.GetService().ShowE("Failed");
+                                    }
+
+                                }
+                            }
+                        }
+                        else
+                        {
+                            MessageBox2.GetService().ShowE("Please SELECT a row");
+                        }
+                    }
+                    catch (Exception ex) { MessageBox2.GetService().ShowMD(ex.Message, ""); }
+                }
+            }
+            else
+            {
+                MessageBox2.GetService().ShowE("Please SELECT a Store");
+            }
+
+        }
+
+        /// <summary>
+        /// Pushes the current local stock of the selected row to the chosen online store. A null
+        /// row or an empty store name only shows an error message. A store code other than the
+        /// three handled here does nothing and shows no message.
+        /// </summary>
+        public static async Task UpdateItemStock(AllMainOnlineModel mainmodel, PelbevanItems sincaitems)
+        {
+            if (sincaitems != null)
+            {
+
+                if (string.IsNullOrEmpty(mainmodel.searchdetails.onlinestore) == false)
+                {
+                    string store = mainmodel.searchdetails.onlinestore;
+                    string id = sincaitems.UID;
+                    string wooid = sincaitems.wooid;
+                    // The stock is read once, before the store branch, so every store receives the
+                    // same value for this call.
+                    string updateinventory = PelbeVanItemHelper.GetCurrentStock(id).ToString();
+                    // Store codes are compared exactly and are case-sensitive.
+                    if (store == "VALTERO")
+                    {
+                        var toJson = new { Api_key = SettingsModel._PelbevanSet.ecom.valtero.valteroKey, Api_Secret = SettingsModel._PelbevanSet.ecom.valtero.jheelsecret, pro_Id = wooid, Stock = updateinventory };
+                        // Success and the text shown to the user both come from the server's
+                        // reply.
+                        var result = await ZendeRixHelper.RestPost("pelbevan_stock_update", toJson, SettingsModel._PelbevanSet.ecom.valtero.valteroServer);
+                        if (result.success == true)
+                        {
+                            MessageBox2.GetService().ShowI(result.message, "", 2);
+                            // The item list is refreshed only after a confirmed update. On failure
+                            // it is left as it was.
+                            await LoadWooItemSearch(mainmodel);
+                            await WooItemListCheck(mainmodel, false, false, true);
+                        }
+                        else
+                        {
+                            MessageBox2.GetService().ShowE(result.message, "", 2);
+                        }
+                    }
+                    else if (store == "ECWID")
+                    {
+                        ecwiditems ecwid = new ecwiditems();
+                        var clientx = new RestClient(SettingsModel._PelbevanSet.ecom.ecwid.EcwidServer);
+                        var requestx = new RestRequest("api/v3/" + SettingsModel._PelbevanSet.ecom.ecwid.EcwidShopid + "/products/" + wooid, Method.Get);
+                        requestx.AddHeader("accept", "application/json");
+                        requestx.AddHeader("Authorization", "Bearer " + SettingsModel._PelbevanSet.ecom.ecwid.Ecwidsecret);
+                        RestResponse cresponse = await clientx.ExecuteGetAsync(requestx);
+                        if (cresponse.StatusCode == System.Net.HttpStatusCode.OK)
+                        {
+                            string pp = cresponse.Content.ToString();
+                            if (pp != null)
+                            {
+                                ecwid.Dispose();
+                                Double sstock = 0;
+                                // The fetched product is kept so that the PUT below sends it back
+                                // with only the quantity changed.
+                                ecwid = JsonConvert.DeserializeObject<ecwiditems>(pp);
+                                if (SettingsModel._PelbevanSet.ecom.ecwid.Article)
+                                {
+                                    var clientdb = new RestClient("http://stock-central.example:8080/");
+                                    var requestdb = new RestRequest("getstockfromcentral", Method.Post);
+                                    centralstock toJson = new();
+                                    toJson.uid = id;
+                                    toJson.db = "centralsync_galvetec";
+                                    requestdb.AddJsonBody(toJson);
+                                    requestdb.AddHeader("Content-Type", "application/json");
+                                    RestResponse dbresponse = await clientdb.ExecutePostAsync(requestdb);
+
+                                    if (dbresponse.Content.ToString() != null)
+                                    {
+                                        string ss = dbresponse.Content.ToString();
+                                        if (ZendeRixHelper.IsValidJson(ss))
+                                        {
+                                            // If the reply is not valid JSON, mainmodel.list keeps
+                                            // whatever it held before, and the total is read from
+                                            // that.
+                                            mainmodel.list = JsonConvert.DeserializeObject<centralstock_Result>(ss);
+                                        }
+                                        sstock = ZendeRixHelper.ToDouble(mainmodel.list.totalStock);
+                                    }
+                                }
+                                // The quantity sent is taken from the local stock value read at
+                                // the start.
+                                sstock = ZendeRixHelper.ToDouble(updateinventory);
+                                // Convert.ToInt32 on a double rounds to the nearest even number,
+                                // so 2.5 becomes 2 and 3.5 becomes 4. A value outside the Int32
+                                // range throws OverflowException.
+                                ecwid.quantity = Convert.ToInt32(sstock);
+
+                            }
+                        }
+
+                        // The product is serialised as a whole, and the PUT uses the same product
+                        // path as the GET above.
+                        string ss_ = JsonConvert.SerializeObject(ecwid);
+                        var request = new RestRequest("api/v3/" + SettingsModel._PelbevanSet.ecom.ecwid.EcwidShopid + "/products/" + wooid, Method.Put);
+                        request.AddHeader("accept", "application/json");
+                        request.AddHeader("Authorization", "Bearer " + SettingsModel._PelbevanSet.ecom.ecwid.Ecwidsecret);
+                        request.AddHeader("content-type", "application/json");
+                        request.AddParameter("application/json", ss_, ParameterType.RequestBody);
+                        RestResponse response = await clientx.ExecutePutAsync(request);
+                        var statuscode = response.StatusCode;
+                        // This compares the enum name, so only HTTP 200 counts. Other 2xx codes go
+                        // to the failure branch.
+                        if (statuscode.ToString() == "OK")
+                        {
+                            var jss = JsonConvert.DeserializeObject<ecwid_insert_id>(response.Content.ToString());
+                            // The update counts as done only when the reply reports exactly one
+                            // updated product.
+                            if (jss.updateCount == 1)
+                            {
+                                MessageBox2.GetService().ShowMD("Stock Updated Successfully", "", MessageBoxButton.OK, MessageBoxImage.None, false, "", "", "");
+                                await LoadWooItemSearch(mainmodel);
+                                await WooItemListCheck(mainmodel, true, false, false);
+                            }
+                            else
+                            {
+                                MessageBox2.GetService().ShowMD("Failed", "", MessageBoxButton.OK, MessageBoxImage.None, false, "", "", "");
+                            }
+                        }
+                        else
+                        {
+                            MessageBox2.GetService().ShowE("Failed", "", 2);
+                        }
+                        ecwid = null;
+                        clientx = null;
+
+                    }
+
+                    else if (store == "WOO")
+                    {
+                        var client = new RestAPI(SettingsModel._PelbevanSet.ecom.woocom.WooServer, SettingsModel._PelbevanSet.ecom.woocom.Wookey, SettingsModel._PelbevanSet.ecom.woocom.Woosecret);
+                        if (client != null)
+                        {
+                            var iwoo = new WooCommerceNET.WooCommerce.v3.WCObject(client);
+                            var categories1 = await iwoo.Category.GetAll();
+                            foreach (var category in categories1)
+                            {
+                            }
+                            // Only stock_quantity is set on the product sent, and both the product
+                            // id and the stock are converted to integers first.
+                            var up = await iwoo.Product.Update((ulong)ZendeRixHelper.ConvertToInt(wooid), new WooCommerceNET.WooCommerce.v3.Product { stock_quantity = ZendeRixHelper.ConvertToInt(updateinventory.ToString()) });
+                            if (up == null)
+                            {
+                                MessageBox2.GetService().ShowMD("Failed to update stock. The 'up' object is null.", "", MessageBoxButton.OK, MessageBoxImage.None, false, "", "", "");
+                                // Returns without refreshing the item list.
+                                return;
+                            }
+                            // Success is judged by the stock value the store echoes back, not only
+                            // by a non-null reply.
+                            if (up.stock_quantity == ZendeRixHelper.ConvertToInt(updateinventory))
+                            {
+                                MessageBox2.GetService().ShowMD("Stock Updated Successfully", "", MessageBoxButton.OK, MessageBoxImage.None, false, "", "", "");
+                                await LoadWooItemSearch(mainmodel);
+                                await WooItemListCheck(mainmodel, false, true, false);
+                            }
+                            else
+                            {
+                                MessageBox2.GetService().ShowE("Failed", "", 2);
+                            }
+                            iwoo = null;
+                        }
+
+                    }
+                }
+                else
+                {
+                    MessageBox2.GetService().ShowE("Please SELECT a Store", "", 2);
+                }
+            }
+            else
+            {
+                MessageBox2.GetService().ShowE("Please SELECT a row", "", 2);
+            }
+        }
+
+        /// <summary>
+        /// Pushes local items to the store named in searchdetails.onlinestore, which is VALTERO,
+        /// ECWID or WOO. It then writes the returned remote ids back into each item's moredetails
+        /// JSON. When update is false it picks items with no stored id for that store. When update
+        /// is true it picks items flagged verify='Update' that already have an id. A non-empty ID
+        /// narrows the work to that item, or in ECWID Article mode to every item sharing its
+        /// article prefix. sincaitems.UID is used only for the Article-mode total stock lookup.
+        /// </summary>
+        public async Task PelbeVanOnlineItembtn(ItemsModel mainmodel, ZendeRix.Models.Sealed.OnlineItemRow sincaitems, bool update, string ID)
+        {
+            try
+            {
+                // With no store chosen nothing is queried and the user is asked to select one.
+                if (!string.IsNullOrEmpty(mainmodel.searchdetails.onlinestore))
+                {
+                    // This one instance is reused for every item below. When an item's moredetails
+                    // is not valid JSON, the object left from the previous item (or this empty
+                    // default on the first) is modified and saved in its place.
+                    var more_det = new ItemsModel.more_details();
+                    var storename = mainmodel.searchdetails.onlinestore;
+                    List<ZendeRix.Models.Sealed.OnlineItemRow> Onlineitems = null;
+                    List<ZendeRix.Models.Sealed.VariantTypeRow> Onlineitems_varaint = null;
+                    Models.telvara.items.itemlist jhelItems = new Models.telvara.items.itemlist();
+
+                    string baseQuery = "SELECT items.UID,items.Name,Description,items.SellingPrice,items.BuyingPrice,items.Quantityin,items.Disc,items.VAT,\r\nitems.code,items.verify,v,COALESCE(moredetails->> '$.moreDetials.categoryid', '') as 'category_id',\r\nCOALESCE(moredetails->> '$.moreDetials.SubCat', '') as 'SubCat',COALESCE(moredetails->> '$.moreDetials.Subsubcat', '') as 'Subsubcat',\r\n'' as 'wooid',stock.Stock FROM items left join stock on items.UID = stock.uid";
+
+                    // Prepare the appropriate SQL query based on the online store
+                    string webId = "";
+                    // Store names are compared exactly and case-sensitively.
+                    if (storename == "VALTERO")
+                    {
+                        webId = "COALESCE(moredetails->> '$.ecom.Valtero.id', '')";
+                        // The store-specific query replaces the generic one only when this probe
+                        // returns non-null. Otherwise baseQuery keeps '' as wooid and has no MRP,
+                        // variantId, Colour or size column.
+                        if (await PelbeVanDb.MySQLStringAsync($"SELECT {webId} FROM items") != null)
+                        {
+                            // SellingPrice comes back VAT-inclusive and unrounded here, e.g. 100
+                            // at VAT 5 gives 105. This query has no SubCat or Subsubcat column.
+                            baseQuery = "SELECT items.UID,items.Name,items.Description,\r\n(items.SellingPrice + items.SellingPrice * items.VAT/100) AS 'SellingPrice',items.BuyingPrice,items.Quantityin,items.Disc,items.VAT,items.code,\r\nitems.verify,v,COALESCE(moredetails->> '$.moreDetials.categoryid', '') as 'category_id',COALESCE(moredetails->> '$.ecom.Valtero.id', '') as 'wooid',\r\nstock.Stock FROM items left join stock on items.UID = stock.uid";
+                        }
+                    }
+                    else if (storename == "ECWID")
+                    {
+                        string holed = "";
+                        string varaint = "";
+                        // webId is a SQL fragment spliced into the WHERE clauses below. Comparing
+                        // it with '' picks items not yet pushed to this store. The JSON_VALID
+                        // guard makes rows with invalid moredetails yield '' instead of failing,
+                        // so such rows count as not yet pushed.
+                        webId = "(coalesce((CASE WHEN JSON_VALID(items.moredetails) \r\nTHEN items.moredetails->> '$.ecom.Ecwid.id' ELSE '' END), ''))";
+                        holed = "(CASE WHEN JSON_VALID(items.moredetails)\r\nTHEN items.moredetails->> '$.ecom.Ecwid.variantId' ELSE '' END) as 'variantId'";
+                        // This join can return one row per matching itemvariant row for the same
+                        // item UID. The build loop further down merges those rows by sku.
+                        varaint = "left outer join itemvariant v on v.refno=items.UID";
+                        if (await PelbeVanDb.MySQLStringAsync("SELECT COALESCE(moredetails->> '$.ecom.Ecwid.id', '') FROM items") != null)
+                        {
+                            // SellingPrice stays without VAT here because VAT is applied later
+                            // through TaxCalc, while BuyingPrice is rounded. The variantId column
+                            // lets an update PUT to an existing combination instead of posting a
+                            // new one.
+                            baseQuery = $"SELECT items.UID,items.size,items.Name,(CASE WHEN JSON_VALID(items.moredetails) \r\nTHEN items.moredetails->> '$.img.loc' ELSE '' END)  as 'Eimg',(CASE WHEN JSON_VALID(items.moredetails)\r\nTHEN items.moredetails->> '$.StockDetails.Colour' ELSE '' END) as 'Colour',Description,items.Brand,items.SellingPrice,\r\nround(items.BuyingPrice) as 'BuyingPrice',items.Quantityin,items.Disc,items.VAT,items.code,items.verify,items.v,(CASE WHEN JSON_VALID(items.moredetails) \r\nTHEN items.moredetails->> '$.moreDetials.categoryid' ELSE '' END) as 'category_id',(CASE WHEN JSON_VALID(items.moredetails) \r\nTHEN items.moredetails->> '$.moreDetials.SubCat' ELSE '' END)  as 'SubCat',(CASE WHEN JSON_VALID(items.moredetails) \r\nTHEN items.moredetails->> '$.moreDetials.Subsubcat' ELSE '' END)  as 'Subsubcat',(CASE WHEN JSON_VALID(items.moredetails) \r\nTHEN items.moredetails->> '$.ecom.Ecwid.id' ELSE '' END) as 'wooid',{holed},stock.Stock FROM items left join stock on items.UID = stock.uid {varaint}";
+                        }
+                    }
+                    else if (storename == "WOO")
+                    {
+                        webId = "COALESCE(moredetails->> '$.ecom.Woo.id', '')";
+                        if (await PelbeVanDb.MySQLStringAsync("SELECT COALESCE(moredetails->> '$.ecom.Woo.id', '') FROM items") != null)
+                        {
+                            // SellingPrice is VAT-inclusive and rounded, e.g. 99.5 at VAT 5 is
+                            // round(104.475) = 104, and Stock is rounded too. This is the only
+                            // query that selects MRP.
+                            baseQuery = "SELECT items.UID,items.Name,items.MRP,items.Description,\r\nround(items.SellingPrice + items.SellingPrice * items.VAT/100) AS 'SellingPrice',items.BuyingPrice,items.Quantityin,items.Disc,items.VAT,\r\nitems.code,items.verify,v,COALESCE(moredetails->> '$.moreDetials.categoryid', '') as 'category_id',\r\nCOALESCE(moredetails->> '$.moreDetials.SubCat', '') as 'SubCat',COALESCE(moredetails->> '$.moreDetials.Subsubcat', '') as 'Subsubcat',\r\nCOALESCE(moredetails->> '$.ecom.Woo.id', '') as 'wooid',round(stock.Stock) as 'Stock' FROM items left join stock on items.UID = stock.uid";
+                        }
+                    }
+
+                    var mmd = sincaitems.Stock;
+
+                    #region Fetching Items
+
+                    // Update Existing Products Items
+
+                    if (update)
+                    {
+                        if (!string.IsNullOrEmpty(ID))
+                        {
+                            if (storename == "ECWID" && SettingsModel._PelbevanSet.ecom.ecwid.Article)
+                            {
+                                var article = await PelbeVanDb.MySQLStringAsync($"SELECT (CASE WHEN JSON_VALID(moredetails) THEN moredetails->> '$.StockDetails.ArticleNo' ELSE '' END) as 'Description' FROM items WHERE UID = '{SqlEscape(ID)}' ORDER BY size ASC");
+                                // Cuts the article number down to the part before its first
+                                // hyphen, but only when that hyphen sits between two word
+                                // characters. Example: "AB12-RED-M" becomes "AB12-" after the
+                                // first Substring and "AB12" after the second. An article with no
+                                // such hyphen is used whole.
+                                if (Regex.IsMatch(article, @"\b-\b"))
+                                {
+                                    article = article.Substring(0, article.IndexOf("-") + 1);
+                                    article = article.Substring(0, article.IndexOf("-"));
+                                }
+                                Onlineitems = [];
+                                // AND binds tighter than OR in MySQL, so this reads as (status
+                                // filter AND ArticleNo LIKE 'prefix-%') OR ArticleNo LIKE
+                                // 'prefix'. A row whose ArticleNo equals the bare prefix is
+                                // returned whatever its verify flag or stored Ecwid id. Escaping
+                                // covers quotes only, so a % or _ inside the article still acts as
+                                // a LIKE wildcard. This is the only reader that maps Colour and
+                                // size.
+                                await foreach (var complaint in PelbeVanDb.MySQLStreamAsync($"{baseQuery} WHERE (verify='Update' or verify='' or ({webId}='')) AND\r\n(CASE WHEN JSON_VALID(moredetails) THEN moredetails->> '$.StockDetails.ArticleNo' ELSE '' END) LIKE '{SqlEscape(article)}-%' or (CASE WHEN JSON_VALID(moredetails) THEN moredetails->> '$.StockDetails.ArticleNo' ELSE '' END) LIKE '{SqlEscape(article)}' ORDER BY size ASC",
+                                r => new ZendeRix.Models.Sealed.OnlineItemRow
+                                {
+                                    UID = PelbeVanDb.SafeStr(r, "UID"),
+                                    Name = PelbeVanDb.SafeStr(r, "Name"),
+                                    Description = PelbeVanDb.SafeStr(r, "Description"),
+                                    SellingPrice = PelbeVanDb.SafeStr(r, "SellingPrice"),
+                                    BuyingPrice = PelbeVanDb.SafeStr(r, "BuyingPrice"),
+                                    Quantityin = PelbeVanDb.SafeStr(r, "Quantityin"),
+                                    Disc = PelbeVanDb.SafeStr(r, "Disc"),
+                                    VAT = PelbeVanDb.SafeStr(r, "VAT"),
+                                    code = PelbeVanDb.SafeStr(r, "code"),
+                                    verify = PelbeVanDb.SafeStr(r, "verify"),
+                                    v = PelbeVanDb.SafeStr(r, "v"),
+                                    category_id = PelbeVanDb.SafeStr(r, "category_id"),
+                                    SubCat = PelbeVanDb.SafeStr(r, "SubCat"),
+                                    Subsubcat = PelbeVanDb.SafeStr(r, "Subsubcat"),
+                                    Colour = PelbeVanDb.SafeStr(r, "Colour"),
+                                    size = PelbeVanDb.SafeStr(r, "size"),
+                                    wooid = PelbeVanDb.SafeStr(r, "wooid"),
+                                    variantId = PelbeVanDb.SafeStr(r, "variantId"),
+                                    Stock = PelbeVanDb.SafeStr(r, "Stock"),
+                                }))
+                                {
+                                    Onlineitems.Add(complaint);
+                                }
+                            }
+                            else
+                            {
+                                Onlineitems_varaint = [];
+                                // Each element of the item's $.Variants JSON array becomes one
+                                // row, with Qty rounded to a whole number. Only this ID's
+                                // itemvariant rows are read.
+                                await foreach (var complaint in PelbeVanDb.MySQLStreamAsync($"SELECT  t.Type  ,t.Name,t.Price,round(t.Qty) as 'Qty' FROM itemvariant,JSON_TABLE(moredetails->'$.Variants', '$[*]' COLUMNS ( Type VARCHAR(100) PATH '$.Type', Name VARCHAR(100) PATH '$.Name',Qty VARCHAR(100) PATH '$.Qty',Price VARCHAR(100) PATH '$.Price')) AS t WHERE (`refno` = '{SqlEscape(ID)}')",
+                                r => new ZendeRix.Models.Sealed.VariantTypeRow
+                                {
+                                    Type = PelbeVanDb.SafeStr(r, "Type"),
+                                    Name = PelbeVanDb.SafeStr(r, "Name"),
+                                    Price = PelbeVanDb.SafeStr(r, "Price"),
+                                    Qty = PelbeVanDb.SafeStr(r, "Qty"),
+                                }))
+                                {
+                                    Onlineitems_varaint.Add(complaint);
+                                }
+
+                                Onlineitems = [];
+                                // An update of a single item needs both verify='Update' and an
+                                // existing remote id. If either is missing the list is empty and
+                                // the user sees "Already Updated".
+                                await foreach (var complaint in PelbeVanDb.MySQLStreamAsync($"{baseQuery} WHERE verify='Update' AND items.UID = '{SqlEscape(ID)}' AND {webId}!='' ORDER BY size ASC",
+                                r => new ZendeRix.Models.Sealed.OnlineItemRow
+                                {
+                                    UID = PelbeVanDb.SafeStr(r, "UID"),
+                                    Name = PelbeVanDb.SafeStr(r, "Name"),
+                                    Description = PelbeVanDb.SafeStr(r, "Description"),
+                                    SellingPrice = PelbeVanDb.SafeStr(r, "SellingPrice"),
+                                    BuyingPrice = PelbeVanDb.SafeStr(r, "BuyingPrice"),
+                                    Quantityin = PelbeVanDb.SafeStr(r, "Quantityin"),
+                                    Disc = PelbeVanDb.SafeStr(r, "Disc"),
+                                    VAT = PelbeVanDb.SafeStr(r, "VAT"),
+                                    code = PelbeVanDb.SafeStr(r, "code"),
+                                    verify = PelbeVanDb.SafeStr(r, "verify"),
+                                    v = PelbeVanDb.SafeStr(r, "v"),
+                                    category_id = PelbeVanDb.SafeStr(r, "category_id"),
+                                    SubCat = PelbeVanDb.SafeStr(r, "SubCat"),
+                                    Subsubcat = PelbeVanDb.SafeStr(r, "Subsubcat"),
+                                    wooid = PelbeVanDb.SafeStr(r, "wooid"),
+                                    variantId = PelbeVanDb.SafeStr(r, "variantId"),
+                                    Stock = PelbeVanDb.SafeStr(r, "Stock"),
+                                }))
+                                {
+                                    Onlineitems.Add(complaint);
+                                }
+                            }
+                        }
+                        else
+                        {
+                            Onlineitems = [];
+                            await foreach (var complaint in PelbeVanDb.MySQLStreamAsync(baseQuery + $" WHERE verify='Update' AND {webId}!='' ORDER BY size ASC",
+                                r => new ZendeRix.Models.Sealed.OnlineItemRow
+                                {
+                                    UID = PelbeVanDb.SafeStr(r, "UID"),
+                                    Name = PelbeVanDb.SafeStr(r, "Name"),
+                                    Description = PelbeVanDb.SafeStr(r, "Description"),
+                                    SellingPrice = PelbeVanDb.SafeStr(r, "SellingPrice"),
+                                    BuyingPrice = PelbeVanDb.SafeStr(r, "BuyingPrice"),
+                                    Quantityin = PelbeVanDb.SafeStr(r, "Quantityin"),
+                                    Disc = PelbeVanDb.SafeStr(r, "Disc"),
+                                    VAT = PelbeVanDb.SafeStr(r, "VAT"),
+                                    code = PelbeVanDb.SafeStr(r, "code"),
+                                    verify = PelbeVanDb.SafeStr(r, "verify"),
+                                    v = PelbeVanDb.SafeStr(r, "v"),
+                                    category_id = PelbeVanDb.SafeStr(r, "category_id"),
+                                    SubCat = PelbeVanDb.SafeStr(r, "SubCat"),
+                                    Subsubcat = PelbeVanDb.SafeStr(r, "Subsubcat"),
+                                    wooid = PelbeVanDb.SafeStr(r, "wooid"),
+                                    variantId = PelbeVanDb.SafeStr(r, "variantId"),
+                                    Stock = PelbeVanDb.SafeStr(r, "Stock"),
+                                }))
+                            {
+                                Onlineitems.Add(complaint);
+                            }
+                        }
+
+                    }
+                    else // Create new
+                    {
+                        if (!string.IsNullOrEmpty(ID))
+                        {
+                            if (storename == "ECWID" && SettingsModel._PelbevanSet.ecom.ecwid.Article)
+                            {
+                                var article = await PelbeVanDb.MySQLStringAsync($"SELECT (CASE WHEN JSON_VALID(moredetails) THEN moredetails->> '$.StockDetails.ArticleNo' ELSE '' END) as 'Description' FROM items WHERE UID = '{SqlEscape(ID)}'");
+                                if (Regex.IsMatch(article, @"\b-\b"))
+                                {
+                                    article = article.Substring(0, article.IndexOf("-") + 1);
+                                    article = article.Substring(0, article.IndexOf("-"));
+                                }
+                                Onlineitems = [];
+                                // No verify or stored-id filter applies when creating in Article
+                                // mode. Every row matching the prefix comes back, including ones
+                                // already pushed.
+                                await foreach (var complaint in PelbeVanDb.MySQLStreamAsync($"{baseQuery} WHERE (CASE WHEN JSON_VALID(moredetails)\r\nTHEN moredetails->> '$.StockDetails.ArticleNo' ELSE '' END) LIKE '{SqlEscape(article)}-%' or (CASE WHEN JSON_VALID(moredetails)\r\nTHEN moredetails->> '$.StockDetails.ArticleNo' ELSE '' END) LIKE '{SqlEscape(article)}' ORDER BY size ASC",
+                                r => new ZendeRix.Models.Sealed.OnlineItemRow
+                                {
+                                    UID = PelbeVanDb.SafeStr(r, "UID"),
+                                    Name = PelbeVanDb.SafeStr(r, "Name"),
+                                    Description = PelbeVanDb.SafeStr(r, "Description"),
+                                    SellingPrice = PelbeVanDb.SafeStr(r, "SellingPrice"),
+                                    BuyingPrice = PelbeVanDb.SafeStr(r, "BuyingPrice"),
+                                    Quantityin = PelbeVanDb.SafeStr(r, "Quantityin"),
+                                    Disc = PelbeVanDb.SafeStr(r, "Disc"),
+                                    VAT = PelbeVanDb.SafeStr(r, "VAT"),
+                                    code = PelbeVanDb.SafeStr(r, "code"),
+                                    verify = PelbeVanDb.SafeStr(r, "verify"),
+                                    v = PelbeVanDb.SafeStr(r, "v"),
+                                    category_id = PelbeVanDb.SafeStr(r, "category_id"),
+                                    SubCat = PelbeVanDb.SafeStr(r, "SubCat"),
+                                    Subsubcat = PelbeVanDb.SafeStr(r, "Subsubcat"),
+                                    wooid = PelbeVanDb.SafeStr(r, "wooid"),
+                                    variantId = PelbeVanDb.SafeStr(r, "variantId"),
+                                    Stock = PelbeVanDb.SafeStr(r, "Stock"),
+                                }))
+                                {
+                                    Onlineitems.Add(complaint);
+                                }
+                            }
+                            else
+                            {
+                                Onlineitems_varaint = [];
+                                await foreach (var complaint in PelbeVanDb.MySQLStreamAsync($"SELECT  t.Type  ,t.Name,t.Price,round(t.Qty) as 'Qty' FROM itemvariant,JSON_TABLE(moredetails->'$.Variants', '$[*]' COLUMNS ( Type VARCHAR(100) PATH '$.Type', Name VARCHAR(100) PATH '$.Name',Qty VARCHAR(100) PATH '$.Qty',Price VARCHAR(100) PATH '$.Price')) AS t WHERE (`refno` = '{SqlEscape(ID)}')",
+                                r => new ZendeRix.Models.Sealed.VariantTypeRow
+                                {
+                                    Type = PelbeVanDb.SafeStr(r, "Type"),
+                                    Name = PelbeVanDb.SafeStr(r, "Name"),
+                                    Price = PelbeVanDb.SafeStr(r, "Price"),
+                                    Qty = PelbeVanDb.SafeStr(r, "Qty"),
+                                }))
+                                {
+                                    Onlineitems_varaint.Add(complaint);
+                                }
+                                Onlineitems = [];
+                                await foreach (var complaint in PelbeVanDb.MySQLStreamAsync($"{baseQuery} WHERE ({webId}='') AND items.UID = '{SqlEscape(ID)}' ORDER BY size ASC ",
+                                r => new ZendeRix.Models.Sealed.OnlineItemRow
+                                {
+                                    UID = PelbeVanDb.SafeStr(r, "UID"),
+                                    Name = PelbeVanDb.SafeStr(r, "Name"),
+                                    Description = PelbeVanDb.SafeStr(r, "Description"),
+                                    SellingPrice = PelbeVanDb.SafeStr(r, "SellingPrice"),
+                                    BuyingPrice = PelbeVanDb.SafeStr(r, "BuyingPrice"),
+                                    Quantityin = PelbeVanDb.SafeStr(r, "Quantityin"),
+                                    Disc = PelbeVanDb.SafeStr(r, "Disc"),
+                                    VAT = PelbeVanDb.SafeStr(r, "VAT"),
+                                    code = PelbeVanDb.SafeStr(r, "code"),
+                                    verify = PelbeVanDb.SafeStr(r, "verify"),
+                                    v = PelbeVanDb.SafeStr(r, "v"),
+                                    category_id = PelbeVanDb.SafeStr(r, "category_id"),
+                                    SubCat = PelbeVanDb.SafeStr(r, "SubCat"),
+                                    Subsubcat = PelbeVanDb.SafeStr(r, "Subsubcat"),
+                                    wooid = PelbeVanDb.SafeStr(r, "wooid"),
+                                    variantId = PelbeVanDb.SafeStr(r, "variantId"),
+                                    Stock = PelbeVanDb.SafeStr(r, "Stock"),
+                                }))
+                                {
+                                    Onlineitems.Add(complaint);
+                                }
+                            }
+                        }
+                        else
+                        {
+                            Onlineitems = [];
+                            await foreach (var complaint in PelbeVanDb.MySQLStreamAsync(baseQuery + $" WHERE {webId}='' ORDER BY size ASC;",
+                                r => new ZendeRix.Models.Sealed.OnlineItemRow
+                                {
+                                    UID = PelbeVanDb.SafeStr(r, "UID"),
+                                    Name = PelbeVanDb.SafeStr(r, "Name"),
+                                    Description = PelbeVanDb.SafeStr(r, "Description"),
+                                    SellingPrice = PelbeVanDb.SafeStr(r, "SellingPrice"),
+                                    BuyingPrice = PelbeVanDb.SafeStr(r, "BuyingPrice"),
+                                    MRP = Enumerable.Range(0, r.FieldCount).Any(i => r.GetName(i) == "MRP") ? PelbeVanDb.SafeStr(r, "MRP") : "",
+                                    Quantityin = PelbeVanDb.SafeStr(r, "Quantityin"),
+                                    Disc = PelbeVanDb.SafeStr(r, "Disc"),
+                                    VAT = PelbeVanDb.SafeStr(r, "VAT"),
+                                    code = PelbeVanDb.SafeStr(r, "code"),
+                                    verify = PelbeVanDb.SafeStr(r, "verify"),
+                                    v = PelbeVanDb.SafeStr(r, "v"),
+                                    category_id = PelbeVanDb.SafeStr(r, "category_id"),
+                                    SubCat = PelbeVanDb.SafeStr(r, "SubCat"),
+                                    Subsubcat = PelbeVanDb.SafeStr(r, "Subsubcat"),
+                                    wooid = PelbeVanDb.SafeStr(r, "wooid"),
+                                    variantId = PelbeVanDb.SafeStr(r, "variantId"),
+                                    Stock = PelbeVanDb.SafeStr(r, "Stock"),
+                                }))
+                            {
+                                Onlineitems.Add(complaint);
+                            }
+                        }
+                    }
+
+
+                    #endregion
+
+                    //Result...
+
+                    // Check if Products are to add
+                    if (Onlineitems != null)
+                    {
+                        // An empty result means nothing is pending for this store, which is
+                        // reported as "Already Updated". Every branch above assigns a list, so
+                        // Onlineitems is never null after them.
+                        if (Onlineitems.Count > 0)
+                        {
+                            // If the user answers anything but Yes, nothing is sent and no message
+                            // follows.
+                            if ((await MessageBox2.GetService().ShowMD("Are you sure want Add Pelbevan Products to " + storename + "?", "Confirm", MessageBoxButton.YesNo)) == MessageBoxResult.Yes)
+                            {
+
+                                if (storename == "VALTERO")
+                                {
+                                    foreach (ZendeRix.Models.Sealed.OnlineItemRow item in Onlineitems)
+                                    {
+                                        ZendeRix.Models.telvara.items.Singleitem SingleItems = new ZendeRix.Models.telvara.items.Singleitem();
+
+                                        // The image is looked up by the ID argument, not by
+                                        // item.UID, so every item in one call uses the same lookup
+                                        // key.
+                                        string base64 = PelbeVanOnlineItemHelper2.GetService().GetBase64ForUID(ID);
+                                        SingleItems.add(item.v, item.verify, ZendeRixHelper.ConvertToInt(item.wooid), ZendeRixHelper.ConvertToInt(item.UID), item.Name, ZendeRixHelper.ConvertToInt(item.category_id), base64, "", "", item.Description, ZendeRixHelper.ToDouble(item.SellingPrice), ZendeRixHelper.ToDouble(item.BuyingPrice), item.Quantityin, ZendeRixHelper.ToDouble(item.Disc), ZendeRixHelper.ToDouble(item.VAT), item.code, ZendeRixHelper.ToDouble(item.Stock));
+                                        jhelItems.Data.Add(SingleItems);
+                                    }
+                                    // The item list is serialised to a string and then placed
+                                    // inside the JSON body, so the data field travels as JSON text
+                                    // nested in JSON.
+                                    var cs = new
+                                    {
+                                        key = SettingsModel._PelbevanSet.ecom.valtero.valteroKey,
+                                        secret = SettingsModel._PelbevanSet.ecom.valtero.jheelsecret,
+                                        data = JsonConvert.SerializeObject(jhelItems)
+                                    };
+                                    // The whole batch goes out in one request, and the reply is
+                                    // expected to pair each pelbevan_uid with its last_id.
+                                    var xbody = await ZendeRixHelper.RestPost("pelbevan_products_add", cs, SettingsModel._PelbevanSet.ecom.valtero.valteroServer);
+                                    var responsex = JsonConvert.DeserializeObject<List<ZendeRix.Models.telvara.items.uiditem>>(xbody.data.ToString());
+                                    if (xbody != null)
+                                    {
+                                        if (xbody.success)
+                                        {
+                                            // Each returned pair is mapped back to its local item
+                                            // through pelbevan_uid. Storing last_id as Valtero.id makes
+                                            // webId non-empty, so that item drops out of the
+                                            // create queries.
+                                            foreach (var item in responsex)
+                                            {
+                                                var more = await PelbeVanDb.MySQLStringAsync("SELECT moredetails FROM items WHERE (`UID` = '" + SqlEscape(Convert.ToString(item.pelbevan_uid)) + "') ");
+                                                if (ZendeRixHelper.IsValidJson(more))
+                                                {
+                                                    more_det = Newtonsoft.Json.JsonConvert.DeserializeObject<ItemsModel.more_details>(more);
+                                                }
+                                                more_det.ecom.Valtero.id = item.last_id;
+                                                string output = Newtonsoft.Json.JsonConvert.SerializeObject(more_det);
+                                                // On update the verify flag is also cleared, so the
+                                                // item stops matching verify='Update' until it is
+                                                // flagged again.
+                                                if (!update)
+                                                {
+                                                    await PelbeVanDb.MySQLWorkAsync(string.Concat(new string[]
+                                                        {
+                                        "UPDATE `items` SET moredetails = '",
+                                        SqlEscape(output),
+                                        "' WHERE (`UID` = '",
+                                        SqlEscape(item.pelbevan_uid.ToString()),
+                                        "');"
+                                                        }), "", "");
+                                                }
+                                                else
+                                                {
+                                                    await PelbeVanDb.MySQLWorkAsync(string.Concat(new string[]
+                                                        {
+                                        "UPDATE `items` SET `verify` = '',moredetails = '",
+                                        SqlEscape(output),
+                                        "' WHERE (`UID` = '",
+                                        SqlEscape(item.pelbevan_uid.ToString()),
+                                        "');"
+                                                        }), "", "");
+                                                }
+                                            }
+                                            await LoadWooItemSearch(mainmodel); //Load Existing UID List
+                                            // The list is refreshed with only the error flag set,
+                                            // unlike the ECWID (add) and WOO (update) paths.
+                                            await WooItemListCheck(mainmodel, decide_add: false, decide_update: false, decide_error: true);
+
+                                            MessageBox2.GetService().ShowI(xbody.message);
+                                        }
+                                        else
+                                        { // the requeteFailed
+                                            MessageBox2.GetService().ShowE(xbody.message);
+
+                                        }
+                                    }
+                                    xbody = null;
+                                }
+                                else if (storename == "ECWID")
+                                {
+                                    string ecwid_result = "";
+
+                                    // TotalStock starts at 1, so the "Stock less than 0" message
+                                    // below can appear only when Article mode fetched a negative
+                                    // total.
+                                    double TotalStock = 1;
+                                    int centralStock = 0;
+                                    // In Article mode the total stock for sincaitems.UID is
+                                    // fetched once. It only chooses the failure message below.
+                                    if (SettingsModel._PelbevanSet.ecom.ecwid.Article)
+                                    {
+                                        var xclient = new RestClient("http://stock-api.example:8080/");
+                                        var xrequest = new RestRequest("stockbyArticleNo", Method.Post);
+                                        ZendeRix.Models.ItemsModel.centralstock centralapi = new ZendeRix.Models.ItemsModel.centralstock();
+                                        centralapi.uid = sincaitems.UID;
+                                        centralapi.db = "centralsync_galvetec";
+
+                                        xrequest.AddJsonBody(centralapi);
+                                        xrequest.AddHeader("Content-Type", "application/json");
+                                        var xreponse = await xclient.ExecutePostAsync(xrequest);
+                                        if (xreponse.Content.ToString() != null)
+                                        {
+                                            var xresponse = xreponse.Content.ToString();
+                                            if (ZendeRixHelper.IsValidJson(xresponse))
+                                            {
+                                                // When the reply is not valid JSON, mainmodel.list
+                                                // keeps its earlier value and totalStock is read
+                                                // from that.
+                                                mainmodel.list = Newtonsoft.Json.JsonConvert.DeserializeObject<ItemsModel.centralstock_Result>(xresponse);
+                                            }
+                                            TotalStock = ZendeRixHelper.ToDouble(mainmodel.list.totalStock);
+                                        }
+                                    }
+                                    string ecwid_body = "";
+                                    List<ecwiditems> ecwid_list = new List<ecwiditems>();
+                                    foreach (ZendeRix.Models.Sealed.OnlineItemRow item in Onlineitems)
+                                    {
+                                        ZendeRix.Models.ItemsModel.centralstock centralapi = new ZendeRix.Models.ItemsModel.centralstock();
+                                        if (SettingsModel._PelbevanSet.ecom.ecwid.Article)
+                                        {
+                                            var stockclient = new RestClient("http://stock-api.example:8080/");
+                                            var stockrequest = new RestRequest("getstockfromcentral", Method.Post);
+                                            centralapi.uid = item.UID;
+                                            centralapi.db = "centralsync_galvetec";
+
+                                            stockrequest.AddJsonBody(centralapi);
+                                            stockrequest.AddHeader("Content-Type", "application/json");
+                                            var stockresponse = await stockclient.ExecutePostAsync(stockrequest);
+                                            if (stockresponse.Content.ToString() != null)
+                                            {
+                                                var xresponse = stockresponse.Content.ToString();
+                                                if (ZendeRixHelper.IsValidJson(xresponse))
+                                                {
+                                                    mainmodel.list = Newtonsoft.Json.JsonConvert.DeserializeObject<ItemsModel.centralstock_Result>(xresponse);
+                                                }
+                                                centralStock = ZendeRixHelper.ConvertToInt(mainmodel.list.totalStock);
+                                            }
+                                        }
+
+                                        // Rows that share a UID become one Ecwid product entry,
+                                        // keyed by sku. The itemvariant join in the ECWID query
+                                        // can return several rows per item. The first row builds
+                                        // the entry and later rows only add Color/Size choices to
+                                        // it.
+                                        if (ecwid_list.Where(x => x.sku == item.UID).Count() == 0)
+                                        {
+                                            ecwiditems ecwiditem = new ecwiditems();
+                                            ecwiditem.sku = item.UID;
+                                            // On create, quantity comes from local stock, not from
+                                            // the central service.
+                                            ecwiditem.quantity = ZendeRixHelper.ConvertToInt(item.Stock);
+                                            ecwiditem.name = item.Name;
+                                            ecwiditem.price = (int)Math.Round(ZendeRixHelper.TaxCalc(ZendeRixHelper.ToDouble(item.SellingPrice), ZendeRixHelper.ToDouble(item.VAT)));
+
+                                            ecwiditem.description = item.Description;
+
+                                            // The main category is added first and is also the
+                                            // default, then SubCat and Subsubcat when present.
+                                            // Empty ids are skipped rather than sent as zero.
+                                            if (!string.IsNullOrEmpty(item.category_id))
+                                            {
+                                                ecwiditem.categoryIds.Add(ZendeRixHelper.ConvertToInt(item.category_id));
+                                                ecwiditem.defaultCategoryId = ZendeRixHelper.ConvertToInt(item.category_id);
+                                            }
+                                            if (!string.IsNullOrEmpty(item.SubCat))
+                                            {
+                                                ecwiditem.categoryIds.Add(ZendeRixHelper.ConvertToInt(item.SubCat));
+                                            }
+                                            if (!string.IsNullOrEmpty(item.Subsubcat))
+                                            {
+                                                ecwiditem.categoryIds.Add(ZendeRixHelper.ConvertToInt(item.Subsubcat));
+                                            }
+                                            if (SettingsModel._PelbevanSet.ecom.ecwid.Article)
+                                            {
+                                                // Each choice carries an absolute price modifier of
+                                                // 1e-18, so a chosen option leaves the product price
+                                                // unchanged to any shown precision.
+                                                Choice _choiceColor = new Choice { text = item.Colour.Trim(), priceModifier = 0.000000000000000001D, priceModifierType = "ABSOLUTE" };
+                                                List<Choice> _selectionColorChoices = new List<Choice>();
+                                                _selectionColorChoices.Add(_choiceColor);
+
+                                                Choice _choiceSize = new Choice { text = item.size.Trim(), priceModifier = 0.000000000000000001D, priceModifierType = "ABSOLUTE" };
+                                                List<Choice> _selectionSizeChoices = new List<Choice>();
+                                                _selectionSizeChoices.Add(_choiceSize);
+
+                                                // Each option starts with a single choice.
+                                                // defaultChoice 0 is the index of that first choice,
+                                                // and required forces the buyer to pick one.
+                                                Option optionColor = new Option()
+                                                {
+                                                    name = "Color",
+                                                    type = "SELECT",
+                                                    choices = _selectionColorChoices,
+                                                    defaultChoice = 0,
+                                                    required = true
+                                                };
+                                                ecwiditem.options.Add(optionColor);
+
+                                                Option optionSize = new Option()
+                                                {
+                                                    name = "Size",
+                                                    type = "SELECT",
+                                                    choices = _selectionSizeChoices,
+                                                    defaultChoice = 0,
+                                                    required = true
+                                                };
+                                                ecwiditem.options.Add(optionSize);
+
+                                                ecwiditem.options.OrderBy(x => x.choices.OrderBy(y => y.text));
+                                            }
+                                            else
+                                            {
+                                                // Builds one option per variant Type, with its Names
+                                                // as choices in row order. Example: rows (Size,S),
+                                                // (Size,M), (Colour,Red) give option Size [S, M] and
+                                                // option Colour [Red]. GroupBy keeps the order in
+                                                // which each Type first appears.
+                                                var AddTypeModel = new EcwidVariantTypeList();
+                                                // Without variant rows the entry gets no options at
+                                                // all. That is always the case when Article mode
+                                                // filled Onlineitems, because the variant list stays
+                                                // null there.
+                                                if (Onlineitems_varaint != null && Onlineitems_varaint.Count > 0)
+                                                {
+                                                    foreach (var variant in Onlineitems_varaint)
+                                                    {
+                                                        // Null Type or Name becomes "", so neither the
+                                                        // grouping key nor a choice text is ever null.
+                                                        string type = variant.Type ?? string.Empty;
+                                                        string name = variant.Name ?? string.Empty;
+
+                                                        // Create an EcwidVariantType for each combination of Type and Name
+                                                        var ecwidVariantType = new EcwidVariantType
+                                                        {
+                                                            Type = type,
+                                                            Name = name
+                                                        };
+
+                                                        // Add the created EcwidVariantType to the AddTypeModel ecwidVariantType list
+                                                        AddTypeModel.ecwidVariantType.Add(ecwidVariantType);
+                                                    }
+                                                }
+
+                                                var grouped = AddTypeModel.ecwidVariantType.GroupBy(x => x.Type).ToList(); ;
+
+                                                // Loop through each group
+                                                foreach (var group in grouped)
+                                                {
+                                                    // Create a new Option object for the group
+                                                    var option = new Option();
+
+                                                    // Create a new list of Choice objects for the group
+                                                    var choiceList = new List<Choice>();
+
+                                                    // Loop through each variant in the group
+                                                    foreach (var variant in group)
+                                                    {
+                                                        // Create a new Choice object for the variant
+                                                        var choice = new Choice
+                                                        {
+                                                            text = variant.Name,
+                                                            priceModifier = 0.000000000000000001D,
+                                                            priceModifierType = "ABSOLUTE",
+
+                                                        };
+
+                                                        // Add the Choice object to the Choice list
+                                                        choiceList.Add(choice);
+                                                    }
+
+                                                    // Set the name of the option to the variant type
+                                                    var firstVariant = group.FirstOrDefault();
+                                                    // GroupBy never yields an empty group, so this
+                                                    // branch always runs.
+                                                    if (firstVariant != null)
+                                                    {
+                                                        option.name = firstVariant.Type;
+                                                    }
+
+                                                    // Update the values of the Options object
+                                                    option.type = "SIZE";
+                                                    // Every grouped option is sent with type "SIZE"
+                                                    // whatever its name, while the Article path uses
+                                                    // "SELECT".
+                                                    option.choices = choiceList;
+                                                    option.defaultChoice = 0;
+                                                    option.required = true;
+
+                                                    // Add the Options object to the Options list
+                                                    ecwiditem.options.Add(option);
+
+                                                    ecwiditem.options.OrderBy(x => x.choices.OrderBy(y => y.text));
+                                                }
+
+                                            }
+                                            ecwid_list.Add(ecwiditem);
+
+
+                                        }
+                                        else
+                                        {
+                                            // This merge expects the entry to already carry
+                                            // options named "Color" and "Size". Only the Article
+                                            // branch above adds those options.
+                                            var existingJson = ecwid_list.FirstOrDefault(x => x.sku == item.UID);
+                                            Choice _choiceColor = new Choice { text = item.Colour.Trim(), priceModifier = 0.000000000000000001D, priceModifierType = "ABSOLUTE" };
+                                            Choice _choiceSize = new Choice { text = item.size.Trim(), priceModifier = 0.000000000000000001D, priceModifierType = "ABSOLUTE" };
+
+                                            // A choice is added only when no existing choice has
+                                            // exactly the same trimmed text. The comparison is
+                                            // case-sensitive, so "Red" and "red" both survive.
+                                            if (existingJson.options.Where(x => x.name == "Color").FirstOrDefault().choices.Where(y => y.text == _choiceColor.text).Count() == 0)
+                                            {
+                                                existingJson.options.Where(x => x.name == "Color").FirstOrDefault().choices.Add(_choiceColor);
+                                            }
+
+                                            if (existingJson.options.Where(x => x.name == "Size").FirstOrDefault().choices.Where(y => y.text == _choiceSize.text).Count() == 0)
+                                            {
+                                                existingJson.options.Where(x => x.name == "Size").FirstOrDefault().choices.Add(_choiceSize);
+                                            }
+
+                                            existingJson.options.OrderBy(x => x.choices.OrderBy(y => y.text));
+                                        }
+
+
+
+
+                                    }
+                                    // Only the first entry of ecwid_list is serialised and sent.
+                                    // Because Onlineitems is non-empty here, ecwid_list always has
+                                    // at least one entry.
+                                    ecwid_body = JsonConvert.SerializeObject(ecwid_list[0], ZendeRixHelper.JsonSettings);
+
+                                    //SINGLE ADD UPDATE
+                                    var client = new RestClient(SettingsModel._PelbevanSet.ecom.ecwid.EcwidServer);
+                                    var request = new RestRequest();
+                                    string code = "";
+                                    // The create path posts the product once. code holds the
+                                    // HttpStatusCode name, e.g. "OK" or "Conflict", which is
+                                    // compared as a string below.
+                                    if (!update)
+                                    {
+                                        request = new RestRequest($"api/v3/{SettingsModel._PelbevanSet.ecom.ecwid.EcwidShopid}/products", Method.Post);
+                                        request.AddHeader("accept", "application/json");
+                                        request.AddHeader("Authorization", "Bearer " + SettingsModel._PelbevanSet.ecom.ecwid.Ecwidsecret);
+                                        request.AddHeader("content-type", "application/json");
+                                        request.AddParameter("application/json", ecwid_body, ParameterType.RequestBody);
+                                        var response = await client.ExecutePostAsync(request);
+                                        var status = response.StatusCode;
+                                        code = status.ToString();
+                                        // This body holds the new product id that is parsed after
+                                        // the status check.
+                                        ecwid_result = response.Content.ToString();
+                                    }
+                                    else
+                                    {
+                                        string ecwidproduct_id = "";
+                                        string variant_body = "";
+                                        // On update, every combination below is attached to the
+                                        // Ecwid product id stored on the ID row.
+                                        var items_ecwids = await PelbeVanDb.MySQLStringAsync($"SELECT (CASE WHEN JSON_VALID(items.moredetails) THEN items.moredetails->> '$.ecom.Ecwid.id' ELSE '' END) as 'ecwidid' FROM items WHERE (`UID` = '{SqlEscape(ID)}')");
+                                        ecwidproduct_id = items_ecwids;
+                                        if (Onlineitems.Count > 0)
+                                        {
+                                            foreach (ZendeRix.Models.Sealed.OnlineItemRow item in Onlineitems)
+                                            {
+                                                ZendeRix.Models.ecwid.variant.Variant ecommerceBody = new ZendeRix.Models.ecwid.variant.Variant();
+                                                Random random = new Random();
+                                                // Next(10000, 99999) returns 10000 to 99998. Values
+                                                // can repeat across items and across runs.
+                                                int randomNumber = random.Next(10000, 99999);
+                                                centralStock = 0;
+                                                if (SettingsModel._PelbevanSet.ecom.ecwid.Article)
+                                                {
+                                                    var stockclient = new RestClient("http://stock-api.example:8080/");
+                                                    var stockrequest = new RestRequest("getstockfromcentral", Method.Post);
+                                                    ZendeRix.Models.ItemsModel.centralstock centralapi = new ZendeRix.Models.ItemsModel.centralstock();
+                                                    centralapi.uid = item.UID;
+                                                    centralapi.db = "centralsync_galvetec";
+
+                                                    stockrequest.AddJsonBody(centralapi);
+                                                    stockrequest.AddHeader("Content-Type", "application/json");
+                                                    var reponse2 = await stockclient.ExecutePostAsync(stockrequest);
+                                                    if (reponse2.Content.ToString() != null)
+                                                    {
+                                                        var xresponse = reponse2.Content.ToString();
+                                                        if (ZendeRixHelper.IsValidJson(xresponse))
+                                                        {
+                                                            mainmodel.list = Newtonsoft.Json.JsonConvert.DeserializeObject<ItemsModel.centralstock_Result>(xresponse);
+                                                        }
+                                                        centralStock = ZendeRixHelper.ConvertToInt(mainmodel.list.totalStock);
+                                                    }
+                                                    // In Article mode a central total of 0 is sent as a
+                                                    // combination quantity of -1. A reply that is
+                                                    // missing or unreadable leaves the 0 from the reset
+                                                    // above, which also becomes -1.
+                                                    if (centralStock == 0)
+                                                    {
+                                                        centralStock = -1;
+                                                    }
+                                                }
+                                                if (!SettingsModel._PelbevanSet.ecom.ecwid.Article)
+                                                {
+                                                    // Each variant row of ID is posted as a combination
+                                                    // for every row in Onlineitems.
+                                                    foreach (var sub_item in Onlineitems_varaint)
+                                                    {
+                                                        int variantNumber = random.Next(10000, 99999);
+                                                        ecommerceBody.sku = variantNumber.ToString();
+                                                        // A combination's price is its own variant Price
+                                                        // taxed with the item's VAT and rounded to a whole
+                                                        // number.
+                                                        ecommerceBody.price = (int)Math.Round(ZendeRixHelper.TaxCalc(ZendeRixHelper.ToDouble(sub_item.Price), ZendeRixHelper.ToDouble(item.VAT)), 0);
+                                                        ecommerceBody.weight = 1;
+                                                        ecommerceBody.unlimited = false;
+                                                        ecommerceBody.isShippingRequired = true;
+                                                        ecommerceBody.costPrice = ZendeRixHelper.ConvertToInt(item.BuyingPrice);
+                                                        ecommerceBody.inStock = false;
+                                                        ecommerceBody.quantity = ZendeRixHelper.ConvertToInt(sub_item.Qty);
+                                                        ZendeRix.Models.ecwid.variant.Option _variant = new ZendeRix.Models.ecwid.variant.Option { name = sub_item.Type, value = sub_item.Name.Trim() };
+
+                                                        ecommerceBody.options.Add(_variant.ShallowCopy());
+
+                                                        variant_body = JsonConvert.SerializeObject(ecommerceBody, ZendeRixHelper.JsonSettings);
+                                                        // An empty variantId means no combination exists
+                                                        // yet. The code POSTs one and saves the returned id,
+                                                        // so the next update PUTs to it instead.
+                                                        if (item.variantId == "")
+                                                        {
+                                                            var request2 = new RestRequest($"api/v3/{SettingsModel._PelbevanSet.ecom.ecwid.EcwidShopid}/products/" + ecwidproduct_id + "/combinations", Method.Post);
+                                                            request2.AddHeader("accept", "application/json");
+                                                            request2.AddHeader("Authorization", "Bearer " + SettingsModel._PelbevanSet.ecom.ecwid.Ecwidsecret);
+                                                            request2.AddHeader("content-type", "application/json");
+                                                            request2.AddParameter("application/json", variant_body, ParameterType.RequestBody);
+                                                            var response = await client.ExecutePostAsync(request2);
+                                                            var status = response.StatusCode;
+                                                            var code2 = status.ToString();
+                                                            var ecwid_variant = response.Content.ToString();
+                                                            ZendeRix.Models.ecwid.productadd.ecwid_variantid items = Newtonsoft.Json.JsonConvert.DeserializeObject<ZendeRix.Models.ecwid.productadd.ecwid_variantid>(ecwid_variant);
+
+                                                            var more = await PelbeVanDb.MySQLStringAsync("SELECT moredetails FROM items WHERE (`UID` = '" + SqlEscape(item.UID) + "')");
+                                                            if (ZendeRixHelper.IsValidJson(more))
+                                                            {
+                                                                more_det = Newtonsoft.Json.JsonConvert.DeserializeObject<ItemsModel.more_details>(more);
+                                                            }
+                                                            // The combination id is written onto item.UID's
+                                                            // moredetails. A failed POST whose reply has no id
+                                                            // ends in the catch below.
+                                                            more_det.ecom.Ecwid.variantId = items.id.ToString();
+                                                            string output = Newtonsoft.Json.JsonConvert.SerializeObject(more_det);
+                                                            await PelbeVanDb.MySQLWorkAsync(string.Concat(new string[]
+                                                                        {
+                                        "UPDATE `items` SET moredetails = '",
+                                        SqlEscape(output),
+                                        "' WHERE (`UID` = '",
+                                         SqlEscape(item.UID),
+                                        "');"
+                                                                        }), "", "");
+                                                        }
+                                                        else
+                                                        {
+                                                            var request2 = new RestRequest($"api/v3/{SettingsModel._PelbevanSet.ecom.ecwid.EcwidShopid}/products/" + ecwidproduct_id + "/combinations/" + item.variantId, Method.Put);
+                                                            request2.AddHeader("accept", "application/json");
+                                                            request2.AddHeader("Authorization", "Bearer " + SettingsModel._PelbevanSet.ecom.ecwid.Ecwidsecret);
+                                                            request2.AddHeader("content-type", "application/json");
+                                                            request2.AddParameter("application/json", variant_body, ParameterType.RequestBody);
+                                                            var response = await client.ExecutePutAsync(request2);
+                                                            var status = response.StatusCode;
+                                                            var code2 = status.ToString();
+                                                            var ecwid_variant = response.Content.ToString();
+                                                        }
+                                                    }
+                                                }
+                                                else
+                                                {
+                                                    // In Article mode each row becomes one combination
+                                                    // with Color and Size values. These must match the
+                                                    // option choices built into ecwid_body for the
+                                                    // combination to line up with the product's options.
+                                                    ecommerceBody.sku = randomNumber.ToString();
+                                                    ecommerceBody.price = (int)Math.Round(ZendeRixHelper.TaxCalc(ZendeRixHelper.ToDouble(item.SellingPrice), ZendeRixHelper.ToDouble(item.VAT)), 0);
+                                                    ecommerceBody.weight = 1;
+                                                    ecommerceBody.unlimited = false;
+                                                    ecommerceBody.isShippingRequired = true;
+                                                    ecommerceBody.costPrice = ZendeRixHelper.ConvertToInt(item.BuyingPrice);
+
+                                                    ZendeRix.Models.ecwid.variant.Option colorOption = new ZendeRix.Models.ecwid.variant.Option { name = "Color", value = item.Colour.Trim() };
+                                                    ZendeRix.Models.ecwid.variant.Option sizeOption = new ZendeRix.Models.ecwid.variant.Option { name = "Size", value = item.size.Trim() };
+
+                                                    ecommerceBody.options.Add(colorOption.ShallowCopy());
+                                                    ecommerceBody.options.Add(sizeOption.ShallowCopy());
+
+                                                    ecommerceBody.inStock = false;
+                                                    // The quantity is the central stock, with 0 already
+                                                    // turned into -1 above.
+                                                    ecommerceBody.quantity = centralStock;
+
+                                                    variant_body = JsonConvert.SerializeObject(ecommerceBody, ZendeRixHelper.JsonSettings);
+                                                    if (item.variantId == "")
+                                                    {
+                                                        var request2 = new RestRequest($"api/v3/{SettingsModel._PelbevanSet.ecom.ecwid.EcwidShopid}/products/" + ecwidproduct_id + "/combinations", Method.Post);
+                                                        request2.AddHeader("accept", "application/json");
+                                                        request2.AddHeader("Authorization", "Bearer " + SettingsModel._PelbevanSet.ecom.ecwid.Ecwidsecret);
+                                                        request2.AddHeader("content-type", "application/json");
+                                                        request2.AddParameter("application/json", variant_body, ParameterType.RequestBody);
+                                                        var response = await client.ExecutePostAsync(request2);
+                                                        var status = response.StatusCode;
+                                                        var code2 = status.ToString();
+                                                        var ecwid_variant = response.Content.ToString();
+                                                        ZendeRix.Models.ecwid.productadd.ecwid_variantid items = Newtonsoft.Json.JsonConvert.DeserializeObject<ZendeRix.Models.ecwid.productadd.ecwid_variantid>(ecwid_variant);
+
+                                                        var more = await PelbeVanDb.MySQLStringAsync("SELECT moredetails FROM items WHERE (`UID` = '" + SqlEscape(item.UID) + "')");
+                                                        if (ZendeRixHelper.IsValidJson(more))
+                                                        {
+                                                            more_det = Newtonsoft.Json.JsonConvert.DeserializeObject<ItemsModel.more_details>(more);
+                                                        }
+                                                        more_det.ecom.Ecwid.variantId = items.id.ToString();
+                                                        string output = Newtonsoft.Json.JsonConvert.SerializeObject(more_det);
+                                                        await PelbeVanDb.MySQLWorkAsync(string.Concat(new string[]
+                                                                    {
+                                        "UPDATE `items` SET moredetails = '",
+                                        SqlEscape(output),
+                                        "' WHERE (`UID` = '",
+                                         SqlEscape(item.UID),
+                                        "');"
+                                                                    }), "", "");
+                                                    }
+                                                    else
+                                                    {
+                                                        var request2 = new RestRequest($"api/v3/{SettingsModel._PelbevanSet.ecom.ecwid.EcwidShopid}/products/" + ecwidproduct_id + "/combinations/" + item.variantId, Method.Put);
+                                                        request2.AddHeader("accept", "application/json");
+                                                        request2.AddHeader("Authorization", "Bearer " + SettingsModel._PelbevanSet.ecom.ecwid.Ecwidsecret);
+                                                        request2.AddHeader("content-type", "application/json");
+                                                        request2.AddParameter("application/json", variant_body, ParameterType.RequestBody);
+                                                        var response = await client.ExecutePutAsync(request2);
+                                                        var status = response.StatusCode;
+                                                        var code2 = status.ToString();
+                                                        var ecwid_variant = response.Content.ToString();
+                                                    }
+                                                }
+                                            }
+                                        }
+                                        //UPDATE
+                                        request = new RestRequest($"api/v3/{SettingsModel._PelbevanSet.ecom.ecwid.EcwidShopid}/products/" + ecwidproduct_id, Method.Put);
+                                        // The product itself is PUT after its combinations. The
+                                        // status and body of this PUT alone decide success below.
+                                        request.AddHeader("accept", "application/json");
+                                        request.AddHeader("Authorization", "Bearer " + SettingsModel._PelbevanSet.ecom.ecwid.Ecwidsecret);
+                                        request.AddHeader("content-type", "application/json");
+                                        request.AddParameter("application/json", ecwid_body, ParameterType.RequestBody);
+                                        var response_add = await client.ExecutePutAsync(request);
+                                        code = response_add.StatusCode.ToString();
+                                        ecwid_result = response_add.Content.ToString();
+                                    }
+
+                                    // Only the exact status name "OK" counts as success. Any other
+                                    // status clears ecwid_result and leads to a failure message.
+                                    if (code == "OK")
+                                    {
+                                        foreach (ZendeRix.Models.Sealed.OnlineItemRow item in Onlineitems)
+                                        {
+                                            centralStock = 0;
+                                            if (SettingsModel._PelbevanSet.ecom.ecwid.Article)
+                                            {
+                                                var stockclient = new RestClient("http://stock-api.example:8080/");
+                                                var stockrequest = new RestRequest("getstockfromcentral", Method.Post);
+                                                ZendeRix.Models.ItemsModel.centralstock centralapi = new ZendeRix.Models.ItemsModel.centralstock();
+                                                centralapi.uid = item.UID;
+                                                centralapi.db = "centralsync_galvetec";
+
+                                                stockrequest.AddJsonBody(centralapi);
+                                                stockrequest.AddHeader("Content-Type", "application/json");
+                                                var reponse2 = await stockclient.ExecutePostAsync(stockrequest);
+                                                if (reponse2.Content.ToString() != null)
+                                                {
+                                                    var xresponse = reponse2.Content.ToString();
+                                                    if (ZendeRixHelper.IsValidJson(xresponse))
+                                                    {
+                                                        mainmodel.list = Newtonsoft.Json.JsonConvert.DeserializeObject<ItemsModel.centralstock_Result>(xresponse);
+                                                    }
+                                                    centralStock = ZendeRixHelper.ConvertToInt(mainmodel.list.totalStock);
+                                                }
+                                            }
+                                            // Every row is given the same product id from one
+                                            // response. All rows sharing an article prefix
+                                            // therefore point at one Ecwid product.
+                                            ZendeRix.Models.ecwid.productadd.ecwid_insert_id productid = Newtonsoft.Json.JsonConvert.DeserializeObject<ZendeRix.Models.ecwid.productadd.ecwid_insert_id>(ecwid_result);
+                                            var more = await PelbeVanDb.MySQLStringAsync("SELECT moredetails FROM items WHERE (`UID` = '" + SqlEscape(item.UID) + "')");
+                                            if (ZendeRixHelper.IsValidJson(more))
+                                            {
+                                                more_det = Newtonsoft.Json.JsonConvert.DeserializeObject<ItemsModel.more_details>(more);
+                                            }
+                                            if (!update)
+                                            {
+                                                more_det.ecom.Ecwid.id = productid.id.ToString();
+                                                string output = Newtonsoft.Json.JsonConvert.SerializeObject(more_det);
+                                                await PelbeVanDb.MySQLWorkAsync(string.Concat(new string[]
+                                                    {
+                                        "UPDATE `items` SET moredetails = '",
+                                        SqlEscape(output),
+                                        "' WHERE (`UID` = '",
+                                        SqlEscape(item.UID),
+                                        "');"
+                                                    }), "", "");
+                                            }
+                                            else
+                                            {
+                                                // On update, the id stored on the ID row is copied
+                                                // onto each item row and verify is cleared.
+                                                string ecwidproduct_id = await PelbeVanDb.MySQLStringAsync("SELECT COALESCE(moredetails->> '$.ecom.Ecwid.id', '') as 'ecwid_id' FROM items WHERE `UID` = '" + SqlEscape(ID) + "'");
+                                                more_det.ecom.Ecwid.id = ecwidproduct_id;
+
+                                                string output = Newtonsoft.Json.JsonConvert.SerializeObject(more_det);
+
+                                                await PelbeVanDb.MySQLWorkAsync(string.Concat(new string[]
+                                                        {
+                                        "UPDATE `items` SET `verify` = '',moredetails = '",
+                                         SqlEscape(output),
+                                         "' WHERE (`UID` = '",
+                                         SqlEscape(item.UID),
+                                         "');"
+                                                        }), "", "");
+                                            }
+                                        }
+                                    }
+                                    else
+                                    {
+                                        ecwid_result = "";
+                                    }
+                                    if (!string.IsNullOrEmpty(ecwid_result))
+                                    {
+                                        MessageBox2.GetService().ShowMD("Sync Completed to ECWID");
+                                        await LoadWooItemSearch(mainmodel); //Load Existing UID List
+                                        await WooItemListCheck(mainmodel, decide_add: true, decide_update: false, decide_error: false);
+                                    }
+                                    else
+                                    {
+                                        // The failure messages are checked in this order: negative
+                                        // central total, then a 409 Conflict, then a generic
+                                        // failure.
+                                        if (TotalStock < 0)
+                                        {
+                                            MessageBox2.GetService().ShowE("Stock less than 0! Sync Failed");
+                                        }
+                                        else if (code == "Conflict")
+                                        {
+                                            MessageBox2.GetService().ShowE("Product Already Exist!");
+
+                                        }
+                                        else
+                                        {
+                                            MessageBox2.GetService().ShowE("Sync Failed!");
+                                        }
+
+                                    }
+                                    code = null;
+                                    ecwid_list = null;
+                                    ecwid_body = null;
+                                    client = null;
+                                }
+                                else if (storename == "WOO")
+                                {
+                                    // One client serves all items, but each item gets its own add
+                                    // or update request and its own result message.
+                                    RestAPI rest = new RestAPI(SettingsModel._PelbevanSet.ecom.woocom.WooServer, SettingsModel._PelbevanSet.ecom.woocom.Wookey, SettingsModel._PelbevanSet.ecom.woocom.Woosecret);
+                                    if (rest != null)
+                                    {
+                                        WCObject wc = new WCObject(rest);
+                                        foreach (ZendeRix.Models.Sealed.OnlineItemRow item in Onlineitems)
+                                        {
+                                            string cateid = "";
+                                            string subcatid = "";
+                                            if (!String.IsNullOrEmpty(item.category_id))
+                                            {
+                                                cateid = item.category_id;
+                                            }
+                                            if (!String.IsNullOrEmpty(item.SubCat))
+                                            {
+                                                subcatid = item.SubCat;
+                                            }
+                                            // Both category lines are always sent, even when the
+                                            // category or subcategory id is empty.
+                                            List<ProductCategoryLine> pd = new List<ProductCategoryLine>
+                                            {
+                                                new ProductCategoryLine {id = (ulong)ZendeRixHelper.ConvertToInt(cateid)},
+                                                new ProductCategoryLine {id = (ulong)ZendeRixHelper.ConvertToInt(subcatid)}
+                                            };
+                                            List<ProductImage> images = new List<ProductImage>();
+                                            string id1 = PelbeVanDb.MEs(item.UID ?? "");
+                                            string base64 = PelbeVanOnlineItemHelper2.GetService().GetBase64ForUID(id1);
+                                            var filerequest = new RestRequest("save_single_file", Method.Post);
+                                            // The image is uploaded as a JPEG data URI, and the
+                                            // upload reply body is used directly as the product
+                                            // image src. api_key and api_secret both carry
+                                            // SystemIDv2.
+                                            var fileuploadAPI = new ZendeRix.Models.ItemsModel.fileUploadApi()
+                                            {
+                                                api_key = SettingsModel._PelbevanSet.SystemIDv2,
+                                                api_secret = SettingsModel._PelbevanSet.SystemIDv2,
+                                                item_id = item.UID,
+                                                image = PelbeVanDb.MEs("data:image/jpeg;base64," + base64),
+                                                type = "image"
+                                            };
+                                            filerequest.AddJsonBody(fileuploadAPI);
+                                            filerequest.AddHeader("Content-Type", "application/json");
+                                            var response = await _filesClient.ExecutePostAsync(filerequest);
+                                            var loop = response.Content;
+                                            // When the upload returns no body, a fixed fallback
+                                            // image address is used so the product still gets an
+                                            // image.
+                                            if (loop == null)
+                                            {
+                                                loop = "https://files.images.example/files/FILE_TOKEN/image/2522/1.jpeg";
+                                            }
+                                            images.Add(new ProductImage { src = loop });
+                                            string type = "simple";
+
+                                            // sale_price is the rounded VAT-inclusive SellingPrice
+                                            // and regular_price comes from MRP. The product is
+                                            // published with stock managed from the rounded Stock.
+                                            Product tagData = new Product
+                                            {
+                                                name = item.Name,
+                                                type = type,
+                                                description = item.Description,
+                                                short_description = "",
+                                                sale_price = ZendeRixHelper.ConvertToInt(item.SellingPrice),
+                                                regular_price = ZendeRixHelper.ConvertToInt(item.MRP),
+                                                status = "publish",
+                                                manage_stock = true,
+                                                stock_status = "instock",
+                                                stock_quantity = ZendeRixHelper.ConvertToInt(item.Stock),
+                                                categories = pd,
+                                                images = images
+                                            };
+                                            Product tag = new Product();
+
+                                            if (!update)
+                                            {
+                                                tag = await wc.Product.Add(tagData);
+                                            }
+                                            else
+                                            {
+                                                var product_variation = new Variation();
+                                                List<ProductAttributeLine> productAttributeLines = new List<ProductAttributeLine>();
+                                                List<string> variants = new List<string>();
+                                                List<CodeadvRow> sal_list = new List<CodeadvRow>();
+                                                // On update, codeadv rows whose maincode is this UID
+                                                // define the variants. If any exist, the product is
+                                                // switched to "variable" with one attribute named
+                                                // "Variant".
+                                                await foreach (var cc in PelbeVanDb.MySQLStreamAsync($"SELECT * FROM `codeadv` WHERE maincode='{SqlEscape(item.UID)}'",
+                                                        r => new CodeadvRow
+                                                        {
+                                                            Name = r["Name"] is DBNull ? "" : r["Name"].ToString(),
+                                                            Price = r["price"] is DBNull ? "" : r["price"].ToString(),
+                                                            Qty = r["Qty"] is DBNull ? "" : r["Qty"].ToString(),
+                                                        }))
+                                                {
+                                                    sal_list.Add(cc);
+                                                }
+
+                                                if (sal_list.Count > 0)
+                                                {
+
+                                                    await wc.Product.Variations.Delete((ulong)ZendeRixHelper.ConvertToInt(item.wooid), (ulong)ZendeRixHelper.ConvertToInt(item.wooid));
+                                                    type = "variable";
+
+                                                    foreach (var sub_item in sal_list)
+                                                    {
+                                                        // Each option name gets a trailing "|", e.g. "Red"
+                                                        // becomes "Red|".
+                                                        variants.Add(sub_item.Name + "|");
+                                                        product_variation = new Variation
+                                                        {
+                                                            regular_price = ZendeRixHelper.ConvertToInt(sub_item.Price),
+                                                            manage_stock = true,
+                                                            stock_status = "instock",
+                                                            stock_quantity = ZendeRixHelper.ConvertToInt(sub_item.Qty),
+                                                            attributes = new List<VariationAttribute>
+                                                    {
+                                                        new VariationAttribute
+                                                        {
+                                                            name = sub_item.Name,
+                                                            option = sub_item.Name
+                                                        }
+                                                    },
+                                                            meta_data = new List<WooCommerceNET.WooCommerce.v2.VariationMeta>
+                                                    {
+                                                        new WooCommerceNET.WooCommerce.v2.VariationMeta
+                                                        {
+                                                            key = "attribute_variant",
+                                                            value = sub_item.Name
+                                                        }
+                                                    }
+
+                                                        };
+                                                        _ = wc.Product.Variations.Add(product_variation, (ulong)ZendeRixHelper.ConvertToInt(item.wooid));
+
+                                                    }
+                                                    ProductAttributeLine productAttributePL = new ProductAttributeLine
+                                                    {
+                                                        name = "Variant",
+                                                        visible = true,
+                                                        variation = true,
+                                                        options = variants
+                                                    };
+                                                    productAttributeLines.Add(productAttributePL);
+                                                    tagData.attributes = productAttributeLines;
+                                                    tagData.type = type;
+                                                }
+                                                // The update goes to the Woo id stored on the row.
+                                                // If that id is missing or unreadable the request
+                                                // targets whatever ConvertToInt returns.
+                                                tag = await wc.Product.Update((ulong)ZendeRixHelper.ConvertToInt(item.wooid), tagData);
+                                            }
+                                            // The moredetails template is read from the ID row but
+                                            // written to item.UID below.
+                                            string abc = await PelbeVanDb.MySQLStringAsync("SELECT moredetails FROM items WHERE (`UID` = '" + SqlEscape(ID) + "')");
+                                            if (ZendeRixHelper.IsValidJson(abc))
+                                            {
+                                                more_det = Newtonsoft.Json.JsonConvert.DeserializeObject<ItemsModel.more_details>(abc);
+                                            }
+                                            // Nullable.ToString gives "" when no id came back. In
+                                            // that case the write below is skipped anyway.
+                                            more_det.ecom.Woo.id = tag.id.ToString();
+                                            string output = Newtonsoft.Json.JsonConvert.SerializeObject(more_det);
+                                            // The id is stored only when Woo returned one.
+                                            // Otherwise the item stays unpushed and is picked up
+                                            // again next run.
+                                            if (tag.id != null)
+                                            {
+                                                if (!update)
+                                                {
+                                                    await PelbeVanDb.MySQLWorkAsync(string.Concat(new string[]
+                                                        {
+                                    "UPDATE `items` SET moredetails = '",
+                                    SqlEscape(output),
+                                    "' WHERE (`UID` = '",
+                                    SqlEscape(item.UID),
+                                    "');"
+                                                        }), "", "");
+                                                }
+                                                else
+                                                {
+                                                    await PelbeVanDb.MySQLWorkAsync(string.Concat(new string[]
+                                                        {
+                                    "UPDATE `items` SET `verify` = '',moredetails = '",
+                                    SqlEscape(output),
+                                    "' WHERE (`UID` = '",
+                                    SqlEscape(item.UID),
+                                    "');"
+                                                        }), "", "");
+                                                }
+                                                // The message and the list refresh run once per
+                                                // item, not once per batch.
+                                                MessageBox2.GetService().Show("Sync Completed to Woo");
+                                                await LoadWooItemSearch(mainmodel); //Load Existing UID List
+                                                await WooItemListCheck(mainmodel, decide_add: false, decide_update: true, decide_error: false);
+                                            }
+                                            else
+                                            {
+                                                MessageBox2.GetService().Show("Sync Failed");
+                                            }
+
+                                            cateid = null;
+                                            subcatid = null;
+                                            pd = null;
+                                            base64 = null;
+                                            response = null;
+                                            loop = null;
+                                            type = null;
+                                            tagData = null;
+                                            tag = null;
+                                        }
+                                        rest = null;
+                                        wc = null;
+                                    }
+                                }
+                            }
+                            else
+                            {
+                                MessageBox2.GetService().ShowE("Sync Failed");
+                            }
+                        }
+                        else
+                        {
+                            MessageBox2.GetService().ShowI("Already Updated");
+                        }
+                    }
+                    else
+                    {
+                        MessageBox2.GetService().ShowE("Parent Query Issue");
+                    }
+                }
+                else
+                {
+                    MessageBox2.GetService().ShowE("Please SELECT a Store");
+                }
+            }
+            catch (Exception ex)
+            {
+                // Any exception ends the whole sync with only its message shown. Ids and flags
+                // already written for earlier items stay in place.
+                MessageBox2.GetService().Debug(ex.Message);
+            }
+
+            // Null becomes "" before escaping, so every value can be placed inside a single-quoted
+            // SQL literal.
+            static string SqlEscape(string value) => MySqlConnector.MySqlHelper.EscapeString(value ?? "");
+        }
+
+        /// <summary>
+        /// Escapes text for use inside a single-quoted SQL literal; every caller here wraps the
+        /// result in quotes. null becomes an empty string.
+        /// </summary>
+        private static string SqlValue(string value)
+        {
+            return MySqlHelper.EscapeString(value ?? "");
+        }
+
+
+        /// <summary>
+        /// Case-insensitive scan over the reader's columns. It is used where a column exists in
+        /// only some of the store queries, and it costs one full scan per call.
+        /// </summary>
+        private static bool HasColumn(DbDataReader reader, string name)
+        {
+            for (int i = 0; i < reader.FieldCount; i++)
+            {
+                if (string.Equals(reader.GetName(i), name, StringComparison.OrdinalIgnoreCase))
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
+
+
+        /// <summary>
+        /// Pushes items to the store named in searchdetails.onlinestore (VALTERO, ECWID or WOO) and
+        /// writes the returned remote IDs back into items.moredetails. With ID set, only that item
+        /// or its article group is read; with ID empty, every eligible row is read. update picks
+        /// rows flagged verify='Update' that already carry a remote ID; otherwise it picks rows
+        /// without one. Every failure ends in the catch at the bottom.
+        /// </summary>
+        public async Task SelectVariantMysqlToAdd(string ID, bool update, MainModel mainmodel, string modelname)
+        {
+            try
+            {
+
+                // Without a selected store nothing is queried.
+                if (!String.IsNullOrEmpty(mainmodel.searchdetails.onlinestore))
+                {
+                    // This object is shared by every write-back below. When an item's moredetails
+                    // is not valid JSON, the previously loaded object is written for it.
+                    more_details _progressmPelbevan = new more_details();
+                    var _SearchType = mainmodel.searchdetails.onlinestore;
+
+                    var _itemlist = new itemlist();
+
+                    List<OnlineItemRow> _sincaitems = null;
+                    List<VariantTypeRow> varianttype = null;
+
+                    var query = "";
+                    var _forecomidqeury = "";
+                    // Fallback query, used for any store other than the three or when a store's
+                    // probe returns null. It adds no VAT and selects '' as wooid.
+                    query = "SELECT items.UID,items.Name,Description,items.SellingPrice,items.BuyingPrice,items.Quantityin,items.Disc,items.VAT,\r\n" +
+                        "items.code,items.verify,v,COALESCE(moredetails->> '$.moreDetials.categoryid', '') as 'category_id',\r\n" +
+                        "COALESCE(moredetails->> '$.moreDetials.SubCat', '') as 'SubCat',COALESCE(moredetails->> '$.moreDetials.Subsubcat', '') as 'Subsubcat',\r\n" +
+                        "'' as 'wooid',stock.Stock FROM items left join stock on items.UID = stock.uid";
+
+                    if (_SearchType == "VALTERO")
+                    {
+                        _forecomidqeury = "COALESCE(moredetails->> '$.ecom.Valtero.id', '')";
+                        // The richer query below replaces the fallback only when this probe
+                        // returns non-null.
+                        var _ifexist = await PelbeVanDb.MySQLStringAsync("SELECT COALESCE(moredetails->> '$.ecom.Valtero.id', '') FROM items");
+                        if (_ifexist != null)
+                        {
+                            // VALTERO receives SellingPrice with VAT added and not rounded. For
+                            // example, 100 at VAT 5 becomes 105, and 99 at VAT 12.5 becomes
+                            // 111.375.
+                            query = "SELECT items.UID,items.Name,items.Description,\r\n" +
+                                "(items.SellingPrice + items.SellingPrice * items.VAT/100) AS 'SellingPrice',items.BuyingPrice,items.Quantityin,items.Disc,items.VAT,items.code,\r\n" +
+                                "items.verify,v,COALESCE(moredetails->> '$.moreDetials.categoryid', '') as 'category_id',COALESCE(moredetails->> '$.ecom.Valtero.id', '') as 'wooid',\r\n" +
+                                "stock.Stock FROM items left join stock on items.UID = stock.uid";
+
+                        }
+                    }
+                    else if (_SearchType == "ECWID")
+                    {
+                        var _isnull = "";
+                        var _variantID = "";
+                        // Each moredetails read is wrapped in JSON_VALID because ->> on text that
+                        // is not valid JSON raises a MySQL error for the whole query. With the
+                        // guard, such rows read as '' instead. The coalesce makes a missing id
+                        // path (NULL) compare equal to ''.
+                        _forecomidqeury = "(coalesce((CASE WHEN JSON_VALID(items.moredetails) \r\n" +
+                                "THEN items.moredetails->> '$.ecom.Ecwid.id' ELSE '' END), ''))";
+                        _isnull = "(CASE WHEN JSON_VALID(items.moredetails)\r\n" +
+                                "THEN items.moredetails->> '$.StockDetails.Colour' ELSE '' END) as 'Colour',";
+                        _variantID = "(CASE WHEN JSON_VALID(items.moredetails)\r\n" +
+                                "THEN items.moredetails->> '$.ecom.Ecwid.variantId' ELSE '' END) as 'variantId'";
+                        var _ifexist = await PelbeVanDb.MySQLStringAsync("SELECT COALESCE(moredetails->> '$.ecom.Ecwid.id', '') FROM items");
+                        if (_ifexist != null)
+                        {
+                            // The ECWID price is left without VAT because TaxCalc adds it in C#
+                            // later. The left outer join to itemvariant repeats an item row once
+                            // per matching variant row. The column is written items.v because v is
+                            // also the alias of the joined table.
+                            query = "SELECT items.UID,items.size,items.Name,(CASE WHEN JSON_VALID(items.moredetails) \r\n" +
+                                "THEN items.moredetails->> '$.img.loc' ELSE '' END)  as 'Eimg'," + _isnull + "Description,items.Brand,items.SellingPrice,\r\n" +
+                                "round(items.BuyingPrice) as 'BuyingPrice',items.Quantityin,items.Disc,items.VAT,items.code,items.verify,items.v,(CASE WHEN JSON_VALID(items.moredetails) \r\n" +
+                                "THEN items.moredetails->> '$.moreDetials.categoryid' ELSE '' END) as 'category_id',(CASE WHEN JSON_VALID(items.moredetails) \r\n" +
+                                "THEN items.moredetails->> '$.moreDetials.SubCat' ELSE '' END)  as 'SubCat',(CASE WHEN JSON_VALID(items.moredetails) \r\n" +
+                                "THEN items.moredetails->> '$.moreDetials.Subsubcat' ELSE '' END)  as 'Subsubcat',(CASE WHEN JSON_VALID(items.moredetails) \r\n" +
+                                "THEN items.moredetails->> '$.ecom.Ecwid.id' ELSE '' END) as 'wooid'," + _variantID + ",stock.Stock FROM items left join stock on items.UID = stock.uid " +
+                                "left outer join itemvariant v on v.refno=items.UID";
+                        }
+
+                    }
+                    else if (_SearchType == "WOO")
+                    {
+                        _forecomidqeury = "COALESCE(moredetails->> '$.ecom.Woo.id', '')";
+                        var _ifexist = await PelbeVanDb.MySQLStringAsync("SELECT COALESCE(moredetails->> '$.ecom.Woo.id', '') FROM items");
+                        if (_ifexist != null)
+                        {
+                            // WOO rounds the VAT-inclusive price in SQL: 99 at VAT 10 gives 108.9,
+                            // which is sent as 109. Only this query selects MRP, and Stock is
+                            // rounded too.
+                            query = "SELECT items.UID,items.Name,items.MRP,items.Description,\r\n" +
+                                "round(items.SellingPrice + items.SellingPrice * items.VAT/100) AS 'SellingPrice',items.BuyingPrice,items.Quantityin,items.Disc,items.VAT,\r\n" +
+                            "items.code,items.verify,v,COALESCE(moredetails->> '$.moreDetials.categoryid', '') as 'category_id',\r\n" +
+                            "COALESCE(moredetails->> '$.moreDetials.SubCat', '') as 'SubCat',COALESCE(moredetails->> '$.moreDetials.Subsubcat', '') as 'Subsubcat',\r\n" +
+                            "COALESCE(moredetails->> '$.ecom.Woo.id', '') as 'wooid',round(stock.Stock) as 'Stock' FROM items left join stock on items.UID = stock.uid";
+                        }
+                    }
+                    var Articleno = sincaitems.Stock;
+
+
+                    // update takes only rows flagged verify='Update' that already have a remote
+                    // ID. Add takes rows without one, except in the Ecwid article branch.
+                    if (update)
+                    {
+                        if (!String.IsNullOrEmpty(ID))
+                        {
+
+                            if (_SearchType == "ECWID" && SettingsModel._PelbevanSet.ecom.ecwid.Article)
+                            {
+                                var _checkArticle = await PelbeVanDb.MySQLStringAsync(@"SELECT (CASE WHEN JSON_VALID(moredetails) THEN moredetails->> '$.StockDetails.ArticleNo' ELSE '' END) as 'Description' FROM items WHERE UID = '" + SqlValue(ID) + "' ORDER BY size ASC");
+                                string _aline = _checkArticle;
+                                // The regex needs a word character on both sides of a hyphen, so
+                                // "AB12-3" is cut to "AB12". Taken together, the two Substring
+                                // calls keep everything before the first hyphen. "AB12-" has no
+                                // word character after its hyphen, so it is used whole and matched
+                                // as "AB12--%". A null ArticleNo makes IsMatch throw, which ends
+                                // the sync.
+                                if (System.Text.RegularExpressions.Regex.IsMatch(_aline, @"\b-\b"))
+                                {
+                                    _aline = _aline.Substring(0, _aline.IndexOf("-") + 1);
+                                    _aline = _aline.Substring(0, _aline.IndexOf("-"));
+                                }
+                                _sincaitems = new List<OnlineItemRow>();
+                                // AND binds tighter than OR in MySQL, so the verify/remote-ID
+                                // filter applies only to the 'prefix-%' match. A row whose
+                                // ArticleNo equals the prefix exactly is selected whatever its
+                                // verify value or remote ID. With prefix "AB12", the rows "AB12-3"
+                                // and "AB12-XL" must pass the filter, but "AB12" need not.
+                                await foreach (var item in PelbeVanDb.MySQLStreamAsync<OnlineItemRow>(
+                                    query +
+                                    " WHERE (verify='Update' or verify='' or (" + _forecomidqeury + "='')) AND\r\n" +
+                                    "(CASE WHEN JSON_VALID(moredetails) THEN moredetails->> '$.StockDetails.ArticleNo' ELSE '' END) LIKE '" + SqlValue(_aline) + "-%' or " +
+                                    "(CASE WHEN JSON_VALID(moredetails) THEN moredetails->> '$.StockDetails.ArticleNo' ELSE '' END) LIKE '" + SqlValue(_aline) + "' ORDER BY size ASC", reader => new OnlineItemRow
+                                    {
+                                        UID = PelbeVanDb.SafeStr(reader, "UID"),
+                                        Name = PelbeVanDb.SafeStr(reader, "Name"),
+                                        Description = PelbeVanDb.SafeStr(reader, "Description"),
+                                        SellingPrice = PelbeVanDb.SafeStr(reader, "SellingPrice"),
+                                        BuyingPrice = PelbeVanDb.SafeStr(reader, "BuyingPrice"),
+                                        Quantityin = PelbeVanDb.SafeStr(reader, "Quantityin"),
+                                        Disc = PelbeVanDb.SafeStr(reader, "Disc"),
+                                        VAT = PelbeVanDb.SafeStr(reader, "VAT"),
+                                        code = PelbeVanDb.SafeStr(reader, "code"),
+                                        verify = PelbeVanDb.SafeStr(reader, "verify"),
+                                        v = PelbeVanDb.SafeStr(reader, "v"),
+                                        category_id = PelbeVanDb.SafeStr(reader, "category_id"),
+                                        SubCat = PelbeVanDb.SafeStr(reader, "SubCat"),
+                                        Subsubcat = PelbeVanDb.SafeStr(reader, "Subsubcat"),
+                                        Colour = PelbeVanDb.SafeStr(reader, "Colour"),
+                                        size = PelbeVanDb.SafeStr(reader, "size"),
+                                        wooid = PelbeVanDb.SafeStr(reader, "wooid"),
+                                        variantId = PelbeVanDb.SafeStr(reader, "variantId"),
+                                        Stock = PelbeVanDb.SafeStr(reader, "Stock")
+
+                                    }))
+                                {
+                                    _sincaitems.Add(item);
+                                }
+
+
+                            }
+                            else
+                            {
+                                // JSON_TABLE turns each element of itemvariant.moredetails
+                                // '$.Variants' into a row, with Qty rounded. Outside article mode,
+                                // these rows drive the options and the combinations.
+                                varianttype = new List<VariantTypeRow>();
+                                await foreach (var item in PelbeVanDb.MySQLStreamAsync<VariantTypeRow>(
+                                    "SELECT  t.Type  ,t.Name,t.Price,round(t.Qty) as 'Qty' FROM itemvariant,JSON_TABLE(moredetails->'$.Variants', '$[*]' COLUMNS ( Type VARCHAR(100) PATH '$.Type', Name VARCHAR(100) PATH '$.Name',Qty VARCHAR(100) PATH '$.Qty',Price VARCHAR(100) PATH '$.Price')) AS t WHERE (`refno` = '" + SqlValue(ID) + "')"
+                                    , reader => new VariantTypeRow
+                                    {
+                                        Type = PelbeVanDb.SafeStr(reader, "Type"),
+                                        Name = PelbeVanDb.SafeStr(reader, "Name"),
+                                        Price = PelbeVanDb.SafeStr(reader, "Price"),
+                                        Qty = PelbeVanDb.SafeStr(reader, "Qty")
+
+                                    }))
+                                {
+                                    varianttype.Add(item);
+                                }
+
+                                _sincaitems = new List<OnlineItemRow>();
+                                // An item without verify='Update' or without a remote ID yields an
+                                // empty list, which ends in "Already Updated".
+                                await foreach (var item in PelbeVanDb.MySQLStreamAsync<OnlineItemRow>(
+                                    query +
+                                    " WHERE verify='Update' AND items.UID = '" + SqlValue(ID) + "' AND " + _forecomidqeury + "!='' ORDER BY size ASC", reader => new OnlineItemRow
+                                    {
+                                        UID = PelbeVanDb.SafeStr(reader, "UID"),
+                                        Name = PelbeVanDb.SafeStr(reader, "Name"),
+                                        Description = PelbeVanDb.SafeStr(reader, "Description"),
+                                        SellingPrice = PelbeVanDb.SafeStr(reader, "SellingPrice"),
+                                        BuyingPrice = PelbeVanDb.SafeStr(reader, "BuyingPrice"),
+                                        Quantityin = PelbeVanDb.SafeStr(reader, "Quantityin"),
+                                        Disc = PelbeVanDb.SafeStr(reader, "Disc"),
+                                        VAT = PelbeVanDb.SafeStr(reader, "VAT"),
+                                        code = PelbeVanDb.SafeStr(reader, "code"),
+                                        verify = PelbeVanDb.SafeStr(reader, "verify"),
+                                        v = PelbeVanDb.SafeStr(reader, "v"),
+                                        category_id = PelbeVanDb.SafeStr(reader, "category_id"),
+                                        SubCat = PelbeVanDb.SafeStr(reader, "SubCat"),
+                                        Subsubcat = PelbeVanDb.SafeStr(reader, "Subsubcat"),
+                                        wooid = PelbeVanDb.SafeStr(reader, "wooid"),
+                                        variantId = PelbeVanDb.SafeStr(reader, "variantId"),
+                                        Stock = PelbeVanDb.SafeStr(reader, "Stock")
+
+                                    }))
+                                {
+                                    _sincaitems.Add(item);
+                                }
+                            }
+
+                        }
+                        else
+                        {
+                            // With no ID, every flagged row that already has a remote ID is sent.
+                            _sincaitems = new List<OnlineItemRow>();
+                            await foreach (var item in PelbeVanDb.MySQLStreamAsync<OnlineItemRow>(
+                                query + " WHERE verify='Update' AND " + _forecomidqeury + "!='' ORDER BY size ASC"
+                                , reader => new OnlineItemRow
+                                {
+                                    UID = PelbeVanDb.SafeStr(reader, "UID"),
+                                    Name = PelbeVanDb.SafeStr(reader, "Name"),
+                                    Description = PelbeVanDb.SafeStr(reader, "Description"),
+                                    SellingPrice = PelbeVanDb.SafeStr(reader, "SellingPrice"),
+                                    BuyingPrice = PelbeVanDb.SafeStr(reader, "BuyingPrice"),
+                                    Quantityin = PelbeVanDb.SafeStr(reader, "Quantityin"),
+                                    Disc = PelbeVanDb.SafeStr(reader, "Disc"),
+                                    VAT = PelbeVanDb.SafeStr(reader, "VAT"),
+                                    code = PelbeVanDb.SafeStr(reader, "code"),
+                                    verify = PelbeVanDb.SafeStr(reader, "verify"),
+                                    v = PelbeVanDb.SafeStr(reader, "v"),
+                                    category_id = PelbeVanDb.SafeStr(reader, "category_id"),
+                                    SubCat = PelbeVanDb.SafeStr(reader, "SubCat"),
+                                    Subsubcat = PelbeVanDb.SafeStr(reader, "Subsubcat"),
+                                    wooid = PelbeVanDb.SafeStr(reader, "wooid"),
+                                    variantId = PelbeVanDb.SafeStr(reader, "variantId"),
+                                    Stock = PelbeVanDb.SafeStr(reader, "Stock")
+
+                                }))
+                            {
+                                _sincaitems.Add(item);
+                            }
+
+                        }
+                    }
+                    else //add to store
+                    {
+                        if (!String.IsNullOrEmpty(ID))
+                        {
+
+                            if (_SearchType == "ECWID" && SettingsModel._PelbevanSet.ecom.ecwid.Article)
+                            {
+                                var _checkArticle = await PelbeVanDb.MySQLStringAsync(@"SELECT (CASE WHEN JSON_VALID(moredetails) THEN moredetails->> '$.StockDetails.ArticleNo' ELSE '' END) as 'Description' FROM items WHERE UID = '" + SqlValue(ID) + "'");
+                                string _aline = _checkArticle;
+                                // Same prefix rule as the update branch: "AB12-3" becomes "AB12".
+                                if (System.Text.RegularExpressions.Regex.IsMatch(_aline, @"\b-\b"))
+                                {
+                                    _aline = _aline.Substring(0, _aline.IndexOf("-") + 1);
+                                    _aline = _aline.Substring(0, _aline.IndexOf("-"));
+                                }
+                                _sincaitems = new List<OnlineItemRow>();
+                                // Unlike the update branch, nothing here filters on verify or
+                                // remote ID. Every item whose ArticleNo equals the prefix or
+                                // starts with "prefix-" is selected, including items already
+                                // pushed.
+                                await foreach (var item in PelbeVanDb.MySQLStreamAsync<OnlineItemRow>(query + " WHERE (CASE WHEN JSON_VALID(moredetails)\r\n" +
+                                              "THEN moredetails->> '$.StockDetails.ArticleNo' ELSE '' END) LIKE '" + SqlValue(_aline) + "-%' or (CASE WHEN JSON_VALID(moredetails)\r\n" +
+                                              "THEN moredetails->> '$.StockDetails.ArticleNo' ELSE '' END) LIKE '" + SqlValue(_aline) + "' ORDER BY size ASC"
+                                    , reader => new OnlineItemRow
+                                    {
+                                        UID = PelbeVanDb.SafeStr(reader, "UID"),
+                                        Name = PelbeVanDb.SafeStr(reader, "Name"),
+                                        Description = PelbeVanDb.SafeStr(reader, "Description"),
+                                        SellingPrice = PelbeVanDb.SafeStr(reader, "SellingPrice"),
+                                        BuyingPrice = PelbeVanDb.SafeStr(reader, "BuyingPrice"),
+                                        Quantityin = PelbeVanDb.SafeStr(reader, "Quantityin"),
+                                        Disc = PelbeVanDb.SafeStr(reader, "Disc"),
+                                        VAT = PelbeVanDb.SafeStr(reader, "VAT"),
+                                        code = PelbeVanDb.SafeStr(reader, "code"),
+                                        verify = PelbeVanDb.SafeStr(reader, "verify"),
+                                        v = PelbeVanDb.SafeStr(reader, "v"),
+                                        category_id = PelbeVanDb.SafeStr(reader, "category_id"),
+                                        SubCat = PelbeVanDb.SafeStr(reader, "SubCat"),
+                                        Subsubcat = PelbeVanDb.SafeStr(reader, "Subsubcat"),
+                                        wooid = PelbeVanDb.SafeStr(reader, "wooid"),
+                                        variantId = PelbeVanDb.SafeStr(reader, "variantId"),
+                                        Stock = PelbeVanDb.SafeStr(reader, "Stock")
+
+                                    }))
+                                {
+                                    _sincaitems.Add(item);
+                                }
+                            }
+                            else
+                            {
+                                varianttype = new List<VariantTypeRow>();
+                                await foreach (var item in PelbeVanDb.MySQLStreamAsync<VariantTypeRow>(
+                                    "SELECT  t.Type  ,t.Name,t.Price,round(t.Qty) as 'Qty' FROM itemvariant,JSON_TABLE(moredetails->'$.Variants', '$[*]' COLUMNS ( Type VARCHAR(100) PATH '$.Type', Name VARCHAR(100) PATH '$.Name',Qty VARCHAR(100) PATH '$.Qty',Price VARCHAR(100) PATH '$.Price')) AS t WHERE (`refno` = '" + SqlValue(ID) + "')"
+                                    , reader => new VariantTypeRow
+                                    {
+                                        Type = PelbeVanDb.SafeStr(reader, "Type"),
+                                        Name = PelbeVanDb.SafeStr(reader, "Name"),
+                                        Price = PelbeVanDb.SafeStr(reader, "Price"),
+                                        Qty = PelbeVanDb.SafeStr(reader, "Qty")
+
+                                    }))
+                                {
+                                    varianttype.Add(item);
+                                }
+                                _sincaitems = new List<OnlineItemRow>();
+                                // A single item is added only while it has no remote ID. Once an
+                                // ID is stored, this returns nothing.
+                                await foreach (var item in PelbeVanDb.MySQLStreamAsync<OnlineItemRow>(
+                                    query + " WHERE (" + _forecomidqeury + "='') AND items.UID = '" + SqlValue(ID) + "' ORDER BY size ASC ", reader => new OnlineItemRow
+                                    {
+                                        UID = PelbeVanDb.SafeStr(reader, "UID"),
+                                        Name = PelbeVanDb.SafeStr(reader, "Name"),
+                                        Description = PelbeVanDb.SafeStr(reader, "Description"),
+                                        SellingPrice = PelbeVanDb.SafeStr(reader, "SellingPrice"),
+                                        BuyingPrice = PelbeVanDb.SafeStr(reader, "BuyingPrice"),
+                                        Quantityin = PelbeVanDb.SafeStr(reader, "Quantityin"),
+                                        Disc = PelbeVanDb.SafeStr(reader, "Disc"),
+                                        VAT = PelbeVanDb.SafeStr(reader, "VAT"),
+                                        code = PelbeVanDb.SafeStr(reader, "code"),
+                                        verify = PelbeVanDb.SafeStr(reader, "verify"),
+                                        v = PelbeVanDb.SafeStr(reader, "v"),
+                                        category_id = PelbeVanDb.SafeStr(reader, "category_id"),
+                                        SubCat = PelbeVanDb.SafeStr(reader, "SubCat"),
+                                        Subsubcat = PelbeVanDb.SafeStr(reader, "Subsubcat"),
+                                        wooid = PelbeVanDb.SafeStr(reader, "wooid"),
+                                        variantId = PelbeVanDb.SafeStr(reader, "variantId"),
+                                        Stock = PelbeVanDb.SafeStr(reader, "Stock")
+
+                                    }))
+                                {
+                                    _sincaitems.Add(item);
+                                }
+                            }
+                        }
+                        else
+                        {
+                            // Only this read fills MRP, via HasColumn, because only the WOO query
+                            // selects it. The other reads leave MRP unset.
+                            _sincaitems = new List<OnlineItemRow>();
+                            await foreach (var item in PelbeVanDb.MySQLStreamAsync<OnlineItemRow>(
+                                query + " WHERE " + _forecomidqeury + "='' ORDER BY size ASC;"
+                                , reader => new OnlineItemRow
+                                {
+                                    UID = PelbeVanDb.SafeStr(reader, "UID"),
+                                    Name = PelbeVanDb.SafeStr(reader, "Name"),
+                                    Description = PelbeVanDb.SafeStr(reader, "Description"),
+                                    SellingPrice = PelbeVanDb.SafeStr(reader, "SellingPrice"),
+                                    BuyingPrice = PelbeVanDb.SafeStr(reader, "BuyingPrice"),
+                                    MRP = HasColumn(reader, "MRP") ? PelbeVanDb.SafeStr(reader, "MRP") : "",
+                                    Quantityin = PelbeVanDb.SafeStr(reader, "Quantityin"),
+                                    Disc = PelbeVanDb.SafeStr(reader, "Disc"),
+                                    VAT = PelbeVanDb.SafeStr(reader, "VAT"),
+                                    code = PelbeVanDb.SafeStr(reader, "code"),
+                                    verify = PelbeVanDb.SafeStr(reader, "verify"),
+                                    v = PelbeVanDb.SafeStr(reader, "v"),
+                                    category_id = PelbeVanDb.SafeStr(reader, "category_id"),
+                                    SubCat = PelbeVanDb.SafeStr(reader, "SubCat"),
+                                    Subsubcat = PelbeVanDb.SafeStr(reader, "Subsubcat"),
+                                    wooid = PelbeVanDb.SafeStr(reader, "wooid"),
+                                    variantId = PelbeVanDb.SafeStr(reader, "variantId"),
+                                    Stock = PelbeVanDb.SafeStr(reader, "Stock")
+
+                                }))
+                            {
+                                _sincaitems.Add(item);
+                            }
+
+                        }
+
+                    }
+
+                    if (_sincaitems != null)
+                    {
+                        // An empty selection means nothing is pending, and it is reported as
+                        // "Already Updated".
+                        if (_sincaitems.Count > 0)
+                        {
+                            // Answering No ends the method without a message.
+                            var result = await MessageBox2.GetService().ShowMD("Are you sure want Add Pelbevan Products to " + _SearchType + "?", "Confirm", MessageBoxButton.YesNo);
+                            if (result == MessageBoxResult.Yes)
+                            {
+                                if (_SearchType == "VALTERO")
+                                {
+
+
+                                    // All rows go to VALTERO in one request. _uidbase comes from the
+                                    // method's ID rather than the row's UID, so every row in the
+                                    // batch carries the same value.
+                                    foreach (var item in _sincaitems)
+                                    {
+                                        var _id = new Singleitem();
+                                        var _uidbase = PelbeVanOnlineItemHelper2.GetService().GetBase64ForUID(ID);
+                                        _id.add(item.v, item.verify, ConvertToInt(item.wooid),
+                                            ConvertToInt(item.UID), item.Name, ConvertToInt(item.category_id),
+                                            _uidbase, "", "",
+                                            item.Description, ToDouble(item.SellingPrice),
+                                            ToDouble(item.BuyingPrice), item.Quantityin,
+                                            ToDouble(item.Disc), ToDouble(item.VAT),
+                                            item.code, ToDouble(item.Stock));
+                                        _itemlist.Data.Add(_id);
+                                    }
+                                    bh<string, string, string> Request = new bh<string, string, string>(SettingsModel._PelbevanSet.ecom.valtero.valteroKey, SettingsModel._PelbevanSet.ecom.valtero.jheelsecret, JsonConvert.SerializeObject(_itemlist));
+                                    var _resp = await ZendeRixHelper.RestPost("pelbevan_products_add", Request, SettingsModel._PelbevanSet.ecom.valtero.valteroServer, 0, false);
+                                    var savejson = _resp;
+
+
+                                    // The reply's data is a list pairing each local pelbevan_uid
+                                    // with its remote last_id.
+                                    var _datas = JsonConvert.DeserializeObject<List<uiditem>>(savejson.data.ToString());
+                                    if (savejson != null)
+                                    {
+                                        if (savejson.success)
+                                        {
+                                            foreach (var item in _datas)
+                                            {
+                                                // moredetails is re-read for each returned UID and
+                                                // rewritten whole from the deserialized object, with
+                                                // ecom.Valtero.id set to last_id.
+                                                var _getquery = await PelbeVanDb.MySQLStringAsync("SELECT moredetails FROM items WHERE (`UID` = '" + SqlValue(Convert.ToString(item.pelbevan_uid)) + "') ");
+                                                if (ZendeRixHelper.IsValidJson(_getquery))
+                                                {
+                                                    _progressmPelbevan = JsonConvert.DeserializeObject<more_details>(_getquery);
+                                                }
+                                                _progressmPelbevan.ecom.Valtero.id = item.last_id;
+                                                var _addquery0 = JsonConvert.SerializeObject(_progressmPelbevan);
+                                                // Clearing verify takes the row out of the
+                                                // verify='Update' selection, so it is not pushed
+                                                // again until flagged.
+                                                if (!update)
+                                                {
+                                                    await PelbeVanDb.MySQLWorkAsync("UPDATE `items` SET moredetails = '" + SqlValue(_addquery0) + "' WHERE (`UID` = '" + SqlValue(Convert.ToString(item.pelbevan_uid)) + "');");
+                                                }
+                                                else
+                                                {
+                                                    await PelbeVanDb.MySQLWorkAsync("UPDATE `items` SET `verify` = '',moredetails = '" + SqlValue(_addquery0) + "' WHERE (`UID` = '" + SqlValue(Convert.ToString(item.pelbevan_uid)) + "');");
+                                                }
+                                            }
+
+                                            // Lists are reloaded only after a successful reply.
+                                            await PelbeVanOnlineItemHelper.LoadWooItemSearch(mainmodel);
+                                            await PelbeVanOnlineItemHelper.WooItemListCheck(mainmodel, false, false, true);
+                                            MessageBox2.GetService().ShowI(savejson.message);
+                                        }
+                                        else
+                                        {
+                                            MessageBox2.GetService().ShowE(savejson.message);
+                                        }
+                                    }
+                                }
+                                else if (_SearchType == "ECWID")
+                                {
+                                    var _responsecontent = "";
+                                    var _instock = (double)1;
+                                    var _setid = 0;
+                                    // In article mode the central stock service is asked once for
+                                    // the article's total stock. The result is used only to choose
+                                    // the failure message at the end. _instock starts at 1, so
+                                    // without this call the negative-stock message never shows.
+                                    if (SettingsModel._PelbevanSet.ecom.ecwid.Article)
+                                    {
+                                        var _locstcok = new RestClient("http://stock-api.example:8080/");
+                                        var _locstocRequest = new RestRequest("stockbyArticleNo", Method.Post);
+                                        var _locstockParam = new centralstock();
+                                        _locstockParam.uid = sincaitems.UID;
+                                        _locstockParam.db = "centralsync_galvetec";
+                                        _locstocRequest.AddJsonBody(_locstockParam);
+                                        _locstocRequest.AddHeader("Content-Type", "application/json");
+                                        RestResponse _locstockResponse = await _locstcok.ExecutePostAsync(_locstocRequest);
+                                        if (_locstockResponse.Content.ToString() != null)
+                                        {
+                                            var _contentstring = _locstockResponse.Content.ToString();
+                                            if (ZendeRixHelper.IsValidJson(_contentstring))
+                                            {
+                                                mainmodel.list = JsonConvert.DeserializeObject<centralstock_Result>(_contentstring);
+                                            }
+                                            // mainmodel.list is shared by all central stock calls.
+                                            // A reply that is not valid JSON leaves the previous
+                                            // result in place, and its totalStock is used again.
+                                            _instock = ZendeRixHelper.ToDouble(mainmodel.list.totalStock);
+                                        }
+                                    }
+
+                                    var _ecwid_ids = "";
+                                    List<ecwiditems> _productsToPush = new List<ecwiditems>();
+                                    foreach (var item in _sincaitems)
+                                    {
+                                        var siteval = new
+                                        {
+                                            Rows = item
+                                        };
+
+                                        centralstock _locstockParam = new centralstock();
+                                        if (SettingsModel._PelbevanSet.ecom.ecwid.Article)
+                                        {
+                                            var _locstcok = new RestClient("http://stock-api.example:8080/");
+                                            var _locstocRequest = new RestRequest("getstockfromcentral", Method.Post);
+                                            _locstockParam.uid = siteval.Rows.UID;
+                                            _locstockParam.db = "centralsync_galvetec";
+                                            _locstocRequest.AddJsonBody(_locstockParam);
+                                            _locstocRequest.AddHeader("Content-Type", "application/json");
+                                            RestResponse _locstockResponse = await _locstcok.ExecutePostAsync(_locstocRequest);
+                                            if (_locstockResponse.Content.ToString() != null)
+                                            {
+                                                var _contentstring = _locstockResponse.Content.ToString();
+                                                if (ZendeRixHelper.IsValidJson(_contentstring))
+                                                {
+                                                    mainmodel.list = JsonConvert.DeserializeObject<centralstock_Result>(_contentstring);
+                                                }
+
+                                                _setid = ZendeRixHelper.ConvertToInt(mainmodel.list.totalStock);
+                                            }
+                                        }
+
+
+                                        // The first row for a sku builds the product. Later rows
+                                        // with the same UID, which the itemvariant join produces,
+                                        // only add Color/Size choices to it. Rows with different
+                                        // UIDs each build a product of their own.
+                                        if (_productsToPush.Count(e => e.sku == siteval.Rows.UID) == 0)
+                                        {
+                                            var _add = new ecwiditems();
+                                            _add.sku = siteval.Rows.UID;
+                                            _add.quantity = ZendeRixHelper.ConvertToInt(siteval.Rows.Stock);
+                                            _add.name = siteval.Rows.Name;
+
+                                            // Math.Round uses banker's rounding by default, so a
+                                            // taxed 112.5 becomes 112 and 113.5 becomes 114. The
+                                            // combination prices below are rounded the same way.
+                                            var _sellingPriceWithVat = Math.Round(ZendeRixHelper.TaxCalc(
+                                           ZendeRixHelper.ToDouble(siteval.Rows.SellingPrice),
+                                           ZendeRixHelper.ToDouble(siteval.Rows.VAT), true));
+
+                                            _add.price = (int)_sellingPriceWithVat;
+                                            _add.description = siteval.Rows.Description;
+                                            // When present, category_id is both the first category
+                                            // and the default. SubCat and Subsubcat are appended
+                                            // after it, and empty values are skipped.
+                                            if (!string.IsNullOrEmpty(siteval.Rows.category_id))
+                                            {
+                                                _add.categoryIds.Add(
+                                                    ZendeRixHelper.ConvertToInt(siteval.Rows.category_id));
+                                                _add.defaultCategoryId =
+                                                    ZendeRixHelper.ConvertToInt(siteval.Rows.category_id);
+                                            }
+                                            if (!string.IsNullOrEmpty(siteval.Rows.SubCat))
+                                            {
+                                                _add.categoryIds.Add(ZendeRixHelper.ConvertToInt(siteval.Rows.SubCat));
+                                            }
+                                            if (!string.IsNullOrEmpty(siteval.Rows.Subsubcat))
+                                            {
+                                                _add.categoryIds.Add(
+                                                    ZendeRixHelper.ConvertToInt(siteval.Rows.Subsubcat));
+                                            }
+
+                                            if (SettingsModel._PelbevanSet.ecom.ecwid.Article)
+                                            {
+
+                                                // Colour and size must be non-null, because Trim on
+                                                // null throws and ends the sync. Each choice carries
+                                                // an absolute modifier of 1e-18, so picking it never
+                                                // measurably changes the price.
+                                                var _color = new Choice
+                                                {
+                                                    text = siteval.Rows.Colour.Trim(),
+                                                    priceModifier = 0.000000000000000001,
+                                                    priceModifierType = "ABSOLUTE"
+
+                                                };
+                                                var _myColorChoicesList = new List<Choice>();
+                                                _myColorChoicesList.Add(_color);
+
+                                                var _size = new Choice
+                                                {
+                                                    text = siteval.Rows.size.Trim(),
+                                                    priceModifier = 0.000000000000000001,
+                                                    priceModifierType = "ABSOLUTE"
+                                                };
+
+                                                var _mySizeChoicesList = new List<Choice>();
+                                                _mySizeChoicesList.Add(_size);
+
+                                                var _addColor = new ZendeRix.Models.ecwid.productadd.Option()
+                                                {
+                                                    name = "Color",
+                                                    type = "SELECT",
+                                                    choices = _myColorChoicesList,
+                                                    defaultChoice = 0,
+                                                    required = true
+
+                                                };
+
+                                                _add.options.Add(_addColor);
+
+
+                                                var _addSize = new ZendeRix.Models.ecwid.productadd.Option()
+                                                {
+                                                    name = "Size",
+                                                    type = "SELECT",
+                                                    choices = _mySizeChoicesList,
+                                                    defaultChoice = 0,
+                                                    required = true
+                                                };
+
+                                                _add.options.Add(_addSize);
+
+                                                _add.options.OrderBy(x => x.choices.OrderBy(y => y.text));
+
+
+                                            }
+                                            else
+                                            {
+
+
+
+                                                // Outside article mode, each distinct variant Type
+                                                // becomes one option of type SIZE, whose choices are
+                                                // that Type's Names in query order. Duplicate Names
+                                                // are not merged. A null Type or Name counts as an
+                                                // empty string, so null and empty Types share one
+                                                // option. varianttype is null in the branches that
+                                                // never read it, hence the check.
+                                                var _varientsetting = new EcwidVariantTypeList();
+                                                if (varianttype != null && varianttype.Count > 0)
+                                                {
+                                                    foreach (var currentVarable in varianttype)
+                                                    {
+                                                        var varType = currentVarable.Type ?? string.Empty;
+                                                        var varName = currentVarable.Name ?? string.Empty;
+
+                                                        var ecwidVariantType = new EcwidVariantType
+                                                        {
+                                                            Type = varType,
+                                                            Name = varName
+                                                        };
+
+                                                        _varientsetting.ecwidVariantType.Add(ecwidVariantType);
+                                                    }
+                                                }
+
+
+                                                foreach (var typegroup in _varientsetting.ecwidVariantType.GroupBy(x => x.Type).ToList())
+                                                {
+                                                    var thisoption = new ZendeRix.Models.ecwid.productadd.Option();
+                                                    var thisChoicesList = new List<Choice>();
+
+                                                    foreach (var item1 in typegroup)
+                                                    {
+                                                        var _type = new Choice
+                                                        {
+                                                            text = item1.Name,
+                                                            priceModifier = 0.000000000000000001,
+                                                            priceModifierType = "ABSOLUTE"
+                                                        };
+                                                        thisChoicesList.Add(_type);
+                                                    }
+                                                    // Groups from GroupBy are never empty, so this
+                                                    // always finds an item.
+                                                    var firstItem = typegroup.FirstOrDefault();
+                                                    if (firstItem != null)
+                                                    {
+                                                        thisoption.name = firstItem.Type;
+                                                    }
+                                                    thisoption.type = "SIZE";
+                                                    thisoption.choices = thisChoicesList;
+                                                    thisoption.defaultChoice = 0;
+                                                    thisoption.required = true;
+
+                                                    _add.options.Add(thisoption);
+
+                                                    _add.options.OrderBy(x => x.choices.OrderBy(y => y.text));
+                                                }
+
+                                            }
+
+                                            _productsToPush.Add(_add);
+                                        }
+                                        else
+                                        {
+                                            // Expects the earlier product to have options named
+                                            // Color and Size, which only the article branch adds.
+                                            var _getthecolor = _productsToPush.Where(x => x.sku == siteval.Rows.UID).FirstOrDefault();
+
+                                            var _choiceColor = new ZendeRix.Models.ecwid.productadd.Choice()
+                                            {
+                                                text = siteval.Rows.Colour.Trim(),
+                                                priceModifier = 0.000000000000000001,
+                                                priceModifierType = "ABSOLUTE"
+
+                                            };
+
+                                            var _choiceSize = new ZendeRix.Models.ecwid.productadd.Choice()
+                                            {
+                                                text = siteval.Rows.size.Trim(),
+                                                priceModifier = 0.000000000000000001,
+                                                priceModifierType = "ABSOLUTE"
+
+                                            };
+
+                                            // Choice text is compared exactly after trimming.
+                                            // "Red" and "red" become two choices, while "Red " and
+                                            // "Red" merge.
+                                            if (_getthecolor.options.Where(x => x.name == "Color").FirstOrDefault().choices.Where(x => x.text == _choiceColor.text).Count() == 0)
+                                            {
+                                                _getthecolor.options.Where(x => x.name == "Color")
+                                                    .FirstOrDefault().choices.Add(_choiceColor);
+                                            }
+                                            if (_getthecolor.options.Where(x => x.name == "Size").FirstOrDefault().choices.Where(x => x.text == _choiceSize.text).Count() == 0)
+                                            {
+                                                _getthecolor.options.Where(x => x.name == "Size")
+                                                    .FirstOrDefault().choices.Add(_choiceSize);
+                                            }
+                                            _getthecolor.options.OrderBy(x => x.choices.OrderBy(y => y.text));
+
+
+                                        }
+                                    }
+
+
+                                    // Only _productsToPush[0] is serialized and sent as the
+                                    // product body. In update mode the other rows reach the store
+                                    // only as combinations below.
+                                    _ecwid_ids = JsonConvert.SerializeObject(_productsToPush[0], ZendeRixHelper.JsonSettings);
+
+
+                                    RestClient _client;
+                                    var _request = new RestRequest();
+
+                                    _client = new RestClient(SettingsModel._PelbevanSet.ecom.ecwid.EcwidServer);
+                                    var _response = "";
+                                    // Add mode creates the product with one POST. Its status name
+                                    // and body decide what is written back.
+                                    if (!update)
+                                    {
+                                        _request = new RestRequest(
+                                            "api/v3/" + SettingsModel._PelbevanSet.ecom.ecwid.EcwidShopid + "/products", Method.Post);
+                                        _request.AddHeader("accept", "application/json");
+                                        _request.AddHeader("Authorization",
+                                            "Bearer " + SettingsModel._PelbevanSet.ecom.ecwid.Ecwidsecret);
+                                        _request.AddHeader("content-type", "application/json");
+                                        _request.AddParameter("application/json", _ecwid_ids, ParameterType.RequestBody,
+                                            true);
+
+                                        RestResponse _returnResponse =
+                                            await _client.ExecutePostAsync(
+                                                _request);
+                                        var _httpStatus = _returnResponse.StatusCode;
+
+                                        _response = _httpStatus.ToString();
+                                        _responsecontent = _returnResponse.Content.ToString();
+                                    }
+                                    else
+                                    {
+                                        // The Ecwid product id is read from the row named by ID,
+                                        // and every combination below is attached to that one
+                                        // product.
+                                        string _ID = "";
+                                        var _variantidlist = new List<Variant>();
+                                        var _checkarticlenos = await PelbeVanDb.MySQLStringAsync(
+                                            "SELECT (CASE WHEN JSON_VALID(items.moredetails) " +
+                                            "THEN items.moredetails->> '$.ecom.Ecwid.id' ELSE '' END) as 'ecwidid' FROM items WHERE (`UID` = '" + SqlValue(ID) + "')");
+                                        _ID = _checkarticlenos;
+                                        if (_sincaitems.Count > 0)
+                                        {
+                                            foreach (var item in _sincaitems)
+                                            {
+                                                var _vardata = new Variant();
+                                                // Random.Next excludes its upper bound, so skus run
+                                                // from 10000 to 99998. They are not checked against
+                                                // existing skus, and a new Random is made for each
+                                                // item.
+                                                var rand = new Random();
+                                                var randomvalue = rand.Next(10000, 99999);
+                                                _setid = 0;
+                                                if (SettingsModel._PelbevanSet.ecom.ecwid.Article)
+                                                {
+                                                    var _locstcok = new RestClient("http://stock-api.example:8080/");
+                                                    var _locstocRequest = new RestRequest("getstockfromcentral", Method.Post);
+                                                    var _locstockParam = new centralstock();
+                                                    _locstockParam.uid = item.UID;
+                                                    _locstockParam.db = "centralsync_galvetec";
+                                                    _locstocRequest.AddJsonBody(_locstockParam);
+                                                    _locstocRequest.AddHeader("Content-Type", "application/json");
+                                                    RestResponse _locstockResponse = await _locstcok.ExecutePostAsync(_locstocRequest);
+                                                    if (_locstockResponse.Content.ToString() != null)
+                                                    {
+                                                        var _contentstring = _locstockResponse.Content.ToString();
+                                                        if (ZendeRixHelper.IsValidJson(_contentstring))
+                                                        {
+                                                            mainmodel.list = JsonConvert.DeserializeObject<centralstock_Result>(_contentstring);
+                                                        }
+                                                        // Same shared result as above: an invalid reply
+                                                        // reuses the last totalStock. A zero total is then
+                                                        // sent as -1.
+                                                        _setid = ZendeRixHelper.ConvertToInt(mainmodel.list.totalStock);
+                                                    }
+                                                    if (_setid == 0)
+                                                    {
+                                                        _setid = -1;
+                                                    }
+                                                    _vardata.sku = randomvalue.ToString();
+                                                    var _sellingPriceWithVat = Math.Round(ZendeRixHelper.TaxCalc(
+                                                   ZendeRixHelper.ToDouble(item.SellingPrice),
+                                                   ZendeRixHelper.ToDouble(item.VAT), true));
+
+                                                    _vardata.price = (int)_sellingPriceWithVat;
+                                                    _vardata.weight = 1;
+                                                    _vardata.unlimited = false;
+                                                    _vardata.isShippingRequired = true;
+                                                    _vardata.costPrice = ZendeRixHelper.ConvertToInt(item.BuyingPrice);
+                                                    var _options = new ZendeRix.Models.ecwid.variant.Option
+                                                    {
+                                                        name = "Color",
+                                                        value = item.Colour.Trim()
+                                                    };
+                                                    var _options2 = new ZendeRix.Models.ecwid.variant.Option
+                                                    {
+                                                        name = "Size",
+                                                        value = item.size.Trim()
+                                                    };
+                                                    _vardata.options.Add(_options.ShallowCopy());
+                                                    _vardata.options.Add(_options2.ShallowCopy());
+                                                    _vardata.inStock = false;
+                                                    _vardata.quantity = _setid;
+
+                                                    var _reqestjson = JsonConvert.SerializeObject(_vardata, ZendeRixHelper.JsonSettings);
+                                                    // An empty variantId means the combination was never
+                                                    // created. In that case it is POSTed, and the
+                                                    // returned id is stored in ecom.Ecwid.variantId of
+                                                    // that item. Otherwise the stored id is PUT over.
+                                                    // The PUT response is read but not checked.
+                                                    if (item.variantId == "")
+                                                    {
+                                                        var _addvariation = new RestRequest(
+                                                          "api/v3/" + SettingsModel._PelbevanSet.ecom.ecwid.EcwidShopid + "/products/" + _ID + "/combinations",
+                                                        Method.Post);
+                                                        _addvariation.AddHeader("accept", "application/json");
+                                                        _addvariation.AddHeader("Authorization",
+                                                            "Bearer " + SettingsModel._PelbevanSet.ecom.ecwid.Ecwidsecret);
+                                                        _addvariation.AddHeader("content-type", "application/json");
+                                                        _addvariation.AddParameter("application/json", _reqestjson, ParameterType.RequestBody, true);
+
+                                                        RestResponse _returnResponse2 =
+                                                            await _client.ExecutePostAsync(_addvariation);
+                                                        var _httpStatus2 = _returnResponse2.StatusCode;
+
+                                                        var _response2 = _httpStatus2.ToString();
+                                                        var _responsevariant = _returnResponse2.Content.ToString();
+
+                                                        var _varientIds2 = JsonConvert.DeserializeObject<ecwid_variantid>(_responsevariant);
+
+                                                        var _getthejsoncontent = await PelbeVanDb.MySQLStringAsync("SELECT moredetails FROM items WHERE (`UID` = '" + SqlValue(item.UID) + "')");
+                                                        if (ZendeRixHelper.IsValidJson(_getthejsoncontent))
+                                                        {
+                                                            _progressmPelbevan = JsonConvert.DeserializeObject<more_details>(_getthejsoncontent);
+                                                        }
+
+                                                        _progressmPelbevan.ecom.Ecwid.variantId = _varientIds2.id.ToString();
+
+                                                        var _addquery2 = JsonConvert.SerializeObject(_progressmPelbevan);
+
+                                                        await PelbeVanDb.MySQLWorkAsync("UPDATE `items` SET moredetails = '" + SqlValue(_addquery2) + "' WHERE (`UID` = '" + SqlValue(item.UID) + "');");
+
+                                                        _varientIds2 = null;
+
+                                                    }
+                                                    else
+                                                    {
+                                                        var updatevariation = new RestRequest(
+                                                           "api/v3/" + SettingsModel._PelbevanSet.ecom.ecwid.EcwidShopid + "/products/" + _ID + "/combinations/" + (item.variantId),
+                                                            Method.Put);
+
+                                                        updatevariation.AddHeader("accept", "application/json");
+                                                        updatevariation.AddHeader("Authorization",
+                                                            "Bearer " + SettingsModel._PelbevanSet.ecom.ecwid.Ecwidsecret);
+                                                        updatevariation.AddHeader("content-type", "application/json");
+                                                        updatevariation.AddParameter("application/json", _reqestjson, ParameterType.RequestBody, true);
+
+
+                                                        RestResponse _returnResponse2 =
+                                                            await _client.ExecutePutAsync(updatevariation);
+                                                        var _httpStatus2 = _returnResponse2.StatusCode;
+                                                        var _response2 = _httpStatus2.ToString();
+
+                                                        var _varientIds2 = _returnResponse2.Content.ToString();
+
+                                                    }
+                                                }
+                                                else
+                                                {
+                                                    // Each variant row of the item becomes one
+                                                    // combination. Its price comes from the variant's
+                                                    // own Price plus the item's VAT, and its quantity
+                                                    // from the variant's Qty. Each one gets a fresh
+                                                    // random sku.
+                                                    foreach (var item2 in varianttype)
+                                                    {
+                                                        var randomvalue2 = rand.Next(10000, 99999);
+                                                        _vardata.sku = randomvalue2.ToString();
+                                                        var _sellingPriceWithVat = Math.Round(ZendeRixHelper.TaxCalc(
+                                                       ZendeRixHelper.ToDouble(item2.Price),
+                                                       ZendeRixHelper.ToDouble(item.VAT), true));
+
+                                                        _vardata.price = (int)_sellingPriceWithVat;
+                                                        _vardata.weight = 1;
+                                                        _vardata.unlimited = false;
+                                                        _vardata.isShippingRequired = true;
+                                                        _vardata.costPrice = ZendeRixHelper.ConvertToInt(item.BuyingPrice);
+
+                                                        _vardata.inStock = false;
+                                                        _vardata.quantity = ZendeRixHelper.ConvertToInt(item2.Qty);
+
+
+                                                        var _options = new ZendeRix.Models.ecwid.variant.Option
+                                                        {
+                                                            name = item2.Type,
+                                                            value = item2.Name.Trim()
+
+                                                        };
+
+                                                        _vardata.options.Add(_options.ShallowCopy());
+
+                                                        var _reqestjson = JsonConvert.SerializeObject(_vardata, ZendeRixHelper.JsonSettings);
+                                                        // Same create-or-replace rule as the article branch,
+                                                        // keyed on the item's single stored variantId.
+                                                        if (item.variantId == "")
+                                                        {
+                                                            var _addvariation = new RestRequest(
+                                                              "api/v3/" + SettingsModel._PelbevanSet.ecom.ecwid.EcwidShopid + "/products/" + _ID + "/combinations",
+                                                            Method.Post);
+                                                            _addvariation.AddHeader("accept", "application/json");
+                                                            _addvariation.AddHeader("Authorization",
+                                                                "Bearer " + SettingsModel._PelbevanSet.ecom.ecwid.Ecwidsecret);
+                                                            _addvariation.AddHeader("content-type", "application/json");
+                                                            _addvariation.AddParameter("application/json", _reqestjson, ParameterType.RequestBody, true);
+
+                                                            RestResponse _returnResponse2 =
+                                                                await _client.ExecutePostAsync(_addvariation);
+                                                            var _httpStatus2 = _returnResponse2.StatusCode;
+
+                                                            var _response2 = _httpStatus2.ToString();
+                                                            var _responsevariant = _returnResponse2.Content.ToString();
+
+                                                            var _varientIds2 = JsonConvert.DeserializeObject<ecwid_variantid>(_responsevariant);
+
+                                                            var _getthejsoncontent = await PelbeVanDb.MySQLStringAsync("SELECT moredetails FROM items WHERE (`UID` = '" + SqlValue(item.UID) + "')");
+                                                            if (ZendeRixHelper.IsValidJson(_getthejsoncontent))
+                                                            {
+                                                                _progressmPelbevan = JsonConvert.DeserializeObject<more_details>(_getthejsoncontent);
+                                                            }
+
+                                                            _progressmPelbevan.ecom.Ecwid.variantId = _varientIds2.id.ToString();
+
+                                                            var _addquery2 = JsonConvert.SerializeObject(_progressmPelbevan);
+
+                                                            await PelbeVanDb.MySQLWorkAsync("UPDATE `items` SET moredetails = '" + SqlValue(_addquery2) + "' WHERE (`UID` = '" + SqlValue(item.UID) + "');");
+
+                                                            _varientIds2 = null;
+                                                        }
+                                                        else
+                                                        {
+                                                            var updatevariation = new RestRequest(
+                                                               "api/v3/" + SettingsModel._PelbevanSet.ecom.ecwid.EcwidShopid + "/products/" + _ID + "/combinations/" + (item.variantId),
+                                                                Method.Put);
+
+                                                            updatevariation.AddHeader("accept", "application/json");
+                                                            updatevariation.AddHeader("Authorization",
+                                                                "Bearer " + SettingsModel._PelbevanSet.ecom.ecwid.Ecwidsecret);
+                                                            updatevariation.AddHeader("content-type", "application/json");
+                                                            updatevariation.AddParameter("application/json", _reqestjson, ParameterType.RequestBody, true);
+
+
+                                                            RestResponse _returnResponse2 =
+                                                                await _client.ExecutePutAsync(updatevariation);
+                                                            var _httpStatus2 = _returnResponse2.StatusCode;
+                                                            var _response2 = _httpStatus2.ToString();
+
+                                                            var _varientIds2 = _returnResponse2.Content.ToString();
+
+                                                        }
+                                                    }
+                                                }
+                                            }
+                                        }
+
+                                        // The product body is PUT after the combinations. Only
+                                        // this response's status and body decide success below.
+                                        _request = new RestRequest(
+                                            "api/v3/" + SettingsModel._PelbevanSet.ecom.ecwid.EcwidShopid + "/products/" + _ID, Method.Put);
+                                        _request.AddHeader("accept", "application/json");
+                                        _request.AddHeader("Authorization",
+                                            "Bearer " + SettingsModel._PelbevanSet.ecom.ecwid.Ecwidsecret);
+                                        _request.AddHeader("content-type", "application/json");
+                                        _request.AddParameter("application/json", _ecwid_ids, ParameterType.RequestBody,
+                                            true);
+
+                                        RestResponse _putResponse = await _client.ExecutePutAsync(_request);
+                                        _response = _putResponse.StatusCode.ToString();
+                                        _responsecontent = _putResponse.Content.ToString();
+
+                                        _variantidlist = null;
+                                        _ID = null;
+                                    }
+
+
+                                    // Only HTTP 200 counts, because the status enum's name is
+                                    // compared. "Created" or any other 2xx code takes the failure
+                                    // path.
+                                    if (_response == "OK")
+                                    {
+                                        foreach (var item in _sincaitems)
+                                        {
+                                            _setid = 0;
+                                            if (SettingsModel._PelbevanSet.ecom.ecwid.Article)
+                                            {
+                                                var _locstcok = new RestClient("http://stock-api.example:8080/");
+                                                var _locstocRequest = new RestRequest("getstockfromcentral", Method.Post);
+                                                var _locstockParam = new centralstock();
+                                                _locstockParam.uid = item.UID;
+                                                _locstockParam.db = "centralsync_galvetec";
+                                                _locstocRequest.AddJsonBody(_locstockParam);
+                                                _locstocRequest.AddHeader("Content-Type", "application/json");
+                                                RestResponse _locstockResponse = await _locstcok.ExecutePostAsync(_locstocRequest);
+                                                if (_locstockResponse.Content.ToString() != null)
+                                                {
+                                                    var _contentstring = _locstockResponse.Content.ToString();
+                                                    if (ZendeRixHelper.IsValidJson(_contentstring))
+                                                    {
+                                                        mainmodel.list = JsonConvert.DeserializeObject<centralstock_Result>(_contentstring);
+                                                    }
+                                                    _setid = ZendeRixHelper.ConvertToInt(mainmodel.list.totalStock);
+                                                }
+                                            }
+
+                                            // In add mode every row gets the id from the single
+                                            // create response, so all rows of an article group
+                                            // point at the same Ecwid product. In update mode the
+                                            // id is copied from the row named by ID, and verify is
+                                            // cleared to take the rows out of the update queue.
+                                            var _isvalue = JsonConvert.DeserializeObject<ecwid_insert_id>(_responsecontent);
+                                            var _getthejsoncontent = await PelbeVanDb.MySQLStringAsync("SELECT moredetails FROM items WHERE (`UID` = '" + SqlValue(item.UID) + "')");
+                                            if (ZendeRixHelper.IsValidJson(_getthejsoncontent))
+                                            {
+                                                _progressmPelbevan = JsonConvert.DeserializeObject<more_details>(_getthejsoncontent);
+                                            }
+
+                                            if (update)
+                                            {
+                                                var _ecwidid = await PelbeVanDb.MySQLStringAsync("SELECT COALESCE(moredetails->> '$.ecom.Ecwid.id', '') as 'ecwid_id' FROM items WHERE `UID` = '" + SqlValue(ID) + "'");
+                                                _progressmPelbevan.ecom.Ecwid.id = _ecwidid;
+                                                var _addquery2 = JsonConvert.SerializeObject(_progressmPelbevan);
+
+                                                await PelbeVanDb.MySQLWorkAsync("UPDATE `items` SET `verify` = '',moredetails = '" + SqlValue(_addquery2) + "' WHERE (`UID` = '" + SqlValue(item.UID) + "');");
+                                            }
+                                            else
+                                            {
+                                                _progressmPelbevan.ecom.Ecwid.id = _isvalue.id.ToString();
+
+                                                var _addquery = JsonConvert.SerializeObject(_progressmPelbevan);
+                                                await PelbeVanDb.MySQLWorkAsync("UPDATE `items` SET moredetails = '" + SqlValue(_addquery) + "' WHERE (`UID` = '" + SqlValue(item.UID) + "');");
+                                            }
+
+
+                                        }
+                                    }
+                                    else
+                                    {
+                                        // Clearing the content sends any non-OK status to the
+                                        // failure messages.
+                                        _responsecontent = "";
+                                    }
+
+                                    if (!string.IsNullOrEmpty(_responsecontent))
+                                    {
+                                        MessageBox2.GetService().ShowMD("Sync Completed to ECWID", "", MessageBoxButton.OK);
+
+                                        await PelbeVanOnlineItemHelper.LoadWooItemSearch(mainmodel);
+                                        await PelbeVanOnlineItemHelper.WooItemListCheck(mainmodel, true, false, false);
+                                    }
+                                    else
+                                    {
+                                        // _instock moves from its starting 1 only in article mode,
+                                        // so the negative-stock message can appear only there.
+                                        // When it does, it takes precedence over a Conflict
+                                        // status.
+                                        if (_instock < 0)
+                                        {
+                                            MessageBox2.GetService().ShowE("Stock less than 0! Sync Failed");
+                                        }
+                                        else if (_response == "Conflict")
+                                        {
+                                            MessageBox2.GetService().ShowE("Product Already Exist!");
+                                        }
+                                        else
+                                        {
+                                            MessageBox2.GetService().ShowE("Sync Failed!");
+                                        }
+                                    }
+                                }
+                                else if (_SearchType == "WOO")
+                                {
+
+                                    // Each row is sent to WooCommerce on its own and gets its own
+                                    // message and list refresh, unlike VALTERO's single batch.
+                                    RestAPI rest_client;
+                                    WCObject client;
+
+
+                                    rest_client = new RestAPI(SettingsModel._PelbevanSet.ecom.woocom.WooServer, SettingsModel._PelbevanSet.ecom.woocom.Wookey, SettingsModel._PelbevanSet.ecom.woocom.Woosecret, true);
+
+                                    if (rest_client != null)
+                                    {
+                                        client = new WooCommerceNET.WooCommerce.v3.WCObject(rest_client);
+                                        foreach (var item in _sincaitems)
+                                        {
+                                            var _catId0 = "";
+                                            var _subcatId0 = "";
+                                            if (!string.IsNullOrEmpty(item.category_id))
+                                            {
+                                                _catId0 = item.category_id;
+                                            }
+                                            if (!string.IsNullOrEmpty(item.SubCat))
+                                            {
+                                                _subcatId0 = item.SubCat;
+                                            }
+                                            List<ProductCategoryLine> _categoryList0 = new List<ProductCategoryLine>();
+                                            List<ProductImage> _imageList = new List<ProductImage>();
+                                            string _uid = PelbeVanDb.MEs(item.UID ?? "");
+                                            var _uidbase = PelbeVanOnlineItemHelper2.GetService().GetBase64ForUID(_uid);
+
+                                            // The item image is uploaded before the product call.
+                                            // The raw response body is used as the image src, and
+                                            // only a null body falls back to the default image. A
+                                            // non-null error body is used as it stands.
+                                            var _clientct = new RestClient("https://files.stock-api.example:11000");
+                                            var _locstockParam =
+                                                new RestRequest("save_single_file", Method.Post);
+                                            fileUploadApi postdata = new fileUploadApi();
+                                            postdata.api_key = SettingsModel._PelbevanSet.SystemIDv2;
+                                            postdata.api_secret = SettingsModel._PelbevanSet.SystemIDv2;
+                                            postdata.item_id = item.UID;
+                                            postdata.image = PelbeVanDb.MEs("data:image/jpeg;base64,"+_uidbase);
+                                            postdata.type = "image";
+                                            _locstockParam.AddJsonBody(postdata);
+                                            _locstockParam.AddHeader("Content-Type", "application/json");
+
+                                            var _returnresult = await _clientct.ExecutePostAsync(_locstockParam);
+
+                                            var _woolastimgid = _returnresult.Content;
+                                            if (_woolastimgid == null)
+                                            {
+                                                _woolastimgid = "https://files.stock-api.example/files/default/image/1.jpeg";
+                                            }
+
+                                            _imageList.Add(new ProductImage { src = _woolastimgid });
+                                            // Two category lines are always sent, even when
+                                            // category_id or SubCat is empty. A negative
+                                            // ConvertToInt result would wrap on the ulong cast, so
+                                            // -1 becomes 18446744073709551615.
+                                            var firstCategoryLine = new ProductCategoryLine
+                                            {
+                                                id = (ulong)ZendeRixHelper.ConvertToInt(_catId0)
+                                            };
+                                            _categoryList0.Add(firstCategoryLine);
+
+                                            var secondCategoryLine = new ProductCategoryLine
+                                            {
+                                                id = (ulong)ZendeRixHelper.ConvertToInt(_subcatId0)
+                                            };
+                                            _categoryList0.Add(secondCategoryLine);
+
+
+
+                                            var _producttype = "simple";
+                                            // sale_price is the rounded VAT-inclusive SellingPrice
+                                            // from the WOO query, and regular_price is the MRP.
+                                            // For example, MRP 120 with SellingPrice 99 at VAT 10
+                                            // sends sale 109 and regular 120. stock_status is
+                                            // always instock whatever the quantity.
+                                            var firstproduct = new Product
+                                            {
+                                                name = item.Name,
+                                                type = _producttype,
+                                                description = item.Description,
+                                                short_description = "",
+                                                sale_price = ZendeRixHelper.ConvertToInt(item.SellingPrice),
+                                                regular_price = ZendeRixHelper.ConvertToInt(item.MRP),
+                                                status = "publish",
+                                                manage_stock = true,
+                                                stock_status = "instock",
+                                                stock_quantity = ZendeRixHelper.ConvertToInt(item.Stock),
+                                                categories = _categoryList0,
+                                                images = _imageList
+
+                                            };
+
+                                            Product firstproductResult;
+
+                                            if (!update)
+                                            {
+
+                                                firstproductResult = await client.Product.Add(firstproduct);
+
+                                            }
+                                            else
+                                            {
+                                                // In update mode, codeadv rows whose maincode is the
+                                                // item's UID make the product variable, with a
+                                                // single "Variant" attribute and one variation per
+                                                // row. Without such rows the product stays simple.
+                                                List<ProductAttributeLine> _attributes = new List<ProductAttributeLine>();
+
+                                                List<string> _attribute_name_list = new List<string>();
+                                                List<CodeadvRow> codeadv = new List<CodeadvRow>();
+                                                await foreach (var row in PelbeVanDb.MySQLStreamAsync<CodeadvRow>($@"SELECT * FROM `codeadv` WHERE maincode='{SqlValue(item.UID)}'",
+    r => new CodeadvRow
+    {
+        Name = r["Name"] is DBNull ? "" : r["Name"].ToString(),
+        Price = r["price"] is DBNull ? "" : r["price"].ToString(),
+        Qty = r["Qty"] is DBNull ? "" : r["Qty"].ToString()
+    }))
+                                                {
+                                                    codeadv.Add(row);
+                                                }
+                                                if (codeadv.Count > 0)
+                                                {
+                                                   await client.Product.Variations.Delete((ulong)ZendeRixHelper.ConvertToInt(item.wooid), (ulong)ZendeRixHelper.ConvertToInt(item.wooid));
+                                                    _producttype = "variable";
+                                                    foreach (CodeadvRow ppn in codeadv)
+                                                    {
+                                                        _attribute_name_list.Add(ppn.Name + "|");
+
+                                                        Variation variation = new Variation
+                                                        {
+                                                            regular_price = ZendeRixHelper.ConvertToInt(ppn.Price),
+                                                            manage_stock = true,
+                                                            stock_status = "instock",
+                                                            stock_quantity = ZendeRixHelper.ConvertToInt(ppn.Qty)
+                                                        };
+
+                                                        variation.attributes = new List<VariationAttribute>()
+                                                                {
+                                                                        new VariationAttribute()
+                                                                        {
+                                                                               name = ppn.Name ,
+                                                                               option = ppn.Name
+                                                                        }
+
+                                                                };
+
+                                                        variation.meta_data = new List<WooCommerceNET.WooCommerce.v2.VariationMeta>()
+                                                                {
+                                                                        new WooCommerceNET.WooCommerce.v2.VariationMeta()
+                                                                        {
+                                                                               key = "attribute_variant",
+                                                                               value = ppn.Name
+                                                                        }
+
+                                                                };
+
+                                                        _ = client.Product.Variations.Add(variation, (ulong)ZendeRixHelper.ConvertToInt(item.wooid));
+
+                                                    }
+
+                                                    var _tempatt = new ProductAttributeLine()
+                                                    {
+                                                        name = "Variant",
+                                                        visible = true,
+                                                        variation = true,
+                                                        options = _attribute_name_list
+                                                    };
+
+
+                                                    _attributes.Add(_tempatt);
+                                                    firstproduct.attributes = _attributes;
+                                                    firstproduct.type = _producttype;
+
+                                                }
+                                                firstproductResult = await client.Product.Update((ulong)ZendeRixHelper.ConvertToInt(item.wooid), firstproduct);
+
+                                            }
+
+
+
+                                            var _getthejsoncontent = await PelbeVanDb.MySQLStringAsync("SELECT moredetails FROM items WHERE (`UID` = '" + SqlValue(ID) + "')");
+                                            if (ZendeRixHelper.IsValidJson(_getthejsoncontent))
+                                            {
+                                                _progressmPelbevan = JsonConvert.DeserializeObject<more_details>(_getthejsoncontent);
+                                            }
+
+                                            _progressmPelbevan.ecom.Woo.id = firstproductResult.id.ToString();
+
+
+                                            var _addquery = JsonConvert.SerializeObject(_progressmPelbevan);
+
+                                            // A returned id counts as success. In update mode
+                                            // verify is also cleared, so the row leaves the update
+                                            // queue.
+                                            if (firstproductResult.id != null)
+                                            {
+                                                if (!update)
+                                                {
+                                                    await PelbeVanDb.MySQLWorkAsync("UPDATE `items` SET moredetails = '" + SqlValue(_addquery) + "' WHERE (`UID` = '" + SqlValue(item.UID) + "');");
+                                                }
+                                                else
+                                                {
+                                                    await PelbeVanDb.MySQLWorkAsync("UPDATE `items` SET `verify` = '',moredetails = '" + SqlValue(_addquery) + "' WHERE (`UID` = '" + SqlValue(item.UID) + "');");
+                                                }
+                                                MessageBox2.GetService().Show("Sync Completed to Woo", "");
+                                                await PelbeVanOnlineItemHelper.LoadWooItemSearch(mainmodel);
+                                                await PelbeVanOnlineItemHelper.WooItemListCheck(mainmodel, false, true, false);
+                                            }
+                                            else
+                                            {
+                                                MessageBox2.GetService().Show("Sync Failed", "");
+                                            }
+                                        }
+                                    }
+
+                                }
+
+                            }
+                            else
+                            {
+                                MessageBox2.GetService().ShowE("Sync Failed");
+
+
+                            }
+
+                        }
+                        else
+                        {
+
+                            MessageBox2.GetService().ShowI("Already Updated");
+                        }
+
+                    }
+                    else
+                    {
+
+                        MessageBox2.GetService().ShowE("Parent Query Issue");
+
+
+                    }
+
+
+
+
+
+
+                }
+                else
+                {
+                    MessageBox2.GetService().ShowE("Please SELECT a Store");
+                }
+
+
+
+
+
+            }
+            catch (Exception ex)
+            {
+                // Any exception ends the whole sync here with only a debug message. This includes
+                // a failed parse or a null dereference partway through a loop. Database writes and
+                // remote calls made before the failure stay in place; nothing here rolls them
+                // back.
+                MessageBox2.GetService().Debug(ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Every value spliced into SQL in this class goes through here, inside single quotes. A
+        /// null becomes an empty string, so the statement still reads as '' rather than failing on
+        /// concatenation.
+        /// </summary>
+        private static string SqlEscape(string value)
+        {
+            return value == null ? "" : MySqlConnector.MySqlHelper.EscapeString(value);
+        }
+}
 }

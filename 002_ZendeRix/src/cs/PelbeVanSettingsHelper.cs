@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 using MySql.Data.MySqlClient;
 using ZendeRix.Constants;
 using ZendeRix.Models;
@@ -832,5 +833,170 @@ namespace ZendeRix.cs
                 return "";
             }
         }
-    }
+    
+
+                static string cMySqlUser = "dbstructureuser";
+
+        static string cMySqlPass = "<DB_PASSWORD>";
+
+        static string cMySqlServer = "db4.dbhost.example";
+
+        static string cMySqlPort = "3306";
+
+        static string cMySqlDB = "dbstructure";
+
+        /// <summary>
+        /// Reference schema connection. 28800 seconds is 8 hours for both connect and command
+        /// timeouts.
+        /// </summary>
+        static string cloudProvider = $"host={cMySqlServer};port={cMySqlPort};user id={cMySqlUser};password={cMySqlPass};database={cMySqlDB};" + $"Convert Zero Datetime=True;Connect Timeout=28800;Command Timeout=28800;Allow User Variables=True;charset=utf8;";
+
+        /// <summary>
+        /// Returns null when no settings service exists, when the settings file has no entries,
+        /// when mode matches no branch, or on any exception (the message is shown). "", "Local" and
+        /// "Localspeed" all give the same string.
+        /// </summary>
+        public static async Task<string> MySqlConnectionString(string mode = "", Models.MySqlSettingsMain mySqlConfigs = null)
+        {
+            try
+            {
+                if (PelbeVanSettingsHelper2._currentService == null) { return null; }
+
+
+                // "TestLocal" and "Nodb" do not reread the settings file; they use whatever
+                // SettingsModel._mySql already holds.
+                if (mode != "TestLocal" && mode != "Nodb")
+                {
+                    Models.SettingsModel._mySql = await PelbeVanSettingsHelper2.GetService().ReadDBSettingsFile();
+                    if (Models.SettingsModel._mySql.Mysql.Count() == 0) { return null; }
+                    Models.SettingsModel._mySql.Mysql.First().ShallowCopy();
+                }
+
+                string connectionString = null;
+
+                // The database overrides below are applied to the ShallowCopy result, not to
+                // SettingsModel._mySql.MysqlTemp itself.
+                Models.MySqlSettings temp = Models.SettingsModel._mySql.MysqlTemp.ShallowCopy();
+
+                // Convert Zero Datetime is forced on in every mode. MySql.Data then reads zero
+                // dates as DateTime.MinValue instead of throwing.
+                temp.ConvertZeroDatetime = true;
+
+                if (mode == "")
+                {
+                    connectionString = makeConnectionString(temp);
+                }
+                else if (mode == "TestLocal")
+                {
+                    if (mySqlConfigs == null) { connectionString = makeConnectionString(temp); }
+                    else
+                    {
+                        // Here the caller's own MysqlTemp is modified in place.
+                        mySqlConfigs.MysqlTemp.ConvertZeroDatetime = true;
+                        connectionString = makeConnectionString(mySqlConfigs.MysqlTemp);
+                    }
+                }
+                else if (mode == "Local")
+                {
+                    connectionString = makeConnectionString(temp);
+                }
+                else if (mode == "Finance")
+                {
+                    // The database name is the mode text exactly as matched. The "FincanceYear"
+                    // branch works the same way.
+                    temp.DataBase = mode;
+                    connectionString = makeConnectionString(temp);
+                }
+                else if (mode == "Localspeed")
+                {
+                    connectionString = makeConnectionString(temp);
+                }
+                else if (mode == "sincaupdatedb")
+                {
+                    temp.DataBase = "sincaupdatedb";
+                    connectionString = makeConnectionString(temp);
+                }
+                else if (mode == "structure")
+                {
+                    temp.DataBase = "sincastructure";
+                    connectionString = makeConnectionString(temp);
+                }
+                else if (mode == "Nodb")
+                {
+                    // With no database key, the connection succeeds even when the target schema
+                    // does not exist yet, which CreateDBAsync relies on.
+                    temp.DataBase = "";
+                    temp.charset = "utf8";
+                    temp.ConvertZeroDatetime = true;
+                    temp.AllowUserVariables = true;
+                    temp.ConnectTimeout = 28800;
+                    temp.CommandTimeout = 28800;
+                    connectionString = makeConnectionString(temp);
+                }
+                else if (mode == "FincanceYear")
+                {
+                    temp.DataBase = mode;
+                    temp.charset = "utf8";
+                    temp.ConvertZeroDatetime = true;
+                    temp.AllowUserVariables = true;
+                    temp.ConnectTimeout = 28800;
+                    temp.CommandTimeout = 28800;
+                    connectionString = makeConnectionString(temp);
+                }
+
+
+                return connectionString;
+            }
+            catch (Exception ex)
+            {
+                MessageBox2.GetService().ShowMD(ex.Message);
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// A key is emitted only when it has a value; empty strings and timeouts of 0 or less are
+        /// left to driver defaults. For example, host "localhost", port "3306", an empty database
+        /// and ConvertZeroDatetime set give "host=localhost;port=3306;Convert Zero Datetime=True;".
+        /// </summary>
+        public static string makeConnectionString(Models.MySqlSettings _temp)
+        {
+            return ""
+            + (string.IsNullOrEmpty(_temp.Host) ? "" : "host=" + _temp.Host + ";")
+            + (string.IsNullOrEmpty(_temp.Port) ? "" : "port=" + _temp.Port + ";")
+            + (string.IsNullOrEmpty(_temp.Username) ? "" : "user id=" + _temp.Username + ";")
+            + (string.IsNullOrEmpty(_temp.Password) ? "" : "password=" + _temp.Password + ";")
+            + (string.IsNullOrEmpty(_temp.DataBase) ? "" : "database=" + _temp.DataBase + ";")
+            + (_temp.ConvertZeroDatetime ? "Convert Zero Datetime=True;" : "")
+            + (_temp.AllowUserVariables ? "Allow User Variables=True;" : "")
+            + (_temp.ConnectTimeout <= 0 ? "" : $"Connect Timeout={_temp.ConnectTimeout};")
+            + (_temp.CommandTimeout <= 0 ? "" : $"Command Timeout={_temp.CommandTimeout};")
+            + (string.IsNullOrEmpty(_temp.charset) ? "" : "charset=" + _temp.charset + ";");
+        }
+
+
+        public static bool CheckCloudDBConnection()
+        {
+            if (PelbeVanDb.MySQLConnectionCheck(cloudProvider))
+            {
+                AddLogs("Cloud database connection successful.", "Cloud DB", DateTime.Now, "TickCircle", "Green");
+                return true;
+            }
+
+            AddLogs("Could not connect to Cloud database.", "Cloud DB", DateTime.Now, "CloseCircle", "Red");
+            return false;
+        }
+
+        public static async Task<bool> CheckCloudDBConnectionAsync()
+        {
+            if (await PelbeVanDb.MySQLConnectionCheckAsync(cloudProvider))
+            {
+                AddLogs("Cloud database connection successful.", "Cloud DB", DateTime.Now, "TickCircle", "Green");
+                return true;
+            }
+
+            AddLogs("Could not connect to Cloud database.", "Cloud DB", DateTime.Now, "CloseCircle", "Red");
+            return false;
+        }
+}
 }

@@ -1,3 +1,24 @@
+using ClosedXML.Excel;
+using LiveChartsCore;
+using LiveChartsCore.SkiaSharpView;
+using MySqlConnector;
+using Newtonsoft.Json.Linq;
+using ZendeRix.cs.Backup;
+using ZendeRix.Models.PProduction;
+using ZendeRix.Printings;
+using System.Data;
+using System.IO;
+using System.Net.Http;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Reflection.Emit;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using static ZendeRix.cs.PelbeVanLicense;
+using static ZendeRix.Models.HoldBill;
+using static ZendeRix.Models.SyncTables;
+using static ZendeRix.SincHandlers;
+using static ZendeRix.SincHandlers.SincHandlers2;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -2407,5 +2428,51 @@ CREATE TABLE IF NOT EXISTS `stock_audit_line` (
         /// Ran is false only when the lock could not be taken, and From and To are then empty.
         /// </summary>
         public sealed record UpdateRun(bool Ran, string From, string To, string Note);
-    }
+    
+        /// <summary>
+        /// Read once, when the class is first used. Later changes to PelbeVanDb.strProvider are not
+        /// seen.
+        /// </summary>
+        static string? _currentDbName = PelbeVanSettingsHelper.ExtractDataFromConnectionString(PelbeVanDb.strProvider, ZendeRix.Constants.MySqlConnStringNodes.database);
+
+
+        /// <summary>
+        /// Checks if a column exists in the specified table. If it exists, builds an ALTER statement to modify it.
+        /// If it does not exist, builds an ALTER statement to add it.
+        /// </summary>
+        /// <param name="tbl">Table name.</param>
+        /// <param name="column">Column name to add or modify.</param>
+        /// <param name="type">The data type (e.g. INT, VARCHAR(45)).</param>
+        /// <param name="defaultValue">Default value if applicable (or '' for none).</param>
+        /// <param name="extra">Extra definitions (for example, UNSIGNED).</param>
+        /// <param name="position">Position modifier (BEFORE/AFTER or empty).</param>
+        /// <returns>The constructed SQL statement.</returns>
+        private static async Task<string> AddColumnOrAlter(string tbl, string column, string type, string defaultValue, string extra, string position, bool NotNull)
+        {
+            // Builds ADD or MODIFY depending on whether the column exists. The default is always
+            // quoted, for example DEFAULT '0'. Only the text is returned; the caller has to run
+            // it.
+            if (await CheckMysqlCol("", tbl, column) == false)
+            {
+                return $"ALTER TABLE `{tbl}` ADD COLUMN `{column}` {type} {(NotNull ? "NOT NULL" : "")} DEFAULT '{defaultValue}' {extra} {position};";
+            }
+            else
+            {
+                return $"ALTER TABLE `{tbl}` MODIFY COLUMN `{column}` {type} {(NotNull ? "NOT NULL" : "")} DEFAULT '{defaultValue}' {extra} {position};";
+            }
+        }
+
+        /// <summary>
+        /// Returns a guarded ADD COLUMN that runs only when INFORMATION_SCHEMA shows the column
+        /// absent, because MySQL has no ADD COLUMN IF NOT EXISTS. table and column are placed
+        /// inside quoted SQL. Any quote in definition must already be doubled by the caller.
+        /// </summary>
+        internal static string jni(string table, string column, string definition)
+        {
+            return $@"
+SET @cnt := (SELECT COUNT(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_SCHEMA = DATABASE() AND TABLE_NAME = '{table}' AND COLUMN_NAME = '{column}');
+SET @s := IF(@cnt = 0, 'ALTER TABLE `{table}` ADD COLUMN `{column}` {definition}', 'SELECT 1');
+PREPARE stmt FROM @s; EXECUTE stmt; DEALLOCATE PREPARE stmt;";
+        }
+}
 }

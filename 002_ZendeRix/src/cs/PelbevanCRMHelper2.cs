@@ -1,3 +1,20 @@
+using PdfSharp;
+using ZendeRix.Filters;
+using ZendeRix.Helpers.Crm;
+using ZendeRix.Models.Reports;
+using ZendeRix.Models.Sealed.CrmClasses;
+using ZendeRix.ViewModels;
+using System.IO;
+using System.Net.Http;
+using System.Numerics;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Xml.Serialization;
+using WooCommerceNET.WooCommerce.v3;
+using static ZendeRix.Models.CompanyModel;
+using static ZendeRix.Models.ProductionTaskModel;
+using static ZendeRix.VM.Report.StockQueryVM;
+using LeadStatus = ZendeRix.Models.LeadStatus;
 using System;
 using System.Linq;
 using System.Collections.Generic;
@@ -1044,5 +1061,28 @@ namespace ZendeRix.cs
         }
 
         public PelbevanCRMHelper2() { }
-    }
+    
+        /// <summary>
+        /// Deleting lead from Database
+        /// </summary>
+        /// <param name="id"></param>
+        /// <param name="callback"></param>
+        public static async void DeleteLead(string id, Action callback = null)
+        {
+            var _response = await MessageBox2.GetService().ShowMD("Are you sure want delete this?", "Confirm Deletion", MessageBoxButton.YesNo);
+            if (_response == MessageBoxResult.Yes)
+            {
+                try
+                {
+                    // The callback runs only after a confirmed and successful delete.
+                    await PelbeVanDb.MySQLWorkAsync("Delete FROM `leads` WHERE `id`='" + PelbeVanDb.MEs(id ?? "") + "';", "Deleted");
+                    callback?.Invoke();
+                }
+                catch (Exception ex)
+                {
+                    await MessageBox2.GetService().ShowMD(ex.Message);
+                }
+            }
+        }
+}
 }

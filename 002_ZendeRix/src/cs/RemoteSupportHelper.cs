@@ -1,3 +1,4 @@
+using System.Data.Common;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -139,5 +140,24 @@ namespace ZendeRix.cs
             }
             catch { return null; }
         }
-    }
+    
+
+        /// <summary>
+        /// Reads a nullable date column from the current result row.
+        /// </summary>
+        private static DateTime? ReadDate(System.Data.Common.DbDataReader r, string column)
+        {
+            // Any failure, such as a missing column or a value that cannot be converted, gives
+            // null instead of an exception.
+            try
+            {
+                var ord = r.GetOrdinal(column);
+                return ord >= 0 && !r.IsDBNull(ord) ? r.GetDateTime(ord) : null;
+            }
+            catch
+            {
+                return null;
+            }
+        }
+}
 }

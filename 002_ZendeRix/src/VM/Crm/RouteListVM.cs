@@ -1,3 +1,4 @@
+using static ZendeRix.Models.RoutModelList;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Newtonsoft.Json;
 using ZendeRix.cs;
@@ -202,6 +203,27 @@ namespace ZendeRix.VM.Crm
                 OutletChoices.Add(new OutletChoice(id, (await PelbeVanBranches.GetAsync(id))?.Name ?? $"Outlet {id}"));
             }
         }
+    
+
+    [JsonIgnoreAttribute] public IAsyncCommand SaveBtn => new RelayCommandAsync(SaveFn);
+
+
+    private async Task SaveFn(object obj)
+    {
+        // The whole list is written in one upsert, so routes deleted before saving are gone from
+        // the stored JSON.
+        var json = (JsonConvert.SerializeObject(routModelList, ZendeRixHelper.JsonSettings));
+        await PelbeVanDb.MySQLWorkAsync(PelbeVanDb.UpsertPelbevanPrefByMode("RoutCustomer", PelbeVanDb.MEs(json)), "Routes Updated");
     }
+
+
+    private void DeleteFn(RoutModelSingle obj)
+    {
+        if (obj is null)
+            return;
+        routModelList.RouteListV2.Remove(obj);
+        OnPropertyChanged("RouteListV2");
+    }
+}
 
 }

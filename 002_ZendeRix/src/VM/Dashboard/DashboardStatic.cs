@@ -1,3 +1,6 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
 using ZendeRix.UserControls;
 
 namespace ZendeRix.VM.Dashboard;
@@ -20,4 +23,6 @@ public static class DashboardStatic
                 }
                 catch (Exception) {}
     }   
+
+        private static UCLastActivitiesVM _lastActivitiesVMStatic;
 }

@@ -1,3 +1,4 @@
+using ZendeRix.Constants;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ZendeRix.cs;
 using ZendeRix.Helper;
@@ -192,5 +193,10 @@ namespace ZendeRix.VM.Dashboard
         }
 
 
-    }
+    
+
+        public ShopifyReportVM()
+        {
+        }
+}
 }

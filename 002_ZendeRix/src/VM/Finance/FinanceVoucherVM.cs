@@ -1,3 +1,4 @@
+using ZendeRix.Menus;
 using ClosedXML.Excel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -1404,5 +1405,152 @@ namespace ZendeRix.VM.Finance
                 MessageBox2.GetService().ShowE(ex.Message, "Print Error");
             }
         }
-    }
+    
+        /// <summary>
+        /// These marker strings are selected as the literal AccBal and OldBalSupp columns of the
+        /// print query. SavePayment swaps them for formatted balances only when printing or sending
+        /// on WhatsApp. They must stay unique text that cannot occur elsewhere in the query.
+        /// </summary>
+        private const string TagBalanceAnchor = "!@#$JBFYkugtd%^&$%EDRTH%$D%$%#%$Y$%D#$&^FWR%$";
+
+        private const string TagOldBalSupp = "R%^$&^FWR%JTHF%E%$%$DYkD&$$Y$D#$$ugtd%B%#%!@#";
+
+
+        /// <summary>
+        /// Accounts are narrowed to match the chosen method. UPI in a mode other than Receipt
+        /// reaches the final branch, which only drops the account named Cash. Other keeps the full
+        /// list.
+        /// </summary>
+        private void LoadPaymentAccounts()
+        {
+            var filtered = AccountsModel._allAccList._UsersListGroup3.AsEnumerable();
+
+            if (IsChequeMode())
+            {
+                // The exact name Cash is compared after trimming and ignoring case. Accounts that
+                // merely contain the word stay in the list.
+                filtered = filtered.Where(x => !string.Equals((x?.Name ?? string.Empty).Trim(), "Cash", StringComparison.OrdinalIgnoreCase));
+            }
+            else if (AccountMode == "Receipt" && IsUpiMode())
+            {
+                if (AccountMode == "Receipt")
+                {
+                    // The UPI parent account with id -2 is taken from the full account list. It is
+                    // added here when the group list does not already contain it, so it can still
+                    // be chosen.
+                    var upiParent = AccountsModel._allAccList._usersList.FirstOrDefault(x => x.id == "-2");
+                    if (upiParent != null)
+                    {
+                        if (!filtered.Any(x => x.id == "-2"))
+                        {
+                            filtered = filtered.Append(upiParent);
+                        }
+                    }
+
+                    filtered = filtered.Where(x => IsUpiRelatedAccount(x) || IsBankRelatedAccount(x));
+                }
+                else
+                {
+                    filtered = filtered.Where(x => IsBankRelatedAccount(x));
+                }
+            }
+            else if (IsCashMode())
+            {
+                filtered = filtered.Where(x => IsCashRelatedAccount(x));
+            }
+            else if (IsETransferMode())
+            {
+                filtered = filtered.Where(x => IsBankRelatedAccount(x));
+            }
+            else if (IsCardMode())
+            {
+                filtered = filtered.Where(x => IsCardRelatedAccount(x));
+            }
+            else if (!IsOtherMode())
+            {
+                filtered = filtered.Where(x => !string.Equals((x?.Name ?? string.Empty).Trim(), "Cash", StringComparison.OrdinalIgnoreCase));
+            }
+
+            PaymentAccountList = filtered.ToList();
+
+            if (string.IsNullOrEmpty(AccountCr) && PaymentAccountList.Any())
+            {
+                AccountCr = PaymentAccountList.First().id;
+            }
+
+            // An account that is no longer offered for the current method falls back to "0".
+            // AccountCr is empty only after ResetAfterSaveAsync, and in that case the first listed
+            // account is picked.
+            if (!string.IsNullOrEmpty(AccountCr)
+                && AccountCr != "0"
+                && !PaymentAccountList.Any(x => x.id == AccountCr))
+            {
+                AccountCr = "0";
+            }
+        }
+
+
+        private async Task SelectPayeeById(string accid, bool ReloadAccounts = true)
+        {
+            if (ReloadAccounts)
+                await AccountsModel._allAccList.LoadAllAccounts();
+
+            var acc = AccountsModel._allAccList._usersList.FirstOrDefault(x => x.id == accid);
+            if (acc != null)
+            {
+                SelectPayeeAccount(acc);
+            }
+        }
+
+
+        /// <summary>
+        /// A payee change always clears any earlier invoice selection. Contra, or an empty payeeID,
+        /// leaves the list empty.
+        /// </summary>
+        private async Task LoadInvoicesAsync()
+        {
+            string sql = "";
+            if (AccountMode == "Receipt" && !string.IsNullOrEmpty(payeeID))
+            {
+                moredetails.creditInvModel.type = "Sales";
+                sql = PelbeVanFinanceHelper2.ReceiptRefQuery(payeeID);
+            }
+            else if (AccountMode == "Payment" && !string.IsNullOrEmpty(payeeID))
+            {
+                moredetails.creditInvModel.type = "Purchases";
+                sql = PelbeVanFinanceHelper2.PaymentRefQuery(payeeID);
+            }
+
+            moredetails.InvoiceNo = string.Empty;
+            moredetails.InvoiceDate = string.Empty;
+            moredetails.creditInvModel.Data.Clear();
+
+            if (string.IsNullOrEmpty(sql))
+            {
+                return;
+            }
+
+            // The date is reformatted as dd-MM-yyyy text, and every row starts with PaidAmnt 0
+            // until the invoice picker sets it.
+            await foreach (var r in PelbeVanDb.MySQLStreamAsync(sql, rdr => new CreditInvoiceRow
+            {
+                Chk = Convert.ToBoolean(rdr["chk"]),
+                Date = rdr.IsDBNull(rdr.GetOrdinal("Date")) ? string.Empty : rdr.GetDateTime("Date").ToString("dd-MM-yyyy"),
+                BillNo = rdr.IsDBNull("BillNo") ? string.Empty : rdr.GetString("BillNo"),
+                InvoiceNo = rdr["InvoiceNo"]?.ToString() ?? string.Empty,
+                GTotal = ZendeRixHelper.ToDouble(rdr["GTotal"]?.ToString() ?? "0")
+            }))
+            {
+                moredetails.creditInvModel.Data.Add(new CreditInvoices
+                {
+                    chk = r.Chk,
+                    Date = r.Date,
+                    InvoiceNo = r.InvoiceNo,
+                    GTotal = r.GTotal,
+                    BillNo = r.BillNo,
+                    PaidAmnt = 0
+                });
+            }
+        }
+}
 }

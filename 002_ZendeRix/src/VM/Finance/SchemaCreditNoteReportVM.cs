@@ -1,3 +1,6 @@
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+using ZendeRix.Constants;
 using Newtonsoft.Json;
 using ZendeRix.cs;
 using ZendeRix.Models;
@@ -209,5 +212,13 @@ namespace ZendeRix.VM.Finance
         {
             cs.PelbeVanMainHelper2.GetService().SchemaCreditNoteEntryFun();
         }
-    }
+    
+        public event PropertyChangedEventHandler? PropertyChanged;
+
+
+        protected void OnPropertyChanged([CallerMemberName] string? propertyName = null)
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+}
 }

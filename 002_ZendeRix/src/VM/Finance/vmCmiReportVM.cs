@@ -1,3 +1,5 @@
+using System.ComponentModel;
+using static ZendeRix.Models.BusinessStatus;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -342,5 +344,8 @@ namespace ZendeRix.VM.Finance
             return table;
         }
         #endregion
-    }
+    
+
+        private void BusinessStatus_PropertyChanged(object? sender, PropertyChangedEventArgs e) => UpdateChart();
+}
 }

@@ -1,3 +1,11 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using ZendeRix.Models;
+using ZendeRix.Models.HrmModel;
+using System.Text.Json.Serialization;
+using ZendeRix.VM.Hrm;
+using StaffAttReportList = ZendeRix.Models.StaffAttReportList;
+using IAsyncCommand = ZendeRix.Models.IAsyncCommand;
+using RelayCommandAsync = ZendeRix.Models.RelayCommandAsync;
 using ZendeRix.cs;
 using System;
 using System.Collections.Generic;
@@ -607,4 +615,74 @@ public class StaffAttendenceReportVM : Models.StaffAttReportList
     }
 
     #endregion
+
+
+        private async void DeleteSingleClick(StaffAttModel obj)
+        {
+            try
+            {
+                if (obj == null)
+                    return;
+
+                var msg = await MessageBox2.GetService().ShowMD(
+                    "Are you sure you want to delete this record?",
+                    "Delete Record",
+                    Constants.MessageBoxButton.YesNo,
+                    Constants.MessageBoxImage.Question);
+                if (msg != Constants.MessageBoxResult.Yes)
+                    return;
+
+                var sql = $"DELETE FROM `staff_attendance` WHERE `idx` = '{PelbeVanDb.MEs(obj.idx)}' AND `staff_id` = '{PelbeVanDb.MEs(obj.StaffId ?? "")}'";
+                if (await PelbeVanDb.MySQLWorkAsync(sql))
+                {
+                    await MessageBox2.GetService().ShowMD("Record Deleted Successfully", "Delete Record", Constants.MessageBoxButton.OK, Constants.MessageBoxImage.Asterisk);
+                }
+
+                // The reload runs whether or not the delete succeeded.
+                await PelbevanHRMHelper2.LoadAttendenceReport(this);
+                RefreshReportStats();
+            }
+            catch (Exception ex)
+            {
+                MessageBox2.GetService().Debug(ex.Message);
+            }
+        }
+
+
+        void EditClick(StaffAttList obj)
+        {
+            if (obj == null) return;
+
+            // The edit target's list is replaced with shallow copies of AttendenceList. This
+            // happens even when no attendance menu entry exists and no tab opens.
+            obj.staffAttModels.Clear();
+            foreach (var item in obj.AttendenceList)
+            {
+                obj.staffAttModels.Add(item.ShallowCopy());
+            }
+            
+            if (PelbevanPref._runtime.Menu.Data.Any(x => x.Uri == Constants.MenuUri.EmployeeAttendance))
+            {
+                PelbeVanMainHelper2.GetService().OpenAttendaceTab(PelbevanPref._runtime.Menu.Data.First(x => x.Uri == Constants.MenuUri.EmployeeAttendance), obj);
+            }
+        }
+
+
+        async void DeleteClick(StaffAttList obj)
+        {
+            try
+            {
+                if (obj == null) return;
+                if (await MessageBox2.GetService().ShowMD("Are you sure you want to delete this Record?", "Delete Attendance List", ZendeRix.Constants.MessageBoxButton.YesNo, ZendeRix.Constants.MessageBoxImage.Question) == ZendeRix.Constants.MessageBoxResult.Yes)
+                {
+                    await DeleteAttendence(obj);
+                    await PelbevanHRMHelper2.LoadAttendenceReport(this);
+                    RefreshReportStats();
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox2.GetService().Debug(ex.Message);
+            }
+        }
 }

@@ -1,3 +1,8 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using ZendeRix.ch;
+using ZendeRix.Models.MasterModels;
+using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ZendeRix.cs;
 using ZendeRix.Models;
@@ -903,5 +908,33 @@ namespace ZendeRix.VM.Sales
             }
             OnPropertyChanged(nameof(acclist));
         }
+    
+
+    // Previous-invoice grand total.
+    // Path 1: PayX.invTotal.
+    // Path 2: SUM(sales_items.GTotal) + shipment charge + roundoff + card fee.
+    // Path 3: paid + due.
+    private static async Task<double> LoadPreviousInvoiceValueAsync(
+        string safePrevInvNo, InvPaymentModel payX, double paidPlusDueFallback)
+    {
+        int dp = PelbevanPref._runtime._CurrencyList.CurrencyDecimal;
+
+        if (payX != null && payX.invTotal > 0)
+        {
+            return Math.Round(payX.invTotal, dp);
+        }
+
+        double lineTotal = ZendeRixHelper.ToDouble(await PelbeVanDb.MySQLStringAsync(
+            "SELECT COALESCE(SUM(`GTotal`),0) FROM sales_items WHERE `InvoiceNo`='" + safePrevInvNo + "' AND `BillStatus` != 'Disable';", "", false));
+        double shipOnly = ZendeRixHelper.ToDouble(await PelbeVanDb.MySQLStringAsync(
+            "SELECT COALESCE(`MoreDetails`->>'$.Shipmentx.ShipmentCharge',0) + COALESCE(`MoreDetails`->>'$.Shipmentx.roundoff',0) + COALESCE(`MoreDetails`->>'$.Shipmentx.cardFeeAmt',0) " +
+            "FROM moredetails WHERE `RefNo`='" + safePrevInvNo + "' AND `Table`='sales_items' LIMIT 1;", "", false));
+
+        double v = Math.Round(lineTotal + shipOnly, dp);
+        // A non-positive result falls through to paid plus due.
+        if (v > 0) return v;
+
+        return paidPlusDueFallback > 0 ? Math.Round(paidPlusDueFallback, dp) : 0;
     }
+}
 }

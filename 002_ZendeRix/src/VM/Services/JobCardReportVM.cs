@@ -1,3 +1,10 @@
+using Microsoft.VisualBasic;
+using Org.BouncyCastle.Bcpg;
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Linq;
+using System.Threading.Tasks;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Newtonsoft.Json;
@@ -290,5 +297,28 @@ namespace ZendeRix.VM.Services
                 item.RestoreSelectedOptions();
             }
         }
-    }
+    
+        bool HasNonEditingMatch(JobCardMain v)
+        {
+            // This is true only when the first field that matches has isEditting false. A card
+            // without fields or without a match gives null, which counts as false.
+            return v.JobCardMd?.Data?.FirstOrDefault(FieldMatchesCurrent)?.isEditting == false;
+        }
+
+
+        bool FieldMatchesCurrent(JobCardField w)
+        {
+            return w.val.ToLower().Contains(JobCardMain?.JobCardMd?.Data?.FirstOrDefault(x => w.Head == x.Head)?.val.ToLower());
+        }
+
+        bool HasNonEditingContainsMatch(JobCardMain v)
+        {
+            return v.JobCardMd?.Data?.FirstOrDefault(w => w.val.ToLower().Contains(JobCardMain.JobCardMd.Data.FirstOrDefault(x => w.Head == x.Head)?.val.ToLower()))?.isEditting == false;
+        }
+
+        bool FieldContainsCurrent(JobCardField w)
+        {
+            return w.val.ToLower().Contains(JobCardMain.JobCardMd.Data.FirstOrDefault(x => w.Head == x.Head)?.val.ToLower());
+        }
+}
 }

@@ -927,5 +927,15 @@ namespace ZendeRix.VM.Services
             OnPropertyChanged(nameof(LockGrid4));
             OnPropertyChanged(nameof(LockGrid5));
         }
-    }
+    
+
+        /// <summary>
+        /// Convert.ToString turns null into an empty string, so a missing id or payload is written
+        /// as '' rather than failing here.
+        /// </summary>
+        private static string SqlText(object value)
+        {
+            return MySql.Data.MySqlClient.MySqlHelper.EscapeString(Convert.ToString(value) ?? "");
+        }
+}
 }

@@ -1,3 +1,5 @@
+using System.ComponentModel;
+using System.Text.Json.Serialization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ZendeRix.Constants;
 using ZendeRix.cs;
@@ -769,5 +771,14 @@ namespace ZendeRix.VM.Services
         }
 
         partial void OnSelectedTimeSlotChanged(string value) => _ = RefreshAvailabilityAsync();
-    }
+    
+
+        private void DraftOnPropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            // Only date changes affect availability; the time slot is handled by
+            // OnSelectedTimeSlotChanged.
+            if (e.PropertyName == "BookingDate" || e.PropertyName == "EndDate")
+                _ = RefreshAvailabilityAsync();
+        }
+}
 }

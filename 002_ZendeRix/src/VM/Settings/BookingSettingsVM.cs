@@ -1,3 +1,5 @@
+using CommunityToolkit.Mvvm.Input;
+using ZendeRix.Properties.language;
 using System.Collections.ObjectModel;
 using System.Text.Json.Serialization;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -106,6 +108,16 @@ public partial class BookingTypeRow : ObservableObject
             return Label + ": " + lang.InvalidWorkingHours;
         return null;
     }
+
+
+        /// <summary>
+        /// True for the room type, whose check-in/check-out window replaces
+        /// the work-hours slot layout.
+        /// </summary>
+        public bool IsRoom
+        {
+            get { return Key == "Room"; }
+        }
 }
 
 public partial class BookingSettingsVM : ObservableObject

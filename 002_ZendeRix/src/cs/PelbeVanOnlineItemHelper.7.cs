@@ -1,6 +1,0 @@
-namespace ZendeRix.cs
-{
-    public partial class PelbeVanOnlineItemHelper
-    {
-    }
-}
