@@ -1,3 +1,9 @@
+using PelbeVan.UI.Common;
+using ZendeRix.Models;
+using ZendeRix.VM;
+using System.Net.Mail;
+using System.Windows.Controls.Primitives;
+using Wpf.Ui.Controls;
 using PelbeVan.cs;
 using System;
 using System.Threading;
@@ -75,5 +81,23 @@ namespace PelbeVan.Finance
                 txt.CaretIndex = caretIndex;
             }
         }
-    }
+    
+
+        public vmNewAccount(string EditID = "", CancellationTokenSource _cancellationTokenSource = null, string defaultGroupId = "", string defaultSubGroupId = "")
+        {
+            GeneralAccount.cancellationTokenSource = _cancellationTokenSource;
+
+            InitializeComponent();
+            GeneralAccount.EditId = EditID;
+            GeneralAccount.DefaultGroupId = defaultGroupId;
+            GeneralAccount.DefaultSubGroupId = defaultSubGroupId;
+            // Opening date defaults to the fiscal-year start in the current calendar year; month 4
+            // and day 1 give 1 April of this year. An invalid month or day throws here.
+            GeneralAccount.NewAccount.OpDate = new DateTime(DateTime.Now.Year, PelbevanPref._govRules.FYStartM, PelbevanPref._govRules.FYStartD);
+            DataContext = GeneralAccount;
+            // Runs last, after the edit id and default group ids are set and DataContext is
+            // assigned.
+            GeneralAccount.Initialize();
+        }
+}
 }

@@ -1,3 +1,8 @@
+using Newtonsoft.Json;
+using PelbeVan.UI.Dialog;
+using PelbeVan.UI.Notifications;
+using PelbeVan.ViewModel;
+using System.Windows;
 using PelbeVan.UI.Custom.Windows.Settings;
 using PelbeVan.cs;
 using ZendeRix;
@@ -32,5 +37,23 @@ namespace PelbeVan.Pages
                 }
             };
         }
-    }
+    
+
+        /// <summary>
+        /// On each load the entered password is cleared before OnSettingsWindowOpen runs. Nothing
+        /// happens if DataContext is not a SettingsPageViewModel or its VM is null.
+        /// </summary>
+        void OnLoaded(object sender, RoutedEventArgs e)
+        {
+            var settingVm = this.DataContext as SettingsPageViewModel;
+            if (settingVm != null)
+            {
+                if (settingVm.VM != null)
+                {
+                    settingVm.VM.EnteredPassword = "";
+                    settingVm.VM.OnSettingsWindowOpen();
+                }
+            }
+        }
+}
 }

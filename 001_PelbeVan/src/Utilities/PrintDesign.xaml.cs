@@ -1,3 +1,15 @@
+using PdfiumViewer.Core;
+using PdfiumViewer.Enums;
+using Wpf.Ui.Controls;
+using Button = System.Windows.Controls.Button;
+using CheckBox = System.Windows.Controls.CheckBox;
+using ComboBox = System.Windows.Controls.ComboBox;
+using ListBox = System.Windows.Controls.ListBox;
+using TextBox = Wpf.Ui.Controls.TextBox;
+using Grid = System.Windows.Controls.Grid;
+using StackPanel = System.Windows.Controls.StackPanel;
+using ZendeRix;
+using System.Windows.Threading;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using Microsoft.Win32;
@@ -658,5 +670,9 @@ namespace PelbeVan.Utilities
         {
             e.Handled = ZendeRixHelper.IsTextNumeric(e.Text);
         }
-    }
+    
+
+    private static bool LayerFieldMatches(string? s, string needle)
+        => !string.IsNullOrEmpty(s) && s.Contains(needle, StringComparison.OrdinalIgnoreCase);
+}
 }

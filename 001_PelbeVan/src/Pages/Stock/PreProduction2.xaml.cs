@@ -1,3 +1,5 @@
+using ZendeRix;
+using System.Windows;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -310,5 +312,87 @@ namespace PelbeVan.Pages.Stock
                 await PelbeVanItemHelper.SearchProductionItem(productionVM.TempProduction, uidx.Text);
             }
         }
+    
+    /// <summary>
+    /// A row matches when its name starts with the term, its UID text contains it, or its variant
+    /// name contains it, ignoring case. An empty term lists the whole catalogue but keeps the popup
+    /// closed.
+    /// </summary>
+    private void searchproditem(string item)
+    {
+        try
+        {
+            if (!String.IsNullOrEmpty(item))
+            {
+                // All matching uses the term as returned by PelbeVanDb.MEs, not the raw text.
+                string itname = PelbeVanDb.MEs(item);
+
+                var res = ItemsModel._itemList.ItemSearchList.Where(x =>
+            (x.Name.ToLower().StartsWith(itname.ToLower())
+             || x.UID.ToString().Contains(itname.ToLower()))
+             || (x.IsVariant && x.Variant != null && x.Variant.VName.ToLower().Contains(itname.ToLower())))
+            .OrderBy(x => x.Name)
+            .ThenBy(y => y.Variant?.VName).ToList();
+                // The popup opens only when at least one row matches.
+                productionVM.TempProduction.popSearchProduct = res != null && res.Count() != 0;
+                if (res != null)
+                    PreProductionList.ItemsSource = res;
+            }
+            else
+            {
+                PreProductionList.ItemsSource = ItemsModel._itemList.ItemSearchList.OrderBy(y => y.Name).ThenBy(y => y.Variant?.VName).ToList();
+                productionVM.TempProduction.popSearchProduct = false;
+            }
+        }
+        catch (Exception ex)
+        {
+            // Errors are swallowed, so the list keeps its previous contents.
+            Console.WriteLine(ex);
+        }
+
     }
+
+    /// <summary>
+    /// This uses the same rule as searchproditem, but writes the popup flag to the given line
+    /// template, so ingredient and by-product searches share it.
+    /// </summary>
+    private void searchitem(string item, ListBox listBox, PreProductionModel _temp)
+    {
+        try
+        {
+            if (!String.IsNullOrEmpty(item))
+            {
+                string itname = PelbeVanDb.MEs(item);
+
+                var res = ItemsModel._itemList.ItemSearchList.Where(x =>
+            (x.Name.ToLower().StartsWith(itname.ToLower())
+             || x.UID.ToString().Contains(itname.ToLower()))
+             || (x.IsVariant && x.Variant != null && x.Variant.VName.ToLower().Contains(itname.ToLower())))
+            .OrderBy(x => x.Name)
+            .ThenBy(y => y.Variant?.VName).ToList();
+                if (res != null)
+                    listBox.ItemsSource = res;
+                if (res.Count() != 0)
+                {
+                    _temp.popSearch = true;
+                }
+                else
+                {
+                    _temp.popSearch = false;
+
+                }
+            }
+            else
+            {
+                listBox.ItemsSource = ItemsModel._itemList.ItemSearchList.OrderBy(y => y.Name).ThenBy(y => y.Variant?.VName).ToList();
+                _temp.popSearch = false;
+            }
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine(ex);
+        }
+
+    }
+}
 }

@@ -1,3 +1,10 @@
+using Microsoft.Win32;
+using System.Collections.Concurrent;
+using System.IO.Ports;
+using System.Net.Http;
+using System.Printing;
+using System.Runtime.InteropServices;
+using System.Windows.Threading;
 using Newtonsoft.Json;
 using PelbeVan.cs;
 using PelbeVan.Woo;
@@ -307,5 +314,10 @@ namespace PelbeVan.UI.Dashbord
             InOrder = 1,
             InSales = 2
         }
-    }
+    
+        private static string SqlText(string value)
+        {
+            return (value ?? "").Replace("\\", "\\\\").Replace("'", "''");
+        }
+}
 }

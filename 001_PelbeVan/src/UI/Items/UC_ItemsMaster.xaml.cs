@@ -1,3 +1,8 @@
+using PelbeVan.Dialogs;
+using PelbeVan.Dialogs.Items;
+using PelbeVan.ViewModel;
+using ZendeRix.Helpers;
+using ZendeRix.j;
 using Microsoft.Win32;
 using PdfiumViewer;
 using PelbeVan.cs;
@@ -441,4 +446,10 @@ public partial class UC_ItemsMaster : UserControl, IComponentConnector
         if (VM is null || VM.SuppressWarrantyCheckboxEvent) return;
         VM.ClearWarrantyGuarantee();
     }
+
+
+        private static string EscapeSql(string value)
+        {
+            return value.Replace("\\", "\\\\").Replace("'", "''");
+        }
 }
