@@ -13,7 +13,7 @@ using ZendeRix.VM.Stock;
 using ZendeRix.cs;
 using Newtonsoft.Json.Linq;
 using static ZendeRix.Models.GstinEInvoiceModel;
-using static ZendeRix.Models.SalesModel;
+using ZendeRix.Models.SalesModel;
 using static ZendeRix.Models.ItemsModel;
 namespace EinvoiceAuth
 {

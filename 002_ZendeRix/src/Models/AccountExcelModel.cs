@@ -1,5 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using static ZendeRix.Models.SalesModel;
+using ZendeRix.Models.SalesModel;
 
 namespace ZendeRix.Models
 {

@@ -2,8 +2,8 @@ using System;
 using System.Linq;
 using Newtonsoft.Json;
 using System.Collections.ObjectModel;
-using static ZendeRix.Models.SalesModel;
-using static ZendeRix.Constants;
+using ZendeRix.Models.SalesModel;
+using ZendeRix.Constants;
 
 namespace ZendeRix.Models
 {

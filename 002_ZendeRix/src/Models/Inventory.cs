@@ -6,7 +6,7 @@ using ZendeRix.iExtension;
 using System;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using static ZendeRix.Constants;
+using ZendeRix.Constants;
 using static ZendeRix.LargeQueryModel;
 
 namespace ZendeRix.Models

@@ -1134,6 +1134,58 @@ namespace ZendeRix.Models
             /// Set back to null when TaxPercent changes, like the other tax-inclusive input caches.
             /// </summary>
             string _exceedPenaltyAmountWtaxInput;
+
+            private string _period = "D";
+            private int _minUnits = 1;
+
+            [DefaultValue("Fixed")]
+            public string ExceedPenaltyMode { get => _exceedPenaltyMode; set { if (_exceedPenaltyMode != value) { _exceedPenaltyMode = value; OnPropertyChanged(); } } }
+            private string _exceedPenaltyMode = "Fixed";
+            [DefaultValue(0d)]
+            public double ExceedPenaltyAmount { get => _exceedPenaltyAmount; set { if (_exceedPenaltyAmount != value) { _exceedPenaltyAmount = value;  OnPropertyChanged(); OnPropertyChanged(nameof(ExceedPenaltyAmountWtax)); _exceedPenaltyAmountWtaxInput = null; OnPropertyChanged(nameof(ExceedPenaltyAmountWtaxInput)); } } }
+            /// <summary>
+            /// Raw typed text is kept as entered. The numeric amount changes only when the text
+            /// parses, so partial or invalid input stays visible and leaves the amount as it was.
+            /// </summary>
+            [JsonIgnore] public string ExceedPenaltyAmountInput { get => _exceedPenaltyAmountInput ?? Fmt(_exceedPenaltyAmount); set { if (_exceedPenaltyAmountInput != value) { _exceedPenaltyAmountInput = value; OnPropertyChanged(); if (double.TryParse(value, out double parsed)) ExceedPenaltyAmount = parsed; } } }
+            /// <summary>
+            /// The gross value is never stored. Setting it stores the net from ReverseCalc at the
+            /// current tax and writes the field directly, so the net-text cache has to be cleared
+            /// and notified here.
+            /// </summary>
+            [JsonIgnore] public double ExceedPenaltyAmountWtax { get => ZendeRixHelper.TaxCalc(_exceedPenaltyAmount, _taxPercent, true); set { double net = ZendeRixHelper.ReverseCalc(value, _taxPercent); if (_exceedPenaltyAmount != net) { _exceedPenaltyAmount = net; OnPropertyChanged(nameof(ExceedPenaltyAmount)); OnPropertyChanged(); _exceedPenaltyAmountInput = null; OnPropertyChanged(nameof(ExceedPenaltyAmountInput)); } } }
+            /// <summary>
+            /// Unparseable gross text is kept for display but changes no amount.
+            /// </summary>
+            [JsonIgnore] public string ExceedPenaltyAmountWtaxInput { get => _exceedPenaltyAmountWtaxInput ?? Fmt(ExceedPenaltyAmountWtax); set { if (_exceedPenaltyAmountWtaxInput != value) { _exceedPenaltyAmountWtaxInput = value; OnPropertyChanged(); if (double.TryParse(value, out double parsed)) ExceedPenaltyAmountWtax = parsed; } } }
+
+            [JsonIgnore] public double MinimumAmountWtax { get => ZendeRixHelper.TaxCalc(_minimumAmount, _taxPercent, true); set { double net = ZendeRixHelper.ReverseCalc(value, _taxPercent); if (_minimumAmount != net) { _minimumAmount = net; OnPropertyChanged(nameof(MinimumAmount)); OnPropertyChanged(); _minimumAmountInput = null; OnPropertyChanged(nameof(MinimumAmountInput)); } } }
+            [JsonIgnore] public string MinimumAmountWtaxInput { get => _minimumAmountWtaxInput ?? Fmt(MinimumAmountWtax); set { if (_minimumAmountWtaxInput != value) { _minimumAmountWtaxInput = value; OnPropertyChanged(); if (double.TryParse(value, out double parsed)) MinimumAmountWtax = parsed; } } }
+
+            /// <summary>
+            /// IsDefault is written only when true. A missing value reads back as false.
+            /// </summary>
+            public bool ShouldSerializeIsDefault() => _isDefault;
+
+            // Per-slab tax / deposit overrides: only persist when non-zero so the
+            // rental-model defaults remain the fallback when a tier hasn't been tuned.
+            public bool ShouldSerializeTaxPercent() => _taxPercent != 0;
+            public bool ShouldSerializeSecurityDeposit() => _securityDeposit != 0;
+
+            // Per-slab penalty / minimum amount: only persist when non-zero, mirroring the
+            // ShouldSerializeTaxPercent / ShouldSerializeSecurityDeposit pattern above.
+            public bool ShouldSerializeMinimumAmount() => _minimumAmount != 0;
+            /// <summary>
+            /// "Fixed" and empty are both left out and read back as "Fixed" from the field
+            /// initialiser. ResolvePenalty also treats empty as "Fixed".
+            /// </summary>
+            public bool ShouldSerializeExceedPenaltyMode() => !string.IsNullOrEmpty(_exceedPenaltyMode) && _exceedPenaltyMode != "Fixed";
+            public bool ShouldSerializeExceedPenaltyAmount() => _exceedPenaltyAmount != 0;
+
+            /// <summary>
+            /// Every field is copied as is, including the cached input texts.
+            /// </summary>
+            public RentalSlab ShallowCopy() { return (RentalSlab)this.MemberwiseClone(); }
         }
     }
 }

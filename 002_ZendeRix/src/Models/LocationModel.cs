@@ -2,7 +2,7 @@ using ZendeRix.Models.Sealed;
 using System.Text.Json;
 using Microsoft.VisualBasic;
 using ZendeRix.Helper;
-using static ZendeRix.Models.SalesModel;
+using ZendeRix.Models.SalesModel;
 using System;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;

@@ -1,7 +1,7 @@
 using System.Net.NetworkInformation;
 using Newtonsoft.Json;
 using ZendeRix.cs;
-using static ZendeRix.Constants;
+using ZendeRix.Constants;
 using static ZendeRix.cs.PelbeVanServer;
 using static ZendeRix.cs.ZendeRixHelper;
 using static ZendeRix.cs.PelbeVanHelper1;

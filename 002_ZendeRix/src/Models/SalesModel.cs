@@ -24,7 +24,7 @@ using Timer = System.Timers.Timer;
 
 namespace ZendeRix.Models
 {
-    public partial class SalesModel
+    namespace SalesModel
     {
         public partial class BookingSearchModel : INotifyPropertyChanged
         {
@@ -839,33 +839,9 @@ namespace ZendeRix.Models
             private bool _isPrinting = false;
             #region Command
 
-            public ICommand ShowHoldInvoices
-            {
-                get
-                {
-                    // A new command is built on every read. F2InvoiceBtn runs the same action as
-                    // ShowInvoiceMoreOptions.
-                    return new RelayCommand(OnShowHoldInvoicesClick);
-                }
-            }
 
-            private void OnShowHoldInvoicesClick(object obj)
-            {
-                cs.PelbeVanInvoiceHelper2.GetService().ShowHoldInvoices();
-            }
 
-            public ICommand ShowInvoiceMoreOptions
-            {
-                get
-                {
-                    return new RelayCommand(OnShowInvoiceMoreOptionsClick);
-                }
-            }
 
-            private void OnShowInvoiceMoreOptionsClick(object obj)
-            {
-                cs.PelbeVanInvoiceHelper2.GetService().ShowInvoiceMoreOptions();
-            }
             public ICommand F2InvoiceBtn
             {
                 get { return new RelayCommand((e) => { ShowInvoiceMoreOptions.Execute(null); }); }

@@ -11,7 +11,7 @@ using ZendeRix.Constants;
 
 namespace ZendeRix.Models
 {
-    public partial class SalesModel
+    namespace SalesModel
     {
 
         public partial class UnpaidBills : IDisposable, INotifyPropertyChanged

@@ -53,6 +53,12 @@ namespace ZendeRix.Models
 {
     public partial class SettingsModel
     {
+        /// <summary>Database settings read from the settings file.</summary>
+        public static MySqlSettingsMain _mySql = new();
+        /// <summary>The program settings in use.</summary>
+        public static MSet _PelbevanSet = new();
+        /// <summary>Name of the local database (the first entry of the settings file).</summary>
+        public static string localDBName = "";
         public partial class MSet : CommunityToolkit.Mvvm.ComponentModel.ObservableObject, IDisposable
         {
 

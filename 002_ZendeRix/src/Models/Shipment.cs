@@ -16,7 +16,7 @@ using static ZendeRix.ZatcaModel;
 
 namespace ZendeRix.Models
 {
-    public partial class SalesModel
+    namespace SalesModel
     {
         public partial class Shipment : IDisposable, INotifyPropertyChanged
         {

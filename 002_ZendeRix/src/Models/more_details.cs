@@ -25,7 +25,7 @@ using static ZendeRix.cs.ZendeRixHelper;
 using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices.JavaScript;
 using static ZendeRix.Models.ItemsModel;
-using static ZendeRix.Models.SalesModel;
+using ZendeRix.Models.SalesModel;
 using RestSharp;
 using ZendeRix.CloudModels;
 using ZendeRix.PrefixReset;
@@ -3623,37 +3623,6 @@ namespace ZendeRix.Models
             }
 
 
-        /// <summary>
-        /// Points moredetails.UoM at an instance inside qtyUnits, not the saved object, so the
-        /// selection matches one of the listed items by reference. Matching tries name and Conv
-        /// first, then name alone (case-insensitive), then the first unit. If qtyUnits is empty the
-        /// result is null.
-        /// </summary>
-        private void SyncUoMReference(InvoiceDataQtyUnits? savedUoM)
-        {
-            // With nothing saved, the first unit is taken. Only SelectedQtyUnit is raised here,
-            // not IsUomLine or UomDisplayName.
-            if (savedUoM == null)
-            {
-                moredetails.UoM = qtyUnits.FirstOrDefault();
-                OnPropertyChanged(nameof(SelectedQtyUnit));
-                return;
-            }
-
-            moredetails.UoM =
-                qtyUnits.FirstOrDefault(x =>
-                    string.Equals(x.UoM, savedUoM.UoM, StringComparison.OrdinalIgnoreCase) &&
-                    x.Conv == savedUoM.Conv)
-                ??
-                qtyUnits.FirstOrDefault(x =>
-                    string.Equals(x.UoM, savedUoM.UoM, StringComparison.OrdinalIgnoreCase))
-                ??
-                qtyUnits.FirstOrDefault();
-
-            OnPropertyChanged(nameof(SelectedQtyUnit));
-            OnPropertyChanged(nameof(IsUomLine));
-            OnPropertyChanged(nameof(UomDisplayName));
-        }
 }
 
 

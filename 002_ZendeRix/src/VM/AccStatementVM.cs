@@ -5,7 +5,7 @@ using System.Globalization;
 using System.Runtime.CompilerServices;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using static ZendeRix.Constants;
+using ZendeRix.Constants;
 
 namespace ZendeRix.VM;
 

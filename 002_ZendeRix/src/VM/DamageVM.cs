@@ -1,7 +1,7 @@
 using Newtonsoft.Json;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.InvetoryModel;
+using static ZendeRix.Models.InvetoryModel;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

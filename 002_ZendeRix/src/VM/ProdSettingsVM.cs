@@ -1,7 +1,7 @@
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.CompilerServices;
 using CommunityToolkit.Mvvm.ComponentModel;
-using ZendeRix.Models.PProduction;
+using static ZendeRix.Models.PProduction;
 
 namespace ZendeRix.VM;
 

@@ -6,7 +6,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using ZendeRix.cs;
 using ZendeRix.Models;
 using ZendeRix.Models.HrmModel;
-using ZendeRix.Models.PProduction;
+using static ZendeRix.Models.PProduction;
 using Newtonsoft.Json;
 using ZendeRix.Constants;
 

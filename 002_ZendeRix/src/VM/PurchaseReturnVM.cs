@@ -1,4 +1,4 @@
-using ZendeRix.Models.InvetoryModel;
+using static ZendeRix.Models.InvetoryModel;
 using ZendeRix.Models.ShopConfig;
 using ZendeRix.VM.Customer;
 using ZendeRix.VM.Purchase;
@@ -1841,53 +1841,12 @@ AND `Mode` = 'Purchase' {billSearch} AND `Ref` != 'Disable'{PelbeVanBranchScope.
         private Shipment _shipmentx;
 
 
-        private void PurchaseRet_DltClick(InventoryData? obj)
-        {
-            if (obj == null) { return; }
-            RemoveData(obj);
-        }
-
-
-        private async void PurchaseRet_EditClick(InventoryData? obj)
-        {
-            if (obj == null) { return; }
-            await EditData(obj);
-        }
 
         public bool ShouldSerializeShipmentX() { return JsonConvert.SerializeObject(Shipmentx, ZendeRixHelper.JsonSettings) != "{}"; }
 
 
 
 
-        public void PurchaseReturnEdit(InventoryData data)
-        {
-
-            data.IsPurchaseEdit = true;
-            // Calculations are held off while fields are copied and turned on again for the copy.
-            data.AllowCalcs = false;
-            data.AllowSearch = false;
-            data.UIDSearch = data.Item.code;
-            data.NameSearch = data.Item.Name;
-            // The line leaves Data and is edited through a copy in tempData; saving adds it back.
-            tempData = data.ShallowCopy();
-            EnsureTempDataSearchHook();
-            tempData.Item.Name = data.Item.Name;//To prevent canceling mode in searching item name.
-            Data.Remove(x => x.UniqueID == tempData.UniqueID);
-
-            OnDataChanged();
-            tempData.AllowCalcs = true;
-            tempData.IsPurchaseEdit = true;
-            data.AllowPredictPurchaseAmount = true;
-            data.IsItemSelected = true;
-            tempData.IsItemSelected = true;
-            data.ItemSearchPopup = false;
-        }
-
-
-        public void PurchaseReturnAdd(InventoryData data)
-        {
-            
-        }
 
 
         

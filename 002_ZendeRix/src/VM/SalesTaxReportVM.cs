@@ -2,7 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Newtonsoft.Json;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using static ZendeRix.Models.SalesModel;
+using ZendeRix.Models.SalesModel;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

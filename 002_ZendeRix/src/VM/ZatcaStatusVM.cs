@@ -6,7 +6,7 @@ using System.Data;
 using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
-using static ZendeRix.Models.SalesModel;
+using ZendeRix.Models.SalesModel;
 using MySqlX.XDevAPI.Relational;
 using Newtonsoft.Json;
 using RestSharp;

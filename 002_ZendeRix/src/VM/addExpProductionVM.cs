@@ -6,7 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Windows.Input;
-using static ZendeRix.Constants;
+using ZendeRix.Constants;
 using static ZendeRix.Models.PelbevanPref;
 
 namespace ZendeRix.VM

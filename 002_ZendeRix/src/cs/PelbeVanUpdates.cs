@@ -3,9 +3,6 @@ using LiveChartsCore;
 using LiveChartsCore.SkiaSharpView;
 using MySqlConnector;
 using Newtonsoft.Json.Linq;
-using ZendeRix.cs.Backup;
-using ZendeRix.Models.PProduction;
-using ZendeRix.Printings;
 using System.Data;
 using System.IO;
 using System.Net.Http;
@@ -14,11 +11,6 @@ using System.Net.Sockets;
 using System.Reflection.Emit;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using static ZendeRix.cs.PelbeVanLicense;
-using static ZendeRix.Models.HoldBill;
-using static ZendeRix.Models.SyncTables;
-using static ZendeRix.SincHandlers;
-using static ZendeRix.SincHandlers.SincHandlers2;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -28,9 +20,7 @@ using Newtonsoft.Json;
 using ZendeRix.Models;
 using ZendeRix.Helper;
 using ZendeRix.Models.Sealed;
-using static ZendeRix.Models.Sealed.PurchaseOrderSale;
 using static ZendeRix.Models.PProduction;
-using static ZendeRix.Models.General;
 using ZendeRix.Constants;
 using System.Diagnostics;
 
@@ -2436,31 +2426,6 @@ CREATE TABLE IF NOT EXISTS `stock_audit_line` (
         static string? _currentDbName = PelbeVanSettingsHelper.ExtractDataFromConnectionString(PelbeVanDb.strProvider, ZendeRix.Constants.MySqlConnStringNodes.database);
 
 
-        /// <summary>
-        /// Checks if a column exists in the specified table. If it exists, builds an ALTER statement to modify it.
-        /// If it does not exist, builds an ALTER statement to add it.
-        /// </summary>
-        /// <param name="tbl">Table name.</param>
-        /// <param name="column">Column name to add or modify.</param>
-        /// <param name="type">The data type (e.g. INT, VARCHAR(45)).</param>
-        /// <param name="defaultValue">Default value if applicable (or '' for none).</param>
-        /// <param name="extra">Extra definitions (for example, UNSIGNED).</param>
-        /// <param name="position">Position modifier (BEFORE/AFTER or empty).</param>
-        /// <returns>The constructed SQL statement.</returns>
-        private static async Task<string> AddColumnOrAlter(string tbl, string column, string type, string defaultValue, string extra, string position, bool NotNull)
-        {
-            // Builds ADD or MODIFY depending on whether the column exists. The default is always
-            // quoted, for example DEFAULT '0'. Only the text is returned; the caller has to run
-            // it.
-            if (await CheckMysqlCol("", tbl, column) == false)
-            {
-                return $"ALTER TABLE `{tbl}` ADD COLUMN `{column}` {type} {(NotNull ? "NOT NULL" : "")} DEFAULT '{defaultValue}' {extra} {position};";
-            }
-            else
-            {
-                return $"ALTER TABLE `{tbl}` MODIFY COLUMN `{column}` {type} {(NotNull ? "NOT NULL" : "")} DEFAULT '{defaultValue}' {extra} {position};";
-            }
-        }
 
         /// <summary>
         /// Returns a guarded ADD COLUMN that runs only when INFORMATION_SCHEMA shows the column

@@ -1,8 +1,8 @@
 using DocumentFormat.OpenXml.Wordprocessing;
 using ZendeRix.Models;
 using ZendeRix.Models.HrmModel;
-using ZendeRix.Models.InvetoryModel;
-using ZendeRix.Models.ItemsModel;
+using static ZendeRix.Models.InvetoryModel;
+using static ZendeRix.Models.ItemsModel;
 using ZendeRix.Models.SalesModel;
 using System;
 using System.ComponentModel.DataAnnotations.Schema;

@@ -2316,5 +2316,14620 @@ namespace ZendeRix.Properties.language {
                 return ResourceManager.GetString("Box", resourceCulture);
             }
         }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Bprice.
+        /// </summary>
+        public static string Bprice {
+            get {
+                return ResourceManager.GetString("Bprice", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Branch.
+        /// </summary>
+        public static string Branch {
+            get {
+                return ResourceManager.GetString("Branch", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Tuesday.
+        /// </summary>
+        public static string Tuesday {
+            get {
+                return ResourceManager.GetString("Tuesday", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to 2 Label in row.
+        /// </summary>
+        public static string TwoLabelInRow {
+            get {
+                return ResourceManager.GetString("TwoLabelInRow", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to 2 Way Print.
+        /// </summary>
+        public static string TwoWayPrint {
+            get {
+                return ResourceManager.GetString("TwoWayPrint", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to 01:00 AM.
+        /// </summary>
+        public static string TX_0100Am {
+            get {
+                return ResourceManager.GetString("TX_0100Am", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to 01:00 PM.
+        /// </summary>
+        public static string TX_0100Pm {
+            get {
+                return ResourceManager.GetString("TX_0100Pm", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to 02:00 AM.
+        /// </summary>
+        public static string TX_0200Am {
+            get {
+                return ResourceManager.GetString("TX_0200Am", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to 02:00 PM.
+        /// </summary>
+        public static string TX_0200Pm {
+            get {
+                return ResourceManager.GetString("TX_0200Pm", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to 03:00 AM.
+        /// </summary>
+        public static string TX_0300Am {
+            get {
+                return ResourceManager.GetString("TX_0300Am", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to 03:00 PM.
+        /// </summary>
+        public static string TX_0300Pm {
+            get {
+                return ResourceManager.GetString("TX_0300Pm", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to 04:00 AM.
+        /// </summary>
+        public static string TX_0400Am {
+            get {
+                return ResourceManager.GetString("TX_0400Am", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to 04:00 PM.
+        /// </summary>
+        public static string TX_0400Pm {
+            get {
+                return ResourceManager.GetString("TX_0400Pm", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to 05:00 AM.
+        /// </summary>
+        public static string TX_0500Am {
+            get {
+                return ResourceManager.GetString("TX_0500Am", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to 05:00 PM.
+        /// </summary>
+        public static string TX_0500Pm {
+            get {
+                return ResourceManager.GetString("TX_0500Pm", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to 06:00 AM.
+        /// </summary>
+        public static string TX_0600Am {
+            get {
+                return ResourceManager.GetString("TX_0600Am", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to 06:00 PM.
+        /// </summary>
+        public static string TX_0600Pm {
+            get {
+                return ResourceManager.GetString("TX_0600Pm", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to 07:00 AM.
+        /// </summary>
+        public static string TX_0700Am {
+            get {
+                return ResourceManager.GetString("TX_0700Am", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to 07:00 PM.
+        /// </summary>
+        public static string TX_0700Pm {
+            get {
+                return ResourceManager.GetString("TX_0700Pm", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to 08:00 AM.
+        /// </summary>
+        public static string TX_0800Am {
+            get {
+                return ResourceManager.GetString("TX_0800Am", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to 08:00 PM.
+        /// </summary>
+        public static string TX_0800Pm {
+            get {
+                return ResourceManager.GetString("TX_0800Pm", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to 09:00 AM.
+        /// </summary>
+        public static string TX_0900Am {
+            get {
+                return ResourceManager.GetString("TX_0900Am", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to 09:00 PM.
+        /// </summary>
+        public static string TX_0900Pm {
+            get {
+                return ResourceManager.GetString("TX_0900Pm", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to 10:00 AM.
+        /// </summary>
+        public static string TX_1000Am {
+            get {
+                return ResourceManager.GetString("TX_1000Am", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to 10:00 PM.
+        /// </summary>
+        public static string TX_1000Pm {
+            get {
+                return ResourceManager.GetString("TX_1000Pm", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to 11:00 AM.
+        /// </summary>
+        public static string TX_1100Am {
+            get {
+                return ResourceManager.GetString("TX_1100Am", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to 11:00 PM.
+        /// </summary>
+        public static string TX_1100Pm {
+            get {
+                return ResourceManager.GetString("TX_1100Pm", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to 12:00 AM.
+        /// </summary>
+        public static string TX_1200Am {
+            get {
+                return ResourceManager.GetString("TX_1200Am", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to 12:00 PM.
+        /// </summary>
+        public static string TX_1200Pm {
+            get {
+                return ResourceManager.GetString("TX_1200Pm", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to 1 Point Equals To.
+        /// </summary>
+        public static string TX_1PointEqualsTo {
+            get {
+                return ResourceManager.GetString("TX_1PointEqualsTo", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to 1 Point For Every Sale Of.
+        /// </summary>
+        public static string TX_1PointForEverySaleOf {
+            get {
+                return ResourceManager.GetString("TX_1PointForEverySaleOf", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to 24X7 Online Support.
+        /// </summary>
+        public static string TX_24X7OnlineSupport {
+            get {
+                return ResourceManager.GetString("TX_24X7OnlineSupport", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to 24x7 Support.
+        /// </summary>
+        public static string TX_24x7Support {
+            get {
+                return ResourceManager.GetString("TX_24x7Support", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to A1234.
+        /// </summary>
+        public static string TX_A1234 {
+            get {
+                return ResourceManager.GetString("TX_A1234", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Absent.
+        /// </summary>
+        public static string TX_Absent {
+            get {
+                return ResourceManager.GetString("TX_Absent", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Acc.Bal.
+        /// </summary>
+        public static string TX_AccBal {
+            get {
+                return ResourceManager.GetString("TX_AccBal", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Accepted.
+        /// </summary>
+        public static string TX_Accepted {
+            get {
+                return ResourceManager.GetString("TX_Accepted", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Access is limited to cloud hosted branch databases (BRAN...).
+        /// </summary>
+        public static string TX_AccessIsLimitedToCloudHostedBranchDatabasesBran {
+            get {
+                return ResourceManager.GetString("TX_AccessIsLimitedToCloudHostedBranchDatabasesBran", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Account.
+        /// </summary>
+        public static string TX_Account {
+            get {
+                return ResourceManager.GetString("TX_Account", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Account name.
+        /// </summary>
+        public static string TX_AccountName {
+            get {
+                return ResourceManager.GetString("TX_AccountName", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Account Narration.
+        /// </summary>
+        public static string TX_AccountNarration {
+            get {
+                return ResourceManager.GetString("TX_AccountNarration", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Accounts.
+        /// </summary>
+        public static string TX_Accounts {
+            get {
+                return ResourceManager.GetString("TX_Accounts", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Account Sub Groups.
+        /// </summary>
+        public static string TX_AccountSubGroups {
+            get {
+                return ResourceManager.GetString("TX_AccountSubGroups", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to A counter opening is a process of starting a counter in the POS. After a counter is opened..
+        /// </summary>
+        public static string TX_ACounterOpeningIsAProcessOfStartingACounterInTh {
+            get {
+                return ResourceManager.GetString("TX_ACounterOpeningIsAProcessOfStartingACounterInTh", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Act.
+        /// </summary>
+        public static string TX_Act {
+            get {
+                return ResourceManager.GetString("TX_Act", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Action.
+        /// </summary>
+        public static string TX_Action {
+            get {
+                return ResourceManager.GetString("TX_Action", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Actions.
+        /// </summary>
+        public static string TX_Actions {
+            get {
+                return ResourceManager.GetString("TX_Actions", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Active.
+        /// </summary>
+        public static string TX_Active {
+            get {
+                return ResourceManager.GetString("TX_Active", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Active lines.
+        /// </summary>
+        public static string TX_ActiveLines {
+            get {
+                return ResourceManager.GetString("TX_ActiveLines", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Activities.
+        /// </summary>
+        public static string TX_Activities {
+            get {
+                return ResourceManager.GetString("TX_Activities", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Actual Debited Amount.
+        /// </summary>
+        public static string TX_ActualDebitedAmount {
+            get {
+                return ResourceManager.GetString("TX_ActualDebitedAmount", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Actual Qty.
+        /// </summary>
+        public static string TX_ActualQty {
+            get {
+                return ResourceManager.GetString("TX_ActualQty", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Actual Supplier.
+        /// </summary>
+        public static string TX_ActualSupplier {
+            get {
+                return ResourceManager.GetString("TX_ActualSupplier", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to A day opening is a process of starting a new business day in the POS. After a business day ..
+        /// </summary>
+        public static string TX_ADayOpeningIsAProcessOfStartingANewBusinessDayI {
+            get {
+                return ResourceManager.GetString("TX_ADayOpeningIsAProcessOfStartingANewBusinessDayI", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Add.
+        /// </summary>
+        public static string TX_Add {
+            get {
+                return ResourceManager.GetString("TX_Add", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Add Activity.
+        /// </summary>
+        public static string TX_AddActivity {
+            get {
+                return ResourceManager.GetString("TX_AddActivity", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Add Category.
+        /// </summary>
+        public static string TX_AddCategory {
+            get {
+                return ResourceManager.GetString("TX_AddCategory", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Add Department.
+        /// </summary>
+        public static string TX_AddDepartment {
+            get {
+                return ResourceManager.GetString("TX_AddDepartment", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Add Employee Status.
+        /// </summary>
+        public static string TX_AddEmployeeStatus {
+            get {
+                return ResourceManager.GetString("TX_AddEmployeeStatus", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Additional.
+        /// </summary>
+        public static string TX_Additional {
+            get {
+                return ResourceManager.GetString("TX_Additional", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Additional.
+        /// </summary>
+        public static string TX_Additional_2 {
+            get {
+                return ResourceManager.GetString("TX_Additional_2", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Additional Amount.
+        /// </summary>
+        public static string TX_AdditionalAmount {
+            get {
+                return ResourceManager.GetString("TX_AdditionalAmount", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Additional Charges Type.
+        /// </summary>
+        public static string TX_AdditionalChargesType {
+            get {
+                return ResourceManager.GetString("TX_AdditionalChargesType", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Additional Contacts.
+        /// </summary>
+        public static string TX_AdditionalContacts {
+            get {
+                return ResourceManager.GetString("TX_AdditionalContacts", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Additional Expense.
+        /// </summary>
+        public static string TX_AdditionalExpense {
+            get {
+                return ResourceManager.GetString("TX_AdditionalExpense", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Additional Order Types.
+        /// </summary>
+        public static string TX_AdditionalOrderTypes {
+            get {
+                return ResourceManager.GetString("TX_AdditionalOrderTypes", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Additional Time Period.
+        /// </summary>
+        public static string TX_AdditionalTimePeriod {
+            get {
+                return ResourceManager.GetString("TX_AdditionalTimePeriod", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Add Ons.
+        /// </summary>
+        public static string TX_AddOns {
+            get {
+                return ResourceManager.GetString("TX_AddOns", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Address.
+        /// </summary>
+        public static string TX_Address {
+            get {
+                return ResourceManager.GetString("TX_Address", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Address.
+        /// </summary>
+        public static string TX_Address_2 {
+            get {
+                return ResourceManager.GetString("TX_Address_2", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Address:.
+        /// </summary>
+        public static string TX_AddressColon {
+            get {
+                return ResourceManager.GetString("TX_AddressColon", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Address from Contact tab.
+        /// </summary>
+        public static string TX_AddressFromContactTab {
+            get {
+                return ResourceManager.GetString("TX_AddressFromContactTab", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Add to List.
+        /// </summary>
+        public static string TX_AddToList {
+            get {
+                return ResourceManager.GetString("TX_AddToList", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Add To Sales.
+        /// </summary>
+        public static string TX_AddToSales {
+            get {
+                return ResourceManager.GetString("TX_AddToSales", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to ADJ1234.
+        /// </summary>
+        public static string TX_ADJ1234 {
+            get {
+                return ResourceManager.GetString("TX_ADJ1234", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Adjustments.
+        /// </summary>
+        public static string TX_Adjustments {
+            get {
+                return ResourceManager.GetString("TX_Adjustments", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Adjustment Summary.
+        /// </summary>
+        public static string TX_AdjustmentSummary {
+            get {
+                return ResourceManager.GetString("TX_AdjustmentSummary", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Admin API Access Token.
+        /// </summary>
+        public static string TX_AdminApiAccessToken {
+            get {
+                return ResourceManager.GetString("TX_AdminApiAccessToken", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Admin API Access Token will be automatically fetched.
+        /// </summary>
+        public static string TX_AdminApiAccessTokenAutoFetched {
+            get {
+                return ResourceManager.GetString("TX_AdminApiAccessTokenAutoFetched", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Advance.
+        /// </summary>
+        public static string TX_Advance {
+            get {
+                return ResourceManager.GetString("TX_Advance", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Advance.
+        /// </summary>
+        public static string TX_Advance_2 {
+            get {
+                return ResourceManager.GetString("TX_Advance_2", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Advance Amount.
+        /// </summary>
+        public static string TX_AdvanceAmount {
+            get {
+                return ResourceManager.GetString("TX_AdvanceAmount", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Advance Received.
+        /// </summary>
+        public static string TX_AdvanceReceived {
+            get {
+                return ResourceManager.GetString("TX_AdvanceReceived", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to A few defaults we&apos;ll apply to your install. You can change all of these at any time under Configure.
+        /// </summary>
+        public static string TX_AFewDefaultsWeLlApplyToYourInstallYouCanChangeA {
+            get {
+                return ResourceManager.GetString("TX_AFewDefaultsWeLlApplyToYourInstallYouCanChangeA", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Age:.
+        /// </summary>
+        public static string TX_AgeColon {
+            get {
+                return ResourceManager.GetString("TX_AgeColon", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Agent.
+        /// </summary>
+        public static string TX_Agent {
+            get {
+                return ResourceManager.GetString("TX_Agent", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Agent.
+        /// </summary>
+        public static string TX_Agent_2 {
+            get {
+                return ResourceManager.GetString("TX_Agent_2", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Ai &amp; Credit.
+        /// </summary>
+        public static string TX_AiCredit {
+            get {
+                return ResourceManager.GetString("TX_AiCredit", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Alias.
+        /// </summary>
+        public static string TX_Alias {
+            get {
+                return ResourceManager.GetString("TX_Alias", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Alignment.
+        /// </summary>
+        public static string TX_Alignment {
+            get {
+                return ResourceManager.GetString("TX_Alignment", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to All.
+        /// </summary>
+        public static string TX_All {
+            get {
+                return ResourceManager.GetString("TX_All", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to All Absent.
+        /// </summary>
+        public static string TX_AllAbsent {
+            get {
+                return ResourceManager.GetString("TX_AllAbsent", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to All Half Day.
+        /// </summary>
+        public static string TX_AllHalfDay {
+            get {
+                return ResourceManager.GetString("TX_AllHalfDay", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to All Invoice.
+        /// </summary>
+        public static string TX_AllInvoice {
+            get {
+                return ResourceManager.GetString("TX_AllInvoice", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to All Modules At A Glance.
+        /// </summary>
+        public static string TX_AllModulesAtAGlance {
+            get {
+                return ResourceManager.GetString("TX_AllModulesAtAGlance", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Allow invoicing.
+        /// </summary>
+        public static string TX_AllowInvoicing {
+            get {
+                return ResourceManager.GetString("TX_AllowInvoicing", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Allow Purchase.
+        /// </summary>
+        public static string TX_AllowPurchase {
+            get {
+                return ResourceManager.GetString("TX_AllowPurchase", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Allow Round-off In.
+        /// </summary>
+        public static string TX_AllowRoundoffIn {
+            get {
+                return ResourceManager.GetString("TX_AllowRoundoffIn", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Allow Round Off In.
+        /// </summary>
+        public static string TX_AllowRoundOffIn_2 {
+            get {
+                return ResourceManager.GetString("TX_AllowRoundOffIn_2", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to All Present.
+        /// </summary>
+        public static string TX_AllPresent {
+            get {
+                return ResourceManager.GetString("TX_AllPresent", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to All Public Holiday.
+        /// </summary>
+        public static string TX_AllPublicHoliday {
+            get {
+                return ResourceManager.GetString("TX_AllPublicHoliday", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to All Shortcuts.
+        /// </summary>
+        public static string TX_AllShortcuts {
+            get {
+                return ResourceManager.GetString("TX_AllShortcuts", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to All Types.
+        /// </summary>
+        public static string TX_AllTypes {
+            get {
+                return ResourceManager.GetString("TX_AllTypes", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Alternate.
+        /// </summary>
+        public static string TX_Alternate {
+            get {
+                return ResourceManager.GetString("TX_Alternate", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Amazon.
+        /// </summary>
+        public static string TX_Amazon {
+            get {
+                return ResourceManager.GetString("TX_Amazon", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Amazon Region.
+        /// </summary>
+        public static string TX_AmazonRegion {
+            get {
+                return ResourceManager.GetString("TX_AmazonRegion", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Amount.
+        /// </summary>
+        public static string TX_Amount {
+            get {
+                return ResourceManager.GetString("TX_Amount", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Amount.
+        /// </summary>
+        public static string TX_Amount_2 {
+            get {
+                return ResourceManager.GetString("TX_Amount_2", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Amount Due.
+        /// </summary>
+        public static string TX_AmountDue {
+            get {
+                return ResourceManager.GetString("TX_AmountDue", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Amount &gt;=.
+        /// </summary>
+        public static string TX_AmountGreaterEqual {
+            get {
+                return ResourceManager.GetString("TX_AmountGreaterEqual", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Amount Discount.
+        /// </summary>
+        public static string TX_AmountDiscount {
+            get {
+                return ResourceManager.GetString("TX_AmountDiscount", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Quantity Discount.
+        /// </summary>
+        public static string TX_QuantityDiscount {
+            get {
+                return ResourceManager.GetString("TX_QuantityDiscount", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Qty From.
+        /// </summary>
+        public static string TX_QtyFrom {
+            get {
+                return ResourceManager.GetString("TX_QtyFrom", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Qty To.
+        /// </summary>
+        public static string TX_QtyTo {
+            get {
+                return ResourceManager.GetString("TX_QtyTo", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Amount In Words.
+        /// </summary>
+        public static string TX_AmountInWords {
+            get {
+                return ResourceManager.GetString("TX_AmountInWords", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Amounts.
+        /// </summary>
+        public static string TX_Amounts {
+            get {
+                return ResourceManager.GetString("TX_Amounts", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Amount Words.
+        /// </summary>
+        public static string TX_AmountWords {
+            get {
+                return ResourceManager.GetString("TX_AmountWords", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to A new version is released, please update to get new features..
+        /// </summary>
+        public static string TX_ANewVersionIsReleasedPleaseUpdateToGetNewFeatur {
+            get {
+                return ResourceManager.GetString("TX_ANewVersionIsReleasedPleaseUpdateToGetNewFeatur", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Api.
+        /// </summary>
+        public static string TX_Api {
+            get {
+                return ResourceManager.GetString("TX_Api", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to API Endpoint Url.
+        /// </summary>
+        public static string TX_ApiEndpointUrl {
+            get {
+                return ResourceManager.GetString("TX_ApiEndpointUrl", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to API Key.
+        /// </summary>
+        public static string TX_APIKey {
+            get {
+                return ResourceManager.GetString("TX_APIKey", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Api Password.
+        /// </summary>
+        public static string TX_ApiPassword {
+            get {
+                return ResourceManager.GetString("TX_ApiPassword", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to API Secret.
+        /// </summary>
+        public static string TX_APISecret {
+            get {
+                return ResourceManager.GetString("TX_APISecret", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to API Server.
+        /// </summary>
+        public static string TX_APIServer {
+            get {
+                return ResourceManager.GetString("TX_APIServer", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Api Version.
+        /// </summary>
+        public static string TX_ApiVersion {
+            get {
+                return ResourceManager.GetString("TX_ApiVersion", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Api Version (Shopify).
+        /// </summary>
+        public static string TX_ApiVersionShopify {
+            get {
+                return ResourceManager.GetString("TX_ApiVersionShopify", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Applicable On.
+        /// </summary>
+        public static string TX_ApplicableOn {
+            get {
+                return ResourceManager.GetString("TX_ApplicableOn", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Application Id.
+        /// </summary>
+        public static string TX_ApplicationId {
+            get {
+                return ResourceManager.GetString("TX_ApplicationId", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Application Secret.
+        /// </summary>
+        public static string TX_ApplicationSecret {
+            get {
+                return ResourceManager.GetString("TX_ApplicationSecret", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Applies To.
+        /// </summary>
+        public static string TX_AppliesTo {
+            get {
+                return ResourceManager.GetString("TX_AppliesTo", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Apply.
+        /// </summary>
+        public static string TX_Apply {
+            get {
+                return ResourceManager.GetString("TX_Apply", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Click Apply Shift to apply shift to selected user..
+        /// </summary>
+        public static string TX_ApplyShiftTooltip {
+            get {
+                return ResourceManager.GetString("TX_ApplyShiftTooltip", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to App Permissions.
+        /// </summary>
+        public static string TX_AppPermissions {
+            get {
+                return ResourceManager.GetString("TX_AppPermissions", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Approved By.
+        /// </summary>
+        public static string TX_ApprovedBy {
+            get {
+                return ResourceManager.GetString("TX_ApprovedBy", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to April.
+        /// </summary>
+        public static string TX_April {
+            get {
+                return ResourceManager.GetString("TX_April", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Archive.
+        /// </summary>
+        public static string TX_Archive {
+            get {
+                return ResourceManager.GetString("TX_Archive", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Article.
+        /// </summary>
+        public static string TX_Article {
+            get {
+                return ResourceManager.GetString("TX_Article", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Article.
+        /// </summary>
+        public static string TX_Article_2 {
+            get {
+                return ResourceManager.GetString("TX_Article_2", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Article No.
+        /// </summary>
+        public static string TX_ArticleNo {
+            get {
+                return ResourceManager.GetString("TX_ArticleNo", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to A shift opening is a process of starting a new shift in the POS. After a shift is opened, you....
+        /// </summary>
+        public static string TX_AShiftOpeningIsAProcessOfStartingANewShiftInThe {
+            get {
+                return ResourceManager.GetString("TX_AShiftOpeningIsAProcessOfStartingANewShiftInThe", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Assigned To.
+        /// </summary>
+        public static string TX_AssignedTo {
+            get {
+                return ResourceManager.GetString("TX_AssignedTo", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Assignment.
+        /// </summary>
+        public static string TX_Assignment {
+            get {
+                return ResourceManager.GetString("TX_Assignment", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Attachments.
+        /// </summary>
+        public static string TX_Attachments {
+            get {
+                return ResourceManager.GetString("TX_Attachments", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Attendance Register.
+        /// </summary>
+        public static string TX_AttendanceRegister {
+            get {
+                return ResourceManager.GetString("TX_AttendanceRegister", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Attendance Report.
+        /// </summary>
+        public static string TX_AttendanceReport {
+            get {
+                return ResourceManager.GetString("TX_AttendanceReport", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Audio Message.
+        /// </summary>
+        public static string TX_AudioMessage {
+            get {
+                return ResourceManager.GetString("TX_AudioMessage", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to August.
+        /// </summary>
+        public static string TX_August {
+            get {
+                return ResourceManager.GetString("TX_August", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Auto.
+        /// </summary>
+        public static string TX_Auto {
+            get {
+                return ResourceManager.GetString("TX_Auto", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Auto Checkout.
+        /// </summary>
+        public static string TX_AutoCheckout {
+            get {
+                return ResourceManager.GetString("TX_AutoCheckout", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Auto Checkout Description.
+        /// </summary>
+        public static string TX_AutoCheckoutDesc {
+            get {
+                return ResourceManager.GetString("TX_AutoCheckoutDesc", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Auto Checkout Hours.
+        /// </summary>
+        public static string TX_AutoCheckoutHours {
+            get {
+                return ResourceManager.GetString("TX_AutoCheckoutHours", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Auto Closing lets you take the daily stock of all the shops by scanning the items present in the shop..
+        /// </summary>
+        public static string TX_AutoClosingDescription {
+            get {
+                return ResourceManager.GetString("TX_AutoClosingDescription", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Auto link by SKU.
+        /// </summary>
+        public static string TX_AutoLinkBySku {
+            get {
+                return ResourceManager.GetString("TX_AutoLinkBySku", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Automobile/Computer Shops/Mobile Shops/Transportation.
+        /// </summary>
+        public static string TX_AutomobileComputerShopsMobileShopsTransportatio {
+            get {
+                return ResourceManager.GetString("TX_AutomobileComputerShopsMobileShopsTransportatio", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Auto Translate.
+        /// </summary>
+        public static string TX_AutoTranslate {
+            get {
+                return ResourceManager.GetString("TX_AutoTranslate", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Available.
+        /// </summary>
+        public static string TX_Available {
+            get {
+                return ResourceManager.GetString("TX_Available", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to A variant type is a product attribute like size, color, style, package types etc..
+        /// </summary>
+        public static string TX_AVariantTypeIsAProductAttributeLikeSizeColorSty {
+            get {
+                return ResourceManager.GetString("TX_AVariantTypeIsAProductAttributeLikeSizeColorSty", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Average In-Time.
+        /// </summary>
+        public static string TX_AverageInTime {
+            get {
+                return ResourceManager.GetString("TX_AverageInTime", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Average Out-Time.
+        /// </summary>
+        public static string TX_AverageOutTime {
+            get {
+                return ResourceManager.GetString("TX_AverageOutTime", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Average Working Hour.
+        /// </summary>
+        public static string TX_AverageWorkingHour {
+            get {
+                return ResourceManager.GetString("TX_AverageWorkingHour", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to B1234.
+        /// </summary>
+        public static string TX_B1234 {
+            get {
+                return ResourceManager.GetString("TX_B1234", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Backup your data at any time with one click..
+        /// </summary>
+        public static string TX_BackupDescription {
+            get {
+                return ResourceManager.GetString("TX_BackupDescription", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Bal.
+        /// </summary>
+        public static string TX_Bal {
+            get {
+                return ResourceManager.GetString("TX_Bal", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Balance.
+        /// </summary>
+        public static string TX_Balance {
+            get {
+                return ResourceManager.GetString("TX_Balance", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Balance.
+        /// </summary>
+        public static string TX_Balance_2 {
+            get {
+                return ResourceManager.GetString("TX_Balance_2", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Balance.
+        /// </summary>
+        public static string TX_Balance_3 {
+            get {
+                return ResourceManager.GetString("TX_Balance_3", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Balance Staff Salary.
+        /// </summary>
+        public static string TX_BalanceStaffSalary {
+            get {
+                return ResourceManager.GetString("TX_BalanceStaffSalary", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Bank.
+        /// </summary>
+        public static string TX_Bank {
+            get {
+                return ResourceManager.GetString("TX_Bank", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Bank Date.
+        /// </summary>
+        public static string TX_BankDate {
+            get {
+                return ResourceManager.GetString("TX_BankDate", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Bank Details.
+        /// </summary>
+        public static string TX_BankDetails {
+            get {
+                return ResourceManager.GetString("TX_BankDetails", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Barcode.
+        /// </summary>
+        public static string TX_Barcode {
+            get {
+                return ResourceManager.GetString("TX_Barcode", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Barcode Is Unique.
+        /// </summary>
+        public static string TX_BarcodeIsUnique {
+            get {
+                return ResourceManager.GetString("TX_BarcodeIsUnique", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Barcode Prefix.
+        /// </summary>
+        public static string TX_BarcodePrefix {
+            get {
+                return ResourceManager.GetString("TX_BarcodePrefix", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Raw Barcode (EAN 13).
+        /// </summary>
+        public static string TX_BarcodeRaw {
+            get {
+                return ResourceManager.GetString("TX_BarcodeRaw", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Barcode Raw Type.
+        /// </summary>
+        public static string TX_BarcodeRawType {
+            get {
+                return ResourceManager.GetString("TX_BarcodeRawType", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Barcode UID.
+        /// </summary>
+        public static string TX_BarcodeUid {
+            get {
+                return ResourceManager.GetString("TX_BarcodeUid", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Base Salary.
+        /// </summary>
+        public static string TX_BaseSalary {
+            get {
+                return ResourceManager.GetString("TX_BaseSalary", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Base Unit.
+        /// </summary>
+        public static string TX_BaseUnit {
+            get {
+                return ResourceManager.GetString("TX_BaseUnit", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Base URL.
+        /// </summary>
+        public static string TX_BaseURL {
+            get {
+                return ResourceManager.GetString("TX_BaseURL", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Basic Details.
+        /// </summary>
+        public static string TX_BasicDetails {
+            get {
+                return ResourceManager.GetString("TX_BasicDetails", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Basic Info.
+        /// </summary>
+        public static string TX_BasicInfo {
+            get {
+                return ResourceManager.GetString("TX_BasicInfo", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Basic Salary:.
+        /// </summary>
+        public static string TX_BasicSalaryColon {
+            get {
+                return ResourceManager.GetString("TX_BasicSalaryColon", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Batch.
+        /// </summary>
+        public static string TX_Batch {
+            get {
+                return ResourceManager.GetString("TX_Batch", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Batch No.
+        /// </summary>
+        public static string TX_BatchNo {
+            get {
+                return ResourceManager.GetString("TX_BatchNo", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to BCD.
+        /// </summary>
+        public static string TX_BCD {
+            get {
+                return ResourceManager.GetString("TX_BCD", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to BCD COM Port.
+        /// </summary>
+        public static string TX_BCDCOMPort {
+            get {
+                return ResourceManager.GetString("TX_BCDCOMPort", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to BCD Description.
+        /// </summary>
+        public static string TX_BCDDescription {
+            get {
+                return ResourceManager.GetString("TX_BCDDescription", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to BCD Length.
+        /// </summary>
+        public static string TX_BCDLength {
+            get {
+                return ResourceManager.GetString("TX_BCDLength", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Benefits.
+        /// </summary>
+        public static string TX_Benefits {
+            get {
+                return ResourceManager.GetString("TX_Benefits", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Bill.
+        /// </summary>
+        public static string TX_Bill {
+            get {
+                return ResourceManager.GetString("TX_Bill", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Bill.
+        /// </summary>
+        public static string TX_Bill_2 {
+            get {
+                return ResourceManager.GetString("TX_Bill_2", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Biller.
+        /// </summary>
+        public static string TX_Biller {
+            get {
+                return ResourceManager.GetString("TX_Biller", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Biller Agent.
+        /// </summary>
+        public static string TX_BillerAgent {
+            get {
+                return ResourceManager.GetString("TX_BillerAgent", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Bill Mode.
+        /// </summary>
+        public static string TX_BillMode {
+            get {
+                return ResourceManager.GetString("TX_BillMode", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Bill Summary.
+        /// </summary>
+        public static string TX_BillSummary {
+            get {
+                return ResourceManager.GetString("TX_BillSummary", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Biometric Access Control Module.
+        /// </summary>
+        public static string TX_BiometricAccessControl {
+            get {
+                return ResourceManager.GetString("TX_BiometricAccessControl", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Biriyani.
+        /// </summary>
+        public static string TX_Biriyani {
+            get {
+                return ResourceManager.GetString("TX_Biriyani", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Blood:.
+        /// </summary>
+        public static string TX_BloodColon {
+            get {
+                return ResourceManager.GetString("TX_BloodColon", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Body (Please use merge tags like {FULLNAME}, {MOBILE}, {EMAIL}, {COMPANY_NAME}, {SOURCE}, {DATE} to construct messages).
+        /// </summary>
+        public static string TX_BodyMergeTagsFullNameMobileEmailCompanyNameSour {
+            get {
+                return ResourceManager.GetString("TX_BodyMergeTagsFullNameMobileEmailCompanyNameSour", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Bold.
+        /// </summary>
+        public static string TX_Bold {
+            get {
+                return ResourceManager.GetString("TX_Bold", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Bonus:.
+        /// </summary>
+        public static string TX_BonusColon {
+            get {
+                return ResourceManager.GetString("TX_BonusColon", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Border Thickness.
+        /// </summary>
+        public static string TX_BorderThickness {
+            get {
+                return ResourceManager.GetString("TX_BorderThickness", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Bottom.
+        /// </summary>
+        public static string TX_Bottom {
+            get {
+                return ResourceManager.GetString("TX_Bottom", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Bottom Left.
+        /// </summary>
+        public static string TX_BottomLeft {
+            get {
+                return ResourceManager.GetString("TX_BottomLeft", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Bottom Right.
+        /// </summary>
+        public static string TX_BottomRight {
+            get {
+                return ResourceManager.GetString("TX_BottomRight", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to B Price with Tax.
+        /// </summary>
+        public static string TX_BPricewithTax {
+            get {
+                return ResourceManager.GetString("TX_BPricewithTax", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Branch ID:.
+        /// </summary>
+        public static string TX_BranchIDColon {
+            get {
+                return ResourceManager.GetString("TX_BranchIDColon", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Brand.
+        /// </summary>
+        public static string TX_Brand {
+            get {
+                return ResourceManager.GetString("TX_Brand", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Brand.
+        /// </summary>
+        public static string TX_Brand_2 {
+            get {
+                return ResourceManager.GetString("TX_Brand_2", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Building Number.
+        /// </summary>
+        public static string TX_BuildingNumber {
+            get {
+                return ResourceManager.GetString("TX_BuildingNumber", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Buisness Category.
+        /// </summary>
+        public static string TX_BuisnessCategory {
+            get {
+                return ResourceManager.GetString("TX_BuisnessCategory", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Bundle Description.
+        /// </summary>
+        public static string TX_BundleDescription {
+            get {
+                return ResourceManager.GetString("TX_BundleDescription", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Bundle Pieces.
+        /// </summary>
+        public static string TX_BundlePieces {
+            get {
+                return ResourceManager.GetString("TX_BundlePieces", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Bundle Price.
+        /// </summary>
+        public static string TX_BundlePrice {
+            get {
+                return ResourceManager.GetString("TX_BundlePrice", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Business day is already opened..
+        /// </summary>
+        public static string TX_BusinessDayIsAlreadyOpened {
+            get {
+                return ResourceManager.GetString("TX_BusinessDayIsAlreadyOpened", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Business Details.
+        /// </summary>
+        public static string TX_BusinessDetails {
+            get {
+                return ResourceManager.GetString("TX_BusinessDetails", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Business Info.
+        /// </summary>
+        public static string TX_BusinessInfo {
+            get {
+                return ResourceManager.GetString("TX_BusinessInfo", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Buying.
+        /// </summary>
+        public static string TX_Buying {
+            get {
+                return ResourceManager.GetString("TX_Buying", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Buying Price.
+        /// </summary>
+        public static string TX_BuyingPrice {
+            get {
+                return ResourceManager.GetString("TX_BuyingPrice", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Buying Price.
+        /// </summary>
+        public static string TX_BuyingPrice_2 {
+            get {
+                return ResourceManager.GetString("TX_BuyingPrice_2", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Buying Unit Total.
+        /// </summary>
+        public static string TX_BuyingUnitTotal {
+            get {
+                return ResourceManager.GetString("TX_BuyingUnitTotal", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Buy Price.
+        /// </summary>
+        public static string TX_BuyPrice {
+            get {
+                return ResourceManager.GetString("TX_BuyPrice", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to By-products.
+        /// </summary>
+        public static string TX_Byproducts {
+            get {
+                return ResourceManager.GetString("TX_Byproducts", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to By-Products.
+        /// </summary>
+        public static string TX_ByProducts_2 {
+            get {
+                return ResourceManager.GetString("TX_ByProducts_2", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to C1234.
+        /// </summary>
+        public static string TX_C1234 {
+            get {
+                return ResourceManager.GetString("TX_C1234", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Cache Limit (MB).
+        /// </summary>
+        public static string TX_CacheLimitMb {
+            get {
+                return ResourceManager.GetString("TX_CacheLimitMb", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Cafe/Restaurant/Coffee Shop/Food Trucks/Buffet/Pubs/Bar..
+        /// </summary>
+        public static string TX_CafeRestaurantCoffeeShopFoodTrucksBuffetPubsBar {
+            get {
+                return ResourceManager.GetString("TX_CafeRestaurantCoffeeShopFoodTrucksBuffetPubsBar", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Calls, Meetings and Tasks Assigned to You.
+        /// </summary>
+        public static string TX_CallsMeetingsAndTasksAssignedToYou {
+            get {
+                return ResourceManager.GetString("TX_CallsMeetingsAndTasksAssignedToYou", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Calls, Meetings and Tasks Scheduled for You (Overdue First).
+        /// </summary>
+        public static string TX_CallsMeetingsAndTasksScheduledForYouOverdueFirs {
+            get {
+                return ResourceManager.GetString("TX_CallsMeetingsAndTasksScheduledForYouOverdueFirs", resourceCulture);
+            }
+        }
+        
+        public static string TX_Cancel {
+            get {
+                return ResourceManager.GetString("TX_Cancel", resourceCulture);
+            }
+        }
+        
+        public static string TX_Cancelled {
+            get {
+                return ResourceManager.GetString("TX_Cancelled", resourceCulture);
+            }
+        }
+        
+        public static string TX_CancelledItems {
+            get {
+                return ResourceManager.GetString("TX_CancelledItems", resourceCulture);
+            }
+        }
+        
+        public static string TX_CaptureContactDetailsOwnershipAndPipelineStatus {
+            get {
+                return ResourceManager.GetString("TX_CaptureContactDetailsOwnershipAndPipelineStatus", resourceCulture);
+            }
+        }
+        
+        public static string TX_Card {
+            get {
+                return ResourceManager.GetString("TX_Card", resourceCulture);
+            }
+        }
+        
+        public static string TX_Card_2 {
+            get {
+                return ResourceManager.GetString("TX_Card_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_CardNo {
+            get {
+                return ResourceManager.GetString("TX_CardNo", resourceCulture);
+            }
+        }
+        
+        public static string TX_CardPayment {
+            get {
+                return ResourceManager.GetString("TX_CardPayment", resourceCulture);
+            }
+        }
+        
+        public static string TX_CardsShowLiveOverviewFromEachBranchSDatabaseCli {
+            get {
+                return ResourceManager.GetString("TX_CardsShowLiveOverviewFromEachBranchSDatabaseCli", resourceCulture);
+            }
+        }
+        
+        public static string TX_Cart {
+            get {
+                return ResourceManager.GetString("TX_Cart", resourceCulture);
+            }
+        }
+        
+        public static string TX_Cash {
+            get {
+                return ResourceManager.GetString("TX_Cash", resourceCulture);
+            }
+        }
+        
+        public static string TX_Cash_2 {
+            get {
+                return ResourceManager.GetString("TX_Cash_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_Cash_3 {
+            get {
+                return ResourceManager.GetString("TX_Cash_3", resourceCulture);
+            }
+        }
+        
+        public static string TX_CashPaid {
+            get {
+                return ResourceManager.GetString("TX_CashPaid", resourceCulture);
+            }
+        }
+        
+        public static string TX_Cat {
+            get {
+                return ResourceManager.GetString("TX_Cat", resourceCulture);
+            }
+        }
+        
+        public static string TX_CatalogSale {
+            get {
+                return ResourceManager.GetString("TX_CatalogSale", resourceCulture);
+            }
+        }
+        
+        public static string TX_Categories {
+            get {
+                return ResourceManager.GetString("TX_Categories", resourceCulture);
+            }
+        }
+        
+        public static string TX_Category {
+            get {
+                return ResourceManager.GetString("TX_Category", resourceCulture);
+            }
+        }
+        
+        public static string TX_CategoryLabelAlign {
+            get {
+                return ResourceManager.GetString("TX_CategoryLabelAlign", resourceCulture);
+            }
+        }
+        
+        public static string TX_CategoryLabelAlignPorc {
+            get {
+                return ResourceManager.GetString("TX_CategoryLabelAlignPorc", resourceCulture);
+            }
+        }
+        
+        public static string TX_CccPaid {
+            get {
+                return ResourceManager.GetString("TX_CccPaid", resourceCulture);
+            }
+        }
+        
+        public static string TX_Center {
+            get {
+                return ResourceManager.GetString("TX_Center", resourceCulture);
+            }
+        }
+        
+        public static string TX_CentralDashboard {
+            get {
+                return ResourceManager.GetString("TX_CentralDashboard", resourceCulture);
+            }
+        }
+        
+        public static string TX_CentralSyncId {
+            get {
+                return ResourceManager.GetString("TX_CentralSyncId", resourceCulture);
+            }
+        }
+        
+        public static string TX_Ceo {
+            get {
+                return ResourceManager.GetString("TX_Ceo", resourceCulture);
+            }
+        }
+        
+        public static string TX_CertficateTemplate {
+            get {
+                return ResourceManager.GetString("TX_CertficateTemplate", resourceCulture);
+            }
+        }
+        
+        public static string TX_Cess {
+            get {
+                return ResourceManager.GetString("TX_Cess", resourceCulture);
+            }
+        }
+        
+        public static string TX_Cess_2 {
+            get {
+                return ResourceManager.GetString("TX_Cess_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_CESSDescription {
+            get {
+                return ResourceManager.GetString("TX_CESSDescription", resourceCulture);
+            }
+        }
+        
+        public static string TX_CessMore {
+            get {
+                return ResourceManager.GetString("TX_CessMore", resourceCulture);
+            }
+        }
+        
+        public static string TX_Cgst {
+            get {
+                return ResourceManager.GetString("TX_Cgst", resourceCulture);
+            }
+        }
+        
+        public static string TX_Change {
+            get {
+                return ResourceManager.GetString("TX_Change", resourceCulture);
+            }
+        }
+        
+        public static string TX_ChangedBy {
+            get {
+                return ResourceManager.GetString("TX_ChangedBy", resourceCulture);
+            }
+        }
+        
+        public static string TX_ChangeImage {
+            get {
+                return ResourceManager.GetString("TX_ChangeImage", resourceCulture);
+            }
+        }
+        
+        public static string TX_ChangePayment {
+            get {
+                return ResourceManager.GetString("TX_ChangePayment", resourceCulture);
+            }
+        }
+        
+        public static string TX_ChangePaymentMethod {
+            get {
+                return ResourceManager.GetString("TX_ChangePaymentMethod", resourceCulture);
+            }
+        }
+        
+        public static string TX_ChangeQuantity {
+            get {
+                return ResourceManager.GetString("TX_ChangeQuantity", resourceCulture);
+            }
+        }
+        
+        public static string TX_ChangesApplyImmediatelyPressSaveToPersist {
+            get {
+                return ResourceManager.GetString("TX_ChangesApplyImmediatelyPressSaveToPersist", resourceCulture);
+            }
+        }
+        
+        public static string TX_Character {
+            get {
+                return ResourceManager.GetString("TX_Character", resourceCulture);
+            }
+        }
+        
+        public static string TX_Checkbox {
+            get {
+                return ResourceManager.GetString("TX_Checkbox", resourceCulture);
+            }
+        }
+        
+        public static string TX_CheckInCol {
+            get {
+                return ResourceManager.GetString("TX_CheckInCol", resourceCulture);
+            }
+        }
+        
+        public static string TX_CheckInDevice {
+            get {
+                return ResourceManager.GetString("TX_CheckInDevice", resourceCulture);
+            }
+        }
+        
+        public static string TX_CheckinDevice_2 {
+            get {
+                return ResourceManager.GetString("TX_CheckinDevice_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_CheckingInterval {
+            get {
+                return ResourceManager.GetString("TX_CheckingInterval", resourceCulture);
+            }
+        }
+        
+        public static string TX_CheckInUpper {
+            get {
+                return ResourceManager.GetString("TX_CheckInUpper", resourceCulture);
+            }
+        }
+        
+        public static string TX_CheckOutCol {
+            get {
+                return ResourceManager.GetString("TX_CheckOutCol", resourceCulture);
+            }
+        }
+        
+        public static string TX_CheckoutDevice {
+            get {
+                return ResourceManager.GetString("TX_CheckoutDevice", resourceCulture);
+            }
+        }
+        
+        public static string TX_CheckOutDeviceID {
+            get {
+                return ResourceManager.GetString("TX_CheckOutDeviceID", resourceCulture);
+            }
+        }
+        
+        public static string TX_CheckOutUpper {
+            get {
+                return ResourceManager.GetString("TX_CheckOutUpper", resourceCulture);
+            }
+        }
+        
+        public static string TX_CheckRequest {
+            get {
+                return ResourceManager.GetString("TX_CheckRequest", resourceCulture);
+            }
+        }
+        
+        public static string TX_ChemicalsFoodAutomobilesPharmaceuticalsClothing {
+            get {
+                return ResourceManager.GetString("TX_ChemicalsFoodAutomobilesPharmaceuticalsClothing", resourceCulture);
+            }
+        }
+        
+        public static string TX_ChequeDate {
+            get {
+                return ResourceManager.GetString("TX_ChequeDate", resourceCulture);
+            }
+        }
+        
+        public static string TX_Cheques {
+            get {
+                return ResourceManager.GetString("TX_Cheques", resourceCulture);
+            }
+        }
+        
+        public static string TX_Chicken {
+            get {
+                return ResourceManager.GetString("TX_Chicken", resourceCulture);
+            }
+        }
+        
+        public static string TX_Child {
+            get {
+                return ResourceManager.GetString("TX_Child", resourceCulture);
+            }
+        }
+        
+        public static string TX_ChildPopupDescription {
+            get {
+                return ResourceManager.GetString("TX_ChildPopupDescription", resourceCulture);
+            }
+        }
+        
+        public static string TX_ChoosePackage {
+            get {
+                return ResourceManager.GetString("TX_ChoosePackage", resourceCulture);
+            }
+        }
+        
+        public static string TX_ChooseVariant {
+            get {
+                return ResourceManager.GetString("TX_ChooseVariant", resourceCulture);
+            }
+        }
+        
+        public static string TX_ChooseWherePelbeVanFitsForYou {
+            get {
+                return ResourceManager.GetString("TX_ChooseWherePelbeVanFitsForYou", resourceCulture);
+            }
+        }
+        
+        public static string TX_ChooseWherePelbeVanShouldStoreYourDataYouCanSetUpA {
+            get {
+                return ResourceManager.GetString("TX_ChooseWherePelbeVanShouldStoreYourDataYouCanSetUpA", resourceCulture);
+            }
+        }
+        
+        public static string TX_City {
+            get {
+                return ResourceManager.GetString("TX_City", resourceCulture);
+            }
+        }
+        
+        public static string TX_ClassicView {
+            get {
+                return ResourceManager.GetString("TX_ClassicView", resourceCulture);
+            }
+        }
+        
+        public static string TX_ClearCancelCurrentSelection {
+            get {
+                return ResourceManager.GetString("TX_ClearCancelCurrentSelection", resourceCulture);
+            }
+        }
+        
+        public static string TX_ClearDeviceLogsAfterSync {
+            get {
+                return ResourceManager.GetString("TX_ClearDeviceLogsAfterSync", resourceCulture);
+            }
+        }
+        
+        public static string TX_ClearSelectionTooltip {
+            get {
+                return ResourceManager.GetString("TX_ClearSelectionTooltip", resourceCulture);
+            }
+        }
+        
+        public static string TX_ClearWageTypeTooltip {
+            get {
+                return ResourceManager.GetString("TX_ClearWageTypeTooltip", resourceCulture);
+            }
+        }
+        
+        public static string TX_ClickAddLeadToCreateYourFirstLead {
+            get {
+                return ResourceManager.GetString("TX_ClickAddLeadToCreateYourFirstLead", resourceCulture);
+            }
+        }
+        
+        public static string TX_ChannelID {
+            get {
+                return ResourceManager.GetString("TX_ChannelID", resourceCulture);
+            }
+        }
+        
+        public static string TX_ClientID {
+            get {
+                return ResourceManager.GetString("TX_ClientID", resourceCulture);
+            }
+        }
+        
+        public static string TX_ClientSecret {
+            get {
+                return ResourceManager.GetString("TX_ClientSecret", resourceCulture);
+            }
+        }
+        
+        public static string TX_Close {
+            get {
+                return ResourceManager.GetString("TX_Close", resourceCulture);
+            }
+        }
+        
+        public static string TX_ClosedCounters {
+            get {
+                return ResourceManager.GetString("TX_ClosedCounters", resourceCulture);
+            }
+        }
+        
+        public static string TX_CloseShift {
+            get {
+                return ResourceManager.GetString("TX_CloseShift", resourceCulture);
+            }
+        }
+        
+        public static string TX_Closing {
+            get {
+                return ResourceManager.GetString("TX_Closing", resourceCulture);
+            }
+        }
+        
+        public static string TX_CloudSync {
+            get {
+                return ResourceManager.GetString("TX_CloudSync", resourceCulture);
+            }
+        }
+        
+        public static string TX_Code {
+            get {
+                return ResourceManager.GetString("TX_Code", resourceCulture);
+            }
+        }
+        
+        public static string TX_Code_2 {
+            get {
+                return ResourceManager.GetString("TX_Code_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_CodeUid {
+            get {
+                return ResourceManager.GetString("TX_CodeUid", resourceCulture);
+            }
+        }
+        
+        public static string TX_Color {
+            get {
+                return ResourceManager.GetString("TX_Color", resourceCulture);
+            }
+        }
+        
+        public static string TX_Color_2 {
+            get {
+                return ResourceManager.GetString("TX_Color_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_Colour {
+            get {
+                return ResourceManager.GetString("TX_Colour", resourceCulture);
+            }
+        }
+        
+        public static string TX_Columns {
+            get {
+                return ResourceManager.GetString("TX_Columns", resourceCulture);
+            }
+        }
+        
+        public static string TX_ColumnSettings {
+            get {
+                return ResourceManager.GetString("TX_ColumnSettings", resourceCulture);
+            }
+        }
+        
+        public static string TX_ColumnWidth {
+            get {
+                return ResourceManager.GetString("TX_ColumnWidth", resourceCulture);
+            }
+        }
+        
+        public static string TX_ComboPrice {
+            get {
+                return ResourceManager.GetString("TX_ComboPrice", resourceCulture);
+            }
+        }
+        
+        public static string TX_Commission {
+            get {
+                return ResourceManager.GetString("TX_Commission", resourceCulture);
+            }
+        }
+        
+        public static string TX_CommissionAccount {
+            get {
+                return ResourceManager.GetString("TX_CommissionAccount", resourceCulture);
+            }
+        }
+        
+        public static string TX_CommonName {
+            get {
+                return ResourceManager.GetString("TX_CommonName", resourceCulture);
+            }
+        }
+        
+        public static string TX_Company {
+            get {
+                return ResourceManager.GetString("TX_Company", resourceCulture);
+            }
+        }
+        
+        public static string TX_CompanyLeaves {
+            get {
+                return ResourceManager.GetString("TX_CompanyLeaves", resourceCulture);
+            }
+        }
+        
+        public static string TX_ComplaintDetails {
+            get {
+                return ResourceManager.GetString("TX_ComplaintDetails", resourceCulture);
+            }
+        }
+        
+        public static string TX_Complaints {
+            get {
+                return ResourceManager.GetString("TX_Complaints", resourceCulture);
+            }
+        }
+        
+        public static string TX_ComplaintStatusHistory {
+            get {
+                return ResourceManager.GetString("TX_ComplaintStatusHistory", resourceCulture);
+            }
+        }
+        
+        public static string TX_Completed {
+            get {
+                return ResourceManager.GetString("TX_Completed", resourceCulture);
+            }
+        }
+        
+        public static string TX_ComplianceCSID {
+            get {
+                return ResourceManager.GetString("TX_ComplianceCSID", resourceCulture);
+            }
+        }
+        
+        public static string TX_Components {
+            get {
+                return ResourceManager.GetString("TX_Components", resourceCulture);
+            }
+        }
+        
+        public static string TX_ComponentsOutline {
+            get {
+                return ResourceManager.GetString("TX_ComponentsOutline", resourceCulture);
+            }
+        }
+        
+        public static string TX_ComponentsVisibility {
+            get {
+                return ResourceManager.GetString("TX_ComponentsVisibility", resourceCulture);
+            }
+        }
+        
+        public static string TX_Confidence {
+            get {
+                return ResourceManager.GetString("TX_Confidence", resourceCulture);
+            }
+        }
+        
+        public static string TX_Confirm {
+            get {
+                return ResourceManager.GetString("TX_Confirm", resourceCulture);
+            }
+        }
+        
+        public static string TX_CongratulationsPelbeVanIsNowReadyToPowerYourBusine {
+            get {
+                return ResourceManager.GetString("TX_CongratulationsPelbeVanIsNowReadyToPowerYourBusine", resourceCulture);
+            }
+        }
+        
+        public static string TX_ConnectedToCloud {
+            get {
+                return ResourceManager.GetString("TX_ConnectedToCloud", resourceCulture);
+            }
+        }
+        
+        public static string TX_Connection {
+            get {
+                return ResourceManager.GetString("TX_Connection", resourceCulture);
+            }
+        }
+        
+        public static string TX_Contact {
+            get {
+                return ResourceManager.GetString("TX_Contact", resourceCulture);
+            }
+        }
+        
+        public static string TX_Contact918001070000ForAssistance {
+            get {
+                return ResourceManager.GetString("TX_Contact918001070000ForAssistance", resourceCulture);
+            }
+        }
+        
+        public static string TX_ContactInfo {
+            get {
+                return ResourceManager.GetString("TX_ContactInfo", resourceCulture);
+            }
+        }
+        
+        public static string TX_ContactPerson {
+            get {
+                return ResourceManager.GetString("TX_ContactPerson", resourceCulture);
+            }
+        }
+        
+        public static string TX_ContentAlignment {
+            get {
+                return ResourceManager.GetString("TX_ContentAlignment", resourceCulture);
+            }
+        }
+        
+        public static string TX_ContentPadding {
+            get {
+                return ResourceManager.GetString("TX_ContentPadding", resourceCulture);
+            }
+        }
+        
+        public static string TX_Continues {
+            get {
+                return ResourceManager.GetString("TX_Continues", resourceCulture);
+            }
+        }
+        
+        public static string TX_ControlWhichFieldsReceiveFocusAsYouTabThroughTh {
+            get {
+                return ResourceManager.GetString("TX_ControlWhichFieldsReceiveFocusAsYouTabThroughTh", resourceCulture);
+            }
+        }
+        
+        public static string TX_Converted {
+            get {
+                return ResourceManager.GetString("TX_Converted", resourceCulture);
+            }
+        }
+        
+        public static string TX_ConveyanceColon {
+            get {
+                return ResourceManager.GetString("TX_ConveyanceColon", resourceCulture);
+            }
+        }
+        
+        public static string TX_Cost {
+            get {
+                return ResourceManager.GetString("TX_Cost", resourceCulture);
+            }
+        }
+        
+        public static string TX_CostCenter {
+            get {
+                return ResourceManager.GetString("TX_CostCenter", resourceCulture);
+            }
+        }
+        
+        public static string TX_CostCentreDetails {
+            get {
+                return ResourceManager.GetString("TX_CostCentreDetails", resourceCulture);
+            }
+        }
+        
+        public static string TX_CostOrBuyingPrice {
+            get {
+                return ResourceManager.GetString("TX_CostOrBuyingPrice", resourceCulture);
+            }
+        }
+        
+        public static string TX_CostWithtax {
+            get {
+                return ResourceManager.GetString("TX_CostWithtax", resourceCulture);
+            }
+        }
+        
+        public static string TX_CostWTax {
+            get {
+                return ResourceManager.GetString("TX_CostWTax", resourceCulture);
+            }
+        }
+        
+        public static string TX_Count {
+            get {
+                return ResourceManager.GetString("TX_Count", resourceCulture);
+            }
+        }
+        
+        public static string TX_Counter {
+            get {
+                return ResourceManager.GetString("TX_Counter", resourceCulture);
+            }
+        }
+        
+        public static string TX_CounterClosingDescription {
+            get {
+                return ResourceManager.GetString("TX_CounterClosingDescription", resourceCulture);
+            }
+        }
+        
+        public static string TX_CounterOpening {
+            get {
+                return ResourceManager.GetString("TX_CounterOpening", resourceCulture);
+            }
+        }
+        
+        public static string TX_Country {
+            get {
+                return ResourceManager.GetString("TX_Country", resourceCulture);
+            }
+        }
+        
+        public static string TX_CountryName {
+            get {
+                return ResourceManager.GetString("TX_CountryName", resourceCulture);
+            }
+        }
+        
+        public static string TX_CouponCodeDescription {
+            get {
+                return ResourceManager.GetString("TX_CouponCodeDescription", resourceCulture);
+            }
+        }
+        
+        public static string TX_Cr {
+            get {
+                return ResourceManager.GetString("TX_Cr", resourceCulture);
+            }
+        }
+        
+        public static string TX_Create {
+            get {
+                return ResourceManager.GetString("TX_Create", resourceCulture);
+            }
+        }
+        
+        public static string TX_CreatedBy {
+            get {
+                return ResourceManager.GetString("TX_CreatedBy", resourceCulture);
+            }
+        }
+        
+        public static string TX_CreateJobCardType {
+            get {
+                return ResourceManager.GetString("TX_CreateJobCardType", resourceCulture);
+            }
+        }
+        
+        public static string TX_CreateNewDatabase {
+            get {
+                return ResourceManager.GetString("TX_CreateNewDatabase", resourceCulture);
+            }
+        }
+        
+        public static string TX_CreatePower {
+            get {
+                return ResourceManager.GetString("TX_CreatePower", resourceCulture);
+            }
+        }
+        
+        public static string TX_Credit {
+            get {
+                return ResourceManager.GetString("TX_Credit", resourceCulture);
+            }
+        }
+        
+        public static string TX_CreditAccount {
+            get {
+                return ResourceManager.GetString("TX_CreditAccount", resourceCulture);
+            }
+        }
+        
+        public static string TX_CreditCr {
+            get {
+                return ResourceManager.GetString("TX_CreditCr", resourceCulture);
+            }
+        }
+        
+        public static string TX_CreditLimitAmount {
+            get {
+                return ResourceManager.GetString("TX_CreditLimitAmount", resourceCulture);
+            }
+        }
+        
+        public static string TX_CreditLimitExceeded {
+            get {
+                return ResourceManager.GetString("TX_CreditLimitExceeded", resourceCulture);
+            }
+        }
+        
+        public static string TX_Crm {
+            get {
+                return ResourceManager.GetString("TX_Crm", resourceCulture);
+            }
+        }
+        
+        public static string TX_Cst {
+            get {
+                return ResourceManager.GetString("TX_Cst", resourceCulture);
+            }
+        }
+        
+        public static string TX_CtrlB {
+            get {
+                return ResourceManager.GetString("TX_CtrlB", resourceCulture);
+            }
+        }
+        
+        public static string TX_CtrlN {
+            get {
+                return ResourceManager.GetString("TX_CtrlN", resourceCulture);
+            }
+        }
+        
+        public static string TX_Cubic {
+            get {
+                return ResourceManager.GetString("TX_Cubic", resourceCulture);
+            }
+        }
+        
+        public static string TX_CumulativeQty {
+            get {
+                return ResourceManager.GetString("TX_CumulativeQty", resourceCulture);
+            }
+        }
+        
+        public static string TX_CurrencyConverterToolProvidesForeignExchangeRat {
+            get {
+                return ResourceManager.GetString("TX_CurrencyConverterToolProvidesForeignExchangeRat", resourceCulture);
+            }
+        }
+        
+        public static string TX_CurrencyFinancialYear {
+            get {
+                return ResourceManager.GetString("TX_CurrencyFinancialYear", resourceCulture);
+            }
+        }
+        
+        public static string TX_CurrencyIso4217Code {
+            get {
+                return ResourceManager.GetString("TX_CurrencyIso4217Code", resourceCulture);
+            }
+        }
+        
+        public static string TX_Current {
+            get {
+                return ResourceManager.GetString("TX_Current", resourceCulture);
+            }
+        }
+        
+        public static string TX_CurrentOnGoingTask {
+            get {
+                return ResourceManager.GetString("TX_CurrentOnGoingTask", resourceCulture);
+            }
+        }
+        
+        public static string TX_CurrentStatusAndProgress {
+            get {
+                return ResourceManager.GetString("TX_CurrentStatusAndProgress", resourceCulture);
+            }
+        }
+        
+        public static string TX_Custom {
+            get {
+                return ResourceManager.GetString("TX_Custom", resourceCulture);
+            }
+        }
+        
+        public static string TX_Customer {
+            get {
+                return ResourceManager.GetString("TX_Customer", resourceCulture);
+            }
+        }
+        
+        public static string TX_CustomerCart {
+            get {
+                return ResourceManager.GetString("TX_CustomerCart", resourceCulture);
+            }
+        }
+        
+        public static string TX_CustomerGroups {
+            get {
+                return ResourceManager.GetString("TX_CustomerGroups", resourceCulture);
+            }
+        }
+        
+        public static string TX_CustomerName {
+            get {
+                return ResourceManager.GetString("TX_CustomerName", resourceCulture);
+            }
+        }
+        
+        public static string TX_CustomerName_2 {
+            get {
+                return ResourceManager.GetString("TX_CustomerName_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_CustomerNotSelected {
+            get {
+                return ResourceManager.GetString("TX_CustomerNotSelected", resourceCulture);
+            }
+        }
+        
+        public static string TX_CustomerRoute {
+            get {
+                return ResourceManager.GetString("TX_CustomerRoute", resourceCulture);
+            }
+        }
+        
+        public static string TX_CustomText {
+            get {
+                return ResourceManager.GetString("TX_CustomText", resourceCulture);
+            }
+        }
+        
+        public static string TX_DailyClosing {
+            get {
+                return ResourceManager.GetString("TX_DailyClosing", resourceCulture);
+            }
+        }
+        
+        public static string TX_DailyRate {
+            get {
+                return ResourceManager.GetString("TX_DailyRate", resourceCulture);
+            }
+        }
+        
+        public static string TX_DailySalesDescription {
+            get {
+                return ResourceManager.GetString("TX_DailySalesDescription", resourceCulture);
+            }
+        }
+        
+        public static string TX_Dashboard {
+            get {
+                return ResourceManager.GetString("TX_Dashboard", resourceCulture);
+            }
+        }
+        
+        public static string TX_Data {
+            get {
+                return ResourceManager.GetString("TX_Data", resourceCulture);
+            }
+        }
+        
+        public static string TX_Data1 {
+            get {
+                return ResourceManager.GetString("TX_Data1", resourceCulture);
+            }
+        }
+        
+        public static string TX_Data2 {
+            get {
+                return ResourceManager.GetString("TX_Data2", resourceCulture);
+            }
+        }
+        
+        public static string TX_Database {
+            get {
+                return ResourceManager.GetString("TX_Database", resourceCulture);
+            }
+        }
+        
+        public static string TX_DatabaseConfiguration {
+            get {
+                return ResourceManager.GetString("TX_DatabaseConfiguration", resourceCulture);
+            }
+        }
+        
+        public static string TX_DatabaseQuery {
+            get {
+                return ResourceManager.GetString("TX_DatabaseQuery", resourceCulture);
+            }
+        }
+        
+        public static string TX_DatabaseSyc {
+            get {
+                return ResourceManager.GetString("TX_DatabaseSyc", resourceCulture);
+            }
+        }
+        
+        public static string TX_DataTable1 {
+            get {
+                return ResourceManager.GetString("TX_DataTable1", resourceCulture);
+            }
+        }
+        
+        public static string TX_DataTable2 {
+            get {
+                return ResourceManager.GetString("TX_DataTable2", resourceCulture);
+            }
+        }
+        
+        public static string TX_DataTable3 {
+            get {
+                return ResourceManager.GetString("TX_DataTable3", resourceCulture);
+            }
+        }
+        
+        public static string TX_DataTable4 {
+            get {
+                return ResourceManager.GetString("TX_DataTable4", resourceCulture);
+            }
+        }
+        
+        public static string TX_Date {
+            get {
+                return ResourceManager.GetString("TX_Date", resourceCulture);
+            }
+        }
+        
+        public static string TX_Date_2 {
+            get {
+                return ResourceManager.GetString("TX_Date_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_DateFrom {
+            get {
+                return ResourceManager.GetString("TX_DateFrom", resourceCulture);
+            }
+        }
+        
+        public static string TX_DateOfBirth {
+            get {
+                return ResourceManager.GetString("TX_DateOfBirth", resourceCulture);
+            }
+        }
+        
+        public static string TX_DateOfJoinColon {
+            get {
+                return ResourceManager.GetString("TX_DateOfJoinColon", resourceCulture);
+            }
+        }
+        
+        public static string TX_DateOfJoining {
+            get {
+                return ResourceManager.GetString("TX_DateOfJoining", resourceCulture);
+            }
+        }
+        
+        public static string TX_Dates {
+            get {
+                return ResourceManager.GetString("TX_Dates", resourceCulture);
+            }
+        }
+        
+        public static string TX_DateStatus {
+            get {
+                return ResourceManager.GetString("TX_DateStatus", resourceCulture);
+            }
+        }
+        
+        public static string TX_DateTo {
+            get {
+                return ResourceManager.GetString("TX_DateTo", resourceCulture);
+            }
+        }
+        
+        public static string TX_Day {
+            get {
+                return ResourceManager.GetString("TX_Day", resourceCulture);
+            }
+        }
+        
+        public static string TX_Day_2 {
+            get {
+                return ResourceManager.GetString("TX_Day_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_Days {
+            get {
+                return ResourceManager.GetString("TX_Days", resourceCulture);
+            }
+        }
+        
+        public static string TX_DaysRemaining {
+            get {
+                return ResourceManager.GetString("TX_DaysRemaining", resourceCulture);
+            }
+        }
+        
+        public static string TX_DbAndOr {
+            get {
+                return ResourceManager.GetString("TX_DbAndOr", resourceCulture);
+            }
+        }
+        
+        public static string TX_Deadline {
+            get {
+                return ResourceManager.GetString("TX_Deadline", resourceCulture);
+            }
+        }
+        
+        public static string TX_DeadLine_2 {
+            get {
+                return ResourceManager.GetString("TX_DeadLine_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_DeadSKUs {
+            get {
+                return ResourceManager.GetString("TX_DeadSKUs", resourceCulture);
+            }
+        }
+        
+        public static string TX_DeadStock {
+            get {
+                return ResourceManager.GetString("TX_DeadStock", resourceCulture);
+            }
+        }
+        
+        public static string TX_Deals {
+            get {
+                return ResourceManager.GetString("TX_Deals", resourceCulture);
+            }
+        }
+        
+        public static string TX_DearnessAllowanceColon {
+            get {
+                return ResourceManager.GetString("TX_DearnessAllowanceColon", resourceCulture);
+            }
+        }
+        
+        public static string TX_Debit {
+            get {
+                return ResourceManager.GetString("TX_Debit", resourceCulture);
+            }
+        }
+        
+        public static string TX_DebitCredit {
+            get {
+                return ResourceManager.GetString("TX_DebitCredit", resourceCulture);
+            }
+        }
+        
+        public static string TX_DebitDr {
+            get {
+                return ResourceManager.GetString("TX_DebitDr", resourceCulture);
+            }
+        }
+        
+        public static string TX_DebugTools {
+            get {
+                return ResourceManager.GetString("TX_DebugTools", resourceCulture);
+            }
+        }
+        
+        public static string TX_December {
+            get {
+                return ResourceManager.GetString("TX_December", resourceCulture);
+            }
+        }
+        
+        public static string TX_Deductions {
+            get {
+                return ResourceManager.GetString("TX_Deductions", resourceCulture);
+            }
+        }
+        
+        public static string TX_Default {
+            get {
+                return ResourceManager.GetString("TX_Default", resourceCulture);
+            }
+        }
+        
+        public static string TX_DefaultCountryCode {
+            get {
+                return ResourceManager.GetString("TX_DefaultCountryCode", resourceCulture);
+            }
+        }
+        
+        public static string TX_DefaultLeft {
+            get {
+                return ResourceManager.GetString("TX_DefaultLeft", resourceCulture);
+            }
+        }
+        
+        public static string TX_DefaultTaxPercentage {
+            get {
+                return ResourceManager.GetString("TX_DefaultTaxPercentage", resourceCulture);
+            }
+        }
+        
+        public static string TX_DefaultTaxRate {
+            get {
+                return ResourceManager.GetString("TX_DefaultTaxRate", resourceCulture);
+            }
+        }
+        
+        public static string TX_Delivery {
+            get {
+                return ResourceManager.GetString("TX_Delivery", resourceCulture);
+            }
+        }
+        
+        public static string TX_DeliveryFee {
+            get {
+                return ResourceManager.GetString("TX_DeliveryFee", resourceCulture);
+            }
+        }
+        
+        public static string TX_DeliveryNoteDescription {
+            get {
+                return ResourceManager.GetString("TX_DeliveryNoteDescription", resourceCulture);
+            }
+        }
+        
+        public static string TX_Department {
+            get {
+                return ResourceManager.GetString("TX_Department", resourceCulture);
+            }
+        }
+        
+        public static string TX_Dept {
+            get {
+                return ResourceManager.GetString("TX_Dept", resourceCulture);
+            }
+        }
+        
+        public static string TX_Dept_2 {
+            get {
+                return ResourceManager.GetString("TX_Dept_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_1000 {
+            get {
+                return ResourceManager.GetString("TX_Desc_1000", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_10000 {
+            get {
+                return ResourceManager.GetString("TX_Desc_10000", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_10010 {
+            get {
+                return ResourceManager.GetString("TX_Desc_10010", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_10020 {
+            get {
+                return ResourceManager.GetString("TX_Desc_10020", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_10040 {
+            get {
+                return ResourceManager.GetString("TX_Desc_10040", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_10070 {
+            get {
+                return ResourceManager.GetString("TX_Desc_10070", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_10080 {
+            get {
+                return ResourceManager.GetString("TX_Desc_10080", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_1010 {
+            get {
+                return ResourceManager.GetString("TX_Desc_1010", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_10250 {
+            get {
+                return ResourceManager.GetString("TX_Desc_10250", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_10270 {
+            get {
+                return ResourceManager.GetString("TX_Desc_10270", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_10290 {
+            get {
+                return ResourceManager.GetString("TX_Desc_10290", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_10295 {
+            get {
+                return ResourceManager.GetString("TX_Desc_10295", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_1030 {
+            get {
+                return ResourceManager.GetString("TX_Desc_1030", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_10300 {
+            get {
+                return ResourceManager.GetString("TX_Desc_10300", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_10325 {
+            get {
+                return ResourceManager.GetString("TX_Desc_10325", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_1033 {
+            get {
+                return ResourceManager.GetString("TX_Desc_1033", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_1035 {
+            get {
+                return ResourceManager.GetString("TX_Desc_1035", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_10350 {
+            get {
+                return ResourceManager.GetString("TX_Desc_10350", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_10355 {
+            get {
+                return ResourceManager.GetString("TX_Desc_10355", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_10356 {
+            get {
+                return ResourceManager.GetString("TX_Desc_10356", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_1036 {
+            get {
+                return ResourceManager.GetString("TX_Desc_1036", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_10380 {
+            get {
+                return ResourceManager.GetString("TX_Desc_10380", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_1042 {
+            get {
+                return ResourceManager.GetString("TX_Desc_1042", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_1047 {
+            get {
+                return ResourceManager.GetString("TX_Desc_1047", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_1049 {
+            get {
+                return ResourceManager.GetString("TX_Desc_1049", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_1050 {
+            get {
+                return ResourceManager.GetString("TX_Desc_1050", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_10500 {
+            get {
+                return ResourceManager.GetString("TX_Desc_10500", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_1055 {
+            get {
+                return ResourceManager.GetString("TX_Desc_1055", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_10550 {
+            get {
+                return ResourceManager.GetString("TX_Desc_10550", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_1060 {
+            get {
+                return ResourceManager.GetString("TX_Desc_1060", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_10600 {
+            get {
+                return ResourceManager.GetString("TX_Desc_10600", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_10620 {
+            get {
+                return ResourceManager.GetString("TX_Desc_10620", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_10640 {
+            get {
+                return ResourceManager.GetString("TX_Desc_10640", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_10650 {
+            get {
+                return ResourceManager.GetString("TX_Desc_10650", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_10660 {
+            get {
+                return ResourceManager.GetString("TX_Desc_10660", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_10670 {
+            get {
+                return ResourceManager.GetString("TX_Desc_10670", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_10680 {
+            get {
+                return ResourceManager.GetString("TX_Desc_10680", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_10700 {
+            get {
+                return ResourceManager.GetString("TX_Desc_10700", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_10720 {
+            get {
+                return ResourceManager.GetString("TX_Desc_10720", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_10750 {
+            get {
+                return ResourceManager.GetString("TX_Desc_10750", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_10800 {
+            get {
+                return ResourceManager.GetString("TX_Desc_10800", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_1090 {
+            get {
+                return ResourceManager.GetString("TX_Desc_1090", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_1100 {
+            get {
+                return ResourceManager.GetString("TX_Desc_1100", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_11004 {
+            get {
+                return ResourceManager.GetString("TX_Desc_11004", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_11008 {
+            get {
+                return ResourceManager.GetString("TX_Desc_11008", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_1125 {
+            get {
+                return ResourceManager.GetString("TX_Desc_1125", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_1130 {
+            get {
+                return ResourceManager.GetString("TX_Desc_1130", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_1150 {
+            get {
+                return ResourceManager.GetString("TX_Desc_1150", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_1160 {
+            get {
+                return ResourceManager.GetString("TX_Desc_1160", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_1180 {
+            get {
+                return ResourceManager.GetString("TX_Desc_1180", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_1190 {
+            get {
+                return ResourceManager.GetString("TX_Desc_1190", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_1200 {
+            get {
+                return ResourceManager.GetString("TX_Desc_1200", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_1215 {
+            get {
+                return ResourceManager.GetString("TX_Desc_1215", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_1220 {
+            get {
+                return ResourceManager.GetString("TX_Desc_1220", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_1225 {
+            get {
+                return ResourceManager.GetString("TX_Desc_1225", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_2010 {
+            get {
+                return ResourceManager.GetString("TX_Desc_2010", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_2020 {
+            get {
+                return ResourceManager.GetString("TX_Desc_2020", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_2030 {
+            get {
+                return ResourceManager.GetString("TX_Desc_2030", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_2040 {
+            get {
+                return ResourceManager.GetString("TX_Desc_2040", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_2050 {
+            get {
+                return ResourceManager.GetString("TX_Desc_2050", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_2080 {
+            get {
+                return ResourceManager.GetString("TX_Desc_2080", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_2120 {
+            get {
+                return ResourceManager.GetString("TX_Desc_2120", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_2130 {
+            get {
+                return ResourceManager.GetString("TX_Desc_2130", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_2131 {
+            get {
+                return ResourceManager.GetString("TX_Desc_2131", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_2133 {
+            get {
+                return ResourceManager.GetString("TX_Desc_2133", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_2140 {
+            get {
+                return ResourceManager.GetString("TX_Desc_2140", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_2148 {
+            get {
+                return ResourceManager.GetString("TX_Desc_2148", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_2150 {
+            get {
+                return ResourceManager.GetString("TX_Desc_2150", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_2160 {
+            get {
+                return ResourceManager.GetString("TX_Desc_2160", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_2170 {
+            get {
+                return ResourceManager.GetString("TX_Desc_2170", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_2175 {
+            get {
+                return ResourceManager.GetString("TX_Desc_2175", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_2180 {
+            get {
+                return ResourceManager.GetString("TX_Desc_2180", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_2185 {
+            get {
+                return ResourceManager.GetString("TX_Desc_2185", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_2190 {
+            get {
+                return ResourceManager.GetString("TX_Desc_2190", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_2210 {
+            get {
+                return ResourceManager.GetString("TX_Desc_2210", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_2212 {
+            get {
+                return ResourceManager.GetString("TX_Desc_2212", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_2215 {
+            get {
+                return ResourceManager.GetString("TX_Desc_2215", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_2220 {
+            get {
+                return ResourceManager.GetString("TX_Desc_2220", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_2275 {
+            get {
+                return ResourceManager.GetString("TX_Desc_2275", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_2300 {
+            get {
+                return ResourceManager.GetString("TX_Desc_2300", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_2400 {
+            get {
+                return ResourceManager.GetString("TX_Desc_2400", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_2410 {
+            get {
+                return ResourceManager.GetString("TX_Desc_2410", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_2420 {
+            get {
+                return ResourceManager.GetString("TX_Desc_2420", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_2500 {
+            get {
+                return ResourceManager.GetString("TX_Desc_2500", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_2510 {
+            get {
+                return ResourceManager.GetString("TX_Desc_2510", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_2520 {
+            get {
+                return ResourceManager.GetString("TX_Desc_2520", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_2530 {
+            get {
+                return ResourceManager.GetString("TX_Desc_2530", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_2540 {
+            get {
+                return ResourceManager.GetString("TX_Desc_2540", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_2550 {
+            get {
+                return ResourceManager.GetString("TX_Desc_2550", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_2560 {
+            get {
+                return ResourceManager.GetString("TX_Desc_2560", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_2565 {
+            get {
+                return ResourceManager.GetString("TX_Desc_2565", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_3001 {
+            get {
+                return ResourceManager.GetString("TX_Desc_3001", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_3010 {
+            get {
+                return ResourceManager.GetString("TX_Desc_3010", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_3020 {
+            get {
+                return ResourceManager.GetString("TX_Desc_3020", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_3030 {
+            get {
+                return ResourceManager.GetString("TX_Desc_3030", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_3040 {
+            get {
+                return ResourceManager.GetString("TX_Desc_3040", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_3050 {
+            get {
+                return ResourceManager.GetString("TX_Desc_3050", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_3060 {
+            get {
+                return ResourceManager.GetString("TX_Desc_3060", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_3070 {
+            get {
+                return ResourceManager.GetString("TX_Desc_3070", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_3110 {
+            get {
+                return ResourceManager.GetString("TX_Desc_3110", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_3120 {
+            get {
+                return ResourceManager.GetString("TX_Desc_3120", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_3130 {
+            get {
+                return ResourceManager.GetString("TX_Desc_3130", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_3140 {
+            get {
+                return ResourceManager.GetString("TX_Desc_3140", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_3150 {
+            get {
+                return ResourceManager.GetString("TX_Desc_3150", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_3200 {
+            get {
+                return ResourceManager.GetString("TX_Desc_3200", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_3250 {
+            get {
+                return ResourceManager.GetString("TX_Desc_3250", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_3253 {
+            get {
+                return ResourceManager.GetString("TX_Desc_3253", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_3260 {
+            get {
+                return ResourceManager.GetString("TX_Desc_3260", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_3300 {
+            get {
+                return ResourceManager.GetString("TX_Desc_3300", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_3310 {
+            get {
+                return ResourceManager.GetString("TX_Desc_3310", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_3320 {
+            get {
+                return ResourceManager.GetString("TX_Desc_3320", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_3350 {
+            get {
+                return ResourceManager.GetString("TX_Desc_3350", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_3360 {
+            get {
+                return ResourceManager.GetString("TX_Desc_3360", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_3370 {
+            get {
+                return ResourceManager.GetString("TX_Desc_3370", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_3380 {
+            get {
+                return ResourceManager.GetString("TX_Desc_3380", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_3400 {
+            get {
+                return ResourceManager.GetString("TX_Desc_3400", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_3410 {
+            get {
+                return ResourceManager.GetString("TX_Desc_3410", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_4000 {
+            get {
+                return ResourceManager.GetString("TX_Desc_4000", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_4001 {
+            get {
+                return ResourceManager.GetString("TX_Desc_4001", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_4005 {
+            get {
+                return ResourceManager.GetString("TX_Desc_4005", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_4010 {
+            get {
+                return ResourceManager.GetString("TX_Desc_4010", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_4015 {
+            get {
+                return ResourceManager.GetString("TX_Desc_4015", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_4020 {
+            get {
+                return ResourceManager.GetString("TX_Desc_4020", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_4101 {
+            get {
+                return ResourceManager.GetString("TX_Desc_4101", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_4110 {
+            get {
+                return ResourceManager.GetString("TX_Desc_4110", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_4120 {
+            get {
+                return ResourceManager.GetString("TX_Desc_4120", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_4130 {
+            get {
+                return ResourceManager.GetString("TX_Desc_4130", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_4140 {
+            get {
+                return ResourceManager.GetString("TX_Desc_4140", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_4170 {
+            get {
+                return ResourceManager.GetString("TX_Desc_4170", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_4180 {
+            get {
+                return ResourceManager.GetString("TX_Desc_4180", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_4200 {
+            get {
+                return ResourceManager.GetString("TX_Desc_4200", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_4299 {
+            get {
+                return ResourceManager.GetString("TX_Desc_4299", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_4300 {
+            get {
+                return ResourceManager.GetString("TX_Desc_4300", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_4305 {
+            get {
+                return ResourceManager.GetString("TX_Desc_4305", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_4306 {
+            get {
+                return ResourceManager.GetString("TX_Desc_4306", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_4330 {
+            get {
+                return ResourceManager.GetString("TX_Desc_4330", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_4335 {
+            get {
+                return ResourceManager.GetString("TX_Desc_4335", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_4336 {
+            get {
+                return ResourceManager.GetString("TX_Desc_4336", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_4338 {
+            get {
+                return ResourceManager.GetString("TX_Desc_4338", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_4340 {
+            get {
+                return ResourceManager.GetString("TX_Desc_4340", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_4343 {
+            get {
+                return ResourceManager.GetString("TX_Desc_4343", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_4345 {
+            get {
+                return ResourceManager.GetString("TX_Desc_4345", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_4360 {
+            get {
+                return ResourceManager.GetString("TX_Desc_4360", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_4365 {
+            get {
+                return ResourceManager.GetString("TX_Desc_4365", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_4370 {
+            get {
+                return ResourceManager.GetString("TX_Desc_4370", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_4375 {
+            get {
+                return ResourceManager.GetString("TX_Desc_4375", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_4376 {
+            get {
+                return ResourceManager.GetString("TX_Desc_4376", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_4450 {
+            get {
+                return ResourceManager.GetString("TX_Desc_4450", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_4460 {
+            get {
+                return ResourceManager.GetString("TX_Desc_4460", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_4470 {
+            get {
+                return ResourceManager.GetString("TX_Desc_4470", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_4480 {
+            get {
+                return ResourceManager.GetString("TX_Desc_4480", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_4485 {
+            get {
+                return ResourceManager.GetString("TX_Desc_4485", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_4490 {
+            get {
+                return ResourceManager.GetString("TX_Desc_4490", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_4905 {
+            get {
+                return ResourceManager.GetString("TX_Desc_4905", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_4908 {
+            get {
+                return ResourceManager.GetString("TX_Desc_4908", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_5690 {
+            get {
+                return ResourceManager.GetString("TX_Desc_5690", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_6010 {
+            get {
+                return ResourceManager.GetString("TX_Desc_6010", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_6020 {
+            get {
+                return ResourceManager.GetString("TX_Desc_6020", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_6030 {
+            get {
+                return ResourceManager.GetString("TX_Desc_6030", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_7010 {
+            get {
+                return ResourceManager.GetString("TX_Desc_7010", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_7020 {
+            get {
+                return ResourceManager.GetString("TX_Desc_7020", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_7050 {
+            get {
+                return ResourceManager.GetString("TX_Desc_7050", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_7080 {
+            get {
+                return ResourceManager.GetString("TX_Desc_7080", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_7100 {
+            get {
+                return ResourceManager.GetString("TX_Desc_7100", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_7200 {
+            get {
+                return ResourceManager.GetString("TX_Desc_7200", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_7210 {
+            get {
+                return ResourceManager.GetString("TX_Desc_7210", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_7230 {
+            get {
+                return ResourceManager.GetString("TX_Desc_7230", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_7232 {
+            get {
+                return ResourceManager.GetString("TX_Desc_7232", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_8010 {
+            get {
+                return ResourceManager.GetString("TX_Desc_8010", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_8020 {
+            get {
+                return ResourceManager.GetString("TX_Desc_8020", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_8030 {
+            get {
+                return ResourceManager.GetString("TX_Desc_8030", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_8035 {
+            get {
+                return ResourceManager.GetString("TX_Desc_8035", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_8040 {
+            get {
+                return ResourceManager.GetString("TX_Desc_8040", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_8050 {
+            get {
+                return ResourceManager.GetString("TX_Desc_8050", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_8070 {
+            get {
+                return ResourceManager.GetString("TX_Desc_8070", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_8090 {
+            get {
+                return ResourceManager.GetString("TX_Desc_8090", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_8100 {
+            get {
+                return ResourceManager.GetString("TX_Desc_8100", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_8150 {
+            get {
+                return ResourceManager.GetString("TX_Desc_8150", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_8200 {
+            get {
+                return ResourceManager.GetString("TX_Desc_8200", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_8250 {
+            get {
+                return ResourceManager.GetString("TX_Desc_8250", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_8260 {
+            get {
+                return ResourceManager.GetString("TX_Desc_8260", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_8265 {
+            get {
+                return ResourceManager.GetString("TX_Desc_8265", resourceCulture);
+            }
+        }
+        
+        public static string TX_Desc_8270 {
+            get {
+                return ResourceManager.GetString("TX_Desc_8270", resourceCulture);
+            }
+        }
+        
+        public static string TX_Description {
+            get {
+                return ResourceManager.GetString("TX_Description", resourceCulture);
+            }
+        }
+        
+        public static string TX_DesignPrintTemplates {
+            get {
+                return ResourceManager.GetString("TX_DesignPrintTemplates", resourceCulture);
+            }
+        }
+        
+        public static string TX_DetailedSummaryOfProducts {
+            get {
+                return ResourceManager.GetString("TX_DetailedSummaryOfProducts", resourceCulture);
+            }
+        }
+        
+        public static string TX_DetailedViewOfOrderedProducts {
+            get {
+                return ResourceManager.GetString("TX_DetailedViewOfOrderedProducts", resourceCulture);
+            }
+        }
+        
+        public static string TX_Details {
+            get {
+                return ResourceManager.GetString("TX_Details", resourceCulture);
+            }
+        }
+        
+        public static string TX_DeveloperExperimentation {
+            get {
+                return ResourceManager.GetString("TX_DeveloperExperimentation", resourceCulture);
+            }
+        }
+        
+        public static string TX_DeviceName {
+            get {
+                return ResourceManager.GetString("TX_DeviceName", resourceCulture);
+            }
+        }
+        
+        public static string TX_Difference {
+            get {
+                return ResourceManager.GetString("TX_Difference", resourceCulture);
+            }
+        }
+        
+        public static string TX_Dimentions {
+            get {
+                return ResourceManager.GetString("TX_Dimentions", resourceCulture);
+            }
+        }
+        
+        public static string TX_DirectExpense {
+            get {
+                return ResourceManager.GetString("TX_DirectExpense", resourceCulture);
+            }
+        }
+        
+        public static string TX_DirectIncome {
+            get {
+                return ResourceManager.GetString("TX_DirectIncome", resourceCulture);
+            }
+        }
+        
+        public static string TX_Disable {
+            get {
+                return ResourceManager.GetString("TX_Disable", resourceCulture);
+            }
+        }
+        
+        public static string TX_Disabled {
+            get {
+                return ResourceManager.GetString("TX_Disabled", resourceCulture);
+            }
+        }
+        
+        public static string TX_DisabledBy {
+            get {
+                return ResourceManager.GetString("TX_DisabledBy", resourceCulture);
+            }
+        }
+        
+        public static string TX_DisabledItems {
+            get {
+                return ResourceManager.GetString("TX_DisabledItems", resourceCulture);
+            }
+        }
+        
+        public static string TX_DisabledOn {
+            get {
+                return ResourceManager.GetString("TX_DisabledOn", resourceCulture);
+            }
+        }
+        
+        public static string TX_Disc {
+            get {
+                return ResourceManager.GetString("TX_Disc", resourceCulture);
+            }
+        }
+        
+        public static string TX_Disc_2 {
+            get {
+                return ResourceManager.GetString("TX_Disc_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_Discard {
+            get {
+                return ResourceManager.GetString("TX_Discard", resourceCulture);
+            }
+        }
+        
+        public static string TX_Discount {
+            get {
+                return ResourceManager.GetString("TX_Discount", resourceCulture);
+            }
+        }
+        
+        public static string TX_Discount_2 {
+            get {
+                return ResourceManager.GetString("TX_Discount_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_Discount_3 {
+            get {
+                return ResourceManager.GetString("TX_Discount_3", resourceCulture);
+            }
+        }
+        
+        public static string TX_DiscountBy {
+            get {
+                return ResourceManager.GetString("TX_DiscountBy", resourceCulture);
+            }
+        }
+        
+        public static string TX_DiscountType {
+            get {
+                return ResourceManager.GetString("TX_DiscountType", resourceCulture);
+            }
+        }
+        
+        public static string TX_DiscountValue {
+            get {
+                return ResourceManager.GetString("TX_DiscountValue", resourceCulture);
+            }
+        }
+        
+        public static string TX_DispatchDetails {
+            get {
+                return ResourceManager.GetString("TX_DispatchDetails", resourceCulture);
+            }
+        }
+        
+        public static string TX_DMG1234 {
+            get {
+                return ResourceManager.GetString("TX_DMG1234", resourceCulture);
+            }
+        }
+        
+        public static string TX_DN1234 {
+            get {
+                return ResourceManager.GetString("TX_DN1234", resourceCulture);
+            }
+        }
+        
+        public static string TX_DOBColon {
+            get {
+                return ResourceManager.GetString("TX_DOBColon", resourceCulture);
+            }
+        }
+        
+        public static string TX_DocumentType {
+            get {
+                return ResourceManager.GetString("TX_DocumentType", resourceCulture);
+            }
+        }
+        
+        public static string TX_Done {
+            get {
+                return ResourceManager.GetString("TX_Done", resourceCulture);
+            }
+        }
+        
+        public static string TX_DontopentableselectionDescription {
+            get {
+                return ResourceManager.GetString("TX_DontopentableselectionDescription", resourceCulture);
+            }
+        }
+        
+        public static string TX_DoubleClickToOpenCards {
+            get {
+                return ResourceManager.GetString("TX_DoubleClickToOpenCards", resourceCulture);
+            }
+        }
+        
+        public static string TX_Dr {
+            get {
+                return ResourceManager.GetString("TX_Dr", resourceCulture);
+            }
+        }
+        
+        public static string TX_DragLeadsAcrossStagesToTrackYourSalesFlow {
+            get {
+                return ResourceManager.GetString("TX_DragLeadsAcrossStagesToTrackYourSalesFlow", resourceCulture);
+            }
+        }
+        
+        public static string TX_DropOrAddANewLead {
+            get {
+                return ResourceManager.GetString("TX_DropOrAddANewLead", resourceCulture);
+            }
+        }
+        
+        public static string TX_Due {
+            get {
+                return ResourceManager.GetString("TX_Due", resourceCulture);
+            }
+        }
+        
+        public static string TX_Due_2 {
+            get {
+                return ResourceManager.GetString("TX_Due_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_Due_3 {
+            get {
+                return ResourceManager.GetString("TX_Due_3", resourceCulture);
+            }
+        }
+        
+        public static string TX_DueCredit {
+            get {
+                return ResourceManager.GetString("TX_DueCredit", resourceCulture);
+            }
+        }
+        
+        public static string TX_DuplicateLayer {
+            get {
+                return ResourceManager.GetString("TX_DuplicateLayer", resourceCulture);
+            }
+        }
+        
+        public static string TX_DuplicateLeads {
+            get {
+                return ResourceManager.GetString("TX_DuplicateLeads", resourceCulture);
+            }
+        }
+        
+        public static string TX_DuplicateSupplier {
+            get {
+                return ResourceManager.GetString("TX_DuplicateSupplier", resourceCulture);
+            }
+        }
+        
+        public static string TX_Dynamic {
+            get {
+                return ResourceManager.GetString("TX_Dynamic", resourceCulture);
+            }
+        }
+        
+        public static string TX_DynamicText {
+            get {
+                return ResourceManager.GetString("TX_DynamicText", resourceCulture);
+            }
+        }
+        
+        public static string TX_EachCustomerCanBelongToOneGroupPickFromTheDropd {
+            get {
+                return ResourceManager.GetString("TX_EachCustomerCanBelongToOneGroupPickFromTheDropd", resourceCulture);
+            }
+        }
+        
+        public static string TX_EarlyBirdDescription {
+            get {
+                return ResourceManager.GetString("TX_EarlyBirdDescription", resourceCulture);
+            }
+        }
+        
+        public static string TX_Earnings {
+            get {
+                return ResourceManager.GetString("TX_Earnings", resourceCulture);
+            }
+        }
+        
+        public static string TX_EcommerceMarketplaces {
+            get {
+                return ResourceManager.GetString("TX_EcommerceMarketplaces", resourceCulture);
+            }
+        }
+        
+        public static string TX_Ecwid {
+            get {
+                return ResourceManager.GetString("TX_Ecwid", resourceCulture);
+            }
+        }
+        
+        public static string TX_Edit {
+            get {
+                return ResourceManager.GetString("TX_Edit", resourceCulture);
+            }
+        }
+        
+        public static string TX_EditAttendance {
+            get {
+                return ResourceManager.GetString("TX_EditAttendance", resourceCulture);
+            }
+        }
+        
+        public static string TX_Edited {
+            get {
+                return ResourceManager.GetString("TX_Edited", resourceCulture);
+            }
+        }
+        
+        public static string TX_EditingExistingLead {
+            get {
+                return ResourceManager.GetString("TX_EditingExistingLead", resourceCulture);
+            }
+        }
+        
+        public static string TX_EditOffer {
+            get {
+                return ResourceManager.GetString("TX_EditOffer", resourceCulture);
+            }
+        }
+        
+        public static string TX_EInvoicingCompliance {
+            get {
+                return ResourceManager.GetString("TX_EInvoicingCompliance", resourceCulture);
+            }
+        }
+        
+        public static string TX_Email {
+            get {
+                return ResourceManager.GetString("TX_Email", resourceCulture);
+            }
+        }
+        
+        public static string TX_Email_2 {
+            get {
+                return ResourceManager.GetString("TX_Email_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_EmailColon {
+            get {
+                return ResourceManager.GetString("TX_EmailColon", resourceCulture);
+            }
+        }
+        
+        public static string TX_EmailGreetingsBody {
+            get {
+                return ResourceManager.GetString("TX_EmailGreetingsBody", resourceCulture);
+            }
+        }
+        
+        public static string TX_EmailSMTP {
+            get {
+                return ResourceManager.GetString("TX_EmailSMTP", resourceCulture);
+            }
+        }
+        
+        public static string TX_Employee {
+            get {
+                return ResourceManager.GetString("TX_Employee", resourceCulture);
+            }
+        }
+        
+        public static string TX_EmployeeID {
+            get {
+                return ResourceManager.GetString("TX_EmployeeID", resourceCulture);
+            }
+        }
+        
+        public static string TX_EmployeeList {
+            get {
+                return ResourceManager.GetString("TX_EmployeeList", resourceCulture);
+            }
+        }
+        
+        public static string TX_EmployeeProfile {
+            get {
+                return ResourceManager.GetString("TX_EmployeeProfile", resourceCulture);
+            }
+        }
+        
+        public static string TX_EmployeeStatus {
+            get {
+                return ResourceManager.GetString("TX_EmployeeStatus", resourceCulture);
+            }
+        }
+        
+        public static string TX_EmptyExclaim {
+            get {
+                return ResourceManager.GetString("TX_EmptyExclaim", resourceCulture);
+            }
+        }
+        
+        public static string TX_Enable {
+            get {
+                return ResourceManager.GetString("TX_Enable", resourceCulture);
+            }
+        }
+        
+        public static string TX_EnableAttendance {
+            get {
+                return ResourceManager.GetString("TX_EnableAttendance", resourceCulture);
+            }
+        }
+        
+        public static string TX_EnableCostCenterTracking {
+            get {
+                return ResourceManager.GetString("TX_EnableCostCenterTracking", resourceCulture);
+            }
+        }
+        
+        public static string TX_EnableCustomerCreditLimit {
+            get {
+                return ResourceManager.GetString("TX_EnableCustomerCreditLimit", resourceCulture);
+            }
+        }
+        
+        public static string TX_EnableEWayBillTooltip {
+            get {
+                return ResourceManager.GetString("TX_EnableEWayBillTooltip", resourceCulture);
+            }
+        }
+        
+        public static string TX_EnableItem {
+            get {
+                return ResourceManager.GetString("TX_EnableItem", resourceCulture);
+            }
+        }
+        
+        public static string TX_EnablePointBasedCommissionForAgents {
+            get {
+                return ResourceManager.GetString("TX_EnablePointBasedCommissionForAgents", resourceCulture);
+            }
+        }
+        
+        public static string TX_EnablePointBasedCommissionForStaff {
+            get {
+                return ResourceManager.GetString("TX_EnablePointBasedCommissionForStaff", resourceCulture);
+            }
+        }
+        
+        public static string TX_Encode {
+            get {
+                return ResourceManager.GetString("TX_Encode", resourceCulture);
+            }
+        }
+        
+        public static string TX_End {
+            get {
+                return ResourceManager.GetString("TX_End", resourceCulture);
+            }
+        }
+        
+        public static string TX_EndDate {
+            get {
+                return ResourceManager.GetString("TX_EndDate", resourceCulture);
+            }
+        }
+        
+        public static string TX_EndingDate {
+            get {
+                return ResourceManager.GetString("TX_EndingDate", resourceCulture);
+            }
+        }
+        
+        public static string TX_EndingTime {
+            get {
+                return ResourceManager.GetString("TX_EndingTime", resourceCulture);
+            }
+        }
+        
+        public static string TX_EnterATitleForTheNewJobCardCategory {
+            get {
+                return ResourceManager.GetString("TX_EnterATitleForTheNewJobCardCategory", resourceCulture);
+            }
+        }
+        
+        public static string TX_EnterPasswordToContinue {
+            get {
+                return ResourceManager.GetString("TX_EnterPasswordToContinue", resourceCulture);
+            }
+        }
+        
+        public static string TX_EnterTheStaffCredentialsForThisBranch {
+            get {
+                return ResourceManager.GetString("TX_EnterTheStaffCredentialsForThisBranch", resourceCulture);
+            }
+        }
+        
+        public static string TX_EntryDate {
+            get {
+                return ResourceManager.GetString("TX_EntryDate", resourceCulture);
+            }
+        }
+        
+        public static string TX_EntryId {
+            get {
+                return ResourceManager.GetString("TX_EntryId", resourceCulture);
+            }
+        }
+        
+        public static string TX_ErrorQueries {
+            get {
+                return ResourceManager.GetString("TX_ErrorQueries", resourceCulture);
+            }
+        }
+        
+        public static string TX_ESIContributionColon {
+            get {
+                return ResourceManager.GetString("TX_ESIContributionColon", resourceCulture);
+            }
+        }
+        
+        public static string TX_Essl {
+            get {
+                return ResourceManager.GetString("TX_Essl", resourceCulture);
+            }
+        }
+        
+        public static string TX_EstablishAProductionProcess {
+            get {
+                return ResourceManager.GetString("TX_EstablishAProductionProcess", resourceCulture);
+            }
+        }
+        
+        public static string TX_EstDate {
+            get {
+                return ResourceManager.GetString("TX_EstDate", resourceCulture);
+            }
+        }
+        
+        public static string TX_Estimate {
+            get {
+                return ResourceManager.GetString("TX_Estimate", resourceCulture);
+            }
+        }
+        
+        public static string TX_EstimateItems {
+            get {
+                return ResourceManager.GetString("TX_EstimateItems", resourceCulture);
+            }
+        }
+        
+        public static string TX_EstimateNo {
+            get {
+                return ResourceManager.GetString("TX_EstimateNo", resourceCulture);
+            }
+        }
+        
+        public static string TX_EstimateOrderSalesInventorySettings {
+            get {
+                return ResourceManager.GetString("TX_EstimateOrderSalesInventorySettings", resourceCulture);
+            }
+        }
+        
+        public static string TX_Evdavex {
+            get {
+                return ResourceManager.GetString("TX_Evdavex", resourceCulture);
+            }
+        }
+        
+        public static string TX_Every {
+            get {
+                return ResourceManager.GetString("TX_Every", resourceCulture);
+            }
+        }
+        
+        public static string TX_EWay {
+            get {
+                return ResourceManager.GetString("TX_EWay", resourceCulture);
+            }
+        }
+        
+        public static string TX_EWayBill {
+            get {
+                return ResourceManager.GetString("TX_EWayBill", resourceCulture);
+            }
+        }
+        
+        public static string TX_EWayBillCredentials {
+            get {
+                return ResourceManager.GetString("TX_EWayBillCredentials", resourceCulture);
+            }
+        }
+        
+        public static string TX_EWBApiCredentials {
+            get {
+                return ResourceManager.GetString("TX_EWBApiCredentials", resourceCulture);
+            }
+        }
+        
+        public static string TX_EWBClientId {
+            get {
+                return ResourceManager.GetString("TX_EWBClientId", resourceCulture);
+            }
+        }
+        
+        public static string TX_EWBClientSecret {
+            get {
+                return ResourceManager.GetString("TX_EWBClientSecret", resourceCulture);
+            }
+        }
+        
+        public static string TX_EWBPublicKey {
+            get {
+                return ResourceManager.GetString("TX_EWBPublicKey", resourceCulture);
+            }
+        }
+        
+        public static string TX_EWBApiBaseUrl {
+            get {
+                return ResourceManager.GetString("TX_EWBApiBaseUrl", resourceCulture);
+            }
+        }
+        
+        public static string TX_EWayBillHelp {
+            get {
+                return ResourceManager.GetString("TX_EWayBillHelp", resourceCulture);
+            }
+        }
+        
+        public static string TX_EWayBillCriteriaTitle {
+            get {
+                return ResourceManager.GetString("TX_EWayBillCriteriaTitle", resourceCulture);
+            }
+        }
+        
+        public static string TX_EWayBillCriteriaIntro {
+            get {
+                return ResourceManager.GetString("TX_EWayBillCriteriaIntro", resourceCulture);
+            }
+        }
+        
+        public static string TX_EWayBillCriteriaSettings {
+            get {
+                return ResourceManager.GetString("TX_EWayBillCriteriaSettings", resourceCulture);
+            }
+        }
+        
+        public static string TX_EWayBillCriteriaSeller {
+            get {
+                return ResourceManager.GetString("TX_EWayBillCriteriaSeller", resourceCulture);
+            }
+        }
+        
+        public static string TX_EWayBillCriteriaCustomer {
+            get {
+                return ResourceManager.GetString("TX_EWayBillCriteriaCustomer", resourceCulture);
+            }
+        }
+        
+        public static string TX_EWayBillCriteriaHsn {
+            get {
+                return ResourceManager.GetString("TX_EWayBillCriteriaHsn", resourceCulture);
+            }
+        }
+        
+        public static string TX_EWayBillCriteriaDistance {
+            get {
+                return ResourceManager.GetString("TX_EWayBillCriteriaDistance", resourceCulture);
+            }
+        }
+        
+        public static string TX_EWayBillCriteriaVehicle {
+            get {
+                return ResourceManager.GetString("TX_EWayBillCriteriaVehicle", resourceCulture);
+            }
+        }
+        
+        public static string TX_EWayBillCriteriaNote {
+            get {
+                return ResourceManager.GetString("TX_EWayBillCriteriaNote", resourceCulture);
+            }
+        }
+        
+        public static string TX_EWayBillCriteriaIntroTransfer {
+            get {
+                return ResourceManager.GetString("TX_EWayBillCriteriaIntroTransfer", resourceCulture);
+            }
+        }
+        
+        public static string TX_EWayBillCriteriaLocation {
+            get {
+                return ResourceManager.GetString("TX_EWayBillCriteriaLocation", resourceCulture);
+            }
+        }
+        
+        public static string TX_EWBPasswordOptional {
+            get {
+                return ResourceManager.GetString("TX_EWBPasswordOptional", resourceCulture);
+            }
+        }
+        
+        public static string TX_EWBUsernameOptional {
+            get {
+                return ResourceManager.GetString("TX_EWBUsernameOptional", resourceCulture);
+            }
+        }
+        
+        public static string TX_ExcessOfExpenditureOverIncome {
+            get {
+                return ResourceManager.GetString("TX_ExcessOfExpenditureOverIncome", resourceCulture);
+            }
+        }
+        
+        public static string TX_ExcessOfIncomeOverExpenditure {
+            get {
+                return ResourceManager.GetString("TX_ExcessOfIncomeOverExpenditure", resourceCulture);
+            }
+        }
+        
+        public static string TX_ExcludeTax {
+            get {
+                return ResourceManager.GetString("TX_ExcludeTax", resourceCulture);
+            }
+        }
+        
+        public static string TX_ExistingDatabases {
+            get {
+                return ResourceManager.GetString("TX_ExistingDatabases", resourceCulture);
+            }
+        }
+        
+        public static string TX_Exp {
+            get {
+                return ResourceManager.GetString("TX_Exp", resourceCulture);
+            }
+        }
+        
+        public static string TX_Exp_2 {
+            get {
+                return ResourceManager.GetString("TX_Exp_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_Expense {
+            get {
+                return ResourceManager.GetString("TX_Expense", resourceCulture);
+            }
+        }
+        
+        public static string TX_ExpenseEntry {
+            get {
+                return ResourceManager.GetString("TX_ExpenseEntry", resourceCulture);
+            }
+        }
+        
+        public static string TX_Expenses {
+            get {
+                return ResourceManager.GetString("TX_Expenses", resourceCulture);
+            }
+        }
+        
+        public static string TX_ExpireDate {
+            get {
+                return ResourceManager.GetString("TX_ExpireDate", resourceCulture);
+            }
+        }
+        
+        public static string TX_ExpiryDate {
+            get {
+                return ResourceManager.GetString("TX_ExpiryDate", resourceCulture);
+            }
+        }
+        
+        public static string TX_ExportExcel {
+            get {
+                return ResourceManager.GetString("TX_ExportExcel", resourceCulture);
+            }
+        }
+        
+        public static string TX_ExportOptions {
+            get {
+                return ResourceManager.GetString("TX_ExportOptions", resourceCulture);
+            }
+        }
+        
+        public static string TX_ExtendAdditionalTime {
+            get {
+                return ResourceManager.GetString("TX_ExtendAdditionalTime", resourceCulture);
+            }
+        }
+        
+        public static string TX_ExtraDetails {
+            get {
+                return ResourceManager.GetString("TX_ExtraDetails", resourceCulture);
+            }
+        }
+        
+        public static string TX_F2 {
+            get {
+                return ResourceManager.GetString("TX_F2", resourceCulture);
+            }
+        }
+        
+        public static string TX_F3 {
+            get {
+                return ResourceManager.GetString("TX_F3", resourceCulture);
+            }
+        }
+        
+        public static string TX_F7 {
+            get {
+                return ResourceManager.GetString("TX_F7", resourceCulture);
+            }
+        }
+        
+        public static string TX_F8 {
+            get {
+                return ResourceManager.GetString("TX_F8", resourceCulture);
+            }
+        }
+        
+        public static string TX_Facebook {
+            get {
+                return ResourceManager.GetString("TX_Facebook", resourceCulture);
+            }
+        }
+        
+        public static string TX_February {
+            get {
+                return ResourceManager.GetString("TX_February", resourceCulture);
+            }
+        }
+        
+        public static string TX_FileName {
+            get {
+                return ResourceManager.GetString("TX_FileName", resourceCulture);
+            }
+        }
+        
+        public static string TX_FillEmptySpaceVertically {
+            get {
+                return ResourceManager.GetString("TX_FillEmptySpaceVertically", resourceCulture);
+            }
+        }
+        
+        public static string TX_FillTheFormAndClickAdd {
+            get {
+                return ResourceManager.GetString("TX_FillTheFormAndClickAdd", resourceCulture);
+            }
+        }
+        
+        public static string TX_FillVertically {
+            get {
+                return ResourceManager.GetString("TX_FillVertically", resourceCulture);
+            }
+        }
+        
+        public static string TX_Filter {
+            get {
+                return ResourceManager.GetString("TX_Filter", resourceCulture);
+            }
+        }
+        
+        public static string TX_FilterByType {
+            get {
+                return ResourceManager.GetString("TX_FilterByType", resourceCulture);
+            }
+        }
+        
+        public static string TX_FinalBalance {
+            get {
+                return ResourceManager.GetString("TX_FinalBalance", resourceCulture);
+            }
+        }
+        
+        public static string TX_Finance {
+            get {
+                return ResourceManager.GetString("TX_Finance", resourceCulture);
+            }
+        }
+        
+        public static string TX_FinanceAmount {
+            get {
+                return ResourceManager.GetString("TX_FinanceAmount", resourceCulture);
+            }
+        }
+        
+        public static string TX_Financials {
+            get {
+                return ResourceManager.GetString("TX_Financials", resourceCulture);
+            }
+        }
+        
+        public static string TX_FindDuplicates {
+            get {
+                return ResourceManager.GetString("TX_FindDuplicates", resourceCulture);
+            }
+        }
+        
+        public static string TX_FindOrSelectAProduct {
+            get {
+                return ResourceManager.GetString("TX_FindOrSelectAProduct", resourceCulture);
+            }
+        }
+        
+        public static string TX_FindTheProduct {
+            get {
+                return ResourceManager.GetString("TX_FindTheProduct", resourceCulture);
+            }
+        }
+        
+        public static string TX_Finished {
+            get {
+                return ResourceManager.GetString("TX_Finished", resourceCulture);
+            }
+        }
+        
+        public static string TX_FirstHalf {
+            get {
+                return ResourceManager.GetString("TX_FirstHalf", resourceCulture);
+            }
+        }
+        
+        public static string TX_FirstPage {
+            get {
+                return ResourceManager.GetString("TX_FirstPage", resourceCulture);
+            }
+        }
+        
+        public static string TX_FirstPageOnly {
+            get {
+                return ResourceManager.GetString("TX_FirstPageOnly", resourceCulture);
+            }
+        }
+        
+        public static string TX_Fixed {
+            get {
+                return ResourceManager.GetString("TX_Fixed", resourceCulture);
+            }
+        }
+        
+        public static string TX_FixedRows {
+            get {
+                return ResourceManager.GetString("TX_FixedRows", resourceCulture);
+            }
+        }
+        
+        public static string TX_FixedText {
+            get {
+                return ResourceManager.GetString("TX_FixedText", resourceCulture);
+            }
+        }
+        
+        public static string TX_FixedType {
+            get {
+                return ResourceManager.GetString("TX_FixedType", resourceCulture);
+            }
+        }
+        
+        public static string TX_Flipkart {
+            get {
+                return ResourceManager.GetString("TX_Flipkart", resourceCulture);
+            }
+        }
+        
+        public static string TX_FollowUp {
+            get {
+                return ResourceManager.GetString("TX_FollowUp", resourceCulture);
+            }
+        }
+        
+        public static string TX_FollowUsOn {
+            get {
+                return ResourceManager.GetString("TX_FollowUsOn", resourceCulture);
+            }
+        }
+        
+        public static string TX_FontFamily {
+            get {
+                return ResourceManager.GetString("TX_FontFamily", resourceCulture);
+            }
+        }
+        
+        public static string TX_FontSize {
+            get {
+                return ResourceManager.GetString("TX_FontSize", resourceCulture);
+            }
+        }
+        
+        public static string TX_FontStyle {
+            get {
+                return ResourceManager.GetString("TX_FontStyle", resourceCulture);
+            }
+        }
+        
+        public static string TX_FooterTextPosition {
+            get {
+                return ResourceManager.GetString("TX_FooterTextPosition", resourceCulture);
+            }
+        }
+        
+        public static string TX_ForAFreshShopWeLlCreateAnEmptyDatabaseAndCloneT {
+            get {
+                return ResourceManager.GetString("TX_ForAFreshShopWeLlCreateAnEmptyDatabaseAndCloneT", resourceCulture);
+            }
+        }
+        
+        public static string TX_ForceAddItemDescription {
+            get {
+                return ResourceManager.GetString("TX_ForceAddItemDescription", resourceCulture);
+            }
+        }
+        
+        public static string TX_ForecastCredit {
+            get {
+                return ResourceManager.GetString("TX_ForecastCredit", resourceCulture);
+            }
+        }
+        
+        public static string TX_ForecastDebit {
+            get {
+                return ResourceManager.GetString("TX_ForecastDebit", resourceCulture);
+            }
+        }
+        
+        public static string TX_ForecastedBalance {
+            get {
+                return ResourceManager.GetString("TX_ForecastedBalance", resourceCulture);
+            }
+        }
+        
+        public static string TX_Formats {
+            get {
+                return ResourceManager.GetString("TX_Formats", resourceCulture);
+            }
+        }
+        
+        public static string TX_FoundExclaim {
+            get {
+                return ResourceManager.GetString("TX_FoundExclaim", resourceCulture);
+            }
+        }
+        
+        public static string TX_Free {
+            get {
+                return ResourceManager.GetString("TX_Free", resourceCulture);
+            }
+        }
+        
+        public static string TX_FreeZone {
+            get {
+                return ResourceManager.GetString("TX_FreeZone", resourceCulture);
+            }
+        }
+        
+        public static string TX_Freight {
+            get {
+                return ResourceManager.GetString("TX_Freight", resourceCulture);
+            }
+        }
+        
+        public static string TX_Freight_2 {
+            get {
+                return ResourceManager.GetString("TX_Freight_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_Freight_3 {
+            get {
+                return ResourceManager.GetString("TX_Freight_3", resourceCulture);
+            }
+        }
+        
+        public static string TX_FrequentlyAccessedMenus {
+            get {
+                return ResourceManager.GetString("TX_FrequentlyAccessedMenus", resourceCulture);
+            }
+        }
+        
+        public static string TX_Fri {
+            get {
+                return ResourceManager.GetString("TX_Fri", resourceCulture);
+            }
+        }
+        
+        public static string TX_FridayColon {
+            get {
+                return ResourceManager.GetString("TX_FridayColon", resourceCulture);
+            }
+        }
+        
+        public static string TX_Fromd {
+            get {
+                return ResourceManager.GetString("TX_Fromd", resourceCulture);
+            }
+        }
+        
+        public static string TX_FromDB {
+            get {
+                return ResourceManager.GetString("TX_FromDB", resourceCulture);
+            }
+        }
+        
+        public static string TX_FullScreen {
+            get {
+                return ResourceManager.GetString("TX_FullScreen", resourceCulture);
+            }
+        }
+        
+        public static string TX_FyStartDay131 {
+            get {
+                return ResourceManager.GetString("TX_FyStartDay131", resourceCulture);
+            }
+        }
+        
+        public static string TX_FyStartMonth112 {
+            get {
+                return ResourceManager.GetString("TX_FyStartMonth112", resourceCulture);
+            }
+        }
+        
+        public static string TX_Nordatia {
+            get {
+                return ResourceManager.GetString("TX_Nordatia", resourceCulture);
+            }
+        }
+        
+        public static string TX_GeideaCallbackUrl {
+            get {
+                return ResourceManager.GetString("TX_GeideaCallbackUrl", resourceCulture);
+            }
+        }
+        
+        public static string TX_GeideaCardCheckout {
+            get {
+                return ResourceManager.GetString("TX_GeideaCardCheckout", resourceCulture);
+            }
+        }
+        
+        public static string TX_GeideaCurrency {
+            get {
+                return ResourceManager.GetString("TX_GeideaCurrency", resourceCulture);
+            }
+        }
+        
+        public static string TX_GeideaDescription {
+            get {
+                return ResourceManager.GetString("TX_GeideaDescription", resourceCulture);
+            }
+        }
+        
+        public static string TX_GeideaRegion {
+            get {
+                return ResourceManager.GetString("TX_GeideaRegion", resourceCulture);
+            }
+        }
+        
+        public static string TX_GenderColon {
+            get {
+                return ResourceManager.GetString("TX_GenderColon", resourceCulture);
+            }
+        }
+        
+        public static string TX_GiftCardMandatory {
+            get {
+                return ResourceManager.GetString("TX_GiftCardMandatory", resourceCulture);
+            }
+        }
+        
+        public static string TX_GmailAppPasswordIntro {
+            get {
+                return ResourceManager.GetString("TX_GmailAppPasswordIntro", resourceCulture);
+            }
+        }
+        
+        public static string TX_GmailAppPasswordTitle {
+            get {
+                return ResourceManager.GetString("TX_GmailAppPasswordTitle", resourceCulture);
+            }
+        }
+        
+        public static string TX_GmailFromAddressLine {
+            get {
+                return ResourceManager.GetString("TX_GmailFromAddressLine", resourceCulture);
+            }
+        }
+        
+        public static string TX_GmailHelpTooltip {
+            get {
+                return ResourceManager.GetString("TX_GmailHelpTooltip", resourceCulture);
+            }
+        }
+        
+        public static string TX_GmailHostLine {
+            get {
+                return ResourceManager.GetString("TX_GmailHostLine", resourceCulture);
+            }
+        }
+        
+        public static string TX_GmailPortLine {
+            get {
+                return ResourceManager.GetString("TX_GmailPortLine", resourceCulture);
+            }
+        }
+        
+        public static string TX_GmailStep1Text {
+            get {
+                return ResourceManager.GetString("TX_GmailStep1Text", resourceCulture);
+            }
+        }
+        
+        public static string TX_GmailStep2Text {
+            get {
+                return ResourceManager.GetString("TX_GmailStep2Text", resourceCulture);
+            }
+        }
+        
+        public static string TX_GmailStep3Text {
+            get {
+                return ResourceManager.GetString("TX_GmailStep3Text", resourceCulture);
+            }
+        }
+        
+        public static string TX_GmailStep4Text {
+            get {
+                return ResourceManager.GetString("TX_GmailStep4Text", resourceCulture);
+            }
+        }
+        
+        public static string TX_GmailTip {
+            get {
+                return ResourceManager.GetString("TX_GmailTip", resourceCulture);
+            }
+        }
+        
+        public static string TX_GmailTLSLine {
+            get {
+                return ResourceManager.GetString("TX_GmailTLSLine", resourceCulture);
+            }
+        }
+        
+        public static string TX_GmailUsernameLine {
+            get {
+                return ResourceManager.GetString("TX_GmailUsernameLine", resourceCulture);
+            }
+        }
+        
+        public static string TX_Go {
+            get {
+                return ResourceManager.GetString("TX_Go", resourceCulture);
+            }
+        }
+        
+        public static string TX_Goods {
+            get {
+                return ResourceManager.GetString("TX_Goods", resourceCulture);
+            }
+        }
+        
+        public static string TX_GoogleImages {
+            get {
+                return ResourceManager.GetString("TX_GoogleImages", resourceCulture);
+            }
+        }
+        
+        public static string TX_GovernmentRules {
+            get {
+                return ResourceManager.GetString("TX_GovernmentRules", resourceCulture);
+            }
+        }
+        
+        public static string TX_GrandSellingAmount {
+            get {
+                return ResourceManager.GetString("TX_GrandSellingAmount", resourceCulture);
+            }
+        }
+        
+        public static string TX_GrandTotal {
+            get {
+                return ResourceManager.GetString("TX_GrandTotal", resourceCulture);
+            }
+        }
+        
+        public static string TX_GrayScale {
+            get {
+                return ResourceManager.GetString("TX_GrayScale", resourceCulture);
+            }
+        }
+        
+        public static string TX_GreetingsText {
+            get {
+                return ResourceManager.GetString("TX_GreetingsText", resourceCulture);
+            }
+        }
+        
+        public static string TX_GrnDate {
+            get {
+                return ResourceManager.GetString("TX_GrnDate", resourceCulture);
+            }
+        }
+        
+        public static string TX_GrocerySupermarketHypermarketElectricalElectron {
+            get {
+                return ResourceManager.GetString("TX_GrocerySupermarketHypermarketElectricalElectron", resourceCulture);
+            }
+        }
+        
+        public static string TX_Group2 {
+            get {
+                return ResourceManager.GetString("TX_Group2", resourceCulture);
+            }
+        }
+        
+        public static string TX_Group3 {
+            get {
+                return ResourceManager.GetString("TX_Group3", resourceCulture);
+            }
+        }
+        
+        public static string TX_GroupByDepartment {
+            get {
+                return ResourceManager.GetString("TX_GroupByDepartment", resourceCulture);
+            }
+        }
+        
+        public static string TX_GroupByInvoice {
+            get {
+                return ResourceManager.GetString("TX_GroupByInvoice", resourceCulture);
+            }
+        }
+        
+        public static string TX_GroupCouponDescription {
+            get {
+                return ResourceManager.GetString("TX_GroupCouponDescription", resourceCulture);
+            }
+        }
+        
+        public static string TX_GroupedByMobileNumberPickASurvivorAndMerge {
+            get {
+                return ResourceManager.GetString("TX_GroupedByMobileNumberPickASurvivorAndMerge", resourceCulture);
+            }
+        }
+        
+        public static string TX_GroupTotal {
+            get {
+                return ResourceManager.GetString("TX_GroupTotal", resourceCulture);
+            }
+        }
+        
+        public static string TX_Gst {
+            get {
+                return ResourceManager.GetString("TX_Gst", resourceCulture);
+            }
+        }
+        
+        public static string TX_Gstin {
+            get {
+                return ResourceManager.GetString("TX_Gstin", resourceCulture);
+            }
+        }
+        
+        public static string TX_GstNo {
+            get {
+                return ResourceManager.GetString("TX_GstNo", resourceCulture);
+            }
+        }
+        
+        public static string TX_Gtotal {
+            get {
+                return ResourceManager.GetString("TX_Gtotal", resourceCulture);
+            }
+        }
+        
+        public static string TX_HalfDay {
+            get {
+                return ResourceManager.GetString("TX_HalfDay", resourceCulture);
+            }
+        }
+        
+        public static string TX_HalfDay_2 {
+            get {
+                return ResourceManager.GetString("TX_HalfDay_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_HalfDayMinHours {
+            get {
+                return ResourceManager.GetString("TX_HalfDayMinHours", resourceCulture);
+            }
+        }
+        
+        public static string TX_HalfDayRules {
+            get {
+                return ResourceManager.GetString("TX_HalfDayRules", resourceCulture);
+            }
+        }
+        
+        public static string TX_HalfDayRulesDesc {
+            get {
+                return ResourceManager.GetString("TX_HalfDayRulesDesc", resourceCulture);
+            }
+        }
+        
+        public static string TX_HalfYearly {
+            get {
+                return ResourceManager.GetString("TX_HalfYearly", resourceCulture);
+            }
+        }
+        
+        public static string TX_HardwareDevices {
+            get {
+                return ResourceManager.GetString("TX_HardwareDevices", resourceCulture);
+            }
+        }
+        
+        public static string TX_HasBarcode {
+            get {
+                return ResourceManager.GetString("TX_HasBarcode", resourceCulture);
+            }
+        }
+        
+        public static string TX_Head {
+            get {
+                return ResourceManager.GetString("TX_Head", resourceCulture);
+            }
+        }
+        
+        public static string TX_Header {
+            get {
+                return ResourceManager.GetString("TX_Header", resourceCulture);
+            }
+        }
+        
+        public static string TX_Height {
+            get {
+                return ResourceManager.GetString("TX_Height", resourceCulture);
+            }
+        }
+        
+        public static string TX_HeightMinus {
+            get {
+                return ResourceManager.GetString("TX_HeightMinus", resourceCulture);
+            }
+        }
+        
+        public static string TX_HeightMinus1 {
+            get {
+                return ResourceManager.GetString("TX_HeightMinus1", resourceCulture);
+            }
+        }
+        
+        public static string TX_HeightPlus {
+            get {
+                return ResourceManager.GetString("TX_HeightPlus", resourceCulture);
+            }
+        }
+        
+        public static string TX_HeightPlus1 {
+            get {
+                return ResourceManager.GetString("TX_HeightPlus1", resourceCulture);
+            }
+        }
+        
+        public static string TX_HeldInvoices {
+            get {
+                return ResourceManager.GetString("TX_HeldInvoices", resourceCulture);
+            }
+        }
+        
+        public static string TX_HideDetails {
+            get {
+                return ResourceManager.GetString("TX_HideDetails", resourceCulture);
+            }
+        }
+        
+        public static string TX_Horizontal {
+            get {
+                return ResourceManager.GetString("TX_Horizontal", resourceCulture);
+            }
+        }
+        
+        public static string TX_HostServerIp {
+            get {
+                return ResourceManager.GetString("TX_HostServerIp", resourceCulture);
+            }
+        }
+        
+        public static string TX_Hot {
+            get {
+                return ResourceManager.GetString("TX_Hot", resourceCulture);
+            }
+        }
+        
+        public static string TX_Hour {
+            get {
+                return ResourceManager.GetString("TX_Hour", resourceCulture);
+            }
+        }
+        
+        public static string TX_HourlyRate {
+            get {
+                return ResourceManager.GetString("TX_HourlyRate", resourceCulture);
+            }
+        }
+        
+        public static string TX_HouseRentAllowanceColon {
+            get {
+                return ResourceManager.GetString("TX_HouseRentAllowanceColon", resourceCulture);
+            }
+        }
+        
+        public static string TX_HowUrgentIsThisTask {
+            get {
+                return ResourceManager.GetString("TX_HowUrgentIsThisTask", resourceCulture);
+            }
+        }
+        
+        public static string TX_Hsn {
+            get {
+                return ResourceManager.GetString("TX_Hsn", resourceCulture);
+            }
+        }
+        
+        public static string TX_HsnCode {
+            get {
+                return ResourceManager.GetString("TX_HsnCode", resourceCulture);
+            }
+        }
+        
+        public static string TX_IB1234 {
+            get {
+                return ResourceManager.GetString("TX_IB1234", resourceCulture);
+            }
+        }
+        
+        public static string TX_Id {
+            get {
+                return ResourceManager.GetString("TX_Id", resourceCulture);
+            }
+        }
+        
+        public static string TX_Id_2 {
+            get {
+                return ResourceManager.GetString("TX_Id_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_Id_3 {
+            get {
+                return ResourceManager.GetString("TX_Id_3", resourceCulture);
+            }
+        }
+        
+        public static string TX_IdReference {
+            get {
+                return ResourceManager.GetString("TX_IdReference", resourceCulture);
+            }
+        }
+        
+        public static string TX_IfUncheckedSignatureBoxesWillAppearOnLastPageOn {
+            get {
+                return ResourceManager.GetString("TX_IfUncheckedSignatureBoxesWillAppearOnLastPageOn", resourceCulture);
+            }
+        }
+        
+        public static string TX_Igst {
+            get {
+                return ResourceManager.GetString("TX_Igst", resourceCulture);
+            }
+        }
+        
+        public static string TX_Igst_2 {
+            get {
+                return ResourceManager.GetString("TX_Igst_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_Image {
+            get {
+                return ResourceManager.GetString("TX_Image", resourceCulture);
+            }
+        }
+        
+        public static string TX_ImageSource {
+            get {
+                return ResourceManager.GetString("TX_ImageSource", resourceCulture);
+            }
+        }
+        
+        public static string TX_Import {
+            get {
+                return ResourceManager.GetString("TX_Import", resourceCulture);
+            }
+        }
+        
+        public static string TX_ImportAllUnmatched {
+            get {
+                return ResourceManager.GetString("TX_ImportAllUnmatched", resourceCulture);
+            }
+        }
+        
+        public static string TX_ImportantPleaseOnlySendPromotionalMessagesToCon {
+            get {
+                return ResourceManager.GetString("TX_ImportantPleaseOnlySendPromotionalMessagesToCon", resourceCulture);
+            }
+        }
+        
+        public static string TX_In {
+            get {
+                return ResourceManager.GetString("TX_In", resourceCulture);
+            }
+        }
+        
+        public static string TX_IncludeTax {
+            get {
+                return ResourceManager.GetString("TX_IncludeTax", resourceCulture);
+            }
+        }
+        
+        public static string TX_Income {
+            get {
+                return ResourceManager.GetString("TX_Income", resourceCulture);
+            }
+        }
+        
+        public static string TX_IndiaTypicallyStarts1AprilSaudiUaeUsually1Janua {
+            get {
+                return ResourceManager.GetString("TX_IndiaTypicallyStarts1AprilSaudiUaeUsually1Janua", resourceCulture);
+            }
+        }
+        
+        public static string TX_IndirectExpense {
+            get {
+                return ResourceManager.GetString("TX_IndirectExpense", resourceCulture);
+            }
+        }
+        
+        public static string TX_IndirectIncome {
+            get {
+                return ResourceManager.GetString("TX_IndirectIncome", resourceCulture);
+            }
+        }
+        
+        public static string TX_InfiniteRows {
+            get {
+                return ResourceManager.GetString("TX_InfiniteRows", resourceCulture);
+            }
+        }
+        
+        public static string TX_InfinitRows {
+            get {
+                return ResourceManager.GetString("TX_InfinitRows", resourceCulture);
+            }
+        }
+        
+        public static string TX_InfoTorlenorCom {
+            get {
+                return ResourceManager.GetString("TX_InfoTorlenorCom", resourceCulture);
+            }
+        }
+        
+        public static string TX_Ingredients {
+            get {
+                return ResourceManager.GetString("TX_Ingredients", resourceCulture);
+            }
+        }
+        
+        public static string TX_InhouseStockColon {
+            get {
+                return ResourceManager.GetString("TX_InhouseStockColon", resourceCulture);
+            }
+        }
+        
+        public static string TX_InPlaceholder {
+            get {
+                return ResourceManager.GetString("TX_InPlaceholder", resourceCulture);
+            }
+        }
+        
+        public static string TX_InProg {
+            get {
+                return ResourceManager.GetString("TX_InProg", resourceCulture);
+            }
+        }
+        
+        public static string TX_Inprogress {
+            get {
+                return ResourceManager.GetString("TX_Inprogress", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// Each property calls ResourceManager.GetString on every read and caches nothing here, so the
+        /// text always follows resourceCulture at the moment of the read. When resourceCulture is null,
+        /// ResourceManager uses the current thread's UI culture instead. The first read for a culture
+        /// loads that culture's resource set, and later reads reuse it.
+        /// </summary>
+        public static string TX_Inside => ResourceManager.GetString("TX_Inside", resourceCulture);
+        
+        public static string TX_Instagram {
+            get {
+                return ResourceManager.GetString("TX_Instagram", resourceCulture);
+            }
+        }
+        
+        public static string TX_Internal {
+            get {
+                return ResourceManager.GetString("TX_Internal", resourceCulture);
+            }
+        }
+        
+        public static string TX_InternationalOrIndianNumberFormatting {
+            get {
+                return ResourceManager.GetString("TX_InternationalOrIndianNumberFormatting", resourceCulture);
+            }
+        }
+        
+        public static string TX_Interstate {
+            get {
+                return ResourceManager.GetString("TX_Interstate", resourceCulture);
+            }
+        }
+        
+        public static string TX_Inv {
+            get {
+                return ResourceManager.GetString("TX_Inv", resourceCulture);
+            }
+        }
+        
+        public static string TX_Inventory {
+            get {
+                return ResourceManager.GetString("TX_Inventory", resourceCulture);
+            }
+        }
+        
+        public static string TX_Invoice {
+            get {
+                return ResourceManager.GetString("TX_Invoice", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// TX_Invoice, TX_Invoice_2 and TX_Invoice_3 are separate keys with separate entries in each
+        /// language file, so they may be translated differently. Pointing one property at another key
+        /// changes the text on every screen that reads it, even where the neutral texts happen to match.
+        /// </summary>
+        public static string TX_Invoice_2 => ResourceManager.GetString("TX_Invoice_2", resourceCulture);
+        
+        public static string TX_Invoice_3 {
+            get {
+                return ResourceManager.GetString("TX_Invoice_3", resourceCulture);
+            }
+        }
+        
+        public static string TX_InvoiceAsc {
+            get {
+                return ResourceManager.GetString("TX_InvoiceAsc", resourceCulture);
+            }
+        }
+        
+        public static string TX_InvoiceDetails {
+            get {
+                return ResourceManager.GetString("TX_InvoiceDetails", resourceCulture);
+            }
+        }
+        
+        public static string TX_InvoiceDetailsEditIfNeeded {
+            get {
+                return ResourceManager.GetString("TX_InvoiceDetailsEditIfNeeded", resourceCulture);
+            }
+        }
+        
+        public static string TX_InvoiceItems {
+            get {
+                return ResourceManager.GetString("TX_InvoiceItems", resourceCulture);
+            }
+        }
+        
+        public static string TX_InvoiceItemsSummary {
+            get {
+                return ResourceManager.GetString("TX_InvoiceItemsSummary", resourceCulture);
+            }
+        }
+        
+        public static string TX_InvoiceNo {
+            get {
+                return ResourceManager.GetString("TX_InvoiceNo", resourceCulture);
+            }
+        }
+        
+        public static string TX_InvoicePage {
+            get {
+                return ResourceManager.GetString("TX_InvoicePage", resourceCulture);
+            }
+        }
+        
+        public static string TX_InvoiceReferences {
+            get {
+                return ResourceManager.GetString("TX_InvoiceReferences", resourceCulture);
+            }
+        }
+        
+        public static string TX_InvoiceReport {
+            get {
+                return ResourceManager.GetString("TX_InvoiceReport", resourceCulture);
+            }
+        }
+        
+        public static string TX_Invoices {
+            get {
+                return ResourceManager.GetString("TX_Invoices", resourceCulture);
+            }
+        }
+        
+        public static string TX_InvoiceSaved {
+            get {
+                return ResourceManager.GetString("TX_InvoiceSaved", resourceCulture);
+            }
+        }
+        
+        public static string TX_InvoiceStaffDescription {
+            get {
+                return ResourceManager.GetString("TX_InvoiceStaffDescription", resourceCulture);
+            }
+        }
+        
+        public static string TX_InvoiceSummary {
+            get {
+                return ResourceManager.GetString("TX_InvoiceSummary", resourceCulture);
+            }
+        }
+        
+        public static string TX_InvoiceTotal {
+            get {
+                return ResourceManager.GetString("TX_InvoiceTotal", resourceCulture);
+            }
+        }
+        
+        public static string TX_Involet {
+            get {
+                return ResourceManager.GetString("TX_Involet", resourceCulture);
+            }
+        }
+        
+        public static string TX_IPAddress {
+            get {
+                return ResourceManager.GetString("TX_IPAddress", resourceCulture);
+            }
+        }
+        
+        public static string TX_Italic {
+            get {
+                return ResourceManager.GetString("TX_Italic", resourceCulture);
+            }
+        }
+        
+        public static string TX_Item {
+            get {
+                return ResourceManager.GetString("TX_Item", resourceCulture);
+            }
+        }
+        
+        public static string TX_ItemCode {
+            get {
+                return ResourceManager.GetString("TX_ItemCode", resourceCulture);
+            }
+        }
+        
+        public static string TX_ItemDataMove {
+            get {
+                return ResourceManager.GetString("TX_ItemDataMove", resourceCulture);
+            }
+        }
+        
+        public static string TX_ItemDescription {
+            get {
+                return ResourceManager.GetString("TX_ItemDescription", resourceCulture);
+            }
+        }
+        
+        public static string TX_ItemDetails {
+            get {
+                return ResourceManager.GetString("TX_ItemDetails", resourceCulture);
+            }
+        }
+        
+        public static string TX_ItemId {
+            get {
+                return ResourceManager.GetString("TX_ItemId", resourceCulture);
+            }
+        }
+        
+        public static string TX_ItemId_2 {
+            get {
+                return ResourceManager.GetString("TX_ItemId_2", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// Lookup is case-sensitive unless IgnoreCase is set on the ResourceManager, so this key must
+        /// keep the capital "ID" to match its entry. TX_ItemId_2 and TX_ItemID_3 differ in casing as well
+        /// as in suffix, and "fixing" the case of the literal alone would make the lookup return null.
+        /// </summary>
+        public static string TX_ItemID_3 => ResourceManager.GetString("TX_ItemID_3", resourceCulture);
+        
+        public static string TX_ItemListBulkEdit {
+            get {
+                return ResourceManager.GetString("TX_ItemListBulkEdit", resourceCulture);
+            }
+        }
+        
+        public static string TX_ItemListCardViewDescription {
+            get {
+                return ResourceManager.GetString("TX_ItemListCardViewDescription", resourceCulture);
+            }
+        }
+        
+        public static string TX_ItemName {
+            get {
+                return ResourceManager.GetString("TX_ItemName", resourceCulture);
+            }
+        }
+        
+        public static string TX_ItemName_2 {
+            get {
+                return ResourceManager.GetString("TX_ItemName_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_Items {
+            get {
+                return ResourceManager.GetString("TX_Items", resourceCulture);
+            }
+        }
+        
+        public static string TX_Items_2 {
+            get {
+                return ResourceManager.GetString("TX_Items_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_ItemsAdded {
+            get {
+                return ResourceManager.GetString("TX_ItemsAdded", resourceCulture);
+            }
+        }
+        
+        public static string TX_ItemsFromZomato {
+            get {
+                return ResourceManager.GetString("TX_ItemsFromZomato", resourceCulture);
+            }
+        }
+        
+        public static string TX_ItemsFromSwiggy {
+            get {
+                return ResourceManager.GetString("TX_ItemsFromSwiggy", resourceCulture);
+            }
+        }
+        
+        public static string TX_ItemsListAdvance {
+            get {
+                return ResourceManager.GetString("TX_ItemsListAdvance", resourceCulture);
+            }
+        }
+        
+        public static string TX_ItemsQty {
+            get {
+                return ResourceManager.GetString("TX_ItemsQty", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// The string literal, not the property name, is what gets matched against every language file.
+        /// Renaming this property leaves the lookup as it is. Changing the literal needs the same edit to
+        /// the entry name in each resource file, or that language silently falls back to the neutral
+        /// text.
+        /// </summary>
+        public static string TX_ItemsSittingInStockWithNoSalesInTheSelectedWind => ResourceManager.GetString("TX_ItemsSittingInStockWithNoSalesInTheSelectedWind", resourceCulture);
+        
+        public static string TX_ItemSummary {
+            get {
+                return ResourceManager.GetString("TX_ItemSummary", resourceCulture);
+            }
+        }
+        
+        public static string TX_ItemType {
+            get {
+                return ResourceManager.GetString("TX_ItemType", resourceCulture);
+            }
+        }
+        
+        public static string TX_ItemVariants {
+            get {
+                return ResourceManager.GetString("TX_ItemVariants", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// Month names come from the resource files, not from the culture's DateTimeFormat. A language
+        /// file without these keys shows the neutral text, or null if that is missing too, rather than
+        /// the culture's own month name.
+        /// </summary>
+        public static string TX_January => ResourceManager.GetString("TX_January", resourceCulture);
+        
+        public static string TX_Valtero {
+            get {
+                return ResourceManager.GetString("TX_Valtero", resourceCulture);
+            }
+        }
+        
+        public static string TX_JobDetails {
+            get {
+                return ResourceManager.GetString("TX_JobDetails", resourceCulture);
+            }
+        }
+        
+        public static string TX_JobInformation {
+            get {
+                return ResourceManager.GetString("TX_JobInformation", resourceCulture);
+            }
+        }
+        
+        public static string TX_JobNoDate {
+            get {
+                return ResourceManager.GetString("TX_JobNoDate", resourceCulture);
+            }
+        }
+        
+        public static string TX_JoinDate {
+            get {
+                return ResourceManager.GetString("TX_JoinDate", resourceCulture);
+            }
+        }
+        
+        public static string TX_JournalReport {
+            get {
+                return ResourceManager.GetString("TX_JournalReport", resourceCulture);
+            }
+        }
+        
+        public static string TX_July {
+            get {
+                return ResourceManager.GetString("TX_July", resourceCulture);
+            }
+        }
+        
+        public static string TX_June {
+            get {
+                return ResourceManager.GetString("TX_June", resourceCulture);
+            }
+        }
+        
+        public static string TX_Jv {
+            get {
+                return ResourceManager.GetString("TX_Jv", resourceCulture);
+            }
+        }
+        
+        public static string TX_JvNo {
+            get {
+                return ResourceManager.GetString("TX_JvNo", resourceCulture);
+            }
+        }
+        
+        public static string TX_Key {
+            get {
+                return ResourceManager.GetString("TX_Key", resourceCulture);
+            }
+        }
+        
+        public static string TX_KeyboardShortcuts {
+            get {
+                return ResourceManager.GetString("TX_KeyboardShortcuts", resourceCulture);
+            }
+        }
+        
+        public static string TX_Kgs {
+            get {
+                return ResourceManager.GetString("TX_Kgs", resourceCulture);
+            }
+        }
+        
+        public static string TX_Label {
+            get {
+                return ResourceManager.GetString("TX_Label", resourceCulture);
+            }
+        }
+        
+        public static string TX_LabelHeight {
+            get {
+                return ResourceManager.GetString("TX_LabelHeight", resourceCulture);
+            }
+        }
+        
+        public static string TX_Labels {
+            get {
+                return ResourceManager.GetString("TX_Labels", resourceCulture);
+            }
+        }
+        
+        public static string TX_LabelWidth {
+            get {
+                return ResourceManager.GetString("TX_LabelWidth", resourceCulture);
+            }
+        }
+        
+        public static string TX_LanguageBidi {
+            get {
+                return ResourceManager.GetString("TX_LanguageBidi", resourceCulture);
+            }
+        }
+        
+        public static string TX_LanguagePlaceholder {
+            get {
+                return ResourceManager.GetString("TX_LanguagePlaceholder", resourceCulture);
+            }
+        }
+        
+        public static string TX_LastPage {
+            get {
+                return ResourceManager.GetString("TX_LastPage", resourceCulture);
+            }
+        }
+        
+        public static string TX_LastPageOnly {
+            get {
+                return ResourceManager.GetString("TX_LastPageOnly", resourceCulture);
+            }
+        }
+        
+        public static string TX_LastUpdated {
+            get {
+                return ResourceManager.GetString("TX_LastUpdated", resourceCulture);
+            }
+        }
+        
+        public static string TX_LateAction {
+            get {
+                return ResourceManager.GetString("TX_LateAction", resourceCulture);
+            }
+        }
+        
+        public static string TX_LateActionExtraWork {
+            get {
+                return ResourceManager.GetString("TX_LateActionExtraWork", resourceCulture);
+            }
+        }
+        
+        public static string TX_LateActionHalfDay {
+            get {
+                return ResourceManager.GetString("TX_LateActionHalfDay", resourceCulture);
+            }
+        }
+        
+        public static string TX_LateActionNone {
+            get {
+                return ResourceManager.GetString("TX_LateActionNone", resourceCulture);
+            }
+        }
+        
+        public static string TX_LateExtraMultiplier {
+            get {
+                return ResourceManager.GetString("TX_LateExtraMultiplier", resourceCulture);
+            }
+        }
+        
+        public static string TX_LateGraceMinutes {
+            get {
+                return ResourceManager.GetString("TX_LateGraceMinutes", resourceCulture);
+            }
+        }
+        
+        public static string TX_LateHalfDayThreshold {
+            get {
+                return ResourceManager.GetString("TX_LateHalfDayThreshold", resourceCulture);
+            }
+        }
+        
+        public static string TX_Latest5ClickToOpen {
+            get {
+                return ResourceManager.GetString("TX_Latest5ClickToOpen", resourceCulture);
+            }
+        }
+        
+        public static string TX_Layers {
+            get {
+                return ResourceManager.GetString("TX_Layers", resourceCulture);
+            }
+        }
+        
+        public static string TX_LayersDescription {
+            get {
+                return ResourceManager.GetString("TX_LayersDescription", resourceCulture);
+            }
+        }
+        
+        public static string TX_LeadingAgent {
+            get {
+                return ResourceManager.GetString("TX_LeadingAgent", resourceCulture);
+            }
+        }
+        
+        public static string TX_Leads {
+            get {
+                return ResourceManager.GetString("TX_Leads", resourceCulture);
+            }
+        }
+        
+        public static string TX_LeadsAtAGlance {
+            get {
+                return ResourceManager.GetString("TX_LeadsAtAGlance", resourceCulture);
+            }
+        }
+        
+        public static string TX_LeadSourceRoi {
+            get {
+                return ResourceManager.GetString("TX_LeadSourceRoi", resourceCulture);
+            }
+        }
+        
+        public static string TX_LeadsPipeline {
+            get {
+                return ResourceManager.GetString("TX_LeadsPipeline", resourceCulture);
+            }
+        }
+        
+        public static string TX_Leave {
+            get {
+                return ResourceManager.GetString("TX_Leave", resourceCulture);
+            }
+        }
+        
+        public static string TX_Leave_2 {
+            get {
+                return ResourceManager.GetString("TX_Leave_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_LeaveAllUncheckedHint {
+            get {
+                return ResourceManager.GetString("TX_LeaveAllUncheckedHint", resourceCulture);
+            }
+        }
+        
+        public static string TX_LeaveDays {
+            get {
+                return ResourceManager.GetString("TX_LeaveDays", resourceCulture);
+            }
+        }
+        
+        public static string TX_LeaveType {
+            get {
+                return ResourceManager.GetString("TX_LeaveType", resourceCulture);
+            }
+        }
+        
+        public static string TX_LedgersIncludedChartAccountsWhoseSubGroupNameCo {
+            get {
+                return ResourceManager.GetString("TX_LedgersIncludedChartAccountsWhoseSubGroupNameCo", resourceCulture);
+            }
+        }
+        
+        public static string TX_Left {
+            get {
+                return ResourceManager.GetString("TX_Left", resourceCulture);
+            }
+        }
+        
+        public static string TX_LeftTable {
+            get {
+                return ResourceManager.GetString("TX_LeftTable", resourceCulture);
+            }
+        }
+        
+        public static string TX_Length {
+            get {
+                return ResourceManager.GetString("TX_Length", resourceCulture);
+            }
+        }
+        
+        public static string TX_LimitAmount {
+            get {
+                return ResourceManager.GetString("TX_LimitAmount", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// These entries sit outside the alphabetical run around them. Position in this file has no
+        /// effect on lookup, so they can be moved freely as long as each key literal stays unchanged.
+        /// </summary>
+        public static string TX_OfferAmount => ResourceManager.GetString("TX_OfferAmount", resourceCulture);
+        
+        public static string TX_OfferItemCount {
+            get {
+                return ResourceManager.GetString("TX_OfferItemCount", resourceCulture);
+            }
+        }
+        
+        public static string TX_PayHighestCount {
+            get {
+                return ResourceManager.GetString("TX_PayHighestCount", resourceCulture);
+            }
+        }
+        
+        public static string TX_BuyNPayHighestDescription {
+            get {
+                return ResourceManager.GetString("TX_BuyNPayHighestDescription", resourceCulture);
+            }
+        }
+        
+        public static string TX_CouponDurationFromPurchase {
+            get {
+                return ResourceManager.GetString("TX_CouponDurationFromPurchase", resourceCulture);
+            }
+        }
+        
+        public static string TX_Line {
+            get {
+                return ResourceManager.GetString("TX_Line", resourceCulture);
+            }
+        }
+        
+        public static string TX_LineGap {
+            get {
+                return ResourceManager.GetString("TX_LineGap", resourceCulture);
+            }
+        }
+        
+        public static string TX_LineGapY1 {
+            get {
+                return ResourceManager.GetString("TX_LineGapY1", resourceCulture);
+            }
+        }
+        
+        public static string TX_LineItemsValidateAndEdit {
+            get {
+                return ResourceManager.GetString("TX_LineItemsValidateAndEdit", resourceCulture);
+            }
+        }
+        
+        public static string TX_Lines {
+            get {
+                return ResourceManager.GetString("TX_Lines", resourceCulture);
+            }
+        }
+        
+        public static string TX_LinkContact {
+            get {
+                return ResourceManager.GetString("TX_LinkContact", resourceCulture);
+            }
+        }
+        
+        public static string TX_Linkedin {
+            get {
+                return ResourceManager.GetString("TX_Linkedin", resourceCulture);
+            }
+        }
+        
+        public static string TX_LiveOverviewAcrossAllConfiguredBranches {
+            get {
+                return ResourceManager.GetString("TX_LiveOverviewAcrossAllConfiguredBranches", resourceCulture);
+            }
+        }
+        
+        public static string TX_Load {
+            get {
+                return ResourceManager.GetString("TX_Load", resourceCulture);
+            }
+        }
+        
+        public static string TX_LoadAttandance {
+            get {
+                return ResourceManager.GetString("TX_LoadAttandance", resourceCulture);
+            }
+        }
+        
+        public static string TX_LoadData {
+            get {
+                return ResourceManager.GetString("TX_LoadData", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// TX_Loading, TX_Loading_2 and TX_LoadingDots are three independent keys. Each language file
+        /// needs all three, because a missing one falls back on its own rather than borrowing from its
+        /// neighbours.
+        /// </summary>
+        public static string TX_Loading => ResourceManager.GetString("TX_Loading", resourceCulture);
+        
+        public static string TX_Loading_2 {
+            get {
+                return ResourceManager.GetString("TX_Loading_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_LoadingDots {
+            get {
+                return ResourceManager.GetString("TX_LoadingDots", resourceCulture);
+            }
+        }
+        
+        public static string TX_LoadingLeads {
+            get {
+                return ResourceManager.GetString("TX_LoadingLeads", resourceCulture);
+            }
+        }
+        
+        public static string TX_LoadingPreview {
+            get {
+                return ResourceManager.GetString("TX_LoadingPreview", resourceCulture);
+            }
+        }
+        
+        public static string TX_LoadingTutorialVideo {
+            get {
+                return ResourceManager.GetString("TX_LoadingTutorialVideo", resourceCulture);
+            }
+        }
+        
+        public static string TX_LoadRequisition {
+            get {
+                return ResourceManager.GetString("TX_LoadRequisition", resourceCulture);
+            }
+        }
+        
+        public static string TX_LoadTemplate {
+            get {
+                return ResourceManager.GetString("TX_LoadTemplate", resourceCulture);
+            }
+        }
+        
+        public static string TX_Local {
+            get {
+                return ResourceManager.GetString("TX_Local", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// TX_Central is the counterpart of TX_Local and belongs with TX_LocationType and the two
+        /// tooltips below. All five are looked up independently, so a language file that translates only
+        /// some of them shows a mix of translated and neutral text on the same control.
+        /// </summary>
+        public static string TX_Central => ResourceManager.GetString("TX_Central", resourceCulture);
+        
+        public static string TX_LocationType {
+            get {
+                return ResourceManager.GetString("TX_LocationType", resourceCulture);
+            }
+        }
+        
+        public static string TX_LocalLocationTooltip {
+            get {
+                return ResourceManager.GetString("TX_LocalLocationTooltip", resourceCulture);
+            }
+        }
+        
+        public static string TX_CentralLocationTooltip {
+            get {
+                return ResourceManager.GetString("TX_CentralLocationTooltip", resourceCulture);
+            }
+        }
+        
+        public static string TX_SyncCentralBranchesTooltip {
+            get {
+                return ResourceManager.GetString("TX_SyncCentralBranchesTooltip", resourceCulture);
+            }
+        }
+        
+        public static string TX_LocalCacheFolderBlankLocalAppDataPelbeVanFileCache {
+            get {
+                return ResourceManager.GetString("TX_LocalCacheFolderBlankLocalAppDataPelbeVanFileCache", resourceCulture);
+            }
+        }
+        
+        public static string TX_LocalDatabase {
+            get {
+                return ResourceManager.GetString("TX_LocalDatabase", resourceCulture);
+            }
+        }
+        
+        public static string TX_LocalIPAddress {
+            get {
+                return ResourceManager.GetString("TX_LocalIPAddress", resourceCulture);
+            }
+        }
+        
+        public static string TX_Location {
+            get {
+                return ResourceManager.GetString("TX_Location", resourceCulture);
+            }
+        }
+        
+        public static string TX_LocationAddress {
+            get {
+                return ResourceManager.GetString("TX_LocationAddress", resourceCulture);
+            }
+        }
+        
+        public static string TX_LocationIdStockUpdates {
+            get {
+                return ResourceManager.GetString("TX_LocationIdStockUpdates", resourceCulture);
+            }
+        }
+        
+        public static string TX_LocationVisibilityOnProductionLine {
+            get {
+                return ResourceManager.GetString("TX_LocationVisibilityOnProductionLine", resourceCulture);
+            }
+        }
+        
+        public static string TX_LocationVisibilityOnSalesLine {
+            get {
+                return ResourceManager.GetString("TX_LocationVisibilityOnSalesLine", resourceCulture);
+            }
+        }
+        
+        public static string TX_Locref {
+            get {
+                return ResourceManager.GetString("TX_Locref", resourceCulture);
+            }
+        }
+        
+        public static string TX_LoggingFeatures {
+            get {
+                return ResourceManager.GetString("TX_LoggingFeatures", resourceCulture);
+            }
+        }
+        
+        public static string TX_Login {
+            get {
+                return ResourceManager.GetString("TX_Login", resourceCulture);
+            }
+        }
+        
+        public static string TX_Logistics {
+            get {
+                return ResourceManager.GetString("TX_Logistics", resourceCulture);
+            }
+        }
+        
+        public static string TX_Logo {
+            get {
+                return ResourceManager.GetString("TX_Logo", resourceCulture);
+            }
+        }
+        
+        public static string TX_Logs {
+            get {
+                return ResourceManager.GetString("TX_Logs", resourceCulture);
+            }
+        }
+        
+        public static string TX_Lop {
+            get {
+                return ResourceManager.GetString("TX_Lop", resourceCulture);
+            }
+        }
+        
+        public static string TX_Loyalty {
+            get {
+                return ResourceManager.GetString("TX_Loyalty", resourceCulture);
+            }
+        }
+        
+        public static string TX_LpoNo {
+            get {
+                return ResourceManager.GetString("TX_LpoNo", resourceCulture);
+            }
+        }
+        
+        public static string TX_LwaClientId {
+            get {
+                return ResourceManager.GetString("TX_LwaClientId", resourceCulture);
+            }
+        }
+        
+        public static string TX_LwaClientSecret {
+            get {
+                return ResourceManager.GetString("TX_LwaClientSecret", resourceCulture);
+            }
+        }
+        
+        public static string TX_LwaRefreshToken {
+            get {
+                return ResourceManager.GetString("TX_LwaRefreshToken", resourceCulture);
+            }
+        }
+        
+        public static string TX_MachineID {
+            get {
+                return ResourceManager.GetString("TX_MachineID", resourceCulture);
+            }
+        }
+        
+        public static string TX_MainAccountGroups {
+            get {
+                return ResourceManager.GetString("TX_MainAccountGroups", resourceCulture);
+            }
+        }
+        
+        public static string TX_MainCategory {
+            get {
+                return ResourceManager.GetString("TX_MainCategory", resourceCulture);
+            }
+        }
+        
+        public static string TX_MallOfQatar {
+            get {
+                return ResourceManager.GetString("TX_MallOfQatar", resourceCulture);
+            }
+        }
+        
+        public static string TX_ManagerDetails {
+            get {
+                return ResourceManager.GetString("TX_ManagerDetails", resourceCulture);
+            }
+        }
+        
+        public static string TX_ManageShifts {
+            get {
+                return ResourceManager.GetString("TX_ManageShifts", resourceCulture);
+            }
+        }
+        
+        public static string TX_ManageVariantTypes {
+            get {
+                return ResourceManager.GetString("TX_ManageVariantTypes", resourceCulture);
+            }
+        }
+        
+        public static string TX_Manufacturing {
+            get {
+                return ResourceManager.GetString("TX_Manufacturing", resourceCulture);
+            }
+        }
+        
+        public static string TX_March {
+            get {
+                return ResourceManager.GetString("TX_March", resourceCulture);
+            }
+        }
+        
+        public static string TX_Margin {
+            get {
+                return ResourceManager.GetString("TX_Margin", resourceCulture);
+            }
+        }
+        
+        public static string TX_MarketingLeadGeneration {
+            get {
+                return ResourceManager.GetString("TX_MarketingLeadGeneration", resourceCulture);
+            }
+        }
+        
+        public static string TX_Marketplace {
+            get {
+                return ResourceManager.GetString("TX_Marketplace", resourceCulture);
+            }
+        }
+        
+        public static string TX_MarketplaceId {
+            get {
+                return ResourceManager.GetString("TX_MarketplaceId", resourceCulture);
+            }
+        }
+        
+        public static string TX_MaterialsIngredients {
+            get {
+                return ResourceManager.GetString("TX_MaterialsIngredients", resourceCulture);
+            }
+        }
+        
+        public static string TX_Max0MeansUnboundedDefaultSlabIsTheFallbackWhenN {
+            get {
+                return ResourceManager.GetString("TX_Max0MeansUnboundedDefaultSlabIsTheFallbackWhenN", resourceCulture);
+            }
+        }
+        
+        public static string TX_May {
+            get {
+                return ResourceManager.GetString("TX_May", resourceCulture);
+            }
+        }
+        
+        public static string TX_MemberRfid {
+            get {
+                return ResourceManager.GetString("TX_MemberRfid", resourceCulture);
+            }
+        }
+        
+        public static string TX_Memo {
+            get {
+                return ResourceManager.GetString("TX_Memo", resourceCulture);
+            }
+        }
+        
+        public static string TX_Menu {
+            get {
+                return ResourceManager.GetString("TX_Menu", resourceCulture);
+            }
+        }
+        
+        public static string TX_MerchantPublicKey {
+            get {
+                return ResourceManager.GetString("TX_MerchantPublicKey", resourceCulture);
+            }
+        }
+        
+        public static string TX_Message {
+            get {
+                return ResourceManager.GetString("TX_Message", resourceCulture);
+            }
+        }
+        
+        public static string TX_Messaging {
+            get {
+                return ResourceManager.GetString("TX_Messaging", resourceCulture);
+            }
+        }
+        
+        public static string TX_MessagingCommunication {
+            get {
+                return ResourceManager.GetString("TX_MessagingCommunication", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// This key has no "TX_" prefix, so the resource entry itself is named "Notification". Adding the
+        /// prefix to the property leaves the lookup unchanged. Adding it to the literal requires renaming
+        /// the entry in every language file to match.
+        /// </summary>
+        public static string Notification => ResourceManager.GetString("Notification", resourceCulture);
+        
+        public static string TX_MessagingNotifications {
+            get {
+                return ResourceManager.GetString("TX_MessagingNotifications", resourceCulture);
+            }
+        }
+        
+        public static string TX_MetaLeadAds {
+            get {
+                return ResourceManager.GetString("TX_MetaLeadAds", resourceCulture);
+            }
+        }
+        
+        public static string TX_Method {
+            get {
+                return ResourceManager.GetString("TX_Method", resourceCulture);
+            }
+        }
+        
+        public static string TX_MethodMode {
+            get {
+                return ResourceManager.GetString("TX_MethodMode", resourceCulture);
+            }
+        }
+        
+        public static string TX_MfgDate {
+            get {
+                return ResourceManager.GetString("TX_MfgDate", resourceCulture);
+            }
+        }
+        
+        public static string TX_MID {
+            get {
+                return ResourceManager.GetString("TX_MID", resourceCulture);
+            }
+        }
+        
+        public static string TX_MinimumPurchaseValue {
+            get {
+                return ResourceManager.GetString("TX_MinimumPurchaseValue", resourceCulture);
+            }
+        }
+        
+        public static string TX_MinimumRedeem {
+            get {
+                return ResourceManager.GetString("TX_MinimumRedeem", resourceCulture);
+            }
+        }
+        
+        public static string TX_MinimumSales {
+            get {
+                return ResourceManager.GetString("TX_MinimumSales", resourceCulture);
+            }
+        }
+        
+        public static string TX_Minute {
+            get {
+                return ResourceManager.GetString("TX_Minute", resourceCulture);
+            }
+        }
+        
+        public static string TX_Misc {
+            get {
+                return ResourceManager.GetString("TX_Misc", resourceCulture);
+            }
+        }
+        
+        public static string TX_Miscellaneous {
+            get {
+                return ResourceManager.GetString("TX_Miscellaneous", resourceCulture);
+            }
+        }
+        
+        public static string TX_MisDashboard {
+            get {
+                return ResourceManager.GetString("TX_MisDashboard", resourceCulture);
+            }
+        }
+        
+        public static string TX_Mm {
+            get {
+                return ResourceManager.GetString("TX_Mm", resourceCulture);
+            }
+        }
+        
+        public static string TX_Mobile {
+            get {
+                return ResourceManager.GetString("TX_Mobile", resourceCulture);
+            }
+        }
+        
+        public static string TX_MobileNo {
+            get {
+                return ResourceManager.GetString("TX_MobileNo", resourceCulture);
+            }
+        }
+        
+        public static string TX_MobileNumberPrefix {
+            get {
+                return ResourceManager.GetString("TX_MobileNumberPrefix", resourceCulture);
+            }
+        }
+        
+        public static string TX_Mode {
+            get {
+                return ResourceManager.GetString("TX_Mode", resourceCulture);
+            }
+        }
+        
+        public static string TX_Mode_2 {
+            get {
+                return ResourceManager.GetString("TX_Mode_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_Mon {
+            get {
+                return ResourceManager.GetString("TX_Mon", resourceCulture);
+            }
+        }
+        
+        public static string TX_MondayColon {
+            get {
+                return ResourceManager.GetString("TX_MondayColon", resourceCulture);
+            }
+        }
+        
+        public static string TX_MoneyIn {
+            get {
+                return ResourceManager.GetString("TX_MoneyIn", resourceCulture);
+            }
+        }
+        
+        public static string TX_MoneyOut {
+            get {
+                return ResourceManager.GetString("TX_MoneyOut", resourceCulture);
+            }
+        }
+        
+        public static string TX_More {
+            get {
+                return ResourceManager.GetString("TX_More", resourceCulture);
+            }
+        }
+        
+        public static string TX_MoveDown {
+            get {
+                return ResourceManager.GetString("TX_MoveDown", resourceCulture);
+            }
+        }
+        
+        public static string TX_MoveLayerDown {
+            get {
+                return ResourceManager.GetString("TX_MoveLayerDown", resourceCulture);
+            }
+        }
+        
+        public static string TX_MoveLayerDownTooltip {
+            get {
+                return ResourceManager.GetString("TX_MoveLayerDownTooltip", resourceCulture);
+            }
+        }
+        
+        public static string TX_MoveLayerUp {
+            get {
+                return ResourceManager.GetString("TX_MoveLayerUp", resourceCulture);
+            }
+        }
+        
+        public static string TX_MoveLayerUpTooltip {
+            get {
+                return ResourceManager.GetString("TX_MoveLayerUpTooltip", resourceCulture);
+            }
+        }
+        
+        public static string TX_MoveLeft {
+            get {
+                return ResourceManager.GetString("TX_MoveLeft", resourceCulture);
+            }
+        }
+        
+        public static string TX_MoveRight {
+            get {
+                return ResourceManager.GetString("TX_MoveRight", resourceCulture);
+            }
+        }
+        
+        public static string TX_MoveSelectedLayerUp {
+            get {
+                return ResourceManager.GetString("TX_MoveSelectedLayerUp", resourceCulture);
+            }
+        }
+        
+        public static string TX_MoveToGroup {
+            get {
+                return ResourceManager.GetString("TX_MoveToGroup", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// TX_Mrp and TX_Mrp_2 resolve to different entries, and TX_MrpTotal is a third. Merging any two
+        /// would force every screen using them to show one shared translation.
+        /// </summary>
+        public static string TX_Mrp => ResourceManager.GetString("TX_Mrp", resourceCulture);
+        
+        public static string TX_Mrp_2 {
+            get {
+                return ResourceManager.GetString("TX_Mrp_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_MrpTotal {
+            get {
+                return ResourceManager.GetString("TX_MrpTotal", resourceCulture);
+            }
+        }
+        
+        public static string TX_MuhammedFasilPv {
+            get {
+                return ResourceManager.GetString("TX_SampleStaffName", resourceCulture);
+            }
+        }
+        
+        public static string TX_DradaZaPv => ResourceManager.GetString("TX_DradaZaPv", resourceCulture);
+        
+        public static string TX_MultipleTables {
+            get {
+                return ResourceManager.GetString("TX_MultipleTables", resourceCulture);
+            }
+        }
+        
+        public static string TX_MultiQuote {
+            get {
+                return ResourceManager.GetString("TX_MultiQuote", resourceCulture);
+            }
+        }
+        
+        public static string TX_MultiPelbeVanDescription {
+            get {
+                return ResourceManager.GetString("TX_MultiPelbeVanDescription", resourceCulture);
+            }
+        }
+        
+        public static string TX_MyActivities {
+            get {
+                return ResourceManager.GetString("TX_MyActivities", resourceCulture);
+            }
+        }
+        
+        public static string TX_Name {
+            get {
+                return ResourceManager.GetString("TX_Name", resourceCulture);
+            }
+        }
+        
+        public static string TX_Name_2 {
+            get {
+                return ResourceManager.GetString("TX_Name_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_Narration {
+            get {
+                return ResourceManager.GetString("TX_Narration", resourceCulture);
+            }
+        }
+        
+        public static string TX_Net {
+            get {
+                return ResourceManager.GetString("TX_Net", resourceCulture);
+            }
+        }
+        
+        public static string TX_NetBalance {
+            get {
+                return ResourceManager.GetString("TX_NetBalance", resourceCulture);
+            }
+        }
+        
+        public static string TX_NetPurchaseColon {
+            get {
+                return ResourceManager.GetString("TX_NetPurchaseColon", resourceCulture);
+            }
+        }
+        
+        public static string TX_NetPurchaseReturnColon {
+            get {
+                return ResourceManager.GetString("TX_NetPurchaseReturnColon", resourceCulture);
+            }
+        }
+        
+        public static string TX_NetSalary {
+            get {
+                return ResourceManager.GetString("TX_NetSalary", resourceCulture);
+            }
+        }
+        
+        public static string TX_NetSalesColon {
+            get {
+                return ResourceManager.GetString("TX_NetSalesColon", resourceCulture);
+            }
+        }
+        
+        public static string TX_NetSalesReturnColon {
+            get {
+                return ResourceManager.GetString("TX_NetSalesReturnColon", resourceCulture);
+            }
+        }
+        
+        public static string TX_NetTotal {
+            get {
+                return ResourceManager.GetString("TX_NetTotal", resourceCulture);
+            }
+        }
+        
+        public static string TX_New {
+            get {
+                return ResourceManager.GetString("TX_New", resourceCulture);
+            }
+        }
+        
+        public static string TX_NewActivity {
+            get {
+                return ResourceManager.GetString("TX_NewActivity", resourceCulture);
+            }
+        }
+        
+        public static string TX_NewDeal {
+            get {
+                return ResourceManager.GetString("TX_NewDeal", resourceCulture);
+            }
+        }
+        
+        public static string TX_NewGrn {
+            get {
+                return ResourceManager.GetString("TX_NewGrn", resourceCulture);
+            }
+        }
+        
+        public static string TX_NewGroup {
+            get {
+                return ResourceManager.GetString("TX_NewGroup", resourceCulture);
+            }
+        }
+        
+        public static string TX_NewLine {
+            get {
+                return ResourceManager.GetString("TX_NewLine", resourceCulture);
+            }
+        }
+        
+        public static string TX_NewShift {
+            get {
+                return ResourceManager.GetString("TX_NewShift", resourceCulture);
+            }
+        }
+        
+        public static string TX_NewUpdateIsAvailable {
+            get {
+                return ResourceManager.GetString("TX_NewUpdateIsAvailable", resourceCulture);
+            }
+        }
+        
+        public static string TX_NextGovernmentRulesCurrencyTaxTypeThenOrganizat {
+            get {
+                return ResourceManager.GetString("TX_NextGovernmentRulesCurrencyTaxTypeThenOrganizat", resourceCulture);
+            }
+        }
+        
+        public static string TX_NextOffer {
+            get {
+                return ResourceManager.GetString("TX_NextOffer", resourceCulture);
+            }
+        }
+        
+        public static string TX_NextOfferVisibility {
+            get {
+                return ResourceManager.GetString("TX_NextOfferVisibility", resourceCulture);
+            }
+        }
+        
+        public static string TX_NextPage {
+            get {
+                return ResourceManager.GetString("TX_NextPage", resourceCulture);
+            }
+        }
+        
+        public static string TX_NoActiveOffersAvailable {
+            get {
+                return ResourceManager.GetString("TX_NoActiveOffersAvailable", resourceCulture);
+            }
+        }
+        
+        public static string TX_NoActivitiesYet {
+            get {
+                return ResourceManager.GetString("TX_NoActivitiesYet", resourceCulture);
+            }
+        }
+        
+        public static string TX_NoAttendanceLoaded {
+            get {
+                return ResourceManager.GetString("TX_NoAttendanceLoaded", resourceCulture);
+            }
+        }
+        
+        public static string TX_NoBreakdownAvailable {
+            get {
+                return ResourceManager.GetString("TX_NoBreakdownAvailable", resourceCulture);
+            }
+        }
+        
+        public static string TX_NoCustomerMatches {
+            get {
+                return ResourceManager.GetString("TX_NoCustomerMatches", resourceCulture);
+            }
+        }
+        
+        public static string TX_NoDirectExpenses {
+            get {
+                return ResourceManager.GetString("TX_NoDirectExpenses", resourceCulture);
+            }
+        }
+        
+        public static string TX_NoDirectIncome {
+            get {
+                return ResourceManager.GetString("TX_NoDirectIncome", resourceCulture);
+            }
+        }
+        
+        public static string TX_NoEmployees {
+            get {
+                return ResourceManager.GetString("TX_NoEmployees", resourceCulture);
+            }
+        }
+        
+        public static string TX_NoEntriesYet {
+            get {
+                return ResourceManager.GetString("TX_NoEntriesYet", resourceCulture);
+            }
+        }
+        
+        public static string TX_NoExpenditure {
+            get {
+                return ResourceManager.GetString("TX_NoExpenditure", resourceCulture);
+            }
+        }
+        
+        public static string TX_NoFilter {
+            get {
+                return ResourceManager.GetString("TX_NoFilter", resourceCulture);
+            }
+        }
+        
+        public static string TX_NoGroupStatementRecordsFound {
+            get {
+                return ResourceManager.GetString("TX_NoGroupStatementRecordsFound", resourceCulture);
+            }
+        }
+        
+        public static string TX_NoIncome {
+            get {
+                return ResourceManager.GetString("TX_NoIncome", resourceCulture);
+            }
+        }
+        
+        public static string TX_NoIndirectExpenses {
+            get {
+                return ResourceManager.GetString("TX_NoIndirectExpenses", resourceCulture);
+            }
+        }
+        
+        public static string TX_NoIndirectIncome {
+            get {
+                return ResourceManager.GetString("TX_NoIndirectIncome", resourceCulture);
+            }
+        }
+        
+        public static string TX_NoLeadsHere {
+            get {
+                return ResourceManager.GetString("TX_NoLeadsHere", resourceCulture);
+            }
+        }
+        
+        public static string TX_NoLeadsYet {
+            get {
+                return ResourceManager.GetString("TX_NoLeadsYet", resourceCulture);
+            }
+        }
+        
+        public static string TX_NoLeadsYet_2 {
+            get {
+                return ResourceManager.GetString("TX_NoLeadsYet_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_NoMessagesYet {
+            get {
+                return ResourceManager.GetString("TX_NoMessagesYet", resourceCulture);
+            }
+        }
+        
+        public static string TX_None {
+            get {
+                return ResourceManager.GetString("TX_None", resourceCulture);
+            }
+        }
+        
+        public static string TX_NoNotesAvailable {
+            get {
+                return ResourceManager.GetString("TX_NoNotesAvailable", resourceCulture);
+            }
+        }
+        
+        public static string TX_NonVeg {
+            get {
+                return ResourceManager.GetString("TX_NonVeg", resourceCulture);
+            }
+        }
+        
+        public static string TX_NoOffersApplied {
+            get {
+                return ResourceManager.GetString("TX_NoOffersApplied", resourceCulture);
+            }
+        }
+        
+        public static string TX_NoOfInvoices {
+            get {
+                return ResourceManager.GetString("TX_NoOfInvoices", resourceCulture);
+            }
+        }
+        
+        public static string TX_NoOfRows {
+            get {
+                return ResourceManager.GetString("TX_NoOfRows", resourceCulture);
+            }
+        }
+        
+        public static string TX_NoOpenTickets {
+            get {
+                return ResourceManager.GetString("TX_NoOpenTickets", resourceCulture);
+            }
+        }
+        
+        public static string TX_NoPayrollGenerated {
+            get {
+                return ResourceManager.GetString("TX_NoPayrollGenerated", resourceCulture);
+            }
+        }
+        
+        public static string TX_NoPendingRequisitionsFound {
+            get {
+                return ResourceManager.GetString("TX_NoPendingRequisitionsFound", resourceCulture);
+            }
+        }
+        
+        public static string TX_NoPendingTasks {
+            get {
+                return ResourceManager.GetString("TX_NoPendingTasks", resourceCulture);
+            }
+        }
+        
+        public static string TX_NoRemarksAvailable {
+            get {
+                return ResourceManager.GetString("TX_NoRemarksAvailable", resourceCulture);
+            }
+        }
+        
+        public static string TX_Normal {
+            get {
+                return ResourceManager.GetString("TX_Normal", resourceCulture);
+            }
+        }
+        
+        public static string TX_NoShortcutsFound {
+            get {
+                return ResourceManager.GetString("TX_NoShortcutsFound", resourceCulture);
+            }
+        }
+        
+        public static string TX_Notes {
+            get {
+                return ResourceManager.GetString("TX_Notes", resourceCulture);
+            }
+        }
+        
+        public static string TX_NotesRemarks {
+            get {
+                return ResourceManager.GetString("TX_NotesRemarks", resourceCulture);
+            }
+        }
+        
+        public static string TX_NothingInTheNext7Days {
+            get {
+                return ResourceManager.GetString("TX_NothingInTheNext7Days", resourceCulture);
+            }
+        }
+        
+        public static string TX_NothingOverdueNice {
+            get {
+                return ResourceManager.GetString("TX_NothingOverdueNice", resourceCulture);
+            }
+        }
+        
+        public static string TX_NothingScheduledForToday {
+            get {
+                return ResourceManager.GetString("TX_NothingScheduledForToday", resourceCulture);
+            }
+        }
+        
+        public static string TX_NothingToExport {
+            get {
+                return ResourceManager.GetString("TX_NothingToExport", resourceCulture);
+            }
+        }
+        
+        public static string TX_NotOpened {
+            get {
+                return ResourceManager.GetString("TX_NotOpened", resourceCulture);
+            }
+        }
+        
+        public static string TX_NotPayment {
+            get {
+                return ResourceManager.GetString("TX_NotPayment", resourceCulture);
+            }
+        }
+        
+        public static string TX_NoTransactionsFoundForTheSelectedPeriod {
+            get {
+                return ResourceManager.GetString("TX_NoTransactionsFoundForTheSelectedPeriod", resourceCulture);
+            }
+        }
+        
+        public static string TX_NotSelected {
+            get {
+                return ResourceManager.GetString("TX_NotSelected", resourceCulture);
+            }
+        }
+        
+        public static string TX_NotSoldInLast {
+            get {
+                return ResourceManager.GetString("TX_NotSoldInLast", resourceCulture);
+            }
+        }
+        
+        public static string TX_November {
+            get {
+                return ResourceManager.GetString("TX_November", resourceCulture);
+            }
+        }
+        
+        public static string TX_NudgePosition {
+            get {
+                return ResourceManager.GetString("TX_NudgePosition", resourceCulture);
+            }
+        }
+        
+        public static string TX_NudgePositionPx {
+            get {
+                return ResourceManager.GetString("TX_NudgePositionPx", resourceCulture);
+            }
+        }
+        
+        public static string TX_NudgeSize {
+            get {
+                return ResourceManager.GetString("TX_NudgeSize", resourceCulture);
+            }
+        }
+        
+        public static string TX_NudgeSizePx {
+            get {
+                return ResourceManager.GetString("TX_NudgeSizePx", resourceCulture);
+            }
+        }
+        
+        public static string TX_NumberOfCoupons {
+            get {
+                return ResourceManager.GetString("TX_NumberOfCoupons", resourceCulture);
+            }
+        }
+        
+        public static string TX_NumRows {
+            get {
+                return ResourceManager.GetString("TX_NumRows", resourceCulture);
+            }
+        }
+        
+        public static string TX_October {
+            get {
+                return ResourceManager.GetString("TX_October", resourceCulture);
+            }
+        }
+        
+        public static string TX_Off {
+            get {
+                return ResourceManager.GetString("TX_Off", resourceCulture);
+            }
+        }
+        
+        public static string TX_OfferCreationDescription {
+            get {
+                return ResourceManager.GetString("TX_OfferCreationDescription", resourceCulture);
+            }
+        }
+        
+        public static string TX_OfferCreationManagement {
+            get {
+                return ResourceManager.GetString("TX_OfferCreationManagement", resourceCulture);
+            }
+        }
+        
+        public static string TX_OfferName {
+            get {
+                return ResourceManager.GetString("TX_OfferName", resourceCulture);
+            }
+        }
+        
+        public static string TX_OfferNameToolTip {
+            get {
+                return ResourceManager.GetString("TX_OfferNameToolTip", resourceCulture);
+            }
+        }
+        
+        public static string TX_OffHoliday {
+            get {
+                return ResourceManager.GetString("TX_OffHoliday", resourceCulture);
+            }
+        }
+        
+        public static string TX_OlderFilesAreAutoEvictedFromTheLocalCacheWhenTh {
+            get {
+                return ResourceManager.GetString("TX_OlderFilesAreAutoEvictedFromTheLocalCacheWhenTh", resourceCulture);
+            }
+        }
+        
+        public static string TX_On {
+            get {
+                return ResourceManager.GetString("TX_On", resourceCulture);
+            }
+        }
+        
+        public static string TX_Onion {
+            get {
+                return ResourceManager.GetString("TX_Onion", resourceCulture);
+            }
+        }
+        
+        public static string TX_Online {
+            get {
+                return ResourceManager.GetString("TX_Online", resourceCulture);
+            }
+        }
+        
+        public static string TX_OnlineDatabaseSetupPleaseContactPelbeVanSupportToG {
+            get {
+                return ResourceManager.GetString("TX_OnlineDatabaseSetupPleaseContactPelbeVanSupportToG", resourceCulture);
+            }
+        }
+        
+        public static string TX_OnlineOrders {
+            get {
+                return ResourceManager.GetString("TX_OnlineOrders", resourceCulture);
+            }
+        }
+        
+        public static string TX_OnlinePrice {
+            get {
+                return ResourceManager.GetString("TX_OnlinePrice", resourceCulture);
+            }
+        }
+        
+        public static string TX_OnlineStoreItems {
+            get {
+                return ResourceManager.GetString("TX_OnlineStoreItems", resourceCulture);
+            }
+        }
+        
+        public static string TX_OnlyTheTaskFieldIsRequiredStaffAndCustomerAreOp {
+            get {
+                return ResourceManager.GetString("TX_OnlyTheTaskFieldIsRequiredStaffAndCustomerAreOp", resourceCulture);
+            }
+        }
+        
+        public static string TX_Open {
+            get {
+                return ResourceManager.GetString("TX_Open", resourceCulture);
+            }
+        }
+        
+        public static string TX_OpenInBrowser {
+            get {
+                return ResourceManager.GetString("TX_OpenInBrowser", resourceCulture);
+            }
+        }
+        
+        public static string TX_Opening {
+            get {
+                return ResourceManager.GetString("TX_Opening", resourceCulture);
+            }
+        }
+        
+        public static string TX_OpeningAmount {
+            get {
+                return ResourceManager.GetString("TX_OpeningAmount", resourceCulture);
+            }
+        }
+        
+        public static string TX_OpeningDate {
+            get {
+                return ResourceManager.GetString("TX_OpeningDate", resourceCulture);
+            }
+        }
+        
+        public static string TX_OpenQueueClickToView {
+            get {
+                return ResourceManager.GetString("TX_OpenQueueClickToView", resourceCulture);
+            }
+        }
+        
+        public static string TX_OpenThisPcSOwnDatabaseWhereSincamobLivesForRegu {
+            get {
+                return ResourceManager.GetString("TX_OpenThisPcSOwnDatabaseWhereSincamobLivesForRegu", resourceCulture);
+            }
+        }
+        
+        public static string TX_OpenTicketsByState {
+            get {
+                return ResourceManager.GetString("TX_OpenTicketsByState", resourceCulture);
+            }
+        }
+        
+        public static string TX_OpenValue {
+            get {
+                return ResourceManager.GetString("TX_OpenValue", resourceCulture);
+            }
+        }
+        
+        public static string TX_Optional {
+            get {
+                return ResourceManager.GetString("TX_Optional", resourceCulture);
+            }
+        }
+        
+        public static string TX_OptionalLeaveAnyFieldBlankToKeepTheTaskOpenUnas {
+            get {
+                return ResourceManager.GetString("TX_OptionalLeaveAnyFieldBlankToKeepTheTaskOpenUnas", resourceCulture);
+            }
+        }
+        
+        public static string TX_Options {
+            get {
+                return ResourceManager.GetString("TX_Options", resourceCulture);
+            }
+        }
+        
+        public static string TX_OPwithTax {
+            get {
+                return ResourceManager.GetString("TX_OPwithTax", resourceCulture);
+            }
+        }
+        
+        public static string TX_Or {
+            get {
+                return ResourceManager.GetString("TX_Or", resourceCulture);
+            }
+        }
+        
+        public static string TX_Order {
+            get {
+                return ResourceManager.GetString("TX_Order", resourceCulture);
+            }
+        }
+        
+        public static string TX_OrderDate {
+            get {
+                return ResourceManager.GetString("TX_OrderDate", resourceCulture);
+            }
+        }
+        
+        public static string TX_OrderDetails {
+            get {
+                return ResourceManager.GetString("TX_OrderDetails", resourceCulture);
+            }
+        }
+        
+        public static string TX_Ordered {
+            get {
+                return ResourceManager.GetString("TX_Ordered", resourceCulture);
+            }
+        }
+        
+        public static string TX_OrderId {
+            get {
+                return ResourceManager.GetString("TX_OrderId", resourceCulture);
+            }
+        }
+        
+        public static string TX_OrderIdDate {
+            get {
+                return ResourceManager.GetString("TX_OrderIdDate", resourceCulture);
+            }
+        }
+        
+        public static string TX_OrderList {
+            get {
+                return ResourceManager.GetString("TX_OrderList", resourceCulture);
+            }
+        }
+        
+        public static string TX_OrderNo {
+            get {
+                return ResourceManager.GetString("TX_OrderNo", resourceCulture);
+            }
+        }
+        
+        public static string TX_OrderReceived {
+            get {
+                return ResourceManager.GetString("TX_OrderReceived", resourceCulture);
+            }
+        }
+        
+        public static string TX_Orders {
+            get {
+                return ResourceManager.GetString("TX_Orders", resourceCulture);
+            }
+        }
+        
+        public static string TX_OrderTypeAmountsPerUnit {
+            get {
+                return ResourceManager.GetString("TX_OrderTypeAmountsPerUnit", resourceCulture);
+            }
+        }
+        
+        public static string TX_OrganizationName {
+            get {
+                return ResourceManager.GetString("TX_OrganizationName", resourceCulture);
+            }
+        }
+        
+        public static string TX_OrganizationPreferences {
+            get {
+                return ResourceManager.GetString("TX_OrganizationPreferences", resourceCulture);
+            }
+        }
+        
+        public static string TX_OrganizationUnitName {
+            get {
+                return ResourceManager.GetString("TX_OrganizationUnitName", resourceCulture);
+            }
+        }
+        
+        public static string TX_Orientation {
+            get {
+                return ResourceManager.GetString("TX_Orientation", resourceCulture);
+            }
+        }
+        
+        public static string TX_OTRate {
+            get {
+                return ResourceManager.GetString("TX_OTRate", resourceCulture);
+            }
+        }
+        
+        public static string TX_OTRateTooltip {
+            get {
+                return ResourceManager.GetString("TX_OTRateTooltip", resourceCulture);
+            }
+        }
+        
+        public static string TX_Out {
+            get {
+                return ResourceManager.GetString("TX_Out", resourceCulture);
+            }
+        }
+        
+        public static string TX_OutofstockDescription {
+            get {
+                return ResourceManager.GetString("TX_OutofstockDescription", resourceCulture);
+            }
+        }
+        
+        public static string TX_OutPlaceholder {
+            get {
+                return ResourceManager.GetString("TX_OutPlaceholder", resourceCulture);
+            }
+        }
+        
+        public static string TX_Outside {
+            get {
+                return ResourceManager.GetString("TX_Outside", resourceCulture);
+            }
+        }
+        
+        public static string TX_OutstandingBalance {
+            get {
+                return ResourceManager.GetString("TX_OutstandingBalance", resourceCulture);
+            }
+        }
+        
+        public static string TX_Overdue {
+            get {
+                return ResourceManager.GetString("TX_Overdue", resourceCulture);
+            }
+        }
+        
+        public static string TX_Packages {
+            get {
+                return ResourceManager.GetString("TX_Packages", resourceCulture);
+            }
+        }
+        
+        public static string TX_Page {
+            get {
+                return ResourceManager.GetString("TX_Page", resourceCulture);
+            }
+        }
+        
+        public static string TX_PageHeight {
+            get {
+                return ResourceManager.GetString("TX_PageHeight", resourceCulture);
+            }
+        }
+        
+        public static string TX_PageNotFound {
+            get {
+                return ResourceManager.GetString("TX_PageNotFound", resourceCulture);
+            }
+        }
+        
+        public static string TX_PageType {
+            get {
+                return ResourceManager.GetString("TX_PageType", resourceCulture);
+            }
+        }
+        
+        public static string TX_PageWidth {
+            get {
+                return ResourceManager.GetString("TX_PageWidth", resourceCulture);
+            }
+        }
+        
+        public static string TX_Paid {
+            get {
+                return ResourceManager.GetString("TX_Paid", resourceCulture);
+            }
+        }
+        
+        public static string TX_Paid_2 {
+            get {
+                return ResourceManager.GetString("TX_Paid_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_PaidAmount {
+            get {
+                return ResourceManager.GetString("TX_PaidAmount", resourceCulture);
+            }
+        }
+        
+        public static string TX_PaperSize {
+            get {
+                return ResourceManager.GetString("TX_PaperSize", resourceCulture);
+            }
+        }
+        
+        public static string TX_PaperStyle {
+            get {
+                return ResourceManager.GetString("TX_PaperStyle", resourceCulture);
+            }
+        }
+        
+        public static string TX_Parent {
+            get {
+                return ResourceManager.GetString("TX_Parent", resourceCulture);
+            }
+        }
+        
+        public static string TX_Part {
+            get {
+                return ResourceManager.GetString("TX_Part", resourceCulture);
+            }
+        }
+        
+        public static string TX_Part_2 {
+            get {
+                return ResourceManager.GetString("TX_Part_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_ParticularId {
+            get {
+                return ResourceManager.GetString("TX_ParticularId", resourceCulture);
+            }
+        }
+        
+        public static string TX_ParticularsMemo {
+            get {
+                return ResourceManager.GetString("TX_ParticularsMemo", resourceCulture);
+            }
+        }
+        
+        public static string TX_PartNo {
+            get {
+                return ResourceManager.GetString("TX_PartNo", resourceCulture);
+            }
+        }
+        
+        public static string TX_PartNumber {
+            get {
+                return ResourceManager.GetString("TX_PartNumber", resourceCulture);
+            }
+        }
+        
+        public static string TX_Password {
+            get {
+                return ResourceManager.GetString("TX_Password", resourceCulture);
+            }
+        }
+        
+        public static string TX_Pattern {
+            get {
+                return ResourceManager.GetString("TX_Pattern", resourceCulture);
+            }
+        }
+        
+        public static string TX_Pattern_2 {
+            get {
+                return ResourceManager.GetString("TX_Pattern_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_Payable {
+            get {
+                return ResourceManager.GetString("TX_Payable", resourceCulture);
+            }
+        }
+        
+        public static string TX_PaybackAccount {
+            get {
+                return ResourceManager.GetString("TX_PaybackAccount", resourceCulture);
+            }
+        }
+        
+        public static string TX_PayeeName {
+            get {
+                return ResourceManager.GetString("TX_PayeeName", resourceCulture);
+            }
+        }
+        
+        public static string TX_PayLater {
+            get {
+                return ResourceManager.GetString("TX_PayLater", resourceCulture);
+            }
+        }
+        
+        public static string TX_Payment {
+            get {
+                return ResourceManager.GetString("TX_Payment", resourceCulture);
+            }
+        }
+        
+        public static string TX_PaymentAccount {
+            get {
+                return ResourceManager.GetString("TX_PaymentAccount", resourceCulture);
+            }
+        }
+        
+        public static string TX_PaymentBreakdown {
+            get {
+                return ResourceManager.GetString("TX_PaymentBreakdown", resourceCulture);
+            }
+        }
+        
+        public static string TX_PaymentGateways {
+            get {
+                return ResourceManager.GetString("TX_PaymentGateways", resourceCulture);
+            }
+        }
+        
+        public static string TX_PaymentHistory {
+            get {
+                return ResourceManager.GetString("TX_PaymentHistory", resourceCulture);
+            }
+        }
+        
+        public static string TX_Payments {
+            get {
+                return ResourceManager.GetString("TX_Payments", resourceCulture);
+            }
+        }
+        
+        public static string TX_Payroll {
+            get {
+                return ResourceManager.GetString("TX_Payroll", resourceCulture);
+            }
+        }
+        
+        public static string TX_PayrollReport {
+            get {
+                return ResourceManager.GetString("TX_PayrollReport", resourceCulture);
+            }
+        }
+        
+        public static string TX_PayrollSalaryCalculation {
+            get {
+                return ResourceManager.GetString("TX_PayrollSalaryCalculation", resourceCulture);
+            }
+        }
+        
+        public static string TX_PaytmDescription {
+            get {
+                return ResourceManager.GetString("TX_PaytmDescription", resourceCulture);
+            }
+        }
+        
+        public static string TX_PaytmPOSCard {
+            get {
+                return ResourceManager.GetString("TX_PaytmPOSCard", resourceCulture);
+            }
+        }
+        
+        public static string TX_Pcs {
+            get {
+                return ResourceManager.GetString("TX_Pcs", resourceCulture);
+            }
+        }
+        
+        public static string TX_Penalty {
+            get {
+                return ResourceManager.GetString("TX_Penalty", resourceCulture);
+            }
+        }
+        
+        public static string TX_Pending {
+            get {
+                return ResourceManager.GetString("TX_Pending", resourceCulture);
+            }
+        }
+        
+        public static string TX_PendingChangesSaveByTargetGroup {
+            get {
+                return ResourceManager.GetString("TX_PendingChangesSaveByTargetGroup", resourceCulture);
+            }
+        }
+        
+        public static string TX_PendingPurchaseRequisitions {
+            get {
+                return ResourceManager.GetString("TX_PendingPurchaseRequisitions", resourceCulture);
+            }
+        }
+        
+        public static string TX_Percent {
+            get {
+                return ResourceManager.GetString("TX_Percent", resourceCulture);
+            }
+        }
+        
+        public static string TX_PerDayWorkingHours {
+            get {
+                return ResourceManager.GetString("TX_PerDayWorkingHours", resourceCulture);
+            }
+        }
+        
+        public static string TX_Period {
+            get {
+                return ResourceManager.GetString("TX_Period", resourceCulture);
+            }
+        }
+        
+        public static string TX_PeriodColon {
+            get {
+                return ResourceManager.GetString("TX_PeriodColon", resourceCulture);
+            }
+        }
+        
+        public static string TX_PFContributionColon {
+            get {
+                return ResourceManager.GetString("TX_PFContributionColon", resourceCulture);
+            }
+        }
+        
+        public static string TX_Phone {
+            get {
+                return ResourceManager.GetString("TX_Phone", resourceCulture);
+            }
+        }
+        
+        public static string TX_Phone_2 {
+            get {
+                return ResourceManager.GetString("TX_Phone_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_PhoneColon {
+            get {
+                return ResourceManager.GetString("TX_PhoneColon", resourceCulture);
+            }
+        }
+        
+        public static string TX_PhoneNumber {
+            get {
+                return ResourceManager.GetString("TX_PhoneNumber", resourceCulture);
+            }
+        }
+        
+        public static string TX_PhoneNumbers {
+            get {
+                return ResourceManager.GetString("TX_PhoneNumbers", resourceCulture);
+            }
+        }
+        
+        public static string TX_PickADateRangeAndPressSearchToLoadEveryModule {
+            get {
+                return ResourceManager.GetString("TX_PickADateRangeAndPressSearchToLoadEveryModule", resourceCulture);
+            }
+        }
+        
+        public static string TX_PineLabsDescription {
+            get {
+                return ResourceManager.GetString("TX_PineLabsDescription", resourceCulture);
+            }
+        }
+        
+        public static string TX_PineLabsWiredCom {
+            get {
+                return ResourceManager.GetString("TX_PineLabsWiredCom", resourceCulture);
+            }
+        }
+        
+        public static string TX_Pipeline {
+            get {
+                return ResourceManager.GetString("TX_Pipeline", resourceCulture);
+            }
+        }
+        
+        public static string TX_Placed {
+            get {
+                return ResourceManager.GetString("TX_Placed", resourceCulture);
+            }
+        }
+        
+        public static string TX_PlaceOfSupply {
+            get {
+                return ResourceManager.GetString("TX_PlaceOfSupply", resourceCulture);
+            }
+        }
+        
+        public static string TX_PlanAssignAndTrackStaffTasks {
+            get {
+                return ResourceManager.GetString("TX_PlanAssignAndTrackStaffTasks", resourceCulture);
+            }
+        }
+        
+        public static string TX_PleaseWaitWhileTheVideoLoads {
+            get {
+                return ResourceManager.GetString("TX_PleaseWaitWhileTheVideoLoads", resourceCulture);
+            }
+        }
+        
+        public static string TX_PlutusProgID {
+            get {
+                return ResourceManager.GetString("TX_PlutusProgID", resourceCulture);
+            }
+        }
+        
+        public static string TX_Points {
+            get {
+                return ResourceManager.GetString("TX_Points", resourceCulture);
+            }
+        }
+        
+        public static string TX_Policies {
+            get {
+                return ResourceManager.GetString("TX_Policies", resourceCulture);
+            }
+        }
+        
+        public static string TX_Port {
+            get {
+                return ResourceManager.GetString("TX_Port", resourceCulture);
+            }
+        }
+        
+        public static string TX_PosID {
+            get {
+                return ResourceManager.GetString("TX_PosID", resourceCulture);
+            }
+        }
+        
+        public static string TX_PosOrderTypes {
+            get {
+                return ResourceManager.GetString("TX_PosOrderTypes", resourceCulture);
+            }
+        }
+        
+        public static string TX_PostalCode {
+            get {
+                return ResourceManager.GetString("TX_PostalCode", resourceCulture);
+            }
+        }
+        
+        public static string TX_PostToJournal {
+            get {
+                return ResourceManager.GetString("TX_PostToJournal", resourceCulture);
+            }
+        }
+        
+        public static string TX_PoweredBy {
+            get {
+                return ResourceManager.GetString("TX_PoweredBy", resourceCulture);
+            }
+        }
+        
+        public static string TX_Premium {
+            get {
+                return ResourceManager.GetString("TX_Premium", resourceCulture);
+            }
+        }
+        
+        public static string TX_Preparing {
+            get {
+                return ResourceManager.GetString("TX_Preparing", resourceCulture);
+            }
+        }
+        
+        public static string TX_Present {
+            get {
+                return ResourceManager.GetString("TX_Present", resourceCulture);
+            }
+        }
+        
+        public static string TX_Preview {
+            get {
+                return ResourceManager.GetString("TX_Preview", resourceCulture);
+            }
+        }
+        
+        public static string TX_PreviousCounterOpenings {
+            get {
+                return ResourceManager.GetString("TX_PreviousCounterOpenings", resourceCulture);
+            }
+        }
+        
+        public static string TX_PreviousInvoiceDetails {
+            get {
+                return ResourceManager.GetString("TX_PreviousInvoiceDetails", resourceCulture);
+            }
+        }
+        
+        public static string TX_PreviousPage {
+            get {
+                return ResourceManager.GetString("TX_PreviousPage", resourceCulture);
+            }
+        }
+        
+        public static string TX_PreviousPaid {
+            get {
+                return ResourceManager.GetString("TX_PreviousPaid", resourceCulture);
+            }
+        }
+        
+        public static string TX_PreviousPurchases {
+            get {
+                return ResourceManager.GetString("TX_PreviousPurchases", resourceCulture);
+            }
+        }
+        
+        public static string TX_Price {
+            get {
+                return ResourceManager.GetString("TX_Price", resourceCulture);
+            }
+        }
+        
+        public static string TX_Price_2 {
+            get {
+                return ResourceManager.GetString("TX_Price_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_PriceIncl {
+            get {
+                return ResourceManager.GetString("TX_PriceIncl", resourceCulture);
+            }
+        }
+        
+        public static string TX_PrimaryLocationId {
+            get {
+                return ResourceManager.GetString("TX_PrimaryLocationId", resourceCulture);
+            }
+        }
+        
+        public static string TX_Printer {
+            get {
+                return ResourceManager.GetString("TX_Printer", resourceCulture);
+            }
+        }
+        
+        public static string TX_PrintKot {
+            get {
+                return ResourceManager.GetString("TX_PrintKot", resourceCulture);
+            }
+        }
+        
+        public static string TX_PrintMode {
+            get {
+                return ResourceManager.GetString("TX_PrintMode", resourceCulture);
+            }
+        }
+        
+        public static string TX_PrintPreview {
+            get {
+                return ResourceManager.GetString("TX_PrintPreview", resourceCulture);
+            }
+        }
+        
+        public static string TX_PrintReport {
+            get {
+                return ResourceManager.GetString("TX_PrintReport", resourceCulture);
+            }
+        }
+        
+        public static string TX_PrintSettings {
+            get {
+                return ResourceManager.GetString("TX_PrintSettings", resourceCulture);
+            }
+        }
+        
+        public static string TX_PrintTemplates {
+            get {
+                return ResourceManager.GetString("TX_PrintTemplates", resourceCulture);
+            }
+        }
+        
+        public static string TX_Priority {
+            get {
+                return ResourceManager.GetString("TX_Priority", resourceCulture);
+            }
+        }
+        
+        public static string TX_ProcessingFeePercentage {
+            get {
+                return ResourceManager.GetString("TX_ProcessingFeePercentage", resourceCulture);
+            }
+        }
+        
+        public static string TX_ProductDetails {
+            get {
+                return ResourceManager.GetString("TX_ProductDetails", resourceCulture);
+            }
+        }
+        
+        public static string TX_ProductionCSID {
+            get {
+                return ResourceManager.GetString("TX_ProductionCSID", resourceCulture);
+            }
+        }
+        
+        public static string TX_ProductionExpence {
+            get {
+                return ResourceManager.GetString("TX_ProductionExpence", resourceCulture);
+            }
+        }
+        
+        public static string TX_ProductionIdDate {
+            get {
+                return ResourceManager.GetString("TX_ProductionIdDate", resourceCulture);
+            }
+        }
+        
+        public static string TX_ProductionLocation {
+            get {
+                return ResourceManager.GetString("TX_ProductionLocation", resourceCulture);
+            }
+        }
+        
+        public static string TX_ProductName {
+            get {
+                return ResourceManager.GetString("TX_ProductName", resourceCulture);
+            }
+        }
+        
+        public static string TX_ProfessionalTaxColon {
+            get {
+                return ResourceManager.GetString("TX_ProfessionalTaxColon", resourceCulture);
+            }
+        }
+        
+        public static string TX_ProfessionalTaxState {
+            get {
+                return ResourceManager.GetString("TX_ProfessionalTaxState", resourceCulture);
+            }
+        }
+        
+        public static string TX_Profile {
+            get {
+                return ResourceManager.GetString("TX_Profile", resourceCulture);
+            }
+        }
+        
+        public static string TX_Profit {
+            get {
+                return ResourceManager.GetString("TX_Profit", resourceCulture);
+            }
+        }
+        
+        public static string TX_Progress {
+            get {
+                return ResourceManager.GetString("TX_Progress", resourceCulture);
+            }
+        }
+        
+        public static string TX_PromotionLimit {
+            get {
+                return ResourceManager.GetString("TX_PromotionLimit", resourceCulture);
+            }
+        }
+        
+        public static string TX_ProvidentFund {
+            get {
+                return ResourceManager.GetString("TX_ProvidentFund", resourceCulture);
+            }
+        }
+        
+        public static string TX_Providers {
+            get {
+                return ResourceManager.GetString("TX_Providers", resourceCulture);
+            }
+        }
+        
+        public static string TX_PublicHoliday {
+            get {
+                return ResourceManager.GetString("TX_PublicHoliday", resourceCulture);
+            }
+        }
+        
+        public static string TX_PublicHolidays {
+            get {
+                return ResourceManager.GetString("TX_PublicHolidays", resourceCulture);
+            }
+        }
+        
+        public static string TX_Published {
+            get {
+                return ResourceManager.GetString("TX_Published", resourceCulture);
+            }
+        }
+        
+        public static string TX_PublishedOnShopify {
+            get {
+                return ResourceManager.GetString("TX_PublishedOnShopify", resourceCulture);
+            }
+        }
+        
+        public static string TX_PullFromShopify {
+            get {
+                return ResourceManager.GetString("TX_PullFromShopify", resourceCulture);
+            }
+        }
+        
+        public static string TX_PullsFormSubmissionsFromFacebookInstagramLeadAd {
+            get {
+                return ResourceManager.GetString("TX_PullsFormSubmissionsFromFacebookInstagramLeadAd", resourceCulture);
+            }
+        }
+        
+        public static string TX_Purchase {
+            get {
+                return ResourceManager.GetString("TX_Purchase", resourceCulture);
+            }
+        }
+        
+        public static string TX_PurchaseDetails {
+            get {
+                return ResourceManager.GetString("TX_PurchaseDetails", resourceCulture);
+            }
+        }
+        
+        public static string TX_PurchaseDiscountColon {
+            get {
+                return ResourceManager.GetString("TX_PurchaseDiscountColon", resourceCulture);
+            }
+        }
+        
+        public static string TX_PurchaseHistory {
+            get {
+                return ResourceManager.GetString("TX_PurchaseHistory", resourceCulture);
+            }
+        }
+        
+        public static string TX_PurchasePrice {
+            get {
+                return ResourceManager.GetString("TX_PurchasePrice", resourceCulture);
+            }
+        }
+        
+        public static string TX_PurchasePrice_2 {
+            get {
+                return ResourceManager.GetString("TX_PurchasePrice_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_PurchasePriceWTax {
+            get {
+                return ResourceManager.GetString("TX_PurchasePriceWTax", resourceCulture);
+            }
+        }
+        
+        public static string TX_PurchaseReturnDiscountColon {
+            get {
+                return ResourceManager.GetString("TX_PurchaseReturnDiscountColon", resourceCulture);
+            }
+        }
+        
+        public static string TX_Purchases {
+            get {
+                return ResourceManager.GetString("TX_Purchases", resourceCulture);
+            }
+        }
+        
+        public static string TX_Px {
+            get {
+                return ResourceManager.GetString("TX_Px", resourceCulture);
+            }
+        }
+        
+        public static string TX_QRCode {
+            get {
+                return ResourceManager.GetString("TX_QRCode", resourceCulture);
+            }
+        }
+        
+        public static string TX_QRCodeFromDB {
+            get {
+                return ResourceManager.GetString("TX_QRCodeFromDB", resourceCulture);
+            }
+        }
+        
+        public static string TX_QRCodeUPI {
+            get {
+                return ResourceManager.GetString("TX_QRCodeUPI", resourceCulture);
+            }
+        }
+        
+        public static string TX_QRDB {
+            get {
+                return ResourceManager.GetString("TX_QRDB", resourceCulture);
+            }
+        }
+        
+        public static string TX_Qty {
+            get {
+                return ResourceManager.GetString("TX_Qty", resourceCulture);
+            }
+        }
+        
+        public static string TX_Qty_2 {
+            get {
+                return ResourceManager.GetString("TX_Qty_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_QualificationColon {
+            get {
+                return ResourceManager.GetString("TX_QualificationColon", resourceCulture);
+            }
+        }
+        
+        public static string TX_Quantity {
+            get {
+                return ResourceManager.GetString("TX_Quantity", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// Every property in this part of lang has the same shape: the getter passes its own key
+        /// and resourceCulture to ResourceManager.GetString and returns the result unchanged. The
+        /// property caches nothing, so each read is a fresh lookup against whatever resourceCulture
+        /// holds at that moment. A string copied into a field or a view model before the language
+        /// changes stays in the old language until the property is read again.
+        /// </summary>
+        public static string TX_QuickFlags {
+            get {
+                // The key is matched exactly, and with ResourceManager's default settings it is
+                // case-sensitive. Renaming the property does not rename the key. The string
+                // literal and the entry in every resource file must change together, or the lookup
+                // stops finding the text.
+                return ResourceManager.GetString("TX_QuickFlags", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// When resourceCulture is null, GetString uses the current thread's UI culture. If the key
+        /// is missing for the requested culture, the lookup falls back through the parent cultures
+        /// to the neutral resources. It returns null when no level has the key, so callers that
+        /// format, concatenate or measure the result must allow for null.
+        /// </summary>
+        public static string TX_QuickMemoReminders {
+            get {
+                return ResourceManager.GetString("TX_QuickMemoReminders", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// The lower-case "p" is part of the key, unlike the CamelCase of the neighbouring keys.
+        /// The lookup asks for exactly this casing.
+        /// </summary>
+        public static string TX_Quickpay {
+            get {
+                return ResourceManager.GetString("TX_Quickpay", resourceCulture);
+            }
+        }
+        
+        public static string TX_QuickReferenceForAllHotkeys {
+            get {
+                return ResourceManager.GetString("TX_QuickReferenceForAllHotkeys", resourceCulture);
+            }
+        }
+        
+        public static string TX_R1234 {
+            get {
+                return ResourceManager.GetString("TX_R1234", resourceCulture);
+            }
+        }
+        
+        public static string TX_Ready {
+            get {
+                return ResourceManager.GetString("TX_Ready", resourceCulture);
+            }
+        }
+        
+        public static string TX_Reason {
+            get {
+                return ResourceManager.GetString("TX_Reason", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// TX_Receipt and TX_Receipts are distinct entries. Choosing the wrong one changes the
+        /// wording, not the lookup rules.
+        /// </summary>
+        public static string TX_Receipt {
+            get {
+                return ResourceManager.GetString("TX_Receipt", resourceCulture);
+            }
+        }
+        
+        public static string TX_ReceiptAgentDescription {
+            get {
+                return ResourceManager.GetString("TX_ReceiptAgentDescription", resourceCulture);
+            }
+        }
+        
+        public static string TX_Receipts {
+            get {
+                return ResourceManager.GetString("TX_Receipts", resourceCulture);
+            }
+        }
+        
+        public static string TX_ReceivedQty {
+            get {
+                return ResourceManager.GetString("TX_ReceivedQty", resourceCulture);
+            }
+        }
+        
+        public static string TX_RecentActivity {
+            get {
+                return ResourceManager.GetString("TX_RecentActivity", resourceCulture);
+            }
+        }
+        
+        public static string TX_RecentLeads {
+            get {
+                return ResourceManager.GetString("TX_RecentLeads", resourceCulture);
+            }
+        }
+        
+        public static string TX_RecentOpenTickets {
+            get {
+                return ResourceManager.GetString("TX_RecentOpenTickets", resourceCulture);
+            }
+        }
+        
+        public static string TX_RecentSalesPurchase {
+            get {
+                return ResourceManager.GetString("TX_RecentSalesPurchase", resourceCulture);
+            }
+        }
+        
+        public static string TX_Recurrence {
+            get {
+                return ResourceManager.GetString("TX_Recurrence", resourceCulture);
+            }
+        }
+        
+        public static string TX_Ref {
+            get {
+                return ResourceManager.GetString("TX_Ref", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// TX_Ref_2 is its own resource entry, separate from TX_Ref. The suffix only keeps the
+        /// names distinct. Each language can give the two keys different texts, so swapping one
+        /// property for the other can change what a screen shows.
+        /// </summary>
+        public static string TX_Ref_2 {
+            get {
+                return ResourceManager.GetString("TX_Ref_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_Reference {
+            get {
+                return ResourceManager.GetString("TX_Reference", resourceCulture);
+            }
+        }
+        
+        public static string TX_ReferenceDescription {
+            get {
+                return ResourceManager.GetString("TX_ReferenceDescription", resourceCulture);
+            }
+        }
+        
+        public static string TX_ReferencesProductInterest {
+            get {
+                return ResourceManager.GetString("TX_ReferencesProductInterest", resourceCulture);
+            }
+        }
+        
+        public static string TX_ReferenceTagsAndExtraMetadata {
+            get {
+                return ResourceManager.GetString("TX_ReferenceTagsAndExtraMetadata", resourceCulture);
+            }
+        }
+        
+        public static string TX_ReferenceVoucherTotalsAllAccounts {
+            get {
+                return ResourceManager.GetString("TX_ReferenceVoucherTotalsAllAccounts", resourceCulture);
+            }
+        }
+        
+        public static string TX_RefNoInvoice {
+            get {
+                return ResourceManager.GetString("TX_RefNoInvoice", resourceCulture);
+            }
+        }
+        
+        public static string TX_RegisteredCustomersOnly {
+            get {
+                return ResourceManager.GetString("TX_RegisteredCustomersOnly", resourceCulture);
+            }
+        }
+        
+        public static string TX_RegisteredMobileNumber {
+            get {
+                return ResourceManager.GetString("TX_RegisteredMobileNumber", resourceCulture);
+            }
+        }
+        
+        public static string TX_RemainingBalance {
+            get {
+                return ResourceManager.GetString("TX_RemainingBalance", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// Singular and plural are separate keys, so each language can supply its own form. Neither
+        /// is derived from the other.
+        /// </summary>
+        public static string TX_Remark {
+            get {
+                return ResourceManager.GetString("TX_Remark", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// Plural counterpart of TX_Remark, looked up independently.
+        /// </summary>
+        public static string TX_Remarks {
+            get {
+                return ResourceManager.GetString("TX_Remarks", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// TX_RemDate and TX_ReminderDate are different keys. Each language file holds them
+        /// separately, and they can differ in text.
+        /// </summary>
+        public static string TX_RemDate {
+            get {
+                return ResourceManager.GetString("TX_RemDate", resourceCulture);
+            }
+        }
+        
+        public static string TX_ReminderDate {
+            get {
+                return ResourceManager.GetString("TX_ReminderDate", resourceCulture);
+            }
+        }
+        
+        public static string TX_Reminders {
+            get {
+                return ResourceManager.GetString("TX_Reminders", resourceCulture);
+            }
+        }
+        
+        public static string TX_RemoveLayer {
+            get {
+                return ResourceManager.GetString("TX_RemoveLayer", resourceCulture);
+            }
+        }
+        
+        public static string TX_RenderDynamicHint {
+            get {
+                return ResourceManager.GetString("TX_RenderDynamicHint", resourceCulture);
+            }
+        }
+        
+        public static string TX_RenewPCSID {
+            get {
+                return ResourceManager.GetString("TX_RenewPCSID", resourceCulture);
+            }
+        }
+        
+        public static string TX_RentalReturn {
+            get {
+                return ResourceManager.GetString("TX_RentalReturn", resourceCulture);
+            }
+        }
+        
+        public static string TX_RentalSale {
+            get {
+                return ResourceManager.GetString("TX_RentalSale", resourceCulture);
+            }
+        }
+        
+        public static string TX_RentalSlabs {
+            get {
+                return ResourceManager.GetString("TX_RentalSlabs", resourceCulture);
+            }
+        }
+        
+        public static string TX_Replay {
+            get {
+                return ResourceManager.GetString("TX_Replay", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// The lower-case run inside the key is part of the name. The lookup only succeeds with
+        /// exactly this casing.
+        /// </summary>
+        public static string TX_ReportbyclosingDescription {
+            get {
+                return ResourceManager.GetString("TX_ReportbyclosingDescription", resourceCulture);
+            }
+        }
+        
+        public static string TX_ReportExportSettings {
+            get {
+                return ResourceManager.GetString("TX_ReportExportSettings", resourceCulture);
+            }
+        }
+        
+        public static string TX_ReportHeadings {
+            get {
+                return ResourceManager.GetString("TX_ReportHeadings", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// The financial-year and month-start variants are separate keys with their own text in
+        /// each language.
+        /// </summary>
+        public static string TX_ReportsFromFYStartDate {
+            get {
+                return ResourceManager.GetString("TX_ReportsFromFYStartDate", resourceCulture);
+            }
+        }
+        
+        public static string TX_ReportsFromMonthStartDate {
+            get {
+                return ResourceManager.GetString("TX_ReportsFromMonthStartDate", resourceCulture);
+            }
+        }
+        
+        public static string TX_ReportSummary {
+            get {
+                return ResourceManager.GetString("TX_ReportSummary", resourceCulture);
+            }
+        }
+        
+        public static string TX_ReportType {
+            get {
+                return ResourceManager.GetString("TX_ReportType", resourceCulture);
+            }
+        }
+        
+        public static string TX_ReprintKOT {
+            get {
+                return ResourceManager.GetString("TX_ReprintKOT", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// TX_RequestACallback and TX_RequestCallback differ by one letter in the key. They are two
+        /// separate entries, each needing its own translation.
+        /// </summary>
+        public static string TX_RequestACallback {
+            get {
+                return ResourceManager.GetString("TX_RequestACallback", resourceCulture);
+            }
+        }
+        
+        public static string TX_RequestCallback {
+            get {
+                return ResourceManager.GetString("TX_RequestCallback", resourceCulture);
+            }
+        }
+        
+        public static string TX_Requisition {
+            get {
+                return ResourceManager.GetString("TX_Requisition", resourceCulture);
+            }
+        }
+        
+        public static string TX_Reset {
+            get {
+                return ResourceManager.GetString("TX_Reset", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// TX_ResetZoom and TX_ResetZoomToDefault are independent keys. Removing either from a
+        /// language file affects only that key's fallback.
+        /// </summary>
+        public static string TX_ResetZoom {
+            get {
+                return ResourceManager.GetString("TX_ResetZoom", resourceCulture);
+            }
+        }
+        
+        public static string TX_ResetZoomToDefault {
+            get {
+                return ResourceManager.GetString("TX_ResetZoomToDefault", resourceCulture);
+            }
+        }
+        
+        public static string TX_Resolution {
+            get {
+                return ResourceManager.GetString("TX_Resolution", resourceCulture);
+            }
+        }
+        
+        public static string TX_Restaurant {
+            get {
+                return ResourceManager.GetString("TX_Restaurant", resourceCulture);
+            }
+        }
+        
+        public static string TX_RestaurantID {
+            get {
+                return ResourceManager.GetString("TX_RestaurantID", resourceCulture);
+            }
+        }
+        
+        public static string TX_RestaurantPosDevelopment {
+            get {
+                return ResourceManager.GetString("TX_RestaurantPosDevelopment", resourceCulture);
+            }
+        }
+        
+        public static string TX_RestrictSensitiveOperationsWithAPassword {
+            get {
+                return ResourceManager.GetString("TX_RestrictSensitiveOperationsWithAPassword", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// TX_Return, TX_Returned and TX_Returns are three independent keys with their own
+        /// translations.
+        /// </summary>
+        public static string TX_Return {
+            get {
+                return ResourceManager.GetString("TX_Return", resourceCulture);
+            }
+        }
+        
+        public static string TX_ReturnAmount {
+            get {
+                return ResourceManager.GetString("TX_ReturnAmount", resourceCulture);
+            }
+        }
+        
+        public static string TX_ReturnCart {
+            get {
+                return ResourceManager.GetString("TX_ReturnCart", resourceCulture);
+            }
+        }
+        
+        public static string TX_Returned {
+            get {
+                return ResourceManager.GetString("TX_Returned", resourceCulture);
+            }
+        }
+        
+        public static string TX_ReturnQty {
+            get {
+                return ResourceManager.GetString("TX_ReturnQty", resourceCulture);
+            }
+        }
+        
+        public static string TX_Returns {
+            get {
+                return ResourceManager.GetString("TX_Returns", resourceCulture);
+            }
+        }
+        
+        public static string TX_RfidGate {
+            get {
+                return ResourceManager.GetString("TX_RfidGate", resourceCulture);
+            }
+        }
+        
+        public static string TX_Rice {
+            get {
+                return ResourceManager.GetString("TX_Rice", resourceCulture);
+            }
+        }
+        
+        public static string TX_Right {
+            get {
+                return ResourceManager.GetString("TX_Right", resourceCulture);
+            }
+        }
+        
+        public static string TX_RightTable {
+            get {
+                return ResourceManager.GetString("TX_RightTable", resourceCulture);
+            }
+        }
+        
+        public static string TX_RotateAngle {
+            get {
+                return ResourceManager.GetString("TX_RotateAngle", resourceCulture);
+            }
+        }
+        
+        public static string TX_RoundBillingTotals {
+            get {
+                return ResourceManager.GetString("TX_RoundBillingTotals", resourceCulture);
+            }
+        }
+        
+        public static string TX_Roundoff {
+            get {
+                return ResourceManager.GetString("TX_Roundoff", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// TX_Roundoff_2 is looked up independently of TX_Roundoff and can hold its own
+        /// translation.
+        /// </summary>
+        public static string TX_Roundoff_2 {
+            get {
+                return ResourceManager.GetString("TX_Roundoff_2", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// This key differs from the two before it in the capital O as well as the suffix. Lookups
+        /// are case-sensitive by default, so normalising the casing here without changing the
+        /// resource files would make the lookup miss.
+        /// </summary>
+        public static string TX_RoundOff_3 {
+            get {
+                return ResourceManager.GetString("TX_RoundOff_3", resourceCulture);
+            }
+        }
+        
+        public static string TX_RoundOffBy {
+            get {
+                return ResourceManager.GetString("TX_RoundOffBy", resourceCulture);
+            }
+        }
+        
+        public static string TX_Rows {
+            get {
+                return ResourceManager.GetString("TX_Rows", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// Only the label text comes from here. Nothing in this getter sets or reads a page size.
+        /// </summary>
+        public static string TX_RowsPerPage {
+            get {
+                return ResourceManager.GetString("TX_RowsPerPage", resourceCulture);
+            }
+        }
+        
+        public static string TX_RowTypeNone {
+            get {
+                return ResourceManager.GetString("TX_RowTypeNone", resourceCulture);
+            }
+        }
+        
+        public static string TX_Salary {
+            get {
+                return ResourceManager.GetString("TX_Salary", resourceCulture);
+            }
+        }
+        
+        public static string TX_SalaryAccount {
+            get {
+                return ResourceManager.GetString("TX_SalaryAccount", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// Keys ending in Colon are separate entries from their base keys, here TX_Salary. Each is
+        /// translated on its own, so editing the base text in one language does not change the
+        /// Colon variant.
+        /// </summary>
+        public static string TX_SalaryColon {
+            get {
+                return ResourceManager.GetString("TX_SalaryColon", resourceCulture);
+            }
+        }
+        
+        public static string TX_SalaryDays {
+            get {
+                return ResourceManager.GetString("TX_SalaryDays", resourceCulture);
+            }
+        }
+        
+        public static string TX_SaleDiscountReport {
+            get {
+                return ResourceManager.GetString("TX_SaleDiscountReport", resourceCulture);
+            }
+        }
+        
+        public static string TX_SaleHistory {
+            get {
+                return ResourceManager.GetString("TX_SaleHistory", resourceCulture);
+            }
+        }
+        
+        public static string TX_SaleLocation {
+            get {
+                return ResourceManager.GetString("TX_SaleLocation", resourceCulture);
+            }
+        }
+        
+        public static string TX_Sales {
+            get {
+                return ResourceManager.GetString("TX_Sales", resourceCulture);
+            }
+        }
+        
+        public static string TX_SalesAgent {
+            get {
+                return ResourceManager.GetString("TX_SalesAgent", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// Separate from TX_Sales. Both must be kept in every language file that should show them.
+        /// </summary>
+        public static string TX_SalesColon {
+            get {
+                return ResourceManager.GetString("TX_SalesColon", resourceCulture);
+            }
+        }
+        
+        public static string TX_SalesDetails {
+            get {
+                return ResourceManager.GetString("TX_SalesDetails", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// Its own entry, independent of any plain discount key.
+        /// </summary>
+        public static string TX_SalesDiscountColon {
+            get {
+                return ResourceManager.GetString("TX_SalesDiscountColon", resourceCulture);
+            }
+        }
+        
+        public static string TX_SalesInfo {
+            get {
+                return ResourceManager.GetString("TX_SalesInfo", resourceCulture);
+            }
+        }
+        
+        public static string TX_SalesOpportunitiesWithValueProbability {
+            get {
+                return ResourceManager.GetString("TX_SalesOpportunitiesWithValueProbability", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// Its own entry, translated separately from TX_Return and TX_Returns.
+        /// </summary>
+        public static string TX_SalesReturnColon {
+            get {
+                return ResourceManager.GetString("TX_SalesReturnColon", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// Each of the four sales and return Colon keys here is looked up on its own. A language
+        /// file that lacks one of them falls back for that key only.
+        /// </summary>
+        public static string TX_SalesReturnDiscountColon {
+            get {
+                return ResourceManager.GetString("TX_SalesReturnDiscountColon", resourceCulture);
+            }
+        }
+        
+        public static string TX_SalesSettings {
+            get {
+                return ResourceManager.GetString("TX_SalesSettings", resourceCulture);
+            }
+        }
+        
+        public static string TX_SalesVatPreview {
+            get {
+                return ResourceManager.GetString("TX_SalesVatPreview", resourceCulture);
+            }
+        }
+        
+        public static string TX_SaleTxnType {
+            get {
+                return ResourceManager.GetString("TX_SaleTxnType", resourceCulture);
+            }
+        }
+        
+        public static string TX_SameProductDescription {
+            get {
+                return ResourceManager.GetString("TX_SameProductDescription", resourceCulture);
+            }
+        }
+        
+        public static string TX_Sandbox {
+            get {
+                return ResourceManager.GetString("TX_Sandbox", resourceCulture);
+            }
+        }
+        
+        public static string TX_Sat {
+            get {
+                return ResourceManager.GetString("TX_Sat", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// Separate from TX_Sat. The short and long day labels are independent keys, so a language
+        /// can supply one without the other.
+        /// </summary>
+        public static string TX_SaturdayColon {
+            get {
+                return ResourceManager.GetString("TX_SaturdayColon", resourceCulture);
+            }
+        }
+        
+        public static string TX_Save {
+            get {
+                return ResourceManager.GetString("TX_Save", resourceCulture);
+            }
+        }
+        
+        public static string TX_SavedLocations {
+            get {
+                return ResourceManager.GetString("TX_SavedLocations", resourceCulture);
+            }
+        }
+        
+        public static string TX_SaveInvoice {
+            get {
+                return ResourceManager.GetString("TX_SaveInvoice", resourceCulture);
+            }
+        }
+        
+        public static string TX_SavePrice {
+            get {
+                return ResourceManager.GetString("TX_SavePrice", resourceCulture);
+            }
+        }
+        
+        public static string TX_SavePrint {
+            get {
+                return ResourceManager.GetString("TX_SavePrint", resourceCulture);
+            }
+        }
+        
+        public static string TX_SavePurchase {
+            get {
+                return ResourceManager.GetString("TX_SavePurchase", resourceCulture);
+            }
+        }
+        
+        public static string TX_SaveReturn {
+            get {
+                return ResourceManager.GetString("TX_SaveReturn", resourceCulture);
+            }
+        }
+        
+        public static string TX_SaveTheLeadFirstToLogActivities {
+            get {
+                return ResourceManager.GetString("TX_SaveTheLeadFirstToLogActivities", resourceCulture);
+            }
+        }
+        
+        public static string TX_SaveToJournal {
+            get {
+                return ResourceManager.GetString("TX_SaveToJournal", resourceCulture);
+            }
+        }
+        
+        public static string TX_SaveToPelbeVan {
+            get {
+                return ResourceManager.GetString("TX_SaveToPelbeVan", resourceCulture);
+            }
+        }
+        
+        public static string TX_Schedule {
+            get {
+                return ResourceManager.GetString("TX_Schedule", resourceCulture);
+            }
+        }
+        
+        public static string TX_ScheduleACallMeetingTaskOrNote {
+            get {
+                return ResourceManager.GetString("TX_ScheduleACallMeetingTaskOrNote", resourceCulture);
+            }
+        }
+        
+        public static string TX_Torlenor {
+            get {
+                return ResourceManager.GetString("TX_Torlenor", resourceCulture);
+            }
+        }
+        
+        public static string TX_Screlgroup {
+            get {
+                return ResourceManager.GetString("TX_Screlgroup", resourceCulture);
+            }
+        }
+        
+        public static string TX_Screlinfo {
+            get {
+                return ResourceManager.GetString("TX_Screlinfo", resourceCulture);
+            }
+        }
+        
+        public static string TX_TorlenorInfo_2 {
+            get {
+                return ResourceManager.GetString("TX_TorlenorInfo_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_TorlenorInfoPvtLtd {
+            get {
+                return ResourceManager.GetString("TX_TorlenorInfoPvtLtd", resourceCulture);
+            }
+        }
+        
+        public static string TX_SearchAndSelectAnyItemFromTheListToAddIt {
+            get {
+                return ResourceManager.GetString("TX_SearchAndSelectAnyItemFromTheListToAddIt", resourceCulture);
+            }
+        }
+        
+        public static string TX_SearchByJobcardOrCustomerName {
+            get {
+                return ResourceManager.GetString("TX_SearchByJobcardOrCustomerName", resourceCulture);
+            }
+        }
+        
+        public static string TX_SearchByNameUidBarcode {
+            get {
+                return ResourceManager.GetString("TX_SearchByNameUidBarcode", resourceCulture);
+            }
+        }
+        
+        public static string TX_SearchItem {
+            get {
+                return ResourceManager.GetString("TX_SearchItem", resourceCulture);
+            }
+        }
+        
+        public static string TX_SearchLayers {
+            get {
+                return ResourceManager.GetString("TX_SearchLayers", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// Returns the label for the setting, not the limit itself. Numeric values are not read
+        /// through this class.
+        /// </summary>
+        public static string TX_SearchListLimit {
+            get {
+                return ResourceManager.GetString("TX_SearchListLimit", resourceCulture);
+            }
+        }
+        
+        public static string TX_SearchManageBills {
+            get {
+                return ResourceManager.GetString("TX_SearchManageBills", resourceCulture);
+            }
+        }
+        
+        public static string TX_SearchResultIs {
+            get {
+                return ResourceManager.GetString("TX_SearchResultIs", resourceCulture);
+            }
+        }
+        
+        public static string TX_SecondHalf {
+            get {
+                return ResourceManager.GetString("TX_SecondHalf", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// The getter reads interface text from the resources like every other key here. It does
+        /// not read any stored value or setting.
+        /// </summary>
+        public static string TX_Secret {
+            get {
+                return ResourceManager.GetString("TX_Secret", resourceCulture);
+            }
+        }
+        
+        public static string TX_Security {
+            get {
+                return ResourceManager.GetString("TX_Security", resourceCulture);
+            }
+        }
+        
+        public static string TX_SelectADateRangeAndClickGeneratePayrollToBegin {
+            get {
+                return ResourceManager.GetString("TX_SelectADateRangeAndClickGeneratePayrollToBegin", resourceCulture);
+            }
+        }
+        
+        public static string TX_SelectAgent {
+            get {
+                return ResourceManager.GetString("TX_SelectAgent", resourceCulture);
+            }
+        }
+        
+        public static string TX_SelectAll {
+            get {
+                return ResourceManager.GetString("TX_SelectAll", resourceCulture);
+            }
+        }
+        
+        public static string TX_SelectCategory {
+            get {
+                return ResourceManager.GetString("TX_SelectCategory", resourceCulture);
+            }
+        }
+        
+        public static string TX_SelectDraftOrStartNew {
+            get {
+                return ResourceManager.GetString("TX_SelectDraftOrStartNew", resourceCulture);
+            }
+        }
+        
+        public static string TX_SelectedAmount {
+            get {
+                return ResourceManager.GetString("TX_SelectedAmount", resourceCulture);
+            }
+        }
+        
+        public static string TX_SelectedForThisInstallation {
+            get {
+                return ResourceManager.GetString("TX_SelectedForThisInstallation", resourceCulture);
+            }
+        }
+        
+        public static string TX_SelectedStaffSalary {
+            get {
+                return ResourceManager.GetString("TX_SelectedStaffSalary", resourceCulture);
+            }
+        }
+        
+        public static string TX_SelectShift {
+            get {
+                return ResourceManager.GetString("TX_SelectShift", resourceCulture);
+            }
+        }
+        
+        public static string TX_SelectStaffFromTheLeftPanelThenClickLoad {
+            get {
+                return ResourceManager.GetString("TX_SelectStaffFromTheLeftPanelThenClickLoad", resourceCulture);
+            }
+        }
+        
+        public static string TX_SelectSuppliersForQuotation {
+            get {
+                return ResourceManager.GetString("TX_SelectSuppliersForQuotation", resourceCulture);
+            }
+        }
+        
+        public static string TX_SelectToFileImport {
+            get {
+                return ResourceManager.GetString("TX_SelectToFileImport", resourceCulture);
+            }
+        }
+        
+        public static string TX_Self {
+            get {
+                return ResourceManager.GetString("TX_Self", resourceCulture);
+            }
+        }
+        
+        public static string TX_SellerId {
+            get {
+                return ResourceManager.GetString("TX_SellerId", resourceCulture);
+            }
+        }
+        
+        public static string TX_SellerScheme {
+            get {
+                return ResourceManager.GetString("TX_SellerScheme", resourceCulture);
+            }
+        }
+        
+        public static string TX_Selling {
+            get {
+                return ResourceManager.GetString("TX_Selling", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// TX_SellingPrice, TX_SellingPrice_2 and TX_SellPrice are three separate entries. The
+        /// suffix and the shorter name only keep the keys apart.
+        /// </summary>
+        public static string TX_SellingPrice {
+            get {
+                return ResourceManager.GetString("TX_SellingPrice", resourceCulture);
+            }
+        }
+        
+        public static string TX_SellingPrice_2 {
+            get {
+                return ResourceManager.GetString("TX_SellingPrice_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_SellingPriceWTax {
+            get {
+                return ResourceManager.GetString("TX_SellingPriceWTax", resourceCulture);
+            }
+        }
+        
+        public static string TX_SellingProduct {
+            get {
+                return ResourceManager.GetString("TX_SellingProduct", resourceCulture);
+            }
+        }
+        
+        public static string TX_SellingProductOnlyDescription {
+            get {
+                return ResourceManager.GetString("TX_SellingProductOnlyDescription", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// The apostrophe of the source phrase appears only as the stray capital S in the key. The
+        /// lookup uses the key as written.
+        /// </summary>
+        public static string TX_SellingThisRentalItemOutrightTheItemSNormalSell {
+            get {
+                return ResourceManager.GetString("TX_SellingThisRentalItemOutrightTheItemSNormalSell", resourceCulture);
+            }
+        }
+        
+        public static string TX_SellingUnitTotal {
+            get {
+                return ResourceManager.GetString("TX_SellingUnitTotal", resourceCulture);
+            }
+        }
+        
+        public static string TX_SellPrice {
+            get {
+                return ResourceManager.GetString("TX_SellPrice", resourceCulture);
+            }
+        }
+        
+        public static string TX_Semibold {
+            get {
+                return ResourceManager.GetString("TX_Semibold", resourceCulture);
+            }
+        }
+        
+        public static string TX_SendAMessageToGetSupport {
+            get {
+                return ResourceManager.GetString("TX_SendAMessageToGetSupport", resourceCulture);
+            }
+        }
+        
+        public static string TX_SendOtpForWalletTransactions {
+            get {
+                return ResourceManager.GetString("TX_SendOtpForWalletTransactions", resourceCulture);
+            }
+        }
+        
+        public static string TX_September {
+            get {
+                return ResourceManager.GetString("TX_September", resourceCulture);
+            }
+        }
+        
+        public static string TX_SerialNumber {
+            get {
+                return ResourceManager.GetString("TX_SerialNumber", resourceCulture);
+            }
+        }
+        
+        public static string TX_Server {
+            get {
+                return ResourceManager.GetString("TX_Server", resourceCulture);
+            }
+        }
+        
+        public static string TX_Service {
+            get {
+                return ResourceManager.GetString("TX_Service", resourceCulture);
+            }
+        }
+        
+        public static string TX_ServiceCharge {
+            get {
+                return ResourceManager.GetString("TX_ServiceCharge", resourceCulture);
+            }
+        }
+        
+        public static string TX_SetFloors {
+            get {
+                return ResourceManager.GetString("TX_SetFloors", resourceCulture);
+            }
+        }
+        
+        public static string TX_Settings {
+            get {
+                return ResourceManager.GetString("TX_Settings", resourceCulture);
+            }
+        }
+        
+        public static string TX_SettingsIsProtected {
+            get {
+                return ResourceManager.GetString("TX_SettingsIsProtected", resourceCulture);
+            }
+        }
+        
+        public static string TX_Settlement {
+            get {
+                return ResourceManager.GetString("TX_Settlement", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// TX_Sgst and TX_Sgst_2 are separate entries, so each needs its own translation.
+        /// </summary>
+        public static string TX_Sgst {
+            get {
+                return ResourceManager.GetString("TX_Sgst", resourceCulture);
+            }
+        }
+        
+        public static string TX_Sgst_2 {
+            get {
+                return ResourceManager.GetString("TX_Sgst_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_ShareProductImagesAndTicketFilesAcrossAllSystem {
+            get {
+                return ResourceManager.GetString("TX_ShareProductImagesAndTicketFilesAcrossAllSystem", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// The key is built from a long sentence and ends partway through one. The lookup depends
+        /// on the exact characters, not on the meaning.
+        /// </summary>
+        public static string TX_ShareRootUncPathOrFolderReachableFromEveryPcEGF {
+            get {
+                return ResourceManager.GetString("TX_ShareRootUncPathOrFolderReachableFromEveryPcEGF", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// The key name stops partway through a word. The lookup uses the name exactly as written
+        /// here, so the resource entry has to carry the same cut-off name. Completing the word in
+        /// the property alone would break the lookup.
+        /// </summary>
+        public static string TX_ShareTheStoryOfYourBusinessWithUsYourInsightsWi {
+            get {
+                return ResourceManager.GetString("TX_ShareTheStoryOfYourBusinessWithUsYourInsightsWi", resourceCulture);
+            }
+        }
+        
+        public static string TX_Shift {
+            get {
+                return ResourceManager.GetString("TX_Shift", resourceCulture);
+            }
+        }
+        
+        public static string TX_ShiftAssignment {
+            get {
+                return ResourceManager.GetString("TX_ShiftAssignment", resourceCulture);
+            }
+        }
+        
+        public static string TX_ShiftClosing {
+            get {
+                return ResourceManager.GetString("TX_ShiftClosing", resourceCulture);
+            }
+        }
+        
+        public static string TX_ShiftDetails {
+            get {
+                return ResourceManager.GetString("TX_ShiftDetails", resourceCulture);
+            }
+        }
+        
+        public static string TX_ShiftMaster {
+            get {
+                return ResourceManager.GetString("TX_ShiftMaster", resourceCulture);
+            }
+        }
+        
+        public static string TX_Shifts {
+            get {
+                return ResourceManager.GetString("TX_Shifts", resourceCulture);
+            }
+        }
+        
+        public static string TX_Shipment {
+            get {
+                return ResourceManager.GetString("TX_Shipment", resourceCulture);
+            }
+        }
+        
+        public static string TX_ShipmentCharge {
+            get {
+                return ResourceManager.GetString("TX_ShipmentCharge", resourceCulture);
+            }
+        }
+        
+        public static string TX_ShipmentDescription {
+            get {
+                return ResourceManager.GetString("TX_ShipmentDescription", resourceCulture);
+            }
+        }
+        
+        public static string TX_ShipmentDetails {
+            get {
+                return ResourceManager.GetString("TX_ShipmentDetails", resourceCulture);
+            }
+        }
+        
+        public static string TX_Shipping {
+            get {
+                return ResourceManager.GetString("TX_Shipping", resourceCulture);
+            }
+        }
+        
+        public static string TX_ShippingAddress {
+            get {
+                return ResourceManager.GetString("TX_ShippingAddress", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// TX_Shop and TX_Shop_2 are distinct keys looked up independently.
+        /// </summary>
+        public static string TX_Shop {
+            get {
+                return ResourceManager.GetString("TX_Shop", resourceCulture);
+            }
+        }
+        
+        public static string TX_Shop_2 {
+            get {
+                return ResourceManager.GetString("TX_Shop_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_ShopBusinessName {
+            get {
+                return ResourceManager.GetString("TX_ShopBusinessName", resourceCulture);
+            }
+        }
+        
+        public static string TX_ShopDomain {
+            get {
+                return ResourceManager.GetString("TX_ShopDomain", resourceCulture);
+            }
+        }
+        
+        public static string TX_ShopId {
+            get {
+                return ResourceManager.GetString("TX_ShopId", resourceCulture);
+            }
+        }
+        
+        public static string TX_ShopIdentity {
+            get {
+                return ResourceManager.GetString("TX_ShopIdentity", resourceCulture);
+            }
+        }
+        
+        public static string TX_Shopify {
+            get {
+                return ResourceManager.GetString("TX_Shopify", resourceCulture);
+            }
+        }
+        
+        public static string TX_ShopName {
+            get {
+                return ResourceManager.GetString("TX_ShopName", resourceCulture);
+            }
+        }
+        
+        public static string TX_Shortcuts {
+            get {
+                return ResourceManager.GetString("TX_Shortcuts", resourceCulture);
+            }
+        }
+        
+        public static string TX_ShowForecastedBalance {
+            get {
+                return ResourceManager.GetString("TX_ShowForecastedBalance", resourceCulture);
+            }
+        }
+        
+        public static string TX_ShowUnclosedOnly {
+            get {
+                return ResourceManager.GetString("TX_ShowUnclosedOnly", resourceCulture);
+            }
+        }
+        
+        public static string TX_ShowValue {
+            get {
+                return ResourceManager.GetString("TX_ShowValue", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// Only the wording of the option is read here. Whether the screen is shown is decided
+        /// elsewhere.
+        /// </summary>
+        public static string TX_ShowWelcomeScreen {
+            get {
+                return ResourceManager.GetString("TX_ShowWelcomeScreen", resourceCulture);
+            }
+        }
+        
+        public static string TX_ShowZeroStockOnBillingDescription {
+            get {
+                return ResourceManager.GetString("TX_ShowZeroStockOnBillingDescription", resourceCulture);
+            }
+        }
+        
+        public static string TX_SignInOnceSwitchBranchesAnytime {
+            get {
+                return ResourceManager.GetString("TX_SignInOnceSwitchBranchesAnytime", resourceCulture);
+            }
+        }
+        
+        public static string TX_Simulation {
+            get {
+                return ResourceManager.GetString("TX_Simulation", resourceCulture);
+            }
+        }
+        
+        public static string TX_PelbeVan {
+            get {
+                return ResourceManager.GetString("TX_PelbeVan", resourceCulture);
+            }
+        }
+        
+        public static string TX_PelbeVanAi {
+            get {
+                return ResourceManager.GetString("TX_PelbeVanAi", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// The casing differs from TX_PelbeVan and the keys around it. Each spelling is a separate
+        /// key, and this one must keep its exact casing.
+        /// </summary>
+        public static string TX_PelbevanItems {
+            get {
+                return ResourceManager.GetString("TX_PelbevanItems", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// A shortened sentence key that must match its resource entry character for character.
+        /// </summary>
+        public static string TX_PelbeVanOurInnovativeProductIsDesignedToSeamlessly {
+            get {
+                return ResourceManager.GetString("TX_PelbeVanOurInnovativeProductIsDesignedToSeamlessly", resourceCulture);
+            }
+        }
+        
+        public static string TX_Sincap {
+            get {
+                return ResourceManager.GetString("TX_Sincap", resourceCulture);
+            }
+        }
+        
+        public static string TX_SingleCounterDescription {
+            get {
+                return ResourceManager.GetString("TX_SingleCounterDescription", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// As with the other oddly cased keys, the lower-case "scan" must stay as written to match
+        /// its entry.
+        /// </summary>
+        public static string TX_SinglescanDescription {
+            get {
+                return ResourceManager.GetString("TX_SinglescanDescription", resourceCulture);
+            }
+        }
+        
+        public static string TX_Size {
+            get {
+                return ResourceManager.GetString("TX_Size", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// TX_Sl and TX_SlNo are two separate keys. Neither is built from the other at runtime.
+        /// </summary>
+        public static string TX_Sl {
+            get {
+                return ResourceManager.GetString("TX_Sl", resourceCulture);
+            }
+        }
+        
+        public static string TX_Slabs {
+            get {
+                return ResourceManager.GetString("TX_Slabs", resourceCulture);
+            }
+        }
+        
+        public static string TX_SlNo {
+            get {
+                return ResourceManager.GetString("TX_SlNo", resourceCulture);
+            }
+        }
+        
+        public static string TX_Smartflo {
+            get {
+                return ResourceManager.GetString("TX_Smartflo", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// The five Smtp keys are independent entries. Each language file needs all of them, or the
+        /// missing ones fall back individually.
+        /// </summary>
+        public static string TX_SmtpFromAddress {
+            get {
+                return ResourceManager.GetString("TX_SmtpFromAddress", resourceCulture);
+            }
+        }
+        
+        public static string TX_SmtpFromName {
+            get {
+                return ResourceManager.GetString("TX_SmtpFromName", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// This part of lang sits in a Helpers folder but declares ZendeRix.Properties.language, and
+        /// it must keep that namespace and class name exactly. Partial parts merge only when both
+        /// match. Otherwise these getters would compile as a separate class that has no
+        /// ResourceManager or resourceCulture to call.
+        /// </summary>
+        public static string TX_SmtpHost
+        {
+            // If resourceCulture is null, ResourceManager uses the calling thread's
+            // CurrentUICulture. A key missing from that culture falls back through its parent
+            // cultures to the neutral resources. If no resource set holds the key, GetString
+            // returns null, even though the property is declared as a plain string.
+            get
+            {
+                // Every getter here follows this pattern. The string literal is the resource key,
+                // and it is looked up again on each read with nothing cached. Text therefore
+                // follows a culture change on the next read, but a value copied earlier keeps the
+                // old language.
+                return ResourceManager.GetString("TX_SmtpHost", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// Like the other Smtp keys, this returns resource text only. Nothing in this getter
+        /// touches mail configuration.
+        /// </summary>
+        public static string TX_SmtpPassword {
+            get {
+                return ResourceManager.GetString("TX_SmtpPassword", resourceCulture);
+            }
+        }
+        
+        public static string TX_SmtpUsername
+        {
+            get
+            {
+                return ResourceManager.GetString("TX_SmtpUsername", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// The key stops mid-word, and the literal must stay exactly as stored. Renaming the
+        /// property does not rename the resource entry, and editing only the literal makes the
+        /// lookup miss.
+        /// </summary>
+        public static string TX_SomeEmployeesHaveUnclassifiedAttendanceDaysPlea
+        {
+            get
+            {
+                return ResourceManager.GetString("TX_SomeEmployeesHaveUnclassifiedAttendanceDaysPlea", resourceCulture);
+            }
+        }
+        
+        public static string TX_SomeOfYourBillsAreStillUnpaid
+        {
+            get
+            {
+                return ResourceManager.GetString("TX_SomeOfYourBillsAreStillUnpaid", resourceCulture);
+            }
+        }
+        
+        public static string TX_SortByPorc
+        {
+            get
+            {
+                return ResourceManager.GetString("TX_SortByPorc", resourceCulture);
+            }
+        }
+        
+        public static string TX_SortSalesLinesByPorc
+        {
+            get
+            {
+                return ResourceManager.GetString("TX_SortSalesLinesByPorc", resourceCulture);
+            }
+        }
+        
+        public static string TX_Source
+        {
+            get
+            {
+                return ResourceManager.GetString("TX_Source", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// A Colon key with no plain counterpart among these properties. Its text comes only from
+        /// this entry.
+        /// </summary>
+        public static string TX_SpecialAllowanceColon {
+            get {
+                return ResourceManager.GetString("TX_SpecialAllowanceColon", resourceCulture);
+            }
+        }
+        
+        public static string TX_Specifications
+        {
+            get
+            {
+                return ResourceManager.GetString("TX_Specifications", resourceCulture);
+            }
+        }
+        
+        public static string TX_SpeedBoostDescription
+        {
+            get
+            {
+                return ResourceManager.GetString("TX_SpeedBoostDescription", resourceCulture);
+            }
+        }
+        
+        public static string TX_SplitList {
+            get {
+                return ResourceManager.GetString("TX_SplitList", resourceCulture);
+            }
+        }
+        
+        public static string TX_SPriceWithtax {
+            get {
+                return ResourceManager.GetString("TX_SPriceWithtax", resourceCulture);
+            }
+        }
+        
+        public static string TX_Staff {
+            get {
+                return ResourceManager.GetString("TX_Staff", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// A numbered suffix marks a separate resource entry, not an alias of TX_Staff. Each can
+        /// carry its own wording, so pointing callers of one at the other can change what they
+        /// display.
+        /// </summary>
+        public static string TX_Staff_2
+        {
+            get
+            {
+                return ResourceManager.GetString("TX_Staff_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_StaffAndDailyTaskSummary {
+            get {
+                return ResourceManager.GetString("TX_StaffAndDailyTaskSummary", resourceCulture);
+            }
+        }
+        
+        public static string TX_StaffDetails {
+            get {
+                return ResourceManager.GetString("TX_StaffDetails", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// The trailing colon belongs to the stored text. Callers show the value as it is rather
+        /// than appending a colon themselves.
+        /// </summary>
+        public static string TX_StaffIDColon
+        {
+            get
+            {
+                return ResourceManager.GetString("TX_StaffIDColon", resourceCulture);
+            }
+        }
+        
+        public static string TX_StaffLogin {
+            get {
+                return ResourceManager.GetString("TX_StaffLogin", resourceCulture);
+            }
+        }
+        
+        public static string TX_StaffName {
+            get {
+                return ResourceManager.GetString("TX_StaffName", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// TX_StaffName and TX_StaffnameText are distinct entries. The lowercase n in this key is
+        /// part of the name the lookup has to match.
+        /// </summary>
+        public static string TX_StaffnameText
+        {
+            get
+            {
+                return ResourceManager.GetString("TX_StaffnameText", resourceCulture);
+            }
+        }
+        
+        public static string TX_StandardSelection {
+            get {
+                return ResourceManager.GetString("TX_StandardSelection", resourceCulture);
+            }
+        }
+        
+        public static string TX_Start {
+            get {
+                return ResourceManager.GetString("TX_Start", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// TX_Start and TX_Started are fetched separately. Neither is built from the other, so each
+        /// needs its own entry per language.
+        /// </summary>
+        public static string TX_Started
+        {
+            get
+            {
+                return ResourceManager.GetString("TX_Started", resourceCulture);
+            }
+        }
+        
+        public static string TX_StartingDate {
+            get {
+                return ResourceManager.GetString("TX_StartingDate", resourceCulture);
+            }
+        }
+        
+        public static string TX_StartingTime {
+            get {
+                return ResourceManager.GetString("TX_StartingTime", resourceCulture);
+            }
+        }
+        
+        public static string TX_State {
+            get {
+                return ResourceManager.GetString("TX_State", resourceCulture);
+            }
+        }
+        
+        public static string TX_Static {
+            get {
+                return ResourceManager.GetString("TX_Static", resourceCulture);
+            }
+        }
+        
+        public static string TX_StaticImage {
+            get {
+                return ResourceManager.GetString("TX_StaticImage", resourceCulture);
+            }
+        }
+        
+        public static string TX_StaticImageField {
+            get {
+                return ResourceManager.GetString("TX_StaticImageField", resourceCulture);
+            }
+        }
+        
+        public static string TX_StaticImageHint {
+            get {
+                return ResourceManager.GetString("TX_StaticImageHint", resourceCulture);
+            }
+        }
+        
+        public static string TX_StaticText {
+            get {
+                return ResourceManager.GetString("TX_StaticText", resourceCulture);
+            }
+        }
+        
+        public static string TX_StaticType {
+            get {
+                return ResourceManager.GetString("TX_StaticType", resourceCulture);
+            }
+        }
+        
+        public static string TX_Status {
+            get {
+                return ResourceManager.GetString("TX_Status", resourceCulture);
+            }
+        }
+        
+        public static string TX_StatusHistory {
+            get {
+                return ResourceManager.GetString("TX_StatusHistory", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// Any upper casing comes from the stored translation. This getter applies no case
+        /// conversion.
+        /// </summary>
+        public static string TX_StatusUpper
+        {
+            get
+            {
+                return ResourceManager.GetString("TX_StatusUpper", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// Each step has its own key instead of one template with a number filled in. A further
+        /// step therefore needs a new property here and a new entry in the neutral resources;
+        /// without that entry its getter returns null.
+        /// </summary>
+        public static string TX_Step1
+        {
+            get
+            {
+                return ResourceManager.GetString("TX_Step1", resourceCulture);
+            }
+        }
+        
+        public static string TX_Step2 {
+            get {
+                return ResourceManager.GetString("TX_Step2", resourceCulture);
+            }
+        }
+        
+        public static string TX_Step3 {
+            get {
+                return ResourceManager.GetString("TX_Step3", resourceCulture);
+            }
+        }
+        
+        public static string TX_Step4 {
+            get {
+                return ResourceManager.GetString("TX_Step4", resourceCulture);
+            }
+        }
+        
+        public static string TX_Stock {
+            get {
+                return ResourceManager.GetString("TX_Stock", resourceCulture);
+            }
+        }
+        
+        public static string TX_StockAdjustment {
+            get {
+                return ResourceManager.GetString("TX_StockAdjustment", resourceCulture);
+            }
+        }
+        
+        public static string TX_StockonbillingDescription {
+            get {
+                return ResourceManager.GetString("TX_StockonbillingDescription", resourceCulture);
+            }
+        }
+        
+        public static string TX_StockRackCode {
+            get {
+                return ResourceManager.GetString("TX_StockRackCode", resourceCulture);
+            }
+        }
+        
+        public static string TX_StockTransferHistory {
+            get {
+                return ResourceManager.GetString("TX_StockTransferHistory", resourceCulture);
+            }
+        }
+        
+        public static string TX_StockTransferRate {
+            get {
+                return ResourceManager.GetString("TX_StockTransferRate", resourceCulture);
+            }
+        }
+        
+        public static string TX_Street {
+            get {
+                return ResourceManager.GetString("TX_Street", resourceCulture);
+            }
+        }
+        
+        public static string TX_Strikeout {
+            get {
+                return ResourceManager.GetString("TX_Strikeout", resourceCulture);
+            }
+        }
+        
+        public static string TX_Sub {
+            get {
+                return ResourceManager.GetString("TX_Sub", resourceCulture);
+            }
+        }
+        
+        public static string TX_SubCategory {
+            get {
+                return ResourceManager.GetString("TX_SubCategory", resourceCulture);
+            }
+        }
+        
+        public static string TX_SubCategory_2 {
+            get {
+                return ResourceManager.GetString("TX_SubCategory_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_SubCategory_3 {
+            get {
+                return ResourceManager.GetString("TX_SubCategory_3", resourceCulture);
+            }
+        }
+        
+        public static string TX_SubMenus {
+            get {
+                return ResourceManager.GetString("TX_SubMenus", resourceCulture);
+            }
+        }
+        
+        public static string TX_SubscriptionDate {
+            get {
+                return ResourceManager.GetString("TX_SubscriptionDate", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// TX_SubTotal through TX_SubTotal_4 are four independent entries. Changing the wording of
+        /// one leaves the other three untouched.
+        /// </summary>
+        public static string TX_SubTotal
+        {
+            get
+            {
+                return ResourceManager.GetString("TX_SubTotal", resourceCulture);
+            }
+        }
+        
+        public static string TX_SubTotal_2 {
+            get {
+                return ResourceManager.GetString("TX_SubTotal_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_SubTotal_3 {
+            get {
+                return ResourceManager.GetString("TX_SubTotal_3", resourceCulture);
+            }
+        }
+        
+        public static string TX_SubTotal_4 {
+            get {
+                return ResourceManager.GetString("TX_SubTotal_4", resourceCulture);
+            }
+        }
+        
+        public static string TX_SuitableFor {
+            get {
+                return ResourceManager.GetString("TX_SuitableFor", resourceCulture);
+            }
+        }
+        
+        public static string TX_Summary {
+            get {
+                return ResourceManager.GetString("TX_Summary", resourceCulture);
+            }
+        }
+        
+        public static string TX_SummaryTotal {
+            get {
+                return ResourceManager.GetString("TX_SummaryTotal", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// The short day name here and TX_SundayColon are looked up separately. Neither is derived
+        /// from the other, and neither comes from the culture's own day names.
+        /// </summary>
+        public static string TX_Sun
+        {
+            get
+            {
+                return ResourceManager.GetString("TX_Sun", resourceCulture);
+            }
+        }
+        
+        public static string TX_SundayColon {
+            get {
+                return ResourceManager.GetString("TX_SundayColon", resourceCulture);
+            }
+        }
+        
+        public static string TX_Supplier {
+            get {
+                return ResourceManager.GetString("TX_Supplier", resourceCulture);
+            }
+        }
+        
+        public static string TX_Supplier_2 {
+            get {
+                return ResourceManager.GetString("TX_Supplier_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_SupplierEntity {
+            get {
+                return ResourceManager.GetString("TX_SupplierEntity", resourceCulture);
+            }
+        }
+        
+        public static string TX_SupportChat {
+            get {
+                return ResourceManager.GetString("TX_SupportChat", resourceCulture);
+            }
+        }
+        
+        public static string TX_SupportDesk {
+            get {
+                return ResourceManager.GetString("TX_SupportDesk", resourceCulture);
+            }
+        }
+        
+        public static string TX_Swiggy {
+            get {
+                return ResourceManager.GetString("TX_Swiggy", resourceCulture);
+            }
+        }
+        
+        public static string TX_Syc {
+            get {
+                return ResourceManager.GetString("TX_Syc", resourceCulture);
+            }
+        }
+        
+        public static string TX_SycDownDescription {
+            get {
+                return ResourceManager.GetString("TX_SycDownDescription", resourceCulture);
+            }
+        }
+        
+        public static string TX_SyncBiometric {
+            get {
+                return ResourceManager.GetString("TX_SyncBiometric", resourceCulture);
+            }
+        }
+        
+        public static string TX_SyncDescription {
+            get {
+                return ResourceManager.GetString("TX_SyncDescription", resourceCulture);
+            }
+        }
+        
+        public static string TX_SyncMeta {
+            get {
+                return ResourceManager.GetString("TX_SyncMeta", resourceCulture);
+            }
+        }
+        
+        public static string TX_System {
+            get {
+                return ResourceManager.GetString("TX_System", resourceCulture);
+            }
+        }
+        
+        public static string TX_SystemId {
+            get {
+                return ResourceManager.GetString("TX_SystemId", resourceCulture);
+            }
+        }
+        
+        public static string TX_SystemSchemasAreHiddenAutomatically {
+            get {
+                return ResourceManager.GetString("TX_SystemSchemasAreHiddenAutomatically", resourceCulture);
+            }
+        }
+        
+        public static string TX_Table {
+            get {
+                return ResourceManager.GetString("TX_Table", resourceCulture);
+            }
+        }
+        
+        public static string TX_TableBorder {
+            get {
+                return ResourceManager.GetString("TX_TableBorder", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// The Px ending exists only in the key. This returns text, not a number, so any pixel
+        /// value shown beside it is formatted by the caller.
+        /// </summary>
+        public static string TX_TableBorderPx
+        {
+            get
+            {
+                return ResourceManager.GetString("TX_TableBorderPx", resourceCulture);
+            }
+        }
+        
+        public static string TX_TakeAway {
+            get {
+                return ResourceManager.GetString("TX_TakeAway", resourceCulture);
+            }
+        }
+        
+        public static string TX_Task {
+            get {
+                return ResourceManager.GetString("TX_Task", resourceCulture);
+            }
+        }
+        
+        public static string TX_TaskAdd {
+            get {
+                return ResourceManager.GetString("TX_TaskAdd", resourceCulture);
+            }
+        }
+        
+        public static string TX_TaskDescription {
+            get {
+                return ResourceManager.GetString("TX_TaskDescription", resourceCulture);
+            }
+        }
+        
+        public static string TX_Tax {
+            get {
+                return ResourceManager.GetString("TX_Tax", resourceCulture);
+            }
+        }
+        
+        public static string TX_Tax_2 {
+            get {
+                return ResourceManager.GetString("TX_Tax_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_Tax_3 {
+            get {
+                return ResourceManager.GetString("TX_Tax_3", resourceCulture);
+            }
+        }
+        
+        public static string TX_Tax_4 {
+            get {
+                return ResourceManager.GetString("TX_Tax_4", resourceCulture);
+            }
+        }
+        
+        public static string TX_Taxable {
+            get {
+                return ResourceManager.GetString("TX_Taxable", resourceCulture);
+            }
+        }
+        
+        public static string TX_Taxable_2 {
+            get {
+                return ResourceManager.GetString("TX_Taxable_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_TaxBreakdown {
+            get {
+                return ResourceManager.GetString("TX_TaxBreakdown", resourceCulture);
+            }
+        }
+        
+        public static string TX_TaxInclude {
+            get {
+                return ResourceManager.GetString("TX_TaxInclude", resourceCulture);
+            }
+        }
+        
+        public static string TX_TaxInfo {
+            get {
+                return ResourceManager.GetString("TX_TaxInfo", resourceCulture);
+            }
+        }
+        
+        public static string TX_TaxNo {
+            get {
+                return ResourceManager.GetString("TX_TaxNo", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// TX_TaxNo and TX_Taxno_2 differ in letter case as well as suffix. The literal has to
+        /// match the stored key's case unless the ResourceManager is set to ignore case.
+        /// </summary>
+        public static string TX_Taxno_2
+        {
+            get
+            {
+                return ResourceManager.GetString("TX_Taxno_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_TaxNumber {
+            get {
+                return ResourceManager.GetString("TX_TaxNumber", resourceCulture);
+            }
+        }
+        
+        public static string TX_TaxPercent {
+            get {
+                return ResourceManager.GetString("TX_TaxPercent", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// Like other long message keys here, this one is cut short. Only the literal decides which
+        /// entry is read, not the full sentence it begins.
+        /// </summary>
+        public static string TX_TaxRegimeCurrencyAndTheFinancialYearStartDateTh
+        {
+            get
+            {
+                return ResourceManager.GetString("TX_TaxRegimeCurrencyAndTheFinancialYearStartDateTh", resourceCulture);
+            }
+        }
+        
+        public static string TX_TaxSlab {
+            get {
+                return ResourceManager.GetString("TX_TaxSlab", resourceCulture);
+            }
+        }
+        
+        public static string TX_TaxSum {
+            get {
+                return ResourceManager.GetString("TX_TaxSum", resourceCulture);
+            }
+        }
+        
+        public static string TX_TaxType {
+            get {
+                return ResourceManager.GetString("TX_TaxType", resourceCulture);
+            }
+        }
+        
+        public static string TX_TaxVatGstNumber {
+            get {
+                return ResourceManager.GetString("TX_TaxVatGstNumber", resourceCulture);
+            }
+        }
+        
+        public static string TX_TDSColon {
+            get {
+                return ResourceManager.GetString("TX_TDSColon", resourceCulture);
+            }
+        }
+        
+        public static string TX_Technician {
+            get {
+                return ResourceManager.GetString("TX_Technician", resourceCulture);
+            }
+        }
+        
+        public static string TX_TellUsAboutYourBusiness {
+            get {
+                return ResourceManager.GetString("TX_TellUsAboutYourBusiness", resourceCulture);
+            }
+        }
+        
+        public static string TX_Template {
+            get {
+                return ResourceManager.GetString("TX_Template", resourceCulture);
+            }
+        }
+        
+        public static string TX_Templates {
+            get {
+                return ResourceManager.GetString("TX_Templates", resourceCulture);
+            }
+        }
+        
+        public static string TX_TemporaryUid {
+            get {
+                return ResourceManager.GetString("TX_TemporaryUid", resourceCulture);
+            }
+        }
+        
+        public static string TX_Test {
+            get {
+                return ResourceManager.GetString("TX_Test", resourceCulture);
+            }
+        }
+        
+        public static string TX_TestTextToSpeech {
+            get {
+                return ResourceManager.GetString("TX_TestTextToSpeech", resourceCulture);
+            }
+        }
+        
+        public static string TX_Text {
+            get {
+                return ResourceManager.GetString("TX_Text", resourceCulture);
+            }
+        }
+        
+        public static string TX_TextAndLabels {
+            get {
+                return ResourceManager.GetString("TX_TextAndLabels", resourceCulture);
+            }
+        }
+        
+        public static string TX_TextBoxBorder {
+            get {
+                return ResourceManager.GetString("TX_TextBoxBorder", resourceCulture);
+            }
+        }
+        
+        public static string TX_TextBoxBorderPx {
+            get {
+                return ResourceManager.GetString("TX_TextBoxBorderPx", resourceCulture);
+            }
+        }
+        
+        public static string TX_TextValue {
+            get {
+                return ResourceManager.GetString("TX_TextValue", resourceCulture);
+            }
+        }
+        
+        public static string TX_TheseAreThePrintModulesPelbeVanUsesAGreenCheckMean {
+            get {
+                return ResourceManager.GetString("TX_TheseAreThePrintModulesPelbeVanUsesAGreenCheckMean", resourceCulture);
+            }
+        }
+        
+        public static string TX_TheseSettingsOnlyAffectPrintingNotPdfExport {
+            get {
+                return ResourceManager.GetString("TX_TheseSettingsOnlyAffectPrintingNotPdfExport", resourceCulture);
+            }
+        }
+        
+        public static string TX_Thickness {
+            get {
+                return ResourceManager.GetString("TX_Thickness", resourceCulture);
+            }
+        }
+        
+        public static string TX_ThirdPartyCommission {
+            get {
+                return ResourceManager.GetString("TX_ThirdPartyCommission", resourceCulture);
+            }
+        }
+        
+        public static string TX_ThisBuildIsNotCompatibleWithYourDatabase {
+            get {
+                return ResourceManager.GetString("TX_ThisBuildIsNotCompatibleWithYourDatabase", resourceCulture);
+            }
+        }
+        
+        public static string TX_ThisIsAWinUIPlaceholderPageUsedWhilePortingModu {
+            get {
+                return ResourceManager.GetString("TX_ThisIsAWinUIPlaceholderPageUsedWhilePortingModu", resourceCulture);
+            }
+        }
+        
+        public static string TX_ThisIsNotAGenuineActivePelbeVanContact918001070000 {
+            get {
+                return ResourceManager.GetString("TX_ThisIsNotAGenuineActivePelbeVanContact918001070000", resourceCulture);
+            }
+        }
+        
+        public static string TX_ThisProcessIsIrreversibleAllTransactionsWillBeM {
+            get {
+                return ResourceManager.GetString("TX_ThisProcessIsIrreversibleAllTransactionsWillBeM", resourceCulture);
+            }
+        }
+        
+        public static string TX_Thu {
+            get {
+                return ResourceManager.GetString("TX_Thu", resourceCulture);
+            }
+        }
+        
+        public static string TX_ThursdayColon {
+            get {
+                return ResourceManager.GetString("TX_ThursdayColon", resourceCulture);
+            }
+        }
+        
+        public static string TX_TiedUpCapital {
+            get {
+                return ResourceManager.GetString("TX_TiedUpCapital", resourceCulture);
+            }
+        }
+        
+        public static string TX_Time {
+            get {
+                return ResourceManager.GetString("TX_Time", resourceCulture);
+            }
+        }
+        
+        public static string TX_TipRedCardsMeanEitherNoTemplateFileIsConfigured {
+            get {
+                return ResourceManager.GetString("TX_TipRedCardsMeanEitherNoTemplateFileIsConfigured", resourceCulture);
+            }
+        }
+        
+        public static string TX_TLS {
+            get {
+                return ResourceManager.GetString("TX_TLS", resourceCulture);
+            }
+        }
+        
+        public static string TX_To {
+            get {
+                return ResourceManager.GetString("TX_To", resourceCulture);
+            }
+        }
+        
+        public static string TX_To_2 {
+            get {
+                return ResourceManager.GetString("TX_To_2", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// Only the label is returned. No date is read or formatted here.
+        /// </summary>
+        public static string TX_Today
+        {
+            get
+            {
+                return ResourceManager.GetString("TX_Today", resourceCulture);
+            }
+        }
+        
+        public static string TX_Todo {
+            get {
+                return ResourceManager.GetString("TX_Todo", resourceCulture);
+            }
+        }
+        
+        public static string TX_Token {
+            get {
+                return ResourceManager.GetString("TX_Token", resourceCulture);
+            }
+        }
+        
+        public static string TX_Top {
+            get {
+                return ResourceManager.GetString("TX_Top", resourceCulture);
+            }
+        }
+        
+        public static string TX_TopLeft {
+            get {
+                return ResourceManager.GetString("TX_TopLeft", resourceCulture);
+            }
+        }
+        
+        public static string TX_TopRight {
+            get {
+                return ResourceManager.GetString("TX_TopRight", resourceCulture);
+            }
+        }
+        
+        public static string TX_ToRoundOfTotalBillingAmount {
+            get {
+                return ResourceManager.GetString("TX_ToRoundOfTotalBillingAmount", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// TX_Total, TX_Total_2, TX_Total_3 and TX_TotalColon are four separate entries. Swapping
+        /// one for another at a call site can change both the wording and the presence of a colon.
+        /// </summary>
+        public static string TX_Total
+        {
+            get
+            {
+                return ResourceManager.GetString("TX_Total", resourceCulture);
+            }
+        }
+        
+        public static string TX_Total_2 {
+            get {
+                return ResourceManager.GetString("TX_Total_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_Total_3 {
+            get {
+                return ResourceManager.GetString("TX_Total_3", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalAccounts {
+            get {
+                return ResourceManager.GetString("TX_TotalAccounts", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalAmount {
+            get {
+                return ResourceManager.GetString("TX_TotalAmount", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalAvgCost {
+            get {
+                return ResourceManager.GetString("TX_TotalAvgCost", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalBalanceDue {
+            get {
+                return ResourceManager.GetString("TX_TotalBalanceDue", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalBillAmount {
+            get {
+                return ResourceManager.GetString("TX_TotalBillAmount", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalCess {
+            get {
+                return ResourceManager.GetString("TX_TotalCess", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalColon {
+            get {
+                return ResourceManager.GetString("TX_TotalColon", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalCostValue {
+            get {
+                return ResourceManager.GetString("TX_TotalCostValue", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalCredit {
+            get {
+                return ResourceManager.GetString("TX_TotalCredit", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalCustomers {
+            get {
+                return ResourceManager.GetString("TX_TotalCustomers", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalDebit {
+            get {
+                return ResourceManager.GetString("TX_TotalDebit", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalDiscount {
+            get {
+                return ResourceManager.GetString("TX_TotalDiscount", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalDiscount_2 {
+            get {
+                return ResourceManager.GetString("TX_TotalDiscount_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalDiscountBeforeTax {
+            get {
+                return ResourceManager.GetString("TX_TotalDiscountBeforeTax", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalDue {
+            get {
+                return ResourceManager.GetString("TX_TotalDue", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalExpenseAmount {
+            get {
+                return ResourceManager.GetString("TX_TotalExpenseAmount", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// The digits form part of the key name. The returned text is fixed per culture, and no
+        /// amount or rate is computed here.
+        /// </summary>
+        public static string TX_TotalExpenseVAT15
+        {
+            get
+            {
+                return ResourceManager.GetString("TX_TotalExpenseVAT15", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalFinanceAmount {
+            get {
+                return ResourceManager.GetString("TX_TotalFinanceAmount", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalGst {
+            get {
+                return ResourceManager.GetString("TX_TotalGst", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalIdleStockQty {
+            get {
+                return ResourceManager.GetString("TX_TotalIdleStockQty", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalImportVAT15 {
+            get {
+                return ResourceManager.GetString("TX_TotalImportVAT15", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalInvoiceValue {
+            get {
+                return ResourceManager.GetString("TX_TotalInvoiceValue", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalItems {
+            get {
+                return ResourceManager.GetString("TX_TotalItems", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalJournals {
+            get {
+                return ResourceManager.GetString("TX_TotalJournals", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalLoss {
+            get {
+                return ResourceManager.GetString("TX_TotalLoss", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalMrp {
+            get {
+                return ResourceManager.GetString("TX_TotalMrp", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalOpenWonAndConversionPerSource {
+            get {
+                return ResourceManager.GetString("TX_TotalOpenWonAndConversionPerSource", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalPaidSalary {
+            get {
+                return ResourceManager.GetString("TX_TotalPaidSalary", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalPayments {
+            get {
+                return ResourceManager.GetString("TX_TotalPayments", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalPrice {
+            get {
+                return ResourceManager.GetString("TX_TotalPrice", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalProductionCost {
+            get {
+                return ResourceManager.GetString("TX_TotalProductionCost", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalPurchaseAmountColon {
+            get {
+                return ResourceManager.GetString("TX_TotalPurchaseAmountColon", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalPurchaseReturnAmountColon {
+            get {
+                return ResourceManager.GetString("TX_TotalPurchaseReturnAmountColon", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalPurchaseVAT15 {
+            get {
+                return ResourceManager.GetString("TX_TotalPurchaseVAT15", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// This key and TX_TotalPurchaseVAT15 differ in case and in the colon suffix, and each
+        /// reads its own entry.
+        /// </summary>
+        public static string TX_TotalPurchaseVat15Colon
+        {
+            get
+            {
+                return ResourceManager.GetString("TX_TotalPurchaseVat15Colon", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalQty {
+            get {
+                return ResourceManager.GetString("TX_TotalQty", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalQuantity {
+            get {
+                return ResourceManager.GetString("TX_TotalQuantity", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalReceipts {
+            get {
+                return ResourceManager.GetString("TX_TotalReceipts", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalRecords {
+            get {
+                return ResourceManager.GetString("TX_TotalRecords", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalResults {
+            get {
+                return ResourceManager.GetString("TX_TotalResults", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalSales {
+            get {
+                return ResourceManager.GetString("TX_TotalSales", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalSalesAmountColon {
+            get {
+                return ResourceManager.GetString("TX_TotalSalesAmountColon", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalSalesReturnAmountColon {
+            get {
+                return ResourceManager.GetString("TX_TotalSalesReturnAmountColon", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalSalesVAT15 {
+            get {
+                return ResourceManager.GetString("TX_TotalSalesVAT15", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalSalesVat15Colon {
+            get {
+                return ResourceManager.GetString("TX_TotalSalesVat15Colon", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalsCashBankLedgers {
+            get {
+                return ResourceManager.GetString("TX_TotalsCashBankLedgers", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalSelectedCredit {
+            get {
+                return ResourceManager.GetString("TX_TotalSelectedCredit", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalSelectedDebit {
+            get {
+                return ResourceManager.GetString("TX_TotalSelectedDebit", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalStaff {
+            get {
+                return ResourceManager.GetString("TX_TotalStaff", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalStaffSalary {
+            get {
+                return ResourceManager.GetString("TX_TotalStaffSalary", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalStock {
+            get {
+                return ResourceManager.GetString("TX_TotalStock", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalStockValue {
+            get {
+                return ResourceManager.GetString("TX_TotalStockValue", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalTax {
+            get {
+                return ResourceManager.GetString("TX_TotalTax", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalTaxAmount {
+            get {
+                return ResourceManager.GetString("TX_TotalTaxAmount", resourceCulture);
+            }
+        }
+        
+        public static string TX_TotalVATPayable15 {
+            get {
+                return ResourceManager.GetString("TX_TotalVATPayable15", resourceCulture);
+            }
+        }
+        
+        public static string TX_TrackAllUserActivity {
+            get {
+                return ResourceManager.GetString("TX_TrackAllUserActivity", resourceCulture);
+            }
+        }
+        
+        public static string TX_Tracking {
+            get {
+                return ResourceManager.GetString("TX_Tracking", resourceCulture);
+            }
+        }
+        
+        public static string TX_Trading {
+            get {
+                return ResourceManager.GetString("TX_Trading", resourceCulture);
+            }
+        }
+        
+        public static string TX_TransactionDetails {
+            get {
+                return ResourceManager.GetString("TX_TransactionDetails", resourceCulture);
+            }
+        }
+        
+        public static string TX_Transactions {
+            get {
+                return ResourceManager.GetString("TX_Transactions", resourceCulture);
+            }
+        }
+        
+        public static string TX_TransferId {
+            get {
+                return ResourceManager.GetString("TX_TransferId", resourceCulture);
+            }
+        }
+        
+        public static string TX_Translator {
+            get {
+                return ResourceManager.GetString("TX_Translator", resourceCulture);
+            }
+        }
+        
+        public static string TX_Transp {
+            get {
+                return ResourceManager.GetString("TX_Transp", resourceCulture);
+            }
+        }
+        
+        public static string TX_Transporter {
+            get {
+                return ResourceManager.GetString("TX_Transporter", resourceCulture);
+            }
+        }
+        
+        public static string TX_TravelAllowanceColon {
+            get {
+                return ResourceManager.GetString("TX_TravelAllowanceColon", resourceCulture);
+            }
+        }
+        
+        public static string TX_Trending {
+            get {
+                return ResourceManager.GetString("TX_Trending", resourceCulture);
+            }
+        }
+        
+        public static string TX_Tsp {
+            get {
+                return ResourceManager.GetString("TX_Tsp", resourceCulture);
+            }
+        }
+        
+        public static string TX_Tue {
+            get {
+                return ResourceManager.GetString("TX_Tue", resourceCulture);
+            }
+        }
+        
+        public static string TX_TuesdayColon {
+            get {
+                return ResourceManager.GetString("TX_TuesdayColon", resourceCulture);
+            }
+        }
+        
+        public static string TX_TuneHowTheTradingWindowBehavesFocusFlowBarcodeR {
+            get {
+                return ResourceManager.GetString("TX_TuneHowTheTradingWindowBehavesFocusFlowBarcodeR", resourceCulture);
+            }
+        }
+        
+        public static string TX_Tutorial {
+            get {
+                return ResourceManager.GetString("TX_Tutorial", resourceCulture);
+            }
+        }
+        
+        public static string TX_TutorialIsNotAvailableNowWillBeUpdatedLater {
+            get {
+                return ResourceManager.GetString("TX_TutorialIsNotAvailableNowWillBeUpdatedLater", resourceCulture);
+            }
+        }
+        
+        public static string TX_Twitter {
+            get {
+                return ResourceManager.GetString("TX_Twitter", resourceCulture);
+            }
+        }
+        
+        public static string TX_Type {
+            get {
+                return ResourceManager.GetString("TX_Type", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        /// This getter only returns the message. It checks no input length, and the count the key
+        /// names is fixed text, not a parameter.
+        /// </summary>
+        public static string TX_TypeAtLeast2CharactersToSearch
+        {
+            get
+            {
+                return ResourceManager.GetString("TX_TypeAtLeast2CharactersToSearch", resourceCulture);
+            }
+        }
+        
+        public static string TX_Ui {
+            get {
+                return ResourceManager.GetString("TX_Ui", resourceCulture);
+            }
+        }
+        
+        public static string TX_Uid {
+            get {
+                return ResourceManager.GetString("TX_Uid", resourceCulture);
+            }
+        }
+        
+        public static string TX_Uid_2 {
+            get {
+                return ResourceManager.GetString("TX_Uid_2", resourceCulture);
+            }
+        }
+        
+        public static string TX_Uid_3 {
+            get {
+                return ResourceManager.GetString("TX_Uid_3", resourceCulture);
+            }
+        }
+        
+        public static string TX_UiType {
+            get {
+                return ResourceManager.GetString("TX_UiType", resourceCulture);
+            }
+        }
+        
+        public static string TX_Unassigned {
+            get {
+                return ResourceManager.GetString("TX_Unassigned", resourceCulture);
+            }
+        }
+        
+        public static string TX_Unclassified {
+            get {
+                return ResourceManager.GetString("TX_Unclassified", resourceCulture);
+            }
+        }
+        
+        public static string TX_UnclearedChequesUpcomingVouchers {
+            get {
+                return ResourceManager.GetString("TX_UnclearedChequesUpcomingVouchers", resourceCulture);
+            }
+        }
+        
+        public static string TX_UnClosedCounters {
+            get {
+                return ResourceManager.GetString("TX_UnClosedCounters", resourceCulture);
+            }
+        }
+        
+        public static string TX_Underline {
+            get {
+                return ResourceManager.GetString("TX_Underline", resourceCulture);
+            }
+        }
+        
+        public static string TX_Unit {
+            get {
+                return ResourceManager.GetString("TX_Unit", resourceCulture);
+            }
+        }
+        
+        public static string TX_UnitOfMeasureBreaks {
+            get {
+                return ResourceManager.GetString("TX_UnitOfMeasureBreaks", resourceCulture);
+            }
+        }
+        
+        public static string TX_UnitPrice {
+            get {
+                return ResourceManager.GetString("TX_UnitPrice", resourceCulture);
+            }
+        }
+        
+        public static string TX_Unlink {
+            get {
+                return ResourceManager.GetString("TX_Unlink", resourceCulture);
+            }
+        }
+        
+        public static string TX_UnpaidBills {
+            get {
+                return ResourceManager.GetString("TX_UnpaidBills", resourceCulture);
+            }
+        }
+        
+        public static string TX_UnselectTable {
+            get {
+                return ResourceManager.GetString("TX_UnselectTable", resourceCulture);
+            }
+        }
+        
+        public static string TX_UoM {
+            get {
+                return ResourceManager.GetString("TX_UoM", resourceCulture);
+            }
+        }
+        
+        public static string TX_Upcoming {
+            get {
+                return ResourceManager.GetString("TX_Upcoming", resourceCulture);
+            }
+        }
+        
+        public static string TX_UpcomingNext7Days {
+            get {
+                return ResourceManager.GetString("TX_UpcomingNext7Days", resourceCulture);
+            }
+        }
+        
+        public static string TX_UpdateItem {
+            get {
+                return ResourceManager.GetString("TX_UpdateItem", resourceCulture);
+            }
+        }
+        
+        public static string TX_Upi {
+            get {
+                return ResourceManager.GetString("TX_Upi", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Upi 2.
+        /// </summary>
+        public static string TX_Upi_2 {
+            get {
+                return ResourceManager.GetString("TX_Upi_2", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to UPI / Card ID.
+        /// </summary>
+        public static string TX_Upi_3 {
+            get {
+                return ResourceManager.GetString("TX_Upi_3", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to UPI Payment.
+        /// </summary>
+        public static string TX_UpiPayment {
+            get {
+                return ResourceManager.GetString("TX_UpiPayment", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to UPI QR.
+        /// </summary>
+        public static string TX_UPIQR {
+            get {
+                return ResourceManager.GetString("TX_UPIQR", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to UPI QRCode.
+        /// </summary>
+        public static string TX_UPIQRCode {
+            get {
+                return ResourceManager.GetString("TX_UPIQRCode", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Upload.
+        /// </summary>
+        public static string TX_Upload {
+            get {
+                return ResourceManager.GetString("TX_Upload", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Upload Invoice (PDF, JPG or PNG).
+        /// </summary>
+        public static string TX_UploadInvoicePdfOrImage {
+            get {
+                return ResourceManager.GetString("TX_UploadInvoicePdfOrImage", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Urgent.
+        /// </summary>
+        public static string TX_Urgent {
+            get {
+                return ResourceManager.GetString("TX_Urgent", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to URL.
+        /// </summary>
+        public static string TX_URL {
+            get {
+                return ResourceManager.GetString("TX_URL", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Usage Limit.
+        /// </summary>
+        public static string TX_UsageLimit {
+            get {
+                return ResourceManager.GetString("TX_UsageLimit", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Total number of times this coupon can be used across all customers.
+        ///
+        ///Example: 100 = Coupon works for first 100 users only.
+        /// </summary>
+        public static string TX_UsageLimitToolTip {
+            get {
+                return ResourceManager.GetString("TX_UsageLimitToolTip", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Used as the default VAT/GST percent for new items &amp;  Per-item VAT/GST percent input(higher priority).
+        /// </summary>
+        public static string TX_UsedAsTheDefaultVatGstPercentForNewItemsPerItem {
+            get {
+                return ResourceManager.GetString("TX_UsedAsTheDefaultVatGstPercentForNewItemsPerItem", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Used when an order type is set to &apos;Item&apos; in Org Rules.
+        /// </summary>
+        public static string TX_UsedWhenAnOrderTypeIsSetToItemInOrgRules {
+            get {
+                return ResourceManager.GetString("TX_UsedWhenAnOrderTypeIsSetToItemInOrgRules", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Tracking of all user signins &amp; logouts.
+        /// </summary>
+        public static string TX_UserLogsDescription {
+            get {
+                return ResourceManager.GetString("TX_UserLogsDescription", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to User Name.
+        /// </summary>
+        public static string TX_UserName {
+            get {
+                return ResourceManager.GetString("TX_UserName", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to V1.
+        /// </summary>
+        public static string TX_V1 {
+            get {
+                return ResourceManager.GetString("TX_V1", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to V2.
+        /// </summary>
+        public static string TX_V2 {
+            get {
+                return ResourceManager.GetString("TX_V2", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to (c)2021 ECRM Management Software v2.0. All Rights Reserved..
+        /// </summary>
+        public static string TX_V20 {
+            get {
+                return ResourceManager.GetString("TX_V20", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to V3.
+        /// </summary>
+        public static string TX_V3 {
+            get {
+                return ResourceManager.GetString("TX_V3", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Valid From.
+        /// </summary>
+        public static string TX_ValidFrom {
+            get {
+                return ResourceManager.GetString("TX_ValidFrom", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Valid till date.
+        /// </summary>
+        public static string TX_ValidTillDate {
+            get {
+                return ResourceManager.GetString("TX_ValidTillDate", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Valid to.
+        /// </summary>
+        public static string TX_ValidTo {
+            get {
+                return ResourceManager.GetString("TX_ValidTo", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Valid Until (Hour).
+        /// </summary>
+        public static string TX_ValidUntilHour {
+            get {
+                return ResourceManager.GetString("TX_ValidUntilHour", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Valid Until (minute).
+        /// </summary>
+        public static string TX_ValidUntilMinute {
+            get {
+                return ResourceManager.GetString("TX_ValidUntilMinute", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Value.
+        /// </summary>
+        public static string TX_Value {
+            get {
+                return ResourceManager.GetString("TX_Value", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Variant.
+        /// </summary>
+        public static string TX_Variant {
+            get {
+                return ResourceManager.GetString("TX_Variant", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Variants.
+        /// </summary>
+        public static string TX_Variants {
+            get {
+                return ResourceManager.GetString("TX_Variants", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Variation.
+        /// </summary>
+        public static string TX_Variation {
+            get {
+                return ResourceManager.GetString("TX_Variation", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Vat.
+        /// </summary>
+        public static string TX_Vat {
+            get {
+                return ResourceManager.GetString("TX_Vat", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to VAT Amount - Purchase (15%):.
+        /// </summary>
+        public static string TX_VatAmountPurchase15Colon {
+            get {
+                return ResourceManager.GetString("TX_VatAmountPurchase15Colon", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to VAT Amount - Purchase Return (15%):.
+        /// </summary>
+        public static string TX_VatAmountPurchaseReturn15Colon {
+            get {
+                return ResourceManager.GetString("TX_VatAmountPurchaseReturn15Colon", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to VAT Amount - Sales (15%):.
+        /// </summary>
+        public static string TX_VatAmountSales15Colon {
+            get {
+                return ResourceManager.GetString("TX_VatAmountSales15Colon", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to VAT Amount - Sales Return (15%):.
+        /// </summary>
+        public static string TX_VatAmountSalesReturn15Colon {
+            get {
+                return ResourceManager.GetString("TX_VatAmountSalesReturn15Colon", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to VAT No:.
+        /// </summary>
+        public static string TX_VATNoColon {
+            get {
+                return ResourceManager.GetString("TX_VATNoColon", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to VAT Number / Org Id.
+        /// </summary>
+        public static string TX_VATNumberOrgId {
+            get {
+                return ResourceManager.GetString("TX_VATNumberOrgId", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Veg.
+        /// </summary>
+        public static string TX_Veg {
+            get {
+                return ResourceManager.GetString("TX_Veg", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Vehicle Details.
+        /// </summary>
+        public static string TX_VehicleDetails {
+            get {
+                return ResourceManager.GetString("TX_VehicleDetails", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Vehicle Name.
+        /// </summary>
+        public static string TX_VehicleName {
+            get {
+                return ResourceManager.GetString("TX_VehicleName", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Vehicle Number.
+        /// </summary>
+        public static string TX_VehicleNumber {
+            get {
+                return ResourceManager.GetString("TX_VehicleNumber", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Vendor Id.
+        /// </summary>
+        public static string TX_VendorId {
+            get {
+                return ResourceManager.GetString("TX_VendorId", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Vertical.
+        /// </summary>
+        public static string TX_Vertical {
+            get {
+                return ResourceManager.GetString("TX_Vertical", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Vertical Offset.
+        /// </summary>
+        public static string TX_VerticalOffset {
+            get {
+                return ResourceManager.GetString("TX_VerticalOffset", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Vertical Offset -2 mm.
+        /// </summary>
+        public static string TX_VerticalOffsetLast {
+            get {
+                return ResourceManager.GetString("TX_VerticalOffsetLast", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to View.
+        /// </summary>
+        public static string TX_View {
+            get {
+                return ResourceManager.GetString("TX_View", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to view all.
+        /// </summary>
+        public static string TX_ViewAll {
+            get {
+                return ResourceManager.GetString("TX_ViewAll", resourceCulture);
+            }
+        }
+        
+        public static string TX_ViewMore {
+            get {
+                return ResourceManager.GetString("TX_ViewMore", resourceCulture);
+            }
+        }
+        
+        public static string TX_ViewLess {
+            get {
+                return ResourceManager.GetString("TX_ViewLess", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to View and manage employee records.
+        /// </summary>
+        public static string TX_ViewAndManageEmployeeRecords {
+            get {
+                return ResourceManager.GetString("TX_ViewAndManageEmployeeRecords", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to View Details.
+        /// </summary>
+        public static string TX_ViewDetails {
+            get {
+                return ResourceManager.GetString("TX_ViewDetails", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to View Only.
+        /// </summary>
+        public static string TX_ViewOnly {
+            get {
+                return ResourceManager.GetString("TX_ViewOnly", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to View Powers.
+        /// </summary>
+        public static string TX_ViewPowers {
+            get {
+                return ResourceManager.GetString("TX_ViewPowers", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Virtual Account Edit.
+        /// </summary>
+        public static string TX_VirtualAccountEdit {
+            get {
+                return ResourceManager.GetString("TX_VirtualAccountEdit", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Voice Age.
+        /// </summary>
+        public static string TX_VoiceAge {
+            get {
+                return ResourceManager.GetString("TX_VoiceAge", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Voice Assistance.
+        /// </summary>
+        public static string TX_VoiceAssistance {
+            get {
+                return ResourceManager.GetString("TX_VoiceAssistance", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Voice Gender.
+        /// </summary>
+        public static string TX_VoiceGender {
+            get {
+                return ResourceManager.GetString("TX_VoiceGender", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Voucher.
+        /// </summary>
+        public static string TX_Voucher {
+            get {
+                return ResourceManager.GetString("TX_Voucher", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Voucher.
+        /// </summary>
+        public static string TX_Voucher_2 {
+            get {
+                return ResourceManager.GetString("TX_Voucher_2", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to vs Last month.
+        /// </summary>
+        public static string TX_VsLastMonth {
+            get {
+                return ResourceManager.GetString("TX_VsLastMonth", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Bi weekly.
+        /// </summary>
+        public static string TX_WageBiWeekly {
+            get {
+                return ResourceManager.GetString("TX_WageBiWeekly", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Organization Wage Configuration.
+        /// </summary>
+        public static string TX_WageConfiguration {
+            get {
+                return ResourceManager.GetString("TX_WageConfiguration", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Contract.
+        /// </summary>
+        public static string TX_WageContract {
+            get {
+                return ResourceManager.GetString("TX_WageContract", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Daily.
+        /// </summary>
+        public static string TX_WageDaily {
+            get {
+                return ResourceManager.GetString("TX_WageDaily", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Free Service.
+        /// </summary>
+        public static string TX_WageFreeService {
+            get {
+                return ResourceManager.GetString("TX_WageFreeService", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Hourly.
+        /// </summary>
+        public static string TX_WageHourly {
+            get {
+                return ResourceManager.GetString("TX_WageHourly", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Monthly.
+        /// </summary>
+        public static string TX_WageMonthly {
+            get {
+                return ResourceManager.GetString("TX_WageMonthly", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Piece Rate.
+        /// </summary>
+        public static string TX_WagePieceRate {
+            get {
+                return ResourceManager.GetString("TX_WagePieceRate", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Weekly.
+        /// </summary>
+        public static string TX_WageWeekly {
+            get {
+                return ResourceManager.GetString("TX_WageWeekly", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Wallet.
+        /// </summary>
+        public static string TX_Wallet {
+            get {
+                return ResourceManager.GetString("TX_Wallet", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Wallet.
+        /// </summary>
+        public static string TX_Wallet_2 {
+            get {
+                return ResourceManager.GetString("TX_Wallet_2", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Wallet Used.
+        /// </summary>
+        public static string TX_WalletUsed {
+            get {
+                return ResourceManager.GetString("TX_WalletUsed", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Web Kada.
+        /// </summary>
+        public static string TX_GalnoRio {
+            get {
+                return ResourceManager.GetString("TX_GalnoRio", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Wed.
+        /// </summary>
+        public static string TX_Wed {
+            get {
+                return ResourceManager.GetString("TX_Wed", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Wednesday:.
+        /// </summary>
+        public static string TX_WednesdayColon {
+            get {
+                return ResourceManager.GetString("TX_WednesdayColon", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Weekly Off Days.
+        /// </summary>
+        public static string TX_WeeklyOffDays {
+            get {
+                return ResourceManager.GetString("TX_WeeklyOffDays", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Weekly Overview.
+        /// </summary>
+        public static string TX_WeeklyOverview {
+            get {
+                return ResourceManager.GetString("TX_WeeklyOverview", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Weekly Rate.
+        /// </summary>
+        public static string TX_WeeklyRate {
+            get {
+                return ResourceManager.GetString("TX_WeeklyRate", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Receipt printer.
+        /// </summary>
+        public static string TX_WeighingMachine {
+            get {
+                return ResourceManager.GetString("TX_WeighingMachine", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Receipt COM Port.
+        /// </summary>
+        public static string TX_WeighingMachineCOMPort {
+            get {
+                return ResourceManager.GetString("TX_WeighingMachineCOMPort", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Choose the scale used to weigh items (required for weighted transactions).
+        /// </summary>
+        public static string TX_WeighingMachineDescription {
+            get {
+                return ResourceManager.GetString("TX_WeighingMachineDescription", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Weight.
+        /// </summary>
+        public static string TX_Weight {
+            get {
+                return ResourceManager.GetString("TX_Weight", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Weighted.
+        /// </summary>
+        public static string TX_Weighted {
+            get {
+                return ResourceManager.GetString("TX_Weighted", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to What needs to be done.
+        /// </summary>
+        public static string TX_WhatNeedsToBeDone {
+            get {
+                return ResourceManager.GetString("TX_WhatNeedsToBeDone", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to WhatsApp.
+        /// </summary>
+        public static string TX_WhatsApp {
+            get {
+                return ResourceManager.GetString("TX_WhatsApp", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to WhatsApp Service.
+        /// </summary>
+        public static string TX_WhatsappService {
+            get {
+                return ResourceManager.GetString("TX_WhatsappService", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to What is it about?(optional).
+        /// </summary>
+        public static string TX_WhatSItAboutOptional {
+            get {
+                return ResourceManager.GetString("TX_WhatSItAboutOptional", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to What&apos;s New.
+        /// </summary>
+        public static string TX_WhatsNew {
+            get {
+                return ResourceManager.GetString("TX_WhatsNew", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to When Should this Happen.
+        /// </summary>
+        public static string TX_WhenShouldThisHappen {
+            get {
+                return ResourceManager.GetString("TX_WhenShouldThisHappen", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Wholesale.
+        /// </summary>
+        public static string TX_Wholesale {
+            get {
+                return ResourceManager.GetString("TX_Wholesale", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Wholesale Price.
+        /// </summary>
+        public static string TX_WholesalePrice {
+            get {
+                return ResourceManager.GetString("TX_WholesalePrice", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Width.
+        /// </summary>
+        public static string TX_Width {
+            get {
+                return ResourceManager.GetString("TX_Width", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Width -2.
+        /// </summary>
+        public static string TX_WidthMinus {
+            get {
+                return ResourceManager.GetString("TX_WidthMinus", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Width -1.
+        /// </summary>
+        public static string TX_WidthMinus1 {
+            get {
+                return ResourceManager.GetString("TX_WidthMinus1", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Width +2.
+        /// </summary>
+        public static string TX_WidthPlus {
+            get {
+                return ResourceManager.GetString("TX_WidthPlus", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Width +1.
+        /// </summary>
+        public static string TX_WidthPlus1 {
+            get {
+                return ResourceManager.GetString("TX_WidthPlus1", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Appearance On Screen - Disabled third-party printer.
+        /// </summary>
+        public static string TX_WinUIModuleStubNextAppearancePrinterThirdParty {
+            get {
+                return ResourceManager.GetString("TX_WinUIModuleStubNextAppearancePrinterThirdParty", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Customers - Leads - Reports customer management.
+        /// </summary>
+        public static string TX_WinUIModuleStubNextCustomersLeadsReports {
+            get {
+                return ResourceManager.GetString("TX_WinUIModuleStubNextCustomersLeadsReports", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Inventory - Items - Grn - Supplier - Flow Chart (Next).
+        /// </summary>
+        public static string TX_WinUIModuleStubNextInventoryItemsGrnSupplierFlo {
+            get {
+                return ResourceManager.GetString("TX_WinUIModuleStubNextInventoryItemsGrnSupplierFlo", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Items Master - Stock Adjustment - Reports needs update.
+        /// </summary>
+        public static string TX_WinUIModuleStubNextItemsMasterStockAdjustmentRe {
+            get {
+                return ResourceManager.GetString("TX_WinUIModuleStubNextItemsMasterStockAdjustmentRe", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Journal Entry - Profit &amp; Loss - Stock - Reports (Next).
+        /// </summary>
+        public static string TX_WinUIModuleStubNextJournalEntryProfitAndLossSta {
+            get {
+                return ResourceManager.GetString("TX_WinUIModuleStubNextJournalEntryProfitAndLossSta", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Won.
+        /// </summary>
+        public static string TX_Won {
+            get {
+                return ResourceManager.GetString("TX_Won", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to WooCommerce.
+        /// </summary>
+        public static string TX_WooCommerce {
+            get {
+                return ResourceManager.GetString("TX_WooCommerce", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Woo ItemParent.
+        /// </summary>
+        public static string TX_WooItemParent {
+            get {
+                return ResourceManager.GetString("TX_WooItemParent", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Woo Items.
+        /// </summary>
+        public static string TX_WooItems {
+            get {
+                return ResourceManager.GetString("TX_WooItems", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Woo Order Items.
+        /// </summary>
+        public static string TX_WooOrderItems {
+            get {
+                return ResourceManager.GetString("TX_WooOrderItems", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Work Days.
+        /// </summary>
+        public static string TX_WorkDays {
+            get {
+                return ResourceManager.GetString("TX_WorkDays", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Work Hours.
+        /// </summary>
+        public static string TX_WorkHours {
+            get {
+                return ResourceManager.GetString("TX_WorkHours", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Working Hour.
+        /// </summary>
+        public static string TX_WorkingHour {
+            get {
+                return ResourceManager.GetString("TX_WorkingHour", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to W Price.
+        /// </summary>
+        public static string TX_WPrice {
+            get {
+                return ResourceManager.GetString("TX_WPrice", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to W Price with Tax.
+        /// </summary>
+        public static string TX_WPricewithTax {
+            get {
+                return ResourceManager.GetString("TX_WPricewithTax", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to W P with Tax.
+        /// </summary>
+        public static string TX_WPwithTax {
+            get {
+                return ResourceManager.GetString("TX_WPwithTax", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up the localized website address.
+        /// </summary>
+        public static string TX_WwwTorlenorCom {
+            get {
+                return ResourceManager.GetString("TX_WwwTorlenorCom", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to X Axis.
+        /// </summary>
+        public static string TX_XAxis {
+            get {
+                return ResourceManager.GetString("TX_XAxis", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Y Axis.
+        /// </summary>
+        public static string TX_YAxis {
+            get {
+                return ResourceManager.GetString("TX_YAxis", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Your Cart.
+        /// </summary>
+        public static string TX_YourCart {
+            get {
+                return ResourceManager.GetString("TX_YourCart", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Youtube.
+        /// </summary>
+        public static string TX_Youtube {
+            get {
+                return ResourceManager.GetString("TX_Youtube", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Zatca Details.
+        /// </summary>
+        public static string TX_ZatcaDetails {
+            get {
+                return ResourceManager.GetString("TX_ZatcaDetails", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Zero.
+        /// </summary>
+        public static string TX_Zero {
+            get {
+                return ResourceManager.GetString("TX_Zero", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Zomato.
+        /// </summary>
+        public static string TX_Zomato {
+            get {
+                return ResourceManager.GetString("TX_Zomato", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Zoom In.
+        /// </summary>
+        public static string TX_ZoomIn {
+            get {
+                return ResourceManager.GetString("TX_ZoomIn", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Zoom In (Ctrl +).
+        /// </summary>
+        public static string TX_ZoomInCtrl {
+            get {
+                return ResourceManager.GetString("TX_ZoomInCtrl", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Zoom Out.
+        /// </summary>
+        public static string TX_ZoomOut {
+            get {
+                return ResourceManager.GetString("TX_ZoomOut", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Zoom Out (Ctrl -).
+        /// </summary>
+        public static string TX_ZoomOutCtrl {
+            get {
+                return ResourceManager.GetString("TX_ZoomOutCtrl", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Zoom Scale.
+        /// </summary>
+        public static string TX_ZoomScale {
+            get {
+                return ResourceManager.GetString("TX_ZoomScale", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Type.
+        /// </summary>
+        public static string Type {
+            get {
+                return ResourceManager.GetString("Type", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to UAE.
+        /// </summary>
+        public static string UAE {
+            get {
+                return ResourceManager.GetString("UAE", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to UID.
+        /// </summary>
+        public static string UID {
+            get {
+                return ResourceManager.GetString("UID", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to UID Code.
+        /// </summary>
+        public static string UIDCode {
+            get {
+                return ResourceManager.GetString("UIDCode", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to UID Item Name.
+        /// </summary>
+        public static string UIDItemName {
+            get {
+                return ResourceManager.GetString("UIDItemName", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to UID Name.
+        /// </summary>
+        public static string UIDName {
+            get {
+                return ResourceManager.GetString("UIDName", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to UI Type.
+        /// </summary>
+        public static string UIType {
+            get {
+                return ResourceManager.GetString("UIType", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Unattended orders.
+        /// </summary>
+        public static string Unattendedorders {
+            get {
+                return ResourceManager.GetString("Unattendedorders", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Unclosed.
+        /// </summary>
+        public static string Unclosed {
+            get {
+                return ResourceManager.GetString("Unclosed", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Unclosed Bills.
+        /// </summary>
+        public static string UnclosedBills {
+            get {
+                return ResourceManager.GetString("UnclosedBills", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Understanding both helps in pricing and cost management decisions.
+        /// </summary>
+        public static string Understandingbothhelpsinpricingandcostmanagementdecisions {
+            get {
+                return ResourceManager.GetString("Understandingbothhelpsinpricingandcostmanagementdecisions", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Unfavourite.
+        /// </summary>
+        public static string Unfavourite {
+            get {
+                return ResourceManager.GetString("Unfavourite", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Unit.
+        /// </summary>
+        public static string Unit {
+            get {
+                return ResourceManager.GetString("Unit", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Unit Name.
+        /// </summary>
+        public static string UnitName {
+            get {
+                return ResourceManager.GetString("UnitName", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Unit of Measure.
+        /// </summary>
+        public static string UnitofMeasure {
+            get {
+                return ResourceManager.GetString("UnitofMeasure", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Unit of purchase.
+        /// </summary>
+        public static string Unitofpurchase {
+            get {
+                return ResourceManager.GetString("Unitofpurchase", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Unit purchase price.
+        /// </summary>
+        public static string Unitpurchaseprice {
+            get {
+                return ResourceManager.GetString("Unitpurchaseprice", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Units.
+        /// </summary>
+        public static string Units {
+            get {
+                return ResourceManager.GetString("Units", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Unlock.
+        /// </summary>
+        public static string Unlock {
+            get {
+                return ResourceManager.GetString("Unlock", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Unpaid Invoice.
+        /// </summary>
+        public static string UnpaidInvoice {
+            get {
+                return ResourceManager.GetString("UnpaidInvoice", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Unpaid &amp; Unclosed bills.
+        /// </summary>
+        public static string UNPAIDUNCLOSEDBILLS {
+            get {
+                return ResourceManager.GetString("UNPAIDUNCLOSEDBILLS", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Unselect.
+        /// </summary>
+        public static string Unselect {
+            get {
+                return ResourceManager.GetString("Unselect", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to UnSettled.
+        /// </summary>
+        public static string UnSettled {
+            get {
+                return ResourceManager.GetString("UnSettled", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to UoM Quantity breaks.
+        /// </summary>
+        public static string UoMQuantityBreaks {
+            get {
+                return ResourceManager.GetString("UoMQuantityBreaks", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to UPC / EAN / ISBN / SKU.
+        /// </summary>
+        public static string UPCEANISBNSKU {
+            get {
+                return ResourceManager.GetString("UPCEANISBNSKU", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Update.
+        /// </summary>
+        public static string Update {
+            get {
+                return ResourceManager.GetString("Update", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Update All Branches.
+        /// </summary>
+        public static string UpdateAllBranches {
+            get {
+                return ResourceManager.GetString("UpdateAllBranches", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Update Fix.
+        /// </summary>
+        public static string UpdateFix {
+            get {
+                return ResourceManager.GetString("UpdateFix", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Updatefix(E).
+        /// </summary>
+        public static string UpdatefixE {
+            get {
+                return ResourceManager.GetString("UpdatefixE", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Update OldItem.
+        /// </summary>
+        public static string UpdateOldItem {
+            get {
+                return ResourceManager.GetString("UpdateOldItem", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Upgrade to WhatsApp Premium.
+        /// </summary>
+        public static string UpgradetoWhatsAppPremium {
+            get {
+                return ResourceManager.GetString("UpgradetoWhatsAppPremium", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Upgrade To WhatsApp Prime.
+        /// </summary>
+        public static string UpgradeToWhatsAppPrime {
+            get {
+                return ResourceManager.GetString("UpgradeToWhatsAppPrime", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to UPI.
+        /// </summary>
+        public static string UPI {
+            get {
+                return ResourceManager.GetString("UPI", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to UPI Card ID Transactions.
+        /// </summary>
+        public static string UPICardTransactions {
+            get {
+                return ResourceManager.GetString("UPICardTransactions", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to UPI / Card ID.
+        /// </summary>
+        public static string UPIID {
+            get {
+                return ResourceManager.GetString("UPIID", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to UPI Paid.
+        /// </summary>
+        public static string UPIPaid {
+            get {
+                return ResourceManager.GetString("UPIPaid", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to UPI Sales.
+        /// </summary>
+        public static string UPISales {
+            get {
+                return ResourceManager.GetString("UPISales", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Upload.
+        /// </summary>
+        public static string Upload {
+            get {
+                return ResourceManager.GetString("Upload", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to UQC.
+        /// </summary>
+        public static string UQC {
+            get {
+                return ResourceManager.GetString("UQC", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Url.
+        /// </summary>
+        public static string Url {
+            get {
+                return ResourceManager.GetString("Url", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to URType.
+        /// </summary>
+        public static string URType {
+            get {
+                return ResourceManager.GetString("URType", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Used Wallet.
+        /// </summary>
+        public static string UsedWallet {
+            get {
+                return ResourceManager.GetString("UsedWallet", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to User.
+        /// </summary>
+        public static string User {
+            get {
+                return ResourceManager.GetString("User", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to User logs.
+        /// </summary>
+        public static string UserLogs {
+            get {
+                return ResourceManager.GetString("UserLogs", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to User Name.
+        /// </summary>
+        public static string UserName {
+            get {
+                return ResourceManager.GetString("UserName", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to User privileges.
+        /// </summary>
+        public static string UserPrivileges {
+            get {
+                return ResourceManager.GetString("UserPrivileges", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Validity Period.
+        /// </summary>
+        public static string ValidityPeriod {
+            get {
+                return ResourceManager.GetString("ValidityPeriod", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Valliduntil.
+        /// </summary>
+        public static string Valliduntil {
+            get {
+                return ResourceManager.GetString("Valliduntil", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Valuable customer.
+        /// </summary>
+        public static string ValuableCustomer {
+            get {
+                return ResourceManager.GetString("ValuableCustomer", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Values.
+        /// </summary>
+        public static string Values {
+            get {
+                return ResourceManager.GetString("Values", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Variant code.
+        /// </summary>
+        public static string VariantCode {
+            get {
+                return ResourceManager.GetString("VariantCode", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Variant Items.
+        /// </summary>
+        public static string VariantItems {
+            get {
+                return ResourceManager.GetString("VariantItems", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Variant name.
+        /// </summary>
+        public static string VariantName {
+            get {
+                return ResourceManager.GetString("VariantName", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Variant price.
+        /// </summary>
+        public static string VariantPrice {
+            get {
+                return ResourceManager.GetString("VariantPrice", resourceCulture);
+            }
+        }
+        
+        public static string CentralSyncShareVariants {
+            get {
+                return ResourceManager.GetString("CentralSyncShareVariants", resourceCulture);
+            }
+        }
+        
+        public static string CentralSyncAcceptVariants {
+            get {
+                return ResourceManager.GetString("CentralSyncAcceptVariants", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Variants.
+        /// </summary>
+        public static string Variants {
+            get {
+                return ResourceManager.GetString("Variants", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Variant stock.
+        /// </summary>
+        public static string VariantStock {
+            get {
+                return ResourceManager.GetString("VariantStock", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Variant type.
+        /// </summary>
+        public static string VariantType {
+            get {
+                return ResourceManager.GetString("VariantType", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Vat.
+        /// </summary>
+        public static string Vat {
+            get {
+                return ResourceManager.GetString("Vat", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to VAT report.
+        /// </summary>
+        public static string VATreport {
+            get {
+                return ResourceManager.GetString("VATreport", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Vehicle.
+        /// </summary>
+        public static string Vehicle {
+            get {
+                return ResourceManager.GetString("Vehicle", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Vehicle name.
+        /// </summary>
+        public static string VehicleName {
+            get {
+                return ResourceManager.GetString("VehicleName", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Vehicle No.
+        /// </summary>
+        public static string VehicleNo {
+            get {
+                return ResourceManager.GetString("VehicleNo", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Vehicle Number.
+        /// </summary>
+        public static string VehicleNumber {
+            get {
+                return ResourceManager.GetString("VehicleNumber", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Vehicles.
+        /// </summary>
+        public static string Vehicles {
+            get {
+                return ResourceManager.GetString("Vehicles", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Vehicle type.
+        /// </summary>
+        public static string Vehicletype {
+            get {
+                return ResourceManager.GetString("Vehicletype", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Vendor ID.
+        /// </summary>
+        public static string VendorId {
+            get {
+                return ResourceManager.GetString("VendorId", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Vertical.
+        /// </summary>
+        public static string Vertical {
+            get {
+                return ResourceManager.GetString("Vertical", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to View.
+        /// </summary>
+        public static string View {
+            get {
+                return ResourceManager.GetString("View", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to View all orders.
+        /// </summary>
+        public static string Viewallorders {
+            get {
+                return ResourceManager.GetString("Viewallorders", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to View Booking.
+        /// </summary>
+        public static string ViewBooking {
+            get {
+                return ResourceManager.GetString("ViewBooking", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to View Order.
+        /// </summary>
+        public static string ViewOrder {
+            get {
+                return ResourceManager.GetString("ViewOrder", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Visit.
+        /// </summary>
+        public static string Visit {
+            get {
+                return ResourceManager.GetString("Visit", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Volume.
+        /// </summary>
+        public static string Volume {
+            get {
+                return ResourceManager.GetString("Volume", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Wage Type.
+        /// </summary>
+        public static string Wagetype {
+            get {
+                return ResourceManager.GetString("Wagetype", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Waiter.
+        /// </summary>
+        public static string Waiter {
+            get {
+                return ResourceManager.GetString("Waiter", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Waiter Name.
+        /// </summary>
+        public static string WaiterName {
+            get {
+                return ResourceManager.GetString("WaiterName", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Waiter name important in pos order.
+        /// </summary>
+        public static string WaiternameImportentinposorder {
+            get {
+                return ResourceManager.GetString("WaiternameImportentinposorder", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Wallet.
+        /// </summary>
+        public static string Wallet {
+            get {
+                return ResourceManager.GetString("Wallet", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Wallet Balance.
+        /// </summary>
+        public static string WalletBalance {
+            get {
+                return ResourceManager.GetString("WalletBalance", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Wallet UPI.
+        /// </summary>
+        public static string WalletUPI {
+            get {
+                return ResourceManager.GetString("WalletUPI", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Wallet Used.
+        /// </summary>
+        public static string WalletUsed {
+            get {
+                return ResourceManager.GetString("WalletUsed", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Wallet with OTP.
+        /// </summary>
+        public static string WalletwithOTP {
+            get {
+                return ResourceManager.GetString("WalletwithOTP", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Warnings.
+        /// </summary>
+        public static string Warnings {
+            get {
+                return ResourceManager.GetString("Warnings", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Galnorio Agent Orders.
+        /// </summary>
+        public static string GalnorioAgentOrders {
+            get {
+                return ResourceManager.GetString("GalnorioAgentOrders", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Galnorio Items.
+        /// </summary>
+        public static string galnorioitems {
+            get {
+                return ResourceManager.GetString("galnorioitems", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Galnorio orders.
+        /// </summary>
+        public static string Galnorioorder {
+            get {
+                return ResourceManager.GetString("Galnorioorder", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to we couldnot find any item we can add it save..
+        /// </summary>
+        public static string WeCouldNot {
+            get {
+                return ResourceManager.GetString("WeCouldNot", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Wed.
+        /// </summary>
+        public static string Wednesday {
+            get {
+                return ResourceManager.GetString("Wednesday", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Weekly Sales Overview.
+        /// </summary>
+        public static string Weeklysalesoverview {
+            get {
+                return ResourceManager.GetString("Weeklysalesoverview", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Receipt printer.
+        /// </summary>
+        public static string WeighingMachine {
+            get {
+                return ResourceManager.GetString("WeighingMachine", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Receipt COM Port.
+        /// </summary>
+        public static string WeighingMachineCOMPort {
+            get {
+                return ResourceManager.GetString("WeighingMachineCOMPort", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Choose the scale used to weigh items (required for weighted transactions).
+        /// </summary>
+        public static string WeighingMachineDescription {
+            get {
+                return ResourceManager.GetString("WeighingMachineDescription", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Welcome.
+        /// </summary>
+        public static string welcome {
+            get {
+                return ResourceManager.GetString("welcome", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Welcome.to Daldetec A POS Software .
+        /// </summary>
+        public static string WelcomeHeading {
+            get {
+                return ResourceManager.GetString("WelcomeHeading", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to You’re One Step Away from Accessing a Powerful Business Software..
+        /// </summary>
+        public static string WelcomeMessage {
+            get {
+                return ResourceManager.GetString("WelcomeMessage", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Welcome.
+        /// </summary>
+        public static string WelcomeTitle {
+            get {
+                return ResourceManager.GetString("WelcomeTitle", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Welfare.
+        /// </summary>
+        public static string Welfare {
+            get {
+                return ResourceManager.GetString("Welfare", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Welfare Fund Contribution.
+        /// </summary>
+        public static string WelfarefundContribution {
+            get {
+                return ResourceManager.GetString("WelfarefundContribution", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to WhatsApp.
+        /// </summary>
+        public static string WhatsApp {
+            get {
+                return ResourceManager.GetString("WhatsApp", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to WhatsApp bulk message.
+        /// </summary>
+        public static string WhatsAppBulkMessage {
+            get {
+                return ResourceManager.GetString("WhatsAppBulkMessage", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to WhatsApp Connect.
+        /// </summary>
+        public static string WhatsAppConnect {
+            get {
+                return ResourceManager.GetString("WhatsAppConnect", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to WhatsApp Number.
+        /// </summary>
+        public static string WhatsAppNumber {
+            get {
+                return ResourceManager.GetString("WhatsAppNumber", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Whatsapp.
+        /// </summary>
+        public static string WhatsAppSend {
+            get {
+                return ResourceManager.GetString("WhatsAppSend", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Whole counter closing.
+        /// </summary>
+        public static string Wholecounterclosing {
+            get {
+                return ResourceManager.GetString("Wholecounterclosing", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to wholesale price.
+        /// </summary>
+        public static string wholesalePrice {
+            get {
+                return ResourceManager.GetString("wholesalePrice", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Width.
+        /// </summary>
+        public static string Widthinch {
+            get {
+                return ResourceManager.GetString("Widthinch", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Without&apos;Tax.
+        /// </summary>
+        public static string WithoutTax {
+            get {
+                return ResourceManager.GetString("WithoutTax", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Withprint.
+        /// </summary>
+        public static string Withprint {
+            get {
+                return ResourceManager.GetString("Withprint", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to With Tax.
+        /// </summary>
+        public static string WithTax {
+            get {
+                return ResourceManager.GetString("WithTax", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Withtaxonly.
+        /// </summary>
+        public static string Withtaxonly {
+            get {
+                return ResourceManager.GetString("Withtaxonly", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to With Weight.
+        /// </summary>
+        public static string WithWeight {
+            get {
+                return ResourceManager.GetString("WithWeight", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to WLFARE.
+        /// </summary>
+        public static string WLFARE {
+            get {
+                return ResourceManager.GetString("WLFARE", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Woo Api Keys.
+        /// </summary>
+        public static string Wooapikeys {
+            get {
+                return ResourceManager.GetString("Wooapikeys", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to WooCommerce.
+        /// </summary>
+        public static string WooCommerce {
+            get {
+                return ResourceManager.GetString("WooCommerce", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Woo id.
+        /// </summary>
+        public static string WooId {
+            get {
+                return ResourceManager.GetString("WooId", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Woo items.
+        /// </summary>
+        public static string Wooitems {
+            get {
+                return ResourceManager.GetString("Wooitems", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Woo ItemsParent.
+        /// </summary>
+        public static string WooItemsParent {
+            get {
+                return ResourceManager.GetString("WooItemsParent", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Woo Name.
+        /// </summary>
+        public static string WooName {
+            get {
+                return ResourceManager.GetString("WooName", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Woo orders.
+        /// </summary>
+        public static string Wooorder {
+            get {
+                return ResourceManager.GetString("Wooorder", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Woosecret.
+        /// </summary>
+        public static string Woosecret {
+            get {
+                return ResourceManager.GetString("Woosecret", resourceCulture);
+            }
+        }
+        
+        public static string Translate {
+            get {
+                return ResourceManager.GetString("Translate", resourceCulture);
+            }
+        }
+        
+        public static string Translator {
+            get {
+                return ResourceManager.GetString("Translator", resourceCulture);
+            }
+        }
+        
+        public static string Transport {
+            get {
+                return ResourceManager.GetString("Transport", resourceCulture);
+            }
+        }
+        
+        public static string TransportationMode {
+            get {
+                return ResourceManager.GetString("TransportationMode", resourceCulture);
+            }
+        }
+        
+        public static string TransporterDetails {
+            get {
+                return ResourceManager.GetString("TransporterDetails", resourceCulture);
+            }
+        }
+        
+        public static string TransporterGST {
+            get {
+                return ResourceManager.GetString("TransporterGST", resourceCulture);
+            }
+        }
+        
+        public static string TransporterID {
+            get {
+                return ResourceManager.GetString("TransporterID", resourceCulture);
+            }
+        }
+        
+        public static string Transportername {
+            get {
+                return ResourceManager.GetString("Transportername", resourceCulture);
+            }
+        }
+        
+        public static string TravelAllowance {
+            get {
+                return ResourceManager.GetString("TravelAllowance", resourceCulture);
+            }
+        }
+        
+        public static string TrialBalance {
+            get {
+                return ResourceManager.GetString("TrialBalance", resourceCulture);
+            }
+        }
+        
+        public static string TRNNo {
+            get {
+                return ResourceManager.GetString("TRNNo", resourceCulture);
+            }
+        }
+        
+        public static string DO_PermCreate {
+            get {
+                return ResourceManager.GetString("DO_PermCreate", resourceCulture);
+            }
+        }
+        
+        public static string DO_PermCancel {
+            get {
+                return ResourceManager.GetString("DO_PermCancel", resourceCulture);
+            }
+        }
+        
+        public static string TX_DeliveryOrderSetting {
+            get {
+                return ResourceManager.GetString("TX_DeliveryOrderSetting", resourceCulture);
+            }
+        }
+        
+        public static string TX_DeliveryOrderAppliesTo {
+            get {
+                return ResourceManager.GetString("TX_DeliveryOrderAppliesTo", resourceCulture);
+            }
+        }
+        
+        public static string TX_DeliveryOrderAppliesToTip {
+            get {
+                return ResourceManager.GetString("TX_DeliveryOrderAppliesToTip", resourceCulture);
+            }
+        }
+        
+        // Keys the callers use that no copy of this class held; lang.resx gives each its own name as the neutral text.
+        public static string Appointment {
+            get {
+                return ResourceManager.GetString("Appointment", resourceCulture);
+            }
+        }
+        
+        public static string Available {
+            get {
+                return ResourceManager.GetString("Available", resourceCulture);
+            }
+        }
+        
+        public static string BookedItemNotFound {
+            get {
+                return ResourceManager.GetString("BookedItemNotFound", resourceCulture);
+            }
+        }
+        
+        public static string BookingDayFull {
+            get {
+                return ResourceManager.GetString("BookingDayFull", resourceCulture);
+            }
+        }
+        
+        public static string BookingPastDate {
+            get {
+                return ResourceManager.GetString("BookingPastDate", resourceCulture);
+            }
+        }
+        
+        public static string BookingResource {
+            get {
+                return ResourceManager.GetString("BookingResource", resourceCulture);
+            }
+        }
+        
+        public static string BookingSettingsSaved {
+            get {
+                return ResourceManager.GetString("BookingSettingsSaved", resourceCulture);
+            }
+        }
+        
+        public static string BookingSlotFull {
+            get {
+                return ResourceManager.GetString("BookingSlotFull", resourceCulture);
+            }
+        }
+        
+        public static string BookingSystemDisabled {
+            get {
+                return ResourceManager.GetString("BookingSystemDisabled", resourceCulture);
+            }
+        }
+        
+        public static string BookingTooFarAhead {
+            get {
+                return ResourceManager.GetString("BookingTooFarAhead", resourceCulture);
+            }
+        }
+        
+        public static string Close {
+            get {
+                return ResourceManager.GetString("Close", resourceCulture);
+            }
+        }
+        
+        public static string ConvertBookingAlreadyDone {
+            get {
+                return ResourceManager.GetString("ConvertBookingAlreadyDone", resourceCulture);
+            }
+        }
+        
+        public static string ConvertBookingCancelled {
+            get {
+                return ResourceManager.GetString("ConvertBookingCancelled", resourceCulture);
+            }
+        }
+        
+        public static string ConvertBookingConfirm {
+            get {
+                return ResourceManager.GetString("ConvertBookingConfirm", resourceCulture);
+            }
+        }
+        
+        public static string ConvertToSale {
+            get {
+                return ResourceManager.GetString("ConvertToSale", resourceCulture);
+            }
+        }
+        
+        public static string CostCentre {
+            get {
+                return ResourceManager.GetString("CostCentre", resourceCulture);
+            }
+        }
+        
+        public static string CustomBookingType {
+            get {
+                return ResourceManager.GetString("CustomBookingType", resourceCulture);
+            }
+        }
+        
+        public static string Delete {
+            get {
+                return ResourceManager.GetString("Delete", resourceCulture);
+            }
+        }
+        
+        public static string Edit {
+            get {
+                return ResourceManager.GetString("Edit", resourceCulture);
+            }
+        }
+        
+        public static string EnterCustomerName {
+            get {
+                return ResourceManager.GetString("EnterCustomerName", resourceCulture);
+            }
+        }
+        
+        public static string EquipmentBooking {
+            get {
+                return ResourceManager.GetString("EquipmentBooking", resourceCulture);
+            }
+        }
+        
+        public static string EquipmentResource {
+            get {
+                return ResourceManager.GetString("EquipmentResource", resourceCulture);
+            }
+        }
+        
+        public static string Export {
+            get {
+                return ResourceManager.GetString("Export", resourceCulture);
+            }
+        }
+        
+        public static string History {
+            get {
+                return ResourceManager.GetString("History", resourceCulture);
+            }
+        }
+        
+        public static string InvalidCheckOut {
+            get {
+                return ResourceManager.GetString("InvalidCheckOut", resourceCulture);
+            }
+        }
+        
+        public static string InvalidWorkingHours {
+            get {
+                return ResourceManager.GetString("InvalidWorkingHours", resourceCulture);
+            }
+        }
+        
+        public static string JobcardBooking {
+            get {
+                return ResourceManager.GetString("JobcardBooking", resourceCulture);
+            }
+        }
+        
+        public static string Liabilities {
+            get {
+                return ResourceManager.GetString("Liabilities", resourceCulture);
+            }
+        }
+        
+        public static string NewBooking {
+            get {
+                return ResourceManager.GetString("NewBooking", resourceCulture);
+            }
+        }
+        
+        public static string Nodatatoshow {
+            get {
+                return ResourceManager.GetString("Nodatatoshow", resourceCulture);
+            }
+        }
+        
+        public static string NotaddedtoPelbeVanSales {
+            get {
+                return ResourceManager.GetString("NotaddedtoPelbeVanSales", resourceCulture);
+            }
+        }
+        
+        public static string PaymentMethod {
+            get {
+                return ResourceManager.GetString("PaymentMethod", resourceCulture);
+            }
+        }
+        
+        public static string PreviewPrint {
+            get {
+                return ResourceManager.GetString("PreviewPrint", resourceCulture);
+            }
+        }
+        
+        public static string ReferralClaimAlreadyReferred {
+            get {
+                return ResourceManager.GetString("ReferralClaimAlreadyReferred", resourceCulture);
+            }
+        }
+        
+        public static string ReferralClaimAttached {
+            get {
+                return ResourceManager.GetString("ReferralClaimAttached", resourceCulture);
+            }
+        }
+        
+        public static string ReferralClaimInvalid {
+            get {
+                return ResourceManager.GetString("ReferralClaimInvalid", resourceCulture);
+            }
+        }
+        
+        public static string ReferralClaimSelf {
+            get {
+                return ResourceManager.GetString("ReferralClaimSelf", resourceCulture);
+            }
+        }
+        
+        public static string ReferralClaimTooLate {
+            get {
+                return ResourceManager.GetString("ReferralClaimTooLate", resourceCulture);
+            }
+        }
+        
+        public static string ReferralFailed {
+            get {
+                return ResourceManager.GetString("ReferralFailed", resourceCulture);
+            }
+        }
+        
+        public static string ReferralLinkCopied {
+            get {
+                return ResourceManager.GetString("ReferralLinkCopied", resourceCulture);
+            }
+        }
+        
+        public static string ReferralNextRewardFormat {
+            get {
+                return ResourceManager.GetString("ReferralNextRewardFormat", resourceCulture);
+            }
+        }
+        
+        public static string ReferralNotRegistered {
+            get {
+                return ResourceManager.GetString("ReferralNotRegistered", resourceCulture);
+            }
+        }
+        
+        public static string ReferralOffline {
+            get {
+                return ResourceManager.GetString("ReferralOffline", resourceCulture);
+            }
+        }
+        
+        public static string ReferralReferredBy {
+            get {
+                return ResourceManager.GetString("ReferralReferredBy", resourceCulture);
+            }
+        }
+        
+        public static string ReferralReferredCount {
+            get {
+                return ResourceManager.GetString("ReferralReferredCount", resourceCulture);
+            }
+        }
+        
+        public static string ReferralUnavailable {
+            get {
+                return ResourceManager.GetString("ReferralUnavailable", resourceCulture);
+            }
+        }
+        
+        public static string RentalBooking {
+            get {
+                return ResourceManager.GetString("RentalBooking", resourceCulture);
+            }
+        }
+        
+        public static string Return {
+            get {
+                return ResourceManager.GetString("Return", resourceCulture);
+            }
+        }
+        
+        public static string RoomBooking {
+            get {
+                return ResourceManager.GetString("RoomBooking", resourceCulture);
+            }
+        }
+        
+        public static string RoomNo {
+            get {
+                return ResourceManager.GetString("RoomNo", resourceCulture);
+            }
+        }
+        
+        public static string RoomNotAvailable {
+            get {
+                return ResourceManager.GetString("RoomNotAvailable", resourceCulture);
+            }
+        }
+        
+        public static string ServiceBay {
+            get {
+                return ResourceManager.GetString("ServiceBay", resourceCulture);
+            }
+        }
+        
+        public static string Settings {
+            get {
+                return ResourceManager.GetString("Settings", resourceCulture);
+            }
+        }
+        
+        public static string SomethingWentWrong {
+            get {
+                return ResourceManager.GetString("SomethingWentWrong", resourceCulture);
+            }
+        }
+        
+        public static string StaffResource {
+            get {
+                return ResourceManager.GetString("StaffResource", resourceCulture);
+            }
+        }
+        
+        public static string Stock {
+            get {
+                return ResourceManager.GetString("Stock", resourceCulture);
+            }
+        }
+        
+        public static string Supplier {
+            get {
+                return ResourceManager.GetString("Supplier", resourceCulture);
+            }
+        }
+        
+        public static string Swiggy {
+            get {
+                return ResourceManager.GetString("Swiggy", resourceCulture);
+            }
+        }
+        
+        public static string TableBooking {
+            get {
+                return ResourceManager.GetString("TableBooking", resourceCulture);
+            }
+        }
+        
+        public static string TableNo {
+            get {
+                return ResourceManager.GetString("TableNo", resourceCulture);
+            }
+        }
+        
+        public static string TablesComeFromFloorPlan {
+            get {
+                return ResourceManager.GetString("TablesComeFromFloorPlan", resourceCulture);
+            }
+        }
+        
+        public static string TX_AddSubLocation {
+            get {
+                return ResourceManager.GetString("TX_AddSubLocation", resourceCulture);
+            }
+        }
+        
+        public static string TX_DeleteSubLocationConfirm {
+            get {
+                return ResourceManager.GetString("TX_DeleteSubLocationConfirm", resourceCulture);
+            }
+        }
+        
+        public static string TX_LinkHint {
+            get {
+                return ResourceManager.GetString("TX_LinkHint", resourceCulture);
+            }
+        }
+        
+        public static string TX_LinkToParent {
+            get {
+                return ResourceManager.GetString("TX_LinkToParent", resourceCulture);
+            }
+        }
+        
+        public static string TX_Notifications {
+            get {
+                return ResourceManager.GetString("TX_Notifications", resourceCulture);
+            }
+        }
+        
+        public static string TX_Rename {
+            get {
+                return ResourceManager.GetString("TX_Rename", resourceCulture);
+            }
+        }
+        
+        public static string TX_SelectLocation {
+            get {
+                return ResourceManager.GetString("TX_SelectLocation", resourceCulture);
+            }
+        }
+        
+        public static string TX_SubLocations {
+            get {
+                return ResourceManager.GetString("TX_SubLocations", resourceCulture);
+            }
+        }
+        
+        public static string Zomato {
+            get {
+                return ResourceManager.GetString("Zomato", resourceCulture);
+            }
+        }
     }
 }

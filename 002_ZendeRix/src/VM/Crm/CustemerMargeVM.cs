@@ -4,7 +4,7 @@ using ZendeRix.Constants;
 using ZendeRix.Models;
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
-using static ZendeRix.Models.SalesModel;
+using ZendeRix.Models.SalesModel;
 
 namespace ZendeRix.VM.Crm
 {

@@ -9,7 +9,7 @@ using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using static ZendeRix.Models.SalesModel;
+using ZendeRix.Models.SalesModel;
 
 namespace ZendeRix.VM.Crm
 {

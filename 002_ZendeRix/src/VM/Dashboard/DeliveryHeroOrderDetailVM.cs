@@ -6,7 +6,7 @@ using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ZendeRix.cs;
 using ZendeRix.Helper;
-using ZendeRix.Helper.PlatformBilling;
+using static ZendeRix.Helper.PlatformBilling;
 using ZendeRix.Models;
 
 namespace ZendeRix.VM.Dashboard

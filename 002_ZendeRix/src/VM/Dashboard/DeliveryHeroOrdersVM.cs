@@ -10,7 +10,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using static ZendeRix.Constants;
+using ZendeRix.Constants;
 
 namespace ZendeRix.VM.Dashboard
 {

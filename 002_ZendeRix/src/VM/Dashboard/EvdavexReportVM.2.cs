@@ -12,7 +12,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using static ZendeRix.Models.SalesModel;
+using ZendeRix.Models.SalesModel;
 namespace ZendeRix.VM.Dashboard;
 
 /// <summary>

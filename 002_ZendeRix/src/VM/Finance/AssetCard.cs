@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using ZendeRix.cs.PelbeVanFixedAssets;
+using static ZendeRix.cs.PelbeVanFixedAssets;
 
 namespace ZendeRix.VM.Finance
 {

@@ -1,4 +1,4 @@
-using ZendeRix.cs.PelbeVanForex;
+using static ZendeRix.cs.PelbeVanForex;
 
 namespace ZendeRix.VM.Finance;
 

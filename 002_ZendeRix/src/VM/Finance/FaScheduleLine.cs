@@ -1,4 +1,4 @@
-using ZendeRix.cs.PelbeVanFixedAssets;
+using static ZendeRix.cs.PelbeVanFixedAssets;
 
 namespace ZendeRix.VM.Finance;
 

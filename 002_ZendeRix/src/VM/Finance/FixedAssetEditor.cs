@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
-using ZendeRix.cs.PelbeVanFixedAssets;
+using static ZendeRix.cs.PelbeVanFixedAssets;
 using ZendeRix.Services;
 
 namespace ZendeRix.VM.Finance

@@ -1,5 +1,5 @@
 using System;
-using ZendeRix.cs.PelbeVanForex;
+using static ZendeRix.cs.PelbeVanForex;
 
 namespace ZendeRix.VM.Finance;
 

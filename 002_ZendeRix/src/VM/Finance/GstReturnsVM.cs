@@ -6,7 +6,7 @@ using ClosedXML.Excel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ZendeRix.cs;
-using ZendeRix.cs.PelbeVanGstReturns;
+using static ZendeRix.cs.PelbeVanGstReturns;
 using ZendeRix.Constants;
 
 namespace ZendeRix.VM.Finance;

@@ -1,6 +1,6 @@
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.JournalModels;
+using static ZendeRix.Models.JournalModels;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -345,7 +345,5 @@ namespace ZendeRix.VM.Finance
         }
         #endregion
     
-
-        private void BusinessStatus_PropertyChanged(object? sender, PropertyChangedEventArgs e) => UpdateChart();
 }
 }

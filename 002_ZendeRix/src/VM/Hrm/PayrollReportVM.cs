@@ -281,51 +281,6 @@ namespace ZendeRix.VM.Hrm
             action();
         }
 
-
-        private static PayrollReportRow? TryMapRow(MySqlConnector.MySqlDataReader r)
-        {
-            var recId = r.GetInt32(r.GetOrdinal("id"));
-            var jsonOrd = r.GetOrdinal("MoreDetails");
-            // A NULL payload, or JSON that deserializes to null, yields no row instead of an
-            // error.
-            if (r.IsDBNull(jsonOrd)) return null;
-
-            var json = r.GetString(jsonOrd);
-            var md = JsonConvert.DeserializeObject<PayRollMoredetails>(json, ZendeRixHelper.JsonSettings);
-            if (md == null) return null;
-
-            var refOrd = r.GetOrdinal("RefNo");
-            // The RefNo column overrides any reference stored inside the JSON, and a NULL column
-            // becomes an empty string.
-            md.PayrollRefNo = r.IsDBNull(refOrd) ? "" : r.GetString(refOrd);
-
-            var p = md.Payx;
-            var staffCount = md.payrollSlaryStaff?.Count ?? 0;
-            // Month "March" with Year 2024 gives "March 2024". A Year of 0 gives "March". An empty
-            // month with a zero year falls back to "—".
-            var periodLabel = string.Join(" ", new[] { md.Month, md.Year > 0 ? md.Year.ToString() : "" }
-                .Where(s => !string.IsNullOrWhiteSpace(s)));
-
-            return new PayrollReportRow
-            {
-                MoredetailsId = recId,
-                PayrollRefNo = md.PayrollRefNo,
-                PeriodLabel = string.IsNullOrWhiteSpace(periodLabel) ? "—" : periodLabel,
-                StatusText = md.IsRunDisabled ? ZendeRixHelper.SwitchLanguage("TX_Disabled") : ZendeRixHelper.SwitchLanguage("TX_Active"),
-                StartDate = md.StartDate,
-                EndDate = md.EndDate,
-                StaffCount = staffCount,
-                TotalGross = p.TGS,
-                TotalOT = p.TOT,
-                TotalOtherAllowance = p.TOA,
-                TotalNet = p.TNS,
-                TotalPf = p.TPF,
-                TotalEsi = p.TESI,
-                JournalId = md.JournalId ?? "",
-                ExpenceId = md.ExpenceId ?? "",
-                IsRunDisabled = md.IsRunDisabled
-            };
-        }
 }
 }
 #pragma warning restore MVVMTK0045

@@ -2,7 +2,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using ZendeRix.cs;
 using ZendeRix.Models;
 using System;
-using ZendeRix.Models.UIModel;
+using static ZendeRix.Models.UIModel;
 using System.Windows;
 using System.Windows.Input;
 

@@ -5,7 +5,7 @@ using ZendeRix.Models.Purchase;
 using ZendeRix.VM.MainStock;
 using ZendeRix.VM.Stock;
 using ZendeRix.Models.Customers;
-using ZendeRix.Models.ItemsModel;
+using static ZendeRix.Models.ItemsModel;
 using ZendeRix.Models.SupplierModel;
 using ZendeRix.Models.SupplierModel.Commands;
 using ZendeRix.Models.Wastage;
@@ -41,8 +41,8 @@ using ZendeRix.cs.Models;
 using global::ZendeRix.cs.Models.PaymentModel;
 using static global::ZendeRix.Models.InvetoryModel;
 using static ZendeRix.cs.PelbeVanReportsHelper;
-using ZendeRix.Models.BarcodeModel;
-using ZendeRix.Models.SettingsModel;
+using static ZendeRix.Models.BarcodeModel;
+using static ZendeRix.Models.SettingsModel;
 using ZendeRix.Srevices;
 using ZendeRix.Srevices.Purchase;
 using System.Diagnostics;
@@ -59,7 +59,7 @@ using BarcodeStandard;
 using Newtonsoft.Json.Linq;
 using ZendeRix;
 using ZendeRix.Models.DocumentAttachment;
-using static ZendeRix.Constants;
+using ZendeRix.Constants;
 using RestSharp;
 using System.Text.Json;
 using System.IO.Compression;
@@ -97,7 +97,7 @@ using Newtonsoft.Json;
 using ZendeRix.Constants;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.InvetoryModel;
+using static ZendeRix.Models.InvetoryModel;
 using ItemsModel = ZendeRix.Models.ItemsModel;
 using ZendeRix.Models.SalesModel;
 using ZendeRix.Service;
@@ -2491,53 +2491,6 @@ namespace ZendeRix.VM.Purchase
         }
 
 
-        /// <summary>Saves to <paramref name="path"/>; on lock, falls back to a timestamped file in the same folder.</summary>
-        private static string SavePurchaseWorkbookToPath(XLWorkbook wb, string path)
-        {
-            var folder = Path.GetDirectoryName(path);
-            if (String.IsNullOrWhiteSpace(folder))
-                folder = Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments);
-
-            Directory.CreateDirectory(folder);
-            // The workbook is written once to a temp file and then only copied. If the chosen file
-            // is locked, the fallback reuses that file instead of saving again.
-            var temp = Path.Combine(Path.GetTempPath(), $"Purchase_Import_Template_{Guid.NewGuid():N}.xlsx");
-
-            try
-            {
-                wb.SaveAs(temp);
-                try
-                {
-                    File.Copy(temp, path, overwrite: true);
-                    return path;
-                }
-                catch (IOException)
-                {
-                    var name = Path.GetFileNameWithoutExtension(path);
-                    var ext = Path.GetExtension(path);
-                    if (String.IsNullOrWhiteSpace(ext)) ext = ".xlsx";
-                    // The fallback is named name_yyyyMMdd_HHmmss in the chosen folder. With
-                    // overwrite false, a second fallback in the same second throws IOException,
-                    // and the caller reports that as a locked file.
-                    var fallback = Path.Combine(folder, $"{name}_{DateTime.Now:yyyyMMdd_HHmmss}{ext}");
-                    File.Copy(temp, fallback, overwrite: false);
-                    return fallback;
-                }
-            }
-            finally
-            {
-                try
-                {
-                    if (File.Exists(temp))
-                        File.Delete(temp);
-                }
-                catch
-                {
-                    // ignore cleanup errors
-                }
-            }
-        }
-
         /// <summary>
         /// Delegates marked JsonIgnore are set by the view and are left out when this view model is
         /// serialized.
@@ -4643,292 +4596,6 @@ namespace ZendeRix.VM.Purchase
             });
         }
 
-
-    public async Task<string> GenerateInventorySql(int invId, string invNo, PurchaseMode _inventoryMode)
-    {
-        // An empty bill returns an empty string, so the caller gets no DELETE and the stored bill
-        // is left untouched.
-        if (Data.Count == 0)
-        {
-            MessageBox2.GetService().ShowN("No Data to save", "", 2);
-            return "";
-        }
-
-        // The whole bill is rewritten: every row with this InvNo is deleted, then all current
-        // lines are inserted again.
-        string sql = $"DELETE FROM `inventory` WHERE `InvNo` = '{PelbeVanDb.MEs(invNo ?? "")}'; " +
-                     $"INSERT INTO `inventory` ( `uid`, `Date`, `Itemname`, `ItemBuyingPrice`,`ItemSellingPrice`, `Supplier`, " +
-                     $"`SupplierId`, `Qty`, `TotalPrice`, `BillNo`, `InvNo`, `InvId`, `DDate`, `SDate`,`Cess`, " +
-                     $"`Additional`, `Discount`, `ItemBuyingPricectn`, `ItemSellingPricectn`, `intersate`, `Tax`, `account`," +
-                     $"`mfg`, `exp`, `mrp`, `itemDiscount`, `Ref`, `Notes`, `free`, `moredetails`, `Mode`) VALUES ";
-
-        List<string> sqlItemUpdate = [ ];
-        List<string> QueryValues = [ ];
-        foreach (InventoryData invTemp in Data)
-        {
-            // Items without a UID are skipped rather than saved as orphan rows.
-            if (string.IsNullOrEmpty(invTemp.Item?.uidx))
-            {
-                MessageBox2.GetService().ShowN(
-                    "Skipping item '" + (invTemp.Item?.Name ?? "unknown") + "' — UID is missing.", "", 2);
-                continue;
-            }
-            InventoryDB inventoryDB = new InventoryDB();
-            inventoryDB.uid = PelbeVanDb.MEs(invTemp.Item.uidx);
-            inventoryDB.Date = invMore.PDate;
-
-            inventoryDB.Itemname = invTemp.Item.Name.MEs();
-            inventoryDB.ItemBuyingPrice = invTemp.PurchaseWithoutTaxPerUnit;
-            inventoryDB.ItemSellingPrice = invTemp.SalesWithoutTaxPerUnit;
-            if (_inventoryMode == PurchaseMode.Return)
-            {
-                inventoryDB.Qty = invTemp.PurchaseQty * -1;
-                inventoryDB.Ref = "return";
-                inventoryDB.Mode = PurchaseMode.Return;
-
-                // Only a return tolerates a missing supplier. Its supplier fields then stay unset.
-                if (SupplierX != null)
-                {
-                    inventoryDB.Supplier = SupplierX.Supplier.MEs();
-                    inventoryDB.SupplierId = PelbeVanDb.MEs(SupplierX.SupplierId ?? "");
-                }
-                // The line note wins. If there is none, the bill-level note is used instead.
-                inventoryDB.Notes = !string.IsNullOrWhiteSpace(invTemp.Notes) ? invTemp.Notes.MEs() :
-                    (!string.IsNullOrWhiteSpace(invMore.More) ? invMore.More.MEs() : "");
-            }
-            else if (_inventoryMode == PurchaseMode.StockAdjustment)
-            {
-                inventoryDB.Qty = invTemp.PurchaseQty;
-                inventoryDB.Ref = "Stock Adjustment";
-                inventoryDB.Mode = PurchaseMode.StockAdjustment;
-                inventoryDB.Supplier = "Stock Adjustment";
-                inventoryDB.SupplierId = "";
-                inventoryDB.Notes = !string.IsNullOrWhiteSpace(invTemp.Notes) ? invTemp.Notes.MEs() :
-                    (!string.IsNullOrWhiteSpace(invMore.More) ? invMore.More.MEs() : "Stock Adjustment");
-                inventoryDB.Date = invMore.SDate;
-            }
-            else if (_inventoryMode == PurchaseMode.InterBranchPurchase)
-            {
-                inventoryDB.Qty = invTemp.PurchaseQty;
-                inventoryDB.Ref = "InterBranchPurchase";
-                inventoryDB.Mode = PurchaseMode.InterBranchPurchase;
-                inventoryDB.Supplier = SupplierX.Supplier.MEs();
-                inventoryDB.SupplierId = PelbeVanDb.MEs(SupplierX.SupplierId ?? "");
-                inventoryDB.Notes = string.IsNullOrEmpty(invTemp.Notes) ? invTemp.Notes : PelbeVanDb.MEs(invTemp.Notes);
-            }
-            else
-            {
-                inventoryDB.Qty = invTemp.PurchaseQty;
-                inventoryDB.Ref = "v2";
-                inventoryDB.Mode = PurchaseMode.Purchase;
-                inventoryDB.Supplier = SupplierX.Supplier.MEs();
-                inventoryDB.SupplierId = PelbeVanDb.MEs(SupplierX.SupplierId ?? "");
-                inventoryDB.Notes = string.IsNullOrEmpty(invTemp.Notes) ? invTemp.Notes : PelbeVanDb.MEs(invTemp.Notes);
-            }
-
-            if (invMore.IsConvertBill && !string.IsNullOrEmpty(invMore.PrevInv))
-            {
-                // PrevMode names the order table, defaulting to 'lpo'. Backticks are doubled so
-                // the name cannot break out of the quoted identifier.
-                string table = (!string.IsNullOrEmpty(invMore.PrevMode) ? invMore.PrevMode : "lpo").Replace("`", "``");
-                string orderSql =
-                    $"SELECT uid, Qty, moredetails FROM `{table}` WHERE InvNo = '{PelbeVanDb.MEs(invMore.PrevInv)}'";
-                await foreach (var (orderUid, orderQty, details) in
-                    PelbeVanDb.MySQLStreamAsync(
-                        orderSql,
-                        r =>
-                        {
-                            string uid = r.GetString("uid");
-                            // A NULL Qty counts as 0, and missing or unparseable moredetails
-                            // counts as empty details.
-                            double qty = r.IsDBNull(r.GetOrdinal("Qty")) ? 0 : r.GetDouble("Qty");
-                            more_details d = r.IsDBNull(r.GetOrdinal("moredetails"))
-                                ? new more_details()
-                                : (r.GetString("moredetails").TryDeserialize<more_details>() ?? new more_details());
-                            return (uid, qty, d);
-                        }))
-                {
-                    double prevUpdated = details.UpdatedQty;
-                    double orderTotal = orderQty;
-                    double thisBillQty = 0;
-                    foreach (InventoryData row in Data)
-                    {
-                        // Order rows match a line by either UIDSearch or the item uid. Only the
-                        // first matching line's quantity is used, and no match adds 0.
-                        if (row.UIDSearch != orderUid && row.Item?.uidx != orderUid) continue;
-                        thisBillQty = row.PurchaseQty;
-                        break;
-                    }
-                    // Example: ordered 10, previously converted 4, this bill 6 gives 10, so the
-                    // status is "Converted". A bill of 3 instead gives 7, so the status is
-                    // "PartiallyConverted".
-                    details.ActualQty = orderTotal;
-                    details.UpdatedQty = prevUpdated + thisBillQty;
-                    details.Status =
-                        details.UpdatedQty >= orderTotal ? "Converted" : "PartiallyConverted";
-                    string json = JsonConvert.SerializeObject(details, ZendeRixHelper.JsonSettings);
-                    // This UPDATE runs at once instead of joining the returned statement. It is
-                    // applied whether or not the returned SQL is later executed.
-                    await PelbeVanDb.MySQLWorkAsync(
-                        $" UPDATE `{table}` SET moredetails = '{PelbeVanDb.MEs(json)}' WHERE InvNo = '{PelbeVanDb.MEs(invMore.PrevInv)}' AND uid = '{PelbeVanDb.MEs(orderUid)}'");
-                }
-            }
-
-            inventoryDB.TotalPrice = invTemp.PriceAfterDisc;
-            inventoryDB.BillNo = invMore.BillNo.MEs();
-            inventoryDB.InvNo = PelbeVanDb.MEs(invNo ?? "");
-            inventoryDB.InvId = invId;
-            inventoryDB.DDate = invMore.DDate;
-            inventoryDB.SDate = invMore.SDate;
-            // Stock adjustments are dated by SDate. Every other mode is dated by PDate.
-            inventoryDB.Date = _inventoryMode == PurchaseMode.StockAdjustment ? invMore.SDate : invMore.PDate;
-            inventoryDB.Cess = invTemp.cess;
-            inventoryDB.Additional = 0;
-            inventoryDB.Discount = invTemp.DiscountPercent;
-            inventoryDB.ItemBuyingPricectn = invTemp.PurchaseWithoutTaxPerBundle;
-            inventoryDB.ItemSellingPricectn = invTemp.SalesWithoutTaxPerBundle;
-            inventoryDB.intersate = invMore.ShipmentX.Interstate ? "1" : "0";
-            inventoryDB.Tax = invTemp.PurchaseTax;
-            inventoryDB.account = "";
-            // A missing mfg date is stored as DateTime.MinValue and a missing expiry as
-            // DateTime.MaxValue.
-            inventoryDB.mfg = invTemp.InvDataMore.Batch.Mfg ?? DateTime.MinValue;
-            inventoryDB.exp = invTemp.InvDataMore.Batch.Exp ?? DateTime.MaxValue;
-            inventoryDB.mrp = invTemp.MRP;
-            inventoryDB.itemDiscount = invTemp.DiscountAmt;
-            inventoryDB.free = invTemp.FreeQty;
-
-            bool hasVariantQty = invTemp.itemVariant.VariantsQty > 0
-                                 && invTemp.itemVariant.Variants.Any(x => x.Qty > 0);
-            // Stock-by-GRN applies only to plain purchases without variant quantities. It is set
-            // when the line has its own GRN reference or the bill is marked stock-on-GRN. Every
-            // other case clears both the flag and the reference.
-            if (_inventoryMode == PurchaseMode.Purchase && !hasVariantQty)
-            {
-                invTemp.InvDataMore.StockByGrn =
-                    !string.IsNullOrEmpty(invTemp.InvDataMore.GrnRef) || invMore.StockOnGrn;
-            }
-            else
-            {
-                invTemp.InvDataMore.StockByGrn = false;
-                invTemp.InvDataMore.GrnRef = "";
-            }
-
-            invTemp.InvDataMore.SalesTax = invTemp.SalesTax;
-            invTemp.InvDataMore.SalesTaxSaved = true;
-            invTemp.InvDataMore.SaleIncTax = invTemp.SalesTaxInclPerUnit;
-            invTemp.InvDataMore.SaleIncPrice = Math.Round(invTemp.SalesWithTaxPerUnit, 6);
-            invTemp.InvDataMore.WholesaleIncTax = invTemp.OWTaxInclPerUnit;
-            invTemp.InvDataMore.WholesaleIncPrice = invTemp.OWTaxInclPerUnit
-                ? Math.Round(invTemp.WholeSaleAmtPerUnit, 6)
-                : 0;
-
-            // Returns are written with negative quantities. Price fields keep their sign.
-            double signX = _inventoryMode == PurchaseMode.Return ? -1 : 1;
-            double grossTotal = inventoryDB.TotalPrice;
-            double grossDisc = inventoryDB.itemDiscount;
-            double allocShare = invTemp.InvDataMore.BillDiscountAlloc;
-
-            // Batch-sliced line: one row per slice, money fields split
-            // proportionally and each row gets its own copy of the line
-            // details. Single-batch lines keep the shared details.
-            List<InventoryData.BatchSlice> slices = invTemp.GetBatchSlices();
-            // All rows of a split line share one BatchGroup id. An existing id is kept, so
-            // re-saving the bill keeps the group stable. A single-slice line gets an empty group.
-            bool splitEmit = slices.Count > 1;
-            invTemp.InvDataMore.BatchGroup = !splitEmit
-                ? ""
-                : (string.IsNullOrEmpty(invTemp.InvDataMore.BatchGroup)
-                    ? Guid.NewGuid().ToString("N")
-                    : invTemp.InvDataMore.BatchGroup);
-
-            double sliceNetSum = 0, sliceDiscSum = 0, sliceAllocSum = 0, sliceFxSum = 0;
-            double totalFx = invTemp.InvDataMore.FxTotal;
-
-            for (int si = 0; si < slices.Count; si++)
-            {
-                InventoryData.BatchSlice slice = slices[si];
-                bool isLast = si == slices.Count - 1;
-
-                // The last slice takes the remainder so the slices add up to the line total
-                // exactly. Example: 100 over three equal shares gives 33.333333, 33.333333 and
-                // 33.333334.
-                inventoryDB.TotalPrice = isLast
-                    ? grossTotal - sliceNetSum
-                    : Math.Round(grossTotal * slice.Share, 6);
-                inventoryDB.itemDiscount = isLast
-                    ? grossDisc - sliceDiscSum
-                    : Math.Round(grossDisc * slice.Share, 6);
-                sliceNetSum += inventoryDB.TotalPrice;
-                sliceDiscSum += inventoryDB.itemDiscount;
-
-                // Quantity, free quantity and dates come from the slice rather than the line.
-                inventoryDB.Qty = (slice.Qty * signX);
-                inventoryDB.free = slice.Free;
-                inventoryDB.mfg = slice.Batch.Mfg ?? DateTime.MinValue;
-                inventoryDB.exp = slice.Batch.Exp ?? DateTime.MaxValue;
-
-                // Per-row moredetails for split lines.
-                inventoryMoreModel moreObj;
-                if (splitEmit)
-                {
-                    moreObj = invTemp.InvDataMore.ShallowCopy().DetachEvents();
-                    moreObj.Batch = slice.Batch.ShallowCopy();
-                    // Each split row records the location of its own slice.
-                    moreObj.LocationId = invTemp.SliceLocationId(slice);
-                    moreObj.Location = invTemp.SliceLocationName(slice);
-                    // A split row's details keep only its own batch identity, so the whole line's
-                    // variant split and quantities are not repeated on every row.
-                    moreObj.Batch.VariantQty.Clear();
-                    moreObj.Batch.Qty = 0;
-                    moreObj.BatchSplits = [];
-
-                    // The bill-discount allocation is split by the same remainder rule, so the
-                    // parts still add up to the line's allocation.
-                    moreObj.BillDiscountAlloc = isLast
-                        ? allocShare - sliceAllocSum
-                        : Math.Round(allocShare * slice.Share, 6);
-                    sliceAllocSum += moreObj.BillDiscountAlloc;
-
-                    // The foreign-currency total is split only when it is non-zero, at 2 decimal
-                    // places. Example: 100.00 over three equal shares gives 33.33, 33.33 and 34.34
-                    // - 0.67... no: 33.33, 33.33 and 33.34.
-                    if (totalFx != 0)
-                    {
-                        moreObj.FxTotal = isLast
-                            ? Math.Round(totalFx - sliceFxSum, 2)
-                            : Math.Round(totalFx * slice.Share, 2);
-                        sliceFxSum += moreObj.FxTotal;
-                    }
-                }
-                else
-                {
-                    // A single-slice line saves the live line details, so the values set above on
-                    // InvDataMore are what get stored.
-                    moreObj = invTemp.InvDataMore;
-                }
-
-                string moreSql = PelbeVanDb.MEs(JsonConvert.SerializeObject(moreObj, ZendeRixHelper.JsonSettings));
-                inventoryDB.moredetails = moreSql;
-
-                string line =
-                    $" ('{inventoryDB.uid}', '{inventoryDB.Date:yyyy-MM-dd HH:mm:ss}', '{inventoryDB.Itemname}', '{inventoryDB.ItemBuyingPrice}', '{inventoryDB.ItemSellingPrice}'," +
-                    $"'{inventoryDB.Supplier}', '{inventoryDB.SupplierId}', '{inventoryDB.Qty}', '{inventoryDB.TotalPrice}', '{inventoryDB.BillNo}', '{inventoryDB.InvNo}', '{inventoryDB.InvId}'," +
-                    $"'{inventoryDB.DDate:yyyy-MM-dd}', '{inventoryDB.SDate:yyyy-MM-dd}', '{inventoryDB.Cess}','{inventoryDB.Additional}', '{inventoryDB.Discount}'," +
-                    $"'{inventoryDB.ItemBuyingPricectn}', '{inventoryDB.ItemSellingPricectn}', '{inventoryDB.intersate}', '{inventoryDB.Tax}', '{inventoryDB.account}', " +
-                    $"'{inventoryDB.mfg:yyyy-MM-dd}', '{inventoryDB.exp:yyyy-MM-dd}', '{inventoryDB.mrp}', '{inventoryDB.itemDiscount}', '{inventoryDB.Ref}', " +
-                    $"'{inventoryDB.Notes}', '{inventoryDB.free}', '{inventoryDB.moredetails}', '{inventoryDB.Mode}') ";
-                QueryValues.Add(line);
-            }
-        }
-
-        sql += string.Join(", ", QueryValues) + "; ";
-
-        if (QueryValues.Any())
-            sql += string.Join(" ", sqlItemUpdate);
-        
-        return sql;
-    }
 
         [ObservableProperty] private string _cardGridButtonContent;
 

@@ -1,10 +1,10 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.InvetoryModel;
-using ZendeRix.Models.ItemsModel;
+using static ZendeRix.Models.InvetoryModel;
+using static ZendeRix.Models.ItemsModel;
 using ZendeRix.Models.Sealed;
-using ZendeRix.Models.SettingsModel;
+using static ZendeRix.Models.SettingsModel;
 using ZendeRix.Models.SupplierModel;
 using System.Collections.ObjectModel;
 using System.Text.Json.Serialization;

@@ -1,6 +1,6 @@
 using ZendeRix.cs;
-using ZendeRix.Models.InvetoryModel;
-using static ZendeRix.Constants;
+using static ZendeRix.Models.InvetoryModel;
+using ZendeRix.Constants;
 
 namespace ZendeRix.VM.Purchase
 {

@@ -9,7 +9,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Newtonsoft.Json;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.PrintDesignModel;
+using static ZendeRix.Models.PrintDesignModel;
 using ZendeRix.Constants;
 using System.Windows.Input;
 

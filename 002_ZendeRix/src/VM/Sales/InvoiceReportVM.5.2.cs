@@ -10,7 +10,7 @@ using Newtonsoft.Json;
 
 using ZendeRix.cs;
 using ZendeRix.Models;
-using static ZendeRix.Models.SalesModel;
+using ZendeRix.Models.SalesModel;
 using static ZendeRix.Models.SalesModel.InvMoreDetails;
 
 namespace ZendeRix.VM.Sales

@@ -58,7 +58,7 @@ using System.Security.AccessControl;
 using MessageBox = ZendeRix.cs.PelbeVanMessage;
 using System.ComponentModel;
 using ZendeRix.VM.order;
-using static ZendeRix.Models.SalesModel;
+using ZendeRix.Models.SalesModel;
 using static ZendeRix.Models.SalesModel.InvMoreDetails;
 using System.Runtime.CompilerServices;
 using ZendeRix.Interfaces;
@@ -510,6 +510,15 @@ public partial class InvoiceReportVM : ObservableObject, IDisposable
         DateFrom = fromDate.Date;
         DateTo = toDate.Date;
         await SearchInvoiceFun(null);
+    }
+
+    /// <summary>
+    /// Detaches the report from the static search-date event, so a closed report is not kept
+    /// alive and no longer searches.
+    /// </summary>
+    public void Dispose()
+    {
+        BtnInvoiceSearchVM.InvoiceDateFilterRequested -= ApplyInvoiceSearchDateFilter;
     }
     public async Task initialize()
     {

@@ -7,7 +7,7 @@ using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
-using ZendeRix.Models.InvetoryModel;
+using static ZendeRix.Models.InvetoryModel;
 using ZendeRix.Models.SalesModel;
 using ZendeRix.Models.Sealed;
 using ZendeRix.VM.Stock;

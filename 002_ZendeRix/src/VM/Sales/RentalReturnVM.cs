@@ -11,7 +11,7 @@ using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.ItemsModel;
+using static ZendeRix.Models.ItemsModel;
 using ZendeRix.Models.SalesModel;
 
 namespace ZendeRix.VM.Sales
@@ -736,77 +736,6 @@ namespace ZendeRix.VM.Sales
         }
     
 
-        private async Task<RentalReturnLine> BuildLineAsync((int id, string itemId, string itemName, double qty, string rentPer, int units, DateTime? rentStart, DateTime? rentEnd, double lineTotal) row)
-        {
-            // The return date is today at midnight.
-            var returnDate = DateTime.Today;
-            // Load the item's RentalModel.
-            RentalModel rentModel = new RentalModel();
-            string json = "";
-            try
-            {
-                // A failed lookup or JSON that is not valid leaves the default RentalModel, so the
-                // line still loads.
-                json = await PelbeVanDb.MySQLStringAsync($"SELECT `moredetails` FROM `items` WHERE `UID` = '{PelbeVanDb.MEs(row.itemId)}' LIMIT 1;");
-            }
-            catch { /* leave default */ }
-            try
-            {
-                if (ZendeRixHelper.IsValidJson(json))
-                {
-                    var md = JsonConvert.DeserializeObject<more_details>(json);
-                    if (md?.Rent != null) rentModel = md.Rent;
-                }
-            }
-            catch { rentModel = new RentalModel(); }
-
-            // Resolve rate + penalty for the period the customer rented under
-            // (number of units originally rented, in their original rate-per unit).
-            var units = Math.Max(1, row.units);
-            // units is at least 1 for the rate and penalty lookup, while the line keeps the raw
-            // row.units as RentUnits.
-            var rate = rentModel.ResolveRate(units, row.rentPer);
-            var (mode, penaltyAmt) = rentModel.ResolvePenalty(units, row.rentPer);
-            var taxPct = rentModel.ResolveTaxPercent(units, row.rentPer);
-
-            // ReturnQty starts at the full Qty, so accepting without edits returns every line
-            // whole.
-            var line = new RentalReturnLine
-            {
-                SalesItemId = row.id,
-                InvoiceNo = _invoiceNo,
-                ItemId = row.itemId,
-                ItemName = row.itemName,
-                Qty = row.qty,
-                RentPer = row.rentPer,
-                RentUnits = row.units,
-                RentStart = row.rentStart,
-                ReturnDate = returnDate,
-                RatePerUnit = rate,
-                PenaltyMode = mode,
-                PenaltyAmountConfigured = penaltyAmt,
-                TaxPercent = taxPct,
-                LineTotal = row.lineTotal,
-                RentEnd = row.rentEnd,
-                ReturnQty = row.qty,
-            };
-            return line;
-        }
-
-
-        private void OnLineChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e)
-        {
-            // Only these properties affect the totals, so other changes are ignored.
-            if (e.PropertyName != nameof(RentalReturnLine.ReturnQty) &&
-                e.PropertyName != nameof(RentalReturnLine.RentEnd) &&
-                e.PropertyName != nameof(RentalReturnLine.Penalty) &&
-                e.PropertyName != nameof(RentalReturnLine.FullLinePenalty)) return;
-
-            OnPropertyChanged(nameof(TotalPenalty));
-            OnPropertyChanged(nameof(TotalDue));
-            invPay.invTotal = TotalDue;
-            invPay.CalcTotalBalance();
-        }
 
 
         /// <summary>

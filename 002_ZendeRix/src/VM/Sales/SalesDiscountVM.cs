@@ -461,24 +461,6 @@ namespace ZendeRix.VM.Sales
 			}
 		}
 		#endregion
-	
-        public SalesDiscountVM(InvoiceMainDatas invoiceMainDatas, bool totalDisc, string uniqueId = "")
-        {
-            InvoiceDtx = invoiceMainDatas;
-            TotalDisc = totalDisc;
-            InvoiceDtx.PropertyChanged += InvoiceDtx_PropertyChanged;
-            // Backing fields are set directly because the property setters would drop values that
-            // differ from the model.
-            EnsureInitialText();
-            finalamountFocus?.Invoke();
-            if (TotalDisc)
-            {
-                grdMainWidth?.Invoke();
-                colSingleWidth?.Invoke();
-            }
-            else
-                colTotalWidth?.Invoke();
-        }
 }
 
 }

@@ -12,7 +12,6 @@ using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
-using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 namespace ZendeRix.VM.Sales
 {

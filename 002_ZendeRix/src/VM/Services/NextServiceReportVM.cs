@@ -13,7 +13,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using static ZendeRix.cs.PelbeVanInvoiceHelper;
-using static ZendeRix.Constants;
+using ZendeRix.Constants;
 
 namespace ZendeRix.VM.Services
 {

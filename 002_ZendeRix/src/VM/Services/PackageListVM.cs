@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Text.Json;
-using static ZendeRix.Constants;
+using ZendeRix.Constants;
 
 namespace ZendeRix.VM.Services
 {

@@ -5,7 +5,7 @@ using System.CodeDom.Compiler;
 using System.Data.Common;
 using System.Diagnostics.CodeAnalysis;
 using System.Threading.Tasks;
-using static ZendeRix.Constants;
+using ZendeRix.Constants;
 
 namespace ZendeRix.VM.Services
 {

@@ -772,13 +772,5 @@ namespace ZendeRix.VM.Services
 
         partial void OnSelectedTimeSlotChanged(string value) => _ = RefreshAvailabilityAsync();
     
-
-        private void DraftOnPropertyChanged(object sender, PropertyChangedEventArgs e)
-        {
-            // Only date changes affect availability; the time slot is handled by
-            // OnSelectedTimeSlotChanged.
-            if (e.PropertyName == "BookingDate" || e.PropertyName == "EndDate")
-                _ = RefreshAvailabilityAsync();
-        }
 }
 }

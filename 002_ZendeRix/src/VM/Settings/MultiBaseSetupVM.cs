@@ -50,7 +50,7 @@ namespace ZendeRix.VM.Settings
         [ObservableProperty] bool isBusy;
         [ObservableProperty] string message = "";
 
-        public sealed class OutletChoice : ObservableObject
+        public sealed partial class OutletChoice : ObservableObject
         {
             public int Id { get; init; }
             public string Name { get; init; } = "";

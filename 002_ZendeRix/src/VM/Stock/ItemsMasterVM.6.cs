@@ -25,7 +25,7 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using static ZendeRix.Models.ItemsModel;
 using static ZendeRix.Models.PurchaseModel;
-using static ZendeRix.Models.SalesModel;
+using ZendeRix.Models.SalesModel;
 using static ZendeRix.VM.Financial.ViewOutStandingVM;
 
 namespace ZendeRix.VM.Stock

@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 using ZendeRix.cs;
-using ZendeRix.Models.InvetoryModel;
+using static ZendeRix.Models.InvetoryModel;
 using System.Linq;
 using System.Threading.Tasks;
 

@@ -1,8 +1,8 @@
 using ZendeRix.Constants;
 using ZendeRix.Models.FinancialModel;
-using ZendeRix.Models.InvetoryModel;
-using ZendeRix.Models.ItemsModel;
-using ZendeRix.Models.PProduction;
+using static ZendeRix.Models.InvetoryModel;
+using static ZendeRix.Models.ItemsModel;
+using static ZendeRix.Models.PProduction;
 using ZendeRix.Models.SupplierModel;
 using ZendeRix.Models.ApiItemModels;
 using ZendeRix.Models.SaleModel;
@@ -37,7 +37,7 @@ using static ZendeRix.Models.TranslatorLanguageMd;
 using System.Text.RegularExpressions;
 using System.Collections.ObjectModel;
 using Microsoft.VisualBasic;
-using ZendeRix.Models.SettingsModel;
+using static ZendeRix.Models.SettingsModel;
 using ZendeRix.VM.Accounting;
 using ZendeRix.VM.Accounts;
 using Newtonsoft.Json.Linq;
@@ -58,7 +58,7 @@ using ZendeRix.Repository;
 using ZendeRix.VM.Display;
 using ZendeRix.VM.Shopify;
 using static ZendeRix.Models.PurchaseModel;
-using static ZendeRix.Models.SalesModel;
+using ZendeRix.Models.SalesModel;
 using static ZendeRix.VM.Financial.ViewOutStandingVM;
 using System.Text.Json;
 using System.Xml.Serialization;
@@ -95,6 +95,13 @@ using static ZendeRix.Models.SettingsModel;
 namespace ZendeRix.VM.Stock;
 public partial class ItemsMasterVM : INotifyPropertyChanged
 {
+    public event PropertyChangedEventHandler? PropertyChanged;
+
+    protected void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string? propertyName = null)
+    {
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+    }
+
     #region All Action and Commands
 
     /// <summary>
@@ -2360,91 +2367,6 @@ public partial class ItemsMasterVM : INotifyPropertyChanged
         }
 
 
-        /// <summary>
-        /// Resets every flag to the baseline first, so flags from the previously shown type do not
-        /// carry over. Each case then changes only what differs from the baseline. Types without a
-        /// case keep the baseline.
-        /// </summary>
-        private void ShowHideUI(ItemsType enumItemType)
-        {
-            UI_Dispose();
-            switch (enumItemType)
-            {
-                case ItemsType.goods:
-                    UI_Material = false;
-                    break;
-                case ItemsType.service:
-                case ItemsType.OutsideService:
-                    UI_Stock = false;
-                    UI_Child = false;
-                    UI_Variant = false;
-                    UI_Material = false;
-                    UI_BPrice = false;
-                    UI_Dimension = false;
-                    break;
-                case ItemsType.Subscription:
-                    UI_Subscription = true;
-                    UI_Stock = false;
-                    UI_Dimension = false;
-                    break;
-                case ItemsType.Rental:
-                    UI_Rental = true;
-                    UI_Material = false;
-                    break;
-                case ItemsType.SpareParts:
-                    UI_Material = false;
-                    break;
-                case ItemsType.OnDemandProduct:
-                    UI_Stock = false;
-                    break;
-                case ItemsType.package:
-                    UI_Material = false;
-                    UI_Stock = false;
-                    UI_Dimension = false;
-                    break;
-            }
-            // The flags below raise no notification of their own, so the view sees the new layout
-            // only after this call.
-            UI_Refresh();
-        }
-
-        internal void ApplyBulkCategoryCascade(DepartmentModelSingle dept)
-        {
-            // The previous value must be read before ApplyBulkCategorySelection overwrites it.
-            var prevCategory = ItemTemp.Category;
-            ItemTemp.ApplyBulkCategorySelection(dept);
-            // Main and sub are cleared only when the category really changed. The compare ignores
-            // case, so a change of case alone keeps them.
-            if (!string.Equals(prevCategory, dept?.Category ?? string.Empty, StringComparison.OrdinalIgnoreCase))
-            {
-                ItemTemp.ApplyBulkMainSelection(null);
-                ItemTemp.ApplyBulkSubSelection(null);
-            }
-            NotifyBulkCategoryBindingsChanged();
-            IsBulkEdit = true;
-        }
-
-        internal void ApplyBulkMainCascade(CategorySingleModel main)
-        {
-            var prevMain = ItemTemp.main;
-            ItemTemp.ApplyBulkMainSelection(main);
-            // Clears this row's sub only when the main actually changed.
-            if (!string.Equals(prevMain, main?.Main ?? string.Empty, StringComparison.OrdinalIgnoreCase))
-            {
-                ItemTemp.ApplyBulkSubSelection(null);
-            }
-            NotifyBulkCategoryBindingsChanged();
-            IsBulkEdit = true;
-        }
-
-        internal void ApplyBulkSubCascade(SubCategorySingleModel sub)
-        {
-            // No cascade target — sub is the leaf combo.
-            ItemTemp.ApplyBulkSubSelection(sub);
-            NotifyBulkCategoryBindingsChanged();
-            IsBulkEdit = true;
-        }
-
 
         public string HsnSearch
         {
@@ -4282,24 +4204,4 @@ public partial class ItemsMasterVM : INotifyPropertyChanged
         }
 
 
-        private void DeleteAddonClick(ItemsModel.ServiceCategory obj)
-        {
-            if (obj != null)
-                ItemTemp.moredetails.RemoveSCat(obj);
-        }
-
-
-        private void ItemVariantEditClick(ItemVariant obj)
-        {
-            // VType is saved here and written back after the variant is replaced and taxes are
-            // synced, so the variant type on screen survives the swap. OpenAddVariants toggles
-            // even when obj is null.
-            string vType = ItemTemp.moredetails.Variant.VType;
-            OpenAddVariants = !OpenAddVariants;
-            ItemVariant itemVariant = obj;
-            if (itemVariant != null)
-                ItemTemp.moredetails.itemVariant = itemVariant.ShallowCopy();
-            ItemTemp.SyncItemVariantTax();
-            ItemTemp.moredetails.Variant.VType = vType;
-        }
 }

@@ -7,7 +7,7 @@ using System.Linq;
 using System.Windows.Input;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.PProduction;
+using static ZendeRix.Models.PProduction;
 
 namespace ZendeRix.VM.Stock
 {

@@ -1,7 +1,7 @@
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.PProduction;
-using ZendeRix.Models.SettingsModel;
+using static ZendeRix.Models.PProduction;
+using static ZendeRix.Models.SettingsModel;
 
 using Newtonsoft.Json;
 

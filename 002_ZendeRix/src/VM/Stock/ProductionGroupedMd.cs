@@ -11,7 +11,7 @@ using Newtonsoft.Json;
 using ZendeRix.Constants;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.PProduction;
+using static ZendeRix.Models.PProduction;
 using ZendeRix.Models.Sealed;
 
 namespace ZendeRix.VM.Stock
@@ -343,35 +343,5 @@ namespace ZendeRix.VM.Stock
             OnPropertyChanged(nameof(ShowPostProdActions));
         }
     
-
-        public async Task LoadMoredetailsAndExpence(Models.PProduction.ProductionVM _editVM) {
-            if (!string.IsNullOrEmpty(_editVM.ProductionId)) {
-                // The reference is escaped before it is placed inside the quoted SQL literal.
-                string mdjson = await PelbeVanDb.MySQLStringAsync($" SELECT `MoreDetails` FROM moredetails WHERE `Table` = 'preproduction' AND `mode` = 'production' AND RefNo ='{MySqlConnector.MySqlHelper.EscapeString(_editVM.ProductionId)}'; ");
-                // Empty or invalid JSON leaves ProductionMore and the expenses unchanged.
-                if (ZendeRixHelper.IsValidJson(mdjson)) {
-                    _editVM.ProductionMore = JsonConvert.DeserializeObject<Models.PProduction.ProductionMoreDetails>(mdjson);
-                    ExpenceReportMain expMain = new();
-                    if (_editVM.ProductionMore?.AdditionalExpenseIdList?.Any() == true) {
-                        foreach (var expId in _editVM.ProductionMore.AdditionalExpenseIdList) {
-                            expMain.AddExpenceIdList(expId ?? "");
-                        }
-
-                        await PelbeVanFinanceHelper2.LoadExpenceReport(expMain);
-                        foreach (ExpenceEntryModel data in expMain.expenceList) {
-                            if (string.IsNullOrEmpty(data.ExpenseType)) {
-                                // A blank expense type falls back to cosMore.Mode, or to "Expense"
-                                // when that is also blank.
-                                data.ExpenseType = !string.IsNullOrEmpty(data.cosMore?.Mode) ? data.cosMore.Mode : "Expense";
-                            }
-                            _editVM.AdditionalExpence.AddExptolist(data.ShallowCopy());
-                        }
-                    }
-                    // The reload runs even when no expense IDs are listed.
-                    _editVM.ReloadAdditionalExpence();
-                    expMain = null;
-                }
-            }
-        }
 }
 }

@@ -3,7 +3,7 @@ using MySqlConnector;
 using Newtonsoft.Json;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.PProduction;
+using static ZendeRix.Models.PProduction;
 using ZendeRix.Models.Sealed;
 using ZendeRix.Models.Sealed.StockClass;
 using ZendeRix.Models.VendoModel;

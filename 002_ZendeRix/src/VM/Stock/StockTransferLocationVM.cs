@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 using System.Collections.ObjectModel;
 using System.Linq;
 using ZendeRix.Models;
-using ZendeRix.Models.ItemsModel;
+using static ZendeRix.Models.ItemsModel;
 using ZendeRix.cs;
 using System.ComponentModel;
 using System.Windows.Input;
@@ -316,66 +316,8 @@ namespace ZendeRix.VM.Stock
             isSaving = false;
             CloseFn?.Invoke();
         }
-    
-        public StockTransferLocationVM(Models.ItemsModel.LocationModel locationX, LocationWindowType windowType)
-        {
-            // A null location leaves _tempLocation unset and the list unloaded.
-            if (locationX == null) return;
-            // The form edits a copy, so the caller's location stays untouched until Add or Update.
-            _tempLocation = locationX.ShallowCopy();
-            _tempLocation.locationMore.TabX = windowType;
-            _tempLocation.locationMore.ShownFeildsTabControl();
-            // This is not awaited, so the constructor returns before locations is filled.
-            LoadExistingLocations();
-        }
 
 
-        /// <summary>
-        /// The row stays in the grid and is only flagged. IsEdit and IsNew are cleared so the
-        /// delete flag is the only one set.
-        /// </summary>
-        private void DeleteClick(ItemsModel.LocationModel obj)
-        {            
-                obj.IsEdit = false;
-                obj.IsNew = false;
-                obj.IsDelete = true;
-        }
 
-
-        private void EditClick(ItemsModel.LocationModel? obj)
-        {
-            if (obj == null) return;
-
-            // If a previously edited row is still in _tempLocation, restore it
-            // before loading the next one so it is not lost without a save.
-            RestorePendingEdit();
-
-            // New rows keep only IsNew, so they are still saved as new after editing.
-            if (!obj.IsNew)
-                obj.IsEdit = true;
-            _tempLocation = obj.ShallowCopy();
-            // The row leaves the grid while it is in the form. Add, Update, another Edit or Save
-            // puts it back.
-            RemoveExact(obj);
-        }
-
-
-        /// <summary>
-        /// Removes the exact object instance from the collection.
-        /// Comparing references avoids a false match on two different
-        /// objects that happen to compare as equal.
-        /// </summary>
-        private void RemoveExact(ItemsModel.LocationModel obj)
-        {
-            for (int i = 0; i < locations.Count; i++)
-            {
-                // Stops at the first matching instance.
-                if (ReferenceEquals(locations[i], obj))
-                {
-                    locations.RemoveAt(i);
-                    return;
-                }
-            }
-        }
 }
 }

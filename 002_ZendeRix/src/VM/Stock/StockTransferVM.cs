@@ -4,7 +4,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using ZendeRix.cs;
 using ZendeRix.Constants;
 using ZendeRix.Models;
-using ZendeRix.Models.ItemsModel;
+using static ZendeRix.Models.ItemsModel;
 using ZendeRix.Models.Sealed;
 using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
@@ -1806,94 +1806,5 @@ namespace ZendeRix.VM.Stock
             return copy;
         }
     
-
-        private async Task<bool> LoadTransferLineFromRowAsync(Models.Sealed.Stocktransfer row, LocationModel? targetLocation)
-        {
-            // A row whose uid no longer matches any item is left out of both the list and
-            // PreviousStockAvailable. When several items match, the first is used without a
-            // picker.
-            var candidates = FindItemsForSearch(row.Uid ?? string.Empty);
-            if (candidates == null)
-                return false;
-
-            var first = candidates.First();
-            var item = first.Item.ShallowCopy(true);
-
-            tempStockTransfer.Dispose();
-            // isEditing and the skip flag keep the saved inhouse location from being replaced by
-            // the default pick when the item is set.
-            _skipNextAutoLocationSelect = true;
-            tempStockTransfer.isEditing = true;
-            tempStockTransfer.id = row.Id.ToString() ?? string.Empty;
-            tempStockTransfer.moredetails = row.Moredetails?.ShallowCopy() ?? new stockTransferMore();
-            // Rows stored without variant fields take them from the item's variant.
-            if (string.IsNullOrEmpty(tempStockTransfer.moredetails.VName) && item.moredetails.isVariant && item.moredetails.Variant != null)
-            {
-                tempStockTransfer.moredetails.VName = item.moredetails.Variant.VName ?? string.Empty;
-                tempStockTransfer.moredetails.VCode = item.moredetails.Variant.VCode ?? string.Empty;
-                tempStockTransfer.moredetails.VIdx = item.moredetails.Variant.VIdx;
-            }
-            tempStockTransfer.SetSelectedItemSilent(item);
-            tempStockTransfer.quantity = row.Quantity ?? 0;
-            tempStockTransfer.reff = row.Reff;
-            tempStockTransfer.note = row.Note;
-            tempStockTransfer.discount = row.Discount ?? 0;
-            tempStockTransfer.status = row.Status;
-            tempStockTransfer.settlement = row.Settlement;
-            tempStockTransfer.BPrice = ZendeRixHelper.ToDouble(row.BPrice);
-            tempStockTransfer.priceqty = row.Priceqty ?? 0;
-
-            // CentralSyncId is stored without CentralBarcodePrefix; it is put back so the line
-            // matches lines added by barcode.
-            if (!string.IsNullOrEmpty(tempStockTransfer.moredetails.CentralSyncId)
-                && !tempStockTransfer.moredetails.CentralSyncId
-                    .StartsWith(PelbevanPref._orgRules.CentralBarcodePrefix, StringComparison.OrdinalIgnoreCase))
-            {
-                tempStockTransfer.moredetails.CentralSyncId =
-                    PelbevanPref._orgRules.CentralBarcodePrefix + tempStockTransfer.moredetails.CentralSyncId;
-            }
-
-            tempStockTransfer.RestoreInhouseLocationDetails();
-            tempStockTransfer.EnsureQtyUnitsForEdit();
-
-            var stocks = await PelbeVanItemHelper.GetLiveStockAvailableForItem(tempStockTransfer.uid);
-            var targetLocId = tempStockTransfer.moredetails.LocId ?? string.Empty;
-            if (targetLocId.StartsWith("LC_"))
-                targetLocId = targetLocId.Substring(3);
-
-            tempStockTransfer.stock = stocks
-                .Where(x => string.IsNullOrEmpty(targetLocId) ? string.IsNullOrEmpty(x.Loc_id) : x.Loc_id == targetLocId)
-                .Sum(x => (x.Stock_in - x.Stock_out) + (x.Stock_in_hold - x.Stock_out_hold));
-            // A saved Out transfer has already taken its quantity out of stock, so it is added
-            // back to show what is available while editing this line.
-            if (inout == "Out")
-                tempStockTransfer.stock += tempStockTransfer.quantity;
-
-            // The saved movements are recorded in the same shape UpdateStockAvailable builds: the
-            // target entry, plus an inhouse entry for non-central targets. The two must change
-            // together.
-            var add = inout == "In" ? tempStockTransfer.quantity : 0;
-            var less = inout == "Out" ? tempStockTransfer.quantity : 0;
-            PreviousStockAvailable.Add(new StockAvailableModel
-            {
-                UID = tempStockTransfer.uid,
-                Loc_id = !string.IsNullOrEmpty(targetLocation?.Id) && !(targetLocation?.locationMore?.CentralSync ?? false) ? "LC_" + targetLocation?.Id : "",
-                Stock_in = targetLocation?.locationMore.CentralSync ?? false ? add : less,
-                Stock_out = targetLocation?.locationMore.CentralSync ?? false ? less : add
-            });
-            if (targetLocation?.locationMore.CentralSync != true)
-                PreviousStockAvailable.Add(new StockAvailableModel
-                {
-                    UID = tempStockTransfer.uid,
-                    Loc_id = string.IsNullOrEmpty(tempStockTransfer.moredetails.LocId) ? "" : "LC_" + tempStockTransfer.moredetails.LocId,
-                    Stock_in = add,
-                    Stock_out = less
-                });
-
-            // The list gets a copy, and the working line is reset for the next row.
-            AddStockTransferItem(tempStockTransfer.ShallowCopy());
-            tempStockTransfer.Dispose();
-            return true;
-        }
 }
 }

@@ -1,0 +1,1188 @@
+-- PelbeVan base schema, loaded by SetupWizardHelper into a new, empty database.
+-- It stands at `update`.`version` = '5.2.0.74': PelbeVanUpdates brings it up to date from there.
+-- Plain statements, each ending in ';' at the end of a line.
+
+CREATE TABLE `accgroupmain` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `group` VARCHAR(45) NOT NULL DEFAULT '',
+  `mainhead` VARCHAR(45) NOT NULL DEFAULT '',
+  `debitorcredit` VARCHAR(45) NOT NULL DEFAULT '',
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `accgroups` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `Group` VARCHAR(45) NOT NULL DEFAULT '',
+  `subGroup` VARCHAR(45) NOT NULL DEFAULT '',
+  `Description` VARCHAR(250) NOT NULL DEFAULT '',
+  `gid` INT NOT NULL DEFAULT 0,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `accounts` (
+  `id` VARCHAR(45) NOT NULL,
+  `AccountName` VARCHAR(250) NOT NULL DEFAULT '',
+  `Alias` VARCHAR(45) NOT NULL DEFAULT '',
+  `Group` INT NOT NULL DEFAULT 0,
+  `subGroup` INT NOT NULL DEFAULT 0,
+  `Address` VARCHAR(250) NOT NULL DEFAULT '',
+  `Address1` VARCHAR(250) NOT NULL DEFAULT '',
+  `BankDetails` VARCHAR(250) NOT NULL DEFAULT '',
+  `taxble` VARCHAR(10) NOT NULL DEFAULT 'False',
+  `TaxRegNo` VARCHAR(45) NOT NULL DEFAULT '',
+  `OpDate` DATE NOT NULL,
+  `Opening` DOUBLE NOT NULL DEFAULT 0,
+  `status` VARCHAR(45) NOT NULL DEFAULT 'Active',
+  `moredetails` JSON NOT NULL,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `acctransaction` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `date` DATE NOT NULL,
+  `Reference` VARCHAR(45) NOT NULL DEFAULT '',
+  `AccountCr` VARCHAR(45) NOT NULL DEFAULT '',
+  `AccountDr` VARCHAR(45) NOT NULL DEFAULT '',
+  `Particular` VARCHAR(250) NOT NULL DEFAULT '',
+  `Type` VARCHAR(45) NOT NULL DEFAULT '',
+  `Amount` DOUBLE NOT NULL DEFAULT 0,
+  `ref` VARCHAR(45) NOT NULL DEFAULT '',
+  `location` VARCHAR(45) NOT NULL DEFAULT '',
+  `ccc` VARCHAR(45) NOT NULL DEFAULT '',
+  `chqdate` DATE NOT NULL,
+  `PelbevanRef` VARCHAR(45) NOT NULL DEFAULT '',
+  `perfix` VARCHAR(45) NOT NULL DEFAULT '',
+  `moredetails` JSON NOT NULL,
+  `entryno` VARCHAR(45) NOT NULL,
+  PRIMARY KEY (`id`),
+  KEY `idx_acctransaction_date` (`date`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `agent` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `agentName` VARCHAR(250) NOT NULL DEFAULT '',
+  `Address` VARCHAR(250) NOT NULL DEFAULT '',
+  `Mob` VARCHAR(45) NOT NULL DEFAULT '',
+  `agentper` DOUBLE NOT NULL DEFAULT 0,
+  `moredetails` JSON NOT NULL,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `agentac` (
+  `Agent` VARCHAR(45) NOT NULL DEFAULT '',
+  `commi` DOUBLE NOT NULL DEFAULT 0,
+  `commiAmd` DOUBLE NOT NULL DEFAULT 0,
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `InvoiceNo` VARCHAR(45) NOT NULL DEFAULT '',
+  `ItemCode` VARCHAR(45) NOT NULL DEFAULT '',
+  `ItemName` VARCHAR(250) NOT NULL DEFAULT '',
+  `new_tablecol` VARCHAR(45) NOT NULL DEFAULT '',
+  `payment` DOUBLE NOT NULL DEFAULT 0,
+  `qty` DOUBLE NOT NULL DEFAULT 0,
+  `TotalAmount` DOUBLE NOT NULL DEFAULT 0,
+  `Date` DATE NOT NULL,
+  `moredetails` JSON NOT NULL,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `brand` (
+  `brand` VARCHAR(45) NOT NULL DEFAULT '',
+  `company` VARCHAR(45) NOT NULL DEFAULT '',
+  `id` INT NOT NULL AUTO_INCREMENT,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `category` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `Discount` DOUBLE NOT NULL DEFAULT 0,
+  `Category` VARCHAR(45) NOT NULL DEFAULT '',
+  `Aliascat` VARCHAR(45) NOT NULL DEFAULT '',
+  `Printer` VARCHAR(105) NOT NULL DEFAULT '',
+  `moredetails` JSON NOT NULL,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `cheque_managemrnt` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `date` DATE NOT NULL,
+  `chequedate` DATE NOT NULL,
+  `chequenumber` VARCHAR(45) NOT NULL DEFAULT '',
+  `narration` VARCHAR(250) NOT NULL DEFAULT '',
+  `amount` VARCHAR(45) NOT NULL DEFAULT '',
+  `to` VARCHAR(45) NOT NULL DEFAULT '',
+  `reference` VARCHAR(45) NOT NULL DEFAULT '',
+  `account` VARCHAR(45) NOT NULL DEFAULT '',
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `codeadv` (
+  `parentcode` VARCHAR(45) NOT NULL DEFAULT '',
+  `Alias` VARCHAR(45) NOT NULL DEFAULT '',
+  `Code` VARCHAR(45) NOT NULL DEFAULT '',
+  `maincode` VARCHAR(45) NOT NULL,
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `Name` VARCHAR(250) NOT NULL DEFAULT '',
+  `price` DOUBLE NOT NULL DEFAULT 0,
+  `qty` DOUBLE NOT NULL DEFAULT 0,
+  `qtyin` VARCHAR(45) NOT NULL DEFAULT '',
+  `price1` DOUBLE NOT NULL DEFAULT 0,
+  `price2` DOUBLE NOT NULL DEFAULT 0,
+  `mrp` DOUBLE NOT NULL DEFAULT 0,
+  `size` VARCHAR(45) NOT NULL DEFAULT '',
+  `verify` VARCHAR(45) NOT NULL DEFAULT '',
+  `wooid` VARCHAR(45) NOT NULL DEFAULT '',
+  `moredetails` JSON NOT NULL,
+  `codeadvcol` VARCHAR(45) NOT NULL DEFAULT '',
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `company` (
+  `company` VARCHAR(45) NOT NULL DEFAULT '',
+  `id` INT NOT NULL AUTO_INCREMENT,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `customer` (
+  `id` VARCHAR(45) NOT NULL,
+  `slno` INT NOT NULL AUTO_INCREMENT,
+  `Name` VARCHAR(250) NOT NULL DEFAULT '',
+  `address` VARCHAR(250) NOT NULL DEFAULT '',
+  `code` VARCHAR(45) NOT NULL DEFAULT '',
+  `Credit` DOUBLE NOT NULL DEFAULT 0,
+  `DueDate` DATE NOT NULL,
+  `Giftcard` VARCHAR(45) NOT NULL DEFAULT '',
+  `MobNo` VARCHAR(45) NOT NULL DEFAULT '',
+  `UID` VARCHAR(45) NOT NULL DEFAULT '',
+  `place` VARCHAR(45) NOT NULL DEFAULT '',
+  `group` VARCHAR(45) NOT NULL DEFAULT '',
+  `state` VARCHAR(45) NOT NULL DEFAULT '',
+  `GSTIN` VARCHAR(45) NOT NULL DEFAULT '',
+  `statecode` VARCHAR(45) NOT NULL DEFAULT '',
+  `Point` DOUBLE NOT NULL DEFAULT 0,
+  `opening` DOUBLE NOT NULL DEFAULT 0,
+  `openingDate` DATE NOT NULL,
+  `status` VARCHAR(45) CHARACTER SET utf8mb3 COLLATE utf8mb3_unicode_ci NOT NULL DEFAULT 'Active',
+  `moredetails` JSON NOT NULL,
+  PRIMARY KEY (`id`),
+  UNIQUE KEY `slno_UNIQUE` (`slno`),
+  KEY `idx_customer_code` (`code`),
+  KEY `idx_customer_mobno` (`MobNo`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `customergroup` (
+  `CustomerGroupName` VARCHAR(250) NOT NULL DEFAULT '',
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `ProfitP` DOUBLE NOT NULL DEFAULT 0,
+  `orderID` INT NOT NULL DEFAULT 0,
+  `moredetails` JSON NOT NULL,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `customerpoint` (
+  `biller` VARCHAR(45) NOT NULL DEFAULT '',
+  `amount` DOUBLE NOT NULL DEFAULT 0,
+  `cusid` VARCHAR(45) NOT NULL DEFAULT '',
+  `date` DATE NOT NULL,
+  `giftcardno` VARCHAR(45) NOT NULL DEFAULT '',
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `narration` VARCHAR(250) NOT NULL DEFAULT '',
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `daily_closing` (
+  `id_closing` INT NOT NULL AUTO_INCREMENT,
+  `cashinhand` VARCHAR(45) NOT NULL DEFAULT '',
+  `closing_date` DATETIME NOT NULL,
+  `closing_staff` VARCHAR(45) NOT NULL DEFAULT '',
+  `daily_tax` VARCHAR(45) NOT NULL DEFAULT '',
+  `daily_total_disc` VARCHAR(45) NOT NULL DEFAULT '',
+  `opening_amount` VARCHAR(45) NOT NULL DEFAULT '',
+  `total_cardpayment` VARCHAR(45) NOT NULL DEFAULT '',
+  `total_credit` VARCHAR(45) NOT NULL DEFAULT '',
+  `total_exp` VARCHAR(45) NOT NULL DEFAULT '',
+  `total_sales` VARCHAR(45) NOT NULL DEFAULT '',
+  `moredetails` JSON NOT NULL,
+  `mode` VARCHAR(45) NOT NULL DEFAULT '',
+  PRIMARY KEY (`id_closing`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `damagestatusadd` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `status` VARCHAR(45) NOT NULL DEFAULT '',
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `estimate` (
+  `advpayment` DOUBLE NOT NULL DEFAULT 0,
+  `agent` VARCHAR(45) NOT NULL DEFAULT '',
+  `AgentId` VARCHAR(45) NOT NULL DEFAULT '',
+  `Alias` VARCHAR(45) NOT NULL DEFAULT '',
+  `Biller` VARCHAR(45) NOT NULL DEFAULT '',
+  `BillStatus` VARCHAR(45) NOT NULL DEFAULT '',
+  `Bundle` DOUBLE NOT NULL DEFAULT 0,
+  `card` VARCHAR(45) NOT NULL DEFAULT '',
+  `cardpayment` DOUBLE NOT NULL DEFAULT 0,
+  `cashback` DOUBLE NOT NULL DEFAULT 0,
+  `Cashier` VARCHAR(45) NOT NULL DEFAULT '',
+  `ccc` VARCHAR(45) NOT NULL DEFAULT '',
+  `cess` VARCHAR(45) NOT NULL DEFAULT '',
+  `CGST` DOUBLE NOT NULL DEFAULT 0,
+  `code` VARCHAR(45) NOT NULL DEFAULT '',
+  `Cosid` VARCHAR(45) NOT NULL DEFAULT '',
+  `CosName` VARCHAR(250) NOT NULL DEFAULT '',
+  `cusgst` VARCHAR(45) NOT NULL DEFAULT '',
+  `cusother` VARCHAR(250) NOT NULL DEFAULT '',
+  `cusProfit` DOUBLE NOT NULL DEFAULT 0,
+  `cusstate` VARCHAR(45) NOT NULL DEFAULT '',
+  `Date` DATE NOT NULL,
+  `datep` DATE NOT NULL,
+  `Disc` VARCHAR(50) NOT NULL DEFAULT '',
+  `GTotal` DOUBLE NOT NULL DEFAULT 0,
+  `id` INT NOT NULL DEFAULT 0,
+  `IGST` DOUBLE NOT NULL DEFAULT 0,
+  `InvoiceNo` VARCHAR(45) NOT NULL DEFAULT '',
+  `InvoiceNo1` INT NOT NULL DEFAULT 0,
+  `invoicetype` VARCHAR(45) NOT NULL DEFAULT '',
+  `invvid` INT NOT NULL DEFAULT 0,
+  `Item` VARCHAR(250) NOT NULL DEFAULT '',
+  `ItemID` VARCHAR(45) NOT NULL DEFAULT '',
+  `mrp` DOUBLE NOT NULL DEFAULT 0,
+  `Oldcredit` DOUBLE NOT NULL DEFAULT 0,
+  `payment` VARCHAR(45) NOT NULL DEFAULT '',
+  `placep` VARCHAR(250) NOT NULL DEFAULT '',
+  `Price` DOUBLE NOT NULL DEFAULT 0,
+  `Qty` DOUBLE NOT NULL DEFAULT 0,
+  `Qtyin` VARCHAR(45) NOT NULL DEFAULT '',
+  `refinvoice` VARCHAR(45) NOT NULL DEFAULT '',
+  `RetunAmt` DOUBLE NOT NULL DEFAULT 0,
+  `SGST` DOUBLE NOT NULL DEFAULT 0,
+  `slno` INT NOT NULL AUTO_INCREMENT,
+  `TaxAmd` DOUBLE NOT NULL DEFAULT 0,
+  `Time` VARCHAR(45) NOT NULL DEFAULT '',
+  `Total` DOUBLE NOT NULL DEFAULT 0,
+  `Tx` VARCHAR(45) NOT NULL DEFAULT '',
+  `Vat` VARCHAR(45) NOT NULL DEFAULT '',
+  `Wholesale` DOUBLE NOT NULL DEFAULT 0,
+  `moredetails` JSON NOT NULL,
+  PRIMARY KEY (`slno`),
+  KEY `idx_estimate_date` (`Date`),
+  KEY `idx_estimate_invoiceno` (`InvoiceNo`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `expence` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `Date` DATE NOT NULL,
+  `RefNo` VARCHAR(45) NOT NULL DEFAULT '',
+  `Expence` VARCHAR(250) NOT NULL DEFAULT '',
+  `Amount` DOUBLE NOT NULL DEFAULT 0,
+  `Payee` VARCHAR(45) NOT NULL DEFAULT '',
+  `PayeeRef` VARCHAR(250) NOT NULL DEFAULT '',
+  `taxref` VARCHAR(45) NOT NULL DEFAULT '',
+  `tax` DOUBLE NOT NULL DEFAULT 0,
+  `locaction` VARCHAR(45) NOT NULL DEFAULT '',
+  `account` VARCHAR(45) NOT NULL DEFAULT '',
+  `acoountref` VARCHAR(45) NOT NULL DEFAULT '',
+  `expid` VARCHAR(45) NOT NULL,
+  `md` VARCHAR(20) NOT NULL DEFAULT '',
+  `PayeeName` VARCHAR(45) NOT NULL DEFAULT '',
+  `moredetails` JSON NOT NULL,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `inventory` (
+  `slno` INT NOT NULL AUTO_INCREMENT,
+  `uid` VARCHAR(45) NOT NULL DEFAULT '',
+  `Date` DATETIME NOT NULL,
+  `Itemname` VARCHAR(250) NOT NULL DEFAULT '',
+  `ItemBuyingPrice` DOUBLE NOT NULL DEFAULT 0,
+  `ItemSellingPrice` DOUBLE NOT NULL DEFAULT 0,
+  `Supplier` VARCHAR(45) NOT NULL DEFAULT '',
+  `SupplierId` VARCHAR(45) NOT NULL DEFAULT '',
+  `Qty` DOUBLE NOT NULL DEFAULT 0,
+  `TotalPrice` DOUBLE NOT NULL DEFAULT 0,
+  `BillNo` VARCHAR(45) NOT NULL DEFAULT '',
+  `InvNo` VARCHAR(45) NOT NULL DEFAULT '',
+  `InvId` INT NOT NULL DEFAULT 0,
+  `DDate` DATE NOT NULL,
+  `SDate` DATE NOT NULL,
+  `Cess` DOUBLE NOT NULL DEFAULT 0,
+  `Additional` DOUBLE NOT NULL DEFAULT 0,
+  `Discount` DOUBLE NOT NULL DEFAULT 0,
+  `ItemBuyingPricectn` DOUBLE NOT NULL DEFAULT 0,
+  `ItemSellingPricectn` DOUBLE NOT NULL DEFAULT 0,
+  `intersate` VARCHAR(45) NOT NULL DEFAULT '',
+  `Tax` DOUBLE NOT NULL DEFAULT 0,
+  `account` VARCHAR(45) NOT NULL DEFAULT '',
+  `mfg` DATE NOT NULL,
+  `exp` DATE NOT NULL,
+  `mrp` DOUBLE NOT NULL DEFAULT 0,
+  `itemDiscount` DOUBLE NOT NULL DEFAULT 0,
+  `Ref` VARCHAR(45) NOT NULL DEFAULT '',
+  `Notes` VARCHAR(250) NOT NULL DEFAULT '',
+  `free` DOUBLE NOT NULL DEFAULT 0,
+  `moredetails` JSON NOT NULL,
+  `Mode` VARCHAR(45) NOT NULL DEFAULT '',
+  PRIMARY KEY (`slno`),
+  KEY `idx_inventory_uid` (`uid`),
+  KEY `idx_inventory_invno` (`InvNo`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `invoiceno` (
+  `global_pref` VARCHAR(45) NOT NULL DEFAULT '',
+  `invoiceno` INT NOT NULL DEFAULT 0,
+  `invoicenoA` INT NOT NULL DEFAULT 0,
+  `invoicenoA1` INT NOT NULL DEFAULT 0,
+  `invoicenoB` INT NOT NULL DEFAULT 0,
+  `invoicenoC` INT NOT NULL DEFAULT 0,
+  `invoicenoD` INT NOT NULL DEFAULT 0,
+  `invoicenoEstimate` INT NOT NULL DEFAULT 0,
+  `ReturnNo` INT NOT NULL DEFAULT 0,
+  `exchange` INT NOT NULL DEFAULT 100000,
+  `AccNo` INT NOT NULL DEFAULT 0,
+  `Od` INT NOT NULL DEFAULT 0,
+  `invoicenoOrder` INT NOT NULL DEFAULT 0,
+  `interbranch` INT NOT NULL DEFAULT 0,
+  `intrabranch` INT NOT NULL DEFAULT 0,
+  `purchase` INT NOT NULL DEFAULT 10000,
+  `debitnote` INT NOT NULL DEFAULT 100000,
+  `stockadjust` INT NOT NULL DEFAULT 100000,
+  `damage` INT NOT NULL DEFAULT 100000,
+  `lpo` INT NOT NULL DEFAULT 100000,
+  `goodsreceipt` INT NOT NULL DEFAULT 100000,
+  `production` INT NOT NULL DEFAULT 1000,
+  `jobcard` INT NOT NULL DEFAULT 100000,
+  `itemuid` INT NOT NULL DEFAULT 1000,
+  `receipt` INT NOT NULL DEFAULT 100000,
+  `payment` INT NOT NULL DEFAULT 100000,
+  `contra` INT NOT NULL DEFAULT 100000,
+  `journal` INT NOT NULL DEFAULT 100000,
+  `expense` INT NOT NULL DEFAULT 1000,
+  UNIQUE KEY `uk_global_pref` (`global_pref`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `items` (
+  `UID` VARCHAR(45) NOT NULL,
+  `Name` VARCHAR(250) NOT NULL DEFAULT '',
+  `Quantityin` VARCHAR(45) NOT NULL DEFAULT '',
+  `Category` VARCHAR(45) NOT NULL DEFAULT '',
+  `BuyingPrice` DOUBLE NOT NULL DEFAULT 0,
+  `SellingPrice` DOUBLE NOT NULL DEFAULT 0,
+  `bundle` DOUBLE NOT NULL DEFAULT 0,
+  `NameAli` VARCHAR(250) NOT NULL DEFAULT '',
+  `expdate` VARCHAR(45) NOT NULL DEFAULT '',
+  `VAT` DOUBLE NOT NULL DEFAULT 0,
+  `Disc` DOUBLE NOT NULL DEFAULT 0,
+  `Supplier` VARCHAR(45) NOT NULL DEFAULT '',
+  `Qty` VARCHAR(45) NOT NULL DEFAULT '',
+  `ReorderLevel` DOUBLE NOT NULL DEFAULT 0,
+  `Location` VARCHAR(45) NOT NULL DEFAULT '',
+  `Description` MEDIUMTEXT CHARACTER SET utf8mb3 COLLATE utf8mb3_unicode_ci NOT NULL,
+  `code` VARCHAR(45) NOT NULL DEFAULT '',
+  `MRP` DOUBLE NOT NULL DEFAULT 0,
+  `i` VARCHAR(45) NOT NULL DEFAULT '',
+  `size` VARCHAR(45) NOT NULL DEFAULT '',
+  `company` VARCHAR(45) NOT NULL DEFAULT '',
+  `Brand` VARCHAR(45) NOT NULL DEFAULT '',
+  `UidLis` INT NOT NULL DEFAULT 0,
+  `CodeAdv` VARCHAR(45) NOT NULL DEFAULT '',
+  `SellingPrice1` DOUBLE NOT NULL DEFAULT 0,
+  `SellingPrice2` DOUBLE NOT NULL DEFAULT 0,
+  `BuyingPriceCtn` DOUBLE NOT NULL DEFAULT 0,
+  `SellingPriceCtn` DOUBLE NOT NULL DEFAULT 0,
+  `Commission` DOUBLE NOT NULL DEFAULT 0,
+  `dpr` DOUBLE NOT NULL DEFAULT 0,
+  `dqty` DOUBLE NOT NULL DEFAULT 0,
+  `dsr` DOUBLE NOT NULL DEFAULT 0,
+  `ispromotion` VARCHAR(45) NOT NULL DEFAULT '',
+  `maxstock` DOUBLE NOT NULL DEFAULT 0,
+  `mfgdate` VARCHAR(45) NOT NULL DEFAULT '',
+  `plocation` VARCHAR(45) NOT NULL DEFAULT '',
+  `point` DOUBLE NOT NULL DEFAULT 0,
+  `cost` DOUBLE NOT NULL DEFAULT 0,
+  `dated` DATETIME NOT NULL,
+  `main` VARCHAR(45) NOT NULL DEFAULT '',
+  `porc` VARCHAR(45) NOT NULL DEFAULT '',
+  `sub` VARCHAR(45) NOT NULL DEFAULT '',
+  `verify` VARCHAR(45) NOT NULL DEFAULT '',
+  `last_updated` VARCHAR(11) NOT NULL DEFAULT '1577836800',
+  `v` VARCHAR(45) NOT NULL DEFAULT '',
+  `w` VARCHAR(45) NOT NULL DEFAULT '',
+  `plu` VARCHAR(15) NOT NULL DEFAULT '',
+  `MaxDisc` DOUBLE NOT NULL DEFAULT 0,
+  `wooid` VARCHAR(45) NOT NULL DEFAULT '',
+  `parentid` VARCHAR(45) NOT NULL DEFAULT '',
+  `veriation` VARCHAR(45) NOT NULL DEFAULT '',
+  `wooid1` VARCHAR(45) NOT NULL DEFAULT '',
+  `moredetails` JSON NOT NULL,
+  `isSale` VARCHAR(45) NOT NULL DEFAULT '',
+  `SellingPriceWtax` DOUBLE NOT NULL DEFAULT 0,
+  PRIMARY KEY (`UID`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `journal` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `Date` DATE NOT NULL,
+  `Debit` DOUBLE NOT NULL DEFAULT 0,
+  `Credit` DOUBLE NOT NULL DEFAULT 0,
+  `Memo` VARCHAR(250) NOT NULL DEFAULT '',
+  `Particuler` VARCHAR(250) NOT NULL DEFAULT '',
+  `Narration` VARCHAR(250) CHARACTER SET utf8mb3 COLLATE utf8mb3_unicode_ci NOT NULL DEFAULT '',
+  `jvno` VARCHAR(45) NOT NULL,
+  `ac` VARCHAR(45) CHARACTER SET utf8mb3 COLLATE utf8mb3_unicode_ci NOT NULL DEFAULT '',
+  `ParticulerId` VARCHAR(45) CHARACTER SET utf8mb3 COLLATE utf8mb3_unicode_ci NOT NULL DEFAULT '',
+  `moredetails` JSON NOT NULL,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `location` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `location` VARCHAR(45) NOT NULL DEFAULT '',
+  `system_id` VARCHAR(45) NOT NULL DEFAULT '',
+  `server_id` VARCHAR(45) NOT NULL DEFAULT '',
+  `moredetails` JSON NOT NULL,
+  `status` VARCHAR(45) NOT NULL DEFAULT '',
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `login` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `staff_name` VARCHAR(250) NOT NULL DEFAULT '',
+  `staff_power` VARCHAR(45) NOT NULL DEFAULT '',
+  `staff_id` VARCHAR(20) NOT NULL DEFAULT '',
+  `Name` VARCHAR(250) NOT NULL DEFAULT '',
+  `username` VARCHAR(250) NOT NULL DEFAULT '',
+  `pwd` VARCHAR(45) NOT NULL DEFAULT '',
+  `Au` VARCHAR(45) NOT NULL DEFAULT '',
+  `Address` VARCHAR(250) NOT NULL DEFAULT '',
+  `phoneNo` VARCHAR(45) NOT NULL DEFAULT '',
+  `sincamob_id` INT NULL,
+  `log_v` VARCHAR(45) NOT NULL DEFAULT 'v1',
+  `moredetails` JSON NOT NULL,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `lpo` (
+  `account` VARCHAR(45) NOT NULL DEFAULT '',
+  `Additional` DOUBLE NOT NULL DEFAULT 0,
+  `Alias` VARCHAR(45) NOT NULL DEFAULT '',
+  `BillNo` VARCHAR(45) NOT NULL DEFAULT '',
+  `InvNo` VARCHAR(45) NOT NULL DEFAULT '',
+  `Cess` DOUBLE NOT NULL DEFAULT 0,
+  `Date` DATETIME NOT NULL,
+  `DDate` DATE NOT NULL,
+  `Discount` DOUBLE NOT NULL DEFAULT 0,
+  `exp` DATE NOT NULL,
+  `intersate` VARCHAR(45) NOT NULL DEFAULT '',
+  `InvId` INT NOT NULL DEFAULT 0,
+  `ItemBuyingPrice` DOUBLE NOT NULL DEFAULT 0,
+  `ItemBuyingPricectn` DOUBLE NOT NULL DEFAULT 0,
+  `Itemname` VARCHAR(250) NOT NULL DEFAULT '',
+  `ItemSellingPrice` DOUBLE NOT NULL DEFAULT 0,
+  `ItemSellingPricectn` DOUBLE NOT NULL DEFAULT 0,
+  `mfg` DATE NOT NULL,
+  `Qty` DOUBLE NOT NULL DEFAULT 0,
+  `SDate` DATE NOT NULL,
+  `slno` INT NOT NULL AUTO_INCREMENT,
+  `Supplier` VARCHAR(45) NOT NULL DEFAULT '',
+  `Tax` DOUBLE NOT NULL DEFAULT 0,
+  `TotalPrice` DOUBLE NOT NULL DEFAULT 0,
+  `Tx` VARCHAR(45) NOT NULL DEFAULT '',
+  `uid` VARCHAR(45) NOT NULL DEFAULT '',
+  `moredetails` JSON NULL,
+  `SupplierId` VARCHAR(45) NOT NULL DEFAULT '',
+  `mrp` DOUBLE NOT NULL DEFAULT 0,
+  `itemDiscount` DOUBLE NOT NULL DEFAULT 0,
+  `free` DOUBLE NOT NULL DEFAULT 0,
+  `Notes` VARCHAR(50) NOT NULL DEFAULT '',
+  PRIMARY KEY (`slno`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `maincat` (
+  `category` VARCHAR(45) NOT NULL DEFAULT '',
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `main` VARCHAR(45) NOT NULL DEFAULT '',
+  `moredetails` JSON NOT NULL,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `moredetails` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `MoreDetails` JSON NOT NULL,
+  `Table` VARCHAR(45) NOT NULL DEFAULT '',
+  `mode` VARCHAR(45) NOT NULL DEFAULT '',
+  `RefNo` VARCHAR(45) NOT NULL DEFAULT '',
+  PRIMARY KEY (`id`),
+  KEY `idx_moredetails_lookup` (`Table`, `RefNo`, `mode`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `opening` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `cr` VARCHAR(45) NOT NULL DEFAULT '',
+  `date` DATE NOT NULL,
+  `amt` DOUBLE NOT NULL DEFAULT 0,
+  `Status` VARCHAR(45) NOT NULL DEFAULT '',
+  `moredetails` JSON NOT NULL,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `orders` (
+  `slno` INT NOT NULL AUTO_INCREMENT,
+  `ItemID` VARCHAR(45) NOT NULL DEFAULT '',
+  `Item` VARCHAR(250) NOT NULL DEFAULT '',
+  `Qty` DOUBLE NOT NULL DEFAULT 0,
+  `Price` DOUBLE NOT NULL DEFAULT 0,
+  `Disc` VARCHAR(45) NOT NULL DEFAULT '',
+  `GTotal` DOUBLE NOT NULL DEFAULT 0,
+  `Date` DATE NOT NULL,
+  `InvoiceNo` VARCHAR(45) NOT NULL DEFAULT '',
+  `CosName` VARCHAR(250) NOT NULL DEFAULT '',
+  `Cosid` VARCHAR(45) NOT NULL DEFAULT '',
+  `Wholesale` DOUBLE NOT NULL DEFAULT 0,
+  `Total` DOUBLE NOT NULL DEFAULT 0,
+  `invoicetype` VARCHAR(45) NOT NULL DEFAULT '',
+  `RetunAmt` DOUBLE NOT NULL DEFAULT 0,
+  `Biller` VARCHAR(45) NOT NULL DEFAULT '',
+  `BillStatus` VARCHAR(45) NOT NULL DEFAULT '',
+  `Cashier` VARCHAR(45) NOT NULL DEFAULT '',
+  `invvid` INT NOT NULL DEFAULT 0,
+  `Time` VARCHAR(45) NOT NULL DEFAULT '',
+  `Vat` VARCHAR(45) NOT NULL DEFAULT '',
+  `Bundle` DOUBLE NOT NULL DEFAULT 0,
+  `Qtyin` VARCHAR(45) NOT NULL DEFAULT '',
+  `Tx` VARCHAR(45) NOT NULL DEFAULT '',
+  `AgentId` VARCHAR(45) NOT NULL DEFAULT '',
+  `id` INT NOT NULL DEFAULT 0,
+  `InvoiceNo1` INT NOT NULL DEFAULT 0,
+  `payment` VARCHAR(45) NOT NULL DEFAULT '',
+  `TaxAmd` DOUBLE NOT NULL DEFAULT 0,
+  `cashback` DOUBLE NOT NULL DEFAULT 0,
+  `ccc` VARCHAR(45) NOT NULL DEFAULT '',
+  `code` VARCHAR(45) NOT NULL DEFAULT '',
+  `cusProfit` DOUBLE NOT NULL DEFAULT 0,
+  `card` VARCHAR(45) NOT NULL DEFAULT '',
+  `cardpayment` DOUBLE NOT NULL DEFAULT 0,
+  `cusother` VARCHAR(250) NOT NULL DEFAULT '',
+  `mrp` DOUBLE NOT NULL DEFAULT 0,
+  `CGST` DOUBLE NOT NULL DEFAULT 0,
+  `cusstate` VARCHAR(45) NOT NULL DEFAULT '',
+  `datep` DATE NOT NULL,
+  `IGST` DOUBLE NOT NULL DEFAULT 0,
+  `placep` VARCHAR(250) NOT NULL DEFAULT '',
+  `SGST` DOUBLE NOT NULL DEFAULT 0,
+  `cusgst` VARCHAR(45) NOT NULL DEFAULT '',
+  `Alias` VARCHAR(45) NOT NULL DEFAULT '',
+  `agent` VARCHAR(45) NOT NULL DEFAULT '',
+  `refinvoice` VARCHAR(45) NOT NULL DEFAULT '',
+  `advpayment` DOUBLE NOT NULL DEFAULT 0,
+  `Oldcredit` DOUBLE NOT NULL DEFAULT 0,
+  `cess` VARCHAR(45) NOT NULL DEFAULT '',
+  `moredetails` JSON NOT NULL,
+  PRIMARY KEY (`slno`),
+  KEY `idx_orders_date` (`Date`),
+  KEY `idx_orders_invoiceno` (`InvoiceNo`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `poslog` (
+  `date` DATE NOT NULL,
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `invoice` VARCHAR(45) NOT NULL DEFAULT '',
+  `work` VARCHAR(45) NOT NULL DEFAULT '',
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `powerof` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `powerof` VARCHAR(45) NOT NULL DEFAULT '',
+  `power` VARCHAR(45) NOT NULL DEFAULT '',
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `powers` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `power` VARCHAR(45) NOT NULL DEFAULT '',
+  `deatails` LONGTEXT NOT NULL,
+  `status` VARCHAR(20) NOT NULL DEFAULT '',
+  `moredetails` JSON NOT NULL,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `preproduction` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `date` DATETIME NOT NULL,
+  `production_id` VARCHAR(20) NOT NULL DEFAULT '',
+  `ItemIDPre` VARCHAR(45) NOT NULL DEFAULT '',
+  `ItemNamePre` VARCHAR(250) NOT NULL DEFAULT '',
+  `QuantityPre` VARCHAR(45) NOT NULL DEFAULT '',
+  `moredetails` JSON NOT NULL,
+  `status` VARCHAR(20) NOT NULL DEFAULT '',
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `production` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `prd_id` VARCHAR(45) NOT NULL DEFAULT '',
+  `ingredient_id` VARCHAR(45) NOT NULL DEFAULT '',
+  `ingredient_qty` DOUBLE NOT NULL DEFAULT 0,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `quntityin` (
+  `Quntityin` VARCHAR(45) NOT NULL DEFAULT '',
+  PRIMARY KEY (`Quntityin`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `reorderlevel` (
+  `uid` VARCHAR(45) NOT NULL,
+  `Name` VARCHAR(250) NOT NULL DEFAULT '',
+  `stock` DOUBLE NOT NULL DEFAULT 0,
+  `ReorderLevel` DOUBLE NOT NULL DEFAULT 0,
+  PRIMARY KEY (`uid`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `sales_items` (
+  `slno` INT NOT NULL AUTO_INCREMENT,
+  `ItemID` VARCHAR(45) NOT NULL DEFAULT '',
+  `Item` VARCHAR(250) NOT NULL DEFAULT '',
+  `Qty` DOUBLE NOT NULL DEFAULT 0,
+  `Price` DOUBLE NOT NULL DEFAULT 0,
+  `Disc` DOUBLE NOT NULL DEFAULT 0,
+  `GTotal` DOUBLE NOT NULL DEFAULT 0,
+  `Date` DATE NOT NULL,
+  `InvoiceNo` VARCHAR(45) NOT NULL DEFAULT '',
+  `CosName` VARCHAR(250) NOT NULL DEFAULT '',
+  `Cosid` VARCHAR(45) NOT NULL DEFAULT '',
+  `Wholesale` DOUBLE NOT NULL DEFAULT 0,
+  `Total` DOUBLE NOT NULL DEFAULT 0,
+  `invoicetype` VARCHAR(45) NOT NULL DEFAULT '',
+  `RetunAmt` DOUBLE NOT NULL DEFAULT 0,
+  `Biller` VARCHAR(45) NOT NULL DEFAULT '',
+  `BillStatus` VARCHAR(45) NOT NULL DEFAULT '',
+  `Cashier` VARCHAR(45) NOT NULL DEFAULT '',
+  `invvid` INT NOT NULL DEFAULT 0,
+  `Time` VARCHAR(45) NOT NULL DEFAULT '',
+  `Vat` DOUBLE NOT NULL DEFAULT 0,
+  `Bundle` DOUBLE NOT NULL DEFAULT 0,
+  `Qtyin` VARCHAR(45) NOT NULL DEFAULT '',
+  `Tx` VARCHAR(45) NOT NULL DEFAULT '',
+  `AgentId` VARCHAR(45) NOT NULL DEFAULT '',
+  `id` INT NOT NULL DEFAULT 0,
+  `InvoiceNo1` INT NOT NULL DEFAULT 0,
+  `payment` VARCHAR(45) NOT NULL DEFAULT '',
+  `TaxAmd` DOUBLE NOT NULL DEFAULT 0,
+  `cashback` DOUBLE NOT NULL DEFAULT 0,
+  `ccc` VARCHAR(45) NOT NULL DEFAULT '',
+  `code` VARCHAR(45) NOT NULL DEFAULT '',
+  `cusProfit` DOUBLE NOT NULL DEFAULT 0,
+  `card` VARCHAR(45) NOT NULL DEFAULT '',
+  `cardpayment` DOUBLE NOT NULL DEFAULT 0,
+  `cusother` VARCHAR(250) NOT NULL DEFAULT '',
+  `mrp` DOUBLE NOT NULL DEFAULT 0,
+  `CGST` DOUBLE NOT NULL DEFAULT 0,
+  `cusstate` VARCHAR(45) NOT NULL DEFAULT '',
+  `IGST` DOUBLE NOT NULL DEFAULT 0,
+  `SGST` DOUBLE NOT NULL DEFAULT 0,
+  `cusgst` VARCHAR(45) NOT NULL DEFAULT '',
+  `Alias` VARCHAR(45) NOT NULL DEFAULT '',
+  `agent` VARCHAR(45) NOT NULL DEFAULT '',
+  `refinvoice` VARCHAR(45) NOT NULL DEFAULT '',
+  `advpayment` DOUBLE NOT NULL DEFAULT 0,
+  `Oldcredit` DOUBLE NOT NULL DEFAULT 0,
+  `cess` VARCHAR(45) NOT NULL DEFAULT '',
+  `moredetails` JSON NOT NULL,
+  `Ref` VARCHAR(45) NOT NULL DEFAULT '',
+  PRIMARY KEY (`slno`),
+  KEY `idx_sales_items_date` (`Date`),
+  KEY `idx_sales_items_invoiceno` (`InvoiceNo`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `sales_items_temp` (
+  `slno` INT NOT NULL AUTO_INCREMENT,
+  `ItemID` VARCHAR(45) NOT NULL DEFAULT '',
+  `Item` VARCHAR(250) NOT NULL DEFAULT '',
+  `Qty` DOUBLE NOT NULL DEFAULT 0,
+  `Price` DOUBLE NOT NULL DEFAULT 0,
+  `Disc` DOUBLE NOT NULL DEFAULT 0,
+  `GTotal` DOUBLE NOT NULL DEFAULT 0,
+  `Date` DATE NOT NULL,
+  `InvoiceNo` VARCHAR(45) NOT NULL DEFAULT '',
+  `CosName` VARCHAR(250) NOT NULL DEFAULT '',
+  `Cosid` VARCHAR(45) NOT NULL DEFAULT '',
+  `Wholesale` DOUBLE NOT NULL DEFAULT 0,
+  `Total` DOUBLE NOT NULL DEFAULT 0,
+  `invoicetype` VARCHAR(45) NOT NULL DEFAULT '',
+  `RetunAmt` DOUBLE NOT NULL DEFAULT 0,
+  `Biller` VARCHAR(45) NOT NULL DEFAULT '',
+  `BillStatus` VARCHAR(45) NOT NULL DEFAULT '',
+  `Cashier` VARCHAR(45) NOT NULL DEFAULT '',
+  `invvid` INT NOT NULL DEFAULT 0,
+  `Time` VARCHAR(45) NOT NULL DEFAULT '',
+  `Vat` DOUBLE NOT NULL DEFAULT 0,
+  `Bundle` DOUBLE NOT NULL DEFAULT 0,
+  `Qtyin` VARCHAR(45) NOT NULL DEFAULT '',
+  `Tx` VARCHAR(45) NOT NULL DEFAULT '',
+  `AgentId` VARCHAR(45) NOT NULL DEFAULT '',
+  `InvoiceNo1` INT NOT NULL DEFAULT 0,
+  `payment` VARCHAR(45) NOT NULL DEFAULT '',
+  `TaxAmd` DOUBLE NOT NULL DEFAULT 0,
+  `cashback` DOUBLE NOT NULL DEFAULT 0,
+  `ccc` VARCHAR(45) NOT NULL DEFAULT '',
+  `code` VARCHAR(45) NOT NULL DEFAULT '',
+  `cusProfit` DOUBLE NOT NULL DEFAULT 0,
+  `card` VARCHAR(45) NOT NULL DEFAULT '',
+  `cardpayment` DOUBLE NOT NULL DEFAULT 0,
+  `cusother` VARCHAR(250) NOT NULL DEFAULT '',
+  `mrp` DOUBLE NOT NULL DEFAULT 0,
+  `CGST` DOUBLE NOT NULL DEFAULT 0,
+  `cusstate` VARCHAR(45) NOT NULL DEFAULT '',
+  `IGST` DOUBLE NOT NULL DEFAULT 0,
+  `SGST` DOUBLE NOT NULL DEFAULT 0,
+  `cusgst` VARCHAR(45) NOT NULL DEFAULT '',
+  `Alias` VARCHAR(45) NOT NULL DEFAULT '',
+  `agent` VARCHAR(45) NOT NULL DEFAULT '',
+  `refinvoice` VARCHAR(45) NOT NULL DEFAULT '',
+  `advpayment` DOUBLE NOT NULL DEFAULT 0,
+  `Oldcredit` DOUBLE NOT NULL DEFAULT 0,
+  `cess` VARCHAR(45) NOT NULL DEFAULT '',
+  `moredetails` JSON NOT NULL,
+  `Ref` VARCHAR(45) NOT NULL DEFAULT '',
+  PRIMARY KEY (`slno`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `serviceadd` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `itemid` VARCHAR(45) NOT NULL DEFAULT '',
+  `itemname` VARCHAR(250) NOT NULL DEFAULT '',
+  `cusid` VARCHAR(45) NOT NULL DEFAULT '',
+  `cusname` VARCHAR(250) NOT NULL DEFAULT '',
+  `cusmobno` VARCHAR(45) NOT NULL DEFAULT '',
+  `date` DATE NOT NULL,
+  `edate` DATE NOT NULL,
+  `service` VARCHAR(250) NOT NULL DEFAULT '',
+  `status` VARCHAR(45) NOT NULL DEFAULT '',
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `servicestatusadd` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `status` VARCHAR(45) NOT NULL DEFAULT '',
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `sincareports` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `label` VARCHAR(250) NOT NULL DEFAULT '',
+  `rawjson` LONGTEXT NOT NULL,
+  `printfile` LONGTEXT NOT NULL,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `staff_attendance` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `staff_id` VARCHAR(45) NOT NULL DEFAULT '',
+  `date_attendance` DATE NOT NULL,
+  `staffname` VARCHAR(250) NOT NULL DEFAULT '',
+  `status` VARCHAR(45) NOT NULL DEFAULT '',
+  `dailywork` VARCHAR(250) NOT NULL DEFAULT '',
+  `checkin` DATETIME NULL,
+  `checkout` DATETIME NULL,
+  `moredetails` JSON NOT NULL,
+  `att_date` DATE NULL,
+  `shift_id` INT NOT NULL DEFAULT 0,
+  `overtime_minutes` INT NOT NULL DEFAULT 0,
+  `late_minutes` INT NOT NULL DEFAULT 0,
+  `att_source` VARCHAR(30) NOT NULL DEFAULT 'Manual',
+  `idx` VARCHAR(45) NOT NULL DEFAULT '',
+  PRIMARY KEY (`id`),
+  KEY `idx_staff_att_idx` (`idx`),
+  KEY `idx_staff_att_date_staff` (`att_date`, `staff_id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `staff_employee_status` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `status_name` VARCHAR(250) NOT NULL DEFAULT '',
+  `created_at` DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
+  `updated_at` DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP ON UPDATE CURRENT_TIMESTAMP,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `staff_jobtitle` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `dept` VARCHAR(60) NOT NULL DEFAULT 'General',
+  `jobtitle` VARCHAR(45) NOT NULL DEFAULT '',
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `staff_register` (
+  `id` VARCHAR(45) NOT NULL,
+  `idstaff_register` VARCHAR(45) NOT NULL,
+  `fname_staff` VARCHAR(250) NOT NULL DEFAULT '',
+  `lname_staff` VARCHAR(250) NOT NULL DEFAULT '',
+  `gender_staff` VARCHAR(45) NOT NULL DEFAULT '',
+  `qualification_staff` VARCHAR(45) NOT NULL DEFAULT '',
+  `address_staff` VARCHAR(250) NOT NULL DEFAULT '',
+  `email_staff` VARCHAR(250) NOT NULL DEFAULT '',
+  `dob_staff` DATE NOT NULL,
+  `age_staff` VARCHAR(45) NOT NULL DEFAULT '',
+  `joindate` DATE NOT NULL,
+  `mob_staff` VARCHAR(45) NOT NULL DEFAULT '',
+  `blood_staff` VARCHAR(45) NOT NULL DEFAULT '',
+  `job_staff` VARCHAR(45) NOT NULL DEFAULT '',
+  `salary_staff` VARCHAR(45) NOT NULL DEFAULT '',
+  `job_id` VARCHAR(45) NOT NULL DEFAULT '',
+  `OpeningAmt` VARCHAR(45) NOT NULL DEFAULT '',
+  `OpeningDate` DATE NOT NULL,
+  `moredetails` JSON NOT NULL,
+  `status` VARCHAR(45) CHARACTER SET utf8mb3 COLLATE utf8mb3_unicode_ci NOT NULL DEFAULT 'Active',
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `stocktransfer` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `uid` VARCHAR(45) NOT NULL DEFAULT '',
+  `itemname` VARCHAR(250) NOT NULL DEFAULT '',
+  `quantity` DOUBLE NOT NULL DEFAULT 0,
+  `loc_id` VARCHAR(45) NOT NULL DEFAULT '',
+  `location` VARCHAR(45) NOT NULL DEFAULT '',
+  `transferdate` DATE NOT NULL,
+  `priceqty` DOUBLE NOT NULL DEFAULT 0,
+  `totalprice` VARCHAR(45) NOT NULL DEFAULT '',
+  `inout` VARCHAR(45) NOT NULL DEFAULT '',
+  `reff` VARCHAR(145) CHARACTER SET utf8mb3 COLLATE utf8mb3_unicode_ci NOT NULL DEFAULT '',
+  `note` VARCHAR(250) NOT NULL DEFAULT '',
+  `discount` DOUBLE NOT NULL DEFAULT 0,
+  `locref` VARCHAR(65) CHARACTER SET utf8mb3 COLLATE utf8mb3_unicode_ci NOT NULL DEFAULT '',
+  `fromd` VARCHAR(65) CHARACTER SET utf8mb3 COLLATE utf8mb3_unicode_ci NOT NULL DEFAULT '',
+  `status` VARCHAR(45) NOT NULL DEFAULT '',
+  `transferid` VARCHAR(45) NOT NULL DEFAULT '',
+  `settlement` VARCHAR(45) NOT NULL DEFAULT '',
+  `BPrice` VARCHAR(45) NOT NULL DEFAULT '',
+  `TotalBPrice` VARCHAR(45) NOT NULL DEFAULT '',
+  `moredetails` JSON NOT NULL,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `subcat` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `category` VARCHAR(45) NOT NULL DEFAULT '',
+  `main` VARCHAR(45) NOT NULL DEFAULT '',
+  `sub` VARCHAR(45) NOT NULL DEFAULT '',
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `supplier` (
+  `SupplierId` VARCHAR(45) NOT NULL,
+  `Supplier` VARCHAR(45) NOT NULL DEFAULT '',
+  `detail` VARCHAR(250) NOT NULL DEFAULT '',
+  `Opening` DOUBLE NOT NULL DEFAULT 0,
+  `OpeningDate` DATE NOT NULL,
+  `ShopAddress` VARCHAR(250) NOT NULL DEFAULT '',
+  `ShopName` VARCHAR(250) NOT NULL DEFAULT '',
+  `SupplierEmail` VARCHAR(250) NOT NULL DEFAULT '',
+  `SupplierMob` VARCHAR(45) NOT NULL DEFAULT '',
+  `GST` VARCHAR(45) NOT NULL DEFAULT '',
+  `status` VARCHAR(45) CHARACTER SET utf8mb3 COLLATE utf8mb3_unicode_ci NOT NULL DEFAULT 'Active',
+  `moredetails` JSON NOT NULL,
+  PRIMARY KEY (`SupplierId`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+-- Tables that PelbeVanUpdates created up to the seeded version, in the form the later steps up to it left them,
+-- and the tables the code uses that have no model.
+CREATE TABLE `update` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `Date` VARCHAR(45) NOT NULL,
+  `version` VARCHAR(45) NOT NULL,
+  `min_build` INT NOT NULL,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb3 COLLATE=utf8mb3_unicode_ci;
+
+CREATE TABLE `syc` (
+  `idsyc` INT NOT NULL AUTO_INCREMENT,
+  `sycsql` LONGTEXT NOT NULL,
+  `syctime` DATETIME NOT NULL,
+  `sycuser` VARCHAR(45) NOT NULL DEFAULT '',
+  `sycsys` VARCHAR(45) NOT NULL DEFAULT '',
+  PRIMARY KEY (`idsyc`),
+  KEY `idx_syc_time` (`syctime`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `sycdown` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `query` LONGTEXT CHARACTER SET utf8mb3 COLLATE utf8mb3_unicode_ci NOT NULL,
+  `system_id` VARCHAR(150) CHARACTER SET utf8mb3 COLLATE utf8mb3_unicode_ci NOT NULL,
+  `time` DATETIME NOT NULL,
+  `user` VARCHAR(45) CHARACTER SET utf8mb3 COLLATE utf8mb3_unicode_ci NOT NULL,
+  `status` VARCHAR(45) COLLATE utf8mb3_unicode_ci NOT NULL,
+  `ltime` DATETIME NOT NULL,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb3 COLLATE=utf8mb3_unicode_ci;
+
+CREATE TABLE `userlog` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `Userid` VARCHAR(45) NOT NULL DEFAULT '',
+  `userlog` VARCHAR(500) NOT NULL DEFAULT '',
+  `moredetails` JSON NOT NULL,
+  `time` DATETIME NOT NULL,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `leads` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `moredetails` JSON NOT NULL,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb3 COLLATE=utf8mb3_unicode_ci;
+
+CREATE TABLE `complaints` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `cust_id` VARCHAR(10) NULL,
+  `cust_name` VARCHAR(45) NULL,
+  `moredetails` JSON NULL,
+  `status` VARCHAR(20) NULL,
+  `dated` DATETIME NULL,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb3 COLLATE=utf8mb3_unicode_ci;
+
+CREATE TABLE `goodsreceipt` (
+  `account` VARCHAR(255) NOT NULL,
+  `Additional` DOUBLE NOT NULL,
+  `Alias` VARCHAR(255) NOT NULL,
+  `BillNo` VARCHAR(255) NOT NULL,
+  `InvNo` VARCHAR(45) NOT NULL,
+  `Cess` DOUBLE NOT NULL,
+  `Date` DATETIME NOT NULL,
+  `DDate` DATE NOT NULL,
+  `Discount` DOUBLE NOT NULL,
+  `exp` DATE NOT NULL,
+  `intersate` VARCHAR(255) NOT NULL,
+  `InvId` INT NOT NULL,
+  `ItemBuyingPrice` DOUBLE NOT NULL,
+  `ItemBuyingPricectn` DOUBLE NOT NULL,
+  `Itemname` VARCHAR(500) NOT NULL,
+  `ItemSellingPrice` DOUBLE NOT NULL,
+  `ItemSellingPricectn` DOUBLE NOT NULL,
+  `mfg` DATE NOT NULL,
+  `Qty` DOUBLE NOT NULL,
+  `SDate` DATE NOT NULL,
+  `slno` INT NOT NULL,
+  `Supplier` VARCHAR(255) NOT NULL,
+  `Tax` DOUBLE NOT NULL,
+  `TotalPrice` DOUBLE NOT NULL,
+  `Tx` VARCHAR(255) NOT NULL,
+  `uid` VARCHAR(255) NOT NULL,
+  `moredetails` JSON NOT NULL,
+  `SupplierId` VARCHAR(255) NOT NULL,
+  `mrp` DOUBLE NOT NULL,
+  `itemDiscount` DOUBLE NOT NULL,
+  `free` DOUBLE NOT NULL,
+  `Notes` VARCHAR(400) NOT NULL
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `pelbevan_pref` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `mode` VARCHAR(45) NOT NULL,
+  `moredetails` JSON NOT NULL,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb3 COLLATE=utf8mb3_bin;
+
+CREATE TABLE `jobcard` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `moredetails` JSON NOT NULL,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb3 COLLATE=utf8mb3_bin;
+
+CREATE TABLE `staff_workflow` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `moredetails` JSON NOT NULL,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb3 COLLATE=utf8mb3_unicode_ci;
+
+CREATE TABLE `itemvariant` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `mode` VARCHAR(45) NOT NULL,
+  `refno` VARCHAR(45) NOT NULL,
+  `moredetails` JSON NOT NULL,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `stocktransferv2` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `mode` VARCHAR(45) NOT NULL,
+  `moredetails` JSON NOT NULL,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `purchaserequesition` (
+  `slno` INT NOT NULL AUTO_INCREMENT,
+  `Date` DATE NOT NULL,
+  `PurchaseReqNo` VARCHAR(250) NOT NULL,
+  `uid` VARCHAR(100) NOT NULL,
+  `Itemname` VARCHAR(500) NOT NULL,
+  `Qty` DOUBLE NOT NULL,
+  `moredetails` JSON NULL,
+  `Supplier` VARCHAR(250) NOT NULL DEFAULT '',
+  `SupplierId` VARCHAR(45) NOT NULL DEFAULT '',
+  PRIMARY KEY (`slno`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `centralsyncactivity` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `sync_id` INT NOT NULL,
+  `sincamob_id` VARCHAR(20) NOT NULL,
+  `sincamob_name` VARCHAR(100) NOT NULL,
+  `sincamob_branch_id` VARCHAR(50) NOT NULL,
+  `central_sync_id` VARCHAR(20) NOT NULL,
+  `central_table` VARCHAR(30) NOT NULL,
+  `sync_mode` VARCHAR(50) NOT NULL,
+  `sync_data` JSON NOT NULL,
+  `sync_time` DATETIME NOT NULL,
+  `user` VARCHAR(20) NOT NULL,
+  `status` VARCHAR(20) NOT NULL,
+  `status_change` DATETIME NOT NULL,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `stock_available` (
+  `uid` VARCHAR(36) NOT NULL,
+  `loc_id` VARCHAR(36) NOT NULL,
+  `variant_id` VARCHAR(36) NOT NULL,
+  `batch_id` VARCHAR(36) NOT NULL,
+  `stock_in` DOUBLE NOT NULL DEFAULT 0,
+  `stock_out` DOUBLE NOT NULL DEFAULT 0,
+  `stock_actual` DOUBLE AS (`stock_in` - `stock_out`) STORED,
+  `stock_in_hold` DOUBLE NOT NULL DEFAULT 0,
+  `stock_out_hold` DOUBLE NOT NULL DEFAULT 0,
+  `stock_forecast` DOUBLE AS (`stock_actual` + `stock_in_hold` - `stock_out_hold`) STORED,
+  `last_updated` VARCHAR(11),
+  PRIMARY KEY (`uid`, `loc_id`, `variant_id`, `batch_id`),
+  KEY `idx_stock` (`loc_id`, `variant_id`, `batch_id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `batches` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `batch_id` VARCHAR(36) NOT NULL,
+  `uid` INT NOT NULL,
+  `ref_no` VARCHAR(45) NOT NULL,
+  `table_name` VARCHAR(45) NOT NULL,
+  `mode` VARCHAR(45) NOT NULL,
+  `batchno` VARCHAR(45) NOT NULL,
+  `mfg` DATETIME NULL,
+  `exp` DATETIME NULL,
+  `reminder_date` DATETIME NULL,
+  `stockin` DOUBLE NOT NULL DEFAULT 0,
+  `stockout` DOUBLE NOT NULL DEFAULT 0,
+  `status` VARCHAR(20) NOT NULL,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `account_balance` (
+  `acc_id` VARCHAR(36) NOT NULL,
+  `cost_centre` VARCHAR(128) NOT NULL DEFAULT '',
+  `loc_id` VARCHAR(65) NOT NULL DEFAULT '',
+  `debit_total` DOUBLE NOT NULL DEFAULT 0,
+  `credit_total` DOUBLE NOT NULL DEFAULT 0,
+  `current_balance` DOUBLE AS (`debit_total` - `credit_total`) STORED,
+  `forecast_debit` DOUBLE NOT NULL DEFAULT 0,
+  `forecast_credit` DOUBLE NOT NULL DEFAULT 0,
+  `forecasted_balance` DOUBLE AS (`current_balance` + `forecast_debit` - `forecast_credit`) STORED,
+  `next_recheck_epoch` VARCHAR(20) NOT NULL DEFAULT '',
+  `last_updated` VARCHAR(11) NOT NULL DEFAULT '',
+  PRIMARY KEY (`acc_id`, `cost_centre`, `loc_id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb3 COLLATE=utf8mb3_unicode_ci;
+
+CREATE TABLE `shift_master` (
+  `id` INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  `name` VARCHAR(100) NOT NULL,
+  `start_time` TIME NOT NULL DEFAULT '09:00:00',
+  `end_time` TIME NOT NULL DEFAULT '18:00:00',
+  `break_minutes` INT NOT NULL DEFAULT 60,
+  `is_overnight` TINYINT(1) NOT NULL DEFAULT 0,
+  `work_days` VARCHAR(100) NOT NULL DEFAULT 'Mon,Tue,Wed,Thu,Fri',
+  `status` VARCHAR(20) NOT NULL DEFAULT 'Active',
+  `moredetails` JSON
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `staff_wage_config` (
+  `id` INT NOT NULL AUTO_INCREMENT PRIMARY KEY,
+  `staff_id` VARCHAR(45) NOT NULL,
+  `wage_type` VARCHAR(30) NOT NULL DEFAULT 'Monthly',
+  `rate` DOUBLE NOT NULL DEFAULT 0,
+  `overtime_rate` DOUBLE NOT NULL DEFAULT 0,
+  `overtime_multiplier` DOUBLE NOT NULL DEFAULT 1.5,
+  `effective_from` DATE NOT NULL,
+  `effective_to` DATE,
+  `moredetails` JSON
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `activities` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `moredetails` JSON NOT NULL,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb3 COLLATE=utf8mb3_unicode_ci;
+
+CREATE TABLE `deals` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `moredetails` JSON NOT NULL,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb3 COLLATE=utf8mb3_unicode_ci;
+
+CREATE TABLE `message_templates` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `moredetails` JSON NOT NULL,
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb3 COLLATE=utf8mb3_unicode_ci;
+
+CREATE TABLE `offers` (
+  `id` INT AUTO_INCREMENT PRIMARY KEY,
+  `OfferName` VARCHAR(255) NOT NULL,
+  `moredetails` JSON,
+  `IsActive` BOOLEAN DEFAULT TRUE,
+  `CreatedDate` DATETIME DEFAULT CURRENT_TIMESTAMP,
+  `UpdatedDate` DATETIME DEFAULT CURRENT_TIMESTAMP ON UPDATE CURRENT_TIMESTAMP,
+  INDEX `idx_OfferName` (`OfferName`),
+  INDEX `idx_IsActive` (`IsActive`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `galnorio_inbox` (
+  `id` BIGINT NOT NULL AUTO_INCREMENT,
+  `event_id` VARCHAR(64) NOT NULL,
+  `entity_type` VARCHAR(32) NOT NULL,
+  `entity_id` VARCHAR(64) NOT NULL,
+  `status` VARCHAR(16) NOT NULL DEFAULT 'NEW',
+  `received_at` DATETIME NOT NULL,
+  `moredetails` JSON NOT NULL,
+  PRIMARY KEY (`id`),
+  UNIQUE KEY `uq_galnorio_event` (`event_id`),
+  KEY `ix_galnorio_entity` (`entity_type`, `entity_id`),
+  KEY `ix_galnorio_status` (`status`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
+CREATE TABLE `attendance_logs` (
+  `id` BIGINT NOT NULL AUTO_INCREMENT,
+  `attendance_id` VARCHAR(45) NOT NULL DEFAULT '',
+  `staff_id` VARCHAR(45) NOT NULL,
+  `punch_time` DATETIME NOT NULL,
+  `in_out` TINYINT NOT NULL DEFAULT 0,
+  `machine_id` INT NOT NULL DEFAULT 0,
+  `source` VARCHAR(30) NOT NULL DEFAULT 'Biometric',
+  PRIMARY KEY (`id`),
+  UNIQUE KEY `uk_staff_punch` (`staff_id`, `punch_time`),
+  INDEX `idx_al_attendance` (`attendance_id`),
+  INDEX `idx_al_staff_time` (`staff_id`, `punch_time`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb3 COLLATE=utf8mb3_unicode_ci;
+
+CREATE TABLE `cost_centres` (
+  `id` VARCHAR(45) NOT NULL,
+  `name` VARCHAR(200) NOT NULL,
+  `description` VARCHAR(500) NOT NULL DEFAULT '',
+  `parent_id` VARCHAR(45) NULL DEFAULT NULL,
+  `status` VARCHAR(20) NOT NULL DEFAULT 'active',
+  PRIMARY KEY (`id`),
+  INDEX `idx_cc_parent` (`parent_id`),
+  CONSTRAINT `fk_cc_parent` FOREIGN KEY (`parent_id`) REFERENCES `cost_centres` (`id`) ON DELETE RESTRICT ON UPDATE CASCADE
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb3 COLLATE=utf8mb3_unicode_ci;
+
+-- Rows the code reads but never writes on a new database: the schema version, the counters row,
+-- and the rows PelbeVanUpdates inserted up to the seeded version.
+INSERT INTO `update` (`Date`, `version`, `min_build`) VALUES ('02-06-2026', '5.2.0.74', 23);
+INSERT INTO `invoiceno` (`global_pref`) VALUES ('');
+INSERT INTO `accounts` (`id`, `AccountName`, `Alias`, `Group`, `Address`, `Address1`, `Opening`, `subGroup`, `taxble`, `TaxRegNo`, `OpDate`, `moredetails`) VALUES ('-3', 'Counter Expenses', '', '15', '', '', '0', '168', 'False', '', '2022-03-05', '{}'), ('-4', 'Round off', 'Round off', '15', '', '', '0', '165', 'False', '', '0001-01-01', '{}'), ('-5', 'Local Purchase', 'Local Purchase', '6', '', '', '0', '46', 'False', '', '0001-01-01', '{}'), ('-8', 'Discount Allowed', 'Discount Allowed', '14', '', '', '0', '143', 'False', '', '0001-01-01', '{}'), ('-9', 'Discount Received', 'Discount Received', '12', '', '', '0', '110', 'False', '', '0001-01-01', '{}');
+INSERT INTO `shift_master` (`name`, `start_time`, `end_time`, `break_minutes`, `work_days`) VALUES ('General Shift', '09:00:00', '18:00:00', 60, 'Mon,Tue,Wed,Thu,Fri');

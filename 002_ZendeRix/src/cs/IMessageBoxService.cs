@@ -1,0 +1,44 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using ZendeRix.Constants;
+
+namespace ZendeRix.cs
+{
+    /// <summary>
+    /// The message boxes and toasts of the running app (MessageBox2 holds the registered one).
+    /// The members with a body pass on to the basic ones unless the app gives its own.
+    /// </summary>
+    public interface IMessageBoxService
+    {
+        void Show(string message, string title);
+        void ShowE(string msg, string Head = "", int timeInSeconds = 2);
+        void ShowS(string msg, string Head = "", int timeInSeconds = 2);
+        void ShowN(string msg, string Head = "", int timeInSeconds = 2);
+        void ShowI(string msg, string Head = "", int timeInSeconds = 2);
+        void Alert(string msg, string title, MessageType messageType);
+
+        /// <summary>Shown only when the Debug setting is on.</summary>
+        void Debug(string msg, string Head = "");
+
+        Task<MessageBoxResult> ShowMD(string msg, string Head = "", MessageBoxButton messageBoxButton = MessageBoxButton.OK, MessageBoxImage icon = MessageBoxImage.None, bool ShowCopyBtn = false);
+
+        /// <summary>Asks for one of the listed values or a typed one; null when cancelled.</summary>
+        Task<string> ShowOptions(List<string> list, bool ValueMandatory, bool showTextField, string msg, string Head = "");
+
+        void EInvoiceNotify(object c);
+
+        /// <summary>A yes/no (or other buttons) question.</summary>
+        Task<MessageBoxResult> ShowQuestion(string msg, string Head = "", MessageBoxButton buttons = MessageBoxButton.YesNo)
+            => ShowMD(msg, Head, buttons, MessageBoxImage.Question);
+
+        void Success(string msg) => ShowS(msg);
+
+        /// <summary>Shows a user control as a dialog over the owner window (null: the main window).</summary>
+        Task CustomDialog(object content, object owner = null);
+
+        void AlertZomato() => Alert("New Zomato order", "Zomato", MessageType.Notification);
+
+        void AlertSwiggy() => Alert("New Swiggy order", "Swiggy", MessageType.Notification);
+    }
+}
