@@ -9,7 +9,7 @@ if ! command -v mariadbd >/dev/null 2>&1 && ! command -v mysqld >/dev/null 2>&1;
 fi
 if command -v mariadb-admin >/dev/null 2>&1 && ! mariadb-admin ping >/dev/null 2>&1; then
   mkdir -p /run/mysqld && chown mysql:mysql /run/mysqld 2>/dev/null || true
-  (mysqld_safe --bind-address=127.0.0.1 --port=3306 >/tmp/mariadb.log 2>&1 &)
+  (mysqld_safe --bind-address=127.0.0.1 --port=3306 --skip-name-resolve >/tmp/mariadb.log 2>&1 &)
   for _ in $(seq 1 60); do mariadb-admin ping >/dev/null 2>&1 && break; sleep 1; done
 fi
 if command -v mariadb >/dev/null 2>&1; then

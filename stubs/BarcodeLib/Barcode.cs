@@ -177,10 +177,19 @@ namespace BarcodeStandard
                     break;
                 case Type.Ean8: format = BarcodeFormat.EAN_8; break;
                 case Type.Itf14:
-                case Type.Interleaved2Of5: format = BarcodeFormat.ITF; break;
+                    // 13 digits get their check digit; ITF-14 is 14 digits.
+                    format = BarcodeFormat.ITF;
+                    content = data.Length == 13 ? data + Mod10(data, 3, 1) : data;
+                    break;
+                case Type.Interleaved2Of5:
+                    // Digits are encoded in pairs, so an odd count gets a leading zero.
+                    format = BarcodeFormat.ITF;
+                    content = data.Length % 2 == 1 ? "0" + data : data;
+                    break;
                 case Type.Interleaved2Of5Mod10:
                     format = BarcodeFormat.ITF;
                     content = data + Mod10(data, 3, 1);
+                    if (content.Length % 2 == 1) content = "0" + content;
                     break;
                 case Type.Codabar: format = BarcodeFormat.CODABAR; break;
                 case Type.Code39:

@@ -6,10 +6,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Net.Sockets;
 using ZendeRix.cs;
-using ZendeRix.eInvoice;
-using ZendeRix.Helpers;
 using ZendeRix.Models;
-using ZendeRix.Tax;
 
 namespace ZendeRix.Helper
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
+using static ZendeRix.Models.ItemsModel;
 
 namespace ZendeRix.Models
 {

@@ -3,6 +3,7 @@ using ZendeRix.cs;
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using static ZendeRix.Models.ItemsModel;
 
 namespace ZendeRix.Models
 {

@@ -7,6 +7,7 @@ using System.Runtime.CompilerServices;
 using ZendeRix.cs;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
+using static ZendeRix.Models.ItemsModel;
 
 namespace ZendeRix.Models
 {

@@ -149,6 +149,12 @@ namespace ZendeRix.Models
         }
     }
 
+    /// <summary>The menu entries the user opens most, each with its use count (MenuDatas.ai).</summary>
+    public class MenuAiList
+    {
+        public List<MenuDatas> MostUsed { get; set; } = new();
+    }
+
     /// <summary>The menu catalogue and the helpers the menu pages share.</summary>
     public static class MenuList
     {

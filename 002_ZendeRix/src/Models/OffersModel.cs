@@ -4,6 +4,7 @@ using System.Net.NetworkInformation;
 using System.ComponentModel;
 using Newtonsoft.Json;
 using System.Collections.ObjectModel;
+using static ZendeRix.Models.ItemsModel;
 
 
 namespace ZendeRix.Models

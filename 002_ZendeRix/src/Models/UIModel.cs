@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using static ZendeRix.Models.ItemsModel;
 
 namespace ZendeRix.Models
 {

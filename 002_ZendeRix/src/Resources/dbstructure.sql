@@ -357,6 +357,8 @@ CREATE TABLE `invoiceno` (
   `contra` INT NOT NULL DEFAULT 100000,
   `journal` INT NOT NULL DEFAULT 100000,
   `expense` INT NOT NULL DEFAULT 1000,
+  `attendance` INT NOT NULL DEFAULT 100000,
+  `costcentre` INT NOT NULL DEFAULT 0,
   UNIQUE KEY `uk_global_pref` (`global_pref`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
 
@@ -1179,6 +1181,34 @@ CREATE TABLE `cost_centres` (
   INDEX `idx_cc_parent` (`parent_id`),
   CONSTRAINT `fk_cc_parent` FOREIGN KEY (`parent_id`) REFERENCES `cost_centres` (`id`) ON DELETE RESTRICT ON UPDATE CASCADE
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb3 COLLATE=utf8mb3_unicode_ci;
+
+-- Used by the tailoring work-order page (001 tailoringworkorder.xaml.cs); no model, nothing creates it.
+CREATE TABLE `tailoringworkorder` (
+  `id` INT NOT NULL AUTO_INCREMENT,
+  `Shonlder` VARCHAR(45) NOT NULL DEFAULT '',
+  `Round_shoulder` VARCHAR(45) NOT NULL DEFAULT '',
+  `Font_figure` VARCHAR(45) NOT NULL DEFAULT '',
+  `Centre_point` VARCHAR(45) NOT NULL DEFAULT '',
+  `Bust point` VARCHAR(45) NOT NULL DEFAULT '',
+  `Back_figure` VARCHAR(45) NOT NULL DEFAULT '',
+  `Bust` VARCHAR(45) NOT NULL DEFAULT '',
+  `Bust_distance` VARCHAR(45) NOT NULL DEFAULT '',
+  `Centre_back` VARCHAR(45) NOT NULL DEFAULT '',
+  `Waist` VARCHAR(45) NOT NULL DEFAULT '',
+  `Bust tube` VARCHAR(45) NOT NULL DEFAULT '',
+  `Armhole` VARCHAR(45) NOT NULL DEFAULT '',
+  `Hips` VARCHAR(45) NOT NULL DEFAULT '',
+  `Front neck` VARCHAR(45) NOT NULL DEFAULT '',
+  `Back neck` VARCHAR(45) NOT NULL DEFAULT '',
+  `Full_length` VARCHAR(45) NOT NULL DEFAULT '',
+  `Sleeves_lenth` VARCHAR(45) NOT NULL DEFAULT '',
+  `Other` VARCHAR(45) NOT NULL DEFAULT '',
+  `Empaire` VARCHAR(45) NOT NULL DEFAULT '',
+  `Round_empaire` VARCHAR(45) NOT NULL DEFAULT '',
+  `Client_request_Note` VARCHAR(500) NOT NULL DEFAULT '',
+  `invoiceno` VARCHAR(45) NOT NULL DEFAULT '',
+  PRIMARY KEY (`id`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
 
 -- Rows the code reads but never writes on a new database: the schema version, the counters row,
 -- and the rows PelbeVanUpdates inserted up to the seeded version.

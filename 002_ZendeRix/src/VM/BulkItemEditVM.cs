@@ -8,6 +8,7 @@ using System.Data;
 using System.IO;
 using Newtonsoft.Json;
 using ZendeRix.Models;
+using ZendeRix.VM.Stock;
 
 namespace ZendeRix.VM;
 /// <summary>

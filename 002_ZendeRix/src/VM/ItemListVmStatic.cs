@@ -1,6 +1,3 @@
-using ZendeRix.AppDataObject;
-using PelbeVanProVM;
-using PelbeVanProVM.AppModel;
 
 namespace ZendeRix.VM;
 

@@ -1,6 +1,5 @@
 using static ZendeRix.Models.InvetoryModel;
 using ZendeRix.Models.ShopConfig;
-using ZendeRix.VM.Customer;
 using ZendeRix.VM.Purchase;
 using CommunityToolkit.Mvvm.Input;
 using Newtonsoft.Json;

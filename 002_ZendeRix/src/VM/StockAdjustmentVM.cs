@@ -1,4 +1,4 @@
-using SincAhelper1;
+using ZendeRix.VM.Purchase;
 using ZendeRix.Constants;
 using ZendeRix.cs;
 using ZendeRix.Models;

@@ -1,4 +1,3 @@
-using SincAhelper1;
 using ZendeRix.cs;
 using ZendeRix.Models;
 using static ZendeRix.Models.ItemsModel;

@@ -1,6 +1,5 @@
 using ZendeRix.Models;
 using ZendeRix.Models.Ledgers.Reports.Helper.Stock;
-using ZendeRix.Services;
 
 namespace ZendeRix.VM
 {

@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Views.CashBank;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

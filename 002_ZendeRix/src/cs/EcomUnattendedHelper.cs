@@ -1,7 +1,7 @@
 using System.Collections.ObjectModel;
 using ZendeRix.Constants;
-using ZendeRix.Models.SwiggyModel;
-using ZendeRix.Models.Zomato;
+using static ZendeRix.Models.SwiggyModel;
+using static ZendeRix.Models.Zomato;
 using Newtonsoft.Json.Linq;
 using System.Data;
 

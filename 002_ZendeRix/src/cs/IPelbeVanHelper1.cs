@@ -79,8 +79,5 @@ namespace ZendeRix.cs
     
     void OpenCustomerAdd(string custId = "", string prefill = "");
 
-    Task OpenWebload(EcomWebLoads ecom);
-
-    void ResetCustomerDisplayData(InvoiceMainDatas invoiceMain);
 }
 }

@@ -1,4 +1,4 @@
-using ZendeRix.Models.InvetoryModel;
+using static ZendeRix.Models.InvetoryModel;
 using ZendeRix.VM;
 using System.Collections.Generic;
 using ZendeRix.Models;
@@ -44,21 +44,10 @@ namespace ZendeRix.cs
 
         /// <summary>Open the per-item purchase-history window.</summary>
         void OpenPurchaseHistoryWindow(string itemId, string itemName);
-    
-    Task ViewGoodsReceiptWindow(InvetoryList ReceiptNote);
 
 
-    void ShowSavePurchaseReturn(PurchaseReturnVM vm);
 
 
-    void OpenVariantWindow(InventoryVM inventoryVM, InventoryData data);
 
-
-    void OpenAdditionalDiscount(InventoryVM inventoryVM, InventoryData data);
-
-
-    void ShowRightSideMenu(InventoryVM inventoryVM);
-
-    void ShowInventorySettings(InventoryVM inventoryVM);
 }
 }

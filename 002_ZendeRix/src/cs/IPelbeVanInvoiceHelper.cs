@@ -2,7 +2,7 @@ using ZendeRix.Constants;
 using ZendeRix.Helper.Geidea;
 using ZendeRix.Models;
 using ZendeRix.Models.SalesModel;
-using ZendeRix.Models.Zomato;
+using static ZendeRix.Models.Zomato;
 using ZendeRix.VM;
 using ZendeRix.VM.Sales;
 using System.Threading.Tasks;

@@ -18,6 +18,5 @@ namespace ZendeRix.cs
         void OpenEmployeeStatusAdd();
     
 
-    void OpenWorkFlowAdd(VM.Hrm.WorkFlowAddVM VM);
 }
 }

@@ -1,5 +1,5 @@
-using ZendeRix.Models.BarcodeModel;
-using ZendeRix.Models.PrintDesignModel;
+using static ZendeRix.Models.BarcodeModel;
+using static ZendeRix.Models.PrintDesignModel;
 using System.Data;
 using System.Threading.Tasks;
 
@@ -19,10 +19,5 @@ namespace ZendeRix.cs
         /// </summary>
         Task PrintPDFBytes(byte[] pdfBytes, string Printer = "", PrintModelList printModelList = null);
     
-    /// <summary>
-    /// NoPrint defaults to false; dt1 is required here, unlike the nullable tables of the async
-    /// variant.
-    /// </summary>
-    Task PrintBarcodeDocAll_OLDMETHOD(string json, string Printer, System.Data.DataTable dt1, bool NoPrint = false);
 }
 }

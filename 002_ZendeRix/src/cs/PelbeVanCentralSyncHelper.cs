@@ -1,13 +1,12 @@
 using MySqlConnector;
-using ZendeRix.Models.ItemsModel;
-using ZendeRix.Models.SupplierModel;
+using static ZendeRix.Models.ItemsModel;
+using static ZendeRix.Models.SupplierModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using DeviceId;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using RestSharp;
 using ZendeRix.Constants;
-using ZendeRix.Models.MySqlModel.SqlQuery;
 using ZendeRix.Models.Sealed;
 using ZendeRix.Models;
 using ZendeRix.Models.SalesModel;
@@ -2865,44 +2864,4 @@ public class PelbeVanCentralSyncHelper : ObservableObject {
         }
 
 
-        public static async Task GetBranches(LocationListModel _locations)
-        {
-            CentralSyncResponseModel? response = await RestCentralPost("getbranches", new { _table = "Branches" });
-            if (response == null)
-            {
-                return;
-            }
-            if (!response.success)
-            {
-                return;
-            }
-            if (response.branches == null)
-            {
-                return;
-            }
-            if (!response.branches.Any())
-            {
-                return;
-            }
-            foreach (var _branch in response.branches)
-            {
-                // Only branches whose branch_id is not already a SystemId are added. They are
-                // marked new and flagged for central sync, and existing entries are left
-                // unchanged.
-                if (!_locations.locations.Any(x => x.SystemId == _branch.branch_id))
-                {
-                    _locations.locations.Add(new LocationModel
-                    {
-                        IsNew = true,
-                        Location = _branch.Name,
-                        SystemId = _branch.branch_id,
-                        locationMore = new LocationMoreModel
-                        {
-                            CentralSync = true,
-                        }
-                    });
-                }
-            }
-            _locations.OnActiveLocationsChanged();
-        }
 }

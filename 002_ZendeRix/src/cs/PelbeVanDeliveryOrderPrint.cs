@@ -2,9 +2,8 @@ using System.Data;
 using System.Globalization;
 using MySqlConnector;
 using Newtonsoft.Json;
-using ZendeRix.Models.PrintDesignModel;
-using ZendeRix.Models.Products;
-using ZendeRix.Models.Sales;
+using static ZendeRix.Models.PrintDesignModel;
+using static ZendeRix.Models.Sales;
 
 namespace ZendeRix.cs;
 

@@ -1,4 +1,3 @@
-using ZendeRix.ViewModels;
 using System;
 using System.Threading.Tasks;
 

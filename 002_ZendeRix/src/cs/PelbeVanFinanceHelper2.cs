@@ -1,9 +1,8 @@
 using MySqlConnector;
 using Newtonsoft.Json.Linq;
 using ZendeRix.Constants;
-using ZendeRix.Interfaces;
 using ZendeRix.Models;
-using ZendeRix.Models.JournalModels;
+using static ZendeRix.Models.JournalModels;
 using ZendeRix.Models.Sealed;
 using System.Data;
 using static ZendeRix.Models.LargeQueryModel;

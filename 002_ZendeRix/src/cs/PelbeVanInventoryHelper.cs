@@ -2,53 +2,41 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using ZendeRix.Models.Sealed.PurchaseClasses;
+using static ZendeRix.Models.Sealed.PurchaseClasses;
 using CollectionsGeneric = System.Collections.Generic;
 using CollectionsObjectModel = System.Collections.ObjectModel;
 using ZendeRix;
 using ZendeRix.Models.SalesModel;
-using ZendeRix.Models.SupplierModel;
-using ZendeRix.Models.ItemsModel;
+using static ZendeRix.Models.SupplierModel;
+using static ZendeRix.Models.ItemsModel;
 using CommunityToolkit.Mvvm.Input;
-using ZendeRix.VM.ToTse;
 using System.Text;
 using System.Threading;
-using static ZendeRix.CommonControlsHelper;
 using static System.Net.Mime.MediaTypeNames;
 using static ZendeRix.cs.PelbeVanHelper1;
 using MySqlConnector;
 using System.Collections.Concurrent;
-using static ZendeRix.Constants;
-using ZendeRix.Models.AccountsModel;
+using ZendeRix.Constants;
+using static ZendeRix.Models.AccountsModel;
 using ZendeRix.cs;
 using Telegram.Bot.Types;
-using ZendeRix.Models.LPO_Dclaration;
 using System.Runtime.ExceptionServices;
-using ZendeRix.Models.Cart;
-using ZendeRix.Sinc.Utils;
 using ClosedXML.Excel;
-using ZendeRix.Models.CommonModel;
-using static ZendeRix.Constants.Constants;
-using static ZendeRix.PelbeVanBillHelper;
-using static ZendeRix.ZendeRixHelper;
-using static ZendeRix.PelbeVanItemHelper;
-using static ZendeRix.PelbeVanPartyHelper;
-using static ZendeRix.PelbeVanPrintHelper;
+using static ZendeRix.cs.ZendeRixHelper;
+using static ZendeRix.cs.PelbeVanItemHelper;
+using static ZendeRix.cs.PelbeVanPrintHelper;
 using CommunityToolkit.Mvvm.Messaging;
 using MySql.Data.MySqlClient;
 using Newtonsoft.Json;
 using ZendeRix.Constants;
 using ZendeRix.Models;
-using ZendeRix.Models.InvetoryModel;
+using static ZendeRix.Models.InvetoryModel;
 using ZendeRix.Models.Sealed;
 using System.Collections.ObjectModel;
 using System.Data;
 using System.Text.Json;
-using static Constant;
 using static ZendeRix.Models.ItemsModel;
 
-using static ZendeRix.Models.DesignationModel;
-using static ZendeRix.Models.UnitConversionModel;
 using ZendeRix.VM.Purchase;
 using ZendeRix.VM;
 
@@ -3699,7 +3687,7 @@ await _inventoryData.OnItemSelected(noVariants, true);
         /// stock, refreshes supplier balances, logs the save and can print. On success the input
         /// list is disposed, so callers must not use it after true.
         /// </summary>
-        public static async Task<bool> SaveGoodsReceipt(InvetoryModel.InvetoryList _invetorylist, bool printAfterSave = false)
+        private static async Task<bool> SaveGoodsReceiptCore(InvetoryModel.InvetoryList _invetorylist, bool printAfterSave = false)
         {
 
 

@@ -1,6 +1,6 @@
 using ZendeRix.Constants;
 using ZendeRix.Models;
-using ZendeRix.Models.OffersModel;
+using static ZendeRix.Models.OffersModel;
 using ZendeRix.Models.SalesModel;
 using ClosedXML.Excel;
 using System;

@@ -1,9 +1,8 @@
 using ZendeRix.Constants;
 using ZendeRix.Helper;
 using ZendeRix.Models;
-using ZendeRix.Models.PrintDataModel;
-using ZendeRix.Models.PrintDesignModel;
-using PelbeVanControls.ViewModels;
+using static ZendeRix.Models.PrintDataModel;
+using static ZendeRix.Models.PrintDesignModel;
 using System.Collections.Concurrent;
 using System.Data;
 using System.Dynamic;

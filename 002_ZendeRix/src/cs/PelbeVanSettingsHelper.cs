@@ -129,7 +129,7 @@ namespace ZendeRix.cs
             }
             catch (Exception _ex)
             {
-                ZendeRix.MessageBox2.GetService().ShowMD(_ex.Message, "", MessageBoxButton.OK, MessageBoxImage.None, false);
+                MessageBox2.GetService().ShowMD(_ex.Message, "", MessageBoxButton.OK, MessageBoxImage.None, false);
                 return null;
             }
         }
@@ -219,7 +219,7 @@ namespace ZendeRix.cs
                         await cmd.ExecuteNonQueryAsync();
                         // msg=true suppresses only the success box. Errors are always shown.
                         if (msg == false)
-                            ZendeRix.MessageBox2.GetService().ShowMD("DATABASE CREATED", "", MessageBoxButton.OK, MessageBoxImage.None, false);
+                            MessageBox2.GetService().ShowMD("DATABASE CREATED", "", MessageBoxButton.OK, MessageBoxImage.None, false);
                         return true;
                     }
                 }
@@ -229,7 +229,7 @@ namespace ZendeRix.cs
             catch (Exception _ex)
             {
 
-                ZendeRix.MessageBox2.GetService().ShowMD("Error : " + _ex.Message, "", MessageBoxButton.OK, MessageBoxImage.None, false);
+                MessageBox2.GetService().ShowMD("Error : " + _ex.Message, "", MessageBoxButton.OK, MessageBoxImage.None, false);
                
                 return false;
             }
@@ -278,7 +278,7 @@ namespace ZendeRix.cs
             }
             catch (Exception _ex)
             {
-                ZendeRix.MessageBox2.GetService().ShowMD(_ex.Message, "", MessageBoxButton.OK, MessageBoxImage.None, false);
+                MessageBox2.GetService().ShowMD(_ex.Message, "", MessageBoxButton.OK, MessageBoxImage.None, false);
                 return null;
             }
 
@@ -678,7 +678,7 @@ namespace ZendeRix.cs
             }
             catch (Exception _ex)
             {
-                ZendeRix.MessageBox2.GetService().ShowMD(_ex.Message, "", MessageBoxButton.OK, MessageBoxImage.None, false);
+                MessageBox2.GetService().ShowMD(_ex.Message, "", MessageBoxButton.OK, MessageBoxImage.None, false);
                 return false;
             }
         }
@@ -701,7 +701,7 @@ namespace ZendeRix.cs
             }
             catch (Exception _ex)
             {
-                ZendeRix.MessageBox2.GetService().ShowMD(_ex.Message, "", MessageBoxButton.OK, MessageBoxImage.None, false);
+                MessageBox2.GetService().ShowMD(_ex.Message, "", MessageBoxButton.OK, MessageBoxImage.None, false);
                 return false;
             }
         }
@@ -723,7 +723,7 @@ namespace ZendeRix.cs
             }
             catch (Exception _ex)
             {
-                ZendeRix.MessageBox2.GetService().ShowMD(_ex.Message, "", MessageBoxButton.OK, MessageBoxImage.None, false);
+                MessageBox2.GetService().ShowMD(_ex.Message, "", MessageBoxButton.OK, MessageBoxImage.None, false);
                 return false;
             }
         }
@@ -827,7 +827,7 @@ namespace ZendeRix.cs
             }
             catch (Exception e)
             {
-                ZendeRix.MessageBox2.GetService().ShowE(e.ToString());
+                MessageBox2.GetService().ShowE(e.ToString());
                 MessageBox2.GetService().Debug(e.ToString(), "");
                 // "" means the export failed. The error has already been shown.
                 return "";

@@ -5,8 +5,6 @@ using ZendeRix.cs;
 using System.Data.Common;
 using System.Text;
 using Newtonsoft.Json.Linq;
-using ZendeRix.cs.Models;
-using ZendeRix.cs.Models.Organisation;
 using System.Threading;
 using System;
 using System.Collections.Concurrent;
@@ -21,7 +19,6 @@ namespace ZendeRix.cs;
 public static partial class PelbeVanTransport {
 	// a dial always climbs, so a later reading below an earlier one is a keying error. The little slack is
 	// for rounding.
-	private const double Eps = 0.00001;
 
 	// the checks a trip must pass before it is saved or completed. Hard errors come first and stop the
 	// checking; warnings are only added once there are no errors.

@@ -4,8 +4,8 @@ using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using MySqlConnector;
-using static ZendeRix.PelbeVanDb;
-using static ZendeRix.PelbeVanTransport;
+using static ZendeRix.cs.PelbeVanDb;
+using static ZendeRix.cs.PelbeVanTransport;
 
 namespace ZendeRix.cs;
 

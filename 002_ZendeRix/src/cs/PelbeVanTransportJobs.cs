@@ -1,7 +1,6 @@
 using MySqlConnector;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using ZendeRix.OnlineOrders;
 using ZendeRix.Models;
 using System.Collections.Concurrent;
 using System.Globalization;
@@ -9,7 +8,6 @@ using System.IO.Compression;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
-using DAL;
 
 namespace ZendeRix.cs
 {

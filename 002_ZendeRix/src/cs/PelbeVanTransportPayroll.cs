@@ -1,5 +1,5 @@
 using MySqlConnector;
-using ZendeRix.Models.HrmModel;
+using static ZendeRix.Models.HrmModel;
 
 namespace ZendeRix.cs;
 

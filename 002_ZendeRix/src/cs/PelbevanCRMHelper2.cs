@@ -1,9 +1,5 @@
 using PdfSharp;
-using ZendeRix.Filters;
-using ZendeRix.Helpers.Crm;
-using ZendeRix.Models.Reports;
-using ZendeRix.Models.Sealed.CrmClasses;
-using ZendeRix.ViewModels;
+using static ZendeRix.Models.Sealed.CrmClasses;
 using System.IO;
 using System.Net.Http;
 using System.Numerics;
@@ -11,9 +7,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml.Serialization;
 using WooCommerceNET.WooCommerce.v3;
-using static ZendeRix.Models.CompanyModel;
-using static ZendeRix.Models.ProductionTaskModel;
-using static ZendeRix.VM.Report.StockQueryVM;
 using LeadStatus = ZendeRix.Models.LeadStatus;
 using System;
 using System.Linq;
@@ -29,10 +22,7 @@ using MySqlConnector;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ZendeRix.Models;
-using static ZendeRix.Models.VendorModel;
-using ZendeRix.Models.Api;
 using ZendeRix.Constants;
-using ZendeRix.Services;
 using ZendeRix.VM.Crm;
 
 namespace ZendeRix.cs
@@ -1062,27 +1052,5 @@ namespace ZendeRix.cs
 
         public PelbevanCRMHelper2() { }
     
-        /// <summary>
-        /// Deleting lead from Database
-        /// </summary>
-        /// <param name="id"></param>
-        /// <param name="callback"></param>
-        public static async void DeleteLead(string id, Action callback = null)
-        {
-            var _response = await MessageBox2.GetService().ShowMD("Are you sure want delete this?", "Confirm Deletion", MessageBoxButton.YesNo);
-            if (_response == MessageBoxResult.Yes)
-            {
-                try
-                {
-                    // The callback runs only after a confirmed and successful delete.
-                    await PelbeVanDb.MySQLWorkAsync("Delete FROM `leads` WHERE `id`='" + PelbeVanDb.MEs(id ?? "") + "';", "Deleted");
-                    callback?.Invoke();
-                }
-                catch (Exception ex)
-                {
-                    await MessageBox2.GetService().ShowMD(ex.Message);
-                }
-            }
-        }
 }
 }

@@ -12,7 +12,6 @@ using static ZendeRix.Models.HRMmoreDetails;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Newtonsoft.Json.Linq;
-using ZendeRix.HRM;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Management;
@@ -21,7 +20,6 @@ using System.Text;
 using static System.Net.Mime.MediaTypeNames;
 using System.Threading;
 using ClosedXML.Excel;
-using ZendeRix.cs.DatabaseServices;
 using StaffDb = ZendeRix.Models.HrmModel.StaffDb;
 using System.Data;
 using Telegram.Bot.Types.Enums;
@@ -29,12 +27,11 @@ using MySqlConnector;
 using Newtonsoft.Json;
 using ZendeRix.Constants;
 using ZendeRix.Models;
-using ZendeRix.Models.HrmModel;
+using static ZendeRix.Models.HrmModel;
 using ZendeRix.Models.SalesModel;
 using System.Data.Common;
 using ZendeRix.Models.Sealed;
-using ZendeRix.Models.Sealed.HrmClasses;
-using ZendeRix.Models.static_class;
+using static ZendeRix.Models.Sealed.HrmClasses;
 
 namespace ZendeRix.cs
 {

@@ -3,7 +3,7 @@ using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
 using ZendeRix.Models;
-using ZendeRix.Models.BarcodeModel;
+using static ZendeRix.Models.BarcodeModel;
 using ZendeRix.VM;
 
 namespace ZendeRix.cs

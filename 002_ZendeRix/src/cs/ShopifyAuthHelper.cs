@@ -3,7 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using RestSharp;
-using ZendeRix.Models.SettingsModel;
+using static ZendeRix.Models.SettingsModel;
 
 namespace ZendeRix.cs
 {

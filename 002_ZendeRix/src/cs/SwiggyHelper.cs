@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RestSharp;
 using ZendeRix.Constants;
-using ZendeRix.Helpers;
 using ZendeRix.Models;
 using System;
 using System.Reflection;

@@ -3,7 +3,6 @@ using RestSharp;
 using ZendeRix.Constants;
 using ZendeRix.Models;
 using ZendeRix.Models.Sealed;
-using ZendeRix.Models.VM;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,7 +1,6 @@
 using ClosedXML.Excel;
 using Microsoft.VisualBasic;
 using Newtonsoft.Json.Linq;
-using ZendeRix.UI;
 
 namespace ZendeRix.cs
 {

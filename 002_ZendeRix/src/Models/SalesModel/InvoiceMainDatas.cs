@@ -83,6 +83,7 @@ using ComboBox = System.Windows.Controls.ComboBox;
 using HorizontalAlignment = System.Windows.HorizontalAlignment;
 using KeyEventArgs = System.Windows.Input.KeyEventArgs;
 using MessageBox = System.Windows.MessageBox;
+using static ZendeRix.Models.ItemsModel;
 
 namespace ZendeRix.Models.SalesModel;
 

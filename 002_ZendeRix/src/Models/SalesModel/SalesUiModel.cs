@@ -6,6 +6,7 @@ using ZendeRix.Models.CartModel;
 using ZendeRix.Models.PayModel;
 using System.Collections.Generic;
 using System.Linq;
+using static ZendeRix.Models.ItemsModel;
 
 namespace ZendeRix.Models.SalesModel;
 

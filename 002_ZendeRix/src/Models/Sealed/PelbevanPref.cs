@@ -1,10 +1,11 @@
+global using PelbevanPref = ZendeRix.Models.Sealed.PelbevanPref;
 using System;
 using System.ComponentModel.DataAnnotations.Schema;
 namespace ZendeRix.Models.Sealed;
 
 /// <summary>Model for the <c>pelbevan_pref</c> table from PELBEVAN.sql.</summary>
 [Table("pelbevan_pref")]
-public sealed class PelbevanPref
+public sealed partial class PelbevanPref
 {
     [Column("id")]
     public int? Id { get; init; }

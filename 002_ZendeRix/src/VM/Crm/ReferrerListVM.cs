@@ -9,7 +9,6 @@ using ZendeRix.Models;
 using ZendeRix.Models.AgentModel;
 using ZendeRix.Models.Sealed;
 using ZendeRix.Properties;
-using ZendeRix.UI.Views.PelbevanControlUserContols.Crm;
 
 namespace ZendeRix.VM.Crm;
 

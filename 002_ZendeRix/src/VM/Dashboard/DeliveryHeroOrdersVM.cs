@@ -1,6 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using ZendeRix.BLL;
-using ZendeRix.BLL.Purchase;
 using ZendeRix.cs;
 using ZendeRix.Helper;
 using ZendeRix.Models;

@@ -8,7 +8,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using ZendeRix.cs;
 using ZendeRix.Helper;
 using ZendeRix.Models;
-using ZendeRix.UserControls;
 
 namespace ZendeRix.VM.Dashboard
 {

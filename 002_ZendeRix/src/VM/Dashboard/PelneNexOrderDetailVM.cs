@@ -1,4 +1,3 @@
-using ZendeRix.Controller;
 using ZendeRix.cs;
 using ZendeRix.Helper;
 using ZendeRix.Models;

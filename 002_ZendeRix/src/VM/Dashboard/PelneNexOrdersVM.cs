@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using ZendeRix.Constants;
 using ZendeRix.cs;
-using ZendeRix.Extensions;
 using ZendeRix.Helper;
 using ZendeRix.Helper.HtmlTemplates;
 using ZendeRix.Models;

@@ -1,4 +1,3 @@
-using ZendeRix.Menus;
 using ClosedXML.Excel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;

@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using static ZendeRix.cs.PelbeVanFixedAssets;
-using ZendeRix.Services;
 
 namespace ZendeRix.VM.Finance
 {

@@ -9,7 +9,6 @@ using ZendeRix.Constants;
 using ZendeRix.cs;
 using ZendeRix.Models;
 using ZendeRix.Models.Sealed;
-using ZendeRix.VM.Basics;
 using System.Collections.ObjectModel;
 using System.Linq;
 

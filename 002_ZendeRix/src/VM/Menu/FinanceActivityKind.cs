@@ -1,4 +1,3 @@
-using ZendeRix.DTO;
 
 namespace ZendeRix.VM.Menu
 {

@@ -6,7 +6,6 @@ using CommunityToolkit.Mvvm.Input;
 using RestSharp;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.VM.Authentication;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ClosedXML.Excel;

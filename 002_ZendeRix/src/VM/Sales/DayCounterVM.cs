@@ -12,9 +12,6 @@ using MySqlConnector;
 using Newtonsoft.Json;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Repositories.Interfaces.Masters;
-using ZendeRix.VM.Masters;
-using ZendeRix.VM.Pos;
 
 namespace ZendeRix.VM.Sales
 {

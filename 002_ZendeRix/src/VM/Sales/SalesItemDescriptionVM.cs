@@ -3,7 +3,6 @@ using ZendeRix.cs;
 using ZendeRix.Models;
 using static ZendeRix.Models.ItemsModel;
 using ZendeRix.Models.SalesModel;
-using ZendeRix.VM.Items;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;

@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using ZendeRix.ch;
 using ZendeRix.Models.MasterModels;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;

@@ -1,5 +1,4 @@
 using ZendeRix;
-using ZendeRix.ch;
 using ZendeRix.cs;
 using System.Text.Json;
 using System.Threading.Tasks;

@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using ZendeRix.ch;
 using ZendeRix.cs;
 using ZendeRix.Models;
 using ZendeRix.Models.SalesModel;

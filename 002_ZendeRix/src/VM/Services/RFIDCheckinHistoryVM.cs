@@ -1,3 +1,4 @@
+using ZendeRix.Models;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ZendeRix.Models.SalesModel;
 using ZendeRix.cs;

@@ -4,7 +4,6 @@ using ZendeRix.cs;
 using ZendeRix.Helper;
 using ZendeRix.Models;
 
-using ZendeRix.Services.IService;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -15,7 +15,6 @@ using ZendeRix.Properties.language;
 using static ZendeRix.Models.InvetoryModel;
 using static ZendeRix.Models.ItemsModel;
 using ZendeRix.Models.user;
-using ZendeRix.PreProductionResources; 
 using ZendeRix.Properties;
 using System.Collections.ObjectModel;
 namespace ZendeRix.VM.Stock

@@ -1,8 +1,6 @@
 using System;
 using ZendeRix.Models;
 using System.Collections.Generic;
-using ZendeRix.ReusableCode;
-using ZendeRix.VM.UOM;
 
 namespace ZendeRix.VM.Stock
 {

@@ -7,8 +7,6 @@ using static ZendeRix.Models.PProduction;
 using ZendeRix.Models.Sealed;
 using ZendeRix.Models.Sealed.StockClass;
 using ZendeRix.Models.VendoModel;
-using ZendeRix.Net.MyProtocols;
-using ZendeRix.Net.Views;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

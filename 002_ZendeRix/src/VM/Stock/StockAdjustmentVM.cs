@@ -4,13 +4,11 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Text.Json.Serialization;
 using ZendeRix.cs;
-using ZendeRix.FactoryInterface;
 using ZendeRix.Models;
 using static ZendeRix.Models.InvetoryModel;
 using static ZendeRix.Models.ItemsModel;
 using ZendeRix.VM.Common;
 using ZendeRix.VM.Purchase;
-using ZendeRix.VM.Widgets;
 using System.Windows.Input;
 namespace ZendeRix.VM.Stock;
 

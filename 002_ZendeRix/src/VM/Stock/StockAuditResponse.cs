@@ -1,5 +1,3 @@
-using ZendeRix.DAL.StockAudit;
-using ZendeRix.JsonConverts;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

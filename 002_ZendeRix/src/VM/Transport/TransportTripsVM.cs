@@ -12,7 +12,6 @@ using System.Diagnostics;
 using ClosedXML.Excel;
 using Microsoft.Win32;
 using DocumentFormat.OpenXml.Office2010.Excel;
-using ZendeRix.Controls;
 using ZendeRix.Helper;
 using System.Diagnostics.CodeAnalysis;
 using System.Collections.Concurrent;

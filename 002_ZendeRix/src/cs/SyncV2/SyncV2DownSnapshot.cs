@@ -7,7 +7,6 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using MySqlConnector;
-using ZendeRix.Sync;
 
 namespace ZendeRix.cs.SyncV2;
 

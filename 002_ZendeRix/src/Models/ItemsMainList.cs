@@ -1,0 +1,287 @@
+using ZendeRix.Constants;
+using ZendeRix.Models.Sealed;
+
+namespace ZendeRix.Models
+{
+    public partial class ItemsModel
+    {
+        private static readonly ItemsMainList _desktopItemList = new();
+
+        /// <summary>
+        /// The loaded items. A host request (the PWA server working for another outlet) reads that
+        /// outlet's list instead, as pushed through PelbevanPref.PushHostOverrides.
+        /// </summary>
+        public static ItemsMainList _itemList => PelbevanPref.ItemListOverride ?? _desktopItemList;
+
+        /// <summary>
+        /// The items held in memory, the active ones (offered for sale and not disabled) and the
+        /// search library built from them: one entry per barcode the counter can scan (the item
+        /// code, each child code, each variant code and each unit barcode).
+        /// </summary>
+        public class ItemsMainList : IDisposable
+        {
+            private readonly object _lock = new();
+
+            public List<ItemsMain> ItemList { get; set; } = new();
+            public List<ItemsMain> ItemListActive { get; set; } = new();
+            public List<ItemsSearchLibrary> ItemSearchList { get; set; } = new();
+
+            /// <summary>The scan library; the same entries as ItemSearchList.</summary>
+            public List<ItemsSearchLibrary> BarcodeList => ItemSearchList;
+
+            /// <summary>When the list was last loaded; null forces the next load to read all.</summary>
+            public DateTime? ItemUpdatedTime { get; set; }
+            public bool isItemsLoading { get; set; }
+
+            public ItemsMain GetItemByUid(string uid)
+            {
+                if (string.IsNullOrEmpty(uid)) return null;
+                lock (_lock) return ItemList.FirstOrDefault(x => x.uidx == uid);
+            }
+
+            /// <summary>Adds an item without checking for one with the same UID.</summary>
+            public void AddItemList(ItemsMain item)
+            {
+                if (item == null) return;
+                lock (_lock)
+                {
+                    ItemList.Add(item);
+                    AddSearchEntries(item);
+                    if (IsActive(item)) ItemListActive.Add(item);
+                }
+            }
+
+            /// <summary>Adds the item, or replaces the listed one with the same UID.</summary>
+            public void AddEditItems(ItemsMain item)
+            {
+                if (item == null) return;
+                lock (_lock)
+                {
+                    RemoveUnlocked(item.uidx);
+                    ItemList.Add(item);
+                    AddSearchEntries(item);
+                    if (IsActive(item)) ItemListActive.Add(item);
+                }
+            }
+
+            /// <summary>Same as AddEditItems; used after an item is stored.</summary>
+            public void AddOrReplace(ItemsMain item) => AddEditItems(item);
+
+            /// <summary>Removes the item and its search entries; false when it was not listed.</summary>
+            public bool RemoveItemList(ItemsMain item)
+            {
+                if (item == null) return false;
+                lock (_lock) return RemoveUnlocked(item.uidx);
+            }
+
+            private bool RemoveUnlocked(string uid)
+            {
+                if (string.IsNullOrEmpty(uid)) return false;
+                int removed = ItemList.RemoveAll(x => x.uidx == uid);
+                ItemListActive.RemoveAll(x => x.uidx == uid);
+                ItemSearchList.RemoveAll(x => x.UID == uid);
+                return removed > 0;
+            }
+
+            /// <summary>Rebuilds the active list and the search library from ItemList.</summary>
+            public void ReloadItemListActive()
+            {
+                lock (_lock)
+                {
+                    ItemListActive = ItemList.Where(IsActive).ToList();
+                    ItemSearchList = new List<ItemsSearchLibrary>();
+                    foreach (var item in ItemList) AddSearchEntries(item);
+                }
+            }
+
+            private static bool IsActive(ItemsMain item) => item.AllowSales && !item.IsDisable;
+
+            private void AddSearchEntries(ItemsMain item)
+            {
+                ItemSearchList.AddRange(ItemsSearchLibrary.FromItem(item));
+            }
+
+            /// <summary>Items of a restaurant POS category (and sub category) that can be sold.</summary>
+            private IEnumerable<ItemsMain> RestaurantPosCategory(string category, string mainCategory)
+                => ItemListActive.Where(a => a.Category == category && a.main == (mainCategory ?? "") && !(a.moredetails?.isChild ?? false));
+
+            public int GetRestaurantPosCategoryTotalCount(string category, string mainCategory, CancellationToken token)
+            {
+                token.ThrowIfCancellationRequested();
+                lock (_lock) return RestaurantPosCategory(category, mainCategory).Count();
+            }
+
+            public List<ItemsMain> GetRestaurantPosCategoryItemsPage(string category, string mainCategory, int skip, int take, CancellationToken token)
+            {
+                token.ThrowIfCancellationRequested();
+                lock (_lock) return RestaurantPosCategory(category, mainCategory).Skip(skip).Take(take).ToList();
+            }
+
+            public void Dispose()
+            {
+                lock (_lock)
+                {
+                    ItemList.Clear();
+                    ItemListActive.Clear();
+                    ItemSearchList.Clear();
+                }
+            }
+        }
+
+        /// <summary>
+        /// One scannable entry of an item: the item itself (IsMain), a child code, a variant, a
+        /// unit of measure or a batch, with the barcode that finds it.
+        /// </summary>
+        public class ItemsSearchLibrary
+        {
+            public string UID { get; set; } = "";
+            public string Name { get; set; } = "";
+            public string NameAli { get; set; } = "";
+            public string SubName { get; set; } = "";
+            public string Barcode { get; set; } = "";
+            public string HSN { get; set; } = "";
+            public ItemsType porc { get; set; } = ItemsType.goods;
+            public ItemsMain Item { get; set; }
+            public bool IsMain { get; set; }
+            public bool IsChild { get; set; }
+            public CodeAdv Child { get; set; }
+            public bool IsVariant { get; set; }
+            public ItemMoreVariant Variant { get; set; }
+            public bool IsUOM { get; set; }
+            public UoMValue UOM { get; set; }
+            public bool IsBatch { get; set; }
+            public BatchDetails Batch { get; set; }
+            public bool IsService { get; set; }
+            public bool isBOM { get; set; }
+            public bool IsSelected { get; set; }
+            public double Stock { get; set; }
+            public bool HasBarcode => !string.IsNullOrEmpty(Barcode);
+            public more_details moredetails => Item?.moredetails;
+
+            /// <summary>The entries of one item: itself, its child codes, variants and units.</summary>
+            public static List<ItemsSearchLibrary> FromItem(ItemsMain item)
+            {
+                var list = new List<ItemsSearchLibrary>();
+                if (item == null) return list;
+                var md = item.moredetails ?? new more_details();
+                ItemsSearchLibrary Entry(string name, string barcode) => new()
+                {
+                    UID = item.uidx,
+                    Name = name,
+                    NameAli = item.NameAli,
+                    HSN = item.NameAli,
+                    Barcode = barcode ?? "",
+                    porc = item.porc,
+                    Item = item,
+                    IsService = md.isService || item.porc == ItemsType.service,
+                    isBOM = md.prdmore != null && md.prdmore.Any(),
+                };
+                var main = Entry(item.Name, item.code);
+                main.IsMain = true;
+                list.Add(main);
+                foreach (var child in md.CodeAdvList ?? new())
+                {
+                    var e = Entry(string.IsNullOrEmpty(child.Name) ? item.Name : child.Name, child.Code);
+                    e.IsChild = true;
+                    e.Child = child;
+                    list.Add(e);
+                }
+                foreach (var variant in md.VariantList ?? new List<ItemMoreVariant>())
+                {
+                    var e = Entry(item.Name, variant.VCode);
+                    e.IsVariant = true;
+                    e.Variant = variant;
+                    e.SubName = variant.VName;
+                    list.Add(e);
+                }
+                foreach (var uom in md.UoM ?? new())
+                {
+                    var e = Entry(item.Name, uom.BCode);
+                    e.IsUOM = true;
+                    e.UOM = uom;
+                    e.SubName = uom.ToUQC;
+                    list.Add(e);
+                }
+                return list;
+            }
+        }
+
+        /// <summary>One variant of an item (size, colour ...), or the item's variant settings.</summary>
+        public class ItemMoreVariant
+        {
+            /// <summary>The item is sold in variants.</summary>
+            public bool HasVariant { get; set; }
+            public int VIdx { get; set; }
+            public string VName { get; set; } = "";
+            public string VType { get; set; } = "";
+            public string VCode { get; set; } = "";
+            public double VPrice { get; set; }
+            public double VQty { get; set; }
+            /// <summary>All variants share the item code.</summary>
+            public bool SingleCode { get; set; }
+            /// <summary>Each variant has its own code.</summary>
+            public bool MultiCode { get; set; }
+            public string BatchNo { get; set; } = "";
+            public string InvNo { get; set; } = "";
+            public string CentralSyncId { get; set; } = "";
+            public string JalrarixVariantId { get; set; } = "";
+            public ItemMoreVariant ShallowCopy() => (ItemMoreVariant)MemberwiseClone();
+        }
+    }
+
+    /// <summary>
+    /// A further unit of an item: FromUQC converts to ToUQC at Convert (1 box = 12 pieces), with its
+    /// own barcode and price.
+    /// </summary>
+    public class UoMValue
+    {
+        public string FromUQC { get; set; } = "";
+        public string ToUQC { get; set; } = "";
+        public double Convert { get; set; } = 1;
+        public string BCode { get; set; } = "";
+        public string Code { get; set; } = "";
+        public double Price { get; set; }
+        public double MRP { get; set; }
+        public double VAT { get; set; }
+        public double Cess { get; set; }
+        public bool IsEdit { get; set; }
+        public UoMValue ShallowCopy() => (UoMValue)MemberwiseClone();
+    }
+
+    /// <summary>The quantity of one variant inside a batch.</summary>
+    public class BatchVariantQty
+    {
+        public int Idx { get; set; }
+        public string Type { get; set; } = "";
+        public string Name { get; set; } = "";
+        public double Qty { get; set; }
+    }
+
+    /// <summary>A batch of an item: its number, dates, quantity and where it lies.</summary>
+    public class BatchDetails : System.ComponentModel.INotifyPropertyChanged
+    {
+        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+        private void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string name = null)
+            => PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(name));
+
+        private string _batchNo = "";
+        private double _qty;
+        public string BatchNo { get => _batchNo; set { if (_batchNo == value) return; _batchNo = value; OnPropertyChanged(); } }
+        public string BatchId { get; set; } = "";
+        public DateTime? Mfg { get; set; }
+        public DateTime? Exp { get; set; }
+        public DateTime? ReminderDate { get; set; }
+        public double Qty { get => _qty; set { if (_qty == value) return; _qty = value; OnPropertyChanged(); } }
+        public string Location { get; set; } = "";
+        public string LocationId { get; set; } = "";
+        public string Rack { get; set; } = "";
+        public List<BatchVariantQty> VariantQty { get; set; } = new();
+        public BatchDetails ShallowCopy()
+        {
+            var copy = (BatchDetails)MemberwiseClone();
+            copy.VariantQty = VariantQty.Select(v => new BatchVariantQty { Idx = v.Idx, Type = v.Type, Name = v.Name, Qty = v.Qty }).ToList();
+            copy.PropertyChanged = null;
+            return copy;
+        }
+    }
+}
