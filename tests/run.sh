@@ -7,13 +7,27 @@ cd "$(dirname "$0")/.."
 if ! command -v mariadbd >/dev/null 2>&1 && ! command -v mysqld >/dev/null 2>&1; then
   (apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq mariadb-server >/dev/null) || echo "run.sh: could not install mariadb-server"
 fi
+if [ -d /etc/mysql/mariadb.conf.d ]; then
+  # What the program's SQL needs of the server: non-strict mode (its INSERTs leave NOT NULL columns out), utf8mb4.
+  cat > /etc/mysql/mariadb.conf.d/99-pelbevan.cnf <<'CNF'
+[mysqld]
+bind-address = 127.0.0.1
+port = 3306
+skip-name-resolve
+character-set-server = utf8mb4
+collation-server = utf8mb4_unicode_ci
+sql_mode = NO_ENGINE_SUBSTITUTION
+log_bin_trust_function_creators = 1
+max_allowed_packet = 256M
+CNF
+fi
 if command -v mariadb-admin >/dev/null 2>&1 && ! mariadb-admin ping >/dev/null 2>&1; then
   mkdir -p /run/mysqld && chown mysql:mysql /run/mysqld 2>/dev/null || true
-  (mysqld_safe --bind-address=127.0.0.1 --port=3306 --skip-name-resolve >/tmp/mariadb.log 2>&1 &)
+  (mysqld_safe >/tmp/mariadb.log 2>&1 &)
   for _ in $(seq 1 60); do mariadb-admin ping >/dev/null 2>&1 && break; sleep 1; done
 fi
 if command -v mariadb >/dev/null 2>&1; then
-  mariadb -e "CREATE USER IF NOT EXISTS 'pelbevan'@'127.0.0.1' IDENTIFIED BY 'pelbevan'; GRANT ALL ON *.* TO 'pelbevan'@'127.0.0.1' WITH GRANT OPTION; FLUSH PRIVILEGES;" || true
+  mariadb -e "CREATE USER IF NOT EXISTS 'pelbevan'@'127.0.0.1' IDENTIFIED BY 'pelbevan'; GRANT ALL ON *.* TO 'pelbevan'@'127.0.0.1' WITH GRANT OPTION; CREATE USER IF NOT EXISTS 'pelbevan'@'localhost' IDENTIFIED BY 'pelbevan'; GRANT ALL ON *.* TO 'pelbevan'@'localhost' WITH GRANT OPTION; FLUSH PRIVILEGES;" || true
 fi
 export SECURITY_TEST_DB="server=127.0.0.1;port=3306;user=pelbevan;password=pelbevan"
 

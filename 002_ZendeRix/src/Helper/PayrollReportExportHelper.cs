@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using ClosedXML.Excel;
 using ZendeRix.cs;
 using ZendeRix.Models;
+using ZendeRix.Models.Sealed;
 using SkiaSharp;
 
 namespace ZendeRix.Helper;

@@ -6,6 +6,7 @@ using ZendeRix.cs;
 using ZendeRix.Interface;
 using ZendeRix.Managers;
 using ZendeRix.Models;
+using ZendeRix.Models.Sealed;
 using ZendeRix.Models.Hrm;
 using ZendeRix.Models.ItemsModel;
 using ZendeRix.Models.JobCard;
@@ -113,7 +114,7 @@ using System.Net.Mail;
 using ZendeRix.Models.HrmModel;
 using ZendeRix.Models.ReportHelper;
 using ZendeRix.Models.PartyVModel;
-using ZendeRix.Models.PelbevanPref;
+using ZendeRix.Models.Sealed.PelbevanPref;
 using ZendeRix.Models.BusinessStatus;
 using ZendeRix.Models.JournalModels;
 using ZendeRix.Properties.language;
@@ -2367,14 +2368,14 @@ namespace ZendeRix.Helper
             // ToString then uses the current culture's decimal separator.
             var footerNodes = new List<Models.ReportFooterNode>
             {
-                new Models.ReportFooterNode("Taxable", Math.Round(VM.TaxableValue, Models.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()),
+                new Models.ReportFooterNode("Taxable", Math.Round(VM.TaxableValue, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()),
             };
 
             if (VM.searchmodel.VatCheck)
             {
-                footerNodes.Add(new Models.ReportFooterNode("VAT", Math.Round(VM.TotalGST, Models.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()));
-                footerNodes.Add(new Models.ReportFooterNode("Total CESS", Math.Round(VM.TotalCess, Models.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()));
-                footerNodes.Add(new Models.ReportFooterNode("Total Tax", Math.Round(VM.TotalSumTax, Models.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()));
+                footerNodes.Add(new Models.ReportFooterNode("VAT", Math.Round(VM.TotalGST, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()));
+                footerNodes.Add(new Models.ReportFooterNode("Total CESS", Math.Round(VM.TotalCess, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()));
+                footerNodes.Add(new Models.ReportFooterNode("Total Tax", Math.Round(VM.TotalSumTax, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()));
             }
             else
             {
@@ -2383,21 +2384,21 @@ namespace ZendeRix.Helper
                 footerNodes.Add(new Models.ReportFooterNode()
                 {
                     Title = "Total GST",
-                    Value = Math.Round(VM.TotalGST, Models.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(),
+                    Value = Math.Round(VM.TotalGST, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(),
                     Children = new List<Models.ReportFooterNode>
                     {
-                        new Models.ReportFooterNode("IGST", Math.Round(VM.TotalIGST, Models.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()),
-                        new Models.ReportFooterNode("SGST", Math.Round(VM.TotalSGST, Models.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()),
-                        new Models.ReportFooterNode("CGST", Math.Round(VM.TotalCGST, Models.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()),
+                        new Models.ReportFooterNode("IGST", Math.Round(VM.TotalIGST, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()),
+                        new Models.ReportFooterNode("SGST", Math.Round(VM.TotalSGST, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()),
+                        new Models.ReportFooterNode("CGST", Math.Round(VM.TotalCGST, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()),
                     }
                 });
-                footerNodes.Add(new Models.ReportFooterNode("Total CESS", Math.Round(VM.TotalCess, Models.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()));
+                footerNodes.Add(new Models.ReportFooterNode("Total CESS", Math.Round(VM.TotalCess, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()));
             }
-            footerNodes.Add(new Models.ReportFooterNode("Subtotal", Math.Round(VM.SubTotal, Models.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()));
+            footerNodes.Add(new Models.ReportFooterNode("Subtotal", Math.Round(VM.SubTotal, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()));
             // The freight total is listed for every grouping, including those whose columns have
             // no FreightCharge.
-            footerNodes.Add(new Models.ReportFooterNode("Freight Charge", Math.Round(VM.SumFreightCharge, Models.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()));
-            footerNodes.Add(new Models.ReportFooterNode("Grand Total", Math.Round(VM.GrandTotal, Models.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(),true));
+            footerNodes.Add(new Models.ReportFooterNode("Freight Charge", Math.Round(VM.SumFreightCharge, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()));
+            footerNodes.Add(new Models.ReportFooterNode("Grand Total", Math.Round(VM.GrandTotal, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(),true));
 
             // _currentSettings takes precedence over the settings looked up for
             // selectedReportType. The edits below are made on that object, so they remain on it
@@ -2493,8 +2494,8 @@ namespace ZendeRix.Helper
             var footerNodes = new List<Models.ReportFooterNode>
             {
                 new Models.ReportFooterNode("Invoice Count", VM.DiscountReportMainList.Count().ToString()),
-                new Models.ReportFooterNode("Total Discount", Math.Round(VM.TotalDiscount, Models.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(),true),
-                new Models.ReportFooterNode("Total Sales",    Math.Round(VM.TotalSum, Models.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(),true)
+                new Models.ReportFooterNode("Total Discount", Math.Round(VM.TotalDiscount, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(),true),
+                new Models.ReportFooterNode("Total Sales",    Math.Round(VM.TotalSum, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(),true)
             };
 
             RunReportExportSingle(extension, selectedReportType, reportname, daterange, dataSource, footerNodes,null);
@@ -3851,17 +3852,17 @@ namespace ZendeRix.Helper
 			List<Models.ReportDataNode> IEList = ReportRowMapper.MapModelsToRows(VM.PL.PLIndirectExpenseGrouped.SelectMany(x => x.AccList), indirectExpColumns);
 			List<Models.ReportDataNode> IIList = ReportRowMapper.MapModelsToRows(VM.PL.PLIndirectIncomeGrouped.SelectMany(x => x.AccList), indirectIncmColumns);
 			// Footer
-			var DEFooters = new List<Models.ReportFooterNode> { new Models.ReportFooterNode(VM.PL.PLDirectExpenseFooterText, Math.Round(VM.PL.PLDirectExpenseFooterValue, Models.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true),
-														new Models.ReportFooterNode("", Math.Round(VM.PL.PLDirectExpenseFooterTotal, Models.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true) };
+			var DEFooters = new List<Models.ReportFooterNode> { new Models.ReportFooterNode(VM.PL.PLDirectExpenseFooterText, Math.Round(VM.PL.PLDirectExpenseFooterValue, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true),
+														new Models.ReportFooterNode("", Math.Round(VM.PL.PLDirectExpenseFooterTotal, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true) };
 			// Rounding uses the currency's decimal count and banker's rounding: 0.125 at 2
 			// decimals gives 0.12. ToString does not pad, so 12.5 prints "12.5", not "12.50".
-			var DIFooters = new List<Models.ReportFooterNode> { new Models.ReportFooterNode(VM.PL.PLDirectIncomeFooterText, Math.Round(VM.PL.PLDirectIncomeFooterValue, Models.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true),
-														new Models.ReportFooterNode("", Math.Round(VM.PL.PLDirectIncomeFooterTotal, Models.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true) };
+			var DIFooters = new List<Models.ReportFooterNode> { new Models.ReportFooterNode(VM.PL.PLDirectIncomeFooterText, Math.Round(VM.PL.PLDirectIncomeFooterValue, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true),
+														new Models.ReportFooterNode("", Math.Round(VM.PL.PLDirectIncomeFooterTotal, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true) };
 
-			var IEFooters = new List<Models.ReportFooterNode> { new Models.ReportFooterNode(VM.PL.PLIndirectExpenseFooterText, Math.Round(VM.PL.PLIndirectExpenseFooterValue, Models.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true),
-														new Models.ReportFooterNode("Total", Math.Round(VM.PL.PLIndirectExpenseFooterTotal, Models.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true) };
-			var IIFooters = new List<Models.ReportFooterNode> { new Models.ReportFooterNode(VM.PL.PLIndirectIncomeFooterText, Math.Round(VM.PL.PLIndirectIncomeFooterValue, Models.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true),
-														new Models.ReportFooterNode("Total", Math.Round(VM.PL.PLIndirectIncomeFooterTotal, Models.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true) };
+			var IEFooters = new List<Models.ReportFooterNode> { new Models.ReportFooterNode(VM.PL.PLIndirectExpenseFooterText, Math.Round(VM.PL.PLIndirectExpenseFooterValue, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true),
+														new Models.ReportFooterNode("Total", Math.Round(VM.PL.PLIndirectExpenseFooterTotal, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true) };
+			var IIFooters = new List<Models.ReportFooterNode> { new Models.ReportFooterNode(VM.PL.PLIndirectIncomeFooterText, Math.Round(VM.PL.PLIndirectIncomeFooterValue, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true),
+														new Models.ReportFooterNode("Total", Math.Round(VM.PL.PLIndirectIncomeFooterTotal, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true) };
 			// Report Execution
 			RunReportExportFourColumn(extension, selectedReportType, Heading, SubHead, DEList, DIList, IEList, IIList, DEFooters, DIFooters, IEFooters, IIFooters);
 		}
@@ -3878,8 +3879,8 @@ namespace ZendeRix.Helper
 			List<Models.ReportDataNode> Receipt = ReportRowMapper.MapModelsToRows(VM.PR_ReceiptGrouped.SelectMany(x => x.AccList), reciptsColumns);
 			List<Models.ReportDataNode> Payment = ReportRowMapper.MapModelsToRows(VM.PR_PaymentGrouped.SelectMany(x => x.AccList), paymentColumns);
 			// Footer
-			var recFooters = new List<Models.ReportFooterNode> { new Models.ReportFooterNode("Total Receipt", Math.Round(VM.ReceiptTotal,Models.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true) };
-			var payFooters = new List<Models.ReportFooterNode> { new Models.ReportFooterNode("Total Payment", Math.Round(VM.PaymentTotal, Models.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true) };
+			var recFooters = new List<Models.ReportFooterNode> { new Models.ReportFooterNode("Total Receipt", Math.Round(VM.ReceiptTotal,Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true) };
+			var payFooters = new List<Models.ReportFooterNode> { new Models.ReportFooterNode("Total Payment", Math.Round(VM.PaymentTotal, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true) };
 			// Report Execution
 			RunReportExportTwoColumn(extension, selectedReportType, Heading, SubHead, Receipt, Payment, recFooters, payFooters);
 		}
@@ -3895,8 +3896,8 @@ namespace ZendeRix.Helper
 			List<Models.ReportDataNode> Liabilities = ReportRowMapper.MapModelsToRows(VM.BS.BSLiabilityGrouped, liabilitiesColumns);
 			List<Models.ReportDataNode> Assets = ReportRowMapper.MapModelsToRows(VM.BS.BSAssetsGrouped, assetsColumns);
 			// Footer
-			var liaFooters = new List<Models.ReportFooterNode> { new Models.ReportFooterNode("Total Liabilities", Math.Round(VM.BS.BSLiabilitySum, Models.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true) };
-			var assFooters = new List<Models.ReportFooterNode> { new Models.ReportFooterNode("Total Assets", Math.Round(VM.BS.BSAssetsSum, Models.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true) };
+			var liaFooters = new List<Models.ReportFooterNode> { new Models.ReportFooterNode("Total Liabilities", Math.Round(VM.BS.BSLiabilitySum, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true) };
+			var assFooters = new List<Models.ReportFooterNode> { new Models.ReportFooterNode("Total Assets", Math.Round(VM.BS.BSAssetsSum, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true) };
 			// Report Execution
 			RunReportExportTwoColumn(extension, selectedReportType, Heading, SubHead, Liabilities, Assets, liaFooters, assFooters, Properties.language.lang.Liabilities, Properties.language.lang.Assets);
 		}
@@ -3917,17 +3918,17 @@ namespace ZendeRix.Helper
 			// above that side's Total. If neither flag is set, no excess line is shown.
 			if (VM.IE.IncomeIsGreater)
             {
-				expenditureFooters.Add(new Models.ReportFooterNode("Excess of income over expenditure", Math.Round(VM.IE.IE_ExcessValue, Models.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true));
+				expenditureFooters.Add(new Models.ReportFooterNode("Excess of income over expenditure", Math.Round(VM.IE.IE_ExcessValue, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true));
 			}
-			expenditureFooters.Add(new Models.ReportFooterNode("Total", Math.Round(VM.IE.ExpenditureTotalValue, Models.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true));
+			expenditureFooters.Add(new Models.ReportFooterNode("Total", Math.Round(VM.IE.ExpenditureTotalValue, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true));
 			var incomeFooters = new List<Models.ReportFooterNode>();
 			// Mirror of the rule above. The same IE_ExcessValue is shown under income when
 			// expenditure is greater.
 			if (VM.IE.ExpenditureIsGreater)
 			{
-				incomeFooters.Add(new Models.ReportFooterNode("Excess of expenditure over income", Math.Round(VM.IE.IE_ExcessValue, Models.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true));
+				incomeFooters.Add(new Models.ReportFooterNode("Excess of expenditure over income", Math.Round(VM.IE.IE_ExcessValue, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true));
 			}
-			incomeFooters.Add(new Models.ReportFooterNode("Total", Math.Round(VM.IE.IncomeTotalValue, Models.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true));
+			incomeFooters.Add(new Models.ReportFooterNode("Total", Math.Round(VM.IE.IncomeTotalValue, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true));
 			// Report Execution
 			RunReportExportTwoColumn(extension, selectedReportType, Heading, SubHead, Expenditure, Income, expenditureFooters, incomeFooters);
 		}
@@ -4008,7 +4009,7 @@ namespace ZendeRix.Helper
 		{
 			var result = new List<Models.ReportDataNode>();
 			// Read once so every item line in this export uses the same decimal count.
-			int decimals = Models.PelbevanPref._runtime._CurrencyList.CurrencyDecimal;
+			int decimals = Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal;
 
 			foreach (var g in groups)
 			{

@@ -7,6 +7,7 @@ using RestSharp;
 using RestSharp.Serializers.NewtonsoftJson;
 using ZendeRix.cs;
 using ZendeRix.Models;
+using ZendeRix.Models.Sealed;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;

@@ -6,6 +6,7 @@ using MySqlConnector;
 using Newtonsoft.Json;
 using ZendeRix.cs;
 using ZendeRix.Models;
+using ZendeRix.Models.Sealed;
 using static ZendeRix.Models.ItemsModel;
 using static ZendeRix.Models.SalesModel;
 

@@ -7,6 +7,7 @@ using System.Data;
 using System.Net.Sockets;
 using ZendeRix.cs;
 using ZendeRix.Models;
+using ZendeRix.Models.Sealed;
 
 namespace ZendeRix.Helper
 {

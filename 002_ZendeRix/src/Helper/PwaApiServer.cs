@@ -16,6 +16,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ZendeRix.cs;
 using ZendeRix.Models;
+using ZendeRix.Models.Sealed;
 
 namespace ZendeRix.Helper;
 

@@ -25,6 +25,7 @@ using Newtonsoft.Json.Linq;
 using ZendeRix.cs;
 using ZendeRix.Helper;
 using ZendeRix.Models;
+using ZendeRix.Models.Sealed;
 using ZendeRix.Models.SalesModel;
 
 namespace ZendeRix.Helper
@@ -1864,7 +1865,7 @@ namespace ZendeRix.Helper
         try
         {
             if (string.IsNullOrEmpty(invoiceNo)) return;
-            var pos = ZendeRix.Models.PelbevanPref._orgRules?.POS;
+            var pos = ZendeRix.Models.Sealed.PelbevanPref._orgRules?.POS;
             if (pos == null) return;
             // JSON_VALID keeps a non-JSON MoreDetails from raising an SQL error. Such a row yields
             // an empty order type instead.
@@ -2158,7 +2159,7 @@ namespace ZendeRix.Helper
         var methods = new List<string>();
         try
         {
-            var pay = ZendeRix.Models.PelbevanPref._orgRules?.Pay;
+            var pay = ZendeRix.Models.Sealed.PelbevanPref._orgRules?.Pay;
             // Without payment rules, Cash is the only method offered.
             if (pay == null) return new List<string> { BillActionCash };
             if (pay.Cash) methods.Add(BillActionCash);

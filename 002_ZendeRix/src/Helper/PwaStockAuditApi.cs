@@ -24,6 +24,7 @@ using Newtonsoft.Json.Linq;
 using ZendeRix.cs;
 using ZendeRix.Constants;
 using ZendeRix.Models;
+using ZendeRix.Models.Sealed;
 using ZendeRix.Resources;
 using ZendeRix.VM.Purchase;
 
@@ -2132,7 +2133,7 @@ namespace ZendeRix.Helper
         {
             // Without access limits each power defaults to denied, except NarrationMandatory,
             // which defaults to true.
-            Models.Stock stk = Models.PelbevanPref._runtime.AccessLimit?.stock;
+            Models.Stock stk = Models.Sealed.PelbevanPref._runtime.AccessLimit?.stock;
             var powers = new AuditPowers(
                 stk?.StkAdjstmntBtn ?? false,
                 stk?.ShowBuyingPrice ?? false,
@@ -2155,7 +2156,7 @@ namespace ZendeRix.Helper
 
         private static (string id, string name) DesktopActor()
         {
-            cs.PelbeVanNonRefHelper.LoginHelperMd login = Models.PelbevanPref._runtime.LoginData;
+            cs.PelbeVanNonRefHelper.LoginHelperMd login = Models.Sealed.PelbevanPref._runtime.LoginData;
             string staffId = Models.SettingsModel._PelbevanSet?.staff_id ?? "";
             // A blank or "---" staff id falls back to "login" plus the user id, which is just
             // "login" when there is no login data.

@@ -1,6 +1,7 @@
 using ZendeRix.Models.LargeQueryModel;
 using System.Globalization;
 using ZendeRix.Models;
+using ZendeRix.Models.Sealed;
 using System.Linq;
 using System.Collections.Generic;
 using System;

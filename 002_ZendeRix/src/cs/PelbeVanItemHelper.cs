@@ -6,7 +6,6 @@ using Newtonsoft.Json;
 using static ZendeRix.Models.AccountModel;
 using static ZendeRix.Models.InvetoryModel;
 using static ZendeRix.Models.SettingsModel;
-using MySql.Data.MySqlClient;
 using Newtonsoft.Json.Linq;
 using static ZendeRix.Models.ItemsModel;
 using RestSharp;

@@ -452,16 +452,16 @@ public partial class OrganizationRulesVM : ObservableObject
     #endregion
     #region Counter Add/Delete
     [JsonIgnore] public ICommand CounterAddBtn => new RelayCommand(CounterAddClick);
-    [JsonIgnore] public ICommand DeleteCounterBtn => new RelayCommand<VM.Sales.BillingCounter>(DeleteCounterClick);
+    [JsonIgnore] public ICommand DeleteCounterBtn => new RelayCommand<BillingCounter>(DeleteCounterClick);
     [JsonIgnore] public ICommand AddDisptAddrssBtn => new RelayCommand(_ => PelbeVanMainHelper2.GetService().ManageDispatchDetails(TempRules, false), null);
 
-    private void DeleteCounterClick(VM.Sales.BillingCounter obj)
+    private void DeleteCounterClick(BillingCounter obj)
     {
         if (obj == null)
             return;
         TempRules.OrgClosing.counterList.Remove(obj);
     }
-    public void AddbillCounter(VM.Sales.BillingCounter bill)
+    public void AddbillCounter(BillingCounter bill)
     {
         if (bill == null) return;
 

@@ -39,7 +39,6 @@ using RestSharp;
 using ZendeRix.Models.Shopify;
 using static ZendeRix.Models.PurchaseModel;
 using ZendeRix.Models.SalesModel;
-using static ZendeRix.VM.Financial.ViewOutStandingVM;
 using System.Text.Json;
 using System.Xml.Serialization;
 using ZendeRix.Models.Locations;
