@@ -7,7 +7,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.Sealed;
 using ZendeRix.Models.SalesModel;
 
 namespace ZendeRix.Helper;

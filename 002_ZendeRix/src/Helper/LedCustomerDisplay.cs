@@ -9,7 +9,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using ZendeRix.Models;
-using ZendeRix.Models.Sealed;
 using ZendeRix.Models.SalesModel;
 
 namespace ZendeRix.Helper

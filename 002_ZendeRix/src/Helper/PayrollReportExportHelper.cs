@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using ClosedXML.Excel;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.Sealed;
 using SkiaSharp;
 
 namespace ZendeRix.Helper;

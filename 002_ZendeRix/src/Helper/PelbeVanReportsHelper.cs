@@ -6,7 +6,6 @@ using ZendeRix.cs;
 using ZendeRix.Interface;
 using ZendeRix.Managers;
 using ZendeRix.Models;
-using ZendeRix.Models.Sealed;
 using ZendeRix.Models.Hrm;
 using ZendeRix.Models.ItemsModel;
 using ZendeRix.Models.JobCard;

@@ -7,7 +7,6 @@ using RestSharp;
 using RestSharp.Serializers.NewtonsoftJson;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.Sealed;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.Sealed;
 using ZendeRix.Models.InvetoryModel;
 
 namespace ZendeRix.Helper

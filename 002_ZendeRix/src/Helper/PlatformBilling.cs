@@ -6,7 +6,6 @@ using MySqlConnector;
 using Newtonsoft.Json;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.Sealed;
 using static ZendeRix.Models.ItemsModel;
 using static ZendeRix.Models.SalesModel;
 

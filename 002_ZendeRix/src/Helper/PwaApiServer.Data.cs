@@ -7,7 +7,6 @@ using System.Data;
 using System.Net.Sockets;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.Sealed;
 
 namespace ZendeRix.Helper
 {
@@ -365,6 +364,54 @@ namespace ZendeRix.Helper
                 return list.ToArray();
             }
             catch { return Array.Empty<object>(); }
+        }
+
+        /// <summary>An item's department: its category, "General" when blank.</summary>
+        private static string ItemDepartmentLabel(string category) =>
+            string.IsNullOrWhiteSpace(category) ? "General" : category.Trim();
+
+        /// <summary>
+        /// The sub-category names in an item's SCat array: each entry's Desc, packing entries left
+        /// out, each name once. Anything but a JSON array gives none.
+        /// </summary>
+        private static List<string> ParseSubCategoryList(string scatJson)
+        {
+            var names = new List<string>();
+            if (string.IsNullOrWhiteSpace(scatJson) || !ZendeRixHelper.IsValidJson(scatJson)) return names;
+            try
+            {
+                if (JToken.Parse(scatJson) is not JArray rows) return names;
+                foreach (JObject row in rows.OfType<JObject>())
+                {
+                    if (string.Equals((string)row["type"], "packing", StringComparison.OrdinalIgnoreCase)) continue;
+                    string desc = ((string)row["Desc"] ?? "").Trim();
+                    if (desc.Length > 0 && !names.Contains(desc, StringComparer.OrdinalIgnoreCase)) names.Add(desc);
+                }
+            }
+            catch { }
+            return names;
+        }
+
+        /// <summary>A stored number; blank or unreadable text is 0.</summary>
+        private static double ParseDouble(string value) =>
+            double.TryParse((value ?? "").Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double d) ? d : 0;
+
+        /// <summary>A stored flag: "true" or "1" (case ignored); anything else is false.</summary>
+        private static bool ParseBool(string value)
+        {
+            string v = (value ?? "").Trim();
+            return v == "1" || string.Equals(v, "true", StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>The tax rate in percent of an item's stored VAT: a negative value is no tax.</summary>
+        private static double ItemTaxRatePercent(double vat) => vat > 0 ? Math.Round(vat, 4) : 0;
+
+        /// <summary>Whether an item's image URL list (a JSON array) holds at least one non-blank link.</summary>
+        private static bool HasJsonImage(string urlJson)
+        {
+            if (string.IsNullOrWhiteSpace(urlJson) || !ZendeRixHelper.IsValidJson(urlJson)) return false;
+            try { return JToken.Parse(urlJson) is JArray urls && urls.Any(u => !string.IsNullOrWhiteSpace(u?.ToString())); }
+            catch { return false; }
         }
 
         private static async Task<(int Status, string Body)> MenuFavoriteEndpoint(string productId, string body)

@@ -16,7 +16,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.Sealed;
 
 namespace ZendeRix.Helper;
 
@@ -455,22 +454,52 @@ public static partial class PwaApiServer
         return v == null || v is DBNull ? "" : v.ToString() ?? "";
     }
 
-    internal static async Task<int> ExecAsync(string sql, bool addToSync = true)
+    /// <summary>
+    /// throwOnError false: a failed statement returns 0 instead of throwing (best-effort writes such as
+    /// print-queue rows). backupSource: the statement puts back earlier rows (an undo); it goes to the
+    /// sync log even when addToSync is false, so other PCs restore the same rows. watched: the statement
+    /// changes rows other PCs watch for changes (the item master); it too always goes to the sync log.
+    /// </summary>
+    internal static async Task<int> ExecAsync(string sql, bool addToSync = true, bool throwOnError = true, bool backupSource = false, bool watched = false)
     {
         var connString = ConnString;
         int affected;
-        using (var conn = new MySqlConnection(connString))
+        try
         {
-            await conn.OpenAsync();
-            await PelbeVanAuditContext.ApplyAsync(conn, connString);
-            using var cmd = new MySqlCommand(sql, conn) { CommandTimeout = 30 };
-            affected = await cmd.ExecuteNonQueryAsync();
+            using (var conn = new MySqlConnection(connString))
+            {
+                await conn.OpenAsync();
+                await PelbeVanAuditContext.ApplyAsync(conn, connString);
+                using var cmd = new MySqlCommand(sql, conn) { CommandTimeout = 30 };
+                affected = await cmd.ExecuteNonQueryAsync();
+            }
+        }
+        catch when (!throwOnError)
+        {
+            return 0;
         }
         // The sync log is written only after the statement succeeded and its connection closed. A
         // failed statement leaves no sync entry.
-        if (addToSync)
+        if (addToSync || backupSource || watched)
             await PelbeVanDb.LogToSyncAsync(sql, connString);
         return affected;
+    }
+
+    /// <summary>
+    /// The manager-password rule of the organisation rules (pelbevan_pref 'OrgRules'): whether the
+    /// password is asked for, and the stored (encrypted) password. Unreadable rules: not asked.
+    /// </summary>
+    static async Task<(bool, string)> ManagerPasswordAsync()
+    {
+        try
+        {
+            string json = await ScalarAsync("SELECT `moredetails` FROM `pelbevan_pref` WHERE `mode`='OrgRules' AND JSON_VALID(`moredetails`) ORDER BY `id` DESC LIMIT 1;");
+            if (string.IsNullOrWhiteSpace(json))
+                return (false, "");
+            var rules = JObject.Parse(json);
+            return ((bool?)rules["AllowMngrPass"] == true, (string)rules["MngrPass"] ?? "");
+        }
+        catch { return (false, ""); }
     }
 
     internal static Task ExecTransactionAsync(string sql, string syncSql)

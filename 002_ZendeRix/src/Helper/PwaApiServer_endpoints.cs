@@ -25,7 +25,6 @@ using Newtonsoft.Json.Linq;
 using ZendeRix.cs;
 using ZendeRix.Helper;
 using ZendeRix.Models;
-using ZendeRix.Models.Sealed;
 using ZendeRix.Models.SalesModel;
 
 namespace ZendeRix.Helper
@@ -2603,7 +2602,7 @@ namespace ZendeRix.Helper
 
             // Feed event; draft saves say so.
             string uname = string.IsNullOrWhiteSpace(actorName) ? "PWA" : actorName;
-            string head = SalesModel.OrderT.GetTableDisplayNames(tableId, flr);
+            string head = OrderT.GetTableDisplayNames(tableId, flr);
             string summary = string.IsNullOrEmpty(head) ? pelbevanOrderType : head;
             await QueuePwaEventAsync(OpNewOrder, invoiceNo, (draft ? "Order saved · " : "New order · ") + summary,
                 $"{lines.Count} item(s) · {Math.Round(orderTotalAfterDiscount, 2):0.00} · by {uname}" + (draft ? " · not sent to the kitchen" : ""),
@@ -2691,7 +2690,7 @@ namespace ZendeRix.Helper
 
         // Delta edit of a still-open order: quantities removed from the cart become refinvoice 'delete1'
         // rows, added quantities are appended as new rows, and kept quantities are rewritten as 'Edit' rows.
-        private static async Task EditOrderDeltaCore(string invoiceNo, List<PwaApiServer.OrderWriteLine> keptLines, string actorId, string actorName, bool printNewKot = true)
+        private static async Task EditOrderDeltaCore(string invoiceNo, List<PwaApiServer.OrderWriteLine> keptLines, string actorId, string actorName, bool printNewKot = true, bool restoringAfterVoid = false)
         {
             string invType = await ScalarAsync(
                 $"SELECT `invoicetype` FROM `orders` WHERE `InvoiceNo`='{Es(invoiceNo)}' LIMIT 1;");
@@ -2820,7 +2819,8 @@ namespace ZendeRix.Helper
             // out.
             orderx["OrderDetails"] = string.Join(", ", resAg.Values.Where(v => v.qty > 0).Select(v => $"{v.qty}×{v.name}"));
             JArray hist = orderx["History"] as JArray ?? new JArray();
-            hist.Add(new JObject { ["mode"] = "PWA:Edited", ["time"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), ["user"] = actorId, ["UserName"] = actorName });
+            // An undo that puts back the lines an edit voided is recorded as a restore, not as a new edit.
+            hist.Add(new JObject { ["mode"] = restoringAfterVoid ? "PWA:Restored" : "PWA:Edited", ["time"] = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), ["user"] = actorId, ["UserName"] = actorName });
             orderx["History"] = hist;
             moreObj["Orderx"] = orderx;
 
@@ -3963,7 +3963,7 @@ namespace ZendeRix.Helper
         var invoiceNo = await KioskRunningOrderAsync(kiosk);
         if (!string.IsNullOrEmpty(invoiceNo))
         {
-            var got = await Orders(invoiceNo);
+            (int Code, string Json) got = await Orders(invoiceNo);
             if (got.Code == 200)
             {
                 // DateParseHandling.None keeps createdAt as the stored string, so order_date and
@@ -4094,7 +4094,7 @@ namespace ZendeRix.Helper
         // twice.
         if (await ScalarAsync(OrderxStatusOf(invoiceNo)) != "BillRequested")
         {
-            var billed = await BillFromOrder(invoiceNo, kiosk.ActorId, kiosk.Name, "");
+            (int Code, string Json) billed = await BillFromOrder(invoiceNo, kiosk.ActorId, kiosk.Name, "");
             // A failed conversion returns its own code and message instead of the table state.
             if (billed.Code != 200) return billed;
         }
@@ -4122,7 +4122,7 @@ namespace ZendeRix.Helper
     }
 
 
-    private static readonly ConcurrentDictionary<string, (int, DateTime)> _loginIdCache = new();
+    private static readonly ConcurrentDictionary<string, (int LoginId, DateTime FetchedUtc)> _loginIdCache = new();
 
     private static readonly TimeSpan LoginIdCacheLife = TimeSpan.FromMinutes(5);
 
@@ -4242,6 +4242,22 @@ namespace ZendeRix.Helper
 
         public string? FloorName(string flr) =>
             _floors.FirstOrDefault(f => f.Id == (flr ?? "").Trim()).Name;
+
+        /// <summary>
+        /// The places of one kind on a floor, in the given order, as picker entries: the "floor:place"
+        /// id, the place id, its label (the floor's table name, else the id) and the kind.
+        /// </summary>
+        public List<object> OrderedTables(string flr, string kind, IEnumerable<string> ids)
+        {
+            var floor = _floors.FirstOrDefault(f => f.Id == (flr ?? "").Trim());
+            return ids.Select(id => (object)new
+            {
+                id = flr + ":" + id,
+                tableId = id,
+                label = floor.Tables != null && floor.Tables.TryGetValue(id, out var name) ? name : id,
+                kind,
+            }).ToList();
+        }
     }
 
 
@@ -4679,7 +4695,7 @@ namespace ZendeRix.Helper
             }
 
             string by = string.IsNullOrWhiteSpace(actorName) ? "PWA" : actorName;
-            string tableName = SalesModel.OrderT.GetTableDisplayNames(tableId, flr);
+            string tableName = OrderT.GetTableDisplayNames(tableId, flr);
             string place = string.IsNullOrEmpty(tableName) ? posOrderType : tableName;
             await QueuePwaEventAsync(OpNewOrder, invoiceNo,
                 draft ? "Order saved · " + place : "New order · " + place,

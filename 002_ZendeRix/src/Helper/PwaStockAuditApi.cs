@@ -1,11 +1,10 @@
 using MySqlConnector;
 using static ZendeRix.Helper.PwaApiServer;
 using ZendeRix.Helper;
-using ZendeRix.Models.ItemsModel;
+using static ZendeRix.Models.ItemsModel;
 using System.IO;
-using MySql.Data.MySqlClient;
 using BarcodeStandard;
-using ZendeRix.Models.InvetoryModel;
+using static ZendeRix.Models.InvetoryModel;
 using System.Data.Common;
 using System.Collections.ObjectModel;
 using ZendeRix.Models.SalesModel;
@@ -24,7 +23,6 @@ using Newtonsoft.Json.Linq;
 using ZendeRix.cs;
 using ZendeRix.Constants;
 using ZendeRix.Models;
-using ZendeRix.Models.Sealed;
 using ZendeRix.Resources;
 using ZendeRix.VM.Purchase;
 
@@ -155,7 +153,7 @@ namespace ZendeRix.Helper
             // The browser asked for outlet G#: the whole host request runs against
             // THAT outlet's item catalogue (every helper below reads
             // ItemsModel._itemList).
-            var branch = await OutletItemListAsync(false);
+            var branch = await LoadOutletItemsAsync(false);
             // The outlet catalogue override is pushed only when a branch list came back. It is
             // disposed in the finally, including when EnsureTablesAsync throws, so it does not
             // carry over to later work on this context.
@@ -324,7 +322,7 @@ namespace ZendeRix.Helper
         private static string KeyOf(string uid, string variantId, string batchNo) => $"{uid}|{variantId}|{batchNo}";
 
         /// <summary>The search answer a line key points back at — main item, variant or batch.</summary>
-        private static ItemsSearchLibrary FindLib(ItemsSearchLibrary[] list, string uid, string variantId, string batchNo)
+        private static ItemsSearchLibrary FindLib(ItemsSearchLibrary[] list, string uid, string variantId = "", string batchNo = "")
         {
             // The IsVariant/IsBatch checks stop a plain row with empty parts from matching a
             // variant or batch key. Only a key with both parts empty falls back to the main row,
@@ -1588,7 +1586,7 @@ namespace ZendeRix.Helper
         // The outlet item list is loaded separately, so it is refreshed as well.
         if (OnOutletItemList)
         {
-            try { await OutletItemListAsync(true); } catch { /* best-effort */ }
+            try { await LoadOutletItemsAsync(true); } catch { /* best-effort */ }
         }
         // Continuations run asynchronously so the awaiting request does not resume on the UI
         // thread inside TrySetResult.
@@ -1689,6 +1687,18 @@ namespace ZendeRix.Helper
         ["varianceValue"] = Math.Round((counted - system) * unitCost, 2),
         ["countedBy"] = countedBy, ["zeroed"] = zeroed
     };
+
+
+    /// <summary>A result line's number (variance, quantities); missing or not a number is 0.</summary>
+    static double pzv(JObject line, string key)
+    {
+        try { return (double?)line[key] ?? 0; }
+        catch { return 0; }
+    }
+
+    /// <summary>A line's variance at the item's unit cost: positive for a gain, negative for a loss.</summary>
+    static double LineValue(Dictionary<string, ItemsMain> items, LineQty line) =>
+        (line.Counted - line.System) * UnitCost(items.GetValueOrDefault(line.Uid));
 
 
     static JObject Summarize(List<JObject> counted, List<JObject> zeroed)
@@ -1898,7 +1908,7 @@ namespace ZendeRix.Helper
                     HashSet<string> countedUids = new HashSet<string>(lines.Select(l => l.Uid), StringComparer.Ordinal);
                     HashSet<string> countedElsewhere = await CountedUidsAsync(overlaps);
                     // One read of the current stock for every in-scope item.
-                    Dictionary<string, List<StockRow>> stock = await BulkStockAsync(audit.LocationId, force: true);
+                    Dictionary<string, List<StockRow>> stock = await BulkStockAsync(audit.LocationId, fresh: true);
                     foreach (ItemsSearchLibrary row in ScopeRows(list, audit).Where(x => !countedUids.Contains(x.UID)))
                     {
                         if (!stock.TryGetValue(row.UID, out List<StockRow> pieces))

@@ -1,7 +1,6 @@
 using ZendeRix.Models.LargeQueryModel;
 using System.Globalization;
 using ZendeRix.Models;
-using ZendeRix.Models.Sealed;
 using System.Linq;
 using System.Collections.Generic;
 using System;

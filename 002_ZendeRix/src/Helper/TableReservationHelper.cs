@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.Sealed;
 
 namespace ZendeRix.Helper;
 

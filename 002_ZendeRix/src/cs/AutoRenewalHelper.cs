@@ -24,7 +24,7 @@ namespace ZendeRix.cs
         /// </summary>
         private static (int id, string apiKey, string apiSecret) DeviceIdentity()
         {
-            var v = ZendeRix.Models.PelbevanPref._runtime._pelbevanVersionFileData;
+            var v = ZendeRix.Models.Sealed.PelbevanPref._runtime._pelbevanVersionFileData;
             // If the runtime version data is missing, this gives id 0 and an empty key, which
             // every overload below treats as "not configured" and answers without a network call.
             return (v?.id ?? 0, v?.api_key ?? "", v?.api_secret ?? "");

@@ -499,7 +499,7 @@ namespace ZendeRix.cs
                     if (menuId > 0)
                     {
                         // fall back to navigating the in-memory menu tree by id
-                        var menu = ZendeRix.Models.PelbevanPref._runtime.Menu?.Data
+                        var menu = ZendeRix.Models.Sealed.PelbevanPref._runtime.Menu?.Data
                             ?.FirstOrDefault(x => x.id == menuId);
                         if (menu != null) sh.Navigate(menu);
                     }

@@ -103,7 +103,7 @@ namespace ZendeRix.cs
             var rules = PelbevanPref._govRules;
             // A month that is missing or outside 1..12 falls back to April. The day is not
             // range-checked here because Start clamps it.
-            var startMonth = rules?.FYStartM is >= 1 and <= 12 ? rules.FYStartM.Value : 4;
+            var startMonth = rules?.FYStartM is >= 1 and <= 12 ? rules.FYStartM : 4;
             var startDay = rules?.FYStartD ?? 1;
 
             // Clamps the configured day to the length of the month, so a start day of 31 in a

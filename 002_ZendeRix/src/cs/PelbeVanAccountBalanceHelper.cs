@@ -649,7 +649,7 @@ public static class PelbeVanAccountBalanceHelper
         // Once seeded, later calls do nothing unless force is true.
         if (_virtualTaxIdsSeeded && !force) return;
         
-        string tt = (ZendeRix.Models.PelbevanPref._govRules?.TaxType ?? "").ToLower();
+        string tt = (ZendeRix.Models.Sealed.PelbevanPref._govRules?.TaxType ?? "").ToLower();
         string q;
         if (tt == "vat")
         {

@@ -41,4 +41,52 @@ namespace ZendeRix.cs
         /// <summary>A registered card whose status is not active.</summary>
         public bool Blocked => Card != null && !Card.IsActive;
         }
+    
+    /// <summary>
+    /// How cards are read on this PC: as keyboard bursts from a wedge reader, through a PC/SC reader,
+    /// and whether a staff card records an attendance punch. Kept per machine in CardReader.json in
+    /// the settings folder; a missing or unreadable file gives the defaults.
+    /// </summary>
+    public class CardReaderSettings
+        {
+        public const string FileName = "CardReader.json";
+
+        public bool Keyboard { get; set; } = true;
+        public bool Pcsc { get; set; }
+        public bool StaffAttendance { get; set; }
+
+        private static string FilePath => System.IO.Path.Combine(PelbeVanSettingsHelper2.GetService().SettingsBaseFolder(), FileName);
+
+        public static CardReaderSettings Load()
+            {
+            try
+                {
+                var file = FilePath;
+                if (!System.IO.File.Exists(file)) return new CardReaderSettings();
+                var json = System.IO.File.ReadAllText(file);
+                if (!ZendeRixHelper.IsValidJson(json)) return new CardReaderSettings();
+                return Newtonsoft.Json.JsonConvert.DeserializeObject<CardReaderSettings>(json) ?? new CardReaderSettings();
+                }
+            catch
+                {
+                return new CardReaderSettings();
+                }
+            }
+
+        /// <summary>Writes the file; false when it could not be written.</summary>
+        public bool Save()
+            {
+            try
+                {
+                var file = FilePath;
+                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(file))!);
+                System.IO.File.WriteAllText(file, Newtonsoft.Json.JsonConvert.SerializeObject(this, Newtonsoft.Json.Formatting.Indented));
+                return true;
+                }
+            catch
+                {
+                return false;
+                }
+            }
+        }
     }

@@ -606,7 +606,7 @@ namespace ZendeRix.cs
                 }
                 // VAT gives a numeric Tax column plus the supplier's GST number as TRno. Any other
                 // tax type gives Tax as a text breakdown.
-                if (ZendeRix.Models.PelbevanPref._govRules.TaxType == "VAT")
+                if (ZendeRix.Models.Sealed.PelbevanPref._govRules.TaxType == "VAT")
                 {
                     // The date window runs from midnight of DateFrom to the last tick of DateTo.
                     // The format drops fractions, so the end is 23:59:59 of that day. GTotal

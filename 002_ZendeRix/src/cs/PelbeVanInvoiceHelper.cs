@@ -485,7 +485,7 @@ namespace ZendeRix.cs
             {
                 // Cancelled lines are excluded. The sum is rounded to the currency's decimals with
                 // midpoints away from zero, so 0.125 at 2 decimals becomes 0.13.
-                mdata.moredetails.Orderx.Total = Math.Round(mdata.Data.Where(x => !x.CancelOrder).Sum(x => x.TotalAFterDiscountInline), ZendeRix.Models.PelbevanPref._runtime._CurrencyList.CurrencyDecimal, MidpointRounding.AwayFromZero);
+                mdata.moredetails.Orderx.Total = Math.Round(mdata.Data.Where(x => !x.CancelOrder).Sum(x => x.TotalAFterDiscountInline), ZendeRix.Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal, MidpointRounding.AwayFromZero);
                 // The balance is computed from the already rounded total.
                 mdata.moredetails.Orderx.Balance = mdata.moredetails.Orderx.Total - mdata.moredetails.Orderx.AdvanceAmount;
             }
@@ -2562,7 +2562,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
             {
                 if (_InvoiceDtx.Table == "sales_items" || _InvoiceDtx.Table == "sales_items_temp")
                 {
-                    if (EInvoiceVMStatic._EInvoiceVM.IsIND && ZendeRix.Models.PelbevanPref._govRules.gstinInfo.EinvoiceAllow)
+                    if (EInvoiceVMStatic._EInvoiceVM.IsIND && ZendeRix.Models.Sealed.PelbevanPref._govRules.gstinInfo.EinvoiceAllow)
                     {
                         // No customer GSTIN and no export means B2C, so avoid the request
                         if (!string.IsNullOrEmpty(_InvoiceDtx.Customerx.GSTIN) || _InvoiceDtx.Shipmentx.SupTyp.StartsWith("EXP"))
@@ -2589,8 +2589,8 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
 
             // Standalone E-Way Bill when e-invoicing is not allowed but E-Way Bill is
             if (EInvoiceVMStatic._EInvoiceVM.IsEwbProvisioned
-                && ZendeRix.Models.PelbevanPref._govRules.gstinInfo.EwbAllow
-                && !ZendeRix.Models.PelbevanPref._govRules.gstinInfo.EinvoiceAllow
+                && ZendeRix.Models.Sealed.PelbevanPref._govRules.gstinInfo.EwbAllow
+                && !ZendeRix.Models.Sealed.PelbevanPref._govRules.gstinInfo.EinvoiceAllow
                 && (_InvoiceDtx.Table == "sales_items" || _InvoiceDtx.Table == "sales_items_temp")
                 && _InvoiceDtx.Shipmentx.Distance > 0)
             {
@@ -5608,11 +5608,11 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
 
                 // An unrecognised price type falls back to cost. A zero result then falls back to
                 // BuyingPrice.
-                if (Models.PelbevanPref._orgRules.ItemPricetype == "cost")
+                if (Models.Sealed.PelbevanPref._orgRules.ItemPricetype == "cost")
                 {
                     _InvoiceDtx._InvoiceData.BuyingPrice = _item.cost;
                 }
-                else if (Models.PelbevanPref._orgRules.ItemPricetype == "BuyingPrice")
+                else if (Models.Sealed.PelbevanPref._orgRules.ItemPricetype == "BuyingPrice")
                 {
                     _InvoiceDtx._InvoiceData.BuyingPrice = _item.BuyingPrice;
                 }
@@ -5626,7 +5626,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                     _InvoiceDtx._InvoiceData.BuyingPrice = _item.BuyingPrice;
                 }
 
-                if (Models.PelbevanPref._orgRules.TaxInc)
+                if (Models.Sealed.PelbevanPref._orgRules.TaxInc)
                 {
                     _InvoiceDtx._InvoiceData.BuyingPrice = ZendeRixHelper.TaxCalc(_InvoiceDtx._InvoiceData.BuyingPrice, _item.VAT, true);
                 }
@@ -6567,9 +6567,9 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
             // Pre-select payment method from pref (wallet/due)
             if (!_InvoiceDtx.editing)
             {
-                if (ZendeRix.Models.PelbevanPref._orgRules.Pay.PayDefault == "wallet")
+                if (ZendeRix.Models.Sealed.PelbevanPref._orgRules.Pay.PayDefault == "wallet")
                     _InvoiceDtx.invPay.XWallet = true;
-                else if (ZendeRix.Models.PelbevanPref._orgRules.Pay.PayDefault == "due")
+                else if (ZendeRix.Models.Sealed.PelbevanPref._orgRules.Pay.PayDefault == "due")
                     _InvoiceDtx.invPay.XDue = true;
 
                 _InvoiceDtx.ItemSearchVM.NotifyFinancialPropertiesChanged();

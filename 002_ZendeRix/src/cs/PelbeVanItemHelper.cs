@@ -2112,7 +2112,7 @@ namespace ZendeRix.cs;
             {
                 // Without org rules the "Generic" country layout is used. A null result leaves the
                 // raw scan as the barcode and qty at 1.
-                scaleResult = ScaleBarcodeResult.ParseBarcode(_searchId, ZendeRix.Models.PelbevanPref._orgRules?.Country ?? "Generic");
+                scaleResult = ScaleBarcodeResult.ParseBarcode(_searchId, ZendeRix.Models.Sealed.PelbevanPref._orgRules?.Country ?? "Generic");
                 if (scaleResult != null)
                 {
                     barCode = scaleResult.ExtractedCode;
@@ -4416,7 +4416,7 @@ namespace ZendeRix.cs;
                     item.tx = libraryItem.Item?.VAT ?? 0;
                     item.cost = (libraryItem.Item != null && (libraryItem.Item.cost == 0)) ? libraryItem.Item.BuyingPrice : libraryItem.Item?.cost ?? 0;
                     item.bp = (item.cost == 0) ? libraryItem.Item?.BuyingPrice ?? 0 : item?.cost ?? 0;
-                    if (ZendeRix.Models.PelbevanPref._orgRules.TaxInc)
+                    if (ZendeRix.Models.Sealed.PelbevanPref._orgRules.TaxInc)
                     {
                         // cost was set above and keeps the untaxed value. Only bp gets tax added
                         // when TaxInc is on.
@@ -4442,7 +4442,7 @@ namespace ZendeRix.cs;
                     item.tx = asyncItem.VAT ?? 0;
                     item.bp = (asyncItem.Cost ?? 0) == 0 ? (asyncItem.BuyingPrice ?? 0) : (asyncItem.Cost ?? 0);
                     item.bp = item.bp;
-                    if ((ZendeRix.Models.PelbevanPref._orgRules?.TaxInc ?? false))
+                    if ((ZendeRix.Models.Sealed.PelbevanPref._orgRules?.TaxInc ?? false))
                     {
                         item.bp = ZendeRixHelper.TaxCalc(item.bp, item.tx, true);
                     }
@@ -4461,7 +4461,7 @@ namespace ZendeRix.cs;
                 {
                     item.tx = libraryItem.Item?.VAT ?? 0;
                     item.bp = (libraryItem.Item != null && (libraryItem.Item.cost == 0)) ? libraryItem.Item.BuyingPrice : libraryItem.Item?.cost ?? 0;
-                    if (ZendeRix.Models.PelbevanPref._orgRules.TaxInc)
+                    if (ZendeRix.Models.Sealed.PelbevanPref._orgRules.TaxInc)
                     {
                         item.bp = ZendeRixHelper.TaxCalc(item.bp, item.tx, true);
                     }
@@ -4543,7 +4543,7 @@ namespace ZendeRix.cs;
                         // explicit 0 cost switches to BuyingPrice.
                         item.bp = asyncItem.Cost == 0 ? (asyncItem.BuyingPrice ?? 0) : (asyncItem.Cost ?? 0);
                         item.bp = (item.bp);
-                        if ((ZendeRix.Models.PelbevanPref._orgRules?.TaxInc ?? false))
+                        if ((ZendeRix.Models.Sealed.PelbevanPref._orgRules?.TaxInc ?? false))
                         {
                             item.bp = ZendeRixHelper.TaxCalc(item.bp, item.tx, true);
                         }
@@ -4563,7 +4563,7 @@ namespace ZendeRix.cs;
                 {
                     item.tx = libraryItem.Item?.VAT ?? 0;
                     item.bp = (libraryItem.Item != null && (libraryItem.Item.cost == 0)) ? libraryItem.Item.BuyingPrice : libraryItem.Item?.cost ?? 0;
-                    if (ZendeRix.Models.PelbevanPref._orgRules.TaxInc)
+                    if (ZendeRix.Models.Sealed.PelbevanPref._orgRules.TaxInc)
                     {
                         item.bp = ZendeRixHelper.TaxCalc(item.bp, item.tx, true);
                     }
@@ -5035,7 +5035,7 @@ namespace ZendeRix.cs;
                         preprod.bp = _sealedItems.Cost == 0 ? _sealedItems.BuyingPrice ?? 0.0 : _sealedItems.Cost ?? 0.0;
                         // The price is run through TaxCalc only when the organisation's prices
                         // include tax.
-                        if (ZendeRix.Models.PelbevanPref._orgRules?.TaxInc == true)
+                        if (ZendeRix.Models.Sealed.PelbevanPref._orgRules?.TaxInc == true)
                         {
                             preprod.bp = ZendeRixHelper.TaxCalc(preprod.bp, preprod.tx, true);
                         }
@@ -5053,7 +5053,7 @@ namespace ZendeRix.cs;
                     {
                         byPrd.tx = items.Item?.VAT ?? 0.0;
                         byPrd.bp = items.Item?.cost == 0 ? items.Item?.BuyingPrice ?? 0.0 : items.Item?.cost ?? 0.0;
-                        if (ZendeRix.Models.PelbevanPref._orgRules.TaxInc)
+                        if (ZendeRix.Models.Sealed.PelbevanPref._orgRules.TaxInc)
                         {
                             byPrd.bp = ZendeRixHelper.TaxCalc(byPrd.bp, byPrd.tx, true);
                         }

@@ -7,7 +7,6 @@ using ZendeRix.Models.telvara;
 using static ZendeRix.Models.telvara.items;
 using System.Net.NetworkInformation;
 using System.Windows;
-using MySqlBackup;
 using static System.Net.WebRequestMethods;
 using MySqlConnector;
 using System.Data;
@@ -20,9 +19,7 @@ using PdfSharp.Pdf;
 using SkiaSharp;
 using ZendeRix.Models.ecwid;
 using Telegram.Bot.Types;
-using MySql.Data.MySqlClient;
 using CommunityToolkit.Mvvm.Input;
-using GScraper.Helpers;
 using System.Data.Common;
 using static ZendeRix.cs.ZendeRixHelper;
 using Newtonsoft.Json;
@@ -3997,7 +3994,11 @@ namespace ZendeRix.cs
                                                 if (sal_list.Count > 0)
                                                 {
 
-                                                    await wc.Product.Variations.Delete((ulong)ZendeRixHelper.ConvertToInt(item.wooid), (ulong)ZendeRixHelper.ConvertToInt(item.wooid));
+                                                    // The product's existing variations are removed before the codeadv rows are added
+                                                    // again; each is deleted by its own id under the product.
+                                                    foreach (var oldVariation in await wc.Product.Variations.GetAll((ulong)ZendeRixHelper.ConvertToInt(item.wooid)))
+                                                        if (oldVariation.id.HasValue)
+                                                            await wc.Product.Variations.Delete(oldVariation.id.Value, (ulong)ZendeRixHelper.ConvertToInt(item.wooid));
                                                     type = "variable";
 
                                                     foreach (var sub_item in sal_list)
@@ -5405,7 +5406,11 @@ namespace ZendeRix.cs
                                                 }
                                                 if (codeadv.Count > 0)
                                                 {
-                                                   await client.Product.Variations.Delete((ulong)ZendeRixHelper.ConvertToInt(item.wooid), (ulong)ZendeRixHelper.ConvertToInt(item.wooid));
+                                                   // The product's existing variations are removed before the codeadv rows are added
+                                                    // again; each is deleted by its own id under the product.
+                                                    foreach (var oldVariation in await client.Product.Variations.GetAll((ulong)ZendeRixHelper.ConvertToInt(item.wooid)))
+                                                        if (oldVariation.id.HasValue)
+                                                            await client.Product.Variations.Delete(oldVariation.id.Value, (ulong)ZendeRixHelper.ConvertToInt(item.wooid));
                                                     _producttype = "variable";
                                                     foreach (CodeadvRow ppn in codeadv)
                                                     {

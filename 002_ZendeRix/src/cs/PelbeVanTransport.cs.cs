@@ -1264,7 +1264,7 @@ public static partial class PelbeVanTransport {
             // Host numbering is used when the source offers it; otherwise a register number is
             // taken and given its base code.
             if (numbers is IPelbeVanTransportNumbers tn) return await tn.NextCostCentreIdAsync();
-            string raw = await ZendeRix.ZendeRixHelper.GetInvoiceNo(VoucherRefMode.costcentre, includePrefix: true);
+            string raw = await ZendeRixHelper.GetInvoiceNo(VoucherRefMode.costcentre, true);
             return await PelbeVanBaseLanes.WithBaseCodeAsync(VoucherRefMode.costcentre, raw);
         }
 
@@ -2847,5 +2847,20 @@ SELECT t.`trip_no`, t.`status`, t.`billed_invoice`, {LiveBilledSql("t", hasSales
         private struct JsonFieldScope
         {
             public Newtonsoft.Json.Linq.JObject f;
+        }
+
+        // The same kind of scope for NumberField (the settings object) and AppendTripItemsSql (the
+        // trip whose lines are written and the parameter set they are added to).
+        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
+        private struct jfa
+        {
+            public Newtonsoft.Json.Linq.JObject sd;
+        }
+
+        [System.Runtime.InteropServices.StructLayout(System.Runtime.InteropServices.LayoutKind.Auto)]
+        private struct jet
+        {
+            public TransportTrip t;
+            public Dictionary<string, object> p;
         }
 }

@@ -284,7 +284,7 @@ namespace ZendeRix.cs
             // Outside India the GST choice is forced to none, whatever the caller passed.
             if (gst == null) gst = OwnerGstChoice.NoGst;
             // Hire services bill GST in India only — the firm predicate, not the currency.
-            if (Models.PelbevanPref._govRules?.TaxCountryIndia != true) gst = OwnerGstChoice.NoGst;
+            if (Models.Sealed.PelbevanPref._govRules?.TaxCountryIndia != true) gst = OwnerGstChoice.NoGst;
             // RCM5 is always 5%. FCM uses the rate entered on the choice. Any other mode gives 0,
             // which means no GST block and no GST journal lines.
             var gstPct = gst.Mode == "RCM5" ? 5 : gst.Mode == "FCM" ? gst.Pct : 0;
@@ -560,7 +560,7 @@ namespace ZendeRix.cs
 
         public static async Task<TdsCalc> TdsForAsync(string ownerId, DateTime date, double gross, TransportSettings s, string cs = "")
         {
-            if (!s.DeductTdsOnOwners || Models.PelbevanPref._govRules?.TaxCountryIndia != true || gross <= 0) return TdsCalc.None;
+            if (!s.DeductTdsOnOwners || Models.Sealed.PelbevanPref._govRules?.TaxCountryIndia != true || gross <= 0) return TdsCalc.None;
             var own = s.OwnerTds.GetValueOrDefault(ownerId) ?? new OwnerTdsProfile();
             var fyLabel = PelbeVanTransportInvoice.FinancialYear(date);
             if (own.HasPan && own.SmallTransporterYears.Contains(fyLabel))

@@ -172,7 +172,7 @@ public static class PelbeVanTransportStatement
             json = BuiltInTemplate();
 
         DeliveryPrintCompany co = DeliveryPrintCompany.FromSettings(ZendeRix.Models.SettingsModel._PelbevanSet);
-        string tax = ZendeRix.Models.PelbevanPref._govRules?.TaxType ?? "";
+        string tax = ZendeRix.Models.Sealed.PelbevanPref._govRules?.TaxType ?? "";
         // A tax type containing GST gets "GSTIN", an empty one gets "Tax No", and any other gets
         // "TRN".
         string taxLabel = tax.Contains("GST", StringComparison.OrdinalIgnoreCase)

@@ -256,7 +256,7 @@ namespace ZendeRix.cs
                     {
                         var staffId = PelbeVanHelper1.LoginStaffId();
                         _leads.CreatedBy = string.IsNullOrEmpty(staffId)
-                            ? (Models.PelbevanPref._runtime?.LoginData?.userId ?? "")
+                            ? (Models.Sealed.PelbevanPref._runtime?.LoginData?.userId ?? "")
                             : staffId;
                     }
                     try

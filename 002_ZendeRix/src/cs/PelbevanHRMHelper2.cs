@@ -522,9 +522,9 @@ WHERE COALESCE(moredetails->>'$.Datefrm', '0001-01-01') <= '{to:yyyy-MM-dd}'
                     staffAtt.IsEditable = false;
                     // Marks the record's employee as attending in the shared employee list and
                     // collects its device enroll ids plus zkId.
-                    if (Models.PelbevanPref._hrmModel.EmployeeList.Any(x => x.id_staff_reg == staffAtt.StaffId))
+                    if (Models.Sealed.PelbevanPref._hrmModel.EmployeeList.Any(x => x.id_staff_reg == staffAtt.StaffId))
                     {
-                        var _staff = Models.PelbevanPref._hrmModel.EmployeeList.First(x => x.id_staff_reg == staffAtt.StaffId);
+                        var _staff = Models.Sealed.PelbevanPref._hrmModel.EmployeeList.First(x => x.id_staff_reg == staffAtt.StaffId);
                         _staff.Attend = true;
                         staffAtt.zkAllEnrollIds = [.. _staff.HRMmore.zkDeviceEnrolls.Values];
                         if (!string.IsNullOrEmpty(_staff.HRMmore.zkId)) staffAtt.zkAllEnrollIds.Add(_staff.HRMmore.zkId);
@@ -559,7 +559,7 @@ WHERE COALESCE(moredetails->>'$.Datefrm', '0001-01-01') <= '{to:yyyy-MM-dd}'
                     // from the org rules. The list is rebuilt for every record.
                     List<Models.StaffLeavesModel> filteredModel = new List<Models.StaffLeavesModel>{
                     new Models.StaffLeavesModel { NewLeaveMode = "Loss of Pay" }}
-                        .Concat([.. Models.PelbevanPref._orgRules.LeavesModel.Where(x => x.ActiveLeave)]).ToList();
+                        .Concat([.. Models.Sealed.PelbevanPref._orgRules.LeavesModel.Where(x => x.ActiveLeave)]).ToList();
                     staffAtt.EmployeeLeaveList = new ObservableCollection<Models.StaffLeavesModel>(filteredModel);
 
                     if (staffAtt.SingleLeaveList.Count > 0)
@@ -1663,8 +1663,8 @@ WHERE COALESCE(moredetails->>'$.Datefrm', '0001-01-01') <= '{to:yyyy-MM-dd}'
 
             // ── Phase 1: Load employee list ──
             onProgress?.Invoke("Loading employee list...");
-            await ZendeRix.Models.PelbevanPref._hrmModel.LoadEmployeeList();
-            var workingStaff = ZendeRix.Models.PelbevanPref._hrmModel.ActiveEmployeeList
+            await ZendeRix.Models.Sealed.PelbevanPref._hrmModel.LoadEmployeeList();
+            var workingStaff = ZendeRix.Models.Sealed.PelbevanPref._hrmModel.ActiveEmployeeList
                 .Where(x => x.HRMmore?.WorkingX?.Enable ?? false).ToList();
             diag.Add($"LoadEmployeeList: {sw.ElapsedMilliseconds}ms ({workingStaff.Count} staff)");
 
@@ -2039,7 +2039,7 @@ WHERE COALESCE(moredetails->>'$.Datefrm', '0001-01-01') <= '{to:yyyy-MM-dd}'
             }
 
             // ── Phase 8.7: Auto-checkout for staff with missing checkout ──
-            var orgRules = ZendeRix.Models.PelbevanPref._orgRules;
+            var orgRules = ZendeRix.Models.Sealed.PelbevanPref._orgRules;
             // Only rows that existed before this sync and received punches in it are considered.
             // Rows inserted in this run never get auto-checkout here. Their checkout was already
             // recomputed from the merged logs in Phase 5.

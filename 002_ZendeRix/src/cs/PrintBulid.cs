@@ -22,7 +22,6 @@ using System.IO.Compression;
 using System.Collections.Immutable;
 using BarcodeStandard;
 using static ZendeRix.Models.OffersModel.LastResult;
-using MySqlBackup;
 using System.Runtime.CompilerServices;
 using static ZendeRix.Models.PrintDesignModel;
 using static ZendeRix.Models.SupplierModel;
@@ -3545,10 +3544,10 @@ namespace ZendeRix.cs
                         string orderType2 = "";
                         // The local printer for the order type is consulted only when order-type
                         // printing is not remote. The order type is fetched once per call.
-                        if (!ZendeRix.Models.PelbevanPref._orgRules.POS.OrderTypePrinterIsRemote)
+                        if (!ZendeRix.Models.Sealed.PelbevanPref._orgRules.POS.OrderTypePrinterIsRemote)
                         {
                             if (orderTypeForKot == null) orderTypeForKot = await GetOrderTypeAsync(table, invoiceno, _InvoiceDtx);
-                            orderType2 = ZendeRix.Models.PelbevanPref._orgRules.POS.GetKotPrinterForOrderType(orderTypeForKot);
+                            orderType2 = ZendeRix.Models.Sealed.PelbevanPref._orgRules.POS.GetKotPrinterForOrderType(orderTypeForKot);
                         }
 
                         if (!string.IsNullOrEmpty(orderType2))
@@ -3590,26 +3589,6 @@ namespace ZendeRix.cs
             }
         }
 
-
-        /// <summary>
-        /// Copies the issued group coupon codes into the order's GroupCoupons
-        /// when the order does not already hold any.
-        /// </summary>
-        private static void SyncIssuedGroupCouponsForPrint(
-            ZendeRix.Models.SalesModel.OrderT order,
-            ZendeRix.Models.SalesModel.InvMoreDetails more)
-        {
-            if (order == null || more?.IssuedGroupCoupons == null || more.IssuedGroupCoupons.Count == 0)
-                return;
-
-            // Coupons already on the order are never overwritten.
-            if (!string.IsNullOrWhiteSpace(order.GroupCoupons))
-                return; // existing value takes priority
-
-            // Codes are joined as "A1, B2".
-            order.GroupCoupons = string.Join(", ",
-                more.IssuedGroupCoupons.Select(c => c.CouponCode));
-        }
 
 
         /// <summary>

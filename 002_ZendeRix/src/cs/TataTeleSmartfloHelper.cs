@@ -56,7 +56,7 @@ public static class TataTeleSmartfloHelper
         if (!string.IsNullOrEmpty(_agentMobileNumber)) return;
         var mobileNumber = await PelbeVanDb.MySQLStringAsync(
             "SELECT `mob_staff` FROM staff_register WHERE `idstaff_register`='" +
-            PelbeVanDb.MEs(ZendeRix.Models.PelbevanPref._runtime.LoginData.userId ?? "") + "';");
+            PelbeVanDb.MEs(ZendeRix.Models.Sealed.PelbevanPref._runtime.LoginData.userId ?? "") + "';");
         if (string.IsNullOrEmpty(mobileNumber))
         {
             MessageBox2.GetService().ShowN("Agent mobile number not found in database. Please contact administrator.", "", 2);

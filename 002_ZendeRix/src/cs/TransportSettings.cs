@@ -381,7 +381,7 @@ public sealed class TransportSettings
         }
         DocumentTypes = DocumentTypes.GroupBy(t => t.Key, StringComparer.OrdinalIgnoreCase).Select(g => g.First()).ToList();
         if (!DocumentTypesSeeded && DocumentTypes.Count == 0)
-            DocumentTypes = PelbeVanTransportDocs.DefaultTypes(Models.PelbevanPref._govRules?.TaxCountry ?? "");
+            DocumentTypes = PelbeVanTransportDocs.DefaultTypes(Models.Sealed.PelbevanPref._govRules?.TaxCountry ?? "");
         DocumentTypesSeeded = true;
         // Entries sharing a start date collapse to the last one in stored order, and the result is
         // sorted by start so GstModeOn sees one mode per date. Dates are cut to midnight first, so

@@ -1,7 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.CustomerVM;
+using static ZendeRix.Models.CustomerVM;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

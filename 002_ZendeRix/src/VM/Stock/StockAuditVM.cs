@@ -11,6 +11,7 @@ using Newtonsoft.Json.Linq;
 using ZendeRix.cs;
 using ZendeRix.Constants;
 using ZendeRix.Helper;
+using ZendeRix.Models;
 
 namespace ZendeRix.VM.Stock
 {
