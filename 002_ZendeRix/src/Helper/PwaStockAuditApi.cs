@@ -23,7 +23,6 @@ using Newtonsoft.Json.Linq;
 using ZendeRix.cs;
 using ZendeRix.Constants;
 using ZendeRix.Models;
-using ZendeRix.Resources;
 using ZendeRix.VM.Purchase;
 
 namespace ZendeRix.Helper
@@ -1094,7 +1093,7 @@ namespace ZendeRix.Helper
             var code = (PwaApiServer.GetQueryParam(query, "code") ?? "").Trim();
             var uid = (PwaApiServer.GetQueryParam(query, "uid") ?? "").Trim();
 
-            List<(ZendeRix.Models.ItemsSearchLibrary Lib, double Factor)> targets;
+            List<(ItemsSearchLibrary Lib, double Factor)> targets;
             // When both code and uid are given, code wins.
             if (code.Length > 0) targets = ResolveCode(code, list);
             else if (uid.Length > 0)
@@ -2143,7 +2142,7 @@ namespace ZendeRix.Helper
         {
             // Without access limits each power defaults to denied, except NarrationMandatory,
             // which defaults to true.
-            Models.Stock stk = Models.Sealed.PelbevanPref._runtime.AccessLimit?.stock;
+            var stk = Models.Sealed.PelbevanPref._runtime.AccessLimit?.stock;
             var powers = new AuditPowers(
                 stk?.StkAdjstmntBtn ?? false,
                 stk?.ShowBuyingPrice ?? false,
@@ -2166,7 +2165,7 @@ namespace ZendeRix.Helper
 
         private static (string id, string name) DesktopActor()
         {
-            cs.PelbeVanNonRefHelper.LoginHelperMd login = Models.Sealed.PelbevanPref._runtime.LoginData;
+            var login = Models.Sealed.PelbevanPref._runtime.LoginData;
             string staffId = Models.SettingsModel._PelbevanSet?.staff_id ?? "";
             // A blank or "---" staff id falls back to "login" plus the user id, which is just
             // "login" when there is no login data.
@@ -3112,7 +3111,7 @@ namespace ZendeRix.Helper
         /// Cached stock snapshots per key, with their build time; `_bulkLocks` coalesce
         /// concurrent builds of the same key.
         /// </summary>
-        private static readonly ConcurrentDictionary<string, (DateTime At, Dictionary<string, List<StockRow>> Map)> _bulkStock = new();
+        private static readonly ConcurrentDictionary<string, (DateTime fetched, Dictionary<string, List<StockRow>> map)> _bulkStock = new();
 
         private static readonly ConcurrentDictionary<string, SemaphoreSlim> _bulkLocks = new(StringComparer.Ordinal);
 

@@ -1598,6 +1598,25 @@ namespace ZendeRix.Models
             public double CostWithTax { get; set; } = 0;
             }
 
+        /// <summary>A stock transfer in an item's history: which way it went and at what price.</summary>
+        public class HistoryItem2
+            {
+            public DateTime Date { get; set; }
+            public string TransferId { get; set; } = "";
+            /// <summary>"in" or "out".</summary>
+            public string Type { get; set; } = "";
+            public string Location { get; set; } = "";
+            public string FromLocation { get; set; } = "";
+            public double Qty { get; set; } = 0;
+            public double TransferPrice { get; set; } = 0;
+            public double Tax { get; set; } = 0;
+
+            public HistoryItem2 ShallowCopy()
+                {
+                return (HistoryItem2)MemberwiseClone();
+                }
+            }
+
         public class HistoryItemList1
             {
             public ObservableCollection<HistoryItem1> historyItems1 { get; set; } = new ObservableCollection<HistoryItem1>();

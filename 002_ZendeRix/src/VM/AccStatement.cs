@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using static ZendeRix.Models.PelbevanPref;
+using static ZendeRix.Models.Sealed.PelbevanPref;
 using static ZendeRix.Models.LargeQueryModel;
 
 namespace ZendeRix.VM

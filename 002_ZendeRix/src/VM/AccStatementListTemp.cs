@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using static ZendeRix.Models.PelbevanPref;
+using static ZendeRix.Models.Sealed.PelbevanPref;
 
 namespace ZendeRix.VM
 {

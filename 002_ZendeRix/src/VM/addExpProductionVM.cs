@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Windows.Input;
 using ZendeRix.Constants;
-using static ZendeRix.Models.PelbevanPref;
+using static ZendeRix.Models.Sealed.PelbevanPref;
 
 namespace ZendeRix.VM
 {

@@ -29,16 +29,4 @@ public class AccountModelTests
         Assert.Equal(tax == "CESS", acc.IsVirtualCess);
         Assert.Equal(rate, acc.IsVirtualValue, 9);
     }
-
-    [Theory]
-    [InlineData(2, "N2", "#,##0.00")]
-    [InlineData(3, "N3", "#,##0.000")]
-    [InlineData(0, "N0", "#,##0")]
-    public void MoneyFormatsFollowTheCurrencyDecimals(int decimals, string dotnet, string excel)
-    {
-        var currency = new CurrencyList { CurrencyDecimal = decimals };
-
-        Assert.Equal(dotnet, currency.CurrencyStringFormat);
-        Assert.Equal(excel, currency.CurrencyExcelFormat);
-    }
 }

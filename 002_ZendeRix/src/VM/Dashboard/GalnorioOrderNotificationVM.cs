@@ -498,14 +498,14 @@ namespace ZendeRix.VM.Dashboard
             if (string.IsNullOrWhiteSpace(qr) && string.IsNullOrWhiteSpace(label)) return;
 
             // Load the cached floor list when it isn't there yet.
-            var eatingModel = ZendeRix.Models.PelbevanPref._FloorList?.Data;
+            var eatingModel = ZendeRix.Models.Sealed.PelbevanPref._FloorList?.Data;
             // Loading errors are ignored; with no floor list every TryMatch returns false.
             if (eatingModel == null)
             {
                 try { await ZendeRix.cs.PelbeVanHelper1.LoadRestaurantFloors(false); }
                 catch (Exception) { /* fall through — match attempt below skips on null list */ }
             }
-            var floors = ZendeRix.Models.PelbevanPref._FloorList?.Data;
+            var floors = ZendeRix.Models.Sealed.PelbevanPref._FloorList?.Data;
 
             string? resolvedTableId = null;
             string? resolvedFloorId = null;

@@ -192,7 +192,7 @@ public class StaffAttendenceReportVM : Models.StaffAttReportList
                 continue;
             }
             // This is set before every LeaveCalc call, so each call sees this report's rows.
-            Models.PelbevanPref._staffAttendenceList = prefHelpers;
+            Models.Sealed.PelbevanPref._staffAttendenceList = prefHelpers;
 
             // Cells look up AttendanceDayMap by header date. A date missing from the map leaves
             // that cell's status and code empty.
@@ -585,9 +585,9 @@ public class StaffAttendenceReportVM : Models.StaffAttReportList
 
         // Without an EmployeeAttendance menu entry, nothing opens. The null-forgiving accesses
         // assume runtime, Menu and Data are set.
-        if (!Models.PelbevanPref._runtime!.Menu!.Data!.Any(x => x.Uri == Constants.MenuUri.EmployeeAttendance)) return;
+        if (!Models.Sealed.PelbevanPref._runtime!.Menu!.Data!.Any(x => x.Uri == Constants.MenuUri.EmployeeAttendance)) return;
 
-        var attn = Models.PelbevanPref._runtime!.Menu!.Data!
+        var attn = Models.Sealed.PelbevanPref._runtime!.Menu!.Data!
             .First(x => x.Uri == Constants.MenuUri.EmployeeAttendance);
         PelbeVanMainHelper2.GetService().OpenAttendaceTab(attn, obj);
     }

@@ -100,13 +100,13 @@ namespace ZendeRix.VM.Hrm
         }
         public async Task StaffListLoad()
         {
-            await ZendeRix.Models.PelbevanPref._hrmModel.LoadEmployeeList();
+            await ZendeRix.Models.Sealed.PelbevanPref._hrmModel.LoadEmployeeList();
             // A placeholder "All" entry with an empty id is placed ahead of the active employees.
             EmployeeList = new List<StaffDb>
             {
                 new StaffDb() { FirstName = "All", id_staff_reg = "" }
             }
-            .Concat(ZendeRix.Models.PelbevanPref._hrmModel.ActiveEmployeeList)
+            .Concat(ZendeRix.Models.Sealed.PelbevanPref._hrmModel.ActiveEmployeeList)
             .ToList();
             OnPropertyChanged(nameof(EmployeeList));
         }

@@ -97,8 +97,8 @@ private async Task loadtask()
 
 private async Task LoadEmployeeList()
 {
-    await ZendeRix.Models.PelbevanPref._hrmModel.LoadEmployeeList();
-    EmployeeList = ZendeRix.Models.PelbevanPref._hrmModel.ActiveEmployeeList.ToList();
+    await ZendeRix.Models.Sealed.PelbevanPref._hrmModel.LoadEmployeeList();
+    EmployeeList = ZendeRix.Models.Sealed.PelbevanPref._hrmModel.ActiveEmployeeList.ToList();
     OnPropertyChanged(nameof(EmployeeList));
 }
 private async Task ViewdataTable()

@@ -32,10 +32,8 @@ using static ZendeRix.cs.PelbeVanItemHelper;
 using static ZendeRix.Models.InventorySettings;
 using static ZendeRix.Models.ProductMasterModel;
 using Constants = ZendeRix.Constants;
-using ZendeRix.cs.Models;
-using global::ZendeRix.cs.Models.PaymentModel;
 using static global::ZendeRix.Models.InvetoryModel;
-using static ZendeRix.cs.PelbeVanReportsHelper;
+using static ZendeRix.Helper.PelbeVanReportsHelper;
 using static ZendeRix.Models.BarcodeModel;
 using static ZendeRix.Models.SettingsModel;
 using System.Diagnostics;
@@ -5333,7 +5331,7 @@ namespace ZendeRix.VM.Purchase
             return;
 
         // This decimal count rounds the last-purchase and landed costs.
-        int currencyDecimal = ZendeRix.Models.PelbevanPref._runtime._CurrencyList.CurrencyDecimal;
+        int currencyDecimal = ZendeRix.Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal;
 
         // A new document applies the whole bill discount; an edit applies only its change.
         double billDiscountDelta = IsEdit ? invMore.Discound - PrevDiscound : invMore.Discound;

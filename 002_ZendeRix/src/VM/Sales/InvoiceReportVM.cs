@@ -28,7 +28,7 @@ using static ZendeRix.Models.AgentModel;
 using static ZendeRix.Models.HrmModel;
 using static ZendeRix.Models.SupplierModel;
 using ZendeRix.Models.SupplierModel;
-using static ZendeRix.Models.PelbevanPref;
+using static ZendeRix.Models.Sealed.PelbevanPref;
 using LiveChartsCore.SkiaSharpView;
 using ZendeRix.Properties;
 using ZendeRix.VM.Common;
@@ -46,7 +46,6 @@ using Button = System.Windows.Controls.Button;
 using Path = System.IO.Path;
 using System.Windows.Documents;
 using System.Security.AccessControl;
-using MessageBox = ZendeRix.cs.PelbeVanMessage;
 using System.ComponentModel;
 using ZendeRix.Models.SalesModel;
 using static ZendeRix.Models.SalesModel.InvMoreDetails;
@@ -883,7 +882,7 @@ public partial class InvoiceReportVM : ObservableObject, IDisposable
             }
 
             // Gate on the user's Delivery Orders right; an unset right allows access.
-            if (ZendeRix.Models.PelbevanPref._accessLimit?.sales?.deliveryOrder == false)
+            if (ZendeRix.Models.Sealed.PelbevanPref._accessLimit?.sales?.deliveryOrder == false)
             {
                 ZendeRix.cs.MessageBox2.GetService().ShowN("You do not have permission to create delivery orders.", "Delivery Order");
                 return;
@@ -2416,9 +2415,9 @@ GROUP BY x.Hsn, x.Vat, (x.IGST > 0) ORDER BY MIN(x.slno);";
 
         
         
-        public Models.BillPaymentMethods PayRules => Models.PelbevanPref._orgRules.Pay;
+        public Models.BillPaymentMethods PayRules => Models.Sealed.PelbevanPref._orgRules.Pay;
 
-        public Models.StaffCommisionModel AgentCommRules => Models.PelbevanPref._orgRules.AgentCommision;
+        public Models.StaffCommisionModel AgentCommRules => Models.Sealed.PelbevanPref._orgRules.AgentCommision;
 
 
         public bool ShowPayCol1 =>     PayRules.Cash || PayRules.UPI;
@@ -2451,7 +2450,7 @@ GROUP BY x.Hsn, x.Vat, (x.IGST > 0) ORDER BY MIN(x.slno);";
         /// Sums the rows' live totals with the signs they are stored with, unlike the footer, which
         /// subtracts returns by absolute value. The result is rounded to the currency's decimals.
         /// </summary>
-        public double GrandTotal => Math.Round(InvoiceReportMain.Sum(x => x.InoviceTotalAmount), Models.PelbevanPref._runtime._CurrencyList.CurrencyDecimal);
+        public double GrandTotal => Math.Round(InvoiceReportMain.Sum(x => x.InoviceTotalAmount), Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal);
 
         
 

@@ -77,7 +77,7 @@ namespace ZendeRix.VM.Sales
             }
         }
 
-        public bool ShowBuyingPrice { get => Models.PelbevanPref._accessLimit.stock.ShowBuyingPrice; }
+        public bool ShowBuyingPrice { get => Models.Sealed.PelbevanPref._accessLimit.stock.ShowBuyingPrice; }
 
         private ObservableCollection<HistoryItem1> _historyItems1; // Use a direct private field
         public ObservableCollection<HistoryItem1> historyItems1
@@ -149,7 +149,7 @@ namespace ZendeRix.VM.Sales
 
             try
             {
-                int dec = Models.PelbevanPref._runtime._CurrencyList.CurrencyDecimal;
+                int dec = Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal;
                 // Uses the same tax-rate rule as the purchase history query. A missing cost or
                 // rate reads as 0.
                 string q = $"SELECT COALESCE(CAST(i.moredetails->>'$.LastPurchaseCost' AS DECIMAL(18,6)), 0) AS LastPurchaseCost, " +
@@ -172,7 +172,7 @@ namespace ZendeRix.VM.Sales
 
         private static string BuildPurchaseHistoryQuery(string itemId)
         {
-            int dec = Models.PelbevanPref._runtime._CurrencyList.CurrencyDecimal;
+            int dec = Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal;
             // Discount is spread over base units: UnitAfterDisc = ItemBuyingPrice - itemDiscount /
             // (Qty * Convert). Example: price 10, discount 6, Qty 3, Convert 2 gives 10 - 6/6 = 9.
             // At 15% tax, CostWithTax = 9 + 1.35 = 10.35. A missing or zero Convert counts as 1.
@@ -262,7 +262,7 @@ namespace ZendeRix.VM.Sales
             // One row per invoice, grouped by InvoiceNo. Selling includes VAT only when vat is
             // above 0, rounded to the currency's decimals. Example: Price 100 at 5% gives 105.
             string strcmd = "SELECT Date, CosName, InvoiceNo, Qty, if (vat>0, ROUND((Price * Vat/100) + Price, " +
-                $" {Models.PelbevanPref._runtime._CurrencyList.CurrencyDecimal}),Price) AS 'Selling' " +
+                $" {Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal}),Price) AS 'Selling' " +
                 "FROM" +
                 $" (SELECT `Date` AS 'Date',  " +
                 $" CosName, InvoiceNo, `Item` AS 'ItemName' ,Qty, Price, Vat, " +

@@ -301,7 +301,7 @@ public class StockAdjustmentVM : InventoryVM
     /// <summary>
     /// Missing settings count as mandatory, so narration is only optional when the setting says so.
     /// </summary>
-    public bool IsNarrationMandatory => Models.PelbevanPref._accessLimit?.stock?.NarrationMandatory ?? true;
+    public bool IsNarrationMandatory => Models.Sealed.PelbevanPref._accessLimit?.stock?.NarrationMandatory ?? true;
 
     public string NarrationPlaceholder => IsNarrationMandatory ? "Narration *" : "Narration";
 

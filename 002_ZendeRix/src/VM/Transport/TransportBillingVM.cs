@@ -197,8 +197,8 @@ public partial class TransportBillingVM : ObservableObject
         }
 
         // opening the new-invoice window needs the permission
-        if (!Models.PelbevanPref._runtime.Menu.ShowInvoice
-            || !Models.PelbevanPref._runtime.Menu.Data.Any(x => x.Uri == Constants.MenuUri.NewInvoice))
+        if (!Models.Sealed.PelbevanPref._runtime.Menu.ShowInvoice
+            || !Models.Sealed.PelbevanPref._runtime.Menu.Data.Any(x => x.Uri == Constants.MenuUri.NewInvoice))
         {
             TransportCommon.Info("You have no permission to make invoices.");
             return;

@@ -152,7 +152,7 @@ namespace ZendeRix.VM.Transport
         public TransportNewTripVM() : this("", null) { }
         public TransportNewTripVM(string tripNo) : this(tripNo, null) { }
         public TransportNewTripVM(cs.TransportOrder order) : this("", order) { }
-        private TransportNewTripVM(string tripNo, cs.TransportOrder? order) : base(newOnly: true)
+        private TransportNewTripVM(string tripNo, cs.TransportOrder? order) : base(entryPage: true)
             => StartEntryAsync(tripNo, order);
     }
 

@@ -1053,9 +1053,9 @@ public partial class TransportTripsVM : ObservableObject, ITransportLive
 
         
         /// <summary>E-way bill fields show where the tax country is India, Bayan fields where Saudi VAT applies.</summary>
-        public bool ShowEwb => ZendeRix.Models.PelbevanPref._govRules?.TaxCountryIndia == true;
+        public bool ShowEwb => ZendeRix.Models.Sealed.PelbevanPref._govRules?.TaxCountryIndia == true;
 
-        public bool ShowBayan => ZendeRix.Models.PelbevanPref._govRules?.TaxTypeVATSaudi == true;
+        public bool ShowBayan => ZendeRix.Models.Sealed.PelbevanPref._govRules?.TaxTypeVATSaudi == true;
 
 
         [RelayCommand]

@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
 using ZendeRix.cs;
-using ZendeRix.cs.Properties;
 using MySql.Data.MySqlClient;
 
 namespace ZendeRix.VM.Transport;

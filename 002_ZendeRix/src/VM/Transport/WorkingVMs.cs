@@ -7,7 +7,6 @@ using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ZendeRix.cs;
-using ZendeRix.cs.Properties;
 
 namespace ZendeRix.VM.Transport;
 
