@@ -320,7 +320,7 @@ namespace EinvoiceAuth
                     OrgCntry = "",
                     PrdSlNo = "",
 
-                    BchDtls = new BatchDetails
+                    BchDtls = new GstinEInvoiceModel.BatchDetails
                     {
                         Nm = SetStringFormat(item.moreDetails.Batch.BatchNo == "" ? item.uid.ToString() : item.moreDetails.Batch.BatchNo, 3, 20, ' ', true), //Lot or batch no
                         ExpDt = item.moreDetails.Batch.Exp is null ? string.Empty : item.moreDetails.Batch.Exp.Value.ToString("dd/MM/yyyy"),

@@ -1710,54 +1710,6 @@ namespace ZendeRix.Helper
         #endregion        
     
 
-        /// <summary>
-        /// Empty input shows a notice and returns. Otherwise settings are loaded if missing and
-        /// applied before the sheet is built.
-        /// </summary>
-        internal static async Task SaveExcelToFile(string? heading = null, string? subheading = null,
-            IEnumerable<ReportDataNode>? mainList = null,
-            IEnumerable<ReportFooterNode>? footerTree = null,
-            string? sheetName = "Report",
-            bool includeAutoFilter = true,
-            string? amountFormat = "#,##0.00",
-            ReportExportSettings? settings = null)
-        {
-            if (mainList == null || !mainList.Any())
-            {
-                MessageBox2.GetService().Alert("No data available to generate the Excel. Please search using different criteria.", "", Constants.MessageType.Notification);
-                return;
-            }
-
-            // Get settings if not provided
-            if (settings == null)
-            {
-                settings = PelbeVanReportsHelper.GetSettings();
-            }
-
-            // Apply settings to data
-            var dataList = mainList.ToList();
-            if (settings != null)
-            {
-                // The sheet is built from the list ApplySettings returns, not from mainList.
-                dataList = ReportSettingsHelper.ApplySettings(dataList, settings);
-            }
-
-
-            // Heading "Sales" with subheading "January" gives "Sales - (January)" before
-            // ToFileName.
-            string fname = ZendeRixHelper.ToFileName(heading + (string.IsNullOrEmpty(subheading) ? "" : " - (" + subheading + ")"), "_");
-
-            var fileName = await PelbeVanHelper2.GetService().OpenSaveFileDialog("Excel 2007 and later|*.xlsx| Excel older Version|*.xls", fname);
-
-
-            // Custom headings from settings are written above the default ones.
-            var ms = CreateExcelStream(dataList, footerTree, heading, subheading, sheetName, includeAutoFilter, amountFormat, 
-                settings?.CustomHeading, settings?.CustomSubheading);
-            // Opens the saved file unless settings say otherwise; with no settings it opens.
-            await SaveStreamWithSafeReplace(ms, fileName, settings?.OpenFileAfterSave ?? true, 10, 500);
-
-
-        }
 
 
         /// <summary>

@@ -69,8 +69,9 @@ namespace ZendeRix.Helper
             };
         }
 
-        /// <summary>Per-floor switch for one event (honours floor override rules).</summary>
-        public static bool EventOn(FloorPrintEvent evt, string flrNo, bool fromPwa)
+        /// <summary>Per-floor switch for one event (honours floor override rules). fromPwa defaults to true,
+        /// as for PelbeVanMobHelper, whose phone orders print like PWA orders.</summary>
+        public static bool EventOn(FloorPrintEvent evt, string flrNo, bool fromPwa = true)
         {
             MSet s = _PelbevanSet;
             // An override rule for the floor replaces the global flags for every event at once.

@@ -1,5 +1,5 @@
 using Newtonsoft.Json.Linq;
-using static ZendeRix.Models.SalesModel;
+using ZendeRix.Models.SalesModel;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -316,7 +316,7 @@ public static class GalnorioOrderStatus
 
 
         /// <summary>Sets the order status fields and appends one SalesModel.History entry.</summary>
-        public static void StampOrderStatus(SalesModel.OrderT orderx, string newStatus)
+        public static void StampOrderStatus(OrderT orderx, string newStatus)
         {
             // A null order or blank status leaves the order untouched and adds no history entry.
             if (orderx == null || string.IsNullOrWhiteSpace(newStatus)) return;
@@ -324,8 +324,8 @@ public static class GalnorioOrderStatus
             orderx.OrderStatus = newStatus;
             orderx.status = newStatus;
             // History can be null on an order, so it is created on first use.
-            orderx.History ??= new List<SalesModel.SalesHistory>();
-            orderx.History.Add(new SalesModel.SalesHistory
+            orderx.History ??= new List<SalesHistory>();
+            orderx.History.Add(new SalesHistory
             {
                 mode = "Galnorio:" + newStatus,
                 time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
@@ -335,7 +335,7 @@ public static class GalnorioOrderStatus
         }
 
 
-        public static async Task PushDeliveryBoyAssignmentAsync(SalesModel.OrderT orderx)
+        public static async Task PushDeliveryBoyAssignmentAsync(OrderT orderx)
         {
             try
             {
@@ -358,7 +358,7 @@ public static class GalnorioOrderStatus
 
 
         /// <summary>Replaces the row for (Table, RefNo) in the moredetails metadata table by deleting and re-inserting it.</summary>
-        public static async Task PersistMoredetailsAsync(string refNo, string table, string mode, SalesModel.InvMoreDetails md)
+        public static async Task PersistMoredetailsAsync(string refNo, string table, string mode, InvMoreDetails md)
         {
             if (string.IsNullOrWhiteSpace(refNo) || string.IsNullOrWhiteSpace(table) || md == null) return;
             try

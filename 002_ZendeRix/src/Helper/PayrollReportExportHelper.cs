@@ -499,7 +499,7 @@ public static class PayrollReportExportHelper
             }
             // Measuring starts at row 6, so the wrapped headers and the merged title rows do not
             // set the widths. The minimum width applies after fitting.
-            ws.Column(col).AdjustToContents(firstRow: 6, lastRow: totalRow);
+            ws.Column(col).AdjustToContents(6, totalRow);
             if (ws.Column(col).Width < minW)
                 ws.Column(col).Width = minW;
         }

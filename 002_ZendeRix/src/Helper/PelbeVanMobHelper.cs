@@ -551,13 +551,6 @@ namespace ZendeRix.Helper
         private const bool V = false;
 
 
-        /// <summary>
-        /// Thin pass-through; fromPwa defaults to true for every call from this class.
-        /// </summary>
-        public static Task<bool> SelectFloorPrinter(string _flrNo, string billFormat, string table, string id, string _message, bool kot = false, InvoiceMainDatas invoiceData = null, bool fromPwa = true)
-        {
-            return FloorPrintHelper.PrintAtFloorAsync(_flrNo, billFormat, table, id, _message, kot, invoiceData, fromPwa);
-        }
 
 
         /// <summary>

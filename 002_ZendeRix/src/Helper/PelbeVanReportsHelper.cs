@@ -1,15 +1,14 @@
 using ClosedXML;
 using ICSharpCode.SharpZipLib.Zip;
-using MySqlBackup;
 using RestSharp;
 using ZendeRix.cs;
 using ZendeRix.Interface;
 using ZendeRix.Managers;
 using ZendeRix.Models;
 using ZendeRix.Models.Hrm;
-using ZendeRix.Models.ItemsModel;
+using static ZendeRix.Models.ItemsModel;
 using ZendeRix.Models.JobCard;
-using ZendeRix.Models.PProduction;
+using static ZendeRix.Models.PProduction;
 using ZendeRix.Models.SalesModel;
 using ZendeRix.Models.SalesModel.KOT;
 using ZendeRix.Models.SalesModel.OrderQueue;
@@ -65,12 +64,12 @@ using static ZendeRix.VM.Sales.SalesMonthlyVM;
 using static ZendeRix.VM.Sales.SalesProfitReportVM;
 using ZendeRix.Endpoint;
 using ZendeRix.Models.Reports;
-using ZendeRix.VM.PelbeVanReportModel;
+using static ZendeRix.VM.PelbeVanReportModel;
 using Microsoft.VisualBasic;
 using System.CodeDom;
 using System.ComponentModel.Design;
 using System.Runtime.ConstrainedExecution;
-using static ZendeRix.Constants;
+using ZendeRix.Constants;
 using static ZendeRix.VM.Core.ProductReceivedListVM;
 using static ZendeRix.VM.Services.SubscriptionReportVM;
 using static ZendeRix.VM.Settings.StockLedgerVM;
@@ -110,17 +109,17 @@ using ZendeRix.VM.ProductionLabel.Report;
 using System.Drawing;
 using System.IO;
 using System.Net.Mail;
-using ZendeRix.Models.HrmModel;
+using static ZendeRix.Models.HrmModel;
 using ZendeRix.Models.ReportHelper;
 using ZendeRix.Models.PartyVModel;
-using ZendeRix.Models.Sealed.PelbevanPref;
+using static ZendeRix.Models.Sealed.PelbevanPref;
 using ZendeRix.Models.BusinessStatus;
-using ZendeRix.Models.JournalModels;
+using static ZendeRix.Models.JournalModels;
 using ZendeRix.Properties.language;
 using ZendeRix.VM.Report;
 using System.Globalization;
 using System.Collections.ObjectModel;
-using ZendeRix.Models.InvetoryModel;
+using static ZendeRix.Models.InvetoryModel;
 using ZendeRix.Models.QrCodeModel;
 using ZendeRix.Models.SupplierModel;
 using ZendeRix.VM.More;
@@ -3118,13 +3117,13 @@ namespace ZendeRix.Helper
                 new ReportFooterNode("Loss of pays", Math.Round(VM.Data.Sum(item => item.LOP),PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()),
                 new ReportFooterNode("Salary Eligible Days", Math.Round(VM.Data.Sum(item => item.PresentDays),PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()),
                 new ReportFooterNode("Basic Salary", Math.Round(VM.Data.Sum(item => item.BS),PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()),
-                new ReportFooterNode("Conveyance", Math.Round(VM.Data.Sum(item => SumPayComponent(item, IsConveyance)),PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()),
-                new ReportFooterNode("Dearness Allowance", Math.Round(VM.Data.Sum(item => SumPayComponent(item, IsDearnessAllowance)),PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()),
-                new ReportFooterNode("Travel Allowance", Math.Round(VM.Data.Sum(item => SumPayComponent(item, IsTravelAllowance)),PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()),
-                new ReportFooterNode("Special Allowance", Math.Round(VM.Data.Sum(item => SumPayComponent(item, IsSpecialAllowance)),PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()),
+                new ReportFooterNode("Conveyance", Math.Round(VM.Data.Sum(item => SumEarnings(item, IsConveyanceAllowance)),PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()),
+                new ReportFooterNode("Dearness Allowance", Math.Round(VM.Data.Sum(item => SumEarnings(item, IsDearnessAllowance)),PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()),
+                new ReportFooterNode("Travel Allowance", Math.Round(VM.Data.Sum(item => SumEarnings(item, IsTravelAllowance)),PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()),
+                new ReportFooterNode("Special Allowance", Math.Round(VM.Data.Sum(item => SumEarnings(item, IsSpecialAllowance)),PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()),
                 new ReportFooterNode("Incentive", Math.Round(VM.Data.Sum(item => item.INS),PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()),
                 new ReportFooterNode("ESI", Math.Round(VM.Data.Sum(item => item.ESI),PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()),
-                new ReportFooterNode("House Rent Allowance", Math.Round(VM.Data.Sum(item => SumPayComponent(item, IsHouseRentAllowance)),PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()),
+                new ReportFooterNode("House Rent Allowance", Math.Round(VM.Data.Sum(item => SumEarnings(item, IsHouseRentAllowance)),PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()),
                 new ReportFooterNode("Monthly Pay", Math.Round(VM.Data.Sum(item => item.salary_staff),PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()),
                 new ReportFooterNode("Provident Fund", Math.Round(VM.Data.Sum(item => item.PF),PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()),
                 new ReportFooterNode("Professional Tax", Math.Round(VM.Data.Sum(item => item.PRO),PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()),
@@ -4729,7 +4728,7 @@ namespace ZendeRix.Helper
                 // the export.
                 if (stockLines == null || stockLines.Count == 0)
                 {
-                    exportRows.Add(StockReportExportRow.FromItem(item, null, includeItemStockIn: true, isStockLine: false));
+                    exportRows.Add(StockReportExportRow.FromItem(item, null, isItemFirstRow: true, isSubRow: false));
                     continue;
                 }
 
@@ -4742,7 +4741,7 @@ namespace ZendeRix.Helper
                 // unchanged.
                 if (singleDefaultLine && stockLines.Count == 1)
                 {
-                    exportRows.Add(StockReportExportRow.FromItem(item, lines[0], includeItemStockIn: true, isStockLine: false));
+                    exportRows.Add(StockReportExportRow.FromItem(item, lines[0], isItemFirstRow: true, isSubRow: false));
                     continue;
                 }
 
@@ -4754,19 +4753,19 @@ namespace ZendeRix.Helper
                     exportRows.Add(StockReportExportRow.FromItem(
                         item,
                         lines[0] with { StockIn = item.TempStockAvailableStockIn, StockOut = item.TempStockAvailableStockOut },
-                        includeItemStockIn: true,
-                        isStockLine: false));
+                        isItemFirstRow: true,
+                        isSubRow: false));
                     continue;
                 }
 
                 // Otherwise the item gets one summary row, followed by one child row per grouped
                 // line. Only the summary row carries the item-level stock-in.
-                exportRows.Add(StockReportExportRow.FromItem(item, null, includeItemStockIn: true, isStockLine: false));
+                exportRows.Add(StockReportExportRow.FromItem(item, null, isItemFirstRow: true, isSubRow: false));
                 // OrderBy is stable. Lines without a variant name come first and variant lines
                 // after, each keeping its grouping order.
                 foreach (var line in lines.OrderBy(l => l.Variant.Length > 0 ? 1 : 0))
                 {
-                    exportRows.Add(StockReportExportRow.FromItem(item, line, includeItemStockIn: false, isStockLine: true));
+                    exportRows.Add(StockReportExportRow.FromItem(item, line, isItemFirstRow: false, isSubRow: true));
                 }
             }
 

@@ -6,7 +6,8 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.InvetoryModel;
+using static ZendeRix.Models.ItemsModel;
+using static ZendeRix.Models.InvetoryModel;
 
 namespace ZendeRix.Helper
 {

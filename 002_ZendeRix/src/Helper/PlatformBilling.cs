@@ -7,7 +7,7 @@ using Newtonsoft.Json;
 using ZendeRix.cs;
 using ZendeRix.Models;
 using static ZendeRix.Models.ItemsModel;
-using static ZendeRix.Models.SalesModel;
+using ZendeRix.Models.SalesModel;
 
 namespace ZendeRix.Helper;
 

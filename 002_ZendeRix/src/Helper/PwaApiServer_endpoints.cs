@@ -1186,7 +1186,7 @@ namespace ZendeRix.Helper
         /// <c>idSource</c> picks the id: "accno" (default) the next counter.AccNo, "random" a PWA-prefixed epoch-ms.
         /// GSTIN→customer.GSTIN; the rest of the POS's customer defaults stay empty.
         /// </summary>
-        private static async Task<(int status, string json)> CustomerCreate(string body)
+        internal static async Task<(int status, string json)> CustomerCreate(string body)
         {
             JObject req = JObject.Parse(body);
             string name = (string?)req["name"] ?? "";

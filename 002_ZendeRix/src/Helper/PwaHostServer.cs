@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Security;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
@@ -261,7 +262,21 @@ public sealed class PwaHostServer
             {
                 client.ReceiveTimeout = 30000;
                 client.SendTimeout = 30000;
-                var stream = client.GetStream();
+                Stream stream = client.GetStream();
+                // Plain http and https share the port: a TLS handshake starts with 0x16. Without a
+                // certificate set up, https is not offered.
+                var first = new byte[1];
+                if (await client.Client.ReceiveAsync(first, SocketFlags.Peek) == 0)
+                    return;
+                if (first[0] == 0x16)
+                {
+                    var cert = PwaHttpsCertificate.ServerCertificate();
+                    if (cert == null)
+                        return;
+                    var tls = new SslStream(stream, false);
+                    await tls.AuthenticateAsServerAsync(cert);
+                    stream = tls;
+                }
                 Request req = await ReadRequestAsync(stream);
                 if (req == null)
                     return;
@@ -273,7 +288,7 @@ public sealed class PwaHostServer
     }
 
     /// <summary>Reads one HTTP/1.x request: the request line, headers and a Content-Length body.</summary>
-    static async Task<Request> ReadRequestAsync(NetworkStream stream)
+    static async Task<Request> ReadRequestAsync(Stream stream)
     {
         var head = new List<byte>(1024);
         var one = new byte[1];
@@ -322,7 +337,7 @@ public sealed class PwaHostServer
         return req;
     }
 
-    static async Task WriteResponseAsync(NetworkStream stream, Request req, int status, string contentType, byte[] body)
+    static async Task WriteResponseAsync(Stream stream, Request req, int status, string contentType, byte[] body)
     {
         var sb = new StringBuilder();
         sb.Append("HTTP/1.1 ").Append(status).Append(' ').Append(Reason(status)).Append("\r\n");
@@ -373,6 +388,19 @@ public sealed class PwaHostServer
             if (raw.StartsWith("/api/", StringComparison.OrdinalIgnoreCase))
                 raw = raw.Substring(4);
 
+            // The Caller ID listener answers the phone app only.
+            if (Key == CallerId.Key)
+                return CallerIdHelper.Route(req.Method, raw, req.Query, req.BodyText, req.Header("X-PelbeVan-Key"));
+
+            // Phone setup for https: PelbeVan's CA certificate to install (always reached over http).
+            if (req.Method == "GET" && (raw == "/cert" || raw == "/cert/"))
+                return (200, "text/html; charset=utf-8", Encoding.UTF8.GetBytes(CertPage()));
+            if (req.Method == "GET" && raw == "/cert/pelbevan-ca.crt")
+            {
+                byte[] der = PwaHttpsCertificate.CaCertificateDer();
+                return der == null ? Json((404, "{\"error\":\"HTTPS is not set up on this PC\"}")) : (200, "application/x-x509-ca-cert", der);
+            }
+
             // The driver's page and its API (trip links: http://pc:port/driver/?t=...).
             if (raw.Equals("/driver", StringComparison.OrdinalIgnoreCase) || raw.StartsWith("/driver/", StringComparison.OrdinalIgnoreCase))
             {
@@ -416,6 +444,15 @@ public sealed class PwaHostServer
             return Json((500, JsonConvert.SerializeObject(new { error = ex.Message })));
         }
     }
+
+    static string CertPage() => PwaHttpsCertificate.IsConfigured
+        ? "<!doctype html><html><head><meta charset=\"utf-8\"><meta name=\"viewport\" content=\"width=device-width,initial-scale=1\">" +
+          "<title>PelbeVan certificate</title></head><body style=\"font-family:sans-serif;margin:2em\">" +
+          "<h2>Secure connection to this PelbeVan PC</h2><p>Install PelbeVan's certificate once on this phone, then open the apps on https.</p>" +
+          "<p><a href=\"/cert/pelbevan-ca.crt\">Download the certificate</a></p>" +
+          "<p>Android: Settings → Security → Encryption &amp; credentials → Install a certificate → CA certificate.<br>" +
+          "iPhone: open the downloaded profile in Settings, install it, then turn it on under General → About → Certificate Trust Settings.</p></body></html>"
+        : "<!doctype html><html><body style=\"font-family:sans-serif;margin:2em\"><h2>HTTPS is not set up on this PelbeVan PC.</h2></body></html>";
 
     /// <summary>
     /// A file of the build. A path with no file extension that names no file is an app route and gets

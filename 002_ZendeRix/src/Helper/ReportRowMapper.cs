@@ -1,4 +1,4 @@
-using ZendeRix.Models.LargeQueryModel;
+using static ZendeRix.Models.LargeQueryModel;
 using System.Globalization;
 using ZendeRix.Models;
 using System.Linq;

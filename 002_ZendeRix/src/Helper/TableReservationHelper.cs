@@ -157,6 +157,60 @@ public static class TableReservationHelper
         await NotifyAsync(floor + ":" + table);
     }
 
+    const string LegacyHoldMode = "PwaTableHold";
+
+    static async Task<List<string>> LegacyHoldsAsync()
+    {
+        string raw = await PelbeVanDb.MySQLStringAsync(
+            "SELECT `moredetails` FROM `pelbevan_pref` WHERE `mode`=@Mode ORDER BY `id` DESC LIMIT 1;",
+            new Dictionary<string, object?> { ["@Mode"] = LegacyHoldMode });
+        try
+        {
+            return string.IsNullOrWhiteSpace(raw) ? new List<string>()
+                : (Newtonsoft.Json.JsonConvert.DeserializeObject<List<string>>(raw) ?? new List<string>()).Where(s => !string.IsNullOrWhiteSpace(s)).ToList();
+        }
+        catch { return new List<string>(); }
+    }
+
+    /// <summary>
+    /// Tables the PWA once held as "Reserved" (a "floor:table" list in pelbevan_pref 'PwaTableHold')
+    /// become table bookings from now; the ones moved (or already booked) leave the list.
+    /// </summary>
+    public static async Task MigrateLegacyPwaHoldsAsync()
+    {
+        try
+        {
+            var holds = await LegacyHoldsAsync();
+            if (holds.Count == 0) return;
+            var active = await LoadActiveAsync();
+            var left = new List<string>();
+            foreach (string key in holds)
+            {
+                int colon = key.IndexOf(':');
+                if (colon <= 0 || colon == key.Length - 1) continue;
+                string floor = key[..colon], table = key[(colon + 1)..];
+                if (ForTable(active, floor, table, table) != null) continue;
+                var (ok, _, _) = await ReserveAsync(floor, table, "PWA hold", DateTime.Now, 0, "", "", "Reserved from the PWA before table bookings", false);
+                if (!ok) left.Add(key);
+            }
+            await PelbeVanDb.MySQLWorkAsync("UPDATE `pelbevan_pref` SET `moredetails`=@List WHERE `mode`=@Mode;",
+                new Dictionary<string, object?> { ["@List"] = Newtonsoft.Json.JsonConvert.SerializeObject(left), ["@Mode"] = LegacyHoldMode });
+        }
+        catch { }
+    }
+
+    /// <summary>Deletes the old PWA hold rows once nothing is left in them to move.</summary>
+    public static async Task PurgeLegacyTableStatusRowsAsync()
+    {
+        try
+        {
+            if ((await LegacyHoldsAsync()).Count == 0)
+                await PelbeVanDb.MySQLWorkAsync("DELETE FROM `pelbevan_pref` WHERE `mode`=@Mode;",
+                    new Dictionary<string, object?> { ["@Mode"] = LegacyHoldMode });
+        }
+        catch { }
+    }
+
     static async Task NotifyAsync(string what)
     {
         try { Changed?.Invoke(); } catch { }

@@ -62,6 +62,10 @@ public partial class SettingsModel
 
         private UberEatsSettings _uberEats = new UberEatsSettings();
 
+        /// <summary>Evdavex orders are taken in.</summary>
+        [ObservableProperty]
+        private bool _evdavexEnable;
+
         [ObservableProperty]
         private string _evdavexBaseUrl = string.Empty;
 
@@ -90,6 +94,36 @@ public partial class SettingsModel
         }
 
         #endregion
+
+        public PelneNexSettings pelneNex { get => _pelneNex; set { if (_pelneNex == value) return; _pelneNex = value ?? new PelneNexSettings(); OnPropertyChanged(); ReloadNoEcomActivated(); } }
+        public HungerStationSettings hungerStation { get => _hungerStation; set { if (_hungerStation == value) return; _hungerStation = value ?? new HungerStationSettings(); OnPropertyChanged(); } }
+        public TalabatSettings talabat { get => _talabat; set { if (_talabat == value) return; _talabat = value ?? new TalabatSettings(); OnPropertyChanged(); } }
+        public UberEatsSettings uberEats { get => _uberEats; set { if (_uberEats == value) return; _uberEats = value ?? new UberEatsSettings(); OnPropertyChanged(); } }
+
+        /// <summary>No online store or delivery platform is switched on.</summary>
+        [JsonIgnore]
+        public bool NoEcomActivated => !(EvdavexEnable || (_pelneNex?.Enable ?? false));
+
+        /// <summary>Re-reads whether any integration is on, after one was switched.</summary>
+        public void ReloadNoEcomActivated() => OnPropertyChanged(nameof(NoEcomActivated));
+
+        /// <summary>Switches every integration off and restores the defaults.</summary>
+        public void Dispose()
+        {
+            ZomatoNo = "";
+            SwiggyServer = "";
+            SwiggyResId = "";
+            SwiggyIntervel = 30;
+            EvdavexEnable = false;
+            EvdavexBaseUrl = string.Empty;
+            EvdavexApiKey = string.Empty;
+            EvdavexOrderCheckinterval = 30;
+            _pelneNex?.Dispose();
+            _hungerStation?.Dispose();
+            _talabat?.Dispose();
+            _uberEats?.Dispose();
+            ReloadNoEcomActivated();
+        }
 
         public EcommerceSettings()
         {
@@ -360,6 +394,27 @@ public partial class SettingsModel
     {
 
         public const string DefaultBaseUrl = "https://api.pelnenex.com/api/v1/";
+
+        /// <summary>The PelneNex API address, the key pair it signs requests with, and how often orders are checked.</summary>
+        [ObservableProperty]
+        public partial string BaseUrl { get; set; } = DefaultBaseUrl;
+
+        [ObservableProperty]
+        public partial string KeyId { get; set; } = "";
+
+        [ObservableProperty]
+        public partial string Secret { get; set; } = "";
+
+        [ObservableProperty]
+        public partial int OrderCheckInterval { get; set; } = 60;
+
+        /// <summary>Stock changes are pushed to PelneNex as they happen.</summary>
+        [ObservableProperty]
+        public partial bool AutoPushStock { get; set; } = true;
+
+        /// <summary>Only the item's main image is sent.</summary>
+        [ObservableProperty]
+        public partial bool UseMainImage { get; set; } = true;
 
         private bool _enable = false;
 

@@ -90,6 +90,9 @@ namespace ZendeRix.Models
 {
     public partial class LargeQueryModel : INotifyPropertyChanged
     {
+        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+        protected void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = null)
+            => PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
         private LargeQueryModel _probe;
         private bool isLoading;
         // The outlet a row belongs to, read from its MoreDetails JSON.
@@ -3904,6 +3907,9 @@ $" WHERE si.`status`!='Disable' {pendingPost} {d}";
 
     public partial class StockGrouped : StockSingle, INotifyPropertyChanged
     {
+        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+        protected void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = null)
+            => PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
         private List<StockSingle> _history = new();
 
         /// <summary>

@@ -1,5 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using GstinEInvoiceModel;
+using static ZendeRix.Models.GstinEInvoiceModel;
 using Newtonsoft.Json;
 using ZendeRix.cs;
 using ZendeRix.VM.Sales;

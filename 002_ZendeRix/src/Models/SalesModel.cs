@@ -21,6 +21,7 @@ using System.Windows.Input;
 using System.Windows.Markup;
 using static ZendeRix.cs.PelbeVanInvoiceHelper2;
 using Timer = System.Timers.Timer;
+using static ZendeRix.Models.SalesModel.SalesModelStatic;
 
 namespace ZendeRix.Models
 {
@@ -258,6 +259,7 @@ namespace ZendeRix.Models
 #pragma warning disable MVVMTK0034
         public partial class InvoiceMainDatas : IDisposable, INotifyPropertyChanged
         {
+            private bool _isKOTReprintShown;
             public event PropertyChangedEventHandler? PropertyChanged;
             protected void OnPropertyChanged([CallerMemberName] string? propertyName = null)
             {

@@ -62,6 +62,80 @@ namespace ZendeRix.Models
         public partial class MSet : CommunityToolkit.Mvvm.ComponentModel.ObservableObject, IDisposable
         {
 
+            #region Settings kept with the program's settings file (defaults as Dispose restores them)
+            [ObservableProperty] public partial string AddTimeP { get; set; } = "";
+            [ObservableProperty] public partial string Addamd { get; set; } = "";
+            [ObservableProperty] public partial string DeliveryOrderInvoiceTypes { get; set; } = "All";
+            [ObservableProperty] public partial string Estform { get; set; } = "";
+            [ObservableProperty] public partial long FileServerCacheLimitMB { get; set; } = 5120L;
+            [ObservableProperty] public partial bool FileServerEnabled { get; set; } = false;
+            [ObservableProperty] public partial string FileServerLocalCache { get; set; } = "";
+            [ObservableProperty] public partial string FileServerShareRoot { get; set; } = "";
+            [ObservableProperty] public partial string ItemLocationId { get; set; } = "";
+            [ObservableProperty] public partial string Logo { get; set; } = "";
+            [ObservableProperty] public partial bool MasterKOT { get; set; } = false;
+            [ObservableProperty] public partial string Orderform { get; set; } = "";
+            [ObservableProperty] public partial bool PinPaymentGrid { get; set; } = false;
+            [ObservableProperty] public partial string ShopName { get; set; } = "";
+            [ObservableProperty] public partial bool UseSameItemLocation { get; set; } = false;
+            [ObservableProperty] public partial bool WriterName { get; set; } = false;
+            [ObservableProperty] public partial string address2 { get; set; } = "";
+            [ObservableProperty] public partial string address3 { get; set; } = "";
+            [ObservableProperty] public partial bool autoclosing { get; set; } = true;
+            [ObservableProperty] public partial string billform1 { get; set; } = "";
+            [ObservableProperty] public partial string billform1Cust { get; set; } = "";
+            [ObservableProperty] public partial string billform2 { get; set; } = "";
+            [ObservableProperty] public partial string billform2Cust { get; set; } = "";
+            [ObservableProperty] public partial string billform3 { get; set; } = "";
+            [ObservableProperty] public partial string billform3Cust { get; set; } = "";
+            [ObservableProperty] public partial string billform4 { get; set; } = "";
+            [ObservableProperty] public partial string billform4Cust { get; set; } = "";
+            [ObservableProperty] public partial string bsd { get; set; } = "";
+            [ObservableProperty] public partial bool bundle { get; set; } = true;
+            [ObservableProperty] public partial bool cess { get; set; } = false;
+            [ObservableProperty] public partial bool cessinc { get; set; } = false;
+            [ObservableProperty] public partial int deliveryPrintCount { get; set; } = 0;
+            [ObservableProperty] public partial int deliveryPrintKotCount { get; set; } = 0;
+            [ObservableProperty] public partial string estimate { get; set; } = "";
+            [ObservableProperty] public partial string form { get; set; } = "";
+            [ObservableProperty] public partial bool isSale { get; set; } = true;
+            [ObservableProperty] public partial bool noTax { get; set; } = false;
+            [ObservableProperty] public partial int onlinePrintCount { get; set; } = 0;
+            [ObservableProperty] public partial int onlinePrintKotCount { get; set; } = 0;
+            [ObservableProperty] public partial bool outofstock { get; set; } = false;
+            [ObservableProperty] public partial bool printKOT { get; set; } = true;
+            [ObservableProperty] public partial string rfid_ip { get; set; } = "192.168.1.50";
+            [ObservableProperty] public partial int rfid_port { get; set; } = 10006;
+            [ObservableProperty] public partial bool rountoff { get; set; } = false;
+            [ObservableProperty] public partial bool shipment { get; set; } = false;
+            [ObservableProperty] public partial bool singlescan { get; set; } = true;
+            [ObservableProperty] public partial bool stockonbill { get; set; } = false;
+            [ObservableProperty] public partial int tablePrintCount { get; set; } = 0;
+            [ObservableProperty] public partial int tablePrintKotCount { get; set; } = 0;
+            [ObservableProperty] public partial int takeawayPrintCount { get; set; } = 0;
+            [ObservableProperty] public partial int takeawayPrintKotCount { get; set; } = 0;
+            [ObservableProperty] public partial bool userlogs { get; set; } = false;
+            [ObservableProperty] public partial bool welcomeScreen { get; set; } = false;
+            /// <summary>The online-store settings.</summary>
+            [ObservableProperty] public partial EcommerceSettings ecom { get; set; } = new();
+            /// <summary>Printers found on this PC; not saved.</summary>
+            [Newtonsoft.Json.JsonIgnore] public List<string> PrinterList { get; set; } = new();
+            /// <summary>The WhatsApp numbers the day's counter summary is sent to.</summary>
+            public List<WhatsAppNosCounter> WhatsAppsCounterList { get; set; } = new();
+            /// <summary>The customer display is an LED display.</summary>
+            [Newtonsoft.Json.JsonIgnore] public bool BcdIsLed => string.Equals(BcdType, "LED", StringComparison.OrdinalIgnoreCase);
+            /// <summary>A card terminal (Paytm, Pine Labs or Geidea) is enabled.</summary>
+            [Newtonsoft.Json.JsonIgnore] public bool CardPosEnabled => PaytmPosEnabled || PineLabsEnabled || GeideaEnabled;
+            /// <summary>The QR providers the bill can show.</summary>
+            public const string QrProviderNormal = "Normal";
+            public const string QrProviderIntegrated = "Integrated";
+            public const string QrProviderPhonePe = "PhonePe";
+            public const string QrProviderPaytm = "Paytm";
+            public const string QrProviderPineLabs = "PineLabs";
+            #endregion
+            private bool _EnableNewCustPrint;
+            private bool _essl_clear_logs;
+
             #region QR code provider (Integrated pairing support)
 
             public PhonePeDqr phonePe
@@ -2100,6 +2174,8 @@ namespace ZendeRix.Models
 
             public partial class TataSmartFlo : INotifyPropertyChanged, IDisposable
             {
+                private string _apiUrl = "";
+                private string _key = "";
                 private bool _enable;
                 public event PropertyChangedEventHandler PropertyChanged;
                 protected void OnPropertyChanged([CallerMemberName] string propertyName = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));

@@ -11,7 +11,7 @@ using System.Runtime.CompilerServices;
 using Newtonsoft.Json;
 using ZendeRix.cs;
 using static ZendeRix.EinvoiceAuth;
-using static ZendeRix.GstinEInvoiceModel;
+using static ZendeRix.Models.GstinEInvoiceModel;
 using static ZendeRix.ZatcaModel;
 
 namespace ZendeRix.Models
@@ -20,6 +20,14 @@ namespace ZendeRix.Models
     {
         public partial class Shipment : IDisposable, INotifyPropertyChanged
         {
+            public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+            protected void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = null)
+                => PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
+            private double _AgentCom;
+            private int _Distance;
+            private double _roundoff;
+            private bool _shownAddon;
+            private bool _shownVehicleNumber;
             /// <summary>
             /// Shipping, transport, e-invoice and export details of one sales document. Setters
             /// raise change events only when the value differs. Dispose resets every value to its
@@ -29,6 +37,33 @@ namespace ZendeRix.Models
             private string _ShipmentTo = "";
             private string _ContactNo = "";
             private string _LpoNo = "";
+
+            /// <summary>Where the goods go, who receives them, by what route, and the receiver's phone.</summary>
+            public string ShipmentVia { get => _ShipmentVia; set { if (_ShipmentVia == value) return; _ShipmentVia = value; OnPropertyChanged(); } }
+            public string ShipmentTo { get => _ShipmentTo; set { if (_ShipmentTo == value) return; _ShipmentTo = value; OnPropertyChanged(); } }
+            public string ContactNo { get => _ContactNo; set { if (_ContactNo == value) return; _ContactNo = value; OnPropertyChanged(); } }
+            public string LpoNo { get => _LpoNo; set { if (_LpoNo == value) return; _LpoNo = value; OnPropertyChanged(); } }
+            [DefaultValue("")] public string ShipmentDetails { get; set; } = "";
+            /// <summary>The receiver's tax registration number.</summary>
+            [DefaultValue("")] public string TrnNo { get; set; } = "";
+
+            /// <summary>Shipping charge and other additional charges added to the bill.</summary>
+            [DefaultValue(0d)] public double ShipmentCharge { get; set; }
+            [DefaultValue(0d)] public double Addistional { get; set; }
+            /// <summary>The card fee charged on the bill, and the card it was paid with.</summary>
+            [DefaultValue(0d)] public double cardFeeAmt { get; set; }
+            [DefaultValue("")] public string cardType { get; set; } = "";
+
+            /// <summary>GST supply: inter-state (IGST), reverse charge, IGST on an intra-state supply, SEZ.</summary>
+            [DefaultValue(false)] public bool Interstate { get; set; }
+            [DefaultValue(false)] public bool RCM { get; set; }
+            [DefaultValue(false)] public bool IgstOnIntra { get; set; }
+            [DefaultValue(false)] public bool SEZ { get; set; }
+            /// <summary>An export invoice, and whether it is a deemed export.</summary>
+            [DefaultValue(false)] public bool ExportInv { get; set; }
+            [DefaultValue(false)] public bool DeemedExp { get; set; }
+            /// <summary>An e-way bill has been made for this document.</summary>
+            [DefaultValue(false)] public bool HasEwb { get; set; }
             [DefaultValue("")]
             public string CentralSyncId { get; set; } = "";
 
@@ -645,6 +680,82 @@ namespace ZendeRix.Models
     
         public partial class OrderT : IDisposable, INotifyPropertyChanged
         {
+            /// <summary>The bill format the document prints with.</summary>
+            [DefaultValue("")] public string BillJson { get; set; } = "";
+            /// <summary>The document this one was converted from: its table, number and mode.</summary>
+            [DefaultValue("")] public string ConvertFromTable { get; set; } = "";
+            [DefaultValue("")] public string ConvertFromRefNo { get; set; } = "";
+            [DefaultValue("")] public string ConvertFromMode { get; set; } = "";
+            /// <summary>Delivery notes made from this order, comma-separated, and its billing state ("Delivered").</summary>
+            [DefaultValue("")] public string ConvertDeliveryDos { get; set; } = "";
+            [DefaultValue("")] public string ConvertDeliveryBilling { get; set; } = "";
+            /// <summary>The channel the order came through (Swiggy, Ecwid ...) and its id there.</summary>
+            [DefaultValue("")] public string Via { get; set; } = "";
+            [DefaultValue("")] public string ViaRef { get; set; } = "";
+            /// <summary>The job card number, the floor id and the printer name of the order.</summary>
+            [DefaultValue("")] public string JC { get; set; } = "";
+            [DefaultValue("")] public string Flr { get; set; } = "";
+            [DefaultValue("")] public string Prntr { get; set; } = "";
+            /// <summary>The remote printer the order went to; 0 for none.</summary>
+            [DefaultValue(0)] public int PrintID { get; set; }
+            [DefaultValue("")] public string TimeZone { get; set; } = "";
+            /// <summary>Group coupons issued with the bill, as text.</summary>
+            [DefaultValue("")] public string GroupCoupons { get; set; } = "";
+            /// <summary>Purchase invoices returned against this document.</summary>
+            public List<string> ReturnPurchases { get; set; }
+            /// <summary>Who saved the document, in which mode and when, oldest first.</summary>
+            public List<SalesHistory> History { get; set; } = new();
+            /// <summary>Items cancelled from the order.</summary>
+            public List<CancelOrderItem> CancelItems { get; set; } = new();
+            [DefaultValue(0d)] public double WalletCredit { get; set; }
+            [DefaultValue(0d)] public double TotalDiscount { get; set; }
+            [DefaultValue(0d)] public double PackingCharge { get; set; }
+            /// <summary>Additional charge of the order.</summary>
+            [DefaultValue(0d)] public double AC { get; set; }
+
+            private int _splitCount;
+            /// <summary>Counts the orders split off this one and returns the new count (1, 2 ...).</summary>
+            public int AddSplitList() => ++_splitCount;
+
+            // Backing fields of the order properties below.
+            private string _AdvAcc = "";
+            private string _AdvCCC = "";
+            private string _Agentboy = "";
+            private string _BookingAgent = "";
+            private string _BookingDatetxt = "";
+            private string _BookingDelivery = "";
+            private string _BookingDeliveryBoy = "";
+            private string _BookingDetailstxt = "";
+            private string _BookingNote = "";
+            private string _BookingPhone = "";
+            private string _BookingStatus = "";
+            private string _BookingTableNo = "";
+            private List<string> _BookingTables = new();
+            private string _BookingWaiter = "";
+            private string _CaptainName = "";
+            private string _KotNo = "";
+            private DateTime? _OrderDate;
+            private string _OrderDetails = "";
+            private string _OrderStatus = "";
+            private string _OrderTime = "";
+            private string _Orderagent = "";
+            private string _PrevDate = "";
+            private string _PrevInvno = "";
+            private ZendeRix.Constants.BillMode _PrevMode;
+            private string _PrevTable = "";
+            private string _RefererId = "";
+            private string _Refid = "";
+            private string _RemDate = "";
+            private string _RtnAcc = "";
+            private string _SplitInvno = "";
+            private ZendeRix.Constants.BillMode _SplitMode;
+            private string _TableID = "";
+            private string _cost_center = "";
+            private string _orderPhoneNo = "";
+            private string _orderType = "";
+            private string _ordernote = "";
+            private string _status = "";
+
             /// <summary>
             /// Restaurant order and booking details of a sales document: tables, staff, advance,
             /// points, totals and links to an earlier or split invoice. Each setter raises
@@ -1435,6 +1546,11 @@ namespace ZendeRix.Models
 
         public partial class BookingDetails : INotifyPropertyChanged, IDisposable
             {
+                public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+                protected void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = null)
+                    => PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));
+                private int _available;
+                private bool _dis;
             private string _start = "";
             private string _end = "";
 
@@ -1596,6 +1712,34 @@ namespace ZendeRix.Models
             public double DisAmt { get; set; } = 0;
             public double BuyingPrice { get; set; } = 0;
             public double CostWithTax { get; set; } = 0;
+            }
+
+        /// <summary>One save of a document: the mode it was saved in, when, by whom, from which install.</summary>
+        public class SalesHistory
+            {
+            public string mode { get; set; } = "";
+            public string time { get; set; } = "";
+            public string user { get; set; } = "";
+            public string pelbevanId { get; set; } = "";
+            }
+
+        /// <summary>An item taken off an order: what it was, how many, why, by whom and when.</summary>
+        public class CancelOrderItem
+            {
+            public string uid { get; set; } = "";
+            public string name { get; set; } = "";
+            public double price { get; set; } = 0;
+            public double qty { get; set; } = 0;
+            /// <summary>Tax rate of the item.</summary>
+            public double tx { get; set; } = 0;
+            /// <summary>How many were cancelled, and how many are left on the order.</summary>
+            public double cancelledQty { get; set; } = 0;
+            public double currentQty { get; set; } = 0;
+            /// <summary>The whole order was cancelled, not only this item.</summary>
+            public bool FullCancel { get; set; } = false;
+            public string remark { get; set; } = "";
+            public string user { get; set; } = "";
+            public string time { get; set; } = "";
             }
 
         /// <summary>A stock transfer in an item's history: which way it went and at what price.</summary>

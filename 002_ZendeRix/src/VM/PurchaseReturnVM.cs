@@ -21,6 +21,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using static ZendeRix.cs.ZendeRixHelper;
+using static ZendeRix.Models.ItemsModel;
 
 namespace ZendeRix.VM
 {

@@ -1576,6 +1576,95 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
         }
 
         /// <summary>
+        /// The counter (invoiceno table column) a bill draws its number from: by target table first
+        /// (orders, estimate), then by mode. The four trading streams have their own series (Bill1
+        /// plain, Bill2 'A', Bill3 'B', Bill4 'D' — see InvoiceMainDatas.InferTradingStreamFromInvoiceNo),
+        /// and a PayLater bill numbers in the stream it was taken in.
+        /// </summary>
+        internal static VoucherRefMode InvoiceRefMode(InvoiceMainDatas _InvoiceDtx, BillMode mode, string table)
+        {
+            if (table == "orders") return VoucherRefMode.invoicenoOrder;
+            if (table == "estimate") return VoucherRefMode.invoicenoEstimate;
+            if (mode == BillMode.PayLater) mode = PayLaterTradingStream(_InvoiceDtx);
+            return mode switch
+            {
+                BillMode.SalesOrder or BillMode.BookOrder or BillMode.PosOrder or BillMode.TabOrder or BillMode.RunningOrder => VoucherRefMode.invoicenoOrder,
+                BillMode.Estimate or BillMode.BookEst => VoucherRefMode.invoicenoEstimate,
+                BillMode.Return => VoucherRefMode.ReturnNo,
+                BillMode.InterBranch => VoucherRefMode.interbranch,
+                BillMode.Online => VoucherRefMode.Od,
+                BillMode.Bill2 => VoucherRefMode.invoicenoA,
+                BillMode.Bill3 => VoucherRefMode.invoicenoB,
+                BillMode.Bill4 => VoucherRefMode.invoicenoD,
+                _ => VoucherRefMode.invoiceno,
+            };
+        }
+
+        // The counter SetInvoiceNumber last numbered each bill from, so the prefix and suffix put on
+        // or taken off later in the same save match the number actually issued.
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<InvoiceMainDatas, System.Runtime.CompilerServices.StrongBox<VoucherRefMode>> _issuedRefMode = new();
+
+        private static VoucherRefMode IssuedRefMode(InvoiceMainDatas _InvoiceDtx)
+            => _issuedRefMode.TryGetValue(_InvoiceDtx, out var box) ? box.Value : InvoiceRefMode(_InvoiceDtx, _InvoiceDtx.BillMode, _InvoiceDtx.Table);
+
+        /// <summary>
+        /// Gives the bill its number for this save and returns the plain (unformatted) number;
+        /// _InvoiceDtx.InvoiceNo gets the formatted one. An edit that stays in the same table keeps
+        /// its number; a new bill, or an edit that moves to another table, takes the next number of
+        /// the counter for <paramref name="mode"/> and <paramref name="table"/>. When no number can
+        /// be issued InvoiceNo is left empty and "" is returned; "x" means the counter gave
+        /// something that is not a number.
+        /// </summary>
+        public static async Task<string> SetInvoiceNumber(InvoiceMainDatas _InvoiceDtx, string previousTable, BillMode mode, string table)
+        {
+            var refMode = InvoiceRefMode(_InvoiceDtx, mode, table);
+            if (_InvoiceDtx.editing && !string.IsNullOrEmpty(_InvoiceDtx.InvoiceNo)
+                && string.Equals(previousTable ?? "", table ?? "", StringComparison.OrdinalIgnoreCase))
+            {
+                _issuedRefMode.AddOrUpdate(_InvoiceDtx, new(refMode));
+                return _InvoiceDtx.InvoiceNo;
+            }
+
+            _InvoiceDtx.InvoiceNo = "";
+            var raw = (await ZendeRixHelper.GetInvoiceNo(refMode, true) ?? "").Trim();
+            if (raw.Length == 0) return "";
+            if (!long.TryParse(raw, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out _)) return "x";
+            _issuedRefMode.AddOrUpdate(_InvoiceDtx, new(refMode));
+            _InvoiceDtx.InvoiceNo = ZendeRixHelper.ApplyInvoiceNoPrefixSuffix(refMode, raw);
+            return raw;
+        }
+
+        /// <summary>
+        /// The display number for a plain number, with the prefix and suffix of the counter the bill
+        /// was numbered from. A value that is not a plain number is already formatted and comes back
+        /// as it is.
+        /// </summary>
+        public static string GetInvoiceNoSuffixPrefix(InvoiceMainDatas _InvoiceDtx, string number)
+        {
+            var value = (number ?? "").Trim();
+            if (value.Length == 0 || !long.TryParse(value, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out _))
+                return value;
+            return ZendeRixHelper.ApplyInvoiceNoPrefixSuffix(IssuedRefMode(_InvoiceDtx), value);
+        }
+
+        /// <summary>The plain number inside a display number (prefix, suffix and outlet code taken off).</summary>
+        public static string RemoveInvoiceNoSuffixPrefix(InvoiceMainDatas _InvoiceDtx, string invoiceNo)
+            => ZendeRixHelper.RemoveInvoiceNoPrefixSuffix(IssuedRefMode(_InvoiceDtx), invoiceNo ?? "");
+
+        /// <summary>
+        /// Pay-and-save from the billing screens (trading grid, unpaid bills, split payment, card
+        /// terminals): the bill is closed in <paramref name="billMode"/> (an unpaid order goes back
+        /// to the stream it came from) and saved through SaveInvoice with the balance window, as
+        /// the payment card does. BillMode.None keeps the bill's own mode.
+        /// </summary>
+        public static Task PaySaveInvoice(InvoiceMainDatas _InvoiceDtx, bool print, BillMode billMode)
+        {
+            if (_InvoiceDtx == null) return Task.CompletedTask;
+            if (billMode != BillMode.None) _InvoiceDtx.BillMode = billMode;
+            return SaveInvoice(_InvoiceDtx, print, true);
+        }
+
+        /// <summary>
         /// Saves, and optionally prints, the invoice. IsSaving blocks re-entry, and every return
         /// path after it is set clears it again. persistedCallback runs at most once, only after
         /// the rows are confirmed written.
@@ -3977,7 +4066,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
         /// payment rows credited to the payee and BillBank sums rows debited to the payee. Both
         /// stay 0 when there is no payee.
         /// </summary>
-        public static async Task<(string sql, double BillCash, double BillBank)> CreateAccountTransaction(SalesViewModelx _InvoiceDtx)
+        public static async Task<(string sql, double BillCash, double BillBank)> CreateAccountTransaction(InvoiceMainDatas _InvoiceDtx)
         {
             string sql = "";
             double totalBillCash = 0;

@@ -3,6 +3,7 @@ using RestSharp;
 using ZendeRix.Constants;
 using ZendeRix.Helper;
 using ZendeRix.Models;
+using ZendeRix.VM;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -1,3 +1,4 @@
+#nullable enable
 using System.Security.Cryptography;
 using ZendeRix.Constants;
 using ZendeRix.Models;
@@ -45,7 +46,7 @@ public class ZendeRixHelperTests
         Assert.True(ZendeRixHelper.Encrypt("short pass 15ch", "").Length <= 45); // fits login.pwd
         // A plain (v1) password is not readable as an encrypted one; callers catch and compare plain.
         Assert.ThrowsAny<Exception>(() => ZendeRixHelper.Decrypt("plainpwd", ""));
-        Assert.ThrowsAny<CryptographicException>(() => ZendeRixHelper.Decrypt(Convert.ToBase64String(new byte[32]), ""));
+        Assert.ThrowsAny<CryptographicException>(() => ZendeRixHelper.Decrypt(Convert.ToBase64String(new byte[20]), ""));
     }
 
     [Fact]

@@ -1,7 +1,7 @@
 using ZendeRix.Constants;
 using ZendeRix.cs;
 using ZendeRix.Models.SalesModel;
-using ZendeRix.Models.SettingsModel;
+using static ZendeRix.Models.SettingsModel;
 
 namespace ZendeRix.Helper.PineLabs;
 
@@ -317,7 +317,7 @@ public static class PineLabsHelper
                 uploadResp = await PineLabsCloudApiClient.UploadTransactionAsync(
                     c.BaseUrl, c.MerchantId, c.SecurityToken, c.ClientId, c.StoreId,
                     transactionNumber, amountPaisa, sequenceNumber: 1,
-                    requestId: requestId, itemFlag: 5).ConfigureAwait(true);
+                    allowedPaymentMode: requestId).ConfigureAwait(true);
 
                 // Upload while the terminal still shows another open transaction:
                 // cancel it, then upload again.
@@ -345,7 +345,7 @@ public static class PineLabsHelper
                             uploadResp = await PineLabsCloudApiClient.UploadTransactionAsync(
                                 c.BaseUrl, c.MerchantId, c.SecurityToken, c.ClientId, c.StoreId,
                                 transactionNumber, amountPaisa, sequenceNumber: 1,
-                                requestId: requestId, itemFlag: 5).ConfigureAwait(true);
+                                allowedPaymentMode: requestId).ConfigureAwait(true);
                         }
                     }
 

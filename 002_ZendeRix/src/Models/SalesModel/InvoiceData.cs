@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using Newtonsoft.Json;
@@ -26,14 +27,15 @@ public partial class InvoiceData : INotifyPropertyChanged, IDisposable
     private double _tax;
     private double _cess;
     private double _discountPerOnTaxable;
-    private InvMoreDetails _moreDetails;
+    private SalesMoreDetails _moreDetails;
 
     #region Item
     public string uid { get; set; } = "";
     public string Name { get; set; } = "";
     public string alias { get; set; } = "";
     public string Code { get; set; } = "";
-    public string qtyin { get; set; } = "";
+    /// <summary>The unit the line is sold in (its name, price, conversion and barcode).</summary>
+    public InvoiceDataQtyUnits qtyin { get; set; } = new();
     public ItemsType Porc { get; set; } = ItemsType.goods;
     public double Bundle { get; set; } = 1;
     public double BuyingPrice { get; set; }
@@ -51,6 +53,9 @@ public partial class InvoiceData : INotifyPropertyChanged, IDisposable
     /// <summary>A line of an inter-state sale (IGST instead of CGST and SGST).</summary>
     public bool intersate { get; set; }
     #endregion
+
+    /// <summary>The item's own details (its `moredetails`) as they stood when the line was made.</summary>
+    public ItemsModel.more_details item_More { get; set; } = new();
 
     #region Line identity and state
     /// <summary>Tells two lines of the same item apart.</summary>
@@ -129,8 +134,9 @@ public partial class InvoiceData : INotifyPropertyChanged, IDisposable
         set => DiscountPerOnTaxable = value;
     }
 
-    /// <summary>Tax rate without the cess.</summary>
+    /// <summary>Tax rate without the cess, and with it.</summary>
     [JsonIgnore] public double TotalTaxPercentWithoutCess => Tax;
+    [JsonIgnore] public double TotalTaxPercent => Tax + Cess;
 
     /// <summary>
     /// Unit price with tax and cess. Setting it keeps the rates and works the price without tax
@@ -159,6 +165,8 @@ public partial class InvoiceData : INotifyPropertyChanged, IDisposable
 
     /// <summary>The amount tax is charged on: gross less discount.</summary>
     [JsonIgnore] public double TaxableAmt => GrossAmt - TotalDiscountWithoutTax;
+    /// <summary>The line after discount, before tax (TaxableAmt).</summary>
+    [JsonIgnore] public double TotalWithDiscount => TaxableAmt;
     [JsonIgnore] public double TaxAmt => TaxableAmt * Tax / 100.0;
     [JsonIgnore] public double CessAmt => TaxableAmt * Cess / 100.0;
     /// <summary>The line total with tax and cess.</summary>
@@ -167,9 +175,9 @@ public partial class InvoiceData : INotifyPropertyChanged, IDisposable
     [JsonIgnore] public int Sign => isReturn ? -1 : 1;
     #endregion
 
-    public InvMoreDetails moreDetails
+    public SalesMoreDetails moreDetails
     {
-        get => _moreDetails ??= new InvMoreDetails();
+        get => _moreDetails ??= new SalesMoreDetails();
         set { if (_moreDetails == value) return; _moreDetails = value; OnPropertyChanged(); }
     }
 
@@ -221,56 +229,119 @@ public partial class InvoiceData : INotifyPropertyChanged, IDisposable
     /// <summary>Empties the line for the next item, keeping nothing of the last one.</summary>
     public void Dispose1()
     {
-        uid = ""; Name = ""; alias = ""; Code = ""; qtyin = "";
+        uid = ""; Name = ""; alias = ""; Code = ""; qtyin = new InvoiceDataQtyUnits();
         Porc = ItemsType.goods; Bundle = 1; BuyingPrice = 0; MRP = 0;
         Sprice0 = Sprice1 = Sprice2 = SpriceCtn = 0;
         stock = 0; maxSale = 0; child = false; childID = "";
         uniqid = Guid.NewGuid().ToString();
         isReturn = false; CancelOrder = false; NUE = "";
         _qty = 1; _price = 0; _tax = 0; _cess = 0; _discountPerOnTaxable = 0;
-        _moreDetails = new InvMoreDetails();
+        _moreDetails = new SalesMoreDetails();
         OnPropertyChanged(string.Empty);
     }
 }
 
 /// <summary>
-/// The `moredetails` JSON of an invoice line. Keys this class does not name are kept as read.
+/// The `moredetails` JSON of an invoice line: variant, batch, unit, location, rental and
+/// subscription periods, and what the line carries for printing. Keys this class does not name are
+/// kept as read.
 /// </summary>
-public partial class InvMoreDetails
+public partial class SalesMoreDetails : IDisposable
 {
     public ItemsType porc { get; set; } = ItemsType.goods;
+    /// <summary>Free of charge.</summary>
     public bool foc { get; set; }
     public string descri { get; set; } = "";
     public string discType { get; set; } = "";
     public string LocationId { get; set; } = "";
     public string Location { get; set; } = "";
+    public string AgentId { get; set; } = "";
+    public string nick { get; set; } = "";
+    public string Brand { get; set; } = "";
+    public string Color { get; set; } = "";
+    public string Company { get; set; } = "";
+    public string Size { get; set; } = "";
+    public string Part { get; set; } = "";
+    /// <summary>The customer group whose price applies, and that price.</summary>
+    public string CustGroup { get; set; } = "";
+    public double PGroup { get; set; }
+    /// <summary>Additional charge and add-on amounts of the line.</summary>
+    public double AC { get; set; }
+    public double Addon { get; set; }
+    public double OrderTypeSurchargeAmt { get; set; }
+    public double StickerQty { get; set; }
     public int VIdx { get; set; }
     public string VName { get; set; } = "";
     public string VType { get; set; } = "";
     public string VCode { get; set; } = "";
+    public string VCentralSyncId { get; set; } = "";
+    public List<string> VCodeList { get; set; } = new();
     public bool IsVariant { get; set; }
+    public bool? HasVarient { get; set; }
     public bool SingleCode { get; set; }
     public bool MultiCode { get; set; }
     public bool isUOM { get; set; }
     public bool HasUOM { get; set; }
     public bool HasBatch { get; set; }
     public bool IsBatch { get; set; }
-    public BatchDetails Batch { get; set; }
+    public BatchDetails Batch { get; set; } = new();
     /// <summary>The price entered included tax.</summary>
     public bool IncTax { get; set; }
     public double IncPrice { get; set; }
     public double NormalPrice { get; set; }
+    public bool ManualSellingPrice { get; set; }
+    public double ManualPriceincTax { get; set; }
     public string CentralSyncId { get; set; } = "";
     public string InvNo { get; set; } = "";
+    /// <summary>"running" while the line is open on the mobile app.</summary>
+    public string pelbevanMob { get; set; } = "";
+    public bool RentalMode { get; set; }
+    public DateTime? rent_start { get; set; }
+    public DateTime? rent_end { get; set; }
+    public double RentUnits { get; set; }
+    public string RentPer { get; set; } = "";
+    public DateTime? sub_start { get; set; }
+    public DateTime? sub_end { get; set; }
+    public string Subper { get; set; } = "";
+    public double? SubVal { get; set; }
+    public string trip_no { get; set; } = "";
+    public string trip_kind { get; set; } = "";
+    public string VatCategory { get; set; } = "";
+    public string VatExemptCode { get; set; } = "";
+    public string VatExemptReason { get; set; } = "";
+    public ItemsModel.ItemCubicFeet Dimen { get; set; } = new();
+    public ObservableCollection<ItemsModel.ServiceCategory> SCat { get; set; } = new();
+    public BookingDetails bookingX { get; set; } = new();
 
     [JsonExtensionData]
     public IDictionary<string, Newtonsoft.Json.Linq.JToken> Values { get; set; } = new Dictionary<string, Newtonsoft.Json.Linq.JToken>();
 
-    public InvMoreDetails ShallowCopy()
+    public SalesMoreDetails ShallowCopy()
     {
-        var copy = (InvMoreDetails)MemberwiseClone();
+        var copy = (SalesMoreDetails)MemberwiseClone();
         copy.Values = new Dictionary<string, Newtonsoft.Json.Linq.JToken>(Values);
+        copy.VCodeList = new List<string>(VCodeList);
         copy.Batch = Batch?.ShallowCopy();
+        copy.SCat = new ObservableCollection<ItemsModel.ServiceCategory>(SCat);
         return copy;
     }
+
+    public void Dispose()
+    {
+        Values.Clear();
+        VCodeList.Clear();
+        SCat.Clear();
+    }
+}
+
+/// <summary>
+/// The invoice's own `moredetails`: its shipment, order and payment records as stored with it.
+/// </summary>
+public partial class InvMoreDetails
+{
+    public Shipment Shipmentx { get; set; } = new();
+    public OrderT Orderx { get; set; } = new();
+
+    [JsonExtensionData]
+    public IDictionary<string, Newtonsoft.Json.Linq.JToken> Values { get; set; } = new Dictionary<string, Newtonsoft.Json.Linq.JToken>();
 }

@@ -89,6 +89,15 @@ namespace ZendeRix.Models.SalesModel;
 
 public partial class InvoiceMainDatas : IDisposable, INotifyPropertyChanged
 {
+    private BillMode? _editingPostedBillMode;
+    private string _PrevReturnAmount = "";
+    private double _returnExchangeCredit;
+    private bool _returnPrevPaidResolved;
+    private double _txtAlreadyRefundedAmt;
+    private double _txtAlreadyReturnAmt;
+    private double _txtPrevInvValue;
+    private double _txtReturnBal;
+    private double _txtTotalPaid;
     private async void OnRestaurantSubCategoryClickAsync(ItemsModel.catDetails _selectedSub)
     {
         // A null subcategory returns before the cancel below, so a load that is already running

@@ -216,14 +216,6 @@ namespace ZendeRix.VM.Crm
         await PelbeVanDb.MySQLWorkAsync(PelbeVanDb.UpsertPelbevanPrefByMode("RoutCustomer", PelbeVanDb.MEs(json)), "Routes Updated");
     }
 
-
-    private void DeleteFn(RoutModelSingle obj)
-    {
-        if (obj is null)
-            return;
-        routModelList.RouteListV2.Remove(obj);
-        OnPropertyChanged("RouteListV2");
-    }
 }
 
 }

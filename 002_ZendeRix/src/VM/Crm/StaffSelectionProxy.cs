@@ -1,6 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using ZendeRix.Models;
-using ZendeRix.Models.HrmModel;
+using static ZendeRix.Models.HrmModel;
 
 namespace ZendeRix.VM.Crm;
 

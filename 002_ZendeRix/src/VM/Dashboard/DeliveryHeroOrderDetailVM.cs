@@ -8,6 +8,7 @@ using ZendeRix.cs;
 using ZendeRix.Helper;
 using static ZendeRix.Helper.PlatformBilling;
 using ZendeRix.Models;
+using static ZendeRix.Models.ItemsModel;
 
 namespace ZendeRix.VM.Dashboard
 {

@@ -5,6 +5,7 @@ using ZendeRix.Helper;
 using ZendeRix.Models;
 using ZendeRix.Models.SalesModel;
 using System.Collections.ObjectModel;
+using static ZendeRix.Models.ItemsModel;
 
 namespace ZendeRix.VM.Dashboard
 {

@@ -9,6 +9,7 @@ using ZendeRix.Constants;
 using ZendeRix.Helper;
 using ZendeRix.Models;
 using ZendeRix.cs;
+using static ZendeRix.Models.ItemsModel;
 
 namespace ZendeRix.VM.Dashboard
 {

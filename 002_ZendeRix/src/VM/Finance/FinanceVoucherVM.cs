@@ -6,7 +6,7 @@ using Newtonsoft.Json;
 using ZendeRix.Constants;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.HrmModel;
+using static ZendeRix.Models.HrmModel;
 using ZendeRix.Models.Sealed;
 using System;
 using System.Collections.Generic;

@@ -6,6 +6,7 @@ using ZendeRix.cs;
 using ZendeRix.Constants;
 using ZendeRix.Models;
 using static ZendeRix.cs.PelbeVanFixedAssets;
+using static ZendeRix.Models.ItemsModel;
 
 namespace ZendeRix.VM.Finance;
 

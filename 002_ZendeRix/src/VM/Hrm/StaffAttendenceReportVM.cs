@@ -1,6 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using ZendeRix.Models;
-using ZendeRix.Models.HrmModel;
+using static ZendeRix.Models.HrmModel;
 using System.Text.Json.Serialization;
 using ZendeRix.VM.Hrm;
 using StaffAttReportList = ZendeRix.Models.StaffAttReportList;
@@ -649,40 +649,4 @@ public class StaffAttendenceReportVM : Models.StaffAttReportList
         }
 
 
-        void EditClick(StaffAttList obj)
-        {
-            if (obj == null) return;
-
-            // The edit target's list is replaced with shallow copies of AttendenceList. This
-            // happens even when no attendance menu entry exists and no tab opens.
-            obj.staffAttModels.Clear();
-            foreach (var item in obj.AttendenceList)
-            {
-                obj.staffAttModels.Add(item.ShallowCopy());
-            }
-            
-            if (PelbevanPref._runtime.Menu.Data.Any(x => x.Uri == Constants.MenuUri.EmployeeAttendance))
-            {
-                PelbeVanMainHelper2.GetService().OpenAttendaceTab(PelbevanPref._runtime.Menu.Data.First(x => x.Uri == Constants.MenuUri.EmployeeAttendance), obj);
-            }
-        }
-
-
-        async void DeleteClick(StaffAttList obj)
-        {
-            try
-            {
-                if (obj == null) return;
-                if (await MessageBox2.GetService().ShowMD("Are you sure you want to delete this Record?", "Delete Attendance List", ZendeRix.Constants.MessageBoxButton.YesNo, ZendeRix.Constants.MessageBoxImage.Question) == ZendeRix.Constants.MessageBoxResult.Yes)
-                {
-                    await DeleteAttendence(obj);
-                    await PelbevanHRMHelper2.LoadAttendenceReport(this);
-                    RefreshReportStats();
-                }
-            }
-            catch (Exception ex)
-            {
-                MessageBox2.GetService().Debug(ex.Message);
-            }
-        }
 }

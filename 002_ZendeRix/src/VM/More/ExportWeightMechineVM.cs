@@ -7,6 +7,7 @@ using ZendeRix.Models;
 using System.Collections.ObjectModel;
 using System.Management;
 using System.Windows.Input;
+using static ZendeRix.Models.ItemsModel;
 
 namespace ZendeRix.VM.More
 {

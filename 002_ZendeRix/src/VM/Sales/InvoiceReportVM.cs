@@ -63,12 +63,13 @@ using Newtonsoft.Json;
 using ZendeRix.cs;
 using ZendeRix.Models;
 using ZendeRix.Models.AgentModel;
-using ZendeRix.Models.HrmModel;
+using static ZendeRix.Models.HrmModel;
 using ZendeRix.Models.ItemModel;
 using ZendeRix.Models.JobModel;
 using ZendeRix.Models.SalesModel;
 using ZendeRix.VM.Services;
 using static ZendeRix.Models.AccountsModel;
+using static ZendeRix.Models.ItemsModel;
 
 namespace ZendeRix.VM.Sales;
 

@@ -20,7 +20,7 @@ public partial class ManageFloorVM : ObservableObject
 	/// Static pass-through: every instance of this view model reads and edits the same shared floor
 	/// list.
 	/// </summary>
-	public static FloorsList FloorList => PelbevanPref._FloorList;
+	public static ZendeRix.Models.FloorList FloorList => PelbevanPref._FloorList;
 
 	/// <summary>GalnoRio QR labels a floor can be linked to; the first entry is blank.</summary>
 	public ObservableCollection<string> GalnorioQrLabels { get; } = new() { "" };

@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using Newtonsoft.Json.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
-using ZendeRix.Models.HrmModel;
+using static ZendeRix.Models.HrmModel;
 
 namespace ZendeRix.VM.Sales
 {

@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using ZendeRix.Models;
 using ZendeRix.Models.SalesModel;
+using static ZendeRix.Models.ItemsModel;
 
 namespace ZendeRix.VM.Sales
 {

@@ -7,7 +7,7 @@ using System.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using System.Threading.Tasks;
-using ZendeRix.Models.HrmModel;
+using static ZendeRix.Models.HrmModel;
 using System.Text.Json.Serialization;
 
 namespace ZendeRix.VM.Sales

@@ -11,6 +11,7 @@ using System.Windows;
 using System.Windows.Input;
 using System.Text.Json;
 using ZendeRix.Constants;
+using static ZendeRix.Models.ItemsModel;
 
 namespace ZendeRix.VM.Services
 {

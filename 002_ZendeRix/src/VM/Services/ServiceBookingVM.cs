@@ -13,6 +13,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
+using static ZendeRix.Models.ItemsModel;
 
 namespace ZendeRix.VM.Services
 {

@@ -8,6 +8,7 @@ using System.ComponentModel.DataAnnotations;
 using ZendeRix.cs;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Newtonsoft.Json;
+using static ZendeRix.Models.ItemsModel;
 
 namespace ZendeRix.VM.Services
 {

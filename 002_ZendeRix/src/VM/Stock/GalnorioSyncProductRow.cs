@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using ZendeRix.cs;
 using ZendeRix.Models;
+using static ZendeRix.Models.ItemsModel;
 
 namespace ZendeRix.VM.Stock
 {

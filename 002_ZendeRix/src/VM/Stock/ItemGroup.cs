@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using ZendeRix.Models;
+using static ZendeRix.Models.ItemsModel;
 
 namespace ZendeRix.VM.Stock
 {

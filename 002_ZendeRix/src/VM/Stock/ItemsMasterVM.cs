@@ -2439,6 +2439,9 @@ public partial class ItemsMasterVM : INotifyPropertyChanged
         }
 
 
+        /// <summary>The last barcode-database answer; read back by SearchBarcode to fill the item.</summary>
+        private ZendeRix.Models.ScanBotBarcodeResult? _barcodeSearchResult;
+
         public async Task SearchBarcode()
         {
             // Re-entry guard: a second lookup started while one is running returns at once. The

@@ -8,6 +8,7 @@ using static ZendeRix.cs.PelbeVanRackMove;
 using ZendeRix.Constants;
 using ZendeRix.cs;
 using static System.Globalization.CultureInfo;
+using static ZendeRix.Models.ItemsModel;
 
 namespace ZendeRix.VM.Stock;
 

@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.Threading.Tasks;
 using ZendeRix.cs;
 using ZendeRix.Models;
+using static ZendeRix.Models.ItemsModel;
 
 namespace ZendeRix.VM.Transport;
 

@@ -8,6 +8,7 @@ using CommunityToolkit.Mvvm.Input;
 using ZendeRix.cs;
 using ZendeRix.Models;
 using ZendeRix.Constants;
+using static ZendeRix.Models.ItemsModel;
 
 namespace ZendeRix.VM.Transport;
 

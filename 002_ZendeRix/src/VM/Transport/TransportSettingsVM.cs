@@ -7,6 +7,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using ZendeRix.cs;
 using ZendeRix.Models;
+using static ZendeRix.Models.ItemsModel;
 
 namespace ZendeRix.VM.Transport;
 

@@ -23,6 +23,7 @@ using LiveChartsCore.Measure;
 using ZendeRix.VM;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ZendeRix.cs;
+using static ZendeRix.Models.ItemsModel;
 
 namespace ZendeRix.VM.Transport;
 

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ZendeRix.cs;
+using static ZendeRix.Models.ItemsModel;
 
 namespace ZendeRix.VM.Transport;
 
