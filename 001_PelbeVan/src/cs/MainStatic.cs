@@ -1,17 +1,16 @@
 using System.Collections.ObjectModel;
-using System.Runtime.CompilerServices;
-using PelbeVanHelper1;
-using ZendeRix.cs;
-using PelbeVanMainHelper;
+using ZendeRix.Models;
 
-namespace PelbeVan.cs
+namespace PelbeVan.ViewModel
 {
     /// <summary>
     /// Process-wide shared state. UIHistory is an observable list of visited menu items that views
-    /// can bind to.
+    /// can bind to; mainVM is the shell's view-model (null until the shell opens).
     /// </summary>
     public static class MainStatic
     {
-        public static ObservableCollection<MenuItems> UIHistory { get; set; } = new ObservableCollection<MenuItems> ();
+        public static ObservableCollection<MenuDatas> UIHistory { get; set; } = new ObservableCollection<MenuDatas>();
+
+        public static MainVM mainVM { get; set; }
     }
 }

@@ -30,10 +30,16 @@ public static class PosOrderPricingHelper
 /// <summary>Which dine-in order types a table can be given.</summary>
 public static class TableOrderTypeSelection
 {
-    /// <summary>A dine-in order type is offered on a table while the POS rules have it enabled.</summary>
+    /// <summary>
+    /// A dine-in order type is offered on a table ("floor:table") while the POS rules have it enabled
+    /// and its table scope takes that table.
+    /// </summary>
     public static bool IsSelectableForDineIn(string tableKey, string orderTypeKey)
     {
         var pos = PelbevanPref._orgRules?.POS;
-        return pos == null || pos.IsOrderTypeEnabled(orderTypeKey);
+        if (pos == null) return true;
+        if (!pos.IsOrderTypeEnabled(orderTypeKey)) return false;
+        var parts = (tableKey ?? "").Split(':', 2);
+        return parts.Length < 2 || pos.OrderTypeAllowsTable(orderTypeKey, parts[0], parts[1]);
     }
 }

@@ -74,6 +74,7 @@ namespace ZendeRix.Models
             public int Pin { get; set; }
             public string Stcd { get; set; } = "";
             public DispatchDetails ShallowCopy() => (DispatchDetails)MemberwiseClone();
+            public void Dispose() { Nm = ""; Addr1 = ""; Addr2 = ""; Loc = ""; Pin = 0; Stcd = ""; }
         }
 
         /// <summary>Where the goods are delivered, when not the buyer's address.</summary>
@@ -88,6 +89,7 @@ namespace ZendeRix.Models
             public int? Pin { get; set; }
             public string Stcd { get; set; } = "";
             public ShippingDetails ShallowCopy() => (ShippingDetails)MemberwiseClone();
+            public void Dispose() { Gstin = ""; LglNm = ""; TrdNm = ""; Addr1 = ""; Addr2 = ""; Loc = ""; Pin = null; Stcd = ""; }
         }
 
         /// <summary>One line of the e-invoice.</summary>
@@ -194,6 +196,11 @@ namespace ZendeRix.Models
             public string PortLoading { get; set; } = "";
             public string Country { get; set; } = "";
             public ExportDetails ShallowCopy() => (ExportDetails)MemberwiseClone();
+            public void Dispose()
+            {
+                ShipBNo = ""; ShipBDt = ""; Port = ""; RefClm = ""; ForCur = ""; CntCode = ""; ExpDuty = null;
+                ExpOpt1 = ""; ExpOpt2 = ""; ExpFinalD = ""; ExpGT = ""; ExpIEC = ""; ExpNW = ""; PortLoading = ""; Country = "";
+            }
         }
 
         /// <summary>The e-way bill part of an e-invoice.</summary>

@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using SincAhelper1.Class;
 using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
 using System.Globalization;
@@ -10,9 +9,8 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using Newtonsoft.Json;
 using ZendeRix.cs;
-using static ZendeRix.EinvoiceAuth;
 using static ZendeRix.Models.GstinEInvoiceModel;
-using static ZendeRix.ZatcaModel;
+using ZendeRix.Models.ZatcaModel;
 
 namespace ZendeRix.Models
 {
@@ -64,6 +62,16 @@ namespace ZendeRix.Models
             [DefaultValue(false)] public bool DeemedExp { get; set; }
             /// <summary>An e-way bill has been made for this document.</summary>
             [DefaultValue(false)] public bool HasEwb { get; set; }
+            /// <summary>The card fee rate charged on card payments.</summary>
+            [DefaultValue(0d)] public double cardFeeP { get; set; }
+            /// <summary>The delivery date and time, and the delivery point.</summary>
+            public DateTime datep { get; set; } = DateTime.Today;
+            [DefaultValue("")] public string Time { get; set; } = "";
+            [DefaultValue("")] public string deliverypoint { get; set; } = "";
+            /// <summary>A note printed on the invoice.</summary>
+            [DefaultValue("")] public string InvoiceMemo { get; set; } = "";
+            /// <summary>The sales agent of the document.</summary>
+            [DefaultValue("")] public string AgentId { get; set; } = "";
             [DefaultValue("")]
             public string CentralSyncId { get; set; } = "";
 
@@ -716,6 +724,35 @@ namespace ZendeRix.Models
             private int _splitCount;
             /// <summary>Counts the orders split off this one and returns the new count (1, 2 ...).</summary>
             public int AddSplitList() => ++_splitCount;
+
+            /// <summary>A copy with its own lists, so changes to the copy's history or cancellations stay with it.</summary>
+            public OrderT ShallowCopy()
+            {
+                var copy = (OrderT)MemberwiseClone();
+                copy.PropertyChanged = null;
+                copy._BookingTables = _BookingTables?.ToList() ?? new List<string>();
+                copy.History = History?.ToList() ?? new List<SalesHistory>();
+                copy.CancelItems = CancelItems?.ToList() ?? new List<CancelOrderItem>();
+                copy.ReturnPurchases = ReturnPurchases?.ToList();
+                return copy;
+            }
+
+            /// <summary>Clears the order for the next document; the instance stays usable.</summary>
+            public void Dispose()
+            {
+                _orderType = ""; _OrderDate = null; _OrderDetails = ""; _ordernote = ""; _status = "";
+                _orderPhoneNo = ""; _TableID = ""; _OrderStatus = ""; _Orderagent = ""; _OrderTime = ""; _KotNo = "";
+                _Refid = ""; _BookingDelivery = ""; _RefererId = ""; _BookingDatetxt = ""; _RemDate = "";
+                _BookingDetailstxt = ""; _BookingTableNo = ""; _BookingTables = new List<string>();
+                _BookingAgent = ""; _CaptainName = ""; _BookingWaiter = ""; _BookingDeliveryBoy = ""; _Agentboy = "";
+                _BookingStatus = ""; _BookingNote = ""; _BookingPhone = ""; _cost_center = ""; _AdvAcc = ""; _AdvCCC = "";
+                _PrevInvno = ""; _PrevTable = ""; _PrevMode = default; _SplitInvno = ""; _SplitMode = default; _PrevDate = ""; _RtnAcc = "";
+                BillJson = ""; ConvertFromTable = ""; ConvertFromRefNo = ""; ConvertFromMode = ""; ConvertDeliveryDos = ""; ConvertDeliveryBilling = "";
+                Via = ""; ViaRef = ""; JC = ""; Flr = ""; Prntr = ""; PrintID = 0; TimeZone = ""; GroupCoupons = "";
+                ReturnPurchases = null; History = new List<SalesHistory>(); CancelItems = new List<CancelOrderItem>();
+                WalletCredit = 0; TotalDiscount = 0; PackingCharge = 0; AC = 0; _splitCount = 0;
+                OnPropertyChanged(string.Empty);
+            }
 
             // Backing fields of the order properties below.
             private string _AdvAcc = "";
@@ -1546,6 +1583,11 @@ namespace ZendeRix.Models
 
         public partial class BookingDetails : INotifyPropertyChanged, IDisposable
             {
+            /// <summary>The slot: its id and its start and end as "yyyy-MM-dd HH:mm:ss" text.</summary>
+            public int id { get; set; }
+            public string start { get; set; } = "";
+            public string end { get; set; } = "";
+
                 public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
                 protected void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = null)
                     => PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));

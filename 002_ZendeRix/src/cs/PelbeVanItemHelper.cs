@@ -5072,6 +5072,94 @@ namespace ZendeRix.cs;
     }
 
         /// <summary>
+        /// Writes one row of the user activity log (`userlog`) when the organisation keeps one
+        /// (OrgRules.UserLogs): who (login id and name), when, and in moredetails the document
+        /// id, amount, its type (mode), table (tbl), the activity and whether it was an edit — the
+        /// keys the edit-history screens read. The four trailing texts carry the two sides of a
+        /// merge (kept id/name, merged id/name). False when logging is off or the write failed.
+        /// </summary>
+        public static async Task<bool> InsertUserLogs(string UID, double Amount, string Type, string Table, string Activity,
+            bool isEdited = false, string MasterId = "", string MasterName = "", string OtherId = "", string OtherName = "")
+        {
+            if (!(PelbevanPref._orgRules?.UserLogs ?? false)) return false;
+            var login = PelbevanPref._runtime?.LoginData;
+            var more = new Dictionary<string, object?>
+            {
+                ["id"] = UID ?? "",
+                ["amt"] = Amount,
+                ["mode"] = Type ?? "",
+                ["tbl"] = Table ?? "",
+                ["activity"] = Activity ?? "",
+                ["isEdited"] = isEdited,
+            };
+            if (!string.IsNullOrEmpty(MasterId) || !string.IsNullOrEmpty(OtherId))
+            {
+                more["masterId"] = MasterId ?? "";
+                more["masterName"] = MasterName ?? "";
+                more["otherId"] = OtherId ?? "";
+                more["otherName"] = OtherName ?? "";
+            }
+            // The userlog column holds the user's name, which the history screens show.
+            var name = login?.staff_name ?? "";
+            if (name.Length > 500) name = name[..500];
+            try
+            {
+                return await PelbeVanDb.MySQLWorkAsync(
+                    "INSERT INTO `userlog` (`Userid`, `userlog`, `moredetails`, `time`) VALUES (@u, @l, @m, NOW());",
+                    new Dictionary<string, object>
+                    {
+                        ["@u"] = login?.userId ?? "",
+                        ["@l"] = name,
+                        ["@m"] = JsonConvert.SerializeObject(more),
+                    }, cs: "");
+            }
+            catch (Exception ex)
+            {
+                MessageBox2.GetService().Debug(ex.Message, "InsertUserLogs");
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// A central sync key as compared everywhere: trimmed, the organisation's central barcode
+        /// prefix (OrgRules.CentralBarcodePrefix, "C$" by default) taken off, upper case. Null gives "".
+        /// </summary>
+        public static string NormalizeCentralSyncKey(string? key)
+        {
+            var k = (key ?? "").Trim();
+            var prefix = PelbevanPref._orgRules?.CentralBarcodePrefix ?? "";
+            if (prefix.Length > 0 && k.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+                k = k.Substring(prefix.Length).Trim();
+            return k.ToUpperInvariant();
+        }
+
+        /// <summary>
+        /// True when the scan is a central barcode (the central prefix followed by a key); the key
+        /// comes back normalized.
+        /// </summary>
+        public static bool TryParseCentralSyncBarcode(string? scan, out string syncKey)
+        {
+            syncKey = "";
+            var s = (scan ?? "").Trim();
+            var prefix = PelbevanPref._orgRules?.CentralBarcodePrefix ?? "";
+            if (prefix.Length == 0 || s.Length <= prefix.Length || !s.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
+                return false;
+            syncKey = NormalizeCentralSyncKey(s);
+            return syncKey.Length > 0;
+        }
+
+        /// <summary>The search entries of the items whose central sync id matches the key (any case).</summary>
+        internal static IEnumerable<ItemsSearchLibrary> CentralSyncIdLibraries(string? key)
+        {
+            var k = NormalizeCentralSyncKey(key);
+            if (k.Length == 0) return Enumerable.Empty<ItemsSearchLibrary>();
+            return ItemsModel._itemList.ItemSearchList
+                .Where(x => x.Item?.moredetails != null
+                            && string.Equals(NormalizeCentralSyncKey(x.Item.moredetails.CentralSyncId), k, StringComparison.Ordinal))
+                .ToList();
+        }
+
+        /// <summary>
         /// Resolves a scanned or typed code to sale items, a default quantity and the scale parse
         /// result. A blank input or no match gives an empty list with quantity 0, and an empty pick
         /// in the selector throws ItemPickCancelledException.
