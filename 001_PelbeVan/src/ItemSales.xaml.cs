@@ -4,7 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Threading.Tasks;
 using System.Linq;
-using ZendeRix.VM.PelbeVanReportModel;
+using static ZendeRix.VM.PelbeVanReportModel;
 using PelbeVan.Sales;
 using PelbeVan.cs;
 

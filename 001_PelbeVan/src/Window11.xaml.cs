@@ -1,6 +1,6 @@
 using PelbeVan.cs;
 using ZendeRix.cs;
-using ZendeRix.Models.SupplierModel;
+using static ZendeRix.Models.SupplierModel;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -8,7 +8,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using static MaterialDesignThemes.Wpf.Theme;
 
 namespace PelbeVan
 {

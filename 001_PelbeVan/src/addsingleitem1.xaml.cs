@@ -5,7 +5,6 @@ using ZendeRix.cs;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using static MaterialDesignThemes.Wpf.Theme;
 
 namespace PelbeVan
 {

@@ -1,12 +1,9 @@
 using PelbeVan.cs;
 using ZendeRix.cs;
 using ZendeRix.Constants;
-using ZendeRix.Data.WooCommerceModel;
 using ZendeRix.Models;
-using ZendeRix.Models.CustomersModel;
 using ZendeRix.Models.SalesModel;
-using ZendeRix.Models.SettingsModel;
-using ZendeRix.Pages;
+using static ZendeRix.Models.SettingsModel;
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;

@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using ZendeRix.cs;
 using ZendeRix.Models;
 using Application = System.Windows.Application;
-using ZendeRix.Constants.Others;
 
 namespace PelbeVan
 {

@@ -1,8 +1,7 @@
 using PelbeVan.cs;
 using ZendeRix.cs;
 using ZendeRix.Constants;
-using ZendeRix.Models.InvetoryModel;
-using DaldetecAhelper1.cs;
+using static ZendeRix.Models.InvetoryModel;
 using System;
 using System.Data;
 using System.Text.RegularExpressions;

@@ -1,12 +1,9 @@
-using PelbeVan.Cs;
-using PelbeVan.Pages.Accounts;
 using ZendeRix;
-using ZendeRix.Cs;
 using ZendeRix.VM;
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using static ZendeRix.Constants;
+using ZendeRix.Constants;
 
 namespace PelbeVan.Accounts
 {

@@ -3,7 +3,7 @@ using Microsoft.Win32;
 using PelbeVan.cs;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.GstModelMain;
+using static ZendeRix.Models.GstModelMain;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

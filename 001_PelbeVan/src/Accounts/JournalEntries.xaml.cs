@@ -4,7 +4,7 @@ using QRCoder;
 using PelbeVan.cs;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.JournalModels;
+using static ZendeRix.Models.JournalModels;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -666,7 +666,7 @@ GROUP BY InvoiceNo) y WHERE GTotal > 0", "");
 
         public void LoadCostcentre()
         {
-            ZendeRix.Models.PelbevanPref._CostCentreList.LoadCostCentre();
+            ZendeRix.Models.Sealed.PelbevanPref._CostCentreList.LoadCostCentre();
         }
         private void Button_Click_cost(object sender, RoutedEventArgs e)
         {

@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using PelbeVan.cs;
-using ZendeRix.Cs;
 using ZendeRix.Models;
 using System;
 using System.Collections.ObjectModel;

@@ -3,12 +3,8 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Threading;
 using Wpf.Ui.Controls;
-using MessageBox = Wpf.Ui.Controls.MessageBox;
-using MessageBoxButton = Wpf.Ui.Controls.MessageBoxButton;
-using MessageBoxResult = Wpf.Ui.Controls.MessageBoxResult;
 
 using PelbeVan.cs;
-using PelbeVan.CRM.VM;
 using ZendeRix.cs;
 using ZendeRix.VM.Crm;
 

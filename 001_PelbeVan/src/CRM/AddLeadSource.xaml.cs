@@ -1,4 +1,3 @@
-using PelbeVan.CRM.VM;
 using ZendeRix.VM.Crm;
 using System.Windows;
 using System.Windows.Controls;

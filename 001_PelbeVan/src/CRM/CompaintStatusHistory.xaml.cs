@@ -1,19 +1,10 @@
-using ZendeRix.Interfaces;
 using ZendeRix.Models;
 using System.Windows;
 using System.Windows.Controls;
-using PelbeVan.Popups;
-using PelbeVan.Stock.StockOut;
 using System.Printing;
 using System.Windows.Xps;
-using PelbeVan.Stock.StockOut.Bills;
 using ZendeRix.cs;
-using PelbeVan.Crm;
 using PelbeVan.cs;
-using PelbeVan.crm;
-using PelbeVan.grc.cashreceipts;
-using PelbeVan.Bll.Composite;
-using ZendeRix.cs.Complaint;
 using ZendeRix.VM.Crm;
 
 namespace PelbeVan.CRM

@@ -1,9 +1,5 @@
 using PelbeVan.cs;
 using PelbeVan.Controls;
-using PelbeVan.Sales.Jobcard;
-using PelbeVan.UI.Masters;
-using PelbeVan.UI.Util;
-using ZendeRix.Interfaces;
 using ZendeRix.Models;
 using ZendeRix.VM.Crm;
 using System.Windows;

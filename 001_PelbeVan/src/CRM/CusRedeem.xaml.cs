@@ -1,13 +1,11 @@
 using PelbeVan.cs;
 using ZendeRix.cs;
-using ZendeRix.Interfaces;
 using ZendeRix.Models;
 using ZendeRix.VM.Crm;
 using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using static PelbeVan.Crm.CompFileDownload;
 
 namespace PelbeVan.CRM
 {

@@ -1,4 +1,3 @@
-using PelbeVan.Masters;
 using ZendeRix.cs;
 using ZendeRix.Models;
 using ZendeRix.VM.Crm;

@@ -1,16 +1,9 @@
 using PelbeVan.cs;
-using PelbeVan.Masters;
-using PelbeVan.Masters.CRM;
 using PelbeVan.Sales;
-using PelbeVan.UI.Common;
-using PelbeVan.UI.Printing;
-using PelbeVan.UI.RoleBased.Branch;
 using ZendeRix;
 using ZendeRix.cs;
 using ZendeRix.Models;
 using ZendeRix.VM.Crm;
-using ZendeRix.VM.Masters;
-using ZendeRix.VM.RoleBased;
 using System;
 using System.Windows;
 using System.Windows.Controls;

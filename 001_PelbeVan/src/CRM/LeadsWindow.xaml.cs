@@ -1,5 +1,4 @@
 using PelbeVan.cs;
-using PelbeVan.Masters;
 using ZendeRix.cs;
 using ZendeRix.VM.Crm;
 using System;

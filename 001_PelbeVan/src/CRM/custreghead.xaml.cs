@@ -1,6 +1,4 @@
 using PelbeVan.Controls;
-using PelbeVan.UI.Util;
-using ZendeRix.Interfaces;
 using ZendeRix.Models;
 using ZendeRix.VM.Crm;
 using System.Windows;

@@ -4,7 +4,6 @@ using ZendeRix.Models.SalesModel;
 using ZendeRix.VM;
 using System.Windows;
 using Wpf.Ui.Controls;
-using static EinvoiceAuth.GSTINeInvoiceHelper;
 
 namespace PelbeVan.Finance
 {

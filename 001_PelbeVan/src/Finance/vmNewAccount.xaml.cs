@@ -1,4 +1,3 @@
-using PelbeVan.UI.Common;
 using ZendeRix.Models;
 using ZendeRix.VM;
 using System.Net.Mail;
@@ -33,7 +32,7 @@ namespace PelbeVan.Finance
             GeneralAccount.DefaultSubGroupId = defaultSubGroupId;
             // The opening date is the financial-year start in the current calendar year. With a
             // start of month 4, day 1 in 2025 it is 1 April 2025, even when today is earlier.
-            GeneralAccount.NewAccount.OpDate = new DateTime(DateTime.Now.Year, ZendeRix.Models.PelbevanPref._govRules.FYStartM, ZendeRix.Models.PelbevanPref._govRules.FYStartD);
+            GeneralAccount.NewAccount.OpDate = new DateTime(DateTime.Now.Year, ZendeRix.Models.Sealed.PelbevanPref._govRules.FYStartM, ZendeRix.Models.Sealed.PelbevanPref._govRules.FYStartD);
                        
             DataContext = GeneralAccount;
 
@@ -71,7 +70,7 @@ namespace PelbeVan.Finance
 
         private void TaxRegNo_TextChanged(object sender, TextChangedEventArgs e)
         {
-            TextBox txt = sender as TextBox;
+            Wpf.Ui.Controls.TextBox txt = sender as Wpf.Ui.Controls.TextBox;
             if (txt != null)
             {
                 // Replacing the text moves the caret to the start, so it is restored. The inner
@@ -81,23 +80,5 @@ namespace PelbeVan.Finance
                 txt.CaretIndex = caretIndex;
             }
         }
-    
-
-        public vmNewAccount(string EditID = "", CancellationTokenSource _cancellationTokenSource = null, string defaultGroupId = "", string defaultSubGroupId = "")
-        {
-            GeneralAccount.cancellationTokenSource = _cancellationTokenSource;
-
-            InitializeComponent();
-            GeneralAccount.EditId = EditID;
-            GeneralAccount.DefaultGroupId = defaultGroupId;
-            GeneralAccount.DefaultSubGroupId = defaultSubGroupId;
-            // Opening date defaults to the fiscal-year start in the current calendar year; month 4
-            // and day 1 give 1 April of this year. An invalid month or day throws here.
-            GeneralAccount.NewAccount.OpDate = new DateTime(DateTime.Now.Year, PelbevanPref._govRules.FYStartM, PelbevanPref._govRules.FYStartD);
-            DataContext = GeneralAccount;
-            // Runs last, after the edit id and default group ids are set and DataContext is
-            // assigned.
-            GeneralAccount.Initialize();
-        }
-}
+    }
 }

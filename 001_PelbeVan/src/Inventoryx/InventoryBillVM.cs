@@ -5,7 +5,7 @@ using ZendeRix;
 using ZendeRix.Models;
 using PelbeVan.cs;
 using ZendeRix.VM;
-using ZendeRix.ViewModels.Inventory;
+using ZendeRix.VM.Purchase;
 
 namespace PelbeVan.Inventoryx
 {

@@ -3,11 +3,10 @@ using System.Data;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using PelbeVan.reportGen;
 using ZendeRix.cs;
 using ZendeRix.Constants;
 
-using ZendeRix.Models.PProduction;
+using static ZendeRix.Models.PProduction;
 using Newtonsoft.Json;
 using ZendeRix.Models;
 using PelbeVan.cs;

@@ -1,6 +1,6 @@
 using PelbeVan.cs;
 using ZendeRix.cs;
-using ZendeRix.Models.InvetoryModel;
+using static ZendeRix.Models.InvetoryModel;
 using System;
 using System.Text.RegularExpressions;
 using System.Windows;

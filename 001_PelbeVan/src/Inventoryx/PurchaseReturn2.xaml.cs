@@ -5,7 +5,6 @@ using System.Linq;
 using PelbeVan.cs;
 
 using PelbeVan.UI.Items;
-using PelbeVan.UI.Popup;
 using ZendeRix.VM.Purchase;
 
 using static ZendeRix.cs.PelbeVanInventoryHelper2;

@@ -1,12 +1,9 @@
 using PelbeVan.cs;
 using PelbeVan.Inventoryx;
-using PelbeVan.Order;
 using ZendeRix;
 using ZendeRix.cs;
-using ZendeRix.HelperClass;
 using ZendeRix.Models;
-using ZendeRix.Models.InvetoryModel;
-using ZendeRix.services.Inventoryx;
+using static ZendeRix.Models.InvetoryModel;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -4,9 +4,8 @@ using System.Windows.Input;
 
 using ZendeRix.VM.Stock;
 using PelbeVan.UI.Items;
-using PelbeVan.UI.Common;
 using PelbeVan.cs;
-using static PelbeVan.cs.PelbeVanHelper1;
+using static ZendeRix.cs.PelbeVanHelper1;
 
 
 namespace PelbeVan.Inventoryx

@@ -3,11 +3,10 @@ using System.Windows.Controls;
 
 
 using PelbeVan.cs;
-using ZendeRix.Models.ItemsModel;
-using PelbeVan.UI.Common;
+using static ZendeRix.Models.ItemsModel;
 using ZendeRix.VM.Purchase;
 
-using static PelbeVan.cs.PelbeVanHelper1;
+using static ZendeRix.cs.PelbeVanHelper1;
 
 
 namespace PelbeVan.Inventoryx

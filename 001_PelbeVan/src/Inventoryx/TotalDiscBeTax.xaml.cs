@@ -1,7 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 
-using ZendeRix.Models.InvetoryModel;
+using static ZendeRix.Models.InvetoryModel;
 
 namespace PelbeVan.Inventoryx
 {

@@ -6,13 +6,11 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using PelbeVan.cs;
 using PelbeVan.Items;
-using PelbeVan.reportGen;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.GridSetModel;
-using ZendeRix.Models.InvetoryModel;
-using ZendeRix.Models.ItemsModel;
-using ZendeRix.Models.SupplierModel;
+using static ZendeRix.Models.InvetoryModel;
+using static ZendeRix.Models.ItemsModel;
+using static ZendeRix.Models.SupplierModel;
 
 namespace PelbeVan.Inventoryx
 {

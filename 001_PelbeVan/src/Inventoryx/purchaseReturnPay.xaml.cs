@@ -2,7 +2,7 @@ using Newtonsoft.Json;
 using PelbeVan.cs;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.InvetoryModel;
+using static ZendeRix.Models.InvetoryModel;
 using System;
 using System.Collections.Generic;
 using System.Data;

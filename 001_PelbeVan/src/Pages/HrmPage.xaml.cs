@@ -105,7 +105,7 @@ namespace PelbeVan.Pages
         {
             // MainStatic.mainVM must already be set when the page loads, because it is used here
             // without a null check.
-            var mainVm = ViewModel.MainStatic.mainVM;
+            var mainVm = PelbeVan.cs.MainStatic.mainVM;
 
             var button = new Wpf.Ui.Controls.Button
             {
@@ -159,7 +159,7 @@ namespace PelbeVan.Pages
 
         private void ClearBreadcrumbHeaderActions()
         {
-            var mainVm = ViewModel.MainStatic.mainVM;
+            var mainVm = PelbeVan.cs.MainStatic.mainVM;
             // The header is cleared only if it still holds this page's button, so a button set by
             // another page is left in place.
             if (mainVm != null && mainVm.RightHeaderContent == _headerActions)

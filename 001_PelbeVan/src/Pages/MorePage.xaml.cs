@@ -1,8 +1,5 @@
 using System.Windows.Controls;
-using PelbeVan.acs;
 using PelbeVan.cs;
-using PelbeVan.Services;
-using PelbeVan.UI.Custom;
 using ZendeRix;
 
 namespace PelbeVan.Pages

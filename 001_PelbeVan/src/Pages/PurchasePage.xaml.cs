@@ -1,6 +1,5 @@
 using System.Windows.Controls;
 using PelbeVan.cs;
-using PelbeVan.UI.Pages.Sales;
 
 namespace PelbeVan.Pages
 {

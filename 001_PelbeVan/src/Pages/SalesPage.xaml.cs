@@ -1,5 +1,4 @@
 using PelbeVan.cs;
-using PelbeVan.UI.Base;
 using PelbeVan.ViewModel;
 using ZendeRix.VM.Menu;
 using System;
@@ -35,7 +34,7 @@ namespace PelbeVan.Pages
 
         private void SetBreadcrumbHeaderActions()
         {
-            var mainVm = ViewModel.MainStatic.mainVM;
+            var mainVm = PelbeVan.cs.MainStatic.mainVM;
 
             // Create a visual sidebar toggle button for the breadcrumb bar
             var button = new Wpf.Ui.Controls.Button
@@ -91,7 +90,7 @@ namespace PelbeVan.Pages
 
         private void ClearBreadcrumbHeaderActions()
         {
-            var mainVm = ViewModel.MainStatic.mainVM;
+            var mainVm = PelbeVan.cs.MainStatic.mainVM;
             // The header is cleared only if it still holds this page's button, so a button set by
             // the next page survives.
             if (mainVm != null && mainVm.RightHeaderContent == _headerActions)

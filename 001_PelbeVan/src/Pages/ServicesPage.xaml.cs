@@ -33,7 +33,7 @@ namespace PelbeVan.Pages
 
         private void SetBreadcrumbHeaderActions()
         {
-            var mainVm = ViewModel.MainStatic.mainVM;
+            var mainVm = PelbeVan.cs.MainStatic.mainVM;
 
             var button = new Wpf.Ui.Controls.Button
             {
@@ -86,7 +86,7 @@ namespace PelbeVan.Pages
 
         private void ClearBreadcrumbHeaderActions()
         {
-            var mainVm = ViewModel.MainStatic.mainVM;
+            var mainVm = PelbeVan.cs.MainStatic.mainVM;
             // The header is reset only if it still holds this page's button.
             if (mainVm != null && mainVm.RightHeaderContent == _headerActions)
                 mainVm.RightHeaderContent = null;

@@ -1,9 +1,6 @@
 using Newtonsoft.Json;
-using PelbeVan.UI.Dialog;
-using PelbeVan.UI.Notifications;
 using PelbeVan.ViewModel;
 using System.Windows;
-using PelbeVan.UI.Custom.Windows.Settings;
 using PelbeVan.cs;
 using ZendeRix;
 using System.Windows.Controls;

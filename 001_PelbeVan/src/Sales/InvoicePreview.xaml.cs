@@ -3,17 +3,12 @@ global using System.Collections.Generic;
 global using System.Linq;
 global using System.Windows;
 global using System.Windows.Controls;
-global using PelbeVan.Helpers;
 global using PelbeVan.Controls;
 global using ZendeRix.Constants;
 global using ZendeRix.Models;
-global using EvlaRia.Models;
-global using ZendeRix.Helpers;
-global using ZendeRix.HelperClasses;
-global using ZendeRix.IO;
 
 using System.Windows.Controls.Primitives;
-using ZendeRix.Models.Sales;
+using static ZendeRix.Models.Sales;
 
 namespace PelbeVan.Sales
 {

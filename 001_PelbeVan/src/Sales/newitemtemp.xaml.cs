@@ -1,7 +1,5 @@
 using MaterialDesignThemes.Wpf;
 using MySql.Data.MySqlClient;
-using PelbeVan.Partners;
-using PelbeVan.Products;
 using ZendeRix.cs;
 using ZendeRix.Models;
 using ZendeRix.Models.SalesModel;

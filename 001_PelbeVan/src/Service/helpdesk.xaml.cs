@@ -1,6 +1,5 @@
 using ZendeRix.Constants;
 using ZendeRix.Models;
-using ZendeRix.Models.PelbeVanHelpDesk1;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Input;

@@ -11,7 +11,7 @@ namespace PelbeVan.UI
         {
             InitializeComponent();
             // Every CurrentTime instance binds to the same static _runtime object.
-            DataContext = ZendeRix.Models.PelbevanPref._runtime;
+            DataContext = ZendeRix.Models.Sealed.PelbevanPref._runtime;
         }
     }
 

@@ -1,12 +1,9 @@
 using System.Linq;
 using System.Windows.Controls;
 using ZendeRix.VM;
-using ZendeRix.BL.Sales;
 using ZendeRix.Models;
 using PelbeVan.cs;
-using static ZendeRix.cs.CommonEnum;
 using System.Windows;
-using ZendeRix.Models.HRM;
 using ZendeRix.VM.Sales;
 
 namespace PelbeVan.UI

@@ -2,14 +2,10 @@ using System;
 using System.Windows.Controls;
 using System.Windows;
 using System.Windows.Input;
-using ZendeRix.BL.HRM;
 using PelbeVan.cs;
 using ZendeRix.cs;
 using Microsoft.Win32;
 using System.IO;
-using static ZendeRix.cs.HRM_Enums;
-using ZendeRix.UI;
-using ZendeRix.BL.Sales;
 
 namespace PelbeVan.UI
 {

@@ -1,6 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using static ZendeRix.Models.SalesModel;
+using ZendeRix.Models.SalesModel;
 using System.Windows.Controls.Primitives;
 using ZendeRix.VM.Sales;
 

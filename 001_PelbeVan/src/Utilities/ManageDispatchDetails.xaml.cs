@@ -3,7 +3,6 @@ using PelbeVan.cs;
 using ZendeRix.cs;
 using ZendeRix.Models;
 using ZendeRix.VM;
-using EvlaRia;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;

@@ -3,7 +3,6 @@ using PelbeVan.cs;
 using ZendeRix.cs;
 using ZendeRix.Models;
 using ZendeRix.VM;
-using EvlaRia;
 using System;
 using System.Windows;
 using System.Windows.Controls;

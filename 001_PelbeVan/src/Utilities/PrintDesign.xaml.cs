@@ -22,7 +22,7 @@ using PelbeVan.cs;
 using PelbeVan.Controls;
 using ZendeRix.cs;
 using ZendeRix.VM;
-using ZendeRix.Models.PrintDesignModel;
+using static ZendeRix.Models.PrintDesignModel;
 using System.Linq;
 using System.IO;
 using System.Collections.Generic;

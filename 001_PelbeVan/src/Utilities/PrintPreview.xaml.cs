@@ -7,7 +7,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using PelbeVan.cs;
 using ZendeRix.Models;
-using static PelbeVan.cs.PelbeVanHelper1;
+using static ZendeRix.cs.PelbeVanHelper1;
 using static ZendeRix.Models.SettingsModel;
 using static ZendeRix.Models.PrintDesignModel;
 

@@ -5,7 +5,6 @@ using ZendeRix.Models;
 using ZendeRix.VM;
 using ZendeRix.VM.More;
 using ZendeRix.cs;
-using static ZendeRix.Models.ComputerSystemModel;
 
 namespace PelbeVan.Utilities
 {

@@ -1,4 +1,4 @@
-using static ZendeRix.Models.SalesModel;
+using ZendeRix.Models.SalesModel;
 using ZendeRix.VM;
 
 namespace PelbeVan.Utilities

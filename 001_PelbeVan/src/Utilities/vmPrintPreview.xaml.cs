@@ -9,7 +9,6 @@ using Newtonsoft.Json;
 using PelbeVan.cs;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using static ZendeRix.Models.ComputerSystemModel;
 
 namespace PelbeVan.Utilities
 {

@@ -38,10 +38,10 @@ public sealed class AboutPageVM : INotifyPropertyChanged
 
     public AppUpdateVM Update => AppUpdateVM.Instance;
 
-    public string AppVersion => ZendeRix.Models.PelbevanPref._runtime?.version ?? "";
+    public string AppVersion => ZendeRix.Models.Sealed.PelbevanPref._runtime?.version ?? "";
     public string Build => 1118.ToString();
-    public string DbName => ZendeRix.Models.PelbevanPref._runtime?.selectedDB ?? "";
-    public string DbVersion => ZendeRix.Models.PelbevanPref._runtime?.dbVersion ?? "";
+    public string DbName => ZendeRix.Models.Sealed.PelbevanPref._runtime?.selectedDB ?? "";
+    public string DbVersion => ZendeRix.Models.Sealed.PelbevanPref._runtime?.dbVersion ?? "";
 
     // ---- update status ----------------------------------------------------
 

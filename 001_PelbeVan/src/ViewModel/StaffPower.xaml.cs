@@ -9,8 +9,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
-using static ZendeRix.Models.SalesModel;
-using static ZendeRix.Models.SalesModel.BusinessData;
+using ZendeRix.Models.SalesModel;
 using System.Security.Cryptography;
 using PelbeVan.cs;
 

@@ -14,12 +14,11 @@ using System.Globalization;
 using System.Net;
 using RestSharp;
 using Newtonsoft.Json;
-using ZendeRix.Models.ecwid.Singleorder;
-using ZendeRix.Models.ecwid.productadd;
-using ZendeRix.Models.telvara.orders;
+using static ZendeRix.Models.ecwid.Singleorder;
+using static ZendeRix.Models.telvara.orders;
 using ZendeRix.Models.SalesModel;
 using ZendeRix.Models;
-using ZendeRix.Models.ItemsModel;
+using static ZendeRix.Models.ItemsModel;
 using ZendeRix.cs;
 using ZendeRix.Constants;
 

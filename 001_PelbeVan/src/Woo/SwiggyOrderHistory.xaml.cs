@@ -11,7 +11,6 @@ using static ZendeRix.Models.SwiggyModel;
 using ZendeRix.Constants;
 using System.Threading.Tasks;
 using System.Windows.Controls;
-using ZendeRix.Models.NotificationModel;
 
 namespace PelbeVan.Woo
 {

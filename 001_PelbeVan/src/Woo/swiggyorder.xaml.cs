@@ -1,6 +1,5 @@
 using ZendeRix.Models;
-using ZendeRix.Models.Displayable;
-using ZendeRix.Models.ItemsModel;
+using static ZendeRix.Models.ItemsModel;
 using System;
 using System.Collections.Generic;
 using System.Linq;

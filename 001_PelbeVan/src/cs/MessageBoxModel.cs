@@ -1,13 +1,12 @@
 using MaterialDesignThemes.Wpf;
 using Notification.Wpf.Base.Interfaces.Options;
 using Notification.Wpf.Base.Options;
-using Notification.Wpf.Classes;
 using Notification.Wpf;
 using PelbeVan.Utilities;
 using ZendeRix.cs;
 using ZendeRix.Constants;
 using ZendeRix.Models;
-using PelbeVanHelper1;
+using static ZendeRix.cs.PelbeVanHelper1;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

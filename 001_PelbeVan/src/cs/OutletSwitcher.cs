@@ -50,7 +50,7 @@ public static class OutletSwitcher
             try
             {
                 // Re-run the main frame's own load against the emptied caches.
-                ViewModel.MainStatic.mainVM?.FirstLoad();
+                PelbeVan.cs.MainStatic.mainVM?.FirstLoad();
             }
             catch (Exception ex)
             {

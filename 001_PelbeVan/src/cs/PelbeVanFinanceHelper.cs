@@ -6,9 +6,8 @@ using PelbeVan.Finance;
 using PelbeVan.UI.Finance;
 using ZendeRix.Constants;
 using ZendeRix.cs;
-using ZendeRix.Interfaces.Finance;
 using ZendeRix.Models;
-using ZendeRix.Models.Sales;
+using static ZendeRix.Models.Sales;
 using ZendeRix.VM;
 using ZendeRix.VM.Finance;
 using ZendeRix.VM.Purchase;
@@ -18,6 +17,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
+using static PelbeVan.ViewModel.FINANCE.AccountManagement;
 
 namespace PelbeVan.cs
 {

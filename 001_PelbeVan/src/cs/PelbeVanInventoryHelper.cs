@@ -14,10 +14,11 @@ using PelbeVan.ViewModel;
 using ZendeRix.Constants;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.InvetoryModel;
+using static ZendeRix.Models.InvetoryModel;
 using ZendeRix.VM;
 using ZendeRix.VM.Purchase;
 using PelbeVan.Utilities;
+using static ZendeRix.Models.ItemsModel;
 
 namespace PelbeVan.cs;
 

@@ -1,10 +1,7 @@
 using PelbeVan.Dialogs;
-using PelbeVan.Dialogs.Booking;
 using PelbeVan.Dialogs.Sales;
-using PelbeVan.Dialogs.Utilities;
 using PelbeVan.Restaurant;
 using PelbeVan.Sales;
-using PelbeVan.Sales.Jobcard;
 using PelbeVan.UI.Booking;
 using PelbeVan.UI.jobcard;
 using PelbeVan.UI.MainWindow;
@@ -13,10 +10,9 @@ using PelbeVan.Utilities;
 using PelbeVan.Woo;
 using ZendeRix.Constants;
 using ZendeRix.cs;
-using ZendeRix.IPC;
 using ZendeRix.Models;
 using ZendeRix.Models.SalesModel;
-using ZendeRix.Models.Zomato;
+using static ZendeRix.Models.Zomato;
 using ZendeRix.VM;
 using ZendeRix.VM.Sales;
 using System;
@@ -30,12 +26,8 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Imaging;
-using ZendeRix.IPC.Messages;
 
-using Wpf.Ui.Appearance;
 using static QRCoder.PayloadGenerator;
-using static PelbeVan.Helper.PelbeVanHelper;
-using static ZendeRix.cs.PurchaseHelper;
 using DrawerHost = PelbeVan.Dialogs.PelbeVanDrawerHost;
 using DialogHost = PelbeVan.Dialogs.PelbeVanDialogHost;
 using WBill = PelbeVan.Utilities.GeideaCheckoutWindow;
@@ -44,7 +36,7 @@ using QRCodeGenerator = QRCoder.QRCodeGenerator;
 using InvoiceMainDatas = ZendeRix.Models.SalesModel.InvoiceMainDatas;
 
 using IPelbeVanInvoiceHelper = ZendeRix.cs.IPelbeVanInvoiceHelper;
-using jobhead = PelbeVan.Sales.Jobcard.jobhead;
+using jobhead = PelbeVan.CRM.JobCard.jobhead;
 
 
 

@@ -1,17 +1,11 @@
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.UserCon;
 using ZendeRix;
-using PelbeVan.Models;
-using PelbeVan.UserCon_Others;
-using PelbeVan.UserCon_Others.Remote;
 using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
-using static ZendeRix.UserCon.PelbevanHome_New;
 using PelbeVan.CRM;
 using PelbeVan.HRM;
-using PelbeVan.CRM.LocalViewModels;
 
 
 

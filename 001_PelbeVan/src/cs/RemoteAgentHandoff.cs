@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using ZendeRix.cs;
 using ZendeRix.Models;
 using ZendeRix.VM;
-using EvlaRia.Session;
 using Wpf.Ui.Tray.Controls;
 
 namespace PelbeVan.cs;

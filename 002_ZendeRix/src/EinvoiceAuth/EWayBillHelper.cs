@@ -15,6 +15,7 @@ using Newtonsoft.Json.Linq;
 using static ZendeRix.Models.GstinEInvoiceModel;
 using ZendeRix.Models.SalesModel;
 using static ZendeRix.Models.ItemsModel;
+using HeaderParameter = ZendeRix.Models.GstinEInvoiceModel.HeaderParameter;
 namespace EinvoiceAuth
 {
     public static class EWayBillHelper

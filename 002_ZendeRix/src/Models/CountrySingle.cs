@@ -15,6 +15,13 @@ namespace ZendeRix.Models
         [JsonIgnore]
         public StateCodes _tempSingle { get; set; } = new();
 
+        public CountrySingle ShallowCopy()
+        {
+            var copy = (CountrySingle)MemberwiseClone();
+            copy.list = new ObservableCollection<StateCodes>(list);
+            return copy;
+        }
+
         /// <summary>Empties the country for the next entry.</summary>
         public void Dispose()
         {

@@ -13,6 +13,11 @@ namespace ZendeRix.Models
         /// </summary>
         public static ItemsMainList _itemList => PelbevanPref.ItemListOverride ?? _desktopItemList;
 
+        /// <summary>The outlet's locations, the units of quantity and the stock figures: the lists PelbevanPref holds.</summary>
+        public static LocationListModel _locationList => PelbevanPref._locationList;
+        public static QtyInList _qtyInList => PelbevanPref._qtyInList;
+        public static StockAvailableList _stockAvailable => PelbevanPref._stockAvailable;
+
         /// <summary>
         /// The items held in memory, the active ones (offered for sale and not disabled) and the
         /// search library built from them: one entry per barcode the counter can scan (the item

@@ -15,6 +15,7 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using static ZendeRix.Models.ItemsModel;
+using static ZendeRix.Models.PProduction;
 
 namespace ZendeRix.Models
 {

@@ -43,6 +43,7 @@ using System.Collections.ObjectModel;
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
 using ZendeRix.Constants;
+using static ZendeRix.Models.PProduction;
 
 namespace ZendeRix.Models
 {

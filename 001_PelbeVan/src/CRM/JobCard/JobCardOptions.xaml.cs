@@ -1,6 +1,6 @@
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.ItemsModel;
+using static ZendeRix.Models.ItemsModel;
 using PelbeVan.cs;
 using System;
 using System.Collections.Generic;

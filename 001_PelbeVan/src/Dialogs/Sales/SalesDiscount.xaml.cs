@@ -1,6 +1,4 @@
-using ZendeRix.DataModels;
 using ZendeRix.Models.SalesModel;
-using ZendeRix.MyForm.Classes;
 using ZendeRix.VM.Sales;
 using System.Windows;
 using System.Windows.Controls;

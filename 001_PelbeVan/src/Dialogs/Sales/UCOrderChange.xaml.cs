@@ -1,4 +1,3 @@
-using ZendeRix.Helpers;
 using ZendeRix.Models.SalesModel;
 using ZendeRix.VM.Sales;
 using System.Windows;

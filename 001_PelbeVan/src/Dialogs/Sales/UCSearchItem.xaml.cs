@@ -1,10 +1,9 @@
 using PelbeVan.cs;
 using ZendeRix;
 using ZendeRix.Models;
-using ZendeRix.Models.Sales;
+using static ZendeRix.Models.Sales;
 using ZendeRix.Models.SalesModel;
 using ZendeRix.Models.Sealed;
-using ZendeRix.Models.StaffModel;
 using ZendeRix.VM.Stock;
 using ZendeRix.cs;
 using System;

@@ -2,8 +2,6 @@ using ZendeRix;
 using ZendeRix.cs;
 using ZendeRix.Models;
 using ZendeRix.Models.SalesModel;
-using ZendeRix.Models.StockModel;
-using ZendeRix.reports;
 using System.Printing;
 using System.Threading;
 using System.Windows;

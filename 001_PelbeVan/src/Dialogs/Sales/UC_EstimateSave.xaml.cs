@@ -1,10 +1,8 @@
 using PelbeVan.cs;
 using ZendeRix;
 using ZendeRix.cs;
-using ZendeRix.cs.Managers;
 using ZendeRix.Models;
 using ZendeRix.Models.SalesModel;
-using ZendeRix.Models.StockModel;
 using ZendeRix.VM;
 using System.Net.Mail;
 using System.Printing;

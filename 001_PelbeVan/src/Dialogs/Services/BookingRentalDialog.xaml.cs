@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Input;
 using System.Text.RegularExpressions;
 using Wpf.Ui.Controls;
+using static ZendeRix.Models.ItemsModel;
 
 namespace PelbeVan.Dialogs.Services;
 

@@ -1,8 +1,4 @@
-using PelbeVan.Helper;
 using PelbeVan.UI.reports;
-using ZendeRix.cs.Extensions;
-using ZendeRix.Enums;
-using ZendeRix.Model;
 using ZendeRix.VM.Crm;
 using System.Windows;
 using System.Windows.Controls;
@@ -25,7 +21,7 @@ namespace PelbeVan.Pages.Crm
         /// </summary>
         private void Page_Loaded(object sender, RoutedEventArgs e)
         {
-            ViewModel.MainStatic.mainVM.RightHeaderContent = new UC_ReportExport() { ReportType = ZendeRix.Constants.PelbeVanReports.Cust_Perfomance_Report, Data = this.DataContext };
+            PelbeVan.cs.MainStatic.mainVM.RightHeaderContent = new UC_ReportExport() { ReportType = ZendeRix.Constants.PelbeVanReports.Cust_Perfomance_Report, Data = this.DataContext };
         }
 
         /// <summary>
@@ -34,7 +30,7 @@ namespace PelbeVan.Pages.Crm
         /// </summary>
         private void Page_Unloaded(object sender, RoutedEventArgs e)
         {
-            ViewModel.MainStatic.mainVM.RightHeaderContent = null;
+            PelbeVan.cs.MainStatic.mainVM.RightHeaderContent = null;
         }
     }
 }

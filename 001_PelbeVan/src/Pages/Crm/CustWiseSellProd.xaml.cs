@@ -1,6 +1,4 @@
 using PelbeVan.ViewModel;
-using ZendeRix.cs.Extensions;
-using ZendeRix.Enums;
 using ZendeRix.Models;
 using ZendeRix.VM.Crm;
 using System;

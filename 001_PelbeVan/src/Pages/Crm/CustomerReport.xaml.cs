@@ -1,10 +1,6 @@
 using PelbeVan.cs;
-using PelbeVan.cs.Master;
 using PelbeVan.UI;
 using ZendeRix.cs;
-using ZendeRix.Helpers;
-using ZendeRix.Json;
-using ZendeRix.Model;
 using ZendeRix.Models;
 using ZendeRix.VM.Crm;
 using System.Web;

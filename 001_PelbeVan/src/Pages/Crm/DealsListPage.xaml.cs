@@ -1,7 +1,5 @@
 using PelbeVan.cs;
 using ZendeRix.cs;
-using ZendeRix.cs.Api;
-using ZendeRix.Model.Api;
 using System;
 using System.Threading.Tasks;
 using System.Windows;

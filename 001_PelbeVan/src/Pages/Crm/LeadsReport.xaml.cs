@@ -1,13 +1,6 @@
-using PelbeVan.Cls;
 using PelbeVan.cs;
-using PelbeVan.cs.Master;
 using PelbeVan.ViewModel;
 using ZendeRix;
-using ZendeRix.cs.Api;
-using ZendeRix.Helpers;
-using ZendeRix.Json;
-using ZendeRix.Json.Api;
-using ZendeRix.Model;
 using ZendeRix.VM.Crm;
 using System.Net.Http;
 using System.Reflection.PortableExecutable;

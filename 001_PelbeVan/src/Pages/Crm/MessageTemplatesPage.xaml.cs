@@ -1,6 +1,5 @@
 using PelbeVan.cs;
 using ZendeRix.cs;
-using ZendeRix.Model;
 using ZendeRix.Models;
 using System;
 using System.Threading.Tasks;

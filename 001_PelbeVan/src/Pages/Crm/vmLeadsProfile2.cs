@@ -7,7 +7,6 @@ using ZendeRix;
 using ZendeRix.Constants;
 using ZendeRix.Models;
 using ZendeRix.VM.Crm;
-using ZendeRix.ViewModel;
 
 
 namespace PelbeVan.Pages.Crm

@@ -1,6 +1,4 @@
 using System;
-using Wpf.Ui.Abstractions;
-using Wpf.Ui.Appearance;
 using Wpf.Ui.Controls;
 using MessageBox = System.Windows.MessageBox;
 using Page = System.Windows.Controls.Page;
@@ -66,21 +64,21 @@ namespace PelbeVan.Pages.Crm
             panel.Children.Add(reportExport);
             _breadcrumbHeaderActions = panel;
             // This replaces any header content already shown by the main view.
-            ViewModel.MainStatic.mainVM.RightHeaderContent = panel;
+            PelbeVan.cs.MainStatic.mainVM.RightHeaderContent = panel;
         }
 
         private void ClearBreadcrumbHeaderActions()
         {
-            if (ViewModel.MainStatic.mainVM == null)
+            if (PelbeVan.cs.MainStatic.mainVM == null)
             {
                 return;
             }
 
             // The header is cleared only if it still holds this page's panel, so content set later
             // by another page stays.
-            if (_breadcrumbHeaderActions != null && ViewModel.MainStatic.mainVM.RightHeaderContent == _breadcrumbHeaderActions)
+            if (_breadcrumbHeaderActions != null && PelbeVan.cs.MainStatic.mainVM.RightHeaderContent == _breadcrumbHeaderActions)
             {
-                ViewModel.MainStatic.mainVM.RightHeaderContent = null;
+                PelbeVan.cs.MainStatic.mainVM.RightHeaderContent = null;
             }
 
             _breadcrumbHeaderActions = null;

@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using PelbeVan.Windows.Finance;
 using PelbeVan.ViewModel;
 using ZendeRix.Constants;
 

@@ -30,12 +30,12 @@ namespace PelbeVan.Pages.Finance
             btnExportProfitLoss.SetBinding(UC_ReportExport.DataProperty,
              new Binding(".") { Source = DataContext });
 
-            ViewModel.MainStatic.mainVM.RightHeaderContent = btnExportProfitLoss;
+            PelbeVan.cs.MainStatic.mainVM.RightHeaderContent = btnExportProfitLoss;
         }
 
         private void Page_Unloaded(object sender, RoutedEventArgs e)
         {
-            ViewModel.MainStatic.mainVM.RightHeaderContent = null;
+            PelbeVan.cs.MainStatic.mainVM.RightHeaderContent = null;
 
             // Release the detail collections held by the dataset.
             if (DataContext is ZendeRix.VM.Finance.ProfitLossVM vm)

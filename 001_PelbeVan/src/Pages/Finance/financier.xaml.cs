@@ -100,16 +100,16 @@ namespace PelbeVan.Pages.Finance
             _headerActions.Children.Add(btnExport);
 
             // This replaces whatever another page had placed in the header.
-            ViewModel.MainStatic.mainVM.RightHeaderContent = _headerActions;
+            PelbeVan.cs.MainStatic.mainVM.RightHeaderContent = _headerActions;
         }
 
         private void ClearHeaderContent()
         {
             // The next page's Loaded may already have set its own content before this Unloaded
             // runs; clearing without this check would remove that page's header.
-            if (ViewModel.MainStatic.mainVM.RightHeaderContent == _headerActions)
+            if (PelbeVan.cs.MainStatic.mainVM.RightHeaderContent == _headerActions)
             {
-                ViewModel.MainStatic.mainVM.RightHeaderContent = null;
+                PelbeVan.cs.MainStatic.mainVM.RightHeaderContent = null;
             }
         }
     }

@@ -32,15 +32,15 @@ namespace PelbeVan.Pages.Finance
                 // Assigned on every load rather than bound, so it picks up the DataContext current
                 // at that moment.
                 _exportControl.Data = DataContext;
-                ViewModel.MainStatic.mainVM.RightHeaderContent = _exportControl;
+                PelbeVan.cs.MainStatic.mainVM.RightHeaderContent = _exportControl;
             };
 
             Unloaded += (s, e) =>
             {
                 // Guard: only clear if we still own the header
-                if (ViewModel.MainStatic.mainVM.RightHeaderContent == _exportControl)
+                if (PelbeVan.cs.MainStatic.mainVM.RightHeaderContent == _exportControl)
                 {
-                    ViewModel.MainStatic.mainVM.RightHeaderContent = null;
+                    PelbeVan.cs.MainStatic.mainVM.RightHeaderContent = null;
                 }
             };
         }

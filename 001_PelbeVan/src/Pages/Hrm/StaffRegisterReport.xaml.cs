@@ -1,5 +1,4 @@
 using PelbeVan.cs;
-using ZendeRix.Brain.SQLHelpers;
 using ZendeRix.VM.Hrm;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,12 +1,8 @@
 using Microsoft.Win32;
 using PelbeVan.cs;
-using ZendeRix.DB;
-using ZendeRix.DB.GBL.BL;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using static PelbeVan.Pages.More.AccManagement;
-using static PelbeVan.Pages.More.TApplicationCatManagement;
 
 namespace PelbeVan.Pages.More
 {

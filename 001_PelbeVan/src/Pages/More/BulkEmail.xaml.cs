@@ -1,9 +1,7 @@
 using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using PelbeVan.cs;
-using PelbeVan.Pages.Admin;
 using ZendeRix;
-using ZendeRix.Config;
 using ZendeRix.VM;
 using System;
 using System.Net.Http.Json;
@@ -15,7 +13,6 @@ using Wpf.Ui.Controls;
 using WooCommerceNET.WooCommerce.v2;
 using WooCommerceNET;
 using CommunityToolkit.Mvvm.Messaging;
-using EvlaRia;
 using PelbeVan.Controls;
 using System.Text.Json;
 using LiveCharts.Wpf;
@@ -26,7 +23,6 @@ using System.Net.Http;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.DependencyInjection;
 using MySqlConnector;
-using static PelbeVan.cs.ApiHelperv1;
 
 namespace PelbeVan.Pages.More
 {

@@ -5,10 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using MySqlConnector;
 using ZendeRix;
-using ZendeRix.Config;
 using PelbeVan.cs;
-using static PelbeVan.cs.ApiHelperv1;
-using static ZendeRix.VM.CourtOrderVM;
 using ZendeRix.VM;
 using ZendeRix.Models;
 using System.Printing;
@@ -16,14 +13,10 @@ using System.Windows.Media.TextFormatting;
 using Wpf.Ui.Controls;
 using System.Net.Mail;
 using CommunityToolkit.Mvvm.Messaging;
-using EvlaRia;
 using LiveCharts.Wpf;
 using Newtonsoft.Json;
-using PelbeVan.Pages.Admin;
 using QRCoder;
-using static PelbeVan.Pages.Admin.RokadItemsFetch;
 using PelbeVan.Controls;
-using static PelbeVan.cs.ApiHelper;
 using System.Windows.Automation;
 
 namespace PelbeVan.Pages.More

@@ -19,8 +19,6 @@ using ZendeRix.Models;
 using ZendeRix.Models.Sealed;
 
 using Microsoft.VisualBasic;
-using ZendeRix.VM.Utilities;
-using ZendeRix.VM.Purchases;
 using ZendeRix.VM.Sales;
 using System.Runtime.ConstrainedExecution;
 using System.Text.Json;

@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.Messaging;
-using PelbeVan.Messages.Purchase;
 using System.Windows;
 using System.Windows.Controls;
 using PelbeVan.UI.Purchase;
@@ -9,10 +8,6 @@ using ZendeRix.VM.Purchase;
 using PelbeVan.UI.reports;
 using PelbeVan.ViewModel;
 using ZendeRix.cs;
-using ZendeRix.Models.Accounts_Model;
-using ZendeRix.Models.Barcode_Inventory_Model;
-using ZendeRix.Models.Cart;
-using ZendeRix.StaticClasses;
 
 
 namespace PelbeVan.Pages.Purchase

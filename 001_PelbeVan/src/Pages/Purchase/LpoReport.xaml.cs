@@ -1,13 +1,10 @@
 using System;
 using CommunityToolkit.Mvvm.Messaging;
-using PelbeVan.Messages.Purchase;
 using System.Windows;
 using System.Windows.Controls;
 using ZendeRix.Constants;
 using ZendeRix.Models;
-using ZendeRix.Models.Cart;
-using ZendeRix.Models.InvetoryModel;
-using ZendeRix.StaticClasses;
+using static ZendeRix.Models.InvetoryModel;
 using PelbeVan.ViewModel;
 using PelbeVan.UI.reports;
 

@@ -1,4 +1,3 @@
-using PelbeVan.Messages.Purchase;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -8,7 +7,7 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using ZendeRix.Constants;
 using ZendeRix.cs;
-using ZendeRix.Models.SupplierModel;
+using static ZendeRix.Models.SupplierModel;
 using ZendeRix.VM.Purchase;
 using PelbeVan.UI.Purchase;
 

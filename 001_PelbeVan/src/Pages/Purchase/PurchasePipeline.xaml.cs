@@ -1,4 +1,3 @@
-using PelbeVan.Messages;
 using                                                                                                                                                           System.Net.Mail;
 using System.Net.Mime;
 using System.Windows;
@@ -6,19 +5,14 @@ using System.Windows.Controls;
 using Microsoft.Win32;
 using Wpf.Ui.Controls;
 using CommunityToolkit.Mvvm.Messaging;
-using PelbeVan.Messages.Purchase;
 using Microsoft.Web.WebView2.Wpf;
 using Wpf.Ui;
 using PelbeVan.ViewModel;
 using ZendeRix.Constants;
-using ZendeRix.Models.SupplierModel;
+using static ZendeRix.Models.SupplierModel;
 using ZendeRix.VM.Purchase;
 using System.Windows.Markup;
-using PelbeVan.Messages.Pos;
-using PelbeVan.Pages.Pos;
 using ZendeRix.Models;
-using ZendeRix.Models.Accounts_Model;
-using ZendeRix.StaticClasses;
 
 namespace PelbeVan.Pages.Purchase 
 {

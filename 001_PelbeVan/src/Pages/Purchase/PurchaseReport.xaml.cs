@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using CommunityToolkit.Mvvm.Messaging;
-using PelbeVan.Messages.Purchase;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -9,16 +8,9 @@ using System.Windows.Input;
 using PelbeVan.UI.reports;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.CustomersModel;
-using ZendeRix.Models.InvetoryModel;
-using ZendeRix.Models.Purchase;
+using static ZendeRix.Models.InvetoryModel;
 using PelbeVan.ViewModel;
 using ZendeRix.Constants;
-using ZendeRix.Models.Accounts_Model;
-using ZendeRix.Models.SaleModels;
-using ZendeRix.VM.Customer;
-using ZendeRix.VM.WholesaleModels;
-using ZendeRix.Interfaces.IReports;
 using ZendeRix.VM.Purchase;
 
 namespace PelbeVan.Pages.Purchase

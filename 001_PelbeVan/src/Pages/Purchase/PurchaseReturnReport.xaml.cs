@@ -80,8 +80,8 @@ public partial class PurchaseReturnReport : Page
 
         panel.Children.Add(plusButton);
         panel.Children.Add(_exportControl);
-        if (PelbeVan.ViewModel.MainStatic.mainVM != null)
-            PelbeVan.ViewModel.MainStatic.mainVM.RightHeaderContent = panel;
+        if (PelbeVan.cs.MainStatic.mainVM != null)
+            PelbeVan.cs.MainStatic.mainVM.RightHeaderContent = panel;
 
 
         // Runs at Loaded priority, after pending higher-priority work such as layout of the new
@@ -98,8 +98,8 @@ public partial class PurchaseReturnReport : Page
 
     void ClearBreadcrumbExport()
     {
-        if (PelbeVan.ViewModel.MainStatic.mainVM != null)
-            PelbeVan.ViewModel.MainStatic.mainVM.RightHeaderContent = null;
+        if (PelbeVan.cs.MainStatic.mainVM != null)
+            PelbeVan.cs.MainStatic.mainVM.RightHeaderContent = null;
     }
 
     async Task RefreshReportAfterReturnAsync()

@@ -57,7 +57,7 @@ public partial class PurchaseTaxReport : Page
         panel.Children.Add(_exportControl);
 
         // MainStatic.mainVM must already be set when this page loads and unloads.
-        PelbeVan.ViewModel.MainStatic.mainVM.RightHeaderContent = panel;
+        PelbeVan.cs.MainStatic.mainVM.RightHeaderContent = panel;
 
         // Deferred so placement is set after the header has been laid out.
         _ = Dispatcher.BeginInvoke(SyncColumnSettingsPopupPlacement, System.Windows.Threading.DispatcherPriority.Loaded);
@@ -72,7 +72,7 @@ public partial class PurchaseTaxReport : Page
 
     void ClearBreadcrumbExport()
     {
-        PelbeVan.ViewModel.MainStatic.mainVM.RightHeaderContent = null;
+        PelbeVan.cs.MainStatic.mainVM.RightHeaderContent = null;
     }
 
 }

@@ -64,7 +64,7 @@ namespace PelbeVan.Pages.Purchase
             _exportControl.IsVisibleChanged += (_, _) => SyncColumnSettingsPopupPlacement();
 
             stack.Children.Add(_exportControl);
-            PelbeVan.ViewModel.MainStatic.mainVM.RightHeaderContent = stack;
+            PelbeVan.cs.MainStatic.mainVM.RightHeaderContent = stack;
 
             // Deferred to Loaded priority so the header control is in the visual tree before it
             // becomes the popup's anchor.
@@ -84,7 +84,7 @@ namespace PelbeVan.Pages.Purchase
         /// </summary>
         private void ClearBreadcrumbExport()
         {
-            PelbeVan.ViewModel.MainStatic.mainVM.RightHeaderContent = null;
+            PelbeVan.cs.MainStatic.mainVM.RightHeaderContent = null;
         }
 
         private void NewGrn_Click(object sender, RoutedEventArgs e)

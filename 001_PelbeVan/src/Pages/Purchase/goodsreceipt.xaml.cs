@@ -8,7 +8,7 @@ using System.Windows;
 using Wpf.Ui.Controls;
 using System.Windows.Input;
 using PelbeVan.Controls;
-using ZendeRix.Models.InvetoryModel;
+using static ZendeRix.Models.InvetoryModel;
 using ZendeRix.cs;
 using System;
 using PelbeVan.cs;

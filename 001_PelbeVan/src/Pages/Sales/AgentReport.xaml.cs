@@ -3,7 +3,6 @@ using ZendeRix.Constants;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
-using PelbeVan.Pages.Report;
 using PelbeVan.UI.reports;
 using PelbeVan.UI.Sales;
 using ZendeRix.VM.Sales;
@@ -11,7 +10,6 @@ using PelbeVan.ViewModel;
 using ClosedXML.Excel;
 using Path = System.IO.Path;
 using Microsoft.Win32;
-using PelbeVan.UI.Reports.Templates;
 
 namespace PelbeVan.Pages.Sales
 {

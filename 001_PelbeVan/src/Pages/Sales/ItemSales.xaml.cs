@@ -1,7 +1,6 @@
 using PelbeVan.cs;
 using PelbeVan.UI;
 using PelbeVan.ViewModel;
-using ZendeRix.Models.MiniReport;
 using System;
 using System.Linq;
 using System.Windows;

@@ -1,13 +1,12 @@
 using PelbeVan.ViewModel;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.MiniReport;
 using System;
 using System.Data;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using static ZendeRix.Constants;
+using ZendeRix.Constants;
 
 namespace PelbeVan.Pages.Sales
 {
@@ -58,8 +57,8 @@ namespace PelbeVan.Pages.Sales
                 // overwrites it, so the last selected day wins.
                 if ((this.DataContext as ZendeRix.Models.SalesModel.InvoiceMainDatas).UI.allowCustomSlots)
                 {
-                    ZendeRix.Models.PelbevanPref._bookingMain.tempUnits.tempDay.tempSlot.from = new DateTime(day.Year, day.Month, day.Day, DateTime.Now.Hour, DateTime.Now.Minute, DateTime.Now.Second);
-                    ZendeRix.Models.PelbevanPref._bookingMain.tempUnits.tempDay.tempSlot.to = new DateTime(day.Year, day.Month, day.Day, DateTime.Now.Hour, DateTime.Now.Minute, DateTime.Now.Second).AddHours(1);
+                    ZendeRix.Models.Sealed.PelbevanPref._bookingMain.tempUnits.tempDay.tempSlot.from = new DateTime(day.Year, day.Month, day.Day, DateTime.Now.Hour, DateTime.Now.Minute, DateTime.Now.Second);
+                    ZendeRix.Models.Sealed.PelbevanPref._bookingMain.tempUnits.tempDay.tempSlot.to = new DateTime(day.Year, day.Month, day.Day, DateTime.Now.Hour, DateTime.Now.Minute, DateTime.Now.Second).AddHours(1);
                 }
 
             }

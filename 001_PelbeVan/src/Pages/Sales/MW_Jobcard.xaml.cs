@@ -1,7 +1,6 @@
 using PelbeVan.ViewModel;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.MiniReport;
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;

@@ -1,8 +1,6 @@
 using PelbeVan.cs;
-using PelbeVan.Win;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.ChartModel;
 using ZendeRix.Models.SalesModel;
 using ZendeRix.Models.Sealed;
 using System;

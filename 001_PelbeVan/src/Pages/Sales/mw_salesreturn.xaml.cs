@@ -1,10 +1,7 @@
 using ClosedXML.Excel;
 using Microsoft.VisualBasic;
-using PelbeVan.Models;
-using PelbeVan.Pages.Accounting;
 using ZendeRix.Models;
 using ZendeRix.Models.SalesModel;
-using ZendeRix.Models.Shared;
 using System.ComponentModel.Design;
 using System.Windows;
 using System.Windows.Controls;

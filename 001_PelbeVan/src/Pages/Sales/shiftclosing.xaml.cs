@@ -1,4 +1,3 @@
-using PelbeVan.cs.Printing;
 using ZendeRix;
 using ZendeRix.Models;
 using System.Windows;

@@ -45,7 +45,7 @@ namespace PelbeVan.Pages.Sales
 
                 // The header is shared, so Unloaded has to clear it or it would linger on the next
                 // page.
-                PelbeVan.ViewModel.MainStatic.mainVM.RightHeaderContent = _exportControl;
+                PelbeVan.cs.MainStatic.mainVM.RightHeaderContent = _exportControl;
             }
         }
 
@@ -54,7 +54,7 @@ namespace PelbeVan.Pages.Sales
         /// </summary>
         private void ClearBreadcrumbExport()
         {
-            PelbeVan.ViewModel.MainStatic.mainVM.RightHeaderContent = null;
+            PelbeVan.cs.MainStatic.mainVM.RightHeaderContent = null;
             _exportControl = null;
         }
 

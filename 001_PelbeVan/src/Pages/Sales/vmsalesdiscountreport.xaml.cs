@@ -37,13 +37,13 @@ namespace PelbeVan.Pages.Sales
                 };
 
                 // The header is shared, so Unloaded must clear this again.
-                PelbeVan.ViewModel.MainStatic.mainVM.RightHeaderContent = _exportControl;
+                PelbeVan.cs.MainStatic.mainVM.RightHeaderContent = _exportControl;
             }
         }
 
         private void ClearBreadcrumbExport()
         {
-            PelbeVan.ViewModel.MainStatic.mainVM.RightHeaderContent = null;
+            PelbeVan.cs.MainStatic.mainVM.RightHeaderContent = null;
             _exportControl = null;
         }
 

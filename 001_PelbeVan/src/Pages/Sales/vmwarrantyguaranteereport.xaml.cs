@@ -1,7 +1,6 @@
 using ZendeRix.VM.Sales;
 using System.Windows;
 using System.Windows.Controls;
-using Wpf.Ui.Hotkeys;
 
 namespace PelbeVan.Pages.Sales
 {

@@ -1,4 +1,3 @@
-using PelbeVan.cs.Printing;
 using ZendeRix;
 using ZendeRix.cs;
 using ZendeRix.Models;
@@ -6,7 +5,6 @@ using ZendeRix.VM.Sales;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Wpf.Ui.Hotkeys;
 
 namespace PelbeVan.Pages.Sales
 {

@@ -4,9 +4,7 @@ using System.Windows.Controls;
 using PelbeVan.Controls;
 using Microsoft.Win32;
 using Wpf.Ui.Controls;
-using PelbeVan.cs.Printing;
 using SharpVectors.Converters;
-using SharpVectors.Renderers.Wpf;
 
 namespace PelbeVan.Pages.Sales
 {

@@ -1,7 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using Wpf.Ui.Appearance;
-using PelbeVan.Models;
 
 namespace PelbeVan.Pages.Services
 {

@@ -1,5 +1,4 @@
 using PelbeVan.Dialogs.Services;
-using PelbeVan.UI.services;
 using ZendeRix.Models;
 using ZendeRix.VM.Services;
 using System.Windows;

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using PelbeVan.ViewModel;
-using Catalog = ZendeRix.Services.Catalog;
 
 namespace PelbeVan.Pages.Services
 {

@@ -36,13 +36,13 @@ namespace PelbeVan.Pages.Stock {
             };
 
             // 메인화면 우측 헤더에 컨트롤 삽입
-            PelbeVan.ViewModel.MainStatic.mainVM.RightHeaderContent = _headerActions;
+            PelbeVan.cs.MainStatic.mainVM.RightHeaderContent = _headerActions;
         }
 
         private void ClearHeaderContent() {
             // 현재 이 페이지의 컨트롤이 삽입되어 있다면 제거
-            if (PelbeVan.ViewModel.MainStatic.mainVM.RightHeaderContent == _headerActions) {
-                PelbeVan.ViewModel.MainStatic.mainVM.RightHeaderContent = null;
+            if (PelbeVan.cs.MainStatic.mainVM.RightHeaderContent == _headerActions) {
+                PelbeVan.cs.MainStatic.mainVM.RightHeaderContent = null;
             }
         }
     }

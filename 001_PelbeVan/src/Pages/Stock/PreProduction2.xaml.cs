@@ -9,11 +9,11 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using ZendeRix.Constants;
 using ZendeRix.cs;
-using ZendeRix.cs.APIs;
 using ZendeRix.Models;
-using ZendeRix.Models.PProduction;
+using static ZendeRix.Models.PProduction;
 using PelbeVan.cs;
 using Wpf.Ui.Controls;
+using static ZendeRix.Models.ItemsModel;
 
 namespace PelbeVan.Pages.Stock
 {

@@ -8,7 +8,6 @@ using ZendeRix.Constants;
 using ZendeRix.Models;
 using ZendeRix.VM.Stock;
 using Wpf.Ui.Controls;
-using MessageBox = Wpf.Ui.Controls.MessageBox;
 
 namespace PelbeVan.Pages.Stock
 {

@@ -4,23 +4,17 @@ using System.Windows.Data;
 using System.Windows.Input;
 using PelbeVan.ViewModel;
 using PelbeVan.UI.reports;
-using PelbeVan.UI.Modals;
 using Wpf.Ui.Controls;
 using PelbeVan.cs;
-using Wpf.Ui.Abstractions.Controls;
 using MySql.Data.MySqlClient;
 using Button = Wpf.Ui.Controls.Button;
 using MouseEventArgs = System.Windows.Input.MouseEventArgs;
 using Point = System.Windows.Point;
 using Size = System.Windows.Size;
 using ZendeRix.VM.Stock;
-using ZendeRix.ViewModel;
-using PelbeVan.Modals;
 using ZendeRix.cs;
 using System.ComponentModel.Design;
-using PelbeVan.UI.modals;
 using ZendeRix.Constants;
-using ZendeRix.models.dbModels;
 
 namespace PelbeVan.Pages.Stock
 {

@@ -7,16 +7,13 @@ using System.Windows.Media;
 using PelbeVan.ViewModel;
 using Wpf.Ui.Controls;
 using PelbeVan.cs;
-using Wpf.Ui.Abstractions.Controls;
 using MySql.Data.MySqlClient;
-using PelbeVan.UI.modals;
 using Button = Wpf.Ui.Controls.Button;
 using MouseEventArgs = System.Windows.Input.MouseEventArgs;
 using Point = System.Windows.Point;
 using Size = System.Windows.Size;
 using ZendeRix.VM.Stock;
 using PelbeVan.UI.reports;
-using ZendeRix.ViewModel;
 using System.Windows.Controls.Primitives;
 using ZendeRix.Constants;
 

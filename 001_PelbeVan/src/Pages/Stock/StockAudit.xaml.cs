@@ -105,14 +105,14 @@ public partial class StockAuditReport : Page {
         // The Source is the DataContext as it was at load, so a later DataContext change is not
         // followed.
         _exportControl.SetBinding(UI.reports.UC_ReportExport.DataProperty, new System.Windows.Data.Binding(".") { Source = DataContext });
-        ViewModel.MainStatic.mainVM.RightHeaderContent = _exportControl;
+        PelbeVan.cs.MainStatic.mainVM.RightHeaderContent = _exportControl;
     }
 
     private void ClearBreadcrumbExport() {
         // Another page may already have put its own control in the header, so only clear the
         // header if it still holds ours.
-        if (ReferenceEquals(ViewModel.MainStatic.mainVM.RightHeaderContent, _exportControl))
-            ViewModel.MainStatic.mainVM.RightHeaderContent = null;
+        if (ReferenceEquals(PelbeVan.cs.MainStatic.mainVM.RightHeaderContent, _exportControl))
+            PelbeVan.cs.MainStatic.mainVM.RightHeaderContent = null;
     }
 }
 

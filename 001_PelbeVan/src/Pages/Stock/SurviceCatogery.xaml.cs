@@ -9,7 +9,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using PelbeVan.cs;
 using ZendeRix.Models;
-using static ZendeRix.cs.CustomMessages;
 using ZendeRix.cs;
 using ZendeRix.Constants;
 

@@ -1,6 +1,4 @@
 using ZendeRix;
-using ZendeRix.Threads;
-using ZendeRix.UI;
 using ZendeRix.VM;
 using ZendeRix.VM.Transport;
 using System.Windows;

@@ -1,5 +1,4 @@
 using PelbeVan.Dialogs;
-using ZendeRix.DB;
 using ZendeRix.Models;
 using ZendeRix.VM.Transport;
 using System.ComponentModel;

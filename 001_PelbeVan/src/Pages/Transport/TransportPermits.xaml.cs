@@ -1,6 +1,5 @@
 using PelbeVan.Dialogs;
 using ZendeRix.Models;
-using ZendeRix.UI;
 using ZendeRix.VM.Transport;
 using System.Windows;
 using System.Windows.Automation;

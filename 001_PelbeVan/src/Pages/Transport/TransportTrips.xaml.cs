@@ -1,6 +1,5 @@
 using PelbeVan.ViewModel;
 using ZendeRix.cs;
-using ZendeRix.Interfaces;
 using ZendeRix.VM.Transport;
 using System.Windows;
 using System.Windows.Controls;

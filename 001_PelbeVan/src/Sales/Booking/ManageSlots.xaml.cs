@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using static ZendeRix.Constants;
+using ZendeRix.Constants;
 using static ZendeRix.cs.PelbeVanDb;
 
 namespace PelbeVan.Sales.Booking

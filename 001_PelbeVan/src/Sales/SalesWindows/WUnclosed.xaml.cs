@@ -11,7 +11,6 @@ using PelbeVan.cs;
 using ZendeRix;
 using ZendeRix.cs;
 using ZendeRix.Models.SalesModel;
-using ZendeRix.ViewModels.SalesViewModels;
 using ZendeRix.VM;
 
 namespace PelbeVan.Sales.SalesWindows
@@ -52,7 +51,7 @@ namespace PelbeVan.Sales.SalesWindows
             PelbeVanInvoiceHelper.LoadUnpaidBills(InvoiceStatic.Unclosed.UnclosedSearchKey);
             Cashierpower();
             // The New Invoice button is shown only to users whose access limits allow invoices.
-            if(ZendeRix.Models.PelbevanPref._accessLimit.dash.btnInvoice)
+            if(ZendeRix.Models.Sealed.PelbevanPref._accessLimit.dash.btnInvoice)
             {
                 nivbt.Visibility = System.Windows.Visibility.Visible;
             }
@@ -67,7 +66,7 @@ namespace PelbeVan.Sales.SalesWindows
         /// </summary>
         public void Cashierpower()
         {
-            btnPayLaterEdit.Visibility = ZendeRix.Models.PelbevanPref._accessLimit.sales.invEdit ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+            btnPayLaterEdit.Visibility = ZendeRix.Models.Sealed.PelbevanPref._accessLimit.sales.invEdit ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
         }
 
         /// <summary>

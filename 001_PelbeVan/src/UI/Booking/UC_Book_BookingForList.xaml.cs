@@ -1,6 +1,4 @@
-using ZendeRix.Models.ExchangeSync;
 using ZendeRix.Models.SalesModel;
-using ZendeRix.VM.Services.Services.EnquiryVM;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -1,4 +1,3 @@
-using PelbeVan.Booking;
 using ZendeRix;
 using ZendeRix.Models;
 using System;

@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Threading;
-using ZendeRix.CustomControls;
 
 namespace PelbeVan.UI.Booking
 {

@@ -1,13 +1,9 @@
 using Microsoft.Win32;
-using ZendeRix.CustomControls;
 using ZendeRix.Models;
-using ZendeRix.Models.MeetingModels;
 using ZendeRix.VM.Services;
-using ZendeRix.VM.Services.Services;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
-using Wpf.Ui.Input;
 using static PelbeVan.Sales.Booking.ManageSlots;
 
 namespace PelbeVan.UI.Booking

@@ -1,7 +1,6 @@
 using ZendeRix;
 using ZendeRix.cs;
 using ZendeRix.Constants;
-using ZendeRix.Interface;
 using ZendeRix.Models;
 using ZendeRix.Models.SalesModel;
 using PelbeVan;

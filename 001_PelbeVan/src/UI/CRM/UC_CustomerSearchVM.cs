@@ -1,5 +1,5 @@
 using ZendeRix.Models;
-using ZendeRix.Models.SupplierModel;
+using static ZendeRix.Models.SupplierModel;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;

@@ -7,7 +7,6 @@ using ZendeRix.Models;
 using PelbeVan.cs;
 using Newtonsoft.Json;
 using static ZendeRix.Models.ItemsModel;
-using LiveChartsCore.Kernel.Collections;
 
 
 namespace PelbeVan.UI.CRM

@@ -1,6 +1,5 @@
 using PelbeVan.cs;
 using ZendeRix.cs;
-using ZendeRix.cs.SnakMessage;
 using ZendeRix.Models;
 using System.Windows;
 using System.Windows.Controls;

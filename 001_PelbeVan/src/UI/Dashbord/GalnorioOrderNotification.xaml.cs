@@ -2,7 +2,6 @@ using PelbeVan.cs;
 using ZendeRix.cs;
 using ZendeRix.Models;
 using ZendeRix.Models.SalesModel;
-using ZendeRix.Models.GalnorioModel;
 using ZendeRix.Constants;
 using static ZendeRix.Models.SalesModel.InvoiceData;
 using static ZendeRix.Models.SalesModel.InvoiceMainDatas;

@@ -1,4 +1,3 @@
-using PelbeVan.Properties;
 using ZendeRix;
 using ZendeRix.Constants;
 using ZendeRix.Models;

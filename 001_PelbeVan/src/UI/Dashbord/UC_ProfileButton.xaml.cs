@@ -1,4 +1,3 @@
-using PelbeVan.ui.ecommerce;
 using ZendeRix;
 using ZendeRix.cs;
 using ZendeRix.Constants;
@@ -43,7 +42,7 @@ namespace PelbeVan.UI.Dashbord
                 return;
             
             // Set before any window closes, so the flag is already true when close handlers run.
-            PelbeVan.ViewModel.MainStatic.mainVM.LogoutBool = true;
+            PelbeVan.cs.MainStatic.mainVM.LogoutBool = true;
 
             var current = Application.Current.MainWindow;
             // Falls back to the window hosting this control when no main window is set.

@@ -1,11 +1,4 @@
-using PelbeVan.Pages.Accounts;
-using PelbeVan.Pages.Accounts.Receipt;
 using PelbeVan.Pages.Purchase;
-using PelbeVan.Pages.Purchase.PurchaseRequest;
-using PelbeVan.Pages.Sale;
-using PelbeVan.Pages.Sale.Estimate;
-using PelbeVan.Pages.Sale.SalesOrder;
-using PelbeVan.Pages.Sale.SalesReturn;
 using ZendeRix;
 using ZendeRix.Models;
 using System.Windows;

@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using PelbeVan.cs;
-using PelbeVan.UI.Functions;
 using ZendeRix.cs;
 using ZendeRix.Models;
 using ZendeRix.VM;

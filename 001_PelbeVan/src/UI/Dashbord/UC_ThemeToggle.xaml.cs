@@ -1,8 +1,6 @@
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using PelbeVan.cs.Helper;
-using PelbeVan.UI.Functions;
 using ZendeRix.cs;
 using ZendeRix.Models;
 

@@ -1,6 +1,6 @@
 using PelbeVan.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.ecwid.EcwidOrders;
+using static ZendeRix.Models.ecwid.EcwidOrders;
 using ZendeRix.Models.ecwid;
 using System;
 using System.CodeDom;
@@ -14,7 +14,6 @@ using RestSharp;
 using System.Net;
 using Microsoft.AspNetCore.SignalR.Client;
 using Newtonsoft.Json;
-using PelbeVan.Pages.Ecommerce;
 
 
 namespace PelbeVan.UI.Dashbord

@@ -1,6 +1,5 @@
 using PelbeVan.cs;
 using ZendeRix.cs;
-using MessageBox = Wpf.Ui.Controls.MessageBox;
 using System.Windows;
 using System.Windows.Controls;
 

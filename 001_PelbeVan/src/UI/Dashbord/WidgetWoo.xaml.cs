@@ -1,5 +1,4 @@
 using PelbeVan.cs;
-using PelbeVan.Pages.Ecommerce;
 using ZendeRix.cs;
 using ZendeRix.Models;
 using System.Windows;

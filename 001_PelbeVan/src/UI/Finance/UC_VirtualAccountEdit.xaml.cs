@@ -1,5 +1,6 @@
 using ZendeRix.VM.Finance;
 using System.Windows.Controls;
+using static PelbeVan.ViewModel.FINANCE.AccountManagement;
 
 namespace PelbeVan.UI.Finance
 {

@@ -1,12 +1,5 @@
-using PelbeVan.products;
-using PelbeVan.Settings;
 using System.Windows.Controls;
-using PelbeVan.Tools;
 using Notification.Wpf;
-using PelbeVan.dataBackup;
-using PelbeVan.auth;
-using PelbeVan.Core.Data.Mapper;
-using PelbeVan.Core.Models;
 
 namespace PelbeVan.UI.Items
 {

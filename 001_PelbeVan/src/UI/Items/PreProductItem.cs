@@ -1,4 +1,3 @@
-using ZendeRix.Model;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -2,12 +2,8 @@
 
 using System.Windows;
 using System.Windows.Controls;
-using PelbeVan.ui.windows;
-using PelbeVan.ViewModel.Purchase;
 using ZendeRix;
-using ZendeRix.Controller;
 using ZendeRix.Models;
-using ZendeRix.Printer;
 using ZendeRix.VM;
 using ZendeRix.VM.More;
 using ZendeRix.VM.Purchase;

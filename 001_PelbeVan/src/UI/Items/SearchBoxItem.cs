@@ -1,7 +1,4 @@
 using Newtonsoft.Json.Linq;
-using ZendeRix.Control;
-using ZendeRix.Model;
-using ZendeRix.Server;
 using System.Windows;
 using System.Windows.Controls;
 

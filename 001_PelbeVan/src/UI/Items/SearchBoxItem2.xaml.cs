@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using ZendeRix;
 using ZendeRix.VM;
-using ZendeRix.VM.Product;
 
 #endregion
 

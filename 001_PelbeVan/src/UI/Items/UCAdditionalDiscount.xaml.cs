@@ -1,4 +1,3 @@
-using ZendeRix.Model;
 using ZendeRix.VM.Purchase;
 using System;
 using System.Windows;

@@ -1,10 +1,7 @@
 using Newtonsoft.Json.Linq;
-using PelbeVan.Properties;
-using ZendeRix.Server;
 using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
-using Wpf.Ui.Abstractions.Controls;
 
 namespace PelbeVan.UI.Items
 {

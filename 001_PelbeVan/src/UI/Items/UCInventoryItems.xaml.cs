@@ -1,6 +1,3 @@
-using ZendeRix.Control;
-using ZendeRix.Model;
-using ZendeRix.Server;
 using ZendeRix.VM.Purchase;
 using System.Timers;
 using System.Windows;

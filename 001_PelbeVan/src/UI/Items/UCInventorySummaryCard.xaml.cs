@@ -2,7 +2,6 @@ using PelbeVan.cs;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using ZendeRix.Controller;
 using ZendeRix.Models;
 using ZendeRix.VM.Purchase;
 using Wpf.Ui.Controls;

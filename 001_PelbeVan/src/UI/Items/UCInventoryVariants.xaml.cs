@@ -65,7 +65,7 @@ namespace PelbeVan.UI.Items
             ZendeRix.cs.PelbeVanMainHelper2.GetService().OpenVariantTypeWindow();
 
             // Awaited so the type list is reloaded before the selection is rebuilt from it.
-            await ZendeRix.Models.PelbevanPref._itemsVariants.LoadFromPref();
+            await ZendeRix.Models.Sealed.PelbevanPref._itemsVariants.LoadFromPref();
 
             // After types changed, reconstruct the type selection from this item's existing
             // variants and regenerate so the grid captures any type-level changes.

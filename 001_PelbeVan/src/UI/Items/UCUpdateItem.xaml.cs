@@ -1,6 +1,6 @@
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.InvetoryModel;
+using static ZendeRix.Models.InvetoryModel;
 using System.Windows;
 using System.Windows.Controls;
 

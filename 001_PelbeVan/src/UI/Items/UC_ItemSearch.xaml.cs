@@ -2,7 +2,6 @@ using Microsoft.VisualBasic;
 using ZendeRix;
 using ZendeRix.Constants;
 using ZendeRix.Models;
-using ZendeRix.Utilities;
 using ZendeRix.VM;
 using ZendeRix.VM.Purchase;
 using System;
@@ -12,6 +11,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using static ZendeRix.Models.ItemsModel;
 
 namespace PelbeVan.UI.Items
 {

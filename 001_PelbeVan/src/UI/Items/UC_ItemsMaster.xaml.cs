@@ -1,17 +1,10 @@
 using PelbeVan.Dialogs;
-using PelbeVan.Dialogs.Items;
 using PelbeVan.ViewModel;
-using ZendeRix.Helpers;
-using ZendeRix.j;
 using Microsoft.Win32;
 using PdfiumViewer;
 using PelbeVan.cs;
-using PelbeVan.Helpers;
-using PelbeVan.Interface;
-using PelbeVan.Windows;
 using ZendeRix;
 using ZendeRix.cs;
-using ZendeRix.Machine;
 using ZendeRix.Models;
 using ZendeRix.Models.ClearTax;
 using ZendeRix.VM.Stock;

@@ -1,5 +1,5 @@
 using ZendeRix.Models;
-using ZendeRix.Models.InvetoryModel;
+using static ZendeRix.Models.InvetoryModel;
 using System;
 using System.Data;
 using System.Linq;
@@ -12,7 +12,7 @@ using System.Windows.Media;
 using Wpf.Ui.Controls;
 using WooCommerceNET.WooCommerce.v3;
 using PelbeVan.cs;
-using static PelbeVan.cs.PelbeVanHelper1;
+using static ZendeRix.cs.PelbeVanHelper1;
 using TextBox = System.Windows.Controls.TextBox;
 using Button = System.Windows.Controls.Button;
 using ComboBox = System.Windows.Controls.ComboBox;

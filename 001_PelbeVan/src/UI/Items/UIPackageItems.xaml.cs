@@ -1,7 +1,7 @@
 using PelbeVan.cs;
 using ZendeRix.cs;
-using ZendeRix.Models.ItemsModel;
-using ZendeRix.Models.PProduction;
+using static ZendeRix.Models.ItemsModel;
+using static ZendeRix.Models.PProduction;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;

@@ -2,6 +2,7 @@ using ZendeRix.VM.Stock;
 using System.Windows;
 using System.Windows.Controls;
 using ZendeRix.Models;
+using ZendeRix.VM;
 
 namespace PelbeVan.UI.Items
 {

@@ -2,7 +2,7 @@ using PelbeVan.cs;
 using PelbeVan.Inventoryx;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.InvetoryModel;
+using static ZendeRix.Models.InvetoryModel;
 using Newtonsoft.Json;
 using System;
 using System.Linq;

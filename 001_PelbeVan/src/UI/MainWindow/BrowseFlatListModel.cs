@@ -1,4 +1,5 @@
 using ZendeRix.Models;
+using static ZendeRix.Models.ItemsModel;
 
 namespace PelbeVan.UI.MainWindow;
 

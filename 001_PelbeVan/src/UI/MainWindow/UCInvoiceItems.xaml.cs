@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using PelbeVan.cs;
-using PelbeVan.UI.Common;
 using ZendeRix.cs;
 using ZendeRix.Models;
 using ZendeRix.Models.SalesModel;

@@ -1,7 +1,7 @@
 using MySql.Data.MySqlClient;
 using PelbeVan.cs;
 using ZendeRix.cs;
-using ZendeRix.Models.ItemsModel;
+using static ZendeRix.Models.ItemsModel;
 using ZendeRix.VM;
 using System.Data;
 using System.Linq;

@@ -1,12 +1,8 @@
 using MaterialDesignThemes.Wpf;
 using PelbeVan.cs;
-using PelbeVan.ViewModel.CRM.Customer;
-using PelbeVan.ViewModel.IncomeAndExpenses.Incomes;
-using PelbeVan.ViewModel.IncomeAndExpenses.Incomes.Receive;
 using PelbeVan.ViewModel.SALES.Sale;
 using ZendeRix;
 using ZendeRix.cs;
-using ZendeRix.cs.DevicesDll;
 using ZendeRix.Models;
 using ZendeRix.Models.SalesModel;
 using ZendeRix.VM;

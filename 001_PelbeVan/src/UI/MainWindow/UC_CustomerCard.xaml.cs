@@ -7,19 +7,17 @@ using PelbeVan.ViewModel.SALES.Sale;
 using ZendeRix;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.ItemsModel;
+using static ZendeRix.Models.ItemsModel;
 using ZendeRix.Models.SalesModel;
 using ZendeRix.VM;
 using System;
 using System.Linq;
-using System.Speech.Synthesis;
 using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
-using YourNamespaceHere;
-using static ZendeRix.Models.SalesModel;
+using ZendeRix.Models.SalesModel;
 
 namespace PelbeVan.UI.MainWindow
 {

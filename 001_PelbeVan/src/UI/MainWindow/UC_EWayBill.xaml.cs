@@ -5,7 +5,7 @@ using ZendeRix.Models.SalesModel;
 using ZendeRix.VM;
 using System.Windows.Controls;
 using System.Windows.Input;
-using static ZendeRix.Models.SalesModel;
+using ZendeRix.Models.SalesModel;
 
 namespace PelbeVan.UI.MainWindow
 {

@@ -6,7 +6,7 @@ using ZendeRix.Models;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
-using static ZendeRix.Constants;
+using ZendeRix.Constants;
 
 namespace PelbeVan.UI.MainWindow
 {

@@ -1,4 +1,4 @@
-using ZendeRix.Models.ItemsModel;
+using static ZendeRix.Models.ItemsModel;
 using System.Windows.Controls;
 using System.Windows;
 using ZendeRix;

@@ -1,6 +1,6 @@
 using PelbeVan;
 using ZendeRix;
-using ZendeRix.Models.ItemsModel;
+using static ZendeRix.Models.ItemsModel;
 using System.Windows.Controls;
 
 namespace PelbeVan.UI.MainWindow

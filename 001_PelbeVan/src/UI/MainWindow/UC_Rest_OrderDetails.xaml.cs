@@ -7,7 +7,7 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.HrmModel;
+using static ZendeRix.Models.HrmModel;
 using ZendeRix.VM;
 
 namespace PelbeVan.UI.MainWindow;

@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.SalesModels;
 using ZendeRix.VM;
 
 namespace PelbeVan.UI.MainWindow;

@@ -2,7 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.ItemsModel;
+using static ZendeRix.Models.ItemsModel;
 using ZendeRix.VM;
 
 namespace PelbeVan.UI.MainWindow;

@@ -1,5 +1,3 @@
-using PelbeVan.Core;
-using PelbeVan.Core.Models;
 using PelbeVan.UI.Items;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,7 +1,7 @@
 using MaterialDesignThemes.Wpf;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.ItemsModel;
+using static ZendeRix.Models.ItemsModel;
 using ZendeRix.Models.SalesModel;
 using ZendeRix.VM;
 using System.Windows;

@@ -3,8 +3,6 @@ using PelbeVan.cs;
 using ZendeRix.Constants;
 using ZendeRix.Models;
 using ZendeRix.Models.SalesModel;
-using ZendeRix.Models.WalletModel;
-using ZendeRix.Services;
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;

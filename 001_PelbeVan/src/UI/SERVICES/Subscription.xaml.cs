@@ -1,7 +1,6 @@
 using PelbeVan.cs;
 using ZendeRix.Constants;
 using ZendeRix.cs;
-using ZendeRix.Interfaces;
 using ZendeRix.Models;
 using ZendeRix.VM;
 using System.Windows;

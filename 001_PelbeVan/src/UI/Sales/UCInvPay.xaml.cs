@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using PelbeVan.cs;
 using ZendeRix.Models.SalesModel;
-using ZendeRix.Models.PurchaseModel;
 using ZendeRix.cs;
 
 namespace PelbeVan.UI.Sales

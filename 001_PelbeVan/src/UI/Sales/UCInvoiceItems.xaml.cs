@@ -1,7 +1,6 @@
 using ZendeRix;
-using ZendeRix.Models.ItemsModel;
+using static ZendeRix.Models.ItemsModel;
 using ZendeRix.Models.SalesModel;
-using ZendeRix.Utils;
 using System;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,5 +1,4 @@
 using ZendeRix.Models.SalesModel;
-using ZendeRix.Utils;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -1,13 +1,11 @@
 #nullable restore
 using Microsoft.AspNetCore.SignalR.Client;
 using PelbeVan.cs;
-using PelbeVan.UI.Masters;
 using PelbeVan.UI.Sales;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.HrmModel;
+using static ZendeRix.Models.HrmModel;
 using ZendeRix.Models.SalesModel;
-using EvlaRia.cs;
 using System.ComponentModel;
 using System.Globalization;
 using System.Printing;

@@ -2,7 +2,6 @@
 using PelbeVan.cs;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using EvlaRia.cs;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -1,22 +1,9 @@
-using PelbeVan.Controls.UI;
-using PelbeVan.CustomWindow_Dialogs;
-using PelbeVan.CustomWindow_Dialogs.TouchDialogs;
-using PelbeVan.Pages.Purchase.PopUps;
-using PelbeVan.UI.Controls;
-using PelbeVan.UI.Reports;
-using PelbeVan.UI.Windows;
 using PelbeVan.cs;
 using PelbeVan.Dialogs;
 using ZendeRix;
-using ZendeRix.DBConnect.SqlCon;
 using ZendeRix.Helper;
 using ZendeRix.Models;
 using ZendeRix.Models.SalesModel;
-using ZendeRix.Models.Web;
-using ZendeRix.Services;
-using ZendeRix.Utility;
-using PelbeVanLib.function;
-using PelbeVanLib.Printing;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -33,7 +20,6 @@ using Grid = System.Windows.Controls.Grid;
 using DataGrid = System.Windows.Controls.DataGrid;
 using MenuItem = System.Windows.Controls.MenuItem;
 using TextBox = Wpf.Ui.Controls.TextBox;
-using static ZendeRix.Local.SalesInvoiceSql;
 
 namespace PelbeVan.UI.Sales
 {

@@ -1,6 +1,5 @@
 using PelbeVan;
 using ZendeRix.Models.SalesModel;
-using ZendeRix.Services.Integration;
 using System;
 using System.ComponentModel.Design;
 using System.Linq;

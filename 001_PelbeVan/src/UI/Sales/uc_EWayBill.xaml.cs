@@ -1,4 +1,4 @@
-using ZendeRix.Models.ItemsModel;
+using static ZendeRix.Models.ItemsModel;
 using ZendeRix.Models.SalesModel;
 using PelbeVan.cs;
 using System.Windows;

@@ -12,7 +12,7 @@ public partial class UC_Rest_UnclosedGrid : System.Windows.Controls.UserControl 
         {
             // Checked on each Loaded event, so the button shows the disable-invoice right as it
             // stood at load time.
-            if (ZendeRix.Models.PelbevanPref._accessLimit.sales.invDisable)
+            if (ZendeRix.Models.Sealed.PelbevanPref._accessLimit.sales.invDisable)
             {
                 btnDisableInv.Visibility = Visibility.Visible;
             }

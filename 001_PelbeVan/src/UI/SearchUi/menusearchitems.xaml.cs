@@ -4,7 +4,6 @@ using ZendeRix.cs;
 using ZendeRix.Models;
 using System.Windows.Controls;
 using Newtonsoft.Json.Linq;
-using PelbeVan.UI.Search;
 using System.Windows;
 
 namespace PelbeVan.UI.SearchUi

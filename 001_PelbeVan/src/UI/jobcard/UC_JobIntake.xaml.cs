@@ -1,5 +1,4 @@
 using ZendeRix.Helper;
-using ZendeRix.LocalizationHelper;
 using ZendeRix.Models;
 using System.Linq;
 using System.Threading.Tasks;

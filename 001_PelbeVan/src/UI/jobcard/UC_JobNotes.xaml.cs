@@ -1,4 +1,3 @@
-using ZendeRix.LocalizationHelper;
 using ZendeRix.Models;
 using System;
 using System.Windows;

@@ -13,8 +13,8 @@ namespace PelbeVan.UI.jobcard {
             agentload();
         }
         public async System.Threading.Tasks.Task agentload() {
-            await ZendeRix.Models.PelbevanPref._hrmModel.LoadEmployeeList();
-            SalesManCombo.ItemsSource = ZendeRix.Models.PelbevanPref._hrmModel.staffAgents;
+            await ZendeRix.Models.Sealed.PelbevanPref._hrmModel.LoadEmployeeList();
+            SalesManCombo.ItemsSource = ZendeRix.Models.Sealed.PelbevanPref._hrmModel.staffAgents;
             SalesManCombo.Items.Refresh();
             if (InvoiceDtx != null) {
                 SalesManCombo.SelectedValue = !string.IsNullOrEmpty(InvoiceDtx.Orderx.BookingAgent) ? InvoiceDtx.Orderx.BookingAgent : !string.IsNullOrEmpty(InvoiceDtx.Agent) ? InvoiceDtx.Agent : "";

@@ -1,4 +1,3 @@
-using PelbeVan.UI.Controls;
 using System.Windows.Controls;
 using System.Windows.Input;
 

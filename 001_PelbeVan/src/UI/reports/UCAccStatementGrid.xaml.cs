@@ -6,6 +6,7 @@ using System.Windows.Media;
 using PelbeVan.Controls;
 using ZendeRix.Models;
 using ZendeRix.VM.Finance;
+using ZendeRix.VM;
 
 namespace PelbeVan.UI.reports
 {

@@ -1,6 +1,6 @@
 using PelbeVan.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.LargeQueryModel;
+using static ZendeRix.Models.LargeQueryModel;
 using System.Windows;
 using System.Windows.Controls;
 

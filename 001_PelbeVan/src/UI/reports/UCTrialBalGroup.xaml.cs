@@ -1,7 +1,7 @@
 using PelbeVan.cs;
 using ZendeRix.Constants;
 using ZendeRix.Models;
-using ZendeRix.Models.LargeQueryModel;
+using static ZendeRix.Models.LargeQueryModel;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -1,7 +1,6 @@
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.UIModel;
-using ZendeRix.ViewModels.Reports;
+using static ZendeRix.Models.UIModel;
 using System.Windows;
 using System.Windows.Controls;
 using Wpf.Ui.Controls;

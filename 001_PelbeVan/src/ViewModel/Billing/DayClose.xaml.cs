@@ -3,30 +3,20 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Windows;
 using System.Windows.Controls;
-using static PelbeVan.cs.PelbeVanFunction;
 using System.Printing;
 using System.Printing.Interop;
-using static ZendeRix.cs.SincAprint;
 using ZendeRix.Constants;
 using ZendeRix.Models;
 using ZendeRix.cs;
 using static ZendeRix.cs.PelbeVanCounterCloseHelper;
-using static ZendeRix.cs.PelbeVanMyMail;
 using PelbeVan.cs;
 using Newtonsoft.Json;
 using System.Data;
 using System.ComponentModel;
 using System.Security.Cryptography;
-using static ZendeRix.cs.PelbeVanMyMessage;
 using System.Runtime.CompilerServices;
-using ZendeRix.cs.Helpers.SettingsHelper;
-using static PelbeVan.ViewModel.Counter.Counter.CounterClose;
 using static ZendeRix.cs.ZendeRixHelper;
-using static ZendeRix.cs.SincAdiff;
 using System.Linq;
-using static ZendeRix.cs.PelbeVanTheme;
-using static PelbeVan.ViewModel.Settings.Printer.KotPrinting;
-using static ZendeRix.cs.SincAprintOperations;
 
 namespace PelbeVan.ViewModel.Billing
 {

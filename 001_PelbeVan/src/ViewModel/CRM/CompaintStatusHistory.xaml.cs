@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using ZendeRix;
 using ZendeRix.Models;
 using ZendeRix.Constants;
-using System.Windows.Forms;
 using System.Drawing.Printing;
 
 namespace PelbeVan.ViewModel.CRM

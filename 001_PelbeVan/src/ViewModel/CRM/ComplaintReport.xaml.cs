@@ -1,7 +1,6 @@
 using Notification.Wpf;
 
 using PelbeVan.cs;
-using PelbeVan.ViewModel.Sales.Model;
 
 using ZendeRix.cs;
 using ZendeRix.Models;
@@ -12,7 +11,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using MySqlConnector;
-using SincAhelper1;
 using ZendeRix;
 using ZendeRix.Constants;
 

@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using MySqlConnector;
-using SincAhelper1;
 using ZendeRix.Constants;
 
 namespace PelbeVan.ViewModel.CRM

@@ -1,7 +1,6 @@
 using PelbeVan.cs;
 using ZendeRix;
 using ZendeRix.Constants;
-using ZendeRix.Enumerations;
 using ZendeRix.Models;
 using System;
 using System.Linq;

@@ -12,10 +12,6 @@ using ZendeRix.Models;
 using ZendeRix.cs;
 using Microsoft.Win32;
 using System.Windows.Threading;
-using PelbeVan.ViewModel.Item;
-using PelbeVan.OtherView;
-using ZendeRix.repository;
-using PelbeVan.ViewModel.Report;
 
 
 namespace PelbeVan.ViewModel.CRM

@@ -1,6 +1,4 @@
 using PelbeVan.cs;
-using PelbeVan.ViewModel.Main;
-using PelbeVan.ViewModel.Reports;
 using ZendeRix.cs;
 using ZendeRix.Models;
 using System;

@@ -1,8 +1,5 @@
 using Notification.Wpf;
 using PelbeVan.cs;
-using PelbeVan.ViewModel.Main;
-using PelbeVan.ViewModel.Reports;
-using PelbeVan.ViewModel.Sales;
 using ZendeRix.cs;
 using ZendeRix.Models;
 using System;
@@ -131,7 +128,7 @@ namespace PelbeVan.ViewModel.CRM
                 cusReportAdv.DataContext
                     = CustomerAdvDataTable
                     = PelbeVanDb.MySQLSelectAda($@"select * from(select CONCAT(min(Date),' To ',max(Date)) as 'Date', Cosid as 'CustomerID', CosName, sum( GTotal) as 'Gtotal',
-CONCAT( WEEKOFYEAR(Date), ' week of ', YEAR(Date) ) as 'Week',count(InvoiceNo) as 'TotalBills' from (SELECT Date,Cosid,CosName,round(sum(GTotal),{ZendeRix.Models.PelbevanPref._CurrencyList.CurrencyDecimal}) as 'GTotal',
+CONCAT( WEEKOFYEAR(Date), ' week of ', YEAR(Date) ) as 'Week',count(InvoiceNo) as 'TotalBills' from (SELECT Date,Cosid,CosName,round(sum(GTotal),{ZendeRix.Models.Sealed.PelbevanPref._CurrencyList.CurrencyDecimal}) as 'GTotal',
 InvoiceNo FROM sales_items where (`date` between '{Customer_AdvanceDa1.SelectedDate.Value.ToString("yyyy-MM-dd")}' and '{Customer_AdvanceDa2.SelectedDate.Value.ToString("yyyy-MM-dd")}') and Cosid!=''
 group by InvoiceNo)x group by CONCAT(YEAR(Date), '/', WEEK(Date)),Cosid)xx {search1} order by week desc;");
             }
@@ -144,7 +141,7 @@ group by InvoiceNo)x group by CONCAT(YEAR(Date), '/', WEEK(Date)),Cosid)xx {sear
                 cusReportAdv.DataContext
                     = CustomerAdvDataTable
                     = PelbeVanDb.MySQLSelectAda($@"select * from(select CONCAT(min(Date),' To ',max(Date)) as 'Date', Cosid as 'CustomerID', CosName, sum( GTotal) as 'Gtotal',DATE_FORMAT(Date,'%d-%M-%Y') as 'DAY',
-count(InvoiceNo) as 'TotalBills' from (SELECT Date,Cosid,CosName,round(sum(GTotal),{ZendeRix.Models.PelbevanPref._CurrencyList.CurrencyDecimal}) as 'GTotal',InvoiceNo FROM sales_items
+count(InvoiceNo) as 'TotalBills' from (SELECT Date,Cosid,CosName,round(sum(GTotal),{ZendeRix.Models.Sealed.PelbevanPref._CurrencyList.CurrencyDecimal}) as 'GTotal',InvoiceNo FROM sales_items
 where (`date` between '{Customer_AdvanceDa1.SelectedDate.Value.ToString("yyyy-MM-dd")}' and '{Customer_AdvanceDa2.SelectedDate.Value.ToString("yyyy-MM-dd")}') and Cosid!='' group by InvoiceNo)x 
 group by CONCAT(YEAR(Date), '/', DAY(Date)),Cosid)xx {search1} order by  DAY desc;");
             }
@@ -155,7 +152,7 @@ group by CONCAT(YEAR(Date), '/', DAY(Date)),Cosid)xx {search1} order by  DAY des
                 cusReportAdv.DataContext
                     = CustomerAdvDataTable
                     = PelbeVanDb.MySQLSelectAda($@"select * from(select CONCAT(min(Date),' To ',max(Date)) as 'Date', Cosid as 'CustomerID' , CosName, sum( GTotal) as 'Gtotal',
-CONCAT(MONTHNAME(Date), '-', YEAR(Date)) as 'Month',count(InvoiceNo) as 'TotalBills' from (SELECT Date,Cosid,CosName,round(sum(GTotal),{ZendeRix.Models.PelbevanPref._CurrencyList.CurrencyDecimal}) as 'GTotal',
+CONCAT(MONTHNAME(Date), '-', YEAR(Date)) as 'Month',count(InvoiceNo) as 'TotalBills' from (SELECT Date,Cosid,CosName,round(sum(GTotal),{ZendeRix.Models.Sealed.PelbevanPref._CurrencyList.CurrencyDecimal}) as 'GTotal',
 InvoiceNo FROM sales_items where (`date` between '{Customer_AdvanceDa1.SelectedDate.Value.ToString("yyyy-MM-dd")}' and '{Customer_AdvanceDa2.SelectedDate.Value.ToString("yyyy-MM-dd")}') and Cosid!='' 
 group by InvoiceNo)x group by CONCAT(YEAR(Date), '/', MONTH(Date)),Cosid)xx {search1} order by month desc;");
             }
@@ -168,7 +165,7 @@ group by InvoiceNo)x group by CONCAT(YEAR(Date), '/', MONTH(Date)),Cosid)xx {sea
                 cusReportAdv.DataContext
                     = CustomerAdvDataTable
                     = PelbeVanDb.MySQLSelectAda($@"SELECT `CosName` as 'CustomerName', `Cosid` as 'CustomerID', `TotalBills`, `Gtotal` FROM ( SELECT `CosName`,  `Cosid`, count(`InvoiceNo`) as 'TotalBills',
-round(sum(`GTotal`),{ZendeRix.Models.PelbevanPref._CurrencyList.CurrencyDecimal}) as 'Gtotal'  from (SELECT `CosName`, round(sum(`GTotal`),{ZendeRix.Models.PelbevanPref._CurrencyList.CurrencyDecimal}) as 'Gtotal',
+round(sum(`GTotal`),{ZendeRix.Models.Sealed.PelbevanPref._CurrencyList.CurrencyDecimal}) as 'Gtotal'  from (SELECT `CosName`, round(sum(`GTotal`),{ZendeRix.Models.Sealed.PelbevanPref._CurrencyList.CurrencyDecimal}) as 'Gtotal',
 `InvoiceNo`,`Cosid` FROM `sales_items` where (`date` between '{Customer_AdvanceDa1.SelectedDate.Value.ToString("yyyy-MM-dd")}' and '{Customer_AdvanceDa2.SelectedDate.Value.ToString("yyyy-MM-dd")}') and `Cosid`!='' group by `InvoiceNo`) x 
 group by `Cosid`) y {search1 + cusvalfilter};");
 

@@ -4,7 +4,7 @@ using PelbeVan.CRM;
 using ZendeRix.Constants;
 
 using ZendeRix.Models;
-using ZendeRix.Models.AgentModel;
+using static ZendeRix.Models.AgentModel;
 
 using System;
 using System.Collections.ObjectModel;

@@ -1,8 +1,7 @@
 using PelbeVan.cs;
 
 using ZendeRix.Models;
-using ZendeRix.Models.AgentModel;
-using ZendeRix.Models.StockModel;
+using static ZendeRix.Models.AgentModel;
 
 using System;
 using System.Windows;

@@ -6,11 +6,9 @@ using ZendeRix.Models;
 using ZendeRix.cs;
 using PelbeVan.cs;
 using Notification.Wpf;
-using Notification.Wpf.Classes;
 using System.Windows.Threading;
 using QRCoder;
 using System.Timers;
-using ZendeRix.UpdateFile;
 
 namespace PelbeVan.ViewModel.CRM
 {

@@ -1,10 +1,8 @@
 using MaterialDesignThemes.Wpf;
-using Microsoft.VisualBasic.ApplicationServices;
 using PelbeVan.CRM;
 using PelbeVan.cs;
 using ZendeRix;
 using ZendeRix.cs;
-using ZendeRix.cs.PelbeVanPrinting;
 using ZendeRix.Models;
 using System;
 using System.Collections.Generic;

@@ -5,13 +5,13 @@ using System.Windows;
 using System.Windows.Controls;
 using ZendeRix;
 using ZendeRix.Models;
-using ZendeRix.Models.UIModel;
-using ZendeRix.Models.telvara.orders;
+using static ZendeRix.Models.UIModel;
+using static ZendeRix.Models.telvara.orders;
 using WooCommerceNET;
 using WooCommerceNET.WooCommerce.v3;
 using Newtonsoft.Json; // Import the Newtonsoft.Json namespace//
 using System.Data;
-using ZendeRix.Models.ecwid.EcwidOrders;
+using static ZendeRix.Models.ecwid.EcwidOrders;
 using RestSharp;
 using PelbeVan.Woo;
 using PelbeVanDb = ZendeRix.cs.PelbeVanDb;

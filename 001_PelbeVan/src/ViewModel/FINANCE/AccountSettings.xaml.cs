@@ -5,7 +5,6 @@ using System.Data;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using static ZendeRix.Constants.CONSTANTS;
 using MessageBoxButton = ZendeRix.Constants.MessageBoxButton;
 using MessageBoxImage = ZendeRix.Constants.MessageBoxImage;
 using MessageBoxResult = ZendeRix.Constants.MessageBoxResult;

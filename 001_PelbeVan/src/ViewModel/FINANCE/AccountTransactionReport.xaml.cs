@@ -3,7 +3,6 @@ using ZendeRix.cs;
 using ZendeRix.Models;
 using System.Windows;
 using System.Windows.Controls;
-using static ZendeRix.Constants.CONSTANTS;
 
 namespace PelbeVan.ViewModel.FINANCE;
 /// <summary>

@@ -8,8 +8,7 @@ using PelbeVan.cs;
 using ZendeRix.cs;
 using ZendeRix.Constants;
 using ZendeRix.Models;
-using ZendeRix.VM.PelbeVanReportModel;
-using static ZendeRix.Constants.CONSTANTS;
+using static ZendeRix.VM.PelbeVanReportModel;
 
 namespace PelbeVan.ViewModel.FINANCE;
 /// <summary>

@@ -8,7 +8,7 @@ using System.Collections.ObjectModel;
 using System.Data;
 using System.Windows;
 using System.Windows.Controls;
-using static ZendeRix.Constants;
+using ZendeRix.Constants;
 
 namespace PelbeVan.ViewModel.FINANCE;
 

@@ -4,14 +4,13 @@ using LiveChartsCore.SkiaSharpView.SKCharts;
 using MySqlConnector;
 using PelbeVan.cs;
 using PelbeVan.Dialogs;
-using PelbeVan.Windows;
 using ZendeRix;
 using ZendeRix.cs;
 using ZendeRix.Models;
 using System.Data;
 using System.Windows;
 using System.Windows.Controls;
-using static ZendeRix.Constants;
+using ZendeRix.Constants;
 
 namespace PelbeVan.ViewModel.FINANCE
 {

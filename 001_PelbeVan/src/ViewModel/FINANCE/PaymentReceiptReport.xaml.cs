@@ -2,7 +2,7 @@ using PelbeVan.cs;
 using ZendeRix.Constants;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.LargeQueryModel;
+using static ZendeRix.Models.LargeQueryModel;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

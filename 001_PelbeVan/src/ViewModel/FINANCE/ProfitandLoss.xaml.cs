@@ -1,5 +1,4 @@
 using LiveChartsCore;
-using PelbeVan.Models;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -13,7 +12,6 @@ using LiveChartsCore.SkiaSharpView.Painting;
 using SkiaSharp;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Forms;
 using System.IO.Ports;
 using Label = System.Windows.Controls.Label;
 using System.Data;

@@ -176,7 +176,7 @@ namespace PelbeVan.ViewModel.FINANCE
             
             // The trial balance query for the date range is used as a derived table that the
             // grouping below aggregates.
-            accgroupStatement = ZendeRix.Models.Msql.TrialBalance(date1, date2, ZendeRix.Models.PelbevanPref._govRules.TaxType, withOpening, "GroupStatement");
+            accgroupStatement = ZendeRix.Models.Msql.TrialBalance(date1, date2, ZendeRix.Models.Sealed.PelbevanPref._govRules.TaxType, withOpening, "GroupStatement");
              
             // The detail query is embedded twice: once for the rows and once more to sum them into
             // the closing 'Total' row.

@@ -1,7 +1,6 @@
 using PelbeVan.cs;
 using ZendeRix.Constants;
 using ZendeRix.Models;
-using ZendeRix.VM.TrialBalanceVM;
 using System;
 using System.Collections.ObjectModel;
 using System.Data;

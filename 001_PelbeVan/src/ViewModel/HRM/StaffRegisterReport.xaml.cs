@@ -6,7 +6,7 @@ using PelbeVan.cs;
 using ZendeRix.Constants;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.VM.PelbeVanReportModel;
+using static ZendeRix.VM.PelbeVanReportModel;
 
 namespace PelbeVan.ViewModel.HRM
 {

@@ -10,7 +10,6 @@ using MaterialDesignThemes.Wpf;
 using ZendeRix.cs;
 using PelbeVan.cs;
 using ZendeRix.Models;
-using ZendeRix.ViewModel;
 using MySql.Data.MySqlClient;
 
 namespace PelbeVan.ViewModel.HRM

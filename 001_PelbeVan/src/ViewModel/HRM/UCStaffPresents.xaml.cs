@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.AppsDb;
 using PelbeVan.cs;
 
 namespace PelbeVan.ViewModel.HRM

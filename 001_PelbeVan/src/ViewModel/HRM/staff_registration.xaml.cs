@@ -1,8 +1,5 @@
 using Newtonsoft.Json;
-using PelbeVan.Core;
 using PelbeVan.HRM;
-using PelbeVan.Invetory;
-using PelbeVan.Purchase;
 using PelbeVan.Sales;
 using ZendeRix;
 using ZendeRix.cs;

@@ -6,7 +6,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using ZendeRix.Models;
 using ZendeRix.cs;
-using ZendeRix.ViewModel;
 using PelbeVan.cs;
 using MySql.Data.MySqlClient;
 using ZendeRix.Constants;

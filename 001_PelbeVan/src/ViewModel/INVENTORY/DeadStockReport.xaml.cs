@@ -1,7 +1,7 @@
 using PelbeVan.cs;
 using ZendeRix.Constants;
 using ZendeRix.VM;
-using ZendeRix.VM.DeadStockModel;
+using static ZendeRix.VM.DeadStockModel;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -1,7 +1,7 @@
 using PelbeVan.cs;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.PProduction;
+using static ZendeRix.Models.PProduction;
 using System;
 using System.Data;
 using System.Linq;

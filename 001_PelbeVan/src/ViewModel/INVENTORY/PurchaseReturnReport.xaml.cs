@@ -6,7 +6,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using static ZendeRix.Constants;
+using ZendeRix.Constants;
 
 namespace PelbeVan.ViewModel.INVENTORY
 {

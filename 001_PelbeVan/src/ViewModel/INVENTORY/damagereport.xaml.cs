@@ -1,6 +1,7 @@
-using ZendeRix.VM.PelbeVanReportModel;
+using static ZendeRix.VM.PelbeVanReportModel;
 using System.Windows;
 using System.Windows.Controls;
+using static ZendeRix.VM.DamageVM;
 
 namespace PelbeVan.ViewModel.INVENTORY
 {

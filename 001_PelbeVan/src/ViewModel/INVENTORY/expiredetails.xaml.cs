@@ -1,4 +1,4 @@
-using ZendeRix.VM.PelbeVanReportModel;
+using static ZendeRix.VM.PelbeVanReportModel;
 using System.Windows;
 using System.Windows.Controls;
 

@@ -1,7 +1,7 @@
 using PelbeVan.cs;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.InvetoryModel;
+using static ZendeRix.Models.InvetoryModel;
 using System;
 using System.Collections.ObjectModel;
 using System.Windows;

@@ -1,6 +1,6 @@
 using PelbeVan.cs;
 using ZendeRix.cs;
-using ZendeRix.Models.InvetoryModel;
+using static ZendeRix.Models.InvetoryModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;

@@ -2,7 +2,7 @@ using PelbeVan.cs;
 using ZendeRix.Constants;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.PProduction;
+using static ZendeRix.Models.PProduction;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

@@ -1,10 +1,8 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using PelbeVan.Models;
 using ZendeRix.Models;
-using static PelbeVan.Models.Helper;
-using static ZendeRix.Models.SalesModel;
+using ZendeRix.Models.SalesModel;
 using Formatting = Newtonsoft.Json.Formatting;
 
 

@@ -1,4 +1,3 @@
-using PelbeVan.Library;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,7 +1,4 @@
 using ICSharpCode.SharpZipLib.Zip;
-using PelbeVan.Library;
-using SincAhelper1;
-using PelbeVan.Local;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
@@ -9,10 +6,7 @@ using Microsoft.VisualBasic;
 using CheckBox = System.Windows.Controls.CheckBox;
 using DataGrid = System.Windows.Controls.DataGrid;
 using MessageBox = System.Windows.MessageBox;
-using PelbeVan.ejercicio;
 using System.Security.Cryptography;
-using static PelbeVan.ejercicio.cs1;
-using ZendeRix.Services;
 using ZendeRix.VM;
 
 namespace PelbeVan.ViewModel.MORE

@@ -4,10 +4,8 @@ using Notification.Wpf;
 using PelbeVan.cs;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.BarcodeModel;
-using ZendeRix.Models.InvetoryModel;
-using PelbeVanLog;
-using StatusGeneric;
+using static ZendeRix.Models.BarcodeModel;
+using static ZendeRix.Models.InvetoryModel;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -23,6 +21,7 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Threading;
 using WooCommerceNET.WooCommerce.v3;
+using static ZendeRix.Models.ItemsModel;
 
 
 

@@ -1,17 +1,12 @@
 using FluentFTP;
-using iText.Kernel.Geom;
 using LiveChartsCore.Defaults;
 using MySqlX.XDevAPI.Relational;
 using Newtonsoft.Json;
 using Notification.Wpf;
 using PelbeVan.cs;
-using PelbeVan.cs.JobCard;
 using PelbeVan.CRM;
-using PelbeVan.Services;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using PelbeVanLog;
-using StatusGeneric;
 using System.Data;
 using System.Linq;
 using System.Windows;

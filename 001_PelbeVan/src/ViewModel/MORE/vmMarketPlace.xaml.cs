@@ -3,7 +3,7 @@ using PelbeVan.cs;
 using ZendeRix;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.PrintDesignModel;
+using static ZendeRix.Models.PrintDesignModel;
 using System;
 using System.Collections.ObjectModel;
 using System.ComponentModel;

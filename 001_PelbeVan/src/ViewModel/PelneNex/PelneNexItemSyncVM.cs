@@ -11,6 +11,7 @@ using ZendeRix.Helper;
 using ZendeRix.Models;
 using System.Linq;
 using System.Windows.Data;
+using static ZendeRix.Models.ItemsModel;
 
 namespace PelbeVan.ViewModel.PelneNex;
 

@@ -3,6 +3,7 @@ using ZendeRix.Helper;
 using ZendeRix.Models;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using static ZendeRix.Models.ItemsModel;
 
 namespace PelbeVan.ViewModel.PelneNex
 {

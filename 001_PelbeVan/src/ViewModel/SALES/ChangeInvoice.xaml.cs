@@ -8,7 +8,6 @@ using PelbeVan.cs;
 using static ZendeRix.cs.PelbeVanDb;
 using PelbeVan.cs;
 using ZendeRix.Constants;
-using PelbeVan.cs.Notify;
 
 namespace PelbeVan.ViewModel.SALES
 {

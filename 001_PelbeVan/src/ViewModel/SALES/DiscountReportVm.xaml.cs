@@ -3,7 +3,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using static ZendeRix.cs.PelbeVanDb;
-using static PelbeVan.cs.PelbeVanHelper1;
+using static ZendeRix.cs.PelbeVanHelper1;
 namespace PelbeVan.ViewModel.SALES
 {
     /// <summary>

@@ -1,12 +1,7 @@
 using PelbeVan.cs;
-using PelbeVan.UserControls;
-using PelbeVan.UserControls.SALES;
-using PelbeVan.View;
-using PelbeVan.ViewModel.ADMIN;
 using PelbeVan.ViewModel.STOCK;
 using ZendeRix;
 using ZendeRix.cs;
-using ZendeRix.cs.helper;
 using ZendeRix.Models.SalesModel;
 using System.Collections.ObjectModel;
 using System.Data;

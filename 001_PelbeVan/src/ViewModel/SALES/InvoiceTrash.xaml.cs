@@ -1,8 +1,6 @@
 using PelbeVan.cs;
 using PelbeVan.ViewModel.SALES;
 using ZendeRix.cs;
-using ZendeRix.cs.helper;
-using ZendeRix.UserControls.SALES;
 using System.Data;
 using System.Net.NetworkInformation;
 using System.Windows;

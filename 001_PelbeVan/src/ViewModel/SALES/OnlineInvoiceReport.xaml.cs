@@ -559,7 +559,7 @@ namespace PelbeVan.ViewModel.SALES
 
             // Delivery note and share controls appear only when the access limits allow delivery
             // notes.
-            if (ZendeRix.Models.PelbevanPref._accessLimit.sales.deliveryNote)
+            if (ZendeRix.Models.Sealed.PelbevanPref._accessLimit.sales.deliveryNote)
                 borderDNote.Visibility = Visibility.Visible;
             else
                 borderDNote.Visibility = Visibility.Collapsed;
@@ -567,7 +567,7 @@ namespace PelbeVan.ViewModel.SALES
 
             // The Disable button is shown only to users whose access limits allow disabling
             // invoices.
-            if (ZendeRix.Models.PelbevanPref._accessLimit.sales.invDisable)
+            if (ZendeRix.Models.Sealed.PelbevanPref._accessLimit.sales.invDisable)
                 DeleteSales.Visibility = Visibility.Visible;
             else
                 DeleteSales.Visibility = Visibility.Collapsed;

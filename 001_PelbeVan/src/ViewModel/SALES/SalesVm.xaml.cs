@@ -1,16 +1,10 @@
 using PelbeVan.cs;
 using ZendeRix.cs;
-using ZendeRix.Models.Inventory;
-using ZendeRix.Models.Invoices.SalesVM;
-using ZendeRix.Models.Products;
-using ZendeRix.Models.Sales;
+using static ZendeRix.Models.Sales;
 using ZendeRix.Models.SalesModel;
 using System.Media;
 using System.Windows;
 using System.Windows.Controls;
-using ZendeRix.DAO;
-using ZendeRix.cs.DBHelper;
-using ZendeRix.DAO.DAOModels;
 
 namespace PelbeVan.ViewModel.SALES
 {

@@ -1,7 +1,7 @@
 using PelbeVan;
 using PelbeVan.cs;
 using ZendeRix.Constants;
-using ZendeRix.VM.PelbeVanReportModel;
+using static ZendeRix.VM.PelbeVanReportModel;
 using System;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,11 +1,10 @@
 using System.Windows;
 using System.Windows.Controls;
 using static System.Net.Mime.MediaTypeNames;
-using static PelbeVan.cs.PelbeVanHelper1;
+using static ZendeRix.cs.PelbeVanHelper1;
 using PelbeVan.cs;
 using ZendeRix.cs;
 using FluentFTP.Helpers;
-using PelbeVan.Properties;
 using QRCoder;
 using MySqlConnector;
 using ZendeRix;

@@ -1,15 +1,7 @@
 using PelbeVan.cs;
 using ZendeRix;
 using ZendeRix.cs;
-using ZendeRix.DAO;
-using ZendeRix.DAO.DAOModels;
-using ZendeRix.DAO.Model;
-using ZendeRix._DBConnection;
-using ZendeRix.cs.DBHelper;
 using ZendeRix.Models;
-using ZendeRix.Models.Invoices.SalesVM;
-using ZendeRix.Models.Invoices.VMReport;
-using ZendeRix.Models.Products;
 using ZendeRix.Models.SalesModel;
 using System.Collections.Generic;
 using System.Windows;

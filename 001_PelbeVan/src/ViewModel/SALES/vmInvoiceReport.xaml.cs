@@ -1,21 +1,12 @@
 using PelbeVan.cs;
 using ZendeRix;
-using ZendeRix.BLL;
 using ZendeRix.cs;
-using ZendeRix.cs.DBHelper;
-using ZendeRix.DAO;
-using ZendeRix.DAO.DAOModels;
-using ZendeRix.DAO.Model;
 using ZendeRix.Models;
-using ZendeRix.Models.Invoices.SalesVM;
-using ZendeRix.Models.Invoices.VMReport;
-using ZendeRix.Models.Products;
 using ZendeRix.VM;
 using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
-using static System.Windows.Forms.VisualStyles.VisualStyleElement.TrackBar;
 
 namespace PelbeVan.ViewModel.SALES
 {

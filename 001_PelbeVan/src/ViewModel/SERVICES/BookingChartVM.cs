@@ -1,16 +1,13 @@
 using ZendeRix;
 using ZendeRix.cs;
-using ZendeRix.Models.ServiceModel;
 using ZendeRix.Models;
 using System.Collections.ObjectModel;
 using System.Data;
-using static ZendeRix.Models.SalesModel;
+using ZendeRix.Models.SalesModel;
 using System.ComponentModel;
-using static ZendeRix.Models.SalesModel.BusinessData;
 using System.Printing;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using static ZendeRix.Models.SalesModel.SwalInput;
 using System;
 using RestSharp;
 using System.Windows;

@@ -4,8 +4,7 @@ using System;
 using System.Data;
 using System.Windows;
 using System.Windows.Controls;
-using View = ZendeRix.PelbeVanData.DataView;
-using static ZendeRix.Constants;
+using ZendeRix.Constants;
 using ZendeRix;
 
 namespace PelbeVan.ViewModel.SERVICES

@@ -3,7 +3,6 @@ using ZendeRix;
 using ZendeRix.Constants;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.VM.HRM;
 using System;
 using System.Windows;
 using System.Windows.Controls;

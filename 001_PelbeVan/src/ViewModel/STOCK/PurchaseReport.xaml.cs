@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using PelbeVan.cs;
-using PelbeVan.Properties;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;

@@ -190,7 +190,7 @@ public static class CardReaderHub
             }
             // Default handling runs only when no capture consumed the read and a user is logged
             // in.
-            if (ZendeRix.Models.PelbevanPref._runtime.IsLoggedIn)
+            if (ZendeRix.Models.Sealed.PelbevanPref._runtime.IsLoggedIn)
                 await DefaultAsync(read);
         }
         catch (Exception ex)

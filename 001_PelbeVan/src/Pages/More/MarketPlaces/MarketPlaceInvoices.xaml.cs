@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using ZendeRix.VM.Sales;
+using static PelbeVan.ViewModel.MORE.vmMarketPlace;
 
 namespace PelbeVan.Pages.More.MarketPlaces;
 

@@ -1,8 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using ZendeRix.ORM.Models;
-using ZendeRix.Brain.SQLHelpers;
-using ZendeRix.VM.Pos;
 using ZendeRix.cs;
 using ZendeRix.VM.More;
 

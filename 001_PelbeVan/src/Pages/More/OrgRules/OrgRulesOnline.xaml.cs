@@ -1,6 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using ZendeRix.VM.SIConnect;
 
 
 namespace PelbeVan.Pages.More.OrgRules

@@ -1,6 +1,4 @@
 using System.Windows;
-using ZendeRix.Brain.SQLHelpers;
-using ZendeRix.ORM.Models;
 using ZendeRix.VM.More;
 
 namespace PelbeVan.Pages.More.OrgRules

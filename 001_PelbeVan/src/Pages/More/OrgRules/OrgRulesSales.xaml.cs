@@ -1,7 +1,5 @@
 using System.Windows;
 using System.Windows.Controls;
-using ZendeRix.ORM.Models;
-using ZendeRix.Brain.SQLHelpers;
 
 namespace PelbeVan.Pages.More.OrgRules
 {

@@ -1,12 +1,8 @@
 using System.Windows;
 using System.Windows.Controls;
 using PelbeVan.cs;
-using ZendeRix.ORM.Models;
-using ZendeRix.Brain.SQLHelpers;
 using ZendeRix.VM.Hrm;
 using ZendeRix.VM.More;
-using ZendeRix.VM.Pos;
-using ZendeRix.VM.Stk;
 
 namespace PelbeVan.Pages.More.OrgRules
 {

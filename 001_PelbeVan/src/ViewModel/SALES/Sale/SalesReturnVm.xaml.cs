@@ -2,11 +2,8 @@ using PelbeVan.cs;
 using ZendeRix.VM;
 using ZendeRix.Models;
 using ZendeRix.cs;
-using PelbeVan.Models;
 using System.Windows;
 using System.Windows.Controls;
-using PelbeVan.ViewModel.SALES.Sale.ViewModel;
-using PelbeVan.Admin.Device;
 using PelbeVan.Sales;
 
 namespace PelbeVan.ViewModel.SALES.Sale

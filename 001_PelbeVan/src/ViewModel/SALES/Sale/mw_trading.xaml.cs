@@ -1,11 +1,6 @@
 using LiveChartsCore.Themes;
-using Notification.Wpf.Constants;
-using PelbeVan.ViewModel.MainWindow.SALES.SaleAndSaleReturn.Sale.Dialog;
-using PelbeVan.ViewModel.MainWindow.SALES.SaleAndSaleReturn.Sale.Invoice;
 using PelbeVan.UI.MainWindow;
 using ZendeRix.Models;
-using ZendeRix.Models.AccountHead;
-using ZendeRix.Models.Common;
 using ZendeRix.Models.SalesModel;
 using ZendeRix.VM;
 using ZendeRix.cs;
@@ -16,8 +11,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
-using static PelbeVan.UI.MainWindow.UC_Trade_ItemSearch;
-using static ZendeRix.Constants;
+using ZendeRix.Constants;
 
 namespace PelbeVan.ViewModel.SALES.Sale
 {
