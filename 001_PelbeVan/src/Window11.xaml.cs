@@ -59,12 +59,12 @@ namespace PelbeVan
 			}
 			// No message is shown here when the date text fails the format check; the save just
 			// stops.
-			if (!ZendeRix.cs.PelbevanValidate.Checkdateformat(Dp_SuppOpDt.Text))
+			if (!PelbeVan.cs.PelbevanValidate.Checkdateformat(Dp_SuppOpDt.Text))
 				return;
 			
 			if (email.Text.Length > 0 )
 			{
-				if(!ZendeRix.cs.PelbevanValidate.EmailValidation(email.Text))
+				if(!PelbeVan.cs.PelbevanValidate.EmailValidation(email.Text))
 				{
 					MessageBox1.ShowI("Invalid Email", "", 2);
 					return;
@@ -259,7 +259,7 @@ namespace PelbeVan
 			// Input stops at 15 characters; below that, only text that the phone check accepts is
 			// blocked or let through.
 			if ((sender as TextBox).Text.Length < 15)
-				e.Handled = ZendeRix.cs.PelbevanValidate.IsTextPhoneNumber(e.Text);
+				e.Handled = PelbeVan.cs.PelbevanValidate.IsTextPhoneNumber(e.Text);
 			else
 				e.Handled = true;
 		}
@@ -272,7 +272,7 @@ namespace PelbeVan
 		private void NumericOnly(object sender, TextCompositionEventArgs e)
 		{
 			if ((sender as TextBox).Text.Length < 15)
-				e.Handled = ZendeRix.cs.PelbevanValidate.IsTextNumber(e.Text);
+				e.Handled = PelbeVan.cs.PelbevanValidate.IsTextNumber(e.Text);
 			else
 				e.Handled = true;
 		}
@@ -341,7 +341,7 @@ namespace PelbeVan
 			 DatePicker v1 = sender as DatePicker;
 			// The date text is capped at 10 characters.
 			if (v1.Text.Length < 10)
-				e.Handled = ZendeRix.cs.PelbevanValidate.IsTextDate(v1.Text);
+				e.Handled = PelbeVan.cs.PelbevanValidate.IsTextDate(v1.Text);
 			else
 				e.Handled = true;
  

@@ -70,6 +70,9 @@ namespace WooCommerceNET.WooCommerce.v3
 
         public Task<Variation> Add(Variation item, ulong parentId) => Task.Run(() => _api.Store.AddVariation(item, parentId));
 
+        /// <summary>One page of a product's variations (parameters per_page, page).</summary>
+        public Task<List<Variation>> GetAll(ulong parentId, Dictionary<string, string> parms = null) => Task.Run(() => _api.Store.ListVariations(parentId, parms));
+
         public Task<Variation> Delete(ulong id, ulong parentId) => Task.Run(() => _api.Store.DeleteVariation(id, parentId));
     }
 

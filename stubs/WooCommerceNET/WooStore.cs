@@ -118,6 +118,16 @@ namespace WooCommerceNET
             }
         }
 
+        public List<Variation> ListVariations(ulong parentId, Dictionary<string, string> parms)
+        {
+            lock (_gate)
+            {
+                FindProduct(parentId);
+                var list = _variations.TryGetValue(parentId, out var l) ? l : new List<Variation>();
+                return Page(list.OrderBy(v => v.id), parms).Select(Clone).ToList();
+            }
+        }
+
         public Variation DeleteVariation(ulong id, ulong parentId)
         {
             lock (_gate)

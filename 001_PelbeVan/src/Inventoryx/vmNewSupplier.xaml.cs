@@ -104,7 +104,7 @@ namespace PelbeVan.Inventoryx
         private void PhoneNumbervalidate(object sender, TextCompositionEventArgs e)
         {
             if ((sender as TextBox).Text.Length < 15)
-                e.Handled = ZendeRix.cs.PelbevanValidate.IsTextPhoneNumber(e.Text);
+                e.Handled = PelbeVan.cs.PelbevanValidate.IsTextPhoneNumber(e.Text);
             else
                 e.Handled = true;
         }

@@ -12,6 +12,10 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading.Tasks;
 using System.Windows.Media;
+using MessageBoxButton = ZendeRix.Constants.MessageBoxButton;
+using MessageBoxImage = ZendeRix.Constants.MessageBoxImage;
+using MessageBoxResult = ZendeRix.Constants.MessageBoxResult;
+using MessageBox2 = PelbeVan.Utilities.MessageBox2;
 
 namespace PelbeVan.cs
 {
@@ -255,6 +259,32 @@ namespace PelbeVan.cs
             else if (_msgVm.messageBoxButton == MessageBoxButton.OKCancel)
                 box2.btnOK.Focus();
             box2.dialogMain.IsOpen = true;
+        }
+
+        /// <summary>
+        /// Shows the control in a modal window over the owner (the main window when owner is null);
+        /// the control closes it through Window.GetWindow(this). A Window passed as content is
+        /// shown as it is. The task ends when the window has closed.
+        /// </summary>
+        public Task CustomDialog(object content, object owner = null)
+        {
+            var ownerWindow = owner as System.Windows.Window
+                ?? (owner is System.Windows.DependencyObject d ? System.Windows.Window.GetWindow(d) : null)
+                ?? System.Windows.Application.Current?.MainWindow;
+            var window = content as System.Windows.Window ?? new System.Windows.Window
+            {
+                Content = content,
+                SizeToContent = System.Windows.SizeToContent.WidthAndHeight,
+                ResizeMode = System.Windows.ResizeMode.NoResize,
+                ShowInTaskbar = false,
+                WindowStartupLocation = System.Windows.WindowStartupLocation.CenterOwner
+            };
+            if (ownerWindow != null && ownerWindow != window && ownerWindow.IsLoaded)
+                window.Owner = ownerWindow;
+            else
+                window.WindowStartupLocation = System.Windows.WindowStartupLocation.CenterScreen;
+            window.ShowDialog();
+            return Task.CompletedTask;
         }
 
 

@@ -64,6 +64,21 @@ namespace ZendeRix.Models
             return Math.Ceiling(Math.Round(wage * esiRate / 100, 4));
         }
 
+        /// <summary>
+        /// The paid (earned) leave a member is allowed: days a month and a year, and whether paid
+        /// leave applies at all. Taken from the organisation's active "Paid Leave" kind
+        /// (OrgRules.LeavesModel); none for a member on contract or free service.
+        /// </summary>
+        public static (double monthly, double annual, bool enabled) ResolvePaidLeaveSettings(HRMmoreDetails md)
+        {
+            var wage = (md?.WageType ?? "").Trim().ToLowerInvariant();
+            if (wage is "contract" or "free service") return (0, 0, false);
+            var paid = PelbevanPref._orgRules?.LeavesModel?.FirstOrDefault(x =>
+                x.ActiveLeave && string.Equals((x.NewLeaveMode ?? "").Trim(), "Paid Leave", StringComparison.OrdinalIgnoreCase));
+            if (paid == null) return (0, 0, false);
+            return (paid.PM, paid.PY, paid.PM > 0 || paid.PY > 0);
+        }
+
         /// <summary>Adds each active allowance of the organisation the member does not have yet (amount 0).</summary>
         public void DefaultLoadAllowance()
         {

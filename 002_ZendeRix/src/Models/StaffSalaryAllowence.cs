@@ -1,4 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
+using Newtonsoft.Json;
 
 namespace ZendeRix.Models
 {
@@ -16,6 +17,15 @@ namespace ZendeRix.Models
         [ObservableProperty] public partial double EarnedAmount { get; set; }
         /// <summary>The account the allowance is posted to.</summary>
         [ObservableProperty] public partial string AllowAccId { get; set; } = "";
+
+        /// <summary>The account itself (not stored: looked up again from AllowAccId; setting it sets the id).</summary>
+        [JsonIgnore]
+        [ObservableProperty] public partial AllAccounts AllowAcc { get; set; }
+
+        partial void OnAllowAccChanged(AllAccounts value)
+        {
+            if (value != null) AllowAccId = value.id ?? "";
+        }
 
         public StaffSalaryAllowence ShallowCopy() => (StaffSalaryAllowence)MemberwiseClone();
     }

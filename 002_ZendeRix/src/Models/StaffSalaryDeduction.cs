@@ -1,4 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
+using Newtonsoft.Json;
 
 namespace ZendeRix.Models
 {
@@ -16,6 +17,15 @@ namespace ZendeRix.Models
         [ObservableProperty] public partial double EarnedAmount { get; set; }
         /// <summary>The account the deduction is posted to.</summary>
         [ObservableProperty] public partial string DeductAccId { get; set; } = "";
+
+        /// <summary>The account itself (not stored: looked up again from DeductAccId; setting it sets the id).</summary>
+        [JsonIgnore]
+        [ObservableProperty] public partial AllAccounts DeductAcc { get; set; }
+
+        partial void OnDeductAccChanged(AllAccounts value)
+        {
+            if (value != null) DeductAccId = value.id ?? "";
+        }
 
         public StaffSalaryDeduction ShallowCopy() => (StaffSalaryDeduction)MemberwiseClone();
     }

@@ -85,6 +85,8 @@ namespace ZendeRix.Models
         [DefaultValue(true)] public bool ShowGuaranteeWarranty { get; set; } = true;
         /// <summary>Stock entries need a narration.</summary>
         public bool NarrationMandatory { get; set; }
+        /// <summary>Stock adjustments are allowed.</summary>
+        [DefaultValue(true)] public bool StkAdjstmntBtn { get; set; } = true;
     }
 
     /// <summary>The dashboard's invoice button and invoice searches.</summary>

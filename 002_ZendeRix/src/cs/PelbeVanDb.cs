@@ -237,7 +237,7 @@ namespace ZendeRix.cs
         /// Escapes a value for a quoted MySQL string literal ('...'): backslash, both quotes, NUL,
         /// new lines and Ctrl-Z. null gives "".
         /// </summary>
-        public static string MEs(string? value)
+        public static string MEs(this string? value)
         {
             if (string.IsNullOrEmpty(value)) return "";
             var sb = new StringBuilder(value.Length + 8);

@@ -115,7 +115,7 @@ namespace PelbeVan.ViewModel.SRM
             // whether the typed text is blocked.
             if ((sender as TextBox).Text.Length < 15)
             {
-                e.Handled = ZendeRix.cs.PelbevanValidate.IsTextPhoneNumber(e.Text);
+                e.Handled = PelbeVan.cs.PelbevanValidate.IsTextPhoneNumber(e.Text);
             }
             else
             {
@@ -127,7 +127,7 @@ namespace PelbeVan.ViewModel.SRM
         {
             if ((sender as TextBox).Text.Length < 15)
             {
-                e.Handled = ZendeRix.cs.PelbevanValidate.IsTextPhoneNumber(e.Text);
+                e.Handled = PelbeVan.cs.PelbevanValidate.IsTextPhoneNumber(e.Text);
             }
             else
             {

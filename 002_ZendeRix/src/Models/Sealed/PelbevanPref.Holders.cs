@@ -39,7 +39,7 @@ public sealed partial class PelbevanPref
     public static CostCentreList _CostCentreList = new();
     public static LeadStatusList _leadStatusList = new();
     public static SalesPoint _SalesPoint = new();
-    public static ItemsVariants _itemsVariants = new();
+    public static ItemsVariantsPref _itemsVariants = new();
     public static RoutModelList _RoutesList = new();
     public static StaffAttList _staffAttendenceList = new();
     public static BookingSlotMain _bookingMain = new();
