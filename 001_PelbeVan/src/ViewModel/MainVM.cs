@@ -6,6 +6,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using ZendeRix.Models;
+using PelbeVan.cs;
 
 namespace PelbeVan.ViewModel
 {

@@ -1,7 +1,8 @@
 using System.Collections.ObjectModel;
+using PelbeVan.ViewModel;
 using ZendeRix.Models;
 
-namespace PelbeVan.ViewModel
+namespace PelbeVan.cs
 {
     /// <summary>
     /// Process-wide shared state. UIHistory is an observable list of visited menu items that views

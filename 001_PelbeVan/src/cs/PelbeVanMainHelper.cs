@@ -581,9 +581,8 @@ namespace PelbeVan.cs
             try
             {
                 var mode = invoice.BillMode;
-                await OpenMainWindow(mode == BillMode.SalesReturnEdit ? SalesWindowType.SalesReturn : SalesWindowType.Trading);
+                await OpenMainWindow(mode == BillMode.Return ? SalesWindowType.SalesReturn : SalesWindowType.Trading);
                 _mainWindow._InvoiceDtx.InvoiceNo = invoice.InvoiceNo;
-                _mainWindow._InvoiceDtx.Table = invoice.Table;
                 _mainWindow._InvoiceDtx.BillMode = mode;
                 await _mainWindow._InvoiceDtx.LoadInvoiceData(invoice.InvoiceNo);
                 return true;
@@ -658,8 +657,7 @@ namespace PelbeVan.cs
             if (from.HasValue) vm.DateFrom = from.Value;
             if (to.HasValue) vm.DateTo = to.Value;
             if (!string.IsNullOrEmpty(id)) vm.SelectedAccount = new AllAccounts { id = id };
-            var page = new P.Finance.vmAccStatement { DataContext = vm };
-            ShowPage(page, MenuOf(uri));
+            ShowPage(CreatePage(typeof(P.Finance.vmAccStatement), vm), MenuOf(uri));
             if (!string.IsNullOrEmpty(id)) _ = vm.LoadStatement();
         }
 

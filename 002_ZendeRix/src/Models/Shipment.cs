@@ -725,6 +725,41 @@ namespace ZendeRix.Models
             /// <summary>Counts the orders split off this one and returns the new count (1, 2 ...).</summary>
             public int AddSplitList() => ++_splitCount;
 
+            private string _tableDisplayName;
+            /// <summary>The order's tables by the names the floor plan gives them ("Window 1, T2").</summary>
+            [JsonIgnore]
+            public string TableDisplayName
+            {
+                get => _tableDisplayName ?? GetTableDisplayNames(TableID, Flr);
+                set => _tableDisplayName = value;
+            }
+
+            /// <summary>
+            /// The shown names of comma-separated table ids: each id's custom name on the floor
+            /// floorId (on any floor when floorId is empty), or the id itself where it has none.
+            /// </summary>
+            public static string GetTableDisplayNames(string tableIdsCsv, string? floorId)
+            {
+                if (string.IsNullOrWhiteSpace(tableIdsCsv)) return "";
+                var floors = PelbevanPref._FloorList?.Data?.ToList() ?? new List<SingleFloor>();
+                var floor = string.IsNullOrWhiteSpace(floorId) ? null : floors.FirstOrDefault(f => f.Id.ToString() == floorId.Trim());
+                var names = tableIdsCsv.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Select(id =>
+                {
+                    if (floor != null) return floor.GetTableName(id);
+                    if (!string.IsNullOrWhiteSpace(floorId)) return id;
+                    var named = floors.Select(f => f.GetTableName(id)).FirstOrDefault(n => n != id);
+                    return named ?? id;
+                });
+                return string.Join(", ", names);
+            }
+
+            /// <summary>Fixes the table names the print shows for this order from the floor plan.</summary>
+            public static void ApplyCustomTableNamesForPrint(OrderT order)
+            {
+                if (order == null) return;
+                order.TableDisplayName = GetTableDisplayNames(order.TableID, order.Flr);
+            }
+
             /// <summary>A copy with its own lists, so changes to the copy's history or cancellations stay with it.</summary>
             public OrderT ShallowCopy()
             {

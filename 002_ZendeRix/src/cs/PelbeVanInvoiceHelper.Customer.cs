@@ -4,6 +4,7 @@ using ZendeRix.Models;
 using ZendeRix.Models.SalesModel;
 using ZendeRix.Models.Sealed;
 using static ZendeRix.Models.ItemsModel;
+using Customer = ZendeRix.Models.SalesModel.Customer;
 
 namespace ZendeRix.cs
 {

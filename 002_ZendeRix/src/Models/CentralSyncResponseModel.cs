@@ -1,0 +1,15 @@
+namespace ZendeRix.Models
+{
+    /// <summary>
+    /// The central sync service's reply: whether it worked, its message, the central id given to
+    /// what was sent, the logs asked for ("syncdata") and the branches ("getbranches").
+    /// </summary>
+    public class CentralSyncResponseModel
+    {
+        public bool success { get; set; }
+        public string message { get; set; } = "";
+        public string centralSyncId { get; set; } = "";
+        public List<CentralSyncActivityLogs> data { get; set; } = new();
+        public List<CentralSyncBranches> branches { get; set; } = new();
+    }
+}

@@ -1,0 +1,239 @@
+using ZendeRix.Constants;
+using ZendeRix.Models;
+using ZendeRix.Models.SalesModel;
+using ZendeRix.Models.Sealed;
+using static ZendeRix.Models.ItemsModel;
+
+namespace ZendeRix.cs
+{
+    /// <summary>
+    /// The lines of the bill on the billing screens: adding an item, quantities, deleting and
+    /// cancelling lines, price and discount changes, and the payment card.
+    /// </summary>
+    public partial class PelbeVanInvoiceHelper
+    {
+        /// <summary>
+        /// Fills the bill's current line from a catalogue item (price levels, customer group
+        /// prices, discounts, units and stock as a search hit does). With
+        /// <paramref name="isSales"/> the line starts empty first, so nothing of a previous entry
+        /// is carried over; callers that reset the line themselves pass false.
+        /// </summary>
+        public static async Task ItemsMainToInvoiceData(InvoiceMainDatas _InvoiceDtx, bool isSales, ItemsMain item)
+        {
+            if (_InvoiceDtx == null || item == null) return;
+            if (isSales)
+            {
+                _InvoiceDtx._InvoiceData.Dispose();
+                _InvoiceDtx._InvoiceData.Dispose1();
+            }
+            if (_InvoiceDtx._InvoiceData.qty == 0) _InvoiceDtx._InvoiceData.qty = 1;
+            await AddItemFromSearchWithInitialQtyAsync(item, _InvoiceDtx);
+        }
+
+        /// <summary>
+        /// Adds the current line to the bill: it is checked (price, quantity, cost, stock) and
+        /// merged into a line of the same item and price or added as a new line. Returns whether
+        /// the line went on the bill.
+        /// </summary>
+        public static Task<bool> InvoiceDataToList(InvoiceMainDatas _InvoiceDtx)
+            => _InvoiceDtx == null ? Task.FromResult(false) : IsBCDItemValid(_InvoiceDtx);
+
+        /// <summary>Puts a line (a child item picked on a card) on the bill as the current line and adds it.</summary>
+        public static async Task<bool> AddToInvoiceData(InvoiceMainDatas _InvoiceDtx, InvoiceData line)
+        {
+            if (_InvoiceDtx == null || line == null) return false;
+            _InvoiceDtx._InvoiceData = line.ShallowCopy();
+            if (_InvoiceDtx._InvoiceData.qty == 0) _InvoiceDtx._InvoiceData.qty = 1;
+            return await InvoiceDataToList(_InvoiceDtx);
+        }
+
+        /// <summary>Finds a line by its unique id, else by item uid or code (the screens pass either).</summary>
+        private static InvoiceData? FindCartLine(InvoiceMainDatas _InvoiceDtx, string key)
+        {
+            if (string.IsNullOrEmpty(key)) return null;
+            return _InvoiceDtx.Data.FirstOrDefault(x => x.uniqid == key)
+                ?? _InvoiceDtx.Data.LastOrDefault(x => !x.CancelOrder && (x.uid == key || x.Code == key));
+        }
+
+        private static bool MayEditPayLater(InvoiceMainDatas _InvoiceDtx)
+        {
+            if (_InvoiceDtx.BillMode != BillMode.PayLater || PelbevanPref._accessLimit.sales.EditPayLater) return true;
+            MessageBox2.GetService().Alert("Sorry, you have no permission to access this service. ", "Access Denied!", MessageType.Notification);
+            return false;
+        }
+
+        /// <summary>
+        /// Changes a line's quantity by <paramref name="delta"/> (the keypad plus and minus). A line
+        /// that would reach zero or less is deleted; multi-code lines count per code and are not
+        /// changed here.
+        /// </summary>
+        public static void UpdateQty(InvoiceMainDatas _InvoiceDtx, double delta, string key, bool refresh = true)
+        {
+            if (_InvoiceDtx == null || _InvoiceDtx.IsSaving) return;
+            var line = FindCartLine(_InvoiceDtx, key);
+            if (line == null || line.moreDetails.MultiCode || line.CancelOrder) return;
+            if (!MayEditPayLater(_InvoiceDtx)) return;
+
+            if (line.qty + delta <= 0)
+            {
+                DeleteFromInvoiceData(_InvoiceDtx, line);
+                return;
+            }
+            line.qty += delta;
+            _InvoiceDtx.SelectedData = line;
+            if (refresh) _InvoiceDtx.inputchenge();
+        }
+
+        /// <summary>
+        /// Deletes a line after asking. A line already sent to the kitchen on a running order is
+        /// cancelled (logged and kept as a cancel line) instead of dropped.
+        /// </summary>
+        public static async Task deleteitem(InvoiceMainDatas _InvoiceDtx, InvoiceData line)
+        {
+            if (_InvoiceDtx == null || line == null || _InvoiceDtx.IsSaving) return;
+            if (!MayEditPayLater(_InvoiceDtx)) return;
+            if (await MessageBox2.GetService().ShowMD($"Remove {line.Name} from the bill?", "Delete item",
+                    MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
+                return;
+            DeleteFromInvoiceData(_InvoiceDtx, line);
+        }
+
+        /// <summary>
+        /// Takes a line off the bill. On a running order a line that was already saved (and so sent
+        /// to the kitchen) is cancelled through the cancel list instead, so the KOT shows it.
+        /// </summary>
+        public static async void DeleteFromInvoiceData(InvoiceMainDatas _InvoiceDtx, InvoiceData line)
+        {
+            if (_InvoiceDtx == null || line == null) return;
+            bool savedOnOrder = _InvoiceDtx.editing && line.RunningOrder && !line.CancelOrder;
+            if (savedOnOrder)
+            {
+                var cancelled = line.ShallowCopy();
+                if (!await AddToCanceledList(_InvoiceDtx, cancelled)) return;
+                line.CancelOrder = true;
+                line.NUE = "delete1";
+            }
+            else
+            {
+                _InvoiceDtx.Data.Remove(line);
+            }
+            if (ReferenceEquals(_InvoiceDtx.SelectedData, line))
+                _InvoiceDtx.SelectedData = _InvoiceDtx.Data.LastOrDefault();
+            _InvoiceDtx.inputchenge();
+        }
+
+        /// <summary>
+        /// Logs a cancelled line on the order (Orderx.CancelItems: item, price, quantity, tax, who
+        /// and when). The reason is asked when the organisation wants one. Returns whether it was
+        /// logged.
+        /// </summary>
+        public static Task<bool> AddToCanceledList(InvoiceMainDatas _InvoiceDtx, InvoiceData line)
+        {
+            if (_InvoiceDtx?.Orderx == null || line == null) return Task.FromResult(false);
+            _InvoiceDtx.Orderx.CancelItems ??= new List<CancelOrderItem>();
+            _InvoiceDtx.Orderx.CancelItems.Add(new CancelOrderItem
+            {
+                uid = line.uid,
+                name = line.Name,
+                price = line.price,
+                qty = Math.Abs(line.qty),
+                tx = line.Tax,
+                cancelledQty = Math.Abs(line.qty),
+                currentQty = 0,
+                user = PelbevanPref._runtime?.LoginData?.userId ?? "",
+                time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"),
+            });
+            return Task.FromResult(true);
+        }
+
+        /// <summary>Opens the price change of a line (with the sales price-change right).</summary>
+        public static async Task pricechenge(InvoiceMainDatas _InvoiceDtx, InvoiceData line)
+        {
+            if (_InvoiceDtx == null || line == null || !MayEditPayLater(_InvoiceDtx)) return;
+            if (!PelbevanPref._accessLimit.sales.priceChange)
+            {
+                MessageBox2.GetService().Alert("Sorry, you have no permission to change the price.", "Access Denied!", MessageType.Notification);
+                return;
+            }
+            await PelbeVanInvoiceHelper2.GetService().ShowPriceChange(_InvoiceDtx, line);
+            _InvoiceDtx.inputchenge();
+        }
+
+        /// <summary>Opens the discount of one line (with the sales discount right).</summary>
+        public static async Task updatedisc(InvoiceMainDatas _InvoiceDtx, InvoiceData line, bool checkedPayLater = false)
+        {
+            if (_InvoiceDtx == null || line == null) return;
+            if (!checkedPayLater && !MayEditPayLater(_InvoiceDtx)) return;
+            if (!PelbevanPref._accessLimit.sales.salesDiscount)
+            {
+                MessageBox2.GetService().Alert("Sorry, you have no permission to give a discount.", "Access Denied!", MessageType.Notification);
+                return;
+            }
+            await PelbeVanInvoiceHelper2.GetService().ShowDiscount(_InvoiceDtx, false, line.uniqid);
+            _InvoiceDtx.inputchenge();
+        }
+
+        /// <summary>Opens the bill-wide discount (with the sales discount right).</summary>
+        public static async Task totaldicount(InvoiceMainDatas _InvoiceDtx)
+        {
+            if (_InvoiceDtx == null || !_InvoiceDtx.Data.Any()) return;
+            if (!MayEditPayLater(_InvoiceDtx)) return;
+            if (!PelbevanPref._accessLimit.sales.salesDiscount)
+            {
+                MessageBox2.GetService().Alert("Sorry, you have no permission to give a discount.", "Access Denied!", MessageType.Notification);
+                return;
+            }
+            await PelbeVanInvoiceHelper2.GetService().ShowDiscount(_InvoiceDtx, true);
+            _InvoiceDtx.inputchenge();
+        }
+
+        /// <summary>
+        /// Sets a discount: on every line (<paramref name="total"/>) or on the line
+        /// <paramref name="uniqueId"/>; <paramref name="isAmount"/> gives money before tax (a bill
+        /// amount is shared over the lines by their value), else a percentage. 0 clears it. A
+        /// discount above the user's discount limit is refused.
+        /// </summary>
+        public static void UpdateDiscount(InvoiceMainDatas _InvoiceDtx, double value, bool total, bool isAmount = false, string uniqueId = "")
+        {
+            if (_InvoiceDtx == null) return;
+            value = Math.Max(0, value);
+            var lines = total
+                ? _InvoiceDtx.Data.Where(x => !x.CancelOrder && x.qty > 0).ToList()
+                : _InvoiceDtx.Data.Where(x => x.uniqid == uniqueId).ToList();
+            if (lines.Count == 0) return;
+
+            double gross = lines.Sum(x => x.GrossAmt);
+            double percent = isAmount ? (gross == 0 ? 0 : value / gross * 100.0) : value;
+            double limit = PelbevanPref._accessLimit.sales.discountLimit;
+            if (limit > 0 && percent > limit)
+            {
+                MessageBox2.GetService().ShowE($"Discount above your limit of {limit}%", "Discount", 2);
+                return;
+            }
+            foreach (var line in lines)
+                line.disc = Math.Min(100, percent);
+            _InvoiceDtx.inputchenge();
+        }
+
+        /// <summary>
+        /// Opens the payment card of the trading screen for the bill: the total and payee are put
+        /// on the payment and the default method chosen.
+        /// </summary>
+        public static void ShowPaymentCard(InvoiceMainDatas _InvoiceDtx)
+        {
+            if (_InvoiceDtx == null || _InvoiceDtx.IsSaving) return;
+            if (!_InvoiceDtx.Data.Any())
+            {
+                MessageBox2.GetService().ShowN("No items in the bill", "", 2);
+                return;
+            }
+            _InvoiceDtx.inputchenge();
+            _InvoiceDtx.invPay.invTotal = _InvoiceDtx.totalSumRound;
+            _InvoiceDtx.invPay.Payee = _InvoiceDtx.Customerx.cosid ?? "";
+            if (!_InvoiceDtx.invPay.XDue && !_InvoiceDtx.invPay.XWallet)
+                SetDefaultPaymentTMethod(_InvoiceDtx.invPay);
+            _InvoiceDtx.invPay.CalcTotalBalance();
+            _InvoiceDtx.UI.ShowTradePaymentGrid = true;
+        }
+    }
+}
