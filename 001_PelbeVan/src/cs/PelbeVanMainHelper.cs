@@ -240,8 +240,6 @@ namespace PelbeVan.cs
             [MenuUri.TransportExpenses] = typeof(P.Transport.TransportExpenses),
             [MenuUri.TransportDashboard] = typeof(P.Transport.TransportDashboard),
             [MenuUri.TransportSettings] = typeof(P.Transport.TransportSettingsPage),
-            [MenuUri.TransportOperationsReport] = typeof(P.Transport.TransportReports),
-            [MenuUri.TransportFinancialReport] = typeof(P.Transport.TransportReports),
         };
 
         /// <summary>Menu entries that open a window (or the sales window) instead of a page.</summary>
@@ -280,7 +278,25 @@ namespace PelbeVan.cs
             [MenuUri.RFIDRequest] = _ => ShowWindow(new global::PelbeVan.Sales.Booking.rfidReq()),
             [MenuUri.JobCardTemplates] = _ => ShowWindow(new global::PelbeVan.CRM.JobCard.jobhead()),
             [MenuUri.Calculator] = _ => OpenCalculator(),
+            [MenuUri.TransportOperationsReport] = _ => ShowPage(CreatePage(typeof(P.Transport.TransportReports), new ZendeRix.VM.Transport.TransportOperationsReportVM()), MenuOf(MenuUri.TransportOperationsReport)),
+            [MenuUri.TransportFinancialReport] = _ => ShowPage(CreatePage(typeof(P.Transport.TransportReports), new ZendeRix.VM.Transport.TransportFinancialReportVM()), MenuOf(MenuUri.TransportFinancialReport)),
         };
+
+        static PelbeVanMainHelper()
+        {
+            // Each single transport report (TransportRpt...) opens the reports page on its own report.
+            foreach (MenuUri uri in Enum.GetValues(typeof(MenuUri)))
+                if (uri.ToString().StartsWith("TransportRpt", StringComparison.Ordinal))
+                    WindowMap[uri] = _ => TransportReport(uri);
+        }
+
+        /// <summary>The transport reports page on the report the catalogue names for the menu entry.</summary>
+        private static void TransportReport(MenuUri uri)
+        {
+            var entry = PelbeVanTransportReports.MenuReports.FirstOrDefault(m => m.Uri.ToString() == uri.ToString());
+            var vm = entry == null ? new ZendeRix.VM.Transport.TransportReportsVM() : new ZendeRix.VM.Transport.TransportReportsVM(entry.Report);
+            ShowPage(CreatePage(typeof(P.Transport.TransportReports), vm), MenuOf(uri));
+        }
 
         /// <summary>The page of each side-bar main menu (MenuDatas.MainMenu / SideMenuData.GoTo).</summary>
         public static readonly Dictionary<string, Type> MainMenuPages = new(StringComparer.OrdinalIgnoreCase)
@@ -806,8 +822,24 @@ namespace PelbeVan.cs
             PelbevanPref._runtime.AppBuildFromDb = await PelbeVanUpdates.FindAppBuildNo();
         }
 
-        /// <summary>Brings the database up to this build (the schema update).</summary>
-        Task IPelbeVanMainHelper.VersionWrite() => PelbeVanMainHelper2.SetVersions();
+        /// <summary>
+        /// The licence request (settings/pelbevan.request): this build's version and this PC's ids,
+        /// which the licence client sends; the answer comes back in the licence response file.
+        /// </summary>
+        async Task IPelbeVanMainHelper.VersionWrite()
+        {
+            var helper = PelbeVanHelper2.GetService();
+            var request = new
+            {
+                Version = System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version?.ToString() ?? "",
+                pelbevan_system_id = helper.SystemID(1, OperatingSystemPlatform.Windows),
+                pelbevan_system_idv2 = helper.SystemID(2, OperatingSystemPlatform.Windows),
+                pelbevan_system_idv3 = helper.SystemID(3, OperatingSystemPlatform.Windows),
+            };
+            await System.IO.File.WriteAllTextAsync(
+                System.IO.Path.Combine(PelbeVanSettingsHelper2.GetService().SettingsBaseFolder(), "pelbevan.request"),
+                Newtonsoft.Json.JsonConvert.SerializeObject(request));
+        }
 
         void IPelbeVanMainHelper.OpenProductionSettings(ZendeRix.Models.PProduction.ProductionVM VM) => NavigateTo(MenuOf(MenuUri.Production), VM);
 

@@ -143,7 +143,7 @@ namespace ZendeRix.VM
                 LoginCheck check;
                 var central = await PelbeVanCentralLoginHelper.TryLoginAsync(UserName, Password);
                 if (central.CentralTableExists && central.Success)
-                    check = new LoginCheck { Success = true, UserId = central.SincamobId.ToString(), UserPower = "Admin", StaffName = UserName };
+                    check = new LoginCheck { Success = true, UserId = central.SincamobId.ToString(), UserPower = central.IsAdmin ? "Admin" : "", StaffName = central.Name };
                 else
                     check = await CheckCredentialsAsync(UserName, Password);
                 if (!check.Success)

@@ -1,0 +1,253 @@
+using System.Collections.ObjectModel;
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+using Newtonsoft.Json;
+using ZendeRix.Constants;
+using ZendeRix.Models.Sealed;
+
+namespace ZendeRix.Models.SalesModel;
+
+/// <summary>A further payment on a bill: its amount, channel (ccc) and the account it goes to.</summary>
+public class AdditionalPayment
+{
+    public double amt { get; set; }
+    public string ccc { get; set; } = "";
+    public string OtherID { get; set; } = "";
+    public AdditionalPayment ShallowCopy() => (AdditionalPayment)MemberwiseClone();
+}
+
+/// <summary>
+/// How a bill is paid. One method is chosen (XCash, XCard, XBank, XUPI, XWallet, XDue, or XPart
+/// for a split the user enters). CalcTotalBalance puts what is left of the bill after the
+/// advance and the further payments (addPay) on the chosen method; with a wallet only what the
+/// wallet can spend goes on it and the rest stays open. TBalActual is what is still owed (below
+/// zero: change to give back); TBal is that rounded to the currency.
+/// </summary>
+public class InvPaymentModel : INotifyPropertyChanged, IDisposable
+{
+    public event PropertyChangedEventHandler PropertyChanged;
+    private void OnPropertyChanged([CallerMemberName] string propertyName = null)
+        => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+
+    private static int MoneyDecimals => PelbevanPref._runtime?._CurrencyList?.CurrencyDecimal ?? 2;
+
+    #region Who pays and the bill
+    /// <summary>The account paying (the customer); empty for a walk-in sale.</summary>
+    public string Payee { get; set; } = "";
+    public string CusName { get; set; } = "";
+    [JsonIgnore] public bool HasPayee => !string.IsNullOrEmpty(Payee);
+    /// <summary>The bill total to be paid.</summary>
+    public double invTotal { get; set; }
+    /// <summary>Cash handed over by the customer (the change is what exceeds the cash part).</summary>
+    public double cash { get; set; }
+    /// <summary>Put the change or the overpayment into the customer's wallet.</summary>
+    public bool toWallet { get; set; }
+    #endregion
+
+    #region Chosen method
+    public bool XCash { get; set; } = true;
+    public bool XCard { get; set; }
+    public bool XBank { get; set; }
+    public bool XUPI { get; set; }
+    public bool XWallet { get; set; }
+    public bool XDue { get; set; }
+    public bool XPart { get; set; }
+    /// <summary>In a split payment, leave what is not paid as due.</summary>
+    public bool UsePartDue { get; set; }
+    /// <summary>The method as text (Cash, Card, Bank, UPI, Wallet, Due, Part or E-Transfer ...).</summary>
+    public string PaymentMethod { get; set; } = "Cash";
+    /// <summary>The payment channel the accounts book it to.</summary>
+    public string ccc { get; set; } = "Cash";
+    public bool CanChangePayMethod { get; set; } = true;
+    public bool ShowTradeOnlyPay { get; set; }
+    #endregion
+
+    #region Amounts per method
+    public double TCash { get; set; }
+    public double TCard { get; set; }
+    public double TBank { get; set; }
+    public double TUPI { get; set; }
+    public double TWallet { get; set; }
+    public double TDue { get; set; }
+    /// <summary>Advance already paid on the order.</summary>
+    public double TAdv { get; set; }
+    /// <summary>Bank amount of the bill, and the bank account it goes to.</summary>
+    public double BankPay { get; set; }
+    public string BankId { get; set; } = "";
+    public string BankName { get; set; } = "";
+    public string BankRemarks { get; set; } = "";
+    public ObservableCollection<AdditionalPayment> addPay { get; set; } = new();
+    #endregion
+
+    #region Card, transfer and cheque
+    public string CardName { get; set; } = "";
+    public string CardNo { get; set; } = "";
+    public string TrxNo { get; set; } = "";
+    public DateTime? TrxDate { get; set; }
+    public string Ptrn { get; set; } = "";
+    public string ChequeNumber { get; set; } = "";
+    public DateTime? ChequeDate { get; set; }
+    public string ChequeRemark { get; set; } = "";
+    public string SelectedChequeStatus { get; set; } = "";
+    public DateTime? StatusEditDate { get; set; }
+    #endregion
+
+    #region Wallet and account
+    /// <summary>The customer's account balance (negative: the customer is owed), its wallet, and what the wallet may spend.</summary>
+    public double AccBalance { get; set; }
+    public double walletBalance { get; set; }
+    public double spendableWallet { get; set; }
+    /// <summary>The wallet amount the bill used when it was loaded for editing.</summary>
+    public double LoadedWalletOnInvoice { get; set; }
+    public bool CanResetWallet { get; set; }
+    #endregion
+
+    #region Foreign currency
+    public string BaseCurrency { get; set; } = "";
+    public string ConvCurrency { get; set; } = "";
+    /// <summary>Units of the home currency per unit of ConvCurrency; 1 when paid at home.</summary>
+    public double ConvRate { get; set; } = 1;
+    public double ConvMarket { get; set; }
+    [JsonIgnore] public double ConvTotal => ConvRate == 0 ? invTotal : Math.Round(invTotal / ConvRate, MoneyDecimals, MidpointRounding.AwayFromZero);
+    #endregion
+
+    #region Card terminal
+    public string PosPayStatus { get; set; } = "";
+    [JsonIgnore] public bool PosPayPolling { get; set; }
+    #endregion
+
+    /// <summary>What has been paid: every method, the advance and the further payments.</summary>
+    [JsonIgnore] public double TPaid => TCash + TCard + TBank + TUPI + TWallet + TAdv + addPay.Sum(x => x.amt);
+
+    /// <summary>What is still owed after payments and due (below zero: change to give back).</summary>
+    [JsonIgnore] public double TBalActual => invTotal - TPaid - TDue;
+
+    /// <summary>TBalActual rounded to the currency, halves away from zero.</summary>
+    [JsonIgnore] public double TBal => Math.Round(TBalActual, MoneyDecimals, MidpointRounding.AwayFromZero);
+
+    /// <summary>Cash to hand back: the cash given beyond the cash part of the bill.</summary>
+    [JsonIgnore] public double ChangeToReturn => cash > TCash ? Math.Round(cash - TCash, MoneyDecimals, MidpointRounding.AwayFromZero) : 0;
+
+    /// <summary>Chooses one method and clears the others, then works the amounts out.</summary>
+    public void MakeSureOnlyOneSelected(PaymentType type)
+    {
+        XCash = type == PaymentType.Cash;
+        XCard = type == PaymentType.Card;
+        XBank = type == PaymentType.Bank;
+        XUPI = type == PaymentType.UPI;
+        XWallet = type == PaymentType.Wallet;
+        XDue = type == PaymentType.Due;
+        XPart = type == PaymentType.Part;
+        PaymentMethod = type.ToString();
+        ccc = type == PaymentType.Part ? "Multi" : type.ToString();
+        CalcTotalBalance();
+    }
+
+    /// <summary>Cash unless the bill was already set to another method.</summary>
+    public void SetDefaultPaymentTMethod() => MakeSureOnlyOneSelected(PaymentType.Cash);
+
+    /// <summary>Chooses the method a loaded bill was paid with (its channel text).</summary>
+    public void RestoreLoadedPaymentMethod(string channel)
+    {
+        string c = (channel ?? "").Trim().ToLowerInvariant();
+        PaymentType t = c switch
+        {
+            "card" => PaymentType.Card,
+            "bank" or "e-transfer" => PaymentType.Bank,
+            "upi" => PaymentType.UPI,
+            "wallet" => PaymentType.Wallet,
+            "due" or "credit" => PaymentType.Due,
+            "multi" or "part" => PaymentType.Part,
+            _ => PaymentType.Cash,
+        };
+        MakeSureOnlyOneSelected(t);
+        if (t == PaymentType.Bank && !string.IsNullOrEmpty(channel)) PaymentMethod = channel;
+    }
+
+    /// <summary>
+    /// Puts what is left of the bill (after the advance and further payments) on the chosen
+    /// method. A split (XPart) keeps the amounts entered and leaves the rest due when UsePartDue.
+    /// </summary>
+    public void CalcTotalBalance()
+    {
+        double left = invTotal - TAdv - addPay.Sum(x => x.amt);
+        if (!XPart)
+        {
+            TCash = TCard = TBank = TUPI = TWallet = TDue = 0;
+            if (XCash) TCash = left;
+            else if (XCard) TCard = left;
+            else if (XBank) TBank = left;
+            else if (XUPI) TUPI = left;
+            else if (XDue) TDue = left;
+            else if (XWallet)
+            {
+                TWallet = Math.Max(0, Math.Min(left, spendableWallet));
+                TDue = 0;
+            }
+            BankPay = TBank;
+        }
+        else
+        {
+            calcDue();
+        }
+        RaiseAmounts();
+    }
+
+    /// <summary>In a split payment, what the entered amounts leave unpaid becomes due (when UsePartDue).</summary>
+    public void calcDue()
+    {
+        double paid = TCash + TCard + TBank + TUPI + TWallet + TAdv + addPay.Sum(x => x.amt);
+        TDue = UsePartDue ? Math.Max(0, invTotal - paid) : 0;
+        RaiseAmounts();
+    }
+
+    public void AddaddPay(AdditionalPayment payment)
+    {
+        if (payment == null) return;
+        addPay.Add(payment);
+        CalcTotalBalance();
+    }
+
+    public void ClearaddPay()
+    {
+        addPay.Clear();
+        CalcTotalBalance();
+    }
+
+    private void RaiseAmounts()
+    {
+        OnPropertyChanged(nameof(TCash)); OnPropertyChanged(nameof(TCard)); OnPropertyChanged(nameof(TBank));
+        OnPropertyChanged(nameof(TUPI)); OnPropertyChanged(nameof(TWallet)); OnPropertyChanged(nameof(TDue));
+        OnPropertyChanged(nameof(TPaid)); OnPropertyChanged(nameof(TBalActual)); OnPropertyChanged(nameof(TBal));
+        OnPropertyChanged(nameof(ChangeToReturn));
+    }
+
+    public InvPaymentModel ShallowCopy()
+    {
+        var copy = (InvPaymentModel)MemberwiseClone();
+        copy.PropertyChanged = null;
+        copy.addPay = new ObservableCollection<AdditionalPayment>(addPay.Select(x => x.ShallowCopy()));
+        return copy;
+    }
+
+    /// <summary>Clears the amounts of the last payment but keeps who pays and the wallet figures.</summary>
+    public void DisposeX()
+    {
+        cash = 0; TCash = TCard = TBank = TUPI = TWallet = TDue = TAdv = 0; BankPay = 0;
+        addPay.Clear(); CardNo = ""; TrxNo = ""; TrxDate = null; ChequeNumber = ""; ChequeDate = null; ChequeRemark = "";
+        PosPayStatus = ""; PosPayPolling = false;
+        RaiseAmounts();
+    }
+
+    /// <summary>Starts the next bill: cash, nothing paid, nobody paying.</summary>
+    public void Dispose()
+    {
+        DisposeX();
+        Payee = ""; CusName = ""; invTotal = 0; toWallet = false; UsePartDue = false;
+        BankId = ""; BankName = ""; BankRemarks = ""; CardName = ""; Ptrn = ""; SelectedChequeStatus = ""; StatusEditDate = null;
+        AccBalance = 0; walletBalance = 0; spendableWallet = 0; LoadedWalletOnInvoice = 0; CanResetWallet = false;
+        BaseCurrency = ""; ConvCurrency = ""; ConvRate = 1; ConvMarket = 0;
+        CanChangePayMethod = true; ShowTradeOnlyPay = false;
+        MakeSureOnlyOneSelected(PaymentType.Cash);
+    }
+}
