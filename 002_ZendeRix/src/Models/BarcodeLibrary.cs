@@ -1,5 +1,4 @@
 using ZendeRix.Constants;
-using ZendeRix.Models.ledgers;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using static ZendeRix.Models.ItemsModel;

@@ -37,6 +37,14 @@ namespace ZendeRix.Models
         public string UniqueId { get; set; } = Guid.NewGuid().ToString();
         public bool isSelected { get => _isSelected; set { if (_isSelected == value) return; _isSelected = value; OnPropertyChanged(); } }
 
+        /// <summary>Empties the child code for the next entry.</summary>
+        public void Dispose()
+        {
+            id = 0; Code = ""; Name = ""; Alias = ""; parentcode = ""; maincode = ""; qty = 1; qtyin = "";
+            price = 0; price1 = 0; price2 = 0; mrp = 0; size = ""; verify = ""; wooid = ""; dbFlag = false; delete = false;
+            isSelected = false;
+        }
+
         public CodeAdv ShallowCopy()
         {
             var copy = (CodeAdv)MemberwiseClone();

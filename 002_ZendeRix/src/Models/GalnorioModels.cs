@@ -74,21 +74,9 @@ public class GalnorioOrderPayload
     public string RoomNumber { get; set; } = "";
     public string Note { get; set; } = "";
     public DateTime? CreatedAt { get; set; }
-    public GalnorioAddress DeliveryAddress { get; set; }
+    /// <summary>The delivery address as sent (its key names vary: address1/line1, city/place ...).</summary>
+    public JObject DeliveryAddress { get; set; }
     public List<GalnorioOrderItem> Items { get; set; } = new();
-}
-
-/// <summary>A delivery address of an order.</summary>
-public class GalnorioAddress
-{
-    public string Name { get; set; } = "";
-    public string Phone { get; set; } = "";
-    public string Line1 { get; set; } = "";
-    public string Line2 { get; set; } = "";
-    public string City { get; set; } = "";
-    public string State { get; set; } = "";
-    public string Pincode { get; set; } = "";
-    public string Landmark { get; set; } = "";
 }
 
 /// <summary>One line of an order.</summary>

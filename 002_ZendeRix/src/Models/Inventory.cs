@@ -2,12 +2,11 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using MySqlX.XDevAPI.Relational;
 using Newtonsoft.Json;
 using ZendeRix.cs;
-using ZendeRix.iExtension;
 using System;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using ZendeRix.Constants;
-using static ZendeRix.LargeQueryModel;
+using static ZendeRix.Models.LargeQueryModel;
 
 namespace ZendeRix.Models
 {

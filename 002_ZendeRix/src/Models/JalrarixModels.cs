@@ -111,6 +111,10 @@ public class JalrarixAddress
     public string State { get; set; } = "";
     public string Pincode { get; set; } = "";
     public string Country { get; set; } = "";
+
+    /// <summary>The address on one line, blank parts left out.</summary>
+    [JsonIgnore]
+    public string OneLine => string.Join(", ", new[] { Name, Address, City, State, Pincode, Country }.Where(s => !string.IsNullOrWhiteSpace(s)).Select(s => s.Trim()));
 }
 
 /// <summary>One line of a website order.</summary>

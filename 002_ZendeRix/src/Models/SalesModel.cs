@@ -47,6 +47,25 @@ namespace ZendeRix.Models
             {
 
             }
+
+            public event PropertyChangedEventHandler? PropertyChanged;
+            private void OnPropertyChanged([CallerMemberName] string? propertyName = null)
+                => PropertyChanged?.Invoke(this, new(propertyName));
+
+            /// <summary>The period searched (used when DateToDate is on).</summary>
+            public DateTime DateFrom { get => _dateFrom; set { if (_dateFrom == value) return; _dateFrom = value; OnPropertyChanged(); } }
+            public DateTime DateTo { get => _dateTo; set { if (_dateTo == value) return; _dateTo = value; OnPropertyChanged(); } }
+            public bool DateToDate { get => _dateToDate; set { if (_dateToDate == value) return; _dateToDate = value; OnPropertyChanged(); } }
+            /// <summary>The booking state, the sort, and the text searched.</summary>
+            public string BillStatus { get => _billStatus; set { if (_billStatus == value) return; _billStatus = value ?? ""; OnPropertyChanged(); } }
+            public string OrderBy { get => _orderBy; set { if (_orderBy == value) return; _orderBy = value ?? ""; OnPropertyChanged(); } }
+            public string SearchBooking { get => _searchBooking; set { if (_searchBooking == value) return; _searchBooking = value ?? ""; OnPropertyChanged(); } }
+            public string BillFormat { get => _billFormat; set { if (_billFormat == value) return; _billFormat = value ?? ""; OnPropertyChanged(); } }
+            /// <summary>The detail the search looks in (a JSON field) and the value it must have.</summary>
+            public string CheckDetails { get => _CheckDetails; set { if (_CheckDetails == value) return; _CheckDetails = value ?? ""; OnPropertyChanged(); } }
+            public string CheckDetailsValue { get => _CheckDetailsValue; set { if (_CheckDetailsValue == value) return; _CheckDetailsValue = value ?? ""; OnPropertyChanged(); } }
+            /// <summary>The time the search was made.</summary>
+            public DateTime CurrentD { get => _currentD; set { if (_currentD == value) return; _currentD = value; OnPropertyChanged(); } }
         }
         public class CurrentOrdersList : INotifyPropertyChanged, IDisposable
         {

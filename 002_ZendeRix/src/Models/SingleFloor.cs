@@ -37,6 +37,7 @@ namespace ZendeRix.Models
         partial void OnMajlisNoChanged(int value) => RefreshTableLists();
         partial void OnHutNoChanged(int value) => RefreshTableLists();
         partial void OnIdChanged(int value) => RefreshTableLists();
+        partial void OnrowsChanged(ObservableCollection<SeatRows> value) => RefreshTableLists();
 
         private static ObservableCollection<SingleTable> Build(string prefix, string type, int count, string floorId, Dictionary<string, SingleTable> old)
         {
@@ -65,7 +66,7 @@ namespace ZendeRix.Models
             MajlisList = Build("M", "Majlis", Math.Max(0, MajlisNo), floorId, old);
             HutList = Build("H", "Hut", Math.Max(0, HutNo), floorId, old);
             _listTable = new ObservableCollection<SingleTable>(TableList.Concat(MajlisList).Concat(HutList));
-            foreach (var r in rows) r.BuildTables(floorId);
+            foreach (var r in rows ?? Enumerable.Empty<SeatRows>()) r.BuildTables(floorId);
             ApplyTableNames();
             OnPropertyChanged(nameof(TableList));
             OnPropertyChanged(nameof(MajlisList));
@@ -73,7 +74,10 @@ namespace ZendeRix.Models
             OnPropertyChanged(nameof(_listTable));
         }
 
-        /// <summary>Gives each seat its custom name from TableNames (none: the seat id is shown).</summary>
+        /// <summary>
+        /// Gives each seat its custom name from TableNames (none: the seat id is shown); seat
+        /// lists not yet made for the counts (a floor just read from JSON) are made first.
+        /// </summary>
         public void ApplyTableNames()
         {
             if (_listTable.Count != Math.Max(0, TableNo) + Math.Max(0, MajlisNo) + Math.Max(0, HutNo))
@@ -81,8 +85,9 @@ namespace ZendeRix.Models
                 RefreshTableLists();
                 return;
             }
+            foreach (var r in rows ?? Enumerable.Empty<SeatRows>()) r.BuildTables(Id.ToString());
             TableNames ??= new(StringComparer.OrdinalIgnoreCase);
-            foreach (var t in _listTable.Concat(rows.SelectMany(r => r._listTable)))
+            foreach (var t in _listTable.Concat((rows ?? Enumerable.Empty<SeatRows>()).SelectMany(r => r._listTable)))
                 t.TableName = TableNames.TryGetValue(t.TableId, out var name) && !string.IsNullOrWhiteSpace(name) ? name.Trim() : "";
         }
 
@@ -98,7 +103,7 @@ namespace ZendeRix.Models
         {
             if (row == null) return;
             row.BuildTables(Id.ToString());
-            rows.Add(row);
+            (rows ??= new()).Add(row);
             tempRows = new SeatRows();
             OnPropertyChanged(nameof(tempRows));
         }
@@ -106,7 +111,7 @@ namespace ZendeRix.Models
         public void Removerows(SeatRows row)
         {
             if (row == null) return;
-            rows.Remove(row);
+            rows?.Remove(row);
         }
 
         public SingleFloor ShallowCopy() => (SingleFloor)MemberwiseClone();

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using static ZendeRix.cs.PelbeVanDb;
-using static ZendeRix.LargeQueryModel;
+using static ZendeRix.Models.LargeQueryModel;
 
 namespace ZendeRix.Models
 {

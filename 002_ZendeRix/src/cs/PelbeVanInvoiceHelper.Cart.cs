@@ -235,5 +235,81 @@ namespace ZendeRix.cs
             _InvoiceDtx.invPay.CalcTotalBalance();
             _InvoiceDtx.UI.ShowTradePaymentGrid = true;
         }
+            /// <summary>
+        /// Whether the current line may go on the bill against the stock left for it
+        /// (<paramref name="stockLeft"/>: stock less what the cart already holds). With the
+        /// out-of-stock control on, goods may not be sold beyond their stock; services, packages,
+        /// subscriptions, on-demand products and returned (negative) quantities are not counted.
+        /// </summary>
+        public static Task<bool> CanAddToSales(InvoiceMainDatas _InvoiceDtx, double stockLeft)
+        {
+            var line = _InvoiceDtx?._InvoiceData;
+            if (line == null) return Task.FromResult(false);
+            if (!SettingsModel._PelbevanSet.outofstock || line.qty <= 0 || _InvoiceDtx.BillMode == BillMode.Return)
+                return Task.FromResult(true);
+            if (line.Porc is ItemsType.service or ItemsType.package or ItemsType.Subscription or ItemsType.OnDemandProduct)
+                return Task.FromResult(true);
+
+            double wanted = line.qty * (line.Bundle == 0 ? 1 : line.Bundle);
+            if (stockLeft - wanted >= -0.0000001)
+                return Task.FromResult(true);
+            MessageBox2.GetService().ShowE($"{line.Name}: only {Math.Max(0, Math.Round(stockLeft, 3))} in stock", "Out of stock", 2);
+            return Task.FromResult(false);
+        }
+
+        /// <summary>The current line's base-unit factor from its chosen unit (a unit of 12 makes one line unit 12 base units).</summary>
+        public static void bundleset(InvoiceMainDatas _InvoiceDtx)
+        {
+            var line = _InvoiceDtx?._InvoiceData;
+            if (line == null) return;
+            double conv = line.qtyin?.Conv ?? 1;
+            line.Bundle = conv > 0 ? conv : 1;
+        }
+
+        /// <summary>
+        /// The line's discount from its item: the item's own discount percentage, never above the
+        /// item's maximum discount when one is set. A line on free-of-charge keeps no discount.
+        /// </summary>
+        public static void FindItemDiscount(InvoiceData line, ItemsMain item, string customerGroup)
+        {
+            if (line == null || item == null) return;
+            if (line.moreDetails.foc) { line.disc = 0; return; }
+            double disc = Math.Max(0, item.Disc);
+            if (item.MaxDisc > 0) disc = Math.Min(disc, item.MaxDisc);
+            line.disc = Math.Min(100, disc);
+        }
+
+        /// <summary>
+        /// A line with no location takes the item's own location (the place it is sold from);
+        /// the location name is looked up for display.
+        /// </summary>
+        public static void ApplyDefaultItemSaleLocation(InvoiceMainDatas _InvoiceDtx, ItemsMain item)
+        {
+            var md = _InvoiceDtx?._InvoiceData?.moreDetails;
+            if (md == null || item?.moredetails == null || !string.IsNullOrEmpty(md.LocationId)) return;
+            string loc = item.moredetails.LocationId ?? "";
+            if (loc.Length == 0) return;
+            md.LocationId = PelbeVanItemHelper.NormalizeStockLocationId(loc);
+            md.Location = PelbeVanItemHelper.GetLocalLocationName(loc);
+        }
+
+        /// <summary>
+        /// A line with no location takes the place holding most of its item's stock (live stock
+        /// rows of this branch), so the sale is taken from where the goods are.
+        /// </summary>
+        public static async Task PopulateCartStockLocationsAsync(InvoiceData line, ItemsMain? item = null)
+        {
+            if (line == null || string.IsNullOrEmpty(line.uid) || !string.IsNullOrEmpty(line.moreDetails.LocationId)) return;
+            var rows = await PelbeVanItemHelper.GetLiveStockAvailableForItem(line.uid);
+            var best = rows.Where(r => r.mseq == SettingsModel.order_id)
+                .GroupBy(r => PelbeVanItemHelper.NormalizeStockLocationId(r.Loc_id))
+                .Select(g => (loc: g.Key, qty: g.Sum(r => r.Stock_in - r.Stock_out), raw: g.First().Loc_id))
+                .Where(x => x.qty > 0)
+                .OrderByDescending(x => x.qty)
+                .FirstOrDefault();
+            if (string.IsNullOrEmpty(best.loc)) return;
+            line.moreDetails.LocationId = best.loc;
+            line.moreDetails.Location = PelbeVanItemHelper.GetLocalLocationName(best.raw);
+        }
     }
 }

@@ -292,8 +292,9 @@ namespace ZendeRix.cs
 
         /// <summary>
         /// Disables a saved bill: its rows in <paramref name="table"/> get BillStatus 'Disable'
-        /// and its ledger entries are moved out of the books (PelbevanRef 'Disable'), as the
-        /// reports and the schema update expect. A pay-later bill is disabled only while unpaid.
+        /// (stock and reports leave such rows out) and its ledger entries are moved out of the
+        /// books (PelbevanRef 'Disable'), as the reports and the schema update expect. A pay-later
+        /// bill is disabled only while unpaid.
         /// </summary>
         public static async Task DisableInvoice(string invoiceNo, string table, BillMode billMode = BillMode.Unknown)
         {
@@ -308,8 +309,6 @@ namespace ZendeRix.cs
                 : "'Invoice','ReturnInvoice','Roundoff'";
             string sql = $"UPDATE `{tb}` SET `BillStatus` = 'Disable' WHERE `InvoiceNo` = @no{payLater}; " +
                          $"UPDATE `acctransaction` SET `PelbevanRef` = 'Disable' WHERE `Reference` = @no AND `PelbevanRef` != 'Disable' AND `Type` IN ({types}); ";
-            if (table == "sales_items")
-                sql += "UPDATE `batches` SET `stockout` = 0 WHERE `table_name` = 'sales_items' AND `ref_no` = @no; ";
 
             if (await PelbeVanDb.MySQLWorkAsync(sql, p))
             {
@@ -444,5 +443,54 @@ namespace ZendeRix.cs
         public static bool IsOrderAdvanceLedger(InvoiceMainDatas _InvoiceDtx)
             => _InvoiceDtx != null && (_InvoiceDtx.Orderx?.AdvanceAmount ?? 0) > 0
                && (_InvoiceDtx.convertedFromOrder || _InvoiceDtx.Table == "orders" || _InvoiceDtx._tableTemp == "orders");
+
+        /// <summary>
+        /// A sale to a customer dealt with in a foreign currency keeps the rate it was made at:
+        /// the rate the customer's currency stood at on the bill date is stamped on the bill, so
+        /// later rates do not restate it. Customers in the home currency are left alone; a bill
+        /// already stamped keeps its rate.
+        /// </summary>
+        public static async Task KeepPartyDocRateAsync(InvoiceMainDatas _InvoiceDtx)
+        {
+            string party = _InvoiceDtx?.Customerx?.cosid ?? "";
+            if (string.IsNullOrWhiteSpace(party) || string.IsNullOrEmpty(_InvoiceDtx.InvoiceNo)) return;
+            try
+            {
+                var quote = await PelbeVanForex.PartyQuoteAsync(party, _InvoiceDtx.invDate, _InvoiceDtx.InvoiceNo);
+                if (quote == null || quote.RateSet || quote.Rate <= 0) return;
+                await PelbeVanForex.SetDocRateAsync(party, _InvoiceDtx.InvoiceNo, quote.Rate);
+            }
+            catch (Exception ex)
+            {
+                MessageBox2.GetService().Debug(ex.Message, nameof(KeepPartyDocRateAsync));
+            }
+        }
+
+        /// <summary>
+        /// When a sale is edited, the UPI and card part of its original payment (the ledger rows of
+        /// the original number <paramref name="originalInvoiceNo"/>) is settled again from the
+        /// edited payment: the old rows are removed by the returned SQL and the save posts the new
+        /// ones. When the UPI / card amount changes, the user is asked first, since money taken on
+        /// a terminal does not change with the bill; a No returns false and nothing is written.
+        /// </summary>
+        public static async Task<(bool, string)> BuildUpiCardResettleSqlAsync(InvoiceMainDatas _InvoiceDtx, string originalInvoiceNo, bool intraStateImport)
+        {
+            if (_InvoiceDtx == null || string.IsNullOrEmpty(originalInvoiceNo)) return (true, "");
+            string before = await PelbeVanDb.MySQLStringAsync(
+                "SELECT COALESCE(SUM(`Amount`),0) FROM `acctransaction` WHERE `Reference` = @no AND `Type` = 'Invoice' AND `ccc` IN ('UPI','Card');",
+                new Dictionary<string, object?> { ["@no"] = originalInvoiceNo });
+            double old = ZendeRixHelper.ToDouble(before);
+            double now = _InvoiceDtx.invPay.TUPI + _InvoiceDtx.invPay.TCard;
+            if (old <= 0) return (true, "");
+
+            if (IsRoundedGreater(Math.Abs(old - now), 0))
+            {
+                var answer = await MessageBox2.GetService().ShowMD(
+                    $"The UPI / card amount of this bill changes from {old} to {now}.\nMoney taken on the terminal is not changed by this edit.\n\nSave anyway?",
+                    "UPI / card payment", MessageBoxButton.YesNo, MessageBoxImage.Question);
+                if (answer != MessageBoxResult.Yes) return (false, "");
+            }
+            return (true, $" DELETE FROM `acctransaction` WHERE `Reference` = '{PelbeVanDb.MEs(originalInvoiceNo)}' AND `Type` = 'Invoice' AND `ccc` IN ('UPI','Card');");
+        }
     }
 }

@@ -10,9 +10,16 @@ namespace ZendeRix.Models.SalesModel;
 /// <summary>A further payment on a bill: its amount, channel (ccc) and the account it goes to.</summary>
 public class AdditionalPayment
 {
+    public string id { get; set; } = "";
     public double amt { get; set; }
     public string ccc { get; set; } = "";
     public string OtherID { get; set; } = "";
+    public string paymentMethod { get; set; } = "";
+    public string trxNo { get; set; } = "";
+    public string bankRemarks { get; set; } = "";
+    public string chequeNumber { get; set; } = "";
+    public DateTime? chequeDate { get; set; }
+    public string chequeStatus { get; set; } = "";
     public AdditionalPayment ShallowCopy() => (AdditionalPayment)MemberwiseClone();
 }
 
@@ -122,8 +129,11 @@ public class InvPaymentModel : INotifyPropertyChanged, IDisposable
     /// <summary>What is still owed after payments and due (below zero: change to give back).</summary>
     [JsonIgnore] public double TBalActual => invTotal - TPaid - TDue;
 
-    /// <summary>TBalActual rounded to the currency, halves away from zero.</summary>
-    [JsonIgnore] public double TBal => Math.Round(TBalActual, MoneyDecimals, MidpointRounding.AwayFromZero);
+    /// <summary>
+    /// The balance as last worked out (TBalActual rounded to the currency, halves away from
+    /// zero); stored with the bill and read back with it.
+    /// </summary>
+    public double TBal { get; set; }
 
     /// <summary>Cash to hand back: the cash given beyond the cash part of the bill.</summary>
     [JsonIgnore] public double ChangeToReturn => cash > TCash ? Math.Round(cash - TCash, MoneyDecimals, MidpointRounding.AwayFromZero) : 0;
@@ -216,6 +226,7 @@ public class InvPaymentModel : INotifyPropertyChanged, IDisposable
 
     private void RaiseAmounts()
     {
+        TBal = Math.Round(TBalActual, MoneyDecimals, MidpointRounding.AwayFromZero);
         OnPropertyChanged(nameof(TCash)); OnPropertyChanged(nameof(TCard)); OnPropertyChanged(nameof(TBank));
         OnPropertyChanged(nameof(TUPI)); OnPropertyChanged(nameof(TWallet)); OnPropertyChanged(nameof(TDue));
         OnPropertyChanged(nameof(TPaid)); OnPropertyChanged(nameof(TBalActual)); OnPropertyChanged(nameof(TBal));

@@ -341,6 +341,8 @@ public partial class InvMoreDetails
 {
     public Shipment Shipmentx { get; set; } = new();
     public OrderT Orderx { get; set; } = new();
+    /// <summary>How the invoice was paid.</summary>
+    public InvPaymentModel PayX { get; set; } = new();
 
     [JsonExtensionData]
     public IDictionary<string, Newtonsoft.Json.Linq.JToken> Values { get; set; } = new Dictionary<string, Newtonsoft.Json.Linq.JToken>();

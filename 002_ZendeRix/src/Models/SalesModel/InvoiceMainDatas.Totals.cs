@@ -62,6 +62,17 @@ public partial class InvoiceMainDatas
         set { if (_ui == value) return; _ui = value; OnPropertyChanged(nameof(UI)); }
     }
 
+    private InvPaymentModel _invPay;
+    /// <summary>How the bill is paid.</summary>
+    public InvPaymentModel invPay
+    {
+        get => _invPay ??= new InvPaymentModel();
+        set { if (_invPay == value) return; _invPay = value; OnPropertyChanged(nameof(invPay)); }
+    }
+
+    /// <summary>The table the document is stored in (sales_items, orders, estimate ...).</summary>
+    public string Table { get; set; } = "sales_items";
+
     public string InvoiceNo { get; set; } = "";
     public string InvoiceNoTemp { get; set; } = "";
     public string BillFormat { get; set; } = "";
@@ -72,6 +83,57 @@ public partial class InvoiceMainDatas
     public string invTime { get; set; } = "";
     /// <summary>A saved bill is open for changes.</summary>
     public bool editing { get; set; }
+
+    // Working state of the screen's load, save and card-terminal flows.
+    private string _tableTemp = "";
+    private string _editLoadedMaxId = "";
+    private int _loadGeneration;
+    private bool _posPayActive;
+    private CancellationTokenSource _posPayCts;
+    private CancellationTokenSource _restCategoryLoadCts;
+    private bool _inToggleClick;
+    private bool _exportFromCustomerCountry;
+    private readonly HashSet<int> _loadedRowIds = new();
+
+    /// <summary>Stock held by the lines when the bill was loaded, merged per item, variant, location and batch.</summary>
+    [JsonIgnore] public List<StockAvailableModel> PreviousStockAvailable { get; set; } = new();
+
+    #region Document state
+    /// <summary>The numeric part of the invoice number, and the number as it was before trimming.</summary>
+    public int InvoiceNo1 { get; set; }
+    public string OriginalUntrimmedInvoiceNo { get; set; } = "";
+    /// <summary>The voucher number of the bill's account entry.</summary>
+    public string invvvtxt { get; set; } = "";
+    public string Ref { get; set; } = "";
+    public string BillerId { get; set; } = "";
+    public string PrinterName { get; set; } = "";
+    /// <summary>The delivery date as text (yyyy-MM-dd).</summary>
+    public string datep { get; set; } = "";
+    /// <summary>The booking the bill settles.</summary>
+    public string LinkedBookingNo { get; set; } = "";
+    /// <summary>The invoice's stored moredetails (with its payment PayX), when loaded.</summary>
+    [JsonIgnore] public InvMoreDetails mdx { get; set; } = new();
+    [JsonIgnore] public Customer CustomerSelected { get; set; }
+    public bool RunningOrder { get; set; }
+    public bool convertedFromOrder { get; set; }
+    /// <summary>The print was asked for from the PWA.</summary>
+    [JsonIgnore] public bool printOriginPwa { get; set; }
+    [JsonIgnore] public bool ShowBalanceWindow { get; set; }
+    /// <summary>Cash paid as shown, the card amount and number, and the customer's credit base.</summary>
+    [JsonIgnore] public double CashpaidTxt { get; set; }
+    [JsonIgnore] public double cardamt { get; set; }
+    [JsonIgnore] public string cardno { get; set; } = "";
+    [JsonIgnore] public double ceditbb { get; set; }
+    /// <summary>The total before offers were applied.</summary>
+    [JsonIgnore] public double TotalSumBeforeOffers { get; set; }
+
+    [JsonIgnore] public string EmailStatus { get; set; } = "";
+    [JsonIgnore] public bool IsEmailSending { get; set; }
+    [JsonIgnore] public bool IsPrinting { get => _isPrinting; set { if (_isPrinting == value) return; _isPrinting = value; OnPropertyChanged(nameof(IsPrinting)); } }
+    [JsonIgnore] public bool IsWhatsappSending { get => _IsWhatsappSending; set { if (_IsWhatsappSending == value) return; _IsWhatsappSending = value; OnPropertyChanged(nameof(IsWhatsappSending)); } }
+    [JsonIgnore] public bool InvoiceSaveSuccess { get => _InvoiceSaveSuccess; set { if (_InvoiceSaveSuccess == value) return; _InvoiceSaveSuccess = value; OnPropertyChanged(nameof(InvoiceSaveSuccess)); } }
+    [JsonIgnore] public bool InvoiceSaveFailed { get => _InvoiceSaveFailed; set { if (_InvoiceSaveFailed == value) return; _InvoiceSaveFailed = value; OnPropertyChanged(nameof(InvoiceSaveFailed)); } }
+    #endregion
 
     #region Totals
     private static int MoneyDecimals => PelbevanPref._runtime?._CurrencyList?.CurrencyDecimal ?? 2;
@@ -87,6 +149,13 @@ public partial class InvoiceMainDatas
 
     /// <summary>totalSum rounded to the currency's decimals, halves away from zero.</summary>
     [JsonIgnore] public double totalSumRound => Math.Round(totalSum, MoneyDecimals, MidpointRounding.AwayFromZero);
+
+    /// <summary>The round-off of the bill.</summary>
+    [JsonIgnore] public double roundoff => _shipmentx?.roundoff ?? 0;
+
+    /// <summary>The bill total as paid (totalSumRound).</summary>
+    [JsonIgnore] public double InvoiceTotalSum => totalSumRound;
+    [JsonIgnore] public double InvoiceTotalWithTax => totalSumRound;
 
     /// <summary>Raises the totals after lines changed.</summary>
     public void inputchenge()
@@ -135,6 +204,25 @@ public partial class InvoiceMainDatas
     }
     #endregion
 
+    /// <summary>Empties the invoice for the next bill; the instance stays usable.</summary>
+    public void Dispose()
+    {
+        Data.Clear();
+        DataTemp.Clear();
+        SplitOrders.Clear();
+        PreviousStockAvailable.Clear();
+        _customerx?.Dispose();
+        _orderx?.Dispose();
+        _shipmentx?.Dispose();
+        _invPay?.Dispose();
+        InvoiceNo = ""; InvoiceNoTemp = ""; InvoiceNo1 = 0; OriginalUntrimmedInvoiceNo = ""; invvvtxt = ""; Ref = "";
+        BillStatus = ""; CCC = ""; invDate = DateTime.Now; invTime = ""; datep = ""; LinkedBookingNo = "";
+        editing = false; RunningOrder = false; convertedFromOrder = false;
+        CashpaidTxt = 0; cardamt = 0; cardno = ""; ceditbb = 0; TotalSumBeforeOffers = 0;
+        _tableTemp = ""; _editLoadedMaxId = "";
+        inputchenge();
+    }
+
     /// <summary>
     /// A copy of the invoice with its own lines, parties and settings objects, so changing the
     /// copy leaves this invoice as it is.
@@ -147,6 +235,7 @@ public partial class InvoiceMainDatas
         copy._dataTemp = new ObservableCollection<InvoiceData>(DataTemp.Select(x => x.ShallowCopy()));
         copy._customerx = _customerx?.ShallowCopy();
         copy._shipmentx = _shipmentx?.ShallowCopy();
+        copy._invPay = _invPay?.ShallowCopy();
         copy.SplitOrders = new ObservableCollection<InvoiceMainDatas>();
         return copy;
     }
