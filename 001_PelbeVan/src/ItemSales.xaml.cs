@@ -198,7 +198,7 @@ namespace PelbeVan
 
         private void NextTab(object sender, KeyEventArgs e)
         {
-            PelbeVanHelper1.NextTab(sender, e);
+            PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
         }
     }
 }

@@ -46,7 +46,7 @@ namespace PelbeVan
             // The mode is set before newinvoice so that the new invoice is created in this
             // window's mode.
             _InvoiceDtx._BillMode = _billModeX;
-            PelbeVanInvoiceHelper.newinvoice(_InvoiceDtx);
+            ZendeRix.cs.PelbeVanInvoiceHelper.newinvoice(_InvoiceDtx);
 
             // An empty bill printer falls back to the default printer from PrinterSettings.
             if (string.IsNullOrEmpty(SettingsModel._PelbevanSet.BillPrinter1))
@@ -134,7 +134,7 @@ namespace PelbeVan
             }
             else if (e.Key == Key.F8)
             {
-                PelbeVanInvoiceHelper.totaldicount(_InvoiceDtx);
+                ZendeRix.cs.PelbeVanInvoiceHelper.totaldicount(_InvoiceDtx);
             }
             else if (e.Key == Key.F9)
             {
@@ -161,20 +161,20 @@ namespace PelbeVan
             }
             else if (e.Key == Key.N && (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control)
             {
-                PelbeVanInvoiceHelper.newinvoice(_InvoiceDtx);
+                ZendeRix.cs.PelbeVanInvoiceHelper.newinvoice(_InvoiceDtx);
                 e.Handled = true;
             }
             else if (e.Key == Key.M && (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control)
             {
                 if (await MessageBox1.ShowMD($"Do You Want New Invoice.\n\nProceed?", "New Bill", ZendeRix.Constants.MessageBoxButton.YesNo, ZendeRix.Constants.MessageBoxImage.Question) == ZendeRix.Constants.MessageBoxResult.Yes)
                 {
-                    PelbeVanInvoiceHelper.newinvoice(_InvoiceDtx);
+                    ZendeRix.cs.PelbeVanInvoiceHelper.newinvoice(_InvoiceDtx);
                 }
                 e.Handled = true;
             }
             else if (e.Key == Key.C && (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control && (Keyboard.Modifiers & ModifierKeys.Shift) == ModifierKeys.Shift)
             {
-                PelbeVanInvoiceHelper.cusnew(_InvoiceDtx);
+                ZendeRix.cs.PelbeVanInvoiceHelper.cusnew(_InvoiceDtx);
                 e.Handled = true;
             }
             else if (e.Key == Key.S && (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control)
@@ -192,16 +192,16 @@ namespace PelbeVan
                         if (!_InvoiceDtx.UI.ShowTradePaymentGrid)
                         {
                             _InvoiceDtx.txtxtx = "";
-                            PelbeVanInvoiceHelper.ShowPaymentCard(_InvoiceDtx);
+                            ZendeRix.cs.PelbeVanInvoiceHelper.ShowPaymentCard(_InvoiceDtx);
                         }
                         else
                         {
-                            PelbeVanInvoiceHelper.PaySaveInvoice(_InvoiceDtx, false, _InvoiceDtx.BillMode);
+                            ZendeRix.cs.PelbeVanInvoiceHelper.PaySaveInvoice(_InvoiceDtx, false, _InvoiceDtx.BillMode);
                         }
                     }
                     else
                     {
-                        PelbeVanInvoiceHelper.PaySaveInvoice(_InvoiceDtx, false, _InvoiceDtx.BillMode);
+                        ZendeRix.cs.PelbeVanInvoiceHelper.PaySaveInvoice(_InvoiceDtx, false, _InvoiceDtx.BillMode);
                     }
                 }
                 else

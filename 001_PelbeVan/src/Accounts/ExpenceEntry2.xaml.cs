@@ -53,7 +53,7 @@ namespace PelbeVan.Accounts
 
         private void NextTab(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            PelbeVanHelper1.NextTab(sender, e);
+            PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
         }
 
         private void btnAddItem_Click(object sender, RoutedEventArgs e)
@@ -86,7 +86,7 @@ namespace PelbeVan.Accounts
 
         private void amounttxt_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
-            PelbeVanHelper1.NumericOnly(sender, e);
+            PelbeVan.cs.PelbeVanHelper1.NumericOnly(sender, e);
         }
 
         private void Button_Click_2(object sender, RoutedEventArgs e)

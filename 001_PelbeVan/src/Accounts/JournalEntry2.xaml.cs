@@ -19,7 +19,7 @@ namespace PelbeVan.Accounts {
         /// All six fields share this KeyDown handler.
         /// </summary>
         private void NextTab(object sender, KeyEventArgs e) {
-            PelbeVanHelper1.NextTab(sender, e);
+            PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
         }
     }
 }

@@ -61,11 +61,11 @@ namespace PelbeVan.Finance
         
         private void NextTab(object sender, KeyEventArgs e)
         {
-            PelbeVanHelper1.NextTab(sender,e);
+            PelbeVan.cs.PelbeVanHelper1.NextTab(sender,e);
         }
         private void NumericOnly(object sender, TextCompositionEventArgs e)
         {
-            PelbeVanHelper1.NumericOnly(sender, e);
+            PelbeVan.cs.PelbeVanHelper1.NumericOnly(sender, e);
         }
 
         private void TaxRegNo_TextChanged(object sender, TextChangedEventArgs e)

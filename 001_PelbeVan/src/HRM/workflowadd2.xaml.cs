@@ -48,7 +48,7 @@ namespace PelbeVan.HRM
 
         private void NextKey(object sender, KeyEventArgs e)
         {
-            PelbeVanHelper1.NextTab(sender, e);
+            PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
         }
 
         private void Btn_cancel_Click(object sender, RoutedEventArgs e)

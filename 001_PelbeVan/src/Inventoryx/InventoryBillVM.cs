@@ -25,7 +25,7 @@ namespace PelbeVan.Inventoryx
             this.AllowDrafting = false;
             if (!string.IsNullOrEmpty(invMore.InvNo) )
             {
-                PelbeVanInventoryHelper.LoadInventory(this,invMore.InvNo, Mode, "inventory");
+                ZendeRix.cs.PelbeVanInventoryHelper.LoadInventory(this,invMore.InvNo, Mode, "inventory");
             }
             this.AllowDrafting = true;
         }
@@ -63,13 +63,13 @@ namespace PelbeVan.Inventoryx
             if (_purchaseMode == Constants.PurchaseMode.PurchaseRtn)
             {
                 ZendeRix.VM.PurchaseReturnVM inv = new ZendeRix.VM.PurchaseReturnVM();
-                await PelbeVanInventoryHelper.LoadPurchaseReturn(inv, invMore.InvNo);
+                await ZendeRix.cs.PelbeVanInventoryHelper.LoadPurchaseReturn(inv, invMore.InvNo);
                 PelbeVanMainHelper2.GetService().PrchsRetrnFn(inv);
             }
             else if (_purchaseMode == Constants.PurchaseMode.StckAdjstment)
             {
                 ZendeRix.VM.StockAdjustmentVM _vm = new ZendeRix.VM.StockAdjustmentVM();
-                await PelbeVanInventoryHelper.LoadInventory(_vm, invMore.InvNo, Constants.PurchaseMode.StckAdjstment, "inventory");
+                await ZendeRix.cs.PelbeVanInventoryHelper.LoadInventory(_vm, invMore.InvNo, Constants.PurchaseMode.StckAdjstment, "inventory");
                 PelbeVanMainHelper2.GetService().StockAdjustment(_vm);
             }
             else

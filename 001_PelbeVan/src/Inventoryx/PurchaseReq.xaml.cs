@@ -102,7 +102,7 @@ namespace PelbeVan.Inventoryx
             uidx.Focus();
             if(!string.IsNullOrEmpty(_id))
             {
-                await PelbeVanInventoryHelper.LoadRequisition(_invetorylist, _id, true);
+                await ZendeRix.cs.PelbeVanInventoryHelper.LoadRequisition(_invetorylist, _id, true);
             }
         }
 
@@ -153,7 +153,7 @@ namespace PelbeVan.Inventoryx
 
         private void NextTab(object sender, KeyEventArgs e)
         {
-            PelbeVanHelper1.NextTab(sender, e);
+            PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
         }
 
         /// <summary>

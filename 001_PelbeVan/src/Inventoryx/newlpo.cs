@@ -291,7 +291,7 @@ namespace PelbeVan.Inventoryx
         {
             // The helper is given a shallow copy, so the grid is built from the list as it stands
             // now and must be reloaded after every change.
-            listOrdersTable.ItemsSource = PelbeVanInventoryHelper.LoadLpo(_invetorylist.ShallowCopy());
+            listOrdersTable.ItemsSource = ZendeRix.cs.PelbeVanInventoryHelper.LoadLpo(_invetorylist.ShallowCopy());
             listOrdersTable.Items.Refresh();
         }
 

@@ -111,7 +111,7 @@ namespace PelbeVan.Inventoryx
 
         private void gstno_TextChanged(object sender, TextChangedEventArgs e)
         {
-            PelbeVanHelper1.TextChangeToUpper(sender, e);
+            PelbeVan.cs.PelbeVanHelper1.TextChangeToUpper(sender, e);
         }
 
         private void btn_Copy_Click(object sender, RoutedEventArgs e)
@@ -126,7 +126,7 @@ namespace PelbeVan.Inventoryx
 
         private void NumericOnly(object sender, TextCompositionEventArgs e)
         {
-            PelbeVanHelper1.NumericOnly(sender, e);
+            PelbeVan.cs.PelbeVanHelper1.NumericOnly(sender, e);
         }
 
         /// <summary>

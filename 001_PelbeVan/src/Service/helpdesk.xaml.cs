@@ -16,7 +16,7 @@ namespace PelbeVan.Service
 
         private void OnOpenInvoiceReport()
         {
-            PelbeVanMainHelper2.GetService().Navigate(MenuUri.CombinedInvoiceReport);
+            PelbeVanMainHelper2.GetService().Navigate(MenuUri.InvoiceReport);
         }
 
         private readonly ListPelbeVanHelpDeskdata _helpList = new();

@@ -1,5 +1,6 @@
 using PelbeVan.ViewModel;
 using System.Windows.Controls;
+using PelbeVan.cs;
 
 namespace PelbeVan.UI
 {

@@ -9,6 +9,7 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using PelbeVan.ViewModel;
 using ZendeRix.Models;
+using PelbeVan.cs;
 
 namespace PelbeVan.UI
 {

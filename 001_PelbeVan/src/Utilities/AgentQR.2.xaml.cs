@@ -215,7 +215,7 @@ namespace PelbeVan.Utilities
                 System.Drawing.Bitmap bitmap = encryptedQrCode.GetGraphic(20);
 
 
-                imghoder.Source = PelbeVanHelper1.BitmapToImageSource(bitmap);
+                imghoder.Source = PelbeVan.cs.PelbeVanHelper1.BitmapToImageSource(bitmap);
             }
 
 
@@ -255,7 +255,7 @@ namespace PelbeVan.Utilities
 
             System.Drawing.Bitmap bitmap = new QRCoder.QRCode(new QRCodeGenerator().CreateQrCode(qrValue, QRCodeGenerator.ECCLevel.Q)).GetGraphic(20);
 
-            imghoder.Source = PelbeVanHelper1.BitmapToImageSource(bitmap);
+            imghoder.Source = PelbeVan.cs.PelbeVanHelper1.BitmapToImageSource(bitmap);
         }
 
         /// <summary>

@@ -195,7 +195,7 @@ namespace PelbeVan.Utilities
                 {
                     // The Bitmap is disposed as soon as the using block ends, right after the
                     // ImageSource is built from it.
-                    imghoder.Source = PelbeVanHelper1.BitmapToImageSource(qrCodeImage);
+                    imghoder.Source = PelbeVan.cs.PelbeVanHelper1.BitmapToImageSource(qrCodeImage);
                 }
             }
         }
@@ -226,7 +226,7 @@ namespace PelbeVan.Utilities
                 using (QRCode qrCode = new QRCode(qrCodeData1))
                 using (Bitmap qrCodeImage = qrCode.GetGraphic(20))
                 {
-                    imghoder.Source = PelbeVanHelper1.BitmapToImageSource(qrCodeImage);
+                    imghoder.Source = PelbeVan.cs.PelbeVanHelper1.BitmapToImageSource(qrCodeImage);
                 }
                 return;
             }
@@ -249,7 +249,7 @@ namespace PelbeVan.Utilities
             using (QRCode qrCode = new QRCode(qrCodeData1))
             using (Bitmap qrCodeImage = qrCode.GetGraphic(20))
             {
-                imghoder.Source = PelbeVanHelper1.BitmapToImageSource(qrCodeImage);
+                imghoder.Source = PelbeVan.cs.PelbeVanHelper1.BitmapToImageSource(qrCodeImage);
             }
         }
 
@@ -340,7 +340,7 @@ namespace PelbeVan.Utilities
             using (QRCode qrCode = new QRCode(qrCodeData1))
             using (Bitmap qrCodeImage = qrCode.GetGraphic(20))
             {
-                imghoder.Source = PelbeVanHelper1.BitmapToImageSource(qrCodeImage);
+                imghoder.Source = PelbeVan.cs.PelbeVanHelper1.BitmapToImageSource(qrCodeImage);
             }
         }
 
@@ -472,7 +472,7 @@ namespace PelbeVan.Utilities
             using (QRCode qrCode = new QRCode(qrCodeData1))
             using (Bitmap qrCodeImage = qrCode.GetGraphic(20))
             {
-                imghoder.Source = PelbeVanHelper1.BitmapToImageSource(qrCodeImage);
+                imghoder.Source = PelbeVan.cs.PelbeVanHelper1.BitmapToImageSource(qrCodeImage);
                 DateTime? seen = CallerIdHelper.LastSeenAt;
                 string device = CallerIdHelper.LastDevice;
                 txtCallerIdStatus.Text = $"Phones connect to http://{address}:{host.Port}. The phone must be on the same Wi-Fi as this PC."

@@ -226,7 +226,7 @@ namespace PelbeVan.Utilities
 
         private void TextBox_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
-            PelbeVanHelper1.NumericOnly(sender, e);
+            PelbeVan.cs.PelbeVanHelper1.NumericOnly(sender, e);
         }
 
         private void Button_Click_2(object sender, RoutedEventArgs e)

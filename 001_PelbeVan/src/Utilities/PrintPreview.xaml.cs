@@ -54,10 +54,10 @@ namespace PelbeVan.Utilities
             _dt2 = dt2!;
             _dt3 = dt3!;
             _dt4 = dt4!;
-            _grid1 = PelbeVanHelper1.cloneElement<Grid>(grid1);
-            _grid2 = PelbeVanHelper1.cloneElement<Grid>(grid2);
-            _grid3 = PelbeVanHelper1.cloneElement<Grid>(grid3);
-            _grid4 = PelbeVanHelper1.cloneElement<Grid>(grid4);
+            _grid1 = PelbeVan.cs.PelbeVanHelper1.cloneElement<Grid>(grid1);
+            _grid2 = PelbeVan.cs.PelbeVanHelper1.cloneElement<Grid>(grid2);
+            _grid3 = PelbeVan.cs.PelbeVanHelper1.cloneElement<Grid>(grid3);
+            _grid4 = PelbeVan.cs.PelbeVanHelper1.cloneElement<Grid>(grid4);
             _col = col;
             _dt1ColHide = dt1ColHide == null ? [] : dt1ColHide;
             _dt2ColHide = dt2ColHide == null ? [] : dt2ColHide;
@@ -148,7 +148,7 @@ namespace PelbeVan.Utilities
             if (_PrintList.PageWidth == 0) { _PrintList.PageWidth = 794; }
             // Each build gets its own cloneElement results, so the stored grids are never placed
             // in a document themselves.
-            flowDocViewer.Document = PrintBulid.CreateReportFlowDocument(_Heading, _SubHeading, PageMargin, dd1, dd2, dd3, dd4, PelbeVanHelper1.cloneElement<Grid>(_grid1), PelbeVanHelper1.cloneElement<Grid>(_grid2), PelbeVanHelper1.cloneElement<Grid>(_grid3), PelbeVanHelper1.cloneElement<Grid>(_grid4), _col, _PrintList.PageWidth);
+            flowDocViewer.Document = PrintBulid.CreateReportFlowDocument(_Heading, _SubHeading, PageMargin, dd1, dd2, dd3, dd4, PelbeVan.cs.PelbeVanHelper1.cloneElement<Grid>(_grid1), PelbeVan.cs.PelbeVanHelper1.cloneElement<Grid>(_grid2), PelbeVan.cs.PelbeVanHelper1.cloneElement<Grid>(_grid3), PelbeVan.cs.PelbeVanHelper1.cloneElement<Grid>(_grid4), _col, _PrintList.PageWidth);
             // Setting PageWidth on the document makes the scroll view wrap at the chosen width.
             flowDocViewer.Document.PageWidth = _PrintList.PageWidth;
         }

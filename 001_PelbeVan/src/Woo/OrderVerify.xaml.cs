@@ -130,9 +130,9 @@ namespace PelbeVan.Woo
                         // A copy is listed rather than single_odr_item itself, because the next
                         // pass overwrites that instance.
                         mainItems.AddItemList(single_odr_item.ShallowCopy(lockItem: true));
-                        await PelbeVanInvoiceHelper.ItemsMainToInvoiceData(invoiceMainDatas, addItemToOrder: false, single_odr_item);
+                        await ZendeRix.cs.PelbeVanInvoiceHelper.ItemsMainToInvoiceData(invoiceMainDatas, addItemToOrder: false, single_odr_item);
 
-                        await PelbeVanInvoiceHelper.InvoiceDataToList(invoiceMainDatas);
+                        await ZendeRix.cs.PelbeVanInvoiceHelper.InvoiceDataToList(invoiceMainDatas);
                         // ship must have at least one character, because its first character is
                         // dropped before parsing. For example, "#40" gives 40, and an empty string
                         // throws ArgumentOutOfRangeException. The charge is set only when the
@@ -201,9 +201,9 @@ namespace PelbeVan.Woo
                         single_odr_item.Disc = 0;
 
                         mainItems.AddItemList(single_odr_item.ShallowCopy(lockItem: true));
-                        await PelbeVanInvoiceHelper.ItemsMainToInvoiceData(invoiceMainDatas, addItemToOrder: false, single_odr_item);
+                        await ZendeRix.cs.PelbeVanInvoiceHelper.ItemsMainToInvoiceData(invoiceMainDatas, addItemToOrder: false, single_odr_item);
 
-                        await PelbeVanInvoiceHelper.InvoiceDataToList(invoiceMainDatas);
+                        await ZendeRix.cs.PelbeVanInvoiceHelper.InvoiceDataToList(invoiceMainDatas);
                         // Ecwid shipping is summed over the lines, so lines with 10 and 5 give 15.
                         // The Valtero and Woo branches instead assign one order-level figure on each
                         // pass.
@@ -255,9 +255,9 @@ namespace PelbeVan.Woo
                 single_odr_item.Disc = items.discount.ToString().ToDouble();
 
                 mainItems.AddItemList(single_odr_item.ShallowCopy(lockItem: true));
-                await PelbeVanInvoiceHelper.ItemsMainToInvoiceData(invoiceMainDatas, addItemToOrder: false, single_odr_item);
+                await ZendeRix.cs.PelbeVanInvoiceHelper.ItemsMainToInvoiceData(invoiceMainDatas, addItemToOrder: false, single_odr_item);
 
-                await PelbeVanInvoiceHelper.InvoiceDataToList(invoiceMainDatas);
+                await ZendeRix.cs.PelbeVanInvoiceHelper.InvoiceDataToList(invoiceMainDatas);
                 invoiceMainDatas.Shipmentx.ShipmentCharge = order.shipping_total.ToString().ToDouble();
 
                 invoiceMainDatas.Orderx.Via = "Woo";

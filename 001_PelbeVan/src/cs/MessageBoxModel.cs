@@ -113,7 +113,7 @@ namespace PelbeVan.cs
         {
             try
             {
-                PelbeVanHelper1.PelbeVanHelper1.PlayAnAudio("alert.wav");
+                PelbeVanHelper1.PlayAnAudio("alert.wav");
 
                 if (!string.IsNullOrEmpty(msg))
                 {

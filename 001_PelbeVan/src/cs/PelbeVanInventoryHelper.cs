@@ -27,7 +27,7 @@ public class PelbeVanInventoryHelper : IPelbeVanInventoryHelper
     public void OpenPurchaseReq(string id)
     {
         PurchaseReqVM reqVM = new PurchaseReqVM(id);
-        PelbeVanMainHelper2.GetService().Navigate(MenuUri.PurchaseReq, reqVM);
+        PelbeVanMainHelper2.GetService().Navigate(MenuUri.PurchaseRequisition, reqVM);
     }
 
     public async Task ViewGoodsReceiptWindow(InvetoryList ReceiptNote)
@@ -39,7 +39,7 @@ public class PelbeVanInventoryHelper : IPelbeVanInventoryHelper
         }
 
         GoodsReceiptVM vm = new GoodsReceiptVM(ReceiptNote);
-        PelbeVanMainHelper2.GetService().Navigate(MenuUri.GoodsReceipt, vm);
+        PelbeVanMainHelper2.GetService().Navigate(MenuUri.GoodsReceiptEntry, vm);
         await Task.CompletedTask;
     }
 
@@ -57,12 +57,12 @@ public class PelbeVanInventoryHelper : IPelbeVanInventoryHelper
     {
         InventoryVM _vm = new InventoryVM();
         await ZendeRix.cs.PelbeVanInventoryHelper.LoadInventory(_vm, InvNo, PurchaseMode.Edit, "inventory");
-        PelbeVanMainHelper2.GetService().Navigate(MenuUri.Inventory, _vm);
+        PelbeVanMainHelper2.GetService().Navigate(MenuUri.NewInventory, _vm);
     }
 
     public void ShowPurchase(InventoryVM _vm)
     {
-        PelbeVanMainHelper2.GetService().Navigate(MenuUri.Inventory, _vm);
+        PelbeVanMainHelper2.GetService().Navigate(MenuUri.NewInventory, _vm);
     }
 
     /// <summary>

@@ -48,7 +48,7 @@ namespace PelbeVan.kot
         /// </summary>
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
-            var image = PelbeVanHelper1.itemImg((this.DataContext as CodeAdv).maincode.ToString());
+            var image = PelbeVan.cs.PelbeVanHelper1.itemImg((this.DataContext as CodeAdv).maincode.ToString());
             if (image != null)
             {
                 imgItem.Source = image;

@@ -51,6 +51,9 @@ public enum BillMode
     Unpaid=24,
     DebitNote=25,
     Exchange=26,
+    /// <summary>A cash bill (Woo order verify default), and a sales return opened for editing.</summary>
+    Cash = 27,
+    SalesReturnEdit = 28,
     Unknown = 999,
 }
 /// <summary>
@@ -468,7 +471,13 @@ public enum MessageType
     Notification = 1,
     Success = 2,
     Information = 3,
-    None = 4
+    None = 4,
+    /// <summary>Other names callers use: Info is Information, error is Error, NO is None.</summary>
+    Info = Information,
+    error = Error,
+    NO = None,
+    /// <summary>A warning toast.</summary>
+    Warning = 5
 }
 /// <summary>
 /// Implicit values 0 to 4 in the order host, port, user, password, database.

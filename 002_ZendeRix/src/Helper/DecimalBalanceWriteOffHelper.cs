@@ -127,7 +127,7 @@ namespace ZendeRix.Helper {
                 if (!await MySQLWorkAsync(query)) return (posted, false);
                 // Balances are adjusted only after the chunk's journal insert succeeded, so stored
                 // balances never lead the journal.
-                await PelbeVanAccountBalanceHelper.ApplyJournalLedgerMetaDeltasAsync(deltas);
+                await PelbeVanAccountBalanceHelper.ApplyJournalLedgerMetaDeltasAsync(deltas, 1);
                 posted += chunk.Count;
             }
             return (posted, true);

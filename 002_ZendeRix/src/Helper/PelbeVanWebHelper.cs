@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using RestSharp;
-using RestSharp.Serializers.NewtonsoftJson;
 using ZendeRix.cs;
 using ZendeRix.Models;
 using System.Runtime.CompilerServices;

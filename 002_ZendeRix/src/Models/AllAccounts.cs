@@ -123,7 +123,64 @@ namespace ZendeRix.Models
         public string status { get; set; } = "";
         public AccMoreDetailsMd AccMoredetails { get; set; } = new();
         public AccountTypes AccType { get; set; } = AccountTypes.Account;
-        public bool IsVirtual => AccType == AccountTypes.VirtualAccount;
+        private bool? _isVirtual;
+        /// <summary>A virtual account is derived from other records; unless set, it follows AccType.</summary>
+        public bool IsVirtual { get => _isVirtual ?? AccType == AccountTypes.VirtualAccount; set => _isVirtual = value; }
+        /// <summary>The account comes from the `accounts` table (a finance ledger).</summary>
+        public bool IsFinanceAcc { get; set; }
         public override string ToString() => AccountName ?? "";
+
+        public GeneralFinanceAccounts ShallowCopy() => (GeneralFinanceAccounts)MemberwiseClone();
+
+        /// <summary>Empties the account for a new entry.</summary>
+        public void Dispose()
+        {
+            id = ""; AccountName = ""; Alias = ""; Group = ""; subGroup = ""; Address = ""; Address1 = "";
+            TaxRegNo = ""; OpDate = default; Opening = 0; status = ""; AccMoredetails = new();
+            AccType = AccountTypes.Account; _isVirtual = null; IsFinanceAcc = false;
+        }
+
+        /// <summary>
+        /// Writes the account to `accounts`: a new id is drawn from the account-number series
+        /// when it has none, otherwise the row is updated. Returns whether the write succeeded;
+        /// the cached account list is told to reload.
+        /// </summary>
+        public async Task<bool> SaveAccount()
+        {
+            if (string.IsNullOrWhiteSpace(AccountName)) return false;
+            bool isNew = string.IsNullOrEmpty(id);
+            if (isNew) id = await new ZendeRix.cs.DesktopNumberSource().NextAccountIdAsync();
+            if (string.IsNullOrEmpty(id)) return false;
+            var p = new Dictionary<string, object?>
+            {
+                ["@id"] = id,
+                ["@name"] = AccountName ?? "",
+                ["@alias"] = string.IsNullOrEmpty(Alias) ? AccountName ?? "" : Alias,
+                ["@grp"] = int.TryParse(Group, out var g) ? g : 0,
+                ["@sub"] = int.TryParse(subGroup, out var sg) ? sg : 0,
+                ["@addr"] = Address ?? "",
+                ["@addr1"] = Address1 ?? "",
+                ["@tax"] = TaxRegNo ?? "",
+                ["@opdate"] = OpDate == default ? new DateTime(1, 1, 1) : OpDate,
+                ["@opening"] = Opening,
+                ["@status"] = string.IsNullOrEmpty(status) ? "Active" : status,
+                ["@more"] = Newtonsoft.Json.JsonConvert.SerializeObject(AccMoredetails ?? new AccMoreDetailsMd()),
+            };
+            string sql = isNew
+                ? "INSERT INTO `accounts` (`id`, `AccountName`, `Alias`, `Group`, `subGroup`, `Address`, `Address1`, `BankDetails`, `taxble`, `TaxRegNo`, `OpDate`, `Opening`, `status`, `moredetails`) " +
+                  "VALUES (@id, @name, @alias, @grp, @sub, @addr, @addr1, 'null', 0, @tax, @opdate, @opening, @status, @more); " +
+                  "INSERT IGNORE INTO `account_balance` (`acc_id`, `cost_centre`, `loc_id`, `debit_total`, `credit_total`) VALUES (@id, '', '', 0, 0);"
+                : "UPDATE `accounts` SET `AccountName` = @name, `Alias` = @alias, `Group` = @grp, `subGroup` = @sub, `Address` = @addr, `Address1` = @addr1, " +
+                  "`TaxRegNo` = @tax, `OpDate` = @opdate, `Opening` = @opening, `status` = @status, `moredetails` = @more WHERE `id` = @id;";
+            bool ok = await ZendeRix.cs.PelbeVanDb.MySQLWorkAsync(sql, p);
+            if (!ok)
+            {
+                if (isNew) id = "";
+                return false;
+            }
+            await ZendeRix.cs.PelbeVanDb.MySQLWorkAsync(ZendeRix.cs.PelbeVanDb.UpsertPelbevanPrefByMode("FinanceAccountsUpdated", ZendeRix.cs.PelbeVanHelper1.TimeToEpoch(DateTime.Now).ToString()));
+            AccountsModel._financeAccounts.LastUpdatedTime = default;
+            return true;
+        }
     }
 }

@@ -54,5 +54,12 @@ namespace ZendeRix.Models
             copy.PropertyChanged = null;
             return copy;
         }
+
+        /// <summary>Empties the batch for the next entry.</summary>
+        public void Dispose()
+        {
+            BatchNo = ""; BatchId = ""; Mfg = null; Exp = null; ReminderDate = null; Qty = 0;
+            Location = ""; LocationId = ""; Rack = ""; VariantQty = new();
+        }
     }
 }

@@ -5,7 +5,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using ZendeRix.cs;
 using ZendeRix.Constants;
-using ZendeRix.Helpers;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

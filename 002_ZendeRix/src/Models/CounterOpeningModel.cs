@@ -143,5 +143,16 @@ namespace ZendeRix.Models
 
         [ObservableProperty]
         public partial bool active { get; set; }
+
+        public BillingCounter ShallowCopy() => (BillingCounter)MemberwiseClone();
+
+        /// <summary>Empties the entry for the next counter.</summary>
+        public void Dispose()
+        {
+            name = "";
+            staffId = "";
+            staffName = "";
+            active = false;
+        }
     }
 }

@@ -1,5 +1,4 @@
 using ZendeRix.cs;
-using static ZendeRix.Models.AgentModel;
 
 namespace ZendeRix.Models
 {

@@ -95,6 +95,28 @@ public partial class SettingsModel
 
         #endregion
 
+        /// <summary>Zomato orders are taken in.</summary>
+        [ObservableProperty]
+        private bool _zomato;
+
+        /// <summary>Swiggy orders are taken in.</summary>
+        [ObservableProperty]
+        private bool _swiggy;
+
+        partial void OnZomatoChanged(bool value) => ReloadNoEcomActivated();
+        partial void OnSwiggyChanged(bool value) => ReloadNoEcomActivated();
+
+        public Jheelsettings valtero { get => _valtero; set { if (_valtero == value) return; _valtero = value ?? new Jheelsettings(); OnPropertyChanged(); ReloadNoEcomActivated(); } }
+        public Ecwidsettings ecwid { get => _ecwid; set { if (_ecwid == value) return; _ecwid = value ?? new Ecwidsettings(); OnPropertyChanged(); ReloadNoEcomActivated(); } }
+        public Woocomsettings woocom { get => _woocom; set { if (_woocom == value) return; _woocom = value ?? new Woocomsettings(); OnPropertyChanged(); ReloadNoEcomActivated(); } }
+        public Gagmatsettings nordatia { get => _nordatia; set { if (_nordatia == value) return; _nordatia = value ?? new Gagmatsettings(); OnPropertyChanged(); ReloadNoEcomActivated(); } }
+        public moqatar moq { get => _moq; set { if (_moq == value) return; _moq = value ?? new moqatar(); OnPropertyChanged(); } }
+        public Shopifysettings shopify { get => _shopify; set { if (_shopify == value) return; _shopify = value ?? new Shopifysettings(); OnPropertyChanged(); ReloadNoEcomActivated(); } }
+        public Amazonsettings amazon { get => _amazon; set { if (_amazon == value) return; _amazon = value ?? new Amazonsettings(); OnPropertyChanged(); ReloadNoEcomActivated(); } }
+        public Flipkartsettings flipkart { get => _flipkart; set { if (_flipkart == value) return; _flipkart = value ?? new Flipkartsettings(); OnPropertyChanged(); ReloadNoEcomActivated(); } }
+        public MetaLeadAdsSettings metaLeadAds { get => _metaLeadAds; set { if (_metaLeadAds == value) return; _metaLeadAds = value ?? new MetaLeadAdsSettings(); OnPropertyChanged(); } }
+        public Galnoriosettings galnorio { get => _galnorio; set { if (_galnorio == value) return; _galnorio = value ?? new Galnoriosettings(); OnPropertyChanged(); ReloadNoEcomActivated(); } }
+
         public PelneNexSettings pelneNex { get => _pelneNex; set { if (_pelneNex == value) return; _pelneNex = value ?? new PelneNexSettings(); OnPropertyChanged(); ReloadNoEcomActivated(); } }
         public HungerStationSettings hungerStation { get => _hungerStation; set { if (_hungerStation == value) return; _hungerStation = value ?? new HungerStationSettings(); OnPropertyChanged(); } }
         public TalabatSettings talabat { get => _talabat; set { if (_talabat == value) return; _talabat = value ?? new TalabatSettings(); OnPropertyChanged(); } }
@@ -102,7 +124,9 @@ public partial class SettingsModel
 
         /// <summary>No online store or delivery platform is switched on.</summary>
         [JsonIgnore]
-        public bool NoEcomActivated => !(EvdavexEnable || (_pelneNex?.Enable ?? false));
+        public bool NoEcomActivated => !(EvdavexEnable || (_pelneNex?.Enable ?? false) || Zomato || Swiggy
+            || (_valtero?.valtero ?? false) || (_ecwid?.Ecwid ?? false) || (_woocom?.Woo ?? false) || (_nordatia?.Nordatia ?? false)
+            || (_shopify?.Enable ?? false) || (_amazon?.Enable ?? false) || (_flipkart?.Enable ?? false) || (_galnorio?.Enable ?? false));
 
         /// <summary>Re-reads whether any integration is on, after one was switched.</summary>
         public void ReloadNoEcomActivated() => OnPropertyChanged(nameof(NoEcomActivated));
@@ -122,6 +146,18 @@ public partial class SettingsModel
             _hungerStation?.Dispose();
             _talabat?.Dispose();
             _uberEats?.Dispose();
+            Zomato = false;
+            Swiggy = false;
+            _valtero?.Dispose();
+            _ecwid?.Dispose();
+            _woocom?.Dispose();
+            _nordatia?.Dispose();
+            _moq?.Dispose();
+            _shopify?.Dispose();
+            _amazon?.Dispose();
+            _flipkart?.Dispose();
+            _metaLeadAds?.Dispose();
+            _galnorio?.Dispose();
             ReloadNoEcomActivated();
         }
 
@@ -387,6 +423,178 @@ public partial class SettingsModel
 
 
 
+
+    /// <summary>Valtero (Jheel) store: server, key pair, order poll interval and the order notice flag.</summary>
+    public partial class Jheelsettings : ObservableObject, IDisposable
+    {
+        private bool _valtero;
+        public bool valtero { get => _valtero; set { if (_valtero == value) return; _valtero = value; OnPropertyChanged(); _PelbevanSet?.ecom?.ReloadNoEcomActivated(); } }
+        private string _valteroServer = "";
+        public string valteroServer { get => _valteroServer; set => SetProperty(ref _valteroServer, value); }
+        private string _valteroKey = "";
+        public string valteroKey { get => _valteroKey; set => SetProperty(ref _valteroKey, value); }
+        private string _jheelsecret = "";
+        public string jheelsecret { get => _jheelsecret; set => SetProperty(ref _jheelsecret, value); }
+        private int _jheelintervel = 30;
+        public int jheelintervel { get => _jheelintervel; set => SetProperty(ref _jheelintervel, value); }
+        /// <summary>A new order notice is showing.</summary>
+        [JsonIgnore] public bool jheelflag { get; set; }
+        /// <summary>The store whose orders the order window shows ("VALTERO" or "").</summary>
+        [JsonIgnore] public string store { get; set; } = "";
+
+        public void Dispose() { valtero = false; valteroServer = ""; valteroKey = ""; jheelsecret = ""; jheelintervel = 30; jheelflag = false; store = ""; }
+    }
+
+    /// <summary>Ecwid store: server, shop id, secret token, whether items go up as articles, and the awaiting-payment count.</summary>
+    public partial class Ecwidsettings : ObservableObject, IDisposable
+    {
+        [ObservableProperty] private bool _ecwid;
+        [ObservableProperty] private string _ecwidServer = "";
+        [ObservableProperty] private string _ecwidShopid = "";
+        [ObservableProperty] private string _ecwidsecret = "";
+        /// <summary>Items are sent to Ecwid as articles.</summary>
+        [ObservableProperty] private bool _article;
+        /// <summary>Orders awaiting payment, shown on the dashboard widget.</summary>
+        [JsonIgnore] public int Counts { get; set; }
+        /// <summary>The store whose orders the order window shows ("ECWID" or "").</summary>
+        [JsonIgnore] public string store { get; set; } = "";
+
+        partial void OnEcwidChanged(bool value) => _PelbevanSet?.ecom?.ReloadNoEcomActivated();
+
+        public void Dispose() { Ecwid = false; EcwidServer = ""; EcwidShopid = ""; Ecwidsecret = ""; Article = false; Counts = 0; store = ""; }
+    }
+
+    /// <summary>WooCommerce store: server and REST key pair.</summary>
+    public partial class Woocomsettings : ObservableObject, IDisposable
+    {
+        [ObservableProperty] private bool _woo;
+        [ObservableProperty] private string _wooServer = "";
+        [ObservableProperty] private string _wookey = "";
+        [ObservableProperty] private string _woosecret = "";
+
+        partial void OnWooChanged(bool value) => _PelbevanSet?.ecom?.ReloadNoEcomActivated();
+
+        public void Dispose() { Woo = false; WooServer = ""; Wookey = ""; Woosecret = ""; }
+    }
+
+    /// <summary>Nordatia store switch.</summary>
+    public partial class Gagmatsettings : ObservableObject, IDisposable
+    {
+        [ObservableProperty] private bool _nordatia;
+
+        partial void OnNordatiaChanged(bool value) => _PelbevanSet?.ecom?.ReloadNoEcomActivated();
+
+        public void Dispose() { Nordatia = false; }
+    }
+
+    /// <summary>Mall of Qatar: on when a server is set.</summary>
+    public partial class moqatar : ObservableObject, IDisposable
+    {
+        private string _server = "";
+        public string server { get => _server; set => SetProperty(ref _server, value); }
+
+        public void Dispose() { server = ""; }
+    }
+
+    /// <summary>Shopify store: shop domain, app client pair, the access token and its expiry, API version, stock location and order poll interval.</summary>
+    public partial class Shopifysettings : ObservableObject, IDisposable
+    {
+        private bool _enable;
+        public bool Enable { get => _enable; set { if (_enable == value) return; _enable = value; OnPropertyChanged(nameof(Enable)); _PelbevanSet?.ecom?.ReloadNoEcomActivated(); } }
+        [ObservableProperty] private string _shopDomain = "";
+        [ObservableProperty] private string _clientId = "";
+        [ObservableProperty] private string _clientSecret = "";
+        [ObservableProperty] private string _accessToken = "";
+        /// <summary>When the fetched access token runs out (UTC).</summary>
+        [ObservableProperty] private DateTime _tokenExpiresAt = DateTime.MinValue;
+        [ObservableProperty] private string _apiVersion = "";
+        [ObservableProperty] private string _primaryLocationId = "";
+        [ObservableProperty] private int _orderCheckInterval = 60;
+
+        partial void OnOrderCheckIntervalChanged(int value)
+        {
+            if (value < 10)
+            {
+                OrderCheckInterval = 10;
+                MessageBox2.GetService().ShowN("Minimum 10 sec", "Shopify Order Check Interval", 2);
+            }
+        }
+
+        public void Dispose() { Enable = false; ShopDomain = ""; ClientId = ""; ClientSecret = ""; AccessToken = ""; TokenExpiresAt = DateTime.MinValue; ApiVersion = ""; PrimaryLocationId = ""; OrderCheckInterval = 60; }
+    }
+
+    /// <summary>Amazon seller account: refresh token, marketplace ids and order poll interval.</summary>
+    public partial class Amazonsettings : ObservableObject, IDisposable
+    {
+        private bool _enable;
+        public bool Enable { get => _enable; set { if (_enable == value) return; _enable = value; OnPropertyChanged(nameof(Enable)); _PelbevanSet?.ecom?.ReloadNoEcomActivated(); } }
+        [ObservableProperty] private string _refreshToken = "";
+        /// <summary>Comma-separated marketplace ids.</summary>
+        [ObservableProperty] private string _marketplaceIds = "";
+        [ObservableProperty] private int _orderCheckInterval = 60;
+
+        partial void OnOrderCheckIntervalChanged(int value)
+        {
+            if (value < 10)
+            {
+                OrderCheckInterval = 10;
+                MessageBox2.GetService().ShowN("Minimum 10 sec", "Amazon Order Check Interval", 2);
+            }
+        }
+
+        public void Dispose() { Enable = false; RefreshToken = ""; MarketplaceIds = ""; OrderCheckInterval = 60; }
+    }
+
+    /// <summary>Flipkart seller app: app id and secret, sandbox switch and the stock location.</summary>
+    public partial class Flipkartsettings : ObservableObject, IDisposable
+    {
+        private bool _enable;
+        public bool Enable { get => _enable; set { if (_enable == value) return; _enable = value; OnPropertyChanged(nameof(Enable)); _PelbevanSet?.ecom?.ReloadNoEcomActivated(); } }
+        [ObservableProperty] private string _appId = "";
+        [ObservableProperty] private string _appSecret = "";
+        /// <summary>Calls go to Flipkart's sandbox API.</summary>
+        [ObservableProperty] private bool _sandbox;
+        [ObservableProperty] private string _locationId = "";
+
+        public void Dispose() { Enable = false; AppId = ""; AppSecret = ""; Sandbox = false; LocationId = ""; }
+    }
+
+    /// <summary>Meta Lead Ads: page and forms read, access token, API version, poll interval and the last sync.</summary>
+    public partial class MetaLeadAdsSettings : ObservableObject, IDisposable
+    {
+        [ObservableProperty] private bool _enable;
+        [ObservableProperty] private string _pageId = "";
+        /// <summary>Comma-separated form ids; blank reads every form of the page.</summary>
+        [ObservableProperty] private string _formIds = "";
+        [ObservableProperty] private string _accessToken = "";
+        [ObservableProperty] private string _apiVersion = "";
+        [ObservableProperty] private int _checkIntervalMinutes = 15;
+        /// <summary>Leads created after this time (UTC) are read on the next sync.</summary>
+        [ObservableProperty] private DateTime _lastSyncedUtc = DateTime.MinValue;
+        [ObservableProperty] private string _lastSyncStatus = "";
+
+        public void Dispose() { Enable = false; PageId = ""; FormIds = ""; AccessToken = ""; ApiVersion = ""; CheckIntervalMinutes = 15; LastSyncedUtc = DateTime.MinValue; LastSyncStatus = ""; }
+    }
+
+    /// <summary>GalnoRio: API key, pull interval, running orders and service alerts, the credit book push, and the last pull.</summary>
+    public partial class Galnoriosettings : ObservableObject, IDisposable
+    {
+        [ObservableProperty] private bool _enable;
+        [ObservableProperty] private string _apiKey = "";
+        [ObservableProperty] private int _pullInterval = 30;
+        /// <summary>Orders with a parent order are added to the running order.</summary>
+        [ObservableProperty] private bool _runningOrders;
+        [ObservableProperty] private bool _serviceAlerts;
+        /// <summary>Credit accounts and entries are pushed to GalnoRio.</summary>
+        [ObservableProperty] private bool _creditBookEnable;
+        [ObservableProperty] private int _creditPushInterval = 60;
+        [ObservableProperty] [property: JsonIgnore] private DateTime? _lastSyncAt;
+        [ObservableProperty] [property: JsonIgnore] private int _pendingCount;
+
+        partial void OnEnableChanged(bool value) => _PelbevanSet?.ecom?.ReloadNoEcomActivated();
+
+        public void Dispose() { Enable = false; ApiKey = ""; PullInterval = 30; RunningOrders = false; ServiceAlerts = false; CreditBookEnable = false; CreditPushInterval = 60; LastSyncAt = null; PendingCount = 0; }
+    }
 
     public partial class PelneNexSettings(
         )

@@ -1,7 +1,6 @@
 using MySqlConnector;
 using ZendeRix.cs;
 using ZendeRix.Models.Sealed;
-using ZendeRix.ViewModels.Sales_Module;
 
 namespace ZendeRix.Models
 {

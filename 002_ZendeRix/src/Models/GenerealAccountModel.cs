@@ -1,9 +1,7 @@
 using Newtonsoft.Json;
 using ZendeRix.cs;
-using ZendeRix.CustomControl;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
-using static ZendeRix.Models.Enums;
 
 namespace ZendeRix.Models
 {

@@ -314,7 +314,7 @@ namespace ZendeRix.Models {
                         // otherwise "INTRA". The split that GstOwn.SplitTax returns replaces the
                         // query's iamt/camt/samt on the item.
                         var tax1 = GstOwn.SplitTax(GstOwn.SupplyType(inv.pos, iamt > 0 ? "INTER" : "INTRA"), iamt, camt, samt);
-                        double camt1 = tax1.c, iamt1 = tax1.i, samt1 = tax1.s;
+                        double camt1 = tax1.CGST, iamt1 = tax1.IGST, samt1 = tax1.SGST;
                         inv.itms.Add(new ItmModel {
                             num = itemIdx,
                             itm_det = new ItmDetModel {
@@ -413,7 +413,7 @@ namespace ZendeRix.Models {
                         double camt = ZendeRixHelper.ToDouble(itmRow.Camt ?? "");
                         double samt = ZendeRixHelper.ToDouble(itmRow.Samt ?? "");
                         var tax2 = GstOwn.SplitTax(GstOwn.SupplyType(ctin.pos, iamt > 0 ? "INTER" : "INTRA"), iamt, camt, samt);
-                        double camt1 = tax2.c, iamt1 = tax2.i, samt1 = tax2.s;
+                        double camt1 = tax2.CGST, iamt1 = tax2.IGST, samt1 = tax2.SGST;
                         inv.itms.Add(new ItmModel {
                             num = itemIdx,
                             itm_det = new ItmDetModel {
@@ -470,7 +470,7 @@ namespace ZendeRix.Models {
                         ZendeRixHelper.ToDouble(row.Camt ?? ""),
                         ZendeRixHelper.ToDouble(row.Samt ?? ""));
 
-                    double compTax = tax.i, compCentTax = tax.c, compStateTax = tax.s;
+                    double compTax = tax.IGST, compCentTax = tax.CGST, compStateTax = tax.SGST;
 
                     B2csModel inm = new B2csModel() {
                         typ = row.Typ ?? "",

@@ -8,6 +8,9 @@ namespace ZendeRix.Models
     /// </summary>
     public class GstinEInvoiceModel
     {
+        /// <summary>The e-invoice screen's shared state (the same instance as EInvoiceVMStatic._EInvoiceVM).</summary>
+        public static ZendeRix.VM.EInvoiceVM _eInvoiceVM => ZendeRix.VM.EInvoiceVMStatic._EInvoiceVM;
+
         #region E-invoice
         /// <summary>One e-invoice as sent to the IRP.</summary>
         public class GstinEInvoiceMain

@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.Input;
 using Newtonsoft.Json;
 using ZendeRix.cs;
 using ZendeRix.Constants;
-using ZendeRix.ViewModels;
 using System;
 using System.Collections.Generic;
 using System.Collections;
@@ -16,18 +15,8 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows;
-using static ZendeRix.Models.CoreModels;
-using static ZendeRix.Models.DashBoardModel;
-using static ZendeRix.Models.HDModels;
-using static ZendeRix.Models.HR_Model;
 using static ZendeRix.Models.InvetoryModel;
 using static ZendeRix.Models.ItemsModel;
-using static ZendeRix.Models.LogisticModels;
-using static ZendeRix.Models.PayrollModel;
-using static ZendeRix.Models.StatusModel;
-using static ZendeRix.Models.SysDocModel;
-using static ZendeRix.Models.SysDocModel.SysDocuments;
-using static ZendeRix.Models.UserModel;
 
 namespace ZendeRix.Models
 {

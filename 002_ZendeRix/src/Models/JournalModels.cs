@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using ZendeRix.UiWire;
 using CommunityToolkit.Mvvm.Messaging;
 using ICSharpCode.SharpZipLib.Zip;
 using MySqlConnector;
@@ -14,7 +13,6 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
-using static ZendeRix.Models.InvoiceMain;
 using ZendeRix.Models;
 
 
@@ -799,7 +797,7 @@ namespace ZendeRix.Models
                     JournalDatas.DisposeEdit();
                 }
                 JournalDatas.JournalNo =oldJvno;
-                OnPropertyChanged(nameof(JournalNo));
+                OnPropertyChanged(nameof(JournalDatas.JournalNo));
             }
             /// <summary>
             /// The form gets a copy to edit, and the row leaves Data by reference. Adding it back
@@ -889,7 +887,7 @@ namespace ZendeRix.Models
                 // Fetch old lines BEFORE delete so we can apply delta after save
                 var _oldJournalBalLines = !string.IsNullOrEmpty(journalNo) && journalNo != "0"
                     ? await PelbeVanAccountBalanceHelper.FetchJournalLinesByJvnoAsync(journalNo)
-                    : new List<(string ParticularsId, double Debit, double Credit, DateTime Date)>();
+                    : new List<(string AccId, double Debit, double Credit, DateTime RowDate)>();
 
                 // Edit mode puts the delete and the new inserts in one batch of statements, so the
                 // stored voucher is replaced as a whole rather than merged.
@@ -959,7 +957,7 @@ namespace ZendeRix.Models
                     {
                         // Subtract old lines effect
                         await PelbeVanAccountBalanceHelper.ApplyJournalLedgerMetaDeltasAsync(
-                            _oldJournalBalLines.Select(x => (x.ParticularsId, x.Debit, x.Credit, x.Date)), -1);
+                            _oldJournalBalLines.Select(x => (x.AccId, x.Debit, x.Credit, x.RowDate)), -1);
                         // Add new lines effect
                         var newJournalBalLines = await PelbeVanAccountBalanceHelper.FetchJournalLinesByJvnoAsync(journalNo);
                         // The new lines are read back from the database rather than taken from
@@ -967,7 +965,7 @@ namespace ZendeRix.Models
                         // skipped above. Example: an edit that changes one account's line from
                         // debit 100 to debit 120 subtracts 100 and then adds 120, a net +20.
                         await PelbeVanAccountBalanceHelper.ApplyJournalLedgerMetaDeltasAsync(
-                            newJournalBalLines.Select(x => (x.ParticularsId, x.Debit, x.Credit, x.Date)), 1);
+                            newJournalBalLines.Select(x => (x.AccId, x.Debit, x.Credit, x.RowDate)), 1);
                     }
                        
                 }

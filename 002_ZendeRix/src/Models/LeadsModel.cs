@@ -56,8 +56,19 @@ namespace ZendeRix.Models
         public string LeadingStaff { get; set; } = "";
         public string AssignedTo { get; set; } = "";
         public string CreatedBy { get; set; } = "";
+        /// <summary>Display names of the sales agent, leading staff and assignee.</summary>
+        public string Sales1 { get; set; } = "";
+        public string Staff { get; set; } = "";
+        public string Assigned { get; set; } = "";
+        /// <summary>The lead has become a customer.</summary>
+        public bool Cust { get; set; }
+        /// <summary>Installing date and next reminder date.</summary>
+        public DateTime? InsDate { get; set; }
+        public DateTime? RemDate { get; set; }
 
         public string Status { get; set; } = "";
+        /// <summary>The name of the lead's status.</summary>
+        public string StatusName { get; set; } = "";
         public string StatusDate { get; set; } = "";
         public List<LeadsStatusUpdates> StatusList { get; set; } = new();
         public string RemarkDate { get; set; } = "";
@@ -71,6 +82,8 @@ namespace ZendeRix.Models
         /// <summary>Screen state: the lead is being edited, its details popup is open.</summary>
         [JsonIgnore] public bool editing { get; set; }
         [JsonIgnore] public bool leadsviewPopup { get; set; }
+        /// <summary>Row number in a report.</summary>
+        [JsonIgnore] public int slno { get; set; }
 
         public override string ToString() => FullName ?? "";
 
@@ -90,6 +103,7 @@ namespace ZendeRix.Models
             Location = ""; State = ""; StateCode = ""; Country = ""; Description = ""; Note = ""; Source = "";
             BusinessCategory = new List<string>(); BisCat = "";
             SalesAgent = ""; LeadingStaff = ""; AssignedTo = ""; CreatedBy = "";
+            Sales1 = ""; Staff = ""; Assigned = ""; Cust = false; InsDate = null; RemDate = null; StatusName = ""; slno = 0;
             Status = ""; StatusDate = ""; StatusList = new List<LeadsStatusUpdates>(); RemarkDate = ""; RemarkList = new List<RemarkUpdates>();
             MetaLeadId = ""; MetaFormId = ""; MetaCreatedTime = null; editing = false; leadsviewPopup = false;
             OnPropertyChanged(string.Empty);

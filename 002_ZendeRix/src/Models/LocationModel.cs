@@ -944,7 +944,7 @@ namespace ZendeRix.Models
                     Id = reader.GetInt32("id"),
                     LocationName = reader.GetString("location"),
                     SystemId = reader.GetString("system_id"),
-                    Moredetails = JsonConvert.DeserializeObject<LocationMoreModel>(reader.IsDBNull("moredetails") ? "{}" : reader.GetString("moredetails") ?? "{}") ?? new LocationMoreModel(),
+                    Moredetails = JsonConvert.DeserializeObject<LocationMoreModel>(reader.IsDBNull(reader.GetOrdinal("moredetails")) ? "{}" : reader.GetString("moredetails") ?? "{}") ?? new LocationMoreModel(),
                     Status = reader.GetString("status")
                 }))
                 {

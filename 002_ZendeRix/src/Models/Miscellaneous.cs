@@ -2,16 +2,13 @@ using System.Net.NetworkInformation;
 using Newtonsoft.Json;
 using ZendeRix.cs;
 using ZendeRix.Constants;
-using static ZendeRix.cs.PelbeVanServer;
 using static ZendeRix.cs.ZendeRixHelper;
 using static ZendeRix.cs.PelbeVanHelper1;
-using static ZendeRix.cs.PelbeVanStaticData;
 using static ZendeRix.cs.PelbeVanAccountBalanceHelper;
 using static ZendeRix.cs.PelbeVanDb;
 using System.Text.Json;
 using WooCommerceNET.WooCommerce.v3;
 using ICSharpCode.SharpZipLib.Zip;
-using ZendeRix.Models.Others;
 using ZendeRix.Models.Sealed;
 using MySql.Data.MySqlClient;
 using System.Net.Mail;
@@ -25,7 +22,6 @@ using System.Data.Common;
 using System.Net.Http;
 using RestSharp;
 using PdfSharp.Pdf.Content.Objects;
-using static ZendeRix.cs.PelbeVanHelper1.PelbeVanHelper;
 using BarcodeStandard;
 
 namespace ZendeRix.Models

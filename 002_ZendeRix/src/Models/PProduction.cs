@@ -154,6 +154,8 @@ namespace ZendeRix.Models
 			/// </summary>
 			public async Task SaveIngredientLocationAsync(ProductionMain main, PreProductionModel ingredient)
 			{
+				string locationId = "";
+				int ingredientIndex = -1;
 				try
 				{
 					if (main == null || ingredient == null || string.IsNullOrEmpty(main.PrdId))
@@ -161,8 +163,8 @@ namespace ZendeRix.Models
 						return;
 					}
 
-					var locationId = PProduction.productionMore.NormalizeLocationId(ingredient.LocationId);
-					var ingredientIndex = main.ProductMore.production.prePrd.IndexOf(ingredient);
+					locationId = PProduction.productionMore.NormalizeLocationId(ingredient.LocationId);
+					ingredientIndex = main.ProductMore.production.prePrd.IndexOf(ingredient);
 					var uid = PelbeVanDb.MEs(main.PrdId);
 					var moreRaw = await PelbeVanDb.MySQLStringAsync(
 						"SELECT `moredetails` FROM `items` WHERE `UID` = '" + uid + "';");
@@ -3796,7 +3798,7 @@ namespace ZendeRix.Models
 					var _stocks = await PelbeVanDb.MySQLSelectTAsync(
 						"SELECT `loc_id`, SUM(`stock_actual`) AS `stock` FROM `stock_available` WHERE `uid` = '" +
 						PelbeVanDb.MEs(productUid) + "' GROUP BY `loc_id`",
-						r => new bv<string, double>(r.GetString("loc_id"), ZendeRixHelper.ToDouble(r["stock"]?.ToString() ?? "0")));
+						r => new { LocId = r.GetString("loc_id"), Stock = ZendeRixHelper.ToDouble(r["stock"]?.ToString() ?? "0") });
 					var mainStock = _stocks.FirstOrDefault(s => string.IsNullOrEmpty(s.LocId) || s.LocId.Equals("main", StringComparison.OrdinalIgnoreCase));
 					// The main stock qty comes from the row with an empty or "main" loc_id.
 					// Without such a row, it is the product's total over all locations.

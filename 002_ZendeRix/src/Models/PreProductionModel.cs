@@ -12,6 +12,8 @@ namespace ZendeRix.Models
             public string Name { get; set; } = "";
             public double Qty { get; set; }
             public bool Print { get; set; }
+            /// <summary>The location the packs are stocked in.</summary>
+            public string LocationId { get; set; } = "";
             public TinyPack ShallowCopy() => (TinyPack)MemberwiseClone();
         }
 
@@ -72,12 +74,39 @@ namespace ZendeRix.Models
 
             public List<TinyPack> TinyPacks { get; set; } = new();
 
+            /// <summary>Quality check result of a by-product line (ZendeRixConstants.QualityCheckStatus*); blank before any check.</summary>
+            public string QualityCheckStatus { get; set; } = "";
+
+            /// <summary>The variant key the ingredient's stock is kept under ("" for no variant).</summary>
+            [JsonIgnore]
+            public string IngredientStockVariantId => isVariant ? productionMore.ToStockVariantId(VIdx, VCode) : string.Empty;
+
+            /// <summary>The locations the ingredient can be taken from (see productionMore.BuildLocationListAsync).</summary>
+            [JsonIgnore] public IList<ItemsModel.LocationModel> Locations { get; set; } = new List<ItemsModel.LocationModel>();
+
+            /// <summary>
+            /// Loads the locations offered for the ingredient; a line with no location of its own
+            /// takes the given one.
+            /// </summary>
+            public async Task LoadLocationList(string defaultLocationId = "")
+            {
+                if (string.IsNullOrEmpty(LocationId))
+                    LocationId = productionMore.NormalizeLocationId(defaultLocationId);
+                Locations = await productionMore.BuildLocationListAsync(uid);
+                OnPropertyChanged(nameof(Locations));
+                OnPropertyChanged(nameof(LocationId));
+            }
+
+            /// <summary>The name an ingredient made of a variant is listed under: "item - variant".</summary>
+            public static string FormatIngredientName(string itemName, string variantName)
+                => string.IsNullOrWhiteSpace(variantName) ? (itemName ?? "") : $"{itemName} - {variantName}";
+
             /// <summary>Marked for removal from the list.</summary>
             [JsonIgnore] public bool delete { get; set; }
             /// <summary>The item search popup is open for this row.</summary>
             [JsonIgnore] public bool popSearch { get; set; }
-            /// <summary>The chosen ingredient is a listed item.</summary>
-            [JsonIgnore] public bool SelectItemPreProd { get; set; }
+            /// <summary>The listed item chosen as the ingredient.</summary>
+            [JsonIgnore] public ItemsModel.ItemsMain SelectItemPreProd { get; set; }
 
             /// <summary>The line as one text: "name (variant) qty unit".</summary>
             [JsonIgnore]
@@ -117,11 +146,11 @@ namespace ZendeRix.Models
 
             public void Dispose()
             {
-                uid = ""; name = ""; iqtyin = ""; tx = 0; cost = 0; LocationId = "";
+                uid = ""; name = ""; iqtyin = ""; tx = 0; cost = 0; LocationId = ""; QualityCheckStatus = ""; Locations = new List<ItemsModel.LocationModel>();
                 _qty = 0; _prdQty = 1; _bp = 0; _sp = 0; Estqty = 0; CalcQty = 0; ApprovedQty = 0;
                 isVariant = false; VIdx = 0; VName = ""; VCode = ""; isUOM = false; uomToUQC = ""; uomBCode = "";
                 TinyPacks = new List<TinyPack>();
-                delete = false; popSearch = false; SelectItemPreProd = false;
+                delete = false; popSearch = false; SelectItemPreProd = null;
                 OnPropertyChanged(string.Empty);
             }
         }

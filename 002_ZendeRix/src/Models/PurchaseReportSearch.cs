@@ -1,5 +1,4 @@
 using CommunityToolkit.Mvvm.ComponentModel;
-using SincAPIClient.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RestSharp;
-using ZendeRix.cs.UIHelpers;
 using ZendeRix.Models;
 using System;
 using System.Collections.Generic;

@@ -2,11 +2,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using System.Diagnostics.CodeAnalysis;
-using ZendeRix.entity;
-using ZendeRix.Server;
 using System.Text.Json;
 using RestSharp;
-using ZendeRix.HelpClasses;
 using System.Net.Http;
 using System.Security.Cryptography.X509Certificates;
 using System.Runtime.CompilerServices;
@@ -18,8 +15,6 @@ using LiveChartsCore;
 using MySql.Data.MySqlClient;
 using MySqlConnector;
 using ClosedXML.Excel;
-using ZendeRix.DataModel;
-using ZendeRix.Model;
 using System.ComponentModel.DataAnnotations;
 using Microsoft.VisualBasic;
 using System.Security.Policy;
@@ -1958,6 +1953,29 @@ namespace ZendeRix.Models
 
             public Boolean rountoffCash { get; set; } = true;
 
+            public Boolean rountoffCredit { get; set; } = true;
+
+            public Boolean rountoffCard { get; set; } = true;
+
+            public Boolean rountoffUPI { get; set; } = true;
+
+            public Boolean rountoffReturn { get; set; } = true;
+
+            /// <summary>A receipt or payment window closes after saving.</summary>
+            public bool RecCloseWindowCheck
+            {
+                get { return _RecCloseWindowCheck; }
+                set
+                {
+                    if (_RecCloseWindowCheck == value) return;
+                    _RecCloseWindowCheck = value;
+                    OnPropertyChanged(nameof(RecCloseWindowCheck));
+                }
+            }
+
+            /// <summary>A receipt or payment sends its WhatsApp message after saving.</summary>
+            [ObservableProperty] public partial bool RecWhatsappsendCheck { get; set; }
+
             /// <summary>
             /// This is runtime state only. It is not saved, so it is empty after every load.
             /// </summary>
@@ -2143,6 +2161,52 @@ namespace ZendeRix.Models
             public Dbconfig Sync { get; set; } = new Dbconfig();
 
             public WooSettings Woo { get; set; } = new WooSettings();
+
+            public bool Telegram
+            {
+                get { return _Telegram; }
+                set
+                {
+                    if (_Telegram == value) return;
+                    _Telegram = value;
+                    OnPropertyChanged(nameof(Telegram));
+                }
+            }
+
+            public TataSmartFlo tataSmartFlo
+            {
+                get { return _tataSmartFlo; }
+                set
+                {
+                    if (_tataSmartFlo == value) return;
+                    _tataSmartFlo = value;
+                    OnPropertyChanged(nameof(tataSmartFlo));
+                }
+            }
+
+            /// <summary>The barcode form picked in the barcode form list.</summary>
+            private BillJsonInfo _BarcodeListSelected;
+
+            private ObservableCollection<FloorPrintRule> _floorPrintRules = new();
+
+            /// <summary>Per-floor print rules; a floor's rule replaces the global floor print flags.</summary>
+            public ObservableCollection<FloorPrintRule> FloorPrintRules
+            {
+                get { return _floorPrintRules; }
+                set
+                {
+                    if (_floorPrintRules == value) return;
+                    _floorPrintRules = value ?? new();
+                    OnPropertyChanged(nameof(FloorPrintRules));
+                }
+            }
+
+            /// <summary>The override rule of a floor, or null when the floor has none.</summary>
+            public FloorPrintRule FloorPrintOverride(string flrNo)
+            {
+                if (string.IsNullOrWhiteSpace(flrNo) || _floorPrintRules == null) return null;
+                return _floorPrintRules.FirstOrDefault(x => string.Equals((x.FloorNo ?? "").Trim(), flrNo.Trim(), StringComparison.OrdinalIgnoreCase));
+            }
 
 
             /// <summary>

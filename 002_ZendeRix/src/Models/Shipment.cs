@@ -2174,6 +2174,10 @@ namespace ZendeRix.Models
 
             public bool IsRedeem { get { return _IsRedeem; } set { if (_IsRedeem == value) { return; } _IsRedeem = value; OnPropertyChanged(nameof(IsRedeem)); } }
             public bool IsLocation { get; set; } = false;
+            /// <summary>What the customer still owes on earlier bills (set when the bill's customer is loaded).</summary>
+            public double DueAmount { get; set; }
+            /// <summary>The customer holds a loyalty card (has a loyalty id).</summary>
+            [JsonIgnore] public bool HasLoyaltyCard => !string.IsNullOrWhiteSpace(loyalityid);
             /// <summary>
             /// The theme setting is read on each get. A theme change raises no notice here, so the
             /// colour refreshes only when cosid changes.

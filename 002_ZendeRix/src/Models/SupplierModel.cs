@@ -38,7 +38,11 @@ namespace ZendeRix.Models
 
             /// <summary>The supplier's account balance, when loaded.</summary>
             [JsonIgnore] public double AccBal { get; set; }
-            [JsonIgnore] public bool IsSelect { get => _isSelect; set { if (_isSelect == value) return; _isSelect = value; OnPropertyChanged(); } }
+            [JsonIgnore] public bool IsSelect { get => _isSelect; set { if (_isSelect == value) return; _isSelect = value; OnPropertyChanged(); SupplierChanged?.Invoke(this); } }
+            /// <summary>Raised when the supplier is ticked or unticked.</summary>
+            public event Action<Supplier_model> SupplierChanged;
+            /// <summary>The supplier is not disabled.</summary>
+            [JsonIgnore] public bool IsActive => !(status ?? "").StartsWith("Disable", StringComparison.OrdinalIgnoreCase);
 
             public override string ToString() => Supplier ?? "";
 

@@ -4,7 +4,6 @@ using ZendeRix.Models;
 using System.Data;
 using System.Diagnostics;
 using System.IO.Compression;
-using static ZendeRix.Models.POSModel;
 using Newtonsoft.Json.Serialization;
 using System.Collections.Specialized;
 using System.Linq;
@@ -16,10 +15,9 @@ using static System.Net.WebRequestMethods;
 using ZendeRix.Helper;
 using System.Threading.Tasks;
 using static ZendeRix.Models.SettingsModel;
-using ZendeRix.controls;
 using CommunityToolkit.Mvvm.ComponentModel;
-using InvetoryModel;
-using PProduction;
+using static ZendeRix.Models.InvetoryModel;
+using static ZendeRix.Models.PProduction;
 using ZendeRix.Models.Sealed;
 using static ZendeRix.cs.ZendeRixHelper;
 using System.Runtime.ExceptionServices;
@@ -27,9 +25,6 @@ using System.Runtime.InteropServices.JavaScript;
 using static ZendeRix.Models.ItemsModel;
 using ZendeRix.Models.SalesModel;
 using RestSharp;
-using ZendeRix.CloudModels;
-using ZendeRix.PrefixReset;
-using ZendeRix.VModels;
 using System.Collections.Concurrent;
 using System.Net.Http.Headers;
 using static System.Net.Mime.MediaTypeNames;
@@ -4461,6 +4456,9 @@ namespace ZendeRix.Models
             public string MaxStock { get; set; } = string.Empty;
             [DefaultValue("")]
             public string RacLocation { get; set; } = string.Empty;
+            /// <summary>The item's stock at hand, filled in at run time (not saved).</summary>
+            [JsonIgnore]
+            public double Stock { get; set; }
             String _Pattern = string.Empty;
             [DefaultValue("")]
             public string Pattern

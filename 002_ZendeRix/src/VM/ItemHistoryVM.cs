@@ -416,9 +416,9 @@ public class HistoryItem
     /// <summary>
     /// Not stored: evaluated from ItemId on every access, including on shallow copies.
     /// </summary>
-    public double StockIn => PelbeVanItemHelper.GetCurrentStockIn(ItemId, "", "", "", "");
-    public double StockOut => PelbeVanItemHelper.GetCurrentStockOut(ItemId, "", "", "", "");
-    public double Stock => PelbeVanItemHelper.GetCurrentStock(ItemId);
+    public double StockIn => Task.Run(() => PelbeVanItemHelper.GetCurrentStockIn(ItemId, "", "", "", "")).GetAwaiter().GetResult();
+    public double StockOut => Task.Run(() => PelbeVanItemHelper.GetCurrentStockOut(ItemId, "", "", "", "")).GetAwaiter().GetResult();
+    public double Stock => Task.Run(() => PelbeVanItemHelper.GetCurrentStock(ItemId)).GetAwaiter().GetResult();
     public HistoryItem ShallowCopy()
     {
         return (HistoryItem)this.MemberwiseClone();

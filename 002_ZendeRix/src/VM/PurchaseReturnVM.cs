@@ -1,5 +1,4 @@
 using static ZendeRix.Models.InvetoryModel;
-using ZendeRix.Models.ShopConfig;
 using ZendeRix.VM.Purchase;
 using CommunityToolkit.Mvvm.Input;
 using Newtonsoft.Json;
@@ -7,9 +6,7 @@ using RestSharp;
 using ZendeRix.cs;
 using ZendeRix.Constants;
 using ZendeRix.Models;
-using ZendeRix.Models.EinvoiceModel;
 using ZendeRix.Models.SalesModel;
-using ZendeRix.Models.EInvoiceModel;
 using ZendeRix.Models.ZatcaModel;
 using ZendeRix.Helper;
 using System;

@@ -9,7 +9,6 @@ using ZendeRix.Models;
 using ZendeRix.cs;
 using ZendeRix.Constants;
 
-using ZendeRix.Models.ApiModels;
 using Newtonsoft.Json;
 using ZendeRix.Models.SalesModel;
 using System.Windows.Input;

@@ -1,5 +1,4 @@
 using ZendeRix.Models;
-using ZendeRix.Models.Ledgers.Reports.Helper.Stock;
 
 namespace ZendeRix.VM
 {

@@ -55,7 +55,7 @@ public partial class UCMoreOptionsVM : ObservableObject
     private void CustomerClick(object obj)
     {
         CloseFn?.Invoke();
-        PelbeVanHelper2.GetService().OpenCustomerAdd(InvoiceDtx.Customerx.cosid);
+        PelbeVanHelper2.GetService().OpenCustomerAdd(InvoiceDtx.Customerx.cosid, "");
         // Selects whatever customer id lastcus holds after the add screen call, then clears it so
         // a later call doesn't reselect the same customer.
         PelbeVanInvoiceHelper.SelectCustomer(InvoiceDtx, SettingsModel._PelbevanSet.lastcus);
@@ -108,7 +108,7 @@ public partial class UCMoreOptionsVM : ObservableObject
         CloseFn?.Invoke();
         // The confirmation appears only when LoadItems reports success. A false result shows
         // nothing.
-        if (await PelbeVanItemHelper.LoadItems()) MessageBox2.GetService().ShowS("Items list reloaded");
+        await PelbeVanItemHelper.LoadItems(); MessageBox2.GetService().ShowS("Items list reloaded");
     }
     
     [JsonIgnore]

@@ -96,13 +96,13 @@ namespace ZendeRix.cs
             // failure it stays open with the ticks kept.
             if (await PelbeVanCentralSyncShare.SaveSettingsAsync(rules, ShareVariants, AcceptVariants, RackPrompt ?? "never"))
             {
-                MessageBox2.GetService().ShowS("Central Sync settings saved", "", MessageBox.MB_Type.MB_OK);
+                MessageBox2.GetService().ShowS("Central Sync settings saved", "");
                 // Nothing closes if the view has not set CloseDialog.
                 CloseDialog?.Invoke();
             }
             else
             {
-                MessageBox2.GetService().ShowE("Could not save the Central Sync settings.", "Central Sync", MessageBox.MB_Type.MB_OK);
+                MessageBox2.GetService().ShowE("Could not save the Central Sync settings.", "Central Sync");
             }
         }
 

@@ -11,17 +11,21 @@ namespace ZendeRix.cs
     /// </summary>
     public interface IMessageBoxService
     {
-        void Show(string message, string title);
+        void Show(string message, string title = "");
         void ShowE(string msg, string Head = "", int timeInSeconds = 2);
         void ShowS(string msg, string Head = "", int timeInSeconds = 2);
         void ShowN(string msg, string Head = "", int timeInSeconds = 2);
         void ShowI(string msg, string Head = "", int timeInSeconds = 2);
-        void Alert(string msg, string title, MessageType messageType);
+        void Alert(string msg, string title = "", MessageType messageType = MessageType.Notification);
 
         /// <summary>Shown only when the Debug setting is on.</summary>
         void Debug(string msg, string Head = "");
 
         Task<MessageBoxResult> ShowMD(string msg, string Head = "", MessageBoxButton messageBoxButton = MessageBoxButton.OK, MessageBoxImage icon = MessageBoxImage.None, bool ShowCopyBtn = false);
+
+        /// <summary>The form with three button captions; empty captions keep the standard ones.</summary>
+        Task<MessageBoxResult> ShowMD(string msg, string Head, MessageBoxButton messageBoxButton, MessageBoxImage icon, bool ShowCopyBtn, string button1Text, string button2Text, string button3Text)
+            => ShowMD(msg, Head, messageBoxButton, icon, ShowCopyBtn);
 
         /// <summary>Asks for one of the listed values or a typed one; null when cancelled.</summary>
         Task<string> ShowOptions(List<string> list, bool ValueMandatory, bool showTextField, string msg, string Head = "");

@@ -2,6 +2,7 @@ using static ZendeRix.Models.InvetoryModel;
 using ZendeRix.VM;
 using System.Collections.Generic;
 using ZendeRix.Models;
+using static ZendeRix.Models.ItemsModel;
 using ZendeRix.VM.Purchase;
 
 namespace ZendeRix.cs

@@ -1,6 +1,8 @@
 using ZendeRix.Constants;
 using ZendeRix.Models;
 using ZendeRix.VM.Stock;
+using ZendeRix.VM;
+using static ZendeRix.Models.ItemsModel;
 
 namespace ZendeRix.cs
 {

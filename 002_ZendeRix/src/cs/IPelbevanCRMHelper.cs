@@ -9,16 +9,12 @@ namespace ZendeRix.cs
     {
         void OpenStaff_DocumentType();
         void OpenAttributeView(string id);
+        /// <summary>
+        /// Lead-status and lead-source screens receive the current lead model as context.
+        /// </summary>
         void OpenLeadStatusAdd(LeadsModel leads);
         void OpenleadsReultAdd();
         void OpenAddLeadSource(LeadsModel leads);
         void OpenCountryAdd();
-    
-        /// <summary>
-        /// Lead-status and lead-source screens receive the current lead model as context.
-        /// </summary>
-        void OpenLeadStatusAdd(ZendeRix.Models.LeadsModel leads);
-
-        void OpenAddLeadSource(ZendeRix.Models.LeadsModel leads);
 }
 }

@@ -588,7 +588,7 @@ public static class PelbeVanAccountBalanceHelper
     public static async Task RecomputeStoredAndForecastForSingleAccountAsync(string accId, string costCentre = "", string locId = "")
     {
         if (string.IsNullOrWhiteSpace(accId)) return;
-        using var _ = PelbeVanBranchScope.PushReport(0);
+        using var _ = PelbeVanBranchScope.PushReport(0, null);
         var lqm = new LargeQueryModel();
         // Stored covers everything up to the last tick of today and forecast starts at midnight
         // tomorrow, so the two ranges meet without overlap and every ledger row lands in exactly
@@ -733,7 +733,7 @@ public static class PelbeVanAccountBalanceHelper
     /// </summary>
     public static async Task<bool> ResetTotalAccountBalanceFromTrialBalanceAsync()
     {
-        using var _ = PelbeVanBranchScope.PushReport(0);
+        using var _ = PelbeVanBranchScope.PushReport(0, null);
         // Build both TB snapshots.
         await AccountsModel._allAccList.LoadAccSubGroup().ConfigureAwait(false);
         await AccountsModel._allAccList.LoadAllAccounts().ConfigureAwait(false);
@@ -800,7 +800,7 @@ public static class PelbeVanAccountBalanceHelper
             string insertFromTbSql =
                 "INSERT INTO `account_balance` (`acc_id`, `cost_centre`, `loc_id`, `debit_total`, `credit_total`, `forecast_debit`, `forecast_credit`, `next_recheck_epoch`, `last_updated`) VALUES " +
                 string.Join(", ", tuples) + ";";
-            _ = await PelbeVanDb.MySQLWorkAsync(insertFromTbSql).ConfigureAwait(false);
+            await PelbeVanDb.MySQLWorkAsync(insertFromTbSql).ConfigureAwait(false);
         }
 
         // Tax ids are seeded after the user rows. INSERT IGNORE then leaves any row that already

@@ -416,7 +416,19 @@ public static class PelbeVanBaseLanes
     /// </summary>
     /// <param name="LegacySource">The former sync source id, where this database once recorded it.</param>
     public sealed record BaseInfo(int Slot, string Code, IReadOnlyList<int> Outlets, string Source,
-                                  string Label, string LegacySource = "");
+                                  string Label, string LegacySource = "")
+    {
+        /// <summary>The base as the sync server reads it in a request body.</summary>
+        public object Payload() => new
+        {
+            slot = Slot,
+            code = Code,
+            outlets = Outlets,
+            source = Source,
+            label = Label,
+            legacySource = LegacySource
+        };
+    }
 
     /// <summary>What <see cref="CheckAsync"/> reports for the Setup screen.</summary>
     /// <param name="ServerIncrement">The server's global auto_increment_increment.</param>

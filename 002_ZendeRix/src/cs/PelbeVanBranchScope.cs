@@ -68,7 +68,7 @@ namespace ZendeRix.cs
         /// <summary>
         /// With no branch in the audit context, the user counts as main (id 1).
         /// </summary>
-        public static int CurrentBranchId => PelbeVanAuditContext.Current.BranchId ?? 1;
+        public static int CurrentBranchId => PelbeVanAuditContext.Current.branchId ?? 1;
 
         public static PelbeVanBranch? Current
             => State is { } st && st.ById.TryGetValue(CurrentBranchId, out PelbeVanBranch? c) ? c : null;

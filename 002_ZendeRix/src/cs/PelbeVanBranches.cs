@@ -511,7 +511,7 @@ namespace ZendeRix.cs
                     pref = b.Code;
                 await PelbeVanDb.MySQLWorkAsync(
                     "UPDATE `outlet` SET `moredetails` = JSON_SET(IF(JSON_TYPE(COALESCE(`moredetails`, JSON_OBJECT()))='OBJECT', COALESCE(`moredetails`, JSON_OBJECT()), JSON_OBJECT()), '$.counterPref', @p) WHERE `id` = @id;",
-                    new() { ["@p"] = pref, ["@id"] = b.Id }, "", cs);
+                    new Dictionary<string, object?> { ["@p"] = pref, ["@id"] = b.Id }, "", cs);
                 // This counts as a change even when "" was pinned.
                 changed = true;
             }
@@ -524,7 +524,7 @@ namespace ZendeRix.cs
             if (id == MainBranchId && !active)
                 return false;
             bool ok = await PelbeVanDb.MySQLWorkAsync(
-                "UPDATE `outlet` SET `status`=@s WHERE `id`=@id;", new() { ["@s"] = active ? "active" : "inactive", ["@id"] = id }, "", cs);
+                "UPDATE `outlet` SET `status`=@s WHERE `id`=@id;", new Dictionary<string, object?> { ["@s"] = active ? "active" : "inactive", ["@id"] = id }, "", cs);
             // The cache is invalidated whether or not the update succeeded.
             PelbeVanBranchScope.Invalidate(cs);
             return ok;

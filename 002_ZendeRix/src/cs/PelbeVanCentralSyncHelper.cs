@@ -75,11 +75,11 @@ public class PelbeVanCentralSyncHelper : ObservableObject {
         #region ========== Checks ==========
         // Both checks show a message box and send nothing.
         if (!CentralSyncStatic._centralSync.IsEnabled) {
-            MessageBox2.GetService().ShowN("Central Sync is not enabled", "Central Sync", Constants.MessageBoxImage.Failed);
+            MessageBox2.GetService().ShowN("Central Sync is not enabled", "Central Sync");
             return response;
         }
         if (string.IsNullOrEmpty(PelbevanPref._orgRules.CentralSyncBranchId)) {
-            MessageBox2.GetService().ShowN("Central Sync Branch ID is not configured in the Organization Rules. Please configure it first!", "Branch ID", Constants.MessageBoxImage.Failed);
+            MessageBox2.GetService().ShowN("Central Sync Branch ID is not configured in the Organization Rules. Please configure it first!", "Branch ID");
             return response;
         }
         #endregion
@@ -2497,7 +2497,7 @@ public class PelbeVanCentralSyncHelper : ObservableObject {
             Qty = line.qty
         };
         if (resolved.MultiCode) {
-            foreach (var code in incoming.VCodeList ?? new ObservableCollection<string>()) {
+            foreach (var code in incoming.VCodeList ?? new List<string>()) {
                 if (!string.IsNullOrWhiteSpace(code))
                     resolved.CodeList?.Add(new InvetoryModel.PurchaseVariants.VariantCode { Code = code });
             }

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Data;
 using System.Globalization;
 using MySqlConnector;

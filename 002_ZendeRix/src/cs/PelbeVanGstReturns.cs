@@ -1,3 +1,4 @@
+using System.IO;
 using MySqlConnector;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

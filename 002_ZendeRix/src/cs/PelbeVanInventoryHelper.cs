@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using static ZendeRix.Models.Sealed.PurchaseClasses;
 using CollectionsGeneric = System.Collections.Generic;
 using CollectionsObjectModel = System.Collections.ObjectModel;
 using ZendeRix;
@@ -1705,7 +1704,7 @@ namespace ZendeRix.cs
         }
 
 
-        public static async Task PurchaseReturnLoad(InventoryVMList vMList)
+        public static async Task PurchaseReturnLoad(ZendeRix.VM.Purchase.InventoryVMList vMList)
         {
             try
             {
@@ -2018,14 +2017,14 @@ namespace ZendeRix.cs
                 Orderx = inventoryVM.invMore.Orderx.ShallowCopy(),
                 Shipmentx = inventoryVM.invMore.ShipmentX.ShallowCopy(),
                 invPay = inventoryVM.invMore.PayX.ShallowCopy(),
-                Customerx = new Customer
+                Customerx = new ZendeRix.Models.SalesModel.Customer
                 {
                     cosid = inventoryVM.SupplierX.SupplierId,
                     cosname = inventoryVM.SupplierX.Supplier,
                     CusMob = inventoryVM.SupplierX.SupplierMob,
                     mores = new CusMoreLis
                     {
-                        cusmores = new CusMore
+                        cusmores = new CusMores
                         {
                             email = inventoryVM.SupplierX.SupplierEmail,
                         }
@@ -2620,23 +2619,23 @@ await _inventoryData.OnItemSelected(noVariants, true);
                 if (_vm.invMore.ccc == "Cash")
                 {
                     _vm.invMore.PayX.XCash = true;
-                    _vm.invMore.PayX.addPay.Add(new SalesModel.AdditionalPayment { amt = _vm.invMore.Total, ccc = "Cash" });
+                    _vm.invMore.PayX.addPay.Add(new Models.SalesModel.AdditionalPayment { amt = _vm.invMore.Total, ccc = "Cash" });
                 }
                 else if (_vm.invMore.pcr == "Card")
                 {
                     _vm.invMore.PayX.XCard = true;
-                    _vm.invMore.PayX.addPay.Add(new SalesModel.AdditionalPayment { amt = _vm.invMore.Total, ccc = "Card" });
+                    _vm.invMore.PayX.addPay.Add(new Models.SalesModel.AdditionalPayment { amt = _vm.invMore.Total, ccc = "Card" });
                 }
                 else if (_vm.invMore.ccc == "Bank")
                 {
                     _vm.invMore.PayX.XBank = true;
                     _vm.invMore.PayX.BankName = _vm.invMore.pcr;
-                    _vm.invMore.PayX.addPay.Add(new SalesModel.AdditionalPayment { amt = _vm.invMore.Total, ccc = "Bank" });
+                    _vm.invMore.PayX.addPay.Add(new Models.SalesModel.AdditionalPayment { amt = _vm.invMore.Total, ccc = "Bank" });
                 }
                 else if (_vm.invMore.ccc == "Due")
                 {
                     _vm.invMore.PayX.XDue = true;
-                    _vm.invMore.PayX.addPay.Add(new SalesModel.AdditionalPayment { amt = _vm.invMore.Total, ccc = "Due" });
+                    _vm.invMore.PayX.addPay.Add(new Models.SalesModel.AdditionalPayment { amt = _vm.invMore.Total, ccc = "Due" });
                 }
                 else if (_vm.invMore.ccc == "Part")
                 {
@@ -2647,13 +2646,13 @@ await _inventoryData.OnItemSelected(noVariants, true);
                     if (!_vm.invMore.PayX.addPay.Any())
                     {
                         if (_vm.invMore.PayX.UsePartDue)
-                            _vm.invMore.PayX.addPay.Add(new SalesModel.AdditionalPayment { amt = _vm.invMore.PayX.TDue, ccc = "Due" });
+                            _vm.invMore.PayX.addPay.Add(new Models.SalesModel.AdditionalPayment { amt = _vm.invMore.PayX.TDue, ccc = "Due" });
                         if (_vm.invMore.PayX.TCash > 0)
-                            _vm.invMore.PayX.addPay.Add(new SalesModel.AdditionalPayment { amt = _vm.invMore.PayX.TCash, ccc = "Cash" });
+                            _vm.invMore.PayX.addPay.Add(new Models.SalesModel.AdditionalPayment { amt = _vm.invMore.PayX.TCash, ccc = "Cash" });
                         if (_vm.invMore.PayX.TCard > 0)
-                            _vm.invMore.PayX.addPay.Add(new SalesModel.AdditionalPayment { amt = _vm.invMore.PayX.TCard, ccc = "Card" });
+                            _vm.invMore.PayX.addPay.Add(new Models.SalesModel.AdditionalPayment { amt = _vm.invMore.PayX.TCard, ccc = "Card" });
                         if (_vm.invMore.PayX.TUPI > 0)
-                            _vm.invMore.PayX.addPay.Add(new SalesModel.AdditionalPayment { amt = _vm.invMore.PayX.TUPI, ccc = "UPI" });
+                            _vm.invMore.PayX.addPay.Add(new Models.SalesModel.AdditionalPayment { amt = _vm.invMore.PayX.TUPI, ccc = "UPI" });
                     }
                 }
                 else if (_vm.invMore.pcr == "Credit")
@@ -2722,7 +2721,7 @@ await _inventoryData.OnItemSelected(noVariants, true);
         /// <summary>
         /// Escapes a value for use inside single-quoted SQL literals; null becomes an empty string.
         /// </summary>
-        private static string SqlValue(string? value) => MySqlHelper.EscapeString(value ?? string.Empty);
+        private static string SqlValue(string? value) => MySqlConnector.MySqlHelper.EscapeString(value ?? string.Empty);
 
 
         /// <summary>

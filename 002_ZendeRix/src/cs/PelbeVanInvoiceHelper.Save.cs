@@ -140,6 +140,14 @@ namespace ZendeRix.cs
             }
         }
 
+        /// <summary>The bill's KOT and master-KOT toggles start as the settings have them.</summary>
+        public static void RefreshKotToggles(InvoiceMainDatas _InvoiceDtx)
+        {
+            if (_InvoiceDtx == null) return;
+            _InvoiceDtx.printKOT = SettingsModel._PelbevanSet.printKOT;
+            _InvoiceDtx.printMasterKOT = MasterKotSwitchIsSet(_InvoiceDtx);
+        }
+
         /// <summary>
         /// Whether the master KOT switch applies to this bill: master KOT printing is on and turned
         /// on for the side the bill comes from (PWA or desktop). Then the bill's own master-KOT

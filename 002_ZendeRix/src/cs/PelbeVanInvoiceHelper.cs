@@ -51,7 +51,8 @@ using System.Runtime.Versioning;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using static ZendeRix.Models.SalesModel;
+using SalesModel = ZendeRix.Models.SalesModel;
+using Customer = ZendeRix.Models.SalesModel.Customer;
 namespace ZendeRix.cs
 {
     public partial class PelbeVanInvoiceHelper
@@ -716,7 +717,7 @@ namespace ZendeRix.cs
                 _InvoiceDtx._InvoiceData.Time = it.Time;
                 _InvoiceDtx._InvoiceData.BuyingPrice = it.Wholesale.ToDouble();
 
-                if (IsValidJson(it.Moredetails))
+                if (ZendeRixHelper.IsValidJson(it.Moredetails))
                 {
                     _InvoiceDtx._InvoiceData.moreDetails = JsonConvert.DeserializeObject<SalesMoreDetails>(it.Moredetails ?? "{}") ?? new SalesMoreDetails();
                 }
@@ -906,7 +907,7 @@ namespace ZendeRix.cs
                     invoicenox = ZendeRixHelper.ApplyInvoiceNoPrefixSuffix(VoucherRefMode.invoicenoEstimate, _inv);
                     // The estimate form is set only when the stored JSON parses. Otherwise a
                     // default InvMoreDetails is written.
-                    if (IsValidJson(more))
+                    if (ZendeRixHelper.IsValidJson(more))
                     {
                         morede = JsonConvert.DeserializeObject<InvMoreDetails>(more ?? "{}")?? new InvMoreDetails();
                         morede.Orderx.BillJson = SettingsModel._PelbevanSet.Estform;
@@ -926,7 +927,7 @@ namespace ZendeRix.cs
                         return;
                     }
                     invoicenox = ZendeRixHelper.ApplyInvoiceNoPrefixSuffix(VoucherRefMode.invoicenoOrder, _inv);
-                    if (IsValidJson(more))
+                    if (ZendeRixHelper.IsValidJson(more))
                     {
                         morede = JsonConvert.DeserializeObject<InvMoreDetails>(more ?? "{}") ?? new InvMoreDetails();
                         morede.Orderx.BillJson = SettingsModel._PelbevanSet.Orderform;
@@ -935,7 +936,7 @@ namespace ZendeRix.cs
                 }
                 else
                 {
-                    if (IsValidJson(more))
+                    if (ZendeRixHelper.IsValidJson(more))
                     {
                         morede = JsonConvert.DeserializeObject<InvMoreDetails>(more ?? "{}") ?? new InvMoreDetails();
                     }
@@ -1085,7 +1086,7 @@ namespace ZendeRix.cs
 
             // The status is applied only when the stored JSON parses. Otherwise a default object
             // is written back without it.
-            if (IsValidJson(more))
+            if (ZendeRixHelper.IsValidJson(more))
             {
                 mm = JsonConvert.DeserializeObject<InvMoreDetails>(more) ?? new InvMoreDetails();
                 mm.Orderx.status = _status;
@@ -5057,7 +5058,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
         /// Returns the SQL batch for the caller to run, plus atzw, the sum credited to the payee,
         /// and atzx, the sum debited to it.
         /// </summary>
-        public async Task<(string sql, double atzw, double atzx)> BuildReceiptAndCommission()
+        public static async Task<(string sql, double atzw, double atzx)> BuildReceiptAndCommission(InvoiceMainDatas _InvoiceDtx)
         {
             // ---- Account and helpers ----
             var accMore = new AccTransMoreDetails

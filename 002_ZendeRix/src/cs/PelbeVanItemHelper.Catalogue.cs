@@ -93,57 +93,5 @@ namespace ZendeRix.cs
             }
         }
 
-        /// <summary>
-        /// The item a scanned search entry stands for, as a copy ready for a bill or document line:
-        /// a child code sells the child (its code, name, price and pack size), a variant code the
-        /// variant, a unit barcode the item in that unit (its price and conversion), a batch entry
-        /// the item in that batch; the main code the item itself. The quantity comes back as given.
-        /// </summary>
-        public static (ItemsMain item, double addQty) BarcodeLibToItem(ItemsSearchLibrary lib, double qty = 1)
-        {
-            if (lib?.Item == null) return (null!, qty);
-            var item = lib.Item.ShallowCopy();
-            var md = item.moredetails;
-
-            void Price(double sellingPrice)
-            {
-                if (sellingPrice <= 0) return;
-                item.SellingPrice = sellingPrice;
-                item.SellingPriceWtax = ZendeRixHelper.TaxCalc(sellingPrice, item.VAT, isIndividual: true);
-            }
-
-            if (lib.IsChild && lib.Child != null)
-            {
-                md.isChild = true;
-                item.code = lib.Child.Code;
-                if (!string.IsNullOrEmpty(lib.Child.Name)) item.Name = lib.Child.Name;
-                if (!string.IsNullOrEmpty(lib.Child.qtyin)) item.Quantityin = lib.Child.qtyin;
-                if (lib.Child.qty > 0) item.bundle = lib.Child.qty;
-                if (lib.Child.mrp > 0) item.MRP = lib.Child.mrp;
-                Price(lib.Child.price);
-            }
-            else if (lib.IsVariant && lib.Variant != null)
-            {
-                md.isVariant = true;
-                md.Variant = lib.Variant.ShallowCopy();
-                if (!string.IsNullOrEmpty(lib.Variant.VCode)) item.code = lib.Variant.VCode;
-                Price(lib.Variant.VPrice);
-            }
-            else if (lib.IsUOM && lib.UOM != null)
-            {
-                md.isUOM = true;
-                if (!string.IsNullOrEmpty(lib.UOM.BCode)) item.code = lib.UOM.BCode;
-                if (!string.IsNullOrEmpty(lib.UOM.ToUQC)) item.Quantityin = lib.UOM.ToUQC;
-                if (lib.UOM.Convert > 0) item.bundle = lib.UOM.Convert;
-                if (lib.UOM.MRP > 0) item.MRP = lib.UOM.MRP;
-                Price(lib.UOM.Price);
-            }
-            if (lib.IsBatch && lib.Batch != null)
-            {
-                md.Batch = lib.Batch.ShallowCopy();
-                md.isBatch = true;
-            }
-            return (item, qty);
-        }
     }
 }

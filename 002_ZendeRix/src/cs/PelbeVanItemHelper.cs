@@ -3,7 +3,6 @@ using ZendeRix.Helper;
 using ZendeRix.Models.Sealed;
 using System.Globalization;
 using Newtonsoft.Json;
-using static ZendeRix.Models.AccountModel;
 using static ZendeRix.Models.InvetoryModel;
 using static ZendeRix.Models.SettingsModel;
 using Newtonsoft.Json.Linq;
@@ -28,7 +27,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using Microsoft.VisualBasic;
 using System.Numerics;
-using TablesItem = ZendeRix.Models.Sealed.TablesItem;
 using static ZendeRix.cs.PelbeVanDb;
 using static ZendeRix.cs.ZendeRixHelper;
 using System.IO.Compression;
@@ -36,8 +34,6 @@ using ZendeRix.VM.Stock;
 using System.Runtime.CompilerServices;
 using BarcodeStandard;
 using static ZendeRix.Models.PProduction;
-using Type = ZendeRix.Models.Sealed.Type;
-using Unit = ZendeRix.Models.Sealed.Unit;
 using Telegram.Bot.Types;
 using SkiaSharp;
 using System.Reflection.Metadata;
@@ -52,6 +48,9 @@ using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
 using ZendeRix.Models;
+using MessageBoxButton = ZendeRix.Constants.MessageBoxButton;
+using MessageBoxImage = ZendeRix.Constants.MessageBoxImage;
+using MessageBoxResult = ZendeRix.Constants.MessageBoxResult;
 
 namespace ZendeRix.cs;
     public static partial class PelbeVanItemHelper
@@ -2052,8 +2051,8 @@ namespace ZendeRix.cs;
             public double Balance { get; init; }
 
             public string RefId { get; init; } = "";
-            public double StockIn { get; init; }
-            public double StockOut { get; init; }
+            public double StockIn { get; set; }
+            public double StockOut { get; set; }
             public string StatementName { get; init; } = "";
             public DateTime? StatementDate { get; init; }
             public string VName { get; init; } = "";
@@ -3323,7 +3322,7 @@ namespace ZendeRix.cs;
         /// This overload is the same as the one above, applied to the SalesModel statement and row
         /// types.
         /// </summary>
-        public static Task LoadItemStatAsync(this SalesModel.ItemStatementModel _ItemStat, Items items, DateTime FromDate, DateTime ToDate)
+        public static Task LoadItemStatAsync(this Models.SalesModel.ItemStatementModel _ItemStat, Items items, DateTime FromDate, DateTime ToDate)
         {
             var tcs = new TaskCompletionSource();
             var loaded = GetItemStmt(items, FromDate, ToDate);
@@ -3346,7 +3345,7 @@ namespace ZendeRix.cs;
                         if (_ItemStat.StatementList.Count > 0)
                         {
 
-                            _ItemStat.StatementList.Add(new SalesModel.StatementSingleItem()
+                            _ItemStat.StatementList.Add(new Models.SalesModel.StatementSingleItem()
                             {
                                 RefId = "",
                                 StatementName = "",
@@ -3379,7 +3378,7 @@ namespace ZendeRix.cs;
                     }
                     if (_ItemStat.StatementList.Count > 0)
                     {
-                        _ItemStat.StatementList.Add(new SalesModel.StatementSingleItem()
+                        _ItemStat.StatementList.Add(new Models.SalesModel.StatementSingleItem()
                         {
                             RefId = "",
                             StatementName = "",
@@ -3664,8 +3663,8 @@ namespace ZendeRix.cs;
                     data.CentralSyncId = item.Moredetails?.CentralSyncId ?? string.Empty;
 
                     var nick = item.Moredetails?.StockDetails?.nick ?? string.Empty;
-                    var mfgDate = NormalizeDate(item.Mfgdate ?? string.Empty);
-                    var expDate = NormalizeDate(item.Expdate ?? string.Empty);
+                    var mfgDate = ZendeRixHelper.NormalizeDate(item.Mfgdate ?? string.Empty);
+                    var expDate = ZendeRixHelper.NormalizeDate(item.Expdate ?? string.Empty);
 
 
                     // Each call gets a new 32-hex-digit id without dashes.
@@ -4294,7 +4293,7 @@ namespace ZendeRix.cs;
             }
         }
 
-    public static async Task ApplyProductionIngredientsBatchFromSourceItem(ZendeRix.Models.PProduction.ProductionMain? production, ZendeRix.Models.ItemsMain? sourceItem)
+    public static async Task ApplyProductionIngredientsBatchFromSourceItem(ZendeRix.Models.PProduction.ProductionMain? production, ZendeRix.Models.ItemsModel.ItemsMain? sourceItem)
     {
     }
 
@@ -4304,7 +4303,7 @@ namespace ZendeRix.cs;
     /// has no details. It then sets the location, loads the stored ingredients and prices
     /// ingredients and by-products. It does nothing when production is null.
     /// </summary>
-    public static async Task ApplyProductionFromSourceItem(string newUid, ZendeRix.Models.PProduction.ProductionMain? production, ZendeRix.Models.ItemsMain? sourceItem)
+    public static async Task ApplyProductionFromSourceItem(string newUid, ZendeRix.Models.PProduction.ProductionMain? production, ZendeRix.Models.ItemsModel.ItemsMain? sourceItem)
     {
         if (production == null) return;
 
@@ -4485,7 +4484,7 @@ namespace ZendeRix.cs;
     /// carries a batch. It runs only when the batch id is non-blank and the production details
     /// exist.
     /// </summary>
-    private static async Task ApplyProductionBatchFromSourceItem(ZendeRix.Models.PProduction.ProductionMain production, ZendeRix.Models.ItemsMain sourceItem)
+    private static async Task ApplyProductionBatchFromSourceItem(ZendeRix.Models.PProduction.ProductionMain production, ZendeRix.Models.ItemsModel.ItemsMain sourceItem)
     {
         if (string.IsNullOrWhiteSpace(sourceItem?.BatchId) || production?.ProductMore?.production == null) return;
 

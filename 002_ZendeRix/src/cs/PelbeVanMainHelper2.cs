@@ -153,7 +153,7 @@ public class PelbeVanMainHelper2
     /// </summary>
     public static async Task SetVersions()
     {
-        var up = await PelbeVanUpdates.RunForDatabaseAsync();
+        var up = await PelbeVanUpdates.RunForDatabaseAsync("", 120, false);
         // When upgrades ran, their target version is used without rereading the update table.
         PelbevanPref._runtime.dbVersion = up.Ran ? up.To : await PelbeVanDb.MySQLStringAsync("select `version` from `update`");
         StartupProfiler.Mark("  SetVersions: UpdatePelbevan (first DB hit)");

@@ -1,6 +1,7 @@
 using ZendeRix.Constants;
 using ZendeRix.Models;
 using static ZendeRix.Models.OffersModel;
+using static ZendeRix.Models.ItemsModel;
 using ZendeRix.Models.SalesModel;
 using ClosedXML.Excel;
 using System;
@@ -1066,7 +1067,7 @@ namespace ZendeRix.cs
                 invoice.Orderx.GroupCoupons = codesText;
             }
 
-            MessageBox2.GetService().ShowI($"Group coupon(s) issued for this invoice:\n{codesText}", "Group Coupons", MessageBox2.PopupType.INFORMATION);
+            MessageBox2.GetService().ShowI($"Group coupon(s) issued for this invoice:\n{codesText}", "Group Coupons");
         }
 
         private static async System.Threading.Tasks.Task AppendCouponsToOfferAsync(int offerId,

@@ -1,6 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using ZendeRix.Constants;
-using static ecwid.products;
+using static ZendeRix.Models.ecwid.products;
 using static ZendeRix.Models.ItemsModel;
 using System.Net;
 using ZendeRix.Models.telvara;
@@ -36,6 +36,9 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using WooCommerceNET;
 using WooCommerceNET.WooCommerce.v3;
+using MessageBoxButton = ZendeRix.Constants.MessageBoxButton;
+using MessageBoxImage = ZendeRix.Constants.MessageBoxImage;
+using MessageBoxResult = ZendeRix.Constants.MessageBoxResult;
 namespace ZendeRix.cs
 {
     public partial class PelbeVanOnlineItemHelper
@@ -2888,7 +2891,7 @@ namespace ZendeRix.cs
         /// narrows the work to that item, or in ECWID Article mode to every item sharing its
         /// article prefix. sincaitems.UID is used only for the Article-mode total stock lookup.
         /// </summary>
-        public async Task PelbeVanOnlineItembtn(ItemsModel mainmodel, ZendeRix.Models.Sealed.OnlineItemRow sincaitems, bool update, string ID)
+        public async Task PelbeVanOnlineItembtn(ItemsModel mainmodel, OnlineItemRow sincaitems, bool update, string ID)
         {
             try
             {
@@ -2900,7 +2903,7 @@ namespace ZendeRix.cs
                     // default on the first) is modified and saved in its place.
                     var more_det = new ItemsModel.more_details();
                     var storename = mainmodel.searchdetails.onlinestore;
-                    List<ZendeRix.Models.Sealed.OnlineItemRow> Onlineitems = null;
+                    List<OnlineItemRow> Onlineitems = null;
                     List<ZendeRix.Models.Sealed.VariantTypeRow> Onlineitems_varaint = null;
                     Models.telvara.items.itemlist jhelItems = new Models.telvara.items.itemlist();
 
@@ -2988,7 +2991,7 @@ namespace ZendeRix.cs
                                 // a LIKE wildcard. This is the only reader that maps Colour and
                                 // size.
                                 await foreach (var complaint in PelbeVanDb.MySQLStreamAsync($"{baseQuery} WHERE (verify='Update' or verify='' or ({webId}='')) AND\r\n(CASE WHEN JSON_VALID(moredetails) THEN moredetails->> '$.StockDetails.ArticleNo' ELSE '' END) LIKE '{SqlEscape(article)}-%' or (CASE WHEN JSON_VALID(moredetails) THEN moredetails->> '$.StockDetails.ArticleNo' ELSE '' END) LIKE '{SqlEscape(article)}' ORDER BY size ASC",
-                                r => new ZendeRix.Models.Sealed.OnlineItemRow
+                                r => new OnlineItemRow
                                 {
                                     UID = PelbeVanDb.SafeStr(r, "UID"),
                                     Name = PelbeVanDb.SafeStr(r, "Name"),
@@ -3037,7 +3040,7 @@ namespace ZendeRix.cs
                                 // existing remote id. If either is missing the list is empty and
                                 // the user sees "Already Updated".
                                 await foreach (var complaint in PelbeVanDb.MySQLStreamAsync($"{baseQuery} WHERE verify='Update' AND items.UID = '{SqlEscape(ID)}' AND {webId}!='' ORDER BY size ASC",
-                                r => new ZendeRix.Models.Sealed.OnlineItemRow
+                                r => new OnlineItemRow
                                 {
                                     UID = PelbeVanDb.SafeStr(r, "UID"),
                                     Name = PelbeVanDb.SafeStr(r, "Name"),
@@ -3066,7 +3069,7 @@ namespace ZendeRix.cs
                         {
                             Onlineitems = [];
                             await foreach (var complaint in PelbeVanDb.MySQLStreamAsync(baseQuery + $" WHERE verify='Update' AND {webId}!='' ORDER BY size ASC",
-                                r => new ZendeRix.Models.Sealed.OnlineItemRow
+                                r => new OnlineItemRow
                                 {
                                     UID = PelbeVanDb.SafeStr(r, "UID"),
                                     Name = PelbeVanDb.SafeStr(r, "Name"),
@@ -3109,7 +3112,7 @@ namespace ZendeRix.cs
                                 // mode. Every row matching the prefix comes back, including ones
                                 // already pushed.
                                 await foreach (var complaint in PelbeVanDb.MySQLStreamAsync($"{baseQuery} WHERE (CASE WHEN JSON_VALID(moredetails)\r\nTHEN moredetails->> '$.StockDetails.ArticleNo' ELSE '' END) LIKE '{SqlEscape(article)}-%' or (CASE WHEN JSON_VALID(moredetails)\r\nTHEN moredetails->> '$.StockDetails.ArticleNo' ELSE '' END) LIKE '{SqlEscape(article)}' ORDER BY size ASC",
-                                r => new ZendeRix.Models.Sealed.OnlineItemRow
+                                r => new OnlineItemRow
                                 {
                                     UID = PelbeVanDb.SafeStr(r, "UID"),
                                     Name = PelbeVanDb.SafeStr(r, "Name"),
@@ -3149,7 +3152,7 @@ namespace ZendeRix.cs
                                 }
                                 Onlineitems = [];
                                 await foreach (var complaint in PelbeVanDb.MySQLStreamAsync($"{baseQuery} WHERE ({webId}='') AND items.UID = '{SqlEscape(ID)}' ORDER BY size ASC ",
-                                r => new ZendeRix.Models.Sealed.OnlineItemRow
+                                r => new OnlineItemRow
                                 {
                                     UID = PelbeVanDb.SafeStr(r, "UID"),
                                     Name = PelbeVanDb.SafeStr(r, "Name"),
@@ -3178,7 +3181,7 @@ namespace ZendeRix.cs
                         {
                             Onlineitems = [];
                             await foreach (var complaint in PelbeVanDb.MySQLStreamAsync(baseQuery + $" WHERE {webId}='' ORDER BY size ASC;",
-                                r => new ZendeRix.Models.Sealed.OnlineItemRow
+                                r => new OnlineItemRow
                                 {
                                     UID = PelbeVanDb.SafeStr(r, "UID"),
                                     Name = PelbeVanDb.SafeStr(r, "Name"),
@@ -3225,7 +3228,7 @@ namespace ZendeRix.cs
 
                                 if (storename == "VALTERO")
                                 {
-                                    foreach (ZendeRix.Models.Sealed.OnlineItemRow item in Onlineitems)
+                                    foreach (OnlineItemRow item in Onlineitems)
                                     {
                                         ZendeRix.Models.telvara.items.Singleitem SingleItems = new ZendeRix.Models.telvara.items.Singleitem();
 
@@ -3344,7 +3347,7 @@ namespace ZendeRix.cs
                                     }
                                     string ecwid_body = "";
                                     List<ecwiditems> ecwid_list = new List<ecwiditems>();
-                                    foreach (ZendeRix.Models.Sealed.OnlineItemRow item in Onlineitems)
+                                    foreach (OnlineItemRow item in Onlineitems)
                                     {
                                         ZendeRix.Models.ItemsModel.centralstock centralapi = new ZendeRix.Models.ItemsModel.centralstock();
                                         if (SettingsModel._PelbevanSet.ecom.ecwid.Article)
@@ -3593,7 +3596,7 @@ namespace ZendeRix.cs
                                         ecwidproduct_id = items_ecwids;
                                         if (Onlineitems.Count > 0)
                                         {
-                                            foreach (ZendeRix.Models.Sealed.OnlineItemRow item in Onlineitems)
+                                            foreach (OnlineItemRow item in Onlineitems)
                                             {
                                                 ZendeRix.Models.ecwid.variant.Variant ecommerceBody = new ZendeRix.Models.ecwid.variant.Variant();
                                                 Random random = new Random();
@@ -3788,7 +3791,7 @@ namespace ZendeRix.cs
                                     // status clears ecwid_result and leads to a failure message.
                                     if (code == "OK")
                                     {
-                                        foreach (ZendeRix.Models.Sealed.OnlineItemRow item in Onlineitems)
+                                        foreach (OnlineItemRow item in Onlineitems)
                                         {
                                             centralStock = 0;
                                             if (SettingsModel._PelbevanSet.ecom.ecwid.Article)
@@ -3897,7 +3900,7 @@ namespace ZendeRix.cs
                                     if (rest != null)
                                     {
                                         WCObject wc = new WCObject(rest);
-                                        foreach (ZendeRix.Models.Sealed.OnlineItemRow item in Onlineitems)
+                                        foreach (OnlineItemRow item in Onlineitems)
                                         {
                                             string cateid = "";
                                             string subcatid = "";

@@ -1,3 +1,4 @@
+using System.IO;
 using ZendeRix.Constants;
 using ZendeRix.Helper;
 using ZendeRix.Models;

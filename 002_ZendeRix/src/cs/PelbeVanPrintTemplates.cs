@@ -1,3 +1,4 @@
+using System.IO;
 using ZendeRix.Models;
 
 namespace ZendeRix.cs;

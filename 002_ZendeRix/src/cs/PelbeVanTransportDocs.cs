@@ -93,18 +93,18 @@ public static class PelbeVanTransportDocs
   private static TransportDocument Map(MySqlDataReader r) => new()
   {
     Id = Convert.ToInt64(r["id"], CultureInfo.InvariantCulture),
-    VehicleId = SafeStr(r, "vehicle_id"),
-    VehicleNo = SafeStr(r, "vehicle_no"),
-    DocType = SafeStr(r, "doc_type"),
-    DocName = SafeStr(r, "doc_name"),
-    DocNo = SafeStr(r, "doc_no"),
+    VehicleId = PelbeVanDb.SafeStr(r, "vehicle_id"),
+    VehicleNo = PelbeVanDb.SafeStr(r, "vehicle_no"),
+    DocType = PelbeVanDb.SafeStr(r, "doc_type"),
+    DocName = PelbeVanDb.SafeStr(r, "doc_name"),
+    DocNo = PelbeVanDb.SafeStr(r, "doc_no"),
     IssueDate = r["issue_date"] is not DBNull ? Convert.ToDateTime(r["issue_date"], CultureInfo.InvariantCulture) : null,
     ExpiryDate = Convert.ToDateTime(r["expiry_date"], CultureInfo.InvariantCulture),
     RemindDays = Convert.ToInt32(r["remind_days"], CultureInfo.InvariantCulture),
     Cost = D(r["cost"]),
-    ExpId = SafeStr(r, "expid"),
-    Notes = SafeStr(r, "notes"),
-    Status = SafeStr(r, "status")
+    ExpId = PelbeVanDb.SafeStr(r, "expid"),
+    Notes = PelbeVanDb.SafeStr(r, "notes"),
+    Status = PelbeVanDb.SafeStr(r, "status")
   };
 
   /// <summary>The owner key of one document's scans, such as "VDOC:12".</summary>
@@ -245,7 +245,7 @@ public static class PelbeVanTransportDocs
       const string sql = "SELECT j.`DocumentType` t, j.`ExpireDate` e FROM `staff_register`, JSON_TABLE(CASE WHEN JSON_VALID(`moredetails`) "
           + "THEN `moredetails`->>'$.docs' ELSE NULL END, '$[*]' COLUMNS(`DocumentType` varchar(80) PATH '$.DocumentType', "
           + "`ExpireDate` varchar(30) PATH '$.ExpireDate')) j WHERE `idstaff_register` = @d AND COALESCE(j.`ExpireDate`,'') <> '';";
-      await foreach (var (docType, expiry) in MySQLStreamAsync(sql, r => (SafeStr(r, "t"), SafeStr(r, "e")), cs,
+      await foreach (var (docType, expiry) in MySQLStreamAsync(sql, r => (PelbeVanDb.SafeStr(r, "t"), PelbeVanDb.SafeStr(r, "e")), cs,
           new Dictionary<string, object> { ["@d"] = driverId }))
       {
         // A date that cannot be read is ignored, not reported as lapsed.

@@ -189,24 +189,24 @@ namespace ZendeRix.cs
                     await PelbeVanInvoiceHelper.ItemsMainToInvoiceData(invoice, false, freight.ShallowCopy(true));
                     var iv = invoice._InvoiceData;
                     var fn = PelbeVanTransport.FreightLine(t, s);
-                    iv.qty = fn.Qty;
+                    iv.qty = fn.qty;
                     // The fare as entered when the GST rate is the trip's own rate; otherwise taken
                     // net of the trip's tax and charged at the freight rate.
                     if (Math.Abs(tg.TaxPct - t.TaxPct) < 0.0001)
                     {
                         // An inclusive fare goes into PriceincTax, never price.
-                        if (t.TaxInclusive) iv.PriceincTax = fn.Rate;
-                        else iv.price = fn.Rate;
+                        if (t.TaxInclusive) iv.PriceincTax = fn.rate;
+                        else iv.price = fn.rate;
                     }
                     else
                     {
-                        var net = t.TaxInclusive ? ZendeRixHelper.ReverseCalc(fn.Rate, t.TaxPct) : fn.Rate;
+                        var net = t.TaxInclusive ? ZendeRixHelper.ReverseCalc(fn.rate, t.TaxPct) : fn.rate;
                         iv.Tax = tg.TaxPct;
                         iv.price = net;
                     }
                     iv.moreDetails.trip_no = t.TripNo;
                     iv.moreDetails.trip_kind = "freight";
-                    iv.moreDetails.descri = fn.Desc;
+                    iv.moreDetails.descri = fn.desc;
                     // India results always carry an empty category, so these fields are set only
                     // for VAT zero-rated or out-of-scope freight.
                     if (tg.VatCategory.Length > 0)

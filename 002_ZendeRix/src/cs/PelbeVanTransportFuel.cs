@@ -188,7 +188,7 @@ namespace ZendeRix.cs
                 await RemoveStockDocAsync(doc, cs);   // no stock-out without its expense
                 return (sv.Error, "");
             }
-            return (sv.Error, sv.Saved);
+            return (sv.Error, sv.ExpId);
         }
 
         /// <summary>
@@ -278,7 +278,7 @@ namespace ZendeRix.cs
             await PelbeVanDb.MySQLWorkAsync(
                 "DELETE FROM `inventory` WHERE `InvNo` = @d AND `Mode` = 'StockAdjustment'; "
                 + "DELETE FROM `moredetails` WHERE `RefNo` = @d AND `Table` = 'inventory' AND `mode` = 'StockAdjustment';",
-                new() { ["@d"] = doc },
+                new Dictionary<string, object?> { ["@d"] = doc },
                 "", cs);
         }
 

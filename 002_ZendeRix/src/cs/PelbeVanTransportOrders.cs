@@ -370,7 +370,7 @@ namespace ZendeRix.cs
         /// <summary>Switches the order's status.</summary>
         public static async Task<string> SetStatusAsync(long id, string status, string cs = "")
             => await PelbeVanDb.MySQLWorkAsync("UPDATE `transport_order` SET `status` = @s WHERE `id` = @id;",
-                new() { ["@s"] = status, ["@id"] = id }, "", cs) ? "" : "The order could not be changed.";
+                new Dictionary<string, object?> { ["@s"] = status, ["@id"] = id }, "", cs) ? "" : "The order could not be changed.";
         #endregion
 
         /// <summary>

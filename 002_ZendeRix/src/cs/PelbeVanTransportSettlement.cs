@@ -527,7 +527,7 @@ namespace ZendeRix.cs
             // The header gets its journal number only after the journal is posted. Until then jvno
             // is empty, and the mismatch check reports the journal as absent.
             await PelbeVanDb.MySQLWorkAsync("UPDATE `" + HeaderTable + "` SET `jvno` = @jv WHERE `settlement_no` = @no;",
-                new() { ["@jv"] = jvNo, ["@no"] = settlementNo }, "", cs);
+                new Dictionary<string, object?> { ["@jv"] = jvNo, ["@no"] = settlementNo }, "", cs);
 
             await PelbeVanItemHelper.InsertUserLogs(settlementNo, net, "Owner Settlement", HeaderTable, "Owner Settlement", false, "");
             return ("", settlementNo);
@@ -613,7 +613,7 @@ namespace ZendeRix.cs
                 "UPDATE `acctransaction` a SET a.`Reference` = COALESCE(a.`moredetails`->>'$.Transport.TripNo',''), a.`PelbevanRef` = '' " +
                 "WHERE a.`Type` = 'Payment' AND a.`Reference` = @no AND COALESCE(a.`moredetails`->>'$.Transport.Kind','') = 'Owner'; " +
                 "DELETE FROM `" + LineTable + "` WHERE `settlement_no` = @no; DELETE FROM `" + HeaderTable + "` WHERE `settlement_no` = @no;",
-                new() { ["@no"] = no }, "", cs);
+                new Dictionary<string, object?> { ["@no"] = no }, "", cs);
         }
 
         /// <summary>SQL feeding the owners' settlement bills into the payment-allocation report.</summary>
@@ -759,7 +759,7 @@ namespace ZendeRix.cs
                 // to the trip the advance was stamped with.
                 "UPDATE `acctransaction` a SET a.`Reference` = COALESCE(a.`moredetails`->>'$.Transport.TripNo',''), a.`PelbevanRef` = '' " +
                 "WHERE a.`Type` = 'Payment' AND a.`Reference` = @no AND COALESCE(a.`moredetails`->>'$.Transport.Kind','') = 'Owner'; ",
-                new() { ["@r"] = PelbeVanTransport.Cut(reason, 255), ["@no"] = no }, "", cs);
+                new Dictionary<string, object?> { ["@r"] = PelbeVanTransport.Cut(reason, 255), ["@no"] = no }, "", cs);
             if (ok) await PelbeVanItemHelper.InsertUserLogs(no, s.Net, "Owner Settlement", HeaderTable, "Cancel", true, "");
             return ok ? "" : "The settlement could not be cancelled.";
         }

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Data;
 using System.Globalization;
 
@@ -48,7 +49,7 @@ public static class PelbeVanTransportStatement
         List<string> numbers = await MySQLSelectTAsync(
             "SELECT DISTINCT `moredetails`->>'$.trip_no' AS t FROM `sales_items` " +
             "WHERE `InvoiceNo` = @i AND COALESCE(`moredetails`->>'$.trip_no','') <> '';",
-            r => SafeStr(r, "t"), cs, new Dictionary<string, object> { ["@i"] = invoiceNo ?? "" })
+            r => PelbeVanDb.SafeStr(r, "t"), cs, new Dictionary<string, object> { ["@i"] = invoiceNo ?? "" })
             ?? new List<string>();
 
         var trips = new List<TransportTrip>();

@@ -499,7 +499,7 @@ WHERE COALESCE(moredetails->>'$.Datefrm', '0001-01-01') <= '{to:yyyy-MM-dd}'
 
                 // If AttendenceId exist for this date give an new  option in messagebox to show edit of current data
                 MessageBox2.GetService().ShowN("Already Attendance taken for this date. Do you want to edit?",
-                  "Edit Attendance", MessageBox2.MessageBoxButton.OK);
+                  "Edit Attendance");
 
                 string sql = $"SELECT * FROM `staff_attendance` WHERE `idx` = '{PelbeVanDb.MEs(_staffM.AttendenceId)}'";
                 await foreach (var staff_attendance in PelbeVanDb.MySQLStreamAsync(sql, r =>

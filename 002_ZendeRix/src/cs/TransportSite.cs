@@ -59,14 +59,14 @@ public static class PelbeVanTransportSites
     static TransportSite Map(MySqlDataReader r) => new()
     {
         Id = Convert.ToInt64(r["id"], Inv),
-        CustomerId = SafeStr(r, "customer_id"),
-        CustomerName = SafeStr(r, "customer_name"),
-        Name = SafeStr(r, "name"),
-        Address = SafeStr(r, "address"),
-        Contact = SafeStr(r, "contact"),
-        Phone = SafeStr(r, "phone"),
-        Notes = SafeStr(r, "notes"),
-        Status = SafeStr(r, "status")
+        CustomerId = PelbeVanDb.SafeStr(r, "customer_id"),
+        CustomerName = PelbeVanDb.SafeStr(r, "customer_name"),
+        Name = PelbeVanDb.SafeStr(r, "name"),
+        Address = PelbeVanDb.SafeStr(r, "address"),
+        Contact = PelbeVanDb.SafeStr(r, "contact"),
+        Phone = PelbeVanDb.SafeStr(r, "phone"),
+        Notes = PelbeVanDb.SafeStr(r, "notes"),
+        Status = PelbeVanDb.SafeStr(r, "status")
     };
 
     /// <summary>

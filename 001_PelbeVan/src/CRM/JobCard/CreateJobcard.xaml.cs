@@ -428,7 +428,7 @@ namespace PelbeVan.CRM.JobCard
 
         private void GotFocusTextBox(object sender, RoutedEventArgs e)
         { (sender as TextBox).CaretIndex = (sender as TextBox).Text.Length; (sender as TextBox).SelectAll(); }
-        private void NextTab(object sender, KeyEventArgs e) { PelbeVanHelper1.NextTab(sender, e); }
+        private void NextTab(object sender, KeyEventArgs e) { PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e); }
 
         private void btnItemDelete_Click(object sender, RoutedEventArgs e)
         {

@@ -245,7 +245,7 @@ namespace PelbeVan.Dialogs.Sales
             var listItem = ZendeRix.Models.ItemsModel._itemList.ItemList.FirstOrDefault(x => x.uidx == id);
 
 
-             await PelbeVanInvoiceHelper.ItemsMainToInvoiceData(InvoiceDtx, false, listItem);
+             await ZendeRix.cs.PelbeVanInvoiceHelper.ItemsMainToInvoiceData(InvoiceDtx, false, listItem);
 
             // Hides the search panel, then cancels the token to signal that the dialog is done.
             InvoiceDtx.UI.ItemSearchShow = false;

@@ -4,6 +4,7 @@ using ZendeRix.Constants;
 using ZendeRix.VM.Crm;
 using System.Windows;
 using System.Windows.Controls;
+using PelbeVan.cs;
 
 namespace PelbeVan.Pages.Crm
 {

@@ -4,6 +4,7 @@ using System.Net.Http.Headers;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using PelbeVan.cs;
 
 namespace PelbeVan.Pages.Finance
 {

@@ -2,6 +2,7 @@ using PelbeVan.ViewModel;
 using System.Windows;
 using System.Windows.Controls;
 using PelbeVan.UI.reports;
+using PelbeVan.cs;
 
 namespace PelbeVan.Pages.Finance
 {

@@ -4,6 +4,7 @@ using ZendeRix.Constants;
 using ZendeRix.VM.Finance;
 using PelbeVan.UI.reports;
 using PelbeVan.ViewModel;
+using PelbeVan.cs;
 
 namespace PelbeVan.Pages.Finance
 {

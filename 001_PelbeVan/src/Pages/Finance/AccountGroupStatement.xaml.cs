@@ -4,6 +4,7 @@ using PelbeVan.UI.reports;
 using ZendeRix.Constants;
 using ZendeRix.VM.Finance;
 using PelbeVan.ViewModel;
+using PelbeVan.cs;
 
 namespace PelbeVan.Pages.Finance
 {

@@ -4,6 +4,7 @@ using System.Windows.Data;
 using PelbeVan.ViewModel;
 using ZendeRix.Constants;
 using PelbeVan.UI.reports;
+using PelbeVan.cs;
 
 namespace PelbeVan.Pages.Finance
 {

@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using ZendeRix.Constants;
 using PelbeVan.UI.reports;
+using PelbeVan.cs;
 
 namespace PelbeVan.Pages.Finance
 {

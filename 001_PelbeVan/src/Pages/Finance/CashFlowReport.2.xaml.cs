@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Controls;
 using PelbeVan.ViewModel;
+using PelbeVan.cs;
 
 namespace PelbeVan.Pages.Finance
 {

@@ -18,11 +18,11 @@ namespace PelbeVan.Pages.Finance
         }
 
         /// <summary>
-        /// Key handler that passes the sender and event unchanged to PelbeVanHelper1.NextTab.
+        /// Key handler that passes the sender and event unchanged to PelbeVan.cs.PelbeVanHelper1.NextTab.
         /// </summary>
         private void NextTab(object sender, KeyEventArgs e)
         {
-            PelbeVanHelper1.NextTab(sender, e);
+            PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
         }
     }
 }

@@ -22,7 +22,7 @@ namespace PelbeVan.Pages.Finance
         /// </summary>
         private void NextTab(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            PelbeVanHelper1.NextTab(sender, e);
+            PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
         }
     }
 }

@@ -11,6 +11,7 @@ using ZendeRix.VM.Finance;
 using PelbeVan.UI.Finance;
 using PelbeVan.UI.system;
 using PelbeVan.ViewModel;
+using PelbeVan.cs;
 
 namespace PelbeVan.Pages.Finance;
 

@@ -7,6 +7,7 @@ using ZendeRix.Constants;
 using ZendeRix.Models;
 using ZendeRix.VM.Finance;
 using PelbeVan.ViewModel;
+using PelbeVan.cs;
 
 namespace PelbeVan.Pages.Finance;
 

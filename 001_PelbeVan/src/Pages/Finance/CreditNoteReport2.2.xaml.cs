@@ -11,6 +11,7 @@ using DataGrid = System.Windows.Controls.DataGrid;
 using Orientation = System.Windows.Controls.Orientation;
 using PelbeVan.ViewModel;
 using System.Windows.Threading;
+using PelbeVan.cs;
 
 namespace PelbeVan.Pages.Finance;
 

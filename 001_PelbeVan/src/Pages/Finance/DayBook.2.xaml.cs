@@ -8,6 +8,7 @@ using PelbeVan.ViewModel;
 using ZendeRix.Constants;
 using ZendeRix.Models;
 using ZendeRix.VM.Finance;
+using PelbeVan.cs;
 
 namespace PelbeVan.Pages.Finance;
 

@@ -7,6 +7,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
+using PelbeVan.cs;
 
 namespace PelbeVan.Pages.Finance
 {

@@ -2,6 +2,7 @@ using ZendeRix.VM.Finance;
 using PelbeVan.UI.reports;
 using PelbeVan.ViewModel;
 using System.Windows.Data;
+using PelbeVan.cs;
 
 namespace PelbeVan.Pages.Finance
 {

@@ -3,6 +3,7 @@ using PelbeVan.UI.reports;
 using PelbeVan.ViewModel;
 using System.Windows;
 using System.Windows.Controls;
+using PelbeVan.cs;
 
 namespace PelbeVan.Pages.Finance
 {

@@ -14,5 +14,5 @@ public partial class StaffLoginDetails : System.Windows.Controls.Page
     /// <summary>
     /// Key handling is delegated to the shared helper.
     /// </summary>
-    private void NextTab(object sender, KeyEventArgs e) => PelbeVanHelper1.NextTab(sender, e);
+    private void NextTab(object sender, KeyEventArgs e) => PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
 }

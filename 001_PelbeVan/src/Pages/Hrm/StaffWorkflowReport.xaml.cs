@@ -2,6 +2,7 @@ using PelbeVan.ViewModel;
 using ZendeRix.Constants;
 using System.Windows;
 using System.Windows.Controls;
+using PelbeVan.cs;
 
 namespace PelbeVan.Pages.Hrm
 {

@@ -16,6 +16,6 @@ public partial class vmStaffLogin : Page
     /// </summary>
     private void NextTab(object sender, System.Windows.Input.KeyEventArgs e)
     {
-        PelbeVanHelper1.NextTab(sender, e);
+        PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
     }
 }

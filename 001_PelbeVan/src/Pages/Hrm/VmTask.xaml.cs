@@ -76,7 +76,7 @@ public partial class vmTask : Page
 
     private void NextTab(object sender, System.Windows.Input.KeyEventArgs e)
     {
-        PelbeVanHelper1.NextTab(sender, e);
+        PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
     }
     private void taskEdit_Click(object sender, RoutedEventArgs e)
     {

@@ -10,6 +10,7 @@ using PelbeVan.ViewModel;
 using Wpf.Ui.Controls;
 using Button = Wpf.Ui.Controls.Button;
 using TextBox = Wpf.Ui.Controls.TextBox;
+using PelbeVan.cs;
 
 namespace PelbeVan.Pages.Hrm
 {

@@ -32,7 +32,7 @@ namespace PelbeVan.Pages.Hrm
         /// </summary>
         private void NextTab(object sender, KeyEventArgs e)
         {
-            PelbeVanHelper1.NextTab(sender, e);
+            PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
         }
     }
 }

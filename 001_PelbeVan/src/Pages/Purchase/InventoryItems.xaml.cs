@@ -8,6 +8,7 @@ using ZendeRix.VM.Purchase;
 using PelbeVan.UI.reports;
 using PelbeVan.ViewModel;
 using ZendeRix.cs;
+using PelbeVan.cs;
 
 
 namespace PelbeVan.Pages.Purchase

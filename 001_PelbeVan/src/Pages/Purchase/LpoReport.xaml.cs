@@ -7,6 +7,7 @@ using ZendeRix.Models;
 using static ZendeRix.Models.InvetoryModel;
 using PelbeVan.ViewModel;
 using PelbeVan.UI.reports;
+using PelbeVan.cs;
 
 namespace PelbeVan.Pages.Purchase
 {

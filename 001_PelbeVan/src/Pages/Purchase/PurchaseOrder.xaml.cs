@@ -40,7 +40,7 @@ namespace PelbeVan.Pages.Purchase
             // All view callbacks are assigned before InitializeVM runs.
             VM.CloseLpoWindow = () =>
             {
-                PelbeVanMainHelper2.GetService().Navigate(MenuUri.LpoReport);
+                PelbeVanMainHelper2.GetService().Navigate(MenuUri.PurchaseOrderReport);
             };
             VM.FocusBarcodeFocus = () =>
             {

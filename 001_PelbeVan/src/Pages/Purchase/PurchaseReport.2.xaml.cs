@@ -99,7 +99,7 @@ public partial class PurchaseReport
             }
         }
 
-        await PelbeVanInventoryHelper.LoadPurchaseReport(vm);
+        await ZendeRix.cs.PelbeVanInventoryHelper.LoadPurchaseReport(vm);
         this.listReport.Items.Refresh();
     }
 }

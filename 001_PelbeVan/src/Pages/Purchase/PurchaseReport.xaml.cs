@@ -44,12 +44,12 @@ namespace PelbeVan.Pages.Purchase
             // The explicit Source keeps the export bound to the DataContext object present at
             // Loaded, even if it is swapped later.
             _exportControl.SetBinding(UC_ReportExport.DataProperty, new System.Windows.Data.Binding(".") { Source = DataContext });
-            MainStatic.mainVM.RightHeaderContent = _exportControl;
+            PelbeVan.cs.MainStatic.mainVM.RightHeaderContent = _exportControl;
         }
 
         private void ClearBreadcrumbExport()
         {
-            MainStatic.mainVM.RightHeaderContent = null;
+            PelbeVan.cs.MainStatic.mainVM.RightHeaderContent = null;
 
         }
 

@@ -28,7 +28,7 @@ public partial class PurchaseReq
 
     private void NextTab(object sender, KeyEventArgs e)
     {
-        PelbeVanHelper1.NextTab(sender, e);
+        PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
     }
 
     private void TextBox_GotFocus(object sender, System.Windows.RoutedEventArgs e)

@@ -27,7 +27,7 @@ public partial class PurchaseReq : Page
     }
 
     private void NextTab(object sender, KeyEventArgs e) {
-        PelbeVanHelper1.NextTab(sender, e);
+        PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
     }
 
     private void TextBox_GotFocus(object sender, RoutedEventArgs e) {

@@ -89,7 +89,7 @@ namespace PelbeVan.Pages.Purchase
 
         private void NewGrn_Click(object sender, RoutedEventArgs e)
         {
-            PelbeVanMainHelper2.GetService().Navigate(ZendeRix.Constants.MenuUri.goodsReceipt);
+            PelbeVanMainHelper2.GetService().Navigate(ZendeRix.Constants.MenuUri.GoodsReceiptEntry);
         }
     }
 }

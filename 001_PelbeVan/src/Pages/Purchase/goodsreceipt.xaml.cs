@@ -37,7 +37,7 @@ namespace PelbeVan.Pages.Purchase
             VM = DataContext as GoodsReceiptVM;
             if (VM == null) return;
             // Reassigned on every Loaded; closing always returns to the receipt list.
-            VM.CloseFn = () => PelbeVanMainHelper2.GetService().Navigate(MenuUri.goodsReceiptList);
+            VM.CloseFn = () => PelbeVanMainHelper2.GetService().Navigate(MenuUri.GoodsReceiptNote);
 
             // Standalone entry skips supplier loading and puts focus on uidx instead.
             if (!VM.IsStandaloneEntry)

@@ -10,6 +10,7 @@ using PelbeVan.ViewModel;
 using ClosedXML.Excel;
 using Path = System.IO.Path;
 using Microsoft.Win32;
+using PelbeVan.cs;
 
 namespace PelbeVan.Pages.Sales
 {

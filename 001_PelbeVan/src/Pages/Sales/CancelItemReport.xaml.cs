@@ -6,6 +6,7 @@ using ZendeRix;
 using ZendeRix.Constants;
 using PelbeVan.UI.reports;
 using PelbeVan.Controls;
+using PelbeVan.cs;
 
 namespace PelbeVan.Pages.Sales
 {

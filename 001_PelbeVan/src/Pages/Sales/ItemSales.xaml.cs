@@ -45,7 +45,7 @@ namespace PelbeVan.Pages.Sales
 
         private void NextTab(object sender, KeyEventArgs e)
         {
-            PelbeVanHelper1.NextTab(sender, e);
+            PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
         }
 
         private void BtnClosingTime_Click(object sender, RoutedEventArgs e)

@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Shapes;
+using PelbeVan.cs;
 
 namespace PelbeVan.Pages.Sales
 {

@@ -885,7 +885,7 @@ public partial class MW_Trading : System.Windows.Controls.Page
         {
             inv.txtxtx = "";
             inv.inputchenge();
-            PelbeVanInvoiceHelper.ShowPaymentCard(inv);
+            ZendeRix.cs.PelbeVanInvoiceHelper.ShowPaymentCard(inv);
         }
     }
 

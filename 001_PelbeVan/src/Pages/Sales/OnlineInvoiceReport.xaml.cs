@@ -225,7 +225,7 @@ namespace PelbeVan.Pages.Sales
         }
         private void NextTab(object sender, KeyEventArgs e)
         {
-            PelbeVanHelper1.NextTab(sender, e);
+            PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
         }
 
         private void Button_Click_11(object sender, RoutedEventArgs e)
@@ -260,7 +260,7 @@ namespace PelbeVan.Pages.Sales
                 //print
                 var refff = (invoicereport.SelectedItem as DataRowView).Row["InvoiceNo"].ToString();
                 InvoiceMainDatas _MainData = new InvoiceMainDatas() { Table = salestable };
-                PelbeVanInvoiceHelper.ReprintInvoice(_MainData, "DeliveryNote", SettingsModel._PelbevanSet.BillPrinter1, salestable, refff, false);
+                ZendeRix.cs.PelbeVanInvoiceHelper.ReprintInvoice(_MainData, "DeliveryNote", SettingsModel._PelbevanSet.BillPrinter1, salestable, refff, false);
             }
             catch (Exception ex) { MessageBox1.ShowMD(ex.Message); }
         }
@@ -277,7 +277,7 @@ namespace PelbeVan.Pages.Sales
                 var refff = (invoicereport.SelectedItem as DataRowView).Row["InvoiceNo"].ToString();
 
                 InvoiceMainDatas _MainData = new InvoiceMainDatas() { Table = salestable };
-                PelbeVanInvoiceHelper.ReprintInvoice(_MainData, "PrintP", "", "", refff, false);
+                ZendeRix.cs.PelbeVanInvoiceHelper.ReprintInvoice(_MainData, "PrintP", "", "", refff, false);
             }
             catch (Exception ex) { MessageBox1.ShowMD(ex.Message); }
         }
@@ -291,7 +291,7 @@ namespace PelbeVan.Pages.Sales
             if(invoicereport.SelectedItem == null) { MessageBox1.ShowN("No invoice selected"); return; }
             var refff = (invoicereport.SelectedItem as DataRowView).Row["InvoiceNo"].ToString();
             InvoiceMainDatas _MainData = new InvoiceMainDatas() { Table = salestable };
-            PelbeVanInvoiceHelper.ReprintInvoice(_MainData, SettingsModel._PelbevanSet.form, "Save as PDF", salestable, refff, false);
+            ZendeRix.cs.PelbeVanInvoiceHelper.ReprintInvoice(_MainData, SettingsModel._PelbevanSet.form, "Save as PDF", salestable, refff, false);
         }
 
         private void Button_Click_160(object sender, RoutedEventArgs e)
@@ -301,7 +301,7 @@ namespace PelbeVan.Pages.Sales
                 //print
                 var refff = (invoicereport.SelectedItem as DataRowView).Row["InvoiceNo"].ToString();
                 InvoiceMainDatas _MainData = new InvoiceMainDatas() { Table = salestable };
-                PelbeVanInvoiceHelper.ReprintInvoice(_MainData, SettingsModel._PelbevanSet.estimate, SettingsModel._PelbevanSet.BillPrinter2, salestable, refff, false);
+                ZendeRix.cs.PelbeVanInvoiceHelper.ReprintInvoice(_MainData, SettingsModel._PelbevanSet.estimate, SettingsModel._PelbevanSet.BillPrinter2, salestable, refff, false);
             }
             catch (Exception ex) { MessageBox1.ShowMD(ex.Message); }
         }
@@ -381,7 +381,7 @@ namespace PelbeVan.Pages.Sales
             string displayDate = "Item wise Sales report from "
                         + daSalesRange.DateFrom.Value.ToString("dd/MM/yyyy") + " to "
                         + daSalesRange.DateTo.Value.ToString("dd/MM/yyyy");
-            PelbeVanHelper1.Gridtoprinttable("SALES REPORT", displayDate, invoicereport, null, null, null, grdSalesReportFooter, null, null, null);
+            PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable("SALES REPORT", displayDate, invoicereport, null, null, null, grdSalesReportFooter, null, null, null);
         }
 
         private void Button_Click_203(object sender, RoutedEventArgs e)

@@ -72,7 +72,7 @@ namespace PelbeVan.Pages.Services
 
         private void NextTab(object sender, KeyEventArgs e)
         {
-            PelbeVanHelper1.NextTab(sender, e);
+            PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
         }
     }
 }

@@ -4,6 +4,7 @@ using ZendeRix.Constants;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
+using PelbeVan.cs;
 
 namespace PelbeVan.Pages.Services
 {

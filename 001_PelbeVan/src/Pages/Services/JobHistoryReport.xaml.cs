@@ -2,6 +2,7 @@ using PelbeVan.UI.jobcardReport;
 using PelbeVan.ViewModel;
 using ZendeRix.VM.Services;
 using System.Windows.Controls;
+using PelbeVan.cs;
 
 namespace PelbeVan.Pages.Services
 {

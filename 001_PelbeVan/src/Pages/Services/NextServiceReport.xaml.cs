@@ -2,6 +2,7 @@ using PelbeVan.UI.reports;
 using PelbeVan.ViewModel;
 using System.Windows.Controls;
 using System.Windows.Data;
+using PelbeVan.cs;
 
 namespace PelbeVan.Pages.Services
 {

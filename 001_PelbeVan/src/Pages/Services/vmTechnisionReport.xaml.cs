@@ -6,6 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using PelbeVan.UI.reports;
 using PelbeVan.ViewModel;
+using PelbeVan.cs;
 
 namespace PelbeVan.Pages.Services
 {

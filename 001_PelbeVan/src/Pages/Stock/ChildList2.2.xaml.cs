@@ -3,6 +3,7 @@ using PelbeVan.ViewModel;
 using ZendeRix.VM.Stock;
 using System.Windows;
 using System.Windows.Controls;
+using PelbeVan.cs;
 
 namespace PelbeVan.Pages.Stock
 {

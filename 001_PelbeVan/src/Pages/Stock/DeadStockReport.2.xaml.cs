@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using Wpf.Ui.Controls;
+using PelbeVan.cs;
 
 namespace PelbeVan.Pages.Stock
 {

@@ -5,6 +5,7 @@ using ZendeRix.VM.Stock;
 using System;
 using System.Windows;
 using System.Windows.Controls;
+using PelbeVan.cs;
 
 namespace PelbeVan.Pages.Stock {
     public partial class DeadStockReport : Page {

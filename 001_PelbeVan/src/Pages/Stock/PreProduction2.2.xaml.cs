@@ -251,7 +251,7 @@ public partial class PreProduction2 : Page
     }
     private void NextTab(object sender, KeyEventArgs e)
     {
-        PelbeVanHelper1.NextTab(sender, e);
+        PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
     }
     private void TextBox_KeyUp(object sender, KeyEventArgs e)
     {

@@ -242,7 +242,7 @@ namespace PelbeVan.Pages.Stock
 
         private void NextTab(object sender, KeyEventArgs e)
         {
-            PelbeVanHelper1.NextTab(sender, e);
+            PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
         }
 
         private void TextBox_KeyUp(object sender, KeyEventArgs e)

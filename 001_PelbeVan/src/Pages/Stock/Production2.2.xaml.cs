@@ -18,7 +18,7 @@ public partial class Production2 : Page
     }
     private void NextTab(object sender, KeyEventArgs e)
     {
-        PelbeVanHelper1.NextTab(sender, e);
+        PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
     }
 
     private void Page_Loaded(object sender, System.Windows.RoutedEventArgs e)

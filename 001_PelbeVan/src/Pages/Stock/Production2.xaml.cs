@@ -18,9 +18,9 @@ namespace PelbeVan.Pages.Stock
             InitializeComponent();
         }
         /// <summary>
-        /// Key handler shared by the page's fields; the behaviour is in PelbeVanHelper1.NextTab.
+        /// Key handler shared by the page's fields; the behaviour is in PelbeVan.cs.PelbeVanHelper1.NextTab.
         /// </summary>
-        void NextTab(object sender, KeyEventArgs e) => PelbeVanHelper1.NextTab(sender, e);
+        void NextTab(object sender, KeyEventArgs e) => PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
 
         private void Page_Loaded(object sender, RoutedEventArgs e)
         {

@@ -5,6 +5,7 @@ using ZendeRix.VM.Stock;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
+using PelbeVan.cs;
 
 namespace PelbeVan.Pages.Stock
 {

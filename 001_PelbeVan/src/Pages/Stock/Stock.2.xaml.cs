@@ -8,6 +8,7 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Media;
+using PelbeVan.cs;
 
 namespace PelbeVan.Pages.Stock
 {

@@ -55,7 +55,7 @@ namespace PelbeVan.Pages.Stock
 
         void NextTab(object sender, KeyEventArgs e)
         {
-            PelbeVanHelper1.NextTab(sender, e);
+            PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
         }
 
         /// <summary>

@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
+using PelbeVan.cs;
 
 namespace PelbeVan.Pages.Stock
 {

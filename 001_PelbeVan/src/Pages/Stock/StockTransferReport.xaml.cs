@@ -4,6 +4,7 @@ using PelbeVan.UI.reports;
 using PelbeVan.ViewModel;
 using ZendeRix.Models;
 using ZendeRix.VM.Stock;
+using PelbeVan.cs;
 
 namespace PelbeVan.Pages.Stock
 {

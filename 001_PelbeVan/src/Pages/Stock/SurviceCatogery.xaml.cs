@@ -104,7 +104,7 @@ public partial class SurviceCatogery : Page
     private void loadprinter()
     {
         cmbPrinters.Items.Clear();
-        var nameprinter = PelbeVanHelper1.InstalledPrinterNames();
+        var nameprinter = PelbeVan.cs.PelbeVanHelper1.InstalledPrinterNames();
         foreach (var item in nameprinter)
         {
             cmbPrinters.Items.Add(item);
@@ -321,7 +321,7 @@ public partial class SurviceCatogery : Page
 
     private void NextTab(object sender, KeyEventArgs e)
     {
-        PelbeVanHelper1.NextTab(sender, e);
+        PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
     }
 
     private void cmbPrinters_KeyUp(object sender, KeyEventArgs e)

@@ -37,7 +37,7 @@ namespace PelbeVan.Sales.SalesWindows
         void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             InvoiceStatic.Unclosed.PayLaterBill = null;
-            PelbeVanInvoiceHelper.newinvoice(InvoiceStatic.Unclosed.PayLaterBill);
+            ZendeRix.cs.PelbeVanInvoiceHelper.newinvoice(InvoiceStatic.Unclosed.PayLaterBill);
             // UnclosedWindowOpen is cleared only after newinvoice has run on the bill, and
             // Window_Loaded sets it back to true.
             InvoiceStatic.Unclosed.PayLaterBill.UnclosedWindowOpen = false;
@@ -83,12 +83,12 @@ namespace PelbeVan.Sales.SalesWindows
             if (e.Key == System.Windows.Input.Key.Delete)
             {
                 if (thisGrid.SelectedItem == null) { return; }
-                PelbeVanInvoiceHelper.deleteitem(InvoiceStatic.Unclosed.PayLaterBill, (InvoiceData)thisGrid.SelectedItem);
+                ZendeRix.cs.PelbeVanInvoiceHelper.deleteitem(InvoiceStatic.Unclosed.PayLaterBill, (InvoiceData)thisGrid.SelectedItem);
             }
             if (e.Key == System.Windows.Input.Key.D)
             {
                 if (thisGrid.SelectedItem == null) { return; }
-                PelbeVanInvoiceHelper.updatedisc(InvoiceStatic.Unclosed.PayLaterBill, (InvoiceData)thisGrid.SelectedItem);
+                ZendeRix.cs.PelbeVanInvoiceHelper.updatedisc(InvoiceStatic.Unclosed.PayLaterBill, (InvoiceData)thisGrid.SelectedItem);
             }
 
             // The selection index is saved before the quantity change and set again afterwards, so
@@ -111,7 +111,7 @@ namespace PelbeVan.Sales.SalesWindows
                 {
                     return;
                 }
-                PelbeVanInvoiceHelper.UpdateQty(InvoiceStatic.Unclosed.PayLaterBill, -1, uniqid, true);
+                ZendeRix.cs.PelbeVanInvoiceHelper.UpdateQty(InvoiceStatic.Unclosed.PayLaterBill, -1, uniqid, true);
 
                 thisGrid.SelectedIndex = t;
                 // Handled stops the + and - keys from reaching the ListBox's own key handling
@@ -135,7 +135,7 @@ namespace PelbeVan.Sales.SalesWindows
                     return;
                 }
 
-                PelbeVanInvoiceHelper.UpdateQty(InvoiceStatic.Unclosed.PayLaterBill, 1, ((InvoiceData)thisGrid.SelectedItem).uniqid, true);
+                ZendeRix.cs.PelbeVanInvoiceHelper.UpdateQty(InvoiceStatic.Unclosed.PayLaterBill, 1, ((InvoiceData)thisGrid.SelectedItem).uniqid, true);
                 thisGrid.SelectedIndex = t;
                 e.Handled = true;
                 return;
@@ -143,7 +143,7 @@ namespace PelbeVan.Sales.SalesWindows
             if (e.Key == Key.P)
             {
                 if (thisGrid.SelectedItem == null) { return; }
-                PelbeVanInvoiceHelper.pricechenge(InvoiceStatic.Unclosed.PayLaterBill, (InvoiceData)thisGrid.SelectedItem);
+                ZendeRix.cs.PelbeVanInvoiceHelper.pricechenge(InvoiceStatic.Unclosed.PayLaterBill, (InvoiceData)thisGrid.SelectedItem);
             }
             if (e.Key == Key.T)
             {
@@ -205,7 +205,7 @@ namespace PelbeVan.Sales.SalesWindows
         /// </summary>
         public void NewinvoiceM(string billlmode = "Bill1")
         {
-            PelbeVanInvoiceHelper.newinvoice(InvoiceStatic.Unclosed.PayLaterBill);
+            ZendeRix.cs.PelbeVanInvoiceHelper.newinvoice(InvoiceStatic.Unclosed.PayLaterBill);
             if (ZendeRix.Models.SettingsModel._PelbevanSet.PosM){
                 PelbeVanInvoiceHelper2.GetService().ShowSalesWindow(Constants.SalesWindowType.POS);
             }
@@ -233,7 +233,7 @@ namespace PelbeVan.Sales.SalesWindows
             }
             InvoiceStatic.Unclosed.PayLaterBill.Orderx.PrevMode = Constants.BillMode.None; // clear back home default 
 
-            await PelbeVanInvoiceHelper.PaySaveInvoice(InvoiceStatic.Unclosed.PayLaterBill, false, preOrderMode);
+            await ZendeRix.cs.PelbeVanInvoiceHelper.PaySaveInvoice(InvoiceStatic.Unclosed.PayLaterBill, false, preOrderMode);
             // After the save the bill is disposed and the search key is cleared, so the list
             // reloads every unpaid bill without any filter.
             InvoiceStatic.Unclosed.PayLaterBill.Dispose();
@@ -250,7 +250,7 @@ namespace PelbeVan.Sales.SalesWindows
             }
             InvoiceStatic.Unclosed.PayLaterBill.Orderx.PrevMode = Constants.BillMode.None; // clear back home default 
             
-            await PelbeVanInvoiceHelper.PaySaveInvoice(InvoiceStatic.Unclosed.PayLaterBill, true, preOrderMode);
+            await ZendeRix.cs.PelbeVanInvoiceHelper.PaySaveInvoice(InvoiceStatic.Unclosed.PayLaterBill, true, preOrderMode);
             InvoiceStatic.Unclosed.PayLaterBill.Dispose();
             InvoiceStatic.Unclosed.UnclosedSearchKey = "";
             PelbeVanInvoiceHelper.LoadUnpaidBills("");
@@ -287,7 +287,7 @@ namespace PelbeVan.Sales.SalesWindows
 
         private async void btnRestDiscount_Click(object sender, RoutedEventArgs e)
         {
-            await PelbeVanInvoiceHelper.totaldicount(InvoiceStatic.Unclosed.PayLaterBill);
+            await ZendeRix.cs.PelbeVanInvoiceHelper.totaldicount(InvoiceStatic.Unclosed.PayLaterBill);
         }
 
         private void btnUnclosedReload_Click(object sender, RoutedEventArgs e)

@@ -32,7 +32,7 @@ namespace PelbeVan.UI.Booking
         {
             // The RFID backup is loaded only for bookings that show the Finished button.
             if ((this.DataContext as BookOrders).ShowFinishedButton == true)
-                PelbeVanInvoiceHelper.LoadBackupRfid(HttpbackUp: _InvoiceDtx1);
+                ZendeRix.cs.PelbeVanInvoiceHelper.LoadBackupRfid(HttpbackUp: _InvoiceDtx1);
         }
 
         private void Card_MouseDoubleClick(object sender, MouseButtonEventArgs e)
@@ -67,7 +67,7 @@ namespace PelbeVan.UI.Booking
                 // A No answer returns early, so ShowBillDisable is set only after DisableInvoice
                 // has been called.
                 if (await MessageBox1.ShowMD("Are you sure this Booking Disabled", "Disabled Booking", ZendeRix.Constants.MessageBoxButton.YesNo, ZendeRix.Constants.MessageBoxImage.Question) == ZendeRix.Constants.MessageBoxResult.Yes)
-                    PelbeVanInvoiceHelper.DisableInvoice(Invoiceno, Table, Billmode);
+                    ZendeRix.cs.PelbeVanInvoiceHelper.DisableInvoice(Invoiceno, Table, Billmode);
                 else
                     return;
                 (this.DataContext as BookOrders).ShowBillDisable = true;
@@ -94,7 +94,7 @@ namespace PelbeVan.UI.Booking
                     dataList = item.Data.ToList();
                     foreach (InvoiceData x in dataList)
                     {
-                        await PelbeVanInvoiceHelper.RFIDCheckoutSave(item, x);
+                        await ZendeRix.cs.PelbeVanInvoiceHelper.RFIDCheckoutSave(item, x);
                     }
                 }
             }

@@ -136,11 +136,11 @@ namespace PelbeVan.UI.CRM
 
         /// <summary>
         /// KeyDown on both the combo box and the text box goes through the shared
-        /// PelbeVanHelper1.NextTab.
+        /// PelbeVan.cs.PelbeVanHelper1.NextTab.
         /// </summary>
         private void NextTab(object sender, KeyEventArgs e)
         {
-            PelbeVanHelper1.NextTab(sender, e);
+            PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
         }
 
         /// <summary>

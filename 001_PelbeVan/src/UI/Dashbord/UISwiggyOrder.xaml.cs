@@ -172,7 +172,7 @@ namespace PelbeVan.UI.Dashbord
                 {
                     ItemsMain itemData = new ItemsMain();
                     itemData = ZendeRix.Models.ItemsModel._itemList.ItemList.FirstOrDefault(x => x.UID == swgitem.SincAID);
-                    await PelbeVanInvoiceHelper.ItemsMainToInvoiceData(_InvoiceDtx, false, itemData);
+                    await ZendeRix.cs.PelbeVanInvoiceHelper.ItemsMainToInvoiceData(_InvoiceDtx, false, itemData);
                     double _grossLine = (double)swgitem.sub_total * swgitem.quantity;
                     double _packShare = _swgGrossItems > 0 && _swgPacking > 0 && swgitem.quantity > 0
                         ? _swgPacking * (_grossLine / _swgGrossItems) / swgitem.quantity : 0;

@@ -75,7 +75,7 @@ namespace PelbeVan.UI.Dashbord
         private void moveorderpage(object sender, RoutedEventArgs e)
         {
             var svc = PelbeVanMainHelper2.GetService();
-            svc.Navigate(PelbevanPref._runtime.Menu.Data.FirstOrDefault(x => x.Uri == ZendeRix.Constants.MenuUri.VALTERO)!);
+            svc.Navigate(PelbevanPref._runtime.Menu.Data.FirstOrDefault(x => x.Uri == ZendeRix.Constants.MenuUri.OnlineOrders)!);
         }
     }
 }

@@ -152,7 +152,7 @@ namespace PelbeVan.UI.Dashbord
                     
                     ItemsMain _swgToPelbeVanItem = new ItemsMain();
                     _swgToPelbeVanItem = ZendeRix.Models.ItemsModel._itemList.ItemList.FirstOrDefault(x => x.UID == swgitem.SincAID);
-                    await PelbeVanInvoiceHelper.ItemsMainToInvoiceData(_InvoiceDtx, false, _swgToPelbeVanItem);
+                    await ZendeRix.cs.PelbeVanInvoiceHelper.ItemsMainToInvoiceData(_InvoiceDtx, false, _swgToPelbeVanItem);
 
                     double _lineGross = (double)swgitem.sub_total * swgitem.quantity;
                     double _packingPerUnit = (_swgGrossItems > 0 && _swgPacking > 0 && swgitem.quantity > 0)

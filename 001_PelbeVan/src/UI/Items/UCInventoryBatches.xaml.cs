@@ -188,6 +188,6 @@ namespace PelbeVan.UI.Items
             }), System.Windows.Threading.DispatcherPriority.Input);
         }
 
-        private void NumericOnly(object sender, TextCompositionEventArgs e) => PelbeVanHelper1.NumericOnly(sender, e);
+        private void NumericOnly(object sender, TextCompositionEventArgs e) => PelbeVan.cs.PelbeVanHelper1.NumericOnly(sender, e);
     }
 }

@@ -21,10 +21,10 @@ public partial class UCInventorySummaryCard :System.Windows.Controls.UserControl
     /// </summary>
     private void NextTab(object sender, KeyEventArgs e)
     {
-        PelbeVanHelper1.NextTab(sender, e);
+        PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
     }
     private void TextBox_PreviewTextInput(object sender, TextCompositionEventArgs e)
     {
-        PelbeVanHelper1.NumericOnly(sender, e);
+        PelbeVan.cs.PelbeVanHelper1.NumericOnly(sender, e);
     }
 }

@@ -19,11 +19,11 @@ namespace PelbeVan.UI.Items
         }
         private void NextTab(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            PelbeVanHelper1.NextTab(sender, e);
+            PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
         }
         private void TextBox_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
-            PelbeVanHelper1.NumericOnly(sender, e);
+            PelbeVan.cs.PelbeVanHelper1.NumericOnly(sender, e);
         }
 
         public void CommitBillNoBinding()

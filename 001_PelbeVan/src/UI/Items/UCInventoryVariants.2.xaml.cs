@@ -131,7 +131,7 @@ namespace PelbeVan.UI.Items
 
         private void NumericOnly(object sender, TextCompositionEventArgs e)
         {
-            PelbeVanHelper1.NumericOnly(sender, e);
+            PelbeVan.cs.PelbeVanHelper1.NumericOnly(sender, e);
         }
 
         private void AddNewCode_PreviewKeyDown(object sender, KeyEventArgs e)

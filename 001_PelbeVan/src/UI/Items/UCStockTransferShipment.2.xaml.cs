@@ -16,12 +16,12 @@ namespace PelbeVan.UI.Items
         }
 
         /// <summary>
-        /// Delegates Enter handling to PelbeVanHelper1.NextTab; this control adds no key logic of
+        /// Delegates Enter handling to PelbeVan.cs.PelbeVanHelper1.NextTab; this control adds no key logic of
         /// its own.
         /// </summary>
         private void NextTab(object sender, KeyEventArgs e)
         {
-            PelbeVanHelper1.NextTab(sender, e);
+            PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
         }
     }
 }

@@ -25,7 +25,7 @@ namespace PelbeVan.UI.Items
         /// </summary>
         private void NextTab(object sender, KeyEventArgs e)
         {
-            PelbeVanHelper1.NextTab(sender, e);
+            PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
         }
 
         /// <summary>
@@ -41,7 +41,7 @@ namespace PelbeVan.UI.Items
 
         private void NumericOnly(object sender, TextCompositionEventArgs e)
         {
-            PelbeVanHelper1.NumericOnly(sender, e);
+            PelbeVan.cs.PelbeVanHelper1.NumericOnly(sender, e);
         }
     }
 }

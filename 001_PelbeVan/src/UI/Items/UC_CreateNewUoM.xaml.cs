@@ -24,7 +24,7 @@ namespace PelbeVan.UI.Items
         /// </summary>
         private void Next_Tab(object sender, KeyEventArgs e)
         {
-            PelbeVanHelper1.NextTab((sender as Control), e);
+            PelbeVan.cs.PelbeVanHelper1.NextTab((sender as Control), e);
         }
         #endregion
        

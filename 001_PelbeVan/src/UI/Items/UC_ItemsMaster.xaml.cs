@@ -139,17 +139,17 @@ public partial class UC_ItemsMaster : UserControl, IComponentConnector
 
     private void ItemnameNEW_KeyUp(object sender, KeyEventArgs e)
     {
-        PelbeVanHelper1.NextTab(sender, e);
+        PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
     }
 
     private void location_Copy_KeyUp(object sender, KeyEventArgs e)
     {
-        PelbeVanHelper1.NextTab(sender, e);
+        PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
     }
 
     private void NextTab(object sender, KeyEventArgs e)
     {
-        PelbeVanHelper1.NextTab(sender, e);
+        PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
     }
 
     private void Tax_KeyUp(object sender, KeyEventArgs e)

@@ -238,7 +238,7 @@ namespace PelbeVan.UI.Items
 
         private void NumericOnly(object sender, TextCompositionEventArgs e)
         {
-            PelbeVanHelper1.NumericOnly(sender, e);
+            PelbeVan.cs.PelbeVanHelper1.NumericOnly(sender, e);
         }
 
         private void Chip_DeleteClick(object sender, RoutedEventArgs e)

@@ -27,7 +27,7 @@ namespace PelbeVan.UI.Items
         private void eidtLpobtn_Click(object sender, RoutedEventArgs e)
         {
             // True opens the order for editing; the other buttons pass false to only select it.
-            PelbeVanInventoryHelper.PurchaseItemSelect(this.DataContext as InvetoryList, true);
+            ZendeRix.cs.PelbeVanInventoryHelper.PurchaseItemSelect(this.DataContext as InvetoryList, true);
         }
 
         /// <summary>
@@ -39,7 +39,7 @@ namespace PelbeVan.UI.Items
             string query;
             try
             {
-                PelbeVanInventoryHelper.PurchaseItemSelect(this.DataContext as InvetoryList, false);
+                ZendeRix.cs.PelbeVanInventoryHelper.PurchaseItemSelect(this.DataContext as InvetoryList, false);
                 // Only a Yes answer changes data; any other result leaves the order untouched.
                 if(await MessageBox1.ShowMD("Are you sure this data was disabled?",
                     (this.DataContext as InvetoryList).InvId  + "Disabled",   MessageBoxButton.YesNo, MessageBoxImage.Question, false) == MessageBoxResult.Yes)
@@ -81,7 +81,7 @@ namespace PelbeVan.UI.Items
         private async void btn_ConvertGoodsReceipt_Click(object sender, RoutedEventArgs e)
         {
             (this.DataContext as InvetoryList).ShowConvertBtns = ! (this.DataContext as InvetoryList).ShowConvertBtns;
-            PelbeVanInventoryHelper.PurchaseItemSelect(this.DataContext as InvetoryList, false);
+            ZendeRix.cs.PelbeVanInventoryHelper.PurchaseItemSelect(this.DataContext as InvetoryList, false);
             (this.DataContext as InvetoryList)._invetorymore.PrevInv = (this.DataContext as InvetoryList).InvId.ToString();
             (this.DataContext as InvetoryList)._invetorymore.IsConvertBill = true;
             await PelbeVanInventoryHelper2.GetService().ViewGoodsReceiptWindow(this.DataContext as InvetoryList );
@@ -94,8 +94,8 @@ namespace PelbeVan.UI.Items
         private async void btn_ConvertPurchase_Click(object sender, RoutedEventArgs e)
         {
             InventoryVM _inv = new InventoryVM();
-            PelbeVanInventoryHelper.PurchaseItemSelect(this.DataContext as InvetoryList, false);
-            await PelbeVanInventoryHelper.convertToInventory(this.DataContext as InvetoryList, _inv);
+            ZendeRix.cs.PelbeVanInventoryHelper.PurchaseItemSelect(this.DataContext as InvetoryList, false);
+            await ZendeRix.cs.PelbeVanInventoryHelper.convertToInventory(this.DataContext as InvetoryList, _inv);
             Inventory2 _invd = new Inventory2(_inv);
             _invd.Show();
             await PelbeVanInventoryHelper.LoadLpoReport(Tag as InventoryListModel);

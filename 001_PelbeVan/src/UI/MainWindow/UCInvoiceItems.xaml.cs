@@ -77,7 +77,7 @@ namespace PelbeVan.UI.MainWindow
         {
             if (DataContext is InvoiceData item)
             {
-                PelbeVanInvoiceHelper.DeleteFromInvoiceData(InvoiceStatic._CurrentInvoice, item);
+                ZendeRix.cs.PelbeVanInvoiceHelper.DeleteFromInvoiceData(InvoiceStatic._CurrentInvoice, item);
             }
         }
 

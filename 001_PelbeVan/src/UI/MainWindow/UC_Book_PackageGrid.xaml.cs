@@ -188,7 +188,7 @@ namespace PelbeVan.UI.MainWindow
         /// </summary>
         private void btnDelt_item_Click(object sender, RoutedEventArgs e)
         {
-            PelbeVanInvoiceHelper.DeleteFromInvoiceData(InvoiceStatic._CurrentInvoice, this.DataContext as InvoiceData);
+            ZendeRix.cs.PelbeVanInvoiceHelper.DeleteFromInvoiceData(InvoiceStatic._CurrentInvoice, this.DataContext as InvoiceData);
             InvoiceStatic._CurrentInvoice.inputchenge();
         }
 

@@ -103,7 +103,7 @@ namespace PelbeVan.UI.MainWindow
         }
         private void btnDelete_Click(object sender, RoutedEventArgs e)
         {
-            PelbeVanInvoiceHelper.DeleteFromInvoiceData(InvoiceStatic._CurrentInvoice, DataContext as InvoiceData);
+            ZendeRix.cs.PelbeVanInvoiceHelper.DeleteFromInvoiceData(InvoiceStatic._CurrentInvoice, DataContext as InvoiceData);
             InvoiceStatic._CurrentInvoice.inputchenge();
         }
 

@@ -31,7 +31,7 @@ namespace PelbeVan.UI.MainWindow
             if (singleData == null) return;
             if (singleData.qty <= 1)
             {
-                PelbeVanInvoiceHelper.DeleteFromInvoiceData(InvoiceStatic._CurrentInvoice, singleData);
+                ZendeRix.cs.PelbeVanInvoiceHelper.DeleteFromInvoiceData(InvoiceStatic._CurrentInvoice, singleData);
             }
             else
             {
@@ -77,7 +77,7 @@ namespace PelbeVan.UI.MainWindow
             else
             {
                 // If the cancellation is refused, the unit taken from the line is given back.
-                if (!await PelbeVanInvoiceHelper.AddToCanceledList(InvoiceStatic._CurrentInvoice, singleData))
+                if (!await ZendeRix.cs.PelbeVanInvoiceHelper.AddToCanceledList(InvoiceStatic._CurrentInvoice, singleData))
                 {
                     invoiceData.qty++;
                     return;
@@ -104,7 +104,7 @@ namespace PelbeVan.UI.MainWindow
             (this.DataContext as InvoiceData).QuantityAvailableChecking = true;
             if (this.DataContext is InvoiceData)
             {
-                PelbeVanInvoiceHelper.AddToInvoiceData(InvoiceStatic._CurrentInvoice, this.DataContext as InvoiceData);
+                ZendeRix.cs.PelbeVanInvoiceHelper.AddToInvoiceData(InvoiceStatic._CurrentInvoice, this.DataContext as InvoiceData);
                 InvoiceStatic._CurrentInvoice.inputchenge();
             }
             (this.DataContext as InvoiceData).QuantityAvailableChecking = false;
@@ -114,7 +114,7 @@ namespace PelbeVan.UI.MainWindow
         {
             if (e.Key == Key.Enter)
             {
-                var ss= PelbeVanHelper1.FindParent<MW_Trading>(this);
+                var ss= PelbeVan.cs.PelbeVanHelper1.FindParent<MW_Trading>(this);
                 ss?.ItemSearchText();
             }
         }

@@ -36,7 +36,7 @@ namespace PelbeVan.UI.MainWindow
         private void btnClear_Click(object sender, RoutedEventArgs e)
         {
             SettingsModel._PelbevanSet.lastcus = "";
-            PelbeVanInvoiceHelper.ClearCustomer(InvoiceStatic._CurrentInvoice);
+            ZendeRix.cs.PelbeVanInvoiceHelper.ClearCustomer(InvoiceStatic._CurrentInvoice);
             InvoiceStatic._CurrentInvoice.CustomerSearch = "";
             InvoiceStatic._CurrentInvoice.Shipmentx.Interstate = false;
             // After the payment details are disposed, cash is set again so the invoice does not
@@ -61,7 +61,7 @@ namespace PelbeVan.UI.MainWindow
             }
             // Runs last, after the customer and interstate flag are reset, so that the supply type
             // is worked out from the cleared state.
-            PelbeVanInvoiceHelper.SetSupplyType(InvoiceStatic._CurrentInvoice);
+            ZendeRix.cs.PelbeVanInvoiceHelper.SetSupplyType(InvoiceStatic._CurrentInvoice);
         }
 
         /// <summary>
@@ -128,7 +128,7 @@ namespace PelbeVan.UI.MainWindow
         {
             InvoiceStatic._CurrentInvoice.Customerx.cosid = SettingsModel._PelbevanSet.lastcus == "" ? InvoiceStatic._CurrentInvoice.Customerx.cosid : SettingsModel._PelbevanSet.lastcus;
             await PelbeVanInvoiceHelper.LoadAllCustomer();
-            PelbeVanInvoiceHelper.SelectCustomer(InvoiceStatic._CurrentInvoice, SettingsModel._PelbevanSet.lastcus);
+            ZendeRix.cs.PelbeVanInvoiceHelper.SelectCustomer(InvoiceStatic._CurrentInvoice, SettingsModel._PelbevanSet.lastcus);
             InvoiceStatic._CurrentInvoice.UI.CustomerSearchShow = false;
         }
 
@@ -191,7 +191,7 @@ namespace PelbeVan.UI.MainWindow
             }
             LoadRewardData();
             // Focus moves to item search only when this card sits inside an MW_Trading control.
-            var mw_trading = PelbeVanHelper1.FindParentUserControl<MW_Trading>(this);
+            var mw_trading = PelbeVan.cs.PelbeVanHelper1.FindParentUserControl<MW_Trading>(this);
             if(mw_trading != null)
             {
                 mw_trading.ucItemSearch.uidtxt.Focus();

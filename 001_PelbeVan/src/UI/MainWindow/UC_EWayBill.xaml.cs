@@ -23,12 +23,12 @@ namespace PelbeVan.UI.MainWindow
 
         private void NextTab(object sender, KeyEventArgs e)
         {
-            PelbeVanHelper1.NextTab(sender, e);
+            PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
         }
 
         private void CheckBox_Checked(object sender, System.Windows.RoutedEventArgs e)
         {
-            PelbeVanInvoiceHelper.SetSupplyType(InvoiceStatic._CurrentInvoice);
+            ZendeRix.cs.PelbeVanInvoiceHelper.SetSupplyType(InvoiceStatic._CurrentInvoice);
         }
 
         private void vehicleno_KeyUp(object sender, KeyEventArgs e)

@@ -56,7 +56,7 @@ namespace PelbeVan.UI.MainWindow
             // Payment details are disposed before saving, because an estimate is saved without a
             // payment.
             InvoiceStatic._CurrentInvoice.invPay.Dispose();
-            PelbeVanInvoiceHelper.printwhithsaveEstimate(InvoiceStatic._CurrentInvoice, _print);
+            ZendeRix.cs.PelbeVanInvoiceHelper.printwhithsaveEstimate(InvoiceStatic._CurrentInvoice, _print);
             InvoiceStatic._CurrentInvoice.UI.ShowEstimatePayment = false;
         }
     }

@@ -16,7 +16,7 @@ namespace PelbeVan.UI.MainWindow
 
         private void NextTab(object sender, KeyEventArgs e)
         {
-            PelbeVanHelper1.NextTab(sender, e);
+            PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
         }
 
         /// <summary>
@@ -25,7 +25,7 @@ namespace PelbeVan.UI.MainWindow
         /// </summary>
         private void CheckBox_Checked(object sender, RoutedEventArgs e)
         {
-            PelbeVanInvoiceHelper.SetSupplyType(InvoiceStatic._CurrentInvoice);
+            ZendeRix.cs.PelbeVanInvoiceHelper.SetSupplyType(InvoiceStatic._CurrentInvoice);
         }
 
     }

@@ -21,7 +21,7 @@ namespace PelbeVan.UI.MainWindow
             billeid.Text = SettingsModel._PelbevanSet.usertxt;
             agentload();
         }
-        private void NextTab(object sender, KeyEventArgs e) => PelbeVanHelper1.NextTab(sender, e);
+        private void NextTab(object sender, KeyEventArgs e) => PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
         public async void agentload()
         {
             await PelbevanPref._hrmModel.LoadEmployeeList();

@@ -143,12 +143,12 @@ namespace PelbeVan.UI.MainWindow
             // everything else saves as an invoice.
             if (inovicetype == BillMode.Booking && ZendeRix.VM.InvoiceStatic._CurrentInvoice.Table == "orders")
             {
-                PelbeVanInvoiceHelper.saveJobCard(ZendeRix.VM.InvoiceStatic._CurrentInvoice, print);
+                ZendeRix.cs.PelbeVanInvoiceHelper.saveJobCard(ZendeRix.VM.InvoiceStatic._CurrentInvoice, print);
                 ZendeRix.VM.InvoiceStatic._CurrentInvoice.UI.ShowOrderPayment = false;
             }
             else
             {
-                await PelbeVanInvoiceHelper.SaveInvoice(ZendeRix.VM.InvoiceStatic._CurrentInvoice, print, true, SMS);
+                await ZendeRix.cs.PelbeVanInvoiceHelper.SaveInvoice(ZendeRix.VM.InvoiceStatic._CurrentInvoice, print, true, SMS);
             }
         }
     }

@@ -59,7 +59,7 @@ namespace PelbeVan.UI.Sales
             {
                 // Falls back to the hosting page's data context.
                 return DataContext as InvoiceMainDatas
-                    ?? PelbeVanHelper1.FindParent<Page>(this)?.DataContext as InvoiceMainDatas;
+                    ?? PelbeVan.cs.PelbeVanHelper1.FindParent<Page>(this)?.DataContext as InvoiceMainDatas;
             }
         }
 

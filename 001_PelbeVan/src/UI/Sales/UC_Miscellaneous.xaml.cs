@@ -240,7 +240,7 @@ public partial class UC_Miscellaneous : UserControl
     }
     private void NextTab(object sender, System.Windows.Input.KeyEventArgs e)
     {
-        PelbeVanHelper1.NextTab(sender, e);
+        PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
     }
 
     public async Task agentload()

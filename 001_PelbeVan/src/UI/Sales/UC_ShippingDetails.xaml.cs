@@ -14,7 +14,7 @@ public partial class UC_ShippingDetails : System.Windows.Controls.UserControl {
         {
             InitializeComponent();
         }
-        private void NextTab(object sender, KeyEventArgs e) { PelbeVanHelper1.NextTab(sender, e); }
+        private void NextTab(object sender, KeyEventArgs e) { PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e); }
         private void SearchAddons_KeyDown(object sender, KeyEventArgs e)
         {
             // This runs on KeyUp despite its name; Down moves focus into the list and selects its

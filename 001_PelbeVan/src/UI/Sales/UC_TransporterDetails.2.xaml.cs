@@ -14,6 +14,6 @@ public partial class UC_TransporterDetails
     /// </summary>
     private void NextTab(object sender, System.Windows.Input.KeyEventArgs e)
     {
-        PelbeVanHelper1.NextTab(sender, e);
+        PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
     }
 }

@@ -13,8 +13,8 @@ public partial class UC_TransporterDetails : UserControl {
 	}
 	
 	/// <summary>
-	/// Key handler wired from XAML; focus movement is delegated to PelbeVanHelper1.NextTab.
+	/// Key handler wired from XAML; focus movement is delegated to PelbeVan.cs.PelbeVanHelper1.NextTab.
 	/// </summary>
-	private void NextTab(object sender, KeyEventArgs e) => PelbeVanHelper1.NextTab(sender, e);
+	private void NextTab(object sender, KeyEventArgs e) => PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
 	
 }

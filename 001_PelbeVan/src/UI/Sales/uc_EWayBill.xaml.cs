@@ -33,7 +33,7 @@ namespace PelbeVan.UI.Sales
 
         private void NextTab(object sender, KeyEventArgs e)
         {
-            PelbeVanHelper1.NextTab(sender, e);
+            PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
         }
 
         private void EwbHelp_Click(object sender, RoutedEventArgs e)

@@ -17,6 +17,6 @@ public partial class Textboxes : UserControl
 	/// </summary>
 	private void NextTab(object sender, KeyEventArgs e)
 	{
-		PelbeVanHelper1.NextTab(sender, e);
+		PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
 	}
 }

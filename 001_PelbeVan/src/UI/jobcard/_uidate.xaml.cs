@@ -25,7 +25,7 @@ namespace PelbeVan.UI.jobcard
         #region Events
         private void NextTab(object sender, KeyEventArgs e)
         {
-            PelbeVanHelper1.NextTab(sender, e);
+            PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
         }
         #endregion Events
     }

@@ -16,6 +16,6 @@ public partial class times : UserControl
 	/// </summary>
 	private void NextTab(object sender, KeyEventArgs e)
 	{
-		PelbeVanHelper1.NextTab(sender, e);
+		PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
 	}
 }

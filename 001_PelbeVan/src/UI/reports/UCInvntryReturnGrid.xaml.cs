@@ -29,7 +29,7 @@ namespace PelbeVan.UI.reports
                 PurchaseReturnVM pReturn = new();
 
                 // The return is loaded by its invoice number as text before the dialog opens.
-                await PelbeVanInventoryHelper.LoadPurchaseReturn(pReturn, pv.InvNo.ToString());
+                await ZendeRix.cs.PelbeVanInventoryHelper.LoadPurchaseReturn(pReturn, pv.InvNo.ToString());
 
                 new PurchaseReturn2(pReturn).ShowDialog();
             }
@@ -58,9 +58,9 @@ namespace PelbeVan.UI.reports
 
             // The return is disabled rather than removed, then the list reloads so the card
             // disappears.
-            await PelbeVanInventoryHelper.DisablePurchase(pv.InvNo, "PurchaseReturn");
+            await ZendeRix.cs.PelbeVanInventoryHelper.DisablePurchase(pv.InvNo, "PurchaseReturn");
 
-            await PelbeVanInventoryHelper.PurchaseReturnLoad(new());
+            await ZendeRix.cs.PelbeVanInventoryHelper.PurchaseReturnLoad(new());
         }
 
         private void btnPrintInv_Click(object sender, RoutedEventArgs e)
@@ -75,7 +75,7 @@ namespace PelbeVan.UI.reports
 
             // The full return is loaded first because the Excel export works from the complete
             // view model.
-            await PelbeVanInventoryHelper.LoadPurchaseReturn(IUView, (DataContext as PurchaseVMList).InvNo.ToString());
+            await ZendeRix.cs.PelbeVanInventoryHelper.LoadPurchaseReturn(IUView, (DataContext as PurchaseVMList).InvNo.ToString());
 
             PelbeVanReportsHelper2.GetService().BillViewToExcel(IUView);
         }

@@ -459,14 +459,14 @@ SELECT `details`, `Total`, `Total`, 0.00 FROM (
         {
             // Assumes a date is selected; SelectedDate.Value throws otherwise.
             string titleheader = "Unclosed Counter report of " + dtCounterDate.SelectedDate.Value.ToString("dd/MM/yyyy") + ", Agent : " + tbCounterAgentName?.Text;
-            PelbeVanHelper1.Gridtoprinttable("UNCLOSED COUNTERS REPORT", titleheader, dgridCounterSales, null, null, null, null, null, null, null, 1, "Report");
+            PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable("UNCLOSED COUNTERS REPORT", titleheader, dgridCounterSales, null, null, null, null, null, null, null, 1, "Report");
         }
     
         
         private void closeCounterPrintSales_Click(object sender, RoutedEventArgs e)
         {
             string titleheader = "Closed Counter report of " + dtCounterDate.SelectedDate.Value.ToString("dd/MM/yyyy") + ", Agent : " + tbCounterAgentName?.Text;
-            PelbeVanHelper1.Gridtoprinttable("CLOSED COUNTERS REPORT", titleheader, dgridCounterSalesDay, null, null, null, null, null, null, null, 1, "Report");
+            PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable("CLOSED COUNTERS REPORT", titleheader, dgridCounterSalesDay, null, null, null, null, null, null, null, 1, "Report");
         }
     
         private void closeCounterExportSales_Click(object sender, RoutedEventArgs e)

@@ -118,7 +118,7 @@ namespace PelbeVan.ViewModel.CRM
         {
 
             string reportHead = $"Customer Performance Report {From.SelectedDate.Value.ToString("dd/MM/yyyy")} to { To.SelectedDate.Value.ToString("dd/MM/yyyy")}";
-            PelbeVanHelper1.Gridtoprinttable("Customer Performance REPORT", reportHead, DataGrid_CusperReport);
+            PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable("Customer Performance REPORT", reportHead, DataGrid_CusperReport);
         }
 
         private void Button_Click_plus(object sender, RoutedEventArgs e)

@@ -96,7 +96,7 @@ public class LeadsReport : UserControl, IComponentConnector
 
 	private void NextTab(object sender, KeyEventArgs e)
 	{
-		PelbeVanHelper1.NextTab(sender, e);
+		PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
 	}
 
 	private void Button_Click_minus(object sender, RoutedEventArgs e)

@@ -259,7 +259,7 @@ namespace PelbeVan.ViewModel.CRM
                 ObservableCollection<ReferenceModel> cm = new();
                 cm = RefferListdt.DataContext as ObservableCollection<ReferenceModel>;
 
-                PelbeVanHelper1.Gridtoprinttable(rptname, "", cm.ToDataTablex1());
+                PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable(rptname, "", cm.ToDataTablex1());
                 }
             catch (Exception ex)
                 {

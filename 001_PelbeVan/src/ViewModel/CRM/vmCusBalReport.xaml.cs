@@ -151,7 +151,7 @@ namespace PelbeVan.ViewModel.CRM
         private void balprintbtn_Click(object sender, RoutedEventArgs e)
             {
 
-            PelbeVanHelper1.Gridtoprinttable(rptname: "Customer Balance Report", Totl: "", 
+            PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable(rptname: "Customer Balance Report", Totl: "", 
                 gridpayment: CustBalgrd);
 
             }

@@ -304,7 +304,7 @@ namespace PelbeVan.ViewModel.CRM
             // which may have changed since the last search.
             leads = grdTimeLine.DataContext as ObservableCollection<LeadsModel>;
             DataTable dt = PelbeVanHelper.ToDataTablex1(leads);
-            PelbeVanHelper1.Gridtoprinttable("Leads Report",hd,dt);
+            PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable("Leads Report",hd,dt);
         }
 
         private void exlprof_Click(object sender, RoutedEventArgs e)

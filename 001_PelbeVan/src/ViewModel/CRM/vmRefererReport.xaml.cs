@@ -27,7 +27,7 @@ namespace PelbeVan.ViewModel.CRM
             // Assumes both dates are set; SelectedDate.Value throws if Print is pressed after a
             // date has been cleared.
             string infotable = "Referrer Report from " + EstimateDa1_Copy.SelectedDate.Value.ToString("dd/MM/yyyy") + " to " + EstimateDa2_Copy.SelectedDate.Value.ToString("dd/MM/yyyy");
-            PelbeVanHelper1.Gridtoprinttable("Referrer Report REPORT", infotable, invoicereportAgent);
+            PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable("Referrer Report REPORT", infotable, invoicereportAgent);
         }
         private void Btn_Click_agent_excelR(object sender, RoutedEventArgs e)
         {

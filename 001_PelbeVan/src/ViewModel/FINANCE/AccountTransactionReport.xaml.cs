@@ -51,7 +51,7 @@ public partial class AccountTransactionReport : UserControl
     private void Button_Click_117(object sender, RoutedEventArgs e)
     {
         string arg = "Account Transaction Report from " + AccountReportDate1.SelectedDate.Value.ToString("dd/MM/yyyy") + " to " + AccountReportDate2.SelectedDate.Value.ToString("dd/MM/yyyy");
-        PelbeVanHelper1.Gridtoprinttable("ACCOUNT TRANSACTION REPORT", $"{arg}", LedgerDetails, null, null, null, null, null, null, null, 1, "Report");
+        PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable("ACCOUNT TRANSACTION REPORT", $"{arg}", LedgerDetails, null, null, null, null, null, null, null, 1, "Report");
     }
 
     private void Button_Click_minus(object sender, RoutedEventArgs e)

@@ -186,11 +186,11 @@ public partial class ChequeManagement : UserControl
 
         // The header and caption are built from the pickers, not from the dates last searched, so
         // changing them without a new search mislabels the export.
-        PelbeVanHelper1.Gridtoprinttable("Cheque Management", _caption, _cacctrans.ToDataTablex1());
+        PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable("Cheque Management", _caption, _cacctrans.ToDataTablex1());
     }
     private void NextTab(object sender, System.Windows.Input.KeyEventArgs e)
     {
-        PelbeVanHelper1.NextTab(sender, e);
+        PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
     }
 
     private void Btn_ExcRpt_Click(object sender, RoutedEventArgs e)

@@ -232,7 +232,7 @@ namespace PelbeVan.ViewModel.FINANCE
         private void btnChequeReportPrint_Click_1(object sender, RoutedEventArgs e)
         {
             string heading3 = "Cheque Report From " + cqdatefrom.SelectedDate.Value.ToString("dd/MM/yyyy") + " to " + cqdateto.SelectedDate.Value.ToString("dd/MM/yyyy");
-            PelbeVanHelper1.Gridtoprinttable("CHEQUE REPORT", heading3, cheque_report);
+            PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable("CHEQUE REPORT", heading3, cheque_report);
         }
 
         private void Button_Click_minus(object sender, RoutedEventArgs e)

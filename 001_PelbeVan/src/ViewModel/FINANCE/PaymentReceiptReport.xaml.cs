@@ -125,7 +125,7 @@ namespace PelbeVan.ViewModel.FINANCE
 
         private void btnPayRecReportPrint_Click(object sender, RoutedEventArgs e)
         {
-            PelbeVanHelper1.tabletoprinttable1("PAYMENT & RECEIPT REPORT", VM.SubHead, VM.dtReceipt, VM.dtPayment,
+            PelbeVan.cs.PelbeVanHelper1.tabletoprinttable1("PAYMENT & RECEIPT REPORT", VM.SubHead, VM.dtReceipt, VM.dtPayment,
                 null, null,grdPRReceipt,grdPRPayment);
         }
 

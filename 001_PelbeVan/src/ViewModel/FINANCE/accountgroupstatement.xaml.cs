@@ -197,7 +197,7 @@ namespace PelbeVan.ViewModel.FINANCE
             // The dates are assumed set; both pickers are given today's date when the control is
             // built and when the grid loads.
             string filterTxt = "ACCOUNT GROUP STATEMENT from " + dateAccGroupDate1.SelectedDate!.Value.ToString("dd/MM/yyyy") + " to " + dateAccGroupDate2.SelectedDate!.Value.ToString("dd/MM/yyyy");
-            PelbeVanHelper1.Gridtoprinttable("ACCOUNT GROUP STATEMENT", filterTxt, dtAccGroupStatement, null, null, null, null, null, null, null, 1, "Report");
+            PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable("ACCOUNT GROUP STATEMENT", filterTxt, dtAccGroupStatement, null, null, null, null, null, null, null, 1, "Report");
 
         }
 

@@ -99,7 +99,7 @@ namespace PelbeVan.ViewModel.FINANCE
         private void Btn_PrintJournal_Click(object sender, RoutedEventArgs e)
         {
             string fooder = "Journal Report From " +JournalDate1.SelectedDate.Value.ToString("dd/MM/yyyy") + " to " + JournalDate2.SelectedDate.Value.ToString("dd/MM/yyyy");
-            PelbeVanHelper1.Gridtoprinttable("JOURNAL REPORT", fooder, JernolDg);
+            PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable("JOURNAL REPORT", fooder, JernolDg);
         }
 
         private void Button_Click_minus(object sender, RoutedEventArgs e)

@@ -28,7 +28,7 @@ namespace PelbeVan.ViewModel.FINANCE
         /// Passes key presses to the shared helper so fields can be stepped through from the
         /// keyboard.
         /// </summary>
-        private void NextTab(object sender, KeyEventArgs e) =>PelbeVanHelper1.NextTab(sender, e);
+        private void NextTab(object sender, KeyEventArgs e) =>PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
 
         private async void Button_Click_1(object sender, RoutedEventArgs e)
         {
@@ -54,7 +54,7 @@ namespace PelbeVan.ViewModel.FINANCE
             window?.Close();
         }
 
-        private void NumericOnly(object sender, TextCompositionEventArgs e) => PelbeVanHelper1.NumericOnly(sender, e);
+        private void NumericOnly(object sender, TextCompositionEventArgs e) => PelbeVan.cs.PelbeVanHelper1.NumericOnly(sender, e);
 
         private void TaxRegNo_TextChanged(object sender, TextChangedEventArgs e)
         {

@@ -59,7 +59,7 @@ namespace PelbeVan.ViewModel.HRM
             // "01/03/202431/03/2024".
             string stMessage = "Task report " + this.From_Task_Rpt.SelectedDate.Value.ToString("dd/MM/yyyy") + this.To_Task_Rpt.SelectedDate.Value.ToString("dd/MM/yyyy");
             // Only the first grid and one copy are passed; every other slot is null.
-            PelbeVanHelper1.Gridtoprinttable("TASK REPORT", stMessage, this.DataGrid_TaskReport, (DataGrid)null, (DataGrid)null, (DataGrid)null, (Grid)null, (Grid)null, (Grid)null, (Grid)null, 1, "Report", (List<string>)null, (List<string>)null, (List<string>)null, (List<string>)null);
+            PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable("TASK REPORT", stMessage, this.DataGrid_TaskReport, (DataGrid)null, (DataGrid)null, (DataGrid)null, (Grid)null, (Grid)null, (Grid)null, (Grid)null, 1, "Report", (List<string>)null, (List<string>)null, (List<string>)null, (List<string>)null);
         }
 
         private void TaskExport_Click(object sender, RoutedEventArgs e)

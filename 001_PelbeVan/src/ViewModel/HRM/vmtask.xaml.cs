@@ -204,7 +204,7 @@ namespace PelbeVan.ViewModel.HRM
 
         private void NextTab(object sender, System.Windows.Input.KeyEventArgs e)
         {
-            PelbeVanHelper1.NextTab(sender, e);
+            PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
         }
 
         private void taskEdit_Click(object sender, RoutedEventArgs e)

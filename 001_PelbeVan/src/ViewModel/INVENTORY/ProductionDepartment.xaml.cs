@@ -361,7 +361,7 @@ namespace PelbeVan.ViewModel.INVENTORY
             // The print header joins the name, ID and quantity lines; the footer grid is printed
             // with the ingredient grid.
             string data = tbPrdDeptNameMain.Text + ", " + tbPrdDeptIDMain.Text + ", " + tbPrdDeptQntyMain.Text;
-            PelbeVanHelper1.Gridtoprinttable("PRODUCTION LIST", data, Dg_PrePrdct_Copy, null, null, null, grdFooter, null, null, null, 1, "Report", null, null, null, null);
+            PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable("PRODUCTION LIST", data, Dg_PrePrdct_Copy, null, null, null, grdFooter, null, null, null, 1, "Report", null, null, null, null);
         }
 
         void loadagent()

@@ -40,7 +40,7 @@ namespace PelbeVan.ViewModel.INVENTORY
 
                 var intPurMdl = new ZendeRix.Models.InvetoryModel.InventoryListModel();
 
-                await PelbeVanInventoryHelper.LoadRequisitionList(intPurMdl, dateFrom, dateTo);
+                await ZendeRix.cs.PelbeVanInventoryHelper.LoadRequisitionList(intPurMdl, dateFrom, dateTo);
 
                 listOrdersTable.DataContext = intPurMdl;
                 // Refresh forces the list to redraw even when DataContext receives a model the

@@ -25,7 +25,7 @@ namespace PelbeVan.ViewModel.INVENTORY
 
         private async void btsrch_Click(object sender, RoutedEventArgs e)
         {
-            await PelbeVanInventoryHelper.PurchaseReturnLoad(VMList);
+            await ZendeRix.cs.PelbeVanInventoryHelper.PurchaseReturnLoad(VMList);
         }
 
         private void Button_Click_25(object sender, RoutedEventArgs e)
@@ -49,7 +49,7 @@ namespace PelbeVan.ViewModel.INVENTORY
 
                 // The full return is loaded into a fresh InventoryVM before the dialog opens.
                 // ShowDialog blocks until it closes, and the list is not reloaded afterwards.
-                await PelbeVanInventoryHelper.LoadInventory(inv, invId, invType, "inventory");
+                await ZendeRix.cs.PelbeVanInventoryHelper.LoadInventory(inv, invId, invType, "inventory");
                 new PurchaseReturn2(inv).ShowDialog();
             }
         }
@@ -77,7 +77,7 @@ namespace PelbeVan.ViewModel.INVENTORY
                 string invId = (dgpreturn.SelectedItem as PurchaseVMList).InvId.ToString();
 
                 // Double-click follows the same path as the Open button.
-                await PelbeVanInventoryHelper.LoadInventory(inv, invId, "PurchaseReturn", "inventory");
+                await ZendeRix.cs.PelbeVanInventoryHelper.LoadInventory(inv, invId, "PurchaseReturn", "inventory");
                 new PurchaseReturn2(inv).ShowDialog();
             }
         }
@@ -100,7 +100,7 @@ namespace PelbeVan.ViewModel.INVENTORY
                 }
                 // The list is reloaded after any confirmed delete, even when the id did not parse,
                 // so the grid matches the database.
-                await PelbeVanInventoryHelper.PurchaseReturnLoad(VMList);
+                await ZendeRix.cs.PelbeVanInventoryHelper.PurchaseReturnLoad(VMList);
             }
         }
     }

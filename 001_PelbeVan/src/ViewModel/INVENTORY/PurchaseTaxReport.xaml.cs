@@ -35,7 +35,7 @@ namespace PelbeVan.ViewModel.INVENTORY
         {
             // The header shows dates as dd/MM/yyyy, while the query uses yyyy-MM-dd for MySQL.
             string Rheader = "Purchase Tax Report" + " from " + taxdate1.SelectedDate.Value.ToString("dd/MM/yyyy") + " to " + taxdate2.SelectedDate.Value.ToString("dd/MM/yyyy");
-            PelbeVanHelper1.Gridtoprinttable("Purchase Tax REPORT ", Rheader, taxgrid, null, null, null, null, null, null, null, 1, "Report");
+            PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable("Purchase Tax REPORT ", Rheader, taxgrid, null, null, null, null, null, null, null, 1, "Report");
         }
 
         private void btn_purchaseexcel_clickR(object sender, RoutedEventArgs e)

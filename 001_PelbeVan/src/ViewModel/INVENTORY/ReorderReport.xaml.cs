@@ -232,7 +232,7 @@ WHERE it.`porc` != 'service'
 
         private void reorderreports_Click(object sender, RoutedEventArgs e)
         {           
-            PelbeVanHelper1.Gridtoprinttable("REORDER REPORT", "REORDER REPORT", reorderreport,null,null,null,null,null,null,null,1,"Report");
+            PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable("REORDER REPORT", "REORDER REPORT", reorderreport,null,null,null,null,null,null,null,1,"Report");
         }
 
         private void Button_Click_minus(object sender, RoutedEventArgs e)

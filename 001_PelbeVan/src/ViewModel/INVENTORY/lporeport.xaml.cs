@@ -51,7 +51,7 @@ namespace PelbeVan.ViewModel.INVENTORY
             // Either empty date picker throws InvalidOperationException here, and this handler has
             // no catch.
             string period = ("LPO Report from " + lpofrom1.SelectedDate.Value.ToString("dd/MM/yyyy") + " to " + lpoto.SelectedDate.Value.ToString("dd/MM/yyyy"));
-            PelbeVanHelper1.Gridtoprinttable("LPO report", period, PelbeVanHelper.ToDataTablex1(togrid));
+            PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable("LPO report", period, PelbeVanHelper.ToDataTablex1(togrid));
         }
         private void Button_Click_lpo_excelR(object sender, RoutedEventArgs e)
         {

@@ -124,7 +124,7 @@ namespace PelbeVan.ViewModel.INVENTORY
         private void damagereportprint(object sender, RoutedEventArgs e)
         {
             string name = "Damage Report From " + damagedateTxt.SelectedDate.Value.ToString("dd/MM/yyyy") + " to " + damagedateTxt1.SelectedDate.Value.ToString("dd/MM/yyyy");
-            PelbeVanHelper1.Gridtoprinttable("DAMAGE REPORT", name, dmggrid);
+            PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable("DAMAGE REPORT", name, dmggrid);
         }
 
         private async void button24_Click(object sender, RoutedEventArgs e)

@@ -55,7 +55,7 @@ namespace PelbeVan.ViewModel.INVENTORY
         private void btn_SaveGoodsReciept_Click(object sender, RoutedEventArgs e)
         {
             // Saves the copy being edited, then closes the host window if there is one.
-            PelbeVanInventoryHelper.SaveGoodsReceipt(GoodsReceipt);
+            ZendeRix.cs.PelbeVanInventoryHelper.SaveGoodsReceipt(GoodsReceipt);
 
             Window window = Window.GetWindow(this);
             if (window != null)

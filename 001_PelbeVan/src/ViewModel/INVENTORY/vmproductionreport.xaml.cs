@@ -196,7 +196,7 @@ namespace PelbeVan.ViewModel.INVENTORY
 
                         model.Add(model1.ShallowCopy());
                     }
-                    PelbeVanHelper1.Gridtoprinttable("Production Report", ss, PelbeVanHelper.ToDataTablex1(model));
+                    PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable("Production Report", ss, PelbeVanHelper.ToDataTablex1(model));
                 }
             }
             catch (Exception ex)

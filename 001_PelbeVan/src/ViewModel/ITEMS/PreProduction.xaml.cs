@@ -130,7 +130,7 @@ namespace PelbeVan.ViewModel.ITEMS
 
         private void NextTab(object sender, KeyEventArgs e)
         {
-            PelbeVanHelper1.NextTab(sender, e);
+            PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
         }
 
         private void listPreProductionItems_KeyUp(object sender, KeyEventArgs e)

@@ -87,15 +87,15 @@ namespace PelbeVan.ViewModel.MORE
             {
                 if (y.dbdatas == "Supplier")
                 {
-                    y.ListitemsIgnore = PelbeVanInvoiceHelper.LoadToListJC("SupplierId", "Supplier", "supplier");
+                    y.ListitemsIgnore = ZendeRix.cs.PelbeVanInvoiceHelper.LoadToListJC("SupplierId", "Supplier", "supplier");
                 }
                 else if (y.dbdatas == "Customer")
                 {
-                    y.ListitemsIgnore = PelbeVanInvoiceHelper.LoadToListJC("id", "Name", "customer");
+                    y.ListitemsIgnore = ZendeRix.cs.PelbeVanInvoiceHelper.LoadToListJC("id", "Name", "customer");
                 }
                 else if (y.dbdatas == "Staff")
                 {
-                    y.ListitemsIgnore = PelbeVanInvoiceHelper.LoadToListJC("idstaff_register", "fname_staff", "staff_register");
+                    y.ListitemsIgnore = ZendeRix.cs.PelbeVanInvoiceHelper.LoadToListJC("idstaff_register", "fname_staff", "staff_register");
                 }
                 return true;
             });

@@ -101,7 +101,7 @@ namespace PelbeVan.ViewModel.SALES
             // Printed dates use dd/MM/yyyy while the query used yyyy-MM-dd.
             string showdate = "INVOICE CREDIT REPORT From " + FrmDt_InvCreditRpt.SelectedDate.Value.ToString("dd/MM/yyyy") + " to "
                 + ToDt_InvCreditRpt.SelectedDate.Value.ToString("dd/MM/yyyy");
-            PelbeVanHelper1.Gridtoprinttable("INVOICE CREDIT REPORT", showdate, PelbeVanHelper.ToDataTablex1(invcdt));
+            PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable("INVOICE CREDIT REPORT", showdate, PelbeVanHelper.ToDataTablex1(invcdt));
 
         }
 

@@ -66,7 +66,7 @@ IF(`ccc`='Cash',ROUND(`payment`,2),IF(`ccc`='Credit',ROUND((SUM(`GTotal`)-`cardp
             // search.
             string showdate = "Invoice trash From " + invTrashFrom.SelectedDate.Value.ToString("dd/MM/yyyy") + " to "
                 + invTrashTo.SelectedDate.Value.ToString("dd/MM/yyyy");
-            PelbeVanHelper1.Gridtoprinttable("Invoice trash", showdate, dtInvTrash);
+            PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable("Invoice trash", showdate, dtInvTrash);
         }
 
         private void btnInvTrashExcel_Click(object sender, RoutedEventArgs e)

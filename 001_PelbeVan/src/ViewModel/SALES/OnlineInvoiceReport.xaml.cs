@@ -307,7 +307,7 @@ namespace PelbeVan.ViewModel.SALES
 
         private void NextTab(object sender, KeyEventArgs e)
         {
-            PelbeVanHelper1.NextTab(sender, e);
+            PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
         }
 
 
@@ -376,7 +376,7 @@ namespace PelbeVan.ViewModel.SALES
 
                 string _printerName = SettingsModel._PelbevanSet.BillPrinter1;
 
-                PelbeVanInvoiceHelper.ReprintInvoice(invoiceMainDatas, "DeliveryNote", _printerName, salestable, a, false);
+                ZendeRix.cs.PelbeVanInvoiceHelper.ReprintInvoice(invoiceMainDatas, "DeliveryNote", _printerName, salestable, a, false);
             }
             catch (Exception ex)
             {
@@ -397,7 +397,7 @@ namespace PelbeVan.ViewModel.SALES
 
 
                 InvoiceMainDatas invoiceMainDatas = new InvoiceMainDatas { Table = salestable };
-                PelbeVanInvoiceHelper.ReprintInvoice(invoiceMainDatas, "PrintP", "", "", a, false);
+                ZendeRix.cs.PelbeVanInvoiceHelper.ReprintInvoice(invoiceMainDatas, "PrintP", "", "", a, false);
 
             }
             catch (Exception ex)
@@ -433,7 +433,7 @@ namespace PelbeVan.ViewModel.SALES
 
             InvoiceMainDatas invoiceMainDatas = new InvoiceMainDatas { Table = salestable };
             // PDF output uses the configured invoice form and PDF printer.
-            PelbeVanInvoiceHelper.ReprintInvoice(invoiceMainDatas, SettingsModel._PelbevanSet.form, SettingsModel._PelbevanSet.PdfPrinter, salestable, InvoiceNo: a, false);
+            ZendeRix.cs.PelbeVanInvoiceHelper.ReprintInvoice(invoiceMainDatas, SettingsModel._PelbevanSet.form, SettingsModel._PelbevanSet.PdfPrinter, salestable, InvoiceNo: a, false);
 
         }
 
@@ -444,7 +444,7 @@ namespace PelbeVan.ViewModel.SALES
                 string a = (invoicereport.SelectedItem as DataRowView).Row["InvoiceNo"].ToString();
                 InvoiceMainDatas invoiceMainDatas = new InvoiceMainDatas { Table = salestable };
                 // The estimate layout is printed on the second bill printer.
-                PelbeVanInvoiceHelper.ReprintInvoice(invoiceMainDatas,
+                ZendeRix.cs.PelbeVanInvoiceHelper.ReprintInvoice(invoiceMainDatas,
                     SettingsModel._PelbevanSet.estimate, SettingsModel._PelbevanSet.BillPrinter2,
                     salestable, a, false);
             }
@@ -542,7 +542,7 @@ namespace PelbeVan.ViewModel.SALES
         {
             string HEADER = "Item wise Sales report from " + daSales.SelectedDate.Value.ToString("dd/MM/yyyy") + " to " + daSales1.SelectedDate.Value.ToString("dd/MM/yyyy");
 
-            PelbeVanHelper1.Gridtoprinttable("SALES REPORT", HEADER, invoicereport, null, null, null, grdSalesReportFooter, null, null, null, printType: 1, type: "Report");
+            PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable("SALES REPORT", HEADER, invoicereport, null, null, null, grdSalesReportFooter, null, null, null, printType: 1, type: "Report");
         }
 
         private void Button_Click_203(object sender, RoutedEventArgs e)

@@ -59,7 +59,7 @@ namespace PelbeVan.ViewModel.SALES
 
                     // The estimate's number and KOT choice are handed to the helper, which turns
                     // the estimate into an order in the orders table.
-                    PelbeVanInvoiceHelper.PipeLineCovert(EstNuber, "estimate", "InvoiceNoc", "orders", false, printRef);
+                    ZendeRix.cs.PelbeVanInvoiceHelper.PipeLineCovert(EstNuber, "estimate", "InvoiceNoc", "orders", false, printRef);
                     // The order list is given the estimate's date range so the new order shows up,
                     // then both grids are reloaded to show the new order and the estimate's
                     // changed state.
@@ -313,7 +313,7 @@ namespace PelbeVan.ViewModel.SALES
                 Constants.BillMode billMode = Constants.BillMode.Invalid;
                 Enum.TryParse(invoicetype, out billMode);
 
-                PelbeVanInvoiceHelper.DisableInvoice(ID, "estimate", billMode);
+                ZendeRix.cs.PelbeVanInvoiceHelper.DisableInvoice(ID, "estimate", billMode);
             }
             else
             {
@@ -337,7 +337,7 @@ namespace PelbeVan.ViewModel.SALES
                 Constants.BillMode billMode = Constants.BillMode.Invalid;
                 Enum.TryParse(invoicetype, out billMode);
 
-                PelbeVanInvoiceHelper.DisableInvoice(ID, "orders", billMode);
+                ZendeRix.cs.PelbeVanInvoiceHelper.DisableInvoice(ID, "orders", billMode);
             }
             else
             {

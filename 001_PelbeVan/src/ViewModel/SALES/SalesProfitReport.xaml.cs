@@ -207,7 +207,7 @@ namespace PelbeVan.ViewModel.SALES
         {
             string custom = "Sales Margin report From " + daSales_Copy1.SelectedDate.Value.ToString("dd/MM/yyyy") + " to " + daSales1_Copy1.SelectedDate.Value.ToString("dd/MM/yyyy");
             // gridTotalProfit is passed so the footer totals are printed with the table.
-            PelbeVanHelper1.Gridtoprinttable("SALES MARGIN REPORT", custom, invoicereport_Copy1, null, null, null, gridTotalProfit, null, null, null, 1, "Report", null, null, null, null);
+            PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable("SALES MARGIN REPORT", custom, invoicereport_Copy1, null, null, null, gridTotalProfit, null, null, null, 1, "Report", null, null, null, null);
         }
 
         private void Button_Click_149(object sender, RoutedEventArgs e)

@@ -73,7 +73,7 @@ namespace PelbeVan.ViewModel.SALES
             // The dates here are shown as day/month/year, while the query sends them to SQL as
             // yyyy-MM-dd.
             string sub = "Sales return report From " + dtpfrm.SelectedDate.Value.ToString("dd/MM/yyyy") + " to " + dtpto.SelectedDate.Value.ToString("dd/MM/yyyy");
-            PelbeVanHelper1.Gridtoprinttable("SALES RETURN REPORT", sub, dgreturn);
+            PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable("SALES RETURN REPORT", sub, dgreturn);
         }
         private void Button_Click_minus(object sender, RoutedEventArgs e)
         {

@@ -114,7 +114,7 @@ namespace PelbeVan.ViewModel.SALES
             var to_date = ToDate_SalesOrdRpt.SelectedDate.Value.ToString("dd/MM/yyyy");
 
             var date = "Sales items order report From " + from_date + "to" + to_date + "";
-            PelbeVanHelper1.Gridtoprinttable("SALES ITEM ORDER REPORT", date, Dg_OrderItemsReport,null,null,null,null,null,null,null, 1, Key: "Report");
+            PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable("SALES ITEM ORDER REPORT", date, Dg_OrderItemsReport,null,null,null,null,null,null,null, 1, Key: "Report");
         }
 
         private void button3_excelday_ClickR(object sender, RoutedEventArgs e)

@@ -54,7 +54,7 @@ namespace PelbeVan.ViewModel.SALES
             // Dates use yyyy-MM-dd, e.g. "From '2024-01-05' To '2024-01-31' ", and the title keeps
             // its trailing space.
             string rptname = "Customer Group Price Wise Report From '" + CGPR.Datefrom.ToString("yyyy-MM-dd") + "' To '" + CGPR.Dateto.ToString("yyyy-MM-dd") + "' ";
-            PelbeVanHelper1.tabletoprinttable1("CGPReport", rptname, PelbeVanHelper.ToDataTablex1(CGPR.CustomerGroupList));
+            PelbeVan.cs.PelbeVanHelper1.tabletoprinttable1("CGPReport", rptname, PelbeVanHelper.ToDataTablex1(CGPR.CustomerGroupList));
         }
 
         private void btn_CGP_Excel_Click(object sender, RoutedEventArgs e)

@@ -109,7 +109,7 @@ namespace PelbeVan.ViewModel.SRM
         private void SupplierListPrintClick(object sender, RoutedEventArgs e)
         {
             string ReportName = " Supplier Report " + (supsearch.SelectedText.ToString());
-            PelbeVanHelper1.Gridtoprinttable("SUPPLIER REPORT", ReportName, dtSupplier);
+            PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable("SUPPLIER REPORT", ReportName, dtSupplier);
         }
 
         private void Supplier_MouseDoubleClick(object sender, MouseButtonEventArgs e)

@@ -137,7 +137,7 @@ namespace PelbeVan.ViewModel.SRM
 
         private void gstno_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
         {
-            PelbeVanHelper1.TextChangeToUpper(sender, e);
+            PelbeVan.cs.PelbeVanHelper1.TextChangeToUpper(sender, e);
         }
 
         private void taxperadd_Click(object sender, RoutedEventArgs e)
@@ -172,7 +172,7 @@ namespace PelbeVan.ViewModel.SRM
 
         private void NumericOnly(object sender, System.Windows.Input.TextCompositionEventArgs e)
         {
-            PelbeVanHelper1.NumericOnly(sender, e);
+            PelbeVan.cs.PelbeVanHelper1.NumericOnly(sender, e);
         }
 
         private void chipTag_DeleteClick(object sender, RoutedEventArgs e)

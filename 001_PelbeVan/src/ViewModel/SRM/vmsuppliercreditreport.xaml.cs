@@ -193,7 +193,7 @@ namespace PelbeVan.ViewModel.SRM
 
         private void Button_Click_79(object sender, RoutedEventArgs e)
         {
-            PelbeVanHelper1.Gridtoprinttable(tbHeadCreditReport.Text.ToUpper() + " CREDIT REPORT", "CREDIT REPORT FOR CUSTOMER", PelbeVanHelper.ToDataTablex1(_vm.CreditList));
+            PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable(tbHeadCreditReport.Text.ToUpper() + " CREDIT REPORT", "CREDIT REPORT FOR CUSTOMER", PelbeVanHelper.ToDataTablex1(_vm.CreditList));
         }
 
         private async void sname_TextChanged(object sender, TextChangedEventArgs e)

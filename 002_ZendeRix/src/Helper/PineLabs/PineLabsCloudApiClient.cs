@@ -303,7 +303,11 @@ namespace ZendeRix.Helper.PineLabs
         Cancelled,
         TimedOut,
         TransportError,
-        AlreadyApproved
+        AlreadyApproved,
+        Voided,
+        Failed,
+        NetworkError,
+        Error
     }
 
     /// <summary>

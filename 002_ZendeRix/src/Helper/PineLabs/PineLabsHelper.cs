@@ -78,7 +78,7 @@ public static class PineLabsHelper
         // same way, so both paths send the same figure.
         var amountPaisa = (long)Math.Round(amount * 100m, 0, MidpointRounding.AwayFromZero);
 
-        var s = MSet._PelbevanSet;
+        var s = ZendeRix.Models.SettingsModel._PelbevanSet;
         var c = new PineLabsCreds
         {
             BaseUrl = s.PineLabsBaseUrl,
@@ -131,7 +131,7 @@ public static class PineLabsHelper
                     invPay.CardNo = status.GetTag("Card Number");
                     invPay.CardName = status.GetTag("Acquirer Name");
                     invPay.TrxDate = ParseTxnDate(status);
-                    invPay.Ptrn = result.Ptrn;
+                    invPay.Ptrn = result.Ptrn.ToString();
 
                     // CapturedPaisa equals the request unless the terminal reported a different
                     // positive AmountInPaisa. Only a full capture saves the invoice here. Any
@@ -231,7 +231,7 @@ public static class PineLabsHelper
         CancellationToken ct)
     {
         var invPay = inv.invPay;
-        var s = MSet._PelbevanSet;
+        var s = ZendeRix.Models.SettingsModel._PelbevanSet;
         if (string.IsNullOrWhiteSpace(s.PineLabsComPort))
         {
             invPay.PosPayPolling = false;

@@ -20,6 +20,9 @@ public class AdditionalPayment
     public string chequeNumber { get; set; } = "";
     public DateTime? chequeDate { get; set; }
     public string chequeStatus { get; set; } = "";
+    public DateTime? trxDate { get; set; }
+    /// <summary>A bank payment (bank transfer or cheque), posted as a bank voucher.</summary>
+    [JsonIgnore] public bool IsBankCategory => string.Equals(ccc, "Bank", StringComparison.OrdinalIgnoreCase);
     public AdditionalPayment ShallowCopy() => (AdditionalPayment)MemberwiseClone();
 }
 
@@ -107,6 +110,10 @@ public class InvPaymentModel : INotifyPropertyChanged, IDisposable
     /// <summary>The wallet amount the bill used when it was loaded for editing.</summary>
     public double LoadedWalletOnInvoice { get; set; }
     public bool CanResetWallet { get; set; }
+    /// <summary>The part-payment panel is shown (reset once the bill is settled in full).</summary>
+    public bool ShowPartPayment { get; set; }
+    /// <summary>The part of the sale taken in cash, as stored with the bill.</summary>
+    public double CashSalesAmount { get; set; }
     #endregion
 
     #region Foreign currency

@@ -80,7 +80,6 @@ public partial class InvoiceData : INotifyPropertyChanged, IDisposable
     public bool ApplyDiscountLimit { get; set; } = true;
     public bool OSFA { get; set; }
     public bool OSFA_View { get; set; }
-    public bool TxLoad { get; set; }
     public string Tx { get; set; } = "";
     #endregion
 
@@ -262,9 +261,9 @@ public partial class SalesMoreDetails : IDisposable
     public string Company { get; set; } = "";
     public string Size { get; set; } = "";
     public string Part { get; set; } = "";
-    /// <summary>The customer group whose price applies, and that price.</summary>
+    /// <summary>The customer group whose price applies, and the price group it came from.</summary>
     public string CustGroup { get; set; } = "";
-    public double PGroup { get; set; }
+    public string PGroup { get; set; } = "";
     /// <summary>Additional charge and add-on amounts of the line.</summary>
     public double AC { get; set; }
     public double Addon { get; set; }
@@ -306,6 +305,10 @@ public partial class SalesMoreDetails : IDisposable
     public double? SubVal { get; set; }
     public string trip_no { get; set; } = "";
     public string trip_kind { get; set; } = "";
+    /// <summary>The transport hire run the line belongs to.</summary>
+    public string hire_run { get; set; } = "";
+    /// <summary>The finance company (the bill's additional payment) that paid for the line.</summary>
+    public string financier { get; set; } = "";
     public string VatCategory { get; set; } = "";
     public string VatExemptCode { get; set; } = "";
     public string VatExemptReason { get; set; } = "";

@@ -85,8 +85,10 @@ public partial class InvoiceMainDatas
     public bool editing { get; set; }
 
     // Working state of the screen's load, save and card-terminal flows.
-    private string _tableTemp = "";
-    private string _editLoadedMaxId = "";
+    public string _tableTemp = "";
+    public string _editLoadedMaxId = "";
+    /// <summary>The job card of a job-card bill (BillMode.JobCard).</summary>
+    public JobCardMain _jobCard { get; set; } = new();
     private int _loadGeneration;
     private bool _posPayActive;
     private CancellationTokenSource _posPayCts;
@@ -100,7 +102,7 @@ public partial class InvoiceMainDatas
 
     #region Document state
     /// <summary>The numeric part of the invoice number, and the number as it was before trimming.</summary>
-    public int InvoiceNo1 { get; set; }
+    public string InvoiceNo1 { get; set; } = "";
     public string OriginalUntrimmedInvoiceNo { get; set; } = "";
     /// <summary>The voucher number of the bill's account entry.</summary>
     public string invvvtxt { get; set; } = "";
@@ -215,7 +217,7 @@ public partial class InvoiceMainDatas
         _orderx?.Dispose();
         _shipmentx?.Dispose();
         _invPay?.Dispose();
-        InvoiceNo = ""; InvoiceNoTemp = ""; InvoiceNo1 = 0; OriginalUntrimmedInvoiceNo = ""; invvvtxt = ""; Ref = "";
+        InvoiceNo = ""; InvoiceNoTemp = ""; InvoiceNo1 = ""; OriginalUntrimmedInvoiceNo = ""; invvvtxt = ""; Ref = "";
         BillStatus = ""; CCC = ""; invDate = DateTime.Now; invTime = ""; datep = ""; LinkedBookingNo = "";
         editing = false; RunningOrder = false; convertedFromOrder = false;
         CashpaidTxt = 0; cardamt = 0; cardno = ""; ceditbb = 0; TotalSumBeforeOffers = 0;

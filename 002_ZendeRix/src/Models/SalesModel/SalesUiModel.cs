@@ -2,8 +2,6 @@ using System;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Newtonsoft.Json;
 using ZendeRix.Constants;
-using ZendeRix.Models.CartModel;
-using ZendeRix.Models.PayModel;
 using System.Collections.Generic;
 using System.Linq;
 using static ZendeRix.Models.ItemsModel;

@@ -1,6 +1,6 @@
 using DocumentFormat.OpenXml.Wordprocessing;
 using ZendeRix.Models;
-using ZendeRix.Models.HrmModel;
+using static ZendeRix.Models.HrmModel;
 using static ZendeRix.Models.InvetoryModel;
 using static ZendeRix.Models.ItemsModel;
 using ZendeRix.Models.SalesModel;
@@ -8,11 +8,7 @@ using System;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Dynamic;
 using System.Security.Cryptography;
-using static ZendeRix.Models.HrmModel.HrRawModel;
-using static ZendeRix.Models.InvetoryModel.WooCommerceModal;
-using static ZendeRix.Models.ItemsModel.BarcodeModel;
-using static ZendeRix.Models.ItemsModel.FoodModelFields;
-using static ZendeRix.Models.SalesModel.SalesPointPrintModalclss;
+using static ZendeRix.Models.BarcodeModel;
 
 namespace ZendeRix.Models.Sealed
 {

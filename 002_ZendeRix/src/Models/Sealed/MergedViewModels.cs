@@ -1,21 +1,13 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using DocumentFormat.OpenXml.Wordprocessing;
-using ZendeRix.LogModel;
 using static ZendeRix.Models.InvetoryModel;
 using static ZendeRix.Models.ItemsModel;
 using ZendeRix.Models.SalesModel;
-using ZendeRix.ModelServices;
-using ZendeRix.Msg;
-using ZendeRix.ServerConnection;
-using ZendeRix.Services;
-using ZendeRix.Services.SalesCol;
 using System;
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Windows;
-using static ZendeRix.Models.SalesModel.AccountModel;
-using static ZendeRix.Models.HrmModel.HrRawModel;
 
 
 namespace ZendeRix.Models.Sealed

@@ -5,8 +5,7 @@ using MySqlConnector;
 using Newtonsoft.Json;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.AgentModel;
-using ZendeRix.Models.Sealed.CrmClasses;
+using static ZendeRix.Models.AgentModel;
 
 namespace ZendeRix.VM.Crm;
 

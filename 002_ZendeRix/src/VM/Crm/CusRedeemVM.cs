@@ -26,15 +26,15 @@ namespace ZendeRix.VM.Crm
             LoadRewardData(_customerLedgerId);
         }
 
-        private SalesPointModel _salespoint;
-        public SalesPointModel Salespoint { get { return _salespoint ?? new SalesPointModel(); } set { if (_salespoint == value) return; _salespoint = value; OnPropertyChanged(); } }
+        private SalesPoint _salespoint;
+        public SalesPoint Salespoint { get { return _salespoint ?? new SalesPoint(); } set { if (_salespoint == value) return; _salespoint = value; OnPropertyChanged(); } }
 
         private async Task LoadRewardData(string id)
         {
             var data = await PelbeVanDb.MySQLStringAsync("SELECT `moredetails` FROM `pelbevan_pref` WHERE `mode` = 'RewardPoints'; ");
             if (ZendeRixHelper.IsValidJson(data))
             {
-                Salespoint = JsonConvert.DeserializeObject<SalesPointModel>(data) ?? new SalesPointModel();
+                Salespoint = JsonConvert.DeserializeObject<SalesPoint>(data) ?? new SalesPoint();
             }
             // The balance is the rounded sum of every point row for the customer; redemptions are
             // stored as negative rows, so 120 + 30 - 50 gives 100.

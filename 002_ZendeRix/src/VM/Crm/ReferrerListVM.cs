@@ -6,7 +6,6 @@ using Newtonsoft.Json;
 using ZendeRix.Constants;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.AgentModel;
 using ZendeRix.Models.Sealed;
 using ZendeRix.Properties;
 

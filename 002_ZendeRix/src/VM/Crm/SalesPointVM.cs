@@ -5,7 +5,6 @@ using Newtonsoft.Json;
 using ZendeRix.cs;
 using ZendeRix.Models;
 using ZendeRix.Models.Sealed;
-using ZendeRix.Models.Sealed.CrmClasses;
 
 namespace ZendeRix.VM.Crm;
 
@@ -17,7 +16,7 @@ public class SalesPointVM : ObservableObject
 {
     #region constructor
 
-    private SalesPointModel? _salesPoint;
+    private SalesPoint? _salesPoint;
 
     /// <summary>
     /// The range defaults to the first of the current month through today. Opened on the 17th, it
@@ -40,16 +39,16 @@ public class SalesPointVM : ObservableObject
         // Empty or invalid JSON leaves the current settings, which are the defaults until a load
         // succeeds.
         if (ZendeRixHelper.IsValidJson(jsonstr))
-            SalesPoint = JsonConvert.DeserializeObject<SalesPointModel>(jsonstr) ?? new SalesPointModel();
+            SalesPoint = JsonConvert.DeserializeObject<SalesPoint>(jsonstr) ?? new SalesPoint();
     }
 
     #endregion*
 
     #region properties
 
-    public SalesPointModel SalesPoint
+    public SalesPoint SalesPoint
     {
-        get => _salesPoint ??= new SalesPointModel();
+        get => _salesPoint ??= new SalesPoint();
         set
         {
             if (_salesPoint != value)
@@ -120,7 +119,7 @@ public class SalesPointVM : ObservableObject
     {
         var sql =
             $@"SELECT c.`date` AS 'Date',CONCAT(c.`cusid`,'\n',x.`Name`) AS 'CustomerName',`narration` " +
-            $" AS 'Invoice', `amount` AS 'Reward' FROM customerpoint c LEFT OUTER JOIN ({Msql.AllAccounts()})x ON " +
+            $" AS 'Invoice', `amount` AS 'Reward' FROM customerpoint c LEFT OUTER JOIN ({Msql.AllAccounts(true)})x ON " +
             $" x.`id` = c.`cusid`  WHERE (c.`date` BETWEEN '{DatePointsFrom:yyyy-MM-dd}' AND " +
             $" '{DatePointsTo:yyyy-MM-dd}');";
 

@@ -9,6 +9,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
 using ZendeRix.Constants;
+using static ZendeRix.Models.ItemsModel;
 
 namespace ZendeRix.VM.Dashboard
 {

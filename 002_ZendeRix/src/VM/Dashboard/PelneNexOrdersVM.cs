@@ -2,7 +2,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using ZendeRix.Constants;
 using ZendeRix.cs;
 using ZendeRix.Helper;
-using ZendeRix.Helper.HtmlTemplates;
 using ZendeRix.Models;
 using ZendeRix.Models.SalesModel;
 using System;

@@ -114,8 +114,8 @@ namespace ZendeRix.VM.Dashboard
 
             // An order with no placement time (MinValue) is counted as today's.
             List<JalrarixOrder> todaysOrders = res.Data.Where(o =>
-                o.OrderPlacedAt.Date == DateTime.Today ||
-                o.OrderPlacedAt == DateTime.MinValue
+                (o.OrderPlacedAt ?? DateTime.MinValue).Date == DateTime.Today ||
+                (o.OrderPlacedAt ?? DateTime.MinValue) == DateTime.MinValue
             ).ToList();
 
 

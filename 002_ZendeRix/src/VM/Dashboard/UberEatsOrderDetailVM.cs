@@ -23,10 +23,10 @@ namespace ZendeRix.VM.Dashboard
 
         /// <summary>Rejection reasons offered by the reject dialog.</summary>
         public System.Collections.Generic.List<string> ReasonOptions { get; } =
-            UeState.Reasons.Select(r => r.Text).ToList();
+            UeState.Reasons.Select(r => r.Label).ToList();
 
         [ObservableProperty] private int _readyMinutes = 15;
-        [ObservableProperty] private string _selectedReason = UeState.Reasons[0].Text;
+        [ObservableProperty] private string _selectedReason = UeState.Reasons[0].Label;
         [ObservableProperty] private bool _isBusy;
 
         /// <summary>External (marketplace) invoice number if this order is already billed, else "".</summary>
@@ -125,7 +125,7 @@ namespace ZendeRix.VM.Dashboard
 
         /// <summary>Reason code of the currently selected rejection reason.</summary>
         private string ReasonCode =>
-            UeState.Reasons.FirstOrDefault(r => r.Text == SelectedReason).Code ?? "OTHER";
+            UeState.Reasons.FirstOrDefault(r => r.Label == SelectedReason).Code ?? "OTHER";
 
         /// <summary>Runs an order lifecycle call with a busy guard so actions cannot overlap.</summary>
         private async Task RunAsync(Func<Task> action)

@@ -2,6 +2,7 @@ using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ZendeRix.Helper;
 using ZendeRix.Models;
+using static ZendeRix.Models.ItemsModel;
 
 namespace ZendeRix.VM.Dashboard
 {

@@ -13,7 +13,6 @@ using MySqlConnector;
 using System.Data.Common;
 using CommunityToolkit.Mvvm.Messaging;
 using ZendeRix.Models.Sealed;
-using ZendeRix.cs.DataSheet;
 using ZendeRix.Constants;
 using System.Windows.Input;
 namespace ZendeRix.VM.Finance

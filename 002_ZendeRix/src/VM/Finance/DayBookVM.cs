@@ -9,7 +9,6 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Text.Json.Serialization;
 using System.Threading.Tasks;
-using static ZendeRix.Models.Expence;
 
 
 namespace ZendeRix.VM.Finance

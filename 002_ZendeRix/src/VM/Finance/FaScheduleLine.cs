@@ -10,10 +10,10 @@ public sealed class FaScheduleLine
     /// </summary>
     private readonly ScheduleRow _r;
 
-    public FaScheduleLine(ScheduleRow r, bool isTotal)
+    public FaScheduleLine(ScheduleRow r, bool total = false)
     {
         _r = r;
-        IsTotal = isTotal;
+        IsTotal = total;
     }
 
     public bool IsTotal { get; }

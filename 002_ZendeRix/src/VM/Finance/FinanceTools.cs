@@ -1,4 +1,5 @@
 using ZendeRix.Models;
+using System.IO;
 using ZendeRix.cs;          // MessageBox2
 using ZendeRix.Constants;   // AccountTypes, MessageType
 using System.Linq;           // OrderBy/Where for the ledger picker

@@ -9,7 +9,6 @@ using MySqlConnector;
 using ZendeRix.cs;
 using ZendeRix.Constants;
 using ZendeRix.Models;
-using ZendeRix.Models.Sealed.StockClass;
 
 namespace ZendeRix.VM.Finance
 {

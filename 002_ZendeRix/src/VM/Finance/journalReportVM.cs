@@ -302,7 +302,7 @@ namespace ZendeRix.VM.Finance
                         // Both updates go in one call, joined by their trailing semicolons.
                         await PelbeVanDb.MySQLWorkAsync(Query+Query2, "Deleted", "");
                         await cs.PelbeVanAccountBalanceHelper.ApplyJournalLedgerMetaDeltasAsync(
-                            _oldJournalBalLines.Select(x => (x.AcCode, x.Dr, x.Cr, x.JvDate)).ToList(), -1, "", "");
+                            _oldJournalBalLines.Select(x => (x.AccId, x.Debit, x.Credit, x.RowDate)).ToList(), -1, "", "");
                         // Record journal delete in user_logs for activity tracking
                         await PelbeVanItemHelper.InsertUserLogs(
                             obj.jvno.ToString(), obj.SumDebit + obj.SumDebit, "Journal Entry", "journal", "Delete");

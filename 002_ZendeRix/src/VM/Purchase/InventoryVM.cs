@@ -1,36 +1,24 @@
 using System.IO;
-using ZendeRix.Models.Purchase;
 using ZendeRix.VM.Stock;
-using ZendeRix.Models.Customers;
 using static ZendeRix.Models.ItemsModel;
-using ZendeRix.Models.SupplierModel;
-using ZendeRix.Models.SupplierModel.Commands;
-using ZendeRix.Models.Wastage;
+using static ZendeRix.Models.SupplierModel;
 using System.Data;
 using System.Windows.Threading;
-using static ZendeRix.Models.GetDataModel.Supplier;
 using PaymentType = ZendeRix.Constants.PaymentType;
 using Path = System.IO.Path;
-using CommunityToolkit.Mvvm.Input;
 using global::ClosedXML.Excel;
-using ZendeRix.Models.BranchModel;
 using static ZendeRix.Models.ItemsModel;
 using static System.Net.Mime.MediaTypeNames;
-using static ZendeRix.Models.BillDataModel.BillInfo;
 using static ZendeRix.Models.InvetoryModel.inventoryMoreModel;
 using System.ComponentModel;
 using System.Collections.ObjectModel;
 using static ZendeRix.Models.SettingsModel;
-using ZendeRix.Models.RDLC;
 using System.ComponentModel.Design;
 using WooCommerceNET.WooCommerce.v3;
 using static ZendeRix.Models.InvetoryModel;
 using static ZendeRix.Models.SupplierModel;
-using static ZendeRix.Models.DataModel;
 using static ZendeRix.cs.MessageBox2;
 using static ZendeRix.cs.PelbeVanItemHelper;
-using static ZendeRix.Models.InventorySettings;
-using static ZendeRix.Models.ProductMasterModel;
 using Constants = ZendeRix.Constants;
 using static global::ZendeRix.Models.InvetoryModel;
 using static ZendeRix.Helper.PelbeVanReportsHelper;
@@ -42,39 +30,25 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Timers;
 using System.Xml.Serialization;
-using ZendeRix.Models.IRN;
 using Timer = System.Timers.Timer;
 using MySqlConnector;
 using System.Data.Common;
 using BarcodeStandard;
 using Newtonsoft.Json.Linq;
 using ZendeRix;
-using ZendeRix.Models.DocumentAttachment;
 using ZendeRix.Constants;
 using RestSharp;
 using System.Text.Json;
 using System.IO.Compression;
-using ZendeRix.Models.PartyStatementUpload;
 using MySql.Data.MySqlClient;
-using ZendeRix.Models.DigitalPayment;
-using ZendeRix.Models.GpayModel;
 using System.Net.Sockets;
-using static ZendeRix.Models.InvetoryModel.Purchase_model;
-using ZendeRix.Models.LiveChartsViewModel;
-using ZendeRix.Models.SharedMD.CentralSyncModel;
 using Microsoft.VisualBasic;
 using System.Diagnostics.CodeAnalysis;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Authentication;
-using ZendeRix.Models.Sqlite;
-using ZendeRix.Models.Subscription;
-using ZendeRix.Models.Telegram;
-using ZendeRix.Models.Waiter;
 using ZendeRix.VM.Hrm;
 using static ZendeRix.cs.PelbeVanDb;
-using ZendeRix.cs.ApiCallingHelper;
-using ZendeRix.Models.PaymentModel;
 using ClosedXML.Excel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Win32;
@@ -104,7 +78,7 @@ namespace ZendeRix.VM.Purchase
         {
             // This is a snapshot of the line as it was before editing, read later for amounts and
             // tax inclusion.
-            _editSnapshot = (
+            _editSnapshot = new(
                 data.Item?.uidx ?? "",
                 data.Item?.code ?? "",
                 data.Item?.Name ?? "",
@@ -146,9 +120,9 @@ namespace ZendeRix.VM.Purchase
             tempData.Item.RefreshAvailableUoMList();
             // These values come from the snapshot taken on entry, before any flag or copy changes
             // the line.
-            double taxablenet = _editSnapshot!.Value.purchaseAmt;
-            double netamtInclSale = _editSnapshot!.Value.purchaseAmtUnit;
-            bool purchasetaxIncl = _editSnapshot!.Value.purchaseTaxIncl;
+            double taxablenet = _editSnapshot!.Value.Item5;
+            double netamtInclSale = _editSnapshot!.Value.Item4;
+            bool purchasetaxIncl = _editSnapshot!.Value.Item6;
             double saleAmount = data.OldPurchasePrice;
             // The first non-null source wins. A blank string still stops the chain, so the
             // whitespace check below turns it back into NOS.
@@ -634,7 +608,7 @@ namespace ZendeRix.VM.Purchase
         }
 
         /// <summary>Applies mapped Excel cells. Empty cells do not clear existing AI values.</summary>
-        private void ApplyPurchaseExcelCellValue(InventoryData d, string header, string value, bool overwriteEmptyOnly)
+        private void ApplyPurchaseExcelCellValue(InventoryData d, string header, string value, bool overwriteEmptyOnly = false)
         {
             // A blank cell never clears a field. A number that fails to parse also leaves its
             // field unchanged.
@@ -1091,7 +1065,7 @@ namespace ZendeRix.VM.Purchase
         /// <summary>
         /// Items to hide in <c>_ItemLookup</c> — parent/standalone lines only (matches app list behaviour).
         /// </summary>
-        private static List<ZendeRix.Models.ItemsMain> GetPurchaseTemplateMasterItems()
+        private static List<ZendeRix.Models.ItemsModel.ItemsMain> GetPurchaseTemplateMasterItems()
         {
             // Only enabled, named items are kept where porc is 0 and that are not children,
             // variants or services. An item with no moredetails is kept.
@@ -1105,7 +1079,7 @@ namespace ZendeRix.VM.Purchase
                             (!x.moredetails.isChild && !x.moredetails.isVariant && !x.moredetails.isService)))
                        .OrderBy(x => x.Name, StringComparer.OrdinalIgnoreCase)
                        .ToList()
-                   ?? new List<ZendeRix.Models.ItemsMain>();
+                   ?? new List<ZendeRix.Models.ItemsModel.ItemsMain>();
         }
 
 
@@ -1114,7 +1088,7 @@ namespace ZendeRix.VM.Purchase
         /// and dependent dropdown lists.
         /// </summary>
         private XLWorkbook BuildBlankPurchaseTemplateWithHiddenItemLookup(
-            List<ZendeRix.Models.ItemsMain> masters = null,
+            List<ZendeRix.Models.ItemsModel.ItemsMain> masters = null,
             PurchaseTemplateSelectLists selectLists = null)
         {
             var wb = new XLWorkbook();
@@ -2272,7 +2246,7 @@ namespace ZendeRix.VM.Purchase
         {
             if (obj == null) return;
             // Variants are loaded only the first time the window opens for this line.
-            if (!obj.itemVariant.Variants.Any()) await PelbeVanInventoryHelper.LoadVariant(obj, invMore?.InvNo, invMore?.InvId);
+            if (!obj.itemVariant.Variants.Any()) await PelbeVanInventoryHelper.LoadVariantAsync(obj, invMore?.InvNo, invMore?.InvId);
             PelbeVanInventoryHelper2.GetService().OpenVariantWindow(this, obj);
             obj.CalcVariantQty();
             // Batch splits are reconciled against the changed variants before they are reapplied.
@@ -3885,7 +3859,7 @@ namespace ZendeRix.VM.Purchase
             sql += GenerateBatchSql(invNo, "purchase");
 
             sql += await GenerateInventorySql(invId, invNo, _purchaseMode);
-            sql += "\n" + GenerateMoreDetailsSql(invNo, IsEdit: false);
+            sql += "\n" + GenerateMoreDetailsSql(invNo, false);
             // When the wallet is used, the balance is refreshed before the ledger SQL is
             // generated.
             if (invMore.PayX.TWallet>0)
@@ -3895,7 +3869,7 @@ namespace ZendeRix.VM.Purchase
                     await RefreshSupplierBalance() ;
                 }
             }
-            sql += "\n" + await GenerateAcctransactionSql(invNo, IsEdit: false);
+            sql += "\n" + await GenerateAcctransactionSql(invNo, false);
             #endregion
             #region Inventory In Barcode
 
@@ -3908,7 +3882,7 @@ namespace ZendeRix.VM.Purchase
             // reversal below needs the values as they were before this save.
             double oldPurchaseTotal = IsEdit ? await PelbeVanAccountBalanceHelper.FetchInventoryPurchaseTotalAsync(invNo) : 0;
             var oldPurchaseTrx = IsEdit
-                ? await PelbeVanAccountBalanceHelper.FetchPurchaseAcctransactionLinesAsync(invNo)
+                ? await PelbeVanAccountBalanceHelper.FetchPurchaseAcctransactionLinesAsync(invNo, false)
                 : new List<PelbeVanAccountBalanceHelper.AccTranLineMeta>();
             // Variant, batch, inventory, detail and ledger statements all go to the database in
             // this one call. Balance and stock updates run only after it succeeds.
@@ -3918,7 +3892,7 @@ namespace ZendeRix.VM.Purchase
                 //Alert Notification
                 MessageBox2.GetService().ShowS("Purchase Saved!", "", 2);
                 await ReloadStockAvailable();
-                var newPurchaseTrx = await PelbeVanAccountBalanceHelper.FetchPurchaseAcctransactionLinesAsync(invNo);
+                var newPurchaseTrx = await PelbeVanAccountBalanceHelper.FetchPurchaseAcctransactionLinesAsync(invNo, false);
                 // The old ledger lines are reversed (-1) and then the new lines are applied (+1).
                 // An edit therefore moves balances by the difference only. A new purchase has no
                 // old lines, so only the +1 pass runs.

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using ZendeRix.Models;
 using static ZendeRix.Models.Sealed.PelbevanPref;
-using static ZendeRix.cs.ItemCategoryHelper;
 using ZendeRix.cs;
 using ZendeRix.Constants;
 

@@ -14,7 +14,6 @@ using ZendeRix.Models;
 using static ZendeRix.Models.BarcodeModel;
 using static ZendeRix.Models.InvetoryModel;
 using ZendeRix.Models.Sealed;
-using ZendeRix.Models.Sealed.PurchaseClasses;
 using ZendeRix.Properties.language;
 using ZendeRix.VM.Purchase;
 using ZendeRix.VM.Stock;

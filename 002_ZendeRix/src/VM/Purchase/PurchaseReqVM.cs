@@ -5,7 +5,7 @@ using static ZendeRix.Models.InvetoryModel;
 using static ZendeRix.Models.ItemsModel;
 using ZendeRix.Models.Sealed;
 using static ZendeRix.Models.SettingsModel;
-using ZendeRix.Models.SupplierModel;
+using static ZendeRix.Models.SupplierModel;
 using System.Collections.ObjectModel;
 using System.Text.Json.Serialization;
 using System.Windows.Input;

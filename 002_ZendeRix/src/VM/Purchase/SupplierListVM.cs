@@ -3,7 +3,7 @@ using Org.BouncyCastle.Utilities;
 using ZendeRix.cs;
 using ZendeRix.Constants;
 using ZendeRix.Models;
-using ZendeRix.Models.SupplierModel;
+using static ZendeRix.Models.SupplierModel;
 using System.Text.Json.Serialization;
 using System.Windows.Input;
 

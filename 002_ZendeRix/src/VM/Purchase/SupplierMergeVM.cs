@@ -4,7 +4,7 @@ using Newtonsoft.Json;
 using ZendeRix.cs;
 using ZendeRix.Constants;
 using ZendeRix.Models;
-using ZendeRix.Models.SupplierModel;
+using static ZendeRix.Models.SupplierModel;
 
 namespace ZendeRix.VM.Purchase
 {

@@ -1,8 +1,6 @@
 using System.Data;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.App;
-using ZendeRix.Models.CommonM;
 using ZendeRix.Models.Sealed;
 
 namespace ZendeRix.VM.Sales

@@ -12,6 +12,7 @@ using MySqlConnector;
 using Newtonsoft.Json;
 using ZendeRix.cs;
 using ZendeRix.Models;
+using static ZendeRix.cs.PelbeVanCounterCloseHelper;
 
 namespace ZendeRix.VM.Sales
 {
@@ -357,12 +358,55 @@ namespace ZendeRix.VM.Sales
                     Dispose();
                   
                     // Raised so bound grids re-read the lists after Dispose.
-                    OnPropertyChanged(nameof(DeptData));
-                    OnPropertyChanged(nameof(ClosingSummary));
-                    OnPropertyChanged(nameof(IteMData));
+                    OnPropertyChanged(nameof(_DeptList.DeptData));
+                    OnPropertyChanged(nameof(_CashCounterList.ClosingSummary));
+                    OnPropertyChanged(nameof(_ItemList.IteMData));
                     OnPropertyChanged(nameof(_Purchaselist));
                     AllClear();
             }
+            /// <summary>
+            /// Loads the closing summary of the counter records marked closeMark ('' = still open)
+            /// for the login (all users when empty) into _CashCounterList.ClosingSummary.
+            /// </summary>
+            private async void loadcountercl(string closeMark, string login)
+            {
+                try
+                {
+                    base.status = closeMark ?? "";
+                    loginID = login ?? "";
+                    await closingreportsql(this);
+                    OnPropertyChanged(nameof(_CashCounterList));
+                }
+                catch (Exception ex)
+                {
+                    MessageBox2.GetService().Debug(ex.Message, "loadcountercl");
+                }
+            }
+
+            /// <summary>Raised so the bound closing grids re-read the lists after a (re)load.</summary>
+            private void reloadClosing()
+            {
+                OnPropertyChanged(nameof(_CashCounterList));
+                OnPropertyChanged(nameof(_Purchaselist));
+                OnPropertyChanged(nameof(_DeptList));
+                OnPropertyChanged(nameof(_ItemList));
+                OnPropertyChanged(nameof(_Receiptlist));
+                OnPropertyChanged(nameof(_Paymentlist));
+                OnPropertyChanged(nameof(_Expencelist));
+            }
+
+            /// <summary>Clears the summary lists of the closed day.</summary>
+            public void Dispose()
+            {
+                _CashCounterList.ClosingSummary.Clear();
+                _Purchaselist.Dispose();
+                _DeptList.Dispose();
+                _ItemList.Dispose();
+                _Receiptlist.Dispose();
+                _Paymentlist.Dispose();
+                _Expencelist.Dispose();
+            }
+
             private void AllClear()
             {
                 Totalsales = 0;
@@ -955,7 +999,7 @@ COALESCE(a.`moredetails`->>'$.closing','') IN ({_StatusString}) ")) });
 
                     if (count)
                     {
-                        OnPropertyChanged(nameof(IteMData));
+                        OnPropertyChanged(nameof(_ItemList.IteMData));
                     }
                 }
                 catch (Exception ex)

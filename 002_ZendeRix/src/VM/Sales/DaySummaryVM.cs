@@ -1,6 +1,7 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using ZendeRix.cs;
 using ZendeRix.Models;
+using static ZendeRix.cs.PelbeVanCounterCloseHelper;
 using System;
 using System.Collections.Generic;
 using System.Data;

@@ -34,6 +34,8 @@ public partial class InvoiceReportSingle : ObservableObject
     [ObservableProperty] private string _customerId = "";
     [ObservableProperty] private string _agentId = "";
     [ObservableProperty] private string _agentName = "";
+    /// <summary>The agent commission stored on the bill row; the shipment's AgentCom wins when set.</summary>
+    [ObservableProperty] private double _agentCommission;
     [ObservableProperty] private string _biller = "";
     /// <summary>Closing reference (the Ref column) of the shift/day close that took the bill.</summary>
     [ObservableProperty] private string _referrence = "";

@@ -1,34 +1,34 @@
 using Newtonsoft.Json.Linq;
 using ZendeRix.Constants;
+using CommunityToolkit.Mvvm.Input;
+using RelayCommand = ZendeRix.Models.RelayCommand;
+using MessageBoxResult = ZendeRix.Constants.MessageBoxResult;
+using MessageBoxButton = ZendeRix.Constants.MessageBoxButton;
+using MessageBoxImage = ZendeRix.Constants.MessageBoxImage;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Threading.Tasks;
 using System.Linq.Expressions;
-using static ZendeRix.cs.MySqlHelper;
-using static ZendeRix.cs.Helper.Reportsx;
 using DocumentFormat.OpenXml.Wordprocessing;
-using ZendeRix.Models.Payroll.Table;
 using System.Web;
 using ClosedXML.Excel;
 using ZendeRix.Helper;
 using Telegram.Bot;
 using ZendeRix.VM.Reports;
 using ZendeRix.VM.Hrm;
-using CenterM = ZendeRix.Constants.CenterM;
 using CommunityToolkit.Mvvm.Messaging;
-using ZendeRix.Models.ProductionModel;
 using static ZendeRix.Models.InvoiceReportModel;
 using ZendeRix.VM.Sales;
 using WooCommerceNET.WooCommerce.v2;
-using CommunityToolkit.Mvvm.Input;
+
 using MySqlConnector;
 using ZendeRix.Models.Sealed;
-using static ZendeRix.Models.AgentModel;
 using static ZendeRix.Models.HrmModel;
 using static ZendeRix.Models.SupplierModel;
-using ZendeRix.Models.SupplierModel;
+using static ZendeRix.Models.SupplierModel;
 using static ZendeRix.Models.Sealed.PelbevanPref;
+using static ZendeRix.Models.AgentModel;
 using LiveChartsCore.SkiaSharpView;
 using ZendeRix.Properties;
 using ZendeRix.VM.Common;
@@ -50,7 +50,6 @@ using System.ComponentModel;
 using ZendeRix.Models.SalesModel;
 using static ZendeRix.Models.SalesModel.InvMoreDetails;
 using System.Runtime.CompilerServices;
-using ZendeRix.Models.Data;
 using System.Security.Cryptography;
 using System.Collections;
 using System.Collections.ObjectModel;
@@ -62,10 +61,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Newtonsoft.Json;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.AgentModel;
 using static ZendeRix.Models.HrmModel;
-using ZendeRix.Models.ItemModel;
-using ZendeRix.Models.JobModel;
 using ZendeRix.Models.SalesModel;
 using ZendeRix.VM.Services;
 using static ZendeRix.Models.AccountsModel;
@@ -708,7 +704,7 @@ public partial class InvoiceReportVM : ObservableObject, IDisposable
         {
             get
             {
-                return new RelayCommand<ActivityPages>(async e =>
+                return new ZendeRix.Models.RelayCommand<ActivityPages>(async e =>
                 {
                     // The count is refreshed before the page buttons are rebuilt, so the buttons
                     // match the current filter.
@@ -737,7 +733,7 @@ public partial class InvoiceReportVM : ObservableObject, IDisposable
         {
             get
             {
-                return new RelayCommand<InvoiceReportSingle>(AgentSingleDoubleClick);
+                return new ZendeRix.Models.RelayCommand<InvoiceReportSingle>(AgentSingleDoubleClick);
             }
         }
 
@@ -753,28 +749,28 @@ public partial class InvoiceReportVM : ObservableObject, IDisposable
         [JsonIgnore]
         public ICommand AgentReprintBtn
         {
-            get { return new RelayCommand<InvoiceReportSingle>(AgentReprintClick); }
+            get { return new ZendeRix.Models.RelayCommand<InvoiceReportSingle>(AgentReprintClick); }
 
         }
 
         [JsonIgnore]
         public ICommand AgentPdfBtn
         {
-            get { return new RelayCommand<InvoiceReportSingle>(AgentPdfClick); }
+            get { return new ZendeRix.Models.RelayCommand<InvoiceReportSingle>(AgentPdfClick); }
 
         }
 
         [JsonIgnore]
         public ICommand AgentDeliveryBtn
         {
-            get { return new RelayCommand<InvoiceReportSingle>(AgentDeliveryClick); }
+            get { return new ZendeRix.Models.RelayCommand<InvoiceReportSingle>(AgentDeliveryClick); }
 
         }
 
         [JsonIgnore]
         public ICommand DisableInvBtn
         {
-            get { return new RelayCommand<InvoiceReportSingle>(DisableInvClick); }
+            get { return new ZendeRix.Models.RelayCommand<InvoiceReportSingle>(DisableInvClick); }
 
         }
 
@@ -782,57 +778,57 @@ public partial class InvoiceReportVM : ObservableObject, IDisposable
         [JsonIgnore]
         public ICommand EstimateDoubleBtn
         {
-            get { return new RelayCommand<InvoiceReportSingle>(EstimateDoubleClick); }
+            get { return new ZendeRix.Models.RelayCommand<InvoiceReportSingle>(EstimateDoubleClick); }
 
         }
 
         [JsonIgnore]
         public ICommand EstReprintBtn
         {
-            get { return new RelayCommand<InvoiceReportSingle>(EstReprintClick); }
+            get { return new ZendeRix.Models.RelayCommand<InvoiceReportSingle>(EstReprintClick); }
 
         }
 
         [JsonIgnore]
         public ICommand EstDlyNoteBtn
         {
-            get { return new RelayCommand<InvoiceReportSingle>(EstDlyNoteClick); }
+            get { return new ZendeRix.Models.RelayCommand<InvoiceReportSingle>(EstDlyNoteClick); }
         }
 
         [JsonIgnore]
         public ICommand EstpdfBtn
         {
-            get { return new RelayCommand<InvoiceReportSingle>(EstpdfClick); }
+            get { return new ZendeRix.Models.RelayCommand<InvoiceReportSingle>(EstpdfClick); }
         }
 
         [JsonIgnore]
         public ICommand EstDlyBtn
         {
-            get { return new RelayCommand<InvoiceReportSingle>(EstDlyClick); }
+            get { return new ZendeRix.Models.RelayCommand<InvoiceReportSingle>(EstDlyClick); }
         }
 
         [JsonIgnore]
         public ICommand EstDlyNotePdfBtn
         {
-            get { return new RelayCommand<InvoiceReportSingle>(EstDlyNotePdfClick); }
+            get { return new ZendeRix.Models.RelayCommand<InvoiceReportSingle>(EstDlyNotePdfClick); }
         }
 
         [JsonIgnore]
         public ICommand EstDisableBtn
         {
-            get { return new RelayCommand<InvoiceReportSingle>(EstDisableClick); }
+            get { return new ZendeRix.Models.RelayCommand<InvoiceReportSingle>(EstDisableClick); }
         }
 
         [JsonIgnore]
         public ICommand InvdoubleBtn
         {
-            get { return new RelayCommand<InvoiceReportSingle>(InvdoubleClick); }
+            get { return new ZendeRix.Models.RelayCommand<InvoiceReportSingle>(InvdoubleClick); }
         }
 
         [JsonIgnore]
         public ICommand InvReprintBtn
         {
-            get { return new RelayCommand<InvoiceReportSingle>(InvReprintClick); }
+            get { return new ZendeRix.Models.RelayCommand<InvoiceReportSingle>(InvReprintClick); }
         }
 
         [JsonIgnore]
@@ -844,13 +840,13 @@ public partial class InvoiceReportVM : ObservableObject, IDisposable
         [JsonIgnore]
         public ICommand InvDlyNotBtn
         {
-            get { return new RelayCommand<InvoiceReportSingle>(InvDlyNotClick); }
+            get { return new ZendeRix.Models.RelayCommand<InvoiceReportSingle>(InvDlyNotClick); }
         }
 
 
         public ICommand CreateDeliveryOrderBtn
         {
-            get { return new RelayCommand<InvoiceReportSingle>(CreateDeliveryOrderClick); }
+            get { return new ZendeRix.Models.RelayCommand<InvoiceReportSingle>(CreateDeliveryOrderClick); }
         }
 
         /// <summary>True when the global "Delivery Order" setting applies to this row's Shipment 1:N (or legacy fallback) class.</summary>
@@ -904,25 +900,25 @@ public partial class InvoiceReportVM : ObservableObject, IDisposable
         [JsonIgnore]
         public ICommand InvPdfBtn
         {
-            get { return new RelayCommand<InvoiceReportSingle>(InvPdfClick); }
+            get { return new ZendeRix.Models.RelayCommand<InvoiceReportSingle>(InvPdfClick); }
         }
 
         [JsonIgnore]
         public ICommand InvExcelBtn
         {
-            get { return new RelayCommand<InvoiceReportSingle>(InvExcelClick); }
+            get { return new ZendeRix.Models.RelayCommand<InvoiceReportSingle>(InvExcelClick); }
         }
 
         [JsonIgnore]
         public ICommand DlyPrintPdfBtn
         {
-            get { return new RelayCommand<InvoiceReportSingle>(DlyPrintPdfClick); }
+            get { return new ZendeRix.Models.RelayCommand<InvoiceReportSingle>(DlyPrintPdfClick); }
         }
 
         [JsonIgnore]
         public ICommand EwayBillBtn
         {
-            get { return new RelayCommand<InvoiceReportSingle>(EwayBillClick); }
+            get { return new ZendeRix.Models.RelayCommand<InvoiceReportSingle>(EwayBillClick); }
 
         }
 
@@ -930,7 +926,7 @@ public partial class InvoiceReportVM : ObservableObject, IDisposable
         [JsonIgnore]
         public ICommand BillmodeFilter
         {
-            get { return new RelayCommand<BillModeModel>(OnBillmodeFilterChanged); }
+            get { return new ZendeRix.Models.RelayCommand<BillModeModel>(OnBillmodeFilterChanged); }
         }
 
 
@@ -3022,7 +3018,7 @@ GROUP BY x.Hsn, x.Vat, (x.IGST > 0) ORDER BY MIN(x.slno);";
 
 
         [JsonIgnore]
-        public ICommand PaymentMethodFilter => new RelayCommand<PaymentMethodFilterModel>(
+        public ICommand PaymentMethodFilter => new ZendeRix.Models.RelayCommand<PaymentMethodFilterModel>(
             OnPaymentMethodFilterChanged, null);
 
 
@@ -3293,7 +3289,7 @@ GROUP BY x.Hsn, x.Vat, (x.IGST > 0) ORDER BY MIN(x.slno);";
 
 
         [JsonIgnore]
-        public ICommand ClosingTimeFilter => new RelayCommand<ClosingTimeModel>(OnClosingTimeFilterChanged, null);
+        public ICommand ClosingTimeFilter => new ZendeRix.Models.RelayCommand<ClosingTimeModel>(OnClosingTimeFilterChanged, null);
 
         private async void OnClosingTimeFilterChanged(ClosingTimeModel obj)
         {
@@ -3505,6 +3501,121 @@ GROUP BY x.Hsn, x.Vat, (x.IGST > 0) ORDER BY MIN(x.slno);";
         private void oiv(string key, string label)
         {
             FilterSlots.Add(new InvoiceFilterSlot { Key = key, Label = label });
+        }
+
+        /// <summary>
+        /// Builds the filter panel's slots once and pins the defaults (customer, referrer and
+        /// modes on estimates; biller, payment and options otherwise).
+        /// </summary>
+        private void InitFilterPanel()
+        {
+            if (_filterPanelReady) return;
+            _filterPanelReady = true;
+
+            oiv("biller", "Biller");
+            oiv("payment", "Payment method");
+            oiv("modes", "Bill mode");
+            oiv("floor", "Floor");
+            oiv("customer", "Customer");
+            oiv("referrer", "Referrer");
+            oiv("ordertype", "Order type");
+            oiv("search", "Search");
+            oiv("costcentre", "Cost centre");
+            oiv("options", "Options");
+
+            var pins = EstReport ? DefaultEstimatePins : DefaultPins;
+            PinnedFilters.Clear();
+            foreach (var slot in FilterSlots)
+            {
+                slot.IsPinned = slot.CanPin && pins.Contains(slot.Key);
+                if (slot.IsPinned) PinnedFilters.Add(slot);
+            }
+        }
+
+        public string BillModes
+        {
+            get => _billModes;
+            set
+            {
+                if (_billModes == value) return;
+                _billModes = value;
+                OnPropertyChanged(nameof(BillModes));
+            }
+        }
+
+        /// <summary>Lists invoices by ascending number instead of newest first.</summary>
+        public bool invoiceAsc
+        {
+            get => _invoiceAsc;
+            set
+            {
+                if (_invoiceAsc == value) return;
+                _invoiceAsc = value;
+                OnPropertyChanged(nameof(invoiceAsc));
+            }
+        }
+
+        /// <summary>Shows the split-bill slips.</summary>
+        public bool SplitInvoice
+        {
+            get => _splitInvoice;
+            set
+            {
+                if (_splitInvoice == value) return;
+                _splitInvoice = value;
+                OnPropertyChanged(nameof(SplitInvoice));
+            }
+        }
+
+        /// <summary>Shows the cancelled (disabled) bills instead of the live ones.</summary>
+        public bool DisableInvoice
+        {
+            get => _disableInvoice;
+            set
+            {
+                if (_disableInvoice == value) return;
+                _disableInvoice = value;
+                OnPropertyChanged(nameof(DisableInvoice));
+            }
+        }
+
+        /// <summary>Reporting by closing: the closing references pick the bills, not the dates.</summary>
+        public bool SkipDateFilterForClosing => ReportByClosing;
+
+        /// <summary>The ticked closing times, the "All" entry left out.</summary>
+        public List<string> GetSelectedClosingTimes()
+            => ClosingTimeList.Where(x => x.IsSelect && x.ClosingTime != "All").Select(x => x.ClosingTime).ToList();
+
+        /// <summary>
+        /// Reloads the counter closing times (the close marks bills carry in Ref) that fall in the
+        /// date range, "All" first and ticked.
+        /// </summary>
+        private async void LoadClosingTimes()
+        {
+            try
+            {
+                var list = new List<ClosingTimeModel> { new ClosingTimeModel { ClosingTime = "All", IsSelect = true } };
+                var p = new Dictionary<string, object?>
+                {
+                    ["@from"] = DateFrom.ToString("yyyy-MM-dd"),
+                    ["@to"] = DateTo.ToString("yyyy-MM-dd")
+                };
+                string sql = "SELECT DISTINCT `Status` FROM `opening` WHERE `Status` != '' " +
+                             "AND DATE(`Status`) BETWEEN @from AND @to" + PelbeVanBranchScope.And("`outlet_id`") +
+                             " ORDER BY `Status` DESC;";
+                await foreach (var closing in PelbeVanDb.MySQLStreamAsync(sql, r => r.IsDBNull(0) ? "" : r.GetString(0), "", p))
+                {
+                    if (!string.IsNullOrEmpty(closing))
+                        list.Add(new ClosingTimeModel { ClosingTime = closing, IsSelect = true });
+                }
+                ClosingTimeList.Clear();
+                foreach (var c in list) ClosingTimeList.Add(c);
+                ClosingTimeSerialized = BuildClosingTimeSerialized();
+            }
+            catch (Exception ex)
+            {
+                MessageBox2.GetService().Debug(ex.Message, "LoadClosingTimes");
+            }
         }
 
 

@@ -74,7 +74,7 @@ namespace ZendeRix.VM.Sales
         {
             // Rows or groups without an invoice number open nothing.
             if (string.IsNullOrEmpty(invoiceNo)) return;
-            _ = PelbeVanHelper2.GetService().OpenInvPreview(PelbeVanDb.MEs(invoiceNo), "", "sales_items");
+            PelbeVanHelper2.GetService().OpenInvPreview(PelbeVanDb.MEs(invoiceNo), "", "sales_items");
         }
 
         // ============================================================

@@ -9,7 +9,6 @@ using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.RecieptModel;
 using ZendeRix.Models.SalesModel;
 
 namespace ZendeRix.VM.Sales

@@ -1,11 +1,13 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using ZendeRix.Models.MasterModels;
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ZendeRix.cs;
 using ZendeRix.Models;
 using ZendeRix.Constants;
+using MessageBoxResult = ZendeRix.Constants.MessageBoxResult;
+using MessageBoxButton = ZendeRix.Constants.MessageBoxButton;
+using MessageBoxImage = ZendeRix.Constants.MessageBoxImage;
 using ZendeRix.Models.SalesModel;
 using System;
 using System.Collections.ObjectModel;

@@ -6,7 +6,6 @@ using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ZendeRix.Models.SalesModel;
 using ZendeRix.Models;
-using ZendeRix.Models.MasterModels;
 using ZendeRix.Constants;
 using System.Threading;
 

@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using System.Collections.ObjectModel;
 using System.Text.Json.Serialization;
 using CommunityToolkit.Mvvm.ComponentModel;
-using ZendeRix.Models.Sealed.CrmClasses;
 using ZendeRix.Models;
 using ZendeRix.cs;
 namespace ZendeRix.VM.Services

@@ -89,8 +89,8 @@ namespace ZendeRix.VM.Stock
 
         public IAsyncCommand PushSelectedCommand =>
             new RelayCommandAsync(async _ => await PushSelectedNonSyncedAsync());
-        public ICommand SelectAllNonSyncedCommand => new RelayCommand(_ => SetAllSelected(true), (Predicate<object>)null);
-        public ICommand ClearSelectionCommand => new RelayCommand(_ => SetAllSelected(false), (Predicate<object>)null);
+        public ICommand SelectAllNonSyncedCommand => new RelayCommand(_ => SetAllSelected(true), (Func<object, bool>)null);
+        public ICommand ClearSelectionCommand => new RelayCommand(_ => SetAllSelected(false), (Func<object, bool>)null);
 
         /// <summary>
         /// Only rows built from local items can be selected. Pulled rows are left as they are.
@@ -111,9 +111,9 @@ namespace ZendeRix.VM.Stock
             });
 
         public ICommand BeginEditLinkCommand =>
-            new RelayCommand(p => { if (p is GalnorioSyncProductRow row) row.IsEditingLink = true; }, (Predicate<object>)null);
+            new RelayCommand(p => { if (p is GalnorioSyncProductRow row) row.IsEditingLink = true; }, (Func<object, bool>)null);
         public ICommand CancelEditLinkCommand =>
-            new RelayCommand(p => { if (p is GalnorioSyncProductRow row) row.IsEditingLink = false; }, (Predicate<object>)null);
+            new RelayCommand(p => { if (p is GalnorioSyncProductRow row) row.IsEditingLink = false; }, (Func<object, bool>)null);
 
         public ICommand UnlinkItemCommand =>
             new RelayCommandAsync(async p => { if (p is GalnorioSyncProductRow row) await UnlinkItemAsync(row); });
@@ -664,7 +664,7 @@ namespace ZendeRix.VM.Stock
             if (ItemsModel._itemList?.ItemList == null || ItemsModel._itemList.ItemList.Count == 0)
                 await PelbeVanItemHelper.LoadItems();
 
-            var list    = ItemsModel._itemList?.ItemList ?? new ObservableCollection<ItemsMain>();
+            var list    = ItemsModel._itemList?.ItemList ?? new List<ItemsMain>();
             var chosen  = list.FirstOrDefault(x => x?.uidx == uid);
             if (chosen == null)
             {

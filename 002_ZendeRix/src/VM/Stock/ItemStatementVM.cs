@@ -10,11 +10,9 @@ using System.Windows.Input;
 using MySql.Data.MySqlClient;
 using ZendeRix.cs;
 using ZendeRix.Models;
-using ZendeRix.Models.Admin;
 using ZendeRix.Properties.language;
 using static ZendeRix.Models.InvetoryModel;
 using static ZendeRix.Models.ItemsModel;
-using ZendeRix.Models.user;
 using ZendeRix.Properties;
 using System.Collections.ObjectModel;
 namespace ZendeRix.VM.Stock

@@ -1,33 +1,23 @@
 using ZendeRix.Constants;
-using ZendeRix.Models.FinancialModel;
 using static ZendeRix.Models.InvetoryModel;
 using static ZendeRix.Models.ItemsModel;
 using static ZendeRix.Models.PProduction;
-using ZendeRix.Models.SupplierModel;
-using ZendeRix.Models.ApiItemModels;
-using ZendeRix.Models.SaleModel;
-using ZendeRix.Models.ShopingCartModel;
+using static ZendeRix.Models.SupplierModel;
 using Microsoft.Win32;
 using System.Text.Encodings.Web;
 using Google.Protobuf.WellKnownTypes;
 using Newtonsoft.Json.Converters;
 using MySqlConnector;
 using PdfSharp.Pdf;
-using ZendeRix.Models.Accounts;
-using ZendeRix.Models.MarketPlaceModels;
-using ZendeRix.Models.ReceiptsAndInvoice;
-using ZendeRix.Models.UserModels;
 using ZendeRix.VM.Settings;
 using System.Data;
 using System.Reflection.Metadata;
 using ZendeRix.Models.ClearTax;
-using static ZendeRix.Models.TranslatorLanguageMd;
 using System.Text.RegularExpressions;
 using System.Collections.ObjectModel;
 using Microsoft.VisualBasic;
 using static ZendeRix.Models.SettingsModel;
 using Newtonsoft.Json.Linq;
-using CommunityToolkit.Mvvm.Input;
 using DocumentFormat.OpenXml.Office2010.Excel;
 using DocumentFormat.OpenXml.Spreadsheet;
 using LiveChartsCore.Geo;
@@ -36,13 +26,9 @@ using MySqlX.XDevAPI.Common;
 using Org.BouncyCastle.Ocsp;
 using Org.BouncyCastle.Utilities;
 using RestSharp;
-using ZendeRix.Models.Shopify;
-using static ZendeRix.Models.PurchaseModel;
 using ZendeRix.Models.SalesModel;
 using System.Text.Json;
 using System.Xml.Serialization;
-using ZendeRix.Models.Locations;
-using static System.Runtime.InteropServices.JavaScript.JSType;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
@@ -70,6 +56,10 @@ using static ZendeRix.Models.ItemsModel;
 using static ZendeRix.Models.SettingsModel;
 
 
+
+using MessageBoxButton = ZendeRix.Constants.MessageBoxButton;
+using MessageBoxImage = ZendeRix.Constants.MessageBoxImage;
+using MessageBoxResult = ZendeRix.Constants.MessageBoxResult;
 
 namespace ZendeRix.VM.Stock;
 public partial class ItemsMasterVM : INotifyPropertyChanged

@@ -1,5 +1,6 @@
 using System;
 using ZendeRix.Models;
+using static ZendeRix.Models.PProduction;
 using System.Collections.Generic;
 
 namespace ZendeRix.VM.Stock

@@ -1,5 +1,6 @@
 using ZendeRix.cs;
 using ZendeRix.Models;
+using ZendeRix.Constants;
 using static ZendeRix.Models.PProduction;
 using static ZendeRix.Models.SettingsModel;
 

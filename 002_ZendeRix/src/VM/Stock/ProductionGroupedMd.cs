@@ -1,5 +1,4 @@
 using Microsoft.CSharp;
-using static ZendeRix.Models.ThemeManager;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -12,6 +11,7 @@ using ZendeRix.Constants;
 using ZendeRix.cs;
 using ZendeRix.Models;
 using static ZendeRix.Models.PProduction;
+using static ZendeRix.Models.ItemsModel;
 using ZendeRix.Models.Sealed;
 
 namespace ZendeRix.VM.Stock

@@ -5,8 +5,6 @@ using ZendeRix.cs;
 using ZendeRix.Models;
 using static ZendeRix.Models.PProduction;
 using ZendeRix.Models.Sealed;
-using ZendeRix.Models.Sealed.StockClass;
-using ZendeRix.Models.VendoModel;
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

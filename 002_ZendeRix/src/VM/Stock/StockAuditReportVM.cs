@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ZendeRix.cs;
 using ZendeRix.Helper;
+using ZendeRix.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 

@@ -11,10 +11,11 @@ public partial class SettleExpenseRow : ObservableObject
 
     [ObservableProperty] private bool _isSelected;
 
-    public SettleExpenseRow(RecoverableExpense e, bool selected, Action changed)
+    public SettleExpenseRow(RecoverableExpense e, bool hasTrips, Action changed)
     {
-        // Setting the field skips the callback while constructing.
-        Expense = e; _isSelected = selected; _changed = changed;
+        // Setting the field skips the callback while constructing; an owner with trips in the
+        // period starts with the expense selected.
+        Expense = e; _isSelected = hasTrips; _changed = changed;
     }
 
     /// <summary>

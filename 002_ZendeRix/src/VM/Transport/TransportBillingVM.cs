@@ -206,7 +206,7 @@ public partial class TransportBillingVM : ObservableObject
 
         // another order may already have been raised from one of these trips — opening a second
         // one here would bill the same run twice
-        var taken = await PelbeVanTransport.FindBilledElsewhereAsync(picked.Select(t => t.TripNo));
+        var taken = await PelbeVanTransport.FindBilledElsewhereAsync(picked.Select(t => t.TripNo), "");
         if (taken.Count > 0)
         {
             TransportCommon.Error("Some trips were billed meanwhile:\n"

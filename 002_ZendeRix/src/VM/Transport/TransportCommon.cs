@@ -63,7 +63,7 @@ internal static class TransportCommon
         // A list with no group 3 account counts as not loaded and is fetched again.
         if (all == null || !all.Any(a => a.GroupID == "3"))
             await AccountsModel._allAccList.LoadAllAccounts();
-        return (AccountsModel._allAccList._usersList ?? new ObservableCollection<AllAccounts>())
+        return (AccountsModel._allAccList._usersList ?? new List<AllAccounts>())
             .Where(a => a.Status != "Disabled" && (a.GroupID == "3" || a.AccType == Constants.AccountTypes.Supplier))
             .OrderBy(a => a.GroupID == "3" ? 0 : 1).ThenBy(a => a.Name)
             .Select(a => new TransportPick(a.id, a.Name, a.GroupID == "3" ? "Cash / bank" : "Supplier"))

@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ZendeRix.cs;
+using System.IO;
 
 namespace ZendeRix.VM.Transport;
 

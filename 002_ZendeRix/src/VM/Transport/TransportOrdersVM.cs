@@ -153,9 +153,9 @@ public partial class TransportOrdersVM : ObservableObject, ITransportLive
         var q = (Search ?? "").Trim();
         // The chips count what the search finds; they do not count the filter itself.
         var shown = all.Where(o => q.Length == 0 ||
-                                   $"{o.OrderNo} {o.CustomerName} {o.Site} "
+                                   ($"{o.OrderNo} {o.CustomerName} {o.Site} "
                                    + $"{string.Join(" ", o.Routes.Select(r => r.From + " " + r.To))} "
-                                   + $"{o.MaterialName} {o.PermitNo}".Contains(q, StringComparison.OrdinalIgnoreCase)).ToList();
+                                   + $"{o.MaterialName} {o.PermitNo}").Contains(q, StringComparison.OrdinalIgnoreCase)).ToList();
         // The filter applies after the search, so the chips count all search hits while the grid
         // shows only one chip's share.
         var rows = shown.Where(o => Filter == "All" || (Filter == "Closed" ? !o.IsActive : o.IsActive)).ToList();

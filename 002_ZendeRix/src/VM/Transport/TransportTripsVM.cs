@@ -18,6 +18,7 @@ using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using DocumentFormat.OpenXml.Drawing;
+using Path = System.IO.Path;
 using DocumentFormat.OpenXml.Office2010.ExcelAc;
 using LiveChartsCore.Measure;
 using ZendeRix.VM;
@@ -2383,7 +2384,7 @@ public partial class TransportTripsVM : ObservableObject, ITransportLive
     
     
     /// <summary>Pick strip: a chosen material is added as a line; the property itself always reads back empty.</summary>
-    public Models.ItemsMain? ItemToAdd
+    public Models.ItemsModel.ItemsMain? ItemToAdd
     {
         // Always reads as null, so after a pick the picker clears itself and is ready for the next
         // one.

@@ -309,7 +309,7 @@ public partial class TransportWorkshopVM : ObservableObject
     /// <summary>
     /// The part picker reports a stock pick: add it (or add one to its row).
     /// </summary>
-    public Models.ItemsMain PartToAdd
+    public Models.ItemsModel.ItemsMain PartToAdd
     {
         // Always reads null, and the setter raises a change, so the picker goes back to empty and
         // the same item can be picked again.

@@ -298,7 +298,7 @@ public static class CloudSyncV2
             progress.Invoke("Download: fetching the company data…");
             var schema = await SyncV2Schema.ReadAsync(conn, ct);
             // CheckPermissionAsync returns no problem only with _device set.
-            var outcome = await SyncV2DownSnapshot.RunAsync(conn, _device!, schema, null, ct, markDownloaded: true);
+            var outcome = await SyncV2DownSnapshot.RunAsync(conn, _device!, schema, null, ct, download: true);
             if (!outcome.Ok) return "The download stopped: " + outcome.Code.Replace('_', ' ');
             // What the snapshot carried is at the cloud's version, so the ordinary pass does not download it again.
             await SetStateAsync(conn, "downloaded_seq", await GetStateAsync(conn, "pull_seq", ct), ct);

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using MySqlConnector;
+using ZendeRix.Models;
 
 namespace ZendeRix.cs.SyncV2;
 

@@ -38,12 +38,12 @@ namespace PelbeVan.ViewModel.SALES.Sale
             if (e.Key == Key.Delete)
             {
                 if (list.SelectedItem == null) { return; }
-                PelbeVanInvoiceHelper.deleteitem(InvoiceStatic._CurrentInvoice, ((SalesModel.InvoiceData)list.SelectedItem));
+                ZendeRix.cs.PelbeVanInvoiceHelper.deleteitem(InvoiceStatic._CurrentInvoice, ((SalesModel.InvoiceData)list.SelectedItem));
             }
             if (e.Key == Key.D)
             {
                 if (list.SelectedItem == null) { return; }
-                PelbeVanInvoiceHelper.updatedisc(InvoiceStatic._CurrentInvoice, ((SalesModel.InvoiceData)list.SelectedItem));
+                ZendeRix.cs.PelbeVanInvoiceHelper.updatedisc(InvoiceStatic._CurrentInvoice, ((SalesModel.InvoiceData)list.SelectedItem));
             }
             // Minus and plus need at least one line on the current invoice; lines without a unique
             // id are skipped because quantity changes look lines up by that id.
@@ -57,7 +57,7 @@ namespace PelbeVan.ViewModel.SALES.Sale
                 if (itemid == "") { return; }
                 // Quantity changes refill the list, so the saved index is put back afterwards to
                 // keep the cursor on the same row.
-                PelbeVanInvoiceHelper.UpdateQty(InvoiceStatic._CurrentInvoice, -1, itemid, true);
+                ZendeRix.cs.PelbeVanInvoiceHelper.UpdateQty(InvoiceStatic._CurrentInvoice, -1, itemid, true);
                 list.SelectedIndex = selectdindex;
                 // Marking the key handled stops the keypad minus or plus from reaching any other
                 // handler.
@@ -70,14 +70,14 @@ namespace PelbeVan.ViewModel.SALES.Sale
                 var itemid = ((SalesModel.InvoiceData)list.SelectedItem).uniqid;
                 selectdindex = list.SelectedIndex;
                 if (itemid == "") { return; }
-                PelbeVanInvoiceHelper.UpdateQty(InvoiceStatic._CurrentInvoice, 1, ((SalesModel.InvoiceData)list.SelectedItem).uniqid, true);
+                ZendeRix.cs.PelbeVanInvoiceHelper.UpdateQty(InvoiceStatic._CurrentInvoice, 1, ((SalesModel.InvoiceData)list.SelectedItem).uniqid, true);
                 list.SelectedIndex = selectdindex;
                 e.Handled = true;
             }
             if (e.Key == Key.P)
             {
                 if (list.SelectedItem == null) { return; }
-                PelbeVanInvoiceHelper.pricechenge(InvoiceStatic._CurrentInvoice, ((SalesModel.InvoiceData)list.SelectedItem));
+                ZendeRix.cs.PelbeVanInvoiceHelper.pricechenge(InvoiceStatic._CurrentInvoice, ((SalesModel.InvoiceData)list.SelectedItem));
             }
             if (e.Key == Key.T)
             {
@@ -132,7 +132,7 @@ namespace PelbeVan.ViewModel.SALES.Sale
         /// </summary>
         public void NewinvoiceM(string billlmode = "Bill1")
         {
-            PelbeVanInvoiceHelper.newinvoice(InvoiceStatic._CurrentInvoice);
+            ZendeRix.cs.PelbeVanInvoiceHelper.newinvoice(InvoiceStatic._CurrentInvoice);
 
             // The invoice is cleared first, and then the PosM setting picks the tab: table order
             // when it is on, billing when it is off.
@@ -154,7 +154,7 @@ namespace PelbeVan.ViewModel.SALES.Sale
 
             // PrevMode is reset before saving so the next bill does not inherit the previous mode.
             InvoiceStatic._CurrentInvoice.Orderx.PrevMode = Constants.BillMode.FreeMode;
-            PelbeVanInvoiceHelper.PaySaveInvoice(InvoiceStatic._CurrentInvoice, false, billMode);
+            ZendeRix.cs.PelbeVanInvoiceHelper.PaySaveInvoice(InvoiceStatic._CurrentInvoice, false, billMode);
             // The search key is cleared and the list reloaded so the settled bill disappears and
             // every open bill shows again.
             InvoiceStatic._CurrentInvoice.UI.UnclosedSearchKey = "";
@@ -167,7 +167,7 @@ namespace PelbeVan.ViewModel.SALES.Sale
 
             InvoiceStatic._CurrentInvoice.Orderx.PrevMode = Constants.BillMode.FreeMode;
             // This does the same as Save, except the true flag also prints the bill.
-            PelbeVanInvoiceHelper.PaySaveInvoice(InvoiceStatic._CurrentInvoice, true, billMode);
+            ZendeRix.cs.PelbeVanInvoiceHelper.PaySaveInvoice(InvoiceStatic._CurrentInvoice, true, billMode);
             InvoiceStatic._CurrentInvoice.UI.UnclosedSearchKey = "";
             PelbeVanInvoiceHelper.LoadUnpaidBills(InvoiceStatic._CurrentInvoice, "");
         }
@@ -198,7 +198,7 @@ namespace PelbeVan.ViewModel.SALES.Sale
 
         private void btnRestDiscount_Click(object sender, RoutedEventArgs e)
         {
-            PelbeVanInvoiceHelper.totaldicount(InvoiceStatic._CurrentInvoice);
+            ZendeRix.cs.PelbeVanInvoiceHelper.totaldicount(InvoiceStatic._CurrentInvoice);
         }
         #endregion
         private void btnUnclosedReload_Click(object sender, RoutedEventArgs e)

@@ -28,7 +28,7 @@ namespace PelbeVan.ViewModel.SALES.Sale
         /// </summary>
         private void NextTab(object sender, KeyEventArgs e)
         {
-            PelbeVanHelper1.NextTab(sender, e);
+            PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
         }
         /// <summary>
         /// Whatever IsTextNumeric returns becomes Handled, so input is blocked when that result is

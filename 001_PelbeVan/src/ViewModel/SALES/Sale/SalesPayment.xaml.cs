@@ -29,7 +29,7 @@ namespace PelbeVan.ViewModel.SALES.Sale
         /// </summary>
         private void NextTab(object sender, KeyEventArgs e)
         {
-            PelbeVanHelper1.NextTab(sender, e);
+            PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
         }
         /// <summary>
         /// Handled takes the value from IsTextNumeric, so typed text is rejected whenever that

@@ -1,0 +1,40 @@
+using System.Collections.ObjectModel;
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace ZendeRix.Models;
+
+/// <summary>
+/// One field of a job-card template (text, combo box, check box, radio, nested combo box ...).
+/// <see cref="val"/> holds what was entered; for check boxes, radios and nested combos it is the
+/// comma-separated names of the selected <see cref="Listitems"/>.
+/// </summary>
+public partial class JobCardField : ObservableObject
+{
+    private string _val = "";
+
+    public string UniqueID { get; set; } = "";
+    public string Head { get; set; } = "";
+    public string UiType { get; set; } = "";
+    /// <summary>"Database" when the choices come from a table, else the fixed options.</summary>
+    public string datafrom { get; set; } = "";
+    /// <summary>The table the choices come from: Supplier, Customer or Staff.</summary>
+    public string dbdatas { get; set; } = "";
+    public string options { get; set; } = "";
+    public bool isEditting { get; set; }
+    public string val { get => _val; set => SetProperty(ref _val, value ?? ""); }
+    public ObservableCollection<OptionsList> Listitems { get; set; } = new();
+    /// <summary>The rows of a database list, loaded when the card is opened (not stored).</summary>
+    [Newtonsoft.Json.JsonIgnore]
+    public ObservableCollection<OptionsList> ListitemsIgnore { get; set; } = new();
+
+    /// <summary>Marks the options named in <see cref="val"/> as selected again after a load.</summary>
+    public void RestoreSelectedOptions()
+    {
+        if (Listitems == null || Listitems.Count == 0) return;
+        var names = (val ?? "").Split(',').Select(x => x.Trim()).Where(x => x.Length > 0)
+            .ToHashSet(StringComparer.OrdinalIgnoreCase);
+        if (names.Count == 0) return;
+        foreach (var o in Listitems)
+            o.val = names.Contains(o.Name ?? "");
+    }
+}

@@ -1,0 +1,21 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace ZendeRix.Models;
+
+/// <summary>
+/// One choice of a job-card field: a fixed option, a row of a database list (id/name), or a
+/// level of a nested combo box (parent/level). <see cref="val"/> is whether it is selected.
+/// </summary>
+public partial class OptionsList : ObservableObject
+{
+    private bool _val;
+
+    public string id { get; set; } = "";
+    public string Name { get; set; } = "";
+    /// <summary>The option this one hangs under in a nested combo box ("" at the top).</summary>
+    public string parent { get; set; } = "";
+    public int level { get; set; }
+    public bool val { get => _val; set => SetProperty(ref _val, value); }
+
+    public override string ToString() => Name;
+}

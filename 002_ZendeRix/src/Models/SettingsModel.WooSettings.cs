@@ -1,0 +1,10 @@
+namespace ZendeRix.Models
+{
+    public partial class SettingsModel
+    {
+        /// <summary>WooCommerce sync settings kept in the settings file (MSet.Woo).</summary>
+        public class WooSettings
+        {
+        }
+    }
+}
