@@ -15,7 +15,7 @@ namespace PelbeVan.Inventoryx
     /// </summary>
     public class InventoryBillVM : InventoryVM
     {
-        public InventoryBillVM(string id, Constants.PurchaseMode Mode, bool ShownEditButton = false)
+        public InventoryBillVM(string id, ZendeRix.Constants.PurchaseMode Mode, bool ShownEditButton = false)
         {
             invMore.InvNo = id;
             tempData.IsPurchaseEdit = ShownEditButton;
@@ -60,16 +60,16 @@ namespace PelbeVan.Inventoryx
         /// </summary>
         private async void EditBillView(object obj)
         {
-            if (_purchaseMode == Constants.PurchaseMode.PurchaseRtn)
+            if (_purchaseMode == ZendeRix.Constants.PurchaseMode.Return)
             {
                 ZendeRix.VM.PurchaseReturnVM inv = new ZendeRix.VM.PurchaseReturnVM();
                 await ZendeRix.cs.PelbeVanInventoryHelper.LoadPurchaseReturn(inv, invMore.InvNo);
                 PelbeVanMainHelper2.GetService().PrchsRetrnFn(inv);
             }
-            else if (_purchaseMode == Constants.PurchaseMode.StckAdjstment)
+            else if (_purchaseMode == ZendeRix.Constants.PurchaseMode.StockAdjustment)
             {
-                ZendeRix.VM.StockAdjustmentVM _vm = new ZendeRix.VM.StockAdjustmentVM();
-                await ZendeRix.cs.PelbeVanInventoryHelper.LoadInventory(_vm, invMore.InvNo, Constants.PurchaseMode.StckAdjstment, "inventory");
+                ZendeRix.VM.Stock.StockAdjustmentVM _vm = new ZendeRix.VM.Stock.StockAdjustmentVM();
+                await ZendeRix.cs.PelbeVanInventoryHelper.LoadInventory(_vm, invMore.InvNo, ZendeRix.Constants.PurchaseMode.StockAdjustment, "inventory");
                 PelbeVanMainHelper2.GetService().StockAdjustment(_vm);
             }
             else

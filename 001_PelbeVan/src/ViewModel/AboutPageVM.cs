@@ -71,9 +71,9 @@ public sealed class AboutPageVM : INotifyPropertyChanged
     public ICommand CheckCommand   => new RelayCommand(async _ => await CheckAsync());
     public ICommand RestartCommand => new RelayCommand(_ => Restart());
 
-    public ICommand TermsCommand   => new RelayCommand(_ => PelbeVanHelper.OpenInBrowser(TermsUrl));
-    public ICommand PrivacyCommand => new RelayCommand(_ => PelbeVanHelper.OpenInBrowser(PrivacyUrl));
-    public ICommand ReturnCommand  => new RelayCommand(_ => PelbeVanHelper.OpenInBrowser(ReturnUrl));
+    public ICommand TermsCommand   => new RelayCommand(_ => PelbeVan.cs.PelbeVanHelper.OpenInBrowser(TermsUrl));
+    public ICommand PrivacyCommand => new RelayCommand(_ => PelbeVan.cs.PelbeVanHelper.OpenInBrowser(PrivacyUrl));
+    public ICommand ReturnCommand  => new RelayCommand(_ => PelbeVan.cs.PelbeVanHelper.OpenInBrowser(ReturnUrl));
 
     // ---- behaviour --------------------------------------------------------
 
@@ -251,7 +251,7 @@ public sealed class AboutPageVM : INotifyPropertyChanged
     private void CopyReferralLink()
     {
         if (string.IsNullOrEmpty(ReferralLink)) return;
-        PelbeVanHelper.GetService().CopyToClipboard(ReferralLink);
+        PelbeVan.cs.PelbeVanHelper.GetService().CopyToClipboard(ReferralLink);
         ShowReferralMessage(lang.ReferralLinkCopied, isError: false);
     }
 
@@ -265,7 +265,7 @@ public sealed class AboutPageVM : INotifyPropertyChanged
             var result = await ReferralHelper.GetLoginUrlAsync();
             if (result.Status == CallStatus.Ok && !string.IsNullOrWhiteSpace(result.url))
             {
-                PelbeVanHelper.OpenInBrowser(result.url!);
+                PelbeVan.cs.PelbeVanHelper.OpenInBrowser(result.url!);
                 // A successful open clears any earlier error.
                 ShowReferralMessage("", isError: false);
             }

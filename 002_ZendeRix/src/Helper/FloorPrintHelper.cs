@@ -238,7 +238,7 @@ namespace ZendeRix.Helper
                     MessageBox2.GetService().ShowE("Floor " + flrNo + " has no local printer assigned, " +
                         "so its copy of this print was skipped. Open Settings > Print > Floor Printers and pick " +
                         "a \"Local printer\" for that floor, or switch Floor KOTs to Remote Printing.",
-                        "Floor Printers", header_no: 2);
+                        "Floor Printers", timeInSeconds: 2);
                 return false;
             }
 
@@ -293,7 +293,7 @@ namespace ZendeRix.Helper
             // An empty message suppresses the success notice; the public wrappers always supply a
             // default.
             if (!string.IsNullOrEmpty(message))
-                MessageBox2.GetService().ShowS(message, "Floor #" + flrNo, header_no: 2);
+                MessageBox2.GetService().ShowS(message, "Floor #" + flrNo, timeInSeconds: 2);
             // True once the job is queued or printed without an exception. PrintCoreBill's own
             // result is not checked.
             return true;

@@ -2,28 +2,15 @@ using ClosedXML;
 using ICSharpCode.SharpZipLib.Zip;
 using RestSharp;
 using ZendeRix.cs;
-using ZendeRix.Interface;
-using ZendeRix.Managers;
 using ZendeRix.Models;
-using ZendeRix.Models.Hrm;
 using static ZendeRix.Models.ItemsModel;
-using ZendeRix.Models.JobCard;
 using static ZendeRix.Models.PProduction;
 using ZendeRix.Models.SalesModel;
-using ZendeRix.Models.SalesModel.KOT;
-using ZendeRix.Models.SalesModel.OrderQueue;
-using ZendeRix.Models.SalesModel.OrderQueue.Model;
-using ZendeRix.Models.Service;
-using ZendeRix.Models.WebModal;
-using ZendeRix.Reports;
 using ZendeRix.VM.Crm;
 using ZendeRix.VM.Finance;
 using ZendeRix.VM.Sales;
 using ZendeRix.VM.Services;
 using ZendeRix.VM.Stock;
-using ZendeRix.VM.Web;
-using ZendeRix.VM.Web.Razorpay;
-using ZendeRix.VM.Web.Razorpay.CreateQuote;
 using System;
 using System.Collections.Generic;
 using System.IO.Compression;
@@ -33,11 +20,8 @@ using System.Net.Http.Headers;
 using System.Net.Http.Json;
 using System.Text.Json;
 using System.Threading.Tasks;
-using static ZendeRix.Models.Hrm.VM_Hrm;
 using static ZendeRix.VM.Finance.journalReportVM;
 using ZendeRix.Constants;
-using ZendeRix.VM.Accounts;
-using ZendeRix.VM.Payroll;
 using ZendeRix.VM.Purchase;
 using ZendeRix.VM.Settings;
 using Newtonsoft.Json;
@@ -49,82 +33,42 @@ using PdfSharp.Drawing.Layout;
 using PdfSharp.Fonts;
 using PdfSharp.Pdf;
 using ZendeRix;
-using ZendeRix.DAL;
-using ZendeRix.Endpoint.Contract;
-using ZendeRix.Models.ExportModels.Catering;
-using ZendeRix.Models.FreeInvoice;
-using ZendeRix.Models.ReceiptVoucher;
-using ZendeRix.Models.TableModels;
-using ZendeRix.TUI;
-using ZendeRix.VM.Catering.Reports;
-using ZendeRix.VM.Inventory;
 using System.ComponentModel;
 using System.Data;
-using static ZendeRix.VM.Sales.SalesMonthlyVM;
 using static ZendeRix.VM.Sales.SalesProfitReportVM;
-using ZendeRix.Endpoint;
-using ZendeRix.Models.Reports;
 using static ZendeRix.VM.PelbeVanReportModel;
 using Microsoft.VisualBasic;
 using System.CodeDom;
 using System.ComponentModel.Design;
 using System.Runtime.ConstrainedExecution;
 using ZendeRix.Constants;
-using static ZendeRix.VM.Core.ProductReceivedListVM;
 using static ZendeRix.VM.Services.SubscriptionReportVM;
-using static ZendeRix.VM.Settings.StockLedgerVM;
-using static ZendeRix.VM.Stock.StockInReportVM;
 using Sales = ZendeRix.VM.Sales;
 using Services = ZendeRix.VM.Services;
 using MySqlX.XDevAPI.Relational;
 using Org.BouncyCastle.Utilities.Net;
-using ZendeRix.DataControll;
 using ZendeRix.VM;
+using static ZendeRix.VM.DamageVM;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices.ObjectiveC;
 using System.Windows;
 using Newtonsoft.Json.Bson;
 using Newtonsoft.Json.Linq;
-using ZendeRix.Models.AgentModel;
-using ZendeRix.Models.Commission;
-using ZendeRix.Models.CommonClasses;
-using ZendeRix.Models.CommonClasses.Stats;
-using ZendeRix.Models.CommonClasses.TicketDesk;
-using ZendeRix.Models.CustomerVIewModel;
-using ZendeRix.Models.ProductModel;
-using ZendeRix.vmGyms;
-using ZendeRix.vmGyms.Members.Profile;
-using ZendeRix.vmGyms.Plan;
-using ZendeRix.VM.ExpenseTrack;
+using static ZendeRix.Models.AgentModel;
 using ZendeRix.VM.Hrm;
-using ZendeRix.VM.HrManagement;
-using ZendeRix.VM.HrManagement.Estimate;
-using ZendeRix.VM.HrManagement.Profile.ExpenseClaim;
-using ZendeRix.VM.HrManagement.Profile.Salary;
-using ZendeRix.VM.Ledgers;
-using ZendeRix.VM.Ledgers.Daybook;
-using ZendeRix.VM.Production.Factory;
-using ZendeRix.VM.Production.Label;
-using ZendeRix.VM.ProductionLabel.Report;
 using System.Drawing;
 using System.IO;
 using System.Net.Mail;
 using static ZendeRix.Models.HrmModel;
-using ZendeRix.Models.ReportHelper;
-using ZendeRix.Models.PartyVModel;
 using static ZendeRix.Models.Sealed.PelbevanPref;
-using ZendeRix.Models.BusinessStatus;
+using static ZendeRix.Models.BusinessStatus;
 using static ZendeRix.Models.JournalModels;
 using ZendeRix.Properties.language;
-using ZendeRix.VM.Report;
 using System.Globalization;
 using System.Collections.ObjectModel;
 using static ZendeRix.Models.InvetoryModel;
-using ZendeRix.Models.QrCodeModel;
-using ZendeRix.Models.SupplierModel;
+using static ZendeRix.Models.SupplierModel;
 using ZendeRix.VM.More;
-using static ZendeRix.Models.SubscriptionModels;
-using ZendeRix.VM.LorryTripManager;
 
 namespace ZendeRix.Helper
 {
@@ -196,7 +140,7 @@ namespace ZendeRix.Helper
                 else if (selectedReportType == Constants.PelbeVanReports.FastMoveItemReport)
                     FastMoveItemReport((ZendeRix.VM.Sales.FastMoveItemReportVm)data, outputfileType, selectedReportType);
                 else if (selectedReportType == Constants.PelbeVanReports.InvoiceCreditReport)
-                    InvoiceCreditReport((ZendeRix.VM.Sales.InvoiceCreditReportVM)data, outputfileType, selectedReportType);
+                    InvoiceCreditReport((ZendeRix.VM.InvoiceCreditReportVM)data, outputfileType, selectedReportType);
                 else if (selectedReportType == Constants.PelbeVanReports.InvoiceTrashReport)
                     InvoiceTrashReport((ZendeRix.VM.Sales.InvoiceTrashVM)data, outputfileType, selectedReportType);
                 else if (selectedReportType == Constants.PelbeVanReports.SalesByItemReport)
@@ -220,7 +164,7 @@ namespace ZendeRix.Helper
                 else if (selectedReportType == Constants.PelbeVanReports.SalesProfitReport)
                     SalesProfitReport((ZendeRix.VM.Sales.SalesProfitReportVM)data, outputfileType, selectedReportType);
                 else if (selectedReportType == Constants.PelbeVanReports.SalesTaxReport)
-                    SalesTaxReport((ZendeRix.VM.Sales.SalesTaxReportVM)data, outputfileType, selectedReportType);
+                    SalesTaxReport((ZendeRix.VM.SalesTaxReportVM)data, outputfileType, selectedReportType);
 
 
                 else if (selectedReportType == Constants.PelbeVanReports.JobcardReport)
@@ -281,7 +225,7 @@ namespace ZendeRix.Helper
 
 
                 else if (selectedReportType == Constants.PelbeVanReports.AgeingReport)
-                    AgeingReport((ZendeRix.VM.Finance.AgeingReportVM)data, outputfileType, selectedReportType);
+                    AgeingReport((ZendeRix.VM.AgeingReportVM)data, outputfileType, selectedReportType);
                 else if (selectedReportType == Constants.PelbeVanReports.ChequeManagement)
                     ChequeManagement((ZendeRix.VM.Finance.ChequeManagementVM)data, outputfileType, selectedReportType);
                 else if (selectedReportType == Constants.PelbeVanReports.PaymentReceipt)
@@ -297,7 +241,7 @@ namespace ZendeRix.Helper
                 else if (selectedReportType == Constants.PelbeVanReports.BankReconcilliation)
                     BankReconcilliation((ZendeRix.VM.Finance.ReconciliationVM)data, outputfileType, selectedReportType);
                 else if (selectedReportType == Constants.PelbeVanReports.AccountStatement)
-                    await AccountStatementAsync((ZendeRix.VM.Finance.AccStatementVM)data, outputfileType, selectedReportType);
+                    await AccountStatementAsync((ZendeRix.VM.AccStatementVM)data, outputfileType, selectedReportType);
                 else if (selectedReportType == Constants.PelbeVanReports.MISReport)
                     MISReport((ZendeRix.VM.Finance.vmCmiReportVM)data, outputfileType, selectedReportType);
                 else if (selectedReportType == Constants.PelbeVanReports.JournalReport)
@@ -346,7 +290,7 @@ namespace ZendeRix.Helper
                 else if (selectedReportType == Constants.PelbeVanReports.ExpiryReport)
                     ExpiryReport((ZendeRix.VM.Stock.ExpiryReportVM)data, outputfileType, selectedReportType);
                 else if (selectedReportType == Constants.PelbeVanReports.DamageReport)
-                    DamageReport((ZendeRix.VM.Stock.DamageReportVM)data, outputfileType, selectedReportType);
+                    DamageReport((ZendeRix.VM.DamageVM.DamageReportVM)data, outputfileType, selectedReportType);
 
                 else if (selectedReportType == Constants.PelbeVanReports.DisabledItemsReport)
                     DisabledItemsReport((ZendeRix.VM.Stock.DisabledItemsReportVM)data, outputfileType, selectedReportType);
@@ -1358,374 +1302,12 @@ namespace ZendeRix.Helper
             }
         }
 
-        internal static HashSet<string> GetSalesProfitVisibleColumnValues(VM.Sales.SalesProfitReportVM vm)
-        {
-            List<ReportDataNode> visible = GetSalesProfitColumnsForGroup(vm.ProfitgpCombo);
-
-            // Null tells the callers to leave the settings untouched.
-            if(visible.Count == 0)
-            {
-                return null;
-            }
-
-            // Case-insensitive, so stored column values differing only in case still match.
-            return new HashSet<string>(
-                visible.Select(c => c.Value),
-                StringComparer.OrdinalIgnoreCase);
-        }
 
 
-        /// <summary>
-        /// Reconciles the export settings with the selected profit grouping. It seeds the settings
-        /// from the report defaults when they are empty and makes sure every column of the group
-        /// exists and is in the report. It then hides everything outside the group.
-        /// </summary>
-        internal static void ApplySalesProfitRuntimeColumnVisibility(
-            VM.Sales.SalesProfitReportVM vm,
-            ReportExportSettings settings,
-            PelbeVanReports reportType = PelbeVanReports.SalesProfitReport)
-        {
-            HashSet<string> visibleColumns = GetSalesProfitVisibleColumnValues(vm);
-            if(visibleColumns == null)
-            {
-                return;
-            }
 
-            List<ReportDataNode> groupColumns = GetSalesProfitColumnsForGroup(vm.ProfitgpCombo);
 
-            // Empty settings are seeded with copies of the report defaults, each starting at its
-            // default visibility.
-            if(settings.Columns == null || !settings.Columns.Any())
-            {
-                List<ReportDataNode> defaultColumns = GetDefaultColumns(reportType);
-                if(defaultColumns != null)
-                {
-                    settings.Columns = defaultColumns
-                        .Select(c => new ReportDataNode(c.OrderNo, c.Title, c.Value, c.Width, c.IsNumeric, true)
-                        {
-                            IsVisible = c.DefaultVisibility,
-                            ShowInReport = c.ShowInReport,
-                            Note = c.Note,
-                        })
-                        .ToList();
-                }
-            }
 
-            // Still null when the report type has no defaults; an empty list lets the group
-            // columns be added below.
-            settings.Columns ??= new List<ReportDataNode>();
 
-            foreach(ReportDataNode groupCol in groupColumns)
-            {
-                // Only the first column with a matching Value is reconciled here. Further entries
-                // with the same Value are only touched by the hiding pass.
-                ReportDataNode existing = settings.Columns.FirstOrDefault(c =>
-                    string.Equals(c.Value, groupCol.Value, StringComparison.OrdinalIgnoreCase));
-
-                if(existing == null)
-                {
-                    // A group column with DefaultVisibility false, such as Buying Price, is added
-                    // hidden but with ShowInReport true, so the user can still switch it on.
-                    settings.Columns.Add(new ReportDataNode(
-                        groupCol.OrderNo,
-                        groupCol.Title,
-                        groupCol.Value,
-                        groupCol.Width,
-                        groupCol.IsNumeric,
-                        true)
-                    {
-                        IsVisible = groupCol.DefaultVisibility,
-                        ShowInReport = true,
-                    });
-                }
-                else
-                {
-                    // A column that was out of the report, for instance after a different
-                    // grouping, comes back with the group's default visibility instead of a stale
-                    // IsVisible. A column already in the report keeps whatever the user chose.
-                    if(!existing.ShowInReport)
-                    {
-                        existing.IsVisible = groupCol.DefaultVisibility;
-                    }
-
-                    existing.ShowInReport = true;
-                    // A title the user set is kept; only a blank one is filled from the group
-                    // definition.
-                    if(string.IsNullOrWhiteSpace(existing.Title))
-                    {
-                        existing.Title = groupCol.Title;
-                    }
-                }
-            }
-
-            // This pass runs last so it also sees the columns added above. Columns outside the
-            // group lose both IsVisible and ShowInReport, so switching back to a grouping that
-            // uses them goes through the reset above. Matching is case-insensitive, e.g.
-            // "salesdate" counts as "SalesDate".
-            foreach(ReportDataNode col in settings.Columns)
-            {
-                if(!visibleColumns.Contains(col.Value))
-                {
-                    col.IsVisible = false;
-                    col.ShowInReport = false;
-                }
-            }
-        }
-
-        /// <summary>
-        /// Unlike the profit variant, this never adds columns and never touches ShowInReport. It
-        /// only clears IsVisible on columns outside the visible set.
-        /// </summary>
-        internal static void ApplySalesByItemRuntimeColumnVisibility(
-            VM.Sales.SalesByItemVM vm,
-            ReportExportSettings settings,
-            PelbeVanReports reportType = PelbeVanReports.SalesByItemReport)
-        {
-            HashSet<string> visibleColumns = GetSalesByItemVisibleColumnValues(vm);
-            if(visibleColumns == null)
-            {
-                return;
-            }
-
-            if(settings.Columns == null || !settings.Columns.Any())
-            {
-                List<ReportDataNode> defaultColumns = GetDefaultColumns(reportType);
-                if(defaultColumns != null)
-                {
-                    settings.Columns = defaultColumns
-                        .Select(c => new ReportDataNode(c.OrderNo, c.Title, c.Value, c.Width, c.IsNumeric, true)
-                        {
-                            IsVisible = c.DefaultVisibility,
-                            ShowInReport = c.ShowInReport,
-                            Note = c.Note,
-                        })
-                        .ToList();
-                }
-            }
-
-            // Still null when there were no stored columns and no defaults for this report type;
-            // there is nothing to hide then.
-            if(settings.Columns == null)
-            {
-                return;
-            }
-
-            foreach(ReportDataNode col in settings.Columns)
-            {
-                if(!visibleColumns.Contains(col.Value))
-                {
-                    col.IsVisible = false;
-                }
-            }
-        }
-
-        private static void SalesByItemReport(VM.Sales.SalesByItemVM VM, ReportOutputExtension extension, PelbeVanReports selectedReportType)
-        {
-            string headerText = "Sales By Item Report";
-            // In a custom format "/" is the culture's date separator, so the range can print with
-            // dots or dashes under some cultures.
-            string header = VM.DateFrom.ToString("dd/MM/yyyy") + " to " + VM.DateTo.ToString("dd/MM/yyyy");
-
-            // Default columns.
-            List<ReportDataNode> defaultColumns = GetDefaultColumns(selectedReportType);
-
-            // Complete column list for the model (from lookup table).
-            List<ReportDataNode> rows = ReportRowMapper.MapModelsToRows(VM.SalesByItemMainList, defaultColumns);
-
-            // Optional dynamic footer.
-            List<ReportFooterNode> footer = new List<ReportFooterNode>
-            {
-                new ReportFooterNode("Total Qty", VM.TotalQty.ToString(), isBold: false),
-                new ReportFooterNode("Total MRP", Math.Round(VM.TotalMrp, PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), isBold: false),
-                new ReportFooterNode("Total Buying Price", Math.Round(VM.TotalBuyingPrice, PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), isBold: false),
-                new ReportFooterNode("Total Selling Price", Math.Round(VM.TotalSellingPrice, PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), isBold: false),
-                new ReportFooterNode("Grand Selling Amount", Math.Round(VM.Grandtotal, PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), isBold: true),
-            };
-
-            // When _currentSettings is set it is used directly, so the visibility changes below
-            // are written into that object. Otherwise the JSON round trip gives a separate copy of
-            // the stored settings. A null result (stored settings serialised as "null") falls back
-            // to a fresh instance.
-            ReportExportSettings newSet = _currentSettings
-                ?? JsonConvert.DeserializeObject<ReportExportSettings>(JsonConvert.SerializeObject(GetCurrentSettings(selectedReportType)))
-                ?? new ReportExportSettings();
-            ApplySalesByItemRuntimeColumnVisibility(VM, newSet, selectedReportType);
-            RunReportExportSingle(extension, selectedReportType, headerText, header, rows, footer, newSet);
-        }
-
-        private static void SalesOrderItemsReport(VM.Sales.SalesOrderItemReportVM VM, ReportOutputExtension extension, PelbeVanReports selectedReportType)
-        {
-            string headerText = "Sales Order Item Report";
-            string header = VM.DateFrom.ToString("dd/MM/yyyy") + " to " + VM.DateTo.ToString("dd/MM/yyyy");
-
-            // Default columns.
-            List<ReportDataNode> defaultColumns = GetDefaultColumns(selectedReportType);
-
-            // Complete column list for the model (from lookup table).
-            List<ReportDataNode> rows = ReportRowMapper.MapModelsToRows(VM.OrderItemList, defaultColumns);
-
-            // This report gets no footer and no settings.
-            RunReportExportSingle(extension, selectedReportType, headerText, header, rows, null, null);
-        }
-
-        private static void SalesProfitReport(VM.Sales.SalesProfitReportVM VM, ReportOutputExtension extension, PelbeVanReports selectedReportType)
-        {
-            string headerText = "Sales Profit Report";
-            string header = VM.FromDate.ToString("dd/MM/yyyy") + " to " + VM.ToDate.ToString("dd/MM/yyyy");
-
-            // Rows mapped with the column set of the selected group mode.
-            List<ReportDataNode> rows = new List<ReportDataNode>();
-            // Read once and applied to every money and percentage field of the rows.
-            int roundDec = PelbevanPref._runtime._CurrencyList.CurrencyDecimal;
-
-            // Group names are compared exactly and case-sensitively here. A value matching none of
-            // them, null included, leaves rows empty, while the column settings applied below fall
-            // back to the Invoice Group set.
-            if(VM.ProfitgpCombo == "Invoice Group")
-            {
-                // Which of these mapped fields end up visible is decided by the Invoice Group
-                // entry of GetSalesProfitColumnsForGroup. A field missing from that list is hidden
-                // even though it is mapped here.
-                List<ReportDataNode> cols_day = new()
-                {
-                    new ReportDataNode(1, "Sales Date", "SalesDate", 5, false,true),
-                    new ReportDataNode(2, "Invoice No", "InvoiceNo", 5,  false,true),
-                    new ReportDataNode(3, "Agent", "AgentName", 5,  false,true),
-                    new ReportDataNode(4, "Quantity", "Quantity", 5, true, true),
-                    new ReportDataNode(5, "Buying Price", "BuyingPrice", 5, true, true),
-                    new ReportDataNode(5 , "Buying Cost", "BuyingCost", 5,  true, true),
-                    new ReportDataNode(6,"Measurement", "Measurement", 5,  false,true),
-                    new ReportDataNode(7 , "Total Buying Cost With Tax", "TotalBuyingWithTax", 5, true, true),
-                    new ReportDataNode(8, "Selling Total", "SellingTotal", 5, true, true),
-                    new ReportDataNode(9, "Total Selling With Tax", "TotalSellingWithTax", 5, true, true),
-                    new ReportDataNode(10,"Profit", "Profit", 5, true, true),
-                    new ReportDataNode(11 , "Net Profit %", "NetProfit", 5, true, true),
-                    new ReportDataNode(12 , "Gross Profit %", "GrossProfit", 5, true, true),
-
-                };
-                rows = ReportRowMapper.MapModelsToRows(RoundSalesProfitForExport(VM.FilterSalesProfitList, roundDec), cols_day);
-            }
-            else if(VM.ProfitgpCombo == "Item Group")
-            {
-                List<ReportDataNode> cols = new List<ReportDataNode>
-                {
-                    new ReportDataNode(1, "Item ID", "ItemId", 5, false,true),
-                    new ReportDataNode(2, "Item Name", "ItemName", 10, false,true),
-                    new ReportDataNode(3, "Measurement", "Measurement",5,  false,true),
-                    new ReportDataNode(4, "Quantity", "Quantity", 5,  true,true),
-                    new ReportDataNode(5, "Buying Price", "BuyingPrice", 5, true, true),
-                    new ReportDataNode(5 , "Buying Cost", "BuyingCost", 5, true,  true),
-                    new ReportDataNode(6 , "Total Buying Cost With Tax", "TotalBuyingWithTax", 5, true,  true),
-                    new ReportDataNode(7, "Selling Total", "SellingTotal", 5,  true, true),
-                    new ReportDataNode(8, "Total Selling With Tax", "TotalSellingWithTax", 5, true, true),
-                    new ReportDataNode(9, "Profit", "Profit", 5, true, true),
-                    new ReportDataNode(10 , "Net Profit %", "NetProfit", 5, true, true),
-                    new ReportDataNode(11 , "Gross Profit %", "GrossProfit", 5, true, true),
-                };
-                rows = ReportRowMapper.MapModelsToRows(RoundSalesProfitForExport(VM.FilterSalesProfitList, roundDec), cols);
-            }
-            else if(VM.ProfitgpCombo == "Day Group")
-            {
-                List<ReportDataNode> cols_day = new List<ReportDataNode>
-                {
-                    new ReportDataNode(1, "Sales Date", "SalesDate", 5, false,true),
-                    new ReportDataNode(4 , "Buying Cost", "BuyingCost", 5, true, true),
-                    new ReportDataNode(5, "Measurement", "Measurement",5,  false,true),
-                    new ReportDataNode(6 , "Total Buying Cost With Tax", "TotalBuyingWithTax", 5, true, true),
-                    new ReportDataNode(7, "Selling Total", "SellingTotal", 5, true, true),
-                    new ReportDataNode(8, "Total Selling With Tax", "TotalSellingWithTax", 5, true, true),
-                    new ReportDataNode(9, "Profit", "Profit", 5, true,  true),
-                    new ReportDataNode(10 , "Net Profit %", "NetProfit", 5, true, true),
-                    new ReportDataNode(11 , "Gross Profit %", "GrossProfit", 5, true, true),
-            };
-                rows = ReportRowMapper.MapModelsToRows(RoundSalesProfitForExport(VM.FilterSalesProfitList, roundDec), cols_day);
-            }
-            else if(VM.ProfitgpCombo == "Customer Group")
-            {
-                List<ReportDataNode> cols_cust = new List<ReportDataNode>
-                {
-                        new ReportDataNode(1, "Customer", "Customer", 10, false, true),
-                        new ReportDataNode(4 , "Buying Cost", "BuyingCost", 5, true, true),
-                        new ReportDataNode(5, "Measurement", "Measurement", 5,  false, true),
-                        new ReportDataNode(6 , "Total Buying Cost With Tax", "TotalBuyingWithTax", 5, true, true),
-                        new ReportDataNode(7, "Selling Total", "SellingTotal", 5, true, true),
-                        new ReportDataNode(8, "Total Selling With Tax", "TotalSellingWithTax", 5, true, true),
-                        new ReportDataNode(9, "Profit", "Profit", 5, true,  true),
-                        new ReportDataNode(10 , "Net Profit %", "NetProfit", 5, true, true),
-                        new ReportDataNode(11 , "Gross Profit %", "GrossProfit", 5, true, true),
-
-                };
-                rows = ReportRowMapper.MapModelsToRows(RoundSalesProfitForExport(VM.FilterSalesProfitList, roundDec), cols_cust);
-            }
-            else if(VM.ProfitgpCombo == "Department Group")
-            {
-                List<ReportDataNode> cols_dep = new List<ReportDataNode>
-                {
-                    new ReportDataNode(1, "Department" , "Category", 10, false, true),
-                    new ReportDataNode(4 , "Buying Cost", "BuyingCost", 5, true, true),
-                    new ReportDataNode(5, "Measurement", "Measurement", 5,  false, true),
-                    new ReportDataNode(6 , "Total Buying Cost With Tax", "TotalBuyingWithTax", 5, true, true),
-                    new ReportDataNode(7, "Selling Total", "SellingTotal", 5,  true, true),
-                    new ReportDataNode(8, "Total Selling With Tax", "TotalSellingWithTax", 5,  true, true),
-                    new ReportDataNode(9, "Profit", "Profit", 5,  true, true),
-                    new ReportDataNode(10 , "Net Profit %", "NetProfit", 5,  true, true),
-                    new ReportDataNode(11 , "Gross Profit %", "GrossProfit", 5,  true, true),
-                };
-                rows = ReportRowMapper.MapModelsToRows(RoundSalesProfitForExport(VM.FilterSalesProfitList, roundDec), cols_dep);
-            }
-
-            // Append percentage symbol to Net Profit % and Gross Profit % so
-            // every export format (Print/Excel/PDF) shows the value with "%".
-            AppendPercentSuffixToColumn(rows, "NetProfit");
-            // Runs after rounding and mapping, so the suffix goes onto the final text, e.g. "12.5"
-            // becomes "12.5%". Footer percentages are not rows and get their "%" directly below.
-            AppendPercentSuffixToColumn(rows, "GrossProfit");
-
-            // Dynamic footer.
-            List<ReportFooterNode> footer = new List<ReportFooterNode>
-            {
-                new ReportFooterNode {
-                    // Footer amounts are rounded to the same currency decimals as the rows.
-                    // ToString uses the current culture, so the decimal separator follows the
-                    // machine's settings.
-                    Title = "Total Buying Price",
-                    Children = new List<ReportFooterNode> {
-                        new ReportFooterNode("Cost",Math.Round(VM.SumBuyingCost,  PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(),false),
-                        new ReportFooterNode("Incl. Tax",Math.Round(VM.totalBuyWithTax,  PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(),false)
-                    }
-                },
-                new ReportFooterNode {
-                    Title = "Total Selling Price",
-                    Children = new List<ReportFooterNode> {
-                        new ReportFooterNode("Excl. Tax",Math.Round(VM.SumSellingTotal,  PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(),false),
-                        new ReportFooterNode("Incl. Tax",Math.Round(VM.Tselprice,  PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(),false)
-                    }
-                },
-                new ReportFooterNode
-                {
-                    Title = "Profit",
-                    Children = new List<ReportFooterNode>
-                    {
-                        new ReportFooterNode("Total Profit Amount", Math.Round(VM.SumProfit, PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), isBold: true),
-                        new ReportFooterNode("Net Profit %", Math.Round(VM.totProfit, PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()+"%", isBold: true),
-                        new ReportFooterNode("Gross Profit %", Math.Round(VM.totGrossProfit, PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()+"%", isBold: true)
-                    }
-                }
-            };
-
-            // Clone the active user settings so we can override column visibility at runtime
-            // without touching the persisted settings file
-            ReportExportSettings newSet = JsonConvert.DeserializeObject<ReportExportSettings>(JsonConvert.SerializeObject(GetCurrentSettings(selectedReportType)))
-                ?? new ReportExportSettings();
-            // Always render the report footer block.
-            newSet.PrintIncludeReportFooter = true;
-            // Repeat the column headers on every page.
-            newSet.IncludeTableHeaderOnAllPages = true;
-            // This must run on the cloned settings, because it rewrites IsVisible and ShowInReport
-            // for the current grouping.
-            ApplySalesProfitRuntimeColumnVisibility(VM, newSet, selectedReportType);
-            RunReportExportSingle(extension, selectedReportType, headerText, header, rows, footer, newSet);
-        }
 
 		/// <summary>
 		/// Builds the column layout from the first set mode flag, checked in the order All,
@@ -2186,318 +1768,6 @@ namespace ZendeRix.Helper
 			RunReportExportSingle(extension, selectedReportType, reportTitle, reportDateRange, mainData, null, null);
 		}
 
-        /// <summary>
-        /// Builds the sales tax report's columns from the grouping toggle and the VAT or GST mode.
-        /// It then adjusts the saved settings to the same mode before export.
-        /// </summary>
-        private static void SalesTaxReport(Sales.SalesTaxReportVM VM, ReportOutputExtension extension, Constants.PelbeVanReports selectedReportType)
-        {
-            var reportname = "Sales Tax Report";
-            // In a custom format string "/" stands for the current culture's date separator, so
-            // some cultures show the range with a different separator.
-            var daterange = $"{VM.searchmodel.DateFrom:dd/MM/yyyy} to {VM.searchmodel.DateTo:dd/MM/yyyy}";
-
-            // --- dynamic columns based on toggles ---
-
-            List<Models.ReportDataNode> cols = new List<Models.ReportDataNode>();
-            // Only the first toggle that is set applies, checked in the order All, Invoice, Item,
-            // Hsn, Date. If none is set, cols stays empty and the mapper gets no columns.
-            if (VM.searchmodel.AllBool)
-            {
-                cols = new List<Models.ReportDataNode>()
-                {
-                    new Models.ReportDataNode(1,"Date","Date",5,false,true),
-                    new Models.ReportDataNode(2,"InvoiceNo","InvoiceNo",5,false,true),
-                    new Models.ReportDataNode(3,"Item","Item",10,false,true),
-                    new Models.ReportDataNode(4,"Hsn Code","HSNCode",10,false,true),
-                    new Models.ReportDataNode(5,"Unit of Measurement","Unit",5,false,true),
-                    new Models.ReportDataNode(6,"Quantity","Qty",5,false,true),
-                    new Models.ReportDataNode(7,"Unit Rate","UnitRate",5,false,true),
-                    new Models.ReportDataNode(8,"Cess","Cess",5,false,true),
-                    new Models.ReportDataNode(9,"Discount","Discount",5,false,true),
-                    new Models.ReportDataNode(10,"PlaceofSupply","PlaceofSupply",10,false,true),
-                    new Models.ReportDataNode(11,"Customer","Customer",10,false,true),
-                    new Models.ReportDataNode(12,VM.TaxRegistrationNumberLabel ,"GstNo",10,false,true),
-                    new Models.ReportDataNode(13,VM.searchmodel.VatCheck ? "VAT %" : "GST","Gst",5,false,true),
-                    new Models.ReportDataNode(14,"TaxableValue","TaxableValue",5,true,true)
-                };
-                // VAT mode shows one VAT column bound to the TotalGST field. GST mode splits the
-                // same tax into IGST, CGST and SGST columns.
-                if (VM.searchmodel.VatCheck)
-                {
-                    cols.Add(new Models.ReportDataNode(15, "VAT", "TotalGST", 5, false, true));
-                }
-                else
-                {
-                    cols.Add(new Models.ReportDataNode(15, "IGST", "IGST", 5, true, true));
-                    cols.Add(new Models.ReportDataNode(16, "CGST", "CGST", 5, true, true));
-                    cols.Add(new Models.ReportDataNode(17, "SGST", "SGST", 5, true, true));
-                }
-                // Id 18 reads TotalTax under VAT and TotalGST under GST, so the same id binds to a
-                // different field depending on the mode.
-                cols.Add(new Models.ReportDataNode(18, VM.searchmodel.VatCheck ? "TOTAL TAX" : "TotalGST", VM.searchmodel.VatCheck ? "TotalTax":"TotalGST", 5, true, true));
-                cols.Add(new Models.ReportDataNode(19, "SubTotal", "SubTotal", 5, true, true));
-                cols.Add(new Models.ReportDataNode(20, "FreightCharge", "FreightCharge", 5, true, true));
-                cols.Add(new Models.ReportDataNode(21, "GrandTotal", "GrandTotal", 5, true, true));
-            }
-            else if (VM.searchmodel.InvoiceBool)
-            {
-                cols = new List<Models.ReportDataNode>()
-                {
-                    new Models.ReportDataNode(1,"Date","Date",5,false,true),
-                    new Models.ReportDataNode(2,"InvoiceNo","InvoiceNo",5,false,true),
-                    new Models.ReportDataNode(6,"Quantity","Qty",5,false,true),
-                    new Models.ReportDataNode(8,"Cess","Cess",5,false,true),
-                    new Models.ReportDataNode(4,"Hsn Code","HSNCode",10,false,true),
-                    new Models.ReportDataNode(9,"Discount","Discount",5,true,true),
-                    new Models.ReportDataNode(10,"PlaceofSupply","PlaceofSupply",10,false,true),
-                    new Models.ReportDataNode(11,"Customer","Customer",10,false,true),
-                    new Models.ReportDataNode(12,VM.TaxRegistrationNumberLabel ,"GstNo",10,false,true),
-                    new Models.ReportDataNode(14,"TaxableValue","TaxableValue",5,true,true)
-                };
-                if (VM.searchmodel.VatCheck)
-                {
-                    cols.Add(new Models.ReportDataNode(15, "VAT", "TotalGST", 5, true, true));
-                }
-                else
-                {
-                    cols.Add(new Models.ReportDataNode(15, "IGST", "IGST", 5, true, true));
-                    cols.Add(new Models.ReportDataNode(16, "CGST", "CGST", 5, true, true));
-                    cols.Add(new Models.ReportDataNode(17, "SGST", "SGST", 5, true, true));
-                }
-                cols.Add(new Models.ReportDataNode(18, VM.searchmodel.VatCheck ? "Total Tax" : "TotalGST", VM.searchmodel.VatCheck ? "TotalTax" : "TotalGST", 5, true, true));
-                cols.Add(new Models.ReportDataNode(19, "SubTotal", "SubTotal", 5, true, true));
-                cols.Add(new Models.ReportDataNode(20, "FreightCharge", "FreightCharge", 5, true, true));
-                cols.Add(new Models.ReportDataNode(21, "GrandTotal", "GrandTotal", 5, true, true));
-            }
-            else if (VM.searchmodel.ItemBool)
-            {
-                // Item grouping drops Date, InvoiceNo and FreightCharge and shifts the ids of Gst,
-                // TaxableValue and the tax columns down by one. An id therefore does not name the
-                // same column across groupings.
-                cols = new List<Models.ReportDataNode>()
-                {
-                    new Models.ReportDataNode(3,"Item","Item",10,false,true),
-                    new Models.ReportDataNode(4,"Hsn Code","HSNCode",10,false,true),
-                    new Models.ReportDataNode(5,"Unit of Measurement","Unit",5,false,true),
-                    new Models.ReportDataNode(6,"Quantity","Qty",5,false,true),
-                    new Models.ReportDataNode(8,"Cess","Cess",5,true,true),
-                    new Models.ReportDataNode(9,"Discount","Discount",5,true,true),
-                    new Models.ReportDataNode(10,"PlaceofSupply","PlaceofSupply",10,false,true),
-                    new Models.ReportDataNode(11,"Customer","Customer",10,false,true),
-                    new Models.ReportDataNode(12,VM.searchmodel.VatCheck ? "VAT %" : "GST","Gst",5,false,true),
-                    new Models.ReportDataNode(13,"TaxableValue","TaxableValue",5,true,true)
-                };
-                if (VM.searchmodel.VatCheck)
-                {
-                    cols.Add(new Models.ReportDataNode(14, "VAT", "TotalGST", 5, false, true));
-                }
-                else
-                {
-                    cols.Add(new Models.ReportDataNode(14, "IGST", "IGST", 5, true, true));
-                    cols.Add(new Models.ReportDataNode(15, "CGST", "CGST", 5, true, true));
-                    cols.Add(new Models.ReportDataNode(16, "SGST", "SGST", 5, true, true));
-                }
-                cols.Add(new Models.ReportDataNode(17, VM.searchmodel.VatCheck ? "Total Tax" : "TotalGST", VM.searchmodel.VatCheck ? "TotalTax" : "TotalGST", 5, true, true));
-                cols.Add(new Models.ReportDataNode(18, "SubTotal", "SubTotal", 5, true, true));
-                cols.Add(new Models.ReportDataNode(20, "GrandTotal", "GrandTotal", 5, true, true));
-            }
-            else if (VM.searchmodel.HsnBool)
-            {
-                // Hsn grouping has no Date, InvoiceNo, Item, GstNo or FreightCharge column.
-                cols = new List<Models.ReportDataNode>()
-                {
-                    new Models.ReportDataNode(4,"Hsn Code","HSNCode",10,false,true),
-                    new Models.ReportDataNode(5,"Unit of Measurement","Unit",5,false,true),
-                    new Models.ReportDataNode(6,"Quantity","Qty",5,false,true),
-                    new Models.ReportDataNode(8,"Cess","Cess",5,true,true),
-                    new Models.ReportDataNode(9,"Discount","Discount",5,true,true),
-                    new Models.ReportDataNode(10,"PlaceofSupply","PlaceofSupply",10,false,true),
-                    new Models.ReportDataNode(11,"Customer","Customer",10,false,true),
-                    new Models.ReportDataNode(13,VM.searchmodel.VatCheck ? "VAT %" : "GST","Gst",5,true,true),
-                    new Models.ReportDataNode(14,"TaxableValue","TaxableValue",5,true,true)
-                };
-                if (VM.searchmodel.VatCheck)
-                {
-                    cols.Add(new Models.ReportDataNode(15, "VAT", "TotalGST", 5, false, true));
-                }
-                else
-                {
-                    cols.Add(new Models.ReportDataNode(15, "IGST", "IGST", 5, true, true));
-                    cols.Add(new Models.ReportDataNode(16, "CGST", "CGST", 5, true, true));
-                    cols.Add(new Models.ReportDataNode(17, "SGST", "SGST", 5, true, true));
-                }
-                cols.Add(new Models.ReportDataNode(18,VM.searchmodel.VatCheck ? "Total Tax" :  "TotalGST", VM.searchmodel.VatCheck ? "TotalTax" : "TotalGST", 5, true, true));
-                cols.Add(new Models.ReportDataNode(19, "SubTotal", "SubTotal", 5,false,true));
-                cols.Add(new Models.ReportDataNode(21, "GrandTotal", "GrandTotal", 5, false, true));
-            }
-            else if (VM.searchmodel.DateBool)
-            {
-                // Date grouping ends at SubTotal, with no FreightCharge or GrandTotal column.
-                cols = new List<Models.ReportDataNode>()
-                {
-                    new Models.ReportDataNode(1,"Date","Date",5,false,true),
-                    new Models.ReportDataNode(6,"Quantity","Qty",5,false,true),
-                    new Models.ReportDataNode(8,"Cess","Cess",5,true,true),
-                    new Models.ReportDataNode(9,"Discount","Discount",5,true,true),
-                    new Models.ReportDataNode(10,"PlaceofSupply","PlaceofSupply",10,false,true),
-                    new Models.ReportDataNode(14,"TaxableValue","TaxableValue",5,true,true)
-                };
-                if (VM.searchmodel.VatCheck)
-                {
-                    cols.Add(new Models.ReportDataNode(15, "VAT", "TotalGST", 5, true, true));
-                }
-                else
-                {
-                    cols.Add(new Models.ReportDataNode(15, "IGST", "IGST", 5, true, true));
-                    cols.Add(new Models.ReportDataNode(16, "CGST", "CGST", 5, true, true));
-                    cols.Add(new Models.ReportDataNode(17, "SGST", "SGST", 5, true, true));
-                }
-                cols.Add(new Models.ReportDataNode(18, VM.searchmodel.VatCheck ? "Total Tax" : "TotalGST", VM.searchmodel.VatCheck ? "TotalTax" : "TotalGST", 5, true, true));
-                cols.Add(new Models.ReportDataNode(19, "SubTotal", "SubTotal", 5, true, true));
-            }
-
-            // ✅ Map to generic nodes
-            List<Models.ReportDataNode> dataSource =
-                ReportRowMapper.MapModelsToRows(VM.SalesTaxReportMainList, cols);
-
-            // Amounts are rounded to the currency's decimal places using Math.Round's default
-            // to-even midpoint rule. With 2 places, 0.125 becomes 0.12 and 0.375 becomes 0.38.
-            // ToString then uses the current culture's decimal separator.
-            var footerNodes = new List<Models.ReportFooterNode>
-            {
-                new Models.ReportFooterNode("Taxable", Math.Round(VM.TaxableValue, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()),
-            };
-
-            if (VM.searchmodel.VatCheck)
-            {
-                footerNodes.Add(new Models.ReportFooterNode("VAT", Math.Round(VM.TotalGST, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()));
-                footerNodes.Add(new Models.ReportFooterNode("Total CESS", Math.Round(VM.TotalCess, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()));
-                footerNodes.Add(new Models.ReportFooterNode("Total Tax", Math.Round(VM.TotalSumTax, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()));
-            }
-            else
-            {
-                // In GST mode the tax total is a parent node whose children hold the IGST, SGST
-                // and CGST splits. VAT mode lists flat VAT and Total Tax nodes instead.
-                footerNodes.Add(new Models.ReportFooterNode()
-                {
-                    Title = "Total GST",
-                    Value = Math.Round(VM.TotalGST, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(),
-                    Children = new List<Models.ReportFooterNode>
-                    {
-                        new Models.ReportFooterNode("IGST", Math.Round(VM.TotalIGST, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()),
-                        new Models.ReportFooterNode("SGST", Math.Round(VM.TotalSGST, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()),
-                        new Models.ReportFooterNode("CGST", Math.Round(VM.TotalCGST, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()),
-                    }
-                });
-                footerNodes.Add(new Models.ReportFooterNode("Total CESS", Math.Round(VM.TotalCess, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()));
-            }
-            footerNodes.Add(new Models.ReportFooterNode("Subtotal", Math.Round(VM.SubTotal, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()));
-            // The freight total is listed for every grouping, including those whose columns have
-            // no FreightCharge.
-            footerNodes.Add(new Models.ReportFooterNode("Freight Charge", Math.Round(VM.SumFreightCharge, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString()));
-            footerNodes.Add(new Models.ReportFooterNode("Grand Total", Math.Round(VM.GrandTotal, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(),true));
-
-            // _currentSettings takes precedence over the settings looked up for
-            // selectedReportType. The edits below are made on that object, so they remain on it
-            // after this call. When both are null, no adjustment is made and null goes to the
-            // export.
-            var settings = _currentSettings ?? GetCurrentSettings(selectedReportType);
-            if (settings != null)
-            {
-                // Guarantees a list so the lookups and Add below also work when the saved Columns
-                // is null.
-                settings.Columns = settings.Columns ?? new List<Models.ReportDataNode>();
-
-                // Saved columns are matched by Value, not by id. In GST mode the generated total
-                // column binds to TotalGST, so this TotalTax entry is a separate column. When one
-                // is added here it carries id 18, the same id the generated total column uses.
-                var taxCol = settings.Columns.FirstOrDefault(c => c.Value == "TotalTax");
-                if (taxCol == null)
-                {
-                    taxCol = new Models.ReportDataNode(18, "Total Tax", "TotalTax", 5, false, true);
-                    settings.Columns.Add(taxCol); // template doesn't contain it, so hidden by default
-                }
-
-                if (VM.searchmodel.VatCheck)
-                {
-                    // Only the VAT branch sets IsVisible, and the GST branch leaves it as it is.
-                    // Settings may be the static _currentSettings object, so a column shown by a
-                    // VAT run stays shown if that same object is used again for a GST run.
-                    taxCol.IsVisible = true;        // explicitly show
-                    taxCol.Title = "Total Tax";
-
-                    // Saved columns keep their own titles, so the Gst and TotalGST titles are
-                    // rewritten here to match the current mode. A column that is missing is
-                    // skipped.
-                    var gstCol = settings.Columns.FirstOrDefault(c => c.Value == "Gst");
-                    if (gstCol != null) gstCol.Title = "VAT %";
-
-                    var totalGstCol = settings.Columns.FirstOrDefault(c => c.Value == "TotalGST");
-                    if (totalGstCol != null) totalGstCol.Title = "VAT";
-                }
-                else
-                {
-                    var gstCol = settings.Columns.FirstOrDefault(c => c.Value == "Gst");
-                    if (gstCol != null) gstCol.Title = "GST %";
-
-                    var totalGstCol = settings.Columns.FirstOrDefault(c => c.Value == "TotalGST");
-                    if (totalGstCol != null) totalGstCol.Title = "TotalGST";
-                }
-            }
-
-            RunReportExportSingle(extension, selectedReportType, reportname, daterange, dataSource, footerNodes, settings);
-        }
-
-
-        private static void CustomerGroupPriceReport(Sales.CGPReportVM VM, ReportOutputExtension extension, Constants.PelbeVanReports selectedReportType)
-        {
-            // A null VM produces no report at all.
-            if (VM == null) return;
-
-
-            var reportname = "Customer Group Price Report";
-            var daterange = $"{VM.Datefrom:dd/MM/yyyy} to {VM.Dateto:dd/MM/yyyy}";
-
-            // ✅ These are the columns your SHARED window/renderer will show
-            var columns = GetDefaultColumns(selectedReportType);
-
-            // ✅ Map your report rows to generic rows
-            var dataSource = ReportRowMapper.MapModelsToRows(VM.CustomerGroupList, columns);
-
-            // These totals are printed as they are, without currency rounding.
-            var footerNodes = new List<Models.ReportFooterNode>
-            {
-                new Models.ReportFooterNode("Total Qty",   VM.TotalQty.ToString()),
-                new Models.ReportFooterNode("Total Rate",  VM.TotalRate.ToString()),
-                new Models.ReportFooterNode("Total LR",    VM.TotalLR.ToString()),
-                new Models.ReportFooterNode("Total Freight", VM.TotalFreight.ToString()),
-                new Models.ReportFooterNode("Total Sales", VM.GrandTotal.ToString(), true)
-            };
-
-            RunReportExportSingle(extension, selectedReportType, reportname, daterange, dataSource, footerNodes,null);
-        }
-
-
-        private static void SalesDiscountReport(Sales.SaleDiscountReportVM VM, ReportOutputExtension extension, Constants.PelbeVanReports selectedReportType)
-        {
-            var reportname = "Sale Discount Report";
-            var daterange = $"{VM.DateFrom:dd/MM/yyyy} to {VM.DateTo:dd/MM/yyyy}";
-
-            var columns = GetDefaultColumns(selectedReportType);
-
-            var dataSource = ReportRowMapper.MapModelsToRows(VM.DiscountReportMainList, columns);
-
-            // The count is the number of list entries, one for each row passed to the mapper.
-            var footerNodes = new List<Models.ReportFooterNode>
-            {
-                new Models.ReportFooterNode("Invoice Count", VM.DiscountReportMainList.Count().ToString()),
-                new Models.ReportFooterNode("Total Discount", Math.Round(VM.TotalDiscount, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(),true),
-                new Models.ReportFooterNode("Total Sales",    Math.Round(VM.TotalSum, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(),true)
-            };
-
-            RunReportExportSingle(extension, selectedReportType, reportname, daterange, dataSource, footerNodes,null);
-        }
 
 
 
@@ -2505,67 +1775,10 @@ namespace ZendeRix.Helper
 
 
 
-        private static void CancelItemReport(Sales.CancelItemReportVM VM, ReportOutputExtension extension, Constants.PelbeVanReports selectedReportType)
-        {
-            var reportname = "Cancelled Items Report";
-            // A null FromDate or ToDate leaves that side of the range blank, so the text can start
-            // or end with " to ".
-            var daterange = $"{VM.FromDate?.ToString("dd/MM/yyyy")} to {VM.ToDate?.ToString("dd/MM/yyyy")}";
-
-            // The rows below flatten every cancelled item of every invoice. SlNo runs from 1
-            // across the whole list and does not restart per invoice. Each invoice needs a
-            // non-null Orderx and CancelItems, and the anonymous property names must match the
-            // columns' Value entries.
-            var columns = GetDefaultColumns(selectedReportType);
-
-            // ✅ Flatten to the "report row" model
-            var dataSource = VM.SearchReportMain
-                .SelectMany(invoice =>
-                    invoice.Orderx.CancelItems.Select(item => new
-                    {
-                        // These names MUST match your columns' Value mapping
-                        Uid = item.uid,
-                        ItemName = item.name,
-                        DisplaySalesCount = item.DisplaySalesCount,
-                        DisplayCancelledQty = item.DisplayCancelledQty,
-                        DisplayCurrentQty = item.DisplayCurrentQty,
-                        time = item.time,
-                        DisplayUser = item.DisplayUser,
-                        Table = invoice.Table,
-                        BillMode = invoice.BillMode.ToString(),
-                        price = item.price,
-                        tx = item.tx
-                    })
-                )
-                .Select((row, index) => new
-                {
-                    SlNo = index + 1,
-                    Uid = row.Uid,
-                    ItemName = row.ItemName,
-                    DisplaySalesCount = row.DisplaySalesCount,
-                    DisplayCancelledQty = row.DisplayCancelledQty,
-                    DisplayCurrentQty = row.DisplayCurrentQty,
-                    time = row.time,
-                    DisplayUser = row.DisplayUser,
-                    Table = row.Table,
-                    BillMode = row.BillMode,
-                    price = row.price,
-                    tx = row.tx
-                })
-                .ToList();
-            // ✅ Map model objects -> generic rows using columns.Value
-            var rows = ReportRowMapper.MapModelsToRows(dataSource, columns);
 
 
-            // "0.###" prints up to three decimals without trailing zeros: 2.5 gives "2.5" and 3
-            // gives "3". An empty list sums to "0".
-            var footerNodes = new List<Models.ReportFooterNode>
-            {
-                new Models.ReportFooterNode("Total Cancelled Qty", dataSource.Sum(x=> x.DisplayCancelledQty).ToString("0.###"))
-            };
 
-            RunReportExportSingle(extension, selectedReportType, reportname, daterange, rows, footerNodes,null);
-        }
+
 
 
 
@@ -3406,21 +2619,6 @@ namespace ZendeRix.Helper
 
 
 
-        private static void EmployeeList(StaffRegisterReportVM VM,
-            ReportOutputExtension extension, PelbeVanReports selectedReportType)
-        {
-            string heading = "Employee List";
-            string footerText = "";
-            var data = GetDefaultColumns(selectedReportType);
-            List<ReportDataNode> rows = ReportRowMapper.MapModelsToRows(VM.staffMainListMain, data);
-            // The footer count is the number of items in staffMainListMain, the same collection
-            // the rows were mapped from.
-            List<ReportFooterNode> footerRows = new List<ReportFooterNode>
-            {
-                new ReportFooterNode("No. of Employess", VM.staffMainListMain.Count().ToString(), true)
-            };
-            RunReportExportSingle(extension, selectedReportType, heading, footerText, rows, footerRows);
-        }
 
 
         private static void ProfitAndLoss(ProfitLossVM VM, ReportOutputExtension extension, PelbeVanReports selectedReportType)
@@ -3835,135 +3033,19 @@ namespace ZendeRix.Helper
             RunReportExportSingle(extension, selectedReportType, Heading, SubHead, rw1, null, null);
         }
 
-		private static void ProfitAndLoss(VM.Finance.ProfitLossVM VM, Constants.ReportOutputExtension extension, Constants.PelbeVanReports selectedReportType)
-		{
-			// Header
-			string Heading = "Profit & Loss";
-			// In a custom date format, '/' prints the current culture's date separator, not always
-			// a slash.
-			string SubHead = VM.fromDate.ToString("dd/MM/yyyy") + " to " + VM.toDate.ToString("dd/MM/yyyy");
-			// Body columns
-			var (directExpCols, directIncmColumns, indirectExpColumns, indirectIncmColumns) = GetDefaultFourColumns(selectedReportType);
-			// Body Rows
-			List<Models.ReportDataNode> DEList = ReportRowMapper.MapModelsToRows(VM.PL.PLDirectExpenseGrouped.SelectMany(x => x.AccList), directExpCols);
-			List<Models.ReportDataNode> DIList = ReportRowMapper.MapModelsToRows(VM.PL.PLDirectIncomeGrouped.SelectMany(x => x.AccList), directIncmColumns);
-			List<Models.ReportDataNode> IEList = ReportRowMapper.MapModelsToRows(VM.PL.PLIndirectExpenseGrouped.SelectMany(x => x.AccList), indirectExpColumns);
-			List<Models.ReportDataNode> IIList = ReportRowMapper.MapModelsToRows(VM.PL.PLIndirectIncomeGrouped.SelectMany(x => x.AccList), indirectIncmColumns);
-			// Footer
-			var DEFooters = new List<Models.ReportFooterNode> { new Models.ReportFooterNode(VM.PL.PLDirectExpenseFooterText, Math.Round(VM.PL.PLDirectExpenseFooterValue, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true),
-														new Models.ReportFooterNode("", Math.Round(VM.PL.PLDirectExpenseFooterTotal, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true) };
-			// Rounding uses the currency's decimal count and banker's rounding: 0.125 at 2
-			// decimals gives 0.12. ToString does not pad, so 12.5 prints "12.5", not "12.50".
-			var DIFooters = new List<Models.ReportFooterNode> { new Models.ReportFooterNode(VM.PL.PLDirectIncomeFooterText, Math.Round(VM.PL.PLDirectIncomeFooterValue, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true),
-														new Models.ReportFooterNode("", Math.Round(VM.PL.PLDirectIncomeFooterTotal, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true) };
-
-			var IEFooters = new List<Models.ReportFooterNode> { new Models.ReportFooterNode(VM.PL.PLIndirectExpenseFooterText, Math.Round(VM.PL.PLIndirectExpenseFooterValue, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true),
-														new Models.ReportFooterNode("Total", Math.Round(VM.PL.PLIndirectExpenseFooterTotal, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true) };
-			var IIFooters = new List<Models.ReportFooterNode> { new Models.ReportFooterNode(VM.PL.PLIndirectIncomeFooterText, Math.Round(VM.PL.PLIndirectIncomeFooterValue, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true),
-														new Models.ReportFooterNode("Total", Math.Round(VM.PL.PLIndirectIncomeFooterTotal, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true) };
-			// Report Execution
-			RunReportExportFourColumn(extension, selectedReportType, Heading, SubHead, DEList, DIList, IEList, IIList, DEFooters, DIFooters, IEFooters, IIFooters);
-		}
-
-
-		private static void PaymentReceipt(VM.Finance.PaymentReceiptVM VM, Constants.ReportOutputExtension extension, Constants.PelbeVanReports selectedReportType)
-		{
-			// Header
-			string Heading = "Payment & Receipt";
-			string SubHead = VM.fromDate.ToString("dd/MM/yyyy") + " to " + VM.toDate.ToString("dd/MM/yyyy");
-			// Body columns
-			var (reciptsColumns, paymentColumns) = GetDefaultTwoColumns(selectedReportType);
-			// Body Rows
-			List<Models.ReportDataNode> Receipt = ReportRowMapper.MapModelsToRows(VM.PR_ReceiptGrouped.SelectMany(x => x.AccList), reciptsColumns);
-			List<Models.ReportDataNode> Payment = ReportRowMapper.MapModelsToRows(VM.PR_PaymentGrouped.SelectMany(x => x.AccList), paymentColumns);
-			// Footer
-			var recFooters = new List<Models.ReportFooterNode> { new Models.ReportFooterNode("Total Receipt", Math.Round(VM.ReceiptTotal,Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true) };
-			var payFooters = new List<Models.ReportFooterNode> { new Models.ReportFooterNode("Total Payment", Math.Round(VM.PaymentTotal, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true) };
-			// Report Execution
-			RunReportExportTwoColumn(extension, selectedReportType, Heading, SubHead, Receipt, Payment, recFooters, payFooters);
-		}
-
-		private static void BalanceSheet(VM.Finance.BalanceSheetVM VM, Constants.ReportOutputExtension extension, Constants.PelbeVanReports selectedReportType)
-		{
-			// Header
-			string Heading = "Balance Sheet";
-			string SubHead = "As of " + VM.toDate.ToString("dd/MM/yyyy");
-			// Body columns
-			var (liabilitiesColumns, assetsColumns) = GetDefaultTwoColumns(selectedReportType);
-			// Body Rows
-			List<Models.ReportDataNode> Liabilities = ReportRowMapper.MapModelsToRows(VM.BS.BSLiabilityGrouped, liabilitiesColumns);
-			List<Models.ReportDataNode> Assets = ReportRowMapper.MapModelsToRows(VM.BS.BSAssetsGrouped, assetsColumns);
-			// Footer
-			var liaFooters = new List<Models.ReportFooterNode> { new Models.ReportFooterNode("Total Liabilities", Math.Round(VM.BS.BSLiabilitySum, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true) };
-			var assFooters = new List<Models.ReportFooterNode> { new Models.ReportFooterNode("Total Assets", Math.Round(VM.BS.BSAssetsSum, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true) };
-			// Report Execution
-			RunReportExportTwoColumn(extension, selectedReportType, Heading, SubHead, Liabilities, Assets, liaFooters, assFooters, Properties.language.lang.Liabilities, Properties.language.lang.Assets);
-		}
-
-		private static void IncomeExpenditure(VM.Finance.IncExpVM VM, Constants.ReportOutputExtension extension, Constants.PelbeVanReports selectedReportType)
-		{
-			// Header
-			string Heading = "Income & Expenditure";
-			string SubHead = VM.fromDate.ToString("dd/MM/yyyy") + " to " + VM.toDate.ToString("dd/MM/yyyy");
-			// Body columns
-			var (expendColumns, incmColumns) = GetDefaultTwoColumns(selectedReportType);
-			// Body Rows
-			List<Models.ReportDataNode> Expenditure = ReportRowMapper.MapModelsToRows(VM.IE.IE_ExpenditureGrouped.SelectMany(x => x.AccList), expendColumns);
-			List<Models.ReportDataNode> Income = ReportRowMapper.MapModelsToRows(VM.IE.IE_IncomeGrouped.SelectMany(x => x.AccList), incmColumns);
-			// Footer
-			var expenditureFooters = new List<Models.ReportFooterNode>();
-			// The excess goes on the smaller side, expenditure, when income is greater, and always
-			// above that side's Total. If neither flag is set, no excess line is shown.
-			if (VM.IE.IncomeIsGreater)
-            {
-				expenditureFooters.Add(new Models.ReportFooterNode("Excess of income over expenditure", Math.Round(VM.IE.IE_ExcessValue, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true));
-			}
-			expenditureFooters.Add(new Models.ReportFooterNode("Total", Math.Round(VM.IE.ExpenditureTotalValue, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true));
-			var incomeFooters = new List<Models.ReportFooterNode>();
-			// Mirror of the rule above. The same IE_ExcessValue is shown under income when
-			// expenditure is greater.
-			if (VM.IE.ExpenditureIsGreater)
-			{
-				incomeFooters.Add(new Models.ReportFooterNode("Excess of expenditure over income", Math.Round(VM.IE.IE_ExcessValue, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true));
-			}
-			incomeFooters.Add(new Models.ReportFooterNode("Total", Math.Round(VM.IE.IncomeTotalValue, Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), true));
-			// Report Execution
-			RunReportExportTwoColumn(extension, selectedReportType, Heading, SubHead, Expenditure, Income, expenditureFooters, incomeFooters);
-		}
 
 
 
 
-		private static async System.Threading.Tasks.Task AccountStatementAsync(VM.Finance.AccStatementVM VM, Constants.ReportOutputExtension extension, Constants.PelbeVanReports selectedReportType)
-		{
-			string Heading = "Account Statement of  " + VM.SelectedAccount.Name;
-			string SubHead = VM.DateFrom.ToString("dd/MM/yyyy") + " to " + VM.DateTo.ToString("dd/MM/yyyy");
-			// Detail view widens the statement columns to fit item lines. The plain view uses the
-			// report's default columns.
-			var _rowPaths = VM.ShowDetailView ? GetAccStatementExportColumns(true) : GetDefaultColumns(selectedReportType);
-			if (VM.ShowDetailView)
-			{
-				// This must finish before the groups are read below, because the detail rows read
-				// each group's EntryItemList.
-				await VM.EnsureEntryItemsForExportAsync();
-			}
-			var _groups = VM.FilteredGroupedAccStatement;
-			// Without detail, each group gives one row, from its TopModel only. Its item list is
-			// ignored.
-			List<Models.ReportDataNode> DataRows = VM.ShowDetailView
-				? BuildAccStatementRowsWithDetails(_groups, _rowPaths)
-				: ReportRowMapper.MapModelsToRows(_groups.Select(x => x.TopModel), _rowPaths);
-			// Total and closing balance are added as summary rows inside the table, so no footer
-			// list is passed to the export.
-			DataRows.Add(BuildAccStatementTotalRow(_rowPaths, VM));
-			DataRows.Add(BuildAccStatementBalanceRow(_rowPaths, VM));
-			RunReportExportSingle(extension, selectedReportType, Heading, SubHead, DataRows, null);
-		}
+
+
+
+
 
 
 		private static Models.ReportDataNode BuildAccStatementTotalRow(
 			List<Models.ReportDataNode> columnPaths,
-			VM.Finance.AccStatementVM VM)
+			ZendeRix.VM.AccStatementVM VM)
 		{
 			// The "Total" label goes in whichever of Date or AccountName comes first in column
 			// order. If neither column exists, the fallback matches no column and the row has no
@@ -3987,7 +3069,7 @@ namespace ZendeRix.Helper
 
 		private static Models.ReportDataNode BuildAccStatementBalanceRow(
 			List<Models.ReportDataNode> columnPaths,
-			VM.Finance.AccStatementVM VM)
+			ZendeRix.VM.AccStatementVM VM)
 		{
 			var balanceItems = columnPaths.Select(col =>
 			{
@@ -4001,47 +3083,6 @@ namespace ZendeRix.Helper
 		}
 
 
-		private static List<Models.ReportDataNode> BuildAccStatementRowsWithDetails(
-			IList<VM.Finance.AccStatementListTemp> groups,
-			List<Models.ReportDataNode> columnPaths)
-		{
-			var result = new List<Models.ReportDataNode>();
-			// Read once so every item line in this export uses the same decimal count.
-			int decimals = Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal;
-
-			foreach (var g in groups)
-			{
-				// Transaction row
-				var txRow = ReportRowMapper.MapModelsToRows(new[] { g.TopModel }, columnPaths);
-				// Mark the last transaction row in the group when item rows follow it.
-				if (g.HasEntryItems && txRow.Count > 0)
-				{
-					// This tag marks a transaction whose item lines follow it. Only the last
-					// mapped row of the group gets it.
-					txRow[txRow.Count - 1].Note = "AccStatementInvoiceWithItems";
-				}
-				result.AddRange(txRow);
-
-				// Groups without items add just their transaction row.
-				if (!g.HasEntryItems) continue;
-
-				// Item detail rows
-				foreach (var item in g.EntryItemList)
-				{
-					// Invariant culture keeps '.' as the decimal point whatever the user's locale.
-					// With 2 currency decimals, 1234.5 gives "1,234.50".
-					string rate = item.EffectiveRate.ToString("N" + decimals.ToString(), CultureInfo.InvariantCulture);
-					// Quantity shows up to three decimals and drops trailing zeros. 3 gives "3",
-					// 2.5 gives "2.5", 1.23456 gives "1.235".
-					string qty = item.ItemQty.ToString("0.###", CultureInfo.InvariantCulture);
-					string total = item.GTotal.ToString("N" + decimals.ToString(), CultureInfo.InvariantCulture);
-					// A null item name becomes an empty cell rather than failing.
-					result.Add(BuildAccStatementItemTableRow(columnPaths, item.ItemName?.Trim() ?? "", rate, qty, total, false));
-				}
-			}
-
-			return result;
-		}
 
 
 
@@ -4063,11 +3104,11 @@ namespace ZendeRix.Helper
             RunReportExportSingle(
                 extension,
                 selectedReportType,
-                reportTitle: title,
-                reportSubItle: subTitle,
+                Heading: title,
+                SubHead: subTitle,
                 
-                pRows: items,
-                footerList: null
+                _rows: items,
+                _footer: null
             );
         }
 
@@ -4089,11 +3130,11 @@ namespace ZendeRix.Helper
             RunReportExportSingle(
                   extension,
                   selectedReportType,
-                  reportTitle: title,
-                  reportSubItle: subTitle,
+                  Heading: title,
+                  SubHead: subTitle,
                   
-                  pRows: items,
-                  footerList: null
+                  _rows: items,
+                  _footer: null
               );
         }
 
@@ -4114,11 +3155,11 @@ namespace ZendeRix.Helper
             RunReportExportSingle(
                   extension,
                   selectedReportType,
-                  reportTitle: title,
-                  reportSubItle: subTitle,
+                  Heading: title,
+                  SubHead: subTitle,
                   
-                  pRows: items,
-                  footerList: null
+                  _rows: items,
+                  _footer: null
               );
         }
 
@@ -4138,11 +3179,11 @@ namespace ZendeRix.Helper
             RunReportExportSingle(
                   extension,
                   selectedReportType,
-                  reportTitle: title,
-                  reportSubItle: subTitle,
+                  Heading: title,
+                  SubHead: subTitle,
                   
-                  pRows: items,
-                  footerList: footer
+                  _rows: items,
+                  _footer: footer
               );
         }
 
@@ -4162,11 +3203,11 @@ namespace ZendeRix.Helper
             RunReportExportSingle(
                   extension,
                   selectedReportType,
-                  reportTitle: title,
-                  reportSubItle: subTitle,
+                  Heading: title,
+                  SubHead: subTitle,
                   
-                  pRows: items,
-                  footerList: footer
+                  _rows: items,
+                  _footer: footer
               );
         }
 
@@ -4186,11 +3227,11 @@ namespace ZendeRix.Helper
             RunReportExportSingle(
                   extension,
                   selectedReportType,
-                  reportTitle: title,
-                  reportSubItle: subTitle,
+                  Heading: title,
+                  SubHead: subTitle,
                   
-                  pRows: items,
-                  footerList: null
+                  _rows: items,
+                  _footer: null
               );
         }
 
@@ -4227,11 +3268,11 @@ namespace ZendeRix.Helper
             RunReportExportSingle(
                   extension,
                   selectedReportType,
-                  reportTitle: title,
-                  reportSubItle: subTitle,
+                  Heading: title,
+                  SubHead: subTitle,
                   
-                  pRows: items,
-                  footerList: footer
+                  _rows: items,
+                  _footer: footer
               );
         }
 
@@ -4247,11 +3288,11 @@ namespace ZendeRix.Helper
             RunReportExportSingle(
                   extension,
                   selectedReportType,
-                  reportTitle: title,
-                  reportSubItle: subTitle,
+                  Heading: title,
+                  SubHead: subTitle,
                   
-                  pRows: items,
-                  footerList: null
+                  _rows: items,
+                  _footer: null
               );
         }
 
@@ -4266,11 +3307,11 @@ namespace ZendeRix.Helper
             RunReportExportSingle(
                   extension,
                   selectedReportType,
-                  reportTitle: title,
-                  reportSubItle: null,
+                  Heading: title,
+                  SubHead: null,
                   
-                  pRows: items,
-                  footerList: null
+                  _rows: items,
+                  _footer: null
               );
         }
 
@@ -4293,11 +3334,11 @@ namespace ZendeRix.Helper
             RunReportExportSingle(
                   extension,
             selectedReportType,
-                  reportTitle: title,
-                  reportSubItle: subTitle,
+                  Heading: title,
+                  SubHead: subTitle,
                   
-                  pRows: items,
-                  footerList: footer
+                  _rows: items,
+                  _footer: footer
               );
         }
 
@@ -4316,11 +3357,11 @@ namespace ZendeRix.Helper
             RunReportExportSingle(
                   extension,
                   selectedReportType,
-                  reportTitle: title,
-                  reportSubItle: subTitle,
+                  Heading: title,
+                  SubHead: subTitle,
                   
-                  pRows: items,
-                  footerList: footer
+                  _rows: items,
+                  _footer: footer
               );
         }
 
@@ -4343,11 +3384,11 @@ namespace ZendeRix.Helper
             RunReportExportSingle(
                   extension,
                   selectedReportType,
-                  reportTitle: title,
-                  reportSubItle: subTitle,
+                  Heading: title,
+                  SubHead: subTitle,
                   
-                  pRows: items,
-                  footerList: footer
+                  _rows: items,
+                  _footer: footer
               );
         }
 
@@ -4373,10 +3414,10 @@ namespace ZendeRix.Helper
             RunReportExportSingle(
                 extension,
                 selectedReportType,
-                reportTitle: title,
-                reportSubItle: subTitle,
-                pRows: items,
-                footerList: footer
+                Heading: title,
+                SubHead: subTitle,
+                _rows: items,
+                _footer: footer
                 );
         }
 
@@ -4402,10 +3443,10 @@ namespace ZendeRix.Helper
             RunReportExportSingle(
                 extension,
                 selectedReportType,
-                reportTitle: title,
-                reportSubItle: subTitle,
-                pRows: items,
-                footerList: footer
+                Heading: title,
+                SubHead: subTitle,
+                _rows: items,
+                _footer: footer
                 );
         }
 
@@ -4426,10 +3467,10 @@ namespace ZendeRix.Helper
             RunReportExportSingle(
                 extension,
                 selectedReportType,
-                reportTitle: title,
-                reportSubItle: subTitle,
-                pRows: items,
-                footerList: footer
+                Heading: title,
+                SubHead: subTitle,
+                _rows: items,
+                _footer: footer
                 );
         }
 
@@ -4451,13 +3492,13 @@ namespace ZendeRix.Helper
             RunReportExportSingle(
                 extension,
                 selectedReportType,
-                reportTitle: title,
-                reportSubItle: subTitle,
+                Heading: title,
+                SubHead: subTitle,
 
 
 
-                pRows: items,
-                footerList: footer
+                _rows: items,
+                _footer: footer
                 );
         }
 
@@ -4553,11 +3594,11 @@ namespace ZendeRix.Helper
                 RunReportExportSingle(
                     extension,
                     selectedReportType,
-                    reportTitle: reportTitle,
-                    reportSubItle: reportSubTitle,
-                    pRows: items,
-                    footerList: footer,
-                    pageFormat: null
+                    Heading: reportTitle,
+                    SubHead: reportSubTitle,
+                    _rows: items,
+                    _footer: footer,
+                    customSettings: null
 
                 );
             }
@@ -4627,11 +3668,11 @@ namespace ZendeRix.Helper
             RunReportExportSingle(
                   extension,
                   selectedReportType,
-                  reportTitle: title,
-                  reportSubItle: subTitle,
+                  Heading: title,
+                  SubHead: subTitle,
                   
-                  pRows: items,
-                  footerList: footer
+                  _rows: items,
+                  _footer: footer
               );
         }
 
@@ -5034,7 +4075,7 @@ namespace ZendeRix.Helper
                 // columns get 1, 2 and 3. Note is not copied.
                 settings.Columns = _defaultCol
                        .Select((c, index) => new ReportDataNode(
-                                    orderNo: index + 1,
+                                    order: index + 1,
                                     title: c.Title,
                                     value: c.Value,
                                     width: c.Width,
@@ -5067,7 +4108,7 @@ namespace ZendeRix.Helper
 
             var _footerNodes = new List<ReportFooterNode>
             {
-                new ReportFooterNode("Count", suppList.Count.ToString(), false)
+                new ReportFooterNode("Count", suppList.Count().ToString(), false)
             };
 
             // Use unified method
@@ -5160,7 +4201,7 @@ namespace ZendeRix.Helper
                         // renumbering against the saved columns. It starts visible only if
                         // DefaultVisibility says so.
                         settings.Columns.Add(new ReportDataNode(
-                            orderNo: col.OrderNo,
+                            order: col.OrderNo,
                             title: col.Title,
                             value: col.Value,
                             width: col.Width,

@@ -184,12 +184,12 @@ public static class ReportRowMapper
             }
 
             cells.Add(new ReportDataNode(
-                orderNo  : idx + 1,
+                order  : idx + 1,
                 title    : col.Title,
                 value    : stringValue,
                 width    : col.Width,
                 isNumeric: col.IsNumeric,
-                isVisible: true)
+                defaultVisibility: true)
             {
                 Key = col.Value
             });

@@ -55,6 +55,8 @@ namespace ZendeRix.Models
             [ObservableProperty] public partial double dsr { get; set; }
             [ObservableProperty] public partial string ispromotion { get; set; } = "";
             [ObservableProperty] public partial double maxstock { get; set; }
+            /// <summary>The stock figure the item search worked out (not saved).</summary>
+            [ObservableProperty] [property: JsonIgnore] public partial double stockcalc { get; set; }
             [ObservableProperty] public partial string mfgdate { get; set; } = "";
             [ObservableProperty] public partial string plocation { get; set; } = "";
             [ObservableProperty] public partial double point { get; set; }
@@ -100,6 +102,25 @@ namespace ZendeRix.Models
 
             /// <summary>The item key as text; empty while no UID is set.</summary>
             [JsonIgnore] public string uidx => UID ?? "";
+
+            /// <summary>The item's units of measure (its conversions).</summary>
+            [JsonIgnore] public IEnumerable<UoMValue> UoMList => moredetails?.UoM ?? Enumerable.Empty<UoMValue>();
+
+            /// <summary>Every known unit, each with the item's conversion into it (a 1:1 conversion from the item's unit when it has none).</summary>
+            [JsonIgnore] public List<UnitOfMeasure> AvailableUoMList { get; private set; } = new();
+
+            /// <summary>Builds AvailableUoMList again from the known units and the item's conversions.</summary>
+            public void AvailableUoMListChange()
+            {
+                AvailableUoMList = ItemsModel._qtyInList.UnitsInDB.Select(u => new UnitOfMeasure
+                {
+                    UQCCode = u.UQCCode,
+                    Name = u.Name,
+                    UoM = UoMList.FirstOrDefault(x => string.Equals(x.ToUQC, u.UQCCode, StringComparison.OrdinalIgnoreCase))
+                          ?? new UoMValue { FromUQC = Quantityin ?? "", ToUQC = u.UQCCode, Convert = 1 }
+                }).ToList();
+                OnPropertyChanged(nameof(AvailableUoMList));
+            }
 
             /// <summary>Disabled items carry "dis" in `v`.</summary>
             [JsonIgnore] public bool IsDisable => string.Equals(v, "dis", StringComparison.OrdinalIgnoreCase);

@@ -16,6 +16,12 @@ namespace ZendeRix.Models
         /// <summary>The outlet's locations, the units of quantity and the stock figures: the lists PelbevanPref holds.</summary>
         public static LocationListModel _locationList => PelbevanPref._locationList;
         public static QtyInList _qtyInList => PelbevanPref._qtyInList;
+        /// <summary>The customer and price groups.</summary>
+        public static PriceGroupList _priceGroupList { get; } = new();
+        /// <summary>The item departments, main and sub categories.</summary>
+        public static ItemCategoryList _itemCategory { get; } = new();
+        /// <summary>The names of the printer configurations in a comma-separated id list.</summary>
+        public static string ResolvePrinterConfigNames(string printerIds) => _itemCategory.ResolvePrinterConfigNames(printerIds);
         public static StockAvailableList _stockAvailable => PelbevanPref._stockAvailable;
 
         /// <summary>
@@ -231,6 +237,13 @@ namespace ZendeRix.Models
             public string CentralSyncId { get; set; } = "";
             public string JalrarixVariantId { get; set; } = "";
             public ItemMoreVariant ShallowCopy() => (ItemMoreVariant)MemberwiseClone();
+
+            /// <summary>Clears the variant back to none.</summary>
+            public void Dispose()
+            {
+                HasVariant = false; VIdx = 0; VName = ""; VType = ""; VCode = ""; VPrice = 0; VQty = 0;
+                SingleCode = false; MultiCode = false; BatchNo = ""; InvNo = ""; CentralSyncId = ""; JalrarixVariantId = "";
+            }
         }
     }
 }

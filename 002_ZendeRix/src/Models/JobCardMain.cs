@@ -1,3 +1,6 @@
+using Newtonsoft.Json;
+using ZendeRix.Models.SalesModel;
+
 namespace ZendeRix.Models;
 
 /// <summary>
@@ -16,11 +19,39 @@ public partial class JobCardMain
     public string mode { get; set; } = "";
     public string cusid { get; set; } = "";
     public string cusName { get; set; } = "";
-    public string date { get; set; } = "";
+    /// <summary>When the job was taken in.</summary>
+    public DateTime date { get; set; }
     public string time { get; set; } = "";
     public string TechnisionId { get; set; } = "";
     public string TechnisionName { get; set; } = "";
     public string findings { get; set; } = "";
     public bool isEditting { get; set; }
     public jobcardtyp JobCardMd { get; set; } = new();
+    /// <summary>The login ids of the staff who worked on the job's bill.</summary>
+    public List<string> UserList { get; set; } = new();
+
+    // What the job-card reports stamp on a card they list (not stored with it).
+    [JsonIgnore] public string slno { get; set; } = "";
+    [JsonIgnore] public string CusMobile { get; set; } = "";
+    [JsonIgnore] public double GTotal { get; set; }
+    [JsonIgnore] public double TPaid { get; set; }
+    [JsonIgnore] public double TBal { get; set; }
+    [JsonIgnore] public DateTime? NextServiceDate { get; set; }
+    [JsonIgnore] public string NextServiceType { get; set; } = "";
+    [JsonIgnore] public string NextServiceInterval { get; set; } = "";
+    [JsonIgnore] public InvMoreDetails invMoreDetails { get; set; } = new();
+
+    /// <summary>The findings as printed.</summary>
+    [JsonIgnore] public string findingsText => findings ?? "";
+
+    public JobCardMain ShallowCopy() => (JobCardMain)MemberwiseClone();
+
+    /// <summary>Clears the card for the next job.</summary>
+    public void Dispose()
+    {
+        idx = ""; jobNo = ""; invNo = ""; table = ""; mode = ""; cusid = ""; cusName = "";
+        date = default; time = ""; TechnisionId = ""; TechnisionName = ""; findings = ""; isEditting = false;
+        JobCardMd = new();
+        UserList.Clear();
+    }
 }

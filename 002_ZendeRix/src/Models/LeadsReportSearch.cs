@@ -29,6 +29,8 @@ namespace ZendeRix.Models
         [ObservableProperty] public partial List<string> StatusList { get; set; } = new();
         [ObservableProperty] public partial List<string> ShopList { get; set; } = new();
 
+        public LeadsReportSearch ShallowCopy() => (LeadsReportSearch)MemberwiseClone();
+
         /// <summary>Names of the staff who are not disabled.</summary>
         public async Task LoadStaffList()
         {

@@ -136,6 +136,8 @@ namespace ZendeRix.Models
                 }
             }
             public bool clearList { get; set; }
+            /// <summary>The order list was loaded at least once (a refresh before that does nothing).</summary>
+            public bool HasLoadedOnce { get; set; }
             private DateTime _CurrentTime = DateTime.Now;
             public DateTime CurrentTime
             {
@@ -210,7 +212,9 @@ namespace ZendeRix.Models
                 // ReloadOrders runs.
                 _curOrders.AlreadyLoading = false;
                 _curOrders.clearList = true;
-                return await cs.PelbeVanInvoiceHelper.ReloadOrders();
+                var loaded = await cs.PelbeVanInvoiceHelper.ReloadOrders();
+                HasLoadedOnce = true;
+                return loaded;
             }
 
             /// <summary>

@@ -1770,52 +1770,42 @@ namespace ZendeRix.Models
 
 
             [ObservableProperty]
-            [property: ExcludeFromCodeCoverage]
             bool firstTableSelection;
 
 
             [ObservableProperty]
-            [property: ExcludeFromCodeCoverage]
             string custDisplayId;
 
 
             [ObservableProperty]
-            [property: ExcludeFromCodeCoverage]
             bool custDisplayAlwaysOpen;
 
 
             [ObservableProperty]
-            [property: ExcludeFromCodeCoverage]
             int newCustInterval;
 
 
             [ObservableProperty]
-            [property: ExcludeFromCodeCoverage]
             string newCustPrinter;
 
 
             [ObservableProperty]
-            [property: ExcludeFromCodeCoverage]
             bool multiPelbeVan;
 
 
             [ObservableProperty]
-            [property: ExcludeFromCodeCoverage]
             string myInvoiceApiKey;
 
 
             [ObservableProperty]
-            [property: ExcludeFromCodeCoverage]
             string myInvoiceVenderId;
 
             [ObservableProperty]
-            [property: ExcludeFromCodeCoverage]
             bool myInvoiceEnable = false;
 
 
             // Export settings per report
             [ObservableProperty]
-            [property: ExcludeFromCodeCoverage]
             List<ReportExportSettings> reportSettings;
 
 
@@ -1839,7 +1829,6 @@ namespace ZendeRix.Models
 
 
             [ObservableProperty]
-            [property: ExcludeFromCodeCoverage]
             string backupFolder;
 
             partial void OnBcdTypeChanged(string value)
@@ -2182,6 +2171,34 @@ namespace ZendeRix.Models
                     _tataSmartFlo = value;
                     OnPropertyChanged(nameof(tataSmartFlo));
                 }
+            }
+
+            /// <summary>
+            /// True when a barcode template prints through PRN: a .prn file, or a barcode form whose
+            /// PrintType is "PRN Barcode".
+            /// </summary>
+            public bool UsePrnForBarcode(string fileName)
+            {
+                if (string.IsNullOrWhiteSpace(fileName)) return false;
+                if (fileName.Trim().EndsWith(".prn", StringComparison.OrdinalIgnoreCase)) return true;
+                var form = BarcodeList?.FirstOrDefault(x => string.Equals(x.Name, fileName.Trim(), StringComparison.OrdinalIgnoreCase));
+                return form?.PrintType == "PRN Barcode";
+            }
+
+            /// <summary>
+            /// The barcode template file to print with: the given name (".json" added when it has no
+            /// extension); when blank, the default barcode form, then the barcode setting, then the
+            /// form at position fallbackForm (1-based) of the barcode form list.
+            /// </summary>
+            public string ResolveBarcodePrintTemplateFileName(string name, int fallbackForm = 1)
+            {
+                string file = (name ?? "").Trim();
+                if (file.Length == 0) file = BarcodeList?.FirstOrDefault(x => x.IsDefault)?.Name ?? "";
+                if (file.Length == 0) file = (barcode ?? "").Trim();
+                if (file.Length == 0 && BarcodeList != null && fallbackForm >= 1 && fallbackForm <= BarcodeList.Count)
+                    file = BarcodeList[fallbackForm - 1].Name ?? "";
+                if (file.Length > 0 && !Path.HasExtension(file)) file += ".json";
+                return file;
             }
 
             /// <summary>The barcode form picked in the barcode form list.</summary>

@@ -2202,6 +2202,11 @@ namespace ZendeRix.Models
 
 
 
+            /// <summary>The customer can be searched: the texts the search compares are all there.</summary>
+            public bool IsValid()
+                => cosname != null && cosid != null && UID != null && CusMob != null && loyalityid != null && CusAddress != null
+                   && mores?.cusmores?.VehDet != null;
+
             public Customer ShallowCopy()
                 {
                 // MemberwiseClone also copies the PropertyChanged delegate, so the copy starts

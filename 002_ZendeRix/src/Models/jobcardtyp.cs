@@ -123,17 +123,17 @@ public partial class jobcardtyp
     }
 
     /// <summary>Sets the next service date from the card's date when the card has none yet.</summary>
-    public void EnsureNextServiceDate(string cardDate)
+    public void EnsureNextServiceDate(DateTime cardDate)
     {
         if (NextServiceDate.HasValue) return;
         ApplyNextServiceDate(cardDate);
     }
 
     /// <summary>The next service date counted from the card's date (today when it has none).</summary>
-    public void ApplyNextServiceDate(string cardDate)
+    public void ApplyNextServiceDate(DateTime cardDate)
     {
         if (NextServiceDuration <= 0) return;
-        var from = DateTime.TryParse(cardDate, out var d) ? d.Date : DateTime.Today;
+        var from = cardDate == default ? DateTime.Today : cardDate.Date;
         NextServiceDate = ComputeNextServiceDate(from, NextServiceDuration, NextServicePeriod);
     }
 }

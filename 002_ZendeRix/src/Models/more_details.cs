@@ -1858,7 +1858,7 @@ namespace ZendeRix.Models
             public event PropertyChangedEventHandler PropertyChanged;
 
 
-            protected virtual void OnPropertyChanged(string propertyName)
+            protected virtual void OnPropertyChanged([CallerMemberName] string propertyName = null)
             {
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
             }
@@ -2100,6 +2100,14 @@ namespace ZendeRix.Models
 			isSaving = false;
 
 			return true;
+		}
+
+		/// <summary>Gives the items already loaded in memory the department's new name, as the database update did.</summary>
+		private static void ApplyDepartmentRenameToLoadedItems(string oldName, string newName)
+		{
+			if (string.IsNullOrEmpty(oldName) || ItemsModel._itemList?.ItemList == null) return;
+			foreach (var item in ItemsModel._itemList.ItemList.Where(x => x.Category == oldName))
+				item.Category = newName;
 		}
 
 		/// <summary>
@@ -3039,7 +3047,7 @@ namespace ZendeRix.Models
 
                 OnPriceChanged();
                 OnPropertyChanged(nameof(SelectedUoM));
-                OnPropertyChanged(nameof(stockcalc));
+                OnPropertyChanged("stockcalc");
                 OnPropertyChanged(nameof(ShowPart));
                 OnPropertyChanged(nameof(ShowArticleNo));
                 OnPropertyChanged(nameof(ShowColor));

@@ -439,7 +439,11 @@ public class HistoryItem1
     public double DisAmt { get; set; }
     public double BuyingPrice { get; set; }
     public double CostWithTax { get; set; }
+    public double Cost { get; set; }
+    public double BuyingPriceWithTax { get; set; }
     public double StockIn { get; set; }
     public double StockOut { get; set; }
     public double Stock { get; set; }
+
+    public HistoryItem1 ShallowCopy() => (HistoryItem1)MemberwiseClone();
 }

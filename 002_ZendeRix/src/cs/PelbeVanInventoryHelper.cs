@@ -3144,7 +3144,7 @@ await _inventoryData.OnItemSelected(noVariants, true);
                     _vm.invMore.PayX.invTotal = _vm.invMore.Total;
                     // Ledger sync runs after the total is recomputed, so it works against the
                     // final invTotal.
-                    await ChequeLedgerSyncHelper.SyncInvPaymentFromLedgerAsync(_vm.invMore.PayX, InvNo)
+                    await ChequeLedgerSyncHelper.SyncInvPaymentFromLedgerAsync(_vm.invMore.PayX, InvNo, false)
                         .ConfigureAwait(false);
 
                     // Ledger sync can change TWallet, so the larger of the two wallet figures is
@@ -4070,7 +4070,7 @@ await _inventoryData.OnItemSelected(noVariants, true);
 
                 // Runs only after batch and location are set, so the batch and location data is
                 // refreshed for the final choice.
-                await OnItemBatchLocChanged(_vm.tempData, preserveItemDetails: true);
+                await OnItemBatchLocChanged(_vm.tempData, true);
                 // Read after the refresh, since PurchaseStock comes from it; the zero set earlier
                 // is only a reset.
                 _vm.tempData.ActualQty = _vm.tempData.PurchaseStock;

@@ -311,5 +311,40 @@ namespace ZendeRix.cs
             line.moreDetails.LocationId = best.loc;
             line.moreDetails.Location = PelbeVanItemHelper.GetLocalLocationName(best.raw);
         }
+
+        /// <summary>Every seat of every floor: the floor's tables, majlis and huts, and the seats of its rows.</summary>
+        static IEnumerable<SingleTable> AllFloorTables()
+            => (PelbevanPref._FloorList?.Data ?? Enumerable.Empty<SingleFloor>())
+                .SelectMany(f => f._listTable.Concat((f.rows ?? Enumerable.Empty<SeatRows>()).SelectMany(r => r._listTable)));
+
+        /// <summary>A line read back from a saved bill takes the item's own details (its `moredetails`) from the item list.</summary>
+        public static void LoadItemMore(InvoiceData line)
+        {
+            if (line == null || string.IsNullOrEmpty(line.uid)) return;
+            var item = ItemsModel._itemList?.ItemList?.FirstOrDefault(x => x.UID == line.uid);
+            if (item?.moredetails != null) line.item_More = item.moredetails;
+        }
+
+        /// <summary>
+        /// The units a line read back from a saved bill can be switched to, as item entry offers
+        /// them: its own unit first, then (not on a child line) the item's UOM units, the carton
+        /// when it has its own price, and the dozen at 12 times the price.
+        /// </summary>
+        public static void PopulateQtyUnits(InvoiceData line)
+        {
+            if (line == null) return;
+            line.qtyUnits.Clear();
+            var unit = line.qtyin ?? new InvoiceDataQtyUnits();
+            line.AddqtyUnits(string.IsNullOrEmpty(unit.UoM) ? "NOS" : unit.UoM, unit.Conv == 0 ? 1 : unit.Conv, line.price, line.Code, line.moreDetails.isUOM);
+            if (line.child) return;
+            var item = ItemsModel._itemList?.ItemList?.FirstOrDefault(x => x.UID == line.uid);
+            if (item == null) return;
+            foreach (var x in item.moredetails.UoM.Where(x => x.ToUQC != "DZN" && x.ToUQC != unit.UoM))
+                line.AddqtyUnits(x.ToUQC, x.Convert, x.Price, x.BCode, true);
+            if (item.bundle != 1 && item.SellingPriceCtn != 0 && item.SellingPriceCtn != item.SellingPrice && unit.UoM != "CTN")
+                line.AddqtyUnits("CTN", item.bundle, item.SellingPriceCtn, item.code);
+            if (unit.UoM != "DZN")
+                line.AddqtyUnits("DZN", 12, line.price * 12, line.Code);
+        }
     }
 }

@@ -140,6 +140,36 @@ namespace ZendeRix.cs
             }
         }
 
+        /// <summary>
+        /// Generates the e-way bill of a saved sale when no e-invoice is made (the standalone
+        /// E-Way Bill). Returns what the service gave back, or null when it made none (its error
+        /// is shown).
+        /// </summary>
+        public static async Task<GstinEInvoiceModel.EWayBillData?> UpdateStandaloneEWB(InvoiceMainDatas _InvoiceDtx)
+        {
+            try
+            {
+                var data = await EinvoiceAuth.EWayBillHelper.GenerateEWayBill(_InvoiceDtx);
+                return data != null && data.ewayBillNo > 0 ? data : null;
+            }
+            catch (Exception ex)
+            {
+                MessageBox2.GetService().ShowE(ex.Message, "E-Way Bill");
+                return null;
+            }
+        }
+
+        /// <summary>Puts a generated e-way bill's number, date and validity on the bill's shipment.</summary>
+        public static void ApplyEwbToShipment(Shipment shipment, GstinEInvoiceModel.EWayBillData ewb)
+        {
+            if (shipment == null || ewb == null) return;
+            shipment.Irn ??= new IRNData();
+            shipment.Irn.EwbNo = ewb.ewayBillNo;
+            shipment.Irn.EwbDt = ewb.ewayBillDate ?? "";
+            shipment.Irn.EwbValidTill = ewb.validUpto ?? "";
+            shipment.HasEwb = true;
+        }
+
         /// <summary>The bill's KOT and master-KOT toggles start as the settings have them.</summary>
         public static void RefreshKotToggles(InvoiceMainDatas _InvoiceDtx)
         {
@@ -278,7 +308,7 @@ namespace ZendeRix.cs
                 jc.cusid = _InvoiceDtx.Customerx.cosid;
                 if (!string.IsNullOrWhiteSpace(_InvoiceDtx.Customerx.cosname)) jc.cusName = _InvoiceDtx.Customerx.cosname;
             }
-            if (string.IsNullOrEmpty(jc.date)) jc.date = DateTime.Now.ToString("yyyy-MM-dd");
+            if (jc.date == default) jc.date = DateTime.Now;
             if (string.IsNullOrEmpty(jc.time)) jc.time = DateTime.Now.ToString("HH:mm");
         }
 
@@ -481,7 +511,7 @@ namespace ZendeRix.cs
         /// ones. When the UPI / card amount changes, the user is asked first, since money taken on
         /// a terminal does not change with the bill; a No returns false and nothing is written.
         /// </summary>
-        public static async Task<(bool, string)> BuildUpiCardResettleSqlAsync(InvoiceMainDatas _InvoiceDtx, string originalInvoiceNo, bool intraStateImport)
+        public static async Task<(bool, string)> BuildUpiCardResettleSqlAsync(InvoiceMainDatas _InvoiceDtx, string originalInvoiceNo, IReadOnlyList<(int SlNo, string ItemUid, double Qty, double GrossTotal)> intraStateImport)
         {
             if (_InvoiceDtx == null || string.IsNullOrEmpty(originalInvoiceNo)) return (true, "");
             string before = await PelbeVanDb.MySQLStringAsync(

@@ -1996,7 +1996,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
             if (table == "orders" && _InvoiceDtx.Orderx.OrderTime == "") { _InvoiceDtx.Orderx.OrderTime = timee; }
 
             // Each save appends a history entry, so edits accumulate entries.
-            _InvoiceDtx.Orderx.History.Add(new SalesHistory { mode = _InvoiceDtx.BillMode.ToString(), time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), user = biller, pelbevanId = PelbevanPref._runtime._pelbevanVersionFileData.id });
+            _InvoiceDtx.Orderx.History.Add(new SalesHistory { mode = _InvoiceDtx.BillMode.ToString(), time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), user = biller, pelbevanId = PelbevanPref._runtime._pelbevanVersionFileData.id.ToString() });
             if (_InvoiceDtx.datep == "") { _InvoiceDtx.datep = _InvoiceDtx.invDate.ToString("yyyy-MM-dd"); }
             var invDated = _InvoiceDtx.invDate.ToString("yyyy-MM-dd");
 
@@ -2022,7 +2022,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                     string IGST = "";
                     // For returned lines, mlt negates quantity, totals, tax and RetunAmt. Price,
                     // BuyingPrice and MRP are stored unsigned.
-                    var mlt = data.Return ? -1 : 1;
+                    var mlt = data.isReturn ? -1 : 1;
                     if (_InvoiceDtx.Shipmentx.Interstate)
                     {
                         IGST = "'0','0','" + data.TotalTaxPercentWithoutCess + "','" + data.Cess + "'";
@@ -5055,6 +5055,16 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
     }
 
         /// <summary>
+        /// The bill's ledger rows for the save to run, with what they debit and credit the bill's
+        /// payee (the customer): BuildReceiptAndCommission's sums in debit, credit order.
+        /// </summary>
+        public static async Task<(string sql, double debit, double credit)> GenerateAcctransactionSql(InvoiceMainDatas _InvoiceDtx)
+        {
+            var (sql, credited, debited) = await BuildReceiptAndCommission(_InvoiceDtx);
+            return (sql, debited, credited);
+        }
+
+        /// <summary>
         /// Returns the SQL batch for the caller to run, plus atzw, the sum credited to the payee,
         /// and atzx, the sum debited to it.
         /// </summary>
@@ -5642,7 +5652,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                 bool _MultiVCode = _InvoiceDtx._InvoiceData.moreDetails.MultiCode;
                 bool _SingleVCode = _InvoiceDtx._InvoiceData.moreDetails.SingleCode;
                 string? _InvNo = _InvoiceDtx._InvoiceData.moreDetails.InvNo;
-                bool _hasVarient = _InvoiceDtx._InvoiceData.moreDetails.HasVarient;
+                bool _hasVarient = _InvoiceDtx._InvoiceData.moreDetails.HasVarient == true;
                 bool _isVarient = _InvoiceDtx._InvoiceData.moreDetails.IsVariant;
                 int _VIdx = _InvoiceDtx._InvoiceData.moreDetails.VIdx;
                 bool bookSelf = false;
@@ -7100,7 +7110,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
 
             // One history entry is added per save. It is removed again at 504 if the payment
             // re-settle is refused, so a retry does not record the attempt twice.
-            _InvoiceDtx.Orderx.History.Add(new SalesHistory { mode = _InvoiceDtx.BillMode.ToString(), time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), user = userName,pelbevanId = PelbevanPref._runtime._pelbevanVersionFileData.id });
+            _InvoiceDtx.Orderx.History.Add(new SalesHistory { mode = _InvoiceDtx.BillMode.ToString(), time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), user = userName,pelbevanId = PelbevanPref._runtime._pelbevanVersionFileData.id.ToString() });
             if (_InvoiceDtx.datep == "") { _InvoiceDtx.datep = _InvoiceDtx.invDate.ToString("yyyy-MM-dd"); }
             var mtDate = _InvoiceDtx.invDate.ToString("yyyy-MM-dd");
 
@@ -7142,7 +7152,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                     var auto = "";
                     // A return line writes negative quantity, totals and tax. Qty 2 at total 50 on
                     // a return line stores Qty -2 and GTotal -50.
-                    double selr = d.Return ? -1 : 1;
+                    double selr = d.isReturn ? -1 : 1;
                     if (_InvoiceDtx.Shipmentx.Interstate == true)
                     {
                         auto = $@"'0','0','{d.TotalTaxPercentWithoutCess}','{d.Cess}'";

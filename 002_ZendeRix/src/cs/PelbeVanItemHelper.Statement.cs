@@ -133,5 +133,38 @@ namespace ZendeRix.cs
             }
             return Task.CompletedTask;
         }
+
+        /// <summary>The text of a ledger column, "" when the query has no such column or it is NULL.</summary>
+        private static string StatementColumn(MySqlConnector.MySqlDataReader r, string column)
+        {
+            for (int i = 0; i < r.FieldCount; i++)
+                if (string.Equals(r.GetName(i), column, StringComparison.OrdinalIgnoreCase))
+                    return r.IsDBNull(i) ? "" : Convert.ToString(r.GetValue(i)) ?? "";
+            return "";
+        }
+
+        /// <summary>
+        /// Where a transfer row moved the stock from and to (the source and destination location
+        /// names, else their ids); other rows have neither.
+        /// </summary>
+        private static (string locFrom, string locTo) ResolveStatementLocFromAndTo(MySqlConnector.MySqlDataReader r, string table)
+        {
+            if (!string.Equals(table, "stocktransfer", StringComparison.OrdinalIgnoreCase))
+                return ("", "");
+            string from = StatementColumn(r, "SourceLocationName");
+            if (string.IsNullOrEmpty(from)) from = StatementColumn(r, "SourceLocationId");
+            string to = StatementColumn(r, "DestLocationName");
+            if (string.IsNullOrEmpty(to)) to = StatementColumn(r, "DestLocationId");
+            return (from, to);
+        }
+
+        /// <summary>The location a ledger row shows: its location name, else the name of its location id.</summary>
+        private static string ResolveItemStatementDisplayLocation(MySqlConnector.MySqlDataReader r)
+        {
+            string location = StatementColumn(r, "location");
+            if (!string.IsNullOrEmpty(location)) return location;
+            string id = StatementColumn(r, "LocationId");
+            return string.IsNullOrEmpty(id) ? "" : GetLocalLocationName(id);
+        }
     }
 }

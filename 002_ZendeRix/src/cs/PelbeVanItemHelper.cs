@@ -663,7 +663,7 @@ namespace ZendeRix.cs;
     }
 
     /// <summary>Matches single or multi code variants in the catalog after re-fetch for an existing invoice row.</summary>
-    public static ZendeRix.Models.ItemMoreVariant? FindCatalogVariant(string uid, int vIdx, string vCode)
+    public static ZendeRix.Models.ItemsModel.ItemMoreVariant? FindCatalogVariant(string uid, int vIdx, string vCode)
     {
         // This returns null for an empty uid or a vIdx of 0 or less. Only single-code or
         // multi-code variants count. When the item's own list has no variant at that index, the
@@ -1839,6 +1839,9 @@ namespace ZendeRix.cs;
         private static readonly TimeSpan _liveStockCacheTtl = TimeSpan.FromSeconds(3);
 
 
+        // Two forms stand here (from two pieces); a call that fits both takes this one, a call
+        // passing includeNonSellable takes the other.
+        [System.Runtime.CompilerServices.OverloadResolutionPriority(1)]
         public static async Task<IList<ItemsSearchLibrary>> SearchItemsMain(string _searchKey, ItemsType mode,
             bool hideChild, bool hideVariant, bool hideBatch, bool hideService, bool hideUoM = false, bool forPurchaseContext = false, bool includeZeroStock = false)
         {
@@ -5373,7 +5376,7 @@ namespace ZendeRix.cs;
                     throw new ItemPickCancelledException();
                 }
                 // Choices that give no item are dropped from the result.
-                return (_selectedChoices.Select(spec => BarcodeLibToItem(spec, _xferItem).item).Where(i => i != null).Select(i => i!).ToList(), _xferItem, _scaleParse);
+                return (_selectedChoices.Select(spec => BarcodeLibToItem(spec, _xferItem).Item1).Where(i => i != null).Select(i => i!).ToList(), _xferItem, _scaleParse);
             }
 
         }

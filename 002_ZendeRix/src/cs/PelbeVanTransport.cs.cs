@@ -2726,7 +2726,7 @@ SELECT t.`trip_no`, t.`status`, t.`billed_invoice`, {LiveBilledSql("t", hasSales
 
 
         // Additive columns for tables that may already exist: table, column and column definition.
-        private static readonly (string table, string column, string def)[] LateColumns = {
+        private static readonly (string Table, string Name, string Definition)[] LateColumns = {
             ("transport_vehicle", "min_qty", "double NOT NULL DEFAULT 0 AFTER `default_rate`"),
             ("transport_file", "stored_file", "varchar(200) NOT NULL DEFAULT '' AFTER `content`"),
             ("transport_file", "stored_on", "varchar(64) NOT NULL DEFAULT '' AFTER `stored_file`"),

@@ -1075,7 +1075,7 @@ namespace ZendeRix.cs
         // Default printer row for unrouted kitchen slips on a remote-print site: the bill's own
         // Orderx.PrintID, else the PrintID stored with the bill, else the configured remote KOT printer id,
         // else -1.
-        private static async Task<int> GetKotFallbackPrinterIdAsync(string table, string invoiceno, SalesModel.InvoiceMainDatas _InvoiceDtx)
+        private static async Task<int> GetKotFallbackPrinterIdAsync(string table, string invoiceno, ZendeRix.Models.SalesModel.InvoiceMainDatas _InvoiceDtx)
         {
             // Returns 0 when KOT printing is not remote and -1 when it is remote but no id is
             // found, so callers can tell the two apart.
@@ -1091,7 +1091,7 @@ namespace ZendeRix.cs
 
 
         // The bill's order type: the in-memory value wins, else the last one stored in moredetails.
-        private static async Task<string> GetOrderTypeAsync(string table, string invoiceno, SalesModel.InvoiceMainDatas _InvoiceDtx)
+        private static async Task<string> GetOrderTypeAsync(string table, string invoiceno, ZendeRix.Models.SalesModel.InvoiceMainDatas _InvoiceDtx)
         {
             string type = _InvoiceDtx?.Orderx?.orderType ?? "";
             if (!string.IsNullOrEmpty(type)) return type;
@@ -1112,7 +1112,7 @@ namespace ZendeRix.cs
         /// Returns the remote KOT printer ids for the bill's order type. The list is empty when
         /// order-type routing is off, when no order type is found, or when anything throws.
         /// </summary>
-        private static async Task<List<int>> GetOrderTypeKotPrinterIdsAsync(string table, string invoiceno, SalesModel.InvoiceMainDatas _InvoiceDtx)
+        private static async Task<List<int>> GetOrderTypeKotPrinterIdsAsync(string table, string invoiceno, ZendeRix.Models.SalesModel.InvoiceMainDatas _InvoiceDtx)
         {
             try
             {
@@ -1163,7 +1163,7 @@ namespace ZendeRix.cs
 
         //KOT/Kitchen Order Ticket
         //Print KOT before going to printer
-        public static async Task<bool> PrintCoreKot(string Billformat, string PrinterNamex, string table, string invoiceno, bool Nprint = false, SalesModel.InvoiceMainDatas _InvoiceDtx = null, string floorPrinter = "", string forcePrinterName = null, string forceInvoiceType = null, bool runningOrderKot = false, bool deleteOrderKot = false, bool firstKot = false, int forcePrinterId = 0, string floorNo = "", bool skipRowCleanup = false)
+        public static async Task<bool> PrintCoreKot(string Billformat, string PrinterNamex, string table, string invoiceno, bool Nprint = false, ZendeRix.Models.SalesModel.InvoiceMainDatas _InvoiceDtx = null, string floorPrinter = "", string forcePrinterName = null, string forceInvoiceType = null, bool runningOrderKot = false, bool deleteOrderKot = false, bool firstKot = false, int forcePrinterId = 0, string floorNo = "", bool skipRowCleanup = false)
         {
             // RenderGate serialises renders, because all of them fill the shared static
             // PrintDesignModel._PrintDataTablelList. Releasing in finally keeps a failed print
@@ -1384,7 +1384,7 @@ namespace ZendeRix.cs
         /// <summary>
         /// Print a bill from its invoice data
         /// </summary>
-        public static async Task<bool> PrintCoreBill(string Billformat, PrintTargetModel printer, SalesModel.InvoiceMainDatas _InvoiceDtx, bool Nprint = false, bool printerd = false, string forcePrinterName = null)
+        public static async Task<bool> PrintCoreBill(string Billformat, PrintTargetModel printer, ZendeRix.Models.SalesModel.InvoiceMainDatas _InvoiceDtx, bool Nprint = false, bool printerd = false, string forcePrinterName = null)
         {
             await RenderGate.WaitAsync();
             try { return await PrintCoreBillCore(Billformat, printer, _InvoiceDtx, Nprint, printerd, forcePrinterName); }
@@ -1392,7 +1392,7 @@ namespace ZendeRix.cs
         }
 
 
-        private static async Task<bool> PrintCoreBillCore(string Billformat, PrintTargetModel printer, SalesModel.InvoiceMainDatas _InvoiceDtx, bool Nprint, bool printerd, string forcePrinterName)
+        private static async Task<bool> PrintCoreBillCore(string Billformat, PrintTargetModel printer, ZendeRix.Models.SalesModel.InvoiceMainDatas _InvoiceDtx, bool Nprint, bool printerd, string forcePrinterName)
         {
             if (printer == null)
             {
@@ -2212,6 +2212,26 @@ namespace ZendeRix.cs
 
         private static readonly System.Threading.AsyncLocal<object> _flowRenderLease = new();
 
+        /// <summary>
+        /// Runs a render under RenderGate. A flow that already holds the gate (a render started
+        /// inside another one) runs straight through instead of waiting on itself.
+        /// </summary>
+        public static async Task<T> RunUnderRenderGate<T>(Func<Task<T>> render)
+        {
+            if (_flowRenderLease.Value != null) return await render();
+            await RenderGate.WaitAsync();
+            _flowRenderLease.Value = new object();
+            try { return await render(); }
+            finally
+            {
+                _flowRenderLease.Value = null;
+                RenderGate.Release();
+            }
+        }
+
+        public static Task RunUnderRenderGate(Func<Task> render)
+            => RunUnderRenderGate(async () => { await render(); return true; });
+
         private static readonly System.Threading.AsyncLocal<KotCapture?> _kotCapture = new();
 
 
@@ -2240,7 +2260,7 @@ namespace ZendeRix.cs
             DataTable Dt2,
             DataTable Dt3,
             DataTable Dt4,
-            SalesModel.InvMoreDetails More);
+            ZendeRix.Models.SalesModel.InvMoreDetails More);
 
 
         public sealed record LpoPrintData(

@@ -17,20 +17,20 @@ public class ReceiptColumnVisibilitySettings
 public static class ReceiptColumnVisibilityService
 {
     /// <summary>
-    /// A relative path, so it resolves against the process's current directory.
+    /// One file per voucher type (Receipt, Payment, Contra), relative to the current directory.
     /// </summary>
-    private const string FilePath = "settings/ReceiptColumnVisibility.json";
+    private static string FilePath(string type) => $"settings/{(string.IsNullOrEmpty(type) ? "Receipt" : type)}ColumnVisibility.json";
 
-    public static ReceiptColumnVisibilitySettings Load()
+    public static ReceiptColumnVisibilitySettings Load(string type)
     {
         try
         {
             // A missing file, bad JSON or a read error all give the defaults, with every column
             // visible.
-            if (!File.Exists(FilePath))
+            if (!File.Exists(FilePath(type)))
                 return new ReceiptColumnVisibilitySettings();
 
-            var json = File.ReadAllText(FilePath);
+            var json = File.ReadAllText(FilePath(type));
             var settings = JsonConvert.DeserializeObject<ReceiptColumnVisibilitySettings>(json);
             return settings ?? new ReceiptColumnVisibilitySettings();
         }
@@ -38,12 +38,12 @@ public static class ReceiptColumnVisibilityService
         return new ReceiptColumnVisibilitySettings();
     }
 
-    public static void Save(ReceiptColumnVisibilitySettings settings)
+    public static void Save(string type, ReceiptColumnVisibilitySettings settings)
     {
         try
         {
-            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(FilePath))!);
-            File.WriteAllText(FilePath, JsonConvert.SerializeObject(settings, Formatting.Indented));
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(FilePath(type)))!);
+            File.WriteAllText(FilePath(type), JsonConvert.SerializeObject(settings, Formatting.Indented));
         }
         catch { }
     }

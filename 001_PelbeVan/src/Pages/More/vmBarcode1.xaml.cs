@@ -160,7 +160,7 @@ public partial class vmBarcode1 : Page
                 rxtx = _serialPort.ReadExisting().Replace(" kg", "");
 
                 // Convert the String to an real value (Double).
-                qty = PelbeVanHelper1.StringToDouble(rxtx);
+                qty = ZendeRix.cs.PelbeVanHelper1.StringToDouble(rxtx);
 
                 // For Debugging, write it to the console
                 if (SettingsModel._PelbevanSet.Debug)

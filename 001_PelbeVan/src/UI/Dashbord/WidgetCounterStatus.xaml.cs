@@ -142,7 +142,7 @@ public partial class WidgetCounterStatus : UserControl
                                     // Next expense RefNo is max plus one; an empty table gives 1.
                                     rec = await PelbeVanDb.MySQLStringAsync("SELECT COALESCE(MAX(`RefNo`),0)+1 FROM `expence`");
                                     string refId = rec;
-                                    string invoiceNo = await ZendeRixHelper.GetInvoiceNo(Constants.VoucherRefMode.AgentComm, true);
+                                    string invoiceNo = await ZendeRixHelper.GetInvoiceNo(Constants.VoucherRefMode.expense, true);
                                     // INSERT IGNORE lets the fixed account -6 be created once and
                                     // skipped afterwards. The expense is left with an empty
                                     // Expence column, which the open-expense checks count as

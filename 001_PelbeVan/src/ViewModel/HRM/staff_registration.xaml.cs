@@ -93,7 +93,7 @@ namespace PelbeVan.ViewModel.HRM
             AddNewStaff();
         }
 
-        private void AddNewStaff()
+        private async void AddNewStaff()
         {
             // The checks run in form order and stop at the first failure, then focus that field.
             // Btn_update_staff_Click repeats the same checks.
@@ -123,7 +123,7 @@ namespace PelbeVan.ViewModel.HRM
             }
 
             //staff register
-            else if (PelbevanPref._hrmModel._tempStaff.Save())
+            else if (await PelbevanPref._hrmModel._tempStaff.Save())
             {
                 // Reload the list before clearing the temp staff. A failed Save leaves the form
                 // filled in.

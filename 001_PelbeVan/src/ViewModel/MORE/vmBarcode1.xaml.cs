@@ -223,7 +223,7 @@ namespace PelbeVan.ViewModel.MORE
                 }
                 if (SettingsModel._PelbevanSet.PrnPrint)
                 {
-                    PrintBulid.PrnPrint(_barcodeViewBinder);
+                    PrintBulid2.GetService().PrnPrint(_barcodeViewBinder);
                 }
                 else if(SettingsModel._PelbevanSet.PrintMethod == "document")
                 {

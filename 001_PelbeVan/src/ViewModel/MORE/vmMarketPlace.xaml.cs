@@ -138,7 +138,7 @@ namespace PelbeVan.ViewModel.MORE
                 var getgategories = await ZendeRixHelper.RestGet($"v2/getprintfilters", null);
                 if (getgategories == null) return;
                 if (!getgategories.success) return;
-                var json = PelbeVanHelper1.DecodeBase64(getgategories.data);
+                var json = ZendeRix.cs.PelbeVanHelper1.DecodeBase64(getgategories.data);
                 if (!ZendeRixHelper.IsValidJson(json)) return;
                 PrintFilters = JsonConvert.DeserializeObject<PrintFilterMd>(json);
                 // Preselects the first voucher type and paper size. FirstOrDefault gives null for
@@ -170,7 +170,7 @@ namespace PelbeVan.ViewModel.MORE
                 var geTemplates = await ZendeRixHelper.RestPost($"v2/getprinttemplates", PrintFilterSelectedData);
                 if (geTemplates == null) return;
                 if (!geTemplates.success) return;
-                var json = PelbeVanHelper1.DecodeBase64(geTemplates.data);
+                var json = ZendeRix.cs.PelbeVanHelper1.DecodeBase64(geTemplates.data);
                 if (!ZendeRixHelper.IsValidJson(json)) return;
                 // The collection is replaced, not refilled. The auto-property does not notify, so
                 // the next line is needed for the ItemsControl to rebind.

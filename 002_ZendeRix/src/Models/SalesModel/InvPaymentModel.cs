@@ -21,6 +21,8 @@ public class AdditionalPayment
     public DateTime? chequeDate { get; set; }
     public string chequeStatus { get; set; } = "";
     public DateTime? trxDate { get; set; }
+    /// <summary>The bank account a bank payment went to.</summary>
+    public string bankId { get; set; } = "";
     /// <summary>A bank payment (bank transfer or cheque), posted as a bank voucher.</summary>
     [JsonIgnore] public bool IsBankCategory => string.Equals(ccc, "Bank", StringComparison.OrdinalIgnoreCase);
     public AdditionalPayment ShallowCopy() => (AdditionalPayment)MemberwiseClone();
@@ -44,6 +46,10 @@ public class InvPaymentModel : INotifyPropertyChanged, IDisposable
     #region Who pays and the bill
     /// <summary>The account paying (the customer); empty for a walk-in sale.</summary>
     public string Payee { get; set; } = "";
+    /// <summary>The payment of a purchase (the supplier is paid), not of a sale.</summary>
+    public bool IsPurchase { get; set; }
+    /// <summary>The wallet is the supplier's (a purchase with a supplier chosen).</summary>
+    public bool UseSupplierWalletSemantics { get; set; }
     public string CusName { get; set; } = "";
     [JsonIgnore] public bool HasPayee => !string.IsNullOrEmpty(Payee);
     /// <summary>The bill total to be paid.</summary>
@@ -123,6 +129,24 @@ public class InvPaymentModel : INotifyPropertyChanged, IDisposable
     public double ConvRate { get; set; } = 1;
     public double ConvMarket { get; set; }
     [JsonIgnore] public double ConvTotal => ConvRate == 0 ? invTotal : Math.Round(invTotal / ConvRate, MoneyDecimals, MidpointRounding.AwayFromZero);
+    /// <summary>The bill is paid in another currency than the home one.</summary>
+    [JsonIgnore] public bool HasCurrencyConvert => !string.IsNullOrWhiteSpace(ConvCurrency) && ConvRate > 0 && ConvRate != 1;
+
+    /// <summary>The document is in <paramref name="currency"/> at <paramref name="rate"/> home units per unit.</summary>
+    public void ApplyDocumentCurrency(string currency, double rate)
+    {
+        ConvCurrency = currency ?? "";
+        ConvRate = rate > 0 ? rate : 1;
+        RaiseAmounts();
+    }
+
+    /// <summary>The document is in the home currency again.</summary>
+    public void ClearDocumentCurrency()
+    {
+        ConvCurrency = "";
+        ConvRate = 1;
+        RaiseAmounts();
+    }
     #endregion
 
     #region Card terminal
@@ -205,16 +229,26 @@ public class InvPaymentModel : INotifyPropertyChanged, IDisposable
         }
         else
         {
-            calcDue();
+            RecalcDue();
         }
         RaiseAmounts();
     }
 
-    /// <summary>In a split payment, what the entered amounts leave unpaid becomes due (when UsePartDue).</summary>
-    public void calcDue()
+    /// <summary>In a split payment, what the entered amounts leave unpaid (when UsePartDue; else 0).</summary>
+    [JsonIgnore]
+    public double calcDue
     {
-        double paid = TCash + TCard + TBank + TUPI + TWallet + TAdv + addPay.Sum(x => x.amt);
-        TDue = UsePartDue ? Math.Max(0, invTotal - paid) : 0;
+        get
+        {
+            double paid = TCash + TCard + TBank + TUPI + TWallet + TAdv + addPay.Sum(x => x.amt);
+            return UsePartDue ? Math.Max(0, invTotal - paid) : 0;
+        }
+    }
+
+    /// <summary>What the entered amounts leave unpaid becomes due.</summary>
+    private void RecalcDue()
+    {
+        TDue = calcDue;
         RaiseAmounts();
     }
 

@@ -28,7 +28,17 @@ public partial class InvoiceData
     /// <summary>The line total after its own discount, with tax (what an order's total adds up).</summary>
     [JsonIgnore] public double TotalAFterDiscountInline => total;
 
+    /// <summary>The line discount in money, before tax (TotalDiscountWithoutTax).</summary>
+    [JsonIgnore] public double DiscountAmount => TotalDiscountWithoutTax;
+
+    /// <summary>The line is a returned one (isReturn).</summary>
+    [JsonIgnore] public bool Return { get => isReturn; set => isReturn = value; }
+
     public double cashback { get; set; }
+    /// <summary>The serial number of a serialised item's line (lines differing in it are not merged).</summary>
+    public string SerialNo { get; set; } = "";
+    /// <summary>The line's batch number (lines of different batches are not merged).</summary>
+    [JsonIgnore] public string BatchRefNo => moreDetails.Batch?.BatchNo ?? "";
     /// <summary>A line the user may delete from a saved bill (a cancelled copy of a running order line).</summary>
     public bool IsDeletableItem { get; set; }
 
@@ -40,4 +50,22 @@ public partial class InvoiceData
     public ObservableCollection<InvoiceDataQtyUnits> qtyUnits { get; set; } = new();
     public void AddqtyUnits(string uom, double conv, double price, string barcode, bool isUoM = false)
         => qtyUnits.Add(new InvoiceDataQtyUnits { UoM = uom ?? "", Conv = conv, SPrice = price, Barcode = barcode ?? "", IsUoM = isUoM });
+
+    /// <summary>The line's units as the split-bill screen offers them: one entry per whole unit (at least one), each ticked to move.</summary>
+    [JsonIgnore] public ObservableCollection<InvoiceDataQtySplit>? _qtySplit { get; set; }
+
+    /// <summary>Builds the unit entries anew from qty, none ticked.</summary>
+    public void Reload_qtySplit()
+    {
+        var list = new ObservableCollection<InvoiceDataQtySplit>();
+        int units = Math.Max(1, (int)Math.Floor(qty));
+        for (int i = 1; i <= units; i++)
+            list.Add(new InvoiceDataQtySplit { slno = i, groupName = uniqid });
+        _qtySplit = list;
+        OnPropertyChanged(nameof(_qtySplit));
+    }
+
+    /// <summary>How much of the line the ticked entries move (never more than qty), and whether any is ticked.</summary>
+    [JsonIgnore] public double _QtyToSplit => Math.Min(qty, _qtySplit?.Count(x => x.AddToSplit) ?? 0);
+    [JsonIgnore] public bool _HasSplit => _qtySplit?.Any(x => x.AddToSplit) == true;
 }

@@ -284,6 +284,9 @@ public partial class SalesMoreDetails : IDisposable
     public bool HasBatch { get; set; }
     public bool IsBatch { get; set; }
     public BatchDetails Batch { get; set; } = new();
+    /// <summary>The batch's manufacturing and expiry dates.</summary>
+    [JsonIgnore] public DateTime? Manufacturing => Batch?.Mfg;
+    [JsonIgnore] public DateTime? Expiry => Batch?.Exp;
     /// <summary>The price entered included tax.</summary>
     public bool IncTax { get; set; }
     public double IncPrice { get; set; }
@@ -307,6 +310,13 @@ public partial class SalesMoreDetails : IDisposable
     public string trip_kind { get; set; } = "";
     /// <summary>The transport hire run the line belongs to.</summary>
     public string hire_run { get; set; } = "";
+    /// <summary>The hire trips the line bills (comma-separated trip numbers).</summary>
+    public string hire_trips { get; set; } = "";
+    /// <summary>A free line an offer added, and the offer it came from.</summary>
+    public bool IsOfferFree { get; set; }
+    public int OfferSourceId { get; set; }
+    /// <summary>The warranty / guarantee remark of the sold item.</summary>
+    public string WarrantyGuaranteeRemark { get; set; } = "";
     /// <summary>The finance company (the bill's additional payment) that paid for the line.</summary>
     public string financier { get; set; } = "";
     public string VatCategory { get; set; } = "";
@@ -346,6 +356,16 @@ public partial class InvMoreDetails
     public OrderT Orderx { get; set; } = new();
     /// <summary>How the invoice was paid.</summary>
     public InvPaymentModel PayX { get; set; } = new();
+    /// <summary>The group coupons the invoice issued.</summary>
+    public List<OffersModel.IssuedGroupCouponMd> IssuedGroupCoupons { get; set; } = new();
+
+    public InvMoreDetails ShallowCopy()
+    {
+        var copy = (InvMoreDetails)MemberwiseClone();
+        copy.Values = new Dictionary<string, Newtonsoft.Json.Linq.JToken>(Values);
+        copy.IssuedGroupCoupons = new List<OffersModel.IssuedGroupCouponMd>(IssuedGroupCoupons);
+        return copy;
+    }
 
     [JsonExtensionData]
     public IDictionary<string, Newtonsoft.Json.Linq.JToken> Values { get; set; } = new Dictionary<string, Newtonsoft.Json.Linq.JToken>();

@@ -15,6 +15,8 @@ public class InvoiceDetailsSingle : IDisposable
     public string tableTemp { get; set; } = "";
     public BillMode BillMode { get; set; } = BillMode.Bill1;
     public string BillStatus { get; set; } = "";
+    /// <summary>The RFID tag checked in on the booking.</summary>
+    public string rfid { get; set; } = "";
     public Customer Customerx { get; set; } = new();
     /// <summary>The line being read; a copy of it goes to <see cref="Data"/>.</summary>
     public InvoiceData InvoiceData { get; set; } = new();

@@ -26,6 +26,10 @@ public partial class InvoiceMainDatas
     public bool printBarcode { get; set; }
     /// <summary>E-mail the bill to the customer after the save.</summary>
     public bool sentEmail { get; set; }
+    /// <summary>Send the bill to the customer on WhatsApp after the save.</summary>
+    public bool sentWhatsapp { get; set; }
+    /// <summary>The running order is being deleted (its KOT prints as cancelled).</summary>
+    public bool DeleteOrder { get; set; }
     /// <summary>A converted order is removed from `orders` when the bill is saved.</summary>
     public bool deleteConvert { get; set; }
     /// <summary>The balance of a credit bill.</summary>
@@ -44,6 +48,49 @@ public partial class InvoiceMainDatas
         get => _customerSearch;
         set { if (_customerSearch == value) return; _customerSearch = value ?? ""; OnPropertyChanged(nameof(CustomerSearch)); }
     }
+
+    /// <summary>The entry line goes onto the bill when AddData runs (false: it is only prepared).</summary>
+    public bool itemdirect { get; set; } = true;
+    /// <summary>The salesman (agent) of the bill.</summary>
+    public string Agent { get; set; } = "";
+    /// <summary>A held bill keeps the number it was given when it is saved.</summary>
+    public bool PinExistingInvoiceNo { get; set; }
+    /// <summary>The counter the bill was made on is still open, and when it was closed.</summary>
+    public bool counterOpen { get; set; } = true;
+    public string counterCloseTime { get; set; } = "";
+    /// <summary>The bill a return refers to: its number and date.</summary>
+    public string returnInvNo { get; set; } = "";
+    public string returnInvDate { get; set; } = "";
+    /// <summary>The customer may be changed (not on a loaded bill whose customer is fixed).</summary>
+    public bool AllowCustomerSearch { get; set; } = true;
+    /// <summary>The customer the bill had before it was loaded for editing.</summary>
+    public string prevCustomer { get; set; } = "";
+    /// <summary>The text typed in the bill's item entry box.</summary>
+    public string txtxtx { get; set; } = "";
+    /// <summary>The due the loaded bill already carried.</summary>
+    public double LoadedDueOnInvoice { get; set; }
+    /// <summary>The group coupons the bill issued.</summary>
+    public System.Collections.ObjectModel.ObservableCollection<OffersModel.IssuedGroupCouponMd> IssuedGroupCoupons { get; set; } = new();
+
+    /// <summary>The bill amount the ledger posts (totalSumRound).</summary>
+    [Newtonsoft.Json.JsonIgnore] public double InvoiceSum => totalSumRound;
+
+    /// <summary>The bill's date as text (yyyy-MM-dd); setting it moves invDate and datep to it.</summary>
+    [Newtonsoft.Json.JsonIgnore]
+    public string Date
+    {
+        get => invDate.ToString("yyyy-MM-dd");
+        set
+        {
+            if (!DateTime.TryParse(value, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var d)) return;
+            invDate = d;
+            datep = d.ToString("yyyy-MM-dd");
+        }
+    }
+
+    /// <summary>The four trading-bill streams (Bill1 to Bill4).</summary>
+    public static bool IsTradingBillStreamMode(BillMode mode)
+        => mode == BillMode.Bill1 || mode == BillMode.Bill2 || mode == BillMode.Bill3 || mode == BillMode.Bill4;
 
     /// <summary>The bill printer is a remote (network) printer, and its id there.</summary>
     public bool IsActivePrinterRemote => SettingsModel._PelbevanSet.BillPrinterIsRemote1;

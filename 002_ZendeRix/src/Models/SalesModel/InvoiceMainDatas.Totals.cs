@@ -80,7 +80,7 @@ public partial class InvoiceMainDatas
     /// <summary>The cost centre the bill is booked to.</summary>
     public string CCC { get; set; } = "";
     public DateTime invDate { get; set; } = DateTime.Now;
-    public string invTime { get; set; } = "";
+    public DateTime invTime { get; set; } = DateTime.Now;
     /// <summary>A saved bill is open for changes.</summary>
     public bool editing { get; set; }
 
@@ -218,7 +218,7 @@ public partial class InvoiceMainDatas
         _shipmentx?.Dispose();
         _invPay?.Dispose();
         InvoiceNo = ""; InvoiceNoTemp = ""; InvoiceNo1 = ""; OriginalUntrimmedInvoiceNo = ""; invvvtxt = ""; Ref = "";
-        BillStatus = ""; CCC = ""; invDate = DateTime.Now; invTime = ""; datep = ""; LinkedBookingNo = "";
+        BillStatus = ""; CCC = ""; invDate = DateTime.Now; invTime = DateTime.Now; datep = ""; LinkedBookingNo = "";
         editing = false; RunningOrder = false; convertedFromOrder = false;
         CashpaidTxt = 0; cardamt = 0; cardno = ""; ceditbb = 0; TotalSumBeforeOffers = 0;
         _tableTemp = ""; _editLoadedMaxId = "";

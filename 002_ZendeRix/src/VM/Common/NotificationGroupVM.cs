@@ -42,6 +42,12 @@ public partial class NotificationGroupVM : ObservableObject
     /// <summary>Notifications of this type on the server; may exceed the loaded <see cref="Items"/>.</summary>
     [ObservableProperty] private int _count;
 
+    /// <summary>The group's total, as the bell badge adds it up.</summary>
+    public double Num => Count;
+
+    /// <summary>Drops the group's rows when the panel is cleared.</summary>
+    public void Dispose() => Items.Clear();
+
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(HasUnread))]
     private int _unread;

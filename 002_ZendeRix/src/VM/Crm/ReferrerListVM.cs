@@ -8,6 +8,7 @@ using ZendeRix.cs;
 using ZendeRix.Models;
 using ZendeRix.Models.Sealed;
 using ZendeRix.Properties;
+using static ZendeRix.Models.AgentModel;
 
 namespace ZendeRix.VM.Crm;
 

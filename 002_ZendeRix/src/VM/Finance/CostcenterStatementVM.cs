@@ -198,7 +198,7 @@ namespace ZendeRix.VM.Finance
             }
             catch (Exception Ex)
             {
-                MessageBox2.GetService().ShowI(Ex.Message, "Error", DialogType.Error);
+                MessageBox2.GetService().ShowI(Ex.Message, "Error", (int)ZendeRix.Constants.MessageType.Error);
             }
         }
 

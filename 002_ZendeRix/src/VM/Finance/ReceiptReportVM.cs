@@ -230,7 +230,7 @@ namespace ZendeRix.VM.Finance
                     // can be reversed.
                     var _oldBalLines = await PelbeVanAccountBalanceHelper.FetchAcctransactionLineByIdAsync(ID);
                     var _oldJournalBalLines = string.IsNullOrEmpty(obj.journalRef)
-                        ? new List<(string Coa, double Credit, double Debit, DateTime TranDateTime)>()
+                        ? new List<(string AccId, double Debit, double Credit, DateTime RowDate)>()
                         : await PelbeVanAccountBalanceHelper.FetchJournalLinesByJvnoAsync(obj.journalRef);
 
                     await PelbeVanDb.MySQLWorkAsync(sql, "Disabled, id :" + ID.ToString(), "");
@@ -239,7 +239,7 @@ namespace ZendeRix.VM.Finance
                     await PelbeVanAccountBalanceHelper.ApplyAcctransactionLineMetaDeltasAsync(_oldBalLines, -1);
                     // With no journal reference an empty list is passed here.
                     await PelbeVanAccountBalanceHelper.ApplyJournalLedgerMetaDeltasAsync(
-                        _oldJournalBalLines.Select(x => (x.Coa, x.Credit, x.Debit, x.TranDateTime)), -1);
+                        _oldJournalBalLines.Select(x => (x.AccId, x.Debit, x.Credit, x.RowDate)), -1);
 
                     if (ReceiptMainReport != null)
                     {
@@ -263,7 +263,7 @@ namespace ZendeRix.VM.Finance
                 {
                     string ID = obj.Id.ToString();
                     string newCoa = obj.ReceiptAccount.ToString();
-                    PelbeVanFinanceHelper2.GetService().OpenReceipt(ID, obj.Type);
+                    PelbeVanFinanceHelper2.GetService().OpenReceipt(ID, obj.Type, "", "");
                     await PelbeVanFinanceHelper2.LoadReceiptReport(ReceiptMainReport);
                 }
                 catch (Exception ex) { MessageBox2.GetService().Debug(ex.Message, "Edit"); }
@@ -308,7 +308,7 @@ namespace ZendeRix.VM.Finance
                 {
                     mode = "CTR";
                 }
-                PelbeVanFinanceHelper2.GetService().OpenReceipt("", mode);
+                PelbeVanFinanceHelper2.GetService().OpenReceipt("", mode, "", "");
                 string? costCentre = ReceiptMainReport?.RecSearch?.CosCentres != null ? ReceiptMainReport?.RecSearch?.CosCentres.ToString() : null;
                 SearchClick(ReceiptMainReport);
             }

@@ -497,7 +497,7 @@ public class StaffAttendenceReportVM : Models.StaffAttReportList
     public ICommand DeleteSingleBtn => new Models.RelayCommand<Models.StaffAttModel>(DeleteSingleClick);
 
     [System.Text.Json.Serialization.JsonIgnore]
-    public ICommand DeleteSelectedBtn => new Models.RelayCommand(DeleteSelectedClick, (Predicate<object>?)null);
+    public ICommand DeleteSelectedBtn => new Models.RelayCommand(DeleteSelectedClick, (Func<object, bool>?)null);
 
     /// <summary>
     /// Header-toolbar "Delete" button: removes every row whose
@@ -512,7 +512,7 @@ public class StaffAttendenceReportVM : Models.StaffAttReportList
             var selectedRows = (staffAttModels ?? new ObservableCollection<Models.StaffAttModel>())
                 .Where(x => x.IsSelect).ToList();
             if (selectedRows.Count == 0) {
-                MessageBox2.GetService().ShowN("Select at least one attendance record.", "", Constants.MessageBoxButton.OK);
+                MessageBox2.GetService().ShowN("Select at least one attendance record.", "", 2);
                 return;
             }
 
@@ -617,36 +617,6 @@ public class StaffAttendenceReportVM : Models.StaffAttReportList
     #endregion
 
 
-        private async void DeleteSingleClick(StaffAttModel obj)
-        {
-            try
-            {
-                if (obj == null)
-                    return;
-
-                var msg = await MessageBox2.GetService().ShowMD(
-                    "Are you sure you want to delete this record?",
-                    "Delete Record",
-                    Constants.MessageBoxButton.YesNo,
-                    Constants.MessageBoxImage.Question);
-                if (msg != Constants.MessageBoxResult.Yes)
-                    return;
-
-                var sql = $"DELETE FROM `staff_attendance` WHERE `idx` = '{PelbeVanDb.MEs(obj.idx)}' AND `staff_id` = '{PelbeVanDb.MEs(obj.StaffId ?? "")}'";
-                if (await PelbeVanDb.MySQLWorkAsync(sql))
-                {
-                    await MessageBox2.GetService().ShowMD("Record Deleted Successfully", "Delete Record", Constants.MessageBoxButton.OK, Constants.MessageBoxImage.Asterisk);
-                }
-
-                // The reload runs whether or not the delete succeeded.
-                await PelbevanHRMHelper2.LoadAttendenceReport(this);
-                RefreshReportStats();
-            }
-            catch (Exception ex)
-            {
-                MessageBox2.GetService().Debug(ex.Message);
-            }
-        }
 
 
 }

@@ -468,6 +468,19 @@ namespace ZendeRix.VM.Hrm
             PelbevanHRMHelper2.GetService().OpenShiftManagement(() => { _ = LoadShiftsData(); });
         });
 
+        /// <summary>Empties the registration form (the staff member being entered).</summary>
+        public void Dispose() => _tempStaff.Dispose();
+
+        /// <summary>Marks the staff member Disabled.</summary>
+        private async Task DisableData(string ID)
+            => await PelbeVanDb.MySQLWorkAsync("UPDATE `staff_register` SET `status`='Disabled' WHERE `idstaff_register`=@id;",
+                new Dictionary<string, object?> { ["@id"] = ID ?? "" }, "Disabled");
+
+        /// <summary>Marks the staff member Active again.</summary>
+        private async Task EnableData(string ID)
+            => await PelbeVanDb.MySQLWorkAsync("UPDATE `staff_register` SET `status`='Active' WHERE `idstaff_register`=@id;",
+                new Dictionary<string, object?> { ["@id"] = ID ?? "" }, "Enabled");
+
         private void OnCancelBtnClicked(object obj)
         {
             // Defaults and the shift are re-applied after Dispose, in this order, so the emptied

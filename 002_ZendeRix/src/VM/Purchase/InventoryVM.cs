@@ -4390,7 +4390,7 @@ namespace ZendeRix.VM.Purchase
                 invTemp.InvDataMore.SalesTaxSaved = true;
                 invTemp.InvDataMore.SaleIncTax = invTemp.SalesTaxInclPerUnit;
                 invTemp.InvDataMore.SaleIncPrice = Math.Round(invTemp.SalesWithTaxPerUnit, 6);
-                data.moredetails = PelbeVanDb.MEs(JsonConvert.SerializeObject(invTemp.InvDataMore ?? new InvDataMore(), ZendeRixHelper.JsonSettings));
+                data.moredetails = PelbeVanDb.MEs(JsonConvert.SerializeObject(invTemp.InvDataMore ?? new inventoryMoreModel(), ZendeRixHelper.JsonSettings));
 
                 var qv = $" ('{data.uid}', '{data.Date.ToString("yyyy-MM-dd HH:mm:ss")}', '{data.Itemname}', '{data.ItemBuyingPrice}', '{data.ItemSellingPrice}'," +
                     $"'{data.Supplier}', '{data.SupplierId}', '{data.Qty}', '{data.TotalPrice}', '{data.BillNo}', '{data.InvNo}', '{data.InvId}'," +
@@ -4410,7 +4410,7 @@ namespace ZendeRix.VM.Purchase
             return sql;
         }
 
-        public void AddBarcodeValuesInModel(InventoryData i, double Qty, string ID, string code, double sp, string vname, string vtype)
+        public void AddBarcodeValuesInModel(InventoryData i, double Qty, string ID, string code, double sp, string vname = "", string vtype = "")
         {
             var custValueX = new BarcodeSingle();
 
@@ -4486,7 +4486,7 @@ namespace ZendeRix.VM.Purchase
 
                     if (_PelbevanSet.PrintMethod == "document")
                     {
-                        PrintBulid.PrintBarcodeDocAll(data2, _PelbevanSet.BarcodePrinter, _barcodeListx.Data.ToDataTablex1(), false);
+                        PrintBulid.PrintBarcodeDocAll(data2, _PelbevanSet.BarcodePrinter, ZendeRixHelper.ToDataTablex1(_barcodeListx.Data), false);
                     }
                 }
                 _barcodeList.Data.Clear();
@@ -6009,16 +6009,9 @@ namespace ZendeRix.VM.Purchase
                     // 2. If not found in local memory, search database (db logic)
                     if (item == null)
                     {
-                        var searchResult = await PelbeVanItemHelper.SearchItemsMain(
-                            text: itemName,
-                            type: ItemsType.goods,
-                            exactSearch: true,
-                            uidSearch: true,
-                            nameSearch: true,
-                            codeSearch: true,
-                            barcodeSearch: true,
-                            searchLibrary: true,
-                            searchDeleted: false);
+                        var searchResult = await PelbeVanItemHelper.SearchItemsMain(itemName, ItemsType.goods,
+                            hideChild: false, hideVariant: false, hideBatch: false, hideService: false,
+                            forPurchaseContext: true);
 
                         // The search may return loose hits, so prefer one whose name, UID, uidx or
                         // code equals the typed text, ignoring case.
@@ -6444,8 +6437,8 @@ namespace ZendeRix.VM.Purchase
 
         // This always reads the 'Inventory' row, even for a return, so a return reuses the
         // purchase's stored details when present.
-        string MSq = await ("SELECT `moredetails` FROM `acctransaction` WHERE `Type`='Purchase' AND `PelbevanRef`='Inventory' AND " +
-    $" `Reference`= '{refId}'").MySQLStringAsync();
+        string MSq = await PelbeVanDb.MySQLStringAsync("SELECT `moredetails` FROM `acctransaction` WHERE `Type`='Purchase' AND `PelbevanRef`='Inventory' AND " +
+    $" `Reference`= '{refId}'");
 
         // When a stored row exists, its fields are kept, including centres and user; only the
         // fields set below are overwritten from the form.

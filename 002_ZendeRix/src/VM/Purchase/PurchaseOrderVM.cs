@@ -758,7 +758,7 @@ namespace ZendeRix.VM.Purchase
                     var SupId = VM.Data.Where(x => string.IsNullOrEmpty(x.InventoryMore.suppId) == false).FirstOrDefault()?.InventoryMore?.suppId ?? string.Empty;
 
                     if (SaveWithPrint)
-                        await PrintBulid.PrintLpoBill("LPO", SettingsModel._PelbevanSet.BillPrinter1, "lpo", VM.invMore.InvNo, SupId, isRetailBill: false, hasPrinted: false);
+                        await PrintBulid.PrintLpoBill("LPO", SettingsModel._PelbevanSet.BillPrinter1, "lpo", VM.invMore.InvNo, SupId, false, false);
 
                     SuccessfullyStored = true;
                 }

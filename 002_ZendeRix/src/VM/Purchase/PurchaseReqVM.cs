@@ -19,7 +19,7 @@ namespace ZendeRix.VM.Purchase
     /// <c>purchaserequesition</c> table.
     ///
     /// Suppliers are pulled from the shared supplier cache
-    /// (<see cref="SupplierList_model._SupplierList"/>).
+    /// (<see cref="SupplierModel._SupplierList"/>).
     /// </summary>
     public partial class PurchaseReqVM : ObservableObject
     {
@@ -72,10 +72,10 @@ namespace ZendeRix.VM.Purchase
         private async Task EnsureSuppliersLoadedAsync()
         {
             // The shared supplier cache is loaded only when it is empty.
-            if (SupplierList_model._SupplierList?.Supplier == null ||
-                !SupplierList_model._SupplierList.Supplier.Any())
+            if (SupplierModel._SupplierList?.Supplier == null ||
+                !SupplierModel._SupplierList.Supplier.Any())
             {
-                await SupplierList_model._SupplierList.LoadSupplier();
+                await SupplierModel._SupplierList.LoadSupplier();
             }
             OnPropertyChanged(nameof(SupplierList));
         }
@@ -92,7 +92,7 @@ namespace ZendeRix.VM.Purchase
         [JsonIgnore] public int TotalItems => Data.Count;
         [JsonIgnore]
         public IEnumerable<Supplier_model> SupplierList
-            => (SupplierList_model._SupplierList?.Supplier ?? Enumerable.Empty<Supplier_model>()).Where(x => x.IsActive);
+            => (SupplierModel._SupplierList?.Supplier ?? Enumerable.Empty<Supplier_model>()).Where(x => x.IsActive);
 
         [JsonIgnore] public IAsyncCommand AddBtn => new RelayCommandAsync(async _ => await AddClick());
         [JsonIgnore] public IAsyncCommand SaveBtn => new RelayCommandAsync(async _ => await SaveReq(false));
@@ -107,8 +107,8 @@ namespace ZendeRix.VM.Purchase
         {
             var beforeId = InvetoryModel._supplierModel?.SupplierId;
             PelbeVanMainHelper2.GetService().addsuppiler();
-            await SupplierList_model._SupplierList.LastUpdated();
-            await SupplierList_model._SupplierList.LoadSupplier();
+            await SupplierModel._SupplierList.LastUpdated();
+            await SupplierModel._SupplierList.LoadSupplier();
             OnPropertyChanged(nameof(SupplierList));
 
             var added = InvetoryModel._supplierModel;
@@ -185,7 +185,7 @@ namespace ZendeRix.VM.Purchase
 
             // The name comes from the full cache, inactive suppliers included. Failing that it
             // takes the caller's fallback, then the name the item already had.
-            var name = SupplierList_model._SupplierList?.Supplier?
+            var name = SupplierModel._SupplierList?.Supplier?
                 .FirstOrDefault(s => s.SupplierId == sid)?.Supplier
                 ?? fallbackName ?? item.Supplier ?? string.Empty;
 

@@ -323,18 +323,5 @@ namespace ZendeRix.VM.Sales
     
 
             
-                        /// <summary>
-            /// The three loads are not awaited, so the constructor returns before any rows arrive
-            /// and the lists fill in as rows stream in.
-            /// </summary>
-            public ItemHistoryVM(SalesModel.InvoiceData _InvoiceDtx, string customername)
-            {
-                Itemid = _InvoiceDtx.uid;
-                Itemname = _InvoiceDtx.Name;
-                this.CusName = customername;
-                LoadPurchase(_InvoiceDtx.uid);
-                LoadSales(_InvoiceDtx.uid, customername);
-                LoadStockTransfer(_InvoiceDtx.uid);
-            }
 }
 }

@@ -37,8 +37,11 @@ namespace ZendeRix.VM.Sales
     }
 
     /// <summary>One rental invoice of the rental lists, with its item lines.</summary>
-    public class RentOutInvoiceGroup
+    public partial class RentOutInvoiceGroup : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
     {
+        /// <summary>Whether the invoice's lines are shown (toggled from the list).</summary>
+        [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty] private bool _isExpanded;
+
         public int SlNo { get; set; }
         public string InvoiceNo { get; set; } = "";
         public DateTime Date { get; set; }

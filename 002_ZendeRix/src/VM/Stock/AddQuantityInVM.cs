@@ -12,8 +12,8 @@ namespace ZendeRix.VM.Stock
 {
     public class AddQuantityInVM : ObservableObject
     {
-        private QuantityInModel _qtyModel;
-        public QuantityInModel qtyModel
+        private QtyInList _qtyModel;
+        public QtyInList qtyModel
         {
             // Without an assignment, this falls back to the shared ItemsModel._qtyInList, so the
             // commands act on that shared instance.

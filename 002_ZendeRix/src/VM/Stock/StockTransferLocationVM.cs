@@ -49,8 +49,8 @@ namespace ZendeRix.VM.Stock
         private void OnTempLocationMoreChanged(object? sender, PropertyChangedEventArgs e)
         {
             // Only these two properties trigger a refresh; other field edits leave the list alone.
-            if (e.PropertyName is nameof(LocationModelMore.CentralSync)
-                or nameof(LocationModelMore.ShowBranchFields))
+            if (e.PropertyName is nameof(LocationMoreModel.CentralSync)
+                or nameof(LocationMoreModel.ShowBranchFields))
             {
                 RefreshFilteredLocations();
             }

@@ -1138,7 +1138,7 @@ namespace ZendeRix.VM.Stock
                 MessageBox2.GetService().ShowS("Bulk stock transfered Successfully");
                 if (_print)
                 {
-                    await PrintBulid.PrintStockTransferBill("StockTransfer", SettingsModel._PelbevanSet.BillPrinter1, VchType: "stocktransfer", id: TransferID.ToString(), KOT: false, Estimate: false);
+                    await PrintBulid.PrintStockTransferBill("StockTransfer", SettingsModel._PelbevanSet.BillPrinter1, "stocktransfer", TransferID.ToString(), false, false);
                 }
                 await PelbeVanItemHelper.LoadItems();
                 CloseWindow?.Invoke();
@@ -1201,7 +1201,7 @@ namespace ZendeRix.VM.Stock
             }
 
             var ewb = await EinvoiceAuth.EWayBillHelper.GenerateEWayBillForStockTransfer(this);
-            if (ewb == null || string.IsNullOrEmpty(ewb.ewayBillNo))
+            if (ewb == null || ewb.ewayBillNo <= 0)
             {
                 MessageBox2.GetService().Alert("E-Way Bill not generated", "E-Way Bill");
                 return;

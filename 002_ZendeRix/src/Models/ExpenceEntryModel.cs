@@ -1,0 +1,38 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+
+namespace ZendeRix.Models
+{
+    /// <summary>
+    /// One expense line (`expence` row): the expense account, the payee, the amount, its voucher
+    /// (ExpenseId = expid) and the JSON details (cosMore), with the search text and popup state of
+    /// the entry screen.
+    /// </summary>
+    public partial class ExpenceEntryModel : ObservableObject, IDisposable
+    {
+        [ObservableProperty] public partial int idd { get; set; }
+        [ObservableProperty] public partial DateTime Date { get; set; } = DateTime.Now;
+        [ObservableProperty] public partial string ExpenseId { get; set; } = "";
+        [ObservableProperty] public partial string ExpenseType { get; set; } = "Expense";
+        [ObservableProperty] public partial string Account { get; set; } = "";
+        [ObservableProperty] public partial string AccountRef { get; set; } = "";
+        [ObservableProperty] public partial string SearchAccRef { get; set; } = "";
+        [ObservableProperty] public partial bool AccPopupVisible { get; set; }
+        [ObservableProperty] public partial string Payee { get; set; } = "";
+        [ObservableProperty] public partial string PayeeName { get; set; } = "";
+        [ObservableProperty] public partial string SearchPayee { get; set; } = "";
+        [ObservableProperty] public partial string PayeeRef { get; set; } = "";
+        [ObservableProperty] public partial string RefNo { get; set; } = "";
+        [ObservableProperty] public partial double Amount { get; set; }
+        [ObservableProperty] public partial string Location { get; set; } = "";
+        [ObservableProperty] public partial AccTransMoreDetails cosMore { get; set; } = new();
+
+        public ExpenceEntryModel ShallowCopy() => (ExpenceEntryModel)MemberwiseClone();
+
+        public void Dispose()
+        {
+            idd = 0; Date = DateTime.Now; ExpenseId = ""; ExpenseType = "Expense";
+            Account = AccountRef = SearchAccRef = Payee = PayeeName = SearchPayee = PayeeRef = RefNo = Location = "";
+            AccPopupVisible = false; Amount = 0; cosMore = new AccTransMoreDetails();
+        }
+    }
+}
