@@ -14,11 +14,13 @@ namespace ZendeRix.Helper
     {
         public static readonly DeliveryHeroPlatform HungerStation = new(
             "HungerStation", "https://hungerstation.partner-api.example", IntegrationAccess.HungerStation,
-            () => SettingsModel._PelbevanSet.ecom.hungerStation, MenuUri.HungerStationOrders, "HungerStation Orders");
+            () => SettingsModel._PelbevanSet.ecom.hungerStation, item => item.moredetails?.ecom?.HungerStation,
+            MenuUri.HungerStationOrders, "HungerStation Orders");
 
         public static readonly DeliveryHeroPlatform Talabat = new(
             "Talabat", "https://talabat.partner-api.example", IntegrationAccess.Talabat,
-            () => SettingsModel._PelbevanSet.ecom.talabat, MenuUri.TalabatOrders, "Talabat Orders");
+            () => SettingsModel._PelbevanSet.ecom.talabat, item => item.moredetails?.ecom?.Talabat,
+            MenuUri.TalabatOrders, "Talabat Orders");
 
         public static readonly DeliveryHeroPlatform[] All = { HungerStation, Talabat };
 
@@ -26,7 +28,8 @@ namespace ZendeRix.Helper
         private DeliveryHeroApi? _api;
 
         private DeliveryHeroPlatform(string name, string baseUrl, string accessKey,
-            Func<SettingsModel.DeliveryHeroSettings> settings, MenuUri ordersMenu, string ordersMenuTitle)
+            Func<SettingsModel.DeliveryHeroSettings> settings, Func<ItemsModel.ItemsMain, ItemsModel.EcomItem?> card,
+            MenuUri ordersMenu, string ordersMenuTitle)
         {
             Name = name;
             BaseUrl = baseUrl;
@@ -34,6 +37,7 @@ namespace ZendeRix.Helper
             _settings = settings;
             OrdersMenu = ordersMenu;
             OrdersMenuTitle = ordersMenuTitle;
+            Sync = new DeliveryHeroSync(this, card);
         }
 
         /// <summary>The brand as shown to the user (the "via" text of its orders).</summary>
@@ -49,6 +53,9 @@ namespace ZendeRix.Helper
         public SettingsModel.DeliveryHeroSettings Settings => _settings();
 
         public DeliveryHeroApi Api => _api ??= new DeliveryHeroApi(this);
+
+        /// <summary>Matching and linking order lines to items, and sending items to the brand's catalog.</summary>
+        public DeliveryHeroSync Sync { get; }
 
         public MenuUri OrdersMenu { get; }
         public string OrdersMenuTitle { get; }

@@ -17,6 +17,9 @@ namespace ZendeRix.Models
         [ObservableProperty] public partial string AccountRef { get; set; } = "";
         [ObservableProperty] public partial string SearchAccRef { get; set; } = "";
         [ObservableProperty] public partial bool AccPopupVisible { get; set; }
+        /// <summary>The account picked in the account popup.</summary>
+        [Newtonsoft.Json.JsonIgnore]
+        [ObservableProperty] public partial AllAccounts? AccRefSingle { get; set; }
         [ObservableProperty] public partial string Payee { get; set; } = "";
         [ObservableProperty] public partial string PayeeName { get; set; } = "";
         [ObservableProperty] public partial string SearchPayee { get; set; } = "";

@@ -1797,7 +1797,7 @@ namespace ZendeRix.Models
             public string mode { get; set; } = "";
             public string time { get; set; } = "";
             public string user { get; set; } = "";
-            public string pelbevanId { get; set; } = "";
+            public int pelbevanId { get; set; }
             }
 
         /// <summary>An item taken off an order: what it was, how many, why, by whom and when.</summary>

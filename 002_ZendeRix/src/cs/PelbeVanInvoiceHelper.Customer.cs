@@ -270,5 +270,15 @@ namespace ZendeRix.cs
             await CrmStatic._customerList.LoadCustomer();
             await SelectCustomer(_InvoiceDtx, customerId);
         }
+
+        /// <summary>
+        /// Reloads the customer lists the bill's customer search and selection read (the customer
+        /// list, and the active customers with every account), e.g. after a customer was added.
+        /// </summary>
+        public static async Task LoadAllCustomer()
+        {
+            await CrmStatic._customerList.LoadCustomer();
+            await AccountsModel._allAccList.LoadAllAccounts();
+        }
     }
 }

@@ -136,7 +136,7 @@ namespace ZendeRix.cs
                 if (target.PrinterConfigId is int id && id > 0)
                     await PrintBulid.PrintCoreKotAsync(_InvoiceDtx.InvoiceNo, _InvoiceDtx.Table, "Order", false, forcePrinterId: id);
                 else
-                    await PrintBulid.PrintCoreKot("Order", target.PrinterName, _InvoiceDtx.Table, _InvoiceDtx.InvoiceNo, false, _InvoiceDtx);
+                    await PrintBulid.PrintCoreKot("Order", target.PrinterName, _InvoiceDtx.Table, _InvoiceDtx.InvoiceNo, false, _InvoiceDtx, "");
             }
         }
 

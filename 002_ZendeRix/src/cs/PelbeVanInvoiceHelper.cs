@@ -1996,7 +1996,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
             if (table == "orders" && _InvoiceDtx.Orderx.OrderTime == "") { _InvoiceDtx.Orderx.OrderTime = timee; }
 
             // Each save appends a history entry, so edits accumulate entries.
-            _InvoiceDtx.Orderx.History.Add(new SalesHistory { mode = _InvoiceDtx.BillMode.ToString(), time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), user = biller, pelbevanId = PelbevanPref._runtime._pelbevanVersionFileData.id.ToString() });
+            _InvoiceDtx.Orderx.History.Add(new SalesHistory { mode = _InvoiceDtx.BillMode.ToString(), time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), user = biller, pelbevanId = PelbevanPref._runtime._pelbevanVersionFileData.id });
             if (_InvoiceDtx.datep == "") { _InvoiceDtx.datep = _InvoiceDtx.invDate.ToString("yyyy-MM-dd"); }
             var invDated = _InvoiceDtx.invDate.ToString("yyyy-MM-dd");
 
@@ -6698,13 +6698,13 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
     {
         if (!string.IsNullOrEmpty(id))
         {
-            var customer = AccountsModel._allAccList._ActiveCustomerList.FirstOrDefault(c => c.pid.ToString() == id);
+            var customer = AccountsModel._allAccList._ActiveCustomerList.FirstOrDefault(c => c.cosid == id);
             // If the customer isn't in the cached active list, reload all accounts once and retry;
             // if still missing, return leaving the invoice unchanged.
             if (customer == null)
             {
                 await AccountsModel._allAccList.LoadAllAccounts();
-                customer = AccountsModel._allAccList._ActiveCustomerList.FirstOrDefault(c => c.pid.ToString() == id);
+                customer = AccountsModel._allAccList._ActiveCustomerList.FirstOrDefault(c => c.cosid == id);
             }
             if (customer == null)
                 return;
@@ -7110,7 +7110,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
 
             // One history entry is added per save. It is removed again at 504 if the payment
             // re-settle is refused, so a retry does not record the attempt twice.
-            _InvoiceDtx.Orderx.History.Add(new SalesHistory { mode = _InvoiceDtx.BillMode.ToString(), time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), user = userName,pelbevanId = PelbevanPref._runtime._pelbevanVersionFileData.id.ToString() });
+            _InvoiceDtx.Orderx.History.Add(new SalesHistory { mode = _InvoiceDtx.BillMode.ToString(), time = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), user = userName,pelbevanId = PelbevanPref._runtime._pelbevanVersionFileData.id });
             if (_InvoiceDtx.datep == "") { _InvoiceDtx.datep = _InvoiceDtx.invDate.ToString("yyyy-MM-dd"); }
             var mtDate = _InvoiceDtx.invDate.ToString("yyyy-MM-dd");
 

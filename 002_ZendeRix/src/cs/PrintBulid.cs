@@ -34,6 +34,7 @@ using PrintDataModel = ZendeRix.Models.PrintDataModel;
 using PrintDesignModel = ZendeRix.Models.PrintDesignModel;
 using DataLists = ZendeRix.Models.PrintDesignModel._PrintDataTablelList;
 using JsonConvert = Newtonsoft.Json.JsonConvert;
+using DeviceRenderSink = System.Collections.Generic.List<byte[]>;
 using MySqlConnector;
 using Newtonsoft.Json;
 using ZendeRix.Models;
@@ -3060,7 +3061,7 @@ namespace ZendeRix.cs
                         }
                         else if (deviceRenderSink != null || SettingsModel._PelbevanSet.PrintMethod == "document")
                         {
-                            await PrintDocAllAsync(printDoc, PrinterNamex, Nprint: Nprint, deviceRenderSink: deviceRenderSink);
+                            await PrintDocAllAsync(printDoc, PrinterNamex, Nprint: Nprint, captureSink: deviceRenderSink);
                         }
                     }
                 }
@@ -3611,68 +3612,6 @@ namespace ZendeRix.cs
 
 
 
-        /// <summary>
-        /// Prints document using new PDF-based system
-        /// </summary>
-        public async static Task<bool> PrintDocAllAsync(string jsonx, string Printer,
-            DataTable? dt1 = null, bool Nprint = false,
-            DataTable? dt2 = null, DataTable? dt3 = null, DataTable? dt4 = null)
-        {
-            bool printed = false;
-            try
-            {
-                // Data tables are set only from non-null arguments. A null argument leaves
-                // whatever an earlier call stored, which is why PrintCommonDocAsync clears them
-                // first.
-                if (ZendeRixHelper.IsValidJson(jsonx))
-                {
-                    // Load data tables
-                    if (dt1 != null) _PrintDataTablelList.dt1 = dt1;
-                    if (dt2 != null) _PrintDataTablelList.dt2 = dt2;
-                    if (dt3 != null) _PrintDataTablelList.dt3 = dt3;
-                    if (dt4 != null) _PrintDataTablelList.dt4 = dt4;
-
-                    // Try new PDF builder first
-                    try
-                    {
-                        (var pdfBytes, PrintModelList printModel) = await PrintDocumentBuilder.CreatePdfDocument(jsonx);
-                        // With Nprint true, non-empty bytes still count as printed, so the old
-                        // method is not called.
-                        if (pdfBytes != null && pdfBytes.Any())
-                        {
-                            if (!Nprint)
-                                PrintBulid2.GetService().PrintPDFBytes(pdfBytes, Printer, printModel);
-                            // The PDF is kept as base64 whether or not it was sent to a printer.
-                            if (SettingsModel._PelbevanSet.Whatsapp || SettingsModel._PelbevanSet.EmailEnable)
-                                _PrintDataTablelList.SigBase64 = Convert.ToBase64String(pdfBytes);
-                            printed = true;
-                        }
-                        else
-                        {
-                            MessageBox2.GetService().Debug("Debug Mode: New PDF document builder returned null or empty",
-                                "PrintDocAllAsync");
-                            printed = false;
-                        }
-                    }
-                    catch (Exception pdfEx)
-                    {
-                        MessageBox2.GetService().Debug(
-                            $"Debug Mode: New PDF document builder test failed: {pdfEx.Message}", "PrintDocAllAsync");
-                        printed = false;
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                MessageBox2.GetService().ShowE(ex.Message, "PrintDocAllAsync");
-                printed = false;
-            }
-            // Every path that did not produce a PDF, including invalid JSON, retries through the
-            // old method with the same arguments.
-            if (!printed)
-                printed = await PrintBulid2.GetService().PrintDocAllAsync_OLDMETHOD(jsonx, Printer, dt1, Nprint, dt2, dt3, dt4);
-            return printed;
-        }
 
 
         /// <summary>

@@ -49,6 +49,9 @@ public partial class InvoiceMainDatas
         set { if (_customerSearch == value) return; _customerSearch = value ?? ""; OnPropertyChanged(nameof(CustomerSearch)); }
     }
 
+    /// <summary>A line's flyout is open, and the row index of the selected line.</summary>
+    public bool IsFlyoutOpen { get; set; }
+    public int DataIndex { get; set; }
     /// <summary>The entry line goes onto the bill when AddData runs (false: it is only prepared).</summary>
     public bool itemdirect { get; set; } = true;
     /// <summary>The salesman (agent) of the bill.</summary>
@@ -97,4 +100,13 @@ public partial class InvoiceMainDatas
     public int ActivePrinterRemoteId => SettingsModel._PelbevanSet.BillPrinterRemoteId1;
 
     public void RefreshKotToggles() => PelbeVanInvoiceHelper.RefreshKotToggles(this);
+
+    // The bill's own forms of the invoice helper's steps (the helper takes the bill first).
+    public void SetSupplyType(bool forceCheck = false) => PelbeVanInvoiceHelper.SetSupplyType(this, forceCheck);
+    public void ClearCustomer() => PelbeVanInvoiceHelper.ClearCustomer(this);
+    public void DeleteFromInvoiceData(InvoiceData line) => PelbeVanInvoiceHelper.DeleteFromInvoiceData(this, line);
+    public Task updatedisc(InvoiceData line, bool checkedPayLater = false) => PelbeVanInvoiceHelper.updatedisc(this, line, checkedPayLater);
+    public Task ItemsMainToInvoiceData(bool isSales, ItemsModel.ItemsMain item) => PelbeVanInvoiceHelper.ItemsMainToInvoiceData(this, isSales, item);
+    public Task<bool> InvoiceDataToList() => PelbeVanInvoiceHelper.InvoiceDataToList(this);
+    public Task RefreshCustomerCardAfterSave(string customerId) => PelbeVanInvoiceHelper.RefreshCustomerCardAfterSave(this, customerId);
 }

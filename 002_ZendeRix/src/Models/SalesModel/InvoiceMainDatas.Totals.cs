@@ -90,7 +90,7 @@ public partial class InvoiceMainDatas
     /// <summary>The job card of a job-card bill (BillMode.JobCard).</summary>
     public JobCardMain _jobCard { get; set; } = new();
     private int _loadGeneration;
-    private bool _posPayActive;
+    public bool _posPayActive;
     private CancellationTokenSource _posPayCts;
     private CancellationTokenSource _restCategoryLoadCts;
     private bool _inToggleClick;

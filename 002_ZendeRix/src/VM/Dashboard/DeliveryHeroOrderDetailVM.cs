@@ -151,14 +151,14 @@ namespace ZendeRix.VM.Dashboard
         public ICommand SaveCommand => new RelayCommandAsync(async _ =>
         {
             // The popup closes only on success, so a failed add leaves it open for another try.
-            if (await _ordersVm.AddOrderToInvoiceAsync(Order, addToPayment: false))
+            if (await _ordersVm.AddOrderToInvoiceAsync(Order, print: false))
                 CloseDialog?.Invoke();
         });
 
         /// <summary>Adds the order to a sales invoice with payment, then closes the popup.</summary>
         public ICommand SaveAndPrintCommand => new RelayCommandAsync(async _ =>
         {
-            if (await _ordersVm.AddOrderToInvoiceAsync(Order, addToPayment: true))
+            if (await _ordersVm.AddOrderToInvoiceAsync(Order, print: true))
                 CloseDialog?.Invoke();
         });
 
@@ -172,7 +172,7 @@ namespace ZendeRix.VM.Dashboard
                 // The target status comes from the order itself, so the same button steps through
                 // the states. The popup stays open and updates through the order's PropertyChanged
                 // handler.
-                await _ordersVm.ChangeStatusAsync(Order, Order.HandoverStatus, forcePop: true);
+                await _ordersVm.ChangeStatusAsync(Order, Order.HandoverStatus, null, confirm: true);
             }
             finally { IsBusy = false; }
         });

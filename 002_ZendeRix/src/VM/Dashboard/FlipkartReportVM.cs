@@ -81,8 +81,7 @@ namespace ZendeRix.VM.Dashboard
             if (res == null || !res.IsSuccess)
             {
                 MessageBox2.GetService().ShowE(
-                    res?.Message ?? "Failed to change Flipkart shipment status.", "Flipkart",
-                    StatusColor.Danger);
+                    res?.Message ?? "Failed to change Flipkart shipment status.", "Flipkart");
                 return;
             }
 
@@ -113,9 +112,9 @@ namespace ZendeRix.VM.Dashboard
                 invoiceId: SearchInvoiceId,
                 phone: SearchPhone,
                 email: SearchEmail,
-                from: DateFrom.ToString("yyyy-MM-dd"),
-                to: DateTo.ToString("yyyy-MM-dd"),
-                orderStatus: SearchOrderStatus == "All" ? null : SearchOrderStatus
+                dateFrom: DateFrom.ToString("yyyy-MM-dd"),
+                dateTo: DateTo.ToString("yyyy-MM-dd"),
+                status: SearchOrderStatus == "All" ? null : SearchOrderStatus
             );
 
             // The list is cleared only after the call returns, so old results stay visible while

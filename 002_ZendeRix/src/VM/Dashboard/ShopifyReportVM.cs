@@ -111,12 +111,12 @@ namespace ZendeRix.VM.Dashboard
         {
             // "All" is a search-only choice and becomes null, which means no status filter.
             var _result = await ShopifySyncHelper.CheckOrdersAsync(
-                searchInvoiceId: SearchInvoiceId,
-                searchPhone: SearchPhone,
-                searchEmail: SearchEmail,
+                invoiceId: SearchInvoiceId,
+                phone: SearchPhone,
+                email: SearchEmail,
                 dateFrom: DateFrom.ToString("yyyy-MM-dd"),
                 dateTo: DateTo.ToString("yyyy-MM-dd"),
-                orderStatus: SearchOrderStatus == "All" ? null : SearchOrderStatus
+                status: SearchOrderStatus == "All" ? null : SearchOrderStatus
                 );
 
             // Cleared before the result is checked, so a failed search leaves an empty grid and

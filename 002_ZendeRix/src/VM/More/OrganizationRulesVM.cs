@@ -410,7 +410,7 @@ public partial class OrganizationRulesVM : ObservableObject
             MngrPassValidStyleG?.Invoke();
             // Only the encrypted form goes on the rules; the plain text stays in the two
             // properties, which are not saved from here.
-            TempRules.MngrPass = ManagerPassword1.Encrypt("ENCRYPTION_KEY_PLACEHOLDER");
+            TempRules.MngrPass = ZendeRixHelper.Encrypt(ManagerPassword1, "ENCRYPTION_KEY_PLACEHOLDER");
         }
     }
 
@@ -588,9 +588,9 @@ public partial class OrganizationRulesVM : ObservableObject
     {
         // Open the Account dialog defaulted to the matching group and subgroup.
         if (row is StaffSalaryAllowence)
-            PelbeVanHelper2.GetService().OpenAccountAdd("", GroupID: "14", SubGroupID: "147");
+            PelbeVanHelper2.GetService().OpenAccountAdd("", defaultGroupId: "14", defaultSubGroupId: "147");
         else if (row is StaffSalaryDeduction)
-            PelbeVanHelper2.GetService().OpenAccountAdd("", GroupID: "8", SubGroupID: "63");
+            PelbeVanHelper2.GetService().OpenAccountAdd("", defaultGroupId: "8", defaultSubGroupId: "63");
         else
             PelbeVanHelper2.GetService().OpenAccountAdd("", "", "");
 
@@ -610,7 +610,7 @@ public partial class OrganizationRulesVM : ObservableObject
                 x.Name == allow.Allowence &&
                 x.GroupID == "14" &&
                 x.SubGroupID == "147");
-            MessageBox2.GetService().ShowS($"Account created/linked for {allow.Allowence}", "", ms: 2);
+            MessageBox2.GetService().ShowS($"Account created/linked for {allow.Allowence}", "", timeInSeconds: 2);
         }
         else if (row is StaffSalaryDeduction deduct)
         {
@@ -620,7 +620,7 @@ public partial class OrganizationRulesVM : ObservableObject
                 x.Name == deduct.Deduction &&
                 x.GroupID == "8" &&
                 x.SubGroupID == "63");
-            MessageBox2.GetService().ShowS($"Account created/linked for {deduct.Deduction}", "", ms: 2);
+            MessageBox2.GetService().ShowS($"Account created/linked for {deduct.Deduction}", "", timeInSeconds: 2);
         }
     }
 
@@ -725,7 +725,7 @@ public partial class OrganizationRulesVM : ObservableObject
 
     private async void AddBasicPayAccountClick()
     {
-        PelbeVanHelper2.GetService().OpenAccountAdd("", GroupID: "14", SubGroupID: "147");
+        PelbeVanHelper2.GetService().OpenAccountAdd("", defaultGroupId: "14", defaultSubGroupId: "147");
         await LoadAccounts();
     }
 
@@ -769,7 +769,7 @@ public partial class OrganizationRulesVM : ObservableObject
             TempRules.BasicPayAcc   = match.ShallowCopy();
             await LoadAccounts();
             // Pop-up notification only when the account was actually resolved.
-            MessageBox2.GetService().ShowS($"{name} created/linked", "", ms: 2);
+            MessageBox2.GetService().ShowS($"{name} created/linked", "", timeInSeconds: 2);
         }
     }
     #endregion

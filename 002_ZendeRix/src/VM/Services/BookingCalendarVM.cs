@@ -128,7 +128,7 @@ namespace ZendeRix.VM.Services
 
         private async Task InitAsync()
         {
-            Settings = await BookingSystemHelper.LoadSettingsAsync(forceReload: true);
+            Settings = await BookingSystemHelper.LoadSettingsAsync(force: true);
             await LoadMonthAsync();
             await LoadDayAsync();
         }
