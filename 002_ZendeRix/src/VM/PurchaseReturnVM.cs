@@ -67,7 +67,7 @@ namespace ZendeRix.VM
         public ObservableCollection<PurchaseDataModel> PurchaseList { get; set; } = new ObservableCollection<PurchaseDataModel>();
         private string PurchaseLislLoaded = "";
         private ItemsMain _itemsSearch;
-        private ZendeRix.Models.ItemsSearchLibrary _selectPurchaseReturnItem;
+        private ZendeRix.Models.ItemsModel.ItemsSearchLibrary _selectPurchaseReturnItem;
         private bool _variantsPicked;
         private VM.Purchase.InventoryData _variantHookedTemp;
         private bool _showShipmentDetails = Models.SettingsModel._PelbevanSet.shipment;

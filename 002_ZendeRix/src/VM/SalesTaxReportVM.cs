@@ -137,7 +137,7 @@ namespace ZendeRix.VM
             [ObservableProperty]
             private string? _invoicetype = string.Empty;
 
-            private SalesModel.InvMoreDetails? _salesMoredetails;
+            private Models.SalesModel.InvMoreDetails? _salesMoredetails;
 
             /// <summary>
             /// A rate of zero marks the row as untaxed, and the VAT figures skip such rows.
@@ -200,9 +200,9 @@ namespace ZendeRix.VM
                     OnPropertyChanged("InvoiceSupplier");
                 }
             }
-            public SalesModel.InvMoreDetails? SalesMoredetails
+            public Models.SalesModel.InvMoreDetails? SalesMoredetails
             {
-                get => _salesMoredetails ??= new SalesModel.InvMoreDetails();
+                get => _salesMoredetails ??= new Models.SalesModel.InvMoreDetails();
                 set
                 {
                     if (_salesMoredetails == value)

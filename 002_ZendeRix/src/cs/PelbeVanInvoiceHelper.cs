@@ -23,7 +23,7 @@ using System.Data;
 using LiveChartsCore;
 using CommunityToolkit.Mvvm.Input;
 using System.Net.NetworkInformation;
-using static ZendeRix.Models.AccountModel;
+using static ZendeRix.Models.AccountsModel;
 using System.Text;
 using LiveChartsCore.Defaults;
 using LiveChartsCore.Kernel.Sketches;

@@ -223,6 +223,76 @@ namespace ZendeRix.Helper.Paytm
             }
         }
 
+        /// <summary>
+        /// One status enquiry for a sale sent earlier (the same transactionDateTime and
+        /// merchantTransactionId): Success is true only when the terminal reports the payment
+        /// done, with its reference, card scheme, pay method and masked card number. Returns null
+        /// when the reply is not a 2xx JSON reply.
+        /// </summary>
+        public static async Task<PaytmPosResult> CheckStatusAsync(
+            string paytmMid,
+            string paytmTid,
+            string transactionDateTime,
+            string merchantTransactionId,
+            string paytmKey,
+            string baseUrl,
+            string channelId,
+            CancellationToken cancellationToken = default)
+        {
+            var baseNormalized = NormalizeBaseUrl(baseUrl);
+            if (string.IsNullOrWhiteSpace(baseNormalized))
+                throw new ArgumentException("Paytm base URL is required.", nameof(baseUrl));
+
+            var statusRequest = new
+            {
+                mid = paytmMid,
+                tid = paytmTid,
+                transactionDateTime = transactionDateTime,
+                merchantTransactionId = merchantTransactionId
+            };
+
+            var signature = CheckSum.GenerateCheckSumByJson(JsonConvert.SerializeObject(statusRequest), paytmKey);
+
+            var envelope = new
+            {
+                head = new
+                {
+                    requestTimeStamp = NowTimestamp(),
+                    channelId = channelId,
+                    checksum = signature,
+                    version = "3.1"
+                },
+                body = statusRequest
+            };
+
+            var response = await PostJsonAsync(baseNormalized + "/" + StatusEnquiryPath, envelope, cancellationToken).ConfigureAwait(false);
+            if (response == null) return null;
+
+            var body = response["body"];
+            var resultInfo = body?["resultInfo"] ?? body?["resultinfo"];
+            var resultStatus = resultInfo?["resultStatus"]?.ToString();
+            var resultCode = resultInfo?["resultCode"]?.ToString();
+            var resultCodeId = resultInfo?["resultCodeId"]?.ToString();
+
+            // The same success test as the polling of PayCardViaPosAsync.
+            bool success = string.Equals(resultCode, "SUCCESS", StringComparison.OrdinalIgnoreCase) ||
+                string.Equals(resultCodeId, "0000", StringComparison.OrdinalIgnoreCase) ||
+                string.Equals(resultStatus, "S", StringComparison.OrdinalIgnoreCase) ||
+                string.Equals(resultStatus, "01", StringComparison.OrdinalIgnoreCase) ||
+                string.Equals(resultStatus, "SUCCESS", StringComparison.OrdinalIgnoreCase);
+
+            return new PaytmPosResult
+            {
+                Success = success,
+                Status = resultStatus ?? "",
+                Message = resultInfo?["resultMsg"]?.ToString() ?? "",
+                Reference = body?["retrievalReferenceNo"]?.ToString() ?? body?["merchantTransactionId"]?.ToString() ?? merchantTransactionId ?? "",
+                CardScheme = body?["cardScheme"]?.ToString() ?? "",
+                PayMethod = body?["payMethod"]?.ToString() ?? "",
+                MaskedCardNo = body?["issuerMaskCardNo"]?.ToString() ?? ""
+            };
+        }
+
         // Returns null when the HTTP status is not successful or the body is not valid JSON.
         private static async Task<JObject> PostJsonAsync(string url, object request, CancellationToken cancellationToken)
         {

@@ -7,6 +7,8 @@ public static class SalesModelStatic
 {
     /// <summary>The running (unclosed) orders shown on the order list.</summary>
     public static CurrentOrdersList _curOrders = new();
+    /// <summary>The booked orders listed on the booking list screen.</summary>
+    public static BookOrdersList _BookOrder = new();
 
     /// <summary>The invoice number and mode one screen leaves for the next to open.</summary>
     public static string _tempInvNo = "";

@@ -90,7 +90,7 @@ namespace ZendeRix.VM.Sales
             try
             {
                 // Arm the one-shot flag BEFORE opening the invoice so the preview can pick it up.
-                Sales.InvoicePreviewVM.PendingRentalReturnMode = true;
+                VM.InvoicePreviewVM.PendingRentalReturnMode = true;
                 cs.PelbeVanHelper2.GetService().OpenInvPreview(cs.PelbeVanDb.MEs(group.InvoiceNo), "", "sales_items", true, true, true, false, false, false, null);
                 // Refresh the Rental list.
                 _ = LoadAsync();

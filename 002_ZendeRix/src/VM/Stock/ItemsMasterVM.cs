@@ -2750,7 +2750,7 @@ public partial class ItemsMasterVM : INotifyPropertyChanged
         /// Returns the static _itemCategory from ItemsModel, so these selections are shared by
         /// every instance of this view model.
         /// </summary>
-        public itemCategoryList TempCategories
+        public ItemCategoryList TempCategories
         {
             get
             {
