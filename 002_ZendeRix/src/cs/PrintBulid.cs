@@ -1393,81 +1393,6 @@ namespace ZendeRix.cs
         }
 
 
-        private static async Task<bool> PrintCoreBillCore(string Billformat, PrintTargetModel printer, ZendeRix.Models.SalesModel.InvoiceMainDatas _InvoiceDtx, bool Nprint, bool printerd, string forcePrinterName)
-        {
-            if (printer == null)
-            {
-                printer = new PrintTargetModel();
-            }
-            if (string.IsNullOrEmpty(printer.BillFormat))
-            {
-                printer.BillFormat = Billformat;
-            }
-
-            try
-            {
-                // Same rule as the (string, ...) overload above: a remote print target queues the bill, a
-                // forced printer name or Nprint prints locally.
-                if (string.IsNullOrEmpty(forcePrinterName) && !Nprint)
-                {
-                    bool isRemote = IsConfiguredRemotePrinter(printer);
-                    int routedPrinterIdX = isRemote ? ResolveRemotePrinterId(printer) : 0;
-                    if (isRemote)
-                    {
-                        if (!printer.PrinterConfigId.HasValue || printer.PrinterConfigId.Value <= 0)
-                        {
-                            // The PrintID comes from the in-memory order, not from the table as in
-                            // the other overload. The queueing below reads _InvoiceDtx.Table and
-                            // InvoiceNo, so _InvoiceDtx must be non-null on this path.
-                            if (_InvoiceDtx?.Orderx != null && _InvoiceDtx.Orderx.PrintID > 0)
-                            {
-                                routedPrinterIdX = _InvoiceDtx.Orderx.PrintID;
-                            }
-                        }
-                    }
-                    if (isRemote)
-                    {
-                        if (routedPrinterIdX > 0)
-                        {
-                            string _bInvType = await PelbeVanDb.MySQLStringAsync(
-                                $"SELECT `invoicetype` FROM `{_InvoiceDtx.Table}` WHERE `InvoiceNo`='{PelbeVanDb.MEs(_InvoiceDtx.InvoiceNo ?? "")}' LIMIT 1;", "", false);
-                            await PrintQueueHelper.EnqueueAsync(routedPrinterIdX, "Bill", _InvoiceDtx.Table, _InvoiceDtx.InvoiceNo, Billformat, "", _bInvType ?? "");
-                            return true;
-                        }
-                        MessageBox2.GetService().ShowE("\"" + printer.PrinterName + "\" is marked Remote but no remote printer is assigned to it in Printer Configuration. Open Settings > Printer > Manage Printer Configuration and assign one, or uncheck Remote to print locally again.", "Network Print Server", 2);
-                        return false;
-                    }
-                }
-
-                PrintDesignModel._PrintDataTablelList.Dispose();
-
-                await PelbeVanInvoiceHelper.LoadAllBiller();
-                // The sales data is loaded from the passed invoice rather than re-read by table
-                // and invoice number.
-                await PrintDesignModel._PrintDataTablelList.sales.LoadSalesDt(_InvoiceDtx, printerd);
-
-                PrintDataModel.cx = 0;
-
-                // Unlike the other overload, an empty Billformat is not replaced with billform1
-                // before the template is opened.
-                string _Billformat = await OpenTemplateJson(Billformat);
-
-                var _printerName = !string.IsNullOrEmpty(forcePrinterName) ? forcePrinterName : printer.PrinterName;
-                if (SettingsModel._PelbevanSet.PrintMethod == "document")
-                {
-                    await PrintDocAllAsync(_Billformat, _printerName, null, Nprint, null, null, null);
-                }
-                return true;
-            }
-            catch (Exception ex)
-            {
-                // This overload shows the error to the user, while the other one only sends it to
-                // Debug.
-                MessageBox2.GetService().ShowE(ex.Message, "Invoice Template PrintCoreBill 2", 2);
-                return false;
-            }
-        }
-
         
         /// <summary>
         /// Builds three tables for an inventory bill on the shared print context and then prints:
@@ -2451,9 +2376,9 @@ namespace ZendeRix.cs
     /// Runs the given query on the shared connection and maps every row to a Customer. The query
     /// must return every column read below, or the by-name lookup throws.
     /// </summary>
-    private static async Task<List<Customer>> QueryCustomerList(string sql)
+    private static async Task<List<ZendeRix.Models.Sealed.Customer>> QueryCustomerList(string sql)
     {
-        var list = new List<Customer>();
+        var list = new List<ZendeRix.Models.Sealed.Customer>();
         await using var cmd = new MySqlConnector.MySqlCommand(sql, CoreStatic.con);
         // Both await using scopes close the reader and command on return or on an exception, which
         // frees the connection for its next query.
@@ -2468,7 +2393,7 @@ namespace ZendeRix.cs
             jsonString = r.IsDBNull("moredetails") ? "{}" : r.GetString("moredetails");
             // NULL numbers and dates stay null, so they stay distinct from zero. NULL text becomes
             // empty.
-            var cus = new Customer
+            var cus = new ZendeRix.Models.Sealed.Customer
             {
                 Id = r.IsDBNull("id") ? string.Empty : r.GetString("id"),
                 SlNo = r.IsDBNull("slno") ? null : r.GetInt32("slno"),
@@ -2894,12 +2819,12 @@ namespace ZendeRix.cs
                     PrintDesignModel._PrintDataTablelList.dt4 = new System.Data.DataTable();
                     string[]? columnss = null;
 
-                    await foreach (var c in PelbeVanDb.MySQLStreamAsync<Customer>($"SELECT * FROM customer WHERE id='{MySqlHelper.EscapeString(Coscode)}';",
+                    await foreach (var c in PelbeVanDb.MySQLStreamAsync<ZendeRix.Models.Sealed.Customer>($"SELECT * FROM customer WHERE id='{MySqlHelper.EscapeString(Coscode)}';",
                     r =>
                         {
                             var extraDetails = r.IsDBNull("moredetails") ? "{}" : r.GetString("moredetails");
 
-                            var customers = new Customer
+                            var customers = new ZendeRix.Models.Sealed.Customer
                             {
                                 Id = r.IsDBNull("id") ? string.Empty : r.GetString("id"),
                                 SlNo = r.IsDBNull("slno") ? (int?)null : r.GetInt32("slno"),
@@ -3463,7 +3388,7 @@ namespace ZendeRix.cs
                     cusID = MySqlHelper.EscapeString(cusID);
                     PrintDesignModel._PrintDataTablelList.dt4 = new DataTable();
                     string[] dt4Columns = null;
-                    await foreach (Customer customer in PelbeVanDb.MySQLStreamAsync<Customer>("SELECT * FROM customer WHERE id='" + cusID + "';", r => new Customer
+                    await foreach (ZendeRix.Models.Sealed.Customer customer in PelbeVanDb.MySQLStreamAsync<ZendeRix.Models.Sealed.Customer>("SELECT * FROM customer WHERE id='" + cusID + "';", r => new ZendeRix.Models.Sealed.Customer
                     {
                         Id = r.IsDBNull("id") ? string.Empty : r.GetString("id"),
                         SlNo = r.IsDBNull("slno") ? (int?)null : r.GetInt32("slno"),

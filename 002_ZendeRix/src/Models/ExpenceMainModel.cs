@@ -1,0 +1,100 @@
+using System.Collections.ObjectModel;
+using CommunityToolkit.Mvvm.ComponentModel;
+using Newtonsoft.Json;
+using ZendeRix.cs;
+using ZendeRix.Models.Sealed;
+
+namespace ZendeRix.Models
+{
+    /// <summary>
+    /// An expense voucher being entered or edited: the line in the entry fields (ExpenceEntry),
+    /// the lines added so far (expenceList), the open supplier invoices it can settle
+    /// (CredExpence, filled by PelbeVanFinanceHelper2.LoadExpenceRef) and the cost centres offered.
+    /// </summary>
+    public partial class ExpenceMainModel : ObservableObject, IDisposable
+    {
+        [ObservableProperty] public partial ExpenceEntryModel ExpenceEntry { get; set; } = new();
+        public ObservableCollection<ExpenceEntryModel> expenceList { get; set; } = new();
+        public CreditInvModel CredExpence { get; set; } = new();
+        /// <summary>Opens the credit-note entry instead of the expense entry (stored as moredetails CreditNote).</summary>
+        [ObservableProperty] public partial bool IsCreditNote { get; set; }
+        [ObservableProperty] public partial double TotalExpence { get; set; }
+        public IList<Costcentre> CostCentreList { get; set; } = new List<Costcentre>();
+
+        public void AddExpenceReport(ExpenceEntryModel line) => expenceList.Add(line);
+
+        /// <summary>Adds the entered line to the voucher and updates the total.</summary>
+        public void AddExp(ExpenceEntryModel line)
+        {
+            if (line == null) return;
+            expenceList.Add(line);
+            TotalExpence = expenceList.Sum(x => x.Amount);
+        }
+
+        /// <summary>Loads the cost centres offered (not awaited by the entry window).</summary>
+        public async void LoadCostCentres()
+        {
+            await PelbevanPref._CostCentreList.LoadCostCentre(false);
+            CostCentreList = PelbevanPref._CostCentreList.Data.ToList();
+            OnPropertyChanged(nameof(CostCentreList));
+        }
+
+        /// <summary>
+        /// Saves the voucher: every line of expenceList (or the entered line when none was added)
+        /// under one expense number. An edit (ExpenceEntry.ExpenseId set) keeps its number and
+        /// replaces the voucher's rows; an add takes the next expense number. The ledger balances
+        /// follow the voucher's lines.
+        /// </summary>
+        public async Task SaveExpense(bool print)
+        {
+            var lines = expenceList.Count > 0 ? expenceList.ToList() : new List<ExpenceEntryModel> { ExpenceEntry };
+            bool isEdit = !string.IsNullOrWhiteSpace(ExpenceEntry.ExpenseId);
+            string expid = isEdit ? ExpenceEntry.ExpenseId.Trim() : await new DesktopTransportNumberSource().NextExpenseNoAsync();
+            if (string.IsNullOrWhiteSpace(expid)) return;
+
+            var oldLines = isEdit ? await PelbeVanAccountBalanceHelper.FetchExpenseLinesByExpIdAsync(expid) : null;
+
+            var p = new Dictionary<string, object?> { ["@exp"] = expid };
+            var sql = new System.Text.StringBuilder("DELETE FROM `expence` WHERE `expid` = @exp; ");
+            int i = 0;
+            foreach (var line in lines)
+            {
+                var more = line.cosMore ?? new AccTransMoreDetails();
+                if (string.IsNullOrEmpty(more.user)) more.user = PelbevanPref._runtime.LoginData.userId;
+                if (IsCreditNote) more.Values["CreditNote"] = true;
+                sql.Append("INSERT INTO `expence` (`Date`,`Expence`,`PayeeName`,`Amount`,`RefNo`,`PayeeRef`,`Payee`,`locaction`,`account`,`acoountref`,`expid`,`tax`,`md`,`moredetails`) VALUES ")
+                   .Append($"(@d{i},'',@pn{i},@amt{i},@ref{i},@pref{i},@payee{i},@loc{i},@acc{i},@accref{i},@exp,0,@md,@more{i}); ");
+                p[$"@d{i}"] = line.Date;
+                p[$"@pn{i}"] = line.PayeeName;
+                p[$"@amt{i}"] = line.Amount;
+                p[$"@ref{i}"] = line.RefNo;
+                p[$"@pref{i}"] = line.PayeeRef;
+                p[$"@payee{i}"] = line.Payee;
+                p[$"@loc{i}"] = line.Location;
+                p[$"@acc{i}"] = line.Account;
+                p[$"@accref{i}"] = line.AccountRef;
+                p[$"@more{i}"] = JsonConvert.SerializeObject(more);
+                i++;
+            }
+            p["@md"] = PelbevanPref._runtime.LoginData.userId;
+
+            if (!await PelbeVanDb.MySQLWorkAsync(sql.ToString(), p, isEdit ? "Expense updated" : "Expense saved"))
+                return;
+
+            if (oldLines != null) await PelbeVanAccountBalanceHelper.ApplyAcctransactionLineMetaDeltasAsync(oldLines, -1);
+            await PelbeVanAccountBalanceHelper.ApplyAcctransactionLineMetaDeltasAsync(await PelbeVanAccountBalanceHelper.FetchExpenseLinesByExpIdAsync(expid), 1);
+            await PelbeVanItemHelper.InsertUserLogs(expid, lines.Sum(x => x.Amount), "Expense", "expence", IsCreditNote ? "Credit Note" : "Expense", isEdit);
+            ExpenceEntry.ExpenseId = expid;
+        }
+
+        public ExpenceMainModel ShallowCopy() => (ExpenceMainModel)MemberwiseClone();
+
+        public void Dispose()
+        {
+            expenceList.Clear();
+            CredExpence.Data.Clear();
+            ExpenceEntry.Dispose();
+            TotalExpence = 0;
+        }
+    }
+}
