@@ -16,7 +16,9 @@ public enum AccountTypes
     Staff,
     VirtualAccount,
     Branches,
-    Unknown
+    Unknown,
+    /// <summary>No type chosen: a filter with None takes every type.</summary>
+    None = -1
 }
 /// <summary>
 /// Numbers run 0 to 26, with Unknown set apart at 999; give a new member the next free number so
@@ -54,6 +56,8 @@ public enum BillMode
     /// <summary>A cash bill (Woo order verify default), and a sales return opened for editing.</summary>
     Cash = 27,
     SalesReturnEdit = 28,
+    /// <summary>No mode given: the bill keeps its own (PaySaveInvoice, a cleared PrevMode).</summary>
+    None = -1,
     Unknown = 999,
 }
 /// <summary>
@@ -528,6 +532,8 @@ public enum ProfitLossType
 {
     OpeningOnly = 0,
     DebitCreditOnly = 1,
+    /// <summary>The tax-card layout: the opening of the tax accounts (groups 16, 17) is listed as direct expense.</summary>
+    WithTaxCard = 2,
 }
 
 

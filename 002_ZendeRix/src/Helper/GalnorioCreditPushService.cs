@@ -175,7 +175,7 @@ namespace ZendeRix.Helper
 
                 // A failure here is swallowed so that it can't turn a completed push into a
                 // reported tick failure.
-                try { settings.CreditPendingCount = await GalnorioCreditHelper.PendingCountAsync().ConfigureAwait(false); }
+                try { settings.PendingCount = await GalnorioCreditHelper.PendingCountAsync().ConfigureAwait(false); }
                 catch { }
 
                 return pushed;

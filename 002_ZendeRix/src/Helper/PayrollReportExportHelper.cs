@@ -106,7 +106,7 @@ public static class PayrollReportExportHelper
 
             // A parsed join date is shown as dd-MM-yyyy. Otherwise the raw JoinDatex text is used,
             // and a missing or blank value becomes "-".
-            string doj = emp?.JoinDate?.ToString("dd-MM-yyyy") ?? emp?.JoinDatex ?? "-";
+            string doj = emp?.JoinDate.ToString("dd-MM-yyyy") ?? emp?.JoinDatex ?? "-";
             if (string.IsNullOrWhiteSpace(doj)) doj = "-";
 
             string designation = !string.IsNullOrWhiteSpace(emp?.Job) ? emp!.Job! : "-";

@@ -35,7 +35,7 @@ using PdfSharp.Pdf;
 using ZendeRix;
 using System.ComponentModel;
 using System.Data;
-using static ZendeRix.VM.Sales.SalesProfitReportVM;
+using static ZendeRix.Models.SalesModel.SalesMarginSearchModel;
 using static ZendeRix.VM.PelbeVanReportModel;
 using Microsoft.VisualBasic;
 using System.CodeDom;
@@ -162,7 +162,7 @@ namespace ZendeRix.Helper
                     else
                         SalesReturnReport((ZendeRix.VM.Sales.SalesReturnReportVM)data, outputfileType, selectedReportType);
                 else if (selectedReportType == Constants.PelbeVanReports.SalesProfitReport)
-                    SalesProfitReport((ZendeRix.VM.Sales.SalesProfitReportVM)data, outputfileType, selectedReportType);
+                    SalesProfitReport((ZendeRix.Models.SalesModel.SalesMarginSearchModel)data, outputfileType, selectedReportType);
                 else if (selectedReportType == Constants.PelbeVanReports.SalesTaxReport)
                     SalesTaxReport((ZendeRix.VM.SalesTaxReportVM)data, outputfileType, selectedReportType);
 
@@ -278,7 +278,7 @@ namespace ZendeRix.Helper
                 else if (selectedReportType == Constants.PelbeVanReports.StockReport)
                     StockReport((ZendeRix.VM.Stock.StockReportVM)data, outputfileType, selectedReportType);
                 else if (selectedReportType == Constants.PelbeVanReports.ItemHistoryReport)
-                    ItemHistoryReport((ZendeRix.VM.Stock.ItemHistoryVM)data, outputfileType, selectedReportType);
+                    ItemHistoryReport((ZendeRix.VM.ItemHistoryVM)data, outputfileType, selectedReportType);
                 else if (selectedReportType == Constants.PelbeVanReports.StockAdjustmentReport)
                     StockAdjustmentReport((ZendeRix.VM.Stock.StockAdjustmentReportVM)data, outputfileType, selectedReportType);
 
@@ -794,7 +794,7 @@ namespace ZendeRix.Helper
         /// Returns null when the group defines no columns. Callers then leave the settings
         /// untouched. Matching ignores case, as the lookups elsewhere in this class do.
         /// </summary>
-        internal static HashSet<string>? GetSalesProfitVisibleColumnValues(SalesProfitReportVM vm)
+        internal static HashSet<string>? GetSalesProfitVisibleColumnValues(SalesMarginSearchModel vm)
         {
             var visibleColumns = GetSalesProfitColumnsForGroup(vm.ProfitgpCombo);
             return visibleColumns.Count == 0
@@ -808,7 +808,7 @@ namespace ZendeRix.Helper
         /// every other column. It edits settings in place.
         /// </summary>
         internal static void ApplySalesProfitRuntimeColumnVisibility(
-            SalesProfitReportVM vm,
+            SalesMarginSearchModel vm,
             ReportExportSettings settings,
             PelbeVanReports reportType = PelbeVanReports.SalesProfitReport)
         {
@@ -1008,7 +1008,7 @@ namespace ZendeRix.Helper
         /// decimals, with Net Profit shown as a percentage and a footer nested by price, tax and
         /// profit.
         /// </summary>
-        private static void SalesProfitReport(SalesProfitReportVM VM, ReportOutputExtension extension, PelbeVanReports selectedReportType)
+        private static void SalesProfitReport(SalesMarginSearchModel VM, ReportOutputExtension extension, PelbeVanReports selectedReportType)
         {
             string ReportName = "Sales Profit Report";
             string ReportTimestamp = VM.FromDate.ToString("dd/MM/yyyy") + " to " + VM.ToDate.ToString("dd/MM/yyyy");
@@ -1712,7 +1712,7 @@ namespace ZendeRix.Helper
 			// Cancelled items from all invoices are flattened in invoice order. The second Select
 			// numbers them 1, 2, 3… across the whole list, so numbering does not restart per
 			// invoice.
-			var srNoItemData = VM.SearchReportMain
+			var srNoItemData = VM.SearchReport
 				.SelectMany(invoice => invoice.Orderx.CancelItems.Select(item => new
 				{
 					Uid = item.uid,
@@ -3258,7 +3258,7 @@ namespace ZendeRix.Helper
                     Children = new List<ReportFooterNode>()
     {
         new ReportFooterNode("Stock-in", Math.Round(VM.TiQty,3).ToString(), false),
-        new ReportFooterNode("Stock-out", Math.Round(VM.TiQty,3).ToString(), false)
+        new ReportFooterNode("Stock-out", Math.Round(VM.ToQty,3).ToString(), false)
     }
                 },
                 new ReportFooterNode("Total Cost Value", Math.Round(VM.TCost, PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(), false),
@@ -3277,7 +3277,7 @@ namespace ZendeRix.Helper
         }
 
 
-        private static void ItemHistoryReport(ItemHistoryVM VM, ReportOutputExtension extension, PelbeVanReports selectedReportType)
+        private static void ItemHistoryReport(ZendeRix.VM.ItemHistoryVM VM, ReportOutputExtension extension, PelbeVanReports selectedReportType)
         {
             var title = "Item History";
             // The subtitle reads SelectedItem.Name, so an item must be selected before export.
@@ -5921,6 +5921,60 @@ namespace ZendeRix.Helper
                         new ReportDataNode(10, "Bill Mode", "BillMode", 10, false, true),
                         new ReportDataNode(11, "Price", "price", 10, true, true),
                         new ReportDataNode(12, "Tax %", "tx", 8, true, true)
+                    };
+
+                // Next service due: the job card bindings plus the next-service date, type and
+                // interval.
+                case PelbeVanReports.NextServiceReport:
+                    return new List<ReportDataNode>
+                    {
+                        new ReportDataNode(2, "#", "slno", 5, false, true),
+                        new ReportDataNode(3, "Job Date", "date.Date", 11, false, true),
+                        new ReportDataNode(4, "Job#", "jobNo", 8, false, true),
+                        new ReportDataNode(5, "Next Service", "NextServiceDateText", 11, false, true),
+                        new ReportDataNode(6, "Next Service Type", "NextServiceType", 10, false, true),
+                        new ReportDataNode(7, "Interval", "NextServiceInterval", 8, false, true),
+                        new ReportDataNode(8, "Job Type", "JobCardMd.jobcardtype", 10, false, true),
+                        new ReportDataNode(9, "Customer", "cusName", 10, false, true),
+                        new ReportDataNode(10, "Mobile", "CusMobile", 10, false, true),
+                        new ReportDataNode(11, "Status", "status", 10, false, true)
+                    };
+
+                // Stock audits with their line, match, over and short counts, quantity gain and
+                // loss and net value.
+                case PelbeVanReports.StockAuditReport:
+                    return new List<ReportDataNode>
+                    {
+                        new ReportDataNode(1, "#", "SlNo", 4, false, true),
+                        new ReportDataNode(2, "Audit", "auditNo", 8, false, true),
+                        new ReportDataNode(3, "Name", "name", 14, false, true),
+                        new ReportDataNode(4, "Location", "locationName", 10, false, true),
+                        new ReportDataNode(5, "Status", "status", 8, false, true),
+                        new ReportDataNode(6, "Started", "CreatedText", 10, false, true),
+                        new ReportDataNode(7, "By", "createdBy", 8, false, true),
+                        new ReportDataNode(8, "Closed", "ClosedText", 10, false, true),
+                        new ReportDataNode(9, "Lines", "lineCount", 6, true, true),
+                        new ReportDataNode(10, "Matched", "matched", 6, true, true),
+                        new ReportDataNode(11, "Over", "over", 6, true, true),
+                        new ReportDataNode(12, "Short", "shortage", 6, true, true),
+                        new ReportDataNode(13, "Qty +", "qtyGain", 7, true, true),
+                        new ReportDataNode(14, "Qty -", "qtyLoss", 7, true, true),
+                        new ReportDataNode(15, "Net Value", "netValue", 9, true, true),
+                        new ReportDataNode(16, "Adjustment", "adjustmentNo", 9, false, true)
+                    };
+
+                // Cash flow per account: money in pairs with Dr and money out with Cr, then Net
+                // and Closing.
+                case PelbeVanReports.CashFlowReport:
+                    return new List<ReportDataNode>
+                    {
+                        new ReportDataNode(1, "Account", "AccountName", 16, false, true),
+                        new ReportDataNode(2, "Sub-group", "SubGroupLabel", 12, false, true),
+                        new ReportDataNode(3, "Opening", "Opening", 10, true, true),
+                        new ReportDataNode(4, "Money in (Dr)", "CashIn", 10, true, true),
+                        new ReportDataNode(5, "Money out (Cr)", "CashOut", 10, true, true),
+                        new ReportDataNode(6, "Net", "NetMovement", 10, true, true),
+                        new ReportDataNode(7, "Closing", "Closing", 10, true, true)
                     };
 
                 // Report types not listed above fall through to here and get zero columns. A new

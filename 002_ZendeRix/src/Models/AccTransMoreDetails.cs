@@ -15,7 +15,14 @@ namespace ZendeRix.Models
         public string chqremark { get; set; } = "";
         public string ChequeNumb { get; set; } = "";
         public string ChequeDate { get; set; } = "";
-        public string Disc { get; set; } = "";
+        /// <summary>The discount given with the receipt or payment (kept as text in the JSON; "" = none).</summary>
+        [Newtonsoft.Json.JsonIgnore] public double Disc { get; set; }
+        [Newtonsoft.Json.JsonProperty("Disc")]
+        private string DiscText
+        {
+            get => Disc == 0 ? "" : Disc.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            set => Disc = ZendeRix.cs.ZendeRixHelper.ToDouble(value ?? "");
+        }
         /// <summary>The invoice the payment settles, and its date.</summary>
         public string InvoiceNo { get; set; } = "";
         public string InvoiceDate { get; set; } = "";
@@ -41,7 +48,9 @@ namespace ZendeRix.Models
         public string ConvertTo { get; set; } = "";
         public string ConvertFrom { get; set; } = "";
         public string PrevInv { get; set; } = "";
-        public Constants.BillMode? PrevMode { get; set; }
+        public string PrevMode { get; set; } = "";
+        /// <summary>The payroll run (moredetails RefNo) the entry was posted for.</summary>
+        public int PayRolId { get; set; }
         /// <summary>Foreign currency: the rate, the decimals it rounds to and the market rate.</summary>
         public double ConvertRate { get; set; }
         public int ConvertRound { get; set; } = 2;

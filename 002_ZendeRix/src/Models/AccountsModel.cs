@@ -54,6 +54,9 @@ namespace ZendeRix.Models
             lock (_lock) return _usersList.FirstOrDefault(x => x.id == id);
         }
 
+        /// <summary>True when the id is a listed virtual tax account.</summary>
+        public bool UsersListContainsVirtualAccount(string id) => GetUsersListVirtualAccountById(id) != null;
+
         /// <summary>The listed virtual tax account with this id, or null.</summary>
         public AllAccounts GetUsersListVirtualAccountById(string id)
         {
@@ -137,13 +140,15 @@ namespace ZendeRix.Models
         /// <summary>Reloads the account sub groups (`accgroups`).</summary>
         public async Task LoadAccSubGroup()
         {
-            var list = await PelbeVanDb.MySQLSelectTAsync("SELECT `id`, `gid`, `Group`, `subGroup`, `Description` FROM `accgroups`;", r => new AccGroups
+            var list = await PelbeVanDb.MySQLSelectTAsync("SELECT g.`id`, g.`gid`, g.`Group`, g.`subGroup`, g.`Description`, COALESCE(m.`mainhead`, '') AS 'mainhead' " +
+                "FROM `accgroups` g LEFT JOIN `accgroupmain` m ON m.`id` = g.`gid`;", r => new AccGroups
             {
                 id = r.SafeStr("id"),
                 gid = r.SafeStr("gid"),
                 Group = r.SafeStr("Group"),
                 subGroup = r.SafeStr("subGroup"),
                 Description = r.SafeStr("Description"),
+                mainhead = r.SafeStr("mainhead"),
             });
             lock (_lock) _accSubGroups = list;
         }

@@ -33,6 +33,13 @@ namespace ZendeRix.Models
 
         public override string ToString() => Name ?? "";
 
+        /// <summary>The account is in use (not disabled).</summary>
+        [Newtonsoft.Json.JsonIgnore] public bool isActive => !string.Equals(Status, "Disable", StringComparison.OrdinalIgnoreCase);
+        /// <summary>The account of a branch/location rather than a ledger or party.</summary>
+        [Newtonsoft.Json.JsonIgnore] public bool IsLocation => AccType == AccountTypes.Branches;
+
+        public AllAccounts ShallowCopy() => (AllAccounts)MemberwiseClone();
+
         #region Virtual tax accounts
         private static readonly string[] TaxKinds = { "CGST", "SGST", "IGST", "CESS", "VAT" };
 
@@ -77,6 +84,8 @@ namespace ZendeRix.Models
         public string Group { get; set; } = "";
         public string subGroup { get; set; } = "";
         public string Description { get; set; } = "";
+        /// <summary>The head (assets, liabilities ...) of the sub group's main group.</summary>
+        public string mainhead { get; set; } = "";
         public override string ToString() => subGroup ?? "";
     }
 

@@ -29,7 +29,7 @@ namespace ZendeRix.Models
     }
 
     /// <summary>A batch of an item: its number, dates, quantity and where it lies.</summary>
-    public class BatchDetails : System.ComponentModel.INotifyPropertyChanged
+    public partial class BatchDetails : System.ComponentModel.INotifyPropertyChanged
     {
         public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
         private void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string name = null)

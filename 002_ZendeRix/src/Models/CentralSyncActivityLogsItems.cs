@@ -13,6 +13,30 @@ namespace ZendeRix.Models
         private bool _previewResolved;
 
         public List<CentralSyncActivityLogs> History { get; set; }
+
+        /// <summary>Fills this log from its `centralsyncactivity` row; false when no row has that id.</summary>
+        public async Task<bool> LoadFromDb(string id)
+        {
+            if (string.IsNullOrEmpty(id)) return false;
+            var rows = await PelbeVanDb.MySQLSelectTAsync(
+                "SELECT `id`, `sync_id`, `sincamob_id`, `sincamob_name`, `sincamob_branch_id`, `central_sync_id`, `central_table`, `sync_mode`, " +
+                "`sync_data`, `sync_time`, `status` FROM `centralsyncactivity` WHERE `id` = @id LIMIT 1;",
+                r => new CentralSyncActivityLogs
+                {
+                    id = r.SafeInt("id"), sync_id = r.SafeInt("sync_id"), sincamob_id = r.SafeStr("sincamob_id"),
+                    sincamob_name = r.SafeStr("sincamob_name"), sincamob_branch_id = r.SafeStr("sincamob_branch_id"),
+                    central_sync_id = r.SafeStr("central_sync_id"), central_table = r.SafeStr("central_table"),
+                    sync_mode = r.SafeStr("sync_mode"), sync_data = r.SafeStr("sync_data"),
+                    sync_time = PelbeVanDb.MyGetDateTime(r, "sync_time") ?? DateTime.MinValue, status = r.SafeStr("status"),
+                }, "", new Dictionary<string, object?> { ["@id"] = id });
+            var row = rows.FirstOrDefault();
+            if (row == null) return false;
+            this.id = row.id; sync_id = row.sync_id; sincamob_id = row.sincamob_id; sincamob_name = row.sincamob_name;
+            sincamob_branch_id = row.sincamob_branch_id; central_sync_id = row.central_sync_id; central_table = row.central_table;
+            sync_mode = row.sync_mode; sync_data = string.IsNullOrEmpty(row.sync_data) ? "{}" : row.sync_data; sync_time = row.sync_time; status = row.status;
+            _previewResolved = false;
+            return true;
+        }
         /// <summary>
         /// Parses sync_data again on every read. It is null unless the row is for items and holds
         /// valid JSON, so read Preview to parse once.

@@ -7,7 +7,7 @@ namespace ZendeRix.Models
     /// A child code of an item (`codeadv`): a further barcode under the main code, with its own
     /// name, pack quantity, unit and prices.
     /// </summary>
-    public class CodeAdv : INotifyPropertyChanged
+    public partial class CodeAdv : INotifyPropertyChanged
     {
         public event PropertyChangedEventHandler PropertyChanged;
         private void OnPropertyChanged([CallerMemberName] string name = null)

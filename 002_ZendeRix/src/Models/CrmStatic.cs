@@ -17,7 +17,7 @@ namespace ZendeRix.Models
         private static CustomerListModel __customerList = new CustomerListModel();
         public static CustomerVM _CustomerGroup = new CustomerVM();
         public static LeadListModel _leadList = new LeadListModel();
-        public static ReferenceListModel _referrenceList = new ReferenceListModel();
+        public static AgentModel.ReferenceListModel _referrenceList = new AgentModel.ReferenceListModel();
         public static CustRegisterCardList _CustRegisterList = new CustRegisterCardList();
     }
 }

@@ -117,6 +117,13 @@ namespace ZendeRix.Models
     public class CusMoreLis
     {
         public CusMores cusmores { get; set; } = new();
+        /// <summary>The lead row this customer was made from.</summary>
+        public string idx { get; set; } = "";
+        /// <summary>The customer this one was merged into (set on the merged-away customer).</summary>
+        public string MergedtoCusId { get; set; } = "";
+        public string MergedtoCusName { get; set; } = "";
+        /// <summary>The agent (referrer) who brought the customer.</summary>
+        public string refer { get; set; } = "";
 
         [JsonExtensionData]
         public IDictionary<string, Newtonsoft.Json.Linq.JToken> Values { get; set; } = new Dictionary<string, Newtonsoft.Json.Linq.JToken>();
@@ -147,6 +154,14 @@ namespace ZendeRix.Models
         public string State { get; set; } = "";
         public string Rout { get; set; } = "";
         public bool allowInvd { get; set; }
+        /// <summary>The customer may buy on credit.</summary>
+        public bool creditCustomer { get; set; }
+        public string Country { get; set; } = "";
+        /// <summary>Taken over from the lead: date of birth, gender, age and profession.</summary>
+        public DateTime? dob { get; set; }
+        public string Gender { get; set; } = "";
+        public string Age { get; set; } = "";
+        public string Job { get; set; } = "";
         public List<ShipingDetails> Addr { get; set; } = new();
         public List<VehicleDetails> VehDet { get; set; } = new();
 

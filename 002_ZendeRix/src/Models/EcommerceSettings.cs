@@ -508,7 +508,7 @@ public partial class SettingsModel
         /// <summary>When the fetched access token runs out (UTC).</summary>
         [ObservableProperty] private DateTime _tokenExpiresAt = DateTime.MinValue;
         [ObservableProperty] private string _apiVersion = "";
-        [ObservableProperty] private string _primaryLocationId = "";
+        [ObservableProperty] private long _primaryLocationId;
         [ObservableProperty] private int _orderCheckInterval = 60;
 
         partial void OnOrderCheckIntervalChanged(int value)
@@ -520,7 +520,7 @@ public partial class SettingsModel
             }
         }
 
-        public void Dispose() { Enable = false; ShopDomain = ""; ClientId = ""; ClientSecret = ""; AccessToken = ""; TokenExpiresAt = DateTime.MinValue; ApiVersion = ""; PrimaryLocationId = ""; OrderCheckInterval = 60; }
+        public void Dispose() { Enable = false; ShopDomain = ""; ClientId = ""; ClientSecret = ""; AccessToken = ""; TokenExpiresAt = DateTime.MinValue; ApiVersion = ""; PrimaryLocationId = 0; OrderCheckInterval = 60; }
     }
 
     /// <summary>Amazon seller account: refresh token, marketplace ids and order poll interval.</summary>

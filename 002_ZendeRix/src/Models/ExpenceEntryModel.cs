@@ -28,6 +28,28 @@ namespace ZendeRix.Models
         [ObservableProperty] public partial double Amount { get; set; }
         [ObservableProperty] public partial string Location { get; set; } = "";
         [ObservableProperty] public partial AccTransMoreDetails cosMore { get; set; } = new();
+        /// <summary>Journal entries take the payee from every account; expenses only from the payment accounts (group 2: cash, bank).</summary>
+        [Newtonsoft.Json.JsonIgnore]
+        [ObservableProperty] public partial bool UseAllPayeeAccounts { get; set; }
+        /// <summary>The accounts matching <see cref="AccountRef"/>, listed in the account popup.</summary>
+        [Newtonsoft.Json.JsonIgnore]
+        public System.Collections.ObjectModel.ObservableCollection<AllAccounts> PayeeAccountList { get; } = new();
+
+        /// <summary>The line's party text when no description was typed: the payee's name, else the account.</summary>
+        [Newtonsoft.Json.JsonIgnore]
+        public string Description => string.IsNullOrWhiteSpace(PayeeName) ? AccountRef : PayeeName;
+
+        /// <summary>Lists the accounts whose name contains the typed <see cref="AccountRef"/> and opens the popup when any match.</summary>
+        public void SearchPayeeAccount()
+        {
+            var text = (AccountRef ?? "").Trim();
+            var source = UseAllPayeeAccounts ? AccountsModel._allAccList.SnapshotUsersList() : AccountsModel._allAccList._UsersListGroup2;
+            PayeeAccountList.Clear();
+            foreach (var acc in source.Where(x => x.Status != "Disable"
+                && (text.Length == 0 || (x.Name ?? "").Contains(text, StringComparison.OrdinalIgnoreCase))).Take(50))
+                PayeeAccountList.Add(acc);
+            AccPopupVisible = PayeeAccountList.Count > 0;
+        }
 
         public ExpenceEntryModel ShallowCopy() => (ExpenceEntryModel)MemberwiseClone();
 
@@ -36,6 +58,7 @@ namespace ZendeRix.Models
             idd = 0; Date = DateTime.Now; ExpenseId = ""; ExpenseType = "Expense";
             Account = AccountRef = SearchAccRef = Payee = PayeeName = SearchPayee = PayeeRef = RefNo = Location = "";
             AccPopupVisible = false; Amount = 0; cosMore = new AccTransMoreDetails();
+            PayeeAccountList.Clear();
         }
     }
 }

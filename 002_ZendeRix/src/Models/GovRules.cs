@@ -94,7 +94,7 @@ namespace ZendeRix.Models
     /// The business's GST registration (userInfo: the seller details sent on e-invoices) and the
     /// access to the e-invoice and e-way bill services.
     /// </summary>
-    public class GstinInfo
+    public partial class GstinInfo
     {
         public string gstin { get; set; } = "";
 

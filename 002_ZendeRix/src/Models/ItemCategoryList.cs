@@ -9,7 +9,7 @@ namespace ZendeRix.Models
     /// (`subcat`), read once and reloaded when another change stamps CategoryUpdated
     /// (ItemsModel._itemCategory), with the kitchen printers a category can print to.
     /// </summary>
-    public class ItemCategoryList : IDisposable
+    public partial class ItemCategoryList : IDisposable
     {
         public ObservableCollection<ItemsModel.DepartmentModelSingle> DepartmentList { get; set; } = new();
         public ObservableCollection<ItemsModel.CategorySingleModel> CategoryList { get; set; } = new();

@@ -20,6 +20,8 @@ namespace ZendeRix.Models
         public static PriceGroupList _priceGroupList { get; } = new();
         /// <summary>The item departments, main and sub categories.</summary>
         public static ItemCategoryList _itemCategory { get; } = new();
+        /// <summary>The variant types (colour, size ...) items are made with; the same object as PelbevanPref._itemsVariants.</summary>
+        public static ItemsVariantsPref _itemVarient => PelbevanPref._itemsVariants;
         /// <summary>The names of the printer configurations in a comma-separated id list.</summary>
         public static string ResolvePrinterConfigNames(string printerIds) => _itemCategory.ResolvePrinterConfigNames(printerIds);
         public static StockAvailableList _stockAvailable => PelbevanPref._stockAvailable;
@@ -29,7 +31,7 @@ namespace ZendeRix.Models
         /// search library built from them: one entry per barcode the counter can scan (the item
         /// code, each child code, each variant code and each unit barcode).
         /// </summary>
-        public class ItemsMainList : IDisposable
+        public partial class ItemsMainList : IDisposable
         {
             private readonly object _lock = new();
 
@@ -73,6 +75,12 @@ namespace ZendeRix.Models
                     AddSearchEntries(item);
                     if (IsActive(item)) ItemListActive.Add(item);
                 }
+            }
+
+            /// <summary>Rebuilds the active list (offered for sale, not disabled) from the items held.</summary>
+            public void InvalidateActiveCache()
+            {
+                lock (_lock) ItemListActive = ItemList.Where(IsActive).ToList();
             }
 
             /// <summary>Same as AddEditItems; used after an item is stored.</summary>
@@ -143,7 +151,7 @@ namespace ZendeRix.Models
         /// One scannable entry of an item: the item itself (IsMain), a child code, a variant, a
         /// unit of measure or a batch, with the barcode that finds it.
         /// </summary>
-        public class ItemsSearchLibrary
+        public partial class ItemsSearchLibrary
         {
             public string UID { get; set; } = "";
             public string Name { get; set; } = "";

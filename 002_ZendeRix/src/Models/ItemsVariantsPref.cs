@@ -21,6 +21,9 @@ namespace ZendeRix.Models
         public partial ObservableCollection<ItemsVariantType> TypeList { get; set; } = new();
 
         /// <summary>Reads the stored types; the list is left as it is when none are stored or they can't be read.</summary>
+        /// <summary>Empties the variant types (they are read again on the next load).</summary>
+        public void Dispose() => TypeList.Clear();
+
         public async Task LoadFromPref()
         {
             string json = await PelbeVanDb.MySQLStringAsync("SELECT `moredetails` FROM `pelbevan_pref` WHERE `mode` = @m LIMIT 1;",

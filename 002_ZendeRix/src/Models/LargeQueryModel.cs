@@ -785,7 +785,7 @@ namespace ZendeRix.Models
 
 
         public async Task LoadAccountStatement(DateTime _fromDate, DateTime _toDate, string AccId, bool ShowOpening,
-           string Costcentre, bool skipLoadMaster = false)
+           string Costcentre = "", bool skipLoadMaster = false)
         {
             // Built-in accounts take their own path. They skip the busy flag, the master reload
             // and the cost centre expansion.
@@ -859,6 +859,7 @@ namespace ZendeRix.Models
 
             if (!skipLoadMaster)
             {
+                WholeTrialBal.Clear();
                 AllAccountsToTrialBalance(_fromDate, _toDate);
             }
 
@@ -2236,7 +2237,7 @@ $" WHERE si.`status`!='Disable' {pendingPost} {d}";
                     Name = acc.Name ?? "",
                     Address = acc.Address,
                     Mob = acc.MobNo,
-                    opening = acc.OpeningDate < _fromDate ? acc.OpeningAmt : 0.00,
+                    opening = acc.OpeningDate < _fromDate && _openingPartyFilter(acc.id) ? acc.OpeningAmt : 0.00,
                     Debit = ((acc.OpeningDate >= _fromDate && acc.OpeningDate <= _toDate) && acc.OpeningAmt > 0.00) ? acc.OpeningAmt : 0.00,
                     Credit = ((acc.OpeningDate >= _fromDate && acc.OpeningDate <= _toDate) && acc.OpeningAmt < 0.00) ? acc.OpeningAmt * -1 : 0.00,
                     _date = acc.OpeningDate,
@@ -3863,7 +3864,7 @@ $" WHERE si.`status`!='Disable' {pendingPost} {d}";
         /// <summary>
         /// Excluded from JSON; the list is rebuilt on each load.
         /// </summary>
-        [JsonIgnore] private List<StockSingle> _variants = new();
+        [Newtonsoft.Json.JsonIgnore] private List<StockSingle> _variants = new();
 
         /// <summary>
         ///     Asynchronously loads the stock summary data, ensuring redundant executions are prevented.
@@ -3940,7 +3941,7 @@ $" WHERE si.`status`!='Disable' {pendingPost} {d}";
                                 ? y.Qty
                                 : 0,
 
-                            StockOut = x.Key.Mode == PurchaseMode.SaleReturn ||
+                            StockOut = x.Key.Mode == PurchaseMode.Return ||
                                        x.Key.Mode == PurchaseMode.OpeningStock && y.Qty < 0 ||
                                        (x.Key.Mode == PurchaseMode.StockAdjustment && y.Qty < 0)
                                 ? y.Qty * -1
@@ -3970,7 +3971,7 @@ $" WHERE si.`status`!='Disable' {pendingPost} {d}";
                                     ? 1
                                     : 0,
 
-                                StockOut = x.Key.Mode == PurchaseMode.SaleReturn ||
+                                StockOut = x.Key.Mode == PurchaseMode.Return ||
                                            x.Key.Mode == PurchaseMode.Damage ||
                                            x.Key.Mode == PurchaseMode.OpeningStock && b.Qty < 0 ||
                                            (x.Key.Mode == PurchaseMode.StockAdjustment && b.Qty < 0)
@@ -4007,7 +4008,7 @@ $" WHERE si.`status`!='Disable' {pendingPost} {d}";
                                 ? y.Qty + y.Free
                                 : 0,
 
-                            StockOut = x.Key.Mode == PurchaseMode.SaleReturn ||
+                            StockOut = x.Key.Mode == PurchaseMode.Return ||
                                        x.Key.Mode == PurchaseMode.Damage ||
                                        x.Key.Mode == PurchaseMode.OpeningStock && y.Qty < 0 ||
                                        (x.Key.Mode == PurchaseMode.StockAdjustment && y.Qty < 0)

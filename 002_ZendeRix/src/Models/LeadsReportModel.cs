@@ -282,7 +282,7 @@ namespace ZendeRix.Models
                     // staff, assignee or sales agent are returned.
                     if (PelbevanPref._accessLimit.CRM.LeadsViewPower)
                     {
-                        string staffName = EscapeSql(PelbeVanHelper2.GetService().LoginStaffName());
+                        string staffName = EscapeSql(PelbeVanHelper1.LoginStaffId());
                         staffx = $" AND (COALESCE(moredetails->>'$.LeadingStaff', '') = '{staffName}' \r\nOR COALESCE(moredetails->>'$.AssignedTo', '') = '{staffName}'\r\nOR COALESCE(moredetails->>'$.SalesAgent', '') = '{staffName}')";
                     }
                     // Dates are compared as yyyy-MM-dd text, inclusive at both ends. A stored

@@ -21,7 +21,7 @@ namespace ZendeRix.Models
         /// <summary>
         /// Stock location or branch row of the `location` table. Equality and the hash use Id only.
         /// </summary>
-        public class LocationModel : INotifyPropertyChanged , IDisposable
+        public partial class LocationModel : INotifyPropertyChanged , IDisposable
         {
             private string _id = string.Empty;
             private string _location = string.Empty;

@@ -3,7 +3,7 @@ namespace ZendeRix.Models
     /// <summary>
     /// SQL the reports share. Each member returns query text (no values from the user go in).
     /// </summary>
-    public static class Msql
+    public static partial class Msql
     {
         /// <summary>
         /// Every account as one table: customers, suppliers, ledger accounts, staff and, with
@@ -37,5 +37,49 @@ namespace ZendeRix.Models
         /// <summary>The same accounts reduced to their id and Name.</summary>
         public static string AllAccountsIdName(bool withVirtual)
             => "SELECT `id`, `Name` FROM (" + AllAccounts(withVirtual) + ") aa";
+
+        /// <summary>
+        /// The extra columns of an acctransaction row (alias a) printed on a receipt or payment
+        /// voucher: the invoice it settles, its date and the bill number.
+        /// </summary>
+        public const string AcctransactionPrintInvoiceBillSql =
+            ", COALESCE(a.`moredetails`->>'$.InvoiceNo', '') AS 'InvoiceNo', COALESCE(a.`moredetails`->>'$.InvoiceDate', '') AS 'InvoiceDate', " +
+            "COALESCE(a.`moredetails`->>'$.BillNo', '') AS 'BillNo'";
+
+        /// <summary>
+        /// The stock value (column debit) at moving-average buying price: of the stock before
+        /// <paramref name="fromDate"/> when <paramref name="isOpening"/>, else of the stock up to
+        /// <paramref name="toDate"/> (dates as yyyy-MM-dd).
+        /// </summary>
+        public static string getStockQuery(string fromDate, string toDate, bool isOpening)
+        {
+            string stock = isOpening
+                ? ZendeRix.cs.PelbeVanItemHelper.StockQuery(true, fromDate, "", "")
+                : ZendeRix.cs.PelbeVanItemHelper.StockQuery(true, "", toDate, "");
+            return "SELECT COALESCE(SUM((`iQty` - `sQty`) * `AvgBp`), 0) AS 'debit' FROM (" + stock + ")s ";
+        }
+
+        /// <summary>
+        /// The bank book of account <paramref name="bankId"/> (escaped by the caller) for the
+        /// reconciliation: its transactions (money in as Debit, out as Credit) and the expenses
+        /// paid from it, with the other account, the references, the row id (Trnx) and the bank
+        /// date recorded so far ('' while unreconciled). <paramref name="costCentreFilter"/> is added
+        /// to both parts, <paramref name="tranxFilter"/> to the transactions and
+        /// <paramref name="expenseFilter"/> to the expenses.
+        /// </summary>
+        public static string insqlF(string bankId, string costCentreFilter, string tranxFilter, string expenseFilter)
+            => "SELECT t.`date`, COALESCE(o.`Name`, t.`Particular`) AS 'AccountName', t.`Reference` AS 'xRef', " +
+               "CONCAT(t.`perfix`, t.`entryno`) AS 'invno', t.`Type` AS 'Details', t.`ccc`, t.`id` AS 'Trnx', " +
+               "COALESCE(CASE WHEN JSON_VALID(t.`moredetails`) THEN t.`moredetails`->>'$.BankDate' END, '') AS 'BankDate', " +
+               $"IF(t.`AccountDr` = '{bankId}', t.`Amount`, 0) AS 'Debit', IF(t.`AccountCr` = '{bankId}', t.`Amount`, 0) AS 'Credit' " +
+               "FROM (SELECT *, CASE WHEN JSON_VALID(`moredetails`) THEN `moredetails` ELSE '{}' END AS `md` FROM `acctransaction`) t " +
+               $"LEFT JOIN ({AllAccountsIdName(true)}) o ON o.`id` = IF(t.`AccountDr` = '{bankId}', t.`AccountCr`, t.`AccountDr`) " +
+               $"WHERE (t.`AccountDr` = '{bankId}' OR t.`AccountCr` = '{bankId}') " +
+               (costCentreFilter ?? "").Replace("moredetails->>", "t.`md`->>") + " " + (tranxFilter ?? "") +
+               " UNION ALL SELECT e.`Date`, COALESCE(o.`Name`, e.`Expence`), e.`RefNo`, e.`expid`, 'Expense', '', e.`id`, " +
+               "COALESCE(CASE WHEN JSON_VALID(e.`moredetails`) THEN e.`moredetails`->>'$.BankDate' END, ''), 0, e.`Amount` " +
+               "FROM (SELECT *, CASE WHEN JSON_VALID(`moredetails`) THEN `moredetails` ELSE '{}' END AS `md` FROM `expence`) e " +
+               $"LEFT JOIN ({AllAccountsIdName(true)}) o ON o.`id` = e.`Payee` " +
+               $"WHERE e.`account` = '{bankId}' " + (costCentreFilter ?? "").Replace("moredetails->>", "e.`md`->>") + " " + (expenseFilter ?? "");
     }
 }

@@ -44,6 +44,23 @@ namespace ZendeRix.Models
         public override string ToString() => CustomerGroupName ?? "";
 
         /// <summary>
+        /// Gives the customer the credit limit of the group it was moved to (its details'
+        /// creditLimit); a group without a limit leaves the customer's own limit as it is.
+        /// </summary>
+        public static async Task<bool> ApplyGroupCreditLimitToCustomerAsync(string customerId, string groupId)
+        {
+            if (string.IsNullOrEmpty(customerId) || string.IsNullOrEmpty(groupId)) return false;
+            var p = new Dictionary<string, object?> { ["@gid"] = groupId, ["@cid"] = customerId };
+            string limitText = await PelbeVanDb.MySQLStringAsync(
+                "SELECT COALESCE(CASE WHEN JSON_VALID(`moredetails`) THEN `moredetails`->>'$.creditLimit' END, '0') FROM `customergroup` WHERE `id` = @gid LIMIT 1;", p, "");
+            double limit = ZendeRixHelper.ToDouble(limitText ?? "");
+            if (limit <= 0) return false;
+            p["@limit"] = limit;
+            return await PelbeVanDb.MySQLWorkAsync(
+                "UPDATE `customer` SET `moredetails` = JSON_SET(CASE WHEN JSON_VALID(`moredetails`) THEN `moredetails` ELSE '{}' END, '$.creditLimit', @limit) WHERE `id` = @cid;", p);
+        }
+
+        /// <summary>
         /// Saves the group: inserted when new, updated when IsEdit. A blank or already used name
         /// is refused. The group list is reloaded afterwards.
         /// </summary>

@@ -8,11 +8,12 @@ namespace ZendeRix.Models;
 public class PrintTargetModel
 {
     public string PrinterName { get; set; } = "";
-    public bool IsRemote { get; set; }
+    /// <summary>The target is a print-server printer (true) or a local one (false); null = decide from the printer name.</summary>
+    public bool? IsRemote { get; set; }
     public int? PrinterConfigId { get; set; }
     public string BillFormat { get; set; } = "";
 
     public static implicit operator PrintTargetModel(string printerName) => new() { PrinterName = printerName ?? "" };
 
-    public override string ToString() => IsRemote ? $"remote:{PrinterConfigId}" : PrinterName;
+    public override string ToString() => IsRemote == true ? $"remote:{PrinterConfigId}" : PrinterName;
 }

@@ -39,21 +39,53 @@ public class ReportDataNode
 
     /// <summary>
     /// Starts the user's visibility at the developer default, so a new node is visible exactly when
-    /// DefaultVisibility is true.
+    /// DefaultVisibility is true. The two-column layouts (balance sheet, receipts and payments) name
+    /// the row property shown with <paramref name="bindTo"/> instead of <paramref name="value"/> and
+    /// style the column with <paramref name="bold"/> and <paramref name="underline"/>.
     /// </summary>
-    public ReportDataNode(int order, string title, string value, int width = 1, bool isNumeric = false, bool defaultVisibility = true)
+    public ReportDataNode(int order, string title, string value = null, int width = 1, bool isNumeric = false, bool defaultVisibility = true,
+        string bindTo = null, bool bold = false, bool underline = false)
     {
         Title = title;
-        Value = value;
+        Value = bindTo ?? value;
         OrderNo = order;
         Width = width;
         IsNumeric = isNumeric;
         DefaultVisibility = defaultVisibility;
         IsVisible = defaultVisibility;
+        Bold = bold;
+        Underline = underline;
     }
 
     [DefaultValue("")]
     public string Value { get; set; }
+
+    [DefaultValue(false)]
+    public bool Bold { get; set; }
+
+    [DefaultValue(false)]
+    public bool Underline { get; set; }
+
+    /// <summary>The row starts a new block (a blank line or rule goes before it in the export).</summary>
+    [JsonIgnore]
+    public bool IsBlockStart { get; set; }
+
+    /// <summary>Cell colours as HTML colours ("" = default).</summary>
+    [JsonIgnore]
+    public string BackColor { get; set; } = "";
+
+    [JsonIgnore]
+    public string TextColor { get; set; } = "";
+
+    [JsonIgnore]
+    public bool CenterText { get; set; }
+
+    /// <summary>A field of the shop header block (ShopInfo.*), printed above the table, never a column.</summary>
+    [DefaultValue(false)]
+    public bool IsHeaderOnly { get; set; }
+
+    public bool IsShopHeaderField()
+        => IsHeaderOnly || (Value ?? "").StartsWith("ShopInfo.", StringComparison.Ordinal);
 
     public int OrderNo { get; set; }
 
@@ -118,14 +150,22 @@ public class ReportFooterNode
 
     public ReportFooterNode() { }
 
-    public ReportFooterNode(string title, string? _value = null, bool isTotal = false)
+    public ReportFooterNode(string title, string? _value = null, bool isTotal = false, bool isNumeric = true, bool isBold = false, bool isEmphasized = false)
     {
         Title = title;
         Value = _value;
         IsTotal = isTotal;
+        IsNumeric = isNumeric;
+        IsBold = isBold;
+        IsEmphasized = isEmphasized;
     }
 
     public string? Value { get; set; }
     public string? Note { get; set; }
     public bool IsTotal { get; set; }
+    /// <summary>The value is a number (right-aligned, number format in Excel).</summary>
+    public bool IsNumeric { get; set; } = true;
+    public bool IsBold { get; set; }
+    /// <summary>The line is highlighted (e.g. the closing balance).</summary>
+    public bool IsEmphasized { get; set; }
 }

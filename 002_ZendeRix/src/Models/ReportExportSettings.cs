@@ -20,6 +20,18 @@ namespace ZendeRix.Models
         public bool IncludeTableHeaderOnAllPages { get; set; }
         public bool PrintIncludeReportFooter { get; set; } = true;
 
+        public bool IncludeGeneratedOnTime { get; set; } = true;
+
+        /// <summary>Page and table layout of the export: landscape pages, plain rows, column rules, tighter spacing.</summary>
+        public bool IsLandscape { get; set; }
+        public bool DisableZebraStriping { get; set; }
+        public bool DrawVerticalBorders { get; set; }
+        public bool CompactMode { get; set; }
+
+        /// <summary>Table header colours as hex ("#RRGGBB"); "" = the default colours.</summary>
+        public string CustomHeaderColor { get; set; } = "";
+        public string CustomHeaderTextColor { get; set; } = "";
+
         /// <summary>Page margin of the PDF output, in points.</summary>
         public double PdfMargin { get; set; } = 20;
 

@@ -362,12 +362,19 @@ namespace ZendeRix.Models
             {
                 get
                 {
-                    return InvoiceData ?? (InvoiceData = new InvoiceData());
+                    if (InvoiceData == null)
+                    {
+                        InvoiceData = new InvoiceData();
+                        // The item entry box edits the bill's entry line.
+                        ItemSearchVM.Line = InvoiceData;
+                    }
+                    return InvoiceData;
                 }
                 set
                 {
                     if (InvoiceData == value) return;
                     InvoiceData = value;
+                    ItemSearchVM.Line = value;
                     OnPropertyChanged("_InvoiceData");
                 }
             }
@@ -591,10 +598,10 @@ namespace ZendeRix.Models
                     cs.MessageBox2.GetService().ShowI("Select an Item First", "");
                 }
             }
-            public void RemoveData(InvoiceData DataToRemove, bool AddToDraft = true)
+            public void RemoveData(InvoiceData DataToRemove, bool AddToDraft = true, bool RefreshUI = true)
             {
                 Data.Remove(DataToRemove);
-                inputchenge();
+                if (RefreshUI) inputchenge();
                 if (AddToDraft && AllowDrafting) SaveToDraft();
             }
 

@@ -6,7 +6,7 @@ using System.Runtime.CompilerServices;
 
 namespace ZendeRix.Models
 {
-    public class SalesPoint : IDisposable, INotifyPropertyChanged
+    public partial class SalesPoint : IDisposable, INotifyPropertyChanged
     {
         public event PropertyChangedEventHandler? PropertyChanged;
         protected void OnPropertyChanged([CallerMemberName] string propertyName = null)
@@ -95,6 +95,9 @@ namespace ZendeRix.Models
         }
 
         private double _redeempoint = 0;
+        /// <summary>The points as entered, before RedeemCash checks them against the balance and MinRedeem.</summary>
+        [Newtonsoft.Json.JsonIgnore] public double RedeemPointsInput => _redeempoint;
+
         /// <summary>
         /// Customer redeemble Points value
         /// </summary>

@@ -20,7 +20,7 @@ namespace ZendeRix.Models
         /// <summary>The category path, most general first.</summary>
         public List<string> categoryPath { get; set; } = new();
 
-        /// <summary>Specification lines such as "Net weight: 500 g" or "Dimensions: ...".</summary>
-        public List<string> specs { get; set; } = new();
+        /// <summary>Specification lines, each its label and value(s), e.g. ["Net weight", "500 g"] or ["Dimensions", "..."].</summary>
+        public List<List<string>> specs { get; set; } = new();
     }
 }

@@ -718,8 +718,8 @@ namespace ZendeRix.Models
             [DefaultValue(0d)] public double WalletCredit { get; set; }
             [DefaultValue(0d)] public double TotalDiscount { get; set; }
             [DefaultValue(0d)] public double PackingCharge { get; set; }
-            /// <summary>Additional charge of the order.</summary>
-            [DefaultValue(0d)] public double AC { get; set; }
+            /// <summary>The order is billed at the AC (air-conditioned section) prices; each line then carries its item's AC surcharge.</summary>
+            [DefaultValue(false)] public bool AC { get; set; }
 
             private int _splitCount;
             /// <summary>Counts the orders split off this one and returns the new count (1, 2 ...).</summary>
@@ -785,7 +785,7 @@ namespace ZendeRix.Models
                 BillJson = ""; ConvertFromTable = ""; ConvertFromRefNo = ""; ConvertFromMode = ""; ConvertDeliveryDos = ""; ConvertDeliveryBilling = "";
                 Via = ""; ViaRef = ""; JC = ""; Flr = ""; Prntr = ""; PrintID = 0; TimeZone = ""; GroupCoupons = "";
                 ReturnPurchases = null; History = new List<SalesHistory>(); CancelItems = new List<CancelOrderItem>();
-                WalletCredit = 0; TotalDiscount = 0; PackingCharge = 0; AC = 0; _splitCount = 0;
+                WalletCredit = 0; TotalDiscount = 0; PackingCharge = 0; AC = false; _splitCount = 0;
                 OnPropertyChanged(string.Empty);
             }
 
@@ -1712,6 +1712,62 @@ namespace ZendeRix.Models
             public bool ShowSlot { get { return _showSlot; } set { if (_showSlot == value) { return; } _showSlot = value; OnPropertyChanged(nameof(ShowSlot)); } }
 
 
+            // As a line's booking (moredetails.bookingX) it also holds the booked slots, the
+            // check-ins and check-outs, the members it is for and the booking unit.
+            public List<BookingDetails> slot { get; set; } = new();
+            public List<CheckInCheckOut> chk { get; set; } = new();
+            public BookingMembers members { get; set; } = new();
+            /// <summary>The slots picked on the bill.</summary>
+            public ObservableCollection<SlotDateTimeVisible> SlotStartDate { get; set; } = new();
+            /// <summary>The booking unit's id (PelbevanPref._bookingMain.data).</summary>
+            public int unit { get; set; }
+            private bool _isSlotVisible;
+            [JsonIgnore]
+            public bool IsSlotVisible { get { return _isSlotVisible; } set { if (_isSlotVisible == value) { return; } _isSlotVisible = value; OnPropertyChanged(nameof(IsSlotVisible)); } }
+            private bool _showBookingList;
+            [JsonIgnore]
+            public bool ShowBookingList { get { return _showBookingList; } set { if (_showBookingList == value) { return; } _showBookingList = value; OnPropertyChanged(nameof(ShowBookingList)); } }
+            /// <summary>The days picked in the booking calendar and those of them with a free slot.</summary>
+            [JsonIgnore] public List<DateTime> SelectedDates { get; set; } = new();
+            [JsonIgnore] public List<DateTime> availableDays { get; set; } = new();
+
+            /// <summary>
+            /// Fills <see cref="slot"/> with the booking unit's slots on each picked day (the
+            /// unit's slots of that week day, "sun" .. "sat"), each marked dis when a bill or order
+            /// already books it, and <see cref="availableDays"/> with the picked days that have slots.
+            /// </summary>
+            public async Task SetAvailableSlot()
+            {
+                availableDays.Clear();
+                var found = new List<BookingDetails>();
+                var unitDef = ZendeRix.Models.Sealed.PelbevanPref._bookingMain?.data?.FirstOrDefault(u => u.id == unit);
+                if (unitDef != null)
+                {
+                    foreach (var date in SelectedDates.Select(d => d.Date).Distinct().OrderBy(d => d))
+                    {
+                        string tag = date.DayOfWeek.ToString().Substring(0, 3);
+                        var day = unitDef.days.FirstOrDefault(d => string.Equals(d.day, tag, StringComparison.OrdinalIgnoreCase));
+                        if (day == null || day.slot.Count == 0) continue;
+                        availableDays.Add(date);
+                        foreach (var s in day.slot)
+                        {
+                            DateTime from = date + s.from.TimeOfDay, to = date + s.to.TimeOfDay;
+                            if (to <= from) to = to.AddDays(1);
+                            string startText = from.ToString("yyyy-MM-dd HH:mm:ss");
+                            bool booked = ZendeRixHelper.ToDouble(await PelbeVanDb.MySQLStringAsync(
+                                "SELECT COUNT(*) FROM (SELECT `moredetails` FROM `orders` UNION ALL SELECT `moredetails` FROM `sales_items` WHERE `BillStatus` != 'Disable') b " +
+                                "WHERE JSON_VALID(b.`moredetails`) AND b.`moredetails`->>'$.bookingX.unit' = @unit " +
+                                "AND JSON_SEARCH(b.`moredetails`, 'one', @start, NULL, '$.bookingX.slot[*].start') IS NOT NULL;",
+                                new Dictionary<string, object?> { ["@unit"] = unit.ToString(), ["@start"] = startText }, "")) > 0;
+                            found.Add(new BookingDetails { id = s.id, start = startText, end = to.ToString("yyyy-MM-dd HH:mm:ss"), available = booked ? 0 : 1, dis = booked });
+                        }
+                    }
+                }
+                slot = found;
+                OnPropertyChanged(nameof(slot));
+                OnPropertyChanged(nameof(availableDays));
+            }
+
             public BookingDetails ShallowCopy()
                 {
                 return (BookingDetails)MemberwiseClone();
@@ -1817,6 +1873,11 @@ namespace ZendeRix.Models
             public string remark { get; set; } = "";
             public string user { get; set; } = "";
             public string time { get; set; } = "";
+            /// <summary>The quantities and the user as the cancelled-items report shows them.</summary>
+            [JsonIgnore] public double DisplaySalesCount => qty;
+            [JsonIgnore] public double DisplayCancelledQty => FullCancel && cancelledQty == 0 ? qty : cancelledQty;
+            [JsonIgnore] public double DisplayCurrentQty => FullCancel ? 0 : currentQty;
+            [JsonIgnore] public string DisplayUser => string.IsNullOrEmpty(remark) ? user : user + " (" + remark + ")";
             }
 
         /// <summary>A stock transfer in an item's history: which way it went and at what price.</summary>
@@ -2067,6 +2128,8 @@ namespace ZendeRix.Models
             /// These are plain auto-properties, so assigning them raises no notice.
             /// </summary>
             public string InvoiceNo { get; set; } = "";
+            /// <summary>The table the bill is kept in (sales_items, orders, estimate ...).</summary>
+            public string Table { get; set; } = "";
             public string Customer { get; set; } = "";
             public double Total { get; set; } = 0;
             public string print { get; set; } = "";

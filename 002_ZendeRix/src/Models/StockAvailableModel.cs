@@ -18,7 +18,7 @@ namespace ZendeRix.Models
         public string ConversionLabel { get; init; } = string.Empty;
     }
 
-    public class StockAvailableModel : IDisposable
+    public partial class StockAvailableModel : IDisposable
     {
         [DefaultValue("")] public string CentralSyncId { get; set; } = string.Empty;  //for Central Database sync
         [DefaultValue("")] public string UID { get; set; } = string.Empty;

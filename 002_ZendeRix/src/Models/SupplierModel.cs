@@ -9,13 +9,13 @@ using ZendeRix.Models.Sealed;
 namespace ZendeRix.Models
 {
     /// <summary>Suppliers: the `supplier` rows, their details, and the list the screens share.</summary>
-    public class SupplierModel
+    public partial class SupplierModel
     {
         /// <summary>The suppliers loaded for the session.</summary>
         public static SupplierList_model _SupplierList = new();
 
         /// <summary>A supplier (`supplier` row).</summary>
-        public class Supplier_model : INotifyPropertyChanged, IDisposable
+        public partial class Supplier_model : INotifyPropertyChanged, IDisposable
         {
             public event PropertyChangedEventHandler PropertyChanged;
             private void OnPropertyChanged([CallerMemberName] string propertyName = null)
@@ -112,7 +112,7 @@ namespace ZendeRix.Models
         /// A supplier's further details (the `moredetails` JSON): address parts, country, tags and
         /// contact people. Keys this class does not name are kept as read.
         /// </summary>
-        public class supplier_moredetails
+        public partial class supplier_moredetails
         {
             public string BuildingNo { get; set; } = "";
             public string Street { get; set; } = "";
@@ -199,14 +199,21 @@ namespace ZendeRix.Models
         /// The suppliers in memory. LoadSupplier reads them when the list was never read or the
         /// suppliers changed since (LastUpdated marks a change).
         /// </summary>
-        public class SupplierList_model
+        public class SupplierList_model : CommunityToolkit.Mvvm.ComponentModel.ObservableObject
         {
             private bool _loading;
+            private IEnumerable<Supplier_model>? _vmSupplierList;
+            private bool _isListLoading;
+
+            /// <summary>A load for the supplier screen is running.</summary>
+            public bool isListLoading { get => _isListLoading; set => SetProperty(ref _isListLoading, value); }
 
             public ObservableCollection<Supplier_model> Supplier { get; set; } = new();
             public IEnumerable<Supplier_model> ActiveSupplierList => Supplier.Where(x => !string.Equals(x.status, "Disable", StringComparison.OrdinalIgnoreCase) && !string.Equals(x.status, "Disabled", StringComparison.OrdinalIgnoreCase));
-            /// <summary>The list the supplier screen shows (every supplier).</summary>
-            public IEnumerable<Supplier_model> vmSupplierList => Supplier;
+            /// <summary>The list the supplier screen shows: every supplier until the screen sets a filtered, sorted list.</summary>
+            public IEnumerable<Supplier_model> vmSupplierList { get => _vmSupplierList ?? Supplier; set => SetProperty(ref _vmSupplierList, value); }
+            /// <summary>Every supplier held, disabled ones included (the same collection as Supplier).</summary>
+            public ObservableCollection<Supplier_model> All => Supplier;
             /// <summary>When the list was read; null makes the next LoadSupplier read it again.</summary>
             public DateTime? LastUpdatedTime { get; set; }
 

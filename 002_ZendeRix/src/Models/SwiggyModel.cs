@@ -27,7 +27,7 @@ namespace ZendeRix.Models
         public partial class SwiggyVM : ObservableObject
         {
             [ObservableProperty] private SwiggyResOrdes _orderSummary = new SwiggyResOrdes();
-            [ObservableProperty] private bool _prgrss;
+            [ObservableProperty] public partial bool prgrss { get; set; }
             [ObservableProperty] private bool _passwordGrid;
             [ObservableProperty] private bool _loginSuccess;
             /// <summary>Set by the polling loop after its first good fetch, so a second loop does not start.</summary>

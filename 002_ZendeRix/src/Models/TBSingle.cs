@@ -21,11 +21,18 @@ namespace ZendeRix.Models
             public string MainGroup { get; set; } = "";
             public string MainSubGroup { get; set; } = "";
             public string Costcentre { get; set; } = "";
+            /// <summary>The main group and sub group ids as numbers (0 when not numeric).</summary>
+            [JsonIgnore] public double gid => double.TryParse(MainGroupID, out var g) ? g : 0;
+            [JsonIgnore] public double sid => double.TryParse(SubGroupID, out var g) ? g : 0;
 
             public double opening { get; set; }
             public double Debit { get; set; }
             public double Credit { get; set; }
-            public double Additional { get; set; }
+            /// <summary>The line's narration / remarks.</summary>
+            public string Additional { get; set; } = "";
+
+            /// <summary>The balance after this line in an account statement.</summary>
+            [JsonIgnore] public double RunningBalance { get; set; }
 
             /// <summary>Opening plus debit less credit: what the account stands at (a debit balance is positive).</summary>
             [JsonIgnore] public double balance => opening + Debit - Credit;
@@ -56,6 +63,8 @@ namespace ZendeRix.Models
             public string Ref { get; set; } = "";
             public string Mode { get; set; } = "";
             public string Table { get; set; } = "";
+
+            public TBLinkTo ShallowCopy() => (TBLinkTo)MemberwiseClone();
         }
     }
 }

@@ -10,7 +10,7 @@ namespace ZendeRix.Models
     /// Holds no state of its own. It only groups the screen models as nested types, so they are
     /// named UIModel.dataItem, UIModel.PelbevanItems and so on.
     /// </summary>
-    public class UIModel
+    public partial class UIModel
     {
         /// <summary>
         /// Its properties are plain auto-properties that never call OnPropertyChanged. A binding
@@ -95,7 +95,7 @@ namespace ZendeRix.Models
         /// therefore raises PropertyChanged for all fourteen names in InputChange, and a single
         /// edit refreshes every bound field.
         /// </summary>
-        public class PelbevanItems : INotifyPropertyChanged, IDisposable
+        public partial class PelbevanItems : INotifyPropertyChanged, IDisposable
         {
             public event PropertyChangedEventHandler? PropertyChanged;
             protected void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = null)
@@ -325,7 +325,7 @@ namespace ZendeRix.Models
         /// Every reference-type getter here creates an empty instance on first read. Reading one
         /// never returns null and raises no notification.
         /// </summary>
-        public class AllMainOnlineModel : IDisposable, INotifyPropertyChanged
+        public partial class AllMainOnlineModel : IDisposable, INotifyPropertyChanged
         {
             public event PropertyChangedEventHandler? PropertyChanged;
             protected void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = null)

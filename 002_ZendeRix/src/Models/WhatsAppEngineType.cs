@@ -6,5 +6,7 @@ namespace ZendeRix.Models;
 public enum WhatsAppEngineType
 {
     WhatsAppWeb,
-    Baileys
+    Baileys,
+    /// <summary>The PelbeVan_WA.exe engine shipped with the program.</summary>
+    Bundled
 }

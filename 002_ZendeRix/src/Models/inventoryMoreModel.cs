@@ -3985,7 +3985,7 @@ namespace ZendeRix.Models
                     {
                         var _inv = new VM.Purchase.InventoryVM();
 
-                        await cs.PelbeVanInventoryHelper.PurchaseItemSelect(sender, false, pipelineMode: PurchasePipelineMode.Purchase);
+                        await cs.PelbeVanInventoryHelper.PurchaseItemSelect(sender, false, mode: PurchasePipelineMode.Purchase);
 
                         await cs.PelbeVanInventoryHelper.convertToInventory(sender, _inv, PurchasePipelineMode.Purchase);
 

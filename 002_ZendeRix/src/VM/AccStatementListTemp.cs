@@ -79,9 +79,29 @@ namespace ZendeRix.VM
             }
         }
 
+        private List<AccStatementEntryItem> _entryItemList = new List<AccStatementEntryItem>();
+        /// <summary>The item lines of the group's bill (read for the detailed export).</summary>
+        public List<AccStatementEntryItem> EntryItemList
+        {
+            get => _entryItemList;
+            set
+            {
+                _entryItemList = value ?? new List<AccStatementEntryItem>();
+                OnPropertyChanged();
+                OnPropertyChanged(nameof(HasEntryItems));
+            }
+        }
+
+        public bool HasEntryItems => EntryItemList.Count > 0;
+
+        /// <summary>The bill's item lines were looked up (there may be none).</summary>
+        public bool EntryItemsLoaded { get; set; }
+
         public void Dispose()
         {
             ListData.Clear();
+            EntryItemList = new List<AccStatementEntryItem>();
+            EntryItemsLoaded = false;
             TopModel?.Dispose();
             ShowListMore = false;
         }

@@ -137,6 +137,19 @@ public class AccStatementVM : IDisposable, INotifyPropertyChanged
         }
     }
 
+    private bool _showDetailView;
+    /// <summary>Each statement group shows its lines and the items of its bills (the export follows it).</summary>
+    public bool ShowDetailView
+    {
+        get => _showDetailView;
+        set
+        {
+            if (_showDetailView == value) return;
+            _showDetailView = value;
+            OnPropertyChanged();
+        }
+    }
+
     private string _Costcentre = string.Empty;
     public string Costcentre
     {
@@ -283,6 +296,7 @@ public class AccStatementVM : IDisposable, INotifyPropertyChanged
     private void ReloadView()
     {
         large.ReloadAccStatementView();
+        BuildStatementGroups();
         OnPropertyChanged(nameof(TotalOpening));
         OnPropertyChanged(nameof(TotalDebit));
         OnPropertyChanged(nameof(TotalCredit));
@@ -330,4 +344,93 @@ public class AccStatementVM : IDisposable, INotifyPropertyChanged
     }
 
     #endregion Old VM
+
+    #region Statement groups
+    /// <summary>The statement groups as the screen lists them (one per document and day), for the export.</summary>
+    public IList<AccStatementListTemp> FilteredGroupedAccStatement => groupedAccStatement.ToList();
+
+    /// <summary>
+    /// Fills Data (one row per statement line) and groupedAccStatement (the lines of one document
+    /// on one day together, with the running balance) from the loaded statement.
+    /// </summary>
+    private void BuildStatementGroups()
+    {
+        Data.Clear();
+        groupedAccStatement.Clear();
+        var lines = large.AccStatement;
+        foreach (var g in large.groupedAccStatement.ToList())
+        {
+            var members = string.IsNullOrEmpty(g.GroupingKey)
+                ? new List<LargeQueryModel.TBSingle> { g }
+                : lines.Where(x => x.GroupingKey == g.GroupingKey).ToList();
+            if (members.Count == 0) members.Add(g);
+            // The balance before the group, then each line's own balance after it.
+            double balance = g.RunningBalance - members.Sum(x => x.opening + x.Debit - x.Credit);
+            var rows = new List<AccStatement>();
+            foreach (var l in members)
+            {
+                balance += l.opening + l.Debit - l.Credit;
+                var row = ToStatementRow(l, balance);
+                rows.Add(row);
+                Data.Add(row);
+            }
+            groupedAccStatement.Add(new AccStatementListTemp { ListData = rows });
+        }
+        OnPropertyChanged(nameof(Data));
+        OnPropertyChanged(nameof(groupedAccStatement));
+        OnPropertyChanged(nameof(FilteredGroupedAccStatement));
+    }
+
+    /// <summary>A statement line as the screen shows it; an opening goes to the debit or credit side by its sign.</summary>
+    private static AccStatement ToStatementRow(LargeQueryModel.TBSingle l, double balance) => new()
+    {
+        id = l.LinkTo?.Ref ?? l.refNo,
+        tablename = l.LinkTo?.Table ?? l.table,
+        Date = l._date == default ? "" : l._date.ToString("dd/MM/yyyy"),
+        Reference = l.refNo,
+        AccountName = l.Name,
+        Naration = l.Memo,
+        Details = l.PaymentLabel,
+        Debit = l.Debit + Math.Max(l.opening, 0),
+        Credit = l.Credit + Math.Max(-l.opening, 0),
+        Balance = balance,
+        LinkTo = l.LinkTo
+    };
+
+    private static readonly HashSet<string> SaleLineTables = new(StringComparer.OrdinalIgnoreCase) { "sales_items", "sales", "orders", "estimate" };
+
+    /// <summary>
+    /// Reads the item lines of every listed sale or purchase bill that has none yet, so the
+    /// detailed export can print them under their statement line.
+    /// </summary>
+    public async Task EnsureEntryItemsForExportAsync()
+    {
+        foreach (var group in groupedAccStatement.ToList())
+        {
+            if (group.EntryItemsLoaded) continue;
+            var top = group.TopModel;
+            string table = top?.LinkTo?.Table ?? top?.tablename ?? "";
+            string docNo = top?.LinkTo?.Ref ?? top?.Reference ?? "";
+            group.EntryItemsLoaded = true;
+            if (string.IsNullOrEmpty(docNo)) continue;
+
+            string sql;
+            if (SaleLineTables.Contains(table))
+                sql = $"SELECT `Item` AS 'ItemName', `Qty` AS 'ItemQty', `Price` AS 'Rate', `GTotal` AS 'GTotal' FROM `{table.ToLowerInvariant()}` WHERE `InvoiceNo` = @no ORDER BY `slno`;";
+            else if (string.Equals(table, "inventory", StringComparison.OrdinalIgnoreCase))
+                sql = "SELECT `Itemname` AS 'ItemName', `Qty` AS 'ItemQty', `ItemBuyingPrice` AS 'Rate', `TotalPrice` AS 'GTotal' FROM `inventory` " +
+                      "WHERE (`InvNo` = @no OR CAST(`InvId` AS CHAR) = @no) AND `Ref` != 'Disable' ORDER BY `slno`;";
+            else continue;
+
+            var items = await PelbeVanDb.MySQLSelectTAsync(sql, r => new AccStatementEntryItem
+            {
+                ItemName = PelbeVanDb.SafeStr(r, "ItemName"),
+                ItemQty = ZendeRixHelper.ToDouble(r["ItemQty"]),
+                Rate = ZendeRixHelper.ToDouble(r["Rate"]),
+                GTotal = ZendeRixHelper.ToDouble(r["GTotal"])
+            }, parameters: new Dictionary<string, object?> { ["@no"] = docNo });
+            group.EntryItemList = items ?? new List<AccStatementEntryItem>();
+        }
+    }
+    #endregion Statement groups
 }

@@ -214,6 +214,103 @@ public class BulkItemEditVM : INotifyPropertyChanged
         MessageBox2.GetService().ShowMD("All Edited Items are Updated", "", MessageBoxButton.OK, MessageBoxImage.None, false);
     }
 
+    private bool _isBulkCascadeEnabled;
+    /// <summary>
+    /// When on, a quantity-in, supplier, category, main, sub or VAT change made on one row is
+    /// offered for every selected row (after the user confirms).
+    /// </summary>
+    [JsonIgnore]
+    public bool IsBulkCascadeEnabled
+    {
+        get => _isBulkCascadeEnabled;
+        set
+        {
+            if (_isBulkCascadeEnabled == value) return;
+            _isBulkCascadeEnabled = value;
+            OnPropertyChanged(nameof(IsBulkCascadeEnabled));
+        }
+    }
+
+    public bool TryConfirmAndCascadeQuantityIn(ItemsMasterVM source, string oldValue, string value)
+        => TryConfirmAndCascade(source, BulkCascadeField.QuantityIn, oldValue, value, row => row.ApplyBulkQuantityInCascade(value));
+
+    public bool TryConfirmAndCascadeSupplier(ItemsMasterVM source, string oldValue, SupplierModel.Supplier_model value)
+        => TryConfirmAndCascade(source, BulkCascadeField.Supplier, oldValue, value?.Supplier, row => row.ApplyBulkSupplierCascade(value));
+
+    public bool TryConfirmAndCascadeCategory(ItemsMasterVM source, string oldValue, DepartmentModelSingle value)
+        => TryConfirmAndCascade(source, BulkCascadeField.Category, oldValue, value?.Category, row => row.ApplyBulkCategoryCascade(value));
+
+    public bool TryConfirmAndCascadeMainCategory(ItemsMasterVM source, string oldValue, CategorySingleModel value)
+        => TryConfirmAndCascade(source, BulkCascadeField.MainCategory, oldValue, value?.Main, row =>
+        {
+            // A main category belongs to one department: it is given only to rows of that department.
+            if (value == null || string.Equals(row.ItemTemp.Category, value.Category, StringComparison.OrdinalIgnoreCase))
+                row.ApplyBulkMainCascade(value);
+        });
+
+    public bool TryConfirmAndCascadeSubCategory(ItemsMasterVM source, string oldValue, SubCategorySingleModel value)
+        => TryConfirmAndCascade(source, BulkCascadeField.SubCategory, oldValue, value?.Sub, row =>
+        {
+            if (value == null || (string.Equals(row.ItemTemp.Category, value.Category, StringComparison.OrdinalIgnoreCase)
+                && string.Equals(row.ItemTemp.main, value.Main, StringComparison.OrdinalIgnoreCase)))
+                row.ApplyBulkSubCascade(value);
+        });
+
+    public bool TryConfirmAndCascadeVat(ItemsMasterVM source, double oldValue, double value)
+        => TryConfirmAndCascade(source, BulkCascadeField.Vat, oldValue.ToString(), value.ToString(), row => row.ApplyBulkVatCascade(value));
+
+    /// <summary>
+    /// The rows a change on the source row is offered to: the source row and the other selected
+    /// rows of the list (neither the new-entry row nor newly added items).
+    /// </summary>
+    private List<ItemsMasterVM> CascadeTargets(ItemsMasterVM source)
+    {
+        var rows = TempItemList
+            .Where(r => r != source && r.IsBulkChangeItem && !r.IsNewBulkEntryRow && !r.IsNewlyAddedItem && r.ItemTemp?.isSelected == true)
+            .ToList();
+        rows.Insert(0, source);
+        return rows;
+    }
+
+    /// <summary>
+    /// With no other row selected the change is applied to the source row at once (true). With
+    /// other rows selected it returns false (the source row shows its old value again) and asks:
+    /// Yes applies the value to every selected row, No to the source row only, Cancel to none.
+    /// </summary>
+    private bool TryConfirmAndCascade(ItemsMasterVM source, BulkCascadeField field, string oldValue, string newValue, Action<ItemsMasterVM> apply)
+    {
+        var rows = CascadeTargets(source);
+        if (rows.Count == 1)
+        {
+            ApplyCascade(rows, apply);
+            return true;
+        }
+        _ = ConfirmCascadeAsync(rows, field, oldValue, newValue, apply);
+        return false;
+    }
+
+    private async Task ConfirmCascadeAsync(List<ItemsMasterVM> rows, BulkCascadeField field, string oldValue, string newValue, Action<ItemsMasterVM> apply)
+    {
+        var answer = await MessageBox2.GetService().ShowMD(
+            $"Change {field} from \"{oldValue}\" to \"{newValue}\" on all {rows.Count} selected items?\nYes: all selected items, No: this item only.",
+            "Bulk edit", MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
+        if (answer == MessageBoxResult.Yes)
+            ApplyCascade(rows, apply);
+        else if (answer == MessageBoxResult.No)
+            ApplyCascade(rows.Take(1), apply);
+    }
+
+    /// <summary>Applies the value on each row with the row's own cascade held off.</summary>
+    private static void ApplyCascade(IEnumerable<ItemsMasterVM> rows, Action<ItemsMasterVM> apply)
+    {
+        foreach (var row in rows)
+        {
+            row.BeginBulkCascade();
+            try { apply(row); }
+            finally { row.EndBulkCascade(); }
+        }
+    }
+
     public ItemSettings ItemSet
     {
         get => _ItemSettings;

@@ -1248,7 +1248,7 @@ AND `Mode` = 'Purchase' {billSearch} AND `Ref` != 'Disable'{PelbeVanBranchScope.
                         BillNo         = (r["BillNo"] is DBNull)? "" : r["BillNo"].ToString() ?? "",
                         Date           = (r["Date"] is DBNull)? "" : r["Date"].ToString() ?? ""
                     },
-                    PurchaseInvId = billInvId,
+                    PurchaseInvId = billInvId > 0 ? billInvId.ToString() : "",
                     BatchId       =(r["BatchId"] is DBNull)? "" : r["BatchId"].ToString() ?? ""
                 }, billInvId);
             }))
@@ -1401,8 +1401,8 @@ AND `Mode` = 'Purchase' {billSearch} AND `Ref` != 'Disable'{PelbeVanBranchScope.
         {
             if (string.IsNullOrEmpty(variantInvKey)) return false;
             if (string.Equals(variantInvKey, line.purchaseDetails?.InvNo, StringComparison.OrdinalIgnoreCase)) return true;
-            if (line.PurchaseInvId > 0)
-                return string.Equals(variantInvKey, line.PurchaseInvId.ToString(), StringComparison.OrdinalIgnoreCase);
+            if (!string.IsNullOrEmpty(line.PurchaseInvId))
+                return string.Equals(variantInvKey, line.PurchaseInvId, StringComparison.OrdinalIgnoreCase);
             return false;
         }
 
@@ -1620,7 +1620,7 @@ AND `Mode` = 'Purchase' {billSearch} AND `Ref` != 'Disable'{PelbeVanBranchScope.
             var next = _filterListNameSearch.Where(x => (x.Name.ToUpper().Contains(SearKeyValue.ToUpper()) || x.UID.ToUpper() == SearKeyValue || x.ItemSearchCaps.Contains(SearKeyValue.ToUpper())) && !x.Name.ToUpper().StartsWith(SearKeyValue.ToUpper())).OrderBy(x => x.Name).AsQueryable();
 
             // This is a deferred query, so it is evaluated again on each enumeration.
-            ListNameSearch = init.Concat(next).Where(x => !x.IsChild && !x.porc.IsServiceType() && x.porc != ItemsType.Subscription && x.porc != ItemsType.Rental && x.porc != ItemsType.package);
+            ListNameSearch = init.Concat(next).Where(x => !x.IsChild && !ItemsTypeHelper.IsServiceType(x.porc) && x.porc != ItemsType.Subscription && x.porc != ItemsType.Rental && x.porc != ItemsType.package);
             var hasResults = ListNameSearch != null && ListNameSearch.Any();
 
             // Always update ListBox content
@@ -1772,7 +1772,7 @@ AND `Mode` = 'Purchase' {billSearch} AND `Ref` != 'Disable'{PelbeVanBranchScope.
             // touches balances, logs, e-invoice or printing.
             if (await PelbeVanDb.MySQLWorkAsync(_sql))
             {
-                MessageBox2.GetService().ShowS("Purchase return Successfully", "", MessageType.Success);
+                MessageBox2.GetService().ShowS("Purchase return Successfully", "");
                 ReloadStockAvailable();
                 var newPurchaseReturnTrx = await PelbeVanAccountBalanceHelper.FetchPurchaseAcctransactionLinesAsync(invNo, true);
                 await PelbeVanAccountBalanceHelper.ApplyAcctransactionLineMetaDeltasAsync(oldPurchaseReturnTrx, -1);

@@ -271,7 +271,7 @@ namespace ZendeRix.VM
 
                     // The income table is built from this single copied row. The other sections
                     // are passed as empty tables.
-                    var Income = salesVatTotals.ToDataTablex1();
+                    var Income = ZendeRixHelper.ToDataTablex1(salesVatTotals);
 
                     var Expence = new DataTable();
                     var ExpenseTotal = new DataTable();
@@ -279,7 +279,7 @@ namespace ZendeRix.VM
                     var _cash = new DataTable();
 
                     List<DataTable> UserTransactionBrkDown = new List<DataTable>();
-                    await PrintBulid2.GetService().PrintDayClose("VatPreview", SettingsModel._PelbevanSet.BillPrinter1, Income, Expence, ExpenseTotal, _cash, UserTransactionBrkDown, false);
+                    await PrintBulid.PrintDayClose("VatPreview", SettingsModel._PelbevanSet.BillPrinter1, Income, Expence, ExpenseTotal, _cash, UserTransactionBrkDown, false);
                 });
             }
         }
@@ -935,6 +935,22 @@ namespace ZendeRix.VM
                 return Math.Round(this.SalesTaxReportMainList.Sum((SalesTaxListModel row) => Convert.ToDouble(row.TotalGST)), PelbevanPref._runtime._CurrencyList.CurrencyDecimal);
             }
         }
+        public double TotalCess
+        {
+            get
+            {
+                if (SalesTaxReportMainList == null)
+                    return 0.0;
+                return Math.Round(this.SalesTaxReportMainList.Sum((SalesTaxListModel row) => Convert.ToDouble(row.Cess)), PelbevanPref._runtime._CurrencyList.CurrencyDecimal);
+            }
+        }
+
+        /// <summary>The tax with the cess (the VAT-mode "Total Tax" footer).</summary>
+        public double TotalSumTax => Math.Round(TotalGST + TotalCess, PelbevanPref._runtime._CurrencyList.CurrencyDecimal);
+
+        /// <summary>The customer's tax number column heading: "VAT No" in VAT mode, else "GSTIN".</summary>
+        public string TaxRegistrationNumberLabel => searchmodel != null && searchmodel.VatCheck ? "VAT No" : "GSTIN";
+
         public double VatTotalGST
         {
             get
@@ -1179,72 +1195,40 @@ namespace ZendeRix.VM
             // The discount is added back when present, so taxable 90 with discount 10 gives 100.
             SalesVat.Taxable_purchase = Math.Round(VM.PurchaseReportList.Where(x => !string.IsNullOrEmpty(x.InvId) && !string.IsNullOrEmpty(x.InvNo) && x.Type.ToLower() != "return" && (bool)x.IsTaxPurchase).Sum(delegate (PurchaseTaxReportSingle x)
             {
-                if (!x.Taxable.HasValue)
-                {
-                    return 0.0;
-                }
-                return ((!x.DiscountAmount.HasValue || !(bool)x.IsTaxPurchase) ? x.Taxable.Value : (x.Taxable.Value + x.DiscountAmount.Value));
+                return ((!x.DiscountAmount.HasValue || !(bool)x.IsTaxPurchase) ? x.Taxable : (x.Taxable + x.DiscountAmount.Value));
             }), PelbevanPref._runtime._CurrencyList.CurrencyDecimal);
             SalesVat.ReturnTaxable_purchase = Math.Round(VM.PurchaseReportList.Where(x => !string.IsNullOrEmpty(x.InvId) && !string.IsNullOrEmpty(x.InvNo) && x.Type.ToLower() == "return" && (bool)x.IsTaxPurchase).Sum(delegate (PurchaseTaxReportSingle x)
             {
-                if (!x.Taxable.HasValue)
-                {
-                    return 0.0;
-                }
-                return x.Taxable.Value;
+                return x.Taxable;
             }), PelbevanPref._runtime._CurrencyList.CurrencyDecimal);
             SalesVat.Sum_Gst_purchase = Math.Round(VM.PurchaseReportList.Where(x => !string.IsNullOrEmpty(x.InvId) && !string.IsNullOrEmpty(x.InvNo) && x.Type.ToLower() != "return" && (bool)x.IsTaxPurchase).Sum(delegate (PurchaseTaxReportSingle x)
             {
-                if (!x.TotalGST.HasValue)
-                {
-                    return 0.0;
-                }
-                return x.TotalGST.Value;
+                return x.TotalGST;
             }), PelbevanPref._runtime._CurrencyList.CurrencyDecimal);
             SalesVat.ReturnSum_Gst_purchase = Math.Round(VM.PurchaseReportList.Where(x => !string.IsNullOrEmpty(x.InvId) && !string.IsNullOrEmpty(x.InvNo) && x.Type.ToLower() == "return" && (bool)x.IsTaxPurchase).Sum(delegate (PurchaseTaxReportSingle x)
             {
-                if (!x.TotalGST.HasValue)
-                {
-                    return 0.0;
-                }
-                return x.TotalGST.Value;
+                return x.TotalGST;
             }), PelbevanPref._runtime._CurrencyList.CurrencyDecimal);
             // Unlike Taxable_purchase above, this sums Taxable without adding the discount back.
             SalesVat.Sum_Subtotal_purchase = Math.Round(VM.PurchaseReportList.Where(x => !string.IsNullOrEmpty(x.InvId) && !string.IsNullOrEmpty(x.InvNo) && x.Type.ToLower() != "return" && (bool)x.IsTaxPurchase).Sum(delegate (PurchaseTaxReportSingle x)
             {
-                if (!x.Taxable.HasValue)
-                {
-                    return 0.0;
-                }
-                return x.Taxable.Value;
+                return x.Taxable;
             }), PelbevanPref._runtime._CurrencyList.CurrencyDecimal);
 
             // Unlike the other purchase sums, this one takes every row whose type is "return",
             // with no checks on InvId, InvNo or IsTaxPurchase.
             SalesVat.ReturnSum_Subtotal_purchase = Math.Round(VM.PurchaseReportList.Where(x => x.Type.ToLower() == "return").Sum(delegate (PurchaseTaxReportSingle x)
             {
-                if (!x.Taxable.HasValue)
-                {
-                    return 0.0;
-                }
-                return x.Taxable.Value;
+                return x.Taxable;
             }), PelbevanPref._runtime._CurrencyList.CurrencyDecimal);
 
             SalesVat.Sum_Gtotal_purchase = Math.Round(VM.PurchaseReportList.Where(x => !string.IsNullOrEmpty(x.InvId) && !string.IsNullOrEmpty(x.InvNo) && x.Type.ToLower() != "return" && (bool)x.IsTaxPurchase).Sum(delegate (PurchaseTaxReportSingle x)
             {
-                if (!x.TotalWithFreight.HasValue)
-                {
-                    return 0.0;
-                }
-                return x.TotalWithFreight.Value;
+                return x.TotalWithFreight;
             }), PelbevanPref._runtime._CurrencyList.CurrencyDecimal);
             SalesVat.ReturnSum_Gtotal_purchase = Math.Round(VM.PurchaseReportList.Where(x => !string.IsNullOrEmpty(x.InvId) && !string.IsNullOrEmpty(x.InvNo) && x.Type.ToLower() == "return" && (bool)x.IsTaxPurchase).Sum(delegate (PurchaseTaxReportSingle x)
             {
-                if (!x.TotalWithFreight.HasValue)
-                {
-                    return 0.0;
-                }
-                return x.TotalWithFreight.Value;
+                return x.TotalWithFreight;
             }), PelbevanPref._runtime._CurrencyList.CurrencyDecimal);
             // Only expenses whose payee name contains "input vat", in any letter case, count here.
             // The dates are written without time, so the range covers whole days.

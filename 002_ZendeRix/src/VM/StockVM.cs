@@ -13,7 +13,7 @@ namespace ZendeRix.VM
             // query against the shared static model.
             if (IsStockLoading) { return; }
             IsStockLoading = true;
-            await _largeQuery.LoadCurrentStock(null, null, null, true, null);
+            await _largeQuery.LoadCurrentStock(null, null, null);
             IsStockLoading = false;
         }
     }

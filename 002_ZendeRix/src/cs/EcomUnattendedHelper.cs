@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using ZendeRix.Constants;
 using static ZendeRix.Models.SwiggyModel;
 using static ZendeRix.Models.Zomato;
+using static ZendeRix.Models.SettingsModel;
 using Newtonsoft.Json.Linq;
 using System.Data;
 

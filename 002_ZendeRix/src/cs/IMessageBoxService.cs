@@ -33,8 +33,8 @@ namespace ZendeRix.cs
         void EInvoiceNotify(object c);
 
         /// <summary>A yes/no (or other buttons) question.</summary>
-        Task<MessageBoxResult> ShowQuestion(string msg, string Head = "", MessageBoxButton buttons = MessageBoxButton.YesNo)
-            => ShowMD(msg, Head, buttons, MessageBoxImage.Question);
+        Task<MessageBoxResult> ShowQuestion(string msg, string Head = "", MessageBoxButton buttons = MessageBoxButton.YesNo, MessageBoxImage icon = MessageBoxImage.Question)
+            => ShowMD(msg, Head, buttons, icon);
 
         void Success(string msg) => ShowS(msg);
 
@@ -44,5 +44,10 @@ namespace ZendeRix.cs
         void AlertZomato() => Alert("New Zomato order", "Zomato", MessageType.Notification);
 
         void AlertSwiggy() => Alert("New Swiggy order", "Swiggy", MessageType.Notification);
+
+        /// <summary>Tells about a Galnorio order: a new one, or (isNew false) one reopened from the unattended list.</summary>
+        void GalnorioOrderNotify(ZendeRix.Models.GalnorioSyncEvent evt, ZendeRix.Models.GalnorioOrderPayload order, bool isNew = true)
+            => Alert((isNew ? "New Galnorio order " : "Galnorio order ") + (order?.OrderNumber ?? "") +
+                     (string.IsNullOrWhiteSpace(order?.CustomerName) ? "" : " · " + order.CustomerName), "Galnorio", MessageType.Notification);
     }
 }

@@ -1,4 +1,5 @@
 using ZendeRix.Models;
+using ZendeRix.VM;
 using ZendeRix.VM.Finance;
 
 namespace ZendeRix.cs

@@ -76,8 +76,6 @@ namespace ZendeRix.cs
         Task GenerateSalarySlipPdfsAsync(PayRollMoredetails md, string outputFolder);
 
         void OpenPrinterConfigWindow();
-    
-    void OpenCustomerAdd(string custId = "", string prefill = "");
 
 }
 }

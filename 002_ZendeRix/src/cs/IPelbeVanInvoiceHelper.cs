@@ -97,5 +97,14 @@ namespace ZendeRix.cs
         /// Likewise takes no argument, so it is not tied to the invoice passed to ShowPosPayDialog.
         /// </summary>
         void ClosePosPayDialog();
+        /// <summary>
+        /// Shows the sales window with this bill: an open sales window takes it, else a new one
+        /// opens on it.
+        /// </summary>
+        void ShowSalesWindow(InvoiceMainDatas invoiceDtx);
+        /// <summary>Shows a sales window of this kind with a new bill.</summary>
+        void ShowSalesWindow(SalesWindowType windowType);
+        /// <summary>Shows the part of the sales window that the bill's screen (TabX) uses and hides the others.</summary>
+        void tabhide(InvoiceMainDatas invoiceDtx);
     }
 }

@@ -55,7 +55,7 @@ namespace ZendeRix.cs
         #endregion
 
         #region ========== INVOICE SELECT ==========
-        void LoadInvoiceSelect(CreditInvoicesList CreditInvoice);
+        void LoadInvoiceSelect(CreditInvModel CreditInvoice);
         #endregion
 
         #region ========== STOCK / LOCATION ==========

@@ -42,6 +42,8 @@ namespace ZendeRix.cs
         public bool HidePricesOnPrint { get; set; }
         /// <summary>Terms printed at the foot of the order.</summary>
         public string Terms { get; set; } = "";
+        /// <summary>A delivery order marked Delivered must name who received the goods.</summary>
+        public bool RequireReceiverOnDelivered { get; set; }
     }
 
     /// <summary>
@@ -114,6 +116,9 @@ namespace ZendeRix.cs
         public double PendingQty => Math.Max(0, Math.Round(InvoicedQty - DeliveredQty, 4));
         public double ToBillQty => Math.Round(Lines.Sum(l => l.ToBillQty), 4);
         public double PercentDelivered => InvoicedQty <= 0 ? 0 : Math.Min(100, DeliveredQty * 100 / InvoicedQty);
+        /// <summary>"Delivered" when nothing is pending, "Not Delivered" when nothing was
+        /// delivered yet, otherwise "Partially Delivered" (the states the worklist filters on).</summary>
+        public string State => PendingQty <= 0 ? "Delivered" : DeliveredQty <= 0 ? "Not Delivered" : "Partially Delivered";
     }
 
     /// <summary>One line of a delivery order.</summary>

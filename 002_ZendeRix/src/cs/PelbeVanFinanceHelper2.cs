@@ -360,7 +360,7 @@ namespace ZendeRix.cs
 
             // Only the first report group is returned, as its expense rows and its totals. Null
             // also means the id matched no active expense.
-            return (first.expenceList.ToDataTablex(), first.TotalCalc.ToDataTablex1());
+            return (first.expenceList.ToDataTablex(), ZendeRixHelper.ToDataTablex1(first.TotalCalc));
         }
         public static async Task LoadExpenceReport(ExpenceReportMain mainModel)
         {

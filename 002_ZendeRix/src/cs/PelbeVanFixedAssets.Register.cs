@@ -210,7 +210,7 @@ namespace ZendeRix.cs
         public static async Task<List<StockItem>> StockItemsAsync(string search, DateTime at, int limit = 50, string cs = "") {
             // Positions are asked for as at the start of the next day, so the whole of the chosen
             // date is taken in.
-            var positions = await new LargeQueryModel().StockPositionsAtAsync(at.Date.AddDays(1));
+            Dictionary<string, (double Qty, double AvgCost)> positions = await new LargeQueryModel().StockPositionsAtAsync(at.Date.AddDays(1));
             // % and _ are escaped so that LIKE matches the search text literally.
             var s = PelbeVanDb.MEs((search ?? "").Trim()).Replace("%", "\\%").Replace("_", "\\_");
             // The name matches anywhere; UID and code match only from the start.
@@ -271,7 +271,7 @@ namespace ZendeRix.cs
             if (items.Count == 0) throw new ArgumentException("Choose the items taken from stock.");
             if (items.Any(i => i.Qty <= 0 || string.IsNullOrWhiteSpace(i.Uid)))
                 throw new ArgumentException("Each item needs a quantity more than zero.");
-            var positions = await new LargeQueryModel().StockPositionsAtAsync(on.Date.AddDays(1));
+            Dictionary<string, (double Qty, double AvgCost)> positions = await new LargeQueryModel().StockPositionsAtAsync(on.Date.AddDays(1));
             // Lines for the same item are checked together. For example, 3 and 2 of an item with 4
             // in stock is refused, though each line alone would pass.
             foreach (var g in items.GroupBy(i => i.Uid))

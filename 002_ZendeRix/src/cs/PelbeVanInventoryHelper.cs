@@ -4132,5 +4132,56 @@ await _inventoryData.OnItemSelected(noVariants, true);
                 return inventorySingle;
             }
         }
+        /// <summary>
+        /// The purchase order report: every live order (lpo) dated in the search period, one row
+        /// per order with its lines, oldest first.
+        /// </summary>
+        public static Task LoadLpoReport(InventoryListModel _inventoryList)
+            => LoadPipelineReport(_inventoryList, "lpo", PurchasePipelineMode.PurchaseOrder);
+
+        /// <summary>
+        /// The goods receipt report: every live goods receipt note dated in the search period, one
+        /// row per note with its lines, oldest first.
+        /// </summary>
+        public static Task GoodsReceiptReport(InventoryListModel _inventoryList)
+            => LoadPipelineReport(_inventoryList, "goodsreceipt", PurchasePipelineMode.GoodsReceipt);
+
+        private static async Task LoadPipelineReport(InventoryListModel _inventoryList, string table, PurchasePipelineMode mode)
+        {
+            if (_inventoryList == null) return;
+            try
+            {
+                _inventoryList.Dispose();
+                var search = _inventoryList.PurchaseSear;
+                DateTime from = search.DateFrom.Date, to = search.DateTo.Date;
+                if (to < from) (from, to) = (to, from);
+                var prm = new Dictionary<string, object?>
+                {
+                    ["@from"] = from.ToString("yyyy-MM-dd"),
+                    ["@to"] = to.ToString("yyyy-MM-dd"),
+                };
+                // A document is left out once every line of it is disabled.
+                string sql = $"SELECT `InvNo`, MAX(`Date`) AS `Date` FROM `{table}` " +
+                             "WHERE DATE(`Date`) BETWEEN @from AND @to " +
+                             "AND COALESCE(CASE WHEN JSON_VALID(`moredetails`) THEN `moredetails`->>'$.Status' ELSE NULL END,'') != 'Disabled'" +
+                             PelbeVanBranchScope.And("`outlet_id`") +
+                             " GROUP BY `InvNo` ORDER BY MAX(`Date`), `InvNo`;";
+                var docs = await PelbeVanDb.MySQLSelectTAsync(sql,
+                    r => (no: PelbeVanDb.SafeStr(r, "InvNo"), date: r.IsDBNull(r.GetOrdinal("Date")) ? DateTime.MinValue : r.GetDateTime("Date")),
+                    "", prm);
+                foreach (var (no, date) in docs)
+                {
+                    if (string.IsNullOrEmpty(no)) continue;
+                    var list = new InvetoryList { InvNo = no, Date = date, Table = table, Data = new ObservableCollection<InvetoryItem>() };
+                    await PurchaseItemSelect(list, false, table, mode);
+                    list.SerialNo = (_inventoryList.invetorylists?.Count ?? 0) + 1;
+                    _inventoryList.AddInventoryList(list);
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox2.GetService().ShowE(ex.Message, "", 2);
+            }
+        }
 }
 }

@@ -1051,7 +1051,7 @@ namespace ZendeRix.cs
                     // Printing happens only after a successful write.
                     if (printInv)
                     {
-                        await PrintBulid.PrintCoreBill(SettingsModel._PelbevanSet.form, SettingsModel._PelbevanSet.BillPrinter1, _InvoiceDtx.Table, _InvoiceDtx.InvoiceNo, editMode: _InvoiceDtx.editing);
+                        await PrintBulid.PrintCoreBill(SettingsModel._PelbevanSet.form, SettingsModel._PelbevanSet.BillPrinter1, _InvoiceDtx.Table, _InvoiceDtx.InvoiceNo, false, _InvoiceDtx.editing);
                     }
 
                     if (printKOT)
@@ -1059,8 +1059,8 @@ namespace ZendeRix.cs
                         // The KOT is printed only when desktop KOT printing is turned on.
                         if (SettingsModel._PelbevanSet.KotPrintOnDesktop)
                         {
-                            await PrintBulid.PrintCoreKot("Order", getPosOrderTypePrinter(_InvoiceDtx), _InvoiceDtx.Table,
-                                _InvoiceDtx.InvoiceNo, false, _InvoiceDtx);
+                            await PrintBulid.PrintCoreKot("Order", getPosOrderTypePrinter(_InvoiceDtx), table: _InvoiceDtx.Table,
+                                invoiceno: _InvoiceDtx.InvoiceNo, false, _InvoiceDtx);
                         }
 
                     }
@@ -3536,7 +3536,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
             invoice.InvoiceDtx1.InvoiceNo = invoice.InvoiceNo;
             invoice.InvoiceDtx1.BillMode = invoice.BillMode;
             invoice.InvoiceDtx1.Table = invoice.Table;
-            await invoice.InvoiceDtx1.LoadInvoice(id: "", IsCredit: false, ExAPI: false, createinv: false);
+            await invoice.InvoiceDtx1.LoadInvoice("", false, false, false);
 
             // Checkout entries carry no SlotId, unlike check-in entries.
             _item.moreDetails.bookingX.chk.Add(new CheckInCheckOut { cout = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"), rfid = PelbevanPref._runtime.bookingWelcomeVM.RFID, id = invoice.InvoiceDtx1.Customerx.cosid });
@@ -3565,6 +3565,8 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
 
         string docNo = "COALESCE(NULLIF(TRIM(j.`moredetails`->>'$.invNo'),''), j.`moredetails`->>'$.jobNo', '')";
         string types = string.Join(" OR ", new[] { "sales_items", "orders", "estimate" }.Select(t => $"j.`moredetails`->>'$.id' LIKE '$.{t}%'"));
+        // The bill total of the card's document in one of its tables.
+        string Gv(string t) => $"(SELECT SUM(g.`GTotal`) FROM `{t}` g WHERE g.`InvoiceNo` = {docNo})";
 
         string safeFrom = MySqlHelper.EscapeString(dateFrom ?? "");
         string safeTo = MySqlHelper.EscapeString(dateTo ?? "");
@@ -4877,7 +4879,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
             && !_InvoiceDtx._InvoiceData.moreDetails.foc
             && !userSetZeroPrice)
         {
-            var item = ItemsModel._itemList.ItemList.FirstOrDefault(x => x.uid == _InvoiceDtx._InvoiceData.uid);
+            var item = ItemsModel._itemList.ItemList.FirstOrDefault(x => x.UID == _InvoiceDtx._InvoiceData.uid);
             if (item != null && item.SellingPrice != 0)
             {
                 _InvoiceDtx._InvoiceData.price = item.SellingPrice;
@@ -5764,7 +5766,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                 if (_InvoiceDtx._InvoiceData.moreDetails.HasBatch)
                 {
                     _InvoiceDtx._InvoiceData.item_More.BatchList.Clear();
-                    var batchItems = ItemsModel._itemList.ItemSearchList.Where(x => x.ItemUid == u);
+                    var batchItems = ItemsModel._itemList.ItemSearchList.Where(x => x.UID == u);
                     foreach (var batchItem in batchItems)
                     {
                         if (batchItem.Batch != null && !string.IsNullOrEmpty(batchItem.Batch.BatchNo))
@@ -5944,11 +5946,11 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                     {
                         string lineLoc = PelbeVanItemHelper.NormalizeStockLocationId(filterLoc);
                         var branchScope = _stocks
-                            .Where(x => x.mseq == SettingsModel.order_id && x.VariantCode == _InvoiceDtx._InvoiceData.moreDetails.VCode)
+                            .Where(x => x.mseq == SettingsModel.order_id && x.VCode == _InvoiceDtx._InvoiceData.moreDetails.VCode)
                             .ToList();
                         if (!branchScope.Any())
                         {
-                            branchScope = _stocks.Where(x => x.VariantCode == _InvoiceDtx._InvoiceData.moreDetails.VCode).ToList();
+                            branchScope = _stocks.Where(x => x.VCode == _InvoiceDtx._InvoiceData.moreDetails.VCode).ToList();
                         }
                         if (branchScope.Any() &&
                             !branchScope.Any(x => string.Equals(PelbeVanItemHelper.NormalizeStockLocationId(x.Loc_id), lineLoc, StringComparison.OrdinalIgnoreCase)))
@@ -6000,7 +6002,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
         !_InvoiceDtx._InvoiceData.moreDetails.foc)
     {
         var cachedItem = ItemsModel._itemList.ItemList
-            .FirstOrDefault(x => x.UId == _InvoiceDtx._InvoiceData.uid);
+            .FirstOrDefault(x => x.UID == _InvoiceDtx._InvoiceData.uid);
 
         // A cached selling price of zero counts as no price and falls through to the fetch below.
         if (cachedItem != null && cachedItem.SellingPrice != 0)
@@ -6571,7 +6573,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                         _InvoiceDtx._InvoiceData.Dispose1();
                         // A template item is added only when the master list has the same Id and
                         // BatchCode. Unmatched items are skipped without notice.
-                        var _mstitm = ItemsModel._itemList.ItemList.FirstOrDefault(x => x.Id == item.Id && x.BatchCode == item.itemmore.BatchCode);
+                        var _mstitm = ItemsModel._itemList.ItemList.FirstOrDefault(x => x.UID == item.UID && (x.moredetails?.Batch?.BatchNo ?? "") == (item.itemmore.BatchCode ?? ""));
                         if (_mstitm != null)
                         {
                             await ItemsMainToInvoiceData(_InvoiceDtx, false, _mstitm);
@@ -7990,7 +7992,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                                     await PrintBulid.PrintCoreBill("Order", t, _InvoiceDtx.Table, _InvoiceDtx.InvoiceNo, false, _InvoiceDtx.editing);
                             }
 
-                            await PrintBulid.PrintCoreKot("Order", "", _InvoiceDtx.Table, _InvoiceDtx.InvoiceNo, false, _InvoiceDtx);
+                            await PrintBulid.PrintCoreKot("Order", "", table: _InvoiceDtx.Table, invoiceno: _InvoiceDtx.InvoiceNo, false, _InvoiceDtx);
                         }
 
                         if (_InvoiceDtx.BillMode == BillMode.PayLater && !_InvoiceDtx.RunningOrder)
@@ -8134,11 +8136,11 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
 
                         // Apply Item Specifics
                         if (!string.IsNullOrEmpty(_InvoiceDtx._InvoiceData.uid) &&
-                            ItemsModel._itemList.ItemList.Any(px => px.uid == _InvoiceDtx._InvoiceData.uid))
+                            ItemsModel._itemList.ItemList.Any(px => px.UID == _InvoiceDtx._InvoiceData.uid))
                         {
                             // The line still being entered also gets the customer's group
                             // discount.
-                            var item = ItemsModel._itemList.ItemList.First(px => px.uid == _InvoiceDtx._InvoiceData.uid);
+                            var item = ItemsModel._itemList.ItemList.First(px => px.UID == _InvoiceDtx._InvoiceData.uid);
                             FindItemDiscount(_InvoiceDtx._InvoiceData, item, _InvoiceDtx.Customerx.group);
                         }
                         _InvoiceDtx.ItemSearchVM.NotifyFinancialPropertiesChanged();
@@ -8159,5 +8161,896 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                 }
             }
         }
+        #region Orders, tables and unpaid bills (members the bill screens call)
+
+        /// <summary>
+        /// A line read back from a saved bill: whether it is a child item and its price tiers are
+        /// not saved with the line, so they come from the item as it stands in the item list.
+        /// </summary>
+        public static void RestoreSavedLineChildAndPrice(InvoiceData line)
+        {
+            if (line == null || string.IsNullOrEmpty(line.uid)) return;
+            var item = ItemsModel._itemList?.ItemList?.FirstOrDefault(x => x.UID == line.uid);
+            if (item == null) return;
+            line.child = item.moredetails?.isChild ?? false;
+            line.childID = item.moredetails?.ChildID ?? "";
+            line.Sprice0 = item.SellingPrice;
+            line.Sprice1 = item.SellingPrice1;
+            line.Sprice2 = item.SellingPrice2;
+            line.SpriceCtn = item.SellingPriceCtn;
+        }
+
+        /// <summary>
+        /// One booking as its card in the booking list shows it: the bill's lines with their booked
+        /// slots, its status, and whether it is disabled or still has guests checked in (the Finish
+        /// button).
+        /// </summary>
+        public static async Task<BookOrders> loadBookingTomodel(string invoiceNo, string table)
+        {
+            var cur = await loadinvoiceTomodel(invoiceNo, table);
+            var book = new BookOrders
+            {
+                InvoiceNo = string.IsNullOrEmpty(cur.InvoiceNo) ? invoiceNo ?? "" : cur.InvoiceNo,
+                BillMode = cur.BillMode,
+                Table = table ?? "",
+            };
+            foreach (var line in cur.Data)
+                book.Data.Add(line);
+            string safeTable = (table ?? "").Replace("`", "``");
+            book.BillStatus = await PelbeVanDb.MySQLStringAsync(
+                "SELECT `BillStatus` FROM `" + safeTable + "` WHERE `InvoiceNo`=@inv LIMIT 1;",
+                new Dictionary<string, object?> { ["@inv"] = invoiceNo ?? "" }) ?? "";
+            book.ShowBillDisable = book.BillStatus == "Disable";
+            // A guest checked in (a cin with no later check-out of the same card) keeps the
+            // Finish button on the card.
+            book.ShowFinishedButton = book.Data.Any(line =>
+            {
+                var chk = line.moreDetails?.bookingX?.chk;
+                if (chk == null || chk.Count == 0) return false;
+                return chk.Where(c => !string.IsNullOrEmpty(c.cin))
+                    .Any(c => !chk.Any(o => !string.IsNullOrEmpty(o.cout) && o.rfid == c.rfid
+                                           && string.CompareOrdinal(o.cout, c.cin) >= 0));
+            });
+            return book;
+        }
+
+        /// <summary>
+        /// Loads the next page of running orders (open lines of `orders`) into the order list,
+        /// newest first unless RefDesc asks for the oldest first, filtered by the chosen order
+        /// types. False when nothing more was loaded.
+        /// </summary>
+        public static async Task<bool> ReloadOrders()
+        {
+            var orders = SalesModelStatic._curOrders;
+            if (orders.AlreadyLoading) return false;
+            orders.AlreadyLoading = true;
+            try
+            {
+                if (orders.clearList)
+                {
+                    orders.ClearcurData();
+                    orders.clearList = false;
+                }
+                int offset = orders.curData.Count;
+                const int limit = 50;
+                var prm = new Dictionary<string, object?>();
+                string typeFilter = "";
+                if (orders.ordertypex.Any())
+                {
+                    var names = new List<string>();
+                    for (int i = 0; i < orders.ordertypex.Count; i++)
+                    {
+                        names.Add("@t" + i);
+                        prm["@t" + i] = orders.ordertypex[i];
+                    }
+                    typeFilter = " AND COALESCE(CASE WHEN JSON_VALID(m.`MoreDetails`) THEN m.`MoreDetails`->>'$.Orderx.orderType' ELSE NULL END,'') IN (" + string.Join(", ", names) + ") ";
+                }
+                string qry = "SELECT o.`InvoiceNo` AS 'Refid', MAX(o.`slno`) AS 'lastslno' FROM `orders` o " +
+                             "LEFT OUTER JOIN `moredetails` m ON m.`RefNo`=o.`InvoiceNo` AND m.`mode`=o.`invoicetype` AND m.`Table`='orders' " +
+                             "WHERE " + OpenOrderRefInvoiceWhere + " AND o.`BillStatus` NOT IN ('Disable','Cancelled') " +
+                             "AND o.`invoicetype` NOT IN ('BookOrder','BookSale','SalesOrder','Estimate')" + typeFilter +
+                             PelbeVanBranchScope.And("o.`outlet_id`") +
+                             " GROUP BY o.`InvoiceNo` ORDER BY `lastslno` " + (orders.RefDesc ? "ASC" : "DESC") +
+                             " LIMIT " + offset + ", " + limit + ";";
+                var refs = new List<string>();
+                await foreach (var r in PelbeVanDb.MySQLStreamAsync(qry, r => r["Refid"] is DBNull ? "" : r["Refid"].ToString(), "", prm))
+                {
+                    if (!string.IsNullOrEmpty(r)) refs.Add(r);
+                }
+                orders.showMoreBtn = refs.Count >= limit;
+                foreach (var no in refs)
+                {
+                    if (orders.curData.Any(x => x.InvoiceNo == no)) continue;
+                    orders.AddcurData(await loadinvoiceTomodel(no, "orders"));
+                }
+                orders.CurrentTime = DateTime.Now;
+                return refs.Count > 0;
+            }
+            catch (Exception ex)
+            {
+                MessageBox2.GetService().Debug(ex.Message, nameof(ReloadOrders));
+                return false;
+            }
+            finally
+            {
+                orders.AlreadyLoading = false;
+            }
+        }
+
+        /// <summary>
+        /// Marks on the floor plan the tables that running orders sit at: each table gets the
+        /// order numbers and KOT numbers of the open orders booked to it.
+        /// </summary>
+        public static async Task ActiveTables()
+        {
+            if (PelbevanPref._FloorList?.Data == null || PelbevanPref._FloorList.Data.Count == 0) return;
+            string qry = "SELECT o.`InvoiceNo`, MAX(m.`MoreDetails`) AS 'md' FROM `orders` o " +
+                         "JOIN `moredetails` m ON m.`RefNo`=o.`InvoiceNo` AND m.`mode`=o.`invoicetype` AND m.`Table`='orders' " +
+                         "WHERE " + OpenOrderRefInvoiceWhere + " AND o.`BillStatus` NOT IN ('Disable','Cancelled')" +
+                         PelbeVanBranchScope.And("o.`outlet_id`") + " GROUP BY o.`InvoiceNo`;";
+            var running = new List<(string no, InvMoreDetails md)>();
+            try
+            {
+                await foreach (var row in PelbeVanDb.MySQLStreamAsync(qry, r => (no: r["InvoiceNo"]?.ToString() ?? "", md: r["md"] is DBNull ? "" : r["md"].ToString())))
+                {
+                    if (!ZendeRixHelper.IsValidJson(row.md)) continue;
+                    var md = JsonConvert.DeserializeObject<InvMoreDetails>(row.md);
+                    if (md?.Orderx != null) running.Add((row.no, md));
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox2.GetService().Debug(ex.Message, nameof(ActiveTables));
+                return;
+            }
+            foreach (var t in AllFloorTables())
+            {
+                t.OrderNo.Clear();
+                t.KOT.Clear();
+                t.OrderMsg = "";
+            }
+            foreach (var (no, md) in running)
+            {
+                foreach (var tableId in md.Orderx.BookingTables ?? new List<string>())
+                {
+                    var table = FindRestFloorTable(tableId, md.Orderx.Flr);
+                    if (table == null) continue;
+                    if (!table.OrderNo.Contains(no)) table.OrderNo.Add(no);
+                    if (!string.IsNullOrEmpty(md.Orderx.KotNo) && !table.KOT.Contains(md.Orderx.KotNo)) table.KOT.Add(md.Orderx.KotNo);
+                    table.OrderMsg = table.OrderNo.Count > 1 ? table.OrderNo.Count + " orders" : md.Orderx.KotNo;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Cancels a running order whose lines were all moved out (split): its open lines are
+        /// marked deleted, the stock they held out is given back, and the tables are refreshed.
+        /// </summary>
+        public static async Task CancelOrder(InvoiceMainDatas _InvoiceDtx, string invoiceNo)
+        {
+            if (string.IsNullOrEmpty(invoiceNo)) return;
+            var prm = new Dictionary<string, object?> { ["@inv"] = invoiceNo };
+            var lines = await PelbeVanDb.MySQLSelectTAsync(
+                "SELECT `ItemID`, `Qty`, `Bundle`, `moredetails` FROM `orders` o WHERE o.`InvoiceNo`=@inv AND " + OpenOrderRefInvoiceWhere + ";",
+                r => (uid: r["ItemID"]?.ToString() ?? "", qty: ZendeRixHelper.ToDouble(r["Qty"]?.ToString()), bundle: ZendeRixHelper.ToDouble(r["Bundle"]?.ToString()), md: r["moredetails"] is DBNull ? "" : r["moredetails"].ToString()),
+                "", prm);
+            var release = new List<StockAvailableModel>();
+            foreach (var l in lines)
+            {
+                var more = ZendeRixHelper.IsValidJson(l.md) ? JsonConvert.DeserializeObject<SalesMoreDetails>(l.md) ?? new SalesMoreDetails() : new SalesMoreDetails();
+                double units = l.qty * (l.bundle == 0 ? 1 : l.bundle);
+                if (units == 0 || string.IsNullOrEmpty(l.uid)) continue;
+                release.Add(new StockAvailableModel
+                {
+                    UID = l.uid,
+                    Loc_id = more.LocationId ?? "",
+                    Variant_id = more.VIdx != 0 ? more.VIdx.ToString() : "",
+                    // The order held this stock out; cancelling gives the hold back.
+                    Stock_out_hold = -units,
+                });
+            }
+            bool ok = await PelbeVanDb.MySQLWorkAsync(
+                "UPDATE `orders` o SET o.`refinvoice`='delete1', o.`BillStatus`='Cancelled' WHERE o.`InvoiceNo`=@inv AND " + OpenOrderRefInvoiceWhere + ";", prm);
+            if (ok && release.Count > 0)
+                await PelbeVanItemHelper.UpdateStockAvailable(release);
+            if (_InvoiceDtx != null)
+                _InvoiceDtx.DeleteOrder = true;
+            ResetReservedTable();
+            await RefreshReserveTableAsync();
+        }
+
+        /// <summary>
+        /// The price of the line being entered for the bill's customer: the customer group's price
+        /// from the item's group prices when group pricing is on, else the bill's price list.
+        /// </summary>
+        public static Task priceselectfun(InvoiceMainDatas _InvoiceDtx)
+        {
+            var line = _InvoiceDtx?._InvoiceData;
+            if (line == null || string.IsNullOrEmpty(line.uid)) return Task.CompletedTask;
+            string group = _InvoiceDtx.Customerx?.group ?? "";
+            if (SettingsModel._PelbevanSet.GroupPrice && !string.IsNullOrEmpty(group))
+            {
+                var gp = line.item_More?.multiPrice?.FirstOrDefault(x => x.PriceGroup == group && x.GPrice > 0);
+                if (gp != null)
+                {
+                    if (line.moreDetails.NormalPrice == 0)
+                        line.moreDetails.NormalPrice = line.price;
+                    line.moreDetails.CustGroup = gp.PriceGroup;
+                    line.price = gp.GPrice;
+                    line.OnPriceWithoutTaxChange();
+                    return Task.CompletedTask;
+                }
+            }
+            // No group price: the line goes back to the price of the bill's price list.
+            if (line.moreDetails.NormalPrice != 0 && !string.IsNullOrEmpty(line.moreDetails.CustGroup))
+            {
+                line.price = line.moreDetails.NormalPrice;
+                line.moreDetails.CustGroup = "";
+                line.OnPriceWithoutTaxChange();
+            }
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// The bill takes the tables ticked on the floor plan (reserved): their ids in
+        /// Orderx.BookingTables and the floor they are on; the floor plan shows them again.
+        /// </summary>
+        public static void selectedSeats(InvoiceMainDatas _InvoiceDtx, FloorList floors)
+        {
+            if (_InvoiceDtx == null) return;
+            var picked = new List<string>();
+            string floorId = "";
+            foreach (var floor in floors?.Data ?? new ObservableCollection<SingleFloor>())
+            {
+                var tables = floor._listTable.Concat((floor.rows ?? Enumerable.Empty<SeatRows>()).SelectMany(r => r._listTable))
+                    .Where(t => t.isReserved).ToList();
+                if (tables.Count == 0) continue;
+                if (floorId.Length == 0) floorId = floor.Id.ToString();
+                picked.AddRange(tables.Select(t => t.TableId).Where(id => !picked.Contains(id)));
+            }
+            _InvoiceDtx.Orderx.Flr = floorId;
+            _InvoiceDtx.Orderx.BookingTables = picked;
+            _InvoiceDtx.RefreshFloorList();
+        }
+
+        /// <summary>The pay-later bills still unpaid (the unclosed list), as LoadUnpaidBills last read them.</summary>
+        public static ObservableCollection<UnpaidBills> UnpaidBillsList { get; } = new();
+
+        /// <summary>
+        /// Reads the unpaid pay-later bills into UnpaidBillsList; a search key narrows them by bill
+        /// number, customer or table.
+        /// </summary>
+        public static async Task LoadUnpaidBills(string searchKey)
+        {
+            var prm = new Dictionary<string, object?>();
+            string where = "";
+            if (!string.IsNullOrWhiteSpace(searchKey))
+            {
+                prm["@k"] = "%" + searchKey.Trim() + "%";
+                where = " AND (s.`InvoiceNo` LIKE @k OR s.`CosName` LIKE @k OR s.`invvid` LIKE @k OR COALESCE(CASE WHEN JSON_VALID(m.`MoreDetails`) THEN m.`MoreDetails`->>'$.Orderx.TableID' ELSE NULL END,'') LIKE @k) ";
+            }
+            string qry = "SELECT s.`InvoiceNo`, MAX(s.`invvid`) AS 'invvid', MAX(s.`CosName`) AS 'CosName', MAX(s.`Biller`) AS 'Biller', " +
+                         "DATE_FORMAT(MAX(s.`Date`),'%d-%m-%Y') AS 'Date', MAX(s.`Time`) AS 'Time', SUM(s.`Qty`) AS 'Qty', COUNT(*) AS 'items', SUM(s.`GTotal`) AS 'Total', " +
+                         "MAX(CASE WHEN JSON_VALID(m.`MoreDetails`) THEN m.`MoreDetails`->>'$.Orderx.orderType' ELSE NULL END) AS 'orderType', " +
+                         "MAX(CASE WHEN JSON_VALID(m.`MoreDetails`) THEN m.`MoreDetails`->>'$.Orderx.TableID' ELSE NULL END) AS 'TableID', " +
+                         "MAX(CASE WHEN JSON_VALID(m.`MoreDetails`) THEN m.`MoreDetails`->>'$.Shipmentx.DeliveryBoy' ELSE NULL END) AS 'deliveryboy' " +
+                         "FROM `sales_items` s LEFT OUTER JOIN `moredetails` m ON m.`RefNo`=s.`InvoiceNo` AND m.`mode`=s.`invoicetype` AND m.`Table`='sales_items' " +
+                         "WHERE s.`invoicetype`='PayLater' AND s.`BillStatus`='unpaid'" + where + PelbeVanBranchScope.And("s.`outlet_id`") +
+                         " GROUP BY s.`InvoiceNo` ORDER BY MAX(s.`slno`) DESC;";
+            try
+            {
+                var rows = await PelbeVanDb.MySQLSelectTAsync(qry, r => new UnpaidBills
+                {
+                    InvoiceNo = r["InvoiceNo"]?.ToString() ?? "",
+                    invvvtxt = r["invvid"]?.ToString() ?? "",
+                    CustomerName = r["CosName"]?.ToString() ?? "",
+                    Biller = HrmStatic._staffLoginList.staffLogins.FirstOrDefault(x => x.Id == (r["Biller"]?.ToString() ?? ""))?.StaffName ?? (r["Biller"]?.ToString() ?? ""),
+                    Date = r["Date"]?.ToString() ?? "",
+                    Time = r["Time"]?.ToString() ?? "",
+                    Qty = ZendeRixHelper.ToDouble(r["Qty"]?.ToString()),
+                    items = ZendeRixHelper.ToDouble(r["items"]?.ToString()),
+                    Total = ZendeRixHelper.ToDouble(r["Total"]?.ToString()),
+                    OrderType = r["orderType"] is DBNull ? "" : r["orderType"].ToString(),
+                    TableNo = r["TableID"] is DBNull ? "" : r["TableID"].ToString(),
+                    deliveryboy = r["deliveryboy"] is DBNull ? "" : r["deliveryboy"].ToString(),
+                }, "", prm);
+                UnpaidBillsList.Clear();
+                foreach (var b in rows) UnpaidBillsList.Add(b);
+            }
+            catch (Exception ex)
+            {
+                MessageBox2.GetService().Debug(ex.Message, nameof(LoadUnpaidBills));
+            }
+        }
+
+        /// <summary>The unclosed list of a bill screen: the bill shows the list once it is read.</summary>
+        public static async Task LoadUnpaidBills(InvoiceMainDatas _InvoiceDtx, string searchKey)
+        {
+            await LoadUnpaidBills(searchKey);
+            if (_InvoiceDtx != null)
+                _InvoiceDtx.UI.ShowUnclosed = true;
+        }
+
+        /// <summary>The stock locations are read once before a bill offers them.</summary>
+        public static async Task EnsureBillingLocationCatalogLoadedAsync()
+        {
+            var list = ItemsModel._locationList;
+            if (list == null) return;
+            if (list.locations == null || list.locations.Count == 0)
+                await list.LocationList();
+        }
+
+        /// <summary>
+        /// The stock variant an ingredient is taken from: the variant written with it, else its
+        /// VIdx ("" for the plain item), as the stock queries read it.
+        /// </summary>
+        public static string IngrStockVariantId(IngredientStock ingr)
+        {
+            if (ingr == null) return "";
+            if (!string.IsNullOrEmpty(ingr.StockVariantId)) return ingr.StockVariantId;
+            return ingr.VIdx != 0 ? ingr.VIdx.ToString() : "";
+        }
+
+        /// <summary>The location an ingredient of a sold line is taken from: its own, else the line's.</summary>
+        public static string IngrStockLocIdForSale(IngredientStock ingr, string lineLocationId)
+        {
+            string loc = !string.IsNullOrEmpty(ingr?.LocationId) ? ingr.LocationId : lineLocationId ?? "";
+            return PelbeVanItemHelper.NormalizeStockLocationId(loc);
+        }
+
+        /// <summary>
+        /// The order type (dine-in, take-away, delivery ...) of a restaurant bill: kept on the bill
+        /// and as the screen's current type; an order that leaves the premises sits at no table
+        /// and carries the packing charge.
+        /// </summary>
+        public static void RestOrderType(InvoiceMainDatas _InvoiceDtx, string orderType)
+        {
+            if (_InvoiceDtx == null) return;
+            orderType = orderType?.Trim() ?? "";
+            _InvoiceDtx.Orderx.orderType = orderType;
+            PelbevanPref._runtime.OrderType = orderType;
+            if (orderType.Length > 0 && !_InvoiceDtx.UI.POSTypes.IsDineInOrderType(orderType) && _InvoiceDtx.Orderx.BookingTables.Count > 0)
+                ClearRestTableSelection(_InvoiceDtx);
+            _InvoiceDtx.AddPackingCharge();
+        }
+
+        /// <summary>
+        /// The save buttons of the trading screen for the bill's mode: orders, estimates and job
+        /// cards save as such, a sale saves as a sale (and may be left unpaid when it is new and
+        /// the user may do so), a return only as a return.
+        /// </summary>
+        public static Task SetTradeWindowButtons(InvoiceMainDatas _InvoiceDtx)
+        {
+            if (_InvoiceDtx == null) return Task.CompletedTask;
+            var ui = _InvoiceDtx.UI;
+            var mode = _InvoiceDtx.BillMode;
+            bool order = mode is BillMode.SalesOrder or BillMode.PosOrder or BillMode.TabOrder or BillMode.RunningOrder
+                or BillMode.BookOrder or BillMode.ValteroOrder or BillMode.OrderList;
+            bool noSale = mode is BillMode.Estimate or BillMode.BookEst or BillMode.JobCard;
+            bool sale = !order && !noSale;
+            ui.BtnShownSaveOrder = order;
+            ui.BtnShownSaveOrderPrint = order;
+            ui.BtnShownSaveSale = sale;
+            ui.BtnShownSaveSalePrint = sale;
+            ui.BtnShownPayLater = sale && mode != BillMode.Return && !_InvoiceDtx.editing && PelbevanPref._accessLimit.sales.payLater;
+            ui.BtnSaveBill = !_InvoiceDtx.IsSaving;
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// A loaded bill paid by cheque shows the cheque as it stands in the ledger now: number,
+        /// date, remark and status (a status changed in cheque management after the save).
+        /// </summary>
+        public static async Task SyncInvoiceChequeUiFromLedgerAsync(InvoiceMainDatas _InvoiceDtx)
+        {
+            if (_InvoiceDtx == null || string.IsNullOrEmpty(_InvoiceDtx.InvoiceNo)) return;
+            if (!string.Equals(_InvoiceDtx.invPay.PaymentMethod, "Cheque", StringComparison.OrdinalIgnoreCase)) return;
+            try
+            {
+                var md = await PelbeVanDb.MySQLStringAsync(
+                    "SELECT `moredetails` FROM `acctransaction` WHERE `Reference`=@inv AND JSON_VALID(`moredetails`) " +
+                    "AND `moredetails`->>'$.Mode'='Cheque' ORDER BY `id` DESC LIMIT 1;",
+                    new Dictionary<string, object?> { ["@inv"] = _InvoiceDtx.InvoiceNo });
+                if (!ZendeRixHelper.IsValidJson(md)) return;
+                var acc = JsonConvert.DeserializeObject<AccTransMoreDetails>(md);
+                if (acc == null) return;
+                if (!string.IsNullOrEmpty(acc.ChequeNumb)) _InvoiceDtx.invPay.ChequeNumber = acc.ChequeNumb;
+                if (DateTime.TryParse(acc.ChequeDate, out var chqDate)) _InvoiceDtx.invPay.ChequeDate = chqDate;
+                _InvoiceDtx.invPay.ChequeRemark = acc.chqremark ?? "";
+                if (!string.IsNullOrEmpty(acc.CheqStatus)) _InvoiceDtx.invPay.SelectedChequeStatus = acc.CheqStatus;
+            }
+            catch (Exception ex)
+            {
+                MessageBox2.GetService().Debug(ex.Message, nameof(SyncInvoiceChequeUiFromLedgerAsync));
+            }
+        }
+
+        /// <summary>
+        /// Same-item-location billing: every line is sold from the one location the settings name
+        /// (ItemLocationId), whatever the item's own location.
+        /// </summary>
+        public static async Task ApplyConfiguredBillingLocationAsync(InvoiceMainDatas _InvoiceDtx, ItemsMain item)
+        {
+            var md = _InvoiceDtx?._InvoiceData?.moreDetails;
+            if (md == null) return;
+            await EnsureBillingLocationCatalogLoadedAsync();
+            string loc = SettingsModel._PelbevanSet.ItemLocationId ?? "";
+            if (loc.Length == 0) return;
+            md.LocationId = PelbeVanItemHelper.NormalizeStockLocationId(loc);
+            md.Location = PelbeVanItemHelper.GetLocalLocationName(loc);
+        }
+
+        /// <summary>The billers (logins) a bill print names, read again.</summary>
+        public static async Task LoadAllBiller()
+        {
+            await HrmStatic._staffLoginList.LoadStaffLoginDetails();
+        }
+
+        /// <summary>
+        /// Closes the unclosed sales: the bills kept in `sales_items_temp` move to `sales_items`
+        /// (with their `moredetails` rows) in one transaction.
+        /// </summary>
+        public static async Task ClosingAutoMysql()
+        {
+            const string cols = "`ItemID`,`Item`,`Qty`,`Price`,`Disc`,`GTotal`,`Date`,`InvoiceNo`,`CosName`,`Cosid`,`Wholesale`,`Total`,`invoicetype`,`RetunAmt`,`Biller`,`BillStatus`,`Cashier`,`invvid`,`Time`,`Vat`,`Bundle`,`Qtyin`,`Tx`,`AgentId`,`InvoiceNo1`,`payment`,`TaxAmd`,`cashback`,`ccc`,`code`,`cusProfit`,`card`,`cardpayment`,`cusother`,`mrp`,`CGST`,`cusstate`,`IGST`,`SGST`,`cusgst`,`Alias`,`agent`,`refinvoice`,`advpayment`,`Oldcredit`,`cess`,`moredetails`,`Ref`";
+            string sql = "START TRANSACTION; " +
+                         "INSERT INTO `sales_items` (" + cols + ") SELECT " + cols + " FROM `sales_items_temp`; " +
+                         "UPDATE `moredetails` SET `Table`='sales_items' WHERE `Table`='sales_items_temp'; " +
+                         "DELETE FROM `sales_items_temp`; " +
+                         "COMMIT;";
+            await PelbeVanDb.MySQLWorkAsync(sql, "", "");
+        }
+
+        /// <summary>Shows the sales window with this bill (the front end opens or activates it).</summary>
+        public static void ShowSalesWindow(InvoiceMainDatas _InvoiceDtx)
+        {
+            PelbeVanInvoiceHelper2.GetService().ShowSalesWindow(_InvoiceDtx);
+        }
+
+        /// <summary>
+        /// A saved bill opened for editing in the sales window: read into a new bill of its mode,
+        /// then shown. False when there is no bill or it could not be read.
+        /// </summary>
+        public static async Task<bool> OpenInvoiceToEdit(InvoiceMainDatas invoice)
+        {
+            if (invoice == null || string.IsNullOrEmpty(invoice.InvoiceNo)) return false;
+            try
+            {
+                var bill = new InvoiceMainDatas(invoice.BillMode == BillMode.Return ? SalesWindowType.SalesReturn : SalesWindowType.Trading)
+                {
+                    InvoiceNo = invoice.InvoiceNo,
+                    BillMode = invoice.BillMode,
+                    Table = string.IsNullOrEmpty(invoice.Table) ? "sales_items" : invoice.Table,
+                };
+                await bill.LoadInvoiceData(invoice.InvoiceNo);
+                if (!bill.Data.Any()) return false;
+                ShowSalesWindow(bill);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                MessageBox2.GetService().Debug(ex.Message, nameof(OpenInvoiceToEdit));
+                return false;
+            }
+        }
+
+        /// <summary>
+        /// The KOT of an order saved from outside the bill screen (an accepted online order): printed
+        /// to the order type's kitchen printer when desktop KOT printing is on.
+        /// </summary>
+        public static async Task printkot(InvoiceMainDatas _InvoiceDtx, string invoiceNo)
+        {
+            if (_InvoiceDtx == null || string.IsNullOrEmpty(invoiceNo)) return;
+            if (!SettingsModel._PelbevanSet.KotPrintOnDesktop) return;
+            string table = string.IsNullOrWhiteSpace(_InvoiceDtx.Table) ? "orders" : _InvoiceDtx.Table;
+            await PrintBulid.PrintCoreKot("Order", getPosOrderTypePrinter(_InvoiceDtx), table: table, invoiceno: invoiceNo, false, _InvoiceDtx);
+        }
+
+        /// <summary>
+        /// The KOT of lines appended to a running order (only the lines not printed yet are on it).
+        /// </summary>
+        public static async Task printRunningKot(string invoiceNo)
+        {
+            if (string.IsNullOrEmpty(invoiceNo) || !SettingsModel._PelbevanSet.KotPrintOnDesktop) return;
+            var bill = new InvoiceMainDatas(SalesWindowType.RestaurantPOS) { InvoiceNo = invoiceNo, Table = "orders", BillMode = BillMode.RunningOrder };
+            await LoadInvoiceSingle(bill, invoiceNo, "", "orders");
+            await PrintBulid.PrintCoreKot("Order", getPosOrderTypePrinter(bill), table: "orders", invoiceno: invoiceNo, false, bill, runningOrderKot: true);
+        }
+
+        #endregion
+        #region Search, add-ons, returns, technician report, RFID check-out
+
+        /// <summary>
+        /// Puts the item a scanned or typed code finds on the bill's entry line (a scale barcode
+        /// gives its weight, or its price as the quantity worth); with addToInvoice the line then
+        /// goes on the bill. False when nothing was found or the search was cancelled.
+        /// </summary>
+        public static async Task<bool> UIDSearch(InvoiceMainDatas _InvoiceDtx, string searchId, bool addToInvoice, System.Threading.CancellationToken cancellationToken)
+        {
+            if (_InvoiceDtx == null || string.IsNullOrWhiteSpace(searchId)) return false;
+            var (items, qty, scale) = await PelbeVanItemHelper.UIDSearch(searchId.Trim(), false, cancellationToken);
+            if (cancellationToken.IsCancellationRequested || items == null || items.Count == 0) return false;
+            await ItemsMainToInvoiceData(_InvoiceDtx, true, items[0]);
+            var line = _InvoiceDtx._InvoiceData;
+            if (scale != null && scale.IsPriceMode)
+            {
+                // The scanned amount is the money worth of the item: quantity = amount / price.
+                if (qty > 0 && line.price > 0)
+                    line.qty = Math.Round(qty / line.price, 3);
+            }
+            else if (qty > 0 && qty != 1)
+            {
+                line.qty = qty;
+            }
+            line.inputchenge();
+            if (addToInvoice)
+                return await InvoiceDataToList(_InvoiceDtx);
+            return true;
+        }
+
+        /// <summary>
+        /// An add-on of a line was ticked or unticked: the line keeps the ticked add-ons and their
+        /// total as its add-on amount, and the bill is worked out again.
+        /// </summary>
+        public static void ToggleAddon(InvoiceMainDatas _InvoiceDtx, InvoiceData line)
+        {
+            if (line == null) return;
+            var active = line.item_More.SCat.Where(x => x.active).ToList();
+            line.moreDetails.SCat = new ObservableCollection<ServiceCategory>(active.Select(x => x.ShallowCopy()));
+            line.moreDetails.Addon = active.Sum(x => x.Price);
+            line.inputchenge();
+            _InvoiceDtx?.inputchenge();
+        }
+
+        /// <summary>
+        /// The advance paid on an order counts as part of the bill's payment: the rest is put on
+        /// the chosen method (never more than the bill is taken as advance).
+        /// </summary>
+        public static void ApplyOrderAdvanceAsPartPayment(InvoiceMainDatas _InvoiceDtx)
+        {
+            if (_InvoiceDtx == null) return;
+            double advance = Math.Max(0, _InvoiceDtx.Orderx.AdvanceAmount);
+            double total = _InvoiceDtx.invPay.invTotal;
+            _InvoiceDtx.invPay.TAdv = total > 0 ? Math.Min(advance, total) : advance;
+            _InvoiceDtx.invPay.CalcTotalBalance();
+        }
+
+        /// <summary>
+        /// Loads a bill for a sales return. With loadSaved the bill is a saved return read as it
+        /// stands (e.g. to report it again); otherwise it is the sold bill, and a new return against
+        /// it is made from its lines: Return mode, a new number, the sold bill as its reference, and
+        /// no line may be returned beyond what was sold.
+        /// </summary>
+        public static async Task LoadReturnInvoice(InvoiceMainDatas _InvoiceDtx, string invoiceNo, string table, BillMode billMode, bool loadSaved)
+        {
+            if (_InvoiceDtx == null || string.IsNullOrEmpty(invoiceNo)) return;
+            _InvoiceDtx.InvoiceNo = invoiceNo;
+            _InvoiceDtx.Table = string.IsNullOrEmpty(table) ? "sales_items" : table;
+            _InvoiceDtx.BillMode = billMode;
+            await _InvoiceDtx.LoadInvoiceData(invoiceNo);
+            if (loadSaved) return;
+
+            string soldDate = _InvoiceDtx.invDate.ToString("yyyy-MM-dd");
+            _InvoiceDtx.Orderx.PrevInvno = invoiceNo;
+            _InvoiceDtx.Orderx.PrevTable = _InvoiceDtx.Table;
+            _InvoiceDtx.Orderx.PrevMode = billMode;
+            _InvoiceDtx.returnInvNo = invoiceNo;
+            _InvoiceDtx.returnInvDate = soldDate;
+            _InvoiceDtx.BillMode = BillMode.Return;
+            _InvoiceDtx.Table = "sales_items";
+            _InvoiceDtx.editing = false;
+            foreach (var line in _InvoiceDtx.Data.Where(x => !x.CancelOrder))
+                line.maxSale = line.qty;
+            _InvoiceDtx.invDate = DateTime.Today;
+            await SetTempInvoiceNumber(_InvoiceDtx);
+            _InvoiceDtx.inputchenge();
+        }
+
+        /// <summary>
+        /// The RFID check-ins of bookings (sales_items and orders): per bill and card, the slot of
+        /// the latest check-in. With openOnly only cards checked in and not checked out since.
+        /// Columns: table, InvoiceNo, invoicetype, RFID, Slotid.
+        /// </summary>
+        public static string CheckRFIDQuery(bool openOnly)
+        {
+            const string chkCols = "'$[*]' COLUMNS(`cin` VARCHAR(20) PATH '$.cin', `cout` VARCHAR(20) PATH '$.cout', `rfid` VARCHAR(45) PATH '$.rfid', `slotid` VARCHAR(20) PATH '$.SlotId')";
+            string part(string table, string alias) =>
+                $"SELECT '{table}' AS `table`, {alias}.`InvoiceNo`, {alias}.`invoicetype`, c.`rfid`, c.`slotid`, COALESCE(c.`cin`,'') AS `cin`, COALESCE(c.`cout`,'') AS `cout` " +
+                $"FROM `{table}` {alias}, JSON_TABLE(CASE WHEN JSON_VALID({alias}.`moredetails`) THEN {alias}.`moredetails`->>'$.bookingX.chk' ELSE NULL END, {chkCols}) c " +
+                $"WHERE COALESCE(c.`rfid`,'') != ''";
+            return "SELECT x.`table`, x.`InvoiceNo`, x.`invoicetype`, x.`rfid` AS 'RFID', " +
+                   "SUBSTRING_INDEX(GROUP_CONCAT(x.`slotid` ORDER BY x.`cin` DESC SEPARATOR ','), ',', 1) AS 'Slotid' FROM (" +
+                   part("sales_items", "s") + " UNION ALL " + part("orders", "o") +
+                   ") x GROUP BY x.`table`, x.`InvoiceNo`, x.`invoicetype`, x.`rfid`" +
+                   (openOnly ? " HAVING MAX(x.`cin`) > MAX(x.`cout`)" : "") + ";";
+        }
+
+        /// <summary>
+        /// A guest scanned out after the slot's end plus the grace time: the stay ran over, so the
+        /// check-out is not recorded here; the screen shows how long it ran over and what the extra
+        /// time costs at the line's rate for the slot, to be paid at the counter.
+        /// </summary>
+        public static Task RfidWalletChecking(InvoiceDetailsSingle invoice, TimeSpan overTime)
+        {
+            var vm = PelbevanPref._runtime.bookingWelcomeVM;
+            double charge = 0;
+            var line = invoice?.Data.FirstOrDefault(x => x.moreDetails.bookingX.slot.Any(s => s.id == vm.SlotId));
+            var slot = line?.moreDetails.bookingX.slot.FirstOrDefault(s => s.id == vm.SlotId);
+            if (line != null && slot != null
+                && DateTime.TryParse(slot.start, out var start) && DateTime.TryParse(slot.end, out var end) && end > start)
+            {
+                double perMinute = line.price / (end - start).TotalMinutes;
+                charge = Math.Round(perMinute * Math.Max(0, overTime.TotalMinutes), PelbevanPref._runtime._CurrencyList.CurrencyDecimal, MidpointRounding.AwayFromZero);
+            }
+            vm.ischeckSlot(false);
+            vm.StatusSlot = $"Time exceeded by {Math.Ceiling(overTime.TotalMinutes)} min" +
+                            (charge > 0 ? $". Please pay {charge} at the counter." : ". Please see the counter.");
+            return Task.CompletedTask;
+        }
+
+        #endregion
+        /// <summary>
+        /// The location a line is sold from is among the stock locations the line offers (its
+        /// item's locations): a location the item list does not show yet is added from the
+        /// location catalogue (or by its id and name).
+        /// </summary>
+        public static void EnsureSavedLocationInStockList(InvoiceData line)
+        {
+            string locId = line?.moreDetails?.LocationId ?? "";
+            if (line == null || string.IsNullOrEmpty(locId)) return;
+            string key = PelbeVanItemHelper.NormalizeStockLocationId(locId);
+            var offered = line.item_More.ItemLocations;
+            if (offered.Any(l => string.Equals(PelbeVanItemHelper.NormalizeStockLocationId(l.Id), key, StringComparison.OrdinalIgnoreCase)))
+                return;
+            var known = ItemsModel._locationList?.locations?.FirstOrDefault(l =>
+                string.Equals(PelbeVanItemHelper.NormalizeStockLocationId(l.Id), key, StringComparison.OrdinalIgnoreCase));
+            offered.Add(known ?? new ItemsModel.LocationModel { Id = locId, Location = line.moreDetails.Location ?? PelbeVanItemHelper.GetLocalLocationName(locId) });
+        }
+
+        #region E-invoice (GST IRN, ZATCA)
+
+        /// <summary>
+        /// Gets the GST e-invoice (IRN) of a saved B2B or export sale from the e-invoice service and
+        /// keeps it with the bill (Shipmentx.Irn of its `moredetails`), so the print carries the
+        /// IRN and its signed QR code. A refusal is shown by the service helper.
+        /// </summary>
+        public static async Task UpdateEInvoiceIRN(InvoiceMainDatas _InvoiceDtx)
+        {
+            if (_InvoiceDtx == null || string.IsNullOrEmpty(_InvoiceDtx.InvoiceNo)) return;
+            if (!string.IsNullOrEmpty(_InvoiceDtx.Shipmentx.Irn?.Irn)) return;
+            try
+            {
+                var irn = await EinvoiceAuth.GSTINeInvoiceHelper.GenerateIrnAsync(_InvoiceDtx);
+                if (irn == null || string.IsNullOrEmpty(irn.Irn)) return;
+                _InvoiceDtx.Shipmentx.Irn = irn;
+                await PelbeVanDb.MySQLWorkAsync(
+                    "UPDATE `moredetails` SET `MoreDetails` = JSON_SET(CASE WHEN JSON_VALID(`MoreDetails`) THEN `MoreDetails` ELSE '{}' END, '$.Shipmentx.Irn', CAST(@irn AS JSON)) " +
+                    "WHERE `Table`=@tb AND `RefNo`=@inv AND `mode`=@mode;",
+                    new Dictionary<string, object?>
+                    {
+                        ["@irn"] = JsonConvert.SerializeObject(irn, ZendeRixHelper.JsonSettings),
+                        ["@tb"] = _InvoiceDtx.Table,
+                        ["@inv"] = _InvoiceDtx.InvoiceNo,
+                        ["@mode"] = _InvoiceDtx.BillMode.ToString(),
+                    });
+            }
+            catch (Exception ex)
+            {
+                MessageBox2.GetService().ShowE(ex.Message, "E-Invoice");
+            }
+        }
+
+        /// <summary>
+        /// Reports (B2C) or clears (B2B) a saved sale or sales return with ZATCA: a new UUID, the
+        /// signed invoice sent through the CSID of this PC; once the service accepted it, the
+        /// invoice's hash and serial become the previous-invoice hash (pelbevan_pref ZatcaPIH) and
+        /// the bill's Shipmentx.Zatca is stored with it.
+        /// </summary>
+        public static async Task UpdateZatcaInfo(InvoiceMainDatas _InvoiceDtx)
+        {
+            if (_InvoiceDtx == null || string.IsNullOrEmpty(_InvoiceDtx.InvoiceNo)) return;
+            if (!EInvoiceVMStatic._EInvoiceVM.IsKSA)
+            {
+                MessageBox2.GetService().Alert("Activate E-Invoice in settings to upload e-invoice to portal.", "E-Invoice is not activated.", MessageType.Notification);
+                return;
+            }
+            if (ZatcaHelper._csidReponse == null)
+                await ZatcaHelper.InitializeCSR();
+            if (ZatcaHelper._csidReponse == null)
+            {
+                MessageBox2.GetService().Alert("E-Invoice not added to zatca portal", "E-Invoice not added", MessageType.Error);
+                return;
+            }
+            _InvoiceDtx.Shipmentx.Zatca.UUID = Guid.NewGuid().ToString();
+            bool sent = await ZatcaHelper.GenerateEinvoice(_InvoiceDtx, async () =>
+            {
+                var zatca = _InvoiceDtx.Shipmentx.Zatca;
+                if (string.IsNullOrEmpty(zatca.InvoiceHash))
+                {
+                    MessageBox2.GetService().Debug("Unable to save PIH in pelbevan_pref", nameof(UpdateZatcaInfo));
+                    return;
+                }
+                string pih = JsonConvert.SerializeObject(new { PrevInvHash = zatca.InvoiceHash, PrevSerialNo = zatca.SerialNumber }, ZendeRixHelper.JsonSettings);
+                await PelbeVanDb.MySQLWorkAsync(PelbeVanDb.UpsertPelbevanPrefByMode("ZatcaPIH", PelbeVanDb.MEs(pih)));
+                await PelbeVanDb.MySQLWorkAsync(
+                    "UPDATE `moredetails` SET `MoreDetails` = JSON_SET(CASE WHEN JSON_VALID(`MoreDetails`) THEN `MoreDetails` ELSE '{}' END, '$.Shipmentx.Zatca', CAST(@z AS JSON)) " +
+                    "WHERE `Table`=@tb AND `RefNo`=@inv AND `mode`=@mode;",
+                    new Dictionary<string, object?>
+                    {
+                        ["@z"] = JsonConvert.SerializeObject(zatca, ZendeRixHelper.JsonSettings),
+                        ["@tb"] = string.IsNullOrEmpty(_InvoiceDtx.Table) ? "sales_items" : _InvoiceDtx.Table,
+                        ["@inv"] = _InvoiceDtx.InvoiceNo,
+                        ["@mode"] = _InvoiceDtx.BillMode.ToString(),
+                    });
+            });
+            if (!sent)
+                MessageBox2.GetService().Alert("Invoice not submitted to Zatca", "Something went wrong!", MessageType.Notification);
+        }
+
+        #endregion
+        #region Sales window, customer prompt, tables, child items, WhatsApp
+
+        /// <summary>The bill mode a sales window starts its bills in.</summary>
+        public static BillMode FindBillModeFromWindowType(SalesWindowType windowType) => windowType switch
+        {
+            SalesWindowType.RestaurantPOS => BillMode.PosBill,
+            SalesWindowType.SalesReturn or SalesWindowType.SalesReturnNoRef => BillMode.Return,
+            SalesWindowType.JobCard => BillMode.JobCard,
+            SalesWindowType.Booking or SalesWindowType.BookingPipeline or SalesWindowType.EasyBooking => BillMode.BookSale,
+            SalesWindowType.InterBranch => BillMode.InterBranch,
+            SalesWindowType.OrderList => BillMode.OrderList,
+            SalesWindowType.SalesOrder => BillMode.SalesOrder,
+            SalesWindowType.Estimate => BillMode.Estimate,
+            _ => BillMode.Bill1,
+        };
+
+        /// <summary>The sales window a bill of this mode is opened in.</summary>
+        public static SalesWindowType FindWindowTypeFromBillMode(BillMode billMode) => billMode switch
+        {
+            BillMode.PosBill or BillMode.PosOrder or BillMode.TabBill or BillMode.TabOrder or BillMode.RunningOrder => SalesWindowType.RestaurantPOS,
+            BillMode.Return or BillMode.SalesReturnEdit => SalesWindowType.SalesReturn,
+            BillMode.JobCard => SalesWindowType.JobCard,
+            BillMode.BookSale or BillMode.BookOrder or BillMode.BookEst or BillMode.Booking => SalesWindowType.Booking,
+            BillMode.InterBranch => SalesWindowType.InterBranch,
+            BillMode.OrderList => SalesWindowType.OrderList,
+            BillMode.SalesOrder => SalesWindowType.SalesOrder,
+            BillMode.Estimate => SalesWindowType.Estimate,
+            _ => SalesWindowType.Trading,
+        };
+
+        /// <summary>The window's mode on a new bill: its save buttons and KOT toggles.</summary>
+        public static void Loadmod(InvoiceMainDatas _InvoiceDtx)
+        {
+            if (_InvoiceDtx == null) return;
+            RefreshKotToggles(_InvoiceDtx);
+            _ = SetTradeWindowButtons(_InvoiceDtx);
+        }
+
+        /// <summary>
+        /// A new bill that must have a customer (sales settings: customer mandatory) and has none
+        /// opens the customer add dialog by itself.
+        /// </summary>
+        public static bool IsAutoOpenCustomerAddEnabled(InvoiceMainDatas _InvoiceDtx)
+        {
+            if (_InvoiceDtx == null || _InvoiceDtx.editing) return false;
+            if (_InvoiceDtx.UI?.salesSettings?.MandatoryCustomerSelect != true) return false;
+            if (!_InvoiceDtx.AllowCustomerSearch) return false;
+            return string.IsNullOrEmpty(_InvoiceDtx.Customerx?.cosid);
+        }
+
+        /// <summary>
+        /// Opens the customer add dialog for such a bill, filled with what was typed in the customer
+        /// search, and takes the customer added onto the bill.
+        /// </summary>
+        public static async Task TryAutoOpenCustomerAddDialogAsync(InvoiceMainDatas _InvoiceDtx, string search)
+        {
+            if (!IsAutoOpenCustomerAddEnabled(_InvoiceDtx)) return;
+            PelbeVanHelper2.GetService().OpenCustomerAdd("", string.IsNullOrWhiteSpace(search) ? _InvoiceDtx.GetNewCustomerPrefill() : search.Trim(), true);
+            await _InvoiceDtx.AfterNewCust();
+        }
+
+        /// <summary>The running orders on the floor plan read again; the tables picked for the bill stay picked.</summary>
+        public static Task RefreshActiveTablesPreservingSelectionAsync() => RefreshReserveTableAsync();
+
+        /// <summary>
+        /// The minute tick of the floor plan: every seat shows its service state (occupied,
+        /// cleaning ...) as it now stands, changes made on other devices included.
+        /// </summary>
+        public static async Task TickTableServiceElapsed()
+        {
+            if (PelbevanPref._FloorList?.Data == null || PelbevanPref._FloorList.Data.Count == 0) return;
+            try
+            {
+                var states = await TableServiceHelper.LoadAllAsync();
+                foreach (var t in AllFloorTables())
+                {
+                    states.TryGetValue(TableServiceHelper.TableKey(t.FloorId, t.TableId), out var ts);
+                    t.ServiceStatus = ts?.Status ?? "";
+                    t.ServiceSince = ts?.Since;
+                    t.ServiceByName = ts?.ByName ?? "";
+                }
+            }
+            catch (Exception ex)
+            {
+                MessageBox2.GetService().Debug(ex.Message, nameof(TickTableServiceElapsed));
+            }
+        }
+
+        /// <summary>
+        /// Puts a child code of an item (a size, pack or code of the item) on the bill's entry line:
+        /// the search entry of that code when there is one, else the parent item with the child's
+        /// code, name, unit, prices and pack size.
+        /// </summary>
+        public static async Task ToinvoiceDataChi(InvoiceMainDatas _InvoiceDtx, CodeAdv chi)
+        {
+            if (_InvoiceDtx == null || chi == null) return;
+            string parentUid = !string.IsNullOrEmpty(chi.parentUID) ? chi.parentUID
+                : !string.IsNullOrEmpty(chi.maincode) ? chi.maincode : _InvoiceDtx._InvoiceData.uid;
+            var search = ItemsModel._itemList.ItemSearchList;
+            var entry = search.FirstOrDefault(x => x.Child != null && !string.IsNullOrEmpty(chi.UniqueId) && x.Child.UniqueId == chi.UniqueId)
+                     ?? search.FirstOrDefault(x => x.Child != null && !string.IsNullOrEmpty(chi.Code)
+                                                && (string.IsNullOrEmpty(parentUid) || x.UID == parentUid)
+                                                && (x.Barcode == chi.Code || x.Child.Code == chi.Code));
+            ItemsMain item = entry != null ? PelbeVanItemHelper.BarcodeLibToItem(entry).Item1 : null;
+            if (item == null)
+            {
+                var parent = ItemsModel._itemList.ItemList.FirstOrDefault(x => x.uidx == parentUid)
+                          ?? ItemsModel._itemList.ItemListActive.FirstOrDefault(x => x.uidx == parentUid);
+                if (parent == null) return;
+                item = parent.ShallowCopy();
+                item.Name = string.IsNullOrEmpty(chi.Name) ? parent.Name : chi.Name;
+                item.moredetails.StockDetails.nick = chi.Alias;
+                item.code = !string.IsNullOrEmpty(chi.Code) ? chi.Code : parent.code;
+                item.Quantityin = !string.IsNullOrEmpty(chi.qtyin) ? chi.qtyin : parent.Quantityin;
+                item.size = chi.size;
+                item.SellingPrice = chi.price;
+                item.SellingPrice1 = chi.price1;
+                item.SellingPrice2 = chi.price2;
+                item.bundle = chi.qty != 0 ? chi.qty : 1;
+                item.MRP = chi.mrp;
+                item.VAT = chi.tax != 0 ? chi.tax : parent.VAT;
+                item.moredetails.isChild = true;
+                item.moredetails.isVariant = chi.isVariant;
+            }
+            await ItemsMainToInvoiceData(_InvoiceDtx, true, item);
+        }
+
+        /// <summary>
+        /// Sends the saved bill to a WhatsApp number as its PDF (document print method) with the
+        /// shop's greeting; the send shows in the send queue. False when it could not be sent.
+        /// </summary>
+        public static async Task<bool> WhatsappInvoice(InvoiceMainDatas _InvoiceDtx, string mobile)
+        {
+            if (_InvoiceDtx == null || string.IsNullOrWhiteSpace(mobile) || string.IsNullOrEmpty(_InvoiceDtx.InvoiceNo)) return false;
+            var job = SendQueueService.Enqueue(SendJobChannel.WhatsApp, mobile.Trim(), "Invoice " + _InvoiceDtx.InvoiceNo + " → " + (_InvoiceDtx.Customerx?.cosname ?? "").Trim());
+            if (!string.Equals(SettingsModel._PelbevanSet.PrintMethod, "document", StringComparison.OrdinalIgnoreCase))
+            {
+                SendQueueService.MarkFailed(job, "WhatsApp requires PrintMethod = 'document'.");
+                return false;
+            }
+            string format = _InvoiceDtx.Table == "orders" && (_InvoiceDtx.BillMode is BillMode.BookOrder or BillMode.SalesOrder or BillMode.PosOrder)
+                ? "Order" : _InvoiceDtx.BillFormat;
+            string pdf = await PrintAndCapturePdfBase64Async(() => PrintBulid.PrintCoreBill(format, "", _InvoiceDtx.Table, _InvoiceDtx.InvoiceNo, true, false));
+            if (string.IsNullOrEmpty(pdf))
+            {
+                SendQueueService.MarkFailed(job, "Failed to build invoice PDF.");
+                return false;
+            }
+            SendQueueService.MarkSending(job);
+            string msg = SettingsModel._PelbevanSet.ShopName + "\nRef# " + _InvoiceDtx.InvoiceNo;
+            if (!string.IsNullOrEmpty(SettingsModel._PelbevanSet.WhatappGreetings))
+                msg += "\n" + SettingsModel._PelbevanSet.WhatappGreetings;
+            string place = string.Join(", ", new[] { _InvoiceDtx.Customerx.CusAddress, _InvoiceDtx.Customerx.CusCity }.Where(x => !string.IsNullOrWhiteSpace(x)));
+            var result = await WhatsappHelper.SendPDFAsync(mobile.Trim(), msg, pdf, _InvoiceDtx.InvoiceNo, "INVOICE", _InvoiceDtx.Customerx.cosname, place);
+            if (result?.IsSuccess == true)
+            {
+                SendQueueService.MarkSent(job);
+                return true;
+            }
+            SendQueueService.MarkFailed(job, result?.Message ?? "WhatsApp send failed");
+            return false;
+        }
+
+        #endregion
 }
 }

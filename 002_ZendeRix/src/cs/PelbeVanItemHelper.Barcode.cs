@@ -11,6 +11,18 @@ namespace ZendeRix.cs
     public static partial class PelbeVanItemHelper
     {
         /// <summary>
+        /// The price as the code printed on labels, which staff can read and customers cannot:
+        /// each digit of the price rounded to a whole number becomes a letter (1 = A ... 9 = I,
+        /// 0 = J), so 1250 gives "ABEJ"; a negative price is coded by its size.
+        /// </summary>
+        public static string GetPriceCode(double price)
+        {
+            const string letters = "JABCDEFGHI";
+            long whole = (long)Math.Round(Math.Abs(price), MidpointRounding.AwayFromZero);
+            return new string(whole.ToString(System.Globalization.CultureInfo.InvariantCulture).Select(c => letters[c - '0']).ToArray());
+        }
+
+        /// <summary>
         /// Fills a label from a scan-library entry: the item's name, codes, prices and details, the
         /// child / variant / unit / batch the entry stands for, and <paramref name="qty"/> labels.
         /// </summary>

@@ -42,6 +42,16 @@ namespace ZendeRix.cs
             if (string.IsNullOrEmpty(items?.UID)) return list;
 
             DataTable table = PelbeVanDb.MySQLSelectAda(SingleItemHistory(FromDate, ToDate, items.UID, FindOpening: true));
+            return StatementRows(table);
+        }
+
+        /// <summary>
+        /// The ledger rows of a statement query's result: the opening row first, then each
+        /// movement by date, each with the running balance; none for no table.
+        /// </summary>
+        private static List<StatementSingleItem> StatementRows(DataTable? table)
+        {
+            var list = new List<StatementSingleItem>();
             if (table == null) return list;
 
             string Text(DataRow r, string column) =>
@@ -81,6 +91,43 @@ namespace ZendeRix.cs
                 });
             }
             return list;
+        }
+
+        /// <summary>
+        /// Fills the statement's ledger (ItemsModel.ItemStatementModel.SearchItemStatement): the
+        /// item's rows over the search range at the selected location and variant, the opening row
+        /// first, with a Total row when there are rows; then its summary is refreshed.
+        /// </summary>
+        public static async Task LoadItemStatement(ItemStatementModel statement)
+        {
+            if (statement == null) return;
+            var rows = new List<StatementSingleItem>();
+            string uid = statement.NewItemMoldel?.uidx;
+            if (!string.IsNullOrEmpty(uid))
+            {
+                string sql = SingleItemHistory(statement.SearchStatement.DateFrom, statement.SearchStatement.DateTo, uid,
+                    statement.SearchStatement.ItemVariant, FindOpening: true, SelectedLocation: statement.SelectedLocation);
+                rows = StatementRows(await PelbeVanDb.MySQLSelectAdaAsync(sql));
+            }
+
+            statement.StatementList.Clear();
+            foreach (var row in rows)
+                statement.StatementList.Add(row);
+            if (statement.StatementList.Count > 0)
+            {
+                statement.StatementList.Add(new StatementSingleItem()
+                {
+                    RefId = "",
+                    StatementName = "",
+                    Location = "",
+                    Balance = statement.StatementList.Last().Balance,
+                    StatementDate = null,
+                    StatementType = "Total",
+                    StockIn = statement.StatementList.Sum(x => x.StockIn),
+                    StockOut = statement.StatementList.Sum(x => x.StockOut)
+                });
+            }
+            statement.RefreshSummary();
         }
 
         /// <summary>

@@ -267,7 +267,7 @@ namespace ZendeRix.cs;
         var liveStocks = new Models.LargeQueryModel();
         await liveStocks.ReloadStockAvailable(true);
         // Resync Central from the just-reset local `stock_available` (authoritative).
-        PelbeVanCentralSyncHelper.ResetCentralStock();
+        PelbeVanCentralSyncHelper.ResetCentralStock(false);
         InvalidateLiveStockCache();
         await RefreshItemStock();
         ZendeRix.cs.PelbeVanItemHelper.PushAbsoluteStockToGalnorioAsync();
@@ -1056,11 +1056,10 @@ namespace ZendeRix.cs;
 
             try
             {
-                // UIDs are de-duplicated so each item is pushed once, and only as a change
-                // (absolute: false).
+                // UIDs are de-duplicated so each item is pushed once (its current stock).
                 var uids = stockUpdate.Select(s => s.UID).Where(u => !string.IsNullOrWhiteSpace(u)).ToHashSet();
                 var items = ItemsModel._itemList.ItemList.Where(x => uids.Contains(x.uidx));
-                await PelneNexSync.PushStockAsync(items, absolute: false);
+                await PelneNexSync.PushStockAsync(items);
             }
             catch (Exception)
             {
@@ -1077,7 +1076,7 @@ namespace ZendeRix.cs;
 
             try
             {
-                await PelneNexSync.PushStockAsync(ItemsModel._itemList.ItemList.ToList(), absolute: true);
+                await PelneNexSync.PushStockAsync(ItemsModel._itemList.ItemList.ToList());
             }
             catch (Exception)
             {
@@ -1139,6 +1138,41 @@ namespace ZendeRix.cs;
             return ids;
         }
 
+
+        /// <summary>
+        /// Reloads the batch lists of the loaded items from `batches`: each batch of an item with
+        /// its dates and the quantity still in it (in - out). A batch item with no rows left gets an
+        /// empty list.
+        /// </summary>
+        public static async Task LoadBatches()
+        {
+            var list = ItemsModel._itemList;
+            if (list == null) return;
+
+            var rows = await PelbeVanDb.MySQLSelectTAsync(
+                "SELECT `uid`, `batch_id`, `batchno`, MAX(`mfg`) AS `mfg`, MAX(`exp`) AS `exp`, MAX(`reminder_date`) AS `reminder_date`, " +
+                "SUM(`stockin`) - SUM(`stockout`) AS `qty` FROM `batches` GROUP BY `uid`, `batch_id`, `batchno`;",
+                r => (Uid: PelbeVanDb.SafeStr(r, "uid"), Batch: new BatchDetails
+                {
+                    BatchId = PelbeVanDb.SafeStr(r, "batch_id"),
+                    BatchNo = PelbeVanDb.SafeStr(r, "batchno"),
+                    Mfg = PelbeVanDb.MyGetDateTime(r, "mfg"),
+                    Exp = PelbeVanDb.MyGetDateTime(r, "exp"),
+                    ReminderDate = PelbeVanDb.MyGetDateTime(r, "reminder_date"),
+                    Qty = PelbeVanDb.SafeDouble(r, "qty"),
+                }));
+            var byItem = (rows ?? new()).GroupBy(x => x.Uid, StringComparer.Ordinal)
+                .ToDictionary(g => g.Key, g => g.Select(x => x.Batch).ToList(), StringComparer.Ordinal);
+
+            foreach (var item in list.ItemList.ToList())
+            {
+                if (item?.moredetails == null) continue;
+                if (byItem.TryGetValue(item.uidx, out var batches))
+                    item.moredetails.BatchList = new ObservableCollection<BatchDetails>(batches);
+                else if (item.moredetails.HasBatch)
+                    item.moredetails.BatchList = new ObservableCollection<BatchDetails>();
+            }
+        }
 
         public static async Task LoadStockAvailable()
         {
@@ -1968,6 +2002,51 @@ namespace ZendeRix.cs;
 
         private static int _currentLastItemTime = 0;
 
+        /// <summary>True while the batch/variant stock recount runs.</summary>
+        private static bool _resettingStock = false;
+
+        /// <summary>The items of the loaded catalogue.</summary>
+        private static IEnumerable<ItemsMain> _items => ItemsModel._itemList?.ItemList ?? Enumerable.Empty<ItemsMain>();
+
+        /// <summary>Every item of `items`, read fresh from the database.</summary>
+        private static async Task<List<ItemsMain>> GetAllItemAsync()
+        {
+            var rows = await PelbeVanDb.MySQLSelectTAsync<Items>("SELECT * FROM `items`;");
+            return (rows ?? new List<Items>()).Select(r => new ItemsMain(r)).ToList();
+        }
+
+        /// <summary>
+        /// Reads the item <paramref name="uid"/> from the database into the loaded catalogue
+        /// (added, or put in place of the copy held). An unknown uid leaves the list as it is.
+        /// </summary>
+        private static async Task LoadItemsList(string uid)
+        {
+            if (string.IsNullOrEmpty(uid) || ItemsModel._itemList == null) return;
+            var item = new ItemsMain();
+            if (await item.FromDB(uid, false))
+                ItemsModel._itemList.AddEditItems(item);
+        }
+
+        /// <summary>
+        /// What a scanned id stands for in the search library: the item uid (the entry whose
+        /// barcode or uid is the id) and, for a batch entry, its batch number. Unknown ids give
+        /// empty values.
+        /// </summary>
+        private static Task<(string uid, string BatchId)> GetSearchIdM(string searchId, CancellationToken cancellationToken)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            var entry = ItemsModel._itemList?.ItemSearchList?
+                .FirstOrDefault(x => x != null && (string.Equals(x.Barcode, searchId, StringComparison.OrdinalIgnoreCase) || x.UID == searchId));
+            if (entry == null) return Task.FromResult((string.Empty, string.Empty));
+            return Task.FromResult((entry.UID ?? string.Empty, entry.IsBatch ? entry.Batch?.BatchNo ?? string.Empty : string.Empty));
+        }
+
+        /// <summary>The value as a quoted MySQL string literal.</summary>
+        internal static string ToSQ(this string? value) => "'" + PelbeVanDb.MEs(value) + "'";
+
+        /// <summary>The number as a quoted MySQL string literal (compares with JSON text values).</summary>
+        internal static string ToSQ(this int value) => "'" + value.ToString(CultureInfo.InvariantCulture) + "'";
+
         private static int _currentLastStockTime = 0;
 
 
@@ -2114,7 +2193,7 @@ namespace ZendeRix.cs;
             {
                 // Without org rules the "Generic" country layout is used. A null result leaves the
                 // raw scan as the barcode and qty at 1.
-                scaleResult = ScaleBarcodeResult.ParseBarcode(_searchId, ZendeRix.Models.Sealed.PelbevanPref._orgRules?.Country ?? "Generic");
+                scaleResult = ScaleBarcodeResult.ParseBarcode(_searchId, ZendeRix.Models.Sealed.PelbevanPref._govRules?.TaxCountry ?? "Generic");
                 if (scaleResult != null)
                 {
                     barCode = scaleResult.ExtractedCode;
@@ -2159,9 +2238,7 @@ namespace ZendeRix.cs;
                     {
                         // Candidates are ordered by total stock summed over every location of the
                         // item, so the best-stocked scale item is taken first.
-                        var locQty = (from s in Models.ItemsModel._stockList.data
-                                      where s.UID == o.Item.UID
-                                      select s).Sum(a => a.stockloc.Sum(c => c.qty));
+                        var locQty = o.Item.TempStockAvailableStock;
                         return locQty;
                     }).Take(2000).ToList();
                 if (itemSearchList.Count > 0)
@@ -2173,7 +2250,7 @@ namespace ZendeRix.cs;
                 {
                     // When nothing matches, an empty list is returned together with the qty and
                     // any scale result.
-                    Models.PrefModel.ShowSnackBar(Constants.XTMsg.NoItemFound.GetString());
+                    MessageBox2.GetService().ShowN("No item found");
                     return (returnResult, qty, scaleResult);
                 }
             }
@@ -2560,7 +2637,7 @@ namespace ZendeRix.cs;
                         Code = r.IsDBNull("code") ? string.Empty : r.GetString("code"),
                         CodeAdv = r.IsDBNull("CodeAdv") ? string.Empty : r.GetString("CodeAdv"),
                         Brand = r.IsDBNull("Brand") ? string.Empty : r.GetString("Brand"),
-                        Bundle = r.IsDBNull("Bundle") ? string.Empty : r.GetString("Bundle"),
+                        Bundle = r.IsDBNull("Bundle") ? null : r.GetDouble("Bundle"),
                         BuyingPrice = r.IsDBNull("BuyingPrice") ? null : r.GetDouble("BuyingPrice"),
                         BuyingPriceCtn = r.IsDBNull("BuyingPriceCtn") ? null : r.GetDouble("BuyingPriceCtn"),
                         Category = r.IsDBNull("Category") ? string.Empty : r.GetString("Category"),
@@ -2580,7 +2657,7 @@ namespace ZendeRix.cs;
                         Plocation = r.IsDBNull("plocation") ? string.Empty : r.GetString("plocation"),
                         Plu = r.IsDBNull("plu") ? string.Empty : r.GetString("plu"),
                         Point = r.IsDBNull("point") ? null : r.GetDouble("point"),
-                        Porc = r.IsDBNull("porc") ? null : r.GetDouble("porc"),
+                        Porc = r.IsDBNull("porc") ? string.Empty : r.GetString("porc"),
                         Quantityin = r.IsDBNull("Quantityin") ? string.Empty : r.GetString("Quantityin"),
                         ReorderLevel = r.IsDBNull("ReorderLevel") ? null : r.GetDouble("ReorderLevel"),
                         SellingPrice = r.IsDBNull("SellingPrice") ? null : r.GetDouble("SellingPrice"),
@@ -2596,13 +2673,13 @@ namespace ZendeRix.cs;
                         Verify = r.IsDBNull("verify") ? string.Empty : r.GetString("verify"),
                         W = r.IsDBNull("w") ? string.Empty : r.GetString("w"),
                         MaxDisc = Convert.ToDouble(r["MaxDisc"]?.ToString()),
-                        Parentid = Convert.ToInt32(r["parentid"]?.ToString()),
-                        Variation = Convert.ToInt32(r["veriation"]?.ToString()),
-                        LastUpdated = Convert.ToInt32(r["last_updated"]?.ToString()),
-                        Printer = Convert.ToInt32(r["printer"]?.ToString()),
-                        Printer_id = Convert.ToInt32(r["printer_id"]?.ToString()),
+                        Parentid = r["parentid"]?.ToString(),
+                        Veriation = r["veriation"]?.ToString(),
+                        LastUpdated = r["last_updated"]?.ToString(),
+                        Printer = r["printer"]?.ToString(),
+                        PrinterId = r["printer_id"]?.ToString(),
                         Moredetails = ZendeRixHelper.TryDeserialize<more_details>(r.IsDBNull("moredetails") ? "{}" : r.GetString("moredetails")) ?? new more_details(),
-                        isSale = Convert.ToInt32(r["isSale"])
+                        IsSale = r["isSale"]?.ToString()
                     }, "", null))
                     {
                         _rawRows.Add(row);
@@ -3114,7 +3191,7 @@ namespace ZendeRix.cs;
         public static async Task Get(BarcodeSingle data, string? ID, Constants.ItemType _itemType, string strickerQty)
         {
             #region Items >>>
-            if (_itemType == Constants.ItemType.Items)
+            if (_itemType == Constants.ItemType.Main)
             {
                 var safeId = PelbeVanDb.MEs(ID ?? string.Empty);
                 string query = "SELECT * FROM items WHERE uid = '" + safeId + "' AND `v` != 'dis'";
@@ -3143,8 +3220,7 @@ namespace ZendeRix.cs;
                     Mfgdate = r.IsDBNull("mfgdate") ? string.Empty : r.GetString("mfgdate"),
                     Expdate = r.IsDBNull("expdate") ? string.Empty : r.GetString("expdate"),
                     V = r.IsDBNull("v") ? string.Empty : r.GetString("v"),
-                    Moredetails = (r.IsDBNull("moredetails") ? "{}" : r.GetString("moredetails"))
-                        .TryDeserialize<more_details>() ?? new more_details()
+                    Moredetails = ZendeRixHelper.TryDeserialize<more_details>(r.IsDBNull("moredetails") ? "{}" : r.GetString("moredetails")) ?? new more_details()
                 }))
                 {
                     i = item;
@@ -3174,7 +3250,7 @@ namespace ZendeRix.cs;
                     data.WP = i.SellingPrice2 ?? 0;
                     data.SPCtn = i.SellingPriceCtn ?? 0;
                     data.size = i.Size ?? string.Empty;
-                    data.Qty = strickerQty;
+                    data.Qty = strickerQty.ToDouble();
                     data.Supplier = i.Supplier ?? string.Empty;
                     data.Location = i.Location ?? string.Empty;
                     data.Desc = i.Description ?? string.Empty;
@@ -3210,7 +3286,7 @@ namespace ZendeRix.cs;
                 data.Desc = string.Empty;
                 data.qtyin = await PelbeVanDb.MySQLStringAsync("select `qtyin` FROM `codeadv` WHERE `Code`='" + UID + "'");
                 data.UniqId = Guid.NewGuid().ToString("N");
-                data.Qty = strickerQty;
+                data.Qty = strickerQty.ToDouble();
                 data.Brnd = await PelbeVanDb.MySQLStringAsync("select `Brand` FROM `codeadv` c LEFT OUTER JOIN (select `Brand`,`UID` FROM `items` ) i ON i.`UID`=c.`maincode` WHERE `Code`='" + UID + "'");
                 data.Deprt = await PelbeVanDb.MySQLStringAsync("select `Category` FROM `codeadv` c LEFT OUTER JOIN (select `Category`,`UID` FROM `items` ) i ON i.`UID`=c.`maincode` WHERE `Code`='" + UID + "'");
                 data.Color = await PelbeVanDb.MySQLStringAsync(@"select `Colour` FROM `codeadv` c LEFT OUTER JOIN (select `UID`,coalesce(moredetails->>'$.StockDetails.Colour','') AS 'Colour' FROM items WHERE moredetails NOT IN ('','{}')  )
@@ -3322,87 +3398,15 @@ namespace ZendeRix.cs;
 
 
         /// <summary>
-        /// This overload is the same as the one above, applied to the SalesModel statement and row
-        /// types.
+        /// A new label entry for <paramref name="item"/>, filled from the database as
+        /// <see cref="Get"/> fills it (read as the item or child code the entry is), with no
+        /// stickers yet: the caller adds the quantity.
         /// </summary>
-        public static Task LoadItemStatAsync(this Models.SalesModel.ItemStatementModel _ItemStat, Items items, DateTime FromDate, DateTime ToDate)
+        private static async Task<BarcodeSingle> CreateBarcodeSingle(PelbeVanGlobals.ItemEntry item, ItemType _itemType, double strickerQty)
         {
-            var tcs = new TaskCompletionSource();
-            var loaded = GetItemStmt(items, FromDate, ToDate);
-
-            // Capture the synchronization context (e.g., the UI thread)
-            var synchronizationContext = SynchronizationContext.Current;
-
-            if (synchronizationContext != null)
-            {
-                synchronizationContext.Post(_ =>
-                {
-                    try
-                    {
-                        _ItemStat.StatementList.Clear();
-                        foreach (var item in loaded)
-                        {
-                            _ItemStat.StatementList.Add(item);
-                        }
-
-                        if (_ItemStat.StatementList.Count > 0)
-                        {
-
-                            _ItemStat.StatementList.Add(new Models.SalesModel.StatementSingleItem()
-                            {
-                                RefId = "",
-                                StatementName = "",
-                                Location = "",
-                                Balance = _ItemStat.StatementList.Last().Balance,
-                                StatementDate = null,
-                                StatementType = "Total",
-                                StockIn = _ItemStat.StatementList.Sum(x => x.StockIn),
-                                StockOut = _ItemStat.StatementList.Sum(x => x.StockOut)
-                            });
-                        }
-
-                        _ItemStat.RefreshSummary();
-                        tcs.SetResult();
-                    }
-                    catch (Exception ex)
-                    {
-                        tcs.SetException(ex);
-                    }
-                }, null);
-            }
-            else
-            {
-                try
-                {
-                    _ItemStat.StatementList.Clear();
-                    foreach (var item in loaded)
-                    {
-                        _ItemStat.StatementList.Add(item);
-                    }
-                    if (_ItemStat.StatementList.Count > 0)
-                    {
-                        _ItemStat.StatementList.Add(new Models.SalesModel.StatementSingleItem()
-                        {
-                            RefId = "",
-                            StatementName = "",
-                            Location = "",
-                            Balance = _ItemStat.StatementList.Last().Balance,
-                            StatementDate = null,
-                            StatementType = "Total",
-                            StockIn = _ItemStat.StatementList.Sum(x => x.StockIn),
-                            StockOut = _ItemStat.StatementList.Sum(x => x.StockOut)
-                        });
-                    }
-                    _ItemStat.RefreshSummary();
-                    tcs.SetResult();
-                }
-                catch (Exception ex)
-                {
-                    tcs.SetException(ex);
-                }
-            }
-
-            return tcs.Task;
+            var data = new BarcodeSingle();
+            await Get(data, item.Id, item.Type, "0");
+            return data;
         }
 
 
@@ -3419,7 +3423,7 @@ namespace ZendeRix.cs;
 
                 // Matching by ID keeps one entry per item, so a repeat request adds to its
                 // quantity instead of adding a duplicate.
-                var data = ItemToPrint.FirstOrDefault(x => x.ID == item.Id);
+                var data = ItemToPrint.FirstOrDefault(x => x.id == item.Id);
                 if (data == null)
                 {
                     data = await CreateBarcodeSingle(item, _itemType, strickerQty);
@@ -4206,7 +4210,7 @@ namespace ZendeRix.cs;
                             if (shopifyList.Count == 0)
                                 continue;
 
-                            var stock = await GetCurrentStock(new ItemStockCheckMd(item.Item.uidx, VariantId: item.Variant.VIdx.ToString()));
+                            var stock = await GetCurrentStock(new ItemStockCheckMd(item.Item.uidx) { variantId = item.Variant.VIdx.ToString() });
                             // The value is floored before the cast, so 7.9 becomes 7 and -0.5
                             // becomes -1.
                             int stockRounded = (int)Math.Floor(stock);
@@ -4215,7 +4219,7 @@ namespace ZendeRix.cs;
                             {
                                 // Each inventory id is pushed separately. A failed result does not
                                 // stop the remaining ids.
-                                _ = (await ShopifySyncHelper.UpdateStockAsync(inventoryItemId: invId, absoluteQuantity: stockRounded)).IsSuccess;
+                                _ = (await ShopifySyncHelper.UpdateStockAsync(invId, stockRounded)).IsSuccess;
                             }
                         }
                         else
@@ -4233,7 +4237,7 @@ namespace ZendeRix.cs;
                             var stock = await GetCurrentStock(item.Item.uidx);
                             int stockRounded = (int)Math.Floor(stock);
 
-                            _ = (await ShopifySyncHelper.UpdateStockAsync(inventoryItemId: ecom.inventoryItemId.Value, absoluteQuantity: stockRounded)).IsSuccess;
+                            _ = (await ShopifySyncHelper.UpdateStockAsync(ecom.inventoryItemId.Value, stockRounded)).IsSuccess;
                         }
 
                         current++;
@@ -4299,6 +4303,15 @@ namespace ZendeRix.cs;
     public static async Task ApplyProductionIngredientsBatchFromSourceItem(ZendeRix.Models.PProduction.ProductionMain? production, ZendeRix.Models.ItemsModel.ItemsMain? sourceItem)
     {
     }
+
+
+    /// <summary>
+    /// Loads product <paramref name="prdId"/>'s production into <paramref name="target"/> (its
+    /// details, location, stored ingredients and prices): from <paramref name="item"/> when given,
+    /// else from the product's entry in the item library.
+    /// </summary>
+    public static Task SearchProductionItem(ZendeRix.Models.PProduction.ProductionMain target, string prdId, ZendeRix.Models.ItemsModel.ItemsMain? item = null)
+        => ApplyProductionFromSourceItem(prdId, target, item);
 
 
     /// <summary>
@@ -4627,7 +4640,7 @@ namespace ZendeRix.cs;
             return ([batchItem],batchQty());
             // Uses the location-scoped quantity when ISStoreGlobal or ISStoreStock is true,
             // otherwise the overload without a location.
-            double batchQty() => ((PelbeVanStock.ISStoreGlobal() || PelbeVanStock.ISStoreStock()) ? PelbeVanStock.ReturnBatchQty(res.BatchId, ZendeRix.EStore._locationId) : PelbeVanStock.ReturnBatchQty(res.BatchId));
+            double batchQty() => ((PelbeVanStock.ISStoreGlobal() || PelbeVanStock.ISStoreStock()) ? PelbeVanStock.ReturnBatchQty(res.BatchId, PelbeVanBranchScope.ItemLocationId) : PelbeVanStock.ReturnBatchQty(res.BatchId));
         }
 
         var searchResults = ItemsModel._itemList.ItemSearchList
@@ -4644,7 +4657,7 @@ namespace ZendeRix.cs;
             searchResults = new() { result };
             return (searchResults.Select(s => s.Item).ToList(),batchQty());
 
-            double batchQty() => (PelbeVanStock.ISStoreGlobal()||PelbeVanStock.ISStoreStock()) ? PelbeVanStock.ReturnBatchQty(res.BatchId, EStore._locationId) : PelbeVanStock.ReturnBatchQty(res.BatchId);
+            double batchQty() => (PelbeVanStock.ISStoreGlobal()||PelbeVanStock.ISStoreStock()) ? PelbeVanStock.ReturnBatchQty(res.BatchId, PelbeVanBranchScope.ItemLocationId) : PelbeVanStock.ReturnBatchQty(res.BatchId);
         }
         // Without a batch match, the quantity here is always 0.
         return (searchResults.Select(s => s.Item).ToList(),0);
@@ -4695,11 +4708,11 @@ namespace ZendeRix.cs;
                 }
 
                 if (ItemsModel._itemList.ItemList.Any(x => posOffDepts.Contains(x.Category)
-                                                           || posOffMains.Contains($"{x.Category}\u001f{x.MainCategory}")))
+                                                           || posOffMains.Contains($"{x.Category}\u001f{x.main}")))
                 {
                     ItemsModel._itemList.ItemList
                         .Where(x => posOffDepts.Contains(x.Category)
-                                    || posOffMains.Contains($"{x.Category}\u001f{x.MainCategory}"))
+                                    || posOffMains.Contains($"{x.Category}\u001f{x.main}"))
                         .DistinctBy(x => x.Category).All(x => ItemsModel._itemCategory.Data.Remove(new ItemsModel.itemCategory() { Index = 0, Category = x.Category, MainCategory = null, IsMain = true, Active = false, NavIndex = 0 }));
                     ItemsModel._itemCategory.Data.Remove(x => posOffDepts.Contains(x.Category));
                 }
@@ -4713,18 +4726,6 @@ namespace ZendeRix.cs;
                 await ItemsModel._itemCategory.RestoreRestaurantPosCategoryOrderAsync();
             }
         }
-
-
-        public static async Task<bool> OnPluralAddExtra(ItemsMain _ItemMain, ItemsMasterVM VM)
-        {
-            _ = await VM.HandleItemAdd(_ItemMain);
-            // Returns true only when the spreadsheet row reports Success. The add result itself is
-            // discarded.
-            var readyRow = await VM.SpreadSheetRowReady(isSingular: false, nextSpreadsheetRow: VM.CountItemsToCheck);
-            return readyRow == Savestate.Success;
-        }
-
-
 
 
     public static async Task<bool> UpadateItemToDBAsync(ItemsMain _ItemMain, ItemsMasterVM VM)
@@ -4788,10 +4789,10 @@ namespace ZendeRix.cs;
             if (SettingsModel._PelbevanSet.ecom.ecwid.Ecwid || SettingsModel._PelbevanSet.ecom.woocom.Woo)
             {
                 // Category ids are matched by exact name, and only when an online shop is enabled.
-                if (VM.TempCategories.DepartmentList?.Any(x => x.Name == _ItemMain.moredetails.Category) == true)
+                if (VM.TempCategories.DepartmentList?.Any(x => x.Category == _ItemMain.Category) == true)
                 {
                     _ItemMain.moredetails.moreDetials.categoryid = VM.TempCategories.DepartmentList
-                           .Where(x => x.Name == _ItemMain.moredetails.Category)
+                           .Where(x => x.Category == _ItemMain.Category)
                            .Select(y => y.CatMoredetails.onlineCatId)
                            .FirstOrDefault();
                 }
@@ -4869,7 +4870,7 @@ namespace ZendeRix.cs;
             // After Clear an existing list is empty, so the branch location is always added. A
             // null list gives null rather than false and gets no location.
             _ItemMain.moredetails.ItemLocations?.Clear();
-            if (_ItemMain.moredetails.ItemLocations?.Any(x => x.BranchId == GuidStore.Branch) == false)
+            if (_ItemMain.moredetails.ItemLocations?.Any(x => x.BranchId == PelbeVanBranchScope.CurrentBranchId) == false)
             {
                 _ItemMain.moredetails.AddItemLocation(_ItemMain.moredetails.LocationId);
             }
@@ -4920,7 +4921,7 @@ namespace ZendeRix.cs;
         production.PrdId = newUid;
 
         // Works on a deep copy, so changes below never reach the source item's details.
-        var productMoreModel = sourceItem?.moredetails?.DeepCopy(includeProductionData: true);
+        var productMoreModel = sourceItem?.moredetails?.DeepCopy();
 
         // Without details on the source item, the item list is searched by the new UID; if nothing
         // is found, name and quantity stay as they were.
@@ -4931,7 +4932,7 @@ namespace ZendeRix.cs;
             {
                 production.prodname = search.Item?.Name ?? string.Empty;
                 production.mqtin = search.Item?.Quantityin ?? string.Empty;
-                productMoreModel = search.Item?.moredetails?.DeepCopy(includeProductionData: true);
+                productMoreModel = search.Item?.moredetails?.DeepCopy();
             }
         }
         else
@@ -5317,7 +5318,7 @@ namespace ZendeRix.cs;
 
                 double _xferItem = ZendeRixHelper.ToDouble(searchMode);
                 // A parsed scale weight overrides the quantity from the legacy '*' / weight-capture modes.
-                if (_scaleParse?.Weight is double _pw && _pw > 0)
+                if (_scaleParse?.ConvertedQty is double _pw && _pw > 0)
                 {
                     _xferItem = _pw;
                 }
@@ -5348,7 +5349,7 @@ namespace ZendeRix.cs;
                 }
 
                 var containsVariants = _itemsSearch.Any(x => x.IsVariant);
-                var noBoundOrBatchResult = _itemsSearch.Where(x => !x.isBOM && !x.isBatch).Count() == 0;
+                var noBoundOrBatchResult = _itemsSearch.Where(x => !x.isBOM && !x.IsBatch).Count() == 0;
                 var containsBom = _itemsSearch.Any(x => x.isBOM);
                 // Every remaining entry is a batch, with variants among them, so the main entry
                 // stands for them.
@@ -5467,7 +5468,10 @@ namespace ZendeRix.cs;
                 return;
             }
 
-            _ = await ShopifySyncHelper.BulkUpdateLocationStockAsync(map);
+            foreach (var row in map)
+            {
+                _ = await ShopifySyncHelper.UpdateStockAsync(row.Key, row.Value);
+            }
         }
         catch (Exception)
         {

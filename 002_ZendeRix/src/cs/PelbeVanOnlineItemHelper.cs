@@ -368,18 +368,18 @@ namespace ZendeRix.cs
                             approx_cup = PelbeVanDb.SafeStr(reader, "approx_cup"),
                             more_details = new ItemsModel.more_details
                             {
-                                ecom = new ItemsModel.Ecom
+                                ecom = new ItemsModel.EcomDetails
                                 {
-                                    Valtero = new ItemsModel.Valtero
+                                    Valtero = new ItemsModel.EcomItem
                                     {
                                         id = PelbeVanDb.SafeStr(reader, "jheelid"),
                                     },
-                                    Ecwid = new ItemsModel.Ecwid
+                                    Ecwid = new ItemsModel.EcomItem
                                     {
                                         id = PelbeVanDb.SafeStr(reader, "wooid"),
                                         variantId = PelbeVanDb.SafeStr(reader, "variantid"),
                                     },
-                                    Woo = new ItemsModel.Woo
+                                    Woo = new ItemsModel.EcomItem
                                     {
                                         id = PelbeVanDb.SafeStr(reader, "wooid"),
                                         variantId = PelbeVanDb.SafeStr(reader, "variantid"),
@@ -434,7 +434,7 @@ namespace ZendeRix.cs
                                             {
                                                 await UITask.Run(() =>
                                                 {
-                                                    item.Picture = new Bitmap(paths[0]);
+                                                    item.Picture = new System.Drawing.Bitmap(paths[0]);
                                                 });
                                             }
                                             else
@@ -522,7 +522,7 @@ namespace ZendeRix.cs
                                                                 // Only files under 1,000,000 bytes, not 1,048,576,
                                                                 // are loaded. Larger files leave Picture as it is.
                                                                 if (numBytes < 1000000)
-                                                                    await UITask.Run(() => { item.Picture = new Bitmap(image); });
+                                                                    await UITask.Run(() => { item.Picture = new System.Drawing.Bitmap(image); });
                                                             }
                                                             else
                                                                 await UITask.Run(() => { item.Picture = null; });
@@ -542,7 +542,7 @@ namespace ZendeRix.cs
                                             await UITask.Run(() => { item.Picture = null; });
                                         }
                                         paths = PelbeVanOnlineItemHelper2.GetService().picturesounlinesave(uidD);
-                                        Debugconsole.Write(paths.Count.ToString());
+                                        MessageBox2.GetService().Debug(paths.Count.ToString());
                                         // In this branch nothing is removed first, so every
                                         // returned path, including the first, goes to gcpath and
                                         // the list file.
@@ -683,7 +683,7 @@ namespace ZendeRix.cs
                 }
                 catch (Exception ex)
                 {
-                    Debugconsole.Write(ex.ToString());
+                    MessageBox2.GetService().Debug(ex.ToString());
                     
                     try
                     {
@@ -998,6 +998,115 @@ namespace ZendeRix.cs
         {
             return MySqlConnector.MySqlHelper.EscapeString(value ?? "");
         }
+
+        /// <summary>Whether the folder of the item's main picture still exists (SyncOnlineItems).</summary>
+        private static bool isExist;
+
+        /// <summary>The item's further picture paths handed to the store sync (the main picture left out).</summary>
+        private static ObservableCollection<string> gcpath = new ObservableCollection<string>();
+
+        /// <summary>The list file ("&lt;BaseDirectory&gt;&lt;UID&gt;.txt") of the pictures being synced.</summary>
+        private static string path = "";
+
+        /// <summary>The list file the last sync wrote.</summary>
+        private static string gpath = "";
+
+        /// <summary>The picture file taken from the item's attached files when it has no picture.</summary>
+        private static string clrimg = "";
+
+        /// <summary>
+        /// The local path of an item's attached picture file: the path itself when it exists, else
+        /// the file of that name in the item pictures folder, else "&lt;item name&gt;.jpg" there; ""
+        /// when none is found.
+        /// </summary>
+        private static string img(string file, string itemName)
+        {
+            var candidates = new List<string>();
+            if (!string.IsNullOrWhiteSpace(file))
+            {
+                candidates.Add(file);
+                candidates.Add(System.IO.Path.Combine(ItemImageSync.PicsFolder, System.IO.Path.GetFileName(file)));
+            }
+            if (!string.IsNullOrWhiteSpace(itemName))
+                candidates.Add(System.IO.Path.Combine(ItemImageSync.PicsFolder, itemName + ".jpg"));
+            return candidates.FirstOrDefault(System.IO.File.Exists) ?? "";
+        }
+
+        /// <summary>
+        /// A row of `items` as the Ecwid delete reads it: the uid with the item's Ecwid product and
+        /// combination ids, and the listing columns of the deleted-items tab.
+        /// </summary>
+        private sealed class EcwidDeleteRow
+        {
+            public string UID { get; set; } = "";
+            public string wooid { get; set; } = "";
+            public string variantid { get; set; } = "";
+            public string varntid { get; set; } = "";
+            public string variantId { get; set; } = "";
+            public string Name { get; set; } = "";
+            public string code { get; set; } = "";
+            public string v { get; set; } = "";
+            public string category_id { get; set; } = "";
+            public string SubCat { get; set; } = "";
+            public string Subsubcat { get; set; } = "";
+            public string Colour { get; set; } = "";
+            public string size { get; set; } = "";
+            public string Stock { get; set; } = "";
+        }
+
+        /// <summary>
+        /// The item as the online store sync reads it from `items` (SyncOnlineItems): the
+        /// store-facing columns, its picture (the stored bytes, or the Bitmap loaded from its
+        /// picture file) and its moredetails with the store ids.
+        /// </summary>
+        private sealed class Items
+        {
+            public string UID { get; set; } = "";
+            public string ItemName { get; set; } = "";
+            public string Weight1 { get; set; } = "";
+            public string Weight { get; set; } = "";
+            public string Grade { get; set; } = "";
+            public string Tags { get; set; } = "";
+            public string shippingclass { get; set; } = "";
+            public string shippingweight { get; set; } = "";
+            public string Colors { get; set; } = "";
+            public string Values { get; set; } = "";
+            public string Range { get; set; } = "";
+            public string explanation { get; set; } = "";
+            public string UnitForArticle { get; set; } = "";
+            public string StockBottomLimit { get; set; } = "";
+            public string PackageSize { get; set; } = "";
+            public object? Picture { get; set; }
+            public string imgjson { get; set; } = "";
+            public string Description { get; set; } = "";
+            public string JadeID { get; set; } = "";
+            public string SingleSize { get; set; } = "";
+            public string file_name { get; set; } = "";
+            public string file_path { get; set; } = "";
+            public string[] file { get; set; } = Array.Empty<string>();
+            public int active { get; set; }
+            public int Published { get; set; }
+            public int inventory { get; set; }
+            public string PriceA { get; set; } = "";
+            public string PriceB { get; set; } = "";
+            public string PriceC { get; set; } = "";
+            public string PriceD { get; set; } = "";
+            public string Online_PA { get; set; } = "";
+            public string Online_PB { get; set; } = "";
+            public string Online_PC { get; set; } = "";
+            public int Taxid { get; set; }
+            public string TaxType { get; set; } = "";
+            public string Category { get; set; } = "";
+            public string ShowCase { get; set; } = "";
+            public int ByName { get; set; }
+            public int noofitems { get; set; }
+            public string Unit { get; set; } = "";
+            public string length { get; set; } = "";
+            public string height { get; set; } = "";
+            public string width { get; set; } = "";
+            public string approx_cup { get; set; } = "";
+            public ItemsModel.more_details more_details { get; set; } = new ItemsModel.more_details();
+        }
     
         /// <summary>
         /// Uploads the selected item's picture to the chosen online store. The store name is
@@ -1023,10 +1132,10 @@ namespace ZendeRix.cs
                         Models.telvara.items.Singleitem items = new Models.telvara.items.Singleitem();
                         // With no stored image for this UID, nothing is sent and no message is
                         // shown.
-                        string base64Data = Images.GetService().GetBase64ForUID(uuid);
+                        string base64Data = PelbeVanOnlineItemHelper2.GetService().GetBase64ForUID(uuid);
                         if (!string.IsNullOrEmpty(base64Data))
                         {
-                            items.add("","",ZendeRixHelper.ConvertToInt(wwid),ZendeRixHelper.ConvertToInt(uuid),name.ToString(),0,base64Data);
+                            items.add("","",ZendeRixHelper.ConvertToInt(wwid),ZendeRixHelper.ConvertToInt(uuid),name.ToString(),0,base64Data, "", "", "", 0, 0, "", 0, 0, "", 0);
                             
                             itemlist.Data.Add(items);
                             (string? key, string? secret, string? data) jeelitems = (SettingsModel._PelbevanSet.ecom.valtero.valteroKey, SettingsModel._PelbevanSet.ecom.valtero.jheelsecret, JsonConvert.SerializeObject(itemlist));
@@ -1616,480 +1725,6 @@ namespace ZendeRix.cs
         /// Static, so every instance of the helper shares one client rather than building its own.
         /// </summary>
         private static readonly RestClient _filesClient = new RestClient("https://files.wa-api.com:11000");
-
-
-        // ── Query 1 (defaults): no search, last 1000 rows, join on verify ─────────
-        public async Task<(List<PelbevanItems> mainmodel, List<PelbeVanOnlineItemHelper> variando)>
-            GetDefaultOnlineItemsAsync()
-        {
-            const string Sql =
-                "SELECT `UID`, `Name`, `Description`, `SellingPrice`, `BuyingPrice`, " +
-                "`Quantityin`, `Disc`, `VAT`, code, `verify`, v, category_id, SubCat, Subsubcat, " +
-                "Colour, size, wooid, variantId, Stock " +
-                "FROM offlineitems LEFT JOIN variants ON `offlineitems`.`verify` = `variants`.item_verify " +
-                "ORDER BY UID DESC LIMIT 1000;";
-
-            // Passing no SQL makes the helper run its own default statement with Map2 and keep
-            // every row.
-            var (mainmodel, rows) = await GetOnlineItemsWithFilterAndVariantsAsync(WooEligibilityFilter.All);
-            
-            foreach (var m in mainmodel)
-            {
-                // Each returned item carries the text of the statement that loaded it. This text
-                // matches the helper's default SQL.
-                m.uisqldefualt = Sql;
-            }
-            
-            return (mainmodel, rows);
-        }
-
-
-        // ── Query 2 (search): by code/name/size/color ────────────────────────────
-        // Parameters: p0 = code, p1 = name, p2 = size, p3 = color
-        public async Task<(List<PelbevanItems> mainmodel, List<PelbeVanOnlineItemHelper> variando)>
-            GetSearchedOnlineItemsAsync(string code, string name, string size, string color)
-        {
-            const string Sql =
-                "SELECT `UID`, `Name`, `Description`, `SellingPrice`, `BuyingPrice`, " +
-                "`Quantityin`, `Disc`, `VAT`, code, `verify`, v, category_id, SubCat, Subsubcat, " +
-                "Colour, size, wooid, variantId, Stock " +
-                "FROM offlineitems LEFT JOIN variants ON `offlineitems`.`verify` = `variants`.item_verify " +
-                "WHERE code LIKE @c AND Name LIKE @n AND size LIKE @s AND Colour LIKE @co " +
-                "ORDER BY UID DESC";
-
-            // Each term is wrapped as %term%, so code "A1" matches "XA12". An empty term becomes
-            // "%%" and matches any non-NULL value, but a NULL column never satisfies LIKE, so that
-            // row is dropped even when its term is empty. A % or _ typed by the user acts as a
-            // wildcard. The names c, n, s and co must match @c, @n, @s and @co in the statement.
-            using var p = new SqlParams()
-                .Add("c",  $"%{code}%")
-                .Add("n",  $"%{name}%")
-                .Add("s",  $"%{size}%")
-                .Add("co", $"%{color}%");
-
-            // The statement selects Colour and size, so the default mapper can read them.
-            return await GetOnlineItemsWithFilterAndVariantsAsync(
-                WooEligibilityFilter.All, whereExtra: Sql, p: p);
-        }
-
-
-        // ── Query 3 (deleted tab): wooid is empty or '0' ─────────────────────────
-        // verify is NOT selected here because it is null for deleted items.
-        public async Task<List<PelbevanItems>> GetDeletedOnlineItemsAsync()
-        {
-            // There is no join here, so each item yields exactly one row however many variants it
-            // has. Both NULL and the literal '0' count as having no wooid.
-            const string Sql =
-                "SELECT `UID`, `Name`, `Description`, `SellingPrice`, `BuyingPrice`, " +
-                "`Quantityin`, `Disc`, `VAT`, code, v, category_id, SubCat, " +
-                "Subsubcat, Colour, size, wooid, variantId, Stock " +
-                "FROM offlineitems " +
-                "WHERE wooid IS NULL OR wooid = '0'";
-
-            // Only the columns set below are filled. Description, prices and verify are not set on
-            // these rows.
-            var rows = new Models.Sealed.SqlList().RunToList(Sql, reader => new EcwidDeleteRow
-            {
-                UID        = PelbeVanDb.SafeStr(reader, "UID"),
-                Name       = PelbeVanDb.SafeStr(reader, "Name"),
-                code       = PelbeVanDb.SafeStr(reader, "code"),
-                v          = PelbeVanDb.SafeStr(reader, "v"),
-                category_id= PelbeVanDb.SafeStr(reader, "category_id"),
-                SubCat     = PelbeVanDb.SafeStr(reader, "SubCat"),
-                Subsubcat  = PelbeVanDb.SafeStr(reader, "Subsubcat"),
-                Colour     = PelbeVanDb.SafeStr(reader, "Colour"),
-                size       = PelbeVanDb.SafeStr(reader, "size"),
-                wooid      = PelbeVanDb.SafeStr(reader, "wooid"),
-                variantId  = PelbeVanDb.SafeStr(reader, "variantId"),
-                Stock      = PelbeVanDb.SafeStr(reader, "Stock"),
-            });
-
-            var main = new List<ItemsMain>();
-            foreach (var r in rows)
-                main.Add(new ItemsMain(r));
-
-            // The deleted list goes through its own RunStuffJustLikeBeforeDeletedAsync step, not
-            // the shared helper.
-            return await RunStuffJustLikeBeforeDeletedAsync(main);
-        }
-
-
-        // ── Query 4 (advance): used by ecwiditemsadvancesss ─────────────────────
-        // p0 = SubCat, p1 = Subsubcat
-        public async Task<(List<PelbevanItems> mainmodel, List<PelbeVanOnlineItemHelper> variando)>
-            ecwiditemsadvancesss(string SubCat = "", string Subsubcat = "")
-        {
-            const string Sql =
-                "SELECT `UID`, `Name`, `Description`, `SellingPrice`, `BuyingPrice`, " +
-                "`Quantityin`, `Disc`, `VAT`, code, `verify`, v, category_id, SubCat, Subsubcat, " +
-                "wooid, variantId, Stock " +
-                "FROM offlineitems LEFT JOIN variants ON `offlineitems`.`verify` = `variants`.item_verify " +
-                "WHERE SubCat LIKE @p0 AND Subsubcat LIKE @p1 " +
-                "ORDER BY UID DESC LIMIT 1000";
-
-            // The Add order follows @p0 then @p1 (SubCat, Subsubcat) and must not be swapped. An
-            // empty default becomes "%%", which still excludes rows where that column is NULL.
-            using var p = new SqlParams().Add($"%{SubCat}%").Add($"%{Subsubcat}%");
-            // The select list has no Colour or size, so MapNoColour is passed.
-            return await GetOnlineItemsWithFilterAndVariantsAsync(
-                WooEligibilityFilter.All, whereExtra: Sql, p: p, map: MapNoColour);
-        }
-
-
-        // ── Query 5 (name advance): used by ecwiditemsnameadvan ─────────────────
-        // p0 = Name
-        public async Task<(List<PelbevanItems> mainmodel, List<PelbeVanOnlineItemHelper> variando)>
-            ecwiditemsnameadvan(string Name = "")
-        {
-            // The 100-row cap counts joined rows, not items. An item with four matching variants
-            // rows uses four of the 100.
-            const string Sql =
-                "SELECT `UID`, `Name`, `Description`, `SellingPrice`, `BuyingPrice`, " +
-                "`Quantityin`, `Disc`, `VAT`, code, `verify`, v, category_id, SubCat, Subsubcat, " +
-                "wooid, variantId, Stock " +
-                "FROM offlineitems LEFT JOIN variants ON `offlineitems`.`verify` = `variants`.item_verify " +
-                "WHERE `Name` LIKE @p0 " +
-                "ORDER BY UID DESC LIMIT 100";
-
-            using var p = new SqlParams().Add($"%{Name}%");
-            return await GetOnlineItemsWithFilterAndVariantsAsync(
-                WooEligibilityFilter.All, whereExtra: Sql, p: p, map: MapNoColour);
-        }
-
-
-        // ── Query 6 (quantity): used by updatethestockonly ──────────────────────
-        // p0 = wooid
-        public async Task<string> GetStockSvListAsync(string wooid)
-        {
-            // UNION removes duplicate values, unlike UNION ALL. An item with Stock 5 and a variant
-            // with Stock 5 give a single "5". @p0 appears twice, and both uses take the same
-            // wooid.
-            const string Sql =
-                "SELECT Stock FROM offlineitems WHERE wooid = @p0 " +
-                "UNION " +
-                "SELECT c.Stock FROM variants c " +
-                "JOIN offlineitems i ON c.uniquekey = i.variantId " +
-                "WHERE i.wooid = @p0";
-
-            using var p = new SqlParams().Add(wooid);
-            var rows = new Models.Sealed.SqlList().RunToList(Sql, reader => new Models.Sealed.QuantityRow
-            {
-                Stock = PelbeVanDb.SafeStr(reader, "Stock"),
-            }, p);
-
-            // No match returns "0", never an empty string.
-            if (rows.Count == 0) return "0";
-            // Values are comma-joined, e.g. "5,3". The statement has no ORDER BY, so the order of
-            // the parts is not fixed.
-            return string.Join(",", rows.Select(r => r.Stock));
-        }
-
-
-        // ── Query 7 (variants): used by GetVariantsType ─────────────────────────
-        public async Task<List<VariantType>> GetVariantsTypeAsync()
-        {
-            const string Sql =
-                "SELECT `Type`, `Name`, `Price`, `Qty`, created_at FROM `variantstype` ORDER BY `Type` ASC";
-
-            // Cast needs every VariantTypeRow to be a VariantType. Otherwise ToList throws
-            // InvalidCastException.
-            return new Models.Sealed.SqlList().RunToList(Sql, reader => new VariantTypeRow
-            {
-                Type      = PelbeVanDb.SafeStr(reader, "Type"),
-                Name      = PelbeVanDb.SafeStr(reader, "Name"),
-                Price     = PelbeVanDb.SafeStr(reader, "Price"),
-                Qty       = PelbeVanDb.SafeStr(reader, "Qty"),
-            }).Cast<VariantType>().ToList();
-        }
-
-
-        // ── Query 8 (verified): GetOnlineItemsVerified ──────────────────────────
-        public async Task<(List<PelbevanItems> mainmodel, List<PelbeVanOnlineItemHelper> variando)>
-            GetOnlineItemsVerifiedAsync()
-        {
-            const string Sql =
-                "SELECT `UID`, `Name`, `Description`, `SellingPrice`, `BuyingPrice`, " +
-                "`Quantityin`, `Disc`, `VAT`, code, `verify`, v, category_id, SubCat, Subsubcat, " +
-                "wooid, variantId, Stock " +
-                "FROM offlineitems LEFT JOIN variants ON `offlineitems`.`verify` = `variants`.item_verify " +
-                "WHERE (wooid IS NULL OR wooid = '0') AND `verify` = 'verified' " +
-                "ORDER BY UID DESC LIMIT 1000;";
-
-            // With no SQL passed, the helper loads its default statement (newest 1000 rows by
-            // UID). It then keeps only items whose Wooid is not blank.
-            return await GetOnlineItemsWithFilterAndVariantsAsync(
-                WooEligibilityFilter.RequireWooId);
-        }
-
-
-        // ── Query 9 (unverified): GetOnlineItemsUnverified ──────────────────────
-        public async Task<(List<PelbevanItems> mainmodel, List<PelbeVanOnlineItemHelper> variando)>
-            GetOnlineItemsUnverifiedAsync()
-        {
-            const string Sql =
-                "SELECT `UID`, `Name`, `Description`, `SellingPrice`, `BuyingPrice`, " +
-                "`Quantityin`, `Disc`, `VAT`, code, `verify`, v, category_id, SubCat, Subsubcat, " +
-                "wooid, variantId, Stock " +
-                "FROM offlineitems LEFT JOIN variants ON `offlineitems`.`verify` = `variants`.item_verify " +
-                "WHERE (wooid IS NULL OR wooid = '0') AND `verify` IS NULL " +
-                "ORDER BY UID DESC LIMIT 1000;";
-
-            // Same default load and Wooid filter as the verified list.
-            return await GetOnlineItemsWithFilterAndVariantsAsync(
-                WooEligibilityFilter.RequireWooId);
-        }
-
-
-        // ── Query 10 (delete variants): GetOnlineItemsToBeDeletedVariants ────────
-        // p0 = wooid, p1 = variantId
-        public async Task<(List<PelbevanItems> mainmodel, List<PelbeVanOnlineItemHelper> variando)>
-            GetOnlineItemsToBeDeletedVariantsAsync()
-        {
-            const string Sql =
-                "SELECT `UID`, `Name`, `Description`, `SellingPrice`, `BuyingPrice`, " +
-                "`Quantityin`, `Disc`, `VAT`, code, `verify`, v, category_id, SubCat, Subsubcat, " +
-                "wooid, variantId, Stock " +
-                "FROM offlineitems LEFT JOIN variants ON `offlineitems`.`verify` = `variants`.item_verify " +
-                "WHERE wooid = @p0 AND `variantId` = @p1 " +
-                "ORDER BY UID DESC LIMIT 1000;";
-
-            // Same default load and Wooid filter as the verified list.
-            return await GetOnlineItemsWithFilterAndVariantsAsync(
-                WooEligibilityFilter.RequireWooId);
-        }
-
-
-        // ── Query 11 (code advance): codeadvanceAsync ───────────────────────────
-        public async Task<(List<PelbevanItems> mainmodel, List<PelbeVanOnlineItemHelper> variando)>
-            codeadvanceAsync(string wooid, string code)
-        {
-            const string Sql =
-                "SELECT `UID`, `Name`, `Description`, `SellingPrice`, `BuyingPrice`, " +
-                "`Quantityin`, `Disc`, `VAT`, code, `verify`, v, category_id, SubCat, Subsubcat, " +
-                "Colour, size, wooid, variantId, Stock " +
-                "FROM offlineitems LEFT JOIN variants ON `offlineitems`.`verify` = `variants`.item_verify " +
-                "WHERE wooid = @p0 AND code = @p1 " +
-                "ORDER BY UID DESC LIMIT 1000;";
-
-            // wooid binds first and code second, in the order of @p0 and @p1. Rows with a blank
-            // Wooid are then dropped in memory.
-            using var p = new SqlParams().Add(wooid).Add(code);
-            return await GetOnlineItemsWithFilterAndVariantsAsync(
-                WooEligibilityFilter.RequireWooId, whereExtra: Sql, p: p);
-        }
-
-
-        // ── Query 14 (code only): codeonlyadvanceAsync ──────────────────────────
-        public async Task<List<PelbevanItems>> codeonlyadvanceAsync(string code)
-        {
-            const string Sql =
-                "SELECT `UID`, `Name`, `Description`, `SellingPrice`, `BuyingPrice`, " +
-                "`Quantityin`, `Disc`, `VAT`, code, `verify`, v, category_id, SubCat, Subsubcat, " +
-                "Colour, size, wooid, variantId, Stock " +
-                "FROM offlineitems LEFT JOIN variants ON `offlineitems`.`verify` = `variants`.item_verify " +
-                "WHERE code = @p0 " +
-                "ORDER BY UID DESC LIMIT 1000;";
-
-            using var p = new SqlParams().Add(code);
-            // The variant list is discarded, and only the item models are returned.
-            var (main, _) = await GetOnlineItemsWithFilterAndVariantsAsync(
-                WooEligibilityFilter.All, whereExtra: Sql, p: p);
-            return main;
-        }
-
-
-        // ── Query 15 (UID advance): GetOnlineItemsWithUIDAdvance ────────────────
-        public async Task<List<PelbevanItems>> GetOnlineItemsWithUIDAdvanceAsync(string UID)
-        {
-            const string Sql =
-                "SELECT `UID`, `Name`, `Description`, `SellingPrice`, `BuyingPrice`, " +
-                "`Quantityin`, `Disc`, `VAT`, code, `verify`, v, category_id, SubCat, Subsubcat, " +
-                "Colour, size, wooid, variantId, Stock " +
-                "FROM offlineitems LEFT JOIN variants ON `offlineitems`.`verify` = `variants`.item_verify " +
-                "WHERE UID LIKE @p0 " +
-                "ORDER BY UID DESC LIMIT 1000;";
-
-            // This is a partial match, so UID "12" also returns 112, 120 and 312.
-            using var p = new SqlParams().Add($"%{UID}%");
-            var (main, _) = await GetOnlineItemsWithFilterAndVariantsAsync(
-                WooEligibilityFilter.All, whereExtra: Sql, p: p);
-            return main;
-        }
-
-
-        // ── Query 16 (codeadv): GetOnlineItemsWithcodeadv ───────────────────────
-        // p0 = wooid, p1 = variantId
-        public async Task<DataTable> GetOnlineItemsWithcodeadvAsync(string wooid, string variantid)
-        {
-            // The WHERE tests columns of eww, so variants with no matching item are dropped. The
-            // LEFT JOIN therefore acts as an inner join.
-            const string Sql =
-                "SELECT variants.Name, price, Qty FROM variants " +
-                "LEFT JOIN (SELECT offlineitems.*, wooid FROM offlineitems) eww " +
-                "ON variants.uniquekey = eww.variantId WHERE eww.wooid = @p0 AND eww.variantId = @p1";
-
-            using var p = new SqlParams().Add(wooid).Add(variantid);
-            // A NULL cell becomes "", so every value is text.
-            var rows = new Models.Sealed.SqlList().RunToList(Sql, r => new CodeadvRow
-            {
-                Name  = r["Name"]  is DBNull ? "" : r["Name"]!.ToString(),
-                Price = r["price"] is DBNull ? "" : r["price"]!.ToString(),
-                Qty   = r["Qty"]   is DBNull ? "" : r["Qty"]!.ToString(),
-            }, p);
-
-            // The columns have no DataType set, so they default to string. Consumers read them by
-            // the names Name, price and Qty.
-            var table = new DataTable();
-            table.Columns.Add("Name");
-            table.Columns.Add("price");
-            table.Columns.Add("Qty");
-            // Values must follow the column order: Name, price, Qty.
-            foreach (var row in rows)
-                table.Rows.Add(row.Name, row.Price, row.Qty);
-
-            return table;
-        }
-
-
-        // ── Shared helper: runs the given or the default SQL, then the full load pipeline ─────
-        private enum WooEligibilityFilter { None, All, RequireWooId }
-
-
-        /// <summary>
-        /// whereExtra holds a complete SELECT, not a WHERE fragment, and is run unchanged. When it
-        /// is null, the default statement further down runs instead.
-        /// </summary>
-        private async Task<(List<PelbevanItems> mainmodel, List<PelbeVanOnlineItemHelper> variando)>
-            GetOnlineItemsWithFilterAndVariantsAsync(
-                WooEligibilityFilter filter,
-                string whereExtra = null,
-                SqlParams p = null,
-                Func<MySqlDataReader, OnlineItemRow> map = null)
-        {
-            // When called from a pre-built full SQL (search queries), execute directly
-            if (whereExtra != null)
-            {
-                // A select list without Colour and size needs MapNoColour passed in; otherwise Map
-                // is used.
-                Func<MySqlDataReader, OnlineItemRow> mapper = map ?? Map;
-                var rows = new Models.Sealed.SqlList().RunToList(whereExtra, mapper, p);
-                var main = new List<ItemsMain>();
-                // One ItemsMain per row, with no grouping here. The LEFT JOIN gives one row per
-                // matching variants row, so an item with three variants becomes three entries.
-                foreach (var r in rows) main.Add(new ItemsMain(r));
-
-                // The Wooid filter runs in memory after the SQL LIMIT, so a 1000-row query can
-                // return fewer items. Any value other than RequireWooId and All goes to
-                // RunStuffJustLikeBeforeAsync.
-                return filter switch
-                {
-                    WooEligibilityFilter.RequireWooId =>
-                        await RunStuffJustLikeBeforeEligibilityFilteredAsync(
-                            main.Where(x => !string.IsNullOrWhiteSpace(x.Wooid)).ToList()),
-                    WooEligibilityFilter.All =>
-                        await RunStuffJustLikeBeforeEligibilityFilteredAsync(main),
-                    _ =>
-                        await RunStuffJustLikeBeforeAsync(main)
-                };
-            }
-
-            // Full default SQL
-            const string DefaultSql =
-                "SELECT `UID`, `Name`, `Description`, `SellingPrice`, `BuyingPrice`, " +
-                "`Quantityin`, `Disc`, `VAT`, code, `verify`, v, category_id, SubCat, Subsubcat, " +
-                "Colour, size, wooid, variantId, Stock " +
-                "FROM offlineitems LEFT JOIN variants ON `offlineitems`.`verify` = `variants`.item_verify " +
-                "ORDER BY UID DESC LIMIT 1000;";
-
-            // This path reads rows with Map2. The map argument applies only when SQL is passed in.
-            var rows2 = new Models.Sealed.SqlList().RunToList(DefaultSql, Map2);
-            var main2 = new List<ItemsMain>();
-            foreach (var r in rows2) main2.Add(new ItemsMain(r));
-
-            // Same dispatch as the branch above.
-            return filter switch
-            {
-                WooEligibilityFilter.RequireWooId =>
-                    await RunStuffJustLikeBeforeEligibilityFilteredAsync(
-                        main2.Where(x => !string.IsNullOrWhiteSpace(x.Wooid)).ToList()),
-                WooEligibilityFilter.All =>
-                    await RunStuffJustLikeBeforeEligibilityFilteredAsync(main2),
-                _ =>
-                    await RunStuffJustLikeBeforeAsync(main2)
-            };
-        }
-
-
-        // Row mappers
-        private OnlineItemRow Map(MySqlDataReader reader) => new OnlineItemRow
-        {
-            UID         = PelbeVanDb.SafeStr(reader, "UID"),
-            Name        = PelbeVanDb.SafeStr(reader, "Name"),
-            Description = PelbeVanDb.SafeStr(reader, "Description"),
-            SellingPrice= PelbeVanDb.SafeStr(reader, "SellingPrice"),
-            BuyingPrice = PelbeVanDb.SafeStr(reader, "BuyingPrice"),
-            Quantityin  = PelbeVanDb.SafeStr(reader, "Quantityin"),
-            Disc        = PelbeVanDb.SafeStr(reader, "Disc"),
-            VAT         = PelbeVanDb.SafeStr(reader, "VAT"),
-            code        = PelbeVanDb.SafeStr(reader, "code"),
-            verify      = PelbeVanDb.SafeStr(reader, "verify"),
-            v           = PelbeVanDb.SafeStr(reader, "v"),
-            category_id = PelbeVanDb.SafeStr(reader, "category_id"),
-            SubCat      = PelbeVanDb.SafeStr(reader, "SubCat"),
-            Subsubcat   = PelbeVanDb.SafeStr(reader, "Subsubcat"),
-            Colour      = PelbeVanDb.SafeStr(reader, "Colour"),
-            size        = PelbeVanDb.SafeStr(reader, "size"),
-            wooid       = PelbeVanDb.SafeStr(reader, "wooid"),
-            variantId   = PelbeVanDb.SafeStr(reader, "variantId"),
-            Stock       = PelbeVanDb.SafeStr(reader, "Stock"),
-        };
-
-
-        // Map used for queries that do not select Colour (e.g. advance/name queries)
-        private OnlineItemRow MapNoColour(MySqlDataReader reader) => new OnlineItemRow
-        {
-            UID         = PelbeVanDb.SafeStr(reader, "UID"),
-            Name        = PelbeVanDb.SafeStr(reader, "Name"),
-            Description = PelbeVanDb.SafeStr(reader, "Description"),
-            SellingPrice= PelbeVanDb.SafeStr(reader, "SellingPrice"),
-            BuyingPrice = PelbeVanDb.SafeStr(reader, "BuyingPrice"),
-            Quantityin  = PelbeVanDb.SafeStr(reader, "Quantityin"),
-            Disc        = PelbeVanDb.SafeStr(reader, "Disc"),
-            VAT         = PelbeVanDb.SafeStr(reader, "VAT"),
-            code        = PelbeVanDb.SafeStr(reader, "code"),
-            verify      = PelbeVanDb.SafeStr(reader, "verify"),
-            v           = PelbeVanDb.SafeStr(reader, "v"),
-            category_id = PelbeVanDb.SafeStr(reader, "category_id"),
-            SubCat      = PelbeVanDb.SafeStr(reader, "SubCat"),
-            Subsubcat   = PelbeVanDb.SafeStr(reader, "Subsubcat"),
-            wooid       = PelbeVanDb.SafeStr(reader, "wooid"),
-            variantId   = PelbeVanDb.SafeStr(reader, "variantId"),
-            Stock       = PelbeVanDb.SafeStr(reader, "Stock"),
-        };
-
-
-        // Map used for the default load, reading MRP when present
-        private OnlineItemRow Map2(MySqlDataReader reader) => new OnlineItemRow
-        {
-            UID         = PelbeVanDb.SafeStr(reader, "UID"),
-            Name        = PelbeVanDb.SafeStr(reader, "Name"),
-            Description = PelbeVanDb.SafeStr(reader, "Description"),
-            SellingPrice= PelbeVanDb.SafeStr(reader, "SellingPrice"),
-            BuyingPrice = PelbeVanDb.SafeStr(reader, "BuyingPrice"),
-            MRP         = reader.GetOrdinal("MRP") >= 0 ? PelbeVanDb.SafeStr(reader, "MRP") : "",
-            Quantityin  = PelbeVanDb.SafeStr(reader, "Quantityin"),
-            Disc        = PelbeVanDb.SafeStr(reader, "Disc"),
-            VAT         = PelbeVanDb.SafeStr(reader, "VAT"),
-            code        = PelbeVanDb.SafeStr(reader, "code"),
-            verify      = PelbeVanDb.SafeStr(reader, "verify"),
-            v           = PelbeVanDb.SafeStr(reader, "v"),
-            category_id = PelbeVanDb.SafeStr(reader, "category_id"),
-            SubCat      = PelbeVanDb.SafeStr(reader, "SubCat"),
-            Subsubcat   = PelbeVanDb.SafeStr(reader, "Subsubcat"),
-            wooid       = PelbeVanDb.SafeStr(reader, "wooid"),
-            variantId   = PelbeVanDb.SafeStr(reader, "variantId"),
-            Stock       = PelbeVanDb.SafeStr(reader, "Stock"),
-        };
 
 
         /// <summary>
@@ -2891,7 +2526,7 @@ namespace ZendeRix.cs
         /// narrows the work to that item, or in ECWID Article mode to every item sharing its
         /// article prefix. sincaitems.UID is used only for the Article-mode total stock lookup.
         /// </summary>
-        public async Task PelbeVanOnlineItembtn(ItemsModel mainmodel, OnlineItemRow sincaitems, bool update, string ID)
+        public async Task PelbeVanOnlineItembtn(AllMainOnlineModel mainmodel, OnlineItemRow sincaitems, bool update, string ID)
         {
             try
             {
@@ -3298,7 +2933,7 @@ namespace ZendeRix.cs
                                             await LoadWooItemSearch(mainmodel); //Load Existing UID List
                                             // The list is refreshed with only the error flag set,
                                             // unlike the ECWID (add) and WOO (update) paths.
-                                            await WooItemListCheck(mainmodel, decide_add: false, decide_update: false, decide_error: true);
+                                            await WooItemListCheck(mainmodel, false, false, true);
 
                                             MessageBox2.GetService().ShowI(xbody.message);
                                         }
@@ -3865,7 +3500,7 @@ namespace ZendeRix.cs
                                     {
                                         MessageBox2.GetService().ShowMD("Sync Completed to ECWID");
                                         await LoadWooItemSearch(mainmodel); //Load Existing UID List
-                                        await WooItemListCheck(mainmodel, decide_add: true, decide_update: false, decide_error: false);
+                                        await WooItemListCheck(mainmodel, true, false, false);
                                     }
                                     else
                                     {
@@ -4094,7 +3729,7 @@ namespace ZendeRix.cs
                                                 // item, not once per batch.
                                                 MessageBox2.GetService().Show("Sync Completed to Woo");
                                                 await LoadWooItemSearch(mainmodel); //Load Existing UID List
-                                                await WooItemListCheck(mainmodel, decide_add: false, decide_update: true, decide_error: false);
+                                                await WooItemListCheck(mainmodel, false, true, false);
                                             }
                                             else
                                             {
@@ -4172,1390 +3807,6 @@ namespace ZendeRix.cs
                 }
             }
             return false;
-        }
-
-
-        /// <summary>
-        /// Pushes items to the store named in searchdetails.onlinestore (VALTERO, ECWID or WOO) and
-        /// writes the returned remote IDs back into items.moredetails. With ID set, only that item
-        /// or its article group is read; with ID empty, every eligible row is read. update picks
-        /// rows flagged verify='Update' that already carry a remote ID; otherwise it picks rows
-        /// without one. Every failure ends in the catch at the bottom.
-        /// </summary>
-        public async Task SelectVariantMysqlToAdd(string ID, bool update, MainModel mainmodel, string modelname)
-        {
-            try
-            {
-
-                // Without a selected store nothing is queried.
-                if (!String.IsNullOrEmpty(mainmodel.searchdetails.onlinestore))
-                {
-                    // This object is shared by every write-back below. When an item's moredetails
-                    // is not valid JSON, the previously loaded object is written for it.
-                    more_details _progressmPelbevan = new more_details();
-                    var _SearchType = mainmodel.searchdetails.onlinestore;
-
-                    var _itemlist = new itemlist();
-
-                    List<OnlineItemRow> _sincaitems = null;
-                    List<VariantTypeRow> varianttype = null;
-
-                    var query = "";
-                    var _forecomidqeury = "";
-                    // Fallback query, used for any store other than the three or when a store's
-                    // probe returns null. It adds no VAT and selects '' as wooid.
-                    query = "SELECT items.UID,items.Name,Description,items.SellingPrice,items.BuyingPrice,items.Quantityin,items.Disc,items.VAT,\r\n" +
-                        "items.code,items.verify,v,COALESCE(moredetails->> '$.moreDetials.categoryid', '') as 'category_id',\r\n" +
-                        "COALESCE(moredetails->> '$.moreDetials.SubCat', '') as 'SubCat',COALESCE(moredetails->> '$.moreDetials.Subsubcat', '') as 'Subsubcat',\r\n" +
-                        "'' as 'wooid',stock.Stock FROM items left join stock on items.UID = stock.uid";
-
-                    if (_SearchType == "VALTERO")
-                    {
-                        _forecomidqeury = "COALESCE(moredetails->> '$.ecom.Valtero.id', '')";
-                        // The richer query below replaces the fallback only when this probe
-                        // returns non-null.
-                        var _ifexist = await PelbeVanDb.MySQLStringAsync("SELECT COALESCE(moredetails->> '$.ecom.Valtero.id', '') FROM items");
-                        if (_ifexist != null)
-                        {
-                            // VALTERO receives SellingPrice with VAT added and not rounded. For
-                            // example, 100 at VAT 5 becomes 105, and 99 at VAT 12.5 becomes
-                            // 111.375.
-                            query = "SELECT items.UID,items.Name,items.Description,\r\n" +
-                                "(items.SellingPrice + items.SellingPrice * items.VAT/100) AS 'SellingPrice',items.BuyingPrice,items.Quantityin,items.Disc,items.VAT,items.code,\r\n" +
-                                "items.verify,v,COALESCE(moredetails->> '$.moreDetials.categoryid', '') as 'category_id',COALESCE(moredetails->> '$.ecom.Valtero.id', '') as 'wooid',\r\n" +
-                                "stock.Stock FROM items left join stock on items.UID = stock.uid";
-
-                        }
-                    }
-                    else if (_SearchType == "ECWID")
-                    {
-                        var _isnull = "";
-                        var _variantID = "";
-                        // Each moredetails read is wrapped in JSON_VALID because ->> on text that
-                        // is not valid JSON raises a MySQL error for the whole query. With the
-                        // guard, such rows read as '' instead. The coalesce makes a missing id
-                        // path (NULL) compare equal to ''.
-                        _forecomidqeury = "(coalesce((CASE WHEN JSON_VALID(items.moredetails) \r\n" +
-                                "THEN items.moredetails->> '$.ecom.Ecwid.id' ELSE '' END), ''))";
-                        _isnull = "(CASE WHEN JSON_VALID(items.moredetails)\r\n" +
-                                "THEN items.moredetails->> '$.StockDetails.Colour' ELSE '' END) as 'Colour',";
-                        _variantID = "(CASE WHEN JSON_VALID(items.moredetails)\r\n" +
-                                "THEN items.moredetails->> '$.ecom.Ecwid.variantId' ELSE '' END) as 'variantId'";
-                        var _ifexist = await PelbeVanDb.MySQLStringAsync("SELECT COALESCE(moredetails->> '$.ecom.Ecwid.id', '') FROM items");
-                        if (_ifexist != null)
-                        {
-                            // The ECWID price is left without VAT because TaxCalc adds it in C#
-                            // later. The left outer join to itemvariant repeats an item row once
-                            // per matching variant row. The column is written items.v because v is
-                            // also the alias of the joined table.
-                            query = "SELECT items.UID,items.size,items.Name,(CASE WHEN JSON_VALID(items.moredetails) \r\n" +
-                                "THEN items.moredetails->> '$.img.loc' ELSE '' END)  as 'Eimg'," + _isnull + "Description,items.Brand,items.SellingPrice,\r\n" +
-                                "round(items.BuyingPrice) as 'BuyingPrice',items.Quantityin,items.Disc,items.VAT,items.code,items.verify,items.v,(CASE WHEN JSON_VALID(items.moredetails) \r\n" +
-                                "THEN items.moredetails->> '$.moreDetials.categoryid' ELSE '' END) as 'category_id',(CASE WHEN JSON_VALID(items.moredetails) \r\n" +
-                                "THEN items.moredetails->> '$.moreDetials.SubCat' ELSE '' END)  as 'SubCat',(CASE WHEN JSON_VALID(items.moredetails) \r\n" +
-                                "THEN items.moredetails->> '$.moreDetials.Subsubcat' ELSE '' END)  as 'Subsubcat',(CASE WHEN JSON_VALID(items.moredetails) \r\n" +
-                                "THEN items.moredetails->> '$.ecom.Ecwid.id' ELSE '' END) as 'wooid'," + _variantID + ",stock.Stock FROM items left join stock on items.UID = stock.uid " +
-                                "left outer join itemvariant v on v.refno=items.UID";
-                        }
-
-                    }
-                    else if (_SearchType == "WOO")
-                    {
-                        _forecomidqeury = "COALESCE(moredetails->> '$.ecom.Woo.id', '')";
-                        var _ifexist = await PelbeVanDb.MySQLStringAsync("SELECT COALESCE(moredetails->> '$.ecom.Woo.id', '') FROM items");
-                        if (_ifexist != null)
-                        {
-                            // WOO rounds the VAT-inclusive price in SQL: 99 at VAT 10 gives 108.9,
-                            // which is sent as 109. Only this query selects MRP, and Stock is
-                            // rounded too.
-                            query = "SELECT items.UID,items.Name,items.MRP,items.Description,\r\n" +
-                                "round(items.SellingPrice + items.SellingPrice * items.VAT/100) AS 'SellingPrice',items.BuyingPrice,items.Quantityin,items.Disc,items.VAT,\r\n" +
-                            "items.code,items.verify,v,COALESCE(moredetails->> '$.moreDetials.categoryid', '') as 'category_id',\r\n" +
-                            "COALESCE(moredetails->> '$.moreDetials.SubCat', '') as 'SubCat',COALESCE(moredetails->> '$.moreDetials.Subsubcat', '') as 'Subsubcat',\r\n" +
-                            "COALESCE(moredetails->> '$.ecom.Woo.id', '') as 'wooid',round(stock.Stock) as 'Stock' FROM items left join stock on items.UID = stock.uid";
-                        }
-                    }
-                    var Articleno = sincaitems.Stock;
-
-
-                    // update takes only rows flagged verify='Update' that already have a remote
-                    // ID. Add takes rows without one, except in the Ecwid article branch.
-                    if (update)
-                    {
-                        if (!String.IsNullOrEmpty(ID))
-                        {
-
-                            if (_SearchType == "ECWID" && SettingsModel._PelbevanSet.ecom.ecwid.Article)
-                            {
-                                var _checkArticle = await PelbeVanDb.MySQLStringAsync(@"SELECT (CASE WHEN JSON_VALID(moredetails) THEN moredetails->> '$.StockDetails.ArticleNo' ELSE '' END) as 'Description' FROM items WHERE UID = '" + SqlValue(ID) + "' ORDER BY size ASC");
-                                string _aline = _checkArticle;
-                                // The regex needs a word character on both sides of a hyphen, so
-                                // "AB12-3" is cut to "AB12". Taken together, the two Substring
-                                // calls keep everything before the first hyphen. "AB12-" has no
-                                // word character after its hyphen, so it is used whole and matched
-                                // as "AB12--%". A null ArticleNo makes IsMatch throw, which ends
-                                // the sync.
-                                if (System.Text.RegularExpressions.Regex.IsMatch(_aline, @"\b-\b"))
-                                {
-                                    _aline = _aline.Substring(0, _aline.IndexOf("-") + 1);
-                                    _aline = _aline.Substring(0, _aline.IndexOf("-"));
-                                }
-                                _sincaitems = new List<OnlineItemRow>();
-                                // AND binds tighter than OR in MySQL, so the verify/remote-ID
-                                // filter applies only to the 'prefix-%' match. A row whose
-                                // ArticleNo equals the prefix exactly is selected whatever its
-                                // verify value or remote ID. With prefix "AB12", the rows "AB12-3"
-                                // and "AB12-XL" must pass the filter, but "AB12" need not.
-                                await foreach (var item in PelbeVanDb.MySQLStreamAsync<OnlineItemRow>(
-                                    query +
-                                    " WHERE (verify='Update' or verify='' or (" + _forecomidqeury + "='')) AND\r\n" +
-                                    "(CASE WHEN JSON_VALID(moredetails) THEN moredetails->> '$.StockDetails.ArticleNo' ELSE '' END) LIKE '" + SqlValue(_aline) + "-%' or " +
-                                    "(CASE WHEN JSON_VALID(moredetails) THEN moredetails->> '$.StockDetails.ArticleNo' ELSE '' END) LIKE '" + SqlValue(_aline) + "' ORDER BY size ASC", reader => new OnlineItemRow
-                                    {
-                                        UID = PelbeVanDb.SafeStr(reader, "UID"),
-                                        Name = PelbeVanDb.SafeStr(reader, "Name"),
-                                        Description = PelbeVanDb.SafeStr(reader, "Description"),
-                                        SellingPrice = PelbeVanDb.SafeStr(reader, "SellingPrice"),
-                                        BuyingPrice = PelbeVanDb.SafeStr(reader, "BuyingPrice"),
-                                        Quantityin = PelbeVanDb.SafeStr(reader, "Quantityin"),
-                                        Disc = PelbeVanDb.SafeStr(reader, "Disc"),
-                                        VAT = PelbeVanDb.SafeStr(reader, "VAT"),
-                                        code = PelbeVanDb.SafeStr(reader, "code"),
-                                        verify = PelbeVanDb.SafeStr(reader, "verify"),
-                                        v = PelbeVanDb.SafeStr(reader, "v"),
-                                        category_id = PelbeVanDb.SafeStr(reader, "category_id"),
-                                        SubCat = PelbeVanDb.SafeStr(reader, "SubCat"),
-                                        Subsubcat = PelbeVanDb.SafeStr(reader, "Subsubcat"),
-                                        Colour = PelbeVanDb.SafeStr(reader, "Colour"),
-                                        size = PelbeVanDb.SafeStr(reader, "size"),
-                                        wooid = PelbeVanDb.SafeStr(reader, "wooid"),
-                                        variantId = PelbeVanDb.SafeStr(reader, "variantId"),
-                                        Stock = PelbeVanDb.SafeStr(reader, "Stock")
-
-                                    }))
-                                {
-                                    _sincaitems.Add(item);
-                                }
-
-
-                            }
-                            else
-                            {
-                                // JSON_TABLE turns each element of itemvariant.moredetails
-                                // '$.Variants' into a row, with Qty rounded. Outside article mode,
-                                // these rows drive the options and the combinations.
-                                varianttype = new List<VariantTypeRow>();
-                                await foreach (var item in PelbeVanDb.MySQLStreamAsync<VariantTypeRow>(
-                                    "SELECT  t.Type  ,t.Name,t.Price,round(t.Qty) as 'Qty' FROM itemvariant,JSON_TABLE(moredetails->'$.Variants', '$[*]' COLUMNS ( Type VARCHAR(100) PATH '$.Type', Name VARCHAR(100) PATH '$.Name',Qty VARCHAR(100) PATH '$.Qty',Price VARCHAR(100) PATH '$.Price')) AS t WHERE (`refno` = '" + SqlValue(ID) + "')"
-                                    , reader => new VariantTypeRow
-                                    {
-                                        Type = PelbeVanDb.SafeStr(reader, "Type"),
-                                        Name = PelbeVanDb.SafeStr(reader, "Name"),
-                                        Price = PelbeVanDb.SafeStr(reader, "Price"),
-                                        Qty = PelbeVanDb.SafeStr(reader, "Qty")
-
-                                    }))
-                                {
-                                    varianttype.Add(item);
-                                }
-
-                                _sincaitems = new List<OnlineItemRow>();
-                                // An item without verify='Update' or without a remote ID yields an
-                                // empty list, which ends in "Already Updated".
-                                await foreach (var item in PelbeVanDb.MySQLStreamAsync<OnlineItemRow>(
-                                    query +
-                                    " WHERE verify='Update' AND items.UID = '" + SqlValue(ID) + "' AND " + _forecomidqeury + "!='' ORDER BY size ASC", reader => new OnlineItemRow
-                                    {
-                                        UID = PelbeVanDb.SafeStr(reader, "UID"),
-                                        Name = PelbeVanDb.SafeStr(reader, "Name"),
-                                        Description = PelbeVanDb.SafeStr(reader, "Description"),
-                                        SellingPrice = PelbeVanDb.SafeStr(reader, "SellingPrice"),
-                                        BuyingPrice = PelbeVanDb.SafeStr(reader, "BuyingPrice"),
-                                        Quantityin = PelbeVanDb.SafeStr(reader, "Quantityin"),
-                                        Disc = PelbeVanDb.SafeStr(reader, "Disc"),
-                                        VAT = PelbeVanDb.SafeStr(reader, "VAT"),
-                                        code = PelbeVanDb.SafeStr(reader, "code"),
-                                        verify = PelbeVanDb.SafeStr(reader, "verify"),
-                                        v = PelbeVanDb.SafeStr(reader, "v"),
-                                        category_id = PelbeVanDb.SafeStr(reader, "category_id"),
-                                        SubCat = PelbeVanDb.SafeStr(reader, "SubCat"),
-                                        Subsubcat = PelbeVanDb.SafeStr(reader, "Subsubcat"),
-                                        wooid = PelbeVanDb.SafeStr(reader, "wooid"),
-                                        variantId = PelbeVanDb.SafeStr(reader, "variantId"),
-                                        Stock = PelbeVanDb.SafeStr(reader, "Stock")
-
-                                    }))
-                                {
-                                    _sincaitems.Add(item);
-                                }
-                            }
-
-                        }
-                        else
-                        {
-                            // With no ID, every flagged row that already has a remote ID is sent.
-                            _sincaitems = new List<OnlineItemRow>();
-                            await foreach (var item in PelbeVanDb.MySQLStreamAsync<OnlineItemRow>(
-                                query + " WHERE verify='Update' AND " + _forecomidqeury + "!='' ORDER BY size ASC"
-                                , reader => new OnlineItemRow
-                                {
-                                    UID = PelbeVanDb.SafeStr(reader, "UID"),
-                                    Name = PelbeVanDb.SafeStr(reader, "Name"),
-                                    Description = PelbeVanDb.SafeStr(reader, "Description"),
-                                    SellingPrice = PelbeVanDb.SafeStr(reader, "SellingPrice"),
-                                    BuyingPrice = PelbeVanDb.SafeStr(reader, "BuyingPrice"),
-                                    Quantityin = PelbeVanDb.SafeStr(reader, "Quantityin"),
-                                    Disc = PelbeVanDb.SafeStr(reader, "Disc"),
-                                    VAT = PelbeVanDb.SafeStr(reader, "VAT"),
-                                    code = PelbeVanDb.SafeStr(reader, "code"),
-                                    verify = PelbeVanDb.SafeStr(reader, "verify"),
-                                    v = PelbeVanDb.SafeStr(reader, "v"),
-                                    category_id = PelbeVanDb.SafeStr(reader, "category_id"),
-                                    SubCat = PelbeVanDb.SafeStr(reader, "SubCat"),
-                                    Subsubcat = PelbeVanDb.SafeStr(reader, "Subsubcat"),
-                                    wooid = PelbeVanDb.SafeStr(reader, "wooid"),
-                                    variantId = PelbeVanDb.SafeStr(reader, "variantId"),
-                                    Stock = PelbeVanDb.SafeStr(reader, "Stock")
-
-                                }))
-                            {
-                                _sincaitems.Add(item);
-                            }
-
-                        }
-                    }
-                    else //add to store
-                    {
-                        if (!String.IsNullOrEmpty(ID))
-                        {
-
-                            if (_SearchType == "ECWID" && SettingsModel._PelbevanSet.ecom.ecwid.Article)
-                            {
-                                var _checkArticle = await PelbeVanDb.MySQLStringAsync(@"SELECT (CASE WHEN JSON_VALID(moredetails) THEN moredetails->> '$.StockDetails.ArticleNo' ELSE '' END) as 'Description' FROM items WHERE UID = '" + SqlValue(ID) + "'");
-                                string _aline = _checkArticle;
-                                // Same prefix rule as the update branch: "AB12-3" becomes "AB12".
-                                if (System.Text.RegularExpressions.Regex.IsMatch(_aline, @"\b-\b"))
-                                {
-                                    _aline = _aline.Substring(0, _aline.IndexOf("-") + 1);
-                                    _aline = _aline.Substring(0, _aline.IndexOf("-"));
-                                }
-                                _sincaitems = new List<OnlineItemRow>();
-                                // Unlike the update branch, nothing here filters on verify or
-                                // remote ID. Every item whose ArticleNo equals the prefix or
-                                // starts with "prefix-" is selected, including items already
-                                // pushed.
-                                await foreach (var item in PelbeVanDb.MySQLStreamAsync<OnlineItemRow>(query + " WHERE (CASE WHEN JSON_VALID(moredetails)\r\n" +
-                                              "THEN moredetails->> '$.StockDetails.ArticleNo' ELSE '' END) LIKE '" + SqlValue(_aline) + "-%' or (CASE WHEN JSON_VALID(moredetails)\r\n" +
-                                              "THEN moredetails->> '$.StockDetails.ArticleNo' ELSE '' END) LIKE '" + SqlValue(_aline) + "' ORDER BY size ASC"
-                                    , reader => new OnlineItemRow
-                                    {
-                                        UID = PelbeVanDb.SafeStr(reader, "UID"),
-                                        Name = PelbeVanDb.SafeStr(reader, "Name"),
-                                        Description = PelbeVanDb.SafeStr(reader, "Description"),
-                                        SellingPrice = PelbeVanDb.SafeStr(reader, "SellingPrice"),
-                                        BuyingPrice = PelbeVanDb.SafeStr(reader, "BuyingPrice"),
-                                        Quantityin = PelbeVanDb.SafeStr(reader, "Quantityin"),
-                                        Disc = PelbeVanDb.SafeStr(reader, "Disc"),
-                                        VAT = PelbeVanDb.SafeStr(reader, "VAT"),
-                                        code = PelbeVanDb.SafeStr(reader, "code"),
-                                        verify = PelbeVanDb.SafeStr(reader, "verify"),
-                                        v = PelbeVanDb.SafeStr(reader, "v"),
-                                        category_id = PelbeVanDb.SafeStr(reader, "category_id"),
-                                        SubCat = PelbeVanDb.SafeStr(reader, "SubCat"),
-                                        Subsubcat = PelbeVanDb.SafeStr(reader, "Subsubcat"),
-                                        wooid = PelbeVanDb.SafeStr(reader, "wooid"),
-                                        variantId = PelbeVanDb.SafeStr(reader, "variantId"),
-                                        Stock = PelbeVanDb.SafeStr(reader, "Stock")
-
-                                    }))
-                                {
-                                    _sincaitems.Add(item);
-                                }
-                            }
-                            else
-                            {
-                                varianttype = new List<VariantTypeRow>();
-                                await foreach (var item in PelbeVanDb.MySQLStreamAsync<VariantTypeRow>(
-                                    "SELECT  t.Type  ,t.Name,t.Price,round(t.Qty) as 'Qty' FROM itemvariant,JSON_TABLE(moredetails->'$.Variants', '$[*]' COLUMNS ( Type VARCHAR(100) PATH '$.Type', Name VARCHAR(100) PATH '$.Name',Qty VARCHAR(100) PATH '$.Qty',Price VARCHAR(100) PATH '$.Price')) AS t WHERE (`refno` = '" + SqlValue(ID) + "')"
-                                    , reader => new VariantTypeRow
-                                    {
-                                        Type = PelbeVanDb.SafeStr(reader, "Type"),
-                                        Name = PelbeVanDb.SafeStr(reader, "Name"),
-                                        Price = PelbeVanDb.SafeStr(reader, "Price"),
-                                        Qty = PelbeVanDb.SafeStr(reader, "Qty")
-
-                                    }))
-                                {
-                                    varianttype.Add(item);
-                                }
-                                _sincaitems = new List<OnlineItemRow>();
-                                // A single item is added only while it has no remote ID. Once an
-                                // ID is stored, this returns nothing.
-                                await foreach (var item in PelbeVanDb.MySQLStreamAsync<OnlineItemRow>(
-                                    query + " WHERE (" + _forecomidqeury + "='') AND items.UID = '" + SqlValue(ID) + "' ORDER BY size ASC ", reader => new OnlineItemRow
-                                    {
-                                        UID = PelbeVanDb.SafeStr(reader, "UID"),
-                                        Name = PelbeVanDb.SafeStr(reader, "Name"),
-                                        Description = PelbeVanDb.SafeStr(reader, "Description"),
-                                        SellingPrice = PelbeVanDb.SafeStr(reader, "SellingPrice"),
-                                        BuyingPrice = PelbeVanDb.SafeStr(reader, "BuyingPrice"),
-                                        Quantityin = PelbeVanDb.SafeStr(reader, "Quantityin"),
-                                        Disc = PelbeVanDb.SafeStr(reader, "Disc"),
-                                        VAT = PelbeVanDb.SafeStr(reader, "VAT"),
-                                        code = PelbeVanDb.SafeStr(reader, "code"),
-                                        verify = PelbeVanDb.SafeStr(reader, "verify"),
-                                        v = PelbeVanDb.SafeStr(reader, "v"),
-                                        category_id = PelbeVanDb.SafeStr(reader, "category_id"),
-                                        SubCat = PelbeVanDb.SafeStr(reader, "SubCat"),
-                                        Subsubcat = PelbeVanDb.SafeStr(reader, "Subsubcat"),
-                                        wooid = PelbeVanDb.SafeStr(reader, "wooid"),
-                                        variantId = PelbeVanDb.SafeStr(reader, "variantId"),
-                                        Stock = PelbeVanDb.SafeStr(reader, "Stock")
-
-                                    }))
-                                {
-                                    _sincaitems.Add(item);
-                                }
-                            }
-                        }
-                        else
-                        {
-                            // Only this read fills MRP, via HasColumn, because only the WOO query
-                            // selects it. The other reads leave MRP unset.
-                            _sincaitems = new List<OnlineItemRow>();
-                            await foreach (var item in PelbeVanDb.MySQLStreamAsync<OnlineItemRow>(
-                                query + " WHERE " + _forecomidqeury + "='' ORDER BY size ASC;"
-                                , reader => new OnlineItemRow
-                                {
-                                    UID = PelbeVanDb.SafeStr(reader, "UID"),
-                                    Name = PelbeVanDb.SafeStr(reader, "Name"),
-                                    Description = PelbeVanDb.SafeStr(reader, "Description"),
-                                    SellingPrice = PelbeVanDb.SafeStr(reader, "SellingPrice"),
-                                    BuyingPrice = PelbeVanDb.SafeStr(reader, "BuyingPrice"),
-                                    MRP = HasColumn(reader, "MRP") ? PelbeVanDb.SafeStr(reader, "MRP") : "",
-                                    Quantityin = PelbeVanDb.SafeStr(reader, "Quantityin"),
-                                    Disc = PelbeVanDb.SafeStr(reader, "Disc"),
-                                    VAT = PelbeVanDb.SafeStr(reader, "VAT"),
-                                    code = PelbeVanDb.SafeStr(reader, "code"),
-                                    verify = PelbeVanDb.SafeStr(reader, "verify"),
-                                    v = PelbeVanDb.SafeStr(reader, "v"),
-                                    category_id = PelbeVanDb.SafeStr(reader, "category_id"),
-                                    SubCat = PelbeVanDb.SafeStr(reader, "SubCat"),
-                                    Subsubcat = PelbeVanDb.SafeStr(reader, "Subsubcat"),
-                                    wooid = PelbeVanDb.SafeStr(reader, "wooid"),
-                                    variantId = PelbeVanDb.SafeStr(reader, "variantId"),
-                                    Stock = PelbeVanDb.SafeStr(reader, "Stock")
-
-                                }))
-                            {
-                                _sincaitems.Add(item);
-                            }
-
-                        }
-
-                    }
-
-                    if (_sincaitems != null)
-                    {
-                        // An empty selection means nothing is pending, and it is reported as
-                        // "Already Updated".
-                        if (_sincaitems.Count > 0)
-                        {
-                            // Answering No ends the method without a message.
-                            var result = await MessageBox2.GetService().ShowMD("Are you sure want Add Pelbevan Products to " + _SearchType + "?", "Confirm", MessageBoxButton.YesNo);
-                            if (result == MessageBoxResult.Yes)
-                            {
-                                if (_SearchType == "VALTERO")
-                                {
-
-
-                                    // All rows go to VALTERO in one request. _uidbase comes from the
-                                    // method's ID rather than the row's UID, so every row in the
-                                    // batch carries the same value.
-                                    foreach (var item in _sincaitems)
-                                    {
-                                        var _id = new Singleitem();
-                                        var _uidbase = PelbeVanOnlineItemHelper2.GetService().GetBase64ForUID(ID);
-                                        _id.add(item.v, item.verify, ConvertToInt(item.wooid),
-                                            ConvertToInt(item.UID), item.Name, ConvertToInt(item.category_id),
-                                            _uidbase, "", "",
-                                            item.Description, ToDouble(item.SellingPrice),
-                                            ToDouble(item.BuyingPrice), item.Quantityin,
-                                            ToDouble(item.Disc), ToDouble(item.VAT),
-                                            item.code, ToDouble(item.Stock));
-                                        _itemlist.Data.Add(_id);
-                                    }
-                                    bh<string, string, string> Request = new bh<string, string, string>(SettingsModel._PelbevanSet.ecom.valtero.valteroKey, SettingsModel._PelbevanSet.ecom.valtero.jheelsecret, JsonConvert.SerializeObject(_itemlist));
-                                    var _resp = await ZendeRixHelper.RestPost("pelbevan_products_add", Request, SettingsModel._PelbevanSet.ecom.valtero.valteroServer, 0, false);
-                                    var savejson = _resp;
-
-
-                                    // The reply's data is a list pairing each local pelbevan_uid
-                                    // with its remote last_id.
-                                    var _datas = JsonConvert.DeserializeObject<List<uiditem>>(savejson.data.ToString());
-                                    if (savejson != null)
-                                    {
-                                        if (savejson.success)
-                                        {
-                                            foreach (var item in _datas)
-                                            {
-                                                // moredetails is re-read for each returned UID and
-                                                // rewritten whole from the deserialized object, with
-                                                // ecom.Valtero.id set to last_id.
-                                                var _getquery = await PelbeVanDb.MySQLStringAsync("SELECT moredetails FROM items WHERE (`UID` = '" + SqlValue(Convert.ToString(item.pelbevan_uid)) + "') ");
-                                                if (ZendeRixHelper.IsValidJson(_getquery))
-                                                {
-                                                    _progressmPelbevan = JsonConvert.DeserializeObject<more_details>(_getquery);
-                                                }
-                                                _progressmPelbevan.ecom.Valtero.id = item.last_id;
-                                                var _addquery0 = JsonConvert.SerializeObject(_progressmPelbevan);
-                                                // Clearing verify takes the row out of the
-                                                // verify='Update' selection, so it is not pushed
-                                                // again until flagged.
-                                                if (!update)
-                                                {
-                                                    await PelbeVanDb.MySQLWorkAsync("UPDATE `items` SET moredetails = '" + SqlValue(_addquery0) + "' WHERE (`UID` = '" + SqlValue(Convert.ToString(item.pelbevan_uid)) + "');");
-                                                }
-                                                else
-                                                {
-                                                    await PelbeVanDb.MySQLWorkAsync("UPDATE `items` SET `verify` = '',moredetails = '" + SqlValue(_addquery0) + "' WHERE (`UID` = '" + SqlValue(Convert.ToString(item.pelbevan_uid)) + "');");
-                                                }
-                                            }
-
-                                            // Lists are reloaded only after a successful reply.
-                                            await PelbeVanOnlineItemHelper.LoadWooItemSearch(mainmodel);
-                                            await PelbeVanOnlineItemHelper.WooItemListCheck(mainmodel, false, false, true);
-                                            MessageBox2.GetService().ShowI(savejson.message);
-                                        }
-                                        else
-                                        {
-                                            MessageBox2.GetService().ShowE(savejson.message);
-                                        }
-                                    }
-                                }
-                                else if (_SearchType == "ECWID")
-                                {
-                                    var _responsecontent = "";
-                                    var _instock = (double)1;
-                                    var _setid = 0;
-                                    // In article mode the central stock service is asked once for
-                                    // the article's total stock. The result is used only to choose
-                                    // the failure message at the end. _instock starts at 1, so
-                                    // without this call the negative-stock message never shows.
-                                    if (SettingsModel._PelbevanSet.ecom.ecwid.Article)
-                                    {
-                                        var _locstcok = new RestClient("http://stock-api.example:8080/");
-                                        var _locstocRequest = new RestRequest("stockbyArticleNo", Method.Post);
-                                        var _locstockParam = new centralstock();
-                                        _locstockParam.uid = sincaitems.UID;
-                                        _locstockParam.db = "centralsync_galvetec";
-                                        _locstocRequest.AddJsonBody(_locstockParam);
-                                        _locstocRequest.AddHeader("Content-Type", "application/json");
-                                        RestResponse _locstockResponse = await _locstcok.ExecutePostAsync(_locstocRequest);
-                                        if (_locstockResponse.Content.ToString() != null)
-                                        {
-                                            var _contentstring = _locstockResponse.Content.ToString();
-                                            if (ZendeRixHelper.IsValidJson(_contentstring))
-                                            {
-                                                mainmodel.list = JsonConvert.DeserializeObject<centralstock_Result>(_contentstring);
-                                            }
-                                            // mainmodel.list is shared by all central stock calls.
-                                            // A reply that is not valid JSON leaves the previous
-                                            // result in place, and its totalStock is used again.
-                                            _instock = ZendeRixHelper.ToDouble(mainmodel.list.totalStock);
-                                        }
-                                    }
-
-                                    var _ecwid_ids = "";
-                                    List<ecwiditems> _productsToPush = new List<ecwiditems>();
-                                    foreach (var item in _sincaitems)
-                                    {
-                                        var siteval = new
-                                        {
-                                            Rows = item
-                                        };
-
-                                        centralstock _locstockParam = new centralstock();
-                                        if (SettingsModel._PelbevanSet.ecom.ecwid.Article)
-                                        {
-                                            var _locstcok = new RestClient("http://stock-api.example:8080/");
-                                            var _locstocRequest = new RestRequest("getstockfromcentral", Method.Post);
-                                            _locstockParam.uid = siteval.Rows.UID;
-                                            _locstockParam.db = "centralsync_galvetec";
-                                            _locstocRequest.AddJsonBody(_locstockParam);
-                                            _locstocRequest.AddHeader("Content-Type", "application/json");
-                                            RestResponse _locstockResponse = await _locstcok.ExecutePostAsync(_locstocRequest);
-                                            if (_locstockResponse.Content.ToString() != null)
-                                            {
-                                                var _contentstring = _locstockResponse.Content.ToString();
-                                                if (ZendeRixHelper.IsValidJson(_contentstring))
-                                                {
-                                                    mainmodel.list = JsonConvert.DeserializeObject<centralstock_Result>(_contentstring);
-                                                }
-
-                                                _setid = ZendeRixHelper.ConvertToInt(mainmodel.list.totalStock);
-                                            }
-                                        }
-
-
-                                        // The first row for a sku builds the product. Later rows
-                                        // with the same UID, which the itemvariant join produces,
-                                        // only add Color/Size choices to it. Rows with different
-                                        // UIDs each build a product of their own.
-                                        if (_productsToPush.Count(e => e.sku == siteval.Rows.UID) == 0)
-                                        {
-                                            var _add = new ecwiditems();
-                                            _add.sku = siteval.Rows.UID;
-                                            _add.quantity = ZendeRixHelper.ConvertToInt(siteval.Rows.Stock);
-                                            _add.name = siteval.Rows.Name;
-
-                                            // Math.Round uses banker's rounding by default, so a
-                                            // taxed 112.5 becomes 112 and 113.5 becomes 114. The
-                                            // combination prices below are rounded the same way.
-                                            var _sellingPriceWithVat = Math.Round(ZendeRixHelper.TaxCalc(
-                                           ZendeRixHelper.ToDouble(siteval.Rows.SellingPrice),
-                                           ZendeRixHelper.ToDouble(siteval.Rows.VAT), true));
-
-                                            _add.price = (int)_sellingPriceWithVat;
-                                            _add.description = siteval.Rows.Description;
-                                            // When present, category_id is both the first category
-                                            // and the default. SubCat and Subsubcat are appended
-                                            // after it, and empty values are skipped.
-                                            if (!string.IsNullOrEmpty(siteval.Rows.category_id))
-                                            {
-                                                _add.categoryIds.Add(
-                                                    ZendeRixHelper.ConvertToInt(siteval.Rows.category_id));
-                                                _add.defaultCategoryId =
-                                                    ZendeRixHelper.ConvertToInt(siteval.Rows.category_id);
-                                            }
-                                            if (!string.IsNullOrEmpty(siteval.Rows.SubCat))
-                                            {
-                                                _add.categoryIds.Add(ZendeRixHelper.ConvertToInt(siteval.Rows.SubCat));
-                                            }
-                                            if (!string.IsNullOrEmpty(siteval.Rows.Subsubcat))
-                                            {
-                                                _add.categoryIds.Add(
-                                                    ZendeRixHelper.ConvertToInt(siteval.Rows.Subsubcat));
-                                            }
-
-                                            if (SettingsModel._PelbevanSet.ecom.ecwid.Article)
-                                            {
-
-                                                // Colour and size must be non-null, because Trim on
-                                                // null throws and ends the sync. Each choice carries
-                                                // an absolute modifier of 1e-18, so picking it never
-                                                // measurably changes the price.
-                                                var _color = new Choice
-                                                {
-                                                    text = siteval.Rows.Colour.Trim(),
-                                                    priceModifier = 0.000000000000000001,
-                                                    priceModifierType = "ABSOLUTE"
-
-                                                };
-                                                var _myColorChoicesList = new List<Choice>();
-                                                _myColorChoicesList.Add(_color);
-
-                                                var _size = new Choice
-                                                {
-                                                    text = siteval.Rows.size.Trim(),
-                                                    priceModifier = 0.000000000000000001,
-                                                    priceModifierType = "ABSOLUTE"
-                                                };
-
-                                                var _mySizeChoicesList = new List<Choice>();
-                                                _mySizeChoicesList.Add(_size);
-
-                                                var _addColor = new ZendeRix.Models.ecwid.productadd.Option()
-                                                {
-                                                    name = "Color",
-                                                    type = "SELECT",
-                                                    choices = _myColorChoicesList,
-                                                    defaultChoice = 0,
-                                                    required = true
-
-                                                };
-
-                                                _add.options.Add(_addColor);
-
-
-                                                var _addSize = new ZendeRix.Models.ecwid.productadd.Option()
-                                                {
-                                                    name = "Size",
-                                                    type = "SELECT",
-                                                    choices = _mySizeChoicesList,
-                                                    defaultChoice = 0,
-                                                    required = true
-                                                };
-
-                                                _add.options.Add(_addSize);
-
-                                                _add.options.OrderBy(x => x.choices.OrderBy(y => y.text));
-
-
-                                            }
-                                            else
-                                            {
-
-
-
-                                                // Outside article mode, each distinct variant Type
-                                                // becomes one option of type SIZE, whose choices are
-                                                // that Type's Names in query order. Duplicate Names
-                                                // are not merged. A null Type or Name counts as an
-                                                // empty string, so null and empty Types share one
-                                                // option. varianttype is null in the branches that
-                                                // never read it, hence the check.
-                                                var _varientsetting = new EcwidVariantTypeList();
-                                                if (varianttype != null && varianttype.Count > 0)
-                                                {
-                                                    foreach (var currentVarable in varianttype)
-                                                    {
-                                                        var varType = currentVarable.Type ?? string.Empty;
-                                                        var varName = currentVarable.Name ?? string.Empty;
-
-                                                        var ecwidVariantType = new EcwidVariantType
-                                                        {
-                                                            Type = varType,
-                                                            Name = varName
-                                                        };
-
-                                                        _varientsetting.ecwidVariantType.Add(ecwidVariantType);
-                                                    }
-                                                }
-
-
-                                                foreach (var typegroup in _varientsetting.ecwidVariantType.GroupBy(x => x.Type).ToList())
-                                                {
-                                                    var thisoption = new ZendeRix.Models.ecwid.productadd.Option();
-                                                    var thisChoicesList = new List<Choice>();
-
-                                                    foreach (var item1 in typegroup)
-                                                    {
-                                                        var _type = new Choice
-                                                        {
-                                                            text = item1.Name,
-                                                            priceModifier = 0.000000000000000001,
-                                                            priceModifierType = "ABSOLUTE"
-                                                        };
-                                                        thisChoicesList.Add(_type);
-                                                    }
-                                                    // Groups from GroupBy are never empty, so this
-                                                    // always finds an item.
-                                                    var firstItem = typegroup.FirstOrDefault();
-                                                    if (firstItem != null)
-                                                    {
-                                                        thisoption.name = firstItem.Type;
-                                                    }
-                                                    thisoption.type = "SIZE";
-                                                    thisoption.choices = thisChoicesList;
-                                                    thisoption.defaultChoice = 0;
-                                                    thisoption.required = true;
-
-                                                    _add.options.Add(thisoption);
-
-                                                    _add.options.OrderBy(x => x.choices.OrderBy(y => y.text));
-                                                }
-
-                                            }
-
-                                            _productsToPush.Add(_add);
-                                        }
-                                        else
-                                        {
-                                            // Expects the earlier product to have options named
-                                            // Color and Size, which only the article branch adds.
-                                            var _getthecolor = _productsToPush.Where(x => x.sku == siteval.Rows.UID).FirstOrDefault();
-
-                                            var _choiceColor = new ZendeRix.Models.ecwid.productadd.Choice()
-                                            {
-                                                text = siteval.Rows.Colour.Trim(),
-                                                priceModifier = 0.000000000000000001,
-                                                priceModifierType = "ABSOLUTE"
-
-                                            };
-
-                                            var _choiceSize = new ZendeRix.Models.ecwid.productadd.Choice()
-                                            {
-                                                text = siteval.Rows.size.Trim(),
-                                                priceModifier = 0.000000000000000001,
-                                                priceModifierType = "ABSOLUTE"
-
-                                            };
-
-                                            // Choice text is compared exactly after trimming.
-                                            // "Red" and "red" become two choices, while "Red " and
-                                            // "Red" merge.
-                                            if (_getthecolor.options.Where(x => x.name == "Color").FirstOrDefault().choices.Where(x => x.text == _choiceColor.text).Count() == 0)
-                                            {
-                                                _getthecolor.options.Where(x => x.name == "Color")
-                                                    .FirstOrDefault().choices.Add(_choiceColor);
-                                            }
-                                            if (_getthecolor.options.Where(x => x.name == "Size").FirstOrDefault().choices.Where(x => x.text == _choiceSize.text).Count() == 0)
-                                            {
-                                                _getthecolor.options.Where(x => x.name == "Size")
-                                                    .FirstOrDefault().choices.Add(_choiceSize);
-                                            }
-                                            _getthecolor.options.OrderBy(x => x.choices.OrderBy(y => y.text));
-
-
-                                        }
-                                    }
-
-
-                                    // Only _productsToPush[0] is serialized and sent as the
-                                    // product body. In update mode the other rows reach the store
-                                    // only as combinations below.
-                                    _ecwid_ids = JsonConvert.SerializeObject(_productsToPush[0], ZendeRixHelper.JsonSettings);
-
-
-                                    RestClient _client;
-                                    var _request = new RestRequest();
-
-                                    _client = new RestClient(SettingsModel._PelbevanSet.ecom.ecwid.EcwidServer);
-                                    var _response = "";
-                                    // Add mode creates the product with one POST. Its status name
-                                    // and body decide what is written back.
-                                    if (!update)
-                                    {
-                                        _request = new RestRequest(
-                                            "api/v3/" + SettingsModel._PelbevanSet.ecom.ecwid.EcwidShopid + "/products", Method.Post);
-                                        _request.AddHeader("accept", "application/json");
-                                        _request.AddHeader("Authorization",
-                                            "Bearer " + SettingsModel._PelbevanSet.ecom.ecwid.Ecwidsecret);
-                                        _request.AddHeader("content-type", "application/json");
-                                        _request.AddParameter("application/json", _ecwid_ids, ParameterType.RequestBody,
-                                            true);
-
-                                        RestResponse _returnResponse =
-                                            await _client.ExecutePostAsync(
-                                                _request);
-                                        var _httpStatus = _returnResponse.StatusCode;
-
-                                        _response = _httpStatus.ToString();
-                                        _responsecontent = _returnResponse.Content.ToString();
-                                    }
-                                    else
-                                    {
-                                        // The Ecwid product id is read from the row named by ID,
-                                        // and every combination below is attached to that one
-                                        // product.
-                                        string _ID = "";
-                                        var _variantidlist = new List<Variant>();
-                                        var _checkarticlenos = await PelbeVanDb.MySQLStringAsync(
-                                            "SELECT (CASE WHEN JSON_VALID(items.moredetails) " +
-                                            "THEN items.moredetails->> '$.ecom.Ecwid.id' ELSE '' END) as 'ecwidid' FROM items WHERE (`UID` = '" + SqlValue(ID) + "')");
-                                        _ID = _checkarticlenos;
-                                        if (_sincaitems.Count > 0)
-                                        {
-                                            foreach (var item in _sincaitems)
-                                            {
-                                                var _vardata = new Variant();
-                                                // Random.Next excludes its upper bound, so skus run
-                                                // from 10000 to 99998. They are not checked against
-                                                // existing skus, and a new Random is made for each
-                                                // item.
-                                                var rand = new Random();
-                                                var randomvalue = rand.Next(10000, 99999);
-                                                _setid = 0;
-                                                if (SettingsModel._PelbevanSet.ecom.ecwid.Article)
-                                                {
-                                                    var _locstcok = new RestClient("http://stock-api.example:8080/");
-                                                    var _locstocRequest = new RestRequest("getstockfromcentral", Method.Post);
-                                                    var _locstockParam = new centralstock();
-                                                    _locstockParam.uid = item.UID;
-                                                    _locstockParam.db = "centralsync_galvetec";
-                                                    _locstocRequest.AddJsonBody(_locstockParam);
-                                                    _locstocRequest.AddHeader("Content-Type", "application/json");
-                                                    RestResponse _locstockResponse = await _locstcok.ExecutePostAsync(_locstocRequest);
-                                                    if (_locstockResponse.Content.ToString() != null)
-                                                    {
-                                                        var _contentstring = _locstockResponse.Content.ToString();
-                                                        if (ZendeRixHelper.IsValidJson(_contentstring))
-                                                        {
-                                                            mainmodel.list = JsonConvert.DeserializeObject<centralstock_Result>(_contentstring);
-                                                        }
-                                                        // Same shared result as above: an invalid reply
-                                                        // reuses the last totalStock. A zero total is then
-                                                        // sent as -1.
-                                                        _setid = ZendeRixHelper.ConvertToInt(mainmodel.list.totalStock);
-                                                    }
-                                                    if (_setid == 0)
-                                                    {
-                                                        _setid = -1;
-                                                    }
-                                                    _vardata.sku = randomvalue.ToString();
-                                                    var _sellingPriceWithVat = Math.Round(ZendeRixHelper.TaxCalc(
-                                                   ZendeRixHelper.ToDouble(item.SellingPrice),
-                                                   ZendeRixHelper.ToDouble(item.VAT), true));
-
-                                                    _vardata.price = (int)_sellingPriceWithVat;
-                                                    _vardata.weight = 1;
-                                                    _vardata.unlimited = false;
-                                                    _vardata.isShippingRequired = true;
-                                                    _vardata.costPrice = ZendeRixHelper.ConvertToInt(item.BuyingPrice);
-                                                    var _options = new ZendeRix.Models.ecwid.variant.Option
-                                                    {
-                                                        name = "Color",
-                                                        value = item.Colour.Trim()
-                                                    };
-                                                    var _options2 = new ZendeRix.Models.ecwid.variant.Option
-                                                    {
-                                                        name = "Size",
-                                                        value = item.size.Trim()
-                                                    };
-                                                    _vardata.options.Add(_options.ShallowCopy());
-                                                    _vardata.options.Add(_options2.ShallowCopy());
-                                                    _vardata.inStock = false;
-                                                    _vardata.quantity = _setid;
-
-                                                    var _reqestjson = JsonConvert.SerializeObject(_vardata, ZendeRixHelper.JsonSettings);
-                                                    // An empty variantId means the combination was never
-                                                    // created. In that case it is POSTed, and the
-                                                    // returned id is stored in ecom.Ecwid.variantId of
-                                                    // that item. Otherwise the stored id is PUT over.
-                                                    // The PUT response is read but not checked.
-                                                    if (item.variantId == "")
-                                                    {
-                                                        var _addvariation = new RestRequest(
-                                                          "api/v3/" + SettingsModel._PelbevanSet.ecom.ecwid.EcwidShopid + "/products/" + _ID + "/combinations",
-                                                        Method.Post);
-                                                        _addvariation.AddHeader("accept", "application/json");
-                                                        _addvariation.AddHeader("Authorization",
-                                                            "Bearer " + SettingsModel._PelbevanSet.ecom.ecwid.Ecwidsecret);
-                                                        _addvariation.AddHeader("content-type", "application/json");
-                                                        _addvariation.AddParameter("application/json", _reqestjson, ParameterType.RequestBody, true);
-
-                                                        RestResponse _returnResponse2 =
-                                                            await _client.ExecutePostAsync(_addvariation);
-                                                        var _httpStatus2 = _returnResponse2.StatusCode;
-
-                                                        var _response2 = _httpStatus2.ToString();
-                                                        var _responsevariant = _returnResponse2.Content.ToString();
-
-                                                        var _varientIds2 = JsonConvert.DeserializeObject<ecwid_variantid>(_responsevariant);
-
-                                                        var _getthejsoncontent = await PelbeVanDb.MySQLStringAsync("SELECT moredetails FROM items WHERE (`UID` = '" + SqlValue(item.UID) + "')");
-                                                        if (ZendeRixHelper.IsValidJson(_getthejsoncontent))
-                                                        {
-                                                            _progressmPelbevan = JsonConvert.DeserializeObject<more_details>(_getthejsoncontent);
-                                                        }
-
-                                                        _progressmPelbevan.ecom.Ecwid.variantId = _varientIds2.id.ToString();
-
-                                                        var _addquery2 = JsonConvert.SerializeObject(_progressmPelbevan);
-
-                                                        await PelbeVanDb.MySQLWorkAsync("UPDATE `items` SET moredetails = '" + SqlValue(_addquery2) + "' WHERE (`UID` = '" + SqlValue(item.UID) + "');");
-
-                                                        _varientIds2 = null;
-
-                                                    }
-                                                    else
-                                                    {
-                                                        var updatevariation = new RestRequest(
-                                                           "api/v3/" + SettingsModel._PelbevanSet.ecom.ecwid.EcwidShopid + "/products/" + _ID + "/combinations/" + (item.variantId),
-                                                            Method.Put);
-
-                                                        updatevariation.AddHeader("accept", "application/json");
-                                                        updatevariation.AddHeader("Authorization",
-                                                            "Bearer " + SettingsModel._PelbevanSet.ecom.ecwid.Ecwidsecret);
-                                                        updatevariation.AddHeader("content-type", "application/json");
-                                                        updatevariation.AddParameter("application/json", _reqestjson, ParameterType.RequestBody, true);
-
-
-                                                        RestResponse _returnResponse2 =
-                                                            await _client.ExecutePutAsync(updatevariation);
-                                                        var _httpStatus2 = _returnResponse2.StatusCode;
-                                                        var _response2 = _httpStatus2.ToString();
-
-                                                        var _varientIds2 = _returnResponse2.Content.ToString();
-
-                                                    }
-                                                }
-                                                else
-                                                {
-                                                    // Each variant row of the item becomes one
-                                                    // combination. Its price comes from the variant's
-                                                    // own Price plus the item's VAT, and its quantity
-                                                    // from the variant's Qty. Each one gets a fresh
-                                                    // random sku.
-                                                    foreach (var item2 in varianttype)
-                                                    {
-                                                        var randomvalue2 = rand.Next(10000, 99999);
-                                                        _vardata.sku = randomvalue2.ToString();
-                                                        var _sellingPriceWithVat = Math.Round(ZendeRixHelper.TaxCalc(
-                                                       ZendeRixHelper.ToDouble(item2.Price),
-                                                       ZendeRixHelper.ToDouble(item.VAT), true));
-
-                                                        _vardata.price = (int)_sellingPriceWithVat;
-                                                        _vardata.weight = 1;
-                                                        _vardata.unlimited = false;
-                                                        _vardata.isShippingRequired = true;
-                                                        _vardata.costPrice = ZendeRixHelper.ConvertToInt(item.BuyingPrice);
-
-                                                        _vardata.inStock = false;
-                                                        _vardata.quantity = ZendeRixHelper.ConvertToInt(item2.Qty);
-
-
-                                                        var _options = new ZendeRix.Models.ecwid.variant.Option
-                                                        {
-                                                            name = item2.Type,
-                                                            value = item2.Name.Trim()
-
-                                                        };
-
-                                                        _vardata.options.Add(_options.ShallowCopy());
-
-                                                        var _reqestjson = JsonConvert.SerializeObject(_vardata, ZendeRixHelper.JsonSettings);
-                                                        // Same create-or-replace rule as the article branch,
-                                                        // keyed on the item's single stored variantId.
-                                                        if (item.variantId == "")
-                                                        {
-                                                            var _addvariation = new RestRequest(
-                                                              "api/v3/" + SettingsModel._PelbevanSet.ecom.ecwid.EcwidShopid + "/products/" + _ID + "/combinations",
-                                                            Method.Post);
-                                                            _addvariation.AddHeader("accept", "application/json");
-                                                            _addvariation.AddHeader("Authorization",
-                                                                "Bearer " + SettingsModel._PelbevanSet.ecom.ecwid.Ecwidsecret);
-                                                            _addvariation.AddHeader("content-type", "application/json");
-                                                            _addvariation.AddParameter("application/json", _reqestjson, ParameterType.RequestBody, true);
-
-                                                            RestResponse _returnResponse2 =
-                                                                await _client.ExecutePostAsync(_addvariation);
-                                                            var _httpStatus2 = _returnResponse2.StatusCode;
-
-                                                            var _response2 = _httpStatus2.ToString();
-                                                            var _responsevariant = _returnResponse2.Content.ToString();
-
-                                                            var _varientIds2 = JsonConvert.DeserializeObject<ecwid_variantid>(_responsevariant);
-
-                                                            var _getthejsoncontent = await PelbeVanDb.MySQLStringAsync("SELECT moredetails FROM items WHERE (`UID` = '" + SqlValue(item.UID) + "')");
-                                                            if (ZendeRixHelper.IsValidJson(_getthejsoncontent))
-                                                            {
-                                                                _progressmPelbevan = JsonConvert.DeserializeObject<more_details>(_getthejsoncontent);
-                                                            }
-
-                                                            _progressmPelbevan.ecom.Ecwid.variantId = _varientIds2.id.ToString();
-
-                                                            var _addquery2 = JsonConvert.SerializeObject(_progressmPelbevan);
-
-                                                            await PelbeVanDb.MySQLWorkAsync("UPDATE `items` SET moredetails = '" + SqlValue(_addquery2) + "' WHERE (`UID` = '" + SqlValue(item.UID) + "');");
-
-                                                            _varientIds2 = null;
-                                                        }
-                                                        else
-                                                        {
-                                                            var updatevariation = new RestRequest(
-                                                               "api/v3/" + SettingsModel._PelbevanSet.ecom.ecwid.EcwidShopid + "/products/" + _ID + "/combinations/" + (item.variantId),
-                                                                Method.Put);
-
-                                                            updatevariation.AddHeader("accept", "application/json");
-                                                            updatevariation.AddHeader("Authorization",
-                                                                "Bearer " + SettingsModel._PelbevanSet.ecom.ecwid.Ecwidsecret);
-                                                            updatevariation.AddHeader("content-type", "application/json");
-                                                            updatevariation.AddParameter("application/json", _reqestjson, ParameterType.RequestBody, true);
-
-
-                                                            RestResponse _returnResponse2 =
-                                                                await _client.ExecutePutAsync(updatevariation);
-                                                            var _httpStatus2 = _returnResponse2.StatusCode;
-                                                            var _response2 = _httpStatus2.ToString();
-
-                                                            var _varientIds2 = _returnResponse2.Content.ToString();
-
-                                                        }
-                                                    }
-                                                }
-                                            }
-                                        }
-
-                                        // The product body is PUT after the combinations. Only
-                                        // this response's status and body decide success below.
-                                        _request = new RestRequest(
-                                            "api/v3/" + SettingsModel._PelbevanSet.ecom.ecwid.EcwidShopid + "/products/" + _ID, Method.Put);
-                                        _request.AddHeader("accept", "application/json");
-                                        _request.AddHeader("Authorization",
-                                            "Bearer " + SettingsModel._PelbevanSet.ecom.ecwid.Ecwidsecret);
-                                        _request.AddHeader("content-type", "application/json");
-                                        _request.AddParameter("application/json", _ecwid_ids, ParameterType.RequestBody,
-                                            true);
-
-                                        RestResponse _putResponse = await _client.ExecutePutAsync(_request);
-                                        _response = _putResponse.StatusCode.ToString();
-                                        _responsecontent = _putResponse.Content.ToString();
-
-                                        _variantidlist = null;
-                                        _ID = null;
-                                    }
-
-
-                                    // Only HTTP 200 counts, because the status enum's name is
-                                    // compared. "Created" or any other 2xx code takes the failure
-                                    // path.
-                                    if (_response == "OK")
-                                    {
-                                        foreach (var item in _sincaitems)
-                                        {
-                                            _setid = 0;
-                                            if (SettingsModel._PelbevanSet.ecom.ecwid.Article)
-                                            {
-                                                var _locstcok = new RestClient("http://stock-api.example:8080/");
-                                                var _locstocRequest = new RestRequest("getstockfromcentral", Method.Post);
-                                                var _locstockParam = new centralstock();
-                                                _locstockParam.uid = item.UID;
-                                                _locstockParam.db = "centralsync_galvetec";
-                                                _locstocRequest.AddJsonBody(_locstockParam);
-                                                _locstocRequest.AddHeader("Content-Type", "application/json");
-                                                RestResponse _locstockResponse = await _locstcok.ExecutePostAsync(_locstocRequest);
-                                                if (_locstockResponse.Content.ToString() != null)
-                                                {
-                                                    var _contentstring = _locstockResponse.Content.ToString();
-                                                    if (ZendeRixHelper.IsValidJson(_contentstring))
-                                                    {
-                                                        mainmodel.list = JsonConvert.DeserializeObject<centralstock_Result>(_contentstring);
-                                                    }
-                                                    _setid = ZendeRixHelper.ConvertToInt(mainmodel.list.totalStock);
-                                                }
-                                            }
-
-                                            // In add mode every row gets the id from the single
-                                            // create response, so all rows of an article group
-                                            // point at the same Ecwid product. In update mode the
-                                            // id is copied from the row named by ID, and verify is
-                                            // cleared to take the rows out of the update queue.
-                                            var _isvalue = JsonConvert.DeserializeObject<ecwid_insert_id>(_responsecontent);
-                                            var _getthejsoncontent = await PelbeVanDb.MySQLStringAsync("SELECT moredetails FROM items WHERE (`UID` = '" + SqlValue(item.UID) + "')");
-                                            if (ZendeRixHelper.IsValidJson(_getthejsoncontent))
-                                            {
-                                                _progressmPelbevan = JsonConvert.DeserializeObject<more_details>(_getthejsoncontent);
-                                            }
-
-                                            if (update)
-                                            {
-                                                var _ecwidid = await PelbeVanDb.MySQLStringAsync("SELECT COALESCE(moredetails->> '$.ecom.Ecwid.id', '') as 'ecwid_id' FROM items WHERE `UID` = '" + SqlValue(ID) + "'");
-                                                _progressmPelbevan.ecom.Ecwid.id = _ecwidid;
-                                                var _addquery2 = JsonConvert.SerializeObject(_progressmPelbevan);
-
-                                                await PelbeVanDb.MySQLWorkAsync("UPDATE `items` SET `verify` = '',moredetails = '" + SqlValue(_addquery2) + "' WHERE (`UID` = '" + SqlValue(item.UID) + "');");
-                                            }
-                                            else
-                                            {
-                                                _progressmPelbevan.ecom.Ecwid.id = _isvalue.id.ToString();
-
-                                                var _addquery = JsonConvert.SerializeObject(_progressmPelbevan);
-                                                await PelbeVanDb.MySQLWorkAsync("UPDATE `items` SET moredetails = '" + SqlValue(_addquery) + "' WHERE (`UID` = '" + SqlValue(item.UID) + "');");
-                                            }
-
-
-                                        }
-                                    }
-                                    else
-                                    {
-                                        // Clearing the content sends any non-OK status to the
-                                        // failure messages.
-                                        _responsecontent = "";
-                                    }
-
-                                    if (!string.IsNullOrEmpty(_responsecontent))
-                                    {
-                                        MessageBox2.GetService().ShowMD("Sync Completed to ECWID", "", MessageBoxButton.OK);
-
-                                        await PelbeVanOnlineItemHelper.LoadWooItemSearch(mainmodel);
-                                        await PelbeVanOnlineItemHelper.WooItemListCheck(mainmodel, true, false, false);
-                                    }
-                                    else
-                                    {
-                                        // _instock moves from its starting 1 only in article mode,
-                                        // so the negative-stock message can appear only there.
-                                        // When it does, it takes precedence over a Conflict
-                                        // status.
-                                        if (_instock < 0)
-                                        {
-                                            MessageBox2.GetService().ShowE("Stock less than 0! Sync Failed");
-                                        }
-                                        else if (_response == "Conflict")
-                                        {
-                                            MessageBox2.GetService().ShowE("Product Already Exist!");
-                                        }
-                                        else
-                                        {
-                                            MessageBox2.GetService().ShowE("Sync Failed!");
-                                        }
-                                    }
-                                }
-                                else if (_SearchType == "WOO")
-                                {
-
-                                    // Each row is sent to WooCommerce on its own and gets its own
-                                    // message and list refresh, unlike VALTERO's single batch.
-                                    RestAPI rest_client;
-                                    WCObject client;
-
-
-                                    rest_client = new RestAPI(SettingsModel._PelbevanSet.ecom.woocom.WooServer, SettingsModel._PelbevanSet.ecom.woocom.Wookey, SettingsModel._PelbevanSet.ecom.woocom.Woosecret, true);
-
-                                    if (rest_client != null)
-                                    {
-                                        client = new WooCommerceNET.WooCommerce.v3.WCObject(rest_client);
-                                        foreach (var item in _sincaitems)
-                                        {
-                                            var _catId0 = "";
-                                            var _subcatId0 = "";
-                                            if (!string.IsNullOrEmpty(item.category_id))
-                                            {
-                                                _catId0 = item.category_id;
-                                            }
-                                            if (!string.IsNullOrEmpty(item.SubCat))
-                                            {
-                                                _subcatId0 = item.SubCat;
-                                            }
-                                            List<ProductCategoryLine> _categoryList0 = new List<ProductCategoryLine>();
-                                            List<ProductImage> _imageList = new List<ProductImage>();
-                                            string _uid = PelbeVanDb.MEs(item.UID ?? "");
-                                            var _uidbase = PelbeVanOnlineItemHelper2.GetService().GetBase64ForUID(_uid);
-
-                                            // The item image is uploaded before the product call.
-                                            // The raw response body is used as the image src, and
-                                            // only a null body falls back to the default image. A
-                                            // non-null error body is used as it stands.
-                                            var _clientct = new RestClient("https://files.stock-api.example:11000");
-                                            var _locstockParam =
-                                                new RestRequest("save_single_file", Method.Post);
-                                            fileUploadApi postdata = new fileUploadApi();
-                                            postdata.api_key = SettingsModel._PelbevanSet.SystemIDv2;
-                                            postdata.api_secret = SettingsModel._PelbevanSet.SystemIDv2;
-                                            postdata.item_id = item.UID;
-                                            postdata.image = PelbeVanDb.MEs("data:image/jpeg;base64,"+_uidbase);
-                                            postdata.type = "image";
-                                            _locstockParam.AddJsonBody(postdata);
-                                            _locstockParam.AddHeader("Content-Type", "application/json");
-
-                                            var _returnresult = await _clientct.ExecutePostAsync(_locstockParam);
-
-                                            var _woolastimgid = _returnresult.Content;
-                                            if (_woolastimgid == null)
-                                            {
-                                                _woolastimgid = "https://files.stock-api.example/files/default/image/1.jpeg";
-                                            }
-
-                                            _imageList.Add(new ProductImage { src = _woolastimgid });
-                                            // Two category lines are always sent, even when
-                                            // category_id or SubCat is empty. A negative
-                                            // ConvertToInt result would wrap on the ulong cast, so
-                                            // -1 becomes 18446744073709551615.
-                                            var firstCategoryLine = new ProductCategoryLine
-                                            {
-                                                id = (ulong)ZendeRixHelper.ConvertToInt(_catId0)
-                                            };
-                                            _categoryList0.Add(firstCategoryLine);
-
-                                            var secondCategoryLine = new ProductCategoryLine
-                                            {
-                                                id = (ulong)ZendeRixHelper.ConvertToInt(_subcatId0)
-                                            };
-                                            _categoryList0.Add(secondCategoryLine);
-
-
-
-                                            var _producttype = "simple";
-                                            // sale_price is the rounded VAT-inclusive SellingPrice
-                                            // from the WOO query, and regular_price is the MRP.
-                                            // For example, MRP 120 with SellingPrice 99 at VAT 10
-                                            // sends sale 109 and regular 120. stock_status is
-                                            // always instock whatever the quantity.
-                                            var firstproduct = new Product
-                                            {
-                                                name = item.Name,
-                                                type = _producttype,
-                                                description = item.Description,
-                                                short_description = "",
-                                                sale_price = ZendeRixHelper.ConvertToInt(item.SellingPrice),
-                                                regular_price = ZendeRixHelper.ConvertToInt(item.MRP),
-                                                status = "publish",
-                                                manage_stock = true,
-                                                stock_status = "instock",
-                                                stock_quantity = ZendeRixHelper.ConvertToInt(item.Stock),
-                                                categories = _categoryList0,
-                                                images = _imageList
-
-                                            };
-
-                                            Product firstproductResult;
-
-                                            if (!update)
-                                            {
-
-                                                firstproductResult = await client.Product.Add(firstproduct);
-
-                                            }
-                                            else
-                                            {
-                                                // In update mode, codeadv rows whose maincode is the
-                                                // item's UID make the product variable, with a
-                                                // single "Variant" attribute and one variation per
-                                                // row. Without such rows the product stays simple.
-                                                List<ProductAttributeLine> _attributes = new List<ProductAttributeLine>();
-
-                                                List<string> _attribute_name_list = new List<string>();
-                                                List<CodeadvRow> codeadv = new List<CodeadvRow>();
-                                                await foreach (var row in PelbeVanDb.MySQLStreamAsync<CodeadvRow>($@"SELECT * FROM `codeadv` WHERE maincode='{SqlValue(item.UID)}'",
-    r => new CodeadvRow
-    {
-        Name = r["Name"] is DBNull ? "" : r["Name"].ToString(),
-        Price = r["price"] is DBNull ? "" : r["price"].ToString(),
-        Qty = r["Qty"] is DBNull ? "" : r["Qty"].ToString()
-    }))
-                                                {
-                                                    codeadv.Add(row);
-                                                }
-                                                if (codeadv.Count > 0)
-                                                {
-                                                   // The product's existing variations are removed before the codeadv rows are added
-                                                    // again; each is deleted by its own id under the product.
-                                                    foreach (var oldVariation in await client.Product.Variations.GetAll((ulong)ZendeRixHelper.ConvertToInt(item.wooid)))
-                                                        if (oldVariation.id.HasValue)
-                                                            await client.Product.Variations.Delete(oldVariation.id.Value, (ulong)ZendeRixHelper.ConvertToInt(item.wooid));
-                                                    _producttype = "variable";
-                                                    foreach (CodeadvRow ppn in codeadv)
-                                                    {
-                                                        _attribute_name_list.Add(ppn.Name + "|");
-
-                                                        Variation variation = new Variation
-                                                        {
-                                                            regular_price = ZendeRixHelper.ConvertToInt(ppn.Price),
-                                                            manage_stock = true,
-                                                            stock_status = "instock",
-                                                            stock_quantity = ZendeRixHelper.ConvertToInt(ppn.Qty)
-                                                        };
-
-                                                        variation.attributes = new List<VariationAttribute>()
-                                                                {
-                                                                        new VariationAttribute()
-                                                                        {
-                                                                               name = ppn.Name ,
-                                                                               option = ppn.Name
-                                                                        }
-
-                                                                };
-
-                                                        variation.meta_data = new List<WooCommerceNET.WooCommerce.v2.VariationMeta>()
-                                                                {
-                                                                        new WooCommerceNET.WooCommerce.v2.VariationMeta()
-                                                                        {
-                                                                               key = "attribute_variant",
-                                                                               value = ppn.Name
-                                                                        }
-
-                                                                };
-
-                                                        _ = client.Product.Variations.Add(variation, (ulong)ZendeRixHelper.ConvertToInt(item.wooid));
-
-                                                    }
-
-                                                    var _tempatt = new ProductAttributeLine()
-                                                    {
-                                                        name = "Variant",
-                                                        visible = true,
-                                                        variation = true,
-                                                        options = _attribute_name_list
-                                                    };
-
-
-                                                    _attributes.Add(_tempatt);
-                                                    firstproduct.attributes = _attributes;
-                                                    firstproduct.type = _producttype;
-
-                                                }
-                                                firstproductResult = await client.Product.Update((ulong)ZendeRixHelper.ConvertToInt(item.wooid), firstproduct);
-
-                                            }
-
-
-
-                                            var _getthejsoncontent = await PelbeVanDb.MySQLStringAsync("SELECT moredetails FROM items WHERE (`UID` = '" + SqlValue(ID) + "')");
-                                            if (ZendeRixHelper.IsValidJson(_getthejsoncontent))
-                                            {
-                                                _progressmPelbevan = JsonConvert.DeserializeObject<more_details>(_getthejsoncontent);
-                                            }
-
-                                            _progressmPelbevan.ecom.Woo.id = firstproductResult.id.ToString();
-
-
-                                            var _addquery = JsonConvert.SerializeObject(_progressmPelbevan);
-
-                                            // A returned id counts as success. In update mode
-                                            // verify is also cleared, so the row leaves the update
-                                            // queue.
-                                            if (firstproductResult.id != null)
-                                            {
-                                                if (!update)
-                                                {
-                                                    await PelbeVanDb.MySQLWorkAsync("UPDATE `items` SET moredetails = '" + SqlValue(_addquery) + "' WHERE (`UID` = '" + SqlValue(item.UID) + "');");
-                                                }
-                                                else
-                                                {
-                                                    await PelbeVanDb.MySQLWorkAsync("UPDATE `items` SET `verify` = '',moredetails = '" + SqlValue(_addquery) + "' WHERE (`UID` = '" + SqlValue(item.UID) + "');");
-                                                }
-                                                MessageBox2.GetService().Show("Sync Completed to Woo", "");
-                                                await PelbeVanOnlineItemHelper.LoadWooItemSearch(mainmodel);
-                                                await PelbeVanOnlineItemHelper.WooItemListCheck(mainmodel, false, true, false);
-                                            }
-                                            else
-                                            {
-                                                MessageBox2.GetService().Show("Sync Failed", "");
-                                            }
-                                        }
-                                    }
-
-                                }
-
-                            }
-                            else
-                            {
-                                MessageBox2.GetService().ShowE("Sync Failed");
-
-
-                            }
-
-                        }
-                        else
-                        {
-
-                            MessageBox2.GetService().ShowI("Already Updated");
-                        }
-
-                    }
-                    else
-                    {
-
-                        MessageBox2.GetService().ShowE("Parent Query Issue");
-
-
-                    }
-
-
-
-
-
-
-                }
-                else
-                {
-                    MessageBox2.GetService().ShowE("Please SELECT a Store");
-                }
-
-
-
-
-
-            }
-            catch (Exception ex)
-            {
-                // Any exception ends the whole sync here with only a debug message. This includes
-                // a failed parse or a null dereference partway through a loop. Database writes and
-                // remote calls made before the failure stay in place; nothing here rolls them
-                // back.
-                MessageBox2.GetService().Debug(ex.Message);
-            }
         }
 
         /// <summary>

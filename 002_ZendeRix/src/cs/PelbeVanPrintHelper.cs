@@ -632,8 +632,8 @@ namespace ZendeRix.cs
         public static async Task<string> AmountWords(string data, string dt, PrintModel print, int rowx = 0)
         {
             double _data = ZendeRixHelper.ToDouble(await dtdata(data, dt, rowx, print));
-            // The language of the words follows print.lang.
-            return NumberToWords.ConvertAmount(_data, print.lang);
+            // The words are English (the only word tables NumberToWords has), whatever print.lang is.
+            return NumberToWords.ConvertAmount(_data);
         }
 
         public static string getFloorName(string _flrNo)

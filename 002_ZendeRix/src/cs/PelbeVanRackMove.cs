@@ -14,7 +14,7 @@ namespace ZendeRix.cs
     public static class PelbeVanRackMove
     {
         /// <summary>Stock of one item, variant and batch at one place ("" = Main Stock, "LC_&lt;id&gt;").</summary>
-        public sealed class StockLine
+        public sealed record StockLine
         {
             public string ItemId { get; set; } = "";
             public string ItemName { get; set; } = "";

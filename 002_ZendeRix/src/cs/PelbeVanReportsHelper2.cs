@@ -11,6 +11,15 @@ namespace ZendeRix.cs
         void BillViewToExcel(object billView);
 
         void ComplaintReport(ComplaintsList complaints, string dateFrom, string dateTo, ReportOutputExtension output);
+
+        /// <summary>Prints or exports the leads the leads report shows.</summary>
+        void LeadsReport(LeadsReportModel leads, ReportOutputExtension output);
+
+        /// <summary>Prints or exports the ageing groups of the ageing report.</summary>
+        void AgeingReport(ZendeRix.VM.AgeingReportVM vm, ReportOutputExtension output);
+
+        /// <summary>Saves the item list for the weighing scale's software.</summary>
+        void ExportWeightMechine(System.Data.DataTable table);
     }
 
     /// <summary>Holds the report service the running app registered at startup.</summary>

@@ -860,6 +860,9 @@ public static partial class PelbeVanTransport {
                             hasBatch = ((bool?)md["HasBatch"]) ?? false;
                             if (md["StockDetails"] is Newtonsoft.Json.Linq.JObject sd)
                             {
+                                // A StockDetails number; missing or not a number is 0.
+                                double Qf(string key) => double.TryParse(sd[key]?.ToString(), System.Globalization.NumberStyles.Float,
+                                    System.Globalization.CultureInfo.InvariantCulture, out double q) ? q : 0;
                                 // Net weight is used, falling back to gross when no net is set.
                                 kg = ToKg(Qf("NetWeight") > 0 ? Qf("NetWeight") : Qf("GrossWeight"), (string)sd["WeightUnit"] ?? "g");
                                 double ml = ToMetres(1, (string)sd["DimenUnit"] ?? "mm");
@@ -1423,6 +1426,8 @@ public static partial class PelbeVanTransport {
             v.AssetPaidFromId = a.AcqAccountId;
             // Once any depreciation is posted, the asset fields lock.
             v.AssetLocked = a.PostedDep > 0;          // book value no longer equals cost
+            // Amounts in the currency's number of decimals.
+            static string qfx(double amount) => amount.ToString("N" + (ZendeRix.Models.Sealed.PelbevanPref._runtime?._CurrencyList?.CurrencyDecimal ?? 2), CultureInfo.CurrentCulture);
             v.AssetText = $"Fixed asset #{a.Id} · cost {qfx(a.Cost)}"
                 + $" · depreciation posted {qfx(a.PostedDep)}"
                 + $" · book value {qfx(a.BookValue)}"
@@ -2103,6 +2108,8 @@ public static partial class PelbeVanTransport {
         if (number == 0 && !string.IsNullOrEmpty(globalPref))
             number = await Claim(""); // try the empty row once
         return number;
+
+        Task<bool> RunAsync(string sql, Dictionary<string, object> parameters) => PelbeVanDb.MySQLWorkAsync(sql, parameters, "", cs);
 
         async Task<long> Claim(string gp)
         {

@@ -7,7 +7,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Xml.Serialization;
 using WooCommerceNET.WooCommerce.v3;
-using LeadStatus = ZendeRix.Models.LeadStatus;
 using System;
 using System.Linq;
 using System.Collections.Generic;
@@ -189,7 +188,7 @@ namespace ZendeRix.cs
                 if (_leads.StatusList?.Count > 0)
                 {
                     foreach (var x in _leads.StatusList)
-                        statusCheck.Add(x.StatusName);
+                        statusCheck.Add(x.Status);
                 }
 
                 var remarkCheck = new List<string>();

@@ -404,6 +404,27 @@ WHERE COALESCE(moredetails->>'$.Datefrm', '0001-01-01') <= '{to:yyyy-MM-dd}'
         }
 
 
+        /// <summary>
+        /// The leave kinds a payroll row offers: copies of the organisation's active kinds, none
+        /// ticked. Paid Leave is left out when the member is not entitled to it and carries the
+        /// member's allowance otherwise (HRMmoreDetails.ResolvePaidLeaveSettings).
+        /// </summary>
+        private static List<StaffLeavesModel> BuildEmployeeLeaveTypes(HRMmoreDetails md)
+        {
+            var (monthly, annual, paidEnabled) = HRMmoreDetails.ResolvePaidLeaveSettings(md);
+            var list = new List<StaffLeavesModel>();
+            foreach (var kind in (PelbevanPref._orgRules?.LeavesModel ?? new ObservableCollection<StaffLeavesModel>()).Where(x => x.ActiveLeave))
+            {
+                bool isPaid = string.Equals((kind.NewLeaveMode ?? "").Trim(), "Paid Leave", StringComparison.OrdinalIgnoreCase);
+                if (isPaid && !paidEnabled) continue;
+                var copy = kind.ShallowCopy();
+                copy.IsSelect = false;
+                if (isPaid) { copy.PM = monthly; copy.PY = annual; }
+                list.Add(copy);
+            }
+            return list;
+        }
+
         public static async Task LoadStaffLeave(StaffAttModel _staffM)
         {
             if (!string.IsNullOrEmpty(_staffM.StaffId))
@@ -742,7 +763,7 @@ WHERE COALESCE(moredetails->>'$.Datefrm', '0001-01-01') <= '{to:yyyy-MM-dd}'
                     .ToList();
 
                 // Wait for both caches to be populated
-                await Task.WhenAll(balanceTasks.Select(x => x.Task).Concat(attSummaryTasks.Select(x => x.Task)));
+                await Task.WhenAll(balanceTasks.Select(x => (Task)x.Task).Concat(attSummaryTasks.Select(x => (Task)x.Task)));
 
                 // Build lookup dictionaries for quick access
                 var balanceLookup = balanceTasks.ToDictionary(x => x.id, x => x.Task.Result);
@@ -1629,7 +1650,10 @@ WHERE COALESCE(moredetails->>'$.Datefrm', '0001-01-01') <= '{to:yyyy-MM-dd}'
         /// staff_Attendence. If no new logs come back it returns early, before the last-sync save,
         /// the device clear and the reload.
         /// </summary>
-        public static async Task SyncBiometricAttendnace(ObservableCollection<StaffAttModel>? staff_Attendence, Action<string>? onProgress = null)
+        public static Task CheckBiometricData(Models.StaffAttList? staff_Attendence, Action<string>? onProgress = null)
+            => SyncBiometricAttendnace(staff_Attendence, onProgress);
+
+        public static async Task SyncBiometricAttendnace(Models.StaffAttList? staff_Attendence, Action<string>? onProgress = null)
         {
             var sw = System.Diagnostics.Stopwatch.StartNew();
             var diag = new System.Collections.Generic.List<string>();
@@ -1916,7 +1940,7 @@ WHERE COALESCE(moredetails->>'$.Datefrm', '0001-01-01') <= '{to:yyyy-MM-dd}'
                         EmployeeId = string.IsNullOrEmpty(staff.HRMmore.employeeid) ? staff.HRMmore.zkId : staff.HRMmore.employeeid,
                         Designation = staff.Job ?? "",
                         Department2 = staff.HRMmore.Department ?? "",
-                        JoinDate = staff.JoinDate?.ToString("yyyy-MM-dd") ?? "",
+                        JoinDate = staff.JoinDate == default ? "" : staff.JoinDate.ToString("yyyy-MM-dd"),
                         Mobile = staff.Mobile ?? "",
                         Email = staff.Email ?? "",
                         Gender = staff.Gender ?? "",
@@ -1960,7 +1984,7 @@ WHERE COALESCE(moredetails->>'$.Datefrm', '0001-01-01') <= '{to:yyyy-MM-dd}'
                             EmployeeId = string.IsNullOrEmpty(staff.HRMmore.employeeid) ? staff.HRMmore.zkId : staff.HRMmore.employeeid,
                             Designation = staff.Job ?? "",
                             Department2 = staff.HRMmore.Department ?? "",
-                            JoinDate = staff.JoinDate?.ToString("yyyy-MM-dd") ?? "",
+                            JoinDate = staff.JoinDate == default ? "" : staff.JoinDate.ToString("yyyy-MM-dd"),
                             Mobile = staff.Mobile ?? "",
                             Email = staff.Email ?? "",
                             Gender = staff.Gender ?? "",

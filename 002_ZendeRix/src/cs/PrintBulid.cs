@@ -14,14 +14,11 @@ using System.Threading;
 using System.Linq.Expressions;
 using ClosedXML.Excel;
 using static ZendeRix.Models.PrintDataModel;
-using MxRoundMode = ZendeRix.Models.MexicoCfdiModels.MxRoundMode;
-using EmailSender = ZendeRix.Models.EmailSenderModel.EmailSender;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography;
 using System.IO.Compression;
 using System.Collections.Immutable;
 using BarcodeStandard;
-using static ZendeRix.Models.OffersModel.LastResult;
 using System.Runtime.CompilerServices;
 using static ZendeRix.Models.PrintDesignModel;
 using static ZendeRix.Models.SupplierModel;
@@ -29,10 +26,8 @@ using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.Messaging;
 using System.Text.RegularExpressions;
 using PrintModelList = ZendeRix.Models.PrintDesignModel.PrintModelList;
-using PrintDataList = ZendeRix.Models.PrintDataModel.PrintDataList;
 using PrintDataModel = ZendeRix.Models.PrintDataModel;
 using PrintDesignModel = ZendeRix.Models.PrintDesignModel;
-using DataLists = ZendeRix.Models.PrintDesignModel._PrintDataTablelList;
 using JsonConvert = Newtonsoft.Json.JsonConvert;
 using DeviceRenderSink = System.Collections.Generic.List<byte[]>;
 using MySqlConnector;
@@ -1164,17 +1159,13 @@ namespace ZendeRix.cs
 
         //KOT/Kitchen Order Ticket
         //Print KOT before going to printer
-        public static async Task<bool> PrintCoreKot(string Billformat, string PrinterNamex, string table, string invoiceno, bool Nprint = false, ZendeRix.Models.SalesModel.InvoiceMainDatas _InvoiceDtx = null, string floorPrinter = "", string forcePrinterName = null, string forceInvoiceType = null, bool runningOrderKot = false, bool deleteOrderKot = false, bool firstKot = false, int forcePrinterId = 0, string floorNo = "", bool skipRowCleanup = false)
+        public static async Task<bool> PrintCoreKot(string Billformat, string PrinterNamex, string table, string invoiceno, bool Nprint = false, ZendeRix.Models.SalesModel.InvoiceMainDatas _InvoiceDtx = null, string floorPrinter = "", string forcePrinterName = null, string forceInvoiceType = null, bool runningOrderKot = false, bool deleteOrderKot = false, bool firstKot = false, int forcePrinterId = 0, string floorNo = "", bool skipRowCleanup = false, DeviceRenderSink deviceRenderSink = null)
         {
             // RenderGate serialises renders, because all of them fill the shared static
             // PrintDesignModel._PrintDataTablelList. Releasing in finally keeps a failed print
-            // from blocking the next one.
-            await RenderGate.WaitAsync();
-            try
-            {
-                return await PrintCoreKotCore(Billformat, PrinterNamex, table, invoiceno, Nprint, _InvoiceDtx, floorPrinter, forcePrinterName, forceInvoiceType, runningOrderKot, deleteOrderKot, firstKot, forcePrinterId, floorNo, skipRowCleanup);
-            }
-            finally { RenderGate.Release(); }
+            // from blocking the next one. The gate is taken as a flow lease, so the document
+            // render inside (PrintDocAllAsync) runs straight through instead of waiting on it.
+            return await RunUnderRenderGate(() => PrintCoreKotCore(table, invoiceno, Billformat, PrinterNamex, Nprint, _InvoiceDtx, firstKot, runningOrderKot, deleteOrderKot, floorPrinter, floorNo, forceInvoiceType, forcePrinterName, forcePrinterId, skipRowCleanup, deviceRenderSink));
         }
 
 
@@ -1284,16 +1275,17 @@ namespace ZendeRix.cs
         /// <summary>
         /// Print a bill loaded by table and invoice number
         /// </summary>
-        public static async Task<bool> PrintCoreBill(string Billformat, PrintTargetModel printer, string table, string invoiceno, bool Nprint = false, bool printerd = false, string forcePrinterName = null, string forceInvoiceType = null)
+        public static async Task<bool> PrintCoreBill(string Billformat, PrintTargetModel printer, string table, string invoiceno, bool Nprint = false, bool printerd = false, string forcePrinterName = null, string forceInvoiceType = null, DeviceRenderSink deviceRenderSink = null, string lineFilter = null)
         {
-            await RenderGate.WaitAsync();
-            try { return await PrintCoreBillCore(Billformat, printer, table, invoiceno, Nprint, printerd, forcePrinterName, forceInvoiceType); }
-            finally { RenderGate.Release(); }
+            return await RunUnderRenderGate(() => PrintCoreBillCore(Billformat, printer, table, invoiceno, Nprint, printerd, forcePrinterName, forceInvoiceType, deviceRenderSink, lineFilter));
         }
 
 
-        private static async Task<bool> PrintCoreBillCore(string Billformat, PrintTargetModel printer, string table, string invoiceno, bool Nprint, bool printerd, string forcePrinterName, string forceInvoiceType)
+        private static async Task<bool> PrintCoreBillCore(string Billformat, PrintTargetModel printer, string table, string invoiceno, bool Nprint, bool printerd, string forcePrinterName, string forceInvoiceType, DeviceRenderSink deviceRenderSink, string lineFilter)
         {
+            // A device render (the rendered PDFs go to deviceRenderSink) always takes the Nprint
+            // path, so it is never routed to a remote printer.
+            if (deviceRenderSink != null) Nprint = true;
             // A null target becomes an empty one. It is not remote, and unless a name is forced it
             // prints with an empty printer name.
             if (printer == null)
@@ -1351,7 +1343,7 @@ namespace ZendeRix.cs
                 PrintDesignModel._PrintDataTablelList.Dispose();
 
                 await PelbeVanInvoiceHelper.LoadAllBiller();
-                await PrintDesignModel._PrintDataTablelList.sales.LoadSalesDt(table, invoiceno, printerd);
+                await PrintDesignModel._PrintDataTablelList.sales.LoadSalesDt(table, invoiceno, printerd, lineFilter);
 
                 // An empty format falls back to the first configured bill format. The print
                 // target's BillFormat is not used here.
@@ -1368,9 +1360,9 @@ namespace ZendeRix.cs
                 var _printerName = !string.IsNullOrEmpty(forcePrinterName) ? forcePrinterName : printer.PrinterName;
                 // Only the "document" method prints. Any other method returns true with nothing
                 // printed.
-                if (SettingsModel._PelbevanSet.PrintMethod == "document")
+                if (deviceRenderSink != null || SettingsModel._PelbevanSet.PrintMethod == "document")
                 {
-                    await PrintDocAllAsync(_Billformat, _printerName, null, Nprint, null, null, null);
+                    await PrintDocAllAsync(_Billformat, _printerName, null, Nprint, null, null, null, deviceRenderSink);
                 }
                 return true;
             }
@@ -1387,9 +1379,7 @@ namespace ZendeRix.cs
         /// </summary>
         public static async Task<bool> PrintCoreBill(string Billformat, PrintTargetModel printer, ZendeRix.Models.SalesModel.InvoiceMainDatas _InvoiceDtx, bool Nprint = false, bool printerd = false, string forcePrinterName = null)
         {
-            await RenderGate.WaitAsync();
-            try { return await PrintCoreBillCore(Billformat, printer, _InvoiceDtx, Nprint, printerd, forcePrinterName); }
-            finally { RenderGate.Release(); }
+            return await RunUnderRenderGate(() => PrintCoreBillCore(Billformat, printer, _InvoiceDtx, Nprint, printerd, forcePrinterName));
         }
 
 
@@ -2345,6 +2335,58 @@ namespace ZendeRix.cs
                 : "ANY_VALUE(" + expr + ") AS '" + @alias + "'";
 
 
+        // The KOT routing query of one print: its select columns (wrapped in ANY_VALUE while the
+        // query is grouped) and the column names of the routing rows it read.
+        private sealed class KotRoutingQuery
+        {
+            public bool _grouped = true;
+            public string[] dtxColumns;
+            readonly ColumnCapture _capture = new ColumnCapture();
+
+            public string Expr(string expr, string alias)
+                => _grouped ? "ANY_VALUE(" + expr + ") AS '" + alias + "'" : expr + " AS '" + alias + "'";
+
+            public object[] ReadRoutingRow(MySqlDataReader reader)
+            {
+                var row = _capture.ReadRow(reader);
+                dtxColumns ??= _capture.Columns;
+                return row;
+            }
+        }
+
+        // The queries of one KOT ticket: the column names of its item (dt1), totals (dt2) and
+        // tax (dt3) rows, each taken from the first row read.
+        private sealed class KotTicketQuery
+        {
+            public string[] dt1Columns;
+            public string[] dt2Columns;
+            public string[] dt3Columns;
+            readonly ColumnCapture _items = new ColumnCapture();
+            readonly ColumnCapture _totals = new ColumnCapture();
+            readonly ColumnCapture _tax = new ColumnCapture();
+
+            public object[] ReadItemRow(MySqlDataReader reader)
+            {
+                var row = _items.ReadRow(reader);
+                dt1Columns ??= _items.Columns;
+                return row;
+            }
+
+            public object[] ReadTotalsRow(MySqlDataReader reader)
+            {
+                var row = _totals.ReadRow(reader);
+                dt2Columns ??= _totals.Columns;
+                return row;
+            }
+
+            public object[] ReadTaxRow(MySqlDataReader reader)
+            {
+                var row = _tax.ReadRow(reader);
+                dt3Columns ??= _tax.Columns;
+                return row;
+            }
+        }
+
         // Reads the current row into an object[]; the column names are taken
         // from the first row read and kept in Columns.
         private sealed class ColumnCapture
@@ -2379,7 +2421,9 @@ namespace ZendeRix.cs
     private static async Task<List<ZendeRix.Models.Sealed.Customer>> QueryCustomerList(string sql)
     {
         var list = new List<ZendeRix.Models.Sealed.Customer>();
-        await using var cmd = new MySqlConnector.MySqlCommand(sql, CoreStatic.con);
+        await using var con = new MySqlConnector.MySqlConnection(PelbeVanDb.ResolveConnectionString(""));
+        await con.OpenAsync().ConfigureAwait(false);
+        await using var cmd = new MySqlConnector.MySqlCommand(sql, con);
         // Both await using scopes close the reader and command on return or on an exception, which
         // frees the connection for its next query.
         await using MySqlConnector.MySqlDataReader r = await cmd.ExecuteReaderAsync().ConfigureAwait(false);
@@ -2429,7 +2473,9 @@ namespace ZendeRix.cs
     private static async Task<List<Supplier>> QuerySupplierList(string sql)
     {
         var list = new List<Supplier>();
-        await using var cmd = new MySqlConnector.MySqlCommand(sql, CoreStatic.con);
+        await using var con = new MySqlConnector.MySqlConnection(PelbeVanDb.ResolveConnectionString(""));
+        await con.OpenAsync().ConfigureAwait(false);
+        await using var cmd = new MySqlConnector.MySqlCommand(sql, con);
         await using MySqlConnector.MySqlDataReader r = await cmd.ExecuteReaderAsync().ConfigureAwait(false);
         while (await r.ReadAsync().ConfigureAwait(false))
         {
@@ -2457,7 +2503,7 @@ namespace ZendeRix.cs
 
 
 
-        public static async Task<bool> PrintCoreKot(string table, string invoiceno, string Billformat, string PrinterNamex = "", bool Nprint = false,
+        private static async Task<bool> PrintCoreKotCore(string table, string invoiceno, string Billformat, string PrinterNamex = "", bool Nprint = false,
             ZendeRix.Models.SalesModel.InvoiceMainDatas? _InvoiceDtx = null, bool firstKot = false, bool runningOrderKot = false, bool deleteOrderKot = false,
             string floorPrinter = "", string floorNo = "", string forceInvoiceType = "", string forcePrinterName = "", int forcePrinterId = 0,
             bool skipRowCleanup = false, DeviceRenderSink? deviceRenderSink = null)
@@ -2512,7 +2558,7 @@ namespace ZendeRix.cs
                 // with queued jobs.
                 selectedParts.Add("ANY_VALUE(COALESCE(i.`Category`,'')) AS 'RefCategory'");
                 foreach (var kl in kLevelsKeys)
-                    selectedParts.Add(kx.Expr(kl.Expr, kl.Key));
+                    selectedParts.Add(kx.Expr(kl.key, kl.part));
                 var descSelect = string.Join(", ", selectedParts);
 
                 var groupExprs = new List<string>();
@@ -2529,7 +2575,7 @@ namespace ZendeRix.cs
                     {
                         var kk = KotLevelKeys(new[] { kl }).FirstOrDefault();
                         // Levels without an expression add nothing to the grouping.
-                        if (kk.Expr != null) groupExprs.Add(kk.Expr);
+                        if (kk.key != null) groupExprs.Add(kk.key);
                     }
                 }
                 // GROUP BY and ORDER BY use the same expressions, so tickets come out in
@@ -2581,7 +2627,7 @@ namespace ZendeRix.cs
                 int kotOrder = 0;
 
                 // Group rows into tickets.
-                var tickets = BuildKotTickets(dt, kotRemote, kLevelsKeys, grouped: !isFloorRemoteOrder);
+                var tickets = BuildKotTickets(dt, kotRemote, kLevelsKeys, !isFloorRemoteOrder);
                 foreach (var tk in tickets)
                 {
                     var kt = new KotTicketQuery();
@@ -3021,7 +3067,8 @@ namespace ZendeRix.cs
 
         // ===== KOT KOT KOT KKOT =====
         
-        public static async Task<bool> PrintCoreKotAsync(string invoiceno, string table, string Billformat, bool Nprint, int forcePrinterId = 0, string forcePrinterName = "", string forceInvoiceType = "", string floorPrinter = "", bool skipRowCleanup = false , string floorNo = "")
+        public static async Task<bool> PrintCoreKotAsync(string invoiceno, string table, string Billformat, bool Nprint, int forcePrinterId = 0, string forcePrinterName = "", string forceInvoiceType = "", string floorPrinter = "", bool skipRowCleanup = false , string floorNo = "",
+            ZendeRix.Models.SalesModel.InvoiceMainDatas _InvoiceDtx = null, bool runningOrderKot = false, bool deleteOrderKot = false, bool firstKot = false, string PrinterNamex = "")
         {
             // The print data list is shared static state. Each ticket below overwrites dt1 to dt4
             // and the order before printing.
@@ -3409,7 +3456,7 @@ namespace ZendeRix.cs
                         Opening = r.IsDBNull("opening") ? (double?)null : r.GetDouble("opening"),
                         OpeningDate = r.IsDBNull("openingDate") ? (DateTime?)null : r.GetDateTime("openingDate"),
                         Status = r.IsDBNull("status") ? string.Empty : r.GetString("status"),
-                        Moredetails = (r.IsDBNull("moredetails") ? "{}" : r.GetString("moredetails")).TryDeserialize<CusMoreLis>()
+                        Moredetails = ZendeRixHelper.TryDeserialize<CusMoreLis>(r.IsDBNull("moredetails") ? "{}" : r.GetString("moredetails"))
                     }, ""))
                     {
                         if (dt4Columns == null)

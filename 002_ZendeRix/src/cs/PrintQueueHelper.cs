@@ -431,8 +431,8 @@ namespace ZendeRix.cs
                 bool ok;
 
                 if (job.JobType == "Bill")
-                    ok = await PrintBulid.PrintCoreBill(job.BillFormat, job.LocalPrinterName, job.RefTable, job.RefInvoiceNo, saveData: false, show: false,
-                        localprintername: job.LocalPrinterName, printmode: job.RefMode, templateJson: null);
+                    ok = await PrintBulid.PrintCoreBill(job.BillFormat, job.LocalPrinterName, job.RefTable, job.RefInvoiceNo, Nprint: false, printerd: false,
+                        forcePrinterName: job.LocalPrinterName, forceInvoiceType: job.RefMode);
                 else if (job.JobType == "KOTCancel")
                 {
                     ok = await PrintBulid.PrintCoreKot(job.BillFormat, job.LocalPrinterName, job.RefTable, job.RefInvoiceNo, false, null, "",

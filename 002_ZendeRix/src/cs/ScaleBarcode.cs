@@ -93,7 +93,7 @@ namespace ZendeRix.cs
                 return r;
             }
 
-            return ScaleBarcodeResult.ParseBarcode(scan, PelbevanPref._orgRules?.Country ?? "Generic");
+            return ScaleBarcodeResult.ParseBarcode(scan, PelbevanPref._govRules?.TaxCountry ?? "Generic");
         }
     }
 }

@@ -83,7 +83,7 @@ namespace ZendeRix.cs
 				return;
 			}
 
-			if (engine == WhatsAppEngineType.Bundled && !File.Exists(exePath))
+			if (engine == WhatsAppEngineType.WhatsAppWeb && !File.Exists(exePath))
 			{
 				MessageBox2.GetService().ShowE($"WhatsApp server not found at " + exePath);
 				MessageBox2.GetService().Debug($"WhatsApp server not found at {exePath}");

@@ -21,4 +21,7 @@ public class CurOrders
     public string invvvtxt { get; set; } = "";
     public InvMoreDetails moredetails { get; set; } = new();
     public ObservableCollection<InvoiceData> Data { get; set; } = new();
+
+    /// <summary>False while the order is being opened into the bill, so it is not opened twice.</summary>
+    public bool ButtonEnable { get; set; } = true;
 }

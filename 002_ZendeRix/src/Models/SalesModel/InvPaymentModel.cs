@@ -4,6 +4,7 @@ using System.Runtime.CompilerServices;
 using Newtonsoft.Json;
 using ZendeRix.Constants;
 using ZendeRix.Models.Sealed;
+using ZendeRix.cs;
 
 namespace ZendeRix.Models.SalesModel;
 
@@ -147,6 +148,11 @@ public class InvPaymentModel : INotifyPropertyChanged, IDisposable
         ConvRate = 1;
         RaiseAmounts();
     }
+    /// <summary>The foreign currency the bill is paid in (its catalogue entry and rate); null when paid at home.</summary>
+    [JsonIgnore]
+    public CurrencyConversion? Conv => HasCurrencyConvert
+        ? new CurrencyConversion { Iso = ConvCurrency, Rate = ConvRate, Currency = PelbeVanForex.PreferredEntry(PelbeVanForex.CurrencyCatalog(), ConvCurrency) }
+        : null;
     #endregion
 
     #region Card terminal
@@ -186,6 +192,37 @@ public class InvPaymentModel : INotifyPropertyChanged, IDisposable
 
     /// <summary>Cash unless the bill was already set to another method.</summary>
     public void SetDefaultPaymentTMethod() => MakeSureOnlyOneSelected(PaymentType.Cash);
+
+    /// <summary>The payment method may be chosen again (a bill that had none chosen, or a stale channel).</summary>
+    public void ResetPaymentMethodGuard()
+    {
+        CanChangePayMethod = true;
+        OnPropertyChanged(nameof(CanChangePayMethod));
+    }
+
+    /// <summary>
+    /// The amounts taken per method, as printed on a bill ("Cash: 100.00 | Card: 50.00 | ..."),
+    /// the further payments after them; "" when nothing was paid.
+    /// </summary>
+    public string FormatPaymentMethodTotals()
+    {
+        string fmt = "N" + MoneyDecimals;
+        var parts = new List<string>();
+        void Add(string name, double amount)
+        {
+            if (Math.Abs(amount) > 0) parts.Add($"{name}: {amount.ToString(fmt)}");
+        }
+        Add("Cash", TCash);
+        Add("Card", TCard);
+        Add("Bank", TBank);
+        Add("UPI", TUPI);
+        Add("Wallet", TWallet);
+        Add("Advance", TAdv);
+        Add("Due", TDue);
+        foreach (var p in addPay.Where(x => x != null && Math.Abs(x.amt) > 0))
+            parts.Add($"{(string.IsNullOrWhiteSpace(p.paymentMethod) ? (string.IsNullOrWhiteSpace(p.ccc) ? "Other" : p.ccc) : p.paymentMethod)}: {p.amt.ToString(fmt)}");
+        return string.Join(" | ", parts);
+    }
 
     /// <summary>Chooses the method a loaded bill was paid with (its channel text).</summary>
     public void RestoreLoadedPaymentMethod(string channel)
@@ -302,4 +339,12 @@ public class InvPaymentModel : INotifyPropertyChanged, IDisposable
         CanChangePayMethod = true; ShowTradeOnlyPay = false;
         MakeSureOnlyOneSelected(PaymentType.Cash);
     }
+}
+
+/// <summary>The foreign currency a bill is paid in: its code, the rate (home units per unit) and its catalogue entry.</summary>
+public class CurrencyConversion
+{
+    public string Iso { get; set; } = "";
+    public double Rate { get; set; } = 1;
+    public Currency? Currency { get; set; }
 }

@@ -317,6 +317,13 @@ public partial class SalesMoreDetails : IDisposable
     public int OfferSourceId { get; set; }
     /// <summary>The warranty / guarantee remark of the sold item.</summary>
     public string WarrantyGuaranteeRemark { get; set; } = "";
+    /// <summary>The warranty and guarantee end dates of the sold item (yyyy-MM-dd, "" when none).</summary>
+    public string wty { get; set; } = "";
+    public string gty { get; set; } = "";
+    /// <summary>The ingredients one unit of the line uses up (recipe items), taken from stock with the line.</summary>
+    public List<IngredientStock> InStock { get; set; } = new();
+    /// <summary>The purchase (inventory entry) the sold unit came from, for a picked multi-code unit.</summary>
+    public string InvId { get; set; } = "";
     /// <summary>The finance company (the bill's additional payment) that paid for the line.</summary>
     public string financier { get; set; } = "";
     public string VatCategory { get; set; } = "";
@@ -334,6 +341,7 @@ public partial class SalesMoreDetails : IDisposable
         var copy = (SalesMoreDetails)MemberwiseClone();
         copy.Values = new Dictionary<string, Newtonsoft.Json.Linq.JToken>(Values);
         copy.VCodeList = new List<string>(VCodeList);
+        copy.InStock = new List<IngredientStock>(InStock ?? new());
         copy.Batch = Batch?.ShallowCopy();
         copy.SCat = new ObservableCollection<ItemsModel.ServiceCategory>(SCat);
         return copy;

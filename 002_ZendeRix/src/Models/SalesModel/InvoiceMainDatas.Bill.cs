@@ -40,8 +40,13 @@ public partial class InvoiceMainDatas
     public string MultiP { get; set; } = "";
     /// <summary>What an inter-branch sale sends to the central database.</summary>
     public InvCentralSyncSummary invCentralSyncSummary { get; set; } = new();
-    /// <summary>The results of an item-name search made from the bill's line.</summary>
-    public InvoiceItemSearchVM ItemSearchVM { get; set; } = new();
+    /// <summary>The results of an item-name search made from the bill's line; its Line is the bill's entry line.</summary>
+    public InvoiceItemSearchVM ItemSearchVM
+    {
+        get => _itemSearchVM ??= new InvoiceItemSearchVM { Line = InvoiceData };
+        set { _itemSearchVM = value; if (value != null) value.Line = InvoiceData; }
+    }
+    private InvoiceItemSearchVM _itemSearchVM;
     /// <summary>The text typed in the customer search box.</summary>
     public string CustomerSearch
     {

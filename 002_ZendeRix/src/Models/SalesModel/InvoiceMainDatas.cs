@@ -490,7 +490,7 @@ public partial class InvoiceMainDatas : IDisposable, INotifyPropertyChanged
 
             if (barcodeVariant != null)
             {
-                item = barcodeVariant.BarcodeLibToItem().Item1;
+                item = PelbeVanItemHelper.BarcodeLibToItem(barcodeVariant).Item1;
             }
             // No library variant: build the line from the parent item, searching ItemList before
             // ItemListActive, then the current line's uid.
@@ -507,7 +507,7 @@ public partial class InvoiceMainDatas : IDisposable, INotifyPropertyChanged
 
                 if (parentMain != null)
                 {
-                    item = parentMain.ShallowCopy(copyid: false);
+                    item = parentMain.ShallowCopy();
                     item.Name = string.IsNullOrEmpty(obj.Name) ? parentMain.Name : obj.Name;
                     item.moredetails.StockDetails.nick = obj.Alias;
                     item.code = !string.IsNullOrEmpty(obj.Code) ? obj.Code : parentMain.code;
@@ -878,7 +878,7 @@ public partial class InvoiceMainDatas : IDisposable, INotifyPropertyChanged
             else if (Customerx.type == "Supplier")
                 PelbeVanMainHelper2.GetService().addsuppiler(Customerx.cosid);
             else
-                PelbeVanHelper2.GetService().OpenCustomerAdd(Customerx.cosid);
+                PelbeVanHelper2.GetService().OpenCustomerAdd(Customerx.cosid, "");
             this.AfterNewCust();
         }
 
@@ -945,7 +945,7 @@ public partial class InvoiceMainDatas : IDisposable, INotifyPropertyChanged
             string json = await jsonTask;
             // Invalid or empty JSON keeps the previously loaded reward settings.
             if (json.IsValidJson())
-                PelbevanPref._SalesPoint = JsonConvert.DeserializeObject<SalesPointModel>(json);
+                PelbevanPref._SalesPoint = JsonConvert.DeserializeObject<SalesPoint>(json);
 
             PelbevanPref._SalesPoint.Totalpoint =
                 ZendeRixHelper.ToDouble(await pointsTask);
@@ -1899,7 +1899,7 @@ public partial class InvoiceMainDatas : IDisposable, INotifyPropertyChanged
         {
             BillMode.Estimate => _PelbevanSet.EstimateList.Select(x => x.Name),
             BillMode.SalesOrder => _PelbevanSet.OrderFormList.Select(x => x.Name),
-            BillMode.SaleBill or BillMode.Exchange => _PelbevanSet.BillList1.Select(x => x.Name),
+            BillMode.Bill1 or BillMode.Exchange => _PelbevanSet.BillList1.Select(x => x.Name),
             BillMode.PosBill or BillMode.PayLater or BillMode.TabBill => _PelbevanSet.BillList1.Select(x => x.Name),
             BillMode.PosOrder or BillMode.TabOrder or BillMode.RunningOrder => _PelbevanSet.BillList1.Select(x => x.Name),
             BillMode.Return => _PelbevanSet.ReturnFormList.Select(x => x.Name),
@@ -1999,8 +1999,8 @@ public partial class InvoiceMainDatas : IDisposable, INotifyPropertyChanged
                 // Blank names are dropped and names trimmed. Names differing only by case count as
                 // one.
                 var formats = list
-                    .Where(x => !string.IsNullOrWhiteSpace(x.Name))
-                    .Select(x => x.Name.Trim())
+                    .Where(x => !string.IsNullOrWhiteSpace(x))
+                    .Select(x => x.Trim())
                     .Distinct(StringComparer.OrdinalIgnoreCase)
                     .ToList();
                 // If nothing usable remains, the built-in formats for this kind are used.
@@ -2165,7 +2165,7 @@ public partial class InvoiceMainDatas : IDisposable, INotifyPropertyChanged
                 // Order-type POS modes only get the fixed format. PrinterName is left unchanged.
                 this.BillFormat = "Order";
             }
-            else if (BillMode == BillMode.Sales
+            else if (BillMode == BillMode.Bill1
                 || BillMode == BillMode.PosBill
                 || BillMode == BillMode.PayLater
                 || BillMode == BillMode.TabBill
@@ -3046,7 +3046,7 @@ public partial class InvoiceMainDatas : IDisposable, INotifyPropertyChanged
                                 // The batch list is rebuilt from the search list, skipping entries
                                 // that have no batch number.
                                 tempData.item_More.BatchList.Clear();
-                                foreach (var it in ItemsModel._itemList.ItemSearchList.Where(x => x.uid == tempData.uid))
+                                foreach (var it in ItemsModel._itemList.ItemSearchList.Where(x => x.UID == tempData.uid))
                                     if (it.Batch != null && !string.IsNullOrEmpty(it.Batch.BatchNo))
                                         tempData.item_More.BatchList.Add(it.Batch);
                             }
@@ -3771,10 +3771,10 @@ public partial class InvoiceMainDatas : IDisposable, INotifyPropertyChanged
                                 InvoiceNo = r.GetString("InvoiceNo"),
                                 InvoiceNo1 = r.GetInt32("InvoiceNo1"),
                                 Date = r.GetDateTime("date"),
-                                Time = r.GetTimeSpan("time"),
+                                Time = r.SafeGetString("time") ?? "",
                                 Qtyin = r.GetString("qty_in"),
                                 Invvid = r.GetInt32("invvtype"),
-                                Moredetails = r.GetStringOrNull("moredetails"),
+                                Moredetails = ZendeRixHelper.TryDeserialize<SalesMoreDetails>(r.GetStringOrNull("moredetails")),
                                 Bundle = r.GetDouble("bundle"),
                                 AgentId = r.GetString("prev_id"),
                                 Cosid = r.GetString("cost"),

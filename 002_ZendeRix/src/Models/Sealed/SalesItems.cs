@@ -183,5 +183,80 @@ namespace ZendeRix.Models.Sealed
         /// nothing sets it.
         /// </summary>
         public string Category { get; init; } = string.Empty;
+
+        /// <summary>
+        /// Line values read with a bill for editing or printing (not columns of this table): the
+        /// cost, net cost, extra cost and profit of the line, the item kind, batch and size, the
+        /// tax text, the discount amount and threshold price, who entered it, the invoice type and
+        /// device, and whether it was delivered / is a service item.
+        /// </summary>
+        public double Cost { get; init; }
+        public double NetCost { get; init; }
+        public double Addcost { get; init; }
+        public double Profit { get; init; }
+        public string Porc { get; init; } = "";
+        public string Batch { get; init; } = "";
+        /// <summary>The line counts in the customer's sales (1) or not (0).</summary>
+        public int SInCust { get; init; }
+        public string Size { get; init; } = "";
+        public string Tax { get; init; } = "";
+        public double Discamt { get; init; }
+        public double Tenderdamt { get; init; }
+        public string Staff { get; init; } = "";
+        public string Admin { get; init; } = "";
+        public string InvType { get; init; } = "";
+        public string Usr { get; init; } = "";
+        public string Device { get; init; } = "";
+        public bool Delivered { get; init; }
+        public bool ServiceItem { get; init; }
+
+        /// <summary>The order agent, tax value, balance, description and account codes of a bill line as a bill query reads them.</summary>
+        public string OrderAgent { get; init; } = "";
+        public string Discount { get; init; } = "";
+        public string Ccode { get; init; } = "";
+        public double Balance { get; init; }
+        public string Description { get; init; } = "";
+        public string Accode { get; init; } = "";
+        public double TotAmount { get; init; }
+        public string RefAccode { get; init; } = "";
+        public int EmpId { get; init; }
+        /// <summary>An ingredient the line uses, and the kitchen/printer, table and order type of a KOT line.</summary>
+        public string IngredientsId { get; init; } = "";
+        public string IngredientName { get; init; } = "";
+        public double IngredientsQty { get; init; }
+        public string Kitchen { get; init; } = "";
+        public string PrinterName { get; init; } = "";
+        public int TableNumber { get; init; } = 1;
+        public int SEditing { get; init; }
+        public string OrderType { get; init; } = "";
+        public string InvoiceCategory { get; init; } = "";
+        public string DeletedEmpId { get; init; } = "";
+        public string DeletedEmpName { get; init; } = "";
+        public string EodDate { get; init; } = "";
+        public string IRN { get; init; } = "";
+
+        /// <summary>A bill line from the columns of a bill query, in the query's column order.</summary>
+        public static SalesItems TryFrom(int id, string itemId, double qty, string qtyin, string item, string alias, string code,
+            double price, double wholesale, double mrp, double bundle, DateTime? date, string time, string agentId, string orderAgent,
+            string invoiceNo, string cosid, string cosname, string tx, string cess, double vat, string discount, double disc,
+            double taxval, int? invoiceNo1, string biller, string ccode, double cardpayment, string cc, int invvid, double gTotal,
+            double payment, double balance, string description, string accode, string invoicetype, double totamount, string refx,
+            string refaccode, int empid, string ingredientsId, string ingredientName, double ingredientsQty, string kitchen,
+            string printerName, int tableNumber, int sediting, string ordertype, string refinvoice, string invoicecategory,
+            string deletedempid, string deletedempname, string eoddate, string irn, string billStatus)
+            => new SalesItems
+            {
+                Id = id, ItemID = itemId, Qty = qty, Qtyin = qtyin, Item = item, Alias = alias, Code = code,
+                Price = price, Wholesale = wholesale, Mrp = mrp, Bundle = bundle, Date = date, Time = time,
+                AgentId = agentId, OrderAgent = orderAgent, InvoiceNo = invoiceNo, Cosid = cosid, CosName = cosname,
+                Tx = tx, Cess = cess, Vat = vat, Discount = discount, Disc = disc, TaxAmd = taxval, InvoiceNo1 = invoiceNo1,
+                Biller = biller, Ccode = ccode, Cardpayment = cardpayment, Ccc = cc, Invvid = invvid, GTotal = gTotal,
+                Payment = payment.ToString(System.Globalization.CultureInfo.InvariantCulture), Balance = balance, Description = description, Accode = accode, Invoicetype = invoicetype,
+                TotAmount = totamount, Ref = refx, RefAccode = refaccode, EmpId = empid, IngredientsId = ingredientsId,
+                IngredientName = ingredientName, IngredientsQty = ingredientsQty, Kitchen = kitchen, PrinterName = printerName,
+                TableNumber = tableNumber, SEditing = sediting, OrderType = ordertype, Refinvoice = refinvoice,
+                InvoiceCategory = invoicecategory, DeletedEmpId = deletedempid, DeletedEmpName = deletedempname,
+                EodDate = eoddate, IRN = irn, BillStatus = billStatus,
+            };
     }
 }

@@ -375,7 +375,7 @@ AND (
             }
 
             // A null result from deserializing still gives a row, carrying only idx and a date.
-            var row = moredetails.TryDeserialize<vmCustomerComplaints>()
+            var row = ZendeRixHelper.TryDeserialize<vmCustomerComplaints>(moredetails)
                        ?? new vmCustomerComplaints();
             row.idx = id.ToString();
             // The JSON Date is kept when set. The `dated` column fills it only when it is missing;

@@ -534,7 +534,7 @@ namespace ZendeRix.VM.Crm
         {
             var id = (obj as CustomerGroupModel)?.Id ?? CustomerGroupSingle?.Id;
             if (string.IsNullOrEmpty(id)) return;
-            PelbeVanHelper2.GetService().OpenCustomerAdd(id);
+            PelbeVanHelper2.GetService().OpenCustomerAdd(id, "", false);
         }
 
         /// <summary>Opens the customer editor for the given row's customer.</summary>

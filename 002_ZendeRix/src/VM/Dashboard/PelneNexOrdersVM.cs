@@ -69,7 +69,7 @@ namespace ZendeRix.VM.Dashboard
             // placed date (DateTime.MinValue) are kept whatever the range, and sort last under the
             // newest-first order.
             foreach (var o in r.Data
-                .Where(o => o.OrderPlacedAt == DateTime.MinValue || (o.OrderPlacedAt.Date >= DateFrom.Date && o.OrderPlacedAt.Date <= DateTo.Date))
+                .Where(o => (o.OrderPlacedAt ?? DateTime.MinValue) == DateTime.MinValue || (o.OrderPlacedAt.Value.Date >= DateFrom.Date && o.OrderPlacedAt.Value.Date <= DateTo.Date))
                 .Where(o => q.Length == 0
                     || o.OrderId.Contains(q, StringComparison.OrdinalIgnoreCase)
                     || o.CustomerName.Contains(q, StringComparison.OrdinalIgnoreCase)

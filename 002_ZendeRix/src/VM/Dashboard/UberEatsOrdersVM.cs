@@ -448,8 +448,7 @@ namespace ZendeRix.VM.Dashboard
                     {
                         // A preview failure is ignored, since the invoice is already saved.
                         PelbeVanHelper2.GetService().OpenInvPreview(
-                            saved.InvoiceNo, saved.BillMode, saved.Table,
-                            paid: true, obs: true, isFiscal: true, reward: false, isInv: false, openCashBox: false);
+                            saved.InvoiceNo, saved.BillMode, saved.Table);
                     }
                     catch (Exception) { }
                 }

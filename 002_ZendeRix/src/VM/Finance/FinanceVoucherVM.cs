@@ -1229,7 +1229,7 @@ namespace ZendeRix.VM.Finance
                 {
                     var newJournalMeta = await PelbeVanAccountBalanceHelper.FetchJournalLinesByJvnoAsync(tempJRVal);
                     await PelbeVanAccountBalanceHelper.ApplyJournalLedgerMetaDeltasAsync(
-                        newJournalMeta.Select(x => (x.Jvno, x.OldDebit, x.OldCredit, x.OldDate)), 1);
+                        newJournalMeta.Select(x => (x.AccId, x.Debit, x.Credit, x.RowDate)), 1);
                 }
 
                 if(print) await PrintReport(tempQ, AccountMode);

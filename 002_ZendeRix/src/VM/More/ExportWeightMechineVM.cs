@@ -5,6 +5,7 @@ using ZendeRix.cs;
 using ZendeRix.Constants;
 using ZendeRix.Models;
 using System.Collections.ObjectModel;
+using System.IO;
 using System.Management;
 using System.Windows.Input;
 using static ZendeRix.Models.ItemsModel;

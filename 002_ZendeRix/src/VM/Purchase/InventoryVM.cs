@@ -385,13 +385,13 @@ namespace ZendeRix.VM.Purchase
             var changesDialog = BuildChangesDialog(row);
             var dialogResult = await MessageBox2.GetService().ShowMD(
                 changesDialog,
-                "ChangesInItem".SwitchLanguage(),
+                ZendeRixHelper.SwitchLanguage("ChangesInItem"),
                 MessageBoxButton.OK,
                 MessageBoxImage.None,
                 false,
-                "CreatenewItem".SwitchLanguage(),
-                "UpdateOldItem".SwitchLanguage(),
-                "Close".SwitchLanguage());
+                ZendeRixHelper.SwitchLanguage("CreatenewItem"),
+                ZendeRixHelper.SwitchLanguage("UpdateOldItem"),
+                ZendeRixHelper.SwitchLanguage("Close"));
 
             // Primary creates a new item from the changes, Secondary updates the old one, and
             // Close leaves every flag as it was.

@@ -73,7 +73,7 @@ namespace ZendeRix.VM.Purchase
             SupplierList = new List<Supplier_model>()
             { new Supplier_model() { Supplier="All",SupplierId="" } }
             .Concat(_SupplierList.Supplier.Where(x => x.IsActive))
-            .Concat(CrmStatic._customerList.customer.Where(x => x.IsActive && x.status != "Disabled" && x.moredetails?.cusmores?.allowInvd == true)
+            .Concat(CrmStatic._customerList.customer.Where(x => !x.IsDisable && x.status != "Disabled" && x.moredetails?.cusmores?.allowInvd == true)
             .Select(x => new Supplier_model
             {
                 Supplier = x.Name,

@@ -24,6 +24,17 @@ namespace ZendeRix.VM.Sales {
         public ObservableCollection<string> AvailablePrinters { get; set; } = new ObservableCollection<string>();
         public ObservableCollection<string> BillFormatList { get; set; } = new ObservableCollection<string>();
 
+        private ReprintData? _reprintSingle;
+        /// <summary>The invoice selected in the list (printed by the single-print commands).</summary>
+        public ReprintData? ReprintSingle {
+            get => _reprintSingle;
+            set {
+                if (_reprintSingle == value) return;
+                _reprintSingle = value;
+                OnPropertyChanged(nameof(ReprintSingle));
+            }
+        }
+
         private string _printform = string.Empty;
         public string PrintForm {
             get => _printform;

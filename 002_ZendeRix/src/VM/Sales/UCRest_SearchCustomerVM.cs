@@ -107,13 +107,13 @@ namespace ZendeRix.VM.Sales
         {
             // AfterNewCust applies whichever customer id the dialog left in lastcus. If none was
             // left, the bill is unchanged.
-            PelbeVanHelper2.GetService().OpenCustomerAdd(InvoiceDtx.Customerx.cosid);
+            PelbeVanHelper2.GetService().OpenCustomerAdd(InvoiceDtx.Customerx.cosid, "", false);
             AfterNewCust();
         }
 
         private void NewCustClick(object obj)
         {
-            PelbeVanHelper2.GetService().OpenCustomerAdd("");
+            PelbeVanHelper2.GetService().OpenCustomerAdd("", "", false);
             AfterNewCust();
         }
 

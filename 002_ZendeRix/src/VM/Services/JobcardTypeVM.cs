@@ -10,6 +10,7 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using System.Windows.Input;
+using JCItemsModel = ZendeRix.Models.jobcardtyp.JobCardItem;
 
 namespace ZendeRix.VM.Services
 {

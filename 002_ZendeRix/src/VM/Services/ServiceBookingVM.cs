@@ -121,7 +121,7 @@ namespace ZendeRix.VM.Services
                     // resource's end and ends after the start. A row from 10:00 to 10:30 leaves a
                     // 10:30 slot free.
                     r.IsAvailable = !busy.Any(b => string.Equals(b.Resource, r.Name, StringComparison.OrdinalIgnoreCase)
-                                                   && b.StartAt < rEnd && b.EndAt > start);
+                                                   && b.From < rEnd && b.To > start);
                 }
                 int free = FormResources.Count(x => x.IsAvailable);
                 AvailabilityText = $"{free}/{FormResources.Count} {lang.Available}";

@@ -71,6 +71,19 @@ public partial class ItemsMasterVM : INotifyPropertyChanged
         PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
     }
 
+    /// <summary>
+    /// The item master over a copy of the given item (a new, empty item for null). The child
+    /// code, service category and group price being entered exist before the item is set, since
+    /// setting it fills them.
+    /// </summary>
+    public ItemsMasterVM(ItemsMain item)
+    {
+        codeAdvSingle = new CodeAdv();
+        SCatTemp = new ServiceCategory();
+        TempMultiPrice = new MultiPrice();
+        ItemTemp = item?.ShallowCopy() ?? new ItemsMain();
+    }
+
     #region All Action and Commands
 
     /// <summary>
@@ -187,7 +200,7 @@ public partial class ItemsMasterVM : INotifyPropertyChanged
         // only changed on a usable result.
         if (!result.IsSuccess || string.IsNullOrWhiteSpace(result.Data))
         {
-            ZendeRix.cs.MessageBox2.GetService().ShowE(string.IsNullOrEmpty(result.Message) ? "Jalrarix Galleria did not return an image URL." : result.Message, "Jalrarix Galleria", ZendeRix.Constants.MessageType.Notification);
+            ZendeRix.cs.MessageBox2.GetService().ShowE(string.IsNullOrEmpty(result.Message) ? "Jalrarix Galleria did not return an image URL." : result.Message, "Jalrarix Galleria");
             return;
         }
 
@@ -223,7 +236,7 @@ public partial class ItemsMasterVM : INotifyPropertyChanged
         if (up == null || !up.Ok || up.Data == null || string.IsNullOrWhiteSpace(up.Data.Url))
         {
 
-            ZendeRix.cs.MessageBox2.GetService().ShowE(up?.Error ?? "Upload failed", "Galnorio", Constants.MessageType.Notification);
+            ZendeRix.cs.MessageBox2.GetService().ShowE(up?.Error ?? "Upload failed", "Galnorio");
             // The whole response is also logged. When up is null, this logs the JSON null.
             ZendeRix.cs.MessageBox2.GetService().Debug(JsonConvert.SerializeObject(up), "Galnorio");
 
@@ -260,7 +273,7 @@ public partial class ItemsMasterVM : INotifyPropertyChanged
         }
         else
         {
-            ZendeRix.cs.MessageBox2.GetService().ShowN("please select barcode name", "" , Constants.MessageType.Notification);
+            ZendeRix.cs.MessageBox2.GetService().ShowN("please select barcode name", "");
         }
     }
     public async Task LoadJson(string _filename)
@@ -583,13 +596,13 @@ public partial class ItemsMasterVM : INotifyPropertyChanged
         // At least one of GroupPrice or PriceGroup must be set. A zero GPrice is rejected next.
         if (TempMultiPrice.GroupPrice == null && TempMultiPrice.PriceGroup == null)
         {
-            ZendeRix.cs.MessageBox2.GetService().ShowN("Please select atleast one", "" , Constants.MessageType.Notification);
+            ZendeRix.cs.MessageBox2.GetService().ShowN("Please select atleast one", "");
             CustomerGroupFocus?.Invoke();
             return;
         }
         if (TempMultiPrice.GPrice.ToString() == "" || TempMultiPrice.GPrice == 0)
         {
-            ZendeRix.cs.MessageBox2.GetService().ShowN("Selling price should not be zero", "" , Constants.MessageType.Notification);
+            ZendeRix.cs.MessageBox2.GetService().ShowN("Selling price should not be zero", "");
             GPriceFocus?.Invoke();
             return;
         }
@@ -3725,6 +3738,12 @@ public partial class ItemsMasterVM : INotifyPropertyChanged
         return true;
     }
 
+    /// <summary>The online item feed's settings (FireBase_API).</summary>
+    private static FireBase_API.FeedSettings _setting => FireBase_API.Settings;
+
+    /// <summary>Sends the item's prices to the online item feed.</summary>
+    private void SendPricesOnline() => _ = FireBase_API.SendPrices(ItemTemp);
+
     /// <summary>
     /// Save order matters. Validation messages can be overridden (only Cancel stops the save).
     /// Category edits are committed next, before the price and tax checks, so they persist even
@@ -3736,13 +3755,13 @@ public partial class ItemsMasterVM : INotifyPropertyChanged
         string validateError = ValidationHelper.ValidateObject(this.ItemTemp);
         if (validateError != "")
         {
-            var secondResalt = MessageBox2.GetService().Confirm2(validateError, ZendeRixHelper.SwitchLanguage("Error") + " ");
-            if (secondResalt.Button == MessageBoxResult2.Cancel)
+            var secondResalt = await MessageBox2.GetService().ShowMD(validateError, ZendeRixHelper.SwitchLanguage("Error") + " ", MessageBoxButton.OKCancel, MessageBoxImage.Error);
+            if (secondResalt == MessageBoxResult.Cancel)
             {
                 return false;
             }
         }
-        TempCategories.SaveCategoryChanges();
+        await TempCategories.SaveCategoryChanges();
         bool bol = false;
         int hsn = 0;
 
@@ -3760,7 +3779,7 @@ public partial class ItemsMasterVM : INotifyPropertyChanged
             }
             // A non-numeric HSN leaves hsn at 0 and bol false. The band lookup still runs with 0,
             // but the missing-band alert is skipped, so the save goes on without an auto rate.
-            bol = int.TryParse(ItemTemp.HSN, out hsn);
+            bol = int.TryParse(ItemTemp.NameAli, out hsn);
             // Bands are inclusive at both ends, and the first matching band wins if ranges
             // overlap. For example, HSN 1005 matches a band 1000–1099.
             var findGstTaxRate = _itemCategory.GstTax.Where(x => x.HsnMin <= hsn && x.HsnMax >= hsn).FirstOrDefault();
@@ -3771,16 +3790,16 @@ public partial class ItemsMasterVM : INotifyPropertyChanged
             }
             // The band rate is filled in only when the tax rate is 0, so a rate already entered is
             // kept.
-            if (findGstTaxRate != null && ItemTemp.TaxRate == 0)
-                ItemTemp.TaxRate = (double)findGstTaxRate.Rate;
+            if (findGstTaxRate != null && ItemTemp.VAT == 0)
+                ItemTemp.VAT = (double)findGstTaxRate.Rate;
             if (moredetails.WholeSellingPrice == 0)
                 moredetails.WholeSellingPrice = 0;
             if (moredetails.SalesRate == 0)
                 moredetails.SalesRate = 0;
             if (moredetails.BarCodeDetails.PrintPrice == 0)
                 moredetails.BarCodeDetails.PrintPrice = 0;
-            if (ItemTemp.PurchasePrice == 0)
-                ItemTemp.PurchasePrice = 0;
+            if (ItemTemp.BuyingPrice == 0)
+                ItemTemp.BuyingPrice = 0;
 
             // Edited details live on this view model's moredetails. They must be copied onto
             // ItemTemp before it is stored and synced below, or the stored item misses them.

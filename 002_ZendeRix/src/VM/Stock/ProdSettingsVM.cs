@@ -83,7 +83,7 @@ namespace ZendeRix.VM.Stock
             }
             catch (Exception ex)
             {
-                MessageBox2.GetService().ShowE(ex.Message, "", MessageBoxButton.OKCancel);
+                MessageBox2.GetService().ShowE(ex.Message, "");
             }
         }
     }

@@ -897,7 +897,7 @@ namespace ZendeRix.VM.Stock
             string item = line.label.Length > 0 ? line.name + " (" + line.label + ")" : line.name;
             var r = await MessageBox2.GetService().ShowQuestion(
                 $"Remove the count for {item}? It was counted {line.CountedText}.",
-                "Remove count", MessageBoxButton.YesNo, MessageBoxImage.Question);
+                "Remove count", MessageBoxButton.YesNo);
             if (r != MessageBoxResult.Yes)
             {
                 return;
@@ -1222,7 +1222,7 @@ namespace ZendeRix.VM.Stock
             }
             var confirm = await MessageBox2.GetService().ShowQuestion(
                 $"Post {Audit.auditNo} as a stock adjustment?\n{summary}.\n\nAfter posting, its counts can no longer change.",
-                "Post stock audit", MessageBoxButton.YesNo, MessageBoxImage.Question);
+                "Post stock audit", MessageBoxButton.YesNo);
             if (confirm != MessageBoxResult.Yes)
             {
                 return;
@@ -1292,7 +1292,7 @@ namespace ZendeRix.VM.Stock
             {
                 return;
             }
-            var confirm = await MessageBox2.GetService().ShowQuestion(
+            var confirm = await MessageBox2.GetService().ShowMD(
                 $"Cancel {Audit.auditNo}? Its counts are kept for reference, but nothing will be adjusted and no more counts can be added.",
                 "Cancel stock audit", MessageBoxButton.YesNo, MessageBoxImage.Exclamation);
             if (confirm != MessageBoxResult.Yes)

@@ -197,10 +197,10 @@ public class MarketPlaceToolsVM : INotifyPropertyChanged
 			? $"Reinstall {item.Name}?\n\nThe files in\n{item.TargetPath}\nwill be replaced. Close {item.Name} first if it is running."
 			: $"Install {item.Name}{(string.IsNullOrEmpty(item.Version) ? "" : " " + item.Version)} ({item.SizeText})?\n\nIt will be unzipped to\n{item.TargetPath}";
 
-		var answer = await MessageBox2.GetService().ShowMD(message: confirm,
-			title: item.Installed ? "Reinstall tool" : "Install tool",
-			button: MessageBoxButton.YesNo,
-			image: MessageBoxImage.Question);
+		var answer = await MessageBox2.GetService().ShowMD(msg: confirm,
+			Head: item.Installed ? "Reinstall tool" : "Install tool",
+			messageBoxButton: MessageBoxButton.YesNo,
+			icon: MessageBoxImage.Question);
 		if (answer != MessageBoxResult.Yes) return;
 
 		item.IsBusy = true;
@@ -220,18 +220,18 @@ public class MarketPlaceToolsVM : INotifyPropertyChanged
 			}
 			else
 			{
-				await MessageBox2.GetService().ShowMD(message: outcome.Message,
-					title: "Couldn't install " + item.Name,
-					button: MessageBoxButton.OK,
-					image: MessageBoxImage.Error);
+				await MessageBox2.GetService().ShowMD(msg: outcome.Message,
+					Head: "Couldn't install " + item.Name,
+					messageBoxButton: MessageBoxButton.OK,
+					icon: MessageBoxImage.Error);
 			}
 		}
 		catch (Exception ex)
 		{
-			await MessageBox2.GetService().ShowMD(message: ex.Message,
-				title: "Couldn't install " + item.Name,
-				button: MessageBoxButton.OK,
-				image: MessageBoxImage.Error);
+			await MessageBox2.GetService().ShowMD(msg: ex.Message,
+				Head: "Couldn't install " + item.Name,
+				messageBoxButton: MessageBoxButton.OK,
+				icon: MessageBoxImage.Error);
 		}
 		finally
 		{

@@ -2304,7 +2304,7 @@ public partial class TransportTripsVM : ObservableObject, ITransportLive
                 ("Odometer", t.EndOdo > 0 ? $"{TransportCommon.Num(t.StartOdo)} → {TransportCommon.Num(t.EndOdo)} = {TransportCommon.Num(t.Distance)} {_s.DistanceUnit}" : ""),
                 // A trip only part filled in still shows the time it has.
                 ("Time", (t.StartTime == null && t.EndTime == null) ? ""
-                    : TransportCommon.Date(t.StartTime, "dd-MM HH:mm") + " → " + TransportCommon.Date(t.EndTime, "dd-MM HH:mm")),
+                    : FormatDate(t.StartTime, "dd-MM HH:mm") + " → " + FormatDate(t.EndTime, "dd-MM HH:mm")),
                 ("At the site", SiteText(t)),
                 ("Working hours", t.WorkingHours > 0 ? TransportCommon.Num(t.WorkingHours) + " h" : ""),
                 ("Hour meter", t.HasHourMeter ? TransportCommon.Num(t.HmrStart) + " → " + TransportCommon.Num(t.HmrEnd) : "")
@@ -2330,7 +2330,7 @@ public partial class TransportTripsVM : ObservableObject, ITransportLive
                 ("E-way bill", t.EwbNo),
                 ("Permit / pass", t.PermitNo),
                 ("Proof of delivery",
-                    t.PodReceived ? "received " + TransportCommon.Date(t.PodDate, "dd-MM-yyyy")
+                    t.PodReceived ? "received " + FormatDate(t.PodDate, "dd-MM-yyyy")
                                     + (string.IsNullOrWhiteSpace(t.PodBy) ? "" : " by " + t.PodBy) : ""),
                 ("Cancelled because", t.CancelReason),
                 ("Notes", t.Notes)

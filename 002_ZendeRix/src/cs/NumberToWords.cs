@@ -1,8 +1,8 @@
-using ZendeRix.cs;
 using ZendeRix.Models;
+using ZendeRix.Models.Sealed;
 using System;
 
-namespace PelbeVan.cs
+namespace ZendeRix.cs
 {
 
 

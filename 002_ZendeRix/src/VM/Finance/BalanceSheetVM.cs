@@ -1,0 +1,12 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using ZendeRix.Models;
+
+namespace ZendeRix.VM.Finance
+{
+    /// <summary>The balance sheet screen: the balance sheet data set (BS) as of toDate.</summary>
+    public partial class BalanceSheetVM : ObservableObject
+    {
+        public LargeQueryModel BS { get; set; } = new LargeQueryModel();
+        [ObservableProperty] public partial DateTime toDate { get; set; } = DateTime.Today;
+    }
+}
