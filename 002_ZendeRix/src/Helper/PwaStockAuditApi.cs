@@ -381,7 +381,7 @@ namespace ZendeRix.Helper
             // Each step runs only if every earlier step matched nothing. All comparisons are exact
             // and case-sensitive except the product key.
             var exact = list.Where(x => x.UID == scanned).ToList();
-            if (!exact.Any()) exact = list.Where(x => x.Item.barcode == scanned).ToList();
+            if (!exact.Any()) exact = list.Where(x => x.Item.code == scanned).ToList();
             if (!exact.Any()) exact = list.Where(x => x.Item.moredetails?.SystemCode == scanned).ToList();
             if (!exact.Any()) exact = list.Where(x => x.Item.piecebarcode == scanned).ToList();
             if (!exact.Any())
@@ -396,7 +396,7 @@ namespace ZendeRix.Helper
                     return CountTargets(uomHit, list).Select(t => (t.Lib, f)).ToList();
                 }
             }
-            if (!exact.Any()) exact = list.Where(x => x.Item.itemname == scanned).ToList();
+            if (!exact.Any()) exact = list.Where(x => x.Item.Name == scanned).ToList();
             // ProductKey (central-synced items) — PelbeVan's shared printed-receipt format.
             if (!exact.Any())
             {
@@ -406,7 +406,7 @@ namespace ZendeRix.Helper
                 if (key.Length > 0)
                     exact = list.Where(x =>
                         string.Equals(
-                            PelbeVanItemHelper.NormalizeCentralSyncKey(x.Item?.moredetails?.ProductKey),
+                            PelbeVanItemHelper.NormalizeCentralSyncKey(x.Item?.moredetails?.CentralSyncId),
                             key,
                             StringComparison.OrdinalIgnoreCase)).ToList();
             }
@@ -1179,7 +1179,7 @@ namespace ZendeRix.Helper
             var page = ordered.Skip(offset).Take(limit)
                 .Select(x => new
                 {
-                    uid = x.UID, name = x.Name, translate = x.Translate ?? "", code = x.Item.code ?? "", category = x.Item.Category ?? "",
+                    uid = x.UID, name = x.Name, translate = x.NameAli ?? "", code = x.Item.code ?? "", category = x.Item.Category ?? "",
                     unit = x.Item.Quantityin ?? "",
                     price = Math.Round(x.Item.SellingPriceWtax, 2), mrp = x.Item.MRP,
                     stock = stock != null ? (double?)StockTotal(stock, x.UID) : null,
@@ -1207,7 +1207,7 @@ namespace ZendeRix.Helper
             var hits = MainRows(list).Where(x => IsStockItem(x.Item) && x.ItemSearchCaps.Contains(q, StringComparison.Ordinal))
                 .OrderBy(x => x.Name.Replace(" ", "").ToUpperInvariant().StartsWith(q, StringComparison.Ordinal) ? 0 : 1)
                 .ThenBy(x => x.Name, StringComparer.OrdinalIgnoreCase).Take(40)
-                .Select(x => new { uid = x.UID, name = x.Name, translate = x.Translate ?? "", code = x.Item.code ?? "", category = x.Item.Category ?? "", unit = x.Item.Quantityin ?? "" })
+                .Select(x => new { uid = x.UID, name = x.Name, translate = x.NameAli ?? "", code = x.Item.code ?? "", category = x.Item.Category ?? "", unit = x.Item.Quantityin ?? "" })
                 .ToList();
             return Task.FromResult(Ok(hits));
         }
@@ -1464,7 +1464,7 @@ namespace ZendeRix.Helper
             try { await PelbeVanItemHelper.SyncItemToCentralAsync(item); } catch { /* central sync is best-effort */ }
             // The own location is added only when ItemLocations exists and lacks it. With a null
             // list the comparison is null, not false, and this is skipped.
-            if (item.moredetails.ItemLocations?.Any(delegate (LocationModel l) { return l.LocationCode == item.moredetails.LocationId; }) == false)
+            if (item.moredetails.ItemLocations?.Any(delegate (LocationModel l) { return l.Id == item.moredetails.LocationId; }) == false)
                 item.moredetails.AddItemLocation(item.moredetails.LocationId);
             string uid = await item.SaveToDB(false, true);
             // SaveToDB reports failure with the string "Failed" instead of a UID.
@@ -2712,7 +2712,7 @@ namespace ZendeRix.Helper
         {
             var sellable = list.Where(x => IsSellable(x.Item)).ToArray();
             // When a row has no barcode, its child code is compared instead.
-            var hits = sellable.Where(x => string.Equals(x.barcode ?? x.Child?.Code, code, StringComparison.OrdinalIgnoreCase)).ToList();
+            var hits = sellable.Where(x => string.Equals(x.Barcode ?? x.Child?.Code, code, StringComparison.OrdinalIgnoreCase)).ToList();
             if (hits.Count == 0) hits = sellable.Where(x => string.Equals(x.UOM?.BCode, code, StringComparison.OrdinalIgnoreCase)).ToList();
             if (hits.Count == 0) hits = sellable.Where(x => string.Equals(x.Item?.code, code, StringComparison.OrdinalIgnoreCase)).ToList();
             if (hits.Count == 0)
@@ -2727,13 +2727,20 @@ namespace ZendeRix.Helper
                 hits = sellable.Where(x => RetiredMasterDupes(x.Item, code).Contains(x)).ToList();
             if (hits.Count == 0)
                 hits = list.Where(x => IsSellable(x.Item)
-                                       && string.Equals(x.barcode, code, StringComparison.OrdinalIgnoreCase)
+                                       && string.Equals(x.Barcode, code, StringComparison.OrdinalIgnoreCase)
                                        && !x.IsBatch).ToList();
             // Rows with the same PriceRef collapse to the first one, and the cap of 25 applies
             // after that.
             return hits.GroupBy(PriceRef).Select(g => g.First()).Take(25).ToList();
         }
 
+
+        /// <summary>
+        /// The duplicated members riding a retired master of <paramref name="item"/> under <paramref name="code"/>.
+        /// This program records no retired masters, so there are none.
+        /// </summary>
+        private static IEnumerable<ItemsSearchLibrary> RetiredMasterDupes(ItemsMain? item, string code)
+            => Enumerable.Empty<ItemsSearchLibrary>();
 
         /// <summary>Internal reference that is unique for every stock-list row — variants and packings share the item UID.</summary>
         private static string PriceRef(ItemsSearchLibrary lib)
@@ -2872,7 +2879,7 @@ namespace ZendeRix.Helper
             // Without ShowCost the cost block stays null, and no purchase cost is loaded.
             if (powers.ShowCost)
             {
-                var copy = item.ShallowCopy().DetachEvents();
+                var copy = CloneEventHelper.DetachEvents(item.ShallowCopy());
                 // A failed cost load is ignored, and the copy's existing values are reported.
                 try { await copy.LoadLastPurchaseCostAsync(); } catch { }
                 cost = new
@@ -2914,7 +2921,7 @@ namespace ZendeRix.Helper
                 article = item.moredetails?.StockDetails?.ArticleNo ?? "",
                 part = item.moredetails?.StockDetails?.Part ?? "",
                 size = billed.size ?? "", description = item.Description ?? "", image = ImageUrl(item),
-                isService, currency = item.currency ?? "",
+                isService, currency = PelbevanPref._CurrencyList.ISO ?? "",
                 vatPercentage = vat, cess,
                 rates = new
                 {

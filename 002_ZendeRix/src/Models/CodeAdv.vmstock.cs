@@ -18,6 +18,8 @@ namespace ZendeRix.Models
         public double Cess { get; set; }
         /// <summary>Added in this edit and not stored yet.</summary>
         public bool isNew { get; set; }
+        /// <summary>A child code proper (a pack or alteration of the item), not a variant's code.</summary>
+        [JsonIgnore] public bool IsChild => !isVariant;
         /// <summary>A copy of a listed child taken out for editing.</summary>
         [JsonIgnore] public bool IsEdit { get; set; }
         /// <summary>The parent item's name the child name is built from.</summary>

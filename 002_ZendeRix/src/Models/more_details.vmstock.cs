@@ -10,6 +10,10 @@ namespace ZendeRix.Models
         /// </summary>
         public partial class more_details
         {
+            /// <summary>The system code of the item, matched by the stock-audit scan; empty unless stored.</summary>
+            public string? SystemCode { get; set; }
+            public bool ShouldSerializeSystemCode() => !string.IsNullOrEmpty(SystemCode);
+
             /// <summary>Wholesale selling price.</summary>
             public double WholeSellingPrice { get; set; }
             public bool ShouldSerializeWholeSellingPrice() => WholeSellingPrice != 0;

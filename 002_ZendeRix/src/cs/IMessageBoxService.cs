@@ -23,9 +23,12 @@ namespace ZendeRix.cs
 
         Task<MessageBoxResult> ShowMD(string msg, string Head = "", MessageBoxButton messageBoxButton = MessageBoxButton.OK, MessageBoxImage icon = MessageBoxImage.None, bool ShowCopyBtn = false);
 
-        /// <summary>The form with three button captions; empty captions keep the standard ones.</summary>
-        Task<MessageBoxResult> ShowMD(string msg, string Head, MessageBoxButton messageBoxButton, MessageBoxImage icon, bool ShowCopyBtn, string button1Text, string button2Text, string button3Text)
-            => ShowMD(msg, Head, messageBoxButton, icon, ShowCopyBtn);
+        /// <summary>The form with three button captions; empty captions keep the standard ones. The
+        /// content is a text or a MessageBoxValueList, whose rows show as "title: old -> new".</summary>
+        Task<MessageBoxResult> ShowMD(object content, string Head, MessageBoxButton messageBoxButton, MessageBoxImage icon, bool ShowCopyBtn, string button1Text, string button2Text, string button3Text)
+            => ShowMD(content is ZendeRix.Models.MessageBoxValueList list
+                    ? string.Join("\n", new[] { list.Message }.Concat(list.Values.Select(v => $"{v.Title}: {v.Value1} -> {v.Value2}")))
+                    : content?.ToString() ?? "", Head, messageBoxButton, icon, ShowCopyBtn);
 
         /// <summary>Asks for one of the listed values or a typed one; null when cancelled.</summary>
         Task<string> ShowOptions(List<string> list, bool ValueMandatory, bool showTextField, string msg, string Head = "");

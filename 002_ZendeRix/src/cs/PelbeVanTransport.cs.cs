@@ -2359,6 +2359,10 @@ public static partial class PelbeVanTransport {
                 ["@ominq"] = t.OwnerMinQty, ["@omina"] = t.OwnerMinAmount, ["@omq"] = t.OwnerMeasuredQty,
                 ["@notes"] = Cut(t.Notes, 600), ["@by"] = Cut(user, 80)
             };
+            // The row's statements followed by the rewrite of the trip's goods lines, with their
+            // parameters added to p.
+            var lines = new jet { t = t, p = p };
+            string UpsertTripSql(string head) => AppendTripItemsSql(new System.Text.StringBuilder(head), ref lines);
 
             if (old != null)
             {

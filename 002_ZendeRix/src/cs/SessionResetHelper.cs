@@ -138,8 +138,8 @@ public static class SessionResetHelper
                     AccountsModel._financeAccounts._accounts?.Clear();
                 }
             });
-            TryClear(() => AccountModel._AccountList?.Supplier?.Clear());
-            TryClear(() => AccountModel._AccountList?.All?.Clear());
+            TryClear(() => SupplierModel._SupplierList?.Supplier?.Clear());
+            TryClear(() => SupplierModel._SupplierList?.All?.Clear());
 
             // ---------- AgentModel / ReferrerModel ----------
             TryClear(() => AgentModel._referrerList?.Dispose());

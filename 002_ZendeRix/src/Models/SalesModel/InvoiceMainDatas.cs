@@ -2171,8 +2171,8 @@ public partial class InvoiceMainDatas : IDisposable, INotifyPropertyChanged
                 || BillMode == BillMode.TabBill
                 || BillMode == BillMode.Exchange)
             {
-                // For Sales, BillJsonList is empty, so the PDF fallback cannot apply and an unset
-                // BillPrinter1 stays empty.
+                // An unset BillPrinter1 falls back to the PDF entry, else the first, of the
+                // mode's template list (BillList1); with no templates it stays empty.
                 PrinterName = _PelbevanSet.BillPrinter1;
                 if (string.IsNullOrEmpty(PrinterName))
                 {

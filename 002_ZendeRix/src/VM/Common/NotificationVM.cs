@@ -737,9 +737,16 @@ namespace ZendeRix.VM.Common
         {
             // Direct adds take the same lock as loading and clearing, so they cannot interleave
             // with a load that is filling Data.
+            if (_Data == null) return;
+            // The summary becomes one group of its own kind, one unread item per line.
+            var items = (_Data.Data ?? new ObservableCollection<NofitySingleModel>())
+                .Select((d, i) => new NotificationItem(-(i + 1), _Data.mode ?? "", _Data.Name ?? "", d.Name ?? "", d.SubHead ?? "",
+                    d.Amt, null, "info", "", 0, null, DateTime.Now, false))
+                .ToList();
+            var group = new NotificationGroup(_Data.mode ?? "", _Data.Name ?? "", Math.Max(items.Count, (int)_Data.Num), items.Count, "", 0, null, items);
             lock (_dataLock)
             {
-                Data.Add(_Data);
+                Data.Add(new NotificationGroupVM(this, group));
                 OnPropertyChanged(nameof(TotalCount));
             }
         }

@@ -216,7 +216,7 @@ namespace ZendeRix.VM.Dashboard
 
                 // A missing settings object counts as non-POS. isPos also decides below whether a
                 // KOT is printed.
-                var billMode = isPos ? BillMode.POS : BillMode.WO;
+                var billMode = isPos ? BillMode.PosOrder : BillMode.SalesOrder;
                 var inv = new ZendeRix.Models.SalesModel.InvoiceMainDatas
                 {
                     Table = "orders",

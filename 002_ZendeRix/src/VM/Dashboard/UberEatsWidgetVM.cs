@@ -77,7 +77,7 @@ namespace ZendeRix.VM.Dashboard
                         PelbeVanHelper2.GetService().Alert2();
                         MessageBox2.GetService().ShowN(
                             $"{newAlert} new Uber Eats order(s) — accept or deny within 11 minutes",
-                            "Uber Eats", MsgType.Warning);
+                            "Uber Eats");
                     }
                     StatusText = "Last update: " + DateTime.Now.ToString("HH:mm:ss") + " - "
                         + (res.Data.Count == 0 ? "No orders today." : $"Today: {res.Data.Count} order(s)");

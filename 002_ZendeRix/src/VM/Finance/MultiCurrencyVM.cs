@@ -920,11 +920,11 @@ public partial class MultiCurrencyVM : ObservableObject
         {
             var all = await FinanceTools.AllLedgersAsync();
             Candidates.Clear();
-            // Only account types up to CurrentLiability can take a foreign currency. This relies
-            // on the order of AccountTypes. Sort keys: other accounts 0, suppliers 1,
+            // Only customers, suppliers and ledger accounts (the types up to Account) can take a
+            // foreign currency. This relies on the order of AccountTypes. Sort keys: other accounts 0, suppliers 1,
             // AccountTypes.Account 2, which is labelled customer.
             foreach (var a in all.Where(a => a.isActive && !string.IsNullOrEmpty(a.id) && !a.IsLocation
-                                             && a.AccType <= AccountTypes.CurrentLiability)
+                                             && a.AccType <= AccountTypes.Account)
                                  .OrderBy(a => a.AccType == AccountTypes.Account ? 2 : a.AccType == AccountTypes.Supplier ? 1 : 0)
                                  .ThenBy(a => a.Name, StringComparer.OrdinalIgnoreCase))
             {

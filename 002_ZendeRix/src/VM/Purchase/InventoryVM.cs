@@ -6315,7 +6315,7 @@ namespace ZendeRix.VM.Purchase
                 crtitm.IsTempUID = true;
                 x.Item = crtitm;
 
-                string done = await crtitm.SaveToDB(isDescTry: false, isVarTry: false);
+                string done = await crtitm.SaveToDB();
                 // An empty result or "Failed" counts as a failed save.
                 if (string.IsNullOrWhiteSpace(done) || string.Equals(done, "Failed", StringComparison.OrdinalIgnoreCase))
                 {

@@ -390,7 +390,7 @@ namespace ZendeRix.VM.Sales
                 string payee = PelbeVanDb.MEs(CustomerId ?? "");
                 string particular = PelbeVanDb.MEs("Rental return " + _invoiceNo);
                 string moreAcc = PelbeVanDb.MEs(Newtonsoft.Json.JsonConvert.SerializeObject(
-                    new oc<string, string>("RentalReturn", _invoiceNo),
+                    new { RentalReturn = _invoiceNo },
                     ZendeRixHelper.JsonSettings));
 
                 var sql = new StringBuilder();

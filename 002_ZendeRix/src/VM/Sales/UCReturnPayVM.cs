@@ -536,7 +536,7 @@ namespace ZendeRix.VM.Sales
             };
             Action onSaveSuccess = print ? null : signalCompletion;
             // Return/refund save goes through the shared invoice save path.
-            await PelbeVanInvoiceHelper.SaveInvoice(InvoiceDtx, print: print, overridePrint: true, newPrint: false, onSaveSuccess: onSaveSuccess);
+            await PelbeVanInvoiceHelper.SaveInvoice(InvoiceDtx, print, true, false, onSaveSuccess);
             // A failed save returns without signalling completion, which leaves the window open
             // for another try.
             if (!InvoiceDtx.InvoiceSaveSuccess)

@@ -521,7 +521,7 @@ namespace ZendeRix.VM.Stock
                                 orig.moredetails.ecom.Galnorio.Slug = per.Slug;
                             // Stored with both push flags off. Link and unlink save with pushEcom
                             // true.
-                            await orig.UpdateToDB(pushToCloud: false, pushEcom: false);
+                            await orig.UpdateToDB(false, false);
                             ok++;
                         }
                         catch (Exception saveEx)
@@ -686,14 +686,14 @@ namespace ZendeRix.VM.Stock
                     {
                         other.moredetails.ecom.Galnorio.id    = "";
                         other.moredetails.ecom.Galnorio.Allow = false;
-                        await other.UpdateToDB(pushToCloud: false, pushEcom: true);
+                        await other.UpdateToDB(false, false);
                     }
                 }
 
                 chosen.moredetails.ecom.Galnorio.id    = row.GalnorioId;
                 chosen.moredetails.ecom.Galnorio.name  = row.Name;
                 chosen.moredetails.ecom.Galnorio.Allow = true;
-                var saved = await chosen.UpdateToDB(pushToCloud: false, pushEcom: true);
+                var saved = await chosen.UpdateToDB(false, false);
                 if (!saved)
                 {
                     StatusText = "Link failed.";
@@ -731,7 +731,7 @@ namespace ZendeRix.VM.Stock
             {
                 item.moredetails.ecom.Galnorio.id    = "";
                 item.moredetails.ecom.Galnorio.Allow = false;
-                var saved = await item.UpdateToDB(pushToCloud: false, pushEcom: true);
+                var saved = await item.UpdateToDB(false, false);
                 if (!saved) { StatusText = "Unlink failed."; return; }
 
                 row.PelbeVanItemUid  = "";

@@ -1137,7 +1137,7 @@ public partial class TransportTripsVM : ObservableObject, ITransportLive
             // routes against them.
             SetOrderRoutes(o);
             // An item is added only when the order names a material.
-            if (o.MaterialUid.Length > 0) await AddItemAsync(new TransportPick(o.MaterialUid, o.MaterialName), o);
+            if (o.MaterialUid.Length > 0) await AddItemLineAsync(new TransportPick(o.MaterialUid, o.MaterialName), o);
         });
 
         
@@ -1309,7 +1309,7 @@ public partial class TransportTripsVM : ObservableObject, ITransportLive
         SetOrderRoutes(o);
         if (o.PermitNo.Length > 0 && string.IsNullOrWhiteSpace(PermitNo)) PermitNo = o.PermitNo;
         if (o.MaterialUid.Length > 0 && Lines.Count == 0)
-            await AddItemAsync(new TransportPick(o.MaterialUid, o.MaterialName, ""), o);
+            await AddItemLineAsync(new TransportPick(o.MaterialUid, o.MaterialName, ""), o);
     });
 
 
@@ -2288,7 +2288,7 @@ public partial class TransportTripsVM : ObservableObject, ITransportLive
         private void BuildPreview(TransportTrip t)
         {
             PreviewSections.Clear();
-            void Sec(string title, (string, string)[] lines) { PreviewSections.Add(new InvoicePreviewSection(title, lines)); }
+            void Sec(string title, (string, string)[] lines) { AddPreviewSection(title, lines); }
 
             Sec("TRIP", new (string, string)[]
             {
@@ -2401,45 +2401,9 @@ public partial class TransportTripsVM : ObservableObject, ITransportLive
     }
 
 
+    /// <summary>Adds a material line for the picked item.</summary>
     [RelayCommand]
-    private Task AddItemAsync(TransportPick item) => AddItemAsync(item, null);
-
-
-    /// <summary>Adds a material line, taking the material's commission when one applies for the
-    /// truck's carrier. <paramref name="fromOrder"/> names the order the line came from.</summary>
-    private Task AddItemAsync(TransportPick item, TransportOrder? fromOrder) => TransportCommon.Guard(async () =>
-    {
-        TransportCustomerCommission? com = null;
-        // Commission is looked up only when a vehicle is set; otherwise the line gets zero amounts
-        // and empty types.
-        if (VehicleId.Trim().Length > 0)
-            (_, com) = await PelbeVanTransport.EffectiveCommissionAsync(item.NameId, VehicleAgentId, ZendeRix.Models.SettingsModel._PelbevanSet?.notaxforclient == true);
-        Lines.Add(new TripLineVM(new TransportTripItem
-        {
-            LineType = "Sale",
-            ItemName = item.Name,
-            Unit = item.Unit,
-            Qty = OutUnit.LineQtyDefault(),
-            Grams = item.Grams,
-            Price = item.Price,
-            ItemId = item.NameId,
-            Barcode = item.Barcode,
-            ColorId = item.ColorId,
-            ColorName = item.ColorName,
-            MixId = item.MixId,
-            BranchId = item.BranchId,
-            FromOrderNo = fromOrder?.OrderNo ?? "",
-            FromBundleId = fromOrder?.BundleId,
-            CommissionAmount = com?.CommissionAmount ?? 0,
-            CommissionType = com?.CommissionAmountType ?? "",
-            AgentCommissionAmount = com?.CommissionFromAgentMonthly ?? 0,
-            AgentCommissionType = com?.CommissionFromAgentType ?? "",
-            FinancialCode = item.FinancialCode
-        }, null, _s, LineChanged));
-        ShowItemResults = false;
-        ItemSearch = "";
-        Recalc();
-    });
+    private Task AddItemAsync(TransportPick item) => TransportCommon.Guard(() => AddItemLineAsync(item, null));
 
 
     /// <summary>Adds a hand-typed line for something that is not in the catalogue, named by the
