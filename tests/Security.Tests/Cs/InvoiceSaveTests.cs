@@ -81,7 +81,7 @@ public class InvoiceSaveTests
         string no = "D-" + Guid.NewGuid().ToString("N")[..6];
         var p = new Dictionary<string, object?> { ["@no"] = no };
         Assert.True(await PelbeVanDb.MySQLWorkAsync(
-            "INSERT INTO `sales_items` (`ItemID`,`Item`,`Qty`,`Price`,`GTotal`,`Date`,`InvoiceNo`,`invoicetype`) VALUES ('1001','Blue pen',1,10,10,CURDATE(),@no,'Bill1');" +
+            "INSERT INTO `sales_items` (`ItemID`,`Item`,`Qty`,`Price`,`GTotal`,`Date`,`InvoiceNo`,`invoicetype`,`moredetails`) VALUES ('1001','Blue pen',1,10,10,CURDATE(),@no,'Bill1','{}');" +
             "INSERT INTO `acctransaction` (`AccountCr`,`AccountDr`,`Amount`,`date`,`ccc`,`Reference`,`PelbevanRef`,`Type`,`moredetails`,`Particular`) " +
             "VALUES ('-1','0',10,CURDATE(),'Cash',@no,'Invoice','Invoice','{}','Sales');", p));
 

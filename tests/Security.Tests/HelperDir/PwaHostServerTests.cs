@@ -52,7 +52,7 @@ public sealed class PwaHostServerTests : IDisposable
         // The API needs a session.
         var orders = await _http.GetAsync("/v1/orders");
         Assert.Equal(HttpStatusCode.Unauthorized, orders.StatusCode);
-        Assert.Equal("Unauthorized", (string?)JObject.Parse(await orders.Content.ReadAsStringAsync())["error"]);
+        Assert.Equal("Unauthorized", (string?)JObject.Parse(await orders.Content.ReadAsStringAsync())["message"]);
     }
 
     [Fact]
@@ -69,7 +69,7 @@ public sealed class PwaHostServerTests : IDisposable
 
         var auth = await _http.PostAsync("/api/v1/auth/unknown", new StringContent("{}"));
         Assert.Equal(HttpStatusCode.NotFound, auth.StatusCode);
-        Assert.Equal("Unknown auth endpoint", (string?)JObject.Parse(await auth.Content.ReadAsStringAsync())["error"]);
+        Assert.Equal("Unknown auth endpoint", (string?)JObject.Parse(await auth.Content.ReadAsStringAsync())["message"]);
 
         // Switching outlet needs a live session.
         var branch = await _http.PostAsync("/v1/auth/branch", new StringContent("{\"branchId\":2}"));
