@@ -16,10 +16,10 @@ namespace PelbeVan
         #region Varibale init
 
 
-        public readonly Main _form1;
+        public readonly System.Windows.Window _form1;
 
         #endregion Varibale init
-        public InvList(Main s)
+        public InvList(System.Windows.Window s)
         {
 
             _form1 = s;

@@ -4,7 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Threading.Tasks;
 using System.Linq;
-using static ZendeRix.VM.PelbeVanReportModel;
+using ZendeRix.VM.Sales;
 using PelbeVan.Sales;
 using PelbeVan.cs;
 
@@ -56,7 +56,7 @@ namespace PelbeVan
             {
                 if (invoicereport.SelectedItem != null)
                 {
-                    string invoiceNo = ((ZendeRix.VM.PelbeVanReportModel.SalesByItemVM.SalesByItemModel)(invoicereport.SelectedItem)).InvoiceNo;
+                    string invoiceNo = ((SalesByItemVM.SalesByItemModel)(invoicereport.SelectedItem)).InvoiceNo;
                     // The invoice number is escaped before it goes into the quoted literal; a null
                     // number is sent as an empty string.
                     string billMode = ZendeRix.cs.PelbeVanDb.MySQLString("SELECT invoicetype FROM sales_items WHERE InvoiceNo = '" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(invoiceNo ?? "") + "'");
@@ -166,7 +166,7 @@ namespace PelbeVan
         {
             // Excel and Print both export from the VM, not from the grid projection; they differ
             // only in the output extension.
-            PelbeVanReportsHelper.SalesByitemReport(VM, ZendeRix.Constants.ReportOutputExtension.Xlsx);
+            _ = ZendeRix.Helper.PelbeVanReportsHelper.GenerateReport(ZendeRix.Constants.ReportOutputExtension.excel, ZendeRix.Constants.PelbeVanReports.SalesByItemReport, VM, null);
         }
         private void btnPDF_Click(object sender, RoutedEventArgs e)
         {
@@ -193,7 +193,7 @@ namespace PelbeVan
 
         private void printitemsale_Click(object sender, RoutedEventArgs e)
         {
-            PelbeVanReportsHelper.SalesByitemReport(VM, ZendeRix.Constants.ReportOutputExtension.Pdf);
+            _ = ZendeRix.Helper.PelbeVanReportsHelper.GenerateReport(ZendeRix.Constants.ReportOutputExtension.pdf, ZendeRix.Constants.PelbeVanReports.SalesByItemReport, VM, null);
         }
 
         private void NextTab(object sender, KeyEventArgs e)

@@ -6,6 +6,7 @@ using System.Windows.Input;
 using PelbeVan.cs;
 using ZendeRix.cs;
 using ZendeRix.Models;
+using ZendeRix.Models.SalesModel;
 using ZendeRix.VM;
 using PelbeVan.Utilities;
 using PelbeVan.Sales;
@@ -21,12 +22,12 @@ namespace PelbeVan
         /// once on load, so bindings stay on that instance even if the shared invoice is replaced
         /// later.
         /// </summary>
-        public SalesModel.InvoiceMainDatas _InvoiceDtx => InvoiceStatic._CurrentInvoice;
+        public InvoiceMainDatas _InvoiceDtx => InvoiceStatic._CurrentInvoice;
 
         public bool Creditck = false;
         private readonly System.Drawing.Printing.PrinterSettings PrinterSet = new System.Drawing.Printing.PrinterSettings();
 
-        public ZendeRix.Constants.BillMode _billModeX = BillMode.Sales;
+        public ZendeRix.Constants.BillMode _billModeX = BillMode.Bill1;
         public string _table = "";
         public string _selectedTab = "";
 
@@ -36,13 +37,70 @@ namespace PelbeVan
             _InvoiceDtx.TabX = windowType;
             // The bill mode is derived from the window type. tabhide then stores the same type on
             // the invoice again.
-            _billModeX = PelbeVanInvoiceHelper.FindBillModeFromWindowType(windowType);
+            _billModeX = ZendeRix.cs.PelbeVanInvoiceHelper.FindBillModeFromWindowType(windowType);
             tabhide(windowType);
         }
 
-        private void Window_Loaded_1(object sender, RoutedEventArgs e)
+        /// <summary>
+        /// The window on a bill made elsewhere (an unclosed bill, a return, a bill opened to edit):
+        /// the bill becomes the current one and is kept as it is when the window loads.
+        /// </summary>
+        private readonly bool _keepInvoice;
+
+        public MainWindow(InvoiceMainDatas invoice)
+        {
+            InitializeComponent();
+            InvoiceStatic._CurrentInvoice = invoice;
+            _keepInvoice = true;
+            _billModeX = invoice.BillMode;
+            tabhide(invoice.TabX);
+        }
+
+        /// <summary>The open window takes this bill as the current one and shows its screen.</summary>
+        public void ShowBill(InvoiceMainDatas invoice)
+        {
+            InvoiceStatic._CurrentInvoice = invoice;
+            DataContext = invoice;
+            _billModeX = invoice.BillMode;
+            Cashierpower(invoice.UserPower);
+            tabhide(invoice.TabX);
+        }
+
+        /// <summary>The open window starts a new bill of this kind, as a new window would.</summary>
+        public void NewBill(SalesWindowType windowType)
+        {
+            _InvoiceDtx.TabX = windowType;
+            _billModeX = ZendeRix.cs.PelbeVanInvoiceHelper.FindBillModeFromWindowType(windowType);
+            _InvoiceDtx._BillMode = _billModeX;
+            ZendeRix.cs.PelbeVanInvoiceHelper.newinvoice(_InvoiceDtx);
+            _InvoiceDtx.BillMode = _InvoiceDtx._BillMode = _billModeX;
+            ZendeRix.cs.PelbeVanInvoiceHelper.Loadmod(_InvoiceDtx);
+            tabhide(windowType);
+        }
+
+        /// <summary>Shows the screen the bill's kind (TabX) uses in the window.</summary>
+        public void ShowPart(InvoiceMainDatas invoice)
+        {
+            System.Windows.Controls.Page page = invoice.TabX switch
+            {
+                SalesWindowType.SalesReturn or SalesWindowType.SalesReturnNoRef => new Pages.Sales.MW_SalesReturn(),
+                SalesWindowType.JobCard => new Pages.Sales.MW_Jobcard(),
+                SalesWindowType.EasyBooking => new Pages.Sales.MW_EasyBooking(),
+                _ => new Pages.Sales.MW_Trading(),
+            };
+            page.DataContext = invoice;
+            SalesFrame.Navigate(page);
+        }
+
+        private async void Window_Loaded_1(object sender, RoutedEventArgs e)
         {
             DataContext = _InvoiceDtx;
+            if (_keepInvoice)
+            {
+                Cashierpower(_InvoiceDtx.UserPower);
+                Handlers();
+                return;
+            }
             // The mode is set before newinvoice so that the new invoice is created in this
             // window's mode.
             _InvoiceDtx._BillMode = _billModeX;
@@ -56,11 +114,11 @@ namespace PelbeVan
 
             _InvoiceDtx.BillMode = _InvoiceDtx._BillMode = _billModeX;
             Cashierpower(_InvoiceDtx.UserPower);
-            PelbeVanInvoiceHelper.Loadmod(_InvoiceDtx);
+            ZendeRix.cs.PelbeVanInvoiceHelper.Loadmod(_InvoiceDtx);
 
             ZendeRixHelper.ToBCD(SettingsModel._PelbevanSet.ShopName, "");
 
-            _InvoiceDtx.UserPower = SettingsModel._PelbevanSet.power;
+            _InvoiceDtx.UserPower = PelbeVanNonRefHelper._loginData.userpower;
 
             if (_InvoiceDtx.UserPower == "Biller")
             {
@@ -70,7 +128,7 @@ namespace PelbeVan
 
             // When the trading day is not open, the opening dialog runs modally, and the window is
             // closed only after it returns.
-            if (!PelbeVanHelper2.GetService().CheckEODOpened(true))
+            if (!await PelbeVanHelper2.GetService().CheckEODOpened(true))
             {
                 new DayOpening(DayOpening.OpeningClosingType.counterNotOpen, false).ShowDialog();
                 Close();
@@ -138,7 +196,7 @@ namespace PelbeVan
             }
             else if (e.Key == Key.F9)
             {
-                PrintBulid.OpenCashDrawer(_InvoiceDtx.PrinterName);
+                RawPrinterHelper.OpenCashDrawer(_InvoiceDtx.PrinterName);
             }
             else if (e.Key == Key.R && (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control)
             {
@@ -220,7 +278,8 @@ namespace PelbeVan
             }
             else if (e.Key == Key.B && (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control)
             {
-                tabhide(SalesWindowType.OpenBills);
+                // The unclosed bills show in the window; picking one brings it back on its own screen.
+                SalesFrame.Navigate(new Pages.Sales.WUnclosed());
                 MessageBox1.ShowN("Unclosed Bills", "", 2);
             }
         }
@@ -256,9 +315,9 @@ namespace PelbeVan
             // Any avoids an exception when the edited line is absent. Single expects exactly one
             // line with that uniqid and throws if there are several. The line is removed and then
             // added again.
-            if (_InvoiceDtx.Data.Any((SalesModel.InvoiceData x) => x.uniqid == _InvoiceDtx._InvoiceData.uniqid))
+            if (_InvoiceDtx.Data.Any((InvoiceData x) => x.uniqid == _InvoiceDtx._InvoiceData.uniqid))
             {
-                _InvoiceDtx.RemoveData(_InvoiceDtx.Data.Single((SalesModel.InvoiceData s) => s.uniqid == _InvoiceDtx._InvoiceData.uniqid), true);
+                _InvoiceDtx.RemoveData(_InvoiceDtx.Data.Single((InvoiceData s) => s.uniqid == _InvoiceDtx._InvoiceData.uniqid), true);
                 _InvoiceDtx.AddData(false);
             }
         }

@@ -123,7 +123,7 @@ namespace PelbeVan
 
                 string _UID = ((ZendeRix.Models.SalesModel.MultiItemModel)multi.SelectedItem).UID;
                 string _IsChild = ((ZendeRix.Models.SalesModel.MultiItemModel)multi.SelectedItem).IsChild;
-                _InvoiceData.moreDetails.Batchno = ((ZendeRix.Models.SalesModel.MultiItemModel)multi.SelectedItem).Batchno;
+                _InvoiceData.moreDetails.Batch.BatchNo = ((ZendeRix.Models.SalesModel.MultiItemModel)multi.SelectedItem).Batchno;
                 _InvoiceData.uid = _UID;
                 
                 if (_IsChild == "1")

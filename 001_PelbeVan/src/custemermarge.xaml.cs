@@ -14,12 +14,12 @@ namespace PelbeVan
 	/// </summary>
 	public partial class CustemerMarge : Window
 	{
-    public Main _form1 = null;
+    public System.Windows.Window _form1 = null;
 
     /// <summary>
     /// The owning main window is kept in _form1.
     /// </summary>
-    public CustemerMarge(Main mm)
+    public CustemerMarge(System.Windows.Window mm)
 		{
 			this.InitializeComponent();
       this._form1 = mm;

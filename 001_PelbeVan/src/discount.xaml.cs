@@ -528,14 +528,14 @@ namespace PelbeVan
                 case "discAmtWTxTemp":
                     // The incl.-tax amount goes through ReverseCalc with the item's
                     // TotalTaxPercent before the same percent formula is applied.
-                    disc = disc.ReverseCalc(_SingleData.TotalTaxPercent);
+                    disc = ZendeRixHelper.ReverseCalc(disc, _SingleData.TotalTaxPercent);
                     _SingleData.disc = disc / _SingleData.ntotal * 100;
                     this.disc.Text = _SingleData.disc.ToString();
                     discAmtWoTxTemp.Text = _SingleData.discAmtWoTxTemp.ToString();
                     discWTxP.Text = _SingleData.discWTxP.ToString();
                     break;
                 case "discWTxP":
-                    _SingleData.disc = disc.ReverseCalc(_SingleData.TotalTaxPercent);
+                    _SingleData.disc = ZendeRixHelper.ReverseCalc(disc, _SingleData.TotalTaxPercent);
                     discAmtWTxTemp.Text = _SingleData.discAmtWTxTemp.ToString();
                     this.disc.Text = _SingleData.disc.ToString();
                     discAmtWoTxTemp.Text = _SingleData.discAmtWoTxTemp.ToString();

@@ -241,7 +241,7 @@ namespace PelbeVan
             }
             catch (System.Exception ex)
             {
-                MessageBox1.ShowMD(ex.Message,"", Constants.MessageBoxButton.OK, Constants.MessageBoxImage.None, false);
+                MessageBox1.ShowMD(ex.Message,"", ZendeRix.Constants.MessageBoxButton.OK, ZendeRix.Constants.MessageBoxImage.None, false);
             }
         }
 
@@ -280,7 +280,7 @@ namespace PelbeVan
             }
             catch (System.Exception ex)
             {
-                MessageBox1.ShowMD(ex.Message, "", Constants.MessageBoxButton.OK, Constants.MessageBoxImage.None, false);
+                MessageBox1.ShowMD(ex.Message, "", ZendeRix.Constants.MessageBoxButton.OK, ZendeRix.Constants.MessageBoxImage.None, false);
             }
         }
         /// <summary>
@@ -299,7 +299,7 @@ namespace PelbeVan
             }
             catch (System.Exception ex)
             {
-                MessageBox1.ShowMD("loadwithtax",ex.Message, Constants.MessageBoxButton.OK, Constants.MessageBoxImage.None, false);
+                MessageBox1.ShowMD("loadwithtax",ex.Message, ZendeRix.Constants.MessageBoxButton.OK, ZendeRix.Constants.MessageBoxImage.None, false);
             }
         }
 

@@ -20,11 +20,11 @@ namespace PelbeVan
 {
     public partial class PurchesReturn : Window
     {
-        private readonly Main _form1;
+        private readonly System.Windows.Window _form1;
         private int ff = 0;
         public NewInventoryMdlist mdList;
 
-        public PurchesReturn(Main s, string invidx = "")
+        public PurchesReturn(System.Windows.Window s, string invidx = "")
         {
             _form1 = s;
             InitializeComponent();

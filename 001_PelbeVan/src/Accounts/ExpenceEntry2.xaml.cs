@@ -64,7 +64,7 @@ namespace PelbeVan.Accounts
         {
             PelbeVanHelper2.GetService().OpenAccountAdd();
             await AccountsModel._allAccList.LoadAllAccounts();
-            ExpMain.ExpenceEntry.SearchPayeeRef();
+            ExpMain.ExpenceEntry.SearchPayeeAccount();
         }
 
         private void Button_Click_1(object sender, RoutedEventArgs e)
@@ -80,7 +80,7 @@ namespace PelbeVan.Accounts
 
         private void Button_Click_cost(object sender, RoutedEventArgs e)
         {
-            PelbeVanFinanceHelper.ViewCostCentres();
+            ZendeRix.cs.PelbeVanFinanceHelper2.GetService().ViewCostCentres();
             ExpMain.LoadCostCentres();
         }
 
@@ -91,12 +91,12 @@ namespace PelbeVan.Accounts
 
         private void Button_Click_2(object sender, RoutedEventArgs e)
         {
-            PelbeVanFinanceHelper.ExpenceRefSelect(ExpMain, reftxt, amounttxt);
+            ZendeRix.cs.PelbeVanFinanceHelper2.GetService().ExpenceRefSelect(ExpMain);
         }
 
         private void btnAttachment_Click(object sender, RoutedEventArgs e)
         {
-            PelbeVanFinanceHelper.UploadDocFile(ExpMain);
+            ZendeRix.cs.PelbeVanFinanceHelper2.GetService().UploadDocFile(ExpMain);
         }
         private void SavePrint_Click(object sender, RoutedEventArgs e)
         {

@@ -63,7 +63,7 @@ namespace PelbeVan.Accounts
             TabHide("tabDB");
             // Going back restores the mode of the step being returned to. The other Previous
             // handlers follow the same pattern.
-            FY.ConstandMode = FinanceYearMode.INIT;
+            FY.ConstandMode = FinanceYearMode.initialize;
         }
 
         private void btnNext1_Click(object sender, RoutedEventArgs e)
@@ -82,7 +82,7 @@ namespace PelbeVan.Accounts
         private void btnPrev12_Click(object sender, RoutedEventArgs e)
         {
             TabHide("tabInvoice"); 
-            FY.ConstandMode = FinanceYearMode.INVOICE;
+            FY.ConstandMode = FinanceYearMode.CheckingInvoice;
         }
 
         private async void btnNext1_5_Click(object sender, RoutedEventArgs e)
@@ -94,7 +94,7 @@ namespace PelbeVan.Accounts
         private void btnPrev1_5_Click(object sender, RoutedEventArgs e)
         {
             TabHide("tabInventory");
-            FY.ConstandMode = FinanceYearMode.INVENTORY;
+            FY.ConstandMode = FinanceYearMode.CheckingInventory;
             
         }
 
@@ -104,7 +104,7 @@ namespace PelbeVan.Accounts
         /// </summary>
         private void btnPrev2_Click(object sender, RoutedEventArgs e)
         {
-            FY.ConstandMode = FinanceYearMode.TRANSACTION;
+            FY.ConstandMode = FinanceYearMode.AccountTransaction;
             TabHide("tabTrnx");
         }
 
@@ -118,7 +118,7 @@ namespace PelbeVan.Accounts
         private void btnPrev3_Click(object sender, RoutedEventArgs e)
         {
             TabHide("tabStock");
-            FY.ConstandMode = FinanceYearMode.STOCK;
+            FY.ConstandMode = FinanceYearMode.Stock;
             
         }
 
@@ -143,7 +143,7 @@ namespace PelbeVan.Accounts
         {
             TabHide("tabFinish");
             // The mode is only set to END once the user moves past the copy step.
-            FY.ConstandMode = FinanceYearMode.END;
+            FY.ConstandMode = FinanceYearMode.Finish;
         }
 
         private void btnFinish_Click(object sender, RoutedEventArgs e)

@@ -79,12 +79,12 @@ namespace PelbeVan.Accounts
             string strTo = "";
             if (!dateGstFrom.SelectedDate.HasValue)
             {
-                MessageBox1.ShowN("Date From is required","PelbeVan",MessageType.Warning);
+                MessageBox1.Alert("Date From is required","PelbeVan",MessageType.Warning);
                 return;
             }
             if (!dateGstTo.SelectedDate.HasValue)
             {
-                MessageBox1.ShowN("Date To is required", "PelbeVan", MessageType.Warning);
+                MessageBox1.Alert("Date To is required", "PelbeVan", MessageType.Warning);
                 return;
             }
             // The yyyy-MM-dd form is what MySQL compares against a DATE column. BETWEEN includes

@@ -25,7 +25,7 @@ namespace PelbeVan.Accounts
         int ff;
         public JournalDatas _JournalDatas = new JournalDatas();
         public JournalList _Journallist = new JournalList();
-        public CreditInvoicesList creditInvModel = new CreditInvoicesList();
+        public CreditInvModel creditInvModel = new CreditInvModel();
         public static JournalDatas _PelbevanSets = new JournalDatas();
 
         public string editjourn = "";
@@ -46,7 +46,7 @@ namespace PelbeVan.Accounts
             this.AddHandler(Keyboard.KeyDownEvent, new KeyEventHandler(HandleKeyDownEvent));
 
             // The cost-centre box is shown only when the CostCenter setting is on.
-            if (SettingsModel._PelbevanSet.CostCenter)
+            if (ZendeRix.Models.Sealed.PelbevanPref._orgRules.costCenter)
             {
                 Costcentre.Visibility = Visibility.Visible;
             }
@@ -455,7 +455,7 @@ namespace PelbeVan.Accounts
                 sumttl();
                 // When this total condition holds, focus moves on to the narration. Otherwise it
                 // returns to the date for the next line.
-                if (_Journallist.SumCredit() == _Journallist.SumBalance())
+                if (_Journallist.SumCredit == _Journallist.SumBalance)
                 {
                     JrnlClr(true);
                 }
@@ -476,9 +476,9 @@ namespace PelbeVan.Accounts
 
         private void sumttl()
         {
-            ttldebit.Text = _Journallist.SumDebit().ToString();
-            ttlcredit.Text = _Journallist.SumCredit().ToString();
-            ttlbalance.Text = _Journallist.SumBalance().ToString();
+            ttldebit.Text = _Journallist.SumDebit.ToString();
+            ttlcredit.Text = _Journallist.SumCredit.ToString();
+            ttlbalance.Text = _Journallist.SumBalance.ToString();
         }
 
 

@@ -19,13 +19,13 @@ namespace PelbeVan.Accounts
         /// The view model is created with the window and set as its DataContext, so each receipt
         /// window binds to its own model and not to shared state.
         /// </summary>
-        private ReceiptVM VM = new ReceiptVM();
+        private ZendeRix.VM.Finance.FinanceVoucherVM VM;
         public NewReceiptPage(string Mode)
         {
             InitializeComponent();
             // The mode is set before DataContext is assigned, so bindings read the chosen
             // AccountMode from the start.
-            VM.AccountMode = Mode;
+            VM = new ZendeRix.VM.Finance.FinanceVoucherVM(accountMode: Mode);
             this.DataContext = VM;
         }
     }

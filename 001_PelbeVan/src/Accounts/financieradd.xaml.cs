@@ -37,7 +37,7 @@ namespace PelbeVan.Accounts
             {
                 // All financiers are stored as one JSON array in a single preference row.
                 var dbvalues = MySQLString("select `moredetails` from `pelbevan_pref` where `mode`='FinancierName'");
-                if (IsValidJson(dbvalues))
+                if (dbvalues.IsValidJson())
                 {
                     list.more = JsonConvert.DeserializeObject<ObservableCollection<financierModel>>(dbvalues);
                     // The new index is one past the count. For example, three stored entries give

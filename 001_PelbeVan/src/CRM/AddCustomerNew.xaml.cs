@@ -76,8 +76,8 @@ namespace PelbeVan.CRM
         private void CommitBasicFieldsBeforeSave()
         {
             nam?.GetBindingExpression(System.Windows.Controls.TextBox.TextProperty)?.UpdateSource();
-            TxtMobileNo?.GetBindingExpression(PelbeVan.UI.Common.UC_MobileNumberInput.MobileNumberProperty)?.UpdateSource();
-            TxtMobileNo?.GetBindingExpression(PelbeVan.UI.Common.UC_MobileNumberInput.MobileCountryCodeProperty)?.UpdateSource();
+            TxtMobileNo?.GetBindingExpression(PelbeVan.UI.CRM.UC_MobileNumberInput.MobileNumberProperty)?.UpdateSource();
+            TxtMobileNo?.GetBindingExpression(PelbeVan.UI.CRM.UC_MobileNumberInput.MobileCountryCodeProperty)?.UpdateSource();
             VM?.FlushPendingBasicFields();
         }
 

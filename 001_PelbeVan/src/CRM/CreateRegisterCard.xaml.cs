@@ -1,5 +1,6 @@
 using PelbeVan.cs;
 using PelbeVan.Controls;
+using PelbeVan.CRM.JobCard;
 using ZendeRix.Models;
 using ZendeRix.VM.Crm;
 using System.Windows;

@@ -100,7 +100,7 @@ namespace PelbeVan.CRM
             if (string.IsNullOrEmpty(leadIdx))
             {
                 PelbeVan.cs.MessageBox1.ShowI("Save this lead first, then you can log activities for it.",
-                    "Activities", ZendeRix.Constants.MessageBoxIcon.Warning);
+                    "Activities", 2);
                 return;
             }
 

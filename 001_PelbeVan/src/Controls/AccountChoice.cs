@@ -19,7 +19,7 @@ namespace PelbeVan.Controls
             Kind = a.AccType;
 
             // Cash / bank is a ledger account in group 3, other than the cash account (id 0).
-            var cashBank = a.AccType == AccountTypes.Ledger && a.GroupID == "3" && Id != "0";
+            var cashBank = a.AccType == AccountTypes.Account && a.GroupID == "3" && Id != "0";
 
             // Id "0" is tested before the group check, so the cash account reads "Cash". Unknown
             // types get an empty label, which Detail then omits.
@@ -28,9 +28,9 @@ namespace PelbeVan.Controls
                 AccountTypes.Customer => "Customer",
                 AccountTypes.Supplier => "Supplier",
                 AccountTypes.Staff => "Staff",
-                AccountTypes.Ledger => Id == "0" ? "Cash" : cashBank ? "Cash / bank" : "Ledger",
+                AccountTypes.Account => Id == "0" ? "Cash" : cashBank ? "Cash / bank" : "Ledger",
                 AccountTypes.Tax => "Tax",
-                AccountTypes.Location => "Location",
+                AccountTypes.Branches => "Location",
                 _ => "",
             };
 
@@ -41,7 +41,7 @@ namespace PelbeVan.Controls
                 AccountTypes.Customer => Color.FromRgb(47, 111, 222),
                 AccountTypes.Supplier => Color.FromRgb(242, 113, 28),
                 AccountTypes.Staff => Color.FromRgb(46, 158, 106),
-                AccountTypes.Ledger when cashBank || Id == "0" => Color.FromRgb(27, 127, 121),
+                AccountTypes.Account when cashBank || Id == "0" => Color.FromRgb(27, 127, 121),
                 _ => Color.FromRgb(106, 76, 147),
             });
             // Freezing makes the brush read-only, so WPF can share it across threads and skip
@@ -51,7 +51,7 @@ namespace PelbeVan.Controls
             string group = "";
             // Any exception reading SubGroup leaves the group empty, so building the choice does
             // not fail.
-            try { group = a.AccType == AccountTypes.Ledger ? (a.SubGroup ?? "") : ""; } catch { }
+            try { group = a.AccType == AccountTypes.Account ? (a.SubGroup ?? "") : ""; } catch { }
             // Blank parts are dropped, so there is never a dangling separator; a ledger with no
             // mobile and no subgroup shows just "Ledger".
             Detail = string.Join("  ·  ", new[] { KindLabel, string.IsNullOrWhiteSpace(a.MobNo) ? group : a.MobNo }

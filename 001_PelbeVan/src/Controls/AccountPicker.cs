@@ -112,7 +112,7 @@ public sealed class AccountPicker : ComboBox
             AccountTypes.Staff => kinds.Contains("Staff"),
             AccountTypes.Tax => kinds.Contains("Tax"),
             AccountTypes.Account => kinds.Contains("Account") || (kinds.Contains("Bank") && a.GroupID == "3"),
-            AccountTypes.Location => kinds.Contains("Location"), _ => false
+            AccountTypes.Branches => kinds.Contains("Location"), _ => false
         };
         // Rank order: banks -1 when bankFirst, then Customer 0, Supplier 1, Account 2, Staff 3,
         // others 4. Within a rank id "0" comes first, then names case-insensitively.

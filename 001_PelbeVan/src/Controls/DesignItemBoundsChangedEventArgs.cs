@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using ZendeRix.VM;
 using Wpf.Ui.Controls;
+using PelbeVan.Utilities;
 
 namespace PelbeVan.Controls
 {

@@ -53,6 +53,21 @@ namespace PelbeVan.Dialogs
             });
         }
 
+        /// <summary>False keeps the dialog open on a click on the backdrop.</summary>
+        private bool _closeOnClickAway = true;
+
+        /// <summary>
+        /// Shows the control in a dialog of the given width; it closes when the token is cancelled
+        /// (the control cancels it when done), on Escape, and with closeOnClickAway on a click on
+        /// the backdrop.
+        /// </summary>
+        public static void ShowControl(UserControl uc, bool closeOnClickAway, double width, CancellationToken cancellationToken)
+        {
+            if (width > 0 && double.IsNaN(uc.Width)) uc.Width = width;
+            var host = new PelbeVanDialogHost(uc, cancellationToken) { _closeOnClickAway = closeOnClickAway };
+            host.ShowDialog();
+        }
+
         private void ChangeOwner()
         {
             // The owner is the app window active at construction, or null if none is active.
@@ -169,7 +184,7 @@ namespace PelbeVan.Dialogs
         {
             // Only presses on the bare overlay close the dialog. Presses inside the border
             // originate from the border or its children.
-            if (e.OriginalSource == overlay)
+            if (_closeOnClickAway && e.OriginalSource == overlay)
             {
                 Close();
                 e.Handled = true;

@@ -4,6 +4,7 @@ using ZendeRix.Models.SalesModel;
 using ZendeRix.VM;
 using System.Windows;
 using Wpf.Ui.Controls;
+using Constants = ZendeRix.Constants;
 
 namespace PelbeVan.Finance
 {

@@ -14,12 +14,12 @@ namespace PelbeVan.Finance
     public partial class NewReceiptPage : Wpf.Ui.Controls.FluentWindow
     {
 
-        ZendeRix.VM.ReceiptVM VM = new ZendeRix.VM.ReceiptVM();
+        FinanceVoucherVM VM;
         public NewReceiptPage(string EditIdx = "", string ac = "", string RorP = "Receipt", string account = "")
         {
             InitializeComponent();
             // The mode is set before the DataContext so bindings see it on first evaluation.
-            VM.AccountMode = RorP;
+            VM = new FinanceVoucherVM(EditIdx, ac, RorP, account);
             this.DataContext = VM;
             // The view model closes this window through this callback.
             VM.CloseWindow = new Action(() =>
@@ -32,7 +32,7 @@ namespace PelbeVan.Finance
         private void payeeList_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
             if (payeeList.SelectedItem != null)
-                VM.SelectedAccount = ((AllAccounts)payeeList.SelectedItem).ShallowCopy();
+                VM.SelectPayeeCommand.Execute(((AllAccounts)payeeList.SelectedItem).ShallowCopy());
         }
 
         /// <summary>
@@ -45,7 +45,7 @@ namespace PelbeVan.Finance
             if (e.Key == Key.Enter)
             {
                 if (payeeList.SelectedItem != null)
-                    VM.SelectedAccount = ((AllAccounts)payeeList.SelectedItem).ShallowCopy();
+                    VM.SelectPayeeCommand.Execute(((AllAccounts)payeeList.SelectedItem).ShallowCopy());
                 details.Focus();
             }
             if (e.Key == Key.Up)

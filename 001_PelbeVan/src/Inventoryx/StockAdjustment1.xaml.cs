@@ -292,9 +292,9 @@ namespace PelbeVan.Inventoryx
         {
             try
             {
-                var re = await MessageBox2.GetService().ShowMD("Are You Sure Delete the current row.\n\nProceed?", "Delete", Constants.MessageBoxButton.YesNo, Constants.MessageBoxImage.Question);
+                var re = await MessageBox2.GetService().ShowMD("Are You Sure Delete the current row.\n\nProceed?", "Delete", ZendeRix.Constants.MessageBoxButton.YesNo, ZendeRix.Constants.MessageBoxImage.Question);
 
-                if (re == Constants.MessageBoxResult.Yes)
+                if (re == ZendeRix.Constants.MessageBoxResult.Yes)
                 {
                     if (DataGridTest.SelectedItem != null)
                     {

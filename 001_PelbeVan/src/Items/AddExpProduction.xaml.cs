@@ -111,7 +111,7 @@ namespace PelbeVan.Items
             {
                 if (listUsersP.SelectedItem != null)
                 {
-                    VM.cos.OnAccSelected();
+                    VM.SelectAccCommand.Execute(null);
                 }
             }
 
@@ -137,7 +137,7 @@ namespace PelbeVan.Items
         {
             if (listUsersP.SelectedItem != null)
             {
-                VM.cos.OnAccSelected();
+                VM.SelectAccCommand.Execute(null);
                 // A mouse pick jumps to the amount, while Enter in the list leaves focus where it
                 // is.
                 this.ProdAmount.Focus();

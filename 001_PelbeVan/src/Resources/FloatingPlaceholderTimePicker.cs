@@ -4,6 +4,7 @@ using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Media.Animation;
 using Wpf.Ui.Controls;
+using PelbeVan.StyleSheets;
 
 namespace PelbeVan.Resources
 {

@@ -86,6 +86,7 @@ namespace PelbeVan.Start
                 Password = txtPassword.Password,
                 DataBase = Database,
                 charset = "utf8mb4",
+                AllowUserVariables = true,
             };
             var main = SettingsModel._mySql ?? new MySqlSettingsMain();
             main.Mysql.RemoveAll(m => m.Host == settings.Host && m.Port == settings.Port && m.DataBase == settings.DataBase);

@@ -5,6 +5,7 @@ using ZendeRix.Models;
 using PelbeVan.cs;
 using System.Windows;
 using ZendeRix.VM.Sales;
+using static ZendeRix.cs.PelbeVanCounterCloseHelper;
 
 namespace PelbeVan.UI
 {

@@ -669,7 +669,7 @@ namespace PelbeVan.Utilities
                 }
                 catch (Exception ex)
                 {
-                    MessageBox2.GetService().ShowE(ex.Message);
+                    ZendeRix.cs.MessageBox2.GetService().ShowE(ex.Message);
                 }
                 return;
             }
@@ -686,7 +686,7 @@ namespace PelbeVan.Utilities
             }
             catch (Exception ex)
             {
-                MessageBox2.GetService().ShowE(ex.Message);
+                ZendeRix.cs.MessageBox2.GetService().ShowE(ex.Message);
             }
         }
 
@@ -769,7 +769,7 @@ namespace PelbeVan.Utilities
             }
             catch (Exception ex)
             {
-                MessageBox2.GetService().Debug(ex.Message, "AgentQR.DriverLinks");
+                ZendeRix.cs.MessageBox2.GetService().Debug(ex.Message, "AgentQR.DriverLinks");
             }
         }
 
@@ -779,24 +779,24 @@ namespace PelbeVan.Utilities
             {
                 if (PelbevanPref._accessLimit?.transport?.DenyVehicleEdit ?? false)
                 {
-                    MessageBox2.GetService().ShowE("You do not have permission to change transport settings.");
+                    ZendeRix.cs.MessageBox2.GetService().ShowE("You do not have permission to change transport settings.");
                     return;
                 }
                 string url = (txtDriverLinkBase.Text ?? "").Trim().TrimEnd('/');
                 if (url.Length > 0 && !url.StartsWith("http://", StringComparison.OrdinalIgnoreCase) && !url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
                 {
-                    MessageBox2.GetService().ShowE("Enter the full address, starting with https:// (for example https://yourshop.example.com/api/driver).");
+                    ZendeRix.cs.MessageBox2.GetService().ShowE("Enter the full address, starting with https:// (for example https://yourshop.example.com/api/driver).");
                     return;
                 }
                 if (!int.TryParse((txtDriverLinkHours.Text ?? "").Trim(), out int hours) || hours < 1)
                 {
-                    MessageBox2.GetService().ShowE("Enter how many hours a link works (1 or more).");
+                    ZendeRix.cs.MessageBox2.GetService().ShowE("Enter how many hours a link works (1 or more).");
                     return;
                 }
                 string appUrl = (txtDriverAppUrl.Text ?? "").Trim().TrimEnd('/');
                 if (appUrl.Length > 0 && !appUrl.StartsWith("http://", StringComparison.OrdinalIgnoreCase) && !appUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
                 {
-                    MessageBox2.GetService().ShowE("Enter the driver app's full address, e.g. https://trip.example.");
+                    ZendeRix.cs.MessageBox2.GetService().ShowE("Enter the driver app's full address, e.g. https://trip.example.");
                     return;
                 }
                 // The current settings are loaded fresh and only three fields are changed, so
@@ -810,7 +810,7 @@ namespace PelbeVan.Utilities
                 // normalized values only after a successful save.
                 if (failure.Length > 0)
                 {
-                    MessageBox2.GetService().ShowE(failure);
+                    ZendeRix.cs.MessageBox2.GetService().ShowE(failure);
                     return;
                 }
                 txtDriverLinkBase.Text = url;
@@ -820,7 +820,7 @@ namespace PelbeVan.Utilities
             }
             catch (Exception ex)
             {
-                MessageBox2.GetService().ShowE(ex.Message);
+                ZendeRix.cs.MessageBox2.GetService().ShowE(ex.Message);
             }
         }
 
@@ -959,7 +959,7 @@ namespace PelbeVan.Utilities
         {
             try
             {
-                PelbeVanSettingsHelper2 settingsHelper = PelbeVanSettingsHelper2.GetService();
+                IPelbeVanSettingsHelper settingsHelper = PelbeVanSettingsHelper2.GetService();
                 await settingsHelper.SaveGeneralSettings(SettingsModel._PelbevanSet);
             }
             catch { }
@@ -1137,7 +1137,7 @@ namespace PelbeVan.Utilities
                 }
                 catch (Exception ex) when (ex is UnauthorizedAccessException || ex is IOException)
                 {
-                    MessageBox2.GetService().ShowE(
+                    ZendeRix.cs.MessageBox2.GetService().ShowE(
                         $"Windows did not allow creating\n{folder}\n\n{ex.Message}\n\n" +
                         "Create the folder yourself (as administrator), or run PelbeVan as administrator once and try again.");
                     return;
@@ -1153,7 +1153,7 @@ namespace PelbeVan.Utilities
             }
             catch (Exception ex)
             {
-                MessageBox2.GetService().ShowE(ex.Message);
+                ZendeRix.cs.MessageBox2.GetService().ShowE(ex.Message);
             }
         }
 

@@ -14,6 +14,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using MySqlConnector;
+using Constants = ZendeRix.Constants;
 namespace PelbeVan.Utilities
 {
     /// <summary>

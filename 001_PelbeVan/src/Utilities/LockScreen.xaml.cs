@@ -62,7 +62,7 @@ namespace PelbeVan.Utilities
                 else
                     txtError.Text = "That card is not your badge.";
                 return true;
-            }, claimAnyway: true);
+            }, anyBurst: true);
             // The badge capture lasts exactly as long as the window.
             Closed += (_, __) => badge.Dispose();
         }

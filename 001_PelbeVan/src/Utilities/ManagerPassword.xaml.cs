@@ -41,7 +41,7 @@ namespace PelbeVan.Utilities
                 {
                     await VM.ApproveWithCard(read.Raw);
                     return true;
-                }, claimAnyway: true);
+                }, anyBurst: true);
             };
             // Clearing the field lets a later Loaded start a fresh capture.
             Unloaded += (_, __) => { _badge?.Dispose(); _badge = null; };

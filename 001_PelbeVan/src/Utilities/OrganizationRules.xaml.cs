@@ -174,7 +174,7 @@ namespace PelbeVan.Utilities
             int countDup = _tempRules.OrgClosing.counterList.Where(x => x.name.ToLower() == _tempRules.OrgClosing.counterTemp.name.ToLower()).Count();
             if (countDup > 0)
             {
-                _ = MessageBox1.Alert("Counter name already exists", "", MessageType.error);
+                MessageBox1.Alert("Counter name already exists", "", MessageType.error);
                 return;
             }
             // A copy is added so that clearing the entry form afterwards does not blank the stored
@@ -194,7 +194,7 @@ namespace PelbeVan.Utilities
         {
             if (txtCancelReason.Text == "")
             {
-                _ = MessageBox1.Alert("Cancellation reason cannot be blank!", "", MessageType.error);
+                MessageBox1.Alert("Cancellation reason cannot be blank!", "", MessageType.error);
                 txtCancelReason.Focus();
                 return;
             }
@@ -203,7 +203,7 @@ namespace PelbeVan.Utilities
             // this check.
             if (_tempRules.CancelReasons.Where(x => x.ToLower() == txtCancelReason.Text.ToLower()).Count() > 0)
             {
-                _ = MessageBox1.Alert("Duplicate entry!", "", MessageType.error);
+                MessageBox1.Alert("Duplicate entry!", "", MessageType.error);
                 txtCancelReason.Focus();
                 return;
             }

@@ -90,7 +90,7 @@ namespace PelbeVan.Utilities
         private void FindPrinter()
         {
             cmbPrinters.Items.Clear();
-            List<string> InstalledPrimters = InstalledPrinterNames();
+            List<string> InstalledPrimters = PelbeVan.cs.PelbeVanHelper1.InstalledPrinterNames();
             foreach (string iList in InstalledPrimters)
             {
                 cmbPrinters.Items.Add(iList);
@@ -362,7 +362,7 @@ namespace PelbeVan.Utilities
         private void LoadPrinterList()
         {
             menuPrinter.Items.Clear();
-            List<string> InstalledPrimters = InstalledPrinterNames();
+            List<string> InstalledPrimters = PelbeVan.cs.PelbeVanHelper1.InstalledPrinterNames();
             foreach (string iList in InstalledPrimters)
             {
                 MenuItem _SettingMenuBillPrinter = new MenuItem

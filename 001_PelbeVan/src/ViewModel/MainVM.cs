@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using ZendeRix.Models;
 using PelbeVan.cs;
+using RelayCommand = CommunityToolkit.Mvvm.Input.RelayCommand;
 
 namespace PelbeVan.ViewModel
 {
@@ -72,7 +73,7 @@ namespace PelbeVan.ViewModel
 
         public MainVM()
         {
-            NavigateToBreadcrumb = new RelayCommand<BreadcrumbItem>(GoToCrumb, c => c != null && BreadcrumbItems.Contains(c));
+            NavigateToBreadcrumb = new CommunityToolkit.Mvvm.Input.RelayCommand<BreadcrumbItem>(GoToCrumb, c => c != null && BreadcrumbItems.Contains(c));
             GoBackCommand = new AsyncRelayCommand(OnGoBackClick);
         }
 

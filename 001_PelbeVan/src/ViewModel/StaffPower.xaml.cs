@@ -173,7 +173,7 @@ namespace PelbeVan.ViewModel
         }
         public void LoadStaffPowerDatagrid()
         {
-            DataTable data = $"SELECT `id` AS 'ID',`power` AS 'Power' FROM powers;".MySQLSelectAda();
+            DataTable data = PelbeVanDb.MySQLSelectAda($"SELECT `id` AS 'ID',`power` AS 'Power' FROM powers;");
             if ((data) != null)
             {
                 dgridStaffPowers.ItemsSource = data.DefaultView;

@@ -130,7 +130,7 @@ namespace PelbeVan.Woo
                         // A copy is listed rather than single_odr_item itself, because the next
                         // pass overwrites that instance.
                         mainItems.AddItemList(single_odr_item.ShallowCopy(lockItem: true));
-                        await ZendeRix.cs.PelbeVanInvoiceHelper.ItemsMainToInvoiceData(invoiceMainDatas, addItemToOrder: false, single_odr_item);
+                        await ZendeRix.cs.PelbeVanInvoiceHelper.ItemsMainToInvoiceData(invoiceMainDatas, false, single_odr_item);
 
                         await ZendeRix.cs.PelbeVanInvoiceHelper.InvoiceDataToList(invoiceMainDatas);
                         // ship must have at least one character, because its first character is
@@ -201,7 +201,7 @@ namespace PelbeVan.Woo
                         single_odr_item.Disc = 0;
 
                         mainItems.AddItemList(single_odr_item.ShallowCopy(lockItem: true));
-                        await ZendeRix.cs.PelbeVanInvoiceHelper.ItemsMainToInvoiceData(invoiceMainDatas, addItemToOrder: false, single_odr_item);
+                        await ZendeRix.cs.PelbeVanInvoiceHelper.ItemsMainToInvoiceData(invoiceMainDatas, false, single_odr_item);
 
                         await ZendeRix.cs.PelbeVanInvoiceHelper.InvoiceDataToList(invoiceMainDatas);
                         // Ecwid shipping is summed over the lines, so lines with 10 and 5 give 15.
@@ -255,7 +255,7 @@ namespace PelbeVan.Woo
                 single_odr_item.Disc = items.discount.ToString().ToDouble();
 
                 mainItems.AddItemList(single_odr_item.ShallowCopy(lockItem: true));
-                await ZendeRix.cs.PelbeVanInvoiceHelper.ItemsMainToInvoiceData(invoiceMainDatas, addItemToOrder: false, single_odr_item);
+                await ZendeRix.cs.PelbeVanInvoiceHelper.ItemsMainToInvoiceData(invoiceMainDatas, false, single_odr_item);
 
                 await ZendeRix.cs.PelbeVanInvoiceHelper.InvoiceDataToList(invoiceMainDatas);
                 invoiceMainDatas.Shipmentx.ShipmentCharge = order.shipping_total.ToString().ToDouble();
@@ -368,7 +368,7 @@ namespace PelbeVan.Woo
 
                             var responsew = await clientw.ExecutePutAsync(requestw);
                             var resstatus = responsew.StatusCode.ToString();
-                            var ecomvariant = JsonConvert.DeserializeObject<ecwid_insert_id>(responsew.Content.ToString());
+                            var ecomvariant = JsonConvert.DeserializeObject<ZendeRix.Models.ecwid.ecwid_insert_id>(responsew.Content.ToString());
 
                             if (resstatus == "OK")
                             {
@@ -399,8 +399,8 @@ namespace PelbeVan.Woo
         }
         private void Button_Click_1(object sender, RoutedEventArgs e)
         {
-            // This button always bills as GSTSales, not the Cash default.
-            NewinvoiceM(BillMode.GSTSales);
+            // This button always bills as the GST sale bill (Bill1), not the Cash default.
+            NewinvoiceM(BillMode.Bill1);
         }
 
         /// <summary>
@@ -408,10 +408,10 @@ namespace PelbeVan.Woo
         /// </summary>
         public void NewinvoiceM(BillMode billlmode = BillMode.Cash)
         {
-            var invmodel = new InvoiceMainDatas(PelbeVanInvoiceHelper.FindWindowTypeFromBillMode(billlmode))
+            var invmodel = new InvoiceMainDatas(ZendeRix.cs.PelbeVanInvoiceHelper.FindWindowTypeFromBillMode(billlmode))
             { Data = this.invoiceMainDatas.Data, Shipmentx = this.invoiceMainDatas.Shipmentx.ShallowCopy(), Orderx = this.invoiceMainDatas.Orderx.ShallowCopy(), BillMode = billlmode };
             invmodel.inputchenge();
-             PelbeVanInvoiceHelper.ShowSalesWindow(invmodel);
+             ZendeRix.cs.PelbeVanInvoiceHelper.ShowSalesWindow(invmodel);
 
             this.Close();
         }

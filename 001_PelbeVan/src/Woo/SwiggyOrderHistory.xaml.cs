@@ -61,7 +61,7 @@ namespace PelbeVan.Woo
 
             if(cart.items.Count == 0)
             {
-                MessageBox2.GetService().ShowN(ZendeRix.Properties.language.lang.Nodatatoshow, "", MessageType.Warning);
+                MessageBox2.GetService().Alert(ZendeRix.Properties.language.lang.Nodatatoshow, "", MessageType.Warning);
                 return false;
             }
 
@@ -163,7 +163,7 @@ namespace PelbeVan.Woo
             // Set once, after all lines are added.
             invoice.Orderx.Via = "Swiggy";
             invoice.Orderx.ViaRef = order.order_id;
-            invoice._windowType = SalesWindowType.Normal;
+            invoice._windowType = SalesWindowType.Trading;
             PelbeVanInvoiceHelper.ShowSalesWindow(invoice);
             return true;
         }

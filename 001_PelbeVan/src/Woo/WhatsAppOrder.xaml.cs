@@ -157,7 +157,7 @@ namespace PelbeVan.Woo
                 }
 
                 _InvoiceDtx.BillMode = SettingsModel._PelbevanSet.PosM
-                    ? BillMode.POS : BillMode.HD;
+                    ? BillMode.PosOrder : BillMode.Online;
 
                 PelbeVanInvoiceHelper.ShowSalesWindow(_InvoiceDtx);
                 return true;

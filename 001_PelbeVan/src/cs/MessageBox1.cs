@@ -39,6 +39,11 @@ namespace PelbeVan.cs
             MessageBoxImage icon = MessageBoxImage.None, bool ShowCopyBtn = false)
             => Service.ShowMD(msg, Head, messageBoxButton, icon, ShowCopyBtn);
 
+        /// <summary>The modal message box over any content, with the buttons' own captions.</summary>
+        public static Task<MessageBoxResult> ShowMD(object content, string Head, MessageBoxButton messageBoxButton, MessageBoxImage icon,
+            bool ShowCopyBtn, string button1Text, string button2Text, string button3Text)
+            => Service.ShowMD(content, Head, messageBoxButton, icon, ShowCopyBtn, button1Text, button2Text, button3Text);
+
         /// <summary>
         /// A box listing the options, with a text field when input is set; returns the picked
         /// option, else the typed text, or "" when cancelled.

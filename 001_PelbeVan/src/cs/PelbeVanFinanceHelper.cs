@@ -37,7 +37,7 @@ namespace PelbeVan.cs
                 accountMode = "Receipt";
             else if (type == "Contra" || type == "CTR")
                 accountMode = "Contra";
-            var textEditor = new FinanceVoucher(id,type,accountMode,account);
+            var textEditor = new PelbeVan.Finance.NewReceiptPage(id,type,accountMode,account);
             textEditor.ShowDialog();
         }
         public static async Task SearchCMIReport(string tag, MainBussinessModel mainBussinessModel)
@@ -110,7 +110,7 @@ namespace PelbeVan.cs
                     switch (SingleAccStatement.tablename)
                     {
                         case "journal":
-                            var r1 = new PelbeVan.Finance.JournalEntry2(SingleAccStatement.Reference,"Journal");
+                            var r1 = new PelbeVan.Accounts.JournalEntries(SingleAccStatement.Reference,"Journal");
                             r1.Show();
                             break;
 
@@ -124,7 +124,7 @@ namespace PelbeVan.cs
                             }
                             else
                             {
-                            var textEditor = new PelbeVan.Finance.ExpenceEntry2(SingleAccStatement.Reference);
+                            var textEditor = new PelbeVan.Accounts.ExpenceEntry2(SingleAccStatement.Reference);
                             textEditor.ShowDialog();
                             }
                             break;
@@ -135,7 +135,7 @@ namespace PelbeVan.cs
                             // from the type codes.
                             if (SingleAccStatement.Details == "Receipt" || SingleAccStatement.Details == "Payment" || SingleAccStatement.Details == "Contra")
                             {
-                                var textEditor = new FinanceVoucher(SingleAccStatement.id, "", SingleAccStatement.Details, "");
+                                var textEditor = new PelbeVan.Finance.NewReceiptPage(SingleAccStatement.id, "", SingleAccStatement.Details, "");
                                 textEditor.ShowDialog();
                             }
                             else
@@ -151,8 +151,7 @@ namespace PelbeVan.cs
                             // and show no message.
                             if (SingleAccStatement.AccountName == "Purchase")
                             {
-                                var newPur = new PelbeVan.Inventoryx.InvBillView1(SingleAccStatement.id, PurchaseMode.normalPurchase, false);
-                                newPur.Show();
+                                PelbeVanInventoryHelper2.GetService().OpenInvBillView1(SingleAccStatement.id);
                             }
                             else if (SingleAccStatement.AccountName == "Purchase Return")
                             {
@@ -160,7 +159,7 @@ namespace PelbeVan.cs
 
                                 // The view model must be fully loaded before the dialog is built
                                 // from it.
-                                await PelbeVanInventoryHelper.LoadInventory(obj, SingleAccStatement.id, PurchaseMode.none);
+                                await ZendeRix.cs.PelbeVanInventoryHelper.LoadInventory(obj, SingleAccStatement.id, PurchaseMode.Return);
                                 var textEditor = new PelbeVan.Inventoryx.PurchaseReturn2(obj);
                                 textEditor.ShowDialog();
                             }
@@ -193,7 +192,7 @@ namespace PelbeVan.cs
                     pprr.ShowDialog();
                     return;
                 }
-                var textEditor = new PelbeVan.Finance.ExpenceEntry2(expenceMain);
+                var textEditor = new PelbeVan.Accounts.ExpenceEntry2(expenceMain);
                 textEditor.ShowDialog();
 
         };
@@ -251,7 +250,7 @@ namespace PelbeVan.cs
                 }
                 else
                 {
-                    var textEditor = new PelbeVan.Finance.ExpenceEntry2(ExpenseId);
+                    var textEditor = new PelbeVan.Accounts.ExpenceEntry2(ExpenseId);
                     textEditor.ShowDialog();
                 }
 
@@ -268,12 +267,12 @@ namespace PelbeVan.cs
         }
         public void OprnJournalEntry(string id)
         {
-                var textEditor = new JournalEntry2(id, "Journal");
+                var textEditor = new PelbeVan.Accounts.JournalEntries(id, "Journal");
                 textEditor.ShowDialog();
         }
         public void Openfinancieradd(financierModel financierModel)
         {
-            var textEditor = new PelbeVan.Finance.financieradd(financierModel, false);
+            var textEditor = new PelbeVan.Accounts.financieradd(financierModel, false);
             textEditor.ShowDialog();
         }
         public async void ExpenceRefSelect(ExpenceMainModel mainModel)

@@ -19,6 +19,8 @@ using ZendeRix.VM;
 using ZendeRix.VM.Purchase;
 using PelbeVan.Utilities;
 using static ZendeRix.Models.ItemsModel;
+using MessageBox2 = ZendeRix.cs.MessageBox2;
+using PelbeVanDialogHost = PelbeVan.Dialogs.PelbeVanDialogHost;
 
 namespace PelbeVan.cs;
 
@@ -56,7 +58,7 @@ public class PelbeVanInventoryHelper : IPelbeVanInventoryHelper
     public async void EditPurchase(string InvNo)
     {
         InventoryVM _vm = new InventoryVM();
-        await ZendeRix.cs.PelbeVanInventoryHelper.LoadInventory(_vm, InvNo, PurchaseMode.Edit, "inventory");
+        await ZendeRix.cs.PelbeVanInventoryHelper.LoadInventory(_vm, InvNo, PurchaseMode.Purchase, "inventory");
         PelbeVanMainHelper2.GetService().Navigate(MenuUri.NewInventory, _vm);
     }
 
@@ -90,7 +92,7 @@ public class PelbeVanInventoryHelper : IPelbeVanInventoryHelper
         // The control gets the source and the host gets its token, so one source governs the
         // dialog.
         CancellationTokenSource cancelHost = new CancellationTokenSource();
-        MessageBox2.GetService().Show(new UI.Items.UC_PurchaseReturnPay(vm, cancelHost), false, 700, cancelHost.Token);
+        PelbeVan.Dialogs.PelbeVanDialogHost.ShowControl(new UI.Items.UC_PurchaseReturnPay(vm, cancelHost), false, 700, cancelHost.Token);
     }
 
     public void OpenVariantWindow(InventoryVM inventoryVM, InventoryData data)
@@ -119,8 +121,7 @@ public class PelbeVanInventoryHelper : IPelbeVanInventoryHelper
 
     public void OpenAdditionalDiscount(InventoryVM inventoryVM, InventoryData data)
     {
-        MessageBox2.GetService()
-            .Show(new UCAdditionalDiscount(inventoryVM, data), true, 620, CancellationToken.None);
+        PelbeVan.Dialogs.PelbeVanDialogHost.ShowControl(new UCAdditionalDiscount(inventoryVM, data), true, 620, CancellationToken.None);
     }
 
     public void ShowRightSideMenu(InventoryVM inventoryVM)
@@ -140,10 +141,10 @@ public class PelbeVanInventoryHelper : IPelbeVanInventoryHelper
         drawer.ShowDialog();
     }
 
+    /// <summary>The saved purchase bill opened in the purchase entry page (as EditPurchase does).</summary>
     public void OpenInvBillView1(string id)
     {
-        InvBillView1 invBillView1 = new InvBillView1(id, PurchaseMode.Edit, false);
-        invBillView1.Show();
+        EditPurchase(id);
     }
 
     /// <summary>

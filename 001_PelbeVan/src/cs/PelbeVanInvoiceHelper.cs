@@ -36,6 +36,11 @@ using QRCodeGenerator = QRCoder.QRCodeGenerator;
 using InvoiceMainDatas = ZendeRix.Models.SalesModel.InvoiceMainDatas;
 
 using IPelbeVanInvoiceHelper = ZendeRix.cs.IPelbeVanInvoiceHelper;
+using MessageBox2 = ZendeRix.cs.MessageBox2;
+using UCMoreOptions = PelbeVan.Dialogs.Sales.UCMoreOptions;
+using IngredientStock = PelbeVan.Sales.IngredientStock;
+using UCSearchItem = PelbeVan.Dialogs.Sales.UCSearchItem;
+using UC_EstimateSave = PelbeVan.Dialogs.Sales.UC_EstimateSave;
 using jobhead = PelbeVan.CRM.JobCard.jobhead;
 
 
@@ -71,7 +76,7 @@ namespace PelbeVan.cs
             // The same source goes to the control and, as a token, to the host. The control and
             // the host share one cancellation signal.
             var _searchCts = new System.Threading.CancellationTokenSource();
-            MessageBox2.GetService().Show(new UCSearchItem(invoiceDtx, _searchCts), true, 820, _searchCts.Token);
+            PelbeVan.Dialogs.PelbeVanDialogHost.ShowControl(new UCSearchItem(invoiceDtx, _searchCts), true, 820, _searchCts.Token);
         }
 
         public void OpenSelectPrintOption(string sql, string invoiceNo)
@@ -90,20 +95,20 @@ namespace PelbeVan.cs
         public void ShowOrderPayment(ZendeRix.Models.SalesModel.InvoiceMainDatas invoiceDtx)
         {
             var _dialogCts = new CancellationTokenSource();
-            var dialog = new DialogHost(new UC_OrderPay(invoiceDtx, _dialogCts), _dialogCts.Token);
+            var dialog = new DialogHost(new UC_OrderPay { DataContext = invoiceDtx }, _dialogCts.Token);
             dialog.ShowDialog();
         }
 
         public void ShowAddCustAddress(InvoiceMainDatas invoiceDtx)
         {
             var _dialogCts = new CancellationTokenSource();
-            MessageBox2.GetService().Show(new UC_TradingAddCustAddr(invoiceDtx, _dialogCts), true, 320, _dialogCts.Token);
+            PelbeVan.Dialogs.PelbeVanDialogHost.ShowControl(new UC_TradingAddCustAddr(invoiceDtx, _dialogCts), true, 320, _dialogCts.Token);
         }
 
         public void ShowSplitPayment(InvoiceMainDatas invoiceDtx)
         {
             var _dialogCts = new CancellationTokenSource();
-            MessageBox2.GetService().Show(new UC_SplitBillPayment(invoiceDtx, _dialogCts), true, 520, _dialogCts.Token);
+            PelbeVan.Dialogs.PelbeVanDialogHost.ShowControl(new UC_SplitBillPayment(invoiceDtx, _dialogCts), true, 520, _dialogCts.Token);
         }
 
         public void OpenWhatsAppSend(ZendeRix.VM.InvoicePreviewVM VM)
@@ -121,30 +126,41 @@ namespace PelbeVan.cs
         public void ShowBookingList(ZendeRix.Models.SalesModel.InvoiceMainDatas invoiceDtx)
         {
             var _dialogCts = new CancellationTokenSource();
-            MessageBox2.GetService().Show(new UIShowBookingList(invoiceDtx, _dialogCts), true, 820, _dialogCts.Token);
+            PelbeVan.Dialogs.PelbeVanDialogHost.ShowControl(new UIShowBookingList(invoiceDtx, _dialogCts), true, 820, _dialogCts.Token);
         }
 
         public void ShowBookingPayment(ZendeRix.Models.SalesModel.InvoiceMainDatas invoiceDtx)
         {
             var _dialogCts = new CancellationTokenSource();
-            MessageBox2.GetService().Show(new UC_BookingPayment(invoiceDtx, _dialogCts), true, 520, _dialogCts.Token);
+            PelbeVan.Dialogs.PelbeVanDialogHost.ShowControl(new UC_BookingPayment(invoiceDtx, _dialogCts), true, 520, _dialogCts.Token);
         }
 
         public void OpenJobCardOptions(OptionsList oplist)
         {
-            var win = new JobCardOptions(oplist);
+            var win = new PelbeVan.CRM.JobCard.JobCardOptions(oplist);
             _ = win.ShowDialog();
         }
 
-        public void Openjobhead(Action<string> onCreated = null)
+        public async void Openjobhead(Action<string> onCreated = null)
         {
-            var win = new jobhead(onCreated);
+            const string lastTypeSql = "SELECT COALESCE(MAX(`id`),0) FROM `pelbevan_pref` WHERE `mode`='jobcard'";
+            string lastBefore = onCreated == null ? "" : await PelbeVanDb.MySQLStringAsync(lastTypeSql);
+            var win = new jobhead();
             _ = win.ShowDialog();
+            if (onCreated == null) return;
+            // The window writes a new job card type as a new 'jobcard' row; its name goes to the
+            // caller (blank when the window was closed without adding one).
+            string lastAfter = await PelbeVanDb.MySQLStringAsync(lastTypeSql);
+            string created = lastAfter != lastBefore
+                ? await PelbeVanDb.MySQLStringAsync("SELECT COALESCE(`moredetails`->>'$.jobcardtype','') FROM `pelbevan_pref` WHERE `id`=@id LIMIT 1",
+                    new Dictionary<string, object> { ["@id"] = lastAfter })
+                : "";
+            onCreated(created ?? "");
         }
         public void ShowOrderDetails(InvoiceMainDatas invoiceDtx)
         {
             var _dialogCts = new CancellationTokenSource();
-            MessageBox2.GetService().Show(new UC_Rest_OrderDetails(invoiceDtx, _dialogCts), true, 850, _dialogCts.Token);
+            PelbeVan.Dialogs.PelbeVanDialogHost.ShowControl(new UC_Rest_OrderDetails { DataContext = invoiceDtx }, true, 850, _dialogCts.Token);
         }
 
         public async Task ShowDeliveryBoySelect(InvoiceMainDatas invoiceDtx)
@@ -159,7 +175,7 @@ namespace PelbeVan.cs
         public void ShowSplitOrder(InvoiceMainDatas invoiceDtx)
         {
             var _dialogCts = new CancellationTokenSource();
-            MessageBox2.GetService().Show(new UC_Rest_SplitOrder(invoiceDtx, _dialogCts), true, 820, _dialogCts.Token);
+            PelbeVan.Dialogs.PelbeVanDialogHost.ShowControl(new UC_Rest_SplitOrder(invoiceDtx, _dialogCts), true, 820, _dialogCts.Token);
         }
 
         /// <summary>
@@ -169,7 +185,7 @@ namespace PelbeVan.cs
         public async void ShowCustomerSearchDialog(InvoiceMainDatas invoiceDtx)
         {
             var _dialogCts = new CancellationTokenSource();
-            var uc = new UC_Rest_SearchCustomer(invoiceDtx, _dialogCts);
+            var uc = new UC_Rest_SearchCustomer { DataContext = invoiceDtx };
 
             await MessageBox2.GetService().CustomDialog(uc, null);
             invoiceDtx.Customerx.NotifyCustomerSelectionChanged();
@@ -178,7 +194,7 @@ namespace PelbeVan.cs
         public void ShowBookingSlotCancel(BookOrders bookOrders)
         {
             var _dialogCts = new CancellationTokenSource();
-            MessageBox2.GetService().Show(new UISlotCancellationCard(bookOrders, _dialogCts), true, 320, _dialogCts.Token);
+            PelbeVan.Dialogs.PelbeVanDialogHost.ShowControl(new UISlotCancellationCard(bookOrders, _dialogCts), true, 320, _dialogCts.Token);
         }
 
         public void ShowJobCardPayment(InvoiceMainDatas invoiceDtx)
@@ -196,7 +212,7 @@ namespace PelbeVan.cs
 
         public void JobCardStatus()
         {
-            var win = new JobCardStatus();
+            var win = new PelbeVan.CRM.JobCard.JobCardStatus();
             win.ShowDialog();
         }
 
@@ -220,7 +236,7 @@ namespace PelbeVan.cs
             if (!PelbevanPref._runtime.IsLoggedIn)
                 return;
 
-            var dialog = new DrawerHost(new UC_HoldInvoices(_InvoiceDtx), DrawerPosition.Right);
+            var dialog = new DrawerHost(new UC_HoldInvoices(), DrawerPosition.Right);
             dialog.ShowDialog();
         }
 
@@ -263,7 +279,7 @@ namespace PelbeVan.cs
 
         public void ShowItemMoreDetails(InvoiceMainDatas _InvoiceDtx, InvoiceData invoiceData)
         {
-            MessageBox2.GetService().CustomDialog(new ItemDescription(_InvoiceDtx, invoiceData), null);
+            MessageBox2.GetService().CustomDialog(new ItemDescription { DataContext = invoiceData }, null);
         }
 
         public void OnWhatsAppOrder(ZendeRix.cs.WhatsAppMessageResp orderDetails)
@@ -326,29 +342,33 @@ namespace PelbeVan.cs
             if (!_invoiceDtx.ShowBalanceWindow)
                 return;
 
-            SalesBalanceSummaryVM uC_BalanceVM = new SalesBalanceSummaryVM(_invoiceDtx);
-            ShowDialogAsync(uC_BalanceVM);
+            ShowDialogAsync(_invoiceDtx);
         }
 
         /// <summary>
         /// Runs as fire-and-forget async void. The short delay gives ShowBalanceWindow a chance to
         /// be cleared before anything is shown.
         /// </summary>
-        private async void ShowDialogAsync(SalesBalanceSummaryVM uC_BalanceVM)
+        private async void ShowDialogAsync(InvoiceMainDatas invoiceDtx)
         {
             await Task.Delay(10);
-            // Checked again after the delay. The VM was already created, so it is disposed here
-            // when the window will not open.
-            if (!uC_BalanceVM.InvoiceDtx.ShowBalanceWindow)
-            {
-                uC_BalanceVM.Dispose();
+            // Checked again after the delay.
+            if (!invoiceDtx.ShowBalanceWindow)
                 return;
-            }
-            var win = new UC_Balance(uC_BalanceVM);
-            win.ShowDialog();
+            // The balance panel closes itself by clearing ShowBalanceWindow (Enter, Close), or on
+            // Escape / a click beside it.
+            using var closeCts = new CancellationTokenSource();
+            var waitClose = Task.Run(async () =>
+            {
+                while (invoiceDtx.ShowBalanceWindow && !closeCts.IsCancellationRequested)
+                    await Task.Delay(150);
+            });
+            _ = waitClose.ContinueWith(_ => { try { closeCts.Cancel(); } catch (ObjectDisposedException) { } });
+            PelbeVan.Dialogs.PelbeVanDialogHost.ShowControl(new UC_Balance { DataContext = invoiceDtx }, true, 420, closeCts.Token);
+            invoiceDtx.ShowBalanceWindow = false;
         }
 
-        public void OpenSalesVatPreview(ZendeRix.VM.Sales.SalesTaxReportVM VM)
+        public void OpenSalesVatPreview(ZendeRix.VM.SalesTaxReportVM VM)
         {
             var taxView = new SalesVatPreview(VM);
             taxView.ShowDialog();
@@ -792,8 +812,9 @@ namespace PelbeVan.cs
                 // Falls back to the first bill printer when the invoice names none.
                 var printerName = string.IsNullOrEmpty(_InvoiceDtx.PrinterName) ? SettingsModel._PelbevanSet.BillPrinter1 : _InvoiceDtx.PrinterName; 
                 List<string> alternateTemplates = null;
-                // Only KOT previews offer these extra templates. Other modes pass null.
-                if (_billMode == BillMode.KOT)
+                // Only KOT previews (the restaurant order modes) offer these extra templates. Other
+                // modes pass null.
+                if (_billMode is BillMode.PosOrder or BillMode.TabOrder or BillMode.RunningOrder)
                 {
                     alternateTemplates =
                     [
@@ -835,14 +856,53 @@ namespace PelbeVan.cs
             if (!ZendeRix.cs.ItemWarrantyGuaranteeHelper.CanOpenItemDescriptionPopup)
                 return;
 
-            var win = new ItemDescription(invoice);
-            win.ShowDialog();
+            _ = MessageBox2.GetService().CustomDialog(new ItemDescription { DataContext = invoice }, null);
         }
 
         public bool? OpenZomotoVerify()
         {
             var win = new ZomatoItemVerify();
             return win.ShowDialog();
+        }
+
+        public void ShowSalesWindow(InvoiceMainDatas invoiceDtx)
+        {
+            if (invoiceDtx == null) return;
+            var open = Application.Current?.Windows.OfType<global::PelbeVan.MainWindow>().FirstOrDefault();
+            if (open == null)
+            {
+                open = new global::PelbeVan.MainWindow(invoiceDtx);
+                open.Show();
+            }
+            else
+            {
+                open.ShowBill(invoiceDtx);
+                if (open.WindowState == WindowState.Minimized) open.WindowState = WindowState.Normal;
+            }
+            PelbeVanMainHelper._mainWindow = open;
+            open.Activate();
+        }
+
+        public void ShowSalesWindow(SalesWindowType windowType)
+        {
+            var open = Application.Current?.Windows.OfType<global::PelbeVan.MainWindow>().FirstOrDefault();
+            if (open == null)
+            {
+                _ = PelbeVanMainHelper.OpenMainWindow(windowType);
+                return;
+            }
+            open.NewBill(windowType);
+            if (open.WindowState == WindowState.Minimized) open.WindowState = WindowState.Normal;
+            PelbeVanMainHelper._mainWindow = open;
+            open.Activate();
+        }
+
+        public void tabhide(InvoiceMainDatas invoiceDtx)
+        {
+            if (invoiceDtx == null || Application.Current == null) return;
+            foreach (var w in Application.Current.Windows.OfType<global::PelbeVan.MainWindow>())
+                if (ReferenceEquals(w._InvoiceDtx, invoiceDtx))
+                    w.ShowPart(invoiceDtx);
         }
     }
 }

@@ -736,7 +736,7 @@ namespace PelbeVan.cs
             return Task.FromResult(dlg.ShowDialog() == true ? dlg.FileName : "");
         }
 
-        void IPelbeVanMainHelper.LoadInvoiceSelect(CreditInvoicesList CreditInvoice)
+        void IPelbeVanMainHelper.LoadInvoiceSelect(CreditInvModel CreditInvoice)
             => ShowWindow(new global::PelbeVan.Accounts.JournalEntries("", "Journal") { creditInvModel = CreditInvoice });
 
         void IPelbeVanMainHelper.OpenStockTransfer(string id) => NavigateTo(MenuOf(MenuUri.StockTransferReport), string.IsNullOrEmpty(id) ? null : id);

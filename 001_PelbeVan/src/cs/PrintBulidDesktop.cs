@@ -16,6 +16,7 @@ using ZendeRix.cs;
 using ZendeRix.Models;
 using static ZendeRix.Models.BarcodeModel;
 using static ZendeRix.Models.PrintDesignModel;
+using Table = System.Windows.Documents.Table;
 
 namespace PelbeVan.cs
 {

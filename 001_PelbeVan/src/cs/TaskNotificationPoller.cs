@@ -11,6 +11,7 @@ using ZendeRix.Models.SalesModel;
 using System.Linq;
 using ZendeRix.Constants;
 using ZendeRix.cs;
+using static ZendeRix.Models.ItemsModel;
 
 namespace PelbeVan.cs
 {
@@ -133,7 +134,7 @@ namespace PelbeVan.cs
                 {
                     var d = Application.Current?.Dispatcher;
                     // With no application dispatcher, the tick is skipped.
-                    d?.BeginInvoke(new Action(() => PelbeVanInvoiceHelper.TickTableServiceElapsed()));
+                    d?.BeginInvoke(new Action(() => ZendeRix.cs.PelbeVanInvoiceHelper.TickTableServiceElapsed()));
                 }
                 catch { }
             };
@@ -146,9 +147,9 @@ namespace PelbeVan.cs
         /// </summary>
         private static void OnPwaOrdersChanged(object? sender, EventArgs e)
         {
-            try { PelbeVanInvoiceHelper.RefreshActiveTablesPreservingSelectionAsync(); }
+            try { ZendeRix.cs.PelbeVanInvoiceHelper.RefreshActiveTablesPreservingSelectionAsync(); }
             catch { }
-            try { PelbeVanInvoiceHelper.RefreshRestOrderListPreservingFiltersAsync(); }
+            try { ZendeRix.cs.PelbeVanInvoiceHelper.RefreshRestOrderListPreservingFiltersAsync(); }
             catch { }
             try { SalesModelStatic.KdsRefreshEvent?.Invoke(); }
             catch { }
@@ -156,7 +157,7 @@ namespace PelbeVan.cs
 
         private static void Refresh(Dispatcher? d)
         {
-            try { PelbeVanInvoiceHelper.RefreshActiveTablesPreservingSelectionAsync(); }
+            try { ZendeRix.cs.PelbeVanInvoiceHelper.RefreshActiveTablesPreservingSelectionAsync(); }
             catch { }
         }
 
@@ -202,8 +203,8 @@ namespace PelbeVan.cs
                 {
                     // Running phone orders load from the orders table. Pay Later bills below load
                     // from sales_items.
-                    var inv = new InvoiceMainDatas(SalesWindowType.RestBillItems)
-                    { InvoiceNo = invoiceNo, Table = "orders", BillMode = BillMode.PwaRunningOrder };
+                    var inv = new InvoiceMainDatas(SalesWindowType.RestaurantPOS)
+                    { InvoiceNo = invoiceNo, Table = "orders", BillMode = BillMode.RunningOrder };
                     await inv.LoadInvoice("RunningOrder", false, true);
                     inv.printOriginPwa = true;
                     // "paylater" keeps the running-order mode. Every other action is treated as a
@@ -211,11 +212,11 @@ namespace PelbeVan.cs
                     if (action == "paylater")
                     {
                         ApplyDirectInvoiceKot(inv, kot);
-                        await PelbeVanInvoiceHelper.PayLaterInvoice(inv, false, "", print);
+                        await ZendeRix.cs.PelbeVanInvoiceHelper.PayLaterInvoice(inv, false, "", print);
                     }
                     else
                     {
-                        inv.BillMode = BillMode.RestOrderKOT;
+                        inv.BillMode = BillMode.PosBill;
                         inv.editing = false;
                         inv.SetDefaultJson();
                         inv.invPay.XCash = action == "cash";
@@ -232,7 +233,7 @@ namespace PelbeVan.cs
                         // bank or part lines.
                         inv.invPay.CalcTotalBalance();
                         ApplyDirectInvoiceKot(inv, kot);
-                        await PelbeVanInvoiceHelper.PaySaveInvoice(inv, print, BillMode.RestOrderKOT);
+                        await ZendeRix.cs.PelbeVanInvoiceHelper.PaySaveInvoice(inv, print, BillMode.PosBill);
                     }
                     // Reported with the invoice number held after the save.
                     PwaDevicePrint.ReportSavedInvoice(inv.InvoiceNo);
@@ -256,8 +257,8 @@ namespace PelbeVan.cs
             {
                 try
                 {
-                    var inv = new InvoiceMainDatas(SalesWindowType.RestBillItems)
-                    { InvoiceNo = invoiceNo, Table = "sales_items", BillMode = BillMode.RestPayActions };
+                    var inv = new InvoiceMainDatas(SalesWindowType.RestaurantPOS)
+                    { InvoiceNo = invoiceNo, Table = "sales_items", BillMode = BillMode.PayLater };
                     // Wallet figures come from the ledger at settle time, not from the phone.
                     await inv.LoadInvoice();
                     inv.printOriginPwa = true;
@@ -265,17 +266,17 @@ namespace PelbeVan.cs
                     pay.Dispose();
                     pay.Payee = inv.Customerx.cosid;
                     pay.invTotal = inv.totalSumRound;
-                    double balance = await PelbeVanFinanceHelper.GetAccountBalance(
+                    double balance = await ZendeRix.cs.PelbeVanFinanceHelper.GetAccountBalance(
                         inv.Customerx.cosid, "", default, default);
-                    double credit = await PelbeVanInvoiceHelper.GetCustomerFinanceReceiptCreditSumAsync(
+                    double credit = await ZendeRix.cs.PelbeVanInvoiceHelper.GetCustomerFinanceReceiptCreditSumAsync(
                         inv.Customerx.cosid);
-                    pay.spendableWallet = PelbeVanInvoiceHelper.ComputeSpendableWallet(
+                    pay.spendableWallet = ZendeRix.cs.PelbeVanInvoiceHelper.ComputeSpendableWallet(
                         balance, inv.Customerx.DueAmount, credit);
-                    pay.walletBalance = PelbeVanInvoiceHelper.WalletBadgeOppositeLedger(balance);
+                    pay.walletBalance = ZendeRix.cs.PelbeVanInvoiceHelper.WalletBadgeOppositeLedger(balance);
                     // Settling prints no KOT.
-                    inv.SetPrintKotWithoutPersist(false);
-                    inv.SetPrintMasterKotWithoutPersist(false);
-                    inv.BillMode = BillMode.RestOrderKOT;
+                    inv.printKOT = false;
+                    inv.printMasterKOT = false;
+                    inv.BillMode = BillMode.PosBill;
                     inv.SetDefaultJson();
                     pay.XCash = action == "cash";
                     pay.XCard = action == "card";
@@ -290,7 +291,7 @@ namespace PelbeVan.cs
                     if (pay.XBank) ApplyBankPayment(inv, payment?.Bank);
                     if (pay.XPart) ApplyPartPayment(inv, payment);
                     pay.CalcTotalBalance();
-                    await PelbeVanInvoiceHelper.PaySaveInvoice(inv, print, BillMode.RestOrderKOT);
+                    await ZendeRix.cs.PelbeVanInvoiceHelper.PaySaveInvoice(inv, print, BillMode.PosBill);
                     PwaDevicePrint.ReportSavedInvoice(inv.InvoiceNo);
                     tcs.TrySetResult(null);
                 }
@@ -313,13 +314,13 @@ namespace PelbeVan.cs
             {
                 try
                 {
-                    var inv = new InvoiceMainDatas(SalesWindowType.RestBillItems)
-                    { InvoiceNo = invoiceNo, Table = "sales_items", BillMode = BillMode.RestPayActions };
+                    var inv = new InvoiceMainDatas(SalesWindowType.RestaurantPOS)
+                    { InvoiceNo = invoiceNo, Table = "sales_items", BillMode = BillMode.PayLater };
                     await inv.LoadInvoice();
                     inv.printOriginPwa = true;
                     // Direct print off: this save must not KOT to the kitchen directly.
-                    inv.SetPrintKotWithoutPersist(false);
-                    inv.SetPrintMasterKotWithoutPersist(false);
+                    inv.printKOT = false;
+                    inv.printMasterKOT = false;
 
                     var live = inv.Data.Where(d => !d.CancelOrder && !string.IsNullOrEmpty(d.uid)).ToList();
                     var kept = new HashSet<InvoiceData>();
@@ -373,7 +374,7 @@ namespace PelbeVan.cs
                         }
                         item ??= items.GetItemByUid(l.Uid);
                         if (item == null) { tcs.TrySetResult("'" + l.Name + "' was not found in PelbeVan's item list."); return; }
-                        await PelbeVanInvoiceHelper.ItemsMainToInvoiceData(inv, true, item);
+                        await ZendeRix.cs.PelbeVanInvoiceHelper.ItemsMainToInvoiceData(inv, true, item);
                         var d = inv._InvoiceData!;
                         // Per-unit price override.
                         if (l.UnitPriceIncTax > 0)
@@ -388,7 +389,7 @@ namespace PelbeVan.cs
                         d.qty = l.Qty;
                         if (!string.IsNullOrWhiteSpace(l.Notes)) d.moreDetails.descri = l.Notes;
 
-                        if (!await PelbeVanInvoiceHelper.InvoiceDataToList(inv))
+                        if (!await ZendeRix.cs.PelbeVanInvoiceHelper.InvoiceDataToList(inv))
                         {
                             tcs.TrySetResult("Could not add '" + l.Name + "' to the bill."); return;
                         }
@@ -406,7 +407,7 @@ namespace PelbeVan.cs
                     // Reset before saving so a flag left over from loading cannot count as
                     // success. Only a save that sets it again reports null.
                     inv.InvoiceSaveSuccess = false;
-                    await PelbeVanInvoiceHelper.PayLaterInvoice(inv, false, "", false);
+                    await ZendeRix.cs.PelbeVanInvoiceHelper.PayLaterInvoice(inv, false, "", false);
                     tcs.TrySetResult(inv.InvoiceSaveSuccess ? null
                         : "PelbeVan did not save the change — check the message on the counter PC.");
                 }
@@ -510,10 +511,10 @@ namespace PelbeVan.cs
         {
             // Null keeps the bill's stored KOT choice.
             if (!kot.HasValue) return;
-            inv.SetPrintKotWithoutPersist(kot.Value);
+            inv.printKOT = kot.Value;
             // Turning KOT off also turns master KOT off. Turning it on leaves master KOT as it
             // was.
-            if (!kot.Value) inv.SetPrintMasterKotWithoutPersist(false);
+            if (!kot.Value) inv.printMasterKOT = false;
         }
 
         /// <summary>Kitchen KOT from this workstation's own printers.
@@ -600,26 +601,26 @@ namespace PelbeVan.cs
                     var floor = await FloorPrintHelper.GetFloorNoAsync("orders", invoiceNo, "");
                     // An order with no floor number prints nothing on any floor printer.
                     if (string.IsNullOrEmpty(floor)) return;
-                    var inv = new InvoiceMainDatas(SalesWindowType.RestBillItems) { InvoiceNo = invoiceNo, Table = "orders", BillMode = BillMode.PwaRunningOrder };
+                    var inv = new InvoiceMainDatas(SalesWindowType.RestaurantPOS) { InvoiceNo = invoiceNo, Table = "orders", BillMode = BillMode.RunningOrder };
                     // An event name other than the four listed does nothing.
                     switch (eventName)
                     {
                         case "placed":
-                            await FloorPrintHelper.OrderPlacedAsync(floor, "orders", invoiceNo, inv, browserWork: true);
+                            await FloorPrintHelper.OrderPlacedAsync(floor, "orders", invoiceNo, inv, fromPwa: true);
                             break;
                         case "running":
                             inv.RunningOrder = true;
-                            await FloorPrintHelper.RunningOrderAsync(floor, "orders", invoiceNo, inv, null, browserWork: true);
+                            await FloorPrintHelper.RunningOrderAsync(floor, "orders", invoiceNo, inv, null, fromPwa: true);
                             break;
                         case "running-delete":
                         {
                             inv.DeleteOrder = true;
-                            await FloorPrintHelper.RunningOrderAsync(floor, "orders", invoiceNo, inv, "Delete order print at floor " + floor, browserWork: true);
+                            await FloorPrintHelper.RunningOrderAsync(floor, "orders", invoiceNo, inv, "Delete order print at floor " + floor, fromPwa: true);
                             break;
                         }
                         case "cancelled":
                             inv.DeleteOrder = true;
-                            await FloorPrintHelper.OrderCancelledAsync(floor, "orders", invoiceNo, inv, null, browserWork: true);
+                            await FloorPrintHelper.OrderCancelledAsync(floor, "orders", invoiceNo, inv, null, fromPwa: true);
                             break;
                     }
                 }

@@ -11,8 +11,8 @@ namespace PelbeVan.kot
     /// </summary>
     public partial class AddFloor : Window
     {
-        readonly Main _form;
-        public AddFloor(Main mm)
+        readonly System.Windows.Window _form;
+        public AddFloor(System.Windows.Window mm)
         {
             InitializeComponent();
             _form = mm;

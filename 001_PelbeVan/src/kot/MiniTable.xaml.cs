@@ -19,7 +19,7 @@ namespace PelbeVan.kot
         {
             // The manage dialog blocks until it closes. Floors are then reloaded before active
             // tables, so any changes made in it show up.
-            new PelbeVan.Restaurant.ManageFloor().ShowDialog();
+            new PelbeVan.Dialogs.PelbeVanDialogHost(new PelbeVan.Restaurant.ManageFloor()).ShowDialog();
             await ucTableSelection.LoadFloor();
             await ucTableSelection.ActiveTables();
         }

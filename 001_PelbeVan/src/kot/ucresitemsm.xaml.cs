@@ -37,7 +37,7 @@ namespace PelbeVan.kot
         /// </summary>
         private async void Button_Click(object sender, RoutedEventArgs e)
         {
-            await PelbeVanInvoiceHelper.ToinvoiceDataChi(InvoiceStatic._CurrentInvoice, this.DataContext as CodeAdv);
+            await ZendeRix.cs.PelbeVanInvoiceHelper.ToinvoiceDataChi(InvoiceStatic._CurrentInvoice, this.DataContext as CodeAdv);
             InvoiceStatic._CurrentInvoice.UI.dialogChi = false;
             InvoiceStatic._CurrentInvoice.UI.ChiItem = false;
             await InvoiceStatic._CurrentInvoice.AddData();

@@ -7,7 +7,7 @@ namespace ZendeRix.Models
     /// cheque and its state, the discount, the bill it settles, and who entered it. Keys this class
     /// does not name are kept as read.
     /// </summary>
-    public class AccTransMoreDetails
+    public partial class AccTransMoreDetails
     {
         /// <summary>The cost centre the entry is booked to.</summary>
         public string centres { get; set; } = "";

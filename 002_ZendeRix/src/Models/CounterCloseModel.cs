@@ -1,7 +1,7 @@
 namespace ZendeRix.Models
 {
     /// <summary>One line of a close summary: what it is, the amount the books give, the amount counted and the difference.</summary>
-    public class CounterCloseModel
+    public partial class CounterCloseModel
     {
         public string Details { get; set; } = "";
         public double Amount { get; set; }

@@ -114,7 +114,7 @@ namespace ZendeRix.Models
     }
 
     /// <summary>The `moredetails` JSON of a customer. Keys this class does not name are kept as read.</summary>
-    public class CusMoreLis
+    public partial class CusMoreLis
     {
         public CusMores cusmores { get; set; } = new();
         /// <summary>The lead row this customer was made from.</summary>
@@ -147,7 +147,7 @@ namespace ZendeRix.Models
     /// A customer's further details: e-mail, pin code, state, route, delivery addresses and
     /// vehicles, and whether invoice-wise settlement is allowed.
     /// </summary>
-    public class CusMores
+    public partial class CusMores
     {
         public string email { get; set; } = "";
         public string pincode { get; set; } = "";

@@ -35,9 +35,14 @@ namespace ZendeRix.Models
         [Newtonsoft.Json.JsonIgnore]
         public System.Collections.ObjectModel.ObservableCollection<AllAccounts> PayeeAccountList { get; } = new();
 
-        /// <summary>The line's party text when no description was typed: the payee's name, else the account.</summary>
+        /// <summary>The line's description (the expense report reads it from PayeeRef); when none was given: the payee's name, else the account.</summary>
         [Newtonsoft.Json.JsonIgnore]
-        public string Description => string.IsNullOrWhiteSpace(PayeeName) ? AccountRef : PayeeName;
+        public string Description
+        {
+            get => !string.IsNullOrWhiteSpace(_description) ? _description : string.IsNullOrWhiteSpace(PayeeName) ? AccountRef : PayeeName;
+            set { _description = value; OnPropertyChanged(); }
+        }
+        private string _description = "";
 
         /// <summary>Lists the accounts whose name contains the typed <see cref="AccountRef"/> and opens the popup when any match.</summary>
         public void SearchPayeeAccount()
@@ -57,7 +62,7 @@ namespace ZendeRix.Models
         {
             idd = 0; Date = DateTime.Now; ExpenseId = ""; ExpenseType = "Expense";
             Account = AccountRef = SearchAccRef = Payee = PayeeName = SearchPayee = PayeeRef = RefNo = Location = "";
-            AccPopupVisible = false; Amount = 0; cosMore = new AccTransMoreDetails();
+            AccPopupVisible = false; Amount = 0; cosMore = new AccTransMoreDetails(); _description = "";
             PayeeAccountList.Clear();
         }
     }

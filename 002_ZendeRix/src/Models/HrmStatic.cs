@@ -1,6 +1,6 @@
 namespace ZendeRix.Models
 {
-    public static class HrmStatic
+    public static partial class HrmStatic
     {        
         /// <summary>
         /// One process-wide instance; assigning a new one replaces it for every reader.

@@ -27,7 +27,7 @@ public class JalrarixApiResult<T> : JalrarixApiResult
 }
 
 /// <summary>A website product and its variants (sizes/flavours, each with its SKU and prices).</summary>
-public class JalrarixProduct
+public partial class JalrarixProduct
 {
     public string Id { get; set; } = "";
     public string Name { get; set; } = "";

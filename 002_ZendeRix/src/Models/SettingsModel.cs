@@ -1806,7 +1806,7 @@ namespace ZendeRix.Models
 
             // Export settings per report
             [ObservableProperty]
-            List<ReportExportSettings> reportSettings;
+            List<ReportExportSettings> reportSettings = new();
 
 
             /// <summary>

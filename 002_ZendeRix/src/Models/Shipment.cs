@@ -2142,7 +2142,7 @@ namespace ZendeRix.Models
                 }
             }
 
-        public class Customer : IDisposable, INotifyPropertyChanged
+        public partial class Customer : IDisposable, INotifyPropertyChanged
             {
             public event PropertyChangedEventHandler PropertyChanged;
             protected void OnPropertyChanged([CallerMemberName] string propertyName = null)

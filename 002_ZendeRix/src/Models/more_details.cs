@@ -4449,7 +4449,7 @@ namespace ZendeRix.Models
         /// Only some properties raise PropertyChanged. StockNo, MiniStock, MaxStock, RacLocation,
         /// ArticleNo, FoodType, the duration and reminder fields, and AC are plain auto-properties.
         /// </summary>
-        public class StockdetailsMd : IDisposable, INotifyPropertyChanged
+        public partial class StockdetailsMd : IDisposable, INotifyPropertyChanged
         {
             public event PropertyChangedEventHandler? PropertyChanged;
             protected void OnPropertyChanged([CallerMemberName] string? propertyName = null)

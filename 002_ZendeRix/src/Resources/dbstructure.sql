@@ -40,7 +40,7 @@ CREATE TABLE `accounts` (
 CREATE TABLE `acctransaction` (
   `id` INT NOT NULL AUTO_INCREMENT,
   `date` DATE NOT NULL,
-  `Reference` VARCHAR(45) NOT NULL DEFAULT '',
+  `Reference` VARCHAR(100) NOT NULL DEFAULT '',
   `AccountCr` VARCHAR(45) NOT NULL DEFAULT '',
   `AccountDr` VARCHAR(45) NOT NULL DEFAULT '',
   `Particular` VARCHAR(250) NOT NULL DEFAULT '',
@@ -238,7 +238,7 @@ CREATE TABLE `estimate` (
   `datep` DATE NOT NULL,
   `Disc` VARCHAR(50) NOT NULL DEFAULT '',
   `GTotal` DOUBLE NOT NULL DEFAULT 0,
-  `id` INT NOT NULL DEFAULT 0,
+  `id` INT NOT NULL AUTO_INCREMENT,
   `IGST` DOUBLE NOT NULL DEFAULT 0,
   `InvoiceNo` VARCHAR(45) NOT NULL DEFAULT '',
   `InvoiceNo1` INT NOT NULL DEFAULT 0,
@@ -256,7 +256,7 @@ CREATE TABLE `estimate` (
   `refinvoice` VARCHAR(45) NOT NULL DEFAULT '',
   `RetunAmt` DOUBLE NOT NULL DEFAULT 0,
   `SGST` DOUBLE NOT NULL DEFAULT 0,
-  `slno` INT NOT NULL AUTO_INCREMENT,
+  `slno` INT NOT NULL DEFAULT 0,
   `TaxAmd` DOUBLE NOT NULL DEFAULT 0,
   `Time` VARCHAR(45) NOT NULL DEFAULT '',
   `Total` DOUBLE NOT NULL DEFAULT 0,
@@ -264,7 +264,7 @@ CREATE TABLE `estimate` (
   `Vat` VARCHAR(45) NOT NULL DEFAULT '',
   `Wholesale` DOUBLE NOT NULL DEFAULT 0,
   `moredetails` JSON NOT NULL,
-  PRIMARY KEY (`slno`),
+  PRIMARY KEY (`id`),
   KEY `idx_estimate_date` (`Date`),
   KEY `idx_estimate_invoiceno` (`InvoiceNo`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
@@ -528,7 +528,7 @@ CREATE TABLE `opening` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
 
 CREATE TABLE `orders` (
-  `slno` INT NOT NULL AUTO_INCREMENT,
+  `slno` INT NOT NULL DEFAULT 0,
   `ItemID` VARCHAR(45) NOT NULL DEFAULT '',
   `Item` VARCHAR(250) NOT NULL DEFAULT '',
   `Qty` DOUBLE NOT NULL DEFAULT 0,
@@ -553,7 +553,7 @@ CREATE TABLE `orders` (
   `Qtyin` VARCHAR(45) NOT NULL DEFAULT '',
   `Tx` VARCHAR(45) NOT NULL DEFAULT '',
   `AgentId` VARCHAR(45) NOT NULL DEFAULT '',
-  `id` INT NOT NULL DEFAULT 0,
+  `id` INT NOT NULL AUTO_INCREMENT,
   `InvoiceNo1` INT NOT NULL DEFAULT 0,
   `payment` VARCHAR(45) NOT NULL DEFAULT '',
   `TaxAmd` DOUBLE NOT NULL DEFAULT 0,
@@ -579,7 +579,7 @@ CREATE TABLE `orders` (
   `Oldcredit` DOUBLE NOT NULL DEFAULT 0,
   `cess` VARCHAR(45) NOT NULL DEFAULT '',
   `moredetails` JSON NOT NULL,
-  PRIMARY KEY (`slno`),
+  PRIMARY KEY (`id`),
   KEY `idx_orders_date` (`Date`),
   KEY `idx_orders_invoiceno` (`InvoiceNo`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
@@ -642,7 +642,7 @@ CREATE TABLE `reorderlevel` (
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
 
 CREATE TABLE `sales_items` (
-  `slno` INT NOT NULL AUTO_INCREMENT,
+  `slno` INT NOT NULL DEFAULT 0,
   `ItemID` VARCHAR(45) NOT NULL DEFAULT '',
   `Item` VARCHAR(250) NOT NULL DEFAULT '',
   `Qty` DOUBLE NOT NULL DEFAULT 0,
@@ -667,7 +667,7 @@ CREATE TABLE `sales_items` (
   `Qtyin` VARCHAR(45) NOT NULL DEFAULT '',
   `Tx` VARCHAR(45) NOT NULL DEFAULT '',
   `AgentId` VARCHAR(45) NOT NULL DEFAULT '',
-  `id` INT NOT NULL DEFAULT 0,
+  `id` INT NOT NULL AUTO_INCREMENT,
   `InvoiceNo1` INT NOT NULL DEFAULT 0,
   `payment` VARCHAR(45) NOT NULL DEFAULT '',
   `TaxAmd` DOUBLE NOT NULL DEFAULT 0,
@@ -692,13 +692,13 @@ CREATE TABLE `sales_items` (
   `cess` VARCHAR(45) NOT NULL DEFAULT '',
   `moredetails` JSON NOT NULL,
   `Ref` VARCHAR(45) NOT NULL DEFAULT '',
-  PRIMARY KEY (`slno`),
+  PRIMARY KEY (`id`),
   KEY `idx_sales_items_date` (`Date`),
   KEY `idx_sales_items_invoiceno` (`InvoiceNo`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
 
 CREATE TABLE `sales_items_temp` (
-  `slno` INT NOT NULL AUTO_INCREMENT,
+  `slno` INT NOT NULL DEFAULT 0,
   `ItemID` VARCHAR(45) NOT NULL DEFAULT '',
   `Item` VARCHAR(250) NOT NULL DEFAULT '',
   `Qty` DOUBLE NOT NULL DEFAULT 0,
@@ -747,7 +747,7 @@ CREATE TABLE `sales_items_temp` (
   `cess` VARCHAR(45) NOT NULL DEFAULT '',
   `moredetails` JSON NOT NULL,
   `Ref` VARCHAR(45) NOT NULL DEFAULT '',
-  PRIMARY KEY (`slno`)
+  KEY `idx_sales_items_temp_slno` (`slno`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
 
 CREATE TABLE `serviceadd` (

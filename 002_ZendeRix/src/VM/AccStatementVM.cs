@@ -9,7 +9,7 @@ using ZendeRix.Constants;
 
 namespace ZendeRix.VM;
 
-public class AccStatementVM : IDisposable, INotifyPropertyChanged
+public partial class AccStatementVM : IDisposable, INotifyPropertyChanged
 {
     public event PropertyChangedEventHandler PropertyChanged;
     protected void OnPropertyChanged([CallerMemberName] string propertyName = null)

@@ -14,10 +14,10 @@ namespace ZendeRix.VM
     /// <summary>
     /// Holds one static DamageReportVM, shared by every reader of _damageReportVM.
     /// </summary>
-    public class DamageVM
+    public partial class DamageVM
     {
         static public DamageReportVM _damageReportVM { get; set; } = new DamageReportVM();
-        public class DamageReportVM : System.ComponentModel.INotifyPropertyChanged
+        public partial class DamageReportVM : System.ComponentModel.INotifyPropertyChanged
         {
             public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
             protected void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string? propertyName = null) => PropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(propertyName));

@@ -16,5 +16,17 @@ public enum CostCentreListMode
     WithAllIdxAll = 3,
 
     /// <summary>"--Choose CostCentre--" / Id 0 first, then items, then "All Inv" / Idx 0, then "All" / Idx 0 last.</summary>
-    WithEmptyAndAll = 4
+    WithEmptyAndAll = 4,
+
+    /// <summary>The cost-centre picker (001 UC_CostCenterCombo): "All" pinned first, choosing it clears the value (empty idx).</summary>
+    All = 5,
+
+    /// <summary>The cost-centre picker: "All" pinned first, stored as the literal "All".</summary>
+    AllOnly = 6,
+
+    /// <summary>The cost-centre picker: "(None)" pinned first (empty idx).</summary>
+    IncludeNone = 7,
+
+    /// <summary>The cost-centre picker: "(None)" (empty idx) and "All" (idx "All") pinned first.</summary>
+    NoneAndAll = 8
 }

@@ -14,7 +14,7 @@ namespace ZendeRix.cs
     /// while its close mark is '' (sales_items.Ref, expence.Expence, opening.Status); closing
     /// stamps the closing time on them, and the report of a closed counter is read with that time.
     /// </summary>
-    public class PelbeVanCounterCloseHelper
+    public partial class PelbeVanCounterCloseHelper
     {
         /// <summary>The report of the counter being closed on the dashboard widget and the day summary screen.</summary>
         public static DailyCloseVM _closingVM { get; set; } = new();
@@ -24,7 +24,7 @@ namespace ZendeRix.cs
         /// day_closing snapshot) and the day's purchases, departments, items, receipts, payments
         /// and expenses. Derived by the day counter and day summary screens.
         /// </summary>
-        public class DailyCloseVM : ObservableObject
+        public partial class DailyCloseVM : ObservableObject
         {
             public CashCounterList _CashCounterList { get; set; } = new();
             public PurchaseList _Purchaselist { get; set; } = new();

@@ -26,7 +26,7 @@ using ZendeRix.VM.Crm;
 
 namespace ZendeRix.cs
 {
-    public class PelbevanCRMHelper2
+    public partial class PelbevanCRMHelper2
     {
 
 

@@ -9,7 +9,7 @@ namespace ZendeRix.cs;
 /// The switch of the traffic estimate the profiler keeps per call (bytes sent, statements,
 /// connects). PelbevanDbProfiler.Enable turns it on and off with the recorder.
 /// </summary>
-public static class SqlTrafficMeter
+public static partial class SqlTrafficMeter
 {
     public static bool Enabled { get; set; }
 
@@ -134,6 +134,7 @@ public sealed class DbOp : IDisposable
         var cold = connects == 1 && _openMs > PelbevanDbProfiler.ColdOpenMs ? 1 : 0;
         // One round trip per statement, and a cold connect is charged its handshake.
         var roundTrips = statements + cold * PelbevanDbProfiler.HandshakeRoundTrips;
+        if (SqlTrafficMeter.Enabled) SqlTrafficMeter.Count(Encoding.UTF8.GetByteCount(_sql ?? ""), _bytesReceived);
         PelbevanDbProfiler.Complete(new CallRecord
         {
             Seq = _seq,

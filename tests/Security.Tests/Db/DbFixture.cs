@@ -32,6 +32,7 @@ public sealed class DbFixture : IDisposable
             Password = b.Password,
             DataBase = Database,
             charset = "utf8mb4",
+            AllowUserVariables = true,
         };
         var main = new MySqlSettingsMain();
         main.Mysql.Add(settings);

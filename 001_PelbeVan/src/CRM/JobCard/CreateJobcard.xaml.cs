@@ -13,6 +13,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Effects;
+using Constants = ZendeRix.Constants;
+using JCItemsModel = ZendeRix.Models.jobcardtyp.JobCardItem;
 
 
 namespace PelbeVan.CRM.JobCard
@@ -367,7 +369,7 @@ namespace PelbeVan.CRM.JobCard
                 return;
             }
 
-            if (_jbctype.JCItem._selectedItem == null)
+            if (_jbctype.JCItem.SelectedItem == null)
             {
                 MessageBox1.Alert("No items selected!", "", Constants.MessageType.Info);
                 return;
@@ -383,8 +385,8 @@ namespace PelbeVan.CRM.JobCard
 
             JCItemsModel jtemp = new JCItemsModel()
             {
-                Name = _jbctype.JCItem._selectedItem.Name,
-                UID = _jbctype.JCItem._selectedItem.UID.GetValueOrDefault(),
+                Name = _jbctype.JCItem.SelectedItem.Name,
+                UID = _jbctype.JCItem.SelectedItem.UID ?? "",
                 Qty = qty,
                 childId = _jbctype.JCItem.childId,
                 isChild = _jbctype.JCItem.isChild
@@ -449,7 +451,7 @@ namespace PelbeVan.CRM.JobCard
             // item being edited.
             if (ItemsModel._itemList.ItemList.Where(x => x.UID == jj.UID && x.moredetails.ChildID == jj.childId && x.moredetails.isChild == jj.isChild).Count() > 0)
             {
-                _jbctype.JCItem._selectedItem = ItemsModel._itemList.ItemList.Where(x => x.UID == jj.UID && x.moredetails.ChildID == jj.childId && x.moredetails.isChild == jj.isChild).FirstOrDefault();
+                _jbctype.JCItem.SelectedItem = ItemsModel._itemList.ItemList.Where(x => x.UID == jj.UID && x.moredetails.ChildID == jj.childId && x.moredetails.isChild == jj.isChild).FirstOrDefault();
             }
 
             // The row to edit is found by child flag, UID, quantity and child id. The first match

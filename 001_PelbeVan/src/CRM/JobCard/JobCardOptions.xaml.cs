@@ -9,6 +9,7 @@ using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using JCItemsModel = ZendeRix.Models.jobcardtyp.JobCardItem;
 
 namespace PelbeVan.CRM.JobCard
 {
@@ -158,7 +159,7 @@ namespace PelbeVan.CRM.JobCard
         private void btnItemAdd_Click(object sender, RoutedEventArgs e)
         {
             // A UID of 0 means no suggestion has been picked since the last add or cancel.
-            if (_jcOption.JCItemOption.UID == 0)
+            if (string.IsNullOrEmpty(_jcOption.JCItemOption.UID))
             {
                 MessageBox1.Alert("No items selected!", "", ZendeRix.Constants.MessageType.NO);
                 ItemNameTxt.Focus();
@@ -253,7 +254,7 @@ namespace PelbeVan.CRM.JobCard
             // Restores the catalogue entry when one still matches the row's UID and child values.
             if (ItemsModel._itemList.ItemList.Where(x => x.UID == aa.UID && x.moredetails.ChildID == aa.childId && x.moredetails.isChild == aa.isChild).Count() > 0)
             {
-                _jcOption.JCItemOption._selectedItem = (from x in ItemsModel._itemList.ItemList where x.UID == aa.UID && x.moredetails.ChildID == aa.childId && x.moredetails.isChild == aa.isChild select x).FirstOrDefault();
+                _jcOption.JCItemOption.SelectedItem = (from x in ItemsModel._itemList.ItemList where x.UID == aa.UID && x.moredetails.ChildID == aa.childId && x.moredetails.isChild == aa.isChild select x).FirstOrDefault();
             }
 
             // The first row with the same UID, child values and quantity is marked for replacement
@@ -319,12 +320,12 @@ namespace PelbeVan.CRM.JobCard
         {
             if (itemlist.SelectedItem != null)
             {
-                _jcOption.JCItemOption._selectedItem = itemlist.SelectedItem as ItemsMain;
-                ItemNameTxt.Text = _jcOption.JCItemOption._selectedItem.Name;
-                _jcOption.JCItemOption.Name = _jcOption.JCItemOption._selectedItem.Name;
-                _jcOption.JCItemOption.UID = _jcOption.JCItemOption._selectedItem.UID.GetValueOrDefault();
-                _jcOption.JCItemOption.childId = _jcOption.JCItemOption._selectedItem.moredetails.ChildID;
-                _jcOption.JCItemOption.isChild = _jcOption.JCItemOption._selectedItem.moredetails.isChild;
+                _jcOption.JCItemOption.SelectedItem = itemlist.SelectedItem as ItemsMain;
+                ItemNameTxt.Text = _jcOption.JCItemOption.SelectedItem.Name;
+                _jcOption.JCItemOption.Name = _jcOption.JCItemOption.SelectedItem.Name;
+                _jcOption.JCItemOption.UID = _jcOption.JCItemOption.SelectedItem.UID ?? "";
+                _jcOption.JCItemOption.childId = _jcOption.JCItemOption.SelectedItem.moredetails.ChildID;
+                _jcOption.JCItemOption.isChild = _jcOption.JCItemOption.SelectedItem.moredetails.isChild;
                 // Clearing the selection stops the same entry from being picked again by a later
                 // Enter or click.
                 itemlist.SelectedItem = null;

@@ -21,7 +21,7 @@ namespace PelbeVan.Pages.Crm
         /// </summary>
         private void Page_Loaded(object sender, RoutedEventArgs e)
         {
-            PelbeVan.cs.MainStatic.mainVM.RightHeaderContent = new UC_ReportExport() { ReportType = ZendeRix.Constants.PelbeVanReports.Cust_Perfomance_Report, Data = this.DataContext };
+            PelbeVan.cs.MainStatic.mainVM.RightHeaderContent = new UC_ReportExport() { ReportType = ZendeRix.Constants.PelbeVanReports.CustomerPerformanceReport, Data = this.DataContext };
         }
 
         /// <summary>

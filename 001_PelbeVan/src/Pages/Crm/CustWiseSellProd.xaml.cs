@@ -57,7 +57,7 @@ namespace PelbeVan.Pages.Crm
             // Create export control
             _exportControl = new UI.reports.UC_ReportExport
             {
-                ReportType = ZendeRix.Constants.PelbeVanReports.CustWiseSellProd
+                ReportType = ZendeRix.Constants.PelbeVanReports.CustomerWiseSalesReport
             };
             // With Source set explicitly, the binding stays on the object that was the DataContext
             // when the header was built.

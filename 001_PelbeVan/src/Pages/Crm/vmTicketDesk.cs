@@ -52,7 +52,7 @@ namespace PelbeVan.Pages.Crm
             var panel = new StackPanel { Orientation = Orientation.Horizontal };
             var reportExport = new PelbeVan.UI.reports.UC_ReportExport
             {
-                ReportType = PelbeVanReports.Tickets,
+                ReportType = PelbeVanReports.TicketDeskReport,
                 DataContext = DataContext
             };
             // Source is the DataContext object at this moment, so a later DataContext change does

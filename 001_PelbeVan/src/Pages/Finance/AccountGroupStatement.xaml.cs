@@ -20,7 +20,7 @@ namespace PelbeVan.Pages.Finance
             FocusDates();
 
             // One export control is created per page and reused on every load.
-            _exportControl = new UC_ReportExport { ReportType = PelbeVanReports.GroupStatement_Account };
+            _exportControl = new UC_ReportExport { ReportType = PelbeVanReports.AccountGroupStatement };
 
             Loaded += AccountGroupStatement_Loaded;
             Unloaded += AccountGroupStatement_Unloaded;

@@ -21,7 +21,7 @@ namespace PelbeVan.Pages.Finance
             // A new export control is created on every load.
             var exportControl = new UC_ReportExport
             {
-                ReportType = PelbeVanReports.TransactionReport,
+                ReportType = PelbeVanReports.AccountTransactionReport,
                 DataContext = this.DataContext
             };
             // The binding Source is the DataContext at load time, so a later DataContext change is

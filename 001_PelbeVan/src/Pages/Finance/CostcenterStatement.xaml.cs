@@ -43,7 +43,7 @@ namespace PelbeVan.Pages.Finance
         {
             _exportControl = new UC_ReportExport
             {
-                ReportType = PelbeVanReports.CostcenterStatement,
+                ReportType = PelbeVanReports.CostCenterStatement,
                 DataContext = DataContext
             };
 

@@ -66,7 +66,7 @@ namespace PelbeVan.Pages.Finance
 
             _exportControl = new UC_ReportExport
             {
-                ReportType = PelbeVanReports.CreditNoteReport2
+                ReportType = PelbeVanReports.ExpenseReport
             };
 
             // Uses the DataContext captured at load time; a later change reaches the control only

@@ -4,6 +4,7 @@ using PelbeVan.UI.reports;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
+using Constants = ZendeRix.Constants;
 
 namespace PelbeVan.Pages.Finance
 {
@@ -22,7 +23,7 @@ namespace PelbeVan.Pages.Finance
             // A new control is built on each load and no reference is kept to it.
             var btnExportProfitLoss = new UC_ReportExport
             {
-                ReportType = Constants.PelbeVanReports.ProfitLoss,
+                ReportType = Constants.PelbeVanReports.ProfitAndLoss,
                 DataContext = DataContext
             };
 

@@ -3,6 +3,7 @@ using PelbeVan.UI.reports;
 using PelbeVan.ViewModel;
 using System.Windows.Data;
 using PelbeVan.cs;
+using Constants = ZendeRix.Constants;
 
 namespace PelbeVan.Pages.Finance
 {

@@ -4,6 +4,7 @@ using PelbeVan.UI.reports;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
+using Constants = ZendeRix.Constants;
 
 namespace PelbeVan.Pages.Finance
 {
@@ -88,7 +89,7 @@ namespace PelbeVan.Pages.Finance
             // Export button
             var btnExport = new UC_ReportExport
             {
-                ReportType = Constants.PelbeVanReports.Financier,
+                ReportType = Constants.PelbeVanReports.financierReport,
                 DataContext = this.DataContext,
                 Height = 35
             };

@@ -3,6 +3,7 @@ using CommunityToolkit.Mvvm.Input;
 using PelbeVan.UI.reports;
 using System.Windows;
 using System.Windows.Controls;
+using Constants = ZendeRix.Constants;
 
 namespace PelbeVan.Pages.Finance
 {
@@ -24,7 +25,7 @@ namespace PelbeVan.Pages.Finance
             // Create once — reuse on every load
             _exportControl = new UC_ReportExport
             {
-                ReportType = Constants.PelbeVanReports.PaymentReceiptReport
+                ReportType = Constants.PelbeVanReports.PaymentReceipt
             };
 
             Loaded += (s, e) =>

@@ -23,7 +23,7 @@ namespace PelbeVan.Pages.Finance
             // this page's tree. Data is the view model itself.
             var export = new UC_ReportExport
             {
-                ReportType = ZendeRix.Constants.PelbeVanReports.BalanceSheetReport,
+                ReportType = ZendeRix.Constants.PelbeVanReports.BalanceSheet,
                 DataContext = DataContext
             };
             export.SetBinding(UC_ReportExport.DataProperty,

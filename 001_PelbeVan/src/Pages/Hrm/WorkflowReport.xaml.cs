@@ -90,7 +90,7 @@ namespace PelbeVan.Pages.Hrm
 
             _export = new UC_ReportExport
             {
-                ReportType = PelbeVanReports.Staff_Workflow,
+                ReportType = PelbeVanReports.Workflow,
                 Margin = new Thickness(0, 0, 5, 0),
                 VerticalAlignment = VerticalAlignment.Center,
                 DataContext = DataContext

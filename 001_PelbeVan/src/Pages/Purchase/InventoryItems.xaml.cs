@@ -36,7 +36,7 @@ namespace PelbeVan.Pages.Purchase
         {
             _exportControl = new UC_ReportExport
             {
-                ReportType = PelbeVanReports.ItemReports,
+                ReportType = PelbeVanReports.PurchaseByItemReport,
                 DataContext = DataContext,
                 ExtraMenuHeader = "Columns",
                 ExtraMenuCommand = new RelayCommand(_ =>

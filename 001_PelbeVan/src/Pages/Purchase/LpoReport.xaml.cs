@@ -41,7 +41,7 @@ namespace PelbeVan.Pages.Purchase
 
             _exportControl = new UC_ReportExport
             {
-                ReportType =PelbeVanReports.LPO,
+                ReportType =PelbeVanReports.PurchaseOrderReport,
                 DataContext = DataContext,
             };
             _exportControl.SetBinding(UC_ReportExport.DataProperty, new System.Windows.Data.Binding(".") { Source = DataContext });

@@ -58,7 +58,7 @@ public partial class PurchaseReturnReport : Page
         {
             SyncColumnSettingsPopupPlacement();
             // The popup opens only when the data context is an InventoryVMList.
-            if (DataContext is InventoryVMList vm)
+            if (DataContext is ZendeRix.VM.Purchase.InventoryVMList vm)
                 vm.IsColumnSettingsOpen = true;
         });
         _exportControl.ExtraMenuHeader = "Column Settings";
@@ -104,7 +104,7 @@ public partial class PurchaseReturnReport : Page
 
     async Task RefreshReportAfterReturnAsync()
     {
-        if (DataContext is InventoryVMList vm)
+        if (DataContext is ZendeRix.VM.Purchase.InventoryVMList vm)
         {
             await ZendeRix.cs.PelbeVanInventoryHelper.PurchaseReturnLoad(vm);
         }

@@ -42,7 +42,7 @@ namespace PelbeVan.Pages.Purchase
             // ExportControl
             _exportControl = new UC_ReportExport
             {
-                ReportType = PelbeVanReports.GRNList,
+                ReportType = PelbeVanReports.GoodsReceiptNote,
                 DataContext = DataContext
             };
             // Source is the object DataContext holds right now. A later DataContext change is not

@@ -64,7 +64,7 @@ namespace PelbeVan.Pages.Purchase
             VM.LoadFromPurchaseCmd.Execute(item);
         }
 
-        private void NextTab(object sender, KeyEventArgs e) => SincHotkeysMediator.NextTab(sender, e);
+        private void NextTab(object sender, KeyEventArgs e) => PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
 
         /// <summary>Enter in Items field moves to quantity box.</summary>
         private void ItemName_KeyDown(object sender, KeyEventArgs e)

@@ -24,7 +24,7 @@ namespace PelbeVan.Pages.Sales
         {
             _exportControl = new UI.reports.UC_ReportExport
             {
-                ReportType = ZendeRix.Constants.PelbeVanReports._SalesReport_ItemSold,
+                ReportType = ZendeRix.Constants.PelbeVanReports.SalesByItemReport,
                 DataContext = DataContext
             };
             // The binding source is the DataContext at load time. A later DataContext change does

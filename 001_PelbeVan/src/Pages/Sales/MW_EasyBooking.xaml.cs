@@ -24,7 +24,7 @@ namespace PelbeVan.Pages.Sales
         {
             SelectDefaultUnit();
             // Empty search text at load lists service-booking items without a text filter.
-            ZendeRix.cs.PelbeVanInvoiceHelper.ItemNameSearch((DataContext as ZendeRix.Models.SalesModel.InvoiceMainDatas), "", ItemsType._TypeSERVICE_BOOKING, showSimilarProducts: false);
+            ZendeRix.cs.PelbeVanInvoiceHelper.ItemNameSearch((DataContext as ZendeRix.Models.SalesModel.InvoiceMainDatas).ItemSearchVM, "", ItemsType.service);
         }
 
         private void calBooking_SelectedDatesChanged(object sender, SelectionChangedEventArgs e)
@@ -69,7 +69,7 @@ namespace PelbeVan.Pages.Sales
         private void TextBox_TextChanged(object sender, TextChangedEventArgs e)
         {
             ZendeRix.cs.PelbeVanInvoiceHelper
-                .ItemNameSearch((DataContext as ZendeRix.Models.SalesModel.InvoiceMainDatas), txtBookPackageSearch.Text, ZendeRix.Constants.ItemsType._TypeSERVICE_BOOKING, showSimilarProducts: false);
+                .ItemNameSearch((DataContext as ZendeRix.Models.SalesModel.InvoiceMainDatas).ItemSearchVM, txtBookPackageSearch.Text, ZendeRix.Constants.ItemsType.service);
         }
 
         private void SelectDefaultUnit()

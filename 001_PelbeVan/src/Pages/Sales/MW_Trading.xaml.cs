@@ -428,7 +428,7 @@ public partial class MW_Trading : System.Windows.Controls.Page
                 ucItemSearch.FocusFirstControl(true);
             };
             inv.CustomerSearchFocus = FocusCustomerSearch;
-            if (!PelbeVanInvoiceHelper.IsAutoOpenCustomerAddEnabled(inv))
+            if (!ZendeRix.cs.PelbeVanInvoiceHelper.IsAutoOpenCustomerAddEnabled(inv))
                 inv.SearchItemFocus();
         }
 
@@ -447,14 +447,14 @@ public partial class MW_Trading : System.Windows.Controls.Page
     private async Task TryAutoOpenCustomerAddAsync()
     {
         var inv = DataContext as InvoiceMainDatas;
-        if (inv == null || !PelbeVanInvoiceHelper.IsAutoOpenCustomerAddEnabled(inv))
+        if (inv == null || !ZendeRix.cs.PelbeVanInvoiceHelper.IsAutoOpenCustomerAddEnabled(inv))
             return;
 
         // Yields once more at Loaded priority so the page's controls are laid out before the
         // dialog opens.
         await Dispatcher.InvokeAsync(() => { }, System.Windows.Threading.DispatcherPriority.Loaded);
         var search = inv.CustomerSearch?.Trim() ?? "";
-        await PelbeVanInvoiceHelper.TryAutoOpenCustomerAddDialogAsync(inv, search);
+        await ZendeRix.cs.PelbeVanInvoiceHelper.TryAutoOpenCustomerAddDialogAsync(inv, search);
     }
 
     private void FocusCustomerSearch()
@@ -477,7 +477,7 @@ public partial class MW_Trading : System.Windows.Controls.Page
         if (_managerPasswordChecked)
             return;
         if (DataContext is InvoiceMainDatas invCheck && invCheck._windowType is
-                SalesWindowType.SalesReturn or SalesWindowType.PurchaseReturn)
+                SalesWindowType.SalesReturn or SalesWindowType.SalesReturnNoRef)
         {
             // The flag is set before prompting, so reloading the page does not ask again. A wrong
             // or cancelled password sends the user to the Dashboard.
@@ -898,7 +898,7 @@ public partial class MW_Trading : System.Windows.Controls.Page
 
     private void OnTradeUiPropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
     {
-        if (e.PropertyName != nameof(InvoiceMainDatasUIControls.ShowTradePaymentGrid))
+        if (e.PropertyName != nameof(SalesUiModel.ShowTradePaymentGrid))
             return;
         if (DataContext is not InvoiceMainDatas { UI.ShowTradePaymentGrid: true } inv)
             return;
@@ -1227,6 +1227,6 @@ public partial class MW_Trading : System.Windows.Controls.Page
 
     private void NextTab(object sender, KeyEventArgs e)
     {
-        sender.NextTab(e);
+        PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
     }
 }

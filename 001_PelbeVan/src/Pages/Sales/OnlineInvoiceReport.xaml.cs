@@ -130,11 +130,11 @@ namespace PelbeVan.Pages.Sales
                 else if (store == "Valtero") { store = " and COALESCE(m.`moredetails`->>'$.Orderx.Via','') = 'Valtero' "; }
                 else if (store == "Woo") { store = " and COALESCE(m.`moredetails`->>'$.Orderx.Via','') = 'Woo' "; }
 
-                string wherex = PelbeVanInvoiceHelper.serchbydaSqlWhereBuild(dateto, datefrom, cats, supp, table, cussearch, invoiceno, taxx, ccc, bbs,
+                string wherex = ZendeRix.cs.PelbeVanInvoiceHelper.serchbydaSqlWhereBuild(dateto, datefrom, cats, supp, table, cussearch, invoiceno, taxx, ccc, bbs,
                 invoiceType, salesreturn, counterClose, GroupByDate, false, time_in, time_out, FloorName, isDietisianOnline, tokenOnline, store);
 
                 bool isDelivery = false;
-                string qury = PelbeVanInvoiceHelper.serchbydaSqlSelectBuild(table, wherex, isDelivery, counterClose, GroupByDate, "", false, isDietisianOnline, false, "");
+                string qury = ZendeRix.cs.PelbeVanInvoiceHelper.serchbydaSqlSelectBuild(table, wherex, isDelivery, counterClose, GroupByDate, "", false, isDietisianOnline, false, "");
                 DataTable dts = await PelbeVanDb.MySQLSelectAda(qury, true);
 
                 listReport.ItemsSource = dts.AsDataView();
@@ -325,7 +325,7 @@ namespace PelbeVan.Pages.Sales
                 {
                     var refff = (invoicereport.SelectedItem as DataRowView).Row["InvoiceNo"];
                     var type = (invoicereport.SelectedItem as DataRowView).Row["Mode"];
-                    PelbeVanHelper2.GetService().OpenInvPreview(refff.ToString(), type.ToString());
+                    PelbeVanHelper2.GetService().OpenInvPreview(refff.ToString(), type.ToString(), salestable == "" ? "sales_items" : salestable);
                 }
             }
             catch (Exception) { }

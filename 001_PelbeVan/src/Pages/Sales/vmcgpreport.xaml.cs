@@ -30,7 +30,7 @@ namespace PelbeVan.Pages.Sales
             {
                 _exportControl = new UC_ReportExport
                 {
-                    ReportType = PelbeVanReports.CGPProfited,
+                    ReportType = PelbeVanReports.CustomerGroupPriceReport,
                     DataContext = vm,
                     Data = vm
                 };

@@ -31,7 +31,7 @@ namespace PelbeVan.Pages.Sales
             {
                 _exportControl = new UC_ReportExport
                 {
-                    ReportType = PelbeVanReports.SalesDiscount,
+                    ReportType = PelbeVanReports.SalesDiscountReport,
                     DataContext = vm,
                     Data = vm
                 };

@@ -20,7 +20,7 @@ namespace PelbeVan.Pages.Sales
         /// </summary>
         private void listReport_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            var vm = DataContext as ZatcaStatusVM;
+            var vm = DataContext as ZendeRix.VM.ZatcaStatusVM;
 
             if (vm == null)
                 return;

@@ -33,7 +33,7 @@ namespace PelbeVan.Pages.Services
             // that moment.
             _exportControl = new UC_ReportExport
             {
-                ReportType = ZendeRix.Constants.PelbeVanReports.JobCardReport,
+                ReportType = ZendeRix.Constants.PelbeVanReports.JobcardReport,
                 DataContext = DataContext
             };
             // Path "." binds the whole object. The Source is fixed to the DataContext present at

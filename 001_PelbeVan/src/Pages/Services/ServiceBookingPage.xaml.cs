@@ -1,5 +1,6 @@
 using PelbeVan.Dialogs.Services;
 using ZendeRix.Models;
+using static ZendeRix.Models.ItemsModel;
 using ZendeRix.VM.Services;
 using System.Windows;
 using System.Windows.Controls;

@@ -40,7 +40,7 @@ namespace PelbeVan.Pages.Services
         {
             _exportControl = new UC_ReportExport
             {
-                ReportType = PelbeVanReports.TechnisionReport,
+                ReportType = PelbeVanReports.TechnicianReport,
                 DataContext = DataContext,
                 ExtraMenuHeader = "Columns"
             };

@@ -227,18 +227,18 @@ namespace PelbeVan.Pages.Settings
 				// The instruction only appears when the last check is Broken. Otherwise the
 				// summary is left empty.
 				Say(tbFsTroubleSummary,
-					rep.Checks.Count > 0 && rep.Checks[rep.Checks.Count - 1].State == ZendeRix.cs.LanFileServerDoctor.State.Broken
+					rep.Checks.Count > 0 && rep.Checks[rep.Checks.Count - 1].State == ZendeRix.cs.LanFileServerDoctor.State.Fail
 						? "Fix the ✖ above, then click 'Check again'."
 						: "", false);
 			}
 
 			var fixes = rep.Fixes;
-			pnlFsSignIn.Visibility = fixes.HasFlag(ZendeRix.cs.LanFileServerDoctor.Fix.Credentials) ? Visibility.Visible : Visibility.Collapsed;
-			pnlFsUseIp.Visibility = fixes.HasFlag(ZendeRix.cs.LanFileServerDoctor.Fix.UseTheIp) ? Visibility.Visible : Visibility.Collapsed;
+			pnlFsSignIn.Visibility = fixes.HasFlag(ZendeRix.cs.LanFileServerDoctor.Fix.SignIn) ? Visibility.Visible : Visibility.Collapsed;
+			pnlFsUseIp.Visibility = fixes.HasFlag(ZendeRix.cs.LanFileServerDoctor.Fix.UseIp) ? Visibility.Visible : Visibility.Collapsed;
 			// This fix acts on the local machine, so it is offered only when the share is hosted
 			// on this PC.
-			btnFsFixHere.Visibility = fixes.HasFlag(ZendeRix.cs.LanFileServerDoctor.Fix.FixHere) && rep.IsThisPc ? Visibility.Visible : Visibility.Collapsed;
-			btnFsExplorer.Visibility = fixes.HasFlag(ZendeRix.cs.LanFileServerDoctor.Fix.OpenExplorer) ? Visibility.Visible : Visibility.Collapsed;
+			btnFsFixHere.Visibility = fixes.HasFlag(ZendeRix.cs.LanFileServerDoctor.Fix.FixServerPc) && rep.IsThisPc ? Visibility.Visible : Visibility.Collapsed;
+			btnFsExplorer.Visibility = fixes.HasFlag(ZendeRix.cs.LanFileServerDoctor.Fix.OpenInExplorer) ? Visibility.Visible : Visibility.Collapsed;
 
 			if (pnlFsSignIn.Visibility == Visibility.Visible)
 			{
@@ -250,8 +250,8 @@ namespace PelbeVan.Pages.Settings
 		{
 			var (mark, brush) = c.State switch
 			{
-				ZendeRix.cs.LanFileServerDoctor.State.Good => ("✔", Good),
-				ZendeRix.cs.LanFileServerDoctor.State.Skipped => ("⚠", Frozen(0xff, 0xb7, 0x4d)),
+				ZendeRix.cs.LanFileServerDoctor.State.Ok => ("✔", Good),
+				ZendeRix.cs.LanFileServerDoctor.State.Warn => ("⚠", Frozen(0xff, 0xb7, 0x4d)),
 				_ => ("✖", Bad),
 			};
 
@@ -270,7 +270,7 @@ namespace PelbeVan.Pages.Settings
 			};
 			// A resource reference, so the caption size follows the current theme.
 			detail.SetResourceReference(TextBlock.FontSizeProperty, "FontSizeCaption");
-			if (c.State == ZendeRix.cs.LanFileServerDoctor.State.Good)
+			if (c.State == ZendeRix.cs.LanFileServerDoctor.State.Ok)
 			{
 				detail.Opacity = 0.7;
 			}

@@ -10,7 +10,7 @@ namespace PelbeVan.Pages.Stock {
         // ✨ Enter 키로 검색 실행
         private void SearchTextBox_KeyDown(object sender, KeyEventArgs e) {
             if (e.Key == Key.Enter) {
-                if (DataContext is ZendeRix.VM.Stock.DamageReportVM vm) {
+                if (DataContext is ZendeRix.VM.DamageVM.DamageReportVM vm) {
                     vm.SearchBtn.Execute(null);
                 }
                 // Enter is marked handled even without a VM, so other KeyDown handlers skip it.

@@ -44,7 +44,7 @@ namespace PelbeVan.Pages.Stock {
         // (페이지 Loaded에서 필요 시 호출)
         private void SetBreadcrumbExport() {
             _exportControl = new UC_ReportExport {
-                ReportType = PelbeVanReports.RP_DeadStock,  // 동일 리포트명으로 처리
+                ReportType = PelbeVanReports.DeadStockReport,  // 동일 리포트명으로 처리
                 DataContext = this.DataContext
             };
             // Path "." with Source = DataContext binds Data to the VM object itself.

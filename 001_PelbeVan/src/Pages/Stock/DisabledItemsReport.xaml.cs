@@ -39,7 +39,7 @@ namespace PelbeVan.Pages.Stock
             // model.
             _exportControl = new UC_ReportExport
             {
-                ReportType = PelbeVanReports.DisabledItems,
+                ReportType = PelbeVanReports.DisabledItemsReport,
                 DataContext = this.DataContext // ← link to current VM
             };
             // Source is captured now, so Data keeps pointing at this DataContext object even if

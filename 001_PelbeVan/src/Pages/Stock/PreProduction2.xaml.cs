@@ -66,7 +66,7 @@ namespace PelbeVan.Pages.Stock
                 }
                 else
                 {
-                    lists = await PelbeVanItemHelper.SearchItemsMain(item, ItemsType.Trads, false, false, true, true, false, false, true, true);
+                    lists = await PelbeVanItemHelper.SearchItemsMain(item, ItemsType.goods, false, false, true, true, false, false, true, true);
                 }
 
                 // The popup opens only when there is at least one result, so a null or empty
@@ -100,7 +100,7 @@ namespace PelbeVan.Pages.Stock
                 }
                 else
                 {
-                    lists = await PelbeVanItemHelper.SearchItemsMain(item, ItemsType.Trads, false, false, true, true, false, false, true, true);
+                    lists = await PelbeVanItemHelper.SearchItemsMain(item, ItemsType.goods, false, false, true, true, false, false, true, true);
                 }
 
                 listBox.ItemsSource = lists;

@@ -48,7 +48,7 @@ namespace PelbeVan.Pages.Stock
         {
             _exportControl = new UC_ReportExport
             {
-                ReportType = PelbeVanReports.StockReorder,
+                ReportType = PelbeVanReports.ReorderReport,
                 DataContext = this.DataContext
             };
             // Both this binding and the DataContext above take the page's DataContext as it is

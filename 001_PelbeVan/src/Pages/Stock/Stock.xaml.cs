@@ -135,7 +135,7 @@ namespace PelbeVan.Pages.Stock
         {
             _exportControl = new UC_ReportExport
             {
-                ReportType = PelbeVanReports.Stock,
+                ReportType = PelbeVanReports.StockReport,
                 DataContext = this.DataContext
             };
             _exportControl.SetBinding(UC_ReportExport.DataProperty, new System.Windows.Data.Binding(".")

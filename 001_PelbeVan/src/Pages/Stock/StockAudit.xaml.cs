@@ -99,7 +99,7 @@ public partial class StockAuditReport : Page {
 
     private void SetBreadcrumbExport() {
         _exportControl = new UI.reports.UC_ReportExport {
-            ReportType = ZendeRix.Constants.PelbeVanReports.StockAudit,
+            ReportType = ZendeRix.Constants.PelbeVanReports.StockAuditReport,
             DataContext = DataContext,
         };
         // The Source is the DataContext as it was at load, so a later DataContext change is not

@@ -174,7 +174,7 @@ public partial class SurviceCatogery : Page
 
     private async void Button_Click_22(object sender, RoutedEventArgs e)
     {
-        var result = await MessageBox1.ShowMD("Are you sure you want to delete this item?", "Delete", ZendeRix.Constants.MessageBoxButton.OKCANCEL);
+        var result = await MessageBox1.ShowMD("Are you sure you want to delete this item?", "Delete", ZendeRix.Constants.MessageBoxButton.OKCancel);
         if (result == ZendeRix.Constants.MessageBoxResult.OK)
         {
             // With OK but no selected row, nothing is removed and no message is shown.

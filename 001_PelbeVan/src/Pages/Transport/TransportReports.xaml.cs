@@ -65,7 +65,7 @@ public partial class TransportReports : Page
         // control this page installed.
         _exportControl = new UC_ReportExport
         {
-            ReportType = PelbeVanReports.Transport_Dashboard,
+            ReportType = PelbeVanReports.TransportReport,
             DataContext = DataContext
         };
         _exportControl.SetBinding(UC_ReportExport.DataProperty,  // the export reads the page's data

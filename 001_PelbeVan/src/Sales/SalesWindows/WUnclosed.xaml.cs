@@ -12,6 +12,7 @@ using ZendeRix;
 using ZendeRix.cs;
 using ZendeRix.Models.SalesModel;
 using ZendeRix.VM;
+using Constants = ZendeRix.Constants;
 
 namespace PelbeVan.Sales.SalesWindows
 {
@@ -48,7 +49,7 @@ namespace PelbeVan.Sales.SalesWindows
             // The flag is raised before the unpaid bills load, so it is already set while the list
             // is filled.
             InvoiceStatic.Unclosed.PayLaterBill.UnclosedWindowOpen = true;
-            PelbeVanInvoiceHelper.LoadUnpaidBills(InvoiceStatic.Unclosed.UnclosedSearchKey);
+            ZendeRix.cs.PelbeVanInvoiceHelper.LoadUnpaidBills(InvoiceStatic.Unclosed.UnclosedSearchKey);
             Cashierpower();
             // The New Invoice button is shown only to users whose access limits allow invoices.
             if(ZendeRix.Models.Sealed.PelbevanPref._accessLimit.dash.btnInvoice)
@@ -207,17 +208,17 @@ namespace PelbeVan.Sales.SalesWindows
         {
             ZendeRix.cs.PelbeVanInvoiceHelper.newinvoice(InvoiceStatic.Unclosed.PayLaterBill);
             if (ZendeRix.Models.SettingsModel._PelbevanSet.PosM){
-                PelbeVanInvoiceHelper2.GetService().ShowSalesWindow(Constants.SalesWindowType.POS);
+                PelbeVanInvoiceHelper2.GetService().ShowSalesWindow(Constants.SalesWindowType.RestaurantPOS);
             }
             else {
-                PelbeVanInvoiceHelper2.GetService().ShowSalesWindow(Constants.SalesWindowType.Pro);
+                PelbeVanInvoiceHelper2.GetService().ShowSalesWindow(Constants.SalesWindowType.Trading);
             }
                 
         }
 
         private void Button_Click_98(object sender, RoutedEventArgs e)
         {
-            PelbeVanInvoiceHelper.LoadUnpaidBills(InvoiceStatic.Unclosed.UnclosedSearchKey);
+            ZendeRix.cs.PelbeVanInvoiceHelper.LoadUnpaidBills(InvoiceStatic.Unclosed.UnclosedSearchKey);
         }
 
         /// <summary>
@@ -238,7 +239,7 @@ namespace PelbeVan.Sales.SalesWindows
             // reloads every unpaid bill without any filter.
             InvoiceStatic.Unclosed.PayLaterBill.Dispose();
             InvoiceStatic.Unclosed.UnclosedSearchKey = "";
-            PelbeVanInvoiceHelper.LoadUnpaidBills(InvoiceStatic.Unclosed.UnclosedSearchKey);
+            ZendeRix.cs.PelbeVanInvoiceHelper.LoadUnpaidBills(InvoiceStatic.Unclosed.UnclosedSearchKey);
         }
 
         private async void btnUnpaidSavePrint_Click(object sender, RoutedEventArgs e)
@@ -253,7 +254,7 @@ namespace PelbeVan.Sales.SalesWindows
             await ZendeRix.cs.PelbeVanInvoiceHelper.PaySaveInvoice(InvoiceStatic.Unclosed.PayLaterBill, true, preOrderMode);
             InvoiceStatic.Unclosed.PayLaterBill.Dispose();
             InvoiceStatic.Unclosed.UnclosedSearchKey = "";
-            PelbeVanInvoiceHelper.LoadUnpaidBills("");
+            ZendeRix.cs.PelbeVanInvoiceHelper.LoadUnpaidBills("");
         }
 
         /// <summary>
@@ -293,7 +294,7 @@ namespace PelbeVan.Sales.SalesWindows
         private void btnUnclosedReload_Click(object sender, RoutedEventArgs e)
         {
             InvoiceStatic.Unclosed.UnclosedSearchKey = "";
-            PelbeVanInvoiceHelper.LoadUnpaidBills(InvoiceStatic.Unclosed.UnclosedSearchKey);
+            ZendeRix.cs.PelbeVanInvoiceHelper.LoadUnpaidBills(InvoiceStatic.Unclosed.UnclosedSearchKey);
         }
     }
 }

@@ -202,7 +202,7 @@ namespace PelbeVan.UI.Booking
 
             // Also refreshes the open ManageSlots window, if there is one, so it shows the new
             // slot.
-            Sales.Booking.ManageSlots _me = System.Windows.Application.Current.Windows.OfType<Sales.Booking.ManageSlots>().FirstOrDefault();
+            PelbeVan.Sales.Booking.ManageSlots _me = System.Windows.Application.Current.Windows.OfType<PelbeVan.Sales.Booking.ManageSlots>().FirstOrDefault();
             if (_me != null)
             {
                 _me.listSlots.Items.Refresh();

@@ -36,7 +36,7 @@ namespace PelbeVan.UI.Booking
             // anything else shows an error.
             if (_rfid != null && _rfid.id == idd.Text)
             {
-                PelbeVan.Sales.Booking.ReqStatusChange reqStatus = new Sales.Booking.ReqStatusChange(idd.Text, _rfid);
+                PelbeVan.Sales.Booking.ReqStatusChange reqStatus = new PelbeVan.Sales.Booking.ReqStatusChange(idd.Text, _rfid);
                 await MessageBox2.GetService().CustomDialog(reqStatus);
                 rfidReq = Application.Current.Windows.OfType<PelbeVan.Sales.Booking.rfidReq>().FirstOrDefault();
                 // The list is updated only if an rfidReq window is open and Tag held a list.
@@ -53,7 +53,7 @@ namespace PelbeVan.UI.Booking
                 }
             }
             else
-                _ = PelbeVan.cs.MessageBox1.ShowE("Data was null");
+                PelbeVan.cs.MessageBox1.ShowE("Data was null");
 
         }
     }

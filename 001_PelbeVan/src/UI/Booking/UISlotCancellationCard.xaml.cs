@@ -7,6 +7,8 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Controls;
 
+using Constants = ZendeRix.Constants;
+
 namespace PelbeVan.UI.Booking
 {
     /// <summary>
@@ -162,7 +164,7 @@ namespace PelbeVan.UI.Booking
                 }
             }
             // Saved after all prompts so a date change is included.
-            await ZendeRix.cs.PelbeVanInvoiceHelper.SaveInvoice(invoiceMain, preView: false);
+            await ZendeRix.cs.PelbeVanInvoiceHelper.SaveInvoice(invoiceMain, print: false);
             
             // Signalled only after the save finishes; if the save throws, the caller is not
             // signalled.

@@ -32,7 +32,7 @@ namespace PelbeVan.UI.Booking
         {
             // The RFID backup is loaded only for bookings that show the Finished button.
             if ((this.DataContext as BookOrders).ShowFinishedButton == true)
-                ZendeRix.cs.PelbeVanInvoiceHelper.LoadBackupRfid(HttpbackUp: _InvoiceDtx1);
+                ZendeRix.cs.PelbeVanInvoiceHelper.LoadBackupRfid(_InvoiceDtx1);
         }
 
         private void Card_MouseDoubleClick(object sender, MouseButtonEventArgs e)

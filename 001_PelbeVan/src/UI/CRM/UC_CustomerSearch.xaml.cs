@@ -257,7 +257,7 @@ namespace PelbeVan.UI.CRM
         {
             if (selected != null && selected.IsDisable)
             {
-                MessageBox1.Alert("Customer is disabled", "Customer", ZendeRix.Constants.MessageType.stop);
+                MessageBox1.Alert("Customer is disabled", "Customer", ZendeRix.Constants.MessageType.Error);
                 return;
             }
 

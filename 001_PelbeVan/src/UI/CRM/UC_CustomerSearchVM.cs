@@ -70,6 +70,16 @@ namespace PelbeVan.UI.CRM
             }
         }
 
+        /// <summary>
+        /// The search runs at once when Name or the key changes, so nothing is left running; what
+        /// is cancelled is its result list, which closes (a customer was picked or the text
+        /// already names the selected one).
+        /// </summary>
+        public void CancelPendingSearch()
+        {
+            CustomerSearchShow = false;
+        }
+
         public void JobCustomerLoad(string Customer)
         {
             if (DoNotSearch)

@@ -3,6 +3,9 @@ using ZendeRix.Constants;
 using ZendeRix.VM;
 using System.Windows.Controls;
 using System.Windows.Media;
+using MessageBoxButton = ZendeRix.Constants.MessageBoxButton;
+using MessageBoxImage = ZendeRix.Constants.MessageBoxImage;
+using MessageBoxResult = ZendeRix.Constants.MessageBoxResult;
 
 namespace PelbeVan.UI.Dashbord
 {

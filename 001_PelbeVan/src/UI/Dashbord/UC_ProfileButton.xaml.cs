@@ -27,7 +27,7 @@ namespace PelbeVan.UI.Dashbord
             // Hides the profile menu first. A failure there is ignored so the lock screen still
             // shows.
             try { PelbevanPref._runtime.ProfileVisible = false; } catch { }
-            Utilities.LockScreen.ShowLock();
+            PelbeVan.Utilities.LockScreen.ShowLock();
         }
 
         private async void BtnLogout_Click(object sender, RoutedEventArgs e)

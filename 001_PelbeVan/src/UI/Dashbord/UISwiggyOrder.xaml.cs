@@ -92,7 +92,7 @@ namespace PelbeVan.UI.Dashbord
                 MessageBox1.ShowN("Not available", "");
                 return;
             }
-            await NewinvoiceM(BillMode.Swiggy);
+            await NewinvoiceM(BillMode.Online);
         }
         public async Task NewinvoiceM(BillMode billlmode)
         {
@@ -219,8 +219,8 @@ namespace PelbeVan.UI.Dashbord
             _InvoiceDtx.Orderx.Via = "Swiggy";
             // The moredetails lookup matches on $.Orderx.ViaRef.
             _InvoiceDtx.Orderx.ViaRef = _swg.order_id;
-            _InvoiceDtx._windowType = SalesWindowType.Sales;
-            PelbeVanInvoiceHelper.ShowSalesWindow(_InvoiceDtx);
+            _InvoiceDtx._windowType = SalesWindowType.Trading;
+            ZendeRix.cs.PelbeVanInvoiceHelper.ShowSalesWindow(_InvoiceDtx);
 
 
         }
@@ -239,13 +239,13 @@ namespace PelbeVan.UI.Dashbord
             BillMode billmode;
             Enum.TryParse(method, out billmode);
             var _InvoiceDtx = new InvoiceMainDatas();
-            _InvoiceDtx.BillMode = BillMode.Swiggy;
+            _InvoiceDtx.BillMode = BillMode.Online;
             _InvoiceDtx.InvoiceNo = refNo;
             _InvoiceDtx.Table = "orders";
             _InvoiceDtx.BillMode = billmode;
-            _InvoiceDtx._windowType = SalesWindowType.Sales;
+            _InvoiceDtx._windowType = SalesWindowType.Trading;
             await _InvoiceDtx.LoadInvoice();
-            PelbeVanInvoiceHelper.ShowSalesWindow(_InvoiceDtx);
+            ZendeRix.cs.PelbeVanInvoiceHelper.ShowSalesWindow(_InvoiceDtx);
         }
         private async Task SetAddToPelbeVanButton()
         {

@@ -5,6 +5,7 @@ using ZendeRix;
 using ZendeRix.cs;
 using ZendeRix.Models;
 using ZendeRix.VM.Sales;
+using static ZendeRix.cs.PelbeVanCounterCloseHelper;
 using System;
 using System.Collections.Generic;
 using System.Data;
@@ -15,6 +16,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media.Animation;
 using Wpf.Ui.Controls;
+
+using Constants = ZendeRix.Constants;
 
 namespace PelbeVan.UI.Dashbord;
 
@@ -137,7 +140,7 @@ public partial class WidgetCounterStatus : UserControl
                                 if (await PelbeVan.cs.MessageBox1.ShowMD("You have outstanding agent commission of " + agentComm.ToString() + " in your account.\nDo you want to settle this expense?",
                                                                     "Agent Commission",
                                                                     Constants.MessageBoxButton.YesNo,
-                                                                    Constants.MessageBoxImage.Information, false, "", "", "") == Constants.MessageBoxResult.Yes)
+                                                                    Constants.MessageBoxImage.Information, false) == Constants.MessageBoxResult.Yes)
                                 {
                                     // Next expense RefNo is max plus one; an empty table gives 1.
                                     rec = await PelbeVanDb.MySQLStringAsync("SELECT COALESCE(MAX(`RefNo`),0)+1 FROM `expence`");
@@ -345,7 +348,7 @@ INSERT INTO `expence` (`id`, `Date`, `RefNo`,`Payee`, `PayeeName`, `Amount`, `Pa
                             // order number resets only when the branch has no orders rows at all.
                             if (await PelbeVanDb.MySQLStringAsync("SELECT COUNT(`ItemID`) FROM `orders` WHERE " + PelbeVanBranchScope.Cond("`outlet_id`") + ";") == "0")
                             {
-                                await ZendeRixHelper.ResetInvoiceNo(Constants.VoucherRefMode.Order);
+                                await ZendeRixHelper.ResetInvoiceNo(Constants.VoucherRefMode.invoicenoOrder);
                             }
                             // Runs last, after every record has been stamped.
                             await PelbeVanHelper2.GetService().CheckEODOpened(false);

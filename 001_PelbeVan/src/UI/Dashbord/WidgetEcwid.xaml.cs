@@ -31,7 +31,7 @@ namespace PelbeVan.UI.Dashbord
         private void moveorderpage(object sender, RoutedEventArgs e)
         {
             PelbeVanMainHelper.OpenWooOrdersTab();
-            WooOrdersVM wooOrdersVM = new WooOrdersVM();
+            PelbeVan.ViewModel.ECOMMERS.WooOrdersVM wooOrdersVM = new PelbeVan.ViewModel.ECOMMERS.WooOrdersVM("");
             wooOrdersVM.LoadStatus();
             // Clearing the Valtero store marker and setting the Ecwid one selects Ecwid as the store
             // shown.
@@ -82,7 +82,7 @@ namespace PelbeVan.UI.Dashbord
                         SettingsModel._PelbevanSet.ecom.ecwid.Counts = awaitingpaycount;
                         if (awaitingpaycount > 0)
                         {
-                            PelbeVan.cs.MessageBox1.Alert("New Order Arrived From Ecwid Online Store", "", MessageType.success);
+                            PelbeVan.cs.MessageBox1.Alert("New Order Arrived From Ecwid Online Store", "", MessageType.Success);
                         }
                     }
                 }

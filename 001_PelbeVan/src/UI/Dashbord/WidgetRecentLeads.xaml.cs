@@ -58,7 +58,7 @@ namespace PelbeVan.UI.Dashbord
                     "SELECT moredetails FROM leads WHERE id = " + PelbeVanDb.MEs(id) + " LIMIT 1", "", false);
                 if (string.IsNullOrEmpty(raw))
                 {
-                    MessageBox1.ShowE("Lead not found. It may have been deleted.", "Recent Leads", MessageType.danger);
+                    MessageBox1.ShowE("Lead not found. It may have been deleted.", "Recent Leads");
                     return;
                 }
                 // JSON that parses to null becomes a blank model, so the window still opens.
@@ -74,7 +74,7 @@ namespace PelbeVan.UI.Dashbord
             }
             catch (Exception ex)
             {
-                MessageBox1.ShowE("Could not open lead: " + ex.Message, "Recent Leads", MessageType.danger);
+                MessageBox1.ShowE("Could not open lead: " + ex.Message, "Recent Leads");
             }
         }
 

@@ -19,7 +19,7 @@ public partial class WidgetWoo : UserControl
     {
         // The orders tab opens first, then a new view model loads the statuses.
         PelbeVanMainHelper.OpenWooOrdersTab(null);
-        new WooOrdersVM().LoadStatus();
+        new PelbeVan.ViewModel.ECOMMERS.WooOrdersVM("").LoadStatus();
     }
 
     public static async void wooCheckOrders()

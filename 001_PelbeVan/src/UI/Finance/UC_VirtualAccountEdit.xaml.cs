@@ -9,12 +9,12 @@ namespace PelbeVan.UI.Finance
     /// </summary>
     public partial class UC_VirtualAccountEdit : UserControl
     {
-        ChartOfAccVM chartOfAccVM;
+        ZendeRix.VM.Finance.ChartOfAccVM chartOfAccVM;
         /// <summary>
         /// DataContext is set before InitializeComponent, so bindings resolve against the view
         /// model as the XAML loads.
         /// </summary>
-        public UC_VirtualAccountEdit(ChartOfAccVM _chartOfAccVM)
+        public UC_VirtualAccountEdit(ZendeRix.VM.Finance.ChartOfAccVM _chartOfAccVM)
         {
             chartOfAccVM = _chartOfAccVM;
             DataContext = chartOfAccVM;

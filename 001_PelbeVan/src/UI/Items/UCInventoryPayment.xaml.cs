@@ -49,7 +49,7 @@ namespace PelbeVan.UI.Items
                     !VM.invMore.PayX.XBank && !VM.invMore.PayX.XCard &&
                     !VM.invMore.PayX.XWallet && !VM.invMore.PayX.XPart)
                 {
-                    VM.invMore.PayX.IsInventoryContext = true; // Set BEFORE LoadAdditionalPaymentsAsync
+                    VM.invMore.PayX.IsPurchase = true; // Set BEFORE LoadAdditionalPaymentsAsync
                     
                     var defPay = PelbevanPref._orgRules?.InvPay;
                     string defaultMethod = defPay?.PayDefault;
@@ -94,7 +94,7 @@ namespace PelbeVan.UI.Items
                 else
                 {
                     // Existing draft/order - still need to set context flag before loading
-                    VM.invMore.PayX.IsInventoryContext = true;
+                    VM.invMore.PayX.IsPurchase = true;
                 }
                 VM.EnsureLoadedWalletCapturedForEdit();
             }

@@ -1,5 +1,6 @@
 using PelbeVan.Utilities;
 using ZendeRix.Models;
+using static ZendeRix.Models.ItemsModel;
 using System.Windows;
 using System.Windows.Controls;
 

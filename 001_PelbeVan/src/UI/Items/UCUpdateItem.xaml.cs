@@ -1,5 +1,6 @@
 using ZendeRix.cs;
 using ZendeRix.Models;
+using ZendeRix.VM.Purchase;
 using static ZendeRix.Models.InvetoryModel;
 using System.Windows;
 using System.Windows.Controls;

@@ -213,7 +213,7 @@ namespace PelbeVan.UI.Items
         // Define the DependencyProperty to bind the selected item type
         public static readonly DependencyProperty SelectedItemTypeProperty =
             DependencyProperty.Register(nameof(SelectedItemType), typeof(ItemsType), typeof(UC_ItemSearch),
-                new PropertyMetadata(ItemsType.AllItems, new PropertyChangedCallback(OnSelectedItemTypeChanged)));
+                new PropertyMetadata(ItemsType.Unknown, new PropertyChangedCallback(OnSelectedItemTypeChanged)));
 
         public ItemsType SelectedItemType
         {
@@ -293,7 +293,7 @@ namespace PelbeVan.UI.Items
                 var formattedVariant = string.IsNullOrWhiteSpace(variant.VCode) || string.IsNullOrWhiteSpace(variant.VName)
                     ? variant.VName
                     : $"{variant.VName} : {variant.VCode}";
-                return PreProductionModel.FormatIngredientName(item.Name, formattedVariant);
+                return PProduction.PreProductionModel.FormatIngredientName(item.Name, formattedVariant);
             }
 
             return item.Name ?? string.Empty;

@@ -237,7 +237,7 @@ public partial class UC_ItemsMaster : UserControl, IComponentConnector
         // The steps run in this order: rebuild the sub-category lists, then re-run the department
         // change, then restore the user's selections onto the rebuilt lists.
         VM.TempCategories.isListLoading = false;
-        await VM.TempCategories.LoadSubSubCategories();
+        await VM.TempCategories.LoadSubCategories();
     
         VM.TempCategories.OnSelectedDeptChanged();
         VM.RestoreCategorySelections(); // Restore where the user was after external add
@@ -300,7 +300,7 @@ public partial class UC_ItemsMaster : UserControl, IComponentConnector
 
                 // The barcode item is added before the template JSON is loaded. The print button
                 // is hidden only after both succeed. Any failure is shown as a message.
-                await PelbeVanItemHelper.AddBarcodeItem(VM.ItemTemp, VM.ItemTemp.uidx);
+                await PelbeVanItemHelper.AddBarcodeItem(VM.ItemTemp, VM.ItemTemp.uidx, ZendeRixHelper.ConvertToInt(VM.BarcodeQty), "");
                 await VM.LoadJson(RawjsonTxt1.Text);
                 printbar.Visibility = Visibility.Collapsed;
             }

@@ -1,4 +1,5 @@
 using ZendeRix.Models;
+using static ZendeRix.Models.ItemsModel;
 using static ZendeRix.Models.InvetoryModel;
 using System;
 using System.Data;

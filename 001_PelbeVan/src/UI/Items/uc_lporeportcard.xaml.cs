@@ -2,6 +2,7 @@ using PelbeVan.cs;
 using PelbeVan.Inventoryx;
 using ZendeRix.cs;
 using ZendeRix.Models;
+using ZendeRix.VM.Purchase;
 using static ZendeRix.Models.InvetoryModel;
 using Newtonsoft.Json;
 using System;
@@ -59,7 +60,7 @@ namespace PelbeVan.UI.Items
 
                     });
                     PelbeVanDb.MySQLWork(query, "Disabled", "");
-                    await PelbeVanInventoryHelper.LoadLpoReport(Tag as InventoryListModel);
+                    await ZendeRix.cs.PelbeVanInventoryHelper.LoadLpoReport(Tag as InventoryListModel);
                 }
             }
             catch (Exception ex)
@@ -95,10 +96,10 @@ namespace PelbeVan.UI.Items
         {
             InventoryVM _inv = new InventoryVM();
             ZendeRix.cs.PelbeVanInventoryHelper.PurchaseItemSelect(this.DataContext as InvetoryList, false);
-            await ZendeRix.cs.PelbeVanInventoryHelper.convertToInventory(this.DataContext as InvetoryList, _inv);
+            await ZendeRix.cs.PelbeVanInventoryHelper.convertToInventory(this.DataContext as InvetoryList, _inv, ZendeRix.Constants.PurchasePipelineMode.PurchaseOrder);
             Inventory2 _invd = new Inventory2(_inv);
             _invd.Show();
-            await PelbeVanInventoryHelper.LoadLpoReport(Tag as InventoryListModel);
+            await ZendeRix.cs.PelbeVanInventoryHelper.LoadLpoReport(Tag as InventoryListModel);
         }
     }
 }

@@ -1,5 +1,6 @@
 using PelbeVan.Inventoryx;
 using ZendeRix.Models;
+using ZendeRix.VM.Purchase;
 using System.Linq;
 using System.Windows;
 

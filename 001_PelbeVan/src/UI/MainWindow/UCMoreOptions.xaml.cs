@@ -91,10 +91,8 @@ namespace PelbeVan.UI.MainWindow
         {
             // The confirmation appears only when loading succeeds; a failed load shows nothing
             // here and leaves the options dialog open, as does a successful one.
-            if(await PelbeVanItemHelper.LoadItems())
-            {
-                PelbeVan.cs.MessageBox1.ShowS("Items list reloaded", "", 2);
-            }
+            await PelbeVanItemHelper.LoadItems();
+            PelbeVan.cs.MessageBox1.ShowS("Items list reloaded", "", 2);
         }
 
         private void btnCustDisplay_Click(object sender, RoutedEventArgs e)

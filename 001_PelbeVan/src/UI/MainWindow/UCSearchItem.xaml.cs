@@ -202,7 +202,7 @@ namespace PelbeVan.UI.MainWindow
             // The UID must be set before the helper runs, because the helper reads it from the
             // current invoice. The search dialog closes only after the item has been added.
             InvoiceStatic._CurrentInvoice._InvoiceData.uid = uidx;
-            await ZendeRix.cs.PelbeVanInvoiceHelper.ItemsMainToInvoiceData(InvoiceStatic._CurrentInvoice, false, false);
+            await ZendeRix.cs.PelbeVanInvoiceHelper.ItemsMainToInvoiceData(InvoiceStatic._CurrentInvoice, false, ZendeRix.Models.ItemsModel._itemList.GetItemByUid(uidx));
             InvoiceStatic._CurrentInvoice.UI.ItemSearchShow = false;
             InvoiceStatic._CurrentInvoice.UI.dialogSearchItem = false;
         }

@@ -3,6 +3,7 @@ using PelbeVan.cs;
 using ZendeRix.Models;
 using ZendeRix.Models.SalesModel;
 using ZendeRix.VM;
+using ZendeRix.cs;
 
 using System;
 using System.Linq;

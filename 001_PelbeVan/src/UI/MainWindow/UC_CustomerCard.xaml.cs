@@ -19,6 +19,8 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using ZendeRix.Models.SalesModel;
 
+using Constants = ZendeRix.Constants;
+
 namespace PelbeVan.UI.MainWindow
 {
     public partial class UC_CustomerCard : UserControl
@@ -95,7 +97,7 @@ namespace PelbeVan.UI.MainWindow
         /// </summary>
         private void Button_Click(object sender, RoutedEventArgs e)
         {
-            if (InvoiceStatic._CurrentInvoice.BillMode == Constants.BillMode.STTransfer)
+            if (InvoiceStatic._CurrentInvoice.BillMode == Constants.BillMode.InterBranch)
             {
                 OpenLocationAdd();
             }
@@ -112,7 +114,7 @@ namespace PelbeVan.UI.MainWindow
         /// </summary>
         public async void OpenLocationAdd()
         {
-            new StockTransferLocation(new LocationModel(), Constants.LocationWindowType.LocationCreation).ShowDialog();
+            new StockTransferLocation(new LocationModel(), Constants.LocationWindowType.Location).ShowDialog();
             await ItemsModel._locationList.LocationList();
             InvoiceMainDatas Datas = DataContext as InvoiceMainDatas;
             Datas.ReloadLocationList();
@@ -127,7 +129,7 @@ namespace PelbeVan.UI.MainWindow
         public async void AfterNewCust()
         {
             InvoiceStatic._CurrentInvoice.Customerx.cosid = SettingsModel._PelbevanSet.lastcus == "" ? InvoiceStatic._CurrentInvoice.Customerx.cosid : SettingsModel._PelbevanSet.lastcus;
-            await PelbeVanInvoiceHelper.LoadAllCustomer();
+            await ZendeRix.cs.PelbeVanInvoiceHelper.LoadAllCustomer();
             ZendeRix.cs.PelbeVanInvoiceHelper.SelectCustomer(InvoiceStatic._CurrentInvoice, SettingsModel._PelbevanSet.lastcus);
             InvoiceStatic._CurrentInvoice.UI.CustomerSearchShow = false;
         }
@@ -187,7 +189,7 @@ namespace PelbeVan.UI.MainWindow
             InvoiceStatic._CurrentInvoice.CustomerSelected = coslist.SelectedItem as Customer;
             if (SettingsModel._PelbevanSet.GroupPrice && !String.IsNullOrEmpty(InvoiceStatic._CurrentInvoice.Customerx.group) && InvoiceStatic._CurrentInvoice._InvoiceData.item_More.multiPrice.Count > 0)
             {
-                await PelbeVanInvoiceHelper.priceselectfun(InvoiceStatic._CurrentInvoice);
+                await ZendeRix.cs.PelbeVanInvoiceHelper.priceselectfun(InvoiceStatic._CurrentInvoice);
             }
             LoadRewardData();
             // Focus moves to item search only when this card sits inside an MW_Trading control.

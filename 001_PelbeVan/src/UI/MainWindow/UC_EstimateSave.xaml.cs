@@ -8,6 +8,8 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 
+using Constants = ZendeRix.Constants;
+
 namespace PelbeVan.UI.MainWindow
 {
     public partial class UC_EstimateSave : UserControl

@@ -15,6 +15,8 @@ using System.Runtime.InteropServices.ComTypes;
 using System.Windows.Controls.Primitives;
 using System.Diagnostics.Eventing.Reader;
 
+using Constants = ZendeRix.Constants;
+
 namespace PelbeVan.UI.MainWindow
 {
     /// <summary>

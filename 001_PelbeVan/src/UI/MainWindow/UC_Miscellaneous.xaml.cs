@@ -27,11 +27,11 @@ namespace PelbeVan.UI.MainWindow
             await PelbevanPref._hrmModel.LoadEmployeeList();
             SalesManCombo.ItemsSource = PelbevanPref._hrmModel.staffAgents;
             SalesManCombo.Items.Refresh();
-            if (ZendeRix.VM.InvoiceStatic._CurrentInvoice != null)
+            if (ZendeRix.cs.InvoiceStatic._CurrentInvoice != null)
             {
                 // The current invoice's Agent is selected only when either the booking agent or
                 // the agent is set; otherwise the selection is cleared with an empty string.
-                SalesManCombo.SelectedValue = !string.IsNullOrEmpty(ZendeRix.VM.InvoiceStatic._CurrentInvoice.Orderx.BookingAgent) || !string.IsNullOrEmpty(ZendeRix.VM.InvoiceStatic._CurrentInvoice.Agent) ? ZendeRix.VM.InvoiceStatic._CurrentInvoice.Agent : "";
+                SalesManCombo.SelectedValue = !string.IsNullOrEmpty(ZendeRix.cs.InvoiceStatic._CurrentInvoice.Orderx.BookingAgent) || !string.IsNullOrEmpty(ZendeRix.cs.InvoiceStatic._CurrentInvoice.Agent) ? ZendeRix.cs.InvoiceStatic._CurrentInvoice.Agent : "";
             }
         }
     }

@@ -49,7 +49,7 @@ namespace PelbeVan.UI.MainWindow
             // Unticking clears the WhatsApp flag; ticking leaves it to whatever binding sets it.
             if (Orderwhatsappp.IsChecked == false)
             {
-                ZendeRix.VM.InvoiceStatic._CurrentInvoice.sentWhatsapp = false;
+                ZendeRix.cs.InvoiceStatic._CurrentInvoice.sentWhatsapp = false;
             }
         }
 
@@ -59,26 +59,26 @@ namespace PelbeVan.UI.MainWindow
         }
         public void SalesOrderSave(bool print = false)
         {
-            BillMode mode = BillMode.Invoice;
+            BillMode mode = BillMode.Bill1;
             bool SMS = false;
-            if (ZendeRix.VM.InvoiceStatic._CurrentInvoice.BillMode == BillMode.Booking)
+            if (ZendeRix.cs.InvoiceStatic._CurrentInvoice.BillMode == BillMode.Booking)
             {
                 // The first save of a booking remembers its original invoice number and table;
                 // later saves keep the values already stored.
-                ZendeRix.VM.InvoiceStatic._CurrentInvoice.Orderx.PrevInvno = !string.IsNullOrEmpty(ZendeRix.VM.InvoiceStatic._CurrentInvoice.Orderx.PrevInvno) ? ZendeRix.VM.InvoiceStatic._CurrentInvoice.Orderx.PrevInvno : ZendeRix.VM.InvoiceStatic._CurrentInvoice.InvoiceNo;
-                ZendeRix.VM.InvoiceStatic._CurrentInvoice.Orderx.PrevTable = !string.IsNullOrEmpty(ZendeRix.VM.InvoiceStatic._CurrentInvoice.Orderx.PrevTable) ? ZendeRix.VM.InvoiceStatic._CurrentInvoice.Orderx.PrevTable : ZendeRix.VM.InvoiceStatic._CurrentInvoice.Table;
+                ZendeRix.cs.InvoiceStatic._CurrentInvoice.Orderx.PrevInvno = !string.IsNullOrEmpty(ZendeRix.cs.InvoiceStatic._CurrentInvoice.Orderx.PrevInvno) ? ZendeRix.cs.InvoiceStatic._CurrentInvoice.Orderx.PrevInvno : ZendeRix.cs.InvoiceStatic._CurrentInvoice.InvoiceNo;
+                ZendeRix.cs.InvoiceStatic._CurrentInvoice.Orderx.PrevTable = !string.IsNullOrEmpty(ZendeRix.cs.InvoiceStatic._CurrentInvoice.Orderx.PrevTable) ? ZendeRix.cs.InvoiceStatic._CurrentInvoice.Orderx.PrevTable : ZendeRix.cs.InvoiceStatic._CurrentInvoice.Table;
                 // Booking and OrderV2 both redirect the invoice and its job card to the "orders"
                 // table before saving.
-                mode = BillMode.Booking; ZendeRix.VM.InvoiceStatic._CurrentInvoice._jobCard.table = ZendeRix.VM.InvoiceStatic._CurrentInvoice.Table = "orders";
+                mode = BillMode.Booking; ZendeRix.cs.InvoiceStatic._CurrentInvoice._jobCard.table = ZendeRix.cs.InvoiceStatic._CurrentInvoice.Table = "orders";
             }
-            else if (ZendeRix.VM.InvoiceStatic._CurrentInvoice.BillMode == BillMode.OrderV2)
+            else if (ZendeRix.cs.InvoiceStatic._CurrentInvoice.BillMode == BillMode.SalesOrder)
             {
                 if (!SettingsModel._PelbevanSet.MobileOrder)
                 {
                     // SMS is already false here, so both branches leave it false.
                     SMS = false;
                 }
-                mode = BillMode.OrderV2; ZendeRix.VM.InvoiceStatic._CurrentInvoice._jobCard.table = ZendeRix.VM.InvoiceStatic._CurrentInvoice.Table = "orders";
+                mode = BillMode.SalesOrder; ZendeRix.cs.InvoiceStatic._CurrentInvoice._jobCard.table = ZendeRix.cs.InvoiceStatic._CurrentInvoice.Table = "orders";
             }
 
 
@@ -86,13 +86,13 @@ namespace PelbeVan.UI.MainWindow
             {
                 // Stored as yyyy-MM-dd text; with no date picked, any earlier reminder date is
                 // kept.
-                ZendeRix.VM.InvoiceStatic._CurrentInvoice.Orderx.RemDate = RemDate.SelectedDate.Value.ToString("yyyy-MM-dd");
+                ZendeRix.cs.InvoiceStatic._CurrentInvoice.Orderx.RemDate = RemDate.SelectedDate.Value.ToString("yyyy-MM-dd");
             }
             // An advance needs a customer, because the payment is booked against the customer id;
             // without one nothing is saved.
-            if (ZendeRix.VM.InvoiceStatic._CurrentInvoice.Orderx.AdvanceAmount > 0)
+            if (ZendeRix.cs.InvoiceStatic._CurrentInvoice.Orderx.AdvanceAmount > 0)
             {
-                if (!string.IsNullOrEmpty(ZendeRix.VM.InvoiceStatic._CurrentInvoice.Customerx.cosid))
+                if (!string.IsNullOrEmpty(ZendeRix.cs.InvoiceStatic._CurrentInvoice.Customerx.cosid))
                 {
                     saveandprint(mode, print, SMS);
                 }
@@ -113,24 +113,24 @@ namespace PelbeVan.UI.MainWindow
         public async void saveandprint(BillMode inovicetype, bool print = true, bool SMS = false)
         {
             // Round-off is copied to the shipment before saving so both carry the same value.
-            ZendeRix.VM.InvoiceStatic._CurrentInvoice.Shipmentx.roundoff = ZendeRix.VM.InvoiceStatic._CurrentInvoice.roundoff;
-            if (ZendeRix.VM.InvoiceStatic._CurrentInvoice.Orderx.AdvanceAmount > 0)
+            ZendeRix.cs.InvoiceStatic._CurrentInvoice.Shipmentx.roundoff = ZendeRix.cs.InvoiceStatic._CurrentInvoice.roundoff;
+            if (ZendeRix.cs.InvoiceStatic._CurrentInvoice.Orderx.AdvanceAmount > 0)
             {
                 // The payment record is reset before the advance is added, so repeated saves do
                 // not stack advances.
-                ZendeRix.VM.InvoiceStatic._CurrentInvoice.invPay.Dispose();
+                ZendeRix.cs.InvoiceStatic._CurrentInvoice.invPay.Dispose();
                 // The payment total adds the advance back, e.g. rounded total 900 plus advance 100
                 // gives 1000.
-                ZendeRix.VM.InvoiceStatic._CurrentInvoice.invPay.invTotal = ZendeRix.VM.InvoiceStatic._CurrentInvoice.totalSumRound + ZendeRix.VM.InvoiceStatic._CurrentInvoice.Orderx.AdvanceAmount;
-                ZendeRix.VM.InvoiceStatic._CurrentInvoice.invPay.XPart = true;
-                ZendeRix.VM.InvoiceStatic._CurrentInvoice.invPay.TAdv = ZendeRix.VM.InvoiceStatic._CurrentInvoice.Orderx.AdvanceAmount;
-                ZendeRix.VM.InvoiceStatic._CurrentInvoice.invPay.Payee = ZendeRix.VM.InvoiceStatic._CurrentInvoice.Customerx.cosid;
+                ZendeRix.cs.InvoiceStatic._CurrentInvoice.invPay.invTotal = ZendeRix.cs.InvoiceStatic._CurrentInvoice.totalSumRound + ZendeRix.cs.InvoiceStatic._CurrentInvoice.Orderx.AdvanceAmount;
+                ZendeRix.cs.InvoiceStatic._CurrentInvoice.invPay.XPart = true;
+                ZendeRix.cs.InvoiceStatic._CurrentInvoice.invPay.TAdv = ZendeRix.cs.InvoiceStatic._CurrentInvoice.Orderx.AdvanceAmount;
+                ZendeRix.cs.InvoiceStatic._CurrentInvoice.invPay.Payee = ZendeRix.cs.InvoiceStatic._CurrentInvoice.Customerx.cosid;
                 // The advance is added as an "Other" payment against the chosen advance account.
-                ZendeRix.VM.InvoiceStatic._CurrentInvoice.invPay.AddaddPay(new ZendeRix.Models.SalesModel.AdditionalPayment() { amt = ZendeRix.VM.InvoiceStatic._CurrentInvoice.Orderx.AdvanceAmount, OtherID = ZendeRix.VM.InvoiceStatic._CurrentInvoice.Orderx.AdvAcc, ccc = "Other" });
+                ZendeRix.cs.InvoiceStatic._CurrentInvoice.invPay.AddaddPay(new ZendeRix.Models.SalesModel.AdditionalPayment() { amt = ZendeRix.cs.InvoiceStatic._CurrentInvoice.Orderx.AdvanceAmount, OtherID = ZendeRix.cs.InvoiceStatic._CurrentInvoice.Orderx.AdvAcc, ccc = "Other" });
             }
-            if (ZendeRix.VM.InvoiceStatic._CurrentInvoice.printBarcode)
+            if (ZendeRix.cs.InvoiceStatic._CurrentInvoice.printBarcode)
             {
-                ZendeRix.VM.InvoiceStatic._CurrentInvoice.Data.All(x =>
+                ZendeRix.cs.InvoiceStatic._CurrentInvoice.Data.All(x =>
                 {
                     // With barcode printing on, any line with a sticker count of zero or less is
                     // set to print one sticker.
@@ -141,14 +141,14 @@ namespace PelbeVan.UI.MainWindow
 
             // Bookings routed to "orders" save as a job card and close the order-payment panel;
             // everything else saves as an invoice.
-            if (inovicetype == BillMode.Booking && ZendeRix.VM.InvoiceStatic._CurrentInvoice.Table == "orders")
+            if (inovicetype == BillMode.Booking && ZendeRix.cs.InvoiceStatic._CurrentInvoice.Table == "orders")
             {
-                ZendeRix.cs.PelbeVanInvoiceHelper.saveJobCard(ZendeRix.VM.InvoiceStatic._CurrentInvoice, print);
-                ZendeRix.VM.InvoiceStatic._CurrentInvoice.UI.ShowOrderPayment = false;
+                ZendeRix.cs.PelbeVanInvoiceHelper.saveJobCard(ZendeRix.cs.InvoiceStatic._CurrentInvoice, print);
+                ZendeRix.cs.InvoiceStatic._CurrentInvoice.UI.ShowOrderPayment = false;
             }
             else
             {
-                await ZendeRix.cs.PelbeVanInvoiceHelper.SaveInvoice(ZendeRix.VM.InvoiceStatic._CurrentInvoice, print, true, SMS);
+                await ZendeRix.cs.PelbeVanInvoiceHelper.SaveInvoice(ZendeRix.cs.InvoiceStatic._CurrentInvoice, print, true, SMS);
             }
         }
     }

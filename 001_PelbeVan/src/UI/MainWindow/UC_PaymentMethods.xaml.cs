@@ -18,11 +18,11 @@ namespace PelbeVan.UI.MainWindow
         private void paymentClicked(object sender, RoutedEventArgs e)
         {
             // Nothing to pay without an open invoice.
-            if (ZendeRix.VM.InvoiceStatic._CurrentInvoice == null) return;
+            if (ZendeRix.cs.InvoiceStatic._CurrentInvoice == null) return;
 
-            ZendeRix.VM.InvoiceStatic._CurrentInvoice.UI.showPayment = true;
+            ZendeRix.cs.InvoiceStatic._CurrentInvoice.UI.showPayment = true;
             // Supply type is set each time the payment panel opens.
-            PelbeVanInvoiceHelper.SetSupplyType(ZendeRix.VM.InvoiceStatic._CurrentInvoice, false);
+            PelbeVanInvoiceHelper.SetSupplyType(ZendeRix.cs.InvoiceStatic._CurrentInvoice, false);
         }
     }
 

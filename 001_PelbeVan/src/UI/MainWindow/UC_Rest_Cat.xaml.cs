@@ -32,7 +32,7 @@ namespace PelbeVan.UI.MainWindow
 
         private void Button_Click(object sender, RoutedEventArgs e)
         {
-            ZendeRix.VM.InvoiceStatic._CurrentInvoice.UI.ShowMenu = true;
+            ZendeRix.cs.InvoiceStatic._CurrentInvoice.UI.ShowMenu = true;
             ZendeRix.Models.ItemsModel._itemCategory.ShowSearch = false;
             ZendeRix.Models.ItemsModel._itemCategory.ShowCatItems();
             // Clear every category's highlight so at most this one stays selected.
@@ -56,7 +56,7 @@ namespace PelbeVan.UI.MainWindow
                 return true;
             });
 
-            if (ZendeRix.VM.InvoiceStatic._CurrentInvoice != null) { ZendeRix.VM.InvoiceStatic._CurrentInvoice.UI.ShowMenu = true; }
+            if (ZendeRix.cs.InvoiceStatic._CurrentInvoice != null) { ZendeRix.cs.InvoiceStatic._CurrentInvoice.UI.ShowMenu = true; }
             if (SettingsModel._PelbevanSet.isSale)
             {
                 // Items with no main belong to the category directly; at most 150 are shown, and
@@ -69,7 +69,7 @@ namespace PelbeVan.UI.MainWindow
 
         private void btnSubCat_Click(object sender, RoutedEventArgs e)
         {
-            ZendeRix.VM.InvoiceStatic._CurrentInvoice.UI.ShowMenu = true;
+            ZendeRix.cs.InvoiceStatic._CurrentInvoice.UI.ShowMenu = true;
             ZendeRix.Models.ItemsModel._itemCategory.ShowSearch = false;
             ZendeRix.Models.ItemsModel._itemCategory.ShowCatItems();
             ZendeRix.Models.ItemsModel._itemCategory.Data.All(x =>
@@ -89,7 +89,7 @@ namespace PelbeVan.UI.MainWindow
             _selectedSub.isSelected = true;
             // Only the clicked sub-category's item list is refreshed.
             _selectedSub.ItemList = ZendeRix.Models.ItemsModel._itemList.ItemList.Where(a => a.Category == _cat.details.catName && a.main == _selectedSub.catName && !a.moredetails.isChild).ToList();
-            if (ZendeRix.VM.InvoiceStatic._CurrentInvoice != null) { ZendeRix.VM.InvoiceStatic._CurrentInvoice.UI.ShowMenu = true; }
+            if (ZendeRix.cs.InvoiceStatic._CurrentInvoice != null) { ZendeRix.cs.InvoiceStatic._CurrentInvoice.UI.ShowMenu = true; }
         }
     }// End Class
 }

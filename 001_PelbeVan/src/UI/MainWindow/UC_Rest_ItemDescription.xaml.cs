@@ -21,9 +21,9 @@ namespace PelbeVan.UI.MainWindow
             {
                 // Done commits the pending line to the invoice, then closes both the options
                 // dialog and the details panel.
-                ZendeRix.VM.InvoiceStatic._CurrentInvoice.AddData(true);
-                ZendeRix.VM.InvoiceStatic._CurrentInvoice.UI.dialogMoreOptions = false;
-                ZendeRix.VM.InvoiceStatic._CurrentInvoice.UI.ShowItemMoreDetails = false;
+                ZendeRix.cs.InvoiceStatic._CurrentInvoice.AddData(true);
+                ZendeRix.cs.InvoiceStatic._CurrentInvoice.UI.dialogMoreOptions = false;
+                ZendeRix.cs.InvoiceStatic._CurrentInvoice.UI.ShowItemMoreDetails = false;
             }
         }
 
@@ -31,9 +31,9 @@ namespace PelbeVan.UI.MainWindow
         {
             // Cancel discards the pending line data instead of adding it; the same two panels
             // close either way.
-            ZendeRix.VM.InvoiceStatic._CurrentInvoice._InvoiceData.Dispose();
-            ZendeRix.VM.InvoiceStatic._CurrentInvoice.UI.dialogMoreOptions = false;
-            ZendeRix.VM.InvoiceStatic._CurrentInvoice.UI.ShowItemMoreDetails = false;
+            ZendeRix.cs.InvoiceStatic._CurrentInvoice._InvoiceData.Dispose();
+            ZendeRix.cs.InvoiceStatic._CurrentInvoice.UI.dialogMoreOptions = false;
+            ZendeRix.cs.InvoiceStatic._CurrentInvoice.UI.ShowItemMoreDetails = false;
         }
         #endregion ButtonEvents
 

@@ -26,7 +26,7 @@ public partial class UC_Rest_OrderDetails : UserControl
         listAddr.Items.Refresh();
         LoadAgentName();
     }
-    private void btnSaveAddr_Click(object sender, RoutedEventArgs e)
+    private async void btnSaveAddr_Click(object sender, RoutedEventArgs e)
     {
         if (InvoiceStatic._CurrentInvoice == null)
         {
@@ -34,7 +34,7 @@ public partial class UC_Rest_OrderDetails : UserControl
         }
         // The customer is selected again only after the address is added, so the invoice picks up
         // the new address.
-        if (PelbeVanInvoiceHelper.AddCustomerAddress(InvoiceStatic._CurrentInvoice.Customerx.cosid, txtAddr.Text, txtPhone.Text))
+        if (await PelbeVanInvoiceHelper.AddCustomerAddress(InvoiceStatic._CurrentInvoice.Customerx.cosid, txtAddr.Text, txtPhone.Text))
         {
             PelbeVanInvoiceHelper.SelectCustomer(InvoiceStatic._CurrentInvoice, InvoiceStatic._CurrentInvoice.Customerx.cosid);
         }

@@ -33,7 +33,7 @@ public partial class UC_Rest_Single_ChildItem : UserControl
             // The pending invoice line is cleared before the child item is loaded into it, then
             // the line is added to the list and the variant panel hides.
             InvoiceStatic._CurrentInvoice._InvoiceData.Dispose1();
-            await PelbeVanInvoiceHelper.ItemsMainToInvoiceData(InvoiceStatic._CurrentInvoice, isManualcall: false, avoidSNDiscount: false, data);
+            await PelbeVanInvoiceHelper.ItemsMainToInvoiceData(InvoiceStatic._CurrentInvoice, false, data);
             await PelbeVanInvoiceHelper.InvoiceDataToList(InvoiceStatic._CurrentInvoice);
             InvoiceStatic._CurrentInvoice.UI.ShowChild = false;
         }

@@ -28,7 +28,7 @@ public partial class UC_Rest_Single_Item : UserControl
             // The pending line's price is set from the tile's selling price before the item is
             // loaded into it.
             InvoiceStatic._CurrentInvoice._InvoiceData.price = (base.DataContext as ItemsMain).SellingPrice;
-            await PelbeVanInvoiceHelper.ItemsMainToInvoiceData(InvoiceStatic._CurrentInvoice, isManualcall: false, avoidSNDiscount: false, base.DataContext as ItemsMain);
+            await PelbeVanInvoiceHelper.ItemsMainToInvoiceData(InvoiceStatic._CurrentInvoice, false, base.DataContext as ItemsMain);
             // An item with variants is not added yet; the variant panel opens so a child or parent
             // tile can finish the line.
             if (!_selectedItem.moredetails.HasChild)

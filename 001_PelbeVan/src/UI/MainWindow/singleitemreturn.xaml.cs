@@ -51,7 +51,7 @@ namespace PelbeVan.UI.MainWindow
         {
             // On a return line the quantity may not go over maxSale, the amount that was sold.
             // Trying to pass it resets the box to maxSale.
-            if ((this.DataContext as InvoiceData).isReturn2 == true)
+            if ((this.DataContext as InvoiceData).isReturn == true)
             {
                 if (ZendeRixHelper.ToDouble(qtyx.Text) + 1 > (this.DataContext as InvoiceData).maxSale)
                 {

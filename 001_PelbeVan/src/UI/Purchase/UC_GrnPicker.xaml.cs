@@ -59,7 +59,7 @@ namespace PelbeVan.UI.Purchase
             List<GrnPickItem> items;
             try
             {
-                items = await PelbeVanInventoryHelper.LoadOpenGrnsAsync(txtSearch.Text);
+                items = await PelbeVanInventoryHelper.GetGrnPickListAsync(txtSearch.Text);
             }
             catch (Exception ex)
             {

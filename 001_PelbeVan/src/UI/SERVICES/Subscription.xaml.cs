@@ -6,6 +6,8 @@ using ZendeRix.VM;
 using System.Windows;
 using System.Windows.Controls;
 
+using SalesModel = ZendeRix.Models.SalesModel;
+
 namespace PelbeVan.UI.Services
 {
     public partial class Subscription : UserControl

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Windows.Automation.Peers;
 using System.Windows.Controls;
 using ZendeRix.Models;
+using static ZendeRix.Models.ItemsModel;
 
 namespace PelbeVan.UI.Sales;
 

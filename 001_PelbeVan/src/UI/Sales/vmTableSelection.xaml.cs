@@ -33,4 +33,10 @@ public partial class vmTableSelection : UserControl
 		pnlTableActions.HorizontalAlignment = stacked ? HorizontalAlignment.Left : HorizontalAlignment.Stretch;
 		pnlTableActions.Margin = stacked ? new Thickness(0, 6, 0, 0) : new Thickness(0);
 	}
+
+	/// <summary>Reads the restaurant floors again (after the floors were managed).</summary>
+	public Task LoadFloor() => ZendeRix.cs.PelbeVanHelper1.LoadRestaurantFloors(true);
+
+	/// <summary>Marks the tables that running orders sit at.</summary>
+	public Task ActiveTables() => ZendeRix.cs.PelbeVanInvoiceHelper.ActiveTables();
 }

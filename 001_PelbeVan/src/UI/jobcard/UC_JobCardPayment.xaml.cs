@@ -1,6 +1,8 @@
 using ZendeRix.Models;
 using System.Windows.Controls;
 
+using SalesModel = ZendeRix.Models.SalesModel;
+
 namespace PelbeVan.UI.jobcard
 {
     public partial class UC_JobCardPayment : UserControl

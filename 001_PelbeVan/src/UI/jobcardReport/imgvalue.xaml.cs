@@ -1,5 +1,6 @@
 using System.Windows.Controls;
 using System.Windows.Input;
+using PelbeVan.UI.Controls;
 
 namespace PelbeVan.UI.jobcardReport
 {

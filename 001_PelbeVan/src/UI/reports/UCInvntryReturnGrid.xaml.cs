@@ -82,7 +82,7 @@ namespace PelbeVan.UI.reports
 
         private void btnPDFPrintInv_Click(object sender, RoutedEventArgs e)
         {
-            PrintBulid2.GetService().PrintPurchaseBill("Inventory", SettingsModel._PelbevanSet.PdfPrinter, "inventory", (DataContext as PurchaseVMList).InvNo);
+            PrintBulid2.GetService().PrintPurchaseBill("Inventory", Variables.PdfPrinter, "inventory", (DataContext as PurchaseVMList).InvNo);
         }
     }
 }

@@ -31,7 +31,7 @@ namespace PelbeVan.UI.reports
 
                 // The result is discarded and not awaited, so the handler returns without waiting
                 // for the statement view.
-                _ = ZendeRix.cs.PelbeVanMainHelper2.GetService().viewAccStatement((int)item.AccID, from, to);
+                ZendeRix.cs.PelbeVanMainHelper2.GetService().viewAccStatement(item.AccID, from, to);
             }
             catch (Exception ex)
             {

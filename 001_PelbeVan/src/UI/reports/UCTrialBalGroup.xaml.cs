@@ -26,7 +26,7 @@ namespace PelbeVan.UI.reports
 
                 // There is no fallback period here, so the control's DataContext must be a
                 // TBGroup; the result is not awaited.
-                _=ZendeRix.cs.PelbeVanMainHelper2.GetService().viewAccStatement((int)item.AccID,(DataContext as TBGroup).reportFrom, (DataContext as TBGroup).reportTo);
+                ZendeRix.cs.PelbeVanMainHelper2.GetService().viewAccStatement(item.AccID, (DataContext as TBGroup).reportFrom, (DataContext as TBGroup).reportTo);
 
             }
             catch (Exception ex)

@@ -23,7 +23,7 @@ namespace PelbeVan.UI.reports
                 nameof(ExportReportType),
                 typeof(PelbeVanReports),
                 typeof(UC_InvoiceReportHeaderActions),
-                new PropertyMetadata(PelbeVanReports.INVOICE_REPORT));
+                new PropertyMetadata(PelbeVanReports.InvoiceReport));
 
         public PelbeVanReports ExportReportType
         {

@@ -9,6 +9,8 @@ using BindingMode = System.Windows.Data.BindingMode;
 using Button = Wpf.Ui.Controls.Button;
 using MenuItem = System.Windows.Controls.MenuItem;
 
+using Constants = ZendeRix.Constants;
+
 namespace PelbeVan.UI.reports;
 
 public partial class UC_ReportExport : UserControl

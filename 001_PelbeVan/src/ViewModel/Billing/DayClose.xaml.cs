@@ -64,7 +64,7 @@ namespace PelbeVan.ViewModel.Billing
                     if (uniqueShifts.Contains(shiftValue))
                     {
                         var _dailyVM = new DailyCloseVM();
-                        if (IsValidJson(row["moredetails"].ToString())) _dailyVM._CashCounterList = JsonConvert.DeserializeObject<CashCounterList>(row["moredetails"].ToString());
+                        if (ZendeRixHelper.IsValidJson(row["moredetails"].ToString())) _dailyVM._CashCounterList = JsonConvert.DeserializeObject<CashCounterList>(row["moredetails"].ToString());
 
                         // If moredetails is not valid JSON, _CashCounterList keeps whatever
                         // DailyCloseVM gives it by default, and the loop reads that default's
@@ -91,7 +91,7 @@ namespace PelbeVan.ViewModel.Billing
                         uniqueShifts.Add(shiftValue);
 
                         var _dailyVM = new DailyCloseVM();
-                        if (IsValidJson(row["moredetails"].ToString())) _dailyVM._CashCounterList = JsonConvert.DeserializeObject<CashCounterList>(row["moredetails"].ToString());
+                        if (ZendeRixHelper.IsValidJson(row["moredetails"].ToString())) _dailyVM._CashCounterList = JsonConvert.DeserializeObject<CashCounterList>(row["moredetails"].ToString());
 
                         _dailyVM._counteropening.start = _dailyVM._CashCounterList.ClosingDetails.start;
                         _dailyVM._counteropening.end = _dailyVM._CashCounterList.ClosingDetails.end;
@@ -149,7 +149,7 @@ namespace PelbeVan.ViewModel.Billing
                 {
                     // closing_date is CURRENT_TIMESTAMP, not the picked date, so closing a past
                     // date stores the row under today.
-                    PelbeVanDb.MySQLWork("INSERT INTO `daily_closing` (`closing_date`,`closing_staff`,`moredetails`,`mode`)VALUES (CURRENT_TIMESTAMP, '" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(SettingsModel._PelbevanSet.usertxt ?? "") + "', '" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(dmoredetails ?? "") + "','day');", "", "");
+                    PelbeVanDb.MySQLWork("INSERT INTO `daily_closing` (`closing_date`,`closing_staff`,`moredetails`,`mode`)VALUES (CURRENT_TIMESTAMP, '" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(PelbevanPref._runtime.LoginData.userId ?? "") + "', '" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(dmoredetails ?? "") + "','day');", "", "");
 
                     // Closes every open day opening row, not only the one for the picked date;
                     // Status goes from empty to the close time.
@@ -160,7 +160,7 @@ namespace PelbeVan.ViewModel.Billing
             }
             else
             {
-                PelbeVanDb.MySQLWork("INSERT INTO `daily_closing` (`closing_date`,`closing_staff`,`moredetails`,`mode`)VALUES (CURRENT_TIMESTAMP, '" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(SettingsModel._PelbevanSet.usertxt ?? "") + "', '" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(dmoredetails ?? "") + "','day');", "", "");
+                PelbeVanDb.MySQLWork("INSERT INTO `daily_closing` (`closing_date`,`closing_staff`,`moredetails`,`mode`)VALUES (CURRENT_TIMESTAMP, '" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(PelbevanPref._runtime.LoginData.userId ?? "") + "', '" + MySql.Data.MySqlClient.MySqlHelper.EscapeString(dmoredetails ?? "") + "','day');", "", "");
                 if (PelbeVanDb.MySQLString("SELECT COUNT(`Status`) FROM `opening` WHERE `Status`='' and  COALESCE(`moredetails`->>'$.type','')='day';") != "0") { PelbeVanDb.MySQLWork("UPDATE `opening` SET `Status`='" + DateTimenow + "' WHERE `Status`='' AND  COALESCE(`moredetails`->>'$.type','')='day';", "", ""); }
                 PelbeVan.cs.MessageBox1.ShowMD("Day Closed Successfully", "", ZendeRix.Constants.MessageBoxButton.OK, ZendeRix.Constants.MessageBoxImage.Information);
             }

@@ -92,7 +92,7 @@ namespace PelbeVan.ViewModel.Billing
                 if (!string.IsNullOrEmpty(cc.UserName))
                 {
                     tbCounterAgentID.Text = cc.UserName;
-                    tbCounterAgentName.Text = cc.Login;
+                    tbCounterAgentName.Text = cc.ClosingDetails.StaffName;
                 }
                 else
                 {

@@ -154,7 +154,7 @@ namespace PelbeVan.ViewModel.Billing
             datatables.Add(table6);
             datatables.Add(table7);
 
-            await ZendeRix.cs.PrintBulid2.GetService().PrintDayClose("Dayclosesummary", ZendeRix.Models.SettingsModel._PelbevanSet.PdfPrinter,  table1, table2,table3,table4,datatables, true);
+            await ZendeRix.cs.PrintBulid2.GetService().PrintDayClose("Dayclosesummary", "Save as PDF",  table1, table2,table3,table4,datatables, true);
 
         }
 

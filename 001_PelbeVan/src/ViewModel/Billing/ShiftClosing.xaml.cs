@@ -203,7 +203,7 @@ namespace PelbeVan.ViewModel.Billing
             string shiftText = MySql.Data.MySqlClient.MySqlHelper.EscapeString(cmbShift.Text ?? "");
             string end_date = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
             string shifdetails = MySql.Data.MySqlClient.MySqlHelper.EscapeString(Newtonsoft.Json.JsonConvert.SerializeObject(_vm.shiftmore));
-            string staff = MySql.Data.MySqlClient.MySqlHelper.EscapeString(SettingsModel._PelbevanSet.usertxt ?? "");
+            string staff = MySql.Data.MySqlClient.MySqlHelper.EscapeString(PelbevanPref._runtime.LoginData.userId ?? "");
             // Looks for an existing shift-mode closing of this shift on the selected date, to stop
             // a second insert.
             string closingDate = PelbeVanDb.MySQLString("select (CASE WHEN JSON_VALID(`moredetails`) THEN `moredetails`->>'$.shift' else null end)  as 'Shift' from daily_closing where DATE(closing_date) = '" + Todaydate.SelectedDate.Value.ToString("yyyy-MM-dd") + "' and mode = 'shift' and  CASE WHEN JSON_VALID(`moredetails`) THEN `moredetails`->>'$.shift' ELSE null END='" + shiftText + "'");

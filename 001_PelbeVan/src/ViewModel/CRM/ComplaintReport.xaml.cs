@@ -30,11 +30,11 @@ namespace PelbeVan.ViewModel.CRM
         {
             InitializeComponent();
         }
-        private void Btn_CompliantReportSearch_Click(object sender, RoutedEventArgs e)
+        private async void Btn_CompliantReportSearch_Click(object sender, RoutedEventArgs e)
         {
             // The search helper fills the shared model in place, so the grid refreshes through its
             // binding rather than by reassigning ItemsSource.
-            PelbevanCRMHelper.ShowDatagrdCompliantReport(ComplaintMain);
+            await ComplaintMain.ComplaintListView();
         }
 
         private void ComplaintHistory_Click(object sender, RoutedEventArgs e)
@@ -72,7 +72,7 @@ namespace PelbeVan.ViewModel.CRM
             report1.Data = DataGrid_CompliantReport.ItemsSource as ObservableCollection<vmCustomerComplaints>;
             // Both dates must be chosen first, because SelectedDate.Value throws when a picker is
             // empty.
-            PelbeVanReportsHelper.ComplaintReport(report1,
+            PelbeVanReportsHelper2.GetService().ComplaintReport(report1,
                                       From_Compliant_Rpt.SelectedDate.Value.ToString("dd/MM/yyyy"),
                                       To_Compliant_Rpt.SelectedDate.Value.ToString("dd/MM/yyyy"),
                                       ReportOutputExtension.pdf
@@ -84,10 +84,10 @@ namespace PelbeVan.ViewModel.CRM
             var report1 = new ComplaintsList();
             // Same inputs as Print; only the output format differs.
             report1.Data = DataGrid_CompliantReport.ItemsSource as ObservableCollection<vmCustomerComplaints>;
-            PelbeVanReportsHelper.ComplaintReport(report1,
+            PelbeVanReportsHelper2.GetService().ComplaintReport(report1,
                                       From_Compliant_Rpt.SelectedDate.Value.ToString("dd/MM/yyyy"),
                                       To_Compliant_Rpt.SelectedDate.Value.ToString("dd/MM/yyyy"),
-                                      ReportOutputExtension.xlsx
+                                      ReportOutputExtension.excel
                                     );
         }
 
@@ -102,20 +102,20 @@ namespace PelbeVan.ViewModel.CRM
                         f.editing = true;
                     else
                     {
-                        MessageBox1.ShowI("No Record selected", "", MessageBoxButton.OK);
+                        MessageBox1.ShowI("No Record selected", "");
                         return;
                     }
                     PelbeVanMainHelper.ComplaintsFunX(f);
                 }
                 else
                 {
-                    MessageBox1.ShowS("please selected item", "", MessageBoxButton.OK);
+                    MessageBox1.ShowS("please selected item", "");
                 }
             }
 
             catch (Exception ex)
             {
-                MessageBox1.ShowE(ex.Message, "Error", MessageBoxButton.OK);
+                MessageBox1.ShowE(ex.Message, "Error");
             }
         }
 
@@ -124,7 +124,7 @@ namespace PelbeVan.ViewModel.CRM
             // DataContext is set before loading so the bindings see the same instance that
             // initialdata fills.
             DataContext = ComplaintMain;
-            await ComplaintMain.initialdata();
+            await ComplaintMain.Initialize();
         }
 
         private void customer_SelectionChanged(object sender, SelectionChangedEventArgs e)

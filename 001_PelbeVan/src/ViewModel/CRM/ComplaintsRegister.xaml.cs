@@ -29,24 +29,24 @@ namespace PelbeVan.ViewModel.CRM
             tt.ComplaintsModel = _complaint.ShallowCopy();
         }
 
-        private void Complaintadd_Click(object sender, RoutedEventArgs e)
+        private async void Complaintadd_Click(object sender, RoutedEventArgs e)
         {
             // Complaint text and staff are the only required fields; each failure focuses the
             // matching input.
             if (string.IsNullOrEmpty(tt.ComplaintsModel.complaints))
             {
-                MessageBox1.ShowI("Please Fill Complaints", "", MessageBoxButton.OK);
+                MessageBox1.ShowI("Please Fill Complaints", "");
                 complaints.Focus();
                 return;
             }
 
             if (string.IsNullOrEmpty(tt.ComplaintsModel.staffid))
             {
-                MessageBox1.ShowI("Please Fill Staff Details", "", MessageBoxButton.OK);
+                MessageBox1.ShowI("Please Fill Staff Details", "");
                 staffname.Focus();
                 return;
             }
-            ZendeRix.cs.PelbevanCRMHelper.SaveComplaintRegister(tt.ComplaintsModel);
+            await ZendeRix.cs.PelbevanCRMHelper2.SaveComplaintRegister(tt.ComplaintsModel);
             // Reloads the list so the grid shows the saved row.
             tt.ComplaintListView();
         }
@@ -55,7 +55,7 @@ namespace PelbeVan.ViewModel.CRM
         {
             if (complaintsgrid.SelectedItem == null)
             {
-                MessageBox1.ShowN("Select a Row to delete", "Delete", MessageBoxButton.OK);
+                MessageBox1.ShowN("Select a Row to delete", "Delete");
                 return;
             }
             vmCustomerComplaints f = complaintsgrid.SelectedItem as vmCustomerComplaints;
@@ -79,7 +79,7 @@ namespace PelbeVan.ViewModel.CRM
             btnSumbit.Content = "Update";
             if (complaintsgrid.SelectedItem == null)
             {
-                MessageBox1.ShowN("Select a row to Edit", "Edit", MessageBoxButton.OK);
+                MessageBox1.ShowN("Select a row to Edit", "Edit");
                 return;
             }
 

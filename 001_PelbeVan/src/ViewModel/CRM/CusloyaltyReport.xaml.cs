@@ -27,15 +27,15 @@ namespace PelbeVan.ViewModel.CRM
         }
         private int ff = 0;
 
-        customerPoint cuspoint = new customerPoint();
-        private cusPointListModel cusPointList = new cusPointListModel();
+        ZendeRix.VM.Crm.CusLoyaltyReportVM.CustomerPointRow cuspoint = new ZendeRix.VM.Crm.CusLoyaltyReportVM.CustomerPointRow();
+        private ZendeRix.VM.Crm.CusLoyaltyReportVM cusPointList = new ZendeRix.VM.Crm.CusLoyaltyReportVM();
 
         private async void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
             // Customers must be loaded before the list is bound to the active-customer collection.
-            await PelbeVanInvoiceHelper.LoadAllCustomer();
+            await ZendeRix.cs.PelbeVanInvoiceHelper.LoadAllCustomer();
             coslist.ItemsSource = AccountsModel._allAccList._ActiveCustomerList;
-            await PelbeVanInvoiceHelper.LoadAllBiller();
+            await ZendeRix.cs.PelbeVanInvoiceHelper.LoadAllBiller();
             // Both dates start at today, so the report handlers can read SelectedDate.Value.
             Datefrom.SelectedDate = Dateto.SelectedDate = DateTime.Now;
         }
@@ -45,12 +45,12 @@ namespace PelbeVan.ViewModel.CRM
             if(limit.Text != null)
             {
                 // Dates are sent as yyyy-MM-dd; limit and type are passed as raw text.
-                await PelbeVanItemHelper.CusloyaltyrptSearch(cusPointList, _cusid, Search.Text, Datefrom.SelectedDate.Value.ToString("yyyy-MM-dd"), Dateto.SelectedDate.Value.ToString("yyyy-MM-dd"), limit.Text,Type.Text);
+                await ZendeRix.cs.PelbeVanItemHelper.CusloyaltyrptSearch(cusPointList, _cusid, Search.Text, Datefrom.SelectedDate.Value.ToString("yyyy-MM-dd"), Dateto.SelectedDate.Value.ToString("yyyy-MM-dd"), limit.Text,Type.Text);
                 listReport.ItemsSource = cusPointList.customerPointList;
 
 
             }
-            await PelbeVanItemHelper.CusloyaltyrptSearch(cusPointList, _cusid, Search.Text, Datefrom.SelectedDate.Value.ToString("yyyy-MM-dd"), Dateto.SelectedDate.Value.ToString("yyyy-MM-dd"), limit.Text,Type.Text);
+            await ZendeRix.cs.PelbeVanItemHelper.CusloyaltyrptSearch(cusPointList, _cusid, Search.Text, Datefrom.SelectedDate.Value.ToString("yyyy-MM-dd"), Dateto.SelectedDate.Value.ToString("yyyy-MM-dd"), limit.Text,Type.Text);
             listReport.ItemsSource = cusPointList.customerPointList;
         }
         private void loyalexlbtn_Click(object sender, RoutedEventArgs e)
@@ -58,7 +58,7 @@ namespace PelbeVan.ViewModel.CRM
             var _excelsave = new List<ExcelModel>();
             string headder = " Customer Loyalty Report From '" + Datefrom.SelectedDate.Value.ToString("dd/MM/yyyy") + " to " + Dateto.SelectedDate.Value.ToString("dd/MM/yyyy");
             // The rows are whatever the last search put into cusPointList.customerPointList.
-            var _source = listReport.ItemsSource as ObservableCollection<customerPoint>;
+            var _source = listReport.ItemsSource as ObservableCollection<ZendeRix.VM.Crm.CusLoyaltyReportVM.CustomerPointRow>;
             _excelsave.Add(new ExcelModel() { Head = "Customer Loyalty", table = _source.ToDataTablex1() });
             PelbeVan.cs.PelbeVanExcelHelper.ToExcelNew(_excelsave, headder, "");
 
@@ -124,7 +124,7 @@ namespace PelbeVan.ViewModel.CRM
             PelbeVan.cs.MessageBox1.Debug(_cusid, "");
             if (limit.Text != null)
             {
-                await PelbeVanItemHelper.CusloyaltyrptSearch(cusPointList, _cusid, Search.Text, Datefrom.SelectedDate.Value.ToString("yyyy-MM-dd"), Dateto.SelectedDate.Value.ToString("yyyy-MM-dd"), limit.Text,Type.Text);
+                await ZendeRix.cs.PelbeVanItemHelper.CusloyaltyrptSearch(cusPointList, _cusid, Search.Text, Datefrom.SelectedDate.Value.ToString("yyyy-MM-dd"), Dateto.SelectedDate.Value.ToString("yyyy-MM-dd"), limit.Text,Type.Text);
                 listReport.ItemsSource = cusPointList.customerPointList;
 
 
@@ -138,7 +138,7 @@ namespace PelbeVan.ViewModel.CRM
                 // Any failure building or printing the table is shown as a message instead of
                 // escaping the handler.
                 string Header = "Customer Loyalty Report From '" + Datefrom.SelectedDate.Value.ToString("yyyy-MM-dd") + "' to '" + Dateto.SelectedDate.Value.ToString("yyyy-MM-dd") + "'";
-                var _source = listReport.ItemsSource as ObservableCollection<customerPoint>;
+                var _source = listReport.ItemsSource as ObservableCollection<ZendeRix.VM.Crm.CusLoyaltyReportVM.CustomerPointRow>;
                 PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable("Customer Loyalty Report", Header, _source.ToDataTablex1());
             }
             catch (Exception ex) { PelbeVan.cs.MessageBox1.ShowE(ex.Message); }

@@ -111,7 +111,7 @@ namespace PelbeVan.ViewModel.CRM
         {
             // The export uses the grid itself, so it includes the current columns and rows as
             // displayed.
-            PelbeVanExcelHelper.toExcel1($"Customer Performance Report {From.SelectedDate.Value.ToString("dd/MM/yyyy")} to { To.SelectedDate.Value.ToString("dd/MM/yyyy")}", DataGrid_CusperReport);
+            PelbeVanExcelHelper.toExcel1($"Customer Performance Report {From.SelectedDate.Value.ToString("dd/MM/yyyy")} to { To.SelectedDate.Value.ToString("dd/MM/yyyy")}", DataGrid_CusperReport, "");
         }
 
         private void print_CustPerfomanceReport_Click(object sender, RoutedEventArgs e)

@@ -179,12 +179,12 @@ group by `Cosid`) y {search1 + cusvalfilter};");
 
         private void Btn_Clickexcel_customerR(object sender, RoutedEventArgs e)
         {
-            PelbeVanReportsHelper.CustomerAdvance(Customer_AdvanceDa1.SelectedDate.Value.ToString("dd/MM/yyyy"), Customer_AdvanceDa2.SelectedDate.Value.ToString("dd/MM/yyyy"), CustomerAdvDataTable);
+            PelbeVanExcelHelper.ToExcel("Customer Advance From " + Customer_AdvanceDa1.SelectedDate.Value.ToString("dd/MM/yyyy") + " To " + Customer_AdvanceDa2.SelectedDate.Value.ToString("dd/MM/yyyy"), CustomerAdvDataTable);
         }
 
         private void Btn_Clickprint_customerR(object sender, RoutedEventArgs e)
         {
-            PelbeVanReportsHelper.CustomerAdvance(Customer_AdvanceDa1.SelectedDate.Value.ToString("dd/MM/yyyy"), Customer_AdvanceDa2.SelectedDate.Value.ToString("dd/MM/yyyy"), CustomerAdvDataTable, ZendeRix.Constants.ReportOutputExtension.Print);
+            PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable("CUSTOMER ADVANCE", "From " + Customer_AdvanceDa1.SelectedDate.Value.ToString("dd/MM/yyyy") + " To " + Customer_AdvanceDa2.SelectedDate.Value.ToString("dd/MM/yyyy"), CustomerAdvDataTable);
         }
 
         public void Customer_AdvanceFun(string mode)

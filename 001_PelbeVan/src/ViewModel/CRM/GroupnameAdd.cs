@@ -29,7 +29,7 @@ public class GroupnameAdd : Window, IComponentConnector
 	{
 		InitializeComponent();
 		groupMain = new PriceGroupMain();
-		if (type == GroupPriceType.Price)
+		if (type == GroupPriceType.PriceGroup)
 		{
 			groupMain.moredetails.GroupType = "Price";
 		}

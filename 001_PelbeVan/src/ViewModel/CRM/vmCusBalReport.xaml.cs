@@ -151,8 +151,8 @@ namespace PelbeVan.ViewModel.CRM
         private void balprintbtn_Click(object sender, RoutedEventArgs e)
             {
 
-            PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable(rptname: "Customer Balance Report", Totl: "", 
-                gridpayment: CustBalgrd);
+            PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable(Heading: "Customer Balance Report", SubHeading: "", 
+                dt1: CustBalgrd);
 
             }
 

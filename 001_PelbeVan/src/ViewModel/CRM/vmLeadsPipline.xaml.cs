@@ -50,7 +50,7 @@ namespace PelbeVan.ViewModel.CRM
 
         private void btnExcel_CLick(object sender, RoutedEventArgs e)
         {
-            PelbevanCRMHelper.LeadsExcelUpload();
+            PelbevanCRMHelper2.LeadsExcelUpload();
         }
     }
     

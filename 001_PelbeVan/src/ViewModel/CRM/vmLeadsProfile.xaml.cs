@@ -95,7 +95,7 @@ namespace PelbeVan.ViewModel.CRM
             }
             catch (Exception ex)
             {
-                MessageBox1.ShowN(ex.Message, "Error", ZendeRix.DialogType.Error);
+                MessageBox1.ShowN(ex.Message, "Error");
             }
             return dt;
         }
@@ -148,7 +148,7 @@ namespace PelbeVan.ViewModel.CRM
             }
             catch (Exception ex)
             {
-                MessageBox1.ShowE(ex.Message, "", ZendeRix.DialogType.Error);
+                MessageBox1.ShowE(ex.Message, "");
             }
         }
         //Leads Search
@@ -178,7 +178,7 @@ namespace PelbeVan.ViewModel.CRM
             }
             catch (Exception e)
             {
-                MessageBox1.ShowE(e.Message, "", DialogType.Error);
+                MessageBox1.ShowE(e.Message, "");
             }
         }
         //Profile
@@ -200,7 +200,7 @@ namespace PelbeVan.ViewModel.CRM
         }
         private void custSearchListLoadAll()
         {
-            PelbevanCRMHelper.LoadLeadList();
+            PelbevanCRMHelper2.LoadLeadList();
            
             Cuslis.DataContext = leads;
         }
@@ -287,13 +287,13 @@ namespace PelbeVan.ViewModel.CRM
                     }
                     else
                     {
-                        PelbeVan.cs.MessageBox1.ShowS("No record fount", "", ZendeRix.DialogType.Error);
+                        PelbeVan.cs.MessageBox1.ShowS("No record fount", "");
                     }
                 }
             }
             catch (Exception ex)
             {
-                MessageBox1.ShowE(ex.Message, "Error", ZendeRix.DialogType.Error);
+                MessageBox1.ShowE(ex.Message, "Error");
             }
         }
 

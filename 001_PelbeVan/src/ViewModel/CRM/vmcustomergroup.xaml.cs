@@ -145,7 +145,7 @@ namespace PelbeVan.ViewModel.CRM
             try
             {
 
-                GroupnameAdd groupname = new GroupnameAdd(GroupPriceType.Sales);
+                GroupnameAdd groupname = new GroupnameAdd(GroupPriceType.CustomerGroup);
                 groupname.ShowDialog();
                 customer.LoadCustGroups();
             }

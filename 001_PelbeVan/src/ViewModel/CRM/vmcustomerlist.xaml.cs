@@ -36,7 +36,7 @@ namespace PelbeVan.ViewModel.CRM
 		private void button1_Copy3_Click(object sender, RoutedEventArgs e)
 		{
             // The export is built from the view model's current search results.
-            PelbeVanReportsHelper.CustomerList(VM);
+            PelbeVanExcelHelper.ToExcel("Customer List", ZendeRixHelper.ToDataTablex1(VM._result));
 		}
 	}
 }

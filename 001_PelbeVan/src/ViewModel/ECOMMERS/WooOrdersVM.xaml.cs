@@ -108,7 +108,7 @@ namespace PelbeVan.ViewModel.ECOMMERS
                                     // Each VALTERO row needs a JSON moredetails record with
                                     // shipment details; a null result or missing Shipmentx throws
                                     // and lands in the catch.
-                                    var moreDet = JsonConvert.DeserializeObject<SalesModel.InvMoreDetails>(itm["more"].ToString());
+                                    var moreDet = JsonConvert.DeserializeObject<ZendeRix.Models.SalesModel.InvMoreDetails>(itm["more"].ToString());
                                     // VALTERO rows get a running number from 1, not the invoice
                                     // number, so the id filter matches that number.
                                     oiitems.id = i.ToString();
@@ -116,7 +116,7 @@ namespace PelbeVan.ViewModel.ECOMMERS
                                     oiitems.shipping_address = moreDet.Shipmentx.Addr.street + "," + moreDet.Shipmentx.Addr.city + "," + moreDet.Shipmentx.Addr.state + "," + moreDet.Shipmentx.Addr.zip;
                                     oiitems.payment_type = "";
                                     oiitems.payment_status = itm["BillStatus"].ToString();
-                                    oiitems.delivery_time = moreDet.Shipmentx.DeliveryTime;
+                                    oiitems.delivery_time = moreDet.Shipmentx.Time;
                                     oiitems.tax = itm["Vat"].ToString();
                                     oiitems.subtotal = itm["Total"].ToString();
                                     oiitems.shipping_cost = moreDet.Shipmentx.ShipmentCharge.ToString();

@@ -2,6 +2,8 @@ using MySql.Data.MySqlClient;
 using ZendeRix;
 using ZendeRix.cs;
 using ZendeRix.Models;
+using ZendeRix.VM.Finance;
+using ZendeRix.Constants;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -107,26 +109,26 @@ namespace PelbeVan.ViewModel.FINANCE
             if (_acc is null) { return; }
             // Picks the editor by account type. A type matching none of these branches does
             // nothing.
-            if (_acc.AccType == Constants.AccountTypes.Customers)
+            if (_acc.AccType == AccountTypes.Customer)
             {
                 PelbeVanHelper2.GetService().OpenCustomerAdd(_acc.id);
                 vm.SearchFun(true);
             }
-            else if (_acc.AccType == Constants.AccountTypes.Accounts)
+            else if (_acc.AccType == AccountTypes.Account)
             {
                 PelbeVanHelper2.GetService().OpenAccountAdd(_acc.id);
                 vm.SearchFun(true);
             }
-            else if (_acc.AccType == Constants.AccountTypes.Suppliers)
+            else if (_acc.AccType == AccountTypes.Supplier)
             {
                 cs.PelbeVanMainHelper.addsuppiler(_acc.id);
                 vm.SearchFun(true);
             }
-            else if (_acc.AccType == Constants.AccountTypes.Staff)
+            else if (_acc.AccType == AccountTypes.Staff)
             {
                 cs.PelbeVanMainHelper.staff_edit(_acc.id);
             }
-            else if(_acc.AccType == Constants.AccountTypes.Virtual)
+            else if(_acc.AccType == AccountTypes.VirtualAccount)
             {
                 // The opening row may hold the account id in either column, depending on the side
                 // chosen when it was saved.
@@ -173,27 +175,27 @@ namespace PelbeVan.ViewModel.FINANCE
             if (_acc is null) { return; }
             string query = "";
             string msg = "";
-            if (_acc.AccType == Constants.AccountTypes.Customers)
+            if (_acc.AccType == AccountTypes.Customer)
             {
                 query = "update `customer` set `status`='Disabled' where `id`='" + Esc(_acc.id) + "'; ";
                 msg = "Customer disabled";
             }
-            else if (_acc.AccType == Constants.AccountTypes.Accounts)
+            else if (_acc.AccType == AccountTypes.Account)
             {
                 query = "update `accounts` set `status`='Disabled' where `id`='" + Esc(_acc.id) + "'; ";
                 msg = "General account disabled";
             }
-            else if (_acc.AccType == Constants.AccountTypes.Suppliers)
+            else if (_acc.AccType == AccountTypes.Supplier)
             {
                 query = "update `supplier` set `status`='Disabled' where `SupplierId`='" + Esc(_acc.id) + "';";
                 msg = "Supplier disabled";
             }
-            else if (_acc.AccType == Constants.AccountTypes.Staff)
+            else if (_acc.AccType == AccountTypes.Staff)
             {
                 query = "update `staff_register` set `status`='Disabled' where `id`='" + Esc(_acc.id) + "';";
                 msg = "Staff disabled";
             }
-            else if(_acc.AccType == Constants.AccountTypes.Virtual)
+            else if(_acc.AccType == AccountTypes.VirtualAccount)
             {
                 // Returning here means the empty query below is never sent for virtual accounts.
                 cs.MessageBox1.ShowMD("Sorry you cannot disable a virtual account", "Disable blocked");
@@ -203,13 +205,13 @@ namespace PelbeVan.ViewModel.FINANCE
             // succeeds. The grid is reloaded either way.
             if (PelbeVanDb.MySQLWork(query, msg))
             {
-                if (_acc.AccType == Constants.AccountTypes.Customers)
+                if (_acc.AccType == AccountTypes.Customer)
                     CrmStatic._customerList.LastUpdated();
-                else if (_acc.AccType == Constants.AccountTypes.Suppliers)
+                else if (_acc.AccType == AccountTypes.Supplier)
                     SupplierModel._SupplierList.LastUpdated();
-                else if (_acc.AccType == Constants.AccountTypes.Accounts)
+                else if (_acc.AccType == AccountTypes.Account)
                     AccountsModel._financeAccounts.LastUpdated();
-                else if (_acc.AccType == Constants.AccountTypes.Staff)
+                else if (_acc.AccType == AccountTypes.Staff)
                     PelbevanPref._hrmModel.LastUpdated();
             }
 
@@ -223,27 +225,27 @@ namespace PelbeVan.ViewModel.FINANCE
             if (_acc is null) { return; }
             string query = "";
             string msg = "";
-            if (_acc.AccType == Constants.AccountTypes.Customers)
+            if (_acc.AccType == AccountTypes.Customer)
             {
                 query = "update `customer` set `status`='Active' where `id`='" + Esc(_acc.id) + "'; ";
                 msg = "Customer enabled";
             }
-            else if (_acc.AccType == Constants.AccountTypes.Accounts)
+            else if (_acc.AccType == AccountTypes.Account)
             {
                 query = "update `accounts` set `status`='Active' where `id`='" + Esc(_acc.id) + "'; ";
                 msg = "General account enabled";
             }
-            else if (_acc.AccType == Constants.AccountTypes.Suppliers)
+            else if (_acc.AccType == AccountTypes.Supplier)
             {
                 query = "update `supplier` set `status`='Active' where `SupplierId`='" + Esc(_acc.id) + "';";
                 msg = "Supplier enabled";
             }
-            else if (_acc.AccType == Constants.AccountTypes.Staff)
+            else if (_acc.AccType == AccountTypes.Staff)
             {
                 query = "update `staff_register` set `status`='Active' where `id`='" + Esc(_acc.id) + "';";
                 msg = "Staff enabled";
             }
-            else if (_acc.AccType == Constants.AccountTypes.Virtual)
+            else if (_acc.AccType == AccountTypes.VirtualAccount)
             {
                 // Same rule as in disable: virtual accounts return before any query is built.
                 cs.MessageBox1.ShowMD("Sorry you cannot enable a virtual account", "Enable blocked");
@@ -252,13 +254,13 @@ namespace PelbeVan.ViewModel.FINANCE
             // The caches are stamped only on success, and the list reloads regardless.
             if (PelbeVanDb.MySQLWork(query, msg))
             {
-                if (_acc.AccType == Constants.AccountTypes.Customers)
+                if (_acc.AccType == AccountTypes.Customer)
                     CrmStatic._customerList.LastUpdated();
-                else if (_acc.AccType == Constants.AccountTypes.Suppliers)
+                else if (_acc.AccType == AccountTypes.Supplier)
                     SupplierModel._SupplierList.LastUpdated();
-                else if (_acc.AccType == Constants.AccountTypes.Accounts)
+                else if (_acc.AccType == AccountTypes.Account)
                     AccountsModel._financeAccounts.LastUpdated();
-                else if (_acc.AccType == Constants.AccountTypes.Staff)
+                else if (_acc.AccType == AccountTypes.Staff)
                     PelbevanPref._hrmModel.LastUpdated();
             }
             vm.SearchFun(true);
@@ -268,191 +270,6 @@ namespace PelbeVan.ViewModel.FINANCE
         {
             vm.tempEditVA.Dispose();
             vm.EditVirtualAcc = false;
-        }
-
-        /// <summary>
-        /// 
-        /// View Model
-        /// 
-        /// </summary>
-        public class ChartOfAccVM : INotifyPropertyChanged
-        {
-            public event PropertyChangedEventHandler? PropertyChanged;
-
-            protected void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = null)
-            {
-                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
-            }
-            private string _searchKey = "";
-            public string searchKey
-            {
-                get => _searchKey;
-                set
-                {
-                    _searchKey = value;
-                    OnPropertyChanged(nameof(searchKey));
-                    // Each change to the search text starts a new reload, because SearchFun is
-                    // async void and not awaited.
-                    SearchFun();
-                }
-            }
-            private string _sc = "Account";
-            public string sc
-            {
-                get => _sc;
-                set
-                {
-                    _sc = value;
-                    OnPropertyChanged(nameof(sc));
-                    // Changing the type filter reloads the list the same way.
-                    SearchFun();
-                }
-            }
-
-            public Constants.AccountTypes AccType
-            {
-                get
-                {
-                    // The parse is case-sensitive. A combo value that is not an enum member name
-                    // becomes None, and None lists every type.
-                    if (Enum.TryParse(sc, out Constants.AccountTypes _accType))
-                    {
-                        return _accType;
-                    }
-                    return Constants.AccountTypes.None;
-                }
-            }
-            private bool _toggleAddPopup;
-            public bool toggleAddPopup
-            {
-                get => _toggleAddPopup;
-                set
-                {
-                    _toggleAddPopup = value;
-                    OnPropertyChanged(nameof(toggleAddPopup));
-                }
-            }
-
-            private bool _EditVirtualAcc;
-            public bool EditVirtualAcc
-            {
-                get => _EditVirtualAcc;
-                set
-                {
-                    _EditVirtualAcc = value;
-                    OnPropertyChanged(nameof(EditVirtualAcc));
-                }
-            }
-
-            public IEnumerable<AllAccounts>? data { get; set; }
-            /// <summary>
-            /// Sub-groups are fetched only when the cache is empty or a reload is forced. All
-            /// accounts are fetched on every call.
-            /// </summary>
-            public async void SearchFun(bool forceReload = false)
-            {
-                // The non-short-circuit | evaluates both sides. Both are plain reads, so the
-                // result matches ||.
-                if (!AccountsModel._allAccList._accSubGroups.Any() | forceReload)
-                    await AccountsModel._allAccList.LoadAccSubGroup();
-
-                await AccountsModel._allAccList.LoadAllAccounts();
-
-                if (AccType == Constants.AccountTypes.None)
-                {
-                    // The match is a case-insensitive substring test, so an empty key keeps every
-                    // account. Results are sorted by name.
-                    data = AccountsModel._allAccList._usersList.Where(x => x.Name.ToLower().Contains(searchKey.ToLower())).OrderBy(x=> x.Name).ToList();
-                }
-                else
-                {
-                    data = AccountsModel._allAccList._usersList.Where(x => x.Name.ToLower().Contains(searchKey.ToLower()) && x.AccType == AccType).OrderBy(x => x.Name).ToList();
-                }
-                // data is a plain property, so the grid only sees a new list through this
-                // notification.
-                OnPropertyChanged(nameof(data));
-            }
-
-            public VirtualAcc tempEditVA { get; set; } = new VirtualAcc();
-            /// <summary>
-            /// Holds the values of the opening-balance drawer. The one instance is reused, and
-            /// Dispose resets it to defaults instead of releasing anything.
-            /// </summary>
-            public class VirtualAcc : IDisposable, INotifyPropertyChanged
-            {
-                public event PropertyChangedEventHandler? PropertyChanged;
-                protected void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = null)
-                {
-                    PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
-                }
-                /// <summary>
-                /// isEdit, trnxid and trnxAcc raise no change notifications, so they are not meant
-                /// for binding.
-                /// </summary>
-                public bool isEdit { get; set; }
-                public string trnxid { get; set; } = "";
-                /// <summary>
-                /// The virtual account id that is written into whichever side column the user
-                /// chose.
-                /// </summary>
-                public string trnxAcc { get; set; } = "";
-                private string _name = "";
-                public string name
-                {
-                    get => _name;
-                    set
-                    {
-                        _name = value;
-                        OnPropertyChanged(nameof(name));
-                    }
-                }
-                private DateTime _openDate = DateTime.Today;
-                public DateTime openDate
-                {
-                    get => _openDate;
-                    set
-                    {
-                        _openDate = value;
-                        OnPropertyChanged(nameof(openDate));
-                    }
-                }
-                private double _openAmt = 0;
-                public double openAmt
-                {
-                    get => _openAmt;
-                    set
-                    {
-                        _openAmt = value;
-                        OnPropertyChanged(nameof(openAmt));
-                    }
-                }
-                private string _debitCredit = "debit";
-                public string debitCredit
-                {
-                    get => _debitCredit;
-                    set
-                    {
-                        _debitCredit = value;
-                        OnPropertyChanged(nameof(debitCredit));
-                    }
-                }
-
-                /// <summary>
-                /// These defaults match the field initialisers, so a reset form looks like a new
-                /// one: today's date, amount 0, debit.
-                /// </summary>
-                public void Dispose()
-                {
-                    isEdit = false;
-                    trnxid = "";
-                    trnxAcc = "";
-                    name = "";
-                    openDate = System.DateTime.Today;
-                    openAmt = 0;
-                    debitCredit = "debit";
-                }
-
-            }
         }
     }
 }

@@ -43,7 +43,7 @@ public partial class AccountSettings : UserControl
     private void Button_Click_236(object sender, RoutedEventArgs e)
     {
         Accgroup accgroup = new Accgroup();
-        Main owner = Window.GetWindow(this) as Main;
+        PelbeVan.MainWindow owner = Window.GetWindow(this) as PelbeVan.MainWindow;
         accgroup.Owner = owner;
         accgroup.ShowDialog();
     }
@@ -51,7 +51,7 @@ public partial class AccountSettings : UserControl
     private void Btn_addSubgrp_Click(object sender, RoutedEventArgs e)
     {
         AccSubGroup accSubGroup = new AccSubGroup("");
-        Main owner = Window.GetWindow(this) as Main;
+        PelbeVan.MainWindow owner = Window.GetWindow(this) as PelbeVan.MainWindow;
         accSubGroup.Owner = owner;
         accSubGroup.ShowDialog();
         // Both grids are reloaded after the dialog closes, because the subgroup dialog may have

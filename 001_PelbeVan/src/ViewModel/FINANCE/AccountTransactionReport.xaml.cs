@@ -31,7 +31,7 @@ public partial class AccountTransactionReport : UserControl
         // pickers to today so the first Show has a range.
         string text = AccountReportDate1.SelectedDate.Value.ToString("yyyy-MM-dd");
         string text2 = AccountReportDate2.SelectedDate.Value.ToString("yyyy-MM-dd");
-        string startingallacaount = Msql.AllAccounts(_NEW: true);
+        string startingallacaount = Msql.AllAccounts(true);
         // Every source row appears twice, once as a credit against one account and once as a debit
         // against the other, so each transaction balances within the list. For example, an expense
         // of 50 gives Credit 50 on its account and Debit 50 on its payee. Rows with a zero Amount

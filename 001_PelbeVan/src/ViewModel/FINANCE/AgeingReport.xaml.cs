@@ -9,6 +9,7 @@ using ZendeRix.cs;
 using ZendeRix.Constants;
 using ZendeRix.Models;
 using static ZendeRix.VM.PelbeVanReportModel;
+using ZendeRix.VM;
 
 namespace PelbeVan.ViewModel.FINANCE;
 /// <summary>
@@ -16,7 +17,7 @@ namespace PelbeVan.ViewModel.FINANCE;
 /// </summary>
 public partial class AgeingReport : UserControl
 {
-    private AgeingreportAm Ageing = new AgeingreportAm();
+    private AgeingReportVM Ageing = new AgeingReportVM();
 
     public AgeingReport()
     {
@@ -82,12 +83,12 @@ public partial class AgeingReport : UserControl
     {
         // Excel and PDF both export the same Ageing model, so they show the results of the last
         // search.
-        PelbeVanReportsHelper.AgeingReport(Ageing, ReportOutputExtension.Excel);
+        PelbeVanReportsHelper2.GetService().AgeingReport(Ageing, ReportOutputExtension.excel);
     }
 
     private void Btn_PdfAgeingRpt_Click(object sender, RoutedEventArgs e)
     {
-        PelbeVanReportsHelper.AgeingReport(Ageing, ReportOutputExtension.Pdf);
+        PelbeVanReportsHelper2.GetService().AgeingReport(Ageing, ReportOutputExtension.pdf);
     }
 
     private void Button_Click_minus(object sender, RoutedEventArgs e)

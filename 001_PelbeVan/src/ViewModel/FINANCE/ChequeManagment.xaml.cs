@@ -109,7 +109,7 @@ public partial class ChequeManagement : UserControl
         AcctransactionModel _temtb = new AcctransactionModel();
         foreach (DataRow row in dt.Rows)
         {
-            _temtb.id = Convert.ToInt32(row["id"]);
+            _temtb.id = row["id"].ToString();
             _temtb.Amount = row["Amount"].ToString().ToDouble();
             // The date column is already formatted as dd/MM/yyyy in the SQL, so parsing depends on
             // the current culture reading that order.

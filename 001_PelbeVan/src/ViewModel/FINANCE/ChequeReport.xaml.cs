@@ -33,7 +33,7 @@ namespace PelbeVan.ViewModel.FINANCE
 
             // The setting is compared as text with "True", so only that exact spelling shows the
             // cost-centre filter.
-            if (SettingsModel._PelbevanSet.CostCenter.ToString() == "True")
+            if (PelbevanPref._orgRules.costCenter)
             {
                 Costcentre.Visibility = Visibility.Visible;
                 costtest.Visibility = Visibility.Visible;

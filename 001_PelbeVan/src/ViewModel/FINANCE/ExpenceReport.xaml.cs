@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using ZendeRix;
 using ZendeRix.cs;
+using Constants = ZendeRix.Constants;
 using ZendeRix.Models;
 using PelbeVan.cs;
 using System;
@@ -28,7 +29,7 @@ namespace PelbeVan.ViewModel.FINANCE
             LoadCostcentre();
             // When cost centres are switched off the combo is only hidden; it still sits on "All",
             // so loadexpence adds no cost-centre filter.
-            if (SettingsModel._PelbevanSet.CostCenter)
+            if (PelbevanPref._orgRules.costCenter)
             {
                 Costcentre.Visibility = Visibility.Visible;
             }
@@ -48,7 +49,7 @@ namespace PelbeVan.ViewModel.FINANCE
             }
             // An "All" entry is put first. SelectedValuePath is CostCent, so choosing it yields
             // "All", which loadexpence treats as no filter.
-            expence1.SearchExpence.costCenterList = new List<Costcentre>() { new Costcentre() { CostCent = "All", id = "" } }.Concat(PelbevanPref._CostCentreList.Data).ToList();
+            expence1.SearchExpence.CostCentreList = new List<Costcentre>() { new Costcentre() { CostCent = "All", id = "" } }.Concat(PelbevanPref._CostCentreList.Data).ToList();
             // The list is assigned before DataContext is set, so the SearchExpence.costCenterList
             // binding on the combo sees the filled list when it resolves.
             DataContext = expence1;
@@ -104,12 +105,12 @@ namespace PelbeVan.ViewModel.FINANCE
                 foreach (DataRow row in dt.Rows)
                 {
                     ExpenceEntryModel m1 = new ExpenceEntryModel();
-                    m1.idx = ZendeRixHelper.ConvertToInt(row["id"].ToString());
+                    m1.idd = ZendeRixHelper.ConvertToInt(row["id"].ToString());
                     if (ZendeRixHelper.IsValidJson(row["moredetails"].ToString()))
                     {
                         m1.cosMore = JsonConvert.DeserializeObject<AccTransMoreDetails>(row["moredetails"].ToString());
                     }
-                    m1.ExpenseId = ZendeRixHelper.ConvertToInt(row["Expense ID"].ToString());
+                    m1.ExpenseId = row["Expense ID"].ToString();
                     m1.Date = DateTime.Parse(row["Date"].ToString());
                     m1.PayeeName = row["PayeeName"].ToString();
                     m1.Description = row["Description"].ToString();
@@ -117,7 +118,7 @@ namespace PelbeVan.ViewModel.FINANCE
                     m1.Account = row["Payment Account"].ToString();
                     m1.Amount = ZendeRixHelper.ToDouble(row["Amount"].ToString());
                     m1.Tax = ZendeRixHelper.ToDouble(row["tax"].ToString());
-                    m1.Total = row["Total"].ToString();
+                    m1.Total = ZendeRixHelper.ToDouble(row["Total"].ToString());
                     // A shallow copy is stored, so each list entry is its own object apart from
                     // the loop variable.
                     expence.AddExpenceReport(m1.ShallowCopy());
@@ -189,9 +190,9 @@ namespace PelbeVan.ViewModel.FINANCE
             bool _conf = listReport.SelectedItem != null;
             if (_conf)
             {
-                // The dialog is shown with the DeleteOk buttons, so a Delete result means the edit
+                // The dialog is shown with the OK and Cancel buttons, so an OK result means the edit
                 // was confirmed.
-                _conf = await MessageBox1.ShowMD("Are you sure want Edit this?", "Confirm Edit", Constants.MessageBoxButton.DeleteOk, Constants.MessageBoxImage.Light, false) == Constants.MessageBoxResult.Delete;
+                _conf = await MessageBox1.ShowMD("Are you sure want Edit this?", "Confirm Edit", Constants.MessageBoxButton.OKCancel, Constants.MessageBoxImage.Question, false) == Constants.MessageBoxResult.OK;
             }
             if (_conf)
             {
@@ -206,7 +207,7 @@ namespace PelbeVan.ViewModel.FINANCE
             }
         }
 
-        public async void EditExpenceEntry(int _id)
+        public async void EditExpenceEntry(string _id)
         {
             try
             {
@@ -265,9 +266,9 @@ namespace PelbeVan.ViewModel.FINANCE
         {
             if (listReport.SelectedItem == null)
                 return;
-            int id = ((ExpenceEntryModel)listReport.SelectedItem).ExpenseId;
+            string id = ((ExpenceEntryModel)listReport.SelectedItem).ExpenseId;
 
-            if (await MessageBox1.ShowMD("Are you sure want delete all Expence Id in EXP-" + id.ToString() + "?", "Confirm Deletion", Constants.MessageBoxButton.DeleteOk, Constants.MessageBoxImage.Light, false) == Constants.MessageBoxResult.Delete)
+            if (await MessageBox1.ShowMD("Are you sure want delete all Expence Id in EXP-" + id.ToString() + "?", "Confirm Deletion", Constants.MessageBoxButton.OKCancel, Constants.MessageBoxImage.Question, false) == Constants.MessageBoxResult.OK)
             {
                 try
                 {
@@ -294,8 +295,8 @@ namespace PelbeVan.ViewModel.FINANCE
                     AMOUNT = m1.Amount,
                     DATE = m1.Date.ToString("yyyy-MM-dd"),
                     DESCRIPTION = m1.Description,
-                    EXPENCE_ID = m1.ExpenseId,
-                    ID = m1.cosMore.id.ToString(),
+                    EXPENCE_ID = ZendeRixHelper.ConvertToInt(m1.ExpenseId),
+                    ID = m1.idd.ToString(),
                     PAYEE = m1.PayeeName.ToString(),
                     PAYMENT = m1.AccountRef,
                     REF_NO = m1.RefNo.ToString(),
@@ -346,8 +347,8 @@ namespace PelbeVan.ViewModel.FINANCE
                     AMOUNT = m1.Amount,
                     DATE = m1.Date.ToString("yyyy-MM-dd"),
                     DESCRIPTION = m1.Description,
-                    EXPENCE_ID = m1.ExpenseId,
-                    ID = m1.cosMore.id.ToString(),
+                    EXPENCE_ID = ZendeRixHelper.ConvertToInt(m1.ExpenseId),
+                    ID = m1.idd.ToString(),
                     PAYEE = m1.PayeeName.ToString(),
                     PAYMENT = m1.AccountRef,
                     REF_NO = m1.RefNo.ToString(),

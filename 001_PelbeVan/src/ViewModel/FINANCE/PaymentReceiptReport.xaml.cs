@@ -44,7 +44,7 @@ namespace PelbeVan.ViewModel.FINANCE
             // while it is null.
             if (dataGrid.SelectedItem == null)
             {
-                MessageBox1.ShowN("Please Select Row", "Payment & Receipt", NotificationType.Warning);
+                MessageBox1.ShowN("Please Select Row", "Payment & Receipt");
                 return;
             }
             string accID = "";
@@ -62,7 +62,7 @@ namespace PelbeVan.ViewModel.FINANCE
                 // so no statement opens for them.
                 if (accID.Split('_')!.Length > 1)
                 {
-                    MessageBox1.ShowN("Currently not available", accID, NotificationType.Warning);
+                    MessageBox1.ShowN("Currently not available", accID);
                     return;
                 }
                 loadonecustemer(accID);
@@ -99,7 +99,7 @@ namespace PelbeVan.ViewModel.FINANCE
             }
             catch (Exception ex)
             {
-                MessageBox1.ShowE(ex.Message, "", NotificationType.Warning);
+                MessageBox1.ShowE(ex.Message, "");
             }
             if (!string.IsNullOrEmpty(fun))
             {
@@ -119,7 +119,7 @@ namespace PelbeVan.ViewModel.FINANCE
                 }
                 catch (Exception e)
                 {
-                    MessageBox1.ShowE("Load Function: " + e.Message, fun + " " + Tabname, NotificationType.Warning);
+                    MessageBox1.ShowE("Load Function: " + e.Message, fun + " " + Tabname);
                 }
             }
         }
@@ -134,7 +134,17 @@ namespace PelbeVan.ViewModel.FINANCE
         {
             // Totals are formatted with N3 to match the three-decimal totals shown under each
             // list.
-            PelbeVanExcelHelper.grdToExel(VM.SubHead, VM.dtReceipt, VM.dtPayment,VM.ReceiptTotal.ToString("N3"),VM.PaymentTotal.ToString("N3"));
+            var sheets = new List<ExcelModel>
+            {
+                new ExcelModel { Head = "Receipt", table = VM.dtReceipt },
+                new ExcelModel { Head = "Payment", table = VM.dtPayment }
+            };
+            var totals = new List<ExelTotal>
+            {
+                new ExelTotal { key = "Total Receipt", value = VM.ReceiptTotal.ToString("N3") },
+                new ExelTotal { key = "Total Payment", value = VM.PaymentTotal.ToString("N3") }
+            };
+            PelbeVanExcelHelper.ToExcelNew(sheets, VM.SubHead, Newtonsoft.Json.JsonConvert.SerializeObject(totals));
         }
 
         private void Button_Click_minus(object sender, RoutedEventArgs e)

@@ -24,6 +24,7 @@ using Rectangle = System.Windows.Shapes.Rectangle;
 using ZendeRix.Models;
 using ZendeRix.Constants;
 using ZendeRix.VM.Finance;
+using ZendeRix.Helper;
 
 namespace PelbeVan.ViewModel.FINANCE
 {
@@ -84,13 +85,13 @@ namespace PelbeVan.ViewModel.FINANCE
         {
             // PDF export receives the four total grids so their on-screen content can go into the
             // document.
-            PelbeVanReportsHelper.ProfitAndLoss(VM, ReportOutputExtension.PDF, grdPLDirectExpense, grdPLDirectIncome, IndirectExpTotal, IndirectIncTotal);
+            PelbeVanReportsHelper.GenerateReport(ReportOutputExtension.pdf, PelbeVanReports.ProfitAndLoss, VM, null);
         }
 
         private void btnExcel_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             // Excel export passes no grids and works from the view model alone.
-            PelbeVanReportsHelper.ProfitAndLoss(VM, ReportOutputExtension.xlsx, null, null, null, null);
+            PelbeVanReportsHelper.GenerateReport(ReportOutputExtension.excel, PelbeVanReports.ProfitAndLoss, VM, null);
         }
 
     }

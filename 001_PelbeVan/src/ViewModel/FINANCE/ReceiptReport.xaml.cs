@@ -7,6 +7,11 @@ using SystemTextbl = System.Windows.Controls.TextBlock;
 using MessageBox = PelbeVan.cs.MessageBox1;
 using PelbeVan.cs;
 using ZendeRix.Models;
+using ZendeRix.cs;
+using ZendeRix.Helper;
+using ZendeRix.VM.Finance;
+using MessageBoxButton = ZendeRix.Constants.MessageBoxButton;
+using MessageBoxImage = ZendeRix.Constants.MessageBoxImage;
 
 namespace PelbeVan.ViewModel.FINANCE
 {
@@ -44,7 +49,7 @@ namespace PelbeVan.ViewModel.FINANCE
             {
                 // Opens the receipt or payment entry window, non-modally, for the voucher type
                 // this report was created with.
-                PelbeVan.Accounts.Receipt receipt = new PelbeVan.Accounts.Receipt("", "", Vtype.Text, ""); //samanya receipt and payment command use cheyyunnu for labels 
+                PelbeVan.Accounts.NewReceiptPage receipt = new PelbeVan.Accounts.NewReceiptPage(Vtype.Text); //samanya receipt and payment command use cheyyunnu for labels 
                 receipt.Show();
                 // Show does not block, so this search runs right away, before the user has saved
                 // anything in the new window.
@@ -60,7 +65,7 @@ namespace PelbeVan.ViewModel.FINANCE
         // pdf printing
         private void Button_Click_196(object sender, System.Windows.RoutedEventArgs e)
         {
-            PelbeVanReportsHelper.ReceiptReport(mainReceiptReport, Vtype.Text, ReportOutputExtension.PDF, gridReceiptFooter);
+            ReceiptReportExport(ReportOutputExtension.pdf);
         }
 
         //Search
@@ -73,7 +78,8 @@ namespace PelbeVan.ViewModel.FINANCE
         {
             // async void, started from a click or a text change. Exceptions from the load are not
             // caught here.
-            await PelbeVanFinanceHelper.LoadReceiptReport(mainReceiptReport, Vtype.Text);
+            mainReceiptReport.VType = Vtype.Text;
+            await PelbeVanFinanceHelper2.LoadReceiptReport(mainReceiptReport);
 
             // Runs only after the load has finished, so the saved inputs match the search that
             // just ran.
@@ -88,10 +94,17 @@ namespace PelbeVan.ViewModel.FINANCE
         }
 
 
+        /// <summary>Exports the listed vouchers as the payment report for payments, else as the receipt report.</summary>
+        private void ReceiptReportExport(ReportOutputExtension extension)
+        {
+            var vm = new ReceiptReportVM(Vtype.Text) { ReceiptMainReport = mainReceiptReport };
+            PelbeVanReportsHelper.GenerateReport(extension, Vtype.Text == "Payment" ? PelbeVanReports.PaymentReport : PelbeVanReports.ReceiptReport, vm, null);
+        }
+
         //excel
         private void Butn_reciept_excelR(object sender, System.Windows.RoutedEventArgs e)
         {
-            PelbeVanReportsHelper.ReceiptReport(mainReceiptReport, Vtype.Text, ReportOutputExtension.xlsx, null);
+            ReceiptReportExport(ReportOutputExtension.excel);
         }
 
 

@@ -30,7 +30,7 @@ namespace PelbeVan.ViewModel.FINANCE
        
             // The cost centre picker and its label are shown only when the CostCenter setting
             // reads "True".
-            if (SettingsModel._PelbevanSet.CostCenter.ToString() == "True")
+            if (PelbevanPref._orgRules.costCenter)
             {
                 Costcentre.Visibility = Visibility.Visible;
                 costtest.Visibility = Visibility.Visible;
@@ -95,7 +95,7 @@ namespace PelbeVan.ViewModel.FINANCE
             string headId = ((DataRow)((cmbReconBank.SelectedItem as ComboBoxItem).DataContext))["id"].ToString();
             // BankDate = '' limits the list to uncleared entries within the chosen period. Once a
             // bank date is saved, the entry drops out on the next load.
-            var sql = $"SELECT DATE_FORMAT(`date`,'%d-%m-%Y') AS 'EntryDate',`AccountName` AS 'Name',`xRef` AS 'reference',`invno` AS 'SincAID', `Details` AS 'Type',`ccc`,`Trnx`, `BankDate` AS 'BankRef', `Debit`, `Credit`  FROM (" + Msql.insqlF(headId, strreportlevel) + $")  c WHERE  BankDate = '' AND (`date` BETWEEN '{dateReconFrom.SelectedDate.Value.ToString("yyyy-MM-dd")}' AND '{dateReconTo.SelectedDate.Value.ToString("yyyy-MM-dd")}' )  ORDER BY `date` ";
+            var sql = $"SELECT DATE_FORMAT(`date`,'%d-%m-%Y') AS 'EntryDate',`AccountName` AS 'Name',`xRef` AS 'reference',`invno` AS 'SincAID', `Details` AS 'Type',`ccc`,`Trnx`, `BankDate` AS 'BankRef', `Debit`, `Credit`  FROM (" + Msql.insqlF(headId, strreportlevel, "", "") + $")  c WHERE  BankDate = '' AND (`date` BETWEEN '{dateReconFrom.SelectedDate.Value.ToString("yyyy-MM-dd")}' AND '{dateReconTo.SelectedDate.Value.ToString("yyyy-MM-dd")}' )  ORDER BY `date` ";
             try
             {
                 var dt = PelbeVanDb.MySQLSelectAda(sql);
@@ -136,10 +136,10 @@ namespace PelbeVan.ViewModel.FINANCE
 
                // All three totals take every entry up to 'Date to', ignoring 'Date from', so they
                // are running balances rather than period movements.
-               tbReconDebitBalCoBook.Text = PelbeVanDb.MySQLString("SELECT ROUND(COALESCE(SUM(`Debit`-`Credit`),0),2) FROM (" + Msql.insqlF(headId, strreportlevel) + $") d WHERE `date` <= '{dateReconTo.SelectedDate.Value.ToString("yyyy-MM-dd")}' ");
+               tbReconDebitBalCoBook.Text = PelbeVanDb.MySQLString("SELECT ROUND(COALESCE(SUM(`Debit`-`Credit`),0),2) FROM (" + Msql.insqlF(headId, strreportlevel, "", "") + $") d WHERE `date` <= '{dateReconTo.SelectedDate.Value.ToString("yyyy-MM-dd")}' ");
                // Uncleared means BankDate is an empty string, the same test the list query uses.
-               tbReconDebitBalNotBank.Text = PelbeVanDb.MySQLString("SELECT ROUND(COALESCE(SUM(`Debit`),0),2) FROM (" + Msql.insqlF(headId, strreportlevel) + $") d WHERE `BankDate` = '' AND  `date` <= '{dateReconTo.SelectedDate.Value.ToString("yyyy-MM-dd")}' ");
-               tbReconCreditBalNotBank.Text = PelbeVanDb.MySQLString("SELECT ROUND(COALESCE(SUM(`Credit`),0),2) FROM (" + Msql.insqlF(headId, strreportlevel) + $") d WHERE `BankDate` = ''  AND `date` <= '{dateReconTo.SelectedDate.Value.ToString("yyyy-MM-dd")}' ");
+               tbReconDebitBalNotBank.Text = PelbeVanDb.MySQLString("SELECT ROUND(COALESCE(SUM(`Debit`),0),2) FROM (" + Msql.insqlF(headId, strreportlevel, "", "") + $") d WHERE `BankDate` = '' AND  `date` <= '{dateReconTo.SelectedDate.Value.ToString("yyyy-MM-dd")}' ");
+               tbReconCreditBalNotBank.Text = PelbeVanDb.MySQLString("SELECT ROUND(COALESCE(SUM(`Credit`),0),2) FROM (" + Msql.insqlF(headId, strreportlevel, "", "") + $") d WHERE `BankDate` = ''  AND `date` <= '{dateReconTo.SelectedDate.Value.ToString("yyyy-MM-dd")}' ");
 
                 // Bank balance is the book balance plus credits not yet cleared minus debits not
                 // yet cleared. For example, a book balance of 1000, uncleared debits of 300 and

@@ -142,7 +142,7 @@ namespace PelbeVan.ViewModel.FINANCE
         public void LoadCostcentre()
         {
 
-            if (SettingsModel._PelbevanSet.CostCenter == true)
+            if (PelbevanPref._orgRules.costCenter)
             {
                 grid_CostCentre.Visibility = Visibility.Visible;
             }

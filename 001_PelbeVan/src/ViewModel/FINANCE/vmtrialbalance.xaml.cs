@@ -1,6 +1,8 @@
 using PelbeVan.cs;
 using ZendeRix.Constants;
 using ZendeRix.Models;
+using ZendeRix.Helper;
+using ZendeRix.VM.Finance;
 using System;
 using System.Collections.ObjectModel;
 using System.Data;
@@ -16,7 +18,7 @@ namespace PelbeVan.ViewModel.FINANCE
     /// </summary>
     public partial class TrialBalance : UserControl
     {
-        public TrailBalVM VM = new TrailBalVM();
+        public TrialBalanceVM VM = new TrialBalanceVM();
 
         public TrialBalance()
         {
@@ -91,12 +93,12 @@ namespace PelbeVan.ViewModel.FINANCE
         private void Btn_TrialBalancePrint(object sender, RoutedEventArgs e)
         {
             // Print also gets the totals grid; the PDF call below does not.
-            PelbeVanReportsHelper.TrialBalance(VM, ClosingDateTrialTxt.Text, ReportOutputExtension.Print,grdTotal);
+            PelbeVanReportsHelper.GenerateReport(ReportOutputExtension.print, PelbeVanReports.TrialBalance, VM, grdTotal);
         }
 
         private void Button_Click_6(object sender, RoutedEventArgs e)
         {
-            PelbeVanReportsHelper.TrialBalance(VM, ClosingDateTrialTxt.Text, ReportOutputExtension.Pdf);
+            PelbeVanReportsHelper.GenerateReport(ReportOutputExtension.pdf, PelbeVanReports.TrialBalance, VM, null);
         }
     }
 
@@ -109,7 +111,7 @@ namespace PelbeVan.ViewModel.FINANCE
         /// </summary>
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            var groupedData = (ObservableCollection<LargeQueryModel.TBGroup>)value;
+            var groupedData = (ObservableCollection<TBGroup>)value;
 
             return new SummerizedView
             {

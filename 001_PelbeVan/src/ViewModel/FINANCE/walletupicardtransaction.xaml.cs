@@ -39,8 +39,8 @@ namespace PelbeVan.ViewModel.FINANCE
             WalletDateTo.SelectedDate = DateTime.Now;
 
             LoadCostcentre();
-            Costcentre.Visibility = ZendeRix.Models.SettingsModel._PelbevanSet.CostCenter ? Visibility.Visible : Visibility.Collapsed;
-            costtest.Visibility = ZendeRix.Models.SettingsModel._PelbevanSet.CostCenter ? Visibility.Visible : Visibility.Collapsed;
+            Costcentre.Visibility = PelbevanPref._orgRules.costCenter ? Visibility.Visible : Visibility.Collapsed;
+            costtest.Visibility = PelbevanPref._orgRules.costCenter ? Visibility.Visible : Visibility.Collapsed;
         }
 
         private void SearchBtnWallet_TextChanged(object sender, RoutedEventArgs e)
@@ -136,7 +136,7 @@ UNION ALL
                         Customer = dr["Customer"].ToString(),
                         Method = dr["Method"].ToString(),
                         Ref = dr["refinvoice"].ToString(),
-                        InvTotal = dr["InvoiceTotal"].ToString(),
+                        InvTotal = dr["InvoiceTotal"].ToString().ToDouble(),
                         Payment = dr["PaidAmount"].ToString(),
                         Status = dr["Status"].ToString(),
                         CardAmount = dr["CardAmount"].ToString().ToDouble(),
@@ -290,8 +290,8 @@ UNION ALL
 
         private void OpenAddBankAcc()
         {
-            Account window = new Account("");
-            Main mw = System.Windows.Window.GetWindow(this) as Main;
+            PelbeVan.Finance.vmNewAccount window = new PelbeVan.Finance.vmNewAccount("");
+            PelbeVan.MainWindow mw = System.Windows.Window.GetWindow(this) as PelbeVan.MainWindow;
             window.Owner = mw;
             window.ShowDialog();
 
@@ -475,7 +475,7 @@ to " + ColInvDt.Last().ToString("dd/MM/yyyy") + "','" + jvnon + "','-2','WUC');"
 
                     AccTransMoreDetails adms = new AccTransMoreDetails()
                     {
-                        user = ZendeRix.Models.SettingsModel._PelbevanSet.usertxt,
+                        user = PelbevanPref._runtime.LoginData.userId,
                     };
                     string jsons = JsonConvert.SerializeObject(adms, ZendeRixHelper.JsonSettings);
 
@@ -515,7 +515,7 @@ to " + ColInvDt.Last().ToString("dd/MM/yyyy") + "','" + jvnon + "','-2','WUC');"
         {
             if ((sender as TextBox).Text.Length < 15)
             {
-                e.Handled = e.Text.IsTextNumber();
+                e.Handled = PelbevanValidate.IsTextNumber(e.Text);
             }
             else
             {

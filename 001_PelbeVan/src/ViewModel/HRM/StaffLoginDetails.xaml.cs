@@ -72,9 +72,9 @@ namespace PelbeVan.ViewModel.HRM
                 userlogName.SelectedIndex = 0;
 
 
-                if (ZendeRix.Models.SettingsModel._PelbevanSet.power.ToLower() != "admin")
+                if ((PelbevanPref._runtime.LoginData?.userpower ?? "").ToLower() != "admin")
                 {
-                    var dt1 = ZendeRix.cs.PelbeVanDb.MySQLSelectAda("SELECT `id`, `Name` FROM login WHERE `id`='" + ZendeRix.Models.SettingsModel._PelbevanSet.usertxt + "' ", "");
+                    var dt1 = ZendeRix.cs.PelbeVanDb.MySQLSelectAda("SELECT `id`, `Name` FROM login WHERE `id`='" + PelbevanPref._runtime.LoginData?.userId + "' ", "");
 
                     if (dt1 != null && dt1.Rows.Count > 0)
                     {

@@ -12,7 +12,7 @@ namespace PelbeVan.ViewModel.HRM
 {
     public partial class StaffRegisterReport : UserControl
     {
-        StaffVM StaffMain = new StaffVM();
+        ZendeRix.VM.Hrm.StaffRegisterReportVM StaffMain = new ZendeRix.VM.Hrm.StaffRegisterReportVM();
 
         public StaffRegisterReport()
         {
@@ -49,12 +49,12 @@ namespace PelbeVan.ViewModel.HRM
 
         private void StaffReportExport_Click(object sender, RoutedEventArgs e)
         {
-            PelbeVanReportsHelper.Employeelist(StaffMain, ReportOutputExtension.PDF);
+            ZendeRix.Helper.PelbeVanReportsHelper.GenerateReport(ReportOutputExtension.pdf, PelbeVanReports.EmployeeList, StaffMain, null);
         }
 
         private void Btn_StaffregisterReport_Click(object sender, RoutedEventArgs e)
         {
-            PelbeVanReportsHelper.Employeelist(StaffMain, ReportOutputExtension.preview);
+            ZendeRix.Helper.PelbeVanReportsHelper.GenerateReport(ReportOutputExtension.print, PelbeVanReports.EmployeeList, StaffMain, null);
         }
 
         private void btnViewStaff_Click(object sender, RoutedEventArgs e)

@@ -331,7 +331,7 @@ namespace PelbeVan.ViewModel.HRM
         {
             //validation
             if ((sender as TextBox).Text.Length < 15)
-                e.Handled = PelbevanValidate.IsTextPhoneNumber(e.Text);
+                e.Handled = PelbeVan.cs.PelbevanValidate.IsTextPhoneNumber(e.Text);
 
             else
                 e.Handled = true;

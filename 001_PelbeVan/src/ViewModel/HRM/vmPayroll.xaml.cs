@@ -37,7 +37,7 @@ namespace PelbeVan.ViewModel.HRM
         {
             // The draft loads before inputChange and the saved-period reload, so restored dates
             // are in place first.
-            PelbevanHRMHelper.LoadPayrollDraft(HrmStatic._payrollTemp);
+            PelbevanHRMHelper2.LoadPayrollDraft(HrmStatic._payrollTemp);
             HrmStatic._payrollTemp.inputChange();
             await HrmStatic._payrollTemp.LoadMoredetails();
         }
@@ -68,8 +68,8 @@ namespace PelbeVan.ViewModel.HRM
         public async void LoadPayrol()
         {
             HrmStatic._payrollTemp.inputChange();
-            await PelbevanHRMHelper.Staff_AttendenceLoad();
-            await PelbevanHRMHelper.LoadEmployees(HrmStatic._payrollTemp);
+            await PelbevanHRMHelper2.Staff_AttendenceLoad();
+            await PelbevanHRMHelper2.LoadEmployees(HrmStatic._payrollTemp);
             await HrmStatic._payrollTemp.LoadAccounts();
         }
         /// <summary>
@@ -145,7 +145,7 @@ namespace PelbeVan.ViewModel.HRM
             // Switches to the saving page before the save finishes. On failure the draft is kept
             // and the page stays as it is.
             tabhide("tab_copyData", true, false);
-            if (await PelbevanHRMHelper.SavePayrolJour(HrmStatic._payrollTemp))
+            if (await PelbevanHRMHelper2.SavePayrolJour(HrmStatic._payrollTemp))
             {
                 MessageBox1.Alert("Payroll Saved", "Payroll Saved", MessageType.Information);
                 // The draft is removed only after a successful save; reloading the saved periods
@@ -156,12 +156,12 @@ namespace PelbeVan.ViewModel.HRM
         }
         private void btn_ExcelSummery_Click(object sender, RoutedEventArgs e)
         {
-            PelbeVanReportsHelper.PayRollSummeryReport(HrmStatic._payrollTemp, ReportOutputExtension.Excel);
+            ZendeRix.Helper.PelbeVanReportsHelper.GenerateReport(ReportOutputExtension.excel, PelbeVanReports.Payroll, HrmStatic._payrollTemp, null);
         }
 
         private void btn_PrintSummery_Click(object sender, RoutedEventArgs e)
         {
-            PelbeVanReportsHelper.PayRollSummeryReport(HrmStatic._payrollTemp, ReportOutputExtension.Pdf);
+            ZendeRix.Helper.PelbeVanReportsHelper.GenerateReport(ReportOutputExtension.pdf, PelbeVanReports.Payroll, HrmStatic._payrollTemp, null);
         }
         private void btn_SummeryRev_Click(object sender, RoutedEventArgs e)
         {

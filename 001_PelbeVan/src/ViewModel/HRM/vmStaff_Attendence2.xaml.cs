@@ -45,7 +45,7 @@ namespace PelbeVan.ViewModel.HRM
         public async void ReloadData()
         {
             PelbevanPref._hrmModel.isStaffLoading = true;
-            await PelbevanHRMHelper.LoadAttendenceEmployee(PelbevanPref._hrmModel.tempStaffAttendence);
+            await PelbevanHRMHelper2.LoadAttendenceEmployee(PelbevanPref._hrmModel.tempStaffAttendence);
             PelbevanPref._hrmModel.isStaffLoading = false;
         }
 
@@ -57,7 +57,7 @@ namespace PelbeVan.ViewModel.HRM
         private async void btnSyncBiometric_Click(object sender, RoutedEventArgs e)
         {
             PelbevanPref._hrmModel.isStaffLoading = true;
-            await PelbevanHRMHelper.CheckBiometricData(PelbevanPref._hrmModel.tempStaffAttendence);
+            await PelbevanHRMHelper2.CheckBiometricData(PelbevanPref._hrmModel.tempStaffAttendence);
             PelbevanPref._hrmModel.isStaffLoading = false;
         }
 

@@ -32,7 +32,7 @@ namespace PelbeVan.ViewModel.INVENTORY
 
             // The setting is compared by its string form, so only a value whose ToString() is
             // exactly "True" shows the cost centre row.
-            if (SettingsModel._PelbevanSet.CostCenter.ToString() == "True")
+            if (PelbevanPref._orgRules.costCenter.ToString() == "True")
             {
                 Costcenter.Visibility = Visibility.Visible;
             }

@@ -15,7 +15,7 @@ namespace PelbeVan.ViewModel.INVENTORY
     /// </summary>
     public partial class PurchaseReturnReport : UserControl
     {
-        public InventoryVMList VMList = new InventoryVMList();
+        public ZendeRix.VM.Purchase.InventoryVMList VMList = new ZendeRix.VM.Purchase.InventoryVMList();
         public PurchaseReturnReport()
         {
             InitializeComponent();
@@ -31,26 +31,24 @@ namespace PelbeVan.ViewModel.INVENTORY
         private void Button_Click_25(object sender, RoutedEventArgs e)
         {
             // Exports whatever VMList holds now, so the list must be searched first.
-            PelbeVanReportsHelper.PurchaseReturnReport(VMList, ReportOutputExtension.PDF);
+            ZendeRix.Helper.PelbeVanReportsHelper.GenerateReport(ReportOutputExtension.pdf, PelbeVanReports.PurchaseReturnReport, VMList, null);
         }
 
         private void purchasereturn_Click(object sender, RoutedEventArgs e)
         {
-            PelbeVanReportsHelper.PurchaseReturnReport(VMList, ReportOutputExtension.Docx);
+            ZendeRix.Helper.PelbeVanReportsHelper.GenerateReport(ReportOutputExtension.excel, PelbeVanReports.PurchaseReturnReport, VMList, null);
         }
 
         private async void Button_Click_19(object sender, RoutedEventArgs e)
         {
             if (dgpreturn.SelectedItem != null)
             {
-                InventoryVM inv = new InventoryVM();
                 string invId = (dgpreturn.SelectedItem as PurchaseVMList).InvId.ToString();
                 string invType = "PurchaseReturn";
 
                 // The full return is loaded into a fresh InventoryVM before the dialog opens.
                 // ShowDialog blocks until it closes, and the list is not reloaded afterwards.
-                await ZendeRix.cs.PelbeVanInventoryHelper.LoadInventory(inv, invId, invType, "inventory");
-                new PurchaseReturn2(inv).ShowDialog();
+                await ZendeRix.cs.PelbeVanItemHelper2.GetService().OpenPurchaseReturn(invId, PurchaseMode.Return);
             }
         }
 
@@ -73,12 +71,10 @@ namespace PelbeVan.ViewModel.INVENTORY
         {
             if (dgpreturn.SelectedItem != null)
             {
-                InventoryVM inv = new InventoryVM();
                 string invId = (dgpreturn.SelectedItem as PurchaseVMList).InvId.ToString();
 
                 // Double-click follows the same path as the Open button.
-                await ZendeRix.cs.PelbeVanInventoryHelper.LoadInventory(inv, invId, "PurchaseReturn", "inventory");
-                new PurchaseReturn2(inv).ShowDialog();
+                await ZendeRix.cs.PelbeVanItemHelper2.GetService().OpenPurchaseReturn(invId, PurchaseMode.Return);
             }
         }
 

@@ -23,10 +23,8 @@ namespace PelbeVan.ViewModel.INVENTORY
 
         private async void Button_Click_165(object sender, RoutedEventArgs e)
         {
-            Main main = Window.GetWindow(this) as Main;
-            var win = new damageadd(null);
-            win.Owner = main;
-            win.ShowDialog();
+            // A new damage entry opens modal in the purchase-type document screen.
+            await ZendeRix.cs.PelbeVanItemHelper2.GetService().OpenInventoryView("", ZendeRix.Constants.PurchaseMode.Damage);
             // The dialog is modal, so this reload runs only after it closes and picks up any
             // damage record just added.
             await DM.LoadDamageData();
@@ -36,12 +34,12 @@ namespace PelbeVan.ViewModel.INVENTORY
 
         private void btn_damage_ClickexcelR(object sender, RoutedEventArgs e)
         {
-            PelbeVan.cs.PelbeVanReportsHelper.DamageReport(DM, ZendeRix.Constants.ReportOutputExtension.CSV, gridDamageFooter);
+            ZendeRix.Helper.PelbeVanReportsHelper.GenerateReport(ZendeRix.Constants.ReportOutputExtension.excel, ZendeRix.Constants.PelbeVanReports.DamageReport, DM, gridDamageFooter);
         }
 
         private void damagereportprint(object sender, RoutedEventArgs e)
         {
-            PelbeVan.cs.PelbeVanReportsHelper.DamageReport(DM, ZendeRix.Constants.ReportOutputExtension.PDF, gridDamageFooter);
+            ZendeRix.Helper.PelbeVanReportsHelper.GenerateReport(ZendeRix.Constants.ReportOutputExtension.pdf, ZendeRix.Constants.PelbeVanReports.DamageReport, DM, gridDamageFooter);
         }
 
         private void UserControl_Loaded(object sender, RoutedEventArgs e)

@@ -19,7 +19,7 @@ namespace PelbeVan.ViewModel.INVENTORY
             // Throws if either date picker has no selected date. The text reads "into" as the
             // start and "infrom" as the end, the reverse of what the names suggest.
             string period = ("Purchase Report By Item From " + into.SelectedDate.Value.ToString("dd/MM/yyyy") + " to " + infrom.SelectedDate.Value.ToString("dd/MM/yyyy"));
-            PelbeVan.cs.PelbeVanReportsHelper.PurchaseByItemPrintReportPrint(InventoryMain, ZendeRix.Constants.ReportOutputExtension.PDF, period, gridpurchasebyitemFooter);
+            ZendeRix.Helper.PelbeVanReportsHelper.GenerateReport(ZendeRix.Constants.ReportOutputExtension.pdf, ZendeRix.Constants.PelbeVanReports.PurchaseByItemReport, InventoryMain, gridpurchasebyitemFooter);
         }
 
         private void Button_Click_14(object sender, RoutedEventArgs e)
@@ -55,7 +55,7 @@ namespace PelbeVan.ViewModel.INVENTORY
         {
             string period = ("Purchase Report By Item From " + into.SelectedDate.Value.ToString("dd/MM/yyyy") + " to " + infrom.SelectedDate.Value.ToString("dd/MM/yyyy"));
             // No footer grid is passed for the spreadsheet export, unlike the PDF print.
-            PelbeVan.cs.PelbeVanReportsHelper.PurchaseByItemPrintReportPrint(InventoryMain, ZendeRix.Constants.ReportOutputExtension.CSV, period, null);
+            ZendeRix.Helper.PelbeVanReportsHelper.GenerateReport(ZendeRix.Constants.ReportOutputExtension.excel, ZendeRix.Constants.PelbeVanReports.PurchaseByItemReport, InventoryMain, null);
         }
     }
 }

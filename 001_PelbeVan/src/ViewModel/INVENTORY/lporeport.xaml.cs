@@ -25,7 +25,7 @@ namespace PelbeVan.ViewModel.INVENTORY
 
         private async void Button_Click_202(object sender, RoutedEventArgs e)
         {
-            await PelbeVanInventoryHelper.LoadLpoReport(reportModelList);
+            await ZendeRix.cs.PelbeVanInventoryHelper.LoadLpoReport(reportModelList);
         }
 
         private void lporeport_Click_1(object sender, RoutedEventArgs e)
@@ -71,7 +71,7 @@ namespace PelbeVan.ViewModel.INVENTORY
             }
             // Builds the same rows as the print handler; a column change must be made in both
             // places.
-            PelbeVanExcelHelper.toExcel("LPO Report from " + lpofrom1.SelectedDate.Value.ToString("dd/MM/yyyy") + " to " + lpoto.SelectedDate.Value.ToString("dd/MM/yyyy"), PelbeVanHelper.ToDataTablex1(togrid));
+            PelbeVanExcelHelper.ToExcel("LPO Report from " + lpofrom1.SelectedDate.Value.ToString("dd/MM/yyyy") + " to " + lpoto.SelectedDate.Value.ToString("dd/MM/yyyy"), PelbeVanHelper.ToDataTablex1(togrid));
         }
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {

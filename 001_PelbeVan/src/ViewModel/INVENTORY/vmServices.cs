@@ -68,7 +68,7 @@ public partial class vmServices : UserControl
 
     private void btnServiceAdd_Click(object sender, RoutedEventArgs e)
     {
-        new Items.ItemsMaster(ItemsType.Service).ShowDialog();
+        ZendeRix.cs.PelbeVanItemHelper2.GetService().OpenAddItem(ItemsType.service);
     }
 
     private void Btn_EditService_Click(object sender, RoutedEventArgs e)
@@ -79,7 +79,7 @@ public partial class vmServices : UserControl
             {
                 // The dialog is opened by UID to edit that item; the grid is reloaded after it
                 // closes to show the changes.
-                new Items.ItemsMaster(((DataRowView)dgridServices.SelectedItem).Row["UID"].ToString()).ShowDialog();
+                ZendeRix.cs.PelbeVanItemHelper2.GetService().OpenEditItem(((DataRowView)dgridServices.SelectedItem).Row["UID"].ToString());
                 LoadServiceItems();
             }
         }

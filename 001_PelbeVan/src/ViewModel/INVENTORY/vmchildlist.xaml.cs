@@ -45,7 +45,7 @@ namespace PelbeVan.ViewModel.INVENTORY
             {
                 var id = ((DataRowView)acctransactionlist_Copy2.SelectedItem).Row["id"].ToString();
                 ChildEdit dd = new ChildEdit(id);
-                var window = Window.GetWindow(this) as Main;
+                var window = Window.GetWindow(this) as PelbeVan.Start.ShellWindow;
                 dd.Owner = window;
                 dd.ShowDialog();
             }

@@ -43,13 +43,10 @@ namespace PelbeVan.ViewModel.INVENTORY
         /// Opens the add dialog modally, then reloads the list and the statuses, since the dialog
         /// can add rows and statuses.
         /// </summary>
-        private void Button_Click_165(object sender, RoutedEventArgs e)
+        private async void Button_Click_165(object sender, RoutedEventArgs e)
         {
-            damageadd window = new damageadd(null)
-            {
-                Owner = Window.GetWindow(this) as Main
-            };
-            window.ShowDialog();
+            // A new damage entry opens modal in the purchase-type document screen.
+            await ZendeRix.cs.PelbeVanItemHelper2.GetService().OpenInventoryView("", PurchaseMode.Damage);
             loadinv("Damage");
             loadstatus();
         }

@@ -156,11 +156,8 @@ namespace PelbeVan.ViewModel.INVENTORY
                 var ss = btn.DataContext as ProductionMain;
                 if (ss == null) return;
                 
-                // Replaces everything in the main host panel with the editor for the production
-                // bound to the clicked button.
-                ViewModel.ITEMS.Production2 window = new ViewModel.ITEMS.Production2(ss);
-                cs.PelbeVanMainHelper._main.Beebu.Children.Clear();
-                cs.PelbeVanMainHelper._main.Beebu.Children.Add(window);
+                // Opens the production editor page on the production bound to the clicked button.
+                ZendeRix.cs.PelbeVanMainHelper2.GetService().Navigate(MenuUri.Production, ss);
                     
                 
             }

@@ -58,7 +58,7 @@ namespace PelbeVan.ViewModel.INVOICE
 
             // grdMain is bound before the null check, so the list shows even when DataContext is
             // not InvoiceMainDatas.
-            grdMain.DataContext = _BookOrder;
+            grdMain.DataContext = SalesModelStatic._BookOrder;
 
             if (_InvoiceDtx == null)
                 return;
@@ -68,8 +68,8 @@ namespace PelbeVan.ViewModel.INVOICE
             // load starts from an empty list.
             if (_InvoiceDtx.UI.ShowOrderList)
             {
-                _BookOrder.Dispose();
-                _BookOrder.LoadBookOrderList();
+                SalesModelStatic._BookOrder.Dispose();
+                SalesModelStatic._BookOrder.LoadBookOrderList();
             }
 
         }
@@ -89,7 +89,7 @@ namespace PelbeVan.ViewModel.INVOICE
             InitializeComponent();
             // _curOrders is static, so every vmOrderList instance binds to and changes the same
             // order list.
-            grdMain.DataContext = InvoiceMainDatas._curOrders;
+            grdMain.DataContext = SalesModelStatic._curOrders;
 
 
         }
@@ -98,55 +98,55 @@ namespace PelbeVan.ViewModel.INVOICE
         {
             // OrderLoadMore is reset on every Loaded, and the handler awaits nothing, so it runs
             // synchronously.
-            InvoiceMainDatas._curOrders.OrderLoadMore = false;
+            SalesModelStatic._curOrders.OrderLoadMore = false;
 
         }
 
         private async void btnOrderListFilterAll_Click(object sender, RoutedEventArgs e)
         {
-            InvoiceMainDatas._curOrders.Dispose();
+            SalesModelStatic._curOrders.Dispose();
             // The button stays disabled until the await finishes, so a second click cannot start
             // an overlapping load on the shared _curOrders.
             DisableButton(sender);
-            await InvoiceMainDatas._curOrders.LoadOrderList();
+            await SalesModelStatic._curOrders.LoadOrderList();
             EnableButton(sender);
         }
 
         private async void btnOrderListFilterTable_Click(object sender, RoutedEventArgs e)
         {
-            InvoiceMainDatas._curOrders.Dispose();
+            SalesModelStatic._curOrders.Dispose();
             DisableButton(sender);
             // Each filter clears the shared list with Dispose first, then adds one order type, so
             // exactly one type filter is active per load; the All button adds none.
-            InvoiceMainDatas._curOrders.ordertypex.Add("Table Order");
-            await InvoiceMainDatas._curOrders.LoadOrderList();
+            SalesModelStatic._curOrders.ordertypex.Add("Table Order");
+            await SalesModelStatic._curOrders.LoadOrderList();
             EnableButton(sender);
         }
 
         private async void btnOrderListFilterDelivery_Click(object sender, RoutedEventArgs e)
         {
-            InvoiceMainDatas._curOrders.Dispose();
+            SalesModelStatic._curOrders.Dispose();
             DisableButton(sender);
-            InvoiceMainDatas._curOrders.ordertypex.Add("Home Delivery");
-            await InvoiceMainDatas._curOrders.LoadOrderList();
+            SalesModelStatic._curOrders.ordertypex.Add("Home Delivery");
+            await SalesModelStatic._curOrders.LoadOrderList();
             EnableButton(sender);
         }
 
         private async void btnOrderListFilterTakeaway_Click(object sender, RoutedEventArgs e)
         {
-            InvoiceMainDatas._curOrders.Dispose();
+            SalesModelStatic._curOrders.Dispose();
             DisableButton(sender);
-            InvoiceMainDatas._curOrders.ordertypex.Add("Take Away");
-            await InvoiceMainDatas._curOrders.LoadOrderList();
+            SalesModelStatic._curOrders.ordertypex.Add("Take Away");
+            await SalesModelStatic._curOrders.LoadOrderList();
             EnableButton(sender);
         }
 
         private async void btnOrderListFilterOnline_Click(object sender, RoutedEventArgs e)
         {
-            InvoiceMainDatas._curOrders.Dispose();
+            SalesModelStatic._curOrders.Dispose();
             DisableButton(sender);
-            InvoiceMainDatas._curOrders.ordertypex.Add("Online Order");
-            await InvoiceMainDatas._curOrders.LoadOrderList();
+            SalesModelStatic._curOrders.ordertypex.Add("Online Order");
+            await SalesModelStatic._curOrders.LoadOrderList();
             EnableButton(sender);
         }
 
@@ -155,9 +155,9 @@ namespace PelbeVan.ViewModel.INVOICE
 
             // Reload sets clearList instead of calling Dispose, so any type filter already in
             // ordertypex stays in place for the reload.
-            InvoiceMainDatas._curOrders.clearList = true;
+            SalesModelStatic._curOrders.clearList = true;
             DisableButton(sender);
-            await InvoiceMainDatas._curOrders.LoadOrderList();
+            await SalesModelStatic._curOrders.LoadOrderList();
             EnableButton(sender);
 
         }
@@ -169,7 +169,7 @@ namespace PelbeVan.ViewModel.INVOICE
         private async void btnLoadMore_Click(object sender, RoutedEventArgs e)
         {
             DisableButton(sender);
-            await InvoiceMainDatas._curOrders.LoadOrderList();
+            await SalesModelStatic._curOrders.LoadOrderList();
             EnableButton(sender);
 
         }

@@ -38,10 +38,10 @@ namespace PelbeVan.ViewModel.ITEMS
 		private void btnEdit_Click(object sender, RoutedEventArgs e)
 		{
 			if (VM.ItemTemp == null) return;
-			ItemsMaster view = new ItemsMaster(VM.ItemTemp.uidx);
+			var uid = VM.ItemTemp.uidx;
 			// The host window closes before the editor opens as a modal dialog.
 			CloseTheWindow();
-			view.ShowDialog();
+			ZendeRix.cs.PelbeVanItemHelper2.GetService().OpenEditItem(uid);
 		}
 
 		private async void btnDisable_Click(object sender, RoutedEventArgs e)
@@ -112,7 +112,7 @@ namespace PelbeVan.ViewModel.ITEMS
 				BottomDrawer = false;
 				// These are saved so a load that is still running can tell, when it returns, that
 				// a different item was chosen meanwhile.
-				StockCheckUid = ItemTemp.UID.Value.ToString();
+				StockCheckUid = ItemTemp.UID;
 				StockCheckCentralSyncId = ItemTemp.moredetails.CentralSyncId;
 
 				LoadLocalStock();
@@ -161,8 +161,8 @@ namespace PelbeVan.ViewModel.ITEMS
 				RecheckAnyLateLocalRequest(uidToSearch);
 
 
-				ItemTemp.moredetails.StockDetails.iQty = ItemGrouped.stockIn;
-				ItemTemp.moredetails.StockDetails.sQty = ItemGrouped.stockOut;
+				ItemTemp.moredetails.StockDetails.iQty = ItemGrouped.StockIn;
+				ItemTemp.moredetails.StockDetails.sQty = ItemGrouped.StockOut;
 				ItemTemp.moredetails.StockDetails.Stock = ItemGrouped.stock;
 
 			}

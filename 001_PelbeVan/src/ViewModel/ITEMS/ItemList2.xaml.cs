@@ -43,7 +43,7 @@ namespace PelbeVan.ViewModel.ITEMS
         {
             try
             {
-                new PelbeVan.Items.ItemsMaster().ShowDialog();
+                ZendeRix.cs.PelbeVanItemHelper2.GetService().OpenAddItem(ItemsType.goods);
                 // The search is re-run after the dialog closes so that newly added items appear.
                 // An exception is shown as a message rather than propagated.
                 VM.SearchItems();
@@ -59,13 +59,13 @@ namespace PelbeVan.ViewModel.ITEMS
         {
             // Export and print pass the whole view model. Which output is produced is decided only
             // by the extension argument: Pdf here and Html for print.
-            PelbeVanReportsHelper.ItemListPrint(VM, ReportOutputExtension.Pdf);
+            ZendeRix.Helper.PelbeVanReportsHelper.GenerateReport(ReportOutputExtension.pdf, PelbeVanReports.ItemsList, VM, null);
 
         }
 
         private void btnPrint_Click(object sender, RoutedEventArgs e)
         {
-            PelbeVanReportsHelper.ItemListPrint(VM, ReportOutputExtension.Html);
+            ZendeRix.Helper.PelbeVanReportsHelper.GenerateReport(ReportOutputExtension.print, PelbeVanReports.ItemsList, VM, null);
         }
 
         private void addbtn_Copy2_Click(object sender, RoutedEventArgs e)

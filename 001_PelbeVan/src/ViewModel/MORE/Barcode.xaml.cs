@@ -268,7 +268,7 @@ union all select `Code` as 'uid',`Name` as 'name',`price`,MRP,`Code` as 'code',`
                     // Price and MRP are scaled by the weight and rounded to two places. For
                     // example, a selling price of 80.00 at 1.25 gives 100.00.
                     _barData.SP = Math.Round(mrp * w1, 2);
-                    _barData.MRP = Math.Round(ZendeRixHelper.ToDouble(omrp) * w1, 2).ToString();
+                    _barData.MRP = Math.Round(ZendeRixHelper.ToDouble(omrp) * w1, 2);
                     // The "$" prefix followed by the id and then the padded weight is what marks
                     // this label as weight-priced.
                     _barData.id = "$" + _barData.id + w;
@@ -306,7 +306,7 @@ union all select `Code` as 'uid',`Name` as 'name',`price`,MRP,`Code` as 'code',`
                 // the PrintMethod setting decides between document and direct printing.
                 if (SettingsModel._PelbevanSet.PrnPrint)
                 {
-                    PrintBulid.PrnPrint(bl);
+                    PrintBulid2.GetService().PrnPrint(bl);
                 }
                 else
                 {

@@ -130,7 +130,7 @@ namespace PelbeVan.ViewModel.MORE
                     // SP and MRP were read into locals first so the weight multiplies the per-unit
                     // values.
                     barcodeItem.SP = Math.Round(Sp * wght, 2);
-                    barcodeItem.MRP = Math.Round(mRp.ToDouble() * wght, 2).ToString();
+                    barcodeItem.MRP = Math.Round(mRp * wght, 2);
                     // The "$" prefix marks the code as weight-encoded.
                     barcodeItem.id = "$" + barcodeItem.id + wght2;
                 }
@@ -312,7 +312,7 @@ namespace PelbeVan.ViewModel.MORE
                 SearchItems();
             }
 
-            public IList<Supplier_model> SupplierList
+            public IList<SupplierModel.Supplier_model> SupplierList
             {
                 // Returns a fresh copy each read, so the binding only updates after
                 // LoadSupplierList raises the change.

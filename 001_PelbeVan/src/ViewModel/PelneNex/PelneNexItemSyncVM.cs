@@ -12,6 +12,9 @@ using ZendeRix.Models;
 using System.Linq;
 using System.Windows.Data;
 using static ZendeRix.Models.ItemsModel;
+using MessageBoxButton = ZendeRix.Constants.MessageBoxButton;
+using MessageBoxImage = ZendeRix.Constants.MessageBoxImage;
+using MessageBoxResult = ZendeRix.Constants.MessageBoxResult;
 
 namespace PelbeVan.ViewModel.PelneNex;
 

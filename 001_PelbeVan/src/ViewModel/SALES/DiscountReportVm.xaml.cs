@@ -24,7 +24,7 @@ namespace PelbeVan.ViewModel.SALES
 
             // Prints the rows currently in dgDiscountReport. The Show button fills nothing, so
             // this prints whatever the grid already holds.
-            Gridtoprinttable("DISCOUNT REPORT", fromtoDate,  dgDiscountReport,null,null,null,null,null,null,null, 1, "Report");
+            PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable("DISCOUNT REPORT", fromtoDate,  dgDiscountReport,null,null,null,null,null,null,null, 1, "Report");
         }
         private void button17_Click(object sender, RoutedEventArgs e)
         {

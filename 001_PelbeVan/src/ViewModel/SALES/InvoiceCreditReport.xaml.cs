@@ -87,9 +87,14 @@ namespace PelbeVan.ViewModel.SALES
             string fromdate = FrmDt_InvCreditRpt.SelectedDate.Value.ToString("yyyy-MM-dd");
             string todate = ToDt_InvCreditRpt.SelectedDate.Value.ToString("yyyy-MM-dd");
 
-            // The combo box text is passed as is, so "All" reaches the helper as the customer
-            // value.
-            invCredit = PelbeVanInvoiceHelper.LoadInvoicreditReport(fromdate, todate, InvCreditRpt_Cstmr.Text);
+            // The credit report view model runs the search; "All" in the combo box means no
+            // customer filter.
+            var creditReport = new ZendeRix.VM.InvoiceCreditReportVM();
+            creditReport.CreditModel.FromDate = FrmDt_InvCreditRpt.SelectedDate.Value.Date;
+            creditReport.CreditModel.ToDate = ToDt_InvCreditRpt.SelectedDate.Value.Date;
+            creditReport.CreditModel.Customer = InvCreditRpt_Cstmr.Text == "All" ? "" : InvCreditRpt_Cstmr.Text;
+            creditReport.SearchBtn.Execute(null);
+            invCredit = creditReport.CreditModel;
             // Replacing DataContext rebinds the grid to the new ivnList.
             DataContext = invCredit;
         }

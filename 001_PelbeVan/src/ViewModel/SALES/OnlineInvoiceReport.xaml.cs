@@ -36,7 +36,7 @@ namespace PelbeVan.ViewModel.SALES
                 bool salesreturn = false;
                 bool counterClose = false;
 
-                Login loginn = new Login();
+                ZendeRix.Models.Sealed.Login loginn = new ZendeRix.Models.Sealed.Login();
                 string auth = PelbeVanNonRefHelper._loginData.userId;
                 string power = PelbeVanNonRefHelper._loginData.userpower;
                 string _paymntType = "";
@@ -106,7 +106,7 @@ namespace PelbeVan.ViewModel.SALES
         }
         public void LoadAgent()
         {
-            Login loginn = new Login();
+            ZendeRix.Models.Sealed.Login loginn = new ZendeRix.Models.Sealed.Login();
 
             string auth = PelbeVanNonRefHelper._loginData.userId;
             string power = PelbeVanNonRefHelper._loginData.userpower;
@@ -176,12 +176,12 @@ namespace PelbeVan.ViewModel.SALES
 
                 string _select = "";
 
-                string wherex = PelbeVanInvoiceHelper.serchbydaSqlWhereBuild(dateto: dateto, datefrom: datefrom, cats: cats, supp: supp, table: table, cussearch: cussearch, invoiceno: invoiceno, taxx: taxx, ccc: ccc, bbs, invoiceType: invoiceType, salesreturn: salesreturn,
+                string wherex = ZendeRix.cs.PelbeVanInvoiceHelper.serchbydaSqlWhereBuild(dateto: dateto, datefrom: datefrom, cats: cats, supp: supp, table: table, cussearch: cussearch, invoiceno: invoiceno, taxx: taxx, ccc: ccc, bbs, invoiceType: invoiceType, salesreturn: salesreturn,
                     counterClose: counterClose, GroupByDate: GroupByDate, false, time_in: time_in, time_out: time_out, FloorName: FloorName, Rejected: Rejected, store: store, KOTstatus: KOTstatus2);
 
 
                 bool WorkFlowTables = false;
-                string qury = PelbeVanInvoiceHelper.serchbydaSqlSelectBuild(tableName: table, wherex, _simpleSelect: WorkFlowTables, counterClose: counterClose, GroupByDate: GroupByDate, _select: _select, false, Rejected, false, Source: "");
+                string qury = ZendeRix.cs.PelbeVanInvoiceHelper.serchbydaSqlSelectBuild(tableName: table, wherex, _simpleSelect: WorkFlowTables, counterClose: counterClose, GroupByDate: GroupByDate, _select: _select, false, Rejected, false, Source: "");
 
                 // The second argument is passed as true on every query in this method.
                 DataTable dts = await PelbeVanDb.MySQLSelectAda(qury, true);
@@ -268,7 +268,7 @@ namespace PelbeVan.ViewModel.SALES
                 MessageBox1.ShowN("No invoice selected");
                 return;
             }
-            var msg = await MessageBox1.ShowMD("Are you sure want Disable this?", "Confirm Disable", btn: ZendeRix.Constants.MessageBoxButton.YesNo, image: ZendeRix.Constants.MessageBoxImage.None, false);
+            var msg = await MessageBox1.ShowMD("Are you sure want Disable this?", "Confirm Disable", messageBoxButton: ZendeRix.Constants.MessageBoxButton.YesNo, icon: ZendeRix.Constants.MessageBoxImage.None, false);
 
             if (msg == ZendeRix.Constants.MessageBoxResult.Yes)
             {
@@ -433,7 +433,7 @@ namespace PelbeVan.ViewModel.SALES
 
             InvoiceMainDatas invoiceMainDatas = new InvoiceMainDatas { Table = salestable };
             // PDF output uses the configured invoice form and PDF printer.
-            ZendeRix.cs.PelbeVanInvoiceHelper.ReprintInvoice(invoiceMainDatas, SettingsModel._PelbevanSet.form, SettingsModel._PelbevanSet.PdfPrinter, salestable, InvoiceNo: a, false);
+            ZendeRix.cs.PelbeVanInvoiceHelper.ReprintInvoice(invoiceMainDatas, SettingsModel._PelbevanSet.form, "Save as PDF", salestable, invoiceno: a, false);
 
         }
 

@@ -9,6 +9,7 @@ using MySql.Data.MySqlClient;
 using PelbeVan.cs;
 using ZendeRix;
 using ZendeRix.cs;
+using Constants = ZendeRix.Constants;
 using ZendeRix.Models;
 
 namespace PelbeVan.ViewModel.SALES
@@ -175,14 +176,14 @@ namespace PelbeVan.ViewModel.SALES
                 // already converted and only offered as a preview.
                 if (uptd == "" || uptd == "Edit")
                 {
-                    await PelbeVanMainHelper.OpenMainWindow(Constants.SalesWindowType.Invoice);
+                    await PelbeVanMainHelper.OpenMainWindow(Constants.SalesWindowType.Trading);
                     // billno is never changed in this class, so the title shows its initial 0
                     // unless outside code sets it.
                     PelbeVanMainHelper._mainWindow.Title = "Invoice " + billno.ToString();
 
-                    Constants.BillMode billMode = Constants.BillMode.Invalid;
+                    Constants.BillMode billMode = Constants.BillMode.Unknown;
                     // If invoicetype does not name a BillMode, TryParse sets billMode to the
-                    // enum's default value, not to Invalid.
+                    // enum's default value, not to Unknown.
                     Enum.TryParse(invoicetype, out billMode);
 
                     PelbeVanMainHelper._mainWindow._InvoiceDtx.InvoiceNo = ID;
@@ -310,7 +311,7 @@ namespace PelbeVan.ViewModel.SALES
                 string ID = ((DataRowView)Dg_PipelineEst.SelectedItem).Row["Estimate_No"].ToString();
                 string invoicetype = ((DataRowView)Dg_PipelineEst.SelectedItem).Row["invoicetype"].ToString();
 
-                Constants.BillMode billMode = Constants.BillMode.Invalid;
+                Constants.BillMode billMode = Constants.BillMode.Unknown;
                 Enum.TryParse(invoicetype, out billMode);
 
                 ZendeRix.cs.PelbeVanInvoiceHelper.DisableInvoice(ID, "estimate", billMode);
@@ -334,7 +335,7 @@ namespace PelbeVan.ViewModel.SALES
                 string ID = ((DataRowView)Dg_PipelineOrd.SelectedItem).Row["Sales_Order_No"].ToString();
                 string invoicetype = ((DataRowView)Dg_PipelineOrd.SelectedItem).Row["invoicetype"].ToString();
 
-                Constants.BillMode billMode = Constants.BillMode.Invalid;
+                Constants.BillMode billMode = Constants.BillMode.Unknown;
                 Enum.TryParse(invoicetype, out billMode);
 
                 ZendeRix.cs.PelbeVanInvoiceHelper.DisableInvoice(ID, "orders", billMode);

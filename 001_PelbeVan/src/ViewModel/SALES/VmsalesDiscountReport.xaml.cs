@@ -2,6 +2,8 @@ using PelbeVan;
 using PelbeVan.cs;
 using ZendeRix.Constants;
 using static ZendeRix.VM.PelbeVanReportModel;
+using ZendeRix.VM.Sales;
+using ZendeRix.Helper;
 using System;
 using System.Windows;
 using System.Windows.Controls;
@@ -33,12 +35,12 @@ namespace PelbeVan.ViewModel.SALES
         private void btn_damage_ClickexcelR(object sender, RoutedEventArgs e)
         {
             // This uses the same report helper as printing, and only the output extension differs.
-            PelbeVanReportsHelper.Discountreport(VM, ReportOutputExtension.Excel);
+            PelbeVanReportsHelper.GenerateReport(ReportOutputExtension.excel, PelbeVanReports.SalesDiscountReport, VM, null);
         }
 
         private void damagereportprint(object sender, RoutedEventArgs e)
         {
-            PelbeVanReportsHelper.Discountreport(VM, ReportOutputExtension.Print);
+            PelbeVanReportsHelper.GenerateReport(ReportOutputExtension.print, PelbeVanReports.SalesDiscountReport, VM, null);
         }
 
         private void UserControl_Loaded(object sender, RoutedEventArgs e)

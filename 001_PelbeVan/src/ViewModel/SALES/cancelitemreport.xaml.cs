@@ -14,6 +14,7 @@ using ZendeRix.Constants;
 using ZendeRix.Models;
 using Newtonsoft.Json;
 using ZendeRix.VM.Sales;
+using SalesModel = ZendeRix.Models.SalesModel;
 
 namespace PelbeVan.ViewModel.SALES {
     /// <summary>
@@ -157,9 +158,9 @@ namespace PelbeVan.ViewModel.SALES {
                             {
                                 uid = row["ItemID"].ToString(),
                                 name = row["Item"].ToString(),
-                                remark = morerdetails.Orderx.TotalCancel.remark,
-                                user = morerdetails.Orderx.TotalCancel.user,
-                                time=morerdetails.Orderx.TotalCancel.time,
+                                remark = morerdetails.Orderx.TotalCancel?.remark ?? "",
+                                user = morerdetails.Orderx.TotalCancel?.user ?? "",
+                                time=morerdetails.Orderx.TotalCancel?.time ?? "",
                                 FullCancel = true,
                                 price = ZendeRixHelper.ToDouble(row["Price"].ToString()),
                                 qty = ZendeRixHelper.ToDouble(row["Qty"].ToString()),

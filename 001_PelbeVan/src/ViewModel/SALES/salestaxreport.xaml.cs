@@ -16,7 +16,7 @@ namespace PelbeVan.ViewModel.SALES
     /// </summary>
     public partial class SalesTaxReport : UserControl
     {
-        private ZendeRix.VM.PelbeVanReportModel.SalesTaxReport VM = new ();
+        private ZendeRix.VM.SalesTaxReportVM VM = new ();
         ZendeRix.Models.SalesModel.salesVatTotal Taxtotals= new ();
         public SalesTaxReport()
         {
@@ -409,11 +409,11 @@ namespace PelbeVan.ViewModel.SALES
         /// </summary>
         private void Btn_ExportSalestax_Click(object sender, RoutedEventArgs e)
         {
-            PelbeVanReportsHelper.SalesTaxReport(taxda1.SelectedDate.Value.ToString("dd/MM/yyyy"), taxda2.SelectedDate.Value.ToString("dd/MM/yyyy"), taxreportg, ReportOutputExtension.Excel);
+            PelbeVanExcelHelper.toExcel("Sales Tax Report From " + taxda1.SelectedDate.Value.ToString("dd/MM/yyyy") + " to " + taxda2.SelectedDate.Value.ToString("dd/MM/yyyy"), taxreportg);
         }
         private void Button_Click_212(object sender, RoutedEventArgs e)
         {
-            PelbeVanReportsHelper.SalesTaxReport(taxda1.SelectedDate.Value.ToString("dd/MM/yyyy"), taxda2.SelectedDate.Value.ToString("dd/MM/yyyy"), taxreportg, ReportOutputExtension.PDF);
+            PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable("SALES TAX REPORT", "From " + taxda1.SelectedDate.Value.ToString("dd/MM/yyyy") + " to " + taxda2.SelectedDate.Value.ToString("dd/MM/yyyy"), taxreportg, type: "PdfPrint");
         }
 
         /// <summary>

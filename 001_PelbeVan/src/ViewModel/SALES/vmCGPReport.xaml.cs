@@ -24,7 +24,7 @@ namespace PelbeVan.ViewModel.SALES
         /// One report list object serves as the DataContext for the whole screen, so the date
         /// pickers and the result list all bind to this same instance.
         /// </summary>
-        private ZendeRix.Models.SalesModel.CustomerGroupReportList CGPR = new CustomerGroupReportList();
+        private ZendeRix.VM.Sales.CGPReportVM CGPR = new ZendeRix.VM.Sales.CGPReportVM();
 
         public vmCGPReport()
         {

@@ -1,8 +1,11 @@
 using PelbeVan.cs;
 using ZendeRix;
 using ZendeRix.cs;
+using Constants = ZendeRix.Constants;
 using ZendeRix.Models;
 using ZendeRix.VM;
+using ZendeRix.VM.Sales;
+using ZendeRix.Helper;
 using System;
 using System.Windows;
 using System.Windows.Controls;
@@ -15,7 +18,7 @@ namespace PelbeVan.ViewModel.SALES
     /// </summary>
     public partial class vmInvoiceReport : UserControl
     {
-        public ZendeRix.VM.InvoiceReportVM VM = new InvoiceReportVM();
+        public ZendeRix.VM.Sales.InvoiceReportVM VM = new InvoiceReportVM("Invoice Report");
         public vmInvoiceReport()
         {
             InitializeComponent();
@@ -65,12 +68,12 @@ namespace PelbeVan.ViewModel.SALES
         {
             // The footer grid goes along with the view model, so the export can use it for its
             // progress or totals display.
-            PelbeVanReportsHelper.InvoiceReport(VM, Constants.ReportOutputExtension.Xlsx,grdSalesReportFooter);
+            PelbeVanReportsHelper.GenerateReport(Constants.ReportOutputExtension.excel, Constants.PelbeVanReports.InvoiceReport, VM, grdSalesReportFooter);
         }
       
         private void Button_Click_salesreport(object sender, RoutedEventArgs e)
         {
-            PelbeVanReportsHelper.InvoiceReport(VM, Constants.ReportOutputExtension.Pdf, grdSalesReportFooter);
+            PelbeVanReportsHelper.GenerateReport(Constants.ReportOutputExtension.pdf, Constants.PelbeVanReports.InvoiceReport, VM, grdSalesReportFooter);
         }
 
         private void Button_Click_203(object sender, RoutedEventArgs e)
@@ -83,7 +86,7 @@ namespace PelbeVan.ViewModel.SALES
         {
             // Runs the sales closing, then always shows a confirmation with the current time; the
             // shown code does not check for a failed closing.
-            PelbeVanInvoiceHelper.ClosingAutoMysql();
+            ZendeRix.cs.PelbeVanInvoiceHelper.ClosingAutoMysql();
             PelbeVan.cs.MessageBox1.ShowS("Data sales_items Ok." + DateTime.Now.ToShortTimeString(), "", 2);
         }
 

@@ -108,41 +108,41 @@ namespace PelbeVan.ViewModel.SERVICES
                 isLoading = true;
                 // The start and end dates are the same day, so the query covers just the selected
                 // date.
-                DataTable? dtx = await PelbeVanInvoiceHelper.getBookings(selectedDate.ToString("yyyy-MM-dd"), selectedDate.ToString("yyyy-MM-dd"), "", "", "", "", "", true);
+                var dtx = await PelbeVanInvoiceHelper.getBookings(selectedDate.ToString("yyyy-MM-dd"), selectedDate.ToString("yyyy-MM-dd"), "", "", "", "", "", true);
                 if (dtx != null)
                 {
                     // A null result leaves the previous list in place, while an empty table clears
                     // it.
                     invList.Clear();
-                    if (dtx.Rows.Count > 0)
+                    if (dtx.Count > 0)
                     {
-                        foreach (DataRow item in dtx.Rows)
+                        foreach (BookingDataRow item in dtx)
                         {
                             var invMain = new InvoiceMainDatas();
-                            invMain.Date = item["Date"].ToString();
-                            invMain.InvoiceNo = item["InvoiceNo"].ToString();
-                            invMain.Customerx.cosid = item["Cosid"].ToString();
-                            invMain.Customerx.cosname = item["CosName"].ToString();
-                            invMain.BillStatus = item["BillStatus"].ToString();
+                            invMain.Date = item.Date;
+                            invMain.InvoiceNo = item.InvoiceNo;
+                            invMain.Customerx.cosid = item.Cosid;
+                            invMain.Customerx.cosname = item.CosName;
+                            invMain.BillStatus = item.BillStatus;
 
-                            Constants.BillMode billMode = Constants.BillMode.One;
+                            ZendeRix.Constants.BillMode billMode = ZendeRix.Constants.BillMode.Bill1;
                             // When TryParse fails it sets billMode to the enum's default value,
                             // not to the One set above.
-                            Enum.TryParse<Constants.BillMode>(item["invoicetype"].ToString(), out billMode);
+                            Enum.TryParse<ZendeRix.Constants.BillMode>(item.Invoicetype, out billMode);
                             invMain.BillMode = billMode;
-                            invMain.Table = item["table"].ToString();
+                            invMain.Table = item.Table;
                             // Rows from the "sales_items" table show in red and all others in
                             // teal.
-                            invMain.UI.BookingColor = item["table"].ToString().ToLower() == "sales_items" ? "Red" : "Teal";
-                            invMain._InvoiceData.uid = item["ItemID"].ToString();
-                            invMain._InvoiceData.Name = item["Item"].ToString();
-                            invMain._InvoiceData.price = item["Price"].ToString().ToDouble();
-                            invMain._InvoiceData.qty = item["Qty"].ToString().ToDouble();
-                            invMain._InvoiceData.disc = item["Disc"].ToString().ToDouble();
-                            invMain._InvoiceData.Tax = item["Vat"].ToString().ToDouble();
-                            invMain._InvoiceData.Bundle = item["Bundle"].ToString().ToDouble();
-                            if (item["moredetails"].ToString().IsValidJson())
-                                invMain._InvoiceData.moreDetails = Newtonsoft.Json.JsonConvert.DeserializeObject<SalesModel.SalesMoreDetails>(item["moredetails"].ToString());
+                            invMain.UI.BookingColor = item.Table.ToLower() == "sales_items" ? "Red" : "Teal";
+                            invMain._InvoiceData.uid = item.ItemID;
+                            invMain._InvoiceData.Name = item.Item;
+                            invMain._InvoiceData.price = item.Price.ToDouble();
+                            invMain._InvoiceData.qty = item.Qty.ToDouble();
+                            invMain._InvoiceData.disc = item.Disc.ToDouble();
+                            invMain._InvoiceData.Tax = item.Vat.ToDouble();
+                            invMain._InvoiceData.Bundle = item.Bundle.ToDouble();
+                            if (item.Moredetails.IsValidJson())
+                                invMain._InvoiceData.moreDetails = Newtonsoft.Json.JsonConvert.DeserializeObject<ZendeRix.Models.SalesModel.SalesMoreDetails>(item.Moredetails);
 
                             // All is used only to visit every slot; the lambda always returns
                             // true, so no slot is skipped.

@@ -6,6 +6,9 @@ using System.Windows;
 using System.Windows.Controls;
 using ZendeRix.Constants;
 using ZendeRix;
+using MessageBoxButton = ZendeRix.Constants.MessageBoxButton;
+using MessageBoxImage = ZendeRix.Constants.MessageBoxImage;
+using MessageBoxResult = ZendeRix.Constants.MessageBoxResult;
 
 namespace PelbeVan.ViewModel.SERVICES
 {
@@ -21,7 +24,7 @@ namespace PelbeVan.ViewModel.SERVICES
 
         private void btnPackageAdd_Click(object sender, RoutedEventArgs e)
         {
-            new ItemsMaster(ItemsType.Package).ShowDialog();
+            ZendeRix.cs.PelbeVanItemHelper2.GetService().OpenAddItem(ItemsType.package);
             // ShowDialog blocks until the editor closes, so the reload picks up the package just
             // added.
             LoadPackages();
@@ -31,7 +34,7 @@ namespace PelbeVan.ViewModel.SERVICES
         {
             if (dgridPackages.SelectedItem != null)
             {
-                new ItemsMaster((((DataRowView)dgridPackages.SelectedItem).Row["UID"]).ToString()).ShowDialog();
+                ZendeRix.cs.PelbeVanItemHelper2.GetService().OpenEditItem((((DataRowView)dgridPackages.SelectedItem).Row["UID"]).ToString());
                 LoadPackages();
             }
         }
@@ -46,7 +49,7 @@ namespace PelbeVan.ViewModel.SERVICES
             {
                 if(dgridPackages.SelectedItem == null)
                 {
-                    MessageBox1.ShowN("Select any item to disable", "Category not selected", MessageBoxImage.Warning);
+                    MessageBox1.ShowN("Select any item to disable", "Category not selected");
                     return;
                 }
 
@@ -89,7 +92,7 @@ namespace PelbeVan.ViewModel.SERVICES
         {
             if (dgridPackages.SelectedItem == null)
                 return;
-            new ItemsMaster((((DataRowView)dgridPackages.SelectedItem).Row["UID"]).ToString()).ShowDialog();
+            ZendeRix.cs.PelbeVanItemHelper2.GetService().OpenEditItem((((DataRowView)dgridPackages.SelectedItem).Row["UID"]).ToString());
         }
     }
 }

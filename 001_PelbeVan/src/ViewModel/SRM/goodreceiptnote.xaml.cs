@@ -36,7 +36,7 @@ public partial class SupplierReceiptNote : UserControl
                 PelbeVanDb.MySQLWork("Delete From `goodsreceipt` where `id`='" + PelbeVanDb.MEs(invoiceId) + "';", "Deleted");
                 // Refreshes the list through the same helper as Search, so the grid drops the
                 // deleted receipt.
-                PelbeVanInventoryHelper.goodsreceiptReport(inventoryList);
+                ZendeRix.cs.PelbeVanInventoryHelper.GoodsReceiptReport(inventoryList);
             }
             catch (Exception ex)
             {
@@ -48,12 +48,12 @@ public partial class SupplierReceiptNote : UserControl
     {
         // Print and Excel export whatever the list model currently holds, so run a search first
         // for current data.
-        PelbeVanReportsHelper.GoodsReceiptNote(inventoryList, ReportOutputExtension.Pdf);
+        ZendeRix.Helper.PelbeVanReportsHelper.GenerateReport(ReportOutputExtension.pdf, PelbeVanReports.GoodsReceiptNote, inventoryList, null);
     }
 
     private void Button_Click(object sender, RoutedEventArgs e)
     {
-        PelbeVanInventoryHelper.goodsreceiptReport(inventoryList);
+        ZendeRix.cs.PelbeVanInventoryHelper.GoodsReceiptReport(inventoryList);
     }
 
     private void UserControl_Loaded(object sender, RoutedEventArgs e)
@@ -64,6 +64,6 @@ public partial class SupplierReceiptNote : UserControl
 
     private void Button_Click_1(object sender, RoutedEventArgs e)
     {
-        PelbeVanReportsHelper.GoodsReceiptNote(inventoryList, ReportOutputExtension.Excel);
+        ZendeRix.Helper.PelbeVanReportsHelper.GenerateReport(ReportOutputExtension.excel, PelbeVanReports.GoodsReceiptNote, inventoryList, null);
     }
 }

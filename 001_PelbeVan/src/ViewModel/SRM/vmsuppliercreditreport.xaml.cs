@@ -181,7 +181,7 @@ namespace PelbeVan.ViewModel.SRM
         private void Btn_credit_excel_ClickR(object sender, RoutedEventArgs e)
         {
             // The file title follows the heading, for example "Supplier Credit Report".
-            PelbeVanExcelHelper.toExcel(tbHeadCreditReport.Text + " Credit Report", PelbeVanHelper.ToDataTablex1(_vm.CreditList));
+            PelbeVanExcelHelper.ToExcel(tbHeadCreditReport.Text + " Credit Report", PelbeVanHelper.ToDataTablex1(_vm.CreditList));
         }
 
         private void creditreport_MouseDoubleClick(object sender, MouseButtonEventArgs e)

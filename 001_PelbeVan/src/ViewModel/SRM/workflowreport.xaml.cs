@@ -50,12 +50,12 @@ public partial class StaffWorkflowReport : UserControl
 
     private void Btn_StaffWorkFlowReport_Click(object sender, RoutedEventArgs e)
     {
-        PelbeVanReportsHelper.WorkflowReport(StaffMain, ReportOutputExtension.Pdf);
+        ZendeRix.Helper.PelbeVanReportsHelper.GenerateReport(ReportOutputExtension.pdf, PelbeVanReports.Workflow, StaffMain, null);
     }
 
     private void StaffWorkflowExport_Click(object sender, RoutedEventArgs e)
     {
-        PelbeVanReportsHelper.WorkflowReport(StaffMain, ReportOutputExtension.Excel);
+        ZendeRix.Helper.PelbeVanReportsHelper.GenerateReport(ReportOutputExtension.excel, PelbeVanReports.Workflow, StaffMain, null);
     }
 
     #endregion
@@ -79,7 +79,9 @@ public partial class StaffWorkflowReport : UserControl
                     selectedWorkFlow.isEditing = true;
                     // The dialog gets a shallow copy, so changes stay out of the grid row until
                     // the report is reloaded.
-                    new PelbeVan.HRM.WorkFlowAdd2(selectedWorkFlow.ShallowCopy()).ShowDialog();
+                    var editVM = Newtonsoft.Json.JsonConvert.DeserializeObject<ZendeRix.VM.Hrm.WorkFlowAddVM>(Newtonsoft.Json.JsonConvert.SerializeObject(selectedWorkFlow)) ?? new ZendeRix.VM.Hrm.WorkFlowAddVM();
+                    editVM.isEditing = true;
+                    new PelbeVan.HRM.WorkFlowAdd2(editVM).ShowDialog();
                     await StaffMain.LoadWorkflowReport();
                 }
             }
@@ -92,7 +94,7 @@ public partial class StaffWorkflowReport : UserControl
 
     private async void Btn_StaffWorkFlowadd_Click(object sender, RoutedEventArgs e)
     {
-        new PelbeVan.HRM.WorkFlowAdd2(new Staff_workflow()).ShowDialog();
+        new PelbeVan.HRM.WorkFlowAdd2(new ZendeRix.VM.Hrm.WorkFlowAddVM()).ShowDialog();
 
         // Reloads after the dialog closes so a newly added entry appears.
         await StaffMain.LoadWorkflowReport();
@@ -104,7 +106,7 @@ public partial class StaffWorkflowReport : UserControl
     private void Btn_StaffWorkFlowdelete_Click(object sender, RoutedEventArgs e)
     {
         // The grid is not reloaded here.
-        PelbevanHRMHelper.DeleteWorkflow((Staff_workflow)DataGrid_WorkflowReport.SelectedItem);
+        PelbevanHRMHelper2.DeleteWorkflow((Staff_workflow)DataGrid_WorkflowReport.SelectedItem);
     }
 
     #endregion
@@ -114,7 +116,7 @@ public partial class StaffWorkflowReport : UserControl
     private async void UserControl_Loaded(object sender, RoutedEventArgs e)
     {
         // Initialize must finish before binding, so the controls see loaded data.
-        await StaffMain.Initialize();
+        StaffMain.Initialize();
         this.DataContext = StaffMain;
     }
 

@@ -19,7 +19,7 @@ namespace PelbeVan.ViewModel.STOCK
     public partial class PurchaseReport : UserControl
     {
         vmBarcode1 br = new vmBarcode1();
-        InventoryReportModelList mainModel = new InventoryReportModelList();
+        ZendeRix.VM.Purchase.PurchaseReportVM mainModel = new ZendeRix.VM.Purchase.PurchaseReportVM();
 
 
         public PurchaseReport()
@@ -198,12 +198,12 @@ namespace PelbeVan.ViewModel.STOCK
         }
         private void Btn_excel_purchase_ClickR(object sender, RoutedEventArgs e)
         {
-            PelbeVanReportsHelper.PurchaseReport(mainModel, ReportOutputExtension.Excel, null);
+            ZendeRix.Helper.PelbeVanReportsHelper.GenerateReport(ReportOutputExtension.excel, PelbeVanReports.PurchaseReport, mainModel, null);
         }
         private void btnprnt_Click(object sender, RoutedEventArgs e)
         {
             // The print path is given the footer grid; the Excel export passes null.
-            PelbeVanReportsHelper.PurchaseReport(mainModel, ReportOutputExtension.Print, gridpurchaseFooter);
+            ZendeRix.Helper.PelbeVanReportsHelper.GenerateReport(ReportOutputExtension.print, PelbeVanReports.PurchaseReport, mainModel, gridpurchaseFooter);
         }
     }
 }

@@ -219,7 +219,7 @@ public static class CardReaderHub
                 MessageBox2.GetService().ShowI(match.Name + " — open a bill to use this card.", "Customer card", 3);
                 return;
             }
-            await PelbeVanInvoiceHelper.SelectCustomer(inv, match.RefId);
+            await ZendeRix.cs.PelbeVanInvoiceHelper.SelectCustomer(inv, match.RefId);
             // Selection is confirmed by reading back the customer id, not by trusting
             // SelectCustomer.
             if (inv.Customerx.cosid != match.RefId)

@@ -9,7 +9,7 @@ using ZendeRix.cs;
 namespace ZendeRix.Models.SalesModel;
 
 /// <summary>A further payment on a bill: its amount, channel (ccc) and the account it goes to.</summary>
-public class AdditionalPayment
+public partial class AdditionalPayment
 {
     public string id { get; set; } = "";
     public double amt { get; set; }
@@ -36,7 +36,7 @@ public class AdditionalPayment
 /// wallet can spend goes on it and the rest stays open. TBalActual is what is still owed (below
 /// zero: change to give back); TBal is that rounded to the currency.
 /// </summary>
-public class InvPaymentModel : INotifyPropertyChanged, IDisposable
+public partial class InvPaymentModel : INotifyPropertyChanged, IDisposable
 {
     public event PropertyChangedEventHandler PropertyChanged;
     private void OnPropertyChanged([CallerMemberName] string propertyName = null)

@@ -7,7 +7,7 @@ namespace ZendeRix.Models.SalesModel;
 /// A family member of the booking's customer, ticked (BookMemCheck) to count them in the booking
 /// (InvoiceMainDatas.ChkfamBtn adds or removes idx in bookingX.members.fam).
 /// </summary>
-public class MembersCustomer : INotifyPropertyChanged
+public partial class MembersCustomer : INotifyPropertyChanged
 {
     public event PropertyChangedEventHandler? PropertyChanged;
     protected void OnPropertyChanged([CallerMemberName] string? propertyName = null)

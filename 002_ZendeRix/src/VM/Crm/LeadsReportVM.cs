@@ -7,7 +7,7 @@ namespace ZendeRix.VM.Crm
     /// The leads report page and the lead profile page. The search, the filters and the rows are
     /// those of <see cref="LeadsReportModel"/>; this adds how the page starts.
     /// </summary>
-    public class LeadsReportVM : LeadsReportModel
+    public partial class LeadsReportVM : LeadsReportModel
     {
         /// <summary>True when the view model drives the single-lead profile page.</summary>
         public bool IsProfileMode { get; set; }

@@ -94,7 +94,7 @@ namespace ZendeRix.VM.Sales
                     + "s.`Qty` * s.`Bundle` AS 'Qty', s.`Price` AS 'SellingPrice', s.`mrp` AS 'MRP', "
                     + "s.`Wholesale` * s.`Qty` * s.`Bundle` AS 'TotalBuyingPrice', s.`Total` AS 'TotalSellingPrice', "
                     + "s.`mrp` * s.`Qty` * s.`Bundle` AS 'TotalMRP', s.`Total` * s.`Disc` / 100 AS 'Discount', s.`GTotal` AS 'GTotal' "
-                    + "FROM `sales_items` s LEFT JOIN `customer` c ON CAST(c.`id` AS CHAR) = s.`Cosid` "
+                    + "FROM `sales_items` s LEFT JOIN `customer` c ON " + PelbeVanDb.CollateUnicode("c.`id`") + " = s.`Cosid` "
                     + "WHERE s.`invoicetype` != 'Return' AND s.`BillStatus` != 'Disable' AND s.`Date` BETWEEN @from AND @to"
                     + itemWhere + PelbeVanBranchScope.ReportAnd("s.`outlet_id`") + " ORDER BY s.`Date`, s.`InvoiceNo`, s.`slno`;";
 

@@ -76,7 +76,7 @@ namespace ZendeRix.VM.Stock
 
         // Name translation, HSN lookup and purchase-tax follow-up start only once the item is loaded.
         private bool canTranslate;
-        private bool canHsnSearch;
+        public bool canHsnSearch;
         private bool canChangePurchaseTax;
 
         /// <summary>Which sections of the form the item type shows.</summary>

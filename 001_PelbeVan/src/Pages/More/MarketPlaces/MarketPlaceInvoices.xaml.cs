@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using ZendeRix.VM.Sales;
 using static PelbeVan.ViewModel.MORE.vmMarketPlace;
+using MarketPlaceVM = ZendeRix.VM.Sales.MarketPlaceVM;
 
 namespace PelbeVan.Pages.More.MarketPlaces;
 

@@ -1,4 +1,5 @@
 using ZendeRix.VM.Sales;
+using ZendeRix.VM.Tools;
 
 namespace PelbeVan.Pages.More.MarketPlaces;
 

@@ -3,6 +3,8 @@ using ZendeRix;
 using ZendeRix.cs;
 using ZendeRix.Models;
 using ZendeRix.VM;
+using Constants = ZendeRix.Constants;
+using SalesModel = ZendeRix.Models.SalesModel;
 using System;
 using System.Windows;
 using System.Windows.Controls;
@@ -93,7 +95,7 @@ namespace PelbeVan.ViewModel.SALES.Sale
                 if (list.SelectedItem == null) { return; }
                 // The item history dialog is keyed by the line's uid and labelled with the current
                 // customer's name, so Customerx must be set before H is pressed.
-                Sales.ItemHistory his = new(((SalesModel.InvoiceData)list.SelectedItem)) { CusName = { Text = InvoiceStatic._CurrentInvoice.Customerx.cosname } };
+                PelbeVan.Sales.ItemHistory his = new(((SalesModel.InvoiceData)list.SelectedItem)) { CusName = { Text = InvoiceStatic._CurrentInvoice.Customerx.cosname } };
                 his.LoadSales(((SalesModel.InvoiceData)list.SelectedItem).uid, InvoiceStatic._CurrentInvoice.Customerx.cosname);
                 his.ShowDialog();
             }
@@ -114,12 +116,12 @@ namespace PelbeVan.ViewModel.SALES.Sale
             {
                 // Editing is only possible while a pay-later bill is loaded for update; in any
                 // other bill mode the button does nothing.
-                if (InvoiceStatic._CurrentInvoice.BillMode == Constants.BillMode.UpdatePayLater)
+                if (InvoiceStatic._CurrentInvoice.BillMode == Constants.BillMode.PayLater)
                 {
                     // Bills that came from either table-order mode go back to the table-order tab,
                     // and every other bill goes to billing.
-                    if (InvoiceStatic._CurrentInvoice.Orderx.PrevMode == Constants.BillMode.TableOrder || InvoiceStatic._CurrentInvoice.Orderx.PrevMode == Constants.BillMode.TableOrder3) { InvoiceStatic._CurrentInvoice.TabX = Constants.SalesWindowType.TableOrder; PelbeVanInvoiceHelper2.GetService().tabhide(InvoiceStatic._CurrentInvoice); }
-                    else { InvoiceStatic._CurrentInvoice.TabX = Constants.SalesWindowType.Billing; PelbeVanInvoiceHelper2.GetService().tabhide(InvoiceStatic._CurrentInvoice); }
+                    if (InvoiceStatic._CurrentInvoice.Orderx.PrevMode == Constants.BillMode.TabOrder || InvoiceStatic._CurrentInvoice.Orderx.PrevMode == Constants.BillMode.PosOrder) { InvoiceStatic._CurrentInvoice.TabX = Constants.SalesWindowType.RestaurantPOS; PelbeVanInvoiceHelper2.GetService().tabhide(InvoiceStatic._CurrentInvoice); }
+                    else { InvoiceStatic._CurrentInvoice.TabX = Constants.SalesWindowType.Trading; PelbeVanInvoiceHelper2.GetService().tabhide(InvoiceStatic._CurrentInvoice); }
                 }
             }
             catch (Exception ex)
@@ -136,40 +138,40 @@ namespace PelbeVan.ViewModel.SALES.Sale
 
             // The invoice is cleared first, and then the PosM setting picks the tab: table order
             // when it is on, billing when it is off.
-            if (SettingsModel._PelbevanSet.PosM) { InvoiceStatic._CurrentInvoice.TabX = Constants.SalesWindowType.TableOrder; PelbeVanInvoiceHelper2.GetService().tabhide(InvoiceStatic._CurrentInvoice); }
-            else { InvoiceStatic._CurrentInvoice.TabX = Constants.SalesWindowType.Billing; PelbeVanInvoiceHelper2.GetService().tabhide(InvoiceStatic._CurrentInvoice); }
+            if (SettingsModel._PelbevanSet.PosM) { InvoiceStatic._CurrentInvoice.TabX = Constants.SalesWindowType.RestaurantPOS; PelbeVanInvoiceHelper2.GetService().tabhide(InvoiceStatic._CurrentInvoice); }
+            else { InvoiceStatic._CurrentInvoice.TabX = Constants.SalesWindowType.Trading; PelbeVanInvoiceHelper2.GetService().tabhide(InvoiceStatic._CurrentInvoice); }
 
         }
 
         private void Button_Click_98(object sender, RoutedEventArgs e)
         {
-            PelbeVanInvoiceHelper.LoadUnpaidBills(InvoiceStatic._CurrentInvoice, InvoiceStatic._CurrentInvoice.UI.UnclosedSearchKey);           
+            ZendeRix.cs.PelbeVanInvoiceHelper.LoadUnpaidBills(InvoiceStatic._CurrentInvoice, InvoiceStatic.Unclosed.UnclosedSearchKey);           
         }
         private void btnUnpaidSave_Click(object sender, RoutedEventArgs e)
         {
-            // Zero is the fallback mode; any earlier mode other than FreeMode is passed on so the
+            // Zero is the fallback mode; any earlier mode other than None is passed on so the
             // save follows the bill's origin.
             Constants.BillMode billMode = 0;
-            if (InvoiceStatic._CurrentInvoice.Orderx.PrevMode != Constants.BillMode.FreeMode) { billMode = InvoiceStatic._CurrentInvoice.Orderx.PrevMode; }
+            if (InvoiceStatic._CurrentInvoice.Orderx.PrevMode != Constants.BillMode.None) { billMode = InvoiceStatic._CurrentInvoice.Orderx.PrevMode; }
 
             // PrevMode is reset before saving so the next bill does not inherit the previous mode.
-            InvoiceStatic._CurrentInvoice.Orderx.PrevMode = Constants.BillMode.FreeMode;
+            InvoiceStatic._CurrentInvoice.Orderx.PrevMode = Constants.BillMode.None;
             ZendeRix.cs.PelbeVanInvoiceHelper.PaySaveInvoice(InvoiceStatic._CurrentInvoice, false, billMode);
             // The search key is cleared and the list reloaded so the settled bill disappears and
             // every open bill shows again.
-            InvoiceStatic._CurrentInvoice.UI.UnclosedSearchKey = "";
-            PelbeVanInvoiceHelper.LoadUnpaidBills(InvoiceStatic._CurrentInvoice, InvoiceStatic._CurrentInvoice.UI.UnclosedSearchKey);//refresh
+            InvoiceStatic.Unclosed.UnclosedSearchKey = "";
+            ZendeRix.cs.PelbeVanInvoiceHelper.LoadUnpaidBills(InvoiceStatic._CurrentInvoice, InvoiceStatic.Unclosed.UnclosedSearchKey);//refresh
         }
         private void btnUnpaidSavePrint_Click(object sender, RoutedEventArgs e)
         {
             Constants.BillMode billMode = 0;
-            if (InvoiceStatic._CurrentInvoice.Orderx.PrevMode != Constants.BillMode.FreeMode) { billMode = InvoiceStatic._CurrentInvoice.Orderx.PrevMode; }
+            if (InvoiceStatic._CurrentInvoice.Orderx.PrevMode != Constants.BillMode.None) { billMode = InvoiceStatic._CurrentInvoice.Orderx.PrevMode; }
 
-            InvoiceStatic._CurrentInvoice.Orderx.PrevMode = Constants.BillMode.FreeMode;
+            InvoiceStatic._CurrentInvoice.Orderx.PrevMode = Constants.BillMode.None;
             // This does the same as Save, except the true flag also prints the bill.
             ZendeRix.cs.PelbeVanInvoiceHelper.PaySaveInvoice(InvoiceStatic._CurrentInvoice, true, billMode);
-            InvoiceStatic._CurrentInvoice.UI.UnclosedSearchKey = "";
-            PelbeVanInvoiceHelper.LoadUnpaidBills(InvoiceStatic._CurrentInvoice, "");
+            InvoiceStatic.Unclosed.UnclosedSearchKey = "";
+            ZendeRix.cs.PelbeVanInvoiceHelper.LoadUnpaidBills(InvoiceStatic._CurrentInvoice, "");
         }
         private void btnPayLaterReprint_Click(object sender, RoutedEventArgs e)
         {
@@ -177,7 +179,7 @@ namespace PelbeVan.ViewModel.SALES.Sale
             {
                 // Reprint only acts on a pay-later bill loaded for update, and it prints by the
                 // current invoice number.
-                if (InvoiceStatic._CurrentInvoice.BillMode == Constants.BillMode.UpdatePayLater)
+                if (InvoiceStatic._CurrentInvoice.BillMode == Constants.BillMode.PayLater)
                 {
                     PrintBulid2.GetService().PrintCoreBill(SettingsModel._PelbevanSet.form, SettingsModel._PelbevanSet.BillPrinter1, "sales_items", InvoiceStatic._CurrentInvoice.InvoiceNo, false, false);
                 }
@@ -204,8 +206,8 @@ namespace PelbeVan.ViewModel.SALES.Sale
         private void btnUnclosedReload_Click(object sender, RoutedEventArgs e)
         {
             // A reload always drops the current filter and lists every open bill.
-            InvoiceStatic._CurrentInvoice.UI.UnclosedSearchKey = "";
-            PelbeVanInvoiceHelper.LoadUnpaidBills(InvoiceStatic._CurrentInvoice, "");
+            InvoiceStatic.Unclosed.UnclosedSearchKey = "";
+            ZendeRix.cs.PelbeVanInvoiceHelper.LoadUnpaidBills(InvoiceStatic._CurrentInvoice, "");
         }
     }
 }

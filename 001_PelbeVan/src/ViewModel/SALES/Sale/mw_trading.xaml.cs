@@ -312,7 +312,7 @@ namespace PelbeVan.ViewModel.SALES.Sale
 
         private void HandleCtrlQKey()
         {
-            cs.PelbeVanMainHelper.NewItemShown(InvoiceStatic._CurrentInvoice.BillMode == BillMode.Service ? "Service" : "");
+            cs.PelbeVanMainHelper.NewItemShown(InvoiceStatic._CurrentInvoice.BillMode == BillMode.JobCard ? "Service" : "");
         }
 
         /// <summary>
@@ -507,12 +507,12 @@ namespace PelbeVan.ViewModel.SALES.Sale
 
         private void btnTradeOrderSave_Click(object sender, RoutedEventArgs e)
         {
-            PelbeVanInvoiceHelper.OrderSave(InvoiceStatic._CurrentInvoice,false, BillMode.Order);
+            PelbeVanInvoiceHelper.OrderSave(InvoiceStatic._CurrentInvoice,false, BillMode.SalesOrder);
         }
 
         private void btnTradeOrderSavePrint_Click(object sender, RoutedEventArgs e)
         {
-            PelbeVanInvoiceHelper.OrderSave(InvoiceStatic._CurrentInvoice, true, BillMode.Order);
+            PelbeVanInvoiceHelper.OrderSave(InvoiceStatic._CurrentInvoice, true, BillMode.SalesOrder);
         }
 
         private void btnRestHold_Click(object sender, RoutedEventArgs e)
@@ -671,10 +671,10 @@ namespace PelbeVan.ViewModel.SALES.Sale
             InvoiceStatic._CurrentInvoice.SetDefaultJson();
             if (!InvoiceStatic._CurrentInvoice.editing)
             {
-                if (InvoiceStatic._CurrentInvoice.BillMode == BillMode.Tax ||
-                    InvoiceStatic._CurrentInvoice.BillMode == BillMode.NonTax ||
-                    InvoiceStatic._CurrentInvoice.BillMode == BillMode.VanSale ||
-                    InvoiceStatic._CurrentInvoice.BillMode == BillMode.Wholesale)
+                if (InvoiceStatic._CurrentInvoice.BillMode == BillMode.Bill1 ||
+                    InvoiceStatic._CurrentInvoice.BillMode == BillMode.Bill2 ||
+                    InvoiceStatic._CurrentInvoice.BillMode == BillMode.Bill3 ||
+                    InvoiceStatic._CurrentInvoice.BillMode == BillMode.Bill4)
                 {
                     PelbeVanInvoiceHelper.SetTempInvoiceNumber(InvoiceStatic._CurrentInvoice);
                 }

@@ -1,0 +1,46 @@
+using System;
+using System.Collections.Generic;
+using System.Windows;
+using ZendeRix.cs;
+using ZendeRix.Models.SalesModel;
+
+namespace PelbeVan.Sales
+{
+    /// <summary>
+    /// The earlier sales of a bill line's item (H on a bill line): date, bill, customer, quantity
+    /// and price, newest first (the last 200), for the bill's customer when one is given.
+    /// </summary>
+    public partial class ItemHistory : Wpf.Ui.Controls.FluentWindow
+    {
+        public ItemHistory(InvoiceData line)
+        {
+            InitializeComponent();
+            tbItem.Text = line?.Name ?? "";
+        }
+
+        /// <summary>
+        /// Lists the sales of item <paramref name="uid"/>; <paramref name="customer"/> (the customer's
+        /// id or name, as the callers hold it) narrows them to that customer, empty lists every
+        /// customer. Returned, disabled and cancelled bills are left out.
+        /// </summary>
+        public async void LoadSales(string uid, string customer)
+        {
+            try
+            {
+                var rows = await PelbeVanDb.MySQLSelectAdaAsync(
+                    "SELECT `Date`, `InvoiceNo` AS 'Invoice', `CosName` AS 'Customer', `Qty`, `Price`, `Disc`, `GTotal` AS 'Total' " +
+                    "FROM `sales_items` WHERE `ItemID` = @uid AND `invoicetype` NOT IN ('Return','Disable','Cancelled') " +
+                    "AND (@cus = '' OR `Cosid` = @cus OR `CosName` = @cus) ORDER BY `Date` DESC, `slno` DESC LIMIT 200;",
+                    true, new Dictionary<string, object?> { ["@uid"] = uid ?? "", ["@cus"] = (customer ?? "").Trim() });
+                dgSales.ItemsSource = rows?.DefaultView;
+                tbSummary.Text = $"{rows?.Rows.Count ?? 0} sales";
+            }
+            catch (Exception ex)
+            {
+                MessageBox2.GetService().ShowE(ex.Message, "Item history");
+            }
+        }
+
+        private void Close_Click(object sender, RoutedEventArgs e) => Close();
+    }
+}

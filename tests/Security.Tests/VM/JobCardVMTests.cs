@@ -1,0 +1,41 @@
+using Security.Tests.Db;
+using ZendeRix.Constants;
+using ZendeRix.cs;
+using ZendeRix.Models;
+using ZendeRix.Models.SalesModel;
+using ZendeRix.VM.Sales;
+
+namespace Security.Tests.VM;
+
+/// <summary>Job 11 (job cards): the order payment card (UCOrderPayVM) saves a job card as an order.</summary>
+[Collection("db")]
+public class JobCardVMTests
+{
+    public JobCardVMTests(DbFixture db) { }
+
+    [Fact]
+    public async Task Job_card_is_saved_as_an_order_with_its_card_pointing_at_that_order()
+    {
+        var screen = VmDb.Screen();
+        await VmDb.Tables("invoiceno", "orders", "moredetails", "acctransaction", "jobcard", "batches");
+        SettingsModel._PelbevanSet.CounterPref = "";
+        await PelbeVanDb.MySQLWorkAsync("DELETE FROM `invoiceno`; INSERT INTO `invoiceno` (`global_pref`,`invoicenoOrder`) VALUES ('', 300);");
+
+        var inv = new InvoiceMainDatas(SalesWindowType.Trading) { BillMode = BillMode.JobCard };
+        inv._jobCard.jobNo = "JC-77";
+        inv.Data.Add(new InvoiceData { uid = "S1", Name = "Screen repair", Code = "S1", qty = 1, price = 1500 });
+        inv.inputchenge();
+        var vm = new UCOrderPayVM(inv, new CancellationTokenSource());
+
+        vm.SaveBtn.Execute(null!);
+        await VmDb.Until(async () => await VmDb.Str("SELECT COUNT(*) FROM `jobcard`;") != "0");
+
+        Assert.True(inv.InvoiceSaveSuccess, screen.ToString());
+        Assert.Equal("301", await VmDb.Str("SELECT `invoicenoOrder` FROM `invoiceno` WHERE `global_pref` = '';"));
+        Assert.Equal("JobCard|Screen repair", await VmDb.Str(
+            "SELECT CONCAT(`invoicetype`, '|', `Item`) FROM `orders` WHERE `InvoiceNo` = @no;", ("@no", inv.InvoiceNo)));
+        Assert.Equal("JC-77|orders", await VmDb.Str(
+            "SELECT CONCAT(JSON_VALUE(`moredetails`, '$.jobNo'), '|', JSON_VALUE(`moredetails`, '$.table')) FROM `jobcard` " +
+            "WHERE JSON_VALUE(`moredetails`, '$.invNo') = @no;", ("@no", inv.InvoiceNo)));
+    }
+}
