@@ -457,6 +457,7 @@ namespace ZendeRix.cs
         /// </summary>
         public static async Task<string> MySQLStringAsync(string sql, string cs = "", bool exceptionFlag = true, bool logging = true)
         {
+            if (IsBareLastInsertId(sql)) return _lastInsertId.ToString(CultureInfo.InvariantCulture);
             try
             {
                 await using MySqlConnection conn = await OpenAsync(cs);
@@ -710,8 +711,16 @@ namespace ZendeRix.cs
             AddParameters(cmd, parameters);
             int n = await cmd.ExecuteNonQueryAsync();
             await tx.CommitAsync();
+            if (cmd.LastInsertedId > 0) _lastInsertId = cmd.LastInsertedId;
             return n;
         }
+
+        // Each call opens its own connection, so a later bare "SELECT LAST_INSERT_ID()" (the callers'
+        // way of reading the id of the row they just wrote) is answered from the last write here.
+        private static long _lastInsertId;
+
+        private static bool IsBareLastInsertId(string sql)
+            => string.Equals(sql.Trim().TrimEnd(';').Trim(), "SELECT LAST_INSERT_ID()", StringComparison.OrdinalIgnoreCase);
 
         /// <summary>
         /// Runs the statement(s) as one transaction; true when all ran. msg, when given, is shown
@@ -762,6 +771,7 @@ namespace ZendeRix.cs
                 using var cmd = new MySqlCommand(sql, conn, tx);
                 cmd.ExecuteNonQuery();
                 tx.Commit();
+                if (cmd.LastInsertedId > 0) _lastInsertId = cmd.LastInsertedId;
             }
             catch (Exception ex)
             {

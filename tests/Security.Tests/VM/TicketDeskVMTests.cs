@@ -27,8 +27,10 @@ public class TicketDeskVMTests
         await VmDb.Run(vm, "SaveTicketAsync"); // SaveTicketCommand
 
         Assert.Contains("Ticket saved.", screen.Said);
-        Assert.Equal("Printer jams|7", await VmDb.Str(
-            "SELECT CONCAT(JSON_VALUE(`moredetails`, '$.Subject'), '|', JSON_VALUE(`moredetails`, '$.AssignedStaffId')) FROM `complaints` " +
+        // The stored payload carries the row's own id (read back after the insert).
+        Assert.Equal("Printer jams|7|1", await VmDb.Str(
+            "SELECT CONCAT(JSON_VALUE(`moredetails`, '$.Subject'), '|', JSON_VALUE(`moredetails`, '$.AssignedStaffId'), '|', " +
+            "JSON_VALUE(`moredetails`, '$.Idx') = `id`) FROM `complaints` " +
             "WHERE `cust_name` = 'Walk-in Ravi' AND `status` = 'Open' AND JSON_VALUE(`moredetails`, '$.RecordType') = 'TicketDesk';"));
     }
 }
