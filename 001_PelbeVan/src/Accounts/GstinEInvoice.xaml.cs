@@ -7,6 +7,7 @@ using Newtonsoft.Json.Linq;
 using MySql.Data.MySqlClient;
 using ZendeRix.Models;
 using ZendeRix.VM;
+using EinvoiceAuth;
 
 namespace PelbeVan.Accounts;
 
@@ -63,7 +64,8 @@ public partial class GstinEInvoice : Window
         // them from the object.
         _InvoiceDtx.InvoiceNo = invNo.Text;
         _InvoiceDtx.Table = "sales_items";
-        _InvoiceDtx.BillMode = ZendeRix.Constants.BillMode.ExcelDump;
+        // Unknown: the bill is read whatever its mode.
+        _InvoiceDtx.BillMode = ZendeRix.Constants.BillMode.Unknown;
         await _InvoiceDtx.LoadInvoice("", false, false, false);
         // The loaded invoice is shown as indented JSON so staff can check it before generating an
         // IRN.

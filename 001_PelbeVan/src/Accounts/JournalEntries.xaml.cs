@@ -504,6 +504,26 @@ namespace PelbeVan.Accounts
 
         #endregion
 
+        #region "----------EditSelectedRow---------------"
+
+        /// <summary>
+        /// Takes the grid's selected line into the entry fields for editing; Add then replaces the
+        /// line (its id is kept) instead of adding another.
+        /// </summary>
+        private void Button_Click_6(object sender, RoutedEventArgs e)
+        {
+            if (dg.SelectedItem is JournalDatas jn)
+            {
+                _JournalDatas = jn.ShallowCopy();
+                this.DataContext = _JournalDatas;
+                txtStatementSearch.Text = _JournalDatas.Particulars;
+                PopupInvItemSearch.IsOpen = false;
+                addbtn.Style = this.FindResource("UpdateButton") as Style;
+                Jrnl_Debit.Focus();
+            }
+        }
+        #endregion
+
         #region "----------DeleteSelcteRow---------------"
 
         private void Button_Click_2(object sender, RoutedEventArgs e)

@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using PelbeVan.cs;
 using ZendeRix.Constants;
+using ZendeRix.cs;
 using ZendeRix.Helper;
 using ZendeRix.Models.ZatcaModel;
 using System.Windows;
@@ -21,9 +22,9 @@ namespace PelbeVan.Accounts
             ZatcaHelper.InitializeCSR();
         }
 
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private async void Button_Click(object sender, RoutedEventArgs e)
         {
-            txtCSRGenerated.Text = ZatcaHelper.GenerateCSR();
+            txtCSRGenerated.Text = await ZatcaHelper.GenerateCSR();
         }
 
         private void Button_Click_1(object sender, RoutedEventArgs e)
@@ -46,7 +47,7 @@ namespace PelbeVan.Accounts
         {
             // The awaited result replaces the stored invoice. The continuation resumes on the UI
             // thread, so the text boxes below can be set directly.
-            invInfo = await ZatcaHelper.InvoiceToXml(txtInvoiceNo.Text, BillMode.Sales);
+            invInfo = await ZatcaHelper.InvoiceToXml(txtInvoiceNo.Text, BillMode.Unknown);
             txtUBLInvoiceUUID.Text = invInfo.UUID;
             txtInvoiceHash.Text = invInfo.InvoiceHash;
             txtInvoiceSignature.Text = invInfo.InvoiceSignature;

@@ -16,6 +16,12 @@ namespace PelbeVan.CRM
             // Bindings resolve against this VM as the XAML loads. The id defaults to empty.
             DataContext = new AttributeViewVM(id);
             InitializeComponent();
+            ((AttributeViewVM)DataContext).Saved = Close;
+        }
+
+        private void Close_Click(object sender, RoutedEventArgs e)
+        {
+            Close();
         }
     }
 }

@@ -29,7 +29,7 @@ namespace PelbeVan.Controls
                 AccountTypes.Supplier => "Supplier",
                 AccountTypes.Staff => "Staff",
                 AccountTypes.Account => Id == "0" ? "Cash" : cashBank ? "Cash / bank" : "Ledger",
-                AccountTypes.Tax => "Tax",
+                AccountTypes.VirtualAccount => "Tax",   // the virtual accounts are the tax ledgers (Input/Output VAT, GST)
                 AccountTypes.Branches => "Location",
                 _ => "",
             };

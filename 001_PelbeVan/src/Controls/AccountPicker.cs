@@ -110,7 +110,7 @@ public sealed class AccountPicker : ComboBox
         {
             AccountTypes.Customer => kinds.Contains("Customer"), AccountTypes.Supplier => kinds.Contains("Supplier"),
             AccountTypes.Staff => kinds.Contains("Staff"),
-            AccountTypes.Tax => kinds.Contains("Tax"),
+            AccountTypes.VirtualAccount => kinds.Contains("Tax"),   // the virtual accounts are the tax ledgers
             AccountTypes.Account => kinds.Contains("Account") || (kinds.Contains("Bank") && a.GroupID == "3"),
             AccountTypes.Branches => kinds.Contains("Location"), _ => false
         };

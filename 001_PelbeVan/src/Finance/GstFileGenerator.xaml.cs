@@ -1,4 +1,5 @@
 using PelbeVan.Controls;
+using PelbeVan.cs;
 using ZendeRix.VM.Finance;
 using System;
 using System.Windows;
@@ -18,6 +19,19 @@ namespace PelbeVan.Finance
 
             InitializeComponent(); VM.initialize();
             VM.Dateload(_fromDate, _toDate);
+        }
+
+        /// <summary>Writes the sections of the return as one workbook, a sheet per section.</summary>
+        private void btnExcel_Click(object sender, RoutedEventArgs e)
+        {
+            try
+            {
+                PelbeVanExcelHelper.ToExcelNew(VM.ExcelSheets(), VM.ExcelTitle);
+            }
+            catch (Exception ex)
+            {
+                MessageBox1.ShowE(ex.Message);
+            }
         }
 
         private void GstTabControl_SelectionChanged(

@@ -5,6 +5,7 @@ using ZendeRix.VM;
 using System.Windows;
 using Wpf.Ui.Controls;
 using Constants = ZendeRix.Constants;
+using static EinvoiceAuth.GSTINeInvoiceHelper;
 
 namespace PelbeVan.Finance
 {
@@ -57,7 +58,8 @@ namespace PelbeVan.Finance
         {
             _InvoiceDtx.InvoiceNo = invNo.Text;
             _InvoiceDtx.Table = "sales_items";
-            _InvoiceDtx.BillMode = Constants.BillMode._same;
+            // Unknown: the bill is read whatever its mode.
+            _InvoiceDtx.BillMode = Constants.BillMode.Unknown;
             await _InvoiceDtx.LoadInvoice();
 
             // This replaces any previous service output in the response box with the loaded

@@ -27,5 +27,15 @@ namespace PelbeVan.Finance
             DataContext = VM;
             InitializeComponent();
         }
+
+        private void customerSearchList_MouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            VM.ExpMain.ExpenceEntry.OnItemSelected();
+        }
+
+        private void accountSearchList_MouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            VM.ExpMain.ExpenceEntry.OnAccSelected();
+        }
     }
 }

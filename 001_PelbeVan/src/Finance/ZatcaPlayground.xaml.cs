@@ -2,6 +2,7 @@ using Newtonsoft.Json;
 using PelbeVan.cs;
 using ZendeRix;
 using ZendeRix.Constants;
+using ZendeRix.cs;
 using ZendeRix.Helper;
 using ZendeRix.Models.ZatcaModel;
 using ZendeRix.VM;

@@ -8,7 +8,7 @@ namespace PelbeVan.HRM
     /// </summary>
     public partial class DepartmentAdd : Wpf.Ui.Controls.FluentWindow
     {
-        DepartmentAddVM VM = new DepartmentAddVM();
+        DepartmentDetailVM VM = new DepartmentDetailVM();
         public DepartmentAdd()
         {
             InitializeComponent();

@@ -40,7 +40,6 @@ using ZendeRix.VM.Settings;
 using System.Windows.Markup;
 using MySqlX.XDevAPI.Common;
 using PelbeVan.UI.Purchase;
-using static ZendeRix.Models.ReportModel;
 using Button = System.Windows.Controls.Button;
 using ComboBoxItem = System.Windows.Controls.ComboBoxItem;
 using Mysqlx.Expr;

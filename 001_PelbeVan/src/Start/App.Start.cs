@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -48,6 +49,7 @@ namespace PelbeVan
             settings.ReadGeneralSettingsFile();
             settings.SetTheme();
             settings.ApplyAppFontSize();
+            ChangeLanguage(PelbeVan.Properties.Settings.Default.selectedlanguage);
             Mark("settings and theme");
 
             if (!await DatabaseReadyAsync())
@@ -61,6 +63,20 @@ namespace PelbeVan
             }
             Mark("database settings");
             ShowLogin();
+        }
+
+        /// <summary>
+        /// Shows the screens in the language with this culture code (the language picker's choice, kept in the
+        /// user settings): the shared texts (lang, ZendeRixHelper.SwitchLanguage) are looked up in it.
+        /// </summary>
+        public void ChangeLanguage(string code)
+        {
+            CultureInfo culture;
+            try { culture = string.IsNullOrWhiteSpace(code) ? CultureInfo.InvariantCulture : CultureInfo.GetCultureInfo(code); }
+            catch (CultureNotFoundException) { culture = CultureInfo.InvariantCulture; }
+            ZendeRix.Properties.language.lang.Culture = culture;
+            CultureInfo.DefaultThreadCurrentUICulture = culture;
+            System.Threading.Thread.CurrentThread.CurrentUICulture = culture;
         }
 
         /// <summary>The implementations the shared core reaches through its GetService() holders.</summary>

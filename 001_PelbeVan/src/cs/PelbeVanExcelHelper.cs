@@ -126,6 +126,23 @@ namespace PelbeVan.cs
 
 
         }
+        /// <summary>
+        /// The VAT return of a period as a sheet: sales and purchases with their taxable amount, VAT and
+        /// total, and the net VAT payable (sales VAT less purchase VAT).
+        /// </summary>
+        public static void toExelVat(string period, string salesTotal, string salesTax, string purchaseTotal, string purchaseTax, string salesSubtotal, string purchaseSubtotal)
+        {
+            DataTable table = new DataTable();
+            table.Columns.Add("Description");
+            table.Columns.Add("Amount");
+            table.Columns.Add("VAT");
+            table.Columns.Add("Total");
+            table.Rows.Add("Sales", salesSubtotal, salesTax, salesTotal);
+            table.Rows.Add("Purchase", purchaseSubtotal, purchaseTax, purchaseTotal);
+            table.Rows.Add("Net VAT payable", "", (ZendeRixHelper.ToDouble(salesTax) - ZendeRixHelper.ToDouble(purchaseTax)).ToString(), "");
+            ToExcel("VAT Report " + period, table);
+        }
+
         public static void toExcel(string subHead, DataGrid dg)
         {
             SaveFileDialog saveFileDialog1 = new SaveFileDialog();

@@ -124,7 +124,7 @@ namespace PelbeVan.cs
                             }
                             else
                             {
-                            var textEditor = new PelbeVan.Accounts.ExpenceEntry2(SingleAccStatement.Reference);
+                            var textEditor = new PelbeVan.Accounts.ExpenceEntry2(await ExpenceMainModel.LoadAsync(SingleAccStatement.Reference));
                             textEditor.ShowDialog();
                             }
                             break;
@@ -250,7 +250,7 @@ namespace PelbeVan.cs
                 }
                 else
                 {
-                    var textEditor = new PelbeVan.Accounts.ExpenceEntry2(ExpenseId);
+                    var textEditor = new PelbeVan.Accounts.ExpenceEntry2(await ExpenceMainModel.LoadAsync(ExpenseId));
                     textEditor.ShowDialog();
                 }
 
@@ -278,7 +278,7 @@ namespace PelbeVan.cs
         public async void ExpenceRefSelect(ExpenceMainModel mainModel)
         {
             await PelbeVanFinanceHelper2.LoadExpenceRef(mainModel);
-            InvoiceSelect invoiceSelect = new InvoiceSelect(mainModel.CredExpence);
+            PelbeVan.Accounts.InvoiceSelect invoiceSelect = new PelbeVan.Accounts.InvoiceSelect(mainModel.CredExpence);
             invoiceSelect.ShowDialog();
             // The sum is recalculated after the picker closes, so PaidTotal reflects the rows
             // ticked there.

@@ -122,7 +122,6 @@ namespace PelbeVan.cs
             [MenuUri.CustomerPerformanceReport] = typeof(P.Crm.CustPerfomanceReport),
             [MenuUri.CustomerLoyaltyReport] = typeof(VMs.CRM.CusloyaltyReport),
             [MenuUri.LoyaltyProgramPoints] = typeof(VMs.CRM.SalesPointsSettings),
-            [MenuUri.CustomerBalanceReport] = typeof(VMs.CRM.vmCusBalReport),
             [MenuUri.RouteList] = typeof(VMs.CRM.RouteList),
             [MenuUri.ReferrerList] = typeof(VMs.CRM.ReferrerList),
             [MenuUri.TicketDesk] = typeof(P.Crm.vmTicketDesk),
@@ -330,6 +329,7 @@ namespace PelbeVan.cs
                 : pageType == typeof(P.PurchasePage) ? new ZendeRix.VM.Menu.PurchasePageViewModel()
                 : pageType == typeof(P.ReportPage) ? new ZendeRix.VM.Menu.ReportPageViewModel()
                 : pageType == typeof(P.ServicesPage) ? new ZendeRix.VM.Menu.ServicesPageViewModel()
+                : pageType == typeof(P.SettingsPage) ? new PelbeVan.ViewModel.SettingsPageViewModel()
                 : (object)null;
             if (vm != null) _pageVMs[pageType] = vm;
             return vm;

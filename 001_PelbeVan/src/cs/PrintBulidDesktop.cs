@@ -31,31 +31,31 @@ namespace PelbeVan.cs
         #region the library's print jobs
 
         public Task<bool> PrintCoreBill(string Billformat, string PrinterNamex, string tableName, string invoicenox, bool Nprint = false, bool printerd = false)
-            => PrintBulid.PrintCoreBill(Billformat, new PrintTargetModel { PrinterName = PrinterNamex, BillFormat = Billformat ?? "" }, tableName, invoicenox, Nprint, printerd);
+            => ZendeRix.cs.PrintBulid.PrintCoreBill(Billformat, new PrintTargetModel { PrinterName = PrinterNamex, BillFormat = Billformat ?? "" }, tableName, invoicenox, Nprint, printerd);
 
         public Task<bool> PrintCoreKot(string Billformat, string PrinterNamex, string table, string invoiceno, bool Nprint = false, ZendeRix.Models.SalesModel.InvoiceMainDatas _InvoiceDtx = null, string floorPrinter = "")
-            => PrintBulid.PrintCoreKot(Billformat, PrinterNamex, table, invoiceno, Nprint, _InvoiceDtx, floorPrinter);
+            => ZendeRix.cs.PrintBulid.PrintCoreKot(Billformat, PrinterNamex, table, invoiceno, Nprint, _InvoiceDtx, floorPrinter);
 
         public Task PrintPurchaseBill(string Billformat, string PrinterNamex, string table, string invoiceno, bool Nprint = false, bool printerd = false)
-            => PrintBulid.PrintPurchaseBill(Billformat, PrinterNamex, table, invoiceno, Nprint, printerd);
+            => ZendeRix.cs.PrintBulid.PrintPurchaseBill(Billformat, PrinterNamex, table, invoiceno, Nprint, printerd);
 
         public Task PrintLpoBill(string Billformat, string PrinterNamex, string table, string invoiceno, string supp, bool Nprint = false, bool printerd = false)
-            => PrintBulid.PrintLpoBill(Billformat, PrinterNamex, table, invoiceno, supp, Nprint, printerd);
+            => ZendeRix.cs.PrintBulid.PrintLpoBill(Billformat, PrinterNamex, table, invoiceno, supp, Nprint, printerd);
 
         public Task PrintDayClose(string Billformat, string PrinterNamex, DataTable dt, DataTable dt2 = null, DataTable dt3 = null, DataTable dt4 = null, List<DataTable> dtList = null, bool Nprint = false)
-            => PrintBulid.PrintDayClose(Billformat, PrinterNamex, dt, dt2, dt3, dt4, dtList, Nprint);
+            => ZendeRix.cs.PrintBulid.PrintDayClose(Billformat, PrinterNamex, dt, dt2, dt3, dt4, dtList, Nprint);
 
         /// <summary>A print design (JSON) filled from the given tables, sent to the printer.</summary>
         public Task<bool> PrintCommonDocAsync(string jsonx, string Printer, DataTable dt1 = null, bool Nprint = false, DataTable dt2 = null, DataTable dt3 = null, DataTable dt4 = null)
-            => PrintBulid.PrintDocAllAsync(jsonx, Printer, dt1, Nprint, dt2, dt3, dt4);
+            => ZendeRix.cs.PrintBulid.PrintDocAllAsync(jsonx, Printer, dt1, Nprint, dt2, dt3, dt4);
 
         /// <summary>The same as PrintCommonDocAsync, not awaited by its callers; an empty printer is the bill printer.</summary>
         public Task<bool> PrintAll(string jsonx, string Printer, DataTable dt1 = null, bool Nprint = false, DataTable dt2 = null, DataTable dt3 = null, DataTable dt4 = null)
-            => PrintBulid.PrintDocAllAsync(jsonx, string.IsNullOrWhiteSpace(Printer) ? SettingsModel._PelbevanSet.BillPrinter1 : Printer, dt1, Nprint, dt2, dt3, dt4);
+            => ZendeRix.cs.PrintBulid.PrintDocAllAsync(jsonx, string.IsNullOrWhiteSpace(Printer) ? SettingsModel._PelbevanSet.BillPrinter1 : Printer, dt1, Nprint, dt2, dt3, dt4);
 
         /// <summary>Barcode labels through the PDF label builder (PrintBulid.PrintBarcodeDocAll).</summary>
         public Task PrintBarcodeDocAll(string json, string Printer, DataTable dt1, bool NoPrint = false)
-            => PrintBulid.PrintBarcodeDocAll(json, Printer, dt1, NoPrint);
+            => ZendeRix.cs.PrintBulid.PrintBarcodeDocAll(json, Printer, dt1, NoPrint);
 
         /// <summary>Barcode labels by the label design (the "not document" print method).</summary>
         public Task PrintBaracodeAll(string json, string Printer, DataTable dt1, bool NoPrint = false)

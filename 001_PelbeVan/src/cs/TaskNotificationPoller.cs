@@ -534,7 +534,7 @@ namespace PelbeVan.cs
                     // false.
                     bool isNew = jobType == "KOTFirst" || jobType == "KOTNew";
                     bool isCancel = jobType == "KOTCancel";
-                    tcs.TrySetResult(await PrintBulid.PrintCoreKot(
+                    tcs.TrySetResult(await ZendeRix.cs.PrintBulid.PrintCoreKot(
                         billFormat, "", "orders", invoiceNo, false, null, "", null, refMode,
                         isNew, isCancel, jobType == "KOTFirst", 0, "", false, null));
                 }
@@ -554,7 +554,7 @@ namespace PelbeVan.cs
             {
                 try
                 {
-                    tcs.TrySetResult(await PrintBulid.PrintCoreBill(
+                    tcs.TrySetResult(await ZendeRix.cs.PrintBulid.PrintCoreBill(
                         billFormat, "", table, invoiceNo, false, false));
                 }
                 catch { tcs.TrySetResult(false); }
@@ -574,7 +574,7 @@ namespace PelbeVan.cs
                 try
                 {
                     // Sent to the one named local printer instead of the bill's own targets.
-                    bool ok = await PrintBulid.PrintCoreBill(
+                    bool ok = await ZendeRix.cs.PrintBulid.PrintCoreBill(
                         billFormat,
                         new PrintTargetModel { PrinterName = printerName, IsRemote = false },
                         "orders", invoiceNo, false, false, null, refMode, null, null);

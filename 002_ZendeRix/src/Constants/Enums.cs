@@ -681,7 +681,8 @@ public enum PelbeVanReports
     NextServiceReport,
     StockAuditReport,
     CashFlowReport,
-    TransportReport
+    TransportReport,
+    CreditNoteReport2
 }
 
 

@@ -4,7 +4,7 @@ namespace ZendeRix.Models
     /// The central sync service's reply: whether it worked, its message, the central id given to
     /// what was sent, the logs asked for ("syncdata") and the branches ("getbranches").
     /// </summary>
-    public class CentralSyncResponseModel
+    public partial class CentralSyncResponseModel
     {
         public bool success { get; set; }
         public string message { get; set; } = "";

@@ -9,7 +9,7 @@ namespace ZendeRix.cs
     /// Sends mail over the shop's SMTP server (SmtpHost, SmtpPort, SmtpUser, SmtpPassword,
     /// SmtpFromAddress, SmtpFromName, SmtpUseTls in the settings).
     /// </summary>
-    public static class EmailHelper
+    public static partial class EmailHelper
     {
         /// <summary>The outcome of a send: whether the server took the mail, and what to show.</summary>
         public sealed class EmailResult

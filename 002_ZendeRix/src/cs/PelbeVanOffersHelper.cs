@@ -12,7 +12,7 @@ using System.Text.RegularExpressions;
 
 namespace ZendeRix.cs
 {
-    public static class PelbeVanOffersHelper
+    public static partial class PelbeVanOffersHelper
     {
         public static async System.Threading.Tasks.Task<List<OfferModelMain>> GetActiveOffersAsync()
         {

@@ -18,8 +18,8 @@ namespace ZendeRix.cs
             return Task.CompletedTask;
         }
 
-        /// <summary>Opens the order group in the widget.</summary>
-        public static void openOrder(ZomAllOrderData data) => _ZomVM.SelectedOrderGroup = data;
+        /// <summary>Opens the order window on the order group (the desk's OpenZomatoOrder selects it first).</summary>
+        public static void openOrder(ZomAllOrderData data) => PelbeVanInvoiceHelper2.GetService().OpenZomatoOrder(data);
 
         /// <summary>Asks the partner site to put the shop on or off line; refused without a session.</summary>
         public static Task<bool> changeOnlineStatus(ShopStatus status) => Task.FromResult(false);

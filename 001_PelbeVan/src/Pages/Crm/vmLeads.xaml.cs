@@ -244,7 +244,7 @@ namespace PelbeVan.Pages.Crm
             {
                 // Passes the grid's own row object to the editor, which receives the same instance
                 // shown in the grid.
-                PelbeVan.CRM.NewLeads _NewLeads = new PelbeVan.CRM.NewLeads(ldleadsgrd.SelectedItem as ZendeRix.Models.LeadsModel);
+                PelbeVan.CRM.LeadsWindow _NewLeads = new PelbeVan.CRM.LeadsWindow(ldleadsgrd.SelectedItem as ZendeRix.Models.LeadsModel);
                 _NewLeads.ShowDialog();             
 
                 load(searchlead.Text);
@@ -257,7 +257,7 @@ namespace PelbeVan.Pages.Crm
 
         private void newlead_Click(object sender, System.Windows.RoutedEventArgs e)
         {
-            PelbeVan.CRM.NewLeads _NewLeads = new PelbeVan.CRM.NewLeads(new ZendeRix.Models.LeadsModel() );
+            PelbeVan.CRM.LeadsWindow _NewLeads = new PelbeVan.CRM.LeadsWindow(new ZendeRix.Models.LeadsModel() );
             _NewLeads.ShowDialog();
 
             load(searchlead.Text);
@@ -429,7 +429,7 @@ namespace PelbeVan.Pages.Crm
                 // Set on the grid's row object before the editor opens, so the editor receives it
                 // already flagged.
                 _LeadsEdit.editing = true;
-                PelbeVan.CRM.NewLeads _NewLeads = new PelbeVan.CRM.NewLeads(_LeadsEdit);
+                PelbeVan.CRM.LeadsWindow _NewLeads = new PelbeVan.CRM.LeadsWindow(_LeadsEdit);
                 _NewLeads.ShowDialog();
 
                 LoadGrd();

@@ -21,6 +21,7 @@ namespace PelbeVan.Pages.Finance
         public CreditNoteReport2()
         {
             InitializeComponent();
+            DataContext = new CreditNoteReportVm();
         }
 
         private void Page_Loaded(object sender, RoutedEventArgs e)

@@ -34,6 +34,8 @@ namespace PelbeVan.Pages.Purchase
         }
         private async void Page_Loaded(object sender, RoutedEventArgs e)
         {
+            // Opened from the menu with no view-model: a new, standalone receipt.
+            if (DataContext == null) DataContext = new GoodsReceiptVM(null);
             VM = DataContext as GoodsReceiptVM;
             if (VM == null) return;
             // Reassigned on every Loaded; closing always returns to the receipt list.

@@ -17,6 +17,8 @@ namespace PelbeVan.Pages.Sales
         {
             InitializeComponent();
             DataContext = VM;
+            // The figures are read each time the page is shown, so they follow the bills since.
+            Loaded += async (_, _) => await VM.LoadAsync();
         }
     }
 }

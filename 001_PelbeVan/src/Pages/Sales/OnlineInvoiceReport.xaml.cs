@@ -312,7 +312,7 @@ namespace PelbeVan.Pages.Sales
             {
                 //print
                 var refff = (invoicereport.SelectedItem as DataRowView).Row["InvoiceNo"].ToString();
-                PrintBulid.PrintCoreBill(SettingsModel._PelbevanSet.form, SettingsModel._PelbevanSet.BillPrinter1, "sales_items", refff, false, false);
+                ZendeRix.cs.PrintBulid.PrintCoreBill(SettingsModel._PelbevanSet.form, SettingsModel._PelbevanSet.BillPrinter1, "sales_items", refff, false, false);
             }
             catch (Exception ex) { MessageBox1.ShowMD(ex.Message, "BillPrintBtn"); }
         }

@@ -16,7 +16,9 @@ namespace PelbeVan.Pages.Sales
         {
             // Assigned before InitializeComponent, so bindings created during it already resolve
             // against this VM.
-            DataContext = new SaleDiscountReportVM();
+            var vm = new SaleDiscountReportVM();
+            vm.LoadBillModes();
+            DataContext = vm;
             InitializeComponent();
 
             this.Loaded += (s, e) => SetBreadcrumbExport();
@@ -39,6 +41,13 @@ namespace PelbeVan.Pages.Sales
                 // The header is shared, so Unloaded must clear this again.
                 PelbeVan.cs.MainStatic.mainVM.RightHeaderContent = _exportControl;
             }
+        }
+
+        /// <summary>A double click opens the bill (the VM's InvdoubleBtn).</summary>
+        private void dgDiscount_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            if (DataContext is SaleDiscountReportVM vm && dgDiscount.SelectedItem != null)
+                vm.InvdoubleBtn.Execute(dgDiscount.SelectedItem);
         }
 
         private void ClearBreadcrumbExport()

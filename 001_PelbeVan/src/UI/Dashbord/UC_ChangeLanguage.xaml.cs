@@ -55,8 +55,8 @@ namespace PelbeVan.UI.Dashbord
             private void OnSelectedLanguage()
             {
                 OnPropertyChanged(nameof(SelectedLanguage));
-                Settings.Default.selectedlanguage = SelectedLanguage;
-                Settings.Default.Save();
+                Properties.Settings.Default.selectedlanguage = SelectedLanguage;
+                Properties.Settings.Default.Save();
                 if (Application.Current is App app)
                 {
                     app.ChangeLanguage(SelectedLanguage);

@@ -229,7 +229,7 @@ public partial class UC_ItemsMaster : UserControl, IComponentConnector
 
         // The dialog receives the INSERT split into a prefix and a suffix around the new
         // sub-category value. For example, category O'Neil\x is written as O''Neil\\x.
-        AddSingleItemM addSingleItemM = new AddSingleItemM("INSERT INTO `subcat` (`category`,`main`,`sub`) VALUES ('" + EscapeSqlLiteral(category) + "','" + EscapeSqlLiteral(main) + "',", ");", "Sub category", VM.ItemTemp);
+        Window11 addSingleItemM = new Window11("INSERT INTO `subcat` (`category`,`main`,`sub`) VALUES ('" + EscapeSqlLiteral(category) + "','" + EscapeSqlLiteral(main) + "',", ");", "Sub category");
         addSingleItemM.Owner = Window.GetWindow(this);
         addSingleItemM.Title = "Sub Category";
         addSingleItemM.ShowDialog();

@@ -43,7 +43,7 @@ namespace PelbeVan.UI.reports
                 // This instance is created and dropped; the bill window loads from the invoice
                 // number alone.
                 new PurchaseReturnVM();
-                new InvBillView1(pv.InvNo.ToString())
+                new InvBillView1(pv.InvNo.ToString(), ZendeRix.Constants.PurchaseMode.Return)
                 {
                     // Owned by the main window, the non-modal bill view stays above it.
                     Owner = PelbeVanMainHelper._main

@@ -14,11 +14,11 @@ namespace PelbeVan.ViewModel.CRM
 {
     public partial class vmCustomerGroup : UserControl
     {
-        private CustomerVM customer { get; set; } = new CustomerVM();
+        private ZendeRix.VM.Crm.CustomerGroupVM customer { get; set; } = new ZendeRix.VM.Crm.CustomerGroupVM();
         public vmCustomerGroup()
         {
             InitializeComponent();
-            customer.LoadCustGroups();
+            _ = customer.LoadAllCustGroups(customer.SelectedGroupId);
         }
 
         /// <summary>
@@ -32,7 +32,7 @@ namespace PelbeVan.ViewModel.CRM
 
         private void cusgrpcombo_TextChanged(object sender, SelectionChangedEventArgs e)
             {
-                customer.LoadCustGroups();
+                _ = customer.LoadAllCustGroups(customer.SelectedGroupId);
             }
 
             private void Button_Click_134(object sender, RoutedEventArgs e)
@@ -60,12 +60,12 @@ namespace PelbeVan.ViewModel.CRM
                 groupname.ShowDialog();
 
                 // Reloads after the modal dialog closes so edits show at once.
-                customer.LoadCustGroups();
+                _ = customer.LoadAllCustGroups(customer.SelectedGroupId);
             }
 
             private void Btn_CustGrpExport_Click(object sender, RoutedEventArgs e)
             {
-             PelbeVanReportsHelper.CustGroupReport(customer);
+             _ = ZendeRix.Helper.PelbeVanReportsHelper.GenerateReport(ReportOutputExtension.excel, PelbeVanReports.CustomerGroups, customer, null);
             }
 
             private void btnViewCustGroup_Click(object sender, RoutedEventArgs e)
@@ -76,7 +76,7 @@ namespace PelbeVan.ViewModel.CRM
 
             private void Grid_Loaded_12(object sender, RoutedEventArgs e)
             {
-                customer.LoadCustGroups();
+                _ = customer.LoadAllCustGroups(customer.SelectedGroupId);
             }
 
         public void CustomerTabx(String head, String head1, String more, String id)
@@ -131,7 +131,7 @@ namespace PelbeVan.ViewModel.CRM
                     // The row is removed by id only; customers still pointing to this group are
                     // not changed here.
                     PelbeVanDb.MySQLWork("Delete From `customergroup` WHERE `id` = '" + EscapeSql(did) + "';", "Deleted");
-                    customer.LoadCustGroups();
+                    _ = customer.LoadAllCustGroups(customer.SelectedGroupId);
                 }
                 catch (Exception ex)
                 {
@@ -147,7 +147,7 @@ namespace PelbeVan.ViewModel.CRM
 
                 GroupnameAdd groupname = new GroupnameAdd(GroupPriceType.CustomerGroup);
                 groupname.ShowDialog();
-                customer.LoadCustGroups();
+                _ = customer.LoadAllCustGroups(customer.SelectedGroupId);
             }
             catch { }
         }
@@ -219,7 +219,7 @@ namespace PelbeVan.ViewModel.CRM
                             CrmStatic._customerList.LastUpdated();
                             MessageBox1.ShowS("Customer Details Updated", Main.CustomerGroupName.ToString());
                             wpCustGroup.Children.Clear();
-                            customer.LoadCustGroups();
+                            _ = customer.LoadAllCustGroups(customer.SelectedGroupId);
                         }
 
                 }else if(CusIdGroup.Text=="")

@@ -1,4 +1,7 @@
 using static ZendeRix.VM.PelbeVanReportModel;
+using ZendeRix.Constants;
+using ZendeRix.Helper;
+using ZendeRix.VM.Stock;
 using System.Windows;
 using System.Windows.Controls;
 
@@ -9,7 +12,7 @@ namespace PelbeVan.ViewModel.INVENTORY
         /// <summary>
         /// Shared by search, print and export, so the reports show whatever the last search loaded.
         /// </summary>
-        ExpiryVM expirys = new ExpiryVM();
+        ExpiryReportVM expirys = new ExpiryReportVM();
         public ExpireDetails()
         {
             InitializeComponent();
@@ -17,7 +20,8 @@ namespace PelbeVan.ViewModel.INVENTORY
 
         private void Button_Click_114(object sender, RoutedEventArgs e)
         {
-            expirys.LoadExpireItem();
+            expirys.SearchText = textBox.Text;
+            _ = expirys.LoadExpireItem();
         }
 
         private void Grid_Loaded_11(object sender, RoutedEventArgs e)
@@ -44,12 +48,12 @@ namespace PelbeVan.ViewModel.INVENTORY
 
         private void expiry_report(object sender, RoutedEventArgs e)
         {
-            PelbeVan.cs.PelbeVanReportsHelper.ExpiryyReport(expirys, ZendeRix.Constants.ReportOutputExtension.PDF, null);
+            PelbeVanReportsHelper.GenerateReport(ReportOutputExtension.pdf, PelbeVanReports.ExpiryReport, expirys, null);
         }
 
         private void Btn_itemsexpire_excelR(object sender, RoutedEventArgs e)
         {
-            PelbeVan.cs.PelbeVanReportsHelper.ExpiryyReport(expirys, ZendeRix.Constants.ReportOutputExtension.CSV, null);
+            PelbeVanReportsHelper.GenerateReport(ReportOutputExtension.excel, PelbeVanReports.ExpiryReport, expirys, null);
         }
 
         private void UserControl_Loaded(object sender, RoutedEventArgs e)

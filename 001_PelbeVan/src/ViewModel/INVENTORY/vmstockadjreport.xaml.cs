@@ -1,6 +1,8 @@
 using PelbeVan.cs;
 using ZendeRix.Constants;
 using ZendeRix.VM;
+using ZendeRix.VM.Stock;
+using ZendeRix.Helper;
 using System;
 using System.Windows;
 using System.Windows.Controls;
@@ -13,7 +15,7 @@ namespace PelbeVan.ViewModel.INVENTORY;
 /// </summary>
 public partial class vmStockAdjReport : UserControl
 {
-	private StockAdjustmentVm stockadjust = new StockAdjustmentVm();
+	private StockAdjustmentReportVM stockadjust = new StockAdjustmentReportVM();
 
 	public vmStockAdjReport()
 	{
@@ -28,7 +30,8 @@ public partial class vmStockAdjReport : UserControl
 	{
 		// The search box and the button both reload from the same view model, so each keystroke
 		// runs a new load.
-		stockadjust.LoadAdj();
+		stockadjust.SearchText = Sear.Text;
+		_ = stockadjust.LoadAdj();
 	}
 
 	private void Grid_Loaded(object sender, RoutedEventArgs e)
@@ -40,12 +43,13 @@ public partial class vmStockAdjReport : UserControl
 
 	private void Sear_TextChanged(object sender, TextChangedEventArgs e)
 	{
-		stockadjust.LoadAdj();
+		stockadjust.SearchText = Sear.Text;
+		_ = stockadjust.LoadAdj();
 	}
 
 	private void ExcelAdjbtn_Click(object sender, RoutedEventArgs e)
 	{
-		PelbeVanReportsHelper.StockAdjustReport(stockadjust, ReportOutputExtension.Excel);
+		PelbeVanReportsHelper.GenerateReport(ReportOutputExtension.excel, PelbeVanReports.StockAdjustmentReport, stockadjust, null);
 	}
 
 	private void printadjbtn_Click(object sender, RoutedEventArgs e)

@@ -422,7 +422,7 @@ namespace PelbeVan.ViewModel.SALES
         /// </summary>
         private void btnGST_Click(object sender, RoutedEventArgs e)
         {
-            GstFileGenerator gsfile = new GstFileGenerator(taxda1.SelectedDate, taxda2.SelectedDate);
+            global::PelbeVan.Finance.GstFileGenerator gsfile = new global::PelbeVan.Finance.GstFileGenerator(taxda1.SelectedDate, taxda2.SelectedDate);
             gsfile.Show();
         }
 
