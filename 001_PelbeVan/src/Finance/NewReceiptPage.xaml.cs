@@ -26,6 +26,7 @@ namespace PelbeVan.Finance
             {
                 Close();
             });
+            VM.OpenUpiHistoryAction = (entryNo, amount) => new UpiHistoryWindow(entryNo, amount) { Owner = this }.ShowDialog();
         }
         int ff = 0;
 

@@ -122,6 +122,7 @@ namespace PelbeVan.cs
             [MenuUri.CustomerPerformanceReport] = typeof(P.Crm.CustPerfomanceReport),
             [MenuUri.CustomerLoyaltyReport] = typeof(VMs.CRM.CusloyaltyReport),
             [MenuUri.LoyaltyProgramPoints] = typeof(VMs.CRM.SalesPointsSettings),
+            [MenuUri.CustomerBalanceReport] = typeof(VMs.CRM.vmCusBalReport),
             [MenuUri.RouteList] = typeof(VMs.CRM.RouteList),
             [MenuUri.ReferrerList] = typeof(VMs.CRM.ReferrerList),
             [MenuUri.TicketDesk] = typeof(P.Crm.vmTicketDesk),
@@ -198,7 +199,7 @@ namespace PelbeVan.cs
             [MenuUri.PayrollReport] = typeof(P.Hrm.vmPayrollReport),
             [MenuUri.StaffPerformanceReport] = typeof(P.Hrm.vmStaffPerformanceReport),
             [MenuUri.ShiftMaster] = typeof(P.Hrm.vmShiftMaster),
-            [MenuUri.StaffPresents] = typeof(P.Hrm.UCStaffPresents),
+            [MenuUri.StaffPresents] = typeof(VMs.HRM.UCStaffPresents),
             // More
             [MenuUri.BarcodePrint] = typeof(P.More.vmBarcode1),
             [MenuUri.ExportToWeightMachine] = typeof(P.More.ExporttoWeightMechine),
@@ -277,6 +278,8 @@ namespace PelbeVan.cs
             [MenuUri.RFIDRequest] = _ => ShowWindow(new global::PelbeVan.Sales.Booking.rfidReq()),
             [MenuUri.JobCardTemplates] = _ => ShowWindow(new global::PelbeVan.CRM.JobCard.jobhead()),
             [MenuUri.Calculator] = _ => OpenCalculator(),
+            [MenuUri.KitechenDisplay] = _ => PelbeVanInvoiceHelper2.GetService().KDS(),
+            [MenuUri.BillReprint] = _ => PelbeVanInvoiceHelper2.GetService().ShowReprint(),
             [MenuUri.TransportOperationsReport] = _ => ShowPage(CreatePage(typeof(P.Transport.TransportReports), new ZendeRix.VM.Transport.TransportOperationsReportVM()), MenuOf(MenuUri.TransportOperationsReport)),
             [MenuUri.TransportFinancialReport] = _ => ShowPage(CreatePage(typeof(P.Transport.TransportReports), new ZendeRix.VM.Transport.TransportFinancialReportVM()), MenuOf(MenuUri.TransportFinancialReport)),
         };

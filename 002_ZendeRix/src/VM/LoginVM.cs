@@ -208,6 +208,7 @@ namespace ZendeRix.VM
             var login = PelbeVanNonRefHelper._loginData;
             login.branchId = outlet.Id;
             login.branchName = outlet.Name;
+            await PelbevanPref.LoadSavedAsync();
             return true;
         }
     }

@@ -1,6 +1,7 @@
 using PelbeVan.cs;
 using ZendeRix;
 using ZendeRix.Constants;
+using ZendeRix.Helper;
 using ZendeRix.Models;
 using System;
 using System.Linq;

@@ -55,7 +55,7 @@ namespace PelbeVan.ViewModel.CRM
 
                 if (!String.IsNullOrEmpty(search))
                     {
-                    search = " and ( `idd` like lower('%" + PelbeVanDb.MEs(search) + "%') or y.Name like lower('%" + PelbeVanDb.MEs(search) + "%')) ";
+                    search = " and ( c.`slno` like lower('%" + PelbeVanDb.MEs(search) + "%') or y.Name like lower('%" + PelbeVanDb.MEs(search) + "%')) ";
                     }
                 // The route filter matches the route id stored in each customer's JSON under
                 // cusmores.Rout; rows with invalid JSON never match.
@@ -71,7 +71,7 @@ namespace PelbeVan.ViewModel.CRM
 
                 // Balance is opening + debit - credit, rounded to the currency decimals; for
                 // example 100 + 50 - 200 gives -50.
-                string sql = $@"select idd, y.`Name`,c.MobNo, c.address,c.state,y.`Balance` from(SELECT `date`,`Name`, ROUND(`openingbal`+`DEBIT`-`CREDIT`,{PelbevanPref._CurrencyList.CurrencyDecimal}) AS 'Balance' , IF( `openingbal`+`DEBIT`-`CREDIT` < 0, ROUND((`openingbal`+`DEBIT`-`CREDIT`)*-1,{PelbevanPref._CurrencyList.CurrencyDecimal}),0 ) AS 'CREDIT', `MainGroup`, `gid`, `id`,`sid`, `group`, `mainhead`, `debitorcredit`,`accID` FROM ({Msql.TrialBalance(datef, datet, PelbevanPref._govRules.TaxType, true, "")})x )y left outer join customer c on c.id = y.accID where c.id != '' {search + state} ";
+                string sql = $@"select c.`slno` AS idd, y.`Name`,c.MobNo, c.address,c.state,y.`Balance` from(SELECT `date`,`Name`, ROUND(`openingbal`+`DEBIT`-`CREDIT`,{PelbevanPref._CurrencyList.CurrencyDecimal}) AS 'Balance' , IF( `openingbal`+`DEBIT`-`CREDIT` < 0, ROUND((`openingbal`+`DEBIT`-`CREDIT`)*-1,{PelbevanPref._CurrencyList.CurrencyDecimal}),0 ) AS 'CREDIT', `MainGroup`, `gid`, `id`,`sid`, `group`, `mainhead`, `debitorcredit`,`accID` FROM ({Msql.TrialBalance(datef, datet, PelbevanPref._govRules.TaxType, true, "")})x )y left outer join customer c on c.id = y.accID where c.id != '' {search + state} ";
 
                 // Adds one Total row that sums Balance over the same filtered query, placing
                 // "Total" under the state column.

@@ -148,11 +148,22 @@ union all select `Code` as 'uid',`Name` as 'name',`price`,MRP,`Code` as 'code',`
             itemserchbar.Focus();
         }
 
+        /// <summary>
+        /// The scan-library entry of a code: the item's own entry (Main) for an item uid, the
+        /// child code's entry (Child) for a codeadv code; null when the library does not hold it.
+        /// </summary>
+        private static ItemsModel.ItemsSearchLibrary BarcodeLibrary(string ucode, ZendeRix.Constants.ItemType type)
+        {
+            return ItemsModel._itemList?.ItemSearchList?.FirstOrDefault(x => type == ZendeRix.Constants.ItemType.Child
+                ? x.IsChild && x.Child?.Code == ucode
+                : x.IsMain && x.UID == ucode);
+        }
+
         public void AddBarcodeItem(string uid, int Qty = 0, string weight = "", InvetoryModel.ItemVariant variants = null)
         {
             try
             {
-                ZendeRix.Constants.ItemType type = ZendeRix.Constants.ItemType.Item;
+                ZendeRix.Constants.ItemType type = ZendeRix.Constants.ItemType.Main;
                 // A quantity of 0 means "use the Qty box". Convert.ToInt16 throws on empty or
                 // non-numeric text, and on values beyond the Int16 range. The catch below reports
                 // that error.
@@ -169,10 +180,18 @@ union all select `Code` as 'uid',`Name` as 'name',`price`,MRP,`Code` as 'code',`
                     ucode = PelbeVanDb.MySQLString("select `Code` from `codeadv` where `Code` ='" + PelbeVanDb.MEs(uid) + @"' ");
                     if (!string.IsNullOrEmpty(ucode))
                     {
-                        type = ZendeRix.Constants.ItemType.Combo;
+                        type = ZendeRix.Constants.ItemType.Child;
                     }
                 }
                 if (ucode == "")
+                {
+                    MessageBox1.ShowN("Item not found");
+                    return;
+                }
+                // The label is filled from the item's scan-library entry: its own entry for an item
+                // uid, the child code's entry for a combo (codeadv) code.
+                var itemLibrary = BarcodeLibrary(ucode, type);
+                if (itemLibrary == null)
                 {
                     MessageBox1.ShowN("Item not found");
                     return;
@@ -189,7 +208,7 @@ union all select `Code` as 'uid',`Name` as 'name',`price`,MRP,`Code` as 'code',`
                         if (variant.CodeList.Count == 0)
                         {
                             BarcodeSingle _barDataVariant = new BarcodeSingle();
-                            PelbeVanItemHelper.AddToBarcodeData(_barDataVariant, ucode, variant.Qty, ZendeRix.Constants.ItemType.Item);
+                            PelbeVanItemHelper.AddToBarcodeData(_barDataVariant, itemLibrary, variant.Qty);
                             _barDataVariant.VariantType = variant.Type;
                             _barDataVariant.VariantName = variant.Name;
                             _barDataVariant.SP = variant.Price;
@@ -203,7 +222,7 @@ union all select `Code` as 'uid',`Name` as 'name',`price`,MRP,`Code` as 'code',`
                             foreach (var code in variant.CodeList)
                             {
                                 BarcodeSingle _barDataVariant = new BarcodeSingle();
-                                PelbeVanItemHelper.AddToBarcodeData(_barDataVariant, ucode, variant.Qty, ZendeRix.Constants.ItemType.Item);
+                                PelbeVanItemHelper.AddToBarcodeData(_barDataVariant, itemLibrary, variant.Qty);
                                 _barDataVariant.VariantType = variant.Type;
                                 _barDataVariant.VariantName = variant.Name;
                                 _barDataVariant.SP = variant.Price;
@@ -217,7 +236,7 @@ union all select `Code` as 'uid',`Name` as 'name',`price`,MRP,`Code` as 'code',`
                     barcodelist.ItemsSource = BarcodeModel._barcodeList.Data;
                     return;
                 }
-                PelbeVanItemHelper.AddToBarcodeData(_barData, ucode, (double)Qty, type);
+                PelbeVanItemHelper.AddToBarcodeData(_barData, itemLibrary, (double)Qty);
               
                 if (chkBarcodePackingDate.IsChecked == true)
                 {

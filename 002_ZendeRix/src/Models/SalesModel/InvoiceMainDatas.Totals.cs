@@ -113,8 +113,8 @@ public partial class InvoiceMainDatas
     public string datep { get; set; } = "";
     /// <summary>The booking the bill settles.</summary>
     public string LinkedBookingNo { get; set; } = "";
-    /// <summary>The invoice's stored moredetails (with its payment PayX), when loaded.</summary>
-    [JsonIgnore] public InvMoreDetails mdx { get; set; } = new();
+    /// <summary>The invoice's moredetails as the save stores them: its shipment, order and payment (PayX) parts and the group coupons it issued.</summary>
+    [JsonIgnore] public InvMoreDetails mdx => new() { Shipmentx = Shipmentx, Orderx = Orderx, PayX = invPay, IssuedGroupCoupons = IssuedGroupCoupons.ToList() };
     [JsonIgnore] public Customer CustomerSelected { get; set; }
     public bool RunningOrder { get; set; }
     public bool convertedFromOrder { get; set; }

@@ -2792,7 +2792,7 @@ public partial class InvoiceMainDatas : IDisposable, INotifyPropertyChanged
                         r.GetDouble("vat"),
                         r.SafeGetString("discount") ?? "",
                         r.GetDouble("disc"),
-                        r.GetDouble("taxval"),
+                        r.GetDouble("TaxAmd"),
                         r.SafeGetInt32Nullable("invoiceNo1"),
                         r.SafeGetString("biller") ?? "",
                         r.SafeGetString("ccode") ?? "",
@@ -2823,7 +2823,7 @@ public partial class InvoiceMainDatas : IDisposable, INotifyPropertyChanged
                         r.SafeGetString("deletedempname") ?? "",
                         r.SafeGetString("eoddate") ?? "",
                         r.SafeGetString("IRN") ?? "",
-                        r.SafeGetString("BillStatus") ?? ""), "", null))
+                        r.SafeGetString("BillStatus") ?? "", r.SafeGetString("moredetails")), "", null))
                         {
                             if (firstLine && !mergeLoad)
                             {

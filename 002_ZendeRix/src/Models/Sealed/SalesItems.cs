@@ -243,7 +243,7 @@ namespace ZendeRix.Models.Sealed
             double payment, double balance, string description, string accode, string invoicetype, double totamount, string refx,
             string refaccode, int empid, string ingredientsId, string ingredientName, double ingredientsQty, string kitchen,
             string printerName, int tableNumber, int sediting, string ordertype, string refinvoice, string invoicecategory,
-            string deletedempid, string deletedempname, string eoddate, string irn, string billStatus)
+            string deletedempid, string deletedempname, string eoddate, string irn, string billStatus, string? moredetails = null)
             => new SalesItems
             {
                 Id = id, ItemID = itemId, Qty = qty, Qtyin = qtyin, Item = item, Alias = alias, Code = code,
@@ -257,6 +257,7 @@ namespace ZendeRix.Models.Sealed
                 TableNumber = tableNumber, SEditing = sediting, OrderType = ordertype, Refinvoice = refinvoice,
                 InvoiceCategory = invoicecategory, DeletedEmpId = deletedempid, DeletedEmpName = deletedempname,
                 EodDate = eoddate, IRN = irn, BillStatus = billStatus,
+                Moredetails = ZendeRix.cs.ZendeRixHelper.TryDeserialize<SalesMoreDetails>(moredetails) ?? new SalesMoreDetails(),
             };
     }
 }

@@ -82,6 +82,8 @@ public partial class ItemsMasterVM : INotifyPropertyChanged
         SCatTemp = new ServiceCategory();
         TempMultiPrice = new MultiPrice();
         ItemTemp = item?.ShallowCopy() ?? new ItemsMain();
+        // An item with no UID is not stored yet: its save inserts it under a new UID.
+        if (string.IsNullOrEmpty(ItemTemp.UID)) ItemTemp.IsTempUID = true;
     }
 
     #region All Action and Commands
