@@ -1,3 +1,4 @@
+using System.Collections.ObjectModel;
 using Newtonsoft.Json;
 using ZendeRix.Models.SalesModel;
 
@@ -24,7 +25,8 @@ public partial class JobCardMain
     public string time { get; set; } = "";
     public string TechnisionId { get; set; } = "";
     public string TechnisionName { get; set; } = "";
-    public string findings { get; set; } = "";
+    /// <summary>The technician's notes on the job, each with when and by whom.</summary>
+    public ObservableCollection<JobCardFinding> findings { get; set; } = new();
     public bool isEditting { get; set; }
     public jobcardtyp JobCardMd { get; set; } = new();
     /// <summary>The login ids of the staff who worked on the job's bill.</summary>
@@ -42,7 +44,7 @@ public partial class JobCardMain
     [JsonIgnore] public InvMoreDetails invMoreDetails { get; set; } = new();
 
     /// <summary>The findings as printed.</summary>
-    [JsonIgnore] public string findingsText => findings ?? "";
+    [JsonIgnore] public string findingsText => string.Join(Environment.NewLine, (findings ?? new()).Select(f => f.note));
 
     public JobCardMain ShallowCopy() => (JobCardMain)MemberwiseClone();
 
@@ -50,8 +52,17 @@ public partial class JobCardMain
     public void Dispose()
     {
         idx = ""; jobNo = ""; invNo = ""; table = ""; mode = ""; cusid = ""; cusName = "";
-        date = default; time = ""; TechnisionId = ""; TechnisionName = ""; findings = ""; isEditting = false;
+        date = default; time = ""; TechnisionId = ""; TechnisionName = ""; findings = new(); isEditting = false;
         JobCardMd = new();
         UserList.Clear();
     }
+}
+
+/// <summary>One note in a job card's findings.</summary>
+public class JobCardFinding
+{
+    public string note { get; set; } = "";
+    /// <summary>Local time, to the minute ("yyyy-MM-dd HH:mm").</summary>
+    public string at { get; set; } = "";
+    public string by { get; set; } = "";
 }
