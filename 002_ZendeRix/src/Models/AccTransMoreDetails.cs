@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using System.Collections.Generic;
 
 namespace ZendeRix.Models
 {
@@ -83,6 +84,23 @@ namespace ZendeRix.Models
             copy.CheqStatusList = CheqStatusList?.ToList();
             copy.EditHistory = EditHistory?.ToList();
             return copy;
+        }
+
+        /// <summary>
+        /// The documents attached to the voucher/expense: stored file names in the expense
+        /// attachments folder (LanFileServer finds the full path again when one is opened).
+        /// </summary>
+        public List<string> Attachments { get; set; } = new();
+
+        /// <summary>
+        /// The name an attachment is shown under: the stored file name without the 8-character
+        /// random prefix and underscore it was saved with ("k3J9xQ2a_bill.pdf" shows as "bill.pdf").
+        /// A name without such a prefix is shown as it is.
+        /// </summary>
+        public static string DisplayNameOf(string stored)
+        {
+            var name = System.IO.Path.GetFileName(stored ?? "");
+            return name.Length > 9 && name[8] == '_' ? name.Substring(9) : name;
         }
     }
 

@@ -61,5 +61,9 @@ namespace ZendeRix.Models
             BatchNo = ""; BatchId = ""; Mfg = null; Exp = null; ReminderDate = null; Qty = 0;
             Location = ""; LocationId = ""; Rack = ""; VariantQty = new();
         }
+
+        /// <summary>The batch carries per-variant quantities.</summary>
+        [Newtonsoft.Json.JsonIgnore]
+        public bool HasVariantQty => VariantQty != null && VariantQty.Count > 0;
     }
 }

@@ -54,6 +54,12 @@ namespace ZendeRix.Models
             tempDay = new();
             isEdit = false;
         }
+
+        /// <summary>The unit ticked on the easy-booking screen (001 Pages/Sales/MW_EasyBooking); the
+        /// first ticked unit becomes the booking's unit. Not stored.</summary>
+        [ObservableProperty]
+        [property: JsonIgnore]
+        public partial bool isSelected { get; set; }
     }
 
     /// <summary>A week day of a unit (day = the day's name) with its slots.</summary>
@@ -120,5 +126,9 @@ namespace ZendeRix.Models
             isEdit = false;
             isSelected = false;
         }
+
+        /// <summary>The slot's times may be set by hand on the bill (SalesUiModel.allowCustomSlots).</summary>
+        [ObservableProperty]
+        public partial bool allowCustomSlot { get; set; }
     }
 }

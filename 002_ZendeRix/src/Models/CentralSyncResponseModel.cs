@@ -11,5 +11,8 @@ namespace ZendeRix.Models
         public string centralSyncId { get; set; } = "";
         public List<CentralSyncActivityLogs> data { get; set; } = new();
         public List<CentralSyncBranches> branches { get; set; } = new();
+
+        /// <summary>The branches' stock of one item ("getbranchstockavailable").</summary>
+        public List<CentralItemStockRespose> stock { get; set; } = new();
     }
 }

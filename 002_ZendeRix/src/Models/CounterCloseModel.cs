@@ -7,5 +7,9 @@ namespace ZendeRix.Models
         public double Amount { get; set; }
         public double Actual { get; set; }
         public double Difference { get; set; }
+
+        /// <summary>The staff whose counter the line belongs to, as the day counter report lists it.</summary>
+        [Newtonsoft.Json.JsonIgnore]
+        public string Staff { get; set; } = "";
     }
 }

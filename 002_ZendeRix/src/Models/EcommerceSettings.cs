@@ -167,6 +167,12 @@ public partial class SettingsModel
 
 
         }
+
+        /// <summary>Sound the alarm while online orders wait unattended; a change starts or stops it at once.</summary>
+        [ObservableProperty]
+        public partial bool EcomAlertSound { get; set; } = true;
+
+        partial void OnEcomAlertSoundChanged(bool value) => EcomUnattendedHelper.OnAlertSettingChanged();
     }
 
 
@@ -419,6 +425,12 @@ public partial class SettingsModel
             Stores.Clear();
             StoresMessage = "";
         }
+
+        /// <summary>The address of the Uber Eats relay the store's orders and commands go through (Helper/UberEatsCloud).</summary>
+        [ObservableProperty] public partial string RelayUrl { get; set; } = "";
+
+        /// <summary>The key this install signs its relay requests with.</summary>
+        [ObservableProperty] public partial string RelayKey { get; set; } = "";
     }
 
 
@@ -543,6 +555,14 @@ public partial class SettingsModel
         }
 
         public void Dispose() { Enable = false; RefreshToken = ""; MarketplaceIds = ""; OrderCheckInterval = 60; }
+
+        /// <summary>The Selling Partner API app's Login with Amazon client id and secret (the refresh token is exchanged with them).</summary>
+        [ObservableProperty] public partial string LwaClientId { get; set; } = "";
+
+        [ObservableProperty] public partial string LwaClientSecret { get; set; } = "";
+
+        /// <summary>The seller's Selling Partner API region: "NA" (North America), "EU" (Europe, India, Middle East) or "FE" (Far East).</summary>
+        [ObservableProperty] public partial string Region { get; set; } = "EU";
     }
 
     /// <summary>Flipkart seller app: app id and secret, sandbox switch and the stock location.</summary>

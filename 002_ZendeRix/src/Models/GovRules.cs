@@ -123,6 +123,12 @@ namespace ZendeRix.Models
         public EwbApiSet ewbApiSet { get; set; } = new();
 
         public GstinEInvoiceModel.GstinUserInfo userInfo { get; set; } = new();
+
+        /// <summary>
+        /// The base address of the GST e-invoice (IRP) API the IRN is asked from (e.g. the NIC
+        /// e-invoice API or the GSP's); IRNs are not asked for while it is empty.
+        /// </summary>
+        public string einvApiBaseUrl { get; set; } = "";
     }
 
     /// <summary>The e-way bill provider's base address and the path of each call.</summary>

@@ -3,6 +3,8 @@ using Newtonsoft.Json;
 using ZendeRix.Constants;
 using ZendeRix.cs;
 using ZendeRix.Models.Sealed;
+using System.Collections.ObjectModel;
+using System.Globalization;
 
 namespace ZendeRix.Models
 {
@@ -428,6 +430,406 @@ namespace ZendeRix.Models
             }
 
             public override string ToString() => Name ?? "";
+
+            /// <summary>
+            /// The item's average purchase cost as last worked out; null when it must be worked
+            /// out again (the bill clears it when the item is sold).
+            /// </summary>
+            [JsonIgnore]
+            public double? PurchaseAvgCost { get; set; }
+
+            private List<StockAvailableModel>? _tempStockAvailable;
+
+            /// <summary>
+            /// The item's stock rows per location, batch and variant held in memory (the
+            /// `stock_available` rows of this item as the stock reload reads them).
+            /// </summary>
+            [JsonIgnore]
+            public List<StockAvailableModel> TempStockAvailable
+            {
+                get => _tempStockAvailable ??= new List<StockAvailableModel>();
+                set { _tempStockAvailable = value; InvalidateTempStockCache(); }
+            }
+
+            /// <summary>Adds one stock row to <see cref="TempStockAvailable"/>.</summary>
+            public void AddTempStockAvailable(StockAvailableModel row)
+            {
+                if (row == null) return;
+                TempStockAvailable.Add(row);
+                InvalidateTempStockCache();
+            }
+
+            /// <summary>Tells the views that the stock totals below changed.</summary>
+            public void InvalidateTempStockCache()
+            {
+                OnPropertyChanged(nameof(TempStockAvailableStockIn));
+                OnPropertyChanged(nameof(TempStockAvailableStockOut));
+                OnPropertyChanged(nameof(TempStockAvailableStock));
+                OnPropertyChanged(nameof(TempStockAvailableStockInHold));
+                OnPropertyChanged(nameof(TempStockAvailableStockOutHold));
+                OnPropertyChanged(nameof(TempStockForecast));
+            }
+
+            /// <summary>Stock in over all the item's rows.</summary>
+            [JsonIgnore] public double TempStockAvailableStockIn => _tempStockAvailable?.Sum(x => x.Stock_in) ?? 0;
+
+            /// <summary>Stock out over all the item's rows.</summary>
+            [JsonIgnore] public double TempStockAvailableStockOut => _tempStockAvailable?.Sum(x => x.Stock_out) ?? 0;
+
+            /// <summary>Stock on hand (in - out) over all the item's rows.</summary>
+            [JsonIgnore] public double TempStockAvailableStock => _tempStockAvailable?.Sum(x => x.StockActual) ?? 0;
+
+            /// <summary>Pending stock in (held documents) over all the item's rows.</summary>
+            [JsonIgnore] public double TempStockAvailableStockInHold => _tempStockAvailable?.Sum(x => x.Stock_in_hold) ?? 0;
+
+            /// <summary>Pending stock out (held documents) over all the item's rows.</summary>
+            [JsonIgnore] public double TempStockAvailableStockOutHold => _tempStockAvailable?.Sum(x => x.Stock_out_hold) ?? 0;
+
+            /// <summary>Stock on hand plus pending in minus pending out over all the item's rows.</summary>
+            [JsonIgnore] public double TempStockForecast => _tempStockAvailable?.Sum(x => x.Stock_ForeCast) ?? 0;
+
+            /// <summary>
+            /// The item is weighed at a scale: it carries a PLU code, the number the scale prints
+            /// on its labels.
+            /// </summary>
+            [JsonIgnore] public bool itemScaleItem => !string.IsNullOrWhiteSpace(plu);
+
+            /// <summary>
+            /// The batch this copy of the item stands for (an entry picked or scanned by batch);
+            /// empty for the item itself.
+            /// </summary>
+            [JsonIgnore] public string BatchId => moredetails?.isBatch == true ? moredetails.Batch?.BatchNo ?? "" : "";
+
+            /// <summary>The barcode of the item's single piece, matched by the stock-audit scan; no screen
+            /// of this program sets one, so it is empty unless stored with the item.</summary>
+            public string? piecebarcode { get; set; }
+
+            /// <summary>The code stamped on the tags of a memberised item, matched by the price scan;
+            /// empty unless stored with the item.</summary>
+            public string? MemberishCode { get; set; }
+
+            /// <summary>Selling price with the item's VAT and cess added (the price the counter charges).</summary>
+            [JsonIgnore]
+            public double SellingPriceIncCess =>
+                ZendeRixHelper.TaxCalc(SellingPrice, VAT + (moredetails?.moreDetials?.Cess ?? 0), isIndividual: true);
+
+            /// <summary>The last purchase cost with purchase tax.</summary>
+            [JsonIgnore]
+            public double LastPurchaseCostWithTax => ZendeRixHelper.TaxCalc(LastPurchaseCost, PurchaseTaxPercent, isIndividual: true);
+
+            /// <summary>
+            /// Reads the stored last purchase cost (moredetails.LastPurchaseCost of the item's `items`
+            /// row) into LastPurchaseCost and moredetails. An item not stored keeps the cost its
+            /// details hold.
+            /// </summary>
+            public async Task LoadLastPurchaseCostAsync()
+            {
+                double last = moredetails?.LastPurchaseCost ?? 0;
+                if (!string.IsNullOrEmpty(uidx) && !IsTempUID)
+                {
+                    string stored = await PelbeVanDb.MySQLStringAsync(
+                        "SELECT COALESCE(CAST(`moredetails`->>'$.LastPurchaseCost' AS DECIMAL(18,6)), 0) FROM `items` WHERE `UID` = @uid LIMIT 1;",
+                        new Dictionary<string, object?> { ["@uid"] = uidx });
+                    if (double.TryParse(stored, NumberStyles.Float, CultureInfo.InvariantCulture, out double v))
+                        last = v;
+                }
+                LastPurchaseCost = last;
+                if (moredetails != null) moredetails.LastPurchaseCost = last;
+                OnPropertyChanged(nameof(LastPurchaseCostWithTax));
+            }
+
+            private LargeQueryModel.StockGrouped? _tempStockView;
+
+            /// <summary>The item's stock movements and totals as the last stock report built them.</summary>
+            [JsonIgnore]
+            public LargeQueryModel.StockGrouped TempStockView
+            {
+                get => _tempStockView ??= new LargeQueryModel.StockGrouped { UID = uidx, uidx = uidx, SelectedItem = this };
+                set => _tempStockView = value;
+            }
+
+            /// <summary>
+            /// Stock rows without a variant key (purchase returns saved before the item's variant
+            /// was picked) are moved into the item's only variant, at the same location and batch;
+            /// with none or several variants nothing changes.
+            /// </summary>
+            public void MergeOrphanPurchaseReturnStockIntoSingleVariant()
+            {
+                var rows = TempStockAvailable;
+                static bool NoVariant(string v) => string.IsNullOrEmpty(v) || v == "0";
+                var variantIds = rows.Where(r => !NoVariant(r.Variant_id)).Select(r => r.Variant_id).Distinct().ToList();
+                if (variantIds.Count != 1) return;
+                var orphans = rows.Where(r => NoVariant(r.Variant_id)).ToList();
+                if (orphans.Count == 0) return;
+                foreach (var o in orphans)
+                {
+                    var target = rows.FirstOrDefault(r => r.Variant_id == variantIds[0] && r.Loc_id == o.Loc_id && r.Batch_id == o.Batch_id);
+                    if (target == null) { o.Variant_id = variantIds[0]; continue; }
+                    target.Stock_in += o.Stock_in;
+                    target.Stock_out += o.Stock_out;
+                    target.Stock_in_hold += o.Stock_in_hold;
+                    target.Stock_out_hold += o.Stock_out_hold;
+                    rows.Remove(o);
+                }
+                InvalidateTempStockCache();
+            }
+
+            /// <summary>
+            /// The item's stock lines as the stock report shows them: its TempStockAvailable lines
+            /// (per location, batch and variant) that carry any stock in or out.
+            /// </summary>
+            [JsonIgnore]
+            public List<StockAvailableModel> StockLinesView =>
+                TempStockAvailable.Where(x => x.Stock_in != 0 || x.Stock_out != 0).ToList();
+
+            /// <summary>
+            /// Works out PurchaseAvgCost for the items that have none yet: the quantity-weighted
+            /// average buying price of their purchases (returns, damage and disabled entries left
+            /// out); 0 for an item never purchased.
+            /// </summary>
+            public static async Task LoadPurchaseAvgCostsAsync(IEnumerable<ItemsMain> items)
+            {
+                var pending = items?.Where(x => x != null && x.PurchaseAvgCost == null && !string.IsNullOrEmpty(x.UID))
+                    .GroupBy(x => x.UID).ToDictionary(g => g.Key, g => g.ToList()) ?? new();
+                if (pending.Count == 0) return;
+
+                var parameters = new Dictionary<string, object?>();
+                var names = new List<string>();
+                int i = 0;
+                foreach (var uid in pending.Keys)
+                {
+                    parameters[$"@u{i}"] = uid;
+                    names.Add($"@u{i}");
+                    i++;
+                }
+                string sql = "SELECT `uid`, SUM(`ItemBuyingPrice` * `Qty`) / NULLIF(SUM(`Qty`), 0) AS 'AvgCost' FROM `inventory` " +
+                             "WHERE `Ref` != 'Disable' AND `Mode` NOT IN ('Return','Damage') AND `uid` IN (" + string.Join(",", names) + ") GROUP BY `uid`;";
+                var found = new Dictionary<string, double>(StringComparer.Ordinal);
+                await foreach (var (uid, avg) in PelbeVanDb.MySQLStreamAsync(sql,
+                    r => (r.IsDBNull(0) ? "" : r.GetString(0), r.IsDBNull(1) ? 0d : Convert.ToDouble(r.GetValue(1))),
+                    parameters: parameters))
+                {
+                    found[uid] = avg;
+                }
+                int dec = PelbevanPref._runtime._CurrencyList.CurrencyDecimal;
+                foreach (var (uid, list) in pending)
+                {
+                    double avg = found.TryGetValue(uid, out var a) ? Math.Round(a, Math.Max(dec, 2)) : 0;
+                    foreach (var item in list)
+                        item.PurchaseAvgCost = avg;
+                }
+            }
+
+            /// <summary>
+            /// The line discount as an amount (an online order's discount per line, beside Disc as a
+            /// percentage); Woo/OrderVerify fills it from the shop's order line.
+            /// </summary>
+            public double DiscAmnt { get; set; }
+
+            // How a bill's load tells service items and their UID (InvoiceMainDatas: the buying price of a service line).
+            /// <summary>The item is a service (porc).</summary>
+            [JsonIgnore] public bool IsItemInService => porc == ItemsType.service;
+
+            /// <summary>"Services" for a service item, else the item kind's name.</summary>
+            [JsonIgnore] public string ItemServicesTxt => IsItemInService ? "Services" : porc.ToString();
+
+            /// <summary>The item's UID as a bill line stores it.</summary>
+            [JsonIgnore] public string ExtractedUID => uidx;
+
+            /// <summary>The item's amount per POS order type (kept in more_details).</summary>
+            [JsonIgnore]
+            public ObservableCollection<ItemOrderTypeAmount> OrderTypeAmounts => (moredetails ??= new()).OrderTypeAmounts;
+
+            /// <summary>
+            /// Gives the item one amount row per POS order type of the organisation rules (new
+            /// order types get a row with amount 0); rows already there keep their amounts.
+            /// </summary>
+            public void EnsureOrderTypeAmountsSeeded()
+            {
+                var types = PelbevanPref._orgRules?.POS?.OrderTypeList;
+                if (types == null) return;
+                var rows = OrderTypeAmounts;
+                foreach (var type in types)
+                {
+                    if (string.IsNullOrEmpty(type?.Key)) continue;
+                    if (rows.Any(r => string.Equals(r.OrderType, type.Key, StringComparison.OrdinalIgnoreCase))) continue;
+                    rows.Add(new ItemOrderTypeAmount { OrderType = type.Key, DisplayName = type.DisplayName });
+                }
+            }
+
+            /// <summary>
+            /// Days from today to the item's expiry date (expdate); negative once it has expired,
+            /// 0 when no date is set or it cannot be read. The PLU export writes it as the shelf life.
+            /// </summary>
+            [JsonIgnore]
+            public int DateDiffDays
+            {
+                get
+                {
+                    if (string.IsNullOrWhiteSpace(expdate)) return 0;
+                    string[] formats = { "yyyy-MM-dd", "dd-MM-yyyy", "dd/MM/yyyy", "yyyy/MM/dd", "yyyy-MM-dd HH:mm:ss" };
+                    if (!DateTime.TryParseExact(expdate.Trim(), formats, CultureInfo.InvariantCulture, DateTimeStyles.None, out var exp)
+                        && !DateTime.TryParse(expdate.Trim(), CultureInfo.InvariantCulture, DateTimeStyles.None, out exp))
+                        return 0;
+                    return (exp.Date - DateTime.Today).Days;
+                }
+            }
+
+            /// <summary>Disables the item (`v` = 'dis'): it no longer shows in the item searches and lists.</summary>
+            public async Task DisableItem()
+            {
+                if (string.IsNullOrEmpty(UID)) return;
+                if (await PelbeVanDb.MySQLWorkAsync("UPDATE `items` SET `v` = 'dis' WHERE `UID` = @uid;",
+                        new Dictionary<string, object?> { ["@uid"] = UID }, "Disabled"))
+                    v = "dis";
+            }
+
+            // What the item master, the bulk item editor and the purchase screen keep on the item
+            // while it is edited: the chosen department / main / sub entries, the UID being edited,
+            // the last purchase cost, and the recalculations they trigger.
+            private DepartmentModelSingle _selectedDept;
+
+            private CategorySingleModel _selectedMain;
+
+            private SubCategorySingleModel _selectedSub;
+
+            private double _lastPurchaseCost;
+
+            /// <summary>The department entry chosen for the item (Category holds its name).</summary>
+            [JsonIgnore]
+            public DepartmentModelSingle SelectedDept
+            {
+                get => _selectedDept;
+                set { if (ReferenceEquals(_selectedDept, value)) return; _selectedDept = value; OnPropertyChanged(); }
+            }
+
+            /// <summary>The main category entry chosen for the item (main holds its name).</summary>
+            [JsonIgnore]
+            public CategorySingleModel SelectedMain
+            {
+                get => _selectedMain;
+                set { if (ReferenceEquals(_selectedMain, value)) return; _selectedMain = value; OnPropertyChanged(); }
+            }
+
+            /// <summary>The sub category entry chosen for the item (sub holds its name).</summary>
+            [JsonIgnore]
+            public SubCategorySingleModel SelectedSub
+            {
+                get => _selectedSub;
+                set { if (ReferenceEquals(_selectedSub, value)) return; _selectedSub = value; OnPropertyChanged(); }
+            }
+
+            /// <summary>Sets the department entry and the item's Category to its name (empty for null).</summary>
+            public void ApplyBulkCategorySelection(DepartmentModelSingle dept)
+            {
+                SelectedDept = dept;
+                Category = dept?.Category ?? string.Empty;
+            }
+
+            /// <summary>Sets the main category entry and the item's main to its name (empty for null).</summary>
+            public void ApplyBulkMainSelection(CategorySingleModel main)
+            {
+                SelectedMain = main;
+                this.main = main?.Main ?? string.Empty;
+            }
+
+            /// <summary>Sets the sub category entry and the item's sub to its name (empty for null).</summary>
+            public void ApplyBulkSubSelection(SubCategorySingleModel sub)
+            {
+                SelectedSub = sub;
+                this.sub = sub?.Sub ?? string.Empty;
+            }
+
+            /// <summary>The item sells at its MRP (the selling price may then stand above MRP).</summary>
+            [JsonIgnore] public bool SellInMRP { get; set; }
+
+            /// <summary>The pack the item is sold in: the unit and its conversion from the item's unit.</summary>
+            [JsonIgnore] public UoMValue packingSale { get; set; } = new();
+
+            /// <summary>The UID of the stored item being edited; empty for an item not stored yet.</summary>
+            [JsonIgnore]
+            public string EditUID => IsTempUID || IsNewItem ? string.Empty : uidx;
+
+            /// <summary>The cost of the last purchase (kept in moredetails.LastPurchaseCost when saved).</summary>
+            [JsonIgnore]
+            public double LastPurchaseCost
+            {
+                get => _lastPurchaseCost;
+                set { if (_lastPurchaseCost == value) return; _lastPurchaseCost = value; OnPropertyChanged(); }
+            }
+
+            /// <summary>The cost with purchase tax.</summary>
+            [JsonIgnore]
+            public double CostWTax => ZendeRixHelper.TaxCalc(cost, PurchaseTaxPercent, isIndividual: true);
+
+            /// <summary>The item's variants are taxed at the item's VAT.</summary>
+            public void SyncItemVariantTax()
+            {
+                if (moredetails?.itemVariant != null)
+                    moredetails.itemVariant.VariantTax = VAT;
+            }
+
+            /// <summary>Raises a change for every property, so all bindings read the item again.</summary>
+            public void RaiseAll() => OnPropertyChanged(string.Empty);
+
+            /// <summary>The buying price or the purchase tax changed: the figures with tax follow.</summary>
+            public void OnBuyingPriceChanged()
+            {
+                OnPropertyChanged(nameof(BuyingPrice));
+                OnPropertyChanged(nameof(BuyingPriceWtax));
+            }
+
+            public void OnBuyingPriceWtaxChanged() => OnPropertyChanged(nameof(BuyingPriceWtax));
+
+            public void OnCostWTaxChanged()
+            {
+                OnPropertyChanged(nameof(cost));
+                OnPropertyChanged(nameof(CostWTax));
+            }
+
+            /// <summary>Builds the unit list again and tells the bindings.</summary>
+            public void RefreshAvailableUoMList() => AvailableUoMListChange();
+
+            /// <summary>
+            /// The product GalnoRio is sent for this item (GalnorioItemSyncVM push): the item's
+            /// GalnoRio details where set, else its own name, code and prices, with its department's
+            /// GalnoRio category. Null for an item without GalnoRio details, UID or name.
+            /// </summary>
+            public async Task<GalnorioProductPushRequest> BuildGalnorioPushRequestAsync()
+            {
+                var g = moredetails?.ecom?.Galnorio;
+                if (g == null || string.IsNullOrEmpty(uidx) || string.IsNullOrWhiteSpace(Name)) return null;
+                if (ItemsModel._itemCategory.DepartmentList.Count == 0)
+                    await ItemsModel._itemCategory.LoadCategories();
+                var dept = ItemsModel._itemCategory.DepartmentList
+                    .FirstOrDefault(d => string.Equals(d.Category, Category, StringComparison.OrdinalIgnoreCase));
+                double mrp = g.Mrp > 0 ? g.Mrp : MRP;
+                var images = new List<string>();
+                if (!string.IsNullOrWhiteSpace(g.ImageUrl)) images.Add(g.ImageUrl);
+                return new GalnorioProductPushRequest
+                {
+                    Id = string.IsNullOrWhiteSpace(g.id) ? null : g.id,
+                    PelbevanUid = uidx,
+                    Name = string.IsNullOrWhiteSpace(g.name) ? Name : g.name,
+                    Description = string.IsNullOrWhiteSpace(g.Desc) ? Description ?? "" : g.Desc,
+                    Sku = string.IsNullOrWhiteSpace(g.Sku) ? code ?? "" : g.Sku,
+                    Barcode = code ?? "",
+                    Price = g.Price > 0 ? g.Price : SellingPriceWtax,
+                    Mrp = mrp > 0 ? mrp : null,
+                    TaxPercent = VAT,
+                    Stock = stockcalc,
+                    Unit = Quantityin ?? "",
+                    CategoryId = string.IsNullOrWhiteSpace(dept?.CatMoredetails?.GalnorioId) ? null : dept.CatMoredetails.GalnorioId,
+                    Images = images,
+                    IsActive = g.Allow && !IsDisable,
+                };
+            }
+
+            /// <summary>The variants in moredetails changed: bindings on them read them again.</summary>
+            public void NotifyVariantsChanged()
+            {
+                OnPropertyChanged(nameof(moredetails));
+            }
         }
     }
 }

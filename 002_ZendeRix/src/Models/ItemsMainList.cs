@@ -1,5 +1,6 @@
 using ZendeRix.Constants;
 using ZendeRix.Models.Sealed;
+using ZendeRix.cs;
 
 namespace ZendeRix.Models
 {
@@ -223,6 +224,77 @@ namespace ZendeRix.Models
                 }
                 return list;
             }
+
+            // The stock figures the billing search shows on an entry, its categories and the
+            // duplicate filter of the search results.
+            /// <summary>Stock coming in on held documents (the stock overlay of the search).</summary>
+            public double StockInHold { get; set; }
+
+            /// <summary>Stock going out on held documents.</summary>
+            public double StockOutHold { get; set; }
+
+            /// <summary>The item's whole stock forecast, put on its main entry.</summary>
+            public double MergedStock { get; set; }
+
+            /// <summary>The item is not sold, only used in production.</summary>
+            public bool ProdOnly => Item != null && !Item.AllowSales;
+
+            /// <summary>
+            /// The item's department, main and sub category, URL-escaped and joined by commas
+            /// ("Dairy,Frozen%20Food").
+            /// </summary>
+            public string Cat => Item == null ? "" : string.Join(",",
+                new[] { Item.Category, Item.main, Item.sub }
+                    .Where(c => !string.IsNullOrWhiteSpace(c))
+                    .Select(c => Uri.EscapeDataString(c.Trim())));
+
+            /// <summary>
+            /// The entries with one row kept where several show the same thing (same item, name,
+            /// sub name, barcode and price), as a central barcode can map to several variants or
+            /// batches alike; the first of each stays and the order is kept.
+            /// </summary>
+            public static List<ItemsSearchLibrary> DeduplicateForSearch(IEnumerable<ItemsSearchLibrary> entries)
+            {
+                var list = new List<ItemsSearchLibrary>();
+                if (entries == null) return list;
+                var seen = new HashSet<(string, string, string, string, double)>();
+                foreach (var e in entries)
+                {
+                    if (e == null) continue;
+                    double price = e.IsVariant && e.Variant != null ? e.Variant.VPrice : e.Item?.SellingPrice ?? 0;
+                    if (seen.Add((e.UID ?? "", e.Name ?? "", e.SubName ?? "", e.Barcode ?? "", price)))
+                        list.Add(e);
+                }
+                return list;
+            }
+
+            /// <summary>
+            /// A variant entry's price with the item's VAT: the variant's own price, or the item's
+            /// selling price when the variant has none (as billing takes it).
+            /// </summary>
+            public double VariantPriceWithTax => Item == null ? 0
+                : ZendeRixHelper.TaxCalc(Variant != null && Variant.VPrice > 0 ? Variant.VPrice : Item.SellingPrice, Item.VAT, isIndividual: true);
+
+            // The search text of an entry, its central sync id, and the purchase bill a purchase
+            // return search tagged it with.
+            /// <summary>The purchase bill line the entry was found on (purchase return search).</summary>
+            public PurchaseDetails purchaseDetails { get; set; }
+
+            /// <summary>The purchase bill (InvNo) a variant entry was found on.</summary>
+            public string InvNo { get; set; } = "";
+
+            /// <summary>The central sync id: the variant's own, else the item's.</summary>
+            public string CentralSyncId =>
+                IsVariant && !string.IsNullOrEmpty(Variant?.CentralSyncId) ? Variant.CentralSyncId : Item?.moredetails?.CentralSyncId ?? "";
+
+            /// <summary>
+            /// What a search key is matched against: name, sub name, alias, barcode and UID, each
+            /// upper-cased without spaces, joined by '|' (e.g. "RED TEA" gives "REDTEA|...").
+            /// </summary>
+            public string ItemSearchCaps =>
+                string.Join("|", new[] { Name, SubName, NameAli, Barcode, UID }
+                    .Where(s => !string.IsNullOrEmpty(s))
+                    .Select(s => s.Replace(" ", "").ToUpperInvariant()));
         }
 
         /// <summary>One variant of an item (size, colour ...), or the item's variant settings.</summary>

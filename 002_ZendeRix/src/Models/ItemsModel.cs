@@ -17,6 +17,7 @@ using System.Threading.Tasks;
 using System.Windows;
 using static ZendeRix.Models.InvetoryModel;
 using static ZendeRix.Models.ItemsModel;
+using Newtonsoft.Json.Linq;
 
 namespace ZendeRix.Models
 {
@@ -1175,6 +1176,31 @@ namespace ZendeRix.Models
             /// Every field is copied as is, including the cached input texts.
             /// </summary>
             public RentalSlab ShallowCopy() { return (RentalSlab)this.MemberwiseClone(); }
+        }
+
+        public class BarCodeDetailsMd
+        {
+            /// <summary>The price printed on the label.</summary>
+            public double PrintPrice { get; set; }
+        }
+
+        public class WebDetailsMd
+        {
+            /// <summary>The robots meta value ("index", "noindex" ...); anything else is stored empty.</summary>
+            public string MetaRobots { get; set; } = "";
+            public string MetaDescription { get; set; } = "";
+        }
+
+        public class PrintingTemplateCopies
+        {
+            /// <summary>Copies printed; must be above 0.</summary>
+            public int NumberOfPrint { get; set; } = 1;
+        }
+
+        public class ComposteUnit
+        {
+            /// <summary>The pack unit and its conversion from the item's unit.</summary>
+            public UoMValue Unit { get; set; } = new();
         }
     }
 }

@@ -5,6 +5,7 @@ using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
 using ZendeRix.cs;
+using System;
 
 namespace ZendeRix.Models
 {
@@ -84,5 +85,8 @@ namespace ZendeRix.Models
                 public override string ToString() => Name;
             }
         }
+
+        /// <summary>Set by the variant-types view (001 Inventoryx/UCItemVariantTypes): moves the focus to its variant type box.</summary>
+        [JsonIgnore] public Action? VariantTypeFocus { get; set; }
     }
 }

@@ -36,6 +36,12 @@ public partial class JalrarixProduct
     public string Category { get; set; } = "";
     public List<string> Images { get; set; } = new();
     public List<JalrarixVariant> Variants { get; set; } = new();
+
+    /// <summary>The id of the product's brand (a JalrarixBrand.Id; "" when it has none).</summary>
+    public string BrandId { get; set; } = "";
+
+    /// <summary>True for a gift box (the website's giftboxes listing), false for a plain product.</summary>
+    public bool IsGiftbox { get; set; }
 }
 
 /// <summary>One variant of a website product.</summary>

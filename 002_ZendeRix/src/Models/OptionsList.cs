@@ -1,4 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
+using Newtonsoft.Json;
+using System.Collections.ObjectModel;
 
 namespace ZendeRix.Models;
 
@@ -18,4 +20,22 @@ public partial class OptionsList : ObservableObject
     public bool val { get => _val; set => SetProperty(ref _val, value); }
 
     public override string ToString() => Name;
+
+    /// <summary>The items this job-card option puts on the bill when it is chosen (001 CRM/JobCard/JobCardOptions edits them).</summary>
+    public ObservableCollection<jobcardtyp.JobCardItem> Items { get; set; } = new();
+
+    /// <summary>The item line being entered in the options window (not stored).</summary>
+    [JsonIgnore] public jobcardtyp.JobCardItem JCItemOption { get; set; } = new() { Qty = 1 };
+
+    public OptionsList ShallowCopy() => (OptionsList)MemberwiseClone();
+
+    /// <summary>Clears the option for the next entry.</summary>
+    public void Dispose()
+    {
+        id = "";
+        Name = "";
+        parent = "";
+        level = 0;
+        val = false;
+    }
 }

@@ -742,5 +742,29 @@ namespace ZendeRix.Models
         { get => _invPay; set { if (_invPay == value) return; _invPay = value; OnPropertyChanged(nameof(InvPay)); } }
         private BillPaymentMethods _invPay = new BillPaymentMethods();
         #endregion
+
+        /// <summary>
+        /// The ledgers a payroll run posts its deductions to: provident fund, ESI, TDS, welfare
+        /// fund, insurance and professional tax ("" = not set; posting asks for them first).
+        /// </summary>
+        [DefaultValue("")] public string PfcAccountId { get; set; } = "";
+
+        [DefaultValue("")] public string EsiAccId { get; set; } = "";
+
+        [DefaultValue("")] public string TdsAccId { get; set; } = "";
+
+        [DefaultValue("")] public string WFCAccountId { get; set; } = "";
+
+        [DefaultValue("")] public string InscAccId { get; set; } = "";
+
+        [DefaultValue("")] public string PTAccountId { get; set; } = "";
+
+        /// <summary>
+        /// Set when the organisation rules are opened to fill the payroll journal accounts (the
+        /// payroll screen, or the rules window's payroll button): the window shows that section.
+        /// Not saved with the rules.
+        /// </summary>
+        [JsonIgnore]
+        [ObservableProperty] public partial bool ShowPayRoll { get; set; }
     }
 }

@@ -43,6 +43,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
+using System.Globalization;
+using ZendeRix.Constants;
+using ZendeRix.Models.SalesModel;
 
 namespace ZendeRix.Models
 {
@@ -2295,6 +2298,273 @@ namespace ZendeRix.Models
             /// bindings refer to.
             /// </summary>
             [ObservableProperty] private int _SelectedTabIndex;
+
+            /// <summary>
+            /// Open sale orders count as stock out in the stock figures (cs/PelbeVanItemHelper stock
+            /// query); off, only bills take stock out.
+            /// </summary>
+            [ObservableProperty] public partial bool saleorderstock { get; set; } = false;
+
+            /// <summary>The lead screen shows the other-details card (birth date, gender, profession).</summary>
+            [ObservableProperty] public partial bool ShowLeadsOtherDet { get; set; } = false;
+
+            /// <summary>The chosen order type stays pinned for the next bill (SalesUiModel.PinOrderType).</summary>
+            [ObservableProperty] public partial bool PinOrderType { get; set; } = false;
+
+            /// <summary>Transport commission for clients is worked out without tax.</summary>
+            [ObservableProperty] public partial bool notaxforclient { get; set; } = false;
+
+            /// <summary>Stock lists leave out items with no stock.</summary>
+            [ObservableProperty] public partial bool HideStock { get; set; } = false;
+
+            /// <summary>The shop's 4th and 5th address lines (under address2/address3 on the printed headers).</summary>
+            [ObservableProperty] public partial string address4 { get; set; } = "";
+
+            [ObservableProperty] public partial string address5 { get; set; } = "";
+
+            /// <summary>The outlet (branch id) this PC logged in to last; the outlet picker marks it (0 when none).</summary>
+            public int LastBranchId { get; set; }
+
+            /// <summary>Seconds between two checks of the tab orders.</summary>
+            [ObservableProperty] public partial int TabOrderSec { get; set; } = 10;
+
+            /// <summary>Print template of sales returns ("" = the bill format).</summary>
+            [ObservableProperty] public partial string Returnform { get; set; } = "";
+
+            /// <summary>IP address of the ZK biometric attendance device.</summary>
+            [ObservableProperty] public partial string hrm_zk_device { get; set; } = "";
+
+            private string? _systemID;
+
+            private string? _systemIDv2;
+
+            private string? _systemIDv3;
+
+            /// <summary>This install's ids (versions 1, 2 and 3). They belong to the machine, so
+            /// they are not written to the settings file: the front end's IPelbeVanHelper1 gives
+            /// them on first read, and a value set at run time is kept.</summary>
+            [Newtonsoft.Json.JsonIgnore]
+            public string SystemID { get => _systemID ??= MachineSystemID(1); set => _systemID = value; }
+
+            [Newtonsoft.Json.JsonIgnore]
+            public string SystemIDv2 { get => _systemIDv2 ??= MachineSystemID(2); set => _systemIDv2 = value; }
+
+            [Newtonsoft.Json.JsonIgnore]
+            public string SystemIDv3 { get => _systemIDv3 ??= MachineSystemID(3); set => _systemIDv3 = value; }
+
+            /// <summary>Returns null while no front end is registered, so a later read asks again.</summary>
+            static string? MachineSystemID(int version)
+                => PelbeVanHelper2._currentService?.SystemID(version, OperatingSystemPlatform.Windows);
+
+            /// <summary>TSPL SET PEEL / CUTTER / PARTIAL_CUTTER / TEAR values (ON|OFF) of the barcode printer.</summary>
+            [Newtonsoft.Json.JsonIgnore] public string BarPeelString => BarPeel ? "ON" : "OFF";
+
+            [Newtonsoft.Json.JsonIgnore] public string BarCutterString => BarCutter ? "ON" : "OFF";
+
+            [Newtonsoft.Json.JsonIgnore] public string BarPartialCutterString => BarPartialCutter ? "ON" : "OFF";
+
+            [Newtonsoft.Json.JsonIgnore] public string BarTearString => BarTear ? "ON" : "OFF";
+
+            /// <summary>The engine chosen by the WhatsappEngine setting; an unknown number is WhatsAppWeb.</summary>
+            public WhatsAppEngineType GetWhatsAppEngine()
+                => Enum.IsDefined(typeof(WhatsAppEngineType), WhatsappEngine) ? (WhatsAppEngineType)WhatsappEngine : WhatsAppEngineType.WhatsAppWeb;
+
+            /// <summary>
+            /// The KOT grouping levels in effect, in order. KotGroupOrder lists level names
+            /// separated by commas (e.g. "Printer,Category"); unknown names and repeats are
+            /// skipped. When it names none, the two grouping switches decide: Printer when
+            /// PrintKOTGroupPrinter is on, then Category when PrintKOTGroupCategory is on.
+            /// </summary>
+            [Newtonsoft.Json.JsonIgnore]
+            public List<KotRoutingLevel> KotGroupOrderEffective
+            {
+                get
+                {
+                    var levels = new List<KotRoutingLevel>();
+                    foreach (var part in (KotGroupOrder ?? "").Split(new[] { ',', ';', '|', '>' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                    {
+                        if (Enum.TryParse(part, true, out KotRoutingLevel level) && Enum.IsDefined(level) && !levels.Contains(level))
+                            levels.Add(level);
+                    }
+                    if (levels.Count > 0) return levels;
+                    if (PrintKOTGroupPrinter) levels.Add(KotRoutingLevel.Printer);
+                    if (PrintKOTGroupCategory) levels.Add(KotRoutingLevel.Category);
+                    return levels;
+                }
+            }
+
+            /// <summary>A staff member (salesman) must be chosen before a bill is saved.</summary>
+            [ObservableProperty] public partial bool mandatoryStaff { get; set; } = false;
+
+            /// <summary>A customer of a price group is billed at the group's prices (the items' group prices).</summary>
+            [ObservableProperty] public partial bool GroupPrice { get; set; } = false;
+
+            /// <summary>The invoice endpoint of the Involet e-invoice exchange (Helper/InvoletHelper).</summary>
+            [ObservableProperty] public partial string MyInvoiceUrl { get; set; } = "";
+
+            /// <summary>The shop's own text shown on the miscellaneous panel of the bill (saved with the settings).</summary>
+            public string usertxt { get; set; } = "";
+
+            /// <summary>Puts a print template (by file name) on a bill-form list; a name already there is not added twice.</summary>
+            private static void AddToFormList(ObservableCollection<BillJsonInfo> list, string name)
+            {
+                if (list == null || string.IsNullOrEmpty(name) || list.Any(x => x.Name == name)) return;
+                list.Add(new BillJsonInfo { Name = name });
+            }
+
+            public void AddBillList1(string name) => AddToFormList(BillList1, name);
+
+            public void AddBillList2(string name) => AddToFormList(BillList2, name);
+
+            public void AddBillList3(string name) => AddToFormList(BillList3, name);
+
+            public void AddBillList4(string name) => AddToFormList(BillList4, name);
+
+            public void AddEstimateList(string name) => AddToFormList(EstimateList, name);
+
+            public void AddOrderList(string name) => AddToFormList(OrderFormList, name);
+
+            public void AddReturnList(string name) => AddToFormList(ReturnFormList, name);
+
+            /// <summary>The account statement opens in its classic (flat) view instead of the grouped one.</summary>
+            [ObservableProperty] public partial bool ClassicViewAccStatement { get; set; }
+
+            /// <summary>Alert this user when a staff task is assigned to them or falls due.</summary>
+            [ObservableProperty] public partial bool TaskAlertsEnabled { get; set; } = true;
+
+            /// <summary>Alert this user when a support ticket assigned to them (or to nobody) is created or updated.</summary>
+            [ObservableProperty] public partial bool TicketAlertsEnabled { get; set; } = true;
+
+            /// <summary>Show a toast for events from the phone (PWA) app, for PwaAlertSeconds (1-120, else 5).</summary>
+            [ObservableProperty] public partial bool PwaAlertsEnabled { get; set; } = true;
+
+            [ObservableProperty] public partial int PwaAlertSeconds { get; set; } = 5;
+
+            /// <summary>
+            /// The invoice types (DeliveryOrderTypes: B2C, B2B, SEZ, Export) delivery orders are
+            /// made for, from DeliveryOrderInvoiceTypes ("All" or empty = every type, else a comma list).
+            /// </summary>
+            public IReadOnlyList<string> DeliveryOrderSelectedTypes()
+            {
+                var raw = (DeliveryOrderInvoiceTypes ?? "").Trim();
+                if (raw == "" || raw.Equals("All", StringComparison.OrdinalIgnoreCase))
+                    return Array.Empty<string>();
+                return raw.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
+                    .Select(t => DeliveryOrderTypes.Specific.FirstOrDefault(s => s.Equals(t, StringComparison.OrdinalIgnoreCase)) ?? t)
+                    .Distinct(StringComparer.OrdinalIgnoreCase)
+                    .ToList();
+            }
+
+            /// <summary>A delivery order is made for a bill of this shipment's type: every type when none is selected.</summary>
+            public bool DeliveryOrderAppliesTo(Shipment? shipmentx)
+            {
+                var types = DeliveryOrderSelectedTypes();
+                if (types.Count == 0) return true;
+                var kind = DeliveryOrderTypes.Classify(shipmentx!);
+                return types.Any(t => t.Equals(kind, StringComparison.OrdinalIgnoreCase));
+            }
 }
+
+        /// <summary>
+        /// This branch's id as its stock rows carry it (StockAvailableModel.mseq); rows no loader
+        /// stamps carry "" and so count as this branch's.
+        /// </summary>
+        public static string order_id { get; set; } = "";
+
+        /// <summary>
+        /// Every bill line takes the one configured location (UseSameItemLocation with a location
+        /// chosen in ItemLocationId).
+        /// </summary>
+        public static bool IsSameItemLocationBillingActive =>
+            _PelbevanSet.UseSameItemLocation && !string.IsNullOrWhiteSpace(_PelbevanSet.ItemLocationId);
+
+        /// <summary>
+        /// Re-reads UseSameItemLocation and ItemLocationId from the general settings file, so a
+        /// change saved on another screen or instance applies to the next bill. Without the file
+        /// (or the settings service) the values in memory stay.
+        /// </summary>
+        public static void RefreshSameItemLocationFromDisk()
+        {
+            try
+            {
+                if (PelbeVanSettingsHelper2._currentService == null) return;
+                string path = Path.Combine(PelbeVanSettingsHelper2.GetService().SettingsBaseFolder(), "GeneralSettings.json");
+                if (!System.IO.File.Exists(path)) return;
+                var json = JObject.Parse(System.IO.File.ReadAllText(path));
+                if (json.TryGetValue(nameof(MSet.UseSameItemLocation), out var use) && use.Type == JTokenType.Boolean)
+                    _PelbevanSet.UseSameItemLocation = use.Value<bool>();
+                if (json.TryGetValue(nameof(MSet.ItemLocationId), out var loc) && loc.Type == JTokenType.String)
+                    _PelbevanSet.ItemLocationId = loc.Value<string>() ?? "";
+            }
+            catch (Exception ex)
+            {
+                MessageBox2.GetService().Debug(ex.Message, nameof(RefreshSameItemLocationFromDisk));
+            }
+        }
+
+        /// <summary>
+        /// The languages the program's screens can switch to: English (the built-in texts) and
+        /// each culture whose translated texts (a ZendeRix.resources.dll in the culture's folder)
+        /// ship with the program. Read once, on first use.
+        /// </summary>
+        public static List<LanguagesModel> TranslateLanguages => _translateLanguages ??= LoadTranslateLanguages();
+
+        static List<LanguagesModel>? _translateLanguages;
+
+        static List<LanguagesModel> LoadTranslateLanguages()
+        {
+            var list = new List<LanguagesModel> { new LanguagesModel { Name = "English", Code = "en" } };
+            try
+            {
+                string baseDir = AppContext.BaseDirectory;
+                foreach (var dir in Directory.GetDirectories(baseDir))
+                {
+                    string code = Path.GetFileName(dir);
+                    if (!System.IO.File.Exists(Path.Combine(dir, "ZendeRix.resources.dll"))) continue;
+                    CultureInfo culture;
+                    try { culture = CultureInfo.GetCultureInfo(code); }
+                    catch (CultureNotFoundException) { continue; }
+                    if (list.Any(x => string.Equals(x.Code, culture.Name, StringComparison.OrdinalIgnoreCase))) continue;
+                    list.Add(new LanguagesModel { Name = culture.NativeName, Code = culture.Name });
+                }
+            }
+            catch (IOException) { }
+            catch (UnauthorizedAccessException) { }
+            return list;
+        }
+
+        /// <summary>The print designs (JSON templates in the print folder) that can be used as a certificate template.</summary>
+        public class PrintCertTemp
+        {
+            public ObservableCollection<PrintCertTemplate> CertTemplates { get; set; } = new();
+
+            /// <summary>Refills CertTemplates from the print folder, in file-name order.</summary>
+            public void LoadTemplateFiles()
+            {
+                CertTemplates.Clear();
+                string folder = PelbeVanSettingsHelper2.GetService().PrintBaseFolder();
+                if (string.IsNullOrEmpty(folder) || !Directory.Exists(folder)) return;
+                foreach (var file in Directory.GetFiles(folder, "*.json", SearchOption.TopDirectoryOnly)
+                             .OrderBy(x => Path.GetFileName(x), StringComparer.OrdinalIgnoreCase))
+                {
+                    CertTemplates.Add(new PrintCertTemplate
+                    {
+                        path = file,
+                        fileName = Path.GetFileName(file),
+                        modified = System.IO.File.GetLastWriteTime(file).ToString("yyyy-MM-dd hh:mm tt")
+                    });
+                }
+            }
+        }
+
+        /// <summary>One certificate template file: its path, the name shown, and when it was last changed.</summary>
+        public class PrintCertTemplate
+        {
+            public string path { get; set; } = "";
+            public string fileName { get; set; } = "";
+            public string modified { get; set; } = "";
+
+            public override string ToString() => fileName ?? "";
+        }
     }
 }

@@ -11,6 +11,7 @@ using Newtonsoft.Json;
 using ZendeRix.cs;
 using static ZendeRix.Models.GstinEInvoiceModel;
 using ZendeRix.Models.ZatcaModel;
+using System.IO;
 
 namespace ZendeRix.Models
 {
@@ -1614,6 +1615,63 @@ namespace ZendeRix.Models
                     OnPropertyChanged("RtnAcc");
                 }
             }
+
+            /// <summary>The files attached to the document (kept in its moredetails).</summary>
+            public ObservableCollection<AttachmentFiles> Files { get; set; } = new();
+
+            /// <summary>Where the attachments are kept: one folder per document number, and a pending folder before saving.</summary>
+            private static string AttachmentRoot => Path.Combine(AppContext.BaseDirectory, "attachments", "purchase");
+
+            private static string PendingFolder => Path.Combine(AttachmentRoot, "_pending");
+
+            /// <summary>Copies <paramref name="filePath"/> to the pending folder and lists it; a missing file is ignored.</summary>
+            public void AddFiles(string filePath, string userId)
+            {
+                if (string.IsNullOrWhiteSpace(filePath) || !File.Exists(filePath)) return;
+                Directory.CreateDirectory(PendingFolder);
+                string name = Path.GetFileName(filePath);
+                string target = Path.Combine(PendingFolder, Guid.NewGuid().ToString("N") + "_" + name);
+                File.Copy(filePath, target, true);
+                Files.Add(new AttachmentFiles { FileName = name, FilePath = target, UserId = userId ?? "", IsPending = true });
+                OnPropertyChanged(nameof(Files));
+            }
+
+            /// <summary>Moves the pending attachments into the folder of document <paramref name="docNo"/>.</summary>
+            public void MoveFiles(string docNo)
+            {
+                if (string.IsNullOrWhiteSpace(docNo)) return;
+                string folder = Path.Combine(AttachmentRoot, string.Concat(docNo.Split(Path.GetInvalidFileNameChars())));
+                foreach (var f in Files.Where(x => x.IsPending).ToList())
+                {
+                    if (!File.Exists(f.FilePath)) continue;
+                    Directory.CreateDirectory(folder);
+                    string target = Path.Combine(folder, Path.GetFileName(f.FilePath));
+                    File.Move(f.FilePath, target, true);
+                    f.FilePath = target;
+                    f.IsPending = false;
+                }
+                OnPropertyChanged(nameof(Files));
+            }
+
+            /// <summary>Takes the file off the document; a pending copy is deleted (a saved one stays until the document is saved again).</summary>
+            public void RemoveFiles(AttachmentFiles file)
+            {
+                if (file == null) return;
+                Files.Remove(file);
+                if (file.IsPending && File.Exists(file.FilePath))
+                {
+                    try { File.Delete(file.FilePath); } catch (IOException) { }
+                }
+                OnPropertyChanged(nameof(Files));
+            }
+
+            /// <summary>
+            /// The cancellation of the whole order (remark, user, time), kept in the order's
+            /// moredetails; the cancelled-items report copies it onto each item of a disabled bill.
+            /// Null (and left out of the JSON) while the order was not cancelled as a whole.
+            /// </summary>
+            [Newtonsoft.Json.JsonProperty(NullValueHandling = Newtonsoft.Json.NullValueHandling.Ignore)]
+            public CancelOrderItem TotalCancel { get; set; }
         }
 
         public partial class BookingDetails : INotifyPropertyChanged, IDisposable
@@ -2311,6 +2369,12 @@ namespace ZendeRix.Models
                 IsLocation = false;
                 CentralBranchId = "";
                 }
+
+            /// <summary>
+            /// Another customer was picked into the bill (the customer search dialog closed): the views
+            /// read every field of the customer again.
+            /// </summary>
+            public void NotifyCustomerSelectionChanged() => OnPropertyChanged(string.Empty);
             }
 
         public class OrderTable : IDisposable, INotifyPropertyChanged

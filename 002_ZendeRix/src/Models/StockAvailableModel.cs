@@ -101,5 +101,20 @@ namespace ZendeRix.Models
             VName = string.Empty;
             VCode = string.Empty;
         }
+
+        /// <summary>
+        /// The branch the stock row belongs to, compared with SettingsModel.order_id when a bill
+        /// picks its location; "" for a row of this branch.
+        /// </summary>
+        public string mseq { get; set; } = string.Empty;
+
+        /// <summary>The stock available of the item (cs/PelbeVanItemHelper.GetItemsAvailable).</summary>
+        public double Available { get; set; }
+
+        /// <summary>The stock still free after the pending orders.</summary>
+        public double FutreFree { get; set; }
+
+        /// <summary>The item's reorder level the figures were taken with.</summary>
+        public double ReOrder { get; set; }
     }
 }

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using static ZendeRix.Models.ItemsModel;
+using System.Threading.Tasks;
+using ZendeRix.cs;
 
 namespace ZendeRix.Models
 {
@@ -283,6 +285,16 @@ namespace ZendeRix.Models
                 boolvariantimage = false;
                 boolvariantdeleall = false;
             }
+
+            /// <summary>
+            /// The item's inventory flag on Valtero; StockUpdate sends it with the item's wooid.
+            /// </summary>
+            public int inventory { get; set; }
+
+            /// <summary>
+            /// The item's active flag on Valtero; StockUpdate sends it with the item's wooid.
+            /// </summary>
+            public int active { get; set; }
         }
 
 
@@ -457,6 +469,23 @@ namespace ZendeRix.Models
                 oitems?.Dispose();
                 pelbevanItemsList?.Dispose();
                 ssitemlist?.Dispose();
+            }
+
+            /// <summary>
+            /// Shows one status line of an online item sync. Level 4 is a failure; any other level
+            /// is information.
+            /// </summary>
+            public Task Comms(string message, int level)
+            {
+                if (level == 4)
+                {
+                    MessageBox2.GetService().ShowE(message, "", 2);
+                }
+                else
+                {
+                    MessageBox2.GetService().ShowI(message, "", 2);
+                }
+                return Task.CompletedTask;
             }
         }
         public class itemonline : IDisposable, INotifyPropertyChanged

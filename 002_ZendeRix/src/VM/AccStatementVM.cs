@@ -6,6 +6,7 @@ using System.Runtime.CompilerServices;
 using ZendeRix.cs;
 using ZendeRix.Models;
 using ZendeRix.Constants;
+using System.Windows.Input;
 
 namespace ZendeRix.VM;
 
@@ -433,4 +434,16 @@ public partial class AccStatementVM : IDisposable, INotifyPropertyChanged
         }
     }
     #endregion Statement groups
+
+    /// <summary>
+    /// An account picked in the search list (mouse up or Enter, 001 Pages/Finance/vmAccStatement):
+    /// it becomes the statement's account, the search popup closes and the statement loads.
+    /// </summary>
+    public ICommand MouseUpBtn => new RelayCommand<AllAccounts>(async account =>
+    {
+        if (account == null) return;
+        SelectedAccount = account;
+        SearchPopup = false;
+        await LoadStatement();
+    });
 }

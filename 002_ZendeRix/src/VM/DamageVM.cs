@@ -8,6 +8,7 @@ using System.Collections.ObjectModel;
 using System.Data;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Windows.Input;
 
 namespace ZendeRix.VM
 {
@@ -199,6 +200,9 @@ namespace ZendeRix.VM
                     }
                 }
             }
+
+            /// <summary>Reads the damage entries of the search period again (Enter in the search box of 001 Pages/Stock/DamageReport).</summary>
+            public ICommand SearchBtn => new ZendeRix.Models.RelayCommand(async _ => await LoadDamageData());
         }
     }
 }

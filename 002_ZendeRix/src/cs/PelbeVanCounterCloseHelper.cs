@@ -68,6 +68,12 @@ namespace ZendeRix.cs
                 else
                     MessageBox2.GetService().ShowS($"{moved} line(s) returned to Main Stock" + (batched > 0 ? $", {batched} variant line(s) left in the van" : ""), "Van stock", 2);
             }
+
+            /// <summary>The `daily_closing` id of this counter's closing; the shift and day closings list it.</summary>
+            public string counterIDs { get; set; } = "";
+            /// <summary>The closing card shows its full summary (showMoreDetails) or the short one (UshowMoreDetails).</summary>
+            [ObservableProperty] public partial bool showMoreDetails { get; set; }
+            [ObservableProperty] public partial bool UshowMoreDetails { get; set; } = true;
         }
 
         public class PurchaseList : IDisposable

@@ -27,6 +27,16 @@ public partial class AdditionalPayment
     /// <summary>A bank payment (bank transfer or cheque), posted as a bank voucher.</summary>
     [JsonIgnore] public bool IsBankCategory => string.Equals(ccc, "Bank", StringComparison.OrdinalIgnoreCase);
     public AdditionalPayment ShallowCopy() => (AdditionalPayment)MemberwiseClone();
+
+    /// <summary>The name of the bank account (bankId) a bank line of a part payment went to.</summary>
+    public string bankName { get; set; } = "";
+
+    /// <summary>Empties the entry for the next further payment (no account, no amount).</summary>
+    public void Dispose()
+    {
+        id = ""; amt = 0; ccc = ""; OtherID = ""; paymentMethod = ""; trxNo = ""; bankRemarks = "";
+        chequeNumber = ""; chequeDate = null; chequeStatus = ""; trxDate = null; bankId = "";
+    }
 }
 
 /// <summary>
@@ -339,6 +349,101 @@ public partial class InvPaymentModel : INotifyPropertyChanged, IDisposable
         CanChangePayMethod = true; ShowTradeOnlyPay = false;
         MakeSureOnlyOneSelected(PaymentType.Cash);
     }
+
+    /// <summary>
+    /// Readies the further payments (addPay) restored with a saved bill or order for the payment
+    /// panel: a bank payment gets the name of the bank account it went to, then the balance is
+    /// worked out again. A new bill has none, and only its balance is refreshed.
+    /// </summary>
+    public Task LoadAdditionalPaymentsAsync()
+    {
+        foreach (var payment in addPay)
+        {
+            if (string.IsNullOrEmpty(payment.bankId) || !string.IsNullOrEmpty(payment.bankName)) continue;
+            var account = AccountsModel._allAccList.GetUsersListAccountById(payment.bankId);
+            if (account != null) payment.bankName = account.Name;
+        }
+        CalcTotalBalance();
+        OnPropertyChanged(nameof(addPay));
+        return Task.CompletedTask;
+    }
+
+    // The party's own currency put on the payment (001 Controls/PartyCurrencyBadge).
+    private string _partyCurrency = "";
+    private double _partyRate;
+
+    /// <summary>
+    /// The conversion on the payment came from the document (ApplyDocumentCurrency), not from the
+    /// party's currency: such a payment is recomputed from the bill and is left alone.
+    /// </summary>
+    [JsonIgnore]
+    public bool ConvFromDocument => HasCurrencyConvert && !(ConvCurrency == _partyCurrency && ConvRate == _partyRate);
+
+    /// <summary>
+    /// The payment is in the party's currency at <paramref name="rate"/> home units per unit.
+    /// <paramref name="rateSet"/> (the rate was stamped on the document itself) changes nothing here:
+    /// either way the rate is the one the payment is made at.
+    /// </summary>
+    public void ApplyPartyCurrency(string currency, double rate, bool rateSet)
+    {
+        ConvCurrency = currency ?? "";
+        ConvRate = rate > 0 ? rate : 1;
+        _partyCurrency = ConvCurrency;
+        _partyRate = ConvRate;
+        RaiseAmounts();
+    }
+
+    /// <summary>The party trades in the home currency: a party conversion put on earlier is taken off.</summary>
+    public void ClearPartyCurrency()
+    {
+        if (ConvFromDocument) return;
+        _partyCurrency = "";
+        _partyRate = 0;
+        ConvCurrency = "";
+        ConvRate = 1;
+        RaiseAmounts();
+    }
+
+    // The further payment being entered on the payment panel, the estimate-only payment view and the booking OTP.
+    /// <summary>The further payment being typed in before it is added to <see cref="addPay"/>.</summary>
+    [JsonIgnore] public AdditionalPayment _tempAdditional { get; set; } = new();
+
+    /// <summary>Takes a further payment off the bill and works the balance out again.</summary>
+    public void RemoveaddPay(AdditionalPayment payment)
+    {
+        if (payment == null) return;
+        addPay.Remove(payment);
+        CalcTotalBalance();
+    }
+
+    /// <summary>The trading screen shows the payment of an estimate only.</summary>
+    public bool ShowTradeOnlyEstimate { get; set; }
+
+    /// <summary>The cash box is offered: the bill is paid in cash or split over several methods.</summary>
+    [JsonIgnore] public bool ShowXCashOptions => XCash || XPart;
+
+    #region Booking OTP
+    private bool _otpButtonView = true;
+    private bool _passwordTextView;
+    private bool _otpResendButton;
+    private string _otp = "";
+
+    /// <summary>The "Send OTP" button is shown (until a code has been sent).</summary>
+    [JsonIgnore] public bool OTPButtonView { get => _otpButtonView; set { _otpButtonView = value; OnPropertyChanged(); } }
+    /// <summary>The boxes the code is typed into are shown.</summary>
+    [JsonIgnore] public bool PasswordTextView { get => _passwordTextView; set { _passwordTextView = value; OnPropertyChanged(); } }
+    /// <summary>The "Resend OTP" button is shown.</summary>
+    [JsonIgnore] public bool OtpResendButton { get => _otpResendButton; set { _otpResendButton = value; OnPropertyChanged(); } }
+    /// <summary>The code the customer reads out.</summary>
+    [JsonIgnore] public string OTP { get => _otp; set { _otp = value ?? ""; OnPropertyChanged(); } }
+    /// <summary>The code that was sent to the customer.</summary>
+    [JsonIgnore] public string GetOTP { get; set; } = "";
+    /// <summary>The customer's mobile number the code goes to.</summary>
+    public string Cusmob { get; set; } = "";
+
+    /// <summary>Clears the typed code so it can be entered again.</summary>
+    public void DisposeOTP() => OTP = "";
+    #endregion
 }
 
 /// <summary>The foreign currency a bill is paid in: its code, the rate (home units per unit) and its catalogue entry.</summary>

@@ -1,8 +1,10 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
+using System.Windows.Input;
 using Newtonsoft.Json;
 using ZendeRix.Constants;
+using static ZendeRix.Models.ItemsModel;
 
 namespace ZendeRix.Models.SalesModel;
 
@@ -238,6 +240,70 @@ public partial class InvoiceData : INotifyPropertyChanged, IDisposable
         _moreDetails = new SalesMoreDetails();
         OnPropertyChanged(string.Empty);
     }
+
+    /// <summary>
+    /// The line's price or discount changed outside its setters (the price-change window): the
+    /// views read the line's amounts again.
+    /// </summary>
+    public void RefreshLineTotals()
+    {
+        OnPropertyChanged(nameof(price));
+        OnPropertyChanged(nameof(GrossAmt));
+        OnPropertyChanged(nameof(ntotal));
+        OnPropertyChanged(nameof(TotalDiscountWithoutTax));
+        OnPropertyChanged(nameof(TaxableAmt));
+        OnPropertyChanged(nameof(TaxAmt));
+        OnPropertyChanged(nameof(CessAmt));
+        OnPropertyChanged(nameof(total));
+    }
+
+    /// <summary>
+    /// The discount in money with the line's tax and cess on it. Setting it sets the discount
+    /// that gives it (before tax).
+    /// </summary>
+    [Newtonsoft.Json.JsonIgnore]
+    public double TotalDiscountWithTax
+    {
+        get => ZendeRix.cs.ZendeRixHelper.TaxCalc(TotalDiscountWithoutTax, TotalTaxPercent);
+        set => TotalDiscountWithoutTax = ZendeRix.cs.ZendeRixHelper.ReverseCalc(value, TotalTaxPercent);
+    }
+
+    /// <summary>The discount dialog's figures of the line: the discount amount before tax, and with tax.</summary>
+    [Newtonsoft.Json.JsonIgnore] public double discAmtWoTxTemp => TotalDiscountWithoutTax;
+    [Newtonsoft.Json.JsonIgnore] public double discAmtWTxTemp => TotalDiscountWithTax;
+
+    /// <summary>
+    /// The discount percentage grossed up by the line's tax and cess (disc at 10% and 18% tax
+    /// reads 11.8); setting it works the percentage before tax back out.
+    /// </summary>
+    [Newtonsoft.Json.JsonIgnore]
+    public double discWTxP
+    {
+        get => ZendeRix.cs.ZendeRixHelper.TaxCalc(disc, TotalTaxPercent);
+        set => disc = ZendeRix.cs.ZendeRixHelper.ReverseCalc(value, TotalTaxPercent);
+    }
+
+    // The unit and stock-location pickers of a bill line.
+    private bool _unitFlyoutOpen;
+    private bool _locationFlyoutOpen;
+
+    /// <summary>The unit picker of the line is open.</summary>
+    [JsonIgnore] public bool UnitFlyoutOpen { get => _unitFlyoutOpen; set { if (_unitFlyoutOpen == value) return; _unitFlyoutOpen = value; OnPropertyChanged(); } }
+
+    /// <summary>The stock-location picker of the line is open.</summary>
+    [JsonIgnore] public bool LocationFlyoutOpen { get => _locationFlyoutOpen; set { if (_locationFlyoutOpen == value) return; _locationFlyoutOpen = value; OnPropertyChanged(); } }
+
+    /// <summary>The stock locations offered for the line (the item's locations).</summary>
+    [JsonIgnore] public ObservableCollection<LocationModel> StockLocation => item_More?.ItemLocations;
+
+    /// <summary>Takes the line's stock from the chosen location (a <see cref="LocationModel"/>).</summary>
+    [JsonIgnore] public ICommand ChangeLocationCommand => new RelayCommand(o =>
+    {
+        if (o is not LocationModel location || moreDetails == null) return;
+        moreDetails.LocationId = location.Id;
+        moreDetails.Location = location.Location;
+        LocationListChange();
+    });
 }
 
 /// <summary>

@@ -4444,4 +4444,102 @@ public partial class InvoiceMainDatas : IDisposable, INotifyPropertyChanged
 
 
         public ICommand CustomerNameKeyDown => new RelayCommand(cosname1_KeyDown);
+
+    // The trade page's payment defaults and the sales-return page set-up (001 Pages/Sales).
+    /// <summary>
+    /// Raised when the trade payment controls are ready for this bill; the trade page (MW_Trading)
+    /// then selects and focuses the default payment method.
+    /// </summary>
+    public event EventHandler? TradePaymentUiReady;
+
+    /// <summary>
+    /// A new bill on a trade page whose payment grid is pinned open shows the default payment
+    /// method as soon as the page opens; a bill being edited keeps its loaded method.
+    /// </summary>
+    [JsonIgnore]
+    public bool ShouldDefaultPaymentOnOpen => !editing && UI.PinPaymentGrid;
+
+    /// <summary>The payment methods switched on in the organisation rules (Cash, Card, UPI ...).</summary>
+    [JsonIgnore]
+    public BillPaymentMethods PayMethods => PelbevanPref._orgRules.Pay;
+
+    /// <summary>
+    /// Selects the default payment method (cash) on the bill. With <paramref name="onlyIfChangeable"/>
+    /// a bill whose method may not be changed any more (already paid through a channel) keeps it.
+    /// </summary>
+    public void SelectDefaultPaymentMethod(bool onlyIfChangeable)
+    {
+        if (onlyIfChangeable && !invPay.CanChangePayMethod)
+            return;
+        invPay.SetDefaultPaymentTMethod();
+    }
+
+    /// <summary>
+    /// Puts the bill in the sales-return window's form: the return window type, a return bill mode
+    /// (an edited return stays SalesReturnEdit) and the window's save buttons. Safe to run again.
+    /// </summary>
+    public void PrepareSalesReturnWindow()
+    {
+        if (_windowType != SalesWindowType.SalesReturn && _windowType != SalesWindowType.SalesReturnNoRef)
+            _windowType = SalesWindowType.SalesReturn;
+        if (BillMode != BillMode.Return && BillMode != BillMode.SalesReturnEdit)
+            BillMode = PelbeVanInvoiceHelper.FindBillModeFromWindowType(_windowType);
+        PelbeVanInvoiceHelper.Loadmod(this);
+    }
+
+    // Line reordering, dialog cancel commands and the template import switch of the 001 sales controls.
+    /// <summary>
+    /// Moves a dragged line to a position of the bill; the index is clamped to the list (with 4
+    /// lines 9 becomes 3). A line not on the bill is ignored.
+    /// </summary>
+    public void MoveDataItemToIndex(InvoiceData draggedItem, int dropIndex)
+    {
+        if (Data == null || draggedItem == null) return;
+        int oldIndex = Data.IndexOf(draggedItem);
+        if (oldIndex < 0) return;
+        int newIndex = Math.Clamp(dropIndex, 0, Data.Count - 1);
+        if (oldIndex == newIndex) return;
+        Data.Move(oldIndex, newIndex);
+    }
+
+    /// <summary>
+    /// Moves a dragged line onto the place of another line; with no target (or one not on the
+    /// bill) the line goes to the end.
+    /// </summary>
+    public void MoveDataItem(InvoiceData draggedItem, InvoiceData targetItem)
+    {
+        if (Data == null || draggedItem == null) return;
+        int oldIndex = Data.IndexOf(draggedItem);
+        if (oldIndex < 0) return;
+        int newIndex = targetItem != null ? Data.IndexOf(targetItem) : Data.Count - 1;
+        if (newIndex < 0) newIndex = Data.Count - 1;
+        if (oldIndex == newIndex) return;
+        Data.Move(oldIndex, newIndex);
+    }
+
+    /// <summary>
+    /// An edited line of a saved booking/order is not removed but cancelled: it is logged in the
+    /// order's cancel list and kept on the bill marked cancelled, so the kitchen/booking sees it.
+    /// </summary>
+    public async Task ConvertEditLineToCancelled(InvoiceData line)
+    {
+        if (line == null || !Data.Contains(line) || line.CancelOrder) return;
+        if (!await PelbeVanInvoiceHelper.AddToCanceledList(this, line.ShallowCopy())) return;
+        line.CancelOrder = true;
+        line.NUE = "delete1";
+        inputchenge();
+    }
+
+    /// <summary>Cancels a card-terminal payment that is running, else closes its dialog.</summary>
+    [JsonIgnore] public ICommand CancelPosPayBtn => new RelayCommand(CancelPosPayClick);
+
+    /// <summary>Stops waiting for the UPI QR payment: the QR dialog closes.</summary>
+    [JsonIgnore] public ICommand CancelUpiQrBtn => new RelayCommand(() =>
+    {
+        try { PelbeVanInvoiceHelper2.GetService().CloseUpiQr(); }
+        catch { }
+    });
+
+    /// <summary>Item templates may be imported: the bill is a sale that can still take lines (not saving, not a return).</summary>
+    [JsonIgnore] public bool CanViewImportTemplate => !IsSaving && BillMode != BillMode.Return && BillMode != BillMode.SalesReturnEdit;
 }

@@ -1196,4 +1196,23 @@ public partial class SalesUiModel : ObservableObject, IDisposable
             _owner._viewHold--;
         }
     }
+
+    /// <summary>The add-customer-address dialog is open.</summary>
+    [ObservableProperty] public partial bool ShowAddCustAddress { get; set; }
+
+    // Panels of the sales screen that the 001 bill-line and payment controls open and close.
+    /// <summary>The more-details panel of the current line is shown (the item search is hidden meanwhile).</summary>
+    [ObservableProperty] public partial bool ShowItemMoreDetails { get; set; }
+
+    /// <summary>The booking list of the package grid is shown.</summary>
+    [ObservableProperty] public partial bool ShowBookingList { get; set; }
+
+    /// <summary>The estimate save/payment panel is shown.</summary>
+    [ObservableProperty] public partial bool ShowEstimatePayment { get; set; }
+
+    /// <summary>The sales-order payment panel (advance, reminder date) is shown.</summary>
+    [ObservableProperty] public partial bool ShowOrderPayment { get; set; }
+
+    /// <summary>The held bills list of the trading screen is shown.</summary>
+    [ObservableProperty] public partial bool ShowHoldInvoices { get; set; }
 }

@@ -1,5 +1,6 @@
 using System.Threading.Tasks;
 using ZendeRix.Models;
+using Newtonsoft.Json;
 
 namespace ZendeRix.VM.Crm
 {
@@ -20,6 +21,24 @@ namespace ZendeRix.VM.Crm
         {
             if (AutoLoadOnInit)
                 await LeadingSearch();
+        }
+
+        private LeadsSearchModel? _leadSearchselected;
+
+        /// <summary>
+        /// The lead picked in the search suggestions (leadsList) of the lead profile page; the page
+        /// then loads that lead's history (001 Pages/Crm/vmLeadsProfile2).
+        /// </summary>
+        [JsonIgnore]
+        public LeadsSearchModel? LeadSearchselected
+        {
+            get => _leadSearchselected;
+            set
+            {
+                if (ReferenceEquals(_leadSearchselected, value)) return;
+                _leadSearchselected = value;
+                OnPropertyChanged();
+            }
         }
     }
 }

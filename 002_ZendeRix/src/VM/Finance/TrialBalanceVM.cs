@@ -15,5 +15,10 @@ namespace ZendeRix.VM.Finance
         [ObservableProperty] public partial DateTime toDate { get; set; } = DateTime.Today;
         /// <summary>Include the opening balances (the trial balance load's opening flag).</summary>
         [ObservableProperty] public partial bool chkOpen { get; set; } = true;
+
+        /// <summary>Load the profit and loss accounts too (the trial balance load's profitLoss flag).</summary>
+        [ObservableProperty] public partial bool chkPL { get; set; }
+        /// <summary>True while the trial balance is loading.</summary>
+        [ObservableProperty] public partial bool progressTrialBal { get; set; }
     }
 }

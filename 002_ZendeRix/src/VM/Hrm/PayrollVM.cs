@@ -388,5 +388,11 @@ namespace ZendeRix.VM.Hrm
             }
             MoredetailsList = new ObservableCollection<PayRollMoredetails>(runs);
         }
+
+        /// <summary>
+        /// Loads the finance accounts the run's journal posts to (salary, deduction and staff
+        /// accounts), so an account added while the payroll screen is open can be picked.
+        /// </summary>
+        public Task LoadAccounts() => AccountsModel._financeAccounts.LoadAccounts();
     }
 }

@@ -94,4 +94,10 @@ public partial class InvoiceReportSingle : ObservableObject
         /// <summary>The line's more details (variant, description ...).</summary>
         public SalesMoreDetails moreDetails { get; set; }
     }
+
+    private InvoiceDeliveryStatus? _delivery;
+
+    /// <summary>The invoice's delivery position, loaded when its card is opened (LoadAsync).</summary>
+    [Newtonsoft.Json.JsonIgnore, System.Text.Json.Serialization.JsonIgnore]
+    public InvoiceDeliveryStatus Delivery => _delivery ??= new InvoiceDeliveryStatus(this);
 }

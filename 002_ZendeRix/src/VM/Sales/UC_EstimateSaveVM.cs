@@ -89,4 +89,14 @@ public partial class UC_EstimateSaveVM : ObservableObject
             InvoiceDtx.sentWhatsapp = false;
         }
     }
+
+    /// <summary>
+    /// The view was unloaded: the model lets go of the bill and the dialog's token source so a
+    /// closed dialog keeps neither alive.
+    /// </summary>
+    public void Detach()
+    {
+        _InvoiceDtx = null;
+        cancellationTokenSource = null;
+    }
 }

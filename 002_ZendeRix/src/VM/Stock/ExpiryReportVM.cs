@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
+using ZendeRix.cs;
 
 namespace ZendeRix.VM.Stock
 {
@@ -32,6 +33,57 @@ namespace ZendeRix.VM.Stock
             public double Stock { get; set; }
             /// <summary>Days from today to the expiry date (negative once expired).</summary>
             public int Days => (Expdate.Date - DateTime.Today).Days;
+        }
+
+        /// <summary>Name, code or batch text the list is narrowed to (empty: all).</summary>
+        public string SearchText { get; set; } = "";
+
+        /// <summary>
+        /// Loads the purchased batches whose expiry date falls in FromDate..ToDate and that still
+        /// have stock (stock_available in less out), one row per item and batch, soonest first.
+        /// </summary>
+        public async Task LoadExpireItem()
+        {
+            const string sql =
+                "SELECT i.`UID`, i.`Name`, i.`NameAli`, i.`code`, COALESCE(b.`Batchno`,'') AS Batchno, i.`company`, i.`Brand`, i.`SellingPrice`, " +
+                "MIN(iv.`mfg`) AS mfg, MIN(iv.`exp`) AS exp, (COALESCE(y.`stock_in`,0) - COALESCE(y.`stock_out`,0)) AS Stock " +
+                "FROM inventory iv JOIN items i ON i.`UID` = iv.`uid` " +
+                "LEFT JOIN batches b ON b.`uid` = i.`UID` " +
+                "LEFT JOIN stock_available y ON y.`uid` = i.`UID` " +
+                "WHERE iv.`exp` BETWEEN @from AND @to " +
+                "AND (@q = '' OR i.`Name` LIKE @like OR i.`code` LIKE @like OR b.`Batchno` LIKE @like) " +
+                "GROUP BY i.`UID`, b.`Batchno` " +
+                "HAVING Stock > 0 ORDER BY exp";
+            var q = (SearchText ?? "").Trim();
+            var dt = await PelbeVanDb.MySQLSelectAdaAsync(sql, true, new Dictionary<string, object?>
+            {
+                ["from"] = FromDate.Date,
+                ["to"] = ToDate.Date,
+                ["q"] = q,
+                ["like"] = "%" + q + "%",
+            });
+            var rows = new ObservableCollection<ExpiryRow>();
+            foreach (System.Data.DataRow r in dt.Rows)
+            {
+                rows.Add(new ExpiryRow
+                {
+                    UID = r["UID"]?.ToString() ?? "",
+                    Name = r["Name"]?.ToString() ?? "",
+                    Nameali = r["NameAli"]?.ToString() ?? "",
+                    Code = r["code"]?.ToString() ?? "",
+                    BatchNo = r["Batchno"]?.ToString() ?? "",
+                    Company = r["company"]?.ToString() ?? "",
+                    Brand = r["Brand"]?.ToString() ?? "",
+                    Sellingprice = ZendeRixHelper.ToDouble(r["SellingPrice"]?.ToString()),
+                    Mfgdate = r["mfg"] is DateTime m ? m : DateTime.MinValue,
+                    Expdate = r["exp"] is DateTime x ? x : DateTime.MinValue,
+                    Stock = ZendeRixHelper.ToDouble(r["Stock"]?.ToString()),
+                });
+            }
+            ExpiryMainList = rows;
+            OnPropertyChanged(nameof(ExpiryMainList));
+            OnPropertyChanged(nameof(ExpiryMainListMain));
+            OnPropertyChanged(nameof(Itemcount));
         }
     }
 }

@@ -4197,4 +4197,47 @@ public partial class ItemsMasterVM : INotifyPropertyChanged
         }
 
 
+    // The item master view's commands over handlers that had none: save (and Ctrl+Enter), close,
+    // the new main category, the group price delete and the production lines.
+    /// <summary>
+    /// The form's Save: the item's rules and online sends (SaveItems, the save the form had), then the
+    /// database (SaveSync); the view closes once the item is stored.
+    /// </summary>
+    [JsonIgnore]
+    public IAsyncCommand SaveBtn => new RelayCommandAsync(async _ =>
+    {
+        if (await SaveItems() && await SaveSync())
+            CloseFn?.Invoke();
+    });
+
+    [JsonIgnore]
+    public ICommand CloseBtn => new RelayCommand(CloseClick);
+
+    [JsonIgnore]
+    public IAsyncCommand SubCatBtn => new RelayCommandAsync(SubCatClick);
+
+    [JsonIgnore]
+    public ICommand DltMultiPriceBtn => new RelayCommand(DltMultiPriceClick);
+
+    [JsonIgnore]
+    public ICommand PreprodAddBtn => new RelayCommand(preprodAddClick);
+
+    [JsonIgnore]
+    public ICommand AddbyprdBtn => new RelayCommand(AddbyprdClick);
+
+    /// <summary>
+    /// The period choices for a duration (warranty/guarantee period): Value is the code the
+    /// item stores ("D", "W", "M", "Y"), Content the name shown.
+    /// </summary>
+    [JsonIgnore]
+    public List<StringContentStringValueModel> SubscriptionPeriods { get; } = new()
+    {
+        new StringContentStringValueModel { Content = "Days", Value = "D" },
+        new StringContentStringValueModel { Content = "Weeks", Value = "W" },
+        new StringContentStringValueModel { Content = "Months", Value = "M" },
+        new StringContentStringValueModel { Content = "Years", Value = "Y" },
+    };
+
+    /// <summary>Moves focus to the barcode box of the item master view (the view sets it).</summary>
+    public Action BarcodeFocus { get; set; }
 }
