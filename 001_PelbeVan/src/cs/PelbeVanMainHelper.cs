@@ -282,6 +282,13 @@ namespace PelbeVan.cs
             [MenuUri.BillReprint] = _ => PelbeVanInvoiceHelper2.GetService().ShowReprint(),
             [MenuUri.TransportOperationsReport] = _ => ShowPage(CreatePage(typeof(P.Transport.TransportReports), new ZendeRix.VM.Transport.TransportOperationsReportVM()), MenuOf(MenuUri.TransportOperationsReport)),
             [MenuUri.TransportFinancialReport] = _ => ShowPage(CreatePage(typeof(P.Transport.TransportReports), new ZendeRix.VM.Transport.TransportFinancialReportVM()), MenuOf(MenuUri.TransportFinancialReport)),
+            // The customer report control in its "Valuable" / "Reguler" mode (Customer_AdvanceFun).
+            [MenuUri.ValuableCustomer] = _ => CustomerAdvanceReport(MenuUri.ValuableCustomer, "Valuable"),
+            [MenuUri.RegularCustomer] = _ => CustomerAdvanceReport(MenuUri.RegularCustomer, "Reguler"),
+            [MenuUri.EmployeeStatement] = _ => LoadStatement(MenuUri.EmployeeStatement, AccountTypes.Staff, "", null, null),
+            // The purchase entry window with the fixed "Local Purchase" supplier.
+            [MenuUri.LocalPurchase] = _ => ShowWindow(new global::PelbeVan.Inventoryx.Inventory2(new InventoryVM(true))),
+            [MenuUri.PurchaseReportByItem] = _ => ShowPage(CreatePage(typeof(P.Purchase.InventoryItems), new PurchaseItemVM()), MenuOf(MenuUri.PurchaseReportByItem)),
         };
 
         static PelbeVanMainHelper()
@@ -298,6 +305,17 @@ namespace PelbeVan.cs
             var entry = PelbeVanTransportReports.MenuReports.FirstOrDefault(m => m.Uri.ToString() == uri.ToString());
             var vm = entry == null ? new ZendeRix.VM.Transport.TransportReportsVM() : new ZendeRix.VM.Transport.TransportReportsVM(entry.Report);
             ShowPage(CreatePage(typeof(P.Transport.TransportReports), vm), MenuOf(uri));
+        }
+
+        /// <summary>
+        /// The customer report control set to a mode of Customer_AdvanceFun. That call also opens
+        /// the customer report entry, so the control is shown after it, in its place.
+        /// </summary>
+        private static void CustomerAdvanceReport(MenuUri uri, string mode)
+        {
+            var report = new VMs.CRM.CustomerReport();
+            report.Customer_AdvanceFun(mode);
+            ShowPage(report, MenuOf(uri));
         }
 
         /// <summary>The page of each side-bar main menu (MenuDatas.MainMenu / SideMenuData.GoTo).</summary>

@@ -1,3 +1,4 @@
+// PLACEHOLDER ART: the platforms' logos are not in the tree; these are plain brand-colour badges.
 namespace ZendeRix.Properties
 {
     /// <summary>
