@@ -246,7 +246,7 @@ public static partial class PelbeVanTransport {
 
         /// <summary>True when the transport tables are known to be filed for this connection.</summary>
         public static bool IsReady(string cs = "")
-            => _ready.TryGetValue(cs, out var ready) && ready;
+            => _ready.TryGetValue(PelbeVanDb.ResolveConnectionString(cs), out var ready) && ready;
 
 
         /// <summary>Whether the transport trip table exists. A miss is remembered for five minutes.</summary>
@@ -331,7 +331,7 @@ public static partial class PelbeVanTransport {
                 // recreating a table that holds saved data.
                 await EnsureLateColumnsAsync(cs);
                 _absentUntil.TryRemove(cs, out _);
-                _ready[cs] = true;
+                _ready[PelbeVanDb.ResolveConnectionString(cs)] = true;
                 // Files that were kept in the database are moved out of it.
                 if (cs.Length == 0) _ = Task.Run(() => PelbeVanTransportDriver.MoveFilesOutOfDatabaseAsync(true));
             }
