@@ -289,6 +289,13 @@ namespace PelbeVan.cs
             // The purchase entry window with the fixed "Local Purchase" supplier.
             [MenuUri.LocalPurchase] = _ => ShowWindow(new global::PelbeVan.Inventoryx.Inventory2(new InventoryVM(true))),
             [MenuUri.PurchaseReportByItem] = _ => ShowPage(CreatePage(typeof(P.Purchase.InventoryItems), new PurchaseItemVM()), MenuOf(MenuUri.PurchaseReportByItem)),
+            // The statement page on the account type of the menu entry (as LedgerLoadCus / LedgerLoadSup / viewAccStatement).
+            [MenuUri.AccountStatement] = _ => LoadStatement(MenuUri.AccountStatement, AccountTypes.Account, "", null, null),
+            [MenuUri.CustomerStatement] = _ => LoadStatement(MenuUri.CustomerStatement, AccountTypes.Customer, "", null, null),
+            [MenuUri.SupplierStatement] = _ => LoadStatement(MenuUri.SupplierStatement, AccountTypes.Supplier, "", null, null),
+            // The Delivery Hero orders page on the platform of the menu entry.
+            [MenuUri.TalabatOrders] = _ => ShowPage(CreatePage(typeof(P.More.DeliveryHeroOrders), new ZendeRix.VM.Dashboard.DeliveryHeroOrdersVM(ZendeRix.Helper.DeliveryHeroPlatform.Talabat)), MenuOf(MenuUri.TalabatOrders)),
+            [MenuUri.HungerStationOrders] = _ => ShowPage(CreatePage(typeof(P.More.DeliveryHeroOrders), new ZendeRix.VM.Dashboard.DeliveryHeroOrdersVM(ZendeRix.Helper.DeliveryHeroPlatform.HungerStation)), MenuOf(MenuUri.HungerStationOrders)),
         };
 
         static PelbeVanMainHelper()
@@ -351,6 +358,61 @@ namespace PelbeVan.cs
                 : pageType == typeof(P.ReportPage) ? new ZendeRix.VM.Menu.ReportPageViewModel()
                 : pageType == typeof(P.ServicesPage) ? new ZendeRix.VM.Menu.ServicesPageViewModel()
                 : pageType == typeof(P.SettingsPage) ? new PelbeVan.ViewModel.SettingsPageViewModel()
+                : pageType == typeof(P.CRM.CardManager) ? new ZendeRix.VM.Crm.CardManagerVM()
+                : pageType == typeof(P.CRM.LoyaltyCardGenerator) ? new ZendeRix.VM.Crm.LoyaltyCardGeneratorVM()
+                : pageType == typeof(P.Crm.CustWiseSellProd) ? new ZendeRix.VM.Crm.CustWiseSellProdVM()
+                : pageType == typeof(P.Crm.LeadsReport) ? new ZendeRix.VM.Crm.LeadsReportVM()
+                : pageType == typeof(P.Crm.CustPerfomanceReport) ? new ZendeRix.VM.Crm.CustomerPerforReportVM()
+                : pageType == typeof(P.Crm.vmTicketDesk) ? new ZendeRix.VM.Crm.TicketDeskVM()
+                : pageType == typeof(P.Finance.AccountGroupStatement) ? new ZendeRix.VM.Finance.AccountGroupStatementVM()
+                : pageType == typeof(P.Finance.AccountTransactionReport) ? new ZendeRix.VM.Finance.AccountTransactionReportVM()
+                : pageType == typeof(P.Finance.AgeingReport) ? new ZendeRix.VM.AgeingReportVM()
+                : pageType == typeof(P.Finance.CashFlowReport) ? new ZendeRix.VM.Finance.CashFlowReportVM()
+                : pageType == typeof(P.Finance.ChequeReport) ? new ZendeRix.VM.Finance.ChequeReportVM()
+                : pageType == typeof(P.Finance.CostcenterStatement) ? new ZendeRix.VM.Finance.CostcenterStatementVM()
+                : pageType == typeof(P.Finance.DayBook) ? new ZendeRix.VM.Finance.DayBookVM()
+                : pageType == typeof(P.Finance.ExpenceReport2) ? new ZendeRix.VM.Finance.ExpenceReportVm()
+                : pageType == typeof(P.Finance.FixedAssets) ? new ZendeRix.VM.Finance.FixedAssetsVM()
+                : pageType == typeof(P.Finance.ProfitandLoss) ? new ZendeRix.VM.Finance.ProfitLossVM()
+                : pageType == typeof(P.Finance.vmBalenceSheet) ? new ZendeRix.VM.Finance.BalanceSheetVM()
+                : pageType == typeof(P.Finance.financier) ? new ZendeRix.VM.Finance.financierVM()
+                : pageType == typeof(P.Hrm.staff_Registration) ? new ZendeRix.VM.Hrm.staff_RegistrationVM()
+                : pageType == typeof(P.Hrm.StaffRegisterReport) ? new ZendeRix.VM.Hrm.StaffRegisterReportVM()
+                : pageType == typeof(P.Hrm.StaffWorkflowReport) ? new ZendeRix.VM.Hrm.WorkflowReportVM()
+                : pageType == typeof(P.More.AmazonReports) ? new ZendeRix.VM.Dashboard.AmazonReportVM()
+                : pageType == typeof(P.More.EvdavexReports) ? new ZendeRix.VM.Dashboard.EvdavexReportVM()
+                : pageType == typeof(P.More.PelneNexOrders) ? new ZendeRix.VM.Dashboard.PelneNexOrdersVM()
+                : pageType == typeof(P.More.ShopifyReports) ? new ZendeRix.VM.Dashboard.ShopifyReportVM()
+                : pageType == typeof(P.More.UberEatsOrders) ? new ZendeRix.VM.Dashboard.UberEatsOrdersVM()
+                : pageType == typeof(P.Purchase.InventoryItems) ? new ZendeRix.VM.Purchase.PurchaseItemVM()
+                : pageType == typeof(P.Purchase.PurchaseReport) ? new ZendeRix.VM.Purchase.PurchaseReportVM()
+                : pageType == typeof(P.Purchase.PurchaseTaxReport) ? new ZendeRix.VM.PurchaseTaxReportVM()
+                : pageType == typeof(P.Purchase.PurchaseReq) ? new ZendeRix.VM.Purchase.PurchaseReqVM()
+                : pageType == typeof(P.Purchase.LpoReport) ? new ZendeRix.Models.InvetoryModel.InventoryListModel()
+                : pageType == typeof(P.Purchase.SupplierReceiptNote) ? new ZendeRix.Models.InvetoryModel.InventoryListModel()
+                : pageType == typeof(P.Purchase.PurchaseReturnReport) ? new ZendeRix.VM.Purchase.InventoryVMList()
+                : pageType == typeof(P.Sales.CancelItemReport) ? new ZendeRix.VM.Sales.CancelItemReportVM()
+                : pageType == typeof(P.Sales.DeliveryOrders) ? new ZendeRix.VM.Sales.DeliveryOrdersVM()
+                : pageType == typeof(P.Sales.UpiReceiptsReport) ? new ZendeRix.VM.Sales.UpiReceiptsReportVM()
+                : pageType == typeof(P.Sales.ZatcaStatusReport) ? new ZendeRix.VM.ZatcaStatusVM()
+                : pageType == typeof(P.Sales.ItemSales) ? new ZendeRix.VM.Sales.SalesByItemVM()
+                : pageType == typeof(P.Sales.vmCGPReport) ? new ZendeRix.VM.Sales.CGPReportVM()
+                : pageType == typeof(P.Services.JobCardReport) ? new ZendeRix.VM.Services.JobCardReportVM()
+                : pageType == typeof(P.Services.NextServiceReport) ? new ZendeRix.VM.Services.NextServiceReportVM()
+                : pageType == typeof(P.Services.RFIDCheckinHistory) ? new ZendeRix.VM.Services.RFIDCheckinHistoryVM()
+                : pageType == typeof(P.Services.vmTechnisionReport) ? new ZendeRix.VM.Services.TechnisionReportVM("Technician")
+                : pageType == typeof(P.Stock.DamageReport) ? new ZendeRix.VM.DamageVM.DamageReportVM()
+                : pageType == typeof(P.Stock.DeadStockReport) ? new ZendeRix.VM.Stock.DeadStockVM()
+                : pageType == typeof(P.Stock.DisabledItemsReport) ? new ZendeRix.VM.Stock.DisabledItemsReportVM()
+                : pageType == typeof(P.Stock.ItemMergeReport) ? new ZendeRix.VM.Stock.ItemMergeReportVM()
+                : pageType == typeof(P.Stock.RackMove) ? new ZendeRix.VM.Stock.RackMoveVM()
+                : pageType == typeof(P.Stock.ReorderReport) ? new ZendeRix.VM.Stock.ReorderReportVM()
+                : pageType == typeof(P.Stock.Stock) ? new ZendeRix.VM.Stock.StockReportVM()
+                : pageType == typeof(P.Stock.StockAudit) ? new ZendeRix.VM.Stock.StockAuditVM()
+                : pageType == typeof(P.Stock.StockAuditReport) ? new ZendeRix.VM.Stock.StockAuditReportVM()
+                : pageType == typeof(P.Stock.StockTransferReport) ? new ZendeRix.VM.Stock.StockTransferReportVM()
+                : pageType == typeof(P.Transport.TransportTrips) ? new ZendeRix.VM.Transport.TransportTripsVM()
+                : pageType == typeof(P.Transport.TransportNewTrip) ? new ZendeRix.VM.Transport.TransportTripsVM()
                 : (object)null;
             if (vm != null) _pageVMs[pageType] = vm;
             return vm;
