@@ -413,6 +413,18 @@ namespace PelbeVan.cs
                 : pageType == typeof(P.Stock.StockTransferReport) ? new ZendeRix.VM.Stock.StockTransferReportVM()
                 : pageType == typeof(P.Transport.TransportTrips) ? new ZendeRix.VM.Transport.TransportTripsVM()
                 : pageType == typeof(P.Transport.TransportNewTrip) ? new ZendeRix.VM.Transport.TransportTripsVM()
+                : pageType == typeof(P.Services.RentalOutList) ? new ZendeRix.VM.Sales.RentalOutListVM()
+                : pageType == typeof(P.Services.RentalReturnedList) ? new ZendeRix.VM.Sales.RentalReturnedListVM()
+                : pageType == typeof(P.Services.vmPackageList) ? new ZendeRix.VM.Services.PackageListVM()
+                : pageType == typeof(P.Services.vmServices) ? new ZendeRix.VM.Services.ServicesListVM()
+                : pageType == typeof(P.Finance.ChequeManagement) ? new ZendeRix.VM.Finance.ChequeManagementVM()
+                : pageType == typeof(P.More.BranchManagement) ? new ZendeRix.VM.More.BranchManagementVM()
+                : pageType == typeof(P.Finance.GstReturns) ? new ZendeRix.VM.Finance.GstReturnsVM()
+                : pageType == typeof(P.Finance.MultiCurrency) ? new ZendeRix.VM.Finance.MultiCurrencyVM()
+                : pageType == typeof(P.Services.vmSubscriptionReport) ? new ZendeRix.VM.Services.SubscriptionReportVM()
+                : pageType == typeof(P.Sales.vmWarrantyGuaranteeReport) ? new ZendeRix.VM.Sales.WarrantyGuaranteeReportVM()
+                : pageType == typeof(P.Purchase.Supplier) ? new ZendeRix.VM.Purchase.SupplierListVM()
+                : pageType == typeof(P.Stock.PostProduction2) ? new ZendeRix.VM.Stock.PostProductionListVM { GroupByProductionList = new(), DateFrom = ZendeRixHelper.GetReportStartDate(DateTime.Today), DateTo = DateTime.Today }
                 : (object)null;
             if (vm != null) _pageVMs[pageType] = vm;
             return vm;
