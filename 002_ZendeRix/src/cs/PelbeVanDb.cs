@@ -460,9 +460,12 @@ namespace ZendeRix.cs
             if (IsBareLastInsertId(sql)) return _lastInsertId.ToString(CultureInfo.InvariantCulture);
             try
             {
-                await using MySqlConnection conn = await OpenAsync(cs);
-                await using var cmd = new MySqlCommand(sql, conn);
-                return await ScalarAsync(cmd);
+                string v;
+                await using (MySqlConnection conn = await OpenAsync(cs))
+                await using (var cmd = new MySqlCommand(sql, conn))
+                    v = await ScalarAsync(cmd);
+                if (IsWrite(sql)) await LogToSyncIfOnAsync(sql, cs);
+                return v;
             }
             catch (Exception ex)
             {
@@ -475,10 +478,15 @@ namespace ZendeRix.cs
         {
             try
             {
-                await using MySqlConnection conn = await OpenAsync(cs);
-                await using var cmd = new MySqlCommand(sql, conn);
-                AddParameters(cmd, parameters);
-                return await ScalarAsync(cmd);
+                string v;
+                await using (MySqlConnection conn = await OpenAsync(cs))
+                await using (var cmd = new MySqlCommand(sql, conn))
+                {
+                    AddParameters(cmd, parameters);
+                    v = await ScalarAsync(cmd);
+                }
+                if ((parameters == null || parameters.Count == 0) && IsWrite(sql)) await LogToSyncIfOnAsync(sql, cs);
+                return v;
             }
             catch (Exception ex)
             {
@@ -491,15 +499,18 @@ namespace ZendeRix.cs
         {
             try
             {
-                using MySqlConnection conn = Open(cs);
-                using var cmd = new MySqlCommand(sql, conn);
-                using MySqlDataReader r = cmd.ExecuteReader();
-                do
+                string v = "";
+                using (MySqlConnection conn = Open(cs))
+                using (var cmd = new MySqlCommand(sql, conn))
+                using (MySqlDataReader r = cmd.ExecuteReader())
                 {
-                    if (r.FieldCount > 0 && r.Read())
-                        return r.IsDBNull(0) ? "" : Text(r.GetValue(0));
-                } while (r.NextResult());
-                return "";
+                    do
+                    {
+                        if (r.FieldCount > 0 && r.Read()) { v = r.IsDBNull(0) ? "" : Text(r.GetValue(0)); break; }
+                    } while (r.NextResult());
+                }
+                if (IsWrite(sql)) Task.Run(() => LogToSyncIfOnAsync(sql, cs)).GetAwaiter().GetResult();
+                return v;
             }
             catch (Exception ex)
             {
@@ -861,6 +872,14 @@ namespace ZendeRix.cs
                 return false;
             }
         }
+
+        // The statements MySQLWorkAsync is given: anything but a read. A call that reads its
+        // answer (MySQLString/MySQLStringAsync) queues its SQL as MySQLWorkAsync does when it writes.
+        private static readonly System.Text.RegularExpressions.Regex WriteStatement = new(
+            @"(^|;)\s*(INSERT|UPDATE|DELETE|REPLACE|CREATE|ALTER|DROP|TRUNCATE|RENAME)\b",
+            System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Compiled);
+
+        private static bool IsWrite(string sql) => WriteStatement.IsMatch(sql);
 
         private static async Task LogToSyncIfOnAsync(string sql, string cs)
         {

@@ -20,6 +20,21 @@ namespace ZendeRix.VM.More;
 public partial class OrganizationRulesVM : ObservableObject
 {
     /// <summary>
+    /// The rules pages work on a copy of the saved rules in force (PelbevanPref._orgRules, read
+    /// from pelbevan_pref 'OrgRules' at login); SaveClick puts the copy in force.
+    /// </summary>
+    public OrganizationRulesVM()
+    {
+        PrinterConfigList = new();
+        InvoiceNoRows = new();
+        AvailablePrinter = new();
+        AllowanceAccounts = new();
+        DeductionAccounts = new();
+        TempRules = (PelbevanPref._orgRules ?? new OrgRules()).DeepCopy();
+        _ = LoadAsync();
+    }
+
+    /// <summary>
     /// The order matters. Printer configs must be loaded before BuildPrinterPickers, which reads
     /// PrinterConfigList. InitializeTempRulesAsync must finish before the route flags are raised
     /// and before the pickers and table scopes are built from TempRules.POS.
