@@ -571,7 +571,8 @@ namespace ZendeRix.Models
                 OnPropertyChanged("FilterOnlineItem");
             }
 
-            public IEnumerable<dataItem> FilterOnlineItem { get; set; }
+            private IEnumerable<dataItem> _filterOnlineItem;
+            public IEnumerable<dataItem> FilterOnlineItem { get => _filterOnlineItem; set { _filterOnlineItem = value; OnPropertyChanged(); } }
             private dataItem _selectedItem;
             public dataItem selectedItem
             {

@@ -36,12 +36,11 @@ namespace PelbeVan.ViewModel.ECOMMERS
         dataorders oiitems = new dataorders();
         ecwidOrder ecwidOrder = new ecwidOrder();
         onlineorders mainorders = new onlineorders();
-        /// <summary>
-        /// The store argument is not read; the store actually used comes from the onlineitem combo
-        /// box.
-        /// </summary>
+        /// <summary>The store the page opens on (WOO, VALTERO or ECWID, any case); "" keeps the settings' choice.</summary>
+        private readonly string _store;
         public WooOrdersVM(string store)
         {
+            _store = store ?? "";
             InitializeComponent();
             this.DataContext = mainorders;
             // Fills the status filter before the control is loaded, so it is ready when
@@ -50,9 +49,16 @@ namespace PelbeVan.ViewModel.ECOMMERS
         }
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
-            // VALTERO settings win over ECWID when both are set; with neither set, index 0 (WOO)
-            // is selected and no search runs on load.
-            if (SettingsModel._PelbevanSet.ecom.valtero.store == "VALTERO")
+            // A store named by the caller is opened and searched; otherwise VALTERO settings win
+            // over ECWID when both are set; with neither set, index 0 (WOO) is selected and no
+            // search runs on load.
+            var named = onlineitem.Items.OfType<ComboBoxItem>().FirstOrDefault(i => string.Equals(i.Content?.ToString(), _store, StringComparison.OrdinalIgnoreCase));
+            if (named != null)
+            {
+                onlineitem.SelectedItem = named;
+                searchfun(WooOrderidText.Text);
+            }
+            else if (SettingsModel._PelbevanSet.ecom.valtero.store == "VALTERO")
             {
                 onlineitem.SelectedIndex = 1;
                 searchfun(WooOrderidText.Text);
@@ -126,10 +132,8 @@ namespace PelbeVan.ViewModel.ECOMMERS
                                     i++;
                                 }
                                 // A row stays if its id contains the search text or its status
-                                // contains the status text. pelbevan_status is always "" here, so
-                                // with any status text that is empty or contained in "" every row
-                                // passes.
-                                var ouoitems =(from x in mainorders.onlineorder where x.id.ToString().ToLower().Contains(WooOrderidText.Text.ToLower()) || x.pelbevan_status.ToLower().Contains(statuswooOrder.Text.ToLower()) select x).ToList();
+                                // (payment_status holds the order's status) contains the status text.
+                                var ouoitems =(from x in mainorders.onlineorder where x.id.ToString().ToLower().Contains(WooOrderidText.Text.ToLower()) || x.payment_status.ToLower().Contains(statuswooOrder.Text.ToLower()) select x).ToList();
                                 // The list is replaced rather than changed, so Items.Refresh is
                                 // needed for the grid to show it.
                                 mainorders.onlineorder = ouoitems;  
@@ -178,7 +182,7 @@ namespace PelbeVan.ViewModel.ECOMMERS
                                     oiitems.pelbevan_status = "";
                                     mainorders.onlineorder.Add(oiitems.ShallowCopy());
                                 }
-                                var ouoitems = (from x in mainorders.onlineorder where x.id.ToString().ToLower().Contains(WooOrderidText.Text.ToLower()) || x.pelbevan_status.ToLower().Contains(statuswooOrder.Text.ToLower()) select x).ToList();
+                                var ouoitems = (from x in mainorders.onlineorder where x.id.ToString().ToLower().Contains(WooOrderidText.Text.ToLower()) || x.payment_status.ToLower().Contains(statuswooOrder.Text.ToLower()) select x).ToList();
                                 mainorders.onlineorder = ouoitems;  
                                 WooOdersList.Items.Refresh();
 
@@ -195,7 +199,7 @@ namespace PelbeVan.ViewModel.ECOMMERS
                         // The old list is cleared before awaiting the API; if the call fails the
                         // grid is left empty.
                         mainorders.Dispose();
-                        var ordersAsync = await wc.Order.GetAll();
+                        var ordersAsync = await wc.Order.GetAll(GetWooOdersAsync());
                         foreach (var itm in ordersAsync)
                         {
                             // Subtotal is worked out as total minus shipping, so tax stays inside
@@ -249,17 +253,18 @@ namespace PelbeVan.ViewModel.ECOMMERS
         }
 
         /// <summary>
-        /// Only builds a parameter dictionary that is then dropped; status is not read.
+        /// The WOO list's query: the chosen status (status when none is chosen), the id/search text
+        /// and the page size.
         /// </summary>
-        public void GetWooOdersAsync(string status = "any")
+        public Dictionary<string, string> GetWooOdersAsync(string status = "any")
         {
+            Dictionary<string, string> parameters = new Dictionary<string, string>();
             try
             {
-                Dictionary<string, string> parameters = new Dictionary<string, string>();
                 // The "All" entry means no status filter.
                 if (statuswooOrder.Text != "All")
                 {
-                    parameters.Add("status", statuswooOrder.Text);
+                    parameters.Add("status", string.IsNullOrEmpty(statuswooOrder.Text) ? status : statuswooOrder.Text);
                 }
                 if (!string.IsNullOrEmpty(WooOrderidText.Text))
                 {
@@ -272,6 +277,7 @@ namespace PelbeVan.ViewModel.ECOMMERS
             {
                 Console.WriteLine(ex);
             }
+            return parameters;
         }
 
         private void Button_Click_204(object sender, RoutedEventArgs e)
@@ -369,9 +375,8 @@ namespace PelbeVan.ViewModel.ECOMMERS
                 {
                     if (mainorders.onlineorder != null)
                     {
-                        // pelbevan_status is always "" when loaded, so any non-empty status text
-                        // removes every row.
-                        var ouoitems = (from x in mainorders.onlineorder where x.pelbevan_status.ToLower().Contains(statuswooOrder.Text.ToLower()) select x).ToList();
+                        // "All" keeps every row; another status keeps the orders in that status.
+                        var ouoitems = (from x in mainorders.onlineorder where statuswooOrder.Text == "All" || x.payment_status.ToLower().Contains(statuswooOrder.Text.ToLower()) select x).ToList();
                         mainorders.onlineorder = ouoitems;  
                         WooOdersList.Items.Refresh();
 
