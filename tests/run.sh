@@ -29,9 +29,16 @@ fi
 if command -v mariadb >/dev/null 2>&1; then
   mariadb -e "CREATE USER IF NOT EXISTS 'pelbevan'@'127.0.0.1' IDENTIFIED BY 'pelbevan'; GRANT ALL ON *.* TO 'pelbevan'@'127.0.0.1' WITH GRANT OPTION; CREATE USER IF NOT EXISTS 'pelbevan'@'localhost' IDENTIFIED BY 'pelbevan'; GRANT ALL ON *.* TO 'pelbevan'@'localhost' WITH GRANT OPTION; FLUSH PRIVILEGES;" || true
 fi
-export SECURITY_TEST_DB="server=127.0.0.1;port=3306;user=pelbevan;password=pelbevan"
-
 dotnet build Security.sln -nologo -v:q
+
+# The tests reach MariaDB through the MySQL 8 front (stubs/MySql8Front) on 127.0.0.1:3307, which rewrites the MySQL 8
+# forms of the program's SQL; it is stopped by its own process id when the tests end.
+dotnet stubs/MySql8Front/bin/Debug/net10.0/MySql8Front.dll 127.0.0.1 3306 3307 >/tmp/mysql8front.log 2>&1 &
+front=$!
+trap 'kill "$front" 2>/dev/null || true' EXIT
+for _ in $(seq 1 30); do (exec 3<>/dev/tcp/127.0.0.1/3307) 2>/dev/null && break; sleep 1; done
+export SECURITY_TEST_DB="server=127.0.0.1;port=3307;user=pelbevan;password=pelbevan"
+
 out=$(mktemp)
 set +e
 dotnet test tests/Security.Tests/Security.Tests.csproj --no-build -nologo 2>&1 | tee "$out"
