@@ -572,7 +572,7 @@ namespace ZendeRix.VM
 
                 if (await MessageBox2.GetService().ShowMD("Are you sure you want to convert this estimate to sales order?", "Confirm convert", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
                 {
-                    PelbeVanInvoiceHelper.PipeLineCovert(SelectedEstimate.BillNo, "estimate", "InvoiceNoc", "orders", false, ShowKOT);
+                    await PelbeVanInvoiceHelper.PipeLineCovert(SelectedEstimate.BillNo, "estimate", "InvoiceNoc", "orders", false, ShowKOT);
 
                     // The order range is moved to start at the estimate range's start, so the
                     // reload covers the same period.

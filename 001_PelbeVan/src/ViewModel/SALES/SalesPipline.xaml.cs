@@ -60,7 +60,7 @@ namespace PelbeVan.ViewModel.SALES
 
                     // The estimate's number and KOT choice are handed to the helper, which turns
                     // the estimate into an order in the orders table.
-                    ZendeRix.cs.PelbeVanInvoiceHelper.PipeLineCovert(EstNuber, "estimate", "InvoiceNoc", "orders", false, printRef);
+                    await ZendeRix.cs.PelbeVanInvoiceHelper.PipeLineCovert(EstNuber, "estimate", "InvoiceNoc", "orders", false, printRef);
                     // The order list is given the estimate's date range so the new order shows up,
                     // then both grids are reloaded to show the new order and the estimate's
                     // changed state.

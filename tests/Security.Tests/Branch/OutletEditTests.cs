@@ -1,0 +1,41 @@
+using Security.Tests.Db;
+using Security.Tests.VM;
+using ZendeRix.Constants;
+using ZendeRix.cs;
+using ZendeRix.VM.More;
+
+namespace Security.Tests.Branch;
+
+/// <summary>Branches: the Outlets screen (BranchManagementVM) edits an outlet through PelbeVanBranches.</summary>
+[Collection("db")]
+public class OutletEditTests
+{
+    public OutletEditTests(DbFixture db) { }
+
+    [Fact]
+    public async Task Editing_an_outlet_saves_its_fields_and_its_sharing_as_json()
+    {
+        using var db = new OwnDb();
+        var screen = VmDb.Screen(MessageBoxResult.Yes);
+        await VmDb.Tables("location", "invoiceno", "accounts", "syc");
+        var vm = new BranchManagementVM();
+        await VmDb.Until(async () => { await Task.Yield(); return vm.SeriesChoices.Count > 0; });
+        vm.Code = "E5";
+        vm.Name = "East";
+        await VmDb.Run(vm, "SaveAsync", null);
+
+        var east = vm.Branches.First(b => b.Name == "East");
+        vm.GetType().GetMethod("Edit", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(vm, new object[] { east }); // EditBtn
+        vm.Name = "East Side";
+        vm.Address = "Quay 4";
+        vm.ShareStock = true;
+        await VmDb.Run(vm, "SaveAsync", null); // SaveBtn
+
+        Assert.Contains("Outlet updated", screen.Said);
+        Assert.Equal("E5|East Side|Quay 4", await VmDb.Str("SELECT CONCAT(`code`, '|', `name`, '|', `address`) FROM `outlet` WHERE `id` = @id;", ("@id", east.Id)));
+        // The sharing and offline settings are stored as JSON objects, not as quoted text.
+        Assert.Equal("OBJECT|true|OBJECT", await VmDb.Str(
+            "SELECT CONCAT(JSON_TYPE(JSON_EXTRACT(`moredetails`, '$.share')), '|', JSON_EXTRACT(`moredetails`, '$.share.stock'), '|', JSON_TYPE(JSON_EXTRACT(`moredetails`, '$.offline'))) FROM `outlet` WHERE `id` = @id;", ("@id", east.Id)));
+        Assert.True((await PelbeVanBranches.GetAsync(east.Id))!.ShareStock);
+    }
+}
