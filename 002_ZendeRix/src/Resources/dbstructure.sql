@@ -236,7 +236,7 @@ CREATE TABLE `estimate` (
   `cusstate` VARCHAR(45) NOT NULL DEFAULT '',
   `Date` DATE NOT NULL,
   `datep` DATE NOT NULL,
-  `Disc` VARCHAR(50) NOT NULL DEFAULT '',
+  `Disc` DOUBLE NOT NULL DEFAULT 0,
   `GTotal` DOUBLE NOT NULL DEFAULT 0,
   `id` INT NOT NULL AUTO_INCREMENT,
   `IGST` DOUBLE NOT NULL DEFAULT 0,
@@ -261,7 +261,7 @@ CREATE TABLE `estimate` (
   `Time` VARCHAR(45) NOT NULL DEFAULT '',
   `Total` DOUBLE NOT NULL DEFAULT 0,
   `Tx` VARCHAR(45) NOT NULL DEFAULT '',
-  `Vat` VARCHAR(45) NOT NULL DEFAULT '',
+  `Vat` DOUBLE NOT NULL DEFAULT 0,
   `Wholesale` DOUBLE NOT NULL DEFAULT 0,
   `moredetails` JSON NOT NULL,
   PRIMARY KEY (`id`),
@@ -533,7 +533,7 @@ CREATE TABLE `orders` (
   `Item` VARCHAR(250) NOT NULL DEFAULT '',
   `Qty` DOUBLE NOT NULL DEFAULT 0,
   `Price` DOUBLE NOT NULL DEFAULT 0,
-  `Disc` VARCHAR(45) NOT NULL DEFAULT '',
+  `Disc` DOUBLE NOT NULL DEFAULT 0,
   `GTotal` DOUBLE NOT NULL DEFAULT 0,
   `Date` DATE NOT NULL,
   `InvoiceNo` VARCHAR(45) NOT NULL DEFAULT '',
@@ -548,7 +548,7 @@ CREATE TABLE `orders` (
   `Cashier` VARCHAR(45) NOT NULL DEFAULT '',
   `invvid` INT NOT NULL DEFAULT 0,
   `Time` VARCHAR(45) NOT NULL DEFAULT '',
-  `Vat` VARCHAR(45) NOT NULL DEFAULT '',
+  `Vat` DOUBLE NOT NULL DEFAULT 0,
   `Bundle` DOUBLE NOT NULL DEFAULT 0,
   `Qtyin` VARCHAR(45) NOT NULL DEFAULT '',
   `Tx` VARCHAR(45) NOT NULL DEFAULT '',
@@ -1087,6 +1087,7 @@ CREATE TABLE `account_balance` (
   `forecasted_balance` DOUBLE AS (`current_balance` + `forecast_debit` - `forecast_credit`) STORED,
   `next_recheck_epoch` VARCHAR(20) NOT NULL DEFAULT '',
   `last_updated` VARCHAR(11) NOT NULL DEFAULT '',
+  `created_at` DATETIME NOT NULL DEFAULT CURRENT_TIMESTAMP,
   PRIMARY KEY (`acc_id`, `cost_centre`, `loc_id`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb3 COLLATE=utf8mb3_unicode_ci;
 
@@ -1210,9 +1211,23 @@ CREATE TABLE `tailoringworkorder` (
   PRIMARY KEY (`id`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
 
+-- Rates of foreign currencies per day, as PelbeVanForex reads and writes them.
+CREATE TABLE `pelbevan_fx_rate` (
+  `currency` CHAR(3) NOT NULL,
+  `rate_date` DATE NOT NULL,
+  `rate` DOUBLE NOT NULL,
+  `source` VARCHAR(20) NOT NULL DEFAULT 'manual',
+  PRIMARY KEY (`currency`, `rate_date`)
+) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
+
 -- Rows the code reads but never writes on a new database: the schema version, the counters row,
 -- and the rows PelbeVanUpdates inserted up to the seeded version.
 INSERT INTO `update` (`Date`, `version`, `min_build`) VALUES ('02-06-2026', '5.2.0.74', 23);
 INSERT INTO `invoiceno` (`global_pref`) VALUES ('');
 INSERT INTO `accounts` (`id`, `AccountName`, `Alias`, `Group`, `Address`, `Address1`, `Opening`, `subGroup`, `taxble`, `TaxRegNo`, `OpDate`, `moredetails`) VALUES ('-3', 'Counter Expenses', '', '15', '', '', '0', '168', 'False', '', '2022-03-05', '{}'), ('-4', 'Round off', 'Round off', '15', '', '', '0', '165', 'False', '', '0001-01-01', '{}'), ('-5', 'Local Purchase', 'Local Purchase', '6', '', '', '0', '46', 'False', '', '0001-01-01', '{}'), ('-8', 'Discount Allowed', 'Discount Allowed', '14', '', '', '0', '143', 'False', '', '0001-01-01', '{}'), ('-9', 'Discount Received', 'Discount Received', '12', '', '', '0', '110', 'False', '', '0001-01-01', '{}');
 INSERT INTO `shift_master` (`name`, `start_time`, `end_time`, `break_minutes`, `work_days`) VALUES ('General Shift', '09:00:00', '18:00:00', 60, 'Mon,Tue,Wed,Thu,Fri');
+-- The built-in first login (id 1, user Admin, power admin; password "admin", stored as a v2 row the way
+-- LoginVM.CheckCredentialsAsync reads it) and its staff record (id 1, first name Admin). The password is
+-- changed under HRM > Login Management.
+INSERT INTO `staff_register` (`id`, `idstaff_register`, `fname_staff`, `lname_staff`, `dob_staff`, `joindate`, `job_staff`, `OpeningDate`, `moredetails`, `status`) VALUES ('1', '1', 'Admin', '', CURDATE(), CURDATE(), 'Administrator', CURDATE(), '{}', 'Active');
+INSERT INTO `login` (`id`, `staff_name`, `staff_power`, `staff_id`, `Name`, `username`, `pwd`, `Au`, `log_v`, `moredetails`) VALUES (1, 'Admin', 'admin', '1', 'Admin', 'Admin', '4/jwJEQPBGOkxhJ5NwjETWcC1P1B+aCMYWWuKSzBWp0=', 'admin', 'v2', '{}');
