@@ -105,7 +105,8 @@ namespace ZendeRix.VM
 
         /// <summary>
         /// The licence decision: null lets the login go on, otherwise the reason it is refused. A blocked
-        /// install (PelbeVanVersionHelper.checkactive) and a licence whose expiry date has passed are refused.
+        /// install (PelbeVanVersionHelper.checkactive) and a licence whose expiry date, or whose end as
+        /// LicenceExpiry.EndLocal reads it (exp_at first), has come are refused.
         /// </summary>
         public static string? LicenceRefusal(PelbeVanVersionFileData? data, bool blocked)
         {
@@ -116,6 +117,9 @@ namespace ZendeRix.VM
             if (!string.IsNullOrWhiteSpace(data.exp_date)
                 && PelbeVanHelper1.StringToDate(data.exp_date, false) < DateTime.Now)
                 return "Service expired on : " + data.exp_date;
+            var end = LicenceExpiry.EndLocal(data);
+            if (end != null && end <= DateTime.Now)
+                return "Service expired on : " + end.Value.ToString("dd MMMM yyyy - hh:mm tt");
             return null;
         }
 

@@ -317,8 +317,11 @@ public static class SetupWizardHelper
         }
         // A connection failure counts as zero tables, so execution continues to the import and
         // reports its error there.
+        // A database that already holds the program's schema (its `update` version table) is kept
+        // as it is and may be chosen; one holding other tables is refused.
         if (existingTables > 0)
-            return (false, $"Database '{dbName}' already has {existingTables} table(s) — schema not modified.");
+            return (await TableExistsAsync(targetCs, "update"),
+                $"Database '{dbName}' already has {existingTables} table(s) — schema not modified.");
 
         var embeddedSql = LoadEmbeddedDbStructureSql();
         if (string.IsNullOrEmpty(embeddedSql))
@@ -390,6 +393,21 @@ public static class SetupWizardHelper
             return n;
         }
         catch { return 0; }
+    }
+
+    // Whether the active DB of `connectionString` has the table; false when the query fails.
+    private static async Task<bool> TableExistsAsync(string connectionString, string table)
+    {
+        try
+        {
+            await using var conn = new MySqlConnection(connectionString);
+            await conn.OpenAsync();
+            await using var cmd = new MySqlCommand(
+                "SELECT COUNT(*) FROM information_schema.TABLES WHERE TABLE_SCHEMA = DATABASE() AND TABLE_NAME = @t;", conn);
+            cmd.Parameters.AddWithValue("@t", table);
+            return Convert.ToInt32(await cmd.ExecuteScalarAsync()) > 0;
+        }
+        catch { return false; }
     }
 
     // Returns the first reference structure DB (preferred dbstructure,
