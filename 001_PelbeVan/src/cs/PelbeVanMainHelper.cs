@@ -206,7 +206,6 @@ namespace PelbeVan.cs
             [MenuUri.FindLocation] = typeof(P.More.vmSearchLocation),
             [MenuUri.Whatsapp] = typeof(P.More.BulkWA),
             [MenuUri.PelbeVanMob] = typeof(global::PelbeVan.Utilities.AgentQR),
-            [MenuUri.OrganizationRules] = typeof(P.More.OrgRules.OrgRulesGeneral),
             [MenuUri.BranchManagement] = typeof(P.More.BranchManagement),
             [MenuUri.ManageOfferTemplates] = typeof(VMs.MORE.OffersTemplates),
             // Services, bookings, rentals
@@ -274,6 +273,7 @@ namespace PelbeVan.cs
             [MenuUri.PrintDesign] = _ => ShowWindow(new global::PelbeVan.Utilities.PrintDesign()),
             [MenuUri.ImportExcel] = _ => ShowWindow(new global::PelbeVan.Service.ImportData()),
             [MenuUri.GovernmentRules] = _ => GovRulesRegulations(),
+            [MenuUri.OrganizationRules] = _ => OrganizationRulesTabs(),
             [MenuUri.ManageSlots] = _ => ShowWindow(new global::PelbeVan.Sales.Booking.ManageSlots()),
             [MenuUri.RFIDRequest] = _ => ShowWindow(new global::PelbeVan.Sales.Booking.rfidReq()),
             [MenuUri.JobCardTemplates] = _ => ShowWindow(new global::PelbeVan.CRM.JobCard.jobhead()),
@@ -304,6 +304,27 @@ namespace PelbeVan.cs
             foreach (MenuUri uri in Enum.GetValues(typeof(MenuUri)))
                 if (uri.ToString().StartsWith("TransportRpt", StringComparison.Ordinal))
                     WindowMap[uri] = _ => TransportReport(uri);
+        }
+
+        /// <summary>The seven organisation-rules pages as tabs over one OrganizationRulesVM (the saved rules).</summary>
+        private static void OrganizationRulesTabs()
+        {
+            var vm = new ZendeRix.VM.More.OrganizationRulesVM();
+            var tabs = new TabControl();
+            foreach (var (title, page) in new (string, Page)[]
+            {
+                ("General", new P.More.OrgRules.OrgRulesGeneral()), ("Sales", new P.More.OrgRules.OrgRulesSales()),
+                ("POS", new P.More.OrgRules.OrgRulesPOS()), ("Operations", new P.More.OrgRules.OrgRulesOperations()),
+                ("Staff", new P.More.OrgRules.OrgRulesStaff()), ("Online", new P.More.OrgRules.OrgRulesOnline()),
+                ("System", new P.More.OrgRules.OrgRulesSystem()),
+            })
+            {
+                page.DataContext = vm;
+                tabs.Items.Add(new TabItem { Header = title, Content = new Frame { Content = page, NavigationUIVisibility = System.Windows.Navigation.NavigationUIVisibility.Hidden } });
+            }
+            vm.CloseFn = ShowHome;
+            ShowPage(tabs, MenuOf(MenuUri.OrganizationRules));
+            _ = vm.LoadAsync();
         }
 
         /// <summary>The transport reports page on the report the catalogue names for the menu entry.</summary>

@@ -21,7 +21,8 @@ public partial class OrganizationRulesVM : ObservableObject
 {
     /// <summary>
     /// The rules pages work on a copy of the saved rules in force (PelbevanPref._orgRules, read
-    /// from pelbevan_pref 'OrgRules' at login); SaveClick puts the copy in force.
+    /// from pelbevan_pref 'OrgRules' at login); SaveClick puts the copy in force. The screen that
+    /// opens the pages starts LoadAsync for the lists.
     /// </summary>
     public OrganizationRulesVM()
     {
@@ -31,7 +32,6 @@ public partial class OrganizationRulesVM : ObservableObject
         AllowanceAccounts = new();
         DeductionAccounts = new();
         TempRules = (PelbevanPref._orgRules ?? new OrgRules()).DeepCopy();
-        _ = LoadAsync();
     }
 
     /// <summary>
@@ -39,7 +39,7 @@ public partial class OrganizationRulesVM : ObservableObject
     /// PrinterConfigList. InitializeTempRulesAsync must finish before the route flags are raised
     /// and before the pickers and table scopes are built from TempRules.POS.
     /// </summary>
-    private async Task LoadAsync()
+    public async Task LoadAsync()
     {
         // Task.Yield hands control back to the caller before the first database call, so opening
         // the screen is not held up by loading.

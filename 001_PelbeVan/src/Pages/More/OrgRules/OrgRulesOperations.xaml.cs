@@ -15,5 +15,16 @@ namespace PelbeVan.Pages.More.OrgRules
 		{
 			InitializeComponent();
 		}
+
+		// A role ticked here is marked changed, so the save writes its closing rights.
+		private void ShiftPwr_Click(object sender, RoutedEventArgs e)
+		{
+			if ((sender as FrameworkElement)?.DataContext is ZendeRix.Models.UserPowers p) p.changesInShift = true;
+		}
+
+		private void DayPwr_Click(object sender, RoutedEventArgs e)
+		{
+			if ((sender as FrameworkElement)?.DataContext is ZendeRix.Models.UserPowers p) p.changesInDay = true;
+		}
 	}
 }
