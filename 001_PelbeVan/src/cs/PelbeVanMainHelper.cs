@@ -235,6 +235,7 @@ namespace PelbeVan.cs
             [MenuUri.TransportPermits] = typeof(P.Transport.TransportPermits),
             [MenuUri.TransportRateCards] = typeof(P.Transport.TransportRateCards),
             [MenuUri.TransportHireContracts] = typeof(P.Transport.TransportHireContracts),
+            [MenuUri.TransportBilling] = typeof(P.Transport.TransportBilling),
             [MenuUri.TransportSettlement] = typeof(P.Transport.TransportSettlement),
             [MenuUri.TransportExpenses] = typeof(P.Transport.TransportExpenses),
             [MenuUri.TransportDashboard] = typeof(P.Transport.TransportDashboard),
