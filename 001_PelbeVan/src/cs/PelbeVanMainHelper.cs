@@ -437,7 +437,7 @@ namespace PelbeVan.cs
                 : pageType == typeof(P.Stock.StockAuditReport) ? new ZendeRix.VM.Stock.StockAuditReportVM()
                 : pageType == typeof(P.Stock.StockTransferReport) ? new ZendeRix.VM.Stock.StockTransferReportVM()
                 : pageType == typeof(P.Transport.TransportTrips) ? new ZendeRix.VM.Transport.TransportTripsVM()
-                : pageType == typeof(P.Transport.TransportNewTrip) ? new ZendeRix.VM.Transport.TransportTripsVM()
+                : pageType == typeof(P.Transport.TransportNewTrip) ? new ZendeRix.VM.Transport.TransportNewTripVM()
                 : pageType == typeof(P.Services.RentalOutList) ? new ZendeRix.VM.Sales.RentalOutListVM()
                 : pageType == typeof(P.Services.RentalReturnedList) ? new ZendeRix.VM.Sales.RentalReturnedListVM()
                 : pageType == typeof(P.Services.vmPackageList) ? new ZendeRix.VM.Services.PackageListVM()
