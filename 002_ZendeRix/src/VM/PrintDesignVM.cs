@@ -69,7 +69,17 @@ public partial class PrintDesignVM : ObservableObject
         DeleteSelectedCommand = new RelayCommand(_ => DeleteSelected(), _ => PrintList.SelectedPrintModel != null);
         DuplicateSelectedCommand = new RelayCommand(_ => DuplicateSelected(), _ => PrintList.SelectedPrintModel != null);
         RefreshPreviewCommand = new RelayCommand(async _ => await RefreshPreviewAsync());
-        SaveCommand = new RelayCommand(_ => SaveDesignRequested?.Invoke(Path.GetFileNameWithoutExtension(TemplatePath)));
+        SaveCommand = new RelayCommand(_ =>
+        {
+            // The save dialog writes _Rawjson: the design as it stands.
+            PrintDesignModel._Rawjson = JsonConvert.SerializeObject(PrintList, Formatting.Indented);
+            SaveDesignRequested?.Invoke(Path.GetFileNameWithoutExtension(TemplatePath));
+        });
+        OpenTemplateCommand = new RelayCommand(_ =>
+        {
+            string path = _view.GetLoadTemplatePath();
+            if (!string.IsNullOrEmpty(path)) OnLoaded(path);
+        });
     }
 
     /// <summary>The template being designed.</summary>
@@ -95,6 +105,7 @@ public partial class PrintDesignVM : ObservableObject
     public ICommand DuplicateSelectedCommand { get; }
     public ICommand RefreshPreviewCommand { get; }
     public ICommand SaveCommand { get; }
+    public ICommand OpenTemplateCommand { get; }
 
     partial void OnDesignPageIndexChanged(int value)
     {
@@ -185,6 +196,12 @@ public partial class PrintDesignVM : ObservableObject
             w = preset.Width,
             h = preset.Height,
         };
+        // An image component shows the picture picked for it.
+        if (preset.DataType == "image")
+        {
+            model.data = _view.GetImagePath();
+            if (string.IsNullOrEmpty(model.data)) return;
+        }
         if (asChild)
             parent!.ComponentList.Data.Add(model);
         else
