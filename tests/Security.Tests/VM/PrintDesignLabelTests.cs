@@ -79,6 +79,7 @@ public class PrintDesignLabelTests
                 labels.AddSelected();
             }
             await labels.PrintAsync();
+            Assert.Equal("", screen.ToString());
             Assert.Equal(0, labels.LabelCount);
         }
         finally
@@ -87,7 +88,6 @@ public class PrintDesignLabelTests
             File.Delete(saved);
         }
 
-        Assert.Equal("", screen.ToString());
         Assert.Equal(2, PdfReader.Open(pdf, PdfDocumentOpenMode.Import).PageCount);
         File.Delete(pdf);
     }
