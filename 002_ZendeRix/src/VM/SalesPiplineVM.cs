@@ -572,7 +572,7 @@ namespace ZendeRix.VM
 
                 if (await MessageBox2.GetService().ShowMD("Are you sure you want to convert this estimate to sales order?", "Confirm convert", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
                 {
-                    PelbeVanInvoiceHelper.PipeLineCovert(SelectedEstimate.BillNo, "estimate", "InvoiceNoc", "orders", false, ShowKOT);
+                    await PelbeVanInvoiceHelper.PipeLineCovert(SelectedEstimate.BillNo, "estimate", "InvoiceNoc", "orders", false, ShowKOT);
 
                     // The order range is moved to start at the estimate range's start, so the
                     // reload covers the same period.
@@ -706,7 +706,7 @@ namespace ZendeRix.VM
                     await InvoiceStatic._CurrentInvoice.LoadInvoice("", true, false, true);
                     InvoiceStatic._CurrentInvoice.inputchenge();
 
-                    PelbeVanInvoiceHelper2.GetService().ShowSalesWindow(SalesWindowType.Trading);
+                    PelbeVanInvoiceHelper2.GetService().ShowSalesWindow(InvoiceStatic._CurrentInvoice);
                 }
                 else if (await MessageBox2.GetService().ShowMD("Already converted to invoice. Do you want to open the sales order?", "Open sales", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
                 {

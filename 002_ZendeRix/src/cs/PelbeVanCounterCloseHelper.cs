@@ -156,7 +156,8 @@ namespace ZendeRix.cs
             string perBill(string where, string amount) =>
                 $"SELECT COALESCE(SUM(`t`),0) FROM (SELECT {amount} AS `t` FROM `sales_items` WHERE `Ref`=@st {user} AND `BillStatus`!='Disable' {where} {branch} GROUP BY `InvoiceNo`,`invoicetype`) x;";
 
-            double opening = await Sum($"SELECT COALESCE(SUM(`amt`),0) FROM `opening` WHERE `Status`=@st {cr} {branch};");
+            // The counter's own openings: the day's and the shift's opening amounts are not in its till.
+            double opening = await Sum($"SELECT COALESCE(SUM(`amt`),0) FROM `opening` WHERE `Status`=@st {cr} AND COALESCE(CASE WHEN JSON_VALID(`moredetails`) THEN JSON_UNQUOTE(JSON_EXTRACT(`moredetails`,'$.type')) END,'') NOT IN ('day','shift') {branch};");
             double card = await Sum(perBill("AND `ccc`='Card' AND `invoicetype`!='Return'", "COALESCE(MAX(`cardpayment`),0)"));
             double upi = await Sum(perBill("AND `ccc`='UPI' AND `invoicetype`!='Return'", "COALESCE(MAX(`cardpayment`),0)"));
             double cod = await Sum(perBill("AND `ccc`='COD' AND `invoicetype`!='Return'", "COALESCE(SUM(`GTotal`),0)"));

@@ -1902,6 +1902,14 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
             {
 
                 table = "sales_items";
+                // A bill settled here keeps how it was paid; the counter's totals read these.
+                if (_InvoiceDtx.BillMode != BillMode.Return)
+                {
+                    _InvoiceDtx.CCC = _InvoiceDtx.invPay.ccc;
+                    _InvoiceDtx.BillStatus = _InvoiceDtx.invPay.TDue > 0 ? "unpaid" : "paid";
+                    _InvoiceDtx.CashpaidTxt = _InvoiceDtx.invPay.TCash;
+                    _InvoiceDtx.cardamt = _InvoiceDtx.invPay.TCard + _InvoiceDtx.invPay.TUPI;
+                }
             }
 
             // Only new invoices get a fresh invvid; edits and conversions keep theirs. It is
@@ -2058,7 +2066,8 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                         else
                         {
                             ref1 = $" ,'{PelbeVanDb.MEs(_InvoiceDtx.Ref)}' ";
-                            cardno1 = $"{PelbeVanDb.MEs(_InvoiceDtx.cardno)}";
+                            // A return records the bill it is made against.
+                            cardno1 = $"{PelbeVanDb.MEs(_InvoiceDtx.BillMode == BillMode.Return ? _InvoiceDtx.Orderx.PrevInvno : _InvoiceDtx.cardno)}";
                         }
                     }
                     var mdj = "null";

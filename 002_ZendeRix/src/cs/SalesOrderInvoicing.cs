@@ -26,7 +26,7 @@ namespace ZendeRix.cs
             await invoice.LoadInvoice("", true, false, true);
             invoice.inputchenge();
 
-            PelbeVanInvoiceHelper2.GetService().ShowSalesWindow(SalesWindowType.Trading);
+            PelbeVanInvoiceHelper2.GetService().ShowSalesWindow(invoice);
             return true;
         }
     }

@@ -139,6 +139,7 @@ namespace PelbeVan.UI.Sales
                 inv._InvoiceData.Dispose1();
                 inv._InvoiceData.qty = boxQty * (qty <= 0 ? 1 : qty);
                 await PelbeVanInvoiceHelper.ItemsMainToInvoiceData(inv, false, item);
+                await PelbeVanInvoiceHelper.InvoiceDataToList(inv);
                 uidtxt.Clear();
                 qtytxt.Text = "1";
             }

@@ -764,6 +764,7 @@ public partial class InvoiceMainDatas
         }
         DataTemp = new ObservableCollection<InvoiceData>(bill.Data.Where(x => !x.isReturn && !x.CancelOrder && x.qty > 0));
         returnInvDate = bill.Date;
+        Orderx.PrevInvno = no;
         if (!string.IsNullOrEmpty(bill.Customerx.cosid) && Customerx.cosid != bill.Customerx.cosid)
             await PelbeVanInvoiceHelper.SelectCustomer(this, bill.Customerx.cosid);
         inputchenge();

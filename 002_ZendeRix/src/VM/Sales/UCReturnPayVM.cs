@@ -465,7 +465,7 @@ namespace ZendeRix.VM.Sales
             // These are the values that get saved; they replace the balance and status set in the
             // checks above. For Wallet, the credit is held on the customer's account, so the bill
             // counts as paid with no balance. For Payback, the balance is the full total and the
-            // status is unpaid.
+            // money is paid out now, so the return is settled too.
             if (InvoiceDtx.invPay.toWallet)
             {
                 InvoiceDtx.balancetxt = 0;
@@ -474,7 +474,7 @@ namespace ZendeRix.VM.Sales
             else
             {
                 InvoiceDtx.balancetxt = InvoiceDtx.totalSum;
-                InvoiceDtx.BillStatus = "unpaid";
+                InvoiceDtx.BillStatus = "paid";
             }
             InvoiceDtx.BillMode = BillMode.Return;
             if (print && !string.IsNullOrEmpty(InvoiceDtx.Customerx.cosid))
