@@ -42,7 +42,7 @@ namespace ZendeRix.VM.Sales
                 " UNION ALL SELECT `Status` FROM `opening` WHERE `Status`!=''" +
                 " UNION ALL SELECT `Ref` FROM `sales_items` WHERE `Ref`!=''" +
                 " UNION ALL SELECT `Expence` FROM `expence` WHERE `Expence`!='') x WHERE DATE_FORMAT(`Status`,'%Y-%m-%d') = @d GROUP BY `Status`;",
-                false, new Dictionary<string, object?> { ["@d"] = Date.Value.ToString("yyyy-MM-dd") });
+                true, new Dictionary<string, object?> { ["@d"] = Date.Value.ToString("yyyy-MM-dd") });
             foreach (DataRow r in dt?.Rows.Cast<DataRow>() ?? Enumerable.Empty<DataRow>())
                 CounterTimes.Add(r["DT"].ToString() ?? "");
             if (CounterTimes.Count > 0) TimeselectedIndex?.Invoke();
@@ -58,7 +58,7 @@ namespace ZendeRix.VM.Sales
                 "SELECT l.`staff_name` FROM `daily_closing` d LEFT JOIN `login` l ON l.`id`=d.`closing_staff` WHERE d.`closing_date`=@k AND d.`mode` IN ('counter','') LIMIT 1;", p) ?? "";
             var sales = await PelbeVanDb.MySQLSelectAdaAsync("SELECT `InvoiceNo`, DATE_FORMAT(`Date`,'%d-%m-%Y') AS 'Date', MAX(`CosName`) AS 'CosName', COUNT(*) AS 'Items', SUM(`Qty`) AS 'Qty', " +
                 "MAX(`ccc`) AS 'ccc', MAX(`payment`) AS 'Cash', MAX(`cardpayment`) AS 'Card', SUM(`GTotal`) AS 'Total' FROM `sales_items` " +
-                "WHERE `Ref`=@k AND `BillStatus`!='Disable' GROUP BY `InvoiceNo`,`invoicetype`,`Date` ORDER BY `InvoiceNo`;", false, p);
+                "WHERE `Ref`=@k AND `BillStatus`!='Disable' GROUP BY `InvoiceNo`,`invoicetype`,`Date` ORDER BY `InvoiceNo`;", true, p);
             CounterSalesList.Clear();
             foreach (DataRow r in sales?.Rows.Cast<DataRow>() ?? Enumerable.Empty<DataRow>())
                 CounterSalesList.Add(new CounterSalesRow
@@ -73,7 +73,7 @@ namespace ZendeRix.VM.Sales
                     Cardupi = ZendeRixHelper.ToDouble(r["Card"].ToString()),
                     GrandTotal = ZendeRixHelper.ToDouble(r["Total"].ToString()),
                 });
-            var exp = await PelbeVanDb.MySQLSelectAdaAsync("SELECT `expid`, `PayeeName`, `Amount` FROM `expence` WHERE `Expence`=@k AND (`Payee`='-3' OR `Payee`='-6');", false, p);
+            var exp = await PelbeVanDb.MySQLSelectAdaAsync("SELECT `expid`, `PayeeName`, `Amount` FROM `expence` WHERE `Expence`=@k AND (`Payee`='-3' OR `Payee`='-6');", true, p);
             CounterExpenceList.Clear();
             foreach (DataRow r in exp?.Rows.Cast<DataRow>() ?? Enumerable.Empty<DataRow>())
                 CounterExpenceList.Add(new CounterExpenseRow { ExpenceID = r["expid"].ToString() ?? "", PayeeName = r["PayeeName"].ToString() ?? "", Amount = ZendeRixHelper.ToDouble(r["Amount"].ToString()) });
