@@ -93,6 +93,10 @@ namespace PelbeVan.cs
             [MenuUri.AccountBalanceReport] = typeof(P.Finance.AccountBalanceReport),
             [MenuUri.ChequeReport] = typeof(P.Finance.ChequeReport),
             [MenuUri.AccountsSettings] = typeof(P.Finance.AccountSettings),
+            [MenuUri.GeneralSettings] = typeof(P.Settings.GeneralPage),
+            [MenuUri.PrinterSettings] = typeof(P.Settings.PrinterPage),
+            [MenuUri.ThirdPartySettings] = typeof(P.Settings.ThirdPartyPage),
+            [MenuUri.About] = typeof(P.Settings.AboutPage),
             [MenuUri.DayReport] = typeof(P.Finance.DayBook),
             [MenuUri.PaymentAndReceiptReport] = typeof(P.Finance.PaymentReceiptReport),
             [MenuUri.UPICardTransactions] = typeof(VMs.FINANCE.WalletUpiCardTransaction),
@@ -358,6 +362,7 @@ namespace PelbeVan.cs
                 : pageType == typeof(P.ReportPage) ? new ZendeRix.VM.Menu.ReportPageViewModel()
                 : pageType == typeof(P.ServicesPage) ? new ZendeRix.VM.Menu.ServicesPageViewModel()
                 : pageType == typeof(P.SettingsPage) ? new PelbeVan.ViewModel.SettingsPageViewModel()
+                : pageType == typeof(P.Settings.PrinterPage) ? ((PelbeVan.ViewModel.SettingsPageViewModel)GetOrCreatePageVM(typeof(P.SettingsPage))).VM
                 : pageType == typeof(P.CRM.CardManager) ? new ZendeRix.VM.Crm.CardManagerVM()
                 : pageType == typeof(P.CRM.LoyaltyCardGenerator) ? new ZendeRix.VM.Crm.LoyaltyCardGeneratorVM()
                 : pageType == typeof(P.Crm.CustWiseSellProd) ? new ZendeRix.VM.Crm.CustWiseSellProdVM()
@@ -545,7 +550,7 @@ namespace PelbeVan.cs
         /// <summary>
         /// The main menu an entry stands under, from the number ranges of MenuUri (1000s sales,
         /// 2000s finance, 3000s CRM, 4000-4199 and 4400-4999 stock, 4200-4399 purchase, 6000s online,
-        /// 7000s counter, 8000s HRM, 10000s more / services / transport).
+        /// 7000s counter, 8000s HRM, 9000s settings, 10000s more / services / transport).
         /// </summary>
         public static string MainMenuOf(MenuUri uri)
         {
@@ -579,6 +584,7 @@ namespace PelbeVan.cs
             if (n >= 4000 && n < 5000) return "Stock";
             if (n >= 7000 && n < 8000) return "Sales";
             if (n >= 8000 && n < 9000) return "HRM";
+            if (n >= 9000 && n < 10000) return "Settings";
             if (n >= 10300 && n < 10790) return "Service";
             if (n >= 10810 && n < 10900) return "Transport";
             return "More";
@@ -611,7 +617,7 @@ namespace PelbeVan.cs
             }
             MenuList.AllMenuCards = cards;
             int odr = 0;
-            MenuList.MainMenus = new[] { "Sales", "Stock", "Supplier", "CRM", "Finance", "HRM", "Service", "Transport", "Reports", "More" }
+            MenuList.MainMenus = new[] { "Sales", "Stock", "Supplier", "CRM", "Finance", "HRM", "Service", "Transport", "Reports", "More", "Settings" }
                 .Select(g => new SideMenuData { Title = g, GoTo = g, odr = odr++ })
                 .ToList();
         }
