@@ -40,7 +40,7 @@ namespace ZendeRix.Models
             try
             {
                 var stamp = await PelbeVanDb.MySQLSelectTAsync(
-                    "SELECT `value` FROM `pelbevan_pref` WHERE `mode` = 'CategoryUpdated' LIMIT 1;",
+                    "SELECT `moredetails` FROM `pelbevan_pref` WHERE `mode` = 'CategoryUpdated' LIMIT 1;",
                     r => r.IsDBNull(0) ? "" : r.GetValue(0)?.ToString() ?? "");
                 DateTime? updated = long.TryParse(stamp.FirstOrDefault(), out var epoch) ? DateTimeOffset.FromUnixTimeSeconds(epoch).LocalDateTime : null;
                 if (LastUpdatedTime != null && updated == LastUpdatedTime && DepartmentList.Count > 0) return;
