@@ -1,12 +1,14 @@
+using System.Linq;
 using System.Windows;
-using ZendeRix.Constants;
+using PelbeVan.UI.Items;
 using ZendeRix.VM.Purchase;
 
 namespace PelbeVan.Inventoryx
 {
     /// <summary>
-    /// The purchase entry (the page the shell opens for MenuUri.NewInventory) in a window of its
-    /// own, over the given view model, e.g. a purchase order converted to a purchase.
+    /// The purchase entry (MenuUri.NewInventory) in a window of its own over the given view model,
+    /// e.g. a purchase order converted to a purchase: the lines (UCInventoryItems) and the payment
+    /// with the save (UCInventoryPayment).
     /// </summary>
     public partial class Inventory2 : Wpf.Ui.Controls.FluentWindow
     {
@@ -17,12 +19,15 @@ namespace PelbeVan.Inventoryx
             InitializeComponent();
             VM = vm ?? new InventoryVM();
             DataContext = VM;
-            if (PelbeVan.cs.PelbeVanMainHelper.PageMap.TryGetValue(MenuUri.NewInventory, out var pageType)
-                && System.Activator.CreateInstance(pageType) is FrameworkElement page)
-            {
-                page.DataContext = VM;
-                frmPurchase.Navigate(page);
-            }
+            payHost.Content = new UCInventoryPayment(VM);
+        }
+
+        /// <summary>The open purchase window of this view model brought forward, or a new one.</summary>
+        public static void Open(InventoryVM vm)
+        {
+            var open = Application.Current?.Windows.OfType<Inventory2>().FirstOrDefault(w => vm != null && ReferenceEquals(w.VM, vm));
+            if (open != null) { open.Activate(); return; }
+            PelbeVan.cs.PelbeVanMainHelper.ShowWindow(new Inventory2(vm));
         }
     }
 }

@@ -157,7 +157,6 @@ namespace PelbeVan.cs
             [MenuUri.SupplierCreditReport] = typeof(VMs.SRM.SupplierCreditReport),
             [MenuUri.GoodsReceiptNote] = typeof(P.Purchase.SupplierReceiptNote),
             [MenuUri.GoodsReceiptEntry] = typeof(P.Purchase.GoodsReceipt),
-            [MenuUri.NewInventory] = typeof(P.Purchase.InventoryItems),
             [MenuUri.PurchaseTaxReport] = typeof(P.Purchase.PurchaseTaxReport),
             [MenuUri.PurchaseReport] = typeof(P.Purchase.PurchaseReport),
             [MenuUri.DebitNoteReport] = typeof(P.Purchase.PurchaseReturnReport),
@@ -288,6 +287,8 @@ namespace PelbeVan.cs
             [MenuUri.EmployeeStatement] = _ => LoadStatement(MenuUri.EmployeeStatement, AccountTypes.Staff, "", null, null),
             // The purchase entry window with the fixed "Local Purchase" supplier.
             [MenuUri.LocalPurchase] = _ => ShowWindow(new global::PelbeVan.Inventoryx.Inventory2(new InventoryVM(true))),
+            // The purchase entry window, on the given purchase (edit, order converted) or a new one.
+            [MenuUri.NewInventory] = vm => global::PelbeVan.Inventoryx.Inventory2.Open(vm as InventoryVM ?? new InventoryVM()),
             [MenuUri.PurchaseReportByItem] = _ => ShowPage(CreatePage(typeof(P.Purchase.InventoryItems), new PurchaseItemVM()), MenuOf(MenuUri.PurchaseReportByItem)),
             // The statement page on the account type of the menu entry (as LedgerLoadCus / LedgerLoadSup / viewAccStatement).
             [MenuUri.AccountStatement] = _ => LoadStatement(MenuUri.AccountStatement, AccountTypes.Account, "", null, null),
@@ -893,7 +894,7 @@ namespace PelbeVan.cs
 
         void IPelbeVanMainHelper.OpenSetCurrency() => ShowDialog(new global::PelbeVan.Utilities.SetCurrency());
         void IPelbeVanMainHelper.PrchsRetrnFn(PurchaseReturnVM Currentinvoice) => ShowWindow(new global::PelbeVan.Inventoryx.PurchaseReturn2(Currentinvoice));
-        void IPelbeVanMainHelper.OpenPaymentCard(InventoryVM _vm) => NavigateTo(MenuOf(MenuUri.NewInventory), _vm);
+        void IPelbeVanMainHelper.OpenPaymentCard(InventoryVM _vm) => global::PelbeVan.Inventoryx.Inventory2.Open(_vm);
         void IPelbeVanMainHelper.UnpaidListx() => NavigateTo(MenuOf(MenuUri.InvoiceCreditReport));
         void IPelbeVanMainHelper.OpenVariantTypeWindow() => ShowInDialog(new global::PelbeVan.Inventoryx.UCItemVariantTypes());
         void IPelbeVanMainHelper.OpenAdditionalExpence(AddExpProductionVM AdditionalExpVM) => ShowInDialog(new global::PelbeVan.Items.AddExpProduction(AdditionalExpVM));

@@ -2,6 +2,7 @@ using ZendeRix.VM.Purchase;
 using System.Timers;
 using System.Windows;
 using System.Windows.Controls;
+using static ZendeRix.Models.ItemsModel;
 
 using Timer = System.Timers.Timer;
 
@@ -14,8 +15,15 @@ namespace PelbeVan.UI.Items
     {
         public UCInventoryItems()
         {
-            // Builds the empty Grid from UCInventoryItems.xaml; no timer or data is set up here.
+            // The purchase entry takes its InventoryVM from the host (Inventory2) as DataContext.
             InitializeComponent();
+        }
+
+        /// <summary>A double-clicked search result becomes the line being entered.</summary>
+        private void listNameSearch_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        {
+            if (DataContext is InventoryVM vm && listNameSearch.SelectedItem is ItemsSearchLibrary picked)
+                vm.ListItemMouseLeftButtonUpCommand.Execute(picked);
         }
     }
 }
