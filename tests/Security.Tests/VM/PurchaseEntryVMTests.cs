@@ -1,0 +1,56 @@
+using Security.Tests.Db;
+using ZendeRix.cs;
+using ZendeRix.Models;
+using ZendeRix.VM.Purchase;
+
+namespace Security.Tests.VM;
+
+/// <summary>Job 6 (purchase entry): two picked items become lines of the purchase screen (Inventory2 over InventoryVM), saved with the stock they bring.</summary>
+[Collection("db")]
+public class PurchaseEntryVMTests
+{
+    public PurchaseEntryVMTests(DbFixture db) { }
+
+    /// <summary>As UCInventoryItems drives it: the name typed, a search result double-clicked, qty and price typed, Add.</summary>
+    private static async Task AddLine(InventoryVM vm, string name, double qty, double price)
+    {
+        vm.tempData.NameSearch = name;
+        await VmDb.Until(() => Task.FromResult(vm.tempData.ListNameSearch?.Any(x => x.Name == name) == true));
+        vm.ListItemMouseLeftButtonUpCommand.Execute(vm.tempData.ListNameSearch!.First(x => x.Name == name));
+        await VmDb.Until(() => Task.FromResult(!vm.tempData.IsItemLoading));
+        var t = vm.tempData;
+        Console.WriteLine($"DBG1 {t.SaleAmtPerUnit} {t.MRP} {t.SalesTaxInclPerUnit} {t.Item.SellingPrice} {t.Item.SellingPriceWtax} {t.SalesWithoutTaxPerUnit} {t.IsItemSelected}");
+        vm.tempData.PurchaseQty = qty;
+        Console.WriteLine($"DBG2 {t.SaleAmtPerUnit} {t.MRP} {t.SalesWithoutTaxPerUnit}");
+        vm.tempData.PurchaseAmtUnit = price;
+        Console.WriteLine($"DBG3 {t.SaleAmtPerUnit} {t.MRP} {t.SalesWithoutTaxPerUnit}");
+        await vm.AddToList(null!); // AddPurchaseItemCommand
+    }
+
+    [Fact]
+    public async Task Two_picked_items_save_as_inventory_rows_and_raise_their_stock()
+    {
+        var screen = VmDb.Screen();
+        await VmDb.Tables("invoiceno", "items", "supplier", "inventory", "moredetails", "stock_available", "location", "acctransaction", "userlog", "accounts");
+        SettingsModel._PelbevanSet.CounterPref = "";
+        string tag = Guid.NewGuid().ToString("N")[..6], rice = "Rice " + tag, oil = "Oil " + tag;
+        await PelbeVanDb.MySQLWorkAsync("INSERT IGNORE INTO `invoiceno` (`global_pref`) VALUES (''); " +
+            "INSERT INTO `items` (`UID`,`Name`,`Quantityin`,`BuyingPrice`,`SellingPrice`,`SellingPriceWtax`,`MRP`,`moredetails`) VALUES " +
+            "(CONCAT('R', @t), @r, 'NOS', 40, 50, 50, 55, '{}'), (CONCAT('O', @t), @o, 'NOS', 90, 110, 110, 120, '{}');",
+            new Dictionary<string, object?> { ["@t"] = tag, ["@r"] = rice, ["@o"] = oil });
+        await PelbeVanItemHelper.LoadItems();
+
+        var vm = new InventoryVM();
+        vm.SupplierX = new SupplierModel.Supplier_model { SupplierId = "S" + tag, Supplier = "Acme " + tag };
+        await AddLine(vm, rice, 3, 40);
+        await AddLine(vm, oil, 2, 90);
+        Assert.True(vm.Data.Count == 2, screen.ToString());
+
+        vm.invMore.OnTotalChanged(); // the payment card: cash takes the total
+        Assert.True(await vm.SaveInventory(), screen.ToString()); // UCInventoryPayment's Save
+
+        Assert.Equal(rice + "|3," + oil + "|2", await VmDb.Str(
+            "SELECT GROUP_CONCAT(CONCAT(`Itemname`, '|', `Qty`+0) ORDER BY `Itemname` DESC) FROM `inventory` WHERE `SupplierId` = @s;", ("@s", "S" + tag)));
+        Assert.Equal("3", await VmDb.Str("SELECT SUM(`stock_actual`)+0 FROM `stock_available` WHERE `uid` = @u;", ("@u", "R" + tag)));
+    }
+}
