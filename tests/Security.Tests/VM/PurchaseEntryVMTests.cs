@@ -18,12 +18,8 @@ public class PurchaseEntryVMTests
         await VmDb.Until(() => Task.FromResult(vm.tempData.ListNameSearch?.Any(x => x.Name == name) == true));
         vm.ListItemMouseLeftButtonUpCommand.Execute(vm.tempData.ListNameSearch!.First(x => x.Name == name));
         await VmDb.Until(() => Task.FromResult(!vm.tempData.IsItemLoading));
-        var t = vm.tempData;
-        Console.WriteLine($"DBG1 {t.SaleAmtPerUnit} {t.MRP} {t.SalesTaxInclPerUnit} {t.Item.SellingPrice} {t.Item.SellingPriceWtax} {t.SalesWithoutTaxPerUnit} {t.IsItemSelected}");
         vm.tempData.PurchaseQty = qty;
-        Console.WriteLine($"DBG2 {t.SaleAmtPerUnit} {t.MRP} {t.SalesWithoutTaxPerUnit}");
         vm.tempData.PurchaseAmtUnit = price;
-        Console.WriteLine($"DBG3 {t.SaleAmtPerUnit} {t.MRP} {t.SalesWithoutTaxPerUnit}");
         await vm.AddToList(null!); // AddPurchaseItemCommand
     }
 
@@ -31,7 +27,7 @@ public class PurchaseEntryVMTests
     public async Task Two_picked_items_save_as_inventory_rows_and_raise_their_stock()
     {
         var screen = VmDb.Screen();
-        await VmDb.Tables("invoiceno", "items", "supplier", "inventory", "moredetails", "stock_available", "location", "acctransaction", "userlog", "accounts");
+        await VmDb.Tables("invoiceno", "items", "supplier", "customer", "inventory", "itemvariant", "batches", "moredetails", "stock_available", "location", "acctransaction", "account_balance", "userlog", "accounts", "pelbevan_pref");
         SettingsModel._PelbevanSet.CounterPref = "";
         string tag = Guid.NewGuid().ToString("N")[..6], rice = "Rice " + tag, oil = "Oil " + tag;
         await PelbeVanDb.MySQLWorkAsync("INSERT IGNORE INTO `invoiceno` (`global_pref`) VALUES (''); " +
