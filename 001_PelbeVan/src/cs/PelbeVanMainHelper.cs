@@ -140,7 +140,7 @@ namespace PelbeVan.cs
             [MenuUri.StockAudit] = typeof(P.Stock.StockAudit),
             [MenuUri.DamageManagement] = typeof(VMs.INVENTORY.vmDamageManagement),
             [MenuUri.PreProduction] = typeof(P.Stock.PreProduction2),
-            [MenuUri.Production] = typeof(P.Stock.Production2),
+            [MenuUri.Production] = typeof(P.Stock.PreProduction2),
             [MenuUri.PostProduction] = typeof(P.Stock.PostProduction2),
             [MenuUri.ProductionReport] = typeof(VMs.INVENTORY.vmProductionReport),
             [MenuUri.StockReport] = typeof(P.Stock.Stock),

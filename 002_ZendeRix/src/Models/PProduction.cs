@@ -1188,7 +1188,7 @@ namespace ZendeRix.Models
 					return new RelayCommandAsync(
 						async e =>
 						{
-							SaveProd(false);
+							await SaveProd(false);
 						});
 				}
 			}

@@ -3822,8 +3822,11 @@ public partial class ItemsMasterVM : INotifyPropertyChanged
                 MessageBox2.GetService().ShowI("Number Of Copies Can't Be Empty", "int", 2);
                 return false;
             }
-            // This is stored before the online sends. If a send throws, the local edit stays and
-            // the success message is not shown.
+            // The item is stored (SaveSync) before it joins the list and before the online
+            // sends, so a refused item is neither listed nor reported saved. If a send throws,
+            // the local edit stays and the success message is not shown.
+            if (!await SaveSync())
+                return false;
             _itemList.AddEditItems(ItemTemp.ShallowCopy());
             // The parent unit is sent first, then the pack conversion for it, then one conversion
             // per composite unit.
@@ -4200,13 +4203,13 @@ public partial class ItemsMasterVM : INotifyPropertyChanged
     // The item master view's commands over handlers that had none: save (and Ctrl+Enter), close,
     // the new main category, the group price delete and the production lines.
     /// <summary>
-    /// The form's Save: the item's rules and online sends (SaveItems, the save the form had), then the
-    /// database (SaveSync); the view closes once the item is stored.
+    /// The form's Save: the item's rules, the database (SaveSync, inside SaveItems), then the list
+    /// and online sends; the view closes once the item is stored.
     /// </summary>
     [JsonIgnore]
     public IAsyncCommand SaveBtn => new RelayCommandAsync(async _ =>
     {
-        if (await SaveItems() && await SaveSync())
+        if (await SaveItems())
             CloseFn?.Invoke();
     });
 

@@ -1,0 +1,30 @@
+using System.Reflection;
+using Security.Tests.Db;
+using ZendeRix.cs;
+using ZendeRix.Models;
+using ZendeRix.VM.Stock;
+
+namespace Security.Tests.VM;
+
+/// <summary>Job 8 (item master): the form's Save (SaveBtn) on an item the database refuses.</summary>
+[Collection("db")]
+public class ItemsMasterSaveTests
+{
+    public ItemsMasterSaveTests(DbFixture db) { }
+
+    [Fact]
+    public async Task Item_refused_for_its_blank_name_is_neither_reported_saved_nor_listed()
+    {
+        var screen = VmDb.Screen();
+        PelbeVanSettingsHelper2.SetService(DispatchProxy.Create<IPelbeVanSettingsHelper, ItemsMasterVMTests.Quiet>());
+        await VmDb.Tables("invoiceno", "items", "category", "maincat");
+        int listed = ItemsModel._itemList.ItemList.Count;
+
+        var vm = new ItemsMasterVM(null!) { ItemName = "   " };
+        Assert.False(await vm.SaveItems()); // SaveBtn
+
+        Assert.Contains("Item Name Should not be Empty", screen.Said);
+        Assert.DoesNotContain("Item Added/Edited Successfully", screen.Said);
+        Assert.Equal(listed, ItemsModel._itemList.ItemList.Count);
+    }
+}

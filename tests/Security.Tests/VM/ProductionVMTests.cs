@@ -1,0 +1,43 @@
+using System.Reflection;
+using Security.Tests.Db;
+using ZendeRix.cs;
+using ZendeRix.Models;
+using static ZendeRix.Models.PProduction;
+
+namespace Security.Tests.VM;
+
+/// <summary>Job 7 (production): the production page (PreProduction2 over ProductionVM) saves a run of a product with its stored recipe.</summary>
+[Collection("db")]
+public class ProductionVMTests
+{
+    public ProductionVMTests(DbFixture db) { }
+
+    [Fact]
+    public async Task Production_of_a_recipe_product_saves_the_run_with_its_recipe()
+    {
+        var screen = VmDb.Screen();
+        // The page reads its print templates through the desktop side's settings helper.
+        PelbeVanSettingsHelper2.SetService(DispatchProxy.Create<IPelbeVanSettingsHelper, ItemsMasterVMTests.Quiet>());
+        await VmDb.Tables("invoiceno", "items", "production", "preproduction", "inventory", "itemvariant", "batches", "moredetails", "stock_available",
+            "location", "acctransaction", "account_balance", "accounts", "userlog", "pelbevan_pref", "goodsreceipt", "orders", "stocktransfer");
+        SettingsModel._PelbevanSet.CounterPref = "";
+        string tag = Guid.NewGuid().ToString("N")[..6];
+        var p = new Dictionary<string, object?> { ["@t"] = tag, ["@b"] = "Bread " + tag, ["@f"] = "Flour " + tag };
+        await PelbeVanDb.MySQLWorkAsync("INSERT IGNORE INTO `invoiceno` (`global_pref`) VALUES (''); " +
+            "INSERT INTO `items` (`UID`,`Name`,`Quantityin`,`porc`,`moredetails`) VALUES (CONCAT('B', @t), @b, 'NOS', 'production', '{}'), (CONCAT('F', @t), @f, 'KG', 'goods', '{}'); " +
+            "INSERT INTO `production` (`prd_id`,`ingredient_id`,`ingredient_qty`) VALUES (CONCAT('B', @t), CONCAT('F', @t), 0.5);", p);
+
+        var vm = new ProductionVM();
+        await PelbeVanItemHelper.LoadItems();
+        vm.TempProduction.PrdId = "B" + tag;
+        await PelbeVanItemHelper.SearchProductionItem(vm.TempProduction, vm.TempProduction.PrdId); // UIDSearchCommand
+        vm.TempProduction.ProductMore.production.PrdQty = 4;
+        vm.AddProductionCommand.Execute(null);
+        await VmDb.Run(vm, "SaveProd", false); // SaveProductionCommand
+
+        Assert.Equal("Bread " + tag + "|4", await VmDb.Str("SELECT CONCAT(`ItemNamePre`, '|', `QuantityPre`) FROM `preproduction` WHERE `ItemIDPre` = @u;", ("@u", "B" + tag)));
+        // The run keeps its recipe: flour at 0.5 a loaf.
+        Assert.Equal("F" + tag + "|0.5", await VmDb.Str("SELECT CONCAT(JSON_UNQUOTE(JSON_EXTRACT(`moredetails`, '$.prePrd[0].uid')), '|', JSON_EXTRACT(`moredetails`, '$.prePrd[0].qty')) FROM `preproduction` WHERE `ItemIDPre` = @u;", ("@u", "B" + tag)));
+        Assert.Contains(screen.Said, s => s.StartsWith("Production ("));
+    }
+}
