@@ -131,11 +131,11 @@ namespace PelbeVan.cs
             [MenuUri.CardManager] = typeof(P.CRM.CardManager),
             [MenuUri.LoyaltyCardGenerator] = typeof(P.CRM.LoyaltyCardGenerator),
             // Items and stock
-            [MenuUri.CreateNewItem] = typeof(global::PelbeVan.UI.Items.UC_ItemsMaster),
             [MenuUri.ItemsList] = typeof(VMs.ITEMS.ItemList2),
             [MenuUri.ChildList] = typeof(P.Stock.ChildList2),
             [MenuUri.ItemSearch] = typeof(global::PelbeVan.UI.Items.UC_ItemSearch),
             [MenuUri.ItemMergeReport] = typeof(P.Stock.ItemMergeReport),
+            [MenuUri.ItemsMerge] = typeof(P.Stock.ItemMergeReport),
             [MenuUri.RackMove] = typeof(P.Stock.RackMove),
             [MenuUri.StockAudit] = typeof(P.Stock.StockAudit),
             [MenuUri.DamageManagement] = typeof(VMs.INVENTORY.vmDamageManagement),
@@ -267,6 +267,7 @@ namespace PelbeVan.cs
             [MenuUri.NewLead] = _ => addLeadsFn(),
             [MenuUri.ComplaintsRegistration] = _ => ShowWindow(new global::PelbeVan.CRM.AddComplaint()),
             [MenuUri.FindDuplicateLeads] = _ => ShowWindow(new global::PelbeVan.CRM.FindDuplicatesDialog()),
+            [MenuUri.StockTransfer] = vm => ShowWindow(new global::PelbeVan.Inventoryx.StockTransfer2(vm as StockTransferVM ?? new StockTransferVM())),
             [MenuUri.StockAdjustment] = vm => ShowWindow(new global::PelbeVan.Inventoryx.StockAdjustment2(vm as StockAdjustmentVM ?? new StockAdjustmentVM())),
             [MenuUri.DebitNote] = vm => ShowWindow(new global::PelbeVan.Inventoryx.PurchaseReturn2(vm as PurchaseReturnVM ?? new PurchaseReturnVM())),
             [MenuUri.OnlineOrders] = _ => OpenWooOrdersTab(),
@@ -287,6 +288,10 @@ namespace PelbeVan.cs
             [MenuUri.EmployeeStatement] = _ => LoadStatement(MenuUri.EmployeeStatement, AccountTypes.Staff, "", null, null),
             // The purchase entry window with the fixed "Local Purchase" supplier.
             [MenuUri.LocalPurchase] = _ => ShowWindow(new global::PelbeVan.Inventoryx.Inventory2(new InventoryVM(true))),
+            // The item master page over a view-model of its own, as the ItemsMaster window gives it one.
+            [MenuUri.CreateNewItem] = vm => NewItemPage(vm as ItemsMasterVM ?? new ItemsMasterVM(null)),
+            [MenuUri.ItemsHistory] = vm => ItemHistoryWindow(vm as ZendeRix.Models.SalesModel.InvoiceData),
+            [MenuUri.ItemBulkEdit] = vm => PelbeVanItemHelper2.GetService().ShowBulkEditSettings(vm as BulkItemEditVM ?? new BulkItemEditVM()),
             // The purchase entry window, on the given purchase (edit, order converted) or a new one.
             [MenuUri.NewInventory] = vm => global::PelbeVan.Inventoryx.Inventory2.Open(vm as InventoryVM ?? new InventoryVM()),
             [MenuUri.PurchaseReportByItem] = _ => ShowPage(CreatePage(typeof(P.Purchase.InventoryItems), new PurchaseItemVM()), MenuOf(MenuUri.PurchaseReportByItem)),
@@ -305,6 +310,21 @@ namespace PelbeVan.cs
             foreach (MenuUri uri in Enum.GetValues(typeof(MenuUri)))
                 if (uri.ToString().StartsWith("TransportRpt", StringComparison.Ordinal))
                     WindowMap[uri] = _ => TransportReport(uri);
+        }
+
+        /// <summary>The item master page (UC_ItemsMaster) over <paramref name="vm"/>, its form filled once shown (as the ItemsMaster window does).</summary>
+        private static async void NewItemPage(ItemsMasterVM vm)
+        {
+            ShowPage(CreatePage(typeof(global::PelbeVan.UI.Items.UC_ItemsMaster), vm), MenuOf(MenuUri.CreateNewItem));
+            await vm.LoadData();
+        }
+
+        /// <summary>The item history window (earlier sales of the item of <paramref name="line"/>, for every customer).</summary>
+        private static void ItemHistoryWindow(ZendeRix.Models.SalesModel.InvoiceData line)
+        {
+            var window = new global::PelbeVan.Sales.ItemHistory(line);
+            ShowWindow(window);
+            if (line != null) window.LoadSales(line.uid, "");
         }
 
         /// <summary>The transport reports page on the report the catalogue names for the menu entry.</summary>
@@ -835,7 +855,13 @@ namespace PelbeVan.cs
         void IPelbeVanMainHelper.LoadInvoiceSelect(CreditInvModel CreditInvoice)
             => ShowWindow(new global::PelbeVan.Accounts.JournalEntries("", "Journal") { creditInvModel = CreditInvoice });
 
-        void IPelbeVanMainHelper.OpenStockTransfer(string id) => NavigateTo(MenuOf(MenuUri.StockTransferReport), string.IsNullOrEmpty(id) ? null : id);
+        /// <summary>The stock transfer window, on the saved transfer <paramref name="id"/> when one is given.</summary>
+        void IPelbeVanMainHelper.OpenStockTransfer(string id)
+        {
+            var vm = new StockTransferVM();
+            if (!string.IsNullOrEmpty(id)) _ = vm.Initialize(id);
+            NavigateTo(MenuOf(MenuUri.StockTransfer), vm);
+        }
         void IPelbeVanMainHelper.OpenProduction() => NavigateTo(MenuOf(MenuUri.Production));
 
         void IPelbeVanMainHelper.AddNewComplaint(vmCustomerComplaintsMain complaint) => ShowInDialog(new global::PelbeVan.CRM.AddNewComplaints(complaint));

@@ -8,7 +8,7 @@ namespace PelbeVan.UI.Items
     public partial class UCStockTransferItem : UserControl
     {
         /// <summary>
-        /// Binds to the inherited line; Delete resolves its command from the enclosing DataGridRow.
+        /// Binds to the inherited line (StockTransSingle); Delete takes the transfer's StockTransferDeleteCommand from the enclosing DataGrid.
         /// </summary>
         public UCStockTransferItem()
         {

@@ -23,5 +23,12 @@ namespace PelbeVan.UI.Items
             this.DataContext = bulkItemEditVM;
             this.InitializeComponent();
         }
+
+        /// <summary>Stores the settings (BulkItemEditVM.SaveSettings) and closes the panel.</summary>
+        private void btnSaveSettings_Click(object sender, RoutedEventArgs e)
+        {
+            bulkItemEditVM.SaveSettings();
+            Window.GetWindow(this)?.Close();
+        }
     }
 }
