@@ -2,6 +2,8 @@ using PelbeVan.cs;
 using ZendeRix;
 using ZendeRix.cs;
 using ZendeRix.Constants;
+using ZendeRix.Models;
+using ZendeRix.VM.Crm;
 using System.Data;
 using System.Windows;
 using System.Windows.Controls;
@@ -23,6 +25,7 @@ namespace PelbeVan
 		{
 			this.InitializeComponent();
       this._form1 = mm;
+      this.DataContext = new CustemerMargeVM();
     }
 
     private void TextBox_TextChanged(object sender, TextChangedEventArgs e)
@@ -177,7 +180,7 @@ namespace PelbeVan
       this.cosname.Focus();
     }
 
-    private void button_Click(object sender, RoutedEventArgs e)
+    private async void button_Click(object sender, RoutedEventArgs e)
     {
       // Both the typed name and the picked id are needed. Typing into a name box clears its id, so
       // a name that was edited after picking does not count as a choice.
@@ -191,13 +194,12 @@ namespace PelbeVan
       }
       else if (this.id1.Text != this.id1_Copy.Text)
       {
-        string keepId = PelbeVanDb.MEs(this.id1.Text);
-        string removeId = PelbeVanDb.MEs(this.id1_Copy.Text);
-        // Re-points every ledger, journal, expense and sales row from the removed customer to the
-        // kept one, then deletes the removed customer. Journal, expense and sales rows also take
-        // the kept customer's name. The statements run in this order, so the delete comes after
-        // the updates that still match on the removed id.
-        PelbeVanDb.MySQLWork("UPDATE `acctransaction` SET `AccountCr`='" + keepId + "' WHERE `AccountCr`='" + removeId + "';UPDATE `acctransaction` SET `AccountDr`='" + keepId + "' WHERE `AccountDr`='" + removeId + "';UPDATE `journal` SET `ParticulerId`='" + keepId + "',`Particuler` ='" + PelbeVanDb.MEs(this.name1.Text) + "' WHERE `ParticulerId`='" + removeId + "';UPDATE `expence` SET `Payee`='" + keepId + "',`PayeeName`='" + PelbeVanDb.MEs(this.name1.Text) + "' WHERE `Payee`='" + removeId + "';UPDATE `sales_items` SET `Cosid`='" + keepId + "',`CosName`='" + PelbeVanDb.MEs(this.name1.Text) + "' WHERE `Cosid`='" + removeId + "';DELETE FROM `customer` WHERE `id`='" + removeId + "';", "Merged");
+        // The merge runs in CustemerMargeVM: it moves the removed customer's rows to the kept one
+        // and disables the removed customer, keeping its details.
+        var vm = (CustemerMargeVM)this.DataContext;
+        vm.ActualCustomer = new CustomerModel { id = this.id1.Text, Name = this.name1.Text };
+        vm.DuplicateCustomer = new CustomerModel { id = this.id1_Copy.Text, Name = this.name1_Copy.Text };
+        await vm.MergeCommand.ExecuteAsync(null);
         this.textBlock2.Text = "done";
         // Clearing the name boxes also fires their text handlers, which clear the ids again and
         // hide the lists.

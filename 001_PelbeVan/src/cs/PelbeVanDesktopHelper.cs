@@ -119,7 +119,7 @@ namespace PelbeVan.cs
         /// <summary>Closes the dialog that shows the new complaint form.</summary>
         public void CloseNewComplaintWindow()
         {
-            foreach (var w in Application.Current.Windows.OfType<Window>().Where(w => Holds<CRM.AddNewComplaints>(w)).ToList())
+            foreach (var w in Application.Current.Windows.OfType<Window>().Where(w => Holds<ViewModel.CRM.AddNewComplaints>(w)).ToList())
                 w.Close();
         }
 

@@ -111,7 +111,6 @@ namespace PelbeVan.cs
             // CRM
             [MenuUri.CustomersList] = typeof(VMs.CRM.vmCustomerList),
             [MenuUri.CustomerCreditReport] = typeof(VMs.SRM.SupplierCreditReport),
-            [MenuUri.CustomerMerge] = typeof(global::PelbeVan.CRM.CustemerMarge),
             [MenuUri.CustomerGroups] = typeof(VMs.CRM.vmCustomerGroup),
             [MenuUri.CustomerWiseSellingProducts] = typeof(P.Crm.CustWiseSellProd),
             [MenuUri.LeadsPipeline] = typeof(P.Crm.vmLeadsPipline),
@@ -266,7 +265,8 @@ namespace PelbeVan.cs
             [MenuUri.CreditNoteFinance] = _ => CreditNoteEntryFun(),
             [MenuUri.SchemaCreditNote] = _ => SchemaCreditNoteEntryFun(),
             [MenuUri.NewLead] = _ => addLeadsFn(),
-            [MenuUri.ComplaintsRegistration] = _ => ShowWindow(new global::PelbeVan.CRM.AddComplaint()),
+            [MenuUri.CustomerMerge] = _ => ShowWindow(new global::PelbeVan.CustemerMarge(_main)),
+            [MenuUri.ComplaintsRegistration] = _ => ComplaintsFunX(new vmCustomerComplaints()),
             [MenuUri.FindDuplicateLeads] = _ => ShowWindow(new global::PelbeVan.CRM.FindDuplicatesDialog()),
             [MenuUri.StockAdjustment] = vm => ShowWindow(new global::PelbeVan.Inventoryx.StockAdjustment2(vm as StockAdjustmentVM ?? new StockAdjustmentVM())),
             [MenuUri.DebitNote] = vm => ShowWindow(new global::PelbeVan.Inventoryx.PurchaseReturn2(vm as PurchaseReturnVM ?? new PurchaseReturnVM())),
@@ -837,7 +837,7 @@ namespace PelbeVan.cs
         void IPelbeVanMainHelper.OpenStockTransfer(string id) => NavigateTo(MenuOf(MenuUri.StockTransferReport), string.IsNullOrEmpty(id) ? null : id);
         void IPelbeVanMainHelper.OpenProduction() => NavigateTo(MenuOf(MenuUri.Production));
 
-        void IPelbeVanMainHelper.AddNewComplaint(vmCustomerComplaintsMain complaint) => ShowInDialog(new global::PelbeVan.CRM.AddNewComplaints(complaint));
+        void IPelbeVanMainHelper.AddNewComplaint(vmCustomerComplaintsMain complaint) => ShowInDialog(new global::PelbeVan.ViewModel.CRM.AddNewComplaints(complaint));
 
         void IPelbeVanMainHelper.StaffRedeemShow(StaffDb staffDb) => MessageBox2.GetService().Debug("No staff redeem window in this build", "StaffRedeemShow");
         void IPelbeVanMainHelper.ShowSyncESSLUsers() => MessageBox2.GetService().Debug("No ESSL user sync window in this build", "ShowSyncESSLUsers");

@@ -1,3 +1,4 @@
+using PelbeVan.cs;
 using ZendeRix.Models;
 using System.Windows;
 using System.Windows.Controls;
@@ -26,6 +27,25 @@ namespace PelbeVan.ViewModel.CRM
             await VM.Initialize();
 
             DataContext = VM;
+        }
+
+        private async void Btn_Save_Click(object sender, RoutedEventArgs e)
+        {
+            // Complaint text and staff are required, as in the complaint register.
+            if (string.IsNullOrEmpty(VM.ComplaintsModel.complaints))
+            {
+                MessageBox1.ShowI("Please Fill Complaints", "");
+                Txt_Complaint.Focus();
+                return;
+            }
+            if (string.IsNullOrEmpty(VM.ComplaintsModel.staffid))
+            {
+                MessageBox1.ShowI("Please Fill Staff Details", "");
+                Cmb_StaffDetails.Focus();
+                return;
+            }
+            if (await ZendeRix.cs.PelbevanCRMHelper2.SaveComplaintRegister(VM.ComplaintsModel))
+                ZendeRix.cs.PelbeVanHelper2.GetService().CloseNewComplaintWindow();
         }
     }
 }

@@ -120,7 +120,7 @@ namespace ZendeRix.VM.Crm
             IsSaving = true;
             try
             {
-                if (!await Customer.SaveCustomer())
+                if (!await (IsEdit ? Customer.UpdateCustomer() : Customer.SaveCustomer()))
                 {
                     MessageBox2.GetService().Alert(Customer.Name + " could not be saved.", "Customer", MessageType.Notification);
                     return false;

@@ -67,14 +67,14 @@ namespace ZendeRix.VM.Crm
                 string actName = PelbeVanDb.MEs(ActualCustomer.Name);
                 string dupId = PelbeVanDb.MEs(DuplicateCustomer.id);
                 // The duplicate's moredetails are read so the merge target can be stored on it;
-                // when no row comes back, a default model is written instead.
+                // when no row comes back, default details are written instead.
                 var data = await PelbeVanDb.MySQLStringAsync("SELECT moredetails FROM `customer` WHERE `id` = '" + dupId + "'");
-                var x = new CustomerModel();
+                var x = new CusMoreLis();
                 if (data != null)
                 {
-                    x = JsonConvert.DeserializeObject<CustomerModel>(data, ZendeRixHelper.JsonSettings);
-                    x.moredetails.MergedtoCusId = ActualCustomer.id;
-                    x.moredetails.MergedtoCusName = ActualCustomer.Name;
+                    x = JsonConvert.DeserializeObject<CusMoreLis>(data, ZendeRixHelper.JsonSettings) ?? new CusMoreLis();
+                    x.MergedtoCusId = ActualCustomer.id;
+                    x.MergedtoCusName = ActualCustomer.Name;
                 }
                 string json = PelbeVanDb.MEs(JsonConvert.SerializeObject(x, ZendeRixHelper.JsonSettings));
                 // One batch repoints the credit and debit sides of acctransaction, the journal,
