@@ -1,0 +1,54 @@
+using Security.Tests.Db;
+using ZendeRix.cs;
+using ZendeRix.Models;
+using ZendeRix.VM.Crm;
+
+namespace Security.Tests.VM;
+
+/// <summary>Job 9 (customers): the customer form edits a customer in place; the merge keeps the merged customer.</summary>
+[Collection("db")]
+public class CustomerVMTests
+{
+    public CustomerVMTests(DbFixture db) { }
+
+    [Fact]
+    public async Task Editing_a_customer_updates_that_customer_and_adds_none()
+    {
+        var screen = VmDb.Screen();
+        await VmDb.Tables("customer", "customergroup", "pelbevan_pref");
+        await PelbeVanDb.MySQLWorkAsync("INSERT INTO `customer` (`id`,`Name`,`MobNo`,`DueDate`,`openingDate`,`moredetails`) " +
+                                        "VALUES ('CE-1','Asha','9000000011',CURRENT_DATE,CURRENT_DATE,'{}');");
+        var vm = new CreateCustomerVM("CE-1");
+        await VmDb.Until(() => Task.FromResult(vm.IsEdit));
+        vm.Customer.Name = "Asha Nair";
+
+        Assert.True(await vm.SaveAsync(), screen.ToString());
+
+        Assert.Equal("CE-1|Asha Nair", await VmDb.Str(
+            "SELECT GROUP_CONCAT(CONCAT(`id`, '|', `Name`)) FROM `customer` WHERE `MobNo` = '9000000011';"));
+    }
+
+    [Fact]
+    public async Task Merge_keeps_the_merged_customers_details_and_moves_its_bills()
+    {
+        var screen = VmDb.Screen();
+        await VmDb.Tables("customer", "acctransaction", "journal", "expence", "sales_items", "pelbevan_pref");
+        await PelbeVanDb.MySQLWorkAsync(
+            "INSERT INTO `customer` (`id`,`Name`,`DueDate`,`openingDate`,`moredetails`) VALUES " +
+            "('CM-1','Ravi',CURRENT_DATE,CURRENT_DATE,'{}')," +
+            "('CM-2','Ravi K',CURRENT_DATE,CURRENT_DATE,'{\"cusmores\":{\"email\":\"ravi@shop.test\"},\"refer\":\"AG-3\"}');" +
+            "INSERT INTO `sales_items` (`InvoiceNo`,`Date`,`Cosid`,`CosName`,`moredetails`) VALUES ('MB-9',CURRENT_DATE,'CM-2','Ravi K','{}');");
+        var vm = new CustemerMargeVM
+        {
+            ActualCustomer = new CustomerModel { id = "CM-1", Name = "Ravi" },
+            DuplicateCustomer = new CustomerModel { id = "CM-2", Name = "Ravi K" },
+        };
+
+        await VmDb.Run(vm, "MergeClick", null); // MergeCommand
+
+        Assert.Equal("CM-1|Ravi", await VmDb.Str("SELECT CONCAT(`Cosid`, '|', `CosName`) FROM `sales_items` WHERE `InvoiceNo` = 'MB-9';"));
+        Assert.Equal("Disabled|ravi@shop.test|AG-3|CM-1", await VmDb.Str(
+            "SELECT CONCAT(`status`, '|', JSON_VALUE(`moredetails`, '$.cusmores.email'), '|', JSON_VALUE(`moredetails`, '$.refer'), '|', " +
+            "JSON_VALUE(`moredetails`, '$.MergedtoCusId')) FROM `customer` WHERE `id` = 'CM-2';"));
+    }
+}
