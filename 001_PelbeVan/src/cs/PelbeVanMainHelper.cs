@@ -113,7 +113,7 @@ namespace PelbeVan.cs
             [MenuUri.CustomerCreditReport] = typeof(VMs.SRM.SupplierCreditReport),
             [MenuUri.CustomerGroups] = typeof(VMs.CRM.vmCustomerGroup),
             [MenuUri.CustomerWiseSellingProducts] = typeof(P.Crm.CustWiseSellProd),
-            [MenuUri.LeadsPipeline] = typeof(P.Crm.vmLeadsPipline),
+            [MenuUri.LeadsPipeline] = typeof(VMs.CRM.vmLeadsPipline),
             [MenuUri.LeadsReport] = typeof(P.Crm.LeadsReport),
             [MenuUri.LeadsProfile] = typeof(P.Crm.vmLeadsProfile2),
             [MenuUri.CustomerReport] = typeof(P.Crm.CustomerReport),
@@ -123,6 +123,7 @@ namespace PelbeVan.cs
             [MenuUri.LoyaltyProgramPoints] = typeof(VMs.CRM.SalesPointsSettings),
             [MenuUri.CustomerBalanceReport] = typeof(VMs.CRM.vmCusBalReport),
             [MenuUri.RouteList] = typeof(VMs.CRM.RouteList),
+            [MenuUri.RouteSchedule] = typeof(P.Crm.RouteSchedule),
             [MenuUri.ReferrerList] = typeof(VMs.CRM.ReferrerList),
             [MenuUri.TicketDesk] = typeof(P.Crm.vmTicketDesk),
             [MenuUri.MessageTemplates] = typeof(P.Crm.MessageTemplatesPage),
@@ -277,6 +278,7 @@ namespace PelbeVan.cs
             [MenuUri.ManageSlots] = _ => ShowWindow(new global::PelbeVan.Sales.Booking.ManageSlots()),
             [MenuUri.RFIDRequest] = _ => ShowWindow(new global::PelbeVan.Sales.Booking.rfidReq()),
             [MenuUri.JobCardTemplates] = _ => ShowWindow(new global::PelbeVan.CRM.JobCard.jobhead()),
+            [MenuUri.TemplateCard] = _ => ShowWindow(new global::PelbeVan.Service.CertficateTemplate()),
             [MenuUri.Calculator] = _ => OpenCalculator(),
             [MenuUri.KitechenDisplay] = _ => PelbeVanInvoiceHelper2.GetService().KDS(),
             [MenuUri.BillReprint] = _ => PelbeVanInvoiceHelper2.GetService().ShowReprint(),
@@ -364,6 +366,7 @@ namespace PelbeVan.cs
                 : pageType == typeof(P.Crm.LeadsReport) ? new ZendeRix.VM.Crm.LeadsReportVM()
                 : pageType == typeof(P.Crm.CustPerfomanceReport) ? new ZendeRix.VM.Crm.CustomerPerforReportVM()
                 : pageType == typeof(P.Crm.vmTicketDesk) ? new ZendeRix.VM.Crm.TicketDeskVM()
+                : pageType == typeof(P.Crm.RouteSchedule) ? new ZendeRix.VM.Crm.RouteScheduleVM()
                 : pageType == typeof(P.Finance.AccountGroupStatement) ? new ZendeRix.VM.Finance.AccountGroupStatementVM()
                 : pageType == typeof(P.Finance.AccountTransactionReport) ? new ZendeRix.VM.Finance.AccountTransactionReportVM()
                 : pageType == typeof(P.Finance.AgeingReport) ? new ZendeRix.VM.AgeingReportVM()

@@ -88,7 +88,7 @@ public partial class InvoiceMainDatas
     public string _tableTemp = "";
     public string _editLoadedMaxId = "";
     /// <summary>The job card of a job-card bill (BillMode.JobCard).</summary>
-    public JobCardMain _jobCard { get; set; } = new();
+    public JobCardMain _jobCard { get; set { field = value; OnPropertyChanged(nameof(_jobCard)); } } = new();
     private int _loadGeneration;
     public bool _posPayActive;
     private CancellationTokenSource _posPayCts;
