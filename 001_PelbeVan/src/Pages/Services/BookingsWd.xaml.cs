@@ -21,6 +21,11 @@ namespace PelbeVan.Pages.Services
             DataContext = new BookingsWdVM();
             InitializeComponent();
         }
+        private async void btnSearch_Click(object sender, RoutedEventArgs e)
+        {
+            if (DataContext is BookingsWdVM vm) await ZendeRix.cs.PelbeVanInvoiceHelper.LoadBookings(vm);
+        }
+
         private void Bookinggrdmove_Click(object sender, RoutedEventArgs e)
         {
             ShowHideSidePanel();
