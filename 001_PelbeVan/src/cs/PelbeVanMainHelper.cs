@@ -220,7 +220,6 @@ namespace PelbeVan.cs
             [MenuUri.BookingTimeline] = typeof(P.Services.BookingChart),
             [MenuUri.RFIDHistory] = typeof(P.Services.RFIDCheckinHistory),
             [MenuUri.PackagesList] = typeof(P.Services.vmPackageList),
-            [MenuUri.Subscription] = typeof(global::PelbeVan.UI.Services.Subscription),
             [MenuUri.TechnicianReport] = typeof(P.Services.vmTechnisionReport),
             [MenuUri.RentalOutList] = typeof(P.Services.RentalOutList),
             [MenuUri.RentalReturnedList] = typeof(P.Services.RentalReturnedList),
@@ -277,6 +276,7 @@ namespace PelbeVan.cs
             [MenuUri.GovernmentRules] = _ => GovRulesRegulations(),
             [MenuUri.ManageSlots] = _ => ShowWindow(new global::PelbeVan.Sales.Booking.ManageSlots()),
             [MenuUri.RFIDRequest] = _ => ShowWindow(new global::PelbeVan.Sales.Booking.rfidReq()),
+            [MenuUri.Subscription] = _ => ShowWindow(new global::PelbeVan.Service.WdSubscription(new ItemsMain())),
             [MenuUri.JobCardTemplates] = _ => ShowWindow(new global::PelbeVan.CRM.JobCard.jobhead()),
             [MenuUri.TemplateCard] = _ => ShowWindow(new global::PelbeVan.Service.CertficateTemplate()),
             [MenuUri.Calculator] = _ => OpenCalculator(),
@@ -401,6 +401,7 @@ namespace PelbeVan.cs
                 : pageType == typeof(P.Sales.ItemSales) ? new ZendeRix.VM.Sales.SalesByItemVM()
                 : pageType == typeof(P.Sales.vmCGPReport) ? new ZendeRix.VM.Sales.CGPReportVM()
                 : pageType == typeof(P.Services.JobCardReport) ? new ZendeRix.VM.Services.JobCardReportVM()
+                : pageType == typeof(P.Services.BookingCalendarPage) ? new ZendeRix.VM.Services.BookingCalendarVM()
                 : pageType == typeof(P.Services.NextServiceReport) ? new ZendeRix.VM.Services.NextServiceReportVM()
                 : pageType == typeof(P.Services.RFIDCheckinHistory) ? new ZendeRix.VM.Services.RFIDCheckinHistoryVM()
                 : pageType == typeof(P.Services.vmTechnisionReport) ? new ZendeRix.VM.Services.TechnisionReportVM("Technician")
