@@ -115,10 +115,9 @@ namespace PelbeVan.cs
             // CRM
             [MenuUri.CustomersList] = typeof(VMs.CRM.vmCustomerList),
             [MenuUri.CustomerCreditReport] = typeof(VMs.SRM.SupplierCreditReport),
-            [MenuUri.CustomerMerge] = typeof(global::PelbeVan.CRM.CustemerMarge),
             [MenuUri.CustomerGroups] = typeof(VMs.CRM.vmCustomerGroup),
             [MenuUri.CustomerWiseSellingProducts] = typeof(P.Crm.CustWiseSellProd),
-            [MenuUri.LeadsPipeline] = typeof(P.Crm.vmLeadsPipline),
+            [MenuUri.LeadsPipeline] = typeof(VMs.CRM.vmLeadsPipline),
             [MenuUri.LeadsReport] = typeof(P.Crm.LeadsReport),
             [MenuUri.LeadsProfile] = typeof(P.Crm.vmLeadsProfile2),
             [MenuUri.CustomerReport] = typeof(P.Crm.CustomerReport),
@@ -128,6 +127,7 @@ namespace PelbeVan.cs
             [MenuUri.LoyaltyProgramPoints] = typeof(VMs.CRM.SalesPointsSettings),
             [MenuUri.CustomerBalanceReport] = typeof(VMs.CRM.vmCusBalReport),
             [MenuUri.RouteList] = typeof(VMs.CRM.RouteList),
+            [MenuUri.RouteSchedule] = typeof(P.Crm.RouteSchedule),
             [MenuUri.ReferrerList] = typeof(VMs.CRM.ReferrerList),
             [MenuUri.TicketDesk] = typeof(P.Crm.vmTicketDesk),
             [MenuUri.MessageTemplates] = typeof(P.Crm.MessageTemplatesPage),
@@ -223,7 +223,6 @@ namespace PelbeVan.cs
             [MenuUri.BookingTimeline] = typeof(P.Services.BookingChart),
             [MenuUri.RFIDHistory] = typeof(P.Services.RFIDCheckinHistory),
             [MenuUri.PackagesList] = typeof(P.Services.vmPackageList),
-            [MenuUri.Subscription] = typeof(global::PelbeVan.UI.Services.Subscription),
             [MenuUri.TechnicianReport] = typeof(P.Services.vmTechnisionReport),
             [MenuUri.RentalOutList] = typeof(P.Services.RentalOutList),
             [MenuUri.RentalReturnedList] = typeof(P.Services.RentalReturnedList),
@@ -269,7 +268,8 @@ namespace PelbeVan.cs
             [MenuUri.CreditNoteFinance] = _ => CreditNoteEntryFun(),
             [MenuUri.SchemaCreditNote] = _ => SchemaCreditNoteEntryFun(),
             [MenuUri.NewLead] = _ => addLeadsFn(),
-            [MenuUri.ComplaintsRegistration] = _ => ShowWindow(new global::PelbeVan.CRM.AddComplaint()),
+            [MenuUri.CustomerMerge] = _ => ShowWindow(new global::PelbeVan.CustemerMarge(_main)),
+            [MenuUri.ComplaintsRegistration] = _ => ComplaintsFunX(new vmCustomerComplaints()),
             [MenuUri.FindDuplicateLeads] = _ => ShowWindow(new global::PelbeVan.CRM.FindDuplicatesDialog()),
             [MenuUri.StockTransfer] = vm => ShowWindow(new global::PelbeVan.Inventoryx.StockTransfer2(vm as StockTransferVM ?? new StockTransferVM())),
             [MenuUri.StockAdjustment] = vm => ShowWindow(new global::PelbeVan.Inventoryx.StockAdjustment2(vm as StockAdjustmentVM ?? new StockAdjustmentVM())),
@@ -280,7 +280,9 @@ namespace PelbeVan.cs
             [MenuUri.GovernmentRules] = _ => GovRulesRegulations(),
             [MenuUri.ManageSlots] = _ => ShowWindow(new global::PelbeVan.Sales.Booking.ManageSlots()),
             [MenuUri.RFIDRequest] = _ => ShowWindow(new global::PelbeVan.Sales.Booking.rfidReq()),
+            [MenuUri.Subscription] = _ => ShowWindow(new global::PelbeVan.Service.WdSubscription(new ItemsMain())),
             [MenuUri.JobCardTemplates] = _ => ShowWindow(new global::PelbeVan.CRM.JobCard.jobhead()),
+            [MenuUri.TemplateCard] = _ => ShowWindow(new global::PelbeVan.Service.CertficateTemplate()),
             [MenuUri.Calculator] = _ => OpenCalculator(),
             [MenuUri.KitechenDisplay] = _ => PelbeVanInvoiceHelper2.GetService().KDS(),
             [MenuUri.BillReprint] = _ => PelbeVanInvoiceHelper2.GetService().ShowReprint(),
@@ -390,6 +392,7 @@ namespace PelbeVan.cs
                 : pageType == typeof(P.Crm.LeadsReport) ? new ZendeRix.VM.Crm.LeadsReportVM()
                 : pageType == typeof(P.Crm.CustPerfomanceReport) ? new ZendeRix.VM.Crm.CustomerPerforReportVM()
                 : pageType == typeof(P.Crm.vmTicketDesk) ? new ZendeRix.VM.Crm.TicketDeskVM()
+                : pageType == typeof(P.Crm.RouteSchedule) ? new ZendeRix.VM.Crm.RouteScheduleVM()
                 : pageType == typeof(P.Finance.AccountGroupStatement) ? new ZendeRix.VM.Finance.AccountGroupStatementVM()
                 : pageType == typeof(P.Finance.AccountTransactionReport) ? new ZendeRix.VM.Finance.AccountTransactionReportVM()
                 : pageType == typeof(P.Finance.AgeingReport) ? new ZendeRix.VM.AgeingReportVM()
@@ -424,6 +427,7 @@ namespace PelbeVan.cs
                 : pageType == typeof(P.Sales.ItemSales) ? new ZendeRix.VM.Sales.SalesByItemVM()
                 : pageType == typeof(P.Sales.vmCGPReport) ? new ZendeRix.VM.Sales.CGPReportVM()
                 : pageType == typeof(P.Services.JobCardReport) ? new ZendeRix.VM.Services.JobCardReportVM()
+                : pageType == typeof(P.Services.BookingCalendarPage) ? new ZendeRix.VM.Services.BookingCalendarVM()
                 : pageType == typeof(P.Services.NextServiceReport) ? new ZendeRix.VM.Services.NextServiceReportVM()
                 : pageType == typeof(P.Services.RFIDCheckinHistory) ? new ZendeRix.VM.Services.RFIDCheckinHistoryVM()
                 : pageType == typeof(P.Services.vmTechnisionReport) ? new ZendeRix.VM.Services.TechnisionReportVM("Technician")
@@ -870,7 +874,7 @@ namespace PelbeVan.cs
         }
         void IPelbeVanMainHelper.OpenProduction() => NavigateTo(MenuOf(MenuUri.Production));
 
-        void IPelbeVanMainHelper.AddNewComplaint(vmCustomerComplaintsMain complaint) => ShowInDialog(new global::PelbeVan.CRM.AddNewComplaints(complaint));
+        void IPelbeVanMainHelper.AddNewComplaint(vmCustomerComplaintsMain complaint) => ShowInDialog(new global::PelbeVan.ViewModel.CRM.AddNewComplaints(complaint));
 
         void IPelbeVanMainHelper.StaffRedeemShow(StaffDb staffDb) => MessageBox2.GetService().Debug("No staff redeem window in this build", "StaffRedeemShow");
         void IPelbeVanMainHelper.ShowSyncESSLUsers() => MessageBox2.GetService().Debug("No ESSL user sync window in this build", "ShowSyncESSLUsers");
