@@ -58,7 +58,9 @@ namespace PelbeVan.cs
             [MenuUri.SalesByItem] = typeof(P.Sales.ItemSales),
             [MenuUri.AgentReport] = typeof(P.Sales.AgentReport),
             [MenuUri.InvoiceTrash] = typeof(VMs.SALES.InvoiceTrash),
-            [MenuUri.CancelledItemsReport] = typeof(P.Sales.CancelItemReport),
+            [MenuUri.CancelledItemsReport] = typeof(VMs.SALES.CancelItemReport),
+            [MenuUri.DailySalesStatement] = typeof(P.Sales.DailySalesStatement),
+            [MenuUri.FastMovingItemsReport] = typeof(P.Sales.FastMovingItemsReport),
             [MenuUri.SalesMarginReport] = typeof(VMs.SALES.SalesProfitReport),
             [MenuUri.SalesTaxReport] = typeof(VMs.SALES.SalesTaxReport),
             [MenuUri.InvoiceCreditReport] = typeof(VMs.SALES.InvoiceCreditReport),
@@ -66,7 +68,7 @@ namespace PelbeVan.cs
             [MenuUri.CGPReport] = typeof(P.Sales.vmCGPReport),
             [MenuUri.SalesDiscountReport] = typeof(P.Sales.VmsalesDiscountReport),
             [MenuUri.DiscountSalesReport] = typeof(VMs.SALES.DiscountReportVm),
-            [MenuUri.FatooraReport] = typeof(P.Sales.ZatcaStatusReport),
+            [MenuUri.FatooraReport] = typeof(VMs.SALES.ZatcaStatusReport),
             // Counter, day and shift
             [MenuUri.Counter] = typeof(P.Sales.CounterCenter),
             [MenuUri.UnclosedBills] = typeof(P.Sales.WUnclosed),
@@ -76,8 +78,8 @@ namespace PelbeVan.cs
             [MenuUri.DayClosing] = typeof(VMs.Billing.DayClosing),
             [MenuUri.DaySummaryReport] = typeof(VMs.Billing.DaySummaryReport),
             // Finance
-            [MenuUri.ChartofAccounts] = typeof(P.Finance.AccountManagement),
-            [MenuUri.Transaction] = typeof(P.Finance.AccountTransactionReport),
+            [MenuUri.ChartofAccounts] = typeof(VMs.FINANCE.AccountManagement),
+            [MenuUri.Transaction] = typeof(VMs.FINANCE.AccountTransactionReport),
             [MenuUri.ExpenseReport] = typeof(P.Finance.ExpenceReport2),
             [MenuUri.Journalreport] = typeof(VMs.FINANCE.vmJournal),
             [MenuUri.ContraReport] = typeof(VMs.FINANCE.vmJournal),
@@ -86,21 +88,25 @@ namespace PelbeVan.cs
             [MenuUri.SupplierStatement] = typeof(P.Finance.vmAccStatement),
             [MenuUri.TrialBalance] = typeof(VMs.FINANCE.TrialBalance),
             [MenuUri.BalanceSheet] = typeof(P.Finance.vmBalenceSheet),
-            [MenuUri.ProfitAndLoss] = typeof(P.Finance.ProfitandLoss),
+            [MenuUri.ProfitAndLoss] = typeof(VMs.FINANCE.ProfitandLoss),
             [MenuUri.CashFlowReport] = typeof(P.Finance.CashFlowReport),
-            [MenuUri.GroupStatement] = typeof(P.Finance.AccountGroupStatement),
-            [MenuUri.AgeingReport] = typeof(P.Finance.AgeingReport),
+            [MenuUri.GroupStatement] = typeof(VMs.FINANCE.AccountGroupStatement),
+            [MenuUri.AgeingReport] = typeof(VMs.FINANCE.AgeingReport),
             [MenuUri.AccountBalanceReport] = typeof(P.Finance.AccountBalanceReport),
-            [MenuUri.ChequeReport] = typeof(P.Finance.ChequeReport),
-            [MenuUri.AccountsSettings] = typeof(P.Finance.AccountSettings),
+            [MenuUri.ChequeReport] = typeof(VMs.FINANCE.ChequeReport),
+            [MenuUri.AccountsSettings] = typeof(VMs.FINANCE.AccountSettings),
             [MenuUri.DayReport] = typeof(P.Finance.DayBook),
-            [MenuUri.PaymentAndReceiptReport] = typeof(P.Finance.PaymentReceiptReport),
+            [MenuUri.PaymentAndReceiptReport] = typeof(VMs.FINANCE.PaymentReceiptReport),
+            [MenuUri.MISReport] = typeof(P.Finance.MISReport),
+            [MenuUri.BusinessStatus] = typeof(P.Finance.BusinessStatus),
+            [MenuUri.SchemaCreditNoteReport] = typeof(P.Finance.SchemaCreditNoteReport),
+            [MenuUri.IncomeAndExpenditure] = typeof(P.Finance.IncomeAndExpenditure),
             [MenuUri.UPICardTransactions] = typeof(VMs.FINANCE.WalletUpiCardTransaction),
             [MenuUri.BankReconciliation] = typeof(VMs.FINANCE.Reconciliation),
             [MenuUri.CostCenterStatement] = typeof(P.Finance.CostcenterStatement),
             [MenuUri.CostCenters] = typeof(P.Finance.CostCenterView),
             [MenuUri.FinanceYearClose] = typeof(P.Finance.FinanceYearClosing),
-            [MenuUri.ChequeManagement] = typeof(P.Finance.ChequeManagement),
+            [MenuUri.ChequeManagement] = typeof(VMs.FINANCE.ChequeManagement),
             [MenuUri.FinancierStatement] = typeof(P.Finance.financier),
             [MenuUri.SalaryPayment] = typeof(P.Hrm.vmPayrollExpence),
             [MenuUri.CreditNoteReportFinance] = typeof(P.Finance.CreditNoteReport2),
@@ -117,9 +123,9 @@ namespace PelbeVan.cs
             [MenuUri.LeadsPipeline] = typeof(P.Crm.vmLeadsPipline),
             [MenuUri.LeadsReport] = typeof(P.Crm.LeadsReport),
             [MenuUri.LeadsProfile] = typeof(P.Crm.vmLeadsProfile2),
-            [MenuUri.CustomerReport] = typeof(P.Crm.CustomerReport),
+            [MenuUri.CustomerReport] = typeof(VMs.CRM.CustomerReport),
             [MenuUri.ComplaintsReport] = typeof(VMs.CRM.ComplaintReport),
-            [MenuUri.CustomerPerformanceReport] = typeof(P.Crm.CustPerfomanceReport),
+            [MenuUri.CustomerPerformanceReport] = typeof(VMs.CRM.CustPerfomanceReport),
             [MenuUri.CustomerLoyaltyReport] = typeof(VMs.CRM.CusloyaltyReport),
             [MenuUri.LoyaltyProgramPoints] = typeof(VMs.CRM.SalesPointsSettings),
             [MenuUri.CustomerBalanceReport] = typeof(VMs.CRM.vmCusBalReport),
@@ -144,7 +150,7 @@ namespace PelbeVan.cs
             [MenuUri.PostProduction] = typeof(P.Stock.PostProduction2),
             [MenuUri.ProductionReport] = typeof(VMs.INVENTORY.vmProductionReport),
             [MenuUri.StockReport] = typeof(P.Stock.Stock),
-            [MenuUri.ReorderReport] = typeof(P.Stock.ReorderReport),
+            [MenuUri.ReorderReport] = typeof(VMs.INVENTORY.ReorderReport),
             [MenuUri.StockTransferReport] = typeof(P.Stock.StockTransferReport),
             [MenuUri.DamageReport] = typeof(P.Stock.DamageReport),
             [MenuUri.DisabledItemsReport] = typeof(P.Stock.DisabledItemsReport),
@@ -158,18 +164,18 @@ namespace PelbeVan.cs
             [MenuUri.GoodsReceiptNote] = typeof(P.Purchase.SupplierReceiptNote),
             [MenuUri.GoodsReceiptEntry] = typeof(P.Purchase.GoodsReceipt),
             [MenuUri.NewInventory] = typeof(P.Purchase.InventoryItems),
-            [MenuUri.PurchaseTaxReport] = typeof(P.Purchase.PurchaseTaxReport),
-            [MenuUri.PurchaseReport] = typeof(P.Purchase.PurchaseReport),
-            [MenuUri.DebitNoteReport] = typeof(P.Purchase.PurchaseReturnReport),
+            [MenuUri.PurchaseTaxReport] = typeof(VMs.INVENTORY.PurchaseTaxReport),
+            [MenuUri.PurchaseReport] = typeof(VMs.STOCK.PurchaseReport),
+            [MenuUri.DebitNoteReport] = typeof(VMs.INVENTORY.PurchaseReturnReport),
             [MenuUri.PurchaseOrderReport] = typeof(P.Purchase.LpoReport),
             [MenuUri.PurchaseOrder] = typeof(P.Purchase.PurchaseOrder),
             [MenuUri.PurchaseRequisition] = typeof(P.Purchase.PurchaseReq),
-            [MenuUri.PurchaseRequisitionReport] = typeof(P.Purchase.PurchaseReqReport),
+            [MenuUri.PurchaseRequisitionReport] = typeof(VMs.INVENTORY.PurchaseReqReport),
             [MenuUri.PurchasePipeline] = typeof(P.Purchase.PurchasePipeline),
             // Online stores
             [MenuUri.OnlineItems] = typeof(VMs.ECOMMERS.vmWooItems),
             [MenuUri.WooItemsParent] = typeof(VMs.ECOMMERS.WooParentVM),
-            [MenuUri.MarketPlace] = typeof(P.More.vmMarketPlace),
+            [MenuUri.MarketPlace] = typeof(VMs.MORE.vmMarketPlace),
             [MenuUri.EvdavexReport] = typeof(P.More.EvdavexReports),
             [MenuUri.ShopifyReport] = typeof(P.More.ShopifyReports),
             [MenuUri.AmazonReport] = typeof(P.More.AmazonReports),
@@ -183,19 +189,17 @@ namespace PelbeVan.cs
             [MenuUri.HungerStationOrders] = typeof(P.More.DeliveryHeroOrders),
             [MenuUri.TalabatOrders] = typeof(P.More.DeliveryHeroOrders),
             // HRM
-            [MenuUri.EmployeeRegistration] = typeof(P.Hrm.staff_Registration),
             [MenuUri.EmployeeWorkflow] = typeof(P.Hrm.StaffWorkflowReport),
-            [MenuUri.EmployeeAttendance] = typeof(P.Hrm.vmStaff_Attendence2),
-            [MenuUri.Task] = typeof(P.Hrm.vmTask),
-            [MenuUri.LoginManagement] = typeof(P.Hrm.vmStaffLogin),
-            [MenuUri.UserLogs] = typeof(P.Hrm.StaffLoginDetails),
-            [MenuUri.UserPrivileges] = typeof(P.Hrm.vmUserPrivillage),
+            [MenuUri.Task] = typeof(VMs.HRM.vmTask),
+            [MenuUri.LoginManagement] = typeof(VMs.HRM.vmStaffLogin),
+            [MenuUri.UserLogs] = typeof(VMs.HRM.StaffLoginDetails),
+            [MenuUri.UserPrivileges] = typeof(VMs.HRM.vmUserPrivillage),
             [MenuUri.LeaveStatement] = typeof(P.Hrm.vmLeaveStatement),
             [MenuUri.WorkflowReport] = typeof(P.Hrm.StaffWorkflowReport),
             [MenuUri.EmployeeAttendanceReport] = typeof(P.Hrm.vmStaffAttendenceReport),
-            [MenuUri.TaskReport] = typeof(P.Hrm.TaskReport),
-            [MenuUri.EmployeeList] = typeof(P.Hrm.StaffRegisterReport),
-            [MenuUri.PayRoll] = typeof(P.Hrm.vmPayroll),
+            [MenuUri.TaskReport] = typeof(VMs.HRM.TaskReport),
+            [MenuUri.EmployeeList] = typeof(VMs.HRM.StaffRegisterReport),
+            [MenuUri.PayRoll] = typeof(VMs.HRM.vmPayroll),
             [MenuUri.PayrollReport] = typeof(P.Hrm.vmPayrollReport),
             [MenuUri.StaffPerformanceReport] = typeof(P.Hrm.vmStaffPerformanceReport),
             [MenuUri.ShiftMaster] = typeof(P.Hrm.vmShiftMaster),
@@ -203,7 +207,7 @@ namespace PelbeVan.cs
             // More
             [MenuUri.BarcodePrint] = typeof(P.More.vmBarcode1),
             [MenuUri.ExportToWeightMachine] = typeof(P.More.ExporttoWeightMechine),
-            [MenuUri.FindLocation] = typeof(P.More.vmSearchLocation),
+            [MenuUri.FindLocation] = typeof(VMs.MORE.vmSearchLocation),
             [MenuUri.Whatsapp] = typeof(P.More.BulkWA),
             [MenuUri.PelbeVanMob] = typeof(global::PelbeVan.Utilities.AgentQR),
             [MenuUri.OrganizationRules] = typeof(P.More.OrgRules.OrgRulesGeneral),
@@ -259,7 +263,7 @@ namespace PelbeVan.cs
             [MenuUri.Receipt] = _ => ShowWindow(new global::PelbeVan.Finance.NewReceiptPage("", "", "Receipt")),
             [MenuUri.Payment] = _ => ShowWindow(new global::PelbeVan.Finance.NewReceiptPage("", "", "Payment")),
             [MenuUri.JournalEntry] = _ => ShowWindow(new global::PelbeVan.Accounts.JournalEntries("", "Journal")),
-            [MenuUri.Contra] = _ => ShowWindow(new global::PelbeVan.Accounts.JournalEntries("", "Contra")),
+            [MenuUri.Contra] = _ => ShowWindow(new global::PelbeVan.Finance.NewReceiptPage("", "", "Contra")),
             [MenuUri.ReceiptReport] = _ => ShowPage(new P.Finance.ReceiptReport("Receipt"), MenuOf(MenuUri.ReceiptReport)),
             [MenuUri.PaymentReport] = _ => ShowPage(new P.Finance.ReceiptReport("Payment"), MenuOf(MenuUri.PaymentReport)),
             [MenuUri.Expense] = _ => ExpenceEntryFun(),
@@ -286,6 +290,9 @@ namespace PelbeVan.cs
             [MenuUri.ValuableCustomer] = _ => CustomerAdvanceReport(MenuUri.ValuableCustomer, "Valuable"),
             [MenuUri.RegularCustomer] = _ => CustomerAdvanceReport(MenuUri.RegularCustomer, "Reguler"),
             [MenuUri.EmployeeStatement] = _ => LoadStatement(MenuUri.EmployeeStatement, AccountTypes.Staff, "", null, null),
+            // The staff registration and attendance screens take the staff id / the attendance sheet.
+            [MenuUri.EmployeeRegistration] = _ => ShowPage(new VMs.HRM.staff_Registration(""), MenuOf(MenuUri.EmployeeRegistration)),
+            [MenuUri.EmployeeAttendance] = vm => ShowPage(new VMs.HRM.vmStaff_Attendence2(vm as StaffAttList ?? new StaffAttList()), MenuOf(MenuUri.EmployeeAttendance)),
             // The purchase entry window with the fixed "Local Purchase" supplier.
             [MenuUri.LocalPurchase] = _ => ShowWindow(new global::PelbeVan.Inventoryx.Inventory2(new InventoryVM(true))),
             [MenuUri.PurchaseReportByItem] = _ => ShowPage(CreatePage(typeof(P.Purchase.InventoryItems), new PurchaseItemVM()), MenuOf(MenuUri.PurchaseReportByItem)),
@@ -376,9 +383,14 @@ namespace PelbeVan.cs
                 : pageType == typeof(P.Finance.ProfitandLoss) ? new ZendeRix.VM.Finance.ProfitLossVM()
                 : pageType == typeof(P.Finance.vmBalenceSheet) ? new ZendeRix.VM.Finance.BalanceSheetVM()
                 : pageType == typeof(P.Finance.financier) ? new ZendeRix.VM.Finance.financierVM()
+                : pageType == typeof(P.Finance.MISReport) ? new ZendeRix.VM.Finance.vmCmiReportVM()
+                : pageType == typeof(P.Finance.BusinessStatus) ? new ZendeRix.VM.Finance.BusinessStatusVM()
+                : pageType == typeof(P.Finance.SchemaCreditNoteReport) ? new ZendeRix.VM.Finance.SchemaCreditNoteReportVM()
+                : pageType == typeof(P.Finance.IncomeAndExpenditure) ? new ZendeRix.VM.Finance.IncExpVM()
                 : pageType == typeof(P.Hrm.staff_Registration) ? new ZendeRix.VM.Hrm.staff_RegistrationVM()
                 : pageType == typeof(P.Hrm.StaffRegisterReport) ? new ZendeRix.VM.Hrm.StaffRegisterReportVM()
                 : pageType == typeof(P.Hrm.StaffWorkflowReport) ? new ZendeRix.VM.Hrm.WorkflowReportVM()
+                : pageType == typeof(P.Hrm.vmPayrollExpence) ? new ZendeRix.VM.Hrm.PayrollExpenceVM()
                 : pageType == typeof(P.More.AmazonReports) ? new ZendeRix.VM.Dashboard.AmazonReportVM()
                 : pageType == typeof(P.More.EvdavexReports) ? new ZendeRix.VM.Dashboard.EvdavexReportVM()
                 : pageType == typeof(P.More.PelneNexOrders) ? new ZendeRix.VM.Dashboard.PelneNexOrdersVM()
@@ -397,6 +409,8 @@ namespace PelbeVan.cs
                 : pageType == typeof(P.Sales.ZatcaStatusReport) ? new ZendeRix.VM.ZatcaStatusVM()
                 : pageType == typeof(P.Sales.ItemSales) ? new ZendeRix.VM.Sales.SalesByItemVM()
                 : pageType == typeof(P.Sales.vmCGPReport) ? new ZendeRix.VM.Sales.CGPReportVM()
+                : pageType == typeof(P.Sales.DailySalesStatement) ? new ZendeRix.VM.Sales.DailysalesStamentVM()
+                : pageType == typeof(P.Sales.FastMovingItemsReport) ? new ZendeRix.VM.Sales.FastMoveItemReportVm()
                 : pageType == typeof(P.Services.JobCardReport) ? new ZendeRix.VM.Services.JobCardReportVM()
                 : pageType == typeof(P.Services.NextServiceReport) ? new ZendeRix.VM.Services.NextServiceReportVM()
                 : pageType == typeof(P.Services.RFIDCheckinHistory) ? new ZendeRix.VM.Services.RFIDCheckinHistoryVM()

@@ -242,6 +242,35 @@ namespace ZendeRix.Models
                 MessageBox2.GetService().Alert("Error loading Trial Balance data!", "", MessageType.Notification);
         }
 
+        /// <summary>The balance sheet as of <paramref name="_toDate"/>: assets, liabilities with the profit or loss, and their difference.</summary>
+        public async Task LoadBalanceSheet(DateTime _toDate)
+        {
+            if (!await LoadTrialBalanceData(DateTime.MinValue, _toDate, false, true, false))
+            {
+                MessageBox2.GetService().Alert("Error loading Trial Balance data!", "", MessageType.Notification);
+                return;
+            }
+            BalanceSheetAsset();
+            BalanceSheetLiability();
+            AddBalanceSheetDifference();
+            OnPropertyChanged(nameof(BSAssetsGrouped));
+            OnPropertyChanged(nameof(BSLiabilityGrouped));
+        }
+
+        /// <summary>The income and expenditure account of the period.</summary>
+        public async Task LoadIncomeExpenditure(DateTime _fromDate, DateTime _toDate)
+        {
+            if (!await LoadTrialBalanceData(_fromDate, _toDate, false, true, false))
+            {
+                MessageBox2.GetService().Alert("Error loading Trial Balance data!", "", MessageType.Notification);
+                return;
+            }
+            IncomeExpenditure_Income();
+            IncomeExpenditure_Expenditure();
+            OnPropertyChanged(nameof(IE_IncomeGrouped));
+            OnPropertyChanged(nameof(IE_ExpenditureGrouped));
+        }
+
         /// <summary>The account group statement of the period, drilled down to the given head, main group and sub group ("All" = every one).</summary>
         public async Task LoadGroupStatement(DateTime _fromDate, DateTime _toDate, string mainHead, string mainGroup, string subGroup)
         {

@@ -84,7 +84,7 @@ namespace ZendeRix.Models
         [ObservableProperty]
         private bool _allSupplierSelect;
 
-        public List<string> SelectSupplierList { get; set; }
+        public List<string> SelectSupplierList { get; set; } = new();
         public IList<SupplierModel.Supplier_model> SupplierList { get; set; }
         public IList<Costcentre> Costcentre { get; set; }
         public IList<AllAccounts> AccountList { get; set; }

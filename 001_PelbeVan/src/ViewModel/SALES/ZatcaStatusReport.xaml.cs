@@ -50,6 +50,12 @@ namespace PelbeVan.ViewModel.SALES
             VM.SubmitSelected();
         }
 
+        /// <summary>The ZATCA playground window (CSR and the XML of a bill of this report).</summary>
+        private void btnPlayground_Click(object sender, RoutedEventArgs e)
+        {
+            new global::PelbeVan.Finance.ZatcaPlayground().Show();
+        }
+
         private void listReport_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             // The selection can be cleared to null, so the list scrolls only to an actual item.

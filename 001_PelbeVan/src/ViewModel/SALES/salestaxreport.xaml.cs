@@ -426,6 +426,12 @@ namespace PelbeVan.ViewModel.SALES
             gsfile.Show();
         }
 
+        /// <summary>The GSTIN e-invoice window (IRN of a bill of this report).</summary>
+        private void btnEInvoice_Click(object sender, RoutedEventArgs e)
+        {
+            new global::PelbeVan.Finance.GstinEInvoice().Show();
+        }
+
         /// <summary>
         /// This computes purchase tax totals for the VAT return. It runs two queries, zero-tax then
         /// taxed, and writes the three purchase fields of Taxtotals. It does not touch the grid.

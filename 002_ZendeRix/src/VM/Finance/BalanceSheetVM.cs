@@ -8,5 +8,14 @@ namespace ZendeRix.VM.Finance
     {
         public LargeQueryModel BS { get; set; } = new LargeQueryModel();
         [ObservableProperty] public partial DateTime toDate { get; set; } = DateTime.Today;
+
+        public ZendeRix.Models.IAsyncCommand LoadCommand => new ZendeRix.Models.RelayCommandAsync(_ => LoadBalanceSheet());
+
+        /// <summary>Loads BS as of toDate and has the screen read it again.</summary>
+        public async Task LoadBalanceSheet()
+        {
+            await BS.LoadBalanceSheet(toDate);
+            OnPropertyChanged(nameof(BS));
+        }
     }
 }

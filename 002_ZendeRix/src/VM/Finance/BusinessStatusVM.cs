@@ -1,4 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
+using ZendeRix.cs;
 using ZendeRix.Models;
 
 namespace ZendeRix.VM.Finance
@@ -7,5 +8,8 @@ namespace ZendeRix.VM.Finance
     public partial class BusinessStatusVM : ObservableObject
     {
         public MainBussinessModel main { get; set; } = new MainBussinessModel();
+
+        /// <summary>Loads the module named by the parameter (Sales, Purchases, Receipts, Payments, Expenses) into main, as the MIS screen does.</summary>
+        public ZendeRix.Models.IAsyncCommand SelectStatusCommand => new ZendeRix.Models.RelayCommandAsync(tag => PelbeVanFinanceHelper2.SelectedStatusAsync(tag as string ?? "Sales", main));
     }
 }

@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.ComponentModel;
+using ZendeRix.cs;
 
 namespace ZendeRix.VM.Sales
 {
@@ -13,6 +14,26 @@ namespace ZendeRix.VM.Sales
 
         /// <summary>The rows ordered by quantity sold, highest first.</summary>
         public IEnumerable<FastMoveItem> FastMoveitemsreportlistMain => FastMoveitemsreportlist.OrderByDescending(x => x.Qty);
+
+        public ZendeRix.Models.IAsyncCommand LoadCommand => new ZendeRix.Models.RelayCommandAsync(_ => LoadFastMoveItems());
+
+        /// <summary>Reads each item sold in FromDate..ToDate with the quantity sold and its selling price.</summary>
+        public async Task LoadFastMoveItems()
+        {
+            const string sql = "SELECT `ItemID`, MAX(`Item`) AS `Item`, SUM(`Qty`) AS `Qty`, MAX(`Price`) AS `Price` " +
+                "FROM `sales_items` WHERE `Date` BETWEEN @from AND @to GROUP BY `ItemID`;";
+            var p = new Dictionary<string, object?> { ["@from"] = FromDate.Date, ["@to"] = ToDate.Date };
+            var rows = await PelbeVanDb.MySQLStreamAsync(sql, r => new FastMoveItem
+            {
+                ItemID = r["ItemID"]?.ToString() ?? "",
+                Item = r["Item"]?.ToString() ?? "",
+                Qty = Convert.ToDouble(r["Qty"]),
+                Price = Convert.ToDouble(r["Price"]),
+            }, "", ex => MessageBox2.GetService().Debug(ex.Message, nameof(LoadFastMoveItems)), p);
+            FastMoveitemsreportlist = new ObservableCollection<FastMoveItem>(rows);
+            OnPropertyChanged(nameof(FastMoveitemsreportlist));
+            OnPropertyChanged(nameof(FastMoveitemsreportlistMain));
+        }
 
         public class FastMoveItem
         {

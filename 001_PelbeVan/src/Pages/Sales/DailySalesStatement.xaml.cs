@@ -1,0 +1,9 @@
+using System.Windows.Controls;
+
+namespace PelbeVan.Pages.Sales
+{
+    public partial class DailySalesStatement : Page
+    {
+        public DailySalesStatement() => InitializeComponent();
+    }
+}
