@@ -339,7 +339,7 @@ namespace ZendeRix.Models
                     await foreach (var e in PelbeVanDb.MySQLStreamAsync(sql, r => new TBTranxEntry
                     {
                         id = r.SafeStr("id"), _date = ReadDate(r, "date") ?? DateTime.MinValue, RefNo = r.SafeStr("Reference"),
-                        FromAcc = r.SafeStr("AccountCr"), ToAcc = r.SafeStr("AccountDr"), Particular = r.SafeStr("Particular"),
+                        FromAcc = r.SafeStr("AccountDr"), ToAcc = r.SafeStr("AccountCr"), Particular = r.SafeStr("Particular"),
                         Details = r.SafeStr("Type"), Amt = r.SafeDouble("Amount"), ccc = r.SafeStr("ccc"), PelbevanRef = r.SafeStr("PelbevanRef"),
                         Prefix = r.SafeStr("perfix"), entryno = r.SafeStr("entryno"),
                         moredetails = ZendeRixHelper.IsValidJson(r.SafeStr("more")) ? JsonConvert.DeserializeObject<AccTransMoreDetails>(r.SafeStr("more"), ZendeRixHelper.JsonSettings) ?? new() : new(),

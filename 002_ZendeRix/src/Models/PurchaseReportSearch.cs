@@ -56,7 +56,7 @@ namespace ZendeRix.Models
         }
 
         [ObservableProperty]
-        private string _paymentMethod;
+        private string _paymentMethod = "All";
 
         /// <summary>
         /// A new array is built on every read.

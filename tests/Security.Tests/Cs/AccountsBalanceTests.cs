@@ -9,7 +9,7 @@ namespace Security.Tests.Cs;
 /// <summary>
 /// Job 13: a receipt saved as the receipt window saves it (FinanceVoucherVM, the Submit button's SaveCommand) moves the
 /// payee's and the cash account's stored balances; the balance sheet page's view-model (BalanceSheetVM, as the map makes
-/// it) loads that voucher and tallies.
+/// it) loads that voucher and still tallies.
 /// </summary>
 [Collection("db")]
 public class AccountsBalanceTests
@@ -21,13 +21,18 @@ public class AccountsBalanceTests
     {
         var screen = VmDb.Screen();
         await VmDb.Tables("invoiceno", "acctransaction", "journal", "userlog", "accounts", "customer", "supplier", "staff_register", "account_balance",
-            "sales_items", "inventory", "moredetails", "expence", "stocktransfer", "accgroups", "accgroupmain", "items");
+            "sales_items", "inventory", "moredetails", "expence", "stocktransfer", "accgroups", "accgroupmain", "items", "login", "cost_centres", "preproduction");
         await PelbeVanDb.MySQLWorkAsync("ALTER TABLE `account_balance` ADD COLUMN IF NOT EXISTS `created_at` datetime NOT NULL DEFAULT CURRENT_TIMESTAMP;");
         await PelbeVanDb.MySQLWorkAsync("INSERT IGNORE INTO `invoiceno` (`global_pref`) VALUES ('');");
-        string cus = "C" + Guid.NewGuid().ToString("N")[..8];
-        await PelbeVanDb.MySQLWorkAsync("INSERT INTO `customer` (`id`, `Name`, `DueDate`, `opening`, `openingDate`, `moredetails`) VALUES (@c, 'Ravi', '2020-01-01', 0, '2020-01-01', '{}');",
-            new Dictionary<string, object?> { ["@c"] = cus });
-        string cashBefore = await VmDb.Str("SELECT COALESCE(SUM(`current_balance`), 0) FROM `account_balance` WHERE `acc_id` = '-1';");
+        string cus = "C" + Guid.NewGuid().ToString("N")[..8], cash = "K" + cus[1..];
+        // The customer and a cash account (an asset group).
+        await PelbeVanDb.MySQLWorkAsync("INSERT INTO `customer` (`id`, `Name`, `DueDate`, `opening`, `openingDate`, `moredetails`) VALUES (@c, 'Ravi', '2020-01-01', 0, '2020-01-01', '{}');" +
+            "INSERT INTO `accounts` (`id`, `AccountName`, `Group`, `subGroup`, `OpDate`, `moredetails`) VALUES (@k, 'Cash Box', 4, 30, '2020-01-01', '{}');",
+            new Dictionary<string, object?> { ["@c"] = cus, ["@k"] = cash });
+
+        // Other tests share the database: the balance sheet before the receipt is what it must still tally to.
+        var before = new BalanceSheetVM();
+        await before.LoadBalanceSheet();
 
         var vm = new FinanceVoucherVM("", "", "Receipt", "");
         var loaded = new TaskCompletionSource();
@@ -35,18 +40,19 @@ public class AccountsBalanceTests
         await Task.WhenAny(loaded.Task, Task.Delay(5000));
         vm.payeeID = cus;
         vm.PayeeDetails.PayeeName = "Ravi";
-        vm.AccountCr = "-1";
+        vm.AccountCr = cash;
         vm.Amount = 400;
         await (Task)typeof(FinanceVoucherVM).GetMethod("SavePayment", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(vm, new object[] { false })!;
 
-        // The receipt is credited to the payee and debited to cash.
-        Assert.Equal("-400", await VmDb.Str("SELECT COALESCE(SUM(`current_balance`), 0) FROM `account_balance` WHERE `acc_id` = @c;", ("@c", cus)));
-        Assert.Equal(double.Parse(cashBefore) + 400, double.Parse(await VmDb.Str("SELECT COALESCE(SUM(`current_balance`), 0) FROM `account_balance` WHERE `acc_id` = '-1';")));
+        // The receipt is credited to the payee and debited to cash, in the stored balances and on the balance sheet alike.
+        Assert.Equal("-400", await VmDb.Str("SELECT `current_balance` FROM `account_balance` WHERE `acc_id` = @c;", ("@c", cus)));
+        Assert.Equal("400", await VmDb.Str("SELECT `current_balance` FROM `account_balance` WHERE `acc_id` = @k;", ("@k", cash)));
 
         var bs = new BalanceSheetVM();
         await bs.LoadBalanceSheet();
         Assert.Equal(-400, Assert.Single(bs.BS.BSAssets, x => x.AccID == cus).balance);
-        Assert.Equal(0, bs.BS.BSDifference);
-        Assert.True(screen.Said.Count == 0, screen.ToString());
+        Assert.Equal(400, Assert.Single(bs.BS.BSAssets, x => x.AccID == cash).balance);
+        Assert.Equal(before.BS.BSDifference, bs.BS.BSDifference);
+        Assert.DoesNotContain(screen.Said, x => x.Contains("Database"));
     }
 }

@@ -26,6 +26,7 @@ public class ReportPageVMTests
         vm.PurchaseSear.DateTo = new DateTime(2034, 4, 30);
         await vm.LoadPurchaseReport();
 
+        Assert.True(vm.inventoryReportModels.Any(x => x.InvNo == k), screen.ToString());
         var bill = Assert.Single(vm.inventoryReportModels, x => x.InvNo == k);
         Assert.Equal(("B-77", 200d), (bill.BillNo, bill.Total));
     }
