@@ -213,7 +213,6 @@ namespace PelbeVan.cs
             [MenuUri.FindLocation] = typeof(VMs.MORE.vmSearchLocation),
             [MenuUri.Whatsapp] = typeof(P.More.BulkWA),
             [MenuUri.PelbeVanMob] = typeof(global::PelbeVan.Utilities.AgentQR),
-            [MenuUri.OrganizationRules] = typeof(P.More.OrgRules.OrgRulesGeneral),
             [MenuUri.BranchManagement] = typeof(P.More.BranchManagement),
             [MenuUri.ManageOfferTemplates] = typeof(VMs.MORE.OffersTemplates),
             // Services, bookings, rentals
@@ -282,6 +281,7 @@ namespace PelbeVan.cs
             [MenuUri.PrintDesign] = _ => ShowWindow(new global::PelbeVan.Utilities.PrintDesign()),
             [MenuUri.ImportExcel] = _ => ShowWindow(new global::PelbeVan.Service.ImportData()),
             [MenuUri.GovernmentRules] = _ => GovRulesRegulations(),
+            [MenuUri.OrganizationRules] = _ => OrganizationRulesTabs(),
             [MenuUri.ManageSlots] = _ => ShowWindow(new global::PelbeVan.Sales.Booking.ManageSlots()),
             [MenuUri.RFIDRequest] = _ => ShowWindow(new global::PelbeVan.Sales.Booking.rfidReq()),
             [MenuUri.Subscription] = _ => ShowWindow(new global::PelbeVan.Service.WdSubscription(new ItemsMain())),
@@ -338,6 +338,27 @@ namespace PelbeVan.cs
             var window = new global::PelbeVan.Sales.ItemHistory(line);
             ShowWindow(window);
             if (line != null) window.LoadSales(line.uid, "");
+        }
+
+        /// <summary>The seven organisation-rules pages as tabs over one OrganizationRulesVM (the saved rules).</summary>
+        private static void OrganizationRulesTabs()
+        {
+            var vm = new ZendeRix.VM.More.OrganizationRulesVM();
+            var tabs = new TabControl();
+            foreach (var (title, page) in new (string, Page)[]
+            {
+                ("General", new P.More.OrgRules.OrgRulesGeneral()), ("Sales", new P.More.OrgRules.OrgRulesSales()),
+                ("POS", new P.More.OrgRules.OrgRulesPOS()), ("Operations", new P.More.OrgRules.OrgRulesOperations()),
+                ("Staff", new P.More.OrgRules.OrgRulesStaff()), ("Online", new P.More.OrgRules.OrgRulesOnline()),
+                ("System", new P.More.OrgRules.OrgRulesSystem()),
+            })
+            {
+                page.DataContext = vm;
+                tabs.Items.Add(new TabItem { Header = title, Content = new Frame { Content = page, NavigationUIVisibility = System.Windows.Navigation.NavigationUIVisibility.Hidden } });
+            }
+            vm.CloseFn = ShowHome;
+            ShowPage(tabs, MenuOf(MenuUri.OrganizationRules));
+            _ = vm.LoadAsync();
         }
 
         /// <summary>The transport reports page on the report the catalogue names for the menu entry.</summary>
