@@ -64,6 +64,12 @@ namespace PelbeVan.Finance
             }
         }
 
+        /// <summary>A new payment method offers the payment accounts of that method.</summary>
+        private void CCCck_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            VM.RefreshPaymentAccountsForCurrentMethod();
+        }
+
         private void payeeSerachTxt_KeyUp(object sender, KeyEventArgs e)
         {
             if (e.Key == Key.Down)
