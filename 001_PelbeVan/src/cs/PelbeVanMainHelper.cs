@@ -409,6 +409,7 @@ namespace PelbeVan.cs
                 : pageType == typeof(P.Purchase.PurchaseReport) ? new ZendeRix.VM.Purchase.PurchaseReportVM()
                 : pageType == typeof(P.Purchase.PurchaseTaxReport) ? new ZendeRix.VM.PurchaseTaxReportVM()
                 : pageType == typeof(P.Purchase.PurchaseReq) ? new ZendeRix.VM.Purchase.PurchaseReqVM()
+                : pageType == typeof(P.Purchase.PurchaseOrder) ? new ZendeRix.VM.Purchase.PurchaseOrderVM()
                 : pageType == typeof(P.Purchase.LpoReport) ? new ZendeRix.Models.InvetoryModel.InventoryListModel()
                 : pageType == typeof(P.Purchase.SupplierReceiptNote) ? new ZendeRix.Models.InvetoryModel.InventoryListModel()
                 : pageType == typeof(P.Purchase.PurchaseReturnReport) ? new ZendeRix.VM.Purchase.InventoryVMList()
