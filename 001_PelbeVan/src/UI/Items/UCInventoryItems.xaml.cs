@@ -17,6 +17,12 @@ namespace PelbeVan.UI.Items
         {
             // The purchase entry takes its InventoryVM from the host (Inventory2) as DataContext.
             InitializeComponent();
+            DataContextChanged += (_, e) =>
+            {
+                // A quantity still being typed reaches the line before it is added (AddToList).
+                if (e.NewValue is InventoryVM vm)
+                    vm.CommitEntryPurchaseQty = () => txtPurchaseQty.GetBindingExpression(TextBox.TextProperty)?.UpdateSource();
+            };
         }
 
         /// <summary>A double-clicked search result becomes the line being entered.</summary>
