@@ -163,7 +163,7 @@ namespace PelbeVan.cs
             [MenuUri.StockAuditReport] = typeof(P.Stock.StockAuditReport),
             [MenuUri.DeadStockReport] = typeof(P.Stock.DeadStockReport),
             // Purchase
-            [MenuUri.SuppliersList] = typeof(P.Purchase.Supplier),
+            [MenuUri.SuppliersList] = typeof(VMs.SRM.Supplier),
             [MenuUri.SupplierCreditReport] = typeof(VMs.SRM.SupplierCreditReport),
             [MenuUri.GoodsReceiptNote] = typeof(P.Purchase.SupplierReceiptNote),
             [MenuUri.GoodsReceiptEntry] = typeof(P.Purchase.GoodsReceipt),
@@ -440,6 +440,7 @@ namespace PelbeVan.cs
                 : pageType == typeof(P.More.UberEatsOrders) ? new ZendeRix.VM.Dashboard.UberEatsOrdersVM()
                 : pageType == typeof(P.Purchase.InventoryItems) ? new ZendeRix.VM.Purchase.PurchaseItemVM()
                 : pageType == typeof(P.Purchase.PurchaseReq) ? new ZendeRix.VM.Purchase.PurchaseReqVM()
+                : pageType == typeof(P.Purchase.PurchaseOrder) ? new ZendeRix.VM.Purchase.PurchaseOrderVM()
                 : pageType == typeof(P.Purchase.LpoReport) ? new ZendeRix.Models.InvetoryModel.InventoryListModel()
                 : pageType == typeof(P.Purchase.SupplierReceiptNote) ? new ZendeRix.Models.InvetoryModel.InventoryListModel()
                 : pageType == typeof(P.Sales.DeliveryOrders) ? new ZendeRix.VM.Sales.DeliveryOrdersVM()
