@@ -18,12 +18,14 @@ public class CustomerVMTests
         await VmDb.Tables("customer", "customergroup", "pelbevan_pref");
         await PelbeVanDb.MySQLWorkAsync("INSERT INTO `customer` (`id`,`Name`,`MobNo`,`DueDate`,`openingDate`,`moredetails`) " +
                                         "VALUES ('CE-1','Asha','9000000011',CURRENT_DATE,CURRENT_DATE,'{}');");
+        await CrmStatic._customerList.LoadCustomer(); // the customer list the program holds
         var vm = new CreateCustomerVM("CE-1");
         await VmDb.Until(() => Task.FromResult(vm.IsEdit));
         vm.Customer.Name = "Asha Nair";
 
         Assert.True(await vm.SaveAsync(), screen.ToString());
 
+        Assert.Equal("Asha Nair", (await CrmStatic._customerList.TryGetCustomerByIdAsync("CE-1"))?.Name);
         Assert.Equal("CE-1|Asha Nair", await VmDb.Str(
             "SELECT GROUP_CONCAT(CONCAT(`id`, '|', `Name`)) FROM `customer` WHERE `MobNo` = '9000000011';"));
     }

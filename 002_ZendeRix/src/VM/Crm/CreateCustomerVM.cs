@@ -126,6 +126,8 @@ namespace ZendeRix.VM.Crm
                     return false;
                 }
                 SettingsModel._PelbevanSet.lastcus = Customer.id;
+                // An edit keeps the count, so the change stamp makes the list read the customer again.
+                if (IsEdit) await CrmStatic._customerList.LastUpdated();
                 await CrmStatic._customerList.LoadCustomer();
                 MessageBox2.GetService().ShowS($"{Customer.Name} is saved", "", 2);
                 CustomerWindowClose?.Invoke();
