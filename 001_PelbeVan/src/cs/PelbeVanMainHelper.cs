@@ -58,7 +58,9 @@ namespace PelbeVan.cs
             [MenuUri.SalesByItem] = typeof(P.Sales.ItemSales),
             [MenuUri.AgentReport] = typeof(P.Sales.AgentReport),
             [MenuUri.InvoiceTrash] = typeof(VMs.SALES.InvoiceTrash),
-            [MenuUri.CancelledItemsReport] = typeof(P.Sales.CancelItemReport),
+            [MenuUri.CancelledItemsReport] = typeof(VMs.SALES.CancelItemReport),
+            [MenuUri.DailySalesStatement] = typeof(P.Sales.DailySalesStatement),
+            [MenuUri.FastMovingItemsReport] = typeof(P.Sales.FastMovingItemsReport),
             [MenuUri.SalesMarginReport] = typeof(VMs.SALES.SalesProfitReport),
             [MenuUri.SalesTaxReport] = typeof(VMs.SALES.SalesTaxReport),
             [MenuUri.InvoiceCreditReport] = typeof(VMs.SALES.InvoiceCreditReport),
@@ -66,18 +68,18 @@ namespace PelbeVan.cs
             [MenuUri.CGPReport] = typeof(P.Sales.vmCGPReport),
             [MenuUri.SalesDiscountReport] = typeof(P.Sales.VmsalesDiscountReport),
             [MenuUri.DiscountSalesReport] = typeof(VMs.SALES.DiscountReportVm),
-            [MenuUri.FatooraReport] = typeof(P.Sales.ZatcaStatusReport),
+            [MenuUri.FatooraReport] = typeof(VMs.SALES.ZatcaStatusReport),
             // Counter, day and shift
             [MenuUri.Counter] = typeof(P.Sales.CounterCenter),
             [MenuUri.UnclosedBills] = typeof(P.Sales.WUnclosed),
             [MenuUri.CounterClosingReport] = typeof(P.Sales.CounterReport),
             [MenuUri.DayCounterClosingReport] = typeof(VMs.Billing.DayCounterReport),
-            [MenuUri.ShiftClosing] = typeof(P.Sales.ShiftClosing),
+            [MenuUri.ShiftClosing] = typeof(VMs.Billing.ShiftClosing),
             [MenuUri.DayClosing] = typeof(VMs.Billing.DayClosing),
             [MenuUri.DaySummaryReport] = typeof(VMs.Billing.DaySummaryReport),
             // Finance
-            [MenuUri.ChartofAccounts] = typeof(P.Finance.AccountManagement),
-            [MenuUri.Transaction] = typeof(P.Finance.AccountTransactionReport),
+            [MenuUri.ChartofAccounts] = typeof(VMs.FINANCE.AccountManagement),
+            [MenuUri.Transaction] = typeof(VMs.FINANCE.AccountTransactionReport),
             [MenuUri.ExpenseReport] = typeof(P.Finance.ExpenceReport2),
             [MenuUri.Journalreport] = typeof(VMs.FINANCE.vmJournal),
             [MenuUri.ContraReport] = typeof(VMs.FINANCE.vmJournal),
@@ -86,21 +88,29 @@ namespace PelbeVan.cs
             [MenuUri.SupplierStatement] = typeof(P.Finance.vmAccStatement),
             [MenuUri.TrialBalance] = typeof(VMs.FINANCE.TrialBalance),
             [MenuUri.BalanceSheet] = typeof(P.Finance.vmBalenceSheet),
-            [MenuUri.ProfitAndLoss] = typeof(P.Finance.ProfitandLoss),
+            [MenuUri.ProfitAndLoss] = typeof(VMs.FINANCE.ProfitandLoss),
             [MenuUri.CashFlowReport] = typeof(P.Finance.CashFlowReport),
-            [MenuUri.GroupStatement] = typeof(P.Finance.AccountGroupStatement),
-            [MenuUri.AgeingReport] = typeof(P.Finance.AgeingReport),
+            [MenuUri.GroupStatement] = typeof(VMs.FINANCE.AccountGroupStatement),
+            [MenuUri.AgeingReport] = typeof(VMs.FINANCE.AgeingReport),
             [MenuUri.AccountBalanceReport] = typeof(P.Finance.AccountBalanceReport),
-            [MenuUri.ChequeReport] = typeof(P.Finance.ChequeReport),
-            [MenuUri.AccountsSettings] = typeof(P.Finance.AccountSettings),
+            [MenuUri.ChequeReport] = typeof(VMs.FINANCE.ChequeReport),
+            [MenuUri.AccountsSettings] = typeof(VMs.FINANCE.AccountSettings),
+            [MenuUri.GeneralSettings] = typeof(P.Settings.GeneralPage),
+            [MenuUri.PrinterSettings] = typeof(P.Settings.PrinterPage),
+            [MenuUri.ThirdPartySettings] = typeof(P.Settings.ThirdPartyPage),
+            [MenuUri.About] = typeof(P.Settings.AboutPage),
             [MenuUri.DayReport] = typeof(P.Finance.DayBook),
-            [MenuUri.PaymentAndReceiptReport] = typeof(P.Finance.PaymentReceiptReport),
+            [MenuUri.PaymentAndReceiptReport] = typeof(VMs.FINANCE.PaymentReceiptReport),
+            [MenuUri.MISReport] = typeof(P.Finance.MISReport),
+            [MenuUri.BusinessStatus] = typeof(P.Finance.BusinessStatus),
+            [MenuUri.SchemaCreditNoteReport] = typeof(P.Finance.SchemaCreditNoteReport),
+            [MenuUri.IncomeAndExpenditure] = typeof(P.Finance.IncomeAndExpenditure),
             [MenuUri.UPICardTransactions] = typeof(VMs.FINANCE.WalletUpiCardTransaction),
             [MenuUri.BankReconciliation] = typeof(VMs.FINANCE.Reconciliation),
             [MenuUri.CostCenterStatement] = typeof(P.Finance.CostcenterStatement),
             [MenuUri.CostCenters] = typeof(P.Finance.CostCenterView),
             [MenuUri.FinanceYearClose] = typeof(P.Finance.FinanceYearClosing),
-            [MenuUri.ChequeManagement] = typeof(P.Finance.ChequeManagement),
+            [MenuUri.ChequeManagement] = typeof(VMs.FINANCE.ChequeManagement),
             [MenuUri.FinancierStatement] = typeof(P.Finance.financier),
             [MenuUri.SalaryPayment] = typeof(P.Hrm.vmPayrollExpence),
             [MenuUri.CreditNoteReportFinance] = typeof(P.Finance.CreditNoteReport2),
@@ -116,9 +126,9 @@ namespace PelbeVan.cs
             [MenuUri.LeadsPipeline] = typeof(VMs.CRM.vmLeadsPipline),
             [MenuUri.LeadsReport] = typeof(P.Crm.LeadsReport),
             [MenuUri.LeadsProfile] = typeof(P.Crm.vmLeadsProfile2),
-            [MenuUri.CustomerReport] = typeof(P.Crm.CustomerReport),
+            [MenuUri.CustomerReport] = typeof(VMs.CRM.CustomerReport),
             [MenuUri.ComplaintsReport] = typeof(VMs.CRM.ComplaintReport),
-            [MenuUri.CustomerPerformanceReport] = typeof(P.Crm.CustPerfomanceReport),
+            [MenuUri.CustomerPerformanceReport] = typeof(VMs.CRM.CustPerfomanceReport),
             [MenuUri.CustomerLoyaltyReport] = typeof(VMs.CRM.CusloyaltyReport),
             [MenuUri.LoyaltyProgramPoints] = typeof(VMs.CRM.SalesPointsSettings),
             [MenuUri.CustomerBalanceReport] = typeof(VMs.CRM.vmCusBalReport),
@@ -131,20 +141,20 @@ namespace PelbeVan.cs
             [MenuUri.CardManager] = typeof(P.CRM.CardManager),
             [MenuUri.LoyaltyCardGenerator] = typeof(P.CRM.LoyaltyCardGenerator),
             // Items and stock
-            [MenuUri.CreateNewItem] = typeof(global::PelbeVan.UI.Items.UC_ItemsMaster),
             [MenuUri.ItemsList] = typeof(VMs.ITEMS.ItemList2),
             [MenuUri.ChildList] = typeof(P.Stock.ChildList2),
             [MenuUri.ItemSearch] = typeof(global::PelbeVan.UI.Items.UC_ItemSearch),
             [MenuUri.ItemMergeReport] = typeof(P.Stock.ItemMergeReport),
+            [MenuUri.ItemsMerge] = typeof(P.Stock.ItemMergeReport),
             [MenuUri.RackMove] = typeof(P.Stock.RackMove),
             [MenuUri.StockAudit] = typeof(P.Stock.StockAudit),
             [MenuUri.DamageManagement] = typeof(VMs.INVENTORY.vmDamageManagement),
             [MenuUri.PreProduction] = typeof(P.Stock.PreProduction2),
-            [MenuUri.Production] = typeof(P.Stock.Production2),
+            [MenuUri.Production] = typeof(P.Stock.PreProduction2),
             [MenuUri.PostProduction] = typeof(P.Stock.PostProduction2),
             [MenuUri.ProductionReport] = typeof(VMs.INVENTORY.vmProductionReport),
             [MenuUri.StockReport] = typeof(P.Stock.Stock),
-            [MenuUri.ReorderReport] = typeof(P.Stock.ReorderReport),
+            [MenuUri.ReorderReport] = typeof(VMs.INVENTORY.ReorderReport),
             [MenuUri.StockTransferReport] = typeof(P.Stock.StockTransferReport),
             [MenuUri.DamageReport] = typeof(P.Stock.DamageReport),
             [MenuUri.DisabledItemsReport] = typeof(P.Stock.DisabledItemsReport),
@@ -157,19 +167,18 @@ namespace PelbeVan.cs
             [MenuUri.SupplierCreditReport] = typeof(VMs.SRM.SupplierCreditReport),
             [MenuUri.GoodsReceiptNote] = typeof(P.Purchase.SupplierReceiptNote),
             [MenuUri.GoodsReceiptEntry] = typeof(P.Purchase.GoodsReceipt),
-            [MenuUri.NewInventory] = typeof(P.Purchase.InventoryItems),
-            [MenuUri.PurchaseTaxReport] = typeof(P.Purchase.PurchaseTaxReport),
-            [MenuUri.PurchaseReport] = typeof(P.Purchase.PurchaseReport),
-            [MenuUri.DebitNoteReport] = typeof(P.Purchase.PurchaseReturnReport),
+            [MenuUri.PurchaseTaxReport] = typeof(VMs.INVENTORY.PurchaseTaxReport),
+            [MenuUri.PurchaseReport] = typeof(VMs.STOCK.PurchaseReport),
+            [MenuUri.DebitNoteReport] = typeof(VMs.INVENTORY.PurchaseReturnReport),
             [MenuUri.PurchaseOrderReport] = typeof(P.Purchase.LpoReport),
             [MenuUri.PurchaseOrder] = typeof(P.Purchase.PurchaseOrder),
             [MenuUri.PurchaseRequisition] = typeof(P.Purchase.PurchaseReq),
-            [MenuUri.PurchaseRequisitionReport] = typeof(P.Purchase.PurchaseReqReport),
+            [MenuUri.PurchaseRequisitionReport] = typeof(VMs.INVENTORY.PurchaseReqReport),
             [MenuUri.PurchasePipeline] = typeof(P.Purchase.PurchasePipeline),
             // Online stores
             [MenuUri.OnlineItems] = typeof(VMs.ECOMMERS.vmWooItems),
             [MenuUri.WooItemsParent] = typeof(VMs.ECOMMERS.WooParentVM),
-            [MenuUri.MarketPlace] = typeof(P.More.vmMarketPlace),
+            [MenuUri.MarketPlace] = typeof(VMs.MORE.vmMarketPlace),
             [MenuUri.EvdavexReport] = typeof(P.More.EvdavexReports),
             [MenuUri.ShopifyReport] = typeof(P.More.ShopifyReports),
             [MenuUri.AmazonReport] = typeof(P.More.AmazonReports),
@@ -183,19 +192,17 @@ namespace PelbeVan.cs
             [MenuUri.HungerStationOrders] = typeof(P.More.DeliveryHeroOrders),
             [MenuUri.TalabatOrders] = typeof(P.More.DeliveryHeroOrders),
             // HRM
-            [MenuUri.EmployeeRegistration] = typeof(P.Hrm.staff_Registration),
             [MenuUri.EmployeeWorkflow] = typeof(P.Hrm.StaffWorkflowReport),
-            [MenuUri.EmployeeAttendance] = typeof(P.Hrm.vmStaff_Attendence2),
-            [MenuUri.Task] = typeof(P.Hrm.vmTask),
-            [MenuUri.LoginManagement] = typeof(P.Hrm.vmStaffLogin),
-            [MenuUri.UserLogs] = typeof(P.Hrm.StaffLoginDetails),
-            [MenuUri.UserPrivileges] = typeof(P.Hrm.vmUserPrivillage),
+            [MenuUri.Task] = typeof(VMs.HRM.vmTask),
+            [MenuUri.LoginManagement] = typeof(VMs.HRM.vmStaffLogin),
+            [MenuUri.UserLogs] = typeof(VMs.HRM.StaffLoginDetails),
+            [MenuUri.UserPrivileges] = typeof(VMs.HRM.vmUserPrivillage),
             [MenuUri.LeaveStatement] = typeof(P.Hrm.vmLeaveStatement),
             [MenuUri.WorkflowReport] = typeof(P.Hrm.StaffWorkflowReport),
             [MenuUri.EmployeeAttendanceReport] = typeof(P.Hrm.vmStaffAttendenceReport),
-            [MenuUri.TaskReport] = typeof(P.Hrm.TaskReport),
-            [MenuUri.EmployeeList] = typeof(P.Hrm.StaffRegisterReport),
-            [MenuUri.PayRoll] = typeof(P.Hrm.vmPayroll),
+            [MenuUri.TaskReport] = typeof(VMs.HRM.TaskReport),
+            [MenuUri.EmployeeList] = typeof(VMs.HRM.StaffRegisterReport),
+            [MenuUri.PayRoll] = typeof(VMs.HRM.vmPayroll),
             [MenuUri.PayrollReport] = typeof(P.Hrm.vmPayrollReport),
             [MenuUri.StaffPerformanceReport] = typeof(P.Hrm.vmStaffPerformanceReport),
             [MenuUri.ShiftMaster] = typeof(P.Hrm.vmShiftMaster),
@@ -203,10 +210,9 @@ namespace PelbeVan.cs
             // More
             [MenuUri.BarcodePrint] = typeof(P.More.vmBarcode1),
             [MenuUri.ExportToWeightMachine] = typeof(P.More.ExporttoWeightMechine),
-            [MenuUri.FindLocation] = typeof(P.More.vmSearchLocation),
+            [MenuUri.FindLocation] = typeof(VMs.MORE.vmSearchLocation),
             [MenuUri.Whatsapp] = typeof(P.More.BulkWA),
             [MenuUri.PelbeVanMob] = typeof(global::PelbeVan.Utilities.AgentQR),
-            [MenuUri.OrganizationRules] = typeof(P.More.OrgRules.OrgRulesGeneral),
             [MenuUri.BranchManagement] = typeof(P.More.BranchManagement),
             [MenuUri.ManageOfferTemplates] = typeof(VMs.MORE.OffersTemplates),
             // Services, bookings, rentals
@@ -258,7 +264,7 @@ namespace PelbeVan.cs
             [MenuUri.Receipt] = _ => ShowWindow(new global::PelbeVan.Finance.NewReceiptPage("", "", "Receipt")),
             [MenuUri.Payment] = _ => ShowWindow(new global::PelbeVan.Finance.NewReceiptPage("", "", "Payment")),
             [MenuUri.JournalEntry] = _ => ShowWindow(new global::PelbeVan.Accounts.JournalEntries("", "Journal")),
-            [MenuUri.Contra] = _ => ShowWindow(new global::PelbeVan.Accounts.JournalEntries("", "Contra")),
+            [MenuUri.Contra] = _ => ShowWindow(new global::PelbeVan.Finance.NewReceiptPage("", "", "Contra")),
             [MenuUri.ReceiptReport] = _ => ShowPage(new P.Finance.ReceiptReport("Receipt"), MenuOf(MenuUri.ReceiptReport)),
             [MenuUri.PaymentReport] = _ => ShowPage(new P.Finance.ReceiptReport("Payment"), MenuOf(MenuUri.PaymentReport)),
             [MenuUri.Expense] = _ => ExpenceEntryFun(),
@@ -268,12 +274,14 @@ namespace PelbeVan.cs
             [MenuUri.CustomerMerge] = _ => ShowWindow(new global::PelbeVan.CustemerMarge(_main)),
             [MenuUri.ComplaintsRegistration] = _ => ComplaintsFunX(new vmCustomerComplaints()),
             [MenuUri.FindDuplicateLeads] = _ => ShowWindow(new global::PelbeVan.CRM.FindDuplicatesDialog()),
+            [MenuUri.StockTransfer] = vm => ShowWindow(new global::PelbeVan.Inventoryx.StockTransfer2(vm as StockTransferVM ?? new StockTransferVM())),
             [MenuUri.StockAdjustment] = vm => ShowWindow(new global::PelbeVan.Inventoryx.StockAdjustment2(vm as StockAdjustmentVM ?? new StockAdjustmentVM())),
             [MenuUri.DebitNote] = vm => ShowWindow(new global::PelbeVan.Inventoryx.PurchaseReturn2(vm as PurchaseReturnVM ?? new PurchaseReturnVM())),
             [MenuUri.OnlineOrders] = _ => OpenWooOrdersTab(),
             [MenuUri.PrintDesign] = _ => ShowWindow(new global::PelbeVan.Utilities.PrintDesign()),
             [MenuUri.ImportExcel] = _ => ShowWindow(new global::PelbeVan.Service.ImportData()),
             [MenuUri.GovernmentRules] = _ => GovRulesRegulations(),
+            [MenuUri.OrganizationRules] = _ => OrganizationRulesTabs(),
             [MenuUri.ManageSlots] = _ => ShowWindow(new global::PelbeVan.Sales.Booking.ManageSlots()),
             [MenuUri.RFIDRequest] = _ => ShowWindow(new global::PelbeVan.Sales.Booking.rfidReq()),
             [MenuUri.Subscription] = _ => ShowWindow(new global::PelbeVan.Service.WdSubscription(new ItemsMain())),
@@ -288,8 +296,17 @@ namespace PelbeVan.cs
             [MenuUri.ValuableCustomer] = _ => CustomerAdvanceReport(MenuUri.ValuableCustomer, "Valuable"),
             [MenuUri.RegularCustomer] = _ => CustomerAdvanceReport(MenuUri.RegularCustomer, "Reguler"),
             [MenuUri.EmployeeStatement] = _ => LoadStatement(MenuUri.EmployeeStatement, AccountTypes.Staff, "", null, null),
+            // The staff registration and attendance screens take the staff id / the attendance sheet.
+            [MenuUri.EmployeeRegistration] = _ => ShowPage(new VMs.HRM.staff_Registration(""), MenuOf(MenuUri.EmployeeRegistration)),
+            [MenuUri.EmployeeAttendance] = vm => ShowPage(new VMs.HRM.vmStaff_Attendence2(vm as StaffAttList ?? new StaffAttList()), MenuOf(MenuUri.EmployeeAttendance)),
             // The purchase entry window with the fixed "Local Purchase" supplier.
             [MenuUri.LocalPurchase] = _ => ShowWindow(new global::PelbeVan.Inventoryx.Inventory2(new InventoryVM(true))),
+            // The item master page over a view-model of its own, as the ItemsMaster window gives it one.
+            [MenuUri.CreateNewItem] = vm => NewItemPage(vm as ItemsMasterVM ?? new ItemsMasterVM(null)),
+            [MenuUri.ItemsHistory] = vm => ItemHistoryWindow(vm as ZendeRix.Models.SalesModel.InvoiceData),
+            [MenuUri.ItemBulkEdit] = vm => PelbeVanItemHelper2.GetService().ShowBulkEditSettings(vm as BulkItemEditVM ?? new BulkItemEditVM()),
+            // The purchase entry window, on the given purchase (edit, order converted) or a new one.
+            [MenuUri.NewInventory] = vm => global::PelbeVan.Inventoryx.Inventory2.Open(vm as InventoryVM ?? new InventoryVM()),
             [MenuUri.PurchaseReportByItem] = _ => ShowPage(CreatePage(typeof(P.Purchase.InventoryItems), new PurchaseItemVM()), MenuOf(MenuUri.PurchaseReportByItem)),
             // The statement page on the account type of the menu entry (as LedgerLoadCus / LedgerLoadSup / viewAccStatement).
             [MenuUri.AccountStatement] = _ => LoadStatement(MenuUri.AccountStatement, AccountTypes.Account, "", null, null),
@@ -306,6 +323,42 @@ namespace PelbeVan.cs
             foreach (MenuUri uri in Enum.GetValues(typeof(MenuUri)))
                 if (uri.ToString().StartsWith("TransportRpt", StringComparison.Ordinal))
                     WindowMap[uri] = _ => TransportReport(uri);
+        }
+
+        /// <summary>The item master page (UC_ItemsMaster) over <paramref name="vm"/>, its form filled once shown (as the ItemsMaster window does).</summary>
+        private static async void NewItemPage(ItemsMasterVM vm)
+        {
+            ShowPage(CreatePage(typeof(global::PelbeVan.UI.Items.UC_ItemsMaster), vm), MenuOf(MenuUri.CreateNewItem));
+            await vm.LoadData();
+        }
+
+        /// <summary>The item history window (earlier sales of the item of <paramref name="line"/>, for every customer).</summary>
+        private static void ItemHistoryWindow(ZendeRix.Models.SalesModel.InvoiceData line)
+        {
+            var window = new global::PelbeVan.Sales.ItemHistory(line);
+            ShowWindow(window);
+            if (line != null) window.LoadSales(line.uid, "");
+        }
+
+        /// <summary>The seven organisation-rules pages as tabs over one OrganizationRulesVM (the saved rules).</summary>
+        private static void OrganizationRulesTabs()
+        {
+            var vm = new ZendeRix.VM.More.OrganizationRulesVM();
+            var tabs = new TabControl();
+            foreach (var (title, page) in new (string, Page)[]
+            {
+                ("General", new P.More.OrgRules.OrgRulesGeneral()), ("Sales", new P.More.OrgRules.OrgRulesSales()),
+                ("POS", new P.More.OrgRules.OrgRulesPOS()), ("Operations", new P.More.OrgRules.OrgRulesOperations()),
+                ("Staff", new P.More.OrgRules.OrgRulesStaff()), ("Online", new P.More.OrgRules.OrgRulesOnline()),
+                ("System", new P.More.OrgRules.OrgRulesSystem()),
+            })
+            {
+                page.DataContext = vm;
+                tabs.Items.Add(new TabItem { Header = title, Content = new Frame { Content = page, NavigationUIVisibility = System.Windows.Navigation.NavigationUIVisibility.Hidden } });
+            }
+            vm.CloseFn = ShowHome;
+            ShowPage(tabs, MenuOf(MenuUri.OrganizationRules));
+            _ = vm.LoadAsync();
         }
 
         /// <summary>The transport reports page on the report the catalogue names for the menu entry.</summary>
@@ -360,46 +413,41 @@ namespace PelbeVan.cs
                 : pageType == typeof(P.ReportPage) ? new ZendeRix.VM.Menu.ReportPageViewModel()
                 : pageType == typeof(P.ServicesPage) ? new ZendeRix.VM.Menu.ServicesPageViewModel()
                 : pageType == typeof(P.SettingsPage) ? new PelbeVan.ViewModel.SettingsPageViewModel()
+                : pageType == typeof(P.Settings.PrinterPage) ? ((PelbeVan.ViewModel.SettingsPageViewModel)GetOrCreatePageVM(typeof(P.SettingsPage))).VM
                 : pageType == typeof(P.CRM.CardManager) ? new ZendeRix.VM.Crm.CardManagerVM()
                 : pageType == typeof(P.CRM.LoyaltyCardGenerator) ? new ZendeRix.VM.Crm.LoyaltyCardGeneratorVM()
                 : pageType == typeof(P.Crm.CustWiseSellProd) ? new ZendeRix.VM.Crm.CustWiseSellProdVM()
                 : pageType == typeof(P.Crm.LeadsReport) ? new ZendeRix.VM.Crm.LeadsReportVM()
-                : pageType == typeof(P.Crm.CustPerfomanceReport) ? new ZendeRix.VM.Crm.CustomerPerforReportVM()
                 : pageType == typeof(P.Crm.vmTicketDesk) ? new ZendeRix.VM.Crm.TicketDeskVM()
                 : pageType == typeof(P.Crm.RouteSchedule) ? new ZendeRix.VM.Crm.RouteScheduleVM()
-                : pageType == typeof(P.Finance.AccountGroupStatement) ? new ZendeRix.VM.Finance.AccountGroupStatementVM()
-                : pageType == typeof(P.Finance.AccountTransactionReport) ? new ZendeRix.VM.Finance.AccountTransactionReportVM()
-                : pageType == typeof(P.Finance.AgeingReport) ? new ZendeRix.VM.AgeingReportVM()
                 : pageType == typeof(P.Finance.CashFlowReport) ? new ZendeRix.VM.Finance.CashFlowReportVM()
-                : pageType == typeof(P.Finance.ChequeReport) ? new ZendeRix.VM.Finance.ChequeReportVM()
                 : pageType == typeof(P.Finance.CostcenterStatement) ? new ZendeRix.VM.Finance.CostcenterStatementVM()
                 : pageType == typeof(P.Finance.DayBook) ? new ZendeRix.VM.Finance.DayBookVM()
                 : pageType == typeof(P.Finance.ExpenceReport2) ? new ZendeRix.VM.Finance.ExpenceReportVm()
                 : pageType == typeof(P.Finance.FixedAssets) ? new ZendeRix.VM.Finance.FixedAssetsVM()
-                : pageType == typeof(P.Finance.ProfitandLoss) ? new ZendeRix.VM.Finance.ProfitLossVM()
                 : pageType == typeof(P.Finance.vmBalenceSheet) ? new ZendeRix.VM.Finance.BalanceSheetVM()
                 : pageType == typeof(P.Finance.financier) ? new ZendeRix.VM.Finance.financierVM()
-                : pageType == typeof(P.Hrm.staff_Registration) ? new ZendeRix.VM.Hrm.staff_RegistrationVM()
-                : pageType == typeof(P.Hrm.StaffRegisterReport) ? new ZendeRix.VM.Hrm.StaffRegisterReportVM()
+                : pageType == typeof(P.Finance.MISReport) ? new ZendeRix.VM.Finance.vmCmiReportVM()
+                : pageType == typeof(P.Finance.BusinessStatus) ? new ZendeRix.VM.Finance.BusinessStatusVM()
+                : pageType == typeof(P.Finance.SchemaCreditNoteReport) ? new ZendeRix.VM.Finance.SchemaCreditNoteReportVM()
+                : pageType == typeof(P.Finance.IncomeAndExpenditure) ? new ZendeRix.VM.Finance.IncExpVM()
                 : pageType == typeof(P.Hrm.StaffWorkflowReport) ? new ZendeRix.VM.Hrm.WorkflowReportVM()
+                : pageType == typeof(P.Hrm.vmPayrollExpence) ? new ZendeRix.VM.Hrm.PayrollExpenceVM()
                 : pageType == typeof(P.More.AmazonReports) ? new ZendeRix.VM.Dashboard.AmazonReportVM()
                 : pageType == typeof(P.More.EvdavexReports) ? new ZendeRix.VM.Dashboard.EvdavexReportVM()
                 : pageType == typeof(P.More.PelneNexOrders) ? new ZendeRix.VM.Dashboard.PelneNexOrdersVM()
                 : pageType == typeof(P.More.ShopifyReports) ? new ZendeRix.VM.Dashboard.ShopifyReportVM()
                 : pageType == typeof(P.More.UberEatsOrders) ? new ZendeRix.VM.Dashboard.UberEatsOrdersVM()
                 : pageType == typeof(P.Purchase.InventoryItems) ? new ZendeRix.VM.Purchase.PurchaseItemVM()
-                : pageType == typeof(P.Purchase.PurchaseReport) ? new ZendeRix.VM.Purchase.PurchaseReportVM()
-                : pageType == typeof(P.Purchase.PurchaseTaxReport) ? new ZendeRix.VM.PurchaseTaxReportVM()
                 : pageType == typeof(P.Purchase.PurchaseReq) ? new ZendeRix.VM.Purchase.PurchaseReqVM()
                 : pageType == typeof(P.Purchase.LpoReport) ? new ZendeRix.Models.InvetoryModel.InventoryListModel()
                 : pageType == typeof(P.Purchase.SupplierReceiptNote) ? new ZendeRix.Models.InvetoryModel.InventoryListModel()
-                : pageType == typeof(P.Purchase.PurchaseReturnReport) ? new ZendeRix.VM.Purchase.InventoryVMList()
-                : pageType == typeof(P.Sales.CancelItemReport) ? new ZendeRix.VM.Sales.CancelItemReportVM()
                 : pageType == typeof(P.Sales.DeliveryOrders) ? new ZendeRix.VM.Sales.DeliveryOrdersVM()
                 : pageType == typeof(P.Sales.UpiReceiptsReport) ? new ZendeRix.VM.Sales.UpiReceiptsReportVM()
-                : pageType == typeof(P.Sales.ZatcaStatusReport) ? new ZendeRix.VM.ZatcaStatusVM()
                 : pageType == typeof(P.Sales.ItemSales) ? new ZendeRix.VM.Sales.SalesByItemVM()
                 : pageType == typeof(P.Sales.vmCGPReport) ? new ZendeRix.VM.Sales.CGPReportVM()
+                : pageType == typeof(P.Sales.DailySalesStatement) ? new ZendeRix.VM.Sales.DailysalesStamentVM()
+                : pageType == typeof(P.Sales.FastMovingItemsReport) ? new ZendeRix.VM.Sales.FastMoveItemReportVm()
                 : pageType == typeof(P.Services.JobCardReport) ? new ZendeRix.VM.Services.JobCardReportVM()
                 : pageType == typeof(P.Services.BookingCalendarPage) ? new ZendeRix.VM.Services.BookingCalendarVM()
                 : pageType == typeof(P.Services.NextServiceReport) ? new ZendeRix.VM.Services.NextServiceReportVM()
@@ -410,7 +458,6 @@ namespace PelbeVan.cs
                 : pageType == typeof(P.Stock.DisabledItemsReport) ? new ZendeRix.VM.Stock.DisabledItemsReportVM()
                 : pageType == typeof(P.Stock.ItemMergeReport) ? new ZendeRix.VM.Stock.ItemMergeReportVM()
                 : pageType == typeof(P.Stock.RackMove) ? new ZendeRix.VM.Stock.RackMoveVM()
-                : pageType == typeof(P.Stock.ReorderReport) ? new ZendeRix.VM.Stock.ReorderReportVM()
                 : pageType == typeof(P.Stock.Stock) ? new ZendeRix.VM.Stock.StockReportVM()
                 : pageType == typeof(P.Stock.StockAudit) ? new ZendeRix.VM.Stock.StockAuditVM()
                 : pageType == typeof(P.Stock.StockAuditReport) ? new ZendeRix.VM.Stock.StockAuditReportVM()
@@ -421,7 +468,6 @@ namespace PelbeVan.cs
                 : pageType == typeof(P.Services.RentalReturnedList) ? new ZendeRix.VM.Sales.RentalReturnedListVM()
                 : pageType == typeof(P.Services.vmPackageList) ? new ZendeRix.VM.Services.PackageListVM()
                 : pageType == typeof(P.Services.vmServices) ? new ZendeRix.VM.Services.ServicesListVM()
-                : pageType == typeof(P.Finance.ChequeManagement) ? new ZendeRix.VM.Finance.ChequeManagementVM()
                 : pageType == typeof(P.More.BranchManagement) ? new ZendeRix.VM.More.BranchManagementVM()
                 : pageType == typeof(P.Finance.GstReturns) ? new ZendeRix.VM.Finance.GstReturnsVM()
                 : pageType == typeof(P.Finance.MultiCurrency) ? new ZendeRix.VM.Finance.MultiCurrencyVM()
@@ -549,7 +595,7 @@ namespace PelbeVan.cs
         /// <summary>
         /// The main menu an entry stands under, from the number ranges of MenuUri (1000s sales,
         /// 2000s finance, 3000s CRM, 4000-4199 and 4400-4999 stock, 4200-4399 purchase, 6000s online,
-        /// 7000s counter, 8000s HRM, 10000s more / services / transport).
+        /// 7000s counter, 8000s HRM, 9000s settings, 10000s more / services / transport).
         /// </summary>
         public static string MainMenuOf(MenuUri uri)
         {
@@ -583,6 +629,7 @@ namespace PelbeVan.cs
             if (n >= 4000 && n < 5000) return "Stock";
             if (n >= 7000 && n < 8000) return "Sales";
             if (n >= 8000 && n < 9000) return "HRM";
+            if (n >= 9000 && n < 10000) return "Settings";
             if (n >= 10300 && n < 10790) return "Service";
             if (n >= 10810 && n < 10900) return "Transport";
             return "More";
@@ -615,7 +662,7 @@ namespace PelbeVan.cs
             }
             MenuList.AllMenuCards = cards;
             int odr = 0;
-            MenuList.MainMenus = new[] { "Sales", "Stock", "Supplier", "CRM", "Finance", "HRM", "Service", "Transport", "Reports", "More" }
+            MenuList.MainMenus = new[] { "Sales", "Stock", "Supplier", "CRM", "Finance", "HRM", "Service", "Transport", "Reports", "More", "Settings" }
                 .Select(g => new SideMenuData { Title = g, GoTo = g, odr = odr++ })
                 .ToList();
         }
@@ -838,7 +885,13 @@ namespace PelbeVan.cs
         void IPelbeVanMainHelper.LoadInvoiceSelect(CreditInvModel CreditInvoice)
             => ShowWindow(new global::PelbeVan.Accounts.JournalEntries("", "Journal") { creditInvModel = CreditInvoice });
 
-        void IPelbeVanMainHelper.OpenStockTransfer(string id) => NavigateTo(MenuOf(MenuUri.StockTransferReport), string.IsNullOrEmpty(id) ? null : id);
+        /// <summary>The stock transfer window, on the saved transfer <paramref name="id"/> when one is given.</summary>
+        void IPelbeVanMainHelper.OpenStockTransfer(string id)
+        {
+            var vm = new StockTransferVM();
+            if (!string.IsNullOrEmpty(id)) _ = vm.Initialize(id);
+            NavigateTo(MenuOf(MenuUri.StockTransfer), vm);
+        }
         void IPelbeVanMainHelper.OpenProduction() => NavigateTo(MenuOf(MenuUri.Production));
 
         void IPelbeVanMainHelper.AddNewComplaint(vmCustomerComplaintsMain complaint) => ShowInDialog(new global::PelbeVan.ViewModel.CRM.AddNewComplaints(complaint));
@@ -897,7 +950,7 @@ namespace PelbeVan.cs
 
         void IPelbeVanMainHelper.OpenSetCurrency() => ShowDialog(new global::PelbeVan.Utilities.SetCurrency());
         void IPelbeVanMainHelper.PrchsRetrnFn(PurchaseReturnVM Currentinvoice) => ShowWindow(new global::PelbeVan.Inventoryx.PurchaseReturn2(Currentinvoice));
-        void IPelbeVanMainHelper.OpenPaymentCard(InventoryVM _vm) => NavigateTo(MenuOf(MenuUri.NewInventory), _vm);
+        void IPelbeVanMainHelper.OpenPaymentCard(InventoryVM _vm) => global::PelbeVan.Inventoryx.Inventory2.Open(_vm);
         void IPelbeVanMainHelper.UnpaidListx() => NavigateTo(MenuOf(MenuUri.InvoiceCreditReport));
         void IPelbeVanMainHelper.OpenVariantTypeWindow() => ShowInDialog(new global::PelbeVan.Inventoryx.UCItemVariantTypes());
         void IPelbeVanMainHelper.OpenAdditionalExpence(AddExpProductionVM AdditionalExpVM) => ShowInDialog(new global::PelbeVan.Items.AddExpProduction(AdditionalExpVM));
