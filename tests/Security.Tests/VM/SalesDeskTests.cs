@@ -154,6 +154,9 @@ public class SalesDeskTests
         await CashBill("Rice 5kg", 60);
 
         var vm = new DayCounterVM { chkwthprnt = false };
+        // The screen's loads, started by its constructor, end before the day is closed (the close stores them).
+        await VmDb.Until(() => Task.FromResult(vm.ChartSlices.Count > 0));
+        await Task.Delay(1000);
         await VmDb.Run(vm, "dayclosingClick");
 
         Assert.Equal("1|day", await VmDb.Str("SELECT CONCAT(COUNT(*), '|', MAX(`mode`)) FROM `daily_closing`;"), ignoreCase: false);
