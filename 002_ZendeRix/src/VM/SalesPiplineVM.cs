@@ -706,7 +706,7 @@ namespace ZendeRix.VM
                     await InvoiceStatic._CurrentInvoice.LoadInvoice("", true, false, true);
                     InvoiceStatic._CurrentInvoice.inputchenge();
 
-                    PelbeVanInvoiceHelper2.GetService().ShowSalesWindow(SalesWindowType.Trading);
+                    PelbeVanInvoiceHelper2.GetService().ShowSalesWindow(InvoiceStatic._CurrentInvoice);
                 }
                 else if (await MessageBox2.GetService().ShowMD("Already converted to invoice. Do you want to open the sales order?", "Open sales", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
                 {

@@ -120,12 +120,14 @@ namespace ZendeRix.VM.Crm
             IsSaving = true;
             try
             {
-                if (!await Customer.SaveCustomer())
+                if (!await (IsEdit ? Customer.UpdateCustomer() : Customer.SaveCustomer()))
                 {
                     MessageBox2.GetService().Alert(Customer.Name + " could not be saved.", "Customer", MessageType.Notification);
                     return false;
                 }
                 SettingsModel._PelbevanSet.lastcus = Customer.id;
+                // An edit keeps the count, so the change stamp makes the list read the customer again.
+                if (IsEdit) await CrmStatic._customerList.LastUpdated();
                 await CrmStatic._customerList.LoadCustomer();
                 MessageBox2.GetService().ShowS($"{Customer.Name} is saved", "", 2);
                 CustomerWindowClose?.Invoke();
