@@ -131,7 +131,7 @@ namespace ZendeRix.Models
                 "JOIN `moredetails` m ON m.`id` = (SELECT MAX(mm.`id`) FROM `moredetails` mm WHERE mm.`Table` = 'inventory' AND mm.`RefNo` = b.`InvNo`) " +
                 " UNION ALL SELECT e.`Payee`, e.`Date`, e.`Amount`, 0 FROM `expence` e WHERE COALESCE(e.`md`, '') != 'Disable' " + PelbeVanBranchScope.ReportAnd("e.`outlet_id`") +
                 " UNION ALL SELECT e.`account`, e.`Date`, 0, e.`Amount` FROM `expence` e WHERE COALESCE(e.`md`, '') != 'Disable' " + PelbeVanBranchScope.ReportAnd("e.`outlet_id`") +
-                $" UNION ALL SELECT IF(t.`k` = 0, t.`AccountDr`, t.`AccountCr`), t.`date`, IF(t.`k` = 0, t.`Amount`, 0), IF(t.`k` = 0, 0, t.`Amount`) FROM (SELECT t.*, k.`k` FROM `acctransaction` t " +
+                $" UNION ALL SELECT IF(t.`k` = 0, t.`AccountCr`, t.`AccountDr`), t.`date`, IF(t.`k` = 0, t.`Amount`, 0), IF(t.`k` = 0, 0, t.`Amount`) FROM (SELECT t.*, k.`k` FROM `acctransaction` t " +
                 "JOIN (SELECT 0 AS 'k' UNION ALL SELECT 1) k " +
                 $"WHERE COALESCE(t.`PelbevanRef`, '') != 'Disable' AND COALESCE(t.`ccc`, '') != 'Wallet' AND TRIM({J("t.`moredetails`", "CheqStatus")}) NOT IN ({forecast}) " +
                 OpeningOutletHelper.ReportAccTransAnd("t") + ") t " +

@@ -44,10 +44,11 @@ public class TrialBalanceTests
         async Task<string> Row(string from, bool withOpening) => await PelbeVanDb.MySQLStringAsync(
             $"SELECT CONCAT(`Name`, '|', `openingbal`, '|', `DEBIT`, '|', `CREDIT`) FROM ({Msql.TrialBalance(from, today, "GST", withOpening, "GroupStatement")})x WHERE `accID` = @c;",
             new Dictionary<string, object?> { ["@c"] = cus });
-        // The voucher posts the payee on the debit side (as FinanceVoucherTests shows).
-        Assert.Equal("Anna|100|250|0", await Row(today, true));
-        Assert.Equal("Anna|0|250|0", await Row(today, false));
+        // The voucher saves the payee in AccountDr, the side credited (as account_balance stores it).
+        Assert.Equal("Anna|100|0|250", await Row(today, true));
+        Assert.Equal("Anna|0|0|250", await Row(today, false));
+        Assert.Equal("-250", await PelbeVanDb.MySQLStringAsync("SELECT `current_balance` FROM `account_balance` WHERE `acc_id` = @c;", new Dictionary<string, object?> { ["@c"] = cus }));
         // From before the opening date the opening itself is a period debit.
-        Assert.Equal("Anna|0|350|0", await Row("2019-01-01", true));
+        Assert.Equal("Anna|0|100|250", await Row("2019-01-01", true));
     }
 }
