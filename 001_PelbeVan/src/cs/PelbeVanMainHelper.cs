@@ -433,6 +433,8 @@ namespace PelbeVan.cs
                 : pageType == typeof(P.Finance.IncomeAndExpenditure) ? new ZendeRix.VM.Finance.IncExpVM()
                 : pageType == typeof(P.Hrm.StaffWorkflowReport) ? new ZendeRix.VM.Hrm.WorkflowReportVM()
                 : pageType == typeof(P.Hrm.vmPayrollExpence) ? new ZendeRix.VM.Hrm.PayrollExpenceVM()
+                : pageType == typeof(P.Hrm.vmPayrollReport) ? new ZendeRix.VM.Hrm.PayrollReportVM()
+                : pageType == typeof(P.Hrm.vmStaffAttendenceReport) ? new ZendeRix.VM.Hrm.StaffAttendenceReportVM()
                 : pageType == typeof(P.More.AmazonReports) ? new ZendeRix.VM.Dashboard.AmazonReportVM()
                 : pageType == typeof(P.More.EvdavexReports) ? new ZendeRix.VM.Dashboard.EvdavexReportVM()
                 : pageType == typeof(P.More.PelneNexOrders) ? new ZendeRix.VM.Dashboard.PelneNexOrdersVM()
