@@ -438,6 +438,7 @@ namespace PelbeVan.cs
                 : pageType == typeof(P.More.PelneNexOrders) ? new ZendeRix.VM.Dashboard.PelneNexOrdersVM()
                 : pageType == typeof(P.More.ShopifyReports) ? new ZendeRix.VM.Dashboard.ShopifyReportVM()
                 : pageType == typeof(P.More.UberEatsOrders) ? new ZendeRix.VM.Dashboard.UberEatsOrdersVM()
+                : pageType == typeof(P.More.ExporttoWeightMechine) ? new ZendeRix.VM.More.ExportWeightMechineVM()
                 : pageType == typeof(P.Purchase.InventoryItems) ? new ZendeRix.VM.Purchase.PurchaseItemVM()
                 : pageType == typeof(P.Purchase.PurchaseReq) ? new ZendeRix.VM.Purchase.PurchaseReqVM()
                 : pageType == typeof(P.Purchase.PurchaseOrder) ? new ZendeRix.VM.Purchase.PurchaseOrderVM()

@@ -32,7 +32,10 @@ public class UnpaidBillsTests
         await PelbeVanInvoiceHelper.PaySaveInvoice(inv, false, BillMode.PayLater);
         Assert.True(inv.InvoiceSaveSuccess, screen.ToString());
 
-        var vm = new WUnclosedVM { UnclosedSearchKey = "Tbl-Q9" };
+        var vm = new WUnclosedVM(); // the page opens: its own load lists every unpaid bill; a search started before it lands would fill the list twice here, where no UI thread serialises the two loads
+        await VmDb.Until(() => Task.FromResult(PelbeVanInvoiceHelper.UnpaidBillsList.Any(b => b.InvoiceNo == inv.InvoiceNo)));
+        PelbeVanInvoiceHelper.UnpaidBillsList.Clear(); // what is listed next comes from the search
+        vm.UnclosedSearchKey = "Tbl-Q9";
         vm.GetType().GetMethod("SearchClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(vm, new object?[] { null }); // search button
         await VmDb.Until(() => Task.FromResult(PelbeVanInvoiceHelper.UnpaidBillsList.Count == 1 && PelbeVanInvoiceHelper.UnpaidBillsList[0].InvoiceNo == inv.InvoiceNo));
 

@@ -28,4 +28,21 @@ public partial class MarketPlaceInvoices : Page
     /// </summary>
     private void Page_Loaded(object sender, RoutedEventArgs e)
         => (DataContext as MarketPlaceVM)?.TakePendingSlot();
+
+    private void Search_Click(object sender, RoutedEventArgs e) => (DataContext as MarketPlaceVM)?.GetPrintTemplates();
+
+    /// <summary>The row's button: the template of that row is the one saved or previewed.</summary>
+    private void Download_Click(object sender, RoutedEventArgs e)
+    {
+        if (DataContext is not MarketPlaceVM vm) return;
+        vm.SelectedPrintTemplate = (sender as FrameworkElement)?.DataContext as MarketPlaceVM.PrintTemplateMd;
+        vm.SavePrintTemplate();
+    }
+
+    private void Preview_Click(object sender, RoutedEventArgs e)
+    {
+        if (DataContext is not MarketPlaceVM vm) return;
+        vm.SelectedPrintTemplate = (sender as FrameworkElement)?.DataContext as MarketPlaceVM.PrintTemplateMd;
+        vm.OpenPrintTemplatePreview();
+    }
 }
