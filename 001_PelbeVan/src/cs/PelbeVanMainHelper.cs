@@ -444,6 +444,7 @@ namespace PelbeVan.cs
                 : pageType == typeof(P.More.GalnorioOrdersReport) ? new ZendeRix.VM.Dashboard.GalnorioOrdersReportVM()
                 : pageType == typeof(P.More.GalnorioItemSync) ? new ZendeRix.VM.Stock.GalnorioItemSyncVM()
                 : pageType == typeof(P.More.PelneNexItemSync) ? new PelbeVan.ViewModel.PelneNex.PelneNexItemSyncVM()
+                : pageType == typeof(P.More.ExporttoWeightMechine) ? new ZendeRix.VM.More.ExportWeightMechineVM()
                 : pageType == typeof(P.Purchase.InventoryItems) ? new ZendeRix.VM.Purchase.PurchaseItemVM()
                 : pageType == typeof(P.Purchase.PurchaseReq) ? new ZendeRix.VM.Purchase.PurchaseReqVM()
                 : pageType == typeof(P.Purchase.PurchaseOrder) ? new ZendeRix.VM.Purchase.PurchaseOrderVM()
