@@ -13,8 +13,14 @@ namespace PelbeVan.UI.Dashbord
     {
         public WidgetNotes()
         {
-            // Note text lives only in the text box; nothing here loads or saves it.
             InitializeComponent();
         }
+
+        /// <summary>The sticky notes saved by the settings service.</summary>
+        private async void WidgetNotes_Loaded(object sender, RoutedEventArgs e)
+            => NoteTxtbox.Text = await ZendeRix.cs.PelbeVanSettingsHelper2.GetService().ReadStickyNotes();
+
+        private void NoteTxtbox_LostFocus(object sender, RoutedEventArgs e)
+            => ZendeRix.cs.PelbeVanSettingsHelper2.GetService().SaveStickyNotes(NoteTxtbox.Text);
     }
 }
