@@ -549,7 +549,7 @@ namespace ZendeRix.Models
 								}
 								_item.LastUpdated = Tim;
 								deleteFromPreProd.Add(item);
-								await _item.SaveToDB(false, true);
+								await _item.UpdateToDB(false, true);
 							}
 						}
 						if (deleteFromPreProd.Any())

@@ -33,6 +33,9 @@ public class UnpaidBillsTests
         Assert.True(inv.InvoiceSaveSuccess, screen.ToString());
 
         var vm = new WUnclosedVM { UnclosedSearchKey = "Tbl-Q9" };
+        // The window lists every unpaid bill as it opens; that load ends before the search runs, as it does on screen.
+        await VmDb.Until(() => Task.FromResult(PelbeVanInvoiceHelper.UnpaidBillsList.Any(b => b.InvoiceNo == inv.InvoiceNo)));
+        PelbeVanInvoiceHelper.UnpaidBillsList.Clear();
         vm.GetType().GetMethod("SearchClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(vm, new object?[] { null }); // search button
         await VmDb.Until(() => Task.FromResult(PelbeVanInvoiceHelper.UnpaidBillsList.Count == 1 && PelbeVanInvoiceHelper.UnpaidBillsList[0].InvoiceNo == inv.InvoiceNo));
 

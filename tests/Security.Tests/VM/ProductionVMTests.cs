@@ -28,6 +28,7 @@ public class ProductionVMTests
             "INSERT INTO `production` (`prd_id`,`ingredient_id`,`ingredient_qty`) VALUES (CONCAT('B', @t), CONCAT('F', @t), 0.5);", p);
 
         var vm = new ProductionVM();
+        await VmDb.Until(() => Task.FromResult(!vm.IsLoading)); // the page's first load moves the stored recipe onto the item
         await PelbeVanItemHelper.LoadItems();
         vm.TempProduction.PrdId = "B" + tag;
         await PelbeVanItemHelper.SearchProductionItem(vm.TempProduction, vm.TempProduction.PrdId); // UIDSearchCommand

@@ -101,12 +101,13 @@ public class StockAdjustmentVM : InventoryVM
     }
 
     /// <summary>
-    /// The setter already starts the selection but does not await it. The explicit await lets the
-    /// caller wait until tempData has been filled.
+    /// Writes the backing field, so the selection runs once and awaited (the setter would start a
+    /// second one that finishes later and overwrites what is typed); the caller waits until
+    /// tempData has been filled.
     /// </summary>
     public async Task Initialize(ItemsMain item)
     {
-        ItemsSearch = item;
+        _itemsSearch = item;
         await OnItemsSearchLibraryChanged();
     }
 
@@ -366,7 +367,7 @@ public class StockAdjustmentVM : InventoryVM
         {
             MessageBox2.GetService().ShowS("Stock Adjustment Successfully", "", 2);
             success = true;
-            ReloadStockAvailable();
+            await ReloadStockAvailable();
             PelbeVanItemHelper.InsertUserLogs(invNo, invMore.Total, _purchaseMode.ToString(), "inventory", _purchaseMode.ToString(), IsEdit);
 
             // An item used with a batch number is marked HasBatch and saved. Items reload only if
