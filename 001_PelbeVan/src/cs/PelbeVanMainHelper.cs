@@ -935,7 +935,7 @@ namespace PelbeVan.cs
 
         void IPelbeVanMainHelper.StockTransferLocation(LocationModel location, LocationWindowType windowType)
             => ShowDialog(new global::PelbeVan.Inventoryx.StockTransferLocation(location, windowType));
-        void IPelbeVanMainHelper.SaleHistory(InvoiceMainDatas Currentinvoice) => NavigateTo(MenuOf(MenuUri.InvoiceReport), Currentinvoice);
+        void IPelbeVanMainHelper.SaleHistory(InvoiceMainDatas Currentinvoice) => ShowPage(new VMs.SALES.vmInvoiceReport { VM = { Customer = Currentinvoice.Customerx.cosname } }, MenuOf(MenuUri.InvoiceReport));
         void IPelbeVanMainHelper.ItemSaleHistory(InvoiceData invoice, string cusName) => NavigateTo(MenuOf(MenuUri.SalesByItem), invoice);
 
         void IPelbeVanMainHelper.ManageDispatchDetails() => ShowDialog(new global::PelbeVan.Utilities.ManageDispatchDetails());
