@@ -936,7 +936,7 @@ namespace PelbeVan.cs
         void IPelbeVanMainHelper.StockTransferLocation(LocationModel location, LocationWindowType windowType)
             => ShowDialog(new global::PelbeVan.Inventoryx.StockTransferLocation(location, windowType));
         void IPelbeVanMainHelper.SaleHistory(InvoiceMainDatas Currentinvoice) => ShowPage(new VMs.SALES.vmInvoiceReport { VM = { Customer = Currentinvoice.Customerx.cosname } }, MenuOf(MenuUri.InvoiceReport));
-        void IPelbeVanMainHelper.ItemSaleHistory(InvoiceData invoice, string cusName) => NavigateTo(MenuOf(MenuUri.SalesByItem), invoice);
+        void IPelbeVanMainHelper.ItemSaleHistory(InvoiceData invoice, string cusName) => NavigateTo(MenuOf(MenuUri.SalesByItem), new SalesByItemVM { ItemUID = invoice.uid });
 
         void IPelbeVanMainHelper.ManageDispatchDetails() => ShowDialog(new global::PelbeVan.Utilities.ManageDispatchDetails());
         void IPelbeVanMainHelper.ManageDispatchDetails(OrgRules org, bool SaveToDB) => ShowDialog(new global::PelbeVan.Utilities.ManageDispatchDetails(org, SaveToDB));
