@@ -485,7 +485,7 @@ namespace ZendeRix.cs
                     AddParameters(cmd, parameters);
                     v = await ScalarAsync(cmd);
                 }
-                if ((parameters == null || parameters.Count == 0) && IsWrite(sql)) await LogToSyncIfOnAsync(sql, cs);
+                if (IsWrite(sql)) await LogToSyncIfOnAsync(WithValues(sql, parameters), cs);
                 return v;
             }
             catch (Exception ex)
@@ -765,8 +765,7 @@ namespace ZendeRix.cs
                 Report(ex, sql, true);
                 return false;
             }
-            if (parameters == null || parameters.Count == 0)
-                await LogToSyncIfOnAsync(sql, cs);
+            await LogToSyncIfOnAsync(WithValues(sql, parameters), cs);
             Notify(msg);
             return true;
         }
@@ -880,6 +879,30 @@ namespace ZendeRix.cs
             System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Compiled);
 
         private static bool IsWrite(string sql) => WriteStatement.IsMatch(sql);
+
+        // A quoted literal or name (kept as it stands) or a parameter name.
+        private static readonly System.Text.RegularExpressions.Regex SqlToken = new(
+            @"'(?:[^'\\]|\\.|'')*'|""(?:[^""\\]|\\.)*""|`[^`]*`|[@?]\w+",
+            System.Text.RegularExpressions.RegexOptions.Compiled);
+
+        /// <summary>
+        /// The SQL with each parameter written in as its literal: the outbox keeps plain SQL, as
+        /// the statements built with MEs are queued.
+        /// </summary>
+        private static string WithValues(string sql, Dictionary<string, object?>? parameters)
+        {
+            if (parameters == null || parameters.Count == 0) return sql;
+            var values = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
+            foreach (var p in parameters)
+                values[p.Key.StartsWith("@", StringComparison.Ordinal) || p.Key.StartsWith("?", StringComparison.Ordinal) ? p.Key : "@" + p.Key] = p.Value;
+            return SqlToken.Replace(sql, m => !values.TryGetValue(m.Value, out object? v) ? m.Value
+                : v is null or DBNull ? "NULL"
+                : v is bool b ? (b ? "1" : "0")
+                : v is sbyte or byte or short or ushort or int or uint or long or ulong or float or double or decimal ? Convert.ToString(v, CultureInfo.InvariantCulture)!
+                : v is DateTime d ? "'" + d.ToString("yyyy-MM-dd HH:mm:ss.ffffff", CultureInfo.InvariantCulture) + "'"
+                : v is byte[] bytes ? "X'" + Convert.ToHexString(bytes) + "'"
+                : "'" + MEs(v) + "'");
+        }
 
         private static async Task LogToSyncIfOnAsync(string sql, string cs)
         {

@@ -17,6 +17,12 @@ namespace ZendeRix.VM.Transport
     {
         public ObservableCollection<TransportVehicle> Rows { get; } = [];
 
+        /// <summary>The services a vehicle's trips are billed with, for the form's service combo.</summary>
+        public ObservableCollection<TransportPick> Services { get; } = [];
+
+        /// <summary>Active suppliers, for the owner combo of a hired vehicle.</summary>
+        public ObservableCollection<Models.SupplierModel.Supplier_model> Suppliers { get; } = [];
+
         [ObservableProperty] private bool _showInactive;
         [ObservableProperty] private string _searchText = "";
         [ObservableProperty] private bool _isBusy;
@@ -39,6 +45,7 @@ namespace ZendeRix.VM.Transport
         public TransportVehiclesVM()
         {
             _ = LoadAsync();
+            _ = LoadPicksAsync();
         }
 
         /// <summary>The entry page; <see cref="StartEntryAsync"/> does the loading.</summary>
@@ -51,6 +58,7 @@ namespace ZendeRix.VM.Transport
         protected async Task StartEntryAsync(string? vehicleId)
         {
             await LoadAsync();
+            await LoadPicksAsync();
             TransportVehicle? v = string.IsNullOrEmpty(vehicleId) ? null : await PelbeVanTransport.GetVehicleAsync(vehicleId);
             Editing = v?.Copy() ?? new TransportVehicle();
         }
@@ -73,6 +81,21 @@ namespace ZendeRix.VM.Transport
             finally
             {
                 IsBusy = false;
+            }
+        }
+
+        /// <summary>Fills the service and owner choices once, so a reload never clears a combo's pick.</summary>
+        private async Task LoadPicksAsync()
+        {
+            try
+            {
+                foreach (var s in await PelbeVanTransport.ServicesAsync()) Services.Add(s);
+                await Models.SupplierModel._SupplierList.LoadSupplier();
+                foreach (var s in Models.SupplierModel._SupplierList.ActiveSupplierList) Suppliers.Add(s);
+            }
+            catch (Exception ex)
+            {
+                Message = ex.Message;
             }
         }
 
