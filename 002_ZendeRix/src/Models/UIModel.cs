@@ -307,13 +307,14 @@ namespace ZendeRix.Models
             }
             /// <summary>
             /// The getter creates the collection on first read, so sincalist never returns null
-            /// even after null is assigned. The setter raises no PropertyChanged.
+            /// even after null is assigned. The setter raises PropertyChanged, so a list bound to
+            /// sincalist follows a new collection.
             /// </summary>
             private ObservableCollection<PelbevanItems>? _sincalist;
             public ObservableCollection<PelbevanItems>? sincalist
             {
                 get { return _sincalist ?? (_sincalist = new()); }
-                set { _sincalist = value; }
+                set { _sincalist = value; OnPropertyChanged(); }
             }
 
             /// <summary>
@@ -326,7 +327,7 @@ namespace ZendeRix.Models
             }
             /// <summary>
             /// Swaps in a new collection instead of clearing the old one. Holders of the old
-            /// instance keep its items, and no change notification is raised.
+            /// instance keep its items; bindings get the new one through sincalist's notification.
             /// </summary>
             public void Dispose()
             {

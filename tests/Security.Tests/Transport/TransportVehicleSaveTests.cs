@@ -20,7 +20,8 @@ public class TransportVehicleSaveTests
     public async Task A_vehicle_with_its_service_and_a_hired_one_with_its_owner_are_listed()
     {
         var screen = VmDb.Screen();
-        await VmDb.Tables("items", "supplier", "invoiceno", "cost_centres", "userlog");
+        await VmDb.Tables("items", "supplier", "invoiceno", "cost_centres", "userlog", "pelbevan_pref");
+        await PelbeVanDb.MySQLWorkAsync("INSERT IGNORE INTO `invoiceno` (`global_pref`) VALUES ('');");
         string tag = Guid.NewGuid().ToString("N")[..6];
         Assert.True(await PelbeVanDb.MySQLWorkAsync(
             "INSERT INTO `items` (`UID`,`Name`,`porc`,`SellingPrice`,`Description`,`dated`,`moredetails`) VALUES (@u,@n,'service',1500,'',NOW(),'{}');" +
@@ -32,12 +33,12 @@ public class TransportVehicleSaveTests
         await VmDb.Until(async () => { await Task.Yield(); return vm.Editing != null; });
         vm.Editing!.VehicleNo = "KA01" + tag;
         vm.Editing.ServiceUid = vm.Services.First(s => s.Name == "Haulage " + tag).Id; // service combo
-        await VmDb.Run(vm, "Save");
+        await vm.SaveCommand.ExecuteAsync(null);
         vm.Editing!.VehicleNo = "KA02" + tag;
         vm.Editing.Ownership = "Hired";
         vm.Editing.ServiceUid = vm.Services.First(s => s.Name == "Haulage " + tag).Id;
         vm.Editing.OwnerSupplierId = vm.Suppliers.First(s => s.Supplier == "Roadline " + tag).SupplierId; // owner combo
-        await VmDb.Run(vm, "Save");
+        await vm.SaveCommand.ExecuteAsync(null);
 
         Assert.Equal(2, screen.Said.Count(m => m.EndsWith(" saved")));
         Assert.Contains(vm.Rows, v => v.VehicleNo == ("KA01" + tag).ToUpperInvariant() && v.ServiceUid == "S" + tag && !v.IsHired);

@@ -369,14 +369,16 @@ namespace PelbeVan.ViewModel.ECOMMERS
         {
             try
             {
-                // Text can still show the previous choice during SelectionChanged. Like the id
+                // Text still shows the previous choice during SelectionChanged, so the picked item
+                // is read ("All" is a plain string, the statuses are ComboBoxItems). Like the id
                 // box, this only narrows the current list.
-                if (!string.IsNullOrEmpty(statuswooOrder.Text))
+                string picked = statuswooOrder.SelectedItem is ComboBoxItem c ? c.Content?.ToString() : statuswooOrder.SelectedItem?.ToString();
+                if (!string.IsNullOrEmpty(picked))
                 {
                     if (mainorders.onlineorder != null)
                     {
                         // "All" keeps every row; another status keeps the orders in that status.
-                        var ouoitems = (from x in mainorders.onlineorder where statuswooOrder.Text == "All" || x.payment_status.ToLower().Contains(statuswooOrder.Text.ToLower()) select x).ToList();
+                        var ouoitems = (from x in mainorders.onlineorder where picked == "All" || x.payment_status.ToLower().Contains(picked.ToLower()) select x).ToList();
                         mainorders.onlineorder = ouoitems;  
                         WooOdersList.Items.Refresh();
 
