@@ -277,6 +277,8 @@ namespace PelbeVan.cs
             [MenuUri.FindDuplicateLeads] = _ => ShowWindow(new global::PelbeVan.CRM.FindDuplicatesDialog()),
             [MenuUri.StockTransfer] = vm => ShowWindow(new global::PelbeVan.Inventoryx.StockTransfer2(vm as StockTransferVM ?? new StockTransferVM())),
             [MenuUri.StockAdjustment] = vm => ShowWindow(new global::PelbeVan.Inventoryx.StockAdjustment2(vm as StockAdjustmentVM ?? new StockAdjustmentVM())),
+            // The departments window of the staff (the fuller of its two copies; DepartmentAdd only adds).
+            [MenuUri.Department] = _ => ShowWindow(new global::PelbeVan.HRM.departmentdetails()),
             [MenuUri.DebitNote] = vm => ShowWindow(new global::PelbeVan.Inventoryx.PurchaseReturn2(vm as PurchaseReturnVM ?? new PurchaseReturnVM())),
             [MenuUri.OnlineOrders] = _ => OpenWooOrdersTab(),
             [MenuUri.PrintDesign] = _ => ShowWindow(new global::PelbeVan.Utilities.PrintDesign()),
@@ -618,6 +620,7 @@ namespace PelbeVan.cs
                 case MenuUri.ManageServices:
                     return "Service";
                 case MenuUri.StaffPresents:
+                case MenuUri.Department:
                     return "HRM";
                 case MenuUri.ItemBulkEdit:
                 case MenuUri.DeadStockReport:

@@ -48,6 +48,12 @@ namespace PelbeVan.Pages.Sales
             PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
         }
 
+        private async void BtnSearch_Click(object sender, RoutedEventArgs e)
+        {
+            if (DataContext is ZendeRix.VM.Sales.SalesByItemVM vm)
+                await vm.ReLoadSalesByItem();
+        }
+
         private void BtnClosingTime_Click(object sender, RoutedEventArgs e)
         {
             if (sender is Button btn && btn.ContextMenu != null)

@@ -18,6 +18,9 @@ namespace PelbeVan.ViewModel.HRM
     /// </summary>
     public partial class staff_Registration
     {
+        /// <summary>The page's view-model: the staff member the form edits and saves, its pickers, shifts and departments.</summary>
+        private readonly ZendeRix.VM.Hrm.staff_RegistrationVM VM;
+
         /// <summary>
         /// A null or empty ID opens a blank form for a new staff member. Any other ID loads that
         /// record for editing.
@@ -25,14 +28,8 @@ namespace PelbeVan.ViewModel.HRM
         public staff_Registration(string ID)
         {
             InitializeComponent();
-            if (!string.IsNullOrEmpty(ID))
-            {
-                EditStaff(ID);
-            }
-
-            // Bind after EditStaff so the form shows the staff record that EditStaff loaded into
-            // the shared HRM model.
-            DataContext = PelbevanPref._hrmModel;
+            // The view-model loads the record of a given ID for editing.
+            DataContext = VM = new ZendeRix.VM.Hrm.staff_RegistrationVM(ID);
         }
 
         private void Window_Loaded(object sender, RoutedEventArgs e)
@@ -40,14 +37,13 @@ namespace PelbeVan.ViewModel.HRM
             try
             {
                 LoadJobCombobox();
-                PelbevanPref._hrmModel.LoadEmployeeList();
+                VM.LoadEmployeeList();
                 
                 dt_staffjoindate.SelectedDate = DateTime.Now;
                 Dp_StfOpDate.SelectedDate = DateTime.Now;
                 cmbProTax.ItemsSource = PelbevanPref._govRules.proTax;
                 // The sync button appears only when the essl_enable setting is on.
                 btnSync.Visibility = SettingsModel._PelbevanSet.essl_enable ? Visibility.Visible : Visibility.Collapsed;
-                PelbevanPref._hrmModel._tempStaff.HRMmore.Dispose();
             }
             catch (Exception ms)
             {
@@ -123,12 +119,12 @@ namespace PelbeVan.ViewModel.HRM
             }
 
             //staff register
-            else if (await PelbevanPref._hrmModel._tempStaff.Save())
+            else if (await VM._tempStaff.Save())
             {
                 // Reload the list before clearing the temp staff. A failed Save leaves the form
                 // filled in.
-                PelbevanPref._hrmModel.LoadEmployeeList();
-                PelbevanPref._hrmModel._tempStaff.Dispose();
+                VM.LoadEmployeeList();
+                VM._tempStaff.Dispose();
             }
         }
 
@@ -159,7 +155,7 @@ namespace PelbeVan.ViewModel.HRM
         public void EditStaff(string ID)
         {
 
-            PelbevanPref._hrmModel.GetStaffById(ID);
+            VM.EditStaff(ID);
 
             txt_emp_fname.Focus();
 
@@ -176,7 +172,7 @@ namespace PelbeVan.ViewModel.HRM
 
             ZendeRix.cs.PelbeVanDb.MySQLWork(Querytxt, "Disabled");
 
-            PelbevanPref._hrmModel.LoadEmployeeList();
+            VM.LoadEmployeeList();
         }
 
 
@@ -279,7 +275,7 @@ namespace PelbeVan.ViewModel.HRM
 
                 //prepare more data json
 
-                string json = ZendeRix.cs.PelbeVanDb.MEs(JsonConvert.SerializeObject(PelbevanPref._hrmModel._tempStaff.HRMmore, ZendeRixHelper.JsonSettings));
+                string json = ZendeRix.cs.PelbeVanDb.MEs(JsonConvert.SerializeObject(VM._tempStaff.HRMmore, ZendeRixHelper.JsonSettings));
 
 
                 double OpAmt = ZendeRixHelper.ToDouble(Txt_StfOpAmt.Text);
@@ -304,17 +300,17 @@ namespace PelbeVan.ViewModel.HRM
                     "',`gender_staff`='" + PelbeVanDb.MEs(cmb_emp_gender.Text) + "',`qualification_staff`='" + PelbeVanDb.MEs(txt_qualif.Text) + "',`qualification_staff`='" + PelbeVanDb.MEs(txt_qualif.Text) + "',`address_staff`='" + PelbeVanDb.MEs(txt_emp_address.Text) +
                     "',`email_staff`='" + PelbeVanDb.MEs(txt_emp_email.Text) + "',`dob_staff`='" + dobdate + "', `joindate`='" + joinDate + "',`mob_staff`='" + PelbeVanDb.MEs(txt_emp_mobile.Text) + "',`blood_staff`='" + PelbeVanDb.MEs(txt_emp_blood.Text) +
                     "',`job_staff`='" + PelbeVanDb.MEs(cmb_emp_job.Text) + "',`salary_staff`='" + PelbeVanDb.MEs(txt_emp_salary.Text) + "',`OpeningDate`='" + OpDate + "', `moredetails`='" + json +
-                    "' where `idstaff_register`='" + PelbeVanDb.MEs(Convert.ToString(PelbevanPref._hrmModel._tempStaff.id_staff_reg) ?? "") + "';"))
+                    "' where `idstaff_register`='" + PelbeVanDb.MEs(Convert.ToString(VM._tempStaff.id_staff_reg) ?? "") + "';"))
                 {
                     // The temp staff is cleared only after a successful update, so a failed update
                     // leaves the entered values on screen.
                     cs.MessageBox1.ShowN("Staff details updated!", "Updated", 2);
-                    PelbevanPref._hrmModel.LastUpdated();
-                    PelbevanPref._hrmModel._tempStaff.Dispose();
+                    VM.LastUpdated();
+                    VM._tempStaff.Dispose();
                 }
 
                 // The list reloads whether the update succeeded or not.
-                PelbevanPref._hrmModel.LoadEmployeeList();
+                VM.LoadEmployeeList();
 
             }
 
@@ -347,13 +343,13 @@ namespace PelbeVan.ViewModel.HRM
         //cancel btn click
         private void btnCancel_Click(object sender, RoutedEventArgs e)
         {
-            PelbevanPref._hrmModel._tempStaff.Dispose();
+            VM._tempStaff.Dispose();
         }
 
         private void Button_Click_4(object sender, RoutedEventArgs e)
         {
             // This adds an empty document entry. The bound documents list shows it at once.
-            PelbevanPref._hrmModel._tempStaff.HRMmore.docs.Add(new UploadDocument());
+            VM._tempStaff.HRMmore.docs.Add(new UploadDocument());
         }
 
         private void btnGovRules_Click(object sender, RoutedEventArgs e)
@@ -379,7 +375,7 @@ namespace PelbeVan.ViewModel.HRM
         private void btnSync_Click(object sender, RoutedEventArgs e)
         {
             // Set showSync before the sync starts so the model reports progress for this run.
-            PelbevanPref._hrmModel.showSync = true;
+            VM.showSync = true;
             BiometricHelper.SyncUsersData();
         }
 
@@ -389,7 +385,7 @@ namespace PelbeVan.ViewModel.HRM
             {
                 // This removes the document bound to the clicked row's Remove button. Any error
                 // here is ignored.
-                PelbevanPref._hrmModel._tempStaff.HRMmore.docs.Remove((sender as Button).DataContext as ZendeRix.Models.UploadDocument);
+                VM._tempStaff.HRMmore.docs.Remove((sender as Button).DataContext as ZendeRix.Models.UploadDocument);
             }
             catch
             {

@@ -87,7 +87,7 @@ namespace PelbeVan.ViewModel.HRM
             var varid = ((System.Data.DataRowView)this.userlist.SelectedItem).Row["id"].ToString();
             this.uName.Text = PelbeVanDb.MySQLString("select `Name` from `login` where `id`='" + PelbeVanDb.MEs(varid) + "'; ");
             this.uUid.Text = PelbeVanDb.MySQLString("select `username` from `login` where `id`='" + PelbeVanDb.MEs(varid) + "'; ");
-            this.uPwd.Password = PelbeVanDb.MySQLString("select `pwd` from `login` where `id`='" + PelbeVanDb.MEs(varid) + "'; ");
+            this.uPwd.Password = ZendeRixHelper.Decrypt(PelbeVanDb.MySQLString("select `pwd` from `login` where `id`='" + PelbeVanDb.MEs(varid) + "'; "));
             this.Upower.Text = PelbeVanDb.MySQLString("select `Au` from `login` where `id`='" + PelbeVanDb.MEs(varid) + "'; ");
             this.Uaddress.Text = PelbeVanDb.MySQLString("select `Address` from `login` where `id`='" + PelbeVanDb.MEs(varid) + "'; ");
             this.uPhone.Text = PelbeVanDb.MySQLString("select `phoneNo` from `login` where `id`='" + PelbeVanDb.MEs(varid) + "'; ");
@@ -100,7 +100,7 @@ namespace PelbeVan.ViewModel.HRM
         /// <param name="e"></param>
         private void Btn_updatelogin_Click(object sender, System.Windows.RoutedEventArgs e)
         {
-            PelbeVanDb.MySQLWork("update `login` set `staff_name`='" + PelbeVanDb.MEs(this.uName.Text) + "',`staff_power`='" + PelbeVanDb.MEs(this.Upower.Text) + "',`Name`='" + PelbeVanDb.MEs(this.uName.Text) + "',`username`='" + PelbeVanDb.MEs(this.uUid.Text) + "',`pwd`='" + PelbeVanDb.MEs(this.uPwd.Password) + "',`Au`='" + PelbeVanDb.MEs(this.Upower.Text) + "',`Address`='" + PelbeVanDb.MEs(this.stf_address.Text) + "',`phoneNo`='" + PelbeVanDb.MEs(this.stf_mob.Text) + "', `staff_id`='" + PelbeVanDb.MEs(this.stf_idblk.Text) + "' where `id`='" + PelbeVanDb.MEs(this.userid.Text) + "';", "Staff Login Updated", "");
+            PelbeVanDb.MySQLWork("update `login` set `staff_name`='" + PelbeVanDb.MEs(this.uName.Text) + "',`staff_power`='" + PelbeVanDb.MEs(this.Upower.Text) + "',`Name`='" + PelbeVanDb.MEs(this.uName.Text) + "',`username`='" + PelbeVanDb.MEs(this.uUid.Text) + "',`pwd`='" + PelbeVanDb.MEs(ZendeRixHelper.Encrypt(this.uPwd.Password)) + "',`log_v`='v2',`Au`='" + PelbeVanDb.MEs(this.Upower.Text) + "',`Address`='" + PelbeVanDb.MEs(this.stf_address.Text) + "',`phoneNo`='" + PelbeVanDb.MEs(this.stf_mob.Text) + "', `staff_id`='" + PelbeVanDb.MEs(this.stf_idblk.Text) + "' where `id`='" + PelbeVanDb.MEs(this.userid.Text) + "';", "Staff Login Updated", "");
             this.loaduser();
             this.cleruser();
             this.Btn_updatelogin.Visibility = System.Windows.Visibility.Collapsed;
@@ -203,7 +203,7 @@ namespace PelbeVan.ViewModel.HRM
                 }
                 else
                 {
-                    PelbeVanDb.MySQLWork("INSERT INTO `login` (`id`,`staff_name`,`staff_power`,`staff_id`,`Name`,`username`,`pwd`,`Au`,`Address`,`phoneNo`) VALUES('NULL','" + PelbeVanDb.MEs(this.uName.Text) + "', '" + PelbeVanDb.MEs(this.Upower.Text) + "','" + PelbeVanDb.MEs(this.stf_idblk.Text) + "','" + PelbeVanDb.MEs(this.uName.Text) + "','" + PelbeVanDb.MEs(this.uUid.Text) + "','" + PelbeVanDb.MEs(this.uPwd.Password) + "','" + PelbeVanDb.MEs(this.Upower.Text) + "','" + PelbeVanDb.MEs(this.stf_address.Text) + "','" + PelbeVanDb.MEs(this.stf_mob.Text) + "');", "Staff Login Added", "");
+                    PelbeVanDb.MySQLWork("INSERT INTO `login` (`id`,`staff_name`,`staff_power`,`staff_id`,`Name`,`username`,`pwd`,`Au`,`Address`,`phoneNo`,`log_v`,`moredetails`) VALUES(NULL,'" + PelbeVanDb.MEs(this.uName.Text) + "', '" + PelbeVanDb.MEs(this.Upower.Text) + "','" + PelbeVanDb.MEs(this.stf_idblk.Text) + "','" + PelbeVanDb.MEs(this.uName.Text) + "','" + PelbeVanDb.MEs(this.uUid.Text) + "','" + PelbeVanDb.MEs(ZendeRixHelper.Encrypt(this.uPwd.Password)) + "','" + PelbeVanDb.MEs(this.Upower.Text) + "','" + PelbeVanDb.MEs(this.stf_address.Text) + "','" + PelbeVanDb.MEs(this.stf_mob.Text) + "','v2','{}');", "Staff Login Added", "");
                     this.loaduser();
                     this.cleruser();
                 }

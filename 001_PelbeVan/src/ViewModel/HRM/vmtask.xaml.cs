@@ -178,6 +178,15 @@ namespace PelbeVan.ViewModel.HRM
                 // A staff selection is the only required field; without it nothing is written.
                 if (!string.IsNullOrEmpty(task_staff.SelectedValue?.ToString()))
                 {
+                    // The record holds what the form shows: the date as the task report reads it
+                    // and the picked staff, task and customer by their ids (the list joins on them).
+                    temp_Tasklist.Date = (Date.SelectedDate ?? DateTime.Today).ToString("dd-MM-yyyy");
+                    temp_Tasklist.task_staff = task_staff.SelectedValue.ToString();
+                    temp_Tasklist.tim_checkin = tim_checkin.Text;
+                    temp_Tasklist.tim_checkout = tim_checkout.Text;
+                    temp_Tasklist.tasks = tasks.SelectedValue?.ToString() ?? "";
+                    temp_Tasklist.task_Customer = task_Customer.SelectedValue?.ToString() ?? "";
+                    temp_Tasklist.task_Note = task_Note.Text;
                     string moredetails = JsonConvert.SerializeObject(temp_Tasklist);
                     if (temp_Tasklist.editing == false)
                     {

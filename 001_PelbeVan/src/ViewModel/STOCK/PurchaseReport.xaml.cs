@@ -43,6 +43,9 @@ namespace PelbeVan.ViewModel.STOCK
         }
         public async Task loadpreport()
         {
+            // The period of the date pickers (today where one is left empty).
+            mainModel.PurchaseSear.DateFrom = dainv1.SelectedDate ?? DateTime.Today;
+            mainModel.PurchaseSear.DateTo = dainv2.SelectedDate ?? DateTime.Today;
             foreach (var x in cmbsup.Items)
             {
                 if (x.GetType() == typeof(CheckBox))

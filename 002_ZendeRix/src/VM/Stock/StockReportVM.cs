@@ -30,6 +30,9 @@ namespace ZendeRix.VM.Stock
         /// <summary>Stock on hand valued at the selling price.</summary>
         public double TSellingPrice => _result.Sum(x => x.TempStockAvailableStock * x.SellingPrice);
 
+        /// <summary>Starts the first load; the page reloads when it is shown again (IsInitailized).</summary>
+        public StockReportVM() => LoadResult();
+
         partial void On_resultChanged(List<ItemsMain> value)
         {
             OnPropertyChanged(nameof(TStock));
