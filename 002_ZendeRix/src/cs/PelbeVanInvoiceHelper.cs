@@ -1663,6 +1663,15 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
         {
             if (_InvoiceDtx == null) return Task.CompletedTask;
             if (billMode != BillMode.None) _InvoiceDtx.BillMode = billMode;
+            // A restaurant bill paid here is settled as the normal bill is: its status, channel and
+            // amounts come from the payment, so SaveInvoice makes it a sale instead of an order.
+            if (_InvoiceDtx.BillMode is BillMode.PosBill or BillMode.PosOrder or BillMode.TabOrder or BillMode.TabBill or BillMode.BookOrder)
+            {
+                _InvoiceDtx.CCC = _InvoiceDtx.invPay.ccc;
+                _InvoiceDtx.BillStatus = _InvoiceDtx.invPay.TDue > 0 ? "unpaid" : "paid";
+                _InvoiceDtx.CashpaidTxt = _InvoiceDtx.invPay.TCash;
+                _InvoiceDtx.cardamt = _InvoiceDtx.invPay.TCard + _InvoiceDtx.invPay.TUPI;
+            }
             return SaveInvoice(_InvoiceDtx, print, true);
         }
 

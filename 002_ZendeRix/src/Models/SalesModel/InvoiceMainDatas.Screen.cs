@@ -486,6 +486,7 @@ public partial class InvoiceMainDatas
         inputchenge();
         invPay.invTotal = totalSumRound;
         invPay.Payee = Customerx.cosid ?? "";
+        invPay.CalcTotalBalance();
         UI.showPayment = true;
     }
 
