@@ -854,9 +854,9 @@ namespace PelbeVan.cs
 
         public static void SchemaCreditNoteEntryFun() => ShowWindow(new global::PelbeVan.Finance.SchemaCreditNoteEntry());
 
-        /// <summary>The item master for a new item ("Service": a service item).</summary>
+        /// <summary>The item master for a new item of the type <paramref name="mode"/> names, in any case ("service", "package" ...; else goods).</summary>
         public static void NewItemShown(string mode = "")
-            => NavigateTo(MenuOf(mode == "Service" ? MenuUri.AddServices : MenuUri.CreateNewItem));
+            => NavigateTo(MenuOf(MenuUri.CreateNewItem), Enum.TryParse(mode, true, out ItemsType type) ? new ItemsMasterVM(null) { SelectedItemType = type } : null);
 
         private static void OpenCalculator()
         {

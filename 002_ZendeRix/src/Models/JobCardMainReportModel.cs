@@ -78,14 +78,15 @@ namespace ZendeRix.Models
                     COALESCE(CASE WHEN JSON_VALID(m.`MoreDetails`) THEN m.`MoreDetails`->>'$.PayX.invTotal' ELSE NULL END, 0) AS 'JobCardTotal',
                     (CASE WHEN m.`Table` = 'orders' THEN COALESCE(m.`MoreDetails`->>'$.PayX.TAdv', 0)
                           ELSE COALESCE(m.`MoreDetails`->>'$.PayX.TPaid', 0) END) AS 'TPaid',
-                    (CASE WHEN (m.`Table` = 'orders' AND COALESCE(m.`MoreDetails`->>'$.PayX.TAdv', 0) = 0)
-                          THEN COALESCE(m.`MoreDetails`->>'$.PayX.invTotal', 0)
+                    (CASE WHEN m.`Table` = 'orders'
+                          THEN COALESCE(m.`MoreDetails`->>'$.PayX.invTotal', 0) - COALESCE(m.`MoreDetails`->>'$.PayX.TAdv', 0)
                           ELSE COALESCE(m.`MoreDetails`->>'$.PayX.TBal', 0) END) AS 'TBal'
                 FROM `jobcard` j
-                LEFT JOIN `moredetails` m ON m.`RefNo` = (
+                LEFT JOIN `moredetails` m ON m.`RefNo` IN (
                     CASE WHEN j.`moredetails`->>'$.table' = 'orders'
                         THEN COALESCE(j.`moredetails`->>'$.jobNo','')
-                        ELSE COALESCE(j.`moredetails`->>'$.invNo','') END)
+                        ELSE COALESCE(j.`moredetails`->>'$.invNo','') END,
+                    COALESCE(j.`moredetails`->>'$.invNo',''))
                     AND m.`Table` = COALESCE(j.`moredetails`->>'$.table','')
                     AND m.`mode` = 'JobCard'
                 LEFT JOIN `customer` c ON CAST(c.`id` AS CHAR) = COALESCE(j.`moredetails`->>'$.cusid','')

@@ -1223,7 +1223,7 @@ CREATE TABLE `pelbevan_fx_rate` (
 -- Rows the code reads but never writes on a new database: the schema version, the counters row,
 -- and the rows PelbeVanUpdates inserted up to the seeded version.
 INSERT INTO `update` (`Date`, `version`, `min_build`) VALUES ('02-06-2026', '5.2.0.74', 23);
-INSERT INTO `invoiceno` (`global_pref`) VALUES ('');
+INSERT INTO `invoiceno` (`global_pref`, `AccNo`) VALUES ('', 1);
 INSERT INTO `accounts` (`id`, `AccountName`, `Alias`, `Group`, `Address`, `Address1`, `Opening`, `subGroup`, `taxble`, `TaxRegNo`, `OpDate`, `moredetails`) VALUES ('-3', 'Counter Expenses', '', '15', '', '', '0', '168', 'False', '', '2022-03-05', '{}'), ('-4', 'Round off', 'Round off', '15', '', '', '0', '165', 'False', '', '0001-01-01', '{}'), ('-5', 'Local Purchase', 'Local Purchase', '6', '', '', '0', '46', 'False', '', '0001-01-01', '{}'), ('-8', 'Discount Allowed', 'Discount Allowed', '14', '', '', '0', '143', 'False', '', '0001-01-01', '{}'), ('-9', 'Discount Received', 'Discount Received', '12', '', '', '0', '110', 'False', '', '0001-01-01', '{}');
 INSERT INTO `shift_master` (`name`, `start_time`, `end_time`, `break_minutes`, `work_days`) VALUES ('General Shift', '09:00:00', '18:00:00', 60, 'Mon,Tue,Wed,Thu,Fri');
 -- The built-in first login (id 1, user Admin, power admin; password "admin", stored as a v2 row the way

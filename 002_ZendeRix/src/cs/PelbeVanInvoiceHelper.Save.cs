@@ -454,13 +454,28 @@ namespace ZendeRix.cs
             await SaveInvoice(_InvoiceDtx, print, ShowBalanceWindow);
         }
 
-        /// <summary>Saves the job card bill (BillMode JobCard) in the table its card belongs to.</summary>
+        /// <summary>
+        /// Saves the job card bill (BillMode JobCard) in the table its card belongs to; a new card
+        /// is an order unless saved as an estimate. An order carries the bill's total and, as on
+        /// the order payment card, its advance needs a customer and is taken as part payment.
+        /// </summary>
         public static async Task SaveJobCard(InvoiceMainDatas _InvoiceDtx, bool print = false)
         {
             if (_InvoiceDtx == null || _InvoiceDtx.IsSaving) return;
             _InvoiceDtx.BillMode = BillMode.JobCard;
-            if (string.IsNullOrEmpty(_InvoiceDtx.Table))
-                _InvoiceDtx.Table = string.IsNullOrEmpty(_InvoiceDtx._jobCard?.table) ? "orders" : _InvoiceDtx._jobCard.table;
+            if (_InvoiceDtx.Table != "estimate")
+                _InvoiceDtx._jobCard.table = _InvoiceDtx.Table = string.IsNullOrEmpty(_InvoiceDtx._jobCard.table) ? "orders" : _InvoiceDtx._jobCard.table;
+            if (_InvoiceDtx.Table == "orders")
+            {
+                if (_InvoiceDtx.Orderx.AdvanceAmount > 0 && string.IsNullOrEmpty(_InvoiceDtx.Customerx.cosid))
+                {
+                    MessageBox2.GetService().Alert("Please Select a Customer", "", MessageType.Notification);
+                    return;
+                }
+                _InvoiceDtx.invPay.invTotal = _InvoiceDtx.totalSumRound;
+                if (_InvoiceDtx.Orderx.AdvanceAmount > 0)
+                    ApplyOrderAdvanceAsPartPayment(_InvoiceDtx);
+            }
             await SaveInvoice(_InvoiceDtx, print, false);
         }
 

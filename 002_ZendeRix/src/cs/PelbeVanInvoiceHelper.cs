@@ -2273,6 +2273,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                     if (string.IsNullOrEmpty(_InvoiceDtx._jobCard.jobNo))
                         _InvoiceDtx._jobCard.jobNo = _InvoiceDtx.Orderx.JC;
                     _InvoiceDtx._jobCard.invNo = invoiceNo2;
+                    StampJobCardForPersistence(_InvoiceDtx._jobCard, _InvoiceDtx);
                     var dllt1 = _InvoiceDtx.editing && !string.IsNullOrEmpty(_InvoiceDtx._jobCard.idx) ? " DELETE FROM `jobcard` WHERE `id` = '" + PelbeVanDb.MEs(_InvoiceDtx._jobCard.idx) + "';" : "";
                     jcd = dllt1 + " INSERT INTO `jobcard` (`moredetails`) VALUES ('" + PelbeVanDb.MEs(Newtonsoft.Json.JsonConvert.SerializeObject(
                        _InvoiceDtx._jobCard, ZendeRix.cs.ZendeRixHelper.JsonSettings)) + "');";

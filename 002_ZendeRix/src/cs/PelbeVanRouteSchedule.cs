@@ -24,7 +24,7 @@ namespace ZendeRix.cs
                 PelbeVanBranchScope.ReportAnd("s.`outlet_id`") + " GROUP BY s.`InvoiceNo`) o" +
                 " LEFT JOIN (SELECT `RefNo`, MAX(CASE WHEN JSON_VALID(`MoreDetails`) THEN `MoreDetails`->>'$.Orderx.OrderDate' ELSE NULL END) AS 'Deliv'" +
                 "   FROM `moredetails` WHERE `Table` = 'orders' GROUP BY `RefNo`) m ON m.`RefNo` = o.`InvoiceNo`" +
-                " LEFT JOIN `customer` c ON CAST(c.`id` AS CHAR) = o.`Cosid`) x" +
+                " LEFT JOIN `customer` c ON " + PelbeVanDb.CollateUnicode("c.`id`") + " = o.`Cosid`) x" +
                 " WHERE x.`Day` BETWEEN @from AND @to ORDER BY x.`Day`, x.`InvoiceNo`;";
             return await PelbeVanDb.MySQLSelectTAsync(sql, r => new OpenOrder(
                     PelbeVanDb.SafeStr(r, "InvoiceNo"), PelbeVanDb.SafeStr(r, "Cosid"), PelbeVanDb.SafeStr(r, "CosName"),

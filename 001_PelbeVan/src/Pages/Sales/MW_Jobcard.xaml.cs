@@ -108,14 +108,15 @@ namespace PelbeVan.Pages.Sales
             CommitJcCustomerFromList();
         }
 
-        private void CommitJcCustomerFromList()
+        private async void CommitJcCustomerFromList()
         {
             if (DataContext is not ZendeRix.Models.SalesModel.InvoiceMainDatas vm) return;
             // A click or Enter with no Customer row selected does nothing.
             if (jcCustomerList.SelectedItem is not ZendeRix.Models.SalesModel.Customer selected) return;
-            // CustomerSelected is set before OnSelectCust runs.
+            // The customer is put on the bill (read in full by its id) before OnSelectCust runs.
             vm.CustomerSelected = selected;
-            vm.OnSelectCust();
+            await ZendeRix.cs.PelbeVanInvoiceHelper.SelectCustomer(vm, selected.cosid);
+            await vm.OnSelectCust();
         }
 
         private void SalePage_Loaded(object sender, RoutedEventArgs e)
@@ -128,6 +129,8 @@ namespace PelbeVan.Pages.Sales
                 // Not awaited, so the page finishes loading without waiting for the intake
                 // refresh.
                 _ = ZendeRix.cs.PelbeVanInvoiceHelper.RefreshJobIntakeAsync(vm);
+                // The customers the customer search (CustomerFilterList) lists.
+                _ = ZendeRix.cs.PelbeVanInvoiceHelper.LoadAllCustomer();
             }
         }
 

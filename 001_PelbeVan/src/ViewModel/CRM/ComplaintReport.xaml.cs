@@ -68,8 +68,8 @@ namespace PelbeVan.ViewModel.CRM
         {
             var report1 = new ComplaintsList();
             // The grid's current rows are reused, so the report holds exactly what the last search
-            // showed; the cast yields null if the source is not that collection type.
-            report1.Data = DataGrid_CompliantReport.ItemsSource as ObservableCollection<vmCustomerComplaints>;
+            // and the filters show (ComplaintMainList).
+            report1.Data = new ObservableCollection<vmCustomerComplaints>(ComplaintMain.ComplaintMainList);
             // Both dates must be chosen first, because SelectedDate.Value throws when a picker is
             // empty.
             PelbeVanReportsHelper2.GetService().ComplaintReport(report1,
@@ -83,7 +83,7 @@ namespace PelbeVan.ViewModel.CRM
         {
             var report1 = new ComplaintsList();
             // Same inputs as Print; only the output format differs.
-            report1.Data = DataGrid_CompliantReport.ItemsSource as ObservableCollection<vmCustomerComplaints>;
+            report1.Data = new ObservableCollection<vmCustomerComplaints>(ComplaintMain.ComplaintMainList);
             PelbeVanReportsHelper2.GetService().ComplaintReport(report1,
                                       From_Compliant_Rpt.SelectedDate.Value.ToString("dd/MM/yyyy"),
                                       To_Compliant_Rpt.SelectedDate.Value.ToString("dd/MM/yyyy"),

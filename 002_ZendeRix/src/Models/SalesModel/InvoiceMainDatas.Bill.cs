@@ -47,11 +47,29 @@ public partial class InvoiceMainDatas
         set { _itemSearchVM = value; if (value != null) value.Line = InvoiceData; }
     }
     private InvoiceItemSearchVM _itemSearchVM;
-    /// <summary>The text typed in the customer search box.</summary>
+    /// <summary>
+    /// The text typed in the customer search box. While the customer may be changed, each change
+    /// lists the active customers it matches in CustomerFilterList.
+    /// </summary>
     public string CustomerSearch
     {
         get => _customerSearch;
-        set { if (_customerSearch == value) return; _customerSearch = value ?? ""; OnPropertyChanged(nameof(CustomerSearch)); }
+        set { if (_customerSearch == value) return; _customerSearch = value ?? ""; OnPropertyChanged(nameof(CustomerSearch)); if (AllowCustomerSearch) FilterCustomers(); }
+    }
+
+    /// <summary>
+    /// The active customers matching CustomerSearch: names starting with it first, then those
+    /// whose name, mobile or address holds it or whose id is it; at most 30. Empty text lists none.
+    /// </summary>
+    private void FilterCustomers()
+    {
+        var k = _customerSearch.Trim().ToLower();
+        var all = AccountsModel._allAccList._ActiveCustomerList;
+        var starts = all.Where(x => k.Length > 0 && (x.cosname ?? "").ToLower().StartsWith(k));
+        var contains = all.Where(x => k.Length > 0 && !(x.cosname ?? "").ToLower().StartsWith(k)
+            && ((x.cosname ?? "").ToLower().Contains(k) || (x.CusMob ?? "").ToLower().Contains(k)
+                || (x.CusAddress ?? "").ToLower().Contains(k) || (x.cosid ?? "").ToLower() == k));
+        CustomerFilterList = starts.Concat(contains).Take(30).ToList();
     }
 
     /// <summary>A line's flyout is open, and the row index of the selected line.</summary>

@@ -170,11 +170,12 @@ namespace ZendeRix.VM.Services
         }
 
         /// <summary>
-        /// Loads nothing itself. It re-raises change notices so bindings re-read the computed
-        /// lists.
+        /// Reloads the shared item list, then re-raises change notices so bindings re-read the
+        /// computed lists.
         /// </summary>
         private async Task SearchOnload()
         {
+            await PelbeVanItemHelper.LoadItems();
             OnPropertyChanged(nameof(ItemLists));
             OnPropertyChanged(nameof(Catlist));
         }
