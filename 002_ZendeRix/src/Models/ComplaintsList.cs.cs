@@ -123,8 +123,9 @@ namespace ZendeRix.Models
             get
             {
                 // Rebuilt on every read, so changes to Data or the filters show up once a change
-                // notice for this property is raised. The date range includes both ends.
-                var filteredQuery = Data.Where(x => x.Date >= Datefrom && x.Date <= Dateto).AsQueryable();
+                // notice for this property is raised. The date range includes both ends as whole
+                // days, whatever time of day the pickers or the complaints carry.
+                var filteredQuery = Data.Where(x => x.Date.Date >= Datefrom.Date && x.Date.Date <= Dateto.Date).AsQueryable();
 
                 // Each filter is skipped when its value is empty or "All" in any case. The
                 // prepended "All" rows carry an empty id, so picking them turns the filter off.

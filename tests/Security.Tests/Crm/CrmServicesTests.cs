@@ -69,7 +69,7 @@ public class CrmServicesTests
     [Fact]
     public async Task Route_schedule_lists_an_open_order_of_a_customer_on_the_route()
     {
-        var screen = VmDb.Screen();
+        VmDb.Screen();
         await VmDb.Tables("orders", "moredetails", "customer", "pelbevan_pref");
         foreach (var ddl in new[] { "CreateBranchSql", "CreateRouteScheduleSql" }) // as the login's schema pass makes them
             await PelbeVanDb.MySQLWorkAsync((string)typeof(PelbeVanBranchSchema).GetField(ddl, BindingFlags.NonPublic | BindingFlags.Static)!.GetRawConstantValue()!);
@@ -82,8 +82,7 @@ public class CrmServicesTests
         var vm = new RouteScheduleVM();
         await vm.LoadAsync(); // Refresh
 
-        var day = vm.Rows.SingleOrDefault(r => r.RouteName == "North Beach");
-        Assert.True(day != null, screen + " rows:" + string.Join(",", vm.Rows.Select(r => r.RouteName + r.Orders)));
+        var day = vm.Rows.Single(r => r.RouteName == "North Beach");
         Assert.Equal((DateTime.Today, 1, 750d), (day.Date, day.Orders, day.Amount));
     }
 }
