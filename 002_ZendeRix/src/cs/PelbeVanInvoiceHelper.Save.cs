@@ -28,9 +28,10 @@ namespace ZendeRix.cs
 
         /// <summary>
         /// After a save whose call reported failure, counts what reached the server for this
-        /// invoice number: the line rows in <paramref name="table"/>, the moredetails row, and the
-        /// job card and account rows when the save queued them. Each kind counts once; a kind with
-        /// no row is listed in MissingTables.
+        /// invoice number: this bill's own line rows in <paramref name="table"/> (its invvid; a
+        /// return and a bill may share a number), its moredetails row (its mode), and the job card
+        /// and account rows when the save queued them. Each kind counts once; a kind with no row
+        /// is listed in MissingTables.
         /// </summary>
         public static async Task<InvoiceLandedCheck> VerifyInvoiceLandedAsync(InvoiceMainDatas _InvoiceDtx, string table, bool jobCardQueued, bool acctTxnQueued)
         {
@@ -39,11 +40,11 @@ namespace ZendeRix.cs
             if (string.IsNullOrEmpty(invNo) || string.IsNullOrEmpty(table))
                 return check;
 
-            var p = new Dictionary<string, object?> { ["@no"] = invNo, ["@tb"] = table };
+            var p = new Dictionary<string, object?> { ["@no"] = invNo, ["@tb"] = table, ["@vid"] = _InvoiceDtx.invvvtxt ?? "", ["@mode"] = _InvoiceDtx.BillMode.ToString() };
             var probes = new List<(string name, string sql)>
             {
-                (table, $"SELECT COUNT(*) FROM `{table.Replace("`", "``")}` WHERE `InvoiceNo` = @no;"),
-                ("moredetails", "SELECT COUNT(*) FROM `moredetails` WHERE `Table` = @tb AND `RefNo` = @no;"),
+                (table, $"SELECT COUNT(*) FROM `{table.Replace("`", "``")}` WHERE `InvoiceNo` = @no AND `invvid` = @vid;"),
+                ("moredetails", "SELECT COUNT(*) FROM `moredetails` WHERE `Table` = @tb AND `RefNo` = @no AND `mode` = @mode;"),
             };
             if (jobCardQueued)
                 probes.Add(("jobcard", "SELECT COUNT(*) FROM `jobcard` WHERE COALESCE(`moredetails`->>'$.invNo','') = @no;"));

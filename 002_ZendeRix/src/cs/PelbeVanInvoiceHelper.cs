@@ -2018,6 +2018,10 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                 // Only the sales tables get a Ref column. isref adds the column name and ref1 adds
                 // the value, so the two must change together.
                 if (table == "sales_items" || table == "sales_items_temp") isref = ", `Ref` ";
+                // Estimates and orders also carry the bill's date in datep, which their print
+                // loader reads; the column and the value go in together after Ref's place.
+                string isdatep = "", datep1 = "";
+                if (table == "estimate" || table == "orders") { isdatep = ", `datep` "; datep1 = $" ,'{PelbeVanDb.MEs(invDated)}' "; }
 
                 if (_InvoiceDtx.CCC == "Credit" || _InvoiceDtx.CCC.ToLower() == "due")
                 {
@@ -2026,6 +2030,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
 
                 int slno = 1;
                 List<string> batchValues = new List<string>();
+                List<StockAvailableModel> stockMoves = new List<StockAvailableModel>();
                 foreach (var data in _InvoiceDtx.Data)
                 {
                     string IGST = "";
@@ -2106,8 +2111,9 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                         }
 
                         // The value order must match the column list built below, one for one,
-                        // ending with refinvoice and then Ref when isref is set. The empty
-                        // literals fill Cashier and cusstate, and '0' fills cusProfit.
+                        // ending with refinvoice, then Ref when isref is set and datep when
+                        // isdatep is set. The empty literals fill Cashier and cusstate, and '0'
+                        // fills cusProfit.
                         values.Add($"('{slno}', '{PelbeVanDb.MEs(data.uid)}','{PelbeVanDb.MEs(data.Name)}', '{data.qty * mlt}', '{data.PriceIncAdditional}', " +
                             $"'{data.Tax}', {data.DiscountPerOnTaxable}, '{data.total * mlt}', '{PelbeVanDb.MEs(invDated)}', " +
                             $"'_~TORLENOR_INFO_TEMP_INV_NO~_','_~NO_PREFIX_TORLENOR_INFO_NO_SUFFIX_TEMP_INV_NO~_', " +
@@ -2120,7 +2126,8 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                             $"'{PelbeVanDb.MEs(_InvoiceDtx.CCC)}','{PelbeVanDb.MEs(data.Code)}','0','{_InvoiceDtx.CashpaidTxt}', " +
                             $"'{PelbeVanDb.MEs(_InvoiceDtx.cardno)}','{_InvoiceDtx.cardamt}', " +
                             $"'{PelbeVanDb.MEs(_InvoiceDtx.Customerx.cusTaxNo)}','{data.MRP}','{mdj}','', {IGST},'{PelbeVanDb.MEs(data.alias)}','{PelbeVanDb.MEs(_InvoiceDtx.Orderx.BookingAgent)}', " +
-                            $"'{_InvoiceDtx.ceditbb}','{PelbeVanDb.MEs(cardno1)}'{ref1})");
+                            $"'{_InvoiceDtx.ceditbb}','{PelbeVanDb.MEs(cardno1)}'{ref1}{datep1})");
+                        AddSavedLineStock(stockMoves, data, table, _InvoiceDtx.BillMode);
 
                         // Batch rows are written only for lines with a BatchId in the sales
                         // tables. Returns record stock in, and other modes stock out. table_name
@@ -2150,7 +2157,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                 {
                     cd = "INSERT INTO `" + table + "` (`slno`, `ItemID`, `Item`, `Qty`, `Price`, `Vat`, `Disc`, `GTotal`, `Date`, `InvoiceNo`, `InvoiceNo1`, " +
                      "`CosName`, `Cosid`, `Wholesale`, `Total`, `invoicetype`, `RetunAmt`, `Biller`, `BillStatus`, `Cashier`, `invvid`, `Time`, `Bundle`, " +
-                      "`Qtyin`, `Tx`, `AgentId`, `TaxAmd`, `cashback`, `ccc`, `code`, `cusProfit`, `payment`, `card`, `cardpayment`, `cusother`, `mrp`, `moredetails`, `cusstate`, `CGST`, `SGST`, `IGST`,`cess`,`Alias`,`agent`,`Oldcredit`,`refinvoice`" + isref + ") VALUES ";
+                      "`Qtyin`, `Tx`, `AgentId`, `TaxAmd`, `cashback`, `ccc`, `code`, `cusProfit`, `payment`, `card`, `cardpayment`, `cusother`, `mrp`, `moredetails`, `cusstate`, `CGST`, `SGST`, `IGST`,`cess`,`Alias`,`agent`,`Oldcredit`,`refinvoice`" + isref + isdatep + ") VALUES ";
                     dd = cd + string.Join(", ", values) + "; ";
                 }
                 else
@@ -2186,6 +2193,39 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                     MessageBox2.GetService().Show("Invoice number not generated. Please try again!", "");
                     _InvoiceDtx.IsSaving = false;
                     return;
+                }
+
+                // Last-chance duplicate-InvoiceNo guard for NEW sales. When the user opens
+                // Sales for Bill with a prefetched invoice number and sits on the cart while
+                // another terminal completes a sale, the in-memory number is stale and would
+                // produce a duplicate bill.
+                // If any rows already exist under the same InvoiceNo with a different invvid,
+                // this bill is NOT the one that claimed them — reallocate before any SQL carries
+                // the number. Returns and bills share sales_items but number from their own
+                // counters, so a return is checked against returns only and a bill against bills.
+                if (!_InvoiceDtx.editing)
+                {
+                    if ((table == "sales_items" || table == "sales_items_temp")
+                        && !string.IsNullOrWhiteSpace(_InvoiceDtx.InvoiceNo))
+                    {
+                        var clashCountStr = await PelbeVanDb.MySQLStringAsync(
+                            $"SELECT COUNT(*) FROM `{table}` " +
+                            "WHERE `InvoiceNo` = @no AND `invvid` <> @vid " +
+                            (_InvoiceDtx.BillMode == BillMode.Return ? "AND `invoicetype` = 'Return'" : "AND `invoicetype` <> 'Return'"),
+                            new Dictionary<string, object?> { ["@no"] = _InvoiceDtx.InvoiceNo, ["@vid"] = _InvoiceDtx.invvvtxt ?? "" });
+                        // A count that cannot be parsed is treated as no clash. The new number
+                        // only replaces the value the rest of the save builds its SQL from.
+                        if (int.TryParse(clashCountStr, out int clashN) && clashN > 0)
+                        {
+                            string oldNo = _InvoiceDtx.InvoiceNo;
+                            invoiceNoValue = await SetInvoiceNumber(
+                                _InvoiceDtx, _InvoiceDtx._tableTemp, _InvoiceDtx.BillMode, table);
+
+                            MessageBox2.GetService().Debug(
+                                $"InvoiceNo {oldNo} already used by another sale ({clashN} rows under different invvid); reallocated to {_InvoiceDtx.InvoiceNo} to prevent duplicate bill.",
+                                "Duplicate InvoiceNo guard");
+                        }
+                    }
                 }
 
                 // moredetails and the log refer to sales_items even when the rows went to
@@ -2389,50 +2429,6 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                     generatedSqlCredit = soldData.Item3;
                 }
 
-                // Last-chance duplicate-InvoiceNo guard for NEW sales. When the user opens
-                // Sales for Bill with a prefetched invoice number and sits on the cart while
-                // another terminal completes a sale, the in-memory number is stale and would
-                // produce a duplicate bill.
-                // If any rows already exist under the same InvoiceNo with a different invvid,
-                // this bill is NOT the one that claimed them — reallocate before persisting so
-                // the number stays unique.
-                if (!_InvoiceDtx.editing)
-                {
-                    if ((table == "sales_items" || table == "sales_items_temp")
-                        && !string.IsNullOrWhiteSpace(_InvoiceDtx.InvoiceNo))
-                    {
-                        var clashCountStr = await PelbeVanDb.MySQLStringAsync(
-                            $"SELECT COUNT(*) FROM `{table}` " +
-                            $"WHERE `InvoiceNo` = '{PelbeVanDb.MEs(_InvoiceDtx.InvoiceNo)}' " +
-                            $"  AND `invvid` <> '{PelbeVanDb.MEs(_InvoiceDtx.invvvtxt)}'",
-                            "", false);
-                        // A count that cannot be parsed is treated as no clash. The new number is
-                        // swapped in by plain text replacement across all queued SQL.
-                        if (int.TryParse(clashCountStr, out int clashN) && clashN > 0)
-                        {
-                            string oldNo = _InvoiceDtx.InvoiceNo;
-                            var newNoNumeric = await SetInvoiceNumber(
-                                _InvoiceDtx, _InvoiceDtx._tableTemp, _InvoiceDtx.BillMode, table);
-                            var newNo = GetInvoiceNoSuffixPrefix(_InvoiceDtx, newNoNumeric);
-
-                            // Swap the InvoiceNo wherever it landed this pass: sales_items,
-                            // moredetails, acctransactions rows, and the trailing DELETE filters.
-                            // Only literal string replacement — no re-serialization — so slno,
-                            // dates, nested JSON in moredetails all stay intact.
-                            dd = dd.Replace(oldNo, newNo);
-                            moredetailssql = moredetailssql.Replace(oldNo, newNo);
-                            acctransactionSql = acctransactionSql.Replace(oldNo, newNo);
-                            _deleteMainTable = _deleteMainTable.Replace(oldNo, newNo);
-                            _InvoiceDtx.InvoiceNo = newNo;
-                            _InvoiceDtx.InvoiceNo1 = int.TryParse(newNoNumeric, out int _newInv) ? _newInv.ToString() : _InvoiceDtx.InvoiceNo1;
-
-                            MessageBox2.GetService().Debug(
-                                $"InvoiceNo {oldNo} already used by another sale ({clashN} rows under different invvid); reallocated to {newNo} to prevent duplicate bill.",
-                                "Duplicate InvoiceNo guard");
-                        }
-                    }
-                }
-
                 // The statement order matters. Deletes run first because they match the same
                 // InvoiceNo the inserts write, and reversing them would remove the fresh rows. All
                 // parts go to the server in one call.
@@ -2490,6 +2486,14 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                     // The callback is cleared after one call so it cannot run again in this save.
                     persistedCallback?.Invoke();
                     persistedCallback = null;
+
+                    // The bill's stock, as the purchase saves do it: this save's moves go on and
+                    // the moves of the bill as it was loaded (PreviousStockAvailable) come off, so
+                    // an order paid as a sale gives back the stock it held. The moves saved now
+                    // are what a later save of this bill takes off.
+                    var savedStockMoves = stockMoves.Select(x => x.ShallowCopy()).ToList();
+                    await PelbeVanItemHelper.UpdateStockAvailable(PelbeVanItemHelper.ComparePrevStockAvailable(_InvoiceDtx.PreviousStockAvailable, stockMoves));
+                    _InvoiceDtx.PreviousStockAvailable = savedStockMoves;
 
                     // Advance the stale-state guard's MAX(id) baseline to cover the rows
                     // we just inserted. Subsequent saves in the same edit session would
@@ -8506,6 +8510,42 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
         {
             string loc = !string.IsNullOrEmpty(ingr?.LocationId) ? ingr.LocationId : lineLocationId ?? "";
             return PelbeVanItemHelper.NormalizeStockLocationId(loc);
+        }
+
+        /// <summary>
+        /// Adds the stock a saved line moves, as the bill's load records it in
+        /// PreviousStockAvailable: qty × Bundle out of stock for a sale (back in for a return); an
+        /// order or a rental only holds it; an estimate moves none. A line made of ingredients
+        /// moves its ingredients, and a multi-code line one Bundle per code.
+        /// </summary>
+        public static void AddSavedLineStock(List<StockAvailableModel> moves, InvoiceData line, string table, BillMode mode)
+        {
+            if (table != "sales_items" && table != "sales_items_temp" && table != "orders") return;
+            bool back = line.isReturn || mode == BillMode.Return;
+            bool hold = table == "orders" || line.Porc == ItemsType.Rental || line.moreDetails.porc == ItemsType.Rental;
+            StockAvailableModel Move(string uid, string variant, string batch, string loc, double q) => new StockAvailableModel
+            {
+                UID = uid, Variant_id = variant, Batch_id = batch, Loc_id = loc,
+                Stock_in = !hold && back ? q : 0, Stock_out = !hold && !back ? q : 0,
+                Stock_in_hold = hold && back ? q : 0, Stock_out_hold = hold && !back ? q : 0
+            };
+            var md = line.moreDetails;
+            string loc = string.IsNullOrEmpty(md.LocationId) ? "" : $"LC_{md.LocationId}";
+            if (md.InStock.Any())
+            {
+                foreach (var ingr in md.InStock)
+                    moves.Add(Move(ingr.ingredient_id, IngrStockVariantId(ingr), "", IngrStockLocIdForSale(ingr, md.LocationId), line.qty * line.Bundle * ingr.ingredient_qty));
+            }
+            else if (md.MultiCode && md.VCodeList?.Count > 0)
+            {
+                foreach (var vcode in md.VCodeList)
+                    moves.Add(Move(line.uid, $"{md.VIdx}✰{vcode}", md.Batch.BatchNo, loc, line.Bundle));
+            }
+            else
+            {
+                string variant = md.VIdx == 0 ? "" : md.SingleCode ? $"{md.VIdx}" : md.MultiCode ? $"{md.VIdx}✰{md.VCode}" : "";
+                moves.Add(Move(line.uid, variant, md.Batch.BatchNo, loc, line.qty * line.Bundle));
+            }
         }
 
         /// <summary>

@@ -2791,7 +2791,7 @@ public partial class InvoiceMainDatas : IDisposable, INotifyPropertyChanged
                         r.SafeGetString("cess") ?? "",
                         r.GetDouble("vat"),
                         r.SafeGetString("discount") ?? "",
-                        r.GetDouble("disc"),
+                        ZendeRixHelper.ToDouble(r.SafeGetString("disc") ?? "0"),
                         r.GetDouble("TaxAmd"),
                         r.SafeGetInt32Nullable("invoiceNo1"),
                         r.SafeGetString("biller") ?? "",
