@@ -1,0 +1,103 @@
+using Security.Tests.Branch;
+using Security.Tests.Db;
+using Security.Tests.VM;
+using ZendeRix.Constants;
+using ZendeRix.cs;
+using ZendeRix.Models;
+using ZendeRix.Models.SalesModel;
+using ZendeRix.VM.Sales;
+
+namespace Security.Tests.Sales;
+
+/// <summary>Issue 25: a return among bills of the same numbers, an estimate saved and reloaded, a cash bill's stock.</summary>
+[Collection("db")]
+public class SalesSaveTests
+{
+    public SalesSaveTests(DbFixture db) { }
+
+    [Fact]
+    public async Task A_return_on_a_day_with_bills_of_its_numbers_keeps_its_lines_and_refund_and_leaves_the_bills()
+    {
+        using var db = new OwnDb(); // bills 1 and 2 of the day, and no other test's rows
+        var screen = VmDb.Screen();
+        await VmDb.Tables("invoiceno", "sales_items", "moredetails", "acctransaction", "batches", "jobcard", "stock_available", "userlog");
+        SettingsModel._PelbevanSet.CounterPref = "";
+        await PelbeVanDb.MySQLWorkAsync("INSERT INTO `invoiceno` (`global_pref`,`ReturnNo`) VALUES ('', 0);");
+        string no1 = ZendeRixHelper.ApplyInvoiceNoPrefixSuffix(VoucherRefMode.ReturnNo, "1");
+        string no2 = ZendeRixHelper.ApplyInvoiceNoPrefixSuffix(VoucherRefMode.ReturnNo, "2");
+        var p = new Dictionary<string, object?> { ["@a"] = no1, ["@b"] = no2 };
+        await PelbeVanDb.MySQLWorkAsync(
+            "INSERT INTO `sales_items` (`ItemID`,`Item`,`Qty`,`Price`,`GTotal`,`Date`,`InvoiceNo`,`InvoiceNo1`,`invoicetype`,`invvid`,`moredetails`) VALUES " +
+            "('1001','Blue pen',3,10,30,CURDATE(),@a,1,'Bill1',1,'{}'), ('1002','Kettle',1,80,80,CURDATE(),@b,2,'Bill1',2,'{}');", p);
+
+        async Task<InvoiceMainDatas> Return(string item, double price)
+        {
+            var inv = new InvoiceMainDatas(SalesWindowType.SalesReturn) { BillMode = BillMode.Return };
+            inv.Data.Add(new InvoiceData { uid = "1009", Name = item, Code = "X", qty = 1, price = price, isReturn = true });
+            inv.inputchenge();
+            await VmDb.Run(new UCReturnPayVM(inv, new StringContentBoolValueModel()), "RtnSaveClick"); // RtnSaveBtn
+            Assert.True(inv.InvoiceSaveSuccess, screen.ToString());
+            return inv;
+        }
+        // Return 1 is checked against returns only, so bill 1 leaves it its number.
+        Assert.Equal(no1, (await Return("Lamp", 40)).InvoiceNo);
+        // A till whose return counter lags takes 1 again; it is renumbered to 2, beside bill 2.
+        await PelbeVanDb.MySQLWorkAsync("UPDATE `invoiceno` SET `ReturnNo` = 0;");
+        Assert.Equal(no2, (await Return("Vase", 15)).InvoiceNo);
+
+        Assert.Equal("Lamp|-1|1|40;Vase|-1|2|15", await PelbeVanDb.MySQLStringAsync(
+            "SELECT GROUP_CONCAT(CONCAT(s.`Item`, '|', s.`Qty`, '|', s.`InvoiceNo1`, '|', (SELECT SUM(a.`Amount`) FROM `acctransaction` a WHERE a.`Reference` = s.`InvoiceNo` AND a.`PelbevanRef` = 'ReturnInvoice')) ORDER BY s.`InvoiceNo1` SEPARATOR ';') " +
+            "FROM `sales_items` s WHERE s.`invoicetype` = 'Return';", p));
+        Assert.Equal("Blue pen|3|1;Kettle|1|2", await PelbeVanDb.MySQLStringAsync(
+            "SELECT GROUP_CONCAT(CONCAT(`Item`, '|', `Qty`, '|', `InvoiceNo1`) ORDER BY `Item` SEPARATOR ';') FROM `sales_items` WHERE `invoicetype` = 'Bill1';", p));
+    }
+
+    [Fact]
+    public async Task A_saved_estimate_reloads_with_its_lines_and_discount()
+    {
+        var screen = VmDb.Screen();
+        await VmDb.Tables("invoiceno", "estimate", "moredetails", "jobcard", "stock_available", "userlog", "items");
+        SettingsModel._PelbevanSet.CounterPref = "";
+        await PelbeVanDb.MySQLWorkAsync("DELETE FROM `invoiceno`; INSERT INTO `invoiceno` (`global_pref`,`invoicenoEstimate`) VALUES ('', 9400);");
+        var est = new InvoiceMainDatas(SalesWindowType.Trading);
+        est.Data.Add(new InvoiceData { uid = "3201", Name = "Tile box", Code = "TB", qty = 4, price = 50 });
+        est.Data[0].DiscountPerOnTaxable = 10;
+        est.inputchenge();
+        new UC_EstimateSaveVM(est, new CancellationTokenSource()).EstimateSave(false); // estimate dialog's Save
+        await VmDb.Until(() => Task.FromResult(est.InvoiceSaveSuccess || est.InvoiceSaveFailed));
+        Assert.True(est.InvoiceSaveSuccess, screen.ToString());
+        // The estimate's print finds its line (datep is written with the date).
+        var print = new PrintDataModel.SalesPrintModel();
+        await print.LoadSalesDt("estimate", est.InvoiceNo, false);
+        Assert.Single(print.dt1);
+
+        var reload = new InvoiceMainDatas(SalesWindowType.Trading) { InvoiceNo = est.InvoiceNo, Table = "estimate", BillMode = BillMode.Estimate };
+        await reload.LoadInvoice();
+
+        var line = Assert.Single(reload.Data);
+        Assert.Equal("Tile box|4|10", $"{line.Name}|{line.qty}|{line.DiscountPerOnTaxable}");
+    }
+
+    [Fact]
+    public async Task A_cash_bill_lowers_the_stock_of_its_items()
+    {
+        var screen = VmDb.Screen();
+        await VmDb.Tables("invoiceno", "sales_items", "moredetails", "acctransaction", "batches", "jobcard", "stock_available", "userlog");
+        SettingsModel._PelbevanSet.CounterPref = "S25";
+        await PelbeVanDb.MySQLWorkAsync("DELETE FROM `invoiceno`; INSERT INTO `invoiceno` (`global_pref`,`invoiceno`) VALUES ('S25', 500);");
+        string uid = "K" + Guid.NewGuid().ToString("N")[..8];
+        await PelbeVanDb.MySQLWorkAsync("INSERT INTO `stock_available` (`uid`,`loc_id`,`variant_id`,`batch_id`,`stock_in`) VALUES (@u,'','','',10);",
+            new Dictionary<string, object?> { ["@u"] = uid });
+
+        var inv = new InvoiceMainDatas(SalesWindowType.Trading) { BillMode = BillMode.Bill1 };
+        inv.Data.Add(new InvoiceData { uid = uid, Name = "Soap", Code = "S1", qty = 3, price = 5 });
+        inv.inputchenge();
+        PelbeVanInvoiceHelper.SetDefaultPaymentTMethod(inv.invPay);
+        inv.invPay.invTotal = inv.totalSumRound;
+        inv.invPay.CalcTotalBalance();
+        await PelbeVanInvoiceHelper.PaySaveInvoice(inv, false, BillMode.Bill1); // payment card's Save
+
+        Assert.True(inv.InvoiceSaveSuccess, screen.ToString());
+        Assert.Equal("7", await VmDb.Str("SELECT `stock_actual` FROM `stock_available` WHERE `uid` = @u;", ("@u", uid)));
+    }
+}
