@@ -2487,12 +2487,15 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                     persistedCallback?.Invoke();
                     persistedCallback = null;
 
-                    // The bill's stock, as the purchase saves do it: this save's moves go on and
-                    // the moves of the bill as it was loaded (PreviousStockAvailable) come off, so
-                    // an order paid as a sale gives back the stock it held. The moves saved now
-                    // are what a later save of this bill takes off.
+                    // The bill's stock, as the purchase saves do it: this save's moves go on and,
+                    // when the save replaces the loaded bill (an edit, or an order or estimate
+                    // turned into this bill), that bill's moves (PreviousStockAvailable) come off,
+                    // so an order paid as a sale gives back the stock it held. A new bill made
+                    // from a loaded one (a return from the sold bill) takes nothing off. The
+                    // moves saved now are what a later save of this bill takes off.
                     var savedStockMoves = stockMoves.Select(x => x.ShallowCopy()).ToList();
-                    await PelbeVanItemHelper.UpdateStockAvailable(PelbeVanItemHelper.ComparePrevStockAvailable(_InvoiceDtx.PreviousStockAvailable, stockMoves));
+                    var loadedStockMoves = _InvoiceDtx.editing || _InvoiceDtx.convertedFromOrder ? _InvoiceDtx.PreviousStockAvailable : new List<StockAvailableModel>();
+                    await PelbeVanItemHelper.UpdateStockAvailable(PelbeVanItemHelper.ComparePrevStockAvailable(loadedStockMoves, stockMoves));
                     _InvoiceDtx.PreviousStockAvailable = savedStockMoves;
 
                     // Advance the stale-state guard's MAX(id) baseline to cover the rows
@@ -7146,6 +7149,10 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                     // the same rule, so the column count and the value count always agree.
                     mqt = ", `Ref` ";
                 }
+                // Estimates and orders also carry the bill's date in datep, which their print
+                // loader reads.
+                string mqtDatep = "", datepStr = "";
+                if (dataTable == "estimate" || dataTable == "orders") { mqtDatep = ", `datep` "; datepStr = $" ,'{PelbeVanDb.MEs(mtDate)}' "; }
 
                 var blnc = _InvoiceDtx.balancetxt; //use negative value for credit and due values
                 blnc.ToString();
@@ -7153,6 +7160,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
 
                 var no = 1;
                 var batchTable = new List<String>();
+                var stockMoves = new List<StockAvailableModel>();
                 var IntraStateimport = new List<(int SlNo, string ItemUid, double Qty, double GrossTotal)>();
                 var zatcaAmounts = (ZatcaHelper.ZatcaAmounts?)null;
                 if (PelbevanPref._runtime._pelbevanVersionFileData.einvoiceEnable && EInvoiceVMStatic._EInvoiceVM.IsKSA && (dataTable == "sales_items" || dataTable == "sales_items_temp"))
@@ -7252,7 +7260,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                         // column. The two placeholder strings stand in for InvoiceNo and
                         // InvoiceNo1 and are replaced at 710–711. FinStr appends a value only for
                         // sales_items and sales_items_temp, the same tables for which mqt adds the
-                        // Ref column.
+                        // Ref column; datepStr likewise goes with mqtDatep for estimates and orders.
                         itemRows.Add($"('{no}', '{ PelbeVanDb.MEs(d.uid)}','{PelbeVanDb.MEs(d.Name)}', " +
                             $"'{d.qty * selr}', '{d.PriceIncAdditional}', " +
                             $"'{d.Tax}', {d.DiscountPerOnTaxable}, " +
@@ -7270,7 +7278,8 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                             $"'{PelbeVanDb.MEs(_InvoiceDtx.CCC)}','{PelbeVanDb.MEs(d.Code)}','0','{_InvoiceDtx.CashpaidTxt}', " +
                             $"'{PelbeVanDb.MEs(_InvoiceDtx.cardno)}','{_InvoiceDtx.cardamt}', " +
                             $"'{PelbeVanDb.MEs(_InvoiceDtx.Customerx.cusTaxNo)}','{d.MRP}','{aftarPaymentDataToCustomer}','', {auto}," +
-                            $"'{PelbeVanDb.MEs(d.alias)}','{PelbeVanDb.MEs(_InvoiceDtx.Orderx.BookingAgent)}', '{_InvoiceDtx.ceditbb}','{PelbeVanDb.MEs(tmp)}'{FinStr})");
+                            $"'{PelbeVanDb.MEs(d.alias)}','{PelbeVanDb.MEs(_InvoiceDtx.Orderx.BookingAgent)}', '{_InvoiceDtx.ceditbb}','{PelbeVanDb.MEs(tmp)}'{FinStr}{datepStr})");
+                        AddSavedLineStock(stockMoves, d, dataTable, _InvoiceDtx.BillMode);
 
 
                         if (!string.IsNullOrEmpty(d.moreDetails.Batch.BatchId))
@@ -7299,7 +7308,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                     batchStr = $"INSERT INTO `{dataTable}` (`slno`, `ItemID`, `Item`, `Qty`, `Price`, `Vat`, `Disc`, `GTotal`, `Date`, `InvoiceNo`, `InvoiceNo1`, " +
                         $"`CosName`, `Cosid`, `Wholesale`, `Total`, `invoicetype`, `RetunAmt`, `Biller`, `BillStatus`, `Cashier`, `invvid`, `Time`, `Bundle`, " +
                         $"`Qtyin`, `Tx`, `AgentId`, `TaxAmd`, `cashback`, `ccc`, `code`, `cusProfit`, `payment`, `card`, `cardpayment`, `cusother`, `mrp`, " +
-                        $"`moredetails`, `cusstate`, `CGST`, `SGST`, `IGST`,`cess`,`Alias`,`agent`,`Oldcredit`,`refinvoice`{mqt}) VALUES ";
+                        $"`moredetails`, `cusstate`, `CGST`, `SGST`, `IGST`,`cess`,`Alias`,`agent`,`Oldcredit`,`refinvoice`{mqt}{mqtDatep}) VALUES ";
                     batchStr += string.Join(", ", itemRows) + "; ";
                 }
                 else { batchStr = ""; }
@@ -7722,6 +7731,13 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                     // Fires only once the invoice has really been stored.
                     persistedCallback?.Invoke();
                     persistedCallback = null;
+
+                    // The bill's stock, as in the other SaveInvoice: this save's moves go on and
+                    // those of the bill it replaces (PreviousStockAvailable) come off.
+                    var savedStockMoves = stockMoves.Select(x => x.ShallowCopy()).ToList();
+                    var loadedStockMoves = _InvoiceDtx.editing || _InvoiceDtx.convertedFromOrder ? _InvoiceDtx.PreviousStockAvailable : new List<StockAvailableModel>();
+                    await PelbeVanItemHelper.UpdateStockAvailable(PelbeVanItemHelper.ComparePrevStockAvailable(loadedStockMoves, stockMoves));
+                    _InvoiceDtx.PreviousStockAvailable = savedStockMoves;
 
                     if (_InvoiceDtx.editing == true && !string.IsNullOrEmpty(_InvoiceDtx.InvoiceNo))
                     {
