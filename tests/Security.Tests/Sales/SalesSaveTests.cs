@@ -55,6 +55,7 @@ public class SalesSaveTests
     [Fact]
     public async Task A_saved_estimate_reloads_with_its_lines_and_discount()
     {
+        using var db = new OwnDb(); // the pipeline tests list every estimate; this one stays out
         var screen = VmDb.Screen();
         await VmDb.Tables("invoiceno", "estimate", "moredetails", "jobcard", "stock_available", "userlog", "items");
         SettingsModel._PelbevanSet.CounterPref = "";
