@@ -39,7 +39,7 @@ public class SalesSaveTests
             Assert.True(inv.InvoiceSaveSuccess, screen.ToString());
             return inv;
         }
-        // Return 1 is checked against returns only, so bill 1 leaves it its number.
+        // Return 1 is checked against returns only, so bill 1 does not push it off its number.
         Assert.Equal(no1, (await Return("Lamp", 40)).InvoiceNo);
         // A till whose return counter lags takes 1 again; it is renumbered to 2, beside bill 2.
         await PelbeVanDb.MySQLWorkAsync("UPDATE `invoiceno` SET `ReturnNo` = 0;");
@@ -47,9 +47,9 @@ public class SalesSaveTests
 
         Assert.Equal("Lamp|-1|1|40;Vase|-1|2|15", await PelbeVanDb.MySQLStringAsync(
             "SELECT GROUP_CONCAT(CONCAT(s.`Item`, '|', s.`Qty`, '|', s.`InvoiceNo1`, '|', (SELECT SUM(a.`Amount`) FROM `acctransaction` a WHERE a.`Reference` = s.`InvoiceNo` AND a.`PelbevanRef` = 'ReturnInvoice')) ORDER BY s.`InvoiceNo1` SEPARATOR ';') " +
-            "FROM `sales_items` s WHERE s.`invoicetype` = 'Return';", p));
+            "FROM `sales_items` s WHERE s.`invoicetype` = 'Return';"));
         Assert.Equal("Blue pen|3|1;Kettle|1|2", await PelbeVanDb.MySQLStringAsync(
-            "SELECT GROUP_CONCAT(CONCAT(`Item`, '|', `Qty`, '|', `InvoiceNo1`) ORDER BY `Item` SEPARATOR ';') FROM `sales_items` WHERE `invoicetype` = 'Bill1';", p));
+            "SELECT GROUP_CONCAT(CONCAT(`Item`, '|', `Qty`, '|', `InvoiceNo1`) ORDER BY `Item` SEPARATOR ';') FROM `sales_items` WHERE `invoicetype` = 'Bill1';"));
     }
 
     [Fact]
@@ -59,7 +59,7 @@ public class SalesSaveTests
         var screen = VmDb.Screen();
         await VmDb.Tables("invoiceno", "estimate", "moredetails", "jobcard", "stock_available", "userlog", "items");
         SettingsModel._PelbevanSet.CounterPref = "";
-        await PelbeVanDb.MySQLWorkAsync("DELETE FROM `invoiceno`; INSERT INTO `invoiceno` (`global_pref`,`invoicenoEstimate`) VALUES ('', 9400);");
+        await PelbeVanDb.MySQLWorkAsync("INSERT INTO `invoiceno` (`global_pref`,`invoicenoEstimate`) VALUES ('', 9400);");
         var est = new InvoiceMainDatas(SalesWindowType.Trading);
         est.Data.Add(new InvoiceData { uid = "3201", Name = "Tile box", Code = "TB", qty = 4, price = 50 });
         est.Data[0].DiscountPerOnTaxable = 10;
