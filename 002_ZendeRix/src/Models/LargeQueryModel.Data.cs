@@ -154,9 +154,9 @@ namespace ZendeRix.Models
         public string BSDifferenceText { get; private set; } = "";
         public IEnumerable<TBGroup> BSAssetsGrouped => GroupRows(BSAssets);
         public IEnumerable<TBGroup> BSLiabilityGrouped => GroupRows(BSLiability);
-        /// <summary>Assets are debit balances, liabilities credit balances.</summary>
+        /// <summary>Assets are debit balances, liabilities credit balances (their rows are already flipped).</summary>
         public double BSAssetsSum => BSAssets.Sum(x => x.balance);
-        public double BSLiabilitySum => BSLiability.Sum(x => -x.balance);
+        public double BSLiabilitySum => BSLiability.Sum(x => x.balance);
         #endregion
 
         #region Income and expenditure

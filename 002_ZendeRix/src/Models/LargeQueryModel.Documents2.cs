@@ -473,13 +473,13 @@ namespace ZendeRix.Models
         {
             public List<TBJournal> JournalData { get; set; } = new();
 
-            /// <summary>Reads the journal lines up to <paramref name="toDate"/>; <paramref name="accId"/> keeps the vouchers touching that account.</summary>
+            /// <summary>Reads the journal lines up to <paramref name="toDate"/>; <paramref name="accId"/> keeps that account's own lines.</summary>
             public async Task<bool> LoadDetailedData(DateTime toDate, string accId = "", string costcentre = "")
             {
                 JournalData.Clear();
                 var p = new Dictionary<string, object?> { ["@to"] = EndOfDay(toDate) };
                 string where = " j.`Date` <= @to ";
-                if (!string.IsNullOrEmpty(accId) && !IsBuiltInAccount(accId) && !IsTaxAccountId(accId)) { where += " AND j.`jvno` IN (SELECT jj.`jvno` FROM `journal` jj WHERE jj.`ParticulerId` = @acc) "; p["@acc"] = accId; }
+                if (!string.IsNullOrEmpty(accId) && !IsBuiltInAccount(accId) && !IsTaxAccountId(accId)) { where += " AND j.`ParticulerId` = @acc "; p["@acc"] = accId; }
                 where += CostcentreFilter(costcentre, "j.`moredetails`->>'$.centres'");
                 where += PelbeVanBranchScope.ReportAnd("j.`outlet_id`");
                 string sql = "SELECT j.`jvno`, j.`Date`, j.`Debit`, j.`Credit`, j.`Memo`, j.`Particuler`, j.`Narration`, j.`ParticulerId`, " +

@@ -578,7 +578,7 @@ namespace ZendeRix.Models
 
         private void IncomeExpenditure_Expenditure()
         {
-            IE_Expenditure.Clear();
+            IE_Expenditure = new(); // a new list each load, so a grid bound to it shows the new rows
             // Expenditure is gid 14 to 17. Any row with activity is kept, and opening is forced to
             // 0 so only the period's movement shows.
             IE_Expenditure.AddRange(
@@ -599,7 +599,7 @@ namespace ZendeRix.Models
 
         private void IncomeExpenditure_Income()
         {
-            IE_Income.Clear();
+            IE_Income = new(); // a new list each load, so a grid bound to it shows the new rows
             // Income is gid 11 to 13, with opening forced to 0 as for expenditure.
             IE_Income.AddRange(
                    WholeTrialBal.Where(x => x.gid >= 11 && x.gid <= 13 && (x.Debit != 0 || x.Credit != 0)).ToList()
@@ -621,7 +621,7 @@ namespace ZendeRix.Models
         private void BalanceSheetAsset()
         {
 
-            BSAssets.Clear();
+            BSAssets = new(); // a new list each load, so a grid bound to it shows the new rows
 
             var scTT = TrialBalStockClosing.Sum(x => x.BuyingTotal);
             // The closing stock row is always added, even when it is zero. A positive buying total
@@ -655,7 +655,7 @@ namespace ZendeRix.Models
 
         private void BalanceSheetLiability(double plCredit = double.NaN, double plDebit = double.NaN, string plLabel = null)
         {
-            BSLiability.Clear();
+            BSLiability = new(); // a new list each load, so a grid bound to it shows the new rows
             // NaN marks "not supplied". Only plCredit is tested, so when it is given, plDebit and
             // plLabel are used exactly as passed.
             if (double.IsNaN(plCredit))
@@ -667,11 +667,11 @@ namespace ZendeRix.Models
                 ProfitLossIndirectExpense(ProfitLossType.DebitCreditOnly);
                 ProfitLossIndirectIncome(ProfitLossType.DebitCreditOnly);
 
-                // Testing for zero before negating keeps a zero from turning into -0.0, which .NET
-                // formats as "-0". The indirect expense footer feeds the credit side and the
-                // indirect income footer feeds the debit side.
-                plCredit = PLIndirectExpenseFooterValue == 0 ? 0 : (PLIndirectExpenseFooterValue * -1);
-                plDebit = PLIndirectIncomeFooterValue == 0 ? 0 : (PLIndirectIncomeFooterValue * -1);
+                // The indirect expense footer feeds the credit side and the indirect income footer
+                // the debit side, each negative (a profit -P, a loss -L): the same flipped sign as
+                // the liability rows below, so a profit stands as a positive liability balance.
+                plCredit = PLIndirectExpenseFooterValue;
+                plDebit = PLIndirectIncomeFooterValue;
                 plLabel = NettProfitOrLoss;
             }
             BSLiability.Add(new TBSingle

@@ -37,9 +37,9 @@ namespace ZendeRix.Models
             return sql;
         }
 
-        /// <summary>The same accounts reduced to their id and Name.</summary>
+        /// <summary>The same accounts reduced to their id and Name (also as AccountName, which the voucher reports read).</summary>
         public static string AllAccountsIdName(bool withVirtual)
-            => "SELECT `id`, `Name` FROM (" + AllAccounts(withVirtual) + ") aa";
+            => "SELECT `id`, `Name`, `Name` AS 'AccountName' FROM (" + AllAccounts(withVirtual) + ") aa";
 
         /// <summary>
         /// The extra columns of an acctransaction row (alias a) printed on a receipt or payment
@@ -74,16 +74,16 @@ namespace ZendeRix.Models
             => "SELECT t.`date`, COALESCE(o.`Name`, t.`Particular`) AS 'AccountName', t.`Reference` AS 'xRef', " +
                "CONCAT(t.`perfix`, t.`entryno`) AS 'invno', t.`Type` AS 'Details', t.`ccc`, t.`id` AS 'Trnx', " +
                "COALESCE(CASE WHEN JSON_VALID(t.`moredetails`) THEN t.`moredetails`->>'$.BankDate' END, '') AS 'BankDate', " +
-               $"IF(t.`AccountDr` = '{bankId}', t.`Amount`, 0) AS 'Debit', IF(t.`AccountCr` = '{bankId}', t.`Amount`, 0) AS 'Credit' " +
+               $"IF(t.`AccountCr` = '{bankId}', t.`Amount`, 0) AS 'Debit', IF(t.`AccountDr` = '{bankId}', t.`Amount`, 0) AS 'Credit' " +
                "FROM (SELECT *, CASE WHEN JSON_VALID(`moredetails`) THEN `moredetails` ELSE '{}' END AS `md` FROM `acctransaction`) t " +
                $"LEFT JOIN ({AllAccountsIdName(true)}) o ON o.`id` = IF(t.`AccountDr` = '{bankId}', t.`AccountCr`, t.`AccountDr`) " +
                $"WHERE (t.`AccountDr` = '{bankId}' OR t.`AccountCr` = '{bankId}') " +
                (costCentreFilter ?? "").Replace("moredetails->>", "t.`md`->>") + " " + (tranxFilter ?? "") +
                " UNION ALL SELECT e.`Date`, COALESCE(o.`Name`, e.`Expence`), e.`RefNo`, e.`expid`, 'Expense', '', e.`id`, " +
                "COALESCE(CASE WHEN JSON_VALID(e.`moredetails`) THEN e.`moredetails`->>'$.BankDate' END, ''), 0, e.`Amount` " +
-               "FROM (SELECT *, CASE WHEN JSON_VALID(`moredetails`) THEN `moredetails` ELSE '{}' END AS `md` FROM `expence`) e " +
+               "FROM (SELECT *, CASE WHEN JSON_VALID(`moredetails`) THEN `moredetails` ELSE '{}' END AS `emd` FROM `expence`) e " +
                $"LEFT JOIN ({AllAccountsIdName(true)}) o ON o.`id` = e.`Payee` " +
-               $"WHERE e.`account` = '{bankId}' " + (costCentreFilter ?? "").Replace("moredetails->>", "e.`md`->>") + " " + (expenseFilter ?? "");
+               $"WHERE e.`account` = '{bankId}' " + (costCentreFilter ?? "").Replace("moredetails->>", "e.`emd`->>") + " " + (expenseFilter ?? "");
 
         /// <summary>
         /// The trial balance of <paramref name="datef"/>..<paramref name="datet"/> (yyyy-MM-dd, escaped

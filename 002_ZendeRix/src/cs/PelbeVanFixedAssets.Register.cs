@@ -45,7 +45,7 @@ namespace ZendeRix.cs
             "`acq_doc` varchar(45) NOT NULL DEFAULT '', " +
             "`acq_items` text NULL, " +
             "`cost_centre` varchar(45) NOT NULL DEFAULT '', " +
-            "PRIMARY KEY (`id`)) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;";
+            "PRIMARY KEY (`id`)) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;";
 
         /// <summary>
         /// EnsureColumnsAsync splits this on ", `" to make one ADD COLUMN per definition. Each
@@ -105,7 +105,7 @@ namespace ZendeRix.cs
             // books when they came over, so that the years before this application are not run again.
             "`kind` varchar(10) NOT NULL DEFAULT 'run', " +
             "PRIMARY KEY (`id`), KEY `idx_fad_asset` (`asset_id`, `to_date`), KEY `idx_fad_jvno` (`jvno`)) " +
-            "ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;";
+            "ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;";
 
         public const string DepreciationLedger = "Depreciation";
         public const string AccumulatedLedger = "Accumulated Depreciation";

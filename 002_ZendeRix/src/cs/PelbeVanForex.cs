@@ -46,7 +46,7 @@ namespace ZendeRix.cs
             "`rate` double NOT NULL, " +
             "`source` varchar(20) NOT NULL DEFAULT 'manual', " +
             "PRIMARY KEY (`currency`, `rate_date`)) " +
-            "ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;",
+            "ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;",
 
             // One row per party, which makes "what currency is this account in" a single-table
             // lookup.
@@ -55,7 +55,7 @@ namespace ZendeRix.cs
             "`kind` varchar(12) NOT NULL DEFAULT '', " +
             "`currency` char(3) NOT NULL, " +
             "PRIMARY KEY (`party_id`)) " +
-            "ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;",
+            "ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;",
 
             // Documents stamped with the rate they were made at, so that a later change of rate
             // does not restate booked figures.
@@ -64,7 +64,7 @@ namespace ZendeRix.cs
             "`doc_ref` varchar(120) NOT NULL, " +
             "`rate` double NOT NULL, " +
             "PRIMARY KEY (`party_id`, `doc_ref`)) " +
-            "ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;",
+            "ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;",
 
             // Each revaluation is remembered, so it can be undone and so that revaluing again does
             // not re-post the same difference.
@@ -79,7 +79,7 @@ namespace ZendeRix.cs
             "`rate` double NOT NULL, " +
             "`difference` double NOT NULL, " +
             "PRIMARY KEY (`id`), KEY `idx_fxr_party` (`party_id`), KEY `idx_fxr_jvno` (`jvno`)) " +
-            "ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;",
+            "ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;",
 
             // The counter rate, per currency.
             $"CREATE TABLE IF NOT EXISTS `{CounterTable}` " +
@@ -88,7 +88,7 @@ namespace ZendeRix.cs
             "`mode` varchar(10) NOT NULL DEFAULT 'amount', " +
             "`margin` double NOT NULL DEFAULT 0, " +
             "PRIMARY KEY (`currency`)) " +
-            "ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;",
+            "ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;",
 
             // Foreign cash changed into a cash or bank account.
             $"CREATE TABLE IF NOT EXISTS `{ExchangeTable}` " +
@@ -97,7 +97,7 @@ namespace ZendeRix.cs
             "`to_acc` varchar(45) NOT NULL, `jvno` varchar(45) NOT NULL, " +
             "`note` varchar(200) NOT NULL DEFAULT '', " +
             "PRIMARY KEY (`id`), KEY `idx_fxx_cur` (`currency`), KEY `idx_fxx_jvno` (`jvno`)) " +
-            "ENGINE=InnoDB DEFAULT CHARSET=utf8mb4;"
+            "ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;"
         };
 
         /// <summary>
