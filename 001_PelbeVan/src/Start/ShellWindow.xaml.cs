@@ -24,11 +24,7 @@ namespace PelbeVan.Start
             _vm = vm;
             DataContext = vm;
             vm.PropertyChanged += Vm_PropertyChanged;
-            Loaded += (_, _) =>
-            {
-                lstMainMenus.ItemsSource = PelbevanPref._runtime.Menu.sideMenuDatas;
-                vm.FirstLoad();
-            };
+            Loaded += (_, _) => vm.FirstLoad();
             Closing += ShellWindow_Closing;
         }
 

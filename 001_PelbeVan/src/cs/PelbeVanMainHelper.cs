@@ -517,6 +517,16 @@ namespace PelbeVan.cs
                     return;
                 }
                 Type pageType = PageMap.TryGetValue(menuData.Uri, out var t) ? t : typeof(P.NotFound);
+                // A settings sub-page opens from the unlocked settings page (or another settings
+                // sub-page) only; from anywhere else the settings page asks the settings password first.
+                if (MainMenuOf(menuData.Uri) == "Settings")
+                {
+                    var settings = ((SettingsPageViewModel)GetOrCreatePageVM(typeof(P.SettingsPage))).VM;
+                    object current = MainStatic.mainVM?.CurrentPage;
+                    if (!(current is P.SettingsPage || PageMap.Any(e => e.Value == current?.GetType() && MainMenuOf(e.Key) == "Settings")))
+                        settings.OnSettingsWindowOpen();
+                    if (settings.IsLocked) { MenuLoad(null, "Settings", true); return; }
+                }
                 object page = CreatePage(pageType, dataContext);
                 if (newTab) MainStatic.mainVM?.ShowInNewTab(page, menuData);
                 else ShowPage(page, menuData);

@@ -35,5 +35,19 @@ namespace PelbeVan.UI.Dashbord
             var h = PelbeVanMainHelper2.GetService();
             h.Navigate("Central Sync Report", typeof(CentralSyncReport), vm);
         }
+
+        /// <summary>Pulls what head office sent since the last pull, then lists the logs waiting here.</summary>
+        private async void btnReload_Click(object sender, RoutedEventArgs e)
+        {
+            await PelbeVanCentralSyncHelper.SyncCentralDB();
+            await CentralSyncStatic._centralSync.LoadPendingLogs();
+        }
+
+        private void btnStockTransferRejectAll_Click(object sender, RoutedEventArgs e) => PelbeVanCentralSyncHelper.RejectAllStockTransfer();
+        private void btnStockTransferAcceptAll_Click(object sender, RoutedEventArgs e) => PelbeVanCentralSyncHelper.AcceptAllStockTransfer();
+        private void btnInterBranchSaleRejectAll_Click(object sender, RoutedEventArgs e) => PelbeVanCentralSyncHelper.RejectAllIntraBranchSales();
+        private void btnInterBranchSaleAcceptAll_Click(object sender, RoutedEventArgs e) => PelbeVanCentralSyncHelper.AcceptAllIntraBranchSales();
+        private void btnItemsRejectAll_Click(object sender, RoutedEventArgs e) => PelbeVanCentralSyncHelper.RejectAllItem();
+        private void btnItemsAcceptAll_Click(object sender, RoutedEventArgs e) => PelbeVanCentralSyncHelper.AcceptAllItem();
     }
 }
