@@ -6,6 +6,7 @@ using PelbeVan.ViewModel;
 using ZendeRix.Constants;
 using ZendeRix.Models;
 using ZendeRix.cs;
+using ZendeRix.VM.Common;
 using MainHelper = PelbeVan.cs.PelbeVanMainHelper;
 
 namespace PelbeVan.Start
@@ -18,13 +19,22 @@ namespace PelbeVan.Start
     {
         private readonly MainVM _vm;
 
+        /// <summary>The unread-notifications pop-up of the shell's bar.</summary>
+        private readonly NotificationVM _notifications = new();
+
         public ShellWindow(MainVM vm)
         {
             InitializeComponent();
             _vm = vm;
             DataContext = vm;
             vm.PropertyChanged += Vm_PropertyChanged;
-            Loaded += (_, _) => vm.FirstLoad();
+            notificationHost.DataContext = _notifications;
+            _notifications.ViewAllRequested += (_, _) => PelbeVan.Pages.More.NotificationsPage.Open();
+            Loaded += (_, _) =>
+            {
+                vm.FirstLoad();
+                _ = _notifications.LoadNotifications();
+            };
             Closing += ShellWindow_Closing;
         }
 
