@@ -31,8 +31,12 @@ namespace PelbeVan.Utilities
                 // ".json" is always appended, so typing a4 writes print\a4.json under the current
                 // working directory.
                 string fileName = (txtFileName.Text + ".json");
-                await PelbeVanHelper2.GetService().ToFileAsync(Directory.GetCurrentDirectory() + "\\print\\" + fileName, PrintDesignModel._Rawjson);
-                
+                // No file written: say so and keep the window open for another name.
+                if (!await PelbeVanHelper2.GetService().ToFileAsync(Directory.GetCurrentDirectory() + "\\print\\" + fileName, PrintDesignModel._Rawjson))
+                {
+                    MessageBox1.ShowE("Could not save " + fileName);
+                    return;
+                }
                 MessageBox1.ShowS(fileName);
                 // The cache is invalidated only after the file write has finished.
                 PelbeVanPrintHelper.InvalidatePrintCache();

@@ -190,11 +190,13 @@ namespace PelbeVan.cs
                     var fixedDoc = new FixedDocument();
                     for (int page = 0; page < pdf.PageCount; page++)
                     {
+                        // PrintDocumentBuilder gives its pages their size in 96-dpi pixels (a 100 x 50 mm
+                        // label is 377.95 x 188.98), which is also the FixedPage's unit.
                         var size = pdf.PageSizes[page];
-                        int w = (int)(size.Width / 72f * 300f), h = (int)(size.Height / 72f * 300f);
+                        int w = (int)(size.Width / 96f * 300f), h = (int)(size.Height / 96f * 300f);
                         using var picture = pdf.Render(page, w, h, 300, 300, PdfiumViewer.Enums.PdfRenderFlags.Annotations);
                         var pageContent = new PageContent();
-                        var fixedPage = new FixedPage { Width = size.Width / 72.0 * 96.0, Height = size.Height / 72.0 * 96.0 };
+                        var fixedPage = new FixedPage { Width = size.Width, Height = size.Height };
                         fixedPage.Children.Add(new Image { Source = ToImageSource(picture), Width = fixedPage.Width, Height = fixedPage.Height, Stretch = Stretch.Uniform });
                         ((System.Windows.Markup.IAddChild)pageContent).AddChild(fixedPage);
                         fixedDoc.Pages.Add(pageContent);
