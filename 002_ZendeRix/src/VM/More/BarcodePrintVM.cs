@@ -37,13 +37,18 @@ namespace ZendeRix.VM.More
         public ICommand ClearBtn => new RelayCommand(_ => { _barcodeList.Data.Clear(); OnPropertyChanged(nameof(LabelCount)); });
         public ICommand PrintBtn => new RelayCommand(async _ => await PrintAsync());
 
-        partial void OnSearchTextChanged(string value) => Search(value);
+        partial void OnSearchTextChanged(string value) => _ = Search(value);
 
-        /// <summary>The first 50 library entries whose name or barcode holds the text.</summary>
-        public void Search(string text)
+        /// <summary>
+        /// The first 50 library entries whose name or barcode holds the text. When no screen has
+        /// loaded the items since login they are loaded first, as the purchase import does.
+        /// </summary>
+        public async Task Search(string text)
         {
-            SearchResults.Clear();
             text = (text ?? "").Trim();
+            if (text.Length > 0 && (ItemsModel._itemList?.ItemList == null || !ItemsModel._itemList.ItemList.Any()))
+                await PelbeVanItemHelper.LoadItems();
+            SearchResults.Clear();
             if (text.Length == 0) return;
             var list = ItemsModel._itemList?.ItemSearchList;
             if (list == null) return;
