@@ -16,6 +16,19 @@ namespace PelbeVan.Sales
         {
             InitializeComponent();
             tbItem.Text = line?.Name ?? "";
+            // From the menu no bill line comes: the item is picked here, and its sales are listed as for a line.
+            if (line == null)
+            {
+                cbItem.ItemsSource = ZendeRix.Models.ItemsModel._itemList.ItemList;
+                cbItem.Visibility = Visibility.Visible;
+            }
+        }
+
+        private void Item_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
+        {
+            if (cbItem.SelectedItem is not ZendeRix.Models.ItemsModel.ItemsMain item) return;
+            tbItem.Text = item.Name;
+            LoadSales(item.UID, "");
         }
 
         /// <summary>

@@ -163,7 +163,7 @@ namespace PelbeVan.cs
             [MenuUri.StockAuditReport] = typeof(P.Stock.StockAuditReport),
             [MenuUri.DeadStockReport] = typeof(P.Stock.DeadStockReport),
             // Purchase
-            [MenuUri.SuppliersList] = typeof(VMs.SRM.Supplier),
+            [MenuUri.SuppliersList] = typeof(P.Purchase.Supplier),
             [MenuUri.SupplierCreditReport] = typeof(VMs.SRM.SupplierCreditReport),
             [MenuUri.GoodsReceiptNote] = typeof(P.Purchase.SupplierReceiptNote),
             [MenuUri.GoodsReceiptEntry] = typeof(P.Purchase.GoodsReceipt),

@@ -174,6 +174,9 @@ namespace ZendeRix.Models
                 OnPropertyChanged(nameof(SellingPriceWtax2));
             }
 
+            /// <summary>A typed selling price moves the selling price with tax as a change of VAT does.</summary>
+            partial void OnSellingPriceChanged(double value) => SellingPriceWtax = ZendeRixHelper.TaxCalc(value, VAT, isIndividual: true);
+
             /// <summary>
             /// A copy with its own moredetails (a deep copy through JSON), so editing the copy
             /// leaves the listed item untouched. With lockItem the copy is marked as edited.

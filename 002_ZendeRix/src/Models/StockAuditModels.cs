@@ -82,6 +82,7 @@ public class StockAuditInfo
     public string createdAt { get; set; } = "";
     public string closedBy { get; set; } = "";
     public string closedAt { get; set; } = "";
+    [JsonProperty("adjNo")]
     public string adjustmentNo { get; set; } = "";
     public string postError { get; set; } = "";
 
@@ -125,6 +126,7 @@ public class StockAuditLine
     public string uid { get; set; } = "";
     public string variantId { get; set; } = "";
     public string batchNo { get; set; } = "";
+    [JsonProperty("itemName")]
     public string name { get; set; } = "";
     public string label { get; set; } = "";
     public string code { get; set; } = "";
@@ -267,7 +269,9 @@ public partial class StockAuditDepartment : ObservableObject
 /// <summary>What the signed-in user is allowed to do here.</summary>
 public class StockAuditPowers
 {
+    [JsonProperty("post")]
     public bool canPost { get; set; }
+    [JsonProperty("cost")]
     public bool showCost { get; set; }
     public bool narrationMandatory { get; set; }
 }
@@ -277,10 +281,12 @@ public class StockAuditMeta
     public List<StockAuditLocation> locations { get; set; } = new();
     public List<StockAuditDepartment> departments { get; set; } = new();
     public int stockItems { get; set; }
+    [JsonProperty("permissions")]
     public StockAuditPowers powers { get; set; } = new();
 
     /// <summary>False whenever the item list could NOT be loaded — stockItems is then 0
     /// for a reason, and the UI must say that rather than quote a number.</summary>
+    [JsonProperty("snapshotReady")]
     public bool itemsLoaded { get; set; }
 }
 

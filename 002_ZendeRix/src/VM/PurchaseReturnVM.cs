@@ -1737,7 +1737,7 @@ AND `Mode` = 'Purchase' {billSearch} AND `Ref` != 'Disable'{PelbeVanBranchScope.
                 invMore.Orderx.ReturnPurchases = PurchaseList.Where(x => x.IsSelected).Select(x => x.InvNo).ToList();
             }
             // With a single linked bill, lines without a bill link take that bill.
-            if (invMore.Orderx.ReturnPurchases.Count == 1)
+            if (invMore.Orderx.ReturnPurchases?.Count == 1)
             {
                 var singleBill = invMore.Orderx.ReturnPurchases[0];
                 foreach (var d in Data)

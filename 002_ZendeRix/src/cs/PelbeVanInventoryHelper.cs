@@ -934,7 +934,7 @@ namespace ZendeRix.cs
 
         //update list is billno available
 
-        if (_vm.PurchaseList.Any() && _vm.invMore.Orderx.ReturnPurchases.Any())
+        if (_vm.PurchaseList.Any() && _vm.invMore.Orderx.ReturnPurchases?.Any() == true)
         {
             // All stops at the first false, so the lambda must always return true for every row to
             // be visited. Rows not in ReturnPurchases keep their current IsSelected value.

@@ -255,6 +255,8 @@ namespace ZendeRix.VM.Purchase
                 ZendeRix.Helper.GstinLookupHelper.ReportContactMobile(NewSupplier.GST, "supplier", NewSupplier.SupplierMob);
                 // A copy is stored, so later edits to this form do not change the shared value.
                 InvetoryModel._supplierModel = NewSupplier.ShallowCopy();
+                // The shared supplier list reads the suppliers again on its next load.
+                await _SupplierList.LastUpdated();
                 MessageBox2.GetService().ShowS("Supplier save Successfully", "", 2);
                 // Closes only after a successful save; on failure the form stays open.
                 CloseWindow?.Invoke();

@@ -123,6 +123,7 @@ namespace ZendeRix.VM.Purchase
             {
                 string ID = obj.SupplierId;
                 PelbeVanMainHelper2.GetService().addsuppiler(ID);
+                await LastUpdated();
                 await SearchSupplier();
             }
             catch (Exception ex)
@@ -145,6 +146,7 @@ namespace ZendeRix.VM.Purchase
         private async Task AddClick()
         {
             PelbeVanMainHelper2.GetService().addsuppiler();
+            await LastUpdated();
             await SearchSupplier();
         }
         #endregion

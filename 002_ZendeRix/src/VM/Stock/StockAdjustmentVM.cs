@@ -120,7 +120,7 @@ public class StockAdjustmentVM : InventoryVM
 
     public void StockAdjAdd(InventoryData data)
     {
-        if (!data.ItemSelected || data.Item == null || data.Item.UID == null)
+        if (!data.ItemSelected || data.Item == null || string.IsNullOrEmpty(data.Item.UID))
         {
             MessageBox2.GetService().Alert("Please select an item to add stock adjustment.", "Item not selected", Constants.MessageType.Notification);
             return;
