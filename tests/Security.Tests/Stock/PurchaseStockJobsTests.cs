@@ -1,0 +1,69 @@
+using System.Reflection;
+using Security.Tests.Db;
+using Security.Tests.VM;
+using ZendeRix.cs;
+using ZendeRix.Models;
+using ZendeRix.VM;
+using ZendeRix.VM.Purchase;
+
+namespace Security.Tests.StockJobs;
+
+/// <summary>Issue 26: purchase return, suppliers, stock audit and production, driven as their screens drive them.</summary>
+[Collection("db")]
+public class PurchaseStockJobsTests
+{
+    public PurchaseStockJobsTests(DbFixture db) { }
+
+    /// <summary>The desktop side's settings helper with its folders in the temp folder.</summary>
+    public class TempFolders : VM.ItemsMasterVMTests.Quiet
+    {
+        protected override object? Invoke(MethodInfo? m, object?[]? a) => m!.Name.EndsWith("Folder") ? Path.GetTempPath() : base.Invoke(m, a);
+    }
+
+    private static Task<string> Stock(string uid) => VmDb.Str("SELECT COALESCE(SUM(`stock_actual`), 0)+0 FROM `stock_available` WHERE `uid` = @u;", ("@u", uid));
+
+    [Fact]
+    public async Task Purchase_return_saved_without_select_all_lowers_the_stock()
+    {
+        var screen = VmDb.Screen();
+        PelbeVanInventoryHelper2.SetService(DispatchProxy.Create<IPelbeVanInventoryHelper, VM.ItemsMasterVMTests.Quiet>());
+        PelbeVanHelper2.SetService(DispatchProxy.Create<IPelbeVanHelper1, VM.ItemsMasterVMTests.Quiet>()); // the printers list
+        PelbeVanSettingsHelper2.SetService(DispatchProxy.Create<IPelbeVanSettingsHelper, TempFolders>()); // the screen settings files
+        await VmDb.Tables("invoiceno", "items", "supplier", "customer", "inventory", "itemvariant", "batches", "moredetails", "stock_available", "location", "acctransaction", "account_balance", "userlog", "accounts", "pelbevan_pref");
+        SettingsModel._PelbevanSet.CounterPref = "";
+        string tag = Guid.NewGuid().ToString("N")[..6], name = "Soap " + tag, uid = "P" + tag;
+        await PelbeVanDb.MySQLWorkAsync("INSERT IGNORE INTO `invoiceno` (`global_pref`) VALUES (''); " +
+            "INSERT INTO `items` (`UID`,`Name`,`Quantityin`,`BuyingPrice`,`SellingPrice`,`SellingPriceWtax`,`MRP`,`moredetails`) VALUES (@u, @n, 'NOS', 20, 30, 30, 30, '{}');",
+            new Dictionary<string, object?> { ["@u"] = uid, ["@n"] = name });
+        await PelbeVanItemHelper.LoadItems();
+        var supplier = new SupplierModel.Supplier_model { SupplierId = "S" + tag, Supplier = "Acme " + tag };
+
+        // A purchase of 5 from the supplier (the purchase entry).
+        var buy = new InventoryVM { SupplierX = supplier };
+        buy.tempData.NameSearch = name;
+        await VmDb.Until(() => Task.FromResult(buy.tempData.ListNameSearch?.Any(x => x.Name == name) == true));
+        buy.ListItemMouseLeftButtonUpCommand.Execute(buy.tempData.ListNameSearch!.First(x => x.Name == name));
+        await VmDb.Until(() => Task.FromResult(!buy.tempData.IsItemLoading));
+        buy.tempData.PurchaseQty = 5;
+        buy.tempData.PurchaseAmtUnit = 20;
+        await buy.AddToList(null!);
+        buy.invMore.OnTotalChanged();
+        Assert.True(await buy.SaveInventory(), screen.ToString());
+        Assert.Equal("5", await Stock(uid));
+
+        // The return: the supplier picked, the item typed and picked from its bill, 2 returned, no bill ticked.
+        var vm = new PurchaseReturnVM { SupplierX = supplier };
+        await vm.LoadPurchaseList();
+        vm.tempData.NameSearch = name;
+        await VmDb.Until(() => Task.FromResult(vm.ListNameSearch?.Any() == true));
+        vm.ListItemMouseLeftButtonUpCommand.Execute(vm.ListNameSearch!.First());
+        await VmDb.Until(() => Task.FromResult(!vm.tempData.IsItemLoading));
+        vm.tempData.PurchaseQty = 2;
+        Assert.True(await vm.AddPurchaseReturn(), screen.ToString());
+        vm.invMore.Orderx = vm.Orderx.ShallowCopy(); // PurchaseReturnPaymentCommand, then the payment card's Save
+        vm.invMore.OnTotalChanged();
+        Assert.True(await vm.SavePurchaseReturn(), screen.ToString());
+
+        Assert.Equal("3", await Stock(uid));
+    }
+}
