@@ -20,6 +20,22 @@ public class PurchaseStockJobsTests
         protected override object? Invoke(MethodInfo? m, object?[]? a) => m!.Name.EndsWith("Folder") ? Path.GetTempPath() : base.Invoke(m, a);
     }
 
+    /// <summary>The desktop side's main helper whose new-supplier window is filled in and saved by Fill.</summary>
+    public class SupplierWindow : VM.ItemsMasterVMTests.Quiet
+    {
+        internal static Func<Task>? Fill;
+        protected override object? Invoke(MethodInfo? m, object?[]? a)
+        {
+            if (m!.Name != "addsuppiler") return base.Invoke(m, a);
+            Task.Run(Fill!).Wait(); // the window is modal
+            return null;
+        }
+    }
+
+    /// <summary>Runs the handler of a command (its CanExecute plumbing needs WPF's CommandManager, which does not load here).</summary>
+    private static Task Exec(IAsyncCommand command) =>
+        ((Func<object, Task>)typeof(RelayCommandAsync).GetField("_execute", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(command)!)(null!);
+
     private static Task<string> Stock(string uid) => VmDb.Str("SELECT COALESCE(SUM(`stock_actual`), 0)+0 FROM `stock_available` WHERE `uid` = @u;", ("@u", uid));
 
     [Fact]
@@ -65,5 +81,35 @@ public class PurchaseStockJobsTests
         Assert.True(await vm.SavePurchaseReturn(), screen.ToString());
 
         Assert.Equal("3", await Stock(uid));
+    }
+
+    [Fact]
+    public async Task Supplier_added_is_in_the_list_and_opens_for_edit_with_its_fields()
+    {
+        var screen = VmDb.Screen();
+        await VmDb.Tables("invoiceno", "supplier", "userlog");
+        // Suppliers already held, so the lists are read once before the new one is added.
+        await PelbeVanDb.MySQLWorkAsync("INSERT IGNORE INTO `invoiceno` (`global_pref`) VALUES (''); " +
+            "INSERT IGNORE INTO `supplier` (`SupplierId`,`Supplier`,`moredetails`) VALUES ('-5', 'Local Purchase', '{}');");
+        string name = "Acme " + Guid.NewGuid().ToString("N")[..6];
+        SupplierWindow.Fill = async () =>
+        {
+            var form = new NewSupplierVM();
+            await form.Initialize();
+            form.NewSupplier.Supplier = name;
+            form.NewSupplier.ShopName = name + " Traders";
+            await Exec(form.SaveSupplierCommand);
+        };
+        PelbeVanMainHelper2.SetService(DispatchProxy.Create<IPelbeVanMainHelper, SupplierWindow>());
+        var list = new SupplierListVM(); // the Suppliers page
+        await VmDb.Until(() => Task.FromResult(list.LastUpdatedTime != null));
+
+        await VmDb.Run(list, "AddClick"); // Add Supplier
+
+        var added = list.vmSupplierList.FirstOrDefault(x => x.Supplier == name);
+        Assert.True(added != null, screen.ToString());
+        var edit = new NewSupplierVM(added!.SupplierId); // its Edit button
+        await VmDb.Until(() => Task.FromResult(edit.NewSupplier.SupplierId != ""));
+        Assert.Equal(name + "|" + name + " Traders", edit.NewSupplier.Supplier + "|" + edit.NewSupplier.ShopName);
     }
 }
