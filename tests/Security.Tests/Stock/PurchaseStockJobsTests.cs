@@ -112,4 +112,39 @@ public class PurchaseStockJobsTests
         await VmDb.Until(() => Task.FromResult(edit.NewSupplier.SupplierId != ""));
         Assert.Equal(name + "|" + name + " Traders", edit.NewSupplier.Supplier + "|" + edit.NewSupplier.ShopName);
     }
+
+    [Fact]
+    public async Task Stock_audit_counted_and_posted_leaves_the_counted_quantity()
+    {
+        var screen = VmDb.Screen(ZendeRix.Constants.MessageBoxResult.Yes);
+        await VmDb.Tables("invoiceno", "location", "items", "inventory", "itemvariant", "batches", "moredetails", "stock_available", "goodsreceipt", "sales_items", "orders", "stocktransfer", "preproduction", "lpo", "acctransaction", "account_balance", "accounts", "userlog", "pelbevan_pref");
+        SettingsModel._PelbevanSet.CounterPref = "";
+        string tag = Guid.NewGuid().ToString("N")[..6], uid = "A" + tag;
+        await PelbeVanDb.MySQLWorkAsync("INSERT IGNORE INTO `invoiceno` (`global_pref`) VALUES (''); " +
+            "INSERT INTO `items` (`UID`,`Name`,`Quantityin`,`BuyingPrice`,`SellingPrice`,`moredetails`) VALUES (@u, CONCAT('Salt ', @u), 'NOS', 5, 8, '{}'); " +
+            "INSERT INTO `inventory` (`InvId`,`InvNo`,`Date`,`uid`,`Itemname`,`Qty`,`free`,`Mode`,`Ref`,`moredetails`) VALUES (1, 'P1', NOW(), @u, CONCAT('Salt ', @u), 10, 0, 'Purchase', '', '{}'); " +
+            "INSERT INTO `stock_available` (`uid`,`loc_id`,`variant_id`,`batch_id`,`stock_in`) VALUES (@u, '', '', '', 10);", // a purchase of 10
+            new Dictionary<string, object?> { ["@u"] = uid });
+        await PelbeVanItemHelper.LoadItems();
+        Assert.Equal("10", await Stock(uid));
+
+        var vm = new ZendeRix.VM.Stock.StockAuditVM();
+        await VmDb.Until(() => Task.FromResult(vm.Meta.itemsLoaded)); // the page's first load
+        Assert.True(vm.CanPost, screen.ToString());
+        await vm.NewAuditCommand.ExecuteAsync(null);
+        vm.NewName = "Shelf count";
+        await vm.CreateAuditCommand.ExecuteAsync(null);
+        vm.ScanAddsOne = false;
+        vm.ScanText = uid; // scanned, then 7 counted
+        await vm.ScanCommand.ExecuteAsync(null);
+        vm.CountQty = "7";
+        await vm.CountSetCommand.ExecuteAsync(null);
+        Assert.Equal(new[] { "Salt " + uid + "|7|10" }, vm.Lines.Select(l => l.name + "|" + l.countedQty + "|" + l.systemQty));
+
+        await vm.PostCommand.ExecuteAsync(null);
+
+        Assert.True(vm.Audit!.IsPosted, screen.ToString());
+        Assert.Equal("7", await Stock(uid));
+        Assert.Contains(screen.Said, s => s.Contains(" posted as stock adjustment " + vm.Audit.adjustmentNo) && vm.Audit.adjustmentNo != "");
+    }
 }

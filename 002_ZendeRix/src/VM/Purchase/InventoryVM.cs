@@ -4000,10 +4000,10 @@ namespace ZendeRix.VM.Purchase
                 else
                 {
                     // Purchase and inter-branch purchase add stock. Credit note and damage remove
-                    // it. Stock adjustment goes by the sign of the quantity. Example: -5 gives
-                    // Stock_in 0 and Stock_out -5, with the sign kept.
+                    // it. Stock adjustment goes by the sign of the quantity, as the stock ledger
+                    // reads it. Example: -5 gives Stock_in 0 and Stock_out 5.
                     double inStock = (_purchaseMode == Constants.PurchaseMode.Purchase || _purchaseMode == Constants.PurchaseMode.InterBranchPurchase || (_purchaseMode == Constants.PurchaseMode.StockAdjustment && d.TotalQtyWithFree > 0)) ? d.TotalQtyWithFree : 0;
-                    double outStock = (_purchaseMode == Constants.PurchaseMode.Return || _purchaseMode == Constants.PurchaseMode.Damage || (_purchaseMode == Constants.PurchaseMode.StockAdjustment && d.TotalQtyWithFree < 0)) ? d.TotalQtyWithFree : 0;
+                    double outStock = (_purchaseMode == Constants.PurchaseMode.Return || _purchaseMode == Constants.PurchaseMode.Damage) ? d.TotalQtyWithFree : (_purchaseMode == Constants.PurchaseMode.StockAdjustment && d.TotalQtyWithFree < 0) ? -d.TotalQtyWithFree : 0;
                     stavl.Add(new StockAvailableModel()
                     {
                         UID = d.Item.uidx,
