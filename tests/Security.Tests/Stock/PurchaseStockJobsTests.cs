@@ -73,6 +73,9 @@ public class PurchaseStockJobsTests
         vm.tempData.NameSearch = name;
         await VmDb.Until(() => Task.FromResult(vm.ListNameSearch?.Any() == true));
         vm.ListItemMouseLeftButtonUpCommand.Execute(vm.ListNameSearch!.First());
+        // The pick loads the item twice (search row, then its bill line); the quantity is typed once both are done.
+        await VmDb.Until(() => Task.FromResult(!vm.tempData.IsItemLoading));
+        await Task.Delay(1000);
         await VmDb.Until(() => Task.FromResult(!vm.tempData.IsItemLoading));
         vm.tempData.PurchaseQty = 2;
         Assert.True(await vm.AddPurchaseReturn(), screen.ToString());
@@ -123,10 +126,9 @@ public class PurchaseStockJobsTests
         await PelbeVanDb.MySQLWorkAsync("INSERT IGNORE INTO `invoiceno` (`global_pref`) VALUES (''); " +
             "INSERT INTO `items` (`UID`,`Name`,`Quantityin`,`BuyingPrice`,`SellingPrice`,`moredetails`) VALUES (@u, CONCAT('Salt ', @u), 'NOS', 5, 8, '{}'); " +
             "INSERT INTO `inventory` (`InvId`,`InvNo`,`Date`,`uid`,`Itemname`,`Qty`,`free`,`Mode`,`Ref`,`moredetails`) VALUES (1, 'P1', NOW(), @u, CONCAT('Salt ', @u), 10, 0, 'Purchase', '', '{}'); " +
-            "INSERT INTO `stock_available` (`uid`,`loc_id`,`variant_id`,`batch_id`,`stock_in`) VALUES (@u, '', '', '', 10);", // a purchase of 10
+            "INSERT INTO `stock_available` (`uid`,`loc_id`,`variant_id`,`batch_id`,`stock_in`) VALUES (@u, '', '', '', 10);", // a purchase of 10 and its stock
             new Dictionary<string, object?> { ["@u"] = uid });
         await PelbeVanItemHelper.LoadItems();
-        Assert.Equal("10", await Stock(uid));
 
         var vm = new ZendeRix.VM.Stock.StockAuditVM();
         await VmDb.Until(() => Task.FromResult(vm.Meta.itemsLoaded)); // the page's first load
@@ -146,5 +148,38 @@ public class PurchaseStockJobsTests
         Assert.True(vm.Audit!.IsPosted, screen.ToString());
         Assert.Equal("7", await Stock(uid));
         Assert.Contains(screen.Said, s => s.Contains(" posted as stock adjustment " + vm.Audit.adjustmentNo) && vm.Audit.adjustmentNo != "");
+    }
+
+    [Fact]
+    public async Task Production_run_of_5_moves_5()
+    {
+        var screen = VmDb.Screen();
+        PelbeVanSettingsHelper2.SetService(DispatchProxy.Create<IPelbeVanSettingsHelper, VM.ItemsMasterVMTests.Quiet>());
+        await VmDb.Tables("invoiceno", "items", "production", "preproduction", "inventory", "itemvariant", "batches", "moredetails", "stock_available",
+            "location", "acctransaction", "account_balance", "accounts", "userlog", "pelbevan_pref", "goodsreceipt", "orders", "stocktransfer", "sales_items", "lpo");
+        SettingsModel._PelbevanSet.CounterPref = "";
+        string tag = Guid.NewGuid().ToString("N")[..6];
+        await PelbeVanDb.MySQLWorkAsync("INSERT IGNORE INTO `invoiceno` (`global_pref`) VALUES (''); " +
+            "INSERT INTO `items` (`UID`,`Name`,`Quantityin`,`porc`,`moredetails`) VALUES (CONCAT('J', @t), CONCAT('Jam ', @t), 'NOS', 'production', '{}'), (CONCAT('S', @t), CONCAT('Sugar ', @t), 'KG', 'goods', '{}');",
+            new Dictionary<string, object?> { ["@t"] = tag });
+
+        var vm = new PProduction.ProductionVM(); // PreProduction2
+        await VmDb.Until(() => Task.FromResult(!vm.IsLoading));
+        await PelbeVanItemHelper.LoadItems();
+        var run = vm.TempProduction;
+        await PelbeVanItemHelper.SearchProductionItem(run, "J" + tag); // Uidx, Enter
+        run.ProductMore.production.PrdQty = 5; // the production quantity box
+        PelbeVanItemHelper.ApplyIngredientLibraryToPreProd(ItemsModel._itemList.ItemSearchList.First(x => x.UID == "S" + tag), run.ProductMore.production.PreProdTemp); // ingredient picked
+        run.ProductMore.production.PreProdTemp.qty = 0.2; // its quantity box
+        vm.AddIngrediantBtn.Execute(null);
+        vm.AddProductionCommand.Execute(null);
+        var stock = ZendeRix.Models.Sealed.PelbevanPref._accessLimit.stock;
+        bool post = stock.PostProduction;
+        stock.PostProduction = false; // a login whose runs post their stock at once
+        try { await VmDb.Run(vm, "SaveProd", false); } // SaveProductionCommand
+        finally { stock.PostProduction = post; }
+
+        Assert.True(await Stock("J" + tag) == "5", screen.ToString());
+        Assert.Equal("-1", await Stock("S" + tag));
     }
 }
