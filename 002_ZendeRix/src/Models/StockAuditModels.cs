@@ -37,26 +37,33 @@ public static class StockAuditFormat
 /// <summary>Shape of the `progress` object returned by the stock-audit API.</summary>
 public class StockAuditProgress
 {
+    [JsonProperty("scopeRows")]
     public int scopeItems { get; set; }
+    [JsonProperty("countedScope")]
     public int countedItems { get; set; }
+    [JsonProperty("countedOut")]
     public int outOfScopeItems { get; set; }
+    [JsonProperty("remaining")]
     public int remainingItems { get; set; }
+    [JsonProperty("lineCount")]
     public int lines { get; set; }
     public double scans { get; set; }
     public double countedQty { get; set; }
 
     // Variance counts — only present once the audit has been posted.
+    [JsonProperty("match")]
     public int? matched { get; set; }
     public int? over { get; set; }
 
     /// <summary>
-    /// "short" is a C# keyword, so the JSON name is mapped here. This attribute is honoured by
+    /// The lines counted short; the API writes them as "under". This attribute is honoured by
     /// Newtonsoft.Json, not by System.Text.Json.
     /// </summary>
-    [JsonProperty("short")]
+    [JsonProperty("under")]
     public int? shortage { get; set; }
 
-    /// <summary>Whether the item list could be loaded; set outside the `progress` object.</summary>
+    /// <summary>Whether the item list was loaded when the progress was read.</summary>
+    [JsonProperty("catalogueLoaded")]
     public bool itemsLoaded { get; set; }
 
     /// <summary>
@@ -78,19 +85,26 @@ public class StockAuditInfo
     public bool blind { get; set; }
     public List<string> departments { get; set; } = new();
     public string notes { get; set; } = "";
+    [JsonProperty("createdByName")]
     public string createdBy { get; set; } = "";
     public string createdAt { get; set; } = "";
+    [JsonProperty("closedByName")]
     public string closedBy { get; set; } = "";
     public string closedAt { get; set; } = "";
     [JsonProperty("adjNo")]
     public string adjustmentNo { get; set; } = "";
     public string postError { get; set; } = "";
 
+
+    [JsonProperty("lines")]
     public int lineCount { get; set; }
+    [JsonProperty("items")]
     public int itemCount { get; set; }
+    [JsonProperty("scans")]
     public double scanCount { get; set; }
 
     // When set, system figures and variances are hidden.
+    [JsonProperty("systemHidden")]
     public bool hideSystem { get; set; }
 
     /// <summary>
@@ -132,14 +146,17 @@ public class StockAuditLine
     public string code { get; set; } = "";
     public string unit { get; set; } = "";
     public double countedQty { get; set; }
+    [JsonProperty("countedByName")]
     public string countedBy { get; set; } = "";
     public string firstAt { get; set; } = "";
     public string updatedAt { get; set; } = "";
 
     // Only present when the server exposes them.
     public double? systemQty { get; set; }
+    [JsonProperty("differenceQty")]
     public double? variance { get; set; }
     public double? unitCost { get; set; }
+    [JsonProperty("writeOffValue")]
     public double? varianceValue { get; set; }
     public int scans { get; set; }
 
@@ -164,18 +181,23 @@ public class StockAuditRemainingItem
     public string name { get; set; } = "";
     public string code { get; set; } = "";
     public string category { get; set; } = "";
+    [JsonProperty("quantityin")]
     public string unit { get; set; } = "";
+    [JsonProperty("stock")]
     public double? systemQty { get; set; }
     public string SystemText => StockAuditFormat.Qty(systemQty);
 }
 
 public class StockAuditRemaining
 {
+    [JsonProperty("count")]
     public int total { get; set; }
     /// <summary>Remaining items that still hold stock; null when the server does not report it.</summary>
+    [JsonProperty("inStockCount")]
     public int? withStock { get; set; }
 
     /// <summary>Total stock held by those items.</summary>
+    [JsonProperty("total")]
     public double? stockQty { get; set; }
 
     /// <summary>Set when the server could not compute the stock figures.</summary>
@@ -209,6 +231,7 @@ public class StockAuditCandidate
 
     // Only when this audit already counted the exact row, so re-tapping turns the scan
     // into an edit instead of a silently overwritten second line.
+    [JsonProperty("counted")]
     public double? countedQty { get; set; }
     public double? countedSystemQty { get; set; }
     public int? lineId { get; set; }
@@ -226,6 +249,7 @@ public class StockAuditCandidate
 public class StockAuditLookup
 {
     public string code { get; set; } = "";
+    [JsonProperty("capped")]
     public int more { get; set; }
 
     /// <summary>Ranked exact-first. More than one entry is the signal to let the user pick.</summary>
@@ -237,6 +261,7 @@ public class StockAuditSearchHit
 {
     public string uid { get; set; } = "";
     public string name { get; set; } = "";
+    [JsonProperty("translate")]
     public string alias { get; set; } = "";
     public string code { get; set; } = "";
     public string category { get; set; } = "";
@@ -246,6 +271,7 @@ public class StockAuditSearchHit
 public class StockAuditLocation
 {
     public string id { get; set; } = "";
+    [JsonProperty("location")]
     public string name { get; set; } = "";
     /// <summary>
     /// Controls that display items through ToString show the location name.
@@ -280,6 +306,7 @@ public class StockAuditMeta
 {
     public List<StockAuditLocation> locations { get; set; } = new();
     public List<StockAuditDepartment> departments { get; set; } = new();
+    [JsonProperty("items")]
     public int stockItems { get; set; }
     [JsonProperty("permissions")]
     public StockAuditPowers powers { get; set; } = new();
