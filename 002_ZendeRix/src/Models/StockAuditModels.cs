@@ -95,7 +95,6 @@ public class StockAuditInfo
     public string adjustmentNo { get; set; } = "";
     public string postError { get; set; } = "";
 
-
     [JsonProperty("lines")]
     public int lineCount { get; set; }
     [JsonProperty("items")]

@@ -78,6 +78,7 @@ namespace ZendeRix.VM.Purchase
                     {
                         await PelbeVanItemHelper.InsertUserLogs(ID, obj.Opening, "Supplier", "supplier", "Disable");
                         await _SupplierList.LastUpdated();
+                        await LastUpdated();
                         await SearchSupplier();
                     }
                 }
@@ -106,6 +107,7 @@ namespace ZendeRix.VM.Purchase
                     {
                         await PelbeVanItemHelper.InsertUserLogs(ID, obj.Opening, "Supplier", "supplier", "Enable");
                         await _SupplierList.LastUpdated();
+                        await LastUpdated();
                         await SearchSupplier();
                     }
 
