@@ -78,6 +78,7 @@ namespace ZendeRix.VM.Purchase
                     {
                         await PelbeVanItemHelper.InsertUserLogs(ID, obj.Opening, "Supplier", "supplier", "Disable");
                         await _SupplierList.LastUpdated();
+                        await LastUpdated();
                         await SearchSupplier();
                     }
                 }
@@ -106,6 +107,7 @@ namespace ZendeRix.VM.Purchase
                     {
                         await PelbeVanItemHelper.InsertUserLogs(ID, obj.Opening, "Supplier", "supplier", "Enable");
                         await _SupplierList.LastUpdated();
+                        await LastUpdated();
                         await SearchSupplier();
                     }
 
@@ -123,6 +125,7 @@ namespace ZendeRix.VM.Purchase
             {
                 string ID = obj.SupplierId;
                 PelbeVanMainHelper2.GetService().addsuppiler(ID);
+                await LastUpdated();
                 await SearchSupplier();
             }
             catch (Exception ex)
@@ -145,6 +148,7 @@ namespace ZendeRix.VM.Purchase
         private async Task AddClick()
         {
             PelbeVanMainHelper2.GetService().addsuppiler();
+            await LastUpdated();
             await SearchSupplier();
         }
         #endregion
