@@ -507,7 +507,9 @@ namespace ZendeRix.VM
         {
             if (lib == null) return;
 
-            tempData.TempSelectedItem = ItemsSearch?.ShallowCopy(true);
+            // Setting ItemsSearch has already started the item's load; a second load would
+            // overwrite the quantity typed after the first one ends.
+            tempData.AssignTempSelectedItemSilent(ItemsSearch?.ShallowCopy(true));
             tempData.IsItemSelected = true;
             tempData.UIDSearch = lib.UID;
 

@@ -73,9 +73,6 @@ public class PurchaseStockJobsTests
         vm.tempData.NameSearch = name;
         await VmDb.Until(() => Task.FromResult(vm.ListNameSearch?.Any() == true));
         vm.ListItemMouseLeftButtonUpCommand.Execute(vm.ListNameSearch!.First());
-        // The pick loads the item twice (search row, then its bill line); the quantity is typed once both are done.
-        await VmDb.Until(() => Task.FromResult(!vm.tempData.IsItemLoading));
-        await Task.Delay(1000);
         await VmDb.Until(() => Task.FromResult(!vm.tempData.IsItemLoading));
         vm.tempData.PurchaseQty = 2;
         Assert.True(await vm.AddPurchaseReturn(), screen.ToString());
