@@ -972,16 +972,18 @@ namespace ZendeRix.cs
                 var _dt = _InvoiceDtx.invDate.ToString("yyyy-MM-dd");
 
                 // The new rows are copied on the server from the source table, not from the lines
-                // built above. Only the date, both invoice numbers and invoicetype are replaced.
+                // built above. Only the date, both invoice numbers and invoicetype are replaced; an
+                // order also gets the date in datep, which its print loader reads.
                 // The in-memory lines feed only the stock entries and printing.
+                string datepCol = ConvertToTable == "orders" ? ",`datep`" : "", datepVal = ConvertToTable == "orders" ? $",'{_dt}'" : "";
                 var sql1 = $"INSERT INTO `{ConvertToTable}` (`slno`, `ItemID`, `Item`, `Qty`, `Price`, `Vat`, `Disc`, `GTotal`, `Date`, `InvoiceNo`," +
                            $"`InvoiceNo1`, `CosName`, `Cosid`, `Wholesale`, `Total`, `invoicetype`, `RetunAmt`, `Biller`, `BillStatus`, `Cashier`, `invvid`, `Time`, " +
                            $"`Bundle`, `Qtyin`, `Tx`, `AgentId`, `TaxAmd`, `cashback`, `ccc`, `code`, `cusProfit`, `payment`, `card`, `cardpayment`, `cusother`, `mrp`," +
-                           $"`cusstate`, `CGST`, `SGST`, `IGST`,`cess`,`Alias`,`agent`,`cusgst`,`Oldcredit`,`moredetails`) " +
+                           $"`cusstate`, `CGST`, `SGST`, `IGST`,`cess`,`Alias`,`agent`,`cusgst`,`Oldcredit`,`moredetails`{datepCol}) " +
                            $"SELECT `slno`, `ItemID`, `Item`, `Qty`, `Price`, `Vat`, `Disc`, `GTotal`, '{_dt}', '{invoicenox}','{invoicenox}', `CosName`, `Cosid`," +
                            $" `Wholesale`, `Total`, '{modec} ', `RetunAmt`, `Biller`, `BillStatus`, `Cashier`, `invvid`, `Time`,`Bundle`,`Qtyin`,`Tx`,`AgentId`," +
                            $"`TaxAmd`,`cashback`,`ccc`,`code`,`cusProfit`,`payment`,`card`,`cardpayment`,`cusother`,`mrp`,`cusstate`, `CGST`, `SGST`, `IGST`,`cess`,`Alias`, " +
-                           $"`agent`,`cusgst`,`Oldcredit`,`moredetails`  FROM `{ConvertFromTable}` WHERE `InvoiceNo` = '{invoicenoSql}'";
+                           $"`agent`,`cusgst`,`Oldcredit`,`moredetails`{datepVal}  FROM `{ConvertFromTable}` WHERE `InvoiceNo` = '{invoicenoSql}'";
 
                 // sql2 ends with its own semicolon, so sql3 can follow it directly.
                 var sql2 = $"INSERT INTO `moredetails` ( `MoreDetails`, `RefNo`, `Table`, `mode`) SELECT `MoreDetails`, '{invoicenox}', '{ConvertToTable}', '{modec}' " +
