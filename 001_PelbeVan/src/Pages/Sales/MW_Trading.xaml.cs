@@ -382,14 +382,16 @@ public partial class MW_Trading : System.Windows.Controls.Page
         CommitMinimalCustomerFromList();
     }
 
-    private void CommitMinimalCustomerFromList()
+    private async void CommitMinimalCustomerFromList()
     {
         if (DataContext is not InvoiceMainDatas inv ||
             minimalCustomerList.SelectedItem is not Customer cust)
             return;
 
+        // The customer is put on the bill (read in full by its id) before OnSelectCust runs.
         inv.CustomerSelected = cust;
-        inv.OnSelectCust();
+        await ZendeRix.cs.PelbeVanInvoiceHelper.SelectCustomer(inv, cust.cosid);
+        await inv.OnSelectCust();
     }
 
     private async Task<bool> ConfirmGoBackWithCartAsync()
@@ -433,6 +435,8 @@ public partial class MW_Trading : System.Windows.Controls.Page
         }
 
         _ = (DataContext as InvoiceMainDatas)?.LoadActiveOffersAsync();
+        // The customers the customer searches (CustomerFilterList) list.
+        _ = ZendeRix.cs.PelbeVanInvoiceHelper.LoadAllCustomer();
         SyncTradingDetailPanesFromSelection();
 
         // Runs after the first layout pass. The password prompt is awaited before the customer-add

@@ -158,6 +158,9 @@ namespace PelbeVan.UI.Sales
 
                 s.CusAddNewBtn?.Execute(null);
             }
+            else
+                // Typing shows the suggestions while there is text.
+                (DataContext as InvoiceMainDatas)?.CustomerNameKeyDown.Execute(null);
 
         }
 
@@ -178,12 +181,14 @@ namespace PelbeVan.UI.Sales
             CommitCustomerFromList();
         }
 
-        private void CommitCustomerFromList()
+        private async void CommitCustomerFromList()
         {
             if (DataContext is not InvoiceMainDatas invoice || coslist.SelectedItem is not Customer selected)
                 return;
+            // The customer is put on the bill (read in full by its id) before OnSelectCust runs.
             invoice.CustomerSelected = selected;
-            invoice.OnSelectCust();
+            await ZendeRix.cs.PelbeVanInvoiceHelper.SelectCustomer(invoice, selected.cosid);
+            await invoice.OnSelectCust();
         }
 
         private async void UserControl_Loaded(object sender, RoutedEventArgs e)
