@@ -107,6 +107,7 @@ namespace PelbeVan.ViewModel
         /// <summary>Shows a page in the active tab; with <paramref name="addCrumb"/> it also extends the trail.</summary>
         public void ShowPage(object page, MenuDatas menu, bool addCrumb = true)
         {
+            if (!addCrumb && PelbeVan.cs.PelbeVanMainHelper.SettingsLocked(menu)) return;
             if (SelectedTab == null)
             {
                 SelectedTab = new TabbedMenuClass { Header = menu?.Submenu ?? "Home", IsSelected = true };
@@ -154,6 +155,7 @@ namespace PelbeVan.ViewModel
             foreach (var t in Tabs) t.IsSelected = ReferenceEquals(t, tab);
             SelectedTab = tab;
             BreadcrumbItems = tab.DataContext as ObservableCollection<BreadcrumbItem> ?? new ObservableCollection<BreadcrumbItem>();
+            if (PelbeVan.cs.PelbeVanMainHelper.SettingsLocked(tab.MenuData)) return;
             RightHeaderContent = null;
             CurrentPage = tab.Content;
         }

@@ -519,16 +519,7 @@ namespace PelbeVan.cs
                     return;
                 }
                 Type pageType = PageMap.TryGetValue(menuData.Uri, out var t) ? t : typeof(P.NotFound);
-                // A settings sub-page opens from the unlocked settings page (or another settings
-                // sub-page) only; from anywhere else the settings page asks the settings password first.
-                if (MainMenuOf(menuData.Uri) == "Settings")
-                {
-                    var settings = ((SettingsPageViewModel)GetOrCreatePageVM(typeof(P.SettingsPage))).VM;
-                    object current = MainStatic.mainVM?.CurrentPage;
-                    if (!(current is P.SettingsPage || PageMap.Any(e => e.Value == current?.GetType() && MainMenuOf(e.Key) == "Settings")))
-                        settings.OnSettingsWindowOpen();
-                    if (settings.IsLocked) { MenuLoad(null, "Settings", true); return; }
-                }
+                if (SettingsLocked(menuData)) return;
                 object page = CreatePage(pageType, dataContext);
                 if (newTab) MainStatic.mainVM?.ShowInNewTab(page, menuData);
                 else ShowPage(page, menuData);
@@ -537,6 +528,22 @@ namespace PelbeVan.cs
             {
                 MessageBox2.GetService().Debug(ex.Message, "Navigate " + menuData.Uri);
             }
+        }
+
+        /// <summary>
+        /// A settings sub-page opens (or shows again from a tab or the trail) from the unlocked settings
+        /// page or another settings sub-page only; from anywhere else the settings page asks the settings
+        /// password first. True when the settings page was shown instead of the sub-page.
+        /// </summary>
+        public static bool SettingsLocked(MenuDatas menuData)
+        {
+            if (menuData == null || MainMenuOf(menuData.Uri) != "Settings") return false;
+            var settings = ((SettingsPageViewModel)GetOrCreatePageVM(typeof(P.SettingsPage))).VM;
+            object current = MainStatic.mainVM?.CurrentPage;
+            if (!(current is P.SettingsPage || PageMap.Any(e => e.Value == current?.GetType() && MainMenuOf(e.Key) == "Settings")))
+                settings.OnSettingsWindowOpen();
+            if (settings.IsLocked) { MenuLoad(null, "Settings", true); return true; }
+            return false;
         }
 
         /// <summary>Builds a page, giving it the view-model the way it takes one.</summary>
