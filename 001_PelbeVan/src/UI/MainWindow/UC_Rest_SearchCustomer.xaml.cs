@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using ZendeRix.cs;
 using ZendeRix.Models;
+using ZendeRix.Models.SalesModel;
 using ZendeRix.VM;
 
 namespace PelbeVan.UI.MainWindow;
@@ -19,6 +20,18 @@ public partial class UC_Rest_SearchCustomer : UserControl
     private void btnClose_Click(object sender, RoutedEventArgs e)
     {
         InvoiceStatic._CurrentInvoice.UI.ShowCustDialog = false;
+    }
+    /// <summary>
+    /// The customer clicked in the list is put on the bill (read in full by its id) before
+    /// OnSelectCust runs; then the dialog window closes.
+    /// </summary>
+    private async void coslist_MouseLeftButtonUp(object sender, System.Windows.Input.MouseButtonEventArgs e)
+    {
+        if (DataContext is not InvoiceMainDatas inv || coslist.SelectedItem is not Customer cust)
+            return;
+        await PelbeVanInvoiceHelper.SelectCustomer(inv, cust.cosid);
+        await inv.OnSelectCust();
+        Window.GetWindow(this)?.Close();
     }
     private void btnNewCust_Click(object sender, RoutedEventArgs e)
     {
