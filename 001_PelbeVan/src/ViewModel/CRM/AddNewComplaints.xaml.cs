@@ -25,6 +25,9 @@ namespace PelbeVan.ViewModel.CRM
             // DataContext is set only after Initialize completes, so bindings first see loaded
             // data.
             await VM.Initialize();
+            // The customer and shop boxes bind the picked items, so they are picked from the saved ids.
+            await VM.LoadCustomerById(VM.ComplaintsModel.cusid);
+            await VM.LoadShopById(VM.ComplaintsModel.ShopId);
 
             DataContext = VM;
         }

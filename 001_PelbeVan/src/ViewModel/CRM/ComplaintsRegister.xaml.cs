@@ -73,7 +73,7 @@ namespace PelbeVan.ViewModel.CRM
             PelbeVan.cs.PelbeVanHelper1.NextTab(sender, e);
         }
 
-        private void ComplaintEdit_Click(object sender, RoutedEventArgs e)
+        private async void ComplaintEdit_Click(object sender, RoutedEventArgs e)
         {
             // The button reads Update even when no row is selected and the method returns early.
             btnSumbit.Content = "Update";
@@ -92,6 +92,9 @@ namespace PelbeVan.ViewModel.CRM
             // row type starts a blank model.
             tt.ComplaintsModel = ret == null ? new vmCustomerComplaints() : ret.ShallowCopy();
             tt.ComplaintsModel.editing = true;
+            // The customer and shop boxes bind the picked items, so they are picked from the saved ids.
+            await tt.LoadCustomerById(tt.ComplaintsModel.cusid);
+            await tt.LoadShopById(tt.ComplaintsModel.ShopId);
             // DataContext is set again so the fields bind to the replaced ComplaintsModel.
             DataContext = tt;
 
@@ -102,6 +105,8 @@ namespace PelbeVan.ViewModel.CRM
         {
             DataContext = tt;
             await tt.initialdata();
+            await tt.LoadCustomerById(tt.ComplaintsModel.cusid);
+            await tt.LoadShopById(tt.ComplaintsModel.ShopId);
         }
 
         private void addstatus_Click(object sender, RoutedEventArgs e)
