@@ -125,8 +125,11 @@ namespace PelbeVan.ViewModel
                 string title = menu?.Submenu ?? page?.GetType().Name ?? "";
                 var same = BreadcrumbItems.FirstOrDefault(c => c.Title == title);
                 if (same != null)
-                    while (BreadcrumbItems.Count > BreadcrumbItems.IndexOf(same))
+                {
+                    int index = BreadcrumbItems.IndexOf(same);
+                    while (BreadcrumbItems.Count > index)
                         BreadcrumbItems.RemoveAt(BreadcrumbItems.Count - 1);
+                }
                 BreadcrumbItems.Add(new BreadcrumbItem { Title = title, MenuData = menu, Page = page });
             }
             if (menu != null)
