@@ -191,12 +191,15 @@ namespace PelbeVan.cs
                     for (int page = 0; page < pdf.PageCount; page++)
                     {
                         // PrintDocumentBuilder gives its pages their size in 96-dpi pixels (a 100 x 50 mm
-                        // label is 377.95 x 188.98), which is also the FixedPage's unit.
+                        // label is 377.95 x 188.98), which is also the FixedPage's unit: such a page is
+                        // as wide as its design's PageWidth. Any other page (PelbeVanDeliveryOrderPrint.
+                        // ComposePdf) is in PDF points (1/72 inch).
                         var size = pdf.PageSizes[page];
-                        int w = (int)(size.Width / 96f * 300f), h = (int)(size.Height / 96f * 300f);
+                        float unit = printModelList == null || Math.Abs(size.Width - printModelList.PageWidth) <= 1 ? 96f : 72f;
+                        int w = (int)(size.Width / unit * 300f), h = (int)(size.Height / unit * 300f);
                         using var picture = pdf.Render(page, w, h, 300, 300, PdfiumViewer.Enums.PdfRenderFlags.Annotations);
                         var pageContent = new PageContent();
-                        var fixedPage = new FixedPage { Width = size.Width, Height = size.Height };
+                        var fixedPage = new FixedPage { Width = size.Width / unit * 96.0, Height = size.Height / unit * 96.0 };
                         fixedPage.Children.Add(new Image { Source = ToImageSource(picture), Width = fixedPage.Width, Height = fixedPage.Height, Stretch = Stretch.Uniform });
                         ((System.Windows.Markup.IAddChild)pageContent).AddChild(fixedPage);
                         fixedDoc.Pages.Add(pageContent);
