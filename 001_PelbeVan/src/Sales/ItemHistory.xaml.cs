@@ -19,9 +19,17 @@ namespace PelbeVan.Sales
             // From the menu no bill line comes: the item is picked here, and its sales are listed as for a line.
             if (line == null)
             {
-                cbItem.ItemsSource = ZendeRix.Models.ItemsModel._itemList.ItemList;
+                LoadItems();
                 cbItem.Visibility = Visibility.Visible;
             }
+        }
+
+        /// <summary>Gives the picker the loaded items, loading them first when none are loaded.</summary>
+        private async void LoadItems()
+        {
+            if (ZendeRix.Models.ItemsModel._itemList?.ItemList == null || !ZendeRix.Models.ItemsModel._itemList.ItemList.Any())
+                await PelbeVanItemHelper.LoadItems();
+            cbItem.ItemsSource = ZendeRix.Models.ItemsModel._itemList.ItemList;
         }
 
         private void Item_SelectionChanged(object sender, System.Windows.Controls.SelectionChangedEventArgs e)
