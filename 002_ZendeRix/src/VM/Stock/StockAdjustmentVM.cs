@@ -24,6 +24,7 @@ public class StockAdjustmentVM : InventoryVM
     public StockAdjustmentVM()
     {
         LoadSettings();
+        _purchaseMode = Constants.PurchaseMode.StockAdjustment;
         LocationList();
         // Items load in the background without being awaited, so the item list can still be empty
         // right after construction.
