@@ -108,7 +108,7 @@ namespace ZendeRix.Models
         public List<TBSingle> PLIndirectIncome { get; set; } = new();
 
         /// <summary>Value of a block side: expenses as debit balances, income as credit balances (closing stock counts as income).</summary>
-        private static double SideValue(IEnumerable<TBSingle> rows, bool income)
+        internal static double SideValue(IEnumerable<TBSingle> rows, bool income)
             => rows.Sum(x => income && x.AccID != "CloseStock_999" ? x.Credit - x.Debit - x.opening : x.opening + x.Debit - x.Credit);
 
         /// <summary>The trading block: direct income less direct expenses.</summary>

@@ -51,7 +51,7 @@ public class AccountsBooksTests : IClassFixture<NewBooks>
 {
     private readonly VmDb.NoScreen _screen = VmDb.Screen();
 
-    private static async Task<string> Account(string name, int group, int sub, double opening = 0)
+    internal static async Task<string> Account(string name, int group, int sub, double opening = 0)
     {
         string id = "A" + Guid.NewGuid().ToString("N")[..8];
         await PelbeVanDb.MySQLWorkAsync("INSERT INTO `accounts` (`id`, `AccountName`, `Group`, `subGroup`, `OpDate`, `Opening`, `moredetails`) VALUES (@i, @n, @g, @s, CURDATE(), @o, '{}');",
@@ -78,7 +78,7 @@ public class AccountsBooksTests : IClassFixture<NewBooks>
     }
 
     /// <summary>A journal saved as the journal window saves its lines (account id, debit, credit).</summary>
-    private static async Task Journal(params (string Acc, double Dr, double Cr)[] lines)
+    internal static async Task Journal(params (string Acc, double Dr, double Cr)[] lines)
     {
         var j = new JournalModels.JournalList { Narations = "Issue 28" };
         foreach (var (acc, dr, cr) in lines)

@@ -13,6 +13,29 @@ namespace ZendeRix.VM.Finance
     public class ProfitLossVM : INotifyPropertyChanged
     {
         public LargeQueryModel PL { get; set; } = new LargeQueryModel();
+        /// <summary>
+        /// When PL's profit and loss load has built its blocks (the indirect income block is
+        /// announced last), the four lists take their rows, each with its side's amount, and the
+        /// totals bound through PL are read again.
+        /// </summary>
+        public ProfitLossVM()
+        {
+            PL.PropertyChanged += (_, e) =>
+            {
+                if (e.PropertyName != nameof(LargeQueryModel.PLIndirectIncomeGrouped)) return;
+                Fill(ExpenseDirectCollection, PL.PLDirectExpense, false);
+                Fill(IncomeDirectCollection, PL.PLDirectIncome, true);
+                Fill(ExpenseIndirectCollection, PL.PLIndirectExpense, false);
+                Fill(IncomeIndirectCollection, PL.PLIndirectIncome, true);
+                OnPropertyChanged(nameof(PL));
+            };
+        }
+        private static void Fill(ObservableCollection<ProfitOrLoss> list, List<LargeQueryModel.TBSingle> rows, bool income)
+        {
+            list.Clear();
+            foreach (var x in rows)
+                list.Add(new ProfitOrLoss { ID = x.AccID, Name = x.Name, Group = x.MainGroup, Amount = LargeQueryModel.SideValue(new[] { x }, income) });
+        }
         public event PropertyChangedEventHandler PropertyChanged;
         protected void OnPropertyChanged([CallerMemberName] string propertyName = null)
         {
