@@ -418,7 +418,10 @@ CREATE TABLE `items` (
   `moredetails` JSON NOT NULL,
   `isSale` VARCHAR(45) NOT NULL DEFAULT '',
   `SellingPriceWtax` DOUBLE NOT NULL DEFAULT 0,
-  PRIMARY KEY (`UID`)
+  `row_index` INT NOT NULL AUTO_INCREMENT,
+  `Picture` MEDIUMBLOB NULL,
+  PRIMARY KEY (`UID`),
+  UNIQUE KEY `row_index_UNIQUE` (`row_index`)
 ) ENGINE=InnoDB DEFAULT CHARSET=utf8mb4 COLLATE=utf8mb4_unicode_ci;
 
 CREATE TABLE `journal` (

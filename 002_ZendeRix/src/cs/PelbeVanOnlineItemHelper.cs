@@ -337,7 +337,7 @@ namespace ZendeRix.cs
                             UnitForArticle = PelbeVanDb.SafeStr(reader, "UnitForArticle"),
                             StockBottomLimit = PelbeVanDb.SafeStr(reader, "StockBottomLimit"),
                             PackageSize = PelbeVanDb.SafeStr(reader, "PackageSize"),
-                            Picture = (byte[])reader["Picture"],
+                            Picture = reader["Picture"] as byte[],
                             imgjson = PelbeVanDb.SafeStr(reader, "imgjson"),
                             Description = PelbeVanDb.SafeStr(reader, "Description"),
                             JadeID = PelbeVanDb.SafeStr(reader, "JadeID"),

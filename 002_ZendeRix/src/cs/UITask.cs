@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using System.Windows;
 
@@ -14,6 +15,18 @@ namespace ZendeRix.cs
         /// there is no application, as in a test) and completes when it has run.
         /// </summary>
         public static Task Run(Action action)
+        {
+            // With no WPF in the process there is no application, and WPF is not loaded to ask.
+            if (!AppDomain.CurrentDomain.GetAssemblies().Any(a => a.GetName().Name == "PresentationFramework"))
+            {
+                action();
+                return Task.CompletedTask;
+            }
+            return RunOnDispatcher(action);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private static Task RunOnDispatcher(Action action)
         {
             var dispatcher = Application.Current?.Dispatcher;
             if (dispatcher == null || dispatcher.CheckAccess())
