@@ -37,7 +37,7 @@ namespace ZendeRix.Models
         [JsonIgnore] public string idd => id ?? "";
         [JsonIgnore] public string Phone => MobNo;
         [JsonIgnore] public string Email => moredetails?.cusmores?.email ?? "";
-        [JsonIgnore] public bool IsDisable => string.Equals(status, "Disable", StringComparison.OrdinalIgnoreCase);
+        [JsonIgnore] public bool IsDisable => string.Equals(status, "Disabled", StringComparison.OrdinalIgnoreCase);
 
         public override string ToString() => Name ?? "";
 

@@ -31,6 +31,24 @@ public class CustomerVMTests
     }
 
     [Fact]
+    public async Task A_merged_away_customer_is_not_in_the_customer_list()
+    {
+        VmDb.Screen();
+        await VmDb.Tables("customer", "acctransaction", "journal", "expence", "sales_items", "pelbevan_pref");
+        await PelbeVanDb.MySQLWorkAsync("INSERT INTO `customer` (`id`,`Name`,`DueDate`,`openingDate`,`moredetails`) VALUES " +
+                                        "('BD-1','Beena Das',CURRENT_DATE,CURRENT_DATE,'{}'), ('BD-2','Beena D',CURRENT_DATE,CURRENT_DATE,'{}');");
+        var vm = new CustemerMargeVM(); // the merge window opens and loads the customers
+        await VmDb.Until(() => Task.FromResult(vm.Coslist != null));
+        vm.ActualCustomer = new CustomerModel { id = "BD-1", Name = "Beena Das" };
+        vm.DuplicateCustomer = new CustomerModel { id = "BD-2", Name = "Beena D" };
+
+        await VmDb.Run(vm, "MergeClick", null); // MergeCommand
+
+        await CrmStatic._customerList.LoadCustomer(); // a customer search (UC_CustomerSearch) loads its list
+        Assert.Equal(new[] { "BD-1" }, CrmStatic._customerList.customer.Where(c => c.id.StartsWith("BD-")).Select(c => c.id));
+    }
+
+    [Fact]
     public async Task Merge_keeps_the_merged_customers_details_and_moves_its_bills()
     {
         var screen = VmDb.Screen();

@@ -82,8 +82,9 @@ namespace ZendeRix.VM.Crm
                 // and name. The duplicate is then set to Disabled, not deleted.
                 await PelbeVanDb.MySQLWorkAsync("UPDATE `acctransaction` SET `AccountCr`='" + actId + "' WHERE `AccountCr`='" + dupId + "';UPDATE `acctransaction` SET `AccountDr`='" + actId + "' WHERE `AccountDr`='" + dupId + "';UPDATE `journal` SET `ParticulerId`='" + actId + "',`Particuler` ='" + actName + "' WHERE `ParticulerId`='" + dupId + "';UPDATE `expence` SET `Payee`='" + actId + "',`PayeeName`='" + actName + "' WHERE `Payee`='" + dupId + "';UPDATE `sales_items` SET `Cosid`='" + actId + "',`CosName`='" + actName + "' WHERE `Cosid`='" + dupId + "';UPDATE `customer` SET `status`='Disabled',`moredetails` ='" + json + "' where id = '" + dupId + "';");
                 MessageBox2.GetService().ShowS("Customer " + DuplicateCustomer.Name + " Merged to " + ActualCustomer.Name + " ");
-                // Reloads the active customer list after the status change, then clears the form.
-                await Initialize(); Dispose();
+                // Stamps the status change so the customer lists read it again, reloads the active
+                // customer list, then clears the form.
+                await CrmStatic._customerList.LastUpdated(); await Initialize(); Dispose();
             }
             else MessageBox2.GetService().ShowMD("Same Customer", "", MessageBoxButton.OK);
         }
