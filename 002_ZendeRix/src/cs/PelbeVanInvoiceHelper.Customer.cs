@@ -117,7 +117,6 @@ namespace ZendeRix.cs
             c.UID = row.UID ?? "";
             c.mores = row.mores;
             _InvoiceDtx.invPay.Payee = c.cosid;
-            SettingsModel._PelbevanSet.lastcus = c.cosid;
         }
 
         /// <summary>
@@ -208,7 +207,7 @@ namespace ZendeRix.cs
             _InvoiceDtx.inputchenge();
         }
 
-        /// <summary>Starts the bill over with no customer (the remembered last customer is forgotten).</summary>
+        /// <summary>Starts the bill over with no customer (a customer the customer-add window left for the next bill is dropped too).</summary>
         public static void cusnew(InvoiceMainDatas _InvoiceDtx)
         {
             SettingsModel._PelbevanSet.lastcus = "";

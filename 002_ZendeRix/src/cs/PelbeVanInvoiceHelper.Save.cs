@@ -331,9 +331,11 @@ namespace ZendeRix.cs
 
         /// <summary>
         /// Disables a saved bill: its rows in <paramref name="table"/> get BillStatus 'Disable'
-        /// (stock and reports leave such rows out) and its ledger entries are moved out of the
-        /// books (PelbevanRef 'Disable'), as the reports and the schema update expect. A pay-later
-        /// bill is disabled only while unpaid.
+        /// (reports leave such rows out), its stock comes back (the moves its load records in
+        /// PreviousStockAvailable go through UpdateStockAvailable negated, as a save takes off the
+        /// moves of the bill it replaces) and its ledger entries are moved out of the books
+        /// (PelbevanRef 'Disable'), as the reports and the schema update expect. A pay-later bill
+        /// is disabled only while unpaid.
         /// </summary>
         public static async Task DisableInvoice(string invoiceNo, string table, BillMode billMode = BillMode.Unknown)
         {
@@ -349,8 +351,15 @@ namespace ZendeRix.cs
             string sql = $"UPDATE `{tb}` SET `BillStatus` = 'Disable' WHERE `InvoiceNo` = @no{payLater}; " +
                          $"UPDATE `acctransaction` SET `PelbevanRef` = 'Disable' WHERE `Reference` = @no AND `PelbevanRef` != 'Disable' AND `Type` IN ({types}); ";
 
+            // The bill's moves are read while it still has rows this disable marks, so a bill
+            // already disabled (or a pay-later bill paid meanwhile) gives nothing back.
+            var bill = new InvoiceMainDatas { InvoiceNo = invoiceNo, Table = table, BillMode = billMode };
+            if (await PelbeVanDb.MySQLStringAsync($"SELECT COUNT(*) FROM `{tb}` WHERE `InvoiceNo` = @no AND COALESCE(`BillStatus`,'') != 'Disable'{payLater};", p) != "0")
+                await bill.LoadInvoice();
+
             if (await PelbeVanDb.MySQLWorkAsync(sql, p))
             {
+                await PelbeVanItemHelper.UpdateStockAvailable(PelbeVanItemHelper.ComparePrevStockAvailable(bill.PreviousStockAvailable, new List<StockAvailableModel>()));
                 await PelbeVanItemHelper.InsertUserLogs(invoiceNo, 0, "Disable Invoice", table, "Disable", false);
                 MessageBox2.GetService().ShowS("Invoice " + invoiceNo + " disabled", "", 2);
             }
@@ -376,8 +385,9 @@ namespace ZendeRix.cs
 
         /// <summary>
         /// Clears the bill for a new one: the lines, payment and header state go (Dispose), the
-        /// default customer comes back when <paramref name="defaultCustomer"/> and the next number
-        /// of the bill's counter is shown when <paramref name="tempNumber"/>.
+        /// customer the customer-add window left in lastcus comes on (once) when
+        /// <paramref name="defaultCustomer"/> and the next number of the bill's counter is shown
+        /// when <paramref name="tempNumber"/>.
         /// </summary>
         public static async Task newinvoice(InvoiceMainDatas _InvoiceDtx, bool defaultCustomer = true, bool tempNumber = true)
         {
@@ -386,7 +396,11 @@ namespace ZendeRix.cs
             _InvoiceDtx.editing = false;
             SetDefaultPaymentTMethod(_InvoiceDtx.invPay);
             if (defaultCustomer && !string.IsNullOrEmpty(SettingsModel._PelbevanSet.lastcus))
+            {
                 await SelectCustomer(_InvoiceDtx, SettingsModel._PelbevanSet.lastcus);
+                // Cleared once used, so the bill after it is a walk-in again.
+                SettingsModel._PelbevanSet.lastcus = "";
+            }
             if (tempNumber)
                 await SetTempInvoiceNumber(_InvoiceDtx);
             _InvoiceDtx.inputchenge();
