@@ -2404,12 +2404,13 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                 ZendeRix.Models.SalesModel.SalesModelStatic._tempInvMode = _InvoiceDtx.BillMode;
 
                 string _deleteMainTable = "";
-                // An edit replaces the whole invoice: all main rows under the pre-save number are
-                // deleted and every line is inserted again. Row ids therefore change on each save,
-                // which is why the MAX(id) baseline is re-read after a successful save.
+                // An edit replaces the whole invoice: the loaded bill's main rows (the pre-save
+                // number with its invvid, so another bill or return of that number is left alone)
+                // are deleted and every line is inserted again. Row ids therefore change on each
+                // save, which is why the MAX(id) baseline is re-read after a successful save.
                 if (_InvoiceDtx.editing)
                 {
-                    _deleteMainTable = $"DELETE FROM `{table}` WHERE `InvoiceNo` = '{PelbeVanDb.MEs(_preSaveInvoiceNo)}'; ";
+                    _deleteMainTable = $"DELETE FROM `{table}` WHERE `InvoiceNo` = '{PelbeVanDb.MEs(_preSaveInvoiceNo)}' AND `invvid` = @loadedInvvid; ";
                     // For PayLater show window saves: main row still has pre-PayLater mode, delete
                     // it by its tracked physical table + untagged InvoiceNoTemp, otherwise the save
                     // leaves a duplicate pair (old `_tableTemp` row + new `sales_items` row).
@@ -2451,7 +2452,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
 
                 bool shouldReloadItems = false;
 
-                shouldReloadItems = await PelbeVanDb.MySQLWorkAsync(dtx, "");
+                shouldReloadItems = await PelbeVanDb.MySQLWorkAsync(dtx, new Dictionary<string, object?> { ["@loadedInvvid"] = _InvoiceDtx.invvvtxt ?? "" }, "");
 
                 // Hiccup verification: if the ack was lost but the server committed,
                 // trust the rows instead of retrying (retry would duplicate them).
