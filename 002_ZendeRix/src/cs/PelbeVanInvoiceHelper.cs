@@ -2528,8 +2528,10 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                     }
 
                     // When we arrived here via a conversion, the source row must be
-                    // marked converted (or deleted) once the new bill has landed.
-                    if (shouldReloadItems && _InvoiceDtx.convertedFromOrder)
+                    // marked converted (or deleted) once the new bill has landed. A running
+                    // order saved again as itself (a KOT after Open) is its own source and stays open.
+                    if (shouldReloadItems && _InvoiceDtx.convertedFromOrder
+                        && !(table == _InvoiceDtx.Orderx.ConvertFromTable && _InvoiceDtx.InvoiceNo == _InvoiceDtx.Orderx.ConvertFromRefNo))
                     {
                         var convertSql = "";
                         if (_InvoiceDtx.deleteConvert)

@@ -504,7 +504,7 @@ public partial class InvoiceMainDatas
         if (IsSaving) return;
         EnsureRestOrderMode();
         printKOT = true;
-        await PelbeVanInvoiceHelper.savePosBill(this, false);
+        await SaveKotOrder(false);
         await PelbeVanInvoiceHelper.RefreshRestOrderListPreservingFiltersAsync();
     }
 
@@ -514,8 +514,22 @@ public partial class InvoiceMainDatas
         if (IsSaving) return;
         EnsureRestOrderMode();
         printKOT = true;
-        await PelbeVanInvoiceHelper.savePosBill(this, true);
+        await SaveKotOrder(true);
         await PelbeVanInvoiceHelper.RefreshRestOrderListPreservingFiltersAsync();
+    }
+
+    /// <summary>
+    /// Saves the KOT's order; the order saved stays on screen as the order list's Open loads it
+    /// (SingleOrderClick), so a Settle after it turns that order into the sale.
+    /// </summary>
+    private async Task SaveKotOrder(bool print)
+    {
+        InvoiceSaveSuccess = false;
+        await PelbeVanInvoiceHelper.savePosBill(this, print);
+        if (!InvoiceSaveSuccess || Table != "orders") return;
+        await this.LoadInvoice("RunningOrder", reload: false, keepPending: true);
+        convertedFromOrder = true;
+        this.RefreshKotToggles();
     }
 
     /// <summary>Shows (or hides) the KOT reprint choice of the loaded order.</summary>
