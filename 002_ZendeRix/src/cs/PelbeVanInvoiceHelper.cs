@@ -2355,13 +2355,14 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
 
                 // An edit removes the old moredetails entry under the current mode or PayLater, so
                 // a PayLater bill saved as final leaves no stale entry. Orders match all POS order
-                // modes.
+                // modes. Only a bill loaded from this table has its entry here: a reopened order
+                // settled as a sale leaves the entry of a sale of the same number alone.
                 var pxsql = $" and (`mode` = '{_InvoiceDtx.BillMode}' OR `mode`='PayLater')";
                 if (tablex == "orders")
                 {
                     pxsql = $" and `mode` IN ('{_InvoiceDtx.BillMode}', 'PosOrder', 'TabOrder', 'TabBill' ) ";
                 }
-                var dell2 = _InvoiceDtx.editing? $" DELETE FROM moredetails WHERE `Table`='{tablex}' and `RefNo`='{PelbeVanDb.MEs(_preSaveInvoiceNo)}' {pxsql} ; " : "";
+                var dell2 = _InvoiceDtx.editing && (string.IsNullOrEmpty(_InvoiceDtx._tableTemp) || _InvoiceDtx._tableTemp == table || _InvoiceDtx._tableTemp == tablex) ? $" DELETE FROM moredetails WHERE `Table`='{tablex}' and `RefNo`='{PelbeVanDb.MEs(_preSaveInvoiceNo)}' {pxsql} ; " : "";
 
                 var moredetailssql = dell2 + $" INSERT INTO `moredetails` (`MoreDetails`, `Table`, `RefNo`,`mode`) VALUES ('{PelbeVanDb.MEs(mdc)}', '{tablex}', '{PelbeVanDb.MEs(invoiceNo2)}','{_InvoiceDtx.BillMode}'); ";
 

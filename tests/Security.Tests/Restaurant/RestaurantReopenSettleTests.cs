@@ -38,14 +38,15 @@ public class RestaurantReopenSettleTests
     }
 
     [Fact]
-    public async Task Settling_a_reopened_order_leaves_the_bill_and_return_of_its_number()
+    public async Task Settling_a_reopened_order_leaves_the_sale_and_return_of_its_number()
     {
         using var db = new OwnDb();
         var screen = VmDb.Screen();
         string no = (await Kot("T8")).InvoiceNo;
         await PelbeVanDb.MySQLWorkAsync(
             "INSERT INTO `sales_items` (`ItemID`,`Item`,`Qty`,`Price`,`GTotal`,`Date`,`InvoiceNo`,`InvoiceNo1`,`invoicetype`,`invvid`,`moredetails`) VALUES " +
-            "('1001','Blue pen',1,100,100,CURDATE(),@no,3,'Bill1',990001,'{}'), ('1002','Lamp',-1,20,-20,CURDATE(),@no,3,'Return',990002,'{}');",
+            "('1001','Blue pen',1,100,100,CURDATE(),@no,3,'PosBill',990001,'{}'), ('1002','Lamp',-1,20,-20,CURDATE(),@no,3,'Return',990002,'{}'); " +
+            "INSERT INTO `moredetails` (`MoreDetails`,`Table`,`RefNo`,`mode`) VALUES ('{}','sales_items',@no,'PosBill');",
             new Dictionary<string, object?> { ["@no"] = no });
 
         await SalesModelStatic._curOrders.LoadOrderList(); // Orders
@@ -55,8 +56,8 @@ public class RestaurantReopenSettleTests
         await Settle(inv);
 
         Assert.True(inv.InvoiceSaveSuccess, screen.ToString());
-        Assert.Equal("Bill1|100;Return|-20", await VmDb.Str(
-            "SELECT GROUP_CONCAT(CONCAT(`invoicetype`, '|', ROUND(`GTotal`)) ORDER BY `invoicetype` SEPARATOR ';') FROM `sales_items` WHERE `InvoiceNo` = @no;", ("@no", no)));
+        Assert.Equal("PosBill|100;Return|-20;1", await VmDb.Str(
+            "SELECT CONCAT(GROUP_CONCAT(CONCAT(`invoicetype`, '|', ROUND(`GTotal`)) ORDER BY `invoicetype` SEPARATOR ';'), ';', (SELECT COUNT(*) FROM `moredetails` WHERE `Table` = 'sales_items' AND `RefNo` = @no)) FROM `sales_items` WHERE `InvoiceNo` = @no;", ("@no", no)));
     }
 
     [Fact]
