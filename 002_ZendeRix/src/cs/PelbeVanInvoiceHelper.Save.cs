@@ -342,19 +342,24 @@ namespace ZendeRix.cs
             if (string.IsNullOrWhiteSpace(invoiceNo) || string.IsNullOrWhiteSpace(table))
                 return;
             string tb = table.Replace("`", "``");
-            var p = new Dictionary<string, object?> { ["@no"] = invoiceNo };
+            var p = new Dictionary<string, object?> { ["@no"] = invoiceNo, ["@mode"] = billMode.ToString() };
 
+            // A bill and a return (or bills of other counters) can share a number in sales_items:
+            // a given mode takes only that bill's rows, and only its ledger entries (its Type, and
+            // the Roundoff entries it posted under that PelbevanRef).
             string payLater = billMode == BillMode.PayLater ? " AND `BillStatus` = 'unpaid'" : "";
+            string mode = table == "sales_items" && billMode != BillMode.Unknown ? " AND `invoicetype` = @mode" : "";
             string types = table == "orders" ? "'orders','Order','Roundoff'"
                 : table == "estimate" ? "''"
-                : "'Invoice','ReturnInvoice','Roundoff'";
-            string sql = $"UPDATE `{tb}` SET `BillStatus` = 'Disable' WHERE `InvoiceNo` = @no{payLater}; " +
-                         $"UPDATE `acctransaction` SET `PelbevanRef` = 'Disable' WHERE `Reference` = @no AND `PelbevanRef` != 'Disable' AND `Type` IN ({types}); ";
+                : mode == "" ? "'Invoice','ReturnInvoice','Roundoff'"
+                : billMode == BillMode.Return ? "'ReturnInvoice'" : "'Invoice'";
+            string sql = $"UPDATE `{tb}` SET `BillStatus` = 'Disable' WHERE `InvoiceNo` = @no{payLater}{mode}; " +
+                         $"UPDATE `acctransaction` SET `PelbevanRef` = 'Disable' WHERE `Reference` = @no AND `PelbevanRef` != 'Disable' AND (`Type` IN ({types}) OR `Type` = 'Roundoff' AND `PelbevanRef` IN ({types})); ";
 
             // The bill's moves are read while it still has rows this disable marks, so a bill
             // already disabled (or a pay-later bill paid meanwhile) gives nothing back.
             var bill = new InvoiceMainDatas { InvoiceNo = invoiceNo, Table = table, BillMode = billMode };
-            if (await PelbeVanDb.MySQLStringAsync($"SELECT COUNT(*) FROM `{tb}` WHERE `InvoiceNo` = @no AND COALESCE(`BillStatus`,'') != 'Disable'{payLater};", p) != "0")
+            if (await PelbeVanDb.MySQLStringAsync($"SELECT COUNT(*) FROM `{tb}` WHERE `InvoiceNo` = @no AND COALESCE(`BillStatus`,'') != 'Disable'{payLater}{mode};", p) != "0")
                 await bill.LoadInvoice();
 
             if (await PelbeVanDb.MySQLWorkAsync(sql, p))

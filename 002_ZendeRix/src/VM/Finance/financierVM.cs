@@ -332,7 +332,7 @@ namespace ZendeRix.VM.Finance
                         return;
                     }
 
-                    PelbeVanInvoiceHelper.DisableInvoice(invNo, obj.Table);
+                    PelbeVanInvoiceHelper.DisableInvoice(invNo, obj.Table, Enum.TryParse(obj.Mode, out BillMode mode) ? mode : BillMode.Unknown);
                 }
                 catch (Exception ex)
                 {

@@ -1269,7 +1269,7 @@ GROUP BY x.Hsn, x.Vat, (x.IGST > 0) ORDER BY MIN(x.slno);";
                         return;
                     }
 
-                    await cs.PelbeVanInvoiceHelper.DisableInvoice(obj.InvoiceNo, obj.Table);
+                    await cs.PelbeVanInvoiceHelper.DisableInvoice(obj.InvoiceNo, obj.Table, Enum.TryParse(obj.Mode, out BillMode mode) ? mode : BillMode.Unknown);
                     // The report is reloaded so the disabled row's new status is shown.
                     await LoadInvoiceReport();
                 }
