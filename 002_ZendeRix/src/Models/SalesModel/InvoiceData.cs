@@ -313,6 +313,7 @@ public partial class InvoiceData : INotifyPropertyChanged, IDisposable
 /// </summary>
 public partial class SalesMoreDetails : IDisposable
 {
+    [JsonConverter(typeof(Newtonsoft.Json.Converters.StringEnumConverter))]
     public ItemsType porc { get; set; } = ItemsType.goods;
     /// <summary>Free of charge.</summary>
     public bool foc { get; set; }
