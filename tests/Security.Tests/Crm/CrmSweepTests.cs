@@ -1,3 +1,4 @@
+using System.Reflection;
 using Security.Tests.Db;
 using Security.Tests.VM;
 using ZendeRix.Constants;
@@ -16,33 +17,59 @@ public class CrmSweepTests
 {
     public CrmSweepTests(DbFixture db) { }
 
-    [Fact]
-    public async Task Rental_item_billed_on_the_desk_is_in_the_rental_out_list()
+    /// <summary>A rental item billed on the desk for a customer: picked, its rental period set (when given), then saved.</summary>
+    private static async Task<InvoiceMainDatas> RentalBill(string counter, int next, Action<InvoiceMainDatas>? period = null)
     {
         var screen = VmDb.Screen();
         await VmDb.Tables("invoiceno", "sales_items", "moredetails", "acctransaction", "batches", "jobcard", "stock_available", "orders", "estimate", "customer", "accounts", "customerpoint");
-        SettingsModel._PelbevanSet.CounterPref = "RN";
+        SettingsModel._PelbevanSet.CounterPref = counter;
         PelbevanPref._accessLimit.sales.invPay = true;
-        await PelbeVanDb.MySQLWorkAsync("DELETE FROM `invoiceno` WHERE `global_pref`='RN'; INSERT INTO `invoiceno` (`global_pref`,`invoiceno`,`ReturnNo`,`InvoiceNoc`) VALUES ('RN', 900, 950, 900);" +
-            "INSERT INTO `customer` (`id`,`Name`,`MobNo`,`DueDate`,`openingDate`,`moredetails`) VALUES ('RN-1','Vela Events','9000000091',CURRENT_DATE,CURRENT_DATE,'{}');");
+        await PelbeVanDb.MySQLWorkAsync("DELETE FROM `invoiceno` WHERE `global_pref`=@c; INSERT INTO `invoiceno` (`global_pref`,`invoiceno`,`ReturnNo`,`InvoiceNoc`) VALUES (@c, @n, @n + 50, @n);" +
+            "INSERT IGNORE INTO `customer` (`id`,`Name`,`MobNo`,`DueDate`,`openingDate`,`moredetails`) VALUES ('RN-1','Vela Events','9000000091',CURRENT_DATE,CURRENT_DATE,'{}');",
+            new Dictionary<string, object?> { ["@c"] = counter, ["@n"] = next });
         await PelbeVanInvoiceHelper.LoadAllCustomer();
 
         var inv = new InvoiceMainDatas(SalesWindowType.Trading) { BillMode = BillMode.Bill1 };
         await PelbeVanInvoiceHelper.SelectCustomer(inv, "RN-1");
         inv._InvoiceData.qty = 1;
-        await PelbeVanInvoiceHelper.ItemsMainToInvoiceData(inv, false, new ItemsMain { UID = "R90", Name = "Sound system", code = "R90", SellingPrice = 900, porc = ItemsType.Rental });
+        await PelbeVanInvoiceHelper.ItemsMainToInvoiceData(inv, false, new ItemsMain { UID = "R" + next, Name = "Sound system", code = "R" + next, SellingPrice = 900, porc = ItemsType.Rental });
         await PelbeVanInvoiceHelper.InvoiceDataToList(inv);
+        period?.Invoke(inv);
         PelbeVanInvoiceHelper.SetDefaultPaymentTMethod(inv.invPay);
         inv.invPay.invTotal = inv.totalSumRound;
         inv.invPay.CalcTotalBalance();
         inv.TradeSaveBtn.Execute(null);
         await VmDb.Until(() => Task.FromResult(inv.InvoiceSaveSuccess));
         Assert.True(inv.InvoiceSaveSuccess, screen.ToString());
+        return inv;
+    }
 
+    private static async Task<RentalOutListVM> RentalOutList()
+    {
         var vm = new RentalOutListVM(); // Rental Out list page
         await VmDb.Until(() => Task.FromResult(!vm.IsLoading));
         await vm.LoadAsync(); // Refresh
+        return vm;
+    }
 
-        Assert.Contains(vm.Groups, g => g.InvoiceNo == inv.InvoiceNo && g.CustomerName == "Vela Events");
+    [Fact]
+    public async Task Rental_item_billed_on_the_desk_is_in_the_rental_out_list()
+    {
+        var inv = await RentalBill("RN", 900);
+
+        Assert.Contains((await RentalOutList()).Groups, g => g.InvoiceNo == inv.InvoiceNo && g.CustomerName == "Vela Events");
+    }
+
+    [Fact]
+    public async Task Rental_period_set_on_the_bill_shows_its_units_in_the_rental_out_list()
+    {
+        var inv = await RentalBill("RU", 920, bill =>
+        {
+            var period = new RentalPeriodEditVM(bill.Data.Single(), bill); // the line's rental period dialog
+            period.RentUnits = 3;
+            typeof(RentalPeriodEditVM).GetMethod("Done", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(period, null); // Done
+        });
+
+        Assert.Equal(3, (await RentalOutList()).Rows.Single(r => r.InvoiceNo == inv.InvoiceNo).RentUnits);
     }
 }

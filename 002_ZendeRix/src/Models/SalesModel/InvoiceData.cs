@@ -367,7 +367,7 @@ public partial class SalesMoreDetails : IDisposable
     public bool RentalMode { get; set; }
     public DateTime? rent_start { get; set; }
     public DateTime? rent_end { get; set; }
-    public double RentUnits { get; set; }
+    public int RentUnits { get; set; }
     public string RentPer { get; set; } = "";
     public DateTime? sub_start { get; set; }
     public DateTime? sub_end { get; set; }
