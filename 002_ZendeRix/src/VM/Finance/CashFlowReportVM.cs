@@ -43,11 +43,11 @@ namespace ZendeRix.VM.Finance
                     ["@to"] = ToDate.ToString("yyyy-MM-dd")
                 };
                 string sql = "SELECT a.`id` AS 'AccountId', a.`Name` AS 'AccountName', COALESCE(g.`subGroup`,'') AS 'SubGroupLabel', "
-                    + "a.`Opening` + COALESCE((SELECT SUM(IF(t.`AccountDr` = a.`id`, t.`Amount`, -t.`Amount`)) FROM `acctransaction` t "
+                    + "a.`Opening` + COALESCE((SELECT SUM(IF(t.`AccountCr` = a.`id`, t.`Amount`, -t.`Amount`)) FROM `acctransaction` t "
                     + "  WHERE (t.`AccountDr` = a.`id` OR t.`AccountCr` = a.`id`) AND t.`PelbevanRef` != 'Disable' AND t.`date` < @from), 0) AS 'Opening', "
-                    + "COALESCE((SELECT SUM(t.`Amount`) FROM `acctransaction` t WHERE t.`AccountDr` = a.`id` AND t.`PelbevanRef` != 'Disable' "
-                    + "  AND t.`date` BETWEEN @from AND @to), 0) AS 'CashIn', "
                     + "COALESCE((SELECT SUM(t.`Amount`) FROM `acctransaction` t WHERE t.`AccountCr` = a.`id` AND t.`PelbevanRef` != 'Disable' "
+                    + "  AND t.`date` BETWEEN @from AND @to), 0) AS 'CashIn', "
+                    + "COALESCE((SELECT SUM(t.`Amount`) FROM `acctransaction` t WHERE t.`AccountDr` = a.`id` AND t.`PelbevanRef` != 'Disable' "
                     + "  AND t.`date` BETWEEN @from AND @to), 0) AS 'CashOut' "
                     + "FROM (" + Msql.AllAccounts(true) + ") a LEFT JOIN `accgroups` g ON CAST(g.`id` AS CHAR) = a.`SubGroupID` "
                     + "WHERE a.`GroupID` = '3' ORDER BY a.`Name`;";
@@ -98,7 +98,7 @@ namespace ZendeRix.VM.Finance
                         ["@to"] = ToDate.ToString("yyyy-MM-dd")
                     };
                     string sql = "SELECT t.`date` AS 'Date', t.`Type` AS 'Type', CONCAT(t.`perfix`, t.`entryno`) AS 'EntryNo', t.`Particular` AS 'Particular', "
-                        + "IF(t.`AccountDr` = @acc, t.`Amount`, 0) AS 'CashIn', IF(t.`AccountCr` = @acc, t.`Amount`, 0) AS 'CashOut' "
+                        + "IF(t.`AccountCr` = @acc, t.`Amount`, 0) AS 'CashIn', IF(t.`AccountDr` = @acc, t.`Amount`, 0) AS 'CashOut' "
                         + "FROM `acctransaction` t WHERE (t.`AccountDr` = @acc OR t.`AccountCr` = @acc) AND t.`PelbevanRef` != 'Disable' "
                         + "AND t.`date` BETWEEN @from AND @to ORDER BY t.`date`, t.`id`;";
                     row.Entries.Clear();
