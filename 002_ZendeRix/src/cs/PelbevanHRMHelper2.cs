@@ -1195,6 +1195,8 @@ WHERE COALESCE(moredetails->>'$.Datefrm', '0001-01-01') <= '{to:yyyy-MM-dd}'
                 // the expenses stay saved and the method returns false.
                 await VM.ExpSingle.SaveExpense(false);
                 MessageBox2.GetService().ShowS("Expence Entry Saved");
+                // The run keeps the expense voucher it posted, so its salaries are not offered again.
+                VM.MoreDetails.ExpenceId = VM.ExpSingle.ExpenceEntry.ExpenseId;
                 var json = Newtonsoft.Json.JsonConvert.SerializeObject(VM.MoreDetails, ZendeRixHelper.JsonSettings);
                 var refNo = PelbeVanDb.MEs(Convert.ToString(VM.RefNo) ?? "");
                 // Deleting and then inserting in one command replaces the PayRoll record for this

@@ -1,4 +1,9 @@
+using Newtonsoft.Json;
 using Security.Tests.VM;
+using ZendeRix.Constants;
+using ZendeRix.cs;
+using ZendeRix.Models;
+using ZendeRix.VM.Hrm;
 using ZendeRix.VM.Finance;
 using static Security.Tests.Accounts.AccountsBooksTests;
 
@@ -30,5 +35,27 @@ public class AccountsSweepTests : IClassFixture<NewBooks>
         Assert.Equal((0d, 300d, -300d), (row.CashIn, row.CashOut, row.Closing));
         await report.ToggleRowAsync(row);
         Assert.Equal((0d, 300d), (Assert.Single(row.Entries).CashIn, row.Entries[0].CashOut));
+    }
+
+    [Fact]
+    public async Task Salaries_posted_as_expenses_cannot_be_posted_again()
+    {
+        var screen = VmDb.Screen(MessageBoxResult.Yes);
+        string till = await Account("Salary till", 3, 16);
+        // A saved payroll run as the payroll page stores it.
+        var run = new PayRollMoredetails { Month = "March", Year = 2026, payrollSlaryStaff = { new PayRollStaffSalaryModel { StaffId = "3001", StaffName = "Ravi", NetSal = 31000 } } };
+        await PelbeVanDb.MySQLWorkAsync("INSERT INTO `moredetails` (`MoreDetails`, `Table`, `mode`, `RefNo`) VALUES (@j, 'PayRoll', 'PayRoll', '100001');",
+            new Dictionary<string, object?> { ["@j"] = JsonConvert.SerializeObject(run) });
+
+        // The salary payment page: the newest run, the paying account and the payee reference, then Save.
+        var vm = new PayrollExpenceVM();
+        await vm.LoadMonthList();
+        vm.ExpSingle.ExpenceEntry.Account = till;
+        vm.ExpSingle.ExpenceEntry.PayeeRef = "March salary";
+        Assert.True(await PelbevanHRMHelper2.SavePayrollExpence(vm), screen.ToString());
+
+        Assert.False(Assert.Single(vm.payrollSlaryStaff).IsEnableExp);
+        Assert.False(await PelbevanHRMHelper2.SavePayrollExpence(vm));
+        Assert.Equal("1", await VmDb.Str("SELECT COUNT(*) FROM `expence` WHERE `Payee` = '3001';"));
     }
 }
