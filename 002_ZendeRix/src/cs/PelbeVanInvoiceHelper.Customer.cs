@@ -115,6 +115,7 @@ namespace ZendeRix.cs
             c.state = row.state ?? "";
             c.place = row.place ?? "";
             c.UID = row.UID ?? "";
+            c.loyalityid = row.UID ?? ""; // the loyalty card generator assigns the card as the customer's UID
             c.mores = row.mores;
             _InvoiceDtx.invPay.Payee = c.cosid;
         }

@@ -72,4 +72,30 @@ public class CrmSweepTests
 
         Assert.Equal(3, (await RentalOutList()).Rows.Single(r => r.InvoiceNo == inv.InvoiceNo).RentUnits);
     }
+
+    [Fact]
+    public async Task A_card_holder_picked_on_the_bill_earns_the_points_on_the_card()
+    {
+        var screen = VmDb.Screen();
+        await VmDb.Tables("invoiceno", "sales_items", "moredetails", "acctransaction", "batches", "jobcard", "stock_available", "customer", "accounts", "customerpoint");
+        SettingsModel._PelbevanSet.CounterPref = "LY";
+        await PelbeVanDb.MySQLWorkAsync("DELETE FROM `invoiceno` WHERE `global_pref`='LY'; INSERT INTO `invoiceno` (`global_pref`,`invoiceno`) VALUES ('LY', 940);" +
+            "INSERT IGNORE INTO `customer` (`id`,`Name`,`MobNo`,`UID`,`DueDate`,`openingDate`,`moredetails`) VALUES ('LY-1','Asha Card','9000000094','LC-77',CURRENT_DATE,CURRENT_DATE,'{}');");
+        var points = PelbevanPref._SalesPoint;
+        PelbevanPref._SalesPoint = new SalesPoint { isActive = true, PointSlab = 100 };
+        try
+        {
+            var inv = new InvoiceMainDatas(SalesWindowType.Trading) { BillMode = BillMode.Bill1 };
+            await PelbeVanInvoiceHelper.SelectCustomer(inv, "LY-1");
+            inv.Data.Add(new InvoiceData { uid = "9401", Name = "Kettle", Code = "K1", qty = 1, price = 500 });
+            inv.inputchenge();
+            PelbeVanInvoiceHelper.SetDefaultPaymentTMethod(inv.invPay);
+            inv.invPay.invTotal = inv.totalSumRound;
+            inv.invPay.CalcTotalBalance();
+            await PelbeVanInvoiceHelper.PaySaveInvoice(inv, false, BillMode.Bill1);
+            Assert.True(inv.InvoiceSaveSuccess, screen.ToString());
+            Assert.Equal("5|LC-77", await VmDb.Str("SELECT CONCAT(ROUND(`amount`), '|', `giftcardno`) FROM `customerpoint` WHERE `cusid` = 'LY-1';"));
+        }
+        finally { PelbevanPref._SalesPoint = points; }
+    }
 }
