@@ -43,17 +43,20 @@ namespace ZendeRix.Models
             /// sales_items_temp, orders ...). <paramref name="lineFilter"/> is an SQL condition
             /// starting with AND that narrows the lines; <paramref name="printerd"/> marks the
             /// print of an edited bill (dt2.Edited). A bill without lines leaves dt1 empty.
+            /// <paramref name="invoiceType"/> (when given) takes only the lines of that invoicetype,
+            /// as a bill and a return can share a number.
             /// </summary>
-            public async Task LoadSalesDt(string table, string invoiceNo, bool printerd, string? lineFilter = null)
+            public async Task LoadSalesDt(string table, string invoiceNo, bool printerd, string? lineFilter = null, string? invoiceType = null)
             {
                 Dispose();
                 table = CheckedTableName(table);
-                var p = new Dictionary<string, object?> { ["@inv"] = invoiceNo ?? "" };
+                var p = new Dictionary<string, object?> { ["@inv"] = invoiceNo ?? "", ["@type"] = invoiceType ?? "" };
+                string ofType = string.IsNullOrEmpty(invoiceType) ? "" : " AND s.`invoicetype` = @type";
 
                 DataTable lines = await PelbeVanDb.MySQLSelectAdaAsync(
                     $"SELECT s.*, i.`Category` AS 'Cate', i.`porc` AS 'PorcItem' FROM `{table}` s " +
                     "LEFT OUTER JOIN `items` i ON i.`UID` = s.`ItemID` " +
-                    $"WHERE s.`InvoiceNo` = @inv {lineFilter ?? ""} ORDER BY s.`slno`;", true, p);
+                    $"WHERE s.`InvoiceNo` = @inv{ofType} {lineFilter ?? ""} ORDER BY s.`slno`;", true, p);
                 foreach (DataRow row in lines.Rows)
                 {
                     var line = FromRow<SalesDt1Model>(row);

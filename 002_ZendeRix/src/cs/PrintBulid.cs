@@ -1343,7 +1343,7 @@ namespace ZendeRix.cs
                 PrintDesignModel._PrintDataTablelList.Dispose();
 
                 await PelbeVanInvoiceHelper.LoadAllBiller();
-                await PrintDesignModel._PrintDataTablelList.sales.LoadSalesDt(table, invoiceno, printerd, lineFilter);
+                await PrintDesignModel._PrintDataTablelList.sales.LoadSalesDt(table, invoiceno, printerd, lineFilter, forceInvoiceType);
 
                 // An empty format falls back to the first configured bill format. The print
                 // target's BillFormat is not used here.

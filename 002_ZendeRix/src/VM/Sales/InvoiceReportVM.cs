@@ -1130,7 +1130,7 @@ GROUP BY x.Hsn, x.Vat, (x.IGST > 0) ORDER BY MIN(x.slno);";
                 BillName = obj.InvMoreDetails.Orderx.BillJson;
 
             Printer = "Save as PDF";
-            await ZendeRix.cs.PrintBulid.PrintCoreBill(BillName, Printerpdf, obj.Table, InvoiceNo);
+            await ZendeRix.cs.PrintBulid.PrintCoreBill(BillName, Printerpdf, obj.Table, InvoiceNo, forceInvoiceType: obj.InvoiceType);
         }
 
 
@@ -1164,7 +1164,8 @@ GROUP BY x.Hsn, x.Vat, (x.IGST > 0) ORDER BY MIN(x.slno);";
             // Prefer the printer saved on this invoice; fall back to the default printer.
             Printer = ZendeRix.cs.PrinterHelper.ResolveSavedPrinter(obj.InvMoreDetails?.Orderx?.Prntr, ZendeRix.Models.SettingsModel._PelbevanSet.BillPrinter1);
             ZendeRix.cs.MessageBox2.GetService().Debug(Printer, ""); //log the printer name for debugging print issues
-            await ZendeRix.cs.PrintBulid.PrintCoreBill(BillName, Printer, obj.Table, InvoiceNo);
+            // The row's invoicetype picks its own bill where a return shares the number.
+            await ZendeRix.cs.PrintBulid.PrintCoreBill(BillName, Printer, obj.Table, InvoiceNo, forceInvoiceType: obj.InvoiceType);
         }
 
 

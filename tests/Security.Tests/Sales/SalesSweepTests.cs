@@ -1,0 +1,37 @@
+using Security.Tests.Branch;
+using Security.Tests.Db;
+using Security.Tests.VM;
+using ZendeRix.cs;
+using ZendeRix.Models;
+using ZendeRix.VM.Sales;
+
+namespace Security.Tests.Sales;
+
+/// <summary>Sales sweep: returns, estimates and orders, open bills, counters and the invoice report's actions.</summary>
+[Collection("db")]
+public class SalesSweepTests
+{
+    public SalesSweepTests(DbFixture db) { }
+
+    [Fact]
+    public async Task Reprinting_a_bill_from_the_invoice_report_prints_its_lines_without_the_return_of_its_number()
+    {
+        using var db = new OwnDb(); // the report lists every bill of the day; other tests' bills stay out
+        VmDb.Screen();
+        await VmDb.Tables("sales_items", "moredetails", "items", "customer");
+        await PelbeVanDb.MySQLWorkAsync(
+            "INSERT INTO `sales_items` (`ItemID`,`Item`,`Qty`,`Price`,`GTotal`,`Date`,`InvoiceNo`,`InvoiceNo1`,`invoicetype`,`invvid`,`BillStatus`,`moredetails`) VALUES " +
+            "('1001','Blue pen',1,100,100,CURDATE(),'3',3,'Bill1',990001,'paid','{}'), ('1002','Lamp',-1,20,-20,CURDATE(),'3',3,'Return',990002,'paid','{}'); " +
+            "INSERT INTO `moredetails` (`MoreDetails`,`RefNo`,`Table`,`mode`) VALUES ('{}','3','sales_items','Bill1'), ('{}','3','sales_items','Return');");
+        using var vm = new InvoiceReportVM("Invoice Report") { Table = "sales_items", DateFrom = DateTime.Today, DateTo = DateTime.Today };
+        await vm.LoadInvoiceReport(); // Search
+        var print = PrintDesignModel._PrintDataTablelList.sales;
+        print.Dispose();
+
+        vm.InvReprintBtn.Execute(vm.InvoiceReportList.Single(r => r.Mode == "Bill1")); // the bill's Invoice > Reprint
+        await VmDb.Until(() => Task.FromResult(print.dt2 != null));
+
+        Assert.Equal("Blue pen", Assert.Single(print.dt1).Item);
+        Assert.Equal(100, print.dt2!.GTotalSum);
+    }
+}
