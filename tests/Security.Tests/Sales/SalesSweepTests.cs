@@ -34,4 +34,24 @@ public class SalesSweepTests
         Assert.Equal("Blue pen", Assert.Single(print.dt1).Item);
         Assert.Equal(100, print.dt2!.GTotalSum);
     }
+
+    [Fact]
+    public async Task Disabling_a_bill_from_the_invoice_report_takes_it_off_the_reloaded_list()
+    {
+        using var db = new OwnDb();
+        var screen = VmDb.Screen();
+        await VmDb.Tables("sales_items", "moredetails", "acctransaction", "batches", "jobcard", "stock_available", "userlog");
+        await PelbeVanDb.MySQLWorkAsync(
+            "INSERT INTO `sales_items` (`ItemID`,`Item`,`Qty`,`Price`,`GTotal`,`Date`,`InvoiceNo`,`InvoiceNo1`,`invoicetype`,`invvid`,`BillStatus`,`moredetails`) VALUES " +
+            "('1001','Blue pen',1,100,100,CURDATE(),'5',5,'Bill1',990005,'paid','{}');");
+        using var vm = new InvoiceReportVM("Invoice Report") { Table = "sales_items", DateFrom = DateTime.Today, DateTo = DateTime.Today };
+        await vm.LoadInvoiceReport(); // Search
+        Assert.Single(vm.InvoiceReportList);
+
+        vm.DisableInvBtn.Execute(vm.InvoiceReportList[0]); // Invoice > Disable
+        await VmDb.Until(() => Task.FromResult(vm.InvoiceReportList.Count == 0));
+
+        Assert.Contains("Invoice 5 disabled", screen.Said);
+        Assert.Empty(vm.InvoiceReportList); // the report is read again once the bill is disabled
+    }
 }

@@ -1514,7 +1514,7 @@ GROUP BY x.Hsn, x.Vat, (x.IGST > 0) ORDER BY MIN(x.slno);";
             BillMode billmode = BillMode.Unknown;
             // Enum.TryParse without an ignoreCase flag matches Mode case-sensitively.
             Enum.TryParse(obj.Mode, out billmode);
-            PelbeVanInvoiceHelper.DisableInvoice(obj.InvoiceNo, obj.Table, billmode);
+            await PelbeVanInvoiceHelper.DisableInvoice(obj.InvoiceNo, obj.Table, billmode);
             await LoadInvoiceReport(0);
         }
 
