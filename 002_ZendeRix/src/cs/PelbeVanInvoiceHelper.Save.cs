@@ -78,7 +78,9 @@ namespace ZendeRix.cs
 
             string printer = !string.IsNullOrEmpty(printerName) ? printerName : SettingsModel._PelbevanSet.BillPrinter1;
             var target = new PrintTargetModel { PrinterName = printer, BillFormat = billFormat ?? "" };
-            return await PrintBulid.PrintCoreBill(billFormat ?? "", target, tb, no, Nprint, _InvoiceDtx?.editing ?? false);
+            // A return shares its number with the bill of that number: it prints its own lines only.
+            string type = _InvoiceDtx?.BillMode == BillMode.Return && no == _InvoiceDtx.InvoiceNo ? "Return" : null;
+            return await PrintBulid.PrintCoreBill(billFormat ?? "", target, tb, no, Nprint, _InvoiceDtx?.editing ?? false, forceInvoiceType: type);
         }
 
         /// <summary>

@@ -1,8 +1,10 @@
 using Security.Tests.Branch;
 using Security.Tests.Db;
 using Security.Tests.VM;
+using ZendeRix.Constants;
 using ZendeRix.cs;
 using ZendeRix.Models;
+using ZendeRix.Models.SalesModel;
 using ZendeRix.VM.Sales;
 
 namespace Security.Tests.Sales;
@@ -53,5 +55,30 @@ public class SalesSweepTests
 
         Assert.Contains("Invoice 5 disabled", screen.Said);
         Assert.Empty(vm.InvoiceReportList); // the report is read again once the bill is disabled
+    }
+
+    [Fact]
+    public async Task A_return_saved_and_printed_prints_its_own_lines_not_the_bill_of_its_number()
+    {
+        using var db = new OwnDb(); // return 1 beside bill 1, as a new database numbers them
+        var screen = VmDb.Screen();
+        await VmDb.Tables("invoiceno", "sales_items", "moredetails", "acctransaction", "batches", "jobcard", "stock_available", "userlog", "items", "customer");
+        SettingsModel._PelbevanSet.CounterPref = "";
+        await PelbeVanDb.MySQLWorkAsync("INSERT INTO `invoiceno` (`global_pref`,`ReturnNo`) VALUES ('', 0);");
+        string no = ZendeRixHelper.ApplyInvoiceNoPrefixSuffix(VoucherRefMode.ReturnNo, "1");
+        await PelbeVanDb.MySQLWorkAsync(
+            "INSERT INTO `sales_items` (`ItemID`,`Item`,`Qty`,`Price`,`GTotal`,`Date`,`InvoiceNo`,`InvoiceNo1`,`invoicetype`,`invvid`,`BillStatus`,`moredetails`) VALUES " +
+            "('1001','Blue pen',3,10,30,CURDATE(),@no,1,'Bill1',1,'paid','{}');", new Dictionary<string, object?> { ["@no"] = no });
+        var inv = new InvoiceMainDatas(SalesWindowType.SalesReturn) { BillMode = BillMode.Return };
+        inv.Data.Add(new InvoiceData { uid = "1009", Name = "Lamp", Code = "X", qty = 1, price = 40, isReturn = true });
+        inv.inputchenge();
+        var print = PrintDesignModel._PrintDataTablelList.sales;
+        print.Dispose();
+
+        await VmDb.Run(new UCReturnPayVM(inv, new StringContentBoolValueModel()), "RtnSavePrintClick"); // RtnSavePrintBtn
+
+        Assert.True(inv.InvoiceSaveSuccess, screen.ToString());
+        Assert.Equal(no, inv.InvoiceNo);
+        Assert.Equal("Lamp", Assert.Single(print.dt1).Item);
     }
 }
