@@ -243,6 +243,11 @@ namespace ZendeRix.cs
                                 var products = await wcObject.Product.Delete((ulong)ZendeRixHelper.ConvertToInt(wooid), false);
                                 if (products.id == (ulong)ZendeRixHelper.ConvertToInt(wooid))
                                 {
+                                    string moredetails = await PelbeVanDb.MySQLStringAsync("SELECT `moredetails` FROM `items` WHERE `UID` = @uid;", new Dictionary<string, object?> { ["@uid"] = ID });
+                                    if (ZendeRixHelper.IsValidJson(moredetails))
+                                    {
+                                        _Details = JsonConvert.DeserializeObject<ItemsModel.more_details>(moredetails) ?? new ItemsModel.more_details();
+                                    }
                                     _Details.ecom.Woo.id = "";
                                     string datastring = JsonConvert.SerializeObject(_Details);
                                     await PelbeVanDb.MySQLWorkAsync("UPDATE `items` SET  moredetails = '" + SqlText(datastring) + "',`verify` = '' WHERE (`UID` = '" + SqlText(ID) + "');", "Woo item Deleted ");
