@@ -1027,7 +1027,11 @@ namespace ZendeRix.VM.Purchase
                     var itemMain = ItemsModel._itemList.ItemList.FirstOrDefault(x => x.uidx == uid);
                     if (itemMain != null)
                     {
+                        tempData.SelectFromList = true;
                         tempData.TempSelectedItem = itemMain;
+                        // The setter's item load is not awaited; the line's quantity and price are
+                        // set once it has ended, or the load would overwrite them.
+                        while (tempData.IsItemLoading) await Task.Delay(25);
                         tempData.AllowSearch = false;
                         tempData.PurchaseQty = cs.ZendeRixHelper.ToDouble(r.Qty?.ToString() ?? "0");
                         // A price is filled in from the item only when the entry has none. A
@@ -1045,7 +1049,7 @@ namespace ZendeRix.VM.Purchase
                                 tempData.PurchaseAmtUnit = itemMain.BuyingPrice;
                             }
                         }
-                        var suppId = itemMain.moredetails?.suppId ?? "";
+                        var suppId = (string.IsNullOrEmpty(r.Moredetails?.suppId) ? itemMain.moredetails?.suppId : r.Moredetails.suppId) ?? "";
                         var suppName = "";
                         if (!string.IsNullOrEmpty(suppId))
                         {

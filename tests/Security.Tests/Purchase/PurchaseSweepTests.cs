@@ -1,0 +1,53 @@
+using System.Reflection;
+using Security.Tests.Db;
+using Security.Tests.VM;
+using ZendeRix.cs;
+using ZendeRix.Models;
+using ZendeRix.VM.Purchase;
+
+namespace Security.Tests.Purchase;
+
+/// <summary>Sweep of jobs 6-8 (purchase, stock, items): faults found driving the screens' view-models.</summary>
+[Collection("db")]
+public class PurchaseSweepTests
+{
+    public PurchaseSweepTests(DbFixture db) { }
+
+    [Fact]
+    public async Task Requisition_imported_into_a_purchase_order_saves_its_line_with_its_supplier()
+    {
+        var screen = VmDb.Screen(ZendeRix.Constants.MessageBoxResult.Secondary); // the item-change question: Update old item
+        PelbeVanSettingsHelper2.SetService(DispatchProxy.Create<IPelbeVanSettingsHelper, StockJobs.PurchaseStockJobsTests.TempFolders>());
+        await VmDb.Tables("invoiceno", "items", "supplier", "purchaserequesition", "lpo", "login", "moredetails", "userlog", "accounts", "pelbevan_pref", "inventory", "stock_available");
+        SettingsModel._PelbevanSet.CounterPref = "";
+        string uid = "Q" + Guid.NewGuid().ToString("N")[..6];
+        await PelbeVanDb.MySQLWorkAsync("INSERT IGNORE INTO `invoiceno` (`global_pref`) VALUES (''); " +
+            "INSERT INTO `items` (`UID`,`Name`,`Quantityin`,`BuyingPrice`,`SellingPrice`,`SellingPriceWtax`,`MRP`,`moredetails`) VALUES (@u, CONCAT('Tea ', @u), 'NOS', 20, 30, 30, 30, '{}'); " +
+            "INSERT INTO `supplier` (`SupplierId`,`Supplier`,`moredetails`) VALUES (CONCAT('S', @u), CONCAT('Acme ', @u), '{}');",
+            new Dictionary<string, object?> { ["@u"] = uid });
+        await PelbeVanItemHelper.LoadItems();
+        await SupplierModel._SupplierList.LastUpdated();
+        await SupplierModel._SupplierList.LoadSupplier();
+
+        // The requisition page: the item, 4 and the supplier picked, Add, Save.
+        var req = new PurchaseReqVM();
+        await VmDb.Until(() => Task.FromResult(req.PurchaseReqNo != ""));
+        req.CurrentItem.Itemuid = uid;
+        req.CurrentItem.Qty = 4;
+        req.CurrentItem.SupplierId = "S" + uid;
+        req.TempSupplierChangedCommand.Execute(null);
+        await VmDb.Run(req, "AddClick");
+        string no = req.PurchaseReqNo;
+        await req.SaveReq(false);
+
+        // The purchase order page: pending requisitions, the requisition imported, Save.
+        var po = new PurchaseOrderVM();
+        await po.InitializeVM();
+        await VmDb.Run(po, "LoadPendingRequisitions", null);
+        po.ImportRequisitionCmd.Execute(po.PendingRequisitions.Single(x => x.ReqNo == no));
+        await VmDb.Until(() => Task.FromResult(screen.Said.Contains($"Loaded {no} into Purchase Order")));
+        await po.SavePurchaseOrder(null!);
+
+        Assert.Equal("4|S" + uid, await VmDb.Str("SELECT GROUP_CONCAT(CONCAT(`Qty`+0, '|', `SupplierId`)) FROM `lpo` WHERE `uid` = @u;", ("@u", uid)));
+    }
+}
