@@ -50,4 +50,28 @@ public class PurchaseSweepTests
 
         Assert.Equal("4|S" + uid, await VmDb.Str("SELECT GROUP_CONCAT(CONCAT(`Qty`+0, '|', `SupplierId`)) FROM `lpo` WHERE `uid` = @u;", ("@u", uid)));
     }
+
+    [Fact]
+    public async Task Transfer_disabled_leaves_the_stock_transfer_report()
+    {
+        var screen = VmDb.Screen();
+        await VmDb.Tables("invoiceno", "stocktransfer", "moredetails", "stock_available", "location", "userlog");
+        SettingsModel._PelbevanSet.CounterPref = "";
+        await PelbeVanDb.MySQLWorkAsync("ALTER TABLE `invoiceno` ADD COLUMN IF NOT EXISTS `stocktransfer` INT NOT NULL DEFAULT 10000; INSERT IGNORE INTO `invoiceno` (`global_pref`) VALUES ('');");
+        string uid = "T" + Guid.NewGuid().ToString("N")[..6];
+        var transfer = new ZendeRix.VM.Stock.StockTransferVM();
+        await transfer.Initialize();
+        var line = new ItemsModel.StockTransSingle { uid = uid, itemname = "Rice " + uid, quantity = 3 };
+        line.moredetails.LocId = "1";
+        transfer.AddStockTransferItem(line);
+        transfer.SelectedLocation = new ItemsModel.LocationModel { Id = "7", Location = "Shop 2" };
+        await transfer.SaveCommandExecute(null!);
+        Assert.True(await PelbeVanCentralSyncHelper.DisableStockTransfer(transfer.TransferID), screen.ToString()); // the central side deleted it
+
+        var report = new ZendeRix.VM.Stock.StockTransferReportVM(); // its dates are today's
+        report.LoadResult();
+        await VmDb.Until(() => Task.FromResult(!report.IsLoading));
+
+        Assert.DoesNotContain(report.WholeResult, x => x.UID == uid);
+    }
 }

@@ -51,7 +51,7 @@ namespace ZendeRix.VM.Stock
                 string sql = "SELECT t.`transferid` AS 'transferid', t.`transferdate` AS 'transferdate', t.`itemname` AS 'itemname', t.`uid` AS 'UID', "
                     + "t.`location` AS 'location', t.`inout` AS 'inout', t.`quantity` AS 'quantity', t.`discount` AS 'discount', "
                     + "CAST(NULLIF(t.`BPrice`,'') AS DECIMAL(18,6)) AS 'UnitPrice', CAST(NULLIF(t.`totalprice`,'') AS DECIMAL(18,6)) AS 'GTotal' "
-                    + "FROM `stocktransfer` t WHERE t.`transferdate` BETWEEN @from AND @to AND t.`status` != 'Disable' "
+                    + "FROM `stocktransfer` t WHERE t.`transferdate` BETWEEN @from AND @to AND t.`status` != 'Disabled' "
                     + "ORDER BY t.`transferid`, t.`id`;";
 
                 var rows = new List<TransferRow>();
