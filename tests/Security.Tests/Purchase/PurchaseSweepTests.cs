@@ -74,4 +74,19 @@ public class PurchaseSweepTests
 
         Assert.DoesNotContain(report.WholeResult, x => x.UID == uid);
     }
+
+    [Fact]
+    public async Task Stock_adjustment_of_today_is_listed_in_the_adjustment_report()
+    {
+        var screen = VmDb.Screen();
+        await VmDb.Tables("inventory");
+        string uid = "D" + Guid.NewGuid().ToString("N")[..6];
+        await PelbeVanDb.MySQLWorkAsync("INSERT INTO `inventory` (`InvId`,`InvNo`,`Date`,`uid`,`Itemname`,`Qty`,`free`,`ItemBuyingPrice`,`Mode`,`Ref`,`moredetails`) VALUES (1, CONCAT('SA', @u), NOW(), @u, CONCAT('Salt ', @u), -3, 0, 5, 'StockAdjustment', '', '{}');",
+            new Dictionary<string, object?> { ["@u"] = uid }); // an adjustment of 3 out, booked now
+
+        var report = new ZendeRix.VM.Stock.StockAdjustmentReportVM(); // vmStockAdjReport: today's adjustments
+        await report.LoadAdj();
+
+        Assert.Equal(new[] { "-3|-15" }, report.StockAdjustListMain.Where(x => x.Uid == uid).Select(x => x.Qty + "|" + x.TotalBuyingprice));
+    }
 }

@@ -57,7 +57,7 @@ namespace ZendeRix.VM.Stock
             {
                 rows.Add(new StockAdjustRow
                 {
-                    Date = r["Date"] is DateTime d ? d : DateTime.MinValue,
+                    Date = r["Date"] != DBNull.Value ? Convert.ToDateTime(r["Date"]) : DateTime.MinValue,
                     Itemname = r["Itemname"]?.ToString() ?? "",
                     Uid = r["uid"]?.ToString() ?? "",
                     Qty = ZendeRixHelper.ToDouble(r["Qty"]?.ToString()),
