@@ -89,4 +89,21 @@ public class PurchaseSweepTests
 
         Assert.Equal(new[] { "-3|-15" }, report.StockAdjustListMain.Where(x => x.Uid == uid).Select(x => x.Qty + "|" + x.TotalBuyingprice));
     }
+
+    [Fact]
+    public async Task Batch_expiring_in_the_range_is_listed_with_its_days_left()
+    {
+        var screen = VmDb.Screen();
+        await VmDb.Tables("inventory", "items", "batches", "stock_available");
+        string uid = "E" + Guid.NewGuid().ToString("N")[..6];
+        await PelbeVanDb.MySQLWorkAsync("INSERT INTO `items` (`UID`,`Name`,`Quantityin`,`BuyingPrice`,`SellingPrice`,`SellingPriceWtax`,`MRP`,`moredetails`) VALUES (@u, CONCAT('Milk ', @u), 'NOS', 20, 30, 30, 30, '{}');" +
+            "INSERT INTO `inventory` (`InvId`,`InvNo`,`Date`,`uid`,`Itemname`,`Qty`,`free`,`ItemBuyingPrice`,`Mode`,`Ref`,`mfg`,`exp`,`moredetails`) VALUES (1, 'EX1', NOW(), @u, 'Milk', 5, 0, 20, 'Purchase', '', CURDATE(), CURDATE() + INTERVAL 10 DAY, '{}');" +
+            "INSERT INTO `stock_available` (`uid`,`loc_id`,`variant_id`,`batch_id`,`stock_in`,`stock_out`) VALUES (@u,'','','',5,0);",
+            new Dictionary<string, object?> { ["@u"] = uid });
+
+        var report = new ZendeRix.VM.Stock.ExpiryReportVM { FromDate = DateTime.Today, ToDate = DateTime.Today.AddDays(30) }; // Expiry report: Search
+        await report.LoadExpireItem();
+
+        Assert.Equal(10, report.ExpiryMainList.Single(x => x.UID == uid).Days);
+    }
 }

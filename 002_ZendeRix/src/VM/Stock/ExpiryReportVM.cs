@@ -75,8 +75,8 @@ namespace ZendeRix.VM.Stock
                     Company = r["company"]?.ToString() ?? "",
                     Brand = r["Brand"]?.ToString() ?? "",
                     Sellingprice = ZendeRixHelper.ToDouble(r["SellingPrice"]?.ToString()),
-                    Mfgdate = r["mfg"] is DateTime m ? m : DateTime.MinValue,
-                    Expdate = r["exp"] is DateTime x ? x : DateTime.MinValue,
+                    Mfgdate = r["mfg"] != DBNull.Value ? Convert.ToDateTime(r["mfg"]) : DateTime.MinValue,
+                    Expdate = r["exp"] != DBNull.Value ? Convert.ToDateTime(r["exp"]) : DateTime.MinValue,
                     Stock = ZendeRixHelper.ToDouble(r["Stock"]?.ToString()),
                 });
             }
