@@ -33,10 +33,14 @@ namespace ZendeRix.cs
         /// <summary>
         /// Adds the current line to the bill: it is checked (price, quantity, cost, stock) and
         /// merged into a line of the same item and price or added as a new line. Returns whether
-        /// the line went on the bill.
+        /// the line went on the bill. On a return bill the line goes on as a returned one.
         /// </summary>
         public static Task<bool> InvoiceDataToList(InvoiceMainDatas _InvoiceDtx)
-            => _InvoiceDtx == null ? Task.FromResult(false) : IsBCDItemValid(_InvoiceDtx);
+        {
+            if (_InvoiceDtx == null) return Task.FromResult(false);
+            if (_InvoiceDtx.BillMode == BillMode.Return) _InvoiceDtx._InvoiceData.isReturn = true;
+            return IsBCDItemValid(_InvoiceDtx);
+        }
 
         /// <summary>Puts a line (a child item picked on a card) on the bill as the current line and adds it.</summary>
         public static async Task<bool> AddToInvoiceData(InvoiceMainDatas _InvoiceDtx, InvoiceData line)
