@@ -48,8 +48,6 @@ namespace PelbeVan.cs
             [MenuUri.NotFound] = typeof(P.NotFound),
             // Sales
             [MenuUri.SalesPipeline] = typeof(VMs.SALES.SalesPipline),
-            [MenuUri.EstimateReport] = typeof(VMs.SALES.vmInvoiceReport),
-            [MenuUri.SalesOrderReport] = typeof(VMs.SALES.vmInvoiceReport),
             [MenuUri.InvoiceReport] = typeof(VMs.SALES.vmInvoiceReport),
             [MenuUri.WarrantyGuaranteeReport] = typeof(P.Sales.vmWarrantyGuaranteeReport),
             [MenuUri.UpiReceiptsReport] = typeof(P.Sales.UpiReceiptsReport),
@@ -268,6 +266,8 @@ namespace PelbeVan.cs
             [MenuUri.ReceiptReport] = _ => ShowPage(new P.Finance.ReceiptReport("Receipt"), MenuOf(MenuUri.ReceiptReport)),
             [MenuUri.PaymentReport] = _ => ShowPage(new P.Finance.ReceiptReport("Payment"), MenuOf(MenuUri.PaymentReport)),
             [MenuUri.ContraReport] = _ => ShowPage(new P.Finance.ReceiptReport("Contra"), MenuOf(MenuUri.ContraReport)),
+            [MenuUri.EstimateReport] = _ => ShowPage(new VMs.SALES.vmInvoiceReport("Estimate Report"), MenuOf(MenuUri.EstimateReport)),
+            [MenuUri.SalesOrderReport] = _ => ShowPage(new VMs.SALES.vmInvoiceReport("Sales Order Report"), MenuOf(MenuUri.SalesOrderReport)),
             [MenuUri.Expense] = _ => ExpenceEntryFun(),
             [MenuUri.CreditNoteFinance] = _ => CreditNoteEntryFun(),
             [MenuUri.SchemaCreditNote] = _ => SchemaCreditNoteEntryFun(),

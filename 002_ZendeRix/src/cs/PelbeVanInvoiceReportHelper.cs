@@ -83,7 +83,7 @@ namespace ZendeRix.cs
             string limit = page > 0 && vm.PageSize > 0 ? $" LIMIT {(page - 1) * vm.PageSize}, {vm.PageSize}" : "";
             string sql =
                 "SELECT s.`InvoiceNo`, MIN(s.`Date`) AS `Date`, MAX(s.`Time`) AS `Time`, s.`invoicetype`, MAX(s.`BillStatus`) AS `BillStatus`, " +
-                "MAX(s.`CosName`) AS `CosName`, MAX(s.`Cosid`) AS `Cosid`, MAX(s.`AgentId`) AS `AgentId`, MAX(s.`Biller`) AS `Biller`, MAX(s.`Ref`) AS `Ref`, " +
+                "MAX(s.`CosName`) AS `CosName`, MAX(s.`Cosid`) AS `Cosid`, MAX(s.`AgentId`) AS `AgentId`, MAX(s.`Biller`) AS `Biller`, " + (table == "sales_items" ? "MAX(s.`Ref`)" : "''") + " AS `Ref`, " +
                 "COALESCE(SUM(s.`GTotal`),0) AS `GTotal`, COALESCE(SUM(s.`TaxAmd`),0) AS `TaxAmd`, " +
                 "COALESCE(SUM(s.`Qty` * s.`Price` * s.`Disc` / 100),0) AS `Discount`, COALESCE(MAX(m.`MoreDetails`),'') AS `md` " +
                 $"FROM `{table}` s LEFT JOIN `moredetails` m ON m.`RefNo` = s.`InvoiceNo` AND m.`Table` = '{table}' AND m.`mode` = s.`invoicetype` " +

@@ -18,9 +18,11 @@ namespace PelbeVan.ViewModel.SALES
     /// </summary>
     public partial class vmInvoiceReport : UserControl
     {
-        public ZendeRix.VM.Sales.InvoiceReportVM VM = new InvoiceReportVM("Invoice Report");
-        public vmInvoiceReport()
+        public ZendeRix.VM.Sales.InvoiceReportVM VM;
+        public vmInvoiceReport() : this("Invoice Report") { }
+        public vmInvoiceReport(string title)
         {
+            VM = new InvoiceReportVM(title);
             InitializeComponent();
             DataContext = VM;
         }

@@ -445,10 +445,12 @@ public partial class InvoiceReportVM : ObservableObject, IDisposable
         {
             BillModes = ModeType = "Estimate";
             EstReport = true;
+            Table = "estimate";
         }
         else if (_title == "Sales Order Report" || _title == "Online Order Report")
         {
             BillModes = ModeType = "SalesOrder";
+            Table = "orders";
         }
         else if (_title == "Sales Return Report")
         {
@@ -3343,6 +3345,8 @@ GROUP BY x.Hsn, x.Vat, (x.IGST > 0) ORDER BY MIN(x.slno);";
 
         public string GetRefSqlFilter(string tableAlias = "s")
         {
+            // Only sales_items carries a Ref (closing) column; estimate and orders have none.
+            if (Table != "sales_items") return string.Empty;
             var refColumn = string.IsNullOrEmpty(tableAlias) ? "`Ref`" : $"{tableAlias}.`Ref`";
             if (ReportByClosing && !allshow)
             {

@@ -1,0 +1,42 @@
+using Security.Tests.Branch;
+using Security.Tests.Db;
+using Security.Tests.VM;
+using ZendeRix.Constants;
+using ZendeRix.cs;
+using ZendeRix.Models;
+using ZendeRix.Models.SalesModel;
+using ZendeRix.VM.Sales;
+
+namespace Security.Tests.Sales;
+
+/// <summary>The Estimate Report menu entry: the invoice report under the estimate title.</summary>
+[Collection("db")]
+public class EstimateOrderReportTests
+{
+    public EstimateOrderReportTests(DbFixture db) { }
+
+    [Fact]
+    public async Task The_estimate_report_lists_a_saved_estimate_and_not_a_bill()
+    {
+        using var db = new OwnDb();
+        VmDb.Screen();
+        await VmDb.Tables("invoiceno", "estimate", "sales_items", "moredetails", "acctransaction", "batches", "jobcard", "stock_available", "items", "customer");
+        SettingsModel._PelbevanSet.CounterPref = "";
+        await PelbeVanDb.MySQLWorkAsync("INSERT INTO `invoiceno` (`global_pref`,`invoicenoEstimate`) VALUES ('', 40);" +
+            "INSERT INTO `sales_items` (`ItemID`,`Item`,`Qty`,`Price`,`GTotal`,`Date`,`InvoiceNo`,`InvoiceNo1`,`invoicetype`,`invvid`,`BillStatus`,`moredetails`) VALUES " +
+            "('1001','Blue pen',1,100,100,CURDATE(),'7',7,'Bill1',990007,'paid','{}');");
+        var est = new InvoiceMainDatas(SalesWindowType.Trading);
+        est.Data.Add(new InvoiceData { uid = "3001", Name = "Tile 60x60", Code = "E1", qty = 2, price = 45 });
+        est.inputchenge();
+        new UC_EstimateSaveVM(est, new CancellationTokenSource()).EstimateSave(false); // SaveBtn
+        await VmDb.Until(() => Task.FromResult(est.InvoiceSaveSuccess));
+
+        using var vm = new InvoiceReportVM("Estimate Report") { DateFrom = DateTime.Today, DateTo = DateTime.Today };
+        await vm.LoadInvoiceReport(); // Search
+
+        // The estimate is listed from its own table; the day's bill is not.
+        var row = Assert.Single(vm.InvoiceReportMain); // the list the page shows
+        Assert.Equal(est.InvoiceNo, row.InvoiceNo);
+        Assert.Equal("estimate", row.Table);
+    }
+}
