@@ -32,6 +32,7 @@ public class EstimateOrderReportTests
         await VmDb.Until(() => Task.FromResult(est.InvoiceSaveSuccess));
 
         using var vm = new InvoiceReportVM("Estimate Report") { DateFrom = DateTime.Today, DateTo = DateTime.Today };
+        await VmDb.Until(() => Task.FromResult(vm.BillmodeSerialized != null)); // its initialize (the page's Loaded) is done
         await vm.LoadInvoiceReport(); // Search
 
         // The estimate is listed from its own table; the day's bill is not.
