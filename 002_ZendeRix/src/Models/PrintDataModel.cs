@@ -44,7 +44,7 @@ namespace ZendeRix.Models
             /// starting with AND that narrows the lines; <paramref name="printerd"/> marks the
             /// print of an edited bill (dt2.Edited). A bill without lines leaves dt1 empty.
             /// <paramref name="invoiceType"/> (when given) takes only the lines of that invoicetype,
-            /// as a bill and a return can share a number.
+            /// and the details row of that mode first, as a bill and a return can share a number.
             /// </summary>
             public async Task LoadSalesDt(string table, string invoiceNo, bool printerd, string? lineFilter = null, string? invoiceType = null)
             {
@@ -68,8 +68,8 @@ namespace ZendeRix.Models
                 string moreTable = table == "sales_items_temp" ? "sales_items" : table;
                 InvMoreDetails more = new();
                 string moreJson = await PelbeVanDb.MySQLStringAsync(
-                    "SELECT `MoreDetails` FROM `moredetails` WHERE `Table` = @t AND `RefNo` = @inv LIMIT 1;",
-                    new Dictionary<string, object?> { ["@t"] = moreTable, ["@inv"] = invoiceNo ?? "" });
+                    "SELECT `MoreDetails` FROM `moredetails` WHERE `Table` = @t AND `RefNo` = @inv ORDER BY `mode` = @type DESC LIMIT 1;",
+                    new Dictionary<string, object?> { ["@t"] = moreTable, ["@inv"] = invoiceNo ?? "", ["@type"] = invoiceType ?? "" });
                 if (ZendeRixHelper.IsValidJson(moreJson))
                     more = JsonConvert.DeserializeObject<InvMoreDetails>(moreJson) ?? new InvMoreDetails();
                 more.Shipmentx ??= new Shipment();

@@ -161,7 +161,7 @@ namespace ZendeRix.cs
             double card = await Sum(perBill("AND `ccc`='Card' AND `invoicetype`!='Return'", "COALESCE(MAX(`cardpayment`),0)"));
             double upi = await Sum(perBill("AND `ccc`='UPI' AND `invoicetype`!='Return'", "COALESCE(MAX(`cardpayment`),0)"));
             double cod = await Sum(perBill("AND `ccc`='COD' AND `invoicetype`!='Return'", "COALESCE(SUM(`GTotal`),0)"));
-            double credit = await Sum(perBill("AND `ccc`='Credit' AND `invoicetype`!='Return'", "COALESCE(SUM(`GTotal`)-MAX(`payment`),0)"));
+            double credit = await Sum(perBill("AND `ccc` IN ('Credit','Due') AND `invoicetype`!='Return'", "COALESCE(SUM(`GTotal`)-MAX(`payment`),0)"));
             double returns = await Sum(perBill("AND `invoicetype`='Return'", "COALESCE(SUM(`GTotal`),0) * -1"));
             double cash = await Sum(
                 "SELECT COALESCE(SUM(a.`Amount`),0) FROM `acctransaction` a WHERE a.`Type`='Invoice' AND a.`AccountCr`='0' AND a.`Reference` IN " +

@@ -78,8 +78,8 @@ namespace ZendeRix.cs
 
             string printer = !string.IsNullOrEmpty(printerName) ? printerName : SettingsModel._PelbevanSet.BillPrinter1;
             var target = new PrintTargetModel { PrinterName = printer, BillFormat = billFormat ?? "" };
-            // A return shares its number with the bill of that number: it prints its own lines only.
-            string type = _InvoiceDtx?.BillMode == BillMode.Return && no == _InvoiceDtx.InvoiceNo ? "Return" : null;
+            // A return shares its number with the bill of that number: each prints its own lines only.
+            string type = tb == "sales_items" && no == _InvoiceDtx?.InvoiceNo ? _InvoiceDtx.BillMode.ToString() : null;
             return await PrintBulid.PrintCoreBill(billFormat ?? "", target, tb, no, Nprint, _InvoiceDtx?.editing ?? false, forceInvoiceType: type);
         }
 

@@ -1324,8 +1324,9 @@ namespace ZendeRix.cs
                     {
                         if (routedPrinterIdX > 0)
                         {
-                            // The invoice type goes with the queue entry. A missing row gives "".
-                            string _bInvType = await PelbeVanDb.MySQLStringAsync(
+                            // The invoice type goes with the queue entry: the forced one, else the
+                            // first row's. A missing row gives "".
+                            string _bInvType = !string.IsNullOrEmpty(forceInvoiceType) ? forceInvoiceType : await PelbeVanDb.MySQLStringAsync(
                                 $"SELECT `invoicetype` FROM `{table}` WHERE `InvoiceNo`='{PelbeVanDb.MEs(invoiceno ?? "")}' LIMIT 1;", "", false);
                             // The queue gets Billformat as passed. The fallback to billform1
                             // further down happens only on the local path.

@@ -780,8 +780,10 @@ public partial class InvoiceMainDatas
         DataTemp = new ObservableCollection<InvoiceData>(bill.Data.Where(x => !x.isReturn && !x.CancelOrder && x.qty > 0));
         returnInvDate = bill.Date;
         Orderx.PrevInvno = no;
-        if (!string.IsNullOrEmpty(bill.Customerx.cosid) && Customerx.cosid != bill.Customerx.cosid)
-            await PelbeVanInvoiceHelper.SelectCustomer(this, bill.Customerx.cosid);
+        // The customer is the bill's own, not that of a return of its number read first.
+        string cosid = await PelbeVanDb.MySQLStringAsync("SELECT `Cosid` FROM `sales_items` WHERE `InvoiceNo` = @no AND `invoicetype` != 'Return' LIMIT 1;", new Dictionary<string, object?> { ["@no"] = no });
+        if (!string.IsNullOrEmpty(cosid) && Customerx.cosid != cosid)
+            await PelbeVanInvoiceHelper.SelectCustomer(this, cosid);
         inputchenge();
     }
 
@@ -845,7 +847,7 @@ public partial class InvoiceMainDatas
         await SaveReturnAsync(true);
     }
 
-    /// <summary>Saves the sales return (sales_items, mode Return), printed when asked.</summary>
+    /// <summary>Settles and saves the sales return (sales_items, mode Return), printed when asked.</summary>
     private async Task SaveReturnAsync(bool print)
     {
         if (IsSaving) return;
@@ -856,8 +858,11 @@ public partial class InvoiceMainDatas
         }
         BillMode = BillMode.Return;
         Table = "sales_items";
-        tblreturn = Data.Where(x => x.isReturn).Sum(x => x.total);
-        await PelbeVanInvoiceHelper.SaveInvoice(this, print, false);
+        inputchenge();
+        // Settled as Next's return pay dialog settles it (wallet, refund cap), then saved.
+        var pay = new ZendeRix.VM.Sales.UCReturnPayVM(this, new StringContentBoolValueModel());
+        await pay.SaveAsync(print);
+        pay.Detach();
     }
 
     #endregion

@@ -1298,8 +1298,8 @@ GROUP BY x.Hsn, x.Vat, (x.IGST > 0) ORDER BY MIN(x.slno);";
             if (obj.Table == "estimate")
             {
                 var mJson = SettingsModel._PelbevanSet.Estform;
-                if (!string.IsNullOrEmpty(obj.InvMoreDetails.Orderx.BillJson))
-                    mJson = obj.InvMoreDetails.Orderx.BillJson;
+                if (!string.IsNullOrEmpty(obj.InvMoreDetails?.Orderx?.BillJson))
+                    mJson = obj.InvMoreDetails?.Orderx?.BillJson;
 
                 await ZendeRix.cs.PrintBulid.PrintCoreBill(mJson, orderJsonFormat, "estimate", obj.InvoiceNo);
             }
@@ -1307,7 +1307,7 @@ GROUP BY x.Hsn, x.Vat, (x.IGST > 0) ORDER BY MIN(x.slno);";
             {
                 // The stored BillJson and the default Orderform are both passed, and
                 // BillFormatHelper decides between them.
-                await ZendeRix.cs.PrintBulid.PrintCoreBill(BillFormatHelper.EffectiveSalesOrderBillJson(obj.InvMoreDetails.Orderx.BillJson, SettingsModel._PelbevanSet.Orderform), orderJsonFormat, "orders", obj.InvoiceNo);
+                await ZendeRix.cs.PrintBulid.PrintCoreBill(BillFormatHelper.EffectiveSalesOrderBillJson(obj.InvMoreDetails?.Orderx?.BillJson, SettingsModel._PelbevanSet.Orderform), orderJsonFormat, "orders", obj.InvoiceNo);
             }
         }
 
@@ -1385,15 +1385,15 @@ GROUP BY x.Hsn, x.Vat, (x.IGST > 0) ORDER BY MIN(x.slno);";
             if (obj.Table == "estimate")
             {
                 string billname1 = SettingsModel._PelbevanSet.Estform;
-                if (!string.IsNullOrEmpty(obj.InvMoreDetails.Orderx.BillJson))
+                if (!string.IsNullOrEmpty(obj.InvMoreDetails?.Orderx?.BillJson))
                 {
-                    billname1 = obj.InvMoreDetails.Orderx.BillJson;
+                    billname1 = obj.InvMoreDetails?.Orderx?.BillJson;
                 }
                 await PrintBulid.PrintCoreBill(billname1, printername, "estimate", obj.InvoiceNo);
             }
             else
             {
-                var billname1 = BillFormatHelper.EffectiveSalesOrderBillJson(obj.InvMoreDetails.Orderx.BillJson, SettingsModel._PelbevanSet.Orderform);
+                var billname1 = BillFormatHelper.EffectiveSalesOrderBillJson(obj.InvMoreDetails?.Orderx?.BillJson, SettingsModel._PelbevanSet.Orderform);
                 await PrintBulid.PrintCoreBill(billname1, printername, "orders", obj.InvoiceNo);
             }
         }
@@ -1456,9 +1456,9 @@ GROUP BY x.Hsn, x.Vat, (x.IGST > 0) ORDER BY MIN(x.slno);";
                 if (obj.Table == "estimate")
                 {
                     billname = SettingsModel._PelbevanSet.Estform;
-                    if (!string.IsNullOrEmpty(obj.InvMoreDetails.Orderx.BillJson))
+                    if (!string.IsNullOrEmpty(obj.InvMoreDetails?.Orderx?.BillJson))
                     {
-                        billname = obj.InvMoreDetails.Orderx.BillJson;
+                        billname = obj.InvMoreDetails?.Orderx?.BillJson;
                     }
                     printer = PrinterHelper.ResolveSavedPrinter(obj.InvMoreDetails?.Orderx?.Prntr, SettingsModel._PelbevanSet.EstimatePrinter);
                     invoiceno = obj.InvoiceNo;
@@ -1466,7 +1466,7 @@ GROUP BY x.Hsn, x.Vat, (x.IGST > 0) ORDER BY MIN(x.slno);";
                 }
                 else
                 {
-                    billname = BillFormatHelper.EffectiveSalesOrderBillJson(obj.InvMoreDetails.Orderx.BillJson, SettingsModel._PelbevanSet.Orderform);
+                    billname = BillFormatHelper.EffectiveSalesOrderBillJson(obj.InvMoreDetails?.Orderx?.BillJson, SettingsModel._PelbevanSet.Orderform);
                     var printer1 = PrinterHelper.ResolveSavedPrinter(obj.InvMoreDetails?.Orderx?.Prntr, SettingsModel._PelbevanSet.BillPrinter1);
                     await PrintBulid.PrintCoreBill(billname, printer1, "orders", obj.InvoiceNo);
                 }

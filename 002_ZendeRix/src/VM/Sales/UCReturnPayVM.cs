@@ -47,8 +47,8 @@ namespace ZendeRix.VM.Sales
             UpdatePaybackEligibility();
             // Not awaited: the constructor returns before the lookups finish, and eligibility is
             // recomputed when they complete. Until then, the settlement shown comes from the call
-            // above.
-            InitializeReturnPaymentDetailsAsync();
+            // above. SaveAsync waits for them.
+            _paymentDetailsRead = InitializeReturnPaymentDetailsAsync();
             LoadBankAccounts(InvoiceDtx.Orderx.RtnAcc);
         }
         public InvoiceMainDatas InvoiceDtx
@@ -356,6 +356,17 @@ namespace ZendeRix.VM.Sales
         public Action CloseFn { get; set; }
         [JsonIgnore]
         public Action SaveCompletedFn { get; set; }
+        private readonly Task _paymentDetailsRead;
+
+        /// <summary>
+        /// The return page's Save / Save &amp; Print: once the referenced bill's payments are read,
+        /// the return is settled and saved as the dialog's Save does, with the settlement it offers.
+        /// </summary>
+        public async Task SaveAsync(bool print)
+        {
+            await _paymentDetailsRead;
+            await ReturnSale(print);
+        }
         private Task RtnSavePrintClick(object obj)
         {
             InvoiceDtx.BillMode = BillMode.Return;
@@ -715,7 +726,7 @@ namespace ZendeRix.VM.Sales
                 // Fallback: header payment/cardpayment when PayX empty and ledger missed.
                 double paidColumns = ZendeRixHelper.ToDouble(await PelbeVanDb.MySQLStringAsync(
                     "SELECT COALESCE(MAX(`payment`),0) + COALESCE(MAX(`cardpayment`),0) " +
-                    $"FROM sales_items WHERE `InvoiceNo`='{safePrevInvNo}' AND `BillStatus` != 'Disable';"));
+                    $"FROM sales_items WHERE `InvoiceNo`='{safePrevInvNo}' AND `BillStatus` != 'Disable' AND `invoicetype` != 'Return';"));
                 if (paidColumns > 0)
                 {
                     _cash = paidColumns;
@@ -792,10 +803,10 @@ namespace ZendeRix.VM.Sales
             // positive credit.
             double negative = ZendeRixHelper.ToDouble(await PelbeVanDb.MySQLStringAsync(
                 "SELECT COALESCE(SUM(IF(`GTotal`<0,`GTotal`,0)),0) " +
-                $"FROM `sales_items` WHERE `InvoiceNo`='{safePrevInvNo}' AND `BillStatus` != 'Disable';"));
+                $"FROM `sales_items` WHERE `InvoiceNo`='{safePrevInvNo}' AND `BillStatus` != 'Disable' AND `invoicetype` != 'Return';"));
             double positive = ZendeRixHelper.ToDouble(await PelbeVanDb.MySQLStringAsync(
                 "SELECT COALESCE(SUM(IF(`GTotal`>0,`GTotal`,0)),0) " +
-                $"FROM `sales_items` WHERE `InvoiceNo`='{safePrevInvNo}' AND `BillStatus` != 'Disable';"));
+                $"FROM `sales_items` WHERE `InvoiceNo`='{safePrevInvNo}' AND `BillStatus` != 'Disable' AND `invoicetype` != 'Return';"));
             int dp = PelbevanPref._runtime._CurrencyList.CurrencyDecimal;
             return (Math.Round(Math.Abs(negative), dp), Math.Round(positive, dp));
         }
