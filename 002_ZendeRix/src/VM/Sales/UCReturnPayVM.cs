@@ -686,7 +686,7 @@ namespace ZendeRix.VM.Sales
             double _due = 0;
             // PayX lives in JSON: keep legacy cash keys and add split outstanding.
             string payXJson = await PelbeVanDb.MySQLStringAsync(
-                $"SELECT COALESCE(`MoreDetails`->>'$.PayX','') FROM `moredetails` WHERE `RefNo`='{safePrevInvNo}' AND `Table`='sales_items' LIMIT 1;");
+                $"SELECT COALESCE(`MoreDetails`->>'$.PayX','') FROM `moredetails` WHERE `RefNo`='{safePrevInvNo}' AND `Table`='sales_items' AND `mode` != 'Return' LIMIT 1;");
             ZendeRix.Models.SalesModel.InvPaymentModel payXModel = null;
             if (ZendeRixHelper.IsValidJson(payXJson))
             {
@@ -822,7 +822,7 @@ namespace ZendeRix.VM.Sales
             // added to line-based values but not to invTotal.
             double extras = ZendeRixHelper.ToDouble(await PelbeVanDb.MySQLStringAsync(
                 "SELECT COALESCE(`MoreDetails`->>'$.Shipmentx.ShipmentCharge',0) + COALESCE(`MoreDetails`->>'$.Shipmentx.roundoff',0) + COALESCE(`MoreDetails`->>'$.Shipmentx.cardFeeAmt',0) " +
-                $"FROM moredetails WHERE `RefNo`='{safePrevInvNo}' AND `Table`='sales_items' LIMIT 1;"));
+                $"FROM moredetails WHERE `RefNo`='{safePrevInvNo}' AND `Table`='sales_items' AND `mode` != 'Return' LIMIT 1;"));
 
             // Exchange invoice: the bill's lines are already net, so show what
             // the customer was charged for the goods on the positive lines.
@@ -840,7 +840,7 @@ namespace ZendeRix.VM.Sales
 
             double sumLines = ZendeRixHelper.ToDouble(await PelbeVanDb.MySQLStringAsync(
                 "SELECT COALESCE(SUM(`GTotal`),0) " +
-                $"FROM sales_items WHERE `InvoiceNo`='{safePrevInvNo}' AND `BillStatus` != 'Disable';"));
+                $"FROM sales_items WHERE `InvoiceNo`='{safePrevInvNo}' AND `BillStatus` != 'Disable' AND `invoicetype` != 'Return';"));
             double valueFromLines = Math.Round(sumLines + extras, PelbevanPref._runtime._CurrencyList.CurrencyDecimal);
             if (valueFromLines > 0) return valueFromLines;
             return paidPlusDueFallback > 0 ? Math.Round(paidPlusDueFallback, PelbevanPref._runtime._CurrencyList.CurrencyDecimal) : 0;
