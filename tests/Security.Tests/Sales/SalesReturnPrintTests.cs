@@ -6,7 +6,6 @@ using ZendeRix.cs;
 using ZendeRix.Models;
 using ZendeRix.Models.SalesModel;
 using ZendeRix.VM.Sales;
-using static ZendeRix.cs.PelbeVanCounterCloseHelper;
 
 namespace Security.Tests.Sales;
 
