@@ -88,7 +88,7 @@ public partial class InvoicePreviewVM : ObservableObject
     public ICommand ReloadIrnBtn => new RelayCommandAsync(async _ => { await PelbeVanInvoiceHelper.UpdateEInvoiceIRN(InvoiceMain); ReloadFn?.Invoke(); }, _ => CanChange);
     public ICommand OrderEditBtn => new RelayCommand(_ => { PelbeVanInvoiceHelper2.GetService().OpenOrderDetailsEdit(this); ReloadFn?.Invoke(); }, _ => CanChange);
     public ICommand CloseBtn => new RelayCommand(_ => CloseFn?.Invoke());
-    public ICommand DeliveryOrderBtn => new RelayCommand(_ => DeliveryOrderClick(), _ => CanChange);
+    public ICommand DeliveryOrderBtn => new RelayCommand(_ => DeliveryOrderClick(), _ => CanChange && InvoiceMain.Table is "sales_items" or "sales");
     public IAsyncCommand WhatsAppBtn => new RelayCommandAsync(_ => { PelbeVanInvoiceHelper2.GetService().OpenWhatsAppSend(this); return Task.CompletedTask; });
     public IAsyncCommand ConvertBtn => new RelayCommandAsync(_ => ConvertClick(), _ => CanConvert);
     public IAsyncCommand ReturnBtn => new RelayCommandAsync(async _ => { await PelbeVanInvoiceHelper2.GetService().ReturnInvoice(this); CloseFn?.Invoke(); }, _ => CanReturn);
