@@ -68,8 +68,8 @@ namespace ZendeRix.Models
 
     public class CrmPower
     {
-        /// <summary>Sees every lead, not only the user's own.</summary>
-        [DefaultValue(true)] public bool LeadsViewPower { get; set; } = true;
+        /// <summary>Sees only the leads the user is leading, assigned to or agent of.</summary>
+        public bool LeadsViewPower { get; set; }
         /// <summary>Customers can be looked at but not changed.</summary>
         public bool CustomerShowOnly { get; set; }
         [DefaultValue(true)] public bool TicketActivityDelete { get; set; } = true;

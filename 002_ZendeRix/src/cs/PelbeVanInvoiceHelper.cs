@@ -1977,8 +1977,9 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
 
             // Points are the total divided by PointSlab. For example, 1250 with a slab of 100
             // gives 12.5, which becomes 12 when RoundoffPoint truncates toward zero. The result is
-            // stored to 4 decimals.
-            pntpsnt = _InvoiceDtx.InvoiceTotalSum / PelbevanPref._SalesPoint.PointSlab;
+            // stored to 4 decimals. Under LoyaltyCardOnly a customer without a card gets none.
+            if (!PelbevanPref._orgRules.LoyaltyCardOnly || _InvoiceDtx.Customerx.HasLoyaltyCard)
+                pntpsnt = _InvoiceDtx.InvoiceTotalSum / PelbevanPref._SalesPoint.PointSlab;
             if (PelbevanPref._SalesPoint.RoundoffPoint)
             {
                 pntpsnt = Math.Round(pntpsnt, MidpointRounding.ToZero);
