@@ -285,10 +285,9 @@ namespace ZendeRix.Models
                         string staffName = EscapeSql(PelbeVanHelper1.LoginStaffId());
                         staffx = $" AND (COALESCE(moredetails->>'$.LeadingStaff', '') = '{staffName}' \r\nOR COALESCE(moredetails->>'$.AssignedTo', '') = '{staffName}'\r\nOR COALESCE(moredetails->>'$.SalesAgent', '') = '{staffName}')";
                     }
-                    // Dates are compared as yyyy-MM-dd text, inclusive at both ends. A stored
-                    // value with a time part on the DateTo day sorts after the bound and is left
-                    // out.
-                    var dt = await PelbeVanDb.MySQLSelectAdaAsync($"\r\n                 SELECT * FROM leads WHERE {DateText} BETWEEN '{ReportSearch.DateFrm.ToString("yyyy-MM-dd")}'\r\nAND '{ReportSearch.DateTo.ToString("yyyy-MM-dd")}') {staffx}");
+                    // Dates are compared as text, inclusive at both ends: the upper bound takes the
+                    // whole DateTo day, so a stored value with a time part on that day is in.
+                    var dt = await PelbeVanDb.MySQLSelectAdaAsync($"\r\n                 SELECT * FROM leads WHERE {DateText} BETWEEN '{ReportSearch.DateFrm.ToString("yyyy-MM-dd")}'\r\nAND '{ReportSearch.DateTo.ToString("yyyy-MM-dd")}T23:59:59') {staffx}");
                     
                     if (dt != null && dt.Rows.Count > 0)
                     {

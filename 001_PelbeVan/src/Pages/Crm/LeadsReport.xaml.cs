@@ -25,9 +25,22 @@ namespace PelbeVan.Pages.Crm
             this.Loaded += LeadsReport_Loaded;
         }
 
-        private void LeadsReport_Loaded(object sender, RoutedEventArgs e)
+        private async void LeadsReport_Loaded(object sender, RoutedEventArgs e)
         {
-            _ = (DataContext as LeadsReportVM);
+            if (DataContext is not LeadsReportVM vm) return;
+            await vm.ReportSearch.LoadStaffList();
+            await vm.ReportSearch.StatusLoad();
+            vm.ReportSearch.LoadShopDetails();
+            if (string.IsNullOrEmpty(vm.ReportSearch.DateFormat))
+                vm.ReportSearch.DateFormat = "Lead Date";
+            await vm.Initialize();
+        }
+
+        // A picked lead's status history fills the side panel.
+        private async void LeadReport_SelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            if (DataContext is LeadsReportVM vm && LeadReport.SelectedItem is ZendeRix.Models.LeadsModel lead)
+                await ZendeRix.cs.PelbevanCRMHelper2.LoadLeadStatusReport(vm, lead);
         }
 
         private void ShowHideGrid()
