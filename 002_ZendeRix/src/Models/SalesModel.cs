@@ -553,6 +553,8 @@ namespace ZendeRix.Models
                             {
                                 _InvoiceData.moreDetails.SubVal = _InvoiceData.item_More.Sub.Val;
                                 _InvoiceData.moreDetails.Subper = _InvoiceData.item_More.Sub.Period;
+                                // Its dates are set in the subscription dialog as it goes on the bill; without both it stays off.
+                                if (!await cs.PelbeVanInvoiceHelper2.GetService().OpenSubScriptionEditWindow(_InvoiceData)) return;
                             }
                             // A match is still ignored when UngroupItems is on.
                             if (includedItem != null && !UI.salesSettings.UngroupItems)

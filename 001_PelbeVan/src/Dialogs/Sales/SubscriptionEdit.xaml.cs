@@ -19,6 +19,9 @@ namespace PelbeVan.Dialogs.Sales
             InitializeComponent();
         }
 
+        // Done closes the dialog window; the caller then reads the dates off the line.
+        private void Done_Click(object sender, System.Windows.RoutedEventArgs e) => System.Windows.Window.GetWindow(this)?.Close();
+
 
 
 
