@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Text.RegularExpressions;
+using Security.Tests.Branch;
 using Security.Tests.Db;
 using Security.Tests.VM;
 using ZendeRix.Constants;
@@ -86,6 +87,7 @@ public class CrmLeadsSubscriptionTests
     [Fact]
     public async Task Customer_wise_search_lists_the_customers_bills()
     {
+        using var db = new OwnDb(); // the search lists every bill of the day; other tests' bills stay out
         VmDb.Screen();
         await VmDb.Tables("sales_items", "moredetails", "items");
         await PelbeVanDb.MySQLWorkAsync(
@@ -102,7 +104,8 @@ public class CrmLeadsSubscriptionTests
     [Fact]
     public async Task Booking_saves_the_date_and_phone_typed_into_the_pages_form()
     {
-        var screen = VmDb.Screen();
+        using var db = new OwnDb(); // ServiceBookingVMTests counts on no booking made today before its own
+        VmDb.Screen();
         await VmDb.Tables("invoiceno", "pelbevan_pref", "acctransaction");
         await PelbeVanDb.MySQLWorkAsync(
             "CREATE TABLE IF NOT EXISTS `service_booking` (`id` int NOT NULL AUTO_INCREMENT, `BookingNo` varchar(50) NOT NULL DEFAULT '', " +
