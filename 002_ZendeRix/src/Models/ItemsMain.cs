@@ -178,6 +178,19 @@ namespace ZendeRix.Models
             partial void OnSellingPriceChanged(double value) => SellingPriceWtax = ZendeRixHelper.TaxCalc(value, VAT, isIndividual: true);
 
             /// <summary>
+            /// A typed selling price with tax sets the selling price by the reverse tax
+            /// calculation, as SellingPriceWtax1/2 do. The value the selling price itself sets
+            /// (its TaxCalc) changes nothing, so the two don't set each other in a loop; a stored
+            /// row's value is taken as it is (FromDB).
+            /// </summary>
+            partial void OnSellingPriceWtaxChanged(double value)
+            {
+                if (!_readingRow && value != ZendeRixHelper.TaxCalc(SellingPrice, VAT, isIndividual: true))
+                    SellingPrice = ZendeRixHelper.ReverseCalc(value, VAT);
+            }
+            private bool _readingRow;
+
+            /// <summary>
             /// A copy with its own moredetails (a deep copy through JSON), so editing the copy
             /// leaves the listed item untouched. With lockItem the copy is marked as edited.
             /// </summary>
@@ -250,7 +263,9 @@ namespace ZendeRix.Models
                 wooid1 = row.Wooid1 ?? "";
                 isSale = row.IsSale ?? "";
                 moredetails = row.Moredetails ?? new more_details();
+                _readingRow = true;
                 SellingPriceWtax = row.SellingPriceWtax ?? ZendeRixHelper.TaxCalc(SellingPrice, VAT, isIndividual: true);
+                _readingRow = false;
                 IsTempUID = false;
                 if (notify) OnPropertyChanged(string.Empty);
             }

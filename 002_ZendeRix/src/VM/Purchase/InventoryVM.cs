@@ -3999,22 +3999,29 @@ namespace ZendeRix.VM.Purchase
                 }
                 else
                 {
-                    // Purchase and inter-branch purchase add stock. Credit note and damage remove
-                    // it. Stock adjustment goes by the sign of the quantity, as the stock ledger
-                    // reads it. Example: -5 gives Stock_in 0 and Stock_out 5.
-                    double inStock = (_purchaseMode == Constants.PurchaseMode.Purchase || _purchaseMode == Constants.PurchaseMode.InterBranchPurchase || (_purchaseMode == Constants.PurchaseMode.StockAdjustment && d.TotalQtyWithFree > 0)) ? d.TotalQtyWithFree : 0;
-                    double outStock = (_purchaseMode == Constants.PurchaseMode.Return || _purchaseMode == Constants.PurchaseMode.Damage) ? d.TotalQtyWithFree : (_purchaseMode == Constants.PurchaseMode.StockAdjustment && d.TotalQtyWithFree < 0) ? -d.TotalQtyWithFree : 0;
-                    stavl.Add(new StockAvailableModel()
+                    // One row per batch slice (the line's own batch when it is not split), a split
+                    // one at its slice's location, as GenerateBatchSql books them. Purchase and
+                    // inter-branch purchase add stock. Credit note and damage remove it. Stock
+                    // adjustment goes by the sign of the quantity, as the stock ledger reads it.
+                    // Example: -5 gives Stock_in 0 and Stock_out 5.
+                    foreach (var slice in d.GetBatchSlices())
                     {
-                        UID = d.Item.uidx,
-                        Loc_id = string.IsNullOrEmpty(d.InvDataMore.LocationId) ? "" : "LC_" + d.InvDataMore.LocationId,
+                        double qty = d.BatchSliceLeastQty(slice);
+                        string loc = d.InvDataMore.HasBatchSplits ? d.SliceLocationId(slice) : d.InvDataMore.LocationId;
+                        double inStock = (_purchaseMode == Constants.PurchaseMode.Purchase || _purchaseMode == Constants.PurchaseMode.InterBranchPurchase || (_purchaseMode == Constants.PurchaseMode.StockAdjustment && qty > 0)) ? qty : 0;
+                        double outStock = (_purchaseMode == Constants.PurchaseMode.Return || _purchaseMode == Constants.PurchaseMode.Damage) ? qty : (_purchaseMode == Constants.PurchaseMode.StockAdjustment && qty < 0) ? -qty : 0;
+                        stavl.Add(new StockAvailableModel()
+                        {
+                            UID = d.Item.uidx,
+                            Loc_id = string.IsNullOrEmpty(loc) ? "" : "LC_" + loc,
 
-                        Stock_in = inStock,
-                        Stock_out = outStock,
-                        Variant_id = d.InvDataMore.VIdx == 0 ? "" : d.InvDataMore.VIdx + "",
-                        Batch_id = d.InvDataMore.Batch.BatchNo
+                            Stock_in = inStock,
+                            Stock_out = outStock,
+                            Variant_id = d.InvDataMore.VIdx == 0 ? "" : d.InvDataMore.VIdx + "",
+                            Batch_id = slice.Batch.BatchNo
 
-                    });
+                        });
+                    }
                 }
             }
 
@@ -4261,7 +4268,7 @@ namespace ZendeRix.VM.Purchase
                 return "";
             }
 
-            var sql = $"DELETE FROM `inventory` WHERE `InvNo` = '{invNo}'; " +
+            var sql = $"DELETE FROM `inventory` WHERE `InvNo` = '{invNo}' AND `Mode` = '{_inventoryMode}'; " +
                         $"INSERT INTO `inventory` ( `uid`, `Date`, `Itemname`, `ItemBuyingPrice`,`ItemSellingPrice`, `Supplier`, `SupplierId`, `Qty`, `TotalPrice`, `BillNo`, `InvNo`, `InvId`, `DDate`, `SDate`,`Cess`, " +
                         $"`Additional`, `Discount`, `ItemBuyingPricectn`, `ItemSellingPricectn`, `intersate`, `Tax`, `account`,`mfg`, `exp`, `mrp`, `itemDiscount`, `Ref`, `Notes`, `free`, `moredetails`, `Mode`) VALUES ";
 

@@ -39,21 +39,26 @@ namespace ZendeRix.VM.Stock
         public string SearchText { get; set; } = "";
 
         /// <summary>
-        /// Loads the purchased batches whose expiry date falls in FromDate..ToDate and that still
-        /// have stock (stock_available in less out), one row per item and batch, soonest first.
+        /// Loads the batches whose expiry date falls in FromDate..ToDate and that still have stock,
+        /// one row per item and batch, soonest first: each batch with its own `mfg`/`exp` and its
+        /// own stock (in less out) from `batches`. An item with no batch rows at all is read from
+        /// its purchase lines, with its stock from stock_available.
         /// </summary>
         public async Task LoadExpireItem()
         {
             const string sql =
-                "SELECT i.`UID`, i.`Name`, i.`NameAli`, i.`code`, COALESCE(b.`Batchno`,'') AS Batchno, i.`company`, i.`Brand`, i.`SellingPrice`, " +
-                "MIN(iv.`mfg`) AS mfg, MIN(iv.`exp`) AS exp, (COALESCE(y.`stock_in`,0) - COALESCE(y.`stock_out`,0)) AS Stock " +
+                "SELECT * FROM (" +
+                "SELECT i.`UID`, i.`Name`, i.`NameAli`, i.`code`, b.`batchno` AS Batchno, i.`company`, i.`Brand`, i.`SellingPrice`, " +
+                "MAX(b.`mfg`) AS mfg, MAX(b.`exp`) AS exp, SUM(b.`stockin`) - SUM(b.`stockout`) AS Stock " +
+                "FROM batches b JOIN items i ON i.`UID` = b.`uid` " +
+                "GROUP BY i.`UID`, b.`batchno` HAVING MAX(b.`exp`) BETWEEN @from AND @to " +
+                "UNION ALL " +
+                "SELECT i.`UID`, i.`Name`, i.`NameAli`, i.`code`, '', i.`company`, i.`Brand`, i.`SellingPrice`, MIN(iv.`mfg`), MIN(iv.`exp`), " +
+                "(SELECT SUM(COALESCE(y.`stock_in`,0) - COALESCE(y.`stock_out`,0)) FROM stock_available y WHERE y.`uid` = i.`UID`) " +
                 "FROM inventory iv JOIN items i ON i.`UID` = iv.`uid` " +
-                "LEFT JOIN batches b ON b.`uid` = i.`UID` " +
-                "LEFT JOIN stock_available y ON y.`uid` = i.`UID` " +
-                "WHERE iv.`exp` BETWEEN @from AND @to " +
-                "AND (@q = '' OR i.`Name` LIKE @like OR i.`code` LIKE @like OR b.`Batchno` LIKE @like) " +
-                "GROUP BY i.`UID`, b.`Batchno` " +
-                "HAVING Stock > 0 ORDER BY exp";
+                "WHERE iv.`exp` BETWEEN @from AND @to AND NOT EXISTS (SELECT 1 FROM batches b WHERE b.`uid` = i.`UID`) " +
+                "GROUP BY i.`UID`) z " +
+                "WHERE Stock > 0 AND (@q = '' OR z.`Name` LIKE @like OR z.`code` LIKE @like OR z.`Batchno` LIKE @like) ORDER BY exp";
             var q = (SearchText ?? "").Trim();
             var dt = await PelbeVanDb.MySQLSelectAdaAsync(sql, true, new Dictionary<string, object?>
             {
