@@ -118,10 +118,12 @@ namespace ZendeRix.VM
             {
                 try
                 {
-                    // BETWEEN includes both ends of the range. The dates are sent as yyyy-MM-dd
-                    // with no time part.
-                    var dataTable = await PelbeVanDb.MySQLSelectAdaAsync("SELECT * FROM `inventory` WHERE `Mode`='Damage' AND `Ref` != 'Disable' AND ( `Date` BETWEEN '" + InventoryList.PurchaseSear.DateFrom.ToString("yyyy-MM-dd") + @"'
-                            AND '" + InventoryList.PurchaseSear.DateTo.ToString("yyyy-MM-dd") + "' ) ");
+                    // BETWEEN includes both ends of the range; the end is sent with its time (the
+                    // last second of the end day), so that day's entries are in. Only the columns
+                    // read below are taken: damage rows keep zero mfg/exp dates, which the table
+                    // cannot hold.
+                    var dataTable = await PelbeVanDb.MySQLSelectAdaAsync("SELECT `uid`,`slno`,`Date`,`Qty`,`Itemname`,`Tax`,`ItemBuyingPrice`,`ItemSellingPrice`,`Supplier`,`InvId`,`InvNo`,`mrp`,`Notes`,`Ref`,`moredetails` FROM `inventory` WHERE `Mode`='Damage' AND `Ref` != 'Disable' AND ( `Date` BETWEEN '" + InventoryList.PurchaseSear.DateFrom.ToString("yyyy-MM-dd") + @"'
+                            AND '" + InventoryList.PurchaseSear.DateTo.ToString("yyyy-MM-dd HH:mm:ss") + "' ) ");
                     // Clearing happens after the query returns, so a failed query leaves the
                     // earlier rows showing.
                     DamageReportList.Clear();

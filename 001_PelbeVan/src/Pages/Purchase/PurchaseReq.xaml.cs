@@ -68,6 +68,12 @@ public partial class PurchaseReq : Page
         e.Handled = string.IsNullOrEmpty(fullText) || !double.TryParse(fullText, out _);
     }
 
+    // The supplier picked for the line: the requisition takes its name and keeps it for the next lines.
+    private void Supplier_SelectionChanged(object sender, SelectionChangedEventArgs e) {
+        if (DataContext is PurchaseReqVM vm)
+            vm.TempSupplierChangedCommand.Execute(null);
+    }
+
     private void Itemreque_KeyDown(object sender, KeyEventArgs e) {
         if (e.Key == Key.Enter)
             purchase_Qty.Focus();

@@ -7,6 +7,13 @@ namespace PelbeVan.Pages.Stock {
             InitializeComponent();
         }
 
+        // New: the damage entry window, then the report read again with the entry.
+        private async void AddNew_Click(object sender, System.Windows.RoutedEventArgs e) {
+            ZendeRix.cs.PelbeVanItemHelper2.GetService().OpenDamageadd(null);
+            if (DataContext is ZendeRix.VM.DamageVM.DamageReportVM vm)
+                await vm.LoadDamageData();
+        }
+
         // ✨ Enter 키로 검색 실행
         private void SearchTextBox_KeyDown(object sender, KeyEventArgs e) {
             if (e.Key == Key.Enter) {

@@ -23,8 +23,7 @@ namespace PelbeVan.ViewModel.INVENTORY
 
         private async void Button_Click_165(object sender, RoutedEventArgs e)
         {
-            // A new damage entry opens modal in the purchase-type document screen.
-            await ZendeRix.cs.PelbeVanItemHelper2.GetService().OpenInventoryView("", ZendeRix.Constants.PurchaseMode.Damage);
+            ZendeRix.cs.PelbeVanItemHelper2.GetService().OpenDamageadd(null);
             // The dialog is modal, so this reload runs only after it closes and picks up any
             // damage record just added.
             await DM.LoadDamageData();

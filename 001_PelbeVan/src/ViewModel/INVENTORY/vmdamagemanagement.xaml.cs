@@ -43,10 +43,9 @@ namespace PelbeVan.ViewModel.INVENTORY
         /// Opens the add dialog modally, then reloads the list and the statuses, since the dialog
         /// can add rows and statuses.
         /// </summary>
-        private async void Button_Click_165(object sender, RoutedEventArgs e)
+        private void Button_Click_165(object sender, RoutedEventArgs e)
         {
-            // A new damage entry opens modal in the purchase-type document screen.
-            await ZendeRix.cs.PelbeVanItemHelper2.GetService().OpenInventoryView("", PurchaseMode.Damage);
+            ZendeRix.cs.PelbeVanItemHelper2.GetService().OpenDamageadd(null);
             loadinv("Damage");
             loadstatus();
         }
