@@ -142,7 +142,7 @@ namespace PelbeVan.cs
             [MenuUri.ChildList] = typeof(P.Stock.ChildList2),
             [MenuUri.ItemSearch] = typeof(global::PelbeVan.UI.Items.UC_ItemSearch),
             [MenuUri.ItemMergeReport] = typeof(P.Stock.ItemMergeReport),
-            [MenuUri.ItemsMerge] = typeof(P.Stock.ItemMergeReport),
+            [MenuUri.ItemsMerge] = typeof(P.Stock.ItemMerge),
             [MenuUri.RackMove] = typeof(P.Stock.RackMove),
             [MenuUri.StockAudit] = typeof(P.Stock.StockAudit),
             [MenuUri.DamageManagement] = typeof(VMs.INVENTORY.vmDamageManagement),

@@ -29,6 +29,14 @@ namespace PelbeVan.Pages.Stock
             }
         }
 
+        private void Search_Click(object sender, RoutedEventArgs e)
+        {
+            if (DataContext is StockTransferReportVM vm)
+            {
+                vm.LoadResult();
+            }
+        }
+
         private void StockTransferReport_Unloaded(object sender, RoutedEventArgs e)
         {
             // Must run before ClearBreadcrumbActions, which nulls _headerActions and would leave
@@ -53,6 +61,9 @@ namespace PelbeVan.Pages.Stock
                 DataContext = DataContext
             };
 
+            // The export reads the report's rows from its view-model.
+            _headerActions.ReportExportHost.ReportType = ZendeRix.Constants.PelbeVanReports.StockTransferReport;
+            _headerActions.ReportExportHost.Data = DataContext;
             _headerActions.ReportExportHost.ExtraMenuHeader = "Columns";
             _headerActions.ReportExportHost.ExtraMenuCommand = new RelayCommand(_ =>
             {
