@@ -71,9 +71,10 @@ namespace PelbeVan.ViewModel.INVENTORY
                 // matched as a substring of ItemName or as an exact uid, so an empty box matches
                 // every name.
                 addcondition = "AND `Supplier`='Damage' and `BillNo`='Damage' AND (`ItemName` like '%" + searchText + "%' or `uid`='" + searchText + "') " + addcondition1;
-                // BETWEEN takes both dates inclusively, with each picker formatted as yyyy-MM-dd.
+                // BETWEEN takes both dates inclusively; the end picker's day runs to its last
+                // second, so that day's entries (stored with their time) are in.
                 // SelectedDate.Value throws if a picker has been cleared.
-                addcondition2 = "select slno,uid,DATE_FORMAT(Date,'%d/%m/%Y') as 'Date',`ItemName`,`Ref`,`Notes`,ItemBuyingPrice as 'BPrice',ItemSellingPrice as 'SPrice',mrp,Supplier,Qty,(ItemBuyingPrice*Qty) as 'TotalPrice(WP)',(ItemSellingPrice*Qty) as 'TotalPrice(SP)'  from `inventory` where (`Date` between '" + damagedateTxt.SelectedDate.Value.ToString("yyyy-MM-dd") + "' and '" + damagedateTxt1.SelectedDate.Value.ToString("yyyy-MM-dd") + "' ) " + addcondition + " ";
+                addcondition2 = "select slno,uid,DATE_FORMAT(Date,'%d/%m/%Y') as 'Date',`ItemName`,`Ref`,`Notes`,ItemBuyingPrice as 'BPrice',ItemSellingPrice as 'SPrice',mrp,Supplier,Qty,(ItemBuyingPrice*Qty) as 'TotalPrice(WP)',(ItemSellingPrice*Qty) as 'TotalPrice(SP)'  from `inventory` where (`Date` between '" + damagedateTxt.SelectedDate.Value.ToString("yyyy-MM-dd") + "' and '" + damagedateTxt1.SelectedDate.Value.ToString("yyyy-MM-dd 23:59:59") + "' ) " + addcondition + " ";
                 dmggrid.DataContext = PelbeVanDb.MySQLSelectAda(addcondition2);
                 // The totals wrap the grid query as a derived table and reuse its BPrice/SPrice
                 // aliases, so the sums always follow the same filter. With no rows, SUM gives
