@@ -29,7 +29,7 @@ namespace ZendeRix.Models
         [ObservableProperty] public partial double Amount { get; set; }
         [ObservableProperty] public partial string Location { get; set; } = "";
         [ObservableProperty] public partial AccTransMoreDetails cosMore { get; set; } = new();
-        /// <summary>Journal entries take the payee from every account; expenses only from the payment accounts (group 2: cash, bank).</summary>
+        /// <summary>Journal entries take the payee from every account; expenses only from the payment accounts (group 3: cash, bank).</summary>
         [Newtonsoft.Json.JsonIgnore]
         [ObservableProperty] public partial bool UseAllPayeeAccounts { get; set; }
         /// <summary>The accounts matching <see cref="AccountRef"/>, listed in the account popup.</summary>
@@ -49,7 +49,7 @@ namespace ZendeRix.Models
         public void SearchPayeeAccount()
         {
             var text = (AccountRef ?? "").Trim();
-            var source = UseAllPayeeAccounts ? AccountsModel._allAccList.SnapshotUsersList() : AccountsModel._allAccList._UsersListGroup2;
+            var source = UseAllPayeeAccounts ? AccountsModel._allAccList.SnapshotUsersList() : AccountsModel._allAccList._UsersListGroup3;
             PayeeAccountList.Clear();
             foreach (var acc in source.Where(x => x.Status != "Disable"
                 && (text.Length == 0 || (x.Name ?? "").Contains(text, StringComparison.OrdinalIgnoreCase))).Take(50))

@@ -126,8 +126,8 @@ namespace ZendeRix.Models
         /// <summary>
         /// The closing line and total of each block side. The balancing line stands on the side
         /// that is short (gross profit on the direct expense side, gross loss on the direct income
-        /// side, and so for the net result); its value is in the trial balance sign the balance
-        /// sheet reads (a net profit is carried as a credit).
+        /// side, and so for the net result); its value is the result's size (the balance sheet
+        /// negates the net result's footers).
         /// </summary>
         public string PLDirectExpenseFooterText => GrossResult > 0 ? "Gross Profit c/o" : "";
         public double PLDirectExpenseFooterValue => GrossResult > 0 ? GrossResult : 0;
@@ -136,10 +136,10 @@ namespace ZendeRix.Models
         public double PLDirectIncomeFooterValue => GrossResult < 0 ? -GrossResult : 0;
         public double PLDirectIncomeFooterTotal => SideValue(PLDirectIncome, true) + PLDirectIncomeFooterValue;
         public string PLIndirectExpenseFooterText => NetResult >= 0 ? "Net Profit" : "";
-        public double PLIndirectExpenseFooterValue => NetResult > 0 ? -NetResult : 0;
+        public double PLIndirectExpenseFooterValue => NetResult > 0 ? NetResult : 0;
         public double PLIndirectExpenseFooterTotal => SideValue(PLIndirectExpense, false) + Math.Max(NetResult, 0);
         public string PLIndirectIncomeFooterText => NetResult < 0 ? "Net Loss" : "";
-        public double PLIndirectIncomeFooterValue => NetResult < 0 ? NetResult : 0;
+        public double PLIndirectIncomeFooterValue => NetResult < 0 ? -NetResult : 0;
         public double PLIndirectIncomeFooterTotal => SideValue(PLIndirectIncome, true) + Math.Max(-NetResult, 0);
 
         public IEnumerable<TBGroup> PLDirectExpenseGrouped => GroupRows(PLDirectExpense);

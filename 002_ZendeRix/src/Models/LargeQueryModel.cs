@@ -668,10 +668,11 @@ namespace ZendeRix.Models
                 ProfitLossIndirectIncome(ProfitLossType.DebitCreditOnly);
 
                 // The indirect expense footer feeds the credit side and the indirect income footer
-                // the debit side, each negative (a profit -P, a loss -L): the same flipped sign as
-                // the liability rows below, so a profit stands as a positive liability balance.
-                plCredit = PLIndirectExpenseFooterValue;
-                plDebit = PLIndirectIncomeFooterValue;
+                // the debit side, each negated (a profit -P, a loss -L; a zero stays 0, not -0): the
+                // same flipped sign as the liability rows below, so a profit stands as a positive
+                // liability balance.
+                plCredit = PLIndirectExpenseFooterValue == 0 ? 0 : (PLIndirectExpenseFooterValue * -1);
+                plDebit = PLIndirectIncomeFooterValue == 0 ? 0 : (PLIndirectIncomeFooterValue * -1);
                 plLabel = NettProfitOrLoss;
             }
             BSLiability.Add(new TBSingle
