@@ -71,8 +71,8 @@ public class AccountsExpenseCashFlowTests : IClassFixture<NewBooks>
     [Fact]
     public async Task Profit_and_loss_export_prints_the_net_profit_positive()
     {
-        string bank = await Account("Fees bank", 3, 21), fees = await Account("Fees received", 12, 110);
-        await Journal((bank, 100000, 0), (fees, 0, 100000));
+        string bank = await Account("Fees bank", 3, 21), fees = await Account("Fees received", 12, 110), rent = await Account("Shop rent", 15, 168);
+        await Journal((rent, 500, 0), (bank, 99500, 0), (fees, 0, 100000));
         var vm = new ProfitLossVM();
         await vm.PL.LoadProfitAndLoss(vm.fromDate, vm.toDate); // the page's Search
 
