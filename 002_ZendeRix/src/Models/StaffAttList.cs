@@ -122,7 +122,11 @@ namespace ZendeRix.Models
                 p[$"@d{i}"] = att.Datefrm.Date;
                 p[$"@s{i}"] = att.StaffId;
                 p[$"@sh{i}"] = att.ShiftId;
-                p[$"@m{i}"] = JsonConvert.SerializeObject(att, ZendeRixHelper.JsonSettings);
+                // Datefrm is stored as its day (yyyy-MM-dd), so a report's period ending on that day
+                // takes it in; the times are kept in TimeCheckIn/TimeCheckOut.
+                var json = Newtonsoft.Json.Linq.JObject.FromObject(att, JsonSerializer.Create(ZendeRixHelper.JsonSettings));
+                json["Datefrm"] = att.Datefrm.ToString("yyyy-MM-dd");
+                p[$"@m{i}"] = json.ToString(Formatting.None);
             }
 
             bool ok = await PelbeVanDb.MySQLWorkAsync(sql.ToString(), p, "Attendance saved");

@@ -16,6 +16,8 @@ namespace ZendeRix.VM.Hrm
     {
         /// <summary>Every saved run (moredetails rows of Table/mode 'PayRoll'), newest first.</summary>
         public List<PayRollMoredetails> Runs { get; private set; } = new();
+        /// <summary>The staff paid so far by each run: (run RefNo, staff id) of its salary expense lines.</summary>
+        private HashSet<(string, string)> Paid = new();
         /// <summary>The chosen run (its first entry is the run the expenses are posted for).</summary>
         [ObservableProperty] public partial ObservableCollection<PayRollMoredetails> MoredetailsList { get; set; } = new();
         [ObservableProperty] public partial List<string> MonthList { get; set; } = new();
@@ -47,11 +49,10 @@ namespace ZendeRix.VM.Hrm
             }
             MoreDetails = run;
             RefNo = run.PayrollRefNo;
-            // A run whose expenses were posted already (ExpenceId set) offers nothing to post again.
-            bool posted = !string.IsNullOrEmpty(run.ExpenceId);
+            // A salary already posted as an expense line of this run is not offered again.
             foreach (var staff in run.payrollSlaryStaff)
             {
-                staff.IsEnableExp = !posted && staff.NetSal > 0;
+                staff.IsEnableExp = !Paid.Contains((run.PayrollRefNo, staff.StaffId)) && staff.NetSal > 0;
                 staff.IsSelectExpence = staff.IsEnableExp;
             }
             payrollSlaryStaff = run.payrollSlaryStaff;
@@ -72,6 +73,13 @@ namespace ZendeRix.VM.Hrm
                 runs.Add(run);
             }
             Runs = runs;
+            var paid = new HashSet<(string, string)>();
+            await foreach (var line in PelbeVanDb.MySQLStreamAsync(
+                "SELECT JSON_UNQUOTE(JSON_EXTRACT(`moredetails`, '$.PayRolId')), `Payee` FROM `expence` WHERE JSON_VALID(`moredetails`) AND JSON_UNQUOTE(JSON_EXTRACT(`moredetails`, '$.Mode')) = @t;",
+                r => (r.IsDBNull(0) ? "" : Convert.ToString(r.GetValue(0)) ?? "", r.IsDBNull(1) ? "" : Convert.ToString(r.GetValue(1)) ?? ""),
+                parameters: new Dictionary<string, object?> { ["@t"] = "PayRoll" }))
+                paid.Add(line);
+            Paid = paid;
         }
 
         /// <summary>

@@ -176,8 +176,11 @@ namespace ZendeRix.VM.Hrm
                 {
                     sql += $"DELETE FROM `expence` WHERE `expid` = '{PelbeVanDb.MEs(row.ExpenceId)}'; ";
                 }
+                // Each salary paid from the run may be an expense of its own (ExpenceId keeps only the
+                // last): every expense line posted for the run goes too.
+                sql += "DELETE FROM `expence` WHERE JSON_VALID(`moredetails`) AND JSON_UNQUOTE(JSON_EXTRACT(`moredetails`, '$.Mode')) = 'PayRoll' AND JSON_UNQUOTE(JSON_EXTRACT(`moredetails`, '$.PayRolId')) = @run; ";
 
-                if (await PelbeVanDb.MySQLWorkAsync(sql))
+                if (await PelbeVanDb.MySQLWorkAsync(sql, new Dictionary<string, object?> { ["@run"] = row.PayrollRefNo }))
                 {
                     MessageBox2.GetService().ShowS("Payroll successfully deleted.", "", 2);
                     // Reloading drops the deleted run from the list.

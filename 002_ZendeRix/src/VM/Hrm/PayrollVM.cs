@@ -332,7 +332,8 @@ namespace ZendeRix.VM.Hrm
             }
             if (lines.Count == 0) return;
 
-            string jvno = ZendeRixHelper.ApplyInvoiceNoPrefixSuffix(VoucherRefMode.journal, JournalId);
+            // Posted under the number the run stores (JournalId), which its Delete looks for.
+            string jvno = JournalId;
             DateTime date = JournalAcc?.Date is DateTime d0 && d0 != default ? d0 : dateTo.Date;
             string memo = !string.IsNullOrWhiteSpace(JournalAcc?.Memo) ? JournalAcc.Memo : $"Payroll {Month} {Year}";
             string narration = !string.IsNullOrWhiteSpace(JournalAcc?.Narations) ? JournalAcc.Narations : $"Salary {dateFrom:dd-MM-yyyy} to {dateTo:dd-MM-yyyy}";
