@@ -67,6 +67,24 @@ namespace PelbeVan.Start
         private void NewTab_Click(object sender, RoutedEventArgs e)
             => PelbeVanMainHelper2.GetService().AddNewTab();
 
+        private void CloseTab_Click(object sender, RoutedEventArgs e)
+        {
+            if ((sender as FrameworkElement)?.DataContext is TabbedMenuClass tab)
+                PelbeVanMainHelper2.GetService().CloseMenuTab(tab);
+        }
+
+        private void CloseOtherTabs_Click(object sender, RoutedEventArgs e)
+        {
+            if ((sender as FrameworkElement)?.DataContext is TabbedMenuClass tab)
+                PelbeVanMainHelper2.GetService().CloseOtherTabs(tab);
+        }
+
+        private void DuplicateTab_Click(object sender, RoutedEventArgs e)
+        {
+            if ((sender as FrameworkElement)?.DataContext is TabbedMenuClass tab)
+                PelbeVanMainHelper2.GetService().DuplicateTab(tab);
+        }
+
         private void Logout_Click(object sender, RoutedEventArgs e)
         {
             _vm.LogoutBool = true;

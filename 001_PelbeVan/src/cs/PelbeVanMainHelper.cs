@@ -1069,7 +1069,10 @@ namespace PelbeVan.cs
         }
         void IPelbeVanMainHelper.DuplicateTab(TabbedMenuClass tab)
         {
-            if (tab?.MenuData != null) NavigateTo(tab.MenuData, null, true);
+            // Home and the side-bar main menus carry no Uri; they open their main menu's page.
+            if (tab?.MenuData?.Uri == MenuUri.NotFound && MainMenuPages.TryGetValue(tab.MenuData.MainMenu ?? "", out var pageType))
+                MainStatic.mainVM?.ShowInNewTab(CreatePage(pageType, null), tab.MenuData);
+            else if (tab?.MenuData != null) NavigateTo(tab.MenuData, null, true);
         }
         void IPelbeVanMainHelper.SwitchToTab(TabbedMenuClass tab) => MainStatic.mainVM?.SwitchToTab(tab);
         void IPelbeVanMainHelper.SyncActiveTabFromBreadcrumbs()

@@ -119,7 +119,8 @@ namespace ZendeRix.Models
 
         /// <summary>
         /// Rebuilds Data and the side-bar menus from MenuList.AllMenuCards without the entries in
-        /// menuAccessLimitedTo, keeping the main menu selected when it still exists.
+        /// menuAccessLimitedTo, keeping the main menu selected when it still exists. The Reports
+        /// side menu holds the report entries of every main menu (ReportPageViewModel groups them).
         /// </summary>
         public void ReloadData()
         {
@@ -140,7 +141,9 @@ namespace ZendeRix.Models
                     Color = side.Color,
                     GoTo = side.GoTo,
                     odr = side.odr,
-                    Data = allowed.Where(m => string.Equals(m.MainMenu, side.GoTo, StringComparison.OrdinalIgnoreCase)).ToList()
+                    Data = string.Equals(side.GoTo, "Reports", StringComparison.OrdinalIgnoreCase)
+                        ? allowed.Where(m => m.IsReport).ToList()
+                        : allowed.Where(m => string.Equals(m.MainMenu, side.GoTo, StringComparison.OrdinalIgnoreCase)).ToList()
                 });
             }
             sideMenuDatas = sides;

@@ -132,7 +132,12 @@ namespace ZendeRix.cs
                                 Responsex postsend = await ZendeRixHelper.RestPost("pelbevan_products_delete", CredDirty, ZendeRix.Models.SettingsModel._PelbevanSet.ecom.valtero.valteroServer);
                                 if (postsend.success)
                                 {
-                                    _Details.ecom.Valtero.id = "";                                   
+                                    string moredetails = await PelbeVanDb.MySQLStringAsync("SELECT `moredetails` FROM `items` WHERE `UID` = @uid;", new Dictionary<string, object?> { ["@uid"] = ID });
+                                    if (ZendeRixHelper.IsValidJson(moredetails))
+                                    {
+                                        _Details = JsonConvert.DeserializeObject<ItemsModel.more_details>(moredetails) ?? new ItemsModel.more_details();
+                                    }
+                                    _Details.ecom.Valtero.id = "";
                                     string datastring = JsonConvert.SerializeObject(_Details);
                                     await PelbeVanDb.MySQLWorkAsync("UPDATE `items` SET `verify` = '' , moredetails = '" + SqlText(datastring) + "' WHERE (`UID` = '" + SqlText(ID) + "');", " Woo item Deleted ");
                                     await LoadWooItemSearch(mainmodel);
@@ -573,11 +578,12 @@ namespace ZendeRix.cs
                                         }
                                     }
 
-                                    // The sync mode comes from ArticleUpdateCheck, not from the
-                                    // update parameter. An empty result means "New" and anything
-                                    // else means "Update". The update flag only decides whether
-                                    // item is first loaded from the items row.
-                                    string articlecheck = PelbeVanOnlineItemHelper2.GetService().ArticleUpdateCheck(uidD);
+                                    // The sync mode comes from the item's stored id (the Woo id for
+                                    // WOO, ArticleUpdateCheck otherwise), not from the update
+                                    // parameter. An empty result means "New" and anything else
+                                    // means "Update". The update flag only decides whether item is
+                                    // first loaded from the items row.
+                                    string articlecheck = onlinestore == "WOO" ? item.more_details?.ecom?.Woo?.id : PelbeVanOnlineItemHelper2.GetService().ArticleUpdateCheck(uidD);
                                     updatestatus = articlecheck;
                                     if (string.IsNullOrEmpty(updatestatus))
                                     {

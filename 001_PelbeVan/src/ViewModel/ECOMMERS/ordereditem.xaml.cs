@@ -26,8 +26,6 @@ namespace PelbeVan.ViewModel.ECOMMERS
         public string[] WooSettings;
         public string salestable = "sales_items";
 
-        ZendeRix.Models.UIModel.onlineitems mainitem = new ZendeRix.Models.UIModel.onlineitems();
-
         ZendeRix.Models.UIModel.AllMainOnlineModel mainModel = new ZendeRix.Models.UIModel.AllMainOnlineModel();
         public vmWooItems()
         {
@@ -62,7 +60,8 @@ namespace PelbeVan.ViewModel.ECOMMERS
 
         private void Button_Click_216(object sender, RoutedEventArgs e)
         {
-            mainitem.Dispose();
+            mainModel.mainitem.Dispose();
+            mainModel.mainitem.FilterOnlineItem = mainModel.mainitem.onlineitem.ToList();
         }
         private async void Button_Click_206(object sender, RoutedEventArgs e)
         {
