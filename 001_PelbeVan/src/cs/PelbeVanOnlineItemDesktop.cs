@@ -75,7 +75,7 @@ namespace PelbeVan.cs
             SaveImgDetails(imagedetails, uid);
         }
 
-        /// <summary>Empty when the item was never sent to the store, otherwise its stored online id.</summary>
+        /// <summary>Empty when the item was never sent to the Valtero store, otherwise its stored Valtero id (the Woo sync reads the Woo id).</summary>
         public string ArticleUpdateCheck(string uid)
         {
             var id = Task.Run(() => PelbeVanDb.MySQLStringAsync("SELECT COALESCE(`moredetails`->>'$.ecom.Valtero.id', '') FROM `items` WHERE `UID` = @uid LIMIT 1;",
