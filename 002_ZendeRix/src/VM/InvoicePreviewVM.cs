@@ -20,6 +20,8 @@ public partial class InvoicePreviewVM : ObservableObject
     /// preview loaded takes it (RentalReturnMode) and clears it.
     /// </summary>
     public static bool PendingRentalReturnMode { get; set; }
+    /// <summary>One-shot, with PendingRentalReturnMode: run once the rental return is saved (the list reloads).</summary>
+    public static Action PendingRentalReturnedFn { get; set; }
 
     /// <summary>True when this preview was opened to mark a rental returned.</summary>
     public bool RentalReturnMode { get; private set; }
@@ -53,12 +55,14 @@ public partial class InvoicePreviewVM : ObservableObject
     {
         RentalReturnMode = PendingRentalReturnMode;
         PendingRentalReturnMode = false;
+        var returnedFn = PendingRentalReturnedFn;
+        PendingRentalReturnedFn = null;
         OnPropertyChanged(nameof(RentalReturnMode));
         InvoiceMain.BillMode = BillMode;
         await PelbeVanInvoiceHelper.LoadInvoiceSingle(InvoiceMain, InvoiceMain.InvoiceNo, BillMode.ToString(), InvoiceMain.Table);
         OnPropertyChanged(nameof(JobStatus));
         if (!RentalReturnMode) return;
-        var rental = new RentalReturnVM(PreviewInvoiceNo) { OnCommitted = () => CloseFn?.Invoke() };
+        var rental = new RentalReturnVM(PreviewInvoiceNo) { OnCommitted = () => { CloseFn?.Invoke(); returnedFn?.Invoke(); } };
         await rental.LoadAsync();
         RentalReturn = rental;
     }

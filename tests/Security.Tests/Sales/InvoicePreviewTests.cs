@@ -86,7 +86,10 @@ public class InvoicePreviewTests
         await VmDb.Until(() => Task.FromResult(inv.InvoiceSaveSuccess));
         Assert.True(inv.InvoiceSaveSuccess, screen.ToString());
 
+        var outList = new RentalOutListVM { FromDate = null };
+        await VmDb.Until(() => Task.FromResult(!outList.IsLoading));
         InvoicePreviewVM.PendingRentalReturnMode = true; // the rental out list's Mark Returned opens the preview
+        InvoicePreviewVM.PendingRentalReturnedFn = () => _ = outList.LoadAsync();
         bool closed = false;
         var preview = await Preview(inv.InvoiceNo);
         preview.CloseFn = () => closed = true;
@@ -95,9 +98,7 @@ public class InvoicePreviewTests
         await VmDb.Until(() => Task.FromResult(closed));
 
         Assert.True(preview.RentalReturn.Committed, screen.ToString());
-        var outList = new RentalOutListVM { FromDate = null };
-        await VmDb.Until(() => Task.FromResult(!outList.IsLoading));
-        await outList.LoadAsync();
+        await VmDb.Until(() => Task.FromResult(!outList.IsLoading && outList.Rows.All(r => r.InvoiceNo != inv.InvoiceNo)));
         Assert.DoesNotContain(outList.Rows, r => r.InvoiceNo == inv.InvoiceNo);
         var returned = new RentalReturnedListVM { FromDate = null };
         await VmDb.Until(() => Task.FromResult(!returned.IsLoading));

@@ -91,6 +91,8 @@ namespace ZendeRix.VM.Sales
             {
                 // Arm the one-shot flag BEFORE opening the invoice so the preview can pick it up.
                 VM.InvoicePreviewVM.PendingRentalReturnMode = true;
+                // The preview is not modal: the Rental list is refreshed once the return is saved.
+                VM.InvoicePreviewVM.PendingRentalReturnedFn = () => _ = LoadAsync();
                 cs.PelbeVanHelper2.GetService().OpenInvPreview(cs.PelbeVanDb.MEs(group.InvoiceNo), "", "sales_items", true, true, true, false, false, false, null);
                 // Refresh the Rental list.
                 _ = LoadAsync();
