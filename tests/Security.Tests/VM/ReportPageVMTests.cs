@@ -14,7 +14,7 @@ public class ReportPageVMTests
     public async Task Purchase_report_made_by_the_map_loads_the_period_bills()
     {
         var screen = VmDb.Screen();
-        await VmDb.Tables("inventory", "supplier", "items", "moredetails", "accounts", "customer", "staff_register", "account_balance");
+        await VmDb.Tables("inventory", "supplier", "items", "moredetails", "accounts", "customer", "staff_register", "account_balance", "acctransaction");
         string k = Guid.NewGuid().ToString("N")[..6];
         await PelbeVanDb.MySQLWorkAsync(
             "INSERT INTO `inventory` (`InvNo`,`BillNo`,`uid`,`Supplier`,`Qty`,`ItemBuyingPrice`,`Tax`,`Mode`,`Ref`,`Date`,`DDate`,`SDate`,`mfg`,`exp`,`moredetails`) " +
