@@ -51,7 +51,7 @@ namespace ZendeRix.VM
                     OnPropertyChanged(nameof(ExcelView));
                 }
             }
-            InventoryListModel _inventoryList = new InventoryListModel();
+            InventoryListModel _inventoryList = new InventoryListModel { PurchaseSear = { DateFrom = ZendeRixHelper.GetReportStartDate(DateTime.Today), DateTo = DateTime.Today } };
             public InventoryListModel InventoryList
             {
                 get => _inventoryList;

@@ -2170,7 +2170,8 @@ await _inventoryData.OnItemSelected(noVariants, true);
             _vm.ProgressBar = true;
             await PelbeVanItemHelper.LoadItems();
 
-            string sql = $"SELECT * FROM {table} WHERE InvNo = '{PelbeVanDb.MEs(InvNo ?? "")}'";
+            // A return, adjustment or damage takes its own mode's lines only: all three number from 100001.
+            string sql = $"SELECT * FROM {table} WHERE InvNo = '{PelbeVanDb.MEs(InvNo ?? "")}'" + (table == "inventory" && mode != PurchaseMode.Purchase ? " AND `Mode` = @mode" : "");
             // Returns are stored under the mode "PurchaseReturn", and other modes under their enum
             // name.
             object values = mode == PurchaseMode.Return ? "PurchaseReturn" : mode.ToString();
@@ -2224,7 +2225,7 @@ await _inventoryData.OnItemSelected(noVariants, true);
                                InvId = r.GetInt32("InvId"),
                                MoreDetailsJson = ZendeRixHelper.TryDeserialize<inventoryMoreModel>(
                                    r.IsDBNull("moredetails") ? null : r.GetString("moredetails")) ?? new inventoryMoreModel()
-                           }, "", null))
+                           }, "", new Dictionary<string, object?> { ["@mode"] = mode.ToString() }))
             {
                 rows.Add(loaded);
             }
@@ -3757,7 +3758,7 @@ await _inventoryData.OnItemSelected(noVariants, true);
             // received. When convert is set, it runs after this in the same batch and replaces the
             // row, so the stored details end up with IsConvertBill true.
             string _otherMoreDetails = JsonConvert.SerializeObject(_invetorylistnew._invetorymore, ZendeRixHelper.JsonSettings);
-            string more_det = $" DELETE FROM moredetails WHERE RefNo = '{PelbeVanDb.MEs(_invetorylistnew.InvNo ?? "")}'; " +
+            string more_det = $" DELETE FROM moredetails WHERE RefNo = '{PelbeVanDb.MEs(_invetorylistnew.InvNo ?? "")}' AND `Table` = 'goodsreceipt'; " +
                     $"INSERT INTO `moredetails` (`MoreDetails`, `Table`, `mode`, `RefNo`) VALUES ('{PelbeVanDb.MEs(_otherMoreDetails)}', 'goodsreceipt', 'Goods Receipt Note', '{PelbeVanDb.MEs(_invetorylistnew.InvNo ?? "")}'); ";
             string convert = "";
             bool removedFromStock = isconvertfromother;
@@ -3768,7 +3769,7 @@ await _inventoryData.OnItemSelected(noVariants, true);
                 more.ConvertDate = DateTime.Today;
                 more.ConvertTo = "Goods Receipt";
                 string _moreDetails1 = JsonConvert.SerializeObject(more, ZendeRixHelper.JsonSettings);
-                convert = $" DELETE FROM moredetails WHERE  RefNo = '{PelbeVanDb.MEs(_invetorylistnew.InvNo ?? "")}'; " +
+                convert = $" DELETE FROM moredetails WHERE  RefNo = '{PelbeVanDb.MEs(_invetorylistnew.InvNo ?? "")}' AND `Table` = 'goodsreceipt'; " +
                    $"INSERT INTO `moredetails` (`MoreDetails`, `Table`, `mode`, `RefNo`) VALUES ('{PelbeVanDb.MEs(_moreDetails1)}', 'goodsreceipt', 'Goods Receipt Note', '{PelbeVanDb.MEs(_invetorylistnew.InvNo ?? "")}'); ";
             }
             bool stockInDone = true;

@@ -693,7 +693,7 @@ namespace ZendeRix.VM.Purchase
                     if (!rootLpoDeletedForMultiEdit)
                     {
                         var esc = PelbeVanDb.MEs(editRootInvNo);
-                        deleteSegment = $"DELETE FROM `lpo` WHERE `InvNo` = '{esc}'; DELETE FROM `moredetails` WHERE `RefNo` = '{esc}'; ";
+                        deleteSegment = $"DELETE FROM `lpo` WHERE `InvNo` = '{esc}'; DELETE FROM `moredetails` WHERE `RefNo` = '{esc}' AND `Table` = 'lpo'; ";
                         rootLpoDeletedForMultiEdit = true;
                     }
                 }
@@ -717,7 +717,7 @@ namespace ZendeRix.VM.Purchase
                 // same.
                 var moreDetailsColumn = multiSupplierEdit
                     ? $"INSERT INTO `moredetails` (`MoreDetails`, `Table`, `mode`, `RefNo`) VALUES ('{PelbeVanDb.MEs(JsonmoreDetailspurchaseorder)}', 'lpo',\r\n'Purchase Order', '{InvNoRef}'); "
-                    : $" DELETE FROM moredetails WHERE  RefNo = '{PelbeVanDb.MEs(oldinvno)}'; \r\nINSERT INTO `moredetails` (`MoreDetails`, `Table`, `mode`, `RefNo`) VALUES ('{PelbeVanDb.MEs(JsonmoreDetailspurchaseorder)}', 'lpo',\r\n'Purchase Order', '{InvNoRef}'); ";
+                    : $" DELETE FROM moredetails WHERE  RefNo = '{PelbeVanDb.MEs(oldinvno)}' AND `Table` = 'lpo'; \r\nINSERT INTO `moredetails` (`MoreDetails`, `Table`, `mode`, `RefNo`) VALUES ('{PelbeVanDb.MEs(JsonmoreDetailspurchaseorder)}', 'lpo',\r\n'Purchase Order', '{InvNoRef}'); ";
 
                 var insertSegments = new List<string>();
                 foreach (var Details in VM.Data)
