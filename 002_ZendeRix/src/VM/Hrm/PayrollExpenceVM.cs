@@ -16,7 +16,7 @@ namespace ZendeRix.VM.Hrm
     {
         /// <summary>Every saved run (moredetails rows of Table/mode 'PayRoll'), newest first.</summary>
         public List<PayRollMoredetails> Runs { get; private set; } = new();
-        /// <summary>The staff paid so far by each run: (run RefNo, staff id) of its salary expense lines.</summary>
+        /// <summary>The staff paid so far by each run: (run RefNo, staff id) of its salary expense lines not deleted (disabled).</summary>
         private HashSet<(string, string)> Paid = new();
         /// <summary>The chosen run (its first entry is the run the expenses are posted for).</summary>
         [ObservableProperty] public partial ObservableCollection<PayRollMoredetails> MoredetailsList { get; set; } = new();
@@ -75,7 +75,7 @@ namespace ZendeRix.VM.Hrm
             Runs = runs;
             var paid = new HashSet<(string, string)>();
             await foreach (var line in PelbeVanDb.MySQLStreamAsync(
-                "SELECT JSON_UNQUOTE(JSON_EXTRACT(`moredetails`, '$.PayRolId')), `Payee` FROM `expence` WHERE JSON_VALID(`moredetails`) AND JSON_UNQUOTE(JSON_EXTRACT(`moredetails`, '$.Mode')) = @t;",
+                "SELECT JSON_UNQUOTE(JSON_EXTRACT(`moredetails`, '$.PayRolId')), `Payee` FROM `expence` WHERE JSON_VALID(`moredetails`) AND JSON_UNQUOTE(JSON_EXTRACT(`moredetails`, '$.Mode')) = @t AND COALESCE(JSON_UNQUOTE(JSON_EXTRACT(`moredetails`, '$.Status')), '') != 'disable';",
                 r => (r.IsDBNull(0) ? "" : Convert.ToString(r.GetValue(0)) ?? "", r.IsDBNull(1) ? "" : Convert.ToString(r.GetValue(1)) ?? ""),
                 parameters: new Dictionary<string, object?> { ["@t"] = "PayRoll" }))
                 paid.Add(line);

@@ -1,0 +1,45 @@
+using Newtonsoft.Json;
+using Security.Tests.Accounts;
+using Security.Tests.VM;
+using ZendeRix.Constants;
+using ZendeRix.cs;
+using ZendeRix.Models;
+using ZendeRix.VM.Finance;
+using ZendeRix.VM.Hrm;
+using static Security.Tests.Accounts.AccountsBooksTests;
+
+namespace Security.Tests.Hrm;
+
+/// <summary>HRM sweep 2: salary payment, payroll report.</summary>
+[Collection("db")]
+public class HrmSweep2Tests : IClassFixture<NewBooks>
+{
+    private static async Task SaveRun(string refNo, params (string Id, string Name, double Net)[] staff)
+    {
+        var run = new PayRollMoredetails { Month = "October", Year = 2026 };
+        foreach (var s in staff) run.payrollSlaryStaff.Add(new PayRollStaffSalaryModel { StaffId = s.Id, StaffName = s.Name, NetSal = s.Net });
+        await PelbeVanDb.MySQLWorkAsync("INSERT INTO `moredetails` (`MoreDetails`, `Table`, `mode`, `RefNo`) VALUES (@j, 'PayRoll', 'PayRoll', @r);",
+            new Dictionary<string, object?> { ["@j"] = JsonConvert.SerializeObject(run), ["@r"] = refNo });
+    }
+
+    [Fact]
+    public async Task A_salary_whose_expense_was_deleted_is_offered_again_on_the_payment_page()
+    {
+        var screen = VmDb.Screen(MessageBoxResult.Yes);
+        string till = await Account("Salary till", 3, 16);
+        await SaveRun("300001", ("4301", "Devi", 15000));
+        var vm = new PayrollExpenceVM();
+        await vm.LoadMonthList();
+        (vm.ExpSingle.ExpenceEntry.Account, vm.ExpSingle.ExpenceEntry.PayeeRef) = (till, "Oct salary");
+        Assert.True(await PelbevanHRMHelper2.SavePayrollExpence(vm), screen.ToString());
+
+        // The expense report's Delete disables the salary expense.
+        string expId = await VmDb.Str("SELECT `expid` FROM `expence` WHERE `Payee` = '4301';");
+        var row = new ExpenceReportListModel { ExpenseId = expId, TotalExpence = 15000 };
+        typeof(ExpenceReportVm).GetMethod("DeleteClick", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!.Invoke(new ExpenceReportVm(), new object[] { row });
+        await VmDb.Until(() => Task.FromResult(row.DisableExpence));
+
+        await vm.LoadMonthList();
+        Assert.True(vm.payrollSlaryStaff.Single(x => x.StaffId == "4301").IsEnableExp);
+    }
+}
