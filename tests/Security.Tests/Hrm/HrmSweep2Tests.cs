@@ -4,6 +4,7 @@ using Security.Tests.VM;
 using ZendeRix.Constants;
 using ZendeRix.cs;
 using ZendeRix.Models;
+using ZendeRix.Models.Sealed;
 using ZendeRix.VM.Finance;
 using ZendeRix.VM.Hrm;
 using static Security.Tests.Accounts.AccountsBooksTests;
@@ -41,5 +42,31 @@ public class HrmSweep2Tests : IClassFixture<NewBooks>
 
         await vm.LoadMonthList();
         Assert.True(vm.payrollSlaryStaff.Single(x => x.StaffId == "4301").IsEnableExp);
+    }
+    [Fact]
+    public async Task Delete_of_a_paid_run_takes_its_journal_and_expenses_back_out_of_the_stored_balances()
+    {
+        var screen = VmDb.Screen(MessageBoxResult.Yes);
+        SettingsModel._PelbevanSet.CounterPref = "";
+        string till = await Account("Run till", 3, 16), salary = await Account("Salaries", 4, 1);
+        await PelbeVanDb.MySQLWorkAsync("INSERT INTO `staff_register` (`id`,`idstaff_register`,`fname_staff`,`salary_staff`,`dob_staff`,`joindate`,`OpeningDate`,`moredetails`,`status`) " +
+            "VALUES ('4401','E44','Farah','30000','1990-01-01','2020-01-01','2020-01-01','{\"WageType\":\"Monthly\"}','Active');");
+        await PelbevanPref._hrmModel.LastUpdated();
+        PelbevanPref._orgRules.BasicPayAccId = salary;
+        var run = new PayrollVM { dateFrom = new DateTime(2026, 9, 1), dateTo = new DateTime(2026, 9, 30) };
+        PelbevanPref._staffAttendenceList.DefaultAttendence.Add(new StaffAttModel { StaffId = "E44", Datefrm = run.dateFrom, Dateto = run.dateTo, Status = "Present" });
+        await PelbevanHRMHelper2.LoadEmployees(run);
+        Assert.True(await PelbevanHRMHelper2.SavePayrolJour(run), screen.ToString());
+        var pay = new PayrollExpenceVM();
+        await pay.LoadMonthList();
+        (pay.ExpSingle.ExpenceEntry.Account, pay.ExpSingle.ExpenceEntry.PayeeRef) = (till, "Sep salary");
+        Assert.True(await PelbevanHRMHelper2.SavePayrollExpence(pay), screen.ToString());
+        Assert.NotEqual(0, await PelbeVanAccountBalanceHelper.TryGetCachedBalanceAsync(till));
+
+        var report = new PayrollReportVM();
+        await VmDb.Until(() => Task.FromResult(report.Rows.Any(r => r.PeriodLabel == "September 2026")));
+        await VmDb.Run(report, "OnDeletePayrollAsync", report.Rows.Single(r => r.PeriodLabel == "September 2026"));
+        Assert.Equal(0, await PelbeVanAccountBalanceHelper.TryGetCachedBalanceAsync(till));
+        Assert.Equal(0, await PelbeVanAccountBalanceHelper.TryGetCachedBalanceAsync(salary));
     }
 }

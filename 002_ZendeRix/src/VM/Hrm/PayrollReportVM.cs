@@ -180,8 +180,18 @@ namespace ZendeRix.VM.Hrm
                 // last): every expense line posted for the run goes too.
                 sql += "DELETE FROM `expence` WHERE JSON_VALID(`moredetails`) AND JSON_UNQUOTE(JSON_EXTRACT(`moredetails`, '$.Mode')) = 'PayRoll' AND JSON_UNQUOTE(JSON_EXTRACT(`moredetails`, '$.PayRolId')) = @run; ";
 
+                // The lines are read before the delete, so their amounts can be taken back out of
+                // the stored account balances (-1) once the rows are gone.
+                var journalLines = await PelbeVanAccountBalanceHelper.FetchJournalLinesByJvnoAsync(row.JournalId);
+                var expenseLines = new List<PelbeVanAccountBalanceHelper.AccTranLineMeta>();
+                await foreach (var expId in PelbeVanDb.MySQLStreamAsync("SELECT DISTINCT `expid` FROM `expence` WHERE `expid` = @exp OR (JSON_VALID(`moredetails`) AND JSON_UNQUOTE(JSON_EXTRACT(`moredetails`, '$.Mode')) = 'PayRoll' AND JSON_UNQUOTE(JSON_EXTRACT(`moredetails`, '$.PayRolId')) = @run);",
+                    r => r.IsDBNull(0) ? "" : Convert.ToString(r.GetValue(0)) ?? "", parameters: new Dictionary<string, object?> { ["@exp"] = row.ExpenceId ?? "", ["@run"] = row.PayrollRefNo }))
+                    expenseLines.AddRange(await PelbeVanAccountBalanceHelper.FetchExpenseLinesByExpIdAsync(expId));
+
                 if (await PelbeVanDb.MySQLWorkAsync(sql, new Dictionary<string, object?> { ["@run"] = row.PayrollRefNo }))
                 {
+                    await PelbeVanAccountBalanceHelper.ApplyJournalLedgerMetaDeltasAsync(journalLines, -1);
+                    await PelbeVanAccountBalanceHelper.ApplyAcctransactionLineMetaDeltasAsync(expenseLines, -1);
                     MessageBox2.GetService().ShowS("Payroll successfully deleted.", "", 2);
                     // Reloading drops the deleted run from the list.
                     await LoadAsync();
