@@ -45,7 +45,7 @@ namespace ZendeRix.cs
             }
 
             var client = new RestClient(settings.EcwidServer);
-            bool update = string.Equals(updatestatus, "Update", StringComparison.OrdinalIgnoreCase) && !string.IsNullOrEmpty(storedId) && storedId != "0";
+            bool update = string.Equals(updatestatus, "Update", StringComparison.OrdinalIgnoreCase) && ZendeRixHelper.ConvertToInt(storedId) > 0;
             var request = new RestRequest($"api/v3/{settings.EcwidShopid}/products" + (update ? "/" + storedId : ""), update ? Method.Put : Method.Post);
             request.AddHeader("accept", "application/json");
             request.AddHeader("Authorization", "Bearer " + settings.Ecwidsecret);

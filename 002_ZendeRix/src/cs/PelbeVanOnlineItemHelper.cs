@@ -579,11 +579,11 @@ namespace ZendeRix.cs
                                     }
 
                                     // The sync mode comes from the item's stored id (the Woo id for
-                                    // WOO, ArticleUpdateCheck otherwise), not from the update
+                                    // WOO, the Ecwid id for ECWID, ArticleUpdateCheck otherwise), not from the update
                                     // parameter. An empty result means "New" and anything else
                                     // means "Update". The update flag only decides whether item is
                                     // first loaded from the items row.
-                                    string articlecheck = onlinestore == "WOO" ? item.more_details?.ecom?.Woo?.id : PelbeVanOnlineItemHelper2.GetService().ArticleUpdateCheck(uidD);
+                                    string articlecheck = onlinestore == "WOO" ? item.more_details?.ecom?.Woo?.id : onlinestore == "ECWID" ? item.more_details?.ecom?.Ecwid?.id : PelbeVanOnlineItemHelper2.GetService().ArticleUpdateCheck(uidD);
                                     updatestatus = articlecheck;
                                     if (string.IsNullOrEmpty(updatestatus))
                                     {
