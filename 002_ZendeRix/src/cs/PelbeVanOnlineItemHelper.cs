@@ -1475,10 +1475,9 @@ namespace ZendeRix.cs
                             }
                         }
                         
-                        // Exact name matches come first. ThenBy on a bool sorts false before true,
-                        // so inside each group, names that do not contain the text come before
-                        // ones that do. No item is removed from the list.
-                        mainmodel.mainitem.FilterOnlineItem = String.IsNullOrEmpty(mainmodel.searchdetails.onlineitemsearch)?mainmodel.mainitem.onlineitem.ToList():mainmodel.mainitem.onlineitem.OrderByDescending(item => item.itemname.Equals(mainmodel.searchdetails.onlineitemsearch, StringComparison.OrdinalIgnoreCase)).ThenBy(item => item.itemname.ToLower().Contains(mainmodel.searchdetails.onlineitemsearch.ToLower())).Distinct().ToList();
+                        // Exact name matches come first, then names that contain the text. No
+                        // item is removed from the list.
+                        mainmodel.mainitem.FilterOnlineItem = String.IsNullOrEmpty(mainmodel.searchdetails.onlineitemsearch)?mainmodel.mainitem.onlineitem.ToList():mainmodel.mainitem.onlineitem.OrderByDescending(item => item.itemname.Equals(mainmodel.searchdetails.onlineitemsearch, StringComparison.OrdinalIgnoreCase)).ThenByDescending(item => item.itemname.ToLower().Contains(mainmodel.searchdetails.onlineitemsearch.ToLower())).Distinct().ToList();
                     }
                 }
                 else

@@ -30,8 +30,8 @@ public class OnlineSweep2Tests
         public void oNlinepictures(object picture, string fileName, string filePath) { }
     }
 
-    /// <summary>An Ecwid store on 127.0.0.1: a POST of a product gives it id 501, 502 ...; every request is logged as "METHOD path".</summary>
-    private static HttpListener EcwidShop(ConcurrentQueue<string> log, out string url)
+    /// <summary>An Ecwid store on 127.0.0.1: a POST of a product gives it id 501, 502 ..., a GET gets <paramref name="products"/>; every request is logged as "METHOD path".</summary>
+    private static HttpListener EcwidShop(ConcurrentQueue<string> log, out string url, string products = "")
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -48,7 +48,7 @@ public class OnlineSweep2Tests
                 var c = await http.GetContextAsync();
                 log.Enqueue(c.Request.HttpMethod + " " + c.Request.Url!.AbsolutePath);
                 c.Response.ContentType = "application/json";
-                await c.Response.OutputStream.WriteAsync(System.Text.Encoding.UTF8.GetBytes(c.Request.HttpMethod == "POST" ? "{\"id\":" + Interlocked.Increment(ref next) + "}" : "{\"updateCount\":1}"));
+                await c.Response.OutputStream.WriteAsync(System.Text.Encoding.UTF8.GetBytes(c.Request.HttpMethod == "POST" ? "{\"id\":" + Interlocked.Increment(ref next) + "}" : c.Request.HttpMethod == "GET" ? products : "{\"updateCount\":1}"));
                 c.Response.Close();
             }
         });
@@ -90,6 +90,29 @@ public class OnlineSweep2Tests
         finally
         {
             (ecwid.EcwidServer, ecwid.EcwidShopid, ecwid.Article) = was;
+        }
+    }
+
+    /// <summary>The online items page's Load (loadallonline -> WooItemListCheck), ECWID store, with a search text: the names holding it come first.</summary>
+    [Fact]
+    public async Task Loading_ecwid_items_with_a_search_lists_the_matching_names_first()
+    {
+        VmDb.Screen();
+        using var http = EcwidShop(new(), out string url, "{\"total\":3,\"count\":3,\"items\":[{\"id\":1,\"sku\":\"a\",\"name\":\"Apple\"},{\"id\":2,\"sku\":\"b\",\"name\":\"Green tea\"},{\"id\":3,\"sku\":\"c\",\"name\":\"Tea\"}]}");
+        var ecwid = SettingsModel._PelbevanSet.ecom.ecwid;
+        var was = (ecwid.EcwidServer, ecwid.EcwidShopid);
+        try
+        {
+            (ecwid.EcwidServer, ecwid.EcwidShopid) = (url, "77");
+            var model = new AllMainOnlineModel();
+            model.searchdetails.onlineitemsearch = "tea";
+            await PelbeVanOnlineItemHelper.WooItemListCheck(model, true, false, false);
+
+            Assert.Equal(new[] { "Tea", "Green tea", "Apple" }, model.mainitem.FilterOnlineItem.Select(i => i.itemname));
+        }
+        finally
+        {
+            (ecwid.EcwidServer, ecwid.EcwidShopid) = was;
         }
     }
 }
