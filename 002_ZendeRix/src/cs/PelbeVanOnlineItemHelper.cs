@@ -579,11 +579,11 @@ namespace ZendeRix.cs
                                     }
 
                                     // The sync mode comes from the item's stored id (the Woo id for
-                                    // WOO, ArticleUpdateCheck otherwise), not from the update
+                                    // WOO, the Ecwid id for ECWID, ArticleUpdateCheck otherwise), not from the update
                                     // parameter. An empty result means "New" and anything else
                                     // means "Update". The update flag only decides whether item is
                                     // first loaded from the items row.
-                                    string articlecheck = onlinestore == "WOO" ? item.more_details?.ecom?.Woo?.id : PelbeVanOnlineItemHelper2.GetService().ArticleUpdateCheck(uidD);
+                                    string articlecheck = onlinestore == "WOO" ? item.more_details?.ecom?.Woo?.id : onlinestore == "ECWID" ? item.more_details?.ecom?.Ecwid?.id : PelbeVanOnlineItemHelper2.GetService().ArticleUpdateCheck(uidD);
                                     updatestatus = articlecheck;
                                     if (string.IsNullOrEmpty(updatestatus))
                                     {
@@ -1475,10 +1475,9 @@ namespace ZendeRix.cs
                             }
                         }
                         
-                        // Exact name matches come first. ThenBy on a bool sorts false before true,
-                        // so inside each group, names that do not contain the text come before
-                        // ones that do. No item is removed from the list.
-                        mainmodel.mainitem.FilterOnlineItem = String.IsNullOrEmpty(mainmodel.searchdetails.onlineitemsearch)?mainmodel.mainitem.onlineitem.ToList():mainmodel.mainitem.onlineitem.OrderByDescending(item => item.itemname.Equals(mainmodel.searchdetails.onlineitemsearch, StringComparison.OrdinalIgnoreCase)).ThenBy(item => item.itemname.ToLower().Contains(mainmodel.searchdetails.onlineitemsearch.ToLower())).Distinct().ToList();
+                        // Exact name matches come first, then names that contain the text. No
+                        // item is removed from the list.
+                        mainmodel.mainitem.FilterOnlineItem = String.IsNullOrEmpty(mainmodel.searchdetails.onlineitemsearch)?mainmodel.mainitem.onlineitem.ToList():mainmodel.mainitem.onlineitem.OrderByDescending(item => item.itemname.Equals(mainmodel.searchdetails.onlineitemsearch, StringComparison.OrdinalIgnoreCase)).ThenByDescending(item => item.itemname.ToLower().Contains(mainmodel.searchdetails.onlineitemsearch.ToLower())).Distinct().ToList();
                     }
                 }
                 else
