@@ -2639,9 +2639,12 @@ namespace ZendeRix.Helper
             // Each grouped list is flattened into its accounts; group headings are not exported,
             // only the account rows.
             var rw1 = ReportRowMapper.MapModelsToRows(VM.PL.PLDirectExpenseGrouped.SelectMany(x => x.AccList), rw1Path);
-            var rw2 = ReportRowMapper.MapModelsToRows(VM.PL.PLDirectIncomeGrouped.SelectMany(x => x.AccList), rw2Path);
+            // Income rows as the page shows them (a credit balance positive): copies whose balance is the income side's value.
+            static IEnumerable<LargeQueryModel.TBSingle> Income(IEnumerable<TBGroup> groups) => groups.SelectMany(x => x.AccList)
+                .Select(x => { var c = x.ShallowCopy(); c.opening = LargeQueryModel.SideValue(new[] { x }, true) - x.Debit + x.Credit; return c; });
+            var rw2 = ReportRowMapper.MapModelsToRows(Income(VM.PL.PLDirectIncomeGrouped), rw2Path);
             var rw3 = ReportRowMapper.MapModelsToRows(VM.PL.PLIndirectExpenseGrouped.SelectMany(x => x.AccList), rw3Path);
-            var rw4 = ReportRowMapper.MapModelsToRows(VM.PL.PLIndirectIncomeGrouped.SelectMany(x => x.AccList), rw4Path);
+            var rw4 = ReportRowMapper.MapModelsToRows(Income(VM.PL.PLIndirectIncomeGrouped), rw4Path);
 
             // Rounding uses the currency's decimal count with Math.Round's default
             // midpoint-to-even rule, so 2.125 at two decimals becomes 2.12. ToString() then uses

@@ -57,7 +57,13 @@ namespace ZendeRix.Models
             AccPopupVisible = PayeeAccountList.Count > 0;
         }
 
-        public ExpenceEntryModel ShallowCopy() => (ExpenceEntryModel)MemberwiseClone();
+        /// <summary>A copy with its own details (cosMore), so a cost centre picked for the next line leaves this one as it is.</summary>
+        public ExpenceEntryModel ShallowCopy()
+        {
+            var copy = (ExpenceEntryModel)MemberwiseClone();
+            copy.cosMore = cosMore?.ShallowCopy() ?? new AccTransMoreDetails();
+            return copy;
+        }
 
         public void Dispose()
         {

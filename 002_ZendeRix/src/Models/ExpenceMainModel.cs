@@ -60,6 +60,8 @@ namespace ZendeRix.Models
             int i = 0;
             foreach (var line in lines)
             {
+                // A line added before the paying account was picked is paid from the account picked.
+                if (string.IsNullOrEmpty(line.Account)) (line.Account, line.AccountRef) = (ExpenceEntry.Account, ExpenceEntry.AccountRef);
                 var more = line.cosMore ?? new AccTransMoreDetails();
                 if (string.IsNullOrEmpty(more.user)) more.user = PelbevanPref._runtime.LoginData.userId;
                 if (IsCreditNote) more.Values["CreditNote"] = true;

@@ -40,20 +40,24 @@ namespace ZendeRix.VM.Finance
                 var parameters = new Dictionary<string, object?>
                 {
                     ["@from"] = FromDate.ToString("yyyy-MM-dd"),
-                    ["@to"] = ToDate.ToString("yyyy-MM-dd")
+                    ["@to"] = ToDate.ToString("yyyy-MM-dd"),
+                    ["@forecast"] = string.Join(",", ChequeStatusRules.ForecastStatuses)
                 };
+                // As the ledger reads them: the report's outlets, and no uncleared cheque in the opening.
+                string tr = Helper.OpeningOutletHelper.ReportAccTransAnd("t"), ex = PelbeVanBranchScope.ReportAnd("e.`outlet_id`"), jr = PelbeVanBranchScope.ReportAnd("j.`outlet_id`");
                 string sql = "SELECT a.`id` AS 'AccountId', a.`Name` AS 'AccountName', COALESCE(g.`subGroup`,'') AS 'SubGroupLabel', "
                     + "a.`Opening` + COALESCE((SELECT SUM(IF(t.`AccountCr` = a.`id`, t.`Amount`, -t.`Amount`)) FROM `acctransaction` t "
-                    + "  WHERE (t.`AccountDr` = a.`id` OR t.`AccountCr` = a.`id`) AND t.`PelbevanRef` != 'Disable' AND t.`date` < @from), 0) "
-                    + "- COALESCE((SELECT SUM(e.`Amount`) FROM `expence` e WHERE e.`account` = a.`id` AND COALESCE(e.`md`, '') != 'Disable' AND e.`Date` < @from), 0) "
-                    + "+ COALESCE((SELECT SUM(j.`Debit` - j.`Credit`) FROM `journal` j WHERE j.`ParticulerId` = a.`id` AND j.`Date` < @from), 0) AS 'Opening', "
+                    + "  WHERE (t.`AccountDr` = a.`id` OR t.`AccountCr` = a.`id`) AND t.`PelbevanRef` != 'Disable' AND t.`date` < @from" + tr
+                    + "  AND NOT FIND_IN_SET(TRIM(COALESCE(JSON_UNQUOTE(JSON_EXTRACT(CASE WHEN JSON_VALID(t.`moredetails`) THEN t.`moredetails` ELSE '{}' END, '$.CheqStatus')), '')), @forecast)), 0) "
+                    + "- COALESCE((SELECT SUM(e.`Amount`) FROM `expence` e WHERE e.`account` = a.`id` AND COALESCE(e.`md`, '') != 'Disable' AND e.`Date` < @from" + ex + "), 0) "
+                    + "+ COALESCE((SELECT SUM(j.`Debit` - j.`Credit`) FROM `journal` j WHERE j.`ParticulerId` = a.`id` AND j.`Date` < @from" + jr + "), 0) AS 'Opening', "
                     + "COALESCE((SELECT SUM(t.`Amount`) FROM `acctransaction` t WHERE t.`AccountCr` = a.`id` AND t.`PelbevanRef` != 'Disable' "
-                    + "  AND t.`date` BETWEEN @from AND @to), 0) "
-                    + "+ COALESCE((SELECT SUM(j.`Debit`) FROM `journal` j WHERE j.`ParticulerId` = a.`id` AND j.`Date` BETWEEN @from AND @to), 0) AS 'CashIn', "
+                    + "  AND t.`date` BETWEEN @from AND @to" + tr + "), 0) "
+                    + "+ COALESCE((SELECT SUM(j.`Debit`) FROM `journal` j WHERE j.`ParticulerId` = a.`id` AND j.`Date` BETWEEN @from AND @to" + jr + "), 0) AS 'CashIn', "
                     + "COALESCE((SELECT SUM(t.`Amount`) FROM `acctransaction` t WHERE t.`AccountDr` = a.`id` AND t.`PelbevanRef` != 'Disable' "
-                    + "  AND t.`date` BETWEEN @from AND @to), 0) "
-                    + "+ COALESCE((SELECT SUM(e.`Amount`) FROM `expence` e WHERE e.`account` = a.`id` AND COALESCE(e.`md`, '') != 'Disable' AND e.`Date` BETWEEN @from AND @to), 0) "
-                    + "+ COALESCE((SELECT SUM(j.`Credit`) FROM `journal` j WHERE j.`ParticulerId` = a.`id` AND j.`Date` BETWEEN @from AND @to), 0) AS 'CashOut' "
+                    + "  AND t.`date` BETWEEN @from AND @to" + tr + "), 0) "
+                    + "+ COALESCE((SELECT SUM(e.`Amount`) FROM `expence` e WHERE e.`account` = a.`id` AND COALESCE(e.`md`, '') != 'Disable' AND e.`Date` BETWEEN @from AND @to" + ex + "), 0) "
+                    + "+ COALESCE((SELECT SUM(j.`Credit`) FROM `journal` j WHERE j.`ParticulerId` = a.`id` AND j.`Date` BETWEEN @from AND @to" + jr + "), 0) AS 'CashOut' "
                     + "FROM (" + Msql.AllAccounts(true) + ") a LEFT JOIN `accgroups` g ON CAST(g.`id` AS CHAR) = a.`SubGroupID` "
                     + "WHERE a.`GroupID` = '3' ORDER BY a.`Name`;";
 
@@ -105,12 +109,12 @@ namespace ZendeRix.VM.Finance
                     string sql = "SELECT t.`date` AS 'Date', t.`Type` AS 'Type', CONCAT(t.`perfix`, t.`entryno`) AS 'EntryNo', t.`Particular` AS 'Particular', "
                         + "IF(t.`AccountCr` = @acc, t.`Amount`, 0) AS 'CashIn', IF(t.`AccountDr` = @acc, t.`Amount`, 0) AS 'CashOut', t.`id` AS 'RowId' "
                         + "FROM `acctransaction` t WHERE (t.`AccountDr` = @acc OR t.`AccountCr` = @acc) AND t.`PelbevanRef` != 'Disable' "
-                        + "AND t.`date` BETWEEN @from AND @to "
+                        + "AND t.`date` BETWEEN @from AND @to " + Helper.OpeningOutletHelper.ReportAccTransAnd("t")
                         // Expenses paid from the account (money out) and its journal lines (debit in, credit out), as the ledger reads them.
                         + "UNION ALL SELECT e.`Date`, 'Expense', e.`expid`, e.`PayeeName`, 0, e.`Amount`, e.`id` FROM `expence` e "
-                        + "WHERE e.`account` = @acc AND COALESCE(e.`md`, '') != 'Disable' AND e.`Date` BETWEEN @from AND @to "
+                        + "WHERE e.`account` = @acc AND COALESCE(e.`md`, '') != 'Disable' AND e.`Date` BETWEEN @from AND @to " + PelbeVanBranchScope.ReportAnd("e.`outlet_id`") + " "
                         + "UNION ALL SELECT j.`Date`, 'Journal', j.`jvno`, j.`Narration`, j.`Debit`, j.`Credit`, j.`id` FROM `journal` j "
-                        + "WHERE j.`ParticulerId` = @acc AND j.`Date` BETWEEN @from AND @to ORDER BY `Date`, `RowId`;";
+                        + "WHERE j.`ParticulerId` = @acc AND j.`Date` BETWEEN @from AND @to " + PelbeVanBranchScope.ReportAnd("j.`outlet_id`") + " ORDER BY `Date`, `RowId`;";
                     row.Entries.Clear();
                     await foreach (var entry in PelbeVanDb.MySQLStreamAsync(sql, PelbeVanDb.ReadRow<CashFlowEntry>, parameters: parameters))
                         row.Entries.Add(entry);
