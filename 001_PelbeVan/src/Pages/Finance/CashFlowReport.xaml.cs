@@ -96,6 +96,13 @@ namespace PelbeVan.Pages.Finance
             }
         }
 
+        /// <summary>Reloads the rows for the period picked.</summary>
+        private void Search_Click(object sender, RoutedEventArgs e)
+        {
+            if (DataContext is ZendeRix.VM.Finance.CashFlowReportVM vm)
+                _ = vm.LoadAsync();
+        }
+
         private void OpenStatement_Click(object sender, RoutedEventArgs e)
         {
             // The button sits inside a row template, so its DataContext is that row's CashFlowRow.
