@@ -5178,9 +5178,9 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                 ? "'ReturnInvoice','Invoice','wallet'"
                 : $"'{pelbevanRef}','wallet'";
 
-            // Delete statement for editing
+            // Delete statement for editing: only its own Roundoff, not that of a bill or return of its number
             string sql = _InvoiceDtx.editing
-                ? $"DELETE FROM `acctransaction` WHERE `Reference` =  '{PelbeVanDb.MEs(_InvoiceDtx.InvoiceNo ?? "")}' and `PelbevanRef` IN ({refPelbevanList}) AND `Type` IN ('{particular}' , 'Roundoff'); "
+                ? $"DELETE FROM `acctransaction` WHERE `Reference` =  '{PelbeVanDb.MEs(_InvoiceDtx.InvoiceNo ?? "")}' and `PelbevanRef` IN ({refPelbevanList}) AND (`Type` = '{particular}' OR `Type` = 'Roundoff' AND `PelbevanRef` = '{pelbevanRef}'); "
                 : "";
 
             // Load accMore

@@ -2611,10 +2611,11 @@ public partial class InvoiceMainDatas : IDisposable, INotifyPropertyChanged
                         || !string.IsNullOrWhiteSpace(explicitInvoiceNo);
                     if (doPinLoad)
                     {
-                        mode = "";
-                        // PIN loads and converts do not filter by mode. They only drop rows whose
-                        // refinvoice marks them deleted.
-                        invoicetype = " AND COALESCE(`refinvoice`,'') NOT IN ('delete1','delete') ";
+                        // PIN loads keep only to the return or bill side of the number (a bill and
+                        // a return share numbers) and drop rows whose refinvoice marks them deleted.
+                        string side = BillMode == Constants.BillMode.Return ? "= 'Return'" : "!= 'Return'";
+                        mode = $" AND COALESCE(`mode`,'') {side} ";
+                        invoicetype = $" AND COALESCE(`refinvoice`,'') NOT IN ('delete1','delete') AND COALESCE(`invoicetype`,'') {side} ";
                     }
                     else if (converting)
                     {
@@ -2976,6 +2977,7 @@ public partial class InvoiceMainDatas : IDisposable, INotifyPropertyChanged
                                 // below are worked from this signed value, so a stored return of 2
                                 // with Bundle 12 gives qtyin of -24.
                                 tempData.qty *= -1;
+                                tempData.isReturn = true;
                                 returnInvDate = (row.Date != null ? (DateTime)row.Date : DateTime.Today).ToString("yyyy-MM-dd");
                                 returnInvNo = row.InvoiceNo ?? "";
                                 invDate = row.Date != null ? (DateTime)row.Date : DateTime.Today;

@@ -1128,8 +1128,8 @@ GROUP BY x.Hsn, x.Vat, (x.IGST > 0) ORDER BY MIN(x.slno);";
 
             var InvoiceNo = obj.InvoiceNo;
 
-            if (!string.IsNullOrEmpty(obj.InvMoreDetails.Orderx.BillJson))
-                BillName = obj.InvMoreDetails.Orderx.BillJson;
+            if (!string.IsNullOrEmpty(obj.InvMoreDetails?.Orderx?.BillJson))
+                BillName = obj.InvMoreDetails?.Orderx?.BillJson;
 
             Printer = "Save as PDF";
             await ZendeRix.cs.PrintBulid.PrintCoreBill(BillName, Printerpdf, obj.Table, InvoiceNo, forceInvoiceType: obj.InvoiceType);
@@ -1160,8 +1160,8 @@ GROUP BY x.Hsn, x.Vat, (x.IGST > 0) ORDER BY MIN(x.slno);";
 
             var InvoiceNo = obj.InvoiceNo;
 
-            if (!string.IsNullOrEmpty(obj.InvMoreDetails.Orderx.BillJson))
-                BillName = obj.InvMoreDetails.Orderx.BillJson;
+            if (!string.IsNullOrEmpty(obj.InvMoreDetails?.Orderx?.BillJson))
+                BillName = obj.InvMoreDetails?.Orderx?.BillJson;
 
             // Prefer the printer saved on this invoice; fall back to the default printer.
             Printer = ZendeRix.cs.PrinterHelper.ResolveSavedPrinter(obj.InvMoreDetails?.Orderx?.Prntr, ZendeRix.Models.SettingsModel._PelbevanSet.BillPrinter1);
