@@ -70,12 +70,16 @@ namespace PelbeVan.ViewModel.SALES
         {
             // The footer grid goes along with the view model, so the export can use it for its
             // progress or totals display.
-            PelbeVanReportsHelper.GenerateReport(Constants.ReportOutputExtension.excel, Constants.PelbeVanReports.InvoiceReport, VM, grdSalesReportFooter);
+            PelbeVanReportsHelper.GenerateReport(Constants.ReportOutputExtension.excel, ExportReport, VM, grdSalesReportFooter);
         }
+
+        // The estimate and sales order reports export under their own title, columns and footer.
+        private Constants.PelbeVanReports ExportReport => VM.ReportTitle == "Estimate Report" ? Constants.PelbeVanReports.EstimateReport
+            : VM.ReportTitle == "Sales Order Report" ? Constants.PelbeVanReports.SalesOrderReport : Constants.PelbeVanReports.InvoiceReport;
       
         private void Button_Click_salesreport(object sender, RoutedEventArgs e)
         {
-            PelbeVanReportsHelper.GenerateReport(Constants.ReportOutputExtension.pdf, Constants.PelbeVanReports.InvoiceReport, VM, grdSalesReportFooter);
+            PelbeVanReportsHelper.GenerateReport(Constants.ReportOutputExtension.pdf, ExportReport, VM, grdSalesReportFooter);
         }
 
         private void Button_Click_203(object sender, RoutedEventArgs e)
