@@ -99,4 +99,21 @@ public class SalesSweep2Tests
         Assert.Equal("Invoice|Invoice|100;Invoice|Roundoff|0.5", await VmDb.Str(
             "SELECT GROUP_CONCAT(CONCAT(`PelbevanRef`, '|', `Type`, '|', 0 + `Amount`) ORDER BY `Type` SEPARATOR ';') FROM `acctransaction` WHERE `PelbevanRef` = 'Invoice';"));
     }
+
+    [Fact]
+    public async Task A_bills_delivery_note_from_the_invoice_report_leaves_out_the_return_of_its_number()
+    {
+        using var db = new OwnDb();
+        VmDb.Screen();
+        await Desk(BillAndReturn3);
+        using var vm = new InvoiceReportVM("Invoice Report") { Table = "sales_items", DateFrom = DateTime.Today.AddDays(-2), DateTo = DateTime.Today };
+        await vm.LoadInvoiceReport(); // Search
+        var print = PrintDesignModel._PrintDataTablelList.sales;
+        print.Dispose();
+
+        vm.InvDlyNotBtn.Execute(vm.InvoiceReportList.Single(r => r.Mode == "Bill1")); // the bill's Delivery Note
+        await VmDb.Until(() => Task.FromResult(print.dt2 != null));
+
+        Assert.Equal("Blue pen", Assert.Single(print.dt1).Item);
+    }
 }

@@ -1118,7 +1118,7 @@ GROUP BY x.Hsn, x.Vat, (x.IGST > 0) ORDER BY MIN(x.slno);";
             if (obj == null || !DeliveryOrderAllowed(obj)) return;
 
             var InvoiceNo = obj.InvoiceNo;
-            await ZendeRix.cs.PrintBulid.PrintCoreBill("DeliveryNote", Printerpdf, obj.Table, InvoiceNo);
+            await ZendeRix.cs.PrintBulid.PrintCoreBill("DeliveryNote", Printerpdf, obj.Table, InvoiceNo, forceInvoiceType: obj.InvoiceType);
         }
 
 
@@ -1150,7 +1150,7 @@ GROUP BY x.Hsn, x.Vat, (x.IGST > 0) ORDER BY MIN(x.slno);";
             var InvoiceNo = obj.InvoiceNo;
             // Prefer the printer saved on this invoice; fall back to the default printer.
             Printer = ZendeRix.cs.PrinterHelper.ResolveSavedPrinter(obj.InvMoreDetails?.Orderx?.Prntr, ZendeRix.Models.SettingsModel._PelbevanSet.BillPrinter1);
-            await ZendeRix.cs.PrintBulid.PrintCoreBill("DeliveryNote", Printer, obj.Table, InvoiceNo);
+            await ZendeRix.cs.PrintBulid.PrintCoreBill("DeliveryNote", Printer, obj.Table, InvoiceNo, forceInvoiceType: obj.InvoiceType);
         }
 
 
