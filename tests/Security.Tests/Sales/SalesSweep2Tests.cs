@@ -1,3 +1,4 @@
+using System.Reflection;
 using Security.Tests.Branch;
 using Security.Tests.Db;
 using Security.Tests.VM;
@@ -115,5 +116,32 @@ public class SalesSweep2Tests
         await VmDb.Until(() => Task.FromResult(print.dt2 != null));
 
         Assert.Equal("Blue pen", Assert.Single(print.dt1).Item);
+    }
+
+    /// <summary>The print-option window the E-way Bill opens: it keeps the summary query it is given.</summary>
+    public class PrintOptionWindow : DispatchProxy
+    {
+        public static string Query = "";
+        protected override object? Invoke(MethodInfo? m, object?[]? args)
+        {
+            if (m!.Name == "OpenSelectPrintOption") Query = (string)args![0]!;
+            return m.ReturnType == typeof(Task) ? Task.CompletedTask : null;
+        }
+    }
+
+    [Fact]
+    public async Task A_bills_e_way_bill_summary_leaves_out_the_return_of_its_number()
+    {
+        using var db = new OwnDb();
+        VmDb.Screen();
+        await Desk(BillAndReturn3);
+        using var vm = new InvoiceReportVM("Invoice Report") { Table = "sales_items", DateFrom = DateTime.Today.AddDays(-2), DateTo = DateTime.Today };
+        await vm.LoadInvoiceReport(); // Search
+        var windows = PelbeVanInvoiceHelper2._currentService;
+        PelbeVanInvoiceHelper2.SetService(DispatchProxy.Create<IPelbeVanInvoiceHelper, PrintOptionWindow>());
+        try { vm.EwayBillBtn.Execute(vm.InvoiceReportList.Single(r => r.Mode == "Bill1")); } // the bill's E-way Bill
+        finally { PelbeVanInvoiceHelper2._currentService = windows; }
+
+        Assert.Equal("Blue pen|1|99.50", await VmDb.Str($"SELECT CONCAT(`Description`, '|', 0 + `Qty`, '|', `GrandTotal`) FROM ({PrintOptionWindow.Query.TrimEnd(';')}) e;"));
     }
 }

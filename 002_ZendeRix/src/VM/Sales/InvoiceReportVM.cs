@@ -1090,6 +1090,8 @@ public partial class InvoiceReportVM : ObservableObject, IDisposable
             // Escape the invoice number: it's embedded in an SQL string literal, so a quote in a
             // manual/alphanumeric number would otherwise break the query.
             string invEsc = (obj.InvoiceNo ?? string.Empty).Replace("\\", "\\\\").Replace("'", "''");
+            // Only the row's own mode: a return can share the bill's number.
+            string typeEsc = (obj.InvoiceType ?? string.Empty).Replace("\\", "\\\\").Replace("'", "''");
             // Each group is one HSN, GST rate and tax kind. When IGST is zero the tax is split
             // evenly into CGST and SGST, so a TaxAmd of 18 gives Cgst 9 and Sgst 9. When IGST is
             // set, the whole 18 goes to Igst. Taxable is GTotal minus TaxAmd, so a line of 118
@@ -1105,7 +1107,7 @@ public partial class InvoiceReportVM : ObservableObject, IDisposable
 FROM ( SELECT s.slno, s.Item, s.Qty, s.Qtyin, s.Vat, s.IGST, s.GTotal, s.TaxAmd, s.CosName,
 		DATE_FORMAT(s.`Date`, '%d-%m-%Y') AS BillDate,
 		COALESCE(NULLIF(TRIM(s.Alias), ''), (SELECT TRIM(i.NameAli) FROM items i WHERE i.UID = s.ItemID LIMIT 1), '') AS Hsn
-	FROM `{obj.Table}` s WHERE s.`InvoiceNo` = '{invEsc}' AND s.`BillStatus` != 'Disable' ) x
+	FROM `{obj.Table}` s WHERE s.`InvoiceNo` = '{invEsc}' AND s.`invoicetype` = '{typeEsc}' AND s.`BillStatus` != 'Disable' ) x
 GROUP BY x.Hsn, x.Vat, (x.IGST > 0) ORDER BY MIN(x.slno);";
             ZendeRix.cs.PelbeVanInvoiceHelper2.GetService().OpenSelectPrintOption(query, obj.InvoiceNo);
             // The report closes once the print-option view has the query.
