@@ -1090,6 +1090,8 @@ public partial class InvoiceReportVM : ObservableObject, IDisposable
             // Escape the invoice number: it's embedded in an SQL string literal, so a quote in a
             // manual/alphanumeric number would otherwise break the query.
             string invEsc = (obj.InvoiceNo ?? string.Empty).Replace("\\", "\\\\").Replace("'", "''");
+            // Only the row's own mode: a return can share the bill's number.
+            string typeEsc = (obj.InvoiceType ?? string.Empty).Replace("\\", "\\\\").Replace("'", "''");
             // Each group is one HSN, GST rate and tax kind. When IGST is zero the tax is split
             // evenly into CGST and SGST, so a TaxAmd of 18 gives Cgst 9 and Sgst 9. When IGST is
             // set, the whole 18 goes to Igst. Taxable is GTotal minus TaxAmd, so a line of 118
@@ -1105,7 +1107,7 @@ public partial class InvoiceReportVM : ObservableObject, IDisposable
 FROM ( SELECT s.slno, s.Item, s.Qty, s.Qtyin, s.Vat, s.IGST, s.GTotal, s.TaxAmd, s.CosName,
 		DATE_FORMAT(s.`Date`, '%d-%m-%Y') AS BillDate,
 		COALESCE(NULLIF(TRIM(s.Alias), ''), (SELECT TRIM(i.NameAli) FROM items i WHERE i.UID = s.ItemID LIMIT 1), '') AS Hsn
-	FROM `{obj.Table}` s WHERE s.`InvoiceNo` = '{invEsc}' AND s.`BillStatus` != 'Disable' ) x
+	FROM `{obj.Table}` s WHERE s.`InvoiceNo` = '{invEsc}' AND s.`invoicetype` = '{typeEsc}' AND s.`BillStatus` != 'Disable' ) x
 GROUP BY x.Hsn, x.Vat, (x.IGST > 0) ORDER BY MIN(x.slno);";
             ZendeRix.cs.PelbeVanInvoiceHelper2.GetService().OpenSelectPrintOption(query, obj.InvoiceNo);
             // The report closes once the print-option view has the query.
@@ -1118,7 +1120,7 @@ GROUP BY x.Hsn, x.Vat, (x.IGST > 0) ORDER BY MIN(x.slno);";
             if (obj == null || !DeliveryOrderAllowed(obj)) return;
 
             var InvoiceNo = obj.InvoiceNo;
-            await ZendeRix.cs.PrintBulid.PrintCoreBill("DeliveryNote", Printerpdf, obj.Table, InvoiceNo);
+            await ZendeRix.cs.PrintBulid.PrintCoreBill("DeliveryNote", Printerpdf, obj.Table, InvoiceNo, forceInvoiceType: obj.InvoiceType);
         }
 
 
@@ -1128,8 +1130,8 @@ GROUP BY x.Hsn, x.Vat, (x.IGST > 0) ORDER BY MIN(x.slno);";
 
             var InvoiceNo = obj.InvoiceNo;
 
-            if (!string.IsNullOrEmpty(obj.InvMoreDetails.Orderx.BillJson))
-                BillName = obj.InvMoreDetails.Orderx.BillJson;
+            if (!string.IsNullOrEmpty(obj.InvMoreDetails?.Orderx?.BillJson))
+                BillName = obj.InvMoreDetails?.Orderx?.BillJson;
 
             Printer = "Save as PDF";
             await ZendeRix.cs.PrintBulid.PrintCoreBill(BillName, Printerpdf, obj.Table, InvoiceNo, forceInvoiceType: obj.InvoiceType);
@@ -1150,7 +1152,7 @@ GROUP BY x.Hsn, x.Vat, (x.IGST > 0) ORDER BY MIN(x.slno);";
             var InvoiceNo = obj.InvoiceNo;
             // Prefer the printer saved on this invoice; fall back to the default printer.
             Printer = ZendeRix.cs.PrinterHelper.ResolveSavedPrinter(obj.InvMoreDetails?.Orderx?.Prntr, ZendeRix.Models.SettingsModel._PelbevanSet.BillPrinter1);
-            await ZendeRix.cs.PrintBulid.PrintCoreBill("DeliveryNote", Printer, obj.Table, InvoiceNo);
+            await ZendeRix.cs.PrintBulid.PrintCoreBill("DeliveryNote", Printer, obj.Table, InvoiceNo, forceInvoiceType: obj.InvoiceType);
         }
 
 
@@ -1160,8 +1162,8 @@ GROUP BY x.Hsn, x.Vat, (x.IGST > 0) ORDER BY MIN(x.slno);";
 
             var InvoiceNo = obj.InvoiceNo;
 
-            if (!string.IsNullOrEmpty(obj.InvMoreDetails.Orderx.BillJson))
-                BillName = obj.InvMoreDetails.Orderx.BillJson;
+            if (!string.IsNullOrEmpty(obj.InvMoreDetails?.Orderx?.BillJson))
+                BillName = obj.InvMoreDetails?.Orderx?.BillJson;
 
             // Prefer the printer saved on this invoice; fall back to the default printer.
             Printer = ZendeRix.cs.PrinterHelper.ResolveSavedPrinter(obj.InvMoreDetails?.Orderx?.Prntr, ZendeRix.Models.SettingsModel._PelbevanSet.BillPrinter1);
