@@ -360,14 +360,15 @@ namespace ZendeRix.Models
                 // Filter Based On Dates
                 if (ReportSearch.DateFormat.ToLower() == "installing date")
                 {
-                    // Leads with no date are dropped, and both bounds are inclusive.
+                    // Leads with no date are dropped, and both bounds are inclusive (the whole
+                    // To day, as in the search).
                     LeadsListX = LeadsListX.Where(x => x.InsDate >= ReportSearch.DateFrm
-                        && x.InsDate != null && x.InsDate <= ReportSearch.DateTo);
+                        && x.InsDate != null && x.InsDate < ReportSearch.DateTo.Date.AddDays(1));
                 }
                 else if (ReportSearch.DateFormat.ToLower() == "reminder date")
                 {
                     LeadsListX = LeadsListX.Where(x => x.RemDate >= ReportSearch.DateFrm
-                    && x.RemDate != null && x.RemDate <= ReportSearch.DateTo);
+                    && x.RemDate != null && x.RemDate < ReportSearch.DateTo.Date.AddDays(1));
                 }
 
                 // Filter Based on Others
@@ -379,18 +380,19 @@ namespace ZendeRix.Models
                 }
                 if (!string.IsNullOrEmpty(ReportSearch.LeadingStaff))
                 {
-                    // Staff, agent, assignee and status must match the whole value, ignoring case.
+                    // Staff, agent, assignee and status must match the whole value, ignoring case;
+                    // the staff picked by name are matched by their ids, which the leads hold.
                     // Once a filter is set, a lead with that field null never matches.
-                    LeadsListX = LeadsListX.Where(x => x.LeadingStaff?.ToLower() == ReportSearch.LeadingStaff.ToLower());
+                    LeadsListX = LeadsListX.Where(x => x.LeadingStaff?.ToLower() == ReportSearch.StaffId(ReportSearch.LeadingStaff).ToLower());
                 }
                 if (!string.IsNullOrEmpty(ReportSearch.SalesAgent))
                 {
-                    LeadsListX = LeadsListX.Where(x => x.SalesAgent?.ToLower() == ReportSearch.SalesAgent.ToLower());
+                    LeadsListX = LeadsListX.Where(x => x.SalesAgent?.ToLower() == ReportSearch.StaffId(ReportSearch.SalesAgent).ToLower());
 
                 }
                 if (!string.IsNullOrEmpty(ReportSearch.AssignedTo))
                 {
-                    LeadsListX = LeadsListX.Where(x => x.AssignedTo?.ToLower() == ReportSearch.AssignedTo.ToLower());
+                    LeadsListX = LeadsListX.Where(x => x.AssignedTo?.ToLower() == ReportSearch.StaffId(ReportSearch.AssignedTo).ToLower());
                 }
                 if (!string.IsNullOrEmpty(ReportSearch.Status))
                 {

@@ -31,13 +31,20 @@ namespace ZendeRix.Models
 
         public LeadsReportSearch ShallowCopy() => (LeadsReportSearch)MemberwiseClone();
 
+        /// <summary>The staff id of each name in <see cref="StaffList"/>: the leads hold the ids.</summary>
+        public Dictionary<string, string> StaffIds { get; private set; } = new();
+
+        /// <summary>The id of the staff picked by name; a name that is no staff's stays as it is.</summary>
+        public string StaffId(string name) => StaffIds.TryGetValue(name, out var id) ? id : name;
+
         /// <summary>Names of the staff who are not disabled.</summary>
         public async Task LoadStaffList()
         {
-            StaffList = (await PelbeVanDb.MySQLSelectTAsync(
-                "SELECT `fname_staff` FROM `staff_register` WHERE `status` != 'Disabled' ORDER BY `fname_staff`;",
-                r => r.IsDBNull(0) ? "" : r.GetString(0)))
-                .Where(x => !string.IsNullOrWhiteSpace(x)).Distinct().ToList();
+            StaffIds = (await PelbeVanDb.MySQLSelectTAsync(
+                "SELECT `fname_staff`, `id` FROM `staff_register` WHERE `status` != 'Disabled' ORDER BY `fname_staff`;",
+                r => (r.IsDBNull(0) ? "" : r.GetString(0), r.GetString(1))))
+                .Where(x => !string.IsNullOrWhiteSpace(x.Item1)).GroupBy(x => x.Item1).ToDictionary(g => g.Key, g => g.First().Item2);
+            StaffList = StaffIds.Keys.ToList();
         }
 
         /// <summary>The statuses the stored leads carry.</summary>

@@ -504,6 +504,13 @@ namespace ZendeRix.Models
                             if (pr==0 && !_InvoiceData.moreDetails.foc) return;
                             _InvoiceData.price = pr;
                         }
+                        if (!edit && _InvoiceData.Porc == Constants.ItemsType.Subscription)
+                        {
+                            _InvoiceData.moreDetails.SubVal = _InvoiceData.item_More.Sub.Val;
+                            _InvoiceData.moreDetails.Subper = _InvoiceData.item_More.Sub.Period;
+                            // Its dates are set in the subscription dialog as it goes on the bill (grouped or not); without both it stays off.
+                            if (!await cs.PelbeVanInvoiceHelper2.GetService().OpenSubScriptionEditWindow(_InvoiceData)) return;
+                        }
                         if (edit || UI.salesSettings.UngroupItems)
                         {
                             // In edit or ungrouped mode the old row with the same uniqid is
@@ -549,13 +556,6 @@ namespace ZendeRix.Models
                                                                                  && _InvoiceData.moreDetails.HasVarient is not true
                                                                                  && (SettingsModel._PelbevanSet.EditItemNew ? i.NUE.ToLower() != "edit" && SettingsModel._PelbevanSet.EditItemNew : true)
                                                                                  );
-                            if (_InvoiceData.Porc == Constants.ItemsType.Subscription)
-                            {
-                                _InvoiceData.moreDetails.SubVal = _InvoiceData.item_More.Sub.Val;
-                                _InvoiceData.moreDetails.Subper = _InvoiceData.item_More.Sub.Period;
-                                // Its dates are set in the subscription dialog as it goes on the bill; without both it stays off.
-                                if (!await cs.PelbeVanInvoiceHelper2.GetService().OpenSubScriptionEditWindow(_InvoiceData)) return;
-                            }
                             // A match is still ignored when UngroupItems is on.
                             if (includedItem != null && !UI.salesSettings.UngroupItems)
                             {

@@ -63,5 +63,10 @@ namespace PelbeVan.Pages.Crm
         {
             ShowHideGrid();
         }
+
+        private void newLeads_btn_Click(object sender, RoutedEventArgs e)
+        {
+            PelbeVanMainHelper.addLeadsFn();
+        }
     }
 }

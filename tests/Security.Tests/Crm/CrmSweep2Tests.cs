@@ -1,0 +1,78 @@
+using System.Reflection;
+using Security.Tests.Db;
+using Security.Tests.VM;
+using ZendeRix.Constants;
+using ZendeRix.cs;
+using ZendeRix.Models;
+using ZendeRix.Models.SalesModel;
+using ZendeRix.Models.Sealed;
+using ZendeRix.VM.Crm;
+using static ZendeRix.Models.ItemsModel;
+
+namespace Security.Tests.Crm;
+
+/// <summary>Second CRM sweep: the Leads Report's filters and a subscription sold with ungrouped lines.</summary>
+[Collection("db")]
+public class CrmSweep2Tests
+{
+    public CrmSweep2Tests(DbFixture db) { }
+
+    /// <summary>The leads saved, then the Leads Report page as it opens (staff list loaded, lead date).</summary>
+    private static async Task<LeadsReportVM> Report(LeadsModel lead)
+    {
+        VmDb.Screen();
+        await VmDb.Tables("leads", "staff_register", "pelbevan_pref");
+        Assert.True(await PelbevanCRMHelper2.SaveLeads(lead, new CusMoreLis()));
+        var vm = new LeadsReportVM();
+        await vm.ReportSearch.LoadStaffList();
+        vm.ReportSearch.DateFormat = "Lead Date";
+        return vm;
+    }
+
+    [Fact]
+    public async Task Leads_Report_staff_filters_picked_by_name_list_that_staffs_leads()
+    {
+        await VmDb.Tables("staff_register");
+        await PelbeVanDb.MySQLWorkAsync("INSERT IGNORE INTO `staff_register` (`id`,`idstaff_register`,`fname_staff`,`dob_staff`,`joindate`,`OpeningDate`,`moredetails`) " +
+                                        "VALUES ('S71','S71','Meera',CURDATE(),CURDATE(),CURDATE(),'{}');");
+        var vm = await Report(new LeadsModel { FullName = "Staff Lead", Mobile = "9000007101", LeadingStaff = "S71", SalesAgent = "S71", AssignedTo = "S71" });
+        vm.ReportSearch.LeadingStaff = vm.ReportSearch.SalesAgent = vm.ReportSearch.AssignedTo = "Meera"; // the three staff combos
+
+        await vm.LeadingSearch(); // Search
+
+        Assert.Contains(vm.LeadsReportView, l => l.FullName == "Staff Lead");
+    }
+
+    [Fact]
+    public async Task Leads_Report_by_reminder_date_keeps_a_reminder_later_in_the_To_day()
+    {
+        var vm = await Report(new LeadsModel { FullName = "Rem Lead", Mobile = "9000007102", RemDate = DateTime.Today.AddHours(15) });
+        vm.ReportSearch.DateFormat = "Reminder Date"; // today to today
+
+        await vm.LeadingSearch(); // Search
+
+        Assert.Contains(vm.LeadsReportView, l => l.FullName == "Rem Lead");
+    }
+
+    [Fact]
+    public async Task Subscription_added_with_ungrouped_lines_gets_its_dates_from_the_dialog()
+    {
+        VmDb.Screen();
+        var (dialogs, ungroup) = (PelbeVanInvoiceHelper2._currentService, PelbevanPref._runtime.salesSettings.UngroupItems);
+        PelbeVanInvoiceHelper2.SetService(DispatchProxy.Create<IPelbeVanInvoiceHelper, CrmLeadsSubscriptionTests.SubscriptionDialog>());
+        PelbevanPref._runtime.salesSettings.UngroupItems = true; // the "ungroup items" setting
+        try
+        {
+            var inv = new InvoiceMainDatas(SalesWindowType.Trading) { BillMode = BillMode.Bill1 };
+            inv._InvoiceData.qty = 1;
+            var yoga = new ItemsMain { UID = "SUB72", Name = "Yoga monthly", code = "SUB72", SellingPrice = 1200, porc = ItemsType.Subscription };
+            yoga.moredetails.Sub.Val = 1;
+            yoga.moredetails.Sub.Period = "M";
+            await PelbeVanInvoiceHelper.ItemsMainToInvoiceData(inv, false, yoga);
+            await PelbeVanInvoiceHelper.InvoiceDataToList(inv);
+
+            Assert.Equal(DateTime.Today.AddMonths(1), inv.Data.Single().moreDetails.sub_end);
+        }
+        finally { (PelbeVanInvoiceHelper2._currentService, PelbevanPref._runtime.salesSettings.UngroupItems) = (dialogs, ungroup); }
+    }
+}
