@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Text.RegularExpressions;
 using Security.Tests.Db;
 using Security.Tests.VM;
 using ZendeRix.Constants;
@@ -74,5 +75,34 @@ public class CrmSweep2Tests
             Assert.Equal(DateTime.Today.AddMonths(1), inv.Data.Single().moreDetails.sub_end);
         }
         finally { (PelbeVanInvoiceHelper2._currentService, PelbevanPref._runtime.salesSettings.UngroupItems) = (dialogs, ungroup); }
+    }
+
+    [Fact]
+    public async Task Lead_window_saves_the_status_and_reminder_date_picked_in_it()
+    {
+        VmDb.Screen();
+        await VmDb.Tables("leads", "pelbevan_pref");
+        var vm = new LeadsWindowVM();
+        vm.leadsMain.FullName = "Picker Lead";
+        vm.leadsMain.Mobile = "9000007103";
+        // What picking in the window does: the value lands where the control's binding points.
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "Security.sln"))) dir = dir.Parent!;
+        string xaml = File.ReadAllText(Path.Combine(dir.FullName, "001_PelbeVan/src/CRM/LeadsWindow.xaml"));
+        void Pick(string control, string attr, object value)
+        {
+            string field = Regex.Match(xaml, $@"<{control}[^>]*\b{attr}=""\{{Binding leadsMain\.(\w+)\}}""").Groups[1].Value;
+            typeof(LeadsModel).GetProperty(field)?.SetValue(vm.leadsMain, value);
+        }
+        var status = new AddStatus { idx = "71", StatusAdd = "Hot" }; // one of CurrentStatusList
+        Pick("ComboBox[^>]*CurrentStatusList[^>]*SelectedValuePath=\"idx\"", "SelectedValue", status.idx);
+        Pick("ComboBox[^>]*CurrentStatusList[^>]*DisplayMemberPath=\"StatusAdd\"", "Text", status.StatusAdd);
+        Pick("DatePicker x:Name=\"RemDate\"", "SelectedDate", DateTime.Today.AddDays(2));
+
+        await VmDb.Run(vm, "AddClick"); // Lead Save
+
+        Assert.Equal("71|Hot|" + DateTime.Today.AddDays(2).ToString("yyyy-MM-dd"), await VmDb.Str(
+            "SELECT CONCAT(`moredetails`->>'$.Status', '|', `moredetails`->>'$.StatusList[0].Status', '|', LEFT(`moredetails`->>'$.RemDate', 10)) " +
+            "FROM `leads` WHERE `moredetails`->>'$.Mobile' = '9000007103';"));
     }
 }
