@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Text.RegularExpressions;
+using Security.Tests.Branch;
 using Security.Tests.Db;
 using Security.Tests.VM;
 using ZendeRix.Constants;
@@ -33,6 +34,7 @@ public class CrmSweep2Tests
     [Fact]
     public async Task Leads_Report_staff_filters_picked_by_name_list_that_staffs_leads()
     {
+        using var db = new OwnDb(); // the payroll tests count on the staff they add alone
         await VmDb.Tables("staff_register");
         await PelbeVanDb.MySQLWorkAsync("INSERT IGNORE INTO `staff_register` (`id`,`idstaff_register`,`fname_staff`,`dob_staff`,`joindate`,`OpeningDate`,`moredetails`) " +
                                         "VALUES ('S71','S71','Meera',CURDATE(),CURDATE(),CURDATE(),'{}');");
