@@ -107,4 +107,17 @@ public class CrmSweep2Tests
             "SELECT CONCAT(`moredetails`->>'$.Status', '|', `moredetails`->>'$.StatusList[0].Status', '|', LEFT(`moredetails`->>'$.RemDate', 10)) " +
             "FROM `leads` WHERE `moredetails`->>'$.Mobile' = '9000007103';"));
     }
+
+    [Fact]
+    public async Task Complaint_registered_today_is_in_the_complaint_report_up_to_today()
+    {
+        VmDb.Screen();
+        await VmDb.Tables("complaints", "customer", "pelbevan_pref", "staff_register");
+        Assert.True(await PelbevanCRMHelper2.SaveComplaintRegister(new vmCustomerComplaints { Customer_names = "Comp Cust", cusid = "C71", complaints = "Broken hinge" })); // register, Save
+        var vm = new ComplaintReportVM { Datefrom = DateTime.Today, Dateto = DateTime.Today };
+
+        await vm.ComplaintListView(); // Search
+
+        Assert.Contains(vm.Data, c => c.cusid == "C71");
+    }
 }

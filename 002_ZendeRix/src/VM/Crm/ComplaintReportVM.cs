@@ -247,7 +247,7 @@ namespace ZendeRix.VM.Crm
                 // The employee list is refreshed first because mapping ticket rows reads
                 // EmployeeList to turn assigned staff ids into names.
                 await PelbevanPref._hrmModel.LoadEmployeeList();
-                var dateField = "coalesce(`moredetails`->>'$.Date')";
+                var dateField = "LEFT(coalesce(`moredetails`->>'$.Date'), 10)";
                 if (FilterByRem)
                 {
                     // RemDate is stored as dd-mm-yyyy, and that order does not sort as text. It is
@@ -255,7 +255,8 @@ namespace ZendeRix.VM.Crm
                     // below.
                     dateField = "DATE_FORMAT(STR_TO_DATE(moredetails->>'$.RemDate','%d-%m-%Y'),'%Y-%m-%d')";
                 }
-                // Only the day is kept and BETWEEN is inclusive, so both end days are included.
+                // Only the day is kept (the JSON date's too, which carries a time) and BETWEEN is
+                // inclusive, so both end days are included.
                 // Ticket rows strip the time from `dated` with DATE() to match.
                 string datefrom = _datefrom.ToString("yyyy-MM-dd");
                 string dateto = _dateto.ToString("yyyy-MM-dd");
