@@ -13,7 +13,7 @@ using static ZendeRix.Models.ItemsModel;
 
 namespace Security.Tests.Crm;
 
-/// <summary>Second CRM sweep: the Leads Report's filters and a subscription sold with ungrouped lines.</summary>
+/// <summary>Second CRM sweep: the Leads Report's filters, the lead window, a subscription sold with ungrouped lines, the Complaint Report.</summary>
 [Collection("db")]
 public class CrmSweep2Tests
 {
