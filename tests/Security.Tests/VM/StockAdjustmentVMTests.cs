@@ -36,6 +36,7 @@ public class StockAdjustmentVMTests
         await PelbeVanItemHelper.LoadItems();
 
         var vm = new StockAdjustmentVM();
+        await VmDb.Until(() => Task.FromResult(vm.locations.Any())); // the window's location list, loaded as it opens
         await vm.Initialize(ItemsModel._itemList.ItemList.First(x => x.UID == uid)); // the item picked
         await VmDb.Until(() => Task.FromResult(!vm.tempData.IsItemLoading));
         vm.tempData.HasActQty = true; // typed into the counted-quantity box
