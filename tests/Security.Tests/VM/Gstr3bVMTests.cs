@@ -32,6 +32,7 @@ public class Gstr3bVMTests
         var i = vm.Return.ItcPurchases;
         Assert.Equal((600d, 0d, 54d, 54d), (i.Taxable, i.Igst, i.Cgst, i.Sgst));
         Assert.Equal((36d, 36d), (vm.Return.NetPayable.Cgst, vm.Return.NetPayable.Sgst));
-        Assert.True(screen.Said.Count == 0, screen.ToString());
+        // Nothing said but the timing lines that earlier tests' background loads may still write.
+        Assert.True(screen.Said.All(x => x.StartsWith("Startup profile")), screen.ToString());
     }
 }
