@@ -303,6 +303,8 @@ namespace ZendeRix.Models
                             // Numbers rows 1..n in query order, before LeadsReportView re-sorts
                             // them by Date.
                             leadsx.slno = sl++;
+                            // The grid and the print show the names of the staff ids the lead holds.
+                            (leadsx.Staff, leadsx.Assigned, leadsx.Sales1) = (ReportSearch.StaffName(leadsx.LeadingStaff), ReportSearch.StaffName(leadsx.AssignedTo), ReportSearch.StaffName(leadsx.SalesAgent));
                             ProgressPerc += ProgressStep;
                             AddLeadsList(leadsx.ShallowCopy());
                         }
@@ -396,7 +398,7 @@ namespace ZendeRix.Models
                 }
                 if (!string.IsNullOrEmpty(ReportSearch.Status))
                 {
-                    LeadsListX = LeadsListX.Where(x => x.Status?.ToLower() == ReportSearch.Status.ToLower());
+                    LeadsListX = LeadsListX.Where(x => x.StatusName?.ToLower() == ReportSearch.Status.ToLower());
 
                 }
                 // "All" switches the business category filter off.

@@ -37,6 +37,9 @@ namespace ZendeRix.Models
         /// <summary>The id of the staff picked by name; a name that is no staff's stays as it is.</summary>
         public string StaffId(string name) => StaffIds.TryGetValue(name, out var id) ? id : name;
 
+        /// <summary>The name of the staff a lead holds by id; an id that is no listed staff's stays as it is.</summary>
+        public string StaffName(string id) => StaffIds.FirstOrDefault(p => p.Value == id).Key ?? id ?? "";
+
         /// <summary>Names of the staff who are not disabled.</summary>
         public async Task LoadStaffList()
         {
@@ -47,11 +50,11 @@ namespace ZendeRix.Models
             StaffList = StaffIds.Keys.ToList();
         }
 
-        /// <summary>The statuses the stored leads carry.</summary>
+        /// <summary>The status names the stored leads carry.</summary>
         public async Task StatusLoad()
         {
             StatusList = (await PelbeVanDb.MySQLSelectTAsync(
-                "SELECT DISTINCT COALESCE(`moredetails`->>'$.Status','') FROM `leads` WHERE JSON_VALID(`moredetails`);",
+                "SELECT DISTINCT COALESCE(`moredetails`->>'$.StatusName','') FROM `leads` WHERE JSON_VALID(`moredetails`);",
                 r => r.IsDBNull(0) ? "" : r.GetString(0)))
                 .Where(x => !string.IsNullOrWhiteSpace(x)).OrderBy(x => x).ToList();
         }

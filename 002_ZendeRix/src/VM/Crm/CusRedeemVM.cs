@@ -27,7 +27,7 @@ namespace ZendeRix.VM.Crm
         }
 
         private SalesPoint _salespoint;
-        public SalesPoint Salespoint { get { return _salespoint ?? new SalesPoint(); } set { if (_salespoint == value) return; _salespoint = value; OnPropertyChanged(); } }
+        public SalesPoint Salespoint { get { return _salespoint ??= new SalesPoint(); } set { if (_salespoint == value) return; _salespoint = value; OnPropertyChanged(); } }
 
         private async Task LoadRewardData(string id)
         {
