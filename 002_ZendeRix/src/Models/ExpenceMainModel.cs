@@ -153,8 +153,9 @@ namespace ZendeRix.Models
             }
             else if (main.expenceList.Count > 1)
             {
-                // Several lines stay in the list; the entry carries the voucher's number and date.
-                main.ExpenceEntry = new ExpenceEntryModel { ExpenseId = main.expenceList[0].ExpenseId, Date = main.expenceList[0].Date, IsEdit = true };
+                // Several lines stay in the list; the entry carries the voucher's number, date and paying account.
+                var first = main.expenceList[0];
+                main.ExpenceEntry = new ExpenceEntryModel { ExpenseId = first.ExpenseId, Date = first.Date, Account = first.Account, AccountRef = first.AccountRef, SearchAccRef = first.AccountRef, IsEdit = true };
             }
             return main;
         }
