@@ -1337,8 +1337,10 @@ namespace ZendeRix.cs
                             ssitems.v = s.Brand.ToString();
                             ssitems.verify = s.verify.ToString();
                             ssitems.wooid = onlineidone;
-                            ssitems.variant = "";
-                            ssitems.parentid = "";
+                            // The Ecwid combination id and article number that Delete variant /
+                            // Delete all variants send.
+                            ssitems.variant = onlineid == "ECWID" ? s.moredetails.ecom.Ecwid.variantId : "";
+                            ssitems.parentid = onlineid == "ECWID" ? s.moredetails.StockDetails.ArticleNo : "";
                             ssitems.Color = s.moredetails.StockDetails.Colour;
                             // Local stock is fetched per item, one awaited call at a time.
                             ssitems.Stock = await PelbeVanItemHelper.GetCurrentStock(s.uidx);

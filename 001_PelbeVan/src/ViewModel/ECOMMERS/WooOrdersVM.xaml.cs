@@ -102,7 +102,7 @@ namespace PelbeVan.ViewModel.ECOMMERS
                         {
 
 
-                            var invItems = PelbeVanDb.MySQLSelectAda($"SELECT *, m.moredetails as 'more' FROM `orders` o left join `moredetails` m on o.InvoiceNo = m.RefNo where o.invoicetype='ValteroOrder' and o.BillStatus !='Disabled';", "");
+                            var invItems = PelbeVanDb.MySQLSelectAda($"SELECT *, m.moredetails as 'more' FROM `orders` o left join `moredetails` m on o.InvoiceNo = m.RefNo and m.`Table` = 'orders' where o.invoicetype='ValteroOrder' and o.BillStatus !='Disabled';", "");
                             int i = 1;
                             // Clears the previous result before refilling, so repeated searches do
                             // not pile up rows.
@@ -131,9 +131,9 @@ namespace PelbeVan.ViewModel.ECOMMERS
                                     mainorders.onlineorder.Add(oiitems.ShallowCopy());
                                     i++;
                                 }
-                                // A row stays if its id contains the search text or its status
-                                // (payment_status holds the order's status) contains the status text.
-                                var ouoitems =(from x in mainorders.onlineorder where x.id.ToString().ToLower().Contains(WooOrderidText.Text.ToLower()) || x.payment_status.ToLower().Contains(statuswooOrder.Text.ToLower()) select x).ToList();
+                                // A row stays if its id contains the search text and its status
+                                // (payment_status holds the order's status) contains the status text ("All": any).
+                                var ouoitems =(from x in mainorders.onlineorder where x.id.ToString().ToLower().Contains(WooOrderidText.Text.ToLower()) && (statuswooOrder.Text == "All" || x.payment_status.ToLower().Contains(statuswooOrder.Text.ToLower())) select x).ToList();
                                 // The list is replaced rather than changed, so Items.Refresh is
                                 // needed for the grid to show it.
                                 mainorders.onlineorder = ouoitems;  
@@ -182,7 +182,7 @@ namespace PelbeVan.ViewModel.ECOMMERS
                                     oiitems.pelbevan_status = "";
                                     mainorders.onlineorder.Add(oiitems.ShallowCopy());
                                 }
-                                var ouoitems = (from x in mainorders.onlineorder where x.id.ToString().ToLower().Contains(WooOrderidText.Text.ToLower()) || x.payment_status.ToLower().Contains(statuswooOrder.Text.ToLower()) select x).ToList();
+                                var ouoitems = (from x in mainorders.onlineorder where x.id.ToString().ToLower().Contains(WooOrderidText.Text.ToLower()) && (statuswooOrder.Text == "All" || x.payment_status.ToLower().Contains(statuswooOrder.Text.ToLower())) select x).ToList();
                                 mainorders.onlineorder = ouoitems;  
                                 WooOdersList.Items.Refresh();
 

@@ -98,7 +98,7 @@ namespace ZendeRix.VM.Dashboard
                 var inList = string.Join(",", ids.Select(id => "'" + PelbeVanDb.MEs(id) + "'"));
                 var rows = await PelbeVanDb.MySQLSelectTAsync(
                     "SELECT `MoreDetails`->>'$.Orderx.ViaRef' AS `OrderId`, `RefNo` FROM `moredetails` " +
-                    $"WHERE `MoreDetails`->>'$.Orderx.ViaRef' IN ({inList}) " +
+                    $"WHERE `Table` = 'sales_items' AND `MoreDetails`->>'$.Orderx.ViaRef' IN ({inList}) " +
                     "  AND LOWER(COALESCE(`MoreDetails`->>'$.Orderx.Via','')) = '" + PelbeVanDb.MEs(Via.ToLowerInvariant()) + "'",
                     r => new[] { r.IsDBNull(0) ? "" : r.GetString(0), r.IsDBNull(1) ? "" : r.GetValue(1)?.ToString() ?? "" });
                 // First invoice wins if something ever exists twice.
@@ -192,7 +192,7 @@ namespace ZendeRix.VM.Dashboard
         internal static async Task<string> FindInvoiceForOrderAsync(string orderId)
         {
             var inv = await PelbeVanDb.MySQLStringAsync(
-                "SELECT `RefNo` FROM `moredetails` WHERE " +
+                "SELECT `RefNo` FROM `moredetails` WHERE `Table` = 'sales_items' AND " +
                 "`MoreDetails`->>'$.Orderx.ViaRef' = '" + PelbeVanDb.MEs(orderId) + "' " +
                 "  AND LOWER(COALESCE(`MoreDetails`->>'$.Orderx.Via','')) = '" + PelbeVanDb.MEs(Via.ToLowerInvariant()) + "' " +
                 "LIMIT 1");
