@@ -702,9 +702,8 @@ namespace ZendeRix.cs
                                     $"`Disc` AS 'Disc', COALESCE(m.`MoreDetails`->>'$.Shipment',0) AS 'Freight', COALESCE(m.`MoreDetails`->>'$.Additional',0) AS 'AddOn', COALESCE(m.MoreDetails->>'$.Roundoff',0) AS 'Roundoff', \r\n" +
                                     $"IF(COALESCE(m.`MoreDetails`->>'$.PayX.ccc','') != '', COALESCE(m.`MoreDetails`->>'$.PayX.ccc','') , COALESCE(m.`MoreDetails`->>'$.ccc','')) AS 'PaymentMethod', COALESCE(t.PaidAmt, 0) AS 'PaidAmt' ";
 
-                // When returns are included, the details join also picks up PurchaseReturn
-                // records.
-                string additionalClause = ReportModel.PurchaseSear.ReturnItems ? " m.`mode` IN ('PurchaseReturn', 'purchase')" : " m.`mode` = 'purchase'";
+                // Each row joins the details of its own kind (adjustments, returns and purchases share numbers).
+                string additionalClause = " m.`mode` = CASE s.`Ref` WHEN 'Stock Adjustment' THEN 'StockAdjustment' WHEN 'Return' THEN 'PurchaseReturn' ELSE 'purchase' END";
                 // Payments are summed per Reference before the join, so several payments for one
                 // bill do not duplicate report rows. A bill with no payment shows PaidAmt 0.
                 sqlQuery = $"{sqlQuery} FROM (SELECT @a:= 0) AS a, ({range}) s\r\n" +
@@ -789,9 +788,9 @@ namespace ZendeRix.cs
                     InvReportTemp.TotalAmount = ZendeRixHelper.ToDouble(row.TotalAmount.ToString() ?? "0.0");
                     // TDiscount is the invoice-level Discount plus the summed item discounts.
                     InvReportTemp.TDiscount = (ZendeRixHelper.ToDouble(row.Discount?.ToString() ?? "0.0") + ZendeRixHelper.ToDouble(row.Disc.ToString() ?? "0.0"));
-                    // The row is added only when no existing entry has an InvId equal to this
-                    // row's InvNo.
-                    if (!(ReportModel.inventoryReportModels.Any(x => x.InvId == row.InvNo?.ToString())))
+                    // The row is added only when no existing entry of its Ref has an InvId equal to
+                    // this row's InvNo.
+                    if (!(ReportModel.inventoryReportModels.Any(x => x.InvId == row.InvNo?.ToString() && x.Reference == InvReportTemp.Reference)))
                         ReportModel.AddInventoryReport(InvReportTemp);
                 }
                 // With no rows, the list is cleared and the footer refreshed, so totals from an
@@ -2170,8 +2169,9 @@ await _inventoryData.OnItemSelected(noVariants, true);
             _vm.ProgressBar = true;
             await PelbeVanItemHelper.LoadItems();
 
-            // A return, adjustment or damage takes its own mode's lines only: all three number from 100001.
-            string sql = $"SELECT * FROM {table} WHERE InvNo = '{PelbeVanDb.MEs(InvNo ?? "")}'" + (table == "inventory" && mode != PurchaseMode.Purchase ? " AND `Mode` = @mode" : "");
+            // A return, adjustment or damage takes its own mode's lines only: all three number from 100001;
+            // a purchase (its series shared by inter-branch purchases) takes none of theirs.
+            string sql = $"SELECT * FROM {table} WHERE InvNo = '{PelbeVanDb.MEs(InvNo ?? "")}'" + (table != "inventory" ? "" : mode != PurchaseMode.Purchase ? " AND `Mode` = @mode" : " AND `Mode` NOT IN ('Return', 'StockAdjustment', 'Damage')");
             // Returns are stored under the mode "PurchaseReturn", and other modes under their enum
             // name.
             object values = mode == PurchaseMode.Return ? "PurchaseReturn" : mode.ToString();

@@ -288,7 +288,7 @@ public partial class PurchaseReportVM : ObservableObject
 
     /// <summary>
     /// Opens the clicked invoice in the inventory view; return rows open in return mode,
-    /// all others in purchase mode.
+    /// stock adjustments as adjustments, all others in purchase mode.
     /// </summary>
     private async void ViewInvClick(InventoryReportModel obj)
     {
@@ -296,11 +296,11 @@ public partial class PurchaseReportVM : ObservableObject
         string type   = obj.Reference;
         string invNo  = obj.InvNo;
 
-        // Only "return", in any case, opens in return mode; every other reference, stock
-        // adjustment included, opens as a purchase.
+        // "return" in any case opens in return mode, "Stock Adjustment" (as Edit matches it) as an
+        // adjustment; every other reference opens as a purchase.
         var mode = type.ToLower() == "return"
             ? PurchaseMode.Return
-            : PurchaseMode.Purchase;
+            : type == "Stock Adjustment" ? PurchaseMode.StockAdjustment : PurchaseMode.Purchase;
 
         await PelbeVanItemHelper2.GetService().OpenInventoryView(invNo, mode);
     }
