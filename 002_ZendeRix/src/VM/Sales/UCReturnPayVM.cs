@@ -669,11 +669,11 @@ namespace ZendeRix.VM.Sales
             double _cash = ZendeRixHelper.ToDouble(await PelbeVanDb.MySQLStringAsync(
                 "SELECT COALESCE(SUM(IF(`AccountCr`='0',`Amount`,IF(`AccountDr`='0',`Amount`*-1,0))),0) " +
                 $"FROM acctransaction WHERE `Type`='Invoice' AND `Reference`='{safePrevInvNo}' AND (`AccountCr`='0' OR `AccountDr`='0') AND `PelbevanRef` != 'Disable';"));
-            // Same net as the cash query, for account '-4' and also over Roundoff rows. Credits of
-            // 0.40 and a debit of 0.10 give 0.30.
+            // Same net as the cash query, for account '-4' and also over Roundoff rows (not those of
+            // a return of the bill's number). Credits of 0.40 and a debit of 0.10 give 0.30.
             double _roundoff = ZendeRixHelper.ToDouble(await PelbeVanDb.MySQLStringAsync(
                 "SELECT COALESCE(SUM(IF(`AccountCr`='-4',`Amount`,IF(`AccountDr`='-4',`Amount`*-1,0))),0) " +
-                $"FROM acctransaction WHERE `Type` IN ('Invoice','Roundoff') AND `Reference`='{safePrevInvNo}' AND (`AccountCr`='-4' OR `AccountDr`='-4') AND `PelbevanRef` != 'Disable';"));
+                $"FROM acctransaction WHERE `Type` IN ('Invoice','Roundoff') AND `Reference`='{safePrevInvNo}' AND (`AccountCr`='-4' OR `AccountDr`='-4') AND `PelbevanRef` NOT IN ('Disable', 'ReturnInvoice');"));
             double _upi = ZendeRixHelper.ToDouble(await PelbeVanDb.MySQLStringAsync(
                 "SELECT COALESCE(SUM(IF(`AccountCr`='-2',`Amount`,IF(`AccountDr`='-2',`Amount`*-1,0))),0) " +
                 $"FROM acctransaction WHERE `Type`='Invoice' AND `Reference`='{safePrevInvNo}' AND (`AccountCr`='-2' OR `AccountDr`='-2') AND `PelbevanRef` != 'Disable';"));
