@@ -705,10 +705,11 @@ namespace ZendeRix.cs
                 // Each row joins the details of its own kind (adjustments, returns and purchases share numbers).
                 string additionalClause = " m.`mode` = CASE s.`Ref` WHEN 'Stock Adjustment' THEN 'StockAdjustment' WHEN 'Return' THEN 'PurchaseReturn' ELSE 'purchase' END";
                 // Payments are summed per Reference before the join, so several payments for one
-                // bill do not duplicate report rows. A bill with no payment shows PaidAmt 0.
+                // bill do not duplicate report rows. A bill with no payment shows PaidAmt 0; a purchase
+                // takes none of the debit note legs of its number, nor an adjustment the purchase's.
                 sqlQuery = $"{sqlQuery} FROM (SELECT @a:= 0) AS a, ({range}) s\r\n" +
                                     $"LEFT OUTER JOIN `moredetails` m ON s.`InvNo` = m.`RefNo` AND m.Table='inventory' AND {additionalClause}\r\n" +
-                                    $"LEFT OUTER JOIN (SELECT SUM(`Amount`) AS 'PaidAmt', `Reference`, `Type` FROM acctransaction WHERE `Type`='Purchase' GROUP BY `Reference`, `Type`) t ON t.`Reference` = s.`InvNo`  " +
+                                    $"LEFT OUTER JOIN (SELECT SUM(`Amount`) AS 'PaidAmt', `Reference`, `Type`, `PelbevanRef` = 'PurchaseReturn' AS 'IsReturn' FROM acctransaction WHERE `Type`='Purchase' GROUP BY `Reference`, `Type`, `IsReturn`) t ON t.`Reference` = s.`InvNo` AND t.`IsReturn` = (s.`Ref` = 'Return') AND s.`Ref` != 'Stock Adjustment' " +
                                     $" {(ReportModel.PurchaseSear.StockAdjustment ? "" : "WHERE s.Ref != 'Stock Adjustment'")} ORDER BY  s.IID , s.Date ASC ; ";
 
                 // Cleared before streaming so a rerun replaces the earlier rows instead of adding

@@ -24,7 +24,7 @@ public class StockSweep3Tests
         }
     }
 
-    /// <summary>Purchase N (4 Soap, total 40) and stock adjustment N (3 Salt out, total -15), the Purchase Report searched over their day.</summary>
+    /// <summary>Purchase N (4 Soap, total 40, paid 40) and stock adjustment N (3 Salt out, total -15), the Purchase Report searched over their day.</summary>
     private static async Task<(PurchaseReportVM vm, string no, string t)> Report()
     {
         VmDb.Screen();
@@ -36,7 +36,9 @@ public class StockSweep3Tests
             "INSERT INTO `inventory` (`InvId`,`InvNo`,`BillNo`,`Date`,`uid`,`Itemname`,`Qty`,`free`,`ItemBuyingPrice`,`Mode`,`Ref`,`Supplier`,`SupplierId`,`moredetails`) VALUES " +
             "(@n, @n, 'B1', '2033-03-03', CONCAT('P', @t), CONCAT('Soap ', @t), 4, 0, 10, 'Purchase', 'v2', 'Acme', 'S1', '{}'), " +
             "(@n, @n, '', '2033-03-03', CONCAT('A', @t), CONCAT('Salt ', @t), -3, 0, 5, 'StockAdjustment', 'Stock Adjustment', 'Stock Adjustment', '', '{}'); " +
-            "INSERT INTO `moredetails` (`MoreDetails`,`RefNo`,`Table`,`mode`) VALUES ('{\"Total\":40}', @n, 'inventory', 'purchase'), ('{\"Total\":-15}', @n, 'inventory', 'StockAdjustment');",
+            "INSERT INTO `moredetails` (`MoreDetails`,`RefNo`,`Table`,`mode`) VALUES ('{\"Total\":40}', @n, 'inventory', 'purchase'), ('{\"Total\":-15}', @n, 'inventory', 'StockAdjustment'); " +
+            "INSERT INTO `acctransaction` (`AccountCr`,`AccountDr`,`Amount`,`date`,`ccc`,`Reference`,`PelbevanRef`,`Type`,`moredetails`,`Particular`) VALUES " +
+            "('0','S1',40,'2033-03-03','Cash',@n,'Inventory','Purchase','{}',''), ('S1','0',10,'2033-03-03','',@n,'PurchaseReturn','Purchase','{}','');", // paid 40; a debit note N's refund of 10
             new Dictionary<string, object?> { ["@t"] = t, ["@n"] = no });
         await PelbeVanItemHelper.LoadItems();
         var vm = new PurchaseReportVM { PurchaseSear = { DateFrom = new DateTime(2033, 3, 1), DateTo = new DateTime(2033, 3, 31) } };
@@ -57,11 +59,11 @@ public class StockSweep3Tests
     }
 
     [Fact]
-    public async Task Purchase_report_lists_a_purchase_and_the_adjustment_of_its_number_each_with_its_own_total()
+    public async Task Purchase_report_lists_a_purchase_and_the_adjustment_of_its_number_each_with_its_own_total_and_payment()
     {
         var (vm, no, _) = await Report();
-        Assert.Equal(new[] { "Stock Adjustment|-15", "v2|40" },
-            vm.inventoryReportModels.Where(x => x.InvNo == no).Select(x => x.Reference + "|" + x.TotalAmount).OrderBy(x => x));
+        Assert.Equal(new[] { "Stock Adjustment|-15|0", "v2|40|40" },
+            vm.inventoryReportModels.Where(x => x.InvNo == no).Select(x => x.Reference + "|" + x.TotalAmount + "|" + x.PaidAmt).OrderBy(x => x));
     }
 
     [Fact]
