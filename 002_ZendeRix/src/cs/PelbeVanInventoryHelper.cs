@@ -1583,9 +1583,9 @@ namespace ZendeRix.cs
 
                     // The number is escaped because it is interpolated straight into the SQL text.
                     var safeInvNo = MySqlConnector.MySqlHelper.EscapeString(invNo ?? "");
-                    // One batch marks the inventory row and its Purchase-type ledger rows as
-                    // Disable.
-                    var sql = $"UPDATE `inventory` SET Ref = 'Disable' WHERE `InvNo`='{safeInvNo}'; " +
+                    // One batch marks the inventory row (not the return, adjustment or damage of its
+                    // number) and its Purchase-type ledger rows as Disable.
+                    var sql = $"UPDATE `inventory` SET Ref = 'Disable' WHERE `InvNo`='{safeInvNo}' AND `Mode` NOT IN ('Return', 'StockAdjustment', 'Damage'); " +
                               $"UPDATE `acctransaction` SET `PelbevanRef`='Disable' WHERE `Reference`='{safeInvNo}' AND `Type`='Purchase';";
 
                     // The purchase lines are fetched before the UPDATE below runs, so they are

@@ -79,4 +79,16 @@ public class StockSweep3Tests
         var (vm, no, t) = await Report();
         Assert.Equal((PurchaseMode.Purchase, "Soap " + t), await View(vm, no, "v2"));
     }
+
+    [Fact]
+    public async Task Purchase_report_disable_of_a_purchase_leaves_the_adjustment_of_its_number()
+    {
+        var (vm, no, _) = await Report();
+        VmDb.Screen(MessageBoxResult.Yes);
+        vm.DisableInvBtn.Execute(vm.inventoryReportModels.Single(x => x.InvNo == no && x.Reference == "v2")); // Disable, Yes
+        await VmDb.Until(() => Task.FromResult(vm.Griddisable), 3000);
+
+        Assert.Equal("Purchase:Disable,StockAdjustment:Stock Adjustment", await VmDb.Str(
+            "SELECT GROUP_CONCAT(CONCAT(`Mode`, ':', `Ref`) ORDER BY `Mode`) FROM `inventory` WHERE `InvNo` = @n;", ("@n", no)));
+    }
 }
