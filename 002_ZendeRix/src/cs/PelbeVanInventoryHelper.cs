@@ -702,14 +702,14 @@ namespace ZendeRix.cs
                                     $"`Disc` AS 'Disc', COALESCE(m.`MoreDetails`->>'$.Shipment',0) AS 'Freight', COALESCE(m.`MoreDetails`->>'$.Additional',0) AS 'AddOn', COALESCE(m.MoreDetails->>'$.Roundoff',0) AS 'Roundoff', \r\n" +
                                     $"IF(COALESCE(m.`MoreDetails`->>'$.PayX.ccc','') != '', COALESCE(m.`MoreDetails`->>'$.PayX.ccc','') , COALESCE(m.`MoreDetails`->>'$.ccc','')) AS 'PaymentMethod', COALESCE(t.PaidAmt, 0) AS 'PaidAmt' ";
 
-                // When returns are included, the details join also picks up PurchaseReturn
-                // records.
-                string additionalClause = ReportModel.PurchaseSear.ReturnItems ? " m.`mode` IN ('PurchaseReturn', 'purchase')" : " m.`mode` = 'purchase'";
+                // Each row joins the details of its own kind (adjustments, returns and purchases share numbers).
+                string additionalClause = " m.`mode` = CASE s.`Ref` WHEN 'Stock Adjustment' THEN 'StockAdjustment' WHEN 'Return' THEN 'PurchaseReturn' ELSE 'purchase' END";
                 // Payments are summed per Reference before the join, so several payments for one
-                // bill do not duplicate report rows. A bill with no payment shows PaidAmt 0.
+                // bill do not duplicate report rows. A bill with no payment shows PaidAmt 0; a purchase
+                // takes none of the debit note legs of its number, nor an adjustment the purchase's.
                 sqlQuery = $"{sqlQuery} FROM (SELECT @a:= 0) AS a, ({range}) s\r\n" +
                                     $"LEFT OUTER JOIN `moredetails` m ON s.`InvNo` = m.`RefNo` AND m.Table='inventory' AND {additionalClause}\r\n" +
-                                    $"LEFT OUTER JOIN (SELECT SUM(`Amount`) AS 'PaidAmt', `Reference`, `Type` FROM acctransaction WHERE `Type`='Purchase' GROUP BY `Reference`, `Type`) t ON t.`Reference` = s.`InvNo`  " +
+                                    $"LEFT OUTER JOIN (SELECT SUM(`Amount`) AS 'PaidAmt', `Reference`, `Type`, `PelbevanRef` = 'PurchaseReturn' AS 'IsReturn' FROM acctransaction WHERE `Type`='Purchase' GROUP BY `Reference`, `Type`, `IsReturn`) t ON t.`Reference` = s.`InvNo` AND t.`IsReturn` = (s.`Ref` = 'Return') AND s.`Ref` != 'Stock Adjustment' " +
                                     $" {(ReportModel.PurchaseSear.StockAdjustment ? "" : "WHERE s.Ref != 'Stock Adjustment'")} ORDER BY  s.IID , s.Date ASC ; ";
 
                 // Cleared before streaming so a rerun replaces the earlier rows instead of adding
@@ -789,9 +789,9 @@ namespace ZendeRix.cs
                     InvReportTemp.TotalAmount = ZendeRixHelper.ToDouble(row.TotalAmount.ToString() ?? "0.0");
                     // TDiscount is the invoice-level Discount plus the summed item discounts.
                     InvReportTemp.TDiscount = (ZendeRixHelper.ToDouble(row.Discount?.ToString() ?? "0.0") + ZendeRixHelper.ToDouble(row.Disc.ToString() ?? "0.0"));
-                    // The row is added only when no existing entry has an InvId equal to this
-                    // row's InvNo.
-                    if (!(ReportModel.inventoryReportModels.Any(x => x.InvId == row.InvNo?.ToString())))
+                    // The row is added only when no existing entry of its Ref has an InvId equal to
+                    // this row's InvNo.
+                    if (!(ReportModel.inventoryReportModels.Any(x => x.InvId == row.InvNo?.ToString() && x.Reference == InvReportTemp.Reference)))
                         ReportModel.AddInventoryReport(InvReportTemp);
                 }
                 // With no rows, the list is cleared and the footer refreshed, so totals from an
@@ -1583,9 +1583,9 @@ namespace ZendeRix.cs
 
                     // The number is escaped because it is interpolated straight into the SQL text.
                     var safeInvNo = MySqlConnector.MySqlHelper.EscapeString(invNo ?? "");
-                    // One batch marks the inventory row and its Purchase-type ledger rows as
-                    // Disable.
-                    var sql = $"UPDATE `inventory` SET Ref = 'Disable' WHERE `InvNo`='{safeInvNo}'; " +
+                    // One batch marks the inventory row (not the return, adjustment or damage of its
+                    // number) and its Purchase-type ledger rows as Disable.
+                    var sql = $"UPDATE `inventory` SET Ref = 'Disable' WHERE `InvNo`='{safeInvNo}' AND `Mode` NOT IN ('Return', 'StockAdjustment', 'Damage'); " +
                               $"UPDATE `acctransaction` SET `PelbevanRef`='Disable' WHERE `Reference`='{safeInvNo}' AND `Type`='Purchase';";
 
                     // The purchase lines are fetched before the UPDATE below runs, so they are
@@ -2170,8 +2170,9 @@ await _inventoryData.OnItemSelected(noVariants, true);
             _vm.ProgressBar = true;
             await PelbeVanItemHelper.LoadItems();
 
-            // A return, adjustment or damage takes its own mode's lines only: all three number from 100001.
-            string sql = $"SELECT * FROM {table} WHERE InvNo = '{PelbeVanDb.MEs(InvNo ?? "")}'" + (table == "inventory" && mode != PurchaseMode.Purchase ? " AND `Mode` = @mode" : "");
+            // A return, adjustment or damage takes its own mode's lines only: all three number from 100001;
+            // a purchase (its series shared by inter-branch purchases) takes none of theirs.
+            string sql = $"SELECT * FROM {table} WHERE InvNo = '{PelbeVanDb.MEs(InvNo ?? "")}'" + (table != "inventory" ? "" : mode != PurchaseMode.Purchase ? " AND `Mode` = @mode" : " AND `Mode` NOT IN ('Return', 'StockAdjustment', 'Damage')");
             // Returns are stored under the mode "PurchaseReturn", and other modes under their enum
             // name.
             object values = mode == PurchaseMode.Return ? "PurchaseReturn" : mode.ToString();
