@@ -239,13 +239,13 @@ public static class PelbeVanAccountBalanceHelper
         return await FetchAcctransactionLineMetaInnerAsync(sql).ConfigureAwait(false);
     }
 
-    /// <summary>All non-disabled purchase-type lines for an inventory batch (<c>Type='Purchase'</c>, any <c>PelbevanRef</c> except Disable/Opening).</summary>
+    /// <summary>All non-disabled purchase-type lines for an inventory batch (<c>Type='Purchase'</c>, any <c>PelbevanRef</c> except Disable/Opening and the debit note's PurchaseReturn).</summary>
     public static async Task<List<AccTranLineMeta>> FetchAllPurchaseAcctransactionLinesAsync(string? inventoryRef)
     {
         string sql =
             "SELECT " + AcctranLineSelectCols + " FROM `acctransaction` WHERE " +
             "`Reference` = '" + PelbeVanDb.MEs(inventoryRef!) + "' AND `Type` = 'Purchase' " +
-            "AND `PelbevanRef` NOT IN ('Disable','Opening');";
+            "AND `PelbevanRef` NOT IN ('Disable','Opening','PurchaseReturn');";
         return await FetchAcctransactionLineMetaInnerAsync(sql).ConfigureAwait(false);
     }
 

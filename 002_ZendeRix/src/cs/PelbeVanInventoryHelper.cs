@@ -1584,9 +1584,9 @@ namespace ZendeRix.cs
                     // The number is escaped because it is interpolated straight into the SQL text.
                     var safeInvNo = MySqlConnector.MySqlHelper.EscapeString(invNo ?? "");
                     // One batch marks the inventory row (not the return, adjustment or damage of its
-                    // number) and its Purchase-type ledger rows as Disable.
+                    // number) and its Purchase-type ledger rows (not the debit note's) as Disable.
                     var sql = $"UPDATE `inventory` SET Ref = 'Disable' WHERE `InvNo`='{safeInvNo}' AND `Mode` NOT IN ('Return', 'StockAdjustment', 'Damage'); " +
-                              $"UPDATE `acctransaction` SET `PelbevanRef`='Disable' WHERE `Reference`='{safeInvNo}' AND `Type`='Purchase';";
+                              $"UPDATE `acctransaction` SET `PelbevanRef`='Disable' WHERE `Reference`='{safeInvNo}' AND `Type`='Purchase' AND `PelbevanRef` != 'PurchaseReturn';";
 
                     // The purchase lines are fetched before the UPDATE below runs, so they are
                     // read as they were before being marked Disable.
