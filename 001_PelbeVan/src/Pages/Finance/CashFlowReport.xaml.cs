@@ -69,13 +69,13 @@ namespace PelbeVan.Pages.Finance
 
         private void CashFlowGrid_PreviewMouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
-            // Ignore clicks on the row details presenter, column headers and scroll bars so toggling only occurs on cells
+            // Ignore clicks on the row details presenter, column headers, scroll bars and buttons (Statement) so toggling only occurs on cells
             DependencyObject dep = e.OriginalSource as DependencyObject;
             // This walks up from the clicked element toward the grid. It stops at details, column
-            // headers and scroll bars.
+            // headers, scroll bars and buttons.
             while (dep != null && dep != CashFlowGrid)
             {
-                if (dep is System.Windows.Controls.Primitives.DataGridDetailsPresenter || dep is System.Windows.Controls.Primitives.DataGridColumnHeader || dep is System.Windows.Controls.Primitives.ScrollBar)
+                if (dep is System.Windows.Controls.Primitives.DataGridDetailsPresenter || dep is System.Windows.Controls.Primitives.DataGridColumnHeader || dep is System.Windows.Controls.Primitives.ScrollBar || dep is ButtonBase)
                     return;
                 if (dep is DataGridCell cell)
                 {
