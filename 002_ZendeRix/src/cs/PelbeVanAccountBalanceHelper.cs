@@ -239,13 +239,13 @@ public static class PelbeVanAccountBalanceHelper
         return await FetchAcctransactionLineMetaInnerAsync(sql).ConfigureAwait(false);
     }
 
-    /// <summary>All non-disabled purchase-type lines for an inventory batch (<c>Type='Purchase'</c>, any <c>PelbevanRef</c> except Disable/Opening and the debit note's PurchaseReturn).</summary>
-    public static async Task<List<AccTranLineMeta>> FetchAllPurchaseAcctransactionLinesAsync(string? inventoryRef)
+    /// <summary>All non-disabled purchase-type lines for an inventory batch (<c>Type='Purchase'</c>, any <c>PelbevanRef</c> except Disable/Opening and the debit note's PurchaseReturn; with <paramref name="debitNote"/> the debit note's lines only).</summary>
+    public static async Task<List<AccTranLineMeta>> FetchAllPurchaseAcctransactionLinesAsync(string? inventoryRef, bool debitNote = false)
     {
         string sql =
             "SELECT " + AcctranLineSelectCols + " FROM `acctransaction` WHERE " +
             "`Reference` = '" + PelbeVanDb.MEs(inventoryRef!) + "' AND `Type` = 'Purchase' " +
-            "AND `PelbevanRef` NOT IN ('Disable','Opening','PurchaseReturn');";
+            (debitNote ? "AND `PelbevanRef` = 'PurchaseReturn';" : "AND `PelbevanRef` NOT IN ('Disable','Opening','PurchaseReturn');");
         return await FetchAcctransactionLineMetaInnerAsync(sql).ConfigureAwait(false);
     }
 

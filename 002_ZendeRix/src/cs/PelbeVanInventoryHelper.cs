@@ -1552,9 +1552,12 @@ namespace ZendeRix.cs
                     }
 
                     var _vm = new InventoryVM();
+                    // A debit note (its lists pass "PurchaseReturn") is its own document: purchases
+                    // and debit notes share numbers.
+                    bool debitNote = _type == "PurchaseReturn";
                     // Loading fills PreviousStockAvailable with the bill's recorded movements. A
                     // bill without any is refused as empty.
-                    await LoadInventory(_vm, invNo, PurchaseMode.Purchase, "inventory");
+                    await LoadInventory(_vm, invNo, debitNote ? PurchaseMode.Return : PurchaseMode.Purchase, "inventory");
 
 
                     if (!_vm.PreviousStockAvailable.Any())
@@ -1583,14 +1586,15 @@ namespace ZendeRix.cs
 
                     // The number is escaped because it is interpolated straight into the SQL text.
                     var safeInvNo = MySqlConnector.MySqlHelper.EscapeString(invNo ?? "");
-                    // One batch marks the inventory row (not the return, adjustment or damage of its
-                    // number) and its Purchase-type ledger rows (not the debit note's) as Disable.
-                    var sql = $"UPDATE `inventory` SET Ref = 'Disable' WHERE `InvNo`='{safeInvNo}' AND `Mode` NOT IN ('Return', 'StockAdjustment', 'Damage'); " +
-                              $"UPDATE `acctransaction` SET `PelbevanRef`='Disable' WHERE `Reference`='{safeInvNo}' AND `Type`='Purchase' AND `PelbevanRef` != 'PurchaseReturn';";
+                    // One batch marks the inventory row (a purchase's: not the return, adjustment or
+                    // damage of its number; a debit note's: its return rows) and its Purchase-type
+                    // ledger rows (a purchase's: not the debit note's) as Disable.
+                    var sql = $"UPDATE `inventory` SET Ref = 'Disable' WHERE `InvNo`='{safeInvNo}' AND `Mode` {(debitNote ? "= 'Return'" : "NOT IN ('Return', 'StockAdjustment', 'Damage')")}; " +
+                              $"UPDATE `acctransaction` SET `PelbevanRef`='Disable' WHERE `Reference`='{safeInvNo}' AND `Type`='Purchase' AND `PelbevanRef` {(debitNote ? "=" : "!=")} 'PurchaseReturn';";
 
                     // The purchase lines are fetched before the UPDATE below runs, so they are
                     // read as they were before being marked Disable.
-                    var purchaseDisableLines = await PelbeVanAccountBalanceHelper.FetchAllPurchaseAcctransactionLinesAsync(invNo);
+                    var purchaseDisableLines = await PelbeVanAccountBalanceHelper.FetchAllPurchaseAcctransactionLinesAsync(invNo, debitNote);
 
                     // The user log, stock reversal and balance reversal run only when the batch
                     // succeeds.
@@ -1611,7 +1615,7 @@ namespace ZendeRix.cs
                             await PelbeVanAccountBalanceHelper.ApplyAcctransactionLineMetaDeltasAsync(purchaseDisableLines, -1, "", "");
                         // An ad-hoc supplier without an id gets no balance change. Otherwise the
                         // bill total is subtracted through the third delta.
-                        if (!string.IsNullOrWhiteSpace(_vm.SupplierX?.SupplierId))
+                        if (!debitNote && !string.IsNullOrWhiteSpace(_vm.SupplierX?.SupplierId))
                             await PelbeVanAccountBalanceHelper.ApplyBalanceDeltasAsync(_vm.SupplierX.SupplierId, 0, -_vm.invMore.Total, 0, 0, "", "");
 
                         MessageBox2.GetService().ShowI($"{_type} Disabled");

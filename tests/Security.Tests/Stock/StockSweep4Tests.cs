@@ -8,7 +8,7 @@ using ZendeRix.VM.Purchase;
 
 namespace Security.Tests.StockSweep4;
 
-/// <summary>Sweep 4 of purchase: a purchase disabled leaves the debit note of its number alone.</summary>
+/// <summary>Sweep 4 of purchase: a purchase or a debit note disabled leaves the other of its number alone.</summary>
 [Collection("db")]
 public class StockSweep4Tests
 {
@@ -16,6 +16,23 @@ public class StockSweep4Tests
 
     [Fact]
     public async Task Purchase_disabled_leaves_the_refund_of_the_debit_note_of_its_number()
+    {
+        var (no, bank) = await PurchaseAndDebitNoteOfItsNumber();
+        await PelbeVanInventoryHelper.DisablePurchase(no, "Purchase"); // Purchase Report: Disable on purchase N, Yes
+
+        Assert.Equal("PurchaseReturn|0", await VmDb.Str("SELECT CONCAT(t.`PelbevanRef`, '|', COALESCE((SELECT SUM(`debit_total`) + 0 FROM `account_balance` WHERE `acc_id` = @b), 0)) FROM `acctransaction` t WHERE t.`AccountCr` = @b;", ("@b", bank)));
+    }
+
+    [Fact]
+    public async Task Debit_note_disabled_from_its_list_leaves_the_purchase_of_its_number()
+    {
+        var (no, bank) = await PurchaseAndDebitNoteOfItsNumber();
+        await PelbeVanInventoryHelper.DisablePurchase(no, "PurchaseReturn"); // debit note list: Delete on debit note N, Yes
+
+        Assert.Equal("Purchase:,Return:Disable|Disable", await VmDb.Str("SELECT CONCAT(GROUP_CONCAT(CONCAT(`Mode`, ':', IF(`Ref` = 'Disable', 'Disable', '')) ORDER BY `Mode`), '|', (SELECT `PelbevanRef` FROM `acctransaction` WHERE `AccountCr` = @b)) FROM `inventory` WHERE `InvNo` = @no;", ("@no", no), ("@b", bank)));
+    }
+
+    private static async Task<(string no, string bank)> PurchaseAndDebitNoteOfItsNumber()
     {
         var screen = VmDb.Screen(ZendeRix.Constants.MessageBoxResult.Yes);
         PelbeVanInventoryHelper2.SetService(DispatchProxy.Create<IPelbeVanInventoryHelper, VM.ItemsMasterVMTests.Quiet>());
@@ -44,9 +61,6 @@ public class StockSweep4Tests
             "INSERT INTO `inventory` (`InvId`,`InvNo`,`Date`,`uid`,`Itemname`,`Qty`,`free`,`ItemBuyingPrice`,`Mode`,`Ref`,`moredetails`) VALUES (1, @no, NOW(), @u, @n, -2, 0, 20, 'Return', 'return', '{}'); " +
             "INSERT INTO `acctransaction` (`date`,`Reference`,`AccountCr`,`AccountDr`,`Particular`,`Type`,`Amount`,`ccc`,`PelbevanRef`,`chqdate`,`moredetails`) VALUES (CURDATE(), @no, @b, CONCAT('S', @t), '', 'Purchase', 40, '', 'PurchaseReturn', '', '{}');",
             new Dictionary<string, object?> { ["@no"] = no, ["@u"] = uid, ["@n"] = name, ["@b"] = bank, ["@t"] = tag });
-
-        await PelbeVanInventoryHelper.DisablePurchase(no, "Purchase"); // Purchase Report: Disable on purchase N, Yes
-
-        Assert.Equal("PurchaseReturn|0", await VmDb.Str("SELECT CONCAT(t.`PelbevanRef`, '|', COALESCE((SELECT SUM(`debit_total`) + 0 FROM `account_balance` WHERE `acc_id` = @b), 0)) FROM `acctransaction` t WHERE t.`AccountCr` = @b;", ("@b", bank)));
+        return (no, bank);
     }
 }

@@ -321,7 +321,8 @@ public partial class PurchaseReportVM : ObservableObject
             IsDisableLoading = false;
             return;
         }
-        bool success = await PelbeVanInventoryHelper.DisablePurchase(invNo, "Purchase");
+        // A return row is the debit note of its number, disabled as its own list does.
+        bool success = await PelbeVanInventoryHelper.DisablePurchase(invNo, obj.Reference?.ToLower() == "return" ? "PurchaseReturn" : "Purchase");
         
         // Holds the result of the last disable, true only when it succeeded.
         Griddisable = success ? true : false;   
