@@ -44,7 +44,7 @@ namespace ZendeRix.Models
         public async Task LoadStaffList()
         {
             StaffIds = (await PelbeVanDb.MySQLSelectTAsync(
-                "SELECT `fname_staff`, `id` FROM `staff_register` WHERE `status` != 'Disabled' ORDER BY `fname_staff`;",
+                "SELECT `fname_staff`, `idstaff_register` FROM `staff_register` WHERE `status` != 'Disabled' ORDER BY `fname_staff`;",
                 r => (r.IsDBNull(0) ? "" : r.GetString(0), r.GetString(1))))
                 .Where(x => !string.IsNullOrWhiteSpace(x.Item1)).GroupBy(x => x.Item1).ToDictionary(g => g.Key, g => g.First().Item2);
             StaffList = StaffIds.Keys.ToList();

@@ -380,6 +380,7 @@ namespace ZendeRix.VM.Crm
                     {
                         leadsMain = JsonConvert.DeserializeObject<LeadsModel>(strValue).ShallowCopy();
                         leadsMain.editing = true;
+                        await leadsMain.LoadStaffList();
                     }
                     else
                     {
