@@ -1,4 +1,5 @@
 using System.Windows.Controls;
+using ZendeRix.cs;
 using ZendeRix.VM.Stock;
 
 namespace PelbeVan.Pages.Stock
@@ -13,6 +14,15 @@ namespace PelbeVan.Pages.Stock
         {
             InitializeComponent();
             NewMerge();
+            LoadItems();
+        }
+
+        /// <summary>Gives both pickers the loaded items, loading them first when none are loaded.</summary>
+        private async void LoadItems()
+        {
+            if (ZendeRix.Models.ItemsModel._itemList?.ItemList == null || !ZendeRix.Models.ItemsModel._itemList.ItemList.Any())
+                await PelbeVanItemHelper.LoadItems();
+            cbMaster.ItemsSource = cbWrong.ItemsSource = ZendeRix.Models.ItemsModel._itemList.ItemList;
         }
 
         private void NewMerge() => DataContext = new Item_MergeVM { CloseFn = NewMerge };
