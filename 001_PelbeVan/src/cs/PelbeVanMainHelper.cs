@@ -515,7 +515,9 @@ namespace PelbeVan.cs
             {
                 if (WindowMap.TryGetValue(menuData.Uri, out var open))
                 {
-                    open(dataContext);
+                    // With newTab, the page the entry shows (if any; a window opens no tab) goes to a new tab.
+                    _pageInNewTab = newTab;
+                    try { open(dataContext); } finally { _pageInNewTab = false; }
                     return;
                 }
                 Type pageType = PageMap.TryGetValue(menuData.Uri, out var t) ? t : typeof(P.NotFound);
@@ -575,11 +577,15 @@ namespace PelbeVan.cs
             return page;
         }
 
-        /// <summary>Shows a page in the shell's active tab and brings the shell forward.</summary>
+        /// <summary>Set while a window-map entry runs for a new tab: its first page opens a tab of its own.</summary>
+        private static bool _pageInNewTab;
+
+        /// <summary>Shows a page in the shell's active tab (or a new one, see _pageInNewTab) and brings the shell forward.</summary>
         public static void ShowPage(object page, MenuDatas menu)
         {
             if (MainStatic.mainVM == null) return;
-            MainStatic.mainVM.ShowPage(page, menu);
+            if (_pageInNewTab) { _pageInNewTab = false; MainStatic.mainVM.ShowInNewTab(page, menu); }
+            else MainStatic.mainVM.ShowPage(page, menu);
             if (_main != null && !_main.IsActive && _main.IsVisible) _main.Activate();
         }
 
