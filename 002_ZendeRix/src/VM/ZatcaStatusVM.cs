@@ -108,7 +108,7 @@ namespace ZendeRix.VM
                         Table = row["SourceTable"].ToString() ?? "",
                         BillMode = row["BillMode"].ToString() ?? "",
                         Customer = GetCustomerName(row["Cosid"].ToString()),
-                        Date = DateTime.Parse(row["InvoiceDate"].ToString() ?? "0001-01-01"), // Ensure proper date conversion
+                        Date = DateTime.ParseExact(row["InvoiceDate"].ToString() ?? "01/01/0001", "dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture), // Read in the form the query writes it
                         Time = row["time"].ToString() ?? string.Empty,
                         TotalInvoice = ZendeRixHelper.ToDouble(row["GTotalX"].ToString() ?? "0"), // Ensure proper amount conversion
                         SlNo = slNo++,
