@@ -156,6 +156,7 @@ public class SalesReturnPrintTests
             await VmDb.Until(async () => await VmDb.Str("SELECT COUNT(*) FROM `print_queue`;") == "1");
 
             Assert.Equal("4|3|Bill1", await VmDb.Str("SELECT CONCAT(`PrinterID`, '|', `RefInvoiceNo`, '|', `RefMode`) FROM `print_queue`;"));
+            await Task.Delay(TimeSpan.FromSeconds(31)); // the queue's 30 s template re-check runs on this database before it is dropped, not in a later test
         }
         finally { (set.BillPrinter1, set.BillPrinterIsRemote1, set.BillPrinterRemoteId1) = (printer, remote, id); }
     }
