@@ -70,6 +70,7 @@ public class PurchaseStockJobsTests
         // The return: the supplier picked, the item typed and picked from its bill, 2 returned, no bill ticked.
         var vm = new PurchaseReturnVM { SupplierX = supplier };
         await vm.LoadPurchaseList();
+        await VmDb.Until(() => Task.FromResult(vm.PurchaseList.Count == 1)); // the load the supplier started has listed the bill before the search reads the list
         vm.tempData.NameSearch = name;
         await VmDb.Until(() => Task.FromResult(vm.ListNameSearch?.Any() == true));
         vm.ListItemMouseLeftButtonUpCommand.Execute(vm.ListNameSearch!.First());
