@@ -25,6 +25,12 @@ namespace PelbeVan.Accounts
         {
             await AccountsModel._allAccList.LoadAllAccounts();
 
+            if (ExpMain == null)
+            {
+                Close();
+                return;
+            }
+
             ExpMain.LoadCostCentres();
 
             DataContext = ExpMain;
