@@ -127,8 +127,9 @@ namespace PelbeVan.Accounts
                           WHERE c.`GSTIN`!='' AND s.`GTotal` AND s.`invoicetype` NOT IN ('Return','Disable','Cancelled') " + fds + @" 
                         GROUP BY c.`GSTIN`,s.`InvoiceNo`,s.`invoicetype`,`Vat`  ORDER BY c.`GSTIN`)x left outer join (SELECT ROUND(SUM(`GTotal`),2) AS 'GrandTotal',
                     `InvoiceNo` FROM `sales_items` GROUP BY `InvoiceNo`) s ON x.`inum` = s.`InvoiceNo`");
-            // A failed or empty query returns before the model or grid is touched.
-            if (b2bStr == null) return; if (b2bStr.Rows.Count == 0) return;
+            // A failed query returns before the model or grid is touched. An empty one clears the
+            // B2B rows first.
+            if (b2bStr == null) return; if (b2bStr.Rows.Count == 0) { _gstModel.b2b?.Clear(); _gstModel.b2bS.Clear(); dtB2b.Items.Refresh(); return; }
             // Items.Refresh below makes the grid re-read the bound collection after the model has
             // been filled.
             _gstModel.B2bToModel(b2bStr);
@@ -158,7 +159,7 @@ namespace PelbeVan.Accounts
                             s.`invoicetype` NOT IN ('Return','Disable','Cancelled') " + fds + @"  GROUP BY s.`InvoiceNo`,`invoicetype`,`Vat`
                         )x  left outer join (SELECT ROUND(SUM(`GTotal`),2)  AS 'GrandTotal',
                     `InvoiceNo` FROM `sales_items` GROUP BY `InvoiceNo`) s ON x.`inum` = s.`InvoiceNo`  WHERE `GrandTotal`>250000");
-            if (b2clStr == null) return; if (b2clStr.Rows.Count == 0) return;
+            if (b2clStr == null) return; if (b2clStr.Rows.Count == 0) { _gstModel.b2cl?.Clear(); _gstModel.b2clS?.Clear(); dtB2cl.Items.Refresh(); return; }
             _gstModel.B2clToModel(b2clStr);
             dtB2cl.Items.Refresh();
         }
@@ -185,7 +186,7 @@ SELECT
         (SELECT s.`InvoiceNo`, SUM(s.`GTotal`) AS 'invval' FROM `sales_items` s 
             LEFT JOIN `customer` c ON s.`Cosid`=c.`id` WHERE (s.`Cosid`='' OR c.`GSTIN`='' ) AND s.`invoicetype` NOT IN ('Return','Disable','Cancelled') " + fds + @" GROUP BY s.`InvoiceNo`,s.`invoicetype` ) y 
 WHERE `invval`<=250000) GROUP BY `innum`,`Vat` ");
-            if (b2csStr == null) return; if (b2csStr.Rows.Count == 0) return;
+            if (b2csStr == null) return; if (b2csStr.Rows.Count == 0) { _gstModel.b2cs?.Clear(); dtB2cs.Items.Refresh(); return; }
             _gstModel.B2csToModel(b2csStr);
             dtB2cs.Items.Refresh();
         }
@@ -214,7 +215,7 @@ WHERE `invval`<=250000) GROUP BY `innum`,`Vat` ");
                             `cess`  FROM customer c RIGHT JOIN sales_items s ON s.`Cosid`=c.`id` 
                           WHERE c.`GSTIN`!='' AND s.`GTotal` AND s.`invoicetype` IN ('Return')" + fds + @" 
                         GROUP BY c.`GSTIN`,s.`InvoiceNo`,s.`invoicetype`,`Vat`  ORDER BY c.`GSTIN`;");
-            if (cdnrStr == null) return; if (cdnrStr.Rows.Count == 0) return;
+            if (cdnrStr == null) return; if (cdnrStr.Rows.Count == 0) { _gstModel.cdnr?.Clear(); _gstModel.cdnrS?.Clear(); dtCdnr.Items.Refresh(); return; }
             _gstModel.CdnrToModel(cdnrStr);
             dtCdnr.Items.Refresh();
         }
@@ -224,7 +225,7 @@ WHERE `invval`<=250000) GROUP BY `innum`,`Vat` ");
             // Unregistered credit notes are summed per rate and IGST flag, not per note. pos is
             // left empty for IGST rows. Otherwise it is filled from the configured TIN, which is
             // escaped like the dates because it is spliced into the SQL. Only groups whose stored
-            // TaxAmt is above zero are kept.
+            // TaxAmt is below zero are kept.
             DataTable cdnurStr = PelbeVanDb.MySQLSelectAda(@"
 SELECT 
     'OE' AS 'typ',
@@ -242,8 +243,8 @@ SELECT
 GROUP BY  s.`InvoiceNo`,s.`invoicetype`, s.`Vat`) t1
     WHERE `InvoiceNo` IN ( SELECT `InvoiceNo` FROM 
         ( SELECT s.`InvoiceNo`,SUM(s.`GTotal`) AS 'invval' FROM `sales_items` s 
-            LEFT JOIN `customer` c ON s.`Cosid`=c.`id` WHERE (s.`Cosid`='' OR c.`GSTIN`='' ) AND s.`invoicetype` IN ('Return')  " + fds + @" GROUP BY s.`InvoiceNo`,s.`invoicetype` ) y )  AND `TaxAmt` > 0 GROUP BY `Vat`,`IGST` ");
-            if (cdnurStr == null) return; if (cdnurStr.Rows.Count == 0) return;
+            LEFT JOIN `customer` c ON s.`Cosid`=c.`id` WHERE (s.`Cosid`='' OR c.`GSTIN`='' ) AND s.`invoicetype` IN ('Return')  " + fds + @" GROUP BY s.`InvoiceNo`,s.`invoicetype` ) y )  AND `TaxAmt` < 0 GROUP BY `Vat`,`IGST` ");
+            if (cdnurStr == null) return; if (cdnurStr.Rows.Count == 0) { _gstModel.cdnur?.Clear(); _gstModel.cdnurS?.Clear(); dtCdnur.Items.Refresh(); return; }
             _gstModel.CdnurToModel(cdnurStr);
             dtCdnur.Items.Refresh();
         }
@@ -267,8 +268,8 @@ GROUP BY  s.`InvoiceNo`,s.`invoicetype`, s.`Vat`) t1
     CAST(InvoiceNo AS UNSIGNED) AS 'TotalNumber' FROM sales_items WHERE `invoicetype` != 'Return' " + fds + @" GROUP BY CAST(InvoiceNo AS UNSIGNED)
 )x UNION ALL
 SELECT 'Credit Note' AS 'NatureDocument',`MinInvoice`, `MaxInvoice`, `Cancelled`, COUNT(`TotalNumber`) AS 'TotalNumber' FROM (SELECT 
-    (SELECT MIN(InvoiceNo) FROM sales_items WHERE `invoicetype` = 'Return' " + fds + @") AS MinInvoice,
-    (SELECT MAX(InvoiceNo) FROM sales_items WHERE `invoicetype` = 'Return' " + fds + @") AS MaxInvoice,
+    (SELECT MIN(CAST(InvoiceNo AS UNSIGNED)) FROM sales_items WHERE `invoicetype` = 'Return' " + fds + @") AS MinInvoice,
+    (SELECT MAX(CAST(InvoiceNo AS UNSIGNED)) FROM sales_items WHERE `invoicetype` = 'Return' " + fds + @") AS MaxInvoice,
      (SELECT COUNT(`Cancelled`) FROM (SELECT CAST(InvoiceNo AS UNSIGNED) AS 'Cancelled' FROM sales_items WHERE `invoicetype` = 'Return' " + fds + @" AND
 `BillStatus` = 'Disable' GROUP BY CAST(InvoiceNo AS UNSIGNED))s) AS Cancelled,
     CAST(InvoiceNo AS SIGNED) AS 'TotalNumber' FROM sales_items WHERE `invoicetype` = 'Return' " + fds + @" GROUP BY InvoiceNo
@@ -309,7 +310,7 @@ SELECT 'Debit Note' AS 'NatureDocument',`MinInvoice`, `MaxInvoice`, `Cancelled`,
     IF(s.`cess`>0, ROUND(SUM((((`Qty`*`Price`)-(((`Qty`*`Price`)/100)*(`Disc`)))/100)*cess),2),0) AS 'csamt'
     FROM `sales_items` s  WHERE s.`invoicetype` NOT IN ('Return','Disable','Cancelled') " + fds + @" GROUP BY s.`ItemID`, s.`Vat`, s.`IGST`;");
 
-            if (dthsn == null) return; if (dthsn.Rows.Count == 0) return;
+            if (dthsn == null) return; if (dthsn.Rows.Count == 0) { _gstModel.hsn?.Dispose(); dtHsn.Items.Refresh(); return; }
 
             _gstModel.HsnToModel(dthsn);
             dtHsn.Items.Refresh();
