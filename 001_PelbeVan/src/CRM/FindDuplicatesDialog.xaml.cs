@@ -22,7 +22,20 @@ namespace PelbeVan.CRM
             InitializeComponent();
             // The scan runs once the window is shown rather than in the constructor. The dialog
             // appears first and shows the scanning text.
-            Loaded += async (_, __) => await LoadAsync();
+            Loaded += async (_, __) => await TryLoadAsync();
+        }
+
+        private async Task TryLoadAsync()
+        {
+            try
+            {
+                await LoadAsync();
+            }
+            catch (Exception ex)
+            {
+                lblStatus.Text = "Scan failed.";
+                MessageBox1.ShowE("Scan failed: " + ex.Message, "Find duplicates", 2);
+            }
         }
 
         private async Task LoadAsync()
@@ -203,7 +216,7 @@ namespace PelbeVan.CRM
 
         private async void Refresh_Click(object sender, RoutedEventArgs e)
         {
-            await LoadAsync();
+            await TryLoadAsync();
         }
 
         private void Close_Click(object sender, RoutedEventArgs e)
