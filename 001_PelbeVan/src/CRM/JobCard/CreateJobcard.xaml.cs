@@ -60,7 +60,9 @@ namespace PelbeVan.CRM.JobCard
 
             if (!string.IsNullOrEmpty(_jbctype.jobcardtype))
             {
+                formtype.SelectionChanged -= formtype_SelectionChanged;
                 formtype.SelectedValue = _jbctype.jobcardtype;
+                formtype.SelectionChanged += formtype_SelectionChanged;
             }
         }
 
@@ -126,7 +128,7 @@ namespace PelbeVan.CRM.JobCard
             _jbctype.Data.Where(x => x == jj).SingleOrDefault().isEditting = true;
 
             btnSumbit.Style = FindResource("UpdateButton") as Style;
-            if (_jbctype.JCField.options.Count() > 0)
+            if (_jbctype.JCField.Listitems.Count() > 0)
             {
                 // Nested options are shown in the list view with delete buttons, and other types
                 // as chips.
@@ -407,7 +409,7 @@ namespace PelbeVan.CRM.JobCard
                 // example, an existing 2 plus an added 3 becomes a single row of 5.
                 if (_jbctype.Items.Where(x => x.UID == jtemp.UID && x.Name == jtemp.Name && x.childId == _jbctype.JCItem.childId && x.isChild == _jbctype.JCItem.isChild).Count() > 0)
                 {
-                    _jbctype.Items.Where(x => x.UID == jtemp.UID && x.Name == jtemp.Name && x.childId == _jbctype.JCItem.childId && x.isChild == _jbctype.JCItem.isChild).SingleOrDefault().Qty += jtemp.Qty;
+                    _jbctype.Items.Where(x => x.UID == jtemp.UID && x.Name == jtemp.Name && x.childId == _jbctype.JCItem.childId && x.isChild == _jbctype.JCItem.isChild).FirstOrDefault().Qty += jtemp.Qty;
                 }
                 else
                 {
@@ -454,6 +456,7 @@ namespace PelbeVan.CRM.JobCard
                 _jbctype.JCItem.SelectedItem = ItemsModel._itemList.ItemList.Where(x => x.UID == jj.UID && x.moredetails.ChildID == jj.childId && x.moredetails.isChild == jj.isChild).FirstOrDefault();
             }
 
+            _jbctype.Items.All(x => { x.isEditting = false; return true; });
             // The row to edit is found by child flag, UID, quantity and child id. The first match
             // is flagged, so among identical rows only the first is replaced on Add.
             if (_jbctype.Items.Where(z => z.isChild == jj.isChild && z.UID == jj.UID && z.Qty == jj.Qty && z.childId == jj.childId).Count() > 0)
@@ -481,6 +484,7 @@ namespace PelbeVan.CRM.JobCard
         private void btnCancel_Click(object sender, RoutedEventArgs e)
         {
             _jbctype.JCField.Dispose();
+            _jbctype.Data.All(x => { x.isEditting = false; return true; });
             btnSumbit.Style = FindResource("AddButton") as Style;
         }
 
