@@ -193,7 +193,7 @@ namespace PelbeVan.CRM.JobCard
             }
             else if (_jcOption.Items.Where(x => x.UID == jtemp.UID && x.Name == jtemp.Name && x.childId == _jcOption.JCItemOption.childId && x.isChild == _jcOption.JCItemOption.isChild).Count() > 0)
             {
-                _jcOption.Items.Where(x => x.UID == jtemp.UID && x.Name == jtemp.Name && x.childId == _jcOption.JCItemOption.childId && x.isChild == _jcOption.JCItemOption.isChild).SingleOrDefault().Qty += jtemp.Qty;
+                _jcOption.Items.Where(x => x.UID == jtemp.UID && x.Name == jtemp.Name && x.childId == _jcOption.JCItemOption.childId && x.isChild == _jcOption.JCItemOption.isChild).FirstOrDefault().Qty += jtemp.Qty;
             }
             else
             {
@@ -257,6 +257,7 @@ namespace PelbeVan.CRM.JobCard
                 _jcOption.JCItemOption.SelectedItem = (from x in ItemsModel._itemList.ItemList where x.UID == aa.UID && x.moredetails.ChildID == aa.childId && x.moredetails.isChild == aa.isChild select x).FirstOrDefault();
             }
 
+            _jcOption.Items.All(x => { x.isEditting = false; return true; });
             // The first row with the same UID, child values and quantity is marked for replacement
             // on the next Add.
             if (_jcOption.Items.Where(z => z.isChild == aa.isChild && z.UID == aa.UID && z.Qty == aa.Qty && z.childId == aa.childId).Count() > 0)
