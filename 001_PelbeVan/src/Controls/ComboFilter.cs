@@ -40,6 +40,7 @@ public static class ComboFilter {
         public TextBox? Box;
         public PropertyInfo? Prop;
         public Type? PropOwner;
+        public EventHandler? SourceChanged;
         public bool Busy;
     }
 
@@ -59,8 +60,16 @@ public static class ComboFilter {
 
     private static void Attach(ComboBox cb) {
         // Loaded fires again each time the combo re-enters the visual tree, and OnPathChanged may
-        // also call Attach, so a state that already has a box means the handlers are attached.
-        if (cb.GetValue(StateProperty) is FilterState prev && prev.Box != null) return;
+        // also call Attach, so a state that already has a box means the handlers are attached; only
+        // the ItemsSource watcher, released at Unloaded, is attached again.
+        if (cb.GetValue(StateProperty) is FilterState prev && prev.Box != null) {
+            if (prev.SourceChanged is EventHandler h) {
+                DependencyPropertyDescriptorFor(cb)?.RemoveValueChanged(cb, h);
+                DependencyPropertyDescriptorFor(cb)?.AddValueChanged(cb, h);
+            }
+            EnsureView(cb, prev);
+            return;
+        }
         // The template must be applied before PART_EditableTextBox can be found; without that part
         // nothing is attached.
         cb.ApplyTemplate();
@@ -100,8 +109,12 @@ public static class ComboFilter {
                 state.View.Filter = null;
         };
 
-        DependencyPropertyDescriptorFor(cb)?.AddValueChanged(cb,
-            (_, _) => EnsureView(cb, state));
+        EventHandler sourceChanged = (_, _) => EnsureView(cb, state);
+        state.SourceChanged = sourceChanged;
+        DependencyPropertyDescriptorFor(cb)?.AddValueChanged(cb, sourceChanged);
+        // Unloaded releases the descriptor's reference to the combo; Loaded attaches it again.
+        cb.Unloaded += (_, _) =>
+            DependencyPropertyDescriptorFor(cb)?.RemoveValueChanged(cb, sourceChanged);
     }
 
     private static DependencyPropertyDescriptor? DependencyPropertyDescriptorFor(ComboBox cb) =>
