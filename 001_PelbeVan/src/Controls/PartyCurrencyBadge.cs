@@ -52,6 +52,7 @@ namespace PelbeVan.Controls
                         oldP.PropertyChanged -= me.OnPaymentChanged;
                     if (e.NewValue is System.ComponentModel.INotifyPropertyChanged newP)
                         newP.PropertyChanged += me.OnPaymentChanged;
+                    me.Schedule();
                 }));
 
         /// <summary>Let the amount wrap onto further lines, centred — for a badge in a narrow cell,
