@@ -31,6 +31,7 @@ public partial class TimePicker : UserControl
     private bool _isInitialized;
     private Window? _hookedWindow;
     private DateTime _popupClosedAtUtc;
+    private string? _defaultText;
 
     public TimePicker()
     {
@@ -156,6 +157,8 @@ public partial class TimePicker : UserControl
                 PART_Input.Text = $"{hour:D2}:{minute:D2}";
                 PART_AmPmToggle.Visibility = Visibility.Collapsed;
             }
+
+            _defaultText = Value is null ? PART_Input.Text : null;
         }
         finally
         {
@@ -344,7 +347,7 @@ public partial class TimePicker : UserControl
         }
 
         string timeStr = PART_Input.Text;
-        if (string.IsNullOrWhiteSpace(timeStr))
+        if (string.IsNullOrWhiteSpace(timeStr) || (Value is null && timeStr == _defaultText))
         {
             return;
         }
