@@ -71,7 +71,13 @@ public partial class TransportSitePicker : UserControl
         // This is set before the await, so a Loaded and a DropDownOpened load for the same
         // customer run only once. After a failure only a forced load or a customer change loads
         // again.
+        var changed = _loadedFor != customer;
         _loadedFor = customer;
+        if (changed)
+        {
+            _sites = new();
+            Rebuild();
+        }
         try
         {
             var rows = await PelbeVanTransportSites.ListAsync(customer, "");
