@@ -48,7 +48,7 @@ namespace PelbeVan.Dialogs
             // canceller never sees them.
             _ctReg = token.Register(() =>
             {
-                try { Dispatcher.Invoke(() => { try { Close(); } catch { } }); }
+                try { Dispatcher.BeginInvoke(new Action(() => { try { Close(); } catch { } })); }
                 catch { /* dispatcher ya cerrado */ }
             });
         }
