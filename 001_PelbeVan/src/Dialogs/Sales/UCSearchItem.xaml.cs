@@ -214,6 +214,15 @@ namespace PelbeVan.Dialogs.Sales
        
             }
 
+            if (ColorCombo.SelectedIndex > 0 || PatternCombo.SelectedIndex > 0)
+            {
+                var uids = ZendeRix.Models.ItemsModel._itemList.ItemList
+                    .Where(x => (ColorCombo.SelectedIndex <= 0 || Equals(x.moredetails.StockDetails.Colour, ColorCombo.SelectedItem))
+                             && (PatternCombo.SelectedIndex <= 0 || Equals(x.moredetails.StockDetails.Pattern, PatternCombo.SelectedItem)))
+                    .Select(x => x.uidx).ToHashSet();
+                results = results.Where(r => uids.Contains(r.UID)).ToList();
+            }
+
             // 🔥 Apply only if this is the latest request
             if (myVersion == _queryVersion)
             {
