@@ -209,9 +209,10 @@ namespace PelbeVan.Inventoryx
 
 
 
+                qnty_Copy1.IsEnabled = true;
                 if (prvstk.IsChecked==true)
                 {
-                    if (!string.IsNullOrEmpty(PelbeVanDb.MySQLString("SELECT * FROM inventory where uid='" + PelbeVanDb.MEs(s) + "' and BillNo='Stock Adjustment' ;")))
+                    if (!string.IsNullOrEmpty(PelbeVanDb.MySQLString("SELECT * FROM inventory where uid='" + PelbeVanDb.MEs(s) + "' and (BillNo='Stock Adjustment' or Ref='Stock Adjustment') ;")))
                     {
                         qnty_Copy1.IsEnabled = false;
                     }
