@@ -26,6 +26,7 @@ namespace PelbeVan.Items
         }
         private void txtStatementSearch_TextChangedP(object sender, TextChangedEventArgs e)
         {
+            paymentid = "";
             custSearchListViewP(paymenttxt.Text);
             PopupInvItemSearch1.IsOpen = true;
         }
@@ -139,15 +140,14 @@ namespace PelbeVan.Items
             custSearchListLoadAll();
             Description.Focus();
             // The next expense id is the current maximum plus one, or 1001 on an empty table. It
-            // is read once when the window loads, so a second save from the same window reuses the
-            // same id.
+            // is read again just before each save.
             idx = PelbeVanDb.MySQLString("select coalesce(max(`expid`),1000)+1 from expence ");
         }
 
         private void AddProdExp_Click(object sender, RoutedEventArgs e)
         {
-            // Only emptiness is checked here.
-            if(paymenttxt.Text =="")
+            // The account must be picked from the list so that its id is known.
+            if(paymenttxt.Text =="" || paymentid == "")
             {
                 MessageBox1.ShowE("Please select Payment Account");
                 paymenttxt.Focus();
@@ -168,6 +168,7 @@ namespace PelbeVan.Items
                 {
                     PelbeVanDb.MySQLWork("INSERT INTO accounts (`id`,`AccountName`,`Alias`,`Group`,`subGroup`,`Address`,`Address1`,`taxble`,`TaxRegNo`,`OpDate`,`Opening`,`status`) VALUES ('-7','Production Expence','Production Expence','15','168','','','0','','" + DateTime.Today.ToString("yyyy-MM-dd") + "','0','')", "", "");
                 }
+                idx = PelbeVanDb.MySQLString("select coalesce(max(`expid`),1000)+1 from expence ");
                 // Expence is stamped with the full date and time of _cos.Date, Date with the day
                 // only. Payee is fixed at '-7' so the row points at the Production Expence ledger;
                 // paymentid is empty until a list pick sets it, even if paymenttxt was typed by
