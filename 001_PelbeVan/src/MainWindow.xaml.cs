@@ -30,6 +30,7 @@ namespace PelbeVan
         public ZendeRix.Constants.BillMode _billModeX = BillMode.Bill1;
         public string _table = "";
         public string _selectedTab = "";
+        private bool _windowClosed = false;
 
         public MainWindow(SalesWindowType windowType)
         {
@@ -146,9 +147,11 @@ namespace PelbeVan
             // the current wait. ItemsRecheckSec is in seconds; for example, 30 gives a 30000 ms
             // delay, and 0 reloads with no pause. IsItemLoading is true only while the items
             // reload.
-            while (_InvoiceDtx.UI.salesSettings.EnableItemsRecheck)
+            while (!_windowClosed && _InvoiceDtx.UI.salesSettings.EnableItemsRecheck)
             {
                 await System.Threading.Tasks.Task.Delay(1000 * _InvoiceDtx.UI.salesSettings.ItemsRecheckSec);
+                if (_windowClosed)
+                    break;
                 _InvoiceDtx.UI.IsItemLoading = true;
                 await ZendeRix.cs.PelbeVanItemHelper.LoadItems();
                 _InvoiceDtx.UI.IsItemLoading = false;
@@ -288,6 +291,7 @@ namespace PelbeVan
         {
             try
             {
+                _windowClosed = true;
                 // The current line data is disposed before the invoice that holds it.
                 _InvoiceDtx?._InvoiceData.Dispose1();
                 _InvoiceDtx?.Dispose();
