@@ -14,7 +14,7 @@ namespace PelbeVan.Pages.Crm
     {
         /// <summary>
         /// Lead that the Assign and Update Status handlers fill from the database and write back.
-        /// Its fields carry over from one click to the next.
+        /// Each click starts it from a copy of the selected grid row.
         /// </summary>
         public ZendeRix.Models.LeadsModel _leads = new ZendeRix.Models.LeadsModel();
 
@@ -24,8 +24,8 @@ namespace PelbeVan.Pages.Crm
 
             this.DataContext = _leads;
 
-            // Later handlers read and write this copy of the passed model, not the caller's
-            // instance.
+            // Holds a copy of the passed model, not the caller's instance, until a handler
+            // replaces it with the selected row.
             _leads = _leadsx.ShallowCopy();
 
             
@@ -104,7 +104,7 @@ namespace PelbeVan.Pages.Crm
                 r => new ZendeRix.Models.Sealed.CrmClasses.LeadsEditResult()
                 {
                     idd = r.GetInt32("idd"),
-                    Source = r.GetString("Source"),
+                    Source = r.IsDBNull("Source") ? "" : r.GetString("Source"),
                     moredetails = ZendeRix.cs.ZendeRixHelper.TryDeserialize<ZendeRix.Models.LeadsModel>(r.IsDBNull("moredetails") ? null : r.GetString("moredetails")) ?? new ZendeRix.Models.LeadsModel()
 
                 }))
@@ -327,6 +327,7 @@ namespace PelbeVan.Pages.Crm
                     // Leads are matched by mobile number, not id. Every lead sharing this number
                     // is read and overwritten together.
                     string ID = ((ZendeRix.Models.LeadsModel)ldleadsgrd.SelectedItem).Mobile;
+                    _leads = ((ZendeRix.Models.LeadsModel)ldleadsgrd.SelectedItem).ShallowCopy();
 
                     bool count = false;
 
@@ -340,10 +341,10 @@ namespace PelbeVan.Pages.Crm
                          {
                              Mobile = r.GetString("Mobile"),
                              FullName = r.GetString("FullName"),
-                             Address = r.GetString("Address"),
-                             CompanyName = r.GetString("CompanyName"),
+                             Address = r.IsDBNull("Address") ? "" : r.GetString("Address"),
+                             CompanyName = r.IsDBNull("CompanyName") ? "" : r.GetString("CompanyName"),
                              Source = r.GetString("Source"),
-                             SalesAgent = r.GetString("SalesAgent")
+                             SalesAgent = r.IsDBNull("SalesAgent") ? "" : r.GetString("SalesAgent")
                          }))
                         {
                             count = true;
@@ -355,6 +356,7 @@ namespace PelbeVan.Pages.Crm
                             _leads.CompanyName = x.CompanyName.ToString();
                             _leads.Source = x.Source.ToString();
                             _leads.SalesAgent = x.SalesAgent.ToString();
+                            _leads.LeadingStaff = (Assignedto.SelectedItem as ComboBoxItem)?.Tag?.ToString();
                             // editing = true takes the lead out of the first grid. It shows in the
                             // second only if it also has a LeadingStaff value.
                             _leads.editing = true;
@@ -371,7 +373,7 @@ namespace PelbeVan.Pages.Crm
                     this.DataContext = _leads;
 
                     // Replaces the whole moredetails document. Fields that _leads does not refresh
-                    // above keep their earlier in-memory values instead of the row's.
+                    // above keep the values of the selected grid row.
                     string data = Newtonsoft.Json.JsonConvert.SerializeObject(_leads, ZendeRix.cs.ZendeRixHelper.JsonSettings);
 
                     await ZendeRix.cs.PelbeVanDb.MySQLWorkAsync(
@@ -451,11 +453,14 @@ namespace PelbeVan.Pages.Crm
         /// </summary>
         private async void addstatus_Click(object sender, System.Windows.RoutedEventArgs e)
         {
+            try
+            {
             if (ldleadsgrd2.SelectedItem != null)
             {
                 if (Status.SelectedValue != null)
                 {
                     string ID = ((ZendeRix.Models.LeadsModel)ldleadsgrd2.SelectedItem).Mobile;
+                    _leads = ((ZendeRix.Models.LeadsModel)ldleadsgrd2.SelectedItem).ShallowCopy();
 
                     bool count = false;
 
@@ -463,16 +468,16 @@ namespace PelbeVan.Pages.Crm
                    
                         sql = "select moredetails->>'$.Mobile' as 'Mobile', moredetails->>'$.FullName' as 'FullName', moredetails->>'$.Address' as 'Address', moredetails->>'$.CompanyName' as 'CompanyName', moredetails->>'$.Source' as 'Source', moredetails->>'$.SalesAgent' as 'SalesAgent',moredetails->>'$.AssignedTo' as 'AssignedTo' from leads where moredetails->>'$.Mobile' = '" + ZendeRix.cs.PelbeVanDb.MEs(ID ?? "") + "'";
 
-                        // This projection does not read SalesAgent, so _leads.SalesAgent keeps its
-                        // earlier value when saved.
+                        // This projection does not read SalesAgent, so _leads.SalesAgent keeps the
+                        // selected row's value when saved.
                         await foreach (var x in ZendeRix.cs.PelbeVanDb.MySQLStreamAsync(
                          sql,
                          r => new ZendeRix.Models.Sealed.CrmClasses.LeadMobileResult()
                          {
                              Mobile = r.GetString("Mobile"),
                              FullName = r.GetString("FullName"),
-                             Address = r.GetString("Address"),
-                             CompanyName = r.GetString("CompanyName"),
+                             Address = r.IsDBNull("Address") ? "" : r.GetString("Address"),
+                             CompanyName = r.IsDBNull("CompanyName") ? "" : r.GetString("CompanyName"),
                              Source = r.GetString("Source")
                          }))
                         {
@@ -483,6 +488,7 @@ namespace PelbeVan.Pages.Crm
                             _leads.Address = x.Address.ToString();
                             _leads.CompanyName = x.CompanyName.ToString();
                             _leads.Source = x.Source.ToString();
+                            _leads.Status = (Status.SelectedItem as ComboBoxItem)?.Tag?.ToString();
                             _leads.editing = true;
 
                         }
@@ -517,6 +523,12 @@ namespace PelbeVan.Pages.Crm
             else
             {
                 PelbeVan.cs.MessageBox1.ShowN("Please select lead", "", 2);
+            }
+            }
+            catch (Exception ex)
+            {
+                PelbeVan.cs.MessageBox1.ShowMD(ex.Message, "Error", ZendeRix.Constants.MessageBoxButton.OK,
+                    ZendeRix.Constants.MessageBoxImage.Warning);
             }
         }
     }
