@@ -84,7 +84,10 @@ namespace PelbeVan.Pages.Finance
 
         private void ClearBreadcrumbExport()
         {
-            MainStatic.mainVM.RightHeaderContent = null;
+            if (ReferenceEquals(MainStatic.mainVM.RightHeaderContent, _exportControl))
+            {
+                MainStatic.mainVM.RightHeaderContent = null;
+            }
         }
 
 
