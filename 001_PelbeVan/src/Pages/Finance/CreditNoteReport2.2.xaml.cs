@@ -97,6 +97,9 @@ public partial class CreditNoteReport2 : Page
 
     private void ClearBreadcrumbActions()
     {
-        MainStatic.mainVM.RightHeaderContent = null;
+        if (ReferenceEquals(MainStatic.mainVM.RightHeaderContent, _exportControl?.Parent))
+        {
+            MainStatic.mainVM.RightHeaderContent = null;
+        }
     }
 }
