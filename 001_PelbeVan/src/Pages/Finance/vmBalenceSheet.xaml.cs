@@ -12,6 +12,8 @@ namespace PelbeVan.Pages.Finance
     /// </summary>
     public partial class vmBalenceSheet
     {
+        private UC_ReportExport _headerExport;
+
         public vmBalenceSheet()
         {
             InitializeComponent();
@@ -29,12 +31,14 @@ namespace PelbeVan.Pages.Finance
             export.SetBinding(UC_ReportExport.DataProperty,
                 new System.Windows.Data.Binding(".") { Source = DataContext });
             MainStatic.mainVM.RightHeaderContent = export;
+            _headerExport = export;
         }
 
         private void Page_Unloaded(object sender, RoutedEventArgs e)
         {
-            MainStatic.mainVM.RightHeaderContent = null;
-            // Detail data is released on every unload, after the header is cleared.
+            if (ReferenceEquals(MainStatic.mainVM.RightHeaderContent, _headerExport))
+                MainStatic.mainVM.RightHeaderContent = null;
+            // Detail data is released on every unload, after this page's header is cleared.
             if (DataContext is BalanceSheetVM vm)
                 vm.BS.ReleaseDetailData();
         }
