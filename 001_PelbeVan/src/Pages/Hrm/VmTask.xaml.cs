@@ -105,7 +105,7 @@ public partial class vmTask : Page
     {
         temp_Tasklist.tasks = tasks.Text;
         temp_Tasklist.task_Note = task_Note.Text;
-        temp_Tasklist.Data.Add(temp);
+        temp_Tasklist.Data.Add(new vmMultiTask());
     }
     private static vmMultiTaskCompleted tempComplted = new vmMultiTaskCompleted();
 
