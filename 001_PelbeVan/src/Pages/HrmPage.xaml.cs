@@ -14,6 +14,7 @@ namespace PelbeVan.Pages
     {
         private DispatcherTimer? _countdownTimer;
         private UIElement? _headerActions;
+        private int _loadVersion;
 
         public HrmPage()
         {
@@ -36,11 +37,15 @@ namespace PelbeVan.Pages
         private async void Page_Loaded(object sender, RoutedEventArgs e)
         {
             if (DataContext is not HrmPageViewModel vm) return;
+            var version = ++_loadVersion;
 
             // A failed load is swallowed so that the timer, the subscriptions and the header
             // button below are still set up.
             try { await vm.LoadOverviewAsync(); }
             catch { }
+
+            // The page may have been unloaded, or loaded again, while the overview was loading.
+            if (!IsLoaded || version != _loadVersion) return;
 
             // Start countdown timer
             if (_countdownTimer == null)
