@@ -27,6 +27,13 @@ namespace PelbeVan.Pages.More
                 _hookedVm?.SetView(null);
                 _hookedVm = null;
             };
+            // Reattach when the page is shown again with the same view model.
+            Loaded += (_, _) =>
+            {
+                if (_hookedVm != null) return;
+                _hookedVm = DataContext as PelneNexOrdersVM;
+                _hookedVm?.SetView(this);
+            };
         }
 
         private void OnDataContextChanged(object sender, DependencyPropertyChangedEventArgs e)
