@@ -42,6 +42,19 @@ public partial class vmBarcode1 : Page
         InitializeComponent();
         Handlers();
         Unloaded += vmBarcode1_Unloaded;
+        Loaded += vmBarcode1_Loaded;
+    }
+
+    private void vmBarcode1_Loaded(object sender, RoutedEventArgs e)
+    {
+        // Rebuild the weighing scale port when the page is shown again after being unloaded.
+        if (_serialPort == null && SettingsModel._PelbevanSet.bsd.Length == 4)
+        {
+            _serialPort = new SerialPort(SettingsModel._PelbevanSet.bsd, 9600, Parity.None, 8, StopBits.One);
+            _serialPort.DataReceived += port_DataReceived;
+            Unloaded -= vmBarcode1_Unloaded;
+            Unloaded += vmBarcode1_Unloaded;
+        }
     }
 
     private void vmBarcode1_Unloaded(object sender, RoutedEventArgs e)
