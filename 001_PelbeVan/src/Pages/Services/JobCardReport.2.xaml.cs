@@ -48,8 +48,9 @@ namespace PelbeVan.Pages.Services
 
         private void ClearBreadcrumbExport()
         {
-            // The header slot is shared by pages; it is cleared whenever this page unloads.
-            MainStatic.mainVM.RightHeaderContent = null;
+            // The header slot is shared by pages; it is cleared on unload only while it still holds this page's control.
+            if (ReferenceEquals(MainStatic.mainVM.RightHeaderContent, _exportControl))
+                MainStatic.mainVM.RightHeaderContent = null;
         }
     }
 }
