@@ -44,8 +44,9 @@ namespace PelbeVan.Pages.Services
 
         private void ClearBreadcrumbExport()
         {
-            // This clears the header slot whatever it holds at unload time.
-            MainStatic.mainVM.RightHeaderContent = null;
+            // This clears the header slot only if it still holds this page's export control.
+            if (ReferenceEquals(MainStatic.mainVM.RightHeaderContent, _exportControl))
+                MainStatic.mainVM.RightHeaderContent = null;
         }
     }
 }
