@@ -202,8 +202,9 @@ namespace PelbeVan.Pages.Stock
                 PreProductionList.Focus();
                 PreProductionList.SelectedIndex = 0;
                 e.Handled = true;
+                return;
             }
-            // Runs on every key-up, including arrows, and the task is not awaited.
+            // Runs on every other key-up, including other arrows, and the task is not awaited.
             SearchProdItemAsync(productName.Text);
         }
 
@@ -236,6 +237,7 @@ namespace PelbeVan.Pages.Stock
                 ingrediantList.Focus();
                 ingrediantList.SelectedIndex = 0;
                 e.Handled = true;
+                return;
             }
             SearchItemAsync(IngrediantItem.Text, ingrediantList, productionVM.TempProduction.ProductMore.production.PreProdTemp);
         }
@@ -252,6 +254,7 @@ namespace PelbeVan.Pages.Stock
                 ListByPrdSearch.Focus();
                 ListByPrdSearch.SelectedIndex = 0;
                 e.Handled = true;
+                return;
             }
             SearchItemAsync(txtByPrdSearch.Text, ListByPrdSearch, productionVM.TempProduction.ProductMore.production.ByProdTemp);
         }
@@ -309,7 +312,14 @@ namespace PelbeVan.Pages.Stock
 
             if (!string.IsNullOrEmpty(uidx.Text))
             {
-                await PelbeVanItemHelper.SearchProductionItem(productionVM.TempProduction, uidx.Text);
+                try
+                {
+                    await PelbeVanItemHelper.SearchProductionItem(productionVM.TempProduction, uidx.Text);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox1.ShowE(ex.Message);
+                }
             }
         }
     
