@@ -54,15 +54,15 @@ public partial class SurviceCatogery : Page
             // All stops at the first false, so the lambda returns true to make it visit every
             // entry and clear isSelected on the whole list before the new row is added.
             _lis.Data.All(x => { x.isSelected = false; return true; });
-            // cmbPrinters.SelectedItem must be set, or ToString throws; loadprinter selects the
-            // first installed printer for this reason.
+            // cmbPrinters.SelectedItem can be null when its text was cleared or no printer is
+            // installed; loadprinter selects the first installed printer when there is one.
             _lis.Data.Add(new ServiceDepartment
             {
                 ID = _lis.NextId,
                 ServiceName = ServiceName.Text,
                 Alias = Alias.Text,
                 Discount= ZendeRixHelper.ConvertToInt(Discount.Text.ToString()),
-                printer = cmbPrinters.SelectedItem.ToString(),
+                printer = cmbPrinters.SelectedItem?.ToString(),
             });
             // The grid's ItemsSource is {Binding}, so it shows whatever list is set as its
             // DataContext here.
@@ -201,7 +201,7 @@ public partial class SurviceCatogery : Page
             {
                 ID = _catlis.NextId,
                 category = Txt_MainCatEdit.Text,
-                Departmentx = cmb_catdept.SelectedItem.ToString(),
+                Departmentx = cmb_catdept.SelectedItem?.ToString(),
             });
             Grid_category.DataContext = _catlis.Data;
             loadcategory();
@@ -217,9 +217,14 @@ public partial class SurviceCatogery : Page
 
     private void Btn_EditCategory_Click(object sender, RoutedEventArgs e)
     {
-        // This expects a selected row in Grid_category; there is no null check before the cast and
+        // This expects a selected row in Grid_category; with none, a message is shown before the
         // field copy.
         var temp = (ServiceCatogery)Grid_category.SelectedItem;
+        if (temp == null)
+        {
+            MessageBox1.ShowE("Please select Data");
+            return;
+        }
         _cat.Dispose();
         _cat.ID = temp.ID;
         _cat.Departmentx = temp.Departmentx;
@@ -253,13 +258,13 @@ public partial class SurviceCatogery : Page
         if (_sub == null) return;
 
         _sublis.Data.All(x => { x.isSelected = false; return true; });
-        // MainCatCombo and DepartmentCombo both need a selection. Txt_SubCatEdit is not checked,
+        // MainCatCombo and DepartmentCombo may have no selection. Txt_SubCatEdit is not checked,
         // so an empty subcategory name is accepted.
         _sublis.Data.Add(new ServiceSubCatogery
         {
-            SubID = _catlis.NextId,
-            category = MainCatCombo.SelectedItem.ToString(),
-            Departmentsb = DepartmentCombo.SelectedItem.ToString(),
+            SubID = _sublis.Data.Count > 0 ? _sublis.Data.Max(x => x.SubID) + 1 : 1,
+            category = MainCatCombo.SelectedItem?.ToString(),
+            Departmentsb = DepartmentCombo.SelectedItem?.ToString(),
             Subcat = Txt_SubCatEdit.Text
         });
         Grid_subcategory.DataContext = _sublis.Data;
@@ -277,6 +282,11 @@ public partial class SurviceCatogery : Page
     {
         // This expects a selected row in Grid_subcategory; a null selection makes temp null.
         var temp = (ServiceSubCatogery)Grid_subcategory.SelectedItem;
+        if (temp == null)
+        {
+            MessageBox1.ShowE("Please select Data");
+            return;
+        }
         _sub.Dispose();
         _sub.SubID = temp.SubID;
         _sub.Subcat = temp.Subcat;
