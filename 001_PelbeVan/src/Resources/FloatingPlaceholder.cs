@@ -54,6 +54,8 @@ namespace PelbeVan.Resources
                 // and the direct parent are hooked.
                 HookAncestorExpanderEvents(tb, true);
                 HookNearestAncestorVisibility(tb, true);
+                // A box that is already loaded gets no further Loaded event, so set it up now.
+                if (tb.IsLoaded) OnLoaded(tb, new RoutedEventArgs());
             }
             else
             {
@@ -74,6 +76,16 @@ namespace PelbeVan.Resources
         {
             if (sender is TextBox tb)
             {
+                // Restore the hooks that Unloaded removed; removing first avoids duplicate subscriptions.
+                tb.IsVisibleChanged -= OnIsVisibleChanged;
+                tb.SizeChanged -= OnSizeChanged;
+                tb.IsEnabledChanged -= OnEnabledChanged;
+                tb.IsVisibleChanged += OnIsVisibleChanged;
+                tb.SizeChanged += OnSizeChanged;
+                tb.IsEnabledChanged += OnEnabledChanged;
+                HookAncestorExpanderEvents(tb, true);
+                HookNearestAncestorVisibility(tb, true);
+
                 // Try to attach now. EnsureAdornerAttached only attaches when TextBox is visible and has non-zero size.
                 EnsureAdornerAttached(tb);
 
@@ -425,7 +437,7 @@ namespace PelbeVan.Resources
             for (int i = 0; i < childCount; i++)
             {
                 var child = VisualTreeHelper.GetChild(node, i);
-                if (child is TextBox tb)
+                if (child is TextBox tb && GetUsePlaceholderAsFloatingHint(tb))
                 {
                     EnsureAdornerAttached(tb);
                     Update(tb);
@@ -442,7 +454,7 @@ namespace PelbeVan.Resources
             for (int i = 0; i < childCount; i++)
             {
                 var child = VisualTreeHelper.GetChild(node, i);
-                if (child is TextBox tb)
+                if (child is TextBox tb && GetUsePlaceholderAsFloatingHint(tb))
                 {
                     EnsureAdornerAttached(tb);
                     Update(tb);
