@@ -50,12 +50,14 @@ namespace PelbeVan.Resources
             {
                 cb.Loaded += OnLoaded;
                 cb.Unloaded += OnUnloaded;
+                // A box that is already loaded gets no further Loaded event, so set it up now.
+                if (cb.IsLoaded) OnLoaded(cb, new RoutedEventArgs());
             }
             else
             {
                 cb.Loaded -= OnLoaded;
                 cb.Unloaded -= OnUnloaded;
-                Detach(cb);
+                OnUnloaded(cb, new RoutedEventArgs());
             }
         }
 
