@@ -67,6 +67,8 @@ namespace PelbeVan.Resources
                 // Only the immediate visual or logical parent is hooked, and only if the picker
                 // already has one when this runs.
                 HookNearestAncestorVisibility(dp, hook: true);
+                // A picker that is already loaded gets no further Loaded event, so set it up now.
+                if (dp.IsLoaded) OnLoaded(dp, new RoutedEventArgs());
             }
             else
             {
@@ -76,6 +78,14 @@ namespace PelbeVan.Resources
                 dp.SizeChanged -= OnSizeChanged;
                 dp.LayoutUpdated -= OnLayoutUpdated;
                 dp.IsEnabledChanged -= OnEnabledChanged;
+                dp.SelectedDateChanged -= OnStateChanged;
+                dp.GotKeyboardFocus -= OnStateChanged;
+                dp.LostKeyboardFocus -= OnStateChanged;
+                dp.CalendarOpened -= OnStateChanged;
+                dp.CalendarClosed -= OnStateChanged;
+                var tb = GetPartTextBox(dp);
+                if (tb is not null)
+                    tb.TextChanged -= EditableTextChangedRelay;
                 HookNearestAncestorVisibility(dp, hook: false);
                 Detach(dp);
             }
@@ -84,6 +94,13 @@ namespace PelbeVan.Resources
         private static void OnLoaded(object sender, RoutedEventArgs e)
         {
             var dp = (DatePicker)sender;
+            dp.IsVisibleChanged -= OnIsVisibleChanged;
+            dp.IsVisibleChanged += OnIsVisibleChanged;
+            dp.SizeChanged -= OnSizeChanged;
+            dp.SizeChanged += OnSizeChanged;
+            dp.IsEnabledChanged -= OnEnabledChanged;
+            dp.IsEnabledChanged += OnEnabledChanged;
+            HookNearestAncestorVisibility(dp, hook: true);
             EnsureAdornerAttached(dp);
             // Deferred to Loaded priority, below Render, so Update reads focus, date and text
             // after the pending layout and render work.
