@@ -72,6 +72,13 @@ namespace PelbeVan.Resources
         {
             if (sender is System.Windows.Controls.Control c)
             {
+                c.IsVisibleChanged -= OnIsVisibleChanged;
+                c.IsVisibleChanged += OnIsVisibleChanged;
+                c.SizeChanged -= OnSizeChanged;
+                c.SizeChanged += OnSizeChanged;
+                c.IsEnabledChanged -= OnEnabledChanged;
+                c.IsEnabledChanged += OnEnabledChanged;
+                HookNearestAncestorVisibility(c, true);
                 EnsureAdornerAttached(c);
                 c.GotKeyboardFocus -= OnStateChanged;
                 c.LostKeyboardFocus -= OnStateChanged;
@@ -268,7 +275,7 @@ namespace PelbeVan.Resources
                         // Zero counts as empty for double, decimal and int. Value 0 with no focus
                         // keeps the label at rest, while Value 2.5 floats it. A null Value is
                         // empty and any other type is filled.
-                        if (val is double d) hasValue = d != 0d;
+                        if (val is double d) hasValue = d != 0d && !double.IsNaN(d);
                         else if (val is decimal dec) hasValue = dec != 0m;
                         else if (val is int i) hasValue = i != 0;
                         else hasValue = true;
