@@ -155,7 +155,7 @@ namespace PelbeVan.Sales.Booking
             // is added.
             if (_slot.tempUnits.days.Where(x => x.day == _slot.tempUnits.tempDay.day).Count() == 0)
             {
-                _slot.tempUnits.tempDay.slot.Clear();
+                _slot.tempUnits.tempDay.slot = new();
                 _slot.tempUnits.tempDay.slot.Add(_slot.tempUnits.tempDay.tempSlot.ShallowCopy());
                 _slot.tempUnits.tempDay.tempSlot.Dispose();
                 _slot.tempUnits.days.Add(_slot.tempUnits.tempDay.ShallowCopy());
