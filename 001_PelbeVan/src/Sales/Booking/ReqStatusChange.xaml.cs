@@ -48,8 +48,8 @@ namespace PelbeVan.Sales.Booking
                 
 
                 // LoadCustomerRFID is not awaited, so this reads whatever DataContext holds before
-                // the customer query completes.
-                cuslis = DataContext as CusMoreLis;
+                // the customer query completes, and keeps cuslis when it holds no customer details.
+                cuslis = DataContext as CusMoreLis ?? cuslis;
             }
         }
 
