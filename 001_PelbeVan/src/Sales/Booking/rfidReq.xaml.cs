@@ -41,7 +41,7 @@ namespace PelbeVan.Sales.Booking
                 string _status = "";
                 // With nothing selected, _status stays empty, so only requests whose stored status
                 // is an empty string match.
-                if (listStatus.SelectedItem != null) _status = _RfidList.RequestStatus;
+                if (listStatus.SelectedItem != null) _status = ((this.DataContext as RfidQReqList) ?? _RfidList).RequestStatus;
                 // json_valid turns malformed details into null so those rows never match instead
                 // of failing the query; both sides are lowercased, so matching ignores case.
                 string _qry = $@"select m.*, c.Name from moredetails m left outer join customer c on c.id = RefNo where `mode` = 'Rfid_request' and
