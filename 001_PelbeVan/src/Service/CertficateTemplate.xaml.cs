@@ -175,12 +175,20 @@ namespace PelbeVan.Service
 
         }
 
-        private void printpreview_Click(object sender, RoutedEventArgs e)
+        private async void printpreview_Click(object sender, RoutedEventArgs e)
         {
             if (TemplateJson.SelectedItem != null)
             {
-                // rarjson.Text holds the template path that was set when the drop-down closed.
-                LoadJson(rarjson.Text);
+                // The template path comes from the selected item, since rarjson.Text shows the JSON once loaded.
+                try
+                {
+                    await LoadJson(((ZendeRix.Models.SettingsModel.PrintCertTemplate)TemplateJson.SelectedItem).path);
+                }
+                catch (Exception ex)
+                {
+                    cs.MessageBox1.ShowS(ex.Message);
+                    return;
+                }
                 PrintPreview(true);
 
             }
