@@ -215,7 +215,7 @@ namespace PelbeVan.Service
                 string bar = _ItemMain.plu;
                // Subscriptions are always stored with unit "Nos", porc "Subscription" and isSale
                // 1.
-               PelbeVanDb.MySQLWork(u + "INSERT INTO `items` (`UID`, `Name`, `SellingPrice`, `VAT`,`Quantityin`,`moredetails`,`porc`,`isSale`) VALUES('" + PelbeVanDb.MEs(uid.Text) + "', '" + PelbeVanDb.MEs(_ItemMain.Name) + "', '" + _ItemMain.SellingPrice.ToString() + "','" + _ItemMain.VAT.ToString() + "','Nos','" + PelbeVanDb.MEs(json) + "','Subscription','1');", t, "");
+               PelbeVanDb.MySQLWork(u + "INSERT INTO `items` (`UID`, `Name`, `SellingPrice`, `VAT`,`Quantityin`,`moredetails`,`porc`,`isSale`,`MRP`,`plu`) VALUES('" + PelbeVanDb.MEs(uid.Text) + "', '" + PelbeVanDb.MEs(_ItemMain.Name) + "', '" + _ItemMain.SellingPrice.ToString() + "','" + _ItemMain.VAT.ToString() + "','Nos','" + PelbeVanDb.MEs(json) + "','Subscription','1','" + _ItemMain.MRP.ToString() + "','" + PelbeVanDb.MEs(bar) + "');", t, "");
 
                 // Disposed only after the insert, because the JSON is built from these objects
                 // first.
