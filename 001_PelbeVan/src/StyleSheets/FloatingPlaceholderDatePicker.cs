@@ -135,7 +135,7 @@ namespace PelbeVan.StyleSheets
             bool hasValue = dp.SelectedDate.HasValue;
             // An open calendar counts as focus, so the caption stays up while the user picks a
             // date.
-            bool hasFocus = dp.IsKeyboardFocusWithin || dp.IsDropDownOpen();
+            bool hasFocus = dp.IsKeyboardFocusWithin || IsDropDownOpen(dp);
 
             bool editable = false;
             var tb = GetEditableTextBox(dp);
