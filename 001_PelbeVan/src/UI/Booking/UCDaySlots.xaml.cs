@@ -163,17 +163,17 @@ namespace PelbeVan.UI.Booking
             // Otherwise the slot is added to the first matching day.
             if (hasSlot == 0)
             {
-                _slot.tempUnits.tempDay.slot.Where(x => x.id != _daySlot.tempUnits.tempDay.tempSlot.id).All(x =>
+                _slot.tempUnits.tempDay.slot.Where(x => x.id == _daySlot.tempUnits.tempDay.tempSlot.id).All(x =>
                 {
                     _daySlot.tempUnits.tempDay.tempSlot = x;
                     return true;
                 });
 
-                _daySlot.tempUnits.tempDay.slot.Clear();
+                _daySlot.tempUnits.tempDay.slot = new List<BookingSlotSingle>();
 
 
 
-                _daySlot.tempUnits.days.All(x =>
+                _daySlot.tempUnits.days.Where(x => x.day == _daySlot.tempUnits.tempDay.day).All(x =>
                 {
                     _daySlot.tempUnits.tempDay.slot = x.slot;
                     return true;
