@@ -95,19 +95,21 @@ namespace PelbeVan.UI.Booking
                 var UnitPrice1 = (od.Bundle > 1 ? od.price / od.Bundle : od.price);
 
                 
-                // Counts slots not cancelled across the whole order, so every line gets the same
-                // count. E.g. 3 slots with 1 checked gives 2, and a unit price of 100 becomes 200.
-                UnitPrice = (from x in bookOrders.Data
-                             from slot in x.moreDetails.bookingX.slot
+                // Counts this line's own slots not cancelled, so each line gets its own count.
+                // E.g. 3 slots with 1 checked gives 2, and a unit price of 100 becomes 200.
+                UnitPrice = (from slot in od.moreDetails.bookingX.slot
                              where !slot.dis
                              select slot).Count();
                 
-                // When every slot is cancelled, the bill is disabled and Bundle is left unchanged.
-                // The price below still becomes 0.
+                // When every slot of this line is cancelled, Bundle is left unchanged and the price
+                // below becomes 0; the bill is disabled only when no line keeps a slot.
                 if (UnitPrice == 0)
                 {
-                    invoiceMain.BillStatus = "Disable";
-                    bookOrders.ShowBillDisable = true;
+                    if (!invoiceMain.Data.Any(x => x.moreDetails.bookingX.slot.Any(s => !s.dis)))
+                    {
+                        invoiceMain.BillStatus = "Disable";
+                        bookOrders.ShowBillDisable = true;
+                    }
                 }
                 else
                 {
@@ -188,6 +190,10 @@ namespace PelbeVan.UI.Booking
 
                 if(!_selectDate.Contains((sender as CheckBox).Tag.ToString()))
                 _selectDate.Add((sender as CheckBox).Tag.ToString());
+            }
+            else
+            {
+                _selectDate.Remove((sender as CheckBox).Tag.ToString());
             }
             
            
