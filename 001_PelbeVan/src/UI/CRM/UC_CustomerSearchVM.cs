@@ -95,7 +95,7 @@ namespace PelbeVan.UI.CRM
                 string keyword = Customer.ToLower();
                 // Name matches by prefix come first, sorted by name ignoring leading spaces.
                 var step1 = CrmStatic._customerList.customer
-                    .Where(x => x.Name.ToLower().StartsWith(keyword))
+                    .Where(x => x.Name.ToLower().Replace(" ", "").StartsWith(keyword))
                     .OrderBy(x => x.Name.TrimStart()).AsQueryable();
 
                 // Then matches on address, mobile number or vehicle number, where vehicle numbers
@@ -114,7 +114,7 @@ namespace PelbeVan.UI.CRM
                 string cleanedVehicleSearch = keyword.ToLower().Replace(" ", "");
                 var step3 = CrmStatic._customerList.customer
                     .Where(x =>
-                        !(!x.Name.ToLower().Contains(cleanedVehicleSearch) &&
+                        !(!x.Name.ToLower().Replace(" ", "").Contains(cleanedVehicleSearch) &&
                           !x.address.ToLower().Contains(cleanedVehicleSearch) &&
                           !x.MobNo.ToLower().Contains(cleanedVehicleSearch) &&
                           !(x.moredetails.cusmores.VehDet.Any(vehicle =>
