@@ -15,6 +15,11 @@ namespace PelbeVan.UI.Dashbord
             InitializeComponent();
             this.DataContext = _vm;
             DashboardStatic.OnReloadRequested += ReloadDataAsync;
+            this.Loaded += (_, __) =>
+            {
+                DashboardStatic.OnReloadRequested -= ReloadDataAsync;
+                DashboardStatic.OnReloadRequested += ReloadDataAsync;
+            };
             // Unsubscribing on unload stops the static event from holding this card and reloading
             // it after removal.
             this.Unloaded += (_, __) => DashboardStatic.OnReloadRequested -= ReloadDataAsync;
