@@ -31,6 +31,9 @@ namespace PelbeVan.UI.Dashbord
 
             Loaded += (_, _) =>
             {
+                EcomUnattendedHelper.Unattended.CollectionChanged -= Unattended_CollectionChanged;
+                EcomUnattendedHelper.Unattended.CollectionChanged += Unattended_CollectionChanged;
+                UpdateUnattendedStrip();
                 // Deferred to Loaded priority so the track's children are in place before slides
                 // are counted for the dots.
                 Dispatcher.BeginInvoke(
