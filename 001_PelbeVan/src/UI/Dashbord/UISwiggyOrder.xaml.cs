@@ -76,11 +76,11 @@ namespace PelbeVan.UI.Dashbord
             "SELECT CONCAT_WS('~', COALESCE(`RefNo`,''), COALESCE(`mode`,''), COALESCE(`Table`,'')) FROM `moredetails` WHERE coalesce(`MoreDetails`->>'$.Orderx.ViaRef','')='" + PelbeVanDb.MEs(itemId ?? "") + "' LIMIT 1";
         private async Task OpenInvoice()
         {
-            foreach (var _swgitem in _swg.cart.items)
+            foreach (var _swgitem in _swg.cart.items.Take(1))
             {
                 // If no row is found, the split still yields at least one element. The length
                 // checks keep missing fields as "".
-                var parts = (await PelbeVanDb.MySQLStringAsync(LookupSql(_swgitem.item_id), "")).Split('~');
+                var parts = (await PelbeVanDb.MySQLStringAsync(LookupSql(Convert.ToString(_swg.order_id)), "")).Split('~');
                 PelbeVanHelper2.GetService().OpenInvPreview(parts.Length > 0 ? parts[0] : "", parts.Length > 1 ? parts[1] : "", parts.Length > 2 ? parts[2] : "", true, true, true);
             }
         }
@@ -228,11 +228,11 @@ namespace PelbeVan.UI.Dashbord
         {
             var refNo = "";
             var method = "";
-            // Only the last cart item is looked up, the same item that sets the button status.
+            // The order is looked up by its Swiggy order id, the same lookup that sets the button status.
             var lastItem = _swg.cart.items?.LastOrDefault();
             if (lastItem != null)
             {
-                var parts = (await PelbeVanDb.MySQLStringAsync(LookupSql(lastItem.item_id), "")).Split('~');
+                var parts = (await PelbeVanDb.MySQLStringAsync(LookupSql(Convert.ToString(_swg.order_id)), "")).Split('~');
                 refNo = parts.Length > 0 ? parts[0] : "";
                 method = parts.Length > 1 ? parts[1] : "";
             }
@@ -259,7 +259,7 @@ namespace PelbeVan.UI.Dashbord
             // Takes only the last item.
             foreach (var _swgitem in _swg.cart.items.Reverse<SwgItem>().Take<SwgItem>(1))
             {
-                var parts = (await PelbeVanDb.MySQLStringAsync(LookupSql(_swgitem.item_id), "")).Split('~');
+                var parts = (await PelbeVanDb.MySQLStringAsync(LookupSql(Convert.ToString(_swg.order_id)), "")).Split('~');
                 var tableName = parts.Length > 2 ? parts[2] : "";
                 btnToPelbeVan.Visibility = Visibility.Visible;
                 if (tableName == "orders")
