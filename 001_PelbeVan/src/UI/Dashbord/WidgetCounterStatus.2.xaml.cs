@@ -135,9 +135,11 @@ namespace PelbeVan.UI.Dashbord
                         if (dt1 == ZendeRix.Constants.MessageBoxResult.Yes)
                         {
                             //Agent Commission Settle Checking Start
-                            string _agentComm = await PelbeVanDb.MySQLStringAsync($"SELECT COALESCE(SUM(`AgentComm`),0) FROM (SELECT `InvoiceNo`,`invoicetype`, COALESCE(m.`MoreDetails`->>'$.Shipmentx.AgentCom',0) AS 'AgentComm' FROM sales_items s LEFT OUTER JOIN  moredetails m ON m.`RefNo`=s.`InvoiceNo` AND m.`Table`='sales_items' AND s.`invoicetype`=m.`mode` WHERE `Ref`='' GROUP BY `InvoiceNo`,`invoicetype` )x ; ");
-                            // This sum is not filtered by login; it covers every invoice that
-                            // still has an empty Ref.
+                            string _commWhere = _closingVM.loginID.ToLower() != "all"
+                                ? $" AND IF(s.`Biller`= '{_loginId}',s.`Biller`,IF(s.`Cashier`= '{_loginId}',s.`Cashier`,s.`AgentId`)) = '{_loginId}' " : "";
+                            string _agentComm = await PelbeVanDb.MySQLStringAsync($"SELECT COALESCE(SUM(`AgentComm`),0) FROM (SELECT `InvoiceNo`,`invoicetype`, COALESCE(m.`MoreDetails`->>'$.Shipmentx.AgentCom',0) AS 'AgentComm' FROM sales_items s LEFT OUTER JOIN  moredetails m ON m.`RefNo`=s.`InvoiceNo` AND m.`Table`='sales_items' AND s.`invoicetype`=m.`mode` WHERE `Ref`='' {_commWhere} GROUP BY `InvoiceNo`,`invoicetype` )x ; ");
+                            // This sum covers the open invoices (empty Ref) of this login, or of
+                            // every user when the login is "all".
                             double _commAmt = _agentComm.ToDouble();
 
 
@@ -162,7 +164,7 @@ namespace PelbeVan.UI.Dashbord
                                     // same run.
                                     await PelbeVanDb.MySQLWorkAsync($@"
 INSERT IGNORE INTO `accounts` (`id`,`AccountName`, `Alias`, `Group`, `Address`, `Address1`,`Opening`,`subGroup`,`taxble`,`TaxRegNo`,`OpDate`) VALUES ('-6','Agent Commission', 'Agent Commission','14','', '', '0' , '127','False','','0001-01-01');
-INSERT INTO `expence` (`id`, `Date`, `RefNo`,`Payee`, `PayeeName`, `Amount`, `PayeeRef`, `tax`, `account`, `acoountref`, `expid`,`Expence`,`md`) VALUES (NULL, '{DateTime.Now.ToString("yyyy-MM-dd")}','{refId}','-6', 'Agent Commission','{_commAmt}','',0,0,'Cash','{_refinv}','','{PelbevanPref._runtime.LoginData.userId}' );"
+INSERT INTO `expence` (`id`, `Date`, `RefNo`,`Payee`, `PayeeName`, `Amount`, `PayeeRef`, `tax`, `account`, `acoountref`, `expid`,`Expence`,`md`) VALUES (NULL, '{DateTime.Now.ToString("yyyy-MM-dd")}','{refId}','-6', 'Agent Commission','{_commAmt.ToString(System.Globalization.CultureInfo.InvariantCulture)}','',0,0,'Cash','{_refinv}','','{PelbevanPref._runtime.LoginData.userId}' );"
                                         , "Agent Commission Settled");
                                     _closingVM.status = "";
                                     // The report is rebuilt so the snapshot includes the
