@@ -132,7 +132,9 @@ public partial class WidgetCounterStatus : UserControl
                             // sales_items holds a row per item, so grouping by invoice counts each
                             // invoice's commission once. For example, three item rows carrying
                             // AgentCom 50 add 50, not 150.
-                            string rec = await PelbeVanDb.MySQLStringAsync("SELECT COALESCE(SUM(`AgentComm`),0) FROM (SELECT `InvoiceNo`,`invoicetype`, COALESCE(m.`MoreDetails`->>'$.Shipmentx.AgentCom',0) AS 'AgentComm' FROM sales_items s LEFT OUTER JOIN  moredetails m ON m.`RefNo`=s.`InvoiceNo` AND m.`Table`='sales_items' AND s.`invoicetype`=m.`mode` WHERE `Ref`=''" + PelbeVanBranchScope.And("s.`outlet_id`") + " GROUP BY `InvoiceNo`,`invoicetype` )x ; ");
+                            string _commLogin = SqlText(_closingVM.loginID);
+                            string _commFilter = PelbeVanCounterCloseHelper.FilterBySelectedEmployee(_closingVM.loginID) ? " AND IF(s.`Biller`= '" + _commLogin + "',s.`Biller`,IF(s.`Cashier`= '" + _commLogin + "',s.`Cashier`,s.`AgentId`)) = '" + _commLogin + "' " : "";
+                            string rec = await PelbeVanDb.MySQLStringAsync("SELECT COALESCE(SUM(`AgentComm`),0) FROM (SELECT `InvoiceNo`,`invoicetype`, COALESCE(m.`MoreDetails`->>'$.Shipmentx.AgentCom',0) AS 'AgentComm' FROM sales_items s LEFT OUTER JOIN  moredetails m ON m.`RefNo`=s.`InvoiceNo` AND m.`Table`='sales_items' AND s.`invoicetype`=m.`mode` WHERE `Ref`=''" + PelbeVanBranchScope.And("s.`outlet_id`") + _commFilter + " GROUP BY `InvoiceNo`,`invoicetype` )x ; ");
                             double agentComm = ZendeRixHelper.ToDouble(rec);
                             // A zero or negative total skips settlement.
                             if (agentComm > 0)
