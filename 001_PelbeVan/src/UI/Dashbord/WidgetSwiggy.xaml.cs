@@ -30,7 +30,8 @@ public partial class WidgetSwiggy : UserControl
     {
         // Only the first restaurant entry is checked, and the dialog opens only when it has
         // orders.
-        if (ZendeRix.Models.SwiggyModel._SwiggyVM.OrderSummary.restaurantData[0].orders.Count > 0)
+        if (ZendeRix.Models.SwiggyModel._SwiggyVM.OrderSummary.restaurantData.Count > 0
+            && ZendeRix.Models.SwiggyModel._SwiggyVM.OrderSummary.restaurantData[0].orders.Count > 0)
         {
             var w = new SwiggyOrder();
             w.ShowDialog();
