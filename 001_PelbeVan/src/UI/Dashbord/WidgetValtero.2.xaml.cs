@@ -6,6 +6,7 @@ using ZendeRix.Models;
 using System;
 using System.Linq;
 using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
@@ -13,10 +14,13 @@ using System.Windows.Input;
 
 public partial class WidgetValtero : UserControl
 {
+    private CancellationTokenSource _pollCts;
+
     public WidgetValtero()
     {
         InitializeComponent();
         DataContext = SettingsModel._PelbevanSet;
+        Unloaded += (s, args) => _pollCts?.Cancel();
     }
 
     private void NumericOnly(object sender, TextCompositionEventArgs e)
@@ -36,12 +40,15 @@ public partial class WidgetValtero : UserControl
     {
         if (SettingsModel._PelbevanSet.ecom.valtero.valtero) 
         { 
+            _pollCts?.Cancel();
+            _pollCts = new CancellationTokenSource();
+            CancellationToken token = _pollCts.Token;
             DateTime currentTime = DateTime.Now;
             DateTime future = currentTime.AddSeconds(SettingsModel._PelbevanSet.ecom.valtero.jheelintervel);
 
             // Neither time is updated inside the loop. A positive jheelintervel therefore keeps
-            // polling at that interval, and zero or negative never enters the loop.
-            while (future > currentTime)
+            // polling at that interval until the control is unloaded, and zero or negative never enters the loop.
+            while (future > currentTime && !token.IsCancellationRequested)
             {
                 PelbeVan.cs.PelbeVanMainHelper.valteroCheckOrders();
                 await Task.Delay(SettingsModel._PelbevanSet.ecom.valtero.jheelintervel * 1000);
