@@ -64,11 +64,11 @@ namespace PelbeVan.UI.Dashbord
             string InvoiceNo = "";
             string mode = "";
             string table = "";
-            foreach (SwgItem swgitem in _swg.cart.items)
+            foreach (SwgItem swgitem in _swg.cart.items.Take(1))
             {
-                InvoiceNo = await PelbeVanDb.MySQLStringAsync("SELECT `RefNo` FROM `moredetails` WHERE coalesce(`MoreDetails`->>'$.Orderx.ViaRef','')='" + SqlText(swgitem.item_id) + "'");
-                mode = await PelbeVanDb.MySQLStringAsync("SELECT `mode` FROM `moredetails` WHERE coalesce(`MoreDetails`->>'$.Orderx.ViaRef','')='" + SqlText(swgitem.item_id) + "'");
-                table = await PelbeVanDb.MySQLStringAsync("SELECT `Table` FROM `moredetails` WHERE coalesce(`MoreDetails`->>'$.Orderx.ViaRef','')='" + SqlText(swgitem.item_id) + "'");
+                InvoiceNo = await PelbeVanDb.MySQLStringAsync("SELECT `RefNo` FROM `moredetails` WHERE coalesce(`MoreDetails`->>'$.Orderx.ViaRef','')='" + SqlText(_swg.order_id) + "'");
+                mode = await PelbeVanDb.MySQLStringAsync("SELECT `mode` FROM `moredetails` WHERE coalesce(`MoreDetails`->>'$.Orderx.ViaRef','')='" + SqlText(_swg.order_id) + "'");
+                table = await PelbeVanDb.MySQLStringAsync("SELECT `Table` FROM `moredetails` WHERE coalesce(`MoreDetails`->>'$.Orderx.ViaRef','')='" + SqlText(_swg.order_id) + "'");
                 PelbeVanHelper2.GetService().OpenInvPreview(InvoiceNo, mode, table);
             }
         }
@@ -202,8 +202,8 @@ namespace PelbeVan.UI.Dashbord
             string mode = "";
             foreach (SwgItem swgitem in _swg.cart.items)
             {
-                _orderNo = await PelbeVanDb.MySQLStringAsync("SELECT `RefNo` FROM `moredetails` WHERE coalesce(`MoreDetails`->>'$.Orderx.ViaRef','')='" + SqlText(swgitem.item_id) + "'");
-                mode = await PelbeVanDb.MySQLStringAsync("SELECT `mode` FROM `moredetails` WHERE coalesce(`MoreDetails`->>'$.Orderx.ViaRef','')='" + SqlText(swgitem.item_id) + "'");
+                _orderNo = await PelbeVanDb.MySQLStringAsync("SELECT `RefNo` FROM `moredetails` WHERE coalesce(`MoreDetails`->>'$.Orderx.ViaRef','')='" + SqlText(_swg.order_id) + "'");
+                mode = await PelbeVanDb.MySQLStringAsync("SELECT `mode` FROM `moredetails` WHERE coalesce(`MoreDetails`->>'$.Orderx.ViaRef','')='" + SqlText(_swg.order_id) + "'");
             }
             BillMode _eBillMode = BillMode.unknown;
             _ = Enum.TryParse(mode, out _eBillMode);
@@ -225,7 +225,7 @@ namespace PelbeVan.UI.Dashbord
                     btnToPelbeVan.Visibility = Visibility.Collapsed;
                     return;
                 }
-                string table = await PelbeVanDb.MySQLStringAsync("SELECT `Table` FROM `moredetails` WHERE coalesce(`MoreDetails`->>'$.Orderx.ViaRef','')='" + SqlText(swgitem.item_id) + "'");
+                string table = await PelbeVanDb.MySQLStringAsync("SELECT `Table` FROM `moredetails` WHERE coalesce(`MoreDetails`->>'$.Orderx.ViaRef','')='" + SqlText(_swg.order_id) + "'");
                 btnToPelbeVan.Visibility = Visibility.Visible;
                 if (table == "orders")
                 {
