@@ -18,13 +18,16 @@ namespace PelbeVan.UI
             if (width <= 0) width = availableSize.Width;
 
             double maxHeight = 0;
+            double maxWidth = 0;
             foreach (UIElement child in InternalChildren)
             {
                 child.Measure(new Size(width, availableSize.Height));
                 if (child.DesiredSize.Height > maxHeight)
                     maxHeight = child.DesiredSize.Height;
+                if (child.DesiredSize.Width > maxWidth)
+                    maxWidth = child.DesiredSize.Width;
             }
-            return new Size(availableSize.Width, maxHeight);
+            return new Size(double.IsInfinity(availableSize.Width) ? maxWidth * count : availableSize.Width, maxHeight);
         }
 
         protected override Size ArrangeOverride(Size finalSize)
