@@ -389,7 +389,7 @@ public partial class UC_CostCenterCombo : UserControl
         }
         else
         {
-            var newValue = SelectedValuePathOverride == "CostCent" ? data.CostCent : data.idx;
+            var newValue = SelectedValuePathOverride == "CostCent" && !string.IsNullOrEmpty(data.idx) ? data.CostCent : data.idx;
             SelectedValue = newValue;
         }
         _syncing = false;
