@@ -248,6 +248,7 @@ namespace PelbeVan.UI.Items
             if (e.Key != Key.Enter) return;
             // Enter is marked handled so it only adds the typed name and goes no further.
             e.Handled = true;
+            if (_linking != null) return;
             await AddAsync();
         }
 
