@@ -37,6 +37,8 @@ namespace PelbeVan.UI.Items
         {
             // Without a host window the Ctrl+digit shortcut is never wired, but plain digits still
             // work.
+            _singleDigitTimer.Tick -= SingleDigitTimer_Tick;
+            _singleDigitTimer.Tick += SingleDigitTimer_Tick;
             _hostWindow = Window.GetWindow(this);
             if (_hostWindow == null) return;
             _hostWindow.PreviewKeyDown += Window_PreviewKeyDown;
