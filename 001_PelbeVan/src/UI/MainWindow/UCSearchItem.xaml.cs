@@ -178,6 +178,14 @@ namespace PelbeVan.UI.MainWindow
             {
                 query += " AND `Brand` = '" + sqlText(BrandCombo.SelectedItem as string) + "' ";
             }
+            if (ColorCombo.SelectedIndex > 0)
+            {
+                query += " AND COALESCE(`moredetails`->>'$.StockDetails.Colour','') = '" + sqlText(ColorCombo.SelectedItem as string) + "' ";
+            }
+            if (PatternCombo.SelectedIndex > 0)
+            {
+                query += " AND COALESCE(`moredetails`->>'$.StockDetails.Pattern','') = '" + sqlText(PatternCombo.SelectedItem as string) + "' ";
+            }
             // Rows whose `v` is 'dis' are always excluded. SellingPrice is shown with VAT added
             // and rounded to 2 places: 100 at VAT 15 gives 115.00.
             string initQry = "SELECT `UID`,`Name`,`BuyingPrice`, round(`SellingPrice` + (`SellingPrice` * `VAT`/100),2) as 'SellingPrice',`BuyingPriceCtn` as 'OPrice',`SellingPriceCtn` as 'WPrice',`MRP`,`Category` AS 'Department',`main` AS 'Category', `sub` AS 'Subcategory',`company` AS 'Company',`Brand` FROM `items` WHERE `v` != 'dis' "+ query;
