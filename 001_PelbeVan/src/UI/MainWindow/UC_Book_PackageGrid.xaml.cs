@@ -89,7 +89,7 @@ namespace PelbeVan.UI.MainWindow
                 if (await MessageBox1.ShowMD("About to delete \n\n" + (DataContext as InvoiceData).Name + "x" + (DataContext as InvoiceData).price + ".\n\nProceed?", "Delete", ZendeRix.Constants.MessageBoxButton.YesNo, ZendeRix.Constants.MessageBoxImage.Question) == ZendeRix.Constants.MessageBoxResult.Yes)
                 {
                     // With EditItemNew on, a line already saved ("edit") is kept as a zero-priced
-                    // cancelled "delete1" entry and not removed; other lines are removed by name.
+                    // cancelled "delete1" entry and not removed; other lines are removed.
                     if (SettingsModel._PelbevanSet.EditItemNew)
                     {
                         if (((this.DataContext as InvoiceData).NUE.ToLower() == "edit"))
@@ -100,9 +100,8 @@ namespace PelbeVan.UI.MainWindow
                         }
                         else
                         {
-                            // Single throws when no line or more than one line on the invoice has
-                            // this name; the catch below turns that into a message.
-                            InvoiceStatic._CurrentInvoice.RemoveData(InvoiceStatic._CurrentInvoice.Data.Single(s => s.Name == (this.DataContext as InvoiceData).Name));
+                            // This exact line is removed, even when other lines share its name.
+                            InvoiceStatic._CurrentInvoice.RemoveData(this.DataContext as InvoiceData);
                         }
                     }
                     else
