@@ -181,7 +181,7 @@ namespace PelbeVan.UI.MainWindow
         /// </summary>
         private async void SelectCust()
         {
-            if (coslist.SelectedItems == null)
+            if (coslist.SelectedItem == null)
             {
                 return;
             }
