@@ -50,7 +50,7 @@ public partial class UC_Rest_OrderDetails : UserControl
         SalesManCombo.ItemsSource = PelbevanPref._hrmModel.ActiveEmployeeList;
         writerName.ItemsSource = PelbevanPref._hrmModel.ActiveEmployeeList;
         DeliveryBoy.ItemsSource = PelbevanPref._hrmModel.ActiveEmployeeList;
-        if (!string.IsNullOrEmpty(InvoiceStatic._CurrentInvoice.Orderx.BookingAgent))
+        if (!string.IsNullOrEmpty(InvoiceStatic._CurrentInvoice?.Orderx?.BookingAgent))
         {
             AgentBoy.Text = (from x in PelbevanPref._hrmModel.ActiveEmployeeList
                 where x.id_staff_reg == InvoiceStatic._CurrentInvoice.Orderx.BookingAgent
