@@ -52,7 +52,7 @@ public partial class UC_Rest_SearchCustomer : UserControl
         // A non-empty lastcus replaces the current customer id; an empty one keeps it.
         InvoiceStatic._CurrentInvoice.Customerx.cosid = SettingsModel._PelbevanSet.lastcus == "" ? InvoiceStatic._CurrentInvoice.Customerx.cosid : SettingsModel._PelbevanSet.lastcus;
         await PelbeVanInvoiceHelper.LoadAllCustomer();
-        PelbeVanInvoiceHelper.SelectCustomer(InvoiceStatic._CurrentInvoice, SettingsModel._PelbevanSet.lastcus);
+        PelbeVanInvoiceHelper.SelectCustomer(InvoiceStatic._CurrentInvoice, InvoiceStatic._CurrentInvoice.Customerx.cosid);
         InvoiceStatic._CurrentInvoice.UI.CustomerSearchShow = false;
     }
     /// <summary>
