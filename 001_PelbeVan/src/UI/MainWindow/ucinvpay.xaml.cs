@@ -78,11 +78,11 @@ namespace PelbeVan.UI.MainWindow
 				txtAdditionalAmt.SelectAll();
 				(DataContext as InvPaymentModel).CalcTotalBalance();
 				// For the "SW" account the prefill is capped by the wallet: if the outstanding
-				// balance exceeds walletBalance the amount becomes walletBalance negated,
-				// otherwise the full balance. Example: TBal 500, walletBalance 300 gives -300;
+				// balance exceeds walletBalance the amount becomes walletBalance (0 if negative),
+				// otherwise the full balance. Example: TBal 500, walletBalance 300 gives 300;
 				// TBal 200 gives 200.
 				if ((DataContext as InvPaymentModel)._tempAdditional.id == "SW") {
-					(DataContext as InvPaymentModel)._tempAdditional.amt = ((DataContext as InvPaymentModel).TBal > (DataContext as InvPaymentModel).walletBalance) ? (DataContext as InvPaymentModel).walletBalance * -1: (DataContext as InvPaymentModel).TBal;
+					(DataContext as InvPaymentModel)._tempAdditional.amt = ((DataContext as InvPaymentModel).TBal > (DataContext as InvPaymentModel).walletBalance) ? Math.Max((DataContext as InvPaymentModel).walletBalance, 0) : (DataContext as InvPaymentModel).TBal;
 				}
 				else {
 					// Other accounts are prefilled only while a balance is still owed; a zero or
