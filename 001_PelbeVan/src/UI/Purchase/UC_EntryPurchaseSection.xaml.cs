@@ -82,7 +82,7 @@ public partial class UC_EntryPurchaseSection : UserControl
 
     private async void PickLocation_Click(object sender, RoutedEventArgs e)
     {
-        if (DataContext is not InventoryVM vm) return;
+        if (DataContext is not InventoryVM vm || vm.tempData is null) return;
         var d = vm.tempData;
 
         // A null pick means nothing was chosen, and the location is left unchanged.
