@@ -290,6 +290,7 @@ namespace PelbeVan.UI.Sales
             }
             else
             {
+                btnDelete.Visibility = Visibility.Visible;
                 menuDelete.Visibility = Visibility.Collapsed;
             }
 
