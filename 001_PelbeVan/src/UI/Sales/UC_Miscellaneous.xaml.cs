@@ -46,6 +46,14 @@ public partial class UC_Miscellaneous : UserControl
     }
     private void UC_Miscellaneous_Loaded(object sender, RoutedEventArgs e)
     {
+        // Re-attach after an unload; removing first keeps a single subscription.
+        if (_invPay != null)
+        {
+            _invPay.PropertyChanged -= InvPay_PropertyChanged;
+            _invPay.PropertyChanged += InvPay_PropertyChanged;
+            UpdateAgentComPercentFromAmount();
+        }
+
         // Not awaited, so the agent combo fills once the staff list finishes loading.
         agentload();
     }
