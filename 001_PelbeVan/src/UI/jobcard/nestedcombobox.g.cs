@@ -142,7 +142,8 @@ namespace PelbeVan.UI.jobcard {
                 return;
             }
             var lastSelected = currentjobcardfield.Listitems.Where(x => x.val).OrderByDescending(x => x.level).FirstOrDefault();
-            string parentNameForEdit = (lastSelected != null && !string.IsNullOrWhiteSpace(lastSelected.parent)) ? lastSelected.parent : lastName;
+            bool lastHasChildren = lastSelected != null && currentjobcardfield.Listitems.Any(x => string.Equals(x.parent, lastSelected.Name, System.StringComparison.OrdinalIgnoreCase));
+            string parentNameForEdit = lastHasChildren ? lastSelected.Name : (lastSelected != null && !string.IsNullOrWhiteSpace(lastSelected.parent)) ? lastSelected.parent : lastName;
             var siblings = currentjobcardfield.Listitems.Where(x => string.Equals(x.parent, parentNameForEdit, System.StringComparison.OrdinalIgnoreCase)).ToList();
             if (siblings.Count > 0) {
                 cmbLevel.ItemsSource = siblings;
