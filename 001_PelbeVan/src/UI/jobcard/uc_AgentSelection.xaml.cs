@@ -31,9 +31,9 @@ public partial class UC_AgentSelection : UserControl
 		SalesManCombo.Items.Refresh();
 		if (InvoiceDtx != null)
 		{
-			// Agent is selected when either BookingAgent or Agent is non-empty; otherwise an empty
+			// Agent is selected when non-empty, else BookingAgent when non-empty; otherwise an empty
 			// value is selected.
-			SalesManCombo.SelectedValue = !string.IsNullOrEmpty(InvoiceDtx.Orderx.BookingAgent) || !string.IsNullOrEmpty(InvoiceDtx.Agent) ? InvoiceDtx.Agent : "";
+			SalesManCombo.SelectedValue = !string.IsNullOrEmpty(InvoiceDtx.Agent) ? InvoiceDtx.Agent : !string.IsNullOrEmpty(InvoiceDtx.Orderx.BookingAgent) ? InvoiceDtx.Orderx.BookingAgent : "";
 		}
 	}
 }
