@@ -14,6 +14,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using MySqlConnector;
+using System.Globalization;
 using Constants = ZendeRix.Constants;
 namespace PelbeVan.Utilities
 {
@@ -92,7 +93,10 @@ namespace PelbeVan.Utilities
             listprevtemp.UI.showDay = PelbevanPref._orgRules.OrgClosing.dayClosing;
             listprevtemp.UI.showShift = PelbevanPref._orgRules.OrgClosing.shiftClosing;
 
-            await LoadPrevCountersOpenings();
+            if (_type != OpeningClosingType.shift)
+            {
+                await LoadPrevCountersOpenings();
+            }
         }
 
         public async Task LoadPrevCountersOpenings()
@@ -354,7 +358,7 @@ namespace PelbeVan.Utilities
             {
                 if (!string.IsNullOrEmpty(olddate))
                 {
-                    await PelbeVanDb.MySQLWorkAsync("update `opening` set `cr` = '" + PelbevanPref._runtime.LoginData.userId + "', `date` = '" + dtBusinessDay.SelectedDate.Value.ToString("yyyy-MM-dd") + "', `amt` = '" + listprevtemp.UI.amt.ToString() + "',`moredetails` = '" + PelbeVanDb.MEs(day) + "' where date ='" + PelbeVanDb.MEs(olddate) + "'" + PelbeVanBranchScope.And("`outlet_id`") + ";", "", "");
+                    await PelbeVanDb.MySQLWorkAsync("update `opening` set `cr` = '" + PelbevanPref._runtime.LoginData.userId + "', `date` = '" + dtBusinessDay.SelectedDate.Value.ToString("yyyy-MM-dd") + "', `amt` = '" + listprevtemp.UI.amt.ToString() + "',`moredetails` = '" + PelbeVanDb.MEs(day) + "' where date ='" + PelbeVanDb.MEs(DateTime.Parse(olddate).ToString("yyyy-MM-dd")) + "' AND `Status`='' AND COALESCE(`moredetails`->>'$.type','')='day'" + PelbeVanBranchScope.And("`outlet_id`") + ";", "", "");
                     tabMain.SelectedItem = tabOpenMsg;
                 }
                 else
@@ -539,7 +543,7 @@ namespace PelbeVan.Utilities
                 if (!string.IsNullOrEmpty(d))
                 {
                     string formattedDate = DateTime.Parse(d).ToString("dd-MM-yyyy");
-                    bday1.SelectedDate = DateTime.Parse(formattedDate);
+                    bday1.SelectedDate = DateTime.ParseExact(formattedDate, "dd-MM-yyyy", CultureInfo.CurrentCulture);
                 }
                 else
                 {
