@@ -159,6 +159,8 @@ namespace PelbeVan.Utilities
             // replacing any file with the same name. The caller gets the original path, not the
             // copy.
             string fileName = Path.Combine("pics", Path.GetFileNameWithoutExtension(opd.FileName) + ".png");
+            if (string.Equals(Path.GetFullPath(fileName), Path.GetFullPath(opd.FileName), StringComparison.OrdinalIgnoreCase))
+                return opd.FileName;
             if (File.Exists(fileName))
             {
                 File.Delete(fileName);
