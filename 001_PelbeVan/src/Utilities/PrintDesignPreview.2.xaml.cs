@@ -71,6 +71,7 @@ public partial class PrintDesignPreview : Wpf.Ui.Controls.FluentWindow
         var jsonenc = await ZendeRixHelper.FromFileAsync(rarJson);
         designName.Text = Path.GetFileNameWithoutExtension(jsonenc);
         PrintDesignModel._PrintList = JsonConvert.DeserializeObject<PrintModelList>(rarJson);
+        DataContext = PrintDesignModel._PrintList;
     }
 
     public async Task ReloadView(DocumentViewer _printModel)
