@@ -40,16 +40,18 @@ namespace PelbeVan.ViewModel.Billing
 
         private async void loadDayCard()
         {
+            if (Todaydate.SelectedDate == null) return;
             string dprntdate = Todaydate.SelectedDate.Value.ToString("yyyy-MM-dd");
             List<string> uniqueShifts = new List<string>();
 
             // Finds the day's counter closings, expands each one's counterIDsList through
             // JSON_TABLE, then joins back to daily_closing to fetch each listed closing's own
-            // details and shift. A listed ID may appear under several day rows, so the same
-            // closing can come back more than once.
-            DataTable dt = await PelbeVanDb.MySQLSelectAda(@"SELECT y.`id_closing`, y.`moredetails`,(CASE WHEN JSON_VALID(y.`moredetails`) THEN y.`moredetails`->>'$.ClosingDetails.shift' ELSE null END) as 'shift' FROM ( SELECT p.`closing_id` FROM `daily_closing` pp, JSON_TABLE( `moredetails`, '$.counterIDsList[*]' COLUMNS( closing_id VARCHAR(20) PATH '$' ) )p WHERE `mode` = 'counter' AND DATE(closing_date) = '" + dprntdate + "' )x LEFT OUTER JOIN `daily_closing` y ON x.closing_id = y.id_closing;", true);
+            // details and shift. A listed ID may appear under several day rows; DISTINCT keeps
+            // each listed closing to a single row.
+            DataTable dt = await PelbeVanDb.MySQLSelectAda(@"SELECT y.`id_closing`, y.`moredetails`,(CASE WHEN JSON_VALID(y.`moredetails`) THEN y.`moredetails`->>'$.ClosingDetails.shift' ELSE null END) as 'shift' FROM ( SELECT DISTINCT p.`closing_id` FROM `daily_closing` pp, JSON_TABLE( `moredetails`, '$.counterIDsList[*]' COLUMNS( closing_id VARCHAR(20) PATH '$' ) )p WHERE `mode` = 'counter' AND DATE(closing_date) = '" + dprntdate + "' )x LEFT OUTER JOIN `daily_closing` y ON x.closing_id = y.id_closing;", true);
             // A null table leaves the current cards in place; an empty table clears them first and
             // then returns.
+            _vm.daymore.Dispose();
             if (dt == null) return;
             _vm.daydata.Clear();
             if (dt.Rows.Count == 0) { return; }
@@ -134,8 +136,8 @@ namespace PelbeVan.ViewModel.Billing
             // start/end from the last search.
             string dmoredetails = JsonConvert.SerializeObject(_vm.daymore);
 
-            // Reads the day value of a day-mode closing already stored under this closing date.
-            string _day = PelbeVanDb.MySQLString("select (CASE WHEN JSON_VALID(`moredetails`) THEN `moredetails`->>'$.day' else null end)  as 'Day' from daily_closing where DATE(closing_date) = '" + Todaydate.SelectedDate.Value.ToString("yyyy-MM-dd") + "' and mode = 'day'");
+            // Reads the day value of a day-mode closing already stored for the picked day.
+            string _day = PelbeVanDb.MySQLString("select (CASE WHEN JSON_VALID(`moredetails`) THEN `moredetails`->>'$.day' else null end)  as 'Day' from daily_closing where (CASE WHEN JSON_VALID(`moredetails`) THEN `moredetails`->>'$.day' else null end) = '" + Todaydate.SelectedDate.Value.ToString("yyyy-MM-dd") + "' and mode = 'day'");
             if (!String.IsNullOrEmpty(_day))
             {
                 // Stops a second day closing for the same date; any other stored value falls
