@@ -68,12 +68,12 @@ namespace PelbeVan.ViewModel.Billing
                 if (!string.IsNullOrEmpty(date))
                 {
                     closing = PelbeVanDb.MySQLString("SELECT d.`moredetails` FROM daily_closing d " +
-                        " left join login l on l.id=d.closing_staff WHERE  `closing_date` = '" + MySqlHelper.EscapeString(date) + "' and (d.`mode` = 'counter' OR d.`mode` ='' or d.`mode`=null);");
+                        " left join login l on l.id=d.closing_staff WHERE  `closing_date` = '" + MySqlHelper.EscapeString(date) + "' and (d.`mode` = 'counter' OR d.`mode` ='' or d.`mode` IS NULL);");
                 }
 
 
                 string staff = PelbeVanDb.MySQLString("SELECT l.staff_name as 'Staff' FROM daily_closing d " +
-                " left join login l on l.id=d.closing_staff WHERE  `closing_date` = '" + MySqlHelper.EscapeString(date) + "'  and (d.`mode` = 'counter' OR d.`mode` ='' or d.`mode`=null);");
+                " left join login l on l.id=d.closing_staff WHERE  `closing_date` = '" + MySqlHelper.EscapeString(date) + "'  and (d.`mode` = 'counter' OR d.`mode` ='' or d.`mode` IS NULL);");
 
 
                 // With no closing row, cc stays the freshly constructed list.
@@ -128,6 +128,7 @@ namespace PelbeVan.ViewModel.Billing
 
         private void cmbCounterTime_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            if (dtCounterDate.SelectedDate == null) return;
             tbCounterDate.Text = dtCounterDate.SelectedDate.Value.ToString("yyyy-MM-dd") + " " + cmbCounterTime.Text;
         }
 
@@ -156,7 +157,7 @@ namespace PelbeVan.ViewModel.Billing
                 // sale or expense was stamped. All four tables share the closing date-time as a
                 // key. The outer GROUP BY lists a time once even if several tables hold it.
                 DataTable dtStatus = PelbeVanDb.MySQLSelectAda("SELECT DATE_FORMAT(`Status`,'%H:%i:%s') as 'DT' FROM (" +
-                             " SELECT `closing_date` AS 'Status' FROM daily_closing where  (`mode` = 'counter' OR `mode` ='' or `mode`=null)" +
+                             " SELECT `closing_date` AS 'Status' FROM daily_closing where  (`mode` = 'counter' OR `mode` ='' or `mode` IS NULL)" +
                              " UNION ALL" +
                              " SELECT `Status` FROM `opening` WHERE `Status`!= ''  GROUP BY `Status`" +
                              " UNION ALL" +
@@ -308,7 +309,7 @@ SELECT `details`, `Total`, `Total`, 0.00 FROM (
                 " + ccccc + @"
             , 0)
         , 2) AS 'Total' FROM (
-    SELECT COALESCE(a.`Amount`,0) as Total FROM `sales_items` s LEFT OUTER JOIN (SELECT * FROM acctransaction WHERE `AccountCr`='0' AND `Type`='Invoice') a ON a.`Reference` = s.`InvoiceNo` where s.`Ref` ='" + status + @"'  " + userr + @"  AND `BillStatus`!='Disable' AND `invoicetype` != 'PayLater'  GROUP BY `InvoiceNo`,`invoicetype`)a
+    SELECT COALESCE(a.`Amount`,0) as Total FROM `sales_items` s LEFT OUTER JOIN (SELECT SUM(`Amount`) AS Amount,`Type`,`AccountCr`,`Reference`  FROM acctransaction WHERE `AccountCr`='0' AND `Type`='Invoice' GROUP BY `Type`,`AccountCr`,`Reference`) a ON a.`Reference` = s.`InvoiceNo` where s.`Ref` ='" + status + @"'  " + userr + @"  AND `BillStatus`!='Disable' AND `invoicetype` != 'PayLater'  GROUP BY `InvoiceNo`,`invoicetype`)a
 )b
 " + sss + @"", "");
             // The field's list is cleared and refilled, so repeated calls replace the rows rather
@@ -402,7 +403,7 @@ SELECT `details`, `Total`, `Total`, 0.00 FROM (
                 string date = dtCounterDate.SelectedDate.Value.ToString("yyyy-MM-dd") + " " + cmbCounterTime.Text;
                 if (!string.IsNullOrEmpty(date))
                 {
-                    more = PelbeVanDb.MySQLString("SELECT `moredetails` FROM daily_closing d WHERE  `closing_date` = '" + MySqlHelper.EscapeString(date) + "' and (d.`mode` = 'counter' OR d.`mode` ='' or d.`mode`=null);");
+                    more = PelbeVanDb.MySQLString("SELECT `moredetails` FROM daily_closing d WHERE  `closing_date` = '" + MySqlHelper.EscapeString(date) + "' and (d.`mode` = 'counter' OR d.`mode` ='' or d.`mode` IS NULL);");
                 }
                 // Invalid or missing JSON leaves _cc as a new, empty list.
                 if (ZendeRixHelper.IsValidJson(more))
