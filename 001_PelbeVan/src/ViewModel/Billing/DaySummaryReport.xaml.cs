@@ -47,13 +47,17 @@ namespace PelbeVan.ViewModel.Billing
                 var str = ZendeRix.cs.PelbeVanDb.MySQLString(@"SELECT moredetails FROM (SELECT DATE_FORMAT(closing_date, '%Y-%m-%d') AS 'Date', moredetails, `mode` FROM `daily_closing`)x WHERE `Date` = '" + date1+"' AND `mode` = 'day' ");
 
                 // The shared record is replaced only when the stored text parses as JSON.
-                // Otherwise the record loaded earlier stays in place and is bound again.
+                // Otherwise the record is cleared, so nothing from an earlier date is bound.
                 if (ZendeRix.cs.ZendeRixHelper.IsValidJson(str))
                 {
                     // The record lives in a static helper field, so the Print and PDF buttons read
                     // whatever the last successful search loaded.
                     ZendeRix.cs.PelbeVanCounterCloseHelper._closingVM = Newtonsoft.Json.JsonConvert
                                    .DeserializeObject<ZendeRix.cs.PelbeVanCounterCloseHelper.DailyCloseVM>(str).ShallowCopy();
+                }
+                else
+                {
+                    ZendeRix.cs.PelbeVanCounterCloseHelper._closingVM = null;
                 }
                 // The grid bindings in the XAML are paths relative to DailyCloseVM, such as
                 // _Purchaselist.PData, so this context must be that type.
@@ -139,6 +143,10 @@ namespace PelbeVan.ViewModel.Billing
         /// </summary>
         private async void Btn_Click_pdf(object sender, RoutedEventArgs e)
         {
+            if (ZendeRix.cs.PelbeVanCounterCloseHelper._closingVM == null)
+            {
+                return;
+            }
 
           var datatables = new List<DataTable>();
             var table1 = PelbeVan.cs.PelbeVanHelper.ToDataTablex<ZendeRix.Models.CounterCloseModel>(ZendeRix.cs.PelbeVanCounterCloseHelper._closingVM._CashCounterList.ClosingSummary.ToList());
@@ -160,6 +168,10 @@ namespace PelbeVan.ViewModel.Billing
 
         private async void Button_Click_226(object sender, RoutedEventArgs e)
         {
+            if (ZendeRix.cs.PelbeVanCounterCloseHelper._closingVM == null)
+            {
+                return;
+            }
             var datatables = new List<DataTable>();
            var table1 = PelbeVan.cs.PelbeVanHelper.ToDataTablex<ZendeRix.Models.CounterCloseModel>(ZendeRix.cs.PelbeVanCounterCloseHelper._closingVM._CashCounterList.ClosingSummary.ToList());
             var table2 = PelbeVan.cs.PelbeVanHelper.ToDataTablex<ZendeRix.Models.PurchaseData>(ZendeRix.cs.PelbeVanCounterCloseHelper._closingVM._Purchaselist.PData.ToList());
