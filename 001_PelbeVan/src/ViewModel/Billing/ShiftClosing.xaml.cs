@@ -128,6 +128,7 @@ namespace PelbeVan.ViewModel.Billing
             DataTable? counter = await PelbeVanDb.MySQLSelectAda("SELECT cr, `Status`, moredetails FROM opening WHERE (CASE WHEN JSON_VALID(`moredetails`) THEN `moredetails`->>'$.type' ELSE null END ) = 'counter' " + ShiftQuery + " and date = '" + Todaydate.SelectedDate.Value.ToString("yyyy-MM-dd") + "' ", true);
             if (counter == null) return;
             _vm.shiftdata.Clear();
+            _vm.shiftmore.counterIDsList.Clear();
             if (counter.Rows.Count == 0) return;
 
             foreach (DataRow item in counter.Rows)
@@ -157,11 +158,13 @@ namespace PelbeVan.ViewModel.Billing
                         // found by the exact timestamp written when the counter closed.
                         DataTable? closing = await PelbeVanDb.MySQLSelectAda("SELECT moredetails FROM daily_closing WHERE closing_date = '" + _single.status + "' and  (`mode` = 'counter' OR `mode` ='' or `mode`=null) and (CASE WHEN JSON_VALID(`moredetails`) THEN `moredetails`->> '$.ClosingDetails.shift' ELSE null END ) = '" + shiftText + "';", true);
 
-                        // Returns from the whole method, so counters after this one, and the list
-                        // refresh, are skipped when a completed counter has no matching closing
-                        // row.
-                        if (closing == null) return;
-                        if (closing.Rows.Count == 0) return;
+                        // A completed counter with no matching closing row keeps its card but gets
+                        // no closing details.
+                        if (closing == null || closing.Rows.Count == 0)
+                        {
+                            _vm.shiftdata.Add(_single.ShallowCopy());
+                            continue;
+                        }
                         foreach (DataRow closingItem in closing.Rows)
                         {
                             // With several matching rows, only the last one's details stay on the
@@ -219,15 +222,16 @@ namespace PelbeVan.ViewModel.Billing
             // The closing row is stamped with the current time, not the selected date.
             PelbeVanDb.MySQLWork("INSERT INTO `daily_closing` (`closing_date`,`closing_staff`,`moredetails`,`mode`)VALUES ('" + end_date + "', '" + staff + "', '" + shifdetails + "','shift');", "", "");
             // The open shift rows are marked closed by writing the same timestamp into Status;
-            // this matches on shift name only, not on date.
-            if (PelbeVanDb.MySQLString("SELECT COUNT(`Status`) FROM `opening` WHERE `Status`='' and CASE WHEN JSON_VALID(`moredetails`) THEN `moredetails`->>'$.shift' ELSE null END='" + shiftText + "' and COALESCE(`moredetails`->>'$.type','')='shift';") != "0")
+            // this matches on shift name and the selected date.
+            if (PelbeVanDb.MySQLString("SELECT COUNT(`Status`) FROM `opening` WHERE `Status`='' and CASE WHEN JSON_VALID(`moredetails`) THEN `moredetails`->>'$.shift' ELSE null END='" + shiftText + "' and COALESCE(`moredetails`->>'$.type','')='shift' and `date`='" + Todaydate.SelectedDate.Value.ToString("yyyy-MM-dd") + "';") != "0")
             {
-                PelbeVanDb.MySQLWork("UPDATE `opening` SET `Status`='" + end_date + "' WHERE `Status`='' AND CASE WHEN JSON_VALID(`moredetails`) THEN `moredetails`->>'$.shift' ELSE null END='" + shiftText + "' and COALESCE(`moredetails`->>'$.type','')='shift';", "", "");
+                PelbeVanDb.MySQLWork("UPDATE `opening` SET `Status`='" + end_date + "' WHERE `Status`='' AND CASE WHEN JSON_VALID(`moredetails`) THEN `moredetails`->>'$.shift' ELSE null END='" + shiftText + "' and COALESCE(`moredetails`->>'$.type','')='shift' and `date`='" + Todaydate.SelectedDate.Value.ToString("yyyy-MM-dd") + "';", "", "");
             }
             MessageBox1.ShowMD("Shift Closed Successfully");
         }
         private void OndateChanged(object sender, SelectionChangedEventArgs e)
         {
+            if (Todaydate.SelectedDate == null) return;
             loadShift();
         }
 
