@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Data;
+using System.Globalization;
 using System.Windows;
 using System.Windows.Controls;
 using PelbeVan.cs;
@@ -61,7 +62,7 @@ namespace PelbeVan.ViewModel.Billing
                     string price1 = dr["SellingPrice"].ToString()!;
                     // Price is written without a decimal point, in hundredths: 12.5 becomes
                     // "12.50" then "1250".
-                    price1 = Convert.ToDouble(price1).ToString("0.00");
+                    price1 = Convert.ToDouble(price1).ToString("0.00", CultureInfo.InvariantCulture);
                     price1 = price1.Replace(".", "");
 
                     double day = Convert.ToDouble(dr["days"].ToString());
