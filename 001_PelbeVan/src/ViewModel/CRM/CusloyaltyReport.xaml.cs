@@ -159,7 +159,7 @@ namespace PelbeVan.ViewModel.CRM
                 // Customer names and ids are lower-cased and matched by prefix against the typed
                 // text. The result replaces the list's source, so the popup shows only the
                 // matches.
-                var data = AccountsModel._allAccList._ActiveCustomerList.Where(x => x.cosname.ToLower().StartsWith(cus) || x.cosid.ToLower().StartsWith(cus)).ToList();
+                var data = AccountsModel._allAccList._ActiveCustomerList.Where(x => x.cosname.ToLower().StartsWith(cus.ToLower()) || x.cosid.ToLower().StartsWith(cus.ToLower())).ToList();
                 if (data.Count() > 0 && data != null)
                 {
                     popouVisble.IsOpen = true;
