@@ -49,6 +49,10 @@ public class CustWiseSellProd : UserControl, IComponentConnector
 
 	private void SearSellProd_Click(object sender, RoutedEventArgs e)
 	{
+		if (!Datefrm.SelectedDate.HasValue || !Dateto.SelectedDate.HasValue)
+		{
+			return;
+		}
 		string datef = Datefrm.SelectedDate.Value.ToString("yyyy-MM-dd");
 		string datet = Dateto.SelectedDate.Value.ToString("yyyy-MM-dd");
 		string cus = Customer.Text.ToLower();
@@ -76,7 +80,7 @@ public class CustWiseSellProd : UserControl, IComponentConnector
 		try
 		{
 			string where = "";
-			string groupby = "";
+			string groupby = " GROUP BY `InvoiceNo` ";
 			string itang = "";
 			string whercus = "";
 			if (cus != "all")
@@ -122,6 +126,10 @@ public class CustWiseSellProd : UserControl, IComponentConnector
 
 	private void Search_TextChanged(object sender, TextChangedEventArgs e)
 	{
+		if (!Datefrm.SelectedDate.HasValue || !Dateto.SelectedDate.HasValue)
+		{
+			return;
+		}
 		string datef = Datefrm.SelectedDate.Value.ToString("yyyy-MM-dd");
 		string datet = Dateto.SelectedDate.Value.ToString("yyyy-MM-dd");
 		string cus = Customer.Text.ToLower();
