@@ -136,14 +136,14 @@ group by InvoiceNo)x group by CONCAT(YEAR(Date), '/', WEEK(Date)),Cosid)xx {sear
 
             else if (mode == "Daily")
             {
-                // Daily groups by year and DAY(Date), which is the day of the month. Days with the
-                // same number in different months of one year fall into the same group.
+                // Daily groups by the calendar date, DATE(Date), so each day of each month and
+                // year forms its own group.
                 cusReportAdv.DataContext
                     = CustomerAdvDataTable
                     = PelbeVanDb.MySQLSelectAda($@"select * from(select CONCAT(min(Date),' To ',max(Date)) as 'Date', Cosid as 'CustomerID', CosName, sum( GTotal) as 'Gtotal',DATE_FORMAT(Date,'%d-%M-%Y') as 'DAY',
 count(InvoiceNo) as 'TotalBills' from (SELECT Date,Cosid,CosName,round(sum(GTotal),{ZendeRix.Models.Sealed.PelbevanPref._CurrencyList.CurrencyDecimal}) as 'GTotal',InvoiceNo FROM sales_items
 where (`date` between '{Customer_AdvanceDa1.SelectedDate.Value.ToString("yyyy-MM-dd")}' and '{Customer_AdvanceDa2.SelectedDate.Value.ToString("yyyy-MM-dd")}') and Cosid!='' group by InvoiceNo)x 
-group by CONCAT(YEAR(Date), '/', DAY(Date)),Cosid)xx {search1} order by  DAY desc;");
+group by DATE(Date),Cosid)xx {search1} order by  DAY desc;");
             }
 
 
