@@ -78,8 +78,10 @@ namespace PelbeVan.ViewModel.CRM
                     ;
                 DataTable aa = ZendeRix.cs.PelbeVanDb.MySQLSelectAda(sql);
 
-                // On a null or empty result the grid keeps its previous DataContext, so rows from
-                // the last successful search stay visible.
+                // On a null or empty result the grid is given an empty list, so no rows from the
+                // last successful search stay visible.
+                if (aa == null || aa.Rows.Count == 0)
+                    RefferListdt.DataContext = new ObservableCollection<ReferenceModel>();
                 if (aa == null)
                     {
                                      
