@@ -142,6 +142,8 @@ namespace PelbeVan.ViewModel.CRM
 
                         this.DataContext = _leads;
                     }
+                    if (datefrm.SelectedDate.HasValue && dateto.SelectedDate.HasValue)
+                        loadleadpro(datefrm.SelectedDate.Value.ToString("yyyy-MM-dd"), dateto.SelectedDate.Value.ToString("yyyy-MM-dd"));
                     LeadsProfilePopup.IsOpen = false;
 
                 }
