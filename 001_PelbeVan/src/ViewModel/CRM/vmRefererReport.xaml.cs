@@ -24,8 +24,11 @@ namespace PelbeVan.ViewModel.CRM
         }
         private void Button_Click_226(object sender, RoutedEventArgs e)
         {
-            // Assumes both dates are set; SelectedDate.Value throws if Print is pressed after a
-            // date has been cleared.
+            // Both dates must be set before the report header can be built.
+            if (EstimateDa1_Copy.SelectedDate == null || EstimateDa2_Copy.SelectedDate == null)
+            {
+                MessageBox1.ShowN("Please Select Date"); return;
+            }
             string infotable = "Referrer Report from " + EstimateDa1_Copy.SelectedDate.Value.ToString("dd/MM/yyyy") + " to " + EstimateDa2_Copy.SelectedDate.Value.ToString("dd/MM/yyyy");
             PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable("Referrer Report REPORT", infotable, invoicereportAgent);
         }
@@ -37,6 +40,10 @@ namespace PelbeVan.ViewModel.CRM
             string total = JsonConvert.SerializeObject(new List<ZendeRix.Models.ExelTotal> { new ZendeRix.Models.ExelTotal() { key = "Total Agent Commission :", value = TtlAgentCommission.Text },
                                                                                                  new ZendeRix.Models.ExelTotal() { key = "Total Invoice",value= ttinvAgent.Text }, new ZendeRix.Models.ExelTotal() { key = "Total without TAX", value= invgtotalAgent.Text },
                                                                                                new ZendeRix.Models.ExelTotal() { key = "Total TAX",value= invTaxtotalAgent.Text},new ZendeRix.Models.ExelTotal() { key = "Grand Total", value= invtotalAgent.Text}}, Newtonsoft.Json.Formatting.Indented);
+            if (EstimateDa1_Copy.SelectedDate == null || EstimateDa2_Copy.SelectedDate == null)
+            {
+                MessageBox1.ShowN("Please Select Date"); return;
+            }
             PelbeVanExcelHelper.toExcel1("Referrer Report report from " + EstimateDa1_Copy.SelectedDate.Value.ToString("dd/MM/yyyy") + " to " + EstimateDa2_Copy.SelectedDate.Value.ToString("dd/MM/yyyy"), invoicereportAgent, total);
         }
 
@@ -65,6 +72,7 @@ namespace PelbeVan.ViewModel.CRM
             // to decide whether to filter.
             Citem0.Content = "All"; Citem0.Tag = "";
             RefererInv.Items.Add(Citem0);
+            RefererInv.SelectedIndex = 0;
             DataTable Ldt = ZendeRix.cs.PelbeVanDb.MySQLSelectAda("SELECT moredetails->> '$.idx' as 'id', moredetails->> '$.Name' as 'Name' from agent", "");
             if (Ldt == null)
             {
@@ -82,7 +90,7 @@ namespace PelbeVan.ViewModel.CRM
                 RefererInv.Items.Add(Citem);
             }
             // This is reached only when agents were returned. On a null or empty result "All"
-            // stays unselected.
+            // stays selected from above.
             RefererInv.SelectedIndex = 0;
         }
         private async void Button_Click_224(object sender, RoutedEventArgs e)
