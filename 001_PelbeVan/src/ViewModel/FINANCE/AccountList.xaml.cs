@@ -32,11 +32,11 @@ namespace PelbeVan.ViewModel.FINANCE
             AccountListDataGrid.DataContext = PelbeVanDb.MySQLSelectAda(@"
                 select * from (SELECT  `AccountName` ,OpDate as 'Date',`id` AS ID,`Opening` AS 'Debit',0 AS 'Credit' FROM `accounts` 
                 UNION ALL 
-                SELECT 'Expence',date,sum(`account`) as 'Accid', 0 as 'Debit', `Amount` as 'Credit'  FROM `expence` left outer join `accounts` on `account`= `accounts`.`id` group by account
+                SELECT 'Expence',date,`account` as 'Accid', 0 as 'Debit', sum(`Amount`) as 'Credit'  FROM `expence` left outer join `accounts` on `account`= `accounts`.`id` group by account
                 UNION ALL 
                 SELECT `AccountName`,date,COALESCE(`AccountDr`,'0') as ID, sum(`Amount`) as 'Debit', 0 as 'Credit'  FROM `acctransaction` left outer join `accounts` on `AccountDr`= `accounts`.`id` where `Type`='Receipt' group by `AccountDr` 
                 UNION ALL 
-                SELECT `AccountName`,date,COALESCE(`AccountCr`,'0') as ID, sum(`Amount`) as 'Debit', 0 as 'Credit'  FROM `acctransaction` left outer join `accounts` on `AccountDr`= `accounts`.`id` where `Type`='Payment' group by `AccountCr` 
+                SELECT `AccountName`,date,COALESCE(`AccountCr`,'0') as ID, 0 as 'Debit', sum(`Amount`) as 'Credit'  FROM `acctransaction` left outer join `accounts` on `AccountCr`= `accounts`.`id` where `Type`='Payment' group by `AccountCr` 
                 UNION ALL 
                 SELECT `Supplier`,`OpeningDate`,`SupplierId`,sum(`Debit`),sum(`Credit`) from (
                 SELECT `Supplier`,`OpeningDate`,`SupplierId`,`Opening` as 'Debit',0  AS 'Credit' FROM supplier 
