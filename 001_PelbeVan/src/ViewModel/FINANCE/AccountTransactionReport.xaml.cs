@@ -27,8 +27,12 @@ public partial class AccountTransactionReport : UserControl
     /// </summary>
     public void loadaccountreport(string id, string ac)
     {
-        // SelectedDate.Value throws if a picker has been cleared. The constructor sets both
+        // Nothing is loaded if a picker has been cleared. The constructor sets both
         // pickers to today so the first Show has a range.
+        if (!AccountReportDate1.SelectedDate.HasValue || !AccountReportDate2.SelectedDate.HasValue)
+        {
+            return;
+        }
         string text = AccountReportDate1.SelectedDate.Value.ToString("yyyy-MM-dd");
         string text2 = AccountReportDate2.SelectedDate.Value.ToString("yyyy-MM-dd");
         string startingallacaount = Msql.AllAccounts(true);
