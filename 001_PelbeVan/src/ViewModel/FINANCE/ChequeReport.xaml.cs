@@ -221,16 +221,26 @@ namespace PelbeVan.ViewModel.FINANCE
             // This filters on entry date, not cheque date, and leaves out zero-amount rows; Days
             // is how many days the cheque date lies behind today and goes negative for post-dated
             // cheques.
-            cheque_report.DataContext = PelbeVanDb.MySQLSelectAda("SELECT DATE_FORMAT(`date`,'%d-%m-%Y') AS 'Entry Date',DATE_FORMAT(`chqdate`,'%d-%m-%Y') AS 'Cheque Date',`ref` AS 'Refference',`Particular` AS 'Narration',\r\n                CONCAT(`perfix`,`entryno`) AS 'PelbeVan ID', c.`Name` AS '" + field2 + "',d.`Name` AS '" + field3 + "', `Amount`, DATEDIFF(CURDATE(), `chqdate`) AS 'Days' FROM acctransaction a\r\n                LEFT OUTER JOIN (" + Msql.AllAccounts(true) + ") c ON `AccountDr`= c.`id` LEFT OUTER JOIN (" + Msql.AllAccounts(true) + ") d ON `AccountCr`= d.`id`\r\n                WHERE `ccc`= 'Cheque' AND `Amount`!=0 " + field4 + " AND (`date` between '" + cqdatefrom.SelectedDate.Value.ToString("yyyy-MM-dd") + "' and '" + cqdateto.SelectedDate.Value.ToString("yyyy-MM-dd") + "' )  " + where_str + " ORDER BY `chqdate` ASC");
+            cheque_report.DataContext = PelbeVanDb.MySQLSelectAda("SELECT DATE_FORMAT(`date`,'%d-%m-%Y') AS 'Entry Date',DATE_FORMAT(`chqdate`,'%d-%m-%Y') AS 'Cheque Date',`ref` AS 'Refference',`Particular` AS 'Narration',\r\n                CONCAT(`perfix`,`entryno`) AS 'PelbeVan ID', c.`Name` AS '" + field3 + "',d.`Name` AS '" + field2 + "', `Amount`, DATEDIFF(CURDATE(), `chqdate`) AS 'Days' FROM acctransaction a\r\n                LEFT OUTER JOIN (" + Msql.AllAccounts(true) + ") c ON `AccountDr`= c.`id` LEFT OUTER JOIN (" + Msql.AllAccounts(true) + ") d ON `AccountCr`= d.`id`\r\n                WHERE `ccc`= 'Cheque' AND `Amount`!=0 " + field4 + " AND (`date` between '" + cqdatefrom.SelectedDate.Value.ToString("yyyy-MM-dd") + "' and '" + cqdateto.SelectedDate.Value.ToString("yyyy-MM-dd") + "' )  " + where_str + " ORDER BY `chqdate` ASC");
         }
 
         private void Button_Click_200(object sender, RoutedEventArgs e)
         {
+            if (!cqdatefrom.SelectedDate.HasValue || !cqdateto.SelectedDate.HasValue)
+            {
+                MessageBox1.ShowN("'Date from' and 'Date to' should not be blank");
+                return;
+            }
             PelbeVanExcelHelper.toExcel("Cheque Report From " + cqdatefrom.SelectedDate.Value.ToString("dd/MM/yyyy") + " to " + cqdateto.SelectedDate.Value.ToString("dd/MM/yyyy"), cheque_report);
         }
 
         private void btnChequeReportPrint_Click_1(object sender, RoutedEventArgs e)
         {
+            if (!cqdatefrom.SelectedDate.HasValue || !cqdateto.SelectedDate.HasValue)
+            {
+                MessageBox1.ShowN("'Date from' and 'Date to' should not be blank");
+                return;
+            }
             string heading3 = "Cheque Report From " + cqdatefrom.SelectedDate.Value.ToString("dd/MM/yyyy") + " to " + cqdateto.SelectedDate.Value.ToString("dd/MM/yyyy");
             PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable("CHEQUE REPORT", heading3, cheque_report);
         }
