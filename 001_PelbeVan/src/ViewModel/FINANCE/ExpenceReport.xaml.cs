@@ -111,7 +111,7 @@ namespace PelbeVan.ViewModel.FINANCE
                         m1.cosMore = JsonConvert.DeserializeObject<AccTransMoreDetails>(row["moredetails"].ToString());
                     }
                     m1.ExpenseId = row["Expense ID"].ToString();
-                    m1.Date = DateTime.Parse(row["Date"].ToString());
+                    m1.Date = DateTime.ParseExact(row["Date"].ToString(), "dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture);
                     m1.PayeeName = row["PayeeName"].ToString();
                     m1.Description = row["Description"].ToString();
                     m1.RefNo = row["RefNo"].ToString();
@@ -298,9 +298,9 @@ namespace PelbeVan.ViewModel.FINANCE
                     EXPENCE_ID = ZendeRixHelper.ConvertToInt(m1.ExpenseId),
                     ID = m1.idd.ToString(),
                     PAYEE = m1.PayeeName.ToString(),
-                    PAYMENT = m1.AccountRef,
+                    PAYMENT = m1.Account,
                     REF_NO = m1.RefNo.ToString(),
-                    TOTAL = m1.Amount
+                    TOTAL = m1.Amount + (m1.Amount * m1.Tax / 100)
                 });
             }
 
@@ -350,9 +350,9 @@ namespace PelbeVan.ViewModel.FINANCE
                     EXPENCE_ID = ZendeRixHelper.ConvertToInt(m1.ExpenseId),
                     ID = m1.idd.ToString(),
                     PAYEE = m1.PayeeName.ToString(),
-                    PAYMENT = m1.AccountRef,
+                    PAYMENT = m1.Account,
                     REF_NO = m1.RefNo.ToString(),
-                    TOTAL = m1.Amount
+                    TOTAL = m1.Amount + (m1.Amount * m1.Tax / 100)
                 });
             }
 
