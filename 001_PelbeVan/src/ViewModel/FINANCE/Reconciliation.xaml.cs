@@ -324,6 +324,10 @@ namespace PelbeVan.ViewModel.FINANCE
             // Exports exactly what the main grid currently holds, meaning the uncleared rows from
             // the last search.
             rModel = dtRecon.ItemsSource as ObservableCollection<ReconciliationModel>;
+            if (rModel == null || dateReconFrom.SelectedDate == null || dateReconTo.SelectedDate == null)
+            {
+                return;
+            }
             PelbeVan.cs.PelbeVanExcelHelper.ToExcel("Reconciliation Report from " + dateReconFrom.SelectedDate.Value.ToString("dd/MM/yyyy") + " to " + dateReconTo.SelectedDate.Value.ToString("dd/MM/yyyy"), PelbeVanHelper.ToDataTablex1(rModel));
         }
 
@@ -331,6 +335,10 @@ namespace PelbeVan.ViewModel.FINANCE
         {
             ObservableCollection<ReconciliationModel> rModel = new ObservableCollection<ReconciliationModel>();
             rModel = dtRecon.ItemsSource as ObservableCollection<ReconciliationModel>;
+            if (rModel == null || dateReconFrom.SelectedDate == null || dateReconTo.SelectedDate == null)
+            {
+                return;
+            }
             string headers = "Reconciliation Report from " + dateReconFrom.SelectedDate.Value.ToString("dd/MM/yyyy") + " to " + dateReconTo.SelectedDate.Value.ToString("dd/MM/yyyy");
             PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable("Reconciliation Report", headers, PelbeVanHelper.ToDataTablex1(rModel));
         }
