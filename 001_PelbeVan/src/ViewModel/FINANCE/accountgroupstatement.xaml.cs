@@ -156,7 +156,7 @@ namespace PelbeVan.ViewModel.FINANCE
                     grpby = $" GROUP BY `sid`";
                     sql1 = $" `mainhead` AS 'MainHead',`Group` AS 'GroupName',`MainGroup` AS 'SubGroup'  {subGroupOpenBal}, SUM(`DEBIT`) AS 'DEBIT', SUM(`CREDIT`) AS 'CREDIT' {subGroupClosBal} ";
                     sql2 = $" '' AS 'MainHead','' AS 'GroupName','Total' AS 'SubGroup' {mainOpenBal}, ROUND(SUM(`DEBIT`),3) AS `Debit`, ROUND(SUM(`CREDIT`),3) AS `Credit` {mainClosBal} ";
-                    if (cmbAccGrpSubGroup.Text.ToLower() != "all")
+                    if (cmbAccGrpSubGroup.SelectedItem != null && cmbAccGrpSubGroup.Text.ToLower() != "all")
                     {
                         ComboBoxItem cmbItem2 = (ComboBoxItem)cmbAccGrpSubGroup.SelectedItem;
                         DataRow drw2 = (DataRow)cmbItem2.DataContext;
@@ -194,8 +194,10 @@ namespace PelbeVan.ViewModel.FINANCE
 
         private void Btn_PdfAccGroup_Click(object sender, RoutedEventArgs e)
         {
-            // The dates are assumed set; both pickers are given today's date when the control is
-            // built and when the grid loads.
+            // Both pickers are given today's date when the control is built and when the grid
+            // loads, but the user may clear them.
+            if (!dateAccGroupDate1.SelectedDate.HasValue) { PelbeVan.cs.MessageBox1.ShowN("'Date from' should not be empty", "", 2); dateAccGroupDate1.Focus(); return; }
+            if (!dateAccGroupDate2.SelectedDate.HasValue) { PelbeVan.cs.MessageBox1.ShowN("'Date to' should not be empty", "", 2); dateAccGroupDate2.Focus(); return; }
             string filterTxt = "ACCOUNT GROUP STATEMENT from " + dateAccGroupDate1.SelectedDate!.Value.ToString("dd/MM/yyyy") + " to " + dateAccGroupDate2.SelectedDate!.Value.ToString("dd/MM/yyyy");
             PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable("ACCOUNT GROUP STATEMENT", filterTxt, dtAccGroupStatement, null, null, null, null, null, null, null, 1, "Report");
 
