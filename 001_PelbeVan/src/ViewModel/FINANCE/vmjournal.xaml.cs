@@ -44,7 +44,7 @@ namespace PelbeVan.ViewModel.FINANCE
             }
 
             string ac = "";
-            if (!string.IsNullOrEmpty(cmb_Accounts.SelectedValue.ToString()))
+            if (!string.IsNullOrEmpty(cmb_Accounts.SelectedValue?.ToString()))
             {
                 ac = " AND ParticulerId = '" + MySqlHelper.EscapeString(cmb_Accounts.SelectedValue.ToString()) + "' ";
             }
@@ -56,8 +56,12 @@ namespace PelbeVan.ViewModel.FINANCE
                 narr = $" AND (LOWER(Narration) LIKE '%{MySqlHelper.EscapeString(SearchJournalEntry.Text.ToLower())}%' OR LOWER(Particuler) LIKE '%{MySqlHelper.EscapeString(SearchJournalEntry.Text.ToLower())}%') ";
             }
 
-            // Assumes both date pickers hold a value; an empty picker throws here. BETWEEN
+            // Nothing is searched while either date picker is empty. BETWEEN
             // includes both end dates, so equal dates return that single day.
+            if (!JournalDate1.SelectedDate.HasValue || !JournalDate2.SelectedDate.HasValue)
+            {
+                return;
+            }
             JernolDg.DataContext = PelbeVanDb.MySQLSelectAda($"SELECT `id`,DATE_FORMAT(Date,'%d/%m/%Y') as 'Date',`jvno`,`Memo`,`Particuler` AS 'Particular',`Narration`,`Debit`,`Credit` FROM `journal` WHERE (date BETWEEN\r\n'{JournalDate1.SelectedDate.Value.ToString("yyyy-MM-dd")}' AND '{JournalDate2.SelectedDate.Value.ToString("yyyy-MM-dd")}') {sCostCentre + ac + narr} ;");
         }
 
