@@ -242,10 +242,10 @@ namespace PelbeVan.ViewModel.HRM
         /// </summary>
         private void Button_Click_tasklist(object sender, RoutedEventArgs e)
         {
-            temp_Tasklist.tasks = tasks.Text;
-            temp_Tasklist.task_Customer = task_Customer.Text;
+            temp_Tasklist.tasks = (tasks.SelectedItem as ComboBoxItem)?.Tag?.ToString();
+            temp_Tasklist.task_Customer = (task_Customer.SelectedItem as ComboBoxItem)?.Tag?.ToString();
             temp_Tasklist.task_Note = task_Note.Text;
-            temp_Tasklist.Data.Add(temp);
+            temp_Tasklist.Data.Add(new vmMultiTask());
             
         }
 
