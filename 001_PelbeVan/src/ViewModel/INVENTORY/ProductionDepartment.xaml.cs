@@ -67,10 +67,17 @@ namespace PelbeVan.ViewModel.INVENTORY
                 return;
             }
 
+            if (id_prdname.Text == "")
+            {
+                MessageBox1.ShowI("Select a product from the list");
+
+                return;
+            }
+
             if (!string.IsNullOrEmpty(PelbeVanDb.MEs(ProdctionName.Text)))
             {
                 // The product UID comes from the hidden id_prdname, set only when a suggestion is
-                // picked from the list; typing a name without picking leaves it empty or stale.
+                // picked from the list; editing the name clears it.
                 var pr = id_prdname.Text.ToString();
                 DataTable dt = new DataTable();
                 // Ingredient rows are joined to items for name and prices; the LEFT OUTER JOIN
@@ -234,6 +241,10 @@ namespace PelbeVan.ViewModel.INVENTORY
             {
                 if (Prdct_ListBox.SelectedItem != null)
                 {
+                    ListBoxItem listBoxItem = Prdct_ListBox.SelectedItem as ListBoxItem;
+                    ProdctionName.Text = listBoxItem.Content.ToString();
+                    id_prdname.Text = listBoxItem.Tag.ToString();
+
                     PopupInvStockSearch.IsOpen = false;
                     Txt_PreQty.Focus();
                 }
@@ -242,6 +253,7 @@ namespace PelbeVan.ViewModel.INVENTORY
 
         private void ProdctionName_TextChanged(object sender, TextChangedEventArgs e)
         {
+            id_prdname.Text = "";
             SelectProd();
         }
 
