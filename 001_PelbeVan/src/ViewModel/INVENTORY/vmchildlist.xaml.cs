@@ -110,8 +110,8 @@ namespace PelbeVan.ViewModel.INVENTORY
         private async void button15_Click(object sender, RoutedEventArgs e)
         {
             var deleteConfirm = await MessageBox1.ShowMD("Are you sure want delete this?", "Confirm Deletion", ZendeRix.Constants.MessageBoxButton.OKCancel);
-            // Only a Yes result deletes. Any other answer leaves the row in place.
-            if (deleteConfirm == ZendeRix.Constants.MessageBoxResult.Yes)
+            // Only an OK result deletes. Any other answer leaves the row in place.
+            if (deleteConfirm == ZendeRix.Constants.MessageBoxResult.OK)
             {
                 try
                 {
