@@ -60,9 +60,9 @@ namespace PelbeVan.ViewModel.INVENTORY
                 
                 foreach (DataRow item in dt.Rows)
                 {
-                    // One shared _productMain is filled for each row and added as a shallow copy.
-                    // ProductMore is therefore likely to be the same object in every copy, so each
-                    // row's production value can overwrite the last.
+                    // A new _productMain is filled for each row and added as a shallow copy, so
+                    // each copy keeps its own ProductMore.
+                    _productMain = new ProductionMain();
                     _productMain.date = DateTime.Parse(item["date"].ToString());
                     _productMain.idx = item["id"].ToString();
                     _productMain.PrdId = item["ItemIDPre"].ToString();
