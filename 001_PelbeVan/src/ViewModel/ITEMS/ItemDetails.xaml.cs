@@ -159,6 +159,7 @@ namespace PelbeVan.ViewModel.ITEMS
 				await ItemGrouped.LoadStockSummary();
 
 				RecheckAnyLateLocalRequest(uidToSearch);
+				if (ItemTemp == null) return;
 
 
 				ItemTemp.moredetails.StockDetails.iQty = ItemGrouped.StockIn;
