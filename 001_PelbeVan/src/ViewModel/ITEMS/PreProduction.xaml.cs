@@ -39,7 +39,7 @@ namespace PelbeVan.ViewModel.ITEMS
             {
                 if (!string.IsNullOrEmpty(nameorid.Text))
                 {
-                    if (!string.IsNullOrEmpty(Txt_slctingredients.Text) && !string.IsNullOrEmpty(Txt_qtyingred.Text))
+                    if (!string.IsNullOrEmpty(Txt_slctingredients.Text) && !string.IsNullOrEmpty(txt_ingrdients.Text) && !string.IsNullOrEmpty(Txt_qtyingred.Text))
                     {
                         var incid = txt_ingrdients.Text.ToString();
                         // One call both marks the product as made in production and adds the
@@ -176,11 +176,13 @@ namespace PelbeVan.ViewModel.ITEMS
                 searchprd();
             }
 
-            // Only the displayed total and the grid are refreshed here. BuyingPrice is written by
-            // LoadBCostItem, which this handler does not call.
+            // The displayed total and the grid are refreshed here. BuyingPrice is then written by
+            // LoadBCostItem before the product grid is refreshed.
             var sSql = "SELECT id,ingredient_id 'MaterialID',i.`Name` as 'Material', ingredient_qty as 'MaterialQty',round(BuyingPrice * ingredient_qty, 2) as 'Cost' " +
                 "FROM production p left outer join items i on p.ingredient_id = i.UID where prd_id = '" + Esc(prd_id.Text) + "'";
             Txt_TotalCostPrd.Text = PelbeVanDb.MySQLString("select sum(Cost) from (" + sSql + ")x;");
+            LoadBCostItem();
+            searchprd();
             grd_ingrdlist.DataContext = PelbeVanDb.MySQLSelectAda(sSql);
             id.Text = "";
             MatID.Text = "";
@@ -291,7 +293,7 @@ namespace PelbeVan.ViewModel.ITEMS
             }
 
             MessageBoxResult result = await MessageBox1.ShowMD("Are you sure want Edit this?", "Confirm Edit", MessageBoxButton.OKCancel, MessageBoxImage.None);
-            if (result == MessageBoxResult.Yes)
+            if (result == MessageBoxResult.OK)
             {
                 try
                 {
@@ -329,7 +331,7 @@ namespace PelbeVan.ViewModel.ITEMS
             }
 
             MessageBoxResult result = await MessageBox1.ShowMD("Are you sure want Delete this?", "Confirm Delete", MessageBoxButton.OKCancel, MessageBoxImage.None);
-            if (result == MessageBoxResult.Yes)
+            if (result == MessageBoxResult.OK)
             {
                 try
                 {
