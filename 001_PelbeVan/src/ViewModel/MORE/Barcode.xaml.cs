@@ -139,7 +139,7 @@ union all select `Code` as 'uid',`Name` as 'name',`price`,MRP,`Code` as 'code',`
         {
             // Picking a supplier replaces the search results with items whose supplier starts with
             // the chosen text.
-            itemlistbar.DataContext = PelbeVanDb.MySQLSelectAda("SELECT `uid`,`Name`,`MRP`,`code` FROM items where  `supplier` like '" + PelbeVanDb.MEs(ssupl.Text) + "%';", "");
+            itemlistbar.DataContext = PelbeVanDb.MySQLSelectAda("SELECT `uid`,`Name`,`MRP`,`code` FROM items where  `supplier` like '" + PelbeVanDb.MEs(ssupl.SelectedIndex == 0 ? "" : ssupl.Text) + "%';", "");
         }
 
         private void Button_Click_87(object sender, RoutedEventArgs e)
