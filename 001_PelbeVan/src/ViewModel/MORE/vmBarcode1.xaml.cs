@@ -10,6 +10,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Data;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
@@ -103,10 +104,9 @@ namespace PelbeVan.ViewModel.MORE
                 {                   
                     barcodeItem.weight = weight;
                     var wght = ZendeRixHelper.ToDouble(barcodeItem.weight);
-                    // Multiplying by 1000 and stripping the dot gives whole grams for up to three
-                    // decimals. A fourth decimal leaves its digit in the field, and weights of 100
+                    // Multiplying by 1000 and rounding gives whole grams. Weights of 100
                     // or more give more than five digits, which no branch below shortens.
-                    var wght2 = (wght*1000).ToString().Replace(".","");
+                    var wght2 = Math.Round(wght*1000).ToString("0", CultureInfo.InvariantCulture).Replace(".","");
                     // The padding branches are independent checks on the original length, so at
                     // most one runs. Lengths of five or more pass unchanged.
                     if (wght2.Length == 2)
