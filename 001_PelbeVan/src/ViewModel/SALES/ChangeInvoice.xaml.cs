@@ -183,16 +183,17 @@ namespace PelbeVan.ViewModel.SALES
                             // moved can push the total past the limit. For example, with a limit
                             // of 1000, a total of 900 plus a 300 invoice ends at 1200.
                             double totamm = Convert.ToDouble(PelbeVanDb.MySQLString("select ROUND(sum(GTotal)) from `sales_items` where `invoicetype`='Form8b' and date='"+invdates.SelectedDate.Value.ToString("yyyy-MM-dd")+"' "));
-                            // A non-numeric maxva throws here. The empty catch below swallows the
+                            // A non-numeric maxva throws here. The catch below shows the
                             // error, and the date does not advance.
                             if (totamm > Convert.ToDouble(maxva.Text))
                                 break;
                             DataRowView dr = invgrd.Items[intcnd] as DataRowView;
                             PelbeVanDb.MySQLWork("update `sales_items` set `invoicetype`='Form8b' where `InvoiceNo`='" + Esc(dr.Row["InvoiceNo"]) + "';", "", "");
-                            // Unlike the manual move, every row is renumbered here, even one that
-                            // already has a refinvoice.
+                            // As in the manual move, only rows without a refinvoice are
+                            // renumbered.
                             var refno = PelbeVanDb.MySQLString("update invoiceno set invoicenoC=invoicenoC+1; select invoicenoC from invoiceno;");
-                            PelbeVanDb.MySQLWork("update `sales_items` set `refinvoice`='" + Esc(dr.Row["InvoiceNo"]) + "',`InvoiceNo`='B" + refno + "' where `InvoiceNo`='" + Esc(dr.Row["InvoiceNo"]) + "';", "", "");
+                            if (dr.Row["refinvoice"].ToString() == "")
+                                PelbeVanDb.MySQLWork("update `sales_items` set `refinvoice`='" + Esc(dr.Row["InvoiceNo"]) + "',`InvoiceNo`='B" + refno + "' where `InvoiceNo`='" + Esc(dr.Row["InvoiceNo"]) + "';", "", "");
 
                         }
                         loadinvoicelist();
@@ -208,8 +209,9 @@ namespace PelbeVan.ViewModel.SALES
                 invdates.SelectedDate = invdates.SelectedDate.Value.AddDays(1);
                 loadinvoicelist();
             }
-            catch 
+            catch (Exception exp)
             {
+                MessageBox1.ShowMD(exp.Message, "", ZendeRix.Constants.MessageBoxButton.OK, ZendeRix.Constants.MessageBoxImage.None);
             }
         }
     }
