@@ -64,6 +64,11 @@ IF(`ccc`='Cash',ROUND(`payment`,2),IF(`ccc`='Credit',ROUND((SUM(`GTotal`)-`cardp
         {
             // Print and Excel use the picker values, which may differ from those of the last
             // search.
+            if (!invTrashFrom.SelectedDate.HasValue || !invTrashTo.SelectedDate.HasValue)
+            {
+                MessageBox1.ShowN("Date cannot be blank", "Date", 2);
+                return;
+            }
             string showdate = "Invoice trash From " + invTrashFrom.SelectedDate.Value.ToString("dd/MM/yyyy") + " to "
                 + invTrashTo.SelectedDate.Value.ToString("dd/MM/yyyy");
             PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable("Invoice trash", showdate, dtInvTrash);
@@ -71,6 +76,11 @@ IF(`ccc`='Cash',ROUND(`payment`,2),IF(`ccc`='Credit',ROUND((SUM(`GTotal`)-`cardp
 
         private void btnInvTrashExcel_Click(object sender, RoutedEventArgs e)
         {
+            if (!invTrashFrom.SelectedDate.HasValue || !invTrashTo.SelectedDate.HasValue)
+            {
+                MessageBox1.ShowN("Date cannot be blank", "Date", 2);
+                return;
+            }
             PelbeVanExcelHelper.toExcel("Invoice trash From " + invTrashFrom.SelectedDate.Value.ToString("dd/MM/yyyy") + " to "
                 + invTrashTo.SelectedDate.Value.ToString("dd/MM/yyyy"), dtInvTrash);
         }
