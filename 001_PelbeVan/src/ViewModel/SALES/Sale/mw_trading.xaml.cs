@@ -27,7 +27,7 @@ namespace PelbeVan.ViewModel.SALES.Sale
 
         /// <summary>
         /// Permissions are applied once when the control loads. The key and collection handlers are
-        /// attached here, so each extra Loaded event adds another subscription.
+        /// attached here, and an extra Loaded event replaces them rather than adding another subscription.
         /// </summary>
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
@@ -46,8 +46,10 @@ namespace PelbeVan.ViewModel.SALES.Sale
         private void Handlers()
         {
             // Subscribe to key down 
+            this.RemoveHandler(Keyboard.KeyDownEvent, new KeyEventHandler(HandleKeyDownEvent));
             this.AddHandler(Keyboard.KeyDownEvent, new KeyEventHandler(HandleKeyDownEvent));
             // listen to auto scroll to last item
+            InvoiceStatic._CurrentInvoice.Data.CollectionChanged -= ListBox_CollectionChanged;
             InvoiceStatic._CurrentInvoice.Data.CollectionChanged += ListBox_CollectionChanged;
         }
 
