@@ -107,6 +107,7 @@ namespace PelbeVan.ViewModel.SALES
                     }
                 }
                 //maincat
+                if (searchModel.AllmainCatVis)
                 foreach (var item in salesmaincat.Items)
                 {
                     if (item.GetType() == typeof(CheckBox))
@@ -126,6 +127,7 @@ namespace PelbeVan.ViewModel.SALES
                     }
                 }
                 //subcat
+                if (searchModel.AllsubCatVis)
                 foreach (var item in salesubcat.Items)
                 {
                     if (item.GetType() == typeof(CheckBox))
