@@ -34,10 +34,10 @@ namespace PelbeVan.ViewModel.SALES
             // customer is chosen or typed.
             if (Cmb_cuName.Text == "All")
             {
-                // AND binds tighter than OR, so a row whose InvoiceNo equals the Invoice No box is
-                // listed whatever its date, invoice type or bill status.
+                // An empty Invoice No box lists every return in the range; otherwise only that
+                // invoice is listed, still within the date, type and status filters.
                 DataTable dt5 = PelbeVanDb.MySQLSelectAda(
-              "select  InvoiceNo ,DATE_FORMAT(date, '%d/%m/%Y') as Date,`ItemID` as 'uid',Item,CosName as 'Customer Name',`Vat` as 'Tax',ROUND((GTotal) -`TaxAmd`, 2) as 'ValueOfGoods',`TaxAmd`,ROUND((GTotal), 2) as 'TotalAmt',(Qty) as Qty, ROUND((GTotal), 2) as Total  from sales_items  where (Date between '" + dtpfrm.SelectedDate.Value.ToString("yyyy-MM-dd") + "' and '" + dtpto.SelectedDate.Value.ToString("yyyy-MM-dd") + "')  AND `invoicetype` = 'Return' AND `BillStatus` != 'Disable' OR `InvoiceNo`='" + MySqlHelper.EscapeString(Txt_InvoiceNo.Text) + "';"
+              "select  InvoiceNo ,DATE_FORMAT(date, '%d/%m/%Y') as Date,`ItemID` as 'uid',Item,CosName as 'Customer Name',`Vat` as 'Tax',ROUND((GTotal) -`TaxAmd`, 2) as 'ValueOfGoods',`TaxAmd`,ROUND((GTotal), 2) as 'TotalAmt',(Qty) as Qty, ROUND((GTotal), 2) as Total  from sales_items  where (Date between '" + dtpfrm.SelectedDate.Value.ToString("yyyy-MM-dd") + "' and '" + dtpto.SelectedDate.Value.ToString("yyyy-MM-dd") + "')  AND `invoicetype` = 'Return' AND `BillStatus` != 'Disable' AND ('" + MySqlHelper.EscapeString(Txt_InvoiceNo.Text) + "' = '' OR `InvoiceNo`='" + MySqlHelper.EscapeString(Txt_InvoiceNo.Text) + "');"
               , "");
                 if (dt5 != null)
                 {
@@ -46,10 +46,9 @@ namespace PelbeVan.ViewModel.SALES
             }
             else
             {
-                // The same query as for "All", narrowed to one customer. The trailing OR on
-                // InvoiceNo also ignores the customer, date, type and status filters.
+                // The same query as for "All", narrowed to one customer.
                 DataTable dt5 = PelbeVanDb.MySQLSelectAda(
-              "select  InvoiceNo ,DATE_FORMAT(date, '%d/%m/%Y') as Date,`ItemID` as 'uid',Item,CosName as 'Customer Name',`Vat` as 'Tax',ROUND((GTotal) -`TaxAmd`, 2) as 'ValueOfGoods',`TaxAmd`,ROUND((GTotal), 2) as 'TotalAmt',(Qty) as Qty, ROUND((GTotal), 2) as Total  from sales_items  where (Date between '" + dtpfrm.SelectedDate.Value.ToString("yyyy-MM-dd") + "' and '" + dtpto.SelectedDate.Value.ToString("yyyy-MM-dd") + "') AND `invoicetype` = 'Return' AND `CosName`= '" + MySqlHelper.EscapeString(Cmb_cuName.Text) + "'  and `invoicetype` = 'Return' AND `BillStatus` != 'Disable' OR `InvoiceNo`='" + MySqlHelper.EscapeString(Txt_InvoiceNo.Text) + "';"
+              "select  InvoiceNo ,DATE_FORMAT(date, '%d/%m/%Y') as Date,`ItemID` as 'uid',Item,CosName as 'Customer Name',`Vat` as 'Tax',ROUND((GTotal) -`TaxAmd`, 2) as 'ValueOfGoods',`TaxAmd`,ROUND((GTotal), 2) as 'TotalAmt',(Qty) as Qty, ROUND((GTotal), 2) as Total  from sales_items  where (Date between '" + dtpfrm.SelectedDate.Value.ToString("yyyy-MM-dd") + "' and '" + dtpto.SelectedDate.Value.ToString("yyyy-MM-dd") + "') AND `invoicetype` = 'Return' AND `CosName`= '" + MySqlHelper.EscapeString(Cmb_cuName.Text) + "'  and `invoicetype` = 'Return' AND `BillStatus` != 'Disable' AND ('" + MySqlHelper.EscapeString(Txt_InvoiceNo.Text) + "' = '' OR `InvoiceNo`='" + MySqlHelper.EscapeString(Txt_InvoiceNo.Text) + "');"
               , "");
                 if (dt5 != null)
                 {
