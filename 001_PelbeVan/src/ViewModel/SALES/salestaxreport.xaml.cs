@@ -463,7 +463,7 @@ namespace PelbeVan.ViewModel.SALES
             // Taxable strips tax back out of the tax-inclusive TotalPrice. For example, 118 at 18%
             // gives 118*100/118 = 100. TaxAmt charges tax on buying price times the paid quantity
             // (Qty minus free), less the item discount.
-            _sql1 = " i.GST as 'VatNo', s.Tax AS 'VAT%', round(SUM(((ItemBuyingPrice*(s.Qty-free))-(itemDiscount))*s.Tax/100),2) AS 'TaxAmt', ROUND(SUM(TotalPrice*100/(100+s.Tax))) as 'Taxable', ";
+            _sql1 = " i.GST as 'VatNo', s.Tax AS 'VAT%', round(SUM(((ItemBuyingPrice*(s.Qty-free))-(itemDiscount))*s.Tax/100),2) AS 'TaxAmt', ROUND(SUM(TotalPrice*100/(100+s.Tax)),2) as 'Taxable', ";
             _sql3 = " '','Total',ROUND(SUM(TaxAmt),2), ROUND(SUM(Taxable),2), ";
             _HSN = " VatNo," + _taxgroup + ",TaxAmt,Taxable ";
             // Stock adjustments, damage entries and returns are excluded from purchases. Rows are
