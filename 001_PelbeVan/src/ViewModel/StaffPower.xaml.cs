@@ -51,6 +51,8 @@ namespace PelbeVan.ViewModel
                         // spelled this way in the table.
                         List<int> userPowers = JsonConvert.DeserializeObject<List<int>>(row["deatails"].ToString());
                         btnSaveStaffPower.Style = FindResource("UpdateButton") as Style; ;
+                        chkedStaffPower.Clear();
+                        jsonStaffPower = "[]";
 
                         // Rebuilding the checkboxes with the stored ids checks them and adds each
                         // id to chkedStaffPower through chkACheckBox.
@@ -297,7 +299,9 @@ namespace PelbeVan.ViewModel
             tbSelectedUserPower.Visibility = Visibility.Collapsed;
             tbSelectedUserPowerID.Text = "";
             Stf_PowerName.Text = "";
-            // Cancel rebuilds the boxes but does not clear chkedStaffPower or jsonStaffPower.
+            // Cancel clears chkedStaffPower and jsonStaffPower, then rebuilds the boxes.
+            chkedStaffPower.Clear();
+            jsonStaffPower = "[]";
             staffPowerCheckBoxes();
             _userPowers.Dispose();
             spnlUserPowers.DataContext = _userPowers;
