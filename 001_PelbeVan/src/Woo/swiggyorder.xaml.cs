@@ -24,7 +24,7 @@ namespace PelbeVan.Woo
         {
             InitializeComponent();
 
-            listAllOrder.DataContext = ZendeRix.Models.SwiggyModel._SwiggyVM.OrderSummary.restaurantData;
+            listAllOrder.DataContext = ZendeRix.Models.SwiggyModel._SwiggyVM.OrderSummary?.restaurantData;
             listAllOrder.Items.Refresh();
 
             // The card starts on the first order of the first restaurant that has any. If the
