@@ -46,6 +46,7 @@ namespace ZendeRix.cs
                 // gives 12 and Math.Round(34.5) = 34, because rounding goes to even by default.
                 Int64 intPortion = (Int64)amount;
                 Int64 fractPortion = (Int64)Math.Round((amount - intPortion) * 100);
+                if (fractPortion == 100) { intPortion++; fractPortion = 0; }
                 var Currency = PelbevanPref._CurrencyList.Currency == "" ? "" : " " + PelbevanPref._CurrencyList.Currency;
                 // With no unit name configured, the fraction is joined with " Point ". 12.5 gives
                 // "Twelve" + currency + " Fifty Point ".
