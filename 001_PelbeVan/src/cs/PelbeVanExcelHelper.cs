@@ -16,6 +16,7 @@ namespace PelbeVan.cs
 {
     public static class PelbeVanExcelHelper
     {
+        private static bool _exportFailed;
         #region ===========Excel======
         /// <summary>
         /// Writes HTML table markup, not a binary workbook, under whatever name is given;
@@ -27,6 +28,7 @@ namespace PelbeVan.cs
             {
                 DataTable dtData = table;
                 string svEpath = filn;
+                _exportFailed = false;
                 // An empty name falls back to "Export" with no extension, relative to the current
                 // directory.
                 if (svEpath == "")
@@ -97,7 +99,7 @@ namespace PelbeVan.cs
             }
             catch (Exception ex)
             {
-
+                _exportFailed = true;
                 MessageBox1.ShowE(ex.Message, "", 2);
             }
 
@@ -115,6 +117,7 @@ namespace PelbeVan.cs
             {
 
                 ExcelSave(subHead, table, saveFileDialog1.FileName, Head);
+                if (_exportFailed) return;
                 MessageBox1.ShowS("File exported to " + saveFileDialog1.FileName, "", 2);
                 ZendeRixHelper.OpenExcelFile(saveFileDialog1.FileName);
                
@@ -157,6 +160,7 @@ namespace PelbeVan.cs
                
 
                 ExcelSave(subHead,PelbeVanHelper1.convertDatagridToDataTable(dg), saveFileDialog1.FileName,"");
+                if (_exportFailed) return;
                 MessageBox1.ShowS("File exported to " + saveFileDialog1.FileName, "", 2);
                 ZendeRixHelper.OpenExcelFile(saveFileDialog1.FileName);
             }
@@ -178,6 +182,7 @@ namespace PelbeVan.cs
              
 
                 ToExcel1(subHead, PelbeVanHelper1.convertDatagridToDataTable(dg), GrndtotalAgent,saveFileDialog1.FileName);
+                if (_exportFailed) return;
                 MessageBox1.ShowS("File exported to " + saveFileDialog1.FileName, "", 2);
                 ZendeRixHelper.OpenExcelFile(saveFileDialog1.FileName);
             }
@@ -188,6 +193,7 @@ namespace PelbeVan.cs
             {
                 DataTable dtData = table;
                 string svEpath = filn;
+                _exportFailed = false;
                 int StartRow = 1;
 
 
@@ -268,7 +274,7 @@ namespace PelbeVan.cs
             }
             catch (Exception ex)
             {
-
+                _exportFailed = true;
                 MessageBox1.ShowE(ex.Message, "", 2);
             }
 
