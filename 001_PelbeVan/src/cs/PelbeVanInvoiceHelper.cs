@@ -807,8 +807,9 @@ namespace PelbeVan.cs
                     MessageBox2.GetService().ShowE("Select a bill format before preview.", "Bill preview", 2);
                     return;
                 }
-                // The resolved format is written back to the order before printing.
-                _InvoiceDtx.Orderx.BillJson = billFormat; 
+                // The resolved format is written back to the order, when there is one, before printing.
+                if (_InvoiceDtx.Orderx != null)
+                    _InvoiceDtx.Orderx.BillJson = billFormat;
                 // Falls back to the first bill printer when the invoice names none.
                 var printerName = string.IsNullOrEmpty(_InvoiceDtx.PrinterName) ? SettingsModel._PelbevanSet.BillPrinter1 : _InvoiceDtx.PrinterName; 
                 List<string> alternateTemplates = null;
