@@ -142,6 +142,7 @@ public static class RemoteAgentHandoff
         // start, the empty "" is the window title, so the quoted exe path is taken as the program.
         return $"""
             @echo off
+            chcp 65001 >nul
             setlocal
             echo [%date% %time%] PelbeVan closing (pid {pid}); remote support will continue >> "{logPath}"
 
