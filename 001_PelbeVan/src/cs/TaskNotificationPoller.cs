@@ -207,6 +207,9 @@ namespace PelbeVan.cs
                     { InvoiceNo = invoiceNo, Table = "orders", BillMode = BillMode.RunningOrder };
                     await inv.LoadInvoice("RunningOrder", false, true);
                     inv.printOriginPwa = true;
+                    // Reset before saving so a flag left over from loading cannot count as
+                    // success.
+                    inv.InvoiceSaveSuccess = false;
                     // "paylater" keeps the running-order mode. Every other action is treated as a
                     // payment, and an action matching no channel leaves every payment flag false.
                     if (action == "paylater")
@@ -234,6 +237,11 @@ namespace PelbeVan.cs
                         inv.invPay.CalcTotalBalance();
                         ApplyDirectInvoiceKot(inv, kot);
                         await ZendeRix.cs.PelbeVanInvoiceHelper.PaySaveInvoice(inv, print, BillMode.PosBill);
+                    }
+                    if (!inv.InvoiceSaveSuccess)
+                    {
+                        tcs.TrySetResult("PelbeVan did not save the bill — check the message on the counter PC.");
+                        return;
                     }
                     // Reported with the invoice number held after the save.
                     PwaDevicePrint.ReportSavedInvoice(inv.InvoiceNo);
@@ -291,7 +299,13 @@ namespace PelbeVan.cs
                     if (pay.XBank) ApplyBankPayment(inv, payment?.Bank);
                     if (pay.XPart) ApplyPartPayment(inv, payment);
                     pay.CalcTotalBalance();
+                    inv.InvoiceSaveSuccess = false;
                     await ZendeRix.cs.PelbeVanInvoiceHelper.PaySaveInvoice(inv, print, BillMode.PosBill);
+                    if (!inv.InvoiceSaveSuccess)
+                    {
+                        tcs.TrySetResult("PelbeVan did not save the bill — check the message on the counter PC.");
+                        return;
+                    }
                     PwaDevicePrint.ReportSavedInvoice(inv.InvoiceNo);
                     tcs.TrySetResult(null);
                 }
