@@ -47,10 +47,10 @@ namespace PelbeVan
 
         private void loadall(string UID)
         {
-            // Matches on either uidx or code, so a barcode works as well as a uid; First throws if
-            // nothing matches.
+            // Matches on either uidx or code, so a barcode works as well as a uid; nothing is
+            // selected if nothing matches.
             CentralSyncStatic._centralSync.SelectedItem = ItemsModel._itemList.ItemList
-                .Where(item => item.uidx == UID || item.code == UID).First();
+                .Where(item => item.uidx == UID || item.code == UID).FirstOrDefault();
         }
         public void imgesload(string ss)
         {
@@ -104,8 +104,8 @@ namespace PelbeVan
 
         private async void Button_Click_2(object sender, RoutedEventArgs e)
         {
-            // Throws if no item was selected, since SelectedItem would be null.
-            var centralSyncID = CentralSyncStatic._centralSync.SelectedItem.moredetails.CentralSyncId;
+            // Does nothing if no item was selected, since SelectedItem would be null.
+            var centralSyncID = CentralSyncStatic._centralSync.SelectedItem?.moredetails.CentralSyncId;
             if(string.IsNullOrEmpty(centralSyncID)) return;
 
             await PelbeVanCentralSyncHelper.SearchCentralStock(centralSyncID);
