@@ -285,7 +285,7 @@ namespace PelbeVan
         }
         /// <summary>
         /// Adds tax onto the ex-tax selling price: 100 at 18% gives 118. se is read but never used,
-        /// yet an unparsable iwhp still aborts the method.
+        /// and an unparsable iwhp does not abort the method.
         /// </summary>
         public void loadwithtax()
         {
@@ -293,7 +293,8 @@ namespace PelbeVan
             {
                 double whp = Convert.ToDouble(ise.Text);
                 double tax = Convert.ToDouble(Tax.Text);
-                double se = Convert.ToDouble(iwhp.Text);
+                double se;
+                double.TryParse(iwhp.Text, out se);
                 double withtax = ((whp * tax / 100) + whp);
                 ise_Copy.Text = Math.Round(withtax, 4).ToString();
             }
