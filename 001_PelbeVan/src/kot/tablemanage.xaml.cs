@@ -71,11 +71,18 @@ namespace PelbeVan.kot
             grdFloors.DataContext = _flrs;
             grdMain.DataContext = _tbls;
             grdBottom.DataContext = _tmptbl;
-            // These are static events, and each window load subscribes again. Opening this window
-            // twice leaves two handlers on each event.
+            // These are static events, so the handlers are removed again when the window closes.
             UCTableBtn.tbladdx += editx;
             UCTableBtn.tblSavex += tblSavex;
             UCTableBtn.tblDeletex += tblDeletex;
+        }
+        protected override void OnClosed(EventArgs e)
+        {
+            UCTableBtn.tbladdx -= editx;
+            UCTableBtn.tblSavex -= tblSavex;
+            UCTableBtn.tblDeletex -= tblDeletex;
+            UCFloorButton.SelectFloor -= SelectFloor;
+            base.OnClosed(e);
         }
         /// <summary>
         /// Removes the table by TableID from the current floor, then writes the whole floor list to
