@@ -485,11 +485,11 @@ namespace PelbeVan
                 _sqlInsertValues.Add("('" + PelbeVanDb.MEs(item.uid) + "', '" + mdList.Date.ToString("yyyy-MM-dd") + "', '" + PelbeVanDb.MEs(item.Itemname) + "','" + item.BuyingPrice.ToString() + "', '" + item.ItemSellingPrice.ToString() + "','" + PelbeVanDb.MEs(Supp.Text) + "','" + PelbeVanDb.MEs(item.SupplierId) + "','" + (item.Qty * -1).ToString() + "','" + item.TotalPricewithTax.ToString() + "','" + PelbeVanDb.MEs(item.BillNo) + "', '" + PelbeVanDb.MEs(_InvId) + "','" + item.DDate + "','" + item.SDate + "', '" + item.Tax.ToString() + "','" + item.mrp.ToString() + "','" + PelbeVanDb.MEs(item.mfg) + "', '" + PelbeVanDb.MEs(item.exp) + "','" + item.account + "','" + PelbeVanDb.MEs(item.Notes) + "','Return')");
             }
 
-            string _sql = _sqlInsert + string.Join(", ", _sqlInsertValues.ToArray());
+            string _sql = _sqlInsertValues.Count > 0 ? _sqlInsert + string.Join(", ", _sqlInsertValues.ToArray()) + ";" : "";
             // Delete, insert and details insert go in one command string. The rows are joined with
-            // ", " after the VALUES keyword, for example two lines give "VALUES (...), (...)", so
-            // the list must not be empty when this runs.
-            PelbeVanDb.MySQLWork(_sqlEditDelete + _sql + ";" + _sqlMore, "Done");
+            // ", " after the VALUES keyword, for example two lines give "VALUES (...), (...)", and
+            // the row insert is left out when the list is empty.
+            PelbeVanDb.MySQLWork(_sqlEditDelete + _sql + _sqlMore, "Done");
 
             // Background work is started after the rows are written so that it sees the new
             // quantities. It is not awaited.
