@@ -105,15 +105,15 @@ namespace PelbeVan
 
                 string _looop = "";
                 string ssearchinput = searchbox.Text;
-                _looop = _looop + "  or `code` ='" + ZendeRix.cs.PelbeVanDb.MEs(ssearchinput) + "' or `uid` ='" + ZendeRix.cs.PelbeVanDb.MEs(ssearchinput) + "' or `ACode`  like '%" + ZendeRix.cs.PelbeVanDb.MEs(ssearchinput) + "%'  or `Description`  like '%" + ZendeRix.cs.PelbeVanDb.MEs(ssearchinput) + "%'  ";
                 for (int i = 1; i <= m.Length - 1; i++)
                 {
                     _looop = _looop + "AND `name` LIKE '%" + m[i] + "%' ";
                 }
+                _looop = _looop + "  or `code` ='" + ZendeRix.cs.PelbeVanDb.MEs(ssearchinput) + "' or `uid` ='" + ZendeRix.cs.PelbeVanDb.MEs(ssearchinput) + "' or `ACode`  like '%" + ZendeRix.cs.PelbeVanDb.MEs(ssearchinput) + "%'  or `Description`  like '%" + ZendeRix.cs.PelbeVanDb.MEs(ssearchinput) + "%'  ";
 
                 string m1;
 
-                m1 = "SELECT UID,Name,Quantityin,supplier,ROUND(BuyingPrice,2) AS 'BuyingPrice',cost,ROUND(SellingPrice,2) AS 'SellingPrice',ROUND(SellingPrice+(`SellingPrice`*`VAT`/100)) as 'SPriceWithTax',MRP FROM   items i left outer join (select maincode, GROUP_CONCAT(Code SEPARATOR ',') as 'ACode' from codeadv group  by maincode) x on i.`UID`=x.maincode where (`Name` like '%" + ZendeRix.cs.PelbeVanDb.MEs(searchbox.Text) + "%' " + _looop + ") " + Category + main + Company + Brand + Size;
+                m1 = "SELECT UID,Name,Quantityin,supplier,ROUND(BuyingPrice,2) AS 'BuyingPrice',cost,ROUND(SellingPrice,2) AS 'SellingPrice',ROUND(SellingPrice+(`SellingPrice`*`VAT`/100)) as 'SPriceWithTax',MRP FROM   items i left outer join (select maincode, GROUP_CONCAT(Code SEPARATOR ',') as 'ACode' from codeadv group  by maincode) x on i.`UID`=x.maincode where (`Name` like '%" + m[0] + "%' " + _looop + ") " + Category + main + Company + Brand + Size;
                 result.DataContext = ZendeRix.cs.PelbeVanDb.MySQLSelectAda(m1, "");
                 result.SelectedIndex = 0;
             }
@@ -132,6 +132,7 @@ namespace PelbeVan
         {
             if (e.Key == Key.Enter)
             {
+                if (result.SelectedItem == null) return;
                 string _uid = ((System.Data.DataRowView)result.SelectedItem).Row["UID"].ToString();
                 _InvoiceDtx._InvoiceData.uid = _uid;
                 this.Close();
