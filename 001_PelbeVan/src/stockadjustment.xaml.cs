@@ -147,7 +147,7 @@ namespace PelbeVan
                             // Only when the checkbox is ticked: if a stock adjustment already
                             // exists for this item, entering a counted quantity is blocked and
                             // only a direct adjustment can be typed.
-                            if (!string.IsNullOrEmpty(PelbeVanDb.MySQLString("SELECT * FROM inventory where uid='" + PelbeVanDb.MEs(s) + "' and BillNo='Stock Adjustment' ;")))
+                            if (!string.IsNullOrEmpty(PelbeVanDb.MySQLString("SELECT * FROM inventory where uid='" + PelbeVanDb.MEs(s) + "' and Ref='Stock Adjustment' ;")))
                             {
                                 qnty_Copy1.IsEnabled = false;
                             }
@@ -419,15 +419,18 @@ namespace PelbeVan
 
         private async void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
-            // The flag is always true here, so closing always asks for confirmation.
+            // The flag stays true until a confirmed close, so closing asks for confirmation.
             if (clofh)
             {
+                e.Cancel = true;
                 if (await MessageBox1.ShowMD("Are you sure want to exit?", "Pelbevan", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
                 {
                     // The list is released only on a confirmed close. The owner is activated so
                     // focus returns to the calling window.
                     _invetorylist.Dispose();
                     Owner?.Activate();
+                    clofh = false;
+                    Close();
                 }
                 else
                 {
@@ -442,6 +445,7 @@ namespace PelbeVan
 
         private void qnty_Copy1_TextChanged(object sender, RoutedEventArgs e)
         {
+            if (qnty.IsKeyboardFocusWithin) return;
             try
             {
                 // An empty count also empties the adjustment. Parse failures (a lone "-" or ".",
@@ -466,6 +470,7 @@ namespace PelbeVan
         bool clofh = true;//close flag should be true
         private void qnty_GotFocus(object sender, TextChangedEventArgs e)
         {
+            if (qnty_Copy1.IsKeyboardFocusWithin) return;
             try
             {
                 if (qnty.Text == "")
