@@ -24,7 +24,8 @@ public static partial class PathIcons
         @"(<\?xml.*?\?>)|" +               // XML Header
         @"<!--.*?-->|" +                   // Comments
         @"<metadata[^>]*>.*?</metadata>|" + // Metadata blocks
-        @"<sodipodi:namedview[^>]*/?>",    // Editor settings
+        @"<sodipodi:namedview[^>]*/>|" +   // Editor settings (self-closing)
+        @"<sodipodi:namedview[^>]*>.*?</sodipodi:namedview>", // Editor settings (with children)
         RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Singleline
     );
 }
