@@ -639,8 +639,8 @@ namespace EinvoiceAuth
 
             var ewb = new EWayBillMain()
             {
-                supplyType = "O",
-                subSupplyType = "1",
+                supplyType = invoiceDtx.BillMode == BillMode.Return ? "I" : "O",
+                subSupplyType = invoiceDtx.BillMode == BillMode.Return ? "7" : "1",
                 docType = invoiceDtx.BillMode == BillMode.Return ? "CHL" : "INV",
                 docNo = docNo,
                 docDate = invoiceDtx.invDate.ToString("dd/MM/yyyy"),
@@ -670,6 +670,19 @@ namespace EinvoiceAuth
                 vehicleType = string.IsNullOrEmpty(invoiceDtx.Shipmentx.VehType) ? "R" : invoiceDtx.Shipmentx.VehType
                 
             };
+
+            // A sales return moves goods inward: the customer is the consignor and this business the consignee.
+            if (invoiceDtx.BillMode == BillMode.Return)
+            {
+                (ewb.fromGstin, ewb.toGstin) = (ewb.toGstin, ewb.fromGstin);
+                (ewb.fromTrdName, ewb.toTrdName) = (ewb.toTrdName, ewb.fromTrdName);
+                (ewb.fromAddr1, ewb.toAddr1) = (ewb.toAddr1, ewb.fromAddr1);
+                (ewb.fromAddr2, ewb.toAddr2) = (ewb.toAddr2, ewb.fromAddr2);
+                (ewb.fromPlace, ewb.toPlace) = (ewb.toPlace, ewb.fromPlace);
+                (ewb.fromPincode, ewb.toPincode) = (ewb.toPincode, ewb.fromPincode);
+                (ewb.fromStateCode, ewb.toStateCode) = (ewb.toStateCode, ewb.fromStateCode);
+                (ewb.actFromStateCode, ewb.actToStateCode) = (ewb.actToStateCode, ewb.actFromStateCode);
+            }
 
             double cgstTot = 0, sgstTot = 0, igstTot = 0, cessTot = 0, totalValue = 0;
             foreach (var item in invoiceDtx.Data)
