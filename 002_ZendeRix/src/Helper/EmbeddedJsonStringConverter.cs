@@ -90,8 +90,8 @@ namespace ZendeRix.Helper
             }
             catch
             {
-                // Any failure becomes null instead of an exception.
-                return null;
+                // Failures propagate to the caller.
+                throw;
             }
         }
 
