@@ -28,11 +28,11 @@ namespace ZendeRix.Helper
     public class EvdavexHelper
     {
         /// <summary>
-        /// The client is created once, with the base URL read when the type is initialized. A later
-        /// change to EvdavexBaseUrl does not reach this client, even though ExecuteAsync checks
-        /// the current setting.
+        /// The client is created once, with the base URL read on the first request that passes the
+        /// settings checks. A later change to EvdavexBaseUrl does not reach this client, even though
+        /// ExecuteAsync checks the current setting.
         /// </summary>
-        private static RestClient _client = new RestClient(SettingsModel._PelbevanSet.ecom.EvdavexBaseUrl);
+        private static RestClient _client = null!;
 
         #region Constants
         public const string HeaderApiKey = "X-API-Key";
@@ -88,6 +88,7 @@ namespace ZendeRix.Helper
                 };
             }
 
+            _client ??= new RestClient(SettingsModel._PelbevanSet.ecom.EvdavexBaseUrl);
             var request = new RestRequest(resource, method);
             // The key is read from settings on every call, so a changed key applies to the next
             // request.
