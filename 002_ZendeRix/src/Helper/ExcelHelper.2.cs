@@ -234,7 +234,7 @@ namespace ZendeRix.Helper
             int footerLeftCol = 1;
             // Footer values go in column 5 at most, or in the last column of a narrower table: 8
             // columns gives 5, 3 gives 3.
-            int footerRightCol = estimatedColCount > 5 ? 5 : estimatedColCount;
+            int footerRightCol = estimatedColCount > 5 ? 5 : (estimatedColCount > 0 ? estimatedColCount : 2);
             if (footerTree != null)
             {
                 // One blank row here and a bordered row from WriteFooterTree come before the first
@@ -295,7 +295,7 @@ namespace ZendeRix.Helper
             // ToFileName.
             string fname = ZendeRixHelper.ToFileName(heading + (string.IsNullOrEmpty(subheading) ? "" : " - (" + subheading + ")"), "_");
 
-            var fileName = await PelbeVanHelper2.GetService().OpenSaveFileDialog("Excel 2007 and later|*.xlsx| Excel older Version|*.xls", fname);
+            var fileName = await PelbeVanHelper2.GetService().OpenSaveFileDialog("Excel 2007 and later|*.xlsx", fname);
 
 
             // Custom headings from settings are written above the default ones.
@@ -323,7 +323,7 @@ namespace ZendeRix.Helper
 
             string fname = ZendeRixHelper.ToFileName(heading + (string.IsNullOrEmpty(subHead) ? "" : " - (" + subHead + ")"), "_");
 
-            var fileName = await PelbeVanHelper2.GetService().OpenSaveFileDialog("Excel 2007 and later|*.xlsx| Excel older Version|*.xls", fname);
+            var fileName = await PelbeVanHelper2.GetService().OpenSaveFileDialog("Excel 2007 and later|*.xlsx", fname);
 
             if (string.IsNullOrEmpty(fileName))
                 return;
@@ -424,7 +424,7 @@ namespace ZendeRix.Helper
 
             string fname = ZendeRixHelper.ToFileName(heading + (string.IsNullOrEmpty(subHead) ? "" : " - (" + subHead + ")"), "_");
 
-            var fileName = await PelbeVanHelper2.GetService().OpenSaveFileDialog("Excel 2007 and later|*.xlsx| Excel older Version|*.xls", fname);
+            var fileName = await PelbeVanHelper2.GetService().OpenSaveFileDialog("Excel 2007 and later|*.xlsx", fname);
 
             if (string.IsNullOrEmpty(fileName))
                 return;
@@ -448,7 +448,7 @@ namespace ZendeRix.Helper
             }
 
             // Column spacing: minimal spacing with 1 empty column between tables
-            int startColumnRight = leftColumnCount + 2; // 1 column for spacing
+            int startColumnRight = Math.Max(leftColumnCount, rowsBottomLeft?.FirstOrDefault()?.Children?.Count ?? 0) + 2; // 1 column for spacing
             int rightColumnCount = 0;
             if (rowsTopRight != null && rowsTopRight.Any())
             {
@@ -525,7 +525,7 @@ namespace ZendeRix.Helper
 
             string fname = ZendeRixHelper.ToFileName("VAT Return Report" + (string.IsNullOrEmpty(subheading) ? "" : " - (" + subheading + ")"), "_");
 
-            var fileName = await PelbeVanHelper2.GetService().OpenSaveFileDialog("Excel 2007 and later|*.xlsx| Excel older Version|*.xls", fname);
+            var fileName = await PelbeVanHelper2.GetService().OpenSaveFileDialog("Excel 2007 and later|*.xlsx", fname);
 
 
             ExcelSaveVat(subheading, Sum_Gtotal, Sum_Gst, Sum_GtotalP, Sum_GstP, Sum_subtotal, Sum_subtotalP, fileName);
@@ -767,6 +767,7 @@ namespace ZendeRix.Helper
                             // Only cells marked IsNumeric that parse under the invariant culture
                             // get the amount format and right alignment. "1,234.50" parses as
                             // 1234.5.
+                            cell.SetValue(d);
                             cell.Style.NumberFormat.SetFormat(amountFormat);
                             cell.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
                         }
