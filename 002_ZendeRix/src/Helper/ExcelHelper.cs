@@ -221,8 +221,9 @@ namespace ZendeRix.Helper
                                 SetCellValue(cell, value, typeof(string));
                                 // The number format and right alignment apply only when the node
                                 // is numeric and its text parses under the invariant culture.
-                                if (i < childOrdered.Count && childOrdered[i].IsNumeric && double.TryParse(value, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out _))
+                                if (i < childOrdered.Count && childOrdered[i].IsNumeric && double.TryParse(value, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double numValue))
                                 {
+                                    cell.SetValue(numValue);
                                     cell.Style.NumberFormat.SetFormat(amountFormat);
                                     cell.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
                                 }
@@ -909,11 +910,12 @@ namespace ZendeRix.Helper
             if (rowsTopRight != null && rowsTopRight.Any() && rowsTopRight.First().Children.Count > 0)
                 colCountTopRight = rowsTopRight.First().Children.Count;
             // Bottom sections are at least as wide as the section above them. The bottom-right
-            // table starts in the same column as the top-right one.
+            // table starts in the same column as the top-right one, or further right when the
+            // bottom-left table is wider.
             colCountBottomLeft = colCountTopLeft;
             if (rowsBottomLeft != null && rowsBottomLeft.Any() && rowsBottomLeft.First().Children.Any())
                 colCountBottomLeft = Math.Max(colCountBottomLeft, rowsBottomLeft.First().Children.Count);
-            int tableRightStartColBottom = tableRightStartCol;
+            int tableRightStartColBottom = Math.Max(tableRightStartCol, colCountBottomLeft + 1 + gap);
             colCountBottomRight = colCountTopRight;
             if (rowsBottomRight != null && rowsBottomRight.Any() && rowsBottomRight.First().Children.Any())
                 colCountBottomRight = Math.Max(colCountBottomRight, rowsBottomRight.First().Children.Count);
@@ -1239,8 +1241,9 @@ namespace ZendeRix.Helper
                         var cell = ws.Cell(row, startColumn + c);
                         string childValue = childOrdered[c].Value;
                         SetCellValue(cell, childValue, typeof(string));
-                        if (childOrdered[c].IsNumeric && double.TryParse(childValue, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out _))
+                        if (childOrdered[c].IsNumeric && double.TryParse(childValue, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double childNum))
                         {
+                            cell.SetValue(childNum);
                             cell.Style.NumberFormat.SetFormat(amountFormat);
                             cell.Style.Alignment.Horizontal = XLAlignmentHorizontalValues.Right;
                         }
@@ -1609,7 +1612,7 @@ namespace ZendeRix.Helper
                     currRow++;
 
                     // --- VAT ON PURCHASES SECTION ---
-                    sheet.Range(currRow, 1, currRow + 9 - 1, 1).Merge();
+                    sheet.Range(currRow, 1, currRow + 6 - 1, 1).Merge();
                     sheet.Cell(currRow, 1).Value = "Vat On Purchases";
                     sheet.Cell(currRow, 1).Style.Alignment.SetVertical(XLAlignmentVerticalValues.Center);
 
