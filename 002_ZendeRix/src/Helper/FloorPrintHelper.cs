@@ -264,8 +264,11 @@ namespace ZendeRix.Helper
                     _jobType = PrintBulid.GetKotSqlLineFilter(table, _InvoiceDtx.RunningOrder, _InvoiceDtx.DeleteOrder);
                     string _note = _InvoiceDtx.DeleteOrder ? "ITEMS CANCELLED"
                         : _InvoiceDtx.RunningOrder ? "RUNNING ORDER" : "";
-                    // The banner is stamped before PrintCoreBill and cleared in finally, so it
-                    // stays in place only for this print, even if printing throws.
+                    // The banner is stamped before PrintCoreBill and the earlier note is put back in
+                    // finally, so the banner stays in place only for this print, even if printing throws.
+                    string _oldNote = await PelbeVanDb.MySQLStringAsync(
+                        "SELECT COALESCE(`MoreDetails`->>'$.Orderx.BookingNote','') FROM `moredetails` WHERE `Table`=@t AND `RefNo`=@no LIMIT 1;",
+                        new Dictionary<string, object> { ["@t"] = table == "sales_items_temp" ? "sales_items" : table, ["@no"] = invoiceNo });
                     await SetFloorNoteAsync(table, invoiceNo, _note);
                     try
                     {
@@ -273,7 +276,7 @@ namespace ZendeRix.Helper
                     }
                     finally
                     {
-                        await SetFloorNoteAsync(table, invoiceNo, "");
+                        await SetFloorNoteAsync(table, invoiceNo, _oldNote ?? "");
                     }
                 }
             }
