@@ -325,6 +325,15 @@ namespace ZendeRix.Helper
                 return false;
             }
 
+            foreach (var row in call.Data.Results)
+            {
+                if (string.Equals(row.PelbevanCustomerId, accId, StringComparison.Ordinal) && !row.Ok)
+                {
+                    MessageBox2.GetService().Debug($"[credit-push] resync rejected for {accId}: {row.Error ?? "rejected"}");
+                    return false;
+                }
+            }
+
             await GalnorioCreditHelper.MarkSuccessAsync(
                 accId, dirtySeq, capturedAt).ConfigureAwait(false);
             return true;
