@@ -201,7 +201,7 @@ public static class PayrollReportExportHelper
                                 !e.ComponentName.Contains("Dearness", StringComparison.OrdinalIgnoreCase) &&
                                 !e.ComponentName.Contains("City", StringComparison.OrdinalIgnoreCase) &&
                                 !e.ComponentName.Contains("HRA", StringComparison.OrdinalIgnoreCase) &&
-                                !e.ComponentName.Contains("OT", StringComparison.OrdinalIgnoreCase) &&
+                                !e.ComponentName.Split(' ', '.', '-', '_', '/').Any(w => w.Equals("OT", StringComparison.OrdinalIgnoreCase)) &&
                                 !e.ComponentName.Contains("Overtime", StringComparison.OrdinalIgnoreCase))
                     .Sum(e => e.EarnedAmount);
 
@@ -214,7 +214,8 @@ public static class PayrollReportExportHelper
                 d.ComponentName.Contains("ESI", StringComparison.OrdinalIgnoreCase))?.EarnedAmount ?? 0);
 
             double pro = staff.PRO > 0 ? staff.PRO : (staff.DeductionLines?.FirstOrDefault(d =>
-                d.ComponentName.Contains("PRO", StringComparison.OrdinalIgnoreCase) ||
+                (d.ComponentName.Contains("PRO", StringComparison.OrdinalIgnoreCase) &&
+                 !d.ComponentName.Contains("PROVIDENT", StringComparison.OrdinalIgnoreCase)) ||
                 d.ComponentName.Contains("PT", StringComparison.OrdinalIgnoreCase) ||
                 d.ComponentName.Contains("PROFESSIONAL", StringComparison.OrdinalIgnoreCase))?.EarnedAmount ?? 0);
 
@@ -225,7 +226,8 @@ public static class PayrollReportExportHelper
             if (adv == 0 && staff.DeductionLines != null && staff.DeductionLines.Count > 0)
                 adv = staff.DeductionLines
                     .Where(d => !d.ComponentName.Contains("ESI", StringComparison.OrdinalIgnoreCase) &&
-                                !d.ComponentName.Contains("PRO", StringComparison.OrdinalIgnoreCase) &&
+                                !(d.ComponentName.Contains("PRO", StringComparison.OrdinalIgnoreCase) &&
+                                  !d.ComponentName.Contains("PROVIDENT", StringComparison.OrdinalIgnoreCase)) &&
                                 !d.ComponentName.Contains("PT", StringComparison.OrdinalIgnoreCase) &&
                                 !d.ComponentName.Contains("PROFESSIONAL", StringComparison.OrdinalIgnoreCase))
                     .Sum(d => d.EarnedAmount);
