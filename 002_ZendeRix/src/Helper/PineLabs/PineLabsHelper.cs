@@ -393,12 +393,24 @@ public static class PineLabsHelper
                     break;
                 }
 
-                var status = await PineLabsCloudApiClient.GetStatusAsync(
-                    c.BaseUrl, c.MerchantId, c.SecurityToken, c.ClientId, c.StoreId, ptrn)
-                    .ConfigureAwait(true);
+                PineLabsCloudResult status;
+                try
+                {
+                    status = await PineLabsCloudApiClient.GetStatusAsync(
+                        c.BaseUrl, c.MerchantId, c.SecurityToken, c.ClientId, c.StoreId, ptrn)
+                        .ConfigureAwait(true);
+                }
+                catch (Exception)
+                {
+                    // A failed poll is skipped; polling goes on until the wait runs out or the
+                    // user cancels, and then the terminal cancel below runs.
+                    userCancelled = ct.IsCancellationRequested;
+                    continue;
+                }
 
-                // Give up polling now, but run the terminal cancel below (not in a catch).
-                if (ct.IsCancellationRequested)
+                // Give up polling now, but run the terminal cancel below (not in a catch), unless
+                // this reply already reports the payment approved.
+                if (ct.IsCancellationRequested && status.ResponseCode != 0)
                 {
                     userCancelled = true;
                     break;
