@@ -67,11 +67,13 @@ public static class PlatformBilling
         if (existing != null)
             return existing.id;
 
+        var fyStart = new DateTime(DateTime.Now.Year, PelbevanPref._govRules?.FYStartM ?? 4, PelbevanPref._govRules?.FYStartD ?? 1);
+        if (fyStart > DateTime.Now) fyStart = fyStart.AddYears(-1);
         var a = new GeneralFinanceAccounts
         {
             AccountName = name, Alias = name,
             Group = CashAndCashEquivalentsGroupId, subGroup = BankSubGroupId, AccType = Constants.AccountTypes.Account,
-            OpDate = new DateTime(DateTime.Now.Year, PelbevanPref._govRules?.FYStartM ?? 4, PelbevanPref._govRules?.FYStartD ?? 1),
+            OpDate = fyStart,
         };
         // An empty return is how failure is signalled, and the caller checks for it.
         if (!await a.SaveAccount()) return "";
@@ -149,10 +151,10 @@ public static class PlatformBilling
 
         // Other items are kept in the list only when their card's SKU matched, so their card is
         // never null here. Each item is saved on its own, before the master is.
-        foreach (var x in others) { card(x)!.Sku = ""; await SaveMoreDetailsAsync(x); }
-
         var mine = card(master);
         if (mine == null) return "This item has no online-store details to hold the link.";
+
+        foreach (var x in others) { card(x)!.Sku = ""; await SaveMoreDetailsAsync(x); }
         mine.Sku = sku;
         mine.Allow = true;
         if (string.IsNullOrWhiteSpace(mine.name)) mine.name = platformName;
