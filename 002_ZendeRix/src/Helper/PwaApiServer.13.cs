@@ -1060,7 +1060,9 @@ namespace ZendeRix.Helper
         private static async Task<string> BumpCounterAsync(MySqlConnection conn, string column, string escapedPref)
         {
             string bump = $"UPDATE `invoiceno` SET `{column}`=`{column}`+1 WHERE `global_pref`='{escapedPref}';";
-            using var cmd = new MySqlCommand(bump + $" SELECT `{column}` FROM `invoiceno` WHERE `global_pref`='{escapedPref}';", conn);
+            using var cmd = new MySqlCommand(
+                $"UPDATE `invoiceno` SET `{column}`=LAST_INSERT_ID(`{column}`+1) WHERE `global_pref`='{escapedPref}';" +
+                " SELECT IF(ROW_COUNT()>0, LAST_INSERT_ID(), NULL);", conn);
             var v = await cmd.ExecuteScalarAsync();
             string val = v == null || v is DBNull ? "" : v.ToString() ?? "";
             if (!string.IsNullOrEmpty(val)) await PelbeVanDb.LogToSyncAsync(bump, ConnString);
@@ -2090,7 +2092,7 @@ namespace ZendeRix.Helper
             {
                 if (newLines.Count == 0) return Err(400, "No items to add");
                 target = await QueryAsync(
-                    "SELECT `ItemID`,`Item`,`GTotal`,`Qty`,`Tx` FROM `orders` WHERE `InvoiceNo`='" + Es(invoiceNo) +
+                    "SELECT `ItemID`,`Item`,`GTotal`,`Qty`,`Tx`,`moredetails` FROM `orders` WHERE `InvoiceNo`='" + Es(invoiceNo) +
                     "' AND COALESCE(`refinvoice`,'') NOT IN ('delete1','delete') ORDER BY `slno`;",
                     r =>
                     {
@@ -2102,6 +2104,7 @@ namespace ZendeRix.Helper
                             UnitPrice = qty > 0 ? D(r, "GTotal") / qty : D(r, "GTotal"),
                             Qty = qty,
                             Notes = S(r, "Tx"),
+                            Addons = ParseLineAddons(S(r, "moredetails")),
                         };
                     });
                 target.AddRange(newLines);
@@ -2159,6 +2162,8 @@ namespace ZendeRix.Helper
         {
             string invoiceNo = await ResolveOrderInvoice(orderId);
             if (string.IsNullOrEmpty(invoiceNo)) return Err(404, "Order '" + orderId + "' not found");
+            if (!((bool?)JObject.FromObject(await PermissionsForAsync(actorId))["orderCancel"] ?? true))
+                return Err(403, "You do not have permission to cancel orders.");
             JObject req = JObject.Parse(body);
             await CancelOrderDb(invoiceNo, (string)req["reason"] ?? "", actorId, actorName);
             return CancelledOrderDto(invoiceNo);
