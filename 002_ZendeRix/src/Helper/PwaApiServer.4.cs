@@ -204,7 +204,8 @@ namespace ZendeRix.Helper
         private static async Task<string?> BumpCounterAsync(MySqlConnection conn, string column, string escapedPref)
         {
             string bump = $"UPDATE `invoiceno` SET `{column}`=`{column}`+1 WHERE `global_pref`='{escapedPref}';";
-            using var cmd = new MySqlCommand(bump + $" SELECT `{column}` FROM `invoiceno` WHERE `global_pref`='{escapedPref}';", conn);
+            using var cmd = new MySqlCommand($"UPDATE `invoiceno` SET `{column}`=LAST_INSERT_ID(`{column}`+1) WHERE `global_pref`='{escapedPref}';" +
+                " SELECT IF(ROW_COUNT()>0, LAST_INSERT_ID(), NULL);", conn);
             object? result = await cmd.ExecuteScalarAsync();
             string? val = result is null or DBNull ? "" : result.ToString() ?? "";
             if (!string.IsNullOrEmpty(val)) await PelbeVanDb.LogToSyncAsync(bump, ConnString);
