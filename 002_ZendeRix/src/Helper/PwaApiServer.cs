@@ -88,9 +88,8 @@ public static partial class PwaApiServer
 
         int loginId = 0;
         try { loginId = await PelbeVanBranches.LoginIdForStaffAsync(staff, conn); }
-        catch { /* fail open — staff rule treated as no outlet restriction */ }
-        // A failed lookup is also cached as 0. It keeps reading as "no outlet restriction" until
-        // LoginIdCacheLife runs out.
+        catch { throw; /* a failed lookup is passed to the caller and never read as no outlet restriction */ }
+        // Only a successful lookup is cached, until LoginIdCacheLife runs out.
         _loginIdCache[key] = (loginId, DateTime.UtcNow);
         return loginId;
     }
@@ -133,8 +132,8 @@ public static partial class PwaApiServer
 
     internal static async Task<Dictionary<int, OutletRight>> RightsMapAsync(int? loginId)
     {
-        // A null result means unrestricted. It is also returned when there is no login and when
-        // the lookup throws; failures are not cached.
+        // A null result means unrestricted. It is also returned when there is no login. When the
+        // lookup throws, an empty map (no rights) is returned; failures are not cached.
         if (loginId is null or <= 0)
             return null;
         string conn = ConnString;
@@ -149,7 +148,7 @@ public static partial class PwaApiServer
             _rightsCache[key] = (unrestricted, map, DateTime.UtcNow);
             return unrestricted ? null : map;
         }
-        catch { return null; }
+        catch { return new Dictionary<int, OutletRight>(); }
     }
 
     static async Task<LoginBranches> BranchesForLoginAsync(int loginId)
