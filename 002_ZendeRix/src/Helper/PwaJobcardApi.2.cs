@@ -813,14 +813,16 @@ namespace ZendeRix.Helper
                 // out the same number twice. Example: jobcard 40 and invoicenoOrder 45 give job
                 // 46, and both columns end at 46. Each retry advances the counter again; after
                 // five numbers that already exist in `orders`, the result is "".
-                await PwaApiServer.ExecAsync("UPDATE `invoiceno` SET " +
-                                             "`jobcard` = GREATEST(`jobcard`, `invoicenoOrder`) + 1 " +
-                                             $"WHERE `global_pref`='{pref}';");
-                var jobNo = await PwaApiServer.ScalarAsync("SELECT `jobcard` FROM `invoiceno` WHERE " +
-                                                           $"`global_pref`='{pref}' LIMIT 1;");
+                var jobNo = await PwaApiServer.ScalarAsync("UPDATE `invoiceno` SET " +
+                                                           "`jobcard` = LAST_INSERT_ID(GREATEST(`jobcard`, `invoicenoOrder`) + 1) " +
+                                                           $"WHERE `global_pref`='{pref}'; " +
+                                                           "SELECT IF(ROW_COUNT() > 0, LAST_INSERT_ID(), '');");
                 // The UPDATE above matches no row when the branch has no `invoiceno` row, so the
                 // SELECT comes back empty and this returns before the second UPDATE.
                 if (string.IsNullOrEmpty(jobNo)) return "";   // no row for this branch
+                await PelbeVanDb.LogToSyncAsync("UPDATE `invoiceno` SET " +
+                                                "`jobcard` = GREATEST(`jobcard`, `invoicenoOrder`) + 1 " +
+                                                $"WHERE `global_pref`='{pref}';");
                 await PwaApiServer.ExecAsync("UPDATE `invoiceno` SET " +
                                              "`invoicenoOrder` = GREATEST(`invoicenoOrder`, `jobcard`) " +
                                              $"WHERE `global_pref`='{pref}';");
