@@ -433,7 +433,7 @@ namespace ZendeRix.Helper
                     name = parsed[i].Name,
                     sortOrder = parsed[i].Ord,
                     category = StatusCategory(parsed[i].Name, i, parsed.Count),
-                    isTerminal = parsed[i].Active
+                    isTerminal = StatusCategory(parsed[i].Name, i, parsed.Count) is "Closed" or "Cancelled"
                 });
             }
             return result;
