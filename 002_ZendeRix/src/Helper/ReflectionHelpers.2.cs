@@ -10,6 +10,19 @@ public static class ReflectionHelpers
     // Compiled accessors, cached per model type and property path.
     private static ConcurrentDictionary<string, Func<object, object>> _accessorCache = new();
 
+    // Walks from the most derived type upward so a member hidden with 'new' resolves to the nearest declaration.
+    private static PropertyInfo? FindProperty(Type type, string name)
+    {
+        for (Type? t = type; t != null; t = t.BaseType)
+        {
+            PropertyInfo? p = t.GetProperty(name,
+                BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase | BindingFlags.DeclaredOnly);
+            if (p != null)
+                return p;
+        }
+        return null;
+    }
+
     /// <summary>
     /// Builds, once per type and path, a compiled getter that walks a dot path of public instance
     /// properties or fields, matched ignoring case.
@@ -25,8 +38,7 @@ public static class ReflectionHelpers
 
             foreach (string part in parts)
             {
-                PropertyInfo? prop = body.Type.GetProperty(part,
-                    BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
+                PropertyInfo? prop = FindProperty(body.Type, part);
 
                 if (prop is null)
                 {
