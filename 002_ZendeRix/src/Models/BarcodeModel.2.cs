@@ -270,7 +270,7 @@ public class BarcodeModel
 
             public new BarcodeList ShallowCopy()
             {
-                return (BarcodeList)MemberwiseClone();
+                return new BarcodeList { Data = Data };
             }
         }
     }
