@@ -119,7 +119,7 @@ namespace ZendeRix.Models
                     // The weight in kilograms becomes grams with any point removed and is padded
                     // to five digits. For example, 0.25 gives 250 and then "00250", and 1.5 gives
                     // "01500". Values of five or more digits are left as they are.
-                    string barcodeAppend = (weightMultiplier * 1000).ToString().Replace(".", "");
+                    string barcodeAppend = Math.Round(weightMultiplier * 1000, 6).ToString(System.Globalization.CultureInfo.InvariantCulture).Replace(".", "");
                     if (barcodeAppend.Length == 1)
                     {
                         barcodeAppend = "0000" + barcodeAppend;
@@ -401,7 +401,7 @@ namespace ZendeRix.Models
 
                 public BarcodeList ShallowCopy()
                 {
-                    return (BarcodeList)this.MemberwiseClone();
+                    return new BarcodeList { Data = this.Data };
                 }
             }
         }
