@@ -96,9 +96,18 @@ namespace ZendeRix.Models
         public async void SearchCustomer()
         {
             IsLoading = true;
-            await CrmStatic._customerList.LoadCustomer();
-            OnPropertyChanged("_result");
-            IsLoading = false;
+            try
+            {
+                await CrmStatic._customerList.LoadCustomer();
+                OnPropertyChanged("_result");
+            }
+            catch (System.Exception)
+            {
+            }
+            finally
+            {
+                IsLoading = false;
+            }
         }
 
     }
