@@ -134,11 +134,7 @@ namespace ZendeRix.Models
                 /// The order id is kept as a string while orderNumber is an int.
                 /// </summary>
                 public string id { get; set; }
-                /// <summary>
-                /// int, unlike the double totals around it. A refund such as 4.5 makes
-                /// deserialization throw, not truncate.
-                /// </summary>
-                public int refundedAmount { get; set; }
+                public double refundedAmount { get; set; }
                 public double subtotal { get; set; }
                 public double subtotalWithoutTax { get; set; }
                 public double total { get; set; }
@@ -171,14 +167,10 @@ namespace ZendeRix.Models
                 public string publicUid { get; set; }
                 public string refererUrl { get; set; }
                 public string orderComments { get; set; }
-                /// <summary>
-                /// These discount members are int while discount and couponDiscount are double.
-                /// Fractional values here fail the whole order.
-                /// </summary>
-                public int volumeDiscount { get; set; }
+                public double volumeDiscount { get; set; }
                 public int customerId { get; set; }
-                public int membershipBasedDiscount { get; set; }
-                public int totalAndMembershipBasedDiscount { get; set; }
+                public double membershipBasedDiscount { get; set; }
+                public double totalAndMembershipBasedDiscount { get; set; }
                 /// <summary>
                 /// Elements come through as Newtonsoft JTokens, not typed objects, so any reader
                 /// must inspect them by key.
