@@ -30,6 +30,8 @@ namespace ZendeRix.Models
             // to finish.
             if (isListLoading) return;
             isListLoading = true;
+            try
+            {
 
             string _query = "SELECT `moredetails` FROM `pelbevan_pref` WHERE `mode` = 'FinanceAccountsUpdated'";
 
@@ -61,9 +63,9 @@ namespace ZendeRix.Models
                 isListLoading = false;
                 return;
             }
-            // The list is cleared before streaming, so anything reading it during the load sees
-            // only part of it.
-            AccountsModel._financeAccounts._accounts.Clear();
+            // Real accounts are removed before streaming, so anything reading the list during the
+            // load sees only part of it.
+            AccountsModel._financeAccounts._accounts.RemoveAll(x => !x.IsVirtual);
 
             string _Query = "SELECT `id`,`AccountName`, `Alias`, `Group`, `Address`, `Address1`,`Opening`,`subGroup`,`TaxRegNo`, moredetails,`OpDate`,`status` FROM `accounts`;";
 
@@ -112,7 +114,11 @@ namespace ZendeRix.Models
 
             // Falls back to the current time when the stored marker was missing or unreadable.
             LastUpdatedTime = _LastUpdatedTimeDateTime ?? DateTime.Now;
-            isListLoading = false;
+            }
+            finally
+            {
+                isListLoading = false;
+            }
         }
 
         /// <summary>
@@ -131,6 +137,8 @@ namespace ZendeRix.Models
         {
             if (isVirtualListLoading) return;
             isVirtualListLoading = true;
+            try
+            {
 
             // The debit side is negated and the credit side kept positive, so summing gives the
             // net opening. For example, Dr 100 and Cr 30 give -70.
@@ -204,8 +212,11 @@ namespace ZendeRix.Models
                     AccType = AccountTypes.VirtualAccount
                 });
             }
-
-            isVirtualListLoading = false;
+            }
+            finally
+            {
+                isVirtualListLoading = false;
+            }
         }
 
         /// <summary>
