@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using System.Windows.Input;
 
@@ -101,7 +102,7 @@ AND Ref = 'Return' AND Ref != 'Disable' GROUP BY `InvNo` ", true);
                     {
                         InvNoList.Add(item["InvNo"].ToString());
                     }
-                    InvReportTemp.Date = DateTime.Parse(item["Date"].ToString());
+                    InvReportTemp.Date = DateTime.ParseExact(item["Date"].ToString(), "dd/MM/yyyy", CultureInfo.InvariantCulture);
                     InvReportTemp.InvNo = item["InvNo"].ToString();
                     InvReportTemp.InvId = item["InvId"].ToString();
                     InvReportTemp.Supplier = item["Supplier"].ToString();
