@@ -193,6 +193,8 @@ namespace ZendeRix.Models
                                                                    requesition.BuyingPriceDummy :
                                                                    itemData.BuyingPrice;
 
+                                    requesition.moredetails ??= new ItemsModel.more_details();
+
                                     requesition.moredetails.UomString = !string.IsNullOrWhiteSpace(requesition.moredetails.UomString) ?
                                                       requesition.moredetails.UomString :
                                                       itemData.Quantityin;
