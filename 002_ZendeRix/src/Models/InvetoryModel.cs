@@ -423,7 +423,7 @@ namespace ZendeRix.Models
             public string BuyingPrices => BuyingPrice.ToString() + "\n" + BuyingPriceEx.ToString();
             public double BuyingPriceCtrP => Math.Round(BuyingPrice, 4);
 
-            public double BuyingPriceCtn => ie ? ZendeRix.cs.ZendeRixHelper.ReverseCalc(BuyingPrice, Tax) : Math.Round(BuyingPrice, 4);
+            public double BuyingPriceCtn => Math.Round(BuyingPrice, 4);
             public double BuyingPriceExCtn => Math.Round(ZendeRix.cs.ZendeRixHelper.TaxCalc(BuyingPriceCtn, Tax,true), 4, MidpointRounding.ToZero);
             public string BuyingPricesCtn => BuyingPriceCtn.ToString() + "\n" + BuyingPriceExCtn.ToString();
 
@@ -1037,8 +1037,8 @@ namespace ZendeRix.Models
                 moredetails.UomString=MainUoMString = _item.Quantityin;
                 BuyingPriceDummy = _item.BuyingPrice;
 
-                ItemSellingPrice = _item.SellingPrice;
                 Tax = _item.VAT;
+                ItemSellingPrice = _item.SellingPrice;
                 Alias = _item.NameAli;
            
 
