@@ -156,8 +156,8 @@ namespace ZendeRix.Models
         /// Not written to JSON. It is rebuilt by OnPrefJDChanged whenever PrefJD is set, including
         /// when it is deserialized.
         /// </summary>
-        [JsonIgnore]
         [ObservableProperty]
+        [property: JsonIgnore]
         private string _prefJDTemp = "";
 
         [ObservableProperty]
