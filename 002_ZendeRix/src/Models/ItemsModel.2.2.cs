@@ -482,7 +482,7 @@ namespace ZendeRix.Models
                 full_booking=false;
                 Status = string.Empty;
                 DepartmentSingle?.Dispose();
-                isVariant=false;HasUOM=false;HasBatch=false;
+                isVariant=false;HasUOM=false;HasBatch=false;isService=false;
                 suppId=string.Empty;JobCardID=string.Empty;JobFormName = string.Empty;JobOptionName = string.Empty;
                 // Back to "Inherit", matching the field initializer and the DefaultValue.
                 LocationIdList.Clear();SaleLocation="Inherit";
