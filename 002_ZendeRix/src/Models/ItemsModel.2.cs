@@ -124,6 +124,7 @@ namespace ZendeRix.Models
             public bool ShouldSerializeSecurityDeposit() => !HasDefaultSlab() && _securityDeposit != 0;
             public bool ShouldSerializeExceedPenaltyMode() => !HasDefaultSlab();
             public bool ShouldSerializeExceedPenaltyAmount() => !HasDefaultSlab() && _exceedPenaltyAmount != 0;
+            [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
             public ObservableCollection<RentalSlab> Slabs
             {
                 get
