@@ -388,7 +388,7 @@ namespace ZendeRix.Models
                 // Sent as one batch in this order. The old row is removed by id first, so the
                 // insert can reuse that id. The rename of child rows in maincat and subcat goes
                 // with it.
-                await PelbeVanDb.MySQLWorkAsync($"{_deleteSql}{_updateChildCatSql}INSERT INTO `category` (`id`, `Discount`, `Category`, `Aliascat`, `Printer`, `printer_id`, `moredetails`) VALUES ('{PelbeVanDb.MEs(_id)}', '{Discount}', '{PelbeVanDb.MEs(Category)}', '{PelbeVanDb.MEs(AliasCat)}', '{PelbeVanDb.MEs(Printer)}', {_printerIdValue}, '{PelbeVanDb.MEs(moredetails)}');");
+                await PelbeVanDb.MySQLWorkAsync($"{_deleteSql}{_updateChildCatSql}INSERT INTO `category` (`id`, `Discount`, `Category`, `Aliascat`, `Printer`, `printer_id`, `moredetails`) VALUES ('{PelbeVanDb.MEs(_id)}', '{Discount.ToString(System.Globalization.CultureInfo.InvariantCulture)}', '{PelbeVanDb.MEs(Category)}', '{PelbeVanDb.MEs(AliasCat)}', '{PelbeVanDb.MEs(Printer)}', {_printerIdValue}, '{PelbeVanDb.MEs(moredetails)}');");
 
                 if (reloadList)
                 {
