@@ -229,7 +229,7 @@ namespace ZendeRix.Models
                 if (ZendeRixHelper.ConvertToInt(await PelbeVanDb.MySQLStringAsync(dupSql, "", false)) > 0)
                 {
                     MessageBox2.GetService().Alert($"Locationname {PelbeVanDb.MEs(Location)} Already Exist", "", MessageType.Notification);
-                    return true;
+                    return false;
                 }
                 // With an Id, only the name, system id, details and status are rewritten. Without
                 // an Id, outlet_id is written only when the stock branch differs from the current
