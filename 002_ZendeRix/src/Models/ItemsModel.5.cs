@@ -666,6 +666,8 @@ namespace ZendeRix.Models
                 // once, without waiting for that load.
                 if (isLocationListLoading) return false;
                 isLocationListLoading = true;
+                try
+                {
                 // Fetch the updated time of location
                 var _lastUpdatedTimeEpoch = await ZendeRix.cs.PelbevanPrefWatermarks.GetAsync("LocationUpdated");
                 DateTime? _LastUpdatedTimeDateTime = null;
@@ -774,6 +776,11 @@ namespace ZendeRix.Models
 
                 isLocationListLoading = false;
                 return true;
+                }
+                finally
+                {
+                    isLocationListLoading = false;
+                }
             }
 
             // Copies each location, so the copy can be changed without touching this list.
