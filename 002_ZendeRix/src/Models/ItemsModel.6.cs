@@ -709,8 +709,8 @@ namespace ZendeRix.Models
                 if (PelbevanPref._orgRules.CentralSyncStockTrnsfrPriceType == "cost") val = priceBase.cost;
                 else if (PelbevanPref._orgRules.CentralSyncStockTrnsfrPriceType == "bprice") val = priceBase.BuyingPrice;
                 else if (PelbevanPref._orgRules.CentralSyncStockTrnsfrPriceType == "sprice") val = priceBase.SellingPrice;
-                else if (PelbevanPref._orgRules.CentralSyncStockTrnsfrPriceType == "sprice1") val = priceBase.SellingPrice2;
-                else if (PelbevanPref._orgRules.CentralSyncStockTrnsfrPriceType == "sprice2") val = priceBase.SellingPrice1;
+                else if (PelbevanPref._orgRules.CentralSyncStockTrnsfrPriceType == "sprice1") val = priceBase.SellingPrice1;
+                else if (PelbevanPref._orgRules.CentralSyncStockTrnsfrPriceType == "sprice2") val = priceBase.SellingPrice2;
 
                 // The base price is scaled to the chosen unit. A cost of 2.50 with a conversion of
                 // 12 gives 30. A price type matching none of the rules leaves the rate at 0.
