@@ -3,6 +3,7 @@ using ZendeRix.Models.Sealed;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
+using System.Globalization;
 using ZendeRix.cs;
 using ZendeRix.UiWire;
 
@@ -717,9 +718,10 @@ namespace ZendeRix.Models
                         k.naration = row.Narration ?? "";
                         k.Ac = row.Ac ?? "";
                         k.id = row.Id ?? "";
-                        // The query formats Date as day/month/year, and DateTime.Parse reads it
-                        // with the current culture, so the two must agree on field order.
-                        k.JDate = DateTime.Parse(row.Date ?? "0001-01-01");
+                        // The query formats Date as day/month/year, and it is read back with that
+                        // same pattern regardless of the current culture.
+                        k.JDate = DateTime.ParseExact(row.Date ?? "01/01/0001", "dd/MM/yyyy", CultureInfo.InvariantCulture);
+                        JournalDatas.JDate = k.JDate;
                         k.CosMored.CreditOrDebit = row.CreditOrDebit ?? "";
                         // CreditOrDebit starts from the stored JSON, then the amounts decide. A
                         // positive credit sets "Credit", and a positive debit then overrides it.
@@ -824,9 +826,8 @@ namespace ZendeRix.Models
                 var journalNo = Data.FirstOrDefault()?.JournalNo.ToString() ?? "";
                 // The old lines must be read before the save, because the delete and insert below
                 // replace every row under this number. Their amounts are needed afterwards to
-                // reverse their balance effect. For a new journal they are read under the number
-                // the first row carried, before a new number is taken.
-                var _oldJournalBalLines = !string.IsNullOrEmpty(journalNo)
+                // reverse their balance effect. A new journal has no old lines.
+                var _oldJournalBalLines = isEditMode && !string.IsNullOrEmpty(journalNo)
                     && journalNo != "0"
                     ? await PelbeVanAccountBalanceHelper.FetchJournalLinesByJvnoAsync(journalNo)
                     : new List<(string Ledgerid, double Debit, double Credit, DateTime ActualDate)>();
@@ -871,7 +872,7 @@ namespace ZendeRix.Models
                         // Every row takes the date of the entry line (JournalDatas.JDate) and the
                         // list-level narration, not its own. Text values go through SqlText, and
                         // the details JSON goes through MEs, before being placed inside quotes.
-                        var line =  $" ('{JournalDatas.JDate.ToString("yyyy-MM-dd")}', '{debit}', '{credit}', '{memo}',\r\n" +
+                        var line =  $" ('{JournalDatas.JDate.ToString("yyyy-MM-dd")}', '{debit.ToString(CultureInfo.InvariantCulture)}', '{credit.ToString(CultureInfo.InvariantCulture)}', '{memo}',\r\n" +
                                         $"                       '{Particuler}', '{naration}', '{SqlText(x.JournalNo)}', '{SqlText(x.Ac)}', '{SqlText(x.ParticularsID)}', '{moreDetails}') ";
                         JournalList.Add(line);
                     }
