@@ -261,7 +261,7 @@ SELECT
 GROUP BY  s.`InvoiceNo`,s.`invoicetype`, s.`Vat`) t1
     WHERE `InvoiceNo` IN ( SELECT `InvoiceNo` FROM 
         ( SELECT s.`InvoiceNo`,SUM(s.`GTotal`) AS 'invval' FROM `sales_items` s 
-            LEFT JOIN `customer` c ON s.`Cosid`=c.`id` WHERE (s.`Cosid`='' OR c.`GSTIN`='' ) AND s.`invoicetype` IN ('Return')  " + Fds() + @" GROUP BY s.`InvoiceNo`,s.`invoicetype` ) y )  AND `TaxAmt` > 0 GROUP BY `Vat`,`IGST` ",
+            LEFT JOIN `customer` c ON s.`Cosid`=c.`id` WHERE (s.`Cosid`='' OR c.`GSTIN`='' ) AND s.`invoicetype` IN ('Return')  " + Fds() + @" GROUP BY s.`InvoiceNo`,s.`invoicetype` ) y )  AND `TaxAmt` < 0 GROUP BY `Vat`,`IGST` ",
             r => new GstCdnurRow
             {
                 Pos = S(r, "pos"), Typ = S(r, "typ"), Val = S(r, "val"), Rt = S(r, "rt"),
@@ -282,8 +282,8 @@ GROUP BY  s.`InvoiceNo`,s.`invoicetype`, s.`Vat`) t1
     CAST(InvoiceNo AS UNSIGNED) AS 'TotalNumber' FROM sales_items WHERE `invoicetype` != 'Return' " + fds + @" GROUP BY CAST(InvoiceNo AS UNSIGNED)
 )x UNION ALL
 SELECT 'Credit Note' AS 'NatureDocument',`MinInvoice`, `MaxInvoice`, `Cancelled`, COUNT(`TotalNumber`) AS 'TotalNumber' FROM (SELECT 
-    (SELECT MIN(InvoiceNo) FROM sales_items WHERE `invoicetype` = 'Return' " + fds + @") AS MinInvoice,
-    (SELECT MAX(InvoiceNo) FROM sales_items WHERE `invoicetype` = 'Return' " + fds + @") AS MaxInvoice,
+    (SELECT MIN(CAST(InvoiceNo AS UNSIGNED)) FROM sales_items WHERE `invoicetype` = 'Return' " + fds + @") AS MinInvoice,
+    (SELECT MAX(CAST(InvoiceNo AS UNSIGNED)) FROM sales_items WHERE `invoicetype` = 'Return' " + fds + @") AS MaxInvoice,
      (SELECT COUNT(`Cancelled`) FROM (SELECT CAST(InvoiceNo AS UNSIGNED) AS 'Cancelled' FROM sales_items WHERE `invoicetype` = 'Return' " + fds + @" AND
 `BillStatus` = 'Disable' GROUP BY CAST(InvoiceNo AS UNSIGNED))s) AS Cancelled,
     CAST(InvoiceNo AS SIGNED) AS 'TotalNumber' FROM sales_items WHERE `invoicetype` = 'Return' " + fds + @" GROUP BY InvoiceNo
