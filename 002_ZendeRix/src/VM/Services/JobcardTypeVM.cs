@@ -415,7 +415,7 @@ namespace ZendeRix.VM.Services
 
                 Items.Where(x => x.UID == jtemp.UID && x.Name == jtemp.Name
                 && x.childId == JCItem.childId && x.isChild == JCItem.isChild).
-                    SingleOrDefault().Qty += jtemp.Qty;
+                    FirstOrDefault().Qty += jtemp.Qty;
             }
             else
             {
