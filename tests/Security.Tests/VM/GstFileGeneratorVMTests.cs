@@ -46,4 +46,23 @@ public class GstFileGeneratorVMTests
         Assert.Equal(k + "-R", Assert.Single(vm.CdnrList).inum);
         Assert.True(screen.Said.Count == 0, screen.ToString());
     }
+
+    [Fact]
+    public async Task Unregistered_return_goes_to_cdnur()
+    {
+        var screen = VmDb.Screen();
+        await VmDb.Tables("sales_items", "customer", "inventory");
+        string k = Guid.NewGuid().ToString("N")[..6];
+        await PelbeVanDb.MySQLWorkAsync(
+            "INSERT INTO `sales_items` (`InvoiceNo`,`Cosid`,`Item`,`ItemID`,`Qty`,`Price`,`Vat`,`IGST`,`CGST`,`SGST`,`TaxAmd`,`GTotal`,`invoicetype`,`BillStatus`,`Date`,`moredetails`) VALUES " +
+            "(CONCAT(@k,'-R'),'','Pen','P1',-1,100,5,0,2.5,2.5,-5,-105,'Return','','2033-11-09','{}');",
+            new Dictionary<string, object?> { ["@k"] = k });
+
+        var vm = new GstFileGeneratorVM { FromDate = new DateTime(2033, 11, 1), ToDate = new DateTime(2033, 11, 30) };
+        await vm.SearchAsync();
+
+        var cdnur = Assert.Single(vm.CdnurList);
+        Assert.Equal((5d, 100d), (cdnur.Rate, cdnur.TaxableAmt));
+        Assert.True(screen.Said.Count == 0, screen.ToString());
+    }
 }
