@@ -77,6 +77,9 @@ public partial class CostcenterStatement : Page
 
     private void ClearBreadcrumbExport()
     {
-        MainStatic.mainVM.RightHeaderContent = null;
+        if (ReferenceEquals(MainStatic.mainVM.RightHeaderContent, _exportControl))
+        {
+            MainStatic.mainVM.RightHeaderContent = null;
+        }
     }
 }
