@@ -206,13 +206,14 @@ public partial class PreProduction2 : Page
 
     private void productName_KeyUp(object sender, KeyEventArgs e)
     {
-        // Down moves focus into the list with the first row selected, and the search below still
-        // runs for that key.
+        // Down moves focus into the list with the first row selected; the search below does not
+        // run for that key.
         if (e.Key == Key.Down)
         {
             PreProductionList.Focus();
             PreProductionList.SelectedIndex = 0;
             e.Handled = true;
+            return;
         }
         searchproditem(productName.Text);
     }
@@ -246,6 +247,7 @@ public partial class PreProduction2 : Page
             ingrediantList.Focus();
             ingrediantList.SelectedIndex = 0;
             e.Handled = true;
+            return;
         }
         searchitem(IngrediantItem.Text, ingrediantList, productionVM.TempProduction.ProductMore.production.PreProdTemp);
     }
@@ -260,6 +262,7 @@ public partial class PreProduction2 : Page
             ListByPrdSearch.Focus();
             ListByPrdSearch.SelectedIndex = 0;
             e.Handled = true;
+            return;
         }
         searchitem(txtByPrdSearch.Text, ListByPrdSearch, productionVM.TempProduction.ProductMore.production.ByProdTemp);
     }
@@ -317,7 +320,11 @@ public partial class PreProduction2 : Page
 
         if (!string.IsNullOrEmpty(uidx.Text))
         {
-            await PelbeVanItemHelper.SearchProductionItem(productionVM.TempProduction, uidx.Text);
+            try
+            {
+                await PelbeVanItemHelper.SearchProductionItem(productionVM.TempProduction, uidx.Text);
+            }
+            catch (Exception ex) { cs.MessageBox1.ShowE(ex.Message, "", 2); }
         }
     }
 }
