@@ -49,6 +49,8 @@ namespace PelbeVan.StyleSheets
                 // attaching waits for Loaded.
                 tb.Loaded += OnLoaded;
                 tb.Unloaded += OnUnloaded;
+                // A box that is already loaded gets no further Loaded event, so set it up now.
+                if (tb.IsLoaded) OnLoaded(tb, new RoutedEventArgs());
             }
             else
             {
