@@ -154,7 +154,7 @@ public partial class WidgetCounterStatus : UserControl
                                     // unclosed.
                                     await ZendeRix.cs.PelbeVanDb.MySQLWorkAsync(@"
 INSERT IGNORE INTO `accounts` (`id`,`AccountName`, `Alias`, `Group`, `Address`, `Address1`,`Opening`,`subGroup`,`taxble`,`TaxRegNo`,`OpDate`) VALUES ('-6','Agent Commission', 'Agent Commission','14','', '', '0' , '127','False','','0001-01-01');
-INSERT INTO `expence` (`id`, `Date`, `RefNo`,`Payee`, `PayeeName`, `Amount`, `PayeeRef`, `tax`, `account`, `acoountref`, `expid`,`Expence`,`md`) VALUES (NULL, '" + DateTime.Now.ToString("yyyy-MM-dd") + @"','" + SqlText(refId) + @"','-6', 'Agent Commission','" + agentComm.ToString() + @"','',0,0,'Cash','" + SqlText(invoiceNo) + @"','','" + SqlText(PelbevanPref._runtime.LoginData.userId) + @"' );", "Agent Commission Settled", "");
+INSERT INTO `expence` (`id`, `Date`, `RefNo`,`Payee`, `PayeeName`, `Amount`, `PayeeRef`, `tax`, `account`, `acoountref`, `expid`,`Expence`,`md`) VALUES (NULL, '" + DateTime.Now.ToString("yyyy-MM-dd") + @"','" + SqlText(refId) + @"','-6', 'Agent Commission','" + agentComm.ToString(System.Globalization.CultureInfo.InvariantCulture) + @"','',0,0,'Cash','" + SqlText(invoiceNo) + @"','','" + SqlText(PelbevanPref._runtime.LoginData.userId) + @"' );", "Agent Commission Settled", "");
 
                                     // Rebuilds the report so the snapshot includes the commission
                                     // expense just posted.
