@@ -28,9 +28,10 @@ public partial class WidgetSwiggy : UserControl
 
     public void openOrder()
     {        
-        // This requires at least one restaurantData entry, and only the first entry's orders
+        // With no restaurantData entry the no-data message shows; otherwise only the first entry's orders
         // decide whether the summary opens.
-        if (SwiggyModel._SwiggyVM.OrderSummary.restaurantData[0].orders.Count > 0)
+        if (SwiggyModel._SwiggyVM.OrderSummary.restaurantData.Count > 0
+            && SwiggyModel._SwiggyVM.OrderSummary.restaurantData[0].orders.Count > 0)
         {
             // Open order
             SwiggyOrder orderList = new SwiggyOrder();
