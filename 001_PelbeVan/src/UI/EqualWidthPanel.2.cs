@@ -23,16 +23,19 @@ namespace PelbeVan.UI
                 cellWidth = availableSize.Width;
 
             double maxHeight = 0.0;
+            double maxWidth = 0.0;
 
             foreach (UIElement child in InternalChildren)
             {
                 child.Measure(new Size(cellWidth, availableSize.Height));
                 if (child.DesiredSize.Height > maxHeight)
                     maxHeight = child.DesiredSize.Height;
+                if (child.DesiredSize.Width > maxWidth)
+                    maxWidth = child.DesiredSize.Width;
             }
 
-            // Reports the full available width, not the sum of the children's widths.
-            return new Size(availableSize.Width, maxHeight);
+            // Reports the full available width, or the widest child times the count when it is infinite.
+            return new Size(double.IsInfinity(availableSize.Width) ? maxWidth * children : availableSize.Width, maxHeight);
         }
 
         protected override Size ArrangeOverride(Size finalSize)
