@@ -130,7 +130,7 @@ namespace PelbeVan.UI.MainWindow
         {
             InvoiceStatic._CurrentInvoice.Customerx.cosid = SettingsModel._PelbevanSet.lastcus == "" ? InvoiceStatic._CurrentInvoice.Customerx.cosid : SettingsModel._PelbevanSet.lastcus;
             await ZendeRix.cs.PelbeVanInvoiceHelper.LoadAllCustomer();
-            ZendeRix.cs.PelbeVanInvoiceHelper.SelectCustomer(InvoiceStatic._CurrentInvoice, SettingsModel._PelbevanSet.lastcus);
+            ZendeRix.cs.PelbeVanInvoiceHelper.SelectCustomer(InvoiceStatic._CurrentInvoice, InvoiceStatic._CurrentInvoice.Customerx.cosid);
             InvoiceStatic._CurrentInvoice.UI.CustomerSearchShow = false;
         }
 
