@@ -128,6 +128,8 @@ public partial class PrintDesign : FluentWindow, IPrintDesignView
             // source without its extension, so a.jpg and a.png both write pics\a.png. The caller
             // receives the original path, not the copy.
             var file1 = Path.Combine("pics", Path.GetFileNameWithoutExtension(dialog.FileName) + ".png");
+            if (string.Equals(Path.GetFullPath(file1), Path.GetFullPath(dialog.FileName), StringComparison.OrdinalIgnoreCase))
+                return dialog.FileName;
             
             if (File.Exists(file1))
                 File.Delete(file1);
