@@ -29,9 +29,9 @@ namespace PelbeVan.UI.MainWindow
             SalesManCombo.Items.Refresh();
             if (ZendeRix.cs.InvoiceStatic._CurrentInvoice != null)
             {
-                // The current invoice's Agent is selected only when either the booking agent or
-                // the agent is set; otherwise the selection is cleared with an empty string.
-                SalesManCombo.SelectedValue = !string.IsNullOrEmpty(ZendeRix.cs.InvoiceStatic._CurrentInvoice.Orderx.BookingAgent) || !string.IsNullOrEmpty(ZendeRix.cs.InvoiceStatic._CurrentInvoice.Agent) ? ZendeRix.cs.InvoiceStatic._CurrentInvoice.Agent : "";
+                // The current invoice's Agent is selected when set, else the booking agent when set;
+                // otherwise the selection is cleared with an empty string.
+                SalesManCombo.SelectedValue = !string.IsNullOrEmpty(ZendeRix.cs.InvoiceStatic._CurrentInvoice.Agent) ? ZendeRix.cs.InvoiceStatic._CurrentInvoice.Agent : !string.IsNullOrEmpty(ZendeRix.cs.InvoiceStatic._CurrentInvoice.Orderx.BookingAgent) ? ZendeRix.cs.InvoiceStatic._CurrentInvoice.Orderx.BookingAgent : "";
             }
         }
     }
