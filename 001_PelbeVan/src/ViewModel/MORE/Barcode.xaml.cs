@@ -258,11 +258,9 @@ union all select `Code` as 'uid',`Name` as 'name',`price`,MRP,`Code` as 'code',`
                 {
                     _barData.weight = weight;
                     var w1 = ZendeRixHelper.ToDouble(_barData.weight);
-                    // Scaling by 1000 turns kilograms into grams, and removing the decimal point
-                    // keeps only digits. For example, 1.25 gives 1250, and 0.5 gives 500. If the
-                    // scaled value keeps a fraction, the digits get longer rather than being cut
-                    // off.
-                    var w = (w1 * 1000).ToString().Replace(".", "");
+                    // Scaling by 1000 turns kilograms into grams, rounded to whole grams. For
+                    // example, 1.25 gives 1250, and 0.5 gives 500.
+                    var w = Math.Round(w1 * 1000).ToString("0", System.Globalization.CultureInfo.InvariantCulture);
                     // The weight field is padded to five digits. For example, 500 becomes 00500
                     // and 1250 becomes 01250. Values of five or more digits are left unchanged, so
                     // 12.5 kg yields 12500 and 125 kg yields a six-digit 125000.
