@@ -70,7 +70,7 @@ namespace PelbeVan.ViewModel.INVENTORY
                     // TotalPrice 118 at 18% gives 118*100/118 = 100. TaxAmt is worked on
                     // (price*(Qty-free) - itemDiscount). For example, price 50, Qty 5, free 1 and
                     // discount 20 gives 180, and 18% of that is 32.40.
-                    tax = " i.GST as 'VatNo', s.Tax AS 'VAT%', round(SUM(((ItemBuyingPrice*(s.Qty-free))-(itemDiscount))*s.Tax/100),2) AS 'TaxAmt', ROUND(SUM(TotalPrice*100/(100+s.Tax))) as 'Taxable', ";
+                    tax = " i.GST as 'VatNo', s.Tax AS 'VAT%', round(SUM(((ItemBuyingPrice*(s.Qty-free))-(itemDiscount))*s.Tax/100),2) AS 'TaxAmt', ROUND(SUM(TotalPrice*100/(100+s.Tax)),2) as 'Taxable', ";
                     Total = " '','Total',ROUND(SUM(TaxAmt),2), ROUND(SUM(Taxable),2), ";
                     tax1 = " VatNo," + con + ",TaxAmt,Taxable ";
                 }
@@ -81,7 +81,7 @@ namespace PelbeVan.ViewModel.INVENTORY
                     // When intersate is 0 the GST is split in half between SGST and CGST.
                     // Otherwise all of it goes to IGST. For example, 18 of tax becomes SGST 9 and
                     // CGST 9, or IGST 18. TotalGST always holds the whole amount.
-                    tax = "  i.GST as 'TaxNo', s.Tax AS 'Tax%', ROUND(SUM(TotalPrice*100/(100+s.Tax))) as 'Taxable', if(s.intersate = 0,round(SUM(((ItemBuyingPrice*(s.Qty-free))-(itemDiscount))*s.Tax/100)/2,2),0) as 'SGST', if(s.intersate = 0,round(SUM(((ItemBuyingPrice*(s.Qty-free))-(itemDiscount))*s.Tax/100)/2,2),0) as 'CGST', if(s.intersate != 0,round(SUM(((ItemBuyingPrice*(s.Qty-free))-(itemDiscount))*s.Tax/100),2),0) as 'IGST', round(SUM(((ItemBuyingPrice*(s.Qty-free))-(itemDiscount))*s.Tax/100),2) as 'TotalGST', ";
+                    tax = "  i.GST as 'TaxNo', s.Tax AS 'Tax%', ROUND(SUM(TotalPrice*100/(100+s.Tax)),2) as 'Taxable', if(s.intersate = 0,round(SUM(((ItemBuyingPrice*(s.Qty-free))-(itemDiscount))*s.Tax/100)/2,2),0) as 'SGST', if(s.intersate = 0,round(SUM(((ItemBuyingPrice*(s.Qty-free))-(itemDiscount))*s.Tax/100)/2,2),0) as 'CGST', if(s.intersate != 0,round(SUM(((ItemBuyingPrice*(s.Qty-free))-(itemDiscount))*s.Tax/100),2),0) as 'IGST', round(SUM(((ItemBuyingPrice*(s.Qty-free))-(itemDiscount))*s.Tax/100),2) as 'TotalGST', ";
                     // The two leading blanks line up under the date and supplier columns, so each
                     // sum falls under its own header in the totals row.
                     Total = "  '','Total', ROUND(SUM(Taxable),2), ROUND(SUM(SGST),2), ROUND(SUM(CGST),2), ROUND(SUM(IGST),2), ROUND(SUM(TotalGST),2), ";
@@ -159,7 +159,7 @@ namespace PelbeVan.ViewModel.INVENTORY
                         con = "`Vax%`";
                         // Here the summed quantities are multiplied by a single ItemBuyingPrice
                         // for the group instead of summing each line.
-                        tax = "  s.Tax AS 'Vax%', ROUND(SUM(TotalPrice*100/(100+s.Tax))) as 'Taxable' ,  round((((ItemBuyingPrice*SUM(s.Qty-free))-SUM(itemDiscount))*s.Tax/100),2) as 'TotalTaxAmount',  ";
+                        tax = "  s.Tax AS 'Vax%', ROUND(SUM(TotalPrice*100/(100+s.Tax)),2) as 'Taxable' ,  round((((ItemBuyingPrice*SUM(s.Qty-free))-SUM(itemDiscount))*s.Tax/100),2) as 'TotalTaxAmount',  ";
                         Total = " 'Total' , ROUND(SUM(Taxable),2),  ROUND(SUM(TotalTaxAmount),2), ";
                         tax1 = " " + con + ",Taxable,TotalTaxAmount ";
                     }
@@ -167,7 +167,7 @@ namespace PelbeVan.ViewModel.INVENTORY
                     if (radioGST.IsChecked == true)
                     {
                         con = "`Tax%`";
-                        tax = " s.Tax AS 'Tax%', ROUND(SUM(TotalPrice*100/(100+s.Tax))) as 'Taxable' , if(s.intersate = 0,round((((ItemBuyingPrice*SUM(s.Qty-free))-SUM(itemDiscount))*s.Tax/100)/2,2),0) as 'SGST', if(s.intersate = 0,\r\n                                    round((((ItemBuyingPrice*SUM(s.Qty-free))-SUM(itemDiscount))*s.Tax/100)/2,2),0) as 'CGST', if(s.intersate != 0,round((((ItemBuyingPrice*SUM(s.Qty-free))-SUM(itemDiscount))*s.Tax/100),2),0) as 'IGST',\r\n                                    round((((ItemBuyingPrice*SUM(s.Qty-free))-SUM(itemDiscount))*s.Tax/100),2) as 'TotalTaxAmount',  ";
+                        tax = " s.Tax AS 'Tax%', ROUND(SUM(TotalPrice*100/(100+s.Tax)),2) as 'Taxable' , if(s.intersate = 0,round((((ItemBuyingPrice*SUM(s.Qty-free))-SUM(itemDiscount))*s.Tax/100)/2,2),0) as 'SGST', if(s.intersate = 0,\r\n                                    round((((ItemBuyingPrice*SUM(s.Qty-free))-SUM(itemDiscount))*s.Tax/100)/2,2),0) as 'CGST', if(s.intersate != 0,round((((ItemBuyingPrice*SUM(s.Qty-free))-SUM(itemDiscount))*s.Tax/100),2),0) as 'IGST',\r\n                                    round((((ItemBuyingPrice*SUM(s.Qty-free))-SUM(itemDiscount))*s.Tax/100),2) as 'TotalTaxAmount',  ";
                         Total = " 'Total' , ROUND(SUM(Taxable),2), ROUND(SUM(SGST),2), ROUND(SUM(CGST),2), ROUND(SUM(IGST),2), ROUND(SUM(TotalTaxAmount),2), ";
                         tax1 = " " + con + ",Taxable,SGST,CGST,IGST,TotalTaxAmount ";
                     }
