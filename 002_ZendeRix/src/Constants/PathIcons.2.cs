@@ -9,7 +9,7 @@ public static partial class PathIcons
     /// removed whole; lazy matching stops at the first closing marker.
     /// </summary>
     private static readonly Regex SvgNoiseRegex = new Regex(
-    @"(<\?xml.*?\?>)|<!--.*?-->|<metadata[^>]*>.*?</metadata>|<sodipodi:namedview[^>]*/?>",
+    @"(<\?xml.*?\?>)|<!--.*?-->|<metadata[^>]*>.*?</metadata>|<sodipodi:namedview[^>]*/>|<sodipodi:namedview[^>]*>.*?</sodipodi:namedview>",
     RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.Singleline);
 
     public static string OptimizeSvg(string svg)
