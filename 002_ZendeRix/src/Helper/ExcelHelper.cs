@@ -385,7 +385,7 @@ namespace ZendeRix.Helper
             string safeFile = ZendeRix.cs.ZendeRixHelper.ToFileName(
                 heading + (string.IsNullOrEmpty(subheading) ? "" : " - (" + subheading + ")"), "_");
             string fileName = await ZendeRix.cs.PelbeVanHelper2.GetService().OpenSaveFileDialog(
-                "Excel 2007 and later|*.xlsx| Excel older Version|*.xls", safeFile);
+                "Excel 2007 and later|*.xlsx", safeFile);
             if (string.IsNullOrWhiteSpace(fileName)) return;
 
             // The order here must match the indexes 0..6 used by WriteTotalCell for each staff
@@ -767,7 +767,7 @@ namespace ZendeRix.Helper
             string safeFile = ZendeRix.cs.ZendeRixHelper.ToFileName(heading + (string.IsNullOrEmpty(subheading) ? "" : " - (" + subheading + ")"), "_");
             // A cancelled dialog gives an empty path. The workbook is still built, and
             // SaveStreamWithSafeReplace then returns without writing.
-            string fileName = await ZendeRix.cs.PelbeVanHelper2.GetService().OpenSaveFileDialog("Excel 2007 and later|*.xlsx| Excel older Version|*.xls", safeFile);
+            string fileName = await ZendeRix.cs.PelbeVanHelper2.GetService().OpenSaveFileDialog("Excel 2007 and later|*.xlsx", safeFile);
             var stream = CreateExcelStream(dataList, footerTree, heading, subheading, sheetName, includeAutoFilter, amountFormat, settings?.CustomHeading, settings?.CustomSubheading);
             await SaveStreamWithSafeReplace(stream, fileName, openFile: settings?.OpenFileAfterSave ?? true);
         }
@@ -795,7 +795,7 @@ namespace ZendeRix.Helper
             }
 
             string safeFile = ZendeRix.cs.ZendeRixHelper.ToFileName(heading + (string.IsNullOrEmpty(subHead) ? "" : " - (" + subHead + ")"), "_");
-            string fileName = await ZendeRix.cs.PelbeVanHelper2.GetService().OpenSaveFileDialog("Excel 2007 and later|*.xlsx| Excel older Version|*.xls", safeFile);
+            string fileName = await ZendeRix.cs.PelbeVanHelper2.GetService().OpenSaveFileDialog("Excel 2007 and later|*.xlsx", safeFile);
             if (string.IsNullOrEmpty(fileName)) return;
 
             var wb = new ClosedXML.Excel.XLWorkbook();
@@ -888,7 +888,7 @@ namespace ZendeRix.Helper
                         }
 
             string safeFile = ZendeRix.cs.ZendeRixHelper.ToFileName(heading + (string.IsNullOrEmpty(subHead) ? "" : " - (" + subHead + ")"), "_");
-            string fileName = await ZendeRix.cs.PelbeVanHelper2.GetService().OpenSaveFileDialog("Excel 2007 and later|*.xlsx| Excel older Version|*.xls", safeFile);
+            string fileName = await ZendeRix.cs.PelbeVanHelper2.GetService().OpenSaveFileDialog("Excel 2007 and later|*.xlsx", safeFile);
             if (string.IsNullOrEmpty(fileName)) return;
 
             var wb = new XLWorkbook();
@@ -978,7 +978,7 @@ namespace ZendeRix.Helper
         public static async Task ToExcelVat(string subheading, string Sum_Gtotal, string Sum_Gst, string Sum_GtotalP, string Sum_GstP, string Sum_subtotal, string Sum_subtotalP)
         {
             string safeFile = ZendeRix.cs.ZendeRixHelper.ToFileName("VAT Return Report" + (string.IsNullOrEmpty(subheading) ? "" : " - (" + subheading + ")"), "_");
-            string fileName = await ZendeRix.cs.PelbeVanHelper2.GetService().OpenSaveFileDialog("Excel 2007 and later|*.xlsx| Excel older Version|*.xls", safeFile);
+            string fileName = await ZendeRix.cs.PelbeVanHelper2.GetService().OpenSaveFileDialog("Excel 2007 and later|*.xlsx", safeFile);
             // An empty path from the dialog is handled inside ExcelSaveVat by falling back to a
             // default name.
             ExcelSaveVat(subheading, Sum_Gtotal, Sum_Gst, Sum_GtotalP, Sum_GstP, Sum_subtotal, Sum_subtotalP, fileName);
