@@ -616,6 +616,8 @@ namespace ZendeRix.VM.Dashboard
                     string.Equals(a.Name?.Trim(), GalnorioBankAccountName, StringComparison.OrdinalIgnoreCase));
             if (existing != null) return existing.id;
 
+            var fyStart = new DateTime(DateTime.Now.Year, PelbevanPref._govRules?.FYStartM ?? 4, PelbevanPref._govRules?.FYStartD ?? 1);
+            if (fyStart > DateTime.Now) fyStart = fyStart.AddYears(-1);
             var newAcc = new GeneralFinanceAccounts
             {
                 AccountName = GalnorioBankAccountName,
@@ -624,7 +626,7 @@ namespace ZendeRix.VM.Dashboard
                 subGroup = BankSubGroupId,
                 AccType = AccountTypes.Account,
                 // Opening date at the start of the financial year (April 1st when not configured).
-                OpDate = new DateTime(DateTime.Now.Year, PelbevanPref._govRules?.FYStartM ?? 4, PelbevanPref._govRules?.FYStartD ?? 1)
+                OpDate = fyStart
             };
             // An empty id tells the caller to abort the prepaid booking.
             if (!await newAcc.SaveAccount()) return "";
