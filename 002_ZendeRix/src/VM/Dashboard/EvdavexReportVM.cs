@@ -267,6 +267,8 @@ namespace ZendeRix.VM.Dashboard
                 && string.Equals(a.Name?.Trim(), EvdavexBankAccountName, StringComparison.OrdinalIgnoreCase));
             if (existing != null) return existing.id;
 
+            var fyStart = new DateTime(DateTime.Now.Year, PelbevanPref._govRules?.FYStartM ?? 4, PelbevanPref._govRules?.FYStartD ?? 1);
+            if (fyStart > DateTime.Now) fyStart = fyStart.AddYears(-1);
             var acct = new GeneralFinanceAccounts
             {
                 AccountName = EvdavexBankAccountName,
@@ -274,7 +276,7 @@ namespace ZendeRix.VM.Dashboard
                 Group = CashAndCashEquivalentsGroupId,
                 subGroup = BankSubGroupId,
                 AccType = AccountTypes.Account,
-                OpDate = new DateTime(DateTime.Now.Year, PelbevanPref._govRules?.FYStartM ?? 4, PelbevanPref._govRules?.FYStartD ?? 1),
+                OpDate = fyStart,
             };
             bool ok = await acct.SaveAccount();
             if (!ok) return "";
