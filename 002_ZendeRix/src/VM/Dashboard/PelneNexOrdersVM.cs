@@ -298,11 +298,13 @@ namespace ZendeRix.VM.Dashboard
             await AccountsModel._allAccList.LoadAllAccounts();
             var existing = AccountsModel._allAccList._usersList?.FirstOrDefault(isBankAccount);
             if (existing != null) return existing.id;
+            var fyStart = new DateTime(DateTime.Now.Year, PelbevanPref._govRules?.FYStartM ?? 4, PelbevanPref._govRules?.FYStartD ?? 1);
+            if (fyStart > DateTime.Now) fyStart = fyStart.AddYears(-1);
             var acc = new GeneralFinanceAccounts
             {
                 AccountName = BankAccountName, Alias = BankAccountName,
                 Group = CashAndCashEquivalentsGroupId, subGroup = BankSubGroupId, AccType = AccountTypes.Account,
-                OpDate = new DateTime(DateTime.Now.Year, PelbevanPref._govRules?.FYStartM ?? 4, PelbevanPref._govRules?.FYStartD ?? 1)
+                OpDate = fyStart
             };
             if (!await acc.SaveAccount()) return "";
             // The list is reloaded so the new account's id can be read back. An empty string tells
