@@ -321,6 +321,8 @@ public partial class EvdavexReportVM : ObservableObject
         if (existing is not null) return existing.id;
 
         // 2) Create it.
+        var fyStart = new DateTime(DateTime.Now.Year, PelbevanPref._govRules?.FYStartM ?? 4, PelbevanPref._govRules?.FYStartD ?? 1);
+        if (fyStart > DateTime.Now) fyStart = fyStart.AddYears(-1);
         var model = new GeneralFinanceAccounts
         {
             AccountName = EvdavexBankAccountName,
@@ -328,7 +330,7 @@ public partial class EvdavexReportVM : ObservableObject
             Group       = CashAndCashEquivalentsGroupId,
             subGroup    = BankSubGroupId,
             AccType     = AccountTypes.Account,
-            OpDate      = new DateTime(DateTime.Now.Year, PelbevanPref._govRules?.FYStartM ?? 4, PelbevanPref._govRules?.FYStartD ?? 1)
+            OpDate      = fyStart
         };
         // An empty string means failure. The caller aborts the whole invoice when it gets "".
         if (!await model.SaveAccount()) return "";
