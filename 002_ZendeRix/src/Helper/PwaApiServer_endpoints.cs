@@ -87,12 +87,12 @@ namespace ZendeRix.Helper
 			{
 				if (newLines.Count == 0) return Err(400, "No items to add");
 				var existing = await QueryAsync(
-					$"SELECT `ItemID`,`Item`,`GTotal`,`Qty`,{LineNoteSql("")} AS LineNote,`code` FROM `orders` WHERE `InvoiceNo`='{Es(invoiceNo)}' " +
+					$"SELECT `ItemID`,`Item`,`GTotal`,`Qty`,{LineNoteSql("")} AS LineNote,`code`,`moredetails` FROM `orders` WHERE `InvoiceNo`='{Es(invoiceNo)}' " +
 					$"AND COALESCE(`refinvoice`,'') NOT IN ('delete1','delete') ORDER BY `slno`;",
 					r => { var qty = D(r, "Qty"); return new OrderWriteLine
 					{ ProductId = S(r, "ItemID"), ProductName = S(r, "Item"), Code = S(r, "code"),
 					  UnitPrice = qty > 0 ? D(r, "GTotal") / qty : D(r, "GTotal"),
-					  Qty = qty, Notes = S(r, "LineNote") }; });
+					  Qty = qty, Notes = S(r, "LineNote"), Addons = ParseLineAddons(S(r, "moredetails")) }; });
 				existing.AddRange(newLines);
 				lines = existing;
 			}
@@ -164,6 +164,8 @@ namespace ZendeRix.Helper
 		{
 			var invoiceNo = await ResolveOrderInvoice(orderId);
 			if (string.IsNullOrEmpty(invoiceNo)) return Err(404, $"Order '{orderId}' not found");
+			if (!((bool?)JObject.FromObject(await PermissionsForAsync("user-" + actorId))["orderCancel"] ?? true))
+				return Err(403, "You do not have permission to cancel orders.");
 			var req = JObject.Parse(body);
 			await CancelOrderDb(invoiceNo, (string)req["reason"] ?? "", actorId, actorName);
 			return CancelledOrderDto(invoiceNo);
@@ -1353,7 +1355,8 @@ namespace ZendeRix.Helper
         private static async Task<string?> BumpCounterAsync(MySqlConnection conn, string column, string escapedPref)
         {
             string bump = $"UPDATE `invoiceno` SET `{column}`=`{column}`+1 WHERE `global_pref`='{escapedPref}';";
-            using var cmd = new MySqlCommand(bump + $" SELECT `{column}` FROM `invoiceno` WHERE `global_pref`='{escapedPref}';", conn);
+            using var cmd = new MySqlCommand($"UPDATE `invoiceno` SET `{column}`=LAST_INSERT_ID(`{column}`+1) WHERE `global_pref`='{escapedPref}';" +
+                " SELECT IF(ROW_COUNT()>0, LAST_INSERT_ID(), NULL);", conn);
             object? result = await cmd.ExecuteScalarAsync();
             string? val = result is null or DBNull ? "" : result.ToString() ?? "";
             if (!string.IsNullOrEmpty(val)) await PelbeVanDb.LogToSyncAsync(bump, ConnString);
