@@ -1094,11 +1094,11 @@ namespace ZendeRix.Helper
                 // under the job number. Each attempt moves the jobcard counter past invoicenoOrder
                 // and then lifts invoicenoOrder to match. Example: jobcard 40 and invoicenoOrder
                 // 45 give job 46 and leave both counters at 46.
-                await PwaApiServer.ExecAsync("UPDATE `invoiceno` SET `jobcard` = GREATEST(`jobcard`, `invoicenoOrder`) + 1 WHERE `global_pref`='" + pref + "';", true);
-                var jobNo = await PwaApiServer.ScalarAsync("SELECT `jobcard` FROM `invoiceno` WHERE `global_pref`='" + pref + "' LIMIT 1;");
+                var jobNo = await PwaApiServer.ScalarAsync("UPDATE `invoiceno` SET `jobcard` = LAST_INSERT_ID(GREATEST(`jobcard`, `invoicenoOrder`) + 1) WHERE `global_pref`='" + pref + "'; SELECT IF(ROW_COUNT() > 0, LAST_INSERT_ID(), '');");
                 // No counter row for this outlet gives "", which CreateEndpoint answers with a
                 // 500.
                 if (string.IsNullOrEmpty(jobNo)) return "";
+                await PelbeVanDb.LogToSyncAsync("UPDATE `invoiceno` SET `jobcard` = GREATEST(`jobcard`, `invoicenoOrder`) + 1 WHERE `global_pref`='" + pref + "';");
                 await PwaApiServer.ExecAsync("UPDATE `invoiceno` SET `invoicenoOrder` = GREATEST(`invoicenoOrder`, `jobcard`) WHERE `global_pref`='" + pref + "';", true);
 
                 // Never hand out a number a sales order already wears.
