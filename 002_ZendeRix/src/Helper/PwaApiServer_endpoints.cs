@@ -2037,16 +2037,21 @@ namespace ZendeRix.Helper
         var invoiceNo = (string)ev["invoice"] ?? "";
         if (string.IsNullOrEmpty(invoiceNo)) return "This alert has no order attached.";
         // Claim first (single-press race).
-        if (!await ClaimPwaEventAsync(eventId, action == BillActionCash ? "billed-cash" : "billed-paylater", byName))
+        var claimedState = action == BillActionCash ? "billed-cash" : "billed-paylater";
+        if (!await ClaimPwaEventAsync(eventId, claimedState, byName))
             return "Another counter already handled this.";
         // The settle handler's own trail append must not fan out a second bell round — the original request
         // is already answered by the claim above.
         _suppressPwaFeed.Value = true;
         // The flag is cleared in finally, so a handler that throws still leaves later writes able
         // to queue events. The exception text comes back as the toast.
-        try { return await BillActionHandler(invoiceNo, action, false, null, null); }
-        catch (Exception ex) { return ex.Message; }
+        string reason;
+        try { reason = await BillActionHandler(invoiceNo, action, false, null, null); }
+        catch (Exception ex) { reason = ex.Message; }
         finally { _suppressPwaFeed.Value = false; }
+        // Nothing was billed: hand the request back to the feed so it can be settled again.
+        if (reason != null) await ReleasePwaEventClaimAsync(eventId, claimedState);
+        return reason;
     }
 
 
@@ -2252,6 +2257,24 @@ namespace ZendeRix.Helper
                 HistoryPath(eventId, "state") + "))='pending';", throwOnError: true) > 0;
         }
         catch { return false; }
+    }
+
+    /// <summary>
+    /// Return one claimed event to pending, only while it still holds the given claimed state.
+    /// </summary>
+    private static async Task ReleasePwaEventClaimAsync(string eventId, string state)
+    {
+        try
+        {
+            await ExecAsync(
+                "UPDATE `moredetails` SET `MoreDetails`=JSON_SET(`MoreDetails`," +
+                HistoryPath(eventId, "state") + ",'pending'," +
+                HistoryPath(eventId, "actedBy") + ",''," +
+                HistoryPath(eventId, "actedAt") + ",'') " +
+                $"WHERE `Table` IN {PwaEventTables} AND JSON_UNQUOTE(JSON_EXTRACT(`MoreDetails`," +
+                HistoryPath(eventId, "state") + "))='" + Es(state) + "';", throwOnError: false);
+        }
+        catch { /* the toast still reports the failure */ }
     }
 
         // ── push events & notifications ──
