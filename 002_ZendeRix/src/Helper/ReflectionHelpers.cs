@@ -42,7 +42,7 @@ public static class ReflectionHelpers
                 {
                     // Two classes in the hierarchy declare the same-named property. Prefer exact
                     // case-sensitive match, then fall back to the first match.
-                    prop = expr.Type.GetProperty(part, BindingFlags.Instance | BindingFlags.Public)
+                    prop = expr.Type.GetProperties(BindingFlags.Instance | BindingFlags.Public).FirstOrDefault(p => p.Name == part)
                         ?? expr.Type.GetProperties(BindingFlags.Instance | BindingFlags.Public)
                                 .FirstOrDefault(p => string.Equals(p.Name, part, StringComparison.OrdinalIgnoreCase));
                 }
