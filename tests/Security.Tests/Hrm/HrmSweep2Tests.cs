@@ -69,4 +69,17 @@ public class HrmSweep2Tests : IClassFixture<NewBooks>
         Assert.Equal(0, await PelbeVanAccountBalanceHelper.TryGetCachedBalanceAsync(till));
         Assert.Equal(0, await PelbeVanAccountBalanceHelper.TryGetCachedBalanceAsync(salary));
     }
+    [Fact]
+    public async Task Acquittance_roll_keeps_an_other_allowance_and_counts_provident_fund_with_advances()
+    {
+        var run = new PayRollMoredetails { Month = "October", Year = 2026, NumDays = 31 };
+        run.payrollSlaryStaff.Add(new PayRollStaffSalaryModel
+        {
+            StaffId = "4501", StaffName = "Gopi",
+            EarningLines = { new() { ComponentName = "Basic Salary", EarnedAmount = 10000 }, new() { ComponentName = "Other Allowance", EarnedAmount = 1500 } },
+            DeductionLines = { new() { ComponentName = "Provident Fund", EarnedAmount = 1200 } },
+        });
+        var row = (await ZendeRix.Helper.PayrollReportExportHelper.BuildAcquittanceRowsAsync(run)).Single();
+        Assert.Equal((1500d, 11500d, 0d, 1200d), (row.CompanyAllowance, row.GrossSalary, row.ProTax, row.Adv));
+    }
 }
