@@ -38,7 +38,7 @@ namespace ZendeRix.VM.Crm
             try
             {
                 string where = "";
-                string groupby = "";
+                string groupby = " GROUP BY `InvoiceNo` ";
                 string itang = "";
                 string whercus = "";
                 if (SelectCustomer != null)
