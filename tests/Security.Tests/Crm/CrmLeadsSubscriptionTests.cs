@@ -102,6 +102,23 @@ public class CrmLeadsSubscriptionTests
     }
 
     [Fact]
+    public async Task Customer_wise_search_with_no_grouping_box_ticked_lists_one_row_per_bill()
+    {
+        using var db = new OwnDb(); // the search lists every bill of the day; other tests' bills stay out
+        VmDb.Screen();
+        await VmDb.Tables("sales_items", "moredetails", "items");
+        await PelbeVanDb.MySQLWorkAsync(
+            "INSERT INTO `sales_items` (`ItemID`,`Item`,`Qty`,`Price`,`Total`,`GTotal`,`Date`,`InvoiceNo`,`InvoiceNo1`,`invoicetype`,`invvid`,`BillStatus`,`CosName`,`ccc`,`moredetails`) VALUES " +
+            "('1','Pen',1,10,10,10,CURDATE(),'39101',39101,'Bill1',3910101,'paid','Anil Kumar','Cash','{}'), ('2','Ink',2,5,10,10,CURDATE(),'39101',39101,'Bill1',3910102,'paid','Anil Kumar','Cash','{}'), " +
+            "('1','Pen',3,10,30,30,CURDATE(),'39102',39102,'Bill1',3910201,'paid','Anil Kumar','Cash','{}');");
+        var vm = new CustWiseSellProdVM { SelectCustomer = new CustomerModel { Name = "Anil Kumar" }, GroupInvoice = false }; // the page's Invoice box unticked
+
+        await vm.SearchCommand.ExecuteAsync(null); // Search
+
+        Assert.Equal(new[] { ("39101", 20d), ("39102", 30d) }, vm.SellprodModelList.Select(r => (r.InvoiceNo, r.Total)));
+    }
+
+    [Fact]
     public async Task Booking_saves_the_date_and_phone_typed_into_the_pages_form()
     {
         using var db = new OwnDb(); // ServiceBookingVMTests counts on no booking made today before its own
