@@ -284,7 +284,7 @@ namespace ZendeRix.VM.More
                         {
                             // Rounds to the currency's decimal places and then removes the point.
                             // With 2 decimals, 12.346 becomes 12.35 and is written as 1235.
-                            var txpPrice = Math.Round(item.SellingPriceWtax, PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString();
+                            var txpPrice = Math.Round(item.SellingPriceWtax, PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(System.Globalization.CultureInfo.InvariantCulture);
                             txpPrice=txpPrice.Replace(".", "");
                             var expireDays = item.DateDiffDays;
                             // A negative day count is written as 0.
