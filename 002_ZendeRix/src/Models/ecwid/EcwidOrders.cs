@@ -90,7 +90,7 @@ namespace ZendeRix.Models.ecwid
         public class Item
         {
             public string id { get; set; }
-            public int refundedAmount { get; set; }
+            public double refundedAmount { get; set; }
             public double subtotal { get; set; }
             public double subtotalWithoutTax { get; set; }
             public double total { get; set; }
@@ -119,10 +119,10 @@ namespace ZendeRix.Models.ecwid
             public string publicUid { get; set; }
             public string refererUrl { get; set; }
             public string orderComments { get; set; }
-            public int volumeDiscount { get; set; }
+            public double volumeDiscount { get; set; }
             public int customerId { get; set; }
-            public int membershipBasedDiscount { get; set; }
-            public int totalAndMembershipBasedDiscount { get; set; }
+            public double membershipBasedDiscount { get; set; }
+            public double totalAndMembershipBasedDiscount { get; set; }
             /// <summary>
             /// Same as the other List&lt;object&gt; members: entries arrive as JToken values and
             /// are only as structured as the payload made them.
