@@ -64,6 +64,8 @@ namespace ZendeRix.Models
             // that caller can see a list that is only partly filled.
             if (isListLoading) { return; }
             isListLoading = true;
+            try
+            {
 
             string AccountsLastUpdatedTimeFromPrefWatermark = await ZendeRix.cs.PelbevanPrefWatermarks.GetAsync("FinanceAccountsUpdated");
             DateTime? _LastUpdatedTimeDateTime = null;
@@ -86,9 +88,8 @@ namespace ZendeRix.Models
             // LastUpdated() clears the cached time, so the next call always reloads.
             if (LastUpdatedTime != null && LastUpdatedTime == _LastUpdatedTimeDateTime) { isListLoading = false; return; }
 
-            // Clear() also drops the virtual tax accounts. A virtual load has to run after this
-            // one, or those accounts disappear until the next virtual load.
-            AccountsModel._financeAccounts._accounts.Clear();
+            // Only the regular accounts are removed, so the virtual tax accounts stay in place.
+            AccountsModel._financeAccounts._accounts.RemoveAll(x => !x.IsVirtual);
 
 
             string q = "SELECT `id`,`AccountName`, `Alias`, `Group`, `Address`, `Address1`,`Opening`,`subGroup`,`TaxRegNo`, moredetails,`OpDate`,`status` FROM `accounts`;";
@@ -134,8 +135,11 @@ namespace ZendeRix.Models
             // Falls back to the clock when the watermark was missing or unreadable, so the cached
             // time is never left null after a load.
             LastUpdatedTime = _LastUpdatedTimeDateTime ?? DateTime.Now;
-
-            isListLoading = false;
+            }
+            finally
+            {
+                isListLoading = false;
+            }
 
 
         }
@@ -155,6 +159,8 @@ namespace ZendeRix.Models
         {
             if (isVirtualListLoading) { return; }
             isVirtualListLoading = true;
+            try
+            {
 
             // Opening balances posted against virtual accounts. The debit side is negated and the
             // credit side kept, so a 100 debit opens at -100 and a 100 credit opens at 100.
@@ -246,8 +252,11 @@ namespace ZendeRix.Models
                     AccType = Constants.AccountTypes.VirtualAccount,
                 });
             }
-
-            isVirtualListLoading = false;
+            }
+            finally
+            {
+                isVirtualListLoading = false;
+            }
 
         }
 
