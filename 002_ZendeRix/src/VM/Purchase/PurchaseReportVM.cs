@@ -445,7 +445,7 @@ AND Ref = 'Return' AND Ref != 'Disable'{PelbeVanBranchScope.ReportAnd("`outlet_i
             var rt = new InventoryReportModel();
             if (!InvNoList.Contains(InvNo)) InvNoList.Add(InvNo);
             // An empty date falls back to 0001-01-01 instead of failing to parse.
-            rt.Date = DateTime.Parse(Date.Length>0 ? Date : "0001-01-01");
+            rt.Date = DateTime.ParseExact(Date.Length>0 ? Date : "01/01/0001", "dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture);
             rt.InvNo = InvNo;
             rt.InvId = InvId;
             rt.Supplier = Supplier;
