@@ -143,6 +143,7 @@ namespace ZendeRix.Models
                 isVariant = false;
                 HasUOM = false;
                 HasBatch = false;
+                isService = false;
                 suppId = string.Empty;
                 JobCardID = string.Empty;
                 JobFormName = string.Empty;
