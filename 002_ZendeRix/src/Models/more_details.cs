@@ -1409,7 +1409,7 @@ namespace ZendeRix.Models
                     MessageBox2.GetService().Show("Unit of 'Convert to' and Unit of 'Convert from' cannot be same", "Same units");
                     return;
                 }
-                if (UoM.Where(x => x.FromUQC == _uom.FromUQC && x.ToUQC == _uom.ToUQC && !_uom.IsEdit).Count() > 0)
+                if (UoM.Where(x => x.FromUQC == _uom.FromUQC && x.ToUQC == _uom.ToUQC && !x.IsEdit).Count() > 0)
                 {
                     // Answering No leaves the row unsaved. Answering Yes only marks it saved and
                     // does not remove the existing row.
