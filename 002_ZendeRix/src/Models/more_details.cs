@@ -2108,7 +2108,7 @@ namespace ZendeRix.Models
 				? await PelbeVanBaseLanes.NextIdAsync("category", "id")
 				: id;
 
-			await PelbeVanDb.MySQLWorkAsync($@"{_deleteSql}{_updateChildCatSql}INSERT INTO `category` (`id`, `Discount`, `Category`, `Aliascat`, `Printer`, `printer_id`, `moredetails`) VALUES ('{PelbeVanDb.MEs(_id)}', '{Discount}', '{PelbeVanDb.MEs(Category)}', '{PelbeVanDb.MEs(AliasCat)}', '{PelbeVanDb.MEs(Printer)}', {_printerIdValue}, '{PelbeVanDb.MEs(moredetails)}');");
+			await PelbeVanDb.MySQLWorkAsync($@"{_deleteSql}{_updateChildCatSql}INSERT INTO `category` (`id`, `Discount`, `Category`, `Aliascat`, `Printer`, `printer_id`, `moredetails`) VALUES ('{PelbeVanDb.MEs(_id)}', '{Discount.ToString(System.Globalization.CultureInfo.InvariantCulture)}', '{PelbeVanDb.MEs(Category)}', '{PelbeVanDb.MEs(AliasCat)}', '{PelbeVanDb.MEs(Printer)}', {_printerIdValue}, '{PelbeVanDb.MEs(moredetails)}');");
 
 			if (reloadList)
 			{
