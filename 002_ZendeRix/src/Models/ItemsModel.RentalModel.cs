@@ -81,6 +81,7 @@ namespace ZendeRix.Models
 
             private string _exceedPenaltyMode = "Fixed";
 
+            [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
             public ObservableCollection<RentalSlab> Slabs
             {
                 get
