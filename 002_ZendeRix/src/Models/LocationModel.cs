@@ -193,7 +193,7 @@ namespace ZendeRix.Models
             /// <summary>
             /// Checks run in this order: the name is present, a central-sync branch has a SystemId,
             /// and no other row has the same name; then the row is updated or inserted. Validation
-            /// failures return false. A duplicate name returns true without writing anything.
+            /// failures and a duplicate name return false without writing anything.
             /// Otherwise the result of the write is returned.
             /// </summary>
             public async Task<bool> SaveLocation()
@@ -224,7 +224,7 @@ namespace ZendeRix.Models
                 {
                     // The message shows the name in its escaped form.
                     MessageBox2.GetService().Alert("Locationname " + PelbeVanDb.MEs(Location) + " Already Exist", "", MessageType.Notification);
-                    return true;
+                    return false;
                 }
                 // A non-empty Id means an existing row. Id is not filled in after the insert.
                 if (!string.IsNullOrEmpty(Id))
