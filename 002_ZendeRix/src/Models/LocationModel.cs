@@ -925,6 +925,8 @@ namespace ZendeRix.Models
                 // Guards against overlapping loads. Every return path below must reset this flag,
                 // or later calls will keep returning false.
                 isLocationListLoading = true;
+                try
+                {
 
                 var LastUpdatedValue = await PelbeVanDb.MySQLStringAsync($"SELECT `moredetails` FROM `pelbevan_pref` WHERE `mode` = 'LocationUpdated'");
                 DateTime? _LastUpdatedTimeDateTime = null;
@@ -1013,6 +1015,11 @@ namespace ZendeRix.Models
                 OnActiveLocationsChanged();
                 isLocationListLoading = false;
                 return true;
+                }
+                finally
+                {
+                    isLocationListLoading = false;
+                }
             }
 
 
