@@ -11,6 +11,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using ZendeRix.Models;
@@ -885,7 +886,7 @@ namespace ZendeRix.Models
                 var journalNo = Data.FirstOrDefault()?.JournalNo.ToString() ?? "";
 
                 // Fetch old lines BEFORE delete so we can apply delta after save
-                var _oldJournalBalLines = !string.IsNullOrEmpty(journalNo) && journalNo != "0"
+                var _oldJournalBalLines = isEditMode && !string.IsNullOrEmpty(journalNo) && journalNo != "0"
                     ? await PelbeVanAccountBalanceHelper.FetchJournalLinesByJvnoAsync(journalNo)
                     : new List<(string AccId, double Debit, double Credit, DateTime RowDate)>();
 
@@ -933,7 +934,7 @@ namespace ZendeRix.Models
                         var Debit  = task.debit;
                         // Every row is stored with the form line's date, not its own JDate.
                         var Date = JournalDatas.JDate.ToString("yyyy-MM-dd");
-                        var temp = $@" ('{Date}', '{Debit}', '{Credit}', '{MemoParam}',
+                        var temp = $@" ('{Date}', '{Debit.ToString(CultureInfo.InvariantCulture)}', '{Credit.ToString(CultureInfo.InvariantCulture)}', '{MemoParam}',
                        '{Particulers}', '{Narration}', '{PelbeVanDb.MEs(task.JournalNo)}', '{PelbeVanDb.MEs(task.Ac)}', '{PelbeVanDb.MEs(task.ParticularsID)}', '{MorDet}') ";
                         JournalList.Add(temp);
                     }
@@ -1036,7 +1037,8 @@ namespace ZendeRix.Models
                         jj.naration = row.Narration ?? "";
                         jj.Ac = row.Ac ?? "";
                         jj.id = row.Id ?? "";
-                        jj.JDate = DateTime.Parse(row.Date ?? "0001-01-01");
+                        jj.JDate = DateTime.ParseExact(row.Date ?? "01/01/0001", "dd/MM/yyyy", CultureInfo.InvariantCulture);
+                        JournalDatas.JDate = jj.JDate;
                         jj.CosMored.CreditOrDebit = row.CreditOrDebit ?? "";
                             // The side is re-derived from the amounts and overrides the stored
                             // CreditOrDebit. When both are positive, Debit is checked last and
