@@ -79,7 +79,7 @@ namespace PelbeVan.Accounts
                     _JournalDatas.id = row["id"].ToString();
                     // Date comes back from the query formatted as dd/MM/yyyy and is parsed back
                     // into a DateTime.
-                    _JournalDatas.JDate = DateTime.Parse(row["Date"].ToString());
+                    _JournalDatas.JDate = DateTime.ParseExact(row["Date"].ToString(), "dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture);
                     _JournalDatas.debit = row["Debit"].ToString().ToDouble();
                     _JournalDatas.credit = row["Credit"].ToString().ToDouble();
                     _JournalDatas.Memo = row["Memo"].ToString();
@@ -370,7 +370,7 @@ namespace PelbeVan.Accounts
                 string moreDetails = JsonConvert.SerializeObject(JorD.CosMored, ZendeRixHelper.JsonSettings);
 
                 sql += "INSERT INTO `journal` (`id`,`Date`, `Debit`, `Credit`, `Memo`, `Particuler`, `Narration`, `jvno`,`ParticulerId`,`ac`,`moredetails`) " +
-                        $"VALUES('','{JorD.JDate.ToString("yyyy-MM-dd")}', '{JorD.debit.ToString()}', '{JorD.credit.ToString()}', '{ZendeRix.cs.PelbeVanDb.MEs(JorD.Memo)}', " +
+                        $"VALUES('','{JorD.JDate.ToString("yyyy-MM-dd")}', '{JorD.debit.ToString(System.Globalization.CultureInfo.InvariantCulture)}', '{JorD.credit.ToString(System.Globalization.CultureInfo.InvariantCulture)}', '{ZendeRix.cs.PelbeVanDb.MEs(JorD.Memo)}', " +
                         $"'{ZendeRix.cs.PelbeVanDb.MEs(JorD.Particulars)}', '{ZendeRix.cs.PelbeVanDb.MEs(narration.Text)}','{ZendeRix.cs.PelbeVanDb.MEs(Jvno)}','{ZendeRix.cs.PelbeVanDb.MEs(JorD.ParticularsID)}','{ZendeRix.cs.PelbeVanDb.MEs(JorD.Ac)}','{ZendeRix.cs.PelbeVanDb.MEs(moreDetails)}');";
 
             }
