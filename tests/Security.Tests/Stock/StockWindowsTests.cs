@@ -44,4 +44,13 @@ public class StockWindowsTests
         Assert.Equal(new[] { "2|Dead" }, report.DamageReportListMain.Where(x => x.uid == uid).Select(x => x.Qty + "|" + x.Ref));
         Assert.DoesNotContain(screen.Said, m => m.Contains("Couldn't store"));
     }
+
+    [Fact]
+    public void Taxed_item_picked_on_a_damage_line_keeps_its_own_selling_price()
+    {
+        // The damage window's line: a 5% item picked from the list (no damage row is saved, so no number is taken).
+        var line = new InvetoryModel.InvetoryItem();
+        line.TempSelectedItem = new ItemsModel.ItemsMain { UID = "L1", Name = "Lamp", Quantityin = "NOS", BuyingPrice = 20, SellingPrice = 30, VAT = 5 };
+        Assert.Equal((30d, 5d), (line.ItemSellingPrice, line.Tax));
+    }
 }
