@@ -113,6 +113,24 @@ public class AccountsBooksTests : IClassFixture<NewBooks>
     }
 
     [Fact]
+    public async Task Journal_dated_after_the_12th_opens_for_edit_and_saves_with_its_date()
+    {
+        string rent = await Account("Rent", 15, 168), bank = await Account("Bank", 3, 21);
+        var j = new JournalModels.JournalList { Narations = "Issue 48" };
+        j.JournalDatas.JDate = new DateTime(2026, 3, 25);
+        j.Data.Add(new JournalModels.JournalDatas { Particulars = rent, ParticularsID = rent, debit = 300 });
+        j.Data.Add(new JournalModels.JournalDatas { Particulars = bank, ParticularsID = bank, credit = 300 });
+        Assert.True(await j.AddJournl(false));
+        string jvno = j.Data[0].JournalNo;
+
+        // The journal report's edit: the voucher loaded and saved again untouched.
+        var edit = new JournalModels.JournalList();
+        await edit.load(jvno);
+        Assert.True(await edit.AddJournl(true), _screen.ToString());
+        Assert.Equal("2026-03-25|2", await VmDb.Str("SELECT CONCAT(MIN(`Date`), '|', COUNT(*)) FROM `journal` WHERE `jvno` = @j;", ("@j", jvno)));
+    }
+
+    [Fact]
     public async Task Balance_sheet_difference_is_the_opening_balance()
     {
         var before = new BalanceSheetVM();
