@@ -30,4 +30,25 @@ public class ReportPageVMTests
         var bill = Assert.Single(vm.inventoryReportModels, x => x.InvNo == k);
         Assert.Equal(("B-77", 200d), (bill.BillNo, bill.Total));
     }
+
+    [Fact]
+    public async Task Purchase_return_search_lists_a_return_dated_after_the_12th()
+    {
+        var screen = VmDb.Screen();
+        await VmDb.Tables("inventory", "supplier", "items", "moredetails", "accounts", "customer", "staff_register", "account_balance", "acctransaction");
+        string k = Guid.NewGuid().ToString("N")[..6];
+        await PelbeVanDb.MySQLWorkAsync(
+            "INSERT INTO `inventory` (`InvNo`,`BillNo`,`uid`,`Supplier`,`Qty`,`ItemBuyingPrice`,`Tax`,`Mode`,`Ref`,`Date`,`DDate`,`SDate`,`mfg`,`exp`,`moredetails`) " +
+            "VALUES (@k,'R-12','D1','Arun',-2,50,0,'Return','Return','2034-05-25','2034-05-25','2034-05-25','2034-05-25','2034-05-25','{}');",
+            new Dictionary<string, object?> { ["@k"] = k });
+
+        // The report page's Return search over May.
+        var vm = new PurchaseReportVM();
+        vm.PurchaseSear.DateFrom = new DateTime(2034, 5, 1);
+        vm.PurchaseSear.DateTo = new DateTime(2034, 5, 31);
+        await vm.PurchaseReturnLoad(null!);
+
+        Assert.True(vm.inventoryReportModels.Any(x => x.InvNo == k), screen.ToString());
+        Assert.Equal(new DateTime(2034, 5, 25), Assert.Single(vm.inventoryReportModels, x => x.InvNo == k).Date);
+    }
 }
