@@ -47,8 +47,8 @@ namespace ZendeRix.Models
                 SubGroupID = "170",
                 opening = x.Sum(y => y.CGST) + x.Sum(y => y.SGST)
             }).ToList());
-            // Tax is half of rate% of amount: amt 1000 at tax 18 gives 1000 * 18 * 0.005 = 90,
-            // half of the 180 due. The id takes the key uncast, so a rate of 12.5 gives
+            // Tax is rate% of amount: amt 1000 at tax 18 gives 1000 * 18 * 0.01 = 180.
+            // The id takes the key uncast, so a rate of 12.5 gives
             // PurchTax_12.5_999. It shares the PurchTax_ pattern with the purchase lines, so one
             // rate can appear under two entries with the same AccID.
             WholeTrialBal.AddRange(tbStockTransfer.StockTransferData.Where(x => x.IsStockIn && !x.IsLocalTransfer).SelectMany(x => x.Data).GroupBy(x => x.tax).Select(x => new TBSingle()
@@ -57,7 +57,7 @@ namespace ZendeRix.Models
                 Name = "Inward Stock Transfer Tax" + x.Key,
                 MainGroupID = "17",
                 SubGroupID = "176",
-                opening = x.Sum(y => y.amt * y.tax * 0.005)
+                opening = x.Sum(y => y.amt * y.tax * 0.01)
             }).ToList());
             // Negated, so outward transfer tax lands opposite the inward line. Local transfers are
             // left out of both.
@@ -67,7 +67,7 @@ namespace ZendeRix.Models
                 Name = "Outward Stock Transfer Tax" + x.Key,
                 MainGroupID = "13",
                 SubGroupID = "119",
-                opening = x.Sum(y => y.amt * y.tax * 0.005) * -1
+                opening = x.Sum(y => y.amt * y.tax * 0.01) * -1
             }).ToList());
             WholeTrialBal.Add(new TBSingle()
             {
