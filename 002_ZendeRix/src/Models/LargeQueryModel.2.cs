@@ -293,6 +293,8 @@ namespace ZendeRix.Models
                 return;
             }
             isLoadingAccStatement = true;
+            try
+            {
             if (_fromDate > _toDate)
             {
                 ZendeRix.cs.MessageBox2.GetService()
@@ -355,7 +357,11 @@ namespace ZendeRix.Models
 
             ArrangeAccountStatement(AccId, isVirtualAccount);
             ReloadAccStatementView();
+            }
+            finally
+            {
             isLoadingAccStatement = false;
+            }
         }
 
         public async Task<double> AccountBalance(string accId, string Costcentre = "", DateTime? fromDate = null, DateTime? toDate = null)
@@ -394,6 +400,8 @@ namespace ZendeRix.Models
             // Overlapping requests are dropped, not queued.
             if (isLoadingDetailedStock) return;
             isLoadingDetailedStock = true;
+            try
+            {
 
             // A missing date means an open range at that end.
             fromDate = _fromDate.HasValue ? (DateTime)_fromDate : DateTime.MinValue;
@@ -414,7 +422,11 @@ namespace ZendeRix.Models
 
             ArrangeStock(fromDate, toDate, uid);
             OnPropertyChanged(nameof(StockReport));
+            }
+            finally
+            {
             isLoadingDetailedStock = false;
+            }
         }
         #endregion
     }
