@@ -98,7 +98,7 @@ namespace ZendeRix.Models
             // Rejects "OP" or "IP" on their own, and any id with an underscore.
             if (id.Length <= 2 || id.Contains('_')) return false;
             if (!id.StartsWith("OP", StringComparison.Ordinal) && !id.StartsWith("IP", StringComparison.Ordinal)) return false;
-            return id.IndexOfAny("0123456789".ToCharArray()) > 2;
+            return id.IndexOfAny("0123456789".ToCharArray()) >= 2;
         }
 
         // For a built-in account: the part of its period debit and credit that
@@ -4102,7 +4102,7 @@ $" WHERE si.`status`!='Disable' {pendingPost} {d}";
             // genuine and should join the trial balance. It must not be funnelled
             // into Suspense.
             if (accId.Length > 2 && (accId.StartsWith("OP", StringComparison.Ordinal) || accId.StartsWith("IP", StringComparison.Ordinal)) &&
-                accId.IndexOfAny("0123456789".ToCharArray()) > 2)
+                accId.IndexOfAny("0123456789".ToCharArray()) >= 2)
                 return GetOrCreateVirtualTaxAccount(accId);
 
             if (!_tbIndex.TryGetValue("Suspense_999", out TBSingle suspense))
