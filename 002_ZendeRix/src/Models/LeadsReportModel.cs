@@ -377,7 +377,7 @@ namespace ZendeRix.Models
 
                 if (!string.IsNullOrEmpty(ReportSearch.ShopName))
                 {
-                    string shopSearch = ReportSearch.ShopName.Replace("'", "''").ToLower();
+                    string shopSearch = ReportSearch.ShopName.ToLower();
                     LeadsListX = LeadsListX.Where(x => x.CompanyName.ToLower().Contains(shopSearch));
                 }
                 if (!string.IsNullOrEmpty(ReportSearch.LeadingStaff))
