@@ -418,8 +418,8 @@ namespace ZendeRix.Models
         public bool ShowSickLeave { get => _showSickLeave; set { if (_showSickLeave == value) return; _showSickLeave = value; OnPropertyChanged(nameof(ShowSickLeave)); } }
         private bool _showSickLeave = false;
         /// <summary>
-        /// Narrows HDays to holidays whose lower-cased name, or whose date formatted as dd-MM-yyyy,
-        /// starts with the typed text. The popup shows only when at least one holiday matches.
+        /// Narrows HDays to holidays whose name, or whose date formatted as dd-MM-yyyy, starts
+        /// with the typed text, ignoring case. The popup shows only when at least one holiday matches.
         /// Example: typing "05-" matches every holiday on the fifth day of a month.
         /// </summary>
         public void CheckNewHDay()
@@ -427,7 +427,7 @@ namespace ZendeRix.Models
             OnPropertyChanged(nameof(HDay));
             OnPropertyChanged(nameof(HdayPopupVis));
             if (string.IsNullOrEmpty(_hday)) return;
-            HDayList = HDays.Where(x => x.HDay.ToLower().StartsWith(_hday) || x.HDate.ToString("dd-MM-yyyy").ToLower().StartsWith(_hday)).ToList();
+            HDayList = HDays.Where(x => x.HDay.ToLower().StartsWith(_hday.ToLower()) || x.HDate.ToString("dd-MM-yyyy").ToLower().StartsWith(_hday.ToLower())).ToList();
             HdayPopupVis = HDayList == null || HDayList.Count() == 0 ? false : true;
             InputChange();
         }
