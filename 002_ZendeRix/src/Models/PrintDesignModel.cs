@@ -727,7 +727,7 @@ namespace ZendeRix.Models
                     if (_Template.CustReg.RegFieldList.Where(x => x.Head.ToLower() == Data.ToLower()).Count() > 0)
                     {
                         var jfield = _Template.CustReg.RegFieldList.Where(x => x.Head.ToLower() == Data.ToLower()).FirstOrDefault();
-                        if (jfield.UiType == "Text" || jfield.UiType == "Date" || jfield.UiType == "Time" || (jfield.UiType == "ComboBox" && jfield.datafrom == "Manual") || jfield.datafrom == "File Upload")
+                        if (jfield.UiType == "Text" || jfield.UiType == "Date" || jfield.UiType == "Time" || (jfield.UiType == "ComboBox" && jfield.datafrom == "Manual") || jfield.UiType == "File Upload")
                         {
                             return jfield.val;
                         }
