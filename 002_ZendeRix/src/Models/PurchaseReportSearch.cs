@@ -116,7 +116,7 @@ namespace ZendeRix.Models
                 IEnumerable<SupplierModel.Supplier_model> mergedList = new List<SupplierModel.Supplier_model>()
                 {
                     new SupplierModel.Supplier_model(){ Supplier = "All", SupplierId =""}
-                }.Concat(SupplierModel._SupplierList.Supplier).Concat(SupplierModel._SupplierList.Supplier);
+                }.Concat(SupplierModel._SupplierList.Supplier);
 
                 // Only customers whose allowInvd flag is true are added as suppliers.
                 IList<SupplierModel.Supplier_model> Cust = CrmStatic._customerList.customer.Where(x => x.moredetails.cusmores.allowInvd == true)
@@ -134,7 +134,7 @@ namespace ZendeRix.Models
                                                                             }).ToList();
 
 
-                SupplierList = new List<SupplierModel.Supplier_model>(SupplierModel._SupplierList.Supplier.Concat(SupplierModel._SupplierList.Supplier).Concat(Cust));
+                SupplierList = new List<SupplierModel.Supplier_model>(SupplierModel._SupplierList.Supplier.Concat(Cust));
             }
             OnPropertyChanged(nameof(SupplierList));
             // Each entry reports selection changes so the "All" entry stays in step with the rest.
