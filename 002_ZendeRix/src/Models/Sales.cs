@@ -477,7 +477,7 @@ namespace ZendeRix.Models
             editedInvView = false;
             PRSR = false;
             unpaidbtn = true;
-            multiprice = true;
+            multiprice = false;
             PriceGroup = false;
             pricetype = "N";
             SearJobcard = false;
