@@ -218,6 +218,10 @@ namespace ZendeRix.Models
             public override BillMode ReadJson(Newtonsoft.Json.JsonReader reader, Type objectType, BillMode existingValue, bool hasExistingValue, Newtonsoft.Json.JsonSerializer serializer)
             {
 
+                if (reader.Value == null)
+                {
+                    return BillMode.Unknown;
+                }
                 if (reader.Value.GetType() == typeof(BillMode))
                 {
                     return (BillMode)reader.Value;
