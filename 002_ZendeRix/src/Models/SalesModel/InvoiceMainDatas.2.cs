@@ -302,11 +302,13 @@ namespace ZendeRix.Models.SalesModel
             if (wantExp)
             {
                 Shipmentx.ExportInv = true;
+                Shipmentx.SEZ = false;
                 Shipmentx.DeemedExp = t == "DEXP";
             }
             else if (wantSez)
             {
                 Shipmentx.SEZ = true;
+                Shipmentx.ExportInv = false;
                 Shipmentx.DeemedExp = false;
             }
             else if (!isVatSaudi)
