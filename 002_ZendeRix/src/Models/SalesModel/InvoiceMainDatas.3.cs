@@ -371,7 +371,7 @@ namespace ZendeRix.Models.SalesModel
             PrinterName = _PelbevanSet.BillPrinter1;
             if (string.IsNullOrEmpty(PrinterName))
                 if (BillJsonList?.Any() ?? false)
-                    PrinterName = BillJsonList.Any(x => x.ToUpper().Contains("PDF")) ? BillJsonList.First(x => x.ToUpper().Contains("PDF")) : BillJsonList.First();
+                    BillFormat = BillJsonList.Any(x => x.ToUpper().Contains("PDF")) ? BillJsonList.First(x => x.ToUpper().Contains("PDF")) : BillJsonList.First();
             SetBillFormatPosOrder();
         }
 
