@@ -104,11 +104,11 @@ namespace ZendeRix.Models
         [JsonIgnore]
         public double Redeempoint
         {
-            // Every read runs the value through RedeemCash, which may show a message box. With
+            // Every read clamps the value the same way as RedeemCash, without showing a message box. With
             // Totalpoint 250 and MinRedeem 100, a stored 300 reads as 250, 50 reads as 0, and 150
             // reads as 150.
-            get { return RedeemCash(_redeempoint); }
-            set { if (_redeempoint != value) { _redeempoint = value; OnPropertyChanged("Redeempoint"); } }
+            get { return _redeempoint > Totalpoint ? Totalpoint : (MinRedeem > _redeempoint ? 0 : _redeempoint); }
+            set { if (_redeempoint != value) { _redeempoint = value; OnPropertyChanged("Redeempoint"); OnPropertyChanged("Redeemcash"); } }
         }
 
 
@@ -120,7 +120,7 @@ namespace ZendeRix.Models
         {
             // Two decimals, with halves rounded away from zero. 150 points at PointCash 0.25 gives
             // 37.50, and 0.5 points at 0.25 gives 0.125, which becomes 0.13.
-            get { return Math.Round(_redeempoint * PointCash, 2, MidpointRounding.AwayFromZero); }
+            get { return Math.Round(Redeempoint * PointCash, 2, MidpointRounding.AwayFromZero); }
 
         }
 
