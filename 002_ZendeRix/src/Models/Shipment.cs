@@ -678,7 +678,8 @@ namespace ZendeRix.Models
                 SupTyp = "B2C";
                 if (DispatchDtls != null)
                     DispatchDtls.Dispose();
-                ShippingDtls.Dispose();
+                if (ShippingDtls != null)
+                    ShippingDtls.Dispose();
                 TransId = "";
                 TransName = "";
                 Distance = 0;
