@@ -1394,6 +1394,7 @@ public class databaseModel
             _Amount = 0;
             _Payee = "";
             _PayeeRef = "";
+            _taxref = "";
             _tax = 0;
             _locaction = "";
             _account = "";
