@@ -643,6 +643,11 @@ namespace ZendeRix.Models
                 // Runs the sub-location check before Batch is reset.
                 LocationId = "";
                 VName = "";
+                VType = "";
+                VQty = 0;
+                MultiCode = false;
+                GrnRef = "";
+                StockByGrn = false;
                 VIdx = 0;
                 VCode = "";
                 HasVariant = false;
