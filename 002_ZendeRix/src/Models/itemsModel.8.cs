@@ -63,7 +63,7 @@ namespace ZendeRix.Models
                     // Renaming a main category also renames its subcategory rows. This statement
                     // goes ahead of the `maincat` write so both run in the same MySQLWorkAsync
                     // call.
-                    _updateChildCatSql = $"UPDATE `subcat` SET `main`='{PelbeVanDb.MEs(Main)}' WHERE `main`='{PelbeVanDb.MEs(OldMainName)}'; ";
+                    _updateChildCatSql = $"UPDATE `subcat` SET `main`='{PelbeVanDb.MEs(Main)}' WHERE `main`='{PelbeVanDb.MEs(OldMainName)}' AND `category`='{PelbeVanDb.MEs(Category)}'; ";
                 }
 
                 // The push runs before moredetails is serialized, so a GalnorioId returned by the
@@ -361,6 +361,8 @@ namespace ZendeRix.Models
                 query += $"INSERT INTO `subcat` (`category`, `main`, `sub`, `printer`, `printer_id`) VALUES ('{PelbeVanDb.MEs(Category)}', '{PelbeVanDb.MEs(Main)}', '{PelbeVanDb.MEs(Sub)}', '{PelbeVanDb.MEs(Printer)}', {_printerIdValue});";
 
                 await PelbeVanDb.MySQLWorkAsync(query);
+                Id = await PelbeVanDb.MySQLStringAsync("SELECT `id` FROM `subcat` WHERE `category`=@category AND `main`=@main AND `sub`=@sub ORDER BY `id` DESC LIMIT 1;",
+                    new System.Collections.Generic.Dictionary<string, object?> { ["@category"] = Category, ["@main"] = Main, ["@sub"] = Sub });
                 _itemCategory.LastUpdated();
 
                 // Same rule as for main categories: items are offered the rename only when there
