@@ -121,6 +121,8 @@ namespace ZendeRix.Models.telvara
                 name = _name;
                 category_id = _category_id;
                 photos = _photos;           
+                colors = string.IsNullOrEmpty(_colors) ? "[]" : _colors;
+                choice_options = string.IsNullOrEmpty(_choice_options) ? "[]" : _choice_options;
                 description = _description;
                 unit_price = _unit_price;
                 purchase_price = _purchase_price;
