@@ -303,6 +303,9 @@ public partial class AccStatementVM : IDisposable, INotifyPropertyChanged
         OnPropertyChanged(nameof(TotalCredit));
         OnPropertyChanged(nameof(CreditDebit));
         OnPropertyChanged(nameof(FinalBalance));
+        OnPropertyChanged(nameof(TotalDebitString));
+        OnPropertyChanged(nameof(TotalCreditString));
+        OnPropertyChanged(nameof(FinalBalanceString));
     }
     public async void LoadRightSideData()
     {
