@@ -200,6 +200,10 @@ namespace ZendeRix.VM
             // This is a plain property, so replacing it does not notify on its own.
             QueryResultView = _largeQuery.GroupStatement.ToList();
             OnPropertyChanged(nameof(QueryResultView));
+            OnPropertyChanged(nameof(TotalOpeningBal));
+            OnPropertyChanged(nameof(TotalDebit));
+            OnPropertyChanged(nameof(TotalCredit));
+            OnPropertyChanged(nameof(TotalCloseingBal));
         }
 
         #endregion Commands
