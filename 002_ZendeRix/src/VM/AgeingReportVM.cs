@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.Data;
+using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Windows.Input;
 using Newtonsoft.Json;
@@ -622,7 +623,8 @@ public class AgeingReportVM : INotifyPropertyChanged
             {
                 AgeingreportvModel age = new()
                 {
-                    Dates = DateTime.Parse(row["Date"].ToString() ?? string.Empty),
+                    Dates = DateTime.ParseExact(row["Date"].ToString() ?? string.Empty, "dd-MM-yyyy", CultureInfo.InvariantCulture),
+                    SelectedCostCenter = Ageingm.SelectedCostCenter ?? string.Empty,
                     Name = row["CosName"].ToString() ?? string.Empty,
                     AmountDue = Math.Round(ZendeRixHelper.ToDouble(row["AmountDue"].ToString() ?? string.Empty)),
                     CustomerId = row["Cosid"].ToString() ?? string.Empty,
