@@ -6,6 +6,7 @@ using System.Linq;
 using System.Data;
 using System.Windows.Input;
 using System.Collections.Generic;
+using System.Globalization;
 using ZendeRix.Constants;
 using ZendeRix.cs;
 using ZendeRix.Models;
@@ -167,10 +168,9 @@ public partial class ChequeReportVM : ObservableObject
             if (Type.ToLower() == "recieve")
                 list2 = list2.Where(x => x.Type == "Receipt");
 
-            // This compares against each row's AccountFrom, which the search copies from this view
-            // model.
+            // This compares against each row's Bank, which the search reads from the bank column.
             if (!string.IsNullOrEmpty(ChequeBank) && ChequeBank.ToLower() != "all")
-                list2 = list2.Where(x => x.AccountFrom == AccountFrom);
+                list2 = list2.Where(x => x.Bank == ChequeBank);
 
             // "All" matches the entry that CostCentreList puts first.
             if (CostCenter != null && CostCenter.ToString() != "All") 
@@ -226,13 +226,13 @@ public partial class ChequeReportVM : ObservableObject
         {
             var c2 = new SingleChequeModel
             {
-                EntryDate = dr["EntryDate"] != DBNull.Value ? Convert.ToDateTime(dr["EntryDate"]) : null,
-                ChequeDate = dr["ChequeDate"] != DBNull.Value ? Convert.ToDateTime(dr["ChequeDate"]) : null,
+                EntryDate = dr["EntryDate"] != DBNull.Value ? DateTime.ParseExact(dr["EntryDate"].ToString() ?? string.Empty, "dd-MM-yyyy", CultureInfo.InvariantCulture) : null,
+                ChequeDate = dr["ChequeDate"] != DBNull.Value ? DateTime.ParseExact(dr["ChequeDate"].ToString() ?? string.Empty, "dd-MM-yyyy", CultureInfo.InvariantCulture) : null,
                 Reference = dr["Refference"].ToString() ?? string.Empty,
                 Narration = dr["Narration"].ToString() ?? string.Empty,
                 SincAID = dr["SincAID"].ToString() ?? string.Empty,
                 Bank = Head1.ToLower() == "bank" ? dr[Head1].ToString() ?? string.Empty : dr[Head2].ToString() ?? string.Empty,
-                Beneficiary = Head1.ToLower() == "beneficiary" ? dr[Head1].ToString() ?? string.Empty : dr[Head2].ToString() ?? string.Empty,
+                Beneficiary = Head1.ToLower() == "bank" ? dr[Head2].ToString() ?? string.Empty : dr[Head1].ToString() ?? string.Empty,
                 Amount = dr["Amount"] == DBNull.Value ? 0 : Convert.ToDouble(dr["Amount"]),
                 Days = dr["Days"] == DBNull.Value ? 0 : Convert.ToInt32(dr["Days"]),
                 Type = dr["Type"].ToString() ?? string.Empty,
@@ -244,5 +244,6 @@ public partial class ChequeReportVM : ObservableObject
         }
 
         OnPropertyChanged(nameof(ChequeReportMainList));
+        OnPropertyChanged(nameof(TotalAmount));
     }
 }
