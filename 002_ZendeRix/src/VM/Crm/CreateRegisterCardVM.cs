@@ -54,15 +54,17 @@ namespace ZendeRix.VM.Crm
             SaveCommand = new RelayCommand(async _ => await SaveAsync());
             CancelEditCommand = new RelayCommand(_ => CancelEdit());
             // Switching UiType or datafrom in the editor re-shows the matching panels.
-            regFields.PropertyChanged += (s, e) =>
-            {
-                if (e.PropertyName == nameof(CustRegFields.UiType))
-                    RefreshUiTypePanels();
-                if (e.PropertyName == nameof(CustRegFields.datafrom))
-                    RefreshDataFromPanels();
-            };
+            regFields.PropertyChanged += OnRegFieldsPropertyChanged;
             // This call is not awaited, so FormTypeOptions fills after the constructor returns.
             _ = LoadFormTypesAsync();
+        }
+
+        private void OnRegFieldsPropertyChanged(object? s, System.ComponentModel.PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == nameof(CustRegFields.UiType))
+                RefreshUiTypePanels();
+            if (e.PropertyName == nameof(CustRegFields.datafrom))
+                RefreshDataFromPanels();
         }
 
         // ── UI-bound properties ───────────────────────────────────
@@ -232,7 +234,9 @@ namespace ZendeRix.VM.Crm
             // leaves the list entry unchanged.
             foreach (var f in RegFieldList) f.isEditting = false;
             var current = SelectedRegField;
+            regFields.PropertyChanged -= OnRegFieldsPropertyChanged;
             regFields = current.DeepCopy();
+            regFields.PropertyChanged += OnRegFieldsPropertyChanged;
             current.isEditting = true;
             OnPropertyChanged(nameof(regFields));
             IsEditingField = true;
