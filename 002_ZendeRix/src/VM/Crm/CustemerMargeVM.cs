@@ -31,6 +31,7 @@ namespace ZendeRix.VM.Crm
         {
             await PelbeVanInvoiceHelper.LoadAllCustomer();
             Coslist = AccountsModel._allAccList._ActiveCustomerList;
+            OnPropertyChanged(nameof(Coslist));
         }
         public string Actualcusid { get { return _cusid; } set { if (_cusid == value) return; _cusid = value; OnPropertyChanged(); } }
         public IList<Customer> Coslist { get; set; }
@@ -58,8 +59,8 @@ namespace ZendeRix.VM.Crm
         public IAsyncCommand MergeCommand { get { return new RelayCommandAsync(MergeClick); } }
         private async Task MergeClick(object obj)
         {
-            if (ActualCustomer == null) { MessageBox2.GetService().ShowI("Add Actual Customer Name"); return; }
-            if (DuplicateCustomer == null) { MessageBox2.GetService().ShowI("Add Duplicate Customer Name"); return; }
+            if (string.IsNullOrEmpty(ActualCustomer.id)) { MessageBox2.GetService().ShowI("Add Actual Customer Name"); return; }
+            if (string.IsNullOrEmpty(DuplicateCustomer.id)) { MessageBox2.GetService().ShowI("Add Duplicate Customer Name"); return; }
             // The same id on both sides leaves nothing to merge.
             if (ActualCustomer.id != DuplicateCustomer.id)
             {
