@@ -27,7 +27,7 @@ namespace ZendeRix.VM.Crm
         private readonly LargeQueryModel _largeQuery = new LargeQueryModel();
         public CustomerBalReportVM()
         {
-            LoadRout();
+            LoadRout().ContinueWith(t => _ = t.Exception, TaskContinuationOptions.OnlyOnFaulted);
             // "All" matches the route value that ShowResult treats as no filter.
             Route = "All";
         }
@@ -98,11 +98,15 @@ namespace ZendeRix.VM.Crm
             RoutCombo.Add(new RoutModelList.RoutModelSingle() { name = "All", id = "All" });
             foreach (RoutModelList.RoutModelSingle r in PelbevanPref._RoutesList.RouteListV2)
                 RoutCombo.Add(new RoutModelList.RoutModelSingle() { name = r.name, id = r.id });
+            // A new list instance, so the bound combo takes the filled entries.
+            RoutCombo = new List<RoutModelList.RoutModelSingle>(RoutCombo);
+            OnPropertyChanged(nameof(RoutCombo));
         }
         private async Task ShowResult()
         {
             // Cleared first, so a failed trial balance load leaves an empty list.
             CustBalList.Clear();
+            OnPropertyChanged(nameof(CustBalListSorted));
             // The range runs from DateTime.MinValue to now, so each balance covers all postings up
             // to this moment.
             bool t = await _largeQuery.LoadTrialBalanceData(DateTime.MinValue, DateTime.Now, false, true, false);
