@@ -77,6 +77,8 @@ namespace ZendeRix.VM.Crm
             if (obj is null) return;
             if (obj is AddStatus SelectStatus)
             {
+                try
+                {
                 // Cancel leaves LeadStatus unchanged.
                 if (await MessageBox2.GetService().ShowMD("Do you want update?", "This status Already stored\n", Constants.MessageBoxButton.OKCancel, Constants.MessageBoxImage.None, false) == Constants.MessageBoxResult.OK)
                 {
@@ -84,10 +86,19 @@ namespace ZendeRix.VM.Crm
                     // than from the list item. It is marked editing so AddClick updates the row
                     // instead of inserting one.
                     string meldata = await PelbeVanDb.MySQLStringAsync("select moredetails FROM pelbevan_pref where `id` = '" + PelbeVanDb.MEs(SelectStatus.idx) + "';", "", false);
-                    TbEditID = SelectStatus.idx;
-                    LeadStatus = JsonConvert.DeserializeObject<AddStatus>(meldata).ShallowCopy();
-                    LeadStatus.editing = true;
-                    OnPropertyChanged("LeadStatus");
+                    AddStatus stored = JsonConvert.DeserializeObject<AddStatus>(meldata);
+                    if (stored != null)
+                    {
+                        TbEditID = SelectStatus.idx;
+                        LeadStatus = stored.ShallowCopy();
+                        LeadStatus.editing = true;
+                        OnPropertyChanged("LeadStatus");
+                    }
+                }
+                }
+                catch (Exception ex)
+                {
+                    MessageBox2.GetService().ShowE(ex.Message, "Status load error", 2);
                 }
             }
             // Runs whatever the answer: hides the suggestions and returns focus to the status box.
