@@ -60,33 +60,33 @@ namespace ZendeRix.VM.Crm
         }
         private void AddStateCodeClick()
         {
-            // A state code already present in the shared rules' selected country list is rejected
+            // A state code already present in the edited rules' selected country list is rejected
             // and nothing is added.
-            if (PelbevanPref._govRules.countryCode._tempSingle.list.Where(x => x.code == TempRules.countryCode._tempSingle._tempSingle.code).Count() > 0)
+            if (TempRules.countryCode._tempSingle.list.Where(x => x.code == TempRules.countryCode._tempSingle._tempSingle.code).Count() > 0)
             {
                 MessageBox2.GetService().Alert("State code already exists", "", ZendeRix.Constants.MessageType.Notification);
                 return;
             }
-            // The country is created in the shared list on first use, so the First() lookup below
+            // The country is created in the edited list on first use, so the First() lookup below
             // always finds a match.
-            if (PelbevanPref._govRules.countryCode.countryList.Where(x => x.country == PelbevanPref._govRules.countryCode._tempSingle.country).Count() == 0)
+            if (TempRules.countryCode.countryList.Where(x => x.country == TempRules.countryCode._tempSingle.country).Count() == 0)
             {
-                PelbevanPref._govRules.countryCode.countryList.Add(new CountrySingle() { country = PelbevanPref._govRules.countryCode._tempSingle.country });
-                MessageBox2.GetService().ShowN(PelbevanPref._govRules.countryCode._tempSingle.country + " added", "", 2);
+                TempRules.countryCode.countryList.Add(new CountrySingle() { country = TempRules.countryCode._tempSingle.country });
+                MessageBox2.GetService().ShowN(TempRules.countryCode._tempSingle.country + " added", "", 2);
             }
             // A copy is stored because the edit entry is disposed right after to take the next
             // input.
-            PelbevanPref._govRules.countryCode.countryList.Where(x => x.country == PelbevanPref._govRules.countryCode._tempSingle.country).First().list.Add(_tempRules.countryCode._tempSingle._tempSingle.ShallowCopy());
+            TempRules.countryCode.countryList.Where(x => x.country == TempRules.countryCode._tempSingle.country).First().list.Add(_tempRules.countryCode._tempSingle._tempSingle.ShallowCopy());
             TempRules.countryCode._tempSingle._tempSingle.Dispose();
             ReloadCountry();
         }
 
         public void ReloadCountry()
         {
-            // The shown list is swapped for the shared country's list only when the selected
+            // The shown list is swapped for the edited country's list only when the selected
             // country exists in the edited rules; otherwise it stays as is.
             if (TempRules.countryCode.countryList.Where(x => x.country == TempRules.countryCode._tempSingle.country).Count() > 0)
-                TempRules.countryCode._tempSingle.list = PelbevanPref._govRules.countryCode.countryList.Where(x => x.country == TempRules.countryCode._tempSingle.country).First().list;
+                TempRules.countryCode._tempSingle.list = TempRules.countryCode.countryList.Where(x => x.country == TempRules.countryCode._tempSingle.country).First().list;
 
         }
 
