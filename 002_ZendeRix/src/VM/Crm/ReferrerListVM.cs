@@ -22,6 +22,7 @@ public class ReferrerListVM : ObservableObject
 
     private ReferenceModel? _reference;
     private ReferenceListModel? _referList;
+    private int _loadVersion;
 
     public ReferrerListVM()
     {
@@ -213,6 +214,7 @@ public class ReferrerListVM : ObservableObject
 
             // The list is cleared first, so a new search replaces the rows instead of adding to
             // them.
+            var version = ++_loadVersion;
             ReferenceList.Clear();
             var rowcount = false;
 
@@ -225,6 +227,8 @@ public class ReferrerListVM : ObservableObject
                                      new ReferenceModel()
                            }))
             {
+                if (version != _loadVersion)
+                    return;
                 rowcount = true;
                 var item = row.Moredetails!;
                 ReferenceList.Add(item.ShallowCopy());
