@@ -203,8 +203,9 @@ namespace ZendeRix.VM.Crm
                 Draft.CustName = value.FullName ?? "";
                 Draft.RequesterPhone = value.Mobile ?? "";
                 Draft.RequesterEmail = value.Email ?? "";
+                _hrmSearchKey = value.FullName ?? "";
+                OnPropertyChanged(nameof(HrmSearchKey));
                 HrmSearchShow = false;
-                HrmSearchKey = value.FullName ?? "";
             }
         }
 
@@ -765,7 +766,7 @@ namespace ZendeRix.VM.Crm
             foreach (var t in list)
             {
                 // Filter: show ticket only if user is admin, assigned to this staff, or created by this staff
-                if (!isAdmin && !string.IsNullOrEmpty(myStaffId))
+                if (!isAdmin)
                 {
                     var assignedToMe = (t.AssignedStaffId ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries).Contains(myStaffId);
                     // Ownership is matched by creator name, not id. A ticket with CreatedUtc set
