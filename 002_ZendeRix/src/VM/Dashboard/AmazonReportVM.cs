@@ -44,6 +44,8 @@ namespace ZendeRix.VM.Dashboard
                 return;
             }
 
+            summary.OrderStatus = newStatus;
+
          
         }
 
