@@ -126,6 +126,7 @@ namespace ZendeRix.VM.Dashboard
             }
             // The counts are rebuilt from each response, so they show only today's orders from
             // this pass and do not add up across passes.
+            ErrorText = string.Empty;
             GroupedOrders.Clear();
             if (response.Data.Orders.Count == 0)
             {
