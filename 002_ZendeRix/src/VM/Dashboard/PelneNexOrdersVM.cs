@@ -422,7 +422,7 @@ namespace ZendeRix.VM.Dashboard
             // Guards against saving an invoice with no lines.
             if (inv.Data.Count == 0) { MessageBox2.GetService().ShowE("No items could be added — cancelling.", "Jalrarix Galleria", 2); return; }
 
-            if (order.ShippingCharge > 0) inv.Shipmentx.ShipmentCharge = order.ShippingCharge + order.OtherCharges;
+            if (order.ShippingCharge + order.OtherCharges > 0) inv.Shipmentx.ShipmentCharge = order.ShippingCharge + order.OtherCharges;
             inv.Shipmentx.ShipmentTo = order.Shipping.Name;
             inv.Shipmentx.ContactNo = order.Shipping.Phone;
             inv.Shipmentx.ShipmentDetails = order.Shipping.OneLine;
