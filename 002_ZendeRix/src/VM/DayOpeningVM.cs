@@ -95,6 +95,7 @@ namespace ZendeRix.VM
             {
                 if (_countrylist == value) return;
                 _countrylist = value;
+                OnPropertyChanged();
             }
         }
        
