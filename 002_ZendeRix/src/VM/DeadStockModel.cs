@@ -60,8 +60,8 @@ namespace ZendeRix.VM
             }
 
             /// <summary>
-            /// The result is computed on the first read and cached. Reloading LargeQuery afterwards
-            /// does not change it.
+            /// The result is computed on the first read and cached. The cache is cleared when
+            /// LargeQuery is replaced or reloaded through DeadStocks.
             /// </summary>
             IList<LargeQueryModel.StockGrouped> _catchResult;
             public IList<LargeQueryModel.StockGrouped> ResultStockReport
@@ -111,6 +111,7 @@ namespace ZendeRix.VM
                 {
                     if (_largeQuery == value) return;
                     _largeQuery = value;
+                    _catchResult = null;
                     OnPropertyChanged(nameof(LargeQuery));
                 }
             }
@@ -131,6 +132,8 @@ namespace ZendeRix.VM
             public async void DeadStocks()
             {
                 await LargeQuery.LoadDetailedStock(null, null, "", "", true);
+                _catchResult = null;
+                OnPropertyChanged(nameof(ResultStockReport));
                 OnPropertyChanged(nameof(ResultStockReportMainList));
                 MessageBox2.GetService().Debug(JsonConvert.SerializeObject(ResultStockReportMainList, ZendeRixHelper.JsonSettings));
             }
