@@ -223,7 +223,7 @@ namespace ZendeRix.VM
                         {
                             // Rounded to the currency's decimal places, then the point is removed;
                             // with 2 decimals, 45.678 becomes 45.68 and is written as 4568.
-                            string price = Math.Round(item.SellingPriceWtax, PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString();
+                            string price = Math.Round(item.SellingPriceWtax, PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString("F" + PelbevanPref._runtime._CurrencyList.CurrencyDecimal);
                             price = price.Replace(".", "");
                             var text = $"0\t{item.Name}\t{count}\t{item.uidx}\t7\t{price}\t4\t0\t 0.000\t {item.DateDiffDays}\t0\t 0.000\t5\t0\t0\t0\t0\t0\t0";
                             // A negative DateDiffDays is written as 0; the line is otherwise
@@ -359,7 +359,7 @@ namespace ZendeRix.VM
             }
         }
 
-        public void ConvertToPlu(object obj)
+        public async void ConvertToPlu(object obj)
         {
             if (ItemSearchList != null && ItemSearchList.Any(item => item.isSelected))
             {
@@ -373,7 +373,7 @@ namespace ZendeRix.VM
                     string pluCode = PelbeVanDb.MySQLString("SELECT COALESCE(MAX(CAST(plu AS UNSIGNED )),0)+1 FROM `items` WHERE w='y' ");
                     item.plu = pluCode;
                     item.w = "y";
-                    item.UpdateToDB();
+                    await item.UpdateToDB();
                     item.isSelected = false;
                 }
                 // Also resets the header checkbox; its setter unticks every item still shown.
