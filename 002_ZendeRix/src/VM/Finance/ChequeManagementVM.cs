@@ -108,7 +108,7 @@ namespace ZendeRix.VM.Finance
                 }, ""))
                 {
                     // The record is only updated when IsValidJson accepts the stored details.
-                    if (ZendeRixHelper.IsValidJson(r.Moredetails.ToString()))
+                    if (r.Moredetails != null && ZendeRixHelper.IsValidJson(r.Moredetails.ToString()))
                     {
                         accmodel.moredetails = r.Moredetails;
                         string previousStatus = accmodel.moredetails.CheqStatus ?? "";
@@ -178,6 +178,7 @@ namespace ZendeRix.VM.Finance
         private async Task SearchClick(object obj)
         {
             Acctransactions.Clear();
+            OnPropertyChanged("Total");
             string vars = "coalesce(a.AccountName,'Error Id')";
             string vars2 = "coalesce(b.AccountName,'Cash')";
             string vars3 = "and (c.`Type`='Payment')";
