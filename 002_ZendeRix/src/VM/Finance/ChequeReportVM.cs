@@ -462,7 +462,7 @@ namespace ZendeRix.VM.Finance
                             : (r.IsDBNull(9) ? string.Empty : r.GetString(9))),
                     Beneficiary = dashboardSearch
                         ? (r.IsDBNull(8) ? string.Empty : r.GetString(8))
-                        : (Head1.ToLower() == "beneficiary"
+                        : (Head1.ToLower() != "bank"
                             ? (r.IsDBNull(8) ? string.Empty : r.GetString(8))
                             : (r.IsDBNull(9) ? string.Empty : r.GetString(9))),
                     Amount = r.IsDBNull(10) ? null : r.GetDouble(10),
