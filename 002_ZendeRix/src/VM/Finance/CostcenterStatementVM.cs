@@ -218,6 +218,7 @@ namespace ZendeRix.VM.Finance
         {
             string v_Name;
             string idWhere = "";
+            string costCentreIdsString = "";
 
 
             string query;
@@ -245,7 +246,7 @@ namespace ZendeRix.VM.Finance
 
                 if (costCentreIds.Any())
                 {
-                    string costCentreIdsString = string.Join(", ", costCentreIds.Select(id => $"'{id}'"));
+                    costCentreIdsString = string.Join(", ", costCentreIds.Select(id => $"'{MySqlHelper.EscapeString(id)}'"));
                 }
             }
 
@@ -253,7 +254,7 @@ namespace ZendeRix.VM.Finance
             // before it is placed in the SQL text.
             if (CostCenter != "All" && CostCenter != "")
             {
-                idWhere = " and  costid IN ('" + MySqlHelper.EscapeString(CostCenter) + "')";
+                idWhere = " and  costid IN (" + costCentreIdsString + ")";
             }
 
             // The currency's decimal places are used both to round the sales totals and to cast
@@ -289,7 +290,7 @@ namespace ZendeRix.VM.Finance
                        $"  SELECT Date,expid as 'Reference',id as 'idd',PayeeName as 'AccountName',PayeeRef as 'Narration', moredetails->>'$.centres' as 'cusid' ,'expence' as 'Details',Amount as 'Debit',0 as 'Credit' FROM expence "+
                        $"  UNION ALL " +
                        $"  SELECT Date as 'Date', jvno as 'Reference',id as 'idd',Particuler as 'AccountName',Narration as 'Narration',moredetails->>'$.centres' as 'idd','journal' as 'Details', Debit as 'Debit', Credit as 'Credit' FROM journal "+
-                      $"  )x where costid !='' and " + Where4Cus + $"" + idWhere + " order by Date )x JOIN (SELECT @Balance := 0) as tmp ";
+                      $"  )x where costid !='' and " + Where4Cus + $"" + idWhere + " order by Date LIMIT 18446744073709551615 )x JOIN (SELECT @Balance := 0) as tmp ";
 
 
 
