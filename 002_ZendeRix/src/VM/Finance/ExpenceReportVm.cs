@@ -51,14 +51,20 @@ namespace ZendeRix.VM.Finance
         private void LoadColumnSettings()
         {
             var settings = ExpenseColumnVisibilityService.Load();
-            // Fields are written directly, not through the setters, so loading raises no change
-            // events and does not save the values it just read.
+            // Fields are written directly, not through the setters, so loading does not save the
+            // values it just read.
             _isReferenceVisible = settings.IsReferenceVisible;
             _isPayeeVisible = settings.IsPayeeVisible;
             _isDescriptionVisible = settings.IsDescriptionVisible;
             _isAccountVisible = settings.IsAccountVisible;
             _isAgentVisible = settings.IsAgentVisible;
             _isCostCenterVisible = settings.IsCostCenterVisible;
+            OnPropertyChanged(nameof(IsReferenceVisible));
+            OnPropertyChanged(nameof(IsPayeeVisible));
+            OnPropertyChanged(nameof(IsDescriptionVisible));
+            OnPropertyChanged(nameof(IsAccountVisible));
+            OnPropertyChanged(nameof(IsAgentVisible));
+            OnPropertyChanged(nameof(IsCostCenterVisible));
         }
 
         private void SaveColumnSettings()
