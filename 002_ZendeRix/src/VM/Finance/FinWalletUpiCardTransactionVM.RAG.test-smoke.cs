@@ -57,13 +57,14 @@ namespace ZendeRix.VM.Finance
         public UPIWallet SelectedWallet { get; set; } = null!;
 
         private bool isSearching;
+        private bool searchAgain;
 
         private string _search = string.Empty;
         public string Search
         {
             get { return _search; }
-            // Each text change starts a search without awaiting it. The isSearching guard drops
-            // any that overlap.
+            // Each text change starts a search without awaiting it. The isSearching guard folds
+            // any that overlap into one later search.
             set { if (_search != value) { _search = value; OnPropertyChanged(); _ = SearchClick(null); } }
         }
 
@@ -182,11 +183,11 @@ namespace ZendeRix.VM.Finance
                         if (item.selectRow == true)
                         {
                             invArray.Add(item.InvNo);
-                            // Assumes the row date string begins with dd-MM-yyyy. It is built from
-                            // DateTime.ToString() in SearchClick, so both must use that layout, or
-                            // ParseExact throws FormatException.
-                            var transDate = DateTime.ParseExact(item.Date.Substring(0, 10), "dd-MM-yyyy", System.Globalization.CultureInfo.InvariantCulture);
-                            minDates.Add(transDate);
+                            // The row date string is built from DateTime.ToString() in SearchClick
+                            // under the current culture, so it is parsed back the same way. A row
+                            // without a readable date adds no date.
+                            if (DateTime.TryParse(item.Date, System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out var transDate))
+                                minDates.Add(transDate);
 
                             // v2 rows come from acctransaction and are confirmed by stamping cnfm
                             // into their moredetails. v1 rows come from sales_items and are
@@ -300,9 +301,10 @@ namespace ZendeRix.VM.Finance
 
         private async Task SearchClick(object obj)
         {
-            // Calls made while a search is running return at once and are not queued.
+            // Calls made while a search is running return at once; one more search runs after it.
             if (isSearching)
             {
+                searchAgain = true;
                 return;
             }
 
@@ -402,7 +404,7 @@ namespace ZendeRix.VM.Finance
                     {
                         double settledAmt = Math.Round(row.SettledAmt, CurrencyDecimal);
                         double editedAmt = Math.Round((row.CardAmount ?? 0) - row.SettledAmt, CurrencyDecimal);
-                        // The text produced here is what SubmitClick parses as dd-MM-yyyy.
+                        // The text produced here is what SubmitClick parses under the current culture.
                         string invDate = row.Date.ToString() ?? string.Empty;
                         double invTotal = Math.Round(row.InvoiceTotal ?? 0, CurrencyDecimal);
 
@@ -503,6 +505,11 @@ namespace ZendeRix.VM.Finance
             finally
             {
                 isSearching = false;
+                if (searchAgain)
+                {
+                    searchAgain = false;
+                    await SearchClick(null);
+                }
             }
         }
 
