@@ -265,7 +265,8 @@ namespace ZendeRix.VM.Finance
                 perfix = "PMT";
                 payename = "Payment To";
                 voucherPrefix = await ZendeRixHelper.GetInvoiceNo(VoucherRefMode.payment);
-                entryno = ZendeRixHelper.ApplyInvoiceNoPrefixSuffix(VoucherRefMode.payment, voucherPrefix);
+                if (string.IsNullOrEmpty(editid))
+                    entryno = ZendeRixHelper.ApplyInvoiceNoPrefixSuffix(VoucherRefMode.payment, voucherPrefix);
                 WindowTitle = "Payment";
             }
             else if (AccountMode == "Contra")
@@ -275,7 +276,8 @@ namespace ZendeRix.VM.Finance
                 perfix = "CTR";
                 payename = "Payment To";
                 voucherPrefix = await ZendeRixHelper.GetInvoiceNo(VoucherRefMode.contra);
-                entryno = ZendeRixHelper.ApplyInvoiceNoPrefixSuffix(VoucherRefMode.contra, voucherPrefix);
+                if (string.IsNullOrEmpty(editid))
+                    entryno = ZendeRixHelper.ApplyInvoiceNoPrefixSuffix(VoucherRefMode.contra, voucherPrefix);
                 WindowTitle = "Contra";
             }
             else
@@ -283,7 +285,8 @@ namespace ZendeRix.VM.Finance
                 perfix = "REC";
                 recAcc = "Receipt Account";
                 voucherPrefix = await ZendeRixHelper.GetInvoiceNo(VoucherRefMode.receipt);
-                entryno = ZendeRixHelper.ApplyInvoiceNoPrefixSuffix(VoucherRefMode.receipt, voucherPrefix);
+                if (string.IsNullOrEmpty(editid))
+                    entryno = ZendeRixHelper.ApplyInvoiceNoPrefixSuffix(VoucherRefMode.receipt, voucherPrefix);
                 payename = "Receipt From";
                 WindowTitle = "Receipt";
             }
@@ -1009,10 +1012,10 @@ namespace ZendeRix.VM.Finance
                 // This is true for any non-zero discount, negative included, not only for positive
                 // values.
                 bool isDiscountPositive = Disc_X != 0;
-                // A journal number is taken, with increment, only for a new voucher that carries a
-                // discount. An edit reuses the stored journalRef. If no number comes back, the
-                // save stops before anything is written.
-                if (string.IsNullOrEmpty(editid) && isDiscountPositive)
+                // A journal number is taken, with increment, only for a voucher that carries a
+                // discount and has no stored journalRef. An edit otherwise reuses the stored
+                // journalRef. If no number comes back, the save stops before anything is written.
+                if ((string.IsNullOrEmpty(editid) || string.IsNullOrEmpty(moredetails.journalRef)) && isDiscountPositive)
                 {
                     var nextId = await ZendeRixHelper.GetInvoiceNo(VoucherRefMode.journal, true);
                     if (string.IsNullOrWhiteSpace(nextId))
@@ -1091,7 +1094,7 @@ namespace ZendeRix.VM.Finance
                             // Each checked invoice becomes its own acctransaction row. It uses the
                             // same entryno, the invoice number as Reference, and its own PaidAmnt
                             // as Amount. For example, invoices paid 300 and 200 give two rows.
-                            // query_disc is appended to each insert statement.
+                            // query_disc is appended only until the first insert succeeds.
                             foreach (var item in moredetails.creditInvModel.Data)
                             {
                                 if (item.chk)
@@ -1111,6 +1114,7 @@ namespace ZendeRix.VM.Finance
                                     // inserted stay.
                                     if (result)
                                     {
+                                        query_disc = "";
                                         hasInvoiceRefLine = true;
                                         // Receipts lower the payee balance by the amount, and
                                         // payments raise it. This sign feeds the printed new
@@ -1205,6 +1209,7 @@ namespace ZendeRix.VM.Finance
 
                                     if (result)
                                     {
+                                        query_disc = "";
                                         hasInvoiceRefLine = true;
                                         invoiceMasterDebitDelta = AmountX;
                                         Query =
