@@ -1031,7 +1031,7 @@ namespace ZendeRix.VM.Finance
                 var tempJRVal   = "";
                 var hasDiscount = moredetails.Disc != 0;
 
-                if (string.IsNullOrEmpty(editid) && hasDiscount)
+                if (hasDiscount && (string.IsNullOrEmpty(editid) || string.IsNullOrEmpty(moredetails.journalRef)))
                 {
                     var jrvValue = await ZendeRixHelper.GetInvoiceNo(VoucherRefMode.journal, true);
                     if (string.IsNullOrWhiteSpace(jrvValue))
