@@ -129,7 +129,7 @@ namespace ZendeRix.VM.Finance
                 AcqAccountId = a.AcqAccountId
             };
             // The lines are added while AcqMode still holds its default "paid", so the
-            // recalculation each Qty setter fires leaves Cost alone.
+            // recalculation each Qty and UnitCost setter fires leaves Cost alone.
             foreach (var i in a.AcqItems)
                 e.AcqItems.Add(new StockLineRow(e) { Uid = i.Uid, Name = i.Name, Qty = i.Qty, UnitCost = i.UnitCost });
             // Setting the mode fires OnAcqModeChanged, which in stock mode overwrites Cost with
@@ -192,9 +192,10 @@ namespace ZendeRix.VM.Finance
         public double Amount => Math.Round(Qty * UnitCost, 2);
 
         /// <summary>
-        /// A quantity change pushes the new total into the owner's Cost straight away, and that
-        /// only has an effect in stock mode.
+        /// A quantity or unit cost change pushes the new total into the owner's Cost straight
+        /// away, and that only has an effect in stock mode.
         /// </summary>
         partial void OnQtyChanged(double value) => _owner.RecalcStockCost();
+        partial void OnUnitCostChanged(double value) => _owner.RecalcStockCost();
     }
 }
