@@ -233,7 +233,12 @@ namespace ZendeRix.VM.Finance
                         ? new List<(string AccId, double Debit, double Credit, DateTime RowDate)>()
                         : await PelbeVanAccountBalanceHelper.FetchJournalLinesByJvnoAsync(obj.journalRef);
 
-                    await PelbeVanDb.MySQLWorkAsync(sql, "Disabled, id :" + ID.ToString(), "");
+                    // A failed disable leaves the voucher live, so its balances are not reversed.
+                    if (!await PelbeVanDb.MySQLWorkAsync(sql, "Disabled, id :" + ID.ToString(), ""))
+                    {
+                        MessageBox2.GetService().ShowE("Error deleting voucher: " + PelbeVanDb.LastError, "Delete Error");
+                        return;
+                    }
                     // Factor -1 takes the voucher's earlier contribution back out of the ledger
                     // balances. It runs only after the disable statement.
                     await PelbeVanAccountBalanceHelper.ApplyAcctransactionLineMetaDeltasAsync(_oldBalLines, -1);
@@ -246,7 +251,7 @@ namespace ZendeRix.VM.Finance
                         PelbeVanFinanceHelper2.LoadReceiptReport(ReceiptMainReport);
                     }
                 }
-                catch (Exception ex) { MessageBox2.GetService().Debug(ex.Message, "Delete"); }
+                catch (Exception ex) { MessageBox2.GetService().ShowE("Error deleting voucher: " + ex.Message, "Delete Error"); }
             }
             else
             {
