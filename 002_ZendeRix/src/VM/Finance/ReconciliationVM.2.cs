@@ -230,8 +230,16 @@ namespace ZendeRix.VM.Finance
         /// </summary>
         private async void footerTotalLoad()
         {
-            var _balance = await PelbeVanFinanceHelper.GetAccountBalance(BankName, dateTo: ToDate);
-            Balance = _balance;
+            try
+            {
+                var _balance = await PelbeVanFinanceHelper.GetAccountBalance(BankName, dateTo: ToDate);
+                Balance = _balance;
+            }
+            catch (Exception ex)
+            {
+                MessageBox2.GetService().ShowE(ex.Message, "Reconciliation Statement", 2);
+                return;
+            }
             OnPropertyChanged(nameof(Debit));
             OnPropertyChanged(nameof(Credit));
             OnPropertyChanged(nameof(GrandTotal));
