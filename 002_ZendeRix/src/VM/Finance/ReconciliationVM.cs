@@ -521,7 +521,16 @@ namespace ZendeRix.VM.Finance
         
         private async void footerTotalLoad()
         {
-            var balance = await PelbeVanFinanceHelper.GetAccountBalance(BankName, "", null, ToDate);
+            double balance;
+            try
+            {
+                balance = await PelbeVanFinanceHelper.GetAccountBalance(BankName, "", null, ToDate);
+            }
+            catch (Exception ex)
+            {
+                MessageBox2.GetService().ShowE(ex.Message, "Reconciliation Statement");
+                return;
+            }
             Balance = balance;
             OnPropertyChanged(nameof(Debit));
             OnPropertyChanged(nameof(Credit));
