@@ -55,6 +55,7 @@ namespace ZendeRix.VM.Finance
             _isAccountVisible = s.IsAccountVisible;
             _isAgentVisible = s.IsAgentVisible;
             _isCostCenterVisible = s.IsCostCenterVisible;
+            OnPropertyChanged(string.Empty);
         }
 
         private void SaveColumnSettings()
