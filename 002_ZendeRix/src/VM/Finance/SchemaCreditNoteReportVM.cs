@@ -58,6 +58,12 @@ namespace ZendeRix.VM.Finance
                 _isAccountVisible = s.IsAccountVisible;
                 _isAgentVisible = s.IsAgentVisible;
                 _isCostCenterVisible = s.IsCostCenterVisible;
+                OnPropertyChanged("IsReferenceVisible");
+                OnPropertyChanged("IsPayeeVisible");
+                OnPropertyChanged("IsDescriptionVisible");
+                OnPropertyChanged("IsAccountVisible");
+                OnPropertyChanged("IsAgentVisible");
+                OnPropertyChanged("IsCostCenterVisible");
         }
 
         private void SaveColumnSettings()
