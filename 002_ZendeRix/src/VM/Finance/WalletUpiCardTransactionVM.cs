@@ -225,8 +225,8 @@ namespace ZendeRix.VM.Finance
                 if (_search == value) return;
                 _search = value;
                 OnPropertyChanged(nameof(Search));
-                // Not awaited; the isSearching guard in SearchClick skips it if a search is
-                // already running.
+                // Not awaited; if a search is already running, SearchClick runs once more after
+                // it ends.
                 SearchClick(null);
             }
         }
@@ -295,8 +295,8 @@ namespace ZendeRix.VM.Finance
                 if (_selectAll == value) return;
                 _selectAll = value;
                 OnPropertyChanged(nameof(SelectAll));
-                // Not awaited; the isSearching guard in SearchClick skips it if a search is
-                // already running.
+                // Not awaited; if a search is already running, SearchClick runs once more after
+                // it ends.
                 SearchClick(null);
             }
         }
@@ -369,11 +369,9 @@ namespace ZendeRix.VM.Finance
                         if (item.selectRow == true)
                         {
                             invArray.Add(item.InvNo);
-                            // Expects the first ten characters of Date to read dd-MM-yyyy. Date is
-                            // filled by DateTime.ToString() in SearchClick, which follows the
-                            // current culture. Under any other short date pattern ParseExact
-                            // throws before anything is posted.
-                            var billDate = DateTime.ParseExact(item.Date.Substring(0, 10), "dd-MM-yyyy", System.Globalization.CultureInfo.InvariantCulture);
+                            // Date is filled by DateTime.ToString() in SearchClick, which follows
+                            // the current culture, so it is parsed back with that same culture.
+                            var billDate = DateTime.Parse(item.Date, System.Globalization.CultureInfo.CurrentCulture).Date;
                             minDates.Add(billDate);
 
                             // v2 rows live in acctransaction. They are confirmed by stamping a
@@ -473,13 +471,17 @@ namespace ZendeRix.VM.Finance
             OnPropertyChanged(nameof(WalletBankList));
         }
 
-        private void AddClick(object obj)
+        private async void AddClick(object obj)
         {
             PelbeVanHelper2.GetService().OpenAccountAdd("", "");
+            await AccountsModel._financeAccounts.LastUpdated();
+            await LoadAllAccountsAsync();
             OnPropertyChanged(nameof(Accountlist));
         }
 
         private bool isSearching;
+
+        private bool searchPending;
 
         private void AddUPIWallet(UPIWallet ss)
         {
@@ -488,13 +490,14 @@ namespace ZendeRix.VM.Finance
         }
 
         /// <summary>
-        /// Calls arriving while a search runs return at once and are not queued. The
-        /// fire-and-forget calls from the Search and SelectAll setters can therefore be dropped.
+        /// Calls arriving while a search runs return at once, and one more search runs when the
+        /// current one ends, so the latest Search and SelectAll values are applied.
         /// </summary>
         private async Task SearchClick(object obj)
         {
             if (isSearching)
             {
+                searchPending = true;
                 return;
             }
 
@@ -530,7 +533,11 @@ namespace ZendeRix.VM.Finance
                 // Applied to the outer union. There the Status column holds 'Pending', 'confirm'
                 // or, for v1 rows, the raw cusother text.
                 string statusfilter = "";
-                if (Status != "All")
+                if (Status == "Confirm")
+                {
+                    statusfilter = " WHERE (`Status` = 'confirm' OR `Status` LIKE '%REC%') ";
+                }
+                else if (Status != "All")
                 {
                     statusfilter = " WHERE `Status` = '" + PelbeVanDb.MEs(Status ?? string.Empty) + "' ";
                 }
@@ -654,6 +661,11 @@ namespace ZendeRix.VM.Finance
             finally
             {
                 isSearching = false;
+                if (searchPending)
+                {
+                    searchPending = false;
+                    await SearchClick(null);
+                }
             }
         }
 
