@@ -268,6 +268,9 @@ namespace ZendeRix.VM.Finance
         /// </summary>
         public async Task LoadInvoiceItems(string _mode, string _refno, string _table)
         {
+            ListItems.Clear();
+            OnPropertyChanged(nameof(ListItems));
+
             const string qryTemplate =
                 "SELECT `Qty`,`Item` FROM `{0}` WHERE `invoicetype`='{1}' AND `InvoiceNo`='{2}';";
 
@@ -495,8 +498,11 @@ namespace ZendeRix.VM.Finance
 
 
             // Cleared before streaming so rows from an earlier search don't mix in. The sum
-            // notices come from AddToList as each row arrives.
+            // notices are raised here after clearing and from AddToList as each row arrives.
             FinancierList.Clear();
+            OnPropertyChanged(nameof(FinancierList));
+            OnPropertyChanged(nameof(SumFinanceamount));
+            OnPropertyChanged(nameof(SumTotal));
            
             // Some names here differ in case from the aliases in the query (TaxAmd and Taxamd, Ccc
             // and ccc, FinanceAmount and Financeamount). Any lookup or conversion that throws
