@@ -300,14 +300,22 @@ namespace ZendeRix.VM.Finance
                         // balances.
                         var _oldJournalBalLines = await cs.PelbeVanAccountBalanceHelper.FetchJournalLinesByJvnoAsync(ids.ToString());
                         // Both updates go in one call, joined by their trailing semicolons.
-                        await PelbeVanDb.MySQLWorkAsync(Query+Query2, "Deleted", "");
+                        // A failed update leaves the journal live, so its balances are not reversed.
+                        if (!await PelbeVanDb.MySQLWorkAsync(Query+Query2, "Deleted", ""))
+                        {
+                            MessageBox2.GetService().Show("Could not disable journal " + ids + ": " + PelbeVanDb.LastError, "");
+                            return;
+                        }
                         await cs.PelbeVanAccountBalanceHelper.ApplyJournalLedgerMetaDeltasAsync(
                             _oldJournalBalLines.Select(x => (x.AccId, x.Debit, x.Credit, x.RowDate)).ToList(), -1, "", "");
                         // Record journal delete in user_logs for activity tracking
                         await PelbeVanItemHelper.InsertUserLogs(
                             obj.jvno.ToString(), obj.SumDebit + obj.SumDebit, "Journal Entry", "journal", "Delete");
                     }
-                    catch { }
+                    catch (Exception ex)
+                    {
+                        MessageBox2.GetService().Show("Could not disable journal " + ids + ": " + ex.Message, "");
+                    }
                 }
             }
         }
