@@ -209,7 +209,7 @@ public class StaffAttendenceReportVM : Models.StaffAttReportList
                     var cellCode = kv.Value;
                     // Filter labels differ from map codes: "Half Day" is HalfDay, "Public Holiday"
                     // is Holiday, "Not Marked" is Unclassified.
-                    if (FilterStatus == "Present" && cellCode == "Present") { hasMatch = true; break; }
+                    if (FilterStatus == "Present" && (cellCode == "Present" || cellCode == "Processed")) { hasMatch = true; break; }
                     if (FilterStatus == "Half Day" && cellCode == "HalfDay") { hasMatch = true; break; }
                     if (FilterStatus == "WorkFromHome" && cellCode == "WorkFromHome") { hasMatch = true; break; }
                     if (FilterStatus == "Public Holiday" && cellCode == "Holiday") { hasMatch = true; break; }
@@ -217,7 +217,7 @@ public class StaffAttendenceReportVM : Models.StaffAttReportList
                     // 'Absent' covers real leave codes too.
                     if (FilterStatus == "Absent" && cellCode != "Present" && cellCode != "HalfDay"
                         && cellCode != "Holiday" && cellCode != "Weekend" && cellCode != "Unclassified"
-                        && cellCode != "WorkFromHome") { hasMatch = true; break; }
+                        && cellCode != "WorkFromHome" && cellCode != "Processed") { hasMatch = true; break; }
                 }
                 if (!hasMatch) continue;
             }
@@ -236,7 +236,7 @@ public class StaffAttendenceReportVM : Models.StaffAttReportList
                 // leaves the code empty.
                 if (staff.AttendanceDayMap.TryGetValue(h.Date, out var aggregateState))
                 {
-                    if (aggregateState == "Present") {
+                    if (aggregateState == "Present" || aggregateState == "Processed") {
                         status = "Present";
                     } else if (aggregateState == "HalfDay") {
                         status = "Half Day";
