@@ -345,15 +345,27 @@ public class Staff_AttendenceVM : ObservableObject
     }
 
     /// <summary>
-    /// None of these calls is awaited. SetDefaultStatuses runs on whatever staffAttModels holds
-    /// before the loads finish.
+    /// The loads run in order, and SetDefaultStatuses runs on staffAttModels after they finish.
     /// </summary>
     public void initialize()
     {
-            LoadEmployeeList(true);
-            LoadActiveShifts();
-            SetDefaultStatuses();
+            _ = InitializeAsync();
         }
+
+    private async Task InitializeAsync()
+    {
+        try
+        {
+            await LoadEmployeeList(true);
+            await LoadActiveShifts();
+            SetDefaultStatuses();
+            RefreshStats();
+        }
+        catch (Exception ex)
+        {
+            MessageBox2.GetService().Alert(ex.Message, "Staff Attendance", ZendeRix.Constants.MessageType.Error);
+        }
+    }
 
     private void SetDefaultStatuses()
     {
@@ -389,10 +401,8 @@ public class Staff_AttendenceVM : ObservableObject
 
     public async Task ReloadData()
     {
-        // A reload already in progress makes this call return at once without reloading, because
-        // WaitAsync(0) never waits for the lock.
-        if (!await _reloadLock.WaitAsync(0))
-            return;
+        // A reload already in progress makes this call wait for it to finish, then reload.
+        await _reloadLock.WaitAsync();
 
         isStaffLoading = true;
         try
@@ -411,7 +421,10 @@ public class Staff_AttendenceVM : ObservableObject
                     tempStaffAttendence.staffAttModels.Add(item);
             }
         }
-        catch { }
+        catch (Exception ex)
+        {
+            MessageBox2.GetService().Alert(ex.Message, "Staff Attendance", ZendeRix.Constants.MessageType.Error);
+        }
         finally
             {
                 // This is released before the loading flag clears and the stats refresh. Those
