@@ -57,7 +57,7 @@ namespace ZendeRix.VM.Hrm
 
             // The "All" entry leaves the staff filter empty, so every staff member's entries are
             // reported.
-            if (StaffName != "All")
+            if (!string.IsNullOrEmpty(StaffName) && StaffName != "All")
             {
                 // task_staff is joined to staff_register.idstaff_register, so the value compared
                 // here is a staff id.
