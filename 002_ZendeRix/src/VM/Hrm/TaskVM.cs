@@ -111,9 +111,9 @@ private async Task ViewdataTable()
         return new StaffWorkflowModel
         {
             id = reader.GetInt32("id").ToString(),
-            staff = reader.GetString("staff"),
-            task_Customer = reader.GetString("task_Customer"),
-            task = reader.GetString("task"),
+            staff = reader.IsDBNull("staff") ? "" : reader.GetString("staff"),
+            task_Customer = reader.IsDBNull("task_Customer") ? "" : reader.GetString("task_Customer"),
+            task = reader.IsDBNull("task") ? "" : reader.GetString("task"),
             moredetails = ZendeRixHelper.TryDeserialize<vmTaskReport>(reader.IsDBNull("moredetails") ? null : reader.GetString("moredetails"))
             ?? new vmTaskReport()
 
