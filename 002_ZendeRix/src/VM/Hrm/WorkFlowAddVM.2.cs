@@ -372,7 +372,7 @@ public class WorkFlowAddVM: Staff_workflow
 
             bool b;
             if (!isEditing)
-                b = await PelbeVanDb.MySQLWorkAsync("INSERT INTO staff_workflow(`moredetails`) Values('" + PelbeVanDb.MEs(json) + "')");
+                b = await PelbeVanDb.MySQLWorkAsync("INSERT INTO staff_workflow(`id`,`moredetails`) Values('" + PelbeVanDb.MEs(idx) + "','" + PelbeVanDb.MEs(json) + "')");
             else
                 b = await PelbeVanDb.MySQLWorkAsync($"UPDATE staff_workflow SET moredetails='{PelbeVanDb.MEs(json)}' WHERE `id` = '{PelbeVanDb.MEs(idx)}' ");
 
