@@ -602,7 +602,7 @@ namespace ZendeRix.VM.Hrm
             var rawId = await PelbeVanDb.MySQLStringAsync("SELECT LAST_INSERT_ID()", "");
             var newId = ZendeRix.cs.ZendeRixHelper.ConvertToInt(rawId);
 
-            await LoadShiftsData();
+            Shifts = await ZendeRix.cs.PelbevanHRMHelper2.LoadShifts(false);
             var newShift = Shifts.FirstOrDefault(s => s.Id == newId);
             if (newShift != null)
             {
@@ -817,14 +817,14 @@ namespace ZendeRix.VM.Hrm
             }
         }
 
-        private void EditClick(StaffDb obj)
+        private async void EditClick(StaffDb obj)
         {
             try
             {
                 // A null item throws here, and the error is shown by the catch below.
                 var id = obj.id;
                 if (id != null)
-                    GetStaffById(id);
+                    await LoadStaffForEdit(id);
             }
             catch (Exception e)
             {
