@@ -22,6 +22,7 @@ namespace ZendeRix.VM.Menu
             OnPropertyChanged(nameof(ReportMenus));
             OnPropertyChanged(nameof(FavouriteReportMenus));
             OnPropertyChanged(nameof(HasFavouriteReports));
+            OnPropertyChanged(nameof(ShowReportMenu));
             OnPropertyChanged(nameof(HasTicketDeskAccess));
             OnPropertyChanged(nameof(HasLeadsAccess));
             OnPropertyChanged(nameof(HasCrmAccess));
