@@ -111,7 +111,7 @@ namespace ZendeRix.VM
                         var _cost = (prod.Stock * item.cost - prods.ProductMore.production.totalBp) / (prod.Stock - prods.ProductMore.production.PrdQty);
                         // A zero result leaves the item's cost unchanged, and the item is not
                         // saved.
-                        if (_cost != 0)
+                        if (_cost != 0 && !double.IsNaN(_cost) && !double.IsInfinity(_cost))
                         {
                             item.cost = _cost;
                             _itemsToUpdate.Add(item);
