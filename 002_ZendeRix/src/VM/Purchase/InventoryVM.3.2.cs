@@ -354,7 +354,7 @@ namespace ZendeRix.VM.Purchase
             try
             {
                 var diag = await PelbeVanHelper2.GetService()
-                    .OpenOpenFileDialog("Excel 2007 and later|*.xlsx|Excel Macro-Enabled|*.xlsm|Excel older Version|*.xls|CSV|*.csv");
+                    .OpenOpenFileDialog("Excel 2007 and later|*.xlsx|Excel Macro-Enabled|*.xlsm");
 
                 var path = diag.Item1;
                 if (String.IsNullOrWhiteSpace(path))
