@@ -138,7 +138,7 @@ namespace ZendeRix.VM.Purchase
                 var supplierSearchResult1 = SupplierModel._SupplierList.Supplier.Where(x => x.Supplier.ToLower().Contains(SearchSupplier.ToLower())).OrderBy(x => x.Supplier).ToList();
                 var supplierSearchResult2 = result4.Where(x => x.Supplier.ToLower().Contains(SearchSupplier.ToLower())).OrderBy(x => x.Supplier).ToList();
                 var supplierSearchResult3 = SupplierModel._SupplierList.Supplier
-            .Where(x => x.Supplier.ToLower().Contains(SearchSupplier.ToLower()) && x.SupplierMob.ToLower().Contains(SearchSupplier) && x.ShopAddress.ToLower().Contains(SearchSupplier.ToLower()))
+            .Where(x => !x.Supplier.ToLower().Contains(SearchSupplier.ToLower()) && (x.SupplierMob?.ToLower().Contains(SearchSupplier.ToLower()) == true || x.ShopAddress?.ToLower().Contains(SearchSupplier.ToLower()) == true))
             .ToList();
 
                 SupplierList = supplierSearchResult1.Concat(supplierSearchResult2).Concat(supplierSearchResult3).ToList();
@@ -480,6 +480,8 @@ namespace ZendeRix.VM.Purchase
             if (_IsSaving)
                 return false;
             _IsSaving = true;
+            try
+            {
             bool success = false;
             string sql = "";
             // Runs before validation so that, when editing, wallet money already on the invoice
@@ -679,6 +681,11 @@ namespace ZendeRix.VM.Purchase
             }
             _IsSaving = false;
             return success;
+            }
+            finally
+            {
+                _IsSaving = false;
+            }
         }
         /// <summary>
         /// Builds one stock record per row and then sends only the differences from the previous
