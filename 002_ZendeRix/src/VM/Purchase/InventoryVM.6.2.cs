@@ -38,7 +38,7 @@ namespace ZendeRix.VM.Purchase
                         idx = _data.InvDataMore.VIdx,
                         MultiCode = _data.InvDataMore.MultiCode,
                         Name = _data.InvDataMore.VName,
-                        Price = ZendeRixHelper.ReverseCalc(_data.SaleAmtPerUnit, _data.SalesTaxCessInc),
+                        Price = _data.SalesTaxInclPerUnit ? ZendeRixHelper.ReverseCalc(_data.SaleAmtPerUnit, _data.SalesTaxCessInc) : _data.SaleAmtPerUnit,
                         Qty = mode == "PurchaseReturn" ? _data.PurchaseQty * -1 : _data.PurchaseQty,
                         SingleCode = _data.InvDataMore.SingleCode,
                         Type = _data.InvDataMore.VType
@@ -176,6 +176,7 @@ namespace ZendeRix.VM.Purchase
 
             var sqlItemUpdate = new List<string>();
             var QueryValues = new List<string>();
+            bool sourceBillUpdated = false;
 
             foreach (var invTemp in Data)
             {
@@ -236,8 +237,9 @@ namespace ZendeRix.VM.Purchase
                     data.Notes = PelbeVanDb.MEs(invTemp.Notes ?? "");
                 }
                 // Converted source bill: record the received quantity and status on each source row
-                if (invMore.IsConvertBill && !string.IsNullOrEmpty(invMore.PrevInv))
+                if (invMore.IsConvertBill && !string.IsNullOrEmpty(invMore.PrevInv) && !sourceBillUpdated)
                 {
+                    sourceBillUpdated = true;
                     string hookTable = !string.IsNullOrEmpty(invMore.PrevMode) ? invMore.PrevMode : "lpo";
                     string hookSql = $"SELECT uid, Qty, moredetails FROM `{hookTable}` WHERE InvNo = '{PelbeVanDb.MEs(invMore.PrevInv)}'";
                     await foreach (var (sourceUid, sourceOrderedQty, sourceMore) in
