@@ -93,7 +93,7 @@ namespace ZendeRix.VM.Purchase
                 // Only Due is implicit; explicit tenders must cover the total.
                 {
                     // When only Due is chosen, a shortfall is allowed and treated as due.
-                    if (invMore.PayX.XCash || invMore.PayX.XBank || invMore.PayX.XPart || invMore.PayX.XWallet || invMore.PayX.XPart)
+                    if (invMore.PayX.XCash || invMore.PayX.XCard || invMore.PayX.XBank || invMore.PayX.XUPI || invMore.PayX.XPart || invMore.PayX.XWallet)
                     {
                         MessageBox2.GetService().Alert("Paid amount is less than invoice total", "Paid amount is insufficient", Constants.MessageType.Notification);
                         _IsSaving = false;
