@@ -625,9 +625,9 @@ namespace ZendeRix.VM.Purchase
                     item.Cost = calculatedCost;
 
 
-                    // New items were already saved above, so only existing items are flagged for
-                    // update here.
-                    if (needsCostUpdate && !item.IsNewItem)
+                    // New items were saved above before their cost was known, so they are flagged
+                    // for update as well.
+                    if (needsCostUpdate)
                     {
                         item.IsUpdateItem = true;
                     }
@@ -646,6 +646,8 @@ namespace ZendeRix.VM.Purchase
                     success = false;
                     break;
                 }
+                // A new item was stored above under its own UID; it is updated there.
+                if (newItem.IsNewItem) item.IsTempUID = false;
 
                 await PelbeVanItemHelper.SyncItemToCentralAsync(item);
                 newItem.Item = item;
