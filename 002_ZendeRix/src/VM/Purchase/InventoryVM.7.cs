@@ -140,6 +140,7 @@ public partial class InventoryVM : ObservableObject
 
         List<string> sqlItemUpdate = [ ];
         List<string> QueryValues = [ ];
+        bool orderRowsUpdated = false;
         foreach (InventoryData invTemp in Data)
         {
             // Items without a UID are skipped rather than saved as orphan rows.
@@ -202,8 +203,9 @@ public partial class InventoryVM : ObservableObject
                 inventoryDB.Notes = string.IsNullOrEmpty(invTemp.Notes) ? invTemp.Notes : PelbeVanDb.MEs(invTemp.Notes);
             }
 
-            if (invMore.IsConvertBill && !string.IsNullOrEmpty(invMore.PrevInv))
+            if (invMore.IsConvertBill && !string.IsNullOrEmpty(invMore.PrevInv) && !orderRowsUpdated)
             {
+                orderRowsUpdated = true;
                 // PrevMode names the order table, defaulting to 'lpo'. Backticks are doubled so
                 // the name cannot break out of the quoted identifier.
                 string table = (!string.IsNullOrEmpty(invMore.PrevMode) ? invMore.PrevMode : "lpo").Replace("`", "``");
