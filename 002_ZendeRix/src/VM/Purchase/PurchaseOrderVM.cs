@@ -624,6 +624,7 @@ namespace ZendeRix.VM.Purchase
             LoadLocalPurchaseOrder();
 
             bool SuccessfullyStored = false;
+            bool anyGroupFailed = false;
             List<StockAvailableModel> _currentStock = new List<StockAvailableModel>();
             // Capture the root LPO number BEFORE the loop so later iterations can't clobber
             // it — InvVM.invMore is shared, and iteration 2 may overwrite invMore.InvNo.
@@ -642,6 +643,7 @@ namespace ZendeRix.VM.Purchase
             // the branches below assigns new ones.
             foreach (var VM in SupplierPurchaseOrder)
             {
+                _currentStock.Clear();
                 var originalInvNo = VM.invMore?.InvNo ?? string.Empty;
                 // True only when the group has at least one row and none of its rows came from the
                 // order being edited; an empty group is never counted as all-new.
@@ -762,8 +764,12 @@ namespace ZendeRix.VM.Purchase
 
                     SuccessfullyStored = true;
                 }
+                else
+                {
+                    anyGroupFailed = true;
+                }
             }
-            if (SuccessfullyStored)
+            if (SuccessfullyStored && !anyGroupFailed)
             {
                 // Converting a requisition: for each of its rows, the quantities ordered across
                 // all supplier groups are added to what was converted earlier. For example, with
