@@ -7,6 +7,7 @@ using ZendeRix.Models.InvetoryModel;
 using ZendeRix.Models.ItemsModel;
 using ZendeRix.Models.Sealed;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Text.Json.Serialization;
 using System.Windows.Input;
 
@@ -312,7 +313,7 @@ namespace ZendeRix.VM.Purchase
 
                 var valueString =
                     $"('{Date:yyyy-MM-dd}', '{PelbeVanDb.MEs(invoiceNo)}', '{PelbeVanDb.MEs(finalUid)}', " +
-                    $"'{PelbeVanDb.MEs(item.NewItemname)}', '{item.Qty}', '{PelbeVanDb.MEs(jsonmore)}')";
+                    $"'{PelbeVanDb.MEs(item.NewItemname)}', '{item.Qty.ToString(CultureInfo.InvariantCulture)}', '{PelbeVanDb.MEs(jsonmore)}')";
 
                 values.Add(valueString);
             }
