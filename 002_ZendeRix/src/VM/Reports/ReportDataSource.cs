@@ -238,7 +238,7 @@ namespace ZendeRix.VM.Reports
                 if (pairs.Count == 0)
                     return;
                 // Remembered before anything is laid over it, so it is recorded once for the whole visit
-                if (firstMove)
+                if (firstMove || _savedDates == null)
                     _savedDates = pairs.SelectMany(p => new[] { p.From, p.To })
                         .Where(x => x.Prop != null && x.Prop.CanWrite)
                         .Select(x => (x.Target, x.Prop!, (DateTime)x.Prop!.GetValue(x.Target)!)).ToList();
