@@ -276,8 +276,10 @@ namespace ZendeRix.VM.Restaurant
                     // cannot bury the till.
                     while (Toasts.Count > MaxVisible)
                     {
-                        var overflow = Toasts[^1];
-                        Toasts.RemoveAt(Toasts.Count - 1);
+                        // Paused toasts and bill requests are kept; the oldest other toast goes.
+                        var overflow = Toasts.LastOrDefault(t => !t.Paused && !t.IsBillRequest);
+                        if (overflow == null) break;
+                        Toasts.Remove(overflow);
                         // Overflow is claimed as accepted so the same row
                         // does not pop back on the next poll.
                         _ = PwaApiServer.ClaimPwaEventAsync(overflow.Id, "accepted", Me());
