@@ -154,11 +154,16 @@ namespace ZendeRix.VM.Restaurant
                     while (Toasts.Count > MaxVisible)
                     {
                         // Any kind over the cap is claimed as accepted, bill requests and table
-                        // calls included, and the claim's result is ignored. For example, 3 on
+                        // calls included, and a failed claim is dropped from _seen so a later
+                        // refresh can show it again. For example, 3 on
                         // screen plus 2 new gives 5, so the oldest is accepted.
                         var over = Toasts[Toasts.Count - 1];
                         Toasts.RemoveAt(Toasts.Count - 1);
-                        _ = PwaApiServer.ClaimPwaEventAsync(over.Id, "accepted", Me());
+                        _ = PwaApiServer.ClaimPwaEventAsync(over.Id, "accepted", Me()).ContinueWith(c =>
+                        {
+                            if (c.Status != TaskStatus.RanToCompletion || !c.Result)
+                                Post(() => _seen.Remove(over.Id));
+                        });
                     }
 
                     // The sound and reload fire only when at least one new toast was inserted.
