@@ -67,6 +67,8 @@ namespace ZendeRix.VM.Sales
         private bool _isJobSearch;
         private ObservableCollection<PreviousInvoiceSearch>? _jobcardList;
         private PreviousInvoiceSearch? _JobcardListSelected;
+        private int _jobcardLookupVersion;
+        private int _invoiceLookupVersion;
 
         [ObservableProperty]
         private bool _popupInvItemSearch;
@@ -440,6 +442,7 @@ namespace ZendeRix.VM.Sales
         public async System.Threading.Tasks.Task JobcardChangeFun(string val)
         {
             // Cleared first so results from the previous text do not stay in the list.
+            int version = ++_jobcardLookupVersion;
             JobcardList.Clear();
             if (!string.IsNullOrEmpty(val))
             {
@@ -462,6 +465,10 @@ namespace ZendeRix.VM.Sales
                         CustomerName = order.CosName,
                         InvoiceDate = order.Date
                     };
+                    if (version != _jobcardLookupVersion)
+                    {
+                        return;
+                    }
                     // Each row is added as a copy, so list entries are separate objects.
                     AddToJobcardList(dt.ShallowCopy());
                 }
@@ -474,6 +481,7 @@ namespace ZendeRix.VM.Sales
 
         public async System.Threading.Tasks.Task LoadPreviousInvoice(string InvoiceSearch)
         {
+            int version = ++_invoiceLookupVersion;
             PreviousInvoiceSearchList?.Clear();
             PopupInvItemSearch = !string.IsNullOrWhiteSpace(InvoiceSearch);
 
@@ -512,6 +520,10 @@ namespace ZendeRix.VM.Sales
                         CustomerName = stockItem.CosName,
                         InvoiceDate = stockItem.Date
                     };
+                    if (version != _invoiceLookupVersion)
+                    {
+                        return;
+                    }
                     AddPreviousInvoiceSearch(dt.ShallowCopy());
                 }
             }
