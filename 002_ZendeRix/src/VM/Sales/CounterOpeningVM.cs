@@ -142,8 +142,8 @@ namespace ZendeRix.VM.Sales
                 day = await PelbeVanDb.MySQLStringAsync("SELECT COALESCE(`moredetails`->>'$.day') FROM opening WHERE `Status`='' AND COALESCE(`moredetails`->>'$.type','')='day';");
                 shift = await PelbeVanDb.MySQLStringAsync("SELECT COALESCE(`moredetails`->>'$.shift') FROM opening WHERE `Status`='' AND COALESCE(`moredetails`->>'$.type','')='shift';");
                 // Reads the counter name from the `staffs` array of the open shift record, keeping
-                // only the staff entry that matches the given id.
-                counter = await PelbeVanDb.MySQLStringAsync("SELECT j.counterName FROM opening, JSON_TABLE(`moredetails`, '$.staffs[*]' COLUMNS ( counterName  VARCHAR(20) PATH '$.name', staff_id  VARCHAR(20) PATH '$.staffId' )) j  WHERE `Status`='' AND j.`staff_id` = '5' AND COALESCE(`moredetails`->>'$.type','')='shift';");
+                // only the staff entry that matches the signed-in staff id.
+                counter = await PelbeVanDb.MySQLStringAsync("SELECT j.counterName FROM opening, JSON_TABLE(`moredetails`, '$.staffs[*]' COLUMNS ( counterName  VARCHAR(20) PATH '$.name', staff_id  VARCHAR(20) PATH '$.staffId' )) j  WHERE `Status`='' AND j.`staff_id` = @sid AND COALESCE(`moredetails`->>'$.type','')='shift';", new Dictionary<string, object?> { ["@sid"] = SettingsModel._PelbevanSet.staff_id ?? "" });
             }
         }
 
