@@ -98,7 +98,9 @@ namespace ZendeRix.VM.Sales
                 // When the result is not valid JSON, the summary already on screen stays as it is.
                 if (cs.ZendeRixHelper.IsValidJson(r))
                 {
-                    Newtonsoft.Json.JsonConvert.DeserializeObject<DailyCloseVM>(r).ShallowCopy();
+                    Newtonsoft.Json.JsonConvert.PopulateObject(r, this, new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace });
+                    // Every list is replaced, so bindings are told that all properties changed.
+                    OnPropertyChanged(string.Empty);
 
                 }
             }
