@@ -548,8 +548,15 @@ LEFT OUTER JOIN items ON ItemID = uid LEFT OUTER JOIN customer ON s.Cosid = cust
             BillMode billmode = BillMode.Unknown;
             // Enum.TryParse without an ignoreCase flag matches Mode case-sensitively.
             Enum.TryParse(obj.Mode, out billmode);
-            PelbeVanInvoiceHelper.DisableInvoice(obj.InvoiceNo, obj.Table, billmode);
-            await LoadInvoiceReport(0);
+            try
+            {
+                await PelbeVanInvoiceHelper.DisableInvoice(obj.InvoiceNo, obj.Table, billmode);
+                await LoadInvoiceReport(0);
+            }
+            catch (Exception ex)
+            {
+                await MessageBox2.GetService().ShowMD(ex.Message);
+            }
         }
         private async void AgentDeliveryClick(InvoiceReportSingle obj)
         {
