@@ -273,6 +273,7 @@ namespace ZendeRix.VM.Sales
             set
             {
                 if (_department == value) return;
+                _department = value;
                 OnPropertyChanged(nameof(Department));
             }
         }
