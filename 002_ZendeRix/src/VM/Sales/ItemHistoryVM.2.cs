@@ -236,12 +236,13 @@ using System.Threading.Tasks;
                     w = "";
                 }
 
-                    // Rows are grouped per InvoiceNo, giving one line per invoice. VAT is added
+                    // Rows are grouped per InvoiceNo, price and VAT with quantities summed, giving
+                    // one line per invoice and price. VAT is added
                     // only when vat > 0 and is rounded to the currency decimals, so a price of 200
                     // at a VAT of 10 gives 220.
-                    string s = $"SELECT Date, CosName, InvoiceNo, Qty, if (vat>0, ROUND((Price * Vat/100) + Price, {PelbevanPref._runtime._CurrencyList.CurrencyDecimal}),Price) AS 'Selling' FROM (SELECT `Date` AS 'Date',  " +
-                        $" CosName, InvoiceNo, `Item` AS 'ItemName' ,Qty, Price, Vat, SUM(GTotal) AS 'GTotal' FROM `sales_items` WHERE `ItemID` = '{MySqlConnector.MySqlHelper.EscapeString(_idx ?? "")}' {w} " +
-                        $" AND `BillStatus` != 'Disable' AND invoicetype != 'Return' GROUP BY InvoiceNo ORDER BY `Date`) a";
+                    string s = $"SELECT Date, CosName, InvoiceNo, Qty, if (vat>0, ROUND((Price * Vat/100) + Price, {PelbevanPref._runtime._CurrencyList.CurrencyDecimal}),Price) AS 'Selling' FROM (SELECT MIN(`Date`) AS 'Date',  " +
+                        $" MAX(CosName) AS CosName, InvoiceNo, MAX(`Item`) AS 'ItemName' ,SUM(Qty) AS Qty, Price, Vat, SUM(GTotal) AS 'GTotal' FROM `sales_items` WHERE `ItemID` = '{MySqlConnector.MySqlHelper.EscapeString(_idx ?? "")}' {w} " +
+                        $" AND `BillStatus` != 'Disable' AND invoicetype != 'Return' GROUP BY InvoiceNo, Price, Vat ORDER BY `Date`) a";
 
                 await foreach (var row in PelbeVanDb.MySQLStreamAsync(s, r => new SalesItemReportModel
                 {
