@@ -23,6 +23,7 @@ namespace ZendeRix.VM.Sales
     public class RentalOutListVM : ObservableObject
     {
         bool _isLoading;
+        bool _reloadPending;
         string _searchKey = "";
         /// <summary>Paid/Unpaid filter dropdown. Values: "All" / "Paid" / "Unpaid".</summary>
         string _paidFilter = "All";
@@ -106,7 +107,8 @@ namespace ZendeRix.VM.Sales
         // ---------- load ----------
         public async Task LoadAsync()
         {
-            if (IsLoading) return;
+            if (IsLoading) { _reloadPending = true; return; }
+            _reloadPending = false;
             IsLoading = true;
             try
             {
@@ -295,6 +297,7 @@ namespace ZendeRix.VM.Sales
                 MessageBox2.GetService().ShowE(ex.Message, "Rental Out list", 2);
             }
             finally { IsLoading = false; }
+            if (_reloadPending) { _reloadPending = false; await LoadAsync(); }
         }
 
         public int TotalRows     => Rows.Count;
