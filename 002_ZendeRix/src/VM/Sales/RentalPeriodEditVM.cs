@@ -119,7 +119,7 @@ namespace ZendeRix.VM.Sales
                 var delta = end - start;
                 int derivedUnits;
                 // The period is upper-cased here, and an empty period means days. RecalcEndDate
-                // matches case-sensitively and sends unmatched codes to days.
+                // upper-cases it too and sends unmatched codes to days.
                 switch (per)
                 {
                     // Rounds up, so 90 minutes gives 2 hours.
@@ -422,7 +422,7 @@ namespace ZendeRix.VM.Sales
                 }
 
                 DateTime end;
-                var per = _rentPer ?? "D";
+                var per = (_rentPer ?? "D").ToUpperInvariant();
 
                 switch (per)
                 {
