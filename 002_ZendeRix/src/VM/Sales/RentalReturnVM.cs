@@ -193,10 +193,11 @@ namespace ZendeRix.VM.Sales
                     return 0;
                 })) { }
 
-                // Paid = CR side on cash/wallet accounts (0 or '-4'), DR side counted negative.
+                // Paid = CR side on cash/wallet/card-UPI accounts (0, '-4' or '-2') or rows with the
+                // customer on the DR side (bank and other tenders); the mirror side counts negative.
                 string payQ = $@"
-                    SELECT ROUND(COALESCE(SUM(IF(`AccountCr` = 0 OR `AccountCr` = '-4', `Amount`,
-                                           IF(`AccountDr` = 0 OR `AccountDr` = '-4', -`Amount`, 0))), 0), 2) AS `Paid`
+                    SELECT ROUND(COALESCE(SUM(IF(`AccountCr` = 0 OR `AccountCr` = '-4' OR `AccountCr` = '-2' OR `AccountDr` = @cus, `Amount`,
+                                           IF(`AccountDr` = 0 OR `AccountDr` = '-4' OR `AccountDr` = '-2' OR `AccountCr` = @cus, -`Amount`, 0))), 0), 2) AS `Paid`
                     FROM `acctransaction`
                     WHERE `Type` = 'Invoice' AND `PelbevanRef` != 'Disable' AND `Reference` = '{inv}';";
                 double invPaid = 0;
@@ -204,7 +205,7 @@ namespace ZendeRix.VM.Sales
                 {
                     invPaid = reader.IsDBNull(reader.GetOrdinal("Paid")) ? 0 : Convert.ToDouble(reader.GetValue(reader.GetOrdinal("Paid")));
                     return 0;
-                })) { }
+                }, "", new Dictionary<string, object?> { ["@cus"] = CustomerId ?? "" })) { }
 
                 // moredetails on the invoice row may carry an advance already collected.
                 string advQ = $@"
@@ -444,9 +445,8 @@ namespace ZendeRix.VM.Sales
                     }
                     // XDue (credit) or no cash → no row.
                 }
-                // The account code goes into AccountCr and the payee into AccountDr. So only the
-                // cash (0) and wallet (-4) rows match the Paid query in LoadAsync; -2 and bank
-                // rows do not.
+                // The account code goes into AccountCr and the payee into AccountDr, so every row
+                // written here counts as paid in LoadAsync's Paid query.
                 if (accRow.Count > 0)
                 {
                     var accRows = accRow.Select(r =>
