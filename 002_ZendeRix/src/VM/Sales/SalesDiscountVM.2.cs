@@ -172,6 +172,7 @@ namespace ZendeRix.VM.Sales
                         break;
                     }
             }
+            SetDiscountTextEditing(field, false);
             // All four texts are rewritten in one pass under the sync depth, so none of them is
             // parsed back into the model.
             ForceSyncAllDiscountTextsFromModel();
@@ -250,10 +251,14 @@ namespace ZendeRix.VM.Sales
                     double discntLimit = PelbevanPref._accessLimit.sales.discountLimit;
                     double invoiceLinesTaxableSum = InvoiceDtx.InvoiceLinesTaxableSum;
                     double invoiceLinesGrossWithTax = InvoiceDtx.InvoiceLinesGrossWithTax;
-                    // Limits apply only when an edit ends. The percentage field has no case here
-                    // and keeps only the 0–100 clamp from parsing.
+                    // Limits apply only when an edit ends. The percentage field is capped at the
+                    // limit itself.
                     switch (field)
                     {
+                        case 3:
+                            if (InvoiceDtx.DiscountPercentage > discntLimit)
+                                InvoiceDtx.DiscountPercentage = discntLimit;
+                            break;
                         case 0:
                             // With gross 200 and limit 10 the final amount cannot go below 180.
                             double finalMin = invoiceLinesGrossWithTax * (1 - (discntLimit / 100));
@@ -433,10 +438,10 @@ namespace ZendeRix.VM.Sales
             return tryTo / scale;
         }
 
-        /// <param name="dec">-1 = "no rounding": same as <see cref="double.ToString()"/> (e.g. percent). Otherwise fixed decimals.</param>
+        /// <param name="dec">-1 = "no rounding": same as <see cref="double.ToString()"/> in invariant culture (e.g. percent). Otherwise fixed decimals.</param>
         string FormatDoubleForText(double value, int dec)
         {
-            if (dec == -1) return value.ToString();
+            if (dec == -1) return value.ToString(System.Globalization.CultureInfo.InvariantCulture);
             value = Math.Round(value, dec, MidpointRounding.AwayFromZero);
             // With 0 decimals, 12.5 gives "13" (away from zero). With 2 decimals, 7 gives "7.00".
             if (dec <= 0)
