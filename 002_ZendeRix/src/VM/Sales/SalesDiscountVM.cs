@@ -324,6 +324,10 @@ namespace ZendeRix.VM.Sales
 							if (InvoiceDtx.DiscountWithTax > maxDiscWithTax)
 								InvoiceDtx.DiscountWithTax = maxDiscWithTax;
 							break;
+						case 3:
+							if (InvoiceDtx.DiscountWithoutTax > maxLines)
+								InvoiceDtx.DiscountWithoutTax = maxLines;
+							break;
 					}
 				}
 
