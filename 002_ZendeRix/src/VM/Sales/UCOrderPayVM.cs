@@ -267,11 +267,11 @@ namespace ZendeRix.VM.Sales
             SaveFunctions(true);
         }
 
-        private void SaveFunctions(bool print)
+        private async void SaveFunctions(bool print)
         {
             // An advance must be recorded against a customer. With nothing received the order may
             // be saved without one.
-            if (AmountReceived > 0 && string.IsNullOrEmpty(InvoiceDtx.Customerx.cosid))
+            if (AmountReceived > 0 && string.IsNullOrEmpty(InvoiceDtx.Customerx?.cosid))
             {
                 MessageBox2.GetService().Alert("Please Select a Customer", "", Constants.MessageType.Notification);
                 return;
@@ -308,8 +308,8 @@ namespace ZendeRix.VM.Sales
                 InvoiceDtx._jobCard.table = InvoiceDtx.Table = "orders";
             }
 
-            saveandprint(inovicetype, print, _SMS);
-            cancellationTokenSource.Cancel();
+            // saveandprint closes the screen once saved; a "No" to its empty-list prompt leaves it open.
+            await saveandprint(inovicetype, print, _SMS);
         }
 
         public async Task saveandprint(Constants.BillMode inovicetype, bool print = true, bool SMS = false)
