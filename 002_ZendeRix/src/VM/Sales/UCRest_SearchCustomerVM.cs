@@ -13,7 +13,7 @@ namespace ZendeRix.VM.Sales
     /// <summary>
     /// Customer picker for a bill: search, select, add or edit the bill's customer.
     /// </summary>
-    public class UCRest_SearchCustomerVM : ObservableObject
+    public partial class UCRest_SearchCustomerVM : ObservableObject
     {
         CancellationTokenSource cancellationTokenSource;
         public UCRest_SearchCustomerVM(InvoiceMainDatas _InvoiceDtx, CancellationTokenSource _cancellationTokenSource)
