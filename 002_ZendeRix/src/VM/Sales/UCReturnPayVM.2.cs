@@ -184,7 +184,8 @@ public partial class UCReturnPayVM : ObservableObject
         InvoiceDtx.cardamt = InvoiceDtx.CashpaidTxt = 0;
         InvoiceDtx.tblreturn = InvoiceDtx.totalSum;
         // A wallet refund is settled at once, with a balance of 0 and a status of "paid". An
-        // account refund is saved "unpaid" with the whole total outstanding.
+        // account refund keeps the whole total as its balance and is paid out now, so it is
+        // "paid" too.
         if (InvoiceDtx.invPay.toWallet)
         {
             InvoiceDtx.balancetxt = 0;
@@ -193,7 +194,7 @@ public partial class UCReturnPayVM : ObservableObject
         else
         {
             InvoiceDtx.balancetxt = InvoiceDtx.totalSum;
-            InvoiceDtx.BillStatus = "unpaid";
+            InvoiceDtx.BillStatus = "paid";
         }
         InvoiceDtx.BillMode = ZendeRix.Constants.BillMode.Return;
 
