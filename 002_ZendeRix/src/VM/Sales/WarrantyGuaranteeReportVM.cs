@@ -128,8 +128,8 @@ public partial class WarrantyGuaranteeReportVM : ObservableObject
             moreWhere += $" AND (s.`InvoiceNo` LIKE '%{key}%' " +
                          $"OR s.`ItemID` LIKE '%{key}%' " +
                          $"OR s.`Item` LIKE '%{key}%' " +
-                         $" OR COALESCE(s.`moredetails`->>'$.VCode','') LIKE '%{key}%' " +
-                         $"OR COALESCE(s.`moredetails`->>'$.VName','') LIKE '%{key}%') ";
+                         $" OR (JSON_VALID(s.`moredetails`) AND COALESCE(s.`moredetails`->>'$.VCode','') LIKE '%{key}%') " +
+                         $"OR (JSON_VALID(s.`moredetails`) AND COALESCE(s.`moredetails`->>'$.VName','') LIKE '%{key}%')) ";
         }
 
         // JSON_VALID(string) — never JSON_VALID(JSON NULL): MySQL rejects IF(json IS NOT NULL, JSON_VALID(json), …).
@@ -149,10 +149,10 @@ SELECT s.`id` AS SalesLineId,
        s.`Item` AS ItemName,
        s.`CosName` AS CustomerName,
        ROUND(s.`GTotal`, 2) AS Price,
-       s.`moredetails`->>'$.wty' AS WtyRaw,
-       s.`moredetails`->>'$.gty' AS GtyRaw,
-       COALESCE(NULLIF(s.`moredetails`->>'$.VCode',''), '') AS VariantCode,
-       COALESCE(NULLIF(s.`moredetails`->>'$.VName',''), '') AS VariantName,
+       CASE WHEN JSON_VALID(s.`moredetails`) THEN s.`moredetails`->>'$.wty' ELSE NULL END AS WtyRaw,
+       CASE WHEN JSON_VALID(s.`moredetails`) THEN s.`moredetails`->>'$.gty' ELSE NULL END AS GtyRaw,
+       CASE WHEN JSON_VALID(s.`moredetails`) THEN COALESCE(NULLIF(s.`moredetails`->>'$.VCode',''), '') ELSE '' END AS VariantCode,
+       CASE WHEN JSON_VALID(s.`moredetails`) THEN COALESCE(NULLIF(s.`moredetails`->>'$.VName',''), '') ELSE '' END AS VariantName,
        CASE WHEN JSON_VALID(s.`moredetails`) THEN COALESCE(s.`moredetails`->>'$.WarrantyGuaranteeRemark','') ELSE '' END AS LineRemark
 FROM `sales_items` s
 LEFT JOIN `items` i ON i.`UID` = s.`ItemID`
