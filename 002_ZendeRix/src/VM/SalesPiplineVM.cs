@@ -437,9 +437,15 @@ namespace ZendeRix.VM
             }
 
 
-            // When the query returns null or no rows, the list stays empty and none of the
-            // MainList notifications are raised.
+            // When the query returns null or no rows, the list stays empty and the MainList
+            // views are notified of the empty list.
             var result = await PelbeVanDb.MySQLSelectAdaAsync(query);
+            if (result == null || result.Rows.Count == 0)
+            {
+                OnPropertyChanged(nameof(OrdersMainList));
+                OnPropertyChanged(nameof(EstimateMainList));
+                OnPropertyChanged(nameof(InvoiceMainList));
+            }
             if (result != null && result.Rows.Count > 0)
             {
                 foreach (DataRow row in result.Rows)
@@ -683,6 +689,12 @@ namespace ZendeRix.VM
         {
             if (SelectedOrders != null && !string.IsNullOrEmpty(SelectedOrders.BillNo))
             {
+                if (SelectedOrders.Converted == "Converted")
+                {
+                    MessageBox2.GetService().Alert("This order is already converted to invoice.", "Warning", MessageType.Notification);
+                    return;
+                }
+
                 if (await MessageBox2.GetService().ShowMD("Are you sure you want to convert this order to sales invoice?", "Confirm convert", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
                 {
                     // If BillType is not a BillMode name, blm becomes default(BillMode).
