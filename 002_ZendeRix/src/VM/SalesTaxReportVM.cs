@@ -378,8 +378,8 @@ namespace ZendeRix.VM
                 }
                 else if (searchmodel.InvoiceBool)
                 {
-                    // One row per date and invoice number. Freight is the sum of ShipmentCharge
-                    // over the rows in the group.
+                    // One row per date and invoice number. Freight and the shipment details come
+                    // from the group's first row, since every row of an invoice carries the same ones.
                     filteredList = (from s in filteredList
                                     group s by new
                                     {
@@ -405,7 +405,8 @@ namespace ZendeRix.VM
                                         CGST = g.Sum((SalesTaxReportVM.SalesTaxListModel x) => x.CGST),
                                         TotalGST = Math.Round(g.Sum((SalesTaxReportVM.SalesTaxListModel x) => x.TotalGST), PelbevanPref._runtime._CurrencyList.CurrencyDecimal),
                                         SubTotal = Math.Round(g.Sum((SalesTaxReportVM.SalesTaxListModel x) => x.SubTotal), PelbevanPref._runtime._CurrencyList.CurrencyDecimal),
-                                        Freightcharge = Math.Round(g.Sum((SalesTaxReportVM.SalesTaxListModel x) => x.SalesMoredetails?.Shipmentx.ShipmentCharge ?? 0.0), PelbevanPref._runtime._CurrencyList.CurrencyDecimal)
+                                        Freightcharge = Math.Round(g.First().SalesMoredetails?.Shipmentx.ShipmentCharge ?? 0.0, PelbevanPref._runtime._CurrencyList.CurrencyDecimal),
+                                        SalesMoredetails = g.First().SalesMoredetails.ShallowCopy()
                                     }).AsEnumerable();
                 }
                 else if (searchmodel.HsnBool)
@@ -1262,7 +1263,7 @@ namespace ZendeRix.VM
                  $"AND '{searchmodel.DateTo.ToString("yyyy-MM-dd")}') AND `BillStatus` != 'Disable' \r\n" +
                  "GROUP BY InvoiceNo, Item, date, Vat ORDER BY  YEAR(`date`) ASC, MONTH(`date`) ASC, Cast(InvoiceNo1 as UNSIGNED) ");
             // The list is cleared before the result is read. The notifications at the end are
-            // raised only when at least one row came back.
+            // raised whether or not any row came back.
             SalesTaxReportList.Clear();
             if (Customers != null && Customers.Rows.Count > 0)
             {
@@ -1304,10 +1305,10 @@ namespace ZendeRix.VM
                 // shipment details to the rows already there. The notifications below come after
                 // it, so freight and grand totals are read with those details in place.
                 await LoadMoredetails(InvoiceNoList);
-
-                OnPropertyChanged("SalesTaxReportMainList");
-                InputChange();
             }
+
+            OnPropertyChanged("SalesTaxReportMainList");
+            InputChange();
         }
         /// <summary>
         /// An id that is not found gives an empty customer, never null. The item and supplier
