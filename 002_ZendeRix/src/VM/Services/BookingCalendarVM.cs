@@ -143,7 +143,9 @@ namespace ZendeRix.VM.Services
         {
             try
             {
-                var counts = await BookingSystemHelper.GetMonthCountsAsync(DisplayMonth);
+                var month = DisplayMonth;
+                var counts = await BookingSystemHelper.GetMonthCountsAsync(month);
+                if (month != DisplayMonth) return;
                 // The total covers every count returned, not only the 42 cells shown.
                 MonthTotal = counts.Values.Sum();
 
@@ -179,12 +181,14 @@ namespace ZendeRix.VM.Services
 
         public async Task LoadDayAsync()
         {
-            // A call made while a load is running returns at once; it is dropped, not queued.
+            // A call made while a load is running returns at once; the running load reloads
+            // afterwards if the date changed meanwhile.
             if (IsLoading) return;
             IsLoading = true;
+            var date = SelectedDate;
             try
             {
-                var list = await BookingSystemHelper.LoadBookingsAsync(SelectedDate, SelectedDate);
+                var list = await BookingSystemHelper.LoadBookingsAsync(date, date);
 
                 DayBookings.Clear();
                 foreach (var b in list) DayBookings.Add(b);
@@ -200,6 +204,7 @@ namespace ZendeRix.VM.Services
             {
                 IsLoading = false;
             }
+            if (date != SelectedDate) await LoadDayAsync();
         }
     }
 }
