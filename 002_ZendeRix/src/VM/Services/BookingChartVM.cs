@@ -38,6 +38,7 @@ namespace ZendeRix.VM.Services
                 GetBookingList();
             }
             public ObservableCollection<InvoiceMainDatas> invList { get; set; } = new ObservableCollection<InvoiceMainDatas>();
+            private int _loadVersion;
             private DateTime _selectedDate = DateTime.Now;
             public DateTime selectedDate
             {
@@ -167,9 +168,11 @@ namespace ZendeRix.VM.Services
             public async Task GetBookingList()
             {
                 isLoading = true;
+                var loadVersion = ++_loadVersion;
 
                 // The same date is passed as start and end, so only the selected day is fetched.
                 var getBookingList_A = await PelbeVanInvoiceHelper.getBookings(selectedDate.ToString("yyyy-MM-dd"), selectedDate.ToString("yyyy-MM-dd"), "", "", "", "", "", true);
+                if (loadVersion != _loadVersion) return;
                 invList.Clear();
                 if (getBookingList_A != null && getBookingList_A.Count > 0)
                 {
@@ -220,6 +223,7 @@ namespace ZendeRix.VM.Services
                         // Customers are looked up one row at a time, each awaited before the next
                         // row.
                         await PelbeVanInvoiceHelper.SelectCustomer(_invoiceDt, _invoiceDt.Customerx.cosid);
+                        if (loadVersion != _loadVersion) return;
 
                         // A deep copy is stored, not _invoiceDt itself.
                         invList.Add(_invoiceDt.DeepCopy());
