@@ -232,11 +232,12 @@ namespace ZendeRix.VM.Services
 
         bool FieldMatchesCurrent(JobCardField w)
         {
-            return w.val.ToLower().Contains(JobCardMain?.JobCardMd?.Data?.FirstOrDefault(x => w.Head == x.Head)?.val.ToLower());
+            var current = JobCardMain?.JobCardMd?.Data?.FirstOrDefault(x => w.Head == x.Head)?.val.ToLower();
+            return current != null && w.val.ToLower().Contains(current);
         }
         bool HasNonEditingContainsMatch(JobCardMain v)
         {
-            return v.JobCardMd?.Data?.FirstOrDefault(w => w.val.ToLower().Contains(JobCardMain.JobCardMd.Data.FirstOrDefault(x => w.Head == x.Head)?.val.ToLower()))?.isEditting == false;
+            return v.JobCardMd?.Data?.FirstOrDefault(FieldMatchesCurrent)?.isEditting == false;
         }
         bool FieldContainsCurrent(JobCardField w)
         {
