@@ -509,8 +509,11 @@ namespace ZendeRix.VM.Services
             if (TimeSlots.Count == 0) TimeSlots.Add(FormatSlot(start));
         }
 
-        // Display must match ParseSlot (CurrentCulture hh:mm tt).
-        static string FormatSlot(TimeSpan t) => (DateTime.Today + t).ToString("hh:mm tt");
+        // Display must match ParseSlot (CurrentCulture hh:mm tt, or HH:mm when the culture has no AM/PM designators).
+        static string FormatSlot(TimeSpan t) => (DateTime.Today + t).ToString(
+            string.IsNullOrEmpty(System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.AMDesignator)
+            || string.IsNullOrEmpty(System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.PMDesignator)
+                ? "HH:mm" : "hh:mm tt");
 
         static TimeSpan ParseSlot(string slot)
         {
@@ -704,10 +707,12 @@ namespace ZendeRix.VM.Services
             catch (Exception ex) { MessageBox2.GetService().ShowE(ex.Message, "", 2); }
         }
 
+        bool _reloadPending;
+
         public async Task LoadAsync()
         {
-            // A call that arrives while a load runs returns at once.
-            if (IsLoading) return;
+            // A call that arrives while a load runs is queued and runs once that load ends.
+            if (IsLoading) { _reloadPending = true; return; }
             IsLoading = true;
             try
             {
@@ -721,7 +726,11 @@ namespace ZendeRix.VM.Services
                 _ = RefreshAvailabilityAsync();
             }
             catch (Exception ex) { MessageBox2.GetService().Debug("ServiceBookingVM.LoadAsync: " + ex.Message, ""); }
-            finally { IsLoading = false; }
+            finally
+            {
+                IsLoading = false;
+                if (_reloadPending) { _reloadPending = false; _ = LoadAsync(); }
+            }
         }
 
         partial void OnSelectedFormTypeChanged(BookingTypeOption value)
