@@ -189,14 +189,21 @@ namespace ZendeRix.VM.Services
 
         private async void ServiceEdit(ItemsMain obj)
         {
-            if (obj == null)
+            try
             {
-                return;
+                if (obj == null)
+                {
+                    return;
+                }
+                string item = obj.UID.ToString();
+                PelbeVanItemHelper2.GetService().OpenEditItem(item);
+                // The list is reloaded after OpenEditItem so that edits show up.
+                await SearchOnload();
             }
-            string item = obj.UID.ToString();
-            PelbeVanItemHelper2.GetService().OpenEditItem(item);
-            // The list is reloaded after OpenEditItem so that edits show up.
-            await SearchOnload();
+            catch (Exception ex)
+            {
+                MessageBox2.GetService().ShowE(ex.Message);
+            }
         }
 
         private async Task ServiceAddClick()
