@@ -11,6 +11,7 @@ namespace ZendeRix.VM.Services
     public partial class SubscriptionReportVM:ObservableObject
     {
         private string _search = string.Empty;
+        private int _searchVersion;
         [ObservableProperty]
         private DateTime _dateFrom = ZendeRixHelper.GetReportStartDate(DateTime.Today);
         [ObservableProperty]
@@ -56,6 +57,7 @@ namespace ZendeRix.VM.Services
 
         private async Task SearchClick()
         {
+            int version = ++_searchVersion;
             // The dates go into the SQL as yyyy-MM-dd literals, and BETWEEN includes both ends.
             string strdate = " (Date between '" + DateFrom.ToString("yyyy-MM-dd") + "' and '" + DateTo.ToString("yyyy-MM-dd") + "') ";
             string s = "";
@@ -80,7 +82,7 @@ namespace ZendeRix.VM.Services
                 Date = reader.GetDateTime("Date"),
                 Item = reader.GetString("Item"),
                 Customer = reader.GetString("Customer"),
-                Description = reader.GetString("Description"),
+                Description = reader.IsDBNull(reader.GetOrdinal("Description")) ? string.Empty : reader.GetString("Description"),
                 StrDate = reader.GetString("strdate"),
                 EndDate = reader.GetString("EndDate"),
                 Period =reader.GetInt32("period"),
@@ -93,6 +95,10 @@ namespace ZendeRix.VM.Services
             SubscriptionList.Clear();
             await foreach (var x in stream)
             {
+                if (version != _searchVersion)
+                {
+                    return;
+                }
                 ret = true;
                 var data = new SubNodel
                 {
