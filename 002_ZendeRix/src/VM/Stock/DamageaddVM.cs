@@ -172,6 +172,10 @@ namespace ZendeRix.VM.Stock
 					{
 						MessageBox2.GetService().ShowS("Damage added succesfully", "", 2);
 					}
+					else
+					{
+						return;
+					}
 					await PelbeVanItemHelper.InsertUserLogs(_invetorylist.InvNo, _invetorylist.totalSum, "Damage", "inventory", "Damage", _invetorylist.Edit, "", "", "", "");
 					List<StockAvailableModel> currentStockAvailable = new() { CreateDamageStockUpdate(_invetorylist._invetoryitem) };
 					currentStockAvailable = PelbeVanItemHelper.ComparePrevStockAvailable(PreviousStockAvailable, currentStockAvailable);
