@@ -100,8 +100,8 @@ namespace ZendeRix.VM.Stock
             vo.Variants.Add(all);
 
             // pref variant types
-            var pref = PelbevanPref._itemsVariants;
-            if (pref == null || !pref.TypeList.Any())
+            var pref = PelbevanPref._itemsVariants ??= new();
+            if (!pref.TypeList.Any())
                 await pref.LoadFromPref();
 
             pref = PelbevanPref._itemsVariants;
