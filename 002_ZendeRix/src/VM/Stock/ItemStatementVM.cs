@@ -24,6 +24,7 @@ namespace ZendeRix.VM.Stock
         private bool _isStockFlowLoading;
         private string _stockFlowPanel = "";
         private List<(DateTime Date, string SourceType, string SourceTable, double Qty, double OpeningStock)> _movements;
+        private int _stockFlowVersion;
         public ItemStatementVM(string id = "")
         {
             NewItemMoldel.UID = id;
@@ -33,6 +34,7 @@ namespace ZendeRix.VM.Stock
             {
                 if (e.PropertyName == nameof(SummaryIn))
                 {
+                    _stockFlowVersion++;
                     _movements = null;
                     if (IsStockFlowOpen)
                         _ = RefreshStockFlow();
@@ -91,7 +93,12 @@ namespace ZendeRix.VM.Stock
                 IsStockFlowLoading = true;
                 try
                 {
-                    _movements = await PelbeVanItemHelper.LoadItemStatementMovements(this);
+                    int version;
+                    do
+                    {
+                        version = _stockFlowVersion;
+                        _movements = await PelbeVanItemHelper.LoadItemStatementMovements(this);
+                    } while (version != _stockFlowVersion);
                 }
                 catch (Exception ex)
                 {
