@@ -62,7 +62,7 @@ namespace ZendeRix.VM.Stock
                 return;
             }
 
-            if (payloadVariant != null && payloadVariant.Rows.Count > 0)
+            if (payloadVariant != null)
             {
                 await ZendeRix.cs.MasterControl.GetService().SaveItemVariantAsync(ItemTemp, payloadVariant);
             }
