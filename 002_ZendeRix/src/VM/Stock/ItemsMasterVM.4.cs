@@ -146,7 +146,9 @@ namespace ZendeRix.VM.Stock
                     return;
 
                 // The chosen code is written back into the search text before the popup closes.
+                canHsnSearch = false;
                 HsnSearch = SelectedHsn.product_hsn_code;
+                canHsnSearch = true;
 
                 HsnSearchPopupOpen = false;
                 if (!SelectedHsn.IsIndian)//now only show indian gst
