@@ -90,6 +90,8 @@ namespace ZendeRix.VM.Stock
 
             _isSaving = true;
             bool success = false;
+            try
+            {
 
             // Basic cleanup executed in ViewModel
             ItemTemp.Name = ItemName?.Trim() ?? "";
@@ -124,7 +126,11 @@ namespace ZendeRix.VM.Stock
                 await PelbeVanItemHelper.ReloadVariantsAsync();
             }
 
-            _isSaving = false;
+            }
+            finally
+            {
+                _isSaving = false;
+            }
             return success;
         }
 
