@@ -52,6 +52,8 @@ namespace ZendeRix.VM.Stock
             if (_isSaving) return false;
             _isSaving = true;
             bool saved = false;
+            try
+            {
 
             ItemTemp.Name = ItemName?.Trim() ?? "";
             ItemTemp.moredetails.PurchaseTax = PurchaseTax;
@@ -70,7 +72,11 @@ namespace ZendeRix.VM.Stock
                     await PelbeVanItemHelper.LoadItems();
             }
 
-            _isSaving = false;
+            }
+            finally
+            {
+                _isSaving = false;
+            }
             return saved;
         }
     }
