@@ -74,7 +74,7 @@ namespace ZendeRix.VM.Stock {
             }
             _isLoading = true;
             List<ProductionMain> productions = [];
-            string getLastStock = @"SELECT `id` FROM `preproduction` WHERE `production_id` = '{ProductionId}';";
+            string getLastStock = $@"SELECT `id` FROM `preproduction` WHERE `production_id` = '{MySqlConnector.MySqlHelper.EscapeString(ProductionId)}';";
             bool count = false;
             List<ItemsMain> _itemsToUpdate = [];
             List<ItemStockCheckMd> _stockCheck = [];
@@ -91,7 +91,7 @@ namespace ZendeRix.VM.Stock {
                 _stockCheck.Add(temp);
                 productions.Add(_tempId);
             }
-            if (count) {
+            if (!count) {
                 _isLoading = false;
                 return;
             }
@@ -106,9 +106,9 @@ namespace ZendeRix.VM.Stock {
                         // cost. Example: stock 100 at cost 5, totalBp 200 and PrdQty 20 give (500
                         // - 200) / (100 - 20) = 3.75.
                         double _itemCost = ((prod.Stock * i.cost) - p.ProductMore.production.totalBp) / (prod.Stock - p.ProductMore.production.PrdQty);
-                        // A zero result keeps the current cost, and the item is not queued for
-                        // saving.
-                        if (_itemCost != 0) {
+                        // A zero or non-finite result keeps the current cost, and the item is not
+                        // queued for saving.
+                        if (_itemCost != 0 && double.IsFinite(_itemCost)) {
                             i.cost = _itemCost;
                             _itemsToUpdate.Add(i);
                         }
