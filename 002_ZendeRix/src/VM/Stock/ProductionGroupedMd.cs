@@ -163,7 +163,7 @@ namespace ZendeRix.VM.Stock
                         double price = (prod.Stock * _itemOne.cost - _tempMain.ProductMore.production.totalBp) / (prod.Stock - _tempMain.ProductMore.production.PrdQty);
                         // A computed price of zero leaves the item's cost unchanged and keeps it
                         // out of the update list.
-                        if (price == 0)
+                        if (price == 0 || double.IsNaN(price) || double.IsInfinity(price))
                             continue;
                         _itemOne.cost = price;
                         _itemsToUpdate.Add(_itemOne);
