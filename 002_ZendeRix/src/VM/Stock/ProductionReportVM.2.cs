@@ -73,9 +73,11 @@ namespace ZendeRix.VM.Stock
         public async Task LoadProductionDetails()
         {
             // Stops overlapping loads from clearing and refilling the groups at the same time. The
-            // flag is cleared only at the end of a load that completes.
+            // flag is cleared when a load ends, whether or not it completes.
             if (IsLoading) return;
             IsLoading = true;
+            try
+            {
             // Date() drops the time part, so both ends are whole days. With DateFrom and DateTo
             // both set to today, every row from today matches.
             var dateFilter = $" WHERE (Date(`date`) BETWEEN '{DateFrom.ToString("yyyy-MM-dd")}' AND '{DateTo.ToString("yyyy-MM-dd")}') ";
@@ -190,7 +192,11 @@ namespace ZendeRix.VM.Stock
             ReportTotalQuantity = GroupByProductionList.Sum(x => x.TotalQuantity);
             ReportTotalCost = GroupByProductionList.Sum(x => x.TotalCost);
             ReportTotalExpense = GroupByProductionList.Sum(x => x.TotalExpense);
-            IsLoading = false;
+            }
+            finally
+            {
+                IsLoading = false;
+            }
         }
         public async Task LoadBatchDetails(List<string> ProductionIdList)
         {
