@@ -101,6 +101,8 @@ namespace ZendeRix.VM.Stock
                 return;
             }
             IsLoading = true;
+            try
+            {
 
             // Both ends are inclusive and compared by date only. For example, 2024-03-01 to
             // 2024-03-31 covers every time on the 31st.
@@ -222,8 +224,11 @@ $"  FROM preproduction {whereClause}{AgentCondition}{NameCondition}{ProductSearc
             // The status filter and the totals run after the refresh loop, so they see the
             // refreshed groups.
             ApplyStatusFilterToGroups();
-
-            IsLoading = false;
+            }
+            finally
+            {
+                IsLoading = false;
+            }
         }
 
         /// <summary>Keeps only the groups matching the status filter and recalculates the report totals.</summary>
