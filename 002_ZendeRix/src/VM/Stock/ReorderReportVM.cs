@@ -60,11 +60,11 @@ namespace ZendeRix.VM.Stock
                 // The "All" entry with an empty SupplierId always comes first. Customers allowed
                 // for invoicing are added as suppliers.
                 var firstHalf = new List<ZendeRix.Models.SupplierModel.Supplier_model>() { new ZendeRix.Models.SupplierModel.Supplier_model() { Supplier = "All", SupplierId = "" } }.Concat(ZendeRix.Models.SupplierModel._SupplierList.Supplier);
-                SupplierList = firstHalf.Concat(ZendeRix.Models.SupplierModel._SupplierList.Supplier).Concat(CrmStatic._customerList.customer.Where(x => x.moredetails.cusmores.allowInvd).Select(x => new ZendeRix.Models.SupplierModel.Supplier_model() { Supplier = x.Name, SupplierId = x.id, ShopAddress = x.address, SupplierMob = x.MobNo, GST = x.GSTIN })).ToList();
+                SupplierList = firstHalf.Concat(CrmStatic._customerList.customer.Where(x => x.moredetails.cusmores.allowInvd).Select(x => new ZendeRix.Models.SupplierModel.Supplier_model() { Supplier = x.Name, SupplierId = x.id, ShopAddress = x.address, SupplierMob = x.MobNo, GST = x.GSTIN })).ToList();
             }
             else
             {
-                SupplierList = ZendeRix.Models.SupplierModel._SupplierList.Supplier.Concat(ZendeRix.Models.SupplierModel._SupplierList.Supplier).Concat(CrmStatic._customerList.customer.Where(x => x.moredetails.cusmores.allowInvd).Select(x => new ZendeRix.Models.SupplierModel.Supplier_model() { Supplier = x.Name, SupplierId = x.id, ShopAddress = x.address, SupplierMob = x.MobNo, GST = x.GSTIN })).ToList();
+                SupplierList = ZendeRix.Models.SupplierModel._SupplierList.Supplier.Concat(CrmStatic._customerList.customer.Where(x => x.moredetails.cusmores.allowInvd).Select(x => new ZendeRix.Models.SupplierModel.Supplier_model() { Supplier = x.Name, SupplierId = x.id, ShopAddress = x.address, SupplierMob = x.MobNo, GST = x.GSTIN })).ToList();
             }
             OnPropertyChanged(nameof(SupplierList));
 
