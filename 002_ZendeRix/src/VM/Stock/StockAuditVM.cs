@@ -540,6 +540,11 @@ namespace ZendeRix.VM.Stock
         private readonly SemaphoreSlim _scanQueue = new(1, 1);
 
         /// <summary>
+        /// The audit a scan was made in, handed to SaveCountAsync for the scan being processed.
+        /// </summary>
+        private int? _scanAuditId;
+
+        /// <summary>
         /// Concurrent runs are allowed so scans made during a slow lookup are not dropped.
         /// _scanQueue then serialises them.
         /// </summary>
@@ -585,6 +590,7 @@ namespace ZendeRix.VM.Stock
                 // hidden matches still force the picker.
                 if (lookup.candidates.Count == 1 && lookup.more == 0)
                 {
+                    _scanAuditId = auditId;
                     await ProceedAsync(lookup.candidates[0], code, fromScan: true);
                     return;
                 }
@@ -611,6 +617,7 @@ namespace ZendeRix.VM.Stock
             }
             finally
             {
+                _scanAuditId = null;
                 _scanQueue.Release();
             }
         }
@@ -750,14 +757,16 @@ namespace ZendeRix.VM.Stock
 
         private async Task<bool> SaveCountAsync(StockAuditCandidate c, string mode, double qty, string code)
         {
-            if (Audit == null)
+            int? auditId = _scanAuditId ?? Audit?.id;
+            _scanAuditId = null;
+            if (auditId == null)
             {
                 return false;
             }
             try
             {
                 var line = await CallAsync<StockAuditLine>("POST",
-                    $"/v1/audits/{Audit.id}/count", body: new
+                    $"/v1/audits/{auditId}/count", body: new
                     {
                         uid = c.uid,
                         variantId = c.variantId,
@@ -776,7 +785,10 @@ namespace ZendeRix.VM.Stock
                     Delta = mode == "add" ? qty : 0,
                     Counted = line.countedQty
                 });
-                UpsertLine(line);
+                if (auditId == Audit?.id)
+                {
+                    UpsertLine(line);
+                }
                 // Not awaited, so the next scan is not held up by re-reading the audit's totals.
                 _ = RefreshAuditAsync();
                 return true;
