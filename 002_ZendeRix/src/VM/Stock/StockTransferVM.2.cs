@@ -1131,13 +1131,15 @@ namespace ZendeRix.VM.Stock
             // before the insert.
             var queryShpment = $" DELETE FROM `moredetails` WHERE `Table` = 'stocktransfer' and `RefNo` = '{PelbeVanDb.MEs(TransferID)}' and `mode` = 'StockTransfer'; " +
                       $"INSERT INTO `moredetails` (`MoreDetails`, `Table`, `RefNo`,`mode`) VALUES ('{jsonsqlMore}', 'stocktransfer', '{PelbeVanDb.MEs(TransferID)}', 'StockTransfer');";
-            await PelbeVanDb.MySQLWorkAsync(queryShpment);
+            if (_success)
+                await PelbeVanDb.MySQLWorkAsync(queryShpment);
 
             PelbeVanItemHelper.InsertUserLogs(TransferID, TotalTransferPrice, "Stock transfer", "stocktransfer", "Stock transfer", IsEditing);
 
             // Stock is computed from the current list against PreviousStockAvailable. When
             // editing, PreviousStockAvailable holds the movements of the saved version.
-            await UpdateStockAvailable();
+            if (_success)
+                await UpdateStockAvailable();
 
             if (_success == true)
             {
@@ -1247,10 +1249,12 @@ namespace ZendeRix.VM.Stock
                 // other target is booked on "LC_"+id with in and out swapped, so an Out transfer
                 // adds stock there. Example: Out of 5 to local location 7 gives LC_7 in 5.
                 bool isInward = inout == "In";
-                // Quantities are taken in the line's own unit; no UoM conversion is applied at
-                // this point.
-                double stockIn = isInward ? item.quantity : 0;
-                double stockOut = !isInward ? item.quantity : 0;
+                // Quantities are converted to base units with the line's UoM Conv; a missing,
+                // zero or negative Conv counts as 1.
+                double conv = item.moredetails?.UoM?.Conv ?? 1.0;
+                if (conv <= 0) conv = 1.0;
+                double stockIn = isInward ? item.quantity * conv : 0;
+                double stockOut = !isInward ? item.quantity * conv : 0;
 
                 // Primary movement: Use transfer-level loc_id
                 stockAvailables.Add(new StockAvailableModel
@@ -1443,8 +1447,10 @@ namespace ZendeRix.VM.Stock
             // The saved movements are recorded in the same shape UpdateStockAvailable builds: the
             // target entry, plus an inhouse entry for non-central targets. The two must change
             // together.
-            var add = inout == "In" ? tempStockTransfer.quantity : 0;
-            var less = inout == "Out" ? tempStockTransfer.quantity : 0;
+            double conv = tempStockTransfer.moredetails?.UoM?.Conv ?? 1.0;
+            if (conv <= 0) conv = 1.0;
+            var add = inout == "In" ? tempStockTransfer.quantity * conv : 0;
+            var less = inout == "Out" ? tempStockTransfer.quantity * conv : 0;
             PreviousStockAvailable.Add(new StockAvailableModel
             {
                 UID = tempStockTransfer.uid,
