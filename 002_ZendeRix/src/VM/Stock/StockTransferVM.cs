@@ -853,7 +853,7 @@ namespace ZendeRix.VM.Stock
             // show what can be transferred while editing this line.
             if (inout == "Out" && tempStockTransfer != null)
             {
-                tempStockTransfer.stock += tempStockTransfer.quantity;
+                tempStockTransfer.stock += tempStockTransfer.BaseQuantity;
             }
             tempStockTransfer?.NotifyEditBindings();
         }
@@ -1122,6 +1122,11 @@ namespace ZendeRix.VM.Stock
                 // saved below. This way any bill number applied to Shipmentx is written with the
                 // transfer's more-details.
                 await GenerateStockTransferEwb();
+            }
+            else
+            {
+                MessageBox2.GetService().ShowE("Some datas not added!");
+                return false;
             }
             var moredetailsquery = $" DELETE FROM `moredetails` WHERE `Table` = 'stocktransfer' and `RefNo` = '{PelbeVanDb.MEs(TransferID)}' and `mode` = 'StockTransfer'; INSERT INTO `moredetails` (`MoreDetails`, `Table`, `RefNo`,`mode`) VALUES ('{PelbeVanDb.MEs(JsonConvert.SerializeObject(transMore, ZendeRixHelper.JsonSettings))}', 'stocktransfer', '{PelbeVanDb.MEs(TransferID)}', 'StockTransfer');";
             await PelbeVanDb.MySQLWorkAsync(moredetailsquery);
@@ -1481,6 +1486,7 @@ namespace ZendeRix.VM.Stock
             {
                 UID = tempStockTransfer.uid,
                 Loc_id = !string.IsNullOrEmpty(targetLocation?.Id) && !(targetLocation?.locationMore?.CentralSync ?? false) ? "LC_" + targetLocation?.Id : "",
+                Variant_id = variantId,
                 Stock_in = targetLocation?.locationMore.CentralSync ?? false ? inQty : outQty,
                 Stock_out = targetLocation?.locationMore.CentralSync ?? false ? outQty : inQty
             });
@@ -1490,6 +1496,7 @@ namespace ZendeRix.VM.Stock
                 {
                     UID = tempStockTransfer.uid,
                     Loc_id = string.IsNullOrEmpty(tempStockTransfer.moredetails.LocId) ? "" : "LC_" + tempStockTransfer.moredetails.LocId,
+                    Variant_id = variantId,
                     Stock_in = inQty,
                     Stock_out = outQty,
                 });
@@ -1552,7 +1559,14 @@ namespace ZendeRix.VM.Stock
                     EnsureLocationTypeVisible(targetLocation);
                     SelectedLocation = targetLocation;
                 }
-                await LoadTransferLineFromRowAsync(row, targetLocation);
+                if (!await LoadTransferLineFromRowAsync(row, targetLocation))
+                {
+                    MessageBox2.GetService().Alert("Item " + row.Uid + " was not found. This transfer cannot be edited.", "Item not found");
+                    Dispose();
+                    await SetTransferID();
+                    _IsLoading = false;
+                    return;
+                }
             }
             OnPropertyChanged(nameof(TotalQty));
             OnPropertyChanged(nameof(ItemsCount));
