@@ -55,6 +55,15 @@ public static class TaskAssignmentPollerVM
     /// Guards _arrivalTimers only. Arrival timer callbacks run on pool threads.
     /// </summary>
     private static readonly object _arrivalTimersLock = new();
+    /// <summary>
+    /// Guards _inFlight, _selfSuppressUntil and _arrivedShownLocal.
+    /// </summary>
+    private static readonly object _stateLock = new();
+
+    private static bool Locked(Func<bool> f)
+    {
+        lock (_stateLock) return f();
+    }
 
     // Hooks: caller wires up before Start so this VM stays decoupled from
     // the UI. Each is invoked on the UI thread.
@@ -105,9 +114,12 @@ public static class TaskAssignmentPollerVM
         }
         // With these sets cleared, a later Start treats every row as new: rows that already
         // arrived pop again.
-        _inFlight.Clear();
-        _selfSuppressUntil.Clear();
-        _arrivedShownLocal.Clear();
+        lock (_stateLock)
+        {
+            _inFlight.Clear();
+            _selfSuppressUntil.Clear();
+            _arrivedShownLocal.Clear();
+        }
         lock (_arrivalTimersLock)
         {
             foreach (var kv in _arrivalTimers)
@@ -157,15 +169,16 @@ public static class TaskAssignmentPollerVM
                 if (t.IsCompleted) continue;
                 // This check runs before the arrival check. A row whose prompt is open gets no
                 // arrival popup until that prompt closes.
-                if (_inFlight.Contains(t.idx)) continue; // already showing
+                if (Locked(() => _inFlight.Contains(t.idx))) continue; // already showing
 
                 // ARRIVAL CHECK: if TargetDateTime has passed, mark the row
                 // as arrived and surface the arrival popup once.
-                if (t.TargetDateTime.HasValue && t.TargetDateTime.Value <= now)
+                if (t.TargetDateTime.HasValue && t.TargetDateTime.Value <= now
+                    && !(t.SnoozeUntilUtc.HasValue && t.SnoozeUntilUtc.Value > utcNow))
                 {
                     // Add returns false when the idx is already present, so each row is marked and
                     // popped at most once until Stop or a snooze removes it.
-                    if (_arrivedShownLocal.Add(t.idx))
+                    if (Locked(() => _arrivedShownLocal.Add(t.idx)))
                     {
                         // Not awaited, and a failure is not observed; the popup still shows.
                         _ = StaffWorkflowHelper.MarkArrivedAsync(t.idx);
@@ -184,7 +197,7 @@ public static class TaskAssignmentPollerVM
                 }
 
                 // Not arrived yet — schedule a one-shot arrival timer.
-                if (t.TargetDateTime.HasValue && !_arrivedShownLocal.Contains(t.idx)) ScheduleArrival(t);
+                if (t.TargetDateTime.HasValue && !Locked(() => _arrivedShownLocal.Contains(t.idx))) ScheduleArrival(t);
 
                 // Only staff_name decides here. A row with AssignedToNames but a blank staff_name
                 // counts as unassigned for the prompts below, while ShouldNotifyArrival treats it
@@ -195,7 +208,7 @@ public static class TaskAssignmentPollerVM
                 bool inSnooze = t.SnoozeUntilUtc.HasValue && t.SnoozeUntilUtc.Value > utcNow;
                 // This quiet period is local to this client and is set when one of its prompts
                 // closes.
-                bool recentlySelfStamped = _selfSuppressUntil.TryGetValue(t.idx,out var suppUntil) && suppUntil > utcNow;
+                bool recentlySelfStamped = Locked(() => _selfSuppressUntil.TryGetValue(t.idx,out var suppUntil) && suppUntil > utcNow);
                 bool iAlreadyAccepted = HasAcceptedByMe(t, meId, meName);
                 // A creator is never asked to accept their own task.
                 bool iCreated = IsCreator(t, meId, meName);
@@ -207,7 +220,7 @@ public static class TaskAssignmentPollerVM
                 {
                     // Add is false while a prompt for this row is open. The idx is removed only in
                     // the prompt's finally block.
-                    if (_inFlight.Add(t.idx))
+                    if (Locked(() => _inFlight.Add(t.idx)))
                     {
                         _ = PromptUnassignedAsync(t, meId, meName);
                     }
@@ -222,7 +235,7 @@ public static class TaskAssignmentPollerVM
                     && string.Equals(t.staff_name, meName, StringComparison.OrdinalIgnoreCase)
                     && !recentlySelfStamped
                     && InPromptWindow(t, now)
-                    && _inFlight.Add(t.idx))
+                    && Locked(() => _inFlight.Add(t.idx)))
                 {
                     // This poll matches staff_name only, while TickSingleAsync uses
                     // IsAssignedToMe, which prefers AssignedToNames. _inFlight.Add is the last
@@ -261,7 +274,7 @@ public static class TaskAssignmentPollerVM
             var t = await StaffWorkflowHelper.LoadByIdAsync(idx);
             if (t == null) return;                  // soft-deleted or missing
             if (t.IsCompleted) return;              // nothing to prompt about
-            if (_inFlight.Contains(t.idx)) return;  // already showing this prompt
+            if (Locked(() => _inFlight.Contains(t.idx))) return;  // already showing this prompt
 
             var runtime = PelbevanPref._runtime;
             string meId   = runtime?.LoginData?.userId ?? "";
@@ -275,7 +288,7 @@ public static class TaskAssignmentPollerVM
             // instead of waiting up to 60 s for the next tick.
             if (t.TargetDateTime.HasValue && t.TargetDateTime.Value <= now)
             {
-                if (_arrivedShownLocal.Add(t.idx))
+                if (Locked(() => _arrivedShownLocal.Add(t.idx)))
                 {
                     _ = StaffWorkflowHelper.MarkArrivedAsync(t.idx);
 
@@ -292,19 +305,19 @@ public static class TaskAssignmentPollerVM
 
             // Arrival not yet detected → schedule the arrival timer, same
             // as the 1-min poll does.
-            if (t.TargetDateTime.HasValue && !_arrivedShownLocal.Contains(t.idx)) ScheduleArrival(t);
+            if (t.TargetDateTime.HasValue && !Locked(() => _arrivedShownLocal.Contains(t.idx))) ScheduleArrival(t);
 
             bool isUnassigned = string.IsNullOrWhiteSpace(t.staff_name);
             bool inSnooze = t.SnoozeUntilUtc.HasValue && t.SnoozeUntilUtc.Value > utcNow;
-            bool recentlySelfStamped = _selfSuppressUntil.TryGetValue(t.idx, out var suppUntil)
-                                       && suppUntil > utcNow;
+            bool recentlySelfStamped = Locked(() => _selfSuppressUntil.TryGetValue(t.idx, out var suppUntil)
+                                       && suppUntil > utcNow);
             bool iAlreadyAccepted = HasAcceptedByMe(t, meId, meName);
             bool iCreated = IsCreator(t, meId, meName);
 
             // Unassigned → PromptUnassigned (same rules as TickAsync).
             if (isUnassigned && !inSnooze && !recentlySelfStamped && !iAlreadyAccepted && !iCreated)
             {
-                if (_inFlight.Add(t.idx))
+                if (Locked(() => _inFlight.Add(t.idx)))
                     _ = PromptUnassignedAsync(t, meId, meName);
                 // Returns even when a prompt is already open, mirroring the continue in TickAsync.
                 return;
@@ -314,7 +327,7 @@ public static class TaskAssignmentPollerVM
             if (IsAssignedToMe(t, meName)
                 && !recentlySelfStamped
                 && InPromptWindow(t, now)
-                && _inFlight.Add(t.idx))
+                && Locked(() => _inFlight.Add(t.idx)))
             {
                 _ = PromptAssignedAsync(t, meId, meName);
             }
@@ -386,10 +399,13 @@ public static class TaskAssignmentPollerVM
                 // Stop the alarm regardless of the choice.
                 try { OnAlarmStop?.Invoke(); } catch { /* swallow */ }
 
-                _inFlight.Remove(t.idx);
-                // Stamped even when the accept or snooze call failed. Example: closed at 10:02
-                // UTC, so this client does not prompt the row again before 10:07.
-                _selfSuppressUntil[t.idx] = DateTime.UtcNow.AddMinutes(5);
+                lock (_stateLock)
+                {
+                    _inFlight.Remove(t.idx);
+                    // Stamped even when the accept or snooze call failed. Example: closed at 10:02
+                    // UTC, so this client does not prompt the row again before 10:07.
+                    _selfSuppressUntil[t.idx] = DateTime.UtcNow.AddMinutes(5);
+                }
             }
         });
     }
@@ -430,10 +446,13 @@ public static class TaskAssignmentPollerVM
                 // Stop the alarm regardless of the choice.
                 try { OnAlarmStop?.Invoke(); } catch { /* swallow */ }
 
-                _inFlight.Remove(t.idx);
-                // A longer quiet period than the unassigned prompt's 5 minutes, so an acknowledged
-                // reminder does not return on the next tick.
-                _selfSuppressUntil[t.idx] = DateTime.UtcNow.AddMinutes(15);
+                lock (_stateLock)
+                {
+                    _inFlight.Remove(t.idx);
+                    // A longer quiet period than the unassigned prompt's 5 minutes, so an acknowledged
+                    // reminder does not return on the next tick.
+                    _selfSuppressUntil[t.idx] = DateTime.UtcNow.AddMinutes(15);
+                }
             }
         });
     }
@@ -495,7 +514,7 @@ public static class TaskAssignmentPollerVM
                     // leaves the row marked as shown.
                     await StaffWorkflowHelper.SnoozeAsync(t.idx, meId, meName, TASK_ARRIVED_SNOOZE_MINUTES);
                     // Allow the task to show itself again when ready.
-                    _arrivedShownLocal.Remove(t.idx);
+                    lock (_stateLock) _arrivedShownLocal.Remove(t.idx);
                     // Re-arm the arrival timer for the end of the snooze.
                     ScheduleArrivalAfter(t.idx, TimeSpan.FromMinutes(TASK_ARRIVED_SNOOZE_MINUTES));
                 }
@@ -575,11 +594,11 @@ public static class TaskAssignmentPollerVM
                 {
                     // Whichever path adds the idx first shows the popup. If the row is missing or
                     // completed, the claim is released so later ticks can handle it.
-                    if (!_arrivedShownLocal.Add(idx)) return;
+                    if (!Locked(() => _arrivedShownLocal.Add(idx))) return;
                     var row = await StaffWorkflowHelper.LoadByIdAsync(idx);
                     if (row == null || row.IsCompleted)
                     {
-                        _arrivedShownLocal.Remove(idx);
+                        lock (_stateLock) _arrivedShownLocal.Remove(idx);
                         return;
                     }
                     string me = PelbevanPref._runtime?.LoginData?.userId ?? "";
@@ -633,11 +652,11 @@ public static class TaskAssignmentPollerVM
                 try
                 {
                     // The tick may reach a past-due row first; only the first Add shows the popup.
-                    if (!_arrivedShownLocal.Add(idx)) return;
+                    if (!Locked(() => _arrivedShownLocal.Add(idx))) return;
                     var row = await StaffWorkflowHelper.LoadByIdAsync(idx);
                     if (row == null || row.IsCompleted)
                     {
-                        _arrivedShownLocal.Remove(idx);
+                        lock (_stateLock) _arrivedShownLocal.Remove(idx);
                         return;
                     }
                     
