@@ -93,6 +93,7 @@ public partial class TransportDashboardVM : ObservableObject, ITransportLive
                         Trips: r["Trips"] is double v2 ? v2 : 0))
                     .OrderByDescending(r => r.Profit)
                     .Take(6).ToList();
+                if (seq != _seq) return;
 
                 // The largest absolute profit scales the bars to between -1 and 1, with a floor of
                 // 1 so an empty or all-zero list never divides by zero. For example, profits of
@@ -108,6 +109,7 @@ public partial class TransportDashboardVM : ObservableObject, ITransportLive
 
             Attention.Clear();
             var unbilled = await PelbeVanTransport.SearchTripsAsync(new TripFilter { Status = "Unbilled", Limit = 2000 });
+            if (seq != _seq) return;
             if (unbilled.Count > 0)
             {
                 Attention.Add(new DashLine($"{unbilled.Count} completed trip(s) not invoiced",
@@ -121,6 +123,7 @@ public partial class TransportDashboardVM : ObservableObject, ITransportLive
 
             // Ending the search at yesterday keeps only open trips dated before today.
             var stale = await PelbeVanTransport.SearchTripsAsync(new TripFilter { Status = "Open", To = DateTime.Today.AddDays(-1), Limit = 500 });
+            if (seq != _seq) return;
             if (stale.Count > 0)
                 Attention.Add(new DashLine("Open trips from before today", stale.Count.ToString(), "info"));
 
@@ -128,29 +131,38 @@ public partial class TransportDashboardVM : ObservableObject, ITransportLive
             // leftovers below half a cent.
             var dues = (await PelbeVanTransportSettlement.ListAsync(DateTime.Today.AddYears(-5), DateTime.Today))
                 .Where(x => x.Due > 0.005).ToList();
+            if (seq != _seq) return;
             if (dues.Count > 0)
                 Attention.Add(new DashLine($"Owner dues · {dues.Select(x => x.OwnerId).Distinct().Count()} owner(s)",
                     TransportCommon.Money(dues.Sum(x => x.Due)), "info"));
 
             var dup = await PelbeVanTransport.DoubleBilledTripsAsync();
+            if (seq != _seq) return;
             if (dup.Count > 0) Attention.Add(new DashLine("Trips on more than one invoice", string.Join(", ", dup.Take(5)), "bad"));
 
             // Sorting on IsOverdue in descending order puts overdue services first, since true
             // sorts above false.
-            foreach (var m in (await PelbeVanTransportMaintenance.DueAsync()).OrderByDescending(x => x.IsOverdue).Take(6))
+            var maint = await PelbeVanTransportMaintenance.DueAsync();
+            if (seq != _seq) return;
+            foreach (var m in maint.OrderByDescending(x => x.IsOverdue).Take(6))
                 Attention.Add(new DashLine(m.VehicleNo + " · " + m.Task + " service", m.DueText, m.IsOverdue ? "bad" : "warn"));
 
             var open = (await PelbeVanTransportMaintenance.JobsAsync()).Where(j => j.IsOpen).ToList();
+            if (seq != _seq) return;
             if (open.Count > 0)
                 Attention.Add(new DashLine($"{open.Count} vehicle(s) in the workshop",
                     string.Join(", ", open.Take(4).Select(j => j.VehicleNo)), "info"));
 
-            foreach (var doc in (await PelbeVanTransportDocs.DueAsync()).Take(8))
+            var docs = await PelbeVanTransportDocs.DueAsync();
+            if (seq != _seq) return;
+            foreach (var doc in docs.Take(8))
                 Attention.Add(new DashLine(doc.VehicleNo + " · " + doc.DocName, doc.DaysText, doc.IsExpired ? "bad" : "warn"));
 
             // Only active permits with a non-empty alert are listed. "Running low" and "Expires
             // soon" show as warnings, and any other alert shows as bad.
-            foreach (var p in (await PelbeVanTransportPermits.ListAsync()).Where(p => p.IsActive && p.Alert.Length > 0).Take(5))
+            var permits = await PelbeVanTransportPermits.ListAsync();
+            if (seq != _seq) return;
+            foreach (var p in permits.Where(p => p.IsActive && p.Alert.Length > 0).Take(5))
                 Attention.Add(new DashLine("Permit " + p.PermitNo + " · " + p.Alert.ToLowerInvariant(),
                     p.LeftText, p.Alert is "Running low" or "Expires soon" ? "warn" : "bad"));
 
