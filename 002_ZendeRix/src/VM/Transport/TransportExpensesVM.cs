@@ -239,6 +239,7 @@ public partial class TransportExpensesVM : ObservableObject
         Notes = "";
         FullTank = false;
         HourMeter = 0;
+        Trip = VehicleTrips.FirstOrDefault();
         var keep = Vehicle?.Id;
         var vf = VehicleFilter;
         // A vehicle filter wins. If its vehicle is missing from the list, the form has no vehicle.
