@@ -401,10 +401,11 @@ public partial class TransportPermitsVM : ObservableObject, ITransportLive
         // royalty.
         TransportCommon.Saved($"Permit {p.PermitNo} saved" + (IsNew && p.JvNo.Length > 0 ? $" · royalty booked in journal {p.JvNo}" : ""));
         // Moving off Closed makes the saved permit visible. The filter change starts its own
-        // reload, so LoadAsync is only called directly when the filter stays the same.
-        if (Filter == "Closed") Filter = "Active"; else await LoadAsync();
-        // If the permit is not in the list, Selected becomes null and the form keeps its values.
-        Selected = Permits.FirstOrDefault(x => x.Id == p.Id);
+        // reload; the awaited load here supersedes it, so the list is current before reselecting.
+        if (Filter == "Closed") Filter = "Active";
+        await LoadAsync();
+        // If the permit is not in the list, the saved permit itself stays selected and the form keeps its values.
+        Selected = Permits.FirstOrDefault(x => x.Id == p.Id) ?? p;
     });
 
     [RelayCommand]
