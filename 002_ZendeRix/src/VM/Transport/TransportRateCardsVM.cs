@@ -237,6 +237,11 @@ namespace ZendeRix.VM.Transport
         [RelayCommand] private Task RetireRateCardAsync(TransportRateCard c) => TransportCommon.Guard(async () =>
         {
             if (c is null) return;
+            if (TransportCommon.Power.DenyRateEdit)
+            {
+                TransportCommon.Info("You do not have permission to change rates.");
+                return;
+            }
             if (!await TransportCommon.ConfirmAsync($"Retire rate card #{c.Id} ({c.ScopeText})? Trips already priced with it keep their rate."))
                 return;
             var err = await PelbeVanTransportRates.RetireAsync(c.Id);
