@@ -193,7 +193,7 @@ var seq = ++_seq;
 if (IsFinancial && TransportCommon.Power.HideProfit && SelectedReport != "Vehicle expenses")
 {
 // The previous result is dropped too, so ExportResult is null.
-Rows = null; _result = null; Tiles.Clear(); HasRows = false; RowCountText = "";
+Rows = null; _result = null; Tiles.Clear(); HasRows = false; RowCountText = ""; Busy = false;
 Message = "You do not have permission to see revenue, cost and profit.";
 return;
 }
