@@ -172,6 +172,7 @@ public partial class TransportSettingsVM : ObservableObject
     [RelayCommand]
     private Task AddDocTypeAsync() => TransportCommon.Guard(async () =>
     {
+        if (!CanEdit) { TransportCommon.Info("You do not have permission to change transport settings."); return; }
         string name = (NewDocTypeName ?? "").Trim();
         if (name.Length == 0) return;
         // Adding a kind saves straight away, built on freshly loaded settings, so unsaved edits
