@@ -169,8 +169,9 @@ public partial class TransportSettlementVM : ObservableObject
         TdsNote = r.Note;
         // Totals has already set Net without TDS, so Net here is rebuilt from the same parts with
         // TDS taken off. Until this call returns, Net shows the figure before TDS.
-        Net = Math.Round(Gross - Deductions
-            + (GstChoice.Mode == "FCM" ? GstAmount : 0) - r.Amount, 2);
+        var baseNet = Math.Round(Gross - Deductions, 2);
+        Net = Math.Round(baseNet
+            + (GstChoice.Mode == "FCM" && baseNet > 0 ? GstAmount : 0) - r.Amount, 2);
         OnPropertyChanged(nameof(CanPost));
     }
 
@@ -285,6 +286,7 @@ public partial class TransportSettlementVM : ObservableObject
     [ObservableProperty] private string _cancelReason = "";
     [ObservableProperty] private string _selectedWarning = "";
     public ObservableCollection<OwnerSettlementLine> SelectedLines { get; } = new();
+    int _selSeq;
 
     public bool HasSelection => Selected != null;
     public bool CanCancelSelected => Selected is { IsCancelled: false } && CanSettle;
@@ -298,16 +300,17 @@ public partial class TransportSettlementVM : ObservableObject
 
     async Task ShowSelectedAsync(OwnerSettlement? s)
     {
+        var seq = ++_selSeq;
         SelectedLines.Clear();
         SelectedWarning = "";
         if (s == null) return;
         // Reload in full: the row on hand here is the one from the list, which never had
         // its lines read.
         var full = await PelbeVanTransportSettlement.GetAsync(s.SettlementNo);
-        if (full == null) return;
+        if (full == null || seq != _selSeq) return;
         foreach (var l in full.Lines) SelectedLines.Add(l);
         var mismatch = await PelbeVanTransportSettlement.JournalMismatchAsync(full);
-        SelectedWarning = mismatch;
+        if (seq == _selSeq) SelectedWarning = mismatch;
     }
 
     [RelayCommand]
@@ -384,6 +387,7 @@ public partial class TransportSettlementVM : ObservableObject
         // PostAsync is given the GST choice but no TDS details, so the TDS card is saved first. A
         // malformed PAN or a failed save stops the post.
         if (TdsOn && !await PersistOwnerTdsAsync(false)) return;
+        if (TdsOn) await RefreshTdsAsync(Gross);
         if (!await TransportCommon.ConfirmAsync($"Post a settlement of {TransportCommon.Money(Net)} payable to {Owner.Name} for {trips.Count} trip(s)?")) return;
         var (err, no) = await PelbeVanTransportSettlement.PostAsync(Owner.Id, SettleDate, PeriodFrom, PeriodTo,
             trips, exps, Notes, await TransportCommon.UserAsync(), TransportCommon.SettlementBranch, new DesktopTransportNumberSource(),
