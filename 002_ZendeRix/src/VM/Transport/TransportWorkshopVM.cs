@@ -392,6 +392,7 @@ public partial class TransportWorkshopVM : ObservableObject
             // The save stays even if the close is then declined at the prompt.
             var error = await PelbeVanTransportMaintenance.SaveJobAsync(j);
             if (error.Length > 0) { TransportCommon.Error(error); return; }
+            JobId = j.Id;
             if (!await TransportCommon.ConfirmAsync(
                    $"Close {j.JobNo} now? Parts come out of stock and the vouchers are posted on {JobVehicle?.VehicleNo}."))
                 return;
