@@ -62,9 +62,10 @@ namespace ZendeRix.cs
             if (s.ResetTokenDaily)
             {
                 string anyToday = await PelbeVanDb.MySQLStringAsync(
-                    "SELECT COUNT(*) FROM `service_booking` WHERE DATE(`created_at`) = CURDATE();");
-                // The shared counter is zeroed only when no booking has been created today, so the
-                // first booking of each day restarts the sequence. Any result other than "0",
+                    "SELECT COUNT(*) FROM `service_booking` WHERE DATE(`created_at`) = CURDATE() " +
+                    "AND NOT (`BookingType` = 'Appointment' AND TRIM(`Resource`) <> '');");
+                // The shared counter is zeroed only when no booking using the shared sequence has
+                // been created today, so the first such booking of each day restarts the sequence. Any result other than "0",
                 // including an empty one, skips the reset.
                 if (anyToday == "0")
                 {
