@@ -59,11 +59,12 @@ namespace ZendeRix.cs
         public static async Task<int> GetNextTokenAsync()
         {
             var s = await LoadSettingsAsync();
-            // The counter is reset only while this branch has no booking created today, so the
-            // reset happens at most before the day's first booking.
+            // The counter is reset only while this branch has no day-token booking created today,
+            // so the reset happens at most before the day's first such booking.
             if (s.ResetTokenDaily &&
                 (await PelbeVanDb.MySQLStringAsync("SELECT COUNT(*) FROM `service_booking` " +
-                    "WHERE DATE(`created_at`) = CURDATE()" + PelbeVanBranchScope.And("`outlet_id`") + ";")) == "0")
+                    "WHERE DATE(`created_at`) = CURDATE() " +
+                    "AND NOT (`BookingType` = 'Appointment' AND TRIM(COALESCE(`Resource`,'')) <> '')" + PelbeVanBranchScope.And("`outlet_id`") + ";")) == "0")
                 await PelbeVanDb.MySQLWorkAsync("UPDATE `invoiceno` SET `bookingtoken` = 0 WHERE `global_pref` = @Pref;",
                     new Dictionary<string, object> { ["@Pref"] = PelbeVanBranchScope.CounterPref(VoucherRefMode.bookingtoken) });
 
@@ -226,10 +227,10 @@ namespace ZendeRix.cs
             // With a time, only an exact BookingTime match counts, so a 10:15 booking does not
             // fill the 10:00 slot. Unlike the resource check, Completed bookings still count here.
             string sql = time.HasValue
-                ? $"SELECT COUNT(*) FROM `service_booking` WHERE `BookingType` = @Type " +
+                ? $"SELECT COUNT(DISTINCT `BookingNo`) FROM `service_booking` WHERE `BookingType` = @Type " +
                   $"AND `BookingTime` = '{date:yyyy-MM-dd} {time.Value.ToString(@"hh\:mm\:ss")}' AND `Status` NOT IN ('Cancelled','NoShow') " +
                   $"AND `BookingNo` <> @Except{PelbeVanBranchScope.And("`outlet_id`")}"
-                : $"SELECT COUNT(*) FROM `service_booking` WHERE `BookingType` = @Type " +
+                : $"SELECT COUNT(DISTINCT `BookingNo`) FROM `service_booking` WHERE `BookingType` = @Type " +
                   $"AND `BookingTime` >= '{date:yyyy-MM-dd}' AND `BookingTime` < DATE_ADD('{date:yyyy-MM-dd}', INTERVAL 1 DAY) " +
                   $"AND `Status` NOT IN ('Cancelled','NoShow') AND `BookingNo` <> @Except{PelbeVanBranchScope.And("`outlet_id`")}";
 
