@@ -136,7 +136,7 @@ namespace ZendeRix.cs
             + "COALESCE(CASE WHEN JSON_VALID(moredetails) THEN moredetails->>'$.CompanyName' ELSE NULL END,'') AS 'Company', "
             + "COALESCE(CASE WHEN JSON_VALID(moredetails) THEN moredetails->>'$.Mobile' ELSE NULL END,'') AS 'Mobile', "
             + "COALESCE(CASE WHEN JSON_VALID(moredetails) THEN moredetails->>'$.RemDate' ELSE NULL END,'') AS 'RemDate' FROM `leads` "
-            + "WHERE STR_TO_DATE(moredetails->>'$.RemDate','%Y-%m-%d') = CURRENT_DATE();",
+            + "WHERE (CASE WHEN JSON_VALID(moredetails) THEN STR_TO_DATE(moredetails->>'$.RemDate','%Y-%m-%d') ELSE NULL END) = CURRENT_DATE();",
             r =>
             {
                 // The mobile goes into the message only when a name exists; otherwise it is
