@@ -144,9 +144,9 @@ namespace ZendeRix.cs
                 }
             }
 
-            // The watermark moves only to the newest created_time actually seen, and it is written
-            // even when some forms failed.
-            settings.LastSyncedUtc = newestSeen;
+            // The watermark moves only to the newest created_time actually seen, and only when
+            // every form synced without error.
+            if (errors.Count == 0) settings.LastSyncedUtc = newestSeen;
             var statusMsg = errors.Count == 0
                 ? $"OK — {inserted} new, {skipped} skipped"
                 : $"Partial — {inserted} new, {skipped} skipped, {errors.Count} form error(s): {string.Join(" | ", errors)}";
