@@ -256,11 +256,12 @@ namespace ZendeRix.cs
                     // example, stored debit 100 and total debit 130 give forecast_debit 30.
                     double fd = tD - sD;
                     double fc = tC - sC;
-                    // Every row gets a blank cost centre and location and an empty
-                    // next_recheck_epoch. ProcessDueForecastRechecksAsync skips these rows until a
-                    // later delta or recompute sets the epoch.
+                    // Every row gets a blank cost centre and location and the next recheck
+                    // epoch of the account, so ProcessDueForecastRechecksAsync picks it up when
+                    // the earliest future date arrives.
+                    var nextEpoch = await ComputeNextRecheckEpochStringAsync(accId);
                     valueRows.Add(
-                        $"('{PelbeVanDb.MEs(accId)}', '', '', {sD.ToString(CultureInfo.InvariantCulture)}, {sC.ToString(CultureInfo.InvariantCulture)}, {fd.ToString(CultureInfo.InvariantCulture)}, {fc.ToString(CultureInfo.InvariantCulture)}, '', '{ts}')");
+                        $"('{PelbeVanDb.MEs(accId)}', '', '', {sD.ToString(CultureInfo.InvariantCulture)}, {sC.ToString(CultureInfo.InvariantCulture)}, {fd.ToString(CultureInfo.InvariantCulture)}, {fc.ToString(CultureInfo.InvariantCulture)}, '{PelbeVanDb.MEs(nextEpoch)}', '{ts}')");
                 }
 
                 if (valueRows.Count > 0)
