@@ -129,10 +129,14 @@ namespace ZendeRix.cs
                 cmd.Parameters.AddWithValue("@own", own);
                 await cmd.ExecuteNonQueryAsync(ct);
             }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested)
+            {
+                throw;
+            }
             catch (Exception ex)
             {
-                // ANY failure (including the probe) marks the connstr ready=false — best effort only
-                _procReady[connectionString] = false;
+                // ANY failure (including the probe) drops the cached result so the next connection probes again — best effort only
+                Forget(connectionString);
                 MessageBox2.GetService().Debug(ex.Message, $"{nameof(PelbeVanAuditContext)}");
             }
         }
