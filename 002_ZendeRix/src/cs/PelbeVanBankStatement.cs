@@ -238,9 +238,11 @@ public static class PelbeVanBankStatement
             used.Add(d);
             // Withdrawal, deposit and Dr/Cr names must match exactly. Only date, narration,
             // reference, amount and balance also accept a header that merely contains a name.
-            int o = Find(grid[r], OutNames, used);
+            // A bracketed suffix such as "(INR)" is dropped from the heading before that match.
+            var bare = grid[r].Select(h => Regex.Replace(h ?? "", @"\s*\([^()]*\)\s*$", "")).ToArray();
+            int o = Find(bare, OutNames, used);
             if (o >= 0) used.Add(o);
-            int n = Find(grid[r], InNames, used);
+            int n = Find(bare, InNames, used);
             if (n >= 0) used.Add(n);
             int a = Find(grid[r], AmountNames, used, true);
             if (a >= 0) used.Add(a);
@@ -399,7 +401,7 @@ public static class PelbeVanBankStatement
         bool neg = s.StartsWith('(') && s.EndsWith(')') || s.StartsWith('-') || s.EndsWith('-') || Regex.IsMatch(s, @"\bdr\.?$", RegexOptions.IgnoreCase);
         // Removes thousands and lakh commas, currency marks and any "Cr"/"Dr" text: "1,23,456.78"
         // becomes 123456.78. A value with two dots fails to parse and gives null.
-        string digits = Regex.Replace(s, @"[^0-9.]", "");
+        string digits = Regex.Replace(Regex.Replace(s, @"[A-Za-z]+\.", ""), @"[^0-9.]", "");
         return digits == "" || !double.TryParse(digits, NumberStyles.Float, CultureInfo.InvariantCulture, out var v) ? null : (neg ? -v : v);
     }
 
