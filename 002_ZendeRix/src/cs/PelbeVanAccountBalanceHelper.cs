@@ -42,7 +42,7 @@ public static class PelbeVanAccountBalanceHelper
     }
 
     /// <summary>Add signed deltas to the current and forecast totals of one account row (insert or accumulate).</summary>
-    public static async Task ApplyBalanceDeltasAsync(string? accId, double debit, double credit, double forecastDebit, double forecastCredit, string costCentre = "", string locId = "")
+    public static async Task ApplyBalanceDeltasAsync(string? accId, double debit, double credit, double forecastDebit, double forecastCredit, string costCentre = "", string locId = "", string cs = "")
     {
         if (string.IsNullOrWhiteSpace(accId)) return;
         if (costCentre == null) costCentre = "";
@@ -70,12 +70,12 @@ public static class PelbeVanAccountBalanceHelper
             "`forecast_debit` = `forecast_debit` + VALUES(`forecast_debit`), " +
             "`forecast_credit` = `forecast_credit` + VALUES(`forecast_credit`), " +
             "`last_updated` = VALUES(`last_updated`);";
-        _ = await PelbeVanDb.MySQLWorkAsync(upsert).ConfigureAwait(false);
+        _ = await PelbeVanDb.MySQLWorkAsync(upsert, "", cs).ConfigureAwait(false);
         await ZendeRix.Helper.GalnorioCreditHelper.MarkDirtyAsync(accId).ConfigureAwait(false);
         // The recheck date is only recalculated when a forecast side changed. Deltas to current
         // totals leave next_recheck_epoch as it was.
         if (forecastDebit != 0 || forecastCredit != 0)
-            await RefreshNextRecheckEpochForAccountAsync(accId, costCentre, locId).ConfigureAwait(false);
+            await RefreshNextRecheckEpochForAccountAsync(accId, costCentre, locId, cs).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -165,7 +165,7 @@ public static class PelbeVanAccountBalanceHelper
     }
 
     public static async Task ApplyJournalLedgerMetaDeltasAsync(
-        IEnumerable<(string DrAcc, double Debit, double Credit, DateTime RowDate)>? rows, int sign, string costCentre = "", string locId = "")
+        IEnumerable<(string DrAcc, double Debit, double Credit, DateTime RowDate)>? rows, int sign, string costCentre = "", string locId = "", string cs = "")
     {
         if (rows == null) return;
         var today = DateTime.Today;
@@ -197,7 +197,7 @@ public static class PelbeVanAccountBalanceHelper
             var d = kv.Value;
             // Accounts whose totals net to zero still reach ApplyBalanceDeltasAsync, which returns
             // without writing.
-            await ApplyBalanceDeltasAsync(kv.Key, d.Cur, d.Fin, d.ForeCur, d.ForeFin, costCentre, locId).ConfigureAwait(false);
+            await ApplyBalanceDeltasAsync(kv.Key, d.Cur, d.Fin, d.ForeCur, d.ForeFin, costCentre, locId, cs).ConfigureAwait(false);
         }
     }
 
@@ -366,7 +366,7 @@ public static class PelbeVanAccountBalanceHelper
     }
 
     /// <summary>Single journal: one row per leg (account id, Debit, Credit, date).</summary>
-    public static async Task<List<(string AccId, double Debit, double Credit, DateTime RowDate)>> FetchJournalLinesByJvnoAsync(string jvno)
+    public static async Task<List<(string AccId, double Debit, double Credit, DateTime RowDate)>> FetchJournalLinesByJvnoAsync(string jvno, string cs = "")
     {
         if (string.IsNullOrWhiteSpace(jvno)) return new List<(string, double, double, DateTime)>();
         string sql = "SELECT `ParticulerId`, `Debit`, `Credit`, `Date` FROM `journal` WHERE `jvno` = '" + PelbeVanDb.MEs(jvno) +
@@ -377,7 +377,7 @@ public static class PelbeVanAccountBalanceHelper
                 AccId: r.IsDBNull(0) ? "" : r.GetString(0),
                 Debit: r.IsDBNull(1) ? 0 : r.GetDouble(1),
                 Credit: r.IsDBNull(2) ? 0 : r.GetDouble(2),
-                RowDate: SafeGetDateTime(r, 3, DateTime.Today))))
+                RowDate: SafeGetDateTime(r, 3, DateTime.Today)), cs))
         {
             list.Add(r);
         }
@@ -500,7 +500,7 @@ public static class PelbeVanAccountBalanceHelper
     }
 
     /// <summary>Earliest future ledger date (cheque date for cheques, else row date; plus journal dates) for one account, as epoch string; empty if none.</summary>
-    private static async Task<string> ComputeNextRecheckEpochStringAsync(string accId)
+    private static async Task<string> ComputeNextRecheckEpochStringAsync(string accId, string cs = "")
     {
         string s = await PelbeVanDb.MySQLStringAsync(
             "\r\nSELECT MIN(x.d) AS md FROM (\r\n" +
@@ -509,7 +509,7 @@ public static class PelbeVanAccountBalanceHelper
             ChequeStatusRules.SqlExcludeRejectedPredicate("") +
             "\r\n  UNION ALL\r\n" +
             "  SELECT DATE(`Date`) AS d FROM `journal` WHERE `ParticulerId` = '" + PelbeVanDb.MEs(accId) + "' AND COALESCE(`moredetails`->>'$.status','active') != 'disable'\r\n" +
-            ") x WHERE x.d > CURDATE();").ConfigureAwait(false);
+            ") x WHERE x.d > CURDATE();", cs).ConfigureAwait(false);
         // MIN over no rows comes back as NULL or empty, which means nothing is pending and no
         // recheck is scheduled.
         if (string.IsNullOrWhiteSpace(s) || s == "NULL") return "";
@@ -520,17 +520,17 @@ public static class PelbeVanAccountBalanceHelper
     /// <summary>
     /// Updates <c>next_recheck_epoch</c> for one account from remaining forecast legs (cheques pending / future ledger dates).
     /// </summary>
-    public static async Task RefreshNextRecheckEpochForAccountAsync(string accId, string costCentre = "", string locId = "")
+    public static async Task RefreshNextRecheckEpochForAccountAsync(string accId, string costCentre = "", string locId = "", string cs = "")
     {
         if (string.IsNullOrWhiteSpace(accId)) return;
         if (costCentre == null) costCentre = "";
         if (locId == null) locId = "";
-        string epoch = await ComputeNextRecheckEpochStringAsync(accId).ConfigureAwait(false);
+        string epoch = await ComputeNextRecheckEpochStringAsync(accId, cs).ConfigureAwait(false);
         string ts = EpochNow();
         string q = "UPDATE `account_balance` SET `next_recheck_epoch` = '" + PelbeVanDb.MEs(epoch) +
                    "', `last_updated` = '" + ts + "' WHERE `acc_id` = '" + PelbeVanDb.MEs(accId) +
                    "' AND `cost_centre` = '" + PelbeVanDb.MEs(costCentre) + "' AND `loc_id` = '" + PelbeVanDb.MEs(locId) + "';";
-        _ = await PelbeVanDb.MySQLWorkAsync(q).ConfigureAwait(false);
+        _ = await PelbeVanDb.MySQLWorkAsync(q, "", cs).ConfigureAwait(false);
     }
 
     /// <summary>Recompute up to <paramref name="maxAccounts"/> rows whose <c>next_recheck_epoch</c> is due. Returns the number processed.</summary>

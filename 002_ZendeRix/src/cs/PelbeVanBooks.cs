@@ -91,7 +91,7 @@ public static class PelbeVanBooks
         // applies the same lines with -1.
         if (ok)
             await PelbeVanAccountBalanceHelper.ApplyJournalLedgerMetaDeltasAsync(
-                all.Select(l => (l.AccountId, l.Debit, l.Credit, date)), +1, "", "");
+                all.Select(l => (l.AccountId, l.Debit, l.Credit, date)), +1, "", "", cs);
         return ok;
     }
 
@@ -101,10 +101,10 @@ public static class PelbeVanBooks
     {
         // The lines are read before the delete, because the reversal needs their amounts and dates
         // once the rows are gone.
-        var old = await PelbeVanAccountBalanceHelper.FetchJournalLinesByJvnoAsync(jvno);
+        var old = await PelbeVanAccountBalanceHelper.FetchJournalLinesByJvnoAsync(jvno, cs);
         var ok = await PelbeVanDb.MySQLWorkAsync($"DELETE FROM `journal` WHERE `jvno` = '{PelbeVanDb.MEs(jvno)}';", "", cs);
         if (ok)
-            await PelbeVanAccountBalanceHelper.ApplyJournalLedgerMetaDeltasAsync(old, -1, "", "");
+            await PelbeVanAccountBalanceHelper.ApplyJournalLedgerMetaDeltasAsync(old, -1, "", "", cs);
         return ok;
     }
 
