@@ -916,9 +916,9 @@ namespace ZendeRix.cs
                     {
                         _tempStock.IsEditing = false;
                     }
-                    // A DELETE row only reaches the disable branch below when its line list is
-                    // empty. With lines, it goes through the save path like an INSERT or UPDATE.
-                    if (_logItem._pendingItem.list.Any())
+                    // A DELETE row always goes to the disable branch below. Other rows go through
+                    // the save path when they carry lines.
+                    if (_logItem.sync_mode != "DELETE" && _logItem._pendingItem.list.Any())
                     {
                         bool _allAdded = true;
                         //Find Location 
@@ -1038,7 +1038,7 @@ namespace ZendeRix.cs
                     {
                         _tempStock.IsEditing = false;
                     }
-                    if (centralSyncActivityLogs._pendingItem.list.Any())
+                    if (centralSyncActivityLogs.sync_mode != "DELETE" && centralSyncActivityLogs._pendingItem.list.Any())
                     {
                         bool _allAdded = true;
                         //Find Location 
