@@ -1540,6 +1540,7 @@ public class PelbeVanCentralSyncHelper : ObservableObject {
 
         // The filter is set to pending before the logs load, so the count below covers pending
         // items only.
+        await PelbeVanItemHelper.LoadItems();
         CentralSyncStatic._centralSync.SelectedStaus = "pending";
         await CentralSyncStatic._centralSync.LoadPendingLogs();
         if (CentralSyncStatic._centralSync.itemsLog.Any())
@@ -1548,8 +1549,6 @@ public class PelbeVanCentralSyncHelper : ObservableObject {
                     "Accept All!", MessageBoxButton.YesNo)
                     == MessageBoxResult.Yes)
                 AcceptAllItem();
-        await PelbeVanItemHelper.LoadItems();
-        await CentralSyncStatic._centralSync.LoadPendingLogs();
     }
 
     /// <summary>
@@ -1948,6 +1947,10 @@ public class PelbeVanCentralSyncHelper : ObservableObject {
                     if (_logItem != null) {
                         #region ========= Check if all items are there in db ==========
                         var _tempStock = _logItem._pendingItem;
+                        if (_tempStock == null) {
+                            _failedItems.Add(_logItem.central_sync_id);
+                            continue;
+                        }
                         var _invertedinout = _tempStock.inoutInvert;
                         // The transfer and each of its lines take the inverted direction, as seen
                         // from this branch.
@@ -2298,12 +2301,12 @@ public class PelbeVanCentralSyncHelper : ObservableObject {
                 return new StockAvailable() {
                     Uid = reader.GetString("uid"),
                     LocId = reader.GetString("loc_id"),
-                    VariantId = reader.GetString("variant_id"),
-                    BatchId = reader.GetString("batch_id"),
-                    StockIn = reader.GetDouble("stock_in"),
-                    StockOut = reader.GetDouble("stock_out"),
-                    StockInHold = reader.GetDouble("stock_in_hold"),
-                    StockOutHold = reader.GetDouble("stock_out_hold")
+                    VariantId = DataReaderExtensions.IsDBNull(reader, "variant_id") ? "" : reader.GetString("variant_id"),
+                    BatchId = DataReaderExtensions.IsDBNull(reader, "batch_id") ? "" : reader.GetString("batch_id"),
+                    StockIn = DataReaderExtensions.IsDBNull(reader, "stock_in") ? (double?)null : reader.GetDouble("stock_in"),
+                    StockOut = DataReaderExtensions.IsDBNull(reader, "stock_out") ? (double?)null : reader.GetDouble("stock_out"),
+                    StockInHold = DataReaderExtensions.IsDBNull(reader, "stock_in_hold") ? (double?)null : reader.GetDouble("stock_in_hold"),
+                    StockOutHold = DataReaderExtensions.IsDBNull(reader, "stock_out_hold") ? (double?)null : reader.GetDouble("stock_out_hold")
                 };
             });
 
