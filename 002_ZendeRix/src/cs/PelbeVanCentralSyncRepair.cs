@@ -151,7 +151,8 @@ FROM pair pr
 JOIN loc l ON l.transferid = pr.transferid AND l.ord <= pr.aligned
 JOIN pay p ON p.central_sync_id = pr.central_sync_id AND p.ord = l.ord
 LEFT JOIN mv m1 ON m1.refno=l.uid AND m1.vname=p.vname AND m1.vtype=p.vtype
-LEFT JOIN mv m2 ON m2.refno=l.uid AND m2.vname=p.vname
+LEFT JOIN (SELECT refno, vname, MIN(idx) idx, MIN(csid) csid FROM mv GROUP BY refno, vname) m2
+       ON m2.refno=l.uid AND m2.vname=p.vname
 WHERE l.vname <> p.vname;";
 
     /// <summary>
