@@ -144,7 +144,7 @@ public static class PelbeVanCentralSyncShare {
     // CentralVariants is taken from the incoming object, not the JSON copy, and set back after the
     // round trip.
     var merged = JsonConvert.DeserializeObject<ItemsMain>(jo.ToString()) ?? incoming;
-    merged.moredetails!.CentralVariants = variants;
+    if (merged.moredetails != null) merged.moredetails.CentralVariants = variants;
     return merged;
   }
 
@@ -236,7 +236,9 @@ public static class PelbeVanCentralSyncShare {
       // Rows whose trimmed value is unchanged are skipped. The comparison is case-sensitive.
       if (rack == r.CurrentRack.Trim()) continue;
       sql.Add(RackUpdateSql(r.Item.uidx!, rack));
-      r.Item.moredetails!.StockDetails!.RacLocation = rack;
+      r.Item.moredetails ??= new();
+      r.Item.moredetails.StockDetails ??= new();
+      r.Item.moredetails.StockDetails.RacLocation = rack;
     }
     if (sql.Count == 0) return;
     // All updates go as one batch, and the count shown is the number of changed rows.
