@@ -282,7 +282,8 @@ public static class PelbeVanEditLog
                                      && !w.Ignore.Contains(c.Name, StringComparer.OrdinalIgnoreCase)
                                      && !Binary.Contains(c.Type)).ToList();
         var b = new StringBuilder(ConfigVersion).Append('|')
-            .Append(w.Table).Append('|').Append(w.Doc).Append('|').Append(w.Date).Append('|').Append(w.Inserts);
+            .Append(w.Table).Append('|').Append(w.Doc).Append('|').Append(w.Date).Append('|').Append(w.Inserts)
+            .Append('|').Append(string.Join(",", w.Ignore)).Append('|');
         foreach (var c in cols) b.Append(c.Name).Append(':').Append(c.Type).Append(';');
         // The first six hex digits of a SHA-256 over the version, the table's settings and every
         // column name and type, ignored and binary columns included. A change to any of these
