@@ -125,14 +125,15 @@ namespace ZendeRix.cs
                     "The depreciation journal could not be saved. If the books are locked for that date, choose a later date.");
 
             // Register lines are written after the journal. If they cannot be written, the journal
-            // is deleted, so a failed run leaves neither behind.
+            // is deleted; if that fails as well, the error names the journal left behind.
             string insert = "INSERT INTO `" + DepTable + "` (`asset_id`, `from_date`, `to_date`, `amount`, `jvno`, `kind`) VALUES " +
                 string.Join(", ", lines.Select(x =>
                     $"({x.Asset.Id}, '{x.Depreciation.From:yyyy-MM-dd}', '{x.Depreciation.To:yyyy-MM-dd}', " +
                     $"{N(x.Depreciation.Amount)}, '{PelbeVanDb.MEs(jvno)}', 'run')")) + ";";
             if (!await PelbeVanDb.MySQLWorkAsync(insert, "", cs))
             {
-                await PelbeVanBooks.DeleteJournalAsync(jvno, cs);
+                if (!await PelbeVanBooks.DeleteJournalAsync(jvno, cs))
+                    throw new InvalidOperationException("The depreciation run could not be recorded, and its journal " + jvno + " could not be removed. Delete that journal before posting again.");
                 throw new InvalidOperationException("The depreciation run could not be recorded; its journal was removed again.");
             }
             return (jvno, lines.Select(x => x.Depreciation).ToList());
@@ -176,8 +177,9 @@ namespace ZendeRix.cs
             // The journal goes first; if its period is locked, the register lines stay as well.
             if (!await PelbeVanBooks.DeleteJournalAsync(jvno, cs))
                 throw new InvalidOperationException("The journal could not be removed. If the books are locked for that date, unlock them first.");
-            await PelbeVanDb.MySQLWorkAsync(
-                $"DELETE FROM `{DepTable}` WHERE `jvno` = '{PelbeVanDb.MEs(jvno)}';", "", cs);
+            if (!await PelbeVanDb.MySQLWorkAsync(
+                $"DELETE FROM `{DepTable}` WHERE `jvno` = '{PelbeVanDb.MEs(jvno)}';", "", cs))
+                throw new InvalidOperationException("The journal was removed, but the register lines of this run could not be deleted.");
         }
     }
 }
