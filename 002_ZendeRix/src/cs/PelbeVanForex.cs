@@ -132,11 +132,11 @@ namespace ZendeRix.cs
                 ? ""
                 : " WHERE `currency` = '" + PelbeVanDb.MEs(currency.Trim().ToUpperInvariant()) + "'";
 
-            // At most 5000 rows are read, in currency order and newest first within each currency.
+            // Every row is read, in currency order and newest first within each currency.
             // RateBook sorts them again by date.
             await foreach (var r in PelbeVanDb.MySQLStreamAsync(
                 $"SELECT `currency`, DATE_FORMAT(`rate_date`, '%Y-%m-%d'), `rate`, `source` " +
-                $"FROM `{RateTable}`{filter} ORDER BY `currency`, `rate_date` DESC LIMIT 5000;",
+                $"FROM `{RateTable}`{filter} ORDER BY `currency`, `rate_date` DESC;",
                 q => new Rate(
                     q.GetString(0),
                     DateTime.ParseExact(q.GetString(1), "yyyy-MM-dd", CultureInfo.InvariantCulture),
@@ -1324,7 +1324,7 @@ namespace ZendeRix.cs
                 "e.`booked`, e.`received`, e.`to_acc`, COALESCE(a.`AccountName`, " +
                 "IF(e.`to_acc` = '0', 'Cash', e.`to_acc`)), e.`jvno`, e.`note` " +
                 $"FROM `{ExchangeTable}` e LEFT JOIN `accounts` a ON a.`id` = e.`to_acc` " +
-                "ORDER BY e.`ex_date` DESC, e.`id` DESC LIMIT 500;";
+                "ORDER BY e.`ex_date` DESC, e.`id` DESC;";
 
             await foreach (var t in PelbeVanDb.MySQLStreamAsync(sql, q => new CashExchange
             {
@@ -1343,8 +1343,7 @@ namespace ZendeRix.cs
         {
             var receipts = await CashReceiptsAsync(on, cs);
             var all = await CashExchangesAsync(cs);
-            // The exchange query has no date filter and returns only the newest 500, so the cut to
-            // the date happens here.
+            // The exchange query has no date filter, so the cut to the date happens here.
             var exchanges = all.Where(x => x.Date.Date <= on.Date).ToList();
             var book = await RateBook.LoadAsync(cs);
             var cat = CurrencyCatalog();
