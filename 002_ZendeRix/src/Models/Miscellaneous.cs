@@ -227,7 +227,7 @@ namespace ZendeRix.Models
             // Rows merge by display name, and their opening amounts are summed. An Opening
             // transaction whose Particular equals a generated name, such as "Input VAT of 5%",
             // adds its amount to that generated account.
-            string q1 = "SELECT `id`, `Particular`, SUM(`OpeningAmt`) AS 'OpeningAmt', `date` FROM (" + q + ")x GROUP BY `Particular` ;";
+            string q1 = "SELECT MIN(`id`) AS 'id', `Particular`, SUM(`OpeningAmt`) AS 'OpeningAmt', MIN(`date`) AS 'date' FROM (" + q + ")x GROUP BY `Particular` ;";
 
             await foreach (VirtualAccountsFlatRow r in PelbeVanDb.MySQLStreamAsync(
                 q1,
