@@ -62,8 +62,8 @@ namespace ZendeRix.Models.ecwid
         public class HandlingFee
         {
             public string name { get; set; }
-            public int value { get; set; }
-            public int valueWithoutTax { get; set; }
+            public double value { get; set; }
+            public double valueWithoutTax { get; set; }
             /// <summary>
             /// Elements typed as object come back from Newtonsoft as JToken instances (JObject,
             /// JValue), not as model types. Callers must read them through the JToken API or
@@ -100,7 +100,7 @@ namespace ZendeRix.Models.ecwid
             public bool giftCardDoubleSpending { get; set; }
             public string? email { get; set; }
             public string paymentMethod { get; set; }
-            public int tax { get; set; }
+            public double tax { get; set; }
             public bool customerTaxExempt { get; set; }
             public string customerTaxId { get; set; }
             public bool customerTaxIdValid { get; set; }
@@ -128,7 +128,7 @@ namespace ZendeRix.Models.ecwid
             /// are only as structured as the payload made them.
             /// </summary>
             public List<object> customSurcharges { get; set; }
-            public int discount { get; set; }
+            public double discount { get; set; }
             public double usdTotal { get; set; }
             public string globalReferer { get; set; }
             public string createDate { get; set; }
