@@ -2440,7 +2440,7 @@ namespace ZendeRix.Models
 
                 if (Main != OldMainName)
                 {
-                    _updateChildCatSql = $"UPDATE `subcat` SET `main`='{PelbeVanDb.MEs(Main)}' WHERE `main`='{PelbeVanDb.MEs(OldMainName)}'; ";
+                    _updateChildCatSql = $"UPDATE `subcat` SET `main`='{PelbeVanDb.MEs(Main)}' WHERE `main`='{PelbeVanDb.MEs(OldMainName)}' AND `category`='{PelbeVanDb.MEs(Category)}'; ";
                 }
 
                 // Pushed before moredetails is serialised, so a returned GalnorioId is saved with
