@@ -811,6 +811,8 @@ namespace ZendeRix.Models
                 return;
             }
             isLoadingAccStatement = true;
+            try
+            {
             if (_fromDate > _toDate)
             {
                 ZendeRix.cs.MessageBox2.GetService()
@@ -874,7 +876,11 @@ namespace ZendeRix.Models
 
             ArrangeAccountStatement(AccId, isVirtualAccount);
             ReloadAccStatementView();
+            }
+            finally
+            {
             isLoadingAccStatement = false;
+            }
         }
 
 
@@ -916,6 +922,8 @@ namespace ZendeRix.Models
             // Overlapping requests are dropped, not queued.
             if (isLoadingDetailedStock) return;
             isLoadingDetailedStock = true;
+            try
+            {
 
             // A missing date means an open range at that end.
             fromDate = _fromDate.HasValue ? (DateTime)_fromDate : DateTime.MinValue;
@@ -936,7 +944,11 @@ namespace ZendeRix.Models
 
             ArrangeStock(fromDate, toDate, uid);
             OnPropertyChanged(nameof(StockReport));
+            }
+            finally
+            {
             isLoadingDetailedStock = false;
+            }
         }
 
         void ArrangeStock(DateTime _fromDate,DateTime _toDate,string _uid)
