@@ -79,9 +79,11 @@ public partial class LargeQueryModel : INotifyPropertyChanged
 
     public async Task LoadAccountStatement(DateTime _fromDate, DateTime _toDate, string AccId, bool ShowOpening, string Costcentre, bool skipLoadMaster = false)
     {
-        // The flag is cleared at the invalid-date exit and after the view reload.
+        // The flag is cleared when the load ends, also when a loader throws.
         if (isLoadingAccStatement) { MessageBox2.GetService().ShowN("Loading in progress...!"); return; }
         isLoadingAccStatement = true;
+        try
+        {
         if (_fromDate > _toDate)
         {
             MessageBox2.GetService().Alert("Invalid date selection!");
@@ -143,7 +145,11 @@ public partial class LargeQueryModel : INotifyPropertyChanged
 
         ArrangeAccountStatement(AccId, isVirtualAccount);
         ReloadAccStatementView();
+        }
+        finally
+        {
         isLoadingAccStatement = false;
+        }
 
     }
 
@@ -180,6 +186,8 @@ public partial class LargeQueryModel : INotifyPropertyChanged
         // A second call while loading returns at once and leaves StockReport as it was.
         if (isLoadingDetailedStock) return;
         isLoadingDetailedStock = true;
+        try
+        {
         fromDate = _fromDate ?? DateTime.MinValue;
         toDate = _toDate ?? DateTime.MaxValue;
         if (reloadItems)
@@ -192,7 +200,11 @@ public partial class LargeQueryModel : INotifyPropertyChanged
         await tbStockTransfer.LoadData(toDate, AccId, uid, null);
         ArrangeStock(fromDate, toDate, uid);
         OnPropertyChanged("StockReport");
+        }
+        finally
+        {
         isLoadingDetailedStock = false;
+        }
     }
 
     public async Task<bool> ReloadStockAvailable(bool reloadTable)
