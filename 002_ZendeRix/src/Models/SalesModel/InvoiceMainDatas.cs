@@ -726,11 +726,13 @@ public partial class InvoiceMainDatas : IDisposable, INotifyPropertyChanged
             if (wantExp)
             {
                 Shipmentx.ExportInv = true;
+                Shipmentx.SEZ = false;
                 Shipmentx.DeemedExp = t == "DEXP";
             }
             else if (wantSez)
             {
                 Shipmentx.SEZ = true;
+                Shipmentx.ExportInv = false;
                 Shipmentx.DeemedExp = false;
             }
             else if (!isVatSaudi)
