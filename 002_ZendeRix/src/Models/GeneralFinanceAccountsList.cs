@@ -190,7 +190,7 @@ namespace ZendeRix.Models
             AccountsModel._financeAccounts._accounts.RemoveAll(x => x.IsVirtual);
             // Grouping by Particular merges rows of the same kind and rate from sales, inventory
             // and opening entries into one account with summed openings.
-            string _Query = "SELECT `id`, `Particular`, SUM(`OpeningAmt`) AS 'OpeningAmt', `date` FROM (" + _sq + ")x GROUP BY `Particular` ;";
+            string _Query = "SELECT MIN(`id`) AS 'id', `Particular`, SUM(`OpeningAmt`) AS 'OpeningAmt', MIN(`date`) AS 'date' FROM (" + _sq + ")x GROUP BY `Particular` ;";
 
             await foreach (var row in MySQLStreamAsync<VirtualAccountsFlatRow>(_Query, r => new VirtualAccountsFlatRow
             {
