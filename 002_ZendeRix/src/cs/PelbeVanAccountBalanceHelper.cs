@@ -792,8 +792,11 @@ public static class PelbeVanAccountBalanceHelper
                 // added only to the debit side.
                 double forecastDebit = totalDebit - storedDebit;
                 double forecastCredit = totalCredit - storedCredit;
+                // The row carries the account's next recheck epoch, so ProcessDueForecastRechecksAsync
+                // picks it up when its earliest future date arrives.
+                string nextEpoch = await ComputeNextRecheckEpochStringAsync(accId!).ConfigureAwait(false);
                 tuples.Add(
-                    $"('{PelbeVanDb.MEs(accId)}', '', '', {storedDebit.ToString(CultureInfo.InvariantCulture)}, {storedCredit.ToString(CultureInfo.InvariantCulture)}, {forecastDebit.ToString(CultureInfo.InvariantCulture)}, {forecastCredit.ToString(CultureInfo.InvariantCulture)}, '', '{ts}')");
+                    $"('{PelbeVanDb.MEs(accId)}', '', '', {storedDebit.ToString(CultureInfo.InvariantCulture)}, {storedCredit.ToString(CultureInfo.InvariantCulture)}, {forecastDebit.ToString(CultureInfo.InvariantCulture)}, {forecastCredit.ToString(CultureInfo.InvariantCulture)}, '{PelbeVanDb.MEs(nextEpoch)}', '{ts}')");
             }
 
             if (tuples.Count == 0) continue;
