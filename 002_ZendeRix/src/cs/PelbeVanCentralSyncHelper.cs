@@ -1967,9 +1967,9 @@ public class PelbeVanCentralSyncHelper : ObservableObject {
                         else if (_logItem.sync_mode == "INSERT") {
                             _tempStock.IsEditing = false;
                         }
-                        // The save path is chosen by the log having lines, not by its sync mode. A
-                        // DELETE log is handled as a disable only when its line list is empty.
-                        if (_logItem._pendingItem.list.Any()) {
+                        // A DELETE log always goes to the disable branch below. Other logs go
+                        // through the save path when they carry lines.
+                        if (_logItem.sync_mode != "DELETE" && _logItem._pendingItem.list.Any()) {
                             bool _allAdded = true;
                             
                             var _selectedLocation = await FindBranch(_logItem.sincamob_branch_id, _logItem.sincamob_name);
@@ -2087,7 +2087,7 @@ public class PelbeVanCentralSyncHelper : ObservableObject {
             _tempStock.IsEditing = false;
         }
 
-        if (centralSyncActivityLogs._pendingItem.list.Any()) {
+        if (centralSyncActivityLogs.sync_mode != "DELETE" && centralSyncActivityLogs._pendingItem.list.Any()) {
             bool _allAdded = true;
             
             var _selectedLocation = await FindBranch(centralSyncActivityLogs.sincamob_branch_id, centralSyncActivityLogs.sincamob_name);
