@@ -705,6 +705,7 @@ namespace ZendeRix.cs
                     await _itemTemp.UpdateToDB(false, true);
                 }
             }
+            await PelbeVanItemHelper.LoadItems();
             CentralSyncStatic._centralSync.SelectedStaus = "pending";
             await CentralSyncStatic._centralSync.LoadPendingLogs();
             bool _acceptAll = CentralSyncStatic._centralSync.itemsLog.Any();
@@ -714,12 +715,10 @@ namespace ZendeRix.cs
             }
             if (_acceptAll)
             {
-                // AcceptAllItem is async void, so the reloads below start without waiting for it.
-                // AcceptAllItem reloads again itself when something was accepted.
+                // AcceptAllItem is async void; it reloads the items and logs itself when something
+                // was accepted.
                 AcceptAllItem();
             }
-            await PelbeVanItemHelper.LoadItems();
-            await CentralSyncStatic._centralSync.LoadPendingLogs();
         }
 
         public static async Task GetBranches(LocationListModel _locations)
@@ -900,6 +899,11 @@ namespace ZendeRix.cs
                     }
 
                     var _tempStock = _logItem._pendingItem;
+                    if (_tempStock == null)
+                    {
+                        _failedItems.Add(_logItem.central_sync_id);
+                        continue;
+                    }
                     // The header and every line take the same inoutInvert value before saving.
                     string _invertedinout = _tempStock.inoutInvert;
                     _tempStock.inout = _invertedinout;
@@ -1287,12 +1291,12 @@ namespace ZendeRix.cs
                 {
                     Uid = r.GetString("uid"),
                     LocId = r.GetString("loc_id"),
-                    VariantId = r.GetString("variant_id"),
-                    BatchId = r.GetString("batch_id"),
-                    StockIn = r.GetDouble("stock_in"),
-                    StockOut = r.GetDouble("stock_out"),
-                    StockInHold = r.GetDouble("stock_in_hold"),
-                    StockOutHold = r.GetDouble("stock_out_hold")
+                    VariantId = r.IsDBNull("variant_id") ? "" : r.GetString("variant_id"),
+                    BatchId = r.IsDBNull("batch_id") ? "" : r.GetString("batch_id"),
+                    StockIn = r.IsDBNull("stock_in") ? null : r.GetDouble("stock_in"),
+                    StockOut = r.IsDBNull("stock_out") ? null : r.GetDouble("stock_out"),
+                    StockInHold = r.IsDBNull("stock_in_hold") ? null : r.GetDouble("stock_in_hold"),
+                    StockOutHold = r.IsDBNull("stock_out_hold") ? null : r.GetDouble("stock_out_hold")
                 });
                 if (_stockAvailables.Count == 0)
                 {
