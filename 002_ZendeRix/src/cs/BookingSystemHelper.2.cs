@@ -175,8 +175,8 @@ namespace ZendeRix.cs
             // is the whole calendar day by start time, so a multi-day stay counts only on its
             // first day.
             string where = time.HasValue
-                ? $"SELECT COUNT(*) FROM `service_booking` WHERE `BookingType` = @Type AND `BookingTime` = '{date:yyyy-MM-dd} {time.Value:hh\\:mm\\:ss}' AND `Status` NOT IN ('Cancelled','NoShow')"
-                : $"SELECT COUNT(*) FROM `service_booking` WHERE `BookingType` = @Type AND `BookingTime` >= '{date:yyyy-MM-dd}' AND `BookingTime` < DATE_ADD('{date:yyyy-MM-dd}', INTERVAL 1 DAY) AND `Status` NOT IN ('Cancelled','NoShow')";
+                ? $"SELECT COUNT(DISTINCT `BookingNo`) FROM `service_booking` WHERE `BookingType` = @Type AND `BookingTime` = '{date:yyyy-MM-dd} {time.Value:hh\\:mm\\:ss}' AND `Status` NOT IN ('Cancelled','NoShow')"
+                : $"SELECT COUNT(DISTINCT `BookingNo`) FROM `service_booking` WHERE `BookingType` = @Type AND `BookingTime` >= '{date:yyyy-MM-dd}' AND `BookingTime` < DATE_ADD('{date:yyyy-MM-dd}', INTERVAL 1 DAY) AND `Status` NOT IN ('Cancelled','NoShow')";
 
             int.TryParse(await PelbeVanDb.MySQLStringAsync($"{where};",
                 new Dictionary<string, object> { ["@Type"] = typeKey ?? "" }), out int n);
