@@ -56,4 +56,47 @@ public class ServiceBookingVMTests
         Assert.Contains("Select a saved customer to take an advance.", screen.Said);
         Assert.Equal("0", await VmDb.Str("SELECT COUNT(*) FROM `service_booking` WHERE `CustomerName` = 'Walk-in';"));
     }
+
+    [Fact]
+    public async Task A_table_booking_over_two_tables_counts_once_toward_the_day_limit()
+    {
+        var screen = VmDb.Screen();
+        await VmDb.Tables("invoiceno", "pelbevan_pref", "acctransaction");
+        SettingsModel._PelbevanSet.CounterPref = "";
+        await PelbeVanDb.MySQLWorkAsync(
+            "CREATE TABLE IF NOT EXISTS `service_booking` (`id` int NOT NULL AUTO_INCREMENT, `BookingNo` varchar(50) NOT NULL DEFAULT '', " +
+            "`TokenNo` int NOT NULL DEFAULT 0, `BookingType` varchar(50) NOT NULL DEFAULT '', `CustomerName` varchar(200) NOT NULL DEFAULT '', " +
+            "`CustomerPhone` varchar(50) NOT NULL DEFAULT '', `BookingTime` datetime NOT NULL, `EndTime` datetime NOT NULL, " +
+            "`DurationMin` int NOT NULL DEFAULT 30, `Resource` varchar(100) NOT NULL DEFAULT '', `Status` varchar(20) NOT NULL DEFAULT 'Pending', " +
+            "`Notes` varchar(500) NOT NULL DEFAULT '', `moredetails` json NOT NULL, `created_at` datetime NOT NULL DEFAULT CURRENT_TIMESTAMP, " +
+            "`updated_at` datetime NOT NULL DEFAULT CURRENT_TIMESTAMP ON UPDATE CURRENT_TIMESTAMP, PRIMARY KEY (`id`)) ENGINE=InnoDB; " +
+            "ALTER TABLE `invoiceno` ADD COLUMN IF NOT EXISTS `booking` int NOT NULL DEFAULT 10000, ADD COLUMN IF NOT EXISTS `bookingtoken` int NOT NULL DEFAULT 0; " +
+            "DELETE FROM `service_booking` WHERE `BookingType` = 'Table'; DELETE FROM `invoiceno`; INSERT INTO `invoiceno` (`global_pref`,`booking`,`bookingtoken`) VALUES ('', 20000, 0);");
+        // Two table bookings a day at most.
+        Assert.True(await BookingSystemHelper.SaveSettingsAsync(new BookingSystemSettings { Enabled = true, EnabledTypes = { "Table" }, DailyLimit = 2 }));
+
+        var vm = new ServiceBookingVM();
+        await VmDb.Until(() => Task.FromResult(vm.Draft?.BookingType == "Table" && vm.SelectedTimeSlot != ""));
+        try
+        {
+            // One party on tables 5 and 6: one booking, one row per table.
+            vm.SetPickedTables(new[] { "5", "6" }, "");
+            vm.Draft.CustomerName = "Asha";
+            vm.Draft.CustomerPhone = "9000000002";
+            await VmDb.Run(vm, "SaveBookingAsync"); // SaveBookingBtn
+            Assert.Equal("2", await VmDb.Str("SELECT COUNT(*) FROM `service_booking` WHERE `BookingType` = 'Table' AND `CustomerName` = 'Asha';"));
+
+            // The day's second booking is within the limit of two.
+            vm.SetPickedTables(new[] { "7" }, "");
+            vm.Draft.CustomerName = "Bala";
+            vm.Draft.CustomerPhone = "9000000003";
+            await VmDb.Run(vm, "SaveBookingAsync");
+            Assert.Equal("1", await VmDb.Str("SELECT COUNT(*) FROM `service_booking` WHERE `BookingType` = 'Table' AND `CustomerName` = 'Bala';"));
+        }
+        finally
+        {
+            // Today's bookings would hold off the day-token reset another case looks for.
+            await PelbeVanDb.MySQLWorkAsync("DELETE FROM `service_booking` WHERE `BookingType` = 'Table';");
+        }
+    }
 }
