@@ -282,9 +282,9 @@ namespace ZendeRix.VM.Stock
 
             if (!collected.Any())
             {
-                var prefs = PelbevanPref._itemsVariants;
-                if (prefs is null || !prefs.TypeList.Any())
-                    await prefs!.LoadFromPref();
+                var prefs = PelbevanPref._itemsVariants ??= new();
+                if (!prefs.TypeList.Any())
+                    await prefs.LoadFromPref();
                 prefs = PelbevanPref._itemsVariants;
                 var vtype = NewItemMoldel.moredetails?.Variant?.VType ?? "";
                 // An empty variant type matches no preference list.
