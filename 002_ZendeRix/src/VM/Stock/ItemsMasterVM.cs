@@ -3809,7 +3809,7 @@ public partial class ItemsMasterVM : INotifyPropertyChanged
             ItemTemp.moredetails.ProductDetails = this.moredetails.ProductDetails;
             ItemTemp.moredetails.StockDetails = this.moredetails.StockDetails;
 
-            if (!ItemTemp.moredetails.WebDetails.MetaRobots.Contains("noindex") || !ItemTemp.moredetails.WebDetails.MetaRobots.Contains("index"))
+            if (!ItemTemp.moredetails.WebDetails.MetaRobots.Contains("noindex") && !ItemTemp.moredetails.WebDetails.MetaRobots.Contains("index"))
             {
                 ItemTemp.moredetails.WebDetails.MetaRobots = "";
             }
