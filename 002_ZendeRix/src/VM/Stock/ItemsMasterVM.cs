@@ -1407,11 +1407,11 @@ public partial class ItemsMasterVM : INotifyPropertyChanged
                     if (item == null) { continue; }
                     ingrediant.bp = item.BuyingPrice;
                     ingrediant.sp = item.SellingPrice;
-                    // ✅ Calculate cost : cost + preparation cost
-                    double productCost = ItemsModel._itemList.ItemList.Where(item => item.uidx == ingrediant.uid).Sum(item => ((item.cost == 0 ? item.BuyingPrice : item.cost) * ingrediant.qty) + ItemTemp.moredetails.production.AdditionalCost);
+                    // ✅ Calculate cost : ingredient cost (preparation cost is added once below)
+                    double productCost = ItemsModel._itemList.ItemList.Where(item => item.uidx == ingrediant.uid).Sum(item => (item.cost == 0 ? item.BuyingPrice : item.cost) * ingrediant.qty);
                     Costs.Add(productCost);
                 }
-                ItemTemp.cost = Costs.Sum();
+                ItemTemp.cost = Costs.Any() ? Costs.Sum() + ItemTemp.moredetails.production.AdditionalCost : 0;
             }
         }
 
