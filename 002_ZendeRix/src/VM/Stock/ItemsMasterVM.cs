@@ -2535,20 +2535,23 @@ public partial class ItemsMasterVM : INotifyPropertyChanged
                     }
 
                     // This selection runs even when the item already had a category, replacing it
-                    // with the barcode's category.
+                    // with the barcode's category when a matching entry exists.
                     if (!string.IsNullOrEmpty(cat1))
                     {
-                        SelectedDept = ItemsModel._itemCategory.DepartmentList.FirstOrDefault(x => x.Category == cat1);
+                        var foundDept = ItemsModel._itemCategory.DepartmentList.FirstOrDefault(x => string.Equals(x.Category, cat1, StringComparison.OrdinalIgnoreCase));
+                        if (foundDept != null) SelectedDept = foundDept;
                     }
 
                     if (!string.IsNullOrEmpty(cat2))
                     {
-                        SelectedMain = ItemsModel._itemCategory.CategoryList.FirstOrDefault(x => x.Category == cat1 && x.Main == cat2);
+                        var foundMain = ItemsModel._itemCategory.CategoryList.FirstOrDefault(x => string.Equals(x.Category, cat1, StringComparison.OrdinalIgnoreCase) && string.Equals(x.Main, cat2, StringComparison.OrdinalIgnoreCase));
+                        if (foundMain != null) SelectedMain = foundMain;
                     }
 
                     if (!string.IsNullOrEmpty(cat3))
                     {
-                        SelectedSub = ItemsModel._itemCategory.SubCategoryList.FirstOrDefault(x => x.Category == cat1 && x.Main == cat2 && x.Sub == cat3);
+                        var foundSub = ItemsModel._itemCategory.SubCategoryList.FirstOrDefault(x => string.Equals(x.Category, cat1, StringComparison.OrdinalIgnoreCase) && string.Equals(x.Main, cat2, StringComparison.OrdinalIgnoreCase) && string.Equals(x.Sub, cat3, StringComparison.OrdinalIgnoreCase));
+                        if (foundSub != null) SelectedSub = foundSub;
                     }
                     
                     
