@@ -2418,8 +2418,11 @@ public partial class ItemsMasterVM : INotifyPropertyChanged
             {
                 OnPropertyChanged(nameof(SelectedHsn));
                 if (SelectedHsn == null) return;
-                // Assigning HsnSearch goes through its setter, which runs OnHsnSearchSearch again.
+                // The chosen code is written back into the search text with lookups off, so the
+                // closed popup is not reopened by a new search.
+                canHsnSearch = false;
                 HsnSearch = SelectedHsn.product_hsn_code;
+                canHsnSearch = true;
                 HsnSearchPopupOpen = false;
 
                 // The rate is applied only for Indian entries. "NIL" gives 0, "5%" gives 5, and
