@@ -4167,6 +4167,8 @@ public partial class ItemsMasterVM : INotifyPropertyChanged
 
             _isSaving = true;
             bool success = false;
+            try
+            {
 
             // Basic cleanup executed in ViewModel
             ItemTemp.Name = ItemName?.Trim() ?? "";
@@ -4201,7 +4203,11 @@ public partial class ItemsMasterVM : INotifyPropertyChanged
                 await PelbeVanItemHelper.ReloadVariantsAsync();
             }
 
-            _isSaving = false;
+            }
+            finally
+            {
+                _isSaving = false;
+            }
             return success;
         }
 
