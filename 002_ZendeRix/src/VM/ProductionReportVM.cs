@@ -73,6 +73,8 @@ public partial class ProductionReportVM:ObservableObject
         // Calls made while a load is running are ignored.
         if (IsLoading) return;
         IsLoading = true;
+        try
+        {
         // Only the dates of DateFrom and DateTo count, and both days are included. For example,
         // the same From and To date covers that whole day.
         var query = $" WHERE (`date` BETWEEN '{DateFrom.ToString("yyyy-MM-dd")} 00:00:00' AND '{DateTo.ToString("yyyy-MM-dd")} 23:59:59') ";
@@ -134,7 +136,11 @@ public partial class ProductionReportVM:ObservableObject
         {
             item.RefereshUI();
         }
-        IsLoading = false;
+        }
+        finally
+        {
+            IsLoading = false;
+        }
     }
     public async Task LoadBatchDetails(List<string> ProductionIdList)
     {
