@@ -71,4 +71,25 @@ public class ItemsMasterVMTests
         Assert.Contains("Item Name Should not be Empty", screen.Said);
         Assert.Equal("9000", await VmDb.Str("SELECT `itemuid` FROM `invoiceno` WHERE `global_pref` = '';"));
     }
+
+    [Fact]
+    public async Task On_demand_product_costs_its_ingredients_plus_the_preparation_cost_once()
+    {
+        VmDb.Screen();
+        PelbeVanSettingsHelper2.SetService(DispatchProxy.Create<IPelbeVanSettingsHelper, Quiet>());
+        await VmDb.Tables("items");
+        string tag = Guid.NewGuid().ToString("N")[..6];
+        await PelbeVanDb.MySQLWorkAsync("INSERT INTO `items` (`UID`,`Name`,`Quantityin`,`BuyingPrice`,`moredetails`) VALUES (CONCAT('F', @t), CONCAT('Flour ', @t), 'KG', 10, '{}'), (CONCAT('S', @t), CONCAT('Sugar ', @t), 'KG', 5, '{}');",
+            new Dictionary<string, object?> { ["@t"] = tag });
+        await PelbeVanItemHelper.LoadItems();
+
+        // A made-to-order cake: 2 flour at 10 and 3 sugar at 5, and 5 of preparation cost.
+        var cake = new ItemsMain { porc = ZendeRix.Constants.ItemsType.OnDemandProduct };
+        cake.moredetails.production.AdditionalCost = 5;
+        cake.moredetails.production.prePrd.Add(new PProduction.PreProductionModel { uid = "F" + tag, qty = 2 });
+        cake.moredetails.production.prePrd.Add(new PProduction.PreProductionModel { uid = "S" + tag, qty = 3 });
+        var vm = new ItemsMasterVM(cake);
+
+        Assert.Equal(40, vm.ItemTemp.cost, 6);
+    }
 }
