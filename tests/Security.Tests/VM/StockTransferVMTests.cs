@@ -45,4 +45,57 @@ public class StockTransferVMTests
         Assert.Equal("0|3", await VmDb.Str("SELECT CONCAT(`stock_in`+0, '|', `stock_out`+0) FROM `stock_available` WHERE `uid` = '2001' AND `loc_id` = 'LC_1';"));
         Assert.Equal("3|0", await VmDb.Str("SELECT CONCAT(`stock_in`+0, '|', `stock_out`+0) FROM `stock_available` WHERE `uid` = '2001' AND `loc_id` = 'LC_7';"));
     }
+
+    [Fact]
+    public async Task Variant_transfer_opened_again_and_saved_unchanged_moves_its_stock_once()
+    {
+        var screen = VmDb.Screen();
+        await VmDb.Tables("invoiceno", "items", "stocktransfer", "moredetails", "stock_available", "location", "userlog");
+        SettingsModel._PelbevanSet.CounterPref = "";
+        // A transfer series of its own, so the number opened again holds only this transfer.
+        await PelbeVanDb.MySQLWorkAsync("ALTER TABLE `invoiceno` ADD COLUMN IF NOT EXISTS `stocktransfer` INT NOT NULL DEFAULT 10000; " +
+            "DELETE FROM `invoiceno`; INSERT INTO `invoiceno` (`global_pref`,`stocktransfer`) VALUES ('', @n);",
+            new Dictionary<string, object?> { ["@n"] = Random.Shared.Next(100000, 900000) });
+        string tag = Guid.NewGuid().ToString("N")[..6], uid = "V" + tag;
+        await PelbeVanDb.MySQLWorkAsync("INSERT INTO `items` (`UID`,`Name`,`Quantityin`,`moredetails`) VALUES (@u, CONCAT('Shirt ', @t), 'NOS', '{}'); " +
+            "INSERT INTO `location` (`location`,`moredetails`) VALUES (CONCAT('Store ', @t), '{}'), (CONCAT('Shop ', @t), '{}');",
+            new Dictionary<string, object?> { ["@u"] = uid, ["@t"] = tag });
+        string store = await VmDb.Str("SELECT `id` FROM `location` WHERE `location` = @l;", ("@l", "Store " + tag));
+        string shop = await VmDb.Str("SELECT `id` FROM `location` WHERE `location` = @l;", ("@l", "Shop " + tag));
+        try
+        {
+            await PelbeVanItemHelper.LoadItems();
+            await ItemsModel._locationList.LocationList();
+
+            // 3 of the red shirt (variant 2) out of the store to the shop.
+            var vm = new StockTransferVM();
+            await vm.Initialize();
+            var line = new StockTransSingle { uid = uid, itemname = "Shirt " + tag, quantity = 3 };
+            line.moredetails.LocId = store;
+            line.moredetails.VIdx = 2;
+            line.moredetails.VName = "Red";
+            vm.AddStockTransferItem(line);
+            // The screen reloads the location list without waiting on it.
+            await VmDb.Until(() => Task.FromResult(ItemsModel._locationList.StockTrasferLocations.Any(x => x.Id == shop)));
+            vm.SelectedLocation = ItemsModel._locationList.StockTrasferLocations.First(x => x.Id == shop);
+            await vm.SaveCommandExecute(null!);
+            Assert.Contains("Bulk stock transfered Successfully", screen.Said);
+
+            // The transfer opened again from its list and saved with no change.
+            var edit = new StockTransferVM();
+            await edit.Initialize();
+            await edit.LoadStockTransfer(vm.TransferID);
+            await edit.SaveCommandExecute(null!);
+
+            Assert.Equal(2, screen.Said.Count(x => x == "Bulk stock transfered Successfully"));
+            Assert.Equal("0|3", await VmDb.Str("SELECT CONCAT(SUM(`stock_in`)+0, '|', SUM(`stock_out`)+0) FROM `stock_available` WHERE `uid` = @u AND `loc_id` = @l AND `variant_id` = '2';", ("@u", uid), ("@l", "LC_" + store)));
+            Assert.Equal("3|0", await VmDb.Str("SELECT CONCAT(SUM(`stock_in`)+0, '|', SUM(`stock_out`)+0) FROM `stock_available` WHERE `uid` = @u AND `loc_id` = @l AND `variant_id` = '2';", ("@u", uid), ("@l", "LC_" + shop)));
+        }
+        finally
+        {
+            // The two locations are taken away again, so later jobs see the locations they set up.
+            await PelbeVanDb.MySQLWorkAsync("DELETE FROM `location` WHERE `location` IN (CONCAT('Store ', @t), CONCAT('Shop ', @t));", new Dictionary<string, object?> { ["@t"] = tag });
+            await ItemsModel._locationList.LocationList();
+        }
+    }
 }
