@@ -27,4 +27,24 @@ public class ItemsMasterSaveTests
         Assert.DoesNotContain("Item Added/Edited Successfully", screen.Said);
         Assert.Equal(listed, ItemsModel._itemList.ItemList.Count);
     }
+
+    [Fact]
+    public async Task Item_saved_with_an_index_robots_value_keeps_it()
+    {
+        var screen = VmDb.Screen();
+        PelbeVanSettingsHelper2.SetService(DispatchProxy.Create<IPelbeVanSettingsHelper, ItemsMasterVMTests.Quiet>());
+        await VmDb.Tables("invoiceno", "items", "category", "maincat", "itemvariant", "userlog", "stock_available");
+        SettingsModel._PelbevanSet.CounterPref = "";
+        await PelbeVanDb.MySQLWorkAsync("INSERT IGNORE INTO `invoiceno` (`global_pref`) VALUES ('');");
+        string name = "Cap " + Guid.NewGuid().ToString("N")[..6];
+
+        // A new item whose web page may be indexed: "index, follow" typed in the robots box, Save.
+        var vm = new ItemsMasterVM(new ItemsModel.ItemsMain { porc = ZendeRix.Constants.ItemsType.goods }) { ItemName = name };
+        vm.ItemTemp.SellingPrice = 12;
+        vm.ItemTemp.MRP = 12;
+        vm.ItemTemp.moredetails.WebDetails.MetaRobots = "index, follow";
+        Assert.True(await vm.SaveItems(), screen.ToString()); // SaveBtn
+
+        Assert.Equal("index, follow", await VmDb.Str("SELECT JSON_UNQUOTE(JSON_EXTRACT(`moredetails`, '$.WebDetails.MetaRobots')) FROM `items` WHERE `Name` = @n;", ("@n", name)));
+    }
 }
