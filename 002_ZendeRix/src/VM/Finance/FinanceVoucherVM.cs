@@ -261,7 +261,8 @@ namespace ZendeRix.VM.Finance
                 perfix  = "PMT";
                 payename = "Payment To";
                 var invId = await ZendeRixHelper.GetInvoiceNo(VoucherRefMode.payment, false);
-                entryno = ZendeRixHelper.ApplyInvoiceNoPrefixSuffix(VoucherRefMode.payment, invId);
+                if (string.IsNullOrEmpty(editid))
+                    entryno = ZendeRixHelper.ApplyInvoiceNoPrefixSuffix(VoucherRefMode.payment, invId);
                 WindowTitle = "Payment";
             }
             else if (AccountMode == "Contra")
@@ -271,7 +272,8 @@ namespace ZendeRix.VM.Finance
                 perfix  = "CTR";
                 payename = "Payment To";
                 var invId = await ZendeRixHelper.GetInvoiceNo(VoucherRefMode.contra, false);
-                entryno = ZendeRixHelper.ApplyInvoiceNoPrefixSuffix(VoucherRefMode.contra, invId);
+                if (string.IsNullOrEmpty(editid))
+                    entryno = ZendeRixHelper.ApplyInvoiceNoPrefixSuffix(VoucherRefMode.contra, invId);
                 WindowTitle = "Contra";
             }
             else // Receipt
@@ -279,7 +281,8 @@ namespace ZendeRix.VM.Finance
                 perfix   = "REC";
                 recAcc   = "Receipt Account";
                 var invId = await ZendeRixHelper.GetInvoiceNo(VoucherRefMode.receipt, false);
-                entryno = ZendeRixHelper.ApplyInvoiceNoPrefixSuffix(VoucherRefMode.receipt, invId);
+                if (string.IsNullOrEmpty(editid))
+                    entryno = ZendeRixHelper.ApplyInvoiceNoPrefixSuffix(VoucherRefMode.receipt, invId);
                 payename = "Receipt From";
                 WindowTitle = "Receipt";
             }
