@@ -180,4 +180,24 @@ public class AccountsBooksTests : IClassFixture<NewBooks>
         await VmDb.Run(vm, "SaveAssetAsync");
         Assert.True(vm.Assets.Any(a => a.Name == "Delivery Van"), _screen.ToString());
     }
+
+    [Fact]
+    public async Task Receipt_opened_for_edit_with_a_discount_added_posts_the_discount_under_its_own_journal()
+    {
+        string cus = await Receipt(await Account("Cash drawer", 3, 16), 500);
+        string id = await VmDb.Str("SELECT `id` FROM `acctransaction` WHERE `AccountDr` = @c;", ("@c", cus));
+
+        // The receipt report's edit: the voucher opened, a discount of 50 entered, and saved.
+        var vm = new FinanceVoucherVM(id, "", "Receipt", "");
+        // Opened once the payee's balance shows, as the window shows it before a discount is typed.
+        await VmDb.Until(() => Task.FromResult(vm.TempVoucherId == id && vm.PayeeDetails.accbalance == -500));
+        vm.moredetails.Disc = 50;
+        await (Task)typeof(FinanceVoucherVM).GetMethod("SavePayment", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(vm, new object[] { false })!;
+
+        string jvno = await VmDb.Str("SELECT COALESCE(`moredetails`->>'$.journalRef', '') FROM `acctransaction` WHERE `id` = @i;", ("@i", id));
+        Assert.NotEqual("", jvno);
+        Assert.Equal("2", await VmDb.Str("SELECT COUNT(*) FROM `journal` WHERE `jvno` = @j;", ("@j", jvno)));
+        // The receipt's 500 and the discount's 50 both come off the customer's stored balance.
+        Assert.Equal("-550", await VmDb.Str("SELECT `current_balance` FROM `account_balance` WHERE `acc_id` = @c;", ("@c", cus)));
+    }
 }
