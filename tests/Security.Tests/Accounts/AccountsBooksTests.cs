@@ -200,4 +200,17 @@ public class AccountsBooksTests : IClassFixture<NewBooks>
         // The receipt's 500 and the discount's 50 both come off the customer's stored balance.
         Assert.Equal("-550", await VmDb.Str("SELECT `current_balance` FROM `account_balance` WHERE `acc_id` = @c;", ("@c", cus)));
     }
+
+    [Fact]
+    public void Fixed_asset_taken_from_stock_costs_a_line_at_its_edited_unit_cost()
+    {
+        // The register's editor in "taken from stock" mode, with a line as Add puts it on the grid (2 at an average
+        // cost of 100); then the line's unit cost is edited in the grid.
+        var editor = new FixedAssetEditor { AcqMode = "stock" };
+        var line = new StockLineRow(editor) { Uid = "I1", Name = "Printer", UnitCost = 100, Qty = 2 };
+        editor.AcqItems.Add(line);
+        editor.RecalcStockCost();
+        line.UnitCost = 150;
+        Assert.Equal(300, editor.ToAsset().Cost);
+    }
 }
