@@ -179,12 +179,12 @@ namespace ZendeRix.VM.Sales
                 }))
                 { }
 
-                // A row adds Amount when AccountCr is 0 or '-4' and subtracts it when AccountDr
-                // is; the AccountCr test is checked first. The Invoice rows written by DoneAsync
-                // use the same Reference, so they count here on the next load.
+                // A row adds Amount when AccountCr is 0, '-4' or '-2' or AccountDr is the customer,
+                // and subtracts it on the mirror side; the first test is checked first. The Invoice
+                // rows written by DoneAsync use the same Reference, so they count here on the next load.
                 var paidSql = $@"
-                    SELECT ROUND(COALESCE(SUM(IF(`AccountCr` = 0 OR `AccountCr` = '-4', `Amount`,
-                                           IF(`AccountDr` = 0 OR `AccountDr` = '-4', -`Amount`, 0))), 0), 2) AS `Paid`
+                    SELECT ROUND(COALESCE(SUM(IF(`AccountCr` = 0 OR `AccountCr` = '-4' OR `AccountCr` = '-2' OR `AccountDr` = @cus, `Amount`,
+                                           IF(`AccountDr` = 0 OR `AccountDr` = '-4' OR `AccountDr` = '-2' OR `AccountCr` = @cus, -`Amount`, 0))), 0), 2) AS `Paid`
                     FROM `acctransaction`
                     WHERE `Type` = 'Invoice' AND `PelbevanRef` != 'Disable' AND `Reference` = '{inv}';";
                 double invPaid = 0;
@@ -192,7 +192,7 @@ namespace ZendeRix.VM.Sales
                 {
                     invPaid = reader.IsDBNull(reader.GetOrdinal("Paid")) ? 0d : Convert.ToDouble(reader.GetValue(reader.GetOrdinal("Paid")));
                     return new object();
-                }))
+                }, "", new Dictionary<string, object?> { ["@cus"] = CustomerId ?? "" }))
                 { }
 
                 InvoiceTotal = invTotal;
