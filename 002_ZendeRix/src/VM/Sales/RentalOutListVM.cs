@@ -160,12 +160,13 @@ namespace ZendeRix.VM.Sales
                         GROUP BY `InvoiceNo`
                     ) inv ON inv.`InvoiceNo` = s.`InvoiceNo`
                     LEFT JOIN (
-                        SELECT `Reference`,
-                               ROUND(SUM(IF(`AccountCr` = 0 OR `AccountCr` = '-4', `Amount`,
-                                        IF(`AccountDr` = 0 OR `AccountDr` = '-4', -`Amount`, 0))), 2) AS `Paid`
-                        FROM `acctransaction`
-                        WHERE `Type` = 'Invoice' AND `PelbevanRef` != 'Disable'
-                        GROUP BY `Reference`
+                        SELECT a.`Reference`,
+                               ROUND(SUM(IF(a.`AccountCr` = 0 OR a.`AccountCr` = '-4' OR a.`AccountCr` = '-2' OR a.`AccountDr` = c.`Cosid`, a.`Amount`,
+                                        IF(a.`AccountDr` = 0 OR a.`AccountDr` = '-4' OR a.`AccountDr` = '-2' OR a.`AccountCr` = c.`Cosid`, -a.`Amount`, 0))), 2) AS `Paid`
+                        FROM `acctransaction` a
+                        LEFT JOIN (SELECT `InvoiceNo`, MAX(`Cosid`) AS `Cosid` FROM `sales_items` GROUP BY `InvoiceNo`) c ON c.`InvoiceNo` = a.`Reference`
+                        WHERE a.`Type` = 'Invoice' AND a.`PelbevanRef` != 'Disable'
+                        GROUP BY a.`Reference`
                     ) pay ON pay.`Reference` = s.`InvoiceNo`
                     WHERE s.`BillStatus` != 'Disable'
                       AND s.`invoicetype` != 'Return'
