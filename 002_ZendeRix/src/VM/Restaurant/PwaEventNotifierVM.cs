@@ -150,15 +150,17 @@ namespace ZendeRix.VM.Restaurant
                         addedVisible = true;
                     }
 
-                    // Over the cap, the oldest drops from the tail and is accepted.
+                    // Over the cap, the oldest toast that is neither paused nor a bill request
+                    // drops and is accepted.
                     while (Toasts.Count > MaxVisible)
                     {
-                        // Any kind over the cap is claimed as accepted, bill requests and table
-                        // calls included, and a failed claim is dropped from _seen so a later
-                        // refresh can show it again. For example, 3 on
-                        // screen plus 2 new gives 5, so the oldest is accepted.
-                        var over = Toasts[Toasts.Count - 1];
-                        Toasts.RemoveAt(Toasts.Count - 1);
+                        // The oldest toast over the cap is claimed as accepted, table calls
+                        // included; paused toasts and bill requests are kept. A failed claim is
+                        // dropped from _seen so a later refresh can show it again. For example, 3
+                        // on screen plus 2 new gives 5, so the oldest is accepted.
+                        var over = Toasts.LastOrDefault(t => !t.Paused && !t.IsBillRequest);
+                        if (over == null) break;
+                        Toasts.Remove(over);
                         _ = PwaApiServer.ClaimPwaEventAsync(over.Id, "accepted", Me()).ContinueWith(c =>
                         {
                             if (c.Status != TaskStatus.RanToCompletion || !c.Result)
