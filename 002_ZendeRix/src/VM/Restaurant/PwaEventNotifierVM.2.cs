@@ -280,9 +280,13 @@ namespace ZendeRix.VM.Restaurant
                         var overflow = Toasts.LastOrDefault(t => !t.Paused && !t.IsBillRequest);
                         if (overflow == null) break;
                         Toasts.Remove(overflow);
-                        // Overflow is claimed as accepted so the same row
-                        // does not pop back on the next poll.
-                        _ = PwaApiServer.ClaimPwaEventAsync(overflow.Id, "accepted", Me());
+                        // Overflow is claimed as accepted so the same row does not pop back on
+                        // the next poll; a failed claim is forgotten so a later load shows it again.
+                        _ = PwaApiServer.ClaimPwaEventAsync(overflow.Id, "accepted", Me()).ContinueWith(c =>
+                        {
+                            if (c.Status != TaskStatus.RanToCompletion || !c.Result)
+                                Post(() => _seen.Remove(overflow.Id));
+                        });
                     }
                     // Sound and OrdersChanged fire only when something new appeared. Removals
                     // alone raise neither.
