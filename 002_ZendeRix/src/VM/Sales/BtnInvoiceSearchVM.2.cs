@@ -183,6 +183,8 @@ namespace ZendeRix.VM.Sales
         public DateTime? ToDate { get; set; } = DateTime.Today;
 
         private ObservableCollection<PreviousInvoiceSearch> _jobcardList;
+        private int _jobcardLookupVersion;
+        private int _invoiceLookupVersion;
         public ObservableCollection<PreviousInvoiceSearch> JobcardList
         {
             get => _jobcardList ??= new ObservableCollection<PreviousInvoiceSearch>();
@@ -367,6 +369,7 @@ namespace ZendeRix.VM.Sales
         }
         public async Task JobcardChangeFun(string val)
         {
+            int version = ++_jobcardLookupVersion;
             if (!string.IsNullOrEmpty(val))
             {
                 JobcardList?.Clear();
@@ -381,6 +384,7 @@ namespace ZendeRix.VM.Sales
                 }))
                 {
                     PreviousInvoiceSearch psearch = new PreviousInvoiceSearch() { InvoiceNo = dat.InvoiceNo, CustomerName = dat.CosName,InvoiceDate = dat.Date };
+                    if (version != _jobcardLookupVersion) return;
                     AddToJobcardList(psearch.ShallowCopy());
 
                 }
@@ -394,6 +398,7 @@ namespace ZendeRix.VM.Sales
 
         public async Task LoadPreviousInvoice(string InvoiceSearch)
         {
+            int version = ++_invoiceLookupVersion;
             PreviousInvoiceSearchList?.Clear();
 
             // Always open popup when user is typing
@@ -425,6 +430,7 @@ LIMIT 50 ";
                 }))
                 {
                     PreviousInvoiceSearch psearch = new PreviousInvoiceSearch() { InvoiceNo = dat.InvoiceNo, CustomerName = dat.CosName,InvoiceDate = dat.Date };
+                    if (version != _invoiceLookupVersion) return;
                     AddPreviousInvoiceSearch(psearch.ShallowCopy());
 
                 }
