@@ -156,7 +156,7 @@ public partial class InvoiceReportVM : ObservableObject, IDisposable
   {
     BillMode mode = BillMode.Unknown;
     Enum.TryParse(obj.Mode, out mode);
-    PelbeVanInvoiceHelper.DisableInvoice(obj.InvoiceNo, obj.Table, mode);
+    await PelbeVanInvoiceHelper.DisableInvoice(obj.InvoiceNo, obj.Table, mode);
     // The report is reloaded so the list reflects the disabled invoice.
     await LoadInvoiceReport(0);
   }
