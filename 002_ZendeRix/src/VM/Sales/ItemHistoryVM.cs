@@ -259,17 +259,18 @@ namespace ZendeRix.VM.Sales
             else
                 strxy = "";
 
-            // One row per invoice, grouped by InvoiceNo. Selling includes VAT only when vat is
+            // One row per invoice and price, grouped by InvoiceNo, Price and Vat with quantities
+            // summed. Selling includes VAT only when vat is
             // above 0, rounded to the currency's decimals. Example: Price 100 at 5% gives 105.
             string strcmd = "SELECT Date, CosName, InvoiceNo, Qty, if (vat>0, ROUND((Price * Vat/100) + Price, " +
                 $" {Models.Sealed.PelbevanPref._runtime._CurrencyList.CurrencyDecimal}),Price) AS 'Selling' " +
                 "FROM" +
-                $" (SELECT `Date` AS 'Date',  " +
-                $" CosName, InvoiceNo, `Item` AS 'ItemName' ,Qty, Price, Vat, " +
+                $" (SELECT MIN(`Date`) AS 'Date',  " +
+                $" MAX(CosName) AS CosName, InvoiceNo, MAX(`Item`) AS 'ItemName' ,SUM(Qty) AS Qty, Price, Vat, " +
                 $"SUM(GTotal) AS 'GTotal' FROM `sales_items`" +
                 $" WHERE `ItemID` = '{PelbeVanDb.MEs(_idx)}' {strxy} " +
                 " AND `BillStatus` != 'Disable' AND invoicetype != 'Return'" + PelbeVanBranchScope.ReportAnd("`outlet_id`") +
-                " GROUP BY InvoiceNo ORDER BY `Date`) a";
+                " GROUP BY InvoiceNo, Price, Vat ORDER BY `Date`) a";
 
             await foreach (SalesItemReportModel item in PelbeVanDb.MySQLStreamAsync(strcmd, r => new SalesItemReportModel
             {
