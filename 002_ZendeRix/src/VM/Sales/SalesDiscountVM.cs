@@ -233,6 +233,7 @@ namespace ZendeRix.VM.Sales
 					return;
 			}
 
+			SetDiscountTextEditing(field, false);
 			ForceSyncAllDiscountTextsFromModel();
 		}
 
