@@ -284,7 +284,7 @@ namespace ZendeRix.VM.More
                         {
                             // Rounds to the currency's decimal places and then removes the point.
                             // With 2 decimals, 12.346 becomes 12.35 and is written as 1235.
-                            var txpPrice = Math.Round(item.SellingPriceWtax, PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString(System.Globalization.CultureInfo.InvariantCulture);
+                            var txpPrice = Math.Round(item.SellingPriceWtax, PelbevanPref._runtime._CurrencyList.CurrencyDecimal).ToString("F" + PelbevanPref._runtime._CurrencyList.CurrencyDecimal, System.Globalization.CultureInfo.InvariantCulture);
                             txpPrice=txpPrice.Replace(".", "");
                             var expireDays = item.DateDiffDays;
                             // A negative day count is written as 0.
@@ -374,7 +374,7 @@ namespace ZendeRix.VM.More
                 return;
             }
             await PelbeVanInventoryHelper2.GetService().ShowItemAdd(SelectedItem);
-            PelbeVanItemHelper.LoadItems();
+            await PelbeVanItemHelper.LoadItems();
             OnPropertyChanged(nameof(SortedPluItemList));
         }
 
@@ -425,7 +425,7 @@ namespace ZendeRix.VM.More
                 // Resets the header checkbox after converting. The setter only loops over items
                 // when the value actually changes.
                 IsSelectChecked = false;
-                PelbeVanItemHelper.LoadItems();
+                await PelbeVanItemHelper.LoadItems();
                 MessageBox2.GetService().ShowS("Selected items converted to PLU list!");
                 FilterItemList();
                 OnPropertyChanged(nameof(SortedPluItemList));
