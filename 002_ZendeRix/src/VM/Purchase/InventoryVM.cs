@@ -1590,7 +1590,7 @@ namespace ZendeRix.VM.Purchase
                 var file = (await
                     PelbeVanHelper2.GetService()
                         .OpenOpenFileDialog(
-                            "Excel 2007 and later|*.xlsx|Excel Macro-Enabled|*.xlsm|Excel older Version|*.xls|CSV|*.csv")).Item1;
+                            "Excel 2007 and later|*.xlsx|Excel Macro-Enabled|*.xlsm")).Item1;
                 if (string.IsNullOrWhiteSpace(file))
                     return;
 
