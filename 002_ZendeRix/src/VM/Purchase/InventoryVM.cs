@@ -3170,9 +3170,9 @@ namespace ZendeRix.VM.Purchase
                 {
                     var supname = SupplierModel._SupplierList.Supplier.Where(x => x.IsActive && x.Supplier.ToLower().Contains(SearchSupplier.ToLower())).OrderBy(x => x.Supplier).ToList();
                     var custname = cust.Where(x => !string.IsNullOrEmpty(x.Supplier) && x.Supplier.ToLower().Contains(SearchSupplier.ToLower())).OrderBy(x => x.Supplier).ToList();
-                    // This list keeps only entries where name, mobile and address all contain the
+                    // This list keeps entries where the name, mobile or address contains the
                     // search text.
-                    var nameOnly = SupplierModel._SupplierList.Supplier.Where(x => x.IsActive && x.Supplier.ToLower().Contains(SearchSupplier.ToLower()) && x.SupplierMob.ToLower().Contains(SearchSupplier) && x.ShopAddress.ToLower().Contains(SearchSupplier.ToLower())).ToList();
+                    var nameOnly = SupplierModel._SupplierList.Supplier.Where(x => x.IsActive && ((x.Supplier?.ToLower().Contains(SearchSupplier.ToLower()) ?? false) || (x.SupplierMob?.ToLower().Contains(SearchSupplier.ToLower()) ?? false) || (x.ShopAddress?.ToLower().Contains(SearchSupplier.ToLower()) ?? false))).ToList();
 
                     var merged = supname.Concat(custname).Concat(nameOnly);
 
