@@ -7,6 +7,7 @@ using ZendeRix.Models.Sealed;
 using static ZendeRix.Models.SettingsModel;
 using static ZendeRix.Models.SupplierModel;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Text.Json.Serialization;
 using System.Windows.Input;
 
@@ -392,7 +393,7 @@ namespace ZendeRix.VM.Purchase
                 string v = $"('{this.Date:yyyy-MM-dd}', '{PelbeVanDb.MEs(invoiceNo)}', " +
                            $"'{PelbeVanDb.MEs(savedUid)}', " +
                            $"'{PelbeVanDb.MEs(item.NewItemname)}', " +
-                           $"'{item.Qty}', " +
+                           $"'{item.Qty.ToString(CultureInfo.InvariantCulture)}', " +
                            $"'{PelbeVanDb.MEs(jsonString)}')";
                 values.Add(v);
             }
