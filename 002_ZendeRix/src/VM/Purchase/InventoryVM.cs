@@ -4274,6 +4274,7 @@ namespace ZendeRix.VM.Purchase
 
             var sqlItemUpdate = new List<string>();
             var QueryValues = new List<string>();
+            bool sourceBillUpdated = false;
 
             foreach (var invTemp in Data)
             {
@@ -4334,8 +4335,9 @@ namespace ZendeRix.VM.Purchase
                     data.Notes = PelbeVanDb.MEs(invTemp.Notes ?? "");
                 }
                 // Converted source bill: record the received quantity and status on each source row
-                if (invMore.IsConvertBill && !string.IsNullOrEmpty(invMore.PrevInv))
+                if (invMore.IsConvertBill && !string.IsNullOrEmpty(invMore.PrevInv) && !sourceBillUpdated)
                 {
+                    sourceBillUpdated = true;
                     string hookTable = !string.IsNullOrEmpty(invMore.PrevMode) ? invMore.PrevMode : "lpo";
                     string hookSql = $"SELECT uid, Qty, moredetails FROM `{hookTable}` WHERE InvNo = '{PelbeVanDb.MEs(invMore.PrevInv)}'";
                     await foreach (var (sourceUid, sourceOrderedQty, sourceMore) in
