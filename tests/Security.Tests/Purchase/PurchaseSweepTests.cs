@@ -106,4 +106,40 @@ public class PurchaseSweepTests
 
         Assert.Equal(10, report.ExpiryMainList.Single(x => x.UID == uid).Days);
     }
+
+    [Fact]
+    public async Task Purchase_order_of_two_suppliers_holds_each_line_once()
+    {
+        var screen = VmDb.Screen(ZendeRix.Constants.MessageBoxResult.Secondary); // the item-change question: Update old item
+        PelbeVanSettingsHelper2.SetService(DispatchProxy.Create<IPelbeVanSettingsHelper, StockJobs.PurchaseStockJobsTests.TempFolders>());
+        await VmDb.Tables("invoiceno", "items", "supplier", "lpo", "login", "moredetails", "userlog", "accounts", "pelbevan_pref", "inventory", "stock_available");
+        SettingsModel._PelbevanSet.CounterPref = "";
+        string tag = Guid.NewGuid().ToString("N")[..6];
+        await PelbeVanDb.MySQLWorkAsync("INSERT IGNORE INTO `invoiceno` (`global_pref`) VALUES (''); " +
+            "INSERT INTO `items` (`UID`,`Name`,`Quantityin`,`BuyingPrice`,`SellingPrice`,`SellingPriceWtax`,`MRP`,`moredetails`) VALUES " +
+            "(CONCAT('T', @t), CONCAT('Tea ', @t), 'NOS', 20, 30, 30, 30, '{}'), (CONCAT('C', @t), CONCAT('Coffee ', @t), 'NOS', 40, 60, 60, 60, '{}');",
+            new Dictionary<string, object?> { ["@t"] = tag });
+        await PelbeVanItemHelper.LoadItems();
+
+        // The purchase order page: 4 tea from one supplier and 3 coffee from another, Save.
+        var po = new PurchaseOrderVM();
+        await po.InitializeVM();
+        foreach (var (name, supplier, qty, price) in new[] { ("Tea " + tag, "SA" + tag, 4.0, 20.0), ("Coffee " + tag, "SB" + tag, 3.0, 40.0) })
+        {
+            po.tempData.NameSearch = name;
+            await VmDb.Until(() => Task.FromResult(po.tempData.ListNameSearch?.Any(x => x.Name == name) == true));
+            po.ListMouseDoubleClick.Execute(po.tempData.ListNameSearch!.First(x => x.Name == name));
+            await VmDb.Until(() => Task.FromResult(!po.tempData.IsItemLoading));
+            po.tempData.InventoryMore.suppId = supplier;
+            po.TempSupplierChangedCommand.Execute(null);
+            po.tempData.PurchaseQty = qty;
+            po.tempData.PurchaseAmtUnit = price;
+            await po.AddToList();
+        }
+        await po.SavePurchaseOrder(null!);
+
+        Assert.Equal("2", await VmDb.Str("SELECT COUNT(DISTINCT `InvNo`) FROM `lpo` WHERE `uid` IN (CONCAT('T', @t), CONCAT('C', @t));", ("@t", tag)));
+        Assert.Equal("C" + tag + "|3,T" + tag + "|4", await VmDb.Str(
+            "SELECT GROUP_CONCAT(CONCAT(`uid`, '|', `h`) ORDER BY `uid`) FROM (SELECT `uid`, SUM(`stock_in_hold`)+0 AS `h` FROM `stock_available` WHERE `uid` IN (CONCAT('T', @t), CONCAT('C', @t)) GROUP BY `uid`) x;", ("@t", tag)));
+    }
 }
