@@ -3783,11 +3783,11 @@ namespace ZendeRix.VM.Purchase
                 _IsSaving = false;
                 return false;
             }
-            // A shortfall only blocks the save when cash, bank, part or wallet is selected. Due,
-            // card or UPI on their own let an underpaid total through.
+            // A shortfall blocks the save unless only Due is selected, which lets an underpaid
+            // total through.
             if (invMore.PayX.TPaid + invMore.PayX.TDue < invMore.Total)
             {
-                if (invMore.PayX.XCash || invMore.PayX.XBank || invMore.PayX.XPart || invMore.PayX.XWallet || invMore.PayX.XPart)
+                if (invMore.PayX.XCash || invMore.PayX.XCard || invMore.PayX.XBank || invMore.PayX.XUPI || invMore.PayX.XPart || invMore.PayX.XWallet)
                 {
                     MessageBox2.GetService().Alert("Paid amount is less than invoice total", "Paid amount is insufficient", Constants.MessageType.Notification);
                     _IsSaving = false;
