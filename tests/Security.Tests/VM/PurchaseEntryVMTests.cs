@@ -78,4 +78,29 @@ public class PurchaseEntryVMTests
         Assert.Equal(rice + "|3|PartiallyConverted," + oil + "|2|PartiallyConverted", await VmDb.Str(
             "SELECT GROUP_CONCAT(CONCAT(`Itemname`, '|', (`moredetails`->>'$.UpdatedQty')+0, '|', `moredetails`->>'$.Status') ORDER BY `Itemname` DESC) FROM `lpo` WHERE `InvNo` = @l;", ("@l", order)));
     }
+
+    [Fact]
+    public async Task A_purchase_paid_by_card_below_its_total_is_not_saved()
+    {
+        var screen = VmDb.Screen();
+        await VmDb.Tables("invoiceno", "items", "supplier", "customer", "inventory", "itemvariant", "batches", "moredetails", "stock_available", "location", "acctransaction", "account_balance", "userlog", "accounts", "pelbevan_pref");
+        SettingsModel._PelbevanSet.CounterPref = "";
+        string tag = Guid.NewGuid().ToString("N")[..6], rice = "Rice " + tag;
+        await PelbeVanDb.MySQLWorkAsync("INSERT IGNORE INTO `invoiceno` (`global_pref`) VALUES (''); " +
+            "INSERT INTO `items` (`UID`,`Name`,`Quantityin`,`BuyingPrice`,`SellingPrice`,`SellingPriceWtax`,`MRP`,`moredetails`) VALUES (CONCAT('R', @t), @r, 'NOS', 40, 50, 50, 55, '{}');",
+            new Dictionary<string, object?> { ["@t"] = tag, ["@r"] = rice });
+        await PelbeVanItemHelper.LoadItems();
+
+        var vm = new InventoryVM();
+        vm.SupplierX = new SupplierModel.Supplier_model { SupplierId = "S" + tag, Supplier = "Acme " + tag };
+        await AddLine(vm, rice, 3, 40);
+        // The payment card: Card picked, 100 of the 120 typed.
+        vm.invMore.PayX.MakeSureOnlyOneSelected(ZendeRix.Constants.PaymentType.Card);
+        vm.invMore.OnTotalChanged();
+        vm.invMore.PayX.TCard = 100;
+        Assert.False(await vm.SaveInventory());
+
+        Assert.Contains("Paid amount is less than invoice total", screen.Said);
+        Assert.Equal("0", await VmDb.Str("SELECT COUNT(*) FROM `inventory` WHERE `SupplierId` = @s;", ("@s", "S" + tag)));
+    }
 }
