@@ -371,11 +371,12 @@ namespace ZendeRix.VM.Hrm
                 json = JsonConvert.SerializeObject(this, ZendeRixHelper.JsonSettings);
 
                 bool success;
-                // An insert writes only moredetails. An update matches the row by id.
+                // An insert writes the reserved id with moredetails, so the row id is the one
+                // stored in the JSON. An update matches the row by id.
                 if (!isEditing)
                 {
                     success = await PelbeVanDb.MySQLWorkAsync(
-                        "INSERT INTO staff_workflow(`moredetails`) Values('" + PelbeVanDb.MEs(json) + "')");
+                        "INSERT INTO staff_workflow(`id`,`moredetails`) Values('" + PelbeVanDb.MEs(idx) + "','" + PelbeVanDb.MEs(json) + "')");
                 }
                 else
                 {
