@@ -71,4 +71,21 @@ public class CustomerVMTests
             "SELECT CONCAT(`status`, '|', JSON_VALUE(`moredetails`, '$.cusmores.email'), '|', JSON_VALUE(`moredetails`, '$.refer'), '|', " +
             "JSON_VALUE(`moredetails`, '$.MergedtoCusId')) FROM `customer` WHERE `id` = 'CM-2';"));
     }
+
+    [Fact]
+    public async Task Merge_with_no_actual_customer_chosen_leaves_the_duplicates_bills_alone()
+    {
+        var screen = VmDb.Screen();
+        await VmDb.Tables("customer", "acctransaction", "journal", "expence", "sales_items", "pelbevan_pref");
+        await PelbeVanDb.MySQLWorkAsync(
+            "INSERT INTO `customer` (`id`,`Name`,`DueDate`,`openingDate`,`moredetails`) VALUES ('CN-2','Latha K',CURRENT_DATE,CURRENT_DATE,'{}');" +
+            "INSERT INTO `sales_items` (`InvoiceNo`,`Date`,`Cosid`,`CosName`,`moredetails`) VALUES ('MN-9',CURRENT_DATE,'CN-2','Latha K','{}');");
+        var vm = new CustemerMargeVM { DuplicateCustomer = new CustomerModel { id = "CN-2", Name = "Latha K" } }; // only the duplicate picked
+
+        await VmDb.Run(vm, "MergeClick", null); // MergeCommand
+
+        Assert.Contains("Add Actual Customer Name", screen.Said);
+        Assert.Equal("CN-2|Latha K", await VmDb.Str("SELECT CONCAT(`Cosid`, '|', `CosName`) FROM `sales_items` WHERE `InvoiceNo` = 'MN-9';"));
+        Assert.NotEqual("Disabled", await VmDb.Str("SELECT COALESCE(`status`, '') FROM `customer` WHERE `id` = 'CN-2';"));
+    }
 }
