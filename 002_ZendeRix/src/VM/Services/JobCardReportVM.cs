@@ -218,11 +218,9 @@ namespace ZendeRix.VM.Services
                 // A row passes when its first custom field whose lowercased value contains the
                 // filter's value for the same Head is not being edited. For example, filter "ab"
                 // matches "Cable". Any exception in this check is shown as a message.
-                if (JobCardMainList.Where(v =>
-                    v.JobCardMd?.Data?.FirstOrDefault(w => w.val.ToLower().Contains(JobCardMain?.JobCardMd?.Data?.FirstOrDefault(x => w.Head == x.Head)?.val.ToLower()))?.isEditting == false).ToList().Count > 0)
+                if (JobCardMainList.Where(HasNonEditingMatch).ToList().Count > 0)
                 {
-                    var onlyAvailable = JobCardMainList.Where(v =>
-                    v.JobCardMd?.Data?.FirstOrDefault(w => w.val.ToLower().Contains(JobCardMain.JobCardMd.Data.FirstOrDefault(x => w.Head == x.Head)?.val.ToLower()))?.isEditting == false).ToList();
+                    var onlyAvailable = JobCardMainList.Where(HasNonEditingMatch).ToList();
                     var matching = JobCardMainList.Where(x => x.compare(x, JobCardMain)).ToList();
                     loadjobCard();
                 }
@@ -308,7 +306,8 @@ namespace ZendeRix.VM.Services
 
         bool FieldMatchesCurrent(JobCardField w)
         {
-            return w.val.ToLower().Contains(JobCardMain?.JobCardMd?.Data?.FirstOrDefault(x => w.Head == x.Head)?.val.ToLower());
+            var current = JobCardMain?.JobCardMd?.Data?.FirstOrDefault(x => w.Head == x.Head)?.val.ToLower();
+            return current != null && w.val.ToLower().Contains(current);
         }
 
         bool HasNonEditingContainsMatch(JobCardMain v)
