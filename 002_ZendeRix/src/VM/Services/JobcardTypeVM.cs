@@ -362,7 +362,7 @@ namespace ZendeRix.VM.Services
             JCItem.Qty = 1;
             OnPropertyChanged(nameof(JCItem));
             OnPropertyChanged(nameof(Qty));
-            Items.All(x => x.isEditting = false);
+            foreach (var x in Items) x.isEditting = false;
         }
 
         public void BtnItemAddFn(object obj)
