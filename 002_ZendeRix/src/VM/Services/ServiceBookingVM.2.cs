@@ -390,9 +390,13 @@ namespace ZendeRix.VM.Services
         }
 
         /// <summary>
-        /// Slots are 12-hour text with AM/PM. ParseSlot must be able to read this format back.
+        /// Slots are 12-hour text with AM/PM, or 24-hour text when the culture has no AM/PM
+        /// designators. ParseSlot must be able to read this format back.
         /// </summary>
-        private static string FormatSlot(TimeSpan t) => (DateTime.Today + t).ToString("hh:mm tt");
+        private static string FormatSlot(TimeSpan t) => (DateTime.Today + t).ToString(
+            string.IsNullOrEmpty(System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.AMDesignator)
+            || string.IsNullOrEmpty(System.Globalization.CultureInfo.CurrentCulture.DateTimeFormat.PMDesignator)
+                ? "HH:mm" : "hh:mm tt");
 
         private static TimeSpan ParseSlot(string slot)
         {
@@ -573,10 +577,12 @@ namespace ZendeRix.VM.Services
             }
         }
 
+        private bool _reloadPending;
+
         public async Task LoadAsync()
         {
-            // A call made while a load is running returns at once and does not queue a reload.
-            if (IsLoading) return;
+            // A call made while a load is running is queued and runs once that load ends.
+            if (IsLoading) { _reloadPending = true; return; }
             IsLoading = true;
             try
             {
@@ -598,6 +604,7 @@ namespace ZendeRix.VM.Services
             finally
             {
                 IsLoading = false;
+                if (_reloadPending) { _reloadPending = false; _ = LoadAsync(); }
             }
         }
 
