@@ -2613,10 +2613,15 @@ public partial class TransportTripsVM : ObservableObject, ITransportLive
         TransportCommon.Guard(async () =>
         {
             var defaults = await PelbeVanTransport.TripDefaultsAsync(value, "");
+            double? odo = StartOdo <= 0 || _odoAuto ? (double?)await PelbeVanTransport.LastEndOdoAsync(value.Id, TripNo, "") : null;
+            double? hmr = HmrStart <= 0 || _hmrAuto ? (double?)await PelbeVanTransport.LastEndHmrAsync(value.Id, TripNo, "") : null;
+            if (!ReferenceEquals(Vehicle, value)) return;
             // _suspend is raised only after the defaults arrive, so these writes neither clear the
             // auto flags nor count as typed values. Recalc then runs once at the end instead of
             // once per field.
             _suspend = true;
+            try
+            {
             ServiceUid = defaults.ServiceUid;
             ServiceName = defaults.ServiceName;
             BillingBasis = defaults.BillingBasis;
@@ -2653,21 +2658,25 @@ public partial class TransportTripsVM : ObservableObject, ITransportLive
             // vehicle's basis.
             BillQtyManual = false;
             OwnerQtyManual = false;
-            if (StartOdo <= 0 || _odoAuto)
+            if (odo.HasValue)
             {
                 // This write happens under _suspend, so OnStartOdoChanged keeps _odoAuto set and a
                 // later vehicle pick can still replace the reading.
-                StartOdo = await PelbeVanTransport.LastEndOdoAsync(value.Id, TripNo, "");
+                StartOdo = odo.Value;
                 _odoAuto = true;
             }
-            if (HmrStart <= 0 || _hmrAuto)
+            if (hmr.HasValue)
             {
-                HmrStart = await PelbeVanTransport.LastEndHmrAsync(value.Id, TripNo, "");
+                HmrStart = hmr.Value;
                 _hmrAuto = true;
             }
+            }
+            finally
+            {
             // _suspend is cleared before Recalc and the rate-card step so that they run as normal
             // edits.
             _suspend = false;
+            }
             Recalc();
             await LoadHireContractsAsync();
             await ApplyRateCardAsync();
