@@ -335,7 +335,7 @@ namespace ZendeRix.VM.Services
             && x.childId == JCItem.childId && x.isChild == JCItem.isChild).Count() > 0)
             {
                 Items.Where(x => x.UID == jtemp.UID && x.Name == jtemp.Name
-            && x.childId == JCItem.childId && x.isChild == JCItem.isChild).SingleOrDefault().Qty += jtemp.Qty;
+            && x.childId == JCItem.childId && x.isChild == JCItem.isChild).FirstOrDefault().Qty += jtemp.Qty;
             }
             else
             {
