@@ -133,14 +133,14 @@ namespace ZendeRix.Models
 
             /// <summary>
             /// Runs unawaited from the getter. An empty reply leaves the number at "0", so the next
-            /// read tries again.
+            /// read tries again. A number set while it waits (the one a save reserves) is kept.
             /// </summary>
             private async void journalIDLoad(string id)
             {
                 if (id == "0" || string.IsNullOrWhiteSpace(id))
                 {
                     var next = await ZendeRixHelper.GetInvoiceNo(VoucherRefMode.journal);
-                    if (string.IsNullOrWhiteSpace(next)) return;
+                    if (string.IsNullOrWhiteSpace(next) || _jvno != id) return;
                     JournalNo= ZendeRixHelper.ApplyInvoiceNoPrefixSuffix(VoucherRefMode.journal, next);
                 }
                
