@@ -16,6 +16,7 @@ public class BankStatementImportTests
     public async Task Debit_and_credit_headings_with_a_currency_suffix_give_withdrawals_and_deposits()
     {
         var screen = VmDb.Screen();
+        await VmDb.Tables("cost_centres", "pelbevan_pref", "accounts"); // what the screen loads in the background
         // A Bank of Baroda statement: its amount headings carry "(INR)".
         PurchaseExcelImportTests.Picker.File = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".csv");
         await File.WriteAllTextAsync(PurchaseExcelImportTests.Picker.File,
