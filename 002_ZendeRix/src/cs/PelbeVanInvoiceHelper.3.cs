@@ -84,6 +84,10 @@ namespace ZendeRix.cs
             {
                 // The same _InvoiceData object is refilled for every row, and a ShallowCopy of it
                 // is what gets added to Data.
+                if (ck && Enum.TryParse(d.Invoicetype, out BillMode firstMode))
+                {
+                    _InvoiceDtx.BillMode = firstMode;
+                }
                 _InvoiceDtx._InvoiceData.uid = d.ItemID;
                 _InvoiceDtx._InvoiceData.qty = d.Qty.ToDouble();
                 _InvoiceDtx._InvoiceData.Name = d.Itemname;
@@ -112,6 +116,10 @@ namespace ZendeRix.cs
                     // deserialising becomes empty details.
                     _InvoiceDtx._InvoiceData.moreDetails = JsonConvert.DeserializeObject<SalesMoreDetails>(d.Moredetails ?? "{}")
                         ?? new SalesMoreDetails();
+                }
+                else
+                {
+                    _InvoiceDtx._InvoiceData.moreDetails = new SalesMoreDetails();
                 }
 
                 {
@@ -472,13 +480,14 @@ namespace ZendeRix.cs
                     }
 
                     // Print handling
+                    _InvoiceDtx.Table = ConvertToTable;
                     if (printInv)
                     {
                         await PrintBulid.PrintCoreBill(
                             SettingsModel._PelbevanSet.form,
                             SettingsModel._PelbevanSet.BillPrinter1,
                             _InvoiceDtx.Table,
-                            _InvoiceDtx.InvoiceNo,
+                            invoicenox,
                             false,
                             _InvoiceDtx.editing
                         );
@@ -491,7 +500,7 @@ namespace ZendeRix.cs
                             "Order",
                             getPosOrderTypePrinter(_InvoiceDtx),
                             _InvoiceDtx.Table,
-                            _InvoiceDtx.InvoiceNo,
+                            invoicenox,
                             false,
                             _InvoiceDtx
                         );
