@@ -202,6 +202,10 @@ namespace ZendeRix.cs
                     {
                         _InvoiceDtx._InvoiceData.moreDetails = Newtonsoft.Json.JsonConvert.DeserializeObject<SalesMoreDetails>(moreDetailsString) ?? new SalesMoreDetails();
                     }
+                    else
+                    {
+                        _InvoiceDtx._InvoiceData.moreDetails = new SalesMoreDetails();
+                    }
 
                     // add row to bill UI
                     _InvoiceDtx.AddData(_InvoiceDtx._InvoiceData.ShallowCopy(), true, true);
@@ -407,7 +411,7 @@ namespace ZendeRix.cs
             }
             else if (!string.IsNullOrEmpty(PelbevanPref._govRules.gstinInfo.userInfo.Gstin) && string.IsNullOrEmpty(_InvoiceDtx.Customerx.GSTIN) && !string.IsNullOrEmpty(_InvoiceDtx.Customerx.statecode))
             {
-                if (PelbevanPref._govRules.gstinInfo.userInfo.Stcd != _InvoiceDtx.Customerx.statecode)
+                if ((string.IsNullOrEmpty(PelbevanPref._govRules.gstinInfo.userInfo.Stcd) ? PelbevanPref._govRules.gstinInfo.userInfo.Gstin.Substring(0, 2) : PelbevanPref._govRules.gstinInfo.userInfo.Stcd) != _InvoiceDtx.Customerx.statecode)
                 {
                     _InvoiceDtx.Shipmentx.Interstate = true;
                 }
