@@ -124,7 +124,7 @@ public static partial class PelbeVanItemHelper
                     $"WHERE `Ref` != 'Return' AND `Ref` != 'Disable' {locFilter + queryForProd} GROUP BY `uid`, `ItemBuyingPrice` " +
 
                     $"UNION ALL SELECT `uid`, `Date` AS 'Date', 0 AS 'iQty', SUM(qty * COALESCE(`moredetails`->>'$.UnitOfMain.Convert', 1) * -1 ) AS 'sQty', " +
-                    $"(`ItemBuyingPrice`*SUM(`qty`) * -1) AS 'bp' FROM inventory WHERE `Ref` = 'Return' AND `Ref` != 'Disable' {locFilter + queryForProd} " +
+                    $"(`ItemBuyingPrice`*SUM(`qty` * COALESCE(`moredetails`->>'$.UnitOfMain.Convert', 1) ) * -1) AS 'bp' FROM inventory WHERE `Ref` = 'Return' AND `Ref` != 'Disable' {locFilter + queryForProd} " +
                     $"GROUP BY `uid`, `ItemBuyingPrice` " +
 
                     $"UNION ALL SELECT `uid`, `transferdate` AS 'Date', 0 AS 'iQty', SUM(quantity) AS 'sQty', 0 AS 'bp' FROM stocktransfer " +
@@ -160,17 +160,23 @@ public static partial class PelbeVanItemHelper
         {
             isStockUpdating = true;
         }
-        LargeQueryModel LargeQuery = new LargeQueryModel();
-        // stock_available is rebuilt before the cache is cleared and the pushes start. The
-        // absolute pushes read their quantities from the rebuilt table.
-        await LargeQuery.ReloadStockAvailable(true);
-        PelbeVanCentralSyncHelper.ResetCentralStock();
-        PelbeVanItemHelper.InvalidateLiveStockCache();
-        await RefreshItemStock();
-        PushAbsoluteStockToGalnorioAsync();
-        PushAbsoluteStockToShopifyAsync();
-        PushAbsoluteStockToEvdavexAsync();
-        isStockUpdating = false;
+        try
+        {
+            LargeQueryModel LargeQuery = new LargeQueryModel();
+            // stock_available is rebuilt before the cache is cleared and the pushes start. The
+            // absolute pushes read their quantities from the rebuilt table.
+            await LargeQuery.ReloadStockAvailable(true);
+            PelbeVanCentralSyncHelper.ResetCentralStock();
+            PelbeVanItemHelper.InvalidateLiveStockCache();
+            await RefreshItemStock();
+            PushAbsoluteStockToGalnorioAsync();
+            PushAbsoluteStockToShopifyAsync();
+            PushAbsoluteStockToEvdavexAsync();
+        }
+        finally
+        {
+            isStockUpdating = false;
+        }
     }
 
     private static async void RecheckItemList()
@@ -400,14 +406,14 @@ public static partial class PelbeVanItemHelper
                 liveRows.Add(new StockAvailableModel
                 {
                     UID = row.GetString("UID"),
-                    Loc_id = row.GetString("loc_id"),
+                    Loc_id = row.IsDBNull("loc_id") ? string.Empty : row.GetString("loc_id"),
                     Stock_in = row.GetDouble("stock_in"),
                     Stock_out = row.GetDouble("stock_out"),
                     Stock_available = row.GetDouble("stock_available"),
                     Stock_forwardB = row.GetDouble("stock_forwardB"),
                     Stock_forwardA = row.GetDouble("stock_forwardA"),
-                    Variant_id = row.GetString("variant_id"),
-                    Batch_id = row.GetString("batch_id"),
+                    Variant_id = row.IsDBNull("variant_id") ? string.Empty : row.GetString("variant_id"),
+                    Batch_id = row.IsDBNull("batch_id") ? string.Empty : row.GetString("batch_id"),
                     Stock_in_hold = row.GetDouble("stock_in_hold"),
                     Stock_out_hold = row.GetDouble("stock_out_hold"),
                     Stock_ForeCast = row.GetDouble("stock_forecast"),
@@ -540,7 +546,7 @@ public static partial class PelbeVanItemHelper
             // Variant "0" is stored as '', the same as having no variant.
             string safeVariantId = stock.Variant_id == "0" ? "" : stock.Variant_id;
             
-            stockInor.Add($" ('{SqlEscape(stock.UID)}', '{SqlEscape(safeLocId)}', '{SqlEscape(safeVariantId)}', '{SqlEscape(stock.Batch_id)}', {stock.Stock_in}, {stock.Stock_out}, {stock.Stock_in_hold}, {stock.Stock_out_hold}, '{epochNow}') ");
+            stockInor.Add(FormattableString.Invariant($" ('{SqlEscape(stock.UID)}', '{SqlEscape(safeLocId)}', '{SqlEscape(safeVariantId)}', '{SqlEscape(stock.Batch_id)}', {stock.Stock_in}, {stock.Stock_out}, {stock.Stock_in_hold}, {stock.Stock_out_hold}, '{epochNow}') "));
         }
 
         // Existing rows are increased by the given values rather than overwritten. Callers must
