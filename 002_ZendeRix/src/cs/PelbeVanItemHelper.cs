@@ -216,7 +216,7 @@ namespace ZendeRix.cs;
 
             /////////// Return
             + $"UNION ALL SELECT `uid`, `Date` AS 'Date', 0 AS 'iQty', SUM(qty * (CASE WHEN JSON_VALID(`moredetails`) THEN COALESCE(`moredetails`->>'$.UnitOfMain.Convert', 1) ELSE 1 END) * -1 ) AS 'sQty', " +
-            $"(`ItemBuyingPrice`*SUM(`qty`) * -1) AS 'bp' FROM inventory WHERE `Ref` = 'Return' AND `Ref` != 'Disable' {locationFilter + stokInDate} " +
+            $"(`ItemBuyingPrice`*SUM(`qty` * (CASE WHEN JSON_VALID(`moredetails`) THEN COALESCE(`moredetails`->>'$.UnitOfMain.Convert', 1) ELSE 1 END) ) * -1) AS 'bp' FROM inventory WHERE `Ref` = 'Return' AND `Ref` != 'Disable' {locationFilter + stokInDate} " +
             $"GROUP BY `uid`, `ItemBuyingPrice` "
 
 
@@ -265,6 +265,8 @@ namespace ZendeRix.cs;
         if (isStockUpdating)
             return;
         isStockUpdating = true;
+        try
+        {
         var liveStocks = new Models.LargeQueryModel();
         await liveStocks.ReloadStockAvailable(true);
         // Resync Central from the just-reset local `stock_available` (authoritative).
@@ -276,7 +278,11 @@ namespace ZendeRix.cs;
         ZendeRix.cs.PelbeVanItemHelper.PushAbsoluteStockToEvdavexAsync();
         ZendeRix.cs.PelbeVanItemHelper.PushAbsoluteStockToPelneNexAsync();
         ZendeRix.Helper.DeliveryHeroSync.PushAllListedStockAsync();
-        isStockUpdating = false;
+        }
+        finally
+        {
+            isStockUpdating = false;
+        }
     }
 
         /// <summary>
