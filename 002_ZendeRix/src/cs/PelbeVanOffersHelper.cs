@@ -177,14 +177,15 @@ namespace ZendeRix.cs
                         bool anyValid = false;
                         foreach (var code in validCodes)
                         {
-                            // Only results carrying a fixed amount count as a claimed coupon. A
-                            // group-coupon evaluation that only previews earning returns valid
-                            // with the flag false and is ignored here.
-                            var (valid, reason, _, amt, percent) = EvaluateOffer(offer, invoice, paymentMethod, code);
-                            if (valid && percent)
+                            // Only results carrying a fixed amount or a percentage count as a
+                            // claimed coupon. A group-coupon evaluation that only previews earning
+                            // returns valid with the flag false and no percentage and is ignored
+                            // here.
+                            var (valid, reason, pct, amt, percent) = EvaluateOffer(offer, invoice, paymentMethod, code);
+                            if (valid && (percent || pct > 0))
                             {
                                 anyValid = true;
-                                accumulatedDiscount += amt;
+                                accumulatedDiscount += percent ? amt : Math.Round(total * pct / 100d, 2);
                                 lastReason = reason;
                             }
                         }
@@ -840,10 +841,10 @@ namespace ZendeRix.cs
         private static bool IsSameBillCouponClaim(OfferModelMain offer, string couponCode)
         {
             if (string.IsNullOrWhiteSpace(couponCode)) return false;
-            // Treated as this bill's own claim while the offer is selected or still carries a
+            // Treated as this bill's own claim while the offer is selected and still carries a
             // computed amount.
             return HasCouponCode(offer, couponCode.Trim())
-                   && (offer.IsSelectedForApply || offer.ComputedDiscountAmount > 0);
+                   && (offer.IsSelectedForApply && offer.ComputedDiscountAmount > 0);
         }
         public static bool IsPercent(string by) =>
             string.Equals(by, "percent", StringComparison.OrdinalIgnoreCase)
