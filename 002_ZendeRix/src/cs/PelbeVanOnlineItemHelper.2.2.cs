@@ -550,7 +550,7 @@ namespace ZendeRix.cs
                         ? mainmodel.mainitem.onlineitem.ToList()
                         : mainmodel.mainitem.onlineitem
                             .OrderByDescending(item => item.itemname.Equals(mainmodel.searchdetails.onlineitemsearch, StringComparison.OrdinalIgnoreCase))
-                            .ThenBy(item => item.itemname.ToLower().Contains(mainmodel.searchdetails.onlineitemsearch.ToLower())).Distinct().ToList();
+                            .ThenByDescending(item => item.itemname.ToLower().Contains(mainmodel.searchdetails.onlineitemsearch.ToLower())).Distinct().ToList();
 
 
                     }
@@ -647,6 +647,7 @@ namespace ZendeRix.cs
                 {
                     if (rem.success)
                     {
+                        mainmodel.mainitem.Dispose();
                         mainmodel.itemsdd = Newtonsoft.Json.JsonConvert.DeserializeObject<ZendeRix.Models.telvara.items.ItemRoot>(rem.data);
                         ZendeRix.Models.UIModel.dataItem oitems = new ZendeRix.Models.UIModel.dataItem();
 
