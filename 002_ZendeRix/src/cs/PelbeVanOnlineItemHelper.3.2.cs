@@ -74,6 +74,7 @@ namespace ZendeRix.cs
                                 RestSharp.RestResponse response2 = await client.ExecuteGetAsync(request);
                                 if (response2.StatusCode == System.Net.HttpStatusCode.OK)
                                 { var content = response2.Content.ToString(); if (content != null) { invalue.Dispose(); invalue = JsonConvert.DeserializeObject<ecwiditems>(content); invalue.enabled = false; } }
+                                else { MessageBox2.GetService().ShowE("Failed", "", 2); return; }
                                 var da = JsonConvert.SerializeObject(invalue);
                                 #region save to ecwid
                                 request = new RestSharp.RestRequest($"api/v3/{SettingsModel._PelbevanSet.ecom.ecwid.EcwidShopid}/products/{wooid}", RestSharp.Method.Put);
