@@ -212,10 +212,10 @@ namespace ZendeRix.cs
                 "WHERE (wooid IS NULL OR wooid = '0') AND `verify` = 'verified' " +
                 "ORDER BY UID DESC LIMIT 1000;";
 
-            // With no SQL passed, the helper loads its default statement (newest 1000 rows by
-            // UID). It then keeps only items whose Wooid is not blank.
+            // The statement runs as given. Its select list has no Colour or size, so MapNoColour
+            // is passed.
             return await GetOnlineItemsWithFilterAndVariantsAsync(
-                WooEligibilityFilter.RequireWooId);
+                WooEligibilityFilter.All, whereExtra: Sql, map: MapNoColour);
         }
 
         // ── Query 9 (unverified): GetOnlineItemsUnverified ──────────────────────
@@ -230,9 +230,9 @@ namespace ZendeRix.cs
                 "WHERE (wooid IS NULL OR wooid = '0') AND `verify` IS NULL " +
                 "ORDER BY UID DESC LIMIT 1000;";
 
-            // Same default load and Wooid filter as the verified list.
+            // Runs its own statement with MapNoColour, as the verified list does.
             return await GetOnlineItemsWithFilterAndVariantsAsync(
-                WooEligibilityFilter.RequireWooId);
+                WooEligibilityFilter.All, whereExtra: Sql, map: MapNoColour);
         }
 
         // ── Query 10 (delete variants): GetOnlineItemsToBeDeletedVariants ────────
@@ -248,7 +248,7 @@ namespace ZendeRix.cs
                 "WHERE wooid = @p0 AND `variantId` = @p1 " +
                 "ORDER BY UID DESC LIMIT 1000;";
 
-            // Same default load and Wooid filter as the verified list.
+            // The default load with the Wooid filter; the statement above is not run.
             return await GetOnlineItemsWithFilterAndVariantsAsync(
                 WooEligibilityFilter.RequireWooId);
         }
@@ -316,7 +316,7 @@ namespace ZendeRix.cs
             // LEFT JOIN therefore acts as an inner join.
             const string Sql =
                 "SELECT variants.Name, price, Qty FROM variants " +
-                "LEFT JOIN (SELECT offlineitems.*, wooid FROM offlineitems) eww " +
+                "LEFT JOIN (SELECT offlineitems.* FROM offlineitems) eww " +
                 "ON variants.uniquekey = eww.variantId WHERE eww.wooid = @p0 AND eww.variantId = @p1";
 
             using var p = new SqlParams().Add(wooid).Add(variantid);
@@ -462,7 +462,7 @@ namespace ZendeRix.cs
             Description = PelbeVanDb.SafeStr(reader, "Description"),
             SellingPrice= PelbeVanDb.SafeStr(reader, "SellingPrice"),
             BuyingPrice = PelbeVanDb.SafeStr(reader, "BuyingPrice"),
-            MRP         = reader.GetOrdinal("MRP") >= 0 ? PelbeVanDb.SafeStr(reader, "MRP") : "",
+            MRP         = Enumerable.Range(0, reader.FieldCount).Any(i => string.Equals(reader.GetName(i), "MRP", StringComparison.OrdinalIgnoreCase)) ? PelbeVanDb.SafeStr(reader, "MRP") : "",
             Quantityin  = PelbeVanDb.SafeStr(reader, "Quantityin"),
             Disc        = PelbeVanDb.SafeStr(reader, "Disc"),
             VAT         = PelbeVanDb.SafeStr(reader, "VAT"),
