@@ -65,7 +65,7 @@ namespace ZendeRix.cs
                 if (!String.IsNullOrEmpty(mainmodel.searchdetails.onlinestore))
                 {
                     // This object is shared by every write-back below. When an item's moredetails
-                    // is not valid JSON, the previously loaded object is written for it.
+                    // is not valid JSON, a new object is written for it.
                     more_details _progressmPelbevan = new more_details();
                     var _SearchType = mainmodel.searchdetails.onlinestore;
 
@@ -481,6 +481,10 @@ namespace ZendeRix.cs
                                                 {
                                                     _progressmPelbevan = JsonConvert.DeserializeObject<more_details>(_getquery);
                                                 }
+                                                else
+                                                {
+                                                    _progressmPelbevan = new more_details();
+                                                }
                                                 _progressmPelbevan.ecom.Valtero.id = item.last_id;
                                                 var _addquery0 = JsonConvert.SerializeObject(_progressmPelbevan);
                                                 // Clearing verify takes the row out of the
@@ -526,7 +530,7 @@ namespace ZendeRix.cs
                                         _locstocRequest.AddJsonBody(_locstockParam);
                                         _locstocRequest.AddHeader("Content-Type", "application/json");
                                         RestResponse _locstockResponse = await _locstcok.ExecutePostAsync(_locstocRequest);
-                                        if (_locstockResponse.Content.ToString() != null)
+                                        if (_locstockResponse.Content != null)
                                         {
                                             var _contentstring = _locstockResponse.Content.ToString();
                                             if (ZendeRixHelper.IsValidJson(_contentstring))
@@ -559,7 +563,7 @@ namespace ZendeRix.cs
                                             _locstocRequest.AddJsonBody(_locstockParam);
                                             _locstocRequest.AddHeader("Content-Type", "application/json");
                                             RestResponse _locstockResponse = await _locstcok.ExecutePostAsync(_locstocRequest);
-                                            if (_locstockResponse.Content.ToString() != null)
+                                            if (_locstockResponse.Content != null)
                                             {
                                                 var _contentstring = _locstockResponse.Content.ToString();
                                                 if (ZendeRixHelper.IsValidJson(_contentstring))
@@ -841,7 +845,7 @@ namespace ZendeRix.cs
                                                     _locstocRequest.AddJsonBody(_locstockParam);
                                                     _locstocRequest.AddHeader("Content-Type", "application/json");
                                                     RestResponse _locstockResponse = await _locstcok.ExecutePostAsync(_locstocRequest);
-                                                    if (_locstockResponse.Content.ToString() != null)
+                                                    if (_locstockResponse.Content != null)
                                                     {
                                                         var _contentstring = _locstockResponse.Content.ToString();
                                                         if (ZendeRixHelper.IsValidJson(_contentstring))
@@ -912,6 +916,10 @@ namespace ZendeRix.cs
                                                         if (ZendeRixHelper.IsValidJson(_getthejsoncontent))
                                                         {
                                                             _progressmPelbevan = JsonConvert.DeserializeObject<more_details>(_getthejsoncontent);
+                                                        }
+                                                        else
+                                                        {
+                                                            _progressmPelbevan = new more_details();
                                                         }
 
                                                         _progressmPelbevan.ecom.Ecwid.variantId = _varientIds2.id.ToString();
@@ -1007,6 +1015,10 @@ namespace ZendeRix.cs
                                                             {
                                                                 _progressmPelbevan = JsonConvert.DeserializeObject<more_details>(_getthejsoncontent);
                                                             }
+                                                            else
+                                                            {
+                                                                _progressmPelbevan = new more_details();
+                                                            }
 
                                                             _progressmPelbevan.ecom.Ecwid.variantId = _varientIds2.id.ToString();
 
@@ -1080,7 +1092,7 @@ namespace ZendeRix.cs
                                                 _locstocRequest.AddJsonBody(_locstockParam);
                                                 _locstocRequest.AddHeader("Content-Type", "application/json");
                                                 RestResponse _locstockResponse = await _locstcok.ExecutePostAsync(_locstocRequest);
-                                                if (_locstockResponse.Content.ToString() != null)
+                                                if (_locstockResponse.Content != null)
                                                 {
                                                     var _contentstring = _locstockResponse.Content.ToString();
                                                     if (ZendeRixHelper.IsValidJson(_contentstring))
@@ -1101,6 +1113,10 @@ namespace ZendeRix.cs
                                             if (ZendeRixHelper.IsValidJson(_getthejsoncontent))
                                             {
                                                 _progressmPelbevan = JsonConvert.DeserializeObject<more_details>(_getthejsoncontent);
+                                            }
+                                            else
+                                            {
+                                                _progressmPelbevan = new more_details();
                                             }
 
                                             if (update)
@@ -1345,6 +1361,10 @@ namespace ZendeRix.cs
                                             if (ZendeRixHelper.IsValidJson(_getthejsoncontent))
                                             {
                                                 _progressmPelbevan = JsonConvert.DeserializeObject<more_details>(_getthejsoncontent);
+                                            }
+                                            else
+                                            {
+                                                _progressmPelbevan = new more_details();
                                             }
 
                                             _progressmPelbevan.ecom.Woo.id = firstproductResult.id.ToString();
