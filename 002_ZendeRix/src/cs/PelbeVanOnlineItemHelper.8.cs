@@ -166,6 +166,11 @@ namespace ZendeRix.cs
                                 // keeps its id.
                                 if (response.success)
                                 {
+                                    string detailsJson = await PelbeVanDb.MySQLStringAsync("SELECT moredetails FROM items WHERE `UID` = '" + SqlEscape(ID) + "'", "", false);
+                                    if (ZendeRixHelper.IsValidJson(detailsJson))
+                                    {
+                                        _Details = JsonConvert.DeserializeObject<more_details>(detailsJson) ?? new more_details();
+                                    }
                                     _Details.ecom.Valtero.id = "";
                                     string JsonDetails2 = JsonConvert.SerializeObject(_Details);
                                     await PelbeVanDb.MySQLWorkAsync(
@@ -253,7 +258,11 @@ namespace ZendeRix.cs
 
                                                 if (ZendeRixHelper.IsValidJson(detailsJson))
                                                 {
-                                                    _Details = JsonConvert.DeserializeObject<more_details>(detailsJson);
+                                                    _Details = JsonConvert.DeserializeObject<more_details>(detailsJson) ?? new more_details();
+                                                }
+                                                else
+                                                {
+                                                    _Details = new more_details();
                                                 }
                                                 // Both the product id and the variant id are
                                                 // cleared, because the whole product and its
@@ -310,6 +319,11 @@ namespace ZendeRix.cs
                                 // message is shown.
                                 if (id1 == (ulong)ZendeRixHelper.ConvertToInt(wooid))
                                 {
+                                    string detailsJson = await PelbeVanDb.MySQLStringAsync("SELECT moredetails FROM items WHERE `UID` = '" + SqlEscape(ID) + "'", "", false);
+                                    if (ZendeRixHelper.IsValidJson(detailsJson))
+                                    {
+                                        _Details = JsonConvert.DeserializeObject<more_details>(detailsJson) ?? new more_details();
+                                    }
                                     _Details.ecom.Woo.id = "";
                                     string JsonDetails2 = JsonConvert.SerializeObject(_Details);
                                     await PelbeVanDb.MySQLWorkAsync(
@@ -354,7 +368,7 @@ namespace ZendeRix.cs
         public static async Task OnlineSync(AllMainOnlineModel mainmodel, PelbevanItems sincaitems)
         {
 
-            if (!string.IsNullOrEmpty(mainmodel.searchdetails.onlinestore))
+            if (!string.IsNullOrEmpty(mainmodel.searchdetails.onlinestore) && sincaitems != null)
             {
 
 
