@@ -254,6 +254,9 @@ namespace ZendeRix.cs
 
         public static string Douc(string datax, PrintModel print)
         {
+            if (print == null)
+                return datax;
+
             // A value that parses as a date returns here, skipping every numeric option below.
             if (!string.IsNullOrEmpty(print?.dateformat) &&
                 TryParsePrintDate(datax, out var date))
@@ -685,6 +688,7 @@ namespace ZendeRix.cs
         {
             if (string.IsNullOrWhiteSpace(data))
                 return string.Empty;
+            print ??= new PrintModel();
 
             // Settings are read by reflection from a public property whose name must match
             // exactly. They are returned without Douc formatting.
@@ -1112,6 +1116,14 @@ namespace ZendeRix.cs
                 else if (print.dt == "1" && print.filter.ToLower().StartsWith("!ondemand"))
                 {
                     dtRow = _PrintDataTablelList.sales.dt1.Where(x => x.PorcItem != ItemsType.OnDemandProduct).Count();
+                }
+                else if (print.dt == "1" && print.filter.ToLower().StartsWith("rental"))
+                {
+                    dtRow = _PrintDataTablelList.sales.dt1.Where(x => x.PorcItem == ItemsType.Rental).Count();
+                }
+                else if (print.dt == "1" && print.filter.ToLower().StartsWith("!rental"))
+                {
+                    dtRow = _PrintDataTablelList.sales.dt1.Where(x => x.PorcItem != ItemsType.Rental).Count();
                 }
                 else if (print.dt == "2" || print.dt == "4")
                 {
