@@ -411,9 +411,10 @@ namespace ZendeRix.cs
                 }
 
 
+                string _pri = string.Join(", ", tempMkTable.Where(x => x.COLUMN_KEY.ToUpper() == "PRI").Select(x => $"`{x.COLUMN_NAME}`"));
                 foreach (Models.databaseModel.DBStructure _tmb in tempMkTable)
                 {
-                    if (_tmb.COLUMN_KEY.ToUpper() == "PRI") { _makeTable.Add($@"PRIMARY KEY (`{_tmb.COLUMN_NAME}`)"); }
+                    if (_tmb.COLUMN_KEY.ToUpper() == "PRI") { if (_pri != null) { _makeTable.Add($@"PRIMARY KEY ({_pri})"); _pri = null; } }
                     else if (_tmb.COLUMN_KEY.ToUpper() == "UNI") { _makeTable.Add($@"UNIQUE KEY `{_tmb.COLUMN_NAME}_UNIQUE` (`{_tmb.COLUMN_NAME}`)"); }
                     else if (_tmb.COLUMN_KEY.ToUpper() == "MUL") { _makeTable.Add($@"KEY `{_tmb.COLUMN_NAME}` (`{_tmb.COLUMN_NAME}`)"); }
                 }
@@ -427,7 +428,8 @@ namespace ZendeRix.cs
                 if (await PelbeVanDb.MySQLWorkAsync(_createTable))
                 {
                     AddLogs("New Table created.", tableName, DateTime.Now, "TickCircle", "Green");
-                    DBStructure(false);
+                    Models.databaseModel._localCollection.Clear();
+                    await DBStructure(false);
                     return true;
                 }
 
