@@ -496,11 +496,16 @@ namespace ZendeRix.cs
 
 
                 // now keys
+                List<string> primaryKeyColumns = ss.Where(x => x.COLUMN_KEY.ToUpper() == "PRI").Select(x => "`" + x.COLUMN_NAME + "`").ToList();
+                if (primaryKeyColumns.Count > 0)
+                {
+                    NewTableOptions.Add("PRIMARY KEY (" + string.Join(", ", primaryKeyColumns) + ")");
+                }
                 foreach (DBStructure s in ss)
                 {
                     if (s.COLUMN_KEY.ToUpper() == "PRI")
                     {
-                        NewTableOptions.Add("PRIMARY KEY (`" + s.COLUMN_NAME + "`)");
+                        // The primary key is added once above, covering all of its columns.
                     }
                     else if (s.COLUMN_KEY.ToUpper() == "UNI")
                     {
@@ -523,7 +528,8 @@ namespace ZendeRix.cs
                 if (await PelbeVanDb.MySQLWorkAsync(sqlString, "", ""))
                 {
                     PelbeVanSettingsHelper.AddLogs("New Table created.", tableName, DateTime.Now, "TickCircle", "Green");
-                    DBStructure(false);
+                    databaseModel._localCollection.Clear();
+                    await DBStructure(false);
                     return true;
                 }
                 PelbeVanSettingsHelper.AddLogs("Something went wrong!", "Creating Table failed", DateTime.Now, "CloseCircle", "Red");
