@@ -53,7 +53,7 @@ public sealed class TransportStepPoint
   {
     // JSON numbers and numeric strings are both accepted, parsed with the invariant culture.
     // Anything else counts as missing.
-    double? num(Newtonsoft.Json.Linq.JToken? v) => v != null && double.TryParse(v.ToString(), NumberStyles.Float, CultureInfo.InvariantCulture, out var x) ? x : null;
+    double? num(Newtonsoft.Json.Linq.JToken? v) => v != null && double.TryParse((v as Newtonsoft.Json.Linq.JValue)?.ToString(CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out var x) ? x : null;
     // Exactly 0,0 is treated as no fix, as are values off the globe or missing. The result is null
     // and nothing is stored.
     if (num(b?["lat"]) is not double la || num(b?["lng"]) is not double ln || la < -90 || la > 90 || ln < -180 || ln > 180 || (la == 0 && ln == 0)) return null;
