@@ -469,6 +469,7 @@ namespace ZendeRix.cs
                 if (e1.Length > 0)
                 {
                     if (partsExp.Length > 0) await PelbeVanTransportExpense.DisableAsync(partsExp, cs);
+                    if (stockDoc.Length > 0) await PelbeVanTransportFuel.RemoveStockDocAsync(stockDoc, cs);
                     return e1;
                 }
                 outsideExp = exid;
