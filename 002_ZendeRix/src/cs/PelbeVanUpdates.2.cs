@@ -270,7 +270,7 @@ namespace ZendeRix.cs
                 if (upvr == "5.1.0.1")
                 {
 
-                    await addcol("", "", $"INSERT IGNORE INTO `accounts` (`id`,`AccountName`, `Alias`, `Group`, `Address`, `Address1`,`Opening`,`subGroup`,`taxble`,`TaxRegNo`,`OpDate`) VALUES('-3', 'Counter Expenses', '', '15', '', '',\r\n                            '', '168', 'False', '', '2022-03-05');UPDATE `expence` SET `Payee` = '-3' WHERE (`Payee` = '');", "", "", "5.1.0.3", "04-Mar-22");
+                    await addcol("", "", $"INSERT IGNORE INTO `accounts` (`id`,`AccountName`, `Alias`, `Group`, `Address`, `Address1`,`Opening`,`subGroup`,`taxble`,`TaxRegNo`,`OpDate`) VALUES('-3', 'Counter Expenses', '', '15', '', '',\r\n                            '', '168', 'False', '', '2022-03-05');UPDATE `expence` SET `Payee` = '-3' WHERE (`Payee` = '');", "", "", "5.1.0.2", "04-Mar-22");
                 }
 
                 //5.1.0.2
@@ -353,10 +353,10 @@ namespace ZendeRix.cs
                 //5.1.0.8
                 if (upvr == "5.1.0.8")
                 {
-                    await addcol("accounts", "status", $"ALTER TABLE `update` CHANGE COLUMN `status` `status` VARCHAR(45) CHARACTER SET 'utf8' COLLATE 'utf8_unicode_ci' NOT NULL DEFAULT 'Active';", "VARCHAR(45)", "", "5.1.0.9", "06-May-22");
+                    await addcol("accounts", "status", $"ALTER TABLE `accounts` CHANGE COLUMN `status` `status` VARCHAR(45) CHARACTER SET 'utf8' COLLATE 'utf8_unicode_ci' NOT NULL DEFAULT 'Active';", "VARCHAR(45)", "", "5.1.0.9", "06-May-22");
                     await addcol("customer", "status", $"ALTER TABLE `customer` CHANGE COLUMN `status` `status` VARCHAR(45) CHARACTER SET 'utf8' COLLATE 'utf8_unicode_ci' NOT NULL DEFAULT 'Active';", "VARCHAR(45)", "", "5.1.0.9", "06-May-22");
                     await addcol("supplier", "status", $"ALTER TABLE `supplier` CHANGE COLUMN `status` `status` VARCHAR(45) CHARACTER SET 'utf8' COLLATE 'utf8_unicode_ci' NOT NULL DEFAULT 'Active';", "VARCHAR(45)", "", "5.1.0.9", "06-May-22");
-                    await addcol("staff_register", "status", $"ALTER TABLE `staff_register` CHANGE COLUMN `version` `version` VARCHAR(45) CHARACTER SET 'utf8' COLLATE 'utf8_unicode_ci' NOT NULL DEFAULT 'Active';", "VARCHAR(45)", "", "5.1.0.9", "06-May-22");
+                    await addcol("staff_register", "status", $"ALTER TABLE `staff_register` CHANGE COLUMN `status` `status` VARCHAR(45) CHARACTER SET 'utf8' COLLATE 'utf8_unicode_ci' NOT NULL DEFAULT 'Active';", "VARCHAR(45)", "", "5.1.0.9", "06-May-22");
                 }
 
                 //5.1.0.9
@@ -448,7 +448,7 @@ namespace ZendeRix.cs
                 //5.2.0.2//
                 if (upvr == "5.2.0.2" || upvr == "5.2.0.3" || upvr == "5.2.0.4" || upvr == "5.2.0.5" || upvr == "5.2.0.6" || upvr == "5.2.0.7")
                 {
-                    string sql1 = $"ALTER TABLE `stocktransfer` CHANGE `ref` `reff` VARCHAR(145) CHARACTER SET utf8 COLLATE utf8_unicode_ci NOT NULL;";
+                    string sql1 = await CheckMysqlCol("", "stocktransfer", "ref") ? $"ALTER TABLE `stocktransfer` CHANGE `ref` `reff` VARCHAR(145) CHARACTER SET utf8 COLLATE utf8_unicode_ci NOT NULL;" : "";
 
                     UpdateVertion("5.2.0.8", sql1, "02-July-22");
                 }
@@ -2081,7 +2081,7 @@ PREPARE stmt FROM @s; EXECUTE stmt; DEALLOCATE PREPARE stmt;
                 {
                     _prodItems.Add(prodid);
                 }
-                if (_prodItems.Count == 0) return;
+                if (_prodItems.Count == 0) continue;
                 try
                 {
                     productionMore _proditem = new productionMore();
