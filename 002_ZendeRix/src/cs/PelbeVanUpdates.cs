@@ -391,7 +391,7 @@ namespace ZendeRix.cs
                 }
                 if (upvr == "5.1.0.1")
                 {
-                    await addcol("", "", "INSERT IGNORE INTO `accounts` (`id`,`AccountName`, `Alias`, `Group`, `Address`, `Address1`,`Opening`,`subGroup`,`taxble`,`TaxRegNo`,`OpDate`) VALUES('-3', 'Counter Expenses', '', '15', '', '',\r\n                            '', '168', 'False', '', '2022-03-05');UPDATE `expence` SET `Payee` = '-3' WHERE (`Payee` = '');", "", "", "5.1.0.3", "04-Mar-22", 0);
+                    await addcol("", "", "INSERT IGNORE INTO `accounts` (`id`,`AccountName`, `Alias`, `Group`, `Address`, `Address1`,`Opening`,`subGroup`,`taxble`,`TaxRegNo`,`OpDate`) VALUES('-3', 'Counter Expenses', '', '15', '', '',\r\n                            '', '168', 'False', '', '2022-03-05');UPDATE `expence` SET `Payee` = '-3' WHERE (`Payee` = '');", "", "", "5.1.0.2", "04-Mar-22", 0);
                 }
                 if (upvr == "5.1.0.2")
                 {//2022-03-12
@@ -525,6 +525,8 @@ namespace ZendeRix.cs
                              || upvr == "5.2.0.6" || upvr == "5.2.0.7")
                 {//5.2.0.8
                     string sql1 = "ALTER TABLE `stocktransfer` CHANGE `ref` `reff` VARCHAR(145) CHARACTER SET utf8 COLLATE utf8_unicode_ci NOT NULL;";
+                    if (!await CheckMysqlCol("", "stocktransfer", "ref"))
+                        sql1 = "";
                     UpdateVertion("5.2.0.8", sql1, "02-July-22");
 
 
@@ -1293,7 +1295,7 @@ PREPARE stmt FROM @s; EXECUTE stmt; DEALLOCATE PREPARE stmt;
                         sql += "ALTER TABLE `staff_attendance` ADD COLUMN `late_minutes` INT NOT NULL DEFAULT 0; ";
                     if (!await CheckMysqlCol("", "staff_attendance", "att_source"))
                         sql += "ALTER TABLE `staff_attendance` ADD COLUMN `att_source` VARCHAR(30) NOT NULL DEFAULT 'Manual'; ";
-                    await addcol("", "", sql, "", "", "5.2.0.71", "21-05-2026", 20);
+                    bool colsReady = sql == "" || await PelbeVanDb.MySQLWorkAsync(sql);
                     // Data backfill from JSON (runs after column additions so the columns exist).
                     try
                     {
@@ -1332,6 +1334,8 @@ PREPARE stmt FROM @s; EXECUTE stmt; DEALLOCATE PREPARE stmt;
                     catch
                     {
                     }
+                    if (colsReady)
+                        await addcol("", "", "", "", "", "5.2.0.71", "21-05-2026", 20);
                 }
                 if (upvr == "5.2.0.71")
                 {//5.2.0.72
@@ -2098,7 +2102,7 @@ CREATE TABLE IF NOT EXISTS `stock_audit_line` (
                     _prodItems.Add(r);
                 }
                 if (_prodItems.Count == 0)
-                    return;
+                    continue;
                 try
                 {
                     productionMore moreprdOld = new productionMore();
