@@ -125,14 +125,14 @@ namespace ZendeRix.cs
                     });
                 }
               
-                _leads.Date = DateTime.Parse(_leads.Date.ToString("yyyy-MM-dd hh:mm:ss"));
+                _leads.Date = DateTime.Parse(_leads.Date.ToString("yyyy-MM-dd HH:mm:ss"));
                 if (_leads.RemDate != null)
                 {
-                    _leads.RemDate = DateTime.Parse(_leads.RemDate.Value.ToString("yyyy-MM-dd hh:mm:ss"));
+                    _leads.RemDate = DateTime.Parse(_leads.RemDate.Value.ToString("yyyy-MM-dd HH:mm:ss"));
                 }
                 if (_leads.InsDate != null)
                 {
-                    _leads.InsDate = DateTime.Parse(_leads.InsDate.Value.ToString("yyyy-MM-dd hh:mm:ss"));
+                    _leads.InsDate = DateTime.Parse(_leads.InsDate.Value.ToString("yyyy-MM-dd HH:mm:ss"));
                 }
                 if (!_leads.editing)
                 {
@@ -437,12 +437,19 @@ namespace ZendeRix.cs
         /// <summary>
         /// Upload Excel File To Database
         /// </summary>
-        public static void LeadsExcelUpload()
+        public static async void LeadsExcelUpload()
         {
-            MainClass _mainClass1 = new MainClass();
-            ExcelUpload(_mainClass1);
-            AssignExcelCols(_mainClass1);
-            ExcelToLeads(_mainClass1);
+            try
+            {
+                MainClass _mainClass1 = new MainClass();
+                ExcelUpload(_mainClass1);
+                await AssignExcelCols(_mainClass1);
+                await ExcelToLeads(_mainClass1);
+            }
+            catch (Exception ex)
+            {
+                MessageBox2.GetService().ShowE(ex.Message);
+            }
         }
         /// <summary>
         /// Select Excel File
@@ -550,12 +557,12 @@ namespace ZendeRix.cs
         }
         public static async Task ExcelToLeads(MainClass _mainClass)
         {
+            // The seen-status list spans all rows, so each new status is inserted only once.
+            var _statusname = new List<string>();
             foreach (DataRow _row in _mainClass.dtExcel.Rows)
             {
                 var _leads = new LeadsModel();
-                // These lists are recreated for every row, so the seen-status check only covers
-                // the current row.
-                var _statusname = new List<string>();
+                // This list is recreated for every row.
                 var _list = new List<LeadsModel>();
                 // Populate matched columns dynamically
                 foreach (var _col in _mainClass.cols)
@@ -774,6 +781,10 @@ namespace ZendeRix.cs
                 {
                     MessageBox2.GetService().ShowE(ex.Message);
                 }
+                finally
+                {
+                    leadsReport.ProgressBar = false;
+                }
             }
         }
 
@@ -818,7 +829,7 @@ namespace ZendeRix.cs
                 _leads.Dispose();
                 if (ZendeRixHelper.IsValidJson(_result))
                 {
-                    _leads = (JsonConvert.DeserializeObject<LeadsModel>(_result) ?? new LeadsModel()).ShallowCopy();
+                    JsonConvert.PopulateObject(_result, _leads, new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace });
                     _leads.editing = true;
                 }
                 else
@@ -884,8 +895,8 @@ namespace ZendeRix.cs
 
                 await foreach (var s in PelbeVanDb.MySQLStreamAsync(_sql1, r => new LeadsStatus
                 {
-                    date = r.GetString("date1"),
-                    time = r.GetString("time1"),
+                    date = r.IsDBNull("date1") ? "" : r.GetString("date1"),
+                    time = r.IsDBNull("time1") ? "" : r.GetString("time1"),
                     id = r.IsDBNull("status") ? "" : r.GetString("status"),
                 }))
                 {
