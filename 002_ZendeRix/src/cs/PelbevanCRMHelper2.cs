@@ -711,6 +711,7 @@ namespace ZendeRix.cs
         public static async Task ExcelToLeads(MainClass _mainClass)
         {
             var _statusCheck = new List<string>();
+            await PelbevanPref._leadStatusList.LoadLeadStatus();
             foreach (DataRow row in _mainClass.dtExcel.Rows)
             {
                 LeadsModel leads = new LeadsModel();
@@ -738,10 +739,9 @@ namespace ZendeRix.cs
                         leads = _moreP.ToObject<LeadsModel>() ?? new LeadsModel();
                         // That mapped column's value becomes the lead Date with the time part
                         // dropped. For example, "2024-03-05 14:20" becomes midnight of 5 March.
-                        leads.Date = DateTime.Parse(
-                            DateTime.Parse(row[fileCol].ToString() ?? "0001-01-01")
-                            .ToString("yyyy-MM-dd")
-                        );
+                        leads.Date = DateTime.TryParse(row[fileCol].ToString(), out var _cellDate)
+                            ? DateTime.Parse(_cellDate.ToString("yyyy-MM-dd"))
+                            : leads.Date;
                     }
                     else
                     {
@@ -751,7 +751,7 @@ namespace ZendeRix.cs
                         if (prop != null && row.Table.Columns.Contains(fileCol))
                         {
                             var value = row[fileCol];
-                            if (value != null)
+                            if (value != null && value != DBNull.Value)
                                 prop.SetValue(leads, Convert.ChangeType(value, prop.PropertyType));
                         }
                     }
@@ -760,7 +760,8 @@ namespace ZendeRix.cs
                 _leadsList.Add(_toModel);
                 // Each distinct status is inserted at most once per import. The set lives across
                 // all rows.
-                if (!string.IsNullOrEmpty(leads.Status) && !_statusCheck.Contains(leads.Status))
+                if (!string.IsNullOrEmpty(leads.Status) && !_statusCheck.Contains(leads.Status)
+                    && !PelbevanPref._leadStatusList.LeadsData.Any(x => string.Equals(x.StatusAdd, leads.Status, StringComparison.OrdinalIgnoreCase)))
                 {
                     var _addStatus = new AddStatus();
                     _statusCheck.Add(leads.Status);
@@ -831,12 +832,19 @@ namespace ZendeRix.cs
             MessageBox2.GetService().ShowS("Successfully Uploaded");
         }
 
-        public static void LeadsExcelUpload()
+        public static async void LeadsExcelUpload()
         {
-            MainClass _mainClass = new MainClass();
-            PelbevanCRMHelper2.ExcelUpload(_mainClass);
-            PelbevanCRMHelper2.AssignExcelCols(_mainClass);
-            PelbevanCRMHelper2.ExcelToLeads(_mainClass);
+            try
+            {
+                MainClass _mainClass = new MainClass();
+                PelbevanCRMHelper2.ExcelUpload(_mainClass);
+                await PelbevanCRMHelper2.AssignExcelCols(_mainClass);
+                await PelbevanCRMHelper2.ExcelToLeads(_mainClass);
+            }
+            catch (Exception ex)
+            {
+                MessageBox2.GetService().ShowE(ex.Message);
+            }
         }
 
         public static async Task LeadingSearch(LeadsReportVM leadsReport)
@@ -923,6 +931,7 @@ namespace ZendeRix.cs
                 }
                 catch (System.Exception e)
                 {
+                    leadsReport.ProgressBar = false;
                     MessageBox2.GetService().ShowE(e.Message);
                 }
             }
@@ -959,7 +968,7 @@ namespace ZendeRix.cs
                 _leads.Dispose();
                 if (ZendeRixHelper.IsValidJson(_Load))
                 {
-                    _leads = (JsonConvert.DeserializeObject<LeadsModel>(_Load) ?? new LeadsModel()).ShallowCopy();
+                    JsonConvert.PopulateObject(_Load, _leads);
                     _leads.editing = true;
                 }
                 else
