@@ -218,7 +218,8 @@ namespace ZendeRix.cs
             // with no space after the colon, as in "sha":"<hash>". Changing FileMeta's serializer
             // settings or property name would stop duplicates from being found.
             string s = await PelbeVanDb.MySQLStringAsync(
-                "SELECT `id` FROM `pelbevan_pref` WHERE `mode`=@m AND `moredetails` LIKE @like LIMIT 1",
+                "SELECT `id` FROM `pelbevan_pref` WHERE `mode`=@m AND `moredetails` LIKE @like " +
+                "AND `moredetails` NOT LIKE '%\"deleted\":true%' LIMIT 1",
                 new Dictionary<string, object?>
                 {
                     ["@m"] = ModeFile,
@@ -279,7 +280,7 @@ namespace ZendeRix.cs
             string tmp = dest + ".tmp";
             await CopyAsync(localPath, tmp);
             try { File.Move(tmp, dest); }
-            catch (IOException)
+            catch (IOException) when (File.Exists(dest))
             {
                 try { File.Delete(tmp); } catch { }
                 return;
