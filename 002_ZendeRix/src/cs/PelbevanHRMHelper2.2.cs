@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO.Ports;
 using System.Linq;
 using System.Threading.Tasks;
@@ -169,7 +170,7 @@ namespace ZendeRix.cs
 
                 // Missing employees added with new list saftey
                 if (_staffM.staffList.Where(x => x.Attend).Any(x => !_staffM.staffAttModels.Select(a => a.StaffId).Contains(x.id_staff_reg)))
-                    AddEmployeeList(_staffM, _staffM.staffList.Where(x => x.Attend && !_staffM.staffAttModels.Select(a => a.StaffId).Contains(x.id_staff_reg)).ToList());
+                    await AddEmployeeList(_staffM, _staffM.staffList.Where(x => x.Attend && !_staffM.staffAttModels.Select(a => a.StaffId).Contains(x.id_staff_reg)).ToList());
 
                 // The save button is shown only when fresh entries are built. It stays hidden
                 // while existing records are edited.
@@ -211,9 +212,9 @@ namespace ZendeRix.cs
 
                         // zkId is appended after the device enroll ids.
                         if (!string.IsNullOrEmpty(staffAtt.zkId)) staffAtt.zkAllEnrollIds.Add(staffAtt.zkId);
-                        string day = staffAtt.Datefrm.ToString("ddd").ToLower();
+                        string day = staffAtt.Datefrm.ToString("ddd", CultureInfo.InvariantCulture).ToLower();
                         string staff_id = PelbeVanDb.MEs(staffAtt.StaffId ?? "");
-                        // "ddd" gives the current culture's abbreviated day name, lower-cased
+                        // "ddd" gives the invariant culture's abbreviated day name, lower-cased
                         // here, such as "mon" → WorkingX.monF and WorkingX.monT. A missing key
                         // yields 00:00:00.
                         string sql_Dt = $"SELECT COALESCE((`moredetails`->>'$.WorkingX.{day}F'),'00:00:00') FROM `staff_register` WHERE `idstaff_register`='{staff_id}';";
