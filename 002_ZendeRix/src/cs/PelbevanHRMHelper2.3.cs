@@ -49,7 +49,7 @@ namespace ZendeRix.cs
                     .ToList();
 
                 // Wait for both caches to be populated
-                await Task.WhenAll(balanceTasks.Select(x => x.Task).Concat(attSummaryTasks.Select(x => x.Task)));
+                await Task.WhenAll(balanceTasks.Select(x => (Task)x.Task).Concat(attSummaryTasks.Select(x => (Task)x.Task)));
 
                 // Build lookup dictionaries for quick access
                 var balanceLookup = balanceTasks.ToDictionary(x => x.id, x => x.Task.Result);
@@ -374,9 +374,9 @@ namespace ZendeRix.cs
             // The staff filter is escaped with MEs. Rows whose moredetails is not valid JSON never
             // match a staff filter.
             var isBranch = string.IsNullOrEmpty(VM.SearchAtt.StaffId) ? "" : " AND (CASE WHEN JSON_VALID(moredetails) THEN moredetails->>'$.StaffId' ELSE null END) = '" + PelbeVanDb.MEs(VM.SearchAtt.StaffId) + "'";
-            // The period filter compares the stored Datefrm text against the two dates, both ends
-            // inclusive. A missing Datefrm compares as an empty string.
-            var isPeriod = $" WHERE (COALESCE(moredetails->>'$.Datefrm', '') BETWEEN '{VM.SearchAtt.DateFrom:yyyy-MM-dd}' AND '{VM.SearchAtt.DateTo:yyyy-MM-dd}') {isBranch} ";
+            // The period filter compares the date part of the stored Datefrm text against the two
+            // dates, both ends inclusive. A missing Datefrm compares as an empty string.
+            var isPeriod = $" WHERE (LEFT(COALESCE(moredetails->>'$.Datefrm', ''), 10) BETWEEN '{VM.SearchAtt.DateFrom:yyyy-MM-dd}' AND '{VM.SearchAtt.DateTo:yyyy-MM-dd}') {isBranch} ";
             string CmdText = "SELECT * FROM staff_attendance " + isPeriod;
             VM.Dispose();
             
