@@ -137,7 +137,8 @@ namespace ZendeRix.cs
                 {
                     _payRoll.ProgressValue = 100;
                     _payRoll.ShowProgress = false;
-                    return true;
+                    MessageBox2.GetService().Alert("PayRoll could not be saved");
+                    return false;
                 }
             }
             _payRoll.ShowProgress = false;
@@ -232,7 +233,10 @@ namespace ZendeRix.cs
                     // Monthly ↔ Daily combination is always allowed — fall through
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                return $"Could not verify existing payrolls: {ex.Message}";
+            }
 
             return null; // null / empty = no overlap, proceed
         }
