@@ -136,7 +136,7 @@ namespace ZendeRix.cs
             {
                 // Default date range calculation.
                 var fyStart = new DateTime(DateTime.Now.Year, PelbevanPref._govRules.FYStartM, PelbevanPref._govRules.FYStartD);
-                if (fyStart.Month < DateTime.Now.Month)
+                if (fyStart <= DateTime.Now.Date)
                 {
                     // Current year’s financial period.
                     from = new DateTime(DateTime.Now.Year, PelbevanPref._govRules.FYStartM, PelbevanPref._govRules.FYStartD);
@@ -328,7 +328,7 @@ WHERE COALESCE(moredetails->>'$.Datefrm', '0001-01-01') <= '{to:yyyy-MM-dd}'
                     {
                         InvoiceDate = DateTime.Parse(rows.Date.ToString()),
                         InvoiceNo = rows.InvNo.ToString(),
-                        Slno = rows.Slno.GetHashCode(),
+                        Slno = (int)ZendeRixHelper.ToDouble(rows.Slno),
                         BillerPoint = rows.InvNo.ToString() == "Redeem Point" ? ZendeRixHelper.ToDouble(rows.BillerPoint.ToString()) * -1 : ZendeRixHelper.ToDouble(rows.BillerPoint.ToString()),
                         TotalWithFreight = ZendeRixHelper.ToDouble(rows.TotalAmount.ToString()),
                     };
@@ -438,7 +438,7 @@ WHERE COALESCE(moredetails->>'$.Datefrm', '0001-01-01') <= '{to:yyyy-MM-dd}'
                     }
                     if (PelbevanPref._staffAttendenceList.staffAttModels.Any(x => x.StaffId == _staffM.StaffId))
                     {
-                        foreach (var staff in PelbevanPref._staffAttendenceList.staffAttModels)
+                        foreach (var staff in PelbevanPref._staffAttendenceList.staffAttModels.Where(x => x.StaffId == _staffM.StaffId))
                         {
                             var _sel = new StaffLeavesModel();
                             if (PelbevanPref._staffAttendenceList.staffAttModels.Where(x => x.StaffId == _staffM.StaffId && x.Status != "Manual Entry").Sum(x => x.Absent) > 0 && _staffM.EmployeeLeaveList.Where(x => x.LeaveEf != null && DateTime.Parse(x.LeaveEf.ToString()).Month == DateTime.Parse(staff.Datefrm.ToString()).Month).Count() > 0)
@@ -448,12 +448,12 @@ WHERE COALESCE(moredetails->>'$.Datefrm', '0001-01-01') <= '{to:yyyy-MM-dd}'
                             _staffM.EmployeeLeaveList.Remove(_sel);
                         }
                     }
+                    _staffM.staffLeaves = _staffM.EmployeeLeaveList.ToList();
                 }
                 else
                 {
                     _staffM.staffLeaves = new List<StaffLeavesModel>() { new StaffLeavesModel() { NewLeaveMode = "Loss of Pay" } }.Concat(PelbevanPref._orgRules.LeavesModel).ToList();
                 }
-                _staffM.staffLeaves = _staffM.EmployeeLeaveList.ToList();
             }
         }
 
