@@ -25,7 +25,7 @@ namespace ZendeRix.cs
                                $"inv.`moredetails`->>'$.RetBillNo' AS 'RetBillNo', " +
                                $"DATE_FORMAT(inv.`moredetails`->>'$.RetBillDate','%Y-%m-%d') AS 'RetBillDate', " +
                                $"((inv.`ItemBuyingPrice` - ((inv.`ItemBuyingPrice`/100) * inv.`Discount`)) * (inv.`Qty` - inv.`free`)) AS 'Taxable', " +
-                               $"(( ItemBuyingPrice*(inv.`Qty` - inv.`free`))-(itemDiscount)*Tax/100) AS 'TaxAmt', " +
+                               $"((( ItemBuyingPrice*(inv.`Qty` - inv.`free`))-(itemDiscount))*Tax/100) AS 'TaxAmt', " +
                                $"((( inv.ItemBuyingPrice*((inv.Qty-free)))-(inv.itemDiscount))*inv.Tax/100) AS 'TaxAmount', " +
                                $"if (intersate = 0, ROUND((((inv.ItemBuyingPrice*((inv.Qty-free)))-(inv.itemDiscount))*inv.Tax/100))/2,0) AS 'SGST', " +
                                $"if (intersate = 0, ROUND((((inv.ItemBuyingPrice*((inv.Qty-free)))-(inv.itemDiscount))*inv.Tax/100))/2,0) AS 'CGST', " +
@@ -115,9 +115,9 @@ namespace ZendeRix.cs
                 // This is an aggregate over every line of the bill and yields a single row for
                 // dt2. GTotalSumR adds the round-off to the line total, e.g. 999.6 + 0.4 = 1000.
                 string query1 = $"SELECT SUM(TotalPrice * Qty) AS 'STotalPrice', " +
-                                $"if(intersate = 0, ROUND(SUM((ItemBuyingPrice*((Qty-free)))-(itemDiscount))*Tax/100)/2,0) AS 'TotalSGST', " +
-                                $"if(intersate = 0, ROUND(SUM((ItemBuyingPrice*((Qty-free)))-(itemDiscount))*Tax/100)/2,0) AS 'TotalCGST', " +
-                                $"if(intersate != 0, ROUND(SUM((ItemBuyingPrice*((Qty-free)))-(itemDiscount))*Tax/100),0) AS 'TotalIGST', " +
+                                $"if(intersate = 0, ROUND(SUM(((ItemBuyingPrice*((Qty-free)))-(itemDiscount))*Tax/100))/2,0) AS 'TotalSGST', " +
+                                $"if(intersate = 0, ROUND(SUM(((ItemBuyingPrice*((Qty-free)))-(itemDiscount))*Tax/100))/2,0) AS 'TotalCGST', " +
+                                $"if(intersate != 0, ROUND(SUM(((ItemBuyingPrice*((Qty-free)))-(itemDiscount))*Tax/100)),0) AS 'TotalIGST', " +
                                 $"ROUND(SUM((((ItemBuyingPrice*Qty)-itemDiscount)*Tax)/100),2) AS 'TaxAmt', " +
                                 $"ROUND(SUM((((ItemBuyingPrice*Qty)-itemDiscount)*Tax)/100),2) AS 'TaxAmT', " +
                                 $"DATE_FORMAT(date,'%Y-%m-%d') AS 'Date', " +
@@ -262,7 +262,7 @@ namespace ZendeRix.cs
                 // TotalPrice + 180 * 5 / 100 = TotalPrice + 9.
                 string query = $"SELECT ((inv.TotalPrice * inv.Discount) / 100) AS 'TotalD', inv.Tax AS 'tax', " +
                                $"if(inv.intersate = 0, ROUND((((inv.ItemBuyingPrice * inv.Qty) - inv.itemDiscount) * inv.Tax / 100) / 2, 2), 0) AS 'CGST', " +
-                               $"if(inv.intersate = 0, ROUND(((inv.ItemBuyingPrice * inv.Qty) - inv.itemDiscount) * inv.Tax / 100) / 2, 0) AS 'SGST', " +
+                               $"if(inv.intersate = 0, ROUND((((inv.ItemBuyingPrice * inv.Qty) - inv.itemDiscount) * inv.Tax / 100) / 2, 2), 0) AS 'SGST', " +
                                $"if(inv.intersate != 0, ROUND((((inv.ItemBuyingPrice * inv.Qty) - inv.itemDiscount) * inv.Tax / 100), 2), 0) AS 'IGST', " +
                                $"(inv.TotalPrice + ((inv.ItemBuyingPrice * inv.Qty) - (inv.ItemBuyingPrice * inv.Qty * inv.Discount / 100)) * inv.Tax / 100) AS 'TotalW', " +
                                $"it.`porc` AS 'PorcItem', inv.* FROM inventory inv " +
@@ -341,8 +341,8 @@ namespace ZendeRix.cs
                                 $"ROUND(SUM((ItemBuyingPrice * Qty) - itemDiscount), 2) AS 'Taxable', " +
                                 $"ROUND(SUM((((ItemBuyingPrice * Qty) - itemDiscount) * Tax) / 100), 2) AS 'TaxAmt', " +
                                 $"ROUND(SUM((((ItemBuyingPrice * Qty) - itemDiscount) * Tax) / 100), 2) AS 'TaxAmT', " +
-                                $"IF(SUM(intersate) > 0, ROUND(SUM((((ItemBuyingPrice*Qty)-itemDiscount)*Tax/100) / 2), 2),'0') AS 'TotalSGST', " +
-                                $"IF(SUM(intersate) > 0, ROUND(SUM((((ItemBuyingPrice*Qty)-itemDiscount)*Tax/100) / 2), 2),'0') AS 'TotalCGST', " +
+                                $"IF(SUM(intersate) = 0, ROUND(SUM((((ItemBuyingPrice*Qty)-itemDiscount)*Tax/100) / 2), 2),'0') AS 'TotalSGST', " +
+                                $"IF(SUM(intersate) = 0, ROUND(SUM((((ItemBuyingPrice*Qty)-itemDiscount)*Tax/100) / 2), 2),'0') AS 'TotalCGST', " +
                                 $"IF(SUM(intersate) != 0, ROUND(SUM((((ItemBuyingPrice*Qty)-itemDiscount)*Tax/100)), 2), '0') AS 'TotalIGST', " +
                                 $"'{_advance}' AS 'Advance', {accbal} AS 'AccBal', ROUND({accbal} - SUM(TotalPrice)) AS 'Balance1', ROUND(SUM(TotalPrice) - '{_advance}',2) AS 'Balance' FROM inventory WHERE InvNo = '{invoiceNoSql}' ";
                 PrintDesignModel._PrintDataTablelList.dt2 = new DataTable();
