@@ -31,7 +31,7 @@ namespace ZendeRix.cs
 				// Bill line-level data: inventory rows joined with the item master.
 				var sql = $"SELECT ((inv.TotalPrice * inv.Discount) / 100) AS 'TotalD', inv.Tax AS 'tax', " +
 				          $"if(inv.intersate = 0, ROUND((((inv.ItemBuyingPrice * inv.Qty) - inv.itemDiscount) * inv.Tax / 100) / 2, 2), 0) AS 'CGST', " +
-				          $"if(inv.intersate = 0, ROUND(((inv.ItemBuyingPrice * inv.Qty) - inv.itemDiscount) * inv.Tax / 100) / 2, 0) AS 'SGST', " +
+				          $"if(inv.intersate = 0, ROUND((((inv.ItemBuyingPrice * inv.Qty) - inv.itemDiscount) * inv.Tax / 100) / 2, 2), 0) AS 'SGST', " +
 				          $"if(inv.intersate != 0, ROUND((((inv.ItemBuyingPrice * inv.Qty) - inv.itemDiscount) * inv.Tax / 100), 2), 0) AS 'IGST', " +
 				          $"(inv.TotalPrice + ((inv.ItemBuyingPrice * inv.Qty) - (inv.ItemBuyingPrice * inv.Qty * inv.Discount / 100)) * inv.Tax / 100) AS 'TotalW', " +
 				          $"it.`porc` AS 'PorcItem', it.`NameAli` AS 'HSN', it.`code` AS 'code', inv.* FROM inventory inv " +
@@ -115,8 +115,8 @@ namespace ZendeRix.cs
 				          $"ROUND(SUM((ItemBuyingPrice * Qty) - itemDiscount), 2) AS 'Taxable', "+
 				          $"ROUND(SUM((((ItemBuyingPrice * Qty) - itemDiscount) * Tax) / 100), 2) AS 'TaxAmt', "+
 				          $"ROUND(SUM((((ItemBuyingPrice * Qty) - itemDiscount) * Tax) / 100), 2) AS 'TaxAmT', "+
-				          $"IF(SUM(intersate) > 0, ROUND(SUM((((ItemBuyingPrice*Qty)-itemDiscount)*Tax/100) / 2), 2),'0') AS 'TotalSGST', "+
-				          $"IF(SUM(intersate) > 0, ROUND(SUM((((ItemBuyingPrice*Qty)-itemDiscount)*Tax/100) / 2), 2),'0') AS 'TotalCGST', "+
+				          $"IF(SUM(intersate) = 0, ROUND(SUM((((ItemBuyingPrice*Qty)-itemDiscount)*Tax/100) / 2), 2),'0') AS 'TotalSGST', "+
+				          $"IF(SUM(intersate) = 0, ROUND(SUM((((ItemBuyingPrice*Qty)-itemDiscount)*Tax/100) / 2), 2),'0') AS 'TotalCGST', "+
 				          $"IF(SUM(intersate) != 0, ROUND(SUM((((ItemBuyingPrice*Qty)-itemDiscount)*Tax/100)), 2), '0') AS 'TotalIGST', "+
 				          $"'{_advance}' AS 'Advance', {accountBalance} AS 'AccBal', ROUND({accountBalance} - SUM(TotalPrice)) AS 'Balance1', ROUND(SUM(TotalPrice) - '{_advance}',2) AS 'Balance' FROM inventory WHERE InvNo = '{invoiceno}' ";
 					
@@ -380,10 +380,10 @@ namespace ZendeRix.cs
                 $"(SUM((((({tbl}.ItemBuyingPrice * {tbl}.Qty) - {tbl}.itemDiscount) * {tbl}.Tax)) / 100 + ({tbl}.ItemBuyingPrice * {tbl}.Qty) - {tbl}.itemDiscount) + COALESCE(m.moredetails->>'$.ShipmentX.ShipmentCharge',0) + {roundoff}) AS 'GTotalSumR', " +
                 $"ROUND((SUM(({tbl}.ItemBuyingPrice * {tbl}.Qty) * {tbl}.Tax)) / 100,2) AS 'TaxAmt', " +
                 $"ROUND(SUM(((({tbl}.ItemBuyingPrice * {tbl}.Qty) - {tbl}.itemDiscount) * {tbl}.Tax) / 100), 2) AS 'TaxSum', " +
-                $"ROUND((SUM({tbl}.ItemBuyingPrice * {tbl}.Qty) - {tbl}.itemDiscount) + COALESCE(m.moredetails->>'$.ShipmentX.ShipmentCharge',0), 2) AS 'GTotalSumPrice', " +
-                $"IF(SUM({tbl}.intersate) = '0', TRUNCATE(SUM(((({tbl}.ItemBuyingPrice*{tbl}.Qty) - {tbl}.itemDiscount)*{tbl}.Tax/100) / 2), 2),'0') AS 'TotalSGST', " +
-                $"IF(SUM({tbl}.intersate) = '0', TRUNCATE(SUM(((({tbl}.ItemBuyingPrice*{tbl}.Qty) - {tbl}.itemDiscount)*{tbl}.Tax/100) / 2), 2),'0') AS 'TotalCGST', " +
-                $"IF(SUM({tbl}.intersate) != '0', TRUNCATE(SUM(((({tbl}.ItemBuyingPrice*{tbl}.Qty) - {tbl}.itemDiscount)*{tbl}.Tax/100)), 2), '0') AS 'TotalIGST', " +
+                $"ROUND(SUM(({tbl}.ItemBuyingPrice * {tbl}.Qty) - {tbl}.itemDiscount) + COALESCE(m.moredetails->>'$.ShipmentX.ShipmentCharge',0), 2) AS 'GTotalSumPrice', " +
+                $"IF(SUM({tbl}.intersate != 'False' and {tbl}.intersate != '0' and {tbl}.intersate != '' and {tbl}.intersate is not null) = 0, TRUNCATE(SUM(((({tbl}.ItemBuyingPrice*{tbl}.Qty) - {tbl}.itemDiscount)*{tbl}.Tax/100) / 2), 2),'0') AS 'TotalSGST', " +
+                $"IF(SUM({tbl}.intersate != 'False' and {tbl}.intersate != '0' and {tbl}.intersate != '' and {tbl}.intersate is not null) = 0, TRUNCATE(SUM(((({tbl}.ItemBuyingPrice*{tbl}.Qty) - {tbl}.itemDiscount)*{tbl}.Tax/100) / 2), 2),'0') AS 'TotalCGST', " +
+                $"IF(SUM({tbl}.intersate != 'False' and {tbl}.intersate != '0' and {tbl}.intersate != '' and {tbl}.intersate is not null) != 0, TRUNCATE(SUM(((({tbl}.ItemBuyingPrice*{tbl}.Qty) - {tbl}.itemDiscount)*{tbl}.Tax/100)), 2), '0') AS 'TotalIGST', " +
                 $"'{_advance}' AS 'Advance', ROUND(SUM({tbl}.TotalPrice)  - '{_advance}',2) AS 'Balance', {tbl}.* FROM {tbl} " +
                 $"LEFT OUTER JOIN (SELECT * FROM moredetails WHERE `Table` = '{tablex}') m " +
                 $"ON m.RefNo = {tbl}.InvNo " +
