@@ -185,7 +185,7 @@ namespace ZendeRix.cs
                                 $"(SUM(((((ItemBuyingPrice * Qty) - lpo.itemDiscount) * Tax)) / 100 + (lpo.ItemBuyingPrice * lpo.Qty) - lpo.itemDiscount) + COALESCE(m.moredetails->>'$.ShipmentX.ShipmentCharge',0) + {roundoff}) AS 'GTotalSumR', " +
                                 $"ROUND((SUM((ItemBuyingPrice * Qty) * Tax)) / 100,2) AS 'TaxAmt', " +
                                 $"ROUND(SUM((((lpo.ItemBuyingPrice * lpo.Qty) - lpo.itemDiscount) * lpo.Tax) / 100), 2) AS 'TaxSum', " +
-                                $"ROUND((SUM(lpo.ItemBuyingPrice * lpo.Qty) - lpo.itemDiscount) + COALESCE(m.moredetails->>'$.ShipmentX.ShipmentCharge',0), 2) AS 'GTotalSumPrice', " +
+                                $"ROUND(SUM((lpo.ItemBuyingPrice * lpo.Qty) - lpo.itemDiscount) + COALESCE(m.moredetails->>'$.ShipmentX.ShipmentCharge',0), 2) AS 'GTotalSumPrice', " +
                                 $"IF(SUM(intersate) = '0', TRUNCATE(SUM((((ItemBuyingPrice*Qty) - itemDiscount)*Tax/100) / 2), 2),'0') AS 'TotalSGST', " +
                                 $"IF(SUM(intersate) = '0', TRUNCATE(SUM((((ItemBuyingPrice*Qty) - itemDiscount)*Tax/100) / 2), 2),'0') AS 'TotalCGST', " +
                                 $"IF(SUM(intersate) != '0', TRUNCATE(SUM((((ItemBuyingPrice*Qty) - itemDiscount)*Tax/100)), 2), '0') AS 'TotalIGST', " +
