@@ -367,7 +367,7 @@ namespace ZendeRix.cs
                     string[] dt3Columns = null;
                     // One row is returned per VAT rate, with tax split in half for CGST and SGST;
                     // for example, TaxAmd 10 gives 5 and 5.
-                    await foreach (object[] rowData in PelbeVanDb.MySQLStreamAsync("SELECT ROUND(SUM(TaxAmd/2),2) AS 'GSTx', SUM(TaxAmd) AS 'TotalTaxAmd',Vat,TaxAmd/2 AS 'CGST',TaxAmd/2 AS 'SGST',IGST AS 'IGST',ROUND(Vat/2,2) AS 'VATx', SUM(`Total`) AS 'Taxable' FROM `" + table + "` WHERE `InvoiceNo`='" + invoiceNoSql + "' group by Vat", r =>
+                    await foreach (object[] rowData in PelbeVanDb.MySQLStreamAsync("SELECT ROUND(SUM(TaxAmd/2),2) AS 'GSTx', SUM(TaxAmd) AS 'TotalTaxAmd',Vat,SUM(TaxAmd/2) AS 'CGST',SUM(TaxAmd/2) AS 'SGST',IGST AS 'IGST',ROUND(Vat/2,2) AS 'VATx', SUM(`Total`) AS 'Taxable' FROM `" + table + "` WHERE `InvoiceNo`='" + invoiceNoSql + "' group by Vat", r =>
                     {
                         if (dt3Columns == null)
                             dt3Columns = Enumerable.Range(0, r.FieldCount).Select(i => r.GetName(i)).ToArray();
@@ -500,6 +500,8 @@ namespace ZendeRix.cs
                             PrinterNamex = orderType2;
                         else if (!string.IsNullOrEmpty(ZendeRix.Models.SettingsModel._PelbevanSet.KOTPrinterLocal))
                             PrinterNamex = ZendeRix.Models.SettingsModel._PelbevanSet.KOTPrinterLocal;
+                        else
+                            PrinterNamex = printerName;
                     }
 
                     // The order of precedence ends here: the bill printer fills an empty name, and
