@@ -417,11 +417,11 @@ namespace ZendeRix.cs
                 bool moreRows = false;
                 if (printModelList.Rows != 1)
                 {
-                    if (PrintDesignModel._PrintDataTablelList.isSales && PrintDesignModel._PrintDataTablelList.sales.dt1.Count - 1 >= PrintDataModel.cx)
+                    if (PrintDesignModel._PrintDataTablelList.isSales && PrintDesignModel._PrintDataTablelList.sales.dt1.Count - 1 > PrintDataModel.cx)
                         moreRows = true;
-                    else if (PrintDesignModel._PrintDataTablelList.isBarcode && PrintDesignModel._PrintDataTablelList.stickerDt.Rows.Count - 1 >= PrintDataModel.cx)
+                    else if (PrintDesignModel._PrintDataTablelList.isBarcode && PrintDesignModel._PrintDataTablelList.stickerDt.Rows.Count - 1 > PrintDataModel.cx)
                         moreRows = true;
-                    else if (PrintDesignModel._PrintDataTablelList.dt1.Rows.Count - 1 >= PrintDataModel.cx)
+                    else if (PrintDesignModel._PrintDataTablelList.dt1.Rows.Count - 1 > PrintDataModel.cx)
                         moreRows = true;
                 }
 
@@ -721,8 +721,7 @@ namespace ZendeRix.cs
 
             } while (true);
 
-            // Render last elements
-            if (printModelList.AdditionalLastPage)
+            // Render last elements; a continuous layout has one page, so they always follow the flow.
             {
                 foreach (var print in printModelList.Data)
                 {
@@ -3160,7 +3159,7 @@ namespace ZendeRix.cs
                         }
 
                         // ---- MEASURE: row height = tallest slice ----
-                        float thisRowHeight = rowHeight;
+                        float thisRowHeight = shouldRender ? rowHeight : 0f;
                         foreach (var cell in cells)
                         {
                             if (!string.IsNullOrEmpty(cell.ImagePath) && cell.Skip == 0)
