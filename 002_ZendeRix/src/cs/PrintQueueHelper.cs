@@ -316,7 +316,7 @@ namespace ZendeRix.cs
                 // and stay pending. Jobs are taken oldest id first.
                 var jobs = new List<PrintQueueModel>();
                 await foreach (var r in PelbeVanDb.MySQLStreamAsync(
-                     "SELECT q.`id`,q.`PrinterID`,q.`JobType`,q.`RefTable`,q.`RefInvoiceNo`,q.`RefMode`,q.`BillFormat`,q.`Category`,q.`Attempts`,q.`moredetails`, " +
+                     "SELECT q.`id`,q.`PrinterID`,q.`JobType`,q.`RefTable`,q.`RefInvoiceNo`,q.`RefMode`,q.`BillFormat`,q.`Category`,q.`Attempts`,q.`moredetails`,q.`RequestedByPC`, " +
                      "p.`LocalPrinterName` AS 'LocalPrinterName' " +
                      "FROM `print_queue` q INNER JOIN `printer_configuration` p ON q.`PrinterID` = p.`id` " +
                      $"WHERE q.`Status`='pending' AND q.`Attempts` < {MaxAttempts} AND p.`Active`=1 " +
@@ -332,6 +332,7 @@ namespace ZendeRix.cs
                          BillFormat = r.IsDBNull("BillFormat") ? "" : r.GetString("BillFormat"),
                          Category = r.IsDBNull("Category") ? "" : r.GetString("Category"),
                          Attempts = r.GetInt32("Attempts"),
+                         RequestedByPC = r.IsDBNull("RequestedByPC") ? "" : r.GetString("RequestedByPC"),
                          LocalPrinterName = r.IsDBNull("LocalPrinterName") ? "" : r.GetString("LocalPrinterName"),
                          TemplateJson = ExtractTemplateJson(r.IsDBNull("moredetails") ? "" : r.GetString("moredetails")),
                          FloorNo = ExtractFloorNo(r.IsDBNull("moredetails") ? "" : r.GetString("moredetails")),
@@ -519,7 +520,10 @@ namespace ZendeRix.cs
             var templateContents = PelbeVanPrintHelper.TemplateExistsLocally(billFormat) ? await PelbeVanPrintHelper.GetPrintData(billFormat) : "";
             if (!string.IsNullOrWhiteSpace(templateContents))
             {
-                var moredetails = Newtonsoft.Json.JsonConvert.SerializeObject(new { templateJson = templateContents });
+                var existingFloorNo = ExtractFloorNo(await PelbeVanDb.MySQLStringAsync("SELECT `moredetails` FROM `print_queue` WHERE `id`=@id LIMIT 1;", new Dictionary<string, object> { ["@id"] = jobId }));
+                var details = new Dictionary<string, string> { ["templateJson"] = templateContents };
+                if (!string.IsNullOrWhiteSpace(existingFloorNo)) details["floorNo"] = existingFloorNo;
+                var moredetails = Newtonsoft.Json.JsonConvert.SerializeObject(details);
                 // The status guard makes the reply one-shot. The bus copy, the direct copy and the
                 // delayed re-check can all arrive, but only the first affects a row.
                 var sent = await PelbeVanDb.MySQLWorkAffectedRowsAsync(
