@@ -267,9 +267,10 @@ public static class SetupWizardHelper
                 // still counts them in tables.Count.
                 if (string.IsNullOrEmpty(ddl)) continue;
 
-                // USE is prepended so the CREATE lands in the new database. Both statements go in
-                // one batch.
-                ddl = "USE `" + newDbName + "`;\n" + ddl + ";";
+                // USE is prepended so the CREATE lands in the new database. Foreign key checks are
+                // off for the CREATE so tables may reference ones created later. All statements go
+                // in one batch.
+                ddl = "USE `" + newDbName + "`;\nSET FOREIGN_KEY_CHECKS=0;\n" + ddl + ";\nSET FOREIGN_KEY_CHECKS=1;";
                 try
                 {
                     // Each table gets its own connection, so a failed CREATE leaves no state
