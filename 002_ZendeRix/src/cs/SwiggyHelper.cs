@@ -289,7 +289,7 @@ namespace ZendeRix.cs
                 _SwiggyVM.prgrss = false;
 
                 // The status text is compared without regard to case.
-                if (_SwiggyVM.OrderSummary.statusMessage.ToLower() == "success")
+                if (_SwiggyVM.OrderSummary.statusMessage?.ToLower() == "success")
                 {
                     _SwiggyVM.PasswordGrid = false;
                     _SwiggyVM.LoginSuccess = true;
@@ -308,8 +308,11 @@ namespace ZendeRix.cs
                     _SwiggyVM.LoginSuccess = false;
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                _SwiggyVM.prgrss = false;
+                _SwiggyVM.WhileAlreadyActive = false;
+                MessageBox2.GetService().ShowN(ex.Message);
             }
         }
 
