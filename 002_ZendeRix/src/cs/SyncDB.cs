@@ -279,8 +279,9 @@ namespace ZendeRix.cs
                 }
             }
 
-            // The whole database goes up, so every queued outbox row counts as sent.
-            await PelbeVanDb.MySQLWork_NONSYNCAsync("UPDATE `syc` SET `sycsys` = 'ADDED'");
+            // The whole database goes up, so every outbox row queued so far counts as sent
+            // once the cloud confirms the upload.
+            int maxQueuedId = ZendeRixHelper.ConvertToInt(await PelbeVanDb.MySQLStringAsync("SELECT COALESCE(MAX(`idsyc`), 0) FROM `syc`;"));
 
             int success = await WithElapsedAsync(2,
                 $"creating backup of {_dbName}…",
@@ -342,12 +343,16 @@ namespace ZendeRix.cs
                 FinishManual(res.ResponseStatus == ResponseStatus.TimedOut
                              ? "no reply in time — the cloud may still be restoring"
                              : "failed — " + msg, true);
+                // The cloud may still restore the upload that holds these rows, so they are not sent again.
+                if (res.ResponseStatus == ResponseStatus.TimedOut)
+                    await PelbeVanDb.MySQLWork_NONSYNCAsync($"UPDATE `syc` SET `sycsys` = 'ADDED' WHERE `idsyc` <= {maxQueuedId}");
                 MessageBox2.GetService().ShowE(msg, "ManualSync Failed");
                 return;
             }
 
             if (response.success == "true")
             {
+                await PelbeVanDb.MySQLWork_NONSYNCAsync($"UPDATE `syc` SET `sycsys` = 'ADDED' WHERE `idsyc` <= {maxQueuedId}");
                 FinishManual("completed (" + sizeText + " uploaded)", false);
                 MessageBox2.GetService().ShowS("Status OK.", response.message);
             }
