@@ -186,6 +186,8 @@ internal static class SyncV2Snapshot
         if (refused.Count > 0)
             MessageBox2.GetService().Debug(
                 "Sync v2 snapshot leaves out: " + string.Join(", ", refused), "SyncV2");
+        // The backlog of a refused table is not covered by this snapshot, so the whole backlog is kept.
+        if (refused.Count > 0) res.CoveredSeqs.Clear();
 
         var begin = await CallWithRetryAsync(dev, "/v2/sync/snapshot/begin", SyncV2Client.Json(beginBody ?? new { }), ct);
         if (!begin.Ok) { res.Code = begin.Code; return; }
