@@ -179,7 +179,9 @@ public sealed class TransportOrder
 
     /// <summary>Loads still to book today (0 if not active, not running today, or already done).</summary>
     public int TodayLeft => !IsActive || !RunsOn(DateTime.Today)
-        ? 0 : Math.Max(0, (int)Math.Round(LoadsPerDay) - LoadsToday);
+        ? 0 : HasManyRoutes
+            ? Routes.Sum(r => Math.Max(0, (int)Math.Round(LoadsPerDay) - r.LoadsToday))
+            : Math.Max(0, (int)Math.Round(LoadsPerDay) - LoadsToday);
 }
 
 /// <summary>A recorded trip against an order.</summary>
