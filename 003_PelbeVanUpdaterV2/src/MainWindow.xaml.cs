@@ -213,11 +213,14 @@ namespace PelbeVan_UpdaterV2
                         await CheckForVersionUpdates();
                         if (ServerVersionDetails == null)
                             return;
+                        VersionDetails? serverCopy = JsonConvert.DeserializeObject<VersionDetails>(JsonConvert.SerializeObject((object)ServerVersionDetails));
                         LocalVersionDetails = ServerVersionDetails;
                         LocalVersionDetails.ActiveUpdate.build = 0;
                         LocalVersionDetails.ActiveUpdate.IsUpdated = false;
                         LocalVersionDetails.ActiveUpdate.IsDownloaded = false;
                         await WriteVersionFile();
+                        ServerVersionDetails = serverCopy;
+                        OnPropertyChanged("ServerVersionDetails");
                         return;
                     }
                     string? serializedJson = await System.IO.File.ReadAllTextAsync("BuildDetails.txt");
@@ -347,8 +350,9 @@ namespace PelbeVan_UpdaterV2
                     IsSuccess = false;
                 }
                 updaterVm.ButtonActive = true;
-                updaterVm.ButtonContent = "FINISHED";
-                if (updaterVm.ServerVersionDetails != null)
+                if (IsSuccess)
+                    updaterVm.ButtonContent = "FINISHED";
+                if (IsSuccess && updaterVm.ServerVersionDetails != null)
                     updaterVm.ServerVersionDetails.ActiveUpdate.IsUpdated = true;
                 await updaterVm.WriteVersionFile();
                 return IsSuccess;
