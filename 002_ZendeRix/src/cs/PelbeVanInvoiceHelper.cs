@@ -702,6 +702,10 @@ namespace ZendeRix.cs
                 Oldcredit = r["Oldcredit"] is DBNull ? "0" : r["Oldcredit"].ToString()!,
             }))
             {
+                if (ck && Enum.TryParse(typeof(BillMode), it.Invoicetype, out var firstMode) && firstMode != null)
+                {
+                    _InvoiceDtx.BillMode = (BillMode)firstMode;
+                }
                 _InvoiceDtx._InvoiceData.uid =  it.ItemID;
                 _InvoiceDtx._InvoiceData.qty =  it.Qty.ToDouble();
                 _InvoiceDtx._InvoiceData.Name =  it.Itemname;
@@ -721,6 +725,10 @@ namespace ZendeRix.cs
                 if (ZendeRixHelper.IsValidJson(it.Moredetails))
                 {
                     _InvoiceDtx._InvoiceData.moreDetails = JsonConvert.DeserializeObject<SalesMoreDetails>(it.Moredetails ?? "{}") ?? new SalesMoreDetails();
+                }
+                else
+                {
+                    _InvoiceDtx._InvoiceData.moreDetails = new SalesMoreDetails();
                 }
 
                 var price = it.Price.ToDouble();
@@ -1052,6 +1060,8 @@ namespace ZendeRix.cs
 
 
                     // Printing happens only after a successful write.
+                    _InvoiceDtx.InvoiceNo = invoicenox;
+                    _InvoiceDtx.Table = ConvertToTable;
                     if (printInv)
                     {
                         await PrintBulid.PrintCoreBill(SettingsModel._PelbevanSet.form, SettingsModel._PelbevanSet.BillPrinter1, _InvoiceDtx.Table, _InvoiceDtx.InvoiceNo, false, _InvoiceDtx.editing);
