@@ -3395,6 +3395,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
 
                     if (_InvoiceDtx != null)
                     {
+                        List<Task> _updates = new List<Task>();
                         _InvoiceDtx.Data.All(x =>
                         {
                             // The slot must exist and must not be flagged dis.
@@ -3427,7 +3428,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
 
                                     // Rewrites the whole moredetails JSON for the invoice, not
                                     // just the chk list.
-                                    RunLoadRfidQuery("UPDATE " + table + " SET moredetails = '" + PelbeVanDb.MEs(moredetails) + "' WHERE InvoiceNo = '" + PelbeVanDb.MEs(_invoiceNo) + "' ");
+                                    _updates.Add(RunLoadRfidQuery("UPDATE " + table + " SET moredetails = '" + PelbeVanDb.MEs(moredetails) + "' WHERE InvoiceNo = '" + PelbeVanDb.MEs(_invoiceNo) + "' "));
                                     return true;
                                 }
                             }
@@ -3437,6 +3438,8 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
 
                             return true;
                         });
+
+                        await Task.WhenAll(_updates);
 
                         PelbevanPref._runtime.bookingWelcomeVM.checkingSlot();
                     }
@@ -3456,7 +3459,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
 
         private static async Task RunLoadRfidQuery(string _sql)
         {
-            await PelbeVanDb.MySQLWorkAsync(_sql);
+            if (!await PelbeVanDb.MySQLWorkAsync(_sql)) throw new InvalidOperationException("The check-in could not be saved. " + PelbeVanDb.LastError);
         }
 
 
@@ -3466,7 +3469,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
         /// </summary>
         private static async Task LoadBookingSlot(InvoiceMainDatas _InvoiceSingle, string table)
         {
-            _InvoiceSingle.Data.ToList().ForEach(async x =>
+            foreach (var x in _InvoiceSingle.Data.ToList())
             {
                 PelbevanPref._runtime.bookingWelcomeVM.CheckTime.Add(new CheckBookingTimePeriod { CusName = _InvoiceSingle.Customerx.cosname, InvoiceNo = _InvoiceSingle.InvoiceNo, EndDate = DateTime.Parse(x.moreDetails.bookingX.slot.Where(d => d.id == PelbevanPref._runtime.bookingWelcomeVM.SlotId).Last().end), StartDate = DateTime.Parse(x.moreDetails.bookingX.slot.Where(e => e.id == PelbevanPref._runtime.bookingWelcomeVM.SlotId).First().start) });
                 PelbevanPref._runtime.bookingWelcomeVM.startTime = DateTime.Parse(x.moreDetails.bookingX.slot.Where(f => f.id == PelbevanPref._runtime.bookingWelcomeVM.SlotId).First().start);
@@ -3480,8 +3483,8 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
 
                 string _moredetails = JsonConvert.SerializeObject(x.moreDetails, ZendeRixHelper.JsonSettings);
                 await PelbeVanDb.MySQLWorkAsync("UPDATE " + table + " SET moredetails = '" + PelbeVanDb.MEs(_moredetails) + "' WHERE InvoiceNo = '" + PelbeVanDb.MEs(_InvoiceSingle.InvoiceNo) + "' ");
-                return;
-            });
+                continue;
+            }
         }
 
 
