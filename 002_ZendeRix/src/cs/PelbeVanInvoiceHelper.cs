@@ -3258,6 +3258,10 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
 					{
 						_InvoiceDtx._InvoiceData.moreDetails = JsonConvert.DeserializeObject<SalesMoreDetails>(jsonlit) ?? new SalesMoreDetails();
 					}
+					else
+					{
+						_InvoiceDtx._InvoiceData.moreDetails = new SalesMoreDetails();
+					}
 					_InvoiceDtx.AddData(_InvoiceDtx._InvoiceData.ShallowCopy(), true, true);
 				}
 			}
@@ -3894,7 +3898,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
             }
             else if (!string.IsNullOrEmpty(PelbevanPref._govRules.gstinInfo.userInfo.Gstin) && string.IsNullOrEmpty(_InvoiceDtx.Customerx.GSTIN) && !string.IsNullOrEmpty(_InvoiceDtx.Customerx.statecode))
             {
-                if (PelbevanPref._govRules.gstinInfo.userInfo.Stcd != _InvoiceDtx.Customerx.statecode)
+                if ((string.IsNullOrEmpty(PelbevanPref._govRules.gstinInfo.userInfo.Stcd) ? PelbevanPref._govRules.gstinInfo.userInfo.Gstin.Substring(0, 2) : PelbevanPref._govRules.gstinInfo.userInfo.Stcd) != _InvoiceDtx.Customerx.statecode)
                 {
                     _InvoiceDtx.Shipmentx.Interstate = true;
                 }
