@@ -826,8 +826,8 @@ namespace ZendeRix.cs;
                 // without a variant.
                 string vid = dbitem.Variant_id == "0" ? "" : dbitem.Variant_id;
                 // Text values go through MEs before being quoted. The numbers are written into the
-                // SQL as they are.
-                values.Add($" ('{PelbeVanDb.MEs(dbitem.UID ?? "")}', '{PelbeVanDb.MEs(ploc)}', '{PelbeVanDb.MEs(vid ?? "")}', '{PelbeVanDb.MEs(dbitem.Batch_id ?? "")}', {dbitem.Stock_in}, {dbitem.Stock_out}, {dbitem.Stock_in_hold}, {dbitem.Stock_out_hold}, '{time}') ");
+                // SQL in invariant form, so a comma-decimal locale cannot split a value.
+                values.Add(FormattableString.Invariant($" ('{PelbeVanDb.MEs(dbitem.UID ?? "")}', '{PelbeVanDb.MEs(ploc)}', '{PelbeVanDb.MEs(vid ?? "")}', '{PelbeVanDb.MEs(dbitem.Batch_id ?? "")}', {dbitem.Stock_in}, {dbitem.Stock_out}, {dbitem.Stock_in_hold}, {dbitem.Stock_out_hold}, '{time}') "));
             }
             // On a duplicate key the values are added to the stored totals, so each model must
             // carry a change rather than an absolute level. Rows sharing a key within one batch
