@@ -1764,7 +1764,7 @@ namespace ZendeRix.cs;
             " UNION ALL " +
             " SELECT " + qdateG + " AS 'Date', " + qda("i.`uid`") + " AS 'UID', " + qda("i.`InvNo`") + " AS 'RefID', " +
             qda("'Stock Adjustment'") + " AS 'Type' " + JoinQuery +
-            ", " + locationTail + ", " + qda("i.`Supplier`") + " AS 'Name', " + qda("'inventory'") + " AS 'Table', (i.Qty * (CASE WHEN JSON_VALID(i.`moredetails`) THEN COALESCE(i.`moredetails`->>'$.UnitOfMain.Convert', 1) ELSE 1 END)) AS 'Stock-in', 0 AS 'Stock-out' " +
+            ", " + locationTail + ", " + qda("i.`Supplier`") + " AS 'Name', " + qda("'inventory'") + " AS 'Table', (COALESCE(iv.VQty, i.Qty) * (CASE WHEN JSON_VALID(i.`moredetails`) THEN COALESCE(i.`moredetails`->>'$.UnitOfMain.Convert', 1) ELSE 1 END)) AS 'Stock-in', 0 AS 'Stock-out' " +
             " FROM `inventory` i LEFT JOIN (SELECT id, location FROM location) l ON l.id = (CASE WHEN JSON_VALID(i.moredetails) THEN COALESCE(i.moredetails->>'$.LocationId', '') ELSE '' END) " + jointable +
             " WHERE i.Qty > 0 AND i.`Mode`='StockAdjustment' AND i.`Ref` != 'Disable' " + CentralHist + " " +
 
