@@ -37,4 +37,31 @@ public class OfferCouponTests
         Assert.True(offer.IsApplicable, offer.ApplicabilityReason);
         Assert.Equal(50, offer.ComputedDiscountAmount, 2);
     }
+
+    [Fact]
+    public void Department_coupon_redeemed_on_an_earlier_bill_is_refused_on_a_new_bill()
+    {
+        var offer = new OfferModelMain
+        {
+            OfferId = 5202, OfferName = "Dept coupon", IsActive = true,
+            DiscountType = new DiscountTypesMd { DiscountCode = DiscountTypes.GroupCouponDiscount },
+            GroupCouponDepartments = new ObservableCollection<string> { "All" },
+            MinimumPurchaseValue = 200, LimitAmount = 100, LimitAmountBy = "amount",
+            CouponCodes = new ObservableCollection<GiftCouponMd> { new() { CouponCode = "G-OLD", IsRedeemed = true } },
+        };
+        var offers = new[] { offer };
+        var inv = Bill(500);
+        var line = inv.Data[0];
+        inv.Data.Clear();
+        PelbeVanOffersHelper.EvaluateAllOffers(offers, inv, "", true); // a new bill opens
+        inv.Data.Add(line);
+        PelbeVanOffersHelper.EvaluateAllOffers(offers, inv, ""); // an item is added: "Eligible for 1 coupon ... on save", selected
+        Assert.True(offer.IsSelectedForApply, offer.ApplicabilityReason);
+
+        inv.OfferCouponCode = "G-OLD"; // the code a customer already used on an earlier bill
+        PelbeVanOffersHelper.EvaluateAllOffers(offers, inv, "");
+
+        Assert.False(offer.IsApplicable, offer.ApplicabilityReason);
+        Assert.Equal(0, offer.ComputedDiscountAmount);
+    }
 }
