@@ -1560,6 +1560,7 @@ namespace ZendeRix.cs
                 {
                     if (response.success)
                     {
+                        mainmodel.mainitem.Dispose();
                         mainmodel.itemsdd = JsonConvert.DeserializeObject<ItemRoot?>(response.data);
 
                         var oitems = new dataItem();
