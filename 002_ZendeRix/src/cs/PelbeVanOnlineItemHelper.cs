@@ -1793,6 +1793,7 @@ namespace ZendeRix.cs
                                 RestSharp.RestResponse response2 = await client.ExecuteGetAsync(request);
                                 if (response2.StatusCode == System.Net.HttpStatusCode.OK)
                                 { var content = response2.Content.ToString(); if (content != null) { invalue.Dispose(); invalue = JsonConvert.DeserializeObject<ecwiditems>(content); invalue.enabled = false; } }
+                                else { MessageBox2.GetService().ShowE("Failed"); return; }
                                 var da = JsonConvert.SerializeObject(invalue);
                                 request = new RestSharp.RestRequest($"api/v3/{SettingsModel._PelbevanSet.ecom.ecwid.EcwidShopid}/products/{wooid}", RestSharp.Method.Put);
                                 request.AddHeader("accept", "application/json");
@@ -1927,6 +1928,7 @@ namespace ZendeRix.cs
                                         ecwiditems1.enabled = false;
                                     }
                                 }
+                                else { MessageBox2.GetService().ShowE("Failed"); return; }
 
                                 string jsonData = JsonConvert.SerializeObject(ecwiditems1);
 
@@ -2092,6 +2094,7 @@ namespace ZendeRix.cs
 
                                     }
                                 }
+                                else { MessageBox2.GetService().ShowE("Failed"); return; }
                                 var options = Newtonsoft.Json.JsonConvert.SerializeObject(ecwiddata);
                                 var request1 = new RestSharp.RestRequest("api/v3/" + SettingsModel._PelbevanSet.ecom.ecwid.EcwidShopid + "/products/" + itemId, RestSharp.Method.Put);
                                 request1.AddHeader("accept", "application/json");
@@ -2262,6 +2265,7 @@ namespace ZendeRix.cs
                                     }
 
                                 }
+                                else { MessageBox2.GetService().ShowE("Failed"); return; }
 
                                 var json = JsonConvert.SerializeObject(see);
 
@@ -2446,6 +2450,7 @@ namespace ZendeRix.cs
 
                             }
                         }
+                        else { MessageBox2.GetService().ShowE("Failed", "", 2); return; }
 
                         // The product is serialised as a whole, and the PUT uses the same product
                         // path as the GET above.
