@@ -2427,7 +2427,7 @@ namespace ZendeRix.cs
                                     requestdb.AddHeader("Content-Type", "application/json");
                                     RestResponse dbresponse = await clientdb.ExecutePostAsync(requestdb);
 
-                                    if (dbresponse.Content.ToString() != null)
+                                    if (dbresponse.Content != null)
                                     {
                                         string ss = dbresponse.Content.ToString();
                                         if (ZendeRixHelper.IsValidJson(ss))
@@ -2552,8 +2552,7 @@ namespace ZendeRix.cs
                 if (!string.IsNullOrEmpty(mainmodel.searchdetails.onlinestore))
                 {
                     // This one instance is reused for every item below. When an item's moredetails
-                    // is not valid JSON, the object left from the previous item (or this empty
-                    // default on the first) is modified and saved in its place.
+                    // is not valid JSON, a new empty object is modified and saved in its place.
                     var more_det = new ItemsModel.more_details();
                     var storename = mainmodel.searchdetails.onlinestore;
                     List<OnlineItemRow> Onlineitems = null;
@@ -2920,6 +2919,10 @@ namespace ZendeRix.cs
                                                 {
                                                     more_det = Newtonsoft.Json.JsonConvert.DeserializeObject<ItemsModel.more_details>(more);
                                                 }
+                                                else
+                                                {
+                                                    more_det = new ItemsModel.more_details();
+                                                }
                                                 more_det.ecom.Valtero.id = item.last_id;
                                                 string output = Newtonsoft.Json.JsonConvert.SerializeObject(more_det);
                                                 // On update the verify flag is also cleared, so the
@@ -2985,7 +2988,7 @@ namespace ZendeRix.cs
                                         xrequest.AddJsonBody(centralapi);
                                         xrequest.AddHeader("Content-Type", "application/json");
                                         var xreponse = await xclient.ExecutePostAsync(xrequest);
-                                        if (xreponse.Content.ToString() != null)
+                                        if (xreponse.Content != null)
                                         {
                                             var xresponse = xreponse.Content.ToString();
                                             if (ZendeRixHelper.IsValidJson(xresponse))
@@ -3013,7 +3016,7 @@ namespace ZendeRix.cs
                                             stockrequest.AddJsonBody(centralapi);
                                             stockrequest.AddHeader("Content-Type", "application/json");
                                             var stockresponse = await stockclient.ExecutePostAsync(stockrequest);
-                                            if (stockresponse.Content.ToString() != null)
+                                            if (stockresponse.Content != null)
                                             {
                                                 var xresponse = stockresponse.Content.ToString();
                                                 if (ZendeRixHelper.IsValidJson(xresponse))
@@ -3268,7 +3271,7 @@ namespace ZendeRix.cs
                                                     stockrequest.AddJsonBody(centralapi);
                                                     stockrequest.AddHeader("Content-Type", "application/json");
                                                     var reponse2 = await stockclient.ExecutePostAsync(stockrequest);
-                                                    if (reponse2.Content.ToString() != null)
+                                                    if (reponse2.Content != null)
                                                     {
                                                         var xresponse = reponse2.Content.ToString();
                                                         if (ZendeRixHelper.IsValidJson(xresponse))
@@ -3329,6 +3332,10 @@ namespace ZendeRix.cs
                                                             if (ZendeRixHelper.IsValidJson(more))
                                                             {
                                                                 more_det = Newtonsoft.Json.JsonConvert.DeserializeObject<ItemsModel.more_details>(more);
+                                                            }
+                                                            else
+                                                            {
+                                                                more_det = new ItemsModel.more_details();
                                                             }
                                                             // The combination id is written onto item.UID's
                                                             // moredetails. A failed POST whose reply has no id
@@ -3401,6 +3408,10 @@ namespace ZendeRix.cs
                                                         {
                                                             more_det = Newtonsoft.Json.JsonConvert.DeserializeObject<ItemsModel.more_details>(more);
                                                         }
+                                                        else
+                                                        {
+                                                            more_det = new ItemsModel.more_details();
+                                                        }
                                                         more_det.ecom.Ecwid.variantId = items.id.ToString();
                                                         string output = Newtonsoft.Json.JsonConvert.SerializeObject(more_det);
                                                         await PelbeVanDb.MySQLWorkAsync(string.Concat(new string[]
@@ -3458,7 +3469,7 @@ namespace ZendeRix.cs
                                                 stockrequest.AddJsonBody(centralapi);
                                                 stockrequest.AddHeader("Content-Type", "application/json");
                                                 var reponse2 = await stockclient.ExecutePostAsync(stockrequest);
-                                                if (reponse2.Content.ToString() != null)
+                                                if (reponse2.Content != null)
                                                 {
                                                     var xresponse = reponse2.Content.ToString();
                                                     if (ZendeRixHelper.IsValidJson(xresponse))
@@ -3476,6 +3487,10 @@ namespace ZendeRix.cs
                                             if (ZendeRixHelper.IsValidJson(more))
                                             {
                                                 more_det = Newtonsoft.Json.JsonConvert.DeserializeObject<ItemsModel.more_details>(more);
+                                            }
+                                            else
+                                            {
+                                                more_det = new ItemsModel.more_details();
                                             }
                                             if (!update)
                                             {
@@ -3711,6 +3726,10 @@ namespace ZendeRix.cs
                                             if (ZendeRixHelper.IsValidJson(abc))
                                             {
                                                 more_det = Newtonsoft.Json.JsonConvert.DeserializeObject<ItemsModel.more_details>(abc);
+                                            }
+                                            else
+                                            {
+                                                more_det = new ItemsModel.more_details();
                                             }
                                             // Nullable.ToString gives "" when no id came back. In
                                             // that case the write below is skipped anyway.
