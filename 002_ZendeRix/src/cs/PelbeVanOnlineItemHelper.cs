@@ -201,7 +201,11 @@ namespace ZendeRix.cs
                                                 string datastring = await PelbeVanDb.MySQLStringAsync("SELECT moredetails FROM items WHERE `UID` = '" + SqlText(row.UID) + "'");
                                                 if (ZendeRixHelper.IsValidJson(datastring))
                                                 {
-                                                    _Details = JsonConvert.DeserializeObject<ItemsModel.more_details>(datastring);
+                                                    _Details = JsonConvert.DeserializeObject<ItemsModel.more_details>(datastring) ?? new ItemsModel.more_details();
+                                                }
+                                                else
+                                                {
+                                                    _Details = new ItemsModel.more_details();
                                                 }
                                                 _Details.ecom.Ecwid.id = "";
                                                 _Details.ecom.Ecwid.variantId = "";
@@ -283,12 +287,12 @@ namespace ZendeRix.cs
         }
 
         /// <summary>
-        /// Decides between an update sync and a plain sync from the item's verify column. The item
-        /// must be non-null, because UID is read without a check.
+        /// Decides between an update sync and a plain sync from the item's verify column. With no
+        /// item, only the row message is shown.
         /// </summary>
         public static async Task OnlineSync(AllMainOnlineModel mainmodel, PelbevanItems sincaitems)
         {
-            if (!string.IsNullOrEmpty(mainmodel.searchdetails.onlinestore))
+            if (!string.IsNullOrEmpty(mainmodel.searchdetails.onlinestore) && sincaitems != null)
             {
                 
                 string ID = sincaitems.UID;
