@@ -107,4 +107,27 @@ public class OnlineSweep3Tests
             (ecwid.EcwidServer, ecwid.EcwidShopid, ecwid.Article) = was;
         }
     }
+
+    /// <summary>The online items page's Load (loadallonline -> WooItemListCheck), VALTERO store, pressed twice: each product is listed once.</summary>
+    [Fact]
+    public async Task Loading_the_valtero_items_again_lists_each_product_once()
+    {
+        VmDb.Screen();
+        using var http = Shop(new(), out string url, "{\"success\":true,\"message\":\"\",\"data\":\"{\\\"data\\\":[{\\\"id\\\":1,\\\"name\\\":\\\"Tea\\\"},{\\\"id\\\":2,\\\"name\\\":\\\"Coffee\\\"}]}\"}");
+        var valtero = SettingsModel._PelbevanSet.ecom.valtero;
+        string was = valtero.valteroServer;
+        try
+        {
+            valtero.valteroServer = url;
+            var model = new AllMainOnlineModel();
+            await PelbeVanOnlineItemHelper.WooItemListCheck(model, false, false, true);
+            await PelbeVanOnlineItemHelper.WooItemListCheck(model, false, false, true);
+
+            Assert.Equal(new[] { "Tea", "Coffee" }, model.mainitem.FilterOnlineItem.Select(i => i.itemname));
+        }
+        finally
+        {
+            valtero.valteroServer = was;
+        }
+    }
 }
