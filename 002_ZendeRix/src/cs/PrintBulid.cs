@@ -1754,10 +1754,10 @@ namespace ZendeRix.cs
                 $"(SUM((((({tbl}.ItemBuyingPrice * {tbl}.Qty) - {tbl}.itemDiscount) * {tbl}.Tax)) / 100 + ({tbl}.ItemBuyingPrice * {tbl}.Qty) - {tbl}.itemDiscount) + COALESCE(m.moredetails->>'$.ShipmentX.ShipmentCharge',0) + {roundoff}) AS 'GTotalSumR', " +
                 $"ROUND((SUM(({tbl}.ItemBuyingPrice * {tbl}.Qty) * {tbl}.Tax)) / 100,2) AS 'TaxAmt', " +
                 $"ROUND(SUM(((({tbl}.ItemBuyingPrice * {tbl}.Qty) - {tbl}.itemDiscount) * {tbl}.Tax) / 100), 2) AS 'TaxSum', " +
-                $"ROUND((SUM({tbl}.ItemBuyingPrice * {tbl}.Qty) - {tbl}.itemDiscount) + COALESCE(m.moredetails->>'$.ShipmentX.ShipmentCharge',0), 2) AS 'GTotalSumPrice', " +
-                $"IF(SUM({tbl}.intersate) = '0', TRUNCATE(SUM(((({tbl}.ItemBuyingPrice*{tbl}.Qty) - {tbl}.itemDiscount)*{tbl}.Tax/100) / 2), 2),'0') AS 'TotalSGST', " +
-                $"IF(SUM({tbl}.intersate) = '0', TRUNCATE(SUM(((({tbl}.ItemBuyingPrice*{tbl}.Qty) - {tbl}.itemDiscount)*{tbl}.Tax/100) / 2), 2),'0') AS 'TotalCGST', " +
-                $"IF(SUM({tbl}.intersate) != '0', TRUNCATE(SUM(((({tbl}.ItemBuyingPrice*{tbl}.Qty) - {tbl}.itemDiscount)*{tbl}.Tax/100)), 2), '0') AS 'TotalIGST', " +
+                $"ROUND(SUM(({tbl}.ItemBuyingPrice * {tbl}.Qty) - {tbl}.itemDiscount) + COALESCE(m.moredetails->>'$.ShipmentX.ShipmentCharge',0), 2) AS 'GTotalSumPrice', " +
+                $"IF(SUM({tbl}.intersate != 'False' and {tbl}.intersate != '0' and {tbl}.intersate != '' and {tbl}.intersate is not null) = 0, TRUNCATE(SUM(((({tbl}.ItemBuyingPrice*{tbl}.Qty) - {tbl}.itemDiscount)*{tbl}.Tax/100) / 2), 2),'0') AS 'TotalSGST', " +
+                $"IF(SUM({tbl}.intersate != 'False' and {tbl}.intersate != '0' and {tbl}.intersate != '' and {tbl}.intersate is not null) = 0, TRUNCATE(SUM(((({tbl}.ItemBuyingPrice*{tbl}.Qty) - {tbl}.itemDiscount)*{tbl}.Tax/100) / 2), 2),'0') AS 'TotalCGST', " +
+                $"IF(SUM({tbl}.intersate != 'False' and {tbl}.intersate != '0' and {tbl}.intersate != '' and {tbl}.intersate is not null) != 0, TRUNCATE(SUM(((({tbl}.ItemBuyingPrice*{tbl}.Qty) - {tbl}.itemDiscount)*{tbl}.Tax/100)), 2), '0') AS 'TotalIGST', " +
                 $"'{_advance}' AS 'Advance', ROUND(SUM({tbl}.TotalPrice)  - '{_advance}',2) AS 'Balance', {tbl}.* FROM {tbl} " +
                 $"LEFT OUTER JOIN (SELECT * FROM moredetails WHERE `Table` = '{tablex}') m " +
                 $"ON m.RefNo = {tbl}.InvNo " +
