@@ -2845,7 +2845,7 @@ namespace ZendeRix.cs
                     kt.dt3Columns = null;
                     // One row per VAT rate. GSTx is half the rate's summed tax and VATx is half
                     // the rate, so rate 5 with tax 10 gives GSTx 5 and VATx 2.5.
-                    string query3 = "SELECT ROUND(SUM(TaxAmd/2),2) AS 'GSTx', SUM(TaxAmd) AS 'TotalTaxAmd',Vat,TaxAmd/2 AS 'CGST',TaxAmd/2 AS 'SGST',IGST AS 'IGST',ROUND(Vat/2,2) AS 'VATx', SUM(`Total`) AS 'Taxable' FROM `" + table + "` WHERE `InvoiceNo`='" + invoiceSql + "' group by Vat";
+                    string query3 = "SELECT ROUND(SUM(TaxAmd/2),2) AS 'GSTx', SUM(TaxAmd) AS 'TotalTaxAmd',Vat,SUM(TaxAmd/2) AS 'CGST',SUM(TaxAmd/2) AS 'SGST',IGST AS 'IGST',ROUND(Vat/2,2) AS 'VATx', SUM(`Total`) AS 'Taxable' FROM `" + table + "` WHERE `InvoiceNo`='" + invoiceSql + "' group by Vat";
                     await foreach (object[] row in PelbeVanDb.MySQLStreamAsync(query3, kt.ReadTaxRow))
                     {
                         if (kt.dt3Columns != null && PrintDesignModel._PrintDataTablelList.dt3.Columns.Count == 0)
@@ -2998,6 +2998,10 @@ namespace ZendeRix.cs
                         else if (!string.IsNullOrEmpty(SettingsModel._PelbevanSet.KOTPrinterLocal))
                         {
                             PrinterNamex = SettingsModel._PelbevanSet.KOTPrinterLocal;
+                        }
+                        else
+                        {
+                            PrinterNamex = initialPrinterName;
                         }
                     }
                     if (string.IsNullOrEmpty(PrinterNamex))
@@ -3415,7 +3419,7 @@ namespace ZendeRix.cs
                     string[] dt3Columns = null;
                     // One row is returned per VAT rate, with tax split in half for CGST and SGST;
                     // for example, TaxAmd 10 gives 5 and 5.
-                    await foreach (object[] rowData in PelbeVanDb.MySQLStreamAsync("SELECT ROUND(SUM(TaxAmd/2),2) AS 'GSTx', SUM(TaxAmd) AS 'TotalTaxAmd',Vat,TaxAmd/2 AS 'CGST',TaxAmd/2 AS 'SGST',IGST AS 'IGST',ROUND(Vat/2,2) AS 'VATx', SUM(`Total`) AS 'Taxable' FROM `" + table + "` WHERE `InvoiceNo`='" + invoiceNoSql + "' group by Vat", r =>
+                    await foreach (object[] rowData in PelbeVanDb.MySQLStreamAsync("SELECT ROUND(SUM(TaxAmd/2),2) AS 'GSTx', SUM(TaxAmd) AS 'TotalTaxAmd',Vat,SUM(TaxAmd/2) AS 'CGST',SUM(TaxAmd/2) AS 'SGST',IGST AS 'IGST',ROUND(Vat/2,2) AS 'VATx', SUM(`Total`) AS 'Taxable' FROM `" + table + "` WHERE `InvoiceNo`='" + invoiceNoSql + "' group by Vat", r =>
                     {
                         if (dt3Columns == null)
                             dt3Columns = Enumerable.Range(0, r.FieldCount).Select(i => r.GetName(i)).ToArray();
@@ -3548,6 +3552,8 @@ namespace ZendeRix.cs
                             PrinterNamex = orderType2;
                         else if (!string.IsNullOrEmpty(ZendeRix.Models.SettingsModel._PelbevanSet.KOTPrinterLocal))
                             PrinterNamex = ZendeRix.Models.SettingsModel._PelbevanSet.KOTPrinterLocal;
+                        else
+                            PrinterNamex = printerName;
                     }
 
                     // The order of precedence ends here: the bill printer fills an empty name, and
