@@ -186,9 +186,9 @@ namespace ZendeRix.cs
                                 $"ROUND((SUM((ItemBuyingPrice * Qty) * Tax)) / 100,2) AS 'TaxAmt', " +
                                 $"ROUND(SUM((((lpo.ItemBuyingPrice * lpo.Qty) - lpo.itemDiscount) * lpo.Tax) / 100), 2) AS 'TaxSum', " +
                                 $"ROUND(SUM((lpo.ItemBuyingPrice * lpo.Qty) - lpo.itemDiscount) + COALESCE(m.moredetails->>'$.ShipmentX.ShipmentCharge',0), 2) AS 'GTotalSumPrice', " +
-                                $"IF(SUM(intersate) = '0', TRUNCATE(SUM((((ItemBuyingPrice*Qty) - itemDiscount)*Tax/100) / 2), 2),'0') AS 'TotalSGST', " +
-                                $"IF(SUM(intersate) = '0', TRUNCATE(SUM((((ItemBuyingPrice*Qty) - itemDiscount)*Tax/100) / 2), 2),'0') AS 'TotalCGST', " +
-                                $"IF(SUM(intersate) != '0', TRUNCATE(SUM((((ItemBuyingPrice*Qty) - itemDiscount)*Tax/100)), 2), '0') AS 'TotalIGST', " +
+                                $"IF(SUM(intersate != 'False' and intersate != '0' and intersate != '' and intersate is not null) = 0, TRUNCATE(SUM((((ItemBuyingPrice*Qty) - itemDiscount)*Tax/100) / 2), 2),'0') AS 'TotalSGST', " +
+                                $"IF(SUM(intersate != 'False' and intersate != '0' and intersate != '' and intersate is not null) = 0, TRUNCATE(SUM((((ItemBuyingPrice*Qty) - itemDiscount)*Tax/100) / 2), 2),'0') AS 'TotalCGST', " +
+                                $"IF(SUM(intersate != 'False' and intersate != '0' and intersate != '' and intersate is not null) != 0, TRUNCATE(SUM((((ItemBuyingPrice*Qty) - itemDiscount)*Tax/100)), 2), '0') AS 'TotalIGST', " +
                                 $"'{_advance}' AS 'Advance', ROUND(SUM(TotalPrice)  - '{_advance}',2) AS 'Balance', lpo.* FROM lpo " +
                                 $"LEFT OUTER JOIN (SELECT * FROM moredetails WHERE `mode` = 'Purchase Order' AND `Table` = 'lpo')m " +
                                 $"ON m.RefNo = lpo.InvNo " +
