@@ -217,20 +217,20 @@ namespace ZendeRix.cs
 
                var isRemaing = _printedTablesList.Any(t => t.RowsRemaing);
                bool isExists = false;
-               // Whether a record exists at the current cx, tested before cx moves on.
+               // Whether another record follows the current cx, tested before cx moves on.
                if (printModelList.Rows != 1)
                {
                   if (ZendeRix.Models.PrintDesignModel._PrintDataTablelList.isSales &&
-                      ZendeRix.Models.PrintDesignModel._PrintDataTablelList.sales.dt1.Count - 1 >= ZendeRix.Models.PrintDataModel.cx)
+                      ZendeRix.Models.PrintDesignModel._PrintDataTablelList.sales.dt1.Count - 1 > ZendeRix.Models.PrintDataModel.cx)
                   {
                      isExists = true;
                   }
                   else if (ZendeRix.Models.PrintDesignModel._PrintDataTablelList.isBarcode &&
-                           ZendeRix.Models.PrintDesignModel._PrintDataTablelList.stickerDt.Rows.Count - 1 >= ZendeRix.Models.PrintDataModel.cx)
+                           ZendeRix.Models.PrintDesignModel._PrintDataTablelList.stickerDt.Rows.Count - 1 > ZendeRix.Models.PrintDataModel.cx)
                   {
                      isExists = true;
                   }
-                  else if (ZendeRix.Models.PrintDesignModel._PrintDataTablelList.dt1.Rows.Count - 1 >= ZendeRix.Models.PrintDataModel.cx)
+                  else if (ZendeRix.Models.PrintDesignModel._PrintDataTablelList.dt1.Rows.Count - 1 > ZendeRix.Models.PrintDataModel.cx)
                   {
                      isExists = true;
                   }
@@ -563,7 +563,7 @@ namespace ZendeRix.cs
             }
          } while (isExists || isRemaing);
 
-         if (printModelList.AdditionalLastPage)
+         // A continuous layout has one page, so last-page elements always follow the flow.
          {
             foreach (var print in printModelList.Data)
             {
@@ -2133,9 +2133,10 @@ namespace ZendeRix.cs
             }
 
             // The row needs at least the configured row height
-            thisRowHeight = maxCellHeight > 0 ? maxCellHeight : rowHeight;
-            // The row takes its tallest cell, but never less than rowHeight.
-            if (thisRowHeight < rowHeight) thisRowHeight = rowHeight;
+            thisRowHeight = maxCellHeight > 0 ? maxCellHeight : 0;
+            // The row takes its tallest cell, but never less than rowHeight; a row the filter
+            // leaves out takes no height.
+            if (maxCellHeight > 0 && thisRowHeight < rowHeight) thisRowHeight = rowHeight;
 
             // Stop when the next row would not fit in the table's box; remaining rows go to the next page
             if (print.rowType != "continues" && height > 0)
