@@ -1,6 +1,8 @@
 using PdfSharp.Pdf.IO;
 using Security.Tests.Db;
+using ZendeRix.Constants;
 using ZendeRix.cs;
+using ZendeRix.Models;
 
 namespace Security.Tests.Print;
 
@@ -25,5 +27,28 @@ public class ReceiptPrintTests
         var page = doc.Pages[0];
         // The receipt is cut below its content, so it reaches the footer only when the footer is drawn.
         Assert.True(page.Height.Point >= 300, $"receipt ends at {page.Height.Point}");
+    }
+
+    [Fact]
+    public async Task Receipt_with_a_rentals_only_table_prints_for_a_bill_with_rental_and_other_lines()
+    {
+        // The bill: one rental line and one goods line; the receipt's item table lists rentals only.
+        var lines = PrintDesignModel._PrintDataTablelList.sales;
+        lines.dt1 = new List<PrintDataModel.SalesDt1Model>
+        {
+            new() { index = 0, Item = "Drill hire", PorcItem = ItemsType.Rental },
+            new() { index = 1, Item = "Drill bits", PorcItem = ItemsType.goods },
+        };
+        const string receipt = "{\"PageType\":\"continues\",\"PageWidthMM\":80,\"Rows\":1,\"Data\":[" +
+            "{\"datatype\":\"table\",\"dt\":\"1\",\"filter\":\"rental\",\"x\":0,\"y\":10,\"w\":280,\"h\":0," +
+            "\"tableColumns\":[{\"Header\":\"Item\",\"Value\":\"Item\",\"Width\":100}]}]}";
+        try
+        {
+            var (pdf, _) = await PrintDocumentBuilder.CreatePdfDocument(receipt);
+
+            using var doc = PdfReader.Open(new MemoryStream(pdf), PdfDocumentOpenMode.Import);
+            Assert.Equal(1, doc.PageCount);
+        }
+        finally { lines.dt1 = new(); }
     }
 }
