@@ -446,7 +446,7 @@ namespace ZendeRix.cs
                 if (upvr == "5.1.0.8")
                 {//5.1.0.9
                     await addcol("accounts", "status",
-                    "ALTER TABLE `update` CHANGE COLUMN `status` `status` VARCHAR(45) CHARACTER SET 'utf8' COLLATE 'utf8_unicode_ci' NOT NULL DEFAULT 'Active';",
+                    "ALTER TABLE `accounts` CHANGE COLUMN `status` `status` VARCHAR(45) CHARACTER SET 'utf8' COLLATE 'utf8_unicode_ci' NOT NULL DEFAULT 'Active';",
                     "VARCHAR(45)", "", "5.1.0.9", "06-May-22", 0);
                     await addcol("customer", "status",
                    "ALTER TABLE `customer` CHANGE COLUMN `status` `status` VARCHAR(45) CHARACTER SET 'utf8' COLLATE 'utf8_unicode_ci' NOT NULL DEFAULT 'Active';",
@@ -455,7 +455,7 @@ namespace ZendeRix.cs
                    "ALTER TABLE `supplier` CHANGE COLUMN `status` `status` VARCHAR(45) CHARACTER SET 'utf8' COLLATE 'utf8_unicode_ci' NOT NULL DEFAULT 'Active';",
                    "VARCHAR(45)", "", "5.1.0.9", "06-May-22", 0);
                     await addcol("staff_register", "status",
-                   "ALTER TABLE `staff_register` CHANGE COLUMN `version` `version` VARCHAR(45) CHARACTER SET 'utf8' COLLATE 'utf8_unicode_ci' NOT NULL DEFAULT 'Active';",
+                   "ALTER TABLE `staff_register` CHANGE COLUMN `status` `status` VARCHAR(45) CHARACTER SET 'utf8' COLLATE 'utf8_unicode_ci' NOT NULL DEFAULT 'Active';",
                    "VARCHAR(45)", "", "5.1.0.9", "06-May-22", 0);
 
                 }
