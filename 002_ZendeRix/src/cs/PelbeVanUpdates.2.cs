@@ -1384,10 +1384,10 @@ PREPARE stmt FROM @s; EXECUTE stmt; DEALLOCATE PREPARE stmt;
                         sql += "ALTER TABLE `staff_attendance` ADD COLUMN `late_minutes` INT NOT NULL DEFAULT 0; ";
                     if (!await CheckMysqlCol("", "staff_attendance", "att_source"))
                         sql += "ALTER TABLE `staff_attendance` ADD COLUMN `att_source` VARCHAR(30) NOT NULL DEFAULT 'Manual'; ";
-                    await addcol("", "", sql, "", "", "5.2.0.71", "21-05-2026", 20);
-                    // These back-fills run only after addcol returns, which is after the recursive
-                    // call has already run the later steps. Errors are swallowed, so a failed
-                    // back-fill never holds the version back.
+                    bool colsReady = sql == "" || await PelbeVanDb.MySQLWorkAsync(sql);
+                    // The back-fills run before the version is recorded, so the later steps see
+                    // filled columns. Errors are swallowed, so a failed back-fill never holds the
+                    // version back.
                     try
                     {
                         // Back-fill scalar columns from existing JSON for any rows already inserted
@@ -1409,6 +1409,8 @@ PREPARE stmt FROM @s; EXECUTE stmt; DEALLOCATE PREPARE stmt;
                             "WHERE `attendance` = 100000;");
                     }
                     catch { }
+                    if (colsReady)
+                        await addcol("", "", "", "", "", "5.2.0.71", "21-05-2026", 20);
                 }
 
                 //5.2.0.71 - indexes for analytical queries on staff_attendance
