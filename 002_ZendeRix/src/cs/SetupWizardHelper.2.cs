@@ -275,8 +275,9 @@ namespace ZendeRix.cs
                     var ddl = await ReadCreateTableAsync(structureCs, table);
                     if (string.IsNullOrEmpty(ddl)) continue;
 
-                    // Prepend USE so the CREATE goes to the new DB.
-                    var script = "USE `" + newDbName + "`;\n" + ddl + ";";
+                    // Prepend USE so the CREATE goes to the new DB, with foreign key checks off so
+                    // a table may reference one created later.
+                    var script = "USE `" + newDbName + "`;\nSET FOREIGN_KEY_CHECKS=0;\n" + ddl + ";\nSET FOREIGN_KEY_CHECKS=1;";
 
                     try
                     {
