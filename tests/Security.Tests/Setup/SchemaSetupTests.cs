@@ -75,6 +75,51 @@ public class SchemaSetupTests
             await new MySqlCommand($"DROP DATABASE IF EXISTS `{db}`;", c).ExecuteNonQueryAsync();
         }
     }
+
+    [Fact]
+    public async Task Database_at_5_2_0_70_keeps_each_staff_members_punches_in_the_attendance_log()
+    {
+        var server = new MySqlConnectionStringBuilder(Environment.GetEnvironmentVariable("SECURITY_TEST_DB")
+                                                      ?? "server=127.0.0.1;port=3306;user=pelbevan;password=pelbevan");
+        string db = "sec_att_" + Guid.NewGuid().ToString("N")[..10];
+        MessageBox2.SetService(new Schema.Recorder());
+        var before = SettingsModel._mySql;
+        try
+        {
+            var (ok, message) = await SetupWizardHelper.CreateAndCloneDbAsync(server.Server, server.Port.ToString(), server.UserID, server.Password, db);
+            Assert.True(ok, message);
+            var settings = new MySqlSettings { Host = server.Server, Port = server.Port.ToString(), Username = server.UserID, Password = server.Password, DataBase = db, charset = "utf8mb4", AllowUserVariables = true };
+            var main = new MySqlSettingsMain();
+            main.Mysql.Add(settings);
+            main.MysqlTemp = settings.ShallowCopy();
+            SettingsModel._mySql = main;
+
+            // As 5.2.0.70 left it: two staff members punched at the same time, and who and which
+            // attendance it was stand only in moredetails; there is no attendance log yet.
+            await using (var c = new MySqlConnection(new MySqlConnectionStringBuilder(server.ConnectionString) { Database = db }.ConnectionString))
+            {
+                await c.OpenAsync();
+                await new MySqlCommand("DROP TABLE `attendance_logs`; UPDATE `update` SET `version` = '5.2.0.70'; " +
+                    "INSERT INTO `staff_attendance` (`date_attendance`, `staffname`, `moredetails`) VALUES " +
+                    "('2026-05-20', 'Anu', '{\"idx\":\"100001\",\"StaffId\":\"S1\",\"Datefrm\":\"2026-05-20\",\"logs\":[{\"time\":\"2026-05-20 09:00:00\",\"inOut\":0,\"mid\":1}]}'), " +
+                    "('2026-05-20', 'Binu', '{\"idx\":\"100002\",\"StaffId\":\"S2\",\"Datefrm\":\"2026-05-20\",\"logs\":[{\"time\":\"2026-05-20 09:00:00\",\"inOut\":0,\"mid\":1}]}');", c).ExecuteNonQueryAsync();
+            }
+
+            var run = await PelbeVanUpdates.RunForDatabaseAsync("", 120, false);
+            Assert.True(run.Ran, run.Note);
+            Assert.Equal("5.2.0.70", run.From);
+
+            var logs = await PelbeVanDb.MySQLSelectTAsync("SELECT CONCAT(`staff_id`, '/', `attendance_id`) FROM `attendance_logs` ORDER BY `staff_id`;", r => r.GetString(0));
+            Assert.Equal(new[] { "S1/100001", "S2/100002" }, logs);
+        }
+        finally
+        {
+            SettingsModel._mySql = before;
+            await using var c = new MySqlConnection(server.ConnectionString);
+            await c.OpenAsync();
+            await new MySqlCommand($"DROP DATABASE IF EXISTS `{db}`;", c).ExecuteNonQueryAsync();
+        }
+    }
 }
 
 /// <summary>What the tests of this area share: a screen that records failures, and tables made from the embedded schema.</summary>
