@@ -545,24 +545,29 @@ public static partial class PelbeVanTransport {
 
 
         public static async Task<TransportSettings> LoadSettingsAsync(string cs = "")
+            => (await LoadSettingsCoreAsync(cs)).S;
+
+        private static async Task<(TransportSettings S, bool Ok)> LoadSettingsCoreAsync(string cs)
         {
             var s = new TransportSettings();
+            var ok = true;
             try
             {
                 // Newest row by id.
-                var json = await PelbeVanDb.MySQLStringAsync(
+                var json = (await PelbeVanDb.MySQLStreamAsync(
                     "SELECT `moredetails` FROM `pelbevan_pref` WHERE `mode` = @m ORDER BY `id` DESC LIMIT 1;",
-                    new Dictionary<string, object?> { ["@m"] = SettingsMode }, cs);
+                    r => S(r, "moredetails"), cs, _ => ok = false,
+                    new Dictionary<string, object?> { ["@m"] = SettingsMode })).FirstOrDefault();
                 if (!string.IsNullOrWhiteSpace(json))
                     s = JsonConvert.DeserializeObject<TransportSettings>(json) ?? new TransportSettings();
             }
-            catch { s = new TransportSettings(); }
+            catch { s = new TransportSettings(); ok = false; }
             // Normalize runs on stored, empty and unreadable settings alike. A row that does not
             // deserialize falls back to defaults.
             s.Normalize();
             // Only the default connection updates the shown distance unit.
             if (cs.Length == 0) ShownDistanceUnit = s.DistanceUnit;
-            return s;
+            return (s, ok);
         }
 
 
@@ -600,7 +605,8 @@ public static partial class PelbeVanTransport {
         {
             type = Cut((type ?? "").Trim(), 40);
             if (type.Length == 0) return "Type the permit type.";
-            var s = await LoadSettingsAsync(cs);
+            var (s, ok) = await LoadSettingsCoreAsync(cs);
+            if (!ok) return "The transport settings could not be read.";
             // An existing name, compared without case, returns success without saving.
             if (s.PermitTypes.Any(t => t.Equals(type, StringComparison.OrdinalIgnoreCase))) return "";
             s.PermitTypes.Add(type);
@@ -613,7 +619,8 @@ public static partial class PelbeVanTransport {
         {
             name = Cut((name ?? "").Trim(), 200);
             if (name.Length == 0) return "Type the quarry or lease.";
-            var s = await LoadSettingsAsync(cs);
+            var (s, ok) = await LoadSettingsCoreAsync(cs);
+            if (!ok) return "The transport settings could not be read.";
             if (s.Quarries.Any(t => t.Equals(name, StringComparison.OrdinalIgnoreCase))) return "";
             s.Quarries.Add(name);
             return await SaveSettingsAsync(s, cs);
@@ -627,7 +634,8 @@ public static partial class PelbeVanTransport {
         {
             type = Cut(type, 40);
             if (type.Length == 0) return "Type the vehicle type.";
-            var s = await LoadSettingsAsync(cs);
+            var (s, ok) = await LoadSettingsCoreAsync(cs);
+            if (!ok) return "The transport settings could not be read.";
             if (s.VehicleTypes.Any(t => t.Equals(type, StringComparison.OrdinalIgnoreCase))) return "";
             s.VehicleTypes.Add(type);
             return await SaveSettingsAsync(s, cs);
@@ -642,7 +650,7 @@ public static partial class PelbeVanTransport {
         /// its ledger no longer exists, one is made and remembered in the settings.</summary>
         public static async Task<string> CategoryLedgerAsync(string category, IPelbeVanNumberSource numbers, string cs = "")
         {
-            var s = await LoadSettingsAsync(cs);
+            var (s, ok) = await LoadSettingsCoreAsync(cs);
             var def = s.FindCategory(category);
             // A disabled ledger counts as missing, so a new one is made.
             if (def is not null && def.LedgerId.Length > 0 && await LedgerExistsAsync(def.LedgerId, cs))
@@ -650,7 +658,7 @@ public static partial class PelbeVanTransport {
             var (name, group, head) = TransportExpenseCategory.DefaultLedger(category, def?.Name ?? category);
             var id = await PelbeVanBooks.EnsureLedgerAsync(name, group, head, numbers, cs);
             // An unknown category still gets a ledger, but nothing is remembered for it.
-            if (def is not null) { def.LedgerId = id; await SaveSettingsAsync(s, cs); }
+            if (def is not null) { def.LedgerId = id; if (ok) await SaveSettingsAsync(s, cs); }
             return id;
         }
 
@@ -658,11 +666,11 @@ public static partial class PelbeVanTransport {
         /// <summary>The Vehicle Hire Charges ledger, created on first use and remembered in the settings.</summary>
         public static async Task<string> HireChargesLedgerAsync(IPelbeVanNumberSource numbers, string cs = "")
         {
-            var s = await LoadSettingsAsync(cs);
+            var (s, ok) = await LoadSettingsCoreAsync(cs);
             if (!string.IsNullOrWhiteSpace(s.HireChargesLedgerId) && await LedgerExistsAsync(s.HireChargesLedgerId, cs)) return s.HireChargesLedgerId;
             var id = await PelbeVanBooks.EnsureLedgerAsync("Vehicle Hire Charges", 16, 170, numbers, cs);
             s.HireChargesLedgerId = id;
-            await SaveSettingsAsync(s, cs);
+            if (ok) await SaveSettingsAsync(s, cs);
             return s.HireChargesLedgerId;
         }
 
