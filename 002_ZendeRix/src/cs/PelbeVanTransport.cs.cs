@@ -2316,6 +2316,8 @@ public static partial class PelbeVanTransport {
                         || old.TripDate.Date != t.TripDate.Date)
                         return ("Trip " + old.TripNo + " is completed and its material has left stock: reopen it before changing the material sold, where it was loaded from or the date.", "");
                 }
+                else if (old.Status == "Completed" && SellSignature(old) != SellSignature(t))
+                    return ("Trip " + old.TripNo + " is completed: reopen it before changing the material sold.", "");
                 // a completed trip must still pass the checks for completing
                 if (old.Status == "Completed")
                 {
