@@ -579,7 +579,7 @@ namespace ZendeRix.cs
 
             // A missing or unparseable field reads as 0, and numbers use a dot as the decimal
             // separator. The route is cast to int, so 1.9 becomes 1.
-            double Num(string k) => b?[k] is { } v && double.TryParse(v.ToString(), NumberStyles.Float, Inv, out var n) ? n : 0;
+            double Num(string k) => b?[k] is { } v && double.TryParse((v as JValue)?.ToString(Inv), NumberStyles.Float, Inv, out var n) ? n : 0;
 
             // "job" refreshes the screen; "load" starts the next load on the vehicle the link was sent for.
             var endpoint = (action ?? "").Trim('/').ToLowerInvariant();
