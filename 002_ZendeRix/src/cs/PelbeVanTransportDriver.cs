@@ -1225,7 +1225,7 @@ public static class PelbeVanTransportDriver
             double Num(string k)
             {
                 var tok = b?[k];
-                return tok != null && double.TryParse(tok.ToString(), NumberStyles.Float, Inv, out var d) ? d : 0;
+                return tok != null && double.TryParse((tok as JValue)?.ToString(Inv), NumberStyles.Float, Inv, out var d) ? d : 0;
             }
             string Arg(string k) => (string?)b?[k] ?? "";
         }
