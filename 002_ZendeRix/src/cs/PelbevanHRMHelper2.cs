@@ -640,7 +640,7 @@ WHERE COALESCE(moredetails->>'$.Datefrm', '0001-01-01') <= '{to:yyyy-MM-dd}'
 
                 // Missing employees added with new list saftey
                 if (_staffM.staffList.Where(x => x.Attend).Any(x => !_staffM.staffAttModels.Select(a => a.StaffId).Contains(x.id_staff_reg)))
-                    AddEmployeeList(_staffM, _staffM.staffList.Where(x => x.Attend && !_staffM.staffAttModels.Select(a => a.StaffId).Contains(x.id_staff_reg)).ToList());
+                    await AddEmployeeList(_staffM, _staffM.staffList.Where(x => x.Attend && !_staffM.staffAttModels.Select(a => a.StaffId).Contains(x.id_staff_reg)).ToList());
 
                 // The save button is shown only when fresh entries are built. It stays hidden
                 // while existing records are edited.
