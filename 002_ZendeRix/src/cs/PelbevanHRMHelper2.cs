@@ -683,9 +683,9 @@ WHERE COALESCE(moredetails->>'$.Datefrm', '0001-01-01') <= '{to:yyyy-MM-dd}'
 
                         // zkId is appended after the device enroll ids.
                         if (!string.IsNullOrEmpty(staffAtt.zkId)) staffAtt.zkAllEnrollIds.Add(staffAtt.zkId);
-                        string day = staffAtt.Datefrm.ToString("ddd").ToLower();
+                        string day = staffAtt.Datefrm.ToString("ddd", System.Globalization.CultureInfo.InvariantCulture).ToLower();
                         string staff_id = PelbeVanDb.MEs(staffAtt.StaffId ?? "");
-                        // "ddd" gives the current culture's abbreviated day name, lower-cased
+                        // "ddd" gives the invariant culture's abbreviated day name, lower-cased
                         // here, such as "mon" → WorkingX.monF and WorkingX.monT. A missing key
                         // yields 00:00:00.
                         string sql_Dt = $"SELECT COALESCE((`moredetails`->>'$.WorkingX.{day}F'),'00:00:00') FROM `staff_register` WHERE `idstaff_register`='{staff_id}';";
