@@ -1089,9 +1089,9 @@ WHERE COALESCE(moredetails->>'$.Datefrm', '0001-01-01') <= '{to:yyyy-MM-dd}'
             // The staff filter is escaped with MEs. Rows whose moredetails is not valid JSON never
             // match a staff filter.
             var isBranch = string.IsNullOrEmpty(VM.SearchAtt.StaffId) ? "" : " AND (CASE WHEN JSON_VALID(moredetails) THEN moredetails->>'$.StaffId' ELSE null END) = '" + PelbeVanDb.MEs(VM.SearchAtt.StaffId) + "'";
-            // The period filter compares the stored Datefrm text against the two dates, both ends
-            // inclusive. A missing Datefrm compares as an empty string.
-            var isPeriod = $" WHERE (COALESCE(moredetails->>'$.Datefrm', '') BETWEEN '{VM.SearchAtt.DateFrom:yyyy-MM-dd}' AND '{VM.SearchAtt.DateTo:yyyy-MM-dd}') {isBranch} ";
+            // The period filter compares the date part of the stored Datefrm text against the two
+            // dates, both ends inclusive. A missing Datefrm compares as an empty string.
+            var isPeriod = $" WHERE (LEFT(COALESCE(moredetails->>'$.Datefrm', ''), 10) BETWEEN '{VM.SearchAtt.DateFrom:yyyy-MM-dd}' AND '{VM.SearchAtt.DateTo:yyyy-MM-dd}') {isBranch} ";
             string CmdText = "SELECT * FROM staff_attendance " + isPeriod;
             VM.Dispose();
             
