@@ -1333,7 +1333,8 @@ WHERE COALESCE(moredetails->>'$.Datefrm', '0001-01-01') <= '{to:yyyy-MM-dd}'
                 {
                     _payRoll.ProgressValue = 100;
                     _payRoll.ShowProgress = false;
-                    return true;
+                    MessageBox2.GetService().Alert("PayRoll could not be saved");
+                    return false;
                 }
             }
             _payRoll.ShowProgress = false;
