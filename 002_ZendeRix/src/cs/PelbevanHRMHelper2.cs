@@ -1430,7 +1430,10 @@ WHERE COALESCE(moredetails->>'$.Datefrm', '0001-01-01') <= '{to:yyyy-MM-dd}'
                     // Monthly ↔ Daily combination is always allowed — fall through
                 }
             }
-            catch (Exception) { }
+            catch (Exception ex)
+            {
+                return $"Could not verify existing payrolls: {ex.Message}";
+            }
 
             return null; // null / empty = no overlap, proceed
         }
