@@ -1030,8 +1030,8 @@ namespace ZendeRix.cs
 
                 await foreach (var value in PelbeVanDb.MySQLStreamAsync(sql, r => new Models.Sealed.CrmClasses.LeadsStatus
                 {
-                    date = r.GetString("date1"),
-                    time = r.GetString("time1"),
+                    date = r.IsDBNull("date1") ? "" : r.GetString("date1"),
+                    time = r.IsDBNull("time1") ? "" : r.GetString("time1"),
                     id = r.IsDBNull("status") ? "" : r.GetString("status")
                 }))
                     {
