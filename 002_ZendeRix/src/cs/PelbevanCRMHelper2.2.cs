@@ -585,7 +585,7 @@ namespace ZendeRix.cs
                         }
                         // Deserialize the row into a lead
                         _leads = _morelist.ToObject<LeadsModel>() ?? new LeadsModel();
-                        _leads.Date = DateTime.Parse(DateTime.Parse(_row[_fileCol].ToString() ?? "0001-01-01").ToString("yyyy-MM-dd"));
+                        _leads.Date = DateTime.TryParse(_row[_fileCol].ToString(), out var _cellDate) ? DateTime.Parse(_cellDate.ToString("yyyy-MM-dd")) : _leads.Date;
 
 
                     }
@@ -599,7 +599,7 @@ namespace ZendeRix.cs
                         if (_prop != null && _row.Table.Columns.Contains(_fileCol))
                         {
                             var _val = _row[_fileCol];
-                            if (_val != null)
+                            if (_val != null && _val != DBNull.Value)
                                 _prop.SetValue(_leads, Convert.ChangeType(_val, _prop.PropertyType));
                         }
                     }
