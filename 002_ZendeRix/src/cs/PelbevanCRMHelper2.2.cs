@@ -559,6 +559,7 @@ namespace ZendeRix.cs
         {
             // The seen-status list spans all rows, so each new status is inserted only once.
             var _statusname = new List<string>();
+            await PelbevanPref._leadStatusList.LoadLeadStatus();
             foreach (DataRow _row in _mainClass.dtExcel.Rows)
             {
                 var _leads = new LeadsModel();
@@ -610,7 +611,8 @@ namespace ZendeRix.cs
                 if (!string.IsNullOrEmpty(_leads.Status))
                 {
                     var _statusupdate = new AddStatus();
-                    if (!_statusname.Contains(_leads.Status))
+                    if (!_statusname.Contains(_leads.Status)
+                        && !PelbevanPref._leadStatusList.LeadsData.Any(x => string.Equals(x.StatusAdd, _leads.Status, StringComparison.OrdinalIgnoreCase)))
                     {
                         _statusname.Add(_leads.Status);
                         var _Getordersatus = "SELECT COALESCE(MAX(COALESCE(`moredetails`->>'$.Order',0)),0) FROM pelbevan_pref WHERE `mode`='LeadStatus';";
