@@ -46,4 +46,41 @@ public class PayrollVMTests
         Assert.Contains($"Salary for the month of {again.Month} {again.Year} is already settled.", screen.Said);
         Assert.Equal("2", await VmDb.Str("SELECT COUNT(*) FROM `journal` WHERE `ac` IN ('SAL', '3001');"));
     }
+
+    [Fact]
+    public async Task Payroll_page_opened_in_the_first_month_of_the_financial_year_pays_the_month_attended()
+    {
+        var screen = VmDb.Screen(MessageBoxResult.Yes);
+        await VmDb.Tables("staff_register", "staff_attendance", "moredetails", "journal", "invoiceno", "pelbevan_pref", "acctransaction", "account_balance");
+        SettingsModel._PelbevanSet.CounterPref = "";
+        await PelbeVanDb.MySQLWorkAsync("DELETE FROM `invoiceno`; INSERT INTO `invoiceno` (`global_pref`,`attendance`) VALUES ('', 100000);" +
+            "INSERT INTO `staff_register` (`id`,`idstaff_register`,`fname_staff`,`salary_staff`,`dob_staff`,`joindate`,`OpeningDate`,`moredetails`,`status`) " +
+            "VALUES ('3002','E2','Meena','31000','1990-01-01','2020-01-01','2020-01-01','{\"WageType\":\"Monthly\"}','Active');");
+        await PelbevanPref._hrmModel.LastUpdated();
+        var (fyM, fyD) = (PelbevanPref._govRules.FYStartM, PelbevanPref._govRules.FYStartD);
+        // The financial year starts on the 1st of this month.
+        (PelbevanPref._govRules.FYStartM, PelbevanPref._govRules.FYStartD) = (DateTime.Today.Month, 1);
+        try
+        {
+            var vm = new PayrollVM();
+            // This month's attendance as the attendance sheets save it: present on the 1st and from the 2nd to the month's end.
+            var first = new StaffAttList();
+            first.AddStaffAtt(new StaffAttModel { StaffId = "E2", Datefrm = vm.dateFrom, Dateto = vm.dateFrom, Status = "Present" });
+            Assert.True(await first.SaveAttendence(), screen.ToString());
+            var rest = new StaffAttList();
+            rest.AddStaffAtt(new StaffAttModel { StaffId = "E2", Datefrm = vm.dateFrom.AddDays(1), Dateto = vm.dateTo, Status = "Present" });
+            Assert.True(await rest.SaveAttendence(), screen.ToString());
+
+            // The payroll page as it loads: the attendance, then the staff.
+            await PelbevanHRMHelper2.Staff_AttendenceLoad();
+            await PelbevanHRMHelper2.LoadEmployees(vm);
+            Assert.Equal(31000, Assert.Single(vm.Data, x => x.id == "3002").NetSal);
+        }
+        finally
+        {
+            (PelbevanPref._govRules.FYStartM, PelbevanPref._govRules.FYStartD) = (fyM, fyD);
+            await PelbeVanDb.MySQLWorkAsync("DELETE FROM `staff_register` WHERE `id` = '3002'; DELETE FROM `staff_attendance` WHERE `staff_id` = 'E2';");
+            await PelbevanPref._hrmModel.LastUpdated();
+        }
+    }
 }
