@@ -88,4 +88,19 @@ public class PayrollAttendanceTests : IClassFixture<NewBooks>
         await PelbevanHRMHelper2.LoadAttendenceReport(report);
         Assert.Equal(DateTime.Today, Assert.Single(report.staffAttModels, x => x.StaffId == "E43").Datefrm.Date);
     }
+
+    [Fact]
+    public async Task Card_punch_today_is_listed_by_a_today_to_today_report()
+    {
+        var screen = VmDb.Screen();
+        await PelbeVanDb.MySQLWorkAsync("INSERT INTO `staff_register` (`id`,`idstaff_register`,`fname_staff`,`salary_staff`,`dob_staff`,`joindate`,`OpeningDate`,`moredetails`,`status`) " +
+            "VALUES ('4401','E44','Devi','30000','1990-01-01','2020-01-01','2020-01-01','{}','Active');");
+        var punch = await PelbeVanCards.PunchAsync("E44", DateTime.Today.AddHours(9), "");
+        Assert.True(punch.IsIn, punch.Error + screen);
+
+        // The report page as it opens: today to today.
+        var report = new StaffAttendenceReportVM();
+        await PelbevanHRMHelper2.LoadAttendenceReport(report);
+        Assert.Equal(DateTime.Today, Assert.Single(report.staffAttModels, x => x.StaffId == "E44").Datefrm.Date);
+    }
 }
