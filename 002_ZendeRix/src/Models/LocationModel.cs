@@ -921,9 +921,14 @@ namespace ZendeRix.Models
 
             public async Task<bool> LocationList()
             {
-                if (isLocationListLoading) return false;
+                if (isLocationListLoading)
+                {
+                    // A caller arriving during a load waits for it, so it reads the whole list.
+                    while (isLocationListLoading) await Task.Delay(20);
+                    return false;
+                }
                 // Guards against overlapping loads. Every return path below must reset this flag,
-                // or later calls will keep returning false.
+                // or later calls will keep waiting.
                 isLocationListLoading = true;
                 try
                 {
