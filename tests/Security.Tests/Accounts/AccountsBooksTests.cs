@@ -45,7 +45,7 @@ public sealed class NewBooks : IAsyncLifetime
     }
 }
 
-/// <summary>Issue 28, Accounts: the chart, ledger, balance sheet, voucher report, bank book and fixed asset register on a new database.</summary>
+/// <summary>Accounts: the chart, ledger, balance sheet, voucher report, bank book and fixed asset register on a new database.</summary>
 [Collection("db")]
 public class AccountsBooksTests : IClassFixture<NewBooks>
 {
@@ -80,7 +80,7 @@ public class AccountsBooksTests : IClassFixture<NewBooks>
     /// <summary>A journal saved as the journal window saves its lines (account id, debit, credit).</summary>
     internal static async Task Journal(params (string Acc, double Dr, double Cr)[] lines)
     {
-        var j = new JournalModels.JournalList { Narations = "Issue 28" };
+        var j = new JournalModels.JournalList { Narations = "Test journal" };
         foreach (var (acc, dr, cr) in lines)
             j.Data.Add(new JournalModels.JournalDatas { Particulars = acc, ParticularsID = acc, debit = dr, credit = cr });
         Assert.True(await j.AddJournl(false));
@@ -116,7 +116,7 @@ public class AccountsBooksTests : IClassFixture<NewBooks>
     public async Task Journal_dated_after_the_12th_opens_for_edit_and_saves_with_its_date()
     {
         string rent = await Account("Rent", 15, 168), bank = await Account("Bank", 3, 21);
-        var j = new JournalModels.JournalList { Narations = "Issue 48" };
+        var j = new JournalModels.JournalList { Narations = "Test journal" };
         j.JournalDatas.JDate = new DateTime(2026, 3, 25);
         j.Data.Add(new JournalModels.JournalDatas { Particulars = rent, ParticularsID = rent, debit = 300 });
         j.Data.Add(new JournalModels.JournalDatas { Particulars = bank, ParticularsID = bank, credit = 300 });

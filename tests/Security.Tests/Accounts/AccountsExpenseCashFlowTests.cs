@@ -12,7 +12,7 @@ using static Security.Tests.Accounts.AccountsBooksTests;
 
 namespace Security.Tests.Accounts;
 
-/// <summary>Issue 41, points 1-4: the expense window's model, the paying accounts offered, the cash flow and the P&amp;L export.</summary>
+/// <summary>The expense window's model, the paying accounts offered, the cash flow and the P&amp;L export.</summary>
 [Collection("db")]
 public class AccountsExpenseCashFlowTests : IClassFixture<NewBooks>
 {

@@ -12,7 +12,7 @@ using static Security.Tests.Accounts.AccountsBooksTests;
 
 namespace Security.Tests.Accounts;
 
-/// <summary>Sweep 2 of the accounts jobs: the expense window's lines, the P&amp;L export and the cash flow, on a new database of its own.</summary>
+/// <summary>Sweep 2 of accounts: the expense window's lines, the P&amp;L export and the cash flow, on a new database of its own.</summary>
 [Collection("db")]
 public class AccountsSweep2Tests : IClassFixture<NewBooks>
 {

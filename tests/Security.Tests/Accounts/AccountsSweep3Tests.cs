@@ -8,7 +8,7 @@ using static Security.Tests.Accounts.AccountsBooksTests;
 
 namespace Security.Tests.Accounts;
 
-/// <summary>Sweep 3 of the accounts jobs: the day book's account, a multi-line expense edited, the cash flow's statement.</summary>
+/// <summary>Sweep 3 of accounts: the day book's account, a multi-line expense edited, the cash flow's statement.</summary>
 [Collection("db")]
 public class AccountsSweep3Tests : IClassFixture<NewBooks>
 {

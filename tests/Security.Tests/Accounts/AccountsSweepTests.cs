@@ -9,7 +9,7 @@ using static Security.Tests.Accounts.AccountsBooksTests;
 
 namespace Security.Tests.Accounts;
 
-/// <summary>Sweep of jobs 13-16 (accounts, GST, HRM, reports) on a new database of its own.</summary>
+/// <summary>Sweep of accounts, GST, HRM and reports on a new database of its own.</summary>
 [Collection("db")]
 public class AccountsSweepTests : IClassFixture<NewBooks>
 {

@@ -4,7 +4,7 @@ using static Security.Tests.Accounts.AccountsBooksTests;
 
 namespace Security.Tests.Accounts;
 
-/// <summary>Issue 35: the Profit &amp; Loss page (ProfitLossVM) on a new database of its own.</summary>
+/// <summary>The Profit &amp; Loss page (ProfitLossVM) on a new database of its own.</summary>
 [Collection("db")]
 public class ProfitLossTests : IClassFixture<NewBooks>
 {
