@@ -9,7 +9,7 @@ using ZendeRix.Models;
 namespace Security.Tests.Backup;
 
 /// <summary>
-/// Job 23: the backup manual sync takes (PelbeVanDb.backupdbasync("", "", ["syc"], false)): a zip named
+/// The backup manual sync takes (PelbeVanDb.backupdbasync("", "", ["syc"], false)): a zip named
 /// {database}{dd-MM-}pelbevan.zip in the settings' backup folder, holding {dd-MM-}pelbevan.sql, which
 /// restores the data into another database (as the cloud restores the upload) and leaves the sync outbox out.
 /// </summary>
