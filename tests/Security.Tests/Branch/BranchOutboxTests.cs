@@ -6,7 +6,7 @@ using ZendeRix.Models.Sealed;
 namespace Security.Tests.Branch;
 
 /// <summary>
-/// Job 20 (central sync): with data sync on, a new outlet's rows (its stock location and the outlet
+/// Central sync: with data sync on, a new outlet's rows (its stock location and the outlet
 /// itself, both written through PelbeVanDb.MySQLStringAsync) reach the sync outbox `syc`.
 /// </summary>
 [Collection("db")]

@@ -43,7 +43,7 @@ internal sealed class OwnDb : IDisposable
     }
 }
 
-/// <summary>Job 20 (branches and central sync): the Outlets screen (BranchManagementVM) adds an outlet.</summary>
+/// <summary>Branches and central sync: the Outlets screen (BranchManagementVM) adds an outlet.</summary>
 [Collection("db")]
 public class BranchSyncTests
 {
