@@ -14,7 +14,7 @@ using static ZendeRix.Models.ItemsModel;
 
 namespace Security.Tests.Crm;
 
-/// <summary>Issue 39: the Admin's leads, card-only loyalty at the desk, customer-wise selling, the booking page's draft, sold subscriptions.</summary>
+/// <summary>The Admin's leads, card-only loyalty at the desk, customer-wise selling, the booking page's draft, sold subscriptions.</summary>
 [Collection("db")]
 public class CrmLeadsSubscriptionTests
 {

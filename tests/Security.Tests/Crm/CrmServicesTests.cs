@@ -9,7 +9,7 @@ using ZendeRix.VM.Crm;
 
 namespace Security.Tests.Crm;
 
-/// <summary>Issue 27 (CRM and services): the job-card page's save, the ticket desk's customer ticket, the route schedule.</summary>
+/// <summary>CRM and services: the job-card page's save, the ticket desk's customer ticket, the route schedule.</summary>
 [Collection("db")]
 public class CrmServicesTests
 {

@@ -11,7 +11,7 @@ using static ZendeRix.Models.ItemsModel;
 
 namespace Security.Tests.Crm;
 
-/// <summary>Sweep of jobs 9-12 (customers, complaints, job cards, bookings and rentals).</summary>
+/// <summary>Sweep of customers, complaints, job cards, bookings and rentals.</summary>
 [Collection("db")]
 public class CrmSweepTests
 {
