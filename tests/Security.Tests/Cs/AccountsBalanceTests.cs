@@ -7,7 +7,7 @@ using ZendeRix.VM.Finance;
 namespace Security.Tests.Cs;
 
 /// <summary>
-/// Job 13: a receipt saved as the receipt window saves it (FinanceVoucherVM, the Submit button's SaveCommand) moves the
+/// A receipt saved as the receipt window saves it (FinanceVoucherVM, the Submit button's SaveCommand) moves the
 /// payee's and the cash account's stored balances; the balance sheet page's view-model (BalanceSheetVM, as the map makes
 /// it) loads that voucher and still tallies.
 /// </summary>

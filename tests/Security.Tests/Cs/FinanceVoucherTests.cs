@@ -8,7 +8,7 @@ using ZendeRix.VM.Finance;
 namespace Security.Tests.Cs;
 
 /// <summary>
-/// Job 13: a receipt voucher saved as the voucher window saves it (its Save command) posts its acctransaction row.
+/// A receipt voucher saved as the voucher window saves it (its Save command) posts its acctransaction row.
 /// The balance refresh that follows the save reads `moredetails`->>'$.CheqStatus', which MariaDB lacks, so balances are not checked here.
 /// </summary>
 [Collection("db")]

@@ -7,7 +7,7 @@ using ZendeRix.Models.SalesModel;
 
 namespace Security.Tests.Cs;
 
-/// <summary>Job 1 (POS billing): a bill saved through PelbeVanInvoiceHelper against the program's own schema.</summary>
+/// <summary>POS billing: a bill saved through PelbeVanInvoiceHelper against the program's own schema.</summary>
 [Collection("db")]
 public class InvoiceSaveTests
 {

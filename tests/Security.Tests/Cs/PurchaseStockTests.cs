@@ -6,7 +6,7 @@ using static ZendeRix.Models.InvetoryModel;
 
 namespace Security.Tests.Cs;
 
-/// <summary>Jobs 6/7: a goods receipt saved through PelbeVanInventoryHelper (as the GRN screen saves it) books its stock.</summary>
+/// <summary>A goods receipt saved through PelbeVanInventoryHelper (as the GRN screen saves it) books its stock.</summary>
 [Collection("db")]
 public class PurchaseStockTests
 {

@@ -8,7 +8,7 @@ using ZendeRix.VM.Finance;
 namespace Security.Tests.Cs;
 
 /// <summary>
-/// Job 13: the SQL trial balance (Msql.TrialBalance, read by the customer balance report and the account group
+/// The SQL trial balance (Msql.TrialBalance, read by the customer balance report and the account group
 /// statement) gives an account its opening before the period and the period's postings: here a customer's opening
 /// and a receipt voucher saved as the voucher window saves it.
 /// </summary>

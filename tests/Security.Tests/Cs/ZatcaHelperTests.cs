@@ -9,7 +9,7 @@ using ZendeRix.cs;
 namespace Security.Tests.Cs;
 
 /// <summary>
-/// Job 14 (ZATCA): the ZATCA window turns a saved sale into its UBL invoice XML with hash (the local
+/// ZATCA: the ZATCA window turns a saved sale into its UBL invoice XML with hash (the local
 /// part; clearing/reporting at the portal is a stand-in and not tested).
 /// </summary>
 [Collection("db")]
