@@ -8,7 +8,7 @@ using static ZendeRix.cs.PelbeVanCounterCloseHelper;
 namespace Security.Tests.Day;
 
 /// <summary>
-/// Job 4 (day/counter/shift open and close): the counter-close card builds its closing summary
+/// Day/counter/shift open and close: the counter-close card builds its closing summary
 /// (PelbeVanCounterCloseHelper.closingreportsql) from the records still open on the counter.
 /// </summary>
 [Collection("db")]
