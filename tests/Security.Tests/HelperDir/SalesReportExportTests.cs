@@ -9,7 +9,7 @@ using ZendeRix.VM.Sales;
 
 namespace Security.Tests.HelperDir;
 
-/// <summary>Job 16: the sales-by-item report loaded from MariaDB and exported to Excel as the report page does.</summary>
+/// <summary>The sales-by-item report loaded from MariaDB and exported to Excel as the report page does.</summary>
 [Collection("db")]
 public class SalesReportExportTests
 {
