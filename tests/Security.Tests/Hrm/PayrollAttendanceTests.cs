@@ -10,7 +10,7 @@ using static Security.Tests.Accounts.AccountsBooksTests;
 
 namespace Security.Tests.Hrm;
 
-/// <summary>Issue 41 points 5-7: a part-paid payroll run, a run's Delete under a journal prefix, today's attendance report.</summary>
+/// <summary>A part-paid payroll run, a run's Delete under a journal prefix, today's attendance report.</summary>
 [Collection("db")]
 public class PayrollAttendanceTests : IClassFixture<NewBooks>
 {

@@ -7,7 +7,7 @@ using static ZendeRix.Models.InvetoryModel;
 
 namespace Security.Tests.Hrm;
 
-/// <summary>Issue 28 (reports): the stock report page loads its list the first time it is opened.</summary>
+/// <summary>Reports: the stock report page loads its list the first time it is opened.</summary>
 [Collection("db")]
 public class StockReportPageTests
 {
