@@ -13,7 +13,7 @@ using ZendeRix.VM.Crm;
 namespace Security.Tests.Messaging;
 
 /// <summary>
-/// Job 18 (messaging): what the program posts to its WhatsApp services, here a listener on 127.0.0.1
+/// Messaging: what the program posts to its WhatsApp services, here a listener on 127.0.0.1
 /// that the configurable service URL points at.
 /// </summary>
 [Collection("db")]
