@@ -14,7 +14,7 @@ using static ZendeRix.Models.UIModel;
 
 namespace Security.Tests.Online;
 
-/// <summary>Issue 42: online items (Woo re-push, Valtero delete) and the shell's Reports side menu.</summary>
+/// <summary>Online items (Woo re-push, Valtero delete) and the shell's Reports side menu.</summary>
 [Collection("db")]
 public class OnlineShellTests
 {
@@ -44,7 +44,7 @@ public class OnlineShellTests
         return model;
     }
 
-    /// <summary>Point 1: after the first push a price change and the row's Sync update the same shop product.</summary>
+    /// <summary>After the first push a price change and the row's Sync update the same shop product.</summary>
     [Fact]
     public async Task A_price_change_after_a_push_updates_the_same_woo_product()
     {
@@ -74,7 +74,7 @@ public class OnlineShellTests
         }
     }
 
-    /// <summary>Point 2: the row's Delete online, VALTERO store (a stand-in on 127.0.0.1), clears only the Valtero id.</summary>
+    /// <summary>The row's Delete online, VALTERO store (a stand-in on 127.0.0.1), clears only the Valtero id.</summary>
     [Fact]
     public async Task Deleting_an_item_from_valtero_keeps_its_woo_id()
     {
@@ -114,7 +114,7 @@ public class OnlineShellTests
         }
     }
 
-    /// <summary>Point 5: after the menu load the Reports side menu holds the report entries, which the Reports page groups by their main menu.</summary>
+    /// <summary>After the menu load the Reports side menu holds the report entries, which the Reports page groups by their main menu.</summary>
     [Fact]
     public void The_reports_page_groups_the_report_entries_of_every_main_menu()
     {

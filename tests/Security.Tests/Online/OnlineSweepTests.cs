@@ -9,7 +9,7 @@ using static ZendeRix.Models.UIModel;
 
 namespace Security.Tests.Online;
 
-/// <summary>Sweep of jobs 17-20 (online stores, messaging, transport, outlets): one test per mended fault.</summary>
+/// <summary>Sweep of online stores, messaging, transport and outlets: one test per mended fault.</summary>
 [Collection("db")]
 public class OnlineSweepTests
 {

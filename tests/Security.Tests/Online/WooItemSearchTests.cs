@@ -7,7 +7,7 @@ using static ZendeRix.Models.UIModel;
 namespace Security.Tests.Online;
 
 /// <summary>
-/// Job 17: the online items grid (UCwooitemGrid / ordereditem) searches a local item for a store through
+/// The online items grid (UCwooitemGrid / ordereditem) searches a local item for a store through
 /// PelbeVanOnlineItemHelper.LoadWooItemSearch, which lists it in the store's form: the store's product id,
 /// the price with tax, and the local stock. No store is called for WooCommerce.
 /// </summary>

@@ -9,7 +9,7 @@ using static ZendeRix.Models.UIModel;
 namespace Security.Tests.Online;
 
 /// <summary>
-/// Issue 35: the online items grid's Sync on a found item's row (UCwooitemGrid -> OnlineSync) pushes the
+/// The online items grid's Sync on a found item's row (UCwooitemGrid -> OnlineSync) pushes the
 /// item to the WooCommerce shop (the in-process stand-in) and writes the shop's product id back on the
 /// item; an item whose price changed since (verify "Update") goes through the update path.
 /// </summary>

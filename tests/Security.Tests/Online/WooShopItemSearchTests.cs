@@ -7,7 +7,7 @@ using static ZendeRix.Models.UIModel;
 namespace Security.Tests.Online;
 
 /// <summary>
-/// Job 17: the online items screen (vmWooItems) with the WOO store and a name typed in its
+/// The online items screen (vmWooItems) with the WOO store and a name typed in its
 /// search box loads the shop's products through PelbeVanOnlineItemHelper.WooItemListCheck and
 /// lists those whose name holds the typed text (the shop is the in-process WooCommerce stand-in).
 /// </summary>
