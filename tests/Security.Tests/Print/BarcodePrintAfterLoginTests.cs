@@ -6,7 +6,7 @@ using ZendeRix.VM.More;
 
 namespace Security.Tests.Print;
 
-/// <summary>Issue 30, point 7: the barcode print page searches the items though no other screen has loaded them yet.</summary>
+/// <summary>The barcode print page searches the items though no other screen has loaded them yet.</summary>
 [Collection("db")]
 public class BarcodePrintAfterLoginTests
 {

@@ -6,7 +6,7 @@ using ZendeRix.Models;
 
 namespace Security.Tests.Print;
 
-/// <summary>Job 22: a continuous (thermal receipt) layout as the bill print renders it.</summary>
+/// <summary>A continuous (thermal receipt) layout as the bill print renders it.</summary>
 [Collection("db")]
 public class ReceiptPrintTests
 {
