@@ -5,7 +5,7 @@ using ZendeRix.cs;
 
 namespace Security.Tests.Purchase;
 
-/// <summary>Job 6/22: what the printed purchase bill shows for its lines and GST totals.</summary>
+/// <summary>What the printed purchase bill shows for its lines and GST totals.</summary>
 [Collection("db")]
 public class PurchaseBillPrintTests
 {

@@ -7,7 +7,7 @@ using ZendeRix.VM.Purchase;
 
 namespace Security.Tests.Purchase;
 
-/// <summary>Sweep of jobs 6-8 (purchase, stock, items): faults found driving the screens' view-models.</summary>
+/// <summary>Sweep of purchase, stock and items: faults found driving the screens' view-models.</summary>
 [Collection("db")]
 public class PurchaseSweepTests
 {
