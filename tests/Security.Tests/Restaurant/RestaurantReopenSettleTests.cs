@@ -9,7 +9,7 @@ using ZendeRix.VM.Sales;
 
 namespace Security.Tests.Restaurant;
 
-/// <summary>Issue 33, points 3 and 4: settling a running order opened again, and one just sent as a KOT.</summary>
+/// <summary>Settling a running order opened again, and one just sent as a KOT.</summary>
 [Collection("db")]
 public class RestaurantReopenSettleTests
 {

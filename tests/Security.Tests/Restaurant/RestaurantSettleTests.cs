@@ -9,7 +9,7 @@ using ZendeRix.VM.Sales;
 
 namespace Security.Tests.Restaurant;
 
-/// <summary>Issue 25, point 5: paying a restaurant (KOT) order on the restaurant screen.</summary>
+/// <summary>Paying a restaurant (KOT) order on the restaurant screen.</summary>
 [Collection("db")]
 public class RestaurantSettleTests
 {

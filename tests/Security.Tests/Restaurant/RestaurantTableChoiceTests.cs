@@ -8,7 +8,7 @@ using ZendeRix.Models.Sealed;
 
 namespace Security.Tests.Restaurant;
 
-/// <summary>Issue 25, point 6: a table order takes the table chosen on the desk's table chooser.</summary>
+/// <summary>A table order takes the table chosen on the desk's table chooser.</summary>
 [Collection("db")]
 public class RestaurantTableChoiceTests
 {

@@ -9,7 +9,7 @@ using ZendeRix.VM.Sales;
 
 namespace Security.Tests.Restaurant;
 
-/// <summary>Issue 25, point 4: a held bill is opened from the unpaid-bills page and settled there.</summary>
+/// <summary>A held bill is opened from the unpaid-bills page and settled there.</summary>
 [Collection("db")]
 public class UnpaidBillSettleTests
 {
