@@ -12,7 +12,7 @@ using static ZendeRix.Models.ItemsModel;
 
 namespace Security.Tests.Sales;
 
-/// <summary>Issue 38 point 7: the invoice preview's buttons, and Mark Returned (the rental return) through it.</summary>
+/// <summary>The invoice preview's buttons, and Mark Returned (the rental return) through it.</summary>
 [Collection("db")]
 public class InvoicePreviewTests
 {

@@ -7,7 +7,7 @@ using static ZendeRix.Models.OffersModel;
 
 namespace Security.Tests.Sales;
 
-/// <summary>Issue 52: coupon codes typed on a bill, as the sales screen's offers panel evaluates them.</summary>
+/// <summary>Coupon codes typed on a bill, as the sales screen's offers panel evaluates them.</summary>
 public class OfferCouponTests
 {
     private static InvoiceMainDatas Bill(double amount)

@@ -10,7 +10,7 @@ using static ZendeRix.Models.ItemsModel;
 
 namespace Security.Tests.Sales;
 
-/// <summary>Issue 50: a rental bill settled by card counts as paid in the rental return and the rental out list.</summary>
+/// <summary>A rental bill settled by card counts as paid in the rental return and the rental out list.</summary>
 [Collection("db")]
 public class RentalCardPaidTests
 {

@@ -9,7 +9,7 @@ using ZendeRix.VM.Sales;
 
 namespace Security.Tests.Sales;
 
-/// <summary>Issue 33: a customer picked on a bill stays off the next bill; a disabled bill gives back its stock.</summary>
+/// <summary>A customer picked on a bill stays off the next bill; a disabled bill gives back its stock.</summary>
 [Collection("db")]
 public class SalesCustomerDisableTests
 {

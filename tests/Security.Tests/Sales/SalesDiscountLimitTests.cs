@@ -6,7 +6,7 @@ using ZendeRix.VM.Sales;
 
 namespace Security.Tests.Sales;
 
-/// <summary>Issue 50: the bill discount dialog keeps a limited user within the discount limit.</summary>
+/// <summary>The bill discount dialog keeps a limited user within the discount limit.</summary>
 [Collection("db")]
 public class SalesDiscountLimitTests
 {

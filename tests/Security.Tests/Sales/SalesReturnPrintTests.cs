@@ -9,7 +9,7 @@ using ZendeRix.VM.Sales;
 
 namespace Security.Tests.Sales;
 
-/// <summary>Issue 38: bills and returns of one number print, settle and count apart; a converted estimate reprints.</summary>
+/// <summary>Bills and returns of one number print, settle and count apart; a converted estimate reprints.</summary>
 [Collection("db")]
 public class SalesReturnPrintTests
 {

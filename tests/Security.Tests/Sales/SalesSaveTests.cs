@@ -9,7 +9,7 @@ using ZendeRix.VM.Sales;
 
 namespace Security.Tests.Sales;
 
-/// <summary>Issue 25: a return among bills of the same numbers, an estimate saved and reloaded, a cash bill's stock.</summary>
+/// <summary>A return among bills of the same numbers, an estimate saved and reloaded, a cash bill's stock.</summary>
 [Collection("db")]
 public class SalesSaveTests
 {
