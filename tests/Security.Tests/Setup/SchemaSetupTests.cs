@@ -10,7 +10,7 @@ using ZendeRix.Models.Sealed;
 namespace Security.Tests.Setup;
 
 /// <summary>
-/// Issue 10: a new database as the setup window makes it (the embedded schema), then the schema update
+/// A new database as the setup window makes it (the embedded schema), then the schema update
 /// the login runs brings it to the latest version, and every table the sealed models map exists.
 /// </summary>
 [Collection("db")]
