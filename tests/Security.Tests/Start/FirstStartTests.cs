@@ -8,7 +8,7 @@ using ZendeRix.VM;
 namespace Security.Tests.Start;
 
 /// <summary>
-/// Issue 16: the start on a new database. The setup window's Create and Save (SetupWizardHelper), the
+/// The start on a new database. The setup window's Create and Save (SetupWizardHelper), the
 /// login's schema update and credentials check (LoginVM) on what they made, and the licence's end.
 /// </summary>
 [Collection("db")]
