@@ -6,7 +6,7 @@ using static ZendeRix.Models.ItemsModel;
 
 namespace Security.Tests.ItemStatement;
 
-/// <summary>Issue 52: the item statement (stock ledger of one item).</summary>
+/// <summary>The item statement (stock ledger of one item).</summary>
 [Collection("db")]
 public class ItemStatementTests
 {

@@ -8,7 +8,7 @@ using ZendeRix.VM.Purchase;
 
 namespace Security.Tests.StockJobs;
 
-/// <summary>Issue 26: purchase return, suppliers, stock audit and production, driven as their screens drive them.</summary>
+/// <summary>Purchase return, suppliers, stock audit and production, driven as their screens drive them.</summary>
 [Collection("db")]
 public class PurchaseStockJobsTests
 {

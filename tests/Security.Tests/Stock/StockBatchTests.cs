@@ -7,7 +7,7 @@ using ZendeRix.VM.Purchase;
 
 namespace Security.Tests.StockBatches;
 
-/// <summary>Issue 40 points 1-4: stock documents of one number, batch slices, the expiry report, a price typed with tax.</summary>
+/// <summary>Stock documents of one number, batch slices, the expiry report, a price typed with tax.</summary>
 [Collection("db")]
 public class StockBatchTests
 {

@@ -6,7 +6,7 @@ using ZendeRix.Models;
 
 namespace Security.Tests.StockDelta;
 
-/// <summary>Issue 52: the live stock table takes each saved bill's stock change as it is.</summary>
+/// <summary>The live stock table takes each saved bill's stock change as it is.</summary>
 [Collection("db")]
 public class StockDeltaTests
 {

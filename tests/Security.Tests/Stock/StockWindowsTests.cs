@@ -7,7 +7,7 @@ using ZendeRix.VM.Stock;
 
 namespace Security.Tests.StockJobs;
 
-/// <summary>Issue 40: the damage window and the damage report, driven as their screens drive them.</summary>
+/// <summary>The damage window and the damage report, driven as their screens drive them.</summary>
 [Collection("db")]
 public class StockWindowsTests
 {
