@@ -5,7 +5,7 @@ using ZendeRix.cs;
 namespace Security.Tests.Transport;
 
 /// <summary>
-/// Job 19 (transport): the driver link's phone location. The app sends latitude and longitude as
+/// Transport: the driver link's phone location. The app sends latitude and longitude as
 /// JSON numbers; a server whose culture writes a decimal comma must still read them.
 /// </summary>
 public class TransportDriverTests

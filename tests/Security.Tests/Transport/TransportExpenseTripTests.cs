@@ -8,7 +8,7 @@ using ZendeRix.VM.Transport;
 namespace Security.Tests.Transport;
 
 /// <summary>
-/// Job 19 (transport): vehicle expenses (TransportExpensesVM). An expense is booked against the
+/// Transport: vehicle expenses (TransportExpensesVM). An expense is booked against the
 /// trip picked on its form; the form a save leaves behind starts with no trip.
 /// </summary>
 [Collection("db")]

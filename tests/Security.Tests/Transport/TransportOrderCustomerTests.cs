@@ -6,7 +6,7 @@ using ZendeRix.VM.Transport;
 namespace Security.Tests.Transport;
 
 /// <summary>
-/// Job 19 (transport): the orders page's customer search sets TransportOrdersVM.CustomerModel, and
+/// Transport: the orders page's customer search sets TransportOrdersVM.CustomerModel, and
 /// the order saves for that customer. (The save writes its routes with CAST(... AS JSON), so this
 /// runs through the MySQL 8 front.)
 /// </summary>

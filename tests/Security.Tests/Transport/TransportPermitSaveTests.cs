@@ -6,7 +6,7 @@ using ZendeRix.VM.Transport;
 namespace Security.Tests.Transport;
 
 /// <summary>
-/// Job 19 (transport): the mineral permit register (TransportPermitsVM). A saved permit stays the
+/// Transport: the mineral permit register (TransportPermitsVM). A saved permit stays the
 /// one the form edits, even when its new values no longer match the search typed above the list.
 /// </summary>
 [Collection("db")]

@@ -5,7 +5,7 @@ using ZendeRix.cs;
 namespace Security.Tests.Transport;
 
 /// <summary>
-/// Job 19 (transport): the delivery-site book that the new-site dialog saves into and the
+/// Transport: the delivery-site book that the new-site dialog saves into and the
 /// trip screens' site picker lists. (The trip save itself uses MySQL's JSON arrows, which
 /// MariaDB lacks.)
 /// </summary>

@@ -7,7 +7,7 @@ using ZendeRix.VM.Transport;
 namespace Security.Tests.Transport;
 
 /// <summary>
-/// Job 19 (transport): the new-vehicle page (TransportNewVehicleVM) offers the services and the
+/// Transport: the new-vehicle page (TransportNewVehicleVM) offers the services and the
 /// suppliers its combos bind; a vehicle saved with a picked service, and a hired one with a picked
 /// owner, is listed.
 /// </summary>

@@ -7,7 +7,7 @@ using ZendeRix.VM.Transport;
 namespace Security.Tests.Transport;
 
 /// <summary>
-/// Job 19 (transport): the workshop's job cards (TransportWorkshopVM). Close saves the form
+/// Transport: the workshop's job cards (TransportWorkshopVM). Close saves the form
 /// before it asks; a declined close leaves that saved card open, and the next save updates it.
 /// </summary>
 [Collection("db")]
