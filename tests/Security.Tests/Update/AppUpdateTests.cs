@@ -10,7 +10,7 @@ using ZendeRix.VM;
 namespace Security.Tests.Update;
 
 /// <summary>
-/// Job 24: the update check the update button and About page run (AppUpdateVM.CheckAndStageAsync). A build
+/// The update check the update button and About page run (AppUpdateVM.CheckAndStageAsync). A build
 /// no newer than this one stages nothing; a newer one is downloaded next to the program as PelbeVanLatest.zip
 /// with BuildDetails.txt marked downloaded and not installed, the record the updater (003) offers "INSTALL NOW" on.
 /// The update server is a stand-in on the loopback: the program's fixed address reaches it through the proxy setting.
