@@ -7,7 +7,7 @@ using ZendeRix.Models.Sealed;
 namespace Security.Tests.VM;
 
 /// <summary>
-/// Job 15: the attendance page takes a day's sheet as it does (its staff list, the staff ticked, the sheet built by
+/// The attendance page takes a day's sheet as it does (its staff list, the staff ticked, the sheet built by
 /// LoadAttendenceEmployee, Save): a staff member on a shift gets the shift's times and id.
 /// </summary>
 [Collection("db")]

@@ -7,7 +7,7 @@ using ZendeRix.VM.Services;
 
 namespace Security.Tests.VM;
 
-/// <summary>Job 12 (bookings): a booked order shows in the bookings page's list (its query needs the MySQL 8 front).</summary>
+/// <summary>Bookings: a booked order shows in the bookings page's list (its query needs the MySQL 8 front).</summary>
 [Collection("db")]
 public class BookingsListTests
 {

@@ -5,7 +5,7 @@ using ZendeRix.VM.Crm;
 
 namespace Security.Tests.VM;
 
-/// <summary>Job 9 (customers): the customer form edits a customer in place; the merge keeps the merged customer.</summary>
+/// <summary>Customers: the customer form edits a customer in place; the merge keeps the merged customer.</summary>
 [Collection("db")]
 public class CustomerVMTests
 {

@@ -9,7 +9,7 @@ using ZendeRix.VM.Sales;
 namespace Security.Tests.VM;
 
 /// <summary>
-/// Job 3 (estimates, orders, pipeline): the estimate dialog's view-model saves an estimate, and
+/// Estimates, orders, pipeline: the estimate dialog's view-model saves an estimate, and
 /// the pipeline screen's view-model lists and deletes estimates.
 /// </summary>
 [Collection("db")]

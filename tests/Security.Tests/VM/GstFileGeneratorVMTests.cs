@@ -5,7 +5,7 @@ using ZendeRix.VM.Finance;
 namespace Security.Tests.VM;
 
 /// <summary>
-/// Job 14 (GST): the GST File Generator window's search builds the GSTR-1 sections from the saved
+/// GST: the GST File Generator window's search builds the GSTR-1 sections from the saved
 /// sales of the period. Portal uploads (e-invoice IRN, e-way bill) are stand-ins and not tested.
 /// </summary>
 [Collection("db")]

@@ -4,7 +4,7 @@ using ZendeRix.VM.Finance;
 
 namespace Security.Tests.VM;
 
-/// <summary>Job 14: the GST returns page works out GSTR-3B of a month: the tax of its sale as output, of its purchase as input credit.</summary>
+/// <summary>The GST returns page works out GSTR-3B of a month: the tax of its sale as output, of its purchase as input credit.</summary>
 [Collection("db")]
 public class Gstr3bVMTests
 {

@@ -6,7 +6,7 @@ using ZendeRix.VM.Stock;
 
 namespace Security.Tests.VM;
 
-/// <summary>Job 8 (item master): the form's Save (SaveBtn) on an item the database refuses.</summary>
+/// <summary>Item master: the form's Save (SaveBtn) on an item the database refuses.</summary>
 [Collection("db")]
 public class ItemsMasterSaveTests
 {

@@ -7,7 +7,7 @@ using static ZendeRix.Models.ItemsModel;
 
 namespace Security.Tests.VM;
 
-/// <summary>Job 8 (item master): a new item and then an edit of it, saved as the item master saves them.</summary>
+/// <summary>Item master: a new item and then an edit of it, saved as the item master saves them.</summary>
 [Collection("db")]
 public class ItemsMasterVMTests
 {

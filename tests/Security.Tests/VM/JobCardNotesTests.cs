@@ -6,7 +6,7 @@ using ZendeRix.Models.SalesModel;
 
 namespace Security.Tests.VM;
 
-/// <summary>Job 11 (job cards): what the notes panel (UC_JobNotes) adds to the card is stored with it.</summary>
+/// <summary>Job cards: what the notes panel (UC_JobNotes) adds to the card is stored with it.</summary>
 [Collection("db")]
 public class JobCardNotesTests
 {

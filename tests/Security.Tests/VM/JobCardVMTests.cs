@@ -7,7 +7,7 @@ using ZendeRix.VM.Sales;
 
 namespace Security.Tests.VM;
 
-/// <summary>Job 11 (job cards): the order payment card (UCOrderPayVM) saves a job card as an order.</summary>
+/// <summary>Job cards: the order payment card (UCOrderPayVM) saves a job card as an order.</summary>
 [Collection("db")]
 public class JobCardVMTests
 {

@@ -7,7 +7,7 @@ using ZendeRix.VM.Sales;
 
 namespace Security.Tests.VM;
 
-/// <summary>Job 5 (kitchen display): a table order sent to the kitchen shows on the KDS board (KdsVM).</summary>
+/// <summary>Kitchen display: a table order sent to the kitchen shows on the KDS board (KdsVM).</summary>
 [Collection("db")]
 public class KdsVMTests
 {

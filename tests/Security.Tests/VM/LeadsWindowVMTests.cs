@@ -3,7 +3,7 @@ using ZendeRix.VM.Crm;
 
 namespace Security.Tests.VM;
 
-/// <summary>Job 9 (CRM lead): the lead window's view-model saves a new lead.</summary>
+/// <summary>CRM lead: the lead window's view-model saves a new lead.</summary>
 [Collection("db")]
 public class LeadsWindowVMTests
 {

@@ -6,7 +6,7 @@ using ZendeRix.VM;
 namespace Security.Tests.VM;
 
 /// <summary>
-/// Job 13: the new-account window (001 Finance/vmNewAccount binds AccountAddVM) saves a ledger account under the
+/// The new-account window (001 Finance/vmNewAccount binds AccountAddVM) saves a ledger account under the
 /// group picked, and the account lists the other screens read hold it.
 /// </summary>
 [Collection("db")]

@@ -4,7 +4,7 @@ using ZendeRix.VM.More;
 
 namespace Security.Tests.VM;
 
-/// <summary>Job 21 (organisation rules): the rules pages open on the rules saved from them.</summary>
+/// <summary>Organisation rules: the rules pages open on the rules saved from them.</summary>
 [Collection("db")]
 public class OrganizationRulesLoadTests
 {

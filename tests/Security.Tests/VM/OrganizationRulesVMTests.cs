@@ -6,7 +6,7 @@ using ZendeRix.VM.More;
 namespace Security.Tests.VM;
 
 /// <summary>
-/// Job 21 (organisation rules): the rules screen's Save stores the rules in pelbevan_pref 'OrgRules'
+/// Organisation rules: the rules screen's Save stores the rules in pelbevan_pref 'OrgRules'
 /// (one row) and puts them in force; the program's readers of that row get them back.
 /// </summary>
 [Collection("db")]

@@ -7,7 +7,7 @@ using ZendeRix.VM.Hrm;
 
 namespace Security.Tests.VM;
 
-/// <summary>Job 15 (payroll): a month's payroll run as its page loads and posts it.</summary>
+/// <summary>Payroll: a month's payroll run as its page loads and posts it.</summary>
 [Collection("db")]
 public class PayrollVMTests
 {

@@ -6,7 +6,7 @@ using static ZendeRix.Models.PProduction;
 
 namespace Security.Tests.VM;
 
-/// <summary>Job 7 (production): the production page (PreProduction2 over ProductionVM) saves a run of a product with its stored recipe.</summary>
+/// <summary>Production: the production page (PreProduction2 over ProductionVM) saves a run of a product with its stored recipe.</summary>
 [Collection("db")]
 public class ProductionVMTests
 {

@@ -5,7 +5,7 @@ using ZendeRix.VM.Purchase;
 
 namespace Security.Tests.VM;
 
-/// <summary>Job 6 (purchase entry): two picked items become lines of the purchase screen (Inventory2 over InventoryVM), saved with the stock they bring.</summary>
+/// <summary>Purchase entry: two picked items become lines of the purchase screen (Inventory2 over InventoryVM), saved with the stock they bring.</summary>
 [Collection("db")]
 public class PurchaseEntryVMTests
 {

@@ -7,7 +7,7 @@ using ZendeRix.VM.Purchase;
 
 namespace Security.Tests.VM;
 
-/// <summary>Job 25 (Excel import): items read from an .xlsx into the purchase cart, as the purchase screen's import button does.</summary>
+/// <summary>Excel import: items read from an .xlsx into the purchase cart, as the purchase screen's import button does.</summary>
 [Collection("db")]
 public class PurchaseExcelImportTests
 {

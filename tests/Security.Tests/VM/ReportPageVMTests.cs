@@ -4,7 +4,7 @@ using ZendeRix.VM.Purchase;
 
 namespace Security.Tests.VM;
 
-/// <summary>Job 16: the purchase report page's view-model, made as the menu map makes it (new PurchaseReportVM()), lists the period's purchase bills.</summary>
+/// <summary>The purchase report page's view-model, made as the menu map makes it (new PurchaseReportVM()), lists the period's purchase bills.</summary>
 [Collection("db")]
 public class ReportPageVMTests
 {

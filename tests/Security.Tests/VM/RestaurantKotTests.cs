@@ -9,7 +9,7 @@ using ZendeRix.VM.Sales;
 namespace Security.Tests.VM;
 
 /// <summary>
-/// Job 5 (restaurant KOT and tables): the restaurant bill screen sends a table order to the
+/// Restaurant KOT and tables: the restaurant bill screen sends a table order to the
 /// kitchen, the floor plan shows it on its table, and the floor editor keeps the plan.
 /// </summary>
 [Collection("db")]

@@ -12,8 +12,8 @@ using static ZendeRix.Models.ItemsModel;
 namespace Security.Tests.VM;
 
 /// <summary>
-/// The sales desk as the screens drive it: billing (jobs 1), a return against a bill (2), a sales
-/// order billed from the pipeline (3), the counter centre and the day close (4).
+/// The sales desk as the screens drive it: billing, a return against a bill, a sales
+/// order billed from the pipeline, the counter centre and the day close.
 /// </summary>
 [Collection("db")]
 public class SalesDeskTests

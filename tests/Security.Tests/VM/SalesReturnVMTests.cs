@@ -7,7 +7,7 @@ using ZendeRix.VM.Sales;
 
 namespace Security.Tests.VM;
 
-/// <summary>Job 2 (sales return): the return's payment card (UCReturnPayVM) saves the return.</summary>
+/// <summary>Sales return: the return's payment card (UCReturnPayVM) saves the return.</summary>
 [Collection("db")]
 public class SalesReturnVMTests
 {

@@ -5,7 +5,7 @@ using ZendeRix.VM.Services;
 
 namespace Security.Tests.VM;
 
-/// <summary>Job 12 (bookings): the service booking page books an appointment.</summary>
+/// <summary>Bookings: the service booking page books an appointment.</summary>
 [Collection("db")]
 public class ServiceBookingVMTests
 {

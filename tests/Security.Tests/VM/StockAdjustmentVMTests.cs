@@ -6,7 +6,7 @@ using ZendeRix.VM.Stock;
 
 namespace Security.Tests.VM;
 
-/// <summary>Job 7 (stock adjustment): the adjustment window (StockAdjustment2 over StockAdjustmentVM) books a counted quantity.</summary>
+/// <summary>Stock adjustment: the adjustment window (StockAdjustment2 over StockAdjustmentVM) books a counted quantity.</summary>
 [Collection("db")]
 public class StockAdjustmentVMTests
 {

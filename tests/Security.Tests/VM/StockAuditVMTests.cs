@@ -3,7 +3,7 @@ using ZendeRix.VM.Stock;
 
 namespace Security.Tests.VM;
 
-/// <summary>Job 7 (stock audit): the audit page opens a new count sheet.</summary>
+/// <summary>Stock audit: the audit page opens a new count sheet.</summary>
 [Collection("db")]
 public class StockAuditVMTests
 {

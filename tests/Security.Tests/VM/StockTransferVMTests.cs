@@ -6,7 +6,7 @@ using static ZendeRix.Models.ItemsModel;
 
 namespace Security.Tests.VM;
 
-/// <summary>Job 7 (stock transfer): the transfer screen's view-model saves a transfer out.</summary>
+/// <summary>Stock transfer: the transfer screen's view-model saves a transfer out.</summary>
 [Collection("db")]
 public class StockTransferVMTests
 {

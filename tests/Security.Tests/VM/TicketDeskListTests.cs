@@ -3,7 +3,7 @@ using ZendeRix.VM.Crm;
 
 namespace Security.Tests.VM;
 
-/// <summary>Job 10 (tickets): a ticket saved on the desk shows in the desk's list (its query needs the MySQL 8 front).</summary>
+/// <summary>Tickets: a ticket saved on the desk shows in the desk's list (its query needs the MySQL 8 front).</summary>
 [Collection("db")]
 public class TicketDeskListTests
 {

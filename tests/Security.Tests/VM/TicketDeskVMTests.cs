@@ -3,7 +3,7 @@ using ZendeRix.VM.Crm;
 
 namespace Security.Tests.VM;
 
-/// <summary>Job 10 (complaints and tickets): the ticket desk saves a new ticket.</summary>
+/// <summary>Complaints and tickets: the ticket desk saves a new ticket.</summary>
 [Collection("db")]
 public class TicketDeskVMTests
 {

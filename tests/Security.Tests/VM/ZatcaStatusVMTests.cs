@@ -5,7 +5,7 @@ using ZendeRix.VM;
 
 namespace Security.Tests.VM;
 
-/// <summary>Job 14 (ZATCA): the status list reads each bill's day whatever the machine's date order.</summary>
+/// <summary>ZATCA: the status list reads each bill's day whatever the machine's date order.</summary>
 [Collection("db")]
 public class ZatcaStatusVMTests
 {
