@@ -542,16 +542,16 @@ namespace ZendeRix.Models
                     }
                 }
             }
-            private double _cb = 1;
+            private double _conv = 1;
             [JsonIgnore]
             public double conv
             {
-                get { return _cb; }
+                get { return _conv; }
                 set
                 {
-                    if (_cb != value)
+                    if (_conv != value)
                     {
-                        _cb = value;
+                        _conv = value;
                         OnPropertyChanged(nameof(conv));
                     }
                 }

@@ -957,16 +957,16 @@ namespace ZendeRix.Models
                     OnPropertyChanged();
                 }
             }
-            private double _cb = 1;
+            private double _conv = 1;
 
             [DefaultValue(1.0)]
             public double conv
             {
-                get { return this._cb; }
+                get { return this._conv; }
                 set
                 {
-                    if (_cb == value) return;
-                    this._cb = value;
+                    if (_conv == value) return;
+                    this._conv = value;
                     OnPropertyChanged();
                 }
             }

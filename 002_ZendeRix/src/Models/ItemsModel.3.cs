@@ -215,9 +215,9 @@ namespace ZendeRix.Models
             [DefaultValue(1D)]
             public double T { get => _TI; set { if (_TI == value) return; _TI = value; OnPropertyChanged(); } }
 
-            private double _cb = 1;
+            private double _conv = 1;
             [DefaultValue(1D)]
-            public double conv { get => _cb; set { if (_cb == value) return; _cb = value; OnPropertyChanged(); } }
+            public double conv { get => _conv; set { if (_conv == value) return; _conv = value; OnPropertyChanged(); } }
 
             private double _qty = 1;
             /// <summary>
