@@ -118,14 +118,14 @@ namespace ZendeRix.Models
 
             #region item Entries
             #region TieupFieitems
-            private bool _bb;
+            private bool _booleancheck;
             public bool Booleancheck
             {
-                get => _bb;
+                get => _booleancheck;
                 set
                 {
-                    if (_bb == value) return;
-                    _bb = value;
+                    if (_booleancheck == value) return;
+                    _booleancheck = value;
                     OnPropertyChanged("Booleancheck");
                 }
             }
