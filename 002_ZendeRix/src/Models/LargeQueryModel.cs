@@ -2864,7 +2864,7 @@ $" WHERE si.`status`!='Disable' {pendingPost} {d}";
             {
                 // Service, rental, subscription and package lines have no stock of their own; only
                 // their ingredients move.
-                var _t1 = ItemsTypeHelper.IsServiceType(sales.salesitems_more.porc) || sales.salesitems_more.porc == ItemsType.Rental || sales.salesitems_more.porc == ItemsType.Subscription || sales.salesitems_more.porc == ItemsType.package;
+                var noOwnStock = ItemsTypeHelper.IsServiceType(sales.salesitems_more.porc) || sales.salesitems_more.porc == ItemsType.Rental || sales.salesitems_more.porc == ItemsType.Subscription || sales.salesitems_more.porc == ItemsType.package;
 
                 if (sales.salesitems_more.InStock.Any())
                 {
@@ -2879,7 +2879,7 @@ $" WHERE si.`status`!='Disable' {pendingPost} {d}";
                             StockOut = !sales.IsReturn ? (sales.Qty * sales.Bundle) * inStock.ingredient_qty : 0,
                         });
                     }
-                    if (_t1)
+                    if (noOwnStock)
                         continue;
 
                     // This row and the one added below move the same quantity in opposite
@@ -2895,7 +2895,7 @@ $" WHERE si.`status`!='Disable' {pendingPost} {d}";
                     });
                 }
 
-                if (!_t1)
+                if (!noOwnStock)
                     _stock.Add(new StockSingle
                     {
                         _date = sales._date,
