@@ -64,15 +64,13 @@ namespace ZendeRix.Models
                 // matches when the key appears in name, mobile, address, state, GSTIN or place.
                 if (!string.IsNullOrEmpty(SearchKeyRemoveWhiteSpace))
                 {
-                    var csl = _result1.Where(x =>
+                    return _result1.Where(x =>
                     (x.Name.Replace(" ","").ToLower().Contains(SearchKeyRemoveWhiteSpace) ||
                     x.MobNo.Replace(" ", "").ToLower().Contains(SearchKeyRemoveWhiteSpace)) 
                     || x.address.Replace(" ", "").ToLower().Contains(SearchKeyRemoveWhiteSpace) || 
                     x.state.Replace(" ", "").ToLower().Contains(SearchKeyRemoveWhiteSpace) ||
                     x.GSTIN.Replace(" ", "").ToLower().Contains(SearchKeyRemoveWhiteSpace)||
                     x.place.Replace(" ", "").ToLower().Contains(SearchKeyRemoveWhiteSpace)).OrderByDescending(x => x.openingDate).ToList();
-
-                    return csl;
                 }
                 else
                 {
