@@ -54,13 +54,12 @@ namespace ZendeRix.Models
 
         public PosOrderTypeConfigItem ShallowCopy()
         {
-            var copy = new PosOrderTypeConfigItem
+            return new PosOrderTypeConfigItem
             {
                 Key = Key, DisplayName = DisplayName, Symbol = Symbol, IsEnabled = IsEnabled, Tax = Tax,
                 PrinterName = PrinterName, KotPrinterName = KotPrinterName, PrinterRemoteId = PrinterRemoteId,
                 KotPrinterRemoteId = KotPrinterRemoteId, KotPrintCount = KotPrintCount, AllowedTables = AllowedTables.ToList(),
             };
-            return copy;
         }
     }
 }
