@@ -2576,8 +2576,7 @@ namespace ZendeRix.Models
             /// </summary>
             public CategorySingleModel ShallowCopy()
             {
-                var copy = (CategorySingleModel)this.MemberwiseClone();
-                return copy;
+                return (CategorySingleModel)this.MemberwiseClone();
             }
 
             /// <summary>
