@@ -612,11 +612,11 @@ public partial class InvoiceMainDatas
     }
 
     /// <summary>A table joins the open order from its flyout.</summary>
-    private void OnRestAddTableToOrder(SingleTable _temp)
+    private void OnRestAddTableToOrder(SingleTable table)
     {
-        if (_temp == null) return;
-        _temp.OpenFlyout = false;
-        _temp.isReserved = true;
+        if (table == null) return;
+        table.OpenFlyout = false;
+        table.isReserved = true;
         this.selectedSeats(PelbevanPref._FloorList);
         inputchenge();
     }

@@ -1213,15 +1213,15 @@ public partial class InvoiceMainDatas : IDisposable, INotifyPropertyChanged
                 this.selectedSeats(PelbevanPref._FloorList);
         }
 
-        private void OnRestActiveSeatFlyout(SingleTable _temp)
+        private void OnRestActiveSeatFlyout(SingleTable table)
         {
 
             // Clicking a reserved table again unreserves it and rebuilds the seat selection.
-            if (_temp != null && _temp.isReserved)
+            if (table != null && table.isReserved)
             {
 
-                _temp.OpenFlyout = false;
-                _temp.isReserved = false;
+                table.OpenFlyout = false;
+                table.isReserved = false;
 
                 // Hold the view while the seat selection is rebuilt.
                 using (UI.HoldView())
@@ -1235,48 +1235,48 @@ public partial class InvoiceMainDatas : IDisposable, INotifyPropertyChanged
             // The join offer is shown only when the bill already has lines or tables and
             // single-table mode is on.
             bool showOffer = (Data.Count > 0 || this.Orderx.BookingTables.Count > 0)
-                && !_temp.isReserved && !UI.allowMultipleTableSelection;
+                && !table.isReserved && !UI.allowMultipleTableSelection;
             // A free table with an open bill opens the flyout instead of being reserved.
-            if (showOffer && !_temp.OrderNo.Any())
+            if (showOffer && !table.OrderNo.Any())
             {
-                _temp.OfferAddToOrder = CanJoinBill(_temp);
-                _temp.OpenFlyout = !_temp.OpenFlyout;
+                table.OfferAddToOrder = CanJoinBill(table);
+                table.OpenFlyout = !table.OpenFlyout;
                 return;
             }
 
-            if (_temp.OrderNo.Any())
+            if (table.OrderNo.Any())
             {
-                _temp.OfferAddToOrder = showOffer && CanJoinBill(_temp);
-                _temp.OpenFlyout = !_temp.OpenFlyout;
+                table.OfferAddToOrder = showOffer && CanJoinBill(table);
+                table.OpenFlyout = !table.OpenFlyout;
             }
             else
             {
-                if (_temp.isReserved)
-                    _temp.isReserved = false;
+                if (table.isReserved)
+                    table.isReserved = false;
                 else
-                    _temp.isReserved = true;
+                    table.isReserved = true;
 
             }
 
 
 
             // Seats are rebuilt whenever the flyout ends up closed.
-            if (!_temp.OpenFlyout)
+            if (!table.OpenFlyout)
             {
                 this.selectedSeats(PelbevanPref._FloorList);
-                _temp.OpenFlyout = false;
+                table.OpenFlyout = false;
             }
 
         }
 
 
-        private async Task OnTableServiceAction(SingleTable? _temp, string action)
+        private async Task OnTableServiceAction(SingleTable? table, string action)
         {
-            if (_temp == null || string.IsNullOrEmpty(action)) return;
+            if (table == null || string.IsNullOrEmpty(action)) return;
             // Closed before the await so the flyout is not left open while the action runs.
-            _temp.OpenFlyout = false;
+            table.OpenFlyout = false;
             var (ts, err) = await TableServiceHelper.ApplyAsync(
-                TableServiceHelper.TableKey(_temp.FloorId.ToString(), _temp.TableId),
+                TableServiceHelper.TableKey(table.FloorId.ToString(), table.TableId),
                 action,
                 TableServiceHelper.TableServicePowers.All,
                 PelbevanPref._runtime?.LoginData?.userId ?? "",
@@ -1284,9 +1284,9 @@ public partial class InvoiceMainDatas : IDisposable, INotifyPropertyChanged
             // On error the table keeps its shown service status.
             if (err != null) { MessageBox2.GetService().Alert(err, "", MessageType.Notification); return; }
             // A null result clears the status and name.
-            _temp.ServiceStatus = ts?.Status ?? "";
-            _temp.ServiceSince = ts?.Since;
-            _temp.ServiceByName = ts?.ByName ?? "";
+            table.ServiceStatus = ts?.Status ?? "";
+            table.ServiceSince = ts?.Since;
+            table.ServiceByName = ts?.ByName ?? "";
         }
 
         private async void TryGeideaEcrCheckoutAsync (decimal amount, CancellationToken ct)
@@ -1577,21 +1577,21 @@ public partial class InvoiceMainDatas : IDisposable, INotifyPropertyChanged
         }
 
 
-        private async void OnRestSeatSelected (SingleTable _temp)
+        private async void OnRestSeatSelected (SingleTable table)
         {
             // A fresh invoice is started before the seat reservation is toggled.
             PelbeVanInvoiceHelper.newinvoice (this, true);
-            if (_temp.isReserved) {
-                _temp.isReserved = false;
+            if (table.isReserved) {
+                table.isReserved = false;
             }
             else {
-                _temp.isReserved = true;
+                table.isReserved = true;
             }
             PelbeVanInvoiceHelper.selectedSeats (this, PelbevanPref._FloorList);
         }
 
 
-        private async Task OnRestActiveSeatSelected (SingleTable _temp, string orderNo)
+        private async Task OnRestActiveSeatSelected (SingleTable table, string orderNo)
         {
             InvoiceNo = orderNo;
             Table = "orders";
