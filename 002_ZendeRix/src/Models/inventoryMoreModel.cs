@@ -1687,29 +1687,29 @@ namespace ZendeRix.Models
             /// TotalPriceWithAll key leaves out Roundoff and does no rounding, so it can differ
             /// from the property of that name.
             /// </summary>
-            public double Sumx(string xx)
+            public double Sumx(string key)
             {
-                if (xx == "TotalPrice")
+                if (key == "TotalPrice")
                 {
                     return Data.Sum(x => x.TotalPrice);
                 }
-                if (xx == "Taxamd")
+                if (key == "Taxamd")
                 {
                     return Data.Sum(x => x.Taxamd);
                 }
-                if (xx == "TotalPricewithTax")
+                if (key == "TotalPricewithTax")
                 {
                     return Data.Sum(x => x.TotalPricewithTax);
                 }
-                if (xx == "TotalPriceWithAll")
+                if (key == "TotalPriceWithAll")
                 {
                     return Data.Sum(x => x.TotalPricewithTax) + _invetorymore.Additional - _invetorymore.Discound + _invetorymore.Shipment;
                 }
-                if (xx == "Profit")
+                if (key == "Profit")
                 {
                     return Data.Sum(x => x.Profit);
                 }
-                if (xx == "Discount")
+                if (key == "Discount")
                 {
                     return Data.Sum(x => x.itemDiscount);
                 }
