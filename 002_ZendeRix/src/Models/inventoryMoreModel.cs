@@ -2098,12 +2098,12 @@ namespace ZendeRix.Models
             [DefaultValue("")]
             public string Template
             {
-                get => this._temp;
+                get => this._template;
                 set
                 {
-                    if (this._temp == value)
+                    if (this._template == value)
                         return;
-                    this._temp = value;
+                    this._template = value;
                     OnPropertyChanged("Template");
                 }
             }
@@ -2955,7 +2955,7 @@ namespace ZendeRix.Models
 
             private string _pcr = "";
 
-            private string _temp = string.Empty;
+            private string _template = string.Empty;
 
             private bool _xWallet = true;
 
