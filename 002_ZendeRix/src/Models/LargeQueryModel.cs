@@ -623,7 +623,7 @@ namespace ZendeRix.Models
 
             BSAssets = new(); // a new list each load, so a grid bound to it shows the new rows
 
-            var scTT = TrialBalStockClosing.Sum(x => x.BuyingTotal);
+            var closingStockTotal = TrialBalStockClosing.Sum(x => x.BuyingTotal);
             // The closing stock row is always added, even when it is zero. A positive buying total
             // goes to Debit; a negative one goes to Credit as a positive amount.
             BSAssets.Add(new TBSingle
@@ -631,8 +631,8 @@ namespace ZendeRix.Models
                 AccID = "CloseStock_999",
                 Name = "Closing Stock",
                 opening = 0,
-                Credit = scTT < 0 ? scTT * -1 : 0,
-                Debit = scTT > 0 ? scTT : 0,
+                Credit = closingStockTotal < 0 ? closingStockTotal * -1 : 0,
+                Debit = closingStockTotal > 0 ? closingStockTotal : 0,
             });
             // Asset rows are gid 5 and below, excluding sid 7, and only those whose balance rounds
             // to non-zero at the currency's decimals.
