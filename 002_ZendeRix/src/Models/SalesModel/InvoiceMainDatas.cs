@@ -3394,8 +3394,8 @@ public partial class InvoiceMainDatas : IDisposable, INotifyPropertyChanged
                         // Dispose.
                         if (BillMode == Constants.BillMode.PayLater)
                         {
-                            var wB = invPay.walletBalance;
-                            var sw = invPay.spendableWallet;
+                            var walletBalance = invPay.walletBalance;
+                            var spendableWallet = invPay.spendableWallet;
                             invPay.Dispose();
                             invPay.Payee = Customerx.cosid;
                             PelbeVanInvoiceHelper.SetDefaultPaymentTMethod(invPay);
@@ -3406,8 +3406,8 @@ public partial class InvoiceMainDatas : IDisposable, INotifyPropertyChanged
                                 CashpaidTxt = totalSumRound;
                             else
                                 CashpaidTxt = totalSum;
-                            invPay.spendableWallet = sw;
-                            invPay.walletBalance = wB;
+                            invPay.spendableWallet = spendableWallet;
+                            invPay.walletBalance = walletBalance;
                             if (invPay.XWallet && invPay.walletBalance < 0)
                                 PelbeVanInvoiceHelper.SetDefaultPaymentTMethod(invPay);
                             ApplyPayLaterTradingStreamUi();
