@@ -962,9 +962,9 @@ public partial class InvoiceMainDatas : IDisposable, INotifyPropertyChanged
             // The order advance is already settled, so it is taken off the balance before it can
             // count as credit; a balance of 500 with an advance of 200 gives ceditbb 300 and
             // Credit -300.
-            double _crb = _bal - this.Orderx.AdvanceAmount;   // order advance already settled: not reusable
-            ceditbb = _crb;
-            Customerx.Credit = -_crb;
+            double _creditBalance = _bal - this.Orderx.AdvanceAmount;   // order advance already settled: not reusable
+            ceditbb = _creditBalance;
+            Customerx.Credit = -_creditBalance;
 
             double _walletCap = await rcpTask;
             invPay.spendableWallet = PelbeVanInvoiceHelper.ComputeSpendableWallet(_bal, _outstandingDue, _walletCap);
