@@ -1230,9 +1230,9 @@ namespace ZendeRix.Models
             }
 
 
-            public void AddCodeAdvList(CodeAdv _temp)
+            public void AddCodeAdvList(CodeAdv codeAdv)
             {
-                CodeAdvList.Add(_temp);
+                CodeAdvList.Add(codeAdv);
                 RefreshUICodeAdvList();
             }
 
