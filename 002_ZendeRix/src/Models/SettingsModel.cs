@@ -1914,7 +1914,7 @@ namespace ZendeRix.Models
 
             [ObservableProperty] private string _post = "";
 
-            // Phase 14.6: Language-suffixed location fields
+            // Language-suffixed location fields
             [ObservableProperty] private string _shopNameAr = "";
 
             [ObservableProperty] private string _tradeNameAr = "";
