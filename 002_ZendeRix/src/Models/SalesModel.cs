@@ -690,14 +690,14 @@ namespace ZendeRix.Models
                 {
                     // Row taxes are summed first and then rounded once, with halves going away
                     // from zero. For example, 10.125 at 2 decimals gives 10.13.
-                    return Math.Round(Data.Sum(x => x.TaxAmt), (int)PelbevanPref._runtime._CurrencyList.CurrencyDecimal, MidpointRounding.AwayFromZero);
+                    return Math.Round(Data.Sum(x => x.TaxAmt), PelbevanPref._runtime._CurrencyList.CurrencyDecimal, MidpointRounding.AwayFromZero);
                 }
             }
             public double TaxAmtSumIncCess
             {
                 get
                 {
-                    return Math.Round(Data.Sum(x => x.TaxAmt + x.CessAmt), (int)PelbevanPref._runtime._CurrencyList.CurrencyDecimal, MidpointRounding.AwayFromZero);
+                    return Math.Round(Data.Sum(x => x.TaxAmt + x.CessAmt), PelbevanPref._runtime._CurrencyList.CurrencyDecimal, MidpointRounding.AwayFromZero);
                 }
             }
             public void UpdateFinalBillingAmount()
