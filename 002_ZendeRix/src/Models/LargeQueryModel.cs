@@ -4501,17 +4501,17 @@ $" WHERE si.`status`!='Disable' {pendingPost} {d}";
         /// This class turns one reader row into a TransferRow, using local to flag rows whose
         /// loc_id is in that set.
         /// </summary>
-        private sealed class exk
+        private sealed class TransferRowReader
         {
             public System.Collections.Generic.HashSet<string> local;
 
-            public System.Func<MySqlConnector.MySqlDataReader, LargeQueryModel.TransferRow> avye;
+            public System.Func<MySqlConnector.MySqlDataReader, LargeQueryModel.TransferRow> readRow;
 
-            public exk()
+            public TransferRowReader()
             {
             }
 
-            internal LargeQueryModel.TransferRow avyf(MySqlConnector.MySqlDataReader r)
+            internal LargeQueryModel.TransferRow ReadRow(MySqlConnector.MySqlDataReader r)
             {
                 string locId = ZendeRix.cs.PelbeVanDb.SafeStr(r, "loc_id");
                 // transferdate is read directly rather than through a Safe helper, so the column
