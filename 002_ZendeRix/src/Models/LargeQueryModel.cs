@@ -4532,12 +4532,12 @@ $" WHERE si.`status`!='Disable' {pendingPost} {d}";
         }
 
 
-        private sealed partial class exq
+        private sealed partial class TaxLineBuilder
         {
             /// <summary>
             /// This is per-run state for building tax ledger lines: the taxFree switch and the
-            /// period bounds used by every filter below. These must be set before avzk, avzr, avzy
-            /// or awaf is called.
+            /// period bounds used by every filter below. These must be set before BuildServiceLine, BuildSaleLine, BuildPurchaseLine
+            /// or BuildTransferInLine is called.
             /// </summary>
             public bool taxFree;
 
@@ -4545,7 +4545,7 @@ $" WHERE si.`status`!='Disable' {pendingPost} {d}";
 
             public System.DateTime _toDate;
 
-            public LargeQueryModel avyl;
+            public LargeQueryModel owner;
 
             /// <summary>
             /// These delegate caches stay null until the first grouping call, then are reused for
@@ -4584,14 +4584,14 @@ $" WHERE si.`status`!='Disable' {pendingPost} {d}";
 
             public System.Func<LargeQueryModel.TBStockTransferList.TBStockTransfer.TBStockTransferItem, bool> avzg;
             public System.Func<LargeQueryModel.TBStockTransferList.TBStockTransfer.TBStockTransferItem, bool> avzh;
-            public exq()
+            public TaxLineBuilder()
             {
             }
             /// <summary>
             /// This is the sales amount for one TaxAgg. Debit and Credit use it unsigned, and the
             /// opening selectors apply a sign to it.
             /// </summary>
-            internal double avzi(LargeQueryModel.TBSalesList.TaxAgg x)
+            internal double SaleAmount(LargeQueryModel.TBSalesList.TaxAgg x)
             {
                 if (!taxFree)
                 {
@@ -4607,14 +4607,14 @@ $" WHERE si.`status`!='Disable' {pendingPost} {d}";
             /// This is the purchase amount for one item, shared by the opening, Debit and Credit
             /// selectors.
             /// </summary>
-            internal double avzj(LargeQueryModel.TBPurchaseList.TBPurchaseInvoice.TBPurchaseItem x)
+            internal double PurchaseAmount(LargeQueryModel.TBPurchaseList.TBPurchaseInvoice.TBPurchaseItem x)
             {
                 if (!taxFree)
                 {
                     return x.Taxable;
                 }
                 // With taxFree the whole GTotal is used; otherwise only Taxable. Sales build their
-                // tax-inclusive amount from their own parts in avzi instead.
+                // tax-inclusive amount from their own parts in SaleAmount instead.
                 return x.GTotal;
             }
 
@@ -4622,7 +4622,7 @@ $" WHERE si.`status`!='Disable' {pendingPost} {d}";
             /// Builds the service-sales line for one tax rate; g holds every TaxAgg at that rate,
             /// both before and inside the period.
             /// </summary>
-            internal LargeQueryModel.TBSingle avzk(System.Linq.IGrouping<double, LargeQueryModel.TBSalesList.TaxAgg> g)
+            internal LargeQueryModel.TBSingle BuildServiceLine(System.Linq.IGrouping<double, LargeQueryModel.TBSalesList.TaxAgg> g)
             {
                 LargeQueryModel.TBSingle obj = new LargeQueryModel.TBSingle();
                 // The rate is appended through double's culture-sensitive ToString, so the same
@@ -4698,7 +4698,7 @@ $" WHERE si.`status`!='Disable' {pendingPost} {d}";
             internal double ServiceSignedAmount(LargeQueryModel.TBSalesList.TaxAgg x)
             {
                 // Returns count negative so they offset sales in the opening total.
-                return this.avzi(x) * (x.IsReturn ? -1 : 1);
+                return this.SaleAmount(x) * (x.IsReturn ? -1 : 1);
             }
 
             /// <summary>
@@ -4716,7 +4716,7 @@ $" WHERE si.`status`!='Disable' {pendingPost} {d}";
 
             internal double ServiceDebitAmount(LargeQueryModel.TBSalesList.TaxAgg x)
             {
-                return this.avzi(x);
+                return this.SaleAmount(x);
             }
 
             internal bool ServiceIsInPeriodForCredit(LargeQueryModel.TBSalesList.TaxAgg x)
@@ -4730,13 +4730,13 @@ $" WHERE si.`status`!='Disable' {pendingPost} {d}";
 
             internal double ServiceCreditAmount(LargeQueryModel.TBSalesList.TaxAgg x)
             {
-                return this.avzi(x);
+                return this.SaleAmount(x);
             }
 
             /// <summary>
-            /// This mirrors avzk for goods sales, with AccID prefix "TaxSale_" and subgroup 103.
+            /// This mirrors BuildServiceLine for goods sales, with AccID prefix "TaxSale_" and subgroup 103.
             /// </summary>
-            internal LargeQueryModel.TBSingle avzr(System.Linq.IGrouping<double, LargeQueryModel.TBSalesList.TaxAgg> g)
+            internal LargeQueryModel.TBSingle BuildSaleLine(System.Linq.IGrouping<double, LargeQueryModel.TBSalesList.TaxAgg> g)
             {
                 LargeQueryModel.TBSingle obj = new LargeQueryModel.TBSingle();
                 obj.AccID = "TaxSale_" + g.Key;
@@ -4799,7 +4799,7 @@ $" WHERE si.`status`!='Disable' {pendingPost} {d}";
 
             internal double SaleSignedAmount(LargeQueryModel.TBSalesList.TaxAgg x)
             {
-                return this.avzi(x) * (x.IsReturn ? -1 : 1);
+                return this.SaleAmount(x) * (x.IsReturn ? -1 : 1);
             }
 
             internal bool SaleIsInPeriodForDebit(LargeQueryModel.TBSalesList.TaxAgg x)
@@ -4813,7 +4813,7 @@ $" WHERE si.`status`!='Disable' {pendingPost} {d}";
 
             internal double SaleDebitAmount(LargeQueryModel.TBSalesList.TaxAgg x)
             {
-                return this.avzi(x);
+                return this.SaleAmount(x);
             }
 
             internal bool SaleIsInPeriodForCredit(LargeQueryModel.TBSalesList.TaxAgg x)
@@ -4827,13 +4827,13 @@ $" WHERE si.`status`!='Disable' {pendingPost} {d}";
 
             internal double SaleCreditAmount(LargeQueryModel.TBSalesList.TaxAgg x)
             {
-                return this.avzi(x);
+                return this.SaleAmount(x);
             }
 
             /// <summary>
             /// Builds the purchase line for one tax rate from every item at that rate, of any mode.
             /// </summary>
-            internal LargeQueryModel.TBSingle avzy(System.Linq.IGrouping<double, LargeQueryModel.TBPurchaseList.TBPurchaseInvoice.TBPurchaseItem> g)
+            internal LargeQueryModel.TBSingle BuildPurchaseLine(System.Linq.IGrouping<double, LargeQueryModel.TBPurchaseList.TBPurchaseInvoice.TBPurchaseItem> g)
             {
                 LargeQueryModel.TBSingle obj = new LargeQueryModel.TBSingle();
                 obj.AccID = "TaxPurchase_" + g.Key;
@@ -4857,7 +4857,7 @@ $" WHERE si.`status`!='Disable' {pendingPost} {d}";
                     selector = (purchaseOpeningSelector = new System.Func<LargeQueryModel.TBPurchaseList.TBPurchaseInvoice.TBPurchaseItem, double>(PurchaseOpeningAmount));
                 }
                 // Unlike the sales lines, the purchase opening is not negated and ignores Mode.
-                // Every item dated before _fromDate, returns included, adds its avzj amount as a
+                // Every item dated before _fromDate, returns included, adds its PurchaseAmount as a
                 // positive value.
                 obj.opening = System.Linq.Enumerable.Sum<LargeQueryModel.TBPurchaseList.TBPurchaseInvoice.TBPurchaseItem>(filteredStock, selector);
                 System.Linq.IGrouping<double, LargeQueryModel.TBPurchaseList.TBPurchaseInvoice.TBPurchaseItem> source2 = g;
@@ -4898,7 +4898,7 @@ $" WHERE si.`status`!='Disable' {pendingPost} {d}";
 
             internal double PurchaseOpeningAmount(LargeQueryModel.TBPurchaseList.TBPurchaseInvoice.TBPurchaseItem x)
             {
-                return this.avzj(x);
+                return this.PurchaseAmount(x);
             }
 
             internal bool PurchaseIsInPeriodForDebit(LargeQueryModel.TBPurchaseList.TBPurchaseInvoice.TBPurchaseItem x)
@@ -4912,7 +4912,7 @@ $" WHERE si.`status`!='Disable' {pendingPost} {d}";
 
             internal double PurchaseDebitAmount(LargeQueryModel.TBPurchaseList.TBPurchaseInvoice.TBPurchaseItem x)
             {
-                return this.avzj(x);
+                return this.PurchaseAmount(x);
             }
 
             internal bool PurchaseIsInPeriodForCredit(LargeQueryModel.TBPurchaseList.TBPurchaseInvoice.TBPurchaseItem x)
@@ -4928,14 +4928,14 @@ $" WHERE si.`status`!='Disable' {pendingPost} {d}";
             {
                 // Returns are negated here, so Credit comes out negative when the amounts are
                 // positive. For example, a return with Taxable 60 and taxFree false gives -60.
-                return this.avzj(x) * -1.0;
+                return this.PurchaseAmount(x) * -1.0;
             }
 
             /// <summary>
             /// Builds the incoming stock-transfer line for one tax rate. It has no in-or-out or
             /// local filter of its own, so g must already hold only the items meant for this line.
             /// </summary>
-            internal LargeQueryModel.TBSingle awaf(System.Linq.IGrouping<double, LargeQueryModel.TBStockTransferList.TBStockTransfer.TBStockTransferItem> g)
+            internal LargeQueryModel.TBSingle BuildTransferInLine(System.Linq.IGrouping<double, LargeQueryModel.TBStockTransferList.TBStockTransfer.TBStockTransferItem> g)
             {
                 LargeQueryModel.TBSingle obj = new LargeQueryModel.TBSingle();
                 obj.AccID = "TaxStockTransferIn_" + g.Key;
