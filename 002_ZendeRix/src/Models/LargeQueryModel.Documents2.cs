@@ -669,12 +669,12 @@ namespace ZendeRix.Models
             public double StockOut { get; set; }
         }
 
-        private sealed partial class ewz
+        private sealed partial class CachedFilters
         {
             // Cached delegates of the account-statement builders (built on first use).
-            public static Func<TBSalesList.TaxAgg, bool> avbq, avbr, avbu, avbv;
-            public static Func<TBPurchaseList.TBPurchaseInvoice.TBPurchaseItem, bool> avbz, avca;
-            public static Func<TBStockTransferList.TBStockTransfer.TBStockTransferItem, double> avce, avcf;
+            public static Func<TBSalesList.TaxAgg, bool> serviceIsReturn, serviceIsNotReturn, saleIsReturn, saleIsNotReturn;
+            public static Func<TBPurchaseList.TBPurchaseInvoice.TBPurchaseItem, bool> isPurchaseOrInterBranch, isPurchaseReturn;
+            public static Func<TBStockTransferList.TBStockTransfer.TBStockTransferItem, double> transferOpeningValue, transferDebitValue;
         }
     }
 }

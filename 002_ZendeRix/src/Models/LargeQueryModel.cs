@@ -4664,7 +4664,7 @@ $" WHERE si.`status`!='Disable' {pendingPost} {d}";
                 // Debit takes only in-period returns, and adds them unsigned through
                 // ServiceDebitAmount; sales go to Credit below. For example, an in-period sale of
                 // 200 and a return of 50 give Debit 50 and Credit 200.
-                System.Collections.Generic.IEnumerable<LargeQueryModel.TBSalesList.TaxAgg> filteredStock2 = System.Linq.Enumerable.Where<LargeQueryModel.TBSalesList.TaxAgg>(System.Linq.Enumerable.Where<LargeQueryModel.TBSalesList.TaxAgg>(source2, predicate2), LargeQueryModel.ewz.avbq ?? (LargeQueryModel.ewz.avbq = new System.Func<LargeQueryModel.TBSalesList.TaxAgg, bool>(LargeQueryModel.ewz.auwe.avol)));
+                System.Collections.Generic.IEnumerable<LargeQueryModel.TBSalesList.TaxAgg> filteredStock2 = System.Linq.Enumerable.Where<LargeQueryModel.TBSalesList.TaxAgg>(System.Linq.Enumerable.Where<LargeQueryModel.TBSalesList.TaxAgg>(source2, predicate2), LargeQueryModel.CachedFilters.serviceIsReturn ?? (LargeQueryModel.CachedFilters.serviceIsReturn = new System.Func<LargeQueryModel.TBSalesList.TaxAgg, bool>(LargeQueryModel.CachedFilters.Instance.ServiceIsReturn)));
                 Func<LargeQueryModel.TBSalesList.TaxAgg, double> selector2;
                 if ((selector2 = serviceDebitSelector) == null)
                 {
@@ -4680,7 +4680,7 @@ $" WHERE si.`status`!='Disable' {pendingPost} {d}";
                     predicate3 = (serviceCreditFilter = new System.Func<LargeQueryModel.TBSalesList.TaxAgg, bool>(ServiceIsInPeriodForCredit));
                 }
                 // Credit takes only in-period entries that are not returns.
-                System.Collections.Generic.IEnumerable<LargeQueryModel.TBSalesList.TaxAgg> filteredStock3 = System.Linq.Enumerable.Where<LargeQueryModel.TBSalesList.TaxAgg>(System.Linq.Enumerable.Where<LargeQueryModel.TBSalesList.TaxAgg>(source3, predicate3), LargeQueryModel.ewz.avbr ?? (LargeQueryModel.ewz.avbr = new System.Func<LargeQueryModel.TBSalesList.TaxAgg, bool>(LargeQueryModel.ewz.auwe.avom)));
+                System.Collections.Generic.IEnumerable<LargeQueryModel.TBSalesList.TaxAgg> filteredStock3 = System.Linq.Enumerable.Where<LargeQueryModel.TBSalesList.TaxAgg>(System.Linq.Enumerable.Where<LargeQueryModel.TBSalesList.TaxAgg>(source3, predicate3), LargeQueryModel.CachedFilters.serviceIsNotReturn ?? (LargeQueryModel.CachedFilters.serviceIsNotReturn = new System.Func<LargeQueryModel.TBSalesList.TaxAgg, bool>(LargeQueryModel.CachedFilters.Instance.ServiceIsNotReturn)));
                 Func<LargeQueryModel.TBSalesList.TaxAgg, double> selector3;
                 if ((selector3 = serviceCreditSelector) == null)
                 {
@@ -4769,7 +4769,7 @@ $" WHERE si.`status`!='Disable' {pendingPost} {d}";
                 {
                     predicate2 = (saleDebitFilter = new System.Func<LargeQueryModel.TBSalesList.TaxAgg, bool>(SaleIsInPeriodForDebit));
                 }
-                System.Collections.Generic.IEnumerable<LargeQueryModel.TBSalesList.TaxAgg> filteredStock2 = System.Linq.Enumerable.Where<LargeQueryModel.TBSalesList.TaxAgg>(System.Linq.Enumerable.Where<LargeQueryModel.TBSalesList.TaxAgg>(source2, predicate2), LargeQueryModel.ewz.avbu ?? (LargeQueryModel.ewz.avbu = new System.Func<LargeQueryModel.TBSalesList.TaxAgg, bool>(LargeQueryModel.ewz.auwe.avop)));
+                System.Collections.Generic.IEnumerable<LargeQueryModel.TBSalesList.TaxAgg> filteredStock2 = System.Linq.Enumerable.Where<LargeQueryModel.TBSalesList.TaxAgg>(System.Linq.Enumerable.Where<LargeQueryModel.TBSalesList.TaxAgg>(source2, predicate2), LargeQueryModel.CachedFilters.saleIsReturn ?? (LargeQueryModel.CachedFilters.saleIsReturn = new System.Func<LargeQueryModel.TBSalesList.TaxAgg, bool>(LargeQueryModel.CachedFilters.Instance.SaleIsReturn)));
                 Func<LargeQueryModel.TBSalesList.TaxAgg, double> selector2;
                 if ((selector2 = saleDebitSelector) == null)
                 {
@@ -4782,7 +4782,7 @@ $" WHERE si.`status`!='Disable' {pendingPost} {d}";
                 {
                     predicate3 = (saleCreditFilter = new System.Func<LargeQueryModel.TBSalesList.TaxAgg, bool>(SaleIsInPeriodForCredit));
                 }
-                System.Collections.Generic.IEnumerable<LargeQueryModel.TBSalesList.TaxAgg> filteredStock3 = System.Linq.Enumerable.Where<LargeQueryModel.TBSalesList.TaxAgg>(System.Linq.Enumerable.Where<LargeQueryModel.TBSalesList.TaxAgg>(source3, predicate3), LargeQueryModel.ewz.avbv ?? (LargeQueryModel.ewz.avbv = new System.Func<LargeQueryModel.TBSalesList.TaxAgg, bool>(LargeQueryModel.ewz.auwe.avoq)));
+                System.Collections.Generic.IEnumerable<LargeQueryModel.TBSalesList.TaxAgg> filteredStock3 = System.Linq.Enumerable.Where<LargeQueryModel.TBSalesList.TaxAgg>(System.Linq.Enumerable.Where<LargeQueryModel.TBSalesList.TaxAgg>(source3, predicate3), LargeQueryModel.CachedFilters.saleIsNotReturn ?? (LargeQueryModel.CachedFilters.saleIsNotReturn = new System.Func<LargeQueryModel.TBSalesList.TaxAgg, bool>(LargeQueryModel.CachedFilters.Instance.SaleIsNotReturn)));
                 Func<LargeQueryModel.TBSalesList.TaxAgg, double> selector3;
                 if ((selector3 = saleCreditSelector) == null)
                 {
@@ -4868,7 +4868,7 @@ $" WHERE si.`status`!='Disable' {pendingPost} {d}";
                 }
                 // Debit covers in-period Purchase and InterBranchPurchase items. In-period items
                 // of any mode other than these and Return land in neither Debit nor Credit.
-                System.Collections.Generic.IEnumerable<LargeQueryModel.TBPurchaseList.TBPurchaseInvoice.TBPurchaseItem> filteredStock2 = System.Linq.Enumerable.Where<LargeQueryModel.TBPurchaseList.TBPurchaseInvoice.TBPurchaseItem>(System.Linq.Enumerable.Where<LargeQueryModel.TBPurchaseList.TBPurchaseInvoice.TBPurchaseItem>(source2, predicate2), LargeQueryModel.ewz.avbz ?? (LargeQueryModel.ewz.avbz = new System.Func<LargeQueryModel.TBPurchaseList.TBPurchaseInvoice.TBPurchaseItem, bool>(LargeQueryModel.ewz.auwe.avou)));
+                System.Collections.Generic.IEnumerable<LargeQueryModel.TBPurchaseList.TBPurchaseInvoice.TBPurchaseItem> filteredStock2 = System.Linq.Enumerable.Where<LargeQueryModel.TBPurchaseList.TBPurchaseInvoice.TBPurchaseItem>(System.Linq.Enumerable.Where<LargeQueryModel.TBPurchaseList.TBPurchaseInvoice.TBPurchaseItem>(source2, predicate2), LargeQueryModel.CachedFilters.isPurchaseOrInterBranch ?? (LargeQueryModel.CachedFilters.isPurchaseOrInterBranch = new System.Func<LargeQueryModel.TBPurchaseList.TBPurchaseInvoice.TBPurchaseItem, bool>(LargeQueryModel.CachedFilters.Instance.IsPurchaseOrInterBranch)));
                 Func<LargeQueryModel.TBPurchaseList.TBPurchaseInvoice.TBPurchaseItem, double> selector2;
                 if ((selector2 = purchaseDebitSelector) == null)
                 {
@@ -4881,7 +4881,7 @@ $" WHERE si.`status`!='Disable' {pendingPost} {d}";
                 {
                     predicate3 = (purchaseCreditFilter = new System.Func<LargeQueryModel.TBPurchaseList.TBPurchaseInvoice.TBPurchaseItem, bool>(PurchaseIsInPeriodForCredit));
                 }
-                System.Collections.Generic.IEnumerable<LargeQueryModel.TBPurchaseList.TBPurchaseInvoice.TBPurchaseItem> filteredStock3 = System.Linq.Enumerable.Where<LargeQueryModel.TBPurchaseList.TBPurchaseInvoice.TBPurchaseItem>(System.Linq.Enumerable.Where<LargeQueryModel.TBPurchaseList.TBPurchaseInvoice.TBPurchaseItem>(source3, predicate3), LargeQueryModel.ewz.avca ?? (LargeQueryModel.ewz.avca = new System.Func<LargeQueryModel.TBPurchaseList.TBPurchaseInvoice.TBPurchaseItem, bool>(LargeQueryModel.ewz.auwe.avov)));
+                System.Collections.Generic.IEnumerable<LargeQueryModel.TBPurchaseList.TBPurchaseInvoice.TBPurchaseItem> filteredStock3 = System.Linq.Enumerable.Where<LargeQueryModel.TBPurchaseList.TBPurchaseInvoice.TBPurchaseItem>(System.Linq.Enumerable.Where<LargeQueryModel.TBPurchaseList.TBPurchaseInvoice.TBPurchaseItem>(source3, predicate3), LargeQueryModel.CachedFilters.isPurchaseReturn ?? (LargeQueryModel.CachedFilters.isPurchaseReturn = new System.Func<LargeQueryModel.TBPurchaseList.TBPurchaseInvoice.TBPurchaseItem, bool>(LargeQueryModel.CachedFilters.Instance.IsPurchaseReturn)));
                 Func<LargeQueryModel.TBPurchaseList.TBPurchaseInvoice.TBPurchaseItem, double> selector3;
                 if ((selector3 = purchaseCreditSelector) == null)
                 {
@@ -4958,7 +4958,7 @@ $" WHERE si.`status`!='Disable' {pendingPost} {d}";
                 System.Collections.Generic.IEnumerable<LargeQueryModel.TBStockTransferList.TBStockTransfer.TBStockTransferItem> source2 = System.Linq.Enumerable.Where<LargeQueryModel.TBStockTransferList.TBStockTransfer.TBStockTransferItem>(source, predicate);
                 // Transfers are valued as bp times Qty and ignore taxFree. For example, bp 40 and
                 // Qty 3 add 120.
-                obj.opening = System.Linq.Enumerable.Sum<LargeQueryModel.TBStockTransferList.TBStockTransfer.TBStockTransferItem>(source2, LargeQueryModel.ewz.avce ?? (LargeQueryModel.ewz.avce = new System.Func<LargeQueryModel.TBStockTransferList.TBStockTransfer.TBStockTransferItem, double>(LargeQueryModel.ewz.auwe.avoz)));
+                obj.opening = System.Linq.Enumerable.Sum<LargeQueryModel.TBStockTransferList.TBStockTransfer.TBStockTransferItem>(source2, LargeQueryModel.CachedFilters.transferOpeningValue ?? (LargeQueryModel.CachedFilters.transferOpeningValue = new System.Func<LargeQueryModel.TBStockTransferList.TBStockTransfer.TBStockTransferItem, double>(LargeQueryModel.CachedFilters.Instance.TransferOpeningValue)));
                 System.Linq.IGrouping<double, LargeQueryModel.TBStockTransferList.TBStockTransfer.TBStockTransferItem> source3 = g;
                 Func<LargeQueryModel.TBStockTransferList.TBStockTransfer.TBStockTransferItem, bool> predicate2;
                 if ((predicate2 = transferDebitFilter) == null)
@@ -4968,7 +4968,7 @@ $" WHERE si.`status`!='Disable' {pendingPost} {d}";
                 System.Collections.Generic.IEnumerable<LargeQueryModel.TBStockTransferList.TBStockTransfer.TBStockTransferItem> source4 = System.Linq.Enumerable.Where<LargeQueryModel.TBStockTransferList.TBStockTransfer.TBStockTransferItem>(source3, predicate2);
                 // Only opening and Debit are set here; Credit keeps whatever value TBSingle starts
                 // with.
-                obj.Debit = System.Linq.Enumerable.Sum<LargeQueryModel.TBStockTransferList.TBStockTransfer.TBStockTransferItem>(source4, LargeQueryModel.ewz.avcf ?? (LargeQueryModel.ewz.avcf = new System.Func<LargeQueryModel.TBStockTransferList.TBStockTransfer.TBStockTransferItem, double>(LargeQueryModel.ewz.auwe.avpa)));
+                obj.Debit = System.Linq.Enumerable.Sum<LargeQueryModel.TBStockTransferList.TBStockTransfer.TBStockTransferItem>(source4, LargeQueryModel.CachedFilters.transferDebitValue ?? (LargeQueryModel.CachedFilters.transferDebitValue = new System.Func<LargeQueryModel.TBStockTransferList.TBStockTransfer.TBStockTransferItem, double>(LargeQueryModel.CachedFilters.Instance.TransferDebitValue)));
                 return obj;
             }
 
@@ -4988,56 +4988,56 @@ $" WHERE si.`status`!='Disable' {pendingPost} {d}";
         }
 
 
-        private sealed partial class ewz
+        private sealed partial class CachedFilters
         {
             /// <summary>
             /// This is a single shared instance whose methods use no instance state. That lets the
             /// delegates built from them be cached in static fields and shared by all callers.
             /// </summary>
-            public static readonly LargeQueryModel.ewz auwe = new LargeQueryModel.ewz();
+            public static readonly LargeQueryModel.CachedFilters Instance = new LargeQueryModel.CachedFilters();
 
-            public ewz()
+            public CachedFilters()
             {
             }
 
-            internal System.Collections.Generic.IEnumerable<LargeQueryModel.TBPurchaseList.TBPurchaseInvoice.TBPurchaseItem> avnx(LargeQueryModel.TBPurchaseList.TBPurchaseInvoice x)
+            internal System.Collections.Generic.IEnumerable<LargeQueryModel.TBPurchaseList.TBPurchaseInvoice.TBPurchaseItem> PurchaseItems(LargeQueryModel.TBPurchaseList.TBPurchaseInvoice x)
             {
                 return x.Data;
             }
 
-            internal bool avny(LargeQueryModel.TransferRow x)
+            internal bool IsNotLocalRow(LargeQueryModel.TransferRow x)
             {
                 // Keeps only rows whose Local is false.
                 return !x.Local;
             }
 
-            internal bool avnz(LargeQueryModel.TBStockTransferList.TBStockTransfer x)
+            internal bool IsNotLocalTransfer(LargeQueryModel.TBStockTransferList.TBStockTransfer x)
             {
                 // Keeps only transfers whose IsLocalTransfer is false.
                 return !x.IsLocalTransfer;
             }
 
-            internal System.Collections.Generic.IEnumerable<LargeQueryModel.TBStockTransferList.TBStockTransfer.TBStockTransferItem> avoa(LargeQueryModel.TBStockTransferList.TBStockTransfer x)
+            internal System.Collections.Generic.IEnumerable<LargeQueryModel.TBStockTransferList.TBStockTransfer.TBStockTransferItem> TransferItems(LargeQueryModel.TBStockTransferList.TBStockTransfer x)
             {
                 return x.Data;
             }
 
-            internal bool avol(LargeQueryModel.TBSalesList.TaxAgg x)
+            internal bool ServiceIsReturn(LargeQueryModel.TBSalesList.TaxAgg x)
             {
                 return x.IsReturn;
             }
 
-            internal bool avom(LargeQueryModel.TBSalesList.TaxAgg x)
+            internal bool ServiceIsNotReturn(LargeQueryModel.TBSalesList.TaxAgg x)
             {
                 return !x.IsReturn;
             }
 
-            internal bool avop(LargeQueryModel.TBSalesList.TaxAgg x)
+            internal bool SaleIsReturn(LargeQueryModel.TBSalesList.TaxAgg x)
             {
                 return x.IsReturn;
             }
 
-            internal bool avoq(LargeQueryModel.TBSalesList.TaxAgg x)
+            internal bool SaleIsNotReturn(LargeQueryModel.TBSalesList.TaxAgg x)
             {
                 return !x.IsReturn;
             }
@@ -5046,7 +5046,7 @@ $" WHERE si.`status`!='Disable' {pendingPost} {d}";
             /// This returns true for Purchase and InterBranchPurchase; every other mode, Return
             /// included, gives false.
             /// </summary>
-            internal bool avou(LargeQueryModel.TBPurchaseList.TBPurchaseInvoice.TBPurchaseItem x)
+            internal bool IsPurchaseOrInterBranch(LargeQueryModel.TBPurchaseList.TBPurchaseInvoice.TBPurchaseItem x)
             {
                 if (x.Mode != ZendeRix.Constants.PurchaseMode.Purchase)
                 {
@@ -5055,21 +5055,21 @@ $" WHERE si.`status`!='Disable' {pendingPost} {d}";
                 return true;
             }
 
-            internal bool avov(LargeQueryModel.TBPurchaseList.TBPurchaseInvoice.TBPurchaseItem x)
+            internal bool IsPurchaseReturn(LargeQueryModel.TBPurchaseList.TBPurchaseInvoice.TBPurchaseItem x)
             {
-                // This matches only Return, so avou and avov never both accept the same item.
+                // This matches only Return, so IsPurchaseOrInterBranch and IsPurchaseReturn never both accept the same item.
                 return x.Mode == ZendeRix.Constants.PurchaseMode.Return;
             }
 
             /// <summary>
             /// The transfer value is bp times Qty; for example, bp 40 and Qty 3 give 120.
             /// </summary>
-            internal double avoz(LargeQueryModel.TBStockTransferList.TBStockTransfer.TBStockTransferItem x)
+            internal double TransferOpeningValue(LargeQueryModel.TBStockTransferList.TBStockTransfer.TBStockTransferItem x)
             {
                 return x.bp * x.Qty;
             }
 
-            internal double avpa(LargeQueryModel.TBStockTransferList.TBStockTransfer.TBStockTransferItem x)
+            internal double TransferDebitValue(LargeQueryModel.TBStockTransferList.TBStockTransfer.TBStockTransferItem x)
             {
                 return x.bp * x.Qty;
             }
