@@ -1727,7 +1727,7 @@ namespace ZendeRix.Models
                     Costcentre = x.Costcentre, 
                     ChequeStatus = x.ChequeStatus,
                     IsForecastCheque = x.IsForecastCheque,
-                    LinkTo = x.LinkTo == null ? null : (TBLinkTo)x.LinkTo.ShallowCopy(),
+                    LinkTo = x.LinkTo == null ? null : x.LinkTo.ShallowCopy(),
                     LpoNo = x.LpoNo
                 }));
         }
