@@ -41,7 +41,7 @@ namespace ZendeRix.Models
         /// </summary>
         static int pix2mm(int val, int dpi = 300)
         {
-            return (int)((double)val / 0.0393701) / dpi;
+            return (int)(val / 0.0393701) / dpi;
         }
 
         /// <summary>
