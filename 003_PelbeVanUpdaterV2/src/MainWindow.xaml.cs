@@ -28,7 +28,7 @@ namespace PelbeVan_UpdaterV2
             InitializeComponent();
             PositionWindow();
             InitializeTimer();
-            DataContext = (object)VM;
+            DataContext = VM;
         }
 
         private async void Window_Loaded(object sender, RoutedEventArgs e)
@@ -104,7 +104,7 @@ namespace PelbeVan_UpdaterV2
 
             public event PropertyChangedEventHandler? PropertyChanged;
 
-            protected void OnPropertyChanged([CallerMemberName] string? propertyName = null) => PropertyChanged?.Invoke((object)this, new PropertyChangedEventArgs(propertyName));
+            protected void OnPropertyChanged([CallerMemberName] string? propertyName = null) => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 
             public string StatusMessage
             {
@@ -213,7 +213,7 @@ namespace PelbeVan_UpdaterV2
                         await CheckForVersionUpdates();
                         if (ServerVersionDetails == null)
                             return;
-                        VersionDetails? serverCopy = JsonConvert.DeserializeObject<VersionDetails>(JsonConvert.SerializeObject((object)ServerVersionDetails));
+                        VersionDetails? serverCopy = JsonConvert.DeserializeObject<VersionDetails>(JsonConvert.SerializeObject(ServerVersionDetails));
                         LocalVersionDetails = ServerVersionDetails;
                         LocalVersionDetails.ActiveUpdate.build = 0;
                         LocalVersionDetails.ActiveUpdate.IsUpdated = false;
@@ -273,7 +273,7 @@ namespace PelbeVan_UpdaterV2
                     if (ServerVersionDetails == null)
                         return false;
                     ServerVersionDetails.ActiveUpdate.next_check_on = DateTime.Today.AddDays(1.0);
-                    string content = JsonConvert.SerializeObject((object)ServerVersionDetails, Formatting.Indented);
+                    string content = JsonConvert.SerializeObject(ServerVersionDetails, Formatting.Indented);
                     await System.IO.File.WriteAllTextAsync("BuildDetails.txt", content);
                     return true;
                 }
@@ -301,7 +301,7 @@ namespace PelbeVan_UpdaterV2
                             {
                                 using (FileStream fileStream = new FileStream(destinationPath, FileMode.Create, System.IO.FileAccess.Write, FileShare.None, 8192, true))
                                 {
-                                    await contentStream.CopyToAsync((Stream)fileStream);
+                                    await contentStream.CopyToAsync(fileStream);
                                     await fileStream.FlushAsync();
                                 }
                             }
