@@ -167,13 +167,10 @@ namespace PelbeVan_UpdaterV2
                     await initVm.CheckForLocalBuildNumber();
                 if (initVm.LocalVersionDetails == null && initVm.ServerVersionDetails == null)
                     return false;
-                VersionDetails serverVersionDetails;
                 if (initVm.LocalVersionDetails != null && !initVm.LocalVersionDetails.ActiveUpdate.IsUpdated && initVm.LocalVersionDetails.ActiveUpdate.IsDownloaded && System.IO.File.Exists("PelbeVanLatest.zip"))
                 {
                     initVm.ButtonContent = "INSTALL NOW";
-                    UpdaterVM updaterVm = initVm;
-                    serverVersionDetails = initVm.LocalVersionDetails;
-                    updaterVm.ServerVersionDetails = serverVersionDetails;
+                    initVm.ServerVersionDetails = initVm.LocalVersionDetails;
                     initVm.OnPropertyChanged("ServerVersionDetails");
                     return true;
                 }
@@ -190,8 +187,7 @@ namespace PelbeVan_UpdaterV2
                 if (initVm.LocalVersionDetails != null && initVm.ServerVersionDetails != null)
                 {
                     int build = initVm.ServerVersionDetails.ActiveUpdate.build;
-                    serverVersionDetails = initVm.LocalVersionDetails;
-                    int num = serverVersionDetails.ActiveUpdate.build;
+                    int num = initVm.LocalVersionDetails.ActiveUpdate.build;
                     if (build > num)
                     {
                         initVm.ButtonContent = "UPDATE NOW";
