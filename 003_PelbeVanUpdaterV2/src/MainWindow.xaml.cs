@@ -65,17 +65,17 @@ namespace PelbeVan_UpdaterV2
             MainWindow mainWindow = this;
             mainWindow.closeTimer.Stop();
             mainWindow.VM.StatusMessage = "Starting update...";
-            bool flag = false;
+            bool succeeded = false;
             if ((mainWindow.VM.ButtonContent ?? "") == "INSTALL NOW")
-                flag = await mainWindow.VM.UnzipDownloaded();
+                succeeded = await mainWindow.VM.UnzipDownloaded();
             if ((mainWindow.VM.ButtonContent ?? "") == "FINISHED")
             {
                 mainWindow.remainingTime = 5;
                 mainWindow.closeTimer.Start();
             }
             else
-                flag = await mainWindow.VM.DownloadFileAsync(mainWindow.VM.ServerVersionDetails?.ActiveUpdate.download_url, "PelbeVanLatest.zip");
-            if (!flag)
+                succeeded = await mainWindow.VM.DownloadFileAsync(mainWindow.VM.ServerVersionDetails?.ActiveUpdate.download_url, "PelbeVanLatest.zip");
+            if (!succeeded)
                 return;
             mainWindow.remainingTime = 5;
             mainWindow.closeTimer.Start();
@@ -186,9 +186,9 @@ namespace PelbeVan_UpdaterV2
                     return false;
                 if (initVm.LocalVersionDetails != null && initVm.ServerVersionDetails != null)
                 {
-                    int build = initVm.ServerVersionDetails.ActiveUpdate.build;
-                    int num = initVm.LocalVersionDetails.ActiveUpdate.build;
-                    if (build > num)
+                    int serverBuild = initVm.ServerVersionDetails.ActiveUpdate.build;
+                    int localBuild = initVm.LocalVersionDetails.ActiveUpdate.build;
+                    if (serverBuild > localBuild)
                     {
                         initVm.ButtonContent = "UPDATE NOW";
                         return true;
