@@ -62,23 +62,22 @@ namespace PelbeVan_UpdaterV2
 
         private async void UpdateButton_Click(object sender, RoutedEventArgs e)
         {
-            MainWindow mainWindow = this;
-            mainWindow.closeTimer.Stop();
-            mainWindow.VM.StatusMessage = "Starting update...";
+            closeTimer.Stop();
+            VM.StatusMessage = "Starting update...";
             bool succeeded = false;
-            if ((mainWindow.VM.ButtonContent ?? "") == "INSTALL NOW")
-                succeeded = await mainWindow.VM.UnzipDownloaded();
-            if ((mainWindow.VM.ButtonContent ?? "") == "FINISHED")
+            if ((VM.ButtonContent ?? "") == "INSTALL NOW")
+                succeeded = await VM.UnzipDownloaded();
+            if ((VM.ButtonContent ?? "") == "FINISHED")
             {
-                mainWindow.remainingTime = 5;
-                mainWindow.closeTimer.Start();
+                remainingTime = 5;
+                closeTimer.Start();
             }
             else
-                succeeded = await mainWindow.VM.DownloadFileAsync(mainWindow.VM.ServerVersionDetails?.ActiveUpdate.download_url, "PelbeVanLatest.zip");
+                succeeded = await VM.DownloadFileAsync(VM.ServerVersionDetails?.ActiveUpdate.download_url, "PelbeVanLatest.zip");
             if (!succeeded)
                 return;
-            mainWindow.remainingTime = 5;
-            mainWindow.closeTimer.Start();
+            remainingTime = 5;
+            closeTimer.Start();
         }
 
         private void btnClose_Click(object sender, RoutedEventArgs e) => Close();
@@ -162,35 +161,34 @@ namespace PelbeVan_UpdaterV2
 
             public async Task<bool> InitVM()
             {
-                UpdaterVM initVm = this;
-                if (initVm.LocalVersionDetails == null)
-                    await initVm.CheckForLocalBuildNumber();
-                if (initVm.LocalVersionDetails == null && initVm.ServerVersionDetails == null)
+                if (LocalVersionDetails == null)
+                    await CheckForLocalBuildNumber();
+                if (LocalVersionDetails == null && ServerVersionDetails == null)
                     return false;
-                if (initVm.LocalVersionDetails != null && !initVm.LocalVersionDetails.ActiveUpdate.IsUpdated && initVm.LocalVersionDetails.ActiveUpdate.IsDownloaded && System.IO.File.Exists("PelbeVanLatest.zip"))
+                if (LocalVersionDetails != null && !LocalVersionDetails.ActiveUpdate.IsUpdated && LocalVersionDetails.ActiveUpdate.IsDownloaded && System.IO.File.Exists("PelbeVanLatest.zip"))
                 {
-                    initVm.ButtonContent = "INSTALL NOW";
-                    initVm.ServerVersionDetails = initVm.LocalVersionDetails;
-                    initVm.OnPropertyChanged("ServerVersionDetails");
+                    ButtonContent = "INSTALL NOW";
+                    ServerVersionDetails = LocalVersionDetails;
+                    OnPropertyChanged("ServerVersionDetails");
                     return true;
                 }
-                if (initVm.LocalVersionDetails != null && !initVm.LocalVersionDetails.ActiveUpdate.IsUpdated && initVm.LocalVersionDetails.ActiveUpdate.IsDownloaded && !System.IO.File.Exists("PelbeVanLatest.zip"))
+                if (LocalVersionDetails != null && !LocalVersionDetails.ActiveUpdate.IsUpdated && LocalVersionDetails.ActiveUpdate.IsDownloaded && !System.IO.File.Exists("PelbeVanLatest.zip"))
                 {
-                    initVm.ButtonContent = "UPDATE NOW";
-                    await initVm.CheckForVersionUpdates();
+                    ButtonContent = "UPDATE NOW";
+                    await CheckForVersionUpdates();
                     return true;
                 }
-                if (initVm.ServerVersionDetails == null)
-                    await initVm.CheckForVersionUpdates();
-                if (initVm.ServerVersionDetails == null)
+                if (ServerVersionDetails == null)
+                    await CheckForVersionUpdates();
+                if (ServerVersionDetails == null)
                     return false;
-                if (initVm.LocalVersionDetails != null && initVm.ServerVersionDetails != null)
+                if (LocalVersionDetails != null && ServerVersionDetails != null)
                 {
-                    int serverBuild = initVm.ServerVersionDetails.ActiveUpdate.build;
-                    int localBuild = initVm.LocalVersionDetails.ActiveUpdate.build;
+                    int serverBuild = ServerVersionDetails.ActiveUpdate.build;
+                    int localBuild = LocalVersionDetails.ActiveUpdate.build;
                     if (serverBuild > localBuild)
                     {
-                        initVm.ButtonContent = "UPDATE NOW";
+                        ButtonContent = "UPDATE NOW";
                         return true;
                     }
                 }
@@ -282,8 +280,7 @@ namespace PelbeVan_UpdaterV2
 
             public async Task<bool> DownloadFileAsync(string url, string destinationPath)
             {
-                UpdaterVM updaterVm = this;
-                updaterVm.ButtonActive = false;
+                ButtonActive = false;
                 bool IsSuccess = false;
                 try
                 {
@@ -292,7 +289,7 @@ namespace PelbeVan_UpdaterV2
                         using (HttpResponseMessage response = await httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead))
                         {
                             response.EnsureSuccessStatusCode();
-                            updaterVm.StatusMessage = "Downloading file...";
+                            StatusMessage = "Downloading file...";
                             using (Stream contentStream = await response.Content.ReadAsStreamAsync())
                             {
                                 using (FileStream fileStream = new FileStream(destinationPath, FileMode.Create, System.IO.FileAccess.Write, FileShare.None, 8192, true))
@@ -301,56 +298,55 @@ namespace PelbeVan_UpdaterV2
                                     await fileStream.FlushAsync();
                                 }
                             }
-                            updaterVm.StatusMessage = "Downloaded!";
-                            updaterVm.ButtonContent = "INSTALL NOW";
-                            updaterVm.ServerVersionDetails.ActiveUpdate.IsUpdated = false;
-                            updaterVm.ServerVersionDetails.ActiveUpdate.IsDownloaded = true;
-                            IsSuccess = await updaterVm.WriteVersionFile();
+                            StatusMessage = "Downloaded!";
+                            ButtonContent = "INSTALL NOW";
+                            ServerVersionDetails.ActiveUpdate.IsUpdated = false;
+                            ServerVersionDetails.ActiveUpdate.IsDownloaded = true;
+                            IsSuccess = await WriteVersionFile();
                             if (!IsSuccess)
                                 return IsSuccess;
                             await Task.Delay(100);
-                            IsSuccess = await updaterVm.UnzipDownloaded();
+                            IsSuccess = await UnzipDownloaded();
                         }
                     }
                 }
                 catch (Exception ex)
                 {
-                    updaterVm.StatusMessage = ex.Message;
+                    StatusMessage = ex.Message;
                 }
-                updaterVm.ButtonActive = true;
+                ButtonActive = true;
                 return IsSuccess;
             }
 
             public async Task<bool> UnzipDownloaded()
             {
-                UpdaterVM updaterVm = this;
                 bool IsSuccess = false;
-                updaterVm.ButtonActive = false;
+                ButtonActive = false;
                 try
                 {
-                    updaterVm.StatusMessage = "Extracting PelbeVan...";
+                    StatusMessage = "Extracting PelbeVan...";
                     string zipPath = "PelbeVanLatest.zip";
                     string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
                     if (System.IO.File.Exists(zipPath))
                     {
                         ZipFile.ExtractToDirectory(zipPath, baseDirectory, true);
-                        updaterVm.StatusMessage = "Unzipped...";
+                        StatusMessage = "Unzipped...";
                         System.IO.File.Delete(zipPath);
                     }
-                    updaterVm.StatusMessage = "Update completed!";
+                    StatusMessage = "Update completed!";
                     IsSuccess = true;
                 }
                 catch (Exception ex)
                 {
-                    updaterVm.StatusMessage = ex.Message;
+                    StatusMessage = ex.Message;
                     IsSuccess = false;
                 }
-                updaterVm.ButtonActive = true;
+                ButtonActive = true;
                 if (IsSuccess)
-                    updaterVm.ButtonContent = "FINISHED";
-                if (IsSuccess && updaterVm.ServerVersionDetails != null)
-                    updaterVm.ServerVersionDetails.ActiveUpdate.IsUpdated = true;
-                await updaterVm.WriteVersionFile();
+                    ButtonContent = "FINISHED";
+                if (IsSuccess && ServerVersionDetails != null)
+                    ServerVersionDetails.ActiveUpdate.IsUpdated = true;
+                await WriteVersionFile();
                 return IsSuccess;
             }
 
