@@ -59,7 +59,7 @@ namespace PelbeVan.ViewModel.HRM
             // "01/03/202431/03/2024".
             string stMessage = "Task report " + this.From_Task_Rpt.SelectedDate.Value.ToString("dd/MM/yyyy") + this.To_Task_Rpt.SelectedDate.Value.ToString("dd/MM/yyyy");
             // Only the first grid and one copy are passed; every other slot is null.
-            PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable("TASK REPORT", stMessage, this.DataGrid_TaskReport, (DataGrid)null, (DataGrid)null, (DataGrid)null, (Grid)null, (Grid)null, (Grid)null, (Grid)null, 1, "Report", (List<string>)null, (List<string>)null, (List<string>)null, (List<string>)null);
+            PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable("TASK REPORT", stMessage, this.DataGrid_TaskReport, null, null, null, null, null, null, null, 1, "Report", null, null, null, null);
         }
 
         private void TaskExport_Click(object sender, RoutedEventArgs e)
@@ -88,16 +88,16 @@ namespace PelbeVan.ViewModel.HRM
                 // Filling the combo has to wait for this query to finish, because Items is cleared
                 // only after the result arrives.
                 DataTable staffTable = await PelbeVanDb.MySQLSelectAda("SELECT * FROM staff_register;", true);
-                ((ItemsControl)this.Cmb_TaskRptStfName).Items.Clear();
-                ((ItemsControl)this.Cmb_TaskRptStfName).Items.Add((object)"All");
+                this.Cmb_TaskRptStfName.Items.Clear();
+                this.Cmb_TaskRptStfName.Items.Add("All");
                 foreach (DataRow row in staffTable.Rows)
                 {
                     ComboBoxItem comboBoxItem = new ComboBoxItem();
-                    ((ContentControl)comboBoxItem).Content = (object)(row["fname_staff"]).ToString();
-                    ((FrameworkElement)comboBoxItem).Tag = (object)(row["idstaff_register"]).ToString();
-                    ((ItemsControl)this.Cmb_TaskRptStfName).Items.Add((object)comboBoxItem);
+                    comboBoxItem.Content = row["fname_staff"].ToString();
+                    comboBoxItem.Tag = row["idstaff_register"].ToString();
+                    this.Cmb_TaskRptStfName.Items.Add(comboBoxItem);
                 }
-                ((System.Windows.Controls.Primitives.Selector)this.Cmb_TaskRptStfName).SelectedIndex = 0;
+                this.Cmb_TaskRptStfName.SelectedIndex = 0;
             }
             catch
             {

@@ -16,7 +16,7 @@ namespace PelbeVan.ViewModel.HRM
             InitializeComponent();
             // Binds to a shared static model, so every instance of this control shows the same
             // state.
-            this.DataContext = (object)PelbevanPref._hrmModel;
+            this.DataContext = PelbevanPref._hrmModel;
         }
 
         private void btnReloadStaff_Click(object sender, RoutedEventArgs e)
@@ -49,18 +49,18 @@ namespace PelbeVan.ViewModel.HRM
             // Settings.
             if (!SettingsModel._PelbevanSet.essl_enable)
             {
-                ((UIElement)this.dialogBlock).Visibility = Visibility.Visible;
+                this.dialogBlock.Visibility = Visibility.Visible;
             }
             else
             {
-                ((UIElement)this.dialogBlock).Visibility = Visibility.Collapsed;
+                this.dialogBlock.Visibility = Visibility.Collapsed;
             }
         }
         private void btnSettings_Click(object sender, RoutedEventArgs e)
         {
             new Settings()
             {
-                Owner = (Window)PelbeVanMainHelper._main
+                Owner = PelbeVanMainHelper._main
             }.ShowDialog();
             // The check runs again after the modal closes, so enabling devices in Settings removes
             // the overlay without reloading.

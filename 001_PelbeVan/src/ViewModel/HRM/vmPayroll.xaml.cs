@@ -31,7 +31,7 @@ namespace PelbeVan.ViewModel.HRM
         public vmPayroll()
         {
             InitializeComponent();
-            this.DataContext = (object)HrmStatic._payrollTemp;
+            this.DataContext = HrmStatic._payrollTemp;
         }
         private async void UserControl_Loaded(object sender, RoutedEventArgs e)
         {
@@ -58,7 +58,7 @@ namespace PelbeVan.ViewModel.HRM
                 this.LoadPayrol();
                 // The same object is already the DataContext, so this reassignment does not
                 // trigger a rebinding.
-                this.DataContext = (object)HrmStatic._payrollTemp;
+                this.DataContext = HrmStatic._payrollTemp;
             }
         }
         /// <summary>
