@@ -53,7 +53,7 @@ namespace PelbeVan
 
 
 
-            this.coslist.Items.Add((object)listBoxItem);
+            this.coslist.Items.Add(listBoxItem);
 
             // The list is shown only when at least one row matched. With no match it stays
             // collapsed from the step above.
@@ -90,7 +90,7 @@ namespace PelbeVan
 
 
 
-            this.coslist1.Items.Add((object)listBoxItem);
+            this.coslist1.Items.Add(listBoxItem);
 
             this.coslist1.Visibility = Visibility.Visible;
 

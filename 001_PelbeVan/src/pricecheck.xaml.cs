@@ -39,8 +39,8 @@ namespace PelbeVan
           this.itemname.Text = d["name"].ToString();
           this.bcode.Text = d["code"].ToString();
           // Prices show as rupees with two decimals. For example, 45.5 shows as ₹45.50.
-          this.price.Text = "₹" + string.Format("{0:0.00}", (object)Convert.ToDouble(d["SellingPrice"].ToString()));
-          this.mrp.Text = "₹" + string.Format("{0:0.00}", (object)Convert.ToDouble(d["mrp"].ToString()));
+          this.price.Text = "₹" + string.Format("{0:0.00}", Convert.ToDouble(d["SellingPrice"].ToString()));
+          this.mrp.Text = "₹" + string.Format("{0:0.00}", Convert.ToDouble(d["mrp"].ToString()));
           this.cat.Text = d["Category"].ToString();
           this.cat1.Text = d["main"].ToString();
           this.cat1_Copy.Text = d["Brand"].ToString();
