@@ -35,7 +35,7 @@ namespace PelbeVan.Sales.Booking
             {
                 // Every item in DaySelect must carry a Tag. Days that already hold slots are
                 // removed, so only free weekdays can be picked.
-                ComboBoxItem itemToRemove = DaySelect.Items.Cast<ComboBoxItem>().FirstOrDefault(item => ((System.Windows.FrameworkElement)item).Tag.ToString() == _day.day);
+                ComboBoxItem itemToRemove = DaySelect.Items.Cast<ComboBoxItem>().FirstOrDefault(item => item.Tag.ToString() == _day.day);
                 if (itemToRemove != null)
                 {
                     DaySelect.Items.Remove(itemToRemove);

@@ -66,7 +66,7 @@ namespace PelbeVan.UI.Booking
             Chip? chip = sender as Chip;
             // Throws if the sender is not a Chip, because the cast result is used before any null
             // check.
-            BookingSlotSingle _slotSingle = (chip as Chip).DataContext as BookingSlotSingle;
+            BookingSlotSingle _slotSingle = chip.DataContext as BookingSlotSingle;
             if (_slot == null)
                 return;
             if (_slotDay == null)
@@ -87,7 +87,7 @@ namespace PelbeVan.UI.Booking
         private void chipSlotSingle_DeleteClick(object sender, RoutedEventArgs e)
         {
             Chip? chip = sender as Chip;
-            BookingSlotSingle _slotSingle = (chip as Chip).DataContext as BookingSlotSingle;
+            BookingSlotSingle _slotSingle = chip.DataContext as BookingSlotSingle;
             if (_slot == null)
                 return;
             if (_slotSingle == null)

@@ -21,7 +21,7 @@ namespace PelbeVan.UI.Sales
             SizeChanged += UserControl_SizeChanged;
             // IsUserVisible skips work while hidden, so the layout is recomputed each time the
             // card becomes visible.
-            IsVisibleChanged += (_, e) => { if ((e.NewValue is bool visible) && visible) IsUserVisible((DockPanel)dockMain); };
+            IsVisibleChanged += (_, e) => { if ((e.NewValue is bool visible) && visible) IsUserVisible(dockMain); };
 
         }
 
@@ -165,7 +165,7 @@ namespace PelbeVan.UI.Sales
         {
             // The command runs only for a selected LocationModel, but the picker closes and focus
             // returns to the button either way.
-            var location = (cartLocationList as ListBox)?.SelectedItem as LocationModel;
+            var location = cartLocationList?.SelectedItem as LocationModel;
             if (location != null)
             {
                 Line?.ChangeLocationCommand?.Execute(location);
@@ -266,7 +266,7 @@ namespace PelbeVan.UI.Sales
 
         void UserControl_SizeChanged(object sender, SizeChangedEventArgs e)
         {
-            IsUserVisible((DockPanel)dockMain);
+            IsUserVisible(dockMain);
         }
     }
 }

@@ -140,7 +140,7 @@ public partial class UC_ReportExport : UserControl
 
     public object Data
     {
-        get => (object)GetValue(DataProperty);
+        get => GetValue(DataProperty);
         set => SetValue(DataProperty, value);
     }
 

@@ -23,7 +23,7 @@ namespace PelbeVan.ViewModel.FINANCE
         private void cmbAccGrpMain_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (cmbAccGrpMain.SelectedItem == null) { return; }
-            string selectedGroup = ((ComboBoxItem)(cmbAccGrpMain.SelectedItem as ComboBoxItem)).Content.ToString();
+            string selectedGroup = (cmbAccGrpMain.SelectedItem as ComboBoxItem).Content.ToString();
                 string sql = "SELECT distinct(`mainhead`) AS 'Head' FROM accgroupmain;";
             
             if (selectedGroup.ToLower() == "all") { grdAccGrpGroup.Visibility = Visibility.Hidden; sql = "SELECT *, `group` AS 'Head' FROM accgroupmain;"; }
@@ -71,7 +71,7 @@ namespace PelbeVan.ViewModel.FINANCE
         {
             if (cmbAccGrpGroup.SelectedItem == null) { return; }
             ComboBoxItem selectedGrp = cmbAccGrpGroup.SelectedItem as ComboBoxItem;
-            string selectedGroup = ((ComboBoxItem)selectedGrp).Content.ToString();
+            string selectedGroup = selectedGrp.Content.ToString();
             string sql = "SELECT distinct(`mainhead`) AS 'Head' FROM accgroupmain;";
             if (selectedGroup.ToLower() == "all") 
             { 
