@@ -97,7 +97,7 @@ namespace PelbeVan.UI.Dashbord
             try
             {
                 var svc = ZendeRix.cs.PelbeVanMainHelper2.GetService();
-                svc.Navigate((ZendeRix.Constants.MenuUri)ZendeRix.Constants.MenuUri.TicketDesk);
+                svc.Navigate(ZendeRix.Constants.MenuUri.TicketDesk);
             }
             catch { }
         }

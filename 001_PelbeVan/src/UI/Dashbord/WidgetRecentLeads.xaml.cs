@@ -84,7 +84,7 @@ namespace PelbeVan.UI.Dashbord
             try
             {
                 var svc = ZendeRix.cs.PelbeVanMainHelper2.GetService();
-                svc.Navigate((ZendeRix.Constants.MenuUri)ZendeRix.Constants.MenuUri.LeadsPipeline);
+                svc.Navigate(ZendeRix.Constants.MenuUri.LeadsPipeline);
             }
             catch { }
         }
