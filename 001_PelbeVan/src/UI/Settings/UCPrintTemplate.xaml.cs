@@ -106,7 +106,7 @@ public partial class UCPrintTemplate : UserControl
 
         // Prefers the runtime menu entry; if the runtime, its menu or the entry is missing, falls
         // back to navigating by page name.
-        var marketplace = PelbevanPref._runtime?.Menu?.Data?.FirstOrDefault(x => (int)x.Uri == 11000);
+        var marketplace = PelbevanPref._runtime?.Menu?.Data?.FirstOrDefault(x => x.Uri == MenuUri.MarketPlace);
         if (marketplace is not null)
         {
             PelbeVanMainHelper2.GetService().Navigate(marketplace);
