@@ -20,7 +20,7 @@ namespace PelbeVan
             loadDatas(PelbeVanDb.MySQLString("SELECT slno FROM inventory where uid='" + (MySqlHelper.EscapeString(uid ?? "")) + "';"));
         }
 
-        int ff;
+        int upPressesAtTop;
 
         public inventoryedit()
         {
@@ -167,14 +167,14 @@ namespace PelbeVan
                 }
             }
             // Pressing Up on the first entry returns focus to the item box only on the second
-            // press. ff counts those presses and resets after the jump.
+            // press. upPressesAtTop counts those presses and resets after the jump.
             if (e.Key == System.Windows.Input.Key.Up && itemlist.SelectedIndex == 0)
             {
-                ff++;
-                if (ff == 2)
+                upPressesAtTop++;
+                if (upPressesAtTop == 2)
                 {
                     itemtxt.Focus();
-                    ff = 0;
+                    upPressesAtTop = 0;
                 }
             }
         }

@@ -21,7 +21,7 @@ namespace PelbeVan
     public partial class PurchesReturn : Window
     {
         private readonly System.Windows.Window _form1;
-        private int ff = 0;
+        private int upPressesAtTop = 0;
         public NewInventoryMdlist mdList;
 
         public PurchesReturn(System.Windows.Window s, string invidx = "")
@@ -557,14 +557,14 @@ namespace PelbeVan
             else if (e.Key == Key.Up)
             {
                 // Pressing Up on the first list entry is counted, and focus is only set again on
-                // the second such press. ff stores that count and starts over at 0.
+                // the second such press. upPressesAtTop stores that count and starts over at 0.
                 if (Itemlist.SelectedIndex == 0)
                 {
-                    ff++;
-                    if (ff == 2)
+                    upPressesAtTop++;
+                    if (upPressesAtTop == 2)
                     {
                         Itemlist.Focus();
-                          ff = 0;
+                          upPressesAtTop = 0;
                     }
                 }
             }

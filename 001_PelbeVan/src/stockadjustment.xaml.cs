@@ -27,7 +27,7 @@ namespace PelbeVan
             _id = id;
         }
         InvetoryList _invetorylist = new();
-        int ff;
+        int upPressesAtTop;
         string _id="";
         private void addbtn_Copy3_Click(object sender, RoutedEventArgs e)
         {
@@ -253,11 +253,11 @@ namespace PelbeVan
                 {
                     // Pressing Up twice on the first entry returns focus to the search box. The
                     // counter resets after the jump.
-                    ff = ff + 1;
-                    if (ff==2)
+                    upPressesAtTop = upPressesAtTop + 1;
+                    if (upPressesAtTop==2)
                     {
                         uid.Focus();
-                        ff = 0;
+                        upPressesAtTop = 0;
                     }
                 }
             }

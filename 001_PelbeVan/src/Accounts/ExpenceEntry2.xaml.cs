@@ -145,7 +145,7 @@ namespace PelbeVan.Accounts
                 acclist.SelectedIndex = 0;
             }
         }
-        int ff = 0;
+        int upPressesAtTop = 0;
         private void listUsers_KeyUp(object sender, KeyEventArgs e)
         {
             if (e.Key == Key.Enter)
@@ -158,11 +158,11 @@ namespace PelbeVan.Accounts
             }
             if (e.Key == Key.Up && listUsers.SelectedIndex == 0)
             {
-                ff++;
-                if (ff == 2)
+                upPressesAtTop++;
+                if (upPressesAtTop == 2)
                 {
                     listUsers.Focus();
-                    ff = 0;
+                    upPressesAtTop = 0;
                 }
 
             }
@@ -180,11 +180,11 @@ namespace PelbeVan.Accounts
             }
             if (e.Key == Key.Up && acclist.SelectedIndex == 0)
             {
-                ff++;
-                if (ff == 2)
+                upPressesAtTop++;
+                if (upPressesAtTop == 2)
                 {
                     acclist.Focus();
-                    ff = 0;
+                    upPressesAtTop = 0;
                 }
 
             }

@@ -22,7 +22,7 @@ namespace PelbeVan.Accounts
     {
         #region "-------ini--------"
 
-        int ff;
+        int upPressesAtTop;
         public JournalDatas _JournalDatas = new JournalDatas();
         public JournalList _Journallist = new JournalList();
         public CreditInvModel creditInvModel = new CreditInvModel();
@@ -228,16 +228,16 @@ namespace PelbeVan.Accounts
                 txtStatementSearch.Focus();
             }
             // Up on the first item moves focus back to the search box, but only on the second
-            // press. The first press lets the list handle it, and ff counts the presses.
+            // press. The first press lets the list handle it, and upPressesAtTop counts the presses.
             if (e.Key == Key.Up)
             {
                 if (listUsers.SelectedIndex == 0)
                 {
-                    ff++;
-                    if (ff == 2)
+                    upPressesAtTop++;
+                    if (upPressesAtTop == 2)
                     {
                         txtStatementSearch.Focus();
-                        ff = 0;
+                        upPressesAtTop = 0;
                     }
                 }
             }

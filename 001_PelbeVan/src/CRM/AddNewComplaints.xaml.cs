@@ -34,7 +34,7 @@ namespace PelbeVan.CRM
         /// Counts Up presses made while the first item is selected; every second one refocuses the
         /// list and resets to zero.
         /// </summary>
-        int ff;
+        int upPressesAtTop;
         private void shopList_KeyUp(object sender, KeyEventArgs e)
         {
             var shop = shopList.SelectedItem as ShopDetailsModel;
@@ -50,11 +50,11 @@ namespace PelbeVan.CRM
             }
             if (e.Key == Key.Up && shopList.SelectedIndex == 0)
             {
-                ff += 1;
-                if (ff == 2)
+                upPressesAtTop += 1;
+                if (upPressesAtTop == 2)
                 {
                     shopList.Focus();
-                    ff = 0;
+                    upPressesAtTop = 0;
                 }
             }
         }

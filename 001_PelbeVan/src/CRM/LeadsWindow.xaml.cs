@@ -24,7 +24,7 @@ namespace PelbeVan.CRM
         /// Counts Up presses released while the first suggestion is selected. MobNo_KeyUp_1 moves
         /// focus back to the mobile field when it reaches 2.
         /// </summary>
-        int ff = 0;
+        int upPressesAtTop = 0;
         public LeadsWindow()
         {
             // DataContext is set before InitializeComponent so that XAML bindings resolve against
@@ -163,11 +163,11 @@ namespace PelbeVan.CRM
                 // item 1 to item 0 counts as one, and the next Up leaves the list.
                 if (MobNo.SelectedIndex == 0)
                 {
-                    ff++;
-                    if (ff == 2)
+                    upPressesAtTop++;
+                    if (upPressesAtTop == 2)
                     {
                         Mobile.FocusMobileNumber();
-                        ff = 0;
+                        upPressesAtTop = 0;
                         e.Handled = true;
                     }
                 }

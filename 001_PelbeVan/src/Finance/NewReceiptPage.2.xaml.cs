@@ -37,7 +37,7 @@ namespace PelbeVan.Finance
         /// Counts Up key releases while the first list item is selected; every second one refocuses
         /// the list and resets the count to zero.
         /// </summary>
-        int ff;
+        int upPressesAtTop;
 
         private void payeeList_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
@@ -63,11 +63,11 @@ namespace PelbeVan.Finance
             {
                 if(payeeList.SelectedIndex == 0)
                 {
-                    ff++;
-                    if(ff ==2)
+                    upPressesAtTop++;
+                    if(upPressesAtTop ==2)
                     {
                         payeeList.Focus();
-                        ff = 0;
+                        upPressesAtTop = 0;
                     }
                 }
             }

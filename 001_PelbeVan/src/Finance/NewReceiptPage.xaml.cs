@@ -28,7 +28,7 @@ namespace PelbeVan.Finance
             });
             VM.OpenUpiHistoryAction = (entryNo, amount) => new UpiHistoryWindow(entryNo, amount) { Owner = this }.ShowDialog();
         }
-        int ff = 0;
+        int upPressesAtTop = 0;
 
         private void payeeList_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
         {
@@ -54,11 +54,11 @@ namespace PelbeVan.Finance
                 if (payeeList.SelectedIndex == 0)
                 {
                     // The count is not reset when the selection moves away from the first item.
-                    ff++;
-                    if (ff == 2)
+                    upPressesAtTop++;
+                    if (upPressesAtTop == 2)
                     {
                         payeeSerachTxt.Focus();
-                        ff = 0;
+                        upPressesAtTop = 0;
                     }
                 }
             }

@@ -15,7 +15,7 @@ namespace PelbeVan.Inventoryx
     /// </summary>
     public partial class PurchaseReq : Window
     {
-        int ff = 0;
+        int upPressesAtTop = 0;
         /// <summary>
         /// Holds the item being entered plus the rows already added; it is the window's
         /// DataContext, so the bound fields and the list read from it.
@@ -34,18 +34,18 @@ namespace PelbeVan.Inventoryx
         }
 
         /// <summary>
-        /// ff is only ever 0 when the branch is entered, so it becomes 1 and never reaches 2; the
+        /// upPressesAtTop is only ever 0 when the branch is entered, so it becomes 1 and never reaches 2; the
         /// focus move to Itemreque does not run.
         /// </summary>
         private void itemlist_KeyUp(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.Up && ff == 0)
+            if (e.Key == Key.Up && upPressesAtTop == 0)
             {
-                ff = ff + 1;
-                if (ff == 2)
+                upPressesAtTop = upPressesAtTop + 1;
+                if (upPressesAtTop == 2)
                 {
                     Itemreque.Focus();
-                    ff = 0;
+                    upPressesAtTop = 0;
                 }
             }
         }

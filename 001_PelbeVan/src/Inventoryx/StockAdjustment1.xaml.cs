@@ -21,7 +21,7 @@ namespace PelbeVan.Inventoryx
     {
         private InvetoryList _invetorylist = new InvetoryList();
         
-        int ff;
+        int upPressesAtTop;
         string _id = "";
         public StockAdjustment1(string id = "")
         {
@@ -327,13 +327,13 @@ namespace PelbeVan.Inventoryx
 
                 if (Itemlist.SelectedIndex == 0)
                 {
-                    ff = ff + 1;
+                    upPressesAtTop = upPressesAtTop + 1;
 
 
-                    if (ff == 2)
+                    if (upPressesAtTop == 2)
                     {
                         cmbItems.Focus();
-                        ff = 0;
+                        upPressesAtTop = 0;
                     }
                 }
 

@@ -21,7 +21,7 @@ namespace PelbeVan.Inventoryx
 
     public partial class NewLPO : Window
     {
-        int ff = 0;
+        int upPressesAtTop = 0;
         private List<ItemsMain> _items = new List<ItemsMain>();
         public InvetoryList _invetorylist;
         /// <summary>
@@ -96,14 +96,14 @@ namespace PelbeVan.Inventoryx
                 selectitelmlist();
             }
             // The Up key on the first suggestion must be released twice in a row before focus goes
-            // back to the item name box; ff counts those presses and then resets to 0.
+            // back to the item name box; upPressesAtTop counts those presses and then resets to 0.
             if (e.Key == Key.Up && itemlist.SelectedIndex == 0)
             {
-                ff++;
-                if (ff == 2)
+                upPressesAtTop++;
+                if (upPressesAtTop == 2)
                 {
                     itemName.Focus();
-                    ff = 0;
+                    upPressesAtTop = 0;
                 }
             }
         }

@@ -19,7 +19,7 @@ namespace PelbeVan.Items
     {
         AddExpProductionVM VM;
 
-        int ff = 0;
+        int upPressesAtTop = 0;
 
 
         public AddExpProduction(AddExpProductionVM _VM)
@@ -121,12 +121,12 @@ namespace PelbeVan.Items
                 // list.
                 if (listUsersP.SelectedIndex == 0)
                 {
-                    ff++;
+                    upPressesAtTop++;
 
-                    if (ff == 2)
+                    if (upPressesAtTop == 2)
                     {
                         this.listUsersP.Focus();
-                        ff = 0;
+                        upPressesAtTop = 0;
 
                     }
                 }

@@ -73,7 +73,7 @@ namespace PelbeVan.CRM.JobCard
         /// <summary>
         /// Counts Up presses on the first suggestion. It is kept between key events.
         /// </summary>
-        int ff = 0;
+        int upPressesAtTop = 0;
         /// <summary>
         /// Fills the suggestion list. Items whose name starts with the text come first, then items
         /// whose name, alias or description contains it. Both groups are sorted by name. For
@@ -296,11 +296,11 @@ namespace PelbeVan.CRM.JobCard
             // first press may be the one that moved the selection there.
             if (e.Key == Key.Up && itemlist.SelectedIndex == 0)
             {
-                ff++;
-                if (ff == 2)
+                upPressesAtTop++;
+                if (upPressesAtTop == 2)
                 {
                     ItemNameTxt.Focus();
-                    ff = 0;
+                    upPressesAtTop = 0;
                 }
             }
         }

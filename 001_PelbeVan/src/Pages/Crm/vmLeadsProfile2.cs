@@ -18,7 +18,7 @@ namespace PelbeVan.Pages.Crm
     {
         LeadsReportVM VM = new LeadsReportVM();
 
-        int ff = 0;
+        int upPressesAtTop = 0;
 
         public vmLeadsProfile2(LeadsModel leads)
         {
@@ -115,18 +115,18 @@ namespace PelbeVan.Pages.Crm
 
             }
 
-            // ff counts Up presses while the first item is selected. On every second press focus
+            // upPressesAtTop counts Up presses while the first item is selected. On every second press focus
             // returns to the list and the count resets.
             if (e.Key == System.Windows.Input.Key.Up)
             {
                 if (Cuslis.SelectedIndex == 0)
                 {
-                    ff++;
+                    upPressesAtTop++;
 
-                    if (ff == 2)
+                    if (upPressesAtTop == 2)
                     {
                         this.Cuslis.Focus();
-                        ff = 0;
+                        upPressesAtTop = 0;
 
                     }
                 }

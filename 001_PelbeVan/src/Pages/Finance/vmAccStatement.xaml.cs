@@ -14,7 +14,7 @@ namespace PelbeVan.Pages.Finance
         /// <summary>
         /// Counts Up presses made while the first account is selected; other keys do not reset it.
         /// </summary>
-        int ff = 0;
+        int upPressesAtTop = 0;
         public vmAccStatement()
         {
             InitializeComponent();
@@ -146,11 +146,11 @@ namespace PelbeVan.Pages.Finance
             // count.
             if (e.Key == Key.Up && listUsers.SelectedIndex == 0)
             {
-                ff++;
-                if (ff == 2)
+                upPressesAtTop++;
+                if (upPressesAtTop == 2)
                 {
                     listUsers.Focus();
-                    ff = 0;
+                    upPressesAtTop = 0;
                 }
             }
         }

@@ -12,7 +12,7 @@ namespace PelbeVan.Pages.Purchase;
 /// </summary>
 public partial class PurchaseReq
 {
-    private int ff;
+    private int upPressesAtTop;
 
     public PurchaseReq()
     {
@@ -82,13 +82,13 @@ public partial class PurchaseReq
 
     private void itemlist_KeyUp(object sender, KeyEventArgs e)
     {
-        if (e.Key == Key.Up && ff == 0)
+        if (e.Key == Key.Up && upPressesAtTop == 0)
         {
-            ff = ff + 1;
-            if (ff == 2)
+            upPressesAtTop = upPressesAtTop + 1;
+            if (upPressesAtTop == 2)
             {
                 this.Itemreque.Focus();
-                ff = 0;
+                upPressesAtTop = 0;
             }
         }
     }

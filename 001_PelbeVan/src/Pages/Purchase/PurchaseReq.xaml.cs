@@ -13,7 +13,7 @@ public partial class PurchaseReq : Page
     /// <summary>
     /// Only ever changed inside itemlist_KeyUp.
     /// </summary>
-    int ff = 0;
+    int upPressesAtTop = 0;
 
     public PurchaseReq()
     {
@@ -80,11 +80,11 @@ public partial class PurchaseReq : Page
     }
 
     private void itemlist_KeyUp(object sender, KeyEventArgs e) {
-        if (e.Key == Key.Up && ff == 0) {
-            ff += 1;
-            if (ff == 2) {
+        if (e.Key == Key.Up && upPressesAtTop == 0) {
+            upPressesAtTop += 1;
+            if (upPressesAtTop == 2) {
                 Itemreque.Focus();
-                ff = 0;
+                upPressesAtTop = 0;
             }
         }
     }

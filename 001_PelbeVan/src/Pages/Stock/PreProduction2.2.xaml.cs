@@ -174,15 +174,15 @@ public partial class PreProduction2 : Page
             LoadSelectedProduct();
         }
         // KeyUp sees the index after the move, so the Up press that lands on row 0 counts once and
-        // the next one returns focus. ff is shared with the ingredient list, so a count left in
+        // the next one returns focus. upPressesAtTop is shared with the ingredient list, so a count left in
         // one list carries into the other.
         if (e.Key == Key.Up && PreProductionList.SelectedIndex == 0)
         {
-            ff++;
-            if (ff == 2)
+            upPressesAtTop++;
+            if (upPressesAtTop == 2)
             {
                 productName.Focus();
-                ff = 0;
+                upPressesAtTop = 0;
             }
         }
 
@@ -202,7 +202,7 @@ public partial class PreProduction2 : Page
     {
         e.Handled = IsTextNumeric(e.Text);
     }
-    int ff = 0, gg = 0;
+    int upPressesAtTop = 0, byProductUpPressesAtTop = 0;
 
     private void productName_KeyUp(object sender, KeyEventArgs e)
     {
@@ -231,11 +231,11 @@ public partial class PreProduction2 : Page
         }
         if (e.Key == Key.Up && ingrediantList.SelectedIndex == 0)
         {
-            ff++;
-            if (ff == 2)
+            upPressesAtTop++;
+            if (upPressesAtTop == 2)
             {
                 IngrediantItem.Focus();
-                ff = 0;
+                upPressesAtTop = 0;
             }
         }
     }
@@ -275,14 +275,14 @@ public partial class PreProduction2 : Page
             if (ListByPrdSearch.SelectedItem is not ItemsSearchLibrary _preprod) return;
             LoadByProdTemo(_preprod);
         }
-        // gg counts only for the by-product list, with the same two-press rule as ff.
+        // byProductUpPressesAtTop counts only for the by-product list, with the same two-press rule as upPressesAtTop.
         if (e.Key == Key.Up && ListByPrdSearch.SelectedIndex == 0)
         {
-            gg++;
-            if (gg == 2)
+            byProductUpPressesAtTop++;
+            if (byProductUpPressesAtTop == 2)
             {
                 txtByPrdSearch.Focus();
-                gg = 0;
+                byProductUpPressesAtTop = 0;
             }
         }
     }

@@ -42,11 +42,11 @@ namespace PelbeVan.Pages.Stock
         }
 
         /// <summary>
-        /// Counts Up presses on the first row. ff is shared by the product and ingredient lists; gg
+        /// Counts Up presses on the first row. upPressesAtTop is shared by the product and ingredient lists; byProductUpPressesAtTop
         /// serves the by-product list.
         /// </summary>
-        private int ff = 0;
-        private int gg = 0;
+        private int upPressesAtTop = 0;
+        private int byProductUpPressesAtTop = 0;
 
         /// <summary>
         /// Empty text shows the whole cached item list, sorted by name and then variant name. Any
@@ -172,11 +172,11 @@ namespace PelbeVan.Pages.Stock
             // the search box.
             if (e.Key == Key.Up && PreProductionList.SelectedIndex == 0)
             {
-                ff++;
-                if (ff == 2)
+                upPressesAtTop++;
+                if (upPressesAtTop == 2)
                 {
                     productName.Focus();
-                    ff = 0;
+                    upPressesAtTop = 0;
                 }
             }
         }
@@ -221,11 +221,11 @@ namespace PelbeVan.Pages.Stock
             }
             if (e.Key == Key.Up && ingrediantList.SelectedIndex == 0)
             {
-                ff++;
-                if (ff == 2)
+                upPressesAtTop++;
+                if (upPressesAtTop == 2)
                 {
                     IngrediantItem.Focus();
-                    ff = 0;
+                    upPressesAtTop = 0;
                 }
             }
         }
@@ -274,11 +274,11 @@ namespace PelbeVan.Pages.Stock
             }
             if (e.Key == Key.Up && ListByPrdSearch.SelectedIndex == 0)
             {
-                gg++;
-                if (gg == 2)
+                byProductUpPressesAtTop++;
+                if (byProductUpPressesAtTop == 2)
                 {
                     txtByPrdSearch.Focus();
-                    gg = 0;
+                    byProductUpPressesAtTop = 0;
                 }
             }
         }

@@ -34,7 +34,7 @@ namespace PelbeVan.UI.CRM
         /// OnSearchKeyChanged ignores it and does not clear the selection or start a second search.
         /// </summary>
         bool _suppressSearchKey;
-        int ff = 0;//counter of key up at top of list
+        int upPressesAtTop = 0;//counter of key up at top of list
         public UC_CustomerSearch()
         {
             InitializeComponent();
@@ -334,13 +334,13 @@ namespace PelbeVan.UI.CRM
 
             if (e.Key == Key.Up && coslist.SelectedIndex == 0)
             {
-                // ff only resets when it reaches 2, so the second Up press on the first item
+                // upPressesAtTop only resets when it reaches 2, so the second Up press on the first item
                 // refocuses the list.
-                ff++;
-                if (ff == 2)
+                upPressesAtTop++;
+                if (upPressesAtTop == 2)
                 {
                     coslist.Focus();
-                    ff = 0;
+                    upPressesAtTop = 0;
                 }
             }
 

@@ -25,7 +25,7 @@ namespace PelbeVan.UI.Items
         private System.Threading.CancellationTokenSource? _searchCts;
         private bool _suppressSearch;
         private bool _itemJustSelected;
-        private int ff;
+        private int upPressesAtTop;
 
         public UC_ItemSearch()
         {
@@ -528,11 +528,11 @@ namespace PelbeVan.UI.Items
                 {
                     // When the first row is selected, the second Up release returns focus to the
                     // text box. The first one does not, and the count then restarts.
-                    ff++;
-                    if (ff == 2)
+                    upPressesAtTop++;
+                    if (upPressesAtTop == 2)
                     {
                         ItemNameTxt.Focus();
-                        ff = 0;
+                        upPressesAtTop = 0;
                     }
                 }
             }

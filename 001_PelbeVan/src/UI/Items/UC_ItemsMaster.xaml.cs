@@ -27,7 +27,7 @@ public partial class UC_ItemsMaster : UserControl, IComponentConnector
 {
     public ItemsMasterVM VM;
 
-    private int ff;
+    private int upPressesAtTop;
 
     public UC_ItemsMaster()
     {
@@ -353,14 +353,14 @@ public partial class UC_ItemsMaster : UserControl, IComponentConnector
         }
 
         // This is KeyUp, so the list has already moved when it runs. An Up that lands on row 0
-        // counts once, and one more Up on row 0 returns to txtHSN. Other keys never reset ff.
+        // counts once, and one more Up on row 0 returns to txtHSN. Other keys never reset upPressesAtTop.
         if (e.Key == Key.Up && listHsnSearch.SelectedIndex == 0)
         {
-            ff++;
-            if (ff == 2)
+            upPressesAtTop++;
+            if (upPressesAtTop == 2)
             {
                 txtHSN.Focus();
-                ff = 0;
+                upPressesAtTop = 0;
             }
         }
     }

@@ -24,7 +24,7 @@ namespace PelbeVan.UI.Items
     public partial class UC_ItemsMaster : UserControl
     {
         public ItemsMasterVM? VM;
-        int ff = 0;
+        int upPressesAtTop = 0;
         public UC_ItemsMaster()
         {
             InitializeComponent();
@@ -264,11 +264,11 @@ namespace PelbeVan.UI.Items
             {
                 if (listHsnSearch.SelectedIndex == 0)
                 {
-                    ff = ff + 1;
-                    if (ff == 2)
+                    upPressesAtTop = upPressesAtTop + 1;
+                    if (upPressesAtTop == 2)
                     {
                         txtHSN.Focus();
-                        ff = 0;
+                        upPressesAtTop = 0;
                     }
                 }
             }

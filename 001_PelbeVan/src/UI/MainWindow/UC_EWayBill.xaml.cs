@@ -19,7 +19,7 @@ namespace PelbeVan.UI.MainWindow
         /// <summary>
         /// Counts Up presses made on the first vehicle row.
         /// </summary>
-        int ff = 0;
+        int upPressesAtTop = 0;
 
         private void NextTab(object sender, KeyEventArgs e)
         {
@@ -61,11 +61,11 @@ namespace PelbeVan.UI.MainWindow
             {
                 if (VehicleList.SelectedIndex == 0)
                 {
-                    ff++;
-                    if(ff == 2)
+                    upPressesAtTop++;
+                    if(upPressesAtTop == 2)
                     {
                         vehicleno.Focus();
-                        ff = 0;
+                        upPressesAtTop = 0;
                     }
                 }
             }

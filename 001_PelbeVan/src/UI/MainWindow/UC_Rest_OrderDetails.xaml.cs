@@ -61,7 +61,7 @@ public partial class UC_Rest_OrderDetails : UserControl
     /// Counts Up-arrow key releases made while the first agent result is selected; it resets to
     /// zero once focus returns to the agent box.
     /// </summary>
-    private int ff;
+    private int upPressesAtTop;
     private void itemlistx_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
     {
         if (itemlistx.SelectedItem != null)
@@ -77,13 +77,13 @@ public partial class UC_Rest_OrderDetails : UserControl
         }
         if (e.Key == Key.Up && itemlistx.SelectedIndex == 0)
         {
-            ff++;
+            upPressesAtTop++;
             // Focus goes back to the agent box on the second Up release at the top, not the first,
             // so one press that only reaches the top row keeps focus in the list.
-            if (ff == 2)
+            if (upPressesAtTop == 2)
             {
                 AgentBoy.Focus();
-                ff = 0;
+                upPressesAtTop = 0;
             }
         }
     }

@@ -331,7 +331,7 @@ namespace PelbeVan.UI.Sales
         /// Counts Up releases while the first address is selected; every second one refocuses the
         /// list and resets to 0.
         /// </summary>
-        int ff;
+        int upPressesAtTop;
         private void NextTab(object sender, KeyEventArgs e) => cs.PelbeVanHelper1.NextTab(sender, e);
 
         // When pressing down arrow on the search textbox, move focus
@@ -366,11 +366,11 @@ namespace PelbeVan.UI.Sales
 
             if (e.Key == Key.Up && AddOnList.SelectedIndex == 0)
             {
-                ff++;
-                if (ff == 2)
+                upPressesAtTop++;
+                if (upPressesAtTop == 2)
                 {
                     AddOnList.Focus();
-                    ff = 0;
+                    upPressesAtTop = 0;
                 }
             }
 

@@ -9,7 +9,7 @@ public partial class UC_ShippingDetails : System.Windows.Controls.UserControl {
         /// <summary>
         /// Counts Up-key releases while the first list entry is selected.
         /// </summary>
-        int ff = 0;
+        int upPressesAtTop = 0;
         public UC_ShippingDetails()
         {
             InitializeComponent();
@@ -38,13 +38,13 @@ public partial class UC_ShippingDetails : System.Windows.Controls.UserControl {
             {
                 if (AddOnList.SelectedIndex == 0)
                 {
-                    ff++;
+                    upPressesAtTop++;
                     // Only every second Up release at index 0 refocuses the list, and then the
                     // count restarts.
-                    if (ff == 2)
+                    if (upPressesAtTop == 2)
                     {
                         AddOnList.Focus();
-                        ff = 0;
+                        upPressesAtTop = 0;
                     }
                 }
             }

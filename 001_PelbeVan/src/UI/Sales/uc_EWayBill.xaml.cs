@@ -12,7 +12,7 @@ namespace PelbeVan.UI.Sales
         /// <summary>
         /// Counts Up presses on the first vehicle row; reset after the second.
         /// </summary>
-        int ff = 0;
+        int upPressesAtTop = 0;
         public UC_EWayBill()
         {
             InitializeComponent();
@@ -57,12 +57,12 @@ namespace PelbeVan.UI.Sales
                 SelectVehicle();
             if (e.Key == Key.Up && VehicleList.SelectedIndex == 0)
             {
-                ff++;
+                upPressesAtTop++;
                 // Only the second Up on the first row returns focus to the vehicle box.
-                if (ff == 2)
+                if (upPressesAtTop == 2)
                 {
                     vehicleno.Focus();
-                    ff = 0;
+                    upPressesAtTop = 0;
                 }
             }
         }

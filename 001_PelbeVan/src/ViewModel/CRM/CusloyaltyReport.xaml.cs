@@ -25,7 +25,7 @@ namespace PelbeVan.ViewModel.CRM
         {
             InitializeComponent();
         }
-        private int ff = 0;
+        private int upPressesAtTop = 0;
 
         ZendeRix.VM.Crm.CusLoyaltyReportVM.CustomerPointRow cuspoint = new ZendeRix.VM.Crm.CusLoyaltyReportVM.CustomerPointRow();
         private ZendeRix.VM.Crm.CusLoyaltyReportVM cusPointList = new ZendeRix.VM.Crm.CusLoyaltyReportVM();
@@ -110,11 +110,11 @@ namespace PelbeVan.ViewModel.CRM
             // refocuses the list and resets the count.
             if (e.Key == Key.Up && coslist.SelectedIndex == 0)
             {
-                ff = ff + 1;
-                if (ff == 2)
+                upPressesAtTop = upPressesAtTop + 1;
+                if (upPressesAtTop == 2)
                 {
                     coslist.Focus();
-                    ff = 0;
+                    upPressesAtTop = 0;
                 }
             }
         }

@@ -262,18 +262,18 @@ namespace PelbeVan.ViewModel.CRM
             if (e.Key == Key.Up)
                 if (Cuslis.SelectedIndex == 0)
                 {
-                    ff++;
-                    if (ff == 2)
+                    upPressesAtTop++;
+                    if (upPressesAtTop == 2)
                     {
                         Cuslis.Focus();
-                        ff = 0;
+                        upPressesAtTop = 0;
                     }
                 }
         }
         /// <summary>
         /// Counts Up presses at the top of the suggestion list.
         /// </summary>
-        int ff;
+        int upPressesAtTop;
 
 
         private void grdTimeLine_MouseDoubleClick(object sender, MouseButtonEventArgs e)
