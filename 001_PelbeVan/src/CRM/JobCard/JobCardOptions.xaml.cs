@@ -243,26 +243,26 @@ namespace PelbeVan.CRM.JobCard
                 return;
             }
 
-            var aa = dgridItems.SelectedItem as JCItemsModel;
+            var selectedRow = dgridItems.SelectedItem as JCItemsModel;
 
-            ItemNameTxt.Text = aa.Name;
-            txtQty.Text = aa.Qty.ToString();
+            ItemNameTxt.Text = selectedRow.Name;
+            txtQty.Text = selectedRow.Qty.ToString();
             // A copy is loaded as the pending pick, so changes in the text boxes do not alter the
             // row until Add is pressed.
-            _jcOption.JCItemOption = aa.ShallowCopy();
+            _jcOption.JCItemOption = selectedRow.ShallowCopy();
 
             // Restores the catalogue entry when one still matches the row's UID and child values.
-            if (ItemsModel._itemList.ItemList.Where(x => x.UID == aa.UID && x.moredetails.ChildID == aa.childId && x.moredetails.isChild == aa.isChild).Count() > 0)
+            if (ItemsModel._itemList.ItemList.Where(x => x.UID == selectedRow.UID && x.moredetails.ChildID == selectedRow.childId && x.moredetails.isChild == selectedRow.isChild).Count() > 0)
             {
-                _jcOption.JCItemOption.SelectedItem = (from x in ItemsModel._itemList.ItemList where x.UID == aa.UID && x.moredetails.ChildID == aa.childId && x.moredetails.isChild == aa.isChild select x).FirstOrDefault();
+                _jcOption.JCItemOption.SelectedItem = (from x in ItemsModel._itemList.ItemList where x.UID == selectedRow.UID && x.moredetails.ChildID == selectedRow.childId && x.moredetails.isChild == selectedRow.isChild select x).FirstOrDefault();
             }
 
             _jcOption.Items.All(x => { x.isEditting = false; return true; });
             // The first row with the same UID, child values and quantity is marked for replacement
             // on the next Add.
-            if (_jcOption.Items.Where(z => z.isChild == aa.isChild && z.UID == aa.UID && z.Qty == aa.Qty && z.childId == aa.childId).Count() > 0)
+            if (_jcOption.Items.Where(z => z.isChild == selectedRow.isChild && z.UID == selectedRow.UID && z.Qty == selectedRow.Qty && z.childId == selectedRow.childId).Count() > 0)
             {
-                _jcOption.Items.Where(z => z.isChild == aa.isChild && z.UID == aa.UID && z.Qty == aa.Qty && z.childId == aa.childId).FirstOrDefault().isEditting = true;
+                _jcOption.Items.Where(z => z.isChild == selectedRow.isChild && z.UID == selectedRow.UID && z.Qty == selectedRow.Qty && z.childId == selectedRow.childId).FirstOrDefault().isEditting = true;
             }
 
             itemlist.Visibility = Visibility.Hidden;
@@ -277,10 +277,10 @@ namespace PelbeVan.CRM.JobCard
                 return;
             }
 
-            var aa = dgridItems.SelectedItem as JCItemsModel;
+            var selectedRow = dgridItems.SelectedItem as JCItemsModel;
             // Removal compares by reference, so only the selected row goes, even if another row
             // has equal values.
-            _jcOption.Items.Remove(x => x == aa);
+            _jcOption.Items.Remove(x => x == selectedRow);
 
             ViewdataTable();
         }
