@@ -333,7 +333,7 @@ namespace PelbeVan.Accounts
             SavePayment(false);
         }
 
-        private void SavePayment(bool cc = false)
+        private void SavePayment(bool print = false)
         {
             // A voucher is saved only when it has a narration and the balance label reads exactly
             // "0". That label is the text sumttl writes, so "00" after a clear, or any nonzero
@@ -380,7 +380,7 @@ namespace PelbeVan.Accounts
             if (ZendeRix.cs.PelbeVanDb.MySQLWork(sql, "Journal Entry Successfully Added"))
             {
 
-                if (cc == true)
+                if (print == true)
                 {
                     string sql2 = "Select * from `journal` where `jvno`='" + ZendeRix.cs.PelbeVanDb.MEs(Jvno) + "';";
                     // The second query provides the debit and credit totals that the print
