@@ -249,17 +249,17 @@ namespace PelbeVan.ViewModel.Billing
                                 " SELECT IF(`Biller`!='',`Biller`,IF(`Cashier`!='',`Cashier`,`AgentId`)) AS `StaffID`, COALESCE(SUM(`GTotal`),0) as Total FROM `sales_items`  where `Ref` ='" + status + "' AND `BillStatus`!='Disable' GROUP BY `InvoiceNo1`,`invoicetype`) a LEFT OUTER JOIN (SELECT `idstaff_register`, concat(`fname_staff`,' ',`lname_staff`) AS 'Name' FROM staff_register) b ON b.`idstaff_register`= a.`StaffID` GROUP BY `StaffID`";
 
             }
-            string cc = "";
-            string ccccc = "";
+            string localPurchaseRow = "";
+            string localPurchaseDeduction = "";
             // Without SingleCounter, expenses are those with Payee -3 or -6. With it, expenses are
             // those with account 0, and local cash purchases from supplier -5 are added as a row
             // and subtracted from cash on hand.
-            string contacterr = " (`Payee` = '-3' OR `Payee` = '-6') AND ";
+            string expenseFilter = " (`Payee` = '-3' OR `Payee` = '-6') AND ";
             if (SettingsModel._PelbevanSet.SingleCounter)
             {
-                contacterr = " `account`='0' AND ";
-                cc = "SELECT 'Local Purchase (Cash)' as 'Details', FORMAT(COALESCE(sum(TotalPrice),0), 2) as Total, FORMAT(COALESCE(sum(TotalPrice),0), 2), 0.00 FROM inventory i, acctransaction a  WHERE a.`Reference`=i.`InvId` AND `Type`='Purchase' AND `AccountDr`='0' AND `SupplierId`='-5' AND `Notes`='" + status + "' union all";
-                ccccc = " - ( SELECT COALESCE(sum(TotalPrice),0) FROM inventory i, acctransaction a  WHERE a.`Reference`=i.`InvId` AND `Type`='Purchase' AND `AccountDr`='0' AND `SupplierId`='-5' AND `Notes`='" + status + "' ) ";
+                expenseFilter = " `account`='0' AND ";
+                localPurchaseRow = "SELECT 'Local Purchase (Cash)' as 'Details', FORMAT(COALESCE(sum(TotalPrice),0), 2) as Total, FORMAT(COALESCE(sum(TotalPrice),0), 2), 0.00 FROM inventory i, acctransaction a  WHERE a.`Reference`=i.`InvId` AND `Type`='Purchase' AND `AccountDr`='0' AND `SupplierId`='-5' AND `Notes`='" + status + "' union all";
+                localPurchaseDeduction = " - ( SELECT COALESCE(sum(TotalPrice),0) FROM inventory i, acctransaction a  WHERE a.`Reference`=i.`InvId` AND `Type`='Purchase' AND `AccountDr`='0' AND `SupplierId`='-5' AND `Notes`='" + status + "' ) ";
             }
             DataTable dt2 = PelbeVanDb.MySQLSelectAda(
                 @"
@@ -289,10 +289,10 @@ union all
 SELECT 'Total Cancel bills',FORMAT(COALESCE(sum(GTotal),0), 2) as Total, FORMAT(COALESCE(sum(GTotal),0), 2), 0.00 FROM `sales_items` where  `Ref` ='" + status + "' " + userr + @"   and `BillStatus`='Disable'
 union all
 
-SELECT 'Counter Expence (Cash)',FORMAT(COALESCE(sum(Amount),0), 2) as Total,  FORMAT(COALESCE(sum(Amount),0), 2), 0.00 FROM `expence`  where " + contacterr + " `Expence` ='" + status + "' " + mdd + @" 
+SELECT 'Counter Expence (Cash)',FORMAT(COALESCE(sum(Amount),0), 2) as Total,  FORMAT(COALESCE(sum(Amount),0), 2), 0.00 FROM `expence`  where " + expenseFilter + " `Expence` ='" + status + "' " + mdd + @" 
 union all
 
-" + cc + @"
+" + localPurchaseRow + @"
 
 SELECT 'Total Roundoff' AS 'details', FORMAT(SUM(`Total`), 2), FORMAT(SUM(`Total`), 2), 0.00 FROM (
 SELECT coalesce(m.`MoreDetails`->>'$.Shipmentx.roundoff',0) as Total FROM `sales_items`s LEFT OUTER JOIN (select * from moredetails where moredetails.Table='sales_items') m on `s`.`InvoiceNo`=`m`.`RefNo` AND s.`invoicetype`=m.`mode`  where `Ref` ='" + status + "' " + userr + @"  and `BillStatus`!='Disable' AND `invoicetype` != 'PayLater'  GROUP BY `InvoiceNo`,`payment`) a
@@ -305,8 +305,8 @@ SELECT `details`, `Total`, `Total`, 0.00 FROM (
         FORMAT(
             COALESCE(COALESCE(SUM(`Total`),0)
                 + (select COALESCE(sum(`amt`),0) as 'Total' from `opening` where Status='" + status + @"'  " + cr + @") 
-                - (SELECT COALESCE(sum(Amount),0) as Total FROM `expence`  where " + contacterr + @" `Expence` ='" + status + @"' " + mdd + @" )
-                " + ccccc + @"
+                - (SELECT COALESCE(sum(Amount),0) as Total FROM `expence`  where " + expenseFilter + @" `Expence` ='" + status + @"' " + mdd + @" )
+                " + localPurchaseDeduction + @"
             , 0)
         , 2) AS 'Total' FROM (
     SELECT COALESCE(a.`Amount`,0) as Total FROM `sales_items` s LEFT OUTER JOIN (SELECT SUM(`Amount`) AS Amount,`Type`,`AccountCr`,`Reference`  FROM acctransaction WHERE `AccountCr`='0' AND `Type`='Invoice' GROUP BY `Type`,`AccountCr`,`Reference`) a ON a.`Reference` = s.`InvoiceNo` where s.`Ref` ='" + status + @"'  " + userr + @"  AND `BillStatus`!='Disable' AND `invoicetype` != 'PayLater'  GROUP BY `InvoiceNo`,`invoicetype`)a
