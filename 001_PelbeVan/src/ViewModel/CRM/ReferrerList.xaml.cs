@@ -76,20 +76,20 @@ namespace PelbeVan.ViewModel.CRM
                 
                 
                     ;
-                DataTable aa = ZendeRix.cs.PelbeVanDb.MySQLSelectAda(sql);
+                DataTable agentRows = ZendeRix.cs.PelbeVanDb.MySQLSelectAda(sql);
 
                 // On a null or empty result the grid is given an empty list, so no rows from the
                 // last successful search stay visible.
-                if (aa == null || aa.Rows.Count == 0)
+                if (agentRows == null || agentRows.Rows.Count == 0)
                     RefferListdt.DataContext = new ObservableCollection<ReferenceModel>();
-                if (aa == null)
+                if (agentRows == null)
                     {
                                      
                     return;
                     }
                 else
                     {
-                    if (aa.Rows.Count == 0)
+                    if (agentRows.Rows.Count == 0)
                         { 
                        
                         return; 
@@ -100,7 +100,7 @@ namespace PelbeVan.ViewModel.CRM
 
                 // Each row's moredetails must hold valid ReferenceModel JSON; a malformed row
                 // throws and ends the whole load in the catch below.
-                foreach (var c in aa.Rows)
+                foreach (var c in agentRows.Rows)
                     {
                     ReferenceModel referenceModels = JsonConvert.DeserializeObject<ReferenceModel>(((DataRow)c)["moredetails"].ToString());
 
