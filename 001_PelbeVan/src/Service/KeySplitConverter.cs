@@ -12,8 +12,7 @@ namespace PelbeVan.Service
             {
                 // Splits only on " + " with spaces, so "Ctrl + Shift + S" gives three keys, while
                 // "Ctrl+S" stays one.
-                string[] keys = stringValue.Split(new[] { " + " }, StringSplitOptions.RemoveEmptyEntries);
-                return keys; // Returns an array of strings
+                return stringValue.Split(new[] { " + " }, StringSplitOptions.RemoveEmptyEntries); // Returns an array of strings
             }
 
             return Array.Empty<string>(); // Returns empty array if value is null/empty

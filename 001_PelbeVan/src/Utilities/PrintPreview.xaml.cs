@@ -158,9 +158,7 @@ namespace PelbeVan.Utilities
             var dataProperty = typeof(MSet).GetProperty(data);
             // The name must match a property on MSet whose value is not null. Otherwise this
             // throws NullReferenceException.
-            string returnData = dataProperty!.GetValue(_PelbevanSet, null)!.ToString()!;
-
-            return returnData;
+            return dataProperty!.GetValue(_PelbevanSet, null)!.ToString()!;
         }
 
         private void SetShopDetails()

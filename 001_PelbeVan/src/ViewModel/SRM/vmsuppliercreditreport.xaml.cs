@@ -316,8 +316,7 @@ namespace PelbeVan.ViewModel.SRM
                     {
                         // The search is case-insensitive and matches part of either the name or
                         // the account id. For example, "ab" matches "Abdul" and "CAB01".
-                        var x = ShowCreditList0.Where(credit => credit.Name.ToLower().Contains(SearchVM.ToLower()) || credit.idx.ToLower().Contains(SearchVM.ToLower())).ToList();
-                        return x;
+                        return ShowCreditList0.Where(credit => credit.Name.ToLower().Contains(SearchVM.ToLower()) || credit.idx.ToLower().Contains(SearchVM.ToLower())).ToList();
                     }
                     else
                         return ShowCreditList0;
