@@ -38,8 +38,8 @@ namespace PelbeVan.CRM
                 // Copies the text into the model before serializing, so the JSON holds exactly
                 // what is in the box whether or not the binding has updated yet.
                 _country.Country = Lcountry.Text;
-                string jj = JsonConvert.SerializeObject(_country);
-                PelbeVanDb.MySQLWork("INSERT INTO pelbevan_pref (mode,moredetails) VALUES('" + txt + "','" + PelbeVanDb.MEs(jj) + "')", "Added", "");
+                string json = JsonConvert.SerializeObject(_country);
+                PelbeVanDb.MySQLWork("INSERT INTO pelbevan_pref (mode,moredetails) VALUES('" + txt + "','" + PelbeVanDb.MEs(json) + "')", "Added", "");
                 // The model is disposed and the window closed, so each dialog saves at most one
                 // row.
                 _country.Dispose();

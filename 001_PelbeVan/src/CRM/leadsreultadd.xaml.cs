@@ -38,8 +38,8 @@ namespace PelbeVan.CRM
             if (!string.IsNullOrEmpty(Result.Text))
             {
                 result.LResult = Result.Text;
-                string jj = JsonConvert.SerializeObject(result);
-                PelbeVanDb.MySQLWork("INSERT INTO pelbevan_pref (`mode`, `moredetails`) Values ('LeadResult','" + PelbeVanDb.MEs(jj) + "')", "LeadResult Added Successfully", "");
+                string json = JsonConvert.SerializeObject(result);
+                PelbeVanDb.MySQLWork("INSERT INTO pelbevan_pref (`mode`, `moredetails`) Values ('LeadResult','" + PelbeVanDb.MEs(json) + "')", "LeadResult Added Successfully", "");
                 result.Dispose();
                 this.Close();
             }

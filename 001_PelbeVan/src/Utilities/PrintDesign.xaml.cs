@@ -261,10 +261,10 @@ namespace PelbeVan.Utilities
 
             _vm.SaveDesignRequested = (defaultName) =>
             {
-                var qq = new SaveDesign();
+                var saveDialog = new SaveDesign();
                 // An empty default name falls back to the template name.
-                qq.txtFileName.Text = string.IsNullOrEmpty(defaultName) ? _vm.PrintList.Template : defaultName;
-                qq.ShowDialog();
+                saveDialog.txtFileName.Text = string.IsNullOrEmpty(defaultName) ? _vm.PrintList.Template : defaultName;
+                saveDialog.ShowDialog();
             };
 
             _vm.OnLoaded(_path);
