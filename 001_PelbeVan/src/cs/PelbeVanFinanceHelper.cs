@@ -37,8 +37,8 @@ namespace PelbeVan.cs
                 accountMode = "Receipt";
             else if (type == "Contra" || type == "CTR")
                 accountMode = "Contra";
-            var textEditor = new PelbeVan.Finance.NewReceiptPage(id,type,accountMode,account);
-            textEditor.ShowDialog();
+            var window = new PelbeVan.Finance.NewReceiptPage(id,type,accountMode,account);
+            window.ShowDialog();
         }
         public static async Task SearchCMIReport(string tag, MainBussinessModel mainBussinessModel)
         {
@@ -85,9 +85,9 @@ namespace PelbeVan.cs
         }
         public void ViewCostCentres()
         {
-            var r1 = new Costcentre();
-            var textEditor = new PelbeVan.Finance.CostCentres(r1);
-            textEditor.ShowDialog();
+            var costCentre = new Costcentre();
+            var window = new PelbeVan.Finance.CostCentres(costCentre);
+            window.ShowDialog();
         }
         public void EditVirtualAcc(ChartOfAccVM vm)
         {
@@ -110,8 +110,8 @@ namespace PelbeVan.cs
                     switch (SingleAccStatement.tablename)
                     {
                         case "journal":
-                            var r1 = new PelbeVan.Accounts.JournalEntries(SingleAccStatement.Reference,"Journal");
-                            r1.Show();
+                            var journalWindow = new PelbeVan.Accounts.JournalEntries(SingleAccStatement.Reference,"Journal");
+                            journalWindow.Show();
                             break;
 
                         case "expence":
@@ -124,8 +124,8 @@ namespace PelbeVan.cs
                             }
                             else
                             {
-                            var textEditor = new PelbeVan.Accounts.ExpenceEntry2(await ExpenceMainModel.LoadAsync(SingleAccStatement.Reference));
-                            textEditor.ShowDialog();
+                            var window = new PelbeVan.Accounts.ExpenceEntry2(await ExpenceMainModel.LoadAsync(SingleAccStatement.Reference));
+                            window.ShowDialog();
                             }
                             break;
 
@@ -135,8 +135,8 @@ namespace PelbeVan.cs
                             // from the type codes.
                             if (SingleAccStatement.Details == "Receipt" || SingleAccStatement.Details == "Payment" || SingleAccStatement.Details == "Contra")
                             {
-                                var textEditor = new PelbeVan.Finance.NewReceiptPage(SingleAccStatement.id, "", SingleAccStatement.Details, "");
-                                textEditor.ShowDialog();
+                                var window = new PelbeVan.Finance.NewReceiptPage(SingleAccStatement.id, "", SingleAccStatement.Details, "");
+                                window.ShowDialog();
                             }
                             else
                                 MessageBox1.ShowN("Not available");
@@ -160,8 +160,8 @@ namespace PelbeVan.cs
                                 // The view model must be fully loaded before the dialog is built
                                 // from it.
                                 await ZendeRix.cs.PelbeVanInventoryHelper.LoadInventory(obj, SingleAccStatement.id, PurchaseMode.Return);
-                                var textEditor = new PelbeVan.Inventoryx.PurchaseReturn2(obj);
-                                textEditor.ShowDialog();
+                                var window = new PelbeVan.Inventoryx.PurchaseReturn2(obj);
+                                window.ShowDialog();
                             }
                             break;
 
@@ -192,8 +192,8 @@ namespace PelbeVan.cs
                     pprr.ShowDialog();
                     return;
                 }
-                var textEditor = new PelbeVan.Accounts.ExpenceEntry2(expenceMain);
-                textEditor.ShowDialog();
+                var window = new PelbeVan.Accounts.ExpenceEntry2(expenceMain);
+                window.ShowDialog();
 
         };
             if (app != null)
@@ -203,16 +203,16 @@ namespace PelbeVan.cs
         }
         public void OpenChequeHistory(ZendeRix.VM.Finance.SingleChequeModel obj)
         {
-            var textEditor = new ChequeHistory(obj);
-            textEditor.ShowDialog();
+            var window = new ChequeHistory(obj);
+            window.ShowDialog();
         }
         public  void OpenReceiptEditHistory(ZendeRix.Models.ReceiptReportModel obj)
         {
             var app = Application.Current;
             Action show = () =>
             {
-                var textEditor = new ReceiptEditHistory(obj);
-                textEditor.ShowDialog();
+                var window = new ReceiptEditHistory(obj);
+                window.ShowDialog();
 
             };
             if (app != null)
@@ -225,8 +225,8 @@ namespace PelbeVan.cs
             var app = Application.Current;
             Action show = () =>
             {
-                var textEditor = new ReceiptEditHistory(obj);
-                textEditor.ShowDialog();
+                var window = new ReceiptEditHistory(obj);
+                window.ShowDialog();
 
             };
             if (app != null)
@@ -245,13 +245,13 @@ namespace PelbeVan.cs
                 var isCreditNote = await PelbeVanDb.MySQLStringAsync("SELECT COALESCE(`moredetails`->>'$.CreditNote','false') FROM `expence` WHERE `expid`='" + PelbeVanDb.MEs(ExpenseId) + "' LIMIT 1");
                 if (isCreditNote == "true")
                 {
-                    var textEditor = new CreditNoteEntry(ExpenseId);
-                    textEditor.ShowDialog();
+                    var window = new CreditNoteEntry(ExpenseId);
+                    window.ShowDialog();
                 }
                 else
                 {
-                    var textEditor = new PelbeVan.Accounts.ExpenceEntry2(await ExpenceMainModel.LoadAsync(ExpenseId));
-                    textEditor.ShowDialog();
+                    var window = new PelbeVan.Accounts.ExpenceEntry2(await ExpenceMainModel.LoadAsync(ExpenseId));
+                    window.ShowDialog();
                 }
 
             };
@@ -262,18 +262,18 @@ namespace PelbeVan.cs
         }
         public void OpenSchemaCreditNote(string ExpenseId)
         {
-            var textEditor = new PelbeVan.Finance.SchemaCreditNoteEntry(ExpenseId);
-            textEditor.ShowDialog();
+            var window = new PelbeVan.Finance.SchemaCreditNoteEntry(ExpenseId);
+            window.ShowDialog();
         }
         public void OprnJournalEntry(string id)
         {
-                var textEditor = new PelbeVan.Accounts.JournalEntries(id, "Journal");
-                textEditor.ShowDialog();
+                var window = new PelbeVan.Accounts.JournalEntries(id, "Journal");
+                window.ShowDialog();
         }
         public void Openfinancieradd(financierModel financierModel)
         {
-            var textEditor = new PelbeVan.Accounts.financieradd(financierModel, false);
-            textEditor.ShowDialog();
+            var window = new PelbeVan.Accounts.financieradd(financierModel, false);
+            window.ShowDialog();
         }
         public async void ExpenceRefSelect(ExpenceMainModel mainModel)
         {

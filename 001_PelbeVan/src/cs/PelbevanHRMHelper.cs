@@ -11,8 +11,8 @@ public class PelbevanHRMHelper : IPelbevanHRMHelper
 {
     public void OpenSalarydetails(string editJobTitle = null)
     {
-        PelbeVan.HRM.salarydetails w1 = new PelbeVan.HRM.salarydetails(editJobTitle);
-        w1.ShowDialog();
+        PelbeVan.HRM.salarydetails window = new PelbeVan.HRM.salarydetails(editJobTitle);
+        window.ShowDialog();
     }
 
     /// <summary>
@@ -20,21 +20,21 @@ public class PelbevanHRMHelper : IPelbevanHRMHelper
     /// </summary>
     public string OpenDepartmentDetails(string editDepartment = null)
     {
-        PelbeVan.HRM.departmentdetails w1 = new PelbeVan.HRM.departmentdetails(editDepartment);
-        w1.ShowDialog();
-        return w1.SavedDepartmentName;
+        PelbeVan.HRM.departmentdetails window = new PelbeVan.HRM.departmentdetails(editDepartment);
+        window.ShowDialog();
+        return window.SavedDepartmentName;
     }
 
     public void OpenGovRules()
     {
-        var w1 = new PelbeVan.Utilities.GovRulesWindow();
-        w1.ShowDialog();
+        var window = new PelbeVan.Utilities.GovRulesWindow();
+        window.ShowDialog();
     }
 
     public void OpenWorkFlowAdd(WorkFlowAddVM VM)
     {
-        var w1 = new PelbeVan.HRM.WorkFlowAdd2(VM);
-        w1.ShowDialog();
+        var window = new PelbeVan.HRM.WorkFlowAdd2(VM);
+        window.ShowDialog();
     }
 
     /// <summary>
@@ -42,8 +42,8 @@ public class PelbevanHRMHelper : IPelbevanHRMHelper
     /// </summary>
     public void OpenStaffProfile(string id)
     {
-        var w1 = new PelbeVan.HRM.StaffProfile(id);
-        w1.Show();
+        var window = new PelbeVan.HRM.StaffProfile(id);
+        window.Show();
     }
 
     /// <summary>
@@ -57,13 +57,13 @@ public class PelbevanHRMHelper : IPelbevanHRMHelper
 
     public void OpenDepartmentAdd(string departmentName = null)
     {
-        var w1 = new PelbeVan.HRM.DepartmentAdd();
-        w1.ShowDialog();
+        var window = new PelbeVan.HRM.DepartmentAdd();
+        window.ShowDialog();
     }
 
     public void OpenEmployeeStatusAdd()
     {
-        var w1 = new PelbeVan.HRM.EmployeeStatusAdd();
-        w1.ShowDialog();
+        var window = new PelbeVan.HRM.EmployeeStatusAdd();
+        window.ShowDialog();
     }
 }
