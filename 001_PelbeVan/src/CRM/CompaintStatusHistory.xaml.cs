@@ -15,15 +15,15 @@ namespace PelbeVan.CRM
         /// Static, so one instance is shared by every window; each new window replaces it, but
         /// earlier windows keep the DataContext they were given.
         /// </summary>
-        static vmCustomerComplaints tt = new vmCustomerComplaints();
+        static vmCustomerComplaints _complaint = new vmCustomerComplaints();
 
-        public CompaintStatusHistory(vmCustomerComplaints jj)
+        public CompaintStatusHistory(vmCustomerComplaints complaint)
         {
             InitializeComponent();
 
-            tt= jj.ShallowCopy();
+            _complaint= complaint.ShallowCopy();
 
-            DataContext = tt;
+            DataContext = _complaint;
         }                   
     }
 }

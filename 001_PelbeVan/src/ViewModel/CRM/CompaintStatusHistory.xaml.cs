@@ -15,11 +15,11 @@ namespace PelbeVan.ViewModel.CRM
         /// <summary>
         /// Static, so every open history window shares the last complaint passed in.
         /// </summary>
-        static vmCustomerComplaints tt = new vmCustomerComplaints();
-        public CompaintStatusHistory(vmCustomerComplaints jj)
+        static vmCustomerComplaints _complaint = new vmCustomerComplaints();
+        public CompaintStatusHistory(vmCustomerComplaints complaint)
         {
             InitializeComponent();
-            tt = jj.ShallowCopy();
+            _complaint = complaint.ShallowCopy();
 
         }
 
@@ -27,7 +27,7 @@ namespace PelbeVan.ViewModel.CRM
         private void Grid_LoadedStaff(object sender, RoutedEventArgs e)
         {
             // Bound on grid load, not in the constructor.
-            this.DataContext = tt;
+            this.DataContext = _complaint;
         }
 
 
