@@ -110,10 +110,10 @@ namespace PelbeVan
             itemlist.SelectedIndex = 0;
             if (itemlist.SelectedItem != null)
             {
-                ListBoxItem yy = itemlist.SelectedItem as ListBoxItem;
+                ListBoxItem selectedItem = itemlist.SelectedItem as ListBoxItem;
                 // The ToolTip of each list entry holds the item UID, set when the search list is
                 // filled.
-                loadall(yy.ToolTip.ToString());
+                loadall(selectedItem.ToolTip.ToString());
                 itemlist.Visibility = Visibility.Collapsed;
                 ItemBuyingPriceNEW.Focus();
             }
@@ -238,12 +238,12 @@ namespace PelbeVan
             {
                 if (itemlist.SelectedItem != null)
                 {
-                    ListBoxItem yy = itemlist.SelectedItem as ListBoxItem;
-                    uidtxt.Text = yy.ToolTip.ToString();
-                    ItemnameNEW.Text = yy.Content.ToString();
-                    uid.Text = yy.Content.ToString();
+                    ListBoxItem selectedItem = itemlist.SelectedItem as ListBoxItem;
+                    uidtxt.Text = selectedItem.ToolTip.ToString();
+                    ItemnameNEW.Text = selectedItem.Content.ToString();
+                    uid.Text = selectedItem.Content.ToString();
                     
-                    loadall(yy.ToolTip.ToString());
+                    loadall(selectedItem.ToolTip.ToString());
                     itemlist.Visibility = Visibility.Collapsed;
                 }
             }
@@ -281,10 +281,10 @@ namespace PelbeVan
                     itemlist.Items.Clear();
                     foreach (DataRow r in dt.Rows)
                     {
-                        ListBoxItem xx = new();
-                        xx.Content = r["Name"].ToString();
-                        xx.ToolTip = r["UID"].ToString();
-                        itemlist.Items.Add(xx);
+                        ListBoxItem listBoxItem = new();
+                        listBoxItem.Content = r["Name"].ToString();
+                        listBoxItem.ToolTip = r["UID"].ToString();
+                        itemlist.Items.Add(listBoxItem);
                     }
                 }
                 else
@@ -307,10 +307,10 @@ namespace PelbeVan
         {
             if (itemlist.SelectedItem != null)
             {
-                ListBoxItem yy = itemlist.SelectedItem as ListBoxItem;
-                uidtxt.Text = yy.ToolTip.ToString();
-                ItemnameNEW.Text = yy.Content.ToString();
-                loadall(yy.ToolTip.ToString());
+                ListBoxItem selectedItem = itemlist.SelectedItem as ListBoxItem;
+                uidtxt.Text = selectedItem.ToolTip.ToString();
+                ItemnameNEW.Text = selectedItem.Content.ToString();
+                loadall(selectedItem.ToolTip.ToString());
                 itemlist.Visibility = Visibility.Collapsed;
             }
         }

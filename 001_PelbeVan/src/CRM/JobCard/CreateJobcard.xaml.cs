@@ -117,15 +117,15 @@ namespace PelbeVan.CRM.JobCard
         private void JobCardEdit_Click(object sender, RoutedEventArgs e)
         {
             if (dgridJobCard.SelectedItem == null) { MessageBox1.ShowN("Select a job card to Edit", "Edit", 2); return; }
-            JobCardField jj = dgridJobCard.SelectedItem as JobCardField;
+            JobCardField selectedField = dgridJobCard.SelectedItem as JobCardField;
             _jbctype.Data.All(x => { x.isEditting = false; return true; });
 
             // The form edits a copy. The grid row stays unchanged until submit, and Cancel leaves
             // the grid untouched.
-            _jbctype.JCField = jj.DeepCopy();
+            _jbctype.JCField = selectedField.DeepCopy();
             // The copy is no longer the same object as the grid row, so the original is flagged
             // here. That flag lets the submit step find and replace it.
-            _jbctype.Data.Where(x => x == jj).SingleOrDefault().isEditting = true;
+            _jbctype.Data.Where(x => x == selectedField).SingleOrDefault().isEditting = true;
 
             btnSumbit.Style = FindResource("UpdateButton") as Style;
             if (_jbctype.JCField.Listitems.Count() > 0)
@@ -146,9 +146,9 @@ namespace PelbeVan.CRM.JobCard
         private void btnDelete_Click(object sender, RoutedEventArgs e)
         {
             if (dgridJobCard.SelectedItem == null) { MessageBox1.ShowN("Select a job card to delete", "Delete", 2); return; }
-            JobCardField jj = dgridJobCard.SelectedItem as JobCardField;
+            JobCardField selectedField = dgridJobCard.SelectedItem as JobCardField;
 
-            _jbctype.Data.Remove(x => x == jj);
+            _jbctype.Data.Remove(x => x == selectedField);
 
             ViewdataTable();
         }
@@ -437,31 +437,31 @@ namespace PelbeVan.CRM.JobCard
         private void btnItemDelete_Click(object sender, RoutedEventArgs e)
         {
             if (dgridItems.SelectedItem == null) { MessageBox1.ShowN("Select an item to delete", "Delete", 2); return; }
-            JCItemsModel jj = dgridItems.SelectedItem as JCItemsModel;
+            JCItemsModel selectedRow = dgridItems.SelectedItem as JCItemsModel;
 
-            _jbctype.Items.Remove(x => x == jj);
+            _jbctype.Items.Remove(x => x == selectedRow);
             ViewdataTable();
         }
         private void btnItemEdit_Click(object sender, RoutedEventArgs e)
         {
             if (dgridItems.SelectedItem == null) { MessageBox1.ShowN("Select an item to edit", "Delete", 2); return; }
-            JCItemsModel jj = dgridItems.SelectedItem as JCItemsModel;
+            JCItemsModel selectedRow = dgridItems.SelectedItem as JCItemsModel;
 
-            txtQty.Text = jj.Qty.ToString();
-            _jbctype.JCItem = jj.ShallowCopy();
+            txtQty.Text = selectedRow.Qty.ToString();
+            _jbctype.JCItem = selectedRow.ShallowCopy();
             // The item picker is reselected from the shared item list so that the combo shows the
             // item being edited.
-            if (ItemsModel._itemList.ItemList.Where(x => x.UID == jj.UID && x.moredetails.ChildID == jj.childId && x.moredetails.isChild == jj.isChild).Count() > 0)
+            if (ItemsModel._itemList.ItemList.Where(x => x.UID == selectedRow.UID && x.moredetails.ChildID == selectedRow.childId && x.moredetails.isChild == selectedRow.isChild).Count() > 0)
             {
-                _jbctype.JCItem.SelectedItem = ItemsModel._itemList.ItemList.Where(x => x.UID == jj.UID && x.moredetails.ChildID == jj.childId && x.moredetails.isChild == jj.isChild).FirstOrDefault();
+                _jbctype.JCItem.SelectedItem = ItemsModel._itemList.ItemList.Where(x => x.UID == selectedRow.UID && x.moredetails.ChildID == selectedRow.childId && x.moredetails.isChild == selectedRow.isChild).FirstOrDefault();
             }
 
             _jbctype.Items.All(x => { x.isEditting = false; return true; });
             // The row to edit is found by child flag, UID, quantity and child id. The first match
             // is flagged, so among identical rows only the first is replaced on Add.
-            if (_jbctype.Items.Where(z => z.isChild == jj.isChild && z.UID == jj.UID && z.Qty == jj.Qty && z.childId == jj.childId).Count() > 0)
+            if (_jbctype.Items.Where(z => z.isChild == selectedRow.isChild && z.UID == selectedRow.UID && z.Qty == selectedRow.Qty && z.childId == selectedRow.childId).Count() > 0)
             {
-                _jbctype.Items.Where(z => z.isChild == jj.isChild && z.UID == jj.UID && z.Qty == jj.Qty && z.childId == jj.childId).FirstOrDefault().isEditting = true;
+                _jbctype.Items.Where(z => z.isChild == selectedRow.isChild && z.UID == selectedRow.UID && z.Qty == selectedRow.Qty && z.childId == selectedRow.childId).FirstOrDefault().isEditting = true;
             }
             ViewdataTable();
         }

@@ -156,13 +156,13 @@ public partial class SurviceCatogery : Page
     {
         if (serviceitemgrd.SelectedItem != null)
         {
-            var temp = (ServiceDepartment)serviceitemgrd.SelectedItem;
+            var selectedDepartment = (ServiceDepartment)serviceitemgrd.SelectedItem;
             _serv.Dispose();
-            _serv.ID = temp.ID;
-            _serv.ServiceName  = temp.ServiceName;
-            _serv.Discount = temp.Discount;
-            _serv.Alias = temp.Alias;
-            _serv.printer = temp.printer;
+            _serv.ID = selectedDepartment.ID;
+            _serv.ServiceName  = selectedDepartment.ServiceName;
+            _serv.Discount = selectedDepartment.Discount;
+            _serv.Alias = selectedDepartment.Alias;
+            _serv.printer = selectedDepartment.printer;
             _lis.Data.Remove((ServiceDepartment)serviceitemgrd.SelectedItem);
             serviceaddbtn.Style = FindResource("UpdateButton") as Style;
         }
@@ -219,16 +219,16 @@ public partial class SurviceCatogery : Page
     {
         // This expects a selected row in Grid_category; with none, a message is shown before the
         // field copy.
-        var temp = (ServiceCatogery)Grid_category.SelectedItem;
-        if (temp == null)
+        var selectedCategory = (ServiceCatogery)Grid_category.SelectedItem;
+        if (selectedCategory == null)
         {
             MessageBox1.ShowE("Please select Data");
             return;
         }
         _cat.Dispose();
-        _cat.ID = temp.ID;
-        _cat.Departmentx = temp.Departmentx;
-        _cat.category = temp.category;
+        _cat.ID = selectedCategory.ID;
+        _cat.Departmentx = selectedCategory.Departmentx;
+        _cat.category = selectedCategory.category;
         // The category leaves _catlis here and returns only when Btn_addcategory adds it again.
         _catlis.Data.Remove((ServiceCatogery)Grid_category.SelectedItem);
         Btn_addcategory.Style = FindResource("UpdateButton") as Style;
@@ -280,18 +280,18 @@ public partial class SurviceCatogery : Page
 
     private void Btn_updatecategory_Click(object sender, RoutedEventArgs e)
     {
-        // This expects a selected row in Grid_subcategory; a null selection makes temp null.
-        var temp = (ServiceSubCatogery)Grid_subcategory.SelectedItem;
-        if (temp == null)
+        // This expects a selected row in Grid_subcategory; a null selection makes selectedSubcategory null.
+        var selectedSubcategory = (ServiceSubCatogery)Grid_subcategory.SelectedItem;
+        if (selectedSubcategory == null)
         {
             MessageBox1.ShowE("Please select Data");
             return;
         }
         _sub.Dispose();
-        _sub.SubID = temp.SubID;
-        _sub.Subcat = temp.Subcat;
-        _sub.category = temp.category;
-        _sub.Departmentsb = temp.Departmentsb;
+        _sub.SubID = selectedSubcategory.SubID;
+        _sub.Subcat = selectedSubcategory.Subcat;
+        _sub.category = selectedSubcategory.category;
+        _sub.Departmentsb = selectedSubcategory.Departmentsb;
         _sublis.Data.Remove((ServiceSubCatogery)Grid_subcategory.SelectedItem);
         Btn_addsubcat.Style = FindResource("UpdateButton") as Style;
     }

@@ -44,10 +44,10 @@ namespace PelbeVan.ViewModel.INVENTORY
             try
             {
                 var id = ((DataRowView)acctransactionlist_Copy2.SelectedItem).Row["id"].ToString();
-                ChildEdit dd = new ChildEdit(id);
+                ChildEdit childEdit = new ChildEdit(id);
                 var window = Window.GetWindow(this) as PelbeVan.Start.ShellWindow;
-                dd.Owner = window;
-                dd.ShowDialog();
+                childEdit.Owner = window;
+                childEdit.ShowDialog();
             }
             catch (Exception ex)
             {
