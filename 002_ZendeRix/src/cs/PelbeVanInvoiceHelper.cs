@@ -7383,13 +7383,13 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                 _InvoiceDtx.ShowBalanceWindow = ShowBalanceWindow;
                 // The number is allocated only after every line row has been built, and tried a
                 // second time if the first attempt leaves InvoiceNo empty.
-                var invvvx = await SetInvoiceNumber(_InvoiceDtx, _InvoiceDtx._tableTemp, _InvoiceDtx.BillMode, dataTable);
+                var invoiceNoValue = await SetInvoiceNumber(_InvoiceDtx, _InvoiceDtx._tableTemp, _InvoiceDtx.BillMode, dataTable);
 
 
                 if (string.IsNullOrEmpty(_InvoiceDtx.InvoiceNo))
                 {
                     MessageBox2.GetService().ShowN("Requesting for new invoice no.", "", 2);
-                    invvvx = await SetInvoiceNumber(_InvoiceDtx, _InvoiceDtx._tableTemp, _InvoiceDtx.BillMode, dataTable);
+                    invoiceNoValue = await SetInvoiceNumber(_InvoiceDtx, _InvoiceDtx._tableTemp, _InvoiceDtx.BillMode, dataTable);
                 }
 
                 if (string.IsNullOrEmpty(_InvoiceDtx.InvoiceNo))
@@ -7405,7 +7405,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                 // for tables other than sales.
                 if (!_InvoiceDtx.editing && (dataTable == "sales_items" || dataTable == "sales_items_temp"))
                 {
-                    var checkInvNo = GetInvoiceNoSuffixPrefix(_InvoiceDtx, invvvx);
+                    var checkInvNo = GetInvoiceNoSuffixPrefix(_InvoiceDtx, invoiceNoValue);
                     var existingCount = await PelbeVanDb.MySQLStringAsync(
                         $"SELECT COUNT(*) FROM `{dataTable}` " +
                         $"WHERE `InvoiceNo` = '{PelbeVanDb.MEs(checkInvNo)}' " +
@@ -7414,11 +7414,11 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                     // Reallocation happens once only; the second number is not checked again.
                     if (int.TryParse(existingCount, out var collisionRows) && collisionRows > 0)
                     {
-                        invvvx = await SetInvoiceNumber(_InvoiceDtx, _InvoiceDtx._tableTemp, _InvoiceDtx.BillMode, dataTable);
+                        invoiceNoValue = await SetInvoiceNumber(_InvoiceDtx, _InvoiceDtx._tableTemp, _InvoiceDtx.BillMode, dataTable);
 
                         MessageBox2.GetService().Debug(
                             $"InvoiceNo {checkInvNo} already used by another sale ({collisionRows} rows under different invvid); " +
-                            $"reallocated to {GetInvoiceNoSuffixPrefix(_InvoiceDtx, invvvx)} to prevent duplicate bill.",
+                            $"reallocated to {GetInvoiceNoSuffixPrefix(_InvoiceDtx, invoiceNoValue)} to prevent duplicate bill.",
                             "Duplicate InvoiceNo guard");
 
                         if (string.IsNullOrEmpty(_InvoiceDtx.InvoiceNo))
@@ -7473,18 +7473,18 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                     {
                         if (_InvoiceDtx._jobCard.table == "sales_items")
                         {
-                            _InvoiceDtx.InvoiceNo1 = invvvx; ;
-                            _InvoiceDtx._jobCard.invNo = GetInvoiceNoSuffixPrefix(_InvoiceDtx, invvvx);
+                            _InvoiceDtx.InvoiceNo1 = invoiceNoValue; ;
+                            _InvoiceDtx._jobCard.invNo = GetInvoiceNoSuffixPrefix(_InvoiceDtx, invoiceNoValue);
                         }
                         else if (_InvoiceDtx._jobCard.table == "estimate")
                         {
-                            _InvoiceDtx.InvoiceNo1 = invvvx;
-                            _InvoiceDtx._jobCard.invNo = GetInvoiceNoSuffixPrefix(_InvoiceDtx, invvvx);
+                            _InvoiceDtx.InvoiceNo1 = invoiceNoValue;
+                            _InvoiceDtx._jobCard.invNo = GetInvoiceNoSuffixPrefix(_InvoiceDtx, invoiceNoValue);
                         }
                         else if (_InvoiceDtx._jobCard.table == "orders")
                         {
-                            _InvoiceDtx.InvoiceNo1 = invvvx;
-                            _InvoiceDtx._jobCard.invNo = GetInvoiceNoSuffixPrefix(_InvoiceDtx, invvvx);
+                            _InvoiceDtx.InvoiceNo1 = invoiceNoValue;
+                            _InvoiceDtx._jobCard.invNo = GetInvoiceNoSuffixPrefix(_InvoiceDtx, invoiceNoValue);
                         }
 
                         deleteJobcard = $@" INSERT INTO `jobcard` (`moredetails`) VALUES ('{PelbeVanDb.MEs(JsonConvert.SerializeObject(_InvoiceDtx._jobCard, ZendeRixHelper.JsonSettings))}');";
@@ -7493,7 +7493,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                     {
                         if (_InvoiceDtx._tableTemp != _InvoiceDtx._jobCard.table)
                         {
-                            _InvoiceDtx._jobCard.invNo = GetInvoiceNoSuffixPrefix(_InvoiceDtx, invvvx);
+                            _InvoiceDtx._jobCard.invNo = GetInvoiceNoSuffixPrefix(_InvoiceDtx, invoiceNoValue);
                             _InvoiceDtx._jobCard.table = dataTable;
                         }
 
@@ -7506,13 +7506,13 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                 // building a new one from the allocated number.
                 bool tryParseInvInt = _InvoiceDtx.editing && _InvoiceDtx.BillMode == BillMode.JobCard && _InvoiceDtx._tableTemp == dataTable;
 
-                var invNoNoeditJobNo = int.TryParse(invvvx, out int _invNoNoeditJobNo);
+                var invNoNoeditJobNo = int.TryParse(invoiceNoValue, out int _invNoNoeditJobNo);
                 if (!invNoNoeditJobNo && !tryParseInvInt)
                 {
-                    _InvoiceDtx.InvoiceNo1 = RemoveInvoiceNoSuffixPrefix(_InvoiceDtx, invvvx).ToString();
+                    _InvoiceDtx.InvoiceNo1 = RemoveInvoiceNoSuffixPrefix(_InvoiceDtx, invoiceNoValue).ToString();
                 }
 
-                var cc = tryParseInvInt ? _InvoiceDtx.InvoiceNo : GetInvoiceNoSuffixPrefix(_InvoiceDtx, invvvx);
+                var fullInvoiceNo = tryParseInvInt ? _InvoiceDtx.InvoiceNo : GetInvoiceNoSuffixPrefix(_InvoiceDtx, invoiceNoValue);
 
                 if (_InvoiceDtx.BillMode == BillMode.JobCard)
                 {
@@ -7520,7 +7520,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                     {
                         _InvoiceDtx._jobCard.jobNo = _InvoiceDtx.Orderx.JC;
                     }
-                    _InvoiceDtx._jobCard.invNo = cc;
+                    _InvoiceDtx._jobCard.invNo = fullInvoiceNo;
                     var deleteJC = "";
                     if (!string.IsNullOrEmpty(_InvoiceDtx._jobCard.idx))
                     {
@@ -7541,11 +7541,11 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                 }
 
                 // invNoDisp always ends as a numeric string. It is taken from the allocated number
-                // if that parses, else from InvoiceNo1, else from cc with prefix and suffix
+                // if that parses, else from InvoiceNo1, else from fullInvoiceNo with prefix and suffix
                 // stripped, and "0" when none parse.
-                var invNoDisp = (tryParseInvInt ? _InvoiceDtx.InvoiceNo1 : (int.TryParse(invvvx, out var _invNoDispParsed) ? _invNoDispParsed.ToString() : _InvoiceDtx.InvoiceNo1));
+                var invNoDisp = (tryParseInvInt ? _InvoiceDtx.InvoiceNo1 : (int.TryParse(invoiceNoValue, out var _invNoDispParsed) ? _invNoDispParsed.ToString() : _InvoiceDtx.InvoiceNo1));
                 if (string.IsNullOrWhiteSpace(invNoDisp) || !int.TryParse(invNoDisp, out _))
-                    invNoDisp = int.TryParse(RemoveInvoiceNoSuffixPrefix(_InvoiceDtx, cc), out var _invNoDispFallbackParsed) ? _invNoDispFallbackParsed.ToString() : "0";
+                    invNoDisp = int.TryParse(RemoveInvoiceNoSuffixPrefix(_InvoiceDtx, fullInvoiceNo), out var _invNoDispFallbackParsed) ? _invNoDispFallbackParsed.ToString() : "0";
 
 
                 // Guard: only create temporary partial due row when enabled and actual due exists
@@ -7575,7 +7575,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                 }
                 string deleteMdt = isEdittingSameTable ? $" DELETE FROM moredetails WHERE `Table`='{_dataTableX}' and `RefNo`='{PelbeVanDb.MEs(_od2)}' {sqlPayx} ; " : "";
                 string queryCrdb = deleteMdt +
-                    $" INSERT INTO `moredetails` (`MoreDetails`, `Table`, `RefNo`,`mode`) VALUES ('{PelbeVanDb.MEs(jsonData)}', '{_dataTableX}', '{PelbeVanDb.MEs(cc)}','{_InvoiceDtx.BillMode}'); ";
+                    $" INSERT INTO `moredetails` (`MoreDetails`, `Table`, `RefNo`,`mode`) VALUES ('{PelbeVanDb.MEs(jsonData)}', '{_dataTableX}', '{PelbeVanDb.MEs(fullInvoiceNo)}','{_InvoiceDtx.BillMode}'); ";
 
                 //Trim original invoice
                 if (_InvoiceDtx.convertedFromOrder == false)
@@ -7599,26 +7599,26 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
 
                 // "x" from SetInvoiceNumber marks a failed allocation. It is checked before any
                 // SQL is sent, so nothing has been written yet.
-                if (invvvx == "x")
+                if (invoiceNoValue == "x")
                 {
                     MessageBox2.GetService().ShowE("Invoice Number Error!", "", 2);
                     _InvoiceDtx.IsSaving = false;
                     return;
                 }
                 // Line rows and batch rows are built before the invoice number is known, so they
-                // carry two placeholders that are swapped here. The first becomes cc, the full
+                // carry two placeholders that are swapped here. The first becomes fullInvoiceNo, the full
                 // number with any prefix and suffix; the second becomes invNoDisp, its bare
-                // numeric form. If cc wraps 123 in a prefix and suffix, InvoiceNo gets the wrapped
+                // numeric form. If fullInvoiceNo wraps 123 in a prefix and suffix, InvoiceNo gets the wrapped
                 // text and InvoiceNo1 gets 123. Both swaps must happen before batchStr joins Pq23.
-                batchStr = batchStr.Replace("_~TORLENOR_INFO_TEMP_INV_NO~_", cc);
+                batchStr = batchStr.Replace("_~TORLENOR_INFO_TEMP_INV_NO~_", fullInvoiceNo);
                 batchStr = batchStr.Replace("_~NO_PREFIX_TORLENOR_INFO_NO_SUFFIX_TEMP_INV_NO~_", invNoDisp);
 
                 // From here the working object holds the newly allocated number and target table.
                 // This holds even if the write below fails, so the failure paths report this
                 // number.
-                _InvoiceDtx.InvoiceNo = cc;
+                _InvoiceDtx.InvoiceNo = fullInvoiceNo;
                 _InvoiceDtx.Table = dataTable;
-                SalesModelStatic._tempInvNo = cc;
+                SalesModelStatic._tempInvNo = fullInvoiceNo;
                 SalesModelStatic._tempInvMode = _InvoiceDtx.BillMode;
 
                 // trim
