@@ -629,7 +629,7 @@ namespace ZendeRix.cs
                                         // Unlike Valtero, the Ecwid ids are still passed to
                                         // ecwidreturnid and copied into more_details when id is
                                         // -1. The only effect of -1 is that okm becomes false.
-                                        if ((int)id == -1)
+                                        if (id == -1)
                                         {
                                             okm = false;
                                         }
@@ -649,7 +649,7 @@ namespace ZendeRix.cs
                                         // As with Ecwid, Wooreturnid and the more_details copy run
                                         // even when id is -1. The parent id from the sync is
                                         // passed on only for Woo.
-                                        if ((int)id == -1)
+                                        if (id == -1)
                                         {
                                             okm = false;
                                         }
