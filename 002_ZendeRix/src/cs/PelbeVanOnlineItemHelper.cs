@@ -633,8 +633,8 @@ namespace ZendeRix.cs
                                         {
                                             okm = false;
                                         }
-                                        OnlineItemHelper Item2 = Singleton<OnlineItemHelper>.Instance;
-                                        Item2.ecwidreturnid(id, vid, uidD);
+                                        OnlineItemHelper onlineItemHelper = Singleton<OnlineItemHelper>.Instance;
+                                        onlineItemHelper.ecwidreturnid(id, vid, uidD);
                                         item.more_details.ecom.Ecwid.id = Convert.ToString(id);
                                         item.more_details.ecom.Ecwid.variantId = Convert.ToString(vid);
                                     }
@@ -653,8 +653,8 @@ namespace ZendeRix.cs
                                         {
                                             okm = false;
                                         }
-                                        OnlineItemHelper Item2 = Singleton<OnlineItemHelper>.Instance;
-                                        Item2.Wooreturnid(id, vid, uidD, _parentid);
+                                        OnlineItemHelper onlineItemHelper = Singleton<OnlineItemHelper>.Instance;
+                                        onlineItemHelper.Wooreturnid(id, vid, uidD, _parentid);
                                         item.more_details.ecom.Woo.id = Convert.ToString(id);
                                         item.more_details.ecom.Woo.variantId = Convert.ToString(vid);
                                     }
@@ -2018,9 +2018,9 @@ namespace ZendeRix.cs
             if (!string.IsNullOrEmpty(mainmodel.searchdetails.onlinestore))
             {
                 var storetype = mainmodel.searchdetails.onlinestore;
-                var abc = await MessageBox2.GetService().ShowMD("Are you sure want Enable " + storetype + "?", "Confirm Enable", ZendeRix.Constants.MessageBoxButton.YesNo, ZendeRix.Constants.MessageBoxImage.None, false, "", "", "");
+                var answer = await MessageBox2.GetService().ShowMD("Are you sure want Enable " + storetype + "?", "Confirm Enable", ZendeRix.Constants.MessageBoxButton.YesNo, ZendeRix.Constants.MessageBoxImage.None, false, "", "", "");
                 // Any answer other than Yes ends the method silently.
-                if (abc == ZendeRix.Constants.MessageBoxResult.Yes)
+                if (answer == ZendeRix.Constants.MessageBoxResult.Yes)
                 {
                     try
                     {
@@ -2330,10 +2330,10 @@ namespace ZendeRix.cs
                                     // is publish. Unlike the other stores, this branch writes
                                     // nothing to the local database.
                                     var sincaproduct = new Product { status = "publish" };
-                                    var fbbb = await wcURL.Update((ulong)productid, sincaproduct);
+                                    var updatedProduct = await wcURL.Update((ulong)productid, sincaproduct);
                                     // Success is judged from the product returned by the update,
                                     // not from the request alone.
-                                    if (fbbb.status == "publish")
+                                    if (updatedProduct.status == "publish")
                                     {
 
                                         MessageBox2.GetService().ShowMD("Successfully Enabled #" + itemid, "");
@@ -2412,14 +2412,14 @@ namespace ZendeRix.cs
                         RestResponse cresponse = await clientx.ExecuteGetAsync(requestx);
                         if (cresponse.StatusCode == System.Net.HttpStatusCode.OK)
                         {
-                            string pp = cresponse.Content.ToString();
-                            if (pp != null)
+                            string productJson = cresponse.Content.ToString();
+                            if (productJson != null)
                             {
                                 ecwid.Dispose();
                                 Double sstock = 0;
                                 // The fetched product is kept so that the PUT below sends it back
                                 // with only the quantity changed.
-                                ecwid = JsonConvert.DeserializeObject<ecwiditems>(pp);
+                                ecwid = JsonConvert.DeserializeObject<ecwiditems>(productJson);
                                 if (SettingsModel._PelbevanSet.ecom.ecwid.Article)
                                 {
                                     var clientdb = new RestClient("http://stock-central.example:8080/");
@@ -2433,13 +2433,13 @@ namespace ZendeRix.cs
 
                                     if (dbresponse.Content != null)
                                     {
-                                        string ss = dbresponse.Content.ToString();
-                                        if (ZendeRixHelper.IsValidJson(ss))
+                                        string stockJson = dbresponse.Content.ToString();
+                                        if (ZendeRixHelper.IsValidJson(stockJson))
                                         {
                                             // If the reply is not valid JSON, mainmodel.list keeps
                                             // whatever it held before, and the total is read from
                                             // that.
-                                            mainmodel.list = JsonConvert.DeserializeObject<centralstock_Result>(ss);
+                                            mainmodel.list = JsonConvert.DeserializeObject<centralstock_Result>(stockJson);
                                         }
                                         sstock = ZendeRixHelper.ToDouble(mainmodel.list.totalStock);
                                     }
@@ -3655,7 +3655,7 @@ namespace ZendeRix.cs
                                                 // define the variants. If any exist, the product is
                                                 // switched to "variable" with one attribute named
                                                 // "Variant".
-                                                await foreach (var cc in PelbeVanDb.MySQLStreamAsync($"SELECT * FROM `codeadv` WHERE maincode='{SqlEscape(item.UID)}'",
+                                                await foreach (var codeRow in PelbeVanDb.MySQLStreamAsync($"SELECT * FROM `codeadv` WHERE maincode='{SqlEscape(item.UID)}'",
                                                         r => new CodeadvRow
                                                         {
                                                             Name = r["Name"] is DBNull ? "" : r["Name"].ToString(),
@@ -3663,7 +3663,7 @@ namespace ZendeRix.cs
                                                             Qty = r["Qty"] is DBNull ? "" : r["Qty"].ToString(),
                                                         }))
                                                 {
-                                                    sal_list.Add(cc);
+                                                    sal_list.Add(codeRow);
                                                 }
 
                                                 if (sal_list.Count > 0)
@@ -3726,10 +3726,10 @@ namespace ZendeRix.cs
                                             }
                                             // The moredetails template is read from the ID row but
                                             // written to item.UID below.
-                                            string abc = await PelbeVanDb.MySQLStringAsync("SELECT moredetails FROM items WHERE (`UID` = '" + SqlEscape(ID) + "')");
-                                            if (ZendeRixHelper.IsValidJson(abc))
+                                            string moreDetailsJson = await PelbeVanDb.MySQLStringAsync("SELECT moredetails FROM items WHERE (`UID` = '" + SqlEscape(ID) + "')");
+                                            if (ZendeRixHelper.IsValidJson(moreDetailsJson))
                                             {
-                                                more_det = Newtonsoft.Json.JsonConvert.DeserializeObject<ItemsModel.more_details>(abc);
+                                                more_det = Newtonsoft.Json.JsonConvert.DeserializeObject<ItemsModel.more_details>(moreDetailsJson);
                                             }
                                             else
                                             {
