@@ -373,7 +373,7 @@ namespace ZendeRix.cs
             string query = "SELECT *,CONCAT(`Item`, ' ', COALESCE(CASE WHEN JSON_VALID(moredetails) THEN moredetails->>'$.VName' ELSE NULL END, '')) AS 'Itemname' FROM `" + safeTableName + "` WHERE `InvoiceNo`='"+ safeInvoiceNo + "' "+xtraquery+" ";
 
             string moredetails = "";
-            int ssss = 0;
+            int headerRead = 0;
 
             var mdata = new CurOrders();
             mdata.Data.Clear();
@@ -381,9 +381,9 @@ namespace ZendeRix.cs
             await foreach (var row in PelbeVanDb.MySQLStreamAsync<InvoiceItemRow>(query))
             {
                 // Header fields are taken from the first row only.
-                if (ssss == 0)
+                if (headerRead == 0)
                 {
-                    ssss = 1;
+                    headerRead = 1;
                     var ms = PelbeVanDb.MEs(row.Invoicetype ?? "");
                     // Looks up the moredetails row for the mode derived from the invoice type. If
                     // none is found, it falls back to the newest row by id.
@@ -6282,15 +6282,15 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
 
                     // Example: qty 2.5, PriceincTax 10.456 and CurrencyDecimal 2 give "2.5x10.46
                     // Price:" followed by the rounded total.
-                    string aa = (obj.Name + "                          ")
+                    string line1 = (obj.Name + "                          ")
                         .ToUpper();
 
-                    string ww =
+                    string line2 =
                         $"{Math.Round(obj.qty, 3)}x" +
                         $"{Math.Round(obj.PriceincTax, PelbevanPref._runtime._CurrencyList.CurrencyDecimal)}" +
                         $" Price:{Math.Round(obj.total, PelbevanPref._runtime._CurrencyList.CurrencyDecimal)}";
 
-                    ZendeRixHelper.ToBCD(aa, ww);
+                    ZendeRixHelper.ToBCD(line1, line2);
 
                     // obj is the same object as _InvoiceData, so it is added before Dispose1
                     // clears the input.
