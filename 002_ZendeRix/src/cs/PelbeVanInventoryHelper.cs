@@ -2393,7 +2393,7 @@ await _inventoryData.OnItemSelected(noVariants, true);
                 invTemp.InvDataMore = row.MoreDetailsJson;
                 // FxUnit is kept aside so it can be written back after CalculateCost. A value of
                 // zero means none was stored, and nothing is restored.
-                double temp = invTemp.InvDataMore?.FxUnit ?? 0;
+                double savedFxUnit = invTemp.InvDataMore?.FxUnit ?? 0;
 
                 if (invTemp.InvDataMore.VIdx > 0)
                 {
@@ -2500,9 +2500,9 @@ await _inventoryData.OnItemSelected(noVariants, true);
                 RestoreInventoryLineWholesalePricing(invTemp);
                 invTemp.CalculateCost();
 
-                if (temp != 0 && invTemp.InvDataMore != null)
+                if (savedFxUnit != 0 && invTemp.InvDataMore != null)
                 {
-                    invTemp.InvDataMore.FxUnit = temp;
+                    invTemp.InvDataMore.FxUnit = savedFxUnit;
                     invTemp.NotifyFx();
                 }
 
@@ -2746,7 +2746,7 @@ await _inventoryData.OnItemSelected(noVariants, true);
                 // up there.
                 await PelbeVanItemHelper.LoadItems();
 
-                string asss = $"SELECT * FROM {table} WHERE InvNo = '{SqlValue(InvNo)}'";
+                string linesSql = $"SELECT * FROM {table} WHERE InvNo = '{SqlValue(InvNo)}'";
                 string qry = mode == PurchaseMode.Return ? "PurchaseReturn" : mode.ToString();
                 string mores = await PelbeVanDb.MySQLStringAsync($"SELECT Moredetails FROM moredetails WHERE `Table` = '{SqlValue(table)}' AND `RefNo` = '{SqlValue(InvNo)}' AND `mode` = '{SqlValue(qry)}' ");
 
@@ -2777,7 +2777,7 @@ await _inventoryData.OnItemSelected(noVariants, true);
                 bool invRowsApplied = false;
                 InventoryRow? prevInvRow = null;
                 await foreach (var row in PelbeVanDb.MySQLStreamAsync(
-                    asss,
+                    linesSql,
                     r => new InventoryRow
                     {
                         UID = r.GetString("uid"),
@@ -3907,8 +3907,8 @@ await _inventoryData.OnItemSelected(noVariants, true);
             // The order matters: the old lines are deleted, all lines are reinserted, and then the
             // details rows are written, with convert last so its row is the one kept. The purchase
             // order updates above run before this as separate statements.
-            bool test = await PelbeVanDb.MySQLWorkAsync(delete + sql + more_det + convert);
-            if (test)
+            bool saved = await PelbeVanDb.MySQLWorkAsync(delete + sql + more_det + convert);
+            if (saved)
             {
                 double totalGRN = _invetorylist.Data.Sum(x => { return x.TotalPricewithTax; });
                 await PelbeVanItemHelper.InsertUserLogs(_invetorylistnew.InvNo, totalGRN, "Goods Receipt Note", "goodsreceipt",
