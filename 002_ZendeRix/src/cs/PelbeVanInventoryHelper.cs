@@ -1451,7 +1451,7 @@ namespace ZendeRix.cs
                                     // Variant index 0 maps to an empty Variant_id and locations
                                     // get the "LC_" prefix. Goods receipt and purchase fill
                                     // Stock_in, purchase order fills Stock_in_hold, and only
-                                    // Damage fills Stock_out, positive when _purchaseMode is 0 and
+                                    // Damage fills Stock_out, positive when _purchaseMode is Return and
                                     // negative otherwise.
                                     _vm.AddPreviousStockAvailable(new StockAvailableModel
                                     {
@@ -1460,7 +1460,7 @@ namespace ZendeRix.cs
                                         Batch_id = invTemp.InvDataMore.Batch.BatchNo,
                                         Loc_id = (string.IsNullOrEmpty(invTemp.InvDataMore.LocationId) ? "" : "LC_" + invTemp.InvDataMore.LocationId),
                                         Stock_in = (ConvertFrom == PurchasePipelineMode.GoodsReceipt || ConvertFrom == PurchasePipelineMode.Purchase) ? variant.Qty : 0,
-                                        Stock_out = (ConvertFrom == PurchasePipelineMode.Damage) ? (variant.Qty * (((int)_vm._purchaseMode == 0) ? 1 : -1)) : 0,
+                                        Stock_out = (ConvertFrom == PurchasePipelineMode.Damage) ? (variant.Qty * ((_vm._purchaseMode == PurchaseMode.Return) ? 1 : -1)) : 0,
                                         Stock_in_hold = (ConvertFrom == PurchasePipelineMode.PurchaseOrder) ? variant.Qty : 0,
                                     });
                                 }
@@ -1478,7 +1478,7 @@ namespace ZendeRix.cs
                                             Batch_id = invTemp.InvDataMore.Batch.BatchNo,
                                             Loc_id = (string.IsNullOrEmpty(invTemp.InvDataMore.LocationId) ? "" : "LC_" + invTemp.InvDataMore.LocationId),
                                             Stock_in = (ConvertFrom == PurchasePipelineMode.GoodsReceipt || ConvertFrom == PurchasePipelineMode.Purchase) ? 1 : 0,
-                                            Stock_out = (ConvertFrom == PurchasePipelineMode.Damage) ? (((int)_vm._purchaseMode == 0) ? 1 : -1) : 0,
+                                            Stock_out = (ConvertFrom == PurchasePipelineMode.Damage) ? ((_vm._purchaseMode == PurchaseMode.Return) ? 1 : -1) : 0,
                                             Stock_in_hold = (ConvertFrom == PurchasePipelineMode.PurchaseOrder) ? variant.Qty : 0,
                                         });
                                     }
@@ -1494,7 +1494,7 @@ namespace ZendeRix.cs
                                 Variant_id = ((invTemp.InvDataMore.VIdx == 0) ? "" : invTemp.InvDataMore.VIdx.ToString()),
                                 Loc_id = (string.IsNullOrEmpty(invTemp.InvDataMore.LocationId) ? "" : "LC_" + invTemp.InvDataMore.LocationId),
                                 Stock_in = (ConvertFrom == PurchasePipelineMode.GoodsReceipt || ConvertFrom == PurchasePipelineMode.Purchase) ? invTemp.TotalQtyWithFree : 0,
-                                Stock_out = (ConvertFrom == PurchasePipelineMode.Damage) ? (invTemp.TotalQtyWithFree * (((int)_vm._purchaseMode == 0) ? 1 : -1)) : 0,
+                                Stock_out = (ConvertFrom == PurchasePipelineMode.Damage) ? (invTemp.TotalQtyWithFree * ((_vm._purchaseMode == PurchaseMode.Return) ? 1 : -1)) : 0,
                                 Stock_in_hold = (ConvertFrom == PurchasePipelineMode.PurchaseOrder) ? invTemp.TotalQtyWithFree : 0,
                             });
                         }
