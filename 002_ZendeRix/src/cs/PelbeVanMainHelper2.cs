@@ -51,8 +51,8 @@ public class PelbeVanMainHelper2
         if (PelbevanPref._runtime.memulistAi == null) return;
         // Counts uses per menu id. An unseen menu is added itself with a count of 1, so later uses
         // increment that same object.
-        var aiiii = PelbevanPref._runtime.memulistAi.MostUsed.FirstOrDefault(x => x.id == va.id);
-        if (aiiii != null) aiiii.ai++;
+        var existing = PelbevanPref._runtime.memulistAi.MostUsed.FirstOrDefault(x => x.id == va.id);
+        if (existing != null) existing.ai++;
         else
         {
             va.ai = 1;
