@@ -259,22 +259,22 @@ namespace ZendeRix.cs
 
             // Kick off the six aggregate queries concurrently on the same
             // per-branch connection string.
-            var t1 = PelbeVanDb.MySQLStringAsync(salesSql, conn, false);
-            var t2 = PelbeVanDb.MySQLStringAsync(txnSql, conn, false);
-            var t3 = PelbeVanDb.MySQLStringAsync(returnSql, conn, false);
-            var t4 = PelbeVanDb.MySQLStringAsync(cancelledSql, conn, false);
-            var t5 = PelbeVanDb.MySQLStringAsync(payLaterSql, conn, false);
-            var t6 = PelbeVanDb.MySQLStringAsync(ordersSql, conn, false);
-            await Task.WhenAll(t1, t2, t3, t4, t5, t6);
+            var salesTask = PelbeVanDb.MySQLStringAsync(salesSql, conn, false);
+            var txnTask = PelbeVanDb.MySQLStringAsync(txnSql, conn, false);
+            var returnTask = PelbeVanDb.MySQLStringAsync(returnSql, conn, false);
+            var cancelledTask = PelbeVanDb.MySQLStringAsync(cancelledSql, conn, false);
+            var payLaterTask = PelbeVanDb.MySQLStringAsync(payLaterSql, conn, false);
+            var ordersTask = PelbeVanDb.MySQLStringAsync(ordersSql, conn, false);
+            await Task.WhenAll(salesTask, txnTask, returnTask, cancelledTask, payLaterTask, ordersTask);
 
-            int.TryParse(t2.Result, out int txn);
+            int.TryParse(txnTask.Result, out int txn);
             return new BranchTotals(
-                qam(t1.Result),
+                qam(salesTask.Result),
                 txn,
-                qam(t3.Result),
-                qam(t4.Result),
-                qam(t5.Result),
-                qam(t6.Result));
+                qam(returnTask.Result),
+                qam(cancelledTask.Result),
+                qam(payLaterTask.Result),
+                qam(ordersTask.Result));
         }
 
         /// <summary>
