@@ -322,9 +322,9 @@ namespace ZendeRix.cs
             var tripExpLedger = new Dictionary<string, string>();
             foreach (var vid in trips.Select(t => t.VehicleId).Concat(exps.Select(e => e.VehicleId)).Distinct())
             {
-                var cc = await PelbeVanDb.MySQLStringAsync("SELECT `cost_centre_id` FROM `" + PelbeVanTransport.VehicleTable + "` WHERE `id` = @v LIMIT 1;",
+                var costCentreId = await PelbeVanDb.MySQLStringAsync("SELECT `cost_centre_id` FROM `" + PelbeVanTransport.VehicleTable + "` WHERE `id` = @v LIMIT 1;",
                     new() { ["@v"] = vid }, cs) ?? "";
-                tripExpLedger[vid] = cc;
+                tripExpLedger[vid] = costCentreId;
             }
 
             // 4. Numbering with retry.
