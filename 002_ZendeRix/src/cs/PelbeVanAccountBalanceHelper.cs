@@ -649,9 +649,9 @@ public static class PelbeVanAccountBalanceHelper
         // Once seeded, later calls do nothing unless force is true.
         if (_virtualTaxIdsSeeded && !force) return;
         
-        string tt = (ZendeRix.Models.Sealed.PelbevanPref._govRules?.TaxType ?? "").ToLower();
+        string taxType = (ZendeRix.Models.Sealed.PelbevanPref._govRules?.TaxType ?? "").ToLower();
         string q;
-        if (tt == "vat")
+        if (taxType == "vat")
         {
             q = "SELECT CONCAT('OPVAT',`Vat`) AS 'id', MIN(`Date`) AS 'd' FROM `sales_items` WHERE `BillStatus`!='Disable' AND `Vat` != 0 AND `invoicetype` != 'Return' GROUP BY `Vat` " +
                 "UNION ALL SELECT CONCAT('OPCESS',`cess`), MIN(`Date`) FROM `sales_items` WHERE `BillStatus`!='Disable' AND `cess` != 0 AND `invoicetype` != 'Return' GROUP BY `cess` " +
@@ -664,7 +664,7 @@ public static class PelbeVanAccountBalanceHelper
                 "UNION ALL SELECT CONCAT('IPVAT',`tax`), MIN(`Date`) FROM `expence` WHERE (JSON_UNQUOTE(JSON_EXTRACT(moredetails, '$.Status')) IS NULL OR JSON_UNQUOTE(JSON_EXTRACT(moredetails, '$.Status')) != 'disable') AND `tax` != 0 GROUP BY `tax` " +
                 ")x GROUP BY x.`id`;";
         }
-        else if (tt == "gst")
+        else if (taxType == "gst")
         {
             q = "SELECT CONCAT('OPCGST',`CGST`) AS 'id', MIN(`Date`) AS 'd' FROM `sales_items` WHERE `BillStatus`!='Disable' AND `CGST` != 0 AND `invoicetype` != 'Return' GROUP BY `CGST` " +
                 "UNION ALL SELECT CONCAT('OPSGST',`SGST`), MIN(`Date`) FROM `sales_items` WHERE `BillStatus`!='Disable' AND `SGST` != 0 AND `invoicetype` != 'Return' GROUP BY `SGST` " +
