@@ -172,7 +172,7 @@ namespace ZendeRix.cs
 
             x.Amount = amount;
             x.TaxPct = 0;
-            x.PaidFromId = await PelbeVanBooks.EnsureLedgerAsync(IssuedLedgerName, 16, 170, numbers, cs);
+            x.PaidFromId = await PelbeVanBooks.EnsureLedgerAsync(IssuedLedgerName, PelbeVanAccountGroup.StocksInHand, PelbeVanAccountGroup.DirectExpenses, numbers, cs);
             x.PaidFromName = IssuedLedgerName;
             x.StockDoc = doc;
             x.Notes = PelbeVanTransport.Cut(string.Join(" · ", new[] {
