@@ -633,8 +633,7 @@ try {{
             {
                 // The share side for a bare name is always the "expence" folder, the same one
                 // Roots() uses.
-                var n = ResolveExpenseName(stored);
-                return n;
+                return ResolveExpenseName(stored);
             }
             // An existing stored path is returned as given, even when it lies outside every root.
             if (File.Exists(stored)) return stored;                    // already a real local file

@@ -2245,8 +2245,7 @@ namespace ZendeRix.cs;
                     {
                         // Candidates are ordered by total stock summed over every location of the
                         // item, so the best-stocked scale item is taken first.
-                        var locQty = o.Item.TempStockAvailableStock;
-                        return locQty;
+                        return o.Item.TempStockAvailableStock;
                     }).Take(2000).ToList();
                 if (itemSearchList.Count > 0)
                 {

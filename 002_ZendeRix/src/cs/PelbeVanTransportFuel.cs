@@ -247,8 +247,7 @@ namespace ZendeRix.cs
                 val1.Append($"INSERT INTO `moredetails` (`RefNo`, `Table`, `mode`, `MoreDetails`) VALUES ('{PelbeVanDb.MEs(doc)}', 'inventory', 'StockAdjustment', '{PelbeVanDb.MEs(head)}');");
 
             string sql = val1.ToString();
-            bool recorded = await PelbeVanDb.MySQLWorkAsync(sql, "", cs);
-            return recorded;
+            return await PelbeVanDb.MySQLWorkAsync(sql, "", cs);
         }
 
         /// <summary>The item's cost as at a date: weighted average, else average purchase cost, else the item's own cost.</summary>
