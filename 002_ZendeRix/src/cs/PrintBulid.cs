@@ -1135,8 +1135,8 @@ namespace ZendeRix.cs
             string sql = $"SELECT DISTINCT {KotPrinterIdExpression} AS 'PrinterID' FROM `{table}` s {KotRoutingJoins} " +
                          $"WHERE `InvoiceNo`='{PelbeVanDb.MEs(invoiceno)}'" +
                          GetKotSqlLineFilter(table, runningOrder, deleteOrder) +
-                         " AND FIND_IN_SET('(Void Print)', " + KotPrinterExpression + ") = 0 " +
-                         " AND FIND_IN_SET('-1', " + KotPrinterIdExpression + ") = 0 ;";
+                         " AND FIND_IN_SET('" + VoidPrinter + "', " + KotPrinterExpression + ") = 0 " +
+                         " AND FIND_IN_SET('" + VoidPrinterIdText + "', " + KotPrinterIdExpression + ") = 0 ;";
 
             await foreach (var raw in PelbeVanDb.MySQLStreamAsync<string>(sql, r => r.IsDBNull("PrinterID") ? "" : r.GetString("PrinterID")))
             {
