@@ -3097,7 +3097,7 @@ namespace ZendeRix.cs
 
                 // Delete takes precedence over running. A running order prints as KOTFirst or
                 // KOTRunning depending on firstKot.
-                string getktxx = deleteOrder ? "KOTCancel" : runningOrder ? (firstKot ? "KOTFirst" : "KOTRunning") : "KOT";
+                string kotJobType = deleteOrder ? "KOTCancel" : runningOrder ? (firstKot ? "KOTFirst" : "KOTRunning") : "KOT";
                 bool queuedToPrintServer = false;
                 HashSet<int> printedKotPrinterIds = new HashSet<int>();
                 // Null means the fallback has not been looked up yet, so the lookup runs at most
@@ -3327,7 +3327,7 @@ namespace ZendeRix.cs
                             // most one queue entry per call even when several groups route to it.
                             if (printedKotPrinterIds.Contains(kotPrinterId)) continue;
                             printedKotPrinterIds.Add(kotPrinterId);
-                            await PrintQueueHelper.EnqueueAsync(kotPrinterId, getktxx, table, invoiceno, Billformat,
+                            await PrintQueueHelper.EnqueueAsync(kotPrinterId, kotJobType, table, invoiceno, Billformat,
                                 row["RefCategory"]?.ToString() ?? "", orderType, printerFloorNoForKot);
                         }
                         // Once anything is queued, the delete-row cleanup after the loop never
