@@ -2123,7 +2123,7 @@ namespace ZendeRix.cs
                                         {
                                             await PelbeVanDb.MySQLWorkAsync("UPDATE `items` SET `v`= '' WHERE(`UID` = '" + uidSql + "')");
                                         }
-                                        var abcd = await MessageBox2.GetService().ShowMD("Successfully Enabled #" + itemId, "",
+                                        await MessageBox2.GetService().ShowMD("Successfully Enabled #" + itemId, "",
                                         ZendeRix.Constants.MessageBoxButton.OK, ZendeRix.Constants.MessageBoxImage.None, false, "", "", "");
                                         await PelbeVanOnlineItemHelper.LoadWooItemSearch(mainmodel);
                                         await PelbeVanOnlineItemHelper.WooItemListCheck(mainmodel, true, false, false);
