@@ -5118,17 +5118,17 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
         }
 
         /// <summary>
-        /// Returns the SQL batch for the caller to run, plus atzw, the sum credited to the payee,
-        /// and atzx, the sum debited to it.
+        /// Returns the SQL batch for the caller to run, plus payeeCredit, the sum credited to the payee,
+        /// and payeeDebit, the sum debited to it.
         /// </summary>
-        public static async Task<(string sql, double atzw, double atzx)> BuildReceiptAndCommission(InvoiceMainDatas _InvoiceDtx)
+        public static async Task<(string sql, double payeeCredit, double payeeDebit)> BuildReceiptAndCommission(InvoiceMainDatas _InvoiceDtx)
         {
             // ---- Account and helpers ----
             var accMore = new AccTransMoreDetails
             {
                 centres = _InvoiceDtx.Orderx.cost_center
             };
-            double atzw = 0.0, atzx = 0.0;
+            double payeeCredit = 0.0, payeeDebit = 0.0;
             string collgeId = _InvoiceDtx.invPay?.Payee ?? "";
 
             // Tally
@@ -5429,9 +5429,9 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
 
                         sql += $"INSERT INTO `acctransaction` (`AccountDr`,`AccountCr`, `Amount`, `date`,`ccc`,`Reference`,`PelbevanRef`,`Type`,`moredetails`,`Particular`) VALUES ('{PelbeVanDb.MEs(rtnAcc)}','{PelbeVanDb.MEs(custPayTo)}', '{refundAmt}','{_InvoiceDtx.invDate:yyyy-MM-dd}', '{ccc}','{PelbeVanDb.MEs(_InvoiceDtx.InvoiceNo ?? "")}','{pelbevanRef}','{particular}','{moredetails}','{csql}'); ";
 
-                        // Return posts its row directly rather than through InvPayrows, so atzw is
+                        // Return posts its row directly rather than through InvPayrows, so payeeCredit is
                         // counted here and the tally loop below adds nothing for it.
-                        if (TallyCust) atzw += refundAmt;
+                        if (TallyCust) payeeCredit += refundAmt;
                     }
                 }
             }
@@ -5466,7 +5466,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
             else if (_InvoiceDtx.invPay.XDue)
             {
                 // Due posts no payment rows, and both totals are still zero at this point.
-                return (sql, atzw, atzx);
+                return (sql, payeeCredit, payeeDebit);
             }
             else if (_InvoiceDtx.invPay.XCard)
             {
@@ -5571,7 +5571,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
             }
             else
             {
-                return (sql, atzw, atzx); // no pay method
+                return (sql, payeeCredit, payeeDebit); // no pay method
             }
 
             // Edge: job card order with advance and no items
@@ -5653,14 +5653,14 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
             foreach (var row in InvPayrows)
             {
                 // Only rows naming the payee count. Rows on "0" or on a bank account are ignored.
-                if (TallyCust && row.AccountCr == collgeId) atzw += row.Amount;
-                if (TallyCust && row.AccountDr == collgeId) atzx += row.Amount;
+                if (TallyCust && row.AccountCr == collgeId) payeeCredit += row.Amount;
+                if (TallyCust && row.AccountDr == collgeId) payeeDebit += row.Amount;
             }
 
             // This avoids an INSERT with an empty VALUES list.
             if (pairs.Count == 0)
             {
-                return (sql, atzw, atzx);
+                return (sql, payeeCredit, payeeDebit);
             }
 
             sql +=
@@ -5669,7 +5669,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                  + ") VALUES ";
             sql += string.Join(", ", pairs) + "; ";
 
-            return (sql, atzw, atzx);
+            return (sql, payeeCredit, payeeDebit);
         }
 
     /// <summary>
