@@ -1727,15 +1727,15 @@ CREATE TABLE IF NOT EXISTS `room_master` (
                 if (upvr == "5.2.0.80")
                 {
                     string sql = "";
-                    // jni embeds the definition inside a single-quoted SQL string, so quotes are
+                    // AddColumnIfMissing embeds the definition inside a single-quoted SQL string, so quotes are
                     // doubled. DEFAULT '''' becomes DEFAULT '' when the prepared ALTER runs. The
                     // category lines below are plain statements and use '' directly.
-                    sql += jni("maincat", "printer", "VARCHAR(255) NOT NULL DEFAULT ''''");
-                    sql += jni("maincat", "printer_id", "VARCHAR(255) NULL DEFAULT NULL");
-                    sql += jni("subcat", "printer", "VARCHAR(255) NOT NULL DEFAULT ''''");
-                    sql += jni("subcat", "printer_id", "VARCHAR(255) NULL DEFAULT NULL");
-                    sql += jni("items", "printer", "VARCHAR(255) NOT NULL DEFAULT ''''");
-                    sql += jni("items", "printer_id", "VARCHAR(255) NULL DEFAULT NULL");
+                    sql += AddColumnIfMissing("maincat", "printer", "VARCHAR(255) NOT NULL DEFAULT ''''");
+                    sql += AddColumnIfMissing("maincat", "printer_id", "VARCHAR(255) NULL DEFAULT NULL");
+                    sql += AddColumnIfMissing("subcat", "printer", "VARCHAR(255) NOT NULL DEFAULT ''''");
+                    sql += AddColumnIfMissing("subcat", "printer_id", "VARCHAR(255) NULL DEFAULT NULL");
+                    sql += AddColumnIfMissing("items", "printer", "VARCHAR(255) NOT NULL DEFAULT ''''");
+                    sql += AddColumnIfMissing("items", "printer_id", "VARCHAR(255) NULL DEFAULT NULL");
                     sql += "ALTER TABLE `category` MODIFY COLUMN `printer_id` VARCHAR(255) NULL DEFAULT NULL; ";
                     sql += "ALTER TABLE `category` MODIFY COLUMN `Printer` VARCHAR(255) NOT NULL DEFAULT ''; ";
                     await addcol("", "", sql, "", "", "5.2.0.81", "27-07-2026", 30);
@@ -2519,7 +2519,7 @@ PREPARE stmt FROM @s; EXECUTE stmt; DEALLOCATE PREPARE stmt;
         /// absent, because MySQL has no ADD COLUMN IF NOT EXISTS. table and column are placed
         /// inside quoted SQL. Any quote in definition must already be doubled by the caller.
         /// </summary>
-        internal static string jni(string table, string column, string definition)
+        internal static string AddColumnIfMissing(string table, string column, string definition)
         {
             return $@"
 SET @cnt := (SELECT COUNT(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_SCHEMA = DATABASE() AND TABLE_NAME = '{table}' AND COLUMN_NAME = '{column}');

@@ -2436,7 +2436,7 @@ CREATE TABLE IF NOT EXISTS `stock_audit_line` (
         /// absent, because MySQL has no ADD COLUMN IF NOT EXISTS. table and column are placed
         /// inside quoted SQL. Any quote in definition must already be doubled by the caller.
         /// </summary>
-        internal static string jni(string table, string column, string definition)
+        internal static string AddColumnIfMissing(string table, string column, string definition)
         {
             return $@"
 SET @cnt := (SELECT COUNT(*) FROM INFORMATION_SCHEMA.COLUMNS WHERE TABLE_SCHEMA = DATABASE() AND TABLE_NAME = '{table}' AND COLUMN_NAME = '{column}');
