@@ -269,12 +269,12 @@ namespace ZendeRix.cs
 
             int.TryParse(txnTask.Result, out int txn);
             return new BranchTotals(
-                qam(salesTask.Result),
+                ParseInvariant(salesTask.Result),
                 txn,
-                qam(returnTask.Result),
-                qam(cancelledTask.Result),
-                qam(payLaterTask.Result),
-                qam(ordersTask.Result));
+                ParseInvariant(returnTask.Result),
+                ParseInvariant(cancelledTask.Result),
+                ParseInvariant(payLaterTask.Result),
+                ParseInvariant(ordersTask.Result));
         }
 
         /// <summary>
@@ -535,7 +535,7 @@ namespace ZendeRix.cs
         }
 
         // Culture-safe number parse; 0 when the text isn't a number.
-        internal static double qam(string s)
+        internal static double ParseInvariant(string s)
         {
             double.TryParse(s, NumberStyles.Any, CultureInfo.InvariantCulture, out double d);
             return d;
