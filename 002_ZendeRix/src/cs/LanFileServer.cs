@@ -280,7 +280,7 @@ public static class LanFileServer
         var ps = $@"
 $ErrorActionPreference = 'Stop'
 try {{
-  $p = '{qap(folder)}'; $n = '{DefaultShareName}'
+  $p = '{EscapePowerShellQuotes(folder)}'; $n = '{DefaultShareName}'
   New-Item -ItemType Directory -Force -Path $p | Out-Null
   & icacls.exe $p /grant '*S-1-1-0:(OI)(CI)M' | Out-Null
   $everyone = ([Security.Principal.SecurityIdentifier]'S-1-1-0').Translate([Security.Principal.NTAccount]).Value
@@ -338,7 +338,7 @@ try {{
     }
 
     /// <summary>Doubles single quotes, typographic ones included, for embedding a value in a PowerShell string literal.</summary>
-    internal static string qap(string s) => s.Replace("'", "''")
+    internal static string EscapePowerShellQuotes(string s) => s.Replace("'", "''")
         .Replace("\u2018", "\u2018\u2018").Replace("\u2019", "\u2019\u2019")
         .Replace("\u201A", "\u201A\u201A").Replace("\u201B", "\u201B\u201B");
 
