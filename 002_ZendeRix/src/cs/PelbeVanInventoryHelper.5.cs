@@ -35,7 +35,7 @@ namespace ZendeRix.cs
         /// Builds a composite key from its three parts, for example ("A1","L2","B3") gives
         /// "A1|L2|B3".
         /// </summary>
-        internal static string qcr(string uid, string loc, string batch)
+        internal static string CompositeKey(string uid, string loc, string batch)
         {
             return $"{uid}|{loc}|{batch}";
         }
