@@ -151,8 +151,8 @@ namespace ZendeRix.cs
         /// <summary>
         /// True only for an enabled, non-child item that allows sales.
         /// </summary>
-        internal static bool qcz(ItemsMain item) => !item.IsDisable && !item.moredetails.isChild && item.AllowSales;
-        internal static string qda(string expr)
+        internal static bool IsSellable(ItemsMain item) => !item.IsDisable && !item.moredetails.isChild && item.AllowSales;
+        internal static string CollateUnicode(string expr)
         {
             return PelbeVanDb.CollateUnicode(expr);
         }
@@ -162,17 +162,17 @@ namespace ZendeRix.cs
         /// when the column is not valid JSON or the path is absent or null. The alias and path go
         /// into the SQL text as they are.
         /// </summary>
-        internal static string qdb(string alias, string path, string fallback = "''")
+        internal static string AliasMoreDetailsValue(string alias, string path, string fallback = "''")
         {
-            return qda($"(CASE WHEN JSON_VALID({alias}.moredetails) THEN COALESCE({alias}.moredetails->>'$.{path}', {fallback}) ELSE {fallback} END)");
+            return CollateUnicode($"(CASE WHEN JSON_VALID({alias}.moredetails) THEN COALESCE({alias}.moredetails->>'$.{path}', {fallback}) ELSE {fallback} END)");
         }
 
         /// <summary>
-        /// Same as qdb for a query over one table, with no alias.
+        /// Same as AliasMoreDetailsValue for a query over one table, with no alias.
         /// </summary>
-        internal static string qdc(string path, string fallback = "''")
+        internal static string MoreDetailsValue(string path, string fallback = "''")
         {
-            return qda($"(CASE WHEN JSON_VALID(`moredetails`) THEN COALESCE(`moredetails`->>'$.{path}', {fallback}) ELSE {fallback} END)");
+            return CollateUnicode($"(CASE WHEN JSON_VALID(`moredetails`) THEN COALESCE(`moredetails`->>'$.{path}', {fallback}) ELSE {fallback} END)");
         }
 
         public readonly struct StockDisplayTotals

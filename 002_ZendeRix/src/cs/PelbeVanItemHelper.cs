@@ -1404,7 +1404,7 @@ namespace ZendeRix.cs;
             id = Esc(id);
             var fromD = datef.ToString("yyyy-MM-dd");
             var toD = datet.ToString("yyyy-MM-dd");
-            string nullQd = qda("''");
+            string nullQd = CollateUnicode("''");
 
             // In in-house mode loc stays empty, and neither global nor local mode is set, so
             // inventory, sales and production rows get no location filter. Only the branch-scope
@@ -1438,10 +1438,10 @@ namespace ZendeRix.cs;
 
 
 
-            var names = qdb("i", "VIdx", "''");
-            var code = qdb("i", "VCode", "''");
-            var vname = qdb("i", "VName", "''");
-            var VType = qdb("i", "VType", "''");
+            var names = AliasMoreDetailsValue("i", "VIdx", "''");
+            var code = AliasMoreDetailsValue("i", "VCode", "''");
+            var vname = AliasMoreDetailsValue("i", "VName", "''");
+            var VType = AliasMoreDetailsValue("i", "VType", "''");
             // The display name is "Type : Code" (or "Name : Code" when Type is empty), else Name,
             // else ''. For example, Type 'Size' with Code 'XL' gives 'Size : XL'. When no variant
             // row joins, the inventory row's own moredetails values are used.
@@ -1449,11 +1449,11 @@ namespace ZendeRix.cs;
                 "WHEN COALESCE(" + code + ", '') != '' THEN CONCAT(COALESCE(NULLIF(" + VType + ", ''), NULLIF(" + vname + ", ''), ''), ' : ', " + code + ") " +
                 "WHEN COALESCE(" + vname + ", '') != '' THEN " + vname + " " +
                 "ELSE '' END"; // For JOIN queries using iv alias
-            var VName = qda(vNameDisplay);
-            var VCode = qda("COALESCE(iv.`VCode`, " + code + ", '')");
-            var VIdx = qda("COALESCE(CAST(iv.`Vidx` AS CHAR), " + names + ", '')");
-            var VType2 = qda("COALESCE(iv.`VType`, " + VType + ", '')");
-            var JoinQuery = $" , {qda("iv.VInvId")} AS 'VInvId', {VIdx} AS 'Vidx', {VCode} AS 'VCode', {VType2} AS 'VType', {VName} AS 'VName'";
+            var VName = CollateUnicode(vNameDisplay);
+            var VCode = CollateUnicode("COALESCE(iv.`VCode`, " + code + ", '')");
+            var VIdx = CollateUnicode("COALESCE(CAST(iv.`Vidx` AS CHAR), " + names + ", '')");
+            var VType2 = CollateUnicode("COALESCE(iv.`VType`, " + VType + ", '')");
+            var JoinQuery = $" , {CollateUnicode("iv.VInvId")} AS 'VInvId', {VIdx} AS 'Vidx', {VCode} AS 'VCode', {VType2} AS 'VType', {VName} AS 'VName'";
             // One row per variant and per CodeList entry. With a CodeList, ListCode replaces VCode
             // and the row counts as ±1 (the sign of Qty) instead of Qty. An inventory row joins
             // every matching variant row, so a line with three listed codes yields three ledger
@@ -1492,8 +1492,8 @@ namespace ZendeRix.cs;
                                                                                                                    "CAST(CASE WHEN JSON_VALID(i.`moredetails`) THEN COALESCE(i.`moredetails`->>'$.VIdx', i.`moredetails`->>'$.vIdx', '0') ELSE '0' END AS UNSIGNED) = iv.`Vidx` " +
                                                                                                                    "AND COALESCE(CASE WHEN JSON_VALID(i.`moredetails`) THEN COALESCE(i.`moredetails`->>'$.VCode', i.`moredetails`->>'$.vCode', '') ELSE '' END, '') = COALESCE(iv.`VCode`, ''), " +
                                                                                                                    "1 = 1) " + // Batch entries (VIdx = 0 or missing) - always match
-                                                                                                                   $" AND (iv.VSlice IS NULL OR " + qda("iv.VSlice") +
-                                                                                                                   $" = " + qda("(CASE WHEN JSON_VALID(i.moredetails) THEN COALESCE(i.moredetails->>'$.Batch.BatchId', '') ELSE '' END)") + ") ";
+                                                                                                                   $" AND (iv.VSlice IS NULL OR " + CollateUnicode("iv.VSlice") +
+                                                                                                                   $" = " + CollateUnicode("(CASE WHEN JSON_VALID(i.moredetails) THEN COALESCE(i.moredetails->>'$.Batch.BatchId', '') ELSE '' END)") + ") ";
 
             // Base quantity is the absolute variant or line quantity (Qty + free) times the unit
             // conversion. For example, VQty -3 with Convert 12 gives 36. VQtySigned restores the
@@ -1502,15 +1502,15 @@ namespace ZendeRix.cs;
             var VQtySigned = "(CASE WHEN COALESCE(iv.VQty, i.Qty + i.free) < 0 THEN -1 ELSE 1 END) * " + VQty;
             // Sales rows take their variant columns from the sale line itself, with VType always
             // blank.
-            var Altvariant = $", {qdb("s", "InvId", "''")} AS 'VInvId', {qdb("s", "VIdx", "''")} AS 'VIdx', {qdb("s", "VCode", "''")} AS 'VCode', {nullQd} AS 'VType', {qdb("s", "VName", "''")} AS 'VName' ";
+            var Altvariant = $", {AliasMoreDetailsValue("s", "InvId", "''")} AS 'VInvId', {AliasMoreDetailsValue("s", "VIdx", "''")} AS 'VIdx', {AliasMoreDetailsValue("s", "VCode", "''")} AS 'VCode', {nullQd} AS 'VType', {AliasMoreDetailsValue("s", "VName", "''")} AS 'VName' ";
             var blankquery = $", {nullQd} AS 'VInvId', {nullQd} AS 'Vidx', {nullQd} AS 'VCode', {nullQd} AS 'VType', {nullQd} AS 'VName'";
-            var JColQuery = $", {nullQd} AS 'VInvId', {qda("j.`VIdx`")} AS 'Vidx', {qda("j.`VCode`")} AS 'VCode', {nullQd} AS 'VType', {qda("j.`VName`")} AS 'VName'";
+            var JColQuery = $", {nullQd} AS 'VInvId', {CollateUnicode("j.`VIdx`")} AS 'Vidx', {CollateUnicode("j.`VCode`")} AS 'VCode', {nullQd} AS 'VType', {CollateUnicode("j.`VName`")} AS 'VName'";
             var BlanksQuery = JColQuery;
-            var RefCol = qdb("i", "LocationId", "''");
-            var reloca = qdb("s", "LocationId", "''");
-            var jloc = qdb("p", "LocationId", "''");
-            String location = qda("COALESCE(l.location,'')");
-            String locationreal = qda("l.location");
+            var RefCol = AliasMoreDetailsValue("i", "LocationId", "''");
+            var reloca = AliasMoreDetailsValue("s", "LocationId", "''");
+            var jloc = AliasMoreDetailsValue("p", "LocationId", "''");
+            String location = CollateUnicode("COALESCE(l.location,'')");
+            String locationreal = CollateUnicode("l.location");
             var bth = "";
 
             // A variant idx of 0 means no variant filter. The values are compared against the
@@ -1537,32 +1537,32 @@ namespace ZendeRix.cs;
             var locjsn = $" AND (CASE WHEN JSON_VALID(`moredetails`) THEN COALESCE(`moredetails`->>'$.LocId','') ELSE '' END) = '" + loc + "' ";
 
             var VQtyToBase = StockTransferBaseQtySql;
-            var vcode = qdc("VCode", "''");
-            var vnameX = qdc("VName", "''");
-            var vtypeX = qdc("VType", "''");
+            var vcode = MoreDetailsValue("VCode", "''");
+            var vnameX = MoreDetailsValue("VName", "''");
+            var vtypeX = MoreDetailsValue("VType", "''");
             // Type or Name is combined with the code only when both sides are present; otherwise
             // the plain name is used.
             String vNameTransfer = "CASE " +
                 "WHEN COALESCE(" + vcode + ", '') != '' AND COALESCE(NULLIF(" + vtypeX + ", ''), NULLIF(" + vnameX + ", ''), '') != '' THEN CONCAT(COALESCE(NULLIF(" + vtypeX + ", ''), NULLIF(" + vnameX + ", '')), ' : ', " + vcode + ") " +
                 "ELSE " + vnameX + " END";
-            var VName2 = qda(vNameTransfer);
+            var VName2 = CollateUnicode(vNameTransfer);
             var queryForTransfer = " SELECT " +
-                qda("DATE_FORMAT(`transferdate`, '%Y-%m-%d')") + " AS 'Date', " +
-                qda("`uid`") + " AS 'UID', " +
-                qda("`transferid`") + " AS 'RefID', " +
-                qda("'Stock Transfer'") + " AS 'Type', " +
+                CollateUnicode("DATE_FORMAT(`transferdate`, '%Y-%m-%d')") + " AS 'Date', " +
+                CollateUnicode("`uid`") + " AS 'UID', " +
+                CollateUnicode("`transferid`") + " AS 'RefID', " +
+                CollateUnicode("'Stock Transfer'") + " AS 'Type', " +
                 nullQd + " AS 'VInvId', " +
-                qdc("VIdx", "''") + " AS 'Vidx', " +
+                MoreDetailsValue("VIdx", "''") + " AS 'Vidx', " +
                 vcode + " AS 'VCode', " +
                 vtypeX + " AS 'VType', " + VName2 + " AS 'VName', " +
-                qda("`location`") + " AS 'location', " +
-                qda("`loc_id`") + " AS 'LocationId', " +
-                qdc("LocId", "''") + " AS 'SourceLocationId', " +
-                qda("COALESCE(`loc_id`,'')") + " AS 'DestLocationId', " +
-                qdc("LocName", "''") + " AS 'SourceLocationName', " +
-                qda("`location`") + " AS 'DestLocationName', " +
-                qda("`reff`") + " AS 'Name', " +
-                qda("'stocktransfer'") + " AS 'Table', ";
+                CollateUnicode("`location`") + " AS 'location', " +
+                CollateUnicode("`loc_id`") + " AS 'LocationId', " +
+                MoreDetailsValue("LocId", "''") + " AS 'SourceLocationId', " +
+                CollateUnicode("COALESCE(`loc_id`,'')") + " AS 'DestLocationId', " +
+                MoreDetailsValue("LocName", "''") + " AS 'SourceLocationName', " +
+                CollateUnicode("`location`") + " AS 'DestLocationName', " +
+                CollateUnicode("`reff`") + " AS 'Name', " +
+                CollateUnicode("'stocktransfer'") + " AS 'Table', ";
             // When the report may see all stock, no branch-scope filter is added in in-house mode.
             bool reportAll = PelbeVanBranchScope.ReportSeesAllStock;
             string reportBranchLcFilter = "";
@@ -1672,9 +1672,9 @@ namespace ZendeRix.cs;
                     "COALESCE(s.`moredetails`->>'$.porc','') ELSE '' END" +
                     ") != 'Rental' ";
 
-            var qdateG = qda("DATE_FORMAT(`Date`, '%Y-%m-%d')");
-            var qdateP = qda("DATE_FORMAT(`date`, '%Y-%m-%d')");
-            var queryD = qda("DATE_FORMAT(`Date`, '%Y-%m-%d')");
+            var qdateG = CollateUnicode("DATE_FORMAT(`Date`, '%Y-%m-%d')");
+            var qdateP = CollateUnicode("DATE_FORMAT(`date`, '%Y-%m-%d')");
+            var queryD = CollateUnicode("DATE_FORMAT(`Date`, '%Y-%m-%d')");
 
             var sourceLocIdExpr = nullQd + " AS 'SourceLocationId'";
             var sourceLocNameExpr = nullQd + " AS 'SourceLocationName'";
@@ -1686,15 +1686,15 @@ namespace ZendeRix.cs;
                 locationreal + " AS 'location', " + locId + " AS 'LocationId', " + sourceLocIdExpr + ", " + locId + " AS 'DestLocationId', " + sourceLocNameExpr + ", " + location + " AS 'DestLocationName'";
 
             var locationTail = LocationColumns(RefCol);
-            var reLocid = qdb("g", "LocationId", "''");
+            var reLocid = AliasMoreDetailsValue("g", "LocationId", "''");
             var locationGood = LocationColumns(reLocid);
 
             // Goods Receipt stock-in
             var goodsReceiptQuery = " UNION ALL " +
-                " SELECT " + qdateG + " AS 'Date', " + qda("g.`uid`") + " AS 'UID', " + qda("g.`InvNo`") + " AS 'RefID', " +
-                qda("CONCAT('Goods receipt from ', COALESCE(g.`Supplier`, ''))") + " AS 'Type' " +
+                " SELECT " + qdateG + " AS 'Date', " + CollateUnicode("g.`uid`") + " AS 'UID', " + CollateUnicode("g.`InvNo`") + " AS 'RefID', " +
+                CollateUnicode("CONCAT('Goods receipt from ', COALESCE(g.`Supplier`, ''))") + " AS 'Type' " +
                 blankquery +
-                ", " + locationGood + ", " + qda("'Goods Receipt'") + " AS 'Name', " + qda("'goodsreceipt'") + " AS 'Table', g.`Qty` AS 'Stock-in', 0 AS 'Stock-out' " +
+                ", " + locationGood + ", " + CollateUnicode("'Goods Receipt'") + " AS 'Name', " + CollateUnicode("'goodsreceipt'") + " AS 'Table', g.`Qty` AS 'Stock-in', 0 AS 'Stock-out' " +
                 " FROM `goodsreceipt` g LEFT JOIN (SELECT id, location FROM location) l ON l.id = (CASE WHEN JSON_VALID(g.moredetails) THEN COALESCE(g.moredetails->>'$.LocationId', '') ELSE '' END) " +
                 " WHERE g.`uid` = '" + id + "' AND JSON_VALID(g.`moredetails`) AND COALESCE(g.`moredetails`->>'$.GrnStockIn','') = 'true' AND COALESCE(g.`moredetails`->>'$.Status','') != 'Disabled' " + CentralHistForView + " ";
 
@@ -1706,12 +1706,12 @@ namespace ZendeRix.cs;
             // '12' to join location.id.
             var goodsLoc = "IF(COALESCE(j.`LocationId`,'') = '', '', CONCAT('LC_', CASE WHEN j.`LocationId` REGEXP '^LC_[0-9]+$' THEN SUBSTRING(j.`LocationId`, 4) WHEN j.`LocationId` REGEXP '^LC[0-9]+$' THEN SUBSTRING(j.`LocationId`, 3) ELSE j.`LocationId` END))";
             var goodsLocId = "CASE WHEN COALESCE(j.`LocationId`,'') = '' THEN '' WHEN j.`LocationId` REGEXP '^LC_[0-9]+$' THEN SUBSTRING(j.`LocationId`, 4) WHEN j.`LocationId` REGEXP '^LC[0-9]+$' THEN SUBSTRING(j.`LocationId`, 3) ELSE j.`LocationId` END";
-            var productionuid = qda(goodsLoc);
+            var productionuid = CollateUnicode(goodsLoc);
             var locationProduction = LocationColumns(productionuid);
             var sourceLocationId = $"CASE WHEN JSON_VALID(s.`moredetails`) AND COALESCE(s.`moredetails`->>'$.LocationId','') != '' THEN CONCAT('LC_', s.`moredetails`->>'$.LocationId') ELSE '' END";
             // A sales ingredient row takes its own LocationId when it has one; otherwise it takes
             // the sale's LocationId with the LC_ prefix.
-            var locationSalePrefix = qda("COALESCE(NULLIF(" + goodsLoc + ", ''), " + sourceLocationId + ")");
+            var locationSalePrefix = CollateUnicode("COALESCE(NULLIF(" + goodsLoc + ", ''), " + sourceLocationId + ")");
             var locationSaleCore = "COALESCE(NULLIF(" + goodsLocId + ", ''), (CASE WHEN JSON_VALID(s.moredetails) THEN COALESCE(s.moredetails->>'$.LocationId', '') ELSE '' END))";
             var locationSaleStock = LocationColumns(locationSalePrefix);
 
@@ -1723,10 +1723,10 @@ namespace ZendeRix.cs;
             //this is the ledger SELECT
             var query =
             " SELECT x.*, cast((@Balance := @Balance + `Stock-in` - `Stock-out`) AS decimal(16, 2)) AS Balance FROM ( SELECT * FROM ( " +
-            " SELECT " + qdateG + " AS 'Date', " + qda("i.`uid`") + " AS 'UID', " + qda("i.`InvNo`") + " AS 'RefID', " + qda("CONCAT('Purchase from ', i.`Supplier`)") + " AS 'Type' " +
+            " SELECT " + qdateG + " AS 'Date', " + CollateUnicode("i.`uid`") + " AS 'UID', " + CollateUnicode("i.`InvNo`") + " AS 'RefID', " + CollateUnicode("CONCAT('Purchase from ', i.`Supplier`)") + " AS 'Type' " +
             JoinQuery +
             ", " + locationTail +
-            ", " + qda("'Inventory'") + " AS 'Name', " + qda("'inventory'") + " AS 'Table', " + VQtySigned +
+            ", " + CollateUnicode("'Inventory'") + " AS 'Name', " + CollateUnicode("'inventory'") + " AS 'Table', " + VQtySigned +
             " AS 'Stock-in', 0 AS 'Stock-out'  " +
             " FROM `inventory` i LEFT JOIN (SELECT id, location FROM location) l ON l.id = (CASE WHEN JSON_VALID(i.moredetails) THEN COALESCE(i.moredetails->>'$.LocationId', '') ELSE '' END) " + jointable +
             " WHERE i.`Mode` NOT IN ('Return','Damage', 'StockAdjustment') AND i.`Ref` != 'Disable' " + CentralHist + " AND (i.Supplier != 'Damage' AND i.BillNo != 'Damage') " +
@@ -1736,8 +1736,8 @@ namespace ZendeRix.cs;
             " " + goodsReceiptQuery + " " +
 
             " UNION ALL " +
-            " SELECT " + qdateG + " AS 'Date', " + qda("i.`uid`") + " AS 'UID', " + qda("i.`InvNo`") + " AS 'RefID', " + qda("'Purchase Return'") + " AS 'Type' " + JoinQuery +
-            ", " + locationTail + ", " + qda("concat(`Ref`,`Notes`)") + " AS 'Name', " + qda("'inventory'") + " AS 'Table', 0 AS 'Stock-in', " + VQty + " AS 'Stock-out' " +
+            " SELECT " + qdateG + " AS 'Date', " + CollateUnicode("i.`uid`") + " AS 'UID', " + CollateUnicode("i.`InvNo`") + " AS 'RefID', " + CollateUnicode("'Purchase Return'") + " AS 'Type' " + JoinQuery +
+            ", " + locationTail + ", " + CollateUnicode("concat(`Ref`,`Notes`)") + " AS 'Name', " + CollateUnicode("'inventory'") + " AS 'Table', 0 AS 'Stock-in', " + VQty + " AS 'Stock-out' " +
             " FROM `inventory` i LEFT JOIN (SELECT id, location FROM location) l ON l.id = (CASE WHEN JSON_VALID(i.moredetails) THEN COALESCE(i.moredetails->>'$.LocationId', '') ELSE '' END) " + jointable +
             " WHERE i.`Mode` = 'Return' AND i.`Ref` != 'Disable' " + CentralHist + " " +
             " AND NOT (JSON_VALID(i.`moredetails`) AND COALESCE(i.`moredetails`->>'$.StockByGrn','') = 'true') " +
@@ -1745,26 +1745,26 @@ namespace ZendeRix.cs;
             " " +
 
             " UNION ALL " +
-            " SELECT " + qdateG + " AS 'Date', " + qda("i.`uid`") + " AS 'UID', " + qda("i.`InvNo`") +
-            " AS 'RefID', " + qda("'Damage'") + " AS 'Type'  " + JoinQuery +
+            " SELECT " + qdateG + " AS 'Date', " + CollateUnicode("i.`uid`") + " AS 'UID', " + CollateUnicode("i.`InvNo`") +
+            " AS 'RefID', " + CollateUnicode("'Damage'") + " AS 'Type'  " + JoinQuery +
             ", " + locationTail + ", " +
-            qda("concat(`Ref`,`Notes`)") + " AS 'Name', " + qda("'inventory'") + " AS 'Table',  0 AS 'Stock-in', " +
+            CollateUnicode("concat(`Ref`,`Notes`)") + " AS 'Name', " + CollateUnicode("'inventory'") + " AS 'Table',  0 AS 'Stock-in', " +
             VQty + " AS 'Stock-out' " +
             " FROM `inventory` i LEFT JOIN (SELECT id, location FROM location) l ON l.id = (CASE WHEN JSON_VALID(i.moredetails) THEN COALESCE(i.moredetails->>'$.LocationId', '') ELSE '' END) " + jointable +
             " WHERE i.`Mode` = 'Damage' AND i.`Ref` != 'Disable' " + CentralHist + " " +
 
             " UNION ALL " +
-            " SELECT " + qdateG + " AS 'Date', " + qda("i.`uid`") + " AS 'UID', " + qda("i.`InvNo`") + " AS 'RefID', " +
-            qda("'Stock Adjustment'") + " AS 'Type' " + JoinQuery +
-            ", " + locationTail + ", " + qda("i.`Supplier`") + " AS 'Name', " + qda("'inventory'") + " AS 'Table', 0 AS 'Stock-in', " +
+            " SELECT " + qdateG + " AS 'Date', " + CollateUnicode("i.`uid`") + " AS 'UID', " + CollateUnicode("i.`InvNo`") + " AS 'RefID', " +
+            CollateUnicode("'Stock Adjustment'") + " AS 'Type' " + JoinQuery +
+            ", " + locationTail + ", " + CollateUnicode("i.`Supplier`") + " AS 'Name', " + CollateUnicode("'inventory'") + " AS 'Table', 0 AS 'Stock-in', " +
             VQty + " AS 'Stock-out' " +
             " FROM `inventory` i LEFT JOIN (SELECT id, location FROM location) l ON l.id = (CASE WHEN JSON_VALID(i.moredetails) THEN COALESCE(i.moredetails->>'$.LocationId', '') ELSE '' END) " + jointable +
             " WHERE i.Qty < 0 AND i.`Mode`='StockAdjustment' AND i.`Ref` != 'Disable' " + CentralHist + " " +
 
             " UNION ALL " +
-            " SELECT " + qdateG + " AS 'Date', " + qda("i.`uid`") + " AS 'UID', " + qda("i.`InvNo`") + " AS 'RefID', " +
-            qda("'Stock Adjustment'") + " AS 'Type' " + JoinQuery +
-            ", " + locationTail + ", " + qda("i.`Supplier`") + " AS 'Name', " + qda("'inventory'") + " AS 'Table', (COALESCE(iv.VQty, i.Qty) * (CASE WHEN JSON_VALID(i.`moredetails`) THEN COALESCE(i.`moredetails`->>'$.UnitOfMain.Convert', 1) ELSE 1 END)) AS 'Stock-in', 0 AS 'Stock-out' " +
+            " SELECT " + qdateG + " AS 'Date', " + CollateUnicode("i.`uid`") + " AS 'UID', " + CollateUnicode("i.`InvNo`") + " AS 'RefID', " +
+            CollateUnicode("'Stock Adjustment'") + " AS 'Type' " + JoinQuery +
+            ", " + locationTail + ", " + CollateUnicode("i.`Supplier`") + " AS 'Name', " + CollateUnicode("'inventory'") + " AS 'Table', (COALESCE(iv.VQty, i.Qty) * (CASE WHEN JSON_VALID(i.`moredetails`) THEN COALESCE(i.`moredetails`->>'$.UnitOfMain.Convert', 1) ELSE 1 END)) AS 'Stock-in', 0 AS 'Stock-out' " +
             " FROM `inventory` i LEFT JOIN (SELECT id, location FROM location) l ON l.id = (CASE WHEN JSON_VALID(i.moredetails) THEN COALESCE(i.moredetails->>'$.LocationId', '') ELSE '' END) " + jointable +
             " WHERE i.Qty > 0 AND i.`Mode`='StockAdjustment' AND i.`Ref` != 'Disable' " + CentralHist + " " +
 
@@ -1773,42 +1773,42 @@ namespace ZendeRix.cs;
 
             " UNION ALL " +
             // Critical Goods used by production
-            " SELECT " + qdateP + " AS 'Date', " + qda("j.`uid`") + " AS 'UID', " + nullQd + " AS 'RefID',  " + qda("CONCAT('Materials used on production of ',`ItemNamePre`, ' @ ', (CASE WHEN JSON_VALID(`moredetails`) THEN COALESCE(`moredetails`->>'$.Time','--:--') ELSE '--:--' END))") + " AS 'Type' " + JColQuery +
-            ", " + locationProduction + ", " + qda("' '") + " AS 'Name', " + qda("'preproduction'") + " AS 'Table', 0 AS 'Stock-in', QuantityPre * j.qty AS 'Stock-out' " +
+            " SELECT " + qdateP + " AS 'Date', " + CollateUnicode("j.`uid`") + " AS 'UID', " + nullQd + " AS 'RefID',  " + CollateUnicode("CONCAT('Materials used on production of ',`ItemNamePre`, ' @ ', (CASE WHEN JSON_VALID(`moredetails`) THEN COALESCE(`moredetails`->>'$.Time','--:--') ELSE '--:--' END))") + " AS 'Type' " + JColQuery +
+            ", " + locationProduction + ", " + CollateUnicode("' '") + " AS 'Name', " + CollateUnicode("'preproduction'") + " AS 'Table', 0 AS 'Stock-in', QuantityPre * j.qty AS 'Stock-out' " +
             " FROM `preproduction` p JOIN JSON_TABLE(CASE WHEN JSON_VALID(p.`moredetails`) THEN p.`moredetails` ELSE '[]' END, '$.prePrd[*]' COLUMNS(uid VARCHAR(20) PATH '$.uid',`qty` varchar(20) path '$.qty', LocationId VARCHAR(20) PATH '$.LocationId', VIdx VARCHAR(20) PATH '$.VIdx', VCode VARCHAR(100) PATH '$.VCode', VName VARCHAR(200) PATH '$.VName'))j ON TRUE LEFT JOIN (SELECT id, location FROM location) l ON l.id = " + goodsLocId +
             " WHERE  p.`status` !='Disable' " + PendingPostProductionExcludeSql("p.`moredetails`") +
             " and j.`uid`= '" + id + "' " + locationFilterJloc + " " +
             " UNION ALL " +
             // Critical Goods produced by production
-            " SELECT " + qdateP + " AS 'Date', " + qda("`ItemIDPre`") + " AS 'UID', " + nullQd + " AS 'RefID', " + qda("'Production'") + " AS 'Type' " + blankquery +
-            ", " + locationPreproduction + ", " + qda("' '") + " AS 'Name', " + qda("'preproduction'") + " AS 'Table', CASE WHEN JSON_VALID(p.moredetails) AND COALESCE(p.moredetails->>'$.TinyPackCount', 0) + 0 > 0 THEN (p.moredetails->>'$.TinyPackCount') + 0 ELSE p.`QuantityPre` END AS 'Stock-in',0  AS 'Stock-out' " +
+            " SELECT " + qdateP + " AS 'Date', " + CollateUnicode("`ItemIDPre`") + " AS 'UID', " + nullQd + " AS 'RefID', " + CollateUnicode("'Production'") + " AS 'Type' " + blankquery +
+            ", " + locationPreproduction + ", " + CollateUnicode("' '") + " AS 'Name', " + CollateUnicode("'preproduction'") + " AS 'Table', CASE WHEN JSON_VALID(p.moredetails) AND COALESCE(p.moredetails->>'$.TinyPackCount', 0) + 0 > 0 THEN (p.moredetails->>'$.TinyPackCount') + 0 ELSE p.`QuantityPre` END AS 'Stock-in',0  AS 'Stock-out' " +
             " FROM `preproduction` p LEFT JOIN (SELECT id, location FROM location) l ON l.id = (CASE WHEN JSON_VALID(p.moredetails) THEN COALESCE(p.moredetails->>'$.LocationId', '') ELSE '' END)  WHERE  p.`status` !='Disable' " + PendingPostProductionExcludeSql("p.`moredetails`") +
             " and p.`ItemIDPre` = '" + id + "'  " + locationFilterJloc + " " +
 
             " UNION ALL " +
             // Critical Goods by sales production
-            " SELECT " + queryD + " AS 'Date', " + qda("s.`ItemID`") + " AS 'UID', " + qda("`InvoiceNo`") + " AS 'RefID', " + qda("'Production on sales'") + " AS 'Type' " +
-            Altvariant + ", " + locationSale + ", " + qda("`invoicetype`") + " AS 'Name', " + qda("'sales_items'") + " AS 'Table', (`Qty`*`bundle`) AS 'Stock-in', 0 AS 'Stock-out' " +
+            " SELECT " + queryD + " AS 'Date', " + CollateUnicode("s.`ItemID`") + " AS 'UID', " + CollateUnicode("`InvoiceNo`") + " AS 'RefID', " + CollateUnicode("'Production on sales'") + " AS 'Type' " +
+            Altvariant + ", " + locationSale + ", " + CollateUnicode("`invoicetype`") + " AS 'Name', " + CollateUnicode("'sales_items'") + " AS 'Table', (`Qty`*`bundle`) AS 'Stock-in', 0 AS 'Stock-out' " +
             $" FROM `sales_items` s LEFT JOIN (SELECT id, location FROM location) l ON l.id = (CASE WHEN JSON_VALID(s.moredetails) THEN COALESCE(s.moredetails->>'$.LocationId', '') ELSE '' END) WHERE (CASE WHEN JSON_VALID(s.`moredetails`)  THEN JSON_LENGTH(s.`moredetails`->>'$.InStock') ELSE 0 END) != 0 AND `BillStatus` != 'Disable' AND invoicetype != 'Return' " +
             PSaleWhere + " " + CentralSalesFilter + " " +
             " UNION ALL " +
             // Critical Goods used by sales production
-            " SELECT " + queryD + " AS 'Date', " + qda("j.`uid`") + " AS 'UID', " + qda("`InvoiceNo`") + " AS 'RefID', " + qda("'Materials used on sales'") + " AS 'Type' " +
-            BlanksQuery + ", " + locationSaleStock + ", " + qda("`invoicetype`") + " AS 'Name', " + qda("'sales_items'") + " AS 'Table', 0 AS 'Stock-in', (`mqty`*`qty`*`bundle`) AS 'Stock-out' " +
+            " SELECT " + queryD + " AS 'Date', " + CollateUnicode("j.`uid`") + " AS 'UID', " + CollateUnicode("`InvoiceNo`") + " AS 'RefID', " + CollateUnicode("'Materials used on sales'") + " AS 'Type' " +
+            BlanksQuery + ", " + locationSaleStock + ", " + CollateUnicode("`invoicetype`") + " AS 'Name', " + CollateUnicode("'sales_items'") + " AS 'Table', 0 AS 'Stock-in', (`mqty`*`qty`*`bundle`) AS 'Stock-out' " +
             " FROM sales_items s JOIN " + ssumulate + " LEFT JOIN (SELECT id, location FROM location) l ON l.id = " + locationSaleCore +
             " WHERE `BillStatus` != 'Disable' AND invoicetype != 'Return' AND j.`uid`= '" + id + "' " +
             PSaleWhere + " " + CentralSalesFilter + " " +
 
             " UNION ALL " +
             // Critical Goods sales
-            " SELECT " + queryD + " AS 'Date', " + qda("`ItemID`") + " AS 'UID' , " + qda("`InvoiceNo`") + " AS 'RefID', " + qda("CASE WHEN TRIM(COALESCE(s.`CosName`, '')) = '' THEN 'Sale to walk-in customer' ELSE CONCAT('Sale to ', s.`CosName`) END") + " AS 'Type' " + Altvariant +
-            ", " + locationSale + ", " + qda("`invoicetype`") + " AS 'Name', " + qda("'sales_items'") + " AS 'Table', 0 AS 'Stock-in', (`Qty` * `Bundle`) AS 'Stock-out' " +
+            " SELECT " + queryD + " AS 'Date', " + CollateUnicode("`ItemID`") + " AS 'UID' , " + CollateUnicode("`InvoiceNo`") + " AS 'RefID', " + CollateUnicode("CASE WHEN TRIM(COALESCE(s.`CosName`, '')) = '' THEN 'Sale to walk-in customer' ELSE CONCAT('Sale to ', s.`CosName`) END") + " AS 'Type' " + Altvariant +
+            ", " + locationSale + ", " + CollateUnicode("`invoicetype`") + " AS 'Name', " + CollateUnicode("'sales_items'") + " AS 'Table', 0 AS 'Stock-in', (`Qty` * `Bundle`) AS 'Stock-out' " +
             " FROM `sales_items` s LEFT JOIN (SELECT id, location FROM location) l ON l.id = (CASE WHEN JSON_VALID(s.moredetails) THEN COALESCE(s.moredetails->>'$.LocationId', '') ELSE '' END) WHERE  `BillStatus` != 'Disable' AND invoicetype != 'Return' " +
             PSaleExclude + " " + PSaleWhere + " " + CentralSalesFilter + " " +
             " UNION ALL " +
             // Critical Returned Goods sales
-            " SELECT " + queryD + " AS 'Date', " + qda("`ItemID`") + " AS 'UID' , " + qda("`InvoiceNo`") + " AS 'RefID', " + qda("CASE WHEN TRIM(COALESCE(s.`CosName`, '')) = '' THEN 'Return from walk-in customer' ELSE CONCAT('Return from ', s.`CosName`) END") + " AS 'Type' " + Altvariant +
-            ", " + locationSale + ", " + qda("`invoicetype`") + " AS 'Name', " + qda("'sales_items'") + " AS 'Table', (`Qty` * `Bundle` * -1) AS 'Stock-in', 0 AS 'Stock-out' " +
+            " SELECT " + queryD + " AS 'Date', " + CollateUnicode("`ItemID`") + " AS 'UID' , " + CollateUnicode("`InvoiceNo`") + " AS 'RefID', " + CollateUnicode("CASE WHEN TRIM(COALESCE(s.`CosName`, '')) = '' THEN 'Return from walk-in customer' ELSE CONCAT('Return from ', s.`CosName`) END") + " AS 'Type' " + Altvariant +
+            ", " + locationSale + ", " + CollateUnicode("`invoicetype`") + " AS 'Name', " + CollateUnicode("'sales_items'") + " AS 'Table', (`Qty` * `Bundle` * -1) AS 'Stock-in', 0 AS 'Stock-out' " +
             " FROM `sales_items` s LEFT JOIN (SELECT id, location FROM location) l ON l.id = (CASE WHEN JSON_VALID(s.moredetails) THEN COALESCE(s.moredetails->>'$.LocationId', '') ELSE '' END) WHERE  `BillStatus` != 'Disable'  AND `invoicetype` = 'Return' " +
             PSaleExclude + " " + PSaleWhere + " " + CentralSalesFilter;
             // Date, UID and variant filters run on the outer derived table, so every branch must
@@ -1843,11 +1843,11 @@ namespace ZendeRix.cs;
                 // The Opening row is dated at the range start, so it sorts with the period. Its
                 // Stock-in and Stock-out are the totals before the range, and its Balance is their
                 // difference, or 0 when there are no earlier rows.
-                var OpeningQuery = "SELECT " + qda("'" + fromD + "'") + " AS 'Date', " + nullQd + " AS 'UID', " + nullQd + " AS 'RefID'" +
-                    ", " + qda("'Opening'") + " AS 'Type', " + nullQd + " AS 'VInvId', " + nullQd + " AS 'Vidx', " + nullQd + " AS 'VCode', " + nullQd + " AS 'VType'\r\n" +
+                var OpeningQuery = "SELECT " + CollateUnicode("'" + fromD + "'") + " AS 'Date', " + nullQd + " AS 'UID', " + nullQd + " AS 'RefID'" +
+                    ", " + CollateUnicode("'Opening'") + " AS 'Type', " + nullQd + " AS 'VInvId', " + nullQd + " AS 'Vidx', " + nullQd + " AS 'VCode', " + nullQd + " AS 'VType'\r\n" +
                     ", " + nullQd + " AS 'VName', " + nullQd + " AS location, " + nullQd + " AS LocationId" +
                     ", " + nullQd + " AS 'SourceLocationId', " + nullQd + " AS 'DestLocationId', " + nullQd + " AS 'SourceLocationName', " + nullQd + " AS 'DestLocationName'" +
-                    ", " + qda("'Opening Stock'") + " AS 'Name', " + qda("'Opening'") + " AS `Table`," +
+                    ", " + CollateUnicode("'Opening Stock'") + " AS 'Name', " + CollateUnicode("'Opening'") + " AS `Table`," +
                     " COALESCE(SUM(`Stock-in`),0) AS 'Stock-in', COALESCE(SUM(`Stock-out`),0) AS 'Stock-out'," +
                     " COALESCE(SUM(`Stock-in`)-SUM(`Stock-out`),0) AS 'Balance'\r\nFROM (" +
                     sobql + ")x UNION ALL " + HistoryQuery;
@@ -3163,9 +3163,9 @@ namespace ZendeRix.cs;
         /// <summary>
         /// True only for an enabled, non-child item that allows sales.
         /// </summary>
-        internal static bool qcz(ItemsMain item) => !item.IsDisable && !item.moredetails.isChild && item.AllowSales;
+        internal static bool IsSellable(ItemsMain item) => !item.IsDisable && !item.moredetails.isChild && item.AllowSales;
 
-        internal static string qda(string expr)
+        internal static string CollateUnicode(string expr)
         {
             return PelbeVanDb.CollateUnicode(expr);
         }
@@ -3176,18 +3176,18 @@ namespace ZendeRix.cs;
         /// when the column is not valid JSON or the path is absent or null. The alias and path go
         /// into the SQL text as they are.
         /// </summary>
-        internal static string qdb(string alias, string path, string fallback = "''")
+        internal static string AliasMoreDetailsValue(string alias, string path, string fallback = "''")
         {
-            return qda($"(CASE WHEN JSON_VALID({alias}.moredetails) THEN COALESCE({alias}.moredetails->>'$.{path}', {fallback}) ELSE {fallback} END)");
+            return CollateUnicode($"(CASE WHEN JSON_VALID({alias}.moredetails) THEN COALESCE({alias}.moredetails->>'$.{path}', {fallback}) ELSE {fallback} END)");
         }
 
 
         /// <summary>
-        /// Same as qdb for a query over one table, with no alias.
+        /// Same as AliasMoreDetailsValue for a query over one table, with no alias.
         /// </summary>
-        internal static string qdc(string path, string fallback = "''")
+        internal static string MoreDetailsValue(string path, string fallback = "''")
         {
-            return qda($"(CASE WHEN JSON_VALID(`moredetails`) THEN COALESCE(`moredetails`->>'$.{path}', {fallback}) ELSE {fallback} END)");
+            return CollateUnicode($"(CASE WHEN JSON_VALID(`moredetails`) THEN COALESCE(`moredetails`->>'$.{path}', {fallback}) ELSE {fallback} END)");
         }
 
         private static int _itemCountCache = -1;
