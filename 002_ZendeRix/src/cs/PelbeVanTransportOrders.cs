@@ -305,15 +305,15 @@ namespace ZendeRix.cs
             var parms = new Dictionary<string, object>
             {
                 ["@id"] = o.Id, ["@c"] = o.CustomerId, ["@cn"] = PelbeVanTransport.Cut(o.CustomerName, 150),
-                ["@s"] = PelbeVanTransport.Cut(qij(o.Site), 150), ["@f"] = PelbeVanTransport.Cut(qij(o.FromPlace), 200),
-                ["@t"] = PelbeVanTransport.Cut(qij(o.ToPlace), 200), ["@mu"] = qij(o.MaterialUid),
-                ["@mn"] = PelbeVanTransport.Cut(qij(o.MaterialName), 200), ["@q"] = o.Qty,
-                ["@u"] = PelbeVanTransport.Cut(qij(o.Unit), 20), ["@l"] = o.LoadsPerDay,
+                ["@s"] = PelbeVanTransport.Cut(TrimOrEmpty(o.Site), 150), ["@f"] = PelbeVanTransport.Cut(TrimOrEmpty(o.FromPlace), 200),
+                ["@t"] = PelbeVanTransport.Cut(TrimOrEmpty(o.ToPlace), 200), ["@mu"] = TrimOrEmpty(o.MaterialUid),
+                ["@mn"] = PelbeVanTransport.Cut(TrimOrEmpty(o.MaterialName), 200), ["@q"] = o.Qty,
+                ["@u"] = PelbeVanTransport.Cut(TrimOrEmpty(o.Unit), 20), ["@l"] = o.LoadsPerDay,
                 ["@sd"] = o.StartDate.Date,
                 ["@ed"] = o.EndDate.HasValue ? o.EndDate.Value.Date : (object)DBNull.Value,
-                ["@pl"] = o.PlannedLoads, ["@lq"] = o.LoadQty, ["@pm"] = PelbeVanTransport.Cut(qij(o.PermitNo), 60),
+                ["@pl"] = o.PlannedLoads, ["@lq"] = o.LoadQty, ["@pm"] = PelbeVanTransport.Cut(TrimOrEmpty(o.PermitNo), 60),
                 ["@st"] = o.Status == "Closed" || o.Status == "Cancelled" ? o.Status : "Active",
-                ["@w"] = o.Weekdays, ["@n"] = PelbeVanTransport.Cut(qij(o.Notes), 300),
+                ["@w"] = o.Weekdays, ["@n"] = PelbeVanTransport.Cut(TrimOrEmpty(o.Notes), 300),
                 ["@rt"] = JsonConvert.SerializeObject(o.Routes), ["@sell"] = JsonConvert.SerializeObject(new { On = o.SellMaterial, Rate = o.MaterialRate })
             };
             if (o.Id == 0)
@@ -383,6 +383,6 @@ namespace ZendeRix.cs
             OrderNo = o.OrderNo, PermitNo = o.PermitNo
         };
 
-        internal static string qij(string? s) => (s ?? "").Trim();
+        internal static string TrimOrEmpty(string? s) => (s ?? "").Trim();
     }
 }
