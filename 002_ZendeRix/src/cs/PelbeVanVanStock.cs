@@ -124,12 +124,12 @@ namespace ZendeRix.cs
                 string bp  = l.BuyingPrice.ToString(CultureInfo.InvariantCulture);
                 string tsp = (l.Qty * l.SellingPrice).ToString(CultureInfo.InvariantCulture);
                 string tbp = (l.Qty * l.BuyingPrice).ToString(CultureInfo.InvariantCulture);
-                return $"('{qje(l.ItemId)}','{qje(l.ItemName)}','{q}','{qje(toLoc)}','{qje(toName)}','{date:yyyy-MM-dd}'," +
-                       $"'{sp}','{tsp}','Out','','{qje(note)}','0','','','','{qje(docNo)}','','{bp}','{tbp}','{qje(moredetails)}',{ownerOutlet})";
+                return $"('{EscapeOrEmpty(l.ItemId)}','{EscapeOrEmpty(l.ItemName)}','{q}','{EscapeOrEmpty(toLoc)}','{EscapeOrEmpty(toName)}','{date:yyyy-MM-dd}'," +
+                       $"'{sp}','{tsp}','Out','','{EscapeOrEmpty(note)}','0','','','','{EscapeOrEmpty(docNo)}','','{bp}','{tbp}','{EscapeOrEmpty(moredetails)}',{ownerOutlet})";
             })));
             sb.Append(";");
             // The doubled braces write a literal {} as the MoreDetails value.
-            sb.Append($" INSERT INTO `moredetails` (`MoreDetails`, `Table`, `RefNo`, `mode`) VALUES ('{{}}', 'stocktransfer', '{qje(docNo)}', 'StockTransfer');");
+            sb.Append($" INSERT INTO `moredetails` (`MoreDetails`, `Table`, `RefNo`, `mode`) VALUES ('{{}}', 'stocktransfer', '{EscapeOrEmpty(docNo)}', 'StockTransfer');");
 
             // Both INSERTs are sent as one command. When it fails, the method returns before any
             // stock delta is applied.
@@ -246,6 +246,6 @@ namespace ZendeRix.cs
         /// <summary>
         /// Null becomes "" before escaping.
         /// </summary>
-        internal static string qje(string s) => PelbeVanDb.MEs(s ?? "");
+        internal static string EscapeOrEmpty(string s) => PelbeVanDb.MEs(s ?? "");
     }
 }
