@@ -312,13 +312,13 @@ namespace ZendeRix.Models
                 {
                     // Prices come out of JSON as text and are parsed with invariant culture.
                     // Anything unparsable shows as 0.
-                    double.TryParse(puw(r, "bp"), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double bp);
-                    double.TryParse(puw(r, "sp"), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double sp);
+                    double.TryParse(ReadText(r, "bp"), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double bp);
+                    double.TryParse(ReadText(r, "sp"), System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double sp);
                     // The line count is NULL for items, which have neither list, so it reads as 0.
-                    int.TryParse(puw(r, "line_count"), out int lines);
-                    string table = puw(r, "central_table");
-                    string refName = puw(r, "ref_name");
-                    string itemSize = puw(r, "item_size");
+                    int.TryParse(ReadText(r, "line_count"), out int lines);
+                    string table = ReadText(r, "central_table");
+                    string refName = ReadText(r, "ref_name");
+                    string itemSize = ReadText(r, "item_size");
                     // Only items get the size suffix, for example "Shirt (XL)". Other tables use
                     // their ref_name as is.
                     if (table == "items" && !string.IsNullOrEmpty(itemSize)) refName += " (" + itemSize + ")";
@@ -326,20 +326,20 @@ namespace ZendeRix.Models
                     {
                         Id = r.GetInt32("id"),
                         SyncId = r.GetInt32("sync_id"),
-                        CentralSyncId = puw(r, "central_sync_id"),
+                        CentralSyncId = ReadText(r, "central_sync_id"),
                         CentralSyncPrefix = prefix,
                         Table = table,
-                        Mode = puw(r, "sync_mode"),
-                        FromName = puw(r, "sincamob_name"),
-                        FromBranchId = puw(r, "sincamob_branch_id"),
+                        Mode = ReadText(r, "sync_mode"),
+                        FromName = ReadText(r, "sincamob_name"),
+                        FromBranchId = ReadText(r, "sincamob_branch_id"),
                         SyncTime = pux(r, "sync_time"),
                         StatusChange = pux(r, "status_change"),
                         RefName = refName,
                         BuyingPrice = bp,
                         SellingPrice = sp,
                         LineCount = lines,
-                        InOut = puw(r, "inout"),
-                        StatusRaw = puw(r, "status"),
+                        InOut = ReadText(r, "inout"),
+                        StatusRaw = ReadText(r, "status"),
                     };
                 });
 
@@ -688,7 +688,7 @@ namespace ZendeRix.Models
 
         #region Helpers
         // NULL and the literal "null" both read back as empty.
-        internal static string puw(MySqlDataReader r, string c)
+        internal static string ReadText(MySqlDataReader r, string c)
         {
             int o = r.GetOrdinal(c);
             if (r.IsDBNull(o)) return "";
