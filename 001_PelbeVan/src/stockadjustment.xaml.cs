@@ -420,7 +420,7 @@ namespace PelbeVan
         private async void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             // The flag stays true until a confirmed close, so closing asks for confirmation.
-            if (clofh)
+            if (askBeforeClosing)
             {
                 e.Cancel = true;
                 if (await MessageBox1.ShowMD("Are you sure want to exit?", "Pelbevan", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.Yes)
@@ -429,7 +429,7 @@ namespace PelbeVan
                     // focus returns to the calling window.
                     _invetorylist.Dispose();
                     Owner?.Activate();
-                    clofh = false;
+                    askBeforeClosing = false;
                     Close();
                 }
                 else
@@ -467,7 +467,7 @@ namespace PelbeVan
             {
             }
         }
-        bool clofh = true;//close flag should be true
+        bool askBeforeClosing = true;//close flag should be true
         private void qnty_GotFocus(object sender, TextChangedEventArgs e)
         {
             if (qnty_Copy1.IsKeyboardFocusWithin) return;

@@ -241,8 +241,8 @@ namespace PelbeVan.Utilities
                         return;
 
                     editid = "";
-                    var eed = "SELECT id  FROM opening WHERE " + PelbeVanBranchScope.Cond("`outlet_id`") + " AND Status='' AND Date = '" + DateTime.Now.ToString("yyyy-MM-dd") + "' AND COALESCE(moredetails->>'$.shift','') = '" + PelbeVanDb.MEs(obj.shift ?? "") + "' ";
-                    await foreach (var r in PelbeVanDb.MySQLStreamAsync(eed,
+                    var openingSql = "SELECT id  FROM opening WHERE " + PelbeVanBranchScope.Cond("`outlet_id`") + " AND Status='' AND Date = '" + DateTime.Now.ToString("yyyy-MM-dd") + "' AND COALESCE(moredetails->>'$.shift','') = '" + PelbeVanDb.MEs(obj.shift ?? "") + "' ";
+                    await foreach (var r in PelbeVanDb.MySQLStreamAsync(openingSql,
                         r => new OpeningIdMoreRow
                         {
                             Id = r["id"] is DBNull ? "" : r["id"].ToString()

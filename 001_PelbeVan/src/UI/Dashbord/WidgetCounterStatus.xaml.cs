@@ -110,8 +110,8 @@ public partial class WidgetCounterStatus : UserControl
             // SUM over no rows is NULL, and COALESCE turns that into "0". Open PayLater rows that
             // total zero give "0.00" instead, and FORMAT adds separators such as "1,250.00". Only
             // the exact string "0" lets closing continue.
-            var soqq = await PelbeVanDb.MySQLStringAsync("SELECT COALESCE(FORMAT(sum(GTotal),2), 0) as Total FROM `sales_items` where  `Ref` =''  and `invoicetype`='PayLater' AND `BillStatus` != 'Disable' " + _filter + PelbeVanBranchScope.And("`outlet_id`"));
-            if (soqq == "0")
+            var openPayLaterTotal = await PelbeVanDb.MySQLStringAsync("SELECT COALESCE(FORMAT(sum(GTotal),2), 0) as Total FROM `sales_items` where  `Ref` =''  and `invoicetype`='PayLater' AND `BillStatus` != 'Disable' " + _filter + PelbeVanBranchScope.And("`outlet_id`"));
+            if (openPayLaterTotal == "0")
             {
                 _closingVM.status = "";
                 // Builds the counter report from records that are still open, before confirmation.

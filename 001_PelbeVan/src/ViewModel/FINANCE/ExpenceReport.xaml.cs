@@ -198,8 +198,8 @@ namespace PelbeVan.ViewModel.FINANCE
             {
                 // ExpenseId (expid) is passed on, not the row id, so every row under that expense
                 // is loaded.
-                var gec = ((ExpenceEntryModel)listReport.SelectedItem).ExpenseId;
-                EditExpenceEntry(gec);
+                var expenseId = ((ExpenceEntryModel)listReport.SelectedItem).ExpenseId;
+                EditExpenceEntry(expenseId);
             }
             else
             {
