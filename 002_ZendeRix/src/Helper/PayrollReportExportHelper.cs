@@ -427,16 +427,16 @@ public static class PayrollReportExportHelper
         ws.Cell(totalRow, 8).SetValue("");
         ws.Cell(totalRow, 9).SetValue("");
         ws.Cell(totalRow, 10).SetValue("");
-        SetNumCell(ws.Cell(totalRow, 11), rows.Sum(x => (double)x.BasicSalary), bold: true);
-        SetNumCell(ws.Cell(totalRow, 12), rows.Sum(x => (double)x.Da), bold: true);
-        SetNumCell(ws.Cell(totalRow, 13), rows.Sum(x => (double)x.CityAllowance), bold: true);
-        SetNumCell(ws.Cell(totalRow, 14), rows.Sum(x => (double)x.CompanyAllowance), bold: true);
-        SetNumCell(ws.Cell(totalRow, 15), rows.Sum(x => (double)x.GrossSalary), bold: true);
-        SetNumCell(ws.Cell(totalRow, 16), rows.Sum(x => (double)x.Esi), bold: true);
-        SetNumCell(ws.Cell(totalRow, 17), rows.Sum(x => (double)x.ProTax), bold: true);
-        SetNumCell(ws.Cell(totalRow, 18), rows.Sum(x => (double)x.Adv), bold: true);
-        SetNumCell(ws.Cell(totalRow, 19), rows.Sum(x => (double)x.TotalDeduction), bold: true);
-        SetNumCell(ws.Cell(totalRow, 20), rows.Sum(x => (double)x.NetSalary), bold: true);
+        SetNumCell(ws.Cell(totalRow, 11), rows.Sum(x => x.BasicSalary), bold: true);
+        SetNumCell(ws.Cell(totalRow, 12), rows.Sum(x => x.Da), bold: true);
+        SetNumCell(ws.Cell(totalRow, 13), rows.Sum(x => x.CityAllowance), bold: true);
+        SetNumCell(ws.Cell(totalRow, 14), rows.Sum(x => x.CompanyAllowance), bold: true);
+        SetNumCell(ws.Cell(totalRow, 15), rows.Sum(x => x.GrossSalary), bold: true);
+        SetNumCell(ws.Cell(totalRow, 16), rows.Sum(x => x.Esi), bold: true);
+        SetNumCell(ws.Cell(totalRow, 17), rows.Sum(x => x.ProTax), bold: true);
+        SetNumCell(ws.Cell(totalRow, 18), rows.Sum(x => x.Adv), bold: true);
+        SetNumCell(ws.Cell(totalRow, 19), rows.Sum(x => x.TotalDeduction), bold: true);
+        SetNumCell(ws.Cell(totalRow, 20), rows.Sum(x => x.NetSalary), bold: true);
 
         // Styling totals
         for (int col = 1; col <= 20; col++)
@@ -729,7 +729,7 @@ public static class PayrollReportExportHelper
 
                 // The order must follow columns 10 to 19 (BASIC to NET), because sums[i] is drawn
                 // at colW[10 + i].
-                double[] sums = { rows.Sum(x => x.BasicSalary), rows.Sum(x => x.Da), rows.Sum(x => x.CityAllowance), rows.Sum(x => x.CompanyAllowance), rows.Sum(x => x.GrossSalary), rows.Sum(x => x.Esi), rows.Sum(x => x.ProTax), rows.Sum(x => x.Adv), rows.Sum(x => (double)x.TotalDeduction), rows.Sum(x => (double)x.NetSalary) };
+                double[] sums = { rows.Sum(x => x.BasicSalary), rows.Sum(x => x.Da), rows.Sum(x => x.CityAllowance), rows.Sum(x => x.CompanyAllowance), rows.Sum(x => x.GrossSalary), rows.Sum(x => x.Esi), rows.Sum(x => x.ProTax), rows.Sum(x => x.Adv), rows.Sum(x => x.TotalDeduction), rows.Sum(x => x.NetSalary) };
                 for (int i = 0; i < sums.Length; i++)
                 {
                     float wv = colW[10 + i];
