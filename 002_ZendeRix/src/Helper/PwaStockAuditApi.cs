@@ -1652,13 +1652,13 @@ namespace ZendeRix.Helper
             remaining = remaining.Where(x => !countedElsewhere.Contains(x.UID)).ToList();
             // Items count as having stock when it is non-zero in either direction. Negative stock
             // lowers qty: stocks 5 and −2 give withStock 2 and qty 3.
-            var zero = remaining.Where(x => Math.Abs(StockTotal(stock, x.UID)) > Eps).ToList();
+            var withStock = remaining.Where(x => Math.Abs(StockTotal(stock, x.UID)) > Eps).ToList();
             uncounted["items"] = remaining.Count;
-            uncounted["withStock"] = zero.Count;
+            uncounted["withStock"] = withStock.Count;
             uncounted["countedElsewhere"] = elsewhere.Count;
-            uncounted["qty"] = zero.Sum(x => StockTotal(stock, x.UID));
+            uncounted["qty"] = withStock.Sum(x => StockTotal(stock, x.UID));
             if (powers.ShowCost) uncounted["value"] =
-                Math.Round(zero.Sum(x => StockTotal(stock, x.UID) * UnitCost(x.Item)), 2);
+                Math.Round(withStock.Sum(x => StockTotal(stock, x.UID) * UnitCost(x.Item)), 2);
         }
         catch (Exception ex) { uncounted["error"] = ex.Message; }
 
