@@ -418,13 +418,13 @@ namespace ZendeRix.Helper
                 }
 
                 // TAB INVOICE U*ING tab2sale
-                string IDx = await PelbeVanDb.MySQLStringAsync("select invoiceno from sales_items where invoicetype='TabBill' and `BillStatus` != 'Disable' group by invoiceno");
+                string tabBillInvoiceNo = await PelbeVanDb.MySQLStringAsync("select invoiceno from sales_items where invoicetype='TabBill' and `BillStatus` != 'Disable' group by invoiceno");
 
                 // The two tab2sale sections run on every call, whatever marker value was read
                 // above.
-                if (!String.IsNullOrEmpty(IDx))
+                if (!String.IsNullOrEmpty(tabBillInvoiceNo))
                 {
-                    await foreach (var row in PelbeVanDb.MySQLStreamAsync<MobSalesItemRow>("SELECT `id`,`ItemID`, `moredetails` FROM `sales_items` WHERE `InvoiceNo`='" + SqlEscape(IDx) + "' AND `invoicetype`='TabBill'   ",
+                    await foreach (var row in PelbeVanDb.MySQLStreamAsync<MobSalesItemRow>("SELECT `id`,`ItemID`, `moredetails` FROM `sales_items` WHERE `InvoiceNo`='" + SqlEscape(tabBillInvoiceNo) + "' AND `invoicetype`='TabBill'   ",
                                 r => new MobSalesItemRow
                                 {
                                     Id = r["id"] is DBNull ? "" : r["id"].ToString(),
@@ -449,28 +449,28 @@ namespace ZendeRix.Helper
 
                     // Retyping to Bill1 takes the invoice out of the TabBill query for the next
                     // poll; the floor lookup below then uses Mode 'Bill1'.
-                    await PelbeVanDb.MySQLWorkAsync("update sales_items set invoicetype='Bill1' where invoiceno='" + SqlEscape(IDx) + "' ");
+                    await PelbeVanDb.MySQLWorkAsync("update sales_items set invoicetype='Bill1' where invoiceno='" + SqlEscape(tabBillInvoiceNo) + "' ");
 
                     // With a master floor printer the counter copy depends on CounterBillPrintPwa;
                     // without one the counter bill always prints.
                     if (SettingsModel._PelbevanSet.MasterFloorPrinter)
                     {
-                        string _flrNo = await PelbeVanDb.MySQLStringAsync("SELECT COALESCE(`MoreDetails`->>'$.Orderx.Flr','') from moredetails where `Table`='sales_items' AND `Mode`='Bill1' AND `RefNo`='" + SqlEscape(IDx) + "' ");
+                        string _flrNo = await PelbeVanDb.MySQLStringAsync("SELECT COALESCE(`MoreDetails`->>'$.Orderx.Flr','') from moredetails where `Table`='sales_items' AND `Mode`='Bill1' AND `RefNo`='" + SqlEscape(tabBillInvoiceNo) + "' ");
                         if (!String.IsNullOrEmpty(_flrNo))
                         {
-                            await SelectFloorPrinter(_flrNo, SettingsModel._PelbevanSet.form, "sales_items", IDx, "Invoice print at floor " + _flrNo);
+                            await SelectFloorPrinter(_flrNo, SettingsModel._PelbevanSet.form, "sales_items", tabBillInvoiceNo, "Invoice print at floor " + _flrNo);
                         }
 
                         if (SettingsModel._PelbevanSet.CounterBillPrintPwa)
                         {
 
-                            await PrintBulid.PrintCoreBill(SettingsModel._PelbevanSet.form, SettingsModel._PelbevanSet.BillPrinter1, "sales_items", IDx, false);
+                            await PrintBulid.PrintCoreBill(SettingsModel._PelbevanSet.form, SettingsModel._PelbevanSet.BillPrinter1, "sales_items", tabBillInvoiceNo, false);
                             MessageBox2.GetService().ShowS("Tab Invoice Print (Second Copy)");
                         }
                     }
                     else
                     {
-                        await PrintBulid.PrintCoreBill(SettingsModel._PelbevanSet.form, SettingsModel._PelbevanSet.BillPrinter1, "sales_items", IDx, false);
+                        await PrintBulid.PrintCoreBill(SettingsModel._PelbevanSet.form, SettingsModel._PelbevanSet.BillPrinter1, "sales_items", tabBillInvoiceNo, false);
                         MessageBox2.GetService().ShowS("Tab Invoice Print");
                     }
                     neworder = true;
@@ -478,11 +478,11 @@ namespace ZendeRix.Helper
                 // TAB INVOICE U*ING tab2sale
 
                 // PAYLATER INVOICE U*ING tab2sale
-                string IDx2 = await PelbeVanDb.MySQLStringAsync("select invoiceno from sales_items where invoicetype='paylater1' and `BillStatus` != 'Disable'  group by invoiceno");
+                string payLaterInvoiceNo = await PelbeVanDb.MySQLStringAsync("select invoiceno from sales_items where invoicetype='paylater1' and `BillStatus` != 'Disable'  group by invoiceno");
 
-                if (!String.IsNullOrEmpty(IDx2))
+                if (!String.IsNullOrEmpty(payLaterInvoiceNo))
                 {
-                    await foreach (var row in PelbeVanDb.MySQLStreamAsync<MobSalesItemRow>("SELECT `id`,`ItemID`, `moredetails` FROM `sales_items` WHERE `InvoiceNo`='" + SqlEscape(IDx2) + "' AND `invoicetype`='paylater1'   ",
+                    await foreach (var row in PelbeVanDb.MySQLStreamAsync<MobSalesItemRow>("SELECT `id`,`ItemID`, `moredetails` FROM `sales_items` WHERE `InvoiceNo`='" + SqlEscape(payLaterInvoiceNo) + "' AND `invoicetype`='paylater1'   ",
                                 r => new MobSalesItemRow
                                 {
                                     Id = r["id"] is DBNull ? "" : r["id"].ToString(),
@@ -505,25 +505,25 @@ namespace ZendeRix.Helper
 
                     // Retyping to PayLater ends the 'paylater1' match; the floor lookup below uses
                     // Mode 'PayLater'.
-                    await PelbeVanDb.MySQLWorkAsync("update sales_items set invoicetype='PayLater' where invoiceno='" + SqlEscape(IDx2) + "' ");
+                    await PelbeVanDb.MySQLWorkAsync("update sales_items set invoicetype='PayLater' where invoiceno='" + SqlEscape(payLaterInvoiceNo) + "' ");
 
                     if (SettingsModel._PelbevanSet.MasterFloorPrinter)
                     {
-                        var _flrNo = await PelbeVanDb.MySQLStringAsync("SELECT COALESCE(`MoreDetails`->>'$.Orderx.Flr','') from moredetails where `Table`='sales_items' AND `Mode`='PayLater' AND `RefNo`='" + SqlEscape(IDx2) + "' ");
+                        var _flrNo = await PelbeVanDb.MySQLStringAsync("SELECT COALESCE(`MoreDetails`->>'$.Orderx.Flr','') from moredetails where `Table`='sales_items' AND `Mode`='PayLater' AND `RefNo`='" + SqlEscape(payLaterInvoiceNo) + "' ");
                         // A floor print needs both a floor number and PayLaterFloorPrintPwa.
                         if (!String.IsNullOrEmpty(_flrNo) && SettingsModel._PelbevanSet.PayLaterFloorPrintPwa)
                         {
-                            await SelectFloorPrinter(_flrNo, SettingsModel._PelbevanSet.form, "sales_items", IDx2, "PayLater bill print at floor " + _flrNo);
+                            await SelectFloorPrinter(_flrNo, SettingsModel._PelbevanSet.form, "sales_items", payLaterInvoiceNo, "PayLater bill print at floor " + _flrNo);
                         }
                         if (SettingsModel._PelbevanSet.CounterBillPrintPwa)
                         {
-                            await PrintBulid.PrintCoreBill(SettingsModel._PelbevanSet.form, SettingsModel._PelbevanSet.BillPrinter1, "sales_items", IDx2, false);
+                            await PrintBulid.PrintCoreBill(SettingsModel._PelbevanSet.form, SettingsModel._PelbevanSet.BillPrinter1, "sales_items", payLaterInvoiceNo, false);
                             MessageBox2.GetService().ShowS("Tab Paylater Invoice Print (Second Copy)");
                         }
                     }
                     else
                     {
-                        await PrintBulid.PrintCoreBill(SettingsModel._PelbevanSet.form, SettingsModel._PelbevanSet.BillPrinter1, "sales_items", IDx2, false);
+                        await PrintBulid.PrintCoreBill(SettingsModel._PelbevanSet.form, SettingsModel._PelbevanSet.BillPrinter1, "sales_items", payLaterInvoiceNo, false);
                     }
 
                     MessageBox2.GetService().ShowI("PayLater Bill Print");

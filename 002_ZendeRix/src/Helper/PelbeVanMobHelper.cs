@@ -421,10 +421,10 @@ namespace ZendeRix.Helper
                     }
                 }
                 // T-bill print
-                string IDx = await cs.PelbeVanDb.MySQLStringAsync("select invoiceno from sales_items where invoicetype='TabBill' and `BillStatus` != 'Disable'" + cs.PelbeVanBranchScope.And("`outlet_id`") + " group by invoiceno");
-                if (!string.IsNullOrEmpty(IDx))
+                string tabBillInvoiceNo = await cs.PelbeVanDb.MySQLStringAsync("select invoiceno from sales_items where invoicetype='TabBill' and `BillStatus` != 'Disable'" + cs.PelbeVanBranchScope.And("`outlet_id`") + " group by invoiceno");
+                if (!string.IsNullOrEmpty(tabBillInvoiceNo))
                 {
-                    await foreach (var row in cs.PelbeVanDb.MySQLStreamAsync<Models.Sealed.MobSalesItemRow>("SELECT `id`,`ItemID`, `moredetails` FROM `sales_items` WHERE `InvoiceNo`='" + cs.PelbeVanDb.MEs(IDx) + "' AND `invoicetype`='TabBill'   ", r => new Models.Sealed.MobSalesItemRow
+                    await foreach (var row in cs.PelbeVanDb.MySQLStreamAsync<Models.Sealed.MobSalesItemRow>("SELECT `id`,`ItemID`, `moredetails` FROM `sales_items` WHERE `InvoiceNo`='" + cs.PelbeVanDb.MEs(tabBillInvoiceNo) + "' AND `invoicetype`='TabBill'   ", r => new Models.Sealed.MobSalesItemRow
                     {
                         Id = r["id"] is DBNull ? "" : r["id"].ToString(),
                         ItemID = r["ItemID"] is DBNull ? "" : r["ItemID"].ToString(),
@@ -449,15 +449,15 @@ namespace ZendeRix.Helper
                     }
                     // Moving the rows to Bill1 takes them out of the TabBill query above. The
                     // floor lookup that follows then searches under Mode 'Bill1'.
-                    await cs.PelbeVanDb.MySQLWorkAsync("update sales_items set invoicetype='Bill1' where invoiceno='" + cs.PelbeVanDb.MEs(IDx) + "' ");
+                    await cs.PelbeVanDb.MySQLWorkAsync("update sales_items set invoicetype='Bill1' where invoiceno='" + cs.PelbeVanDb.MEs(tabBillInvoiceNo) + "' ");
                     if (Models.SettingsModel._PelbevanSet.MasterFloorPrinter)
                     {
-                        string _flrNo = await cs.PelbeVanDb.MySQLStringAsync("SELECT COALESCE(`MoreDetails`->>'$.Orderx.Flr','') from moredetails where `Table`='sales_items' AND `Mode`='Bill1' AND `RefNo`='" + cs.PelbeVanDb.MEs(IDx) + "' ");
+                        string _flrNo = await cs.PelbeVanDb.MySQLStringAsync("SELECT COALESCE(`MoreDetails`->>'$.Orderx.Flr','') from moredetails where `Table`='sales_items' AND `Mode`='Bill1' AND `RefNo`='" + cs.PelbeVanDb.MEs(tabBillInvoiceNo) + "' ");
                         if (!string.IsNullOrEmpty(_flrNo))
                         {
                             if (FloorPrintHelper.EventOn(FloorPrintEvent.FinalInvoice, _flrNo))
                             {
-                                await SelectFloorPrinter(_flrNo, Models.SettingsModel._PelbevanSet.form, "sales_items", IDx, "Invoice print at floor " + _flrNo);
+                                await SelectFloorPrinter(_flrNo, Models.SettingsModel._PelbevanSet.form, "sales_items", tabBillInvoiceNo, "Invoice print at floor " + _flrNo);
                             }
                         }
                         // When floor printing is on, the counter copy prints only if
@@ -465,22 +465,22 @@ namespace ZendeRix.Helper
                         // print below always happens.
                         if (Models.SettingsModel._PelbevanSet.CounterBillPrintPwa)
                         {
-                            await cs.PrintBulid.PrintCoreBill(Models.SettingsModel._PelbevanSet.form, Models.SettingsModel._PelbevanSet.BillPrinter1, "sales_items", IDx, false);
+                            await cs.PrintBulid.PrintCoreBill(Models.SettingsModel._PelbevanSet.form, Models.SettingsModel._PelbevanSet.BillPrinter1, "sales_items", tabBillInvoiceNo, false);
                             cs.MessageBox2.GetService()!.ShowS("Tab Invoice Print (Second Copy)");
                         }
                     }
                     else
                     {
-                        await cs.PrintBulid.PrintCoreBill(Models.SettingsModel._PelbevanSet.form, Models.SettingsModel._PelbevanSet.BillPrinter1, "sales_items", IDx, false);
+                        await cs.PrintBulid.PrintCoreBill(Models.SettingsModel._PelbevanSet.form, Models.SettingsModel._PelbevanSet.BillPrinter1, "sales_items", tabBillInvoiceNo, false);
                         cs.MessageBox2.GetService()!.ShowS("Tab Invoice Print");
                     }
                     neworder = true;
                 }
                 // T-out by paylater
-                string IDx2 = await cs.PelbeVanDb.MySQLStringAsync("select invoiceno from sales_items where invoicetype='paylater1' and `BillStatus` != 'Disable'" + cs.PelbeVanBranchScope.And("`outlet_id`") + "  group by invoiceno");
-                if (!string.IsNullOrEmpty(IDx2))
+                string payLaterInvoiceNo = await cs.PelbeVanDb.MySQLStringAsync("select invoiceno from sales_items where invoicetype='paylater1' and `BillStatus` != 'Disable'" + cs.PelbeVanBranchScope.And("`outlet_id`") + "  group by invoiceno");
+                if (!string.IsNullOrEmpty(payLaterInvoiceNo))
                 {
-                    await foreach (var row in cs.PelbeVanDb.MySQLStreamAsync<Models.Sealed.MobSalesItemRow>("SELECT `id`,`ItemID`, `moredetails` FROM `sales_items` WHERE `InvoiceNo`='" + cs.PelbeVanDb.MEs(IDx2) + "' AND `invoicetype`='paylater1'   ", r => new Models.Sealed.MobSalesItemRow
+                    await foreach (var row in cs.PelbeVanDb.MySQLStreamAsync<Models.Sealed.MobSalesItemRow>("SELECT `id`,`ItemID`, `moredetails` FROM `sales_items` WHERE `InvoiceNo`='" + cs.PelbeVanDb.MEs(payLaterInvoiceNo) + "' AND `invoicetype`='paylater1'   ", r => new Models.Sealed.MobSalesItemRow
                     {
                         Id = r["id"] is DBNull ? "" : r["id"].ToString(),
                         ItemID = r["ItemID"] is DBNull ? "" : r["ItemID"].ToString(),
@@ -502,20 +502,20 @@ namespace ZendeRix.Helper
                     }
                     // paylater1 rows become PayLater, so the query above does not select them
                     // again. The floor lookup then uses Mode 'PayLater'.
-                    await cs.PelbeVanDb.MySQLWorkAsync("update sales_items set invoicetype='PayLater' where invoiceno='" + cs.PelbeVanDb.MEs(IDx2) + "' ");
+                    await cs.PelbeVanDb.MySQLWorkAsync("update sales_items set invoicetype='PayLater' where invoiceno='" + cs.PelbeVanDb.MEs(payLaterInvoiceNo) + "' ");
                     if (Models.SettingsModel._PelbevanSet.MasterFloorPrinter)
                     {
-                        string _flrNo = await cs.PelbeVanDb.MySQLStringAsync("SELECT COALESCE(`MoreDetails`->>'$.Orderx.Flr','') from moredetails where `Table`='sales_items' AND `Mode`='PayLater' AND `RefNo`='" + cs.PelbeVanDb.MEs(IDx2) + "' ");
+                        string _flrNo = await cs.PelbeVanDb.MySQLStringAsync("SELECT COALESCE(`MoreDetails`->>'$.Orderx.Flr','') from moredetails where `Table`='sales_items' AND `Mode`='PayLater' AND `RefNo`='" + cs.PelbeVanDb.MEs(payLaterInvoiceNo) + "' ");
                         if (!string.IsNullOrEmpty(_flrNo))
                         {
                             if (FloorPrintHelper.EventOn(FloorPrintEvent.PayLater, _flrNo))
                             {
-                                await SelectFloorPrinter(_flrNo, Models.SettingsModel._PelbevanSet.form, "sales_items", IDx2, "PayLater bill print at floor " + _flrNo);
+                                await SelectFloorPrinter(_flrNo, Models.SettingsModel._PelbevanSet.form, "sales_items", payLaterInvoiceNo, "PayLater bill print at floor " + _flrNo);
                             }
                         }
                         if (Models.SettingsModel._PelbevanSet.CounterBillPrintPwa)
                         {
-                            await cs.PrintBulid.PrintCoreBill(Models.SettingsModel._PelbevanSet.form, Models.SettingsModel._PelbevanSet.BillPrinter1, "sales_items", IDx2, false);
+                            await cs.PrintBulid.PrintCoreBill(Models.SettingsModel._PelbevanSet.form, Models.SettingsModel._PelbevanSet.BillPrinter1, "sales_items", payLaterInvoiceNo, false);
                             cs.MessageBox2.GetService()!.ShowS("Tab Paylater Invoice Print (Second Copy)");
                         }
                     }
@@ -523,7 +523,7 @@ namespace ZendeRix.Helper
                     {
                         // Without floor printing, the pay-later bill always prints on
                         // BillPrinter1.
-                        await cs.PrintBulid.PrintCoreBill(Models.SettingsModel._PelbevanSet.form, Models.SettingsModel._PelbevanSet.BillPrinter1, "sales_items", IDx2, false);
+                        await cs.PrintBulid.PrintCoreBill(Models.SettingsModel._PelbevanSet.form, Models.SettingsModel._PelbevanSet.BillPrinter1, "sales_items", payLaterInvoiceNo, false);
                     }
                     cs.MessageBox2.GetService()!.ShowI("PayLater Bill Print");
                     neworder = true;
