@@ -3130,19 +3130,19 @@ namespace ZendeRix.Helper
             var total = Math.Round(lines.Sum(l => l.Amount), 2);
             // An estimate never records money. Any other stage records at most the bill total.
             // Example: total 1500 and 2000 sent store 1500, with a Balance of 0.
-            if (stage == 0) paid = 0;   // an estimate carries no money against it
+            if (stage == Estimate) paid = 0;   // an estimate carries no money against it
             paid = Math.Round(Math.Min(paid, total), 2);
             var method = string.IsNullOrWhiteSpace(payMethod) ? "Cash" : payMethod;
             // A bill is flagged "paid" only when it is a Sale, the total is above 0 and it is
             // fully covered.
-            var flag = stage == 2 && paid >= total && total > 0 ? "paid" : "";
+            var flag = stage == Sale && paid >= total && total > 0 ? "paid" : "";
             var name = string.IsNullOrWhiteSpace(customerName) ? "Guest" : customerName;
             var rows = new List<string>();
             var slno = 1;
             foreach (var line in lines)
             {
                 var lineTotal = line.Amount;
-                var lineAdv = stage == 2 && slno == 1 ? paid : 0;
+                var lineAdv = stage == Sale && slno == 1 ? paid : 0;
                 rows.Add("('" + slno + "','','" + PwaApiServer.Es(line.Name) + "','" + line.Qty + "','" + line.Rate + "','0','0','" + lineTotal + "','" + date + "'," +
                          "'" + PwaApiServer.Es(docNo) + "','" + PwaApiServer.Es(docNo) + "','" + PwaApiServer.Es(name) + "','" + PwaApiServer.Es(customerId) + "','0','" + lineTotal + "','JobCard','0','" + PwaApiServer.Es(actorId) + "'," +
                          "'" + flag + "','','" + PwaApiServer.Es(bill) + "','" + billTime + "','1','NOS','" + PwaApiServer.Es(line.Notes) + "','','0','0','" + PwaApiServer.Es(method) + "','','0'," +
@@ -3154,7 +3154,7 @@ namespace ZendeRix.Helper
             {
                 // Matches the column order CardRowsAsync reads back: an Order's money is an
                 // advance, a Sale's money is paid.
-                payX[stage == 1 ? "TAdv" : "TPaid"] = paid;
+                payX[stage == Order ? "TAdv" : "TPaid"] = paid;
                 if (method == "Cash") { payX["cash"] = paid; payX["TCash"] = paid; }
             }
             var orderx = new JObject
@@ -3194,7 +3194,7 @@ namespace ZendeRix.Helper
                 $"'{PwaApiServer.Es(docNo)} amount : {total}','{now:yyyy-MM-dd HH:mm:ss}');";
             // Only a Final Invoice posts an `acctransaction` entry; estimates and orders post
             // none.
-            if (stage == 2)
+            if (stage == Sale)
             {
                 sql += " INSERT INTO `acctransaction` (`date`,`Reference`,`AccountCr`,`AccountDr`,`Particular`,`Type`,`Amount`," +
                        $"`ref`,`location`,`ccc`,`PelbevanRef`,`perfix`,`moredetails`,`entryno`) VALUES ('{date}','{PwaApiServer.Es(docNo)}','0','','',"  +
