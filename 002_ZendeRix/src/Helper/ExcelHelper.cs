@@ -927,17 +927,17 @@ namespace ZendeRix.Helper
                 rowTopLeftNext = WriteDataSection(ws, rowsTopLeft, footerTopLeft, 1, rowStart, colCountTopLeft);
             }
 
-            int rowRightNext1 = rowStart;
+            int rowTopRightNext = rowStart;
             if (rowsTopRight != null && rowsTopRight.Any() && rowsTopRight.First().Children.Any())
             {
-                rowRightNext1 = WriteDataSection(ws, rowsTopRight, footerTopRight, tableRightStartCol, rowStart, colCountTopRight);
+                rowTopRightNext = WriteDataSection(ws, rowsTopRight, footerTopRight, tableRightStartCol, rowStart, colCountTopRight);
             }
 
             // blank rows before bottom sections
             const int rowGap = 2;
             // Bottom sections start two rows below the taller top section. Example: top sections
             // ending at rows 15 and 20 start the bottom sections at row 22.
-            int bottomStartRaw = Math.Max(rowTopLeftNext, rowRightNext1) + rowGap;
+            int bottomStartRaw = Math.Max(rowTopLeftNext, rowTopRightNext) + rowGap;
             if (rowsBottomLeft != null && rowsBottomLeft.Any() && rowsBottomLeft.First().Children.Any())
             {
                 // Bottom Left Section
