@@ -46,8 +46,8 @@ namespace ZendeRix.Helper
             // A name ending in a separator gives an empty file name, which would otherwise point
             // at the folder itself.
             if ( Name.Length == 0 ) return null;
-            string Path2 = Path.Combine( PicsFolder, Name );
-            return File.Exists( Path2 ) ? Path2 : null;
+            string filePath = Path.Combine( PicsFolder, Name );
+            return File.Exists( filePath ) ? filePath : null;
         }
 
         /// <summary>
@@ -92,16 +92,16 @@ namespace ZendeRix.Helper
             // A missing item, invalid moredetails JSON or a missing img.Fname all give an empty
             // name, which LocalFile turns into null.
             string Fname = await PwaApiServer.ScalarAsync( "SELECT COALESCE(CASE WHEN JSON_VALID(`moredetails`) THEN `moredetails`->>'$.img.Fname' END,'') FROM `items` WHERE `UID`='" + PwaApiServer.Es( uid ) + "' LIMIT 1;");
-            string Path2 = LocalFile( Fname );
-            if ( Path2 == null ) return null;
+            string filePath = LocalFile( Fname );
+            if ( filePath == null ) return null;
 
             // The timestamp in the key means a replaced file misses the cache and gets a fresh
             // thumbnail. The old entry stays until the next clear.
-            string Key = Path2 + "|" + File.GetLastWriteTimeUtc( Path2 ).Ticks;
+            string Key = filePath + "|" + File.GetLastWriteTimeUtc( filePath ).Ticks;
             if ( _thumbs.TryGetValue(Key, out byte[] Cached) ) return Cached;
 
             // An undecodable file throws out of this call, and nothing is cached for it.
-            byte[] Jpeg = await Task.Run( () => MakeThumbnail( Path2 ) );
+            byte[] Jpeg = await Task.Run( () => MakeThumbnail( filePath ) );
             if ( _thumbs.Count >= MaxCached ) _thumbs.Clear();   //  crude, and cheap to afford at this size
             _thumbs[Key] = Jpeg;
             return Jpeg;
@@ -141,9 +141,9 @@ namespace ZendeRix.Helper
             return Fname;
         }
 
-        static byte[] MakeThumbnail( string Path2 )
+        static byte[] MakeThumbnail( string filePath )
         {
-            using SKBitmap Original = SKBitmap.Decode( Path2 ) ?? throw new InvalidDataException( "not an image: " + Path2 );
+            using SKBitmap Original = SKBitmap.Decode( filePath ) ?? throw new InvalidDataException( "not an image: " + filePath );
 
             // Scale never exceeds 1, so small photos are not enlarged. For example, 4000x3000
             // gives 480/4000 = 0.12, so the thumbnail is 480x360.
