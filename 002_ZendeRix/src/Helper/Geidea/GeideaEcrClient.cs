@@ -213,7 +213,7 @@ namespace ZendeRix.Helper.Geidea
         private static async Task<byte[]> ReadResponseAsync(NetworkStream stream, TimeSpan timeout, CancellationToken ct)
         {
             using var buffer = new System.IO.MemoryStream();
-            var tmp = new byte[4096];
+            var chunk = new byte[4096];
             var deadline = DateTime.UtcNow + timeout;
             Task<int> readTask = null;
 
@@ -221,7 +221,7 @@ namespace ZendeRix.Helper.Geidea
             {
                 // A pending read is reused across windows, so at most one read is ever outstanding
                 // on the stream.
-                readTask ??= stream.ReadAsync(tmp, ct).AsTask();
+                readTask ??= stream.ReadAsync(chunk, ct).AsTask();
                 var windowCompleted = await Task.WhenAny(readTask, Task.Delay(TimeSpan.FromMilliseconds(500), ct)).ConfigureAwait(false);
 
                 // 500 ms of silence after some data ends the message. Before any data arrives,
@@ -237,7 +237,7 @@ namespace ZendeRix.Helper.Geidea
                 // A read of 0 means the peer closed the connection.
                 if (read <= 0) break;
 
-                buffer.Write(tmp, 0, read);
+                buffer.Write(chunk, 0, read);
             }
 
             return buffer.ToArray();
