@@ -60,8 +60,8 @@ public static partial class PwaStockAuditApi
                 $"UPDATE `stock_audit` SET `moredetails`={AppendLogSql(LogEntry("item", actorId, actorName, $"Took a photo for {lib.Item.Name} (UID {uid})"))} WHERE `id`={id.Value};");
         // The item is looked up again after the reload. If it has no image URL yet, the fallback
         // URL uses ?v=epoch so clients fetch the new photo.
-        var now = FindLib(SearchList(), uid)?.Item;
-        return Ok(new { uid, image = ImageUrl(now) ?? $"/v1/items/{Uri.EscapeDataString(uid)}/image?v={epoch}" });
+        var reloadedItem = FindLib(SearchList(), uid)?.Item;
+        return Ok(new { uid, image = ImageUrl(reloadedItem) ?? $"/v1/items/{Uri.EscapeDataString(uid)}/image?v={epoch}" });
     }
 
     /// <summary>Reload the item list after an item changed. The reload runs on the UI thread and is
