@@ -666,7 +666,7 @@ public static class PayrollReportExportHelper
             for (; staffIdx < rows.Count; staffIdx++)
             {
                 bool isLast = (staffIdx == rows.Count - 1);
-                float totalRow = 14.5f;
+                float rowH = 14.5f;
                 float signBlockH = isLast ? 57.5f : 0f;
                 float footerH = 18f;
                 
@@ -674,36 +674,36 @@ public static class PayrollReportExportHelper
                 // 587. The last row also reserves 57.5 pt for the totals strip and signatures, so
                 // it moves to a new page rather than leave them behind. With the first row at y =
                 // 80, about 32 rows fit on a page (rows up to y = 542.5).
-                if (y + totalRow + signBlockH + footerH > 575f) // fits inside A4 actual bottom margins
+                if (y + rowH + signBlockH + footerH > 575f) // fits inside A4 actual bottom margins
                     break;
 
                 var r = rows[staffIdx];
                 float cx = 20f;
 
-                DrawCell(canvas, r.SlNo.ToString(), cx, y, colW[0], totalRow, fontRegular, paintBlack, 1, paintBorder, 2); cx += colW[0];
-                DrawCell(canvas, r.EmpId, cx, y, colW[1], totalRow, fontRegular, paintBlack, 1, paintBorder, 2); cx += colW[1];
-                DrawCell(canvas, TruncateText(r.EmpName, 16), cx, y, colW[2], totalRow, fontBold, paintBlack, 0, paintBorder, 3); cx += colW[2];
-                DrawCell(canvas, r.Doj, cx, y, colW[3], totalRow, fontRegular, paintBlack, 1, paintBorder, 2); cx += colW[3];
-                DrawCell(canvas, TruncateText(r.Designation, 18), cx, y, colW[4], totalRow, fontRegular, paintBlack, 0, paintBorder, 3); cx += colW[4];
-                DrawCell(canvas, r.MonthlyPay.ToString("N2"), cx, y, colW[5], totalRow, fontBold, paintBlack, 2, paintBorder, 2); cx += colW[5];
-                DrawCell(canvas, r.PayScale.ToString("N2"), cx, y, colW[6], totalRow, fontRegular, paintBlack, 2, paintBorder, 2); cx += colW[6];
-                DrawCell(canvas, r.MonthDays.ToString("0.##"), cx, y, colW[7], totalRow, fontRegular, paintBlack, 1, paintBorder, 2); cx += colW[7];
-                DrawCell(canvas, r.Lop.ToString("0.##"), cx, y, colW[8], totalRow, fontRegular, paintBlack, 1, paintBorder, 2); cx += colW[8];
-                DrawCell(canvas, r.SalaryEligibleDays.ToString("0.##"), cx, y, colW[9], totalRow, fontRegular, paintBlack, 1, paintBorder, 2); cx += colW[9];
-                DrawCell(canvas, r.BasicSalary.ToString("N2"), cx, y, colW[10], totalRow, fontRegular, paintBlack, 2, paintBorder, 2); cx += colW[10];
-                DrawCell(canvas, r.Da.ToString("N2"), cx, y, colW[11], totalRow, fontRegular, paintBlack, 2, paintBorder, 2); cx += colW[11];
-                DrawCell(canvas, r.CityAllowance.ToString("N2"), cx, y, colW[12], totalRow, fontRegular, paintBlack, 2, paintBorder, 2); cx += colW[12];
-                DrawCell(canvas, r.CompanyAllowance.ToString("N2"), cx, y, colW[13], totalRow, fontRegular, paintBlack, 2, paintBorder, 2); cx += colW[13];
-                DrawCell(canvas, r.GrossSalary.ToString("N2"), cx, y, colW[14], totalRow, fontBold, paintBlack, 2, paintBorder, 2); cx += colW[14];
+                DrawCell(canvas, r.SlNo.ToString(), cx, y, colW[0], rowH, fontRegular, paintBlack, 1, paintBorder, 2); cx += colW[0];
+                DrawCell(canvas, r.EmpId, cx, y, colW[1], rowH, fontRegular, paintBlack, 1, paintBorder, 2); cx += colW[1];
+                DrawCell(canvas, TruncateText(r.EmpName, 16), cx, y, colW[2], rowH, fontBold, paintBlack, 0, paintBorder, 3); cx += colW[2];
+                DrawCell(canvas, r.Doj, cx, y, colW[3], rowH, fontRegular, paintBlack, 1, paintBorder, 2); cx += colW[3];
+                DrawCell(canvas, TruncateText(r.Designation, 18), cx, y, colW[4], rowH, fontRegular, paintBlack, 0, paintBorder, 3); cx += colW[4];
+                DrawCell(canvas, r.MonthlyPay.ToString("N2"), cx, y, colW[5], rowH, fontBold, paintBlack, 2, paintBorder, 2); cx += colW[5];
+                DrawCell(canvas, r.PayScale.ToString("N2"), cx, y, colW[6], rowH, fontRegular, paintBlack, 2, paintBorder, 2); cx += colW[6];
+                DrawCell(canvas, r.MonthDays.ToString("0.##"), cx, y, colW[7], rowH, fontRegular, paintBlack, 1, paintBorder, 2); cx += colW[7];
+                DrawCell(canvas, r.Lop.ToString("0.##"), cx, y, colW[8], rowH, fontRegular, paintBlack, 1, paintBorder, 2); cx += colW[8];
+                DrawCell(canvas, r.SalaryEligibleDays.ToString("0.##"), cx, y, colW[9], rowH, fontRegular, paintBlack, 1, paintBorder, 2); cx += colW[9];
+                DrawCell(canvas, r.BasicSalary.ToString("N2"), cx, y, colW[10], rowH, fontRegular, paintBlack, 2, paintBorder, 2); cx += colW[10];
+                DrawCell(canvas, r.Da.ToString("N2"), cx, y, colW[11], rowH, fontRegular, paintBlack, 2, paintBorder, 2); cx += colW[11];
+                DrawCell(canvas, r.CityAllowance.ToString("N2"), cx, y, colW[12], rowH, fontRegular, paintBlack, 2, paintBorder, 2); cx += colW[12];
+                DrawCell(canvas, r.CompanyAllowance.ToString("N2"), cx, y, colW[13], rowH, fontRegular, paintBlack, 2, paintBorder, 2); cx += colW[13];
+                DrawCell(canvas, r.GrossSalary.ToString("N2"), cx, y, colW[14], rowH, fontBold, paintBlack, 2, paintBorder, 2); cx += colW[14];
 
-                DrawCell(canvas, r.Esi.ToString("N2"), cx, y, colW[15], totalRow, fontRegular, paintBlack, 2, paintBorder, 2); cx += colW[15];
-                DrawCell(canvas, r.ProTax.ToString("N2"), cx, y, colW[16], totalRow, fontRegular, paintBlack, 2, paintBorder, 2); cx += colW[16];
-                DrawCell(canvas, r.Adv.ToString("N2"), cx, y, colW[17], totalRow, fontRegular, paintBlack, 2, paintBorder, 2); cx += colW[17];
+                DrawCell(canvas, r.Esi.ToString("N2"), cx, y, colW[15], rowH, fontRegular, paintBlack, 2, paintBorder, 2); cx += colW[15];
+                DrawCell(canvas, r.ProTax.ToString("N2"), cx, y, colW[16], rowH, fontRegular, paintBlack, 2, paintBorder, 2); cx += colW[16];
+                DrawCell(canvas, r.Adv.ToString("N2"), cx, y, colW[17], rowH, fontRegular, paintBlack, 2, paintBorder, 2); cx += colW[17];
 
-                DrawCell(canvas, r.TotalDeduction.ToString("N2"), cx, y, colW[18], totalRow, fontBold, paintBlack, 2, paintBorder, 2); cx += colW[18];
-                DrawCell(canvas, r.NetSalary.ToString("N2"), cx, y, colW[19], totalRow, fontBold, paintBlack, 2, paintBorder, 2); cx += colW[19];
+                DrawCell(canvas, r.TotalDeduction.ToString("N2"), cx, y, colW[18], rowH, fontBold, paintBlack, 2, paintBorder, 2); cx += colW[18];
+                DrawCell(canvas, r.NetSalary.ToString("N2"), cx, y, colW[19], rowH, fontBold, paintBlack, 2, paintBorder, 2); cx += colW[19];
 
-                y += totalRow;
+                y += rowH;
             }
 
             // Totals Strip (rendered on the final page where all rows are printed)
