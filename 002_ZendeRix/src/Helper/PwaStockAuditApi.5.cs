@@ -40,7 +40,7 @@ public static partial class PwaStockAuditApi
         if (png == null) return PwaApiServer.Err(400, "No photo was received.");
         string fname;
         try { fname = PwaItemImages.SaveUploadedPhoto(png); }
-        catch (InvalidDataException idx) { return PwaApiServer.Err(400, idx.Message); }
+        catch (InvalidDataException ex) { return PwaApiServer.Err(400, ex.Message); }
 
         // When img is already an object its other fields are kept and only Fname is set;
         // anything else (missing, a plain string) is replaced by a new object holding Fname.
