@@ -708,14 +708,14 @@ namespace ZendeRix.Helper
             if (isKiosk)
                 return await KioskHandleAsync(method, path, seg, query, body, bearer);
 
-            var me2 = ValidateToken(bearer, "a");
-            if (me2 == null) return Err(401, "Unauthorized");
-            var actorId = ((string) me2["sub"] ?? "").Replace("user-", "");
-            var actorName = (string) me2["name"] ?? "";
+            var claims = ValidateToken(bearer, "a");
+            if (claims == null) return Err(401, "Unauthorized");
+            var actorId = ((string) claims["sub"] ?? "").Replace("user-", "");
+            var actorName = (string) claims["name"] ?? "";
             // Ticket audit blob records who+which outlet is active. Must wrap every non-login
             // tablet action (all run under this single HandleAsync body); scope + live per-outlet
             // rights apply on every call.
-            var (auditLoginId, rawBranch) = await AuditIdentityAsync(me2);
+            var (auditLoginId, rawBranch) = await AuditIdentityAsync(claims);
             var branchInt = rawBranch;
             using (PelbeVanAuditContext.Push(auditLoginId, branchInt))
             using (PelbeVanBranchScope.PushReport(-1, new[] { branchInt }))
