@@ -26,9 +26,8 @@ public static class ReflectionHelpers
             // against the declared type of the previous step, not the runtime type of its value.
             string[] parts = path.Split('.');
 
-            foreach (var raw in parts)
+            foreach (var part in parts)
             {
-                var part = raw;
                 PropertyInfo? prop = null;
                 try
                 {
