@@ -1689,7 +1689,7 @@ namespace ZendeRix.Helper
 
 
     /// <summary>A result line's number (variance, quantities); missing or not a number is 0.</summary>
-    static double pzv(JObject line, string key)
+    static double LineNumberOrZero(JObject line, string key)
     {
         try { return (double?)line[key] ?? 0; }
         catch { return 0; }
@@ -1708,16 +1708,16 @@ namespace ZendeRix.Helper
         return new JObject
         {
             ["countedLines"] = counted.Count,
-            ["matched"] = counted.Count(o => Math.Abs(pzv(o, "variance")) < Eps),
-            ["over"] = counted.Count(o => pzv(o, "variance") > Eps),
-            ["short"] = counted.Count(o => pzv(o, "variance") < -Eps),
+            ["matched"] = counted.Count(o => Math.Abs(LineNumberOrZero(o, "variance")) < Eps),
+            ["over"] = counted.Count(o => LineNumberOrZero(o, "variance") > Eps),
+            ["short"] = counted.Count(o => LineNumberOrZero(o, "variance") < -Eps),
             ["zeroedLines"] = zeroed.Count,
-            ["adjustedLines"] = all.Count(o => Math.Abs(pzv(o, "variance")) > Eps),
-            ["qtyGain"] = all.Where(o => pzv(o, "variance") > 0).Sum(o => pzv(o, "variance")),
-            ["qtyLoss"] = all.Where(o => pzv(o, "variance") < 0).Sum(o => pzv(o, "variance")),
-            ["valueGain"] = Math.Round(all.Where(o => pzv(o, "varianceValue") > 0).Sum(o => pzv(o, "varianceValue")), 2),
-            ["valueLoss"] = Math.Round(all.Where(o => pzv(o, "varianceValue") < 0).Sum(o => pzv(o, "varianceValue")), 2),
-            ["netValue"] = Math.Round(all.Sum(o => pzv(o, "varianceValue")), 2)
+            ["adjustedLines"] = all.Count(o => Math.Abs(LineNumberOrZero(o, "variance")) > Eps),
+            ["qtyGain"] = all.Where(o => LineNumberOrZero(o, "variance") > 0).Sum(o => LineNumberOrZero(o, "variance")),
+            ["qtyLoss"] = all.Where(o => LineNumberOrZero(o, "variance") < 0).Sum(o => LineNumberOrZero(o, "variance")),
+            ["valueGain"] = Math.Round(all.Where(o => LineNumberOrZero(o, "varianceValue") > 0).Sum(o => LineNumberOrZero(o, "varianceValue")), 2),
+            ["valueLoss"] = Math.Round(all.Where(o => LineNumberOrZero(o, "varianceValue") < 0).Sum(o => LineNumberOrZero(o, "varianceValue")), 2),
+            ["netValue"] = Math.Round(all.Sum(o => LineNumberOrZero(o, "varianceValue")), 2)
         };
     }
 
