@@ -122,10 +122,10 @@ namespace ZendeRix.Helper
                                 continue;
                             }
                             // Extract remaining cell values by key instead of assuming only two cells
-                            string colAccountName = jml(ordered.FirstOrDefault(c => c.Key == nameof(TransactionProductList.AccountName)));
-                            string colReference = jml(ordered.FirstOrDefault(c => c.Key == nameof(TransactionProductList.Reference)));
-                            string colDate = jml(ordered.FirstOrDefault(c => c.Key == nameof(TransactionProductList.Date)));
-                            string colDebit = jml(ordered.FirstOrDefault(c => c.Key == nameof(TransactionProductList.DebitString)));
+                            string colAccountName = NodeValue(ordered.FirstOrDefault(c => c.Key == nameof(TransactionProductList.AccountName)));
+                            string colReference = NodeValue(ordered.FirstOrDefault(c => c.Key == nameof(TransactionProductList.Reference)));
+                            string colDate = NodeValue(ordered.FirstOrDefault(c => c.Key == nameof(TransactionProductList.Date)));
+                            string colDebit = NodeValue(ordered.FirstOrDefault(c => c.Key == nameof(TransactionProductList.DebitString)));
 
                             // The order here must match targetCols.
                             var values = new[]
@@ -1209,7 +1209,7 @@ namespace ZendeRix.Helper
         /// <summary>
         /// A null node gives null, which callers replace with an empty string.
         /// </summary>
-        internal static string? jml(ReportDataNode? n)
+        internal static string? NodeValue(ReportDataNode? n)
         {
             return n?.Value;
         }

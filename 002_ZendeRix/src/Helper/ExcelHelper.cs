@@ -1718,7 +1718,7 @@ namespace ZendeRix.Helper
         /// <summary>
         /// A null node gives null, which callers replace with an empty string.
         /// </summary>
-        internal static string? jml(ReportDataNode? n)
+        internal static string? NodeValue(ReportDataNode? n)
         {
             return n?.Value;
         }
