@@ -1988,13 +1988,10 @@ namespace ZendeRix.Helper
                 }
                 summary["adjustmentNo"] = invNo;
 
-                string logStatus = "posted";
-                string logBy = actorId;
-                string logName = actorName;
                 string logDetail = invNo.Length == 0
                     ? "Closed — every count matched, nothing to adjust"
                     : "Posted as stock adjustment " + invNo + " (" + vm.Data.Count + " line" + (vm.Data.Count == 1 ? "" : "s") + ")";
-                JObject entry = LogEntry(logStatus, logBy, logName, logDetail);
+                JObject entry = LogEntry("posted", actorId, actorName, logDetail);
                 string closeSql = "UPDATE `stock_audit` SET `status`='" + Posted + "', `adj_no`='" + Es(invNo) + "', "
                     + "`closed_by`='" + Es(actorId) + "', `closed_by_name`='" + Es(actorName) + "', `closed_at`=NOW(), "
                     + "`moredetails`=JSON_SET(" + AppendLogSql(entry) + ",'$.result',CAST('" + Es(summary.ToString(Formatting.None)) + "' AS JSON),'$.postError','') "
