@@ -12,7 +12,7 @@ using static ZendeRix.cs.PelbeVanTransport;
 namespace ZendeRix.cs;
 
 // ════════════════════════════════════════════════════════════════════════
-//  Stage 7 — the trip annexure: what we bill for a job.
+//  The trip annexure: what we bill for a job.
 //
 //  One printable document listing the trips behind an invoice, with the
 //  amount of each. It rides the existing print pipeline:

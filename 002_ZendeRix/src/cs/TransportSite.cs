@@ -8,7 +8,7 @@ using static ZendeRix.cs.PelbeVanTransport;
 namespace ZendeRix.cs;
 
 // ════════════════════════════════════════════════════════════════════════
-//  Stage 1 part 4 — the transport_site book: the places a customer's
+//  The transport_site book: the places a customer's
 //  goods are delivered to, each with its own address and contact, so
 //  trip entry stops retyping them and the loading statement asks the
 //  site's own receiver.
