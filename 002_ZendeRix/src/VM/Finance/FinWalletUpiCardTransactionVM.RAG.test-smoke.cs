@@ -27,9 +27,9 @@ namespace ZendeRix.VM.Finance
             Accountlist.Clear();
             // Takes accounts by fixed group and subgroup ids, skipping disabled ones, and fills
             // the commission account list.
-            var u2020 = AccountsModel._allAccList._usersList.Where(x => x.SubGroupID == "127" && x.GroupID == "14" && x.Status != "Disabled").ToList();
-            foreach (var u2020Item in u2020)
-                Accountlist.Add(u2020Item);
+            var commissionAccounts = AccountsModel._allAccList._usersList.Where(x => x.SubGroupID == "127" && x.GroupID == "14" && x.Status != "Disabled").ToList();
+            foreach (var commissionAccount in commissionAccounts)
+                Accountlist.Add(commissionAccount);
             OnPropertyChanged("Accountlist");
 
             WalletBankList.Clear();
