@@ -2252,8 +2252,8 @@ namespace ZendeRix.VM.Purchase
             // Keeps whichever of price or margin was entered last and derives the other. The
             // bundle price then follows from the net unit price.
             if (LastUpdatedSalePerUnitType == UpdatedTypePA.Amount) OnSaleAmtChangedPerUnit(); else OnProfitPercentPerUnitChanged();
-            var a1 = IsBundle ? (SalesWithoutTaxPerUnit * UoMConvert) : SalesWithoutTaxPerUnit;
-            SaleAmtPerBundle = SalesTaxInclPerBundle ? ZendeRixHelper.TaxCalc(a1, SalesTaxCessInc, true) : a1;
+            var salesWithoutTaxPerBundle = IsBundle ? (SalesWithoutTaxPerUnit * UoMConvert) : SalesWithoutTaxPerUnit;
+            SaleAmtPerBundle = SalesTaxInclPerBundle ? ZendeRixHelper.TaxCalc(salesWithoutTaxPerBundle, SalesTaxCessInc, true) : salesWithoutTaxPerBundle;
             OnPropertyChanged("SalesTaxInclPerUnit"); OnPropertyChanged("SalesTaxAmount");
         }
         private void OnProfitPercentPerUnitChanged()
