@@ -18,7 +18,7 @@ namespace ZendeRix.VM
     {
 
       
-        int ff;
+        int listBoxKeyUpCount;
         private ItemsMain _itemsSearch;
         
         private ItemsSearchLibrary _selectPurchaseReturnItem;
@@ -99,10 +99,10 @@ namespace ZendeRix.VM
                     // Focus goes back to the list box only on every second key-up while the first
                     // row is selected; the counter resets after each handoff.
                     if (ItemListSelectedIndex ==0){
-                    ff++;
-                    if(ff==2){
+                    listBoxKeyUpCount++;
+                    if(listBoxKeyUpCount==2){
 
-                    ItemListBoxFocus?.Invoke();ff = 0;
+                    ItemListBoxFocus?.Invoke();listBoxKeyUpCount = 0;
                     }
                     
                  }

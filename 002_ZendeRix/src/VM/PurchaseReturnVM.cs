@@ -141,7 +141,7 @@ namespace ZendeRix.VM
                 }, null);
             }
         }
-        private int ff = 0;
+        private int listBoxKeyUpCount = 0;
         /// <summary>
         /// While the first item is selected, every second key-up moves focus back to the list box
         /// and the count restarts.
@@ -154,11 +154,11 @@ namespace ZendeRix.VM
                 {
                     if (ItemListSelectedIndex == 0)
                     {
-                        ff += 1;
-                        if (ff == 2)
+                        listBoxKeyUpCount += 1;
+                        if (listBoxKeyUpCount == 2)
                         {
                             ItemListBoxFocus?.Invoke();//listbox focus 
-                            ff = 0;
+                            listBoxKeyUpCount = 0;
                         }
 
                     }
