@@ -296,7 +296,7 @@ namespace ZendeRix.VM.Sales
                 // This is the client clock; closing_date in the insert comes from the database's
                 // CURRENT_TIMESTAMP.
                 string closingTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
-                string obj1;
+                string openDayCount;
 
             #region cashdetails
 
@@ -325,10 +325,10 @@ namespace ZendeRix.VM.Sales
                     return;  
                 }
 
-                obj1 = await PelbeVanDb.MySQLStringAsync("SELECT count(*) FROM `opening` WHERE "+PelbeVanBranchScope.Cond("`outlet_id`")+" AND Status='' AND (CASE WHEN JSON_VALID(`moredetails`) THEN `moredetails`->>'$.type' else null end) ='day'") ;
+                openDayCount = await PelbeVanDb.MySQLStringAsync("SELECT count(*) FROM `opening` WHERE "+PelbeVanBranchScope.Cond("`outlet_id`")+" AND Status='' AND (CASE WHEN JSON_VALID(`moredetails`) THEN `moredetails`->>'$.type' else null end) ='day'") ;
                 // A zero count means there is no open day row. A null result is not treated as
                 // zero and lets the close go ahead.
-                if (obj1 != null && ZendeRixHelper.ConvertToInt(obj1) == 0)
+                if (openDayCount != null && ZendeRixHelper.ConvertToInt(openDayCount) == 0)
                 {
                     MessageBox2.GetService().ShowMD("Start a Day First");
                     return;

@@ -2660,7 +2660,7 @@ GROUP BY x.Hsn, x.Vat, (x.IGST > 0) ORDER BY MIN(x.slno);";
                     // Tax, Supplier, Category and moreDetails come from the first row only. For
                     // example, qty 2 with total 100 plus qty 1 with total 50 gives qty 3 and total
                     // 150.
-                    var woup2 = group
+                    var mergedItems = group
                        .GroupBy(g => new {
                            ItemId = (g.ItemId ?? "").Trim(),
                            ItemName = g.ItemName ?? "",
@@ -2682,7 +2682,7 @@ GROUP BY x.Hsn, x.Vat, (x.IGST > 0) ORDER BY MIN(x.slno);";
                 })
                 .OrderBy(item => item.ItemName)
                 .ThenBy(item => item.moreDetails?.VName ?? "");
-                    RightSideTemp2.AddRange(woup2);
+                    RightSideTemp2.AddRange(mergedItems);
                 }
                 RightSideTable = RightSideTemp2;
             }

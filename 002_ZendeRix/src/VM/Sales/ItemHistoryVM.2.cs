@@ -74,9 +74,9 @@ using System.Threading.Tasks;
                 set { if (_historyItems != value) { _historyItems = value; OnPropertyChanged(nameof(historyItems)); } }
             }
 
-            public void AddHistorySale(HistoryItem his11)
+            public void AddHistorySale(HistoryItem historyItem)
             {
-                historyItems.Add(his11.ShallowCopy());
+                historyItems.Add(historyItem.ShallowCopy());
                 OnPropertyChanged(nameof(historyItems));
             }
             ObservableCollection<HistoryItem2> _historyItems2;

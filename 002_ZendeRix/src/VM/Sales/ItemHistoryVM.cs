@@ -116,9 +116,9 @@ namespace ZendeRix.VM.Sales
                 }
             }
         }
-        public void AddHistorySale(HistoryItem his11)
+        public void AddHistorySale(HistoryItem historyItem)
         {
-            historyItems.Add(his11.ShallowCopy());
+            historyItems.Add(historyItem.ShallowCopy());
             OnPropertyChanged(nameof(historyItems));
         }
 

@@ -216,10 +216,10 @@ namespace ZendeRix.VM.Sales
 
         }
 
-        void AddsalesReturn(SingleReturn ss)
+        void AddsalesReturn(SingleReturn salesReturn)
         {
             // The row is copied again here, so the list never holds the caller's instance.
-            ReturnList.Add(ss.ShallowCopy());
+            ReturnList.Add(salesReturn.ShallowCopy());
             OnPropertyChanged(nameof(ReturnList));
         }
 
