@@ -109,8 +109,8 @@ public class SalesPointVM : ObservableObject
 
     private async Task PointAddFn(object obj)
     {
-        var rr = JsonConvert.SerializeObject(SalesPoint);
-        await PelbeVanDb.MySQLWorkAsync(PelbeVanDb.UpsertPelbevanPrefByMode("RewardPoints", PelbeVanDb.MEs(rr)), "Done!");
+        var json = JsonConvert.SerializeObject(SalesPoint);
+        await PelbeVanDb.MySQLWorkAsync(PelbeVanDb.UpsertPelbevanPrefByMode("RewardPoints", PelbeVanDb.MEs(json)), "Done!");
         // The reload runs only after the upsert has completed.
         await PelbeVanHelper1.LoadRewardsPointInfo();
     }

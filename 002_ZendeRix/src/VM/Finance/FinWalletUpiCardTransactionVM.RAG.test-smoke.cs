@@ -293,9 +293,9 @@ namespace ZendeRix.VM.Finance
             OnPropertyChanged("Accountlist");
         }
 
-        private void AddUPIWallet(UPIWallet ss)
+        private void AddUPIWallet(UPIWallet wallet)
         {
-            UPIWalletList.Add(ss.ShallowCopy()!);
+            UPIWalletList.Add(wallet.ShallowCopy()!);
             OnPropertyChanged("UPIWalletList");
         }
 

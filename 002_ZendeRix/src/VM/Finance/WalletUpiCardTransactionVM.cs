@@ -483,9 +483,9 @@ namespace ZendeRix.VM.Finance
 
         private bool searchPending;
 
-        private void AddUPIWallet(UPIWallet ss)
+        private void AddUPIWallet(UPIWallet wallet)
         {
-            UPIWalletList.Add(ss.ShallowCopy());
+            UPIWalletList.Add(wallet.ShallowCopy());
             OnPropertyChanged(nameof(UPIWalletList));
         }
 

@@ -171,19 +171,19 @@ namespace ZendeRix.VM.Hrm
 
                         if (mD.payrollSlaryStaff != null)
                         {
-                            var ss = mD.payrollSlaryStaff.FirstOrDefault(s => 
+                            var staffSalary = mD.payrollSlaryStaff.FirstOrDefault(s => 
                                 string.Equals(s.StaffId, staff.id, StringComparison.OrdinalIgnoreCase) || 
                                 string.Equals(s.StaffId, staff.id_staff_reg, StringComparison.OrdinalIgnoreCase));
                                 
-                            if (ss != null)
+                            if (staffSalary != null)
                             {
                                 // Find the month this payroll belongs to
                                 int monthNum = mD.StartDate.Month;
                                 
                                 // PaidLeave is used when positive; otherwise it is LeaveDays −
                                 // LOP, floored at 0. For example, 3 leave days with 1 LOP gives 2.
-                                double savedEl = ss.PaidLeave > 0 ? ss.PaidLeave : Math.Max(0, ss.LeaveDays - ss.LOP);
-                                double savedLop = ss.LOP;
+                                double savedEl = staffSalary.PaidLeave > 0 ? staffSalary.PaidLeave : Math.Max(0, staffSalary.LeaveDays - staffSalary.LOP);
+                                double savedLop = staffSalary.LOP;
 
                                 // Overwrites rather than adds. Months without a saved run keep the
                                 // split computed above.

@@ -443,8 +443,8 @@ namespace ZendeRix.VM.Services
                 SelectItem = jc;
             }
             if (SelectItem is null) { MessageBox2.GetService().ShowN("Select a job card to delete", "Delete"); return; }
-            var jj = SelectItem;
-            Data.Remove(x => x == jj);
+            var selectedField = SelectItem;
+            Data.Remove(x => x == selectedField);
             ViewdataTable();
         }
 
@@ -455,7 +455,7 @@ namespace ZendeRix.VM.Services
                 SelectItem = jc;
             }
             if (SelectItem is null) { MessageBox2.GetService().ShowN("Select a job card to Edit", "Edit"); return; }
-            var jj = SelectItem;
+            var selectedField = SelectItem;
             foreach (var item in Data)
             {
                 item.isEditting = false;
@@ -463,17 +463,17 @@ namespace ZendeRix.VM.Services
             // Match by reference or UniqueID, so the row is still found when SelectItem is an
             // equal copy rather than the instance in Data.
             var _editTarget = Data.FirstOrDefault(x =>
-                x == jj || x.UniqueID == jj.UniqueID);
+                x == selectedField || x.UniqueID == selectedField.UniqueID);
             if (_editTarget != null)
             {
                 _editTarget.isEditting = true;
             }
             // Edit a deep copy, so the row in Data stays unchanged until JobCardaddFn swaps it in,
             // and a cancel discards the edits.
-            JCField = jj.DeepCopy();
+            JCField = selectedField.DeepCopy();
             // NewUiType must be set before the branches below. Its setter turns every panel flag
             // off and writes JCField.UiType, and the branches then turn the right panels back on.
-            NewUiType = jj.UiType;
+            NewUiType = selectedField.UiType;
             btnSumbitStyle?.Invoke("UpdateButton");
             if (JCField.UiType.Equals("nested combobox", StringComparison.OrdinalIgnoreCase))
             {

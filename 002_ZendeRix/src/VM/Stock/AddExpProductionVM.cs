@@ -262,10 +262,10 @@ namespace ZendeRix.VM.Stock
 
                 // The copy is stamped with the current entry type before the form model is
                 // disposed.
-                var rr = cos.ShallowCopy();
-                rr.ExpenseType = EntryType;
-                rr.cosMore.Mode = EntryType;
-                AddExptolist(rr);
+                var entryCopy = cos.ShallowCopy();
+                entryCopy.ExpenseType = EntryType;
+                entryCopy.cosMore.Mode = EntryType;
+                AddExptolist(entryCopy);
                 cos.Dispose();
                 // Set again after Dispose so the payee flag matches the current EntryType.
                 cos.UseAllPayeeAccounts = EntryType == "Journal";

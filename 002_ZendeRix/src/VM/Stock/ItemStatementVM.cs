@@ -259,9 +259,9 @@ namespace ZendeRix.VM.Stock
             // earlier ones found nothing.
             if (!collected.Any())
             {
-                if (NewItemMoldel.moredetails?.VariantList is List<ItemMoreVariant> _vv)
+                if (NewItemMoldel.moredetails?.VariantList is List<ItemMoreVariant> variantList)
                 {
-                    foreach (ItemMoreVariant v in _vv)
+                    foreach (ItemMoreVariant v in variantList)
                     {
                         if (string.IsNullOrWhiteSpace(v.VName)) continue;
                         if (collected.Any(x => string.Equals(x.Name, v.VName, StringComparison.OrdinalIgnoreCase))) continue;

@@ -130,14 +130,14 @@ namespace ZendeRix.VM.Stock
             await foreach (var res in PelbeVanDb.MySQLStreamAsync<Preproduction>(Querry, r => new Preproduction { Id = r.GetInt32("id") }))
             {
                 count = true;
-                ProductionMain _tempId = new ProductionMain();
-                await _tempId.LoadProduction(res.Id.ToString());
-                var temp = new ItemStockCheckMd(_tempId.PrdId);
+                ProductionMain production = new ProductionMain();
+                await production.LoadProduction(res.Id.ToString());
+                var temp = new ItemStockCheckMd(production.PrdId);
                 // prodname is overwritten with the stock-check uniqueId so the lookup below can
                 // match each stock-check entry back to its production.
-                _tempId.prodname = temp.uniqueId;
+                production.prodname = temp.uniqueId;
                 _stockCheck.Add(temp);
-                productions.Add(_tempId);
+                productions.Add(production);
             }
 
             // When no preproduction rows exist, nothing is written and the group stays enabled.
