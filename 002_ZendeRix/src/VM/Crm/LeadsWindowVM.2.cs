@@ -16,7 +16,7 @@ namespace ZendeRix.VM.Crm
     {
         private List<string> _productList = new List<string>();
         private LeadsModel _leadsMain;
-        private LeadsModel ld;
+        private LeadsModel _leads;
         private int _genderIndex;
         private CusMoreLis _more;
         public bool _IsSelected;
@@ -94,11 +94,11 @@ namespace ZendeRix.VM.Crm
         public LeadsModel Leads
         {
             // While nothing has been assigned, each read returns a new model that is not stored.
-            get => ld ?? new LeadsModel();
+            get => _leads ?? new LeadsModel();
             set
             {
-                if (ld == value) return;
-                ld = value;
+                if (_leads == value) return;
+                _leads = value;
                 OnPropertyChanged(nameof(Leads));
             }
         }

@@ -18,7 +18,7 @@ namespace ZendeRix.VM.Crm
     public class LeadsWindowVM : ObservableObject
     {
         private LeadsModel _leadsMain;
-        private LeadsModel ld;
+        private LeadsModel _leads;
         private int _genderIndex;
         public bool _IsSelected;
         private List<string> _productList = new List<string>();
@@ -32,11 +32,11 @@ namespace ZendeRix.VM.Crm
             }
         }
 
-        public LeadsModel Leads { get => ld == null ? new LeadsModel() : ld; set 
+        public LeadsModel Leads { get => _leads == null ? new LeadsModel() : _leads; set 
             {
-                if (ld == value)
+                if (_leads == value)
                     return;
-                ld = value;
+                _leads = value;
                 OnPropertyChanged(nameof(Leads));
             } }
 
