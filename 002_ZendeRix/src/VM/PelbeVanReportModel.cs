@@ -355,8 +355,7 @@ namespace ZendeRix.VM
                        InvMoreDetails.Shipmentx.roundoff + InvMoreDetails.Shipmentx.cardFeeAmt;
                     // Math.Round with no mode rounds halfway values to even at the third decimal,
                     // so 0.0005 becomes 0.000 and 0.0015 becomes 0.002.
-                    double res = Math.Round(amt, 3);
-                    return res;
+                    return Math.Round(amt, 3);
                 }
             }
             private double _discount = 0;

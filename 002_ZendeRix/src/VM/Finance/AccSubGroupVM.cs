@@ -46,8 +46,7 @@ public partial class AccSubGroupVM : ObservableObject
     /// <summary>Copy for the dialog, so the caller's editor is untouched until saved.</summary>
     public AccSubGroupVM ShallowCopy()
     {
-        var copy = (AccSubGroupVM)MemberwiseClone();
-        return copy;
+        return (AccSubGroupVM)MemberwiseClone();
     }
 
     /// <summary>Loads the main groups and selects the sub group's one.</summary>

@@ -239,8 +239,7 @@ namespace ZendeRix.VM.Hrm
             get
             {
                 // True only when essl_enable is exactly true.
-                var isSync = SettingsModel._PelbevanSet.essl_enable == true ? true : false;
-                return isSync;
+                return SettingsModel._PelbevanSet.essl_enable == true ? true : false;
             }
         }
 
