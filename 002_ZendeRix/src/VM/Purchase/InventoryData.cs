@@ -2734,7 +2734,7 @@ namespace ZendeRix.VM.Purchase
                 var rate = FxRate;
                 if (!FxActive || !double.IsFinite(TotalCostPerUnit)) return 0;
                 // Example: a line cost of 1600 at rate 80 gives 20.
-                return System.Math.Round(TotalCostPerUnit / (double)rate, 2);
+                return System.Math.Round(TotalCostPerUnit / rate, 2);
             }
         }
 
@@ -2749,7 +2749,7 @@ namespace ZendeRix.VM.Purchase
             if (_fxApplying || IsDeserializing || !FxActive) return;
             var rate = FxRate;
             InvDataMore.FxUnit = double.IsFinite(PurchaseAmtUnit)
-                ? System.Math.Round(PurchaseAmtUnit / (double)rate, 6)
+                ? System.Math.Round(PurchaseAmtUnit / rate, 6)
                 : 0;
             OnPropertyChanged(nameof(FxUnitPrice));
         }
@@ -2779,7 +2779,7 @@ namespace ZendeRix.VM.Purchase
             else
             {
                 InvDataMore.FxUnit = (PurchaseAmtUnit != 0 && double.IsFinite(PurchaseAmtUnit))
-                    ? System.Math.Round(PurchaseAmtUnit / (double)rate, 6) : 0;
+                    ? System.Math.Round(PurchaseAmtUnit / rate, 6) : 0;
             }
             NotifyFx();
         }
@@ -2800,10 +2800,10 @@ namespace ZendeRix.VM.Purchase
             InvDataMore.FxRate = rate;
             // An existing foreign unit price is kept, and is only filled in when it is zero.
             if (InvDataMore.FxUnit == 0 && PurchaseAmtUnit != 0 && double.IsFinite(PurchaseAmtUnit))
-                InvDataMore.FxUnit = System.Math.Round(PurchaseAmtUnit / (double)rate, 6);
+                InvDataMore.FxUnit = System.Math.Round(PurchaseAmtUnit / rate, 6);
             // The foreign line total is the line cost over the rate, rounded to 2 decimals.
             InvDataMore.FxTotal = double.IsFinite(TotalCostPerUnit)
-                ? System.Math.Round(TotalCostPerUnit / (double)rate, 2) : 0;
+                ? System.Math.Round(TotalCostPerUnit / rate, 2) : 0;
         }
 
         internal void NotifyFx()

@@ -5414,7 +5414,7 @@ namespace ZendeRix.VM.Purchase
         // The extras for the landed cost use the full current total, not the edit delta.
         AllocateExtrasByLineValue(
             lineValues,
-            targetItems.Select(x => (double)x.TotalQtyWithFree).ToList(),
+            targetItems.Select(x => x.TotalQtyWithFree).ToList(),
             currentOtherAdditional,
             landedDeltaPerUnit);
 
