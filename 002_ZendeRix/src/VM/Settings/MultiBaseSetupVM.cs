@@ -131,7 +131,7 @@ namespace ZendeRix.VM.Settings
                     Slot = st.Slot;
                     // Slot 10 marks the cloud copy. Validate allows only one of them, and Save
                     // never gives it the server-wide lane.
-                    IsCloudCopy = st.Slot == 10;
+                    IsCloudCopy = st.Slot == HubSlot;
                     Code = st.Code;
                     Label = st.Label;
                     ServerWide = st.ServerWide;
@@ -330,7 +330,7 @@ namespace ZendeRix.VM.Settings
             {
                 st.ServerWide
                     ? $"✓ Server ID lane {st.ServerIncrement}/{st.ServerOffset}: every program writing to this server numbers in this base's lane"
-                    : $"✓ PelbeVan numbers new rows in lane {10}/{st.Slot} (the server-wide lane is off: other programs writing here don't)",
+                    : $"✓ PelbeVan numbers new rows in lane {Lanes}/{st.Slot} (the server-wide lane is off: other programs writing here don't)",
                 st.CountersOk
                     ? "✓ Item codes, account numbers and other master codes carry this location's code (" + st.Code + "-…)"
                     : "! " + string.Join("; ", st.CountersBelowRange),
@@ -414,7 +414,7 @@ namespace ZendeRix.VM.Settings
             if (taken != null) return $"Code {code} is already used by {taken.Label} (slot {taken.Slot}).";
             if (IsCloudCopy)
             {
-                if (Bases.Any(b => !b.IsThis && b.Slot == 10)) return "Another server is already the cloud copy.";
+                if (Bases.Any(b => !b.IsThis && b.Slot == HubSlot)) return "Another server is already the cloud copy.";
             }
             // The first ticked outlet that an active other location holds is reported. 0 stands
             // for none.
@@ -463,7 +463,7 @@ namespace ZendeRix.VM.Settings
                 var ok = await MessageBox2.GetService().ShowMD(
                     $"Make this database location {c} of a multi-base company?\n\n" +
                     $"• The cloud gives this location its own slot (ID lane) now; no other location can get the same one.\n" +
-                    $"• New records here will be numbered in that lane, every {10}th number.\n" +
+                    $"• New records here will be numbered in that lane, every {Lanes}th number.\n" +
                     $"• Receipts, journals and other vouchers made on PCs without their own series will be numbered {c}-….\n" +
                     $"• Item codes, account numbers and other master codes made here carry {c}-….\n" +
                     (joining ? $"• Changes made in this database before now are NOT uploaded: the company copy replaces them.\n" : "") +
@@ -489,7 +489,7 @@ namespace ZendeRix.VM.Settings
                 var dropped = joining ? await CloudSyncV2.DiscardPendingForNewLocationAsync() : 0L;
                 // Slot 10 is the cloud copy and never gets the server-wide lane, whatever the
                 // checkbox says.
-                var r = await PelbeVanBaseLanes.ConfigureAsync(claimed, c, Label ?? "", ServerWide && claimed != 10, outletIds);
+                var r = await PelbeVanBaseLanes.ConfigureAsync(claimed, c, Label ?? "", ServerWide && claimed != HubSlot, outletIds);
                 Message = r.Message + (dropped > 0 ? $" {dropped:N0} unsent change(s) from before setup were dropped." : "");
             }
             catch (Exception ex) { Message = "Not saved: " + ex.Message; }
