@@ -215,7 +215,7 @@ namespace ZendeRix.VM.Hrm
             BranchFilter = "";
             foreach (var c in BranchChoices)
             {
-                c.IsSelected = c.Id == 1;
+                c.IsSelected = c.Id == PelbeVanBranches.MainBranchId;
                 c.Rights = OutletRight.Full;
             }
         }

@@ -124,7 +124,7 @@ namespace ZendeRix.VM.Settings
                 // With no outlet rows, outlet 1 is offered. It is ticked when nothing was stored
                 // or 1 was.
                 if (Outlets.Count == 0)
-                    Outlets.Add(new OutletChoice { Id = 1, Name = "Main outlet", IsSelected = chosen.Count == 0 || chosen.Contains(1) });
+                    Outlets.Add(new OutletChoice { Id = PelbeVanBranches.MainBranchId, Name = "Main outlet", IsSelected = chosen.Count == 0 || chosen.Contains(PelbeVanBranches.MainBranchId) });
 
                 if (st.IsMultiBase)
                 {
