@@ -92,7 +92,7 @@ public partial class AddLeadSourceVM : ObservableObject
     {
         if (idx == "") return;
 
-        bool count = false;
+        bool found = false;
         string sql = "SELECT moredetails FROM pelbevan_pref WHERE id = '" + MySqlHelper.EscapeString(idx ?? "") + "'";
         await foreach (var rd in PelbeVanDb.MySQLStreamAsync(sql, r => new LeadSourceModel()
                        {
@@ -100,13 +100,13 @@ public partial class AddLeadSourceVM : ObservableObject
                                r.IsDBNull("moredetails") ? null : r.GetString("moredetails")) ?? new LeadSource()
                        }))
         {
-            count = true;
+            found = true;
             // If more than one row matches, the last one wins; a null or unreadable value becomes
             // an empty LeadSource.
             leadsource = rd.moredetails!;
         }
 
-        if (!count)
+        if (!found)
         {
             return;
         }

@@ -126,10 +126,10 @@ namespace ZendeRix.VM.Stock
                 "SELECT `id` FROM `preproduction` WHERE `production_id` = '" + MySqlConnector.MySqlHelper.EscapeString(ProductionId) + "';";
             List<ItemsMain> _itemsToUpdate = new List<ItemsMain>();
             List<ItemStockCheckMd> _stockCheck = new List<ItemStockCheckMd>();
-            bool count = false;
+            bool found = false;
             await foreach (var res in PelbeVanDb.MySQLStreamAsync<Preproduction>(Querry, r => new Preproduction { Id = r.GetInt32("id") }))
             {
-                count = true;
+                found = true;
                 ProductionMain production = new ProductionMain();
                 await production.LoadProduction(res.Id.ToString());
                 var temp = new ItemStockCheckMd(production.PrdId);
@@ -141,7 +141,7 @@ namespace ZendeRix.VM.Stock
             }
 
             // When no preproduction rows exist, nothing is written and the group stays enabled.
-            if (!count)
+            if (!found)
             {
                 _isLoading = false;
                 return;
