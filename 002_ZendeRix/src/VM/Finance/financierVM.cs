@@ -140,9 +140,7 @@ namespace ZendeRix.VM.Finance
                 {
                     return 0;
                 }
-                double num1 = Math.Round(_FinancierList.Sum(r => Convert.ToDouble(r.Total)), PelbevanPref._runtime._CurrencyList.CurrencyDecimal);
-
-                return num1;
+                return Math.Round(_FinancierList.Sum(r => Convert.ToDouble(r.Total)), PelbevanPref._runtime._CurrencyList.CurrencyDecimal);
             }
         }
         
@@ -153,9 +151,7 @@ namespace ZendeRix.VM.Finance
                 {
                     return 0;
                 }
-                double num1 = Math.Round(_FinancierList.Sum(r => Convert.ToDouble(r.Financeamount)), PelbevanPref._runtime._CurrencyList.CurrencyDecimal);
-
-                return num1;
+                return Math.Round(_FinancierList.Sum(r => Convert.ToDouble(r.Financeamount)), PelbevanPref._runtime._CurrencyList.CurrencyDecimal);
             }
         }
 
