@@ -28,7 +28,7 @@ namespace ZendeRix.VM.Services
             {
                 if (this.PropertyChanged != null)
                 {
-                    this.PropertyChanged((object)this, new PropertyChangedEventArgs(propertyName));
+                    this.PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
                 }
             }
 
