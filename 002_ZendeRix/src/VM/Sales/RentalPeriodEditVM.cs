@@ -321,7 +321,7 @@ namespace ZendeRix.VM.Sales
             _origUoM = _data.qtyin?.UoM ?? "";
             _origRentStart = _data.moreDetails.rent_start;
             _origRentEnd = _data.moreDetails.rent_end;
-            _origRentUnits = (int)_data.moreDetails.RentUnits;
+            _origRentUnits = _data.moreDetails.RentUnits;
             _origRentPer = _data.moreDetails.RentPer ?? "";
             _origRentalMode = _data.moreDetails.RentalMode;
 
@@ -348,7 +348,7 @@ namespace ZendeRix.VM.Sales
             // RentUnits=0 legitimately means "same day" once a date range exists.
             // For a fresh invoice with no range set, fall back to 1 so the rate
             // calc and the picker UX have a sane starting value.
-            int initialUnits = (int)_data.moreDetails.RentUnits;
+            int initialUnits = _data.moreDetails.RentUnits;
             // Stored 0 with RentalMode true stays 0 and means same-day. Without a stored rental it
             // becomes 1.
             if (initialUnits == 0 && !_origRentalMode)
