@@ -160,25 +160,25 @@ namespace ZendeRix.VM.Hrm
                     }
 
                     // Override with data from generated Salary Sheets (Saved Pay Runs) to ensure exact match with generated salary slip
-                    foreach (var mD in savedPayrolls)
+                    foreach (var savedPayroll in savedPayrolls)
                     {
                         // Both ends are inclusive. Only a run's StartDate decides whether it falls
                         // in this year.
-                        if (mD.StartDate < startDate || mD.StartDate > endDate)
+                        if (savedPayroll.StartDate < startDate || savedPayroll.StartDate > endDate)
                         {
                             continue;
                         }
 
-                        if (mD.payrollSlaryStaff != null)
+                        if (savedPayroll.payrollSlaryStaff != null)
                         {
-                            var staffSalary = mD.payrollSlaryStaff.FirstOrDefault(s => 
+                            var staffSalary = savedPayroll.payrollSlaryStaff.FirstOrDefault(s => 
                                 string.Equals(s.StaffId, staff.id, StringComparison.OrdinalIgnoreCase) || 
                                 string.Equals(s.StaffId, staff.id_staff_reg, StringComparison.OrdinalIgnoreCase));
                                 
                             if (staffSalary != null)
                             {
                                 // Find the month this payroll belongs to
-                                int monthNum = mD.StartDate.Month;
+                                int monthNum = savedPayroll.StartDate.Month;
                                 
                                 // PaidLeave is used when positive; otherwise it is LeaveDays −
                                 // LOP, floored at 0. For example, 3 leave days with 1 LOP gives 2.

@@ -5367,7 +5367,7 @@ namespace ZendeRix.VM.Purchase
 
         var signedMap = new Dictionary<string, (double signed, double addQty, double subQty)>();
 
-        // These arrays follow the order of targetItems, and k2 in the second loop must walk the
+        // These arrays follow the order of targetItems, and lineIdx in the second loop must walk the
         // same order. Filtering or reordering either loop breaks the pairing.
         double[] lineValues = new double[targetItems.Count];
         int lvIdx = 0;
@@ -5418,7 +5418,7 @@ namespace ZendeRix.VM.Purchase
             currentOtherAdditional,
             landedDeltaPerUnit);
 
-        int k2 = 0;
+        int lineIdx = 0;
         foreach (var purchase in targetItems)
         {
             double itemCost = purchase.Item?.cost ?? 0;
@@ -5435,8 +5435,8 @@ namespace ZendeRix.VM.Purchase
                 ? purchase.PriceAfterDiscPerUnit * purchase.TotalQtyWithFree - purchase.PrevPurchaseCost * purchase.PrevPurchaseQty
                 : purchase.PriceAfterDiscPerUnit * purchase.TotalQtyWithFree;
 
-            double billDiscLine = -billDiscSharePerUnit[k2];
-            double billDiscPack = billDiscSharePack[k2];
+            double billDiscLine = -billDiscSharePerUnit[lineIdx];
+            double billDiscPack = billDiscSharePack[lineIdx];
 
             double weightedOtherAdd =
                 signedMap.TryGetValue(purchase.UniqueID, out var mapped)
@@ -5520,7 +5520,7 @@ namespace ZendeRix.VM.Purchase
             if (cost < 0) cost = 0;
             double landed = cost;
             if (invQty > 0.000000001)
-                landed = cost + landedDeltaPerUnit[k2] / invQty;
+                landed = cost + landedDeltaPerUnit[lineIdx] / invQty;
             landed = Math.Round(Math.Max(0, landed), currencyDecimal);
 
             // LastPurchaseUnitCost excludes the extras. The item's LastPurchaseCost below takes
@@ -5538,7 +5538,7 @@ namespace ZendeRix.VM.Purchase
             if (costChanged && !purchase.IsNewItem)
                 purchase.IsUpdateItem = true;
 
-            k2++;
+            lineIdx++;
         }
     }
 
