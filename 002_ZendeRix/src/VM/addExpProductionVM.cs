@@ -82,7 +82,7 @@ namespace ZendeRix.VM
         {
             get
             {
-                return new RelayCommand(bkt);
+                return new RelayCommand(AddProductionExpense);
             }
         }
         #endregion
@@ -173,7 +173,7 @@ namespace ZendeRix.VM
         {
             return (addExpProductionVM)this.MemberwiseClone();
         }
-        private void bkt(object a)
+        private void AddProductionExpense(object a)
         {
             // The payment account is checked first, then the amount. Only an amount of exactly
             // zero is rejected; negative amounts pass.
