@@ -1557,9 +1557,9 @@ namespace ZendeRix.VM.Purchase
                 // Over-allocated — trim from the end until the pool total is honored
                 for (var i = splits.Count - 1; i >= 0 && diff < 0; i--)
                 {
-                    var bvq = splits[i].VariantQty.First(e => e.Idx == v.idx);
-                    var cut = Math.Min(bvq.Qty, -diff);
-                    bvq.Qty -= cut;
+                    var splitVariant = splits[i].VariantQty.First(e => e.Idx == v.idx);
+                    var cut = Math.Min(splitVariant.Qty, -diff);
+                    splitVariant.Qty -= cut;
                     diff += cut;
                 }
             }
