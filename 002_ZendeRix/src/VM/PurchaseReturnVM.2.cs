@@ -699,12 +699,12 @@ namespace ZendeRix.VM
             }
             
             // Variant rows are joined by item uid, purchase InvId and batch number; both sides of
-            // each condition go through hyi so they are compared the same way.
+            // each condition go through CollateUnicode so they are compared the same way.
             string query = $"SELECT i.moredetails->>'$.Batch.BatchNo' AS 'BatchNo', i.moredetails->>'$.Batch.Exp' AS 'Exp', i.moredetails->>'$.Batch.Mfg' AS 'Mfg', i.uid, i.Itemname, v.`VIdx`, v.`VName`, i.`Qty`, i.`ItemBuyingPrice`, i.`free`, i.`Tax`, i.`Discount`, i.`InvNo`, i.`BillNo`, DATE_FORMAT(i.`Date`,'%Y-%m-%d') AS 'Date' FROM inventory i " +
                                                          $"LEFT OUTER JOIN (SELECT t.`VIdx`, t.`Type`, t.`Name` AS 'VName', t.`Price`, Round(t.`Qty`) as 'Qty', iv.`refno`, iv.`moredetails`->>'$.BatchNo' AS 'BatchNo', iv.`moredetails`->>'$.invId' AS 'InvId' FROM `itemvariant` iv, " +
                                                          $"JSON_TABLE(iv.`moredetails`->'$.Variants', '$[*]' COLUMNS ( `Type` VARCHAR(100) PATH '$.Type', `Name` VARCHAR(100) PATH '$.Name',`Qty` VARCHAR(100) PATH '$.Qty',`Price` VARCHAR(100) PATH '$.Price',`VIdx` INT PATH '$.idx')) AS t " +
                                                          $"WHERE iv.`mode` = 'inventory') v " +
-                                                         $"ON {PurchaseReturnVM.hyi("v.`refno`")} = {PurchaseReturnVM.hyi("i.`uid`")} AND {PurchaseReturnVM.hyi("COALESCE(v.`InvId`, '')")} = {PurchaseReturnVM.hyi("CAST(i.`InvId` AS CHAR)")} AND {PurchaseReturnVM.hyi("COALESCE(v.`BatchNo`, '')")} = {PurchaseReturnVM.hyi("COALESCE(i.moredetails->>'$.Batch.BatchNo', '')")} " +
+                                                         $"ON {PurchaseReturnVM.CollateUnicode("v.`refno`")} = {PurchaseReturnVM.CollateUnicode("i.`uid`")} AND {PurchaseReturnVM.CollateUnicode("COALESCE(v.`InvId`, '')")} = {PurchaseReturnVM.CollateUnicode("CAST(i.`InvId` AS CHAR)")} AND {PurchaseReturnVM.CollateUnicode("COALESCE(v.`BatchNo`, '')")} = {PurchaseReturnVM.CollateUnicode("COALESCE(i.moredetails->>'$.Batch.BatchNo', '')")} " +
                                                          $"WHERE i.`InvNo` IN ({invIdList}) AND i.`Mode` = 'Purchase';";
 
             var batchList = new List<BatchKey>();
@@ -1044,7 +1044,7 @@ namespace ZendeRix.VM
         }
 
         
-        internal static string hyi(string expr) => PelbeVanDb.CollateUnicode(expr);
+        internal static string CollateUnicode(string expr) => PelbeVanDb.CollateUnicode(expr);
 
         public IAsyncCommand SavePurchaseReturnCommand
         {

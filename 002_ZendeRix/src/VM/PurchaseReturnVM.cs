@@ -1849,6 +1849,6 @@ AND `Mode` = 'Purchase' {billSearch} AND `Ref` != 'Disable'{PelbeVanBranchScope.
 
 
         
-        internal static string hyi(string expr) => PelbeVanDb.CollateUnicode(expr);
+        internal static string CollateUnicode(string expr) => PelbeVanDb.CollateUnicode(expr);
 }
 }
