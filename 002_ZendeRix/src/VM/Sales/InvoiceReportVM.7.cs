@@ -29,7 +29,7 @@ namespace ZendeRix.VM.Sales
         private static readonly HashSet<string> DefaultPins = new() { "biller", "payment", "options" };
         private static readonly HashSet<string> DefaultEstimatePins = new() { "customer", "referrer", "modes" };
 
-        private void oiv(string key, string label)
+        private void AddFilterSlot(string key, string label)
         {
             FilterSlots.Add(new InvoiceFilterSlot { Key = key, Label = label });
         }

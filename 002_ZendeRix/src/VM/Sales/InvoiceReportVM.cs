@@ -3505,7 +3505,7 @@ GROUP BY x.Hsn, x.Vat, (x.IGST > 0) ORDER BY MIN(x.slno);";
         private static readonly HashSet<string> DefaultEstimatePins = new() { "customer", "referrer", "modes" };
 
 
-        private void oiv(string key, string label)
+        private void AddFilterSlot(string key, string label)
         {
             FilterSlots.Add(new InvoiceFilterSlot { Key = key, Label = label });
         }
@@ -3519,16 +3519,16 @@ GROUP BY x.Hsn, x.Vat, (x.IGST > 0) ORDER BY MIN(x.slno);";
             if (_filterPanelReady) return;
             _filterPanelReady = true;
 
-            oiv("biller", "Biller");
-            oiv("payment", "Payment method");
-            oiv("modes", "Bill mode");
-            oiv("floor", "Floor");
-            oiv("customer", "Customer");
-            oiv("referrer", "Referrer");
-            oiv("ordertype", "Order type");
-            oiv("search", "Search");
-            oiv("costcentre", "Cost centre");
-            oiv("options", "Options");
+            AddFilterSlot("biller", "Biller");
+            AddFilterSlot("payment", "Payment method");
+            AddFilterSlot("modes", "Bill mode");
+            AddFilterSlot("floor", "Floor");
+            AddFilterSlot("customer", "Customer");
+            AddFilterSlot("referrer", "Referrer");
+            AddFilterSlot("ordertype", "Order type");
+            AddFilterSlot("search", "Search");
+            AddFilterSlot("costcentre", "Cost centre");
+            AddFilterSlot("options", "Options");
 
             var pins = EstReport ? DefaultEstimatePins : DefaultPins;
             PinnedFilters.Clear();
