@@ -84,7 +84,7 @@ namespace ZendeRix.VM.Purchase
         /// names a different supplier. A new item is never flagged, and a row already flagged stays
         /// flagged. Always returns true.
         /// </summary>
-        private bool oor(InventoryData x)
+        private bool MarkItemForUpdate(InventoryData x)
         {
             SyncItemMasterReminderDaysFromBatch(x);
             if (x.itemVariant.VariantsQty > 0 && x.Item.moredetails.Variant.HasVariant == false)
@@ -237,7 +237,7 @@ namespace ZendeRix.VM.Purchase
                 invRow.Item.IsTempUID = true;
                 invRow.UIDSearch = uid;
             }
-            // New items are not flagged for update, which is the same rule that oor follows.
+            // New items are not flagged for update, which is the same rule that MarkItemForUpdate follows.
             invRow.IsNewItem = true;
             invRow.IsUpdateItem = false;
             invRow.IsItemSelected = true;
