@@ -2062,9 +2062,9 @@ namespace ZendeRix.VM.Purchase
 
         public async void OpenLocationWindow(object obj)
         {
-            var lci = new LocationModel();
-            lci.locationMore.AllowSales = true;
-            PelbeVanMainHelper2.GetService().StockTransferLocation(lci, LocationWindowType.Location);
+            var allowSalesLocation = new LocationModel();
+            allowSalesLocation.locationMore.AllowSales = true;
+            PelbeVanMainHelper2.GetService().StockTransferLocation(allowSalesLocation, LocationWindowType.Location);
 
             // Clearing LastUpdatedTime makes LocationList reload instead of using the cached list.
             Models.ItemsModel._locationList.LastUpdatedTime = null;
