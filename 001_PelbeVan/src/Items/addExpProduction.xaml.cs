@@ -17,7 +17,7 @@ namespace PelbeVan.Items
     public partial class addExpProduction : Window
     {
         private string idx = "";
-        private int ff;
+        private int enterPressesAtTop;
         private string paymentid = "";
         public addExpProduction()
         {
@@ -93,11 +93,11 @@ namespace PelbeVan.Items
             // On the first item, every second Enter press puts focus back on the list.
             if (e.Key == Key.Return && listUsersP.SelectedIndex == 0)
             {
-                ff++;
-                if (ff == 2)
+                enterPressesAtTop++;
+                if (enterPressesAtTop == 2)
                 {
                     listUsersP.Focus();
-                    ff = 0;
+                    enterPressesAtTop = 0;
                 }
 
             }
