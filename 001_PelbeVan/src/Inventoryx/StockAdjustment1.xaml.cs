@@ -37,7 +37,7 @@ namespace PelbeVan.Inventoryx
 
         }
 
-        private async void  LoadAlldata(string ss)
+        private async void  LoadAlldata(string searchText)
         {
             try
             {
@@ -46,7 +46,7 @@ namespace PelbeVan.Inventoryx
                 if (!string.IsNullOrEmpty(cmbItems.Text))
                 {
                     _invetorylist.StockListIsopen = false;
-                    string term = PelbeVanDb.MEs(ss);
+                    string term = PelbeVanDb.MEs(searchText);
                     DataTable dt2 = await ZendeRix.cs.PelbeVanDb.MySQLSelectAda("SELECT Name,UID,code FROM items where (`Name` like '%" + term + "%'  or UID like '%" + term + "%' or code like '%" + term + "%') ;", true);                                    
                               
                     Itemlist.Items.Clear();
@@ -384,7 +384,7 @@ namespace PelbeVan.Inventoryx
                    
                  
 
-                    var ii = new InvetoryItem
+                    var newItem = new InvetoryItem
                     {
                         uid = _invetorylist._invetoryitem.uid,                   
                         Itemname = _invetorylist._invetoryitem.Itemname,
@@ -394,7 +394,7 @@ namespace PelbeVan.Inventoryx
                         ItemSellingPrice = _invetorylist._invetoryitem.ItemSellingPrice,
                         Qty = no,
                     };
-                    _invetorylist.Data.Add(ii);
+                    _invetorylist.Data.Add(newItem);
                     DataGridTest.ItemsSource = _invetorylist.Data;
                     cmbItems.Focus();
 
