@@ -572,10 +572,10 @@ namespace PelbeVan
 
         /// <summary>
         /// This searches past purchases of the chosen supplier, within billno if set, whose item
-        /// name or uid contains ss. Return rows are left out. Each entry shows the item discount,
+        /// name or uid contains searchText. Return rows are left out. Each entry shows the item discount,
         /// and its Tag carries the uid that SelectData passes on.
         /// </summary>
-        private void LoadInventry(string ss)
+        private void LoadInventry(string searchText)
         {
             try
             {
@@ -588,7 +588,7 @@ namespace PelbeVan
                     {
                         _sql = " and  (`BillNo`= '" + PelbeVanDb.MEs(billno.Text) + "') ";
                     }
-                    dt = PelbeVanDb.MySQLSelectAda("SELECT distinct Itemname,uid,itemDiscount FROM  inventory   where `Supplier`='" + PelbeVanDb.MEs(Supp.Text) + "'" + _sql + " and Ref!='Return' AND (`Itemname` like '%" + PelbeVanDb.MEs(ss) + "%'  or uid like '%" + PelbeVanDb.MEs(ss) + "%') ;");
+                    dt = PelbeVanDb.MySQLSelectAda("SELECT distinct Itemname,uid,itemDiscount FROM  inventory   where `Supplier`='" + PelbeVanDb.MEs(Supp.Text) + "'" + _sql + " and Ref!='Return' AND (`Itemname` like '%" + PelbeVanDb.MEs(searchText) + "%'  or uid like '%" + PelbeVanDb.MEs(searchText) + "%') ;");
 
                     Itemlist.Items.Clear();
                     if (dt == null) { return; }
@@ -618,7 +618,7 @@ namespace PelbeVan
         /// This searches the whole items table by name, UID or code for the "All items" mode. The
         /// popup opens only when there are results.
         /// </summary>
-        private async void LoadAlldata(string ss)
+        private async void LoadAlldata(string searchText)
         {
             try
             {
@@ -626,7 +626,7 @@ namespace PelbeVan
                 {
                     DataTable _dt;
                     siOpenItemList.IsOpen = false;
-                    _dt = await PelbeVanDb.MySQLSelectAda("SELECT Name,UID,code FROM items where (`Name` like '%" + PelbeVanDb.MEs(ss) + "%'  or UID like '%" + PelbeVanDb.MEs(ss) + "%' or code like '%" + PelbeVanDb.MEs(ss) + "%') ;", true);
+                    _dt = await PelbeVanDb.MySQLSelectAda("SELECT Name,UID,code FROM items where (`Name` like '%" + PelbeVanDb.MEs(searchText) + "%'  or UID like '%" + PelbeVanDb.MEs(searchText) + "%' or code like '%" + PelbeVanDb.MEs(searchText) + "%') ;", true);
 
                     Itemlist.Items.Clear();
                     if (_dt == null) { return; }

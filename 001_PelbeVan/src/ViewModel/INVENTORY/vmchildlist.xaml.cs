@@ -30,9 +30,9 @@ namespace PelbeVan.ViewModel.INVENTORY
             loadcodeadv(textBox3.Text);
         }
 
-        public void loadcodeadv(string ss)
+        public void loadcodeadv(string searchText)
         {
-            acctransactionlist_Copy2.DataContext = PelbeVanDb.MySQLSelectAda("SELECT * FROM codeadv where Code like '%" + PelbeVanDb.MEs(ss) + "%' or Name like '%" + PelbeVanDb.MEs(ss) + "%';", "");
+            acctransactionlist_Copy2.DataContext = PelbeVanDb.MySQLSelectAda("SELECT * FROM codeadv where Code like '%" + PelbeVanDb.MEs(searchText) + "%' or Name like '%" + PelbeVanDb.MEs(searchText) + "%';", "");
         }
 
         /// <summary>
