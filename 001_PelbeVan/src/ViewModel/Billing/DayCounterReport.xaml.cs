@@ -63,7 +63,7 @@ namespace PelbeVan.ViewModel.Billing
             try
             {
 
-                CashCounterList cc = new CashCounterList();
+                CashCounterList counterClosing = new CashCounterList();
                 string closing = "";
                 if (!string.IsNullOrEmpty(date))
                 {
@@ -76,23 +76,23 @@ namespace PelbeVan.ViewModel.Billing
                 " left join login l on l.id=d.closing_staff WHERE  `closing_date` = '" + MySqlHelper.EscapeString(date) + "'  and (d.`mode` = 'counter' OR d.`mode` ='' or d.`mode` IS NULL);");
 
 
-                // With no closing row, cc stays the freshly constructed list.
+                // With no closing row, counterClosing stays the freshly constructed list.
                 if (!string.IsNullOrEmpty(closing))
                 {
-                    cc = JsonConvert.DeserializeObject<CashCounterList>(closing);
+                    counterClosing = JsonConvert.DeserializeObject<CashCounterList>(closing);
 
                 }
                 // All is used only for its side effect. The lambda returns true so every row is
                 // visited, since All stops at the first false. Every row gets the same staff name.
-                cc.ClosingSummary.All(x => { x.Staff = staff.ToString(); return true; });
+                counterClosing.ClosingSummary.All(x => { x.Staff = staff.ToString(); return true; });
 
-                dgridCounterSummary.DataContext = PelbeVanHelper.ToDataTablex1(cc.ClosingSummary);
+                dgridCounterSummary.DataContext = PelbeVanHelper.ToDataTablex1(counterClosing.ClosingSummary);
                 // An empty UserName means no stored closing supplied one, so placeholders are
                 // shown.
-                if (!string.IsNullOrEmpty(cc.UserName))
+                if (!string.IsNullOrEmpty(counterClosing.UserName))
                 {
-                    tbCounterAgentID.Text = cc.UserName;
-                    tbCounterAgentName.Text = cc.ClosingDetails.StaffName;
+                    tbCounterAgentID.Text = counterClosing.UserName;
+                    tbCounterAgentName.Text = counterClosing.ClosingDetails.StaffName;
                 }
                 else
                 {
@@ -239,12 +239,12 @@ namespace PelbeVan.ViewModel.Billing
             string headertext5 = ", 0.00 , 0.00 ";
             string headertext4 = ", 0.00 , 0.00 ";
 
-            string sss = "";
+            string salesByStaffRows = "";
             if (usert.ToLower() == "all")
             {
                 // Added only for "all": one sales row per staff. The staff ID is Biller, else
                 // Cashier, else AgentId, and an empty ID is labelled as an unknown biller.
-                sss = " UNION ALL" +
+                salesByStaffRows = " UNION ALL" +
                                 " SELECT IF(`StaffID`!='', CONCAT('Sales By ',' ', `Name`),'Sales by Unknown biller') AS 'details', FORMAT(SUM(`Total`),2),FORMAT(SUM(`Total`),2), 0.00 FROM (" +
                                 " SELECT IF(`Biller`!='',`Biller`,IF(`Cashier`!='',`Cashier`,`AgentId`)) AS `StaffID`, COALESCE(SUM(`GTotal`),0) as Total FROM `sales_items`  where `Ref` ='" + status + "' AND `BillStatus`!='Disable' GROUP BY `InvoiceNo1`,`invoicetype`) a LEFT OUTER JOIN (SELECT `idstaff_register`, concat(`fname_staff`,' ',`lname_staff`) AS 'Name' FROM staff_register) b ON b.`idstaff_register`= a.`StaffID` GROUP BY `StaffID`";
 
@@ -311,7 +311,7 @@ SELECT `details`, `Total`, `Total`, 0.00 FROM (
         , 2) AS 'Total' FROM (
     SELECT COALESCE(a.`Amount`,0) as Total FROM `sales_items` s LEFT OUTER JOIN (SELECT SUM(`Amount`) AS Amount,`Type`,`AccountCr`,`Reference`  FROM acctransaction WHERE `AccountCr`='0' AND `Type`='Invoice' GROUP BY `Type`,`AccountCr`,`Reference`) a ON a.`Reference` = s.`InvoiceNo` where s.`Ref` ='" + status + @"'  " + userr + @"  AND `BillStatus`!='Disable' AND `invoicetype` != 'PayLater'  GROUP BY `InvoiceNo`,`invoicetype`)a
 )b
-" + sss + @"", "");
+" + salesByStaffRows + @"", "");
             // The field's list is cleared and refilled, so repeated calls replace the rows rather
             // than append, and the returned table reflects only this call.
             _CashCounterList.ClosingSummary.Clear();
