@@ -69,7 +69,7 @@ namespace PelbeVan.ViewModel.FINANCE
         }
 
 
-       public async void loadexpence(DateTime d1, DateTime d2, string md,string search)
+       public async void loadexpence(DateTime fromDate, DateTime toDate, string md,string search)
        {
             var midd = "";
             // SelectedValue is null until the combo has a selection; null and "All" both leave the
@@ -95,7 +95,7 @@ namespace PelbeVan.ViewModel.FINANCE
             // 200 + 200*5/100 = 210. The date comes back as dd/MM/yyyy text and is parsed again
             // below.
             string sql = "Select  `id`,`expid` as 'Expense ID', DATE_FORMAT(date,'%d/%m/%Y') as Date, `PayeeName`,`PayeeRef` as Description,`RefNo`,`acoountref` as 'Payment Account',`Amount`,`tax`,`Amount` + \r\n" +
-                    "                    (`Amount`* `tax`/100) as 'Total', moredetails from expence where (`Date` BETWEEN '" + d1.ToString("yyyy-MM-dd") + "' AND '" + d2.ToString("yyyy-MM-dd") + "') " + Searchtxt+ md + midd + " ";
+                    "                    (`Amount`* `tax`/100) as 'Total', moredetails from expence where (`Date` BETWEEN '" + fromDate.ToString("yyyy-MM-dd") + "' AND '" + toDate.ToString("yyyy-MM-dd") + "') " + Searchtxt+ md + midd + " ";
             var dt = await PelbeVanDb.MySQLSelectAda(sql,true);
             // The same collection is reused across searches. Clearing it stops results from piling
             // up, and Items.Refresh below is needed because ItemsSource keeps the same reference.
@@ -104,24 +104,24 @@ namespace PelbeVan.ViewModel.FINANCE
             {
                 foreach (DataRow row in dt.Rows)
                 {
-                    ExpenceEntryModel m1 = new ExpenceEntryModel();
-                    m1.idd = ZendeRixHelper.ConvertToInt(row["id"].ToString());
+                    ExpenceEntryModel expense = new ExpenceEntryModel();
+                    expense.idd = ZendeRixHelper.ConvertToInt(row["id"].ToString());
                     if (ZendeRixHelper.IsValidJson(row["moredetails"].ToString()))
                     {
-                        m1.cosMore = JsonConvert.DeserializeObject<AccTransMoreDetails>(row["moredetails"].ToString());
+                        expense.cosMore = JsonConvert.DeserializeObject<AccTransMoreDetails>(row["moredetails"].ToString());
                     }
-                    m1.ExpenseId = row["Expense ID"].ToString();
-                    m1.Date = DateTime.ParseExact(row["Date"].ToString(), "dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture);
-                    m1.PayeeName = row["PayeeName"].ToString();
-                    m1.Description = row["Description"].ToString();
-                    m1.RefNo = row["RefNo"].ToString();
-                    m1.Account = row["Payment Account"].ToString();
-                    m1.Amount = ZendeRixHelper.ToDouble(row["Amount"].ToString());
-                    m1.Tax = ZendeRixHelper.ToDouble(row["tax"].ToString());
-                    m1.Total = ZendeRixHelper.ToDouble(row["Total"].ToString());
+                    expense.ExpenseId = row["Expense ID"].ToString();
+                    expense.Date = DateTime.ParseExact(row["Date"].ToString(), "dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+                    expense.PayeeName = row["PayeeName"].ToString();
+                    expense.Description = row["Description"].ToString();
+                    expense.RefNo = row["RefNo"].ToString();
+                    expense.Account = row["Payment Account"].ToString();
+                    expense.Amount = ZendeRixHelper.ToDouble(row["Amount"].ToString());
+                    expense.Tax = ZendeRixHelper.ToDouble(row["tax"].ToString());
+                    expense.Total = ZendeRixHelper.ToDouble(row["Total"].ToString());
                     // A shallow copy is stored, so each list entry is its own object apart from
                     // the loop variable.
-                    expence.AddExpenceReport(m1.ShallowCopy());
+                    expence.AddExpenceReport(expense.ShallowCopy());
                 }
             }
             listReport.ItemsSource = expence.expenceList;
@@ -288,19 +288,19 @@ namespace PelbeVan.ViewModel.FINANCE
         {
             var objExcelwertten = new ObservableCollection<ExpenceExcelModel>();
 
-            foreach (var m1 in expence.expenceList)
+            foreach (var expense in expence.expenceList)
             {
                 objExcelwertten.Add(new ExpenceExcelModel()
                 {
-                    AMOUNT = m1.Amount,
-                    DATE = m1.Date.ToString("yyyy-MM-dd"),
-                    DESCRIPTION = m1.Description,
-                    EXPENCE_ID = ZendeRixHelper.ConvertToInt(m1.ExpenseId),
-                    ID = m1.idd.ToString(),
-                    PAYEE = m1.PayeeName.ToString(),
-                    PAYMENT = m1.Account,
-                    REF_NO = m1.RefNo.ToString(),
-                    TOTAL = m1.Amount + (m1.Amount * m1.Tax / 100)
+                    AMOUNT = expense.Amount,
+                    DATE = expense.Date.ToString("yyyy-MM-dd"),
+                    DESCRIPTION = expense.Description,
+                    EXPENCE_ID = ZendeRixHelper.ConvertToInt(expense.ExpenseId),
+                    ID = expense.idd.ToString(),
+                    PAYEE = expense.PayeeName.ToString(),
+                    PAYMENT = expense.Account,
+                    REF_NO = expense.RefNo.ToString(),
+                    TOTAL = expense.Amount + (expense.Amount * expense.Tax / 100)
                 });
             }
 
@@ -340,19 +340,19 @@ namespace PelbeVan.ViewModel.FINANCE
 
             var objExcelwertten = new ObservableCollection<ExpenceExcelModel>();
 
-            foreach (var m1 in expence.expenceList)
+            foreach (var expense in expence.expenceList)
             {
                 objExcelwertten.Add(new ExpenceExcelModel()
                 {
-                    AMOUNT = m1.Amount,
-                    DATE = m1.Date.ToString("yyyy-MM-dd"),
-                    DESCRIPTION = m1.Description,
-                    EXPENCE_ID = ZendeRixHelper.ConvertToInt(m1.ExpenseId),
-                    ID = m1.idd.ToString(),
-                    PAYEE = m1.PayeeName.ToString(),
-                    PAYMENT = m1.Account,
-                    REF_NO = m1.RefNo.ToString(),
-                    TOTAL = m1.Amount + (m1.Amount * m1.Tax / 100)
+                    AMOUNT = expense.Amount,
+                    DATE = expense.Date.ToString("yyyy-MM-dd"),
+                    DESCRIPTION = expense.Description,
+                    EXPENCE_ID = ZendeRixHelper.ConvertToInt(expense.ExpenseId),
+                    ID = expense.idd.ToString(),
+                    PAYEE = expense.PayeeName.ToString(),
+                    PAYMENT = expense.Account,
+                    REF_NO = expense.RefNo.ToString(),
+                    TOTAL = expense.Amount + (expense.Amount * expense.Tax / 100)
                 });
             }
 
@@ -365,10 +365,10 @@ namespace PelbeVan.ViewModel.FINANCE
 
             // The totals go to the spreadsheet helper as indented JSON key/value pairs, in the
             // order added above.
-            var s1 = Newtonsoft.Json.JsonConvert.SerializeObject(TotalList, Formatting.Indented);
+            var totalsJson = Newtonsoft.Json.JsonConvert.SerializeObject(TotalList, Formatting.Indented);
             var Head = "Expence Report from " + expreDa1.SelectedDate.Value.ToString("dd/MM/yyyy") + " to " + expreDa2.SelectedDate.Value.ToString("dd/MM/yyyy");
 
-            PelbeVanExcelHelper.ToExcelNew(excelM, Head, s1);
+            PelbeVanExcelHelper.ToExcelNew(excelM, Head, totalsJson);
         }
         private void SearExp_TextChanged(object sender, TextChangedEventArgs e)
         {
