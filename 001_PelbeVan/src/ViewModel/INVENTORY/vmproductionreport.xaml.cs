@@ -38,18 +38,18 @@ namespace PelbeVan.ViewModel.INVENTORY
         {
             try
             {
-                string c2 = "(Date between '" + datefrm.SelectedDate.Value.ToString("yyyy-MM-dd") + "' and '" + dateto.SelectedDate.Value.ToString("yyyy-MM-dd") + "')";
-                string c4 = " and ItemNamePre like '%" + MySqlHelper.EscapeString(search.Text) + "%' ";
-                string c5 = "";
+                string dateFilter = "(Date between '" + datefrm.SelectedDate.Value.ToString("yyyy-MM-dd") + "' and '" + dateto.SelectedDate.Value.ToString("yyyy-MM-dd") + "')";
+                string nameFilter = " and ItemNamePre like '%" + MySqlHelper.EscapeString(search.Text) + "%' ";
+                string agentFilter = "";
                 // "All" skips the agent filter. Otherwise the agent id comes from SelectedValue
                 // and is compared with moredetails->>'$.agentid'.
                 if(selectagent.Text != "All")
                 {
-                    c5 = $" and p.moredetails->>'$.agentid' = '{MySqlHelper.EscapeString(selectagent.SelectedValue.ToString())}' ";
+                    agentFilter = $" and p.moredetails->>'$.agentid' = '{MySqlHelper.EscapeString(selectagent.SelectedValue.ToString())}' ";
                 }
                 // A left join keeps productions that have no matching staff row; agent is then
                 // null. totalBp is read only when moredetails is valid JSON.
-                DataTable dt = PelbeVanDb.MySQLSelectAda("SELECT p.*,date_format(p.date, '%d-%m-%Y') as 'Date',(case when json_valid(p.moredetails) then p.moredetails->>'$.totalBp' else null end) as 'totalBp', s.fname_staff as 'agent', p.moredetails->>'$.Description' as 'Description' from preproduction p left join staff_register s on p.moredetails->>'$.agentid' = s.idstaff_register where " + c2 + c4+c5 +" ");
+                DataTable dt = PelbeVanDb.MySQLSelectAda("SELECT p.*,date_format(p.date, '%d-%m-%Y') as 'Date',(case when json_valid(p.moredetails) then p.moredetails->>'$.totalBp' else null end) as 'totalBp', s.fname_staff as 'agent', p.moredetails->>'$.Description' as 'Description' from preproduction p left join staff_register s on p.moredetails->>'$.agentid' = s.idstaff_register where " + dateFilter + nameFilter+agentFilter +" ");
 
                 // Clears the list before the null and empty checks, so a search with no results
                 // leaves the list empty.
@@ -153,11 +153,11 @@ namespace PelbeVan.ViewModel.INVENTORY
             try
             {
                 Button btn = sender as Button;
-                var ss = btn.DataContext as ProductionMain;
-                if (ss == null) return;
+                var production = btn.DataContext as ProductionMain;
+                if (production == null) return;
                 
                 // Opens the production editor page on the production bound to the clicked button.
-                ZendeRix.cs.PelbeVanMainHelper2.GetService().Navigate(MenuUri.Production, ss);
+                ZendeRix.cs.PelbeVanMainHelper2.GetService().Navigate(MenuUri.Production, production);
                     
                 
             }
@@ -172,7 +172,7 @@ namespace PelbeVan.ViewModel.INVENTORY
             try
             {
                 // The title shows the dates quoted and formatted as yyyy-MM-dd.
-                string ss = "Production Report From " + $"'{datefrm.SelectedDate.Value.ToString("yyyy-MM-dd")}'" + " to " + $"'{dateto.SelectedDate.Value.ToString("yyyy-MM-dd")}'";
+                string title = "Production Report From " + $"'{datefrm.SelectedDate.Value.ToString("yyyy-MM-dd")}'" + " to " + $"'{dateto.SelectedDate.Value.ToString("yyyy-MM-dd")}'";
 
                 ObservableCollection<ProductionPrintModel> model = new ObservableCollection<ProductionPrintModel>();
                 // Prints one row per production in the current list.
@@ -193,7 +193,7 @@ namespace PelbeVan.ViewModel.INVENTORY
 
                         model.Add(model1.ShallowCopy());
                     }
-                    PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable("Production Report", ss, PelbeVanHelper.ToDataTablex1(model));
+                    PelbeVan.cs.PelbeVanHelper1.Gridtoprinttable("Production Report", title, PelbeVanHelper.ToDataTablex1(model));
                 }
             }
             catch (Exception ex)
@@ -207,7 +207,7 @@ namespace PelbeVan.ViewModel.INVENTORY
             try
             {
                 List<ExcelModel> ExcelSheet1 = new List<ExcelModel>();
-                string ss = "Production Report From " + $"'{datefrm.SelectedDate.Value.ToString("yyyy-MM-dd")}'" + " to " + $"'{dateto.SelectedDate.Value.ToString("yyyy-MM-dd")}'";
+                string title = "Production Report From " + $"'{datefrm.SelectedDate.Value.ToString("yyyy-MM-dd")}'" + " to " + $"'{dateto.SelectedDate.Value.ToString("yyyy-MM-dd")}'";
 
                 ObservableCollection<ProductionPrintModel> model = new ObservableCollection<ProductionPrintModel>();
                 if (_prodList.prodList != null)
@@ -228,11 +228,11 @@ namespace PelbeVan.ViewModel.INVENTORY
                        // ingredients adds no row.
                        if(item.ProductMore.production.prePrd.Count > 1)
                        {
-                            foreach (var ss3 in item.ProductMore.production.prePrd)
+                            foreach (var ingredient in item.ProductMore.production.prePrd)
                             {
-                                model1.Ingre_ItemBuying = ss3.bp;
-                                model1.Ingre_ItemName = ss3.name;
-                                model1.Ingre_ItemQty = ss3.qty;
+                                model1.Ingre_ItemBuying = ingredient.bp;
+                                model1.Ingre_ItemName = ingredient.name;
+                                model1.Ingre_ItemQty = ingredient.qty;
                                 // Added as a copy, since model1 is reused for every ingredient of
                                 // this production.
                                 model.Add(model1.ShallowCopy());
@@ -240,11 +240,11 @@ namespace PelbeVan.ViewModel.INVENTORY
                        }
                        else
                        {
-                            foreach (var ss3 in item.ProductMore.production.prePrd)
+                            foreach (var ingredient in item.ProductMore.production.prePrd)
                             {
-                                model1.Ingre_ItemBuying = ss3.bp;
-                                model1.Ingre_ItemName = ss3.name;
-                                model1.Ingre_ItemQty = ss3.qty;
+                                model1.Ingre_ItemBuying = ingredient.bp;
+                                model1.Ingre_ItemName = ingredient.name;
+                                model1.Ingre_ItemQty = ingredient.qty;
                                 model.Add(model1.ShallowCopy());
                             }
                         }
@@ -252,7 +252,7 @@ namespace PelbeVan.ViewModel.INVENTORY
 
                     }
                     ExcelSheet1.Add(new ExcelModel { Head = "Production Report", table = PelbeVanHelper.ToDataTablex1(model) });
-                    PelbeVanExcelHelper.ToExcelNew(ExcelSheet1, ss);
+                    PelbeVanExcelHelper.ToExcelNew(ExcelSheet1, title);
                 }
             }
             catch(Exception ex)
