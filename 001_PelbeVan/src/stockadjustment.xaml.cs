@@ -41,10 +41,10 @@ namespace PelbeVan
                 // parse too, or Convert throws and its message is shown.
                 if (!String.IsNullOrEmpty(qnty.Text)&& !String.IsNullOrEmpty(uidtxt.Text))
                 {
-                    double sp = Convert.ToDouble(ItemBuyingPriceNEW.Text);
-                    double Disc = Convert.ToDouble(ItemSellingPriceNEW.Text);
-                    double q1 = Convert.ToDouble(qnty.Text);
-                    double img = Convert.ToDouble(Imrp.Text);
+                    double buyingPrice = Convert.ToDouble(ItemBuyingPriceNEW.Text);
+                    double sellingPrice = Convert.ToDouble(ItemSellingPriceNEW.Text);
+                    double adjustQty = Convert.ToDouble(qnty.Text);
+                    double mrp = Convert.ToDouble(Imrp.Text);
                     // The counted quantity is parsed only as a check: an empty count box stops the
                     // add, even though the value is not stored.
                     double avlbl = Convert.ToDouble(qnty_Copy1.Text);
@@ -55,10 +55,10 @@ namespace PelbeVan
                         uid = uidtxt.Text,
                         Itemname = ItemnameNEW.Text,
                         Tax = tx,
-                        BuyingPriceDummy = sp,
-                        MRP = img,
-                        ItemSellingPrice = Disc,
-                        Qty =q1,
+                        BuyingPriceDummy = buyingPrice,
+                        MRP = mrp,
+                        ItemSellingPrice = sellingPrice,
+                        Qty =adjustQty,
                     };
                     _invetorylist.Data.Add(i);
                     // Reassigned on every add, so the grid always shows the current list.
@@ -123,25 +123,25 @@ namespace PelbeVan
             if (!string.IsNullOrEmpty(s))
             {
                 uidtxt.Text = s;
-                DataTable rr = PelbeVanDb.MySQLSelectAda("select * from `items` where UID='" + PelbeVanDb.MEs(s) + "';");
-                if (rr != null)
+                DataTable itemTable = PelbeVanDb.MySQLSelectAda("select * from `items` where UID='" + PelbeVanDb.MEs(s) + "';");
+                if (itemTable != null)
                 {
-                    if (rr.Rows.Count > 0)
+                    if (itemTable.Rows.Count > 0)
                     {
-                        ItemnameNEW.Text = rr.Rows[0]["Name"].ToString();
-                        uid.Text = rr.Rows[0]["UID"].ToString();
+                        ItemnameNEW.Text = itemTable.Rows[0]["Name"].ToString();
+                        uid.Text = itemTable.Rows[0]["UID"].ToString();
                         // The same value goes to both the display and the editable with-tax box,
                         // so Update Item saves it back unchanged unless edited.
-                        BpriceWT.Text = ItemBuyingPriceNEW.Text = rr.Rows[0]["BuyingPrice"].ToString();
-                        Tax.Text = rr.Rows[0]["VAT"].ToString();
-                        SpPriceWOT.Text = ItemSellingPriceNEW.Text = rr.Rows[0]["SellingPrice"].ToString();
-                        Imrp.Text = rr.Rows[0]["MRP"].ToString();
-                        code.Text = rr.Rows[0]["code"].ToString();
-                        sss.Text = rr.Rows[0]["bundle"].ToString();
+                        BpriceWT.Text = ItemBuyingPriceNEW.Text = itemTable.Rows[0]["BuyingPrice"].ToString();
+                        Tax.Text = itemTable.Rows[0]["VAT"].ToString();
+                        SpPriceWOT.Text = ItemSellingPriceNEW.Text = itemTable.Rows[0]["SellingPrice"].ToString();
+                        Imrp.Text = itemTable.Rows[0]["MRP"].ToString();
+                        code.Text = itemTable.Rows[0]["code"].ToString();
+                        sss.Text = itemTable.Rows[0]["bundle"].ToString();
                         // Current stock, rounded to 4 places. The count/adjustment conversions
                         // read it from this box.
                         code_Copy.Text = PelbeVanDb.MySQLString("SELECT ROUND(`stock`,4) from stock where UID='" + PelbeVanDb.MEs(s) + "'");
-                        SpPriceCtnWOT.Text = rr.Rows[0]["SellingPriceCtn"].ToString();
+                        SpPriceCtnWOT.Text = itemTable.Rows[0]["SellingPriceCtn"].ToString();
                         if (prvstk.IsChecked == true)
                         {
                             // Only when the checkbox is ticked: if a stock adjustment already
