@@ -214,26 +214,26 @@ namespace PelbeVan.ViewModel.SALES
 
         private void Button_Click_149(object sender, RoutedEventArgs e)
         {
-            List<ExelTotal> ld = new List<ExelTotal>();
-            ExelTotal tl1 = new ExelTotal();
-            tl1.key = "Total Buying Price";
-            tl1.value = totalBuy.Text;
-            ExelTotal tl4 = new ExelTotal();
-            tl4.key = "Total Selling Price";
-            tl4.value = totalSell.Text;
-            ExelTotal tl2 = new ExelTotal();
-            tl2.key = "Total Profit (Amount)";
-            tl2.value = taxttl1.Text;
-            ExelTotal tl3 = new ExelTotal();
-            tl3.key = "Total Profit (%)";
-            tl3.value = totProfit.Text;
-            ld.Add(tl1);
-            ld.Add(tl4);
-            ld.Add(tl2);
+            List<ExelTotal> totals = new List<ExelTotal>();
+            ExelTotal buyingTotal = new ExelTotal();
+            buyingTotal.key = "Total Buying Price";
+            buyingTotal.value = totalBuy.Text;
+            ExelTotal sellingTotal = new ExelTotal();
+            sellingTotal.key = "Total Selling Price";
+            sellingTotal.value = totalSell.Text;
+            ExelTotal profitTotal = new ExelTotal();
+            profitTotal.key = "Total Profit (Amount)";
+            profitTotal.value = taxttl1.Text;
+            ExelTotal profitPercentTotal = new ExelTotal();
+            profitPercentTotal.key = "Total Profit (%)";
+            profitPercentTotal.value = totProfit.Text;
+            totals.Add(buyingTotal);
+            totals.Add(sellingTotal);
+            totals.Add(profitTotal);
 
             // Totals are passed to the Excel export as indented JSON of key/value pairs, in the
             // order they were added.
-            string tot = JsonConvert.SerializeObject(ld, Newtonsoft.Json.Formatting.Indented);
+            string tot = JsonConvert.SerializeObject(totals, Newtonsoft.Json.Formatting.Indented);
             PelbeVanExcelHelper.toExcel1("Sales Margin report From " + daSales_Copy1.SelectedDate.Value.ToString("dd/MM/yyyy") + " to " + daSales1_Copy1.SelectedDate.Value.ToString("dd/MM/yyyy"), invoicereport_Copy1, tot);
         }
 
