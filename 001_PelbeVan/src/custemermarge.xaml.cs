@@ -21,10 +21,10 @@ namespace PelbeVan
     /// <summary>
     /// The owning main window is kept in _form1.
     /// </summary>
-    public CustemerMarge(System.Windows.Window mm)
+    public CustemerMarge(System.Windows.Window owner)
 		{
 			this.InitializeComponent();
-      this._form1 = mm;
+      this._form1 = owner;
       this.DataContext = new CustemerMargeVM();
     }
 

@@ -12,10 +12,10 @@ namespace PelbeVan.kot
     public partial class AddFloor : Window
     {
         readonly System.Windows.Window _form;
-        public AddFloor(System.Windows.Window mm)
+        public AddFloor(System.Windows.Window owner)
         {
             InitializeComponent();
-            _form = mm;
+            _form = owner;
         }
 
         private void txtFloorName_KeyUp(object sender, System.Windows.Input.KeyEventArgs e)
