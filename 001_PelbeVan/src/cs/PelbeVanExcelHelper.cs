@@ -22,7 +22,7 @@ namespace PelbeVan.cs
         /// Writes HTML table markup, not a binary workbook, under whatever name is given;
         /// spreadsheet apps open it as a sheet. An existing file is overwritten.
         /// </summary>
-        public static void ExcelSave(string subHead, DataTable table, string filn, string sss = "")
+        public static void ExcelSave(string subHead, DataTable table, string filn, string headMarkup = "")
             {
             try
             {
@@ -63,11 +63,11 @@ namespace PelbeVan.cs
                     sb.Append("</b>");
 
                     sb.Append("</tr>");
-                    // sss is inserted as raw markup between the shop header and the column
+                    // headMarkup is inserted as raw markup between the shop header and the column
                     // headings.
-                    if (!string.IsNullOrEmpty(sss))
+                    if (!string.IsNullOrEmpty(headMarkup))
                     {
-                        sb.Append(sss);
+                        sb.Append(headMarkup);
                     }
                     sb.Append("<tr>");
                     for (int j = 0; j < dtData.Columns.Count; j++)
@@ -187,7 +187,7 @@ namespace PelbeVan.cs
                 ZendeRixHelper.OpenExcelFile(saveFileDialog1.FileName);
             }
         }
-        private static void ToExcel1(string subHead, DataTable table, string totals, string filn, string sss = "")
+        private static void ToExcel1(string subHead, DataTable table, string totals, string filn, string headMarkup = "")
         {
             try
             {
@@ -219,9 +219,9 @@ namespace PelbeVan.cs
                     sb.Append("</b>");
 
                     sb.Append("</tr>");
-                    if (!string.IsNullOrEmpty(sss))
+                    if (!string.IsNullOrEmpty(headMarkup))
                     {
-                        sb.Append(sss);
+                        sb.Append(headMarkup);
                     }
                     for (int j = 0; j < dtData.Columns.Count; j++)
                     {
