@@ -118,9 +118,9 @@ namespace PelbeVan.Woo
                             // grams and discount 1000, the result is (200000 - 1000) / 1000 = 199.
                             single_odr_item.moredetails.SubTotal = (item.unit_price * item.quantity - item.discount) / 1000;
                             // The Double cast keeps the fraction, so 500 grams is shown as 0.5.
-                            var aass = (Double)item.quantity / 1000;
+                            var quantityKg = (Double)item.quantity / 1000;
 
-                            single_odr_item.Qty = aass.ToString();
+                            single_odr_item.Qty = quantityKg.ToString();
                         }
                         else
                         {

@@ -257,10 +257,10 @@ union all select `Code` as 'uid',`Name` as 'name',`price`,MRP,`Code` as 'code',`
                 if (auto_Copy.IsChecked == true && !string.IsNullOrEmpty(weight))
                 {
                     _barData.weight = weight;
-                    var w1 = ZendeRixHelper.ToDouble(_barData.weight);
+                    var weightKg = ZendeRixHelper.ToDouble(_barData.weight);
                     // Scaling by 1000 turns kilograms into grams, rounded to whole grams. For
                     // example, 1.25 gives 1250, and 0.5 gives 500.
-                    var w = Math.Round(w1 * 1000).ToString("0", System.Globalization.CultureInfo.InvariantCulture);
+                    var w = Math.Round(weightKg * 1000).ToString("0", System.Globalization.CultureInfo.InvariantCulture);
                     // The weight field is padded to five digits. For example, 500 becomes 00500
                     // and 1250 becomes 01250. Values of five or more digits are left unchanged, so
                     // 12.5 kg yields 12500 and 125 kg yields a six-digit 125000.
@@ -284,8 +284,8 @@ union all select `Code` as 'uid',`Name` as 'name',`price`,MRP,`Code` as 'code',`
                     var omrp = _barData.MRP;
                     // Price and MRP are scaled by the weight and rounded to two places. For
                     // example, a selling price of 80.00 at 1.25 gives 100.00.
-                    _barData.SP = Math.Round(mrp * w1, 2);
-                    _barData.MRP = Math.Round(ZendeRixHelper.ToDouble(omrp) * w1, 2);
+                    _barData.SP = Math.Round(mrp * weightKg, 2);
+                    _barData.MRP = Math.Round(ZendeRixHelper.ToDouble(omrp) * weightKg, 2);
                     // The "$" prefix followed by the id and then the padded weight is what marks
                     // this label as weight-priced.
                     _barData.id = "$" + _barData.id + w;

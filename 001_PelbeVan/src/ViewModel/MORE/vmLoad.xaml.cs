@@ -53,11 +53,11 @@ namespace PelbeVan.ViewModel.MORE
                 Shipment shipment = new Shipment();
                 OrderT orderT = new OrderT();
 
-                DataSet pp = JsonConvert.DeserializeObject<DataSet>(ts);
+                DataSet transportData = JsonConvert.DeserializeObject<DataSet>(ts);
                 // If the table holds several rows, the last row's values win. If the JSON has no
                 // Shipment table, the loop throws and only rows already handled keep their
                 // updates.
-                foreach (DataRow dr1 in pp.Tables["Shipment"].Rows)
+                foreach (DataRow dr1 in transportData.Tables["Shipment"].Rows)
                 {
                     shipment.ShipmentVia = dr1["ShipmentVia"].ToString();
                     shipment.LpoNo = dr1["LpoNo"].ToString();
