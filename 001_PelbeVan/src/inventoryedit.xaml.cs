@@ -29,14 +29,14 @@ namespace PelbeVan
         }
 
         /// <summary>
-        /// Fills the form from the inventory row whose slno is dd4. Only the last matching row
+        /// Fills the form from the inventory row whose slno is rowSlno. Only the last matching row
         /// stays on screen. Afterwards the tax-inclusive selling price is rebuilt and the derived
         /// fields are recalculated.
         /// </summary>
-        public void loadDatas(string dd4)
+        public void loadDatas(string rowSlno)
         {
             DataTable dt2 = PelbeVanDb.MySQLSelectAda("select * from `inventory`"+
-                " " + " where slno='" + (MySqlHelper.EscapeString(dd4 ?? "")) + "' ;", "");
+                " " + " where slno='" + (MySqlHelper.EscapeString(rowSlno ?? "")) + "' ;", "");
             foreach (DataRow dr in dt2.Rows)
             {
                 sl.Text = dr["slno"].ToString();

@@ -111,10 +111,10 @@ namespace PelbeVan
                 }
                 _looop = _looop + "  or `code` ='" + ZendeRix.cs.PelbeVanDb.MEs(ssearchinput) + "' or `uid` ='" + ZendeRix.cs.PelbeVanDb.MEs(ssearchinput) + "' or `ACode`  like '%" + ZendeRix.cs.PelbeVanDb.MEs(ssearchinput) + "%'  or `Description`  like '%" + ZendeRix.cs.PelbeVanDb.MEs(ssearchinput) + "%'  ";
 
-                string m1;
+                string sql;
 
-                m1 = "SELECT UID,Name,Quantityin,supplier,ROUND(BuyingPrice,2) AS 'BuyingPrice',cost,ROUND(SellingPrice,2) AS 'SellingPrice',ROUND(SellingPrice+(`SellingPrice`*`VAT`/100)) as 'SPriceWithTax',MRP FROM   items i left outer join (select maincode, GROUP_CONCAT(Code SEPARATOR ',') as 'ACode' from codeadv group  by maincode) x on i.`UID`=x.maincode where (`Name` like '%" + m[0] + "%' " + _looop + ") " + Category + main + Company + Brand + Size;
-                result.DataContext = ZendeRix.cs.PelbeVanDb.MySQLSelectAda(m1, "");
+                sql = "SELECT UID,Name,Quantityin,supplier,ROUND(BuyingPrice,2) AS 'BuyingPrice',cost,ROUND(SellingPrice,2) AS 'SellingPrice',ROUND(SellingPrice+(`SellingPrice`*`VAT`/100)) as 'SPriceWithTax',MRP FROM   items i left outer join (select maincode, GROUP_CONCAT(Code SEPARATOR ',') as 'ACode' from codeadv group  by maincode) x on i.`UID`=x.maincode where (`Name` like '%" + m[0] + "%' " + _looop + ") " + Category + main + Company + Brand + Size;
+                result.DataContext = ZendeRix.cs.PelbeVanDb.MySQLSelectAda(sql, "");
                 result.SelectedIndex = 0;
             }
             catch (Exception ex)

@@ -732,12 +732,12 @@ namespace PelbeVan.Utilities
                     More = rd["moredetails"] is DBNull ? "" : rd["moredetails"].ToString()
                 }))
             {
-                CounterOpeningModel l1 = new CounterOpeningModel();
+                CounterOpeningModel openShift = new CounterOpeningModel();
                 if (ZendeRixHelper.IsValidJson(r1.More))
                 {
-                    l1 = JsonConvert.DeserializeObject<CounterOpeningModel>(r1.More);
+                    openShift = JsonConvert.DeserializeObject<CounterOpeningModel>(r1.More);
                 }
-                shiftList.Add(l1.ShallowCopy());
+                shiftList.Add(openShift.ShallowCopy());
             }
             shiftname1.Items.Clear();
             shiftname1.ItemsSource = shiftList;

@@ -358,9 +358,9 @@ namespace PelbeVan.cs
                                            + "Reopen the bill and try again.");
                             return;
                         }
-                        var d0 = match[0];
-                        d0.qty = g.Sum(s => s.Qty);
-                        kept.Add(d0);
+                        var keptLine = match[0];
+                        keptLine.qty = g.Sum(s => s.Qty);
+                        kept.Add(keptLine);
                     }
 
                     // Every live line the phone did not send back as existing is removed. Leaving

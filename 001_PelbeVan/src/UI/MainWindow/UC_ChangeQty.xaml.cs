@@ -114,8 +114,8 @@ namespace PelbeVan.UI.MainWindow
         {
             if (e.Key == Key.Enter)
             {
-                var ss= PelbeVan.cs.PelbeVanHelper1.FindParent<MW_Trading>(this);
-                ss?.ItemSearchText();
+                var tradingScreen= PelbeVan.cs.PelbeVanHelper1.FindParent<MW_Trading>(this);
+                tradingScreen?.ItemSearchText();
             }
         }
 

@@ -124,11 +124,11 @@ namespace PelbeVan.ViewModel.HRM
                 }
             }
 #pragma warning disable S2221 // "Exception" should not be caught when not required by called methods
-            catch (Exception ex6)
+            catch (Exception ex)
             {
                 // Any query failure shows one message, and the grids already filled keep their new
                 // data.
-                MessageBox1.ShowMD(ex6.Message, "Some Errors in Loading.");
+                MessageBox1.ShowMD(ex.Message, "Some Errors in Loading.");
             }
 #pragma warning restore S2221 // "Exception" should not be caught when not required by called methods
         }

@@ -241,8 +241,8 @@ namespace PelbeVan.ViewModel.SRM
                     // cannot break the statement.
                     string safeSupId = MySql.Data.MySqlClient.MySqlHelper.EscapeString(supId);
 
-                    string s1 = $"update `supplier` set `status`='Disabled'where `SupplierId`='{safeSupId}';";
-                    ZendeRix.cs.PelbeVanDb.MySQLWork(s1, "Disabled");
+                    string disableSql = $"update `supplier` set `status`='Disabled'where `SupplierId`='{safeSupId}';";
+                    ZendeRix.cs.PelbeVanDb.MySQLWork(disableSql, "Disabled");
                     // The search runs again so the disabled status shows in the grid.
                     await SupplierModel._SupplierList.SearchSupplier();
                 }

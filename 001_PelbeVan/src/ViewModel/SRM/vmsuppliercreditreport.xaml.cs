@@ -77,9 +77,9 @@ namespace PelbeVan.ViewModel.SRM
                     }
                 }
 #pragma warning disable S2221 // "Exception" should not be caught when not required by called methods
-                catch (Exception w7)
+                catch (Exception ex)
                 {
-                    MessageBox1.ShowMD(w7.Message);
+                    MessageBox1.ShowMD(ex.Message);
                 }
 #pragma warning restore S2221 // "Exception" should not be caught when not required by called methods
             }
