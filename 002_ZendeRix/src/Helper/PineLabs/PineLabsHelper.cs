@@ -28,12 +28,12 @@ public static class PineLabsHelper
     /// </summary>
     public static DateTime ParseTxnDate(PineLabsCloudResult s)
     {
-        var dd = (s.GetTag("Transaction Date") ?? "").Trim();
-        var tt = (s.GetTag("Transaction Time") ?? "").Trim();
-        if (dd.Length == 8)
+        var datePart = (s.GetTag("Transaction Date") ?? "").Trim();
+        var timePart = (s.GetTag("Transaction Time") ?? "").Trim();
+        if (datePart.Length == 8)
         {
-            if (tt.Length != 6) tt = "000000";
-            if (DateTime.TryParseExact(dd + tt, "ddMMyyyyHHmmss",
+            if (timePart.Length != 6) timePart = "000000";
+            if (DateTime.TryParseExact(datePart + timePart, "ddMMyyyyHHmmss",
                     System.Globalization.CultureInfo.InvariantCulture,
                     System.Globalization.DateTimeStyles.None, out var d))
                 return d;
