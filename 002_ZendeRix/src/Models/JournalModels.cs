@@ -934,9 +934,9 @@ namespace ZendeRix.Models
                         var Debit  = task.debit;
                         // Every row is stored with the form line's date, not its own JDate.
                         var Date = JournalDatas.JDate.ToString("yyyy-MM-dd");
-                        var temp = $@" ('{Date}', '{Debit.ToString(CultureInfo.InvariantCulture)}', '{Credit.ToString(CultureInfo.InvariantCulture)}', '{MemoParam}',
+                        var valuesRow = $@" ('{Date}', '{Debit.ToString(CultureInfo.InvariantCulture)}', '{Credit.ToString(CultureInfo.InvariantCulture)}', '{MemoParam}',
                        '{Particulers}', '{Narration}', '{PelbeVanDb.MEs(task.JournalNo)}', '{PelbeVanDb.MEs(task.Ac)}', '{PelbeVanDb.MEs(task.ParticularsID)}', '{MorDet}') ";
-                        JournalList.Add(temp);
+                        JournalList.Add(valuesRow);
                     }
                 }
                 if (!JournalList.Any())
@@ -1012,7 +1012,7 @@ namespace ZendeRix.Models
                 {
                     Data?.Clear();
                     var bldg = "select `id`,ParticulerId,DATE_FORMAT(Date,'%d/%m/%Y') as 'Date',`jvno`,`ac`,`Debit`,`Credit`,`Memo`,`Particuler`,`Narration`,COALESCE(moredetails->>'$.CreditOrDebit','') as 'CreditOrDebit',COALESCE(moredetails->>'$.Ref','') as 'ref',COALESCE(moredetails->>'$.centres','') as 'costcentr',COALESCE(moredetails->>'$.journalRef','') as 'journalRef',COALESCE(moredetails->>'$.Note','') as 'note' from journal where jvno='"+PelbeVanDb.MEs(editidjv)+"'; ";
-                   var jj = new JournalDatas();
+                   var journalLine = new JournalDatas();
                     await foreach (var row in PelbeVanDb.MySQLStreamAsync(bldg, reader => new JournalLoadRow
                     {
                         Id = ReadString(reader, "id"),
@@ -1033,61 +1033,61 @@ namespace ZendeRix.Models
 
                     }))
                     {
-                        jj.JournalNo = row.Jvno ?? "0";
-                        jj.naration = row.Narration ?? "";
-                        jj.Ac = row.Ac ?? "";
-                        jj.id = row.Id ?? "";
-                        jj.JDate = DateTime.ParseExact(row.Date ?? "01/01/0001", "dd/MM/yyyy", CultureInfo.InvariantCulture);
-                        JournalDatas.JDate = jj.JDate;
-                        jj.CosMored.CreditOrDebit = row.CreditOrDebit ?? "";
+                        journalLine.JournalNo = row.Jvno ?? "0";
+                        journalLine.naration = row.Narration ?? "";
+                        journalLine.Ac = row.Ac ?? "";
+                        journalLine.id = row.Id ?? "";
+                        journalLine.JDate = DateTime.ParseExact(row.Date ?? "01/01/0001", "dd/MM/yyyy", CultureInfo.InvariantCulture);
+                        JournalDatas.JDate = journalLine.JDate;
+                        journalLine.CosMored.CreditOrDebit = row.CreditOrDebit ?? "";
                             // The side is re-derived from the amounts and overrides the stored
                             // CreditOrDebit. When both are positive, Debit is checked last and
                             // wins.
                             if ((row.Credit ?? "0").ToDouble() > 0)
                             {
-                                jj.CosMored.CreditOrDebit = "Credit";
+                                journalLine.CosMored.CreditOrDebit = "Credit";
                             }
                             if ((row.Debit ?? "0").ToDouble() > 0)
                             {
-                                jj.CosMored.CreditOrDebit = "Debit";
+                                journalLine.CosMored.CreditOrDebit = "Debit";
                             }
                         // Credit is set first, and a non-zero debit set afterwards clears it, so a
                         // row holding both ends up as a debit line.
-                        jj.credit = (row.Credit ?? "0").ToDouble();
-                        jj.debit = (row.Debit ?? "0").ToDouble();
+                        journalLine.credit = (row.Credit ?? "0").ToDouble();
+                        journalLine.debit = (row.Debit ?? "0").ToDouble();
                         // Amount shows the chosen side. Any side other than "Credit" takes the
                         // debit, which may be 0.
-                        if (jj.CosMored.CreditOrDebit=="Credit")
+                        if (journalLine.CosMored.CreditOrDebit=="Credit")
                         {
-                            jj.Amount = jj.credit;
+                            journalLine.Amount = journalLine.credit;
                         }else
                         {
-                            jj.Amount = jj.debit;
+                            journalLine.Amount = journalLine.debit;
                         }
-                        jj.Note = string.IsNullOrEmpty(row.Note) ? (row.Memo ?? "") : row.Note;
+                        journalLine.Note = string.IsNullOrEmpty(row.Note) ? (row.Memo ?? "") : row.Note;
                         // Note's setter returns early when this row's note equals the one left
                         // from the previous row, because Dispose does not clear _Note. Memo would
                         // then stay empty, so it is assigned here explicitly.
-                        jj.Memo = jj.Note;
-                        jj.Particulars = row.Particuler ?? "";
-                        jj.ParticularsID = row.ParticulerId ?? "";
+                        journalLine.Memo = journalLine.Note;
+                        journalLine.Particulars = row.Particuler ?? "";
+                        journalLine.ParticularsID = row.ParticulerId ?? "";
                         // ParticulerId may be empty — resolve from name
-                        if (string.IsNullOrWhiteSpace(jj.ParticularsID) && !string.IsNullOrWhiteSpace(jj.Particulars))
+                        if (string.IsNullOrWhiteSpace(journalLine.ParticularsID) && !string.IsNullOrWhiteSpace(journalLine.Particulars))
                         {
                             // Take(2) is enough to tell a unique match from an ambiguous one. The
                             // ID is filled only when exactly one account name matches, compared
                             // trimmed and ignoring case, and stays empty otherwise.
                             var found = AccountsModel._allAccList._usersList
-                                .Where(a => string.Equals(a.Name?.Trim(), jj.Particulars.Trim(), StringComparison.OrdinalIgnoreCase))
+                                .Where(a => string.Equals(a.Name?.Trim(), journalLine.Particulars.Trim(), StringComparison.OrdinalIgnoreCase))
                                 .Take(2).ToList();
                             if (found.Count == 1)
-                                jj.ParticularsID = found[0].id ?? "";
+                                journalLine.ParticularsID = found[0].id ?? "";
                         }
-                        jj.CosMored.Ref = row.Ref ?? "";
-                        jj.CosMored.Note = jj.Note;
-                        jj.CosMored.centres = row.Costcentr ?? "";
-                        jj.CosMored.journalRef = row.JournalRef ?? "";
-                        Data?.Add(jj.ShallowCopy());
+                        journalLine.CosMored.Ref = row.Ref ?? "";
+                        journalLine.CosMored.Note = journalLine.Note;
+                        journalLine.CosMored.centres = row.Costcentr ?? "";
+                        journalLine.CosMored.journalRef = row.JournalRef ?? "";
+                        Data?.Add(journalLine.ShallowCopy());
                         // Narration and memo are voucher-wide, so each row overwrites them and the
                         // last row's values remain.
                         Narations = row.Narration ?? "";
@@ -1096,11 +1096,11 @@ namespace ZendeRix.Models
                         {
                             JournalDatas.Memo = Memo;
                         }
-                        // jj is reused for every row. The copy already added to Data keeps this
+                        // journalLine is reused for every row. The copy already added to Data keeps this
                         // row's values, and Dispose resets the shared instance before the next row
                         // fills it. Setting JournalNo to "0" here fetches nothing, because only
                         // the getter does that.
-                        jj.Dispose();
+                        journalLine.Dispose();
                       
                         // Raised per row so the totals follow the lines as they stream in.
                         OnPropertyChanged(nameof(Data));
