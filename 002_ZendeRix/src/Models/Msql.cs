@@ -102,8 +102,8 @@ namespace ZendeRix.Models
         public static string TrialBalance(string datef, string datet, string taxType, bool withOpening, string report)
         {
             string f = PelbeVanDb.MEs(datef), t = PelbeVanDb.MEs(datet);
-            string tt = (taxType ?? "").Trim().ToUpperInvariant();
-            bool taxFree = tt == "TAX FREE";
+            string upperTaxType = (taxType ?? "").Trim().ToUpperInvariant();
+            bool taxFree = upperTaxType == "TAX FREE";
             bool virtualAccounts = string.Equals(report, "GroupStatement", StringComparison.OrdinalIgnoreCase);
             static string J(string col, string path)
                 => $"COALESCE(JSON_UNQUOTE(JSON_EXTRACT(CASE WHEN JSON_VALID({col}) THEN {col} ELSE '{{}}' END, '$.{path}')), '')";
@@ -174,7 +174,7 @@ namespace ZendeRix.Models
                     Tax(true, "SGST", "x.`sg`", "x.`tx` * x.`sg` / 100", "x.`ig` = 0 AND x.`sg` != 0");
                     Tax(true, "VAT", "x.`vat`", "x.`tx` * x.`vat` / 100", "x.`ig` = 0 AND x.`cg` = 0 AND x.`sg` = 0 AND x.`vat` != 0");
                     Tax(true, "CESS", "x.`ce`", "x.`tx` * x.`ce` / 100", "x.`ce` != 0");
-                    if (tt == "GST")
+                    if (upperTaxType == "GST")
                     {
                         Tax(false, "IGST", "x.`tax`", "x.`tx` * x.`tax` / 100", "x.`tax` != 0 AND x.`inter`");
                         Tax(false, "CGST", "((x.`tax` / 2) + 0)", "x.`tx` * x.`tax` / 200", "x.`tax` != 0 AND NOT x.`inter`");
