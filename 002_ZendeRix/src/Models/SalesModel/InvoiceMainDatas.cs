@@ -864,8 +864,8 @@ public partial class InvoiceMainDatas : IDisposable, INotifyPropertyChanged
 
         public async Task OpenLocationAdd()
         {
-            ItemsModel.LocationModel mm = new ItemsModel.LocationModel();
-            PelbeVanMainHelper2.GetService().StockTransferLocation(mm, LocationWindowType.Branch);
+            ItemsModel.LocationModel location = new ItemsModel.LocationModel();
+            PelbeVanMainHelper2.GetService().StockTransferLocation(location, LocationWindowType.Branch);
 
             await ItemsModel._locationList.LocationList();
             this.ReloadLocationList();
@@ -1145,20 +1145,20 @@ public partial class InvoiceMainDatas : IDisposable, INotifyPropertyChanged
 
         }
 
-        private void Chkfamclick(MembersCustomer mm)
+        private void Chkfamclick(MembersCustomer member)
         {
-            if (mm == null) return;
-            var gm = mm.idx;
+            if (member == null) return;
+            var memberIdx = member.idx;
             // Members without an idx cannot be counted.
-            if (gm == null) return;
-            if (mm.BookMemCheck)
+            if (memberIdx == null) return;
+            if (member.BookMemCheck)
             {
 
-                _InvoiceData.moreDetails.bookingX.members.fam.Add((int)gm);
+                _InvoiceData.moreDetails.bookingX.members.fam.Add((int)memberIdx);
             }
             else
             {
-                _InvoiceData.moreDetails.bookingX.members.fam.Remove((int)gm);
+                _InvoiceData.moreDetails.bookingX.members.fam.Remove((int)memberIdx);
 
             }
 
