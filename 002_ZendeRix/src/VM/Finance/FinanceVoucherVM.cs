@@ -942,8 +942,8 @@ namespace ZendeRix.VM.Finance
         }
         private void OpenCostCentre()
         {
-            var cc = new Costcentre();
-            PelbeVanMainHelper2.GetService().OpenCostCenter(cc);
+            var costCentre = new Costcentre();
+            PelbeVanMainHelper2.GetService().OpenCostCenter(costCentre);
             LoadCostCentre();
         }
 
@@ -1289,9 +1289,9 @@ namespace ZendeRix.VM.Finance
                         for (int i = 0; i < reader.FieldCount; i++)
                             columns[i] = reader.GetName(i);
                     }
-                    var temp = new object[reader.FieldCount];
-                    reader.GetValues(temp);
-                    return temp;
+                    var rowValues = new object[reader.FieldCount];
+                    reader.GetValues(rowValues);
+                    return rowValues;
                 }))
                 {
                     if (columns != null && dt1.Columns.Count == 0)
@@ -1377,9 +1377,9 @@ namespace ZendeRix.VM.Finance
                         for (int i = 0; i < reader.FieldCount; i++)
                             columns[i] = reader.GetName(i);
                     }
-                    var temp = new object[reader.FieldCount];
-                    reader.GetValues(temp);
-                    return temp;
+                    var rowValues = new object[reader.FieldCount];
+                    reader.GetValues(rowValues);
+                    return rowValues;
                 }))
                 {
                     if (columns != null && Dt1.Columns.Count == 0)
