@@ -259,12 +259,12 @@ namespace ZendeRix.Models
 			{
 				// A new collection is built on every read, so items added to the returned list are
 				// lost on the next read.
-				var temp  = PelbevanPref._CostCentreList.Data;
+				var costCentres  = PelbevanPref._CostCentreList.Data;
 				ObservableCollection<Costcentre> nCenters = new ObservableCollection<Costcentre>();
 				// The leading blank entry lets the user pick no cost centre. With no cost centres
 				// loaded, the list holds only this entry.
 				nCenters.Add(new Costcentre { idx = "", CostCent = "" });
-				foreach (var item in temp)
+				foreach (var item in costCentres)
 				{
 				nCenters.Add(item);
 				}
