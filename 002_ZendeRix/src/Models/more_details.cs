@@ -4072,10 +4072,10 @@ namespace ZendeRix.Models
             /// The caller's entry is disposed after being copied, so the caller must not rely on
             /// its values afterwards.
             /// </summary>
-            public void AddList(StockTransSingle temp)
+            public void AddList(StockTransSingle entry)
             {
-                list.Add(temp.ShallowCopy());
-                temp.Dispose();
+                list.Add(entry.ShallowCopy());
+                entry.Dispose();
                 OnPropertyChanged(nameof(totalQty));
             }
 
