@@ -765,10 +765,10 @@ namespace ZendeRix.Models {
                 /// are shared between the copy and the source.
                 /// </summary>
                 public InvModel DeepCopy() {
-                    var temp = (InvModel)MemberwiseClone();
-                    temp.itms = new List<ItmModel>();
-                    foreach (var item in itms) { temp.itms.Add(item.ShallowCopy()); }
-                    return temp;
+                    var copy = (InvModel)MemberwiseClone();
+                    copy.itms = new List<ItmModel>();
+                    foreach (var item in itms) { copy.itms.Add(item.ShallowCopy()); }
+                    return copy;
                 }
             }
             public class B2bModel : IDisposable {
@@ -849,12 +849,12 @@ namespace ZendeRix.Models {
                 /// touching the source.
                 /// </summary>
                 public HsnModel ShallowCopy() {
-                    HsnModel temp = (HsnModel)MemberwiseClone();
-                    temp.hsn_b2b = new List<HsnSingleModel>();
-                    foreach (var item in hsn_b2b) { temp.hsn_b2b.Add(item.ShallowCopy()); }
-                    temp.hsn_b2c = new List<HsnSingleModel>();
-                    foreach (var item in hsn_b2c) { temp.hsn_b2c.Add(item.ShallowCopy()); }
-                    return temp;
+                    HsnModel copy = (HsnModel)MemberwiseClone();
+                    copy.hsn_b2b = new List<HsnSingleModel>();
+                    foreach (var item in hsn_b2b) { copy.hsn_b2b.Add(item.ShallowCopy()); }
+                    copy.hsn_b2c = new List<HsnSingleModel>();
+                    foreach (var item in hsn_b2c) { copy.hsn_b2c.Add(item.ShallowCopy()); }
+                    return copy;
                 }
             }
             public class DocModel : IDisposable, INotifyPropertyChanged {

@@ -175,8 +175,8 @@ namespace ZendeRix.VM.Services
                 }
                 // The disable call goes to the object ShallowCopy returns, and the list is then
                 // reloaded from the source.
-                var tmp = obj.ShallowCopy(true);
-                await tmp.DisableItem();
+                var copy = obj.ShallowCopy(true);
+                await copy.DisableItem();
                 await SearchOnload();
             }
             catch (Exception ex)
