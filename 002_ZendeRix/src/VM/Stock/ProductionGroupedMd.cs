@@ -132,11 +132,11 @@ namespace ZendeRix.VM.Stock
                 found = true;
                 ProductionMain production = new ProductionMain();
                 await production.LoadProduction(res.Id.ToString());
-                var temp = new ItemStockCheckMd(production.PrdId);
+                var stockCheck = new ItemStockCheckMd(production.PrdId);
                 // prodname is overwritten with the stock-check uniqueId so the lookup below can
                 // match each stock-check entry back to its production.
-                production.prodname = temp.uniqueId;
-                _stockCheck.Add(temp);
+                production.prodname = stockCheck.uniqueId;
+                _stockCheck.Add(stockCheck);
                 productions.Add(production);
             }
 
