@@ -376,19 +376,19 @@ namespace ZendeRix.cs
             var expr = "CAST(s.InvId AS CHAR)";
             try
             {
-                var cs1 = await PelbeVanDb.MySQLStringAsync(
+                var charsetCollation = await PelbeVanDb.MySQLStringAsync(
                     "SELECT GROUP_CONCAT(DISTINCT CONCAT(CHARACTER_SET_NAME, ' ', COLLATION_NAME)) FROM INFORMATION_SCHEMA.COLUMNS "
                     + "WHERE TABLE_SCHEMA = DATABASE() AND ((TABLE_NAME = 'acctransaction' AND COLUMN_NAME = 'Reference') OR (TABLE_NAME = 'moredetails' AND COLUMN_NAME = 'RefNo'));",
                     cs, false) ?? "";
                 // exactly one charset and one collation shared by both columns, and
                 // both pass the identifier shape check before being substituted into
                 // the expression below, so no injection surface is added
-                var parts = cs1.Split(' ');
+                var parts = charsetCollation.Split(' ');
                 // GROUP_CONCAT gives one "charset collation" pair only when both columns agree,
                 // e.g. "utf8mb4 utf8mb4_general_ci" splits into two parts. Differing columns give
                 // a comma-joined list, and an empty reply gives one part; either way the plain
                 // CAST stays.
-                if (parts.Length == 2 && !cs1.Contains(',') && SafeName.IsMatch(parts[0]) && SafeName.IsMatch(parts[1]))
+                if (parts.Length == 2 && !charsetCollation.Contains(',') && SafeName.IsMatch(parts[0]) && SafeName.IsMatch(parts[1]))
                     expr = $"CAST(s.InvId AS CHAR CHARACTER SET {parts[0]}) COLLATE {parts[1]}";
             }
             catch { /* keep the plain CAST */ }
