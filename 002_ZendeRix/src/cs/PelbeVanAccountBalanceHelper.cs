@@ -392,11 +392,11 @@ public static class PelbeVanAccountBalanceHelper
             r =>
             {
                 DateTime? chq = SafeGetNullableDateTime(r, 4);
-                string ccc = "";
+                string cheqStatus = "";
                 // Column 6 is CheqStatus. If a query has fewer columns, the status stays empty,
                 // which AccTranLineMeta also uses for missing JSON.
                 if (r.FieldCount > 6 && !r.IsDBNull(6))
-                    ccc = r.GetString(6) ?? "";
+                    cheqStatus = r.GetString(6) ?? "";
                 return (
                     AccountDr: r.IsDBNull(0) ? "" : r.GetString(0),
                     AccountCr: r.IsDBNull(1) ? "" : r.GetString(1),
@@ -404,7 +404,7 @@ public static class PelbeVanAccountBalanceHelper
                     RowDate: SafeGetDateTime(r, 3, DateTime.Today),
                     ChqDate: chq,
                     Ccc: r.IsDBNull(5) ? "" : r.GetString(5),
-                    CheqStatus: ccc);
+                    CheqStatus: cheqStatus);
             }))
             list.Add(new AccTranLineMeta(t.AccountDr, t.AccountCr, t.Amount, t.RowDate, t.ChqDate, t.Ccc, t.CheqStatus));
 
