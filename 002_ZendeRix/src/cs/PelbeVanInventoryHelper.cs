@@ -571,8 +571,8 @@ namespace ZendeRix.cs
                 {
                     if (!(string.IsNullOrEmpty(ReportModel.PurchaseSear.Supplier)))
                     {
-                        string ss = PelbeVanDb.MEs(ReportModel.PurchaseSear.Supplier);
-                        supp = $" AND (i.`SupplierId` = '{ss}' OR i.`Supplier` = '{ss}' OR s.`SupplierId` = '{ss}' OR s.`Supplier` = '{ss}') ";
+                        string supplier = PelbeVanDb.MEs(ReportModel.PurchaseSear.Supplier);
+                        supp = $" AND (i.`SupplierId` = '{supplier}' OR i.`Supplier` = '{supplier}' OR s.`SupplierId` = '{supplier}' OR s.`Supplier` = '{supplier}') ";
                     }
                     else
                         supp = "";
@@ -993,8 +993,8 @@ namespace ZendeRix.cs
             var parentRow = group[0];
             // The parent's MoreDetailsJson is changed in place and reused by the merged row, so
             // the original parent row sees the same changes.
-            var mm = parentRow.MoreDetailsJson!;
-            mm.BatchSplits = new CollectionsObjectModel.ObservableCollection<BatchDetails>(
+            var parentDetails = parentRow.MoreDetailsJson!;
+            parentDetails.BatchSplits = new CollectionsObjectModel.ObservableCollection<BatchDetails>(
                 group.Select(m =>
                 {
                     // The batch is copied before Qty is set so the row's own Batch keeps its
@@ -1008,10 +1008,10 @@ namespace ZendeRix.cs
             // group.
             if (group.Count == 1)
             {
-                mm.BatchSplits = [];
-                mm.BatchGroup  = "";
+                parentDetails.BatchSplits = [];
+                parentDetails.BatchGroup  = "";
             }
-            mm.BillDiscountAlloc = group.Sum(m => m.MoreDetailsJson!.BillDiscountAlloc);
+            parentDetails.BillDiscountAlloc = group.Sum(m => m.MoreDetailsJson!.BillDiscountAlloc);
 
             // Qty, Free and itemDiscount are summed over the group; prices, tax, discount and all
             // other fields come from the first row only.
@@ -1036,7 +1036,7 @@ namespace ZendeRix.cs
                 Ref             = parentRow.Ref,
                 InvNo           = parentRow.InvNo,
                 InvId           = parentRow.InvId,
-                MoreDetailsJson = mm
+                MoreDetailsJson = parentDetails
             };
 
             int idx = result.IndexOf(parentRow);
