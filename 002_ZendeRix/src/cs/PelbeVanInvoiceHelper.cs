@@ -1008,9 +1008,9 @@ namespace ZendeRix.cs
                 // The source is marked Converted and the copies are inserted in one batch. The
                 // inserted invoicetype comes from modec, so the earlier update does not reach the
                 // copies.
-                var qq1 = await PelbeVanDb.MySQLWorkAsync($"update `{ConvertFromTable}` SET `invoicetype`='Converted' WHERE `InvoiceNo` = '{invoicenoSql}'; {sql1}; {sql2} {sql3}", "Converted");
+                var converted = await PelbeVanDb.MySQLWorkAsync($"update `{ConvertFromTable}` SET `invoicetype`='Converted' WHERE `InvoiceNo` = '{invoicenoSql}'; {sql1}; {sql2} {sql3}", "Converted");
 
-                if (!qq1)
+                if (!converted)
                 {
                     MessageBox2.GetService().ShowE("Invoice Format Error/Db Error", nameof(PipeLineCovert));
                 }
@@ -1091,7 +1091,7 @@ namespace ZendeRix.cs
         /// <param name="invNo">The invoice number for which the status is to be changed.</param>
         public static async Task changeStatus(string _status, string invNo)
         {
-            InvMoreDetails mm = new InvMoreDetails();
+            InvMoreDetails moreDetails = new InvMoreDetails();
             string refNo = PelbeVanDb.MEs(invNo ?? "");
 
             // Only the orders moredetails row for this number is read and written.
@@ -1101,19 +1101,19 @@ namespace ZendeRix.cs
             // is written back without it.
             if (ZendeRixHelper.IsValidJson(more))
             {
-                mm = JsonConvert.DeserializeObject<InvMoreDetails>(more) ?? new InvMoreDetails();
-                mm.Orderx.status = _status;
+                moreDetails = JsonConvert.DeserializeObject<InvMoreDetails>(more) ?? new InvMoreDetails();
+                moreDetails.Orderx.status = _status;
             }
 
-            var st = PelbeVanDb.MEs(JsonConvert.SerializeObject(mm, JsonSettings));
+            var st = PelbeVanDb.MEs(JsonConvert.SerializeObject(moreDetails, JsonSettings));
 
             await PelbeVanDb.MySQLWorkAsync($"UPDATE `moredetails` SET `MoreDetails`='{st}' WHERE `RefNo`='{refNo}' AND `Table`='orders';  ");
 
             // A status is pushed only for Galnorio orders that have a ViaRef and a status that
             // MapPosStatusToCloud maps. Unlike the push at 301, this one is awaited.
-            if (string.Equals(mm.Orderx?.Via, "Galnorio", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(moreDetails.Orderx?.Via, "Galnorio", StringComparison.OrdinalIgnoreCase))
             {
-                var viaRef = mm.Orderx?.ViaRef;
+                var viaRef = moreDetails.Orderx?.ViaRef;
                 if (!string.IsNullOrWhiteSpace(viaRef))
                 {
                     string? cloudStatus = GalnorioOrderStatus.MapPosStatusToCloud(_status);
@@ -2172,19 +2172,19 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                     }
                 }
 
-                var cd = ""; var dd = "";
+                var linesInsertHead = ""; var linesSql = "";
                 // With no written lines, as for a job card or an empty order, there is no
                 // main-table insert.
                 if (values.Count > 0)
                 {
-                    cd = "INSERT INTO `" + table + "` (`slno`, `ItemID`, `Item`, `Qty`, `Price`, `Vat`, `Disc`, `GTotal`, `Date`, `InvoiceNo`, `InvoiceNo1`, " +
+                    linesInsertHead = "INSERT INTO `" + table + "` (`slno`, `ItemID`, `Item`, `Qty`, `Price`, `Vat`, `Disc`, `GTotal`, `Date`, `InvoiceNo`, `InvoiceNo1`, " +
                      "`CosName`, `Cosid`, `Wholesale`, `Total`, `invoicetype`, `RetunAmt`, `Biller`, `BillStatus`, `Cashier`, `invvid`, `Time`, `Bundle`, " +
                       "`Qtyin`, `Tx`, `AgentId`, `TaxAmd`, `cashback`, `ccc`, `code`, `cusProfit`, `payment`, `card`, `cardpayment`, `cusother`, `mrp`, `moredetails`, `cusstate`, `CGST`, `SGST`, `IGST`,`cess`,`Alias`,`agent`,`Oldcredit`,`refinvoice`" + isref + isdatep + ") VALUES ";
-                    dd = cd + string.Join(", ", values) + "; ";
+                    linesSql = linesInsertHead + string.Join(", ", values) + "; ";
                 }
                 else
                 {
-                    dd = "";
+                    linesSql = "";
                 }
                 if (batchValues.Count > 0)
                 {
@@ -2192,13 +2192,13 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                     // inserting the new ones. This runs only when this save has batch rows.
                     if (_InvoiceDtx.editing)
                     {
-                        dd += $" DELETE FROM `batches` WHERE `table_name`= 'sales_items' " +
+                        linesSql += $" DELETE FROM `batches` WHERE `table_name`= 'sales_items' " +
                             $"AND `mode` = '{_InvoiceDtx.BillMode.ToString()}' " +
                             $"AND `ref_no` = '{PelbeVanDb.MEs(_preSaveInvoiceNo)}';";
                     }
 
-                    dd += " INSERT INTO `batches` (`batch_id`, `uid`, `ref_no`, `table_name`, `mode`, `batchno`, `mfg`, `exp`, `stockin`, `stockout`) VALUES ";
-                    dd = dd + string.Join(", ", batchValues) + "; ";
+                    linesSql += " INSERT INTO `batches` (`batch_id`, `uid`, `ref_no`, `table_name`, `mode`, `batchno`, `mfg`, `exp`, `stockin`, `stockout`) VALUES ";
+                    linesSql = linesSql + string.Join(", ", batchValues) + "; ";
                 }
                 // The number is requested again once if InvoiceNo is still empty, and the save
                 // stops after a second failure. A returned value of "x" is treated as an error
@@ -2405,8 +2405,8 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
 
                 // The two placeholder tokens written into every line and batch row are replaced
                 // only here, once the final display number and its numeric part are known.
-                dd = dd.Replace("_~TORLENOR_INFO_TEMP_INV_NO~_", invoiceNo2);
-                dd = dd.Replace("_~NO_PREFIX_TORLENOR_INFO_NO_SUFFIX_TEMP_INV_NO~_", invoiceNoNumeric);
+                linesSql = linesSql.Replace("_~TORLENOR_INFO_TEMP_INV_NO~_", invoiceNo2);
+                linesSql = linesSql.Replace("_~NO_PREFIX_TORLENOR_INFO_NO_SUFFIX_TEMP_INV_NO~_", invoiceNoNumeric);
                 // From here on, InvoiceNo and Table hold the new values even if the write below
                 // fails.
                 _InvoiceDtx.InvoiceNo = invoiceNo2;
@@ -2457,7 +2457,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                 // The statement order matters. Deletes run first because they match the same
                 // InvoiceNo the inserts write, and reversing them would remove the fresh rows. All
                 // parts go to the server in one call.
-                var dtx = _deleteMainTable + dd + moredetailssql + jcd + acctransactionSql;
+                var dtx = _deleteMainTable + linesSql + moredetailssql + jcd + acctransactionSql;
                 // Both flags are reset so the caller sees only the outcome of this save.
                 _InvoiceDtx.InvoiceSaveSuccess = false;
                 _InvoiceDtx.InvoiceSaveFailed = false;
@@ -7632,9 +7632,9 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                     if (isEdittingSameTable) trimEstimate = $"DELETE FROM `{dataTable}` WHERE `InvoiceNo` = '{PelbeVanDb.MEs(_od2)}'; ";
                     if (!string.IsNullOrWhiteSpace(_InvoiceDtx.InvoiceNoTemp) && _InvoiceDtx.InvoiceNoTemp == _od2 && _od2 != _InvoiceDtx.InvoiceNo && _InvoiceDtx.BillMode != BillMode.Return)
                     {
-                        var tx2 = string.IsNullOrWhiteSpace(_InvoiceDtx._tableTemp) ? dataTable : _InvoiceDtx._tableTemp;
-                        trimEstimate += $"DELETE FROM `{tx2}` WHERE `InvoiceNo` = '{PelbeVanDb.MEs(_InvoiceDtx.InvoiceNoTemp)}'; ";
-                        trimEstimate += $"DELETE FROM `moredetails` WHERE `Table` = '{tx2}' AND `RefNo` = '{PelbeVanDb.MEs(_InvoiceDtx.InvoiceNoTemp)}'; ";
+                        var tempTable = string.IsNullOrWhiteSpace(_InvoiceDtx._tableTemp) ? dataTable : _InvoiceDtx._tableTemp;
+                        trimEstimate += $"DELETE FROM `{tempTable}` WHERE `InvoiceNo` = '{PelbeVanDb.MEs(_InvoiceDtx.InvoiceNoTemp)}'; ";
+                        trimEstimate += $"DELETE FROM `moredetails` WHERE `Table` = '{tempTable}' AND `RefNo` = '{PelbeVanDb.MEs(_InvoiceDtx.InvoiceNoTemp)}'; ";
                     }
                 }
 
