@@ -97,7 +97,7 @@ namespace ZendeRix.cs
                             mainmodel.oitemsTemp.itemid="";
                         }
                     }
-                    catch (Exception yy)
+                    catch (Exception ex)
                     {
                     }
                 }
@@ -1859,7 +1859,7 @@ namespace ZendeRix.cs
                         else
                         { MessageBox2.GetService().ShowE("Please SELECT a row", "", 2); }
                     }
-                    catch (Exception ee) { MessageBox2.GetService().ShowMD(ee.Message, "", MessageBoxButton.OK, MessageBoxImage.None, false, "", "", ""); }
+                    catch (Exception ex) { MessageBox2.GetService().ShowMD(ex.Message, "", MessageBoxButton.OK, MessageBoxImage.None, false, "", "", ""); }
                 }
                 openstore = null;
             }
@@ -3592,8 +3592,8 @@ namespace ZendeRix.cs
                                                 new ProductCategoryLine {id = (ulong)ZendeRixHelper.ConvertToInt(subcatid)}
                                             };
                                             List<ProductImage> images = new List<ProductImage>();
-                                            string id1 = PelbeVanDb.MEs(item.UID ?? "");
-                                            string base64 = PelbeVanOnlineItemHelper2.GetService().GetBase64ForUID(id1);
+                                            string itemUid = PelbeVanDb.MEs(item.UID ?? "");
+                                            string base64 = PelbeVanOnlineItemHelper2.GetService().GetBase64ForUID(itemUid);
                                             var filerequest = new RestRequest("save_single_file", Method.Post);
                                             // The image is uploaded as a JPEG data URI, and the
                                             // upload reply body is used directly as the product
