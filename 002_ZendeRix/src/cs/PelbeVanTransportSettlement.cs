@@ -206,17 +206,17 @@ namespace ZendeRix.cs
             // 1. Re-read every ticked trip AT THE MOMENT OF POST and price it from its own
             //    fields. Nothing is taken on faith from what the user ticked.
             var trips = new List<(string TripNo, DateTime Date, string VehicleId, string VehicleNo, string Basis, string Unit, double Qty, double Rate, double Amount)>();
-            var pp = new Dictionary<string, object?> { ["@o"] = ownerId };
+            var prms = new Dictionary<string, object?> { ["@o"] = ownerId };
             // Each distinct trip number gets its own parameter, @t0, @t1 and so on, so the IN list
             // is never built from the raw values.
-            var tp = tripNos.Distinct().Select((n, i) => { pp["@t" + i] = n; return "@t" + i; }).ToList();
+            var tp = tripNos.Distinct().Select((n, i) => { prms["@t" + i] = n; return "@t" + i; }).ToList();
             await foreach (var t in PelbeVanDb.MySQLStreamAsync(
                 "SELECT `trip_no`,`trip_date`,`vehicle_id`,`vehicle_no`,`owner_basis`,`owner_unit`,`owner_qty`,`owner_rate`,`owner_amount` " +
                 $"FROM `{PelbeVanTransport.TripTable}` WHERE `trip_no` IN ({string.Join(",", tp)}) AND `owner_supplier_id` = @o " +
                 "AND `ownership` = 'Hired' AND `status` = 'Completed' AND `settlement_no` = '';",
                 r => (PelbeVanDb.SafeStr(r, "trip_no"), Convert.ToDateTime(r["trip_date"], CultureInfo.InvariantCulture),
                     PelbeVanDb.SafeStr(r, "vehicle_id"), PelbeVanDb.SafeStr(r, "vehicle_no"), PelbeVanDb.SafeStr(r, "owner_basis"),
-                    PelbeVanDb.SafeStr(r, "owner_unit"), D(r["owner_qty"]), D(r["owner_rate"]), D(r["owner_amount"])), cs, pp))
+                    PelbeVanDb.SafeStr(r, "owner_unit"), D(r["owner_qty"]), D(r["owner_rate"]), D(r["owner_amount"])), cs, prms))
                 trips.Add(t);
             // The query binds distinct numbers only, so duplicate ticks collapse. Any trip that is
             // no longer Hired, Completed, unstamped and of this owner drops out of the result, and
