@@ -1470,18 +1470,18 @@ namespace ZendeRix.cs
 					}
 
 					// Supplier ID from the first bill row.
-					var wwq2 = dosetable1.Rows[0]["SupplierId"].ToString();
+					var supplierId = dosetable1.Rows[0]["SupplierId"].ToString();
 					// An empty SupplierId becomes "0", so the balance lookup and the supplier
 					// query still get an id.
-					if (wwq2 == "") wwq2 = "0";
+					if (supplierId == "") supplierId = "0";
 					// With no cached balance, the balance is 0.
-					var accountBalance = (await PelbeVanAccountBalanceHelper.TryGetCachedBalanceAsync(wwq2, "", "")).GetValueOrDefault();
+					var accountBalance = (await PelbeVanAccountBalanceHelper.TryGetCachedBalanceAsync(supplierId, "", "")).GetValueOrDefault();
 					// The balance lookup above gets the id before MEs; only the SQL below uses the
 					// escaped form.
-					wwq2 = PelbeVanDb.MEs(wwq2);
+					supplierId = PelbeVanDb.MEs(supplierId);
 
 					// Bill summary amounts.
-					var wwq = $"SELECT SUM(TotalPrice * Qty) AS 'STotalPrice', SUM(Qty) AS 'TQty', SUM(TotalPrice) AS 'GTotalPrice', SUM(ItemSellingPrice) AS 'TSellingPrice', count(InvId) AS 'ItemCount', "+
+					var summarySql = $"SELECT SUM(TotalPrice * Qty) AS 'STotalPrice', SUM(Qty) AS 'TQty', SUM(TotalPrice) AS 'GTotalPrice', SUM(ItemSellingPrice) AS 'TSellingPrice', count(InvId) AS 'ItemCount', "+
 				          $"(SUM(TotalPrice) + {roundoff}) AS 'GTotalSumR', "+
 				          $"ROUND(SUM((ItemBuyingPrice * Qty) - itemDiscount), 2) AS 'Taxable', "+
 				          $"ROUND(SUM((((ItemBuyingPrice * Qty) - itemDiscount) * Tax) / 100), 2) AS 'TaxAmt', "+
@@ -1497,7 +1497,7 @@ namespace ZendeRix.cs
 					// dt2 is published before it is filled. The context holds this same instance,
 					// so the rows added below are visible through it.
 					ZendeRix.Models.PrintDesignModel._PrintDataTablelList.dt2 = dtl2;
-					await foreach (var row in PelbeVanDb.MySQLStreamAsync<object[]>(wwq, r =>
+					await foreach (var row in PelbeVanDb.MySQLStreamAsync<object[]>(summarySql, r =>
 					{
 						if (dt2Columns == null)
 						{
@@ -1520,7 +1520,7 @@ namespace ZendeRix.cs
 					ZendeRix.Models.PrintDesignModel._PrintDataTablelList.dt4 = new DataTable();
 					string[] dt4Columns = null;
 					await foreach (var r in PelbeVanDb.MySQLStreamAsync<Supplier>(
-						"SELECT * FROM supplier WHERE SupplierId = '" + wwq2 + "';", PelbeVanDb.MapSupplier))
+						"SELECT * FROM supplier WHERE SupplierId = '" + supplierId + "';", PelbeVanDb.MapSupplier))
 					{
 						if (dt4Columns == null)
 						{
@@ -1764,28 +1764,28 @@ namespace ZendeRix.cs
                 $"WHERE {tbl}.InvNo = '{invoiceno}' ", false);
 
             // Resolve the supplier id (explicit arg first, then any supplier column on the bill rows).
-            string wwq2 = supp ?? "";
+            string supplierId = supp ?? "";
             // An explicit supplier argument wins. Otherwise "SupplierId" is the moredetails suppId
             // alias, and "SupplierId_1" is the table's own column after suffixing, because the
             // alias comes first in the SELECT list.
-            if (wwq2 == "")
+            if (supplierId == "")
             {
                 foreach (var candidate in new[] { "SupplierId", "SupplierId_1" })
                 {
                     if (!dt1.Columns.Contains(candidate)) continue;
                     string v = Convert.ToString(dt1.Rows[0][candidate]);
-                    if (!string.IsNullOrEmpty(v)) { wwq2 = v; break; }
+                    if (!string.IsNullOrEmpty(v)) { supplierId = v; break; }
                 }
             }
             // When no id is found anywhere, "0" is used, as on the inventory bill.
-            if (wwq2 == "") wwq2 = "0";
-            wwq2 = PelbeVanDb.MEs(wwq2);
+            if (supplierId == "") supplierId = "0";
+            supplierId = PelbeVanDb.MEs(supplierId);
 
             // Supplier master row (same column contract as the inventory bill's dt4).
             var dt4 = new DataTable();
             string[] dt4Columns = null;
             await foreach (var r in PelbeVanDb.MySQLStreamAsync<Supplier>(
-                "SELECT * FROM supplier WHERE SupplierId = '" + wwq2 + "';", PelbeVanDb.MapSupplier))
+                "SELECT * FROM supplier WHERE SupplierId = '" + supplierId + "';", PelbeVanDb.MapSupplier))
             {
                 if (dt4Columns == null)
                 {
@@ -2574,9 +2574,9 @@ namespace ZendeRix.cs
                     }
                     else
                     {
-                        var kk = KotLevelKeys(new[] { kl }).FirstOrDefault();
+                        var levelKey = KotLevelKeys(new[] { kl }).FirstOrDefault();
                         // Levels without an expression add nothing to the grouping.
-                        if (kk.key != null) groupExprs.Add(kk.key);
+                        if (levelKey.key != null) groupExprs.Add(levelKey.key);
                     }
                 }
                 // GROUP BY and ORDER BY use the same expressions, so tickets come out in
