@@ -247,10 +247,10 @@ public static class CloudSyncV2
 
         // A database without the login table gets PelbeVan's own tables first.
         int tables;
-        await using (MySqlConnection c0 = new(V2ConnectionString(provider)))
+        await using (MySqlConnection conn = new(V2ConnectionString(provider)))
         {
-            await c0.OpenAsync(ct);
-            await using MySqlCommand cmd = new("SELECT COUNT(*) FROM information_schema.TABLES WHERE TABLE_SCHEMA = DATABASE() AND TABLE_NAME = 'login'", c0);
+            await conn.OpenAsync(ct);
+            await using MySqlCommand cmd = new("SELECT COUNT(*) FROM information_schema.TABLES WHERE TABLE_SCHEMA = DATABASE() AND TABLE_NAME = 'login'", conn);
             tables = Convert.ToInt32(await cmd.ExecuteScalarAsync(ct));
         }
         // No login table means PelbeVan's tables are missing.
