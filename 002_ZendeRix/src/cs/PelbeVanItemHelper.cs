@@ -1511,26 +1511,26 @@ namespace ZendeRix.cs;
             var jloc = AliasMoreDetailsValue("p", "LocationId", "''");
             String location = CollateUnicode("COALESCE(l.location,'')");
             String locationreal = CollateUnicode("l.location");
-            var bth = "";
+            var variantFilter = "";
 
             // A variant idx of 0 means no variant filter. The values are compared against the
             // aliased outer columns as strings.
             if (variant != null && variant.idx != 0)
             {
-                bth = $" AND Vidx = '{variant.idx}' ";
+                variantFilter = $" AND Vidx = '{variant.idx}' ";
                 if (!string.IsNullOrEmpty(variant.Code))
                 {
-                    bth += " AND VCode = '" + PelbeVanDb.MEs(variant.Code) + "' ";
+                    variantFilter += " AND VCode = '" + PelbeVanDb.MEs(variant.Code) + "' ";
                 }
                 else if (!string.IsNullOrEmpty(variant.Name))
                 {
                     // Without a code, a name matches either exactly or in the "Type/Name : Code"
                     // display form built for VName, e.g. 'Red' also matches 'Red : R01'.
-                    bth += $" AND (VName = '{PelbeVanDb.MEs(variant.Name)}' OR VName LIKE CONCAT('{PelbeVanDb.MEs(variant.Name)}', ' : %')) ";
+                    variantFilter += $" AND (VName = '{PelbeVanDb.MEs(variant.Name)}' OR VName LIKE CONCAT('{PelbeVanDb.MEs(variant.Name)}', ' : %')) ";
                 }
             }
             // Build date filter for the outer query
-            var dateFilter = $" WHERE (`Date` between '{fromD}' AND '{toD}') AND `UID` = '{id}' {bth} ";
+            var dateFilter = $" WHERE (`Date` between '{fromD}' AND '{toD}') AND `UID` = '{id}' {variantFilter} ";
 
             var Ledger = dateFilter;
             var ldloc = $" AND loc_id = '" + loc + "' ";
