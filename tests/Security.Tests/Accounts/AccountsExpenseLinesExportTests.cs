@@ -12,9 +12,9 @@ using static Security.Tests.Accounts.AccountsBooksTests;
 
 namespace Security.Tests.Accounts;
 
-/// <summary>Sweep 2 of accounts: the expense window's lines, the P&amp;L export and the cash flow, on a new database of its own.</summary>
+/// <summary>Accounts: the expense window's lines, the P&amp;L export and the cash flow, on a new database of its own.</summary>
 [Collection("db")]
-public class AccountsSweep2Tests : IClassFixture<NewBooks>
+public class AccountsExpenseLinesExportTests : IClassFixture<NewBooks>
 {
     private readonly VmDb.NoScreen _screen = VmDb.Screen();
 

@@ -8,9 +8,9 @@ using static Security.Tests.Accounts.AccountsBooksTests;
 
 namespace Security.Tests.Accounts;
 
-/// <summary>Sweep 3 of accounts: the day book's account, a multi-line expense edited, the cash flow's statement.</summary>
+/// <summary>Accounts: the day book's account, a multi-line expense edited, the cash flow's statement.</summary>
 [Collection("db")]
-public class AccountsSweep3Tests : IClassFixture<NewBooks>
+public class AccountsDayBookStatementTests : IClassFixture<NewBooks>
 {
     private readonly VmDb.NoScreen _screen = VmDb.Screen();
 

@@ -9,9 +9,9 @@ using static Security.Tests.Accounts.AccountsBooksTests;
 
 namespace Security.Tests.Accounts;
 
-/// <summary>Sweep of accounts, GST, HRM and reports on a new database of its own.</summary>
+/// <summary>Accounts, GST, HRM and reports on a new database of its own.</summary>
 [Collection("db")]
-public class AccountsSweepTests : IClassFixture<NewBooks>
+public class AccountsCashFlowSalaryTests : IClassFixture<NewBooks>
 {
     private readonly VmDb.NoScreen _screen = VmDb.Screen();
 
