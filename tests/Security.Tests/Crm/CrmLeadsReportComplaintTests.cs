@@ -13,11 +13,11 @@ using static ZendeRix.Models.ItemsModel;
 
 namespace Security.Tests.Crm;
 
-/// <summary>Second CRM sweep: the Leads Report's filters, the lead window, a subscription sold with ungrouped lines, the Complaint Report.</summary>
+/// <summary>CRM: the Leads Report's filters, the lead window, a subscription sold with ungrouped lines, the Complaint Report.</summary>
 [Collection("db")]
-public class CrmSweep2Tests
+public class CrmLeadsReportComplaintTests
 {
-    public CrmSweep2Tests(DbFixture db) { }
+    public CrmLeadsReportComplaintTests(DbFixture db) { }
 
     /// <summary>The leads saved, then the Leads Report page as it opens (staff list loaded, lead date).</summary>
     private static async Task<LeadsReportVM> Report(LeadsModel lead)

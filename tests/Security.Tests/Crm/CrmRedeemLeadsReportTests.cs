@@ -7,11 +7,11 @@ using ZendeRix.VM.Crm;
 
 namespace Security.Tests.Crm;
 
-/// <summary>Third CRM sweep: points redeem, the Leads Report's staff names and status choices.</summary>
+/// <summary>CRM: points redeem, the Leads Report's staff names and status choices.</summary>
 [Collection("db")]
-public class CrmSweep3Tests
+public class CrmRedeemLeadsReportTests
 {
-    public CrmSweep3Tests(DbFixture db) { }
+    public CrmRedeemLeadsReportTests(DbFixture db) { }
 
     [Fact]
     public async Task Redeem_window_keeps_the_customers_points_with_no_reward_settings_stored()

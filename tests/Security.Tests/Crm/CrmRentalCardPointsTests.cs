@@ -11,11 +11,11 @@ using static ZendeRix.Models.ItemsModel;
 
 namespace Security.Tests.Crm;
 
-/// <summary>Sweep of customers, complaints, job cards, bookings and rentals.</summary>
+/// <summary>Customers, complaints, job cards, bookings and rentals.</summary>
 [Collection("db")]
-public class CrmSweepTests
+public class CrmRentalCardPointsTests
 {
-    public CrmSweepTests(DbFixture db) { }
+    public CrmRentalCardPointsTests(DbFixture db) { }
 
     /// <summary>A rental item billed on the desk for a customer: picked, its rental period set (when given), then saved.</summary>
     private static async Task<InvoiceMainDatas> RentalBill(string counter, int next, Action<InvoiceMainDatas>? period = null)
