@@ -11,9 +11,9 @@ using static Security.Tests.Accounts.AccountsBooksTests;
 
 namespace Security.Tests.Hrm;
 
-/// <summary>HRM sweep 2: salary payment, payroll report.</summary>
+/// <summary>HRM: salary payment, payroll report.</summary>
 [Collection("db")]
-public class HrmSweep2Tests : IClassFixture<NewBooks>
+public class SalaryPaymentPayrollReportTests : IClassFixture<NewBooks>
 {
     private static async Task SaveRun(string refNo, params (string Id, string Name, double Net)[] staff)
     {
