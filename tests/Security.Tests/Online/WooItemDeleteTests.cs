@@ -9,11 +9,11 @@ using static ZendeRix.Models.UIModel;
 
 namespace Security.Tests.Online;
 
-/// <summary>Sweep of online stores, messaging, transport and outlets: one test per mended fault.</summary>
+/// <summary>Online stores, messaging, transport and outlets: one test per mended fault.</summary>
 [Collection("db")]
-public class OnlineSweepTests
+public class WooItemDeleteTests
 {
-    public OnlineSweepTests(DbFixture db) { }
+    public WooItemDeleteTests(DbFixture db) { }
 
     /// <summary>
     /// The online items grid's "Delete online" on a found item's row (UCwooitemGrid -> Onlinedelete), WOO store:

@@ -10,11 +10,11 @@ using static ZendeRix.Models.UIModel;
 
 namespace Security.Tests.Online;
 
-/// <summary>Second sweep of the online stores, transport, outlets and shell: one test per mended fault.</summary>
+/// <summary>The online stores, transport, outlets and shell: one test per mended fault.</summary>
 [Collection("db")]
-public class OnlineSweep2Tests
+public class EcwidItemSyncLoadTests
 {
-    public OnlineSweep2Tests(DbFixture db) { }
+    public EcwidItemSyncLoadTests(DbFixture db) { }
 
     /// <summary>The desktop's picture-file hand-offs; the item has no picture files and no Valtero id.</summary>
     private sealed class NoPictureFiles : IPelbeVanOnlineItemHelper

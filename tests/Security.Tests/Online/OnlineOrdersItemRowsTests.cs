@@ -11,11 +11,11 @@ using static ZendeRix.Models.UIModel;
 
 namespace Security.Tests.Online;
 
-/// <summary>Third sweep of the online stores' orders and item rows: one test per mended fault.</summary>
+/// <summary>The online stores' orders and item rows: one test per mended fault.</summary>
 [Collection("db")]
-public class OnlineSweep3Tests
+public class OnlineOrdersItemRowsTests
 {
-    public OnlineSweep3Tests(DbFixture db) { }
+    public OnlineOrdersItemRowsTests(DbFixture db) { }
 
     /// <summary>A shop on 127.0.0.1 that answers every request with <paramref name="reply"/> and logs it as "METHOD path".</summary>
     private static HttpListener Shop(ConcurrentQueue<string> log, out string url, string reply)
