@@ -7,11 +7,11 @@ using ZendeRix.VM.Purchase;
 
 namespace Security.Tests.Purchase;
 
-/// <summary>Sweep of purchase, stock and items: faults found driving the screens' view-models.</summary>
+/// <summary>Purchase, stock and items: faults found driving the screens' view-models.</summary>
 [Collection("db")]
-public class PurchaseSweepTests
+public class PurchaseOrderStockReportTests
 {
-    public PurchaseSweepTests(DbFixture db) { }
+    public PurchaseOrderStockReportTests(DbFixture db) { }
 
     [Fact]
     public async Task Requisition_imported_into_a_purchase_order_saves_its_line_with_its_supplier()
