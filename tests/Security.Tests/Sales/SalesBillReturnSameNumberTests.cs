@@ -10,11 +10,11 @@ using ZendeRix.VM.Sales;
 
 namespace Security.Tests.Sales;
 
-/// <summary>Sales sweep 2: the invoice report's reprint, and a bill and a return of one number opened, returned and edited apart.</summary>
+/// <summary>Sales: the invoice report's reprint, and a bill and a return of one number opened, returned and edited apart.</summary>
 [Collection("db")]
-public class SalesSweep2Tests
+public class SalesBillReturnSameNumberTests
 {
-    public SalesSweep2Tests(DbFixture db) { }
+    public SalesBillReturnSameNumberTests(DbFixture db) { }
 
     // Bill 3 (Blue pen, two days ago) and return 3 (Lamp, today, saved first), as in one database.
     const string BillAndReturn3 =

@@ -9,11 +9,11 @@ using ZendeRix.VM.Sales;
 
 namespace Security.Tests.Sales;
 
-/// <summary>Sales sweep: returns, estimates and orders, open bills, counters and the invoice report's actions.</summary>
+/// <summary>Sales: returns, estimates and orders, open bills, counters and the invoice report's actions.</summary>
 [Collection("db")]
-public class SalesSweepTests
+public class InvoiceReportReturnPrintTests
 {
-    public SalesSweepTests(DbFixture db) { }
+    public InvoiceReportReturnPrintTests(DbFixture db) { }
 
     [Fact]
     public async Task Reprinting_a_bill_from_the_invoice_report_prints_its_lines_without_the_return_of_its_number()

@@ -9,11 +9,11 @@ using ZendeRix.VM.Sales;
 
 namespace Security.Tests.SalesSweep3;
 
-/// <summary>Sweep 3: the sales return pay dialog leaves a return of the bill's number out of what the bill was paid.</summary>
+/// <summary>The sales return pay dialog leaves a return of the bill's number out of what the bill was paid.</summary>
 [Collection("db")]
-public class SalesSweep3Tests
+public class ReturnPayDialogTests
 {
-    public SalesSweep3Tests(DbFixture db) { }
+    public ReturnPayDialogTests(DbFixture db) { }
 
     [Fact]
     public async Task The_return_pay_dialog_shows_no_roundoff_of_a_return_of_the_bills_number()
