@@ -7,11 +7,11 @@ using ZendeRix.VM.Purchase;
 
 namespace Security.Tests.StockSweep3;
 
-/// <summary>Sweep 3 of purchase and stock: the purchase report keeps a purchase and the stock adjustment of its number apart.</summary>
+/// <summary>Purchase and stock: the purchase report keeps a purchase and the stock adjustment of its number apart.</summary>
 [Collection("db")]
-public class StockSweep3Tests
+public class PurchaseReportAdjustmentTests
 {
-    public StockSweep3Tests(DbFixture db) { }
+    public PurchaseReportAdjustmentTests(DbFixture db) { }
 
     /// <summary>The desktop side's item helper: records what the report's View opens.</summary>
     public class Viewer : ItemsMasterVMTests.Quiet

@@ -10,11 +10,11 @@ using static ZendeRix.Models.InvetoryModel;
 
 namespace Security.Tests.StockSweep2;
 
-/// <summary>Sweep 2 of purchase and stock: documents of one number kept apart, the damage report's dates, item merge.</summary>
+/// <summary>Purchase and stock: documents of one number kept apart, the damage report's dates, item merge.</summary>
 [Collection("db")]
-public class StockSweep2Tests
+public class StockDocumentsDamageMergeTests
 {
-    public StockSweep2Tests(DbFixture db) { }
+    public StockDocumentsDamageMergeTests(DbFixture db) { }
 
     private static Task<string> Details(string no) =>
         VmDb.Str("SELECT GROUP_CONCAT(CONCAT(`Table`, ':', `mode`) ORDER BY `Table`) FROM `moredetails` WHERE `RefNo` = @n;", ("@n", no));

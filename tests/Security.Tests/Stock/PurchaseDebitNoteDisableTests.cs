@@ -8,11 +8,11 @@ using ZendeRix.VM.Purchase;
 
 namespace Security.Tests.StockSweep4;
 
-/// <summary>Sweep 4 of purchase: a purchase or a debit note disabled leaves the other of its number alone.</summary>
+/// <summary>Purchase: a purchase or a debit note disabled leaves the other of its number alone.</summary>
 [Collection("db")]
-public class StockSweep4Tests
+public class PurchaseDebitNoteDisableTests
 {
-    public StockSweep4Tests(DbFixture db) { }
+    public PurchaseDebitNoteDisableTests(DbFixture db) { }
 
     [Fact]
     public async Task Purchase_disabled_leaves_the_refund_of_the_debit_note_of_its_number()
