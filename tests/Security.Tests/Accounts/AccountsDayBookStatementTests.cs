@@ -24,7 +24,7 @@ public class AccountsDayBookStatementTests : IClassFixture<NewBooks>
     /// <summary>A two-line expense paid from account <paramref name="from"/> (named <paramref name="name"/>), saved as the expense window saves it; its number.</summary>
     private static async Task<string> Expense(string from, string name, double a, double b)
     {
-        string rent = await Account("Sweep3 rent", 15, 168);
+        string rent = await Account("Day book rent", 15, 168);
         var exp = new ExpenceMainModel();
         exp.ExpenceEntry.Account = from;
         exp.ExpenceEntry.AccountRef = name;

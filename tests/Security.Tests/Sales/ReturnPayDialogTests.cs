@@ -7,7 +7,7 @@ using ZendeRix.Models;
 using ZendeRix.Models.SalesModel;
 using ZendeRix.VM.Sales;
 
-namespace Security.Tests.SalesSweep3;
+namespace Security.Tests.ReturnPayDialog;
 
 /// <summary>The sales return pay dialog leaves a return of the bill's number out of what the bill was paid.</summary>
 [Collection("db")]

@@ -6,7 +6,7 @@ using ZendeRix.Models;
 using ZendeRix.VM;
 using ZendeRix.VM.Purchase;
 
-namespace Security.Tests.StockSweep4;
+namespace Security.Tests.PurchaseDebitNoteDisable;
 
 /// <summary>Purchase: a purchase or a debit note disabled leaves the other of its number alone.</summary>
 [Collection("db")]

@@ -5,7 +5,7 @@ using ZendeRix.Constants;
 using ZendeRix.cs;
 using ZendeRix.VM.Purchase;
 
-namespace Security.Tests.StockSweep3;
+namespace Security.Tests.PurchaseReportAdjustment;
 
 /// <summary>Purchase and stock: the purchase report keeps a purchase and the stock adjustment of its number apart.</summary>
 [Collection("db")]

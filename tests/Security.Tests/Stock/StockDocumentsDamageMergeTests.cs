@@ -8,7 +8,7 @@ using ZendeRix.VM;
 using ZendeRix.VM.Purchase;
 using static ZendeRix.Models.InvetoryModel;
 
-namespace Security.Tests.StockSweep2;
+namespace Security.Tests.StockDocumentsDamageMerge;
 
 /// <summary>Purchase and stock: documents of one number kept apart, the damage report's dates, item merge.</summary>
 [Collection("db")]
