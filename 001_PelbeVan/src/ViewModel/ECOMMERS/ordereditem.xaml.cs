@@ -134,7 +134,7 @@ namespace PelbeVan.ViewModel.ECOMMERS
             WooCommerceNET.RestAPI rest = new WooCommerceNET.RestAPI(ZendeRix.Models.SettingsModel._PelbevanSet.ecom.woocom.WooServer, ZendeRix.Models.SettingsModel._PelbevanSet.ecom.woocom.Wookey, ZendeRix.Models.SettingsModel._PelbevanSet.ecom.woocom.Woosecret);
             DataTable ressid = null;
             var query = "";
-            // COALESCE turns a missing $.ecom.Woo.id into '', so comparing with '' selects items
+            // COALESCE turns a missing $.ecom.Woo.id into '', so comparing with '' leaves out items
             // that have no Woo id.
             var wooialas = "COALESCE(moredetails->> '$.ecom.Woo.id', '')";
             var woo = ZendeRix.cs.PelbeVanDb.MySQLString("SELECT "+wooialas+" FROM items");
@@ -151,7 +151,7 @@ namespace PelbeVan.ViewModel.ECOMMERS
 
             // Grouping by UID collapses the duplicate rows the stock and category joins can
             // produce.
-            ressid = ZendeRix.cs.PelbeVanDb.MySQLSelectAda(query + " where "+ wooialas + "='' group by UID;");
+            ressid = ZendeRix.cs.PelbeVanDb.MySQLSelectAda(query + " where "+ wooialas + "!='' group by UID;");
             if (rest == null) return;
             WooCommerceNET.WooCommerce.v3.WCObject wc = new WooCommerceNET.WooCommerce.v3.WCObject(rest);
 
@@ -161,7 +161,7 @@ namespace PelbeVan.ViewModel.ECOMMERS
             foreach (DataRow a in ressid.Rows)
             {
                 if (rest == null) return;
-                await wc.Product.Update(87, new WooCommerceNET.WooCommerce.v3.Product()
+                await wc.Product.Update((ulong)ZendeRix.cs.ZendeRixHelper.ConvertToInt(a["wooid"].ToString()), new WooCommerceNET.WooCommerce.v3.Product()
                 {
                     stock_quantity = ZendeRix.cs.ZendeRixHelper.ConvertToInt(a["Stock"].ToString())});
             }
