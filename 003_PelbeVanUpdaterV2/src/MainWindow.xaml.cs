@@ -18,7 +18,7 @@ namespace PelbeVan_UpdaterV2
     /// </summary>
     public partial class MainWindow : Window
     {
-        private const string BaseUrl = "http://update.updater-host.example/";
+        private const string BaseUrl = "https://update.updater-host.example/";
         private DispatcherTimer closeTimer;
         private int remainingTime = 30;
         private MainWindow.UpdaterVM VM = new MainWindow.UpdaterVM();
