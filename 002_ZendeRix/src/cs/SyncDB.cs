@@ -70,7 +70,7 @@ namespace ZendeRix.cs
         public static SyncDB.SyncVM _syncVM = new();
 
         private static readonly RestClient _backupClient = new RestClient("https://sync-api.example:8081/");
-        private static readonly RestClient _switchClient = new RestClient("http://sync-api.example:8080");
+        private static readonly RestClient _switchClient = new RestClient("https://sync-api.example:8081");
 
         // Row states in the `syc` outbox.
         private const string SycPending = "";

@@ -1,5 +1,9 @@
 using System.IO;
 using System.IO.Compression;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Text;
 using MySqlConnector;
 using Security.Tests.Db;
 using Security.Tests.VM;
@@ -83,5 +87,46 @@ public class BackupTests
             Assert.Empty(Directory.GetFiles(dir));
         }
         finally { Directory.Delete(dir, true); }
+    }
+}
+
+/// <summary>Runs alone: the case below points the process-wide proxy at a loopback listener.</summary>
+[CollectionDefinition("proxy", DisableParallelization = true)]
+public class ProxyCollection { }
+
+/// <summary>
+/// The statement manual sync sends (SyncDB.manualBackup) goes to the sync server over TLS. The program's fixed
+/// address reaches a loopback stand-in through the proxy setting; the stand-in reads the first request and refuses it.
+/// </summary>
+[Collection("proxy")]
+public class BackupSendTests
+{
+    [Fact]
+    public async Task Manual_sync_sends_the_statement_over_https()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var seen = Task.Run(async () =>
+        {
+            using var client = await listener.AcceptTcpClientAsync();
+            var stream = client.GetStream();
+            var head = new StringBuilder();
+            var one = new byte[1];
+            while (!head.ToString().EndsWith("\r\n\r\n") && await stream.ReadAsync(one) == 1) head.Append((char)one[0]);
+            await stream.WriteAsync(Encoding.ASCII.GetBytes("HTTP/1.1 403 Forbidden\r\nContent-Length: 0\r\nConnection: close\r\n\r\n"));
+            return head.ToString();
+        });
+        var proxy = HttpClient.DefaultProxy;
+        HttpClient.DefaultProxy = new WebProxy("http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port, true);
+        try
+        {
+            Assert.False(await SyncDB.manualBackup("SELECT 1;"));
+            Assert.StartsWith("CONNECT sync-api.example:8081 ", await seen.WaitAsync(TimeSpan.FromSeconds(30)));
+        }
+        finally
+        {
+            HttpClient.DefaultProxy = proxy;
+            listener.Stop();
+        }
     }
 }
