@@ -401,7 +401,7 @@ namespace ZendeRix.cs
             try
             {
 
-                var client = new RestClient("http://backup.hq-sync.example:8080");
+                var client = new RestClient("https://backup.hq-sync.example:8081");
                 var request = new RestRequest("pelbevan_database_switch", Method.Post);
 
                 request.AddJsonBody(new SyncData()
