@@ -50,11 +50,12 @@ namespace PelbeVan.Pages.Sales
         }
 
         /// <summary>
-        /// Clears the shared header no matter which page set its current content.
+        /// Clears the shared header only while it still holds this page's export toolbar.
         /// </summary>
         private void ClearBreadcrumbExport()
         {
-            PelbeVan.cs.MainStatic.mainVM.RightHeaderContent = null;
+            if (PelbeVan.cs.MainStatic.mainVM.RightHeaderContent == _exportControl)
+                PelbeVan.cs.MainStatic.mainVM.RightHeaderContent = null;
             _exportControl = null;
         }
 
