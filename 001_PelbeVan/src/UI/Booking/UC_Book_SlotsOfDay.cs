@@ -21,9 +21,12 @@ namespace PelbeVan.UI.Booking
         /// </summary>
         void LoadBookingDay()
         {
-            // The copy is what gets bound, so the start-time change on the next line lands on
-            // _slot, not on PelbevanPref._bookingMain itself.
+            // The copy is what gets bound; its unit, day and slot are copied too, so the start-time
+            // change below lands on _slot, not on PelbevanPref._bookingMain itself.
             _slot = PelbevanPref._bookingMain.ShallowCopy();
+            _slot.tempUnits = _slot.tempUnits.ShallowCopy();
+            _slot.tempUnits.tempDay = _slot.tempUnits.tempDay.ShallowCopy();
+            _slot.tempUnits.tempDay.tempSlot = PelbevanPref._bookingMain.tempUnits.tempDay.tempSlot.ShallowCopy();
             _slot.tempUnits.tempDay.tempSlot.from = DateTime.Now;
             CusSlots.DataContext = _slot;
 

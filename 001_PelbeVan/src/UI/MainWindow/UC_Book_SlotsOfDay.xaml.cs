@@ -23,14 +23,17 @@ namespace PelbeVan.UI.MainWindow
 
         }
         /// <summary>
-        /// Works on a shallow copy of the shared booking settings, so replaced values stay local,
-        /// but nested objects such as tempSlot are shared and edits to them reach the original.
+        /// Works on a copy of the shared booking settings whose unit, day and slot are copied too,
+        /// so edits to tempSlot stay local and do not reach the original.
         /// </summary>
         private void LoadBookingDay()
         {
 
 
             _slot = PelbevanPref._bookingMain.ShallowCopy();
+            _slot.tempUnits = _slot.tempUnits.ShallowCopy();
+            _slot.tempUnits.tempDay = _slot.tempUnits.tempDay.ShallowCopy();
+            _slot.tempUnits.tempDay.tempSlot = PelbevanPref._bookingMain.tempUnits.tempDay.tempSlot.ShallowCopy();
             _slot.tempUnits.tempDay.tempSlot.from = System.DateTime.Now;
             this.CusSlots.DataContext = _slot;
 
