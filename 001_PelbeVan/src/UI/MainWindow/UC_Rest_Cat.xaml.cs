@@ -32,7 +32,7 @@ namespace PelbeVan.UI.MainWindow
 
         private void Button_Click(object sender, RoutedEventArgs e)
         {
-            ZendeRix.cs.InvoiceStatic._CurrentInvoice.UI.ShowMenu = true;
+            if (ZendeRix.cs.InvoiceStatic._CurrentInvoice != null) { ZendeRix.cs.InvoiceStatic._CurrentInvoice.UI.ShowMenu = true; }
             ZendeRix.Models.ItemsModel._itemCategory.ShowSearch = false;
             ZendeRix.Models.ItemsModel._itemCategory.ShowCatItems();
             // Clear every category's highlight so at most this one stays selected.
@@ -69,7 +69,7 @@ namespace PelbeVan.UI.MainWindow
 
         private void btnSubCat_Click(object sender, RoutedEventArgs e)
         {
-            ZendeRix.cs.InvoiceStatic._CurrentInvoice.UI.ShowMenu = true;
+            if (ZendeRix.cs.InvoiceStatic._CurrentInvoice != null) { ZendeRix.cs.InvoiceStatic._CurrentInvoice.UI.ShowMenu = true; }
             ZendeRix.Models.ItemsModel._itemCategory.ShowSearch = false;
             ZendeRix.Models.ItemsModel._itemCategory.ShowCatItems();
             ZendeRix.Models.ItemsModel._itemCategory.Data.All(x =>
