@@ -27,6 +27,7 @@ namespace PelbeVan
         double discBefore = 0;
         double discBeforeExcl = 0;
         bool _totalDisc = false;
+        bool _discApplied = false;
         /// <summary>
         /// totalDisc picks the mode for the whole dialog. A non-empty uniqueId opens that item
         /// straight into the single-item editor.
@@ -75,12 +76,12 @@ namespace PelbeVan
         /// discounts. Item mode re-checks each item against the user's discount limit. Answering No
         /// drops that item's discount entirely, both disc and discWTxP.
         /// </summary>
-        public async void add(System.ComponentModel.CancelEventArgs e)
+        public async Task add(System.ComponentModel.CancelEventArgs e)
         {
 
             if (_totalDisc)
             {
-                SetTotalDisc();
+                await SetTotalDisc();
             }
             else
             {
@@ -113,7 +114,7 @@ namespace PelbeVan
         /// Applies the totals column. A changed percentage takes priority over the amount boxes,
         /// and the method returns without looking at them.
         /// </summary>
-        public async void SetTotalDisc()
+        public async Task SetTotalDisc()
         {
             if (_InvoiceDtx == null)
             {
@@ -263,10 +264,19 @@ namespace PelbeVan
 
         /// <summary>
         /// Done, Close, Escape, Enter and the DialogHost all end here, so none of them skips add().
+        /// When add() has to ask first, the close is held back until it has finished and then made
+        /// again.
         /// </summary>
-        private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
+        private async void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
-            add(e);
+            if (_discApplied) return;
+            e.Cancel = true;
+            var adding = add(e);
+            // Nothing to ask: add() has already set e.Cancel back to false, so the window closes now.
+            if (adding.IsCompleted) return;
+            await adding;
+            _discApplied = true;
+            Close();
         }
 
         private void btnEdit_Click(object sender, RoutedEventArgs e)
