@@ -419,7 +419,7 @@ SELECT 'Debit Note' AS 'NatureDocument',`MinInvoice`, `MaxInvoice`, `Cancelled`,
 
                 excelList.Add(new ExcelModel() { Head = "cdnrs", table = PelbeVanHelper.ToDataTablex1(cdnrsx) });
 
-                foreach (var i in _gstModel.cdnrS)
+                foreach (var i in _gstModel.cdnurS)
                 {
                     CdnurExcelModel b2bexcelmodel = new CdnurExcelModel()
                     {
@@ -427,7 +427,7 @@ SELECT 'Debit Note' AS 'NatureDocument',`MinInvoice`, `MaxInvoice`, `Cancelled`,
                         Cess_Amount = i.cess.ToString(),
                         Note_Date = i.idt,
                         Note_Number = i.inum,
-                        UR_Type = i.custName,
+                        UR_Type = i.inv_typ,
                         Note_Value = "",
                         Place_of_Supply = i.pos,
                         Rate = i.Rate.ToString(),
