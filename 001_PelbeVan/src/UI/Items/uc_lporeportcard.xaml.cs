@@ -51,11 +51,11 @@ namespace PelbeVan.UI.Items
                     (this.DataContext as InvetoryList).Data.All(x =>
                     {
                         x.moredetails.Status = "Disabled";
-                        // Each line's own moredetails is serialized, but every UPDATE filters only
-                        // by InvId, so each statement rewrites all rows of the order.
+                        // Each line's own moredetails is serialized and written to that line's
+                        // row only, found by InvId and the line's item uid.
                         string _moredetails = JsonConvert.SerializeObject(x.moredetails, ZendeRixHelper.JsonSettings);
                         query = query + $" UPDATE lpo set moredetails = '{PelbeVanDb.MEs(_moredetails)}' where InvId = '" +
-                            PelbeVanDb.MEs((this.DataContext as InvetoryList).InvId.ToString()) + "'; ";
+                            PelbeVanDb.MEs((this.DataContext as InvetoryList).InvId.ToString()) + "' AND uid = '" + PelbeVanDb.MEs(x.uid) + "'; ";
                         return true;
 
                     });
