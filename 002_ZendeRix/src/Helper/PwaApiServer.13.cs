@@ -2039,7 +2039,7 @@ namespace ZendeRix.Helper
 
         private static async System.Threading.Tasks.Task CancelOrderDb(string invoiceNo, string reason, string actorId, string actorName)
         {
-            double.TryParse(await ScalarAsync("SELECT SUM(`GTotal`) FROM `orders` WHERE `InvoiceNo`='" + Es(invoiceNo) + "';"), out double amount);
+            double.TryParse(await ScalarAsync("SELECT SUM(`GTotal`) FROM `orders` WHERE `InvoiceNo`='" + Es(invoiceNo) + "' AND COALESCE(`refinvoice`,'') NOT IN ('delete1','delete');"), out double amount);
             string priorStatus = await ScalarAsync($"SELECT `MoreDetails`->>'$.Orderx.status' FROM `moredetails` WHERE `Table`='orders' AND `RefNo`='{Es(invoiceNo)}' AND `mode` IN {OrderModes} ORDER BY `id` DESC LIMIT 1;");
             // Only orders that already reached the kitchen get a void ticket.
             if (priorStatus != "Open" && priorStatus != "Hold" && priorStatus != "Cancelled")

@@ -362,7 +362,7 @@ namespace ZendeRix.Helper
 		private static async Task<double> OrderTotalAsync(string invoiceNo, string table = "orders")
 			=> double.TryParse(await ScalarAsync(
 				$"SELECT ROUND(COALESCE(SUM(`GTotal`),0),2) FROM `{table}` WHERE `InvoiceNo`='{Es(invoiceNo)}'" +
-				(table == "sales_items" ? " AND `BillStatus`!='Disable';" : ";")),
+				(table == "sales_items" ? " AND `BillStatus`!='Disable';" : " AND COALESCE(`refinvoice`,'') NOT IN ('delete1','delete');")),
 				System.Globalization.NumberStyles.Any,
 				System.Globalization.CultureInfo.InvariantCulture, out var t) ? t : 0;
 
@@ -2912,7 +2912,7 @@ namespace ZendeRix.Helper
         {
             double amount = 0;
             // If the order has no rows, SUM gives NULL, the parse fails and the amount stays 0.
-            double.TryParse((await ScalarAsync($"SELECT SUM(`GTotal`) FROM `orders` WHERE `InvoiceNo`='{Es(invoiceNo)}';")), out amount);
+            double.TryParse((await ScalarAsync($"SELECT SUM(`GTotal`) FROM `orders` WHERE `InvoiceNo`='{Es(invoiceNo)}' AND COALESCE(`refinvoice`,'') NOT IN ('delete1','delete');")), out amount);
 
             string? priorStatus = await ScalarAsync(
                 $"SELECT `MoreDetails`->>'$.Orderx.status' FROM `moredetails` WHERE `Table`='orders' AND `RefNo`='{Es(invoiceNo)}' AND `mode` IN {PwaApiServer.OrderModes} ORDER BY `id` DESC LIMIT 1;");
