@@ -4009,7 +4009,7 @@ namespace ZendeRix.Helper
                     status = orderxStatus == "BillRequested" ? "Served" : (string?)paper["status"] ?? "Preparing",
                     bill_requested = orderxStatus == "BillRequested",
                     total = ((double?)paper["total"]) ?? 0,
-                    vat = ((double?)paper["discount"]) ?? 0,
+                    vat = ((double?)paper["taxTotal"]) ?? 0,
                     items = ((paper["items"] as JArray) ?? new JArray()).OfType<JObject>().Select(i => new
                     {
                         item = (string)i["productName"],

@@ -7,7 +7,7 @@ using ZendeRix.Helper;
 
 namespace Security.Tests.Restaurant;
 
-/// <summary>The amounts the PWA API reports for a running order (cancel, bill check).</summary>
+/// <summary>The amounts the PWA API reports for a running order (kiosk table screen, cancel, bill check).</summary>
 [Collection("db")]
 public class PwaOrderAmountsTests
 {
@@ -37,6 +37,21 @@ public class PwaOrderAmountsTests
             "'{\"Orderx\":{\"status\":\"Open\",\"Flr\":\"1\",\"BookingTables\":[\"T5\"],\"History\":[]}}');",
             new Dictionary<string, object?> { ["@no"] = no }));
         return no;
+    }
+
+    [Fact]
+    public async Task The_kiosk_table_screen_shows_the_orders_tax_as_its_vat()
+    {
+        string no = await RunningOrder();
+        var kioskType = typeof(PwaApiServer).GetNestedType("KioskIdentity", BindingFlags.NonPublic)!;
+        var kiosk = Activator.CreateInstance(kioskType, "1", "Kiosk", "table", "1:T5", 1);
+
+        var (code, json) = await Call<Task<(int, string)>>("KioskTableState", kiosk);
+
+        Assert.Equal(200, code);
+        var order = JObject.Parse(json)["order"]!;
+        Assert.Equal(no, (string?)order["id"]);
+        Assert.Equal(5, (double)order["vat"]!);
     }
 
     [Fact]
