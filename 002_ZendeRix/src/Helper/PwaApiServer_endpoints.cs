@@ -4006,16 +4006,16 @@ namespace ZendeRix.Helper
                 {
                     id = invoiceNo,
                     invoice_prefix = signals.Count > 0 ? signals[0].Kot : "",
-                    status = orderxStatus == "BillRequested" ? "Served" : (string?)paper["status"] ?? "Preparing",
+                    status = orderxStatus == "BillRequested" ? "Served" : (string?)paper["orderStatus"] ?? "Preparing",
                     bill_requested = orderxStatus == "BillRequested",
-                    total = ((double?)paper["total"]) ?? 0,
+                    total = ((double?)paper["grandTotal"]) ?? 0,
                     vat = ((double?)paper["taxTotal"]) ?? 0,
-                    items = ((paper["items"] as JArray) ?? new JArray()).OfType<JObject>().Select(i => new
+                    items = ((paper["lines"] as JArray) ?? new JArray()).OfType<JObject>().Select(i => new
                     {
-                        item = (string)i["productName"],
-                        qty = ((double?)i["qty"]) ?? 0,
+                        item = (string)i["itemName"],
+                        qty = ((double?)i["qtyBilled"]) ?? 0,
                         total = ((double?)i["lineTotal"]) ?? 0,
-                        notes = (string)i["notes"],
+                        notes = (string)i["instructions"],
                     }),
                     order_date = (string)paper["createdAt"],
                     last_round_at = roundAt,

@@ -40,7 +40,7 @@ public class PwaOrderAmountsTests
     }
 
     [Fact]
-    public async Task The_kiosk_table_screen_shows_the_orders_tax_as_its_vat()
+    public async Task The_kiosk_table_screen_shows_the_running_orders_status_items_total_and_tax()
     {
         string no = await RunningOrder();
         var kioskType = typeof(PwaApiServer).GetNestedType("KioskIdentity", BindingFlags.NonPublic)!;
@@ -52,6 +52,12 @@ public class PwaOrderAmountsTests
         var order = JObject.Parse(json)["order"]!;
         Assert.Equal(no, (string?)order["id"]);
         Assert.Equal(5, (double)order["vat"]!);
+        // The rest of the screen: the order's status, its total and the items still on it.
+        Assert.Equal("Open", (string?)order["status"]);
+        Assert.Equal(105, (double)order["total"]!);
+        var item = Assert.Single((JArray)order["items"]!);
+        Assert.Equal("Tea", (string?)item["item"]);
+        Assert.Equal(1, (double)item["qty"]!);
     }
 
     [Fact]
