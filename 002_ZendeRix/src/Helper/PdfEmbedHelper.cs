@@ -3,8 +3,8 @@ namespace ZendeRix.Helper
     public static class PdfEmbedHelper
     {
         /// <summary>
-        /// Returns the input bytes unchanged when xref, catalog, its object header or root cannot
-        /// be found.
+        /// Returns the input bytes unchanged when xref, catalog, its object header or end or root
+        /// cannot be found.
         /// </summary>
         public static byte[] EmbedXmlInPdf(byte[] pdfBytes, string xml, string fileName = "invoice.xml")
         {
@@ -69,22 +69,29 @@ namespace ZendeRix.Helper
             {
                 return pdfBytes;
             }
-            if (pdfText.LastIndexOf(" 0 obj", catalogIndex) < 0)
+            int catalogHeader = pdfText.LastIndexOf(" 0 obj", catalogIndex);
+            if (catalogHeader < 0)
             {
                 return pdfBytes;
             }
             string namesEntry = $" /Names {namesObject} 0 R";
             // The /Names entry is inserted just before the first ">>" after the catalog type.
             int catalogEnd = pdfText.IndexOf(">>", catalogIndex);
-            if (catalogEnd < 0)
+            int catalogObjectEnd = pdfText.IndexOf("endobj", catalogEnd + 1);
+            if (catalogEnd < 0 || catalogObjectEnd < 0)
             {
                 return pdfBytes;
             }
-            byte[] headBytes = System.Text.Encoding.Latin1.GetBytes(pdfText.Substring(0, catalogEnd));
+            // The original file stays byte for byte, so its table's offsets still hold, and the
+            // catalog with the /Names entry is appended as a new revision of the same object.
+            int catalogStart = pdfText.LastIndexOfAny(new[] { '\n', '\r', ' ' }, catalogHeader - 1) + 1;
+            byte[] headBytes = System.Text.Encoding.Latin1.GetBytes(pdfText.Substring(catalogStart, catalogEnd - catalogStart));
             byte[] namesEntryBytes = System.Text.Encoding.Latin1.GetBytes(namesEntry);
-            // Copies up to the last "xref" keyword, which leaves the old table and trailer out.
-            byte[] restBytes = System.Text.Encoding.Latin1.GetBytes(pdfText.Substring(catalogEnd, xrefIndex - catalogEnd));
+            byte[] restBytes = System.Text.Encoding.Latin1.GetBytes(pdfText.Substring(catalogEnd, catalogObjectEnd + 6 - catalogEnd) + "\n");
             using System.IO.MemoryStream memoryStream = new System.IO.MemoryStream();
+            memoryStream.Write(pdfBytes, 0, pdfBytes.Length);
+            memoryStream.WriteByte((byte)'\n');
+            int catalogOffset = (int)memoryStream.Position;
             memoryStream.Write(headBytes, 0, headBytes.Length);
             memoryStream.Write(namesEntryBytes, 0, namesEntryBytes.Length);
             memoryStream.Write(restBytes, 0, restBytes.Length);
@@ -96,11 +103,17 @@ namespace ZendeRix.Helper
             int filespecOffset = (int)memoryStream.Position;
             memoryStream.Write(objectsBytes, 0, objectsBytes.Length);
             int xrefOffset = (int)memoryStream.Position;
-            // This subsection starts at the stream object and lists three entries. The names
-            // object's offset is the filespec offset plus the filespec text length, so this
-            // literal must stay identical to the one built above.
-            string xrefSection = $"xref\n0 1\n0000000000 65535 f \n{streamObject} 3\n{streamOffset:D10} 00000 n \n{filespecOffset:D10} 00000 n \n{filespecOffset + $"{filespecObject} 0 obj\n<< /Type /Filespec /F ({fileName}) /UF ({fileName}) /EF << /F {streamObject} 0 R >> >>\nendobj\n".Length:D10} 00000 n \n";
-            int previousXref = xrefIndex;
+            // This subsection starts at the stream object and lists three entries, and a second
+            // one gives the catalog's new revision. The names object's offset is the filespec
+            // offset plus the filespec text length, so this literal must stay identical to the
+            // one built above.
+            string xrefSection = $"xref\n0 1\n0000000000 65535 f \n{streamObject} 3\n{streamOffset:D10} 00000 n \n{filespecOffset:D10} 00000 n \n{filespecOffset + $"{filespecObject} 0 obj\n<< /Type /Filespec /F ({fileName}) /UF ({fileName}) /EF << /F {streamObject} 0 R >> >>\nendobj\n".Length:D10} 00000 n \n{pdfText.Substring(catalogStart, catalogHeader - catalogStart)} 1\n{catalogOffset:D10} 00000 n \n";
+            // The last "xref" is the one in "startxref"; the number after it is where the old
+            // table starts.
+            if (!int.TryParse(pdfText.Substring(xrefIndex + 4).Trim().Split('\n', '\r', ' ')[0], out int previousXref))
+            {
+                return pdfBytes;
+            }
             string trailer = $"trailer\n<< /Size {namesObject + 1} /Prev {previousXref} /Root ";
             // The root reference is taken from the first "/Root " in the original file.
             int rootIndex = pdfText.IndexOf("/Root ");
