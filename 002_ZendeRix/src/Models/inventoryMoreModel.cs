@@ -2931,7 +2931,7 @@ namespace ZendeRix.Models
                 x.ShipmentX = ShipmentX.ShallowCopy();
                 x.Orderx = Orderx.ShallowCopy();
                 x.PayX = PayX.ShallowCopy();
-                x.Data?.Clear();
+                x.Data = new ObservableCollection<InvetoryItem>();
                 foreach (var c in Data)
                 {
                     x.Data?.Add(c.ShallowCopy());
