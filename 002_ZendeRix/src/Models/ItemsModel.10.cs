@@ -31,10 +31,18 @@ namespace ZendeRix.Models
             /// derived from the TotalTax held at that moment, so Vat and Cess must be set before
             /// PriceWithoutTax. Assigning an unchanged PriceWithoutTax returns early and does not
             /// reprice. Vat and Cess are not read from JSON, so during deserialization Price is
-            /// derived from whatever tax the object already holds.
+            /// left as stored.
             /// </summary>
             [System.ComponentModel.DefaultValue(0.0)]
-            public double PriceWithoutTax { get { return _priceWithoutTax; } set { if (_priceWithoutTax == value) { return; } _priceWithoutTax = value; OnPropertyChanged(nameof(PriceWithoutTax)); _Price = cs.ZendeRixHelper.TaxCalc(value, TotalTax, true); PriceChange(); } }
+            public double PriceWithoutTax { get { return _priceWithoutTax; } set { if (_priceWithoutTax == value) { return; } _priceWithoutTax = value; OnPropertyChanged(nameof(PriceWithoutTax)); if (!IsDeserializing) { _Price = cs.ZendeRixHelper.TaxCalc(value, TotalTax, true); } PriceChange(); } }
+
+            [System.Runtime.Serialization.OnDeserializing]
+            internal void OnDeserializing(System.Runtime.Serialization.StreamingContext context) => IsDeserializing = true;
+
+            [System.Runtime.Serialization.OnDeserialized]
+            internal void OnDeserialized(System.Runtime.Serialization.StreamingContext context) => IsDeserializing = false;
+
+            bool IsDeserializing;
 
             /// <summary>
             /// Changing Vat only raises notifications and does not recompute Price. The

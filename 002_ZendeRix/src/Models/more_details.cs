@@ -5671,11 +5671,24 @@ namespace ZendeRix.Models
                     OnPropertyChanged();
                     // Same pairing in reverse. Whichever of Price and PriceWithoutTax is assigned
                     // last decides the other. When loading JSON, Vat and Cess are still zero, so
-                    // the other price is derived at zero tax.
-                    _Price = TaxCalc(value, TotalTax, true);
+                    // Price is left as stored rather than derived at zero tax.
+                    if (!IsDeserializing)
+                        _Price = TaxCalc(value, TotalTax, true);
                     PriceChange();
                 }
             }
+
+            /// <summary>
+            /// Newtonsoft calls these around population, so the stored Price survives the
+            /// PriceWithoutTax that follows it in the JSON.
+            /// </summary>
+            [System.Runtime.Serialization.OnDeserializing]
+            internal void OnDeserializing(System.Runtime.Serialization.StreamingContext context) => IsDeserializing = true;
+
+            [System.Runtime.Serialization.OnDeserialized]
+            internal void OnDeserialized(System.Runtime.Serialization.StreamingContext context) => IsDeserializing = false;
+
+            bool IsDeserializing;
 
             private double _vat;
 
