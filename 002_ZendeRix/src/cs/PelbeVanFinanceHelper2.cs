@@ -662,12 +662,13 @@ namespace ZendeRix.cs
             }
 
             string _journalSer = "";
+            var _searchParams = new Dictionary<string, object?>();
             // Text matches jvno, Narration, Particuler or Memo. Active accounts whose name or
             // mobile matches also add their ids, so a party's rows match by name.
             if (!string.IsNullOrEmpty(mainModel?.SearchJournal.SearchJournalEntry))
             {
-                string _journalSerText = mainModel!.SearchJournal.SearchJournalEntry.ToLower().Replace("'", "''");
-                _journalSer = $" AND (LOWER(jvno) LIKE '%{_journalSerText}%' OR LOWER(Narration) LIKE '%{_journalSerText}%' OR LOWER(Particuler) LIKE '%{_journalSerText}%' OR LOWER(Memo) LIKE '%{_journalSerText}%' ";
+                _searchParams["@journalSer"] = "%" + mainModel!.SearchJournal.SearchJournalEntry.ToLower() + "%";
+                _journalSer = " AND (LOWER(jvno) LIKE @journalSer OR LOWER(Narration) LIKE @journalSer OR LOWER(Particuler) LIKE @journalSer OR LOWER(Memo) LIKE @journalSer ";
                 /* Include masters whose name / mobile matches (fetch happens first so the ParticulerId list is available). */
                 string _partyKey = mainModel!.SearchJournal.SearchJournalEntry.Trim();
                 // With three or more digits in the key, mobile numbers are also compared by digits
@@ -703,14 +704,14 @@ namespace ZendeRix.cs
             string _memoSer = "";
             if (!string.IsNullOrEmpty(mainModel?.SearchJournal.MemoSearch))
             {
-                string _memoSerText = mainModel!.SearchJournal.MemoSearch.ToLower().Replace("'", "''");
-                _memoSer = " AND LOWER(Memo) LIKE '%" + _memoSerText + "%' ";
+                _searchParams["@memoSer"] = "%" + mainModel!.SearchJournal.MemoSearch.ToLower() + "%";
+                _memoSer = " AND LOWER(Memo) LIKE @memoSer ";
             }
             string _narSer = "";
             if (!string.IsNullOrEmpty(mainModel?.SearchJournal.NarrationSearch))
             {
-                string _narSerText = mainModel!.SearchJournal.NarrationSearch.ToLower().Replace("'", "''");
-                _narSer = " AND LOWER(Narration) LIKE '%" + _narSerText + "%' ";
+                _searchParams["@narSer"] = "%" + mainModel!.SearchJournal.NarrationSearch.ToLower() + "%";
+                _narSer = " AND LOWER(Narration) LIKE @narSer ";
             }
             
             // Disabled journal rows are left out. A missing status counts as active.
@@ -741,7 +742,7 @@ namespace ZendeRix.cs
                 CreditOrDebit = r.GetString("CreditOrDebit"),
                 refe = r.GetString("ref"),
                 costcentr = r.GetString("costcentr")
-            }))
+            }, parameters: _searchParams))
             {
                 jrnlIsSet = true;
                 var newJournal = new JournalDatas();

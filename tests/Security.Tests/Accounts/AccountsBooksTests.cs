@@ -202,6 +202,24 @@ public class AccountsBooksTests : IClassFixture<NewBooks>
     }
 
     [Fact]
+    public async Task Journal_report_searches_a_quoted_folder_path()
+    {
+        string rent = await Account("Rent", 15, 168), bank = await Account("Bank", 3, 21);
+        var j = new JournalModels.JournalList { Narations = @"Scan filed under 'D:\'" };
+        j.Data.Add(new JournalModels.JournalDatas { Particulars = rent, ParticularsID = rent, debit = 80, Memo = @"Folder 'D:\'" });
+        j.Data.Add(new JournalModels.JournalDatas { Particulars = bank, ParticularsID = bank, credit = 80 });
+        Assert.True(await j.AddJournl(false));
+        _screen.Said.Clear();
+
+        // The journal report's search boxes, each given the folder as written in the narration.
+        var report = new JournalModels.JournalMainList();
+        report.SearchJournal.SearchJournalEntry = report.SearchJournal.MemoSearch = report.SearchJournal.NarrationSearch = @"'D:\'";
+        await PelbeVanFinanceHelper2.SearchJournalReport(report);
+
+        Assert.Empty(_screen.Said);
+    }
+
+    [Fact]
     public void Fixed_asset_taken_from_stock_costs_a_line_at_its_edited_unit_cost()
     {
         // The register's editor in "taken from stock" mode, with a line as Add puts it on the grid (2 at an average
