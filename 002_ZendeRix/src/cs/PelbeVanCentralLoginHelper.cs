@@ -41,8 +41,8 @@ namespace ZendeRix.cs
 
             var esc = PelbeVanDb.MEs(username);
 
-            // Fetch stored password. Accept both plain-text and the
-            // encrypted form.
+            // Fetch stored password. It may be stored plain or encrypted;
+            // an encrypted one is compared only in its decrypted form.
             var storedPw = await PelbeVanDb.MySQLStringAsync(
                 $"SELECT `password` FROM `sincamob` WHERE `username`='{esc}' LIMIT 1;",
                 "", false);
@@ -50,15 +50,12 @@ namespace ZendeRix.cs
                 return new CentralLoginResult { CentralTableExists = true, Reason = "User not found" };
 
             var pwOk = PasswordEquals(storedPw, password);
-            if (!pwOk)
+            try
             {
-                try
-                {
-                    var decrypted = ZendeRixHelper.Decrypt(storedPw, "");
-                    pwOk = !string.IsNullOrEmpty(decrypted) && PasswordEquals(decrypted, password);
-                }
-                catch { /* stored value isn't encrypted, fine */ }
+                var decrypted = ZendeRixHelper.Decrypt(storedPw, "");
+                pwOk = !string.IsNullOrEmpty(decrypted) && PasswordEquals(decrypted, password);
             }
+            catch { /* stored value isn't encrypted: the plain comparison stands */ }
             if (!pwOk)
                 return new CentralLoginResult { CentralTableExists = true, Reason = "Password mismatch" };
 

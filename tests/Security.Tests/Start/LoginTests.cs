@@ -60,6 +60,27 @@ public class LoginTests
         Assert.Equal("Enter the user name", check.Reason);
     }
 
+    [Fact]
+    public async Task Central_login_takes_the_password_and_not_the_value_stored_for_it()
+    {
+        // The central master's user table (kept by the central master, not in this program's schema).
+        await PelbeVanDb.MySQLWorkAsync("CREATE TABLE IF NOT EXISTS `sincamob` (`id` INT AUTO_INCREMENT PRIMARY KEY, `Name` VARCHAR(100), `username` VARCHAR(45), " +
+            "`password` VARCHAR(250), `admin` INT, `db_name` VARCHAR(45), `dbconfig` VARCHAR(250), `branch_id` VARCHAR(45), `country` VARCHAR(45));");
+        try
+        {
+            string stored = ZendeRixHelper.Encrypt("s3cret", "");
+            await PelbeVanDb.MySQLWorkAsync("INSERT INTO `sincamob` (`Name`, `username`, `password`, `admin`) VALUES ('Head office', 'cara', @p, 1);",
+                new Dictionary<string, object?> { ["@p"] = stored });
+
+            Assert.True((await PelbeVanCentralLoginHelper.TryLoginAsync("cara", "s3cret")).Success);
+            Assert.False((await PelbeVanCentralLoginHelper.TryLoginAsync("cara", stored)).Success);
+        }
+        finally
+        {
+            await PelbeVanDb.MySQLWorkAsync("DROP TABLE IF EXISTS `sincamob`;");
+        }
+    }
+
     /// <summary>A licence file as the licence check reads it (a JSON list with one entry).</summary>
     private static PelbeVanVersionFileData Licence(string expDate)
         => JsonConvert.DeserializeObject<List<PelbeVanVersionFileData>>(
