@@ -388,11 +388,16 @@ namespace ZendeRix.Models
             private async Task LoadSales(string id)
             {
                 // The inner query collapses sales lines to one row per invoice number and type for
-                // this customer, skipping Disabled bills. The left join keeps invoices with no
-                // moredetails row, whose columns then come back null. A null id is treated as an
-                // empty string before escaping.
-                string ques = "SELECT `MoreDetails`, `RefNo`, `Table`, `mode` FROM " +
-                    "( SELECT `InvoiceNo`, `invoicetype` FROM `sales_items` WHERE `Cosid` = '" + MySqlHelper.EscapeString(id ?? "") + "' AND `BillStatus` != 'Disable' GROUP BY `InvoiceNo`, `invoicetype` ) s " +
+                // this customer, skipping Disabled bills: its first line id and date, the customer
+                // name, the payment method and the lines' total. A sale is a debit, a return a
+                // negative credit. The left join keeps invoices with no moredetails row, whose
+                // remarks then come back empty. A null id is treated as an empty string before
+                // escaping.
+                string ques = "SELECT s.`id`, s.`CosName` AS 'AccountName', s.`Date`, s.`CosName` AS 'Name', s.`invoicetype` AS 'Details', " +
+                    "COALESCE(m.`MoreDetails`->>'$.Orderx.Remarks', '') AS 'Naration', s.`InvoiceNo` AS 'InvNo', " +
+                    "IF(s.`invoicetype` = 'Return', 0, s.`GTotal`) AS 'Debit', IF(s.`invoicetype` = 'Return', -s.`GTotal`, 0) AS 'Credit', " +
+                    "'sales_items' AS 'tablename', '' AS 'BankDate', s.`ccc` AS 'CCC', s.`id` AS 'Trnx', '' AS 'XRef' FROM " +
+                    "( SELECT MIN(`id`) AS 'id', MAX(`CosName`) AS 'CosName', MIN(`Date`) AS 'Date', MAX(`ccc`) AS 'ccc', SUM(`GTotal`) AS 'GTotal', `InvoiceNo`, `invoicetype` FROM `sales_items` WHERE `Cosid` = '" + MySqlHelper.EscapeString(id ?? "") + "' AND `BillStatus` != 'Disable' GROUP BY `InvoiceNo`, `invoicetype` ) s " +
                     " LEFT OUTER JOIN `moredetails` m ON m.`RefNo` = s.`InvoiceNo` AND m.`mode` = s.`invoicetype` AND m.`Table` = 'sales_items' ";
 
                 // DBNull becomes an empty string for every field, as in the accounts loader.

@@ -87,4 +87,22 @@ public class AccountsDayBookStatementTests : IClassFixture<NewBooks>
 
         Assert.Equal(new[] { bank }, StatementWindow.Opened);
     }
+
+    [Fact]
+    public async Task Customer_statement_lists_each_bill_a_sale_as_a_debit_and_a_return_as_a_credit()
+    {
+        string cus = "C" + Guid.NewGuid().ToString("N")[..8];
+        await PelbeVanDb.MySQLWorkAsync(
+            "INSERT INTO `sales_items` (`Item`,`GTotal`,`Date`,`InvoiceNo`,`invoicetype`,`BillStatus`,`CosName`,`Cosid`,`ccc`,`moredetails`) VALUES " +
+            "('Pen',100,CURDATE(),'S1','Bill1','paid','Ravi',@c,'Credit','{}'), ('Ink',50,CURDATE(),'S1','Bill1','paid','Ravi',@c,'Credit','{}'), " +
+            "('Pen',30,CURDATE(),'R1','Return','paid','Ravi',@c,'Credit','{}');",
+            new Dictionary<string, object?> { ["@c"] = cus });
+
+        var statement = new FinanceModel.ListStatementModel();
+        await statement.LoadData(cus);
+
+        Assert.Equal(new[] { ("S1", "Ravi", 150d, 0d), ("R1", "Ravi", 0d, -30d) },
+            statement.Data.OrderByDescending(x => x.InvNo).Select(x => (x.InvNo, x.Name, x.Debit, x.Credit)));
+        Assert.Equal(120, statement.AccBal);
+    }
 }
