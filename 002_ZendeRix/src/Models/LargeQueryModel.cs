@@ -1064,7 +1064,7 @@ namespace ZendeRix.Models
                     {
                         UID = y.uid,_date=x._date,
                         descri="Ingredients/materials used in Production",
-                        StockOpening=x._date<_fromDate ? x.Qty  * y.qty :0,
+                        StockOpening=x._date<_fromDate ? x.Qty  * y.qty * -1 :0,
                         StockIn=0,
                         StockOut=x._date>=_fromDate ?  x.Qty  * y.qty :0
                     }));
