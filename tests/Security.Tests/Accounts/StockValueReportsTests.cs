@@ -25,4 +25,16 @@ public class StockValueReportsTests : IClassFixture<NewBooks>
         await new LargeQueryModel().LoadDetailedStock(DateTime.Today.AddDays(-1), DateTime.Today, "", flour); // Item stock, from yesterday
         Assert.Equal(-6, ItemsModel._itemList.ItemList.Single(x => x.uidx == flour).TempStockView.history.Sum(x => x.StockOpening));
     }
+
+    [Fact]
+    public async Task Rental_return_listing_its_codes_brings_each_code_back_into_hold()
+    {
+        string tent = "T" + Guid.NewGuid().ToString("N")[..6];
+        // A rental return of two tents picked by code (A1, A2).
+        await Sql("INSERT INTO `sales_items` (`InvoiceNo`,`invoicetype`,`Date`,`ItemID`,`Item`,`Qty`,`Bundle`,`BillStatus`,`moredetails`) VALUES " +
+            "(CONCAT('R', @u), 'Return', CURDATE(), @u, 'Tent', -2, 1, '', '{\"porc\":\"Rental\",\"MultiCode\":true,\"VCodeList\":[\"A1\",\"A2\"]}');", tent);
+
+        Assert.True(await new LargeQueryModel().ReloadStockAvailable(true), _screen.ToString());
+        Assert.Equal("2", await VmDb.Str("SELECT SUM(`stock_in_hold`) + 0 FROM `stock_available` WHERE `uid` = @u;", ("@u", tent)));
+    }
 }
