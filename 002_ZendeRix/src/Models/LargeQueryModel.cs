@@ -2884,7 +2884,8 @@ $" WHERE si.`status`!='Disable' {pendingPost} {d}";
 
                     // This row and the one added below move the same quantity in opposite
                     // directions. The item's own quantity nets to zero and only its ingredients
-                    // change.
+                    // change. On a sale this inflow is flagged as a return, so it comes in at the
+                    // current average and the sale takes out the same value.
                     _stock.Add(new StockSingle
                     {
                         _date = sales._date,
@@ -2892,6 +2893,7 @@ $" WHERE si.`status`!='Disable' {pendingPost} {d}";
                         SellingTotal = sales.Taxable,
                         StockIn = !sales.IsReturn ? sales.Qty * sales.Bundle : 0,
                         StockOut = sales.IsReturn ? sales.Qty * sales.Bundle * -1 : 0,
+                        IsReturn = !sales.IsReturn
                     });
                 }
 

@@ -37,4 +37,18 @@ public class StockValueReportsTests : IClassFixture<NewBooks>
         Assert.True(await new LargeQueryModel().ReloadStockAvailable(true), _screen.ToString());
         Assert.Equal("2", await VmDb.Str("SELECT SUM(`stock_in_hold`) + 0 FROM `stock_available` WHERE `uid` = @u;", ("@u", tent)));
     }
+
+    [Fact]
+    public async Task Sale_of_an_item_made_from_ingredients_keeps_the_items_stock_value()
+    {
+        string cake = "C" + Guid.NewGuid().ToString("N")[..6];
+        // 10 cakes bought for 100, then 2 sold that are made at the counter from 1 egg each.
+        await Sql("INSERT INTO `inventory` (`InvId`,`InvNo`,`Date`,`uid`,`Itemname`,`Qty`,`free`,`TotalPrice`,`Mode`,`Ref`,`moredetails`) VALUES (1, CONCAT('P', @u), DATE_SUB(CURDATE(), INTERVAL 2 DAY), @u, 'Cake', 10, 0, 100, 'Purchase', '', '{}'); " +
+            "INSERT INTO `sales_items` (`InvoiceNo`,`invoicetype`,`Date`,`ItemID`,`Item`,`Qty`,`Bundle`,`GTotal`,`BillStatus`,`moredetails`) VALUES " +
+            "(CONCAT('S', @u), 'Bill1', CURDATE(), @u, 'Cake', 2, 1, 60, '', '{\"InStock\":[{\"ingredient_id\":\"EGG\",\"ingredient_qty\":1,\"Cost\":3}]}');", cake);
+
+        var books = new LargeQueryModel();
+        Assert.True(await books.LoadTrialBalanceData(DateTime.Today.AddDays(-30), DateTime.Today, false), _screen.ToString());
+        Assert.Equal((10d, 100d), books.TrialBalStockClosing.Where(x => x.UID == cake).Select(x => (x.StockIn, Math.Round(x.BuyingTotal, 2))).Single());
+    }
 }
