@@ -4245,11 +4245,13 @@ $" WHERE si.`status`!='Disable' {pendingPost} {d}";
                 Date = r.GetDateTime(0),
                 Uid = PelbeVanDb.SafeStr(r, "uid"),
                 Qty = PelbeVanDb.SafeDbl(r, "quantity"),
-                In = r.GetBoolean(3),
+                In = string.Equals(PelbeVanDb.SafeStr(r, "inout"), "In", StringComparison.OrdinalIgnoreCase),
+                Local = local.Contains(PelbeVanDb.SafeStr(r, "loc_id")),
                 Loc = PelbeVanDb.SafeInt(r, "loc_id"),
-                ThisKey = r.GetString(4),
-                RowBp = ParseCost(r.GetString(5)),
-                RowTax = ParseTax(r.GetString(6))
+                ThisKey = LocKeyOf(r.GetString(5)),
+                OtherKey = LocKeyOf(PelbeVanDb.SafeStr(r, "loc_id")),
+                RowBp = ParseCost(r.GetString(6)),
+                RowTax = ParseTax(r.GetString(7))
             }).ConfigureAwait(false)) rows.Add(r);
             // An empty row list is still a success.
             return true;

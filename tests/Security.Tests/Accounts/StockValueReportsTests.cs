@@ -51,4 +51,33 @@ public class StockValueReportsTests : IClassFixture<NewBooks>
         Assert.True(await books.LoadTrialBalanceData(DateTime.Today.AddDays(-30), DateTime.Today, false), _screen.ToString());
         Assert.Equal((10d, 100d), books.TrialBalStockClosing.Where(x => x.UID == cake).Select(x => (x.StockIn, Math.Round(x.BuyingTotal, 2))).Single());
     }
+
+    [Fact]
+    public async Task Outlet_trial_balance_counts_a_transfer_sent_from_main_to_its_location()
+    {
+        string box = "B" + Guid.NewGuid().ToString("N")[..6];
+        await Sql("INSERT IGNORE INTO `outlet` (`id`, `code`, `name`, `status`) VALUES (2, 'B2', 'Second', 'active'); " +
+            "INSERT INTO `location` (`location`, `moredetails`, `outlet_id`) VALUES (CONCAT('Shop ', @u), '{}', 2);", box);
+        string loc = await VmDb.Str("SELECT `id` FROM `location` WHERE `location` = @l;", ("@l", "Shop " + box));
+        // Main sends 4 boxes at 5 each to the second outlet's shop.
+        await Sql("INSERT INTO `stocktransfer` (`uid`,`itemname`,`quantity`,`loc_id`,`transferdate`,`inout`,`status`,`transferid`,`moredetails`) VALUES " +
+            $"(@u, 'Box', 4, '{loc}', CURDATE(), 'Out', '', CONCAT('T', @u), '{{\"LocId\":\"\",\"bp\":5}}');", box);
+        var locations = PelbevanPref._locationList.locations;
+        PelbevanPref._locationList.locations = new ObservableCollection<ItemsModel.LocationModel> { new() { Id = loc } };
+        PelbeVanBranchScope.Invalidate();
+        await PelbeVanBranchScope.EnsureWarmAsync();
+        try
+        {
+            using var outlet2 = PelbeVanBranchScope.PushReport(2, null); // the report's outlet filter
+            var books = new LargeQueryModel();
+            Assert.True(await books.LoadTrialBalanceData(DateTime.Today.AddDays(-30), DateTime.Today, false), _screen.ToString());
+            Assert.Equal((20d, true), books.InterOutletTransfers.Select(x => (x.Value, x.Received)).Single());
+        }
+        finally
+        {
+            PelbevanPref._locationList.locations = locations;
+            await PelbeVanDb.MySQLWorkAsync("UPDATE `outlet` SET `status` = 'inactive' WHERE `id` = 2;");
+            PelbeVanBranchScope.Invalidate();
+        }
+    }
 }
