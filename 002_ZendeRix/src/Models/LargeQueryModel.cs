@@ -1083,7 +1083,7 @@ namespace ZendeRix.Models
                                         descri= x.IsStockIn ? "Received from " + x.location : "Transfered to " + x.location,
                                         AverageBuyingCost= x.IsStockIn ? (x.bp * x.Qty==0?0: x.bp * x.Qty):0,
                                         Loc_id=x.loc_id, Loc=x.location,
-                                        StockOpening=x._date<_fromDate ? !x.IsStockIn ? x.Qty :  x.Qty * -1 :0,
+                                        StockOpening=x._date<_fromDate ? x.IsStockIn ? x.Qty :  x.Qty * -1 :0,
                                         StockIn=x._date>=_fromDate ? x.IsStockIn ? x.Qty  :0 :0,
                                         StockOut=x._date>=_fromDate ? !x.IsStockIn ? x.Qty :0 :0
                                     });

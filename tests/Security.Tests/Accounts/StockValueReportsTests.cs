@@ -27,6 +27,23 @@ public class StockValueReportsTests : IClassFixture<NewBooks>
     }
 
     [Fact]
+    public async Task Stock_received_from_an_own_location_before_the_period_raises_its_opening_stock()
+    {
+        string jar = "J" + Guid.NewGuid().ToString("N")[..6];
+        // 4 jars received last week from the company's store 77.
+        await Sql("INSERT INTO `items` (`UID`,`Name`,`Quantityin`,`BuyingPrice`,`SellingPrice`,`SellingPriceWtax`,`moredetails`) VALUES (@u, CONCAT('Jar ', @u), 'NOS', 1, 1, 1, '{}'); " +
+            "INSERT INTO `stocktransfer` (`uid`,`itemname`,`quantity`,`loc_id`,`location`,`transferdate`,`inout`,`status`,`transferid`,`moredetails`) VALUES (@u, 'Jar', 4, '77', 'Store', DATE_SUB(CURDATE(), INTERVAL 7 DAY), 'In', '', CONCAT('T', @u), '{}');", jar);
+        var locations = PelbevanPref._locationList.locations;
+        PelbevanPref._locationList.locations = new ObservableCollection<ItemsModel.LocationModel> { new() { Id = "77" } };
+        try
+        {
+            await new LargeQueryModel().LoadDetailedStock(DateTime.Today.AddDays(-1), DateTime.Today, "", jar); // Item stock, from yesterday
+        }
+        finally { PelbevanPref._locationList.locations = locations; }
+        Assert.Equal(4, ItemsModel._itemList.ItemList.Single(x => x.uidx == jar).TempStockView.history.Sum(x => x.StockOpening));
+    }
+
+    [Fact]
     public async Task Rental_return_listing_its_codes_brings_each_code_back_into_hold()
     {
         string tent = "T" + Guid.NewGuid().ToString("N")[..6];
