@@ -1620,7 +1620,7 @@ namespace ZendeRix.Models
                 : "Invoice") : x.Details;
                 // The GroupingKey maps round-off vouchers to their PelbevanRef and "ReturnInvoice"
                 // to "Invoice". It then matches the sales key only when Prefix is empty and
-                // entryno is "0" or empty. When ConvertRate is not 1, Name gains the converted
+                // entryno is "0" or empty. When ConvertRate is set and not 1, Name gains the converted
                 // amount: Amt 100, rate 3.67, ConvertRound 2 gives " (… 367.00 x 3.67)", formatted
                 // in the current culture. LinkTo: with no Prefix, invoice refs open sales_items
                 // (Mode "Return" for return invoices), Inventory refs open inventory, and anything
@@ -1636,7 +1636,7 @@ namespace ZendeRix.Models
                     Additional = x.Particular,
                     Costcentre = x.moredetails?.centres ?? "",
                     mode = $"{details} {(string.IsNullOrEmpty(x.Prefix) ? "" : x.Prefix + x.entryno)}{(string.IsNullOrEmpty(x.RefNo) ? "" : $" ({x.RefNo})")}",
-                    Name = $"{pName}{(x.moredetails.ConvertRate == 1 ? "" : $" ({x.moredetails.ConvertTo} {String.Format($"{{0:N{x.moredetails.ConvertRound}}}", (x.Amt * x.moredetails.ConvertRate))} x {x.moredetails.ConvertRate})")}",
+                    Name = $"{pName}{(x.moredetails.ConvertRate is 1 or 0 ? "" : $" ({x.moredetails.ConvertTo} {String.Format($"{{0:N{x.moredetails.ConvertRound}}}", (x.Amt * x.moredetails.ConvertRate))} x {x.moredetails.ConvertRate})")}",
                     GroupingKey = $"{x._date.ToString("yyyyMMdd")}:{((x.Details.ToUpper() == "ROUNDOFF") ? x.PelbevanRef : (x.Details == "ReturnInvoice" ? "Invoice" : x.Details))}:{x.RefNo}{x.Prefix}{(x.entryno == "0" ? "" : x.entryno)}",
                     opening = openingAmount,
                     Debit = x._date >= fromDate && x._date <= toDate && AccId == x.ToAcc ? x.Amt : 0,

@@ -166,6 +166,16 @@ public class AccountsBooksTests : IClassFixture<NewBooks>
     }
 
     [Fact]
+    public async Task Account_statement_names_the_customer_of_a_receipt_in_the_home_currency()
+    {
+        string bank = await Account("Town Bank", 3, 21);
+        string cus = await Receipt(bank, 400);
+        var books = new LargeQueryModel();
+        await books.LoadAccountStatement(DateTime.Today.AddDays(-1), DateTime.Today, bank, false, "");
+        Assert.Equal(cus, Assert.Single(books.AccStatement, x => x.Debit + x.Credit == 400).Name);
+    }
+
+    [Fact]
     public async Task Fixed_asset_saved_is_listed_in_the_register()
     {
         var vm = new FixedAssetsVM();
