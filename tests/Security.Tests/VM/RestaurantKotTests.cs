@@ -80,4 +80,21 @@ public class RestaurantKotTests
         Assert.Equal(new[] { "T1", "H1" }, second._listTable.Select(t => t.TableId));
         Assert.Same(second, PelbevanPref._FloorList.SelectedFloor);
     }
+
+    [Fact]
+    public async Task Cancelling_single_units_of_a_sent_line_collects_them_on_one_cancel_line()
+    {
+        VmDb.Screen();
+        var inv = new InvoiceMainDatas(SalesWindowType.RestaurantPOS);
+        var sent = new InvoiceData { uid = "5001", Name = "Masala dosa", Code = "D1", qty = 3, price = 60, RunningOrder = true };
+        inv.Data.Add(sent);
+
+        await inv.CancelSingleQuantityAsync(sent); // one unit of the sent line cancelled, twice
+        await inv.CancelSingleQuantityAsync(sent);
+
+        Assert.Equal(1, sent.qty);
+        var cancel = Assert.Single(inv.Data, x => x.CancelOrder);
+        Assert.Equal("-2|0|delete1", $"{cancel.qty}|{cancel.price}|{cancel.NUE}");
+        Assert.Equal("2|1", $"{inv.Orderx.CancelItems.Last().cancelledQty}|{inv.Orderx.CancelItems.Last().currentQty}");
+    }
 }

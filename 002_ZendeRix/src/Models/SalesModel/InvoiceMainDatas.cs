@@ -2469,7 +2469,7 @@ public partial class InvoiceMainDatas : IDisposable, INotifyPropertyChanged
 
         public async Task CancelSingleQuantityAsync(InvoiceData _InvoiceDataTemp)
         {
-            var existing = Data.FirstOrDefault(x => x.uid == _InvoiceDataTemp.uid);
+            var existing = Data.FirstOrDefault(x => MatchesCartLineForCancelMerge(x, _InvoiceDataTemp));
             if (existing != null)
             {
                 existing.qty--;
