@@ -590,51 +590,57 @@ namespace ZendeRix.cs
                 return false;
             }
             SalesModelStatic._BookOrder.AlreadyLoading = true;
-            if (SalesModelStatic._BookOrder.clearList)
+            try
             {
-                SalesModelStatic._BookOrder.Dispose();
-            }
-            // Paging offset is the count of rows already held, e.g. 100 loaded gives "LIMIT 100,
-            // 50".
-            int _ot = SalesModelStatic._BookOrder.bookData.Count;
-            int Limit = 50;
-            String LoadQry = "LIMIT " + _ot + ", " + Limit;
-            var _which_type = "";
-            if (SalesModelStatic._BookOrder.ordertypex.Any())
-            {
-                var _xtyped_c = SalesModelStatic._BookOrder.ordertypex.Select(x => "'" + PelbeVanDb.MEs(x) + "'").ToList();
-                // Rows without valid JSON in MoreDetails compare as '' and drop out of a type
-                // filter.
-                _which_type = "  COALESCE(CASE WHEN JSON_VALID(m.`MoreDetails`) THEN m.`MoreDetails`->>'$.Orderx.orderType' ELSE NULL END,'') IN (" + string.Join(", ", _xtyped_c) + ") AND ";
-            }
-            // Grouping by InvoiceNo keeps one ref per invoice when the join matches several rows.
-            var qry = "SELECT o.`InvoiceNo` AS 'Refid' FROM `orders` o LEFT OUTER JOIN `moredetails` m ON m.`RefNo`=o.`InvoiceNo` AND m.`mode`=o.`invoicetype` AND m.`Table`='orders'\r\n                            WHERE " + _which_type + " `BillStatus` NOT IN ('Disable','Cancelled') and o.refinvoice IN ('','Edit') and `invoicetype` IN ('BookOrder','BookSale')" + PelbeVanBranchScope.And("o.`outlet_id`") + " group by InvoiceNo " + LoadQry + "; ";
+                if (SalesModelStatic._BookOrder.clearList)
+                {
+                    SalesModelStatic._BookOrder.Dispose();
+                }
+                // Paging offset is the count of rows already held, e.g. 100 loaded gives "LIMIT 100,
+                // 50".
+                int _ot = SalesModelStatic._BookOrder.bookData.Count;
+                int Limit = 50;
+                String LoadQry = "LIMIT " + _ot + ", " + Limit;
+                var _which_type = "";
+                if (SalesModelStatic._BookOrder.ordertypex.Any())
+                {
+                    var _xtyped_c = SalesModelStatic._BookOrder.ordertypex.Select(x => "'" + PelbeVanDb.MEs(x) + "'").ToList();
+                    // Rows without valid JSON in MoreDetails compare as '' and drop out of a type
+                    // filter.
+                    _which_type = "  COALESCE(CASE WHEN JSON_VALID(m.`MoreDetails`) THEN m.`MoreDetails`->>'$.Orderx.orderType' ELSE NULL END,'') IN (" + string.Join(", ", _xtyped_c) + ") AND ";
+                }
+                // Grouping by InvoiceNo keeps one ref per invoice when the join matches several rows.
+                var qry = "SELECT o.`InvoiceNo` AS 'Refid' FROM `orders` o LEFT OUTER JOIN `moredetails` m ON m.`RefNo`=o.`InvoiceNo` AND m.`mode`=o.`invoicetype` AND m.`Table`='orders'\r\n                            WHERE " + _which_type + " `BillStatus` NOT IN ('Disable','Cancelled') and o.refinvoice IN ('','Edit') and `invoicetype` IN ('BookOrder','BookSale')" + PelbeVanBranchScope.And("o.`outlet_id`") + " group by InvoiceNo " + LoadQry + "; ";
 
-            var _refRows = new List<BookingRefRow>();
-            await foreach (var _refRow in PelbeVanDb.MySQLStreamAsync(qry, r => new BookingRefRow { Refid = r["Refid"] is DBNull ? "" : r["Refid"].ToString() }))
-            {
-                _refRows.Add(_refRow);
+                var _refRows = new List<BookingRefRow>();
+                await foreach (var _refRow in PelbeVanDb.MySQLStreamAsync(qry, r => new BookingRefRow { Refid = r["Refid"] is DBNull ? "" : r["Refid"].ToString() }))
+                {
+                    _refRows.Add(_refRow);
+                }
+                SalesModelStatic._BookOrder.showMoreBtn = true;
+                // An empty page hides the more button and releases the loading guard.
+                if (_refRows.Count == 0)
+                {
+                    SalesModelStatic._BookOrder.showMoreBtn = false;
+                    SalesModelStatic._BookOrder.AlreadyLoading = false;
+                    return false;
+                }
+                // A short page means no further rows remain.
+                if (_refRows.Count < Limit)
+                {
+                    SalesModelStatic._BookOrder.showMoreBtn = false;
+                }
+                foreach (var bk_no in _refRows)
+                {
+                    var _toquty = SalesModelStatic._BookOrder;
+                    _toquty.AddBookData(await loadBookingTomodel(bk_no.Refid, "orders"));
+                }
+                return true;
             }
-            SalesModelStatic._BookOrder.showMoreBtn = true;
-            // An empty page hides the more button and releases the loading guard.
-            if (_refRows.Count == 0)
+            finally
             {
-                SalesModelStatic._BookOrder.showMoreBtn = false;
                 SalesModelStatic._BookOrder.AlreadyLoading = false;
-                return false;
             }
-            // A short page means no further rows remain.
-            if (_refRows.Count < Limit)
-            {
-                SalesModelStatic._BookOrder.showMoreBtn = false;
-            }
-            foreach (var bk_no in _refRows)
-            {
-                var _toquty = SalesModelStatic._BookOrder;
-                _toquty.AddBookData(await loadBookingTomodel(bk_no.Refid, "orders"));
-            }
-           SalesModelStatic._BookOrder.AlreadyLoading = false;
-            return true;
         }
 
         
