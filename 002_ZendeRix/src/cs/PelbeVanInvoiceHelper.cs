@@ -2008,7 +2008,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
             }
             if (PelbevanPref._orgRules.AgentCommision.IsActive && !string.IsNullOrEmpty(_InvoiceDtx.Orderx.BookingAgent))
             {
-                _InvoiceDtx.Orderx.AgentPoints = _InvoiceDtx.InvoiceTotalSum / PelbevanPref._orgRules.StaffCommision.PointSlab;
+                _InvoiceDtx.Orderx.AgentPoints = _InvoiceDtx.InvoiceTotalSum / PelbevanPref._orgRules.AgentCommision.PointSlab;
             }
 
             _InvoiceDtx.Orderx.KotNo = _InvoiceDtx.invvvtxt;
@@ -4330,7 +4330,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                 _InvoiceDtx.BillMode != BillMode.Return &&
                 !string.IsNullOrEmpty(_InvoiceDtx.Orderx.BookingAgent) &&
                 _InvoiceDtx.InvoiceTotalSum >= PelbevanPref._orgRules.AgentCommision.MinSale &&
-                _InvoiceDtx.Orderx.BillerPoints != 0 &&
+                _InvoiceDtx.Orderx.AgentPoints != 0 &&
                 _InvoiceDtx.Table != "estimate" && _InvoiceDtx.Table != "orders" &&
                 _InvoiceDtx.CCC != "Due" && _InvoiceDtx.CCC != "Credit")
             {
@@ -4357,14 +4357,14 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                         double thecoms = _InvoiceDtx.Shipmentx.RCM ?
                              Math.Round(item.TotalWithDiscount * PelbevanPref._orgRules.AgentCommision.PointCash, PelbevanPref._runtime._CurrencyList.CurrencyDecimal) :
                              Math.Round(item.total * PelbevanPref._orgRules.AgentCommision.PointCash, PelbevanPref._runtime._CurrencyList.CurrencyDecimal);
-                        sql += $" INSERT INTO agentac (Agent, commi, commiAmd, InvoiceNo, Date, TotalAmount, moredetails) VALUES('{PelbeVanDb.MEs(item.moreDetails.AgentId ?? "")}', '{_InvoiceDtx.Orderx.BillerPoints}', '{thecoms}','{invoiceNo}', '{_InvoiceDtx.invDate:yyyy-MM-dd}', '{_InvoiceDtx.InvoiceTotalSum}', '{moredetails1}'); ";
+                        sql += $" INSERT INTO agentac (Agent, commi, commiAmd, InvoiceNo, Date, TotalAmount, moredetails) VALUES('{PelbeVanDb.MEs(item.moreDetails.AgentId ?? "")}', '{_InvoiceDtx.Orderx.AgentPoints}', '{thecoms}','{invoiceNo}', '{_InvoiceDtx.invDate:yyyy-MM-dd}', '{_InvoiceDtx.InvoiceTotalSum}', '{moredetails1}'); ";
 
                     }
                 }
                 else
                 {
                     // booking agent default common
-                    sql += $" INSERT INTO agentac (Agent, commi, commiAmd, InvoiceNo, Date, TotalAmount, moredetails) VALUES('{PelbeVanDb.MEs(_InvoiceDtx.Orderx.BookingAgent ?? "")}', '{_InvoiceDtx.Orderx.BillerPoints}', '{theComs}','{invoiceNo}', '{_InvoiceDtx.invDate:yyyy-MM-dd}', '{_InvoiceDtx.InvoiceTotalSum}', '{moredetails1}'); ";
+                    sql += $" INSERT INTO agentac (Agent, commi, commiAmd, InvoiceNo, Date, TotalAmount, moredetails) VALUES('{PelbeVanDb.MEs(_InvoiceDtx.Orderx.BookingAgent ?? "")}', '{_InvoiceDtx.Orderx.AgentPoints}', '{theComs}','{invoiceNo}', '{_InvoiceDtx.invDate:yyyy-MM-dd}', '{_InvoiceDtx.InvoiceTotalSum}', '{moredetails1}'); ";
                 }
 
                 commission.Dispose();
@@ -5335,7 +5335,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                 && _InvoiceDtx.BillMode != BillMode.Return
                 && !string.IsNullOrEmpty(_InvoiceDtx.Orderx.BookingAgent)
                 && _InvoiceDtx.InvoiceTotalSum >= PelbevanPref._orgRules.AgentCommision.MinSale
-                && _InvoiceDtx.Orderx.BillerPoints != 0
+                && _InvoiceDtx.Orderx.AgentPoints != 0
                 && _InvoiceDtx.Table != "estimate"
                 && _InvoiceDtx.Table != "orders"
                 && _InvoiceDtx.CCC != "Due" && _InvoiceDtx.CCC != "Credit")
@@ -5370,13 +5370,13 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                             : Math.Round(inv.total * PelbevanPref._orgRules.AgentCommision.PointCash, PelbevanPref._runtime._CurrencyList.CurrencyDecimal);
 
                         sql += $" INSERT INTO agentac (Agent, commi, commiAmd, InvoiceNo, Date, TotalAmount, moredetails) " +
-                               $"VALUES('{PelbeVanDb.MEs(inv.moreDetails.AgentId ?? "")}', '{_InvoiceDtx.Orderx.BillerPoints}', '{rowBasis}','{PelbeVanDb.MEs(_InvoiceDtx.InvoiceNo ?? "")}', '{_InvoiceDtx.invDate:yyyy-MM-dd}', '{_InvoiceDtx.InvoiceTotalSum}', '{pointJson}'); ";
+                               $"VALUES('{PelbeVanDb.MEs(inv.moreDetails.AgentId ?? "")}', '{_InvoiceDtx.Orderx.AgentPoints}', '{rowBasis}','{PelbeVanDb.MEs(_InvoiceDtx.InvoiceNo ?? "")}', '{_InvoiceDtx.invDate:yyyy-MM-dd}', '{_InvoiceDtx.InvoiceTotalSum}', '{pointJson}'); ";
                     }
                 }
                 else
                 {
                     sql += $" INSERT INTO agentac (Agent, commi, commiAmd, InvoiceNo, Date, TotalAmount, moredetails) " +
-                           $"VALUES('{PelbeVanDb.MEs(_InvoiceDtx.Orderx.BookingAgent ?? "")}', '{_InvoiceDtx.Orderx.BillerPoints}', '{agentCommiccAmt}','{PelbeVanDb.MEs(_InvoiceDtx.InvoiceNo ?? "")}', '{_InvoiceDtx.invDate:yyyy-MM-dd}', '{_InvoiceDtx.InvoiceTotalSum}', '{pointJson}'); ";
+                           $"VALUES('{PelbeVanDb.MEs(_InvoiceDtx.Orderx.BookingAgent ?? "")}', '{_InvoiceDtx.Orderx.AgentPoints}', '{agentCommiccAmt}','{PelbeVanDb.MEs(_InvoiceDtx.InvoiceNo ?? "")}', '{_InvoiceDtx.invDate:yyyy-MM-dd}', '{_InvoiceDtx.InvoiceTotalSum}', '{pointJson}'); ";
                 }
             }
 
@@ -7138,7 +7138,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
 
             if (PelbevanPref._orgRules.AgentCommision.IsActive && !string.IsNullOrEmpty(_InvoiceDtx.Orderx.BookingAgent))
             {
-                _InvoiceDtx.Orderx.AgentPoints = _InvoiceDtx.InvoiceTotalSum / PelbevanPref._orgRules.StaffCommision.PointSlab;
+                _InvoiceDtx.Orderx.AgentPoints = _InvoiceDtx.InvoiceTotalSum / PelbevanPref._orgRules.AgentCommision.PointSlab;
             }
 
             _InvoiceDtx.Orderx.KotNo = _InvoiceDtx.invvvtxt;

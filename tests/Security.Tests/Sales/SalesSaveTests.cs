@@ -5,11 +5,12 @@ using ZendeRix.Constants;
 using ZendeRix.cs;
 using ZendeRix.Models;
 using ZendeRix.Models.SalesModel;
+using ZendeRix.Models.Sealed;
 using ZendeRix.VM.Sales;
 
 namespace Security.Tests.Sales;
 
-/// <summary>A return among bills of the same numbers, an estimate saved and reloaded, a cash bill's stock.</summary>
+/// <summary>A return among bills of the same numbers, an estimate saved and reloaded, a cash bill's stock, a booking agent's points.</summary>
 [Collection("db")]
 public class SalesSaveTests
 {
@@ -100,5 +101,37 @@ public class SalesSaveTests
 
         Assert.True(inv.InvoiceSaveSuccess, screen.ToString());
         Assert.Equal("7", await VmDb.Str("SELECT `stock_actual` FROM `stock_available` WHERE `uid` = @u;", ("@u", uid)));
+    }
+
+    [Fact]
+    public async Task A_booking_agent_earns_points_by_the_agent_slab_not_the_staff_slab()
+    {
+        var screen = VmDb.Screen();
+        await VmDb.Tables("invoiceno", "sales_items", "moredetails", "acctransaction", "batches", "jobcard", "stock_available", "userlog", "agentac", "login");
+        SettingsModel._PelbevanSet.CounterPref = "";
+        await PelbeVanDb.MySQLWorkAsync("DELETE FROM `invoiceno`; INSERT INTO `invoiceno` (`global_pref`,`invoiceno`) VALUES ('', 700);");
+        var rules = PelbevanPref._orgRules;
+        var (staff, agent) = (rules.StaffCommision, rules.AgentCommision);
+        rules.StaffCommision = new StaffCommisionModel { IsActive = true, PointSlab = 100 };
+        rules.AgentCommision = new StaffCommisionModel { IsActive = true, PointSlab = 50 };
+        try
+        {
+            var inv = new InvoiceMainDatas(SalesWindowType.Trading) { BillMode = BillMode.Bill1 };
+            inv.Orderx.BookingAgent = "AG7";
+            inv.Data.Add(new InvoiceData { uid = "4101", Name = "Sofa", Code = "SF", qty = 1, price = 1000 });
+            inv.inputchenge();
+            PelbeVanInvoiceHelper.SetDefaultPaymentTMethod(inv.invPay);
+            inv.invPay.invTotal = inv.totalSumRound;
+            inv.invPay.CalcTotalBalance();
+            await PelbeVanInvoiceHelper.PaySaveInvoice(inv, false, BillMode.Bill1); // payment card's Save
+
+            Assert.True(inv.InvoiceSaveSuccess, screen.ToString());
+            // 1000 at one point per 50 gives the agent 20.
+            Assert.Equal("20", await VmDb.Str("SELECT `commi` FROM `agentac` WHERE `Agent` = 'AG7' AND `InvoiceNo` = @n;", ("@n", inv.InvoiceNo)));
+        }
+        finally
+        {
+            (rules.StaffCommision, rules.AgentCommision) = (staff, agent);
+        }
     }
 }
