@@ -4844,9 +4844,9 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                         }
                         else
                         {
-                            // Without "**", the whole lowered keyword, including "##", is matched
+                            // Without "**", the lowered keyword with "##" removed is matched
                             // against non-location customers.
-                            string keyword2 = keyword.ToLower();
+                            string keyword2 = keyword.Replace("##", "").ToLower();
 
                             final = new ObservableCollection<Customer>(validlist.Where(cos => cos.cosname.ToLower().Contains(keyword2) ||
                                 (!cos.IsLocation && (cos.cosname.ToLower().Contains(keyword2) || cos.CusAddress.ToLower().Contains(keyword2) ||
