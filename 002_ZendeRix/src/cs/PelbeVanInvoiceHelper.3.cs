@@ -376,6 +376,24 @@ namespace ZendeRix.cs
                 }
                 else
                 {
+                    modec = "Bill1";
+                    if (_InvoiceDtx.BillMode == BillMode.JobCard)
+                    {
+                        modec = "JobCard";
+                    }
+
+                    // A sale takes the next number of the bill counter, as a sale saved from the
+                    // cart does.
+                    string invoicenoggg = await ZendeRixHelper.GetInvoiceNo(VoucherRefMode.invoiceno, true);
+                    if (string.IsNullOrEmpty(invoicenoggg))
+                    {
+                        MessageBox2.GetService().Alert("Invoice Number Generation Failed",
+                            "Could not generate invoice number for the new sale. Please check your invoice number settings and try again.",
+                            MessageType.Notification);
+                        return;
+                    }
+                    invoicenox = ZendeRixHelper.ApplyInvoiceNoPrefixSuffix(VoucherRefMode.invoiceno, invoicenoggg);
+
                     if (more.IsValidJson())
                     {
                         morede = JsonConvert.DeserializeObject<InvMoreDetails>(more ?? "{}") ?? new InvMoreDetails();

@@ -951,6 +951,20 @@ namespace ZendeRix.cs
                 }
                 else
                 {
+                    modec = "Bill1";
+                    if (_InvoiceDtx.BillMode == BillMode.JobCard)
+                    {
+                        modec = "JobCard";
+                    }
+                    // A sale takes the next number of the bill counter, as a sale saved from the
+                    // cart does.
+                    var _inv = await ZendeRixHelper.GetInvoiceNo(VoucherRefMode.invoiceno, true);
+                    if (string.IsNullOrEmpty(_inv))
+                    {
+                        MessageBox2.GetService().Alert("Invoice Number Generation Failed", "Could not generate invoice number for the new sale. Please check your invoice number settings and try again.", MessageType.Notification);
+                        return;
+                    }
+                    invoicenox = ZendeRixHelper.ApplyInvoiceNoPrefixSuffix(VoucherRefMode.invoiceno, _inv);
                     if (ZendeRixHelper.IsValidJson(more))
                     {
                         morede = JsonConvert.DeserializeObject<InvMoreDetails>(more ?? "{}") ?? new InvMoreDetails();

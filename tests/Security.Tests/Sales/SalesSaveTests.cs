@@ -10,7 +10,7 @@ using ZendeRix.VM.Sales;
 
 namespace Security.Tests.Sales;
 
-/// <summary>A return among bills of the same numbers, an estimate saved and reloaded, a cash bill's stock, a booking agent's points.</summary>
+/// <summary>A return among bills of the same numbers, an estimate saved and reloaded, a cash bill's stock, a booking agent's points, an estimate made a sale.</summary>
 [Collection("db")]
 public class SalesSaveTests
 {
@@ -133,5 +133,24 @@ public class SalesSaveTests
         {
             (rules.StaffCommision, rules.AgentCommision) = (staff, agent);
         }
+    }
+
+    [Fact]
+    public async Task An_estimate_converted_to_a_sale_takes_the_next_bill_number_and_mode()
+    {
+        using var db = new OwnDb(); // the pipeline tests list every estimate; this one stays out
+        VmDb.Screen();
+        await VmDb.Tables("invoiceno", "estimate", "sales_items", "moredetails", "batches", "jobcard", "stock_available", "userlog", "items");
+        SettingsModel._PelbevanSet.CounterPref = "";
+        await PelbeVanDb.MySQLWorkAsync("DELETE FROM `invoiceno`; INSERT INTO `invoiceno` (`global_pref`,`invoiceno`) VALUES ('', 800);" +
+            "INSERT INTO `estimate` (`ItemID`,`Item`,`Qty`,`Price`,`GTotal`,`Date`,`InvoiceNo`,`InvoiceNo1`,`invoicetype`,`invvid`,`BillStatus`,`moredetails`) VALUES " +
+            "('3301','Desk lamp',2,40,80,CURDATE(),'E55',55,'Estimate',55,'','{}');" +
+            "INSERT INTO `moredetails` (`MoreDetails`,`RefNo`,`Table`,`mode`) VALUES ('{}','E55','estimate','Estimate');");
+
+        await PelbeVanInvoiceHelper.PipeLineCovert("E55", "estimate", "", "sales_items");
+
+        string no = ZendeRixHelper.ApplyInvoiceNoPrefixSuffix(VoucherRefMode.invoiceno, "801");
+        Assert.Equal("Desk lamp|Bill1", await VmDb.Str("SELECT CONCAT(`Item`, '|', TRIM(`invoicetype`)) FROM `sales_items` WHERE `InvoiceNo` = @n;", ("@n", no)));
+        Assert.Equal("Bill1", await VmDb.Str("SELECT `mode` FROM `moredetails` WHERE `Table` = 'sales_items' AND `RefNo` = @n;", ("@n", no)));
     }
 }
