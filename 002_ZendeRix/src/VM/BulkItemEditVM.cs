@@ -175,7 +175,7 @@ public class BulkItemEditVM : INotifyPropertyChanged
                   $"'{Convert.ToString(item.VAT).MEs()}', " +
                   $"'{Convert.ToString(item.Disc).MEs()}', " +
                   $"'{item.Supplier.MEs()}', " +
-                  $"'1', '{Convert.ToString(item.ReorderLevel).MEs()}', " +
+                  $"'{item.Qty.MEs()}', '{Convert.ToString(item.ReorderLevel).MEs()}', " +
                   $"'{item.Location.MEs()}', " +
                   $"'{item.Description.MEs()}', " +
                   $"'{item.code.MEs()}', " +

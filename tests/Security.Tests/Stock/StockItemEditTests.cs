@@ -1,0 +1,33 @@
+using Security.Tests.Db;
+using Security.Tests.VM;
+using ZendeRix.cs;
+using ZendeRix.Models;
+using ZendeRix.VM;
+using ZendeRix.VM.Purchase;
+using static ZendeRix.Models.InvetoryModel;
+
+namespace Security.Tests.StockItemEdit;
+
+/// <summary>Item bulk edit, the purchase line's stock by location, and the goods receipt save guard.</summary>
+[Collection("db")]
+public class StockItemEditTests
+{
+    public StockItemEditTests(DbFixture db) { }
+
+    [Fact]
+    public async Task Bulk_edited_item_saved_keeps_its_stored_quantity()
+    {
+        var screen = VmDb.Screen();
+        await VmDb.Tables("items");
+        string uid = "B" + Guid.NewGuid().ToString("N")[..6];
+        var p = new Dictionary<string, object?> { ["@u"] = uid };
+        await PelbeVanDb.MySQLWorkAsync("INSERT INTO `items` (`UID`,`Name`,`Quantityin`,`Qty`,`Description`,`dated`,`moredetails`) VALUES (@u, CONCAT('Soap ', @u), 'NOS', '7', '', NOW(), '{}');", p);
+        await PelbeVanItemHelper.LoadItems();
+        var item = ItemsModel._itemList.ItemList.Single(x => x.UID == uid);
+        item.SellingPrice = 12;
+
+        new BulkItemEditVM().SaveBulkItem(item);
+
+        Assert.Equal("7|12", await PelbeVanDb.MySQLStringAsync("SELECT CONCAT(`Qty`, '|', `SellingPrice`) FROM `items` WHERE `UID` = @u;", p));
+    }
+}
