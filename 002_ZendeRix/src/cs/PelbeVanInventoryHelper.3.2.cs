@@ -23,9 +23,9 @@ namespace ZendeRix.cs
                 && tempData.InvDataMore.VIdx == _prevVIdx
                 && !ReloadStock)
             {
-                // Either test alone ends the call, so matching emptiness with the last location is
-                // enough to skip the reload even when the location id itself differs.
-                if (tempData.InvDataMore.LocationId == _prevLocationId || string.IsNullOrEmpty(tempData.InvDataMore.LocationId) == _prevLocationBool)
+                // Both tests must hold, so a different location id always reloads, even when both
+                // locations are set.
+                if (tempData.InvDataMore.LocationId == _prevLocationId && string.IsNullOrEmpty(tempData.InvDataMore.LocationId) == _prevLocationBool)
                 {
                     return;
                 }

@@ -30,4 +30,24 @@ public class StockItemEditTests
 
         Assert.Equal("7|12", await PelbeVanDb.MySQLStringAsync("SELECT CONCAT(`Qty`, '|', `SellingPrice`) FROM `items` WHERE `UID` = @u;", p));
     }
+
+    [Fact]
+    public async Task Purchase_line_moved_from_one_location_to_another_shows_the_new_locations_stock()
+    {
+        var screen = VmDb.Screen();
+        await VmDb.Tables("goodsreceipt", "inventory", "itemvariant", "lpo", "orders", "preproduction", "sales_items", "stocktransfer");
+        string uid = "T" + Guid.NewGuid().ToString("N")[..6];
+        // 3 moved out of location 1 into location 7.
+        await PelbeVanDb.MySQLWorkAsync("INSERT INTO `stocktransfer` (`uid`,`itemname`,`quantity`,`loc_id`,`transferdate`,`inout`,`transferid`,`moredetails`) " +
+            "VALUES (@u, 'Rice', 3, '7', CURDATE(), 'Out', @u, '{\"LocId\":\"1\"}');", new Dictionary<string, object?> { ["@u"] = uid });
+        var line = new InventoryData();
+        line.AssignTempSelectedItemSilent(new ItemsModel.ItemsMain { UID = uid, Name = "Rice" });
+
+        line.InvDataMore.LocationId = "1";
+        await PelbeVanInventoryHelper.OnItemBatchLocChanged(line);
+        Assert.Equal(-3, line.PurchaseStock);
+        line.InvDataMore.LocationId = "7";
+        await PelbeVanInventoryHelper.OnItemBatchLocChanged(line);
+        Assert.Equal(3, line.PurchaseStock);
+    }
 }
