@@ -50,4 +50,23 @@ public class StockItemEditTests
         await PelbeVanInventoryHelper.OnItemBatchLocChanged(line);
         Assert.Equal(3, line.PurchaseStock);
     }
+
+    [Fact]
+    public async Task Goods_receipt_saved_twice_stores_both()
+    {
+        var screen = VmDb.Screen();
+        await VmDb.Tables("invoiceno", "goodsreceipt", "moredetails", "stock_available", "userlog", "lpo");
+        await PelbeVanDb.MySQLWorkAsync("INSERT IGNORE INTO `invoiceno` (`global_pref`) VALUES ('');");
+        string uid = "R" + Guid.NewGuid().ToString("N")[..6];
+        InvetoryList Receipt(double qty)
+        {
+            var grn = new InvetoryList { Date = DateTime.Today };
+            grn.Data.Add(new InvetoryItem { uid = uid, NewItemname = "Oil", UpdatedQty = qty });
+            return grn;
+        }
+
+        Assert.True(await PelbeVanInventoryHelper.SaveGoodsRecieptAsync(Receipt(2)), screen.ToString());
+        Assert.True(await PelbeVanInventoryHelper.SaveGoodsRecieptAsync(Receipt(5)), screen.ToString());
+        Assert.Equal("7", await PelbeVanDb.MySQLStringAsync("SELECT SUM(`Qty`) FROM `goodsreceipt` WHERE `uid` = @u;", new Dictionary<string, object?> { ["@u"] = uid }));
+    }
 }
