@@ -163,7 +163,7 @@ public class BulkItemEditVM : INotifyPropertyChanged
         // The row is replaced by a delete on UID followed by an insert in one command text. Every
         // value passes through MEs() before it is placed between quotes.
         string query = "DELETE FROM items WHERE UID = '" + item.uidx.MEs() + "';";
-        query += "INSERT INTO `items` (`UID`, `Name`, `Quantityin`, `Category`,`BuyingPrice`, `SellingPrice`, `SellingPrice1`, `SellingPrice2`, `VAT`, `Disc`, `Supplier`, `Qty`, `ReorderLevel`, `Location`, `Description`, `code`, `MRP`, `i`, `size`, `company`, `Brand`,`bundle`, `NameAli`, `expdate`, `CodeAdv`, `Commission`, `plocation`, `point`, `mfgdate`,`maxstock`,`cost`, `sub`,`main`,`dated`,`plu`,`w`,`v`,`MaxDisc`, `wooid`, `wooid1`, `parentid`, `veriation`,`verify`,`porc`,`moredetails`,`isSale`) VALUES ('"
+        query += "INSERT INTO `items` (`UID`, `Name`, `Quantityin`, `Category`,`BuyingPrice`, `SellingPrice`, `SellingPrice1`, `SellingPrice2`, `VAT`, `Disc`, `Supplier`, `Qty`, `ReorderLevel`, `Location`, `Description`, `code`, `MRP`, `i`, `size`, `company`, `Brand`,`bundle`, `NameAli`, `expdate`, `CodeAdv`, `Commission`, `plocation`, `point`, `mfgdate`,`maxstock`,`cost`, `sub`,`main`,`dated`,`plu`,`w`,`v`,`MaxDisc`, `wooid`, `wooid1`, `parentid`, `veriation`,`verify`,`porc`,`moredetails`,`isSale`,`SellingPriceWtax`) VALUES ('"
                   + item.uidx.MEs() + "', "
                   + $"'{item.Name.MEs()}', " +
                   $"'{item.Quantityin.MEs()}', " +
@@ -208,7 +208,8 @@ public class BulkItemEditVM : INotifyPropertyChanged
                   $"'{item.verify.MEs()}'," +
                   $"'{Convert.ToString(item.porc).MEs()}'," +
                   $"'{jsonstring.MEs()}'," +
-                  $"'{item.isSale.MEs()}'); ";
+                  $"'{item.isSale.MEs()}'," +
+                  $"'{Convert.ToString(item.SellingPriceWtax).MEs()}'); ";
         PelbeVanDb.MySQLWork(query, "", "");
         // Shown once per call, so once for each saved item.
         MessageBox2.GetService().ShowMD("All Edited Items are Updated", "", MessageBoxButton.OK, MessageBoxImage.None, false);

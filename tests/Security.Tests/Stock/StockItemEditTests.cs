@@ -15,7 +15,7 @@ public class StockItemEditTests
     public StockItemEditTests(DbFixture db) { }
 
     [Fact]
-    public async Task Bulk_edited_item_saved_keeps_its_stored_quantity()
+    public async Task Bulk_edited_item_saved_keeps_its_stored_quantity_and_price_with_tax()
     {
         var screen = VmDb.Screen();
         await VmDb.Tables("items");
@@ -28,7 +28,7 @@ public class StockItemEditTests
 
         new BulkItemEditVM().SaveBulkItem(item);
 
-        Assert.Equal("7|12", await PelbeVanDb.MySQLStringAsync("SELECT CONCAT(`Qty`, '|', `SellingPrice`) FROM `items` WHERE `UID` = @u;", p));
+        Assert.Equal("7|12|12", await PelbeVanDb.MySQLStringAsync("SELECT CONCAT(`Qty`, '|', `SellingPrice`, '|', `SellingPriceWtax`) FROM `items` WHERE `UID` = @u;", p));
     }
 
     [Fact]
