@@ -40,4 +40,19 @@ public class EstimateOrderReportTests
         Assert.Equal(est.InvoiceNo, row.InvoiceNo);
         Assert.Equal("estimate", row.Table);
     }
+
+    [Fact]
+    public async Task Disable_with_no_row_or_a_row_without_mode_asks_first_instead_of_throwing()
+    {
+        using var db = new OwnDb();
+        var screen = VmDb.Screen(); // the confirmation is answered No
+        await VmDb.Tables("invoiceno", "estimate", "sales_items", "moredetails", "acctransaction", "batches", "jobcard", "stock_available", "items", "customer");
+        using var vm = new InvoiceReportVM("Estimate Report") { DateFrom = DateTime.Today, DateTo = DateTime.Today };
+        await VmDb.Until(() => Task.FromResult(vm.BillmodeSerialized != null));
+
+        vm.EstDisableBtn.Execute(null!);
+        vm.EstDisableBtn.Execute(new InvoiceReportSingle { InvoiceNo = "7", Mode = null! });
+
+        Assert.Equal(2, screen.Said.Count(m => m == "Are you sure want Disable this?"));
+    }
 }

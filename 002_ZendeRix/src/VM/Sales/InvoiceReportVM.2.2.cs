@@ -370,7 +370,7 @@ LEFT OUTER JOIN items ON ItemID = uid LEFT OUTER JOIN customer ON s.Cosid = cust
         private async void EstDisableClick(InvoiceReportSingle obj)
         {
             // Converted orders cannot be disabled; this is checked before the confirmation prompt.
-            if (obj.Mode.ToLower() == "converted")
+            if (obj?.Mode?.ToLower() == "converted")
             {
                 MessageBox2.GetService().ShowN("Can't Disable Converted Order");
                 return;

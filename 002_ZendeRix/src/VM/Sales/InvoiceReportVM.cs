@@ -1255,7 +1255,7 @@ GROUP BY x.Hsn, x.Vat, (x.IGST > 0) ORDER BY MIN(x.slno);";
         private async void EstDisableClick(InvoiceReportSingle obj)
         {
             // Converted orders are refused before the confirmation is shown.
-            if (obj.Mode.ToLower() == "converted")
+            if (obj?.Mode?.ToLower() == "converted")
             {
                 cs.MessageBox2.GetService().ShowN("Can't Disable Converted Order");
                 return;
