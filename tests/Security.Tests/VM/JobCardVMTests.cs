@@ -4,6 +4,7 @@ using ZendeRix.cs;
 using ZendeRix.Models;
 using ZendeRix.Models.SalesModel;
 using ZendeRix.VM.Sales;
+using ZendeRix.VM.Services;
 
 namespace Security.Tests.VM;
 
@@ -37,5 +38,23 @@ public class JobCardVMTests
         Assert.Equal("JC-77|orders", await VmDb.Str(
             "SELECT CONCAT(JSON_VALUE(`moredetails`, '$.jobNo'), '|', JSON_VALUE(`moredetails`, '$.table')) FROM `jobcard` " +
             "WHERE JSON_VALUE(`moredetails`, '$.invNo') = @no;", ("@no", inv.InvoiceNo)));
+    }
+
+    [Fact]
+    public async Task Saving_a_job_card_types_template_keeps_the_types_id()
+    {
+        var screen = VmDb.Screen();
+        PelbeVanSettingsHelper2.SetService(System.Reflection.DispatchProxy.Create<IPelbeVanSettingsHelper, StockJobs.PurchaseStockJobsTests.TempFolders>()); // the print folder
+        await VmDb.Tables("pelbevan_pref", "userlog");
+        Assert.True(await PelbeVanDb.MySQLWorkAsync("DELETE FROM `pelbevan_pref` WHERE `mode` = 'jobcard'; " +
+            "INSERT INTO `pelbevan_pref` (`id`,`mode`,`moredetails`) VALUES (41,'jobcard','{\"jobcardtype\":\"AC service\"}');"), screen.ToString());
+        var vm = new JobcardTypeVM();
+        await VmDb.Until(() => Task.FromResult(vm.FormsTypes.Count == 1));
+
+        vm.SelectedFormType = vm.FormsTypes[0]; // Form type: AC service, then Save
+        await vm.SaveJobCardFn(null!);
+
+        Assert.Equal("41|AC service", await VmDb.Str(
+            "SELECT GROUP_CONCAT(CONCAT(`id`, '|', JSON_VALUE(`moredetails`, '$.jobcardtype'))) FROM `pelbevan_pref` WHERE `mode` = 'jobcard';"));
     }
 }

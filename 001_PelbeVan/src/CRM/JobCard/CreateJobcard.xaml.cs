@@ -310,10 +310,10 @@ namespace PelbeVan.CRM.JobCard
             // chosen print layouts.
             var json = PelbeVanDb.MEs(Newtonsoft.Json.JsonConvert.SerializeObject(_jbctype, ZendeRixHelper.JsonSettings));
 
-            // This deletes the stored row for the selected type and inserts a fresh one, so the
-            // saved design gets a new id. If no type was ever selected, pref_id is "" and only the
-            // insert takes effect.
-            if (PelbeVanDb.MySQLWork($"DELETE FROM `pelbevan_pref` WHERE mode = 'jobcard' AND `id` = '{PelbeVanDb.MEs(pref_id)}'; \r\n INSERT INTO  `pelbevan_pref` (`mode`, `moredetails`) VALUES ('jobcard','{json}');", ""))
+            // This deletes the stored row for the selected type and inserts it again under the
+            // same id. If no type was ever selected, pref_id is "" and only the insert takes effect,
+            // with a new id.
+            if (PelbeVanDb.MySQLWork($"DELETE FROM `pelbevan_pref` WHERE mode = 'jobcard' AND `id` = '{PelbeVanDb.MEs(pref_id)}'; \r\n INSERT INTO  `pelbevan_pref` (`id`, `mode`, `moredetails`) VALUES (NULLIF('{PelbeVanDb.MEs(pref_id)}', ''), 'jobcard','{json}');", ""))
             { Close(); }
             else
             {

@@ -180,7 +180,7 @@ namespace ZendeRix.VM.Services
             // save replaces the definition rather than adding a second copy. Both values pass
             // through SqlText because they are spliced into the SQL text.
             if (await PelbeVanDb.MySQLWorkAsync("DELETE FROM `pelbevan_pref` WHERE mode = 'jobcard' AND `id` = '" + SqlText(SelectedFormType.id) + "'; \r\n" +
-                    "                    INSERT INTO  `pelbevan_pref` (`mode`, `moredetails`) VALUES ('jobcard','" + SqlText(EncryptStr) + "');"))
+                    "                    INSERT INTO  `pelbevan_pref` (`id`, `mode`, `moredetails`) VALUES ('" + SqlText(SelectedFormType.id) + "', 'jobcard','" + SqlText(EncryptStr) + "');"))
             {
                 await PelbeVanItemHelper.InsertUserLogs(SelectedFormType.id, 0, "JobCard", "JobCardTemplate", "JobCard", false);
                 MessageBox2.GetService().ShowS("Saved Successfully", SelectedFormType.Jobcardtype, 2);

@@ -270,9 +270,9 @@ namespace ZendeRix.VM.Services
             var formTypeId = PelbeVanDb.MEs($"{SelectedFormType.id}");
 
             // The DELETE and INSERT run as one batch, so the stored template for this form type is
-            // replaced rather than edited. The INSERT writes only mode and moredetails and never
-            // sets id.
-            if (await PelbeVanDb.MySQLWorkAsync($"DELETE FROM `pelbevan_pref` WHERE mode = 'jobcard' AND `id` = '{formTypeId}'; \r\n                    INSERT INTO  `pelbevan_pref` (`mode`, `moredetails`) VALUES ('jobcard','{moredetails}');"))
+            // replaced rather than edited. The INSERT writes the form type's id back, so the type
+            // keeps its id across saves.
+            if (await PelbeVanDb.MySQLWorkAsync($"DELETE FROM `pelbevan_pref` WHERE mode = 'jobcard' AND `id` = '{formTypeId}'; \r\n                    INSERT INTO  `pelbevan_pref` (`id`, `mode`, `moredetails`) VALUES ('{formTypeId}', 'jobcard','{moredetails}');"))
             {
                 //Add item Logs
                 await PelbeVanItemHelper.InsertUserLogs(SelectedFormType.id, 0, "JobCard", "JobCardTemplate", "JobCard", false);
