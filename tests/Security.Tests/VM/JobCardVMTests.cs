@@ -57,4 +57,21 @@ public class JobCardVMTests
         Assert.Equal("41|AC service", await VmDb.Str(
             "SELECT GROUP_CONCAT(CONCAT(`id`, '|', JSON_VALUE(`moredetails`, '$.jobcardtype'))) FROM `pelbevan_pref` WHERE `mode` = 'jobcard';"));
     }
+
+    [Fact]
+    public async Task Next_service_search_clicked_while_one_runs_leaves_the_running_one_loading()
+    {
+        VmDb.Screen();
+        await VmDb.Tables("pelbevan_pref", "jobcard", "moredetails", "customer");
+        var vm = new NextServiceReportVM();
+        var before = vm.JobCardMainResult;
+        await VmDb.Until(() => Task.FromResult(!ReferenceEquals(vm.JobCardMainResult, before))); // the opening search is done
+
+        vm.IsLoading = true; // a search is still streaming rows
+        vm.JobCardSearch.ShowProgressBar = true;
+        await vm.SearchNextService(); // Search clicked again
+
+        Assert.True(vm.IsLoading);
+        Assert.True(vm.JobCardSearch.ShowProgressBar);
+    }
 }

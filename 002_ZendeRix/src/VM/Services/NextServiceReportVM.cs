@@ -194,10 +194,10 @@ namespace ZendeRix.VM.Services
 
         public async Task SearchNextService(bool showEmptyToast = true)
         {
+            // Skips a search while one is running.
+            if (IsLoading) return;
             try
             {
-                // Skips a search while one is running.
-                if (IsLoading) return;
                 IsLoading = true;
                 JobCardSearch.ShowProgressBar = true;
                 // Cleared first so that rows from an earlier search never mix with new ones.
@@ -299,7 +299,7 @@ namespace ZendeRix.VM.Services
             {
                 JobCardSearch.ShowProgressBar = false;
                 IsLoading = false;
-                // Runs after success, failure or an early return alike.
+                // Runs after success or failure alike.
                 loadjobCard();
             }
         }
