@@ -103,4 +103,26 @@ public class PayrollAttendanceTests : IClassFixture<NewBooks>
         await PelbevanHRMHelper2.LoadAttendenceReport(report);
         Assert.Equal(DateTime.Today, Assert.Single(report.staffAttModels, x => x.StaffId == "E44").Datefrm.Date);
     }
+
+    [Fact]
+    public async Task Delete_selected_takes_only_the_checked_rows_the_current_status_filter_shows()
+    {
+        var screen = VmDb.Screen(MessageBoxResult.Yes);
+        var sheet = new StaffAttList();
+        sheet.AddStaffAtt(new StaffAttModel { StaffId = "E45", Datefrm = DateTime.Today.AddHours(9), TimeCheckIn = TimeSpan.FromHours(9), Status = "Present" });
+        sheet.AddStaffAtt(new StaffAttModel { StaffId = "E46", Datefrm = DateTime.Today.AddHours(9), Status = "Absent" });
+        Assert.True(await sheet.SaveAttendence(), screen.ToString());
+        var report = new StaffAttendenceReportVM();
+        await PelbevanHRMHelper2.LoadAttendenceReport(report);
+
+        // Check all under Present, then check all under Absent and delete the selection.
+        report.FilterCmd.Execute("Present");
+        report.SelectAllRows = true;
+        report.FilterCmd.Execute("Absent");
+        report.SelectAllRows = true;
+        report.DeleteSelectedBtn.Execute(null);
+        await VmDb.Until(async () => await VmDb.Str("SELECT COUNT(*) FROM `staff_attendance` WHERE `staff_id` = 'E46';") == "0");
+        Assert.Equal("0", await VmDb.Str("SELECT COUNT(*) FROM `staff_attendance` WHERE `staff_id` = 'E46';"));
+        Assert.Equal("1", await VmDb.Str("SELECT COUNT(*) FROM `staff_attendance` WHERE `staff_id` = 'E45';"));
+    }
 }

@@ -343,9 +343,9 @@ namespace ZendeRix.VM.Hrm
         {
             try
             {
-                // This takes every selected row in staffAttModels, including rows hidden by
-                // FilterStatus.
-                var selectedRows = (staffAttModels ?? new ObservableCollection<StaffAttModel>()).Where(x => x.IsSelect).ToList();
+                // This takes the selected rows that FilterStatus shows, as select-all does; rows
+                // hidden by FilterStatus are not deleted.
+                var selectedRows = GetCurrentRows().Where(x => x.IsSelect).ToList();
                 if (selectedRows.Count == 0)
                 {
                     MessageBox2.GetService().ShowN("Select at least one attendance record.");

@@ -500,17 +500,16 @@ public class StaffAttendenceReportVM : Models.StaffAttReportList
     public ICommand DeleteSelectedBtn => new Models.RelayCommand(DeleteSelectedClick, (Func<object, bool>?)null);
 
     /// <summary>
-    /// Header-toolbar "Delete" button: removes every row whose
+    /// Header-toolbar "Delete" button: removes every row shown under the current filter whose
     /// <see cref="Models.StaffAttModel.IsSelect"/> is checked in a single DELETE keyed on idx and staff id.
     /// </summary>
     private async void DeleteSelectedClick(object? obj)
     {
         try
         {
-            // Selection is read from every loaded row, not only filtered ones. A row checked
-            // before a filter change is still deleted.
-            var selectedRows = (staffAttModels ?? new ObservableCollection<Models.StaffAttModel>())
-                .Where(x => x.IsSelect).ToList();
+            // Selection is read from the rows the current filter shows, as check-all sets it. A row
+            // checked before a filter change and now hidden is not deleted.
+            var selectedRows = GetCurrentRows().Where(x => x.IsSelect).ToList();
             if (selectedRows.Count == 0) {
                 MessageBox2.GetService().ShowN("Select at least one attendance record.", "", 2);
                 return;
