@@ -4719,7 +4719,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                     {
                         AccountDr = "0",
                         AccountCr = _InvoiceDtx.invPay.Payee,
-                        Amount = invoiceAmount,
+                        Amount = advanceAmount - invoiceAmount,
                         ccc = "Cash",
                         Particular = "Balance to customer"
                     });

@@ -136,6 +136,25 @@ public class SalesSaveTests
     }
 
     [Fact]
+    public async Task An_order_bill_below_its_advance_gives_the_customer_back_only_the_excess_advance()
+    {
+        VmDb.Screen();
+        var inv = new InvoiceMainDatas(SalesWindowType.Trading) { BillMode = BillMode.Bill1, convertedFromOrder = true };
+        inv.Orderx.AdvanceAmount = 500;
+        inv.Data.Add(new InvoiceData { uid = "4201", Name = "Chair", Code = "CH", qty = 1, price = 300 });
+        inv.inputchenge();
+        PelbeVanInvoiceHelper.SetDefaultPaymentTMethod(inv.invPay);
+        inv.invPay.Payee = "C42";
+        inv.invPay.invTotal = inv.totalSumRound;
+        inv.invPay.CalcTotalBalance();
+
+        var (_, billCash, _) = await PelbeVanInvoiceHelper.CreateAccountTransaction(inv);
+
+        // An advance of 500 on a bill of 300 credits the customer 200.
+        Assert.Equal(200, billCash);
+    }
+
+    [Fact]
     public async Task An_estimate_converted_to_a_sale_takes_the_next_bill_number_and_mode()
     {
         using var db = new OwnDb(); // the pipeline tests list every estimate; this one stays out
