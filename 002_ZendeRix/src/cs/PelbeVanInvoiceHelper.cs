@@ -4305,6 +4305,9 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
             }
 
             // Points for Staff/biller commission 
+            // Queued once, by whichever commission block below runs first, so a resave replaces
+            // the invoice's agentac rows instead of adding to them.
+            string clearAgentac = $" DELETE FROM agentac WHERE `InvoiceNo` = '{invoiceNo}'; ";
             if (PelbevanPref._orgRules.StaffCommision.IsActive &&
                 _InvoiceDtx.BillMode != BillMode.Return &&
                 _InvoiceDtx.InvoiceTotalSum >= PelbevanPref._orgRules.StaffCommision.MinSale &&
@@ -4329,7 +4332,8 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                 string moredetails1 = PelbeVanDb.MEs(Newtonsoft.Json.JsonConvert.SerializeObject(commission, ZendeRixHelper.JsonSettings));
                 //  biller id changed from login id to staffid
                 double thecoms = Math.Round(_InvoiceDtx.InvoiceTotalSum * PelbevanPref._orgRules.StaffCommision.PointCash, PelbevanPref._runtime._CurrencyList.CurrencyDecimal);
-                sql += $" DELETE FROM agentac WHERE `InvoiceNo` = '{invoiceNo}'; ";
+                sql += clearAgentac;
+                clearAgentac = "";
 
                 sql += $" INSERT INTO agentac (Agent, commi, commiAmd, InvoiceNo, Date, TotalAmount, moredetails) \r\n"
                           + $"VALUES('{PelbeVanDb.MEs(staff_id ?? "")}', '{_InvoiceDtx.Orderx.BillerPoints}', '{thecoms}','{invoiceNo}', '{_InvoiceDtx.invDate:yyyy-MM-dd}', '{_InvoiceDtx.InvoiceTotalSum}', '{moredetails1}'); ";
@@ -4360,6 +4364,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                 commission.BillerId = billerId;
                 string moredetails1 = PelbeVanDb.MEs(Newtonsoft.Json.JsonConvert.SerializeObject(commission, ZendeRixHelper.JsonSettings));
                 double theComs = Math.Round(_InvoiceDtx.InvoiceTotalSum * PelbevanPref._orgRules.AgentCommision.PointCash, PelbevanPref._runtime._CurrencyList.CurrencyDecimal);
+                sql += clearAgentac;
                 // booking agent item wise assigned
 
                 // if items with specific booking agents assigned
@@ -5312,6 +5317,9 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
             }
 
             // 2) Biller (staff) commission
+            // Queued once, by whichever commission block below runs first, so a resave replaces
+            // the invoice's agentac rows instead of adding to them.
+            string clearAgentac = $" DELETE FROM agentac WHERE `InvoiceNo` = '{PelbeVanDb.MEs(_InvoiceDtx.InvoiceNo ?? "")}'; ";
             if (PelbevanPref._orgRules.StaffCommision.IsActive
                 && _InvoiceDtx.BillMode != BillMode.Return
                 && _InvoiceDtx.InvoiceTotalSum >= PelbevanPref._orgRules.StaffCommision.MinSale
@@ -5338,10 +5346,11 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                     PelbevanPref._runtime._CurrencyList.CurrencyDecimal);
 
                 // This DELETE removes every agentac row of the invoice, agent rows included. The
-                // agent block below only inserts, so it must stay after this block in the batch.
-                sql += $" DELETE FROM agentac WHERE `InvoiceNo` = '{PelbeVanDb.MEs(_InvoiceDtx.InvoiceNo ?? "")}'; " +
+                // agent block below then only inserts, so it must stay after this block in the batch.
+                sql += clearAgentac +
                       $" INSERT INTO agentac (Agent, commi, commiAmd, InvoiceNo, Date, TotalAmount, moredetails) \r\n" +
                       $"VALUES('{PelbeVanDb.MEs(staffName ?? "")}', '{_InvoiceDtx.Orderx.BillerPoints}', '{pntCash}','{PelbeVanDb.MEs(_InvoiceDtx.InvoiceNo ?? "")}', '{_InvoiceDtx.invDate:yyyy-MM-dd}', '{_InvoiceDtx.InvoiceTotalSum}', '{pointJson}'); ";
+                clearAgentac = "";
             }
 
             // 3) Agent commission (per-row AgentId when set)
@@ -5363,6 +5372,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                 point.BillerId = billerid;
 
                 string pointJson = PelbeVanDb.MEs(JsonConvert.SerializeObject(point, ZendeRixHelper.JsonSettings));
+                sql += clearAgentac;
 
                 double agentCommiccAmt = Math.Round(
                     _InvoiceDtx.InvoiceTotalSum * PelbevanPref._orgRules.AgentCommision.PointCash,

@@ -136,6 +136,41 @@ public class SalesSaveTests
     }
 
     [Fact]
+    public async Task Resaving_a_bill_with_only_agent_commission_on_keeps_one_agent_row()
+    {
+        var screen = VmDb.Screen();
+        await VmDb.Tables("invoiceno", "sales_items", "moredetails", "acctransaction", "batches", "jobcard", "stock_available", "userlog", "agentac", "login");
+        SettingsModel._PelbevanSet.CounterPref = "";
+        await PelbeVanDb.MySQLWorkAsync("DELETE FROM `invoiceno`; INSERT INTO `invoiceno` (`global_pref`,`invoiceno`) VALUES ('', 750);");
+        var rules = PelbevanPref._orgRules;
+        var (staff, agent) = (rules.StaffCommision, rules.AgentCommision);
+        rules.StaffCommision = new StaffCommisionModel { IsActive = false, PointSlab = 100 };
+        rules.AgentCommision = new StaffCommisionModel { IsActive = true, PointSlab = 50 };
+        try
+        {
+            var inv = new InvoiceMainDatas(SalesWindowType.Trading) { BillMode = BillMode.Bill1 };
+            inv.Orderx.BookingAgent = "AG8";
+            inv.Data.Add(new InvoiceData { uid = "4102", Name = "Table", Code = "TA", qty = 1, price = 1000 });
+            inv.inputchenge();
+            PelbeVanInvoiceHelper.SetDefaultPaymentTMethod(inv.invPay);
+            inv.invPay.invTotal = inv.totalSumRound;
+            inv.invPay.CalcTotalBalance();
+            await PelbeVanInvoiceHelper.PaySaveInvoice(inv, false, BillMode.Bill1); // payment card's Save
+            Assert.True(inv.InvoiceSaveSuccess, screen.ToString());
+
+            inv.editing = true; // the bill saved again
+            var (sql, _, _) = await PelbeVanInvoiceHelper.GenerateAcctransactionSql(inv);
+            await PelbeVanDb.MySQLWorkAsync(sql);
+
+            Assert.Equal("1", await VmDb.Str("SELECT COUNT(*) FROM `agentac` WHERE `Agent` = 'AG8' AND `InvoiceNo` = @n;", ("@n", inv.InvoiceNo)));
+        }
+        finally
+        {
+            (rules.StaffCommision, rules.AgentCommision) = (staff, agent);
+        }
+    }
+
+    [Fact]
     public async Task An_order_bill_below_its_advance_gives_the_customer_back_only_the_excess_advance()
     {
         VmDb.Screen();
