@@ -2359,11 +2359,10 @@ namespace ZendeRix.cs;
             target.uomBCode = library.IsUOM && library.UOM != null ? library.UOM.BCode ?? "" : "";
             target.uomToUQC = library.IsUOM && library.UOM != null ? library.UOM.ToUQC ?? "" : "";
 
-            // A non-variant row clears the variant only when the target is not already marked as a
-            // variant.
+            // A non-variant row clears any variant the target held before.
             if (library.IsVariant)
                 target.ApplyVariant(library.Variant);
-            else if (!target.isVariant)
+            else
                 target.ApplyVariant(null);
 
             // ApplyVariant already appends " VColor VSize" — do not double-apply unless clearing stale label.

@@ -180,4 +180,22 @@ public class PurchaseStockJobsTests
         Assert.True(await Stock("J" + tag) == "5", screen.ToString());
         Assert.Equal("-1", await Stock("S" + tag));
     }
+
+    [Fact]
+    public async Task Plain_item_picked_over_a_variant_ingredient_drops_the_old_variant()
+    {
+        var screen = VmDb.Screen();
+        await VmDb.Tables("items", "itemvariant", "batches", "moredetails", "stock_available");
+        string uid = "S" + Guid.NewGuid().ToString("N")[..6];
+        await PelbeVanDb.MySQLWorkAsync("INSERT INTO `items` (`UID`,`Name`,`Quantityin`,`BuyingPrice`,`moredetails`) VALUES (@u, CONCAT('Sugar ', @u), 'KG', 4, '{}');",
+            new Dictionary<string, object?> { ["@u"] = uid });
+        await PelbeVanItemHelper.LoadItems();
+        var ingredient = new PProduction.PreProductionModel();
+        ingredient.ApplyVariant(new ItemsModel.ItemMoreVariant { VIdx = 2, VName = "Red", VCode = "R" }); // a variant ingredient picked before
+
+        PelbeVanItemHelper.ApplyIngredientLibraryToPreProd(ItemsModel._itemList.ItemSearchList.First(x => x.UID == uid && x.IsMain), ingredient); // plain sugar picked over it
+
+        Assert.True(ItemsModel._itemList.ItemSearchList.Any(x => x.UID == uid), screen.ToString());
+        Assert.Equal("Sugar " + uid + "|False|0||", $"{ingredient.name}|{ingredient.isVariant}|{ingredient.VIdx}|{ingredient.VName}|{ingredient.VCode}");
+    }
 }
