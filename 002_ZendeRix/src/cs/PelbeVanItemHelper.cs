@@ -3871,9 +3871,8 @@ namespace ZendeRix.cs;
 
                 if (matched != null)
                 {
-                    // A later row for the same entry replaces its stock but adds to its hold
-                    // totals.
-                    rawStock[matched] = stockActual;
+                    // A later row for the same entry adds to its stock and its hold totals.
+                    rawStock[matched] = rawStock.GetValueOrDefault(matched) + stockActual;
                     stockInHold[matched] = stockInHold.GetValueOrDefault(matched) + stockRow.StockInHold;
                     stockOutHold[matched] = stockOutHold.GetValueOrDefault(matched) + stockRow.StockOutHold;
                 }

@@ -35,4 +35,24 @@ public class StockDeltaTests
 
         Assert.True("0|1.5" == await VmDb.Str("SELECT CONCAT(`stock_in` + 0, '|', `stock_out` + 0) FROM `stock_available` WHERE `uid` = @u;", ("@u", uid)), screen.ToString());
     }
+
+    [Fact]
+    public async Task Variant_entry_shows_the_stock_of_all_its_stock_rows_added()
+    {
+        var screen = VmDb.Screen();
+        await VmDb.Tables("invoiceno", "location", "items", "inventory", "itemvariant", "batches", "moredetails", "stock_available", "goodsreceipt", "sales_items", "orders", "stocktransfer", "preproduction", "lpo", "category", "maincat", "pelbevan_pref");
+        string uid = "V" + Guid.NewGuid().ToString("N")[..6];
+        // Red (variant 2, one code for all variants): 10 bought, 3 sold under its code R.
+        await PelbeVanDb.MySQLWorkAsync("INSERT INTO `items` (`UID`,`Name`,`Quantityin`,`moredetails`) VALUES (@u, CONCAT('Shirt ', @u), 'NOS', '{}'); " +
+            "INSERT INTO `inventory` (`InvId`,`InvNo`,`Date`,`uid`,`Itemname`,`Qty`,`free`,`Mode`,`Ref`,`moredetails`) VALUES (1, CONCAT('P', @u), NOW(), @u, 'Shirt', 10, 0, 'Purchase', '', '{\"VIdx\": 2}'); " +
+            "INSERT INTO `sales_items` (`InvoiceNo`,`Date`,`ItemID`,`Qty`,`Bundle`,`BillStatus`,`invoicetype`,`moredetails`) VALUES (CONCAT('S', @u), NOW(), @u, 3, 1, '', 'Sales', '{\"VIdx\": \"2\", \"VCode\": \"R\", \"MultiCode\": true}');",
+            new Dictionary<string, object?> { ["@u"] = uid });
+        await PelbeVanItemHelper.LoadItems();
+        var red = new ItemsModel.ItemsSearchLibrary { UID = uid, Name = "Shirt", IsVariant = true, Variant = new ItemsModel.ItemMoreVariant { VIdx = 2, VName = "Red", VCode = "R", SingleCode = true } };
+        ItemsModel._itemList.ItemSearchList.Add(red); // its entry in the item library
+
+        await PelbeVanItemHelper.RefreshItemStock();
+
+        Assert.True(red.Stock == 7, screen + " stock " + red.Stock);
+    }
 }
