@@ -4359,9 +4359,9 @@ namespace ZendeRix.cs;
         production.ProductMore.production.AdditionalCost = 0;
         production.ProductMore.production.AverageCostValue = 0;
         ZendeRix.Models.PProduction.productionMore.ApplyVariantFromProductMore(production.ProductMore);
-        // Started without awaiting, so this method goes on before the batch pass finishes. The
-        // batch pass returns at once when the source item has no batch id.
-        _ = ApplyProductionBatchFromSourceItem(production, sourceItem);
+        // Awaited, so the batch pass ends before this method goes on. The batch pass returns at
+        // once when the source item has no batch id.
+        await ApplyProductionBatchFromSourceItem(production, sourceItem);
 
         // ensure location is set
         production.ProductMore.production.LocationId = string.IsNullOrEmpty(production.ProductMore.production.LocationId)
@@ -4957,7 +4957,7 @@ namespace ZendeRix.cs;
 
             productionMore.ApplyVariantFromProductMore(production.ProductMore);
 
-            ApplyProductionBatchFromSourceItem(production, sourceItem);// Process
+            await ApplyProductionBatchFromSourceItem(production, sourceItem);// Process
 
             var location = production.ProductMore.production.LocationId;
             // The stored location is kept if present; only an empty one is looked up in inventory,

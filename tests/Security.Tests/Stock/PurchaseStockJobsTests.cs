@@ -198,4 +198,36 @@ public class PurchaseStockJobsTests
         Assert.True(ItemsModel._itemList.ItemSearchList.Any(x => x.UID == uid), screen.ToString());
         Assert.Equal("Sugar " + uid + "|False|0||", $"{ingredient.name}|{ingredient.isVariant}|{ingredient.VIdx}|{ingredient.VName}|{ingredient.VCode}");
     }
+
+    [Fact]
+    public async Task Batch_item_picked_for_production_prices_its_ingredients_once_the_pick_ends()
+    {
+        var screen = VmDb.Screen();
+        await VmDb.Tables("items", "itemvariant", "batches", "moredetails", "stock_available", "inventory", "location", "production", "category", "maincat", "pelbevan_pref");
+        string tag = Guid.NewGuid().ToString("N")[..6];
+        await PelbeVanDb.MySQLWorkAsync("INSERT INTO `items` (`UID`,`Name`,`Quantityin`,`porc`,`moredetails`) VALUES (CONCAT('J', @t), CONCAT('Jam ', @t), 'NOS', 'production', '{}'); " +
+            "INSERT INTO `items` (`UID`,`Name`,`Quantityin`,`BuyingPrice`,`cost`,`VAT`,`moredetails`) VALUES (CONCAT('S', @t), CONCAT('Sugar ', @t), 'KG', 100, 100, 5, '{}');",
+            new Dictionary<string, object?> { ["@t"] = tag });
+        await PelbeVanItemHelper.LoadItems();
+        // Jam of batch B 1 picked, its recipe: five ingredients no longer listed, then sugar at 100 with 5% tax.
+        var jam = ItemsModel._itemList.ItemList.First(x => x.uidx == "J" + tag);
+        jam.moredetails.isBatch = true;
+        jam.moredetails.Batch = new BatchDetails { BatchNo = "B 1" };
+        for (int i = 0; i < 5; i++)
+            jam.moredetails.production.prePrd.Add(new PProduction.PreProductionModel { uid = $"G{i}{tag}", qty = 1 });
+        jam.moredetails.production.prePrd.Add(new PProduction.PreProductionModel { uid = "S" + tag, qty = 1 });
+        var rules = ZendeRix.Models.Sealed.PelbevanPref._orgRules;
+        bool taxInc = rules.TaxInc;
+        rules.TaxInc = true; // prices shown with tax
+        var run = new PProduction.ProductionMain();
+        try
+        {
+            await PelbeVanItemHelper.SearchProductionItem(run, jam.uidx, jam);
+            await Task.Delay(1000); // anything the pick left running has ended
+        }
+        finally { rules.TaxInc = taxInc; }
+
+        Assert.True(run.ProductMore?.production?.BatchId == "B1", screen.ToString());
+        Assert.Equal(105, run.ProductMore!.production.prePrd.Single(x => x.uid == "S" + tag).bp);
+    }
 }
