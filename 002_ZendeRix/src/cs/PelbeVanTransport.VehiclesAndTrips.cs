@@ -2111,7 +2111,7 @@ public static partial class PelbeVanTransport {
         // Backticks are doubled so the column name stays inside its quoted identifier.
         column = (column ?? "").Replace("`", "``");
         long number = await Claim(globalPref ?? "");
-        // Zero means the named row's value did not parse as an integer. In that case the shared
+        // Zero means the named row gave no number. In that case the shared
         // empty-prefix row is claimed instead, once only.
         if (number == 0 && !string.IsNullOrEmpty(globalPref))
             number = await Claim(""); // try the empty row once
@@ -2124,13 +2124,11 @@ public static partial class PelbeVanTransport {
             // This first read is there for its side effect: it seeds the row when it is missing,
             // so the UPDATE below has a row to advance. Its result is not used.
             var start = await ReadAsync(DateTime.Now.Year.ToString(CultureInfo.InvariantCulture), gp);
-            // The derived table reads the current value under FOR UPDATE and writes current + 1
-            // back. Concurrent callers on the same row therefore queue, and each gets a distinct
-            // number when it reads the row again afterwards.
-            await RunAsync("UPDATE `invoiceno` a, (SELECT `" + column + "` AS cur FROM `invoiceno` WHERE `global_pref` = @g FOR UPDATE) x " +
-                "SET a.`" + column + "` = x.cur + 1 WHERE a.`global_pref` = @g2;",
-                new() { ["@g"] = gp, ["@g2"] = gp });
-            var end = await ReadAsync(DateTime.Now.Year.ToString(CultureInfo.InvariantCulture), gp);
+            // LAST_INSERT_ID(expr) stores current + 1 for this session, and the SELECT in the same
+            // batch reads it back, so concurrent callers on the same row each get a distinct
+            // number. ROW_COUNT() 0 (no row) gives NULL and so 0.
+            var end = await PelbeVanDb.MySQLStringAsync("UPDATE `invoiceno` SET `" + column + "` = LAST_INSERT_ID(`" + column + "` + 1) WHERE `global_pref` = @g; " +
+                "SELECT IF(ROW_COUNT() > 0, LAST_INSERT_ID(), NULL);", new() { ["@g"] = gp }, cs);
             return long.TryParse(end, NumberStyles.Integer, CultureInfo.InvariantCulture, out var e) ? e : 0;
         }
 

@@ -1,3 +1,5 @@
+using System.Reflection;
+using Security.Tests.Branch;
 using Security.Tests.Db;
 using Security.Tests.VM;
 using ZendeRix.cs;
@@ -43,5 +45,20 @@ public class TransportTests
         Assert.Equal("There is already a site called \"quarry\" for Rock Co.", await PelbeVanTransportSites.SaveAsync(again));
         Assert.Equal(0, again.Id);
         Assert.Equal("", await PelbeVanTransportSites.SaveAsync(new TransportSite { Name = "Quarry", CustomerId = "C32", CustomerName = "Sand Co" }));
+    }
+
+    [Fact]
+    public async Task Trips_saved_at_the_same_time_each_take_their_own_number()
+    {
+        using var db = new OwnDb(); // its own counters: other tests reset `invoiceno`
+        VmDb.Screen();
+        await VmDb.Tables("invoiceno", "pelbevan_pref");
+        await PelbeVanDb.MySQLWorkAsync("ALTER TABLE `invoiceno` ADD COLUMN IF NOT EXISTS `transporttrip` INT NOT NULL DEFAULT 100000; INSERT IGNORE INTO `invoiceno` (`global_pref`) VALUES ('');");
+        var take = typeof(PelbeVanTransport).GetMethod("TakeNumberAsync", BindingFlags.NonPublic | BindingFlags.Static)!; // what each new trip's save calls
+
+        var numbers = await Task.WhenAll(Enumerable.Range(0, 20).Select(_ =>
+            Task.Run(() => (Task<long>)take.Invoke(null, new object[] { PelbeVanTransport.TripCounter, "", db.Cs })!)));
+
+        Assert.Equal(Enumerable.Range(100001, 20).Select(n => (long)n), numbers.OrderBy(n => n));
     }
 }
