@@ -190,14 +190,15 @@ public static class PelbeVanTransportPermits
             ["@vf"] = p.ValidFrom.Date, ["@vt"] = (object?)p.ValidTo?.Date ?? DBNull.Value,
             ["@rr"] = p.RoyaltyRate, ["@dmf"] = p.DmfPct,
             ["@n"] = PelbeVanTransport.Cut(p.Notes ?? "", 300), ["@st"] = p.Status == "Closed" ? "Closed" : "Active",
+            ["@o"] = PelbeVanBranchScope.CurrentBranchId,
         };
         if (p.Id == 0)
         {
             // Gives a readable message before the unique key on permit_no rejects the insert.
             if (await PelbeVanDb.MySQLStringAsync("SELECT 1 FROM `" + Table + "` WHERE `permit_no` = @no LIMIT 1;", prm, cs) == "1")
                 return "Permit " + p.PermitNo + " is already in the register.";
-            if (!await PelbeVanDb.MySQLWorkAsync("INSERT INTO `" + Table + "` (`permit_no`,`permit_type`,`source`,`material`,`unit`,`qty_allowed`,`valid_from`,`valid_to`,`royalty_rate`,`dmf_pct`,`notes`,`status`) " +
-                    "VALUES (@no,@ty,@src,@m,@u,@qa,@vf,@vt,@rr,@dmf,@n,@st);", prm, "", cs))
+            if (!await PelbeVanDb.MySQLWorkAsync("INSERT INTO `" + Table + "` (`permit_no`,`permit_type`,`source`,`material`,`unit`,`qty_allowed`,`valid_from`,`valid_to`,`royalty_rate`,`dmf_pct`,`notes`,`status`,`outlet_id`) " +
+                    "VALUES (@no,@ty,@src,@m,@u,@qa,@vf,@vt,@rr,@dmf,@n,@st,@o);", prm, "", cs))
                 return "The permit could not be saved.";
             // The id is read back by permit_no, which the unique key makes unambiguous.
             p.Id = (long)PelbeVanTransport.D(await PelbeVanDb.MySQLStringAsync("SELECT `id` FROM `" + Table + "` WHERE `permit_no` = @no;", prm, cs));

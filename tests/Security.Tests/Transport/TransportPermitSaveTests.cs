@@ -1,3 +1,5 @@
+using System.Reflection;
+using Security.Tests.Branch;
 using Security.Tests.Db;
 using Security.Tests.VM;
 using ZendeRix.cs;
@@ -40,5 +42,23 @@ public class TransportPermitSaveTests
         Assert.Equal("1|Gravel " + tag + "|Second load", await VmDb.Str(
             "SELECT CONCAT(COUNT(*), '|', MAX(`material`), '|', MAX(`notes`)) FROM `transport_permit` WHERE `permit_no` = @no;", ("@no", "TP" + tag)));
         Assert.DoesNotContain(screen.Said, m => m.Contains("already in the register"));
+    }
+
+    [Fact]
+    public async Task A_permit_saved_at_a_second_outlet_is_found_at_that_outlet()
+    {
+        using var db = new OwnDb(); // its own outlets
+        VmDb.Screen();
+        await VmDb.Tables("userlog", "pelbevan_pref");
+        foreach (var ddl in new[] { "CreateBranchSql", "CreateLoginBranchSql" }) // as the login's schema pass makes them
+            await PelbeVanDb.MySQLWorkAsync((string)typeof(PelbeVanBranchSchema).GetField(ddl, BindingFlags.NonPublic | BindingFlags.Static)!.GetRawConstantValue()!);
+        await PelbeVanDb.MySQLWorkAsync("INSERT INTO `outlet` (`id`,`code`,`name`,`main_location_id`,`moredetails`) VALUES " +
+            "(1,'MAIN','Main Outlet',1,'{\"counterPref\":\"\"}'), (2,'B2','Second',2,'{\"counterPref\":\"\"}');");
+        await PelbeVanBranchScope.EnsureWarmAsync();
+        using var atSecond = PelbeVanAuditContext.Push(null, 2); // working at outlet 2
+
+        Assert.Equal("", await PelbeVanTransportPermits.SaveAsync(new TransportPermit { PermitNo = "TP-B2", Material = "Sand", QtyAllowed = 100 }));
+
+        Assert.Equal("TP-B2", (await PelbeVanTransportPermits.GetAsync("TP-B2"))?.PermitNo);
     }
 }
