@@ -512,7 +512,7 @@ namespace ZendeRix.cs
 
                             // Uses the same transferFilter as the line query so the totals cover
                             // exactly the printed lines.
-                            var sqlQueryL = $"SELECT ROUND(SUM(totalprice),2) AS 'TPrice',ROUND(SUM(discount),2) AS 'TDisc', {_PriceSQL}, SUM(quantity) AS 'TQty' FROM stocktransfer s LEFT OUTER JOIN items i ON i.UID = s.uid " +
+                            var sqlQueryL = $"SELECT ROUND(SUM(totalprice),2) AS 'TPrice',ROUND(SUM(discount),2) AS 'TDisc', {_PriceSQL}, SUM(quantity) AS 'TQty' FROM {table} s LEFT OUTER JOIN items i ON i.UID = s.uid " +
                                 $"WHERE {transferFilter} ";
 
                             _PrintDataTablelList.dt2 = new DataTable();

@@ -2038,7 +2038,7 @@ namespace ZendeRix.cs
             string[]? dt2Columns = null;
             var q2 =
                 $"SELECT ROUND(SUM(totalprice),2) AS 'TPrice',ROUND(SUM(discount),2) AS 'TDisc', {bprice2}, ROUND(SUM({spWTaxTotalExpr}), {dec}) AS 'TotalSPWTax', " +
-                "SUM(quantity) AS 'TQty' FROM stocktransfer s LEFT OUTER JOIN items i ON i.UID = s.uid " +
+                "SUM(quantity) AS 'TQty' FROM " + table + " s LEFT OUTER JOIN items i ON i.UID = s.uid " +
                 $"WHERE {transferFilter} ";
             await foreach (var row in PelbeVanDb.MySQLStreamAsync(q2, (MySqlDataReader r) =>
                            {
