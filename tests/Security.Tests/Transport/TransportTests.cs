@@ -3,6 +3,7 @@ using Security.Tests.Branch;
 using Security.Tests.Db;
 using Security.Tests.VM;
 using ZendeRix.cs;
+using ZendeRix.VM.Transport;
 
 namespace Security.Tests.Transport;
 
@@ -60,5 +61,18 @@ public class TransportTests
             Task.Run(() => (Task<long>)take.Invoke(null, new object[] { PelbeVanTransport.TripCounter, "", db.Cs })!)));
 
         Assert.Equal(Enumerable.Range(100001, 20).Select(n => (long)n), numbers.OrderBy(n => n));
+    }
+
+    [Fact]
+    public async Task A_trips_screen_the_session_drops_no_longer_reloads_on_an_outlet_change()
+    {
+        VmDb.Screen();
+        var vm = new TransportTripsVM();
+        await VmDb.Until(async () => { await Task.Yield(); return !vm.Busy; });
+
+        (vm as IDisposable)?.Dispose(); // as the session drops its page view-models (logout)
+
+        var listeners = (Action?)typeof(PelbeVanBranchScope).GetField("ReportSelectionChanged", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null);
+        Assert.DoesNotContain(listeners?.GetInvocationList() ?? [], d => ReferenceEquals(d.Target, vm));
     }
 }

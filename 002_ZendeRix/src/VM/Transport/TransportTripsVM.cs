@@ -31,7 +31,7 @@ namespace ZendeRix.VM.Transport;
 /// <summary>
 /// The board + editor for transport trip sheets.
 /// </summary>
-public partial class TransportTripsVM : ObservableObject, ITransportLive
+public partial class TransportTripsVM : ObservableObject, ITransportLive, IDisposable
 {
     private int _searchSeq;
 
@@ -241,8 +241,9 @@ public partial class TransportTripsVM : ObservableObject, ITransportLive
 
         public TransportTripsVM()
         {
-            // The branch-change event is static, so this instance stays subscribed after the
-            // screen closes. The constructor also starts the first load without waiting for it.
+            // The branch-change event is static, so this instance stays subscribed until Dispose
+            // (when the session drops its page view-models). The constructor also starts the first
+            // load without waiting for it.
             PelbeVanBranchScope.ReportSelectionChanged += OnOutletChanged;
             _ = LoadAsync();
         }
@@ -284,6 +285,9 @@ public partial class TransportTripsVM : ObservableObject, ITransportLive
 
 
         private void OnOutletChanged() => _ = LoadAsync();
+
+
+        public void Dispose() => PelbeVanBranchScope.ReportSelectionChanged -= OnOutletChanged;
 
 
         public string SiteLabel => _s.TripSiteRule switch
