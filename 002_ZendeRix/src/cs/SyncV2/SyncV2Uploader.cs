@@ -89,13 +89,12 @@ namespace ZendeRix.cs.SyncV2
         {
             foreach (var group in rows.Where(r => r.Op == "U").GroupBy(r => r.Tbl, StringComparer.OrdinalIgnoreCase))
             {
-                if (!schema.TryGetValue(group.Key, out var t) || !t.Syncable
-                    || group.Any(r => r.Pk == null))
+                if (!schema.TryGetValue(group.Key, out var t) || !t.Syncable)
                 {
                     // Gone entries are deleted as done without being sent. So a U entry for an
-                    // unknown or unsyncable table, or a group holding any keyless entry, leaves
-                    // the queue unsent.
-                    foreach (var r in group) r.Gone = true; // no table or no key: nothing to ship
+                    // unknown or unsyncable table leaves the queue unsent, and so does a keyless
+                    // entry (below); the table's keyed entries still ship.
+                    foreach (var r in group) r.Gone = true; // no table: nothing to ship
                     continue;
                 }
                 var keyCols = SyncV2Schema.KeyColumns(t).ToList();
@@ -112,7 +111,7 @@ namespace ZendeRix.cs.SyncV2
                 var images = new Dictionary<string, string>(StringComparer.Ordinal);
                 // Duplicate entries for one row share a single lookup, and each gets the same
                 // image.
-                var keys = group.Select(r => r.Pk!).Distinct(StringComparer.Ordinal).ToList();
+                var keys = group.Where(r => r.Pk != null).Select(r => r.Pk!).Distinct(StringComparer.Ordinal).ToList();
                 for (var i = 0; i < keys.Count; i += KeysPerQuery)
                 {
                     // 300 seconds per key chunk.
@@ -141,7 +140,7 @@ namespace ZendeRix.cs.SyncV2
                         images[r.GetString(0)] = r.GetString(1);
                 }
                 foreach (var row in group)
-                    if (images.TryGetValue(row.Pk!, out var img)) row.Image = img;
+                    if (row.Pk != null && images.TryGetValue(row.Pk, out var img)) row.Image = img;
                     else row.Gone = true;
             }
         }
