@@ -144,17 +144,16 @@ namespace ZendeRix.Helper
         {
             if (!await PersistInboxAsync(ev)) return false; // not acked, so the event is pulled again
 
-            // If this order already reached a later status via another event, carry that status over and skip the notification.
+            // If this order already reached a later status via this event (pulled again) or another, carry that status over and skip the notification.
             try
             {
                 // MAX compares the status strings alphabetically, not by lifecycle, e.g. READY and
-                // DELIVERED yield READY. This event's own row is excluded, and NEW never
+                // DELIVERED yield READY. This event's own row counts too, and NEW never
                 // qualifies.
                 var existingStatus = await PelbeVanDb.MySQLStringAsync(
                     "SELECT COALESCE(MAX(`status`),'') FROM `galnorio_inbox` WHERE `entity_type` = 'ORDER' AND `entity_id` = @eid " +
-                    "  AND `event_id` <> @evid " +
                     "  AND `status` IN ('ACCEPTED','PREPARING','READY','DISPATCHED','DELIVERED','REJECTED')",
-                    new Dictionary<string, object> { { "@eid", ev.EntityId ?? "" }, { "@evid", ev.Id ?? "" } }, "");
+                    new Dictionary<string, object> { { "@eid", ev.EntityId ?? "" } }, "");
                 if (!string.IsNullOrWhiteSpace(existingStatus))
                 {
                     // This event's row inherits the status so it doesn't stay NEW; returning true

@@ -234,8 +234,9 @@ public static class GalnorioSyncService
 		//    next tick retries.
 		if (!await PersistInboxAsync(ev)) return false;
 
-		// 1.5) If another event for the same entity already carries a processed
-		// status in galnorio_inbox, copy that status onto this row and stop here.
+		// 1.5) If this event (pulled again) or another for the same entity already
+		// carries a processed status in galnorio_inbox, copy that status onto this
+		// row and stop here.
 		try
 		{
 			// MAX over status strings compares alphabetically. If both READY and DELIVERED exist,
@@ -243,12 +244,10 @@ public static class GalnorioSyncService
 			var existingStatus = await PelbeVanDb.MySQLStringAsync(
 				"SELECT COALESCE(MAX(`status`),'') FROM `galnorio_inbox` " +
 				"WHERE `entity_type` = 'ORDER' AND `entity_id` = @eid " +
-				"  AND `event_id` <> @evid " +
 				"  AND `status` IN ('ACCEPTED','PREPARING','READY','DISPATCHED','DELIVERED','REJECTED')",
 				new Dictionary<string, object>
 				{
 					["@eid"] = ev.EntityId ?? "",
-					["@evid"] = ev.Id ?? "",
 				});
 			if (!string.IsNullOrWhiteSpace(existingStatus))
 			{
