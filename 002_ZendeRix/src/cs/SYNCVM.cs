@@ -89,7 +89,8 @@ namespace ZendeRix.cs
 
         public static async Task ManualSyncFile()
         {
-            await PelbeVanDb.MySQLWork_NONSYNCAsync("UPDATE `syc` SET `sycsys` = '" + SycDone + "'", "");
+            // The whole database goes up, so the outbox rows queued so far count as sent once the upload succeeds.
+            var maxQueuedId = ZendeRixHelper.ConvertToInt(await PelbeVanDb.MySQLStringAsync("SELECT COALESCE(MAX(`idsyc`), 0) FROM `syc`;"));
             PelbevanPref._runtime.AddProgressData("Database", "Backup Started...");
             await PelbeVanDb.backupdbasync();
             PelbevanPref._runtime.AddProgressData("Databse", "Initializing ManualSync...");
@@ -127,6 +128,8 @@ namespace ZendeRix.cs
                 var post_response = JsonConvert.DeserializeObject<syncResponseModel>(response.Content!.ToString());
                 if (post_response!.success == "true")
                 {
+                    await PelbeVanDb.MySQLWorkAffectedRowsAsync("UPDATE `syc` SET `sycsys` = '" + SycDone + "' WHERE `idsyc` <= @max",
+                        new Dictionary<string, object?> { ["@max"] = maxQueuedId });
                     MessageBox2.GetService().ShowS("Status OK.", post_response.message);
                 }
                 else
