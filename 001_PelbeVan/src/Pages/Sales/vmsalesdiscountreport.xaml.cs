@@ -52,7 +52,8 @@ namespace PelbeVan.Pages.Sales
 
         private void ClearBreadcrumbExport()
         {
-            PelbeVan.cs.MainStatic.mainVM.RightHeaderContent = null;
+            if (PelbeVan.cs.MainStatic.mainVM.RightHeaderContent == _exportControl)
+                PelbeVan.cs.MainStatic.mainVM.RightHeaderContent = null;
             _exportControl = null;
         }
 
