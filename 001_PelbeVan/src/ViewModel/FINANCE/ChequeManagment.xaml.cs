@@ -111,9 +111,9 @@ public partial class ChequeManagement : UserControl
         {
             _temtb.id = row["id"].ToString();
             _temtb.Amount = row["Amount"].ToString().ToDouble();
-            // The date column is already formatted as dd/MM/yyyy in the SQL, so parsing depends on
-            // the current culture reading that order.
-            _temtb.Date = DateTime.Parse(row["date"].ToString());
+            // The date column is already formatted as dd/MM/yyyy in the SQL, so it is read back in
+            // that exact order whatever the current culture.
+            _temtb.Date = DateTime.ParseExact(row["date"].ToString(), "dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture);
             _temtb.entryno = row["Voucher NO"].ToString();
             _temtb.Particular = row["Narration"].ToString();
             _temtb.refnumber = row["ref"].ToString();
