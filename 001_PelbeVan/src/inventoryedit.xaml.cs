@@ -267,9 +267,9 @@ namespace PelbeVan
 
 
                 subtotoal.Text = Math.Round((whp * qtyy), 2).ToString();
-                // The grand total subtracts dis, the raw percent from itemDiscountT, and not the
-                // computed discount amount. For example, 100 × 2 − 5 = 195.
-                gtotoal.Text = Math.Round((whp * qtyy - dis), 2).ToString();
+                // The grand total subtracts the computed discount amount shown in itemDiscountP,
+                // not the raw percent. For example, 100 × 2 − 100 × 5 / 100 = 195.
+                gtotoal.Text = Math.Round((whp * qtyy - (whp * dis) / 100), 2).ToString();
 
 
                 // Strips tax out of a tax-inclusive price: p − p·t/(100+t). For example, 118 at
