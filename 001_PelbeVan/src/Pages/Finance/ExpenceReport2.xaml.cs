@@ -109,7 +109,8 @@ namespace PelbeVan.Pages.Finance
 
         private void ClearBreadcrumbActions()
         {
-            MainStatic.mainVM.RightHeaderContent = null;
+            if (_exportControl != null && ReferenceEquals(MainStatic.mainVM.RightHeaderContent, _exportControl.Parent))
+                MainStatic.mainVM.RightHeaderContent = null;
         }
     }
 }

@@ -97,6 +97,7 @@ public partial class ExpenceReport2 : Page
 
     private void ClearBreadcrumbActions()
     {
-        MainStatic.mainVM.RightHeaderContent = null;
+        if (_exportControl != null && ReferenceEquals(MainStatic.mainVM.RightHeaderContent, _exportControl.Parent))
+            MainStatic.mainVM.RightHeaderContent = null;
     }
 }
