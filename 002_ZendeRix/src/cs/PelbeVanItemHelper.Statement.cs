@@ -41,7 +41,7 @@ namespace ZendeRix.cs
             var list = new List<StatementSingleItem>();
             if (string.IsNullOrEmpty(items?.UID)) return list;
 
-            DataTable table = PelbeVanDb.MySQLSelectAda(SingleItemHistory(FromDate, ToDate, items.UID, FindOpening: true));
+            DataTable table = PelbeVanDb.MySQLSelectAda(SingleItemHistory(FromDate, ToDate, items.UID));
             return StatementRows(table);
         }
 
@@ -106,7 +106,7 @@ namespace ZendeRix.cs
             if (!string.IsNullOrEmpty(uid))
             {
                 string sql = SingleItemHistory(statement.SearchStatement.DateFrom, statement.SearchStatement.DateTo, uid,
-                    statement.SearchStatement.ItemVariant, FindOpening: true, SelectedLocation: statement.SelectedLocation);
+                    statement.SearchStatement.ItemVariant, SelectedLocation: statement.SelectedLocation);
                 rows = StatementRows(await PelbeVanDb.MySQLSelectAdaAsync(sql));
             }
 

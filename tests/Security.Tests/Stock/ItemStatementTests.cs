@@ -33,4 +33,24 @@ public class ItemStatementTests
         Assert.Equal("Size : S 2, Size : L 3 | Total 5", string.Join(", ", statement.StatementList.Where(x => x.StatementType == "Stock Adjustment").OrderBy(x => x.StockIn).Select(x => $"{x.VName} {x.StockIn}"))
             + " | Total " + statement.StatementList.Last().StockIn);
     }
+
+    [Fact]
+    public async Task Ledger_from_a_later_date_opens_with_the_stock_before_it_and_carries_it_on()
+    {
+        VmDb.Screen();
+        await VmDb.Tables("items", "inventory", "itemvariant", "location", "sales_items", "orders", "stocktransfer", "preproduction", "goodsreceipt", "batches", "moredetails", "stock_available");
+        string uid = "O" + Guid.NewGuid().ToString("N")[..6];
+        // Stock adjustments: +10 a week ago, +4 today.
+        await PelbeVanDb.MySQLWorkAsync("INSERT INTO `inventory` (`InvId`,`InvNo`,`Date`,`uid`,`Itemname`,`Qty`,`free`,`Mode`,`Ref`,`moredetails`) VALUES " +
+            "(1, CONCAT('SA1', @u), NOW() - INTERVAL 7 DAY, @u, 'Pen', 10, 0, 'StockAdjustment', '', '{}'), (2, CONCAT('SA2', @u), NOW(), @u, 'Pen', 4, 0, 'StockAdjustment', '', '{}');",
+            new Dictionary<string, object?> { ["@u"] = uid });
+
+        var statement = new ItemStatementModel { NewItemMoldel = new ItemsMain { UID = uid } }; // Item Ledger: the item, from yesterday, Search
+        statement.SearchStatement.DateFrom = DateTime.Today.AddDays(-1);
+        statement.SearchStatement.DateTo = DateTime.Today.AddDays(1);
+        await PelbeVanItemHelper.LoadItemStatement(statement);
+
+        Assert.Equal("Opening 10 10, Stock Adjustment 4 14, Total 14 14",
+            string.Join(", ", statement.StatementList.Select(x => $"{x.StatementType} {x.StockIn} {x.Balance}")));
+    }
 }
