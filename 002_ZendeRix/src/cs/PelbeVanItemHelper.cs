@@ -1902,7 +1902,7 @@ namespace ZendeRix.cs;
 
                 //Contains
                 var d = a.Where(x => (x.Name.ToUpper().Contains(itname) ||
-                x.ItemSearchCaps.Contains(itname) || PelbevanPref._orgRules.CentralBarcodePrefix + x.Item.moredetails.CentralSyncId.ToUpper() == itname) && (!x.Name.ToUpper().StartsWith(itname))).OrderBy(y => y.Name);
+                x.ItemSearchCaps.Contains(itname) || (x.Item != null && x.Item.moredetails != null && x.Item.moredetails.CentralSyncId != null && PelbevanPref._orgRules.CentralBarcodePrefix + x.Item.moredetails.CentralSyncId.ToUpper() == itname)) && (!x.Name.ToUpper().StartsWith(itname))).OrderBy(y => y.Name);
 
 
                 //Contains + Without Space
@@ -3062,7 +3062,7 @@ namespace ZendeRix.cs;
                     // ItemSearchCaps is compared as stored, so only its upper-case text can match
                     // the upper-cased key. The central barcode test needs an exact match of the
                     // org prefix plus the upper-cased CentralSyncId, not a substring.
-                    var lst2 = _data.Where(x => (x.Name.ToUpper().Contains(_key) || x.ItemSearchCaps.Contains(_key) || (x.Item != null && x.Item.moredetails != null && x.Item.moredetails.UoM != null && x.Item.moredetails.UoM.Any(u => !string.IsNullOrEmpty(u.BCode) && u.BCode.ToUpper().Contains(_key))) || (x.Item != null && x.Item.moredetails != null && x.Item.moredetails.VariantList != null && x.Item.moredetails.VariantList.Any(v => (!string.IsNullOrEmpty(v.VCode) && v.VCode.ToUpper().Contains(_key)) || (!string.IsNullOrEmpty(v.VName) && v.VName.ToUpper().Contains(_key)))) || (x.Item != null && x.Item.moredetails != null && x.Item.moredetails.CodeAdvList != null && x.Item.moredetails.CodeAdvList.Any(c => !string.IsNullOrEmpty(c.Code) && c.Code.ToUpper().Contains(_key))) || (PelbevanPref._orgRules.CentralBarcodePrefix + x.Item.moredetails.CentralSyncId.ToUpper() == _key)) && !x.Name.ToUpper().StartsWith(_key));
+                    var lst2 = _data.Where(x => (x.Name.ToUpper().Contains(_key) || x.ItemSearchCaps.Contains(_key) || (x.Item != null && x.Item.moredetails != null && x.Item.moredetails.UoM != null && x.Item.moredetails.UoM.Any(u => !string.IsNullOrEmpty(u.BCode) && u.BCode.ToUpper().Contains(_key))) || (x.Item != null && x.Item.moredetails != null && x.Item.moredetails.VariantList != null && x.Item.moredetails.VariantList.Any(v => (!string.IsNullOrEmpty(v.VCode) && v.VCode.ToUpper().Contains(_key)) || (!string.IsNullOrEmpty(v.VName) && v.VName.ToUpper().Contains(_key)))) || (x.Item != null && x.Item.moredetails != null && x.Item.moredetails.CodeAdvList != null && x.Item.moredetails.CodeAdvList.Any(c => !string.IsNullOrEmpty(c.Code) && c.Code.ToUpper().Contains(_key))) || (x.Item != null && x.Item.moredetails != null && x.Item.moredetails.CentralSyncId != null && PelbevanPref._orgRules.CentralBarcodePrefix + x.Item.moredetails.CentralSyncId.ToUpper() == _key)) && !x.Name.ToUpper().StartsWith(_key));
 
                     var lst3 = _data.Where(x =>
                         {
