@@ -171,10 +171,9 @@ namespace ZendeRix.cs
 
                 if (target != null)
                 {
-                    // Stock is overwritten while held amounts add up, so if several result rows
-                    // resolve to the same search row, stock keeps the last row's figure and the
-                    // holds keep the sum.
-                    stockMap[target] = actual;
+                    // If several result rows resolve to the same search row, its stock and its
+                    // held amounts keep the sum.
+                    stockMap[target] = stockMap.GetValueOrDefault(target) + actual;
                     inHandMap[target] = inHandMap.GetValueOrDefault(target) + row.StockInHold;
                     outHandMap[target] = outHandMap.GetValueOrDefault(target) + row.StockOutHold;
                 }
