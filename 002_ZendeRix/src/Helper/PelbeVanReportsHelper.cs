@@ -3111,7 +3111,7 @@ namespace ZendeRix.Helper
                 SubHead: subTitle,
                 
                 _rows: items,
-                _footer: null
+                _footer: footer
             );
         }
 

@@ -78,6 +78,28 @@ public class AccountsExpenseLinesExportTests : IClassFixture<NewBooks>
     }
 
     [Fact]
+    public async Task Expense_report_export_ends_with_its_count_and_total()
+    {
+        string cash = await Account("Report cash", 3, 16), rent = await Account("Report rent", 15, 168), power = await Account("Report power", 15, 168);
+        var exp = await Window(cash, "Report cash");
+        AddLine(exp, rent, "Report rent", 400);
+        AddLine(exp, power, "Report power", 250);
+        await exp.SaveExpense(false);
+        var vm = new ExpenceReportVm();
+        vm.SearchExpence.Accounts = cash; // the report's account filter, then Search
+        await PelbeVanFinanceHelper2.LoadExpenceReport(vm);
+        vm.inputchange();
+
+        var files = DispatchProxy.Create<IPelbeVanHelper1, SalesReportExportTests.FileSide>();
+        PelbeVanHelper2.SetService(files);
+        await PelbeVanReportsHelper.GenerateReport(ReportOutputExtension.excel, PelbeVanReports.ExpenseReport, vm, null!);
+        using var book = new XLWorkbook(new MemoryStream(await ((SalesReportExportTests.FileSide)(object)files).Written.Task.WaitAsync(TimeSpan.FromSeconds(30))));
+        var total = book.Worksheet(1).CellsUsed().SingleOrDefault(c => c.GetString() == "Total");
+        Assert.NotNull(total);
+        Assert.Contains(total.WorksheetRow().CellsUsed(), c => c.GetString() == "650");
+    }
+
+    [Fact]
     public async Task Cash_flow_of_an_outlet_agrees_with_the_ledger()
     {
         string bank = await Account("Outlet bank", 3, 21), party = await Account("Outlet party", 12, 110);
