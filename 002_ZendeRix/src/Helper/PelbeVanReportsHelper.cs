@@ -3137,7 +3137,7 @@ namespace ZendeRix.Helper
                   SubHead: subTitle,
                   
                   _rows: items,
-                  _footer: null
+                  _footer: footer
               );
         }
 
@@ -3162,7 +3162,7 @@ namespace ZendeRix.Helper
                   SubHead: subTitle,
                   
                   _rows: items,
-                  _footer: null
+                  _footer: footer
               );
         }
 

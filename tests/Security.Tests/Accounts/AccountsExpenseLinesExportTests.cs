@@ -100,6 +100,30 @@ public class AccountsExpenseLinesExportTests : IClassFixture<NewBooks>
     }
 
     [Fact]
+    public async Task Cost_centre_and_cheque_exports_end_with_their_totals()
+    {
+        var centre = new CostcenterStatementVM();
+        centre.AddCostCentreSingle(new CostCentresSingle { AccountName = "Rent", Debit = 480 }); // a row of its search
+        var cheques = new ChequeReportVM();
+        var searched = new TaskCompletionSource();
+        cheques.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(cheques.TotalAmount)) searched.TrySetResult(); };
+        await searched.Task.WaitAsync(TimeSpan.FromSeconds(30)); // its opening search is done
+        cheques.ChequeReportList.Clear();
+        cheques.AddChequeReport(new SingleChequeModel { Bank = "Town bank", Amount = 375 });
+
+        foreach (var (report, vm, label, value) in new (PelbeVanReports, object, string, string)[] { (PelbeVanReports.CostCenterStatement, centre, "Total Debit", "480"), (PelbeVanReports.ChequeReport, cheques, "Total Amount", "375") })
+        {
+            var files = DispatchProxy.Create<IPelbeVanHelper1, SalesReportExportTests.FileSide>();
+            PelbeVanHelper2.SetService(files);
+            await PelbeVanReportsHelper.GenerateReport(ReportOutputExtension.excel, report, vm, null!);
+            using var book = new XLWorkbook(new MemoryStream(await ((SalesReportExportTests.FileSide)(object)files).Written.Task.WaitAsync(TimeSpan.FromSeconds(30))));
+            var total = book.Worksheet(1).CellsUsed().SingleOrDefault(c => c.GetString() == label);
+            Assert.True(total != null, report + " has no " + label);
+            Assert.Contains(total.WorksheetRow().CellsUsed(), c => c.GetString() == value);
+        }
+    }
+
+    [Fact]
     public async Task Cash_flow_of_an_outlet_agrees_with_the_ledger()
     {
         string bank = await Account("Outlet bank", 3, 21), party = await Account("Outlet party", 12, 110);
