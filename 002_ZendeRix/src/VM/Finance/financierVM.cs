@@ -452,13 +452,15 @@ namespace ZendeRix.VM.Finance
             // escaped and compared with the financier name from the addPay entries.
             if (Financier != "All")
             {
-                SubM = $" and j.financename = '{MySqlHelper.EscapeString(Financier ?? "")}'";
+                SubM = $" and f.`financename` = '{MySqlHelper.EscapeString(Financier ?? "")}'";
             }
 
             // Slno is a running counter kept in the session variable @a, which the one-row derived
             // table joined at the end resets to 0. The j subquery expands PayX.addPay into one row
-            // per entry (amt, ccc) and keeps only entries that are not Cash, UPI, Card or Due, so
-            // what remains is a financier payment. The WHERE test j.financename != '' is NULL for
+            // per entry (amt, ccc) and keeps only entries that are not Cash, UPI, Card or Due (and
+            // of the chosen financier), so what remains is a financier payment. It sums them per
+            // moredetails row and joins only the invoice's own row (same number, mode and table),
+            // so each sales line is counted once. The WHERE test j.financename != '' is NULL for
             // invoices with no such entry, so those invoices are dropped. Disabled bills are left
             // out, so a disabled invoice disappears on the next search. Total goes through FORMAT,
             // which adds thousands separators, and REPLACE strips the commas so the text still
@@ -483,12 +485,12 @@ namespace ZendeRix.VM.Finance
                 $"AND m.`Table`='sales_items' LEFT OUTER JOIN `items` i on i.UID=s.ItemID  " +
                 $"left outer join customer c on c.id = s.`Cosid` " +
                 $"left outer join  " +
-                $"(select * from moredetails,json_table(case when json_valid(`moredetails`) then `moredetails`->>'$.PayX.addPay' " +
+                $"(select `RefNo`, `mode`, `Table`, SUM(f.`Financeamount`) as Financeamount, GROUP_CONCAT(f.`financename` SEPARATOR ', ') as financename from moredetails,json_table(case when json_valid(`moredetails`) then `moredetails`->>'$.PayX.addPay' " +
                 $"else null end, '$[*]'   columns(`Financeamount` varchar(20) path '$.amt', `financename` varchar(20) path '$.ccc'))f " +
-                $"where f.`financename` != 'Cash' and f.`financename`   != 'UPI' and f.`financename` !='Card' and f.`financename` !='Due')j  " +
-                $"on s.`InvoiceNo`=j.`RefNo` " +
+                $"where f.`financename` != 'Cash' and f.`financename`   != 'UPI' and f.`financename` !='Card' and f.`financename` !='Due'{SubM} GROUP BY `RefNo`, `mode`, `Table`)j  " +
+                $"on s.`InvoiceNo`=j.`RefNo` AND j.`mode` = s.`invoicetype` AND j.`Table`='sales_items' " +
                 $"where (  `Date`  between '{FromDate.ToString("yyyy-MM-dd")}'  and '{ToDate.ToString("yyyy-MM-dd")}') " +
-                $"{SubM} and j.financename!='' and `BillStatus` != 'Disable' " +
+                $"and j.financename!='' and `BillStatus` != 'Disable' " +
                 $"GROUP BY s.`InvoiceNo`   order by `Date`, s.`InvoiceNo1` )y " +
                 $"order by CAST(`InvoiceNo` AS UNSIGNED ) ) x, (SELECT @a:= 0) AS a";
 
