@@ -2923,11 +2923,13 @@ namespace ZendeRix.Models
             /// <summary>
             /// MemberwiseClone shares every reference, so the nested shipment, order and payment
             /// objects are replaced by their own copies. Edits to those in the copy then leave this
-            /// instance alone.
+            /// instance alone. The cached shipment handler is cleared first, so the copy hooks its
+            /// own shipment to its own total and leaves this instance's shipment hooked.
             /// </summary>
             public InvetoryMore ShallowCopy()
             {
                 var x = (InvetoryMore)MemberwiseClone();
+                x._shipmentxHandler = null;
                 x.ShipmentX = ShipmentX.ShallowCopy();
                 x.Orderx = Orderx.ShallowCopy();
                 x.PayX = PayX.ShallowCopy();
