@@ -43,7 +43,7 @@ public partial class ItemsModel
         /// Points moredetails.UoM at an instance inside qtyUnits, not the saved object, so the
         /// selection matches one of the listed items by reference. Matching tries name and Conv
         /// first, then name alone (case-insensitive), then the first unit. If qtyUnits is empty the
-        /// result is null.
+        /// saved unit is kept.
         /// </summary>
         private void SyncUoMReference(InvoiceDataQtyUnits? savedUoM)
         {
@@ -64,7 +64,7 @@ public partial class ItemsModel
                 qtyUnits.FirstOrDefault(x =>
                     string.Equals(x.UoM, savedUoM.UoM, StringComparison.OrdinalIgnoreCase))
                 ??
-                qtyUnits.FirstOrDefault();
+                qtyUnits.FirstOrDefault() ?? savedUoM;
 
             OnPropertyChanged(nameof(SelectedQtyUnit));
             OnPropertyChanged(nameof(IsUomLine));

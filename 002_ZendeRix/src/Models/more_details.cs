@@ -3188,7 +3188,7 @@ namespace ZendeRix.Models
             /// <summary>
             /// The unit is matched on both name and Conv, so the selection ends up pointing at one
             /// of the listed instances rather than a detached copy. If nothing matches it falls
-            /// back to the first unit, or to null when the list is empty.
+            /// back to the first unit, or keeps the saved unit when the list is empty.
             /// </summary>
             private void SyncUoMReference(SalesModel.InvoiceDataQtyUnits? savedUoM)
             {
@@ -3199,7 +3199,7 @@ namespace ZendeRix.Models
                 }
 
                 moredetails.UoM = qtyUnits.FirstOrDefault(x => x.UoM == savedUoM.UoM && x.Conv == savedUoM.Conv)
-                    ?? qtyUnits.FirstOrDefault();
+                    ?? qtyUnits.FirstOrDefault() ?? savedUoM;
             }
 
             /// <summary>
