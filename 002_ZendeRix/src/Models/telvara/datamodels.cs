@@ -304,12 +304,10 @@ namespace ZendeRix.Models.telvara
             public string phone { get; set; }
             public int set_default { get; set; }
             /// <summary>
-            /// Coordinates are held as int. With System.Text.Json, a fractional latitude or
-            /// longitude in the payload fails deserialization, and a whole-number value loses any
-            /// precision beyond the degree.
+            /// Coordinates are held as double, so fractional degrees in the payload are kept.
             /// </summary>
-            public int latitude { get; set; }
-            public int longitude { get; set; }
+            public double latitude { get; set; }
+            public double longitude { get; set; }
             public string created_at { get; set; }
             public string updated_at { get; set; }
             public string name { get; set; }
