@@ -68,7 +68,7 @@ namespace ZendeRix.Models
                     Credit = x._date >= fromDate && x._date <= toDate && x.IsReturn ? x.TaxAmt : 0
                 }));
                 // Unlike the other sales rows, the in-range side follows the sign of CessAmt, not
-                // IsReturn, and Credit takes CessAmt as it is. Opening still follows IsReturn.
+                // IsReturn, and Credit takes the size of a negative CessAmt. Opening still follows IsReturn.
                 accounts.AddRange(tbSales.SalesData.Where(x => x.CessAmt != 0).Select(x => new TBSingle
                 {
                     _date = x._date,
@@ -82,7 +82,7 @@ namespace ZendeRix.Models
                     GroupingKey = x._date.ToString("yyyyMMdd") + ":Invoice:" + x.InvoiceNo,
                     opening = x._date < fromDate ? (x.CessAmt * (x.IsReturn ? -1 : 1)) : 0,
                     Debit = x._date >= fromDate && x._date <= toDate && x.CessAmt > 0 ? x.CessAmt : 0,
-                    Credit = x._date >= fromDate && x._date <= toDate && x.CessAmt < 0 ? x.CessAmt : 0
+                    Credit = x._date >= fromDate && x._date <= toDate && x.CessAmt < 0 ? x.CessAmt * -1 : 0
                 }));
                 accounts.AddRange(tbSales.SalesData.Where(x => x.Shipping != 0).Select(x => new TBSingle
                 {

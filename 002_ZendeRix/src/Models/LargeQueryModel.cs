@@ -1363,7 +1363,7 @@ namespace ZendeRix.Models
                     GroupingKey = x._date.ToString("yyyyMMdd") + ":Invoice:" + x.InvoiceNo,
                     opening = x._date < fromDate ? x.CessAmt * (x.IsReturn ? -1 : 1) : 0,
                     Debit = x._date >= fromDate && x._date <= toDate && x.CessAmt > 0 ? x.CessAmt : 0,
-                    Credit = x._date >= fromDate && x._date <= toDate && x.CessAmt < 0 ? x.CessAmt : 0
+                    Credit = x._date >= fromDate && x._date <= toDate && x.CessAmt < 0 ? x.CessAmt * -1 : 0
                 }));
 
                 statement.AddRange(tbSales.SalesData.Where(x => x.Shipping != 0).Select(x => new TBSingle

@@ -176,6 +176,18 @@ public class AccountsBooksTests : IClassFixture<NewBooks>
     }
 
     [Fact]
+    public async Task Account_statement_credits_the_cess_of_a_return_by_its_size()
+    {
+        string cus = "C" + Guid.NewGuid().ToString("N")[..8];
+        // A return as the bill window saves it, negative: 100 back with 7 cess.
+        await PelbeVanDb.MySQLWorkAsync("INSERT INTO `sales_items` (`ItemID`,`Item`,`Qty`,`Price`,`GTotal`,`TaxAmd`,`cess`,`Date`,`InvoiceNo`,`invoicetype`,`Cosid`,`moredetails`) " +
+            "VALUES ('1','Pen',-1,100,-107,-7,7,CURDATE(),CONCAT('R', @c),'Return',@c,'{}');", new Dictionary<string, object?> { ["@c"] = cus });
+        var books = new LargeQueryModel();
+        await books.LoadAccountStatement(DateTime.Today.AddDays(-1), DateTime.Today, cus, false, "");
+        Assert.Equal((0d, 7d), books.AccStatement.Where(x => x.Name == "Input CESS").Select(x => (x.Debit, Math.Round(x.Credit, 2))).Single());
+    }
+
+    [Fact]
     public async Task Fixed_asset_saved_is_listed_in_the_register()
     {
         var vm = new FixedAssetsVM();
