@@ -1931,7 +1931,7 @@ bool withSource = false)
                 $"INNER JOIN `inventory` i ON {Cu("v.`mode`")} = 'inventory' AND {Cu("i.`uid`")} = {Cu("v.`refno`")} AND {invIdMatch} AND {sliceMatch} AND " +
                 $"IF(CAST(CASE WHEN JSON_VALID(i.`moredetails`) THEN COALESCE(i.`moredetails`->>'$.VIdx','0') ELSE '0' END AS UNSIGNED) != 0, (" +
                 $"CAST(CASE WHEN JSON_VALID(i.`moredetails`) THEN COALESCE(i.`moredetails`->>'$.VIdx','0') ELSE '0' END AS UNSIGNED) = vvar.`idx` AND {Cu("CASE WHEN JSON_VALID(i.`moredetails`) THEN COALESCE(i.`moredetails`->>'$.VCode','') ELSE '' END")} = {Cu("COALESCE(vvar.`VariantCode`,'')")}), 1 = 1 ) " +
-                $"WHERE i.`Ref` != 'Disable' AND i.`Mode` != 'Damage' AND v.`id` IS NOT NULL {b}";
+                $"WHERE i.`Ref` != 'Disable' AND i.`Mode` != 'Damage' AND COALESCE(i.`Mode`,'') != 'Return' AND v.`id` IS NOT NULL {stockByGrnExclude} {b}";
 
             // Variant rows whose inventory row is gone still produce an (empty) key.
             string sectionVariantWithoutInventory = $"SELECT {Cu("v.`refno`")} AS `UID`, {emptyCol} AS `LocId`, {emptyCol} AS `BatchNo`, {Cu(variantIdItemvariant)} AS `VariantId`, 0 AS `StockIn`, 0 AS `StockOut`, 0 AS `StockInHold`, 0 AS `StockOutHold` FROM `itemvariant` v JOIN {variantsTable} WHERE v.`mode` = 'inventory' AND v.`id` IS NOT NULL AND NOT EXISTS (SELECT 1 FROM `inventory` i WHERE {Cu("i.`uid`")} = {Cu("v.`refno`")} AND {invIdMatch} AND i.`Ref` != 'Disable' AND i.`Mode` != 'Damage')";

@@ -56,6 +56,19 @@ public class StockValueReportsTests : IClassFixture<NewBooks>
     }
 
     [Fact]
+    public async Task Purchase_with_variants_stocked_by_its_goods_receipt_is_counted_once()
+    {
+        string shirt = "S" + Guid.NewGuid().ToString("N")[..6];
+        // 5 shirts (Small 2, Large 3) bought to be stocked by goods receipt, and the receipt of the 5.
+        await Sql("INSERT INTO `inventory` (`InvId`,`InvNo`,`Date`,`uid`,`Itemname`,`Qty`,`free`,`Mode`,`Ref`,`moredetails`) VALUES (1, CONCAT('P', @u), CURDATE(), @u, 'Shirt', 5, 0, 'Purchase', '', '{\"StockByGrn\":true}'); " +
+            "INSERT INTO `itemvariant` (`mode`,`refno`,`moredetails`) VALUES ('inventory', @u, JSON_OBJECT('invId', CONCAT('P', @u), 'Variants', JSON_ARRAY(JSON_OBJECT('idx', 1, 'Code', 'S', 'Qty', 2), JSON_OBJECT('idx', 2, 'Code', 'L', 'Qty', 3)))); " +
+            "INSERT INTO `goodsreceipt` (`uid`,`Itemname`,`Qty`,`Date`,`moredetails`) VALUES (@u, 'Shirt', 5, CURDATE(), '{\"GrnStockIn\":\"true\"}');", shirt);
+
+        Assert.True(await new LargeQueryModel().ReloadStockAvailable(true), _screen.ToString());
+        Assert.Equal("5", await VmDb.Str("SELECT SUM(`stock_in`) + 0 FROM `stock_available` WHERE `uid` = @u;", ("@u", shirt)));
+    }
+
+    [Fact]
     public async Task Sale_of_an_item_made_from_ingredients_keeps_the_items_stock_value()
     {
         string cake = "C" + Guid.NewGuid().ToString("N")[..6];
