@@ -1548,9 +1548,10 @@ namespace ZendeRix.Models
 							}
 						}
 					}
-					// Dispose also resets settings to their defaults; only LoadSettings reads the
-					// file again.
+					// Dispose also resets settings to their defaults, so LoadSettings reads the
+					// file again for the next entry.
 					Dispose();
+					await LoadSettings();
 					AdditionalExpence.Dispose();
 					TempProduction?.ClearPreviousStockAvailable();
 				}

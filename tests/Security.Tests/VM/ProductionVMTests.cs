@@ -41,4 +41,42 @@ public class ProductionVMTests
         Assert.Equal("F" + tag + "|0.5", await VmDb.Str("SELECT CONCAT(JSON_UNQUOTE(JSON_EXTRACT(`moredetails`, '$.prePrd[0].uid')), '|', JSON_EXTRACT(`moredetails`, '$.prePrd[0].qty')) FROM `preproduction` WHERE `ItemIDPre` = @u;", ("@u", "B" + tag)));
         Assert.Contains(screen.Said, s => s.StartsWith("Production ("));
     }
+
+    [Fact]
+    public async Task After_a_save_the_next_entry_is_still_checked_by_the_saved_settings()
+    {
+        var screen = VmDb.Screen();
+        PelbeVanSettingsHelper2.SetService(DispatchProxy.Create<IPelbeVanSettingsHelper, ItemsMasterVMTests.Quiet>());
+        await VmDb.Tables("invoiceno", "items", "production", "preproduction", "inventory", "itemvariant", "batches", "moredetails", "stock_available",
+            "location", "acctransaction", "account_balance", "accounts", "userlog", "pelbevan_pref", "goodsreceipt", "orders", "stocktransfer");
+        SettingsModel._PelbevanSet.CounterPref = "";
+        string tag = Guid.NewGuid().ToString("N")[..6];
+        await PelbeVanDb.MySQLWorkAsync("INSERT IGNORE INTO `invoiceno` (`global_pref`) VALUES (''); " +
+            "INSERT INTO `items` (`UID`,`Name`,`Quantityin`,`porc`,`moredetails`) VALUES (CONCAT('B', @t), 'Bread', 'NOS', 'production', '{}'), (CONCAT('F', @t), 'Flour', 'KG', 'goods', '{}'); " +
+            "INSERT INTO `production` (`prd_id`,`ingredient_id`,`ingredient_qty`) VALUES (CONCAT('B', @t), CONCAT('F', @t), 0.5);", new Dictionary<string, object?> { ["@t"] = tag });
+        Directory.CreateDirectory("settings");
+        File.WriteAllText("settings/ProductionSettings.json", "{\"checkManDate\": true}"); // mfg and expiry dates are required
+        try
+        {
+            var vm = new ProductionVM();
+            await VmDb.Until(() => Task.FromResult(!vm.IsLoading));
+            await PelbeVanItemHelper.LoadItems();
+            vm.TempProduction.PrdId = "B" + tag;
+            await PelbeVanItemHelper.SearchProductionItem(vm.TempProduction, vm.TempProduction.PrdId);
+            vm.TempProduction.ProductMore.production.PrdQty = 4;
+            vm.TempProduction.ProductMore.production.mfg = DateTime.Today;
+            vm.TempProduction.ProductMore.production.exp = DateTime.Today.AddDays(5);
+            vm.AddProductionCommand.Execute(null);
+            await VmDb.Run(vm, "SaveProd", false);
+            Assert.Contains(screen.Said, s => s.StartsWith("Production ("));
+
+            // A second run entered without an expiry date is refused, as the first would have been.
+            vm.TempProduction.PrdId = "B" + tag;
+            await PelbeVanItemHelper.SearchProductionItem(vm.TempProduction, vm.TempProduction.PrdId);
+            vm.TempProduction.ProductMore.production.PrdQty = 2;
+            vm.AddProductionCommand.Execute(null);
+            Assert.Empty(vm.prodLis.prodList);
+        }
+        finally { File.Delete("settings/ProductionSettings.json"); }
+    }
 }
