@@ -47,8 +47,11 @@ namespace ZendeRix.VM
 
         partial void OnSelectedPeriodChanged(DashboardPeriod value)
         {
-            // Not awaited because the generated change hook returns void. The refresh runs in the
-            // background.
+            // A refresh still running for the old period is cancelled and let go, so this one is
+            // not dropped. Not awaited because the generated change hook returns void. The
+            // refresh runs in the background.
+            _cts?.Cancel();
+            IsRefreshing = false;
             _ = RefreshAsync();
         }
 
@@ -128,7 +131,8 @@ namespace ZendeRix.VM
         /// </summary>
         public async Task RefreshAsync()
         {
-            // A call made while a refresh is running is dropped, not queued.
+            // A call made while a refresh is running is dropped, not queued. A period change
+            // cancels the running refresh first, so it is not dropped.
             if (IsRefreshing) return;
 
             _cts?.Cancel();
