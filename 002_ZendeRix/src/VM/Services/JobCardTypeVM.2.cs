@@ -378,7 +378,6 @@ namespace ZendeRix.VM.Services
                 return;
             }
             JobCardField jj = SelectItem;
-            NewUiType = jj.UiType;
 
             Data.All(x =>
             {
@@ -387,6 +386,7 @@ namespace ZendeRix.VM.Services
             });
 
             JCField = jj.DeepCopy();
+            NewUiType = jj.UiType;
             Data.Where(x => x == jj).SingleOrDefault().isEditting = true;
             btnSumbitStyle?.Invoke("UpdateButton");
 
