@@ -155,7 +155,7 @@ namespace ZendeRix.cs
 								$"WHERE `BillStatus` != 'Disable' " +
 								$"AND `invoicetype` NOT IN ('Return','PayLater') " +
 								$"AND {dateWhere};";
-			string sqlCount = $"SELECT SUM(cnt) FROM ( SELECT COUNT(`InvoiceNo`) AS 'CNT' FROM `sales_items` " +
+			string sqlCount = $"SELECT COUNT(*) FROM ( SELECT COUNT(`InvoiceNo`) AS 'CNT' FROM `sales_items` " +
 								$"WHERE `BillStatus` != 'Disable' " +
 								$"AND `invoicetype` NOT IN ('Return','PayLater') " +
 								$"AND {dateWhere} GROUP BY `invoicetype`, `InvoiceNo`) t ;";
