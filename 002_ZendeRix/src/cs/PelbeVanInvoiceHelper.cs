@@ -1752,12 +1752,6 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
             // IsSaving is set only after the customer checks pass.
             _InvoiceDtx.IsSaving = true;
 
-            // Coupons are redeemed and issued before the stale-state and cart checks, so they have
-            // already run if one of those checks returns early.
-            await PelbeVanOffersHelper.RedeemAppliedCouponOnSaveAsync(_InvoiceDtx);
-
-            await PelbeVanOffersHelper.IssueGroupCouponsForInvoiceAsync(_InvoiceDtx);
-
             // Stale-state guard: if we're editing an existing invoice, verify the
             // server hasn't changed it since we loaded. Two checks:
             //   1. BillStatus must not be 'Disable' (disabled by someone else).
@@ -1831,6 +1825,12 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
             if (ZendeRix.Models.SettingsModel._PelbevanSet.mandatoryStaff && _InvoiceDtx.BillMode != BillMode.Return)
                 if (_InvoiceDtx.Orderx.BookingAgent == "" || _InvoiceDtx.Orderx.BookingAgent == null)
                 { MessageBox2.GetService().ShowE("Please select any staff!", "", 2); _InvoiceDtx.IsSaving = false; return; }
+
+            // Coupons are redeemed and issued only once the stale-state, cart and staff checks
+            // above have passed.
+            await PelbeVanOffersHelper.RedeemAppliedCouponOnSaveAsync(_InvoiceDtx);
+
+            await PelbeVanOffersHelper.IssueGroupCouponsForInvoiceAsync(_InvoiceDtx);
 
             DateTime ddp = DateTime.Now; var timee = ddp.ToString("HH:mm"); var biller = PelbevanPref._runtime.LoginData.userId;
             // An edit keeps the original BillerId, so the bill does not change owner.
@@ -6907,11 +6907,8 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
             }
 
             // IsSaving is set only after the pre-checks; each early return before it resets the
-            // flag itself. Coupons are redeemed and group coupons issued here, before the number
-            // is allocated and before the write.
+            // flag itself.
             _InvoiceDtx.IsSaving = true;
-            await PelbeVanOffersHelper.RedeemAppliedCouponOnSaveAsync(_InvoiceDtx);
-            await PelbeVanOffersHelper.IssueGroupCouponsForInvoiceAsync(_InvoiceDtx);
 
 
             if (_InvoiceDtx.editing == true && !string.IsNullOrEmpty(_InvoiceDtx.InvoiceNo))
@@ -6975,6 +6972,11 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                     }
                 }
             }
+
+            // Coupons are redeemed and group coupons issued once the checks above have passed,
+            // before the number is allocated and before the write.
+            await PelbeVanOffersHelper.RedeemAppliedCouponOnSaveAsync(_InvoiceDtx);
+            await PelbeVanOffersHelper.IssueGroupCouponsForInvoiceAsync(_InvoiceDtx);
 
             // One timestamp is taken so every row, the order time and the history entry share the
             // same minute.

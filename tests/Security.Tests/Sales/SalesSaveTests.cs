@@ -207,4 +207,36 @@ public class SalesSaveTests
         Assert.Equal("Desk lamp|Bill1", await VmDb.Str("SELECT CONCAT(`Item`, '|', TRIM(`invoicetype`)) FROM `sales_items` WHERE `InvoiceNo` = @n;", ("@n", no)));
         Assert.Equal("Bill1", await VmDb.Str("SELECT `mode` FROM `moredetails` WHERE `Table` = 'sales_items' AND `RefNo` = @n;", ("@n", no)));
     }
+    [Fact]
+    public async Task A_bill_stopped_for_want_of_staff_leaves_its_coupon_unredeemed()
+    {
+        var screen = VmDb.Screen();
+        var set = SettingsModel._PelbevanSet;
+        bool staff = set.mandatoryStaff;
+        set.mandatoryStaff = true;
+        try
+        {
+            foreach (var save in new Func<InvoiceMainDatas, Task>[] { inv => PelbeVanInvoiceHelper.SaveInvoice(inv, false, false), inv => PelbeVanInvoiceHelper.SaveInvoice(inv, print: false) })
+            {
+                var coupon = new OffersModel.GiftCouponMd { CouponCode = "KEEP10" };
+                var inv = new InvoiceMainDatas(SalesWindowType.Trading) { BillMode = BillMode.Bill1, OfferCouponCode = "KEEP10" };
+                inv.ActiveOffers.Add(new OffersModel.OfferModelMain
+                {
+                    OfferId = 5301, DiscountType = new OffersModel.DiscountTypesMd { DiscountCode = DiscountTypes.CouponCode },
+                    CouponCodes = new System.Collections.ObjectModel.ObservableCollection<OffersModel.GiftCouponMd> { coupon },
+                });
+                inv.Data.Add(new InvoiceData { uid = "4301", Name = "Lamp", Code = "LP", qty = 1, price = 100 });
+                inv.inputchenge();
+
+                await save(inv); // no staff chosen: the save stops
+
+                Assert.Contains("Please select any staff!", screen.ToString());
+                Assert.False(coupon.IsRedeemed);
+            }
+        }
+        finally
+        {
+            set.mandatoryStaff = staff;
+        }
+    }
 }
