@@ -5071,9 +5071,10 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                                     : _InvoiceDtx._InvoiceData.Code)?.Trim() ??
                             "";
 
-                        // Each multi-code code may be in the cart once. A duplicate discards the
-                        // input and nothing is merged.
-                        if (!string.IsNullOrEmpty(_mcCode) && _InvoiceDtx.Data.Any(x => x.Code == _mcCode))
+                        // Each multi-code code may be in the cart once, as a line's own (trimmed)
+                        // code or one merged into its code list. A duplicate discards the input
+                        // and nothing is merged.
+                        if (!string.IsNullOrEmpty(_mcCode) && _InvoiceDtx.Data.Any(x => x.Code.Trim() == _mcCode || x.moreDetails.VCodeList.Contains(_mcCode)))
                         {
                             MessageBox2.GetService().ShowN($"'{_mcCode}' is already in the cart.");
                             _InvoiceDtx._InvoiceData.Dispose1();
@@ -6263,10 +6264,11 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
 
                             string _mcCode = mcCode?.Trim() ?? "";
 
-                            // A code already listed on any cart line rejects the scan before qty
-                            // changes, so a duplicate code never adds stock.
+                            // A code already on any cart line (its own code or one in its list)
+                            // rejects the scan before qty changes, so a duplicate code never adds
+                            // stock.
                             if (!string.IsNullOrEmpty(_mcCode) &&
-                                _InvoiceDtx.Data.Any(x => x.moreDetails.VCodeList.Contains(_mcCode)))
+                                _InvoiceDtx.Data.Any(x => x.moreDetails.VCode == _mcCode || x.moreDetails.VCodeList.Contains(_mcCode)))
                             {
                                 MessageBox2.GetService().ShowN(
                                     '\'' + _mcCode + "' is already in the cart.");
