@@ -5038,8 +5038,8 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                             : _InvoiceDtx._InvoiceData.Code)?.Trim() ??
                     "";
                 // Multi-code lines count one unit per line (its Bundle, or 1 when Bundle is zero),
-                // matched on the trimmed code. Other items count qty times Bundle. For example,
-                // two lines with qty 2 and Bundle 6 give 24.
+                // matched on the trimmed code. Other items count qty times Bundle (1 when zero).
+                // For example, two lines with qty 2 and Bundle 6 give 24.
                 prevQty = _InvoiceDtx.Data
                     .Where(x => x.uid == _InvoiceDtx._InvoiceData.uid && _mcVCode == x.Code.Trim())
                     .Sum(x => x.Bundle == 0 ? 1 : x.Bundle);
@@ -5048,7 +5048,7 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
             {
                 prevQty = _InvoiceDtx.Data
                     .Where(x => x.uid == _InvoiceDtx._InvoiceData.uid)
-                    .Sum(x => x.qty * x.Bundle);
+                    .Sum(x => x.qty * (x.Bundle == 0 ? 1 : x.Bundle));
             }
 
             // Stock left after what the cart already holds. With stock 30 and 24 in the cart this
@@ -6229,10 +6229,10 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
                 else
                 {
                     // Example: a matching line with qty 2 and Bundle 6 counts 12; with stock 20,
-                    // stockMinusQty is 8. A line with Bundle 0 counts nothing here.
+                    // stockMinusQty is 8. A line with Bundle 0 counts its qty, as Bundle 1.
                     double varCodeOnhand = _InvoiceDtx.Data
                         .Where(VarCodeOnhand)
-                        .Sum(x => x.qty * x.Bundle);
+                        .Sum(x => x.qty * (x.Bundle == 0 ? 1 : x.Bundle));
 
                     stockMinusQty =
                         _InvoiceDtx._InvoiceData.stock -

@@ -36,4 +36,29 @@ public class CartAddTests
                 Assert.Equal(2, line.qty);
             }
     }
+
+    [Fact]
+    public async Task A_cart_line_with_bundle_0_counts_its_quantity_against_the_stock()
+    {
+        VmDb.Screen();
+        var set = SettingsModel._PelbevanSet;
+        bool outOfStock = set.outofstock;
+        set.outofstock = true;
+        try
+        {
+            foreach (var add in Adds)
+            {
+                var inv = new InvoiceMainDatas(SalesWindowType.Trading) { BillMode = BillMode.Bill1 };
+                inv.Data.Add(new InvoiceData { uid = "4502", Name = "Rope", Code = "RP", qty = 5, price = 10, Bundle = 0 }); // a loaded line stored with Bundle 0
+                inv._InvoiceData = new InvoiceData { uid = "4502", Name = "Rope", Code = "RP", qty = 1, price = 10, stock = 5 };
+
+                Assert.False(await add(inv)); // all 5 in stock are already in the cart
+                Assert.Equal(5, inv.Data[0].qty);
+            }
+        }
+        finally
+        {
+            set.outofstock = outOfStock;
+        }
+    }
 }
