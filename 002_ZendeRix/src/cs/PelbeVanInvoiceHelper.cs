@@ -5135,17 +5135,19 @@ SELECT `ItemID`,DATE_FORMAT(`Date`,'%Y-%m-%d') AS 'Date',`InvoiceNo`,`Item`,`Pri
 
         /// <summary>
         /// The bill's ledger rows for the save to run, with what they debit and credit the bill's
-        /// payee (the customer): BuildReceiptAndCommission's sums in debit, credit order.
+        /// payee (the customer). The ledger debits the account in AccountCr and credits the one in
+        /// AccountDr, so BuildReceiptAndCommission's AccountCr sum is the debit and its AccountDr
+        /// sum the credit.
         /// </summary>
         public static async Task<(string sql, double debit, double credit)> GenerateAcctransactionSql(InvoiceMainDatas _InvoiceDtx)
         {
-            var (sql, credited, debited) = await BuildReceiptAndCommission(_InvoiceDtx);
+            var (sql, debited, credited) = await BuildReceiptAndCommission(_InvoiceDtx);
             return (sql, debited, credited);
         }
 
         /// <summary>
-        /// Returns the SQL batch for the caller to run, plus payeeCredit, the sum credited to the payee,
-        /// and payeeDebit, the sum debited to it.
+        /// Returns the SQL batch for the caller to run, plus payeeCredit, the sum of rows with the payee
+        /// in AccountCr, and payeeDebit, the sum of rows with it in AccountDr.
         /// </summary>
         public static async Task<(string sql, double payeeCredit, double payeeDebit)> BuildReceiptAndCommission(InvoiceMainDatas _InvoiceDtx)
         {

@@ -239,4 +239,27 @@ public class SalesSaveTests
             set.mandatoryStaff = staff;
         }
     }
+
+    [Fact]
+    public async Task A_cash_bill_to_a_customer_adds_the_bill_to_its_debit_and_the_cash_to_its_credit()
+    {
+        var screen = VmDb.Screen();
+        await VmDb.Tables("invoiceno", "sales_items", "moredetails", "acctransaction", "batches", "jobcard", "stock_available", "userlog", "account_balance");
+        SettingsModel._PelbevanSet.CounterPref = "";
+        await PelbeVanDb.MySQLWorkAsync("DELETE FROM `invoiceno`; INSERT INTO `invoiceno` (`global_pref`,`invoiceno`) VALUES ('', 900); DELETE FROM `account_balance` WHERE `acc_id` = 'C46';");
+        var inv = new InvoiceMainDatas(SalesWindowType.Trading) { BillMode = BillMode.Bill1 };
+        inv.Customerx.cosid = "C46";
+        inv.Customerx.cosname = "Mira";
+        inv.Data.Add(new InvoiceData { uid = "4601", Name = "Stool", Code = "ST", qty = 1, price = 850 });
+        inv.inputchenge();
+        PelbeVanInvoiceHelper.SetDefaultPaymentTMethod(inv.invPay);
+        inv.invPay.Payee = "C46";
+        inv.invPay.invTotal = inv.totalSumRound;
+        inv.invPay.CalcTotalBalance();
+        await PelbeVanInvoiceHelper.PaySaveInvoice(inv, false, BillMode.Bill1); // payment card's Save
+
+        Assert.True(inv.InvoiceSaveSuccess, screen.ToString());
+        // Paid in full: the bill is debited and the cash credited, leaving nothing owed.
+        Assert.Equal("850|850", await VmDb.Str("SELECT CONCAT(`debit_total`+0, '|', `credit_total`+0) FROM `account_balance` WHERE `acc_id` = 'C46';"));
+    }
 }
