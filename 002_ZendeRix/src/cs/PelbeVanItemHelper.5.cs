@@ -70,7 +70,7 @@ namespace ZendeRix.cs
                     // on-demand, purchase context or includeNonSellable calls.
                     if (SettingsModel._PelbevanSet.isSale && mode != ItemsType.production && mode != ItemsType.OnDemandProduct && !forPurchaseContext && !includeNonSellable)
                     {
-                        _col = _col.Where(x => x.Item.AllowSales);
+                        _col = _col.Where(x => x.Item == null || x.Item.AllowSales);
                     }
                     if (hideChild)
                     {

@@ -1923,7 +1923,7 @@ namespace ZendeRix.cs;
                 //Filters
                 if (SettingsModel._PelbevanSet.isSale && mode != ItemsType.production && mode != ItemsType.OnDemandProduct  && !forPurchaseContext)
                 {
-                    c1 = c1.Where(x => x.Item.AllowSales);
+                    c1 = c1.Where(x => x.Item == null || x.Item.AllowSales);
                 }
 
                 if (hideChild)
@@ -3093,7 +3093,7 @@ namespace ZendeRix.cs;
                     // on-demand, purchase context or includeNonSellable calls.
                     if (SettingsModel._PelbevanSet.isSale && mode != ItemsType.production && mode != ItemsType.OnDemandProduct && !forPurchaseContext && !includeNonSellable)
                     {
-                        _col = _col.Where(x => x.Item.AllowSales);
+                        _col = _col.Where(x => x.Item == null || x.Item.AllowSales);
                     }
                     if (hideChild)
                     {
