@@ -3299,7 +3299,8 @@ namespace ZendeRix.cs;
                 data.Pattern = await PelbeVanDb.MySQLStringAsync(@"select `Pattern` FROM `codeadv` c LEFT OUTER JOIN (select `UID`,coalesce(moredetails->>'$.StockDetails.Pattern','') AS 'Pattern' FROM items WHERE moredetails NOT IN ('','{}') 
                         ) i ON i.`UID`=c.`maincode` WHERE `Code`='" + UID + "'");
                 data.ManufactureDate = await PelbeVanDb.MySQLStringAsync("select `mfgdate` FROM `codeadv` c LEFT OUTER JOIN (select `mfgdate`,`UID` FROM `items` ) i ON i.`UID`=c.`maincode` WHERE `Code`='" + UID + "'");
-                data.ExpireDate = await PelbeVanDb.MySQLStringAsync("select `expdate` FROM `codeadv` c LEFT OUTER JOIN (select `expdate`,`UID` FROM `items` ) i ON i.`UID`=c.`maincode` WHERE `Code`='" + UID + "'");
+                data.ManDate = data.ManufactureDate.NormalizeDate()?.ToString("dd-MM-yyyy") ?? string.Empty;
+                data.ExpireDate = (await PelbeVanDb.MySQLStringAsync("select `expdate` FROM `codeadv` c LEFT OUTER JOIN (select `expdate`,`UID` FROM `items` ) i ON i.`UID`=c.`maincode` WHERE `Code`='" + UID + "'")).NormalizeDate()?.ToString("dd-MM-yyyy") ?? string.Empty;
 
                 await data.items.FromDB(data.id, true);
             }
@@ -3762,7 +3763,8 @@ namespace ZendeRix.cs;
 
                 data.ManufactureDate = await MySQLStringAsync($"select `mfgdate` FROM `codeadv` c LEFT OUTER JOIN (select `mfgdate`,`UID` FROM `items` ) i ON i.`UID`=c.`maincode` WHERE `Code`='{UidCode}'", "");
 
-                data.ExpireDate = await MySQLStringAsync($"select `expdate` FROM `codeadv` c LEFT OUTER JOIN (select `expdate`,`UID` FROM `items` ) i ON i.`UID`=c.`maincode` WHERE `Code`='{UidCode}'", "");
+                data.ManDate = (ZendeRixHelper.NormalizeDate(data.ManufactureDate)?.ToString("dd-MM-yyyy") ?? string.Empty);
+                data.ExpireDate = (ZendeRixHelper.NormalizeDate(await MySQLStringAsync($"select `expdate` FROM `codeadv` c LEFT OUTER JOIN (select `expdate`,`UID` FROM `items` ) i ON i.`UID`=c.`maincode` WHERE `Code`='{UidCode}'", ""))?.ToString("dd-MM-yyyy") ?? string.Empty);
 
                 await data.items.FromDB(data.id, true);
             }

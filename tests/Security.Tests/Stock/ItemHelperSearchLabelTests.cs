@@ -6,7 +6,7 @@ using ZendeRix.Models;
 
 namespace Security.Tests.ItemHelperSearchLabel;
 
-/// <summary>The item search of the sale screen.</summary>
+/// <summary>The item search of the sale screen and the label data of a variant code.</summary>
 [Collection("db")]
 public class ItemHelperSearchLabelTests
 {
@@ -33,5 +33,24 @@ public class ItemHelperSearchLabelTests
             ItemsModel._itemList.ItemSearchList.Remove(entry);
             set.isSale = wasSale;
         }
+    }
+
+    [Fact]
+    public async Task Variant_label_shows_the_parents_dates_as_the_main_item_label_does()
+    {
+        var screen = VmDb.Screen();
+        await VmDb.Tables("items", "codeadv");
+        string uid = "L" + Guid.NewGuid().ToString("N")[..6];
+        await PelbeVanDb.MySQLWorkAsync("INSERT INTO `items` (`UID`,`Name`,`Quantityin`,`mfgdate`,`expdate`,`moredetails`) VALUES (@u, 'Jam', 'NOS', '2025-01-10', '2026-03-05', '{}'); " +
+            "INSERT INTO `codeadv` (`Code`,`maincode`,`Name`,`moredetails`) VALUES (CONCAT(@u, 'C'), @u, 'Jam small', '{}');",
+            new Dictionary<string, object?> { ["@u"] = uid });
+
+        var get = new BarcodeModel.BarcodeSingle();
+        await PelbeVanItemHelper.Get(get, uid + "C", ItemType.Child, "1");
+        var fast = new BarcodeModel.BarcodeSingle();
+        await PelbeVanItemHelper.GetItemDataFast(fast, ItemType.Child, uid + "C", 1);
+
+        Assert.True(get.ExpireDate == "05-03-2026" && get.ManDate == "10-01-2025", screen + " Get: " + get.ExpireDate + " / " + get.ManDate);
+        Assert.True(fast.ExpireDate == "05-03-2026" && fast.ManDate == "10-01-2025", screen + " Fast: " + fast.ExpireDate + " / " + fast.ManDate);
     }
 }
