@@ -2156,6 +2156,15 @@ namespace ZendeRix.cs
                                     // the absence of an exception.
                                     if (wooresp.status == "publish") 
                                     {
+                                        var uidParam = new Dictionary<string, object?> { ["@uid"] = uid ?? "" };
+                                        if (await PelbeVanDb.MySQLStringAsync("SELECT verify FROM items WHERE UID = @uid;", uidParam) != "Update")
+                                        {
+                                            await PelbeVanDb.MySQLWorkAsync("UPDATE `items` SET `v`= '', `verify`='' WHERE(`UID` = @uid)", uidParam);
+                                        }
+                                        else
+                                        {
+                                            await PelbeVanDb.MySQLWorkAsync("UPDATE `items` SET `v`= '' WHERE(`UID` = @uid)", uidParam);
+                                        }
                                         MessageBox2.GetService().ShowMD("Successfully Enabled #" + itemId, "",
                                         ZendeRix.Constants.MessageBoxButton.OK, ZendeRix.Constants.MessageBoxImage.None, false, "", "", "");
                                         await PelbeVanOnlineItemHelper.LoadWooItemSearch(mainmodel);
@@ -2192,9 +2201,8 @@ namespace ZendeRix.cs
 
 
         /// <summary>
-        /// Enables the selected product in the chosen online store after the operator confirms. The
-        /// in-house store and Ecwid branches also clear the local item's flags, and all three
-        /// refresh the product lists.
+        /// Enables the selected product in the chosen online store after the operator confirms. All
+        /// three branches also clear the local item's flags and refresh the product lists.
         /// </summary>
         public static async Task PelbevanWooItemEnableDisable(AllMainOnlineModel mainmodel, PelbevanItems sincaitems)
         {
@@ -2327,14 +2335,22 @@ namespace ZendeRix.cs
                                     var wcURL = new WCObject(wooshop).Product;
                                     long productid = ZendeRixHelper.ConvertToInt(itemid);
                                     // A product counts as enabled in WooCommerce once its status
-                                    // is publish. Unlike the other stores, this branch writes
-                                    // nothing to the local database.
+                                    // is publish.
                                     var sincaproduct = new Product { status = "publish" };
                                     var updatedProduct = await wcURL.Update((ulong)productid, sincaproduct);
                                     // Success is judged from the product returned by the update,
                                     // not from the request alone.
                                     if (updatedProduct.status == "publish")
                                     {
+                                        var uidParam = new Dictionary<string, object?> { ["@uid"] = sincaitems.UID ?? "" };
+                                        if (await PelbeVanDb.MySQLStringAsync("SELECT verify FROM items WHERE UID = @uid;", uidParam) != "Update")
+                                        {
+                                            await PelbeVanDb.MySQLWorkAsync("UPDATE `items` SET `v`= '', `verify`='' WHERE(`UID` = @uid)", uidParam);
+                                        }
+                                        else
+                                        {
+                                            await PelbeVanDb.MySQLWorkAsync("UPDATE `items` SET `v`= '' WHERE(`UID` = @uid)", uidParam);
+                                        }
 
                                         MessageBox2.GetService().ShowMD("Successfully Enabled #" + itemid, "");
                                         await LoadWooItemSearch(mainmodel);
