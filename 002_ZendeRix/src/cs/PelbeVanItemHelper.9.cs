@@ -59,6 +59,7 @@ namespace ZendeRix.cs
                 if (ItemsModel._itemList.ItemList.Any(x => posOffDepts.Contains(x.Category)
                                                            || posOffMains.Contains($"{x.Category}\u001f{x.MainCategory}")))
                 {
+                    await ItemsModel._itemCategory.RestoreRestaurantPosCategoryOrderAsync(); // an empty menu is built first, so the hidden tiles are taken out of it
                     ItemsModel._itemList.ItemList
                         .Where(x => posOffDepts.Contains(x.Category)
                                     || posOffMains.Contains($"{x.Category}\u001f{x.MainCategory}"))

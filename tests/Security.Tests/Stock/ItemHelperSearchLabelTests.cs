@@ -53,4 +53,21 @@ public class ItemHelperSearchLabelTests
         Assert.True(get.ExpireDate == "05-03-2026" && get.ManDate == "10-01-2025", screen + " Get: " + get.ExpireDate + " / " + get.ManDate);
         Assert.True(fast.ExpireDate == "05-03-2026" && fast.ManDate == "10-01-2025", screen + " Fast: " + fast.ExpireDate + " / " + fast.ManDate);
     }
+
+    [Fact]
+    public async Task A_hidden_department_stays_off_the_menu_built_at_start()
+    {
+        var screen = VmDb.Screen();
+        await VmDb.Tables("items", "category", "maincat", "pelbevan_pref");
+        string tag = Guid.NewGuid().ToString("N")[..6];
+        await PelbeVanDb.MySQLWorkAsync("INSERT INTO `category` (`Category`,`moredetails`) VALUES (@h, '{\"PosOff\":true}'); " +
+            "INSERT INTO `items` (`UID`,`Name`,`Quantityin`,`Category`,`moredetails`) VALUES (CONCAT('H', @t), 'Tea', 'NOS', @h, '{}'), (CONCAT('B', @t), 'Bun', 'NOS', @b, '{}');",
+            new Dictionary<string, object?> { ["@t"] = tag, ["@h"] = "Drinks" + tag, ["@b"] = "Bakery" + tag });
+        ItemsModel._itemCategory.Data.Clear(); // the menu as it stands before the first load
+
+        await PelbeVanItemHelper.LoadItems();
+
+        var tiles = ItemsModel._itemCategory.Data.Select(x => x.Category).ToList();
+        Assert.True(tiles.Contains("Bakery" + tag) && !tiles.Contains("Drinks" + tag), screen + " " + string.Join(",", tiles));
+    }
 }
