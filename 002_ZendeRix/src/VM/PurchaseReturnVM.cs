@@ -1775,7 +1775,7 @@ AND `Mode` = 'Purchase' {billSearch} AND `Ref` != 'Disable'{PelbeVanBranchScope.
             if (await PelbeVanDb.MySQLWorkAsync(_sql))
             {
                 MessageBox2.GetService().ShowS("Purchase return Successfully", "");
-                ReloadStockAvailable();
+                await ReloadStockAvailable();
                 var newPurchaseReturnTrx = await PelbeVanAccountBalanceHelper.FetchPurchaseAcctransactionLinesAsync(invNo, true);
                 await PelbeVanAccountBalanceHelper.ApplyAcctransactionLineMetaDeltasAsync(oldPurchaseReturnTrx, -1);
                 await PelbeVanAccountBalanceHelper.ApplyAcctransactionLineMetaDeltasAsync(newPurchaseReturnTrx, 1);
